@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+
+namespace MapData;
+
+public sealed class Descriptor
+{
+	public string Name;
+
+	public string Layout;
+
+	public string Tags;
+
+	public uint Id;
+
+	public uint Frame;
+
+	public uint Sequence;
+
+	public uint OffsetX;
+
+	public uint OffsetY;
+
+	public uint SizeX;
+
+	public uint SizeY;
+
+	public uint PivotX;
+
+	public int Columns;
+
+	public int Rows;
+
+	public int Layer;
+
+	public uint Kind;
+
+	public uint Mode;
+
+	public bool IsSolid;
+
+	public int Tint;
+
+	public int Alpha;
+
+	public int Priority;
+
+	public int Variant;
+
+	public List<uint> Links;
+
+	public Descriptor(uint id, uint frame, string name, string layout, string tags, uint sequence, uint offsetX, uint offsetY, uint sizeX, uint sizeY, uint pivotX, int columns, int rows, int layer, uint kind, uint mode, List<uint> links)
+	{
+		Id = id;
+		Frame = frame;
+		Name = name;
+		Layout = layout;
+		Tags = tags;
+		Sequence = sequence;
+		OffsetX = offsetX;
+		OffsetY = offsetY;
+		SizeX = sizeX;
+		SizeY = sizeY;
+		PivotX = pivotX;
+		Columns = columns;
+		Rows = rows;
+		Layer = layer;
+		Kind = kind;
+		Mode = mode;
+		Links = links;
+	}
+
+	/// <summary>
+	/// A shallow copy, so the clone shares the same Links list.
+	/// </summary>
+	public object Clone()
+	{
+		return MemberwiseClone();
+	}
+}

@@ -1,0 +1,4 @@
+namespace Apartments.Models;
+
+/// <summary>A family as originally loaded and as currently edited.</summary>
+internal sealed record FamilySnapshot(Family Original, Family Current);

@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using Apartments.Models;
+using App.Scrolling;
+using Canvas;
+using Controls;
+using Launcher;
+
+namespace App.Panels;
+
+/// <summary>
+/// Skill icons download over HTTP into a process-wide cache, so every SkillPanel instance shares
+/// one client and one icon dictionary.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal sealed class SkillPanel : PanelBase
+{
+    private const string SkillImageBaseUrl = "https://game-host.example/client/skill/";
+
+    // 스킬 이미지 출력용 HttpClient.
+    private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+    /// <summary>
+    /// Failed downloads are cached as null too, so a missing icon is requested only once per
+    /// process and never retried.
+    /// </summary>
+    private static readonly Dictionary<string, FontSource> imageCache = new Dictionary<string, FontSource>();
+
+    private readonly TextLabel titleLabel;
+    private readonly FlowPanel skillList;
+    private readonly BorderedPanel editPanel;
+    private readonly TextLabel editTitleLabel;
+    private readonly CharacterTextField valueField;
+    private readonly DropDownBox optionBox;
+    private readonly NumberBox levelBox;
+    private readonly ImageButton applyButton;
+    private readonly ImageButton cancelButton;
+    private readonly ImageButton closeButton;
+    private SkillRow currentSkill;
+
+    private ImageButton CreateButton(string text, int x, int y, int width, System.Drawing.Color backColor, Action onClick)
+    {
+        ImageButton button = new ImageButton();
+        button.Text = text;
+        button.SetPadding(this.ScalePoint(x, y));
+        button.SetMargin(this.ScaleSize(width, 28));
+        button.SetFlatStyle(Phase.Init);
+        button.SetPadding(System.Drawing.Color.White);
+        button.SetMargin(backColor);
+        button.SetUseVisualStyleBackColor(false);
+        button.SetMargin(Cursors.PointingHand());
+        button.SetCanSelect(false);
+        button.Font = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Point, FontStyle.Regular, (byte)129);
+        button.FlatAppearance().SetBorderSize(0);
+        button.SetMargin(new EventHandler((s, e) => onClick()));
+        return button;
+    }
+
+    /// <summary>
+    /// This is async void, so any exception escaping here would be unobservable; the outer catch
+    /// swallows everything for that reason.
+    /// </summary>
+    private async void LoadSkillImage(string skillName, PictureBox target)
+    {
+        if (string.IsNullOrEmpty(skillName)) return;
+        try
+        {
+            FontSource image;
+            if (!imageCache.TryGetValue(skillName, out image))
+            {
+                image = null;
+                try
+                {
+                    // A name already ending in .png or .jpg (any case) is used as is; any other
+                    // name gets ".png" appended, e.g. "fire" becomes ".../skill/fire.png".
+                    string url = SkillImageBaseUrl + skillName + (skillName.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || skillName.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ? "" : ".png");
+                    byte[] data = await httpClient.GetByteArrayAsync(url);
+                    using (MemoryStream stream = new MemoryStream(data))
+                    using (PixelBitmap bitmap = new PixelBitmap(stream))
+                    {
+                        image = CreateWhitenedCopy(bitmap);
+                    }
+                }
+                catch
+                {
+                    image = null;
+                }
+                // This runs after the await, so a concurrent load of the same name may also reach
+                // here; the later write simply replaces the earlier one.
+                imageCache[skillName] = image;
+            }
+            // The image is assigned only while resizing is off on the target; otherwise the cached
+            // result is kept but not shown.
+            if (!target.GetResizeEnabled() && image != null)
+            {
+                target.SetMargin(image);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// 픽셀 조작을 통해 RGB 각 성분이 50 이하인 불투명 픽셀을 흰색(255,255,255)으로 변경함.
+    /// </summary>
+    private static PixelBitmap CreateWhitenedCopy(PixelBitmap source)
+    {
+        // The source is drawn onto a fresh bitmap first so the downloaded image is left untouched
+        // and the copy has a known 4-byte-per-pixel layout for the loop below.
+        PixelBitmap copy = new PixelBitmap(source.GetWidth(), source.GetHeight(), Palette.Primary);
+        using (Graphics2 graphics = Graphics2.FromImage(copy))
+        {
+            graphics.DrawImage(source, 0, 0, source.GetWidth(), source.GetHeight());
+        }
+        BitmapLockData lockData = copy.LockPixels(new System.Drawing.Rectangle(0, 0, copy.GetWidth(), copy.GetHeight()), Quality.High, Palette.Primary);
+        try
+        {
+            // Only width*4 bytes per row are touched; Stride can be larger because of padding, so
+            // each row start is computed from Stride, not from rowLength.
+            int rowLength = copy.GetWidth() * 4;
+            byte[] row = new byte[rowLength];
+            for (int i = 0; i < copy.GetHeight(); i++)
+            {
+                nint rowPointer = lockData.Scan0() + i * lockData.Stride();
+                Marshal.Copy(rowPointer, row, 0, rowLength);
+                for (int j = 0; j < rowLength; j += 4)
+                {
+                    // Byte 3 is alpha; fully transparent pixels are skipped so dark transparent
+                    // edges don't turn into a white halo. A pixel (40,30,20,255) becomes
+                    // (255,255,255,255), while (40,60,20,255) stays as it is.
+                    if (row[j + 3] != 0 && row[j] <= 50 && row[j + 1] <= 50 && row[j + 2] <= 50)
+                    {
+                        row[j] = (row[j + 1] = (row[j + 2] = byte.MaxValue));
+                    }
+                }
+                Marshal.Copy(row, 0, rowPointer, rowLength);
+            }
+        }
+        finally
+        {
+            // Unlock sits in finally so the bitmap is never left locked if a copy throws.
+            copy.Unlock(lockData);
+        }
+        return copy;
+    }
+
+    private void PickColor()
+    {
+        DisplayOptions options = new DisplayOptions();
+        options.ShowHeader(true);
+        using (DisplayOptions dialog = options)
+        {
+            try
+            {
+                // Text that isn't a valid hex colour throws here; the dialog then just opens with
+                // its default colour.
+                dialog.HighlightColor(System.Drawing.ColorTranslator.FromHtml("#" + this.valueField.Text.Trim()));
+            }
+            catch
+            {
+            }
+            if (ControlCapture.CaptureControlWithHost(dialog, this) == ItemState.Loading)
+            {
+                CharacterTextField field = this.valueField;
+                // The result is written back as six uppercase hex digits without '#', e.g.
+                // RGB(255,128,0) becomes "FF8000".
+                field.Text = $"{dialog.HighlightColor().R:X2}{dialog.HighlightColor().G:X2}{dialog.HighlightColor().B:X2}";
+            }
+        }
+    }
+
+    private void ApplySelection()
+    {
+        if (this.currentSkill == null)
+        {
+            return;
+        }
+        // Target type 4 sends the chosen option and the level joined by '|', e.g. option "atk" at
+        // level 3 sends "atk|3". Unlike the text path, the editor stays open afterwards.
+        if (this.currentSkill.TargetType() == 4)
+        {
+            int index = this.optionBox.SelectedIndex();
+            // An empty or out-of-range selection sends nothing.
+            if (index < 0 || index >= this.currentSkill.Options().Count)
+            {
+                return;
+            }
+            string value = this.currentSkill.Options()[index] + "|" + ((int)this.levelBox.Value()).ToString();
+            string skillId = this.currentSkill.Id();
+            ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplySkill(skillId, value));
+            return;
+        }
+        string text = this.valueField.Text.Trim();
+        // Blank input sends nothing and puts focus back on the field so the user can type.
+        if (text.Length == 0)
+        {
+            this.valueField.Focus();
+            return;
+        }
+        string id = this.currentSkill.Id();
+        ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplySkill(id, text));
+        // The id and text are captured into locals before the reset clears currentSkill, because
+        // the queued action runs later.
+        this.ResetEditor();
+    }
+
+    private void ResetEditor()
+    {
+        this.currentSkill = null;
+        this.editPanel.SetVisible(false);
+        this.valueField.ClearText();
+        this.valueField.SetVisible(true);
+        DropDownBox box = this.optionBox;
+        this.levelBox.SetVisible(false);
+        box.SetVisible(false);
+    }
+
+    private void OnValueKeyDown(object sender, MouseArgs2 e)
+    {
+        if (e.KeyCode() == RootControl.Enter)
+        {
+            e.SuppressKeyPress(true);
+            this.ApplySelection();
+        }
+    }
+}

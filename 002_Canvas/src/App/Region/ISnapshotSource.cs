@@ -1,0 +1,3 @@
+using System.Threading.Tasks;
+
+namespace App.Region{public interface ISnapshotSource{Task<byte[]>CaptureSnapshotAsync();}}

@@ -1,0 +1,622 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using App.Region;
+
+namespace Canvas {
+    public partial class MainGame : Game {
+        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
+        private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
+        private void DrawShop(Viewport viewport) {
+            MainGame.ItemDetail selected = FindCatalogEntry();
+            bool hasPreview = selected != null && selected.tooltip.Length > 0;
+            int padding = ui.Scale(14f);
+            int gap = ui.Scale(4f);
+            int slotSize = ui.Scale(40f);
+            int previewWidth = hasPreview ? ui.Scale(172f) : 0;
+            // This is the slot size that lets six columns fit the viewport. At scale 1 with no
+            // preview, a 300 px wide viewport gives (300-24-28-20)/6 = 38, so slots shrink from 40
+            // to 38. They never shrink below Scale(24).
+            int fittedSlot = (viewport.Width - ui.Scale(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0)) / 6;
+            if (fittedSlot < slotSize) {
+                slotSize = System.Math.Max(ui.Scale(24f), fittedSlot);
+            }
+            int itemCount = catalogEntries.Count;
+            // There is at least one row, so an empty catalog still has a one-slot-high grid. For
+            // example, 13 items give 3 rows.
+            int rowCount = System.Math.Max(1, (itemCount + 6 - 1) / 6);
+            // At most four rows are visible; the rest scroll.
+            int visibleRows = System.Math.Clamp(rowCount, 1, 4);
+            int gridWidth = 6 * slotSize + 5 * gap;
+            int gridHeight = visibleRows * slotSize + (visibleRows - 1) * gap;
+            // Full scrollable height, e.g. 3 rows of 40 with gap 4 give 3*44-4 = 128.
+            int contentHeight = rowCount * (slotSize + gap) - gap;
+            // One 16-unit line per tag plus one for the header line. Another 20 is added when the
+            // not-wearable warning pushes the tags down (see the 96/116 offsets below).
+            int tagsHeight = selected != null && selected.tags.Length != 0 ? ui.Scale(16f) * (selected.tags.Length + 1) + (this.IsNotWearable(selected) ? ui.Scale(20f) : 0) : 0;
+            int headerHeight = ui.Scale(46f);
+            int detailHeight = ui.Scale(118f) + tagsHeight;
+            int buttonHeight = ui.Scale(46f);
+            int panelWidth = padding + gridWidth + padding + (previewWidth > 0 ? previewWidth + padding : 0);
+            int panelHeight = headerHeight + gridHeight + ui.Scale(10f) + detailHeight + ui.Scale(10f) + buttonHeight + ui.Scale(12f);
+            // The detail box moves beside the grid only on a landscape viewport where the stacked
+            // panel would not fit within the height minus a 24-unit margin.
+            bool sideLayout = viewport.Width > viewport.Height && panelHeight > viewport.Height - ui.Scale(24f);
+            int sideDetailWidth = ui.Scale(220f);
+            if (sideLayout) {
+                // The side layout must also fit the detail column and its 10-unit gap across the
+                // width.
+                int sideSlot = (viewport.Width - ui.Scale(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0) - sideDetailWidth - ui.Scale(10f)) / 6;
+                if (sideSlot < slotSize) {
+                    slotSize = System.Math.Max(ui.Scale(24f), sideSlot);
+                    // Everything derived from slotSize is recomputed after it shrinks.
+                    gridWidth = 6 * slotSize + 5 * gap;
+                    gridHeight = visibleRows * slotSize + (visibleRows - 1) * gap;
+                    contentHeight = rowCount * (slotSize + gap) - gap;
+                }
+                // The detail box is at least as tall as the grid so both columns end level.
+                detailHeight = System.Math.Max(gridHeight, detailHeight);
+                panelWidth = padding + gridWidth + ui.Scale(10f) + sideDetailWidth + padding + (previewWidth > 0 ? previewWidth + padding : 0);
+                panelHeight = headerHeight + detailHeight + ui.Scale(10f) + buttonHeight + ui.Scale(12f);
+            }
+            Vector2 dragOffset = this.GetPanelOffset("shop", panelWidth, panelHeight, viewport, 12);
+            Vector2 panelPosition = new Vector2((viewport.Width - panelWidth) / 2f, (viewport.Height - panelHeight) / 2f) + dragOffset;
+            Microsoft.Xna.Framework.Rectangle panel = new Microsoft.Xna.Framework.Rectangle((int)panelPosition.X, (int)panelPosition.Y, panelWidth, panelHeight);
+            ui.DrawWindowFrame(panel);
+            this.TryDragPanel("shop", 51, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
+            // The title is centered over the grid and detail area only, not the preview column.
+            ui.DrawTextCentered(lobbyHeader.Length > 0 ? lobbyHeader : Localize("상점"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Scale(12f), sideLayout ? padding + gridWidth + ui.Scale(10f) + sideDetailWidth + padding : padding + gridWidth + padding, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+            int gridX = panel.X + padding;
+            int gridY = panel.Y + headerHeight;
+            Microsoft.Xna.Framework.Rectangle gridArea = new Microsoft.Xna.Framework.Rectangle(gridX, gridY, gridWidth, gridHeight);
+            // Scroll is updated before slots are placed, so this frame's slots already use the new
+            // offset.
+            ui.HandleScroll(51000, gridArea, (float)contentHeight, ref scrollOffset8);
+            // Clipping cuts partly scrolled slots at the grid edge. It must be popped before the
+            // scrollbar and details are drawn.
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(gridArea);
+            bool pointerInGrid = UiRenderer.Contains(gridArea, pointerPosition);
+            for (int index = 0; index < itemCount; index++) {
+                int column = index % 6;
+                int row = index / 6;
+                Microsoft.Xna.Framework.Rectangle slot = new Microsoft.Xna.Framework.Rectangle(gridX + column * (slotSize + gap), gridY + row * (slotSize + gap) - (int)scrollOffset8, slotSize, slotSize);
+                // Only slots overlapping the grid area are drawn and hit-tested.
+                if (slot.Bottom >= gridArea.Y && slot.Y <= gridArea.Bottom) {
+                    MainGame.ItemDetail entry = catalogEntries[index];
+                    bool hovered = pointerInGrid && UiRenderer.Contains(slot, pointerPosition);
+                    bool isSelected = entry.itemId == selectedCatalogId;
+                    // cooldownTicks serves as the item's count. Zero or below marks the slot sold
+                    // out, and the same field is shown as stock or quantity in the details and
+                    // gates the buy button.
+                    bool soldOut = entry.cooldownTicks <= 0L;
+                    Color borderColor = UiRenderer.SlotBorderColor(isSelected, hovered);
+                    ui.FillRoundedRect(slot, borderColor, ui.Scale(6f));
+                    Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(slot.X + ui.Scale(1f), slot.Y + ui.Scale(1f), slot.Width - ui.Scale(2f), slot.Height - ui.Scale(2f));
+                    ui.FillGradientRect(inner, UiRenderer.SlotTopColor(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.Scale(5f), (byte)(isSelected | hovered ? 12 : 4));
+                    bool notWearable = this.IsNotWearable(entry);
+                    this.DrawItemCard(slot, entry, soldOut | notWearable);
+                    if (soldOut) {
+                        ui.DrawTextCentered(Localize("품절"), slot, 11f, new Microsoft.Xna.Framework.Color(240, 120, 110));
+                    } else if (pageIndex != 0) {
+                        // The count is a long. It is clamped to int.MaxValue before being passed
+                        // as the badge number.
+                        this.DrawBadge(slot, (int)System.Math.Min(2147483647L, entry.cooldownTicks), false);
+                    }
+                    // Selection is ignored while input is captured, the shop is locked or a
+                    // purchase is in flight. Clearing clickPending keeps the same click from
+                    // reaching later handlers this frame.
+                    if (hovered && clickPending && !ui.IsInputCaptured() && !isLocked && purchasingItemId == 0L) {
+                        this.SelectCatalogEntry(entry);
+                        clickPending = false;
+                    }
+                }
+            }
+            ui.PopClip(previousClip);
+            float maxScroll = System.MathF.Max(0f, (float)(contentHeight - gridArea.Height));
+            if (maxScroll > 0.5f) {
+                int barWidth = ui.Scale(3f);
+                Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(gridArea.Right - ui.Scale(5f), gridArea.Y + ui.Scale(6f), barWidth, gridArea.Height - ui.Scale(12f));
+                ui.FillRoundedRect(track, UiRenderer.Rgba(255, 255, 255, 26), barWidth);
+                // The thumb length is proportional to the visible share and at least Scale(20). A
+                // 4-row grid of 172 with 8 rows of content (348) gives a track of 160 and a thumb
+                // of 160*172/348 ≈ 79.
+                int thumbHeight = System.Math.Max(ui.Scale(20f), (int)(track.Height * (gridArea.Height / System.MathF.Max((float)contentHeight, (float)gridArea.Height))));
+                // The offset maps linearly so the thumb reaches the track end at maxScroll.
+                int thumbY = track.Y + (int)((track.Height - thumbHeight) * (scrollOffset8 / maxScroll));
+                ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.AccentColor(118), barWidth);
+            }
+            Microsoft.Xna.Framework.Rectangle details = sideLayout ? new Microsoft.Xna.Framework.Rectangle(gridX + gridWidth + ui.Scale(10f), gridY, sideDetailWidth, detailHeight) : new Microsoft.Xna.Framework.Rectangle(gridX, gridY + gridHeight + ui.Scale(10f), gridWidth, detailHeight);
+            ui.FillRoundedRect(details, UiRenderer.BorderColor(62), ui.Scale(8f));
+            ui.FillGradientRect(new Microsoft.Xna.Framework.Rectangle(details.X + ui.Scale(1f), details.Y + ui.Scale(1f), details.Width - ui.Scale(2f), details.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
+            if (selected != null) {
+                ui.DrawText(selected.iconName, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(10f))), 16f, Color.White);
+                // A positive sellPrice means the item is priced in diamonds. Otherwise buyPrice is
+                // shown in BN.
+                bool paidWithDiamonds = selected.sellPrice > 0L;
+                string priceText;
+                if (paidWithDiamonds) {
+                    priceText = FormatLocalized("가격: {0:#,##0} 다이아", new object[] {
+                        selected.sellPrice
+                    });
+                } else {
+                    string basePrice = FormatLocalized("가격: {0:#,##0} BN", new object[] {
+                        selected.buyPrice
+                    });
+                    string priceSuffix = FormatPriceSuffix(selected.buyPrice);
+                    priceText = basePrice + (string.IsNullOrEmpty(priceSuffix) ? "" : (" " + priceSuffix));
+                }
+                // The price is drawn red when the matching balance cannot cover it.
+                Microsoft.Xna.Framework.Color priceColor = ((paidWithDiamonds ? selected.sellPrice <= diamondBalance : selected.buyPrice <= Balance) ? paidWithDiamonds ? new Microsoft.Xna.Framework.Color(150, 220, 255) : new Microsoft.Xna.Framework.Color(255, 210, 120) : new Microsoft.Xna.Framework.Color(240, 120, 110));
+                ui.DrawText(priceText, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(36f))), 13f, priceColor);
+                if (pageIndex == 0) {
+                    ui.DrawText(FormatLocalized("재고: {0:#,##0}", new object[] {
+                        selected.cooldownTicks
+                    }), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
+                } else {
+                    ui.DrawText(FormatLocalized("수량: {0:#,##0}", new object[] {
+                        selected.cooldownTicks
+                    }), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
+                }
+                string effects = FormatEffects(selected);
+                if (effects.Length > 0) {
+                    ui.DrawText(effects, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(76f))), 12f, new Microsoft.Xna.Framework.Color(160, 175, 195));
+                }
+                if (this.IsNotWearable(selected)) {
+                    ui.DrawText(Localize("지금 캐릭터로는 착용할 수 없어요"), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(96f))), 12f, new Microsoft.Xna.Framework.Color(240, 150, 110));
+                }
+                if (selected.tags.Length != 0) {
+                    // Tags start at 96, or at 116 when the not-wearable warning already occupies
+                    // 96.
+                    int lineY = details.Y + ui.Scale((float)(this.IsNotWearable(selected) ? 116 : 96));
+                    ui.DrawText(Localize("[기능복 속성]"), new Vector2((float)(details.X + ui.Scale(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
+                    foreach (string tag in selected.tags) {
+                        lineY += ui.Scale(16f);
+                        ui.DrawText(string.Concat("  ", tag), new Vector2((float)(details.X + ui.Scale(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
+                    }
+                }
+            } else {
+                ui.DrawTextCentered(Localize("아이템을 선택하세요"), details, 13f, new Microsoft.Xna.Framework.Color(145, 158, 174));
+            }
+            int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+            // Close and buy split the width with a 10-unit gap. In the side layout they span both
+            // grid and details.
+            int buttonWidth = ((sideLayout ? details.Right - gridX : gridWidth) - ui.Scale(10f)) / 2;
+            bool locked = isLocked;
+            bool canBuy = selected != null && selected.cooldownTicks > 0L && !locked;
+            // Close is still drawn while locked, but its click is ignored.
+            if (ui.Button(new Microsoft.Xna.Framework.Rectangle(gridX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !locked) {
+                ResetSession2();
+            }
+            Microsoft.Xna.Framework.Rectangle buyButton = new Microsoft.Xna.Framework.Rectangle(gridX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight);
+            // Hold-to-buy is processed here. A 0.5 hold starts the purchase flow even without a
+            // tap.
+            this.DrawPurchaseHoldProgress(buyButton, selected, canBuy);
+            // The single & makes TrackedButton run every frame even when canBuy is false, so the
+            // button keeps its tracking state. A short-circuiting && would skip that call.
+            if (ui.TrackedButton(buyButton, Localize(IsPurchasing() ? "처리 중" : "구입"), 15f, 52001) & canBuy && IsShopAvailable() && purchasingItemId == 0L && !IsPurchasing()) {
+                this.TryPurchase(selected, 1, false, false);
+            }
+            if (hasPreview) {
+                int previewX = sideLayout ? details.Right + padding : gridX + gridWidth + padding;
+                // Slot arrows appear only outside color mode with more than one equipped slot, and
+                // add 40 units to the controls height.
+                bool showSlotArrows = !colorMode && equippedSlots.Count > 1;
+                int controlsHeight = showSlotArrows ? ui.Scale(96f) : ui.Scale(56f);
+                int previewHeight = panelHeight - headerHeight - ui.Scale(12f) - controlsHeight;
+                Microsoft.Xna.Framework.Rectangle previewArea = new Microsoft.Xna.Framework.Rectangle(previewX, gridY, previewWidth, previewHeight);
+                this.HandleSlotArrows(previewArea);
+                int controlHeight = ui.Scale(34f);
+                int controlY = previewArea.Bottom + ui.Scale(6f);
+                int arrowWidth = ui.Scale(40f);
+                int slotId = GetSelectedSlotId();
+                if (pageIndex == 0) {
+                    if (showSlotArrows) {
+                        if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX, controlY, arrowWidth, controlHeight), "◀", 15f) && !locked) {
+                            CycleSlot2(-1);
+                        }
+                        if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX + previewWidth - arrowWidth, controlY, arrowWidth, controlHeight), "▶", 15f) && !locked) {
+                            CycleSlot2(1);
+                        }
+                        controlY += controlHeight + ui.Scale(6f);
+                    }
+                }
+                int halfWidth = (previewWidth - ui.Scale(6f)) / 2;
+                if (pageIndex == 0) {
+                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX, controlY, halfWidth, controlHeight), Localize("색상"), 13f) && !locked) {
+                        if (colorMode) {
+                            OpenCustomColorPicker();
+                        } else if (slotId >= 0) {
+                            OpenSlotColorPicker(slotId);
+                        }
+                    }
+                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX + halfWidth + ui.Scale(6f), controlY, halfWidth, controlHeight), colorMode ? Localize("원래색") : Localize("삭제"), 13f) && !locked) {
+                        if (colorMode) {
+                            customColor = null;
+                            // Resetting to (100,100) makes PackColorOffset pass 0, the same value
+                            // as no offset.
+                            colorOffset = new System.ValueTuple<int, int>(100, 100);
+                            return;
+                        }
+                        if (slotId >= 0 && (object)avatarCustomizer != null) {
+                            // Delete resets the slot to variant 0 and clears its color. A zero
+                            // deadline stops the blink.
+                            avatarCustomizer.SetSlotVariant(slotId, 0);
+                            avatarCustomizer.ClearSlotColor(slotId);
+                            cycleDeadline = 0L;
+                        }
+                    }
+                }
+            }
+        }
+        private int GetSelectedSlotId() {
+            if (equippedSlots.Count == 0) {
+                return -1;
+            }
+            // The stored index is clamped and written back because equippedSlots may have shrunk
+            // since it was set.
+            queuedOrders = System.Math.Clamp(queuedOrders, 0, equippedSlots.Count - 1);
+            return equippedSlots[queuedOrders];
+        }
+        private void CycleSlot2(int step) {
+            if (equippedSlots.Count == 0) {
+                return;
+            }
+            // Adding Count keeps the left operand non-negative for step -1, e.g. index 0 of 3
+            // gives (0-1+3)%3 = 2. The deadline makes the chosen slot blink in the preview for 1.5
+            // s.
+            queuedOrders = (queuedOrders + step + equippedSlots.Count) % equippedSlots.Count;
+            cycleDeadline = Environment.TickCount64 + 1500L;
+        }
+        private void OpenSlotColorPicker(int slotId) {
+            MainGame.ColorWriter writer = new MainGame.ColorWriter {
+                Owner = this
+            };
+            if ((object)avatarCustomizer == null || isLocked) {
+                return;
+            }
+            writer.SpriteId = slotId;
+            writer.Customizer = avatarCustomizer;
+            writer.PendingColor = writer.Customizer.GetSlotColor(writer.SpriteId);
+            writer.PendingOffset = writer.Customizer.GetSlotOffset(writer.SpriteId);
+            writer.Priority = writer.Customizer.GetSlotVariant(writer.SpriteId);
+            // With no stored color, the picker starts from white. The color is packed as 0xRRGGBB,
+            // e.g. (255,128,0) -> 0xFF8000.
+            System.ValueTuple<byte, byte, byte> color = writer.PendingColor ?? new System.ValueTuple<byte, byte, byte>(byte.MaxValue, byte.MaxValue, byte.MaxValue);
+            uint rgb = (uint)color.Item1 << 16 | (uint)color.Item2 << 8 | color.Item3;
+            this.OpenColorPicker(Localize("부위 색상"), rgb, new System.Action<uint>(writer.WriteColor), new System.Action<uint>(writer.WriteColor), new System.Action(writer.Write), true, writer.PendingOffset);
+        }
+        private void TryOpenColorEditor(Microsoft.Xna.Framework.Rectangle area) {
+            // The color editor opens only on page 0, with the same gating as grid clicks, and
+            // consumes the click.
+            if (!isLocked && purchasingItemId == 0L && pageIndex == 0 && UiRenderer.Contains(area, pointerPosition) && clickPending && !ui.IsInputCaptured()) {
+                clickPending = false;
+                OpenCustomColorPicker();
+            }
+        }
+        private bool DrawItemPreview(Microsoft.Xna.Framework.Rectangle area) {
+            int layerMask = 0;
+            // C# masks an int shift count to five bits, so a layer key of 32 sets the same bit as
+            // key 0. Keys are expected to fall in 0..31.
+            foreach (KeyValuePair<int, int> layer in activeLayers) {
+                layerMask |= 1 << layer.Key;
+            }
+            // With no active layers, every bit is set (-1), so no layer is filtered out.
+            if (layerMask == 0) {
+                layerMask = -1;
+            }
+            List<AtlasFrame> frames = activeScene.GetFrames(localeTag, (uint)preorderRank, customColor, cellSize, isPreorderFlagged, layerMask, PackColorOffset(colorOffset));
+            if (frames == null || frames.Count == 0) {
+                ui.DrawTextCentered(Localize("미리보기 없음"), area, 12f, new Microsoft.Xna.Framework.Color(150, 160, 180));
+                return false;
+            }
+            float minX = float.MaxValue;
+            float minY = float.MaxValue;
+            float maxX = float.MinValue;
+            float maxY = float.MinValue;
+            foreach (AtlasFrame frame in frames) {
+                minX = System.Math.Min(minX, (float)frame.OriginX);
+                minY = System.Math.Min(minY, (float)frame.OriginY);
+                maxX = System.Math.Max(maxX, (float)(frame.OriginX + frame.ScaledWidth()));
+                maxY = System.Math.Max(maxY, (float)(frame.OriginY + frame.ScaledHeight()));
+            }
+            // A floor of 1 avoids dividing by zero for empty or degenerate frames.
+            float contentWidth = System.Math.Max(1f, maxX - minX);
+            float contentHeight = System.Math.Max(1f, maxY - minY);
+            int margin = ui.Scale(18f);
+            // Fit the frames' bounding box inside the area minus a margin. The scale is capped at
+            // 2.4× the UI scale so small items are not blown up.
+            float scale = System.Math.Min((area.Width - margin) / contentWidth, (area.Height - margin) / contentHeight);
+            scale = System.Math.Min(scale, 2.4f * (ui.Scale(100f) / 100f));
+            // The bounding box center is placed on the area center.
+            float originX = area.X + area.Width / 2f - (minX + contentWidth / 2f) * scale;
+            float originY = area.Y + area.Height / 2f - (minY + contentHeight / 2f) * scale;
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
+            foreach (AtlasFrame frame in frames) {
+                spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth() * scale)), System.Math.Max(1, (int)(frame.ScaledHeight() * scale))), frame.SourceRectangle, Color.White * frame.Opacity);
+            }
+            ui.PopClip(previousClip);
+            return true;
+        }
+        private void OpenCustomColorPicker() {
+            MainGame.ColorStateSaver saver = new MainGame.ColorStateSaver {
+                Owner = this
+            };
+            // The furniture color picker opens only in color mode and while unlocked.
+            if (!colorMode || isLocked) {
+                return;
+            }
+            saver.SavedColor = customColor;
+            saver.SavedOffset = colorOffset;
+            System.ValueTuple<byte, byte, byte> color = saver.SavedColor ?? new System.ValueTuple<byte, byte, byte>(byte.MaxValue, byte.MaxValue, byte.MaxValue);
+            uint rgb = (uint)color.Item1 << 16 | (uint)color.Item2 << 8 | color.Item3;
+            this.OpenColorPicker(Localize("가구 색상"), rgb, new System.Action<uint>(saver.Save), new System.Action<uint>(saver.Save), new System.Action(saver.Restore), true, saver.SavedOffset);
+        }
+        /// <summary>
+        /// The offset (100,100) is neutral and packs to 0. Any other offset packs Item1 into the
+        /// high byte, e.g. (120,90) -&gt; 120&lt;&lt;8|90 = 30810. Item2 must stay within 0..255 or
+        /// it overlaps Item1's bits.
+        /// </summary>
+        private static int PackColorOffset(System.ValueTuple<int, int> offset) {
+            if (offset.Item1 != 100 || offset.Item2 != 100) {
+                return offset.Item1 << 8 | offset.Item2;
+            }
+            return 0;
+        }
+        private void DrawItemCard(Microsoft.Xna.Framework.Rectangle bounds, MainGame.ItemDetail item, bool dimmed) {
+            this.DrawPartSprite(bounds, item.modelName, item.maxDurability, item.durability != 0, dimmed);
+        }
+        /// <summary>
+        /// rarity -1 fits any character. Otherwise it must equal the equipped character id or the
+        /// roster's current one.
+        /// </summary>
+        private bool IsNotWearable(MainGame.ItemDetail item) {
+            return item.rarity != -1 && item.rarity != equippedCharacterId && !(item.rarity == characterRoster.CurrentCharacterId());
+        }
+        private void DrawPartSprite(Microsoft.Xna.Framework.Rectangle bounds, string partName, int partIndex, bool alternate, bool dimmed) {
+            Texture2D texture = camera?.GetTexture(partName, partIndex, alternate);
+            Color tint = dimmed ? (Color.White * 0.35f) : Color.White;
+            if (texture != null) {
+                float inset = ui.Scale(4f);
+                float available = bounds.Width - inset * 2f;
+                Microsoft.Xna.Framework.Point size = camera.GetSize(texture);
+                // The icon is fitted uniformly inside the inset slot and never upscaled beyond 3×.
+                float scale = System.Math.Min(available / size.X, available / size.Y);
+                if (scale > 3f) {
+                    scale = 3f;
+                }
+                int width = (int)(size.X * scale);
+                int height = (int)(size.Y * scale);
+                spriteBatch.Draw(texture, new Microsoft.Xna.Framework.Rectangle(bounds.X + (bounds.Width - width) / 2, bounds.Y + (bounds.Height - height) / 2, width, height), tint);
+                return;
+            }
+            // A placeholder tile is drawn when there is no camera or no texture.
+            int placeholderInset = ui.Scale(3f);
+            ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(bounds.X + placeholderInset, bounds.Y + placeholderInset, bounds.Width - placeholderInset * 2, bounds.Height - placeholderInset * 2), dimmed ? new Microsoft.Xna.Framework.Color(60, 70, 90) : new Microsoft.Xna.Framework.Color(120, 140, 180), ui.Scale(4f));
+        }
+        private void HandleSlotArrows(Microsoft.Xna.Framework.Rectangle area) {
+            bool drawn = this.DrawPreviewPanel(area);
+            // In color mode, a click on the preview opens the furniture color editor. Slot or body
+            // handling does not run.
+            if (colorMode) {
+                if (drawn) {
+                    this.TryOpenColorEditor(area);
+                }
+                return;
+            }
+            if (!drawn) {
+                return;
+            }
+            if (!isLocked && purchasingItemId == 0L && UiRenderer.Contains(area, pointerPosition) && clickPending && !ui.IsInputCaptured()) {
+                clickPending = false;
+                // Part hit-testing happens only on page 0. Elsewhere, a click always rotates the
+                // body.
+                int slotId = pageIndex == 0 ? this.GetPreviewSlotAt(pointerPosition) : -1;
+                // A click on an equipped part with a non-zero variant selects it and opens its
+                // color picker. Any other click rotates the body by screen half.
+                if (slotId >= 0 && equippedSlots.Contains(slotId) && avatarCustomizer.GetSlotVariant(slotId) != 0) {
+                    queuedOrders = equippedSlots.IndexOf(slotId);
+                    cycleDeadline = 0L;
+                    OpenSlotColorPicker(slotId);
+                    return;
+                }
+                this.StepBodyIndex((pointerPosition.X < area.X + area.Width / 2f) ? (-1) : 1);
+            }
+        }
+        private void StepBodyIndex(int step) {
+            // An unknown bodyIndex restarts from the first entry of SlotOrder. The index wraps at
+            // both ends.
+            int position = Array.IndexOf(SlotOrder, bodyIndex);
+            if (position < 0) {
+                position = 0;
+            }
+            bodyIndex = SlotOrder[(position + step + SlotOrder.Length) % SlotOrder.Length];
+        }
+        private bool DrawPreviewPanel(Microsoft.Xna.Framework.Rectangle area) {
+            ui.FillRoundedRect(area, UiRenderer.BorderColor(70), ui.Scale(8f));
+            ui.FillGradientRect(new Microsoft.Xna.Framework.Rectangle(area.X + ui.Scale(1f), area.Y + ui.Scale(1f), area.Width - ui.Scale(2f), area.Height - ui.Scale(2f)), new Microsoft.Xna.Framework.Color(38, 22, 66, 200), new Microsoft.Xna.Framework.Color(12, 8, 28, 200), ui.Scale(7f), 8);
+            // hasResult is cleared every frame. previewOffsetX/Y, previewScale2 and previewPartId
+            // are only current when it ends up true.
+            hasResult = false;
+            if (colorMode) {
+                return this.DrawItemPreview(area);
+            }
+            if ((object)avatarCustomizer == null || currentStage == null || (object)motionLibrary == null) {
+                ui.DrawTextCentered(Localize("미리보기 없음"), area, 12f, new Microsoft.Xna.Framework.Color(150, 160, 180));
+                return false;
+            }
+            uint characterKey = (uint)characterId;
+            bool alternateBody = useAlternateBody;
+            // If the current bodyIndex has no motion, motion 2 is used as a fallback.
+            uint[] motionFrames = motionLibrary.GetMotionFrames(characterKey, bodyIndex, alternateBody) ?? motionLibrary.GetMotionFrames(characterKey, 2, alternateBody);
+            if (motionFrames == null || motionFrames.Length == 0) {
+                return false;
+            }
+            // The modulo keeps an ever-growing frameIndex inside the motion's frame list.
+            uint frameId = motionFrames[frameIndex % motionFrames.Length];
+            List<AtlasFrame> frames = currentStage.GetPoseFrames(characterKey, frameId, true, -1);
+            if (frames == null || frames.Count == 0) {
+                return false;
+            }
+            Microsoft.Xna.Framework.Rectangle bounds = this.GetPreviewBounds(characterKey, frameId);
+            if (bounds.Width <= 0 || bounds.Height <= 0) {
+                return false;
+            }
+            // The avatar uses a fixed 1.4× UI scale, unlike the fitted item preview.
+            float scale = 1.4f * (ui.Scale(100f) / 100f);
+            float originX = area.X + area.Width / 2f - (bounds.X + bounds.Width / 2f) * scale;
+            float originY = area.Y + area.Height / 2f - (bounds.Y + bounds.Height / 2f) * scale;
+            long now = Environment.TickCount64;
+            int highlightSlot = ((now < cycleDeadline) ? GetSelectedSlotId() : (-1));
+            // The blink toggles every 150 ms, giving a 300 ms on/off cycle, only while the 1.5 s
+            // deadline from CycleSlot2 has not passed.
+            bool blinkOn = highlightSlot >= 0 && now / 150L % 2L == 0L;
+            previewOffsetX = originX;
+            previewOffsetY = originY;
+            previewScale2 = scale;
+            previewPartId = frameId;
+            hasResult = true;
+            this.DrawPreviewSprites(area, frames, originX, originY, scale, blinkOn ? highlightSlot : -1, 1f);
+            return true;
+        }
+        private void DrawPreviewSprites(Microsoft.Xna.Framework.Rectangle area, List<AtlasFrame> frames, float originX, float originY, float scale, int highlightSlot, float opacity = 1f) {
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
+            List<System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle>> highlighted = null;
+            foreach (AtlasFrame frame in frames) {
+                Microsoft.Xna.Framework.Rectangle target = new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth() * scale)), System.Math.Max(1, (int)(frame.ScaledHeight() * scale)));
+                spriteBatch.Draw(frame.Texture, target, frame.SourceRectangle, Color.White * (frame.Opacity * opacity));
+                // A frame counts as part of the slot when its DelayMs equals the slot id and it is
+                // not mirrored.
+                if (highlightSlot >= 0 && !frame.IsMirrored && frame.DelayMs == highlightSlot) {
+                    if (highlighted == null) {
+                        highlighted = new List<System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle>>();
+                    }
+                    highlighted.Add(new System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle>(frame, target));
+                }
+            }
+            // Highlighted parts get a second pass. The batch is ended and restarted with additive
+            // blending and the same scissorState, then restarted again with default blending. The
+            // caller's batch therefore continues with its usual settings.
+            if (highlighted != null) {
+                spriteBatch.End();
+                spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, scissorState, null);
+                foreach (System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle> entry in highlighted) {
+                    AtlasFrame frame = entry.Item1;
+                    Microsoft.Xna.Framework.Rectangle target = entry.Item2;
+                    spriteBatch.Draw(frame.Texture, target, frame.SourceRectangle, Color.White);
+                    // Drawing the same sprite at 1.0 and 0.7 additively brightens it beyond what
+                    // one draw gives.
+                    spriteBatch.Draw(frame.Texture, target, frame.SourceRectangle, Color.White * 0.7f);
+                }
+                spriteBatch.End();
+                spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, scissorState, null);
+            }
+            ui.PopClip(previousClip);
+        }
+        private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(uint characterKey, uint frameId) {
+            if ((object)avatarCustomizer == null || (object)motionLibrary == null) {
+                return Microsoft.Xna.Framework.Rectangle.Empty;
+            }
+            // The key includes the customizer version, so any customization change misses the
+            // cache. The cache is cleared wholesale at 64 entries instead of evicting single
+            // entries.
+            System.ValueTuple<uint, int> cacheKey = new System.ValueTuple<uint, int>(frameId, avatarCustomizer.GetVersion());
+            Microsoft.Xna.Framework.Rectangle cached;
+            if (boundsCache.TryGetValue(cacheKey, out cached)) {
+                return cached;
+            }
+            if (boundsCache.Count >= 64) {
+                boundsCache.Clear();
+            }
+            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(motionLibrary.BuildPose(characterKey, frameId, useAlternateBody, avatarCustomizer, false));
+            boundsCache[cacheKey] = bounds;
+            return bounds;
+        }
+        private bool CanBuyItem(MainGame.ItemDetail item) {
+            // Hold-to-buy works only on page 0 and never for items whose icon name contains this
+            // text.
+            return pageIndex == 0 && !item.iconName.Contains("복권", StringComparison.Ordinal);
+        }
+        private int GetMaxPurchaseCount(MainGame.ItemDetail item) {
+            // The count is the least of 100, stock and what the matching balance affords. For
+            // example, stock 30, price 7 and 100 diamonds give 14. Negative stock yields 0.
+            long count = System.Math.Min(100L, item.cooldownTicks);
+            if (item.sellPrice > 0L) {
+                count = System.Math.Min(count, diamondBalance / item.sellPrice);
+            } else if (item.buyPrice > 0L) {
+                count = System.Math.Min(count, Balance / item.buyPrice);
+            }
+            return (int)System.Math.Max(0L, count);
+        }
+        private void DrawPurchaseHoldProgress(Microsoft.Xna.Framework.Rectangle button, MainGame.ItemDetail item, bool enabled) {
+            bool pressed = pointerDown;
+            bool inside = UiRenderer.Contains(button, pointerPosition);
+            bool allowed = enabled && IsShopAvailable() && item != null && this.CanBuyItem(item) && purchasingItemId == 0L;
+            // A hold starts only on the press edge, and only inside the button while buying is
+            // allowed.
+            if (pressed && !wasPointerDown2) {
+                holdActive = inside & allowed;
+                holdStartTime = elapsedTime;
+            }
+            wasPointerDown2 = pressed;
+            if (!holdActive) {
+                return;
+            }
+            // Releasing, leaving the button or losing permission cancels the hold.
+            if (!pressed || !inside || !allowed) {
+                holdActive = false;
+                return;
+            }
+            float progress = (elapsedTime - holdStartTime) / 0.5f;
+            if (progress >= 1f) {
+                holdActive = false;
+                this.BeginPurchase(item);
+                ResetInputFlags();
+                return;
+            }
+            int barHeight = System.Math.Max(2, ui.Scale(3f));
+            ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(button.X + ui.Scale(8f), button.Bottom - barHeight - ui.Scale(4f), (int)((button.Width - ui.Scale(16f)) * System.Math.Clamp(progress, 0f, 1f)), barHeight), UiRenderer.AccentColor(210), barHeight);
+        }
+        private void BeginPurchase(MainGame.ItemDetail item) {
+            if (IsPurchasing()) {
+                return;
+            }
+            // Nothing starts when not even one item is affordable.
+            if (this.GetMaxPurchaseCount(item) < 1) {
+                return;
+            }
+            // A non-zero purchasingItemId blocks grid selection, hold and tap buying until
+            // ResetPurchaseState clears it.
+            purchasingItemId = item.itemId;
+            messageKind = 1;
+            nameInput = "";
+            isQuantityOpen = false;
+            confirmVisible = false;
+            pendingSubmit = true;
+        }
+        private void ResetPurchaseState() {
+            purchasingItemId = 0L;
+            holdActive = false;
+            confirmVisible = false;
+            isQuantityOpen = false;
+            nameInput = "";
+            ActiveSession?.Close();
+        }
+
+        /// <summary>
+        /// Returns null when no purchase is in flight or the item is no longer listed.
+        /// </summary>
+        private MainGame.ItemDetail FindPurchasingItem() {
+            if (purchasingItemId == 0L) {
+                return null;
+            }
+            foreach (MainGame.ItemDetail entry in catalogEntries) {
+                if (entry.itemId == purchasingItemId) {
+                    return entry;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,711 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Apartments.Models;
+using App.Region;
+using Controls;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Views;
+
+namespace Canvas;
+public partial class MainGame : Game
+{
+    internal void ApplyToggleSetting(string @in, bool @do)
+    {
+        switch (@in)
+        {
+            case "music":
+                // An unchanged value returns early so music is not restarted.
+                if (bgmEnabled == @do) return;
+                bgmEnabled = @do; SyncVoicePlayback();
+                // The pending track is taken and cleared before PlayMusic, so it is handed over
+                // only once.
+                string track = pendingMusic; pendingMusic = ""; PlayMusic(track);
+                SaveSettings();
+                return;
+            case "sfx":
+                sfxEnabled = @do; SaveSettings();
+                return;
+            case "notify":
+                notificationsEnabled = @do; SaveSettings();
+                // The server option is the inverse of the local flag.
+                gameSession?.SetOption("notifyOff", !notificationsEnabled);
+                return;
+            case "pushAd":
+                // The opt-in routines run only when the requested state differs. The pending note
+                // is cleared either way.
+                if (@do != adNotifyEnabled) ToggleAdsOptIn();
+                pendingPushNote = ""; return;
+            case "pushNight":
+                if (@do != nightNotifyEnabled) RequestNightOptIn();
+                pendingPushNote = ""; return;
+            case "broadcastMusic": voiceEnabled = @do; SyncVoicePlayback(); break;
+            case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
+            case "micOff": isHighlighted = @do; break;
+            case "voiceHidden":
+                isProfileHidden = @do; if (@do && (MuteSource?.IsActive() ?? false)) UpdateVoiceChat(); break;
+            case "photoHidden": hideActiveHouse = @do; break;
+            case "mirror": mirrored = @do; break;
+            case "classicUi":
+                forceBlur = @do;
+                // Toggling this key in either direction leaves Classic mode for Home.
+                if (currentMode == InputMode.Classic) currentMode = InputMode.Home;
+                break;
+            case "photoFrame": isCompact = @do; break;
+            case "hideTitleBar": titleBarHidden = @do; break;
+            case "autoTranslate":
+                autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;
+            case "screenFx": isMuted = @do; break;
+            case "displayAuto":
+                // A displayScale of 0 means automatic. Turning auto off snaps the system scale to
+                // quarter steps within 0.75..2.5, so 1.37 becomes 1.25.
+                displayScale = @do ? 0 : Math.Clamp(MathF.Round(systemDisplayScale * 4) / 4, 0.75f, 2.5f); break;
+            case "rememberPanelPos": SetPanelMode(@do); return;
+            default: return; // 등록 키만 다룸
+        }
+        // Only cases that break reach here. Cases that return skip the clamp and the delayed save;
+        // music, sfx and notify save immediately instead.
+        ClampUiSettings();
+        MarkSettingsDirty(0.350f);
+    }
+
+    internal void ApplySliderSetting(string @in, float @do)
+    {
+        switch (@in)
+        {
+            case "uiScale":
+                uiScale = Math.Clamp(@do, 0.80f, 1.30f); break;
+            case "displayScale":
+                // Ignored while the scale is automatic (0). Otherwise the value is snapped to
+                // quarter steps, so 1.6 becomes 1.5.
+                if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(@do * 4) / 4, 0.75f, 2.5f); break;
+            case "bgmVol":  bgmVolume = Math.Clamp(@do, 0f, 1f); break;
+            case "sfxVol":  voiceVolume = Math.Clamp(@do, 0f, 1f); break;
+            case "chatOpacity": fadeAlpha2 = Math.Clamp(@do, 0.35f, 1f); break;
+            default:        return; // 등록 키만
+        }
+        ClampUiSettings();
+        MarkSettingsDirty(0.350f);
+    }
+
+    internal void ApplyTextSetting(string @in, string @do)
+    {
+        // Unknown prefixes do nothing.
+        foreach (ChatConfig skill in skills)
+        {
+            if (skill.prefix == @in)
+            {
+                SubmitSkill(skill, @do);
+                return;
+            }
+        }
+    }
+
+    internal void TriggerSetting(string @in)
+    {
+        foreach (ChatConfig skill in skills)
+        {
+            // The first matching prefix wins. Skills with showTimestamps set are never triggered
+            // from here.
+            if (skill.prefix == @in && !skill.showTimestamps) { UseSkill(skill); return; }
+        }
+    }
+
+    /// <summary>
+    /// Any open dialog, drag, held item or lock blocks the slot toggle.
+    /// </summary>
+    internal void TryOpenMenu(int @in) { if (detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen || activePanel != null || draggedItem != null || heldItem != null || isLocked || isJobDialogOpen) return; TryToggleFunctionSlot(@in); }
+    /// <summary>
+    /// lastSelectedJobId is recorded even when nothing is sent. Id 9, the current job and ids
+    /// absent from jobs never reach SelectJob.
+    /// </summary>
+    internal void SelectSlot(int @in) { ItemMatcher matcher = new ItemMatcher { JobId = @in }; lastSelectedJobId = matcher.JobId; if (matcher.JobId != 9 && matcher.JobId != currentJobId && jobs.Exists(matcher.Matches)) gameSession?.SelectJob(matcher.JobId); }
+    /// <summary>
+    /// Duplicates are dropped and first positions kept, so [3,1,3,2] becomes [3,1,2].
+    /// </summary>
+    internal void GetMaxLayer(List<int> @in) { jobOrder.Clear(); foreach (int jobId in @in) { if (!jobOrder.Contains(jobId)) jobOrder.Add(jobId); } SaveSettings(); }
+    /// <summary>
+    /// Ids other than 9, 4-6 and 7 only update lastSelectedJobId. Id 9 needs HasBlockingEffect() to
+    /// be true.
+    /// </summary>
+    internal void EnterScene(int @in) { lastSelectedJobId = @in; if (@in == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputMode.JobPanel; return; } if (@in is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputMode.JobPanel; return; } if (@in != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputMode.JobPanel; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
+    internal void LeaveScene() { StartSession(); currentMode = InputMode.JobPanel; }
+    internal void MoveItem(int @in, int @do) { var tile = ScreenToTile(@in, @do); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
+    internal void RunCommand(string @in, string @do)
+    {
+        switch (@in)
+        {
+            case "block": OpenBlockPanel(); break;
+            case "lang":  isPanelOpen3 = true; break;
+            case "tel":   OpenUrl("tel:07000000000"); break;
+            case "grade": StartCooldown(); break;
+            case "link":  OpenUrl(GetSiteBaseUrl() + @do); break;
+            case "account": ResetConnection(); break;
+            case "logout":  logoutRequested = true; break;
+            case "withdraw": OpenUrl(GetSiteBaseUrl() + "/profile"); break;
+            case "resetPanelPos": ResetPanels(); break;
+            case "labs": OpenLabs(); break;
+        }
+    }
+
+    /// <summary>
+    /// The key is both serialized records joined by "||". The snapshot holds copies of both
+    /// families.
+    /// </summary>
+    private FamilySnapshot BuildMarriageKey(out string @in) { FamilySnapshot snapshot = new FamilySnapshot(CopyChatLine(originFamily), CopyChatLine(currentFamily)); @in = SerializeChatRecord(snapshot.GetOriginal()) + "||" + SerializeChatRecord(snapshot.GetCurrent()); return snapshot; }
+
+    internal void ReloadProfile() => CloseFamilyPanel();
+    internal void ProposeMarriage(string @in)
+    {
+        // Input is trimmed, so whitespace-only counts as empty.
+        @in = @in.Trim();
+        if (currentFamily != null) { ShowNotification(Localize("이미 결혼한 상태예요."), null); return; }
+        if (@in.Length == 0) { ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null); return; }
+        gameSession?.Propose(@in); gameSession?.RefreshFamily();
+    }
+    internal void DivorceSpouse()
+    {
+        if (currentFamily == null) { ShowNotification(Localize("결혼한 상태가 아니에요."), null); return; }
+        gameSession?.Divorce(); gameSession?.RefreshFamily();
+    }
+    internal void CreateFamilyRoom()
+    {
+        if (currentFamily == null) { ShowNotification(Localize("결혼한 상태에서만 살 수 있어요."), null); return; }
+        if (currentFamily.isActive) { ShowNotification(Localize("이미 가족방이 있어요."), null); return; }
+        gameSession?.CreateFamilyRoom(); gameSession?.RefreshFamily();
+    }
+    internal void LeaveOriginFamily()
+    {
+        if (originFamily == null) { ShowNotification(Localize("소속된 원가족이 없어요."), null); return; }
+        gameSession?.LeaveOriginFamily(); gameSession?.RefreshFamily();
+    }
+    internal void AddChild(string @in)
+    {
+        @in = @in.Trim();
+        if (@in.Length == 0) { ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.AddChild(@in);
+    }
+    internal void RemoveChild(string @in)
+    {
+        @in = @in.Trim();
+        if (@in.Length == 0) { ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.RemoveChild(@in);
+    }
+    internal void ResetFamily() { gameSession?.ResetFamily(); gameSession?.RefreshFamily(); }
+    internal void SetFamilyFlag(bool @in) => gameSession?.SetFamilyFlag(@in);
+
+    internal void RefreshVoiceChat() { if (friendsOpen) CloseBannedWordPanel(); }
+
+    internal void TypeChatText(string @in)
+    {
+        // Null or empty input is ignored. The buffer is cleared, each trimmed character is fed in
+        // turn, and the word is committed once.
+        if (!friendsOpen || string.IsNullOrEmpty(@in)) return;
+        bannedWordInput.Clear();
+        string text = @in.Trim();
+        for (int i = 0; i < text.Length; i++)
+        {
+            char ch = text[i];
+            HandleBannedWordChar(ch);
+        }
+        AddBannedWord();
+    }
+    /// <summary>
+    /// Only the first match is removed, and settings are saved only when something was removed.
+    /// </summary>
+    internal void RemoveSeatName(string @in) { if (!friendsOpen) return; int index = bannedWords.IndexOf(@in); if (index < 0) return; bannedWords.RemoveAt(index); SaveSettings(); }
+    /// <summary>
+    /// Clearing the key forces the next UpdateItemPreview to re-render.
+    /// </summary>
+    internal void SetSelectedPlayer(long @in) { previewItemId = @in; previewItemKey = ""; }
+    private void UpdateItemPreview()
+    {
+        RegionUpdater updater = new RegionUpdater { Owner = this, Timestamp = previewItemId };
+        updater.Region = null;
+        if (updater.Timestamp != 0L) foreach (var item in inventory.Items()) if (item.Id == updater.Timestamp) { updater.Region = item; break; }
+        // Any change of item, variant, tint, sprite cache version or window scale changes the key
+        // and triggers a re-render. A missing item gives an empty key, which clears the preview
+        // key once.
+        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Variant}|{updater.Region.Tint}|{spriteCache.GetVersion()}|{ClassicWindowHost.GetScaleFactor()}";
+        if (key == previewItemKey) return;
+        previewItemKey = key;
+        if (updater.Region == null) return;
+        // IsHit is reset before rendering. The image is kept only if it is true afterwards.
+        updater.IsHit = false;
+        ImageSource image = RenderPreviewSnapshot(updater.Update2);
+        updater.Canvas = updater.IsHit ? image : null;
+        ClassicWindowHost.UpdateWindow<ItemDropView>("item", updater.Draw3);
+    }
+
+    private JobAgencySnapshot BuildInventoryView()
+    {
+        HashSet<int> jobIds = new HashSet<int> { };
+        foreach (var job in jobs) jobIds.Add(job.strength);
+        List<JobCard> cards = new List<JobCard>(JobInfos.Length);
+        Dictionary<string, ImageSource> icons = new Dictionary<string, ImageSource> { };
+        foreach (var info in JobInfos)
+        {
+            int tier = 0;
+            foreach (var definition in JobDefinitions) if (definition.GetId() == info.Id()) { tier = definition.GetTier(); break; }
+            cards.Add(new JobCard(info.Id(), tier, Localize(info.Title()), System.Drawing.Color.FromArgb(info.TitleColor().R, info.TitleColor().G, info.TitleColor().B), Localize(info.Description())));
+            // Icon frame is id*2+8, so id 3 uses frame 14. loadedSpriteKeys makes each icon load
+            // once across calls, and later snapshots leave out icons already sent.
+            string key = $"j0022:{info.Id() * 2 + 8}";
+            if (loadedSpriteKeys.Add(key)) icons[key] = LoadSpriteImage("j0022", info.Id() * 2 + 8);
+        }
+        List<(int Id, string Name)> available = new List<(int Id, string Name)> { };
+        // Only jobs with stamina below 4 are offered, named by the first matching definition.
+        foreach (var job in jobs) if (job.stamina < 4) { foreach (var definition in JobDefinitions) if (definition.GetId() == job.strength) { available.Add((job.strength, Localize(definition.GetName()))); break; } }
+        return new JobAgencySnapshot(jobStage, jobIds, cards, icons, available);
+    }
+
+    internal void SetCostume(int @in) { jobStage = Math.Clamp(@in, 1, 3); }
+    internal void ClearCraftPending() { isJobDialogOpen = false; }
+
+    private CreatureSnapshot BuildCharacterView()
+    {
+        InventorySnapshot inv = BuildInventorySnapshot(petBag);
+        List<InventoryItem> bag = new List<InventoryItem>(bagItems.Count);
+        foreach (KeyValuePair<int, Item> entry in bagItems) bag.Add(ToInventoryItem(entry.Value, petBag, inv.Slots));
+        // lastMessage is passed only within 12 seconds of toastStart.
+        return new CreatureSnapshot(nickname2, password, ownerName2, petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health, petStrength, petIntel, petAgility, petSense, petCharm, isEgg, isFollowing, isAdult, isBusy2, isOwned, petCocoonProgress, petHatchSecondsLeft, elapsedTime - toastStart < 12f ? lastMessage : "", bagCapacity, bag, selectedId2, inv, equippedIds.ToArray());
+    }
+
+    internal void RefreshNeighborhood() => ResetSelection3();
+    internal void RequestLiveSnapshot()
+    {
+        lastRefreshTime = elapsedTime;
+        gameSession?.RequestProfile(0L); gameSession?.RequestLiveState();
+    }
+    internal void SetAudioMute(bool @in) => gameSession?.SetAudioMute(@in);
+    internal void PlaceCraftedItem(long @in, int @do)
+    {
+        // A slot that is out of range or occupied is replaced by the first free slot. A negative
+        // result means the bag is full.
+        if (@do < 0 || @do >= bagCapacity || bagItems.ContainsKey(@do)) @do = FindFreeBagSlot();
+        if (@do < 0) { lastMessage = Localize("조이몬 가방이 가득 찼어요."); toastStart = elapsedTime; return; }
+        gameSession?.PlaceItem(@in, @do);
+    }
+    internal void UseItemAt(int @in, int @do = -1) => gameSession?.UseItem(@in, @do);
+    internal void DropItem(int @in, int @do) => gameSession?.DropItem(@in, @do);
+    internal void AcceptTrade(int @in) => gameSession?.AcceptTrade(@in);
+    internal void DeclineTrade(int @in) => gameSession?.DeclineTrade(@in);
+    internal void CancelTrade(int @in) => gameSession?.CancelTrade(@in);
+
+    internal void SetChatOption(string @in, bool @do) => ApplyChatOption(@in, @do);
+    internal void SetChatLimit(string @in, int @do) => ApplyChatLimit(@in, @do);
+    internal void ReloadSaved() => ReloadSavedState();
+    internal void ApplyPanelChange(string @in) => ChangePanel(@in);
+    internal void ClearNotice() => isPanelOpen3 = false;
+    internal void ClearLinkPrompt() => logoutRequested = false;
+    internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
+
+    private ItemRenderer.RenderedItem FindRosterEntry(long @in)
+    {
+        foreach (var entry in activeScene.Items())
+            if (entry.Id == @in) return entry;
+        // The pending candidate is checked only after the scene items.
+        if (pendingCandidate != null && pendingCandidate.Id == @in) return pendingCandidate;
+        return null;
+    }
+    internal void ClearCandidate() => pendingCandidate = null;
+    internal void ApplyCandidate(long @in) { var entry = FindRosterEntry(@in); if (entry != null) RemoveEffect(entry); pendingCandidate = null; }
+
+    private void SwapCandidate(ItemRenderer.RenderedItem @in)
+    {
+        // Replaces the candidate with the scene's entry of the same id.
+        if (pendingCandidate != null && pendingCandidate.Id == @in.Id) pendingCandidate = @in;
+    }
+
+    internal void MoveRosterEntry(long @in)
+    {
+        var entry = FindRosterEntry(@in);
+        if (entry == null) return;
+        SwapCandidate(entry);
+        int variant = activeScene.GetItemActions(entry).Next();
+        // A negative variant means none is available. The preferred variant is not re-applied.
+        if (variant < 0 || variant == entry.PreferredVariant) return;
+        activeScene.SetVariant(entry, variant);
+        ApplyEffectTint(entry);
+    }
+
+    internal void ActivateRosterEntry(long @in)
+    {
+        var entry = FindRosterEntry(@in);
+        if (entry == null) return;
+        SwapCandidate(entry);
+        if (IsSwitchItem(entry)) ToggleSwitchItem(entry);
+        else if (IsFurnitureItem(entry)) SetItemState(entry);
+        else
+        {
+            int variant = activeScene.GetItemActions(entry).Previous();
+            if (variant < 0 || variant == entry.PreferredVariant) return;
+            activeScene.SetVariant(entry, variant);
+            ApplyEffectTint(entry);
+        }
+    }
+
+    internal void RefreshSpeaking() { if (isMemoPanelOpen) CloseMemo(); }
+
+    internal void SendMessage(int @in, string @do)
+    {
+        // The memo must still be open, loaded and aimed at this id.
+        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
+        string text = (@do ?? "").Trim();
+        // The text is trimmed, then cut to 300 characters.
+        if (text.Length > 300) text = text.Substring(0, 300);
+        gameSession?.SaveMemo(memoTargetId, text); CloseMemo();
+    }
+    internal void CancelMessage(int @in)
+    {
+        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
+        // Cancelling saves an empty memo.
+        gameSession?.SaveMemo(memoTargetId, ""); CloseMemo();
+    }
+
+    private MinigameSnapshot BuildAvatarPayload()
+    {
+        DictState state = default;
+        state.Owner = this;
+        state.Values = new Dictionary<string, ImageSource>();
+        RecordOnce("j0016", 3, ref state);
+        RecordOnce("j0016", 4, ref state);
+        switch (activeMinigame)
+        {
+            case 5:
+                for (int index = 5; index <= 8; index++) RecordOnce("j0016", index, ref state);
+                RecordOnce("j0015", 8, ref state); RecordOnce("j0015", 9, ref state);
+                break;
+            case 4:
+                for (int index = 1; index <= 5; index++) RecordOnce("j0017", index, ref state);
+                break;
+            case 6:
+                for (int slot = 0; slot < GetSlotCount(); slot++)
+                {
+                    // Each face key is recorded once per seenRecordKeys. A missing face is stored
+                    // as a null entry.
+                    if (!seenRecordKeys.Add($"face:{slot}")) continue;
+                    (int, int, byte[])? face = GetFaceImage(slot);
+                    state.Values[$"face:{slot}"] = face == null ? null : new ImageSource(face.Value.Item1, face.Value.Item2, face.Value.Item3);
+                }
+                if (HasFeature("matchClassic")) for (int index = 17; index <= 31; index++) RecordOnce("j0018", index, ref state);
+                break;
+            case 8:
+                RecordOnce("j0004", 3, ref state); RecordOnce("j0004", 14, ref state); RecordOnce("j0004", 9, ref state);
+                RecordOnce("j0004", 6, ref state); RecordOnce("j0004", 4, ref state); RecordOnce("j0004", 13, ref state);
+                RecordOnce("j0004", 5, ref state); RecordOnce("j0004", 7, ref state); RecordOnce("j0004", 10, ref state);
+                for (int index = 21; index <= 34; index++) RecordOnce("j0004", index, ref state);
+                break;
+        }
+        int difficulty = minigameDifficulty;
+        List<IngredientSnapshot> ingredients = [];
+        if (activeMinigame == 8)
+            for (int i = 0; i < pendingIds.Count && i < 5; i++)
+            {
+                var resident = FindResident(pendingIds[i]);
+                ingredients.Add(new IngredientSnapshot(resident == null ? null : RenderItemIcon(resident), resident?.Tint));
+            }
+        // Difficulty is clamped to 0..50. Seconds become milliseconds, so a delay of 0.75 is 750,
+        // and a non-positive delay is 0.
+        return new MinigameSnapshot(activeMinigame, minigameJob, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && HasFeature("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
+    }
+
+    internal void SetGroupMembers(List<string> @in, string @do = "")
+    {
+        // Does nothing while no minigame is active.
+        if (activeMinigame == 0) return;
+        gaugeResultText = @do;
+        eventLog.Clear();
+        // At most 400 entries are kept.
+        for (int i = 0; i < @in.Count && i < 400; i++) eventLog.Add(@in[i]);
+        FinishMinigame();
+    }
+    internal void RefreshGroup(bool @in = false) { if (activeMinigame == 0) return; EndJobSession(@in); }
+    internal void SetWindowOpen(bool @in) => gameSession?.SetWindowOpen(@in);
+
+    internal void ToggleFriend(string @in, bool @do)
+    {
+        if (@do) AddFriend(@in);
+        else RemoveFriend(@in);
+    }
+
+    internal void RefreshBoard() { if (isVisitActive) ClearVisitSelection(); }
+    internal void SetBoardTarget(long @in) { if (!isVisitActive) return; selectedVisitId = @in; ConfirmVisit(); }
+    internal void ClearBoardTarget() => heldItem = null;
+    internal void RefreshCatalog() => ConfirmPlacement();
+
+    private ImageSource RenderPreviewSnapshot(Action<Rectangle> @in)
+    {
+        if (fontSystem == null || pixelTexture == null || GraphicsDevice == null) return null;
+        // Scale has a floor of 0.5. At scale 2 the preview is 406x492.
+        float scale = Math.Max(0.5f, ClassicWindowHost.GetScaleFactor());
+        int w = Math.Max(1, (int)Math.Round(203 * scale));
+        int h = Math.Max(1, (int)Math.Round(246 * scale));
+        GraphicsDevice device = GraphicsDevice;
+        // The target is reused while the size matches and rebuilt when the scale changes.
+        // previewPixels is reallocated with it so that GetData always gets an array of exactly
+        // w*h.
+        if (previewTarget == null || previewTarget.IsDisposed || previewTarget.Width != w || previewTarget.Height != h)
+        {
+            previewTarget?.Dispose();
+            previewTarget = new RenderTarget2D(device, w, h, false, SurfaceFormat.Color, DepthFormat.None);
+            previewPixels = new Color[w * h];
+        }
+        float renderFs = ui.GetFontScale();
+        Viewport oldViewport = device.Viewport;
+        Rectangle oldScissor = device.ScissorRectangle;
+        try
+        {
+            device.SetRenderTarget(previewTarget);
+            device.Clear(Color.Transparent);
+            device.ScissorRectangle = new Rectangle(0, 0, w, h);
+            ui.Bind(spriteBatch, device, pixelTexture, fontSystem, scale);
+            spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
+            try
+            {
+                @in(new Rectangle(0, 0, w, h));
+            }
+            finally
+            {
+                // Ending the batch inside its own finally keeps Begin/End paired when the draw
+                // callback throws. An open batch would make the next Begin throw.
+                spriteBatch.End();
+            }
+        }
+        catch (Exception ex)
+        {
+            ClassicWindowHost.WriteLog("preview render: " + ex.Message);
+            // Returning here skips the readback, so a failed draw yields null rather than a stale
+            // image. Callers treat null as "nothing to show".
+            return null;
+        }
+        finally
+        {
+            // This finally always runs, even after a failed draw. It detaches the target and
+            // restores the viewport, scissor and the UI font scale read before binding, so the
+            // next frame draws to the screen as before. The viewport is restored after
+            // SetRenderTarget(null), because that call resets it.
+            device.SetRenderTarget(null);
+            device.Viewport = oldViewport;
+            device.ScissorRectangle = oldScissor;
+            ui.Bind(spriteBatch, device, pixelTexture, fontSystem, renderFs);
+        }
+        Color[] pixels = previewPixels;
+        previewTarget.GetData(pixels);
+        byte[] px = new byte[w * h * 4];
+        // Output is written in B, G, R, A byte order, and each colour byte is capped at alpha so
+        // no channel ever exceeds alpha. For example, a pixel with R=200 and A=128 is stored with
+        // R=128.
+        for (int i = 0, p = 0; i < pixels.Length; i++)
+        {
+            Color color = pixels[i];
+            byte alpha = color.A;
+            px[p] = color.B > alpha ? alpha : color.B;
+            px[p + 1] = color.G > alpha ? alpha : color.G;
+            px[p + 2] = color.R > alpha ? alpha : color.R;
+            px[p + 3] = alpha;
+            p += 4;
+        }
+        return new ImageSource(w, h, px);
+    }
+
+    private ImageSource RenderAwardIcon(Texture2D @in)
+    {
+        if (GraphicsDevice == null || @in.IsDisposed) return null;
+
+        GraphicsDevice device = GraphicsDevice;
+        if (awardIconTarget == null || awardIconTarget.IsDisposed)
+        {
+            // The target is a fixed 64x64, created once and reused.
+            awardIconTarget = new RenderTarget2D(device, 64, 64, false, SurfaceFormat.Color, DepthFormat.None);
+            awardIconPixels = new Color[64 * 64];
+        }
+
+        Viewport oldViewport = device.Viewport;
+        Rectangle oldScissor = device.ScissorRectangle;
+        try
+        {
+            device.SetRenderTarget(awardIconTarget);
+            device.Clear(Color.Transparent);
+            device.ScissorRectangle = new Rectangle(0, 0, 64, 64);
+            // LinearClamp scales the texture smoothly to 64x64 without wrapping at the edges.
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, null, null, null, null);
+            try
+            {
+                spriteBatch.Draw(@in, new Rectangle(0, 0, 64, 64), Color.White);
+            }
+            finally
+            {
+                spriteBatch.End();
+            }
+        }
+        catch (Exception ex)
+        {
+            ClassicWindowHost.WriteLog("award icon render: " + ex.Message);
+            return null;
+        }
+        finally
+        {
+            device.SetRenderTarget(null);
+            device.Viewport = oldViewport;
+            device.ScissorRectangle = oldScissor;
+        }
+
+        Color[] pixels = awardIconPixels;
+        awardIconTarget.GetData(pixels);
+        byte[] bytes = new byte[64 * 64 * 4];
+        for (int i = 0, p = 0; i < pixels.Length; i++)
+        {
+            Color color = pixels[i];
+            byte alpha = color.A;
+            bytes[p] = color.B > alpha ? alpha : color.B;
+            bytes[p + 1] = color.G > alpha ? alpha : color.G;
+            bytes[p + 2] = color.R > alpha ? alpha : color.R;
+            bytes[p + 3] = alpha;
+            p += 4;
+        }
+
+        return new ImageSource(64, 64, bytes);
+    }
+
+    /// <summary>
+    /// Every match action requires the detail panel to be open for the selected player.
+    /// </summary>
+    private bool IsPendingMatch(int @in) => detailOpen && @in == selectedId;
+    internal void ClearPendingMatch() => detailOpen = false;
+
+    internal void AcceptMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.FollowPlayer(selectedId); detailOpen = false; }
+    internal void ReplyMatch(int @in) { if (!IsPendingMatch(@in)) return; SelectSession(selectedId, playerName2, true); detailOpen = false; }
+    internal void DeclineMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.BlockPlayer(selectedId); detailOpen = false; }
+    internal void IgnoreMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.ReportPlayer(selectedId); detailOpen = false; }
+    internal void CopyMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenMemo(selectedId, playerName2); }
+    /// <summary>
+    /// Pinning hides the detail instead of closing it.
+    /// </summary>
+    internal void SetMatchPinned(int @in, bool @do) { if (!IsPendingMatch(@in)) return; gameSession?.SetPlayerPinned(selectedId, @do); detailHidden = @do; }
+    internal void ShareMatch(int @in) { if (!IsPendingMatch(@in)) return; ResetSelection(selectedId); }
+    internal void RemoveMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.RequestProfile(selectedId); detailOpen = false; }
+    internal void ReportMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenReport(selectedId, playerName2); }
+    internal void CopyName(int @in) { if (!IsPendingMatch(@in)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
+
+    private RecolorSnapshot BuildRecolorList()
+    {
+        List<Item> items = new List<Item>();
+        foreach (Item item in inventory.Items())
+        {
+            if (IsCostumeItem(item)) items.Add(item);
+        }
+        items.Sort(CompareRecolorItems);
+        Dictionary<string, ImageSource> icons = new Dictionary<string, ImageSource> { };
+        List<RecolorItem> rows = new List<RecolorItem>(items.Count);
+        foreach (Item item in items)
+        {
+            rows.Add(new RecolorItem(BuildItemView(item, loadedIconKeys, icons), ContainsItem(item.Id) || IsMaterialTracked(item.Id), item.Durability));
+        }
+        List<RecolorSlot> slots = new List<RecolorSlot>();
+        if (recolorModel != null)
+        {
+            foreach (int slotId in recolorSlotIds)
+            {
+                int savedTone;
+                // A slot with no saved tone gets 0.
+                cardCache.TryGetValue(slotId, out savedTone);
+                (byte, byte, byte)? color = recolorModel.GetColor(slotId);
+                (int, int) adjustment = recolorModel.GetAdjustment(slotId);
+                // A slot with no colour reports HasColor false and white.
+                slots.Add(new RecolorSlot(slotId, recolorModel.GetTone(slotId), savedTone, color.HasValue, color.HasValue ? color.GetValueOrDefault().Item1 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item2 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item3 : (byte)255, adjustment.Item1, adjustment.Item2));
+            }
+        }
+        // The selection is clamped to the slot range, so 7 with 3 slots gives 2, and 0 when there
+        // are none.
+        int selected = recolorSlotIds.Count > 0 ? Math.Clamp(moveCount, 0, recolorSlotIds.Count - 1) : 0;
+        return new RecolorSnapshot(lastSyncTick, rows, recolorModel == null ? 0L : lastTick, slots, selected, icons);
+    }
+
+    private void UpdateRecolorPreview()
+    {
+        RectRenderer renderer = new RectRenderer();
+        renderer.Owner = this;
+        long nowMs = gameClock.ElapsedMilliseconds;
+        // Renders are throttled to one per 33 ms. The next allowed time is pushed forward only
+        // when the key actually changed.
+        if (nowMs < nextRecolorRenderMs) return;
+        string currKey;
+        if (recolorModel == null) currKey = $"-|{ClassicWindowHost.GetScaleFactor()}";
+        else
+        {
+            long ticks = Environment.TickCount64;
+            // While now is before lastMoveTick, flash alternates 0 and 1 every 150 ms. Otherwise
+            // it is -1. Putting it in the key makes the highlight blink re-render.
+            int flash = ticks < lastMoveTick ? (int)((ticks / 150) % 2) : -1;
+            currKey = $"a|{lastTick}|{recolorModel.GetVersion()}|{initialHints}|{frameIndex}|{moveCount}|{flash}|{ClassicWindowHost.GetScaleFactor()}";
+        }
+        if (currKey == lastRecolorKey) return;
+        lastRecolorKey = currKey; nextRecolorRenderMs = nowMs + 33;
+        renderer.Canvas = RenderPreviewSnapshot(renderer.Refresh);
+        if (renderer.Canvas != null) ClassicWindowHost.UpdateWindow<Panel>("recolor", renderer.Render);
+    }
+
+    internal void TryJoinGroup(long @in)
+    {
+        if (!isRunning) return;
+        Item item = FindResident(@in);
+        // Only costume items that are not already contained or tracked as material can be applied.
+        if (item == null || !IsCostumeItem(item) || ContainsItem(@in) || IsMaterialTracked(@in)) return;
+        ApplySnapshot(item);
+    }
+
+    internal void SetRecolorRgb(long @in, int @do, byte @up, byte @down, byte @left, int @right = 100, int @saturation = 100)
+    {
+        // The session tick must match, so requests aimed at an earlier recolor session are
+        // dropped. The slot must also be one of recolorSlotIds.
+        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
+        int savedTone;
+        // A slot whose tone is 0 gets its saved tone back from cardCache before the colour is
+        // applied.
+        if (recolorModel.GetTone(@do) == 0 && cardCache.TryGetValue(@do, out savedTone)) recolorModel.SetTone(@do, savedTone);
+        recolorModel.SetColor(@do, @up, @down, @left);
+        recolorModel.SetAdjustment(@do, @right, @saturation);
+    }
+
+    internal void ClearRecolor(long @in, int @do)
+    {
+        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
+        recolorModel.SetTone(@do, 0);
+        recolorModel.ResetColor(@do);
+        // Zeroing lastMoveTick stops any blink in progress.
+        lastMoveTick = 0L;
+    }
+
+    internal void SetRecolorSlot(long @in, int @do, int @left, bool @up, byte @down, byte @right, byte @saturation, int @border = 100, int @right2 = 100)
+    {
+        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
+        recolorModel.SetTone(@do, @left);
+        // Colour and adjustment are kept only for a non-zero tone with the flag set. Any other
+        // combination resets the slot's colour.
+        if (@left != 0 & @up)
+        {
+            recolorModel.SetColor(@do, @down, @right, @saturation);
+            recolorModel.SetAdjustment(@do, @border, @right2);
+        }
+        else
+        {
+            recolorModel.ResetColor(@do);
+        }
+    }
+
+    internal void SetRecolorIndex(long @in, int @do)
+    {
+        if (!isRunning || recolorModel == null || lastTick != @in) return;
+        CycleVariant(@do);
+    }
+
+    internal void SetRecolorHold(long @in, int @do)
+    {
+        if (!isRunning || recolorModel == null || lastTick != @in || recolorSlotIds.Count == 0) return;
+        moveCount = Math.Clamp(@do, 0, recolorSlotIds.Count - 1);
+        // Starts a 1.5 s highlight blink on the chosen slot.
+        lastMoveTick = Environment.TickCount64 + 1500;
+    }
+}

@@ -1,0 +1,671 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using App.Region;
+
+namespace Canvas;
+
+public partial class MainGame : Game
+{
+    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
+    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
+
+    private void DrawBillboardPanel(Viewport @if)
+    {
+        if (!HasBillboardText()) { return; }
+        var act = Math.Min(ui.A(360f), @if.Width - ui.A(16f));
+        var @add = Math.Min(ui.A(560f), @if.Height - ui.A(24f));
+        var and = GetPanelOffset("billboard", act, @add, @if, 12);
+        var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
+        bgs = or;
+        ui.f(or);
+        var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
+        TryDragPanel("billboard", 99, sb);
+        ui.A(dmm("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
+        var fcc = new Color(170, 182, 198);
+        int act2 = or.Y + ui.A(44f);
+        if (!bgc)
+        {
+            ui.A(br() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+        }
+        else
+        {
+            ui.A(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : dmm("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            act2 += ui.A(20f);
+            long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
+            // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
+            string iku = ikt >= 86400 ? A("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? A("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : A("{0}분 {1}초", ikt / 60, ikt % 60);
+            var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
+            ui.A(ikv, new Color(24, 44, 66), ui.A(8f));
+            if (bgd <= 0)
+            {
+                ui.A(dmm("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.A(dmm("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+            }
+            else
+            {
+                ui.A(A("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.A(A("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+            }
+            act2 = ikv.Bottom + ui.A(4f);
+            if (bgm)
+            {
+                ui.A(dmm("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+            }
+            else
+            {
+                ui.A(dmm("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+            }
+            act2 += ui.A(18f);
+            string ikw = bge <= 0 ? dmm("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
+            ui.A(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            act2 += ui.A(26f);
+            int ikx = sb2;
+            // The height is width × 73 / 132. For example, 328 gives 181.
+            int iky = ikx * 73 / 132;
+            var ikz = new Rectangle(px, act2, ikx, iky);
+            bool ila = UiRenderer.A(ikz, pointerPosition);
+            ui.A(ikz, ila ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
+            if (backdrop != null)
+            {
+                spriteBatch.Draw(backdrop, new Rectangle(ikz.X + ui.A(4f), ikz.Y + ui.A(4f), ikz.Width - ui.A(8f), ikz.Height - ui.A(8f)), Color.White);
+            }
+            else
+            {
+                int ill = ui.A(44f);
+                var ilm = new Rectangle(ikz.Center.X - ill / 2, ikz.Center.Y - ill / 2 - ui.A(8f), ill, ill);
+                ui.A(ilm, ila ? new Color(100, 195, 255) : new Color(64, 176, 255), ill / 2);
+                int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
+                ui.A(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
+                ui.A(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
+                ui.A(bgl ? dmm("불러오는 중…") : dmm("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+            }
+            if (clickPending && !ui.A() && ila && UiRenderer.A(ikz, clickPosition) && !bgk)
+            {
+                // Consuming the click stops widgets drawn later from also handling it.
+                clickPending = false;
+                EndBoardSession();
+                PollBoardAsync();
+            }
+            act2 = ikz.Bottom + ui.A(10f);
+            var ilb = new Rectangle(px, act2, sb2, ui.A(32f));
+            bool ilc = UiRenderer.A(ilb, pointerPosition);
+            ui.A(ilb, isPanelOpen ? UiRenderer.C(110) : ilc ? UiRenderer.C(72) : UiRenderer.a(70), ui.A(7f));
+            ui.A(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+            float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
+            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, dmm("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
+            if (clickPending && ilc)
+            {
+                if (!isPanelOpen) { BeginBoardSession(); }
+                clickPending = false;
+                SetCaretFromPoint(mainPanel, ild, pointerPosition.X, 13f);
+            }
+            act2 = ilb.Bottom + ui.A(12f);
+            // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
+            // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
+            // 100,000.
+            long ilf = Math.Max(100000L, (bgf / 10L + 99999L) / 100000L * 100000L);
+            int ilg = ui.A(40f), ilh = ui.A(36f);
+            var ili = new Rectangle(px, act2, ilg, ilh);
+            var ilj = new Rectangle(px + sb2 - ilg, act2, ilg, ilh);
+            // Minus never drops below the minimum bid. Plus has no upper bound here.
+            if (ui.b(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
+            if (ui.b(ilj, "+", 18f)) { bgn += ilf; }
+            ui.A(A("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
+            act2 += ilh + ui.A(2f);
+            ui.A(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+        }
+        int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
+        if (ui.b(new Rectangle(px, fmt, dst, @and2), dmm("닫기"), 15f)) { CloseBoard(); return; }
+        var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
+        // If the player already holds the top bid (bgj), that amount counts toward what they can
+        // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
+        // 1,500,000.
+        long @get = Balance + (bgj ? bge : 0);
+        bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && br();
+        // The button's label is empty. The fill and label drawn next show the enabled or sending
+        // state instead.
+        bool ind = ui.b(@for, "", 15f);
+        ui.A(@for, !iks ? new Color(60, 80, 96) : UiRenderer.A(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.A(bgk ? dmm("보내는 중…") : dmm("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
+        if (ind)
+        {
+            if (bgo == null) { ShowNotification(dmm("광고할 사진을 먼저 첨부해 주세요"), null); }
+            else if (iks)
+            {
+                EndBoardSession();
+                // bgk is set before sending. This greys out the bid button and blocks the
+                // picture-area click until bgk is cleared.
+                bgk = true;
+                gameSession.A(bgb, bgn, bgo, mainPanel.Text.Trim());
+            }
+        }
+    }
+    private void DrawBillboardViewer(Viewport @if)
+    {
+        if (!HasTickerText()) { return; }
+        // A missing entry or icon clears bgt, which closes the viewer.
+        if (!cacheSlots.TryGetValue(bgt, out var @in) || @in.icon == null) { bgt = ""; return; }
+        ui.A(@if, 170);
+        int @get = @if.Width - ui.A(40f);
+        int @is = @if.Height - ui.A(140f);
+        // Fits within the viewport minus 40 px across and 140 px down, capped at 3×. For example,
+        // a 200×100 image in 1000×600 space gets scale 3, giving 600×300.
+        float on = Math.Min((float)@get / @in.icon.Width, (float)@is / @in.icon.Height);
+        on = Math.Min(on, 3f);
+        int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
+        var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
+        spriteBatch.Draw(@in.icon, sb, Color.White);
+        ui.A(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
+        int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
+        bool dst = @in.path.Length > 0;
+        int fmt = dst ? act * 2 + ui.A(12f) : act;
+        int @for = (@if.Width - fmt) / 2;
+        if (ui.b(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
+        if (dst && ui.b(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
+    }
+    private void SaveScreenshotIfRequested()
+    {
+        if (!bgv) { return; }
+        // The flag is cleared before the try, so a failure does not retry every frame.
+        bgv = false;
+        try
+        {
+            var ikt = base.GraphicsDevice.PresentationParameters;
+            int @if = ikt.BackBufferWidth, @in = ikt.BackBufferHeight;
+            var @is = new Color[@if * @in];
+            base.GraphicsDevice.GetBackBufferData(@is);
+            using var on = new Texture2D(base.GraphicsDevice, @if, @in);
+            on.SetData(@is);
+            // Names have one-second resolution, so two shots in the same second overwrite each
+            // other.
+            var @or = Path.Combine(AppContext.BaseDirectory, $"shot-{DateTime.Now:HHmmss}.png");
+            using (var px = File.Create(@or))
+            {
+                on.SaveAsPng(px, @if, @in);
+                Console.WriteLine("[shot] " + @or);
+                foreach (var (sb, fmt) in cacheSlots)
+                {
+                    var act = fmt.background;
+                    if (act == null || act.IsDisposed) { continue; }
+                    // ':' is not allowed in Windows file names.
+                    using var add = File.Create(Path.Combine(AppContext.BaseDirectory, "shot-ad-" + sb.Replace(':', '_') + ".png"));
+                    act.SaveAsPng(add, act.Width, act.Height);
+                }
+            }
+        }
+        catch (Exception iks) { Console.WriteLine("[shot] 실패 " + iks.Message); }
+    }
+    private Rectangle FindLargestDarkRegion(uint @if, uint @in, out int @is, out int on)
+    {
+        @is = on = 0;
+        var @or = board.GetHeightBatches(@if, @in, -1);
+        if (@or == null || @or.Count == 0) { return Rectangle.Empty; }
+        int px = int.MaxValue, sb = int.MaxValue, act = int.MinValue, @add = int.MinValue;
+        foreach (var iku in @or)
+        {
+            if (iku.IsMirrored) { continue; }
+            px = Math.Min(px, iku.OriginX);
+            sb = Math.Min(sb, iku.OriginY);
+            act = Math.Max(act, iku.OriginX + iku.ScaledWidth());
+            @add = Math.Max(@add, iku.OriginY + iku.ScaledHeight());
+        }
+        if (px >= act || sb >= @add) { return Rectangle.Empty; }
+        @is = act - px;
+        on = @add - sb;
+        // Both out sizes are already set when this rejects a box wider or taller than 2048.
+        if (@is > 2048 || on > 2048) { return Rectangle.Empty; }
+        var @and = new byte[@is * on];
+        foreach (var ikv in @or)
+        {
+            if (ikv.IsMirrored || ikv.SourceRectangle.Width <= 0 || ikv.SourceRectangle.Height <= 0) { continue; }
+            var ikw = new Color[ikv.SourceRectangle.Width * ikv.SourceRectangle.Height];
+            try { ikv.Texture.GetData(0, ikv.SourceRectangle, ikw, 0, ikw.Length); }
+            catch { continue; }
+            // Nearest-neighbour sampling by inverse scale. The scale is floored at 0.01, so the
+            // step is never more than 100 source pixels.
+            float ikx = 1f / Math.Max(0.01f, ikv.Scale);
+            for (int iky = 0; iky < ikv.ScaledHeight(); iky++)
+                for (int ikz = 0; ikz < ikv.ScaledWidth(); ikz++)
+                {
+                    // Truncation can land one past the last source pixel, so the index is clamped
+                    // to the edge.
+                    int ila = Math.Min(ikv.SourceRectangle.Width - 1, (int)(ikz * ikx));
+                    int ilb = Math.Min(ikv.SourceRectangle.Height - 1, (int)(iky * ikx));
+                    var ilc = ikw[ilb * ikv.SourceRectangle.Width + ila];
+                    if (ilc.A < 200) { continue; }
+                    int ild = ikv.OriginX - px + ikz, ile = ikv.OriginY - sb + iky;
+                    // The unsigned cast rejects negative and too-large offsets in one compare.
+                    if ((uint)ild >= (uint)@is || (uint)ile >= (uint)on) { continue; }
+                    // Mask values: 0 means transparent or uncovered, 1 means opaque and dark
+                    // (R+G+B below 48), and 2 means opaque but not dark. Only 1 counts toward the
+                    // rectangle.
+                    @and[ile * @is + ild] = (byte)(ilc.R + ilc.G + ilc.B < 48 ? 1 : 2);
+                }
+        }
+        var dst = new int[@is];
+        int fmt = 0;
+        var @for = Rectangle.Empty;
+        var @get = new Stack<int>();
+        for (int ilf = 0; ilf < on; ilf++)
+        {
+            // Each column keeps a count of consecutive dark cells ending at this row. Any non-dark
+            // cell resets it to 0, so every row becomes a histogram.
+            for (int ilg = 0; ilg < @is; ilg++) { dst[ilg] = @and[ilf * @is + ilg] == 1 ? dst[ilg] + 1 : 0; }
+            @get.Clear();
+            for (int ilh = 0; ilh <= @is; ilh++)
+            {
+                // The extra pass at ilh == width uses height 0, so every bar left on the stack
+                // gets popped and measured.
+                int ili = ilh == @is ? 0 : dst[ilh];
+                while (@get.Count > 0 && dst[@get.Peek()] >= ili)
+                {
+                    // Popping closes every bar at least as tall as the current height. Its left
+                    // edge is one past the new stack top, and its right edge is just before ilh.
+                    // For heights [2,3,1], reaching index 2 pops 3 (width 1, area 3) and then 2
+                    // (width 2, area 4).
+                    int ilj = @get.Pop(), ilk = dst[ilj], ill = @get.Count == 0 ? 0 : @get.Peek() + 1;
+                    int ilm = ilh - ill, iln = ilm * ilk;
+                    // Strict > keeps the first rectangle found when areas tie. Zero-height bars
+                    // are skipped.
+                    if (iln > fmt && ilk > 0)
+                    {
+                        fmt = iln;
+                        // The top row is ilf - ilk + 1, because the bar counts upward from the
+                        // current row. Adding px and sb maps mask coordinates back to the batch
+                        // coordinate space.
+                        @for = new Rectangle(ill + px, ilf - ilk + 1 + sb, ilm, ilk);
+                    }
+                }
+                @get.Push(ilh);
+            }
+        }
+        return @for;
+    }
+    private void HandleChatCommand(string @if)
+    {
+        var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (@in.Length == 0) { return; }
+        // A rejected command hits break, leaves the switch and is dropped. Only unmatched commands
+        // reach default and the server.
+        bool @is = cyp;
+        switch (@in[0])
+        {
+            case "/오브젝트위치":
+            {
+                if (!@is || @in.Length < 2 || !uint.TryParse(@in[1], out var @or)) { break; }
+                this.A(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
+                return;
+            }
+            case "/오브젝트덤프":
+            {
+                if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
+                this.A(@in[1], @or, sb, act, @add);
+                return;
+            }
+            case "/전광판찾기":
+                if (!@is) { break; }
+                BH();
+                return;
+            case "/조이몬창":
+            case "/펫":
+                BeginRefine(0L);
+                return;
+            case "/name":
+            case "/이름":
+                if (@in.Length <= 1) { break; }
+                // While br() is true, the rename is sent to the server and the local nickname
+                // stays unchanged.
+                if (br()) { gameSession.C("/이름 " + @in[1]); return; }
+                nickname = @in[1];
+                return;
+            case "/menu":
+            case "/메뉴":
+                currentMode = InputState.UpperB;
+                return;
+            case "/설정":
+            case "/settings":
+                ChangeView(InputState.UpperC, false);
+                return;
+            case "/인벤":
+            case "/inv":
+                ChangeView(InputState.LowerB, false);
+                return;
+            case "/버스":
+            case "/bus":
+                btv = 0;
+                ChangeView(InputState.LowerA, false);
+                return;
+            case "/light":
+            case "/조명":
+                heartsEnabled = !heartsEnabled;
+                ShowNotification(heartsEnabled ? dmm("[지역조명] 가로등 주변 밝히기 ON") : dmm("[지역조명] 가로등 주변 밝히기 OFF"), null);
+                return;
+            case "/투명도":
+            {
+                if (IsMobilePlatform() || @in.Length <= 1 || !int.TryParse(@in[1], out var @add2)) { break; }
+                SetWindowOpacity(Math.Clamp(@add2, 20, 100) / 100f);
+                return;
+            }
+            case "/월루":
+                if (IsMobilePlatform()) { break; }
+                // The command is 3 characters long, so the rest is its argument. Null is passed
+                // when nothing follows.
+                ToggleExcel(@if.Length > 3 ? @if.Substring(3).Trim() : null);
+                return;
+            case "/zoom":
+            case "/줌":
+            {
+                if (IsMobilePlatform() || @in.Length <= 1
+                    || !float.TryParse(@in[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var @and2)) { break; }
+                uiScaler.overrideScale = Math.Clamp(@and2, 0.5f, 4f);
+                return;
+            }
+            case "/접속":
+            case "/connect":
+                if (!@is) { break; }
+                K(@in.Length > 1 ? @in[1] : "wss://game.example:5300/ws");
+                return;
+            case "/글로우":
+                if (!@is) { break; }
+                ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
+                    + $" · 화면 {sparkles.Count}곳"
+                    + $" · walk={(bmn == null ? "없음" : "있음")} · 맵 {blr}", null);
+                return;
+            case "/로컬":
+                if (!@is) { break; }
+                K("ws://127.0.0.1:5299/ws");
+                return;
+            case "/맵":
+            case "/map":
+                if (!@is || @in.Length <= 1) { break; }
+                gameSession?.E(@in[1]);
+                return;
+            case "/sever":
+            case "/끊기":
+            {
+                if (!@is) { break; }
+                gameSession?.A(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
+                return;
+            }
+            case "/광고시험":
+                if (!@is || @in.Length <= 1) { break; }
+                // Split dropped empty entries, so runs of spaces collapse to single spaces.
+                i(string.Join(' ', @in, 1, @in.Length - 1));
+                return;
+            case "/전광판창":
+                if (!@is) { break; }
+                Bf();
+                return;
+            case "/스샷":
+                if (!@is) { break; }
+                bgv = true;
+                return;
+            case "/warp":
+            case "/워프":
+            {
+                if (!@is || @in.Length <= 2 || !int.TryParse(@in[1], out var dst) || !int.TryParse(@in[2], out var fmt)) { break; }
+                bqb.a(dst, fmt);
+                return;
+            }
+            default:
+                if (br()) { gameSession.C(@if); }
+                break;
+        }
+    }
+    private void EnableProcessTuning()
+    {
+        if (IsMobilePlatform()) { return; }
+        if (!OperatingSystem.IsWindows()) { return; }
+        ProcessTuning.RaiseTimerResolution();
+        // bha records that the timer resolution was raised, so the restore only runs after a
+        // matching raise.
+        bha = true;
+    }
+    private void RestoreProcessTuning()
+    {
+        if (!bha) { return; }
+        if (!OperatingSystem.IsWindows()) { return; }
+        ProcessTuning.SetHighPriority(false);
+        ProcessTuning.RestoreTimerResolution();
+    }
+    private void ThrottleFrame()
+    {
+        if (IsMobilePlatform()) { return; }
+        var @if = WindowHelper.D(Window.Handle);
+        var @in = base.IsActive || IsForegroundProcess();
+        if (@if) { SuppressDraw(); }
+        if (bha && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
+        bool @is = @in && !base.IsActive && !@if && OperatingSystem.IsWindows();
+        SuspendVsync(@is);
+        // The frame interval is 90 ms when WindowHelper.D is true and the app is unfocused, 33 ms
+        // when it is otherwise unfocused, and the fps cap when focused.
+        int on = @if && !@in ? 90 : !@in ? 33 : GetFrameIntervalMs();
+        // With the vertical-sync value set to 0 and no fps cap, 7 ms keeps the loop from spinning
+        // unthrottled.
+        if (@is && on <= 0) { on = 7; }
+        WaitForFrame(on);
+    }
+    private void SuspendVsync(bool @if)
+    {
+        if (!graphicsManager.SynchronizeWithVerticalRetrace) { selectedIndex = null; return; }
+        var current = WindowHelper.B();
+        if (!current.HasValue) { return; }
+        int @in = current.Value;
+        if (@if)
+        {
+            // When the value is already 0 nothing is saved, so an earlier saved value survives.
+            if (@in == 0) { return; }
+            selectedIndex = @in;
+            WindowHelper.a(0);
+            return;
+        }
+        if (@in == 0)
+        {
+            // The value is restored only if it is still 0, using the saved nonzero value or else
+            // 1.
+            WindowHelper.a(selectedIndex is int saved && saved != 0 ? saved : 1);
+            selectedIndex = null;
+        }
+    }
+    private int GetFrameIntervalMs()
+    {
+        int @if = ah("fpsCap");
+        // 240 or more means no cap. For example, 60 gives 16 ms, and 0 or negative values give
+        // 1000 ms.
+        if (@if >= 240) { return 0; }
+        return Math.Max(1, 1000 / Math.Max(1, @if));
+    }
+    private void WaitForFrame(int @if)
+    {
+        // An uncapped frame clears the deadline, so the next capped frame starts fresh.
+        if (@if <= 0) { bgz = 0; return; }
+        long @in = Stopwatch.Frequency * @if / 1000;
+        long @is = Stopwatch.GetTimestamp();
+        long on = bgz - @is;
+        // A deadline more than one interval away is ignored, for example after the interval
+        // shrinks. This avoids one long sleep.
+        if (on > @in) { on = 0; }
+        if (on > 0)
+        {
+            // The millisecond count is truncated, so any remainder under 1 ms is not waited out.
+            int @or = (int)(on * 1000 / Stopwatch.Frequency);
+            if (@or > 0) { try { Thread.Sleep(@or); } catch { } @is = Stopwatch.GetTimestamp(); }
+        }
+        // The next deadline counts from the later of now and the old deadline. A late frame does
+        // not trigger catch-up frames, and an early wake keeps the fixed schedule.
+        bgz = (@is > bgz ? @is : bgz) + @in;
+    }
+    public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
+    public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }
+    private static void StartSession(string @if, string @in, string @is)
+    {
+        // An empty user id changes nothing and does not invoke onExit.
+        if (string.IsNullOrEmpty(@if)) { return; }
+        sessionUserId = @if;
+        Environment = @in;
+        Platform = @is;
+        onExit?.Invoke();
+    }
+    // 데스크톱 단말 번호 보관 위치: %APPDATA%\Joytalk3\device.txt.
+    private static string GetDeviceFilePath()
+    {
+        return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Garvinex", "device.txt");
+    }
+    private static string ReadSecureDeviceId(TokenStoreBase @if, string @in, out bool @is)
+    {
+        @is = false;
+        try
+        {
+            if (@if.TryGetPassword(@in, out var @out) && !string.IsNullOrWhiteSpace(@out)) { return @out.Trim(); }
+            // Unlike a plain miss, @is tells "absent" apart from "could not read".
+            @is = @if.IsLastOperationFailed();
+            return "";
+        }
+        catch { @is = true; return ""; }
+    }
+    private static string MigrateDeviceFile(TokenStoreBase @if, string @in, string @is, out bool @on)
+    {
+        @on = false;
+        try
+        {
+            if (!File.Exists(@is)) { return ""; }
+            var @out = File.ReadAllText(@is).Trim();
+            if (@out.Length == 0) { @on = true; return ""; }
+            // This path does not decrypt, so a dpapi file counts as unreadable and is not
+            // migrated.
+            if (@out.StartsWith("dpapi:", StringComparison.Ordinal))
+            {
+                @on = true;
+                return "";
+            }
+            // The file is deleted only after the store accepts the id. The id is returned either
+            // way.
+            if (@if.StorePassword(@in, @out)) { TryDeleteFile(@is); }
+            return @out;
+        }
+        catch { @on = true; return ""; }
+    }
+    private static void DeleteFileIfMatches(string @if, string @in)
+    {
+        try
+        {
+            // 읽기와 삭제 사이에 다른 쓰기가 끼어들어도 읽어 둔 번호와 다르면 삭제하지 않는다.
+            if (File.Exists(@if) && File.ReadAllText(@if).Trim() == @in) { TryDeleteFile(@if); }
+        }
+        catch { }
+    }
+    private static void TryDeleteFile(string @if) { try { File.Delete(@if); } catch { } }
+    private static string LoadDeviceId(out bool @if)
+    {
+        return LoadDeviceId(out @if, out _);
+    }
+    private static string LoadDeviceId(out bool @if, out bool @in)
+    {
+        @if = false; @in = false;
+        var @is = Identity2.Session;
+        if (@is != null)
+        {
+            var @out = ReadSecureDeviceId(@is, "device", out var on);
+            if (@out.Length > 0)
+            {
+                // A leftover file is deleted only if it holds the same id. A differing file is
+                // left in place.
+                DeleteFileIfMatches(GetDeviceFilePath(), @out); return @out;
+            }
+            // If the store reports a failure, both flags are set and nothing is created.
+            // GetOrCreateDeviceId then runs as a guest instead of overwriting the stored id.
+            if (on) { @if = true; @in = true; return ""; }
+            @out = MigrateDeviceFile(@is, "device", GetDeviceFilePath(), out var fmt);
+            @if = fmt;
+            return @out;
+        }
+        try
+        {
+            var @out = GetDeviceFilePath();
+            if (!File.Exists(@out)) { return ""; }
+            var kc = File.ReadAllText(@out).Trim();
+            if (kc.StartsWith("dpapi:"))
+            {
+                if (!OperatingSystem.IsWindows()) { @if = true; return ""; }
+                try
+                {
+                    // The text after the 6-character "dpapi:" prefix is Base64. CurrentUser scope
+                    // means only the same Windows user can decrypt it.
+                    var @for = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(kc.Substring(6)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                    return Encoding.UTF8.GetString(@for).Trim();
+                }
+                catch { @if = true; return ""; }
+            }
+            // A plain-text id is re-saved through SaveDeviceId, moving it to the store or to
+            // encrypted form.
+            if (kc.Length > 0) { SaveDeviceId(kc); }
+            if (kc.Length == 0) { @if = true; return ""; }
+            return kc;
+        }
+        catch { @if = true; return ""; }
+    }
+    private static void SaveDeviceId(string @if)
+    {
+        var @in = Identity2.Session;
+        if (@in != null)
+        {
+            // When the store accepts the id, the file copy is removed and the file path is
+            // skipped.
+            try { if (@in.StorePassword("device", @if)) { TryDeleteFile(GetDeviceFilePath()); return; } } catch { }
+        }
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(GetDeviceFilePath()));
+            if (OperatingSystem.IsWindows())
+            {
+                var b = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(@if), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                File.WriteAllText(GetDeviceFilePath(), "dpapi:" + Convert.ToBase64String(b));
+            }
+            else { File.WriteAllText(GetDeviceFilePath(), @if); }
+        }
+        catch { }
+    }
+    private static string GetOrCreateDeviceId()
+    {
+        string @if = System.Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
+        // "off" in any case disables the id. Any other non-blank value is used without being
+        // saved.
+        if (string.Equals(@if, "off", StringComparison.OrdinalIgnoreCase)) { return ""; }
+        if (!string.IsNullOrWhiteSpace(@if)) { return @if.Trim(); }
+        var @in = LoadDeviceId(out var @is, out var on);
+        if (@in.Length > 0) { return @in; }
+        if (on)
+        {
+            Console.WriteLine("[auth] 보안 보관소를 읽을 수 없습니다 — 이번 실행은 임시 게스트(토큰 보존).");
+            return "";
+        }
+        // An unreadable file is set aside before a new id replaces it.
+        if (@is) { BackupUnreadableDeviceFile(); }
+        var @out = Guid.NewGuid().ToString("N");
+        SaveDeviceId(@out);
+        return @out;
+    }
+    private static void BackupUnreadableDeviceFile()
+    {
+        try
+        {
+            var @if = GetDeviceFilePath();
+            if (!File.Exists(@if)) { return; }
+            var @in = Path.Combine(Path.GetDirectoryName(@if), "device.old.txt");
+            // Only the first backup is kept. Later unreadable files are deleted.
+            if (File.Exists(@in)) { File.Delete(@if); return; }
+            File.Move(@if, @in);
+            Console.WriteLine("[auth] device.txt 를 읽을 수 없어 device.old.txt 로 보관하고 새로 만듭니다.");
+        }
+        catch { /* 보관 실패가 연결을 막아서는 안 됨 */ }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using App.Region;
+using Controls;
+using FontStashSharp;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+
+namespace Canvas{public partial class MainGame:Game
+{
+[DllImport("user32.dll")]
+static extern uint GetWindowThreadProcessId(nint h, out uint p);
+/// <summary>
+/// Rounds to the nearest cell, with Y shifted by 10 first. For example, (12.7, 16.35) gives (2, 2).
+/// </summary>
+static(int,int)ToGridCell(Vector2 p)=>((int)MathF.Round(p.X/6.35f),(int)MathF.Round((p.Y-10)/3.175f));
+string Translate(string c){for(int i=0;i<GetMapCount();i++){var u=GetMapEntry(i);if(u.Item1==c)return u.Item2;}return c;}
+void PlayEffect(int v){PlaySoundEffect($"Eft/eft{v:D5}",0);}
+void PlayEffectForCode(string t){if(t.Length<2)return;if(t[1]=='0'){PlayEffect(4);return;}if(t[1]=='2'||t[1]=='3')PlayEffect(3);}
+static(int,int)ReadPngSize(string path){try{using var f=File.OpenRead(path);Span<byte> h=stackalloc byte[24];
+// Bytes 12–15 must spell the PNG "IHDR" chunk type, with big-endian width and height following. A
+// short read, a mismatch or any exception yields (250,250).
+if(f.Read(h)==24&&h[12]==0x49&&h[13]==0x48&&h[14]==0x44&&h[15]==0x52)return((h[16]<<24)|(h[17]<<16)|(h[18]<<8)|h[19],(h[20]<<24)|(h[21]<<16)|(h[22]<<8)|h[23]);}catch{}return(250,250);}
+/// <summary>
+/// Keeps the content point under f fixed while the scale changes within 0.5–2. With zoomedSize 500,
+/// scale 1 and x 2, the size becomes 1000 and the offset shifts so f stays put. Without a prior
+/// size, or when the clamped scale doesn't change, only the scale is stored. A pending focus is
+/// dropped so it can't override the manual zoom.
+/// </summary>
+void ZoomAt(Vector2 f,float x){float s=Math.Clamp(zoomScale*x,.5f,2f);if(zoomedSize<=0||zoomScale<=0||MathF.Abs(s-zoomScale)<.0001f){zoomScale=s;return;}float tw=zoomedSize/zoomScale;var tp=new Vector2(viewBounds.X,viewBounds.Y);var ti=(f-tp)/zoomedSize+viewOffset;float pw=tw*s;viewOffset=ti-(f-tp)/pw;zoomScale=s;zoomedSize=pw;pendingFocus=null;}
+(int,int)ComputePanelSize(Viewport v){int b=Math.Min(v.Width,v.Height);var p=CurrentMapState().Size.X>0&&CurrentMapState().Size.Y>0?CurrentMapState().Size:new Vector2(b*0.92f,b*0.75f);p=ClampToViewport(p,v);return((int)p.X,(int)p.Y);}
+/// <summary>
+/// The lower bound is capped at 95% of the viewport so Math.Clamp never gets a minimum above its
+/// maximum, which would throw.
+/// </summary>
+Vector2 ClampToViewport(Vector2 p,Viewport v)=>new(Math.Clamp(p.X,Math.Min(ui.Px(360),v.Width*0.95f),v.Width*0.95f),Math.Clamp(p.Y,Math.Min(ui.Px(240),v.Height*0.95f),v.Height*0.95f));
+Rectangle CenterRect(Viewport v,int w,int h){var o=new Vector2((v.Width-w)/2f,(v.Height-h)/2f)+CurrentMapState().Offset;return new((int)o.X,(int)o.Y,w,h);}
+Rectangle GetCornerHandle(Rectangle w){int s=ui.Px(26);return new Rectangle(w.Right-s,w.Bottom-s,s,s);}
+/// <summary>
+/// The corner handle is tested first so it works on mobile too. The top 44 px band is excluded, and
+/// the right edge wins over the bottom edge.
+/// </summary>
+Vector2 GetResizeDirection(Rectangle w,Vector2 p){if(UiToolkit.Hit(GetCornerHandle(w),p))return Vector2.One;if(IsMobilePlatform()||!UiToolkit.Hit(w,p))return Vector2.Zero;int b=ui.Px(8);if(p.Y<w.Y+ui.Px(44))return Vector2.Zero;if(p.X>=w.Right-b)return Vector2.UnitX;if(p.Y>=w.Bottom-b)return Vector2.UnitY;return Vector2.Zero;}
+bool DrawButton(Rectangle r,string t,bool d){bool over=ui.Button(r,t,13);if(d)ui.FillRounded(new Rectangle(r.X+ui.Px(8),r.Bottom-ui.Px(5),r.Width-ui.Px(16),ui.Px(2)),UiToolkit.Accent(200),ui.Px(1));return over;}
+void FocusAt(int f,int x){pendingFocus=new Vector2(f+25,x+25);focusPoint=new Vector2(f,x);focusTimer=3;dragThreshold=5;}
+/// <summary>
+/// The label list is rebuilt at most once per 300 units of p. Between rebuilds the cached labels
+/// are only redrawn.
+/// </summary>
+void DrawMarkers(Rectangle r,long p,Func<Vector2,Vector2> g,Vector2 o){if(p>=nextRefreshTick){nextRefreshTick=p+300;floatingLabels.Clear();
+var fcn=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+var fcl=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+foreach(var s in renderer.Friends){fcn.Add(s.Name);if(s.Favorite)fcl.Add(s.Name);}
+var fca=new HashSet<string>(StringComparer.Ordinal);
+foreach(var m in flashes){string fc=m.Item1;int fx=m.Item2,fy=m.Item3;bool fr=m.Item4;if(fc.Length==0||fc==nickname)continue;
+// Only the first flash per name is kept, and the player's own nickname and empty names are
+// skipped.
+if(!fca.Add(fc))continue;
+floatingLabels.Add((TileCoordToScreen(fx,fy),fr?2:1,fc));}
+foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Movement.CurrentTile().X,d.Movement.CurrentTile().Y);
+// fca is shared with the flashes, so an avatar already labelled from a flash isn't added twice.
+// Generation 5 avatars bypass this dedupe.
+if(d.Generation==5)floatingLabels.Add((q,3,d.Name));else if(d.SourceIndex>0&&fcn.Contains(d.Name)&&fca.Add(d.Name))floatingLabels.Add((q,fcl.Contains(d.Name)?2:1,d.Name));}}
+// Kind 1 shows under filter 0 or 2, kind 2 under 0, 2 or 3, and kind 3 under 0 or 4. Points more
+// than 60 px outside r are culled.
+foreach(var t in floatingLabels){var q=t.Item1;int md=t.Item2;string lb=t.Item3;bool show;switch(md){case 1:show=filterMode==0||filterMode==2;break;case 2:show=filterMode==0||(filterMode>=2&&filterMode<=3);break;case 3:show=filterMode==0||filterMode==4;break;default:show=false;break;}if(!show)continue;var v=g(q);if(v.X<r.X-60||v.Y<r.Y-60||v.X>r.Right+60||v.Y>r.Bottom+60)continue;
+var c=md==3?new Color(255,140,58):md==2?new Color(255,210,74):new Color(62,200,255);this.DrawDot(v,ui.Px(9),c);
+var f=fontSystem.GetFont(Math.Max(9,(int)(10*ui.ScaleFactor())));var ml=f.MeasureString(lb);var pl=new Vector2(v.X-ml.X/2,v.Y+ui.Px(7));
+spriteBatch.DrawString(f,lb,pl+Vector2.One,new Color(0,0,0,220));spriteBatch.DrawString(f,lb,pl,md==3?new Color(255,230,207):md==2?new Color(255,243,214):new Color(234,247,255));}
+// The own marker is drawn last and unfiltered, so it always sits on top.
+var me=g(o);this.DrawDot(me,ui.Px(11),new Color(235,40,40));}
+void DrawDot(Vector2 c,int d,Color g){var o=d+ui.Px(4);ui.FillRounded(new Rectangle((int)c.X-o/2,(int)c.Y-o/2,o,o),Color.White,o/2);ui.FillRounded(new Rectangle((int)c.X-d/2,(int)c.Y-d/2,d,d),g,d/2);}
+void DrawSearchPanel(Rectangle area){ui.DrawPanel(area);int m=ui.Px(10);
+var f=new Rectangle(area.X+m,area.Y+m,area.Width-m*2,ui.Px(34));
+var p=UiToolkit.Hit(f,pointerPosition);ui.FillRounded(f,isRegionEdit?UiToolkit.Accent(110):UiToolkit.Muted(70),ui.Px(7));ui.FillRounded(new Rectangle(f.X+ui.Px(1),f.Y+ui.Px(1),f.Width-ui.Px(2),f.Height-ui.Px(2)),new Color(12,16,26,235),ui.Px(6));
+float qi=f.X+ui.Px(10),qx=f.Y+ui.Px(8);
+DrawTextField(regionInput,isRegionEdit,qi,qx,14,Localize("건물 이름 검색"),new Color(140,150,164),f);
+// The click must land in the field and be unconsumed. The browser opens only when editing wasn't
+// already active.
+if(ui.Clicked()&&!ui.ClickConsumed()&&p&&UiToolkit.Hit(f,clickPosition)){if(!isRegionEdit)OpenStallBrowser();SetCaretFromPoint(regionInput,qi,clickPosition.X,14);}
+var g=new Rectangle(area.X+m,f.Bottom+ui.Px(8),area.Width-m*2,area.Bottom-m-(f.Bottom+ui.Px(8)));
+int rowH=ui.Px(34);
+var vis=new System.Collections.Generic.List<(string,int,int)>();
+foreach(var s in buildingEntries)if(regionInput.IsEmpty()||s.Item1.Contains(regionInput.Text,StringComparison.OrdinalIgnoreCase))vis.Add(s);
+if(vis.Count==0){ui.DrawTextCentered(buildingEntries.Count==0?Localize("등록된 건물이 없습니다"):Localize("검색 결과 없음"),g,13,new Color(150,160,172));return;}
+ui.Scroll(77000,g,vis.Count*rowH,ref listScroll);
+var sc=ui.PushClip(g);int fst=g.Y-(int)listScroll;
+// fst advances before culling so rows after skipped ones keep their positions. The 3 px cut leaves
+// a gap between rows.
+foreach(var s in vis){var o=new Rectangle(g.X,fst,g.Width,rowH-ui.Px(3));fst+=rowH;
+if(o.Bottom<g.Y||o.Y>g.Bottom)continue;
+// Hover also requires the pointer inside the list, so clipped parts of rows don't react.
+bool over=UiToolkit.Hit(o,pointerPosition)&&UiToolkit.Hit(g,pointerPosition);ui.FillRounded(o,over?UiToolkit.Accent(70):UiToolkit.Surface(140),ui.Px(6));
+ui.DrawText(s.Item1,new Vector2(o.X+ui.Px(10),o.Y+ui.Px(8)),13,Color.White);
+if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Hit(g,clickPosition)&&UiToolkit.Hit(o,clickPosition))FocusAt(s.Item2,s.Item3);}
+ui.PopClip(sc);}
+void DrawMapDialog(Viewport v){int w=ui.Px(300),h=ui.Px(170);var p=new Rectangle((v.Width-w)/2,(v.Height-h)/2,w,h);boundsRect=p;ui.DrawPanel(p);
+ui.DrawTextCentered(Localize("지도"),new Rectangle(p.X,p.Y+ui.Px(18),w,ui.Px(28)),19,UiToolkit.TextColor);
+ui.DrawTextCentered(mapUnavailable?Localize("이 지역에서는 지도를 볼 수 없어요"):Localize("지도 정보 불러오는 중…"),new Rectangle(p.X,p.Y+ui.Px(58),w,ui.Px(24)),14,new Color(185,198,214));
+int bh=ui.Px(42);if(ui.Button(new Rectangle(p.X+ui.Px(20),p.Bottom-bh-ui.Px(16),w-ui.Px(40),bh),Localize("닫기"),15))currentMode=InputState.UpperA;}
+public bool IsQueued2()=>queuePosition>0;
+/// <summary>
+/// Reset every frame so layout below reads 0 when no banner shows.
+/// </summary>
+void DrawQueueBanner(Viewport v){queueBottom=0;if(queuePosition<=0)return;
+bool portrait=v.Height>v.Width;int left=Math.Max(ui.Px(12),(int)GetSafeTop(portrait)+ui.Px(4))-ui.Px(6);
+int top=(nameTagBottom>0?nameTagBottom:barsBottom>0?barsBottom:Math.Max(ui.Px(12),(int)GetSafeBottom(portrait)+ui.Px(4)))+ui.Px(8);
+string label=LocalizeFormat("입장 대기 {0}번째",queuePosition);int pad=ui.Px(10),ch=ui.Px(26);
+int textW=(int)ui.MeasureText(label,12.5f)+pad*2;
+int btnW=ui.Px(46);
+var r=new Rectangle(left,top,textW+btnW+ui.Px(6),ch);
+ui.FillRounded(r,new Color(28,52,96,190),ui.Px(9));
+ui.DrawTextCentered(label,new Rectangle(r.X,r.Y,textW,ch),12.5f,new Color(206,226,255));
+var btn=new Rectangle(r.Right-btnW-ui.Px(4),r.Y+ui.Px(3),btnW,ch-ui.Px(6));
+// Local queue state is cleared immediately, even when gameSession is null.
+if(ui.SmallButton(btn,Localize("취소"),11.5f)){gameSession?.CancelQueue();queuePosition=0;queueLabel="";}
+queueBottom=r.Bottom;}
+/// <summary>
+/// These range checks depend on the declaration order of InputState.
+/// </summary>
+static bool IsOverlayMode(InputState x)=>(x==InputState.LowerA||(x>=InputState.LowerB&&x<=InputState.LowerG));
+static bool CanInteract(InputState x)=>x!=InputState.LowerB&&(x<InputState.LowerF||x>InputState.LowerG);
+void SetMode(InputState x){if(!IsOverlayMode(x))return;activeSelector=x;modeTimer=0;}
+void AdvanceModeTimer(float s){if(modeTimer<.14f)modeTimer=Math.Min(.14f,modeTimer+MathF.Max(0,s));}
+float GetModeAlpha(InputState x)=>x!=activeSelector?1:Math.Clamp(modeTimer/.14f,0,1);
+void DrawMode(Viewport v,InputState x){if(!IsOverlayMode(x)){if(!forceBlur)this.DrawMenuButtons(v);return;}
+// The 1.3 factor makes the dim reach its full 150 at about 77% of the fade.
+if(CanInteract(x)){float t=this.GetModeAlpha(x);ui.DimScreen(v,(byte)Math.Clamp(150*Math.Min(1,t*1.3f),0,150));}
+this.RunMode(v,x);}
+void RunMode(Viewport v,InputState x){var w=this;
+if(x!=InputState.UpperE){bool h=false;this.CheckPanelAvailable(x,ref h);if(h){currentMode=InputState.UpperA;return;}}
+this.OpenPanel(v,x,()=>w.DrawModeContent(v,x));}
+void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:DrawToolPanel(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
+bool IsExcelOpen()=>isExcelOpen;
+void BeginSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.CollapseAll();}
+void EndSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.RestoreHidden();}
+void ToggleExcel(string n){
+if(IsMobilePlatform())return;if(isExcelOpen){isExcelOpen=false;base.Window.Title=Localize("조이톡");EndSession();}else{
+// A blank name falls back to the default, and a name without a dot gets ".xlsx" appended.
+excelFileName=string.IsNullOrWhiteSpace(n)?"분기실적_정리_v3.xlsx":n!.Contains('.')?n!.Trim():n!.Trim()+".xlsx";isExcelOpen=true;base.Window.Title=excelFileName+" - Excel";if(currentMode==InputState.UpperB)currentMode=InputState.UpperA;
+BeginSession();if(!isPaused&&!HasBlockingState())OpenInput();}}
+/// <summary>
+/// Escape fires only on the press edge, compared with the previous keyboardState. The method
+/// returns true only when it consumed the key.
+/// </summary>
+bool HandleKeyboard(KeyboardState s){if(!isExcelOpen)return false;if(s.IsKeyDown(Keys.Escape)&&!keyboardState.IsKeyDown(Keys.Escape)){ToggleExcel(null);return true;}if(!isPaused&&currentMode==InputState.UpperA&&!HasBlockingState())OpenInput();return false;}
+void HandleExcelClick(Vector2 p){if(isExcelOpen&&UiToolkit.Hit(closeButtonBounds,p))ToggleExcel(null);}
+}}

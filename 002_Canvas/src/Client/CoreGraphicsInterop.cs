@@ -1,0 +1,267 @@
+using System.Runtime.InteropServices;
+using Models;
+
+namespace Client;
+
+/// <summary>macOS CoreGraphics (CGContext/CGImage/CGPath) interop.</summary>
+internal static class CoreGraphicsInterop
+{
+    /// <summary>
+    /// 8192 is the 32-bit little-endian byte-order bit; OR it with an alpha value, e.g. 8192 | 2 =
+    /// 8194, to get BGRA bytes in memory with premultiplied alpha.
+    /// </summary>
+    public const uint PremultipliedFirstAlphaFlag = 2u;
+    public const uint NoneSkipLastAlphaFlag = 4u;
+    public const uint ByteOrder32LittleFlag = 8192u;
+
+    /// <summary>
+    /// Created on first read of DeviceRgbColorSpace and kept for the life of the process; nothing
+    /// here releases it.
+    /// </summary>
+    static nint _cachedColorSpace;
+
+    public static nint DeviceRgbColorSpace
+    {
+        get
+        {
+            // A zero handle means "not created yet", so no other value may stand for an empty
+            // cache.
+            if (_cachedColorSpace == nint.Zero)
+                _cachedColorSpace = CGColorSpaceCreateDeviceRGB();
+            return _cachedColorSpace;
+        }
+    }
+
+    // ===== Core Foundation =====
+
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    public static extern nint CFDataCreate(nint allocator, byte[] bytes, nint length);
+
+    /// <summary>
+    /// The provider holds its own reference to the CFData, so the caller still owns and must
+    /// release the CFData it created.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGDataProviderCreateWithCFData(nint data);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGDataProviderRelease(nint provider);
+
+    // ===== Color Space =====
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGColorSpaceCreateDeviceRGB();
+
+    // ===== CGImage =====
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGImageCreate(
+        nuint width, nuint height, nuint bitsPerComponent, nuint bitsPerPixel,
+        nuint bytesPerRow, nint colorSpace, uint bitmapInfo,
+        nint provider, nint decode, byte shouldInterpolate, int intent);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGImageRelease(nint image);
+
+    /// <summary>
+    /// Returns a new image, or null when the rect misses the source, and the caller must release it
+    /// with CGImageRelease.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGImageCreateWithImageInRect(nint image, CGRect rect);
+
+    // ===== CGContext (bitmap) =====
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGBitmapContextCreate(
+        nint data, nuint width, nuint height, nuint bitsPerComponent, nuint bytesPerRow,
+        nint space, uint bitmapInfo);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextRelease(nint ctx);
+
+    /// <summary>
+    /// Every save must be matched by a restore on the same context, or clip, transform and colours
+    /// leak into later drawing.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSaveGState(nint ctx);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextRestoreGState(nint ctx);
+
+    /// <summary>
+    /// CTM calls concatenate, so translate-then-scale and scale-then-translate give different
+    /// results.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextTranslateCTM(nint ctx, double tx, double ty);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextScaleCTM(nint ctx, double sx, double sy);
+
+    /// <summary>
+    /// Angle is in radians.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextRotateCTM(nint ctx, double angle);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextClipToRect(nint ctx, CGRect rect);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetRGBFillColor(nint ctx, double r, double g, double b, double a);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetRGBStrokeColor(nint ctx, double r, double g, double b, double a);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextFillRect(nint ctx, CGRect rect);
+
+    /// <summary>
+    /// Sets pixels to fully transparent instead of painting over them.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextClearRect(nint ctx, CGRect rect);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextStrokeRectWithWidth(nint ctx, CGRect rect, double width);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetLineWidth(nint ctx, double width);
+
+    /// <summary>
+    /// 0 butt, 1 round, 2 square.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetLineCap(nint ctx, int cap);
+
+    /// <summary>
+    /// 0 miter, 1 round, 2 bevel.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetLineJoin(nint ctx, int join);
+
+    /// <summary>
+    /// count must not exceed lengths.Length; a count of 0 turns dashing off.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetLineDash(nint ctx, double phase, double[] lengths, nuint count);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextFillEllipseInRect(nint ctx, CGRect rect);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextStrokeEllipseInRect(nint ctx, CGRect rect);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextBeginPath(nint ctx);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextMoveToPoint(nint ctx, double x, double y);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextAddLineToPoint(nint ctx, double x, double y);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextClosePath(nint ctx);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextAddPath(nint ctx, nint path);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextFillPath(nint ctx);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextStrokePath(nint ctx);
+
+    /// <summary>
+    /// Consumes the current path and can only shrink the clip; the only way to widen it again is
+    /// CGContextRestoreGState.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextClip(nint ctx);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextDrawImage(nint ctx, CGRect rect, nint image);
+
+    /// <summary>
+    /// byte flags across these imports use 1 for true and 0 for false.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetShouldAntialias(nint ctx, byte s);
+
+    /// <summary>
+    /// CGInterpolationQuality values: 0 default, 1 none, 2 low, 4 medium, 3 high.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetInterpolationQuality(nint ctx, int q);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextSetAlpha(nint ctx, double alpha);
+
+    // ===== Gradient =====
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGGradientCreateWithColorComponents(
+        nint space, double[] components, double[] locations, nuint count);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGGradientRelease(nint gradient);
+
+    /// <summary>
+    /// The gradient needs four components (RGB plus alpha) per location; options bit 1 extends
+    /// before start and bit 2 extends past end.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGContextDrawLinearGradient(
+        nint ctx, nint gradient, CGPoint start, CGPoint end, uint options);
+
+    // ===== CGPath =====
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern nint CGPathCreateMutable();
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathRelease(nint path);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathMoveToPoint(nint path, nint xform, double x, double y);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathAddLineToPoint(nint path, nint xform, double x, double y);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathAddCurveToPoint(nint path, nint xform, double x1, double y1, double x2, double y2, double x3, double y3);
+
+    /// <summary>
+    /// Unlike the other path calls, the transform goes by ref and cannot be null, so callers
+    /// wanting no transform must pass an identity matrix.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathAddArc(nint path, ref CGAffineTransform xform, double x, double y, double r, double a1, double a2, byte cw);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathCloseSubpath(nint path);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathAddRect(nint path, nint xform, CGRect rect);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern void CGPathAddEllipseInRect(nint path, nint xform, CGRect rect);
+
+    /// <summary>
+    /// An empty path yields the null rect, not a zero-sized rect at the origin.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern CGRect CGPathGetBoundingBox(nint path);
+
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern byte CGPathIsEmpty(nint path);
+
+    /// <summary>
+    /// A nonzero eof uses the even-odd rule; zero uses nonzero winding.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
+    public static extern byte CGPathContainsPoint(nint path, nint xform, CGPoint point, byte eof);
+}

@@ -1,0 +1,10 @@
+namespace Models
+{
+    /// <summary>
+    /// Record equality compares the Bgra array by reference, not pixel contents.
+    /// </summary>
+    internal sealed record IconPixels(
+        int W,
+        int H,
+        byte[] Bgra);
+}

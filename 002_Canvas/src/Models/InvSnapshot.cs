@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Models
+{
+    /// <summary>
+    /// ExpandCost is zero unless given; Items and NewIcons compare by reference.
+    /// </summary>
+    internal sealed record InvSnapshot(
+        int Capacity,
+        List<InvItem> Items,
+        Dictionary<string, IconPixels> NewIcons,
+        long ExpandCost = 0L);
+}

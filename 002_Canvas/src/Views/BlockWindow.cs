@@ -1,0 +1,202 @@
+using App;
+using Canvas;
+using Controls;
+using App.Scrolling;
+using global::System;
+using global::System.Collections.Generic;
+using global::System.Drawing;
+using global::System.Runtime.Versioning;
+using App.Panels;
+
+#nullable enable
+
+namespace Views
+{
+
+    [global::System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    internal sealed class BlockWindow : global::App.Panels.FormBase
+    {
+        readonly global::System.Collections.Generic.Dictionary<string, global::App.Panels.CheckBox> checkBoxesByKey;
+
+        readonly global::System.Collections.Generic.List<global::App.Panels.CheckBox> checkBoxes;
+
+        readonly global::App.Scrolling.Label hideWordsLabel;
+
+        readonly global::App.Panels.ImageButton hideWordsButton;
+
+        readonly global::App.Panels.ImageButton closeButton;
+
+        bool isRefreshing;
+
+        const int WindowWidth = 300;
+        const int RowHeight = 30;
+        static readonly global::System.Drawing.Color BackgroundColor =
+            global::System.Drawing.Color.FromArgb(37, 37, 37);
+
+        /// <summary>
+        /// Builds a flat, unselectable button that calls onClick when clicked. At scale 1 it is 276
+        /// wide, so placed at x 12 in the 300-wide client it leaves 12 on the right.
+        /// </summary>
+        global::App.Panels.ImageButton CreateButton(string text, global::System.Drawing.Color accent, System.Action onClick)
+        {
+            // The click handler reads onClick from this holder. A holder without a callback would
+            // throw when clicked.
+            var holder = new CallbackHolder();
+            holder.callback = onClick;
+            var button = new global::App.Panels.ImageButton();
+
+            button.Text = text;
+            button.SetMargin(this.ScaledSize(276, 32));
+            button.SetFlatStyle(global::Launcher.Phase.Init);
+            button.SetPadding(global::System.Drawing.Color.White);
+            button.SetMargin(accent);
+            button.SetUseVisualStyleBackColor(false);
+            button.SetMargin(global::Launcher.Cursors.PointingHand());
+            button.SetCanSelect(false);
+            button.Font = new global::App.FontSpec(
+                    "맑은 고딕",
+                    9f,
+                    global::App.GraphicsUnit.Point,
+                    global::App.FontStyle.Regular,
+                    129
+                );
+            button.FlatAppearance().SetBorderSize(0);
+            button.SetMargin(new global::System.EventHandler(holder.RaiseCallback));
+
+            return button;
+        }
+
+        /// <summary>
+        /// Must run after checkBoxes is filled. At scale 1, y starts at 36 and each checkbox adds
+        /// 30. A 10 gap comes before the hide-words button, then 40 before the close button and 44
+        /// below it. With three checkboxes: 126, the hide-words button at 136, the close button at
+        /// 176 and a client height of 220.
+        /// </summary>
+        void LayoutControls()
+        {
+            int y = this.Scaled(36);
+            foreach (var checkBox in this.checkBoxes)
+            {
+                checkBox.SetPadding(
+                    new global::System.Drawing.Point(
+                        this.Scaled(16),
+                        y));
+                // This step equals RowHeight, so change both together.
+                y += this.Scaled(30);
+            }
+            y += this.Scaled(10);
+            this.hideWordsButton.SetPadding(new global::System.Drawing.Point(
+                            this.Scaled(12),
+                            y));
+            y += this.Scaled(40);
+            this.closeButton.SetPadding(new global::System.Drawing.Point(
+                            this.Scaled(12),
+                            y));
+            y += this.Scaled(44);
+            // The height is the running y, so any new control must be placed and y advanced before
+            // this call.
+            this.SetClientSize(
+                        this.Scaled(300),
+                        y);
+        }
+
+        sealed class ActionHandlers
+        {
+            public static System.Action<global::Canvas.MainGame>? cachedConfirm;
+
+            public static System.Action? cachedClose;
+
+            public static System.Action<global::Canvas.MainGame>? cachedDiscard;
+
+            public static System.Action? cachedCancel;
+
+            public static readonly ActionHandlers instance = new ActionHandlers();
+
+            public ActionHandlers() {}
+
+            /// <summary>
+            /// Delegates are created once and reused. The game call runs later from the UI queue,
+            /// not here.
+            /// </summary>
+            internal void ScheduleConfirm()
+            {
+                global::Controls.ClassicWindowHost.EnqueueUiAction(cachedConfirm ?? (cachedConfirm = new System.Action<global::Canvas.MainGame>(instance.ApplyConfirm)));
+            }
+
+            internal void ApplyConfirm(global::Canvas.MainGame game)
+            {
+                game.ConfirmBlockOptions();
+            }
+
+            internal void ScheduleDiscard()
+            {
+                global::Controls.ClassicWindowHost.EnqueueUiAction(cachedDiscard ?? (cachedDiscard = new System.Action<global::Canvas.MainGame>(instance.ApplyDiscard)));
+            }
+
+            internal void ApplyDiscard(global::Canvas.MainGame game)
+            {
+                game.DiscardBlockOptions();
+            }
+        }
+
+        sealed class CallbackHolder
+        {
+            public System.Action callback;
+
+            public CallbackHolder() {}
+
+            public void RaiseCallback(
+            object s,
+            global::System.EventArgs e)
+            {
+                this.callback.Invoke();
+            }
+        }
+
+        sealed class ItemClickState
+        {
+            public global::App.Panels.CheckBox item;
+
+            public string key;
+
+            public BlockWindow owner;
+
+            public ItemClickState() {}
+
+            public void HandleClick(
+            object s,
+            global::System.EventArgs e)
+            {
+                // Changes made while the window is refreshing are not sent back to the game.
+                if (!this.owner.isRefreshing)
+                {
+                    var closure = new ItemClickClosure();
+                    closure.context = this;
+                    // The checked state is read now, at click time, so the queued call sends this
+                    // value even if the box changes before the queue runs.
+                    closure.isSelected = this.item.Checked();
+                    global::Controls.ClassicWindowHost.EnqueueUiAction(
+                                        new System.Action<
+                                            global::Canvas.MainGame>(closure.ApplyState));
+                }
+            }
+        }
+
+        sealed class ItemClickClosure
+        {
+            public bool isSelected;
+
+            public ItemClickState context;
+
+            public ItemClickClosure() {}
+
+            public void ApplyState(
+            global::Canvas.MainGame game)
+            {
+                game.SetBlockOption(
+                                    this.context.key,
+                                    this.isSelected);
+            }
+        }
+    }
+}

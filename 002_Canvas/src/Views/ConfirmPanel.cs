@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.Versioning;
+using App;
+using App.Panels;
+using App.Scrolling;
+using Launcher;
+
+namespace Views;
+
+/// <summary>
+/// Payment confirmation panel, fixed at 320 scaled width.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal sealed class ConfirmPanel : ModalPopup
+{
+    private const int WIDTH = 320;
+    private readonly Label _desc;
+    private readonly Label _bmt;
+    private readonly BorderedPanel _youthList;
+    private readonly ImageButton _toFlash;
+    private readonly ImageButton _toMobile;
+    private readonly List<(Label Icon, Label Text, ImageButton Link)> _youthRows;
+    private string _pendingKey;
+
+    private ImageButton CreateButton(string text, int width, Color back, Action action)
+    {
+        ImageButton b = new()
+        {
+            Text = text
+        };
+        b.SetMargin(this.ScaleSize(width, 26)); b.SetPhase(Phase.Init); b.SetPadding(Color.White); b.SetMargin(back); b.SetEnableFocus(false); b.SetMargin(Cursors.PointingHand()); b.SetCanSelect(false);
+        b.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, (byte)129);
+        b.Accent().SetValue(0);
+        void OnClick(object sender, EventArgs e) => action();
+        b.SetMargin(new System.EventHandler(OnClick));
+        return b;
+    }
+
+    /// <summary>
+    /// Stacks top-down: list, then text, then the two buttons side by side; each position depends
+    /// on the bottom of the one above, so the order matters.
+    /// </summary>
+    private void UpdateLayout()
+    {
+        // One 46-pixel row per entry, and one row's height even when empty.
+        _youthList.SetMargin(new Size(this.Scale(296), this.Scale(46) * Math.Max(1, this._youthRows.Count)));
+        _bmt.SetPadding(new Point(this.Scale(12), this._youthList.GetBottom() + this.Scale(6))); _bmt.SetMargin(this.ScaleSize(296, 36));
+        int buttonY = this._bmt.GetBottom() + this.Scale(8);
+        _toFlash.SetPadding(new Point(this.Scale(12), buttonY));
+        _toMobile.SetPadding(new Point(this.Scale(178), buttonY));
+        // Height ends 12 pixels below the 26-pixel buttons.
+        this.SetSize(this.Scale(320), buttonY + this.Scale(26) + this.Scale(12));
+    }
+
+    private void CloseDialog()
+    {
+        this.Hide();
+    }
+}

@@ -1,0 +1,344 @@
+#nullable enable
+
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using App;
+using App.Panels;
+using App.Scrolling;
+using Apartments.Models;
+using Canvas;
+using Controls;
+using Launcher;
+using FontStyle = App.FontStyle;
+using GraphicsUnit = App.GraphicsUnit;
+using Pen = App.Pen;
+using SolidBrush = Controls.SolidBrush;
+
+namespace Views
+{
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    sealed partial class LabPanel: DialogPanel
+    {
+        readonly PictureBox creatureImage;
+        readonly Label headerLabel;
+        readonly Label subLabel;
+        readonly Label detailLabel;
+        readonly Label extraLabel;
+        readonly Label captionLabel;
+        readonly Label mineInfoLabel;
+        readonly Label inventoryTitleLabel;
+        readonly Label bagTitleLabel;
+        readonly BorderedPanel statsPanel;
+        readonly BorderedPanel minePanel;
+        readonly BorderedPanel hpBarPanel;
+        readonly ItemGridControl inventoryGrid;
+        readonly ItemGridControl bagGrid;
+        readonly ImageButton careButton;
+        readonly ImageButton trainButton;
+        readonly ImageButton refreshButton;
+        readonly ImageButton closeButton;
+        readonly ImageButton useButton;
+        readonly ImageButton equipButton;
+        readonly ImageButton storeButton;
+        PixelBitmap? creatureBitmap;
+        int inventorySlots;
+        int bagSlots;
+        long equippedItemId;
+        long[] wornItemIds;
+        CreatureSnapshot? creature;
+        InventoryItem? dragItem;
+        ItemGridControl? dragSource;
+        const int PanelWidth = 360;
+        const int DefaultHeight = 500;
+
+        /// <summary>
+        /// Id 0 never counts as worn, so an empty slot whose id is 0 cannot match an unset
+        /// equippedItemId of 0. Any id found in wornItemIds also counts.
+        /// </summary>
+        bool IsWorn(long id) {
+            return id != 0 && (id == equippedItemId || !(Array.IndexOf(wornItemIds, id) < 0));
+        }
+
+        [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+        class LockedPanel: BorderedPanel
+        {
+            public LockedPanel() {
+                SetIsPainting(true);
+            }
+        }
+
+        void StyleLabel(Label label, float size, Color color, bool bold, int x, int y, int width, int height) {
+            label.SetAutoSize(false);
+            label.SetPadding(color);
+            label.SetPadding(ScaledPoint(x, y));
+            label.SetMargin(ScaledSize(width, height));
+            label.SetCanSelect(true);
+            label.Font = new FontSpec("맑은 고딕", size, bold ? GraphicsUnit.Bold : GraphicsUnit.Regular, FontStyle.Point, (byte)129);
+        }
+
+        ImageButton CreateButton(string text, Color backColor, int width, Action onClick) {
+            ImageButton button = new();
+            button.Text = text;
+            button.SetMargin(ScaledSize(width, 24));
+            button.SetFlatStyle(Phase.Init);
+            button.SetPadding(Color.White);
+            button.SetMargin(backColor);
+            button.SetUseVisualStyleBackColor(false);
+            button.SetMargin(Cursors.PointingHand());
+            button.SetCanSelect(false);
+            button.Font = new FontSpec("맑은 고딕", 8.5f, GraphicsUnit.Regular, FontStyle.Point, (byte)129);
+            button.GetFlatAppearance().SetBorderSize(0);
+            button.SetMargin(OnClick);
+
+            void OnClick(object? sender, EventArgs e) {
+                onClick();
+            }
+
+            return button;
+        }
+
+        /// <summary>
+        /// Visibility is set first because the vertical layout below reads careButton's visibility
+        /// and minePanel's bottom. For a pet that isn't the owner's, the bag rows are skipped and
+        /// the caption moves up.
+        /// </summary>
+        void LayoutControls() {
+            // With no snapshot loaded, the panel lays out as if the pet were the owner's and
+            // alive.
+            var mine = creature?.Mine ?? true;
+            var dead = creature?.Dead ?? false;
+            minePanel.SetVisible(mine);
+            inventoryTitleLabel.SetVisible(mine);
+            inventoryGrid.SetVisible(mine);
+            mineInfoLabel.SetVisible(mine);
+            var canAct = mine && !dead;
+            trainButton.SetVisible(canAct);
+            careButton.SetVisible(canAct);
+            storeButton.SetVisible(mine);
+            equipButton.SetVisible(mine);
+            useButton.SetVisible(mine);
+            bagGrid.SetVisible(mine);
+            bagTitleLabel.SetVisible(mine);
+            inventoryGrid.SetPadding(inventorySlots);
+            bagGrid.SetPadding(bagSlots);
+            // The buttons row is hidden for a dead pet, so the stack then starts under the HP bar.
+            var top = careButton.IsEffectivelyVisible() ? careButton.GetBottom() : hpBarPanel.GetBottom();
+            top = Math.Max(top, mine ? minePanel.GetBottom() : 0) + Scaled(6);
+            if (mine)
+            {
+                bagTitleLabel.SetPadding(new Point(Scaled(12), top));
+                bagGrid.SetPadding(new Point(Scaled(8), bagTitleLabel.GetBottom()));
+                top = bagGrid.GetBottom() + Scaled(4);
+            }
+            captionLabel.SetPadding(new Point(Scaled(8), top));
+            top = captionLabel.GetBottom() + Scaled(4);
+            refreshButton.SetPadding(new Point(Scaled(8), top));
+            useButton.SetPadding(new Point(refreshButton.GetRight() + Scaled(4), top));
+            equipButton.SetPadding(new Point(useButton.GetRight() + Scaled(4), top));
+            storeButton.SetPadding(new Point(equipButton.GetRight() + Scaled(4), top));
+            // The close button is right-aligned to 352 units, 8 short of the 360 panel width.
+            closeButton.SetPadding(new Point(Scaled(352) - closeButton.GetWidth(), top));
+            SetClientSize(Scaled(PanelWidth), refreshButton.GetBottom() + Scaled(8));
+        }
+
+        /// <summary>
+        /// The old bitmap is disposed only after the picture box holds the new one, so the control
+        /// never keeps a disposed image.
+        /// </summary>
+        public void SetImage(ImageSource image) {
+            var previous = creatureBitmap;
+            creatureBitmap = image == null ? null : ToBitmap(image);
+            creatureImage.SetMargin(creatureBitmap);
+            previous?.Dispose();
+        }
+
+        /// <summary>
+        /// Copies row by row because the bitmap stride can exceed Width*4. The source is read as
+        /// tightly packed 4-byte pixels, so image.Pixels must hold at least Width*Height*4 bytes.
+        /// </summary>
+        static PixelBitmap ToBitmap(ImageSource image) {
+            PixelBitmap bitmap = new(image.Width, image.Height, Palette.Secondary);
+            BitmapLockData data = bitmap.LockPixels(new Rectangle(0, 0, image.Width, image.Height), Quality.Medium, Palette.Secondary);
+            try
+            {
+                for (int row = 0; row < image.Height; row++)
+                    Marshal.Copy(image.Pixels, row * image.Width * 4, data.Scan0 + row * data.Stride, image.Width * 4);
+            }
+            finally
+            {
+                // Unlocks even if a copy throws, so the bitmap is not left locked.
+                bitmap.Unlock(data);
+            }
+            return bitmap;
+        }
+
+        public void SetCaption(string caption) {
+            captionLabel.Text = caption;
+        }
+
+        void OnHpBarPaint(object? sender, PaintArgs e) {
+            Graphics2 graphics = e.Graphics;
+            var snapshot = creature;
+            using (FontSpec font = new("맑은 고딕", 9f, GraphicsUnit.Regular, FontStyle.Point, (byte)0))
+            using (SolidBrush textBrush = new(Color.FromArgb(220, 220, 220)))
+            {
+                graphics.DrawString("HP", font, textBrush, 0f, (hpBarPanel.GetHeight() - font.LineHeightPixels) / 2f, null);
+                var bar = new Rectangle(Scaled(34), Scaled(2), hpBarPanel.GetWidth() - Scaled(36), hpBarPanel.GetHeight() - Scaled(4));
+                using (SolidBrush backBrush = new(Color.FromArgb(40, 40, 40)))
+                    graphics.FillRectangle(backBrush, bar);
+                // max is at least 1 to avoid dividing by zero. With no snapshot the bar draws
+                // empty.
+                int max = snapshot == null ? 1 : Math.Max(1, snapshot.HpMax);
+                int hp = snapshot == null ? 0 : Math.Clamp(snapshot.Hp, 0, max);
+                // hp is clamped to 0..max, so the fill never exceeds the bar. For example, a 200
+                // px bar with 30 of 120 HP fills 50 px.
+                int filled = (int)(bar.Width * (hp / (float)max));
+                if (filled > 0)
+                    using (SolidBrush fillBrush = new(Color.FromArgb(200, 80, 80)))
+                        graphics.FillRectangle(fillBrush, new Rectangle(bar.X, bar.Y, filled, bar.Height));
+                using (Pen border = new(Color.FromArgb(100, 100, 100), 1f))
+                    graphics.DrawRectangle(border, bar);
+            }
+        }
+
+        /// <summary>
+        /// Drag state is cleared before any check, so a drop outside both grids cancels the drag
+        /// and leaves no stale source.
+        /// </summary>
+        void CompleteDrag() {
+            var item = dragItem;
+            var source = dragSource;
+            dragItem = null;
+            dragSource = null;
+            if (item == null || source == null)
+                return;
+
+            Point cursor = CursorInfo.Position;
+            if (source == bagGrid)
+            {
+                int slot = SlotAt(inventoryGrid, cursor);
+                if (slot < 0)
+                    return;
+                // An empty target slot is passed as the destination. An occupied one passes -1
+                // rather than the slot.
+                TakeFromBag(item, inventoryGrid.SetTop(slot) == null ? slot : -1);
+                return;
+            }
+
+            int target = SlotAt(bagGrid, cursor);
+            if (target < 0)
+                return;
+            var toSlot = bagGrid.SetTop(target) == null ? target : -1;
+            // The index is captured now, because the queued action runs later on the session and
+            // must not read panel state.
+            var index = item.Index;
+            ClassicWindowHost.EnqueueUiAction(Run);
+
+            void Run(GameSession session)
+            {
+                session.MoveToBag(index, toSlot);
+            }
+        }
+
+        /// <summary>
+        /// Returns -1 when the point is outside the grid or falls in the gaps between cells.
+        /// </summary>
+        static int SlotAt(ItemGridControl grid, Point screenPoint) {
+            Point local = grid.PointToClient(screenPoint);
+            if (!grid.GetClientRectangle().Contains(local))
+                return -1;
+            for (int i = 0; i < grid.Name; i++)
+            {
+                // Cells are 36 units wide on a 42-unit pitch with a 3-unit inset. For example,
+                // with 5 per row, slot 7 starts at (87, 45) before scaling.
+                Rectangle cell = new(Scale(3 + i % grid.Controls * 42), Scale(3 + i / grid.Controls * 42), Scale(36), Scale(36));
+                if (cell.Contains(local))
+                    return i;
+            }
+            return -1;
+
+            int Scale(int value) {
+                return (int)Math.Round(value * grid.DefaultFont);
+            }
+        }
+
+        void OnInventoryItemClicked(InventoryItem item) {
+            RefreshSelection();
+        }
+
+        /// <summary>
+        /// Only records the drag. The move is decided in CompleteDrag from where the cursor is
+        /// released.
+        /// </summary>
+        void OnInventoryDragStart(InventoryItem item, Point location, bool isRight) {
+            dragItem = item;
+            dragSource = inventoryGrid;
+        }
+
+        void OnBagItemClicked(InventoryItem item) {
+            RefreshSelection();
+        }
+
+        /// <summary>
+        /// -1 lets the session choose where the item lands.
+        /// </summary>
+        void OnBagItemDoubleClicked(InventoryItem item) {
+            TakeFromBag(item, -1);
+        }
+
+        void OnBagDragStart(InventoryItem item, Point location, bool isRight) {
+            dragItem = item;
+            dragSource = bagGrid;
+        }
+
+        void UseSelected() {
+            InventoryItem? item = inventoryGrid.SelectedItem;
+            if (item != null)
+            {
+                var index = item.Index;
+                ClassicWindowHost.EnqueueUiAction(Run);
+
+                void Run(GameSession session)
+                {
+                    session.UseItem(index);
+                }
+            }
+        }
+
+        void ToggleEquipSelected() {
+            InventoryItem? item = inventoryGrid.SelectedItem;
+            if (item != null)
+            {
+                // The worn state is read when the click happens, so the queued action toggles
+                // against what the owner saw then.
+                bool worn = IsWorn(item.Id);
+                var index = item.Index;
+                ClassicWindowHost.EnqueueUiAction(Run);
+
+                void Run(GameSession session)
+                {
+                    if (worn)
+                        session.UnequipItem(index);
+                    else
+                        session.EquipItem(index);
+                }
+            }
+        }
+
+        void StoreSelected() {
+            InventoryItem? item = inventoryGrid.SelectedItem;
+            if (item != null)
+            {
+                var index = item.Index;
+                ClassicWindowHost.EnqueueUiAction(Run);
+
+                void Run(GameSession session)
+                {
+                    // -1 stores the item without naming a bag slot.
+                    session.MoveToBag(index, -1);
+                }
+            }
+        }
+    }
+}

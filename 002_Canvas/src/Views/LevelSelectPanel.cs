@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using Apartments.Models;
+using App;
+using App.Panels;
+using App.Scrolling;
+using Canvas;
+using Controls;
+using Launcher;
+using FontStyle = App.FontStyle;
+using GraphicsUnit = App.GraphicsUnit;
+
+namespace Views;
+
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+internal sealed partial class LevelSelectPanel: App.Panels.w
+{
+    private const int SpecialLevelId = 9;
+
+    private static readonly string[] LevelNames = new string[] { "", "초보", "평범", "최고", "마스터" };
+
+    private readonly System.Collections.Generic.Dictionary<string, PixelBitmap> iconCache;
+
+    private System.Collections.Generic.List<Apartments.Models.w> levels;
+
+    private System.Collections.Generic.List<int> levelOrder;
+
+    private int defaultLevel;
+
+    private int selectedLevel;
+
+    private bool snapshotFlagA;
+
+    private bool snapshotFlagB;
+
+    private readonly PictureBox iconPicture;
+
+    private readonly App.Scrolling.v headerLabel;
+
+    private readonly App.Scrolling.v detailLabel;
+
+    private readonly App.Scrolling.v levelLabel;
+
+    private readonly App.Scrolling.v statusLabel;
+
+    private readonly App.Scrolling.v footerLabel;
+
+    private readonly BorderedPanel upperPanel;
+
+    private readonly BorderedPanel lowerPanel;
+
+    private readonly LevelStrip levelStrip;
+
+    private readonly ImageButton leftButton;
+
+    private readonly ImageButton middleButton;
+
+    private readonly ImageButton rightButton;
+
+    protected override bool AllowsSelection() {
+        return true;
+    }
+
+    private int Scale(int value) {
+        return base.SetMargin(value);
+    }
+
+    private ImageButton CreateButton(string text, int x, int y, int width,
+                  Action onClick) {
+        ImageButton button;
+        button = new ImageButton();
+        button.Text = text;
+        button.SetPadding(new Point(x, y));
+        button.SetMargin(new Size(width, Scale(26)));
+        button.A(Phase.Init);
+        button.SetPadding(Color.White);
+        button.SetMargin(Color.FromArgb(70, 70, 70));
+        button.B(false);
+        button.SetMargin(Cursors.PointingHand());
+        button.SetCanSelect(false);
+        button.Font = new FontSpec("맑은 고딕",
+                          9f, GraphicsUnit.a, FontStyle.b, 129);
+        button.J().A(0);
+        button.SetMargin(delegate(object sender, EventArgs e)
+        {
+            onClick();
+        });
+        return button;
+    }
+
+    public void LoadSnapshot(Apartments.Models.X snapshot) {
+        foreach (KeyValuePair<string, ImageSource> entry in snapshot.a)
+        {
+            // Icons already cached are kept; a key mapped to null stays null and is never rebuilt
+            // on later snapshots.
+            if (!iconCache.ContainsKey(entry.Key))
+            {
+                iconCache[entry.Key] =
+                    entry.Value == null ? null : CreateBitmap(entry.Value);
+            }
+        }
+
+        levels = snapshot.C();
+        defaultLevel = snapshot.a();
+        snapshotFlagA = snapshot.B();
+        snapshotFlagB = snapshot.b();
+        // While a drag is in progress the strip shows its own copy of the order, so a refreshed
+        // order from the snapshot is held back until the drag ends.
+        if (!levelStrip.IsDragging())
+        {
+            levelOrder = snapshot.D();
+        }
+
+        // Keeps the current pick only while it still exists in the new snapshot: 9 needs some
+        // level numbered 4 to 6, any other value needs a matching entry. Otherwise it falls back
+        // to 0, so CurrentLevel uses the default level.
+        if (selectedLevel == 0 || (selectedLevel == 9 ? !HasSpecialLevels() : !levels.Exists(IsSelectedLevel)))
+        {
+            selectedLevel = 0;
+        }
+
+        L();
+    }
+
+    private static PixelBitmap CreateBitmap(ImageSource source) {
+        PixelBitmap bitmap;
+        bitmap = new PixelBitmap(source.a(), source.B(), Palette.Primary);
+        BitmapLockData data;
+        data = bitmap.LockPixels(new Rectangle(0, 0, source.a(), source.B()),
+                 Quality.Medium, Palette.Primary);
+        try
+        {
+            int stride;
+            // Four bytes per pixel, so a 34-pixel-wide source gives a 136-byte row. Rows are
+            // copied one at a time because the locked bitmap's stride can be wider than the source
+            // row.
+            stride = source.a() * 0x4;
+            for (int row = 0; row < source.B(); row++)
+            {
+                Marshal.Copy(source.b(), row * stride, data.A() + row * data.a(),
+                                 stride);
+            }
+        }
+        finally
+        {
+            // The unlock sits in finally so the bitmap is released even if a copy throws.
+            bitmap.Unlock(data);
+        }
+
+        return bitmap;
+    }
+
+    /// <summary>
+    /// Levels numbered 4 to 6 are shown together under the single id 9, which has no entry of its
+    /// own in levels.
+    /// </summary>
+    private bool HasSpecialLevels() {
+        return levels.Exists(delegate(Apartments.Models.w level)
+                                  {
+                                      int num = level.a();
+                                      bool result;
+                                      if (num >= 4 && num <= 6)
+                                      {
+                                          result = true;
+                                      }
+                                      else
+                                      {
+                                          result = false;
+                                      }
+
+                                      return result;
+                                  });
+    }
+
+    /// <summary>
+    /// Returns null for the grouped id 9. Otherwise it looks up the selection, or the default when
+    /// nothing is selected, and falls back to the first level, or null when the list is empty.
+    /// </summary>
+    private Apartments.Models.w CurrentLevel {
+        get {
+            if (selectedLevel == 9)
+            {
+                return null;
+            }
+
+            int num;
+            num = (selectedLevel != 0 ? selectedLevel : defaultLevel);
+            foreach (Apartments.Models.w level in levels)
+            {
+                if (level.a() == num)
+                {
+                    return level;
+                }
+            }
+
+            return levels.Count <= 0 ? null : levels[0];
+        }
+    }
+
+    private void SelectLevel(int level) {
+        selectedLevel = level;
+        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        {
+            listener.c(level);
+        });
+        L();
+    }
+
+    private void ConfirmLevel() {
+        int level;
+        // Level 9 is passed through as is. A 0 here means there is nothing to confirm, so the
+        // listeners are not called.
+        level = (selectedLevel != 9 ? (CurrentLevel?.a() ?? 0) : 9);
+        if (level == 0)
+        {
+            return;
+        }
+
+        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        {
+            listener.D(level);
+        });
+        bool flag;
+        int num;
+        num = level;
+        // Only confirming levels 1 to 3 closes the panel; 9 and any other value leave it open.
+        if (num >= 1 && num <= 3)
+        {
+            flag = true;
+        }
+        else
+        {
+            flag = false;
+        }
+
+        if (flag)
+        {
+            Hide();
+        }
+    }
+
+    private void SetLevelOrder(System.Collections.Generic.List<int> order) {
+        levelOrder = order;
+        // The listeners get their own copy, so they never share the list this panel keeps as
+        // levelOrder.
+        System.Collections.Generic.List<int> copy = new System.Collections.Generic.List<int>(order);
+        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        {
+            listener.A(copy);
+        });
+    }
+
+    private void HidePanel() {
+        Hide();
+    }
+
+    private bool IsSelectedLevel(Apartments.Models.w level) {
+        return level.a() == selectedLevel;
+    }
+
+    private sealed class LevelStrip: Control2 {
+        private readonly LevelSelectPanel owner;
+
+        private int scrollOffset;
+
+        private int pressedLevel;
+
+        private Point pressPoint;
+
+        private int draggedLevel;
+
+        private int dragX;
+
+        private System.Collections.Generic.List<int> dragOrder;
+
+        public bool IsDragging() {
+            return draggedLevel != 0;
+        }
+
+        public LevelStrip(LevelSelectPanel panel) {
+            owner = panel;
+            SetStyle(ControlStyles.a | ControlStyles.b | ControlStyles.f | ControlStyles.h, true);
+            SetMargin(Color.FromArgb(0x25, 0x25, 0x25));
+        }
+
+        /// <summary>
+        /// During a drag the live drag list is returned, so painting and hit tests follow the
+        /// reordering. Otherwise it builds the order fresh: saved entries first, skipping
+        /// duplicates and levels that are no longer present. Unlisted levels are appended, then 9
+        /// if any grouped level exists.
+        /// </summary>
+        private System.Collections.Generic.List<int> GetOrder() {
+            if (dragOrder != null)
+            {
+                return dragOrder;
+            }
+
+            System.Collections.Generic.List<int> order;
+            order = new System.Collections.Generic.List<int>();
+            foreach (int level in owner.levelOrder)
+            {
+                if (order.Contains(level))
+                {
+                    continue;
+                }
+
+                if (level == 9
+                        ? owner.HasSpecialLevels()
+                        : owner.levels.Exists(item => item.a() == level))
+                {
+                    order.Add(level);
+                }
+            }
+
+            foreach (Apartments.Models.w item in owner.levels)
+            {
+                if (!order.Contains(item.a()))
+                {
+                    order.Add(item.a());
+                }
+            }
+
+            if (owner.HasSpecialLevels() && !order.Contains(9))
+            {
+                order.Add(9);
+            }
+
+            return order;
+        }
+
+        /// <summary>
+        /// Content width is count spacings minus the trailing gap. With a spacing of 40 and a size
+        /// of 34, five items take 200 - 6 = 194 pixels, less the strip width, and never go below 0.
+        /// </summary>
+        private int GetMaxScroll(int count) {
+            return Math.Max(0, count * this.ItemSpacing() -
+                                   (this.ItemSpacing() - this.ItemSize()) -
+                                   GetWidth());
+        }
+
+        private int ItemSpacing() {
+            return owner.Scale(40);
+        }
+
+        private int ItemSize() {
+            return owner.Scale(34);
+        }
+
+        protected override void OnPreviewKeyDown(MouseArgs e) {
+            base.OnPreviewKeyDown(e);
+            // Each wheel notch moves by one item spacing, clamped between 0 and the maximum
+            // scroll.
+            scrollOffset =
+                Math.Clamp(
+                    scrollOffset - Math.Sign(e.C()) * this.ItemSpacing(), 0,
+                    GetMaxScroll(GetOrder().Count));
+            Invalidate();
+        }
+
+        /// <summary>
+        /// Slots are laid out at index * spacing, shifted by the scroll offset. A point in the gap
+        /// between icons, or past the last one, returns 0.
+        /// </summary>
+        private int LevelAt(Point point) {
+            System.Collections.Generic.List<int> order;
+            order = GetOrder();
+            for (int index = 0; index < order.Count; index++)
+            {
+                if (new Rectangle(index * this.ItemSpacing() - scrollOffset, 0,
+                            this.ItemSize(), this.ItemSize()).Contains(point))
+                {
+                    return order[index];
+                }
+            }
+
+            return 0;
+        }
+
+        protected override void SetMargin(MouseArgs e) {
+            base.SetMargin(e);
+            if (e.A() != RenderOptions.Antialias)
+            {
+                return;
+            }
+
+            pressedLevel = LevelAt(e.c());
+            pressPoint = e.c();
+            if (pressedLevel != 0)
+            {
+                // Capture is taken only when the press lands on an icon, so moves and the release
+                // still arrive if the pointer leaves the strip.
+                SetCapture(true);
+            }
+        }
+
+        protected override void OnKeyPress(MouseArgs e) {
+            base.OnKeyPress(e);
+            if (pressedLevel == 0 || (e.A() & RenderOptions.Antialias) == 0)
+            {
+                return;
+            }
+
+            if (draggedLevel == 0)
+            {
+                Size size;
+                size = Metrics.IconSize();
+                // A drag starts only once the pointer has moved at least one icon size on either
+                // axis; smaller moves still count as a click.
+                if (Math.Abs(e.B() - pressPoint.X) < size.Width &&
+                    Math.Abs(e.b() - pressPoint.Y) < size.Height)
+                {
+                    return;
+                }
+
+                dragOrder = new System.Collections.Generic.List<int>(
+                          GetOrder());
+                // With fewer than two items there is nothing to reorder, so no drag starts.
+                if (dragOrder.Count < 2)
+                {
+                    dragOrder = null;
+                    return;
+                }
+
+                draggedLevel = pressedLevel;
+                SetMargin(Cursors.ResizeLeftRight());
+            }
+
+            System.Collections.Generic.List<int> order;
+            order = dragOrder;
+            int num;
+            num = this.ItemSize() / 2;
+            // Within half an icon of either edge, each move scrolls a quarter spacing toward that
+            // edge.
+            if (e.B() < num)
+            {
+                scrollOffset = Math.Max(0, scrollOffset - this.ItemSpacing() / 4);
+            }
+            else if (e.B() >
+                     GetWidth() - num)
+            {
+                scrollOffset =
+                    Math.Min(GetMaxScroll(order.Count),
+                                 scrollOffset +
+                                 this.ItemSpacing() / 4);
+            }
+
+            dragX = e.B();
+            int num2;
+            num2 = order.IndexOf(draggedLevel);
+            int num3;
+            // The slot under the pointer is found from its content x. For example, x 90 with
+            // scroll 30 and spacing 40 gives slot 3, clamped to the list. The dragged level is
+            // then moved into that slot.
+            num3 = Math.Clamp(
+                       (e.B() + scrollOffset) / this.ItemSpacing(), 0,
+                       order.Count - 1);
+            if (num2 >= 0 && num3 != num2)
+            {
+                order.RemoveAt(num2);
+                order.Insert(num3, draggedLevel);
+            }
+
+            Invalidate();
+        }
+
+        protected override void SetPadding(MouseArgs e) {
+            base.SetPadding(e);
+            if (e.A() != RenderOptions.Antialias)
+            {
+                return;
+            }
+
+            int num;
+            num = pressedLevel;
+            pressedLevel = 0;
+            if (draggedLevel != 0)
+            {
+                System.Collections.Generic.List<int> order;
+                order = dragOrder;
+                // Drag state is cleared before SetLevelOrder, so GetOrder rebuilds from the new
+                // levelOrder.
+                draggedLevel = 0;
+                dragOrder = null;
+                SetMargin(Cursors.Arrow());
+                SetCapture(false);
+                owner.SetLevelOrder(order);
+                Invalidate();
+            }
+            else
+            {
+                SetCapture(false);
+                // A click selects only if the release lands on the same icon that was pressed.
+                if (num != 0 && LevelAt(e.c()) == num)
+                {
+                    owner.SelectLevel(num);
+                }
+            }
+        }
+
+        protected override void OnInvalidated(EventArgs e) {
+            base.OnInvalidated(e);
+            // If capture is lost during a drag, the drag is dropped without saving the order.
+            if (!HasCapture() && draggedLevel != 0)
+            {
+                draggedLevel = 0;
+                dragOrder = null;
+                pressedLevel = 0;
+                SetMargin(Cursors.Arrow());
+                Invalidate();
+            }
+        }
+    }
+}

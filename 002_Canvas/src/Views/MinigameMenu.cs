@@ -1,0 +1,73 @@
+using System;
+using System.Drawing;
+using System.Runtime.Versioning;
+using App;
+using App.Panels;
+using Controls;
+using Launcher;
+
+namespace Views;
+
+[SupportedOSPlatform("windows")]
+internal sealed partial class MinigameMenu : App.Panels.w
+{
+    private int levelIndex;
+
+    private bool active;
+
+    private readonly App.Scrolling.v titleLabel;
+
+    private readonly App.Scrolling.v infoLabel;
+
+    private readonly CharacterTextField nameField;
+
+    private readonly ImageButton leftButton;
+
+    private readonly ImageButton middleButton;
+
+    private readonly ImageButton rightButton;
+
+    private ImageButton CreateButton(string text, int x, int y, int width, Color backColor, Action onClick)
+    {
+        ImageButton button = new ImageButton();
+        button.Text = text;
+        button.SetPadding(A(x, y));
+        button.SetMargin(a(width, 30));
+        ((App.Scrolling.W)button).A(Phase.Init);
+        button.SetPadding(Color.White);
+        button.SetMargin(backColor);
+        button.SetCanSelect(false);
+        button.SetMargin(Cursors.PointingHand);
+        ((Control2)button).SetCanSelect(false);
+        // Uses the same font and charset 129 as the map menu, at 9 pt instead of 10.
+        button.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.a, App.FontStyle.b, 129);
+        ((App.Scrolling.W)button).J().A(0);
+        button.SetMargin(delegate (object sender, EventArgs e)
+        {
+            onClick();
+        });
+        return button;
+    }
+
+    private void RequestLevel()
+    {
+        // Does nothing while inactive, so a stale click sends no level.
+        if (!active)
+        {
+            return;
+        }
+        // Takes copies now, because the queued action runs later and levelIndex or the field text
+        // may have changed by then.
+        int index = levelIndex;
+        string name = nameField.Text;
+        ClassicWindowHost.EnqueueUiAction(delegate (Canvas.Q view)
+        {
+            view.A(index, name);
+        });
+    }
+
+    private void OnUpdate(object sender, EventArgs e)
+    {
+        K();
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Drawing;
+using Launcher;
+using Canvas;
+using App;
+using Controls;
+using App.Scrolling;
+using App.Panels;
+#pragma warning disable CA1416
+
+namespace Views
+{
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    internal sealed class OutskirtsEvent : FormBase
+    {
+        private readonly global::App.Scrolling.v titleLabel;
+        private readonly ItemListBox rowList;
+        private readonly ImageButton primaryButton;
+        private readonly ImageButton secondaryButton;
+        private bool suppressRefresh;
+
+        /// <summary>
+        /// Same button style as the memo window, but always at y = 32.
+        /// </summary>
+        private ImageButton CreateButton(string text, int width, int height, int x, Color backColor, Action onClick)
+        {
+            ImageButton button = new ImageButton();
+            ((Control2) button).Text = text;
+            ((Control2) button).SetPadding(this.A(width, height));
+            ((Control2) button).SetMargin(this.a(x, 32));
+            ((global::App.Scrolling.W) button).A(Phase.Init);
+            ((Control2) button).SetPadding(Color.White);
+            ((Control2) button).SetMargin(backColor);
+            button.B(false);
+            ((Control2) button).SetMargin(Cursors.PointingHand());
+            ((Control2) button).SetCanSelect(false);
+            ((Control2) button).Font = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte) 129);
+            ((global::App.Scrolling.W) button).J().A(0);
+            ((Control2) button).SetMargin(new EventHandler((sender, e) => onClick.Invoke()));
+            return button;
+        }
+
+        /// <summary>
+        /// Ignores a null or non-row selection. The flag is set before queuing so the refresh
+        /// caused by this target change is skipped.
+        /// </summary>
+        private void SelectRow()
+        {
+            object selected = this.rowList.DefaultFont;
+            global::Controls.TextPainter row = selected as global::Controls.TextPainter;
+            if (row == null)
+                return;
+            this.suppressRefresh = true;
+            ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(game => game.SetBoardTarget(row.Number)));
+        }
+
+        private void OnDrawItem(object sender, ItemPaintEventArgs e)
+        {
+            global::Controls.TextPainter row;
+            // A negative index, as when painting an empty list, draws nothing.
+            if (e.b() < 0)
+            {
+                return;
+            }
+            else
+            {
+                row = this.rowList.get_Items().A(e.b()) as global::Controls.TextPainter;
+                if (row == null)
+                    return;
+            }
+            e.d();
+            // Rows whose state includes ContentFlags.Text get the highlight colour.
+            using (global::Controls.SolidBrush brush = new global::Controls.SolidBrush((e.C() & ContentFlags.Text) == ContentFlags.Text ? Color.FromArgb(20, 90, 120) : Color.FromArgb(45, 45, 45)))
+                e.A().A((BrushBase) brush, e.B());
+            // Insets the text 10 scaled pixels on each side.
+            Rectangle textBounds = new Rectangle(e.B().X + this.A(10), e.B().Y, e.B().Width - this.A(20), e.B().Height);
+            // Falls back to the list's own font when the event carries none.
+            global::App.TextPainter.DrawText(e.A(), row.Label, e.A ?? ((Control2) this.rowList).Font, textBounds, Color.White, Capabilities.Append | Capabilities.Compress | Capabilities.Import);
+            global::App.Pen pen = new global::App.Pen(Color.FromArgb(60, 60, 60), 1f);
+            try
+            {
+                // Draws a one-pixel separator along the row's bottom edge.
+                e.A().B(pen, e.B().X, e.B().Bottom - 1, e.B().Right, e.B().Bottom - 1);
+            }
+            finally
+            {
+                ((IDisposable) pen)?.Dispose();
+            }
+        }
+
+        private void OnRowActivated(object sender, EventArgs e)
+        {
+            this.SelectRow();
+        }
+
+        /// <summary>
+        /// Skips exactly one refresh after a selection and clears the flag, so later calls refresh
+        /// normally.
+        /// </summary>
+        private void RequestRefresh()
+        {
+            if (this.suppressRefresh)
+            {
+                this.suppressRefresh = false;
+                return;
+            }
+            ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(game => game.RefreshBoard()));
+        }
+    }
+}
