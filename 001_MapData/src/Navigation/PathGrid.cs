@@ -42,16 +42,14 @@ public sealed class PathGrid : IScoring, IBounds
 		cells = level.GetCells();
 	}
 
-	[global::System.Runtime.CompilerServices.SpecialName]
-	public float Weight()
+	public float Weight
 	{
-		return (float)(GetLevel().Width * 64);
+		get => (float)(GetLevel().Width * 64);
 	}
 
-	[global::System.Runtime.CompilerServices.SpecialName]
-	public float Bias()
+	public float Bias
 	{
-		return (float)(GetLevel().Height * 32);
+		get => (float)(GetLevel().Height * 32);
 	}
 
 	public bool IsBlocked(int x, int y)
@@ -69,16 +67,14 @@ public sealed class PathGrid : IScoring, IBounds
 		return IsBlocked((int)MathF.Floor(x / 64f), (int)MathF.Floor(y / 32f));
 	}
 
-	[global::System.Runtime.CompilerServices.SpecialName]
-	public int Minimum()
+	public int Minimum
 	{
-		return GetLevel().Width * 2;
+		get => GetLevel().Width * 2;
 	}
 
-	[global::System.Runtime.CompilerServices.SpecialName]
-	public int Maximum()
+	public int Maximum
 	{
-		return GetLevel().Height;
+		get => GetLevel().Height;
 	}
 
 	/// <summary>
@@ -116,8 +112,8 @@ public sealed class PathGrid : IScoring, IBounds
 	{
 		// Max keeps the upper bound at or above the lower one, so Math.Clamp does not throw on
 		// tiny levels.
-		int clampedX = Math.Clamp(x, 3, Math.Max(3, Minimum() - 1));
-		int clampedY = Math.Clamp(y, 1, Math.Max(1, Maximum() - 1));
+		int clampedX = Math.Clamp(x, 3, Math.Max(3, Minimum - 1));
+		int clampedY = Math.Clamp(y, 1, Math.Max(1, Maximum - 1));
 		return (clampedX, clampedY);
 	}
 
