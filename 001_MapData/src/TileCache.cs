@@ -748,8 +748,9 @@ namespace MapData {
 							ai += (int)( ay / 2 );
 							break;
 						case 3:
-							// The row advances, but the column ai is not reset here.
+							// The row advances and the column ai goes back to 0.
 							aj++;
+							ai = 0;
 							break;
 					}
 

@@ -155,6 +155,8 @@ public sealed class BgmPlayer : ILogger
 		}
 	}
 
+	void ILogger.A(bool muted) => SetVerbose(muted);
+
 	public void WriteLine(string path) => PlaySfx(path, null as int?);
 
 	public void WriteLevel(string path, int slot) => PlaySfx(path, slot);

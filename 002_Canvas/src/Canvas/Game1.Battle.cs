@@ -10,9 +10,6 @@ namespace Canvas;
 
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     /// <summary>
     /// Scanline fill with the even-odd rule. Each row is sampled at its centre (row + 0.5). An edge
     /// counts only when its ends lie on opposite sides of that line, so horizontal edges never
@@ -369,7 +366,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         if (countByKey.TryGetValue(key, out var stored) && stored == value) return;
         countByKey[key] = value;
-        ClampUiSettings();
+        ApplyUiSettings();
         MarkSettingsDirty(0.35f);
 
         if (!settingsLoaded) return;
@@ -403,7 +400,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             var option = FindFeatureOption(entry[..separator]);
             if (option != null && IsSyncedFeature(option)) countByKey[option.Key] = value;
         }
-        ClampUiSettings(); MarkSettingsDirty(0.35f);
+        ApplyUiSettings(); MarkSettingsDirty(0.35f);
     }
 
     private void FlushRemoteSettings()

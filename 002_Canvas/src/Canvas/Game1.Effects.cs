@@ -1076,13 +1076,6 @@ public partial class MainGame : Game
         }
     }
 
-    /// <summary>
-    /// This is the Win32 call that returns the thread id that created a window and writes that
-    /// window's process id through the out parameter.
-    /// </summary>
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
-
     private bool ShouldDraw()
     {
         if (overrideCount > 0)

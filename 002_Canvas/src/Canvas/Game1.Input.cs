@@ -118,7 +118,7 @@ public partial class MainGame : Game
     {
         KeyFilterState keys = default;
         keys.State = keyboard;
-        if (IsMobilePlatform() || !IsActive || !IsSettingOn("keyboardWalk")) return (0, 0);
+        if (IsMobilePlatform() || !IsActive || !IsFeatureEnabled("keyboardWalk")) return (0, 0);
         if (HasBlockingState() || IsExcelOpen() || IsPurchaseConfirmOpen()) return (0, 0);
         if (keys.State.IsKeyDown(Keys.LeftControl) || keys.State.IsKeyDown(Keys.RightControl) ||
             keys.State.IsKeyDown(Keys.LeftAlt) || keys.State.IsKeyDown(Keys.RightAlt)) return (0, 0);
@@ -189,7 +189,7 @@ public partial class MainGame : Game
         var item = MenuEntries[displayIndex];
         if (!IsItemAvailable(item)) return false;
 
-        bool home = IsSettingOn("fkeyToggle");
+        bool home = IsFeatureEnabled("fkeyToggle");
         // With "fkeyToggle" on, pressing the key of the view already shown returns to UpperA
         // instead of reopening it.
         if (home && currentMode == item.kind)
@@ -322,7 +322,7 @@ public partial class MainGame : Game
 
         // Drawing continues for one second after the last input.
         bool updateNeeded = hasActiveUiMotion || (elapsedTime - lastInputTime) < 1f ||
-            cameraMotion.IsMoving() || hoverTimer > 0f || particles.Count > 0 ||
+            walker.IsMoving || hoverTimer > 0f || particles.Count > 0 ||
             mode != 0 || isRoundActive || isWaitingForServer || hasChatEffect;
         if (!updateNeeded && !IsMobilePlatform()) updateNeeded = ShouldDrawFrame();
 
@@ -376,7 +376,7 @@ public partial class MainGame : Game
             {
                 int? localId = gameSession?.LocalPlayerId();
                 if (mo.SourceIndex != localId &&
-                    !IsSettingOn("noOpenShop"))
+                    !IsFeatureEnabled("noOpenShop"))
                 {
                     shopOwner = true;
                 }
@@ -404,6 +404,7 @@ public partial class MainGame : Game
         if (FindPortalAt(worldpos.X, worldpos.Y) != 0) return true;
         return IsOverClickableObject(worldpos);
     }
+    private bool IsOnline() => gameSession?.Connected == true;
     private bool IsInBlockedArea(int x, int y)
     {
         // Two x columns share one blocked-area column. For example, x = 5 maps to 2. Negative x

@@ -9,9 +9,6 @@ namespace Canvas;
 
 public partial class MainGame
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private void DrawInbox(Rectangle bounds)
     {
         int width = bounds.Width;

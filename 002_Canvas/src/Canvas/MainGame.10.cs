@@ -11,9 +11,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private void DrawPostProcess(Viewport viewport, Matrix transform, bool restoreViewport)
     {
         // Hearts are drawn even on frames with no pending capture.

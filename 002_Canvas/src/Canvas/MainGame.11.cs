@@ -12,9 +12,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
-
     /// <summary>
     /// Returns candidate paths only; apart from Android, nothing here checks that the files exist.
     /// A non-blank GARVINEX_CJKFONT replaces every platform default, and an unrecognised OS yields
@@ -417,7 +414,7 @@ public partial class MainGame : Game
             return;
         }
         // When not connected nothing is sent, but the panel still closes and the text is cleared.
-        if (IsConnected())
+        if (IsOnline())
         {
             gameSession.SendChat("/방송쿠폰 " + text);
         }

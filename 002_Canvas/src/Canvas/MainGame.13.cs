@@ -11,9 +11,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
-
     private void LoadPlayerState(JsonElement payload)
     {
         // Fresh ChatConfig objects are created after the clear, so options from an earlier load

@@ -10,9 +10,6 @@ namespace Canvas;
 
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
-	[DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-	private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
 	/// <summary>
 	/// pendingAction 0 means no dialog. 1 means buy, 2 means remodel, and any other value shows the
 	/// move-house text. Both buttons reset it to 0 so the dialog closes after one choice.
@@ -36,24 +33,24 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		switch (this.pendingAction)
 		{
 		case 1:
-			message = this.LocalizeFormat("{0}을(를)\n{1:N0} BN에 구매할까요?", new object[] { this.Localize(RoomNames[this.purchaseIndex]), RoomPrices[this.purchaseIndex] });
+			message = LocalizeFormat("{0}을(를)\n{1:N0} BN에 구매할까요?", new object[] { Localize(RoomNames[this.purchaseIndex]), RoomPrices[this.purchaseIndex] });
 			break;
 		case 2:
-			message = this.LocalizeFormat("{0}(으)로\n{1:N0} BN에 개조할까요?", new object[] { this.Localize(RoomNames[this.purchaseIndex]), RoomPrices[this.purchaseIndex] });
+			message = LocalizeFormat("{0}(으)로\n{1:N0} BN에 개조할까요?", new object[] { Localize(RoomNames[this.purchaseIndex]), RoomPrices[this.purchaseIndex] });
 			break;
 		default:
-			message = this.Localize("이사 비용은 10만 BN이며 기존 호수는\n되돌릴 수 없어요(리치빌은 빈집이 돼요). 이사할까요?");
+			message = Localize("이사 비용은 10만 BN이며 기존 호수는\n되돌릴 수 없어요(리치빌은 빈집이 돼요). 이사할까요?");
 			break;
 		}
 		this.ui.DrawWrappedText(message, new Rectangle(dialog.X + this.ui.Scale(14f), dialog.Y + this.ui.Scale(16f), dialogWidth - this.ui.Scale(28f), dialogHeight - this.ui.Scale(70f)), 12f, Color.White);
 		int buttonHeight = this.ui.Scale(32f);
 		int buttonWidth = (dialogWidth - this.ui.Scale(28f) - this.ui.Scale(8f)) / 2;
 		int buttonY = dialog.Bottom - buttonHeight - this.ui.Scale(12f);
-		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f), buttonY, buttonWidth, buttonHeight), this.Localize("취소"), 15f))
+		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
 		{
 			this.pendingAction = 0;
 		}
-		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f) + buttonWidth + this.ui.Scale(8f), buttonY, buttonWidth, buttonHeight), this.Localize("확인"), 15f))
+		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f) + buttonWidth + this.ui.Scale(8f), buttonY, buttonWidth, buttonHeight), Localize("확인"), 15f))
 		{
 			switch (this.pendingAction)
 			{
@@ -230,10 +227,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			panelHeight);
 		this.ui.DrawPanel(panel);
 		bool viewingOther = this.ownerName.Length > 0;
-		this.ui.DrawCenteredText(viewingOther ? this.LocalizeFormat("{0} 님의 어워드", new object[] { this.ownerName }) : this.Localize("어워드"), new Rectangle(panel.X, panel.Y + this.ui.Scale(12f), panelWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+		this.ui.DrawCenteredText(viewingOther ? LocalizeFormat("{0} 님의 어워드", new object[] { this.ownerName }) : Localize("어워드"), new Rectangle(panel.X, panel.Y + this.ui.Scale(12f), panelWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
 		this.textureCache2?.ProcessQueue();
 		int publicCount = this.CountPublicAwards();
-		this.ui.DrawCenteredText(viewingOther ? this.LocalizeFormat("달성한 어워드 {0}개", new object[] { this.awardEntries.Count }) : this.LocalizeFormat("프로필에 {0}개 표시 중 — 꾸욱 눌러 끌면 순서가 바뀌어요", new object[] { publicCount }), new Rectangle(panel.X, panel.Y + this.ui.Scale(40f), panelWidth, this.ui.Scale(18f)), 11.5f, new Color(170, 182, 198));
+		this.ui.DrawCenteredText(viewingOther ? LocalizeFormat("달성한 어워드 {0}개", new object[] { this.awardEntries.Count }) : LocalizeFormat("프로필에 {0}개 표시 중 — 꾸욱 눌러 끌면 순서가 바뀌어요", new object[] { publicCount }), new Rectangle(panel.X, panel.Y + this.ui.Scale(40f), panelWidth, this.ui.Scale(18f)), 11.5f, new Color(170, 182, 198));
 		int left = panel.X + this.ui.Scale(14f);
 		int contentWidth = panelWidth - this.ui.Scale(28f);
 		int buttonHeight = this.ui.Scale(40f);
@@ -245,7 +242,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		if (this.awardEntries.Count == 0)
 		{
 			// awardsRequested tells "still loading" apart from "no awards yet" on your own list.
-			string message = !this.IsConnected() ? this.Localize("연결 중…") : viewingOther ? this.Localize("아직 달성한 어워드가 없어요") : this.awardsRequested ? this.Localize("아직 받은 어워드가 없어요. 칭찬을 받거나 집들이를 열어보세요") : this.Localize("불러오는 중…");
+			string message = !IsOnline() ? Localize("연결 중…") : viewingOther ? Localize("아직 달성한 어워드가 없어요") : this.awardsRequested ? Localize("아직 받은 어워드가 없어요. 칭찬을 받거나 집들이를 열어보세요") : Localize("불러오는 중…");
 			this.ui.DrawWrappedText(message, new Rectangle(list.X + this.ui.Scale(10f), list.Y + this.ui.Scale(20f), list.Width - this.ui.Scale(20f), this.ui.Scale(48f)), 12f, new Color(180, 190, 204));
 		}
 		else
@@ -297,7 +294,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			this.ui.DrawScrollbar(list, (float)contentHeight, this.scrollOffset4, this.elapsedTime);
 		}
 		int closeY = panel.Bottom - buttonHeight - this.ui.Scale(12f);
-		if (this.ui.Button(new Rectangle(left, closeY, contentWidth, buttonHeight), this.Localize("닫기"), 15f))
+		if (this.ui.Button(new Rectangle(left, closeY, contentWidth, buttonHeight), Localize("닫기"), 15f))
 		{
 			this.awardsOpen = false;
 			this.ownerName = "";
@@ -309,7 +306,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		Color lineColor = new Color(120, 132, 150);
 		int centerY = bounds.Y + bounds.Height / 2;
-		string text = this.Localize("숨긴 어워드 — 남에게 안 보여요");
+		string text = Localize("숨긴 어워드 — 남에게 안 보여요");
 		// The two lines stop half the text width plus 8 scaled pixels from the centre, leaving
 		// room for the label.
 		int gap = (int)this.ui.MeasureText(text, 10.5f) / 2 + this.ui.Scale(8f);
@@ -630,7 +627,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		float scale = this.uiScaler.GetLayoutScale(viewport) * this.uiScale;
 		bool portrait = viewport.Height > viewport.Width;
-		float height = this.IsMobilePlatform() ? this.GetButtonSize(viewport) * 0.9f : this.GetButtonSize(viewport);
+		float height = IsMobilePlatform() ? this.GetButtonSize(viewport) * 0.9f : this.GetButtonSize(viewport);
 		float left = this.MaxWithTopMargin(portrait, 24f);
 		float bottom = this.MaxWithLeftMargin(portrait, 16f);
 		int houseButtons;
@@ -682,7 +679,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		float scale = this.uiScaler.GetLayoutScale(viewport) * this.uiScale;
 		// On mobile, screens with an aspect ratio above 1.8 get slightly larger buttons. For
 		// example, a 19.5:9 screen is about 2.17.
-		return 34f * scale * (this.IsMobilePlatform() ? (this.GetAspectRatio(viewport) > 1.8f ? 1.42f : 1.38f) : 1.15f);
+		return 34f * scale * (IsMobilePlatform() ? (GetAspectRatio(viewport) > 1.8f ? 1.42f : 1.38f) : 1.15f);
 	}
 
 	private ValueTuple<float, float, float, float> GetVoiceBounds(Viewport viewport)
@@ -802,7 +799,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			this.pendingMusic = "";
 			this.PlayMusic(track);
 		}
-		message = !enabled ? this.Localize("보이스톡 꺼짐") : this.isHighlighted ? this.Localize("보이스톡 켜짐 — 듣기 전용(설정에서 마이크 송출 꺼둠)") : MuteSource.IsPinned() ? this.Localize("보이스톡 켜짐 — 근처 사람과 대화") : this.Localize("보이스톡 켜짐 — 듣기만 됩니다(마이크를 열지 못했어요. 다른 앱이 쓰는 중이거나 Windows 마이크 권한 확인)");
+		message = !enabled ? Localize("보이스톡 꺼짐") : this.isHighlighted ? Localize("보이스톡 켜짐 — 듣기 전용(설정에서 마이크 송출 꺼둠)") : MuteSource.IsPinned() ? Localize("보이스톡 켜짐 — 근처 사람과 대화") : Localize("보이스톡 켜짐 — 듣기만 됩니다(마이크를 열지 못했어요. 다른 앱이 쓰는 중이거나 Windows 마이크 권한 확인)");
 		this.messageLog.Add("", message, AquaHighlight, 0);
 	}
 
@@ -812,7 +809,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		// The aspect ratio is long side over short side, and the divisor is at least 1 so a
 		// zero-sized viewport cannot divide by zero.
 		float aspect = MathF.Max((float)viewport.Width, (float)viewport.Height) / MathF.Max(1f, MathF.Min((float)viewport.Width, (float)viewport.Height));
-		float factor = this.IsMobilePlatform() ? (aspect > 1.8f ? 1.4f : 1f) : 1.12f;
+		float factor = IsMobilePlatform() ? (aspect > 1.8f ? 1.4f : 1f) : 1.12f;
 		int size = (int)MathF.Round(38f * scale * factor);
 		bool portrait = viewport.Height > viewport.Width;
 		int top = (int)this.MaxWithBottomMargin(portrait, 36f);
@@ -838,7 +835,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			{
 				if (this.IsItemAvailable(in MenuEntries[i]))
 				{
-					slots.Add(new ValueTuple<MenuButton, Rectangle>(MenuEntries[i], GetToolButtonSlot(this.NextVisibleIndex(i), anchor, size, gap, top)));
+					slots.Add(new ValueTuple<MenuButton, Rectangle>(MenuEntries[i], GetToolButtonSlot(NextVisibleIndex(i), anchor, size, gap, top)));
 				}
 			}
 		}

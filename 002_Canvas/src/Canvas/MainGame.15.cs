@@ -9,9 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Canvas {
     public partial class MainGame : Game {
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-        private static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
-
         private const string kLoading = "인앱결제 준비 중이에요. 잠시만 기다려주세요.";
         private const string kNoLogin = "다이아 구매는 조이톡 계정 등록 후에 할 수 있어요. 설정 → [조이톡 계정 등록]";
 

@@ -8,9 +8,6 @@ namespace Canvas
 {
     public partial class MainGame : Game
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
         private Rectangle GetDialogBounds(Viewport viewport)
         {
             int width = Math.Min(viewport.Width - ui.A(24f), ui.A(340f));

@@ -14,9 +14,6 @@ namespace Canvas
 {
 	public partial class MainGame : Game
 	{
-		[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-		private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
 		private void DrawExpressionPicker(Viewport viewport)
 		{
 			if (!isPickerOpen || fontSystem == null)
@@ -34,7 +31,7 @@ namespace Canvas
 			float panelRadius = MathF.Max(7f, (float)cells[0].Height * 0.22f);
 			this.DrawBubble(bounds.X, bounds.Y, bounds.Width, bounds.Height, panelRadius, 1, null, 1f);
 			SpriteFontBase titleFont = (fallbackFontSystem ?? fontSystem).GetFont(Math.Max(IsMobilePlatform() ? 17 : 14, (int)((float)cellHeight * 0.48f)));
-			string title = this.dmm("표정 선택");
+			string title = dmm("표정 선택");
 			Vector2 titleSize = titleFont.MeasureString(title);
 			Vector2 titlePosition = new Vector2((float)(bounds.X + cellPadding), (float)bounds.Y + (float)cellPadding + ((float)cellHeight - titleSize.Y) / 2f);
 			this.DrawOutlinedText(titleFont, title, titlePosition, new Color(224, 242, 250), UiRenderer.A(0, 12, 22, 235));
@@ -57,7 +54,7 @@ namespace Canvas
 				float iconY = (float)cell.Y + (float)cell.Height * 0.5f;
 				this.DrawNinePatchPanel(iconX - iconSize * 0.5f, iconY - iconSize * 0.5f, iconSize, iconSize, iconSize * 0.5f, highlighted ? UiRenderer.A(18, 155, 190, 116) : UiRenderer.A(16, 72, 96, 92));
 				this.DrawExpressionIcon(index, iconX, iconY, iconSize * 0.68f, highlighted ? Color.White : new Color(196, 220, 232));
-				string label = this.dmm(EmoteOptions[index].Label);
+				string label = dmm(EmoteOptions[index].Label);
 				SpriteFontBase labelFont = (fallbackFontSystem ?? fontSystem).GetFont(Math.Max(IsMobilePlatform() ? 18 : 15, (int)((float)cell.Height * (IsMobilePlatform() ? 0.39f : 0.36f))));
 				Vector2 labelSize = labelFont.MeasureString(label);
 				float labelLeft = iconX + iconSize * 0.62f;
@@ -262,9 +259,9 @@ namespace Canvas
 				// A building number of zero or less leaves out the building part.
 				if (buildingNumber <= 0)
 				{
-					return this.A("{0} {1}호", new object[] { dmm(houseName), roomNumber });
+					return A("{0} {1}호", new object[] { dmm(houseName), roomNumber });
 				}
-				return this.A("{0} {1}동 {2}호", new object[] { dmm(houseName), buildingNumber, roomNumber });
+				return A("{0} {1}동 {2}호", new object[] { dmm(houseName), buildingNumber, roomNumber });
 			}
 			return dmm("없음");
 		}
@@ -304,7 +301,7 @@ namespace Canvas
 			this.TryDragPanel("family", 65, new Rectangle(block.X, block.Y, width, ui.A(34f)));
 			cursor.Start = block.X + ui.A(16f);
 			int contentWidth = width - ui.A(32f);
-			ui.A(this.dmm("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+			ui.A(dmm("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
 			// While a confirmation is pending, every panel action below is gated on
 			// !cursor.Enabled. ui.b is still evaluated first, but its result is ignored until the
 			// dialog is resolved.
@@ -314,34 +311,34 @@ namespace Canvas
 				ui.a(block);
 			}
 			cursor.End = block.Y + ui.A(40f);
-			this.A(this.dmm("원가족 (부모)"), originFamily, false, ref cursor);
+			A(dmm("원가족 (부모)"), originFamily, false, ref cursor);
 			cursor.End += ui.A(4f);
-			this.A(this.dmm("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
+			A(dmm("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
 			cursor.End += ui.A(6f);
-			this.DrawTitledBox(new Rectangle(cursor.Start, cursor.End, contentWidth, ui.A(28f)), this.dmm("배우자/자녀 닉네임 입력"));
+			this.DrawTitledBox(new Rectangle(cursor.Start, cursor.End, contentWidth, ui.A(28f)), dmm("배우자/자녀 닉네임 입력"));
 			cursor.End += ui.A(34f);
 			int buttonWidth = (contentWidth - ui.A(8f)) / 2;
 			int buttonHeight = ui.A(28f);
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), this.dmm("혼인신고 (10만)"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("혼인신고 (10만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily != null)
 				{
-					this.ShowNotification(this.dmm("이미 결혼한 상태예요."), null);
+					this.ShowNotification(dmm("이미 결혼한 상태예요."), null);
 				}
 				else if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(this.dmm("배우자 닉네임을 입력해주세요."), null);
+					this.ShowNotification(dmm("배우자 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
 					pendingAction2 = 1;
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), this.dmm("이혼신고"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("이혼신고"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
-					this.ShowNotification(this.dmm("결혼한 상태가 아니에요."), null);
+					this.ShowNotification(dmm("결혼한 상태가 아니에요."), null);
 				}
 				else
 				{
@@ -351,22 +348,22 @@ namespace Canvas
 			cursor.End += buttonHeight + ui.A(6f);
 			// Registering or deleting a child goes straight to gameSession with no confirmation
 			// step, unlike the four actions with codes.
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), this.dmm("자녀 등록"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("자녀 등록"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(this.dmm("자녀 닉네임을 입력해주세요."), null);
+					this.ShowNotification(dmm("자녀 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
 					gameSession?.g(confirmButton.Text.Trim());
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), this.dmm("자녀 삭제"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("자녀 삭제"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(this.dmm("삭제할 자녀 닉네임을 입력해주세요."), null);
+					this.ShowNotification(dmm("삭제할 자녀 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
@@ -374,26 +371,26 @@ namespace Canvas
 				}
 			}
 			cursor.End += buttonHeight + ui.A(6f);
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), this.dmm("가족 탈퇴"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("가족 탈퇴"), 11f) && !cursor.Enabled)
 			{
 				if (originFamily == null)
 				{
-					this.ShowNotification(this.dmm("소속된 원가족이 없어요."), null);
+					this.ShowNotification(dmm("소속된 원가족이 없어요."), null);
 				}
 				else
 				{
 					pendingAction2 = 4;
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), this.dmm("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
-					this.ShowNotification(this.dmm("결혼한 상태에서만 살 수 있어요."), null);
+					this.ShowNotification(dmm("결혼한 상태에서만 살 수 있어요."), null);
 				}
 				else if (currentFamily.isActive)
 				{
-					this.ShowNotification(this.dmm("이미 가족방이 있어요."), null);
+					this.ShowNotification(dmm("이미 가족방이 있어요."), null);
 				}
 				else
 				{
@@ -401,7 +398,7 @@ namespace Canvas
 				}
 			}
 			int closeHeight = ui.A(32f);
-			if (ui.b(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), this.dmm("닫기"), 15f) && !cursor.Enabled)
+			if (ui.b(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), dmm("닫기"), 15f) && !cursor.Enabled)
 			{
 				CloseFamilyPanel();
 			}
@@ -416,16 +413,16 @@ namespace Canvas
 				ui.f(dialog);
 				// Text by pending code: 1 is the proposal naming the trimmed nickname, 2 divorce,
 				// 3 family room purchase, and any other value leaving the origin family.
-				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? this.dmm("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? this.dmm("가족방을 10,000,000 BN에 구입할까요?") : this.dmm("원가족에서 탈퇴할까요?"))) : this.A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
+				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? dmm("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? dmm("가족방을 10,000,000 BN에 구입할까요?") : dmm("원가족에서 탈퇴할까요?"))) : A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
 				ui.a(text, new Rectangle(dialog.X + ui.A(14f), dialog.Y + ui.A(16f), dialogWidth - ui.A(28f), dialogHeight - ui.A(70f)), 12f, Color.White);
 				int dialogButtonHeight = ui.A(32f);
 				int dialogButtonWidth = (dialogWidth - ui.A(28f) - ui.A(8f)) / 2;
 				int dialogButtonTop = dialog.Bottom - dialogButtonHeight - ui.A(12f);
-				if (ui.b(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), this.dmm("취소"), 15f))
+				if (ui.b(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("취소"), 15f))
 				{
 					pendingAction2 = 0;
 				}
-				if (ui.b(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), this.dmm("확인"), 15f))
+				if (ui.b(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("확인"), 15f))
 				{
 					// The codes must match the ones set above: 1 marriage, 2 divorce, 3 family
 					// room, 4 leave. The pending code is cleared after any confirm, and P is
@@ -453,11 +450,11 @@ namespace Canvas
 
 		private bool IsEventWindowOpen()
 		{
-			if (bms.A() != 700)
+			if (bms.StateKey() != 700)
 			{
 				// This unsigned compare is a range check, true only for 2168 through 2173. Values
 				// below 2168 wrap to huge unsigned numbers and fail.
-				return (uint)(bms.A() - 2168) <= 5u;
+				return (uint)(bms.StateKey() - 2168) <= 5u;
 			}
 			return true;
 		}
@@ -534,11 +531,11 @@ namespace Canvas
 		{
 			if (code == 132)
 			{
-				bqb.G();
+				walker.StopMovement();
 				cooldownUntil = 0f;
 				hoverTimer = 0f;
 				lastRoundIndex = frameIndex + 1;
-				uint[] timings = bmq?.A((uint)bms.A(), 132, bms.a());
+				uint[] timings = bmq?.GetPartIds((uint)bms.StateKey(), 132, bms.IsActive());
 				long now = gameClock.ElapsedMilliseconds;
 				// Allows 90 ms per timing entry, or 900 ms when no timings come back. Example: 4
 				// entries gives now + 360.
@@ -613,7 +610,7 @@ namespace Canvas
 				return;
 			}
 			float scale = uiScaler.GetCombinedScale(viewport);
-			System.Numerics.Vector2 anchor = bqb.E();
+			System.Numerics.Vector2 anchor = walker.WorldPosition;
 			Vector2 screenPosition = Vector2.Transform(new Vector2(anchor.X - 16f, anchor.Y + 16f + 6f), transform);
 			float barWidth = 120f * scale;
 			float barHeight = 12f * scale;
@@ -631,7 +628,7 @@ namespace Canvas
 			spriteBatch.Draw(pixelTexture, b(markerX - 3f * scale, top - scale, 7f * scale, barHeight + 2f * scale), new Color(102, 179, 255));
 			if (fontSystem != null)
 			{
-				string label = this.A("{0}/{1} (성공:{2})", new object[] { currentStep, totalSteps, successCount });
+				string label = A("{0}/{1} (성공:{2})", new object[] { currentStep, totalSteps, successCount });
 				SpriteFontBase font = fontSystem.GetFont(Math.Max(12, (int)(12f * scale)));
 				Vector2 position = new Vector2(left + barWidth + 6f * scale, top - 3f * scale);
 				spriteBatch.DrawString(font, label, position + new Vector2(1f, 1f), new Color(0, 0, 0, 160));

@@ -5,9 +5,6 @@ namespace Canvas;
 
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private void DrawHud(Microsoft.Xna.Framework.Graphics.Viewport viewport, float scale)
     {
         FontDrawState state = default;
@@ -193,11 +190,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         // Uses the same paddings as DrawGauge (10 + label + 12 + value + 12) at the unshrunk value
         // font size. A gauge sized from this width therefore never needs to shrink its amount.
-        return Scaled(10f, ref state)
+        return ScaleUnit(10f, ref state)
                + (int)System.MathF.Ceiling(labelFont.MeasureString(label).X)
-               + Scaled(12f, ref state)
+               + ScaleUnit(12f, ref state)
                + (int)System.MathF.Ceiling(MeasureTextWidth(valueFont, FormatNumber(amount)))
-               + Scaled(12f, ref state);
+               + ScaleUnit(12f, ref state);
     }
 
     private void DrawGauge(int x, int y, int width, int height, long amount, string label = "BN",
@@ -207,18 +204,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         state.Value = height;
 
         string amountText = FormatNumber(amount);
-        int leftPadding = Scaled(10f, ref state);
-        int rightPadding = Scaled(12f, ref state);
+        int leftPadding = ScaleUnit(10f, ref state);
+        int rightPadding = ScaleUnit(12f, ref state);
 
         float radius = state.Value * 0.42f;
-        DrawNinePatchPanel(x + Scaled(1f, ref state), y + Scaled(2f, ref state), width, state.Value, radius, global::App.Region.UiColors.Rgba(0, 0, 0, 54));
+        DrawNinePatchPanel(x + ScaleUnit(1f, ref state), y + ScaleUnit(2f, ref state), width, state.Value, radius, global::App.Region.UiColors.Rgba(0, 0, 0, 54));
         DrawGradientPanel(x, y, width, state.Value, radius, global::App.Region.UiColors.Rgba(166, 211, 222, 70), global::App.Region.UiColors.Rgba(20, 51, 65, 50), 3);
 
-        float innerX = x + Scaled(1f, ref state);
-        float innerY = y + Scaled(1f, ref state);
-        float innerWidth = width - Scaled(2f, ref state);
-        float innerHeight = state.Value - Scaled(2f, ref state);
-        float innerRadius = System.MathF.Max(1f, radius - Scaled(1f, ref state));
+        float innerX = x + ScaleUnit(1f, ref state);
+        float innerY = y + ScaleUnit(1f, ref state);
+        float innerWidth = width - ScaleUnit(2f, ref state);
+        float innerHeight = state.Value - ScaleUnit(2f, ref state);
+        float innerRadius = System.MathF.Max(1f, radius - ScaleUnit(1f, ref state));
         var innerTop = global::App.Region.UiColors.Rgba(16, 28, 35, 164);
         var innerBottom = global::App.Region.UiColors.Rgba(2, 9, 15, 220);
 
@@ -226,19 +223,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         var labelFont = (fallbackFontSystem ?? fontSystem).GetFont(System.Math.Max(10, (int)(state.Value * 0.43f)));
         var labelSize = labelFont.MeasureString(label);
-        DrawShadowedText(labelFont, label, new Microsoft.Xna.Framework.Vector2(x + leftPadding, CenterTextY(labelFont, label, y, state.Value)), labelColor ?? new Microsoft.Xna.Framework.Color(228, 199, 124), Scaled(1f, ref state));
+        DrawShadowedText(labelFont, label, new Microsoft.Xna.Framework.Vector2(x + leftPadding, CenterTextY(labelFont, label, y, state.Value)), labelColor ?? new Microsoft.Xna.Framework.Color(228, 199, 124), ScaleUnit(1f, ref state));
 
         int fontSize = System.Math.Max(11, (int)(state.Value * 0.55f));
         int minFontSize = System.Math.Max(9, (int)(state.Value * 0.42f));
         var amountFontSystem = fallbackFontSystem ?? fontSystem;
         var amountFont = amountFontSystem.GetFont(fontSize);
-        float available = width - leftPadding - labelSize.X - Scaled(12f, ref state) - rightPadding;
+        float available = width - leftPadding - labelSize.X - ScaleUnit(12f, ref state) - rightPadding;
         // Steps the amount font down until the text fits beside the label, never going below
         // minFontSize.
         while (fontSize > minFontSize && MeasureTextWidth(amountFont, amountText) > available)
             amountFont = amountFontSystem.GetFont(--fontSize);
         float amountWidth = MeasureTextWidth(amountFont, amountText);
-        DrawLayoutText(amountFont, amountText, new Microsoft.Xna.Framework.Vector2(x + width - rightPadding - amountWidth, CenterTextY(amountFont, amountText, y, state.Value)), new Microsoft.Xna.Framework.Color(255, 244, 210), Scaled(1f, ref state));
+        DrawLayoutText(amountFont, amountText, new Microsoft.Xna.Framework.Vector2(x + width - rightPadding - amountWidth, CenterTextY(amountFont, amountText, y, state.Value)), new Microsoft.Xna.Framework.Color(255, 244, 210), ScaleUnit(1f, ref state));
     }
 
     private void DrawOutlinedText(FontStashSharp.SpriteFontBase font, string text, Microsoft.Xna.Framework.Vector2 pos,
@@ -279,28 +276,28 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var ratio = System.Math.Clamp((float)value / System.Math.Max(1, maximum), 0f, 1f);
         var isLow = (!isExperience) && (ratio <= 0.2f);
         var labelFont = (fallbackFontSystem ?? fontSystem).GetFont(System.Math.Max(10, (int)(state.Index * 0.57f)));
-        int labelWidth = Scaled(38f, ref state);
+        int labelWidth = ScaleUnit(38f, ref state);
         var labelSize = labelFont.MeasureString(label);
-        DrawShadowedText(labelFont, label, new Microsoft.Xna.Framework.Vector2(x + labelWidth - Scaled(6f, ref state) - labelSize.X, CenterTextY(labelFont, label, y, state.Index)), isExperience
+        DrawShadowedText(labelFont, label, new Microsoft.Xna.Framework.Vector2(x + labelWidth - ScaleUnit(6f, ref state) - labelSize.X, CenterTextY(labelFont, label, y, state.Index)), isExperience
             ? new Microsoft.Xna.Framework.Color(174, 230, 244)
-            : (isLow ? new Microsoft.Xna.Framework.Color(255, 78, 88) : new Microsoft.Xna.Framework.Color(247, 130, 136)), Scaled(1f, ref state));
+            : (isLow ? new Microsoft.Xna.Framework.Color(255, 78, 88) : new Microsoft.Xna.Framework.Color(247, 130, 136)), ScaleUnit(1f, ref state));
 
         int barX = x + labelWidth;
         int barWidth = width - labelWidth;
-        int barHeight = Scaled(16f, ref state);
+        int barHeight = ScaleUnit(16f, ref state);
         int barY = y + (state.Index - barHeight) / 2;
         float barRadius = barHeight * 0.5f;
-        DrawNinePatchPanel(barX, barY + Scaled(2f, ref state), barWidth, barHeight, barRadius, global::App.Region.UiColors.Rgba(0, 0, 0, 76));
+        DrawNinePatchPanel(barX, barY + ScaleUnit(2f, ref state), barWidth, barHeight, barRadius, global::App.Region.UiColors.Rgba(0, 0, 0, 76));
         DrawGradientPanel(barX, barY, barWidth, barHeight, barRadius, isLow ? global::App.Region.UiColors.Rgba(238, 92, 102, 118) : global::App.Region.UiColors.Rgba(148, 196, 210, 94),
             isLow ? global::App.Region.UiColors.Rgba(72, 20, 27, 132) : global::App.Region.UiColors.Rgba(17, 48, 62, 112), 4);
 
-        int inset = Scaled(2f, ref state);
+        int inset = ScaleUnit(2f, ref state);
         int fillX = barX + inset;
         int fillY = barY + inset;
         int fillWidth = barWidth - inset * 2;
         int fillHeight = barHeight - inset * 2;
-        DrawGradientPanel(barX + Scaled(1f, ref state), barY + Scaled(1f, ref state), barWidth - Scaled(2f, ref state), barHeight - Scaled(2f, ref state),
-            System.MathF.Max(1f, barRadius - Scaled(1f, ref state)), global::App.Region.UiColors.Rgba(2, 8, 13, 228), isLow ? global::App.Region.UiColors.Rgba(30, 8, 12, 222) : global::App.Region.UiColors.Rgba(5, 20, 29, 220), 0);
+        DrawGradientPanel(barX + ScaleUnit(1f, ref state), barY + ScaleUnit(1f, ref state), barWidth - ScaleUnit(2f, ref state), barHeight - ScaleUnit(2f, ref state),
+            System.MathF.Max(1f, barRadius - ScaleUnit(1f, ref state)), global::App.Region.UiColors.Rgba(2, 8, 13, 228), isLow ? global::App.Region.UiColors.Rgba(30, 8, 12, 222) : global::App.Region.UiColors.Rgba(5, 20, 29, 220), 0);
 
         float target = pending >= 0f ? System.Math.Clamp(pending, 0f, 1f) : ratio;
         // A pending segment exists only for non-EXP bars whose target is more than 0.2% above the
@@ -333,18 +330,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (fillTexture != null)
                 DrawHorizontalStrip(fillTexture, fillX, fillY, fillLength, fillHeight, fillWidth);
 
-            if (fillLength > Scaled(5f, ref state))
+            if (fillLength > ScaleUnit(5f, ref state))
             {
-                float glowWidth = Scaled(14f, ref state);
+                float glowWidth = ScaleUnit(14f, ref state);
                 DrawTextureSpan(fillX + fillLength - glowWidth, fillY, glowWidth, fillHeight, fillX, fillX + fillLength,
                     isExperience ? new Microsoft.Xna.Framework.Color(198, 246, 255) : new Microsoft.Xna.Framework.Color(255, 218, 220),
                     isExperience ? 38 : 30, false);
             }
 
-            if (shine > 0.01f && fillLength > Scaled(8f, ref state))
+            if (shine > 0.01f && fillLength > ScaleUnit(8f, ref state))
             {
                 float progress = 1f - System.Math.Clamp(shine, 0f, 1f);
-                float shineWidth = Scaled(28f, ref state);
+                float shineWidth = ScaleUnit(28f, ref state);
                 // shine counts down from 1 to 0, so progress rises from 0 to 1. The band then
                 // moves from fully left of the fill (fillX - shineWidth) to fully past its end
                 // (fillX + fillLength). It is clipped to the filled part.
@@ -359,7 +356,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             global::App.Region.UiColors.Rgba(0, 0, 0, 78), global::App.Region.UiColors.Rgba(0, 0, 0, 0), 0);
 
         // The setting hides the numbers on every bar, not only on EXP.
-        if (!IsSettingEnabled("showExpNumbers"))
+        if (!IsFeatureEnabled("showExpNumbers"))
             return;
 
         // For EXP, hasPending is always false, so the shown percentage follows pending when it is
@@ -373,7 +370,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var valueFont = valueFontSystem.GetFont(fontSize);
         // The suffix uses a font one size smaller than the value, but never below minFontSize.
         var suffixFont = suffixFontSystem.GetFont(System.Math.Max(minFontSize, fontSize - 1));
-        float available = barWidth - Scaled(12f, ref state);
+        float available = barWidth - ScaleUnit(12f, ref state);
         // Shrinks both fonts one size at a time until value plus suffix fit, stopping at
         // minFontSize. At that size the text may still overflow.
         while (fontSize > minFontSize && MeasureTextWidth(valueFont, valueText) + MeasureTextWidth(suffixFont, suffixText) > available)
@@ -385,13 +382,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         float valueWidth = MeasureTextWidth(valueFont, valueText);
         float suffixWidth = MeasureTextWidth(suffixFont, suffixText);
-        float textX = barX + barWidth - Scaled(8f, ref state) - valueWidth - suffixWidth;
+        float textX = barX + barWidth - ScaleUnit(8f, ref state) - valueWidth - suffixWidth;
         DrawLayoutText(valueFont, valueText, new Microsoft.Xna.Framework.Vector2(textX, CenterTextY(valueFont, valueText, barY, barHeight)), isLow
             ? new Microsoft.Xna.Framework.Color(255, 230, 232)
-            : Microsoft.Xna.Framework.Color.White, Scaled(1f, ref state));
+            : Microsoft.Xna.Framework.Color.White, ScaleUnit(1f, ref state));
         DrawLayoutText(suffixFont, suffixText, new Microsoft.Xna.Framework.Vector2(textX + valueWidth, CenterTextY(suffixFont, suffixText, barY, barHeight)), isLow
             ? new Microsoft.Xna.Framework.Color(230, 170, 174)
-            : new Microsoft.Xna.Framework.Color(188, 207, 214), Scaled(1f, ref state));
+            : new Microsoft.Xna.Framework.Color(188, 207, 214), ScaleUnit(1f, ref state));
     }
 
     private float MeasureCharWidth(FontStashSharp.SpriteFontBase font, char ch)

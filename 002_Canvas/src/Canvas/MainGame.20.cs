@@ -10,9 +10,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
     /// <summary>
     /// Three-slice draw: the end caps are copied from the texture's edges and the middle is
     /// stretched. Source rows map 1:1 to the destination height.
@@ -216,8 +213,8 @@ public partial class MainGame : Game
         // The stroke grows with bubble size: 2.6 at size 72, and never under 1.5 (size 36 would
         // otherwise give 1.3).
         var stroke = MathF.Max(1.5f, bounds.Y9 / 72f * 2.6f);
-        DrawRoundedRectOutline(ScaleX(29f, ref bounds), ScaleY(16f, ref bounds), ScaleSize(14f, ref bounds), ScaleSize(23f, ref bounds), ScaleSize(7f, ref bounds), stroke, iconColor);
-        DrawArc(ScaleX(36f, ref bounds), ScaleY(33f, ref bounds), ScaleSize(13f, ref bounds), ScaleSize(13f, ref bounds), 180f, 0f, stroke, iconColor, 16);
+        DrawRoundedRectOutline(ScaleX(29f, ref bounds), ScaleY(16f, ref bounds), ScaleLength(14f, ref bounds), ScaleLength(23f, ref bounds), ScaleLength(7f, ref bounds), stroke, iconColor);
+        DrawArc(ScaleX(36f, ref bounds), ScaleY(33f, ref bounds), ScaleLength(13f, ref bounds), ScaleLength(13f, ref bounds), 180f, 0f, stroke, iconColor, 16);
         DrawLine(new Vector2(ScaleX(36f, ref bounds), ScaleY(46f, ref bounds)), new Vector2(ScaleX(36f, ref bounds), ScaleY(52f, ref bounds)), stroke, iconColor);
         DrawLine(new Vector2(ScaleX(29f, ref bounds), ScaleY(52f, ref bounds)), new Vector2(ScaleX(43f, ref bounds), ScaleY(52f, ref bounds)), stroke, iconColor);
 
@@ -248,13 +245,13 @@ public partial class MainGame : Game
         DrawBubbleAt(bounds.Left, bounds.Right, bounds.Top, null);
         var fg = new Color(238, 242, 250);
         var stroke = MathF.Max(1.5f, bounds.Top / 72f * 2.6f);
-        DrawRoundedRectOutline(ScaleX(15f, ref bounds), ScaleY(28f, ref bounds), ScaleSize(42f, ref bounds), ScaleSize(27f, ref bounds), ScaleSize(9f, ref bounds), stroke, fg);
+        DrawRoundedRectOutline(ScaleX(15f, ref bounds), ScaleY(28f, ref bounds), ScaleLength(42f, ref bounds), ScaleLength(27f, ref bounds), ScaleLength(9f, ref bounds), stroke, fg);
         DrawLine(new Vector2(ScaleX(25f, ref bounds), ScaleY(28f, ref bounds)), new Vector2(ScaleX(27.6f, ref bounds), ScaleY(23f, ref bounds)), stroke, fg);
         DrawLine(new Vector2(ScaleX(27.6f, ref bounds), ScaleY(23f, ref bounds)), new Vector2(ScaleX(35.4f, ref bounds), ScaleY(23f, ref bounds)), stroke, fg);
         DrawLine(new Vector2(ScaleX(35.4f, ref bounds), ScaleY(23f, ref bounds)), new Vector2(ScaleX(38f, ref bounds), ScaleY(28f, ref bounds)), stroke, fg);
 
-        DrawCircle(ScaleX(36f, ref bounds), ScaleY(41.5f, ref bounds), ScaleSize(7.6f, ref bounds), stroke, fg, 24);
-        var dotRadius = ScaleSize(1.8f, ref bounds);
+        DrawCircle(ScaleX(36f, ref bounds), ScaleY(41.5f, ref bounds), ScaleLength(7.6f, ref bounds), stroke, fg, 24);
+        var dotRadius = ScaleLength(1.8f, ref bounds);
         // A nine-patch whose radius is half its size renders as a filled dot. Subtracting the
         // radius centres it on the scaled point.
         DrawNinePatchPanel(ScaleX(49f, ref bounds) - dotRadius, ScaleY(34f, ref bounds) - dotRadius, dotRadius * 2f, dotRadius * 2f, dotRadius, fg);
@@ -315,7 +312,7 @@ public partial class MainGame : Game
         // every zoom. Example: with Scale("bubbleFontSize") at 12 and scale 1, textScale is 0.5
         // and the 466 wrap width becomes 233 screen pixels.
         var font = fontSystem.GetFont(24f);
-        var fontScale = scale * (Scale("bubbleFontSize") / 12f);
+        var fontScale = scale * (GetFeatureValue("bubbleFontSize") / 12f);
         var textScale = 12f * fontScale / 24f;
         var cacheKey = (text, 0);
         if (!wrappedTextCache.TryGetValue(cacheKey, out var layout))

@@ -11,8 +11,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
     private Microsoft.Xna.Framework.Graphics.Texture2D CreateRoundedPanelTexture(int width, int height, int radius, Microsoft.Xna.Framework.Color topColor, Microsoft.Xna.Framework.Color bottomColor, byte sheen)
     {
         Microsoft.Xna.Framework.Color[] pixels = new Microsoft.Xna.Framework.Color[width * height];

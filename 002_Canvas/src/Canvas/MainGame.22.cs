@@ -11,13 +11,6 @@ namespace Canvas;
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
     /// <summary>
-    /// Win32 call that returns the id of the thread that created the window and writes its process
-    /// id. It exists only on Windows.
-    /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
-    /// <summary>
     /// Confirm row for buying more inventory slots. When blocked is true both buttons are still
     /// drawn, but neither changes any state.
     /// </summary>

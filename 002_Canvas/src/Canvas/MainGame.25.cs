@@ -140,9 +140,6 @@ namespace Canvas
             if (progressScore >= 100) FinishMinigame();
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-        private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
         private void ResetBoard(int clearedLines = 0)
         {
             initialMoves = 0;

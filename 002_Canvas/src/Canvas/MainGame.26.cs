@@ -8,9 +8,6 @@ using App.Region;
 namespace Canvas {
 	// ── repair panel ──
 	public partial class MainGame {
-		[DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-		private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
 		private void DrawRepairPanel(Viewport viewport) {
 			var items = new List<Item>();
 			foreach (var item in inventory.Items) if (IsCostumeItem(item)) items.Add(item);

@@ -469,14 +469,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         bool on = mode != 28;
         ItemRenderer.ItemActions rule = activeScene.GetItemActions(item);
         // The local variant changes only when the rule has a toggle, its On() matches the
-        // requested state, and the variant differs. gameSession.B is still called whenever br() is
+        // requested state, and the variant differs. gameSession.B is still called whenever IsOnline() is
         // true.
         if (rule.Toggle() >= 0 && rule.On() == on && rule.Toggle() != item.PreferredVariant)
         {
             activeScene.SetVariant(item, rule.Toggle());
             ApplyEffectTint(item);
         }
-        if (br())
+        if (IsOnline())
         {
             gameSession.B(item.Id, on);
         }
@@ -610,7 +610,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle listRect = new Rectangle(bounds.X + pad, countBar.Bottom + ui.A(4), bounds.Width - pad * 2, searchBtn.Y - countBar.Bottom - ui.A(10));
         if (badges.Count == 0)
         {
-            ui.A(br() ? dmm("펼쳐진 좌판이 없어요") : dmm("연결 중…"),
+            ui.A(IsOnline() ? dmm("펼쳐진 좌판이 없어요") : dmm("연결 중…"),
                 new Rectangle(listRect.X, listRect.Y + ui.A(10), listRect.Width, ui.A(20)), 12f, new Color(180, 190, 204));
             return;
         }
@@ -711,7 +711,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         czx = false;
         blc = 0;
         boundsRect = Microsoft.Xna.Framework.Rectangle.Empty;
-        czu?.A(); czu = null; czv = "";
+        czu?.Dispose(); czu = null; czv = "";
     }
 
     private void ApplyMapPayload(JsonElement payload)

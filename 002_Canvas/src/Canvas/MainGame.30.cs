@@ -10,7 +10,6 @@ namespace Canvas
     public partial class MainGame : Game
     {
         // ------------------------------- 창 조작 -------------------------------
-        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
 
         private void DrawSpreadsheet(Viewport viewport)
         {

@@ -13,9 +13,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-	[DllImport("user32.dll")]
-	private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
 	private void DrawNicknameShop(Viewport viewport)
 	{
 		// activePurchaseId holds the tick count at which a purchase began, and 0 means none is in
@@ -84,7 +81,7 @@ public partial class MainGame : Game
 		int contentHeight = shopItems.Count * rowHeight;
 		if (shopItems.Count == 0)
 		{
-			string emptyText = (br() ? (hasPendingPurchase ? dmm("지금은 살 수 있는 꾸밈이 없어요") : dmm("불러오는 중…")) : dmm("연결 중…"));
+			string emptyText = (IsOnline() ? (hasPendingPurchase ? dmm("지금은 살 수 있는 꾸밈이 없어요") : dmm("불러오는 중…")) : dmm("연결 중…"));
 			ui.A(emptyText, new Rectangle(listBounds.X, listBounds.Y + ui.A(16f), listBounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else
@@ -203,7 +200,7 @@ public partial class MainGame : Game
 
 	private bool IsInteractive()
 	{
-		return bmn != null && isReady && !IsStreetActive() && !isMenuOpen2 && !isBusy3 && !isInCutscene;
+		return map != null && isReady && !IsStreetActive() && !isMenuOpen2 && !isBusy3 && !isInCutscene;
 	}
 
 	private bool IsSlotSelectable(in MenuButton item, bool requireAvailable)
@@ -390,7 +387,7 @@ public partial class MainGame : Game
 		int rowHeight = ui.A(74f);
 		if (chatLines2.Count == 0)
 		{
-			string text = (br() ? dmm("불러오는 중…") : dmm("연결 중…"));
+			string text = (IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"));
 			ui.A(text, new Rectangle(bounds.X, bounds.Y + ui.A(20f), bounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else

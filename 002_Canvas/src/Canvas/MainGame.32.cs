@@ -11,9 +11,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private void DrawTutorialHint(Viewport viewport)
     {
         if (tutorialStep < 0) { return; }

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Input;
 using App.Region;
 namespace Canvas {
     public partial class MainGame:Microsoft.Xna.Framework.Game {
-[System.Runtime.InteropServices.DllImport("user32.dll")]private static extern uint GetWindowThreadProcessId(nint p0,out uint p1);
 void DrawItemLabels(Matrix transform,float zoom)
 {
 if(itemCards.Count==0)return;
@@ -210,7 +209,7 @@ avatarTexture=DecodeTexture(bubble.name);
 ownerName3=bubble.name;viewerFlagged=bubble.isLoaded;viewerImageLoaded=false;
 lobby?.sheetTexture.Dispose();lobby=BuildViewerSheet(bubble.category,bubble.description);viewerTime=bubble.frameTicks;
 // Views are reported only for shareable images and only when logged in.
-if(bubble.isLoaded&&IsLoggedIn())gameSession.ReportImageViewed(playerId);
+if(bubble.isLoaded&&IsOnline())gameSession.ReportImageViewed(playerId);
 }
 void SetViewerImage(int playerId,string image)
 {
@@ -334,7 +333,7 @@ var viewport=GraphicsDevice.Viewport;
 if(sharer!=null)
 {
 GetShareButtonLayout(viewport,out var saveRect,out var shareRect,out _,out bool canShare);
-if(!saveRect.IsEmpty&&UiRenderer.IsHit(saveRect,point)){ShareViewerAsync();return true;}
+if(!saveRect.IsEmpty&&UiRenderer.IsHit(saveRect,point)){ShareViewerImage();return true;}
 if(canShare&&UiRenderer.IsHit(shareRect,point)){ShareViewerImage();return true;}
 // Any tap outside save or share closes the viewer, including taps on the close button.
 CloseViewer();return true;
@@ -424,13 +423,13 @@ if(resellBlocked)return true;
 var names=GetSelectedNames();
 if(names.Count==0)return true;
 resellBlocked=true;
-ShowNotification(FormatText("기능복({0})이 들어 있어요! 팔면 기능도 함께 사라져요. 정말 팔려면 [팔기]를 한 번 더 눌러 주세요.",string.Join(", ",names)),null);
+ShowNotification(LocalizeFormat("기능복({0})이 들어 있어요! 팔면 기능도 함께 사라져요. 정말 팔려면 [팔기]를 한 번 더 눌러 주세요.",string.Join(", ",names)),null);
 return false;
 }
 void ShowSaleResult(long amount)
 {
 resellItems.Clear();pendingSaleId=-1;resellBlocked=false;
-ShowNotification(FormatText("고물상에게 팔아 {0:N0} BN을 받았어요!",amount),null);
+ShowNotification(LocalizeFormat("고물상에게 팔아 {0:N0} BN을 받았어요!",amount),null);
 }
 }
 }

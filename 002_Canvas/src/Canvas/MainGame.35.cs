@@ -3,12 +3,13 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
 using App.Region;
 
 namespace Canvas {
     public partial class MainGame : Game {
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-        private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
+        private MapData.PaletteState shopModel;
         private void DrawShop(Viewport viewport) {
             MainGame.ItemDetail selected = FindCatalogEntry();
             bool hasPreview = selected != null && selected.tooltip.Length > 0;
@@ -195,7 +196,7 @@ namespace Canvas {
             this.DrawPurchaseHoldProgress(buyButton, selected, canBuy);
             // The single & makes TrackedButton run every frame even when canBuy is false, so the
             // button keeps its tracking state. A short-circuiting && would skip that call.
-            if (ui.TrackedButton(buyButton, Localize(IsPurchasing() ? "처리 중" : "구입"), 15f, 52001) & canBuy && IsShopAvailable() && purchasingItemId == 0L && !IsPurchasing()) {
+            if (ui.TrackedButton(buyButton, Localize(IsPurchasing() ? "처리 중" : "구입"), 15f, 52001) & canBuy && IsOnline() && purchasingItemId == 0L && !IsPurchasing()) {
                 this.TryPurchase(selected, 1, false, false);
             }
             if (hasPreview) {
@@ -239,11 +240,11 @@ namespace Canvas {
                             colorOffset = new System.ValueTuple<int, int>(100, 100);
                             return;
                         }
-                        if (slotId >= 0 && (object)avatarCustomizer != null) {
+                        if (slotId >= 0 && (object)shopModel != null) {
                             // Delete resets the slot to variant 0 and clears its color. A zero
                             // deadline stops the blink.
-                            avatarCustomizer.SetSlotVariant(slotId, 0);
-                            avatarCustomizer.ClearSlotColor(slotId);
+                            shopModel.SetSlot(slotId, 0);
+                            shopModel.ClearSlot(slotId);
                             cycleDeadline = 0L;
                         }
                     }
@@ -273,14 +274,14 @@ namespace Canvas {
             MainGame.ColorWriter writer = new MainGame.ColorWriter {
                 Owner = this
             };
-            if ((object)avatarCustomizer == null || isLocked) {
+            if ((object)shopModel == null || isLocked) {
                 return;
             }
             writer.SpriteId = slotId;
-            writer.Customizer = avatarCustomizer;
-            writer.PendingColor = writer.Customizer.GetSlotColor(writer.SpriteId);
-            writer.PendingOffset = writer.Customizer.GetSlotOffset(writer.SpriteId);
-            writer.Priority = writer.Customizer.GetSlotVariant(writer.SpriteId);
+            writer.Board = shopModel;
+            writer.PendingColor = writer.Board.GetColor(writer.SpriteId);
+            writer.PendingOffset = writer.Board.GetOffsets(writer.SpriteId);
+            writer.Priority = writer.Board.GetSlot(writer.SpriteId);
             // With no stored color, the picker starts from white. The color is packed as 0xRRGGBB,
             // e.g. (255,128,0) -> 0xFF8000.
             System.ValueTuple<byte, byte, byte> color = writer.PendingColor ?? new System.ValueTuple<byte, byte, byte>(byte.MaxValue, byte.MaxValue, byte.MaxValue);
@@ -318,8 +319,8 @@ namespace Canvas {
             foreach (AtlasFrame frame in frames) {
                 minX = System.Math.Min(minX, (float)frame.OriginX);
                 minY = System.Math.Min(minY, (float)frame.OriginY);
-                maxX = System.Math.Max(maxX, (float)(frame.OriginX + frame.ScaledWidth()));
-                maxY = System.Math.Max(maxY, (float)(frame.OriginY + frame.ScaledHeight()));
+                maxX = System.Math.Max(maxX, (float)(frame.OriginX + frame.ScaledWidth));
+                maxY = System.Math.Max(maxY, (float)(frame.OriginY + frame.ScaledHeight));
             }
             // A floor of 1 avoids dividing by zero for empty or degenerate frames.
             float contentWidth = System.Math.Max(1f, maxX - minX);
@@ -334,7 +335,7 @@ namespace Canvas {
             float originY = area.Y + area.Height / 2f - (minY + contentHeight / 2f) * scale;
             Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
             foreach (AtlasFrame frame in frames) {
-                spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth() * scale)), System.Math.Max(1, (int)(frame.ScaledHeight() * scale))), frame.SourceRectangle, Color.White * frame.Opacity);
+                spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth * scale)), System.Math.Max(1, (int)(frame.ScaledHeight * scale))), frame.SourceRectangle, Color.White * frame.Opacity);
             }
             ui.PopClip(previousClip);
             return true;
@@ -415,7 +416,7 @@ namespace Canvas {
                 int slotId = pageIndex == 0 ? this.GetPreviewSlotAt(pointerPosition) : -1;
                 // A click on an equipped part with a non-zero variant selects it and opens its
                 // color picker. Any other click rotates the body by screen half.
-                if (slotId >= 0 && equippedSlots.Contains(slotId) && avatarCustomizer.GetSlotVariant(slotId) != 0) {
+                if (slotId >= 0 && equippedSlots.Contains(slotId) && shopModel.GetSlot(slotId) != 0) {
                     queuedOrders = equippedSlots.IndexOf(slotId);
                     cycleDeadline = 0L;
                     OpenSlotColorPicker(slotId);
@@ -442,7 +443,7 @@ namespace Canvas {
             if (colorMode) {
                 return this.DrawItemPreview(area);
             }
-            if ((object)avatarCustomizer == null || currentStage == null || (object)motionLibrary == null) {
+            if ((object)shopModel == null || currentStage == null || (object)motionLibrary == null) {
                 ui.DrawTextCentered(Localize("미리보기 없음"), area, 12f, new Microsoft.Xna.Framework.Color(150, 160, 180));
                 return false;
             }
@@ -484,7 +485,7 @@ namespace Canvas {
             Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
             List<System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle>> highlighted = null;
             foreach (AtlasFrame frame in frames) {
-                Microsoft.Xna.Framework.Rectangle target = new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth() * scale)), System.Math.Max(1, (int)(frame.ScaledHeight() * scale)));
+                Microsoft.Xna.Framework.Rectangle target = new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth * scale)), System.Math.Max(1, (int)(frame.ScaledHeight * scale)));
                 spriteBatch.Draw(frame.Texture, target, frame.SourceRectangle, Color.White * (frame.Opacity * opacity));
                 // A frame counts as part of the slot when its DelayMs equals the slot id and it is
                 // not mirrored.
@@ -515,13 +516,13 @@ namespace Canvas {
             ui.PopClip(previousClip);
         }
         private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(uint characterKey, uint frameId) {
-            if ((object)avatarCustomizer == null || (object)motionLibrary == null) {
+            if ((object)shopModel == null || (object)motionLibrary == null) {
                 return Microsoft.Xna.Framework.Rectangle.Empty;
             }
             // The key includes the customizer version, so any customization change misses the
             // cache. The cache is cleared wholesale at 64 entries instead of evicting single
             // entries.
-            System.ValueTuple<uint, int> cacheKey = new System.ValueTuple<uint, int>(frameId, avatarCustomizer.GetVersion());
+            System.ValueTuple<uint, int> cacheKey = new System.ValueTuple<uint, int>(frameId, shopModel.GetRevision());
             Microsoft.Xna.Framework.Rectangle cached;
             if (boundsCache.TryGetValue(cacheKey, out cached)) {
                 return cached;
@@ -529,7 +530,7 @@ namespace Canvas {
             if (boundsCache.Count >= 64) {
                 boundsCache.Clear();
             }
-            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(motionLibrary.BuildPose(characterKey, frameId, useAlternateBody, avatarCustomizer, false));
+            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(motionLibrary.BuildPose(characterKey, frameId, useAlternateBody, shopModel, false));
             boundsCache[cacheKey] = bounds;
             return bounds;
         }
@@ -552,7 +553,7 @@ namespace Canvas {
         private void DrawPurchaseHoldProgress(Microsoft.Xna.Framework.Rectangle button, MainGame.ItemDetail item, bool enabled) {
             bool pressed = pointerDown;
             bool inside = UiRenderer.Contains(button, pointerPosition);
-            bool allowed = enabled && IsShopAvailable() && item != null && this.CanBuyItem(item) && purchasingItemId == 0L;
+            bool allowed = enabled && IsOnline() && item != null && this.CanBuyItem(item) && purchasingItemId == 0L;
             // A hold starts only on the press edge, and only inside the button while buying is
             // allowed.
             if (pressed && !wasPointerDown2) {
@@ -618,5 +619,623 @@ namespace Canvas {
             }
             return null;
         }
+
+	// 선택된 품목 항목 객체.
+	private RecordData FindSelectedListing()
+	{
+		// 0 means nothing is selected; the first listing whose Size matches wins.
+		if (selectedItemId3 == 0L)
+		{
+			return null;
+		}
+		foreach (RecordData listing in listings)
+		{
+			if (listing.id5 == selectedItemId3)
+			{
+				return listing;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Moves from GroupGSecondary back to GroupAPrimary, closes the add dialog and ends any field
+	/// edit, releasing the camera only if it was frozen.
+	/// </summary>
+	private void CancelEdit()
+	{
+		if (currentMode == InputState.LowerG)
+		{
+			currentMode = InputState.UpperA;
+		}
+		isAddPanelOpen = false;
+		if (PendingAction != 0)
+		{
+			PendingAction = 0;
+			if (isInputFocused)
+			{
+				isInputFocused = false;
+				ActiveSession?.b();
+			}
+		}
+	}
+
+	/// <summary>
+	/// A current value of zero or less starts with empty input, so the user types from blank.
+	/// </summary>
+	private void BeginEdit(int step, long currentValue)
+	{
+		ResetInputFlags();
+		if (isPendingClose)
+		{
+			ClearInput();
+		}
+		PendingAction = step;
+		isInputFocused = true;
+		AmountText = ((currentValue > 0) ? currentValue.ToString() : "");
+		ActiveSession?.b();
+	}
+
+	private void DrawShopAdmin(Viewport viewport)
+	{
+		// An edit left open without a frozen camera is dropped.
+		if (PendingAction != 0 && !isInputFocused)
+		{
+			PendingAction = 0;
+		}
+		// The selected listing can disappear from shopListings, so the id is cleared and the
+		// detail area shows its prompt.
+		if (selectedItemId3 != 0L && FindSelectedListing() == null)
+		{
+			selectedItemId3 = 0L;
+		}
+		int padding = ui.A(14f);
+		int spacing = ui.A(8f);
+		int panelWidth = Math.Min(ui.A(380f), viewport.Width - ui.A(16f));
+		int rowHeight = ui.A(40f);
+		int count = listings.Count;
+		int headerHeight = ui.A(40f);
+		int detailHeight = ui.A(104f);
+		int buttonHeight = ui.A(40f);
+		// The list always reserves 3 to 6 rows. With no listings it still takes 3 rows, and with
+		// 10 listings it shows 6 and scrolls.
+		int listHeight = Math.Clamp(count, 3, 6) * rowHeight;
+		int panelHeight = headerHeight + listHeight + spacing + detailHeight + spacing + buttonHeight + ui.A(12f);
+		// Only the list gives up height when the panel does not fit; the header, detail area and
+		// buttons keep their size.
+		if (panelHeight > viewport.Height - ui.A(24f))
+		{
+			panelHeight = viewport.Height - ui.A(24f);
+			listHeight = panelHeight - (headerHeight + spacing + detailHeight + spacing + buttonHeight + ui.A(12f));
+		}
+		Vector2 offset = GetPanelOffset("shopAdmin", panelWidth, panelHeight, viewport, 12);
+		Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
+		int left = panel.X + padding;
+		int contentWidth = panelWidth - padding * 2;
+		bool portrait = viewport.Height >= viewport.Width;
+		// The numpad appears only on mobile while a field is being edited; otherwise the rectangle
+		// is empty.
+		Rectangle numpad = ((IsMobilePlatform() && isInputFocused && PendingAction != 0) ? ComputeTradePanel(viewport, (int)GetSafeTop(portrait), (int)GetSafeRight(portrait), (int)GetSafeLeft(portrait), true) : Rectangle.Empty);
+		bool dialogOpen = isAddPanelOpen;
+		if (dialogOpen)
+		{
+			ui.a(panel);
+		}
+		Rectangle detail = new Rectangle(left, panel.Y + headerHeight + listHeight + spacing, contentWidth, detailHeight);
+		// The field rectangles are built before anything is drawn so the click-outside test below
+		// can use them first.
+		Rectangle[] fields = new Rectangle[5];
+		int fieldWidth = (contentWidth - ui.A(6f) * 4) / 5;
+		int fieldY = detail.Y + ui.A(28f) + ui.A(16f);
+		for (int k = 0; k < 5; k++)
+		{
+			fields[k] = new Rectangle(detail.X + k * (fieldWidth + ui.A(6f)), fieldY, fieldWidth, ui.A(28f));
+		}
+		int field = PendingAction;
+		// This handles listing fields 1 to 5 only; dialog fields 11 to 13 are handled inside the
+		// dialog.
+		if (field >= 1 && field <= 5 && clickPending && !UiRenderer.A(fields[PendingAction - 1], pointerPosition) && !UiRenderer.A(numpad, pointerPosition))
+		{
+			SubmitPendingAction();
+			clickPending = false;
+		}
+		ui.f(panel);
+		TryDragPanel("shopAdmin", 66, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
+		ui.A(A("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
+		Rectangle list = new Rectangle(left, panel.Y + headerHeight, contentWidth, listHeight);
+		// Kept at 1 or more so the scroll range is never computed from zero content.
+		int contentHeight = Math.Max(1, count * rowHeight);
+		// Scroll input is taken only while the dialog is closed.
+		if (!dialogOpen)
+		{
+			ui.A(66000, list, (float)contentHeight, ref listingScroll);
+		}
+		Rectangle clip = ui.d(list);
+		bool listHovered = !dialogOpen && UiRenderer.A(list, pointerPosition);
+		for (int i = 0; i < count; i++)
+		{
+			RecordData listing = listings[i];
+			Rectangle row = new Rectangle(list.X, list.Y + i * rowHeight - (int)listingScroll, contentWidth, rowHeight - ui.A(3f));
+			// Rows lying wholly outside the list are skipped.
+			if (row.Bottom >= list.Y && row.Y <= list.Bottom)
+			{
+				bool selected = listing.id5 == selectedItemId3;
+				bool hovered = listHovered && UiRenderer.A(row, pointerPosition);
+				ui.A(row, selected ? UiRenderer.C(150) : (hovered ? UiRenderer.a(110) : UiRenderer.a(64)), ui.A(6f));
+				ui.A(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.b(selected | hovered), UiRenderer.C(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
+				Rectangle icon = new Rectangle(row.X + ui.A(4f), row.Y + ui.A(2f), row.Height - ui.A(4f), row.Height - ui.A(4f));
+				DrawPartSprite(icon, listing.note, listing.rank, listing.count != 0, listing.expiresTicks <= 0L);
+				ui.A(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);
+				ui.A((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
+				ui.A((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
+				ui.A(A("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
+				if (hovered && clickPending && !ui.A())
+				{
+					selectedItemId3 = listing.id5;
+					clickPending = false;
+				}
+			}
+		}
+		if (count == 0)
+		{
+			ui.A(dop("판매 품목 없음 — [품목 추가]로 시작"), list, 12f, new Color(150, 162, 178));
+		}
+		ui.E(clip);
+		float maxScroll = MathF.Max(0f, contentHeight - list.Height);
+		if (maxScroll > 0.5f)
+		{
+			int barWidth = ui.A(3f);
+			Rectangle track = new Rectangle(list.Right - ui.A(5f), list.Y + ui.A(6f), barWidth, list.Height - ui.A(12f));
+			ui.A(track, UiRenderer.A(255, 255, 255, 26), barWidth);
+			// Example: a list of 240 with content of 400 gives maxScroll 160 and a track of 228.
+			// The thumb is 228*240/400 = 136.8, cut to 136, and at dir 80 it sits (228-136)*0.5 =
+			// 46 below the top of the track.
+			int thumbHeight = Math.Max(ui.A(20f), (int)((float)track.Height * (list.Height / MathF.Max(contentHeight, list.Height))));
+			int thumbY = track.Y + (int)((float)(track.Height - thumbHeight) * (listingScroll / maxScroll));
+			ui.A(new Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.C(118), barWidth);
+		}
+		ui.A(detail, UiRenderer.a(62), ui.A(8f));
+		ui.A(new Rectangle(detail.X + ui.A(1f), detail.Y + ui.A(1f), detail.Width - ui.A(2f), detail.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
+		RecordData current = FindSelectedListing();
+		if (current == null)
+		{
+			ui.A(dop("품목을 선택하세요"), detail, 12f, new Color(145, 158, 174));
+		}
+		else
+		{
+			ui.A(current.label, new Vector2(detail.X + ui.A(10f), detail.Y + ui.A(8f)), 13f, Color.White);
+			Rectangle deleteButton = new Rectangle(detail.Right - ui.A(66f), detail.Y + ui.A(6f), ui.A(58f), ui.A(24f));
+			if (ui.b(deleteButton, dop("삭제"), 12f) && !dialogOpen && IsOnline())
+			{
+				gameSession.A(inviteCode, current.id5);
+			}
+			string[] labels = new string[5]
+			{
+				dop("가격"),
+				dop("다이아"),
+				dop("재고"),
+				dop("순서"),
+				dop("기간(일)")
+			};
+			long[] values = new long[5] { current.createdTicks, current.updatedTicks, current.expiresTicks, current.slot, current.flags };
+			for (int l = 1; l <= 5; l++)
+			{
+				Rectangle box = fields[l - 1];
+				bool active = PendingAction == l;
+				ui.A(labels[l - 1], new Vector2(box.X + ui.A(2f), box.Y - ui.A(14f)), 10f, new Color(170, 182, 198));
+				ui.A(box, active ? UiRenderer.C(165) : UiRenderer.a(90), ui.A(6f));
+				ui.A(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
+				string text;
+				if (active)
+				{
+					long result;
+					// Input that does not parse shows only the cursor.
+					string formatted = ((long.TryParse(AmountText, out result) && AmountText.Length > 0) ? result.ToString("N0") : "");
+					text = formatted + "|";
+				}
+				else
+				{
+					text = values[l - 1].ToString("N0");
+				}
+				ui.A(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
+				if (!dialogOpen && !active && clickPending && UiRenderer.A(box, pointerPosition) && !ui.A())
+				{
+					clickPending = false;
+					BeginEdit(l, values[l - 1]);
+				}
+			}
+		}
+		int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
+		int buttonWidth = (contentWidth - ui.A(10f)) / 2;
+		// Both buttons are still drawn while the dialog is open, but their clicks are ignored.
+		if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dop("닫기"), 15f) && !dialogOpen)
+		{
+			CancelEdit();
+		}
+		if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dop("품목 추가"), 14f) && !dialogOpen)
+		{
+			isAddPanelOpen = true;
+			addItemDefId = "";
+			addPrice = "";
+			addDays = "1";
+			// Consumed here because the dialog is drawn later in this same frame, and it would
+			// read a pending click outside itself as a request to close.
+			clickPending = false;
+		}
+		ui.c();
+		if (isAddPanelOpen)
+		{
+			DrawAddItemDialog(viewport, panel, numpad);
+		}
+		if (!numpad.IsEmpty)
+		{
+			DrawKeypad(numpad, true);
+		}
+	}
+
+	private void DrawAddItemDialog(Viewport viewport, Rectangle parent, Rectangle numpad)
+	{
+		ui.A(viewport, (byte)130);
+		int width = Math.Min(ui.A(260f), parent.Width - ui.A(20f));
+		int height = ui.A(196f);
+		Rectangle dialog = new Rectangle(parent.X + (parent.Width - width) / 2, parent.Y + (parent.Height - height) / 2, width, height);
+		// The dialog is lifted above the numpad, but never to less than 8 from the top.
+		if (!numpad.IsEmpty && dialog.Bottom > numpad.Y)
+		{
+			dialog.Y = Math.Max(ui.A(8f), numpad.Y - height - ui.A(8f));
+		}
+		string[] labels = new string[3]
+		{
+			dop("아이템 def_id"),
+			dop("가격 (BN)"),
+			dop("재고")
+		};
+		Rectangle[] boxes = new Rectangle[3];
+		for (int i = 0; i < 3; i++)
+		{
+			boxes[i] = new Rectangle(dialog.X + ui.A(112f), dialog.Y + ui.A(34f) + i * ui.A(34f), width - ui.A(126f), ui.A(28f));
+		}
+		// A click outside the dialog and the numpad first ends an edit in a dialog field; only
+		// when no dialog field is active does it close the dialog.
+		if (clickPending && !UiRenderer.A(dialog, pointerPosition) && !UiRenderer.A(numpad, pointerPosition))
+		{
+			if (PendingAction >= 11)
+			{
+				SubmitPendingAction();
+			}
+			else
+			{
+				isAddPanelOpen = false;
+			}
+			clickPending = false;
+		}
+		ui.f(dialog);
+		ui.A(dop("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
+		string[] values = new string[3] { addItemDefId, addPrice, addDays };
+		for (int j = 0; j < 3; j++)
+		{
+			// Dialog fields use 11 to 13 so they never clash with listing fields 1 to 5, and
+			// activeFieldIndex >= 11 means a dialog field is active.
+			int fieldIndex = 11 + j;
+			Rectangle box = boxes[j];
+			bool active = PendingAction == fieldIndex;
+			ui.A(labels[j], new Vector2(dialog.X + ui.A(12f), box.Y + ui.A(7f)), 11f, new Color(185, 198, 214));
+			ui.A(box, active ? UiRenderer.C(165) : UiRenderer.a(90), ui.A(6f));
+			ui.A(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
+			// Unlike the listing fields, the active text here is shown raw, without digit
+			// grouping.
+			string text = (active ? (AmountText + "|") : values[j]);
+			ui.A(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
+			if (!active && clickPending && UiRenderer.A(box, pointerPosition) && !ui.A())
+			{
+				if (PendingAction != 0)
+				{
+					SubmitPendingAction();
+				}
+				clickPending = false;
+				long result;
+				// Text that is not a number gives 0, so the edit starts blank.
+				long.TryParse(values[j], out result);
+				BeginEdit(fieldIndex, result);
+			}
+		}
+		int buttonHeight = ui.A(32f);
+		int buttonWidth = (width - ui.A(24f) - ui.A(8f)) / 2;
+		int y = dialog.Bottom - buttonHeight - ui.A(10f);
+		if (ui.b(new Rectangle(dialog.X + ui.A(12f), y, buttonWidth, buttonHeight), dop("취소"), 13f))
+		{
+			// The camera is released only when the active field belongs to this dialog.
+			if (PendingAction >= 11)
+			{
+				PendingAction = 0;
+				isInputFocused = false;
+				ActiveSession?.b();
+			}
+			isAddPanelOpen = false;
+			// Returning here skips drawing the add button for this frame.
+			return;
+		}
+		if (ui.b(new Rectangle(dialog.X + ui.A(12f) + buttonWidth + ui.A(8f), y, buttonWidth, buttonHeight), dop("추가"), 13f))
+		{
+			if (PendingAction >= 11)
+			{
+				// eY runs before newItemDefId is parsed, so the check sees whatever value it
+				// leaves.
+				SubmitPendingAction();
+			}
+			// The def id must be a positive int.
+			if (!int.TryParse(addItemDefId, out var defId) || defId <= 0)
+			{
+				ShowNotification(dop("추가할 아이템의 def_id를 입력해주세요"), (string)null);
+				return;
+			}
+			if (IsOnline())
+			{
+				// A price or stock that fails to parse is sent as 0. The dialog stays open after
+				// sending.
+				int.TryParse(addPrice, out var price);
+				long.TryParse(addDays, out var stock);
+				gameSession.A(inviteCode, defId, price, stock);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Joins only the non-zero stats, with Limit included only when positive, and trims the
+	/// trailing spaces. Durability is shown as Timeout/Attempts only when Attempts is non-zero.
+	/// </summary>
+	private static string FormatEffects(ItemDetail item)
+	{
+		StringBuilder stringBuilder = new StringBuilder();
+		if (item.weightGrams > 0)
+		{
+			stringBuilder.Append(A("기간 {0}일  ", new object[] { item.weightGrams }));
+		}
+		if (item.maxLevel != 0)
+		{
+			stringBuilder.Append(A("체력 {0:#,##0}  ", new object[] { item.maxLevel }));
+		}
+		if (item.slotIndex != 0)
+		{
+			stringBuilder.Append(A("경험치 {0:#,##0}  ", new object[] { item.slotIndex }));
+		}
+		if (item.socketCount != 0)
+		{
+			stringBuilder.Append(A("획득BN {0:#,##0}  ", new object[] { item.socketCount }));
+		}
+		if (item.enchantLevel != 0)
+		{
+			stringBuilder.Append(A("횟수 {0:#,##0}", new object[] { item.enchantLevel })).Append("  ");
+		}
+		if (item.damage != 0)
+		{
+			stringBuilder.Append(A("연료: {0:#,##0}", new object[] { item.damage })).Append("  ");
+		}
+		if (item.magicPower != 0)
+		{
+			stringBuilder.Append(A("내구도: {0:#,##0}/{1:#,##0}", new object[] { item.defense, item.magicPower }));
+		}
+		return stringBuilder.ToString().TrimEnd();
+	}
+
+	/// <summary>
+	/// Matches on Bytes. 0 means nothing is selected, and the first match wins.
+	/// </summary>
+	private ItemDetail FindCatalogEntry()
+	{
+		if (selectedCatalogId == 0L)
+		{
+			return null;
+		}
+		foreach (ItemDetail entry in catalogEntries)
+		{
+			if (entry.itemId == selectedCatalogId)
+			{
+				return entry;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// ResetPurchase runs only while a session id is set.
+	/// </summary>
+	private void ResetSession2()
+	{
+		currentMode = InputState.UpperA;
+		if (purchasingItemId != 0L)
+		{
+			ResetPurchaseState();
+		}
+		pageIndex = 0;
+		ClearPreorderState();
+	}
+	/// <summary>
+	/// Restores the defaults: defaultMode 2, colorRange (100, 100) and an empty furnitureKey.
+	/// </summary>
+	private void ClearPreorderState()
+	{
+		currentStage?.Release();
+		currentStage = null;
+		shopModel = null;
+		loadedId = 0L;
+		equippedSlots.Clear();
+		activeLayers.Clear();
+		boundsCache.Clear();
+		hasResult = false;
+		queuedOrders = 0;
+		cycleDeadline = 0L;
+		bodyIndex = 2;
+		colorMode = false;
+		customColor = null;
+		colorOffset = (100, 100);
+		localeTag = "";
+	}
+
+	/// <summary>
+	/// An entry with an empty Hash has no preorder data, so the state is only cleared.
+	/// </summary>
+	private void SelectCatalogEntry(ItemDetail entry)
+	{
+		selectedCatalogId = entry.itemId;
+		if (entry.tooltip.Length == 0)
+		{
+			ClearPreorderState();
+			return;
+		}
+		// Reselecting the loaded entry keeps its state, because re-parsing would clear it.
+		if (loadedId == entry.itemId)
+		{
+			if ((object)shopModel != null || colorMode)
+			{
+				return;
+			}
+		}
+		if (entry.isEquipped)
+		{
+			ParsePreorderJson(entry);
+			shopModel = new MapData.PaletteState();
+			return;
+		}
+		ParsePreorderJson(entry);
+	}
+
+	// 품목 JSON 에서 preorder 엔트리와 첫 색상/범위를 읽어 채운다.
+	private void ParsePreorderJson(ItemDetail entry)
+	{
+		// Cleared first so no slot or colour from an earlier entry survives.
+		ClearPreorderState();
+		try
+		{
+			using (JsonDocument document = JsonDocument.Parse(entry.tooltip))
+			{
+				JsonElement root = document.RootElement;
+				if (root.ValueKind == JsonValueKind.Object)
+				{
+					for (int i = 0; i < 20; i++)
+					{
+						if (TryGetIntProperty(root, $"preorder[{i}]", out var count) && count != 0)
+						{
+							equippedSlots.Add(i);
+							activeLayers[i] = count;
+							bool hasRed = TryGetIntProperty(root, $"r[{i}]", out var red);
+							bool hasGreen = TryGetIntProperty(root, $"g[{i}]", out var green);
+							bool hasBlue = TryGetIntProperty(root, $"b[{i}]", out var blue);
+							// Only the first slot carrying any of r, g or b sets the colour, and a
+							// missing channel stays 0. For example
+							// {"preorder[3]":"2","r[3]":"300"} gives slot 3 a count of 2 and the
+							// colour (255, 0, 0), with s and v at 100.
+							if ((hasRed | hasGreen | hasBlue) && !customColor.HasValue)
+							{
+								customColor = ((byte)Math.Clamp(red, 0, 255), (byte)Math.Clamp(green, 0, 255), (byte)Math.Clamp(blue, 0, 255));
+								colorOffset = (TryGetIntProperty(root, $"s[{i}]", out var saturation) ? Math.Clamp(saturation, 0, 200) : 100, TryGetIntProperty(root, $"v[{i}]", out var value) ? Math.Clamp(value, 0, 200) : 100);
+							}
+						}
+					}
+				}
+			}
+		}
+		catch
+		{
+		}
+		// Runs even after a parse failure, so a malformed entry still counts as loaded, with
+		// whatever slots were read before the error.
+		colorMode = true;
+		localeTag = entry.modelName;
+		preorderRank = entry.stackSize;
+		isPreorderFlagged = entry.durability != 0;
+		loadedId = entry.itemId;
+	}
+	/// <summary>
+	/// Accepts a JSON number that fits in int, or a string that parses as int, so it reads back the
+	/// quoted values BuildPreorderJson writes. On any failure value is 0. For example "1.5" and
+	/// 3000000000 both give false and 0. The element must be an object, because TryGetProperty
+	/// throws otherwise; both callers check this first.
+	/// </summary>
+	private static bool TryGetIntProperty(JsonElement element, string name, out int value)
+	{
+		value = 0;
+		if (!element.TryGetProperty(name, out var property))
+		{
+			return false;
+		}
+		if (property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out value))
+		{
+			return true;
+		}
+		if (property.ValueKind == JsonValueKind.String && int.TryParse(property.GetString(), out value))
+		{
+			return true;
+		}
+		return false;
+	}
+
+	// `{"preorder[N]":"count","r[N]":"R","g[N]":"G","b[N]":"B",...}` 형태의 JSON 문자열.
+	private string SerializePreorder()
+	{
+		// In this mode every slot gets the same colour and colorRange. Counts and channels are
+		// written as quoted strings. The reader accepts both forms and looks keys up by name, so
+		// slot order does not matter.
+		if (colorMode)
+		{
+			(byte, byte, byte)? color = customColor;
+			if (!color.HasValue || activeLayers.Count == 0)
+			{
+				return "";
+			}
+			(byte red, byte green, byte blue) = color.GetValueOrDefault();
+			StringBuilder builder = new StringBuilder(activeLayers.Count * 48 + 2);
+			builder.Append('{');
+			bool isFirst = true;
+			foreach (var (slot, count) in activeLayers)
+			{
+				if (!isFirst)
+				{
+					builder.Append(',');
+				}
+				isFirst = false;
+				builder.Append($"\"preorder[{slot}]\":\"{count}\",\"r[{slot}]\":\"{red}\",\"g[{slot}]\":\"{green}\",\"b[{slot}]\":\"{blue}\"");
+				AppendBoostJson(builder, slot, colorOffset);
+			}
+			builder.Append('}');
+			return builder.ToString();
+		}
+		if ((object)shopModel == null || equippedSlots.Count == 0)
+		{
+			return "";
+		}
+		StringBuilder stringBuilder = new StringBuilder(equippedSlots.Count * 48 + 2);
+		stringBuilder.Append('{');
+		bool first = true;
+		foreach (int slot in equippedSlots)
+		{
+			int count = shopModel.GetSlot(slot);
+			if (count == 0)
+			{
+				continue;
+			}
+			(byte, byte, byte)? tint = shopModel.GetColor(slot);
+			(byte, byte, byte) rgb = (tint.HasValue ? tint.GetValueOrDefault() : ((byte)255, (byte)255, (byte)255));
+			// A slot without a tint is written as white (255, 255, 255).
+			byte red = rgb.Item1;
+			byte green = rgb.Item2;
+			byte blue = rgb.Item3;
+			if (!first)
+			{
+				stringBuilder.Append(',');
+			}
+			first = false;
+			stringBuilder.Append($"\"preorder[{slot}]\":\"{count}\",\"r[{slot}]\":\"{red}\",\"g[{slot}]\":\"{green}\",\"b[{slot}]\":\"{blue}\"");
+			AppendBoostJson(stringBuilder, slot, shopModel.GetOffsets(slot));
+		}
+		stringBuilder.Append('}');
+		// If every slot had a zero count, nothing was appended, and the result is empty rather
+		// than "{}".
+		if (!first)
+		{
+			return stringBuilder.ToString();
+		}
+		return "";
+	}
     }
 }

@@ -12,9 +12,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-	[System.Runtime.InteropServices.DllImport("user32.dll")]
-	private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
 	/// <summary>
 	/// Draws the storage grid (6 columns) above or beside a 5-row page of the bag, and handles
 	/// clicks on both. A click on a storage slot selects it. A click on another storage slot moves
@@ -70,7 +67,7 @@ public partial class MainGame : Game
 		int innerX = panel.X + ui.Scale(16f);
 		int innerWidth = panelWidth - ui.Scale(32f);
 		ui.DrawCenteredText(playerRegion, new Rectangle(panel.X, panel.Y + ui.Scale(10f), panelWidth, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-		bool quickTransfer = IsOptionEnabled("rcStorage");
+		bool quickTransfer = IsFeatureEnabled("rcStorage");
 		int storageTop = panel.Y + ui.Scale(40f);
 		int storageLeft = innerX + (innerWidth - contentWidth) / 2;
 		int inventoryLeft = (sideBySide ? (storageLeft + gridWidth + columnGap) : storageLeft);
@@ -514,7 +511,7 @@ public partial class MainGame : Game
 		int innerX = panel.X + ui.Scale(16f);
 		int innerWidth = panelWidth - ui.Scale(32f);
 		int textTop = panel.Y + ui.Scale(42f);
-		ui.DrawWrappedText(FormatText("리치빌을 넘길 사람을 고르세요. 같은 곳에 있는 사람만 보여요.\n양도세 {0:N0} BN 은 받는 분이 내요.", (object)transferTax), new Rectangle(innerX, textTop, innerWidth, ui.Scale(40f)), 11.5f, new Color(170, 182, 198));
+		ui.DrawWrappedText(LocalizeFormat("리치빌을 넘길 사람을 고르세요. 같은 곳에 있는 사람만 보여요.\n양도세 {0:N0} BN 은 받는 분이 내요.", (object)transferTax), new Rectangle(innerX, textTop, innerWidth, ui.Scale(40f)), 11.5f, new Color(170, 182, 198));
 		textTop += ui.Scale(46f);
 		int buttonHeight = ui.Scale(38f);
 		int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
@@ -672,7 +669,7 @@ public partial class MainGame : Game
 	{
 		int width = screenWidth;
 		int height = screenHeight;
-		float time = GetElapsedSeconds();
+		float time = elapsedTime;
 		// A percentage clamped to 0..100, scaled to 0..1.
 		float intensity = (float)Math.Clamp(intensityPercent, 0, 100) / 100f;
 		// Ranges from 0.45 to 1.0 and repeats about every 1.43 s.

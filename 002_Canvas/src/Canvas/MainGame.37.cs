@@ -7,12 +7,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    /// <summary>
-    /// Win32 call that returns the id of the thread that created the window and writes the owning
-    /// process id to processId.
-    /// </summary>
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
     private void DrawGlow2(float x, float y, float width, float height, Color color)
     {
         float scale = GetScale();

@@ -7,9 +7,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
-
     private void StartPhase(int phase)
     {
         if (phase < 1 || phase > 5)
@@ -238,7 +235,7 @@ public partial class MainGame : Game
         int height = screenHeight;
         float scale = GetScale();
         bool rainbow = appliedEffect == 27 || appliedEffect == 28;
-        float time = GetTotalSeconds();
+        float time = elapsedTime;
         if (audioLevels[5] >= 0f)
         {
             float elapsed = audioLevels[5];
@@ -389,7 +386,7 @@ public partial class MainGame : Game
     {
         int width = screenWidth;
         int height = screenHeight;
-        float time = GetTotalSeconds();
+        float time = elapsedTime;
         DrawQuad2(0f, 0f, width, height, MakeColor(255, 224, 150, (int)(18.0 + 8.0 * Math.Sin(time * 0.3f))));
         float sourceX = width * 0.5f;
         float sourceY = (float)(-height) * 0.1f;

@@ -12,11 +12,6 @@ using Apartments.Models;
 namespace Canvas;
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
-	/// <summary>
-	/// This is a Windows user32 import. On other platforms a call throws DllNotFoundException.
-	/// </summary>
-	[DllImport("user32.dll")]
-	private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
 	private static readonly Color PanelBrown = new Color(62, 44, 30);
 	private static readonly Color PanelBrownDeep = new Color(46, 32, 22);
 	private static readonly Color PanelGreen = new Color(32, 54, 28);
@@ -40,7 +35,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	/// This field hides System.Environment inside MainGame, so the type must be written fully
 	/// qualified here.
 	/// </summary>
-	private static string Environment = "production";
+	private static string ClientEnvironment = "production";
 	private static string Platform = "ios";
 	private static readonly int[] DirectionDx = new int[8] { 1, 1, 0, -1, -1, -1, 0, 1 };
 	private static readonly int[] DirectionDy = new int[8] { 0, 1, 1, 1, 0, -1, -1, -1 };
@@ -508,7 +503,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	private void ReportSession()
 	{
 		// With no session nothing is sent. A null user id is sent as "".
-		gameSession?.SendClientInfo(sessionUserId ?? "", Environment, Platform);
+		gameSession?.SendClientInfo(sessionUserId ?? "", ClientEnvironment, Platform);
 	}
 	private static string ReadStringValue(string name, ref JsonArgsHolder holder)
 	{

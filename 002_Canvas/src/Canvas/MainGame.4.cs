@@ -66,7 +66,7 @@ public partial class MainGame : Game
         }
         // Only cases that break reach here. Cases that return skip the clamp and the delayed save;
         // music, sfx and notify save immediately instead.
-        ClampUiSettings();
+        ApplyUiSettings();
         MarkSettingsDirty(0.350f);
     }
 
@@ -85,7 +85,7 @@ public partial class MainGame : Game
             case "chatOpacity": fadeAlpha2 = Math.Clamp(@do, 0.35f, 1f); break;
             default:        return; // 등록 키만
         }
-        ClampUiSettings();
+        ApplyUiSettings();
         MarkSettingsDirty(0.350f);
     }
 
@@ -227,7 +227,7 @@ public partial class MainGame : Game
         // Any change of item, variant, tint, sprite cache version or window scale changes the key
         // and triggers a re-render. A missing item gives an empty key, which clears the preview
         // key once.
-        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Variant}|{updater.Region.Tint}|{spriteCache.GetVersion()}|{ClassicWindowHost.GetScaleFactor()}";
+        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Variant}|{updater.Region.Tint}|{spriteCache}|{ClassicWindowHost.GetScaleFactor()}";
         if (key == previewItemKey) return;
         previewItemKey = key;
         if (updater.Region == null) return;
@@ -265,9 +265,9 @@ public partial class MainGame : Game
 
     private CreatureSnapshot BuildCharacterView()
     {
-        InventorySnapshot inv = BuildInventorySnapshot(petBag);
+        InventorySnapshot inv = BuildItemBag(petBag);
         List<InventoryItem> bag = new List<InventoryItem>(bagItems.Count);
-        foreach (KeyValuePair<int, Item> entry in bagItems) bag.Add(ToInventoryItem(entry.Value, petBag, inv.Slots));
+        foreach (KeyValuePair<int, Item> entry in bagItems) bag.Add(BuildItemView(entry.Value, petBag, inv.Slots));
         // lastMessage is passed only within 12 seconds of toastStart.
         return new CreatureSnapshot(nickname2, password, ownerName2, petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health, petStrength, petIntel, petAgility, petSense, petCharm, isEgg, isFollowing, isAdult, isBusy2, isOwned, petCocoonProgress, petHatchSecondsLeft, elapsedTime - toastStart < 12f ? lastMessage : "", bagCapacity, bag, selectedId2, inv, equippedIds.ToArray());
     }
@@ -389,7 +389,7 @@ public partial class MainGame : Game
                     (int, int, byte[])? face = GetFaceImage(slot);
                     state.Values[$"face:{slot}"] = face == null ? null : new ImageSource(face.Value.Item1, face.Value.Item2, face.Value.Item3);
                 }
-                if (HasFeature("matchClassic")) for (int index = 17; index <= 31; index++) RecordOnce("j0018", index, ref state);
+                if (IsFeatureEnabled("matchClassic")) for (int index = 17; index <= 31; index++) RecordOnce("j0018", index, ref state);
                 break;
             case 8:
                 RecordOnce("j0004", 3, ref state); RecordOnce("j0004", 14, ref state); RecordOnce("j0004", 9, ref state);
@@ -408,7 +408,7 @@ public partial class MainGame : Game
             }
         // Difficulty is clamped to 0..50. Seconds become milliseconds, so a delay of 0.75 is 750,
         // and a non-positive delay is 0.
-        return new MinigameSnapshot(activeMinigame, minigameJob, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && HasFeature("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
+        return new MinigameSnapshot(activeMinigame, minigameJob, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && IsFeatureEnabled("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
     }
 
     internal void SetGroupMembers(List<string> @in, string @do = "")
@@ -612,9 +612,9 @@ public partial class MainGame : Game
                 // A slot with no saved tone gets 0.
                 cardCache.TryGetValue(slotId, out savedTone);
                 (byte, byte, byte)? color = recolorModel.GetColor(slotId);
-                (int, int) adjustment = recolorModel.GetAdjustment(slotId);
+                (int, int) adjustment = recolorModel.GetOffsets(slotId);
                 // A slot with no colour reports HasColor false and white.
-                slots.Add(new RecolorSlot(slotId, recolorModel.GetTone(slotId), savedTone, color.HasValue, color.HasValue ? color.GetValueOrDefault().Item1 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item2 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item3 : (byte)255, adjustment.Item1, adjustment.Item2));
+                slots.Add(new RecolorSlot(slotId, recolorModel.GetSlot(slotId), savedTone, color.HasValue, color.HasValue ? color.GetValueOrDefault().Item1 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item2 : (byte)255, color.HasValue ? color.GetValueOrDefault().Item3 : (byte)255, adjustment.Item1, adjustment.Item2));
             }
         }
         // The selection is clamped to the slot range, so 7 with 3 slots gives 2, and 0 when there
@@ -639,7 +639,7 @@ public partial class MainGame : Game
             // While now is before lastMoveTick, flash alternates 0 and 1 every 150 ms. Otherwise
             // it is -1. Putting it in the key makes the highlight blink re-render.
             int flash = ticks < lastMoveTick ? (int)((ticks / 150) % 2) : -1;
-            currKey = $"a|{lastTick}|{recolorModel.GetVersion()}|{initialHints}|{frameIndex}|{moveCount}|{flash}|{ClassicWindowHost.GetScaleFactor()}";
+            currKey = $"a|{lastTick}|{recolorModel.GetRevision()}|{initialHints}|{frameIndex}|{moveCount}|{flash}|{ClassicWindowHost.GetScaleFactor()}";
         }
         if (currKey == lastRecolorKey) return;
         lastRecolorKey = currKey; nextRecolorRenderMs = nowMs + 33;
@@ -664,16 +664,16 @@ public partial class MainGame : Game
         int savedTone;
         // A slot whose tone is 0 gets its saved tone back from cardCache before the colour is
         // applied.
-        if (recolorModel.GetTone(@do) == 0 && cardCache.TryGetValue(@do, out savedTone)) recolorModel.SetTone(@do, savedTone);
+        if (recolorModel.GetSlot(@do) == 0 && cardCache.TryGetValue(@do, out savedTone)) recolorModel.SetSlot(@do, savedTone);
         recolorModel.SetColor(@do, @up, @down, @left);
-        recolorModel.SetAdjustment(@do, @right, @saturation);
+        recolorModel.SetOffsets(@do, @right, @saturation);
     }
 
     internal void ClearRecolor(long @in, int @do)
     {
         if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetTone(@do, 0);
-        recolorModel.ResetColor(@do);
+        recolorModel.SetSlot(@do, 0);
+        recolorModel.ClearSlot(@do);
         // Zeroing lastMoveTick stops any blink in progress.
         lastMoveTick = 0L;
     }
@@ -681,17 +681,17 @@ public partial class MainGame : Game
     internal void SetRecolorSlot(long @in, int @do, int @left, bool @up, byte @down, byte @right, byte @saturation, int @border = 100, int @right2 = 100)
     {
         if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetTone(@do, @left);
+        recolorModel.SetSlot(@do, @left);
         // Colour and adjustment are kept only for a non-zero tone with the flag set. Any other
         // combination resets the slot's colour.
         if (@left != 0 & @up)
         {
             recolorModel.SetColor(@do, @down, @right, @saturation);
-            recolorModel.SetAdjustment(@do, @border, @right2);
+            recolorModel.SetOffsets(@do, @border, @right2);
         }
         else
         {
-            recolorModel.ResetColor(@do);
+            recolorModel.ClearSlot(@do);
         }
     }
 

@@ -15,9 +15,6 @@ namespace Canvas;
 
 public partial class MainGame : Microsoft.Xna.Framework.Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private bool IsPressedInBounds(Vector2 point, ref HoverState hover)
     {
         return hover.IsPressed && Ui.Contains(boundsRect, point);

@@ -14,9 +14,6 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private static Rectangle GetFrameBounds(int row, int column, ref BoardLayout layout)
     {
         // Width and height are the difference between the values for index+1 and index, so

@@ -279,7 +279,7 @@ public partial class MainGame : Game
 		int blink = ((tickCount < this.cycleDeadline) ? ((int)((tickCount / 150) % 2)) : (-1));
 		// The "f" and "a" prefixes keep color-mode and outfit-mode keys from ever matching. The
 		// scale factor is included so a scale change re-renders.
-		string text = (this.colorMode ? $"f|{this.loadedId}|{this.localeTag}|{this.preorderRank}|{this.customColor}|{this.cellSize}|{ClassicWindowHost.GetScaleFactor()}" : $"a|{this.loadedId}|{this.shopModel.GetStateKey()}|{this.bodyIndex}|{this.frameIndex}|{this.queuedOrders}|{blink}|{ClassicWindowHost.GetScaleFactor()}");
+		string text = (this.colorMode ? $"f|{this.loadedId}|{this.localeTag}|{this.preorderRank}|{this.customColor}|{this.cellSize}|{ClassicWindowHost.GetScaleFactor()}" : $"a|{this.loadedId}|{this.shopModel.StateKey()}|{this.bodyIndex}|{this.frameIndex}|{this.queuedOrders}|{blink}|{ClassicWindowHost.GetScaleFactor()}");
 		if (text == this.lastShopKey)
 		{
 			return;
@@ -314,7 +314,7 @@ public partial class MainGame : Game
 			return;
 		}
 		int num = ((this.pageIndex == 0) ? this.HitTestShopLayer(new Vector2(x, y)) : (-1));
-		if (num >= 0 && this.equippedSlots.Contains(num) && this.shopModel.GetLayerValue(num) != 0)
+		if (num >= 0 && this.equippedSlots.Contains(num) && this.shopModel.GetSlot(num) != 0)
 		{
 			ValueSetter setter = new ValueSetter();
 			this.queuedOrders = this.equippedSlots.IndexOf(num);
@@ -378,7 +378,7 @@ public partial class MainGame : Game
 		{
 			foreach (int slot in this.equippedSlots)
 			{
-				(byte, byte, byte)? color = this.shopModel.GetLayerColor(slot);
+				(byte, byte, byte)? color = this.shopModel.GetColor(slot);
 				uint? preorderColor = null;
 				if (color.HasValue)
 				{
@@ -386,10 +386,10 @@ public partial class MainGame : Game
 					// Packs the color as 0xRRGGBB; (255, 128, 0) becomes 0xFF8000.
 					preorderColor = (uint)((valueOrDefault.Item1 << 16) | (valueOrDefault.Item2 << 8) | valueOrDefault.Item3);
 				}
-				(int, int) tuple = this.shopModel.GetLayerAdjust(slot);
+				(int, int) tuple = this.shopModel.GetOffsets(slot);
 				int item2 = tuple.Item1;
 				int item3 = tuple.Item2;
-				list2.Add(new LayerState(slot, this.shopModel.GetLayerValue(slot) != 0, preorderColor, item2, item3));
+				list2.Add(new LayerState(slot, this.shopModel.GetSlot(slot) != 0, preorderColor, item2, item3));
 			}
 		}
 		(byte, byte, byte)? custom = this.customColor;
@@ -473,12 +473,12 @@ public partial class MainGame : Game
 		}
 		// A hidden layer is restored from its stored value before coloring. Without a stored value
 		// it stays hidden, with its color set.
-		if (this.shopModel.GetLayerValue(layer) == 0 && this.activeLayers.TryGetValue(layer, out var value))
+		if (this.shopModel.GetSlot(layer) == 0 && this.activeLayers.TryGetValue(layer, out var value))
 		{
-			this.shopModel.SetLayerValue(layer, value);
+			this.shopModel.SetSlot(layer, value);
 		}
-		this.shopModel.SetLayerColor(layer, r, g, b);
-		this.shopModel.SetLayerAdjust(layer, scale, brightness);
+		this.shopModel.SetColor(layer, r, g, b);
+		this.shopModel.SetOffsets(layer, scale, brightness);
 	}
 
 	internal void ClearCell(long id, int layer)
@@ -487,8 +487,8 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		this.shopModel.SetLayerValue(layer, 0);
-		this.shopModel.ClearLayerColor(layer);
+		this.shopModel.SetSlot(layer, 0);
+		this.shopModel.ClearSlot(layer);
 		// Setting cycleDeadline to 0 ends the highlight blink at once.
 		this.cycleDeadline = 0L;
 	}
@@ -501,22 +501,22 @@ public partial class MainGame : Game
 		}
 		if (!enabled)
 		{
-			this.shopModel.SetLayerValue(layer, 0);
-			this.shopModel.ClearLayerColor(layer);
+			this.shopModel.SetSlot(layer, 0);
+			this.shopModel.ClearSlot(layer);
 			return;
 		}
-		if (this.shopModel.GetLayerValue(layer) == 0 && this.activeLayers.TryGetValue(layer, out var value))
+		if (this.shopModel.GetSlot(layer) == 0 && this.activeLayers.TryGetValue(layer, out var value))
 		{
-			this.shopModel.SetLayerValue(layer, value);
+			this.shopModel.SetSlot(layer, value);
 		}
 		if (tinted)
 		{
-			this.shopModel.SetLayerColor(layer, r, g, b);
-			this.shopModel.SetLayerAdjust(layer, scale, brightness);
+			this.shopModel.SetColor(layer, r, g, b);
+			this.shopModel.SetOffsets(layer, scale, brightness);
 		}
 		else
 		{
-			this.shopModel.ClearLayerColor(layer);
+			this.shopModel.ClearSlot(layer);
 		}
 	}
 

@@ -13,9 +13,7 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
+    private long bge;
     private void DrawBillboardPanel(Viewport @if)
     {
         if (!HasBillboardText()) { return; }
@@ -33,7 +31,7 @@ public partial class MainGame : Game
         int act2 = or.Y + ui.A(44f);
         if (!bgc)
         {
-            ui.A(br() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.A(IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
         }
         else
         {
@@ -130,7 +128,7 @@ public partial class MainGame : Game
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
         long @get = Balance + (bgj ? bge : 0);
-        bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && br();
+        bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
         bool ind = ui.b(@for, "", 15f);
@@ -302,13 +300,13 @@ public partial class MainGame : Game
             case "/오브젝트위치":
             {
                 if (!@is || @in.Length < 2 || !uint.TryParse(@in[1], out var @or)) { break; }
-                this.A(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
+                A(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
                 return;
             }
             case "/오브젝트덤프":
             {
                 if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
-                this.A(@in[1], @or, sb, act, @add);
+                A(@in[1], @or, sb, act, @add);
                 return;
             }
             case "/전광판찾기":
@@ -322,9 +320,9 @@ public partial class MainGame : Game
             case "/name":
             case "/이름":
                 if (@in.Length <= 1) { break; }
-                // While br() is true, the rename is sent to the server and the local nickname
+                // While IsOnline() is true, the rename is sent to the server and the local nickname
                 // stays unchanged.
-                if (br()) { gameSession.C("/이름 " + @in[1]); return; }
+                if (IsOnline()) { gameSession.C("/이름 " + @in[1]); return; }
                 nickname = @in[1];
                 return;
             case "/menu":
@@ -378,7 +376,7 @@ public partial class MainGame : Game
                 if (!@is) { break; }
                 ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
                     + $" · 화면 {sparkles.Count}곳"
-                    + $" · walk={(bmn == null ? "없음" : "있음")} · 맵 {blr}", null);
+                    + $" · walk={(map == null ? "없음" : "있음")} · 맵 {blr}", null);
                 return;
             case "/로컬":
                 if (!@is) { break; }
@@ -413,11 +411,11 @@ public partial class MainGame : Game
             case "/워프":
             {
                 if (!@is || @in.Length <= 2 || !int.TryParse(@in[1], out var dst) || !int.TryParse(@in[2], out var fmt)) { break; }
-                bqb.a(dst, fmt);
+                walker.Place(dst, fmt);
                 return;
             }
             default:
-                if (br()) { gameSession.C(@if); }
+                if (IsOnline()) { gameSession.C(@if); }
                 break;
         }
     }
@@ -478,7 +476,7 @@ public partial class MainGame : Game
     }
     private int GetFrameIntervalMs()
     {
-        int @if = ah("fpsCap");
+        int @if = GetFeatureValue("fpsCap");
         // 240 or more means no cap. For example, 60 gives 16 ms, and 0 or negative values give
         // 1000 ms.
         if (@if >= 240) { return 0; }
@@ -511,7 +509,7 @@ public partial class MainGame : Game
         // An empty user id changes nothing and does not invoke onExit.
         if (string.IsNullOrEmpty(@if)) { return; }
         sessionUserId = @if;
-        Environment = @in;
+        ClientEnvironment = @in;
         Platform = @is;
         onExit?.Invoke();
     }

@@ -107,7 +107,7 @@ public partial class MainGame : Game
         }
     }
     [SpecialName]
-    private bool IsLocked() { return lockState.GetValue() == 99; }
+    private bool IsLocked() { return lockState == 99; }
 
     private void RemoveEntity(int uid) { if (avatarById.Remove(uid, out var s)) s.Release(); }
     private void ClearEntities() { foreach (var s in avatarById.Values) s.Release(); avatarById.Clear(); }
@@ -124,12 +124,12 @@ public partial class MainGame : Game
     /// <summary>
     /// Chebyshev distance in units of 32: true within 25 units, that is 800 px, on both axes.
     /// </summary>
-    private bool GetCharIndexAt(System.Numerics.Vector2 nearP) { var pp = playerMotion.GetPosition(); return MathF.Max(MathF.Abs(nearP.X - pp.X) / 32f, MathF.Abs(nearP.Y - pp.Y) / 32f) <= 25f; }
+    private bool GetCharIndexAt(System.Numerics.Vector2 nearP) { var pp = walker.WorldPosition; return MathF.Max(MathF.Abs(nearP.X - pp.X) / 32f, MathF.Abs(nearP.Y - pp.Y) / 32f) <= 25f; }
 
     private bool TryGetEntityPosition(int uid, out System.Numerics.Vector2 nearP) {
         // With no session the comparison is false, and the lookup falls through to the avatars.
         if (uid == gameSession?.GetPlayerId()) {
-            nearP = playerMotion.GetPosition(); return true;
+            nearP = walker.WorldPosition; return true;
         }
 
         if (avatarById.TryGetValue(uid, out var s)) { nearP = s.Motion.GetPosition(); return true; }
@@ -187,7 +187,7 @@ public partial class MainGame : Game
         bool hasSkins = brTex.Appearance?.HasSkins() ?? true;
         // The sequence falls back from dir8 to dirbase and then to 2. Without any of them nothing
         // is drawn, and tileH keeps its default of 76.
-        var parts = spriteAnimations.GetSequence(groupCode, dir8, hasSkins) ?? spriteAnimations.GetSequence(groupCode, dirbase, hasSkins) ?? spriteAnimations.GetSequence(groupCode, 2, hasSkins);
+        var parts = spriteAnimations.GetPartIds(groupCode, dir8, hasSkins) ?? spriteAnimations.GetPartIds(groupCode, dirbase, hasSkins) ?? spriteAnimations.GetPartIds(groupCode, 2, hasSkins);
         if (parts == null) return false;
         // A non-negative frame plays from an offset clamped to the first or last frame. A negative
         // frame loops with frameIndex.
@@ -206,7 +206,7 @@ public partial class MainGame : Game
             foreach (var dq in draws) {
                 if (dq.OriginY < brR) brR = dq.OriginY;
                 if (dq.OriginY + dq.ScaledHeight() > brB) brB = dq.OriginY + dq.ScaledHeight();
-                spriteBatch.Draw(dq.Texture, ToPartPosition((float)dq.OriginX, (float)dq.OriginY, ref pal), new Rectangle?(dq.SourceRectangle), Color.White * dq.Opacity, 0f, Vector2.Zero, pal.Z2 * dq.Scale, SpriteEffects.None, 0f);
+                spriteBatch.Draw(dq.Texture, TransformPoint((float)dq.OriginX, (float)dq.OriginY, ref pal), new Rectangle?(dq.SourceRectangle), Color.White * dq.Opacity, 0f, Vector2.Zero, pal.Z2 * dq.Scale, SpriteEffects.None, 0f);
             }
             if (brB > brR) tileH = (brB - brR) * pal.Z2;
             return true;
@@ -223,7 +223,7 @@ public partial class MainGame : Game
                 spriteBatch.Begin(SpriteSortMode.Deferred, li ? overlayBlend : BlendState.AlphaBlend, li ? SamplerState.LinearClamp : pointSampler, null, scissorState, null, new Matrix?(matrix));
                 open = true; openLight = li;
             }
-            spriteBatch.Draw(dq.Texture, ToPartPosition((float)dq.OriginX, (float)dq.OriginY, ref pal), new Rectangle?(dq.SourceRectangle), Color.White * dq.Opacity, 0f, Vector2.Zero, pal.Z2 * dq.Scale, SpriteEffects.None, 0f);
+            spriteBatch.Draw(dq.Texture, TransformPoint((float)dq.OriginX, (float)dq.OriginY, ref pal), new Rectangle?(dq.SourceRectangle), Color.White * dq.Opacity, 0f, Vector2.Zero, pal.Z2 * dq.Scale, SpriteEffects.None, 0f);
         }
         if (open) spriteBatch.End();
         // This reopens a batch with default alpha blending for the caller, which therefore must
@@ -240,12 +240,12 @@ public partial class MainGame : Game
         // A latched hover drives the frame, and pose 132 uses lastRoundIndex. Otherwise -1 loops
         // the animation.
         int driverFrame = hoverTimer > 0f && hoverLatched ? hoverFrame : (playerPose == 132 ? lastRoundIndex : -1);
-        this.PrepareGlyphRun(overlayRenderer, (Vector2)playerMotion.GetPosition(), playerPose, playerDirection, matrix, 1f, true);
-        bool propDrawn = this.DrawGlyphRun(overlayRenderer, (Vector2)playerMotion.GetPosition(), playerPose, playerDirection, matrix, out float propH, driverFrame, 1f, true);
+        this.PrepareGlyphRun(overlayRenderer, (Vector2)walker.WorldPosition, playerPose, playerDirection, matrix, 1f, true);
+        bool propDrawn = this.DrawGlyphRun(overlayRenderer, (Vector2)walker.WorldPosition, playerPose, playerDirection, matrix, out float propH, driverFrame, 1f, true);
         if (propDrawn) {
             // A nonzero override wins over the measured height.
             playerScale = playerHeightOverride != 0 ? playerHeightOverride : propH;
-            this.DrawEntityLabels(errorCode, playerMotion.GetPosition(), playerScale);
+            this.DrawEntityLabels(errorCode, walker.WorldPosition, playerScale);
             return true;
         }
         float followH = this.GetEntityValue(attachedEntityId);
@@ -263,11 +263,11 @@ public partial class MainGame : Game
     /// the player, creates loaders lazily, and requests the current frame's parts ahead of drawing.
     /// It stops as soon as TextureCache.ShouldTrim() is true.
     /// </summary>
-    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = playerMotion.GetPosition() }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsHiddenEntity(contact)) continue; var q = contact.Motion.GetPosition(); if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.GetGroupCode(); bool hasSkins = contact.Appearance.HasSkins(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetSequence(qq, frame, hasSkins) ?? spriteAnimations.GetSequence(qq, contact.Width, hasSkins) ?? spriteAnimations.GetSequence(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetParts(qq, frames[frameIndex % frames.Length], true, frame); } }
+    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = walker.WorldPosition }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsHiddenEntity(contact)) continue; var q = contact.Motion.GetPosition(); if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.GetGroupCode(); bool hasSkins = contact.Appearance.HasSkins(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetPartIds(qq, frame, hasSkins) ?? spriteAnimations.GetPartIds(qq, contact.Width, hasSkins) ?? spriteAnimations.GetPartIds(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetParts(qq, frames[frameIndex % frames.Length], true, frame); } }
     /// <summary>
     /// 409600 is 640², so the light flag is on within 640 px of the player.
     /// </summary>
-    private void DrawEntity(AtlasEntryInfo contact, Matrix matrix) { int eventMax = GetEntityPose(contact); if (spriteAnimations != null) { AtlasEntryInfo fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; } int driverFrame = contact.Depth > 0f && (contact.IsAnimated || contact.IsFlipped) ? contact.Columns : -1; bool intoIndoor = Vector2.DistanceSquared((Vector2)contact.Motion.GetPosition(), (Vector2)playerMotion.GetPosition()) < 409600f; if (contact.Loader == null || !this.TryDrawEntity(contact, eventMax, matrix, out float tileH, driverFrame, intoIndoor)) { float auraH = this.GetEntityValue(contact.Padding); if (contact.Padding != 0 && auraH > 0f) contact.ScaleX = auraH + 30f * Math.Max(1, contact.Margin); else if (contact.Frame != 0) contact.ScaleX = contact.Frame * contact.ScaleY; return; } contact.ScaleX = contact.Frame != 0 ? contact.Frame * contact.ScaleY : tileH; this.DrawEntityLabels(contact.Count, contact.Motion.GetPosition(), contact.ScaleX); }
+    private void DrawEntity(AtlasEntryInfo contact, Matrix matrix) { int eventMax = GetEntityPose(contact); if (spriteAnimations != null) { AtlasEntryInfo fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; } int driverFrame = contact.Depth > 0f && (contact.IsAnimated || contact.IsFlipped) ? contact.Columns : -1; bool intoIndoor = Vector2.DistanceSquared((Vector2)contact.Motion.GetPosition(), (Vector2)walker.WorldPosition) < 409600f; if (contact.Loader == null || !this.TryDrawEntity(contact, eventMax, matrix, out float tileH, driverFrame, intoIndoor)) { float auraH = this.GetEntityValue(contact.Padding); if (contact.Padding != 0 && auraH > 0f) contact.ScaleX = auraH + 30f * Math.Max(1, contact.Margin); else if (contact.Frame != 0) contact.ScaleX = contact.Frame * contact.ScaleY; return; } contact.ScaleX = contact.Frame != 0 ? contact.Frame * contact.ScaleY : tileH; this.DrawEntityLabels(contact.Count, contact.Motion.GetPosition(), contact.ScaleX); }
     /// <summary>
     /// Sequence 11 is used, or the default if it is missing. Mirrored parts go to entities for a
     /// later pass. Half of oy raises the label over the sprite.
@@ -420,6 +420,8 @@ public partial class MainGame : Game
         return 1f - 0.55f * caveBlend;
     }
 
+    private float balanceTween = 1f;
+    private int weatherId;
     private void UpdateSelectedSlot() {
         // Ids outside 1 to Length-1 mean no weather. Strength is a percentage.
         activeWeatherId = weatherId > 0 && weatherId < WeatherPresets.Length ? weatherId : 0;

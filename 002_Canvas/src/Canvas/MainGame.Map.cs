@@ -11,8 +11,6 @@ using Microsoft.Xna.Framework.Input;
 
 namespace Canvas{public partial class MainGame:Game
 {
-[DllImport("user32.dll")]
-static extern uint GetWindowThreadProcessId(nint h, out uint p);
 /// <summary>
 /// Rounds to the nearest cell, with Y shifted by 10 first. For example, (12.7, 16.35) gives (2, 2).
 /// </summary>

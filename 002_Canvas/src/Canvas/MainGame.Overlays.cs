@@ -12,8 +12,6 @@ namespace Canvas
     public partial class MainGame : Game
     {
         // ── Window management ─────────────────────────────────────────
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         // ── Buy quantity picker ───────────────────────────────────────
 
@@ -107,7 +105,7 @@ namespace Canvas
             // The Math.Max keeps the upper bound at least 1, since Math.Clamp throws when min
             // exceeds max.
             int qty = Math.Clamp(messageKind, 1, Math.Max(1, GetMaxPurchaseCount(item)));
-            if (IsConnected())
+            if (IsOnline())
             {
                 TryPurchase(item, qty, false, false);
             }
@@ -160,7 +158,7 @@ namespace Canvas
             inputText2 = search;
             // A negative value means no search is pending.
             searchDebounceTime = -1f;
-            if (IsConnected()) gameSession.SearchStallItems(search);
+            if (IsOnline()) gameSession.SearchStallItems(search);
         }
 
         private void ParseListings(JsonElement r)
@@ -264,7 +262,7 @@ namespace Canvas
             {
                 // The order of checks picks the most basic cause first: no connection, then not
                 // loaded, then no matches versus an empty map.
-                string em = !IsConnected() ? Tr("연결 중…") : !isListingLoaded ? Tr("불러오는 중…") : chatLog.Count > 0 ? Tr("검색 결과가 없어요") : Tr("이 맵에 펼쳐진 좌판이 없어요");
+                string em = !IsOnline() ? Tr("연결 중…") : !isListingLoaded ? Tr("불러오는 중…") : chatLog.Count > 0 ? Tr("검색 결과가 없어요") : Tr("이 맵에 펼쳐진 좌판이 없어요");
                 ui.DrawCenteredText(em, new Rectangle(agR.X, agR.Y + ui.Scale(16), agR.Width, ui.Scale(20)), 12f, new Color(180, 190, 204));
             }
             else
@@ -335,9 +333,9 @@ namespace Canvas
                     int cy = cyEle.GetInt32();
                     // Your own open stall pins you to its tile, so you are moved there if you are
                     // elsewhere or still walking, and the grid origin and cursor follow.
-                    if (localPlayer.GetTileX() != cx || localPlayer.GetTileY() != cy || localPlayer.GetDestination().HasValue)
+                    if (walker.TileX != cx || walker.TileY != cy || walker.TargetWorldPosition.HasValue)
                     {
-                        localPlayer.Teleport(cx, cy);
+                        walker.Place(cx, cy);
                         gridOrigin = (cx, cy);
                         gridCursor = (cx, cy);
                     }
@@ -355,7 +353,7 @@ namespace Canvas
                 entry.IsPinned = open;
             // pageIndex holds the seller whose stall is being viewed, so that view closes when
             // this stall closes.
-            if (!open && pageIndex == id && currentMode == InputState.LowerF) ResetSession2();
+            if (!open && pageIndex == id && currentMode == InputState.LowerF) ResetPreorderView();
         }
 
         private void OpenStall(JsonElement root)
@@ -392,7 +390,7 @@ namespace Canvas
             catalogEntries.Clear();
             selectedCatalogId = 0L;
             scrollOffset8 = 0f;
-            ClearPreorder();
+            ClearPreorderState();
             if (root.TryGetProperty("items", out JsonElement itemsEle) && itemsEle.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement it in itemsEle.EnumerateArray())

@@ -14,9 +14,6 @@ using Path = System.IO.Path;
 namespace Canvas;
 
 public partial class MainGame : Game {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
     private void StartMinigame(int kind, int jobId, int difficulty = 0, int gaugeDelayMs = 0, int gaugeDurationMs = 0) {
         // Must run before the kind setup, because it clears inputBlocked and the gauge state for
         // the new round.

@@ -10,9 +10,6 @@ namespace Canvas
 {
     public partial class MainGame : Game
     {
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
-
         /// <summary>
         /// Each texture is built only if missing, so repeat calls cost nothing.
         /// </summary>

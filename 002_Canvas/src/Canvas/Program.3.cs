@@ -12,9 +12,6 @@ namespace Canvas
 {
     public partial class MainGame : Game
     {
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-        private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
         // ─── 이용등급 표시 ────────────────────────────────────────────
         private void DrawAgeRating(Viewport viewport)
         {

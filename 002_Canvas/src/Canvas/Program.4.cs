@@ -34,8 +34,6 @@ namespace Canvas
             if (this.lastTick == item.A && this.css != null) return;
             this.e(item);
         }
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         private void DrawCard(Rectangle bounds, int face, bool highlighted = false, bool hovered = false)
         {

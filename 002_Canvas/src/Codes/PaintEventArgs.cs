@@ -6,15 +6,15 @@ namespace Codes;
 
 public class PaintEventArgs : EventArgs, IDisposable
 {
-	private readonly Canvas renderer;
+	private readonly Client.Canvas renderer;
 
 	private readonly Rectangle bounds;
 
-	public Canvas Renderer => this.renderer;
+	public Client.Canvas Renderer => this.renderer;
 
 	public Rectangle Bounds => this.bounds;
 
-	public PaintEventArgs(Canvas context, Rectangle rect)
+	public PaintEventArgs(Client.Canvas context, Rectangle rect)
 	{
 		this.renderer = context;
 		this.bounds = rect;

@@ -156,7 +156,7 @@ internal sealed class KeychainTokenStore : TokenStoreBase
         }
     }
 
-    public bool IsLastOperationFailed => lastOperationFailed;
+    public bool IsLastOperationFailed() => lastOperationFailed;
 
     public bool TryGetPassword(string key, out string value)
     {

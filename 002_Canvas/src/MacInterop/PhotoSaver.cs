@@ -32,7 +32,7 @@ public sealed class PhotoSaver : IBlobStore
     /// <summary>
     /// Always false. Store does nothing.
     /// </summary>
-    public bool IsConnected => false;
+    public bool IsConnected() => false;
 
     public void Store(byte[] p0)
     {

@@ -1,3 +1,5 @@
+global using ImageSource = Models.IconPixels;
+
 namespace Models
 {
     /// <summary>
@@ -6,5 +8,10 @@ namespace Models
     internal sealed record IconPixels(
         int W,
         int H,
-        byte[] Bgra);
+        byte[] Bgra)
+    {
+        public int GetWidth() => W;
+        public int GetHeight() => H;
+        public byte[] GetPixels() => Bgra;
+    }
 }

@@ -184,13 +184,13 @@ public sealed class ContentUpdater
         {
             var old = Path.Combine(_baseDir, "Online");
             if (!Directory.Exists(old)) return;
-            if (Directory.Exists(StreetDirectory))
+            if (Directory.Exists(StreetDirectory()))
             {
                 // 양쪽 다 존재 — 현재 이름 쪽을 유지하고 레거시 폴더는 삭제.
                 try { Directory.Delete(old, recursive: true); } catch { }
                 return;
             }
-            Directory.Move(old, StreetDirectory);
+            Directory.Move(old, StreetDirectory());
             // 캐시 키도 갱신(Online/… → Street/…).
             if (File.Exists(_cachePath))
             {
@@ -211,10 +211,10 @@ public sealed class ContentUpdater
     }
 
     /// <summary>Street 리소스 디렉토리.</summary>
-    public string StreetDirectory => Path.Combine(_baseDir, "Street");
+    public string StreetDirectory() => Path.Combine(_baseDir, "Street");
 
     /// <summary>Street가 이미 설치되어 있나?</summary>
-    public bool IsInstalled => File.Exists(_doneMarker) && Directory.Exists(StreetDirectory);
+    public bool IsInstalled() => File.Exists(_doneMarker) && Directory.Exists(StreetDirectory());
 
     /// <summary>최신 매니페스트를 받아 없거나 바뀐 파일만 받는다(Street 리소스).</summary>
     public async Task UpdateAsync(CancellationToken ct = default)
@@ -223,6 +223,7 @@ public sealed class ContentUpdater
         FilesSkipped = 0;
         MissingCount = 0;
         BytesDownloaded = 0;
+        try {
         Directory.CreateDirectory(_baseDir);
         Console.WriteLine("[street] Street 리소스 업데이트 — 매니페스트 확인 중 …  " + _baseDir);
         MigrateFromOnline();
@@ -233,12 +234,16 @@ public sealed class ContentUpdater
         await RefreshMirrorsAsync(mf, ct);
         var pending = await Task.Run(() => ComputePending(mf, ct), ct);
         Console.WriteLine(pending.Count == 0 ? "[street] 로컬과 동일 — 받을 파일 없음" : $"[street] 새로 받을 파일 {pending.Count}개 (전체 {mf.Files.Count})");
+        BytesTotal = pending.Sum(f => f.Size);
+        if (pending.Count > 0 && ContinueCheck != null && !await ContinueCheck(BytesTotal)) return;
 
         await DownloadAllAsync(pending, mf.BaseUrl, ct);
         RemoveOrphans(mf);                                  // 매니페스트에서 사라진 항목 제거
         SaveCache();
         File.WriteAllText(_doneMarker, DateTime.UtcNow.ToString("o"));
         Console.WriteLine($"[street] 완료 — {FilesDone}개 처리, {MissingCount}개 건너뜀(404)");
+        IsStopRequested = true;
+        } finally { IsPaused = true; }
     }
 
     /// <summary>로컬에 없거나 해시가 다른 항목만 — 검증값과 달라도 이 검증값에 대해 채택된 몸체면 건너뜀.</summary>

@@ -186,6 +186,26 @@ public sealed class LanguagePackUpdater
     }
 
 
+    /// <summary>manifest 를 받아 이 언어(includeShared 면 "*" 자산도)의 바뀐 파일만 받고 적재 목록을 기록합니다.</summary>
+    public async Task UpdateAsync(string languageCode, bool includeShared, CancellationToken cancelToken)
+    {
+        IsChecking = true; IsDownloading = false; IsCancelRequested = false; IsFinished = false;
+        StatusMessage = ""; BytesDownloaded = 0; TotalBytes = 0;
+        try
+        {
+            ContentManifest? manifest = await FetchManifestAsync(cancelToken);
+            if (manifest == null) return;
+            var assets = manifest.Assets.Where(a => string.Equals(a.Language, languageCode, StringComparison.OrdinalIgnoreCase) || (includeShared && a.Language == AnyCodeWildcard)).ToList();
+            var pending = assets.Where(a => !IsAssetCurrent(a)).ToList();
+            TotalBytes = pending.Sum(a => a.Size);
+            foreach (var asset in pending) await DownloadAssetAsync(asset, manifest.BaseUrl, cancelToken);
+            WriteDoneList(languageCode, assets.Select(a => a.Path).ToList());
+            IsFinished = assets.Count > 0;
+            IsCancelRequested = true;
+        }
+        finally { IsChecking = false; IsDownloading = true; }
+    }
+
     /// <summary>캐시를 우회해 manifest 를 받습니다. 실패하면 null.</summary>
     async Task<ContentManifest?> FetchManifestAsync(CancellationToken cancelToken)
     {
@@ -215,7 +235,7 @@ public sealed class LanguagePackUpdater
 
             using Stream body = await response.Content.ReadAsStreamAsync(linked.Token);
             return await JsonSerializer.DeserializeAsync(
-                body, ManifestJsonContext2.Default().ManifestInfo, linked.Token);
+                body, ManifestJsonContext2.Default.ManifestInfo, linked.Token);
         }
         catch
         {

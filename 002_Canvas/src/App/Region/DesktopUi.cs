@@ -1255,6 +1255,9 @@ public sealed partial class DesktopUi
         _keyActivateRequested = true;
     }
 
+    // Any labelled button can take the key; the last one drawn in the capture frame wins.
+    private static bool IsKeyActivatableLabel(string label) => !string.IsNullOrEmpty(label);
+
     /// <summary>
     /// A target is used once. Clearing it means a second button with the same rectangle and label
     /// in the same frame does not fire too. While capturing, each later match overwrites the

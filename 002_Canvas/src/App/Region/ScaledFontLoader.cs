@@ -126,4 +126,11 @@ namespace App.Region
 			}
 		}
 	}
+
+	// FontStashSharp.Base 1.1.9 (the version served) has no SDF or text-shaper members on IFontSource, and never calls the forwards above.
+	internal static class FontSourceCompat
+	{
+		public static void RasterizeGlyphSDF(this IFontSource source, int glyphId, float size, byte[] buffer, int offsetX, int offsetY, byte pixelDistanceScale, float sharpness) => throw new NotSupportedException();
+		public static float CalculateScaleForTextShaper(this IFontSource source, float size) => throw new NotSupportedException();
+	}
 }

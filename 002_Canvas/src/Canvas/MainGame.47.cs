@@ -10,114 +10,11 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 
-namespace Client;
+namespace Canvas;
 
 public partial class MainGame : Game
 {
-	private static void PersistDeviceId(string deviceId)
-	{
-		SecretStore store = DeviceAccess.Store;
-		if (store != null)
-		{
-			try
-			{
-				// When the store accepts the value, the file copy is removed so the id lives in
-				// one place only.
-				if (store.TrySet("device", deviceId))
-				{
-					DeleteFile(GetDeviceFilePath());
-					return;
-				}
-			}
-			catch
-			{
-			}
-		}
-		try
-		{
-			Directory.CreateDirectory(Path.GetDirectoryName(GetDeviceFilePath()));
-			// The file fallback uses DPAPI for the current Windows user, marked with the "dpapi:"
-			// prefix. On other systems the id is written as plain text.
-			if (OperatingSystem.IsWindows())
-			{
-				byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(deviceId), null, DataProtectionScope.CurrentUser);
-				File.WriteAllText(GetDeviceFilePath(), "dpapi:" + Convert.ToBase64String(protectedBytes));
-			}
-			else
-			{
-				File.WriteAllText(GetDeviceFilePath(), deviceId);
-			}
-		}
-		catch
-		{
-		}
-	}
-
-	private static string LoadOrCreateDeviceId()
-	{
-		string overrideId = Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
-		if (string.Equals(overrideId, "off", StringComparison.OrdinalIgnoreCase))
-		{
-			// The override "off" runs without any device id. Nothing is read or created.
-			return "";
-		}
-		// A blank override falls through to normal loading. Any other value is used trimmed and is
-		// never persisted.
-		if (!string.IsNullOrWhiteSpace(overrideId))
-		{
-			return overrideId.Trim();
-		}
-		string deviceId = LoadDeviceIdWithFallback(out bool fileUnreadable, out bool storeUnavailable);
-		if (deviceId.Length > 0)
-		{
-			return deviceId;
-		}
-		// When the secure store cannot be read, no new id is made. Generating one here would
-		// replace the stored id once the store works again.
-		if (storeUnavailable)
-		{
-			Console.WriteLine("[auth] 보안 보관소를 읽을 수 없습니다 — 이번 실행은 임시 게스트(토큰 보존).");
-			return "";
-		}
-		// An unreadable file is moved aside before a new id is written, so its content is not
-		// overwritten.
-		if (fileUnreadable)
-		{
-			ArchiveUnreadableDeviceFile();
-		}
-		// The "N" format gives 32 hex digits with no hyphens.
-		deviceId = Guid.NewGuid().ToString("N");
-		PersistDeviceId(deviceId);
-		return deviceId;
-	}
-
-	private static void ArchiveUnreadableDeviceFile()
-	{
-		try
-		{
-			string devicePath = GetDeviceFilePath();
-			if (File.Exists(devicePath))
-			{
-				string archivePath = Path.Combine(Path.GetDirectoryName(devicePath), "device.old.txt");
-				// Only one archive is kept. If device.old.txt already exists, the current
-				// unreadable file is deleted rather than replacing the older archive.
-				if (File.Exists(archivePath))
-				{
-					File.Delete(devicePath);
-				}
-				else
-				{
-					File.Move(devicePath, archivePath);
-					Console.WriteLine("[auth] device.txt 를 읽을 수 없어 device.old.txt 로 보관하고 새로 만듭니다.");
-				}
-			}
-		}
-		catch
-		{
-		}
-	}
-
-	private static bool HasDeviceId()
+	private static bool HasSavedDevice()
 	{
 		try
 		{
@@ -141,13 +38,13 @@ public partial class MainGame : Game
 
 	private static string LoadAccount()
 	{
-		SecretStore store = DeviceAccess.Store;
+		TokenStoreBase store = Identity2.Session;
 		if (store != null)
 		{
-			string account = ReadDeviceIdFromStore(store, "account", out var storeFailed);
+			string account = ReadSecureDeviceId(store, "account", out var storeFailed);
 			if (account.Length > 0)
 			{
-				RemoveFileIfMatches(GetAccountFilePath(), account);
+				DeleteFileIfMatches(GetAccountFilePath(), account);
 				return account;
 			}
 			// A failed store read returns empty instead of falling back to the file.
@@ -155,7 +52,7 @@ public partial class MainGame : Game
 			{
 				return "";
 			}
-			return ReadDeviceIdFromFile(store, "account", GetAccountFilePath(), out var _);
+			return MigrateDeviceFile(store, "account", GetAccountFilePath(), out var _);
 		}
 		try
 		{
@@ -198,14 +95,14 @@ public partial class MainGame : Game
 
 	private static void SaveAccount(string account)
 	{
-		SecretStore store = DeviceAccess.Store;
+		TokenStoreBase store = Identity2.Session;
 		if (store != null)
 		{
 			try
 			{
-				if (store.TrySet("account", account))
+				if (store.StorePassword("account", account))
 				{
-					DeleteFile(GetAccountFilePath());
+					TryDeleteFile(GetAccountFilePath());
 					return;
 				}
 			}
@@ -235,7 +132,7 @@ public partial class MainGame : Game
 	{
 		try
 		{
-			DeviceAccess.Store?.Remove("account");
+			Identity2.Session?.DeletePassword("account");
 		}
 		catch
 		{
@@ -366,7 +263,7 @@ public partial class MainGame : Game
 		settingsSaveDelay = Math.Max(settingsSaveDelay, delay);
 	}
 
-	private void FlushSettingsIfDue(bool force = false)
+	private void FlushSettings(bool force = false)
 	{
 		if (!settingsDirty)
 		{
@@ -395,7 +292,7 @@ public partial class MainGame : Game
 		// instead of at every step.
 		if (settingsSaveDelay <= 0f && !pointerDown)
 		{
-			FlushSettingsIfDue(force: true);
+			FlushSettings(force: true);
 		}
 	}
 
@@ -671,7 +568,7 @@ public partial class MainGame : Game
 		frameSamples = null;
 		bool isLowSpec = median > 0.025f;
 		lowSpecLevel = (isLowSpec ? 2 : 1);
-		LogBoot($"[lowspec] 프레임 간격 중앙값 {median * 1000f:0.0}ms → {(isLowSpec ? "저사양 모드" : "보통")}");
+		WriteBootLog($"[lowspec] 프레임 간격 중앙값 {median * 1000f:0.0}ms → {(isLowSpec ? "저사양 모드" : "보통")}");
 		if (isLowSpec)
 		{
 			fxEnabled = false;
@@ -908,7 +805,7 @@ public partial class MainGame : Game
 		Connect(GetSecureSocketUrl());
 	}
 
-	private void DrawTestServerBadge(Viewport viewport)
+	private void DrawTestBadge(Viewport viewport)
 	{
 		if (!IsTestServer())
 		{
@@ -1060,7 +957,7 @@ public partial class MainGame : Game
 		}
 	}
 
-	private void InitializeRunningStateFile(string directory)
+	private void StartRunState(string directory)
 	{
 		// Mobile platforms other than iOS skip tracking entirely.
 		if (IsMobilePlatform() && !OperatingSystem.IsIOS())
@@ -1087,7 +984,7 @@ public partial class MainGame : Game
 		}
 	}
 
-	private void AppendTrailLog(string message)
+	private void AppendTrailEntry(string message)
 	{
 		if (runningStatePath.Length == 0)
 		{
@@ -1159,7 +1056,7 @@ public partial class MainGame : Game
 		}
 	}
 
-	private void DeleteRunningState()
+	private void DeleteRunState()
 	{
 		if (runningStatePath.Length != 0)
 		{
@@ -1173,7 +1070,7 @@ public partial class MainGame : Game
 		}
 	}
 
-	private void ContinueRunningStateTask()
+	private void ContinueRunState()
 	{
 		ContinuationHolder holder = new ContinuationHolder();
 		Task<string> task = ConnectTask;

@@ -1,0 +1,125 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Apartments.Models
+{
+/// <summary>
+/// The Objective-C runtime seam (objc_msgSend and the class-building calls) that the classic
+/// windows use; callers also name it ObjcRuntime and ObjectiveC. Each overload is one message shape.
+/// </summary>
+    internal static class NativeApi
+{
+    const string Objc = "/usr/lib/libobjc.A.dylib";
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void ObjCVoidMethod(nint self, nint sel, nint arg);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethod(nint self, nint sel);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethodWithArg(nint self, nint sel, nint arg);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void ObjCDrawRectMethod(nint self, nint sel, RectD rect);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void td(nint self, nint sel, nint arg);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte tf(nint self, nint sel);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte th(nint self, nint sel, nint a, nint b, nint c);
+
+    [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint b(string name);
+    [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint B(string name);
+    [DllImport(Objc, EntryPoint = "object_getClass")] public static extern nint GetObjectClass(nint obj);
+    [DllImport(Objc, EntryPoint = "class_getInstanceMethod")] public static extern nint GetInstanceMethod(nint cls, nint sel);
+    [DllImport(Objc, EntryPoint = "method_getImplementation")] public static extern nint GetMethodImplementation(nint method);
+    [DllImport(Objc, EntryPoint = "objc_allocateClassPair")] public static extern nint AllocateClassPair(nint super, string name, nint extra);
+    [DllImport(Objc, EntryPoint = "objc_registerClassPair")] public static extern void RegisterClassPair(nint cls);
+    [DllImport(Objc, EntryPoint = "class_addMethod")] static extern byte class_addMethod(nint cls, nint sel, nint imp, string types);
+    [DllImport(Objc, EntryPoint = "objc_autoreleasePoolPush")] static extern nint PoolPush();
+    [DllImport(Objc, EntryPoint = "objc_autoreleasePoolPop")] static extern void PoolPop(nint pool);
+    [DllImport("/usr/lib/libSystem.dylib")] static extern nint dlopen(string path, int mode);
+    [DllImport("/usr/lib/libSystem.dylib")] static extern nint dlsym(nint handle, string name);
+
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, byte a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, nuint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, SizeD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, byte b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nint c, nint d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD A(nint o, nint s, PointD a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD A(nint o, nint s, SizeD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] static extern RectD RectWithRect(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, double r, double g, double b, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte A(nint o, nint s, nint a, PointD b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendMessage(nint o, nint s, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s, long a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte C(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nuint SendUInteger(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern double d(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD E(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD f(nint o, nint s);
+
+    // the same shapes under the names other callers use
+    public static nint GetClass(string n) => b(n);
+    public static nint C(string n) => b(n);
+    public static nint Selector(string n) => B(n);
+    public static nint GetSelector(string n) => B(n);
+    public static nint RegisterSelector(string n) => B(n);
+    public static nint Send(nint o, nint s) => B(o, s);
+    public static nint Send(nint o, nint s, nint a) => B(o, s, a);
+    public static nint Send(nint o, nint s, nint a, nint b2, nint c) => B(o, s, a, b2, c);
+    public static nint SendMessage(nint o, nint s, nint a) => B(o, s, a);
+    public static nint SendMessage(nint o, nint s) => B(o, s);
+    public static double SendMessageDouble(nint o, nint s) => d(o, s);
+    public static nint SendPtr(nint o, nint s) => B(o, s);
+    public static nint SendPtr(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
+    public static nint SendPtr(nint o, nint s, nint a, byte b2) => B(o, s, a, b2);
+    public static nint a(nint o, nint s, nint a) => B(o, s, a);
+    public static nint A(nint o, nint s, nint a) => B(o, s, a);
+    public static nint SendPtrInteger(nint o, nint s, int a) => B(o, s, a);
+    public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b2, double a) => A(o, s, r, g, b2, a);
+    public static void SendVoid(nint o, nint s, nint a) => B(o, s, a);
+    public static void SendVoid(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
+    public static void SendVoidInteger(nint o, nint s, nint a) => B(o, s, a);
+    public static void SendVoidUInteger(nint o, nint s, nuint a) => A(o, s, a);
+    public static void SendVoidRect(nint o, nint s, RectD a, nuint b2) => A(o, s, a, b2);
+    public static void SendInteger(nint o, nint s, nint a) => B(o, s, a);
+    public static long SendInteger(nint o, nint s) => c(o, s);
+    public static void SendBool(nint o, nint s, byte a) => A(o, s, a);
+    public static byte SendBool(nint o, nint s) => C(o, s);
+    public static RectD SendRect(nint o, nint s) => f(o, s);
+    public static RectD SendRect(nint o, nint s, SizeD a, nuint b2) => A(o, s, a, b2);
+    public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
+    public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => A(o, s, a, new PointD(p.X, p.Y), c);
+
+    public static nint a() => B(b("NSApplication"), B("sharedApplication"));
+    public static nint SharedApplication() => a();
+    public static nint NewObject(string cls) => B(B(b(cls), B("alloc")), B("init"));
+    public static nint CreateInstance(string cls) => NewObject(cls);
+    public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
+    public static nint A(nint super, string name, nint extra) => AllocateClassPair(super, name, extra);
+    public static void A(nint cls) => RegisterClassPair(cls);
+    public static void AddMethod(nint cls, string sel, Delegate imp, string types) => class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types);
+    public static void A(nint cls, string sel, Delegate imp, string types) => AddMethod(cls, sel, imp, types);
+    public static void Release(nint o) => B(o, B("release"));
+    public static void C(nint o) => Release(o);
+    public static nint Retain(nint o) => B(o, B("retain"));
+    public static nint D(string s) => B(b("NSString"), B("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
+    public static nint CreateString(string s) => D(s);
+    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(B(ns, B("UTF8String")));
+    /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
+    public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
+    public static double B() => f(B(b("NSScreen"), B("mainScreen")), B("frame")).Height;
+    public static double GetScreenHeight() => B();
+    public static double MainScreenHeight() => B();
+
+    public sealed class ti : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
+    public sealed class AutoreleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
+    public sealed class AutoReleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
+}
+}
+
+/// <summary>A point as CoreGraphics passes it (CGFloat is a double on 64-bit).</summary>
+public struct CGPoint { public double X, Y; public CGPoint(double x, double y) { X = x; Y = y; } }

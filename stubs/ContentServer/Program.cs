@@ -1,0 +1,58 @@
+// Stand-in for the content and language-pack download servers (GARVINEX_MANIFEST, GARVINEX_LANG_MANIFEST).
+// Serves on 127.0.0.1 only: /manifest.json (baseUrl, files[path, hash, size]) over <root>/Street,
+// /lang.json (baseUrl, assets[lang, path, hash, size, role]) over <root>/Lang/<code|common>/, and /files/<path>.
+// With no CONTENT_ROOT it generates small blank Street data and a font language pack in a temp folder.
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+int port = int.TryParse(Environment.GetEnvironmentVariable("CONTENT_PORT"), out var p) ? p : 5298;
+string root = Environment.GetEnvironmentVariable("CONTENT_ROOT");
+if (string.IsNullOrEmpty(root))
+{
+    root = Path.Combine(Path.GetTempPath(), "garvinex-content");
+    Directory.CreateDirectory(Path.Combine(root, "Street"));
+    foreach (var name in new[] { "tile.lst", "obj.lst" }) File.WriteAllBytes(Path.Combine(root, "Street", name), Array.Empty<byte>());
+    string font = Environment.GetEnvironmentVariable("GARVINEX_CJKFONT") ?? "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+    if (File.Exists(font))
+        foreach (var code in new[] { "common", "ja", "zh" })
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Lang", code));
+            File.Copy(font, Path.Combine(root, "Lang", code, "LangFont.ttf"), true);
+        }
+}
+string prefix = $"http://127.0.0.1:{port}/";
+string Rel(string f) => Path.GetRelativePath(root, f).Replace('\\', '/');
+string Md5(string f) => Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f)));
+IEnumerable<string> Files(string dir) => Directory.Exists(Path.Combine(root, dir)) ? Directory.GetFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories) : Array.Empty<string>();
+object Manifest() => new { version = "1", baseUrl = prefix + "files/", files = Files("Street").Select(f => new { path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length }) };
+object LangManifest() => new
+{
+    version = "1", baseUrl = prefix + "files/",
+    assets = Files("Lang").Select(f => { string code = Rel(f).Split('/')[1]; return new { lang = code == "common" ? "*" : code, path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length, role = "font" }; })
+};
+
+var listener = new HttpListener();
+listener.Prefixes.Add(prefix);
+listener.Start();
+Console.WriteLine($"content stand-in on {prefix} root={root}\n  GARVINEX_MANIFEST={prefix}manifest.json\n  GARVINEX_LANG_MANIFEST={prefix}lang.json");
+while (true)
+{
+    var ctx = await listener.GetContextAsync();
+    try
+    {
+        string path = ctx.Request.Url.AbsolutePath;
+        byte[] body = null;
+        if (path == "/manifest.json") body = JsonSerializer.SerializeToUtf8Bytes(Manifest());
+        else if (path == "/lang.json") body = JsonSerializer.SerializeToUtf8Bytes(LangManifest());
+        else if (path.StartsWith("/files/"))
+        {
+            string full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring(7))));
+            if (full.StartsWith(Path.GetFullPath(root)) && File.Exists(full)) body = File.ReadAllBytes(full);
+        }
+        if (body == null) ctx.Response.StatusCode = 404;
+        else await ctx.Response.OutputStream.WriteAsync(body);
+    }
+    catch (Exception ex) { Console.WriteLine(ex.Message); ctx.Response.StatusCode = 500; }
+    ctx.Response.Close();
+}
