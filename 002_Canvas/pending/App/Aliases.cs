@@ -1,4 +1,4 @@
-global using Graphics2 = Client.Canvas;
+global using Graphics2 = Canvas.Graphics2;
 global using MouseArgs = Codes.PointerEventArgs;
 global using ToggleButton = Codes.PointerEventArgs;
 global using MouseArgs2 = Codes.KeyStateEventArgs;

@@ -217,7 +217,7 @@ public partial class MainGame
         // In the side-by-side layout the button row spans both grid and detail pane.
         var cb = new Rectangle(gx, cbY, info2 ? mr.Width - mg * 2 : gw, mb);
         if (isConfirmOpen2) DrawConfirmButtons(cb, busy);
-        else if (ui.Button(cb, Localize("닫기"), 15f) && !busy) { currentMode = InputMode.Home; ResetPreview(); }
+        else if (ui.Button(cb, Localize("닫기"), 15f) && !busy) { currentMode = InputState.UpperA; ResetPreview(); }
     }
 
     private void DrawLanguageButton(Rectangle bounds)
@@ -411,7 +411,7 @@ public partial class MainGame
         ui.PopClip(in2);
         ui.EndScroll(viewport, (float)contentH, scrollOffset2, elapsedTime);
         if (ui.Button(new Rectangle(in3, btB, num3, btA), Localize("닫기"), 15f))
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
         // Drawn last so it sits above the settings page.
         DrawServerSelectDialog(vp);
     }

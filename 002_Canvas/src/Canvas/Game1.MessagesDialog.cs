@@ -568,20 +568,20 @@ public partial class MainGame
 
         // These dark lines, offset by 1, are drawn first so they sit under the top and bottom
         // edges as a shadow.
-        DrawIconLine(topLeft + new Vector2(0, ui.A(1)), topRight + new Vector2(0, ui.A(1)),
+        DrawStyledLine(topLeft + new Vector2(0, ui.A(1)), topRight + new Vector2(0, ui.A(1)),
                    fillBottom, ref style);
-        DrawIconLine(bottomLeft + new Vector2(0, ui.A(1)), bottomRight + new Vector2(0, ui.A(1)),
+        DrawStyledLine(bottomLeft + new Vector2(0, ui.A(1)), bottomRight + new Vector2(0, ui.A(1)),
                    fillBottom, ref style);
-        DrawIconLine(topLeft, topRight, fillTop, ref style);
-        DrawIconLine(topRight, bottomRight, fillTop, ref style);
-        DrawIconLine(bottomRight, bottomLeft, fillTop, ref style);
-        DrawIconLine(bottomLeft, topLeft, fillTop, ref style);
+        DrawStyledLine(topLeft, topRight, fillTop, ref style);
+        DrawStyledLine(topRight, bottomRight, fillTop, ref style);
+        DrawStyledLine(bottomRight, bottomLeft, fillTop, ref style);
+        DrawStyledLine(bottomLeft, topLeft, fillTop, ref style);
         // Flap lines run from the top corners to 58% of the height; fold lines run from the bottom
         // corners to 46%.
-        DrawIconLine(topLeft, mid, fillTop, ref style);
-        DrawIconLine(topRight, mid, fillTop, ref style);
-        DrawIconLine(bottomLeft, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
-        DrawIconLine(bottomRight, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
+        DrawStyledLine(topLeft, mid, fillTop, ref style);
+        DrawStyledLine(topRight, mid, fillTop, ref style);
+        DrawStyledLine(bottomLeft, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
+        DrawStyledLine(bottomRight, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
     }
 
     /// <summary>

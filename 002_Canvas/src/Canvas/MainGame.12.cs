@@ -235,7 +235,7 @@ public partial class MainGame : Game
         layout.Index = columnX + Math.Max(0, (columnWidth - layout.Count) / 2);
         int contentX = layout.Index;
         int contentWidth = layout.Count;
-        int myAmountY = DrawItemSection(contentTop, Localize("내 교환"), Session.MyItems, true, ref layout) + sectionGap;
+        int myAmountY = DrawItemRow(contentTop, Localize("내 교환"), Session.MyItems, true, ref layout) + sectionGap;
         Rectangle amountBox = new Rectangle(contentX, myAmountY, contentWidth, amountHeight);
         bool amountHovered = !detailOpen && UiRenderer.A(amountBox, pointerPosition);
         ui.A(amountBox, isInputFocused ? UiRenderer.C(165) : UiRenderer.a((uint)(amountHovered ? 96 : 70)), ui.A(6f));
@@ -267,7 +267,7 @@ public partial class MainGame : Game
             ConfirmTrade();
             clickPending = false;
         }
-        int partnerAmountY = DrawItemSection(myAmountY + amountHeight + groupGap, Localize("상대 교환"), Session.PartnerItems, false, ref layout) + sectionGap;
+        int partnerAmountY = DrawItemRow(myAmountY + amountHeight + groupGap, Localize("상대 교환"), Session.PartnerItems, false, ref layout) + sectionGap;
         UiRenderer renderer = ui;
         object[] formatArgs = new object[1] { Session.PartnerBn };
         string partnerAmount = LocalizeFormat("상대 BN {0:N0}", formatArgs);
@@ -276,8 +276,8 @@ public partial class MainGame : Game
         int statusY = partnerAmountY + (layout.IsActive ? ui.A(20f) : ui.A(24f));
         int statusGap = (layout.IsActive ? ui.A(6f) : ui.A(8f));
         int statusWidth = (contentWidth - statusGap) / 2;
-        DrawLockStatus(new Rectangle(contentX, statusY, statusWidth, statusHeight), Session.MyLock ? Localize("내 확인 완료") : Localize("내 확인 대기"), Session.MyLock, ref layout);
-        DrawLockStatus(new Rectangle(contentX + statusWidth + statusGap, statusY, statusWidth, statusHeight), Session.PartnerLock ? Localize("상대 확인 완료") : Localize("상대 확인 대기"), Session.PartnerLock, ref layout);
+        DrawListTab(new Rectangle(contentX, statusY, statusWidth, statusHeight), Session.MyLock ? Localize("내 확인 완료") : Localize("내 확인 대기"), Session.MyLock, ref layout);
+        DrawListTab(new Rectangle(contentX + statusWidth + statusGap, statusY, statusWidth, statusHeight), Session.PartnerLock ? Localize("상대 확인 완료") : Localize("상대 확인 대기"), Session.PartnerLock, ref layout);
         int actionY = statusY + statusHeight + sectionGap;
         int actionGap = (layout.IsActive ? ui.A(8f) : ui.A(10f));
         int actionWidth = (contentWidth - actionGap) / 2;
@@ -335,7 +335,7 @@ public partial class MainGame : Game
             ui.A(cell, offered ? UiRenderer.C(118) : (hovered ? UiRenderer.C(88) : UiRenderer.a(52)), ui.A(4f));
             ui.A(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.A(10, 36, 58, 154) : (hovered ? UiRenderer.A(10, 28, 44, 138) : UiRenderer.A(7, 12, 22, 116)), ui.A(3f));
             DrawSlot(cell, item);
-            DrawItemCount(cell, item.a, ref layout);
+            DrawListBadge(cell, item.a, ref layout);
             if (hovered && clickPending)
             {
                 SelectedItem = item;

@@ -172,17 +172,17 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			JsonDoc entry = default;
 			entry.Element = item;
 			AwardEntry award = new AwardEntry();
-			award.label = this.GetStringProperty("id", ref entry);
-			award.tooltip = this.GetStringProperty("code", ref entry);
-			award.iconPath = this.GetStringProperty("title", ref entry);
-			award.group = this.GetStringProperty("desc", ref entry);
-			award.width = this.GetIntProperty("cur", ref entry);
-			award.height = this.GetIntProperty("max", ref entry);
-			award.padding = this.GetIntProperty("ord", ref entry);
-			award.isVisible = this.GetBoolProperty("done", ref entry);
+			award.label = ReadString("id", ref entry);
+			award.tooltip = ReadString("code", ref entry);
+			award.iconPath = ReadString("title", ref entry);
+			award.group = ReadString("desc", ref entry);
+			award.width = ReadInt("cur", ref entry);
+			award.height = ReadInt("max", ref entry);
+			award.padding = ReadInt("ord", ref entry);
+			award.isVisible = ReadBool("done", ref entry);
 			// isEnabled is read from the "hidden" field and means the award is hidden, not
 			// enabled.
-			award.isEnabled = this.GetBoolProperty("hidden", ref entry);
+			award.isEnabled = ReadBool("hidden", ref entry);
 			this.awardEntries.Add(award);
 		}
 	}
@@ -383,7 +383,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		{
 			if (this.ui.IsPointerDown() & inside && !this.ui.IsScrolling())
 			{
-				int index = this.GetRowIndexAt(pointerY, ref layout);
+				int index = this.GetAwardIndexAt(pointerY, ref layout);
 				if (index != this.hoverIndex)
 				{
 					this.hoverIndex = index;
@@ -425,7 +425,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			this.scrollOffset4 += this.ui.Scale(220f) * delta;
 		}
 		this.scrollOffset4 = Math.Clamp(this.scrollOffset4, 0f, Math.Max(0f, contentHeight - list.Height));
-		int target = this.GetRowIndexAt(this.dragY, ref layout);
+		int target = this.GetAwardIndexAt(this.dragY, ref layout);
 		if (target == -1)
 		{
 			AwardEntry dragged = this.awardEntries[this.dragIndex];

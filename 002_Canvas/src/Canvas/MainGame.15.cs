@@ -876,11 +876,11 @@ namespace Canvas {
             // NextToolbarSlot advances the cursor, so slot order decides placement: toggle, input,
             // emote, then the optional photo and voice. A hidden optional slot is Rectangle.Empty
             // and takes no space.
-            Rectangle toggleBounds = NextToolbarSlot(ref cursor);
-            inputBounds = NextToolbarSlot(ref cursor);
-            Rectangle emoteBounds = NextToolbarSlot(ref cursor);
-            Rectangle photoBounds = ActiveHouse != null && !hideActiveHouse ? NextToolbarSlot(ref cursor) : Rectangle.Empty;
-            Rectangle voiceBounds = MuteSource != null && !isProfileHidden ? NextToolbarSlot(ref cursor) : Rectangle.Empty;
+            Rectangle toggleBounds = NextCursorSlot(ref cursor);
+            inputBounds = NextCursorSlot(ref cursor);
+            Rectangle emoteBounds = NextCursorSlot(ref cursor);
+            Rectangle photoBounds = ActiveHouse != null && !hideActiveHouse ? NextCursorSlot(ref cursor) : Rectangle.Empty;
+            Rectangle voiceBounds = MuteSource != null && !isProfileHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
             toggleButtonBounds = toggleBounds;
             layout = new HudLayout(Math.Max(1, barTop), bar, chatPanel, chatLog, chatInput, voiceBounds, photoBounds, emoteBounds);
         }

@@ -75,7 +75,7 @@ public partial class MainGame : Game
             if (UiKit.Contains(bounds, pin.Offset))
             {
                 overControl = true;
-                if (CanActOnRect(bounds, ref pin))
+                if (IsPinnedClick(bounds, ref pin))
                 {
                     SetActiveTab(button.kind);
                 }
@@ -84,7 +84,7 @@ public partial class MainGame : Game
         if (UiKit.Contains(toggleButtonBounds, pin.Offset))
         {
             overControl = true;
-            if (CanActOnRect(toggleButtonBounds, ref pin))
+            if (IsPinnedClick(toggleButtonBounds, ref pin))
             {
                 SetActiveTab(InputState.UpperC);
             }
@@ -92,7 +92,7 @@ public partial class MainGame : Game
         if (UiKit.Contains(inputBounds, pin.Offset))
         {
             overControl = true;
-            if (CanActOnRect(inputBounds, ref pin))
+            if (IsPinnedClick(inputBounds, ref pin))
             {
                 OpenUrl(GetSiteBaseUrl());
                 // The click is consumed so later checks in this frame and later handlers do not
@@ -105,7 +105,7 @@ public partial class MainGame : Game
         if (layout.GetVoice().Width > 0 && UiKit.Contains(layout.GetVoice(), pin.Offset))
         {
             overControl = true;
-            if (CanActOnRect(layout.GetVoice(), ref pin))
+            if (IsPinnedClick(layout.GetVoice(), ref pin))
             {
                 UpdateVoiceChat();
                 clickPending = false;
@@ -114,7 +114,7 @@ public partial class MainGame : Game
         if (layout.GetPhoto().Width > 0 && UiKit.Contains(layout.GetPhoto(), pin.Offset))
         {
             overControl = true;
-            if (CanActOnRect(layout.GetPhoto(), ref pin))
+            if (IsPinnedClick(layout.GetPhoto(), ref pin))
             {
                 InitializeAsync();
                 clickPending = false;
@@ -487,12 +487,9 @@ public partial class MainGame : Game
         return result;
     }
 
-    private Viewport ActiveViewport
+    private Viewport ActiveViewport()
     {
-        get
-        {
-            return ClampViewportToLayout(GraphicsDevice.Viewport);
-        }
+        return ClampViewportToLayout(GraphicsDevice.Viewport);
     }
 
     private Viewport ClampViewportToLayout(Viewport viewport)

@@ -10,8 +10,18 @@ using Views;
 
 namespace Canvas {
 public partial class MainGame:Game {
+private bool tradeWindowOpen, shopWindowOpen, craftWindowOpen, hideWordsWindowOpen, jobNpcWindowOpen, memoWindowOpen, profileWindowOpen, recolorWindowOpen, refineWindowOpen, reportWindowOpen, stallManageWindowOpen, blockWindowOpen, familyWindowOpen, tradeWindowClosePending, wasApartmentMenuOpen, wasAwardOpen, wasBuyerPickerOpen, wasCashShopOpen, wasClubManagerOpen, wasClubOpen, wasCraftOpen, wasFetching, wasLabsOpen, wasLanguageOpen, wasLogoutRequested, wasMemoOpen, wasPlaceConfirmOpen, wasProfileOpen, wasRecolorOpen, wasReportOpen, wasRequestOpen, wasResellOpen, wasShopOpen, wasStallOpen, wasStorageOpen, wasTradeOpen, wasVisitActive, holdTriggered, isHatchOpen, hearOthersCooking, keepScreenOn, mailResyncPending, miniGameSent, miniGameShown, resyncPending, vibrationEnabled;
+private string tradeWindowContentSignature, shopWindowContentSignature, shopWindowDetailSignature, craftWindowContentSignature, hideWordsWindowContentSignature, jobNpcWindowContentSignature, memoWindowContentSignature, profileWindowContentSignature, recolorWindowContentSignature, recolorWindowDetailSignature, refineWindowContentSignature, reportWindowContentSignature, stallManageWindowContentSignature, blockWindowContentSignature, familyWindowContentSignature, awardWindowContentSignature, cashShopWindowContentSignature, requestWindowContentSignature, resellWindowContentSignature, storageWindowContentSignature, apartmentKey, buyerKey, clubKey, clubManagerKey, joyMonKey, labsKey, languageKey, lastSelectionKey, lastTradeKey, logoutKey, placeConfirmKey;
+private int craftInventoryRevision, refineInventoryRevision, tradeInventoryRevision, cachedUnreadIndex, joyMonSpriteId, lastSelectedIndex, storageWindowMode, selectedColumn, pressState, lastLayoutVersion, scrollRow;
+private long chargeStartedAt, holdItemId, lastMapItemId, lastRequestId, mailSentAt, pendingMailRequest, pendingPurchaseRequest, purchaseStartedAt, requestWindowId;
+private float clubRequestDeadline, lastShopUpdateTime, scrollTimer, soundTimer, tickTimer, scrollInterval, resizeBaseZoom, resizeStartDistance;
+private readonly HashSet<string> craftMaterialZones=new(), tradeInventoryZones=new(), refineMaterialZones=new(), resellMaterialZones=new(), sentIconKeys=new(), bagIconKeys=new(), refineIconKeys=new(), shopIconKeys=new(), stallIconKeys=new(), warehouseIconKeys=new();
+private readonly ThrottledAction joyMonWindowToggle=new("joymon"), resellWindowToggle=new("resell"), storageWindowToggle=new("storage");
+private byte[] laneMarks, noteLanes;
+private Vector2 heldPoint, resizeCenter, cursorPosition;
+private Rectangle refinePanelBounds, shopButtonBounds;
 private void ResetActiveWindow(){
-if(currentMode==InputState.UpperE && !craftingOpen && !refineMode && !isRunning && !stallManageOpen){currentMode=InputState.UpperA;}
+if(currentMode==InputState.UpperE && !craftingOpen && !refineMode && !isRunning && !isManagingStall){currentMode=InputState.UpperA;}
 }
 private CraftSnapshot BuildCraftPreview(out string sessionKey){
 JobEntry currentJob=null;
@@ -139,25 +149,25 @@ bool hasShop=lobbyHeader.Length>0;
 if(hasShop && shopWindowOpen && pageIndex!=0){
 // While a page is selected, the shop shuts itself down if that avatar is missing or no longer
 // pinned.
-if(!avatarById.TryGetValue(pageIndex,out AtlasEntryInfo entry) || !entry.IsPinned){ResetSession2();ResetListings();hasShop=false;}
+if(!avatarById.TryGetValue(pageIndex,out AtlasEntryInfo entry) || !entry.IsPinned){ResetPreorderView();ResetListings();hasShop=false;}
 }
 // Only the content signature is cleared on close. The detail signature is cleared when the window
 // opens again.
 if(!hasShop){if(shopWindowOpen){ClassicWindowHost.CloseWindow("shop");shopWindowOpen=false;}shopWindowContentSignature="";return;}
 if(!shopWindowOpen){shopWindowOpen=true;shopWindowContentSignature="";shopWindowDetailSignature="";ClassicWindowHost.ShowWindow("shop",()=>new PickerPanel());}
 if(!ClassicWindowHost.IsFlagSet("shop")) return;
-StringBuilder sb=new StringBuilder().Append(lobbyFooter).Append('|').Append(lobbyHeader).Append('|').Append(pageIndex).Append('|').Append(IsPurchasing()).Append('|').Append(Balance).Append('|').Append(diamondBalance).Append('|').Append(selectedCatalogId).Append('|').Append(equippedCharacterId).Append('|').Append(outfitCache.GetRevision()).Append('|');
+StringBuilder sb=new StringBuilder().Append(lobbyFooter).Append('|').Append(lobbyHeader).Append('|').Append(pageIndex).Append('|').Append(IsPurchasing()).Append('|').Append(Balance).Append('|').Append(diamondBalance).Append('|').Append(selectedCatalogId).Append('|').Append(equippedCharacterId).Append('|').Append(bms.GetRevision()).Append('|');
 foreach(ItemDetail detail in catalogEntries) sb.Append(detail.itemId).Append(',').Append(detail.cooldownTicks).Append(';');
-sb.Append('|').Append(loadedId).Append('|').Append(recolorTarget?.GetId()??-1).Append('|').Append(colorMode?1:0).Append('|').Append(queuedOrders).Append('|');
+sb.Append('|').Append(loadedId).Append('|').Append(shopModel?.StateKey()??-1).Append('|').Append(colorMode?1:0).Append('|').Append(queuedOrders).Append('|');
 (byte,byte,byte)? color=customColor;
 if(color.HasValue){(byte red,byte green,byte blue)=color.GetValueOrDefault();sb.Append(red).Append(',').Append(green).Append(',').Append(blue).Append(',').Append(colorOffset.Item1).Append(',').Append(colorOffset.Item2);}
 // Per-slot values, colours and offsets of the recolour target are in the signature, so a change to
 // any one slot resends the shop.
-if(recolorTarget is not null){
+if(shopModel is not null){
 foreach(int slot in equippedSlots){
-sb.Append('|').Append(slot).Append(':').Append(recolorTarget.GetSlotValue(slot));
-color=recolorTarget.GetSlotColor(slot);
-if(color.HasValue){(byte red,byte green,byte blue)=color.GetValueOrDefault();sb.Append(',').Append(red).Append(',').Append(green).Append(',').Append(blue).Append(',').Append(recolorTarget.GetSlotOffset(slot).Item1).Append(',').Append(recolorTarget.GetSlotOffset(slot).Item2);}
+sb.Append('|').Append(slot).Append(':').Append(shopModel.GetSlot(slot));
+color=shopModel.GetColor(slot);
+if(color.HasValue){(byte red,byte green,byte blue)=color.GetValueOrDefault();sb.Append(',').Append(red).Append(',').Append(green).Append(',').Append(blue).Append(',').Append(shopModel.GetOffsets(slot).Item1).Append(',').Append(shopModel.GetOffsets(slot).Item2);}
 }
 }
 string signature=sb.ToString();
@@ -167,7 +177,7 @@ RefreshShopView();
 }
 private void UpdateStallWindow(){
 var snapshot=new MConfigApplier();
-if(!stallManageOpen){if(stallManageWindowOpen){ClassicWindowHost.CloseWindow("stallmanage");stallManageWindowOpen=false;}stallManageWindowContentSignature="";return;}
+if(!isManagingStall){if(stallManageWindowOpen){ClassicWindowHost.CloseWindow("stallmanage");stallManageWindowOpen=false;}stallManageWindowContentSignature="";return;}
 if(!stallManageWindowOpen){stallManageWindowOpen=true;stallManageWindowContentSignature="";ClassicWindowHost.ShowWindow("stallmanage",()=>new StallWindow());}
 if(!ClassicWindowHost.IsFlagSet("stallmanage")) return;
 // slots must be rebuilt before the signature reads them below.
@@ -218,7 +228,7 @@ if(signature!=refineWindowContentSignature){refineWindowContentSignature=signatu
 }
 private void UpdateRecolorWindow(){
 if(!isRunning){if(recolorWindowOpen){recolorWindowOpen=false;ClassicWindowHost.CloseWindow("recolor");}return;}
-if(!recolorWindowOpen){recolorWindowOpen=true;recolorWindowContentSignature="";recolorWindowDetailSignature="";ClassicWindowHost.ShowWindow("recolor",()=>new Panel());}
+if(!recolorWindowOpen){recolorWindowOpen=true;recolorWindowContentSignature="";recolorWindowDetailSignature="";ClassicWindowHost.ShowWindow("recolor",()=>new RecolorPopup());}
 if(!ClassicWindowHost.IsFlagSet("recolor")) return;
 if(lastSyncTick!=0L){
 // A selected item that is gone or no longer a costume is dropped before the signature is built, so
@@ -226,8 +236,8 @@ if(lastSyncTick!=0L){
 Item item=FindResident(lastSyncTick);
 if(item==null || !IsCostumeItem(item)){lastSyncTick=0L;ResetState3();}
 }
-string signature=new StringBuilder().Append(lastSyncTick).Append('|').Append(inventory.GetMutationToken()).Append('|').Append(hasStall?1:0).Append('|').Append(stallOffers.Count).Append('|').Append(IsCooldownActive2()?1:0).Append('|').Append(lastTick).Append('|').Append(recolorSession?.GetId()??-1).Append('|').Append(moveCount).ToString();
-if(signature!=recolorWindowContentSignature){var snapshot=new HConfigApplier();recolorWindowContentSignature=signature;snapshot.State=BuildRecolorList();ClassicWindowHost.WithWindow<Panel>("recolor",snapshot.Apply);}
+string signature=new StringBuilder().Append(lastSyncTick).Append('|').Append(inventory.GetMutationToken()).Append('|').Append(hasStall?1:0).Append('|').Append(stallOffers.Count).Append('|').Append(IsCooldownActive2()?1:0).Append('|').Append(lastTick).Append('|').Append(recolorModel?.StateKey()??-1).Append('|').Append(moveCount).ToString();
+if(signature!=recolorWindowContentSignature){var snapshot=new HConfigApplier();recolorWindowContentSignature=signature;snapshot.State=BuildRecolorList();ClassicWindowHost.WithWindow<RecolorPopup>("recolor",snapshot.Apply);}
 UpdateRecolorPreview();
 }
 private void UpdateJobNpcWindow(){

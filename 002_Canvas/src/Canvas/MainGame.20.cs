@@ -336,7 +336,7 @@ public partial class MainGame : Game
         // padding is 249, which is clamped to 245.
         var bubbleWidth = Math.Clamp(textWidth + 16f * fontScale, 38f * fontScale, 245f * fontScale);
         var bubbleHeight = MathF.Min(totalHeight + 10f * fontScale, 80f * fontScale);
-        var screenPosition = Vector2.Transform(new Vector2(position.X - 16f, position.Y - 16f - 121f + GetBubbleOffsetY() - iconSize / 2f), transform);
+        var screenPosition = Vector2.Transform(new Vector2(position.X - 16f, position.Y - 16f - 121f + GetNameTagOffset() - iconSize / 2f), transform);
         var bubbleX = screenPosition.X - bubbleWidth / 2f;
         var bubbleY = screenPosition.Y - bubbleHeight + 70f * scale;
         var baseAlpha = emphasized ? (byte)120 : (byte)160;
@@ -398,18 +398,18 @@ public partial class MainGame : Game
         var innerRight = right - cornerPixelSize;
         var innerBottom = bottom - cornerPixelSize;
 
-        DrawAtlasPart(0, 0, sourceCornerSize, sourceCornerSize, screenX, top, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, 0, sourceCornerSize, sourceCornerSize, innerRight, top, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(0, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, screenX, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, innerRight, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(0, 0, sourceCornerSize, sourceCornerSize, screenX, top, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, 0, sourceCornerSize, sourceCornerSize, innerRight, top, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(0, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, screenX, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, innerRight, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
 
-        DrawAtlasPart(sourceCornerSize, 0, sourceCenterSize, sourceCornerSize, innerLeft, top, innerRight - innerLeft, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceCornerSize, sourceSize - sourceCornerSize, sourceCenterSize, sourceCornerSize, innerLeft, innerBottom, innerRight - innerLeft, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceCornerSize, 0, sourceCenterSize, sourceCornerSize, innerLeft, top, innerRight - innerLeft, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceCornerSize, sourceSize - sourceCornerSize, sourceCenterSize, sourceCornerSize, innerLeft, innerBottom, innerRight - innerLeft, cornerPixelSize, ref state);
 
-        DrawAtlasPart(0, sourceCornerSize, sourceCornerSize, sourceCenterSize, screenX, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, sourceCenterSize, innerRight, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(0, sourceCornerSize, sourceCornerSize, sourceCenterSize, screenX, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, sourceCenterSize, innerRight, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
 
-        DrawAtlasPart(sourceCornerSize, sourceCornerSize, sourceCenterSize, sourceCenterSize, innerLeft, innerTop, innerRight - innerLeft, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(sourceCornerSize, sourceCornerSize, sourceCenterSize, sourceCenterSize, innerLeft, innerTop, innerRight - innerLeft, innerBottom - innerTop, ref state);
 
         var arrowScale = radius / 10f;
         var arrowWidth = (int)(18f * arrowScale);
@@ -446,18 +446,18 @@ public partial class MainGame : Game
         var innerRight = right - cornerPixelSize;
         var innerBottom = bottom - cornerPixelSize;
 
-        DrawAtlasPart(0, 0, sourceCornerSize, sourceCornerSize, screenX, top, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, 0, sourceCornerSize, sourceCornerSize, innerRight, top, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(0, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, screenX, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, innerRight, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(0, 0, sourceCornerSize, sourceCornerSize, screenX, top, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, 0, sourceCornerSize, sourceCornerSize, innerRight, top, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(0, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, screenX, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, innerRight, innerBottom, cornerPixelSize, cornerPixelSize, ref state);
 
-        DrawAtlasPart(sourceCornerSize, 0, sourceCenterSize, sourceCornerSize, innerLeft, top, innerRight - innerLeft, cornerPixelSize, ref state);
-        DrawAtlasPart(sourceCornerSize, sourceSize - sourceCornerSize, sourceCenterSize, sourceCornerSize, innerLeft, innerBottom, innerRight - innerLeft, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceCornerSize, 0, sourceCenterSize, sourceCornerSize, innerLeft, top, innerRight - innerLeft, cornerPixelSize, ref state);
+        DrawAtlasRegion(sourceCornerSize, sourceSize - sourceCornerSize, sourceCenterSize, sourceCornerSize, innerLeft, innerBottom, innerRight - innerLeft, cornerPixelSize, ref state);
 
-        DrawAtlasPart(0, sourceCornerSize, sourceCornerSize, sourceCenterSize, screenX, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
-        DrawAtlasPart(sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, sourceCenterSize, innerRight, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(0, sourceCornerSize, sourceCornerSize, sourceCenterSize, screenX, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(sourceSize - sourceCornerSize, sourceCornerSize, sourceCornerSize, sourceCenterSize, innerRight, innerTop, cornerPixelSize, innerBottom - innerTop, ref state);
 
-        DrawAtlasPart(sourceCornerSize, sourceCornerSize, sourceCenterSize, sourceCenterSize, innerLeft, innerTop, innerRight - innerLeft, innerBottom - innerTop, ref state);
+        DrawAtlasRegion(sourceCornerSize, sourceCornerSize, sourceCenterSize, sourceCenterSize, innerLeft, innerTop, innerRight - innerLeft, innerBottom - innerTop, ref state);
     }
 
     private void DrawBubble(int x, int y, int width, int height, float radius, int thickness, Color? fillColor = null, float opacityScale = 1f)
@@ -470,28 +470,28 @@ public partial class MainGame : Game
 
         // The drop shadow is offset by the thickness to the right and twice that downward. It is
         // drawn first so the bubble covers it.
-        DrawNinePatchPanel(x + thickness, y + thickness * 2, width, height, radius, UiTheme.Rgba(0, 0, 0, ScaleAlpha(58, ref opacity)));
+        DrawNinePatchPanel(x + thickness, y + thickness * 2, width, height, radius, UiTheme.Rgba(0, 0, 0, ScaleByFraction(58, ref opacity)));
 
         // Without a fill colour, a fixed palette is used. With one, the tones are derived from it,
         // such as a third of each channel for the ring's bottom.
         DrawGradientPanel(x, y, width, height, radius,
             hasFill
-                ? UiTheme.Rgba(ShadowColorHighest(fill.R, 236), ShadowColorHighest(fill.G, 236), ShadowColorHighest(fill.B, 236), ScaleAlpha(148, ref opacity))
-                : UiTheme.Rgba(178, 222, 230, ScaleAlpha(94, ref opacity)),
+                ? UiTheme.Rgba(Midpoint(fill.R, 236), Midpoint(fill.G, 236), Midpoint(fill.B, 236), ScaleByFraction(148, ref opacity))
+                : UiTheme.Rgba(178, 222, 230, ScaleByFraction(94, ref opacity)),
             hasFill
-                ? UiTheme.Rgba(fill.R / 3, fill.G / 3, fill.B / 3, ScaleAlpha(78, ref opacity))
-                : UiTheme.Rgba(32, 78, 88, ScaleAlpha(58, ref opacity)),
+                ? UiTheme.Rgba(fill.R / 3, fill.G / 3, fill.B / 3, ScaleByFraction(78, ref opacity))
+                : UiTheme.Rgba(32, 78, 88, ScaleByFraction(58, ref opacity)),
             (byte)10);
 
         // The inner panel is inset by the thickness, and its radius is reduced by the same amount
         // (at least 1), so the ring keeps an even width.
         DrawShadowedPanel(x + thickness, y + thickness, width - thickness * 2, height - thickness * 2, MathF.Max(1f, radius - thickness),
             hasFill
-                ? UiTheme.Rgba(fill.R / 6 + 16, fill.G / 6 + 16, fill.B / 6 + 20, ScaleAlpha(150, ref opacity))
-                : UiTheme.Rgba(24, 46, 50, ScaleAlpha(142, ref opacity)),
+                ? UiTheme.Rgba(fill.R / 6 + 16, fill.G / 6 + 16, fill.B / 6 + 20, ScaleByFraction(150, ref opacity))
+                : UiTheme.Rgba(24, 46, 50, ScaleByFraction(142, ref opacity)),
             hasFill
-                ? UiTheme.Rgba(fill.R / 12, fill.G / 12, fill.B / 12 + 14, ScaleAlpha(206, ref opacity))
-                : UiTheme.Rgba(2, 14, 22, ScaleAlpha(202, ref opacity)),
+                ? UiTheme.Rgba(fill.R / 12, fill.G / 12, fill.B / 12 + 14, ScaleByFraction(206, ref opacity))
+                : UiTheme.Rgba(2, 14, 22, ScaleByFraction(202, ref opacity)),
             hasFill ? fill : new Color(20, 166, 190),
             hasFill ? (byte)88 : (byte)72,
             (byte)10);

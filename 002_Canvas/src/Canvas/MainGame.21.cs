@@ -115,7 +115,7 @@ public partial class MainGame : Game
     private int ScaleToUi(int value)
     {
         // UI sizes never go below 8.
-        return Math.Max(8, (int)MathF.Round((float)value * GetTextScale()));
+        return Math.Max(8, (int)MathF.Round((float)value * GetChatFontScale()));
     }
     private (float X, float Y, float W, float H) GetPanelBounds(Microsoft.Xna.Framework.Graphics.Viewport viewport)
     {

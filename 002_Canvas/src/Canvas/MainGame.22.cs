@@ -124,11 +124,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private bool DrawPreviewTiles(Microsoft.Xna.Framework.Rectangle area, Item item, bool enlarged, float alpha)
     {
-        if (this.spriteAtlas == null) return false;
+        if (this.bmq == null) return false;
         long now = System.Environment.TickCount64;
         // The cached sprite is rebuilt when the item, its image key, or the asset store revision
         // changes.
-        if (this.previewItemId != item.Id || this.previewItemKey != item.CustomImageKey || this.previewVersion != this.assetStore.GetRevision())
+        if (this.previewItemId != item.Id || this.previewItemKey != item.CustomImageKey || this.previewVersion != this.bms.GetRevision())
         {
             if (this.lastItemId != item.Id)
             {
@@ -142,18 +142,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 return false;
             this.ResetPreview();
             this.previewSprite = this.BuildCustomSprite(item.CustomImageKey, item.ImageLayers, item.ImageColors, item.IsFlipped, out this.previewTextureId, out this.previewSmooth, (List<int>) null, (Dictionary<int, int>) null);
-            this.previewRenderer = new TextureCache(this.GraphicsDevice, this.spriteAtlas)
+            this.previewRenderer = new TextureCache(this.GraphicsDevice, this.bmq)
             {
                 Source = this.previewSprite,
                 Enabled = true
             };
             this.previewItemId = item.Id;
             this.previewItemKey = item.CustomImageKey;
-            this.previewVersion = this.assetStore.GetRevision();
+            this.previewVersion = this.bms.GetRevision();
         }
         if (this.previewSprite == null || this.previewRenderer == null) return false;
         uint textureId = (uint) this.previewTextureId;
-        uint[] sequence = this.spriteAtlas.GetFrameSequence(textureId, 2, this.previewSmooth);
+        uint[] sequence = this.bmq.GetPartIds(textureId, 2, this.previewSmooth);
         if (sequence == null || sequence.Length == 0) return false;
         // The shared frame counter is wrapped with modulo, so sequences of any length animate in
         // step.
@@ -215,8 +215,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 minX = Math.Min(minX, (float) frame.OriginX);
                 minY = Math.Min(minY, (float) frame.OriginY);
-                maxX = Math.Max(maxX, (float) (frame.OriginX + frame.ScaledWidth()));
-                maxY = Math.Max(maxY, (float) (frame.OriginY + frame.ScaledHeight()));
+                maxX = Math.Max(maxX, (float) (frame.OriginX + frame.ScaledWidth));
+                maxY = Math.Max(maxY, (float) (frame.OriginY + frame.ScaledHeight));
             }
             // At least 1 on each side, so the scale division below never divides by zero.
             width = Math.Max(1f, maxX - minX);
@@ -234,7 +234,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // Each frame is at least 1 pixel wide and tall, so tiny parts never vanish through
             // truncation.
-            this.spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int) (offsetX + frame.OriginX * scale), (int) (offsetY + frame.OriginY * scale), Math.Max(1, (int) (frame.ScaledWidth() * scale)), Math.Max(1, (int) (frame.ScaledHeight() * scale))), new Microsoft.Xna.Framework.Rectangle?(frame.SourceRectangle), Microsoft.Xna.Framework.Color.White * (frame.Opacity * alpha));
+            this.spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int) (offsetX + frame.OriginX * scale), (int) (offsetY + frame.OriginY * scale), Math.Max(1, (int) (frame.ScaledWidth * scale)), Math.Max(1, (int) (frame.ScaledHeight * scale))), new Microsoft.Xna.Framework.Rectangle?(frame.SourceRectangle), Microsoft.Xna.Framework.Color.White * (frame.Opacity * alpha));
         }
         this.ui.EndClip(previousClip);
         return true;

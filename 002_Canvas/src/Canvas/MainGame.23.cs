@@ -88,7 +88,7 @@ public partial class MainGame : Game
                 foreach (AtlasFrame frame in frames)
                 {
                     Vector2 position = Vector2.Transform(new Vector2(tileX * 32 + frame.OriginX, tileY * 32 + offsetY + frame.OriginY), transform);
-                    spriteBatch.Draw(frame.Texture, new Rectangle((int)position.X, (int)position.Y, (int)(frame.ScaledWidth() * scale), (int)(frame.ScaledHeight() * scale)), frame.SourceRectangle, color);
+                    spriteBatch.Draw(frame.Texture, new Rectangle((int)position.X, (int)position.Y, (int)(frame.ScaledWidth * scale), (int)(frame.ScaledHeight * scale)), frame.SourceRectangle, color);
                 }
 
                 if (panelKind == Alignment.Center)
@@ -204,14 +204,14 @@ public partial class MainGame : Game
                     minY = frame.OriginY;
                 }
 
-                if (frame.OriginX + frame.ScaledWidth() > maxX)
+                if (frame.OriginX + frame.ScaledWidth > maxX)
                 {
-                    maxX = frame.OriginX + frame.ScaledWidth();
+                    maxX = frame.OriginX + frame.ScaledWidth;
                 }
 
-                if (frame.OriginY + frame.ScaledHeight() > maxY)
+                if (frame.OriginY + frame.ScaledHeight > maxY)
                 {
-                    maxY = frame.OriginY + frame.ScaledHeight();
+                    maxY = frame.OriginY + frame.ScaledHeight;
                 }
             }
 
@@ -235,7 +235,7 @@ public partial class MainGame : Game
                 foreach (AtlasFrame frame in list)
                 {
                     // The tint was already passed to GetFrames, so frames are drawn untinted.
-                    spriteBatch.Draw(frame.Texture, new Rectangle((int)(left + (float)frame.OriginX * scale), (int)(top + (float)frame.OriginY * scale), (int)((float)frame.ScaledWidth() * scale), (int)((float)frame.ScaledHeight() * scale)), frame.SourceRectangle, Color.White);
+                    spriteBatch.Draw(frame.Texture, new Rectangle((int)(left + (float)frame.OriginX * scale), (int)(top + (float)frame.OriginY * scale), (int)((float)frame.ScaledWidth * scale), (int)((float)frame.ScaledHeight * scale)), frame.SourceRectangle, Color.White);
                 }
 
                 return;

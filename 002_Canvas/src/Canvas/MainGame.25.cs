@@ -17,8 +17,8 @@ namespace Canvas
             layout.Ratio = fit.Item1;
             layout.Index = fit.Item2;
             layout.Count = fit.Item3;
-            var oven = ToPanelRectangle(258f, 156f, 70f, 61f, ref layout);
-            var pot = ToPanelRectangle(258f, 363f, 70f, 67f, ref layout);
+            var oven = ScaledPanelRect(258f, 156f, 70f, 61f, ref layout);
+            var pot = ScaledPanelRect(258f, 363f, 70f, 67f, ref layout);
             bool hotPress = pointerDown && UiRenderer.Contains(pot, clickPosition);
             bool coldPress = pointerDown && UiRenderer.Contains(oven, clickPosition);
             if (!IsMobilePlatform() && !isPaused)
@@ -73,25 +73,25 @@ namespace Canvas
             }
             if (GetTextureCache().Find("j0004", 3) != null)
             {
-                DrawTexture("j0004", 3, ToPanelRectangle(12f, 58f, 168f, 404f, ref layout));
-                DrawTexture("j0004", 14, ToPanelRectangle(180f, 58f, 168f, 404f, ref layout));
+                DrawTexture("j0004", 3, ScaledPanelRect(12f, 58f, 168f, 404f, ref layout));
+                DrawTexture("j0004", 14, ScaledPanelRect(180f, 58f, 168f, 404f, ref layout));
                 int animation = (stageCount - lastPressTick) % 12;
                 int face = hasStageBonus ? 28 + (animation < 7 ? animation : 12 - animation) : 27;
-                DrawTexture("j0004", face, ToPanelRectangle(52f, 98f, 208f, 110f, ref layout));
-                DrawTexture("j0004", 9, ToPanelRectangle(52f, 208f, 205f, 140f, ref layout));
-                DrawTexture("j0004", pressIntensity > 0.02 ? 21 + stageCount % 6 : 10, ToPanelRectangle(52f, 348f, 208f, 79f, ref layout));
+                DrawTexture("j0004", face, ScaledPanelRect(52f, 98f, 208f, 110f, ref layout));
+                DrawTexture("j0004", 9, ScaledPanelRect(52f, 208f, 205f, 140f, ref layout));
+                DrawTexture("j0004", pressIntensity > 0.02 ? 21 + stageCount % 6 : 10, ScaledPanelRect(52f, 348f, 208f, 79f, ref layout));
             }
-            else ui.FillRoundedRect(ToPanelRectangle(12f, 58f, 336f, 404f, ref layout), UiRenderer.Shade(190), ui.Scale(8f));
+            else ui.FillRoundedRect(ScaledPanelRect(12f, 58f, 336f, 404f, ref layout), UiRenderer.Shade(190), ui.Scale(8f));
             for (int i = 0; i < pendingIds.Count && i < 5; i++)
             {
                 var texture = FindItemById(pendingIds[i]);
                 if (texture == null) continue;
-                var slot = ToPanelRectangle(12 + SeatPoints[i].X, 58 + SeatPoints[i].Y, 36f, 36f, ref layout);
+                var slot = ScaledPanelRect(12 + SeatPoints[i].X, 58 + SeatPoints[i].Y, 36f, 36f, ref layout);
                 ui.FillRect(slot, new Color(0, 0, 0, 140));
                 DrawSlot(slot, texture);
             }
             int gauge = (int)(gaugeValue2 / 200 * 140);
-            var meter = ToPanelRectangle(266f, 221f, 60f, 140f, ref layout);
+            var meter = ScaledPanelRect(266f, 221f, 60f, 140f, ref layout);
             if (GetTextureCache().Find("j0004", 6) != null)
             {
                 DrawTextureRegion("j0004", 6, meter, new Rectangle(0, 140, 60, 140), null);
@@ -106,12 +106,12 @@ namespace Canvas
                 int filled = (int)(meter.Height * gauge / 140d);
                 ui.FillRect(new Rectangle(meter.X + 2, meter.Y + meter.Height - filled, meter.Width - 4, filled), perfect ? new Color(160, 120, 240) : new Color(240, 140, 90));
             }
-            DrawTexture("j0004", 4, ToPanelRectangle(283f, 77f, 32f, 49f, ref layout));
+            DrawTexture("j0004", 4, ScaledPanelRect(283f, 77f, 32f, 49f, ref layout));
             int seconds = (int)MathF.Max(0f, remainingSeconds);
-            var textPoint = ToPanelRectangle(283f, 130f, 0f, 0f, ref layout);
-            ui.FillRoundedRect(ToPanelRectangle(279f, 127f, 40f, 20f, ref layout), new Color(0, 0, 0, 160), ui.Scale(4f));
+            var textPoint = ScaledPanelRect(283f, 130f, 0f, 0f, ref layout);
+            ui.FillRoundedRect(ScaledPanelRect(279f, 127f, 40f, 20f, ref layout), new Color(0, 0, 0, 160), ui.Scale(4f));
             ui.DrawText($"{seconds / 60}:{seconds % 60:D2}", new Vector2(textPoint.X, textPoint.Y), 12f, seconds <= 10 ? new Color(240, 120, 120) : Color.White);
-            var heatGauge = ToPanelRectangle(33f, 472f, 216f, 46f, ref layout);
+            var heatGauge = ScaledPanelRect(33f, 472f, 216f, 46f, ref layout);
             if (GetTextureCache().Find("j0004", 13) != null)
             {
                 DrawTextureRegion("j0004", 13, heatGauge, new Rectangle(0, 0, 216, 46), null);
@@ -339,30 +339,30 @@ namespace Canvas
             var undersea = new Color(8, 20, 41);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 28.3f, new(0, 22, 0), new(0, 22, 0), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 28.3f, new(0, 22, 0), new(0, 22, 0), ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 27.6f, new(165, 199, 173), new(74, 117, 82), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 27.6f, new(165, 199, 173), new(74, 117, 82), ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 26.7f, new(96, 154, 104), new(82, 142, 92), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 26.7f, new(96, 154, 104), new(82, 142, 92), ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 24.6f, undersea, undersea, ref canvas);
-            FillBoardRect(GridOffset(0), GridOffset(0), GridOffset(4), GridOffset(4), undersea, ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 24.6f, undersea, undersea, ref canvas);
+            FillBoardRect(SlotOffset(0), SlotOffset(0), SlotOffset(4), SlotOffset(4), undersea, ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 22.5f, new(40, 66, 80), new(33, 56, 66), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 22.5f, new(40, 66, 80), new(33, 56, 66), ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 20.5f, new(28, 58, 74), new(24, 52, 66), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 20.5f, new(28, 58, 74), new(24, 52, 66), ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
-                    DrawTileLayer(GridOffset(x), GridOffset(y), 17.8f, new(20, 44, 58), new(52, 88, 104), ref canvas);
+                    DrawCircleAt(SlotOffset(x), SlotOffset(y), 17.8f, new(20, 44, 58), new(52, 88, 104), ref canvas);
             for (int y = 0; y < 4; y++)
                 for (int x = 0; x < 4; x++)
                 {
-                    float lx = GridOffset(x) + 18, ly = GridOffset(y) + 18;
+                    float lx = SlotOffset(x) + 18, ly = SlotOffset(y) + 18;
                     DrawBoardDot(lx, ly, 2.3f, new(57, 101, 82), ref canvas);
                     DrawBoardDot(lx, ly, 1.5f, new(90, 150, 99), ref canvas);
                     DrawBoardDot(lx, ly, 0.7f, new(74, 138, 99), ref canvas);

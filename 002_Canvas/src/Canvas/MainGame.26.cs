@@ -90,7 +90,7 @@ namespace Canvas {
 			int buttonY = panel.Bottom - buttonHeight - ui.A(12f), buttonWidth = (gridWidth - ui.A(10f)) / 2;
 			bool locked = isLocked;
 			if (ui.b(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), dmm("뒤로"), 15f) && !locked) StopSession();
-			bool canRepair = selected != null && selected.e > 0 && css != null && !locked;
+			bool canRepair = selected != null && selected.e > 0 && recolorModel != null && !locked;
 			if (ui.b(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("수선하기"), 15f) && !locked) {
 				// With no repairs left, pressing the button still gives feedback even though a
 				// repair is not allowed.
@@ -103,40 +103,40 @@ namespace Canvas {
 				}
 			}
 			// ── right: preview + action buttons ──
-			int sideX = gridX + gridWidth + padding, controlsHeight = csv.Count > 1 ? ui.A(96f) : ui.A(56f);
+			int sideX = gridX + gridWidth + padding, controlsHeight = recolorSlotIds.Count > 1 ? ui.A(96f) : ui.A(56f);
 			int previewHeight = panelHeight - headerHeight - ui.A(12f) - controlsHeight;
 			var preview = new Rectangle(sideX, gridY, sideWidth, previewHeight);
 			HandleWardrobeClick(preview);
 			int rowHeight = ui.A(34f), rowY = preview.Bottom + ui.A(6f), arrowWidth = ui.A(40f);
 			int slotIndex = CurrentSlot();
-			if (csv.Count > 1) {
+			if (recolorSlotIds.Count > 1) {
 				if (ui.b(new Rectangle(sideX, rowY, arrowWidth, rowHeight), "◀", 15f) && !locked) CycleSlot(-1);
 				if (ui.b(new Rectangle(sideX + sideWidth - arrowWidth, rowY, arrowWidth, rowHeight), "▶", 15f) && !locked) CycleSlot(1);
 				rowY += rowHeight + ui.A(6f);
 			}
 			int halfWidth = (sideWidth - ui.A(6f)) / 2;
 			if (ui.b(new Rectangle(sideX, rowY, halfWidth, rowHeight), dmm("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
-			if (ui.b(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && css != null && !locked) { css.A(slotIndex, 0); css.b(slotIndex); lastMoveTick = 0; }
+			if (ui.b(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.A(slotIndex, 0); recolorModel.b(slotIndex); lastMoveTick = 0; }
 		}
 
 		private int CurrentSlot() {
-			if (csv.Count == 0) return -1;
-			// csv can shrink between frames, so the stored position is clamped on every read.
-			moveCount = Math.Clamp(moveCount, 0, csv.Count - 1);
-			return csv[moveCount];
+			if (recolorSlotIds.Count == 0) return -1;
+			// recolorSlotIds can shrink between frames, so the stored position is clamped on every read.
+			moveCount = Math.Clamp(moveCount, 0, recolorSlotIds.Count - 1);
+			return recolorSlotIds[moveCount];
 		}
 
 		private void CycleSlot(int step) {
-			if (csv.Count == 0) return;
+			if (recolorSlotIds.Count == 0) return;
 			// Adding Count keeps a step of -1 from going negative: position 0 of 3 goes to 2. The
 			// highlight blink then runs for 1.5 s.
-			moveCount = (moveCount + step + csv.Count) % csv.Count;
+			moveCount = (moveCount + step + recolorSlotIds.Count) % recolorSlotIds.Count;
 			lastMoveTick = Environment.TickCount64 + 1500;
 		}
 
 		private void OpenColorDialog(int slot) {
-			if (css == null || isLocked) return;
-			var parts = css;
+			if (recolorModel == null || isLocked) return;
+			var parts = recolorModel;
 			var originalColor = parts.B(slot);
 			var partOffset = parts.C(slot);
 			var priority = parts.a(slot);
@@ -163,7 +163,7 @@ namespace Canvas {
 				int slot = j(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other
 				// click turns the preview left or right, depending on which half was hit.
-				if (slot >= 0 && csv.Contains(slot) && css.a(slot) != 0) { moveCount = csv.IndexOf(slot); lastMoveTick = 0; OpenColorDialog(slot); }
+				if (slot >= 0 && recolorSlotIds.Contains(slot) && recolorModel.a(slot) != 0) { moveCount = recolorSlotIds.IndexOf(slot); lastMoveTick = 0; OpenColorDialog(slot); }
 				else CycleVariant(pointerPosition.X < bounds.X + bounds.Width / 2f ? -1 : 1);
 			}
 		}
@@ -180,9 +180,9 @@ namespace Canvas {
 			ui.A(bounds, UiRenderer.a(70), ui.A(8f));
 			ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
 			hasPreview = false;
-			if (css == null || layers == null || bmq == null) { ui.A(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
-			uint bodyId = (uint)css.A();
-			bool flag = css.a();
+			if (recolorModel == null || layers == null || bmq == null) { ui.A(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
+			uint bodyId = (uint)recolorModel.A();
+			bool flag = recolorModel.a();
 			// If the chosen variant has no frames, variant 2 is tried.
 			var frames = bmq.A(bodyId, initialHints, flag) ?? bmq.A(bodyId, 2, flag);
 			if (frames == null || frames.Length == 0) return false;

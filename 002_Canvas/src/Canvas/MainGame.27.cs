@@ -699,14 +699,14 @@ namespace Canvas
                     minY = frame.OriginY;
                 }
 
-                if (frame.OriginX + frame.ScaledWidth() > maxX)
+                if (frame.OriginX + frame.ScaledWidth > maxX)
                 {
-                    maxX = frame.OriginX + frame.ScaledWidth();
+                    maxX = frame.OriginX + frame.ScaledWidth;
                 }
 
-                if (frame.OriginY + frame.ScaledHeight() > maxY)
+                if (frame.OriginY + frame.ScaledHeight > maxY)
                 {
-                    maxY = frame.OriginY + frame.ScaledHeight();
+                    maxY = frame.OriginY + frame.ScaledHeight;
                 }
             }
 
@@ -733,7 +733,7 @@ namespace Canvas
             float originY = bounds.Y + (bounds.Height - height * scale) / 2f - minY * scale;
             foreach (AtlasFrame frame in frames)
             {
-                spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), (int)(frame.ScaledWidth() * scale), (int)(frame.ScaledHeight() * scale)), frame.SourceRectangle, Microsoft.Xna.Framework.Color.White);
+                spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), (int)(frame.ScaledWidth * scale), (int)(frame.ScaledHeight * scale)), frame.SourceRectangle, Microsoft.Xna.Framework.Color.White);
             }
         }
 

@@ -191,7 +191,7 @@ public partial class MainGame : Game
         // On mobile nothing here ever mutes.
         if (!IsMobilePlatform())
         {
-            if (aH("muteOnMinimize") && WindowHelper.D(base.Window.Handle))
+            if (aH("muteOnMinimize") && WindowInterop.IsMinimized(base.Window.Handle))
             {
                 flag = true;
             }
@@ -567,7 +567,7 @@ public partial class MainGame : Game
             DoNothing();
             // The token is stored only on mobile or when auto login is on. Otherwise any saved
             // account is cleared and the token is kept in cyh.
-            if (IsMobilePlatform() || cyg)
+            if (IsMobilePlatform() || AutoLoginOn)
             {
                 SaveAccount(text);
             }
@@ -833,9 +833,9 @@ public partial class MainGame : Game
             num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, dmm("비밀번호"), true, Placement.Default);
             if (!IsMobilePlatform())
             {
-                if (ui.A(new Rectangle(x, num7, num6, ui.A(32f)), dmm("자동 로그인 (공용 PC에선 해제)"), cyg, 13f))
+                if (ui.A(new Rectangle(x, num7, num6, ui.A(32f)), dmm("자동 로그인 (공용 PC에선 해제)"), AutoLoginOn, 13f))
                 {
-                    cyg = !cyg;
+                    AutoLoginOn = !AutoLoginOn;
                 }
                 num7 += ui.A(42f);
             }

@@ -55,7 +55,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 // Picking the current language only closes the dropdown without calling M again.
                 if (!isCurrent)
                 {
-                    M(langs[i].Code);
+                    SetLanguage(langs[i].Code);
                     deleteResultMessage = null;
                 }
                 cyq = false;
@@ -69,6 +69,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (!UiKit.A(drop, pointerPosition) && !UiKit.A(selBtn, pointerPosition)) { cyq = false; clickPending = false; }
         }
     }
+    private void SetLanguage(string code) { currentLanguage = code; MapData.Localizer.CurrentLanguage = code; MarkSettingsDirty(); ShowLocalizedMessage(code); }
     // 6자리 코드는 가운데에 공백을 넣어 표시
     private static string FormatCode(string code)
     {

@@ -117,7 +117,7 @@ public partial class MainGame : Game
             {
                 forceBlur = !forceBlur;
                 // Whichever way the toggle goes, an open Classic mode falls back to Home.
-                if (currentMode == InputMode.Classic) currentMode = InputMode.Home;
+                if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 settingsChanged = true;
             }
             if (OperatingSystem.IsWindows())
@@ -167,7 +167,7 @@ public partial class MainGame : Game
         if (ui.Button(new Rectangle(left + half + ui.Scale(10f), bottomY, half, bottomH), T("닫기"), 15f))
         {
             FlushSettings(true);
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
         }
     }
 
@@ -192,11 +192,11 @@ public partial class MainGame : Game
         {
             gameSession?.TravelTo(GetMapEntry(id).Item1);
             PlayEffectForCode(GetMapEntry(id).Item1);
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
         }
         int closeH = ui.Scale(44f);
         if (ui.FlatButton(new Rectangle(rect.X + ui.Scale(12f), rect.Bottom - closeH - ui.Scale(12f), rect.Width - ui.Scale(24f), closeH), T("닫기"), 15f))
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
     }
 
     private void DrawCharacterInfo(Viewport vp)
@@ -284,12 +284,12 @@ public partial class MainGame : Game
             if (currentFamilyActive && ui.Button(currentFamilyRect, T("현가족방 가기"), 15f))
             {
                 gameSession?.OpenFamilyRoom(false);
-                currentMode = InputMode.Home;
+                currentMode = InputState.UpperA;
             }
             else if (originFamilyActive && ui.Button(originFamilyRect, T("원가족방 가기"), 15f))
             {
                 gameSession?.OpenFamilyRoom(true);
-                currentMode = InputMode.Home;
+                currentMode = InputState.UpperA;
             }
         }
         int actionBtnH = ui.Scale(44f);
@@ -302,11 +302,11 @@ public partial class MainGame : Game
         }
         else if (ui.Button(new Rectangle(actionX + actionW2 + ui.Scale(8f), drawing.Bounds.Bottom - actionBtnH * 2 - ui.Scale(22f), actionW - actionW2 - ui.Scale(8f), actionBtnH), T("닉네임 꾸밈"), 15f))
         {
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
             OpenShop();
         }
         if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH - ui.Scale(14f), actionW, actionBtnH), T("닫기"), 15f))
-            currentMode = InputMode.Home;
+            currentMode = InputState.UpperA;
     }
 
     private void DrawComingSoon(Viewport vp, string title)
@@ -319,7 +319,7 @@ public partial class MainGame : Game
         int buttonH = ui.Scale(44f);
         int pad = rect.X + ui.Scale(20f);
         int innerW = panelW - ui.Scale(40f);
-        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Scale(16f), innerW, buttonH), T("닫기"), 15f)) currentMode = InputMode.Home;
+        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Scale(16f), innerW, buttonH), T("닫기"), 15f)) currentMode = InputState.UpperA;
     }
 
     private static float GetClassicOffset() => !IsMobilePlatform() ? Opacity : 0f;
@@ -375,15 +375,15 @@ public partial class MainGame : Game
 
     private float GetZoomFor(string sceneId) => panelScales.TryGetValue(sceneId, out float zoom) ? zoom : 1f;
 
-    private string? GetPanelKey(InputMode mode)
+    private string? GetPanelKey(InputState mode)
     {
-        if (mode != InputMode.JobPanel) return null;
+        if (mode != InputState.UpperE) return null;
         // Only the job panel is zoomable. When several flags are set, the first true one in this
         // chain picks the key.
-        return craftingOpen ? "craft" : isRunning ? "recolor" : refineMode ? "refine" : stallManageOpen ? "stallmanage" : "job";
+        return craftingOpen ? "craft" : isRunning ? "recolor" : refineMode ? "refine" : isManagingStall ? "stallmanage" : "job";
     }
 
-    private void OpenPanel(Viewport vp, InputMode mode, Action body)
+    private void OpenPanel(Viewport vp, InputState mode, Action body)
     {
         StateMatcher matcher = new StateMatcher();
         matcher.Owner = this;
@@ -662,7 +662,7 @@ public partial class MainGame : Game
         {
             resyncPending = false;
             gameSession.RefreshInventory();
-            if (currentMode == InputMode.Shop)
+            if (currentMode == InputState.LowerF)
             {
                 if (pageIndex != 0)
                     gameSession.RequestPage(pageIndex);

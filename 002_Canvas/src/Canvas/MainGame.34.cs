@@ -26,7 +26,7 @@ float top=(frame.HasValue?frame.GetValueOrDefault().Y:bounds.Y)-tileY;
 if(top<card.Value.limit)card.Value.limit=top;
 float centerX=bounds.X+bounds.Width/2f+shiftX;
 float baseY=tileY+card.Value.limit+shiftY;
-var anchor=new System.Numerics.Vector2(centerX+16f,baseY-4f+51f+16f-GetLabelRaise());
+var anchor=new System.Numerics.Vector2(centerX+16f,baseY-4f+51f+16f-GetNameTagOffset());
 DrawWrappedText(card.Value.label,card.Value.minimum,card.Value.maximum,false,anchor,0f,transform,zoom,false,NeutralFillColor);
 }
 }

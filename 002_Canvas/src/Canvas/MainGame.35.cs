@@ -188,7 +188,7 @@ namespace Canvas {
             bool canBuy = selected != null && selected.cooldownTicks > 0L && !locked;
             // Close is still drawn while locked, but its click is ignored.
             if (ui.Button(new Microsoft.Xna.Framework.Rectangle(gridX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !locked) {
-                ResetSession2();
+                ResetPreorderView();
             }
             Microsoft.Xna.Framework.Rectangle buyButton = new Microsoft.Xna.Framework.Rectangle(gridX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight);
             // Hold-to-buy is processed here. A 0.5 hold starts the purchase flow even without a
@@ -443,14 +443,14 @@ namespace Canvas {
             if (colorMode) {
                 return this.DrawItemPreview(area);
             }
-            if ((object)shopModel == null || currentStage == null || (object)motionLibrary == null) {
+            if ((object)shopModel == null || currentStage == null || (object)bmq == null) {
                 ui.DrawTextCentered(Localize("미리보기 없음"), area, 12f, new Microsoft.Xna.Framework.Color(150, 160, 180));
                 return false;
             }
             uint characterKey = (uint)characterId;
             bool alternateBody = useAlternateBody;
             // If the current bodyIndex has no motion, motion 2 is used as a fallback.
-            uint[] motionFrames = motionLibrary.GetMotionFrames(characterKey, bodyIndex, alternateBody) ?? motionLibrary.GetMotionFrames(characterKey, 2, alternateBody);
+            uint[] motionFrames = bmq.GetPartIds(characterKey, bodyIndex, alternateBody) ?? bmq.GetPartIds(characterKey, 2, alternateBody);
             if (motionFrames == null || motionFrames.Length == 0) {
                 return false;
             }
@@ -516,7 +516,7 @@ namespace Canvas {
             ui.PopClip(previousClip);
         }
         private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(uint characterKey, uint frameId) {
-            if ((object)shopModel == null || (object)motionLibrary == null) {
+            if ((object)shopModel == null || (object)bmq == null) {
                 return Microsoft.Xna.Framework.Rectangle.Empty;
             }
             // The key includes the customizer version, so any customization change misses the
@@ -530,7 +530,7 @@ namespace Canvas {
             if (boundsCache.Count >= 64) {
                 boundsCache.Clear();
             }
-            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(motionLibrary.BuildPose(characterKey, frameId, useAlternateBody, shopModel, false));
+            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(bmq.RenderFrames(characterKey, frameId, useAlternateBody, shopModel, false));
             boundsCache[cacheKey] = bounds;
             return bounds;
         }
@@ -778,7 +778,7 @@ namespace Canvas {
 		}
 		if (count == 0)
 		{
-			ui.A(dop("판매 품목 없음 — [품목 추가]로 시작"), list, 12f, new Color(150, 162, 178));
+			ui.A(Localize("판매 품목 없음 — [품목 추가]로 시작"), list, 12f, new Color(150, 162, 178));
 		}
 		ui.E(clip);
 		float maxScroll = MathF.Max(0f, contentHeight - list.Height);
@@ -799,23 +799,23 @@ namespace Canvas {
 		RecordData current = FindSelectedListing();
 		if (current == null)
 		{
-			ui.A(dop("품목을 선택하세요"), detail, 12f, new Color(145, 158, 174));
+			ui.A(Localize("품목을 선택하세요"), detail, 12f, new Color(145, 158, 174));
 		}
 		else
 		{
 			ui.A(current.label, new Vector2(detail.X + ui.A(10f), detail.Y + ui.A(8f)), 13f, Color.White);
 			Rectangle deleteButton = new Rectangle(detail.Right - ui.A(66f), detail.Y + ui.A(6f), ui.A(58f), ui.A(24f));
-			if (ui.b(deleteButton, dop("삭제"), 12f) && !dialogOpen && IsOnline())
+			if (ui.b(deleteButton, Localize("삭제"), 12f) && !dialogOpen && IsOnline())
 			{
 				gameSession.A(inviteCode, current.id5);
 			}
 			string[] labels = new string[5]
 			{
-				dop("가격"),
-				dop("다이아"),
-				dop("재고"),
-				dop("순서"),
-				dop("기간(일)")
+				Localize("가격"),
+				Localize("다이아"),
+				Localize("재고"),
+				Localize("순서"),
+				Localize("기간(일)")
 			};
 			long[] values = new long[5] { current.createdTicks, current.updatedTicks, current.expiresTicks, current.slot, current.flags };
 			for (int l = 1; l <= 5; l++)
@@ -848,11 +848,11 @@ namespace Canvas {
 		int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
 		int buttonWidth = (contentWidth - ui.A(10f)) / 2;
 		// Both buttons are still drawn while the dialog is open, but their clicks are ignored.
-		if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dop("닫기"), 15f) && !dialogOpen)
+		if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !dialogOpen)
 		{
 			CancelEdit();
 		}
-		if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dop("품목 추가"), 14f) && !dialogOpen)
+		if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("품목 추가"), 14f) && !dialogOpen)
 		{
 			isAddPanelOpen = true;
 			addItemDefId = "";
@@ -886,9 +886,9 @@ namespace Canvas {
 		}
 		string[] labels = new string[3]
 		{
-			dop("아이템 def_id"),
-			dop("가격 (BN)"),
-			dop("재고")
+			Localize("아이템 def_id"),
+			Localize("가격 (BN)"),
+			Localize("재고")
 		};
 		Rectangle[] boxes = new Rectangle[3];
 		for (int i = 0; i < 3; i++)
@@ -910,7 +910,7 @@ namespace Canvas {
 			clickPending = false;
 		}
 		ui.f(dialog);
-		ui.A(dop("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
+		ui.A(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
 		string[] values = new string[3] { addItemDefId, addPrice, addDays };
 		for (int j = 0; j < 3; j++)
 		{
@@ -942,7 +942,7 @@ namespace Canvas {
 		int buttonHeight = ui.A(32f);
 		int buttonWidth = (width - ui.A(24f) - ui.A(8f)) / 2;
 		int y = dialog.Bottom - buttonHeight - ui.A(10f);
-		if (ui.b(new Rectangle(dialog.X + ui.A(12f), y, buttonWidth, buttonHeight), dop("취소"), 13f))
+		if (ui.b(new Rectangle(dialog.X + ui.A(12f), y, buttonWidth, buttonHeight), Localize("취소"), 13f))
 		{
 			// The camera is released only when the active field belongs to this dialog.
 			if (PendingAction >= 11)
@@ -955,7 +955,7 @@ namespace Canvas {
 			// Returning here skips drawing the add button for this frame.
 			return;
 		}
-		if (ui.b(new Rectangle(dialog.X + ui.A(12f) + buttonWidth + ui.A(8f), y, buttonWidth, buttonHeight), dop("추가"), 13f))
+		if (ui.b(new Rectangle(dialog.X + ui.A(12f) + buttonWidth + ui.A(8f), y, buttonWidth, buttonHeight), Localize("추가"), 13f))
 		{
 			if (PendingAction >= 11)
 			{
@@ -966,7 +966,7 @@ namespace Canvas {
 			// The def id must be a positive int.
 			if (!int.TryParse(addItemDefId, out var defId) || defId <= 0)
 			{
-				ShowNotification(dop("추가할 아이템의 def_id를 입력해주세요"), (string)null);
+				ShowNotification(Localize("추가할 아이템의 def_id를 입력해주세요"), (string)null);
 				return;
 			}
 			if (IsOnline())
@@ -1040,7 +1040,7 @@ namespace Canvas {
 	/// <summary>
 	/// ResetPurchase runs only while a session id is set.
 	/// </summary>
-	private void ResetSession2()
+	private void ResetPreorderView()
 	{
 		currentMode = InputState.UpperA;
 		if (purchasingItemId != 0L)

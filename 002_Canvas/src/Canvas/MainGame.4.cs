@@ -227,7 +227,7 @@ public partial class MainGame : Game
         // Any change of item, variant, tint, sprite cache version or window scale changes the key
         // and triggers a re-render. A missing item gives an empty key, which clears the preview
         // key once.
-        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Variant}|{updater.Region.Tint}|{spriteCache}|{ClassicWindowHost.GetScaleFactor()}";
+        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Variant}|{updater.Region.Tint}|{bms.GetRevision()}|{ClassicWindowHost.GetScaleFactor()}";
         if (key == previewItemKey) return;
         previewItemKey = key;
         if (updater.Region == null) return;
@@ -293,10 +293,10 @@ public partial class MainGame : Game
     internal void DeclineTrade(int @in) => gameSession?.DeclineTrade(@in);
     internal void CancelTrade(int @in) => gameSession?.CancelTrade(@in);
 
-    internal void SetChatOption(string @in, bool @do) => ApplyChatOption(@in, @do);
-    internal void SetChatLimit(string @in, int @do) => ApplyChatLimit(@in, @do);
-    internal void ReloadSaved() => ReloadSavedState();
-    internal void ApplyPanelChange(string @in) => ChangePanel(@in);
+    internal void SetChatOption(string @in, bool @do) => SetFeatureEnabled(@in, @do);
+    internal void SetChatLimit(string @in, int @do) => SetFeatureValue(@in, @do);
+    internal void ReloadSaved() => StopTextInput();
+    internal void ApplyPanelChange(string @in) => SetLanguage(@in);
     internal void ClearNotice() => isPanelOpen3 = false;
     internal void ClearLinkPrompt() => logoutRequested = false;
     internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
@@ -644,7 +644,7 @@ public partial class MainGame : Game
         if (currKey == lastRecolorKey) return;
         lastRecolorKey = currKey; nextRecolorRenderMs = nowMs + 33;
         renderer.Canvas = RenderPreviewSnapshot(renderer.Refresh);
-        if (renderer.Canvas != null) ClassicWindowHost.UpdateWindow<Panel>("recolor", renderer.Render);
+        if (renderer.Canvas != null) ClassicWindowHost.UpdateWindow<RecolorPopup>("recolor", renderer.Render);
     }
 
     internal void TryJoinGroup(long @in)

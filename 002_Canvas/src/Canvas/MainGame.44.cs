@@ -480,9 +480,9 @@ namespace Canvas
                 Owner.DrawAvatarPreview(bounds);
             }
 
-            internal void Render(global::Views.Panel panel)
+            internal void Render(global::Views.RecolorPopup panel)
             {
-                panel.A(Canvas);
+                panel.ShowImage(Canvas);
             }
         }
 
@@ -490,9 +490,9 @@ namespace Canvas
         {
             public int Mode;
 
-            internal void ApplyMode(global::Views.Panel panel)
+            internal void ApplyMode(global::Views.RecolorPopup panel)
             {
-                panel.a(Mode);
+                panel.EditLayer(Mode);
             }
         }
 

@@ -208,7 +208,7 @@ public partial class MainGame : Game
 	{
 		// Inside the retry window this returns false, so FlushSettingsIfDue keeps settingsDirty
 		// set and tries again later.
-		if (DateTime.UtcNow < NextHeartbeat)
+		if (DateTime.UtcNow < settingsRetryTime)
 		{
 			return false;
 		}
@@ -224,9 +224,9 @@ public partial class MainGame : Game
 			// percentages (uiScale 1.15 becomes "uiScale=115"). The window line is added only once
 			// a size has been recorded (MouseEnd.X > 0). MouseStart holds the position and
 			// MouseEnd holds the size.
-			File.WriteAllText(tempPath, string.Concat($"music={(audioActive ? 1 : 0)}\n" + $"sfx={(sfxEnabled ? 1 : 0)}\n" + $"notify={(notificationsEnabled ? 1 : 0)}\n" + $"broadcastMusic={(voiceReady ? 1 : 0)}\n" + $"otherMagicSfx={(otherMagicSfxEnabled ? 1 : 0)}\n" + $"uiScale={(int)MathF.Round(uiScale * 100f)}\n" + $"displayScale={(int)MathF.Round(displayScale * 100f)}\n" + $"bgmVolume={(int)MathF.Round(bgmVolume * 100f)}\n" + $"sfxVolume={(int)MathF.Round(soundVolume * 100f)}\n" + $"chatLogOpacity={(int)MathF.Round(contentOpacity * 100f)}\n" + $"micTransmitOff={(isAudioDisabled ? 1 : 0)}\n" + $"voiceBtnHidden={(isVoiceDisabled ? 1 : 0)}\n" + $"mobileStatusHud={(mobileStatusHud ? 1 : 0)}\n" + $"keepScreenOn={(keepScreenOn ? 1 : 0)}\n" + $"haptics={(commandHandlerEnabled ? 1 : 0)}\n" + $"virtualStick={(stickEnabled ? 1 : 0)}\n" + $"photoFrame={(isCompactLayout ? 1 : 0)}\n" + $"photoBtnHidden={(diamondShopHidden ? 1 : 0)}\n" + $"chatLogHidden={(chatCollapsed ? 1 : 0)}\n" + $"btnMirror={(isLayoutMirrored ? 1 : 0)}\n" + $"classicUi={(isDetached ? 1 : 0)}\n" + $"hideTitleBar={(hideTitleBar ? 1 : 0)}\n" + $"classicChatH={(int)MathF.Round(panelHeight)}\n" + $"autoLogin={(autoLogin ? 1 : 0)}\n" + $"eulaVer={termsStage}\n" + $"autoTranslate={(autoTranslate ? 1 : 0)}\n" + $"screenFx={(fxEnabled ? 1 : 0)}\n" + $"lowSpec={lowSpecLevel}\n" + $"onboarded={(isTutorialCompleted ? 1 : 0)}\n" + $"lang={languageCode}\n" + $"hideWords={string.Join(",", bannedWords)}\n" + $"favorites={string.Join(",", activeTags)}\n" + $"server={serverName}\n" + $"iapSeen={string.Join(",", LogLines)}\n" + $"jobOrder={string.Join(",", knownJobs)}\n" + $"rememberPanelPos={(layoutEditMode ? 1 : 0)}\n", BuildSettingsText(), SerializePanelLayouts(), SerializeLayout(), BuildPanelZoomSettings(), (MouseEnd.X > 0) ? $"window={MouseStart.X},{MouseStart.Y},{MouseEnd.X},{MouseEnd.Y},{(isMaximized ? 1 : 0)}\n" : ""));
+			File.WriteAllText(tempPath, string.Concat($"music={(bgmEnabled ? 1 : 0)}\n" + $"sfx={(sfxEnabled ? 1 : 0)}\n" + $"notify={(notificationsEnabled ? 1 : 0)}\n" + $"broadcastMusic={(voiceEnabled ? 1 : 0)}\n" + $"otherMagicSfx={(otherMagicSfxEnabled ? 1 : 0)}\n" + $"uiScale={(int)MathF.Round(uiScale * 100f)}\n" + $"displayScale={(int)MathF.Round(displayScale * 100f)}\n" + $"bgmVolume={(int)MathF.Round(bgmVolume * 100f)}\n" + $"sfxVolume={(int)MathF.Round(voiceVolume * 100f)}\n" + $"chatLogOpacity={(int)MathF.Round(fadeAlpha2 * 100f)}\n" + $"micTransmitOff={(isHighlighted ? 1 : 0)}\n" + $"voiceBtnHidden={(isProfileHidden ? 1 : 0)}\n" + $"mobileStatusHud={(isDragging2 ? 1 : 0)}\n" + $"keepScreenOn={(keepScreenOn ? 1 : 0)}\n" + $"haptics={(vibrationEnabled ? 1 : 0)}\n" + $"virtualStick={(StickEnabled ? 1 : 0)}\n" + $"photoFrame={(isCompact ? 1 : 0)}\n" + $"photoBtnHidden={(hideActiveHouse ? 1 : 0)}\n" + $"chatLogHidden={(isChatCollapsed ? 1 : 0)}\n" + $"btnMirror={(mirrored ? 1 : 0)}\n" + $"classicUi={(forceBlur ? 1 : 0)}\n" + $"hideTitleBar={(titleBarHidden ? 1 : 0)}\n" + $"classicChatH={(int)MathF.Round(panelHeight)}\n" + $"autoLogin={(AutoLoginOn ? 1 : 0)}\n" + $"eulaVer={termsStage}\n" + $"autoTranslate={(autoTranslate ? 1 : 0)}\n" + $"screenFx={(isMuted ? 1 : 0)}\n" + $"lowSpec={lowSpecMode}\n" + $"onboarded={(tutorialFinished ? 1 : 0)}\n" + $"lang={currentLanguage}\n" + $"hideWords={string.Join(",", bannedWords)}\n" + $"favorites={string.Join(",", btn)}\n" + $"server={serverName}\n" + $"iapSeen={string.Join(",", processedTxns)}\n" + $"jobOrder={string.Join(",", jobOrder)}\n" + $"rememberPanelPos={(layoutEditEnabled ? 1 : 0)}\n", SerializeFeatures(), SerializePanelLayout(), SerializeOffsets(), SerializeZoomSettings(), (windowSize.X > 0) ? $"window={windowPosition.X},{windowPosition.Y},{windowSize.X},{windowSize.Y},{(windowMaximized ? 1 : 0)}\n" : ""));
 			File.Move(tempPath, settingsPath, overwrite: true);
-			NextHeartbeat = default(DateTime);
+			settingsRetryTime = default(DateTime);
 			return true;
 		}
 		catch
@@ -235,7 +235,7 @@ public partial class MainGame : Game
 			// next attempt about 2 seconds out, so a failing disk is not retried every frame.
 			settingsDirty = true;
 			settingsSaveDelay = 2f;
-			NextHeartbeat = DateTime.UtcNow.AddSeconds(2.0);
+			settingsRetryTime = DateTime.UtcNow.AddSeconds(2.0);
 			return false;
 		}
 		finally
@@ -298,31 +298,31 @@ public partial class MainGame : Game
 
 	private void TrackWindowBounds()
 	{
-		if (IsMobilePlatform() || GraphicsManager.IsFullScreen)
+		if (IsMobilePlatform() || graphicsManager.IsFullScreen)
 		{
 			return;
 		}
-		bool windowMaximized = global::b.WindowHelper.IsMaximized(((Game)this).Window.Handle);
+		bool windowMaximized = WindowInterop.IsWindowZoomed(((Game)this).Window.Handle);
 		Rectangle clientBounds = ((Game)this).Window.ClientBounds;
 		// Tiny bounds and positions below -30000, which Windows reports for a minimized window,
 		// are ignored so they are never saved as the placement.
 		if (clientBounds.Width >= 400 && clientBounds.Height >= 300 && clientBounds.X >= -30000 && clientBounds.Y >= -30000)
 		{
-			bool fillsWorkArea = windowMaximized && global::b.WindowHelper.FillsWorkArea(clientBounds.Width, clientBounds.Height);
-			if (this.isMaximized != fillsWorkArea)
+			bool fillsWorkArea = windowMaximized;
+			if (this.windowMaximized != fillsWorkArea)
 			{
-				this.isMaximized = fillsWorkArea;
+				this.windowMaximized = fillsWorkArea;
 				MarkSettingsDirty(1f);
 			}
 			// While the window is maximized the stored bounds are left alone, so a later restore
 			// returns to the normal placement. Only when no size has been recorded yet are
 			// maximized bounds taken.
-			if (!fillsWorkArea || this.MouseEnd.X <= 0)
+			if (!fillsWorkArea || this.windowSize.X <= 0)
 			{
-				if (clientBounds.X != this.MouseStart.X || clientBounds.Y != this.MouseStart.Y || clientBounds.Width != this.MouseEnd.X || clientBounds.Height != this.MouseEnd.Y)
+				if (clientBounds.X != this.windowPosition.X || clientBounds.Y != this.windowPosition.Y || clientBounds.Width != this.windowSize.X || clientBounds.Height != this.windowSize.Y)
 				{
-					this.MouseStart = new Point(clientBounds.X, clientBounds.Y);
-					this.MouseEnd = new Point(clientBounds.Width, clientBounds.Height);
+					this.windowPosition = new Point(clientBounds.X, clientBounds.Y);
+					this.windowSize = new Point(clientBounds.Width, clientBounds.Height);
 					MarkSettingsDirty(1f);
 				}
 			}
@@ -334,15 +334,15 @@ public partial class MainGame : Game
 		uiScale = Math.Clamp(uiScale, 0.8f, 1.3f);
 		ApplyDisplayScale();
 		bgmVolume = Math.Clamp(bgmVolume, 0f, 1f);
-		soundVolume = Math.Clamp(soundVolume, 0f, 1f);
+		voiceVolume = Math.Clamp(voiceVolume, 0f, 1f);
 		// Opacity is kept at 0.35 or above, so the chat log never becomes fully transparent.
-		contentOpacity = Math.Clamp(contentOpacity, 0.35f, 1f);
-		ClickHandler?.SetMusicVolume(bgmVolume);
-		ClickHandler?.SetEffectVolume(soundVolume);
-		Settings?.SetMicEnabled(!isAudioDisabled);
+		fadeAlpha2 = Math.Clamp(fadeAlpha2, 0.35f, 1f);
+		VoiceSink?.WriteNumber(bgmVolume);
+		VoiceSink?.WriteSample(voiceVolume);
+		MuteSource?.SetEnabled(!isHighlighted);
 		if (IsMobilePlatform())
 		{
-			keepScreenOnChanged?.Invoke(keepScreenOn);
+			onFocusChanged?.Invoke(keepScreenOn);
 		}
 	}
 
@@ -356,24 +356,24 @@ public partial class MainGame : Game
 			}
 			// A displayScale of zero or below means automatic and uses defaultDisplayScale.
 			// Positive values are clamped to 0.75..2.5.
-			scaler.ScaleOverride = ((displayScale > 0f) ? displayScale : defaultDisplayScale);
+			uiScaler.referenceSize = ((displayScale > 0f) ? displayScale : systemDisplayScale);
 		}
 	}
 
 	private bool NeedsFullRedraw()
 	{
-		if (!dialogOpen && !isPanelOpen && !broadcastPanelOpen && !memoPanelOpen && !bannedWordsPanelOpen && !blockPanelOpen && !languageOpen && activeDialog == null && !inputLocked && !isSidePanelOpen && queuedObject == null && activeDialog2 == null && !confirmOpen && !isBusy && !isLogoutPromptOpen && !isBlocked && !isSettingsOpen && !HasSelection3() && !isCaptchaActive && !isTransferPromptOpen && !isTaskPanelHidden && !HasOwnerAwards() && !isPopupOpen && !NeedsLogin && !tradeActive && !neighborsLoaded && !showResult && !isRepairOpen)
+		if (!detailOpen && !ReportOpen && !isBroadcastOpen && !isMemoPanelOpen && !friendsOpen && !chatOpen && !isPanelOpen3 && activePanel == null && !isLocked && !isSidePanelOpen && pendingPrompt == null && activeDialogText == null && !isBusy && !isBusy3 && !logoutRequested && !isDeleteDialogOpen && !isDialogOpenFlag && !IsViewerOpen() && !isFetching && !isDialogOpen2 && !isQuestPanelOpen && !HasOwnerAwards() && !hasOverlay && !isInCutscene && !isBuyerPickerOpen && !isVisitActive && !isWardrobeOpen && !isDialogOpen)
 		{
-			return lockDialogItemId != 0;
+			return activeDialogId != 0;
 		}
 		return true;
 	}
 
 	private bool NeedsUpdate()
 	{
-		if (!isNameFilterActive && !isListPanelOpen && !isDetailPanelOpen && !isSelling && !isHousingOpen && !isFamilyMenuOpen && !hasSelection && !hasHover && !isSearchOpen && !isLoading2 && !HasBoardTarget())
+		if (!isFilterActive && !isPopupOpen && !isSidePanelOpen && !isResellOpen && !isApartmentMenuOpen && !isFamilyOpen && !isMainOpen && !isBagOpen && !isSearchOpen && !isShopVisible && !HasBillboardText())
 		{
-			return HasShopTarget();
+			return HasTickerText();
 		}
 		return true;
 	}
@@ -382,30 +382,30 @@ public partial class MainGame : Game
 	{
 		// An out-of-range filter index counts as no filter (0). filterStrength is a percentage, so
 		// 50 means 0.5.
-		int filter = ((selectedFilter > 0 && selectedFilter < filterPresets.Length) ? selectedFilter : 0);
-		if (filter == appliedFilter)
+		int filter = ((weatherId > 0 && weatherId < WeatherPresets.Length) ? weatherId : 0);
+		if (filter == activeWeatherId)
 		{
-			float strength = ((filter > 0) ? ((float)filterStrength / 100f) : 0f);
-			return Math.Abs(strength - appliedFilterStrength) > 0.002f;
+			float strength = ((filter > 0) ? ((float)weatherStrength / 100f) : 0f);
+			return Math.Abs(strength - weatherBlend) > 0.002f;
 		}
 		return true;
 	}
 
 	private bool HasCameraMoved()
 	{
-		if (!hasStats)
+		if (!avoidOverlap)
 		{
 			return false;
 		}
-		if (hpDecay <= 0f && expDecay <= 0f && transitionProgress >= 1f)
+		if (hpTrail <= 0f && expTrail <= 0f && balanceTween >= 1f)
 		{
 			// Math.Max(1, ...) avoids division by zero when a maximum is 0. Any difference above
 			// 0.0005 keeps frames drawing until the bars catch up.
-			float hpRatio = (float)hpValue / (float)Math.Max(1, hpMax);
-			float expRatio = (float)expValue / (float)Math.Max(1, expMax);
-			if (!(Math.Abs(hpTarget - hpRatio) > 0.0005f))
+			float hpRatio = (float)hpCurrent / (float)Math.Max(1, hpMax);
+			float expRatio = (float)expCurrent / (float)Math.Max(1, expMax);
+			if (!(Math.Abs(hpDisplay - hpRatio) > 0.0005f))
 			{
-				return Math.Abs(expTarget - expRatio) > 0.0005f;
+				return Math.Abs(expDisplay - expRatio) > 0.0005f;
 			}
 			return true;
 		}
@@ -414,7 +414,7 @@ public partial class MainGame : Game
 
 	private void RequireClassicUiRedraw(ref bool redraw)
 	{
-		if (!isDetached)
+		if (!forceBlur)
 		{
 			return;
 		}
@@ -423,7 +423,7 @@ public partial class MainGame : Game
 			redraw = true;
 			return;
 		}
-		if (needsRedraw)
+		if (isRedrawNeeded)
 		{
 			redraw = true;
 		}
@@ -431,26 +431,26 @@ public partial class MainGame : Game
 
 	private bool ShouldDrawFrame()
 	{
-		if (!IsSettingEnabled("idleDrawSkip"))
+		if (!IsFeatureEnabled("idleDrawSkip"))
 		{
 			return true;
 		}
 		Viewport viewport = ((Game)this).GraphicsDevice.Viewport;
 		// A viewport size or focus change forces one frame and resets ClickTimer to now.
 		// frameCounter holds the last viewport width.
-		if (viewport.Width != frameCounter || viewport.Height != lastViewportHeight || ((Game)this).IsActive != wasActive)
+		if (viewport.Width != windowWidth || viewport.Height != windowHeight || ((Game)this).IsActive != wasActive)
 		{
-			frameCounter = viewport.Width;
-			lastViewportHeight = viewport.Height;
+			windowWidth = viewport.Width;
+			windowHeight = viewport.Height;
 			wasActive = ((Game)this).IsActive;
-			ClickTimer = elapsedSeconds;
+			lastInputTime = elapsedTime;
 			return true;
 		}
 		if (NeedsFullRedraw() || NeedsUpdate())
 		{
 			return true;
 		}
-		if (HasOpenOverlay())
+		if (HasBlockingState())
 		{
 			return true;
 		}
@@ -458,15 +458,15 @@ public partial class MainGame : Game
 		{
 			return true;
 		}
-		if (scrollOffset3 > 0.001f || isEmoteWheelOpen || isPickerOpen)
+		if (scrollOffset3 > 0.001f || isPickerOpen || isMenuOpen)
 		{
 			return true;
 		}
-		if (pendingRequests != 0)
+		if (activeMinigame != 0)
 		{
 			return true;
 		}
-		if (Sprites.Count > 0 || Achievements.Count > 0)
+		if (rooms.Count > 0 || itemCards.Count > 0)
 		{
 			return true;
 		}
@@ -474,7 +474,7 @@ public partial class MainGame : Game
 		{
 			return true;
 		}
-		if (pulseTimer >= 0.65f || connectTimer > 0f || isConnecting)
+		if (stateTimer >= 0.65f || successFadeTimer > 0f || isConnecting)
 		{
 			return true;
 		}
@@ -484,7 +484,7 @@ public partial class MainGame : Game
 			lastLogVersion = messageLog.GetVersion();
 			return true;
 		}
-		if (chatLines.Count > 0 && Math.Abs(targetScrollOffset - scrollOffset) > 0.01f)
+		if (chatLines.Count > 0 && Math.Abs(scrollTarget - scrollOffset) > 0.01f)
 		{
 			return true;
 		}
@@ -492,27 +492,15 @@ public partial class MainGame : Game
 		{
 			return true;
 		}
-		if (HasScaleChanged() || displayMode != 0)
+		if (HasScaleChanged() || appliedEffect != 0)
 		{
 			return true;
 		}
-		if (serverIds.Count > 0)
+		if (occupiedIds.Count > 0)
 		{
 			return true;
 		}
-		if (assetHost?.IsBusy() ?? false)
-		{
-			return true;
-		}
-		if (mapRenderer?.IsBusy() ?? false)
-		{
-			return true;
-		}
-		if (global::b.ItemRenderer.IsBusy())
-		{
-			return true;
-		}
-		if (clickPending || allowAutoEquip)
+		if (clickPending || autoEquip)
 		{
 			return true;
 		}
@@ -525,24 +513,24 @@ public partial class MainGame : Game
 	private void UpdateLowSpecDetection(float deltaSeconds)
 	{
 		// Detection runs once. lowSpecLevel 0 means undecided, 1 normal and 2 low spec.
-		if (IsMobilePlatform() || lowSpecLevel != 0)
+		if (IsMobilePlatform() || lowSpecMode != 0)
 		{
 			return;
 		}
 		// An existing fpsCap setting is treated as the user's choice, so the level becomes normal
 		// without measuring.
-		if (settingValues.ContainsKey("fpsCap"))
+		if (countByKey.ContainsKey("fpsCap"))
 		{
-			lowSpecLevel = 1;
+			lowSpecMode = 1;
 			MarkSettingsDirty();
 			return;
 		}
-		if (!((Game)this).IsActive || voiceSession == null || IsStreetSyncActive())
+		if (!((Game)this).IsActive || gameSession == null || IsStreetActive())
 		{
 			// Sampling restarts whenever the window is inactive, voiceSession is null or street
 			// sync is active.
 			lowSpecElapsed = 0f;
-			frameSampleCount = 0;
+			frameHistoryCount = 0;
 			return;
 		}
 		// About 8 seconds of qualifying play pass before sampling starts, so startup hitches are
@@ -551,58 +539,58 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		if (frameSamples == null)
+		if (frameHistory == null)
 		{
-			frameSamples = new float[600];
+			frameHistory = new float[600];
 		}
-		frameSamples[frameSampleCount++] = deltaSeconds;
-		if (frameSampleCount < 600)
+		frameHistory[frameHistoryCount++] = deltaSeconds;
+		if (frameHistoryCount < 600)
 		{
 			return;
 		}
-		Array.Sort(frameSamples);
+		Array.Sort(frameHistory);
 		// With 600 sorted samples, index 300 is the upper median. A median above 25 ms means below
 		// roughly 40 frames per second.
-		float median = frameSamples[300];
+		float median = frameHistory[300];
 		// The buffer is released once the decision is made.
-		frameSamples = null;
+		frameHistory = null;
 		bool isLowSpec = median > 0.025f;
-		lowSpecLevel = (isLowSpec ? 2 : 1);
+		lowSpecMode = (isLowSpec ? 2 : 1);
 		WriteBootLog($"[lowspec] 프레임 간격 중앙값 {median * 1000f:0.0}ms → {(isLowSpec ? "저사양 모드" : "보통")}");
 		if (isLowSpec)
 		{
-			fxEnabled = false;
-			SetSettingValue("fpsCap", 30);
-			ShowNotice(Localize("PC 사양에 맞춰 화면 효과를 끄고 초당 30장으로 그려요. 고급설정·연구소에서 바꿀 수 있어요."), null);
+			isMuted = false;
+			SetFeatureValue("fpsCap", 30);
+			ShowNotification(Localize("PC 사양에 맞춰 화면 효과를 끄고 초당 30장으로 그려요. 고급설정·연구소에서 바꿀 수 있어요."), null);
 		}
 		MarkSettingsDirty();
 	}
 
 	public static bool IsInFrameCallback()
 	{
-		return ReconnectCount > 0;
+		return frameDepth > 0;
 	}
 
 	public static bool IsModalLoopActive()
 	{
-		return IsOnline;
+		return modalLoopActive;
 	}
 
 	private static void SetModalLoopActive(bool active)
 	{
-		IsOnline = active;
+		modalLoopActive = active;
 	}
 
 	public static void TickDuringModalMove()
 	{
-		MainGame game = Instance;
+		MainGame game = instance;
 		// Nothing runs while a frame is already inside Update or Draw (ReconnectCount > 0) or
 		// another modal tick is active. This keeps Tick from being re-entered.
-		if (game == null || IsReconnecting || ReconnectCount > 0)
+		if (game == null || modalTickActive || frameDepth > 0)
 		{
 			return;
 		}
-		IsReconnecting = true;
+		modalTickActive = true;
 		// During this tick FilterMouseState reports every button released, so a held button from
 		// moving the window is not read as an in-game press.
 		SetModalLoopActive(active: true);
@@ -617,7 +605,7 @@ public partial class MainGame : Game
 		finally
 		{
 			SetModalLoopActive(active: false);
-			IsReconnecting = false;
+			modalTickActive = false;
 		}
 	}
 
@@ -632,33 +620,47 @@ public partial class MainGame : Game
 
 	protected override void Update(GameTime gameTime)
 	{
-		if (Instance == null)
+		if (instance == null)
 		{
-			Instance = this;
+			instance = this;
 		}
-		ReconnectCount++;
+		frameDepth++;
 		try
 		{
-			UpdateGame(gameTime);
+			float dt = (float)gameTime.ElapsedGameTime.TotalSeconds;
+			KeyboardState keyboard = Keyboard.GetState();
+			BeginFrameTiming();
+			ThrottleFrame();
+			MarkLogicStart();
+			ApplyBackBufferSize();
+			UpdatePointerState();
+			HandleKeyboardInput(keyboard);
+			UpdateFrame(dt);
+			TickSaveDelay(dt);
+			TrackWindowBounds();
+			UpdateLowSpecDetection(dt);
+			TickRunningState(dt);
+			UpdateIdleDraw(keyboard);
+			base.Update(gameTime);
 		}
 		finally
 		{
 			// The decrement runs even when the frame throws, so IsInFrameCallback cannot stay
 			// true.
-			ReconnectCount--;
+			frameDepth--;
 		}
 	}
 
 	protected override void Draw(GameTime gameTime)
 	{
-		ReconnectCount++;
+		frameDepth++;
 		try
 		{
-			RenderFrame(gameTime);
+			DrawFrame(gameTime);
 		}
 		finally
 		{
-			ReconnectCount--;
+			frameDepth--;
 		}
 	}
 
@@ -688,9 +690,9 @@ public partial class MainGame : Game
 
 	private static string GetGameVersion()
 	{
-		if (SessionToken != null)
+		if (clientVersion != null)
 		{
-			return SessionToken;
+			return clientVersion;
 		}
 		Assembly assembly = typeof(MainGame).Assembly;
 		string version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
@@ -705,7 +707,7 @@ public partial class MainGame : Game
 		{
 			version = assembly.GetName().Version?.ToString(3) ?? "1.0";
 		}
-		return SessionToken = version;
+		return clientVersion = version;
 	}
 
 	private void DrawVersionLabel(Rectangle bounds, float fontSize = 11.5f)
@@ -717,27 +719,27 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		bool hovered = global::b.UiRenderer.Contains(bounds, pointerPosition);
+		bool hovered = UiRenderer.Contains(bounds, pointerPosition);
 		// Holding the label for 0.5 s opens the server picker. The press must start on the label
 		// and stay over it.
-		if (pointerDown && hovered && !ui.IsPointerCaptured() && global::b.UiRenderer.Contains(bounds, clickPosition))
+		if (pointerDown && hovered && !ui.IsPointerCaptured() && UiRenderer.Contains(bounds, clickPosition))
 		{
 			if (versionPressStart < 0f)
 			{
-				versionPressStart = elapsedSeconds;
+				versionPressStart = elapsedTime;
 				versionPressHandled = false;
 			}
-			else if (!versionPressHandled && elapsedSeconds - versionPressStart >= 0.5f)
+			else if (!versionPressHandled && elapsedTime - versionPressStart >= 0.5f)
 			{
 				// versionPressHandled makes the picker open only once per press.
 				versionPressHandled = true;
 				serverSelectOpen = true;
-				ResetInteractionState();
+				ResetInputFlags();
 			}
 			// The bar grows from the middle half of the label. At 0.25 s it covers half of that
 			// span.
-			float progress = Math.Clamp((elapsedSeconds - versionPressStart) / 0.5f, 0f, 1f);
-			ui.FillRoundedRect(new Rectangle(bounds.X + bounds.Width / 4, bounds.Bottom - ui.Px(2f), (int)((float)(bounds.Width / 2) * progress), ui.Px(2f)), global::b.UiRenderer.AccentColor(200), ui.Px(1f));
+			float progress = Math.Clamp((elapsedTime - versionPressStart) / 0.5f, 0f, 1f);
+			ui.FillRoundedRect(new Rectangle(bounds.X + bounds.Width / 4, bounds.Bottom - ui.Px(2f), (int)((float)(bounds.Width / 2) * progress), ui.Px(2f)), UiRenderer.AccentColor(200), ui.Px(1f));
 			return;
 		}
 		if (!pointerDown || !hovered)
@@ -761,7 +763,7 @@ public partial class MainGame : Game
 		Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DimScreen(viewport, 160);
 		ui.DrawPanel(panel);
-		ui.DrawCenteredText(Localize("접속 서버"), new Rectangle(panel.X, panel.Y + ui.Px(14f), width, ui.Px(28f)), 18f, global::b.UiRenderer.TitleColor);
+		ui.DrawCenteredText(Localize("접속 서버"), new Rectangle(panel.X, panel.Y + ui.Px(14f), width, ui.Px(28f)), 18f, UiRenderer.TitleColor);
 		int left = panel.X + ui.Px(16f);
 		int innerWidth = width - ui.Px(32f);
 		int y = panel.Y + ui.Px(52f);
@@ -801,8 +803,8 @@ public partial class MainGame : Game
 		// The server choice is saved at once rather than through the dirty-flag delay, and the
 		// client then reconnects.
 		SaveSettings();
-		ShowNotice((IsTestServer() ? Localize("테스트 서버로 접속합니다.") : Localize("본서버로 접속합니다.")), null);
-		Connect(GetSecureSocketUrl());
+		ShowNotification((IsTestServer() ? Localize("테스트 서버로 접속합니다.") : Localize("본서버로 접속합니다.")), null);
+		BeginConnect(GetSecureSocketUrl());
 	}
 
 	private void DrawTestBadge(Viewport viewport)
@@ -816,7 +818,7 @@ public partial class MainGame : Game
 		int width = (int)ui.MeasureText(text, fontSize) + ui.Px(22f);
 		int height = ui.Px(22f);
 		bool portrait = (float)viewport.Height > (float)viewport.Width;
-		Rectangle badge = new Rectangle((viewport.Width - width) / 2, (int)GetPanelWidth(portrait) + ui.Px(4f), width, height);
+		Rectangle badge = new Rectangle((viewport.Width - width) / 2, (int)GetSafeBottom(portrait) + ui.Px(4f), width, height);
 		ui.FillRoundedRect(badge, new Color(196, 118, 16, 225), ui.Px(6f));
 		ui.DrawCenteredText(text, badge, fontSize, Color.White);
 	}
@@ -827,11 +829,11 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		TitleBar.Update(((Game)this).Window.Handle, hideTitleBar, defaultDisplayScale);
+		TitleBar.Update(((Game)this).Window.Handle, titleBarHidden, systemDisplayScale);
 		bool titleBarActive = TitleBar.IsActive();
-		EffectVolume = (titleBarActive ? TitleBar.Height : 0f);
+		Opacity = (titleBarActive ? TitleBar.Height : 0f);
 		// The border inset is zero while maximized.
-		FrameDelta = (titleBarActive && !TitleBar.IsMaximized() ? TitleBar.BorderSize : 0f);
+		titleBorderInset = (titleBarActive && !TitleBar.IsMaximized() ? TitleBar.BorderSize : 0f);
 		if (!titleBarActive)
 		{
 			hoveredTitleButton = (pressedTitleButton = 0);
@@ -931,13 +933,13 @@ public partial class MainGame : Game
 
 	private static void ReadStaticFlag()
 	{
-		_ = CurrentStatus;
+		_ = Battery;
 	}
 
 	public void SetRunningFlag(bool running)
 	{
 		// An empty path means running-state tracking is disabled and every call does nothing.
-		if (runningStatePath.Length != 0)
+		if (pendingFile.Length != 0)
 		{
 			// Passing false deletes the file and suspends writes until tracking is turned on
 			// again.
@@ -949,7 +951,7 @@ public partial class MainGame : Game
 			}
 			try
 			{
-				File.Delete(runningStatePath);
+				File.Delete(pendingFile);
 			}
 			catch
 			{
@@ -966,43 +968,42 @@ public partial class MainGame : Game
 		}
 		try
 		{
-			runningStatePath = Path.Combine(directory, "running.json");
+			pendingFile = Path.Combine(directory, "running.json");
 			// A leftover running.json means the previous run never deleted it. Its content is
 			// handed to a background task before this run overwrites the file.
-			if (File.Exists(runningStatePath))
+			if (File.Exists(pendingFile))
 			{
-				LocalizedTextResolver resolver = new LocalizedTextResolver();
-				resolver.key = File.ReadAllText(runningStatePath);
-				ConnectTask = Task.Run(new Func<string>(resolver.Resolve));
+				string marker = File.ReadAllText(pendingFile);
+				pendingLogin = Task.Run(() => DescribeLastSession(marker));
 			}
 			WriteRunningState();
 		}
 		catch
 		{
 			// Any failure clears the path, which turns off all running-state work.
-			runningStatePath = "";
+			pendingFile = "";
 		}
 	}
 
 	private void AppendTrailEntry(string message)
 	{
-		if (runningStatePath.Length == 0)
+		if (pendingFile.Length == 0)
 		{
 			return;
 		}
-		PendingMessages.Enqueue($"{DateTime.Now:HH:mm:ss.f} {message}");
+		messageQueue.Enqueue($"{DateTime.Now:HH:mm:ss.f} {message}");
 		// Only the last 12 trail entries are kept.
-		while (PendingMessages.Count > 12)
+		while (messageQueue.Count > 12)
 		{
-			PendingMessages.Dequeue();
+			messageQueue.Dequeue();
 		}
 	}
 
 	private void TickRunningState(float deltaSeconds)
 	{
-		if (runningStatePath.Length != 0 && !runningStateSuspended && (!((runningStateTimer += deltaSeconds) < 15f) || UserName != currentMapName))
+		if (pendingFile.Length != 0 && !runningStateSuspended && (!((pendingFileTimer += deltaSeconds) < 15f) || runningStateMap != currentMapId))
 		{
-			runningStateTimer = 0f;
+			pendingFileTimer = 0f;
 			WriteRunningState();
 		}
 	}
@@ -1013,27 +1014,27 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		UserName = currentMapName;
+		runningStateMap = currentMapId;
 		try
 		{
 			using MemoryStream memoryStream = new MemoryStream();
 			using (Utf8JsonWriter utf8JsonWriter = new Utf8JsonWriter(memoryStream))
 			{
 				utf8JsonWriter.WriteStartObject();
-				utf8JsonWriter.WriteString("start", LastSendTime.ToString("o"));
+				utf8JsonWriter.WriteString("start", lastSend.ToString("o"));
 				utf8JsonWriter.WriteString("alive", DateTime.UtcNow.ToString("o"));
 				utf8JsonWriter.WriteNumber("ver", 1.0);
 				utf8JsonWriter.WriteNumber("rev", 9);
-				utf8JsonWriter.WriteString("map", currentMapName);
-				utf8JsonWriter.WriteString("ui", isDetached ? "classic" : "default");
-				utf8JsonWriter.WriteNumber("job", jobId);
+				utf8JsonWriter.WriteString("map", currentMapId);
+				utf8JsonWriter.WriteString("ui", forceBlur ? "classic" : "default");
+				utf8JsonWriter.WriteNumber("job", currentJobId);
 				if (IsMobilePlatform())
 				{
 					utf8JsonWriter.WriteString("dev", StatusText);
 					// -1 marks a missing GetNow callback.
 					utf8JsonWriter.WriteNumber("avail", GetNow?.Invoke() ?? (-1L));
 					utf8JsonWriter.WriteString("mem", memoryInfo);
-					utf8JsonWriter.WriteNumber("players", ObjectsById.Count);
+					utf8JsonWriter.WriteNumber("players", avatarById.Count);
 					PresentationParameters presentationParameters = base.GraphicsDevice?.PresentationParameters;
 					if (presentationParameters != null)
 					{
@@ -1041,7 +1042,7 @@ public partial class MainGame : Game
 					}
 				}
 				utf8JsonWriter.WriteStartArray("trail");
-				foreach (string item in PendingMessages)
+				foreach (string item in messageQueue)
 				{
 					utf8JsonWriter.WriteStringValue(item);
 				}
@@ -1049,7 +1050,7 @@ public partial class MainGame : Game
 				utf8JsonWriter.WriteEndObject();
 			}
 			// The JSON is built in memory and written in a single call.
-			File.WriteAllBytes(runningStatePath, memoryStream.ToArray());
+			File.WriteAllBytes(pendingFile, memoryStream.ToArray());
 		}
 		catch
 		{
@@ -1058,11 +1059,11 @@ public partial class MainGame : Game
 
 	private void DeleteRunState()
 	{
-		if (runningStatePath.Length != 0)
+		if (pendingFile.Length != 0)
 		{
 			try
 			{
-				File.Delete(runningStatePath);
+				File.Delete(pendingFile);
 			}
 			catch
 			{
@@ -1072,16 +1073,15 @@ public partial class MainGame : Game
 
 	private void ContinueRunState()
 	{
-		ContinuationHolder holder = new ContinuationHolder();
-		Task<string> task = ConnectTask;
+		Task<string> task = pendingLogin;
 		// The continuation waits until both a pending task and a Listener exist. Clearing
 		// ConnectTask attaches it only once.
-		if (task == null || Listener == null)
+		if (task == null || gameSession == null)
 		{
 			return;
 		}
-		ConnectTask = null;
-		holder.listener = Listener;
-		task.ContinueWith(new Action<Task<string>>(holder.OnReportReady));
+		pendingLogin = null;
+		GameSession session = gameSession;
+		task.ContinueWith(t => session.ReportError("unclean-exit", "", t.Result, "", GetPlatformName(), ""));
 	}
 }

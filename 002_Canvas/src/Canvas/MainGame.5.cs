@@ -29,7 +29,7 @@ public partial class MainGame : Game
 		{
 			this.moveCount = this.repairLayerIds.IndexOf(setter.Mode);
 			this.lastMoveTick = 0L;
-			ClassicWindowHost.InvokeOnWindow<Panel>("recolor", new Action<Panel>(setter.ApplyMode));
+			ClassicWindowHost.InvokeOnWindow<RecolorPopup>("recolor", new Action<RecolorPopup>(setter.ApplyMode));
 		}
 		else
 		{
@@ -51,14 +51,14 @@ public partial class MainGame : Game
 		{
 			if (item.RepairsLeft <= 0)
 			{
-				this.ShowNotification(this.Localize("더 이상 수선할 수 없어요"), null);
+				this.ShowNotification(Localize("더 이상 수선할 수 없어요"), null);
 				return;
 			}
 			string text = this.BuildStateJson();
 			// Empty state means every part is removed. Nothing is sent and the session stays open.
 			if (text.Length == 0)
 			{
-				this.ShowNotification(this.Localize("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
+				this.ShowNotification(Localize("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
 			}
 			else if (this.CanSendRequest())
 			{
@@ -110,7 +110,7 @@ public partial class MainGame : Game
 				list.Add(view);
 			}
 		}
-		string text = (flag ? this.LocalizeFormat("정제 중… {0}초 남음", new object[] { num }) : this.GetMaterialSummary());
+		string text = (flag ? LocalizeFormat("정제 중… {0}초 남음", new object[] { num }) : this.GetMaterialSummary());
 		HashSet<long> hashSet = new HashSet<long>();
 		foreach (GameItem h2 in this.inventory.GetItems())
 		{
@@ -189,7 +189,7 @@ public partial class MainGame : Game
 			this.Offer.SetText(detail ?? "", true);
 			if (this.SelectedReason == this.ReportReasons.Length - 1 && this.Offer.Text.Trim().Length == 0)
 			{
-				this.ShowNotification(this.Localize("기타 신고는 내용을 간단히 입력해주세요"), null);
+				this.ShowNotification(Localize("기타 신고는 내용을 간단히 입력해주세요"), null);
 			}
 			else
 			{
@@ -367,7 +367,7 @@ public partial class MainGame : Game
 				ImageSource image = LoadItemImage(h);
 				dictionary[text] = (dimmed ? DimImage(image) : image);
 			}
-			string text2 = ((item.tags.Length != 0) ? (this.Localize("[기능복 속성]") + " " + string.Join(" · ", item.tags)) : "");
+			string text2 = ((item.tags.Length != 0) ? (Localize("[기능복 속성]") + " " + string.Join(" · ", item.tags)) : "");
 			// A positive sellPrice is checked against diamondBalance; otherwise buyPrice is
 			// checked against Balance.
 			bool flag2 = ((item.sellPrice > 0) ? (item.sellPrice <= this.diamondBalance) : (item.buyPrice <= this.Balance));
@@ -576,7 +576,7 @@ public partial class MainGame : Game
 
 	internal void ResetShop()
 	{
-		this.ResetSession2();
+		this.ResetPreorderView();
 		this.ResetListings();
 		this.isShopOpen = false;
 	}
@@ -638,7 +638,7 @@ public partial class MainGame : Game
 		}
 		if (this.stallOffers.Count >= this.maxStallSlots)
 		{
-			this.ShowNotification(this.LocalizeFormat("좌판이 가득 찼어요 (최대 {0}칸)", new object[] { this.maxStallSlots }), null);
+			this.ShowNotification(LocalizeFormat("좌판이 가득 찼어요 (최대 {0}칸)", new object[] { this.maxStallSlots }), null);
 			return;
 		}
 		this.RebuildSlotIndex();
@@ -655,7 +655,7 @@ public partial class MainGame : Game
 		// Accepted prices run from 1 to 2,000,000,000, which fits in an int.
 		if (price < 1 || price > 2000000000)
 		{
-			this.ShowNotification(this.Localize("가격은 1~20억 BN"), null);
+			this.ShowNotification(Localize("가격은 1~20억 BN"), null);
 			return;
 		}
 		this.gameSession?.ListItem(matcher.Key, price, quantity);
@@ -745,7 +745,7 @@ public partial class MainGame : Game
 			}
 			if (slot < 0)
 			{
-				this.ShowNotification(this.Localize("창고가 가득 찼어요."), null);
+				this.ShowNotification(Localize("창고가 가득 찼어요."), null);
 			}
 			else
 			{
@@ -810,7 +810,7 @@ public partial class MainGame : Game
 		// An out-of-range amount leaves OfferAmount unchanged and clears only the typed text.
 		if (amount < 0 || amount > this.Balance)
 		{
-			this.ShowNotification(this.Localize("보유 BN을 초과한 금액은 교환에 반영되지 않습니다"), null);
+			this.ShowNotification(Localize("보유 BN을 초과한 금액은 교환에 반영되지 않습니다"), null);
 			this.amountText = "";
 		}
 		else

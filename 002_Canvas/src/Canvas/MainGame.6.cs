@@ -438,7 +438,7 @@ public partial class MainGame : Game
     private void ThrottleFrame()
     {
         if (IsMobilePlatform()) { return; }
-        var @if = WindowHelper.D(Window.Handle);
+        var @if = WindowInterop.IsMinimized(Window.Handle);
         var @in = base.IsActive || IsForegroundProcess();
         if (@if) { SuppressDraw(); }
         if (bha && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
@@ -452,10 +452,12 @@ public partial class MainGame : Game
         if (@is && on <= 0) { on = 7; }
         WaitForFrame(on);
     }
+    [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_GetSwapInterval();
+    [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_SetSwapInterval(int interval);
     private void SuspendVsync(bool @if)
     {
         if (!graphicsManager.SynchronizeWithVerticalRetrace) { selectedIndex = null; return; }
-        var current = WindowHelper.B();
+        int? current = SDL_GL_GetSwapInterval();
         if (!current.HasValue) { return; }
         int @in = current.Value;
         if (@if)
@@ -463,14 +465,14 @@ public partial class MainGame : Game
             // When the value is already 0 nothing is saved, so an earlier saved value survives.
             if (@in == 0) { return; }
             selectedIndex = @in;
-            WindowHelper.a(0);
+            SDL_GL_SetSwapInterval(0);
             return;
         }
         if (@in == 0)
         {
             // The value is restored only if it is still 0, using the saved nonzero value or else
             // 1.
-            WindowHelper.a(selectedIndex is int saved && saved != 0 ? saved : 1);
+            SDL_GL_SetSwapInterval(selectedIndex is int saved && saved != 0 ? saved : 1);
             selectedIndex = null;
         }
     }

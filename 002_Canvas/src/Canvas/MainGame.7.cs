@@ -263,7 +263,7 @@ namespace Canvas
             // Frames are only sampled while the window is active or in the foreground, the world
             // is drawn, the street view is off, and the window is not minimized. Otherwise, or
             // after a map change, the window resets and a 10 s warmup restarts.
-            if (!((base.IsActive || IsForegroundProcess()) && worldRenderer != null && !IsStreetActive() && !WindowProbe.IsMinimized(base.Window.Handle)) || sampledMapId != currentMapId)
+            if (!((base.IsActive || IsForegroundProcess()) && worldRenderer != null && !IsStreetActive() && !WindowInterop.IsMinimized(base.Window.Handle)) || sampledMapId != currentMapId)
             {
                 sampledMapId = currentMapId;
                 warmupSeconds = 10.0;
@@ -355,7 +355,7 @@ namespace Canvas
                     $" avtex={TextureCache.GetTotalBytes() / 1048576L}MB" +
                     // split 은 맵/효과/UI 그리기, EndDraw 와 스왑 사이, 스왑 이후 다음 프레임까지의 몫. notFg 는 창이 비활성일 때 누적된 느린 프레임 수
                     $" split=map{mapMs:0}/fx{effectsMs:0}/ui{uiMs:0}/swap{swapMs:0}/pump{pumpMs:0} notFg={backgroundSlowFrames}" +
-                    $" vsync={(graphicsManager.SynchronizeWithVerticalRetrace ? 1 : 0)} {WindowProbe.Describe(base.Window.Handle)}";
+                    $" vsync={(graphicsManager.SynchronizeWithVerticalRetrace ? 1 : 0)} {WindowInterop.Describe(base.Window.Handle)}";
                 WriteBootLog("[hitch] " + summary + " | " + details);
                 gameSession?.ReportError("perf", "Hitch", summary, "", "desktop", details);
             }

@@ -30,6 +30,57 @@ public partial class MainGame : Game
     private static string TrFormat(string s, params object[] a) => LocalizeFormat(s, a);
     private static string FormatLocalized(string s, params object[] a) => LocalizeFormat(s, a);
     private static string DetectLanguage() => MapData.Localizer.DetectLanguage();
+    private DateTime settingsRetryTime;
+    private float settingsSaveDelay, lowSpecElapsed, titleBorderInset, versionPressStart = -1f;
+    private int lowSpecMode, lastLogVersion, hoveredTitleButton, pressedTitleButton;
+    private bool AutoLoginOn, forceRedraw, wasActive, runningStateSuspended, serverSelectOpen, versionPressHandled, titleMouseDown;
+    private string runningStateMap;
+    private static int frameDepth;
+    private static bool modalTickActive, modalLoopActive;
+    private static string memoryInfo;
+    public static string StatusText = "";
+    public static Func<long> GetNow;
+    private Point _restoreWindowPos, _fullscreenWindowSize;
+    private bool _restoreWindowMoved, _restoreWindowMaximized, _fullscreenWindowMaximized, _bootScaleLogged;
+    private int _pendingSurfaceW, _pendingSurfaceH, _prevScroll;
+    private readonly List<(float, string)> _pendingCmds = new();
+
+    public MainGame()
+    {
+        graphicsManager = new GraphicsDeviceManager(this);
+        Content.RootDirectory = "Content";
+        IsMouseVisible = true;
+        recentMessages = new(); recentIds = new(); menuButtons = new(); buttonSlots = new(); pendingNotices = new(); logQueue = new();
+        charWidthCache = new(); layoutCache = new(); ledgerByPair = new(); wrappedTextCache = new(); boundsCache = new(); windowRectCache = new();
+        gradientPanelCache = new(); panelCache = new(); decimalCache = new(); bagItems = new(); plotsById = new(); rooms = new(); textureCache = new();
+        activeLayers = new(); cardCache = new(); itemCards = new(); materialCounts = new(); numberCache = new(); suffixedNumberCache = new();
+        wrapCache = new(); buttonBounds = new(); labelBounds = new(); shapeCache = new(); cacheSlots = new(); regionOffsets = new(); panelLayouts = new();
+        hoverProgress = new(); panelScales = new(); selectedProgress = new(); countByKey = new(); localizedNames = new(); savedDrafts = new();
+        rowsById = new(); spriteBounds = new(); activeTouches = new(); hiddenAwardIds = new(); occupiedIds = new(); equippedIds = new();
+        blockedTypes = new(); claimedEventKeys = new(); dismissedPushKeys = new(); eventKeys = new(); giftKeys = new(); guildKeys = new(); letterKeys = new();
+        noticeKeys = new(); pendingNames = new(); profileKeys = new(); readPushKeys = new(); seenPushKeys = new(); seenRecordKeys = new(); sharedKeys = new();
+        visitKeys = new(); visitedKeys = new(); entities = new(); floatingLabels = new(); floatingTexts = new(); sparkles = new(); timedNotices = new();
+        pathCells = new(); touchRegions = new(); stallOffers = new(); familyInvites = new(); familyMembers = new(); blockedUsers = new(); chatLines = new();
+        buildingEntries = new(); flashes = new(); pairs = new(); avatars = new(); awardEntries = new(); skills = new(); skillTints = new(); repairEntries = new();
+        noticeList = new(); catalogEntries = new(); jobs = new(); badges = new(); shopItems = new(); bubbles = new(); listings = new(); hitRects = new();
+        itemSlots = new(); menuSlots = new(); particles = new(); chatLog = new(); skillIcons = new(); chatLines2 = new(); petHearts = new(); cardOrder = new();
+        equippedSlots = new(); expressionIndices = new(); jobOrder = new(); OfferedIds = new(); lineGroupIds = new(); materialIds = new(); pendingIds = new();
+        resellItems = new(); bannedWords = new(); chatHistory = new(); detailLines = new(); eventLog = new(); inputHistory = new(); keysPressed = new();
+        keysReleased = new(); processedTxns = new(); skillLabels = new(); suggestions = new(); messageQueue = new(); chatHistoryLock = new();
+        renderer = new(); inventory = new(); messageLog = new(); conversations = new(); mixer = new(); uiScaler = new(); ui = new();
+        Offer = new(); bannedWordInput = new(); bodyInput = new(); broadcastInput = new(); cityInput = new(); confirmButton = new(); dateInput = new();
+        emailInput = new(); freeInput = new(); hexInput = new(); inputBuffer = new(); mainPanel = new(); memoInput = new(); regionInput = new();
+        subtitleInput = new(); tagInput = new(); titleInput = new();
+        primaryBuffer = new("awardof"); secondaryBuffer = new("cashshop"); visitBuffer = new("visit"); letterBuffer = new("letter"); eventBuffer = new("event");
+        random = new(); random2 = new(); rng = new(); frameClock = Stopwatch.StartNew(); gameClock = Stopwatch.StartNew();
+        additiveBlend = BlendState.Additive; overlayBlend = BlendState.AlphaBlend; scissorState = new RasterizerState { ScissorTestEnable = true };
+        cellRects = new Rectangle[NpcNames.Length]; particles3 = new QuadPoints[900]; audioLevels = new float[6];
+        faceGrid = new int[5, 5]; previousFaceGrid = new int[5, 5]; shuffledTiles = new int[5, 5]; isTilePlaced = new bool[5, 5];
+        flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
+        pendingFile = ""; systemDisplayScale = ComputeUiScale();
+        _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
+        if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
+    }
     private const int MaxLines = 3;
     private const float LineSpacing = 0.3f;
     private const float LetterSpacing = 0.3f;
@@ -127,7 +178,6 @@ public partial class MainGame : Game
     private int hoverFrame;
     private int attachedStackCount;
     private int lockState;
-    private int spriteCache;
     private int dbe;
     private int blc;
     private int selectionStart;

@@ -21,7 +21,7 @@ internal static class NativeResolver
     {
         string? fileName = libraryName switch
         {
-            "SDL2" => "libSDL2-2.0.0.dylib",
+            "SDL2" => OperatingSystem.IsLinux() ? "libSDL2-2.0.so.0" : "libSDL2-2.0.0.dylib",
             "openal" => "libopenal.dylib",
             _ => null,
         };

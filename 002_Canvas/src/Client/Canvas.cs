@@ -1,19 +1,19 @@
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using App.Layout;
-using Imaging;
-using Models;
+using App;
+using Apartments.Models;
+using Controls;
 
-namespace Client;
+namespace Canvas;
 
 /// <summary>Drawing surface over a native bitmap context, tracking the logical clip and transform.</summary>
-public sealed class Canvas : IDisposable
+public sealed partial class Graphics2 : IDisposable
 {
   internal readonly nint NativeHandle;
 
   // Non-null only when created from a bitmap.
-  private readonly global::Imaging.Bitmap? source;
+  private readonly PixelBitmap? source;
   private readonly byte[]? pixels;
   private GCHandle pixelsHandle;
   private readonly bool ownsContext;
@@ -25,61 +25,30 @@ public sealed class Canvas : IDisposable
   private RectangleF? clip;
   private float offsetX;
   private float offsetY;
-  private AntialiasMode antialias;
-  private HintingMode hinting;
-  private OptionSet options;
-  private BlendMode blend;
-  private FilterMode filter;
-  private StyleMode style;
+  private GraphicsState2 antialias;
+  private PaintBase hinting;
 
-  public AntialiasMode Antialias
+  public GraphicsState2 Antialias
   {
     get => antialias;
     set
     {
       antialias = value;
       // Only modes B and C enable native antialiasing.
-      CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, (byte)(value is AntialiasMode.B or AntialiasMode.C ? 1 : 0));
+      c.CGContextSetShouldAntialias(NativeHandle, (byte)(value is GraphicsState2.B or GraphicsState2.C ? 1 : 0));
     }
   }
 
-  public HintingMode Hinting
+  public PaintBase Hinting
   {
     get => hinting;
     set
     {
       hinting = value;
       // Maps to Core Graphics interpolation quality: none for c, low for a and b, high otherwise.
-      var quality = value == HintingMode.c ? 1 : value is HintingMode.a or HintingMode.b ? 2 : 3;
-      CoreGraphicsInterop.CGContextSetInterpolationQuality(NativeHandle, quality);
+      var quality = value == PaintBase.c ? 1 : value is PaintBase.a or PaintBase.b ? 2 : 3;
+      c.CGContextSetInterpolationQuality(NativeHandle, quality);
     }
-  }
-
-  /// <summary>
-  /// Options, Blend, Filter and Style are only stored; no native state is set for them.
-  /// </summary>
-  public OptionSet Options
-  {
-    get => options;
-    set => options = value;
-  }
-
-  public BlendMode Blend
-  {
-    get => blend;
-    set => blend = value;
-  }
-
-  public FilterMode Filter
-  {
-    get => filter;
-    set => filter = value;
-  }
-
-  public StyleMode Style
-  {
-    get => style;
-    set => style = value;
   }
 
   public float HorizontalDpi => 96f;
@@ -93,25 +62,25 @@ public sealed class Canvas : IDisposable
   private float scaleY = 1f;
 
   // Wraps an existing native context.
-  internal Canvas(nint handle)
+  internal Graphics2(nint handle)
   {
     NativeHandle = handle;
     // Base level for a wrapped context. Antialiasing starts off natively, while the tracked mode
     // keeps its default value.
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
-    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, 0);
+    c.CGContextSaveGState(NativeHandle);
+    c.CGContextSetShouldAntialias(NativeHandle, 0);
   }
 
-  private Canvas(global::Imaging.Bitmap image)
+  private Graphics2(PixelBitmap image)
   {
     source = image;
     // Four bytes per pixel, and the row stride passed below is A() * 4, so rows carry no padding.
-    pixels = new byte[image.A() * image.a() * 4];
-    Buffer.BlockCopy(image.aya, 0, pixels, 0, pixels.Length);
+    pixels = new byte[image.Width() * image.Height() * 4];
+    Buffer.BlockCopy(image.Pixels, 0, pixels, 0, pixels.Length);
 
     // The bitmap holds straight alpha; the native context expects premultiplied alpha.
     // Convert in-place when not already premultiplied.
-    if (!image.ayb)
+    if (!image.HasAlpha)
     {
       // Integer premultiply; the largest product, 255 * 255, fits in int. Alpha 128 turns a
       // channel of 200 into 100. Alpha 0 zeroes the colour channels. The guard ignores a trailing
@@ -130,38 +99,38 @@ public sealed class Canvas : IDisposable
     // The buffer stays pinned for the life of the native context, because the context draws
     // straight into it. It is freed in Dispose.
     pixelsHandle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-    NativeHandle = CoreGraphicsInterop.CGBitmapContextCreate(
+    NativeHandle = c.CGBitmapContextCreate(
       pixelsHandle.AddrOfPinnedObject(),
-      (nuint)image.A(),
-      (nuint)image.a(),
+      (nuint)image.Width(),
+      (nuint)image.Height(),
       8,
-      (nuint)(image.A() * 4),
-      CoreGraphicsInterop.DeviceRgbColorSpace(),
+      (nuint)(image.Width() * 4),
+      c.DeviceRgbColorSpace,
       8194u
     );
     ownsContext = true;
     // Moves the origin and flips y so that logical y grows downward from the top edge, against the
     // Core Graphics bottom-left origin.
-    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, 0.0, image.a());
-    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
+    c.CGContextTranslateCTM(NativeHandle, 0.0, image.Height());
+    c.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
     // Base level that ApplyState and Dispose restore to. It sits under every level that Save
     // pushes.
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
-    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, 0);
+    c.CGContextSaveGState(NativeHandle);
+    c.CGContextSetShouldAntialias(NativeHandle, 0);
   }
 
   /// <summary>
   /// Goes through object so the cast is checked at runtime. A bitmap of another type throws
   /// InvalidCastException.
   /// </summary>
-  public static Canvas FromSource(Bitmap image) => new((global::Imaging.Bitmap)(object)image);
+  public static Graphics2 FromImage(PixelBitmap image) => new(image);
 
   /// <summary>Release all native resources: pop outstanding state levels, flush pixel data back to the managed image.</summary>
   public void Dispose()
   {
-    while (saveDepth-- > 0) CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
+    while (saveDepth-- > 0) c.CGContextRestoreGState(NativeHandle);
     // Pops the base level pushed by the constructor.
-    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
+    c.CGContextRestoreGState(NativeHandle);
 
     // Only a canvas created from a bitmap owns its context and copies pixels back. A wrapped
     // handle is never released here.
@@ -169,11 +138,11 @@ public sealed class Canvas : IDisposable
     {
       // The context is released before the buffer is unpinned, so the native side never holds a
       // pointer to memory that can move.
-      if (ownsContext) CoreGraphicsInterop.CGContextRelease(NativeHandle);
+      if (ownsContext) c.CGContextRelease(NativeHandle);
       if (pixelsHandle.IsAllocated) pixelsHandle.Free();
 
       // The native context uses premultiplied alpha; restore straight alpha in the managed buffer.
-      if (!source.ayb)
+      if (!source.HasAlpha)
       {
         for (var i = 0; i + 3 < pixels.Length; i += 4)
         {
@@ -190,22 +159,22 @@ public sealed class Canvas : IDisposable
 
       // Pixels are copied back only after alpha is restored, so the managed image never sees
       // premultiplied values.
-      Buffer.BlockCopy(pixels, 0, source.aya, 0, pixels.Length);
-      source.C();
+      Buffer.BlockCopy(pixels, 0, source.Pixels, 0, pixels.Length);
+      source.ReleaseNative();
     }
   }
 
   /// <summary>Push a new graphics state level and capture the logical clip and transform for <see cref="Restore" />.</summary>
   public GraphicsState Save()
   {
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    c.CGContextSaveGState(NativeHandle);
     saveDepth++;
     return new GraphicsState
     {
-      A = clip,
-      azn = offsetX, a = offsetY,
-      B = scaleX, b = scaleY,
-      azo = saveDepth,   azp = antialias,   azq = hinting,
+      ClipBounds = clip,
+      Thickness = offsetX, DashPhase = offsetY,
+      MiterLimit = scaleX, Flatness = scaleY,
+      LineCap = saveDepth,   Transform = antialias,   Paint = hinting,
     };
   }
 
@@ -216,16 +185,16 @@ public sealed class Canvas : IDisposable
     // base level. For example, Save at depth 0 records 1, a nested Save records 2, and Restore
     // with the first state pops both, leaving depth 0. After a clip change, ApplyState has already
     // set the depth to 0, so this loop pops nothing and only the tracked fields are reset.
-    while (saveDepth >= state.azo && saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
-    clip = state.A;      offsetX = state.azn; offsetY = state.a;
-    scaleX = state.B;    scaleY = state.b;
-    antialias = state.azp;    hinting = state.azq;
+    while (saveDepth >= state.LineCap && saveDepth > 0) { c.CGContextRestoreGState(NativeHandle); saveDepth--; }
+    clip = state.ClipBounds;      offsetX = state.Thickness; offsetY = state.DashPhase;
+    scaleX = state.MiterLimit;    scaleY = state.Flatness;
+    antialias = state.Transform;    hinting = state.Paint;
   }
 
   /// <summary>Translate the current logical transform by (x y).</summary>
   public void Translate(float x, float y)
   {
-    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, x, y);
+    c.CGContextTranslateCTM(NativeHandle, x, y);
     // The offset is kept in device units, so the translation is multiplied by the current scale.
     // Scale 2 followed by Translate(10,5) adds (20,10).
     offsetX += x * scaleX;
@@ -235,13 +204,13 @@ public sealed class Canvas : IDisposable
   /// <summary>Scale the current logical transform by (xScale yScale).</summary>
   public void Scale(float xScale, float yScale)
   {
-    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, xScale, yScale);
+    c.CGContextScaleCTM(NativeHandle, xScale, yScale);
     scaleX *= xScale;
     scaleY *= yScale;
   }
 
   /// <summary>Rotate the current transform by degrees.</summary>
-  public void Rotate(float degrees) => CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
+  public void Rotate(float degrees) => c.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
 
   /// <summary>Undo the tracked translation and scale. Skips the native reset if any scale factor is zero.</summary>
   public void ResetTransform()
@@ -253,8 +222,8 @@ public sealed class Canvas : IDisposable
       // The inverse must run in this order: undo the scale first, then the device-space
       // translation. With scale 2 and offset (20,10), scaling by 0.5 gives offset + p, and
       // translating by (-20,-10) then gives p.
-      CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0 / scaleX, 1.0 / scaleY);
-      CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, -offsetX, -offsetY);
+      c.CGContextScaleCTM(NativeHandle, 1.0 / scaleX, 1.0 / scaleY);
+      c.CGContextTranslateCTM(NativeHandle, -offsetX, -offsetY);
     }
     offsetX = offsetY = 0f;
     scaleX = scaleY = 1f;
@@ -263,28 +232,28 @@ public sealed class Canvas : IDisposable
   /// <summary>Reapply the logical antialias, hinting, clip and transform state to a fresh native state level.</summary>
   private void ApplyState()
   {
-    var useAntialias  = antialias is AntialiasMode.B or AntialiasMode.C;
+    var useAntialias  = antialias is GraphicsState2.B or GraphicsState2.C;
     var savedHinting  = hinting;
 
     // Popping every Save level and then the base level is the only way to widen a native clip,
     // because a clip can only shrink within a graphics state. Afterwards a new base level is
     // pushed, so one level always remains under the Save levels.
-    while (saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
-    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
-    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, (byte)(useAntialias ? 1 : 0));
+    while (saveDepth > 0) { c.CGContextRestoreGState(NativeHandle); saveDepth--; }
+    c.CGContextRestoreGState(NativeHandle);
+    c.CGContextSaveGState(NativeHandle);
+    c.CGContextSetShouldAntialias(NativeHandle, (byte)(useAntialias ? 1 : 0));
     // The default mode is not pushed to the context again.
     if (savedHinting != default) Hinting = savedHinting;
 
     // The clip is stored in device space, so it is applied before the translate and scale below
     // and is unaffected by them.
     if (clip is { } clipRect)
-      CoreGraphicsInterop.CGContextClipToRect(NativeHandle, new CGRect(clipRect.X, clipRect.Y, clipRect.Width, clipRect.Height));
+      c.CGContextClipToRect(NativeHandle, new RectD(clipRect.X, clipRect.Y, clipRect.Width, clipRect.Height));
 
     // Translate before scale, so a logical point p maps to offset + scale * p, the same model that
     // ToDeviceRect and ClipBounds use.
-    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, offsetX, offsetY);
-    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, scaleX, scaleY);
+    c.CGContextTranslateCTM(NativeHandle, offsetX, offsetY);
+    c.CGContextScaleCTM(NativeHandle, scaleX, scaleY);
   }
 
   /// <summary>
@@ -310,23 +279,23 @@ public sealed class Canvas : IDisposable
   }
 
   /// <summary>Combine the clip rect with <paramref name="rect" /> in logical coordinates.</summary>
-  public void ClipTo(Rectangle rect, ClipOperation combineMode) => ClipTo((RectangleF)rect, combineMode);
+  public void ClipTo(Rectangle rect, DrawingMode combineMode) => ClipTo((RectangleF)rect, combineMode);
 
   /// <summary>Combine the clip rect with <paramref name="rect" /> in logical coordinates.</summary>
-  public void ClipTo(RectangleF rect, ClipOperation combineMode)
+  public void ClipTo(RectangleF rect, DrawingMode combineMode)
   {
     var target = ToDeviceRect(rect);
-    // Only ClipOperation.a intersects with the current clip. Every other mode, or having no
+    // Only DrawingMode.a intersects with the current clip. Every other mode, or having no
     // current clip, replaces it. Disjoint rects intersect to an empty rect, which clips out all
     // drawing.
-    clip = combineMode == ClipOperation.a && clip is { } currentClip
+    clip = combineMode == DrawingMode.a && clip is { } currentClip
       ? RectangleF.Intersect(currentClip, target)
       : target;
     ApplyState();
   }
 
   /// <summary>Clips to the bounds of <paramref name="path" />.</summary>
-  public void ClipToPath(PathBuilder path) => SetClip(path.C());
+  public void ClipToPath(PathContext path) => SetClip(path.GetBounds());
 
   /// <summary>Remove the clip rect.</summary>
   public void ResetClip()
@@ -336,13 +305,13 @@ public sealed class Canvas : IDisposable
   }
 
   /// <summary>The current clip rect, used to save and restore clip state.</summary>
-  public ClipState ClipState
+  public ClipBounds ClipState
   {
-    get => new ClipState { axv = clip };
+    get => new ClipBounds { bounds = clip };
     set
     {
-      // ClipState holds a device-space rect and is applied without conversion.
-      clip = value.axv;
+      // ClipBounds holds a device-space rect and is applied without conversion.
+      clip = value.bounds;
       ApplyState();
     }
   }
@@ -372,34 +341,32 @@ public sealed class Canvas : IDisposable
   // ── Draw modes ────────────────────────────────────────────────────────
 
   private void SetFillColor(Color color)
-    => CoreGraphicsInterop.CGContextSetRGBFillColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
+    => c.CGContextSetRGBFillColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
 
-  private void ApplyPen(Pen pen)
+  private void ApplyPen(App.Pen pen)
   {
-    var color = pen.A();
-    CoreGraphicsInterop.CGContextSetRGBStrokeColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
+    var color = pen.PenColor();
+    c.CGContextSetRGBStrokeColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
     // Stroke width is never below 1.
-    CoreGraphicsInterop.CGContextSetLineWidth(NativeHandle, Math.Max(1f, pen.a()));
+    c.CGContextSetLineWidth(NativeHandle, Math.Max(1f, pen.PenWidth()));
     // Round caps are used if either cap style is B.
-    CoreGraphicsInterop.CGContextSetLineCap(NativeHandle, pen.b() == LineCapStyle.B || pen.C() == LineCapStyle.B ? 1 : 0);
-    CoreGraphicsInterop.CGContextSetLineJoin(NativeHandle, pen.c() == DashCapStyle.B ? 1 : 0);
+    c.CGContextSetLineCap(NativeHandle, pen.StartCap() == StartCapStyle.Round || pen.EndCap() == CapStyle.Round ? 1 : 0);
+    c.CGContextSetLineJoin(NativeHandle, pen.LineJoin() == LineJoinStyle.Round ? 1 : 0);
     // Dash patterns scale with the raw pen width. Width 2 gives [6,2] for DashStyle.a and [2,2]
     // for DashStyle.B.
-    if (pen.B() == DashStyle.a)
-      CoreGraphicsInterop.CGContextSetLineDash(NativeHandle, 0, [3f * pen.a(), pen.a()], 2);
-    else if (pen.B() == DashStyle.B)
-      CoreGraphicsInterop.CGContextSetLineDash(NativeHandle, 0, [pen.a(), pen.a()], 2);
+    if (pen.DashPattern() is { Length: > 0 } dash)
+      c.CGContextSetLineDash(NativeHandle, 0, Array.ConvertAll(dash, d => (double)(d * pen.PenWidth())), (nuint)dash.Length);
     else
-      CoreGraphicsInterop.CGContextSetLineDash(NativeHandle, 0, null, 0);
+      c.CGContextSetLineDash(NativeHandle, 0, null, 0);
   }
 
   // Odd stroke widths are shifted by half a pixel so that the stroke lands on whole pixels
   // rather than straddling two with half-opacity.
-  private static double GetPenOffset(Pen pen)
+  private static double GetPenOffset(App.Pen pen)
   {
     // Math.Round rounds to even: width 1 gives an offset of 0.5, 2 gives 0, 2.6 rounds to 3 and
     // gives 0.5, and 2.5 rounds to 2 and gives 0.
-    var roundedWidth = (int)Math.Round((double)Math.Max(1f, pen.a()));
+    var roundedWidth = (int)Math.Round((double)Math.Max(1f, pen.PenWidth()));
     return (roundedWidth & 1) == 1 ? 0.5 : 0.0;
   }
 
@@ -408,23 +375,23 @@ public sealed class Canvas : IDisposable
   {
     // Covers 100,000 units each way in current user space, so a transformed surface is still
     // cleared.
-    var noClip = new CGRect(-100_000, -100_000, 200_000, 200_000);
+    var noClip = new RectD(-100_000, -100_000, 200_000, 200_000);
 
     // A translucent colour is drawn over a cleared surface; an opaque one simply covers it.
     if (color.A < 255)
-      CoreGraphicsInterop.CGContextClearRect(NativeHandle, noClip);
+      c.CGContextClearRect(NativeHandle, noClip);
     // A fully transparent colour only clears.
     if (color.A > 0)
     {
       SetFillColor(color);
-      CoreGraphicsInterop.CGContextFillRect(NativeHandle, noClip);
+      c.CGContextFillRect(NativeHandle, noClip);
     }
   }
 
   // ── FillRectangle ─────────────────────────────────────────────────────
 
   /// <summary>Fill the interior of the rectangle with a solid colour or a gradient, depending on <paramref name="brush" />.</summary>
-  public void FillRectangle(Brush brush, float x, float y, float width, float height)
+  public void FillRectangle(BrushBase brush, float x, float y, float width, float height)
   {
     // Empty or negative sizes draw nothing. A brush that is neither a gradient nor a ColorBrush
     // makes the cast below throw.
@@ -434,221 +401,221 @@ public sealed class Canvas : IDisposable
       FillGradient(gradient, new RectangleF(x, y, width, height), IntPtr.Zero);
       return;
     }
-    SetFillColor(((ColorBrush)(object)brush).A());
-    CoreGraphicsInterop.CGContextFillRect(NativeHandle, new CGRect(x, y, width, height));
+    SetFillColor(((SolidBrush)(object)brush).Color());
+    c.CGContextFillRect(NativeHandle, new RectD(x, y, width, height));
   }
 
   /// <summary>Fill a rectangle in logical coordinates.</summary>
-  public void FillRectangle(Brush brush, int x, int y, int width, int height) => FillRectangle(brush, (float)x, y, width, height);
+  public void FillRectangle(BrushBase brush, int x, int y, int width, int height) => FillRectangle(brush, (float)x, y, width, height);
 
   /// <summary>Fill a rectangle in logical coordinates.</summary>
-  public void FillRectangle(Brush brush, Rectangle rect) => FillRectangle(brush, (float)rect.X, rect.Y, rect.Width, rect.Height);
+  public void FillRectangle(BrushBase brush, Rectangle rect) => FillRectangle(brush, (float)rect.X, rect.Y, rect.Width, rect.Height);
 
   /// <summary>Fill a rectangle in logical coordinates.</summary>
-  public void FillRectangle(Brush brush, RectangleF rect) => FillRectangle(brush, rect.X, rect.Y, rect.Width, rect.Height);
+  public void FillRectangle(BrushBase brush, RectangleF rect) => FillRectangle(brush, rect.X, rect.Y, rect.Width, rect.Height);
 
   // ── DrawRectangle ─────────────────────────────────────────────────────
 
   /// <summary>Stroke the outline of the rectangle.</summary>
-  public void DrawRectangle(Pen pen, float x, float y, float width, float height)
+  public void DrawRectangle(App.Pen pen, float x, float y, float width, float height)
   {
     ApplyPen(pen);
     var offset = GetPenOffset(pen);
-    CoreGraphicsInterop.CGContextStrokeRectWithWidth(NativeHandle, new CGRect(x + offset, y + offset, width, height), Math.Max(1f, pen.a()));
+    c.CGContextStrokeRectWithWidth(NativeHandle, new RectD(x + offset, y + offset, width, height), Math.Max(1f, pen.PenWidth()));
   }
 
   /// <summary>Stroke the outline of the rectangle in logical coordinates.</summary>
-  public void DrawRectangle(Pen pen, int x, int y, int width, int height) => DrawRectangle(pen, (float)x, y, width, height);
+  public void DrawRectangle(App.Pen pen, int x, int y, int width, int height) => DrawRectangle(pen, (float)x, y, width, height);
 
   /// <summary>Stroke the outline of the rectangle in logical coordinates.</summary>
-  public void DrawRectangle(Pen pen, Rectangle rect) => DrawRectangle(pen, (float)rect.X, rect.Y, rect.Width, rect.Height);
+  public void DrawRectangle(App.Pen pen, Rectangle rect) => DrawRectangle(pen, (float)rect.X, rect.Y, rect.Width, rect.Height);
 
   /// <summary>Stroke the outline of the rectangle in logical coordinates.</summary>
-  public void DrawRectangle(Pen pen, RectangleF rect) => DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
+  public void DrawRectangle(App.Pen pen, RectangleF rect) => DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
 
   // ── FillEllipse ───────────────────────────────────────────────────────
 
   /// <summary>Fill an ellipse bounded by the given rectangle with the colour of <paramref name="brush" />.</summary>
-  public void FillEllipse(Brush brush, float x, float y, float width, float height)
+  public void FillEllipse(BrushBase brush, float x, float y, float width, float height)
   {
     // Brushes other than ColorBrush fill with gray here, in FillPolygon and in FillPath, without
     // throwing.
-    var fillColor = brush is ColorBrush solidBrush ? solidBrush.A() : Color.Gray;
+    var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
-    CoreGraphicsInterop.CGContextFillEllipseInRect(NativeHandle, new CGRect(x, y, width, height));
+    c.CGContextFillEllipseInRect(NativeHandle, new RectD(x, y, width, height));
   }
 
   /// <summary>Fill an ellipse in logical coordinates.</summary>
-  public void FillEllipse(Brush brush, int x, int y, int width, int height) => FillEllipse(brush, (float)x, (float)y, width, height);
+  public void FillEllipse(BrushBase brush, int x, int y, int width, int height) => FillEllipse(brush, (float)x, (float)y, width, height);
 
   /// <summary>Fill an ellipse in logical coordinates.</summary>
-  public void FillEllipse(Brush brush, Rectangle rect) => FillEllipse(brush, (float)rect.X, (float)rect.Y, rect.Width, rect.Height);
+  public void FillEllipse(BrushBase brush, Rectangle rect) => FillEllipse(brush, (float)rect.X, (float)rect.Y, rect.Width, rect.Height);
 
   /// <summary>Fill an ellipse in logical coordinates.</summary>
-  public void FillEllipse(Brush brush, RectangleF rect) => FillEllipse(brush, rect.X, rect.Y, rect.Width, rect.Height);
+  public void FillEllipse(BrushBase brush, RectangleF rect) => FillEllipse(brush, rect.X, rect.Y, rect.Width, rect.Height);
 
   // ── DrawEllipse ───────────────────────────────────────────────────────
 
   /// <summary>Stroke the outline of an ellipse bounded by <paramref name="x" /> <paramref name="y" /> <paramref name="width" /> <paramref name="height" />.</summary>
-  public void DrawEllipse(Pen pen, float x, float y, float width, float height)
+  public void DrawEllipse(App.Pen pen, float x, float y, float width, float height)
   {
     ApplyPen(pen);
     // A fixed half-pixel offset is used here, whatever the pen width.
-    CoreGraphicsInterop.CGContextStrokeEllipseInRect(NativeHandle, new CGRect(x + 0.5, y + 0.5, width, height));
+    c.CGContextStrokeEllipseInRect(NativeHandle, new RectD(x + 0.5, y + 0.5, width, height));
   }
 
   /// <summary>Stroke the outline of an ellipse in logical coordinates.</summary>
-  public void DrawEllipse(Pen pen, int x, int y, int width, int height) => DrawEllipse(pen, (float)x, y, width, height);
+  public void DrawEllipse(App.Pen pen, int x, int y, int width, int height) => DrawEllipse(pen, (float)x, y, width, height);
 
   /// <summary>Stroke the outline of an ellipse in logical coordinates.</summary>
-  public void DrawEllipse(Pen pen, Rectangle rect) => DrawEllipse(pen, (float)rect.X, rect.Y, rect.Width, rect.Height);
+  public void DrawEllipse(App.Pen pen, Rectangle rect) => DrawEllipse(pen, (float)rect.X, rect.Y, rect.Width, rect.Height);
 
   /// <summary>Stroke the outline of an ellipse in logical coordinates.</summary>
-  public void DrawEllipse(Pen pen, RectangleF rect) => DrawEllipse(pen, rect.X, rect.Y, rect.Width, rect.Height);
+  public void DrawEllipse(App.Pen pen, RectangleF rect) => DrawEllipse(pen, rect.X, rect.Y, rect.Width, rect.Height);
 
   // ── DrawLine ──────────────────────────────────────────────────────────
 
   /// <summary>Draw a straight line from (x1 y1) to (x2 y2).</summary>
-  public void DrawLine(Pen pen, float x1, float y1, float x2, float y2)
+  public void DrawLine(App.Pen pen, float x1, float y1, float x2, float y2)
   {
     ApplyPen(pen);
     var offset = GetPenOffset(pen);
-    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
-    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, x1 + offset, y1 + offset);
-    CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, x2 + offset, y2 + offset);
-    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
+    c.CGContextBeginPath(NativeHandle);
+    c.CGContextMoveToPoint(NativeHandle, x1 + offset, y1 + offset);
+    c.CGContextAddLineToPoint(NativeHandle, x2 + offset, y2 + offset);
+    c.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Draw a straight line in logical coordinates.</summary>
-  public void DrawLine(Pen pen, int x1, int y1, int x2, int y2) => DrawLine(pen, (float)x1, y1, x2, y2);
+  public void DrawLine(App.Pen pen, int x1, int y1, int x2, int y2) => DrawLine(pen, (float)x1, y1, x2, y2);
 
   /// <summary>Draw a straight line from <paramref name="start" /> to <paramref name="end" />.</summary>
-  public void DrawLine(Pen pen, Point start, Point end) => DrawLine(pen, (float)start.X, start.Y, end.X, end.Y);
+  public void DrawLine(App.Pen pen, Point start, Point end) => DrawLine(pen, (float)start.X, start.Y, end.X, end.Y);
 
   /// <summary>Draw a straight line from <paramref name="start" /> to <paramref name="end" />.</summary>
-  public void DrawLine(Pen pen, PointF start, PointF end) => DrawLine(pen, start.X, start.Y, end.X, end.Y);
+  public void DrawLine(App.Pen pen, PointF start, PointF end) => DrawLine(pen, start.X, start.Y, end.X, end.Y);
 
   // ── DrawPolyline ──────────────────────────────────────────────────────
 
   /// <summary>Draw connected line segments through <paramref name="points" />. Needs at least two points.</summary>
-  public void DrawPolyline(Pen pen, PointF[] points)
+  public void DrawPolyline(App.Pen pen, PointF[] points)
   {
     // Fewer than two points draw nothing.
     if (points.Length < 2) return;
     ApplyPen(pen);
-    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
-    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
+    c.CGContextBeginPath(NativeHandle);
+    c.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
     for (var i = 1; i < points.Length; i++)
-      CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
-    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
+      c.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
+    c.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Draw connected line segments through <paramref name="points" />.</summary>
-  public void DrawPolyline(Pen pen, Point[] points) => DrawPolyline(pen, Array.ConvertAll(points, point => (PointF)point));
+  public void DrawPolyline(App.Pen pen, Point[] points) => DrawPolyline(pen, Array.ConvertAll(points, point => (PointF)point));
 
   // ── FillPolygon ───────────────────────────────────────────────────────
 
   private void AddPolygonPath(PointF[] points)
   {
-    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+    c.CGContextBeginPath(NativeHandle);
     // Expects at least one point; callers check the count first.
-    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
+    c.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
     for (var i = 1; i < points.Length; i++)
-      CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
-    CoreGraphicsInterop.CGContextClosePath(NativeHandle);
+      c.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
+    c.CGContextClosePath(NativeHandle);
   }
 
   /// <summary>Fill the closed polygon through <paramref name="points" />. Needs at least three points.</summary>
-  public void FillPolygon(Brush brush, PointF[] points)
+  public void FillPolygon(BrushBase brush, PointF[] points)
   {
     // A fill needs at least three points. Fewer draw nothing.
     if (points.Length < 3) return;
-    var fillColor = brush is ColorBrush solidBrush ? solidBrush.A() : Color.Gray;
+    var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
     AddPolygonPath(points);
-    CoreGraphicsInterop.CGContextFillPath(NativeHandle);
+    c.CGContextFillPath(NativeHandle);
   }
 
   /// <summary>Fill the closed polygon through <paramref name="points" />.</summary>
-  public void FillPolygon(Brush brush, Point[] points) => FillPolygon(brush, Array.ConvertAll(points, point => (PointF)point));
+  public void FillPolygon(BrushBase brush, Point[] points) => FillPolygon(brush, Array.ConvertAll(points, point => (PointF)point));
 
   // ── DrawPolygon ───────────────────────────────────────────────────────
 
   /// <summary>Stroke the closed polygon through <paramref name="points" />. Needs at least two points.</summary>
-  public void DrawPolygon(Pen pen, PointF[] points)
+  public void DrawPolygon(App.Pen pen, PointF[] points)
   {
     if (points.Length < 2) return;
     ApplyPen(pen);
     AddPolygonPath(points);
-    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
+    c.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Stroke the closed polygon through <paramref name="points" />.</summary>
-  public void DrawPolygon(Pen pen, Point[] points) => DrawPolygon(pen, Array.ConvertAll(points, point => (PointF)point));
+  public void DrawPolygon(App.Pen pen, Point[] points) => DrawPolygon(pen, Array.ConvertAll(points, point => (PointF)point));
 
   // ── DrawArc ───────────────────────────────────────────────────────────
 
   /// <summary>Draw an arc segment (degrees) from <paramref name="startAngle" /> over <paramref name="sweepAngle" /> within an ellipse bounded by <paramref name="x" /> <paramref name="y" /> <paramref name="width" /> <paramref name="height" />.</summary>
-  public void DrawTransformedPath(Pen pen, float x, float y, float width, float height, float startAngle, float sweepAngle)
+  public void DrawTransformedPath(App.Pen pen, float x, float y, float width, float height, float startAngle, float sweepAngle)
   {
-    using var path = new PathBuilder();
-    path.A(x, y, width, height, startAngle, sweepAngle);
+    using var path = new PathContext();
+    path.AddArc(x, y, width, height, startAngle, sweepAngle);
     DrawPath(pen, path);
   }
 
   /// <summary>Draw an arc segment (degrees) in logical coordinates.</summary>
-  public void DrawRoundedRectangle(Pen pen, Rectangle rect, float startAngle, float sweepAngle) => DrawTransformedPath(pen, (float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height, startAngle, sweepAngle);
+  public void DrawRoundedRectangle(App.Pen pen, Rectangle rect, float startAngle, float sweepAngle) => DrawTransformedPath(pen, (float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height, startAngle, sweepAngle);
 
   /// <summary>Draw an arc segment (degrees) in logical coordinates.</summary>
-  public void DrawRoundedRectangle(Pen pen, RectangleF rect, float startAngle, float sweepAngle) => DrawTransformedPath(pen, rect.X, rect.Y, rect.Width, rect.Height, startAngle, sweepAngle);
+  public void DrawRoundedRectangle(App.Pen pen, RectangleF rect, float startAngle, float sweepAngle) => DrawTransformedPath(pen, rect.X, rect.Y, rect.Width, rect.Height, startAngle, sweepAngle);
 
   // ── FillPie ───────────────────────────────────────────────────────────
 
   /// <summary>Fill a pie/wedge (<paramref name="startAngle" /> over <paramref name="sweepAngle" /> degrees) within the ellipse bounded by <paramref name="x" /> <paramref name="y" /> <paramref name="width" /> <paramref name="height" />.</summary>
-  public void FillTransformedPath(Brush brush, float x, float y, float width, float height, float startAngle, float sweepAngle)
+  public void FillTransformedPath(BrushBase brush, float x, float y, float width, float height, float startAngle, float sweepAngle)
   {
-    using var path = new PathBuilder();
+    using var path = new PathContext();
     // Passes the centre of the bounds twice before the arc is added.
-    path.A(x + width / 2f, y + height / 2f,
+    path.AddSegment(x + width / 2f, y + height / 2f,
       x + width  / 2f, y + height / 2f);
-    path.A(x, y, width, height, startAngle, sweepAngle);
-    path.B();
+    path.AddArc(x, y, width, height, startAngle, sweepAngle);
+    path.CloseFigure();
     FillPath(brush, path);
   }
 
   // ── FillPath ──────────────────────────────────────────────────────────
 
   /// <summary>Fill the interior of <paramref name="path" />. <paramref name="brush" /> selects the fill colour or gradient.</summary>
-  public void FillPath(Brush brush, PathBuilder path)
+  public void FillPath(BrushBase brush, PathContext path)
   {
     if (brush is GradientBrush gradient)
     {
       // When a path is given, the gradient is clipped to the path itself, not to its bounds.
-      FillGradient(gradient, path.C(), path.azt);
+      FillGradient(gradient, path.GetBounds(), path.Handle);
       return;
     }
-    var fillColor = brush is ColorBrush solidBrush ? solidBrush.A() : Color.Gray;
+    var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
-    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
-    CoreGraphicsInterop.CGContextAddPath(NativeHandle, path.azt);
-    CoreGraphicsInterop.CGContextFillPath(NativeHandle);
+    c.CGContextBeginPath(NativeHandle);
+    c.CGContextAddPath(NativeHandle, path.Handle);
+    c.CGContextFillPath(NativeHandle);
   }
 
   // ── DrawPath ──────────────────────────────────────────────────────────
 
   /// <summary>Stroke the outline of <paramref name="path" /> with <paramref name="pen" />.</summary>
-  public void DrawPath(Pen pen, PathBuilder path)
+  public void DrawPath(App.Pen pen, PathContext path)
   {
     ApplyPen(pen);
-    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
-    CoreGraphicsInterop.CGContextAddPath(NativeHandle, path.azt);
-    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
+    c.CGContextBeginPath(NativeHandle);
+    c.CGContextAddPath(NativeHandle, path.Handle);
+    c.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Fill the rect held by <paramref name="state" />. Does nothing when it holds no clip.</summary>
-  public void FillClipRectangle(Brush brush, ClipState state)
+  public void FillClipRectangle(BrushBase brush, ClipBounds state)
   {
-    if (state.axv is { } rect)
+    if (state.bounds is { } rect)
       FillRectangle(brush, rect);
   }
 
@@ -657,36 +624,36 @@ public sealed class Canvas : IDisposable
   private void FillGradient(GradientBrush gradient, RectangleF bounds, nint path)
   {
     // Save and restore keep the path or rect clip from outliving the gradient fill.
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    c.CGContextSaveGState(NativeHandle);
     if (path != IntPtr.Zero)
     {
-      CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
-      CoreGraphicsInterop.CGContextAddPath(NativeHandle, path);
+      c.CGContextBeginPath(NativeHandle);
+      c.CGContextAddPath(NativeHandle, path);
       // CGContextClip consumes the current path, so it is added again just before clipping.
-      CoreGraphicsInterop.CGContextClip(NativeHandle);
+      c.CGContextClip(NativeHandle);
     }
     else
     {
-      CoreGraphicsInterop.CGContextClipToRect(NativeHandle, new CGRect(bounds.X, bounds.Y, bounds.Width, bounds.Height));
+      c.CGContextClipToRect(NativeHandle, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
     }
-    var startColor = gradient.A;
-    var endColor   = gradient.a;
+    var startColor = gradient.StartColor;
+    var endColor   = gradient.EndColor;
     // With null locations the two colour stops are spaced evenly at the ends of the axis.
-    var gradientHandle = CoreGraphicsInterop.CGGradientCreateWithColorComponents(
-      CoreGraphicsInterop.DeviceRgbColorSpace(),
+    var gradientHandle = c.CGGradientCreateWithColorComponents(
+      c.DeviceRgbColorSpace,
       [
         startColor.R / 255.0, startColor.G / 255.0, startColor.B / 255.0, startColor.A / 255.0,
         endColor.R / 255.0, endColor.G / 255.0, endColor.B / 255.0, endColor.A / 255.0,
       ],
       null,
       2);
-    CoreGraphicsInterop.CGContextDrawLinearGradient(NativeHandle, gradientHandle,
-      new CGPoint(gradient.azr.X, gradient.azr.Y),
-      new CGPoint(gradient.azs.X, gradient.azs.Y),
+    c.CGContextDrawLinearGradient(NativeHandle, gradientHandle,
+      new PointD(gradient.StartPoint.X, gradient.StartPoint.Y),
+      new PointD(gradient.EndPoint.X, gradient.EndPoint.Y),
       3u);
     // Released after drawing; the context does not need the gradient afterwards.
-    CoreGraphicsInterop.CGGradientRelease(gradientHandle);
-    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
+    c.CGGradientRelease(gradientHandle);
+    c.CGContextRestoreGState(NativeHandle);
   }
 
   /// <summary>
@@ -695,186 +662,85 @@ public sealed class Canvas : IDisposable
   private void DrawNativeImage(nint nativeImage, float x, float y, float width, float height, float opacity = 1f)
   {
     if (nativeImage == IntPtr.Zero || width == 0f || height == 0f) return;
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    c.CGContextSaveGState(NativeHandle);
     // The surface is flipped, so the image is drawn from its bottom edge with y inverted again to
     // keep it upright.
-    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, x, y + height);
-    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
+    c.CGContextTranslateCTM(NativeHandle, x, y + height);
+    c.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
     // Alpha is set only for opacity below 1. Save and restore keep the alpha and flip from leaking
     // into later drawing.
     if (opacity < 1f)
-      CoreGraphicsInterop.CGContextSetAlpha(NativeHandle, opacity);
-    CoreGraphicsInterop.CGContextDrawImage(NativeHandle, new CGRect(0, 0, width, height), nativeImage);
-    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
+      c.CGContextSetAlpha(NativeHandle, opacity);
+    c.CGContextDrawImage(NativeHandle, new RectD(0, 0, width, height), nativeImage);
+    c.CGContextRestoreGState(NativeHandle);
   }
 
   // ── DrawBitmap ────────────────────────────────────────────────────────
 
   /// <summary>Draw an image into the given rectangle in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, float x, float y, float width, float height)
-    => DrawNativeImage(image.B(), x, y, width, height);
+  public void DrawBitmap(FontSource image, float x, float y, float width, float height)
+    => DrawNativeImage(image.NativeHandle(), x, y, width, height);
 
   /// <summary>Draw an image into the given rectangle in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, int x, int y, int width, int height)
-    => DrawNativeImage(image.B(), x, y, width, height);
+  public void DrawBitmap(FontSource image, int x, int y, int width, int height)
+    => DrawNativeImage(image.NativeHandle(), x, y, width, height);
 
   /// <summary>Draw an image at its natural size at (<paramref name="x" /> <paramref name="y" />) in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, float x, float y)
-    => DrawNativeImage(image.B(), x, y, image.A(), image.a());
+  public void DrawBitmap(FontSource image, float x, float y)
+    => DrawNativeImage(image.NativeHandle(), x, y, image.Width(), image.Height());
 
   /// <summary>Draw an image at its natural size at (<paramref name="x" /> <paramref name="y" />) in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, int x, int y)
-    => DrawNativeImage(image.B(), x, y, image.A(), image.a());
+  public void DrawBitmap(FontSource image, int x, int y)
+    => DrawNativeImage(image.NativeHandle(), x, y, image.Width(), image.Height());
 
   /// <summary>Draw an image at <paramref name="loc" /> at its natural size in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, Point loc)
-    => DrawNativeImage(image.B(), loc.X, loc.Y, image.A(), image.a());
+  public void DrawBitmap(FontSource image, Point loc)
+    => DrawNativeImage(image.NativeHandle(), loc.X, loc.Y, image.Width(), image.Height());
 
   /// <summary>Draw an image at <paramref name="loc" /> at its natural size in logical coordinates.</summary>
-  public void DrawBitmap(Bitmap image, PointF loc)
-    => DrawNativeImage(image.B(), loc.X, loc.Y, image.A(), image.a());
+  public void DrawBitmap(FontSource image, PointF loc)
+    => DrawNativeImage(image.NativeHandle(), loc.X, loc.Y, image.Width(), image.Height());
 
   /// <summary>Draw an image into <paramref name="destRect" /> in logical coords.</summary>
-  public void DrawBitmap(Bitmap image, Rectangle destRect)
-    => DrawNativeImage(image.B(), destRect.X, destRect.Y, destRect.Width, destRect.Height);
+  public void DrawBitmap(FontSource image, Rectangle destRect)
+    => DrawNativeImage(image.NativeHandle(), destRect.X, destRect.Y, destRect.Width, destRect.Height);
 
   /// <summary>Draw an image into <paramref name="destRect" /> in logical coords.</summary>
-  public void DrawBitmap(Bitmap image, RectangleF destRect)
-    => DrawNativeImage(image.B(), destRect.X, destRect.Y, destRect.Width, destRect.Height);
+  public void DrawBitmap(FontSource image, RectangleF destRect)
+    => DrawNativeImage(image.NativeHandle(), destRect.X, destRect.Y, destRect.Width, destRect.Height);
 
   /// <summary>Draw an image at its natural size at (<paramref name="x" /> <paramref name="y" />).</summary>
-  public void DrawBitmap2(Bitmap image, int x, int y)
+  public void DrawBitmap2(FontSource image, int x, int y)
     => DrawBitmap(image, x, y);
-
-  // ── DrawBitmapRegion ──────────────────────────────────────────────────
-
-  /// <summary>Draw the <paramref name="srcRect" /> part of an image into <paramref name="destRect" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, RectangleF destRect, RectangleF srcRect, ImageAttributes attributes)
-    => DrawBitmapRegionCore(image, destRect, srcRect, 1f, null);
-
-  /// <summary>Draw the <paramref name="srcRect" /> part of an image into <paramref name="destRect" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, Rectangle destRect, Rectangle srcRect, ImageAttributes attributes)
-    => DrawBitmapRegionCore(image, destRect, srcRect, 1f, null);
-
-  /// <summary>Draw the source rect <paramref name="x" /> <paramref name="y" /> <paramref name="width" /> <paramref name="height" /> of an image into <paramref name="destRect" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, Rectangle destRect, int x, int y, int width, int height, ImageAttributes attributes)
-    => DrawBitmapRegionCore(image, destRect, new RectangleF(x, y, width, height), 1f, null);
-
-  /// <summary>Draw the source rect <paramref name="x" /> <paramref name="y" /> <paramref name="width" /> <paramref name="height" /> of an image into <paramref name="destRect" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, Rectangle destRect, float x, float y, float width, float height, ImageAttributes attributes)
-    => DrawBitmapRegionCore(image, destRect, new RectangleF(x, y, width, height), 1f, null);
-
-  /// <summary>Draw the source rect of an image into <paramref name="destRect" />, filtered and faded by <paramref name="attrs" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, Rectangle destRect, int x, int y, int width, int height, ImageAttributes attributes, ColorMatrixFilter? attrs)
-    => DrawBitmapRegionCore(image, destRect, new RectangleF(x, y, width, height), attrs?.GetOpacity() ?? 1f, attrs);
-
-  /// <summary>Draw the source rect of an image into <paramref name="destRect" />, filtered and faded by <paramref name="attrs" />.</summary>
-  public void DrawBitmapRegion(Bitmap image, Rectangle destRect, float x, float y, float width, float height, ImageAttributes attributes, ColorMatrixFilter? attrs)
-    => DrawBitmapRegionCore(image, destRect, new RectangleF(x, y, width, height), attrs?.GetOpacity() ?? 1f, attrs);
-
-  private void DrawBitmapRegionCore(Bitmap image, RectangleF destRect, RectangleF srcRect, float opacity, ColorMatrixFilter? attrs = null)
-  {
-    // An empty or negative source rect draws nothing.
-    if (srcRect.Width <= 0 || srcRect.Height <= 0) return;
-
-    // Without attrs, the handle from image.B() is drawn.
-    var activeImage = attrs?.Apply(image) ?? image.B();
-
-    // Full image → draw directly.
-    if (srcRect.X == 0f && srcRect.Y == 0f && srcRect.Width == image.A() && srcRect.Height == image.a())
-    {
-      DrawNativeImage(activeImage, destRect.X, destRect.Y, destRect.Width, destRect.Height, opacity);
-      return;
-    }
-    // Integer-aligned sub-rect → draw a native sub-image.
-    if (srcRect.X == MathF.Floor(srcRect.X) && srcRect.Y == MathF.Floor(srcRect.Y) &&
-        srcRect.Width == MathF.Floor(srcRect.Width) && srcRect.Height == MathF.Floor(srcRect.Height))
-    {
-      // A zero handle returned here is skipped by DrawNativeImage.
-      var sub = CoreGraphicsInterop.CGImageCreateWithImageInRect(activeImage, new CGRect(srcRect.X, srcRect.Y, srcRect.Width, srcRect.Height));
-      DrawNativeImage(sub, destRect.X, destRect.Y, destRect.Width, destRect.Height, opacity);
-      CoreGraphicsInterop.CGImageRelease(sub);
-      return;
-    }
-
-    // Fractional source rect → draw the whole image scaled and offset, clipped to the destination.
-    var scaleX = destRect.Width  / srcRect.Width;
-    // For a fractional source rect, the whole image is drawn scaled and clipped to the
-    // destination. With source (0.5,0,10,10) and destination (100,100,20,20), the scale is 2, so
-    // the image is drawn from x 99 at twice its size.
-    var scaleY = destRect.Height / srcRect.Height;
-    // Keeps the destination clip local to this draw.
-    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
-    CoreGraphicsInterop.CGContextClipToRect(NativeHandle, new CGRect(destRect.X, destRect.Y, destRect.Width, destRect.Height));
-    DrawNativeImage(activeImage,
-      destRect.X - srcRect.X * scaleX, destRect.Y - srcRect.Y * scaleY,
-      image.A() * scaleX, image.a() * scaleY, opacity);
-    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
-  }
 
   // ── DrawString ────────────────────────────────────────────────────────
 
   /// <summary>Draw text with its origin at (x y), aligned according to <paramref name="fmt" />.</summary>
-  public void DrawText(string s, Font font, Brush brush, float x, float y, TextFormat? fmt = null)
+  public void DrawString(string s, FontSpec font, BrushBase brush, float x, float y, object fmt = null)
   {
     if (string.IsNullOrEmpty(s)) return;
 
     // Non-solid brushes draw text in white.
-    var textColor = brush is ColorBrush colorBrush ? colorBrush.A() : Color.White;
-    var measured  = TextRenderer.A(s, font, 0f, false);
-
-    // Alignment a centres the text on x or y, and B ends it there.
-    var xOffset = fmt?.A() == TextAlignment.a ? -measured.Width / 2f
-                : fmt?.A() == TextAlignment.B ? -measured.Width : 0f;
-    var yOffset = fmt?.axu() == TextAlignment.a ? -measured.Height / 2f
-                : fmt?.axu() == TextAlignment.B ? -measured.Height : 0f;
+    var textColor = brush is SolidBrush colorBrush ? colorBrush.Color() : Color.White;
+    var measured  = TextLayout.MeasureString(s, font, 0f, false);
 
     // The layout rect is padded by 2 so the measured text is not clipped. A 40 by 12 measure gives
     // a 42 by 14 rect.
-    TextRenderer.A(this, s, font, textColor,
-      new RectangleF(x + xOffset, y + yOffset, measured.Width + 2f, measured.Height + 2f),
+    TextLayout.DrawString(this, s, font, textColor,
+      new RectangleF(x, y, measured.Width + 2f, measured.Height + 2f),
       0, 0, false, false);
   }
 
   /// <summary>Draw text with its origin at <paramref name="origin" />.</summary>
-  public void DrawText(string s, Font font, Brush brush, PointF origin, TextFormat? fmt = null)
-    => DrawText(s, font, brush, origin.X, origin.Y, fmt);
-
-  /// <summary>Draw text inside a bounding rect. Alignment, wrapping and ellipsis are controlled by <paramref name="fmt" />.</summary>
-  public void DrawTextInRect(string s, Font font, Brush brush, RectangleF layoutRect, TextFormat? fmt = null)
-  {
-    if (string.IsNullOrEmpty(s)) return;
-
-    var textColor = brush is ColorBrush colorBrush ? colorBrush.A() : Color.White;
-    // Wrapping is on unless flag A is set.
-    var noWrap    = fmt is not null && (fmt.b() & TextFormatFlags.A) != 0;
-    var ellipsis  = fmt is not null && fmt.B() is TextTrimming.EllipsisCharacter or TextTrimming.EllipsisWord;
-
-    // A null format aligns to TextAlignment.A on both axes.
-    TextRenderer.A(this, s, font, textColor, layoutRect,
-      (int)(fmt?.A() ?? TextAlignment.A),
-      (int)(fmt?.axu() ?? TextAlignment.A),
-      !noWrap,
-      ellipsis);
-  }
+  public void DrawString(string s, FontSpec font, BrushBase brush, PointF origin, object fmt = null)
+    => DrawString(s, font, brush, origin.X, origin.Y, fmt);
 
   /// <summary>Measure the bounding box of (unconstrained) rendered text.</summary>
-  public SizeF MeasureText(string s, Font font)
-    => TextRenderer.A(s ?? "", font, 0f, false);
+  public SizeF MeasureText(string s, FontSpec font)
+    => TextLayout.MeasureString(s ?? "", font, 0f, false);
 
   /// <summary>Measure the bounding box of rendered text, word-wrapped to <paramref name="maxWidth" /> logical pixels.</summary>
-  public SizeF MeasureText(string s, Font font, int maxWidth)
-    => TextRenderer.A(s ?? "", font, maxWidth, true);
+  public SizeF MeasureText(string s, FontSpec font, int maxWidth)
+    => TextLayout.MeasureString(s ?? "", font, maxWidth, true);
 
-  /// <summary>Measure the bounding box of rendered text, word-wrapped to the width of <paramref name="layout" />. <paramref name="fmt" /> is ignored for measurement.</summary>
-  public SizeF MeasureText(string s, Font font, SizeF layout, TextFormat? fmt = null)
-    => TextRenderer.A(s ?? "", font, layout.Width, true);
-
-  /// <summary>Measure the bounding box of rendered text, unconstrained by width. <paramref name="origin" /> and <paramref name="fmt" /> are ignored for measurement.</summary>
-  public SizeF MeasureText(string s, Font font, PointF origin, TextFormat fmt)
-    => TextRenderer.A(s ?? "", font, 0f, false);
-
-  /// <summary>Measure the bounding box of rendered text, word-wrapped to <paramref name="layoutMaxWidth" />. <paramref name="fmt" /> is ignored for measurement.</summary>
-  public SizeF MeasureText(string s, Font font, int layoutMaxWidth, TextFormat fmt)
-    => TextRenderer.A(s ?? "", font, layoutMaxWidth, true);
 }

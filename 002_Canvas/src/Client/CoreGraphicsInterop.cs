@@ -1,10 +1,10 @@
 using System.Runtime.InteropServices;
-using Models;
+using Apartments.Models;
 
-namespace Client;
+namespace Canvas;
 
 /// <summary>macOS CoreGraphics (CGContext/CGImage/CGPath) interop.</summary>
-internal static class CoreGraphicsInterop
+internal static class c
 {
     /// <summary>
     /// 8192 is the 32-bit little-endian byte-order bit; OR it with an alpha value, e.g. 8192 | 2 =
@@ -68,7 +68,7 @@ internal static class CoreGraphicsInterop
     /// with CGImageRelease.
     /// </summary>
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern nint CGImageCreateWithImageInRect(nint image, CGRect rect);
+    public static extern nint CGImageCreateWithImageInRect(nint image, RectD rect);
 
     // ===== CGContext (bitmap) =====
 
@@ -107,7 +107,7 @@ internal static class CoreGraphicsInterop
     public static extern void CGContextRotateCTM(nint ctx, double angle);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextClipToRect(nint ctx, CGRect rect);
+    public static extern void CGContextClipToRect(nint ctx, RectD rect);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
     public static extern void CGContextSetRGBFillColor(nint ctx, double r, double g, double b, double a);
@@ -116,16 +116,16 @@ internal static class CoreGraphicsInterop
     public static extern void CGContextSetRGBStrokeColor(nint ctx, double r, double g, double b, double a);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextFillRect(nint ctx, CGRect rect);
+    public static extern void CGContextFillRect(nint ctx, RectD rect);
 
     /// <summary>
     /// Sets pixels to fully transparent instead of painting over them.
     /// </summary>
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextClearRect(nint ctx, CGRect rect);
+    public static extern void CGContextClearRect(nint ctx, RectD rect);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextStrokeRectWithWidth(nint ctx, CGRect rect, double width);
+    public static extern void CGContextStrokeRectWithWidth(nint ctx, RectD rect, double width);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
     public static extern void CGContextSetLineWidth(nint ctx, double width);
@@ -149,10 +149,10 @@ internal static class CoreGraphicsInterop
     public static extern void CGContextSetLineDash(nint ctx, double phase, double[] lengths, nuint count);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextFillEllipseInRect(nint ctx, CGRect rect);
+    public static extern void CGContextFillEllipseInRect(nint ctx, RectD rect);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextStrokeEllipseInRect(nint ctx, CGRect rect);
+    public static extern void CGContextStrokeEllipseInRect(nint ctx, RectD rect);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
     public static extern void CGContextBeginPath(nint ctx);
@@ -183,7 +183,7 @@ internal static class CoreGraphicsInterop
     public static extern void CGContextClip(nint ctx);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGContextDrawImage(nint ctx, CGRect rect, nint image);
+    public static extern void CGContextDrawImage(nint ctx, RectD rect, nint image);
 
     /// <summary>
     /// byte flags across these imports use 1 for true and 0 for false.
@@ -215,53 +215,63 @@ internal static class CoreGraphicsInterop
     /// </summary>
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
     public static extern void CGContextDrawLinearGradient(
-        nint ctx, nint gradient, CGPoint start, CGPoint end, uint options);
+        nint ctx, nint gradient, PointD start, PointD end, uint options);
 
     // ===== CGPath =====
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern nint CGPathCreateMutable();
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathCreateMutable")]
+    public static extern nint CreateMutable();
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathRelease(nint path);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathRelease")]
+    public static extern void Release(nint path);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathMoveToPoint(nint path, nint xform, double x, double y);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathMoveToPoint")]
+    public static extern void MoveToPoint(nint path, nint xform, double x, double y);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathAddLineToPoint(nint path, nint xform, double x, double y);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddLineToPoint")]
+    public static extern void AddLineToPoint(nint path, nint xform, double x, double y);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathAddCurveToPoint(nint path, nint xform, double x1, double y1, double x2, double y2, double x3, double y3);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddCurveToPoint")]
+    public static extern void AddCurveToPoint(nint path, nint xform, double x1, double y1, double x2, double y2, double x3, double y3);
 
     /// <summary>
     /// Unlike the other path calls, the transform goes by ref and cannot be null, so callers
     /// wanting no transform must pass an identity matrix.
     /// </summary>
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathAddArc(nint path, ref CGAffineTransform xform, double x, double y, double r, double a1, double a2, byte cw);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddArc")]
+    public static extern void AddArc(nint path, ref AffineTransform xform, double x, double y, double r, double a1, double a2, byte cw);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathCloseSubpath(nint path);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathCloseSubpath")]
+    public static extern void CloseSubpath(nint path);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathAddRect(nint path, nint xform, CGRect rect);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddRect")]
+    public static extern void AddRect(nint path, nint xform, RectD rect);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern void CGPathAddEllipseInRect(nint path, nint xform, CGRect rect);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddEllipseInRect")]
+    public static extern void StrokeRect(nint path, nint xform, RectD rect);
 
     /// <summary>
     /// An empty path yields the null rect, not a zero-sized rect at the origin.
     /// </summary>
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern CGRect CGPathGetBoundingBox(nint path);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathGetBoundingBox")]
+    public static extern RectD GetBoundingBox(nint path);
 
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern byte CGPathIsEmpty(nint path);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathIsEmpty")]
+    public static extern byte IsEmpty(nint path);
 
     /// <summary>
     /// A nonzero eof uses the even-odd rule; zero uses nonzero winding.
     /// </summary>
-    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
-    public static extern byte CGPathContainsPoint(nint path, nint xform, CGPoint point, byte eof);
+    [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathContainsPoint")]
+    public static extern byte ContainsPoint(nint path, nint xform, PointD point, byte eof);
+    public static void SaveGState(nint ctx) => CGContextSaveGState(ctx);
+    public static void RestoreGState(nint ctx) => CGContextRestoreGState(ctx);
+    public static void SetShouldAntialias(nint ctx, byte s) => CGContextSetShouldAntialias(ctx, s);
+    public static void ClipToRect(nint ctx, RectD rect) => CGContextClipToRect(ctx, rect);
+    public static nint A(nint allocator, byte[] bytes, nint length) => CFDataCreate(allocator, bytes, length);
+    public static nint A(nint data) => CGDataProviderCreateWithCFData(data);
+    public static nint A(nuint w, nuint h, nuint bpc, nuint bpp, nuint stride, nint space, uint info, nint provider, nint decode, byte interpolate, int intent) => CGImageCreate(w, h, bpc, bpp, stride, space, info, provider, decode, interpolate, intent);
+    public static void a(nint provider) => CGDataProviderRelease(provider);
+    public static void B(nint image) => CGImageRelease(image);
+    public static nint B() => DeviceRgbColorSpace;
 }

@@ -6,15 +6,15 @@ namespace Codes;
 
 public class PaintEventArgs : EventArgs, IDisposable
 {
-	private readonly Client.Canvas renderer;
+	private readonly Canvas.Graphics2 renderer;
 
 	private readonly Rectangle bounds;
 
-	public Client.Canvas Renderer => this.renderer;
+	public Canvas.Graphics2 Renderer => this.renderer;
 
 	public Rectangle Bounds => this.bounds;
 
-	public PaintEventArgs(Client.Canvas context, Rectangle rect)
+	public PaintEventArgs(Canvas.Graphics2 context, Rectangle rect)
 	{
 		this.renderer = context;
 		this.bounds = rect;

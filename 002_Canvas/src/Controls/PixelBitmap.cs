@@ -9,8 +9,8 @@ namespace Controls
         private nint nativeHandle;
         private System.Runtime.InteropServices.GCHandle pinHandle;
 
-        public override int Width => width;
-        public override int Height => height;
+        public override int Width() => width;
+        public override int Height() => height;
         public Canvas.Palette GetMode => HasAlpha ? Canvas.Palette.Secondary : Canvas.Palette.Primary;
 
         public PixelBitmap(int width, int height, Canvas.Palette palette = Canvas.Palette.Primary)
@@ -29,7 +29,7 @@ namespace Controls
         {
         }
 
-        public PixelBitmap(Canvas.FontSource source) : this(source, source.Width, source.Height)
+        public PixelBitmap(Canvas.FontSource source) : this(source, source.Width(), source.Height())
         {
         }
 
@@ -122,9 +122,8 @@ namespace Controls
                 nativeHandle = System.IntPtr.Zero;
             }
         }
-        internal override nint NativeHandle
+        internal override nint NativeHandle()
         {
-            get
             {
                 // The handle is built lazily and cached until ReleaseNative or Dispose.
                 if (nativeHandle != System.IntPtr.Zero) return nativeHandle;

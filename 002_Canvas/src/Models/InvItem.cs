@@ -1,3 +1,4 @@
+global using InventoryItem = Models.InvItem;
 namespace Models
 {
     /// <summary>
@@ -14,5 +15,8 @@ namespace Models
         bool Worn,
         int Def,
         int Max,
-        bool Locked = false);
+        bool Locked = false)
+    {
+        public InvItem Clone() => this with { };
+    }
 }

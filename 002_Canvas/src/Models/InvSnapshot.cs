@@ -1,3 +1,4 @@
+global using InventorySnapshot = Models.InvSnapshot;
 using System.Collections.Generic;
 
 namespace Models

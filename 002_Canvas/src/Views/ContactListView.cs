@@ -18,7 +18,7 @@ using Pen = App.Pen;
 using SolidBrush = Controls.SolidBrush;
 
 [SupportedOSPlatform("windows")]
-internal sealed partial class ContactListView : Panel
+internal sealed partial class ContactListView : PanelBase
 {
 	private ContactFilter _type;
 	private List<Contact> _contacts;
@@ -166,7 +166,7 @@ internal sealed partial class ContactListView : Panel
 	{
 		// Both the number and the name are passed, so the host can use the name, for example in a
 		// confirmation, without looking it up.
-		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((IAppHost host) => host.DeleteContact(contact.No, contact.Name)));
+		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((MainGame host) => host.DeleteContact(contact.No, contact.Name)));
 	}
 	private void ActivateSelected()
 	{
@@ -281,7 +281,7 @@ internal sealed partial class ContactListView : Panel
 			_viewport.Items.SetAt(index, contact with { Favorite = favorite });
 			// The local "favorite" is captured so the host receives the value that was shown, not
 			// one read again later.
-			ClassicWindowHost.EnqueueUiAction((IAppHost host) => host.SetFavorite(contact.No, favorite));
+			ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SetFavorite(contact.No, favorite));
 		}
 	}
 
@@ -291,11 +291,11 @@ internal sealed partial class ContactListView : Panel
 	}
 	private void EditSelected()
 	{
-		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((IAppHost host) => host.EditContact(contact.No)));
+		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((MainGame host) => host.EditContact(contact.No)));
 	}
 	private void RenameSelected()
 	{
-		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((IAppHost host) => host.RenameContact(contact.No)));
+		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((MainGame host) => host.RenameContact(contact.No)));
 	}
 	private void ShowAll()
 	{

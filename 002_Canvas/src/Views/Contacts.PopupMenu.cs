@@ -12,7 +12,7 @@ using System.Drawing;
 using System.Runtime.Versioning;
 
 [SupportedOSPlatform("windows")]
-internal sealed partial class ContactRowView : Panel
+internal sealed partial class ContactRowView : PanelBase
 {
 	public void SetSnapshot(FamilySnapshot snapshot)
 	{
@@ -34,7 +34,7 @@ internal sealed partial class ContactRowView : Panel
 		// The value is copied now, so the queued action reports the state at the time it was
 		// enqueued, not when it runs.
 		Boolean selected = _selected;
-		ClassicWindowHost.EnqueueUiAction((IAppHost host) => host.SetSelected(selected));
+		ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SetSelected(selected));
 	}
 	private void Select()
 	{

@@ -160,7 +160,7 @@ internal sealed class CraftPanel : GameMenu
         // the main window.
         int Slot = Unit.Slot;
         _ResultStrip.ClearSelection();
-        ClassicWindowHost.EnqueueUiAction(new Action<CraftView>(View => View.Select(Slot)));
+        ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(View => View.RemoveMaterial(Slot)));
     }
 
     private void OnAvailableClicked(InventoryItem? Unit)
@@ -172,7 +172,7 @@ internal sealed class CraftPanel : GameMenu
 
         long ModelId = Unit.ModelId;
         _ModelStrip.ClearSelection();
-        ClassicWindowHost.EnqueueUiAction(new Action<CraftView>(View => View.Select(ModelId)));
+        ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(View => View.AddMaterial(ModelId)));
     }
 
     private void OnCloseClicked()

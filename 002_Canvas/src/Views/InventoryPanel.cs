@@ -140,25 +140,25 @@ namespace Views {
 
         [Serializable]
         private sealed class PublishActions {
-            public static System.Action<CanvasHost> publishRequest;
+            public static System.Action<MainGame> publishRequest;
             public static System.Action publishSelected;
-            public static System.Action<CanvasHost> publishOnly;
+            public static System.Action<MainGame> publishOnly;
             public static System.Action publishAll;
             public static readonly InventoryPanel.PublishActions Instance = new InventoryPanel.PublishActions();
             public PublishActions() { }
             internal void PublishRequests() {
                 // The delegate is created once and cached in a static field, then reused on later
                 // calls.
-                ClassicWindowHost.EnqueueUiAction(publishRequest ?? (publishRequest = new System.Action<CanvasHost>(Instance.PublishSelected)));
+                ClassicWindowHost.EnqueueUiAction(publishRequest ?? (publishRequest = new System.Action<MainGame>(Instance.PublishSelected)));
             }
-            internal void PublishSelected(CanvasHost host) {
+            internal void PublishSelected(MainGame host) {
                 host.PublishSelected();
             }
             internal void PublishOnly() {
                 // Despite its name, this queues the host's PublishAll.
-                ClassicWindowHost.EnqueueUiAction(publishOnly ?? (publishOnly = new System.Action<CanvasHost>(Instance.PublishAll)));
+                ClassicWindowHost.EnqueueUiAction(publishOnly ?? (publishOnly = new System.Action<MainGame>(Instance.PublishAll)));
             }
-            internal void PublishAll(CanvasHost host) {
+            internal void PublishAll(MainGame host) {
                 host.PublishAll();
             }
         }
@@ -178,7 +178,7 @@ namespace Views {
             /// The id is captured when the object is built, so the host removes that item even if
             /// the selection changes before the action runs.
             /// </summary>
-            internal void Apply(CanvasHost host) {
+            internal void Apply(MainGame host) {
                 host.Remove(id);
             }
         }

@@ -90,7 +90,7 @@ internal sealed partial class ItemDropView : ViewPanel
             this.iconPanel.Invalidate(true);
         }
         // Requested even for id 0; ApplyIcon then accepts a reply for 0 while nothing is selected.
-        ClassicWindowHost.EnqueueUiAction(listener => listener.RequestIcon(val));
+        ClassicWindowHost.EnqueueUiAction(listener => listener.SetSelectedPlayer(val));
     }
 
     public void ApplyIcon(long itemId, ImageSource image)
@@ -175,7 +175,7 @@ internal sealed partial class ItemDropView : ViewPanel
         }
         long itemId = item.GetId();
         int targetSlot = slot;
-        ClassicWindowHost.EnqueueUiAction(listener => listener.DropItem(itemId, targetSlot, amount));
+        ClassicWindowHost.EnqueueUiAction(listener => listener.SendInventoryMove(itemId, targetSlot, amount));
     }
 
     private bool HandleItemRelease(InventoryItem item)
@@ -187,7 +187,7 @@ internal sealed partial class ItemDropView : ViewPanel
             this.ActivateItem(item);
             return true;
         }
-        ClassicWindowHost.EnqueueUiAction(listener => listener.RemoveItem(itemId));
+        ClassicWindowHost.EnqueueUiAction(listener => listener.HandleViewAction(itemId));
         return true;
     }
 

@@ -201,7 +201,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
     private void SelectLevel(int level) {
         selectedLevel = level;
-        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
             listener.c(level);
         });
@@ -218,7 +218,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
             return;
         }
 
-        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
             listener.D(level);
         });
@@ -246,7 +246,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         // The listeners get their own copy, so they never share the list this panel keeps as
         // levelOrder.
         System.Collections.Generic.List<int> copy = new System.Collections.Generic.List<int>(order);
-        ClassicWindowHost.EnqueueUiAction(delegate(Canvas.Q listener)
+        ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
             listener.A(copy);
         });

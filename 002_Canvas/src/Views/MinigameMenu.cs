@@ -60,7 +60,7 @@ internal sealed partial class MinigameMenu : App.Panels.w
         // may have changed by then.
         int index = levelIndex;
         string name = nameField.Text;
-        ClassicWindowHost.EnqueueUiAction(delegate (Canvas.Q view)
+        ClassicWindowHost.EnqueueUiAction(delegate (Canvas.MainGame view)
         {
             view.A(index, name);
         });

@@ -205,7 +205,7 @@ namespace Views
 
             // The id and pixel are copied into locals so the queued action does not depend on the
             // selection or image at the time it runs.
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
                 bridge.PickColorAt(itemId, pixelX, pixelY);
             });
@@ -220,9 +220,9 @@ namespace Views
             }
 
             long itemId = item.GetItem().Id;
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.RotatePreview(itemId, direction);
+                bridge.SetRecolorIndex(itemId, direction);
             });
         }
 
@@ -258,9 +258,9 @@ namespace Views
             }
 
             long itemId = item.GetItem().Id;
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.SelectLayer(itemId, index);
+                bridge.SetRecolorHold(itemId, index);
             });
         }
 
@@ -346,9 +346,9 @@ namespace Views
             byte red = color.R;
             byte green = color.G;
             byte blue = color.B;
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.PreviewLayerColor(itemId, layer, red, green, blue, shade.Item1, shade.Item2);
+                bridge.SetRecolorRgb(itemId, layer, red, green, blue, shade.Item1, shade.Item2);
             });
         }
 
@@ -386,16 +386,16 @@ namespace Views
                 byte blue = layer.HasTint ? layer.B : (byte)255;
                 int bs = layer.BS;
                 int bv = layer.BV;
-                ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+                ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
                 {
-                    bridge.PreviewLayerColor(itemId, layerIndex, red, green, blue, bs, bv);
+                    bridge.SetRecolorRgb(itemId, layerIndex, red, green, blue, bs, bv);
                 });
                 return;
             }
 
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.ResetLayer(itemId, layerIndex);
+                bridge.ClearRecolor(itemId, layerIndex);
             });
         }
 
@@ -408,7 +408,7 @@ namespace Views
             }
 
             long itemId = item.GetItem().Id;
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
                 bridge.ResetAllLayers(itemId);
             });
@@ -528,9 +528,9 @@ namespace Views
             int bv = cancelled.BV;
             // The layer goes back to the values captured when the picker opened, not to the
             // current snapshot, which may already show previewed colors.
-            ClassicWindowHost.EnqueueUiAction(delegate (CanvasBridge bridge)
+            ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.RestoreLayer(itemId, layer, order, hasTint, red, green, blue, bs, bv);
+                bridge.SetRecolorSlot(itemId, layer, order, hasTint, red, green, blue, bs, bv);
             });
         }
 

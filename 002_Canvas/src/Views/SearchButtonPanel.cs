@@ -48,7 +48,7 @@ namespace Views {
             // The change is queued for the UI host rather than applied here; the id and flag were
             // captured into the state object first, so a later change of the selected id does not
             // alter the queued call.
-            ClassicWindowHost.EnqueueUiAction(new System.Action<CanvasHost>(state.Apply));
+            ClassicWindowHost.EnqueueUiAction(new System.Action<MainGame>(state.Apply));
         }
         private void Unpublish() {
             this.SetPublished(false);
@@ -75,7 +75,7 @@ namespace Views {
             public long id;
             public bool flag;
             public PublishState() { }
-            internal void Apply(CanvasHost host) {
+            internal void Apply(MainGame host) {
                 // Runs later on the host with the values captured when the action was queued.
                 host.SetPublished(id, flag);
             }

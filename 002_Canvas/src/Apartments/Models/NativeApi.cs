@@ -72,6 +72,7 @@ namespace Apartments.Models
     public static nint Send(nint o, nint s, nint a, nint b2, nint c) => B(o, s, a, b2, c);
     public static nint SendMessage(nint o, nint s, nint a) => B(o, s, a);
     public static nint SendMessage(nint o, nint s) => B(o, s);
+    public static nint SendMessage(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
     public static double SendMessageDouble(nint o, nint s) => d(o, s);
     public static nint SendPtr(nint o, nint s) => B(o, s);
     public static nint SendPtr(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
@@ -105,6 +106,7 @@ namespace Apartments.Models
     public static void A(nint cls, string sel, Delegate imp, string types) => AddMethod(cls, sel, imp, types);
     public static void Release(nint o) => B(o, B("release"));
     public static void C(nint o) => Release(o);
+    public static void D(nint o) => Release(o);
     public static nint Retain(nint o) => B(o, B("retain"));
     public static nint D(string s) => B(b("NSString"), B("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
     public static nint CreateString(string s) => D(s);

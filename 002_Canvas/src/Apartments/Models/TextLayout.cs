@@ -68,12 +68,12 @@ internal static class TextLayout
         NativeApi.SendVoid(attributes, NativeApi.Selector("setObject:forKey:"), font.GetNativeFont(), NativeApi.StringConstant("NSFont"));
         NativeApi.SendVoid(attributes, NativeApi.Selector("setObject:forKey:"), ToNSColor(color), NativeApi.StringConstant("NSColor"));
         NativeApi.SendVoid(attributes, NativeApi.Selector("setObject:forKey:"), paragraphStyle, NativeApi.StringConstant("NSParagraphStyle"));
-        if (font.IsUnderlined)
+        if (font.IsUnderlined())
         {
             NativeApi.SendVoid(attributes, NativeApi.Selector("setObject:forKey:"), NativeApi.SendPtrInteger(NativeApi.GetClass("NSNumber"), NativeApi.Selector("numberWithInteger:"), 1), NativeApi.StringConstant("NSUnderline"));
         }
         // A condensed font is drawn with a strikethrough attribute.
-        if (font.IsCondensed)
+        if (font.IsCondensed())
         {
             NativeApi.SendVoid(attributes, NativeApi.Selector("setObject:forKey:"), NativeApi.SendPtrInteger(NativeApi.GetClass("NSNumber"), NativeApi.Selector("numberWithInteger:"), 1), NativeApi.StringConstant("NSStrikethrough"));
         }
@@ -93,7 +93,7 @@ internal static class TextLayout
     {
         if (string.IsNullOrEmpty(text))
         {
-            return new SizeF(0f, font.LineHeight);
+            return new SizeF(0f, font.LineHeight());
         }
         using (new NativeApi.AutoReleasePool())
         {

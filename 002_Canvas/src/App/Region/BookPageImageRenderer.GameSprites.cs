@@ -33,4 +33,11 @@ public sealed class AtlasFrame
         IsMirrored = false;
         Scale = scale;
     }
+
+    public AtlasFrame(Texture2D texture, Rectangle sourceRectangle, int originX, int originY, float scale, float opacity, bool mirrored)
+        : this(texture, sourceRectangle, originX, originY, scale)
+    {
+        Opacity = opacity;
+        IsMirrored = mirrored;
+    }
 }

@@ -12,7 +12,7 @@ namespace App.Region;
 /// 즉시 모드(Immediate mode) 방식의 UI 지오메트리 빌더.
 /// 모든 좌표·크기는 기기 스케일에 맞게 Sc() 함수로 변환해서 그린다.
 /// </summary>
-public sealed partial class DesktopUi
+public partial class DesktopUi
 {
     private SpriteBatch _sb = null!;
     private GraphicsDevice _gd = null!;
@@ -106,10 +106,10 @@ public sealed partial class DesktopUi
     private const int HueStripSize = 256;
     private const int SvGradientSize = 64;
 
-    public static readonly Color Accent = new(0xFF, 0x8C, 0x42);
+    public static readonly Color AccentOrange = new(0xFF, 0x8C, 0x42);
     public static readonly Color AccentHover = new(0xFF, 0xB3, 0x66);
     public static readonly Color TextDim = new(0xD4, 0xA5, 0x74);
-    public static readonly Color HighlightLine = Accent;
+    public static readonly Color HighlightLine = AccentOrange;
     public static readonly Color Positive = new(0x74, 0x96, 0xDA);
     public static readonly Color TextLight = new(0xDE, 0xEE, 0xF6);
 
@@ -118,7 +118,7 @@ public sealed partial class DesktopUi
     }
 
     public bool IsDragging => _dragging;
-    public float Scale => _fontScale;
+    public float FontScale() => _fontScale;
     public Vector2 MousePos => _mousePos;
     public bool MouseReleased => _mouseReleased;
     public bool MouseDown => _mouseDown;
@@ -1760,9 +1760,9 @@ public sealed partial class DesktopUi
         Rectangle bar = new(r.X + margin, r.Y + Sc(2f), r.Width - margin * 2, h);
         if (bar.Width <= 0) return;
         int third = bar.Width / 3;
-        _sb.Draw(_pixel, new Rectangle(bar.X, bar.Y, third, h), Accent);
+        _sb.Draw(_pixel, new Rectangle(bar.X, bar.Y, third, h), AccentOrange);
         _sb.Draw(_pixel, new Rectangle(bar.X + third, bar.Y, bar.Width - third * 2, h), AccentHover);
-        _sb.Draw(_pixel, new Rectangle(bar.Right - third, bar.Y, third, h), Accent);
+        _sb.Draw(_pixel, new Rectangle(bar.Right - third, bar.Y, third, h), AccentOrange);
         _sb.Draw(_pixel, new Rectangle(bar.X, bar.Y + h, bar.Width, Sc(2f)), new Color((byte)255, (byte)160, (byte)90, (byte)70));
     }
 

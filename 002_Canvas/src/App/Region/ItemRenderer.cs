@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using MapData;
 
 namespace App.Region;
 public sealed partial class ItemRenderer
@@ -50,19 +51,16 @@ public sealed partial class ItemRenderer
 			{
 				if (atlas != null)
 				{
-					count += atlas.AtlasCount;
+					count += atlas.AtlasCount();
 				}
 			}
 			return count;
 		}
 	}
 
-	public IReadOnlyList<RenderedItem> Items
+	public IReadOnlyList<RenderedItem> Items()
 	{
-		get
-		{
-			return this.items;
-		}
+		return this.items;
 	}
 
 	public bool HasPendingAction
@@ -92,6 +90,72 @@ public sealed partial class ItemRenderer
 	public TextureCache2 GetAtlas(string file)
 	{
 		return this.GetAtlas(file, false);
+	}
+
+	/// <summary>
+	/// Atlases are opened once per file and kind; a missing list is kept as null and not retried.
+	/// </summary>
+	public TextureCache2 GetAtlas(string file, bool alternate)
+	{
+		string key = alternate ? file + "|" + AltFileName : file;
+		if (!this.atlases.TryGetValue(key, out TextureCache2 atlas))
+		{
+			SpriteArchive archive = SpriteArchive.Open(file, (alternate ? AltFileName : file) + ".gpc");
+			this.atlases[key] = atlas = archive == null ? null : new TextureCache2(this.graphicsDevice, archive);
+		}
+		return atlas;
+	}
+
+	public IReadOnlyList<RenderedItem> Characters() => this.items;
+
+	public List<AtlasFrame> BuildFrames(string file, uint frameSet, ValueTuple<byte, byte, byte>? tint, int frameIndex, bool alternate = false, int fallbackVariant = -1, int extraIndex = 0) => this.GetFrames(file, frameSet, tint, frameIndex, alternate, fallbackVariant, extraIndex);
+
+	/// <summary>Every definition line of the frame set that has frames, with its sequence.</summary>
+	private static List<ValueTuple<int, uint[]>> GetVariants(TextureCache2 atlas, uint frameSet)
+	{
+		List<ValueTuple<int, uint[]>> list = new List<ValueTuple<int, uint[]>>();
+		int count = atlas.A().GetFrameCount(frameSet);
+		for (int variant = 0; variant < count; variant++)
+		{
+			uint[] frames = atlas.A().A(frameSet, variant);
+			if (frames != null)
+			{
+				list.Add(new ValueTuple<int, uint[]>(variant, frames));
+			}
+		}
+		return list;
+	}
+
+	private static bool HasVariant(int variant, ref VariantLookup lookup)
+	{
+		return lookup.Atlas.A().A(lookup.FrameSet, variant) != null;
+	}
+
+	/// <summary>
+	/// Widens the scan over the frames of the sequence; shadow (mirrored) layers count only when
+	/// includeShadows is set.
+	/// </summary>
+	private void ScanBounds(bool includeShadows, ref AtlasKey key, ref BoundsScan scan)
+	{
+		foreach (uint frame in scan.Sequence)
+		{
+			List<AtlasFrame> frames = key.Atlas.A(key.FrameSet, frame);
+			if (frames == null)
+			{
+				continue;
+			}
+			foreach (AtlasFrame part in frames)
+			{
+				if (part.IsMirrored && !includeShadows)
+				{
+					continue;
+				}
+				scan.MinX = Math.Min(scan.MinX, part.OriginX);
+				scan.MinY = Math.Min(scan.MinY, part.OriginY);
+				scan.MaxX = Math.Max(scan.MaxX, part.OriginX + part.ScaledWidth - 1);
+				scan.MaxY = Math.Max(scan.MaxY, part.OriginY + part.ScaledHeight - 1);
+			}
+		}
 	}
 
 	public void RemoveItem(RenderedItem item)
@@ -808,6 +872,8 @@ public sealed partial class ItemRenderer
 
 		public int Variant;
 
+		public PaletteState ColorOverride;
+
 		public int GridX;
 
 		public int GridY;
@@ -947,7 +1013,18 @@ public sealed partial class ItemRenderer
 		}
 	}
 
-	public readonly record struct ItemActions(int Rotate, int Toggle, bool On);
+	public readonly record struct ItemActions(int rotate, int toggle, bool on)
+	{
+		public int Rotate() => rotate;
+
+		public int Toggle() => toggle;
+
+		public bool On() => on;
+
+		public int Next() => rotate;
+
+		public int Previous() => toggle;
+	}
 
 	private sealed class VariantState
 	{

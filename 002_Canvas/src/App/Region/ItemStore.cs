@@ -1,10 +1,23 @@
+global using InventoryEntry = App.Region.Item;
+global using GameItem = App.Region.Item;
 using System.Text.Json;
 
 namespace App.Region;
 
+/// <summary>One item of the bag as the server sends it (ItemStore.ParseItem).</summary>
+public sealed class Item
+{
+    public long Id, BindId, ExpiresAt;
+    public int DefId, Quantity, Slot, Number, IconIndex, MaxStack, EquipSlot, ResourceIndex, ColorIndex, Durability, Refine, Price, Hp, Exp, Hit, Fuel, Quality, QualityMax;
+    public string Location, Name, Category, FileName, Detail;
+    public bool HasCharge, Stackable, Equipped, Bound, Locked;
+    public uint? Tint;
+    public string[] Options = Array.Empty<string>();
+}
+
 public sealed class ItemStore
 {
-    private readonly Dictionary<long, InventoryItem> items = new();
+    private readonly Dictionary<long, Item> items = new();
 
     /// <summary>Capacidad actual de la mochila (bases con ampliación).</summary>
     public int Cap = 30;
@@ -14,10 +27,23 @@ public sealed class ItemStore
 
     // Cualquier mutación de items incrementa el counter para que las vistas re-escaneen.
     public int Revision { get; private set; }
-    public IReadOnlyCollection<InventoryItem> Items => items.Values;
+    public IReadOnlyCollection<Item> Items => items.Values;
     public int Count => items.Count;
 
     public long CapCost;
+
+    // The names MainGame calls these by.
+    public IReadOnlyCollection<Item> GetItems() => items.Values;
+    public IReadOnlyCollection<Item> a() => items.Values;
+    public int GetCount() => items.Count;
+    public int GetItemCount() => items.Count;
+    public int GetRevision() => Revision;
+    public int GetVersion() => Revision;
+    public int GetMutationToken() => Revision;
+    public int SlotCount => Cap;
+    public int WindowPageSize => Cap;
+    public long ExpansionPrice => CapCost;
+    public void MoveToSlot(long itemId, int targetSlot, int amount) => TransferStack(itemId, targetSlot, amount);
 
     private long nextTempId = -1;
 
@@ -33,7 +59,7 @@ public sealed class ItemStore
         {
             foreach (JsonElement entry in list.EnumerateArray())
             {
-                InventoryItem item = ItemStore.ParseItem(entry);
+                Item item = ItemStore.ParseItem(entry);
                 // Entries that are not objects or have no "id" are skipped. A duplicate id keeps
                 // the last entry.
                 if (item != null)
@@ -78,7 +104,7 @@ public sealed class ItemStore
     {
         if (message.TryGetProperty("item", out JsonElement entry))
         {
-            InventoryItem item = ItemStore.ParseItem(entry);
+            Item item = ItemStore.ParseItem(entry);
             if (item != null)
             {
                 items[item.Id] = item;
@@ -103,7 +129,7 @@ public sealed class ItemStore
     /// </summary>
     public void TransferStack(long itemId, int targetSlot, int amount)
     {
-        if (!items.TryGetValue(itemId, out InventoryItem source))
+        if (!items.TryGetValue(itemId, out Item source))
         {
             return;
         }
@@ -113,7 +139,7 @@ public sealed class ItemStore
         }
         // Only an item in the same location counts as occupying the target slot. The source itself
         // is excluded, so dropping onto its own slot sees an empty slot.
-        InventoryItem target = items.Values.FirstOrDefault(other => other.Slot == targetSlot && other.Location == source.Location && other.Id != itemId);
+        Item target = items.Values.FirstOrDefault(other => other.Slot == targetSlot && other.Location == source.Location && other.Id != itemId);
         if (target == null)
         {
             if (amount >= source.Quantity)
@@ -167,7 +193,7 @@ public sealed class ItemStore
     /// <summary>
     /// ExpiresAt and Options are not copied, so a split-off stack has the defaults for both.
     /// </summary>
-    private static InventoryItem CloneWithQuantity(InventoryItem source, long id, int slot, int quantity) => new()
+    private static Item CloneWithQuantity(Item source, long id, int slot, int quantity) => new()
     {
         Id = id,
         DefId = source.DefId,
@@ -206,13 +232,13 @@ public sealed class ItemStore
     /// Returns null unless the entry is an object with "id". Absent or non-numeric fields fall back
     /// to the defaults shown; EquipSlot, ResourceIndex and Durability use -1.
     /// </summary>
-    public static InventoryItem ParseItem(JsonElement entry)
+    public static Item ParseItem(JsonElement entry)
     {
         if (entry.ValueKind != JsonValueKind.Object || !entry.TryGetProperty("id", out JsonElement id))
         {
             return null;
         }
-        InventoryItem item = new()
+        Item item = new()
         {
             Id = id.GetInt64(),
             DefId = ItemStore.ReadInt(entry, "def", 0),
