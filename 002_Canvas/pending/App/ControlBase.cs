@@ -36,6 +36,7 @@ namespace App
         Behavior textAlign = Behavior.Float, imageAlign = Behavior.Float;
         public PixelBitmap Image;
 
+        public void N() => OnClick(EventArgs.Empty);
         public Appearance GetFlatAppearance() => flat;
         public Appearance FlatAppearance() => flat;
         public Appearance GetBorder() => flat;

@@ -158,6 +158,7 @@ namespace Controls
         public void ResumeLayoutCore(bool perform) { if (layoutSuspended > 0) layoutSuspended--; if (perform) PerformLayout(); }
         public void PerformLayout() { if (layoutSuspended == 0) LayoutDockedChildren(); }
         internal virtual void LayoutDockedChildren() { }
+        internal void RaiseFontChangedAndLoadChildren() { foreach (Control2 c in controls.ToArray()) c.RaiseFontChangedAndLoadChildren(); }
 
         // visibility
         public bool GetVisibleFlag() => visible;

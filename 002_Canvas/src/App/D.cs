@@ -437,17 +437,17 @@ namespace App
             return;
         }
 
-        public void Bind(Launcher.ComponentBase component)
+        public void Bind(ComponentBase component)
         {
             return;
         }
 
-        public void Render(string text, Launcher.ComponentBase component, int x = 0, int y = 0, int duration = 0)
+        public void Render(string text, ComponentBase component, int x = 0, int y = 0, int duration = 0)
         {
             return;
         }
 
-        public void Render(string text, Launcher.ComponentBase component, Point location, int duration = 0)
+        public void Render(string text, ComponentBase component, Point location, int duration = 0)
         {
             return;
         }

@@ -1,3 +1,4 @@
+global using RectHelper = App.Region.DesktopUi;
 using System;
 using App.Region;
 using Microsoft.Xna.Framework;
@@ -347,7 +348,7 @@ public partial class MainGame : Game
         if (IsMobilePlatform()) return;
         // A nonzero cursorOverride always wins. The hand cursor appears only when the button is up
         // and the pointer is over something interactive.
-        int shape = cursorOverride == 0 ? (!pressed && IsOverInteractiveItem(uiScaler.ScreenToWorld(gamepos, ActiveViewport(), CameraState())) ? 1 : 0) : cursorOverride;
+        int shape = cursorOverride == 0 ? (!pressed && IsOverInteractiveItem(uiScaler.ScreenToWorld(gamepos, ActiveViewport(), GetCameraMatrix())) ? 1 : 0) : cursorOverride;
         if (shape == cursorShape) return;
         cursorShape = shape;
         // cursorShape is already updated, so a failing SetCursor is not retried until the wanted

@@ -63,6 +63,7 @@ public sealed class GameSession : IDisposable
 			{
 				try
 				{
+					ws.Options.KeepAliveInterval = ws.Options.KeepAliveTimeout = ConnectTimeout;
 					live.CancelAfter(ConnectTimeout);
 					await ws.ConnectAsync(uri, live.Token);
 					live.CancelAfter(Timeout.Infinite);
@@ -185,6 +186,9 @@ public sealed class GameSession : IDisposable
 	public long PurchaseFromPage(int page, long item) { long id = NextRequestId(); Send("purchaseFromPage", "req", id, "page", page, "item", item); return id; }
 	public void A(string product, int slot) => Send("purchaseStart", "product", product, "slot", slot);
 	public void SubmitReceipt(string product, long amount, string transaction, string receipt) => Send("submitReceipt", "product", product, "amount", amount, "transaction", transaction, "receipt", receipt);
+	public void A(string shop, long listing) => Send("removeShopListing", "shop", shop, "listing", listing);
+	public void A(string shop, int item, int price, long stock) => Send("addShopListing", "shop", shop, "item", item, "price", price, "stock", stock);
+	public void UpdateShopListing(string shop, long listing, int field, long value) => Send("updateShopListing", "shop", shop, "listing", listing, "field", field, "value", value);
 	public void SubmitSelection(int index) => Send("submitSelection", "index", index);
 	public void RequestChargeInfo() => Send("requestChargeInfo");
 	public void RequestPage(int page) => Send("requestPage", "page", page);

@@ -178,7 +178,7 @@ public partial class MainGame : Game
         float maxOffsetX = (float)viewport.Width - (float)insetRight - (float)margin - (float)panelWidth - baseX;
         float minOffsetY = (float)insetTop + (float)margin - baseY;
         float maxOffsetY = (float)viewport.Height - (float)insetBottom - (float)margin - (float)panelHeight - baseY;
-        ref Vector2 offset = ref GetPanelLayout("trade").A;
+        ref Vector2 offset = ref GetPanelLayout("trade").first;
         // Math.Clamp throws when its minimum exceeds its maximum, which happens when the panel is
         // larger than the safe area. Ordering the bounds with Min/Max avoids that, and the clamp
         // keeps a dragged panel inside the margins. The ref writes the clamped offset back to the

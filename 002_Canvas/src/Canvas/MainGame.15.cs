@@ -258,16 +258,16 @@ namespace Canvas {
             // Clamping to the last character means an index at the end of the text selects the
             // word that ends there.
             index = Math.Clamp(index, 0, length - 1);
-            if (!IsWordChar(inputText[index])) {
+            if (!IsNonWhitespace(inputText[index])) {
                 SetCaret(index, false);
                 return;
             }
             int start = index;
             int end = index + 1;
-            while (start > 0 && IsWordChar(inputText[start - 1])) {
+            while (start > 0 && IsNonWhitespace(inputText[start - 1])) {
                 start--;
             }
-            while (end < length && IsWordChar(inputText[end])) {
+            while (end < length && IsNonWhitespace(inputText[end])) {
                 end++;
             }
             selectionAnchor = start;
@@ -435,8 +435,8 @@ namespace Canvas {
             }
             if (!soundsLoaded) {
                 soundsLoaded = true;
-                sendSoundPath = ResolveSoundPath("Send.wav");
-                recvSoundPath = ResolveSoundPath("Recv.wav");
+                sendSoundPath = FindWavPath("Send.wav");
+                recvSoundPath = FindWavPath("Recv.wav");
             }
             return sendSoundPath != null || recvSoundPath != null;
         }

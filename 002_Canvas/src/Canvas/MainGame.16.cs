@@ -598,7 +598,7 @@ public partial class MainGame : Game
         {
             isConfirmOpen = false;
             // Text input is stopped only if the name field was the one taking it.
-            ActiveSession?.StopTextInput();
+            ActiveSession?.Close();
         }
     }
 
@@ -907,7 +907,7 @@ public partial class MainGame : Game
         // moved panel keeps its own offset afterward.
         if (pickerMode && !panelLayouts.ContainsKey("colorPicker"))
         {
-            GetPanelLayout("colorPicker").Offset = new Vector2((float)(-ui.Scale(300f)), 0f);
+            GetPanelLayout("colorPicker").first = new Vector2((float)(-ui.Scale(300f)), 0f);
         }
         isLocked = true;
     }
@@ -948,7 +948,7 @@ public partial class MainGame : Game
         if (isHexEditing)
         {
             isHexEditing = false;
-            ActiveSession?.StopTextInput();
+            ActiveSession?.Close();
         }
     }
 
@@ -959,7 +959,7 @@ public partial class MainGame : Game
         {
             return;
         }
-        hexInput.Append(character);
+        hexInput.InsertChar(character);
     }
 
     private void ApplyHexInput()

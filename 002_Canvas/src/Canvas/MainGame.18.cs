@@ -311,9 +311,9 @@ namespace Canvas
 				ui.a(block);
 			}
 			cursor.End = block.Y + ui.A(40f);
-			A(dmm("원가족 (부모)"), originFamily, false, ref cursor);
+			DrawFamilySection(dmm("원가족 (부모)"), originFamily, false, ref cursor);
 			cursor.End += ui.A(4f);
-			A(dmm("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
+			DrawFamilySection(dmm("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
 			cursor.End += ui.A(6f);
 			this.DrawTitledBox(new Rectangle(cursor.Start, cursor.End, contentWidth, ui.A(28f)), dmm("배우자/자녀 닉네임 입력"));
 			cursor.End += ui.A(34f);
@@ -616,16 +616,16 @@ namespace Canvas
 			float barHeight = 12f * scale;
 			float left = screenPosition.X - barWidth / 2f;
 			float top = screenPosition.Y;
-			spriteBatch.Draw(pixelTexture, b(left - 1f, top - 1f, barWidth + 2f, barHeight + 2f), new Color(230, 230, 230) * 0.9f);
-			spriteBatch.Draw(pixelTexture, b(left, top, barWidth, barHeight), new Color(51, 51, 51) * 0.85f);
+			spriteBatch.Draw(pixelTexture, MakeRectangle(left - 1f, top - 1f, barWidth + 2f, barHeight + 2f), new Color(230, 230, 230) * 0.9f);
+			spriteBatch.Draw(pixelTexture, MakeRectangle(left, top, barWidth, barHeight), new Color(51, 51, 51) * 0.85f);
 			// The yellow band is centred and 22 units wide, covering wave values 49–71.
-			spriteBatch.Draw(pixelTexture, b(left + barWidth / 2f - 11f * scale, top, 22f * scale, barHeight), new Color(255, 217, 26) * 0.9f);
+			spriteBatch.Draw(pixelTexture, MakeRectangle(left + barWidth / 2f - 11f * scale, top, 22f * scale, barHeight), new Color(255, 217, 26) * 0.9f);
 			long elapsedMs = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - roundStartMs);
 			// The wave spans 0–120 and the bar is 120 × scale wide, so the marker sweeps the whole
 			// bar. It uses the same UtcNow base as roundStartMs and PollRoundProgress, so the
 			// drawn marker matches the value sent.
 			float markerX = left + this.ComputeTriangleWave(elapsedMs) * scale;
-			spriteBatch.Draw(pixelTexture, b(markerX - 3f * scale, top - scale, 7f * scale, barHeight + 2f * scale), new Color(102, 179, 255));
+			spriteBatch.Draw(pixelTexture, MakeRectangle(markerX - 3f * scale, top - scale, 7f * scale, barHeight + 2f * scale), new Color(102, 179, 255));
 			if (fontSystem != null)
 			{
 				string label = A("{0}/{1} (성공:{2})", new object[] { currentStep, totalSteps, successCount });

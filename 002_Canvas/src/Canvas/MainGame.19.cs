@@ -101,7 +101,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         float cursorX = x + padding;
         float textY = y + (height - clockSize.Y) * 0.5f;
-        DrawHudText(clock, new Microsoft.Xna.Framework.Vector2(cursorX, textY), new Microsoft.Xna.Framework.Color(232, 244, 250), ref state);
+        DrawShadowedString(clock, new Microsoft.Xna.Framework.Vector2(cursorX, textY), new Microsoft.Xna.Framework.Color(232, 244, 250), ref state);
         cursorX += clockSize.X + gap;
 
         float batteryY = y + (height - batteryHeight) * 0.5f;
@@ -129,7 +129,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
 
         cursorX += batteryWidth + 2.5f * state.Size;
-        DrawHudText(levelText, new Microsoft.Xna.Framework.Vector2(cursorX, y + (height - levelSize.Y) * 0.5f),
+        DrawShadowedString(levelText, new Microsoft.Xna.Framework.Vector2(cursorX, y + (height - levelSize.Y) * 0.5f),
             charging ? new Microsoft.Xna.Framework.Color(226, 249, 255) : new Microsoft.Xna.Framework.Color(210, 228, 238), ref state);
         cursorX += levelSize.X + gap;
 
@@ -552,6 +552,34 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             System.Math.Max(1, (int)System.MathF.Round(right - left)),
             System.Math.Max(1, (int)System.MathF.Round(height)));
         spriteBatch.Draw(texture, destination, source, global::App.Region.UiColors.Rgba(color.R, color.G, color.B, alpha));
+    }
+
+    private Microsoft.Xna.Framework.Graphics.Texture2D[] shineTextures;
+    // A 64x1 white strip whose alpha peaks mid-way and falls to 0 at both ends (eased when soft).
+    private Microsoft.Xna.Framework.Graphics.Texture2D GetShineTexture(bool soft)
+    {
+        shineTextures ??= new Microsoft.Xna.Framework.Graphics.Texture2D[2];
+        int index = soft ? 1 : 0;
+        if (shineTextures[index] == null)
+        {
+            var pixels = new Microsoft.Xna.Framework.Color[64];
+            for (int i = 0; i < 64; i++)
+            {
+                float t = 1f - System.MathF.Abs(i - 31.5f) / 32f;
+                pixels[i] = Microsoft.Xna.Framework.Color.White * (soft ? SmoothStep(t) : t);
+            }
+            shineTextures[index] = new Microsoft.Xna.Framework.Graphics.Texture2D(GraphicsDevice, 64, 1);
+            shineTextures[index].SetData(pixels);
+        }
+        return shineTextures[index];
+    }
+
+    // Bars from the session state and the last measured latency: none offline, 4 at or under
+    // LatencyWarningMs, one fewer per doubling, at least 1.
+    private void GetSignalStatus(out Microsoft.Xna.Framework.Color color, out int bars)
+    {
+        bars = !IsOnline() ? 0 : latency <= LatencyWarningMs ? 4 : latency <= LatencyWarningMs * 2 ? 3 : latency <= LatencyWarningMs * 4 ? 2 : 1;
+        color = bars >= 3 ? new Microsoft.Xna.Framework.Color(232, 244, 250) : bars == 2 ? new Microsoft.Xna.Framework.Color(255, 210, 120) : new Microsoft.Xna.Framework.Color(240, 120, 110);
     }
 
     private static float SmoothStep(float value)

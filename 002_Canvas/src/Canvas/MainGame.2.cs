@@ -14,7 +14,7 @@ private bool tradeWindowOpen, shopWindowOpen, craftWindowOpen, hideWordsWindowOp
 private string tradeWindowContentSignature, shopWindowContentSignature, shopWindowDetailSignature, craftWindowContentSignature, hideWordsWindowContentSignature, jobNpcWindowContentSignature, memoWindowContentSignature, profileWindowContentSignature, recolorWindowContentSignature, recolorWindowDetailSignature, refineWindowContentSignature, reportWindowContentSignature, stallManageWindowContentSignature, blockWindowContentSignature, familyWindowContentSignature, awardWindowContentSignature, cashShopWindowContentSignature, requestWindowContentSignature, resellWindowContentSignature, storageWindowContentSignature, apartmentKey, buyerKey, clubKey, clubManagerKey, joyMonKey, labsKey, languageKey, lastSelectionKey, lastTradeKey, logoutKey, placeConfirmKey;
 private int craftInventoryRevision, refineInventoryRevision, tradeInventoryRevision, cachedUnreadIndex, joyMonSpriteId, lastSelectedIndex, storageWindowMode, selectedColumn, pressState, lastLayoutVersion, scrollRow;
 private long chargeStartedAt, holdItemId, lastMapItemId, lastRequestId, mailSentAt, pendingMailRequest, pendingPurchaseRequest, purchaseStartedAt, requestWindowId;
-private float clubRequestDeadline, lastShopUpdateTime, scrollTimer, soundTimer, tickTimer, scrollInterval, resizeBaseZoom, resizeStartDistance;
+private float busScroll, lastShopUpdateTime, scrollTimer, soundTimer, tickTimer, scrollInterval, resizeBaseZoom, resizeStartDistance;
 private readonly HashSet<string> craftMaterialZones=new(), tradeInventoryZones=new(), refineMaterialZones=new(), resellMaterialZones=new(), sentIconKeys=new(), bagIconKeys=new(), refineIconKeys=new(), shopIconKeys=new(), stallIconKeys=new(), warehouseIconKeys=new();
 private readonly ThrottledAction joyMonWindowToggle=new("joymon"), resellWindowToggle=new("resell"), storageWindowToggle=new("storage");
 private byte[] laneMarks, noteLanes;
@@ -103,7 +103,7 @@ internal static bool IsDesktopPlatform(){return OperatingSystem.IsWindows()||Ope
 /// ArgumentOutOfRangeException for unknown ids.
 /// </summary>
 private static string GetWindowKey(InputState state){switch(state){case InputState.LowerC:return"friend";case InputState.LowerD:return"note";case InputState.LowerB:return"item";case InputState.UpperF:return"myinfo";case InputState.LowerA:return"bus";case InputState.UpperC:return"settings";case InputState.LowerE:return"ability";case InputState.UpperE:return"job";case InputState.UpperG:return"map";default:return null;}}
-private PendingTask CreateWindow(string id){switch(id){case"friend":return new ContactListView();case"note":return new NoteMessage();case"item":return new ItemDropView();case"myinfo":return new Views.AwardsPanel();case"bus":return new BusSelectionForm();case"settings":return new SettingsWindow();case"ability":return new SkillPanel();case"job":return new LevelSelectPanel();case"map":return new MapWindow();default:throw new ArgumentOutOfRangeException("id",id,"창 없음");}}
+private PanelWindow CreateWindow(string id){switch(id){case"friend":return new ContactListView();case"note":return new NoteMessage();case"item":return new ItemDropView();case"myinfo":return new Views.AwardsPanel();case"bus":return new BusSelectionForm();case"settings":return new SettingsWindow();case"ability":return new SkillPanel();case"job":return new LevelSelectPanel();case"map":return new MapWindow();default:throw new ArgumentOutOfRangeException("id",id,"창 없음");}}
 private void UpdateTradeWindow(){
 var snapshot=new NConfigApplier();
 MatchState trade=Session;
@@ -125,7 +125,7 @@ Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();
 foreach(Item item in inventory.GetItems())
 if(item.ContainerType=="inventory" || item.ContainerType.Length==0) offerSlots.Add(BuildItemView(item,tradeInventoryZones,icons));
 // Page size is kept within 1..60. For example, 0 becomes 1 and 100 becomes 60.
-sync.State=new TradeListing(Math.Clamp(inventory.WindowPageSize,1,60),offerSlots,icons,0L);
+sync.State=new InventorySnapshot(Math.Clamp(inventory.WindowPageSize,1,60),offerSlots,icons,0L);
 ClassicWindowHost.WithWindow<TradeWindow>("trade",sync.Apply);
 }
 StringBuilder sb=new StringBuilder().Append(IsCharging()).Append('|').Append(trade.GetVersion()).Append('|').Append(OfferAmount).Append('|').Append(Balance).Append('|');
@@ -311,13 +311,13 @@ var snapshot=new AwardMessage();
 if(primaryBuffer.TryRun(HasOwnerAwards(),()=>new App.Panels.AwardsPanel())){awardWindowContentSignature="";pendingNames.Clear();}
 if(!HasOwnerAwards() || !ClassicWindowHost.IsFlagSet("awardof")) return;
 textureCache2?.Refresh();
-List<AwardItem> slots=new List<AwardItem>(awardEntries.Count);Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();StringBuilder sb=new StringBuilder().Append(ownerName).Append('|').Append(IsConnected()?1:0);
+List<AwardItem> slots=new List<AwardItem>(awardEntries.Count);Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();StringBuilder sb=new StringBuilder().Append(ownerName).Append('|').Append(IsOnline()?1:0);
 // The resolved sprite key is part of the signature, so the window updates once an icon becomes
 // available.
 foreach(AwardEntry entry in awardEntries){string spriteKey=ResolveIconKey(entry.label,entry.tooltip,pendingNames,icons);slots.Add(new AwardItem(entry.label,entry.tooltip,entry.iconPath,entry.group,entry.width,entry.height,entry.isVisible,entry.isEnabled));sb.Append('|').Append(entry.tooltip).Append(entry.isVisible?'+':'-').Append(entry.width).Append('/').Append(entry.height).Append(':').Append(spriteKey);}
 string signature=sb.ToString();if(signature==awardWindowContentSignature) return;awardWindowContentSignature=signature;
-string emptyText=!IsConnected()?Localize("연결 중…"):Localize("아직 달성한 어워드가 없어요");
-snapshot.State=new AwardViewModel(ownerName,slots,emptyText,icons);ClassicWindowHost.WithWindow<App.Panels.AwardsPanel>("awardof",snapshot.Apply);
+string emptyText=!IsOnline()?Localize("연결 중…"):Localize("아직 달성한 어워드가 없어요");
+snapshot.State=new AwardOfSnapshot(ownerName,slots,emptyText,icons);ClassicWindowHost.WithWindow<App.Panels.AwardsPanel>("awardof",snapshot.Apply);
 }
 private void UpdateProfileWindow(){
 if(detailOpen){var signals=new GConfigApplier();
@@ -375,16 +375,16 @@ var snapshot=new BlockMessage();
 if(!blockWindowOpen){blockWindowOpen=true;blockWindowContentSignature="";ClassicWindowHost.ShowWindow("block",()=>new BlockWindow());}
 if(!ClassicWindowHost.IsFlagSet("block")) return;
 StringBuilder sb=new StringBuilder().Append(bannedWords.Count).Append('|').Append(currentLanguage);
-List<BlockEntry> categories=new List<BlockEntry>(BlockOptionNames.Length);
+List<BlockOptRow> categories=new List<BlockOptRow>(BlockOptionNames.Length);
 foreach((string key,string label) in BlockOptionNames){
 bool isActive=blockedTypes.Contains(key);
-categories.Add(new BlockEntry(key,Localize(label),isActive));
+categories.Add(new BlockOptRow(key,Localize(label),isActive));
 sb.Append('|').Append(key).Append(isActive?'+':'-');
 }
 string signature=sb.ToString();
 if(signature==blockWindowContentSignature) return;
 blockWindowContentSignature=signature;
-snapshot.State=new BlockState(categories,bannedWords.Count);ClassicWindowHost.WithWindow<BlockWindow>("block",snapshot.Apply);return;
+snapshot.State=new BlockSnapshot(categories,bannedWords.Count);ClassicWindowHost.WithWindow<BlockWindow>("block",snapshot.Apply);return;
 }
 if(blockWindowOpen){blockWindowOpen=false;blockWindowContentSignature="";ClassicWindowHost.CloseWindow("block");}
 }
@@ -396,7 +396,7 @@ if(!ClassicWindowHost.IsFlagSet("hidewords")) return;
 string signature=string.Join("\n",bannedWords);
 if(signature==hideWordsWindowContentSignature) return;
 hideWordsWindowContentSignature=signature;
-snapshot.State=new HideWordsState(new List<string>(bannedWords),20,16);ClassicWindowHost.WithWindow<HideWordsWindow>("hidewords",snapshot.Apply);return;
+snapshot.State=new Models.HideWordsSnapshot(new List<string>(bannedWords),20,16);ClassicWindowHost.WithWindow<HideWordsWindow>("hidewords",snapshot.Apply);return;
 }
 if(hideWordsWindowOpen){hideWordsWindowOpen=false;hideWordsWindowContentSignature="";ClassicWindowHost.CloseWindow("hidewords");}
 }
@@ -413,5 +413,27 @@ string signature;
 snapshot.State=BuildMarriageKey(out signature);
 if(signature!=familyWindowContentSignature){familyWindowContentSignature=signature;ClassicWindowHost.WithWindow<ContactRowView>("family",snapshot.Apply);}
 }
+// The closure classes the Update*Window methods hand to ClassicWindowHost.WithWindow.
+private sealed class NConfigApplier{public TradeState State;public void Apply(TradeWindow w)=>w.ApplySnapshot(State);}
+private sealed class TradeListingMessage{public InventorySnapshot State;public void Apply(TradeWindow w)=>w.ApplySnapshot(State);}
+private sealed class LConfigApplier{public ShopSnapshot State;public void Apply(PickerPanel w)=>w.ApplySnapshot(State);}
+private sealed class MConfigApplier{public StallSnapshot State;public void Apply(StallWindow w)=>w.ApplySnapshot(State);}
+private sealed class CraftMessage{public CraftSnapshot State;public void Apply(CraftPanel w)=>w.ApplySnapshot(State);}
+private sealed class CraftRecipeMessage{public InventorySnapshot State;public void Apply(CraftPanel w)=>w.ApplySnapshot(State);}
+private sealed class IConfigApplier{public SessionSnapshot State;public void Apply(RefineWindow w)=>w.ApplySnapshot(State);}
+private sealed class RefineRecipeMessage{public InventorySnapshot State;public void Apply(RefineWindow w)=>w.ApplySnapshot(State);}
+private sealed class HConfigApplier{public RecolorSnapshot State;public void Apply(RecolorPopup w)=>w.SetSnapshot(State);}
+private sealed class JobNpcMessage{public JobAgencySnapshot State;public void Apply(JobNpcWindow w)=>w.ApplySnapshot(State);}
+private sealed class StorageMessage{public int Mode;public WarehouseSnapshot State;public void ApplyMode(StorageWindow w)=>w.ApplyMode(Mode);public void ApplyState(StorageWindow w)=>w.ApplySnapshot(State);}
+private sealed class ResellMessage{public ResellSnapshot State;public void Apply(InventoryPanel w)=>w.ShowSnapshot(State);}
+private sealed class CashShopMessage{public CashShopSnapshot State;public void Apply(ConfirmPanel w)=>w.ApplySnapshot(State);}
+private sealed class AwardMessage{public AwardOfSnapshot State;public void Apply(App.Panels.AwardsPanel w)=>w.ApplySnapshot(State);}
+private sealed class GConfigApplier{public ProfileState State;public void Apply(ProfileWindow w)=>w.ApplySnapshot(State);}
+private sealed class JConfigApplier{public RequestSnapshot State;public void Apply(SearchButtonPanel w)=>w.ApplySnapshot(State);}
+private sealed class IRowApplier{public ReportState State;public void Apply(ReportWindow w)=>w.ApplySnapshot(State);}
+private sealed class BConfigApplier{public MemoSnapshot State;public void Apply(MinigameMenu w)=>w.ApplySnapshot(State);}
+private sealed class BlockMessage{public BlockSnapshot State;public void Apply(BlockWindow w)=>w.ApplySnapshot(State);}
+private sealed class HideWordsMessage{public Models.HideWordsSnapshot State;public void Apply(HideWordsWindow w)=>w.ApplySnapshot(State);}
+private sealed class EConfigApplier{public FamilySnapshot State;public void Apply(ContactRowView w)=>w.SetSnapshot(State);}
 }
 }

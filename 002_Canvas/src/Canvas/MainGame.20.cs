@@ -63,7 +63,7 @@ public partial class MainGame : Game
         var endPacked = endColor.PackedValue;
         // The texture is rebuilt only when the size or either colour changes. Mask holds the
         // packed end colour for this comparison.
-        if (slot.Texture != null && slot.Width == width && slot.Height == height && slot.StartColor == startPacked && slot.Mask == endPacked)
+        if (slot.Texture != null && slot.Width == width && slot.Height == height && slot.Tint == startPacked && slot.Mask == endPacked)
             return slot.Texture;
 
         var pixels = new Color[width * height];
@@ -128,7 +128,7 @@ public partial class MainGame : Game
         slot.Texture = texture;
         slot.Width = width;
         slot.Height = height;
-        slot.StartColor = startPacked;
+        slot.Tint = startPacked;
         slot.Mask = endPacked;
         return texture;
     }
@@ -280,8 +280,8 @@ public partial class MainGame : Game
         {
             minX = MathF.Min(minX, sprite.OriginX);
             minY = MathF.Min(minY, sprite.OriginY);
-            maxRight = MathF.Max(maxRight, sprite.OriginX + sprite.ScaledWidth());
-            maxBottom = MathF.Max(maxBottom, sprite.OriginY + sprite.ScaledHeight());
+            maxRight = MathF.Max(maxRight, sprite.OriginX + sprite.ScaledWidth);
+            maxBottom = MathF.Max(maxBottom, sprite.OriginY + sprite.ScaledHeight);
         }
 
         var sourceWidth = maxRight - minX;
@@ -299,8 +299,8 @@ public partial class MainGame : Game
             var targetRect = new Rectangle(
                 (int)MathF.Round(x + (sprite.OriginX - minX) * fitScaleX),
                 (int)MathF.Round(y + (sprite.OriginY - minY) * fitScaleY),
-                Math.Max(1, (int)MathF.Round(sprite.ScaledWidth() * fitScaleX)),
-                Math.Max(1, (int)MathF.Round(sprite.ScaledHeight() * fitScaleY)));
+                Math.Max(1, (int)MathF.Round(sprite.ScaledWidth * fitScaleX)),
+                Math.Max(1, (int)MathF.Round(sprite.ScaledHeight * fitScaleY)));
             DrawSpriteInRect(sprite, targetRect, Color.White * sprite.Opacity);
         }
     }

@@ -40,7 +40,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             this.clickPending = false;
             // Balance and connection are checked again at click time. If the client is offline,
             // the click is consumed but the dialog stays open.
-            if (this.Balance >= cost && this.IsConnected())
+            if (this.Balance >= cost && this.IsOnline())
             {
                 this.gameSession.ExpandInventory(cost);
                 this.isConfirmOpen2 = false;
@@ -252,7 +252,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     internal void SetItemLockState(long itemId, bool locked)
     {
-        if (!IsConnected()) return;
+        if (!IsOnline()) return;
         this.gameSession.SetItemLocked(itemId, locked);
     }
 
@@ -745,7 +745,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // Taking the whole stack is sent as 0. The offline path receives the raw count
             // instead.
             int amount = this.messageKind >= item.Count ? 0 : this.messageKind;
-            if (this.IsConnected())
+            if (this.IsOnline())
                 this.gameSession.MoveItem(item.Id, "inventory", slot, amount);
             else
                 this.inventory.TransferStack(item.Id, slot, this.messageKind);

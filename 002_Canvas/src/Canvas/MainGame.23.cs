@@ -15,7 +15,7 @@ public partial class MainGame : Game
     {
         // Nothing is drawn for the left panel, or while a press without a box has moved under 4
         // pixels from the drag start, so a plain click never flashes a preview.
-        if (panelKind == Alignment.Left || (!box && Vector2.Distance(pointerPosition, dragStart) < 4f))
+        if (panelKind == Alignment.Left || (!dragMoved && Vector2.Distance(pointerPosition, dragStart) < 4f))
         {
             return;
         }
@@ -368,8 +368,8 @@ public partial class MainGame : Game
             2 => 3,
             _ => 4,
         };
-        int tileX = localPlayer.TileX();
-        int tileY = localPlayer.TileY();
+        int tileX = walker.TileX;
+        int tileY = walker.TileY;
         // Horizontal reach is twice the radius. The +1 on the far corner covers the player's own
         // tile, so radius 2 spans 9 by 5 tiles.
         Vector2 vector = Vector2.Transform(new Vector2((tileX - radius * 2) * 32, (tileY - radius) * 32), transform);

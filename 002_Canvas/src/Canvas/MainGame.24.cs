@@ -32,14 +32,14 @@ public partial class MainGame : Game
                 DrawRefinePanel(viewport);
                 return;
             }
-            if (dir && !IsNameAvailable("stallmanage"))
+            if (isManagingStall && !IsNameAvailable("stallmanage"))
             {
                 BJ(viewport);
                 return;
             }
             // A flag still set here had its screen skipped, so the panel closes instead of
             // drawing.
-            if (craftingOpen || isRunning || refineMode || dir)
+            if (craftingOpen || isRunning || refineMode || isManagingStall)
             {
                 currentMode = InputState.UpperA;
                 return;
@@ -523,16 +523,16 @@ public partial class MainGame : Game
             {
                 water = (fire = false);
             }
-            // Only the press edge adds the 0.45 burst and rerolls the curve: cpu in [0.95, 1.25),
+            // Only the press edge adds the 0.45 burst and rerolls the curve: heatTarget in [0.95, 1.25),
             // step in [0.06, 0.10) and decay in [0.008, 0.016).
             if (fire && !fireLeftHeld)
             {
                 heatLevel = Math.Min(1.0, heatLevel + 0.45);
-                cpu = 0.95 + Random.Shared.NextDouble() * 0.3;
+                heatTarget = 0.95 + Random.Shared.NextDouble() * 0.3;
                 gaugeStep = 0.06 + Random.Shared.NextDouble() * 0.04;
                 heatDecay = 0.008 + Random.Shared.NextDouble() * 0.008;
                 LogEvent("F");
-                af("w0006");
+                HandleCommandCode("w0006");
             }
             // Uppercase codes mark presses and lowercase codes mark releases. The log records both
             // edges.
@@ -547,7 +547,7 @@ public partial class MainGame : Game
                 heatTargetLow = 0.6 + Random.Shared.NextDouble() * 0.3;
                 gaugeStep = 0.06 + Random.Shared.NextDouble() * 0.04;
                 LogEvent("W");
-                af("w0006");
+                HandleCommandCode("w0006");
             }
             if (!water && fireRightHeld)
             {
@@ -578,9 +578,9 @@ public partial class MainGame : Game
                 {
                     heatLevel = Math.Max(0.0, heatLevel - heatDecay);
                 }
-                // Heat 0..1 maps linearly onto -heatTargetLow..cpu per tick. For example, with low
-                // 0.75, cpu 1.1 and heat 0.5, the target is -0.75 + 1.85 * 0.5 = 0.175.
-                double target = -heatTargetLow + (cpu + heatTargetLow) * heatLevel;
+                // Heat 0..1 maps linearly onto -heatTargetLow..heatTarget per tick. For example, with low
+                // 0.75, heatTarget 1.1 and heat 0.5, the target is -0.75 + 1.85 * 0.5 = 0.175.
+                double target = -heatTargetLow + (heatTarget + heatTargetLow) * heatLevel;
                 if (fireRightHeld && heatLevel <= 0.0)
                 {
                     // Holding water with no heat left pushes the drift a further 0.25 below the

@@ -35,7 +35,7 @@ namespace Canvas
                 maxSwing = 1.8 + Random.Shared.NextDouble() * 0.6;
                 swingSpeed = 0.09 + Random.Shared.NextDouble() * 0.07;
                 decayRate = 0.008 + Random.Shared.NextDouble() * 0.008;
-                LogEvent("F"); TriggerEffect("");
+                LogEvent("F"); HandleCommandCode("");
                 gameSession?.SendCookingInput(true);
                 lastBeatTick = stageCount;
             }
@@ -44,7 +44,7 @@ namespace Canvas
             {
                 minSwing = 0.9 + Random.Shared.NextDouble() * 0.5;
                 swingSpeed = 0.09 + Random.Shared.NextDouble() * 0.07;
-                LogEvent("W"); TriggerEffect("");
+                LogEvent("W"); HandleCommandCode("");
                 gameSession?.SendCookingInput(false);
                 lastBeatTick = stageCount;
             }
@@ -266,7 +266,7 @@ namespace Canvas
                     int t = (y * templateWidth + x) * 4;
                     float dx = x - templateWidth / 2f, dy = y - templateHeight / 2f;
                     bool withinRadius = dx * dx + dy * dy < 13.5f * 13.5f;
-                    bool lightGround = IsNearColor(templatePixels, t, 82, 178, 222, 60) || IsNearColor(templatePixels, t, 107, 190, 231, 50) || IsNearColor(templatePixels, t, 74, 162, 206, 50);
+                    bool lightGround = IsColorNear(templatePixels, t, 82, 178, 222, 60) || IsColorNear(templatePixels, t, 107, 190, 231, 50) || IsColorNear(templatePixels, t, 74, 162, 206, 50);
                     if (!withinRadius || lightGround || templatePixels[t + 3] == 0) continue;
                     valid[y * templateWidth + x] = true;
                     minimumX = Math.Min(minimumX, x); minimumY = Math.Min(minimumY, y); maximumX = Math.Max(maximumX, x); maximumY = Math.Max(maximumY, y);
@@ -363,9 +363,9 @@ namespace Canvas
                 for (int x = 0; x < 4; x++)
                 {
                     float lx = SlotOffset(x) + 18, ly = SlotOffset(y) + 18;
-                    DrawBoardDot(lx, ly, 2.3f, new(57, 101, 82), ref canvas);
-                    DrawBoardDot(lx, ly, 1.5f, new(90, 150, 99), ref canvas);
-                    DrawBoardDot(lx, ly, 0.7f, new(74, 138, 99), ref canvas);
+                    DrawDiamond(lx, ly, 2.3f, new(57, 101, 82), ref canvas);
+                    DrawDiamond(lx, ly, 1.5f, new(90, 150, 99), ref canvas);
+                    DrawDiamond(lx, ly, 0.7f, new(74, 138, 99), ref canvas);
                 }
         }
     }

@@ -95,7 +95,7 @@ namespace Canvas {
 				// With no repairs left, pressing the button still gives feedback even though a
 				// repair is not allowed.
 				if (selected != null && selected.e <= 0) ShowNotification(dmm("더 이상 수선할 수 없어요"), null);
-				else if (canRepair && br()) {
+				else if (canRepair && IsOnline()) {
 					string state = BuildStateJson();
 					// An empty state means every part was deleted, so nothing is sent.
 					if (state.Length == 0) ShowNotification(dmm("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
@@ -156,11 +156,13 @@ namespace Canvas {
 			sb.Append($",\"s[{index}]\":\"{boost.Item1}\",\"v[{index}]\":\"{boost.Item2}\"");
 		}
 
+		private int HitTestRepairLayer(Vector2 point) => hasPreview ? HitTestFrames(layers.GetPoseFrames((uint)recolorModel.StateKey(), previewColor, true, -1), point, previewX, previewY, previewScale) : -1;
+
 		private void HandleWardrobeClick(Rectangle bounds) {
 			if (!DrawAvatarPreview(bounds)) return;
 			if (!isLocked && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A()) {
 				clickPending = false;
-				int slot = j(pointerPosition);
+				int slot = HitTestRepairLayer(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other
 				// click turns the preview left or right, depending on which half was hit.
 				if (slot >= 0 && recolorSlotIds.Contains(slot) && recolorModel.a(slot) != 0) { moveCount = recolorSlotIds.IndexOf(slot); lastMoveTick = 0; OpenColorDialog(slot); }
@@ -181,21 +183,21 @@ namespace Canvas {
 			ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
 			hasPreview = false;
 			if (recolorModel == null || layers == null || bmq == null) { ui.A(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
-			uint bodyId = (uint)recolorModel.A();
-			bool flag = recolorModel.a();
+			uint bodyId = (uint)recolorModel.StateKey();
+			bool flag = recolorModel.IsActive();
 			// If the chosen variant has no frames, variant 2 is tried.
-			var frames = bmq.A(bodyId, initialHints, flag) ?? bmq.A(bodyId, 2, flag);
+			var frames = bmq.GetPartIds(bodyId, initialHints, flag) ?? bmq.GetPartIds(bodyId, 2, flag);
 			if (frames == null || frames.Length == 0) return false;
 			uint frame = frames[frameIndex % frames.Length];
-			var sprites = layers.A(bodyId, frame, true, -1);
+			var sprites = layers.GetPoseFrames(bodyId, frame, true, -1);
 			if (sprites == null || sprites.Count == 0) return false;
-			var frameBounds = a(frame);
+			var frameBounds = ComputeFrameBounds(bmq.RenderFrames(bodyId, frame, flag, recolorModel));
 			if (frameBounds.Width <= 0 || frameBounds.Height <= 0) return false;
 			float scale = 1.4f * (ui.A(100f) / 100f), maxWidth = frameBounds.Width, maxHeight = frameBounds.Height;
 			// Scaling to the largest frame keeps the size steady while the animation steps through
 			// frames of different sizes.
 			foreach (uint other in frames) {
-				var otherBounds = a(other);
+				var otherBounds = ComputeFrameBounds(bmq.RenderFrames(bodyId, other, flag, recolorModel));
 				if (otherBounds.Width > maxWidth) maxWidth = otherBounds.Width;
 				if (otherBounds.Height > maxHeight) maxHeight = otherBounds.Height;
 			}

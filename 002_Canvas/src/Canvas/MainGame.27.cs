@@ -485,7 +485,7 @@ namespace Canvas
                 soundTimer -= deltaSeconds;
                 if (soundTimer <= 0f)
                 {
-                    PlaySound("w0005");
+                    HandleCommandCode("w0005");
                     soundTimer = 0.3f;
                 }
             }

@@ -733,14 +733,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         isRegionEdit = true;
         regionInput.Clear();
-        ActiveSession?.B();
+        ActiveSession?.Minimize();
         SendMessage(Placement.Default);
     }
 
     private void CloseStallBrowser()
     {
         isRegionEdit = false;
-        ActiveSession?.b();
+        ActiveSession?.Close();
     }
 
     private void AppendSearchChar(char ch) { regionInput.InsertChar(ch); }

@@ -16,10 +16,10 @@ public partial class MainGame : Game
 {
 	private void SyncClubState()
 	{
-		if (isClubOpen != wasClubOpen)
+		if (isClubPanelOpen != wasClubOpen)
 		{
-			wasClubOpen = isClubOpen;
-			if (isClubOpen)
+			wasClubOpen = isClubPanelOpen;
+			if (isClubPanelOpen)
 			{
 				// Clearing the key makes the first ready frame after opening always push a
 				// snapshot, even if the members did not change while the window was closed.
@@ -32,17 +32,17 @@ public partial class MainGame : Game
 			}
 		}
 
-		if (isClubOpen && ClassicWindowHost.IsFlagSet("club"))
+		if (isClubPanelOpen && ClassicWindowHost.IsFlagSet("club"))
 		{
 			var sb2 = new StringBuilder();
-			foreach (var mm2 in clubMembers)
+			foreach (var mm2 in clubs)
 			{
 				sb2.Append(mm2.Item1).Append(':').Append(mm2.Item2).Append(':').Append(mm2.Item5).Append('|');
 			}
 			// Separates the members from the requests, so an entry moving between the two lists
 			// changes the key.
 			sb2.Append("//");
-			foreach (var rq2 in clubRequests)
+			foreach (var rq2 in popularClubs)
 			{
 				sb2.Append(rq2.Item1).Append(':').Append(rq2.Item2).Append('|');
 			}
@@ -51,18 +51,18 @@ public partial class MainGame : Game
 			{
 				clubKey = club_key;
 				string pres_owner = Localize("방장");
-				var pmem = new List<ClubMember>(clubMembers.Count);
-				foreach (var mm2 in clubMembers)
+				var pmem = new List<Models.ClubRow>(clubs.Count);
+				foreach (var mm2 in clubs)
 				{
 					// Ownership comes from comparing the role text with the localized owner label.
-					pmem.Add(new ClubMember(mm2.Item1, mm2.Item2, mm2.Item5, mm2.Item5 == pres_owner));
+					pmem.Add(new Models.ClubRow(mm2.Item1, mm2.Item2, mm2.Item5, mm2.Item5 == pres_owner));
 				}
-				var rreq = new List<ClubMember>(clubRequests.Count);
-				foreach (var rq2 in clubRequests)
+				var rreq = new List<Models.ClubRow>(popularClubs.Count);
+				foreach (var rq2 in popularClubs)
 				{
-					rreq.Add(new ClubMember(rq2.Item1, rq2.Item2, "", false));
+					rreq.Add(new Models.ClubRow(rq2.Item1, rq2.Item2, "", false));
 				}
-				var pst2 = new ClubSnapshot(pmem, rreq);
+				var pst2 = new Models.ClubSnapshot(pmem, rreq);
 				ClassicWindowHost.WithWindow<ClubEvent>("club", j => j.ApplySnapshot(pst2));
 			}
 		}
@@ -88,11 +88,11 @@ public partial class MainGame : Game
 			// For example, a deadline of 300 with elapsed 175 gives 125, which is 2 in the key.
 			// The snapshot carries the exact value, but it is only resent when the minute bucket
 			// or another field changes.
-			int rreq_min = clubRequestDeadline >= 0f ? (int)Math.Max(0f, clubRequestDeadline - elapsedTime) : -1;
+			int rreq_min = clubClosureTime >= 0f ? (int)Math.Max(0f, clubClosureTime - elapsedTime) : -1;
 			var smgr = new StringBuilder();
 			// The three permission flags are written as adjacent digits, for example "101".
-			smgr.Append(clubName).Append('|').Append(clubOwner).Append('|').Append(canEnterClub ? 1 : 0).Append(canKickMembers ? 1 : 0).Append(canManageClub ? 1 : 0).Append('|').Append(rreq_min >= 0 ? rreq_min / 60 : -1);
-			foreach (var jr2 in clubSessions)
+			smgr.Append(clubId).Append('|').Append(clubName).Append('|').Append(isClubOwner ? 1 : 0).Append(isSubManager ? 1 : 0).Append(isClubPublic ? 1 : 0).Append('|').Append(rreq_min >= 0 ? rreq_min / 60 : -1);
+			foreach (var jr2 in subManagers)
 			{
 				smgr.Append('|').Append(jr2.Item1).Append(':').Append(jr2.Item2);
 			}
@@ -100,12 +100,12 @@ public partial class MainGame : Game
 			if (mgr_key != clubManagerKey)
 			{
 				clubManagerKey = mgr_key;
-				var sessions = new List<ClubSessionEntry>(clubSessions.Count);
-				foreach (var jr2 in clubSessions)
+				var sessions = new List<ClubToken>(subManagers.Count);
+				foreach (var jr2 in subManagers)
 				{
-					sessions.Add(new ClubSessionEntry(jr2.Item1, jr2.Item2));
+					sessions.Add(new ClubToken(jr2.Item1, jr2.Item2));
 				}
-				var pst2 = new ClubManagerSnapshot(clubName, clubOwner, canEnterClub, canKickMembers, canManageClub, rreq_min, sessions);
+				var pst2 = new ClubManagerSnapshot(clubId, clubName, isClubOwner, isSubManager, isClubPublic, rreq_min, sessions);
 				ClassicWindowHost.WithWindow<ClubManagerEvent>("clubmgr", j => j.ApplySnapshot(pst2));
 			}
 		}
@@ -576,13 +576,19 @@ public partial class MainGame : Game
 		}
 	}
 
-	private JobBoardSnapshot BuildRoomData()
+	// Sheet frames go to the window under "sheet:index" keys, as in BuildInventoryView.
+	private void AddSheetIcon(string sheet, int index, Dictionary<string, ImageSource> icons)
 	{
-		var characters = new List<JobSummary>(jobs.Count);
+		icons[$"{sheet}:{index}"] = LoadSpriteImage(sheet, index);
+	}
+
+	private JobSnapshot BuildRoomData()
+	{
+		var characters = new List<JobRow>(jobs.Count);
 		var ca = new Dictionary<string, ImageSource>();
 		foreach (JobEntry ch in jobs)
 		{
-			characters.Add(new JobSummary(ch.strength, ch.description, ch.agility, ch.intellect, ch.stamina, ch.level));
+			characters.Add(new JobRow(ch.strength, ch.description, ch.agility, ch.intellect, ch.stamina, ch.level));
 			// Sheet index is (strength - 1) plus 7 per stamina step, with stamina clamped to 1..4.
 			// For example, strength 3 and stamina 2 give 2 + 7 = 9.
 			AddSheetIcon("c0007", ch.strength - 1 + (Math.Min(Math.Max(ch.stamina, 1), 4) - 1) * 7, ca);
@@ -593,7 +599,7 @@ public partial class MainGame : Game
 		}
 		AddSheetIcon("j0022", 24, ca);
 		AddSheetIcon("j0022", 25, ca);
-		return new JobBoardSnapshot(currentJobId, hasJobList, hasStall, characters, ca, BuildUnlockedList());
+		return new JobSnapshot(currentJobId, hasJobList, hasStall, characters, ca, BuildUnlockedList());
 	}
 
 	private MinimapData BuildMinimap()
@@ -885,7 +891,7 @@ public partial class MainGame : Game
 	{
 		bool flag = ToWindowPoint(x, y, out var wx, out var wy);
 		// Logged before the conversion result is checked, so failed conversions are logged too.
-		ClassicWindowHost.WriteLog($"게임 수신 id={id} screen=({x},{y}) client=({wx},{wy}) bounds={base.Window.ClientBounds} worldReady={isReady} walk={walkController != null}");
+		ClassicWindowHost.WriteLog($"게임 수신 id={id} screen=({x},{y}) client=({wx},{wy}) bounds={base.Window.ClientBounds} worldReady={isReady} walk={walker != null}");
 		if (flag)
 		{
 			PlaceItemAt(id, wx, wy);
@@ -894,7 +900,7 @@ public partial class MainGame : Game
 
 	internal void PlaceItemAt(long id, int x, int y)
 	{
-		if (!isReady || walkController == null)
+		if (!isReady || walker == null)
 		{
 			return;
 		}

@@ -335,7 +335,7 @@ namespace Canvas
         // ------------------------------- 꾸밈 상점 -------------------------------
         private void OpenShop()
         {
-            if (!IsConnected())
+            if (!IsOnline())
             {
                 ShowNotification(Localize("연결을 확인한 뒤 다시 시도해 주세요"), null);
                 return;

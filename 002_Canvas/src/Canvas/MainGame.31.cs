@@ -55,9 +55,9 @@ public partial class MainGame : Game
 			// If no shop row matches, the raw equipped value is shown.
 			foreach (NameShopRow row in shopItems)
 			{
-				if (row.a() == equippedDecoration)
+				if (row.Id == equippedDecoration)
 				{
-					decorationName = row.B();
+					decorationName = row.Name;
 					break;
 				}
 			}
@@ -108,7 +108,7 @@ public partial class MainGame : Game
 				{
 					continue;
 				}
-				bool isEquipped = hasDecoration && item.a() == equippedDecoration;
+				bool isEquipped = hasDecoration && item.Id == equippedDecoration;
 				if (isEquipped)
 				{
 					ui.A(rectangle, x.C(150), ui.A(7f));
@@ -120,11 +120,11 @@ public partial class MainGame : Game
 				Vector2 position = new Vector2(textLeft, rectangle.Y + ui.A(9f));
 				if (spriteFontBase != null)
 				{
-					if (item.a != null)
+					if (item.Style != null)
 					{
 						Vector2 textSize = spriteFontBase.MeasureString(previewName);
 						ui.I();
-						A(spriteFontBase, previewName, position, textSize, outline, item.a, true);
+						A(spriteFontBase, previewName, position, textSize, outline, item.Style, true);
 						ui.B(true);
 					}
 					else
@@ -134,8 +134,8 @@ public partial class MainGame : Game
 				}
 				// ModeNames is indexed from 1. A value of 0 or one past the array end gives no
 				// mode suffix instead of throwing.
-				string modeName = ((item.c() <= 0 || item.c() > ModeNames.Length) ? "" : dmm(ModeNames[item.c() - 1]));
-				string caption = ((modeName.Length <= 0) ? item.B() : (item.B() + " · " + modeName));
+				string modeName = ((item.Tier <= 0 || item.Tier > ModeNames.Length) ? "" : dmm(ModeNames[item.Tier - 1]));
+				string caption = ((modeName.Length <= 0) ? item.Name : (item.Name + " · " + modeName));
 				if (isEquipped)
 				{
 					caption = caption + " · " + dmm("사용 중");
@@ -144,7 +144,7 @@ public partial class MainGame : Game
 				for (int tier = 0; tier < 2; tier++)
 				{
 					int days = ((tier == 0) ? shortDays : longDays);
-					int price = ((tier == 0) ? item.D() : item.d());
+					int price = ((tier == 0) ? item.Price1 : item.Price2);
 					if (price <= 0)
 					{
 						continue;

@@ -162,7 +162,7 @@ public partial class MainGame : Game
                 // partly visible.
                 if (rowRect.Bottom >= listRect.Y && rowRect.Y <= listRect.Bottom)
                 {
-                    bool selected = item.Id == selectedVisitId;
+                    bool selected = item.No == selectedVisitId;
                     ui.FillRoundedRect(rowRect, selected ? UiRenderer.AccentFill(140) : UiRenderer.PanelFill(90), ui.Scale(5f));
                     ui.DrawText(FormatWithNote(item.Name, item.Owner), new Vector2(rowRect.X + ui.Scale(10f), rowRect.Y + (rowHeight - ui.Scale(15f)) / 2), 13f, Color.White);
                     // The pointer must be inside both the row and the list, so a clipped-off part
@@ -171,7 +171,7 @@ public partial class MainGame : Game
                     if (clickPending && !ui.IsPointerCaptured() && UiRenderer.Contains(rowRect, pointerPosition) && UiRenderer.Contains(listRect, pointerPosition))
                     {
                         clickPending = false;
-                        selectedVisitId = item.Id;
+                        selectedVisitId = item.No;
                     }
                 }
                 rowY += rowHeight + rowGap;

@@ -45,7 +45,7 @@ public partial class MainGame : Game
                 // window scale to quarter steps, so 1.3 gives round(5.2)/4 = 1.25. Returning
                 // stores 0, which means follow OS.
                 displayScale = followOs
-                    ? MathF.Round(windowScale * 4f) / 4f
+                    ? MathF.Round(systemDisplayScale * 4f) / 4f
                     : 0f;
                 // This clamp is the same range as the slider below, so switching modes never
                 // stores a value the slider cannot show.
@@ -102,7 +102,7 @@ public partial class MainGame : Game
             if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("진동 효과"), vibrationEnabled, 16f))
             {
                 vibrationEnabled = !vibrationEnabled;
-                if (vibrationEnabled) Vibrate(Severity.Trace);
+                if (vibrationEnabled) DispatchCommand(Severity.Trace);
                 settingsChanged = true;
             }
             y += toggleH + gap;
@@ -123,9 +123,9 @@ public partial class MainGame : Game
             if (OperatingSystem.IsWindows())
             {
                 y += toggleH + gap;
-                if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("제목 막대 숨기기"), hideTitleBar, 16f))
+                if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("제목 막대 숨기기"), titleBarHidden, 16f))
                 {
-                    hideTitleBar = !hideTitleBar;
+                    titleBarHidden = !titleBarHidden;
                     settingsChanged = true;
                 }
             }
@@ -137,8 +137,8 @@ public partial class MainGame : Game
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), isMuted, 16f)) { isMuted = !isMuted; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), rememberWindowPosition, 16f))
-            SetPanelMode(!rememberWindowPosition);
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), layoutEditEnabled, 16f))
+            SetPanelMode(!layoutEditEnabled);
         y += toggleH + gap;
         if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Scale(8f)), T("창 위치 초기화"), 15f))
             ResetPanels();
@@ -149,12 +149,12 @@ public partial class MainGame : Game
         {
             // Values are clamped before the save is marked, so out-of-range slider results are not
             // saved.
-            ClampUiSettings();
+            ApplyUiSettings();
             MarkSettingsDirty(0.35f);
         }
         // Settings are flushed only after the pointer is released, so a slider drag in progress
         // finishes first.
-        if (closeRequested && !pointerDown)
+        if (settingsDirty && !pointerDown)
         {
             FlushSettings(true);
         }
@@ -231,9 +231,9 @@ public partial class MainGame : Game
         drawing.Width = drawing.Bounds.X + ui.Scale(22f);
         drawing.Height = drawing.Bounds.X + ui.Scale(112f);
         drawing.Index = drawing.Bounds.Y + ui.Scale(58f);
-        string level = citizenGradeName.Length > 0
-            ? F("{0} {1}단계", new object[] { T(citizenGradeName), Math.Max(1, citizenGradeTier) })
-            : $"Lv.{characterLevel}";
+        string level = jobTitle.Length > 0
+            ? F("{0} {1}단계", new object[] { T(jobTitle), Math.Max(1, jobStage) })
+            : $"Lv.{playerLevel}";
         // Stats show "-" unless avoidOverlap is set. The house address is always shown.
         DrawLabelValueRow(T("시민등급"), avoidOverlap ? level : "-", Color.White, ref drawing);
         DrawLabelValueRow(T("경험치"), avoidOverlap ? $"{expCurrent:#,##0} / {expMax:#,##0}" : "-", new Color(140, 205, 130), ref drawing);

@@ -145,7 +145,7 @@ namespace Canvas {
                     string basePrice = FormatLocalized("가격: {0:#,##0} BN", new object[] {
                         selected.buyPrice
                     });
-                    string priceSuffix = FormatPriceSuffix(selected.buyPrice);
+                    string priceSuffix = currentLanguage == "ko" ? $"({FormatMoney(selected.buyPrice)})" : "";
                     priceText = basePrice + (string.IsNullOrEmpty(priceSuffix) ? "" : (" " + priceSuffix));
                 }
                 // The price is drawn red when the matching balance cannot cover it.
@@ -373,7 +373,7 @@ namespace Canvas {
         /// roster's current one.
         /// </summary>
         private bool IsNotWearable(MainGame.ItemDetail item) {
-            return item.rarity != -1 && item.rarity != equippedCharacterId && !(item.rarity == characterRoster.CurrentCharacterId());
+            return item.rarity != -1 && item.rarity != equippedCharacterId && !(item.rarity == bms.StateKey());
         }
         private void DrawPartSprite(Microsoft.Xna.Framework.Rectangle bounds, string partName, int partIndex, bool alternate, bool dimmed) {
             Texture2D texture = camera?.GetTexture(partName, partIndex, alternate);
@@ -515,6 +515,28 @@ namespace Canvas {
             }
             ui.PopClip(previousClip);
         }
+        private int GetPreviewSlotAt(Vector2 point) {
+            return hasResult ? HitTestFrames(currentStage.GetPoseFrames((uint)characterId, previewPartId, true, -1), point, previewOffsetX, previewOffsetY, previewScale2) : -1;
+        }
+        // The top-most unmirrored frame under the point names the slot (its DelayMs), as in DrawPreviewSprites.
+        private static int HitTestFrames(List<AtlasFrame> frames, Vector2 point, float originX, float originY, float scale) {
+            for (int i = (frames?.Count ?? 0) - 1; i >= 0; i--) {
+                AtlasFrame frame = frames[i];
+                if (!frame.IsMirrored && new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth * scale)), System.Math.Max(1, (int)(frame.ScaledHeight * scale))).Contains(point)) {
+                    return frame.DelayMs;
+                }
+            }
+            return -1;
+        }
+        // Union of the sprites at their origins, in unscaled preview units.
+        private static Microsoft.Xna.Framework.Rectangle ComputeFrameBounds(List<MapData.Sprite> sprites) {
+            Microsoft.Xna.Framework.Rectangle bounds = Microsoft.Xna.Framework.Rectangle.Empty;
+            foreach (MapData.Sprite sprite in sprites ?? new List<MapData.Sprite>()) {
+                Microsoft.Xna.Framework.Rectangle part = new Microsoft.Xna.Framework.Rectangle(sprite.OriginX, sprite.OriginY, sprite.ScaledWidth(), sprite.ScaledHeight());
+                bounds = bounds.IsEmpty ? part : Microsoft.Xna.Framework.Rectangle.Union(bounds, part);
+            }
+            return bounds;
+        }
         private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(uint characterKey, uint frameId) {
             if ((object)shopModel == null || (object)bmq == null) {
                 return Microsoft.Xna.Framework.Rectangle.Empty;
@@ -655,8 +677,31 @@ namespace Canvas {
 			if (isInputFocused)
 			{
 				isInputFocused = false;
-				ActiveSession?.b();
+				ActiveSession?.Close();
 			}
+		}
+	}
+
+	// Ends the active field edit: a dialog field (11-13) keeps the typed text, a listing field
+	// (1-5) sends its parsed value for the selected listing.
+	private void SubmitPendingAction()
+	{
+		int field = PendingAction;
+		PendingAction = 0;
+		if (isInputFocused)
+		{
+			isInputFocused = false;
+			ActiveSession?.Close();
+		}
+		if (field >= 11)
+		{
+			if (field == 11) addItemDefId = AmountText; else if (field == 12) addPrice = AmountText; else addDays = AmountText;
+			return;
+		}
+		RecordData listing = FindSelectedListing();
+		if (listing != null && long.TryParse(AmountText, out var value) && IsOnline())
+		{
+			gameSession.UpdateShopListing(inviteCode, listing.id5, field, value);
 		}
 	}
 
@@ -673,7 +718,7 @@ namespace Canvas {
 		PendingAction = step;
 		isInputFocused = true;
 		AmountText = ((currentValue > 0) ? currentValue.ToString() : "");
-		ActiveSession?.b();
+		ActiveSession?.Close();
 	}
 
 	private void DrawShopAdmin(Viewport viewport)
@@ -949,7 +994,7 @@ namespace Canvas {
 			{
 				PendingAction = 0;
 				isInputFocused = false;
-				ActiveSession?.b();
+				ActiveSession?.Close();
 			}
 			isAddPanelOpen = false;
 			// Returning here skips drawing the add button for this frame.

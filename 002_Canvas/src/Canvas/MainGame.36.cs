@@ -262,7 +262,7 @@ public partial class MainGame : Game
 			}
 			// The selection is measured on editor.Text, which equals the shown text only while
 			// there is no composition.
-			if (focused && !IsMobilePlatform() && editor.HasSelection() && composition.Length == 0)
+			if (focused && !IsMobilePlatform() && editor.HasSelection && composition.Length == 0)
 			{
 				(int selectionStart, int selectionEnd) = editor.SelectionRange;
 				float startX = x - scroll + ui.MeasureText(editor.Text.Substring(0, selectionStart), fontSize);
@@ -272,7 +272,7 @@ public partial class MainGame : Game
 			}
 			ui.DrawText(shown, new Vector2(x - scroll, y), fontSize, Color.White);
 			// The caret is hidden while a selection exists, unless a composition is in progress.
-			if (caretVisible && (!editor.HasSelection() || composition.Length > 0))
+			if (caretVisible && (!editor.HasSelection || composition.Length > 0))
 			{
 				float barX = x - scroll + caretX - ui.Scale(1f);
 				ui.DrawText("|", new Vector2(barX, y), fontSize, Color.White);
@@ -393,7 +393,7 @@ public partial class MainGame : Game
 			}
 			return;
 		}
-		if (focused && !IsMobilePlatform() && editor.HasSelection() && composition.Length == 0)
+		if (focused && !IsMobilePlatform() && editor.HasSelection && composition.Length == 0)
 		{
 			(int selectionStart, int selectionEnd) = editor.SelectionRange;
 			Vector2 start = ui.CaretPosition(editor.Text, bounds, fontSize, selectionStart);
@@ -420,7 +420,7 @@ public partial class MainGame : Game
 			}
 		}
 		ui.DrawWrappedText(shown, bounds, fontSize, Color.White);
-		if (caretVisible && (!editor.HasSelection() || composition.Length > 0))
+		if (caretVisible && (!editor.HasSelection || composition.Length > 0))
 		{
 			Vector2 caretPosition = ui.CaretPosition(shown, bounds, fontSize, caret + composition.Length);
 			ui.DrawText("|", new Vector2(caretPosition.X - ui.Scale(1f), caretPosition.Y), fontSize, Color.White);

@@ -50,7 +50,7 @@ public partial class MainGame : Game
             case "classicUi":
                 forceBlur = @do;
                 // Toggling this key in either direction leaves Classic mode for Home.
-                if (currentMode == InputMode.Classic) currentMode = InputMode.Home;
+                if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
             case "photoFrame": isCompact = @do; break;
             case "hideTitleBar": titleBarHidden = @do; break;
@@ -129,8 +129,8 @@ public partial class MainGame : Game
     /// Ids other than 9, 4-6 and 7 only update lastSelectedJobId. Id 9 needs HasBlockingEffect() to
     /// be true.
     /// </summary>
-    internal void EnterScene(int @in) { lastSelectedJobId = @in; if (@in == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputMode.JobPanel; return; } if (@in is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputMode.JobPanel; return; } if (@in != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputMode.JobPanel; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
-    internal void LeaveScene() { StartSession(); currentMode = InputMode.JobPanel; }
+    internal void EnterScene(int @in) { lastSelectedJobId = @in; if (@in == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (@in is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (@in != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
+    internal void LeaveScene() { StartSession(); currentMode = InputState.UpperE; }
     internal void MoveItem(int @in, int @do) { var tile = ScreenToTile(@in, @do); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
     internal void RunCommand(string @in, string @do)
     {

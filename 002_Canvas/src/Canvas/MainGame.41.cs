@@ -18,7 +18,7 @@ public partial class MainGame : Game
     {
         // Width and height are the difference between the values for index+1 and index, so
         // neighbouring cells share an edge exactly, with no gap or overlap.
-        return new Rectangle(layout.Rect.X + A(column, ref layout), layout.Rect.Y + A(row, ref layout), A(column + 1, ref layout) - A(column, ref layout), A(row + 1, ref layout) - A(row, ref layout));
+        return new Rectangle(layout.Rect.X + ScaledSlotOffset(column, ref layout), layout.Rect.Y + ScaledSlotOffset(row, ref layout), ScaledSlotOffset(column + 1, ref layout) - ScaledSlotOffset(column, ref layout), ScaledSlotOffset(row + 1, ref layout) - ScaledSlotOffset(row, ref layout));
     }
 
     internal static Rectangle ScaleAroundCenter(Rectangle rect, float scale)

@@ -10,13 +10,13 @@ namespace Canvas
 {
 	public partial class MainGame : Game
 	{
-		internal readonly partial struct HudLayout : IEquatable<HudLayout>
+		internal partial struct HudLayout : IEquatable<HudLayout>
 		{
 			public bool Equals(HudLayout other)
 			{
 				// Equality covers the slot index and all seven stored rectangles, so two layouts
 				// that differ in any one rectangle count as different.
-				return EqualityComparer<int>.Default.Equals(this.slotIndex, other.slotIndex) && EqualityComparer<Rectangle>.Default.Equals(this.background, other.background) && EqualityComparer<Rectangle>.Default.Equals(this.border, other.border) && EqualityComparer<Rectangle>.Default.Equals(this.fill, other.fill) && EqualityComparer<Rectangle>.Default.Equals(this.doc, other.doc) && EqualityComparer<Rectangle>.Default.Equals(this.highlight, other.highlight) && EqualityComparer<Rectangle>.Default.Equals(this.icon, other.icon) && EqualityComparer<Rectangle>.Default.Equals(this.label, other.label);
+				return EqualityComparer<int>.Default.Equals(this.slotIndex, other.slotIndex) && EqualityComparer<Rectangle>.Default.Equals(this.background, other.background) && EqualityComparer<Rectangle>.Default.Equals(this.border, other.border) && EqualityComparer<Rectangle>.Default.Equals(this.fill, other.fill) && EqualityComparer<Rectangle>.Default.Equals(this.input, other.input) && EqualityComparer<Rectangle>.Default.Equals(this.highlight, other.highlight) && EqualityComparer<Rectangle>.Default.Equals(this.icon, other.icon) && EqualityComparer<Rectangle>.Default.Equals(this.label, other.label);
 			}
 
 			/// <summary>
@@ -684,53 +684,13 @@ namespace Canvas
 				}
 			}
 
-			public int Id
-			{
-				get
-				{
-					return this.id3;
-				}
-				init
-				{
-					this.id3 = value;
-				}
-			}
+			public int Id() => this.id3;
 
-			public string Title
-			{
-				get
-				{
-					return this.title;
-				}
-				init
-				{
-					this.title = value;
-				}
-			}
+			public string Title() => this.title;
 
-			public Color TitleColor
-			{
-				get
-				{
-					return this.titleColor;
-				}
-				init
-				{
-					this.titleColor = value;
-				}
-			}
+			public Color TitleColor() => this.titleColor;
 
-			public string Description
-			{
-				get
-				{
-					return this.description;
-				}
-				init
-				{
-					this.description = value;
-				}
-			}
+			public string Description() => this.description;
 
 			public override string ToString()
 			{
@@ -751,14 +711,14 @@ namespace Canvas
 				// ToString is reached through deep recursion.
 				RuntimeHelpers.EnsureSufficientExecutionStack();
 				builder.Append("Id = ");
-				builder.Append(this.Id.ToString());
+				builder.Append(this.Id().ToString());
 				builder.Append(", Title = ");
 				// A null title appends nothing, so the text just ends after "Title = ".
-				builder.Append(this.Title);
+				builder.Append(this.Title());
 				builder.Append(", TitleCol = ");
-				builder.Append(this.TitleColor.ToString());
+				builder.Append(this.TitleColor().ToString());
 				builder.Append(", Desc = ");
-				builder.Append(this.Description);
+				builder.Append(this.Description());
 				return true;
 			}
 
@@ -817,10 +777,10 @@ namespace Canvas
 
 			public void Deconstruct(out int id, out string title, out Color titleColor, out string description)
 			{
-				id = this.Id;
-				title = this.Title;
-				titleColor = this.TitleColor;
-				description = this.Description;
+				id = this.Id();
+				title = this.Title();
+				titleColor = this.TitleColor();
+				description = this.Description();
 			}
 		}
 

@@ -13,7 +13,7 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    readonly partial record struct MapStall
+    readonly partial struct MapStall
     {
     }
 

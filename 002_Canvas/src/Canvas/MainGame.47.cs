@@ -1085,3 +1085,12 @@ public partial class MainGame : Game
 		task.ContinueWith(t => session.ReportError("unclean-exit", "", t.Result, "", GetPlatformName(), ""));
 	}
 }
+
+// Process-wide state shared by the Mac helpers (game menu, title-bar inset, modal ticks).
+internal static class Builtins
+{
+	internal static MacInterop.MenuBarInjector macOsGameMenu;
+	internal static float titlebarInset;
+	internal static float retinaScale => DpiScaler.GetScale();
+	internal static void RunFixedTicks() => MainGame.TickDuringModalMove();
+}

@@ -18,16 +18,16 @@ public partial class MainGame : Game
 	{
 		ModeSetter setter = new ModeSetter();
 		// Taps carrying another session's id are ignored.
-		if (!this.isRunning || this.repairModel == null || this.lastTick != id)
+		if (!this.isRunning || this.recolorModel == null || this.lastTick != id)
 		{
 			return;
 		}
 		setter.Mode = this.HitTestRepairLayer(new Vector2(x, y));
 		// Only repair layers that are currently shown can be picked; any other tap cycles the
 		// variant.
-		if (setter.Mode >= 0 && this.repairLayerIds.Contains(setter.Mode) && this.repairModel.GetLayerValue(setter.Mode) != 0)
+		if (setter.Mode >= 0 && this.recolorSlotIds.Contains(setter.Mode) && this.recolorModel.GetSlot(setter.Mode) != 0)
 		{
-			this.moveCount = this.repairLayerIds.IndexOf(setter.Mode);
+			this.moveCount = this.recolorSlotIds.IndexOf(setter.Mode);
 			this.lastMoveTick = 0L;
 			ClassicWindowHost.InvokeOnWindow<RecolorPopup>("recolor", new Action<RecolorPopup>(setter.ApplyMode));
 		}
@@ -47,7 +47,7 @@ public partial class MainGame : Game
 		}
 		GameItem item = this.FindResident(id);
 		// Acts only on the costume being edited in this session.
-		if (item != null && this.IsCostumeItem(item) && item.Id == this.lastSyncTick && this.repairModel != null && this.lastTick == id)
+		if (item != null && this.IsCostumeItem(item) && item.Id == this.lastSyncTick && this.recolorModel != null && this.lastTick == id)
 		{
 			if (item.RepairsLeft <= 0)
 			{
@@ -313,7 +313,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		int num = ((this.pageIndex == 0) ? this.HitTestShopLayer(new Vector2(x, y)) : (-1));
+		int num = ((this.pageIndex == 0) ? this.GetPreviewSlotAt(new Vector2(x, y)) : (-1));
 		if (num >= 0 && this.equippedSlots.Contains(num) && this.shopModel.GetSlot(num) != 0)
 		{
 			ValueSetter setter = new ValueSetter();
@@ -693,11 +693,11 @@ public partial class MainGame : Game
 
 	private WarehouseSnapshot BuildWarehouseSnapshot()
 	{
-		ItemBag bag = this.BuildItemBag(this.warehouseIconKeys);
+		InventorySnapshot bag = this.BuildItemBag(this.warehouseIconKeys);
 		List<InventoryItem> list = new List<InventoryItem>(this.plotsById.Count);
 		foreach (KeyValuePair<int, GameItem> entry in this.plotsById)
 		{
-			list.Add(this.BuildItemView(entry.Value, this.warehouseIconKeys, bag.Images));
+			list.Add(this.BuildItemView(entry.Value, this.warehouseIconKeys, bag.NewIcons));
 		}
 		HashSet<long> hashSet = new HashSet<long>();
 		foreach (GameItem h in this.inventory.GetItems())

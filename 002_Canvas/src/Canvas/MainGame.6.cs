@@ -213,8 +213,8 @@ public partial class MainGame : Game
             if (iku.IsMirrored) { continue; }
             px = Math.Min(px, iku.OriginX);
             sb = Math.Min(sb, iku.OriginY);
-            act = Math.Max(act, iku.OriginX + iku.ScaledWidth());
-            @add = Math.Max(@add, iku.OriginY + iku.ScaledHeight());
+            act = Math.Max(act, iku.OriginX + iku.ScaledWidth);
+            @add = Math.Max(@add, iku.OriginY + iku.ScaledHeight);
         }
         if (px >= act || sb >= @add) { return Rectangle.Empty; }
         @is = act - px;
@@ -231,8 +231,8 @@ public partial class MainGame : Game
             // Nearest-neighbour sampling by inverse scale. The scale is floored at 0.01, so the
             // step is never more than 100 source pixels.
             float ikx = 1f / Math.Max(0.01f, ikv.Scale);
-            for (int iky = 0; iky < ikv.ScaledHeight(); iky++)
-                for (int ikz = 0; ikz < ikv.ScaledWidth(); ikz++)
+            for (int iky = 0; iky < ikv.ScaledHeight; iky++)
+                for (int ikz = 0; ikz < ikv.ScaledWidth; ikz++)
                 {
                     // Truncation can land one past the last source pixel, so the index is clamped
                     // to the edge.

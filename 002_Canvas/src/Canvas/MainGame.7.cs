@@ -98,6 +98,50 @@ namespace Canvas
             catch (Exception ex) { return "이벤트 로그 조회 실패: " + ex.Message + "\n"; }
         }
 
+        /// <summary>
+        /// Drops the User:, User Name: and Computer: lines and masks the folder after a drive's Users
+        /// directory: "C:\Users\name\app" becomes "C:\Users\*\app". The prefix test is case-sensitive,
+        /// the path mask is not.
+        /// </summary>
+        private static string RedactPaths(string report)
+        {
+            StringBuilder builder = new StringBuilder();
+            // The '\r' of CRLF text is removed per line, and lines are rejoined with '\n' only.
+            foreach (string rawLine in report.Trim().Split('\n'))
+            {
+                string line = rawLine.TrimEnd('\r');
+                string trimmed = line.TrimStart();
+                if (!trimmed.StartsWith("User:", StringComparison.Ordinal) && !trimmed.StartsWith("User Name:", StringComparison.Ordinal) && !trimmed.StartsWith("Computer:", StringComparison.Ordinal))
+                {
+                    line = System.Text.RegularExpressions.Regex.Replace(line, "(?i)([A-Z]:\\\\Users\\\\)[^\\\\]+", "$1*");
+                    builder.Append(line).Append('\n');
+                }
+            }
+            return builder.ToString().TrimEnd();
+        }
+
+        /// <summary>
+        /// Returns the text after the first key found, trimmed and without trailing commas or CR,
+        /// ignoring case. Keys are tried per line, so line order wins over key order. Returns "" when
+        /// nothing matches.
+        /// </summary>
+        private static string FindValueAfterKey(string text, params string[] keys)
+        {
+            string[] lines = text.Split('\n');
+            foreach (string line in lines)
+            {
+                foreach (string key in keys)
+                {
+                    int index = line.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                    if (index >= 0)
+                    {
+                        return line.Substring(index + key.Length).Trim().TrimEnd(',', '\r');
+                    }
+                }
+            }
+            return "";
+        }
+
         // 크래시 로그가 어느 플랫폼에서 났는지 구분
         private static string GetPlatformName()
         {
@@ -141,7 +185,7 @@ namespace Canvas
                         string line = JsonSerializer.Serialize<ErrorReport>(new ErrorReport
                         {
                             Category = category, ExceptionType = typeName, Message = message, StackTrace = stack, Platform = GetPlatformName(), IsTerminating = isTerminating
-                        }, CrashJsonContext.Default().ErrorReport);
+                        }, CrashJsonContext.Default.ErrorReport);
                         // Each report takes exactly one line. SendPendingCrashReports parses line
                         // by line, so a report that spans lines is dropped. The field names read
                         // there ("category", "exType", "message", "stack", "platform") must match
@@ -247,7 +291,7 @@ namespace Canvas
             // The draw end is taken before overlays, so FinishFrameOverlays and the present in
             // base.EndDraw both count as swap time.
             drawEndTicks = Stopwatch.GetTimestamp();
-            FinishFrameOverlays();
+            SaveScreenshotIfRequested();
             base.EndDraw();
             swapEndTicks = Stopwatch.GetTimestamp();
         }
@@ -263,7 +307,7 @@ namespace Canvas
             // Frames are only sampled while the window is active or in the foreground, the world
             // is drawn, the street view is off, and the window is not minimized. Otherwise, or
             // after a map change, the window resets and a 10 s warmup restarts.
-            if (!((base.IsActive || IsForegroundProcess()) && worldRenderer != null && !IsStreetActive() && !WindowInterop.IsMinimized(base.Window.Handle)) || sampledMapId != currentMapId)
+            if (!((base.IsActive || IsForegroundProcess()) && map != null && !IsStreetActive() && !WindowInterop.IsMinimized(base.Window.Handle)) || sampledMapId != currentMapId)
             {
                 sampledMapId = currentMapId;
                 warmupSeconds = 10.0;
@@ -351,7 +395,7 @@ namespace Canvas
                 try { using Process current = Process.GetCurrentProcess(); workingSetMb = current.WorkingSet64 / 1048576L; } catch { }
                 string summary = $"{sampleSeconds:0}s 중 느린 프레임 {slowFrames}/{sampleFrames} 합 {slowTotalMs:0}ms 최대 {slowMaxMs:0}ms" +
                     $" | 잠 {sleepMs:0} 로직 {logicMs:0} 그리기 {drawMs:0} 표시 {presentMs:0} | GC {GC.CollectionCount(0) - gen0Baseline}/{GC.CollectionCount(1) - gen1Baseline}/{GC.CollectionCount(2) - gen2Baseline} 멈춤 {pauseMs:0}ms";
-                string details = $"gpu={gpuName} bb={presentationParameters.BackBufferWidth}x{presentationParameters.BackBufferHeight} fpsCap={GetSetting("fpsCap")} fx={(isMuted ? 1 : 0)} weather={mode} map={currentMapId} others={avatarById.Count} mem={workingSetMb}MB cpu={Environment.ProcessorCount} lowSpec={lowSpecMode} idleSkip={GetSetting("idleDrawSkip")} os={Environment.OSVersion.Version} compose={composeMs:0}ms/{composeCount}" +
+                string details = $"gpu={gpuName} bb={presentationParameters.BackBufferWidth}x{presentationParameters.BackBufferHeight} fpsCap={GetFeatureValue("fpsCap")} fx={(isMuted ? 1 : 0)} weather={mode} map={currentMapId} others={avatarById.Count} mem={workingSetMb}MB cpu={Environment.ProcessorCount} lowSpec={lowSpecMode} idleSkip={GetFeatureValue("idleDrawSkip")} os={Environment.OSVersion.Version} compose={composeMs:0}ms/{composeCount}" +
                     $" avtex={TextureCache.GetTotalBytes() / 1048576L}MB" +
                     // split 은 맵/효과/UI 그리기, EndDraw 와 스왑 사이, 스왑 이후 다음 프레임까지의 몫. notFg 는 창이 비활성일 때 누적된 느린 프레임 수
                     $" split=map{mapMs:0}/fx{effectsMs:0}/ui{uiMs:0}/swap{swapMs:0}/pump{pumpMs:0} notFg={backgroundSlowFrames}" +
@@ -400,7 +444,7 @@ namespace Canvas
         private void HandleLeftClick(Vector2 screenPoint)
         {
             // While paused with keyboard walking on, a click first clears the held input.
-            if (!IsMobilePlatform() && isPaused && IsOptionOn("keyboardWalk"))
+            if (!IsMobilePlatform() && isPaused && IsFeatureEnabled("keyboardWalk"))
                 ClearInput();
             if (IsPurchaseConfirmOpen())
                 return;
@@ -431,7 +475,7 @@ namespace Canvas
             }
             foreach (AtlasEntryInfo value in avatarById.Values)
             {
-                if (ShouldSkipEntity(value))
+                if (IsAiHidden(value))
                     continue;
                 // Pinned entities owned by another player (positive SourceIndex, not the local id)
                 // act as shops. The hit box is ±22 px wide and runs from 32+ScaleX/2 px above the
@@ -444,7 +488,7 @@ namespace Canvas
                     {
                         // With noOpenShop on, the click is swallowed instead of falling through to
                         // other targets.
-                        if (IsOptionOn("noOpenShop")) return;
+                        if (IsFeatureEnabled("noOpenShop")) return;
                         if (IsOnline())
                             gameSession.OpenShop(value.SourceIndex);
                         return;
@@ -525,7 +569,7 @@ namespace Canvas
                 else
                 {
                     hoverTimer = 0f;
-                    walker.WalkTo(world.ToNumerics(), walkCallback);
+                    walker.MoveToPosition(world.ToNumerics(), map);
                 }
             }
         }
@@ -559,11 +603,11 @@ namespace Canvas
             // 0.
             int tileX = (int)System.MathF.Floor(x / 32f);
             int tileY = (int)System.MathF.Floor(y / 32f);
-            int stepX = System.Math.Sign(tileX - walker.TileX());
-            int stepY = System.Math.Sign(tileY - walker.TileY());
+            int stepX = System.Math.Sign(tileX - walker.TileX);
+            int stepY = System.Math.Sign(tileY - walker.TileY);
             if (stepX == 0 && stepY == 0)
                 return;
-            walker.Stop();
+            walker.StopMovement();
             hoverTimer = 0f;
             // pendingStep uses a numeric-keypad layout: 5 is standing still, x adds ±1, and down
             // subtracts 3 while up adds 3. For example, right+down gives 5+1-3 = 2+1 = 3, and
@@ -594,7 +638,7 @@ namespace Canvas
             Vector2 world = uiScaler.ScreenToWorld(screenPoint, ActiveViewport(), GetCameraMatrix());
             foreach (AtlasEntryInfo value in avatarById.Values)
             {
-                if (ShouldSkipEntity(value))
+                if (IsAiHidden(value))
                     continue;
                 bool isShop = value.IsPinned && value.SourceIndex > 0 && value.SourceIndex != gameSession?.GetLocalId();
                 bool isInteractive = value.Key.Length > 0 || !(value.Generation != 4 && value.Generation != 5 && value.Generation != 6 && value.Generation != 7 && value.Generation != 8 && value.Generation != 9 && value.Generation != 10 && (value.Generation < 101 || value.Generation > 104) && value.Generation != 203);
@@ -620,7 +664,7 @@ namespace Canvas
             {
                 // Negative SourceIndex entities are left to the script-inspect loop in
                 // HandleRightClick.
-                if (cha.SourceIndex < 0 || ShouldSkipEntity(cha)) continue;
+                if (cha.SourceIndex < 0 || IsAiHidden(cha)) continue;
                 var origin = cha.Movement.GetPosition();
                 float top = 32f + cha.ScaleX / 2f;
                 // The width grows with ScaleY but never drops below ±22 px. For example, ScaleY 2
@@ -648,7 +692,7 @@ namespace Canvas
                 {
                     if (value.SourceIndex >= 0)
                         continue;
-                    if (value.Key.Length != 0 && !ShouldSkipEntity(value))
+                    if (value.Key.Length != 0 && !IsAiHidden(value))
                     {
                         System.Numerics.Vector2 position = value.Movement.GetPosition();
                         float top = 32f + value.ScaleX / 2f;
@@ -696,7 +740,7 @@ namespace Canvas
                 heldRightUntil = elapsedTime + 0.3f;
                 return;
             }
-            if (IsOptionOn("rcDropItem") && TryEnterDragMode() && HandleCellClick(world))
+            if (IsFeatureEnabled("rcDropItem") && TryEnterDragMode() && HandleCellClick(world))
                 return;
             int tileX = (int)System.MathF.Floor(world.X / 32f);
             int tileY = (int)System.MathF.Floor(world.Y / 32f);
@@ -709,7 +753,7 @@ namespace Canvas
         {
             // A negative index clears the request. Otherwise the current name, map and tile are
             // snapshotted.
-            pendingKey = index < 0 ? null : (nickname, currentMapId, walker.TileX(), walker.TileY(), index, invType);
+            pendingKey = index < 0 ? null : (nickname, currentMapId, walker.TileX, walker.TileY, index, invType);
         }
 
         /// <summary>기억해 둔 칸에 그대로 서 있으면 보류된 요청을 보낸다</summary>
@@ -720,7 +764,7 @@ namespace Canvas
             // The request is cleared before the checks, so it fires at most once even when the
             // player has moved.
             pendingKey = null;
-            if (v != nickname || m != currentMapId || x != walker.TileX() || y != walker.TileY()) return;
+            if (v != nickname || m != currentMapId || x != walker.TileX || y != walker.TileY) return;
             gameSession?.SendInteract(0, index, invType, false);
         }
 
@@ -1048,7 +1092,22 @@ namespace Canvas
                 return;
             }
             // The walk targets the tile centre. For example, GridX 3 gives 3*32+16 = 112.
-            walker.WalkTo(new System.Numerics.Vector2(item.GridX * 32 + 16f, item.GridY * 32 + 16f), walkCallback);
+            walker.MoveToPosition(new System.Numerics.Vector2(item.GridX * 32 + 16f, item.GridY * 32 + 16f), map);
         }
+    }
+
+    internal sealed class ErrorReport
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("category")] public string Category { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("exType")] public string ExceptionType { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("message")] public string Message { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("stack")] public string StackTrace { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("platform")] public string Platform { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("terminating")] public bool IsTerminating { get; set; }
+    }
+
+    [System.Text.Json.Serialization.JsonSerializable(typeof(ErrorReport))]
+    internal partial class CrashJsonContext : System.Text.Json.Serialization.JsonSerializerContext
+    {
     }
 }

@@ -205,7 +205,7 @@ public partial class MainGame : Game
             float brR = float.MaxValue, brB = float.MinValue;
             foreach (var dq in draws) {
                 if (dq.OriginY < brR) brR = dq.OriginY;
-                if (dq.OriginY + dq.ScaledHeight() > brB) brB = dq.OriginY + dq.ScaledHeight();
+                if (dq.OriginY + dq.ScaledHeight > brB) brB = dq.OriginY + dq.ScaledHeight;
                 spriteBatch.Draw(dq.Texture, TransformPoint((float)dq.OriginX, (float)dq.OriginY, ref pal), new Rectangle?(dq.SourceRectangle), Color.White * dq.Opacity, 0f, Vector2.Zero, pal.Z2 * dq.Scale, SpriteEffects.None, 0f);
             }
             if (brB > brR) tileH = (brB - brR) * pal.Z2;
@@ -217,7 +217,7 @@ public partial class MainGame : Game
         float maxR = float.MaxValue, maxB = float.MinValue;
         foreach (var dq in draws) {
             bool li = dq.IsMirrored;
-            if (!li) { if (dq.OriginY < maxR) maxR = dq.OriginY; if (dq.OriginY + dq.ScaledHeight() > maxB) maxB = dq.OriginY + dq.ScaledHeight(); }
+            if (!li) { if (dq.OriginY < maxR) maxR = dq.OriginY; if (dq.OriginY + dq.ScaledHeight > maxB) maxB = dq.OriginY + dq.ScaledHeight; }
             if (!open || li != openLight) {
                 if (open) spriteBatch.End();
                 spriteBatch.Begin(SpriteSortMode.Deferred, li ? overlayBlend : BlendState.AlphaBlend, li ? SamplerState.LinearClamp : pointSampler, null, scissorState, null, new Matrix?(matrix));

@@ -29,13 +29,13 @@ if(f.Read(h)==24&&h[12]==0x49&&h[13]==0x48&&h[14]==0x44&&h[15]==0x52)return((h[1
 /// dropped so it can't override the manual zoom.
 /// </summary>
 void ZoomAt(Vector2 f,float x){float s=Math.Clamp(zoomScale*x,.5f,2f);if(zoomedSize<=0||zoomScale<=0||MathF.Abs(s-zoomScale)<.0001f){zoomScale=s;return;}float tw=zoomedSize/zoomScale;var tp=new Vector2(viewBounds.X,viewBounds.Y);var ti=(f-tp)/zoomedSize+viewOffset;float pw=tw*s;viewOffset=ti-(f-tp)/pw;zoomScale=s;zoomedSize=pw;pendingFocus=null;}
-(int,int)ComputePanelSize(Viewport v){int b=Math.Min(v.Width,v.Height);var p=CurrentMapState().Size.X>0&&CurrentMapState().Size.Y>0?CurrentMapState().Size:new Vector2(b*0.92f,b*0.75f);p=ClampToViewport(p,v);return((int)p.X,(int)p.Y);}
+(int,int)ComputePanelSize(Viewport v){int b=Math.Min(v.Width,v.Height);var p=CurrentMapState().second.X>0&&CurrentMapState().second.Y>0?CurrentMapState().second:new Vector2(b*0.92f,b*0.75f);p=ClampToViewport(p,v);return((int)p.X,(int)p.Y);}
 /// <summary>
 /// The lower bound is capped at 95% of the viewport so Math.Clamp never gets a minimum above its
 /// maximum, which would throw.
 /// </summary>
 Vector2 ClampToViewport(Vector2 p,Viewport v)=>new(Math.Clamp(p.X,Math.Min(ui.Px(360),v.Width*0.95f),v.Width*0.95f),Math.Clamp(p.Y,Math.Min(ui.Px(240),v.Height*0.95f),v.Height*0.95f));
-Rectangle CenterRect(Viewport v,int w,int h){var o=new Vector2((v.Width-w)/2f,(v.Height-h)/2f)+CurrentMapState().Offset;return new((int)o.X,(int)o.Y,w,h);}
+Rectangle CenterRect(Viewport v,int w,int h){var o=new Vector2((v.Width-w)/2f,(v.Height-h)/2f)+CurrentMapState().first;return new((int)o.X,(int)o.Y,w,h);}
 Rectangle GetCornerHandle(Rectangle w){int s=ui.Px(26);return new Rectangle(w.Right-s,w.Bottom-s,s,s);}
 /// <summary>
 /// The corner handle is tested first so it works on mobile too. The top 44 px band is excluded, and
@@ -82,7 +82,7 @@ if(ui.Clicked()&&!ui.ClickConsumed()&&p&&UiToolkit.Hit(f,clickPosition)){if(!isR
 var g=new Rectangle(area.X+m,f.Bottom+ui.Px(8),area.Width-m*2,area.Bottom-m-(f.Bottom+ui.Px(8)));
 int rowH=ui.Px(34);
 var vis=new System.Collections.Generic.List<(string,int,int)>();
-foreach(var s in buildingEntries)if(regionInput.IsEmpty()||s.Item1.Contains(regionInput.Text,StringComparison.OrdinalIgnoreCase))vis.Add(s);
+foreach(var s in buildingEntries)if(regionInput.IsEmpty||s.Item1.Contains(regionInput.Text,StringComparison.OrdinalIgnoreCase))vis.Add(s);
 if(vis.Count==0){ui.DrawTextCentered(buildingEntries.Count==0?Localize("등록된 건물이 없습니다"):Localize("검색 결과 없음"),g,13,new Color(150,160,172));return;}
 ui.Scroll(77000,g,vis.Count*rowH,ref listScroll);
 var sc=ui.PushClip(g);int fst=g.Y-(int)listScroll;

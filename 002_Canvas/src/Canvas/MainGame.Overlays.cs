@@ -281,9 +281,9 @@ namespace Canvas
                     bool rHov = UiRenderer.Hit(row, pointerPosition) && UiRenderer.Hit(agR, pointerPosition);
                     ui.FillRounded(row, rHov ? UiRenderer.Rgba(60, 80, 104, 210) : UiRenderer.Rgba(24, 28, 36, 190), ui.Scale(6));
                     Rectangle ico = new Rectangle(row.X + ui.Scale(4), row.Y + ui.Scale(2), row.Height - ui.Scale(4), row.Height - ui.Scale(4));
-                    DrawPartSprite(ico, s.File, s.Icon, s.HasColor, false);
+                    DrawPartSprite(ico, s.File, s.Icon, s.Hc, false);
                     int tX = ico.Right + ui.Scale(6);
-                    string nm2 = s.Quantity > 1 ? $"{s.Name} x{s.Quantity}" : s.Name;
+                    string nm2 = s.Qty > 1 ? $"{s.Name} x{s.Qty}" : s.Name;
                     ui.DrawText(nm2, new Vector2(tX, row.Y + ui.Scale(5)), 12.5f, Color.White);
                     ui.DrawText(TrFormat("{0:#,0} BN · {1}", new object[] { s.Price, s.SellerName }), new Vector2(tX, row.Y + ui.Scale(23)), 11f, new Color(255, 214, 90));
                     Rectangle gR = new Rectangle(row.Right - gW - ui.Scale(6), row.Y + (row.Height - ui.Scale(28)) / 2, gW, ui.Scale(28));

@@ -2100,3 +2100,13 @@ exit 0
     [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
     private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
 }
+
+internal static class Start
+{
+    private static void Main()
+    {
+        NativeResolver.Install();
+        using var game = new MainGame();
+        game.Run();
+    }
+}

@@ -44,4 +44,8 @@ namespace Canvas
         {
         }
     }
+
+    public sealed class RenderSurface { }
+    public sealed class DrawStyle { }
+    public sealed class InputState { }
 }

@@ -15,50 +15,6 @@ public partial class MainGame : Game {
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
-    /// <summary>
-    /// Drops the User:, User Name: and Computer: lines and masks the folder after a drive's Users
-    /// directory: "C:\Users\name\app" becomes "C:\Users\*\app". The prefix test is case-sensitive,
-    /// the path mask is not.
-    /// </summary>
-    private static string RedactUserLines(string report)
-    {
-        StringBuilder builder = new StringBuilder();
-        // The '\r' of CRLF text is removed per line, and lines are rejoined with '\n' only.
-        foreach (string rawLine in report.Trim().Split('\n'))
-        {
-            string line = rawLine.TrimEnd('\r');
-            string trimmed = line.TrimStart();
-            if (!trimmed.StartsWith("User:", StringComparison.Ordinal) && !trimmed.StartsWith("User Name:", StringComparison.Ordinal) && !trimmed.StartsWith("Computer:", StringComparison.Ordinal))
-            {
-                line = Regex.Replace(line, "(?i)([A-Z]:\\\\Users\\\\)[^\\\\]+", "$1*");
-                builder.Append(line).Append('\n');
-            }
-        }
-        return builder.ToString().TrimEnd();
-    }
-
-    /// <summary>
-    /// Returns the text after the first key found, trimmed and without trailing commas or CR,
-    /// ignoring case. Keys are tried per line, so line order wins over key order. Returns "" when
-    /// nothing matches.
-    /// </summary>
-    private static string ExtractValue(string text, params string[] keys)
-    {
-        string[] lines = text.Split('\n');
-        foreach (string line in lines)
-        {
-            foreach (string key in keys)
-            {
-                int index = line.IndexOf(key, StringComparison.OrdinalIgnoreCase);
-                if (index >= 0)
-                {
-                    return line.Substring(index + key.Length).Trim().TrimEnd(',', '\r');
-                }
-            }
-        }
-        return "";
-    }
-
     private static string FormatSnapshotJson(string json)
     {
         StringBuilder builder = new StringBuilder();

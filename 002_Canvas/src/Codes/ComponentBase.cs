@@ -1,3 +1,4 @@
+global using NativeWindow = Codes.ComponentBase;
 using System;
 
 namespace Codes;

@@ -23,6 +23,8 @@ public class KeyPressEventArgs : EventArgs
 	/// <summary>
 	/// KeyChar stays settable, so handlers may replace the character.
 	/// </summary>
+	public bool a() => this.handled;
+
 	public KeyPressEventArgs(char keyChar)
 	{
 		this.KeyChar = keyChar;

@@ -30,6 +30,10 @@ public class KeyStateEventArgs : EventArgs
 	public bool HasShift => (this.Modifiers & KeyCategory.Shift) != 0;
 
 	public bool HasAlt => (this.Modifiers & KeyCategory.Alt) != 0;
+	public KeyCategory a() => this.KeyCode;
+	public bool d() => this.handled;
+	public void A(bool v) => this.handled = v;
+	public bool E() => this.suppressKeyPress;
 
 	public bool Handled
 	{

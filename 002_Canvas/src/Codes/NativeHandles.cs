@@ -1,3 +1,4 @@
+global using CreateParams = Codes.NativeHandles;
 namespace Codes;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using Client;
 
 namespace Codes;
 
@@ -13,6 +12,9 @@ public class PaintEventArgs : EventArgs, IDisposable
 	public Canvas.Graphics2 Renderer => this.renderer;
 
 	public Rectangle Bounds => this.bounds;
+	public Canvas.Graphics2 A() => this.renderer;
+	public Canvas.Graphics2 GetGraphics() => this.renderer;
+	public Canvas.Graphics2 Graphics() => this.renderer;
 
 	public PaintEventArgs(Canvas.Graphics2 context, Rectangle rect)
 	{

@@ -29,6 +29,18 @@ public class PointerEventArgs : EventArgs
 	/// A new Point is built from X and Y on every read.
 	/// </summary>
 	public Point Location => new Point(this.X, this.Y);
+	public bool Handled;
+	public int B() => this.x;
+	public int b() => this.y;
+	public Point c() => this.Location;
+	public int C() => this.delta;
+	public MouseButtons GetButton() => this.button;
+	public MouseButtons Buttons() => this.button;
+	public int GetX() => this.x;
+	public int GetY() => this.y;
+	public int GetDelta() => this.delta;
+	public Point GetLocation() => this.Location;
+	public bool Toggled() => this.Handled;
 
 	/// <summary>
 	/// Values are stored unchecked, so zero or negative clicks and coordinates pass through.

@@ -8,7 +8,7 @@ using App.Panels;
 using Apartments.Models;
 using Canvas;
 
-namespace Controls{static class ClassicWindowHost{static readonly ConcurrentQueue<Action<Game>>uiQueue=new();static readonly Dictionary<string,ClassicWindow>windows=new();static readonly Dictionary<string,bool>flags=new();static bool initialized,accepting=true;static readonly List<ClassicWindow>hiddenWindows=new();
+namespace Controls{static class ClassicWindowHost{static readonly ConcurrentQueue<Action<Canvas.MainGame>>uiQueue=new();static readonly Dictionary<string,ClassicWindow>windows=new();static readonly Dictionary<string,bool>flags=new();static bool initialized,accepting=true;static readonly List<ClassicWindow>hiddenWindows=new();
 static nint gameWindow;static System.Func<nint>windowHandleFactory;internal static volatile bool isStopping;
 [System.Runtime.CompilerServices.SpecialName]public static nint GetNativeHandle(){return System.IntPtr.Zero;}
 [System.Runtime.CompilerServices.SpecialName]public static float GetScaleFactor(){return 0x1;}
@@ -18,13 +18,13 @@ public static void SetWindowHandleFactory(System.Func<nint> q){windowHandleFacto
 public static void InitializeWindow(){if(initialized)return;initialized=true;NativeWindowHost.RegisterClasses();WindowPositionStore.LoadWindowPositions();try{gameWindow=windowHandleFactory?.Invoke()??System.IntPtr.Zero;}catch{gameWindow=System.IntPtr.Zero;}WriteLog($"맥 클래식 창 시작 — 게임 NSWindow={gameWindow}" );}
 [System.Runtime.CompilerServices.SpecialName]static string GetDataDirectory(){return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),"Garvinex");}
 public static void WriteLog(string q){try{Directory.CreateDirectory(GetDataDirectory());File.AppendAllText(System.IO.Path.Combine(GetDataDirectory(),"classicui.log"),$"{System.DateTime.Now:HH:mm:ss.fff} {q}"+Environment.NewLine);}catch{}}
-public static void EnqueueUiAction(Action q){if(!NativeWindowHost.IsMainThread()){NativeWindowHost.EnqueueMainThread(q);return;}using(new NativeApi.AutoreleasePool()){NativeWindowHost.RunSafely(q);}}
-public static void EnqueueUiAction(Action<Game> q){uiQueue.Enqueue(q);}
+public static void EnqueueUiAction(Action q){if(!NativeWindowHost.IsMainThread){NativeWindowHost.EnqueueMainThread(q);return;}using(new NativeApi.AutoreleasePool()){NativeWindowHost.RunSafely(q);}}
+public static void EnqueueUiAction(Action<Canvas.MainGame> q){uiQueue.Enqueue(q);}
 /// <summary>
 /// Native queues run first, then game actions; one action that throws is logged and the rest still
 /// run, and idle stays suspended until the finally block.
 /// </summary>
-public static void DrainUiQueue(Game q){using(new NativeApi.AutoreleasePool()){NativeWindowHost.IdleSuspended=true;try{NativeWindowHost.DrainQueues();while(uiQueue.TryDequeue(out var x)){try{x(q);}catch(Exception y){NativeWindowHost.LogException(y);}}}finally{NativeWindowHost.IdleSuspended=false;}}}
+public static void DrainUiQueue(Canvas.MainGame q){using(new NativeApi.AutoreleasePool()){NativeWindowHost.IdleSuspended=true;try{NativeWindowHost.DrainQueues();while(uiQueue.TryDequeue(out var x)){try{x(q);}catch(Exception y){NativeWindowHost.LogException(y);}}}finally{NativeWindowHost.IdleSuspended=false;}}}
 [System.Runtime.CompilerServices.SpecialName]public static bool IsAccepting(){return accepting;}
 [System.Runtime.CompilerServices.SpecialName]static void SetAccepting(bool q){accepting=q;}
 public static void UpdateAccepting(bool q){SetAccepting(q);}

@@ -96,7 +96,7 @@ namespace Controls
         /// Always reports Ready, whatever component is passed, including null; the parameter is
         /// never read and no option on this instance affects the result.
         /// </summary>
-        public override global::Launcher.ItemState ResolveLayout(global::Launcher.ComponentBase q)
+        public override global::Launcher.ItemState ResolveLayout(global::App.ComponentBase q)
         {
             return global::Launcher.ItemState.Ready;
         }

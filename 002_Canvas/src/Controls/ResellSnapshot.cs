@@ -7,11 +7,11 @@ namespace Controls {
         /// <summary>
         /// Shared by reference with whoever built the snapshot; nothing here copies it.
         /// </summary>
-        private global::Apartments.Models.InventoryData _inventory;
+        private InventoryData _inventory;
         private System.Collections.Generic.HashSet<long> _lockedIds;
         private System.Collections.Generic.List<long> _selectedIds;
         private long _money;
-        public ResellSnapshot(global::Apartments.Models.InventoryData inventory, System.Collections.Generic.HashSet<long> lockedIds, System.Collections.Generic.List<long> selectedIds, long money) {
+        public ResellSnapshot(InventoryData inventory, System.Collections.Generic.HashSet<long> lockedIds, System.Collections.Generic.List<long> selectedIds, long money) {
             _inventory = inventory;
             // The set and list are stored as given, so later changes by the caller show through
             // this snapshot and through the panel that reads it.
@@ -24,10 +24,10 @@ namespace Controls {
                 return typeof(ResellSnapshot);
             }
         }
-        public global::Apartments.Models.InventoryData GetInventory() {
+        public InventoryData GetInventory() {
             return _inventory;
         }
-        public void SetInventory(global::Apartments.Models.InventoryData inventory) {
+        public void SetInventory(InventoryData inventory) {
             _inventory = inventory;
         }
         public System.Collections.Generic.HashSet<long> GetLockedIds() {
@@ -81,7 +81,7 @@ namespace Controls {
         public override int GetHashCode() {
             // The default comparer for HashSet and List uses reference identity, so two snapshots
             // holding equal but separate collections hash differently.
-            return (((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<global::Apartments.Models.InventoryData>.Default.GetHashCode(_inventory)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.HashSet<long>>.Default.GetHashCode(_lockedIds)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<long>>.Default.GetHashCode(_selectedIds)) * -1521134295 + System.Collections.Generic.EqualityComparer<long>.Default.GetHashCode(_money);
+            return (((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<InventoryData>.Default.GetHashCode(_inventory)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.HashSet<long>>.Default.GetHashCode(_lockedIds)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<long>>.Default.GetHashCode(_selectedIds)) * -1521134295 + System.Collections.Generic.EqualityComparer<long>.Default.GetHashCode(_money);
         }
         public override bool Equals(object other) {
             return Equals(other as ResellSnapshot);
@@ -92,7 +92,7 @@ namespace Controls {
         public bool Equals(ResellSnapshot other) {
             // Collection members compare by reference, not by content, so a snapshot equals
             // another only when both point at the same set and list instances.
-            return (object)this == (object)other || (object)other != null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<global::Apartments.Models.InventoryData>.Default.Equals(_inventory, other._inventory) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.HashSet<long>>.Default.Equals(_lockedIds, other._lockedIds) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<long>>.Default.Equals(_selectedIds, other._selectedIds) && System.Collections.Generic.EqualityComparer<long>.Default.Equals(_money, other._money);
+            return (object)this == (object)other || (object)other != null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<InventoryData>.Default.Equals(_inventory, other._inventory) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.HashSet<long>>.Default.Equals(_lockedIds, other._lockedIds) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<long>>.Default.Equals(_selectedIds, other._selectedIds) && System.Collections.Generic.EqualityComparer<long>.Default.Equals(_money, other._money);
         }
         /// <summary>
         /// 얕은 복제 함수
@@ -115,7 +115,7 @@ namespace Controls {
         /// <summary>
         /// 분해 함수
         /// </summary>
-        public void Deconstruct(out global::Apartments.Models.InventoryData inventory, out System.Collections.Generic.HashSet<long> lockedIds, out System.Collections.Generic.List<long> selectedIds, out long money) {
+        public void Deconstruct(out InventoryData inventory, out System.Collections.Generic.HashSet<long> lockedIds, out System.Collections.Generic.List<long> selectedIds, out long money) {
             inventory = this.GetInventory();
             lockedIds = this.GetLockedIds();
             selectedIds = this.GetSelectedIds();

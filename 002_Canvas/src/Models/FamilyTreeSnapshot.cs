@@ -1,3 +1,5 @@
+global using Family = Models.FamilyTreeSnapshot;
+global using ChatRecord = Models.FamilyTreeSnapshot;
 using System.Collections.Generic;
 
 namespace Models;
@@ -11,4 +13,13 @@ sealed record FamilyTreeSnapshot(
     bool HasRoom,
     List<string> Children,
     string DivorceDeadline,
-    bool DivorceMine);
+    bool DivorceMine)
+{
+    // The names the Canvas-family callers use.
+    public string GetName() => Spouse1;
+    public string GetDescription() => Spouse2;
+    public bool IsActive() => HasRoom;
+    public List<string> GetTags() => Children;
+    public string GetTitle() => DivorceDeadline;
+    public bool IsLocked() => DivorceMine;
+}

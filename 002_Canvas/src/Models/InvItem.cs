@@ -17,6 +17,31 @@ namespace Models
         int Max,
         bool Locked = false)
     {
-        public InvItem Clone() => this with { };
+        // The names the Canvas-family callers use; Slot, Qty and Worn are settable as they call them.
+        public int Slot { get; set; } = Slot;
+        public int Qty { get; set; } = Qty;
+        public bool Worn { get; set; } = Worn;
+        public void SetSlot(int value) => Slot = value;
+        public void SetListedCount(int value) => Slot = value;
+        public void SetQuantity(int value) => Qty = value;
+        public void SetMine(bool value) => Worn = value;
+        public void SetDisabled(bool value) => Worn = value;
+        public int Index => Slot;
+        public long GetId() => Id;
+        public long ModelId => Id;
+        public string GetName() => Name;
+        public string GetDescription() => Detail;
+        public int GetCount() => Qty;
+        public int Level { get => Qty; init => Qty = value; }
+        public int GetKind() => Def;
+        public int GetMaxStack() => Max;
+        public bool AllowDed { get => Worn; init => Worn = value; }
+        public uint? SPICol { get => Tint; init => Tint = value; }
     }
+}
+
+internal static class InvItemCalls
+{
+    // A record may not declare Clone; callers call the copy by that name.
+    public static Models.InvItem Clone(this Models.InvItem item) => item with { };
 }

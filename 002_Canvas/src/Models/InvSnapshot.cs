@@ -1,4 +1,5 @@
 global using InventorySnapshot = Models.InvSnapshot;
+global using InventoryData = Models.InvSnapshot;
 using System.Collections.Generic;
 
 namespace Models
@@ -10,5 +11,10 @@ namespace Models
         int Capacity,
         List<InvItem> Items,
         Dictionary<string, IconPixels> NewIcons,
-        long ExpandCost = 0L);
+        long ExpandCost = 0L)
+    {
+        public Dictionary<string, IconPixels> Slots => NewIcons;
+        public int GetSlotCount() => Capacity;
+        public List<InvItem> GetItems() => Items;
+    }
 }

@@ -1,42 +1,44 @@
+global using HideWordsState = Models.HideWordsSnapshot;
 using System;
 using System.Runtime.Versioning;
-using App.Layout;
-using Client;
+using App;
+using App.Panels;
+using App.Scrolling;
+using Canvas;
 using Codes;
-using Imaging;
-using Input;
-using Widgets;
+using Controls;
+using Launcher;
 
-namespace Ui
+namespace Views
 {
     [SupportedOSPlatform("windows")]
-    internal sealed class HideWordsPanel : ResizableWindow
+    internal sealed class HideWordsWindow : PanelBase
     {
         private const int PanelWidth = 320;
 
         private int maxWords;
         private readonly TextLabel infoLabel;
         private readonly ItemListBox wordList;
-        private readonly ClientTextInput wordInput;
-        private readonly ActionButton addButton;
-        private readonly ActionButton removeButton;
-        private readonly ActionButton closeButton;
+        private readonly CharacterTextField wordInput;
+        private readonly ImageButton addButton;
+        private readonly ImageButton removeButton;
+        private readonly ImageButton closeButton;
 
-        private ActionButton CreateButton(string text, int x, int y, int width, int height, System.Drawing.Color backColor, Action onClick)
+        private ImageButton CreateButton(string text, int x, int y, int width, int height, System.Drawing.Color backColor, Action onClick)
         {
-            var button = new ActionButton();
+            var button = new ImageButton();
             button.Text = text;
-            button.SetLocation(ScalePoint(x, y));
-            button.SetSize(ScaleSize(width, height));
-            button.SetStyle(ImageSet.Flat);
-            button.SetForeColor(System.Drawing.Color.White);
-            button.SetBackColor(backColor);
-            button.SetShowFrame(false);
-            button.SetCursor(Theme.HandCursor());
-            button.SetTabStop(false);
-            button.Font = new Font("맑은 고딕", 9f, FontStyle.Regular, ImageAttributes.Point, (byte)129);
-            ((InteractiveBase)button).GetBorderSettings().SetBorderSize(0);
-            button.AddClick((s, e) => onClick());
+            button.SetPadding(ScalePoint(x, y));
+            button.SetMargin(ScaleSize(width, height));
+            button.SetFlatStyle(Phase.Init);
+            button.SetPadding(System.Drawing.Color.White);
+            button.SetMargin(backColor);
+            button.SetUseMnemonic(false);
+            button.SetMargin(Cursors.PointingHand());
+            button.SetCanSelect(false);
+            button.Font = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Regular, FontStyle.Point, (byte)129);
+            button.Accent().SetBorderSize(0);
+            button.SetMargin(new EventHandler((s, e) => onClick()));
             return button;
         }
 
@@ -47,25 +49,25 @@ namespace Ui
             string text = wordInput.Text.Replace(",", "").Trim();
             // Only words already shown in the list count toward maxWords; words still queued for
             // the game do not.
-            if (text.Length == 0 || wordList.GetItems().Count >= maxWords)
+            if (text.Length == 0 || wordList.get_Items().Count >= maxWords)
             {
                 return;
             }
-            wordInput.Clear();
+            wordInput.ClearText();
             wordInput.Focus();
             // Nothing is added to the list here; the word is only passed to the game.
-            GameDispatcher.Enqueue(game => game.TypeCraftText(text));
+            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.TypeChatText(text));
         }
 
         private void RemoveSelectedWord()
         {
-            string word = wordList.SelectedItem as string;
+            string word = wordList.DefaultFont as string;
             if (word == null)
             {
                 return;
             }
             // As with adding, the list itself is not changed here.
-            GameDispatcher.Enqueue(game => game.RemoveFromCraftList(word));
+            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.RemoveSeatName(word));
         }
 
         private void OnListKeyDown(object sender, KeyStateEventArgs e)
@@ -89,9 +91,16 @@ namespace Ui
             }
         }
 
+        public void ApplySnapshot(HideWordsState s)
+        {
+            maxWords = s.Max;
+            wordList.get_Items().Clear();
+            foreach (string w in s.Words) wordList.get_Items().Add(w);
+        }
+
         private void OnListSelectionChanged(object sender, EventArgs e)
         {
-            removeButton.SetEnabled(wordList.SelectedItem != null);
+            removeButton.SetEnabled(wordList.DefaultFont != null);
         }
     }
 }

@@ -12,7 +12,7 @@ using Color = System.Drawing.Color;
 namespace Views;
 
 [SupportedOSPlatform("windows")]
-internal sealed class AwardsPanel : MyInfoCustomDrawPanel
+internal sealed class AwardsPanel : PanelBase
 {
     private readonly TextLabel _nameValue;
     private readonly TextLabel _gradeValue;
@@ -26,7 +26,7 @@ internal sealed class AwardsPanel : MyInfoCustomDrawPanel
     private readonly ImageButton _moveUpButton;
     private readonly ImageButton _moveDownButton;
     private readonly ImageButton _toggleHiddenButton;
-    private readonly ItemList _awardList;
+    private readonly ItemListBox _awardList;
     private readonly TextLabel _parentsValue;
     private readonly MenuHost _contextMenu;
     private List<AwardItem> _awards;
@@ -74,7 +74,7 @@ internal sealed class AwardsPanel : MyInfoCustomDrawPanel
 
     private void Move(int offset)
     {
-        int index = _awardList.SelectedIndex;
+        int index = _awardList.get_SelectedIndex();
         int target = index + offset;
         // Out-of-range moves, such as up on the first item or down on the last, are ignored.
         if (index < 0 || target < 0 || target >= _awards.Count)
@@ -82,13 +82,13 @@ internal sealed class AwardsPanel : MyInfoCustomDrawPanel
 
         (_awards[index], _awards[target]) = (_awards[target], _awards[index]);
         // Selection follows the moved item so repeated clicks keep moving it.
-        _awardList.SelectedIndex = target;
+        _awardList.SetPadding(target);
         PushAwards();
     }
 
     private void ToggleHidden()
     {
-        int index = _awardList.SelectedIndex;
+        int index = _awardList.get_SelectedIndex();
         if (index < 0)
             return;
 
@@ -114,33 +114,33 @@ internal sealed class AwardsPanel : MyInfoCustomDrawPanel
     {
         // Clearing Items resets the selection, so the index is saved first and restored if still
         // in range.
-        int selected = _awardList.SelectedIndex;
-        _awardList.BeginUpdate();
-        _awardList.Items.Clear();
+        int selected = _awardList.get_SelectedIndex();
+        _awardList.GetTabIndex();
+        _awardList.get_Items().Clear();
         foreach (AwardItem award in _awards)
-            _awardList.Items.Add(award);
-        _awardList.EndUpdate();
+            _awardList.get_Items().Add(award);
+        _awardList.GetCursor();
 
-        if (selected >= 0 && selected < _awardList.Items.Count)
-            _awardList.SelectedIndex = selected;
+        if (selected >= 0 && selected < _awardList.get_Items().Count)
+            _awardList.SetPadding(selected);
     }
 
-    private void OnDrawAward(object sender, DrawItemArgs e)
+    private void OnDrawAward(object sender, ItemPaintEventArgs e)
     {
         // A negative index is passed for an empty list; non-AwardItem entries are skipped.
-        if (e.Index < 0 || !(_awardList.Items[e.Index] is AwardItem award))
+        if (e.Index() < 0 || !(_awardList.get_Items().GetItemAt(e.Index()) is AwardItem award))
             return;
 
         // Background is lighter when the Text flag is set in the item state.
-        Color background = (e.State & ContentFlags.Text) == ContentFlags.Text
+        Color background = (e.State() & ContentFlags.Text) == ContentFlags.Text
             ? Color.FromArgb(60, 60, 60)
             : Color.FromArgb(45, 45, 45);
         using (SolidBrush brush = new SolidBrush(background))
         {
-            e.Graphics.FillRectangle(brush, e.Bounds);
+            e.Graphics().FillRectangle(brush, e.Bounds());
         }
 
-        CheckmarkPainter.DrawAward(e.Graphics, e.Bounds, award, _iconResolver, Scale, _titleFont, _descriptionFont, true);
+        CheckmarkPainter.DrawAward(e.Graphics(), e.Bounds(), award, _iconResolver, Scale, _titleFont, _descriptionFont, true);
     }
 
     // ========== 프로필 행 추가 ==========
@@ -204,10 +204,10 @@ internal sealed class AwardsPanel : MyInfoCustomDrawPanel
         {
             // The item under the pointer is selected first so the context menu acts on it; clicks
             // on empty space show no menu.
-            int index = _awardList.IndexFromPoint(e.Location);
+            int index = _awardList.SetPadding(e.Location);
             if (index >= 0)
             {
-                _awardList.SelectedIndex = index;
+                _awardList.SetPadding(index);
                 _contextMenu.Show(_awardList, e.Location);
             }
         }

@@ -46,7 +46,7 @@ namespace Views
             var button = new global::App.Panels.ImageButton();
 
             button.Text = text;
-            button.SetMargin(this.ScaledSize(276, 32));
+            button.SetMargin(this.ScaleSize(276, 32));
             button.SetFlatStyle(global::Launcher.Phase.Init);
             button.SetPadding(global::System.Drawing.Color.White);
             button.SetMargin(accent);
@@ -74,29 +74,29 @@ namespace Views
         /// </summary>
         void LayoutControls()
         {
-            int y = this.Scaled(36);
+            int y = this.Scale(36);
             foreach (var checkBox in this.checkBoxes)
             {
                 checkBox.SetPadding(
                     new global::System.Drawing.Point(
-                        this.Scaled(16),
+                        this.Scale(16),
                         y));
                 // This step equals RowHeight, so change both together.
-                y += this.Scaled(30);
+                y += this.Scale(30);
             }
-            y += this.Scaled(10);
+            y += this.Scale(10);
             this.hideWordsButton.SetPadding(new global::System.Drawing.Point(
-                            this.Scaled(12),
+                            this.Scale(12),
                             y));
-            y += this.Scaled(40);
+            y += this.Scale(40);
             this.closeButton.SetPadding(new global::System.Drawing.Point(
-                            this.Scaled(12),
+                            this.Scale(12),
                             y));
-            y += this.Scaled(44);
+            y += this.Scale(44);
             // The height is the running y, so any new control must be placed and y advanced before
             // this call.
             this.SetClientSize(
-                        this.Scaled(300),
+                        this.Scale(300),
                         y);
         }
 
@@ -125,7 +125,7 @@ namespace Views
 
             internal void ApplyConfirm(global::Canvas.MainGame game)
             {
-                game.ConfirmBlockOptions();
+                game.OpenBannedWordsFromBlock();
             }
 
             internal void ScheduleDiscard()
@@ -135,7 +135,7 @@ namespace Views
 
             internal void ApplyDiscard(global::Canvas.MainGame game)
             {
-                game.DiscardBlockOptions();
+                game.DismissBlockPanel();
             }
         }
 

@@ -67,7 +67,7 @@ internal sealed class BusSelectionForm : ModalPopup
         // Each cell is the 113 by 98 card plus its 3-pixel margin on both sides, all scaled.
         int width = this.Scale(113) + this.Scale(3) * 2;
         int height = this.Scale(98) + this.Scale(3) * 2;
-        int paddingX = this._resultPanel.GetMargin().Horizontal();
+        int paddingX = this._resultPanel.GetMargin().Horizontal;
         int paddingY = this._resultPanel.GetMargin().Vertical();
         int maxHeight = (int)(Screen.FromControl(this).WorkingArea().Height * 0.8) - this.GetDefaultBackColor();
         // Zero items still size for one cell so the popup never collapses.
@@ -222,7 +222,7 @@ internal sealed class BusSelectionForm : ModalPopup
 
     private void SelectBus(string busId)
     {
-        ClassicWindowHost.EnqueueUiAction(host => host.SelectBus(busId));
+        ClassicWindowHost.EnqueueUiAction(host => host.SubmitText(busId));
         this.Hide();
     }
 }

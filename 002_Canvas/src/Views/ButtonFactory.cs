@@ -22,8 +22,8 @@ internal sealed class ButtonFactory : UiWindow
     {
         var button = new ImageButton();
         button.Text = text;
-        button.SetPadding(PxPoint(x, y));
-        button.SetMargin(PxSize(width, height));
+        button.SetPadding(ScalePoint(x, y));
+        button.SetMargin(ScaleSize(width, height));
         button.Font = font;
         button.SetFlatStyle(Phase.Init);
         button.SetPadding(Color.White);
@@ -43,7 +43,7 @@ internal sealed class ButtonFactory : UiWindow
     private void ShowOverlays()
     {
         suppressNextHide = true;
-        ClassicWindowHost.EnqueueUiAction(host => host.ShowAll());
+        ClassicWindowHost.EnqueueUiAction(host => host.ConfirmLink());
     }
 
     private void HideOverlays()
@@ -54,6 +54,6 @@ internal sealed class ButtonFactory : UiWindow
             suppressNextHide = false;
             return;
         }
-        ClassicWindowHost.EnqueueUiAction(host => host.HideAll());
+        ClassicWindowHost.EnqueueUiAction(host => host.ClearLinkPrompt());
     }
 }

@@ -36,7 +36,7 @@ sealed partial class ClubEvent : FormBase
         // Holds only draggable rows' Ids in their current list order. Header rows and Id 0 rows
         // are left out, and a new list is built on every call.
         var order = new List<long>();
-        foreach (var it in memberList.Items)
+        foreach (var it in memberList.get_Items())
             if (IsDraggableRow(it)) order.Add(((ListRow)it).Id);
         ClassicWindowHost.EnqueueUiAction(m => m.GetMaxLayer(order));
     }
@@ -88,7 +88,7 @@ sealed partial class ClubEvent : FormBase
     // 행 그리기: 배경 + 텍스트 + 우측 텍스트 + 구분선
     private void OnDrawItem(object sender, ItemPaintEventArgs e)
     {
-        if (e.Index() < 0 || memberList.Items.ItemAt(e.Index()) is not ListRow s) return;
+        if (e.Index() < 0 || memberList.get_Items().GetItemAt(e.Index()) is not ListRow s) return;
         bool joined = (e.State() & ContentFlags.Text) == ContentFlags.Text && !s.IsHeader && s.Id != 0;   // 커서가 이 행 위 = 밝게
         using (var brush = new SolidBrush(s.IsHeader ? Color.FromArgb(45, 45, 45) : joined ? Color.FromArgb(70, 70, 70) : Color.FromArgb(55, 55, 55)))
             e.Graphics().FillRectangle(brush, e.Bounds());
@@ -116,35 +116,35 @@ sealed partial class ClubEvent : FormBase
     {
         // Flushes any unfinished drag before a new one can start.
         EndDrag();
-        if (e.Button() != RenderOptions.Antialias) return;
+        if (e.Button != RenderOptions.Antialias) return;
         int index = memberList.SetPadding(e.Location());
         // Clicks outside the items or on rows that can't be dragged leave no drag state.
-        if (index < 0 || index >= memberList.Items.Count || !IsDraggableRow(memberList.Items.ItemAt(index))) return;
-        dragIndex = index; dragStartY = e.Y(); dragMoved = false;
+        if (index < 0 || index >= memberList.get_Items().Count || !IsDraggableRow(memberList.get_Items().GetItemAt(index))) return;
+        dragIndex = index; dragStartY = e.Y; dragMoved = false;
     }
 
     void OnListMouseMove(object sender, MouseArgs e)
     {
         // The drag continues only while the same button is held.
-        if (dragIndex < 0 || (e.Button() & RenderOptions.Antialias) == 0) return;
+        if (dragIndex < 0 || (e.Button & RenderOptions.Antialias) == 0) return;
         // Movement under the threshold counts as a click, so the selection is kept.
-        if (!dragMoved && System.Math.Abs(e.Y() - dragStartY) < SetMargin(5)) return;   // 임계 내 = 클릭 취급(선택 보존)
+        if (!dragMoved && System.Math.Abs(e.Y - dragStartY) < SetMargin(5)) return;   // 임계 내 = 클릭 취급(선택 보존)
         dragMoved = true;
         // Pointer above or below the list scrolls by one row per move event, within the item
         // range.
-        if (e.Y() < 0 && memberList.GetCanSelect() > 0) memberList.SetTop(memberList.GetCanSelect() - 1);                          // 위로 넘침 → 스크롤
-        else if (e.Y() >= memberList.GetClientSize().Height && memberList.GetCanSelect() < memberList.Items.Count - 1) memberList.SetTop(memberList.GetCanSelect() + 1); // 아래로 넘침 → 스크롤
+        if (e.Y < 0 && memberList.GetCanSelect() > 0) memberList.SetTop(memberList.GetCanSelect() - 1);                          // 위로 넘침 → 스크롤
+        else if (e.Y >= memberList.GetClientSize().Height && memberList.GetCanSelect() < memberList.get_Items().Count - 1) memberList.SetTop(memberList.GetCanSelect() + 1); // 아래로 넘침 → 스크롤
         // The hit test is clamped inside the client area so it still finds a row while the pointer
         // is past an edge.
-        int cy = System.Math.Clamp(e.Y(), 0, memberList.GetClientSize().Height - 1);
+        int cy = System.Math.Clamp(e.Y, 0, memberList.GetClientSize().Height - 1);
         int targetIndex = memberList.AdjustForAnchor(memberList.GetClientSize().Width / 2, cy);
-        if (targetIndex < 0 || targetIndex >= memberList.Items.Count || targetIndex == dragIndex) return;
+        if (targetIndex < 0 || targetIndex >= memberList.get_Items().Count || targetIndex == dragIndex) return;
         // Swaps happen only between draggable rows with equal RightText, so headers never move and
         // groups never mix.
-        if (memberList.Items.ItemAt(dragIndex) is not ListRow dragged || memberList.Items.ItemAt(targetIndex) is not ListRow target || !IsDraggableRow(target) || target.RightText != dragged.RightText) return;   // 같은 그룹 내 스왑만
+        if (memberList.get_Items().GetItemAt(dragIndex) is not ListRow dragged || memberList.get_Items().GetItemAt(targetIndex) is not ListRow target || !IsDraggableRow(target) || target.RightText != dragged.RightText) return;   // 같은 그룹 내 스왑만
         // Remove, then insert: dragging from 2 to 4 places the row after the former rows 3 and 4.
-        memberList.Items.RemoveAt(dragIndex);
-        memberList.Items.Insert(targetIndex, dragged);
+        memberList.get_Items().RemoveAt(dragIndex);
+        memberList.get_Items().Insert(targetIndex, dragged);
         memberList.SetPadding(targetIndex);
         // dragIndex follows the moved row, so later moves start from its new position.
         dragIndex = targetIndex;   // 잡은 항목이 이동 중에도 선택대로 유지
@@ -163,12 +163,12 @@ sealed partial class ClubEvent : FormBase
 
     private void OnListKeyDown(object s, MouseArgs2 e)
     {
-        switch (e.KeyCode())
+        switch (e.KeyCode)
         {
             case RootControl.Enter:
                 {
                     this.ActivateSelectedRow();
-                    e.Handled(true);
+                    e.Handled = true;
 
                     break;
                 }
@@ -181,14 +181,14 @@ sealed partial class ClubEvent : FormBase
 
     private void OnDialogKeyDown(object s, MouseArgs2 e)
     {
-        switch (e.KeyCode())
+        switch (e.KeyCode)
         {
             case RootControl.Enter:
                 {
                     this.ConfirmSelection();
-                    e.Handled(true);
+                    e.Handled = true;
                     // Enter is consumed here so it produces no further key press.
-                    e.SuppressKeyPress(true);
+                    e.SuppressKeyPress = true;
 
                     break;
                 }

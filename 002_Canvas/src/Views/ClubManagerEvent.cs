@@ -20,7 +20,7 @@ sealed partial class ClubManagerEvent : FormBase
     readonly ItemListBox clubList;
     private readonly CharacterTextField nameField;
     private readonly BorderedPanel memberPanel, extraPanel;
-    private readonly ScrollView memoView;
+    private readonly ScrollViewport memoView;
     readonly ImageButton createButton, unwatchButton, disbandButton;
     bool suppressEvents;
     int selectedRow;
@@ -71,11 +71,11 @@ sealed partial class ClubManagerEvent : FormBase
 
     void OnClubListKeyDown(object s, MouseArgs2 e)
     {
-        if (e.KeyCode() == RootControl.Enter)
+        if (e.KeyCode == RootControl.Enter)
         {
             ConfirmSelection();
-            e.Handled(true);
-            e.SuppressKeyPress(true);
+            e.Handled = true;
+            e.SuppressKeyPress = true;
         }
     }
 }

@@ -23,7 +23,7 @@ internal sealed partial class ContactListView : PanelBase
 	private ContactFilter _type;
 	private List<Contact> _contacts;
 	private String _findText;
-	private readonly VirtualListBox _viewport;
+	private readonly ItemListBox _viewport;
 	private readonly ImageButton _btnFilterAll;
 	private readonly ImageButton _btnFilterFavorites;
 	private readonly ImageButton _btnSelectedPrimary;
@@ -42,8 +42,8 @@ internal sealed partial class ContactListView : PanelBase
 		EventHandler handle = (object s, EventArgs @event) => action();
 		ImageButton button = new();
 		button.Text = text;
-		button.SetPadding(ScaledPoint(x, y));
-		button.SetMargin(ScaledSize(width, 26));
+		button.SetPadding(ScalePoint(x, y));
+		button.SetMargin(ScaleSize(width, 26));
 		button.SetFlatStyle(Phase.Init);
 		button.SetPadding(Color.White);
 		button.SetMargin(color);
@@ -60,8 +60,8 @@ internal sealed partial class ContactListView : PanelBase
 		EventHandler handle = (object s, EventArgs @event) => action();
 		ImageButton button = new();
 		button.Text = text;
-		button.SetPadding(ScaledPoint(x, y));
-		button.SetMargin(ScaledSize(width, 24));
+		button.SetPadding(ScalePoint(x, y));
+		button.SetMargin(ScaleSize(width, 24));
 		button.SetFlatStyle(Phase.Init);
 		button.SetPadding(Color.White);
 		button.SetMargin(Color.FromArgb(50, 50, 50));
@@ -78,16 +78,16 @@ internal sealed partial class ContactListView : PanelBase
 		// The selection is remembered by name, because RefreshList clears the rows. After the
 		// reload the first row with that name is selected, so with duplicate names the selection
 		// can move to a different contact.
-		String? str = (_viewport.SelectedItem as Contact)?.Name;
+		String? str = (_viewport.DefaultFont as Contact)?.Name;
 		_contacts = contacts;
 		RefreshList();
 		if (str != null)
 		{
-			for (Int32 i = 0; i < _viewport.Items.Count; i++)
+			for (Int32 i = 0; i < _viewport.get_Items().Count; i++)
 			{
-				if (_viewport.Items.GetAt(i) is Contact s && s.Name == str)
+				if (_viewport.get_Items().GetItemAt(i) is Contact s && s.Name == str)
 				{
-					_viewport.SelectIndex(i);
+					_viewport.SetPadding(i);
 					break;
 				}
 			}
@@ -102,8 +102,8 @@ internal sealed partial class ContactListView : PanelBase
 	{
 		// Begin/EndUpdate wraps the clear and the re-add, so the list redraws once rather than for
 		// each row.
-		_viewport.BeginUpdate();
-		_viewport.Items.Clear();
+		_viewport.GetTabIndex();
+		_viewport.get_Items().Clear();
 		// The filters are lazy and are evaluated in the loop below. That is when _type and
 		// _findText are read.
 		IEnumerable<Contact> child = _contacts;
@@ -117,9 +117,9 @@ internal sealed partial class ContactListView : PanelBase
 		}
 		foreach (Contact current in child)
 		{
-			_viewport.Items.Add(current);
+			_viewport.get_Items().Add(current);
 		}
-		_viewport.EndUpdate();
+		_viewport.GetCursor();
 	}
 	private void SetFilter(ContactFilter type)
 	{
@@ -137,7 +137,7 @@ internal sealed partial class ContactListView : PanelBase
 		_btnFilterFavorites.SetMargin((_type == ContactFilter.Favorites) ? Color.FromArgb(80, 80, 80) : Color.FromArgb(50, 50, 50));
 	}
 	private Contact? SelectedContact =>
-		_viewport.SelectedItem as Contact;
+		_viewport.DefaultFont as Contact;
 
 	/// <summary>Enables the action buttons that apply to the selected contact.</summary>
 	private void UpdateActionButtons()
@@ -173,32 +173,32 @@ internal sealed partial class ContactListView : PanelBase
 		WithSelectedContact(OpenContact);
 	}
 
-	private void OnDrawItem(Object? sender, DrawItemArgs e)
+	private void OnDrawItem(Object? sender, ItemPaintEventArgs e)
 	{
-		if (e.Index < 0)
+		if (e.Index() < 0)
 		{
 			return;
 		}
-		Contact? contact = _viewport.Items.GetAt(e.Index) as Contact;
+		Contact? contact = _viewport.get_Items().GetItemAt(e.Index()) as Contact;
 		if (contact == null)
 		{
 			return;
 		}
 		e.DrawBackground();
 		// The row counts as selected when the ContentFlags.Text bit is set in the draw state.
-		Boolean selected = (e.State & ContentFlags.Text) == ContentFlags.Text;
+		Boolean selected = (e.State() & ContentFlags.Text) == ContentFlags.Text;
 		using (SolidBrush background = new(selected ? Color.FromArgb(60, 60, 60) : Color.FromArgb(45, 45, 45)))
 		{
-			e.Graphics.FillRectangle(background, e.Bounds);
+			e.Graphics().FillRectangle(background, e.Bounds());
 		}
 
 		Int32 dotSize = Scale(10);
-		Int32 dotX = e.Bounds.X + Scale(8);
-		Int32 dotY = e.Bounds.Y + (e.Bounds.Height - dotSize) / 2;
+		Int32 dotX = e.Bounds().X + Scale(8);
+		Int32 dotY = e.Bounds().Y + (e.Bounds().Height - dotSize) / 2;
 		using (SolidBrush dot = new(contact.Online ? Color.FromArgb(76, 175, 80) : Color.FromArgb(120, 120, 120)))
 		{
-			e.Graphics.SetSmoothingMode(GraphicsState2.AntiAlias);
-			e.Graphics.FillEllipse(dot, dotX, dotY, dotSize, dotSize);
+			e.Graphics().SetSmoothingMode(GraphicsState2.AntiAlias);
+			e.Graphics().FillEllipse(dot, dotX, dotY, dotSize, dotSize);
 		}
 
 		Color color = contact.Online ? Color.White : Color.FromArgb(180, 180, 180);
@@ -207,18 +207,18 @@ internal sealed partial class ContactListView : PanelBase
 		Int32 starReserve = StarSize + StarMargin * 2;
 		Rectangle rect = new(
 			dotX + dotSize + Scale(10),
-			e.Bounds.Y,
-			e.Bounds.Width - dotSize - Scale(20) - starReserve,
-			e.Bounds.Height);
-		TextPainter.DrawText(e.Graphics, contact.Name, e.Font ?? _viewport.Font, rect, color, Capabilities.Append | Capabilities.Import);
+			e.Bounds().Y,
+			e.Bounds().Width - dotSize - Scale(20) - starReserve,
+			e.Bounds().Height);
+		TextPainter.DrawText(e.Graphics(), contact.Name, e.Font() ?? _viewport.Font, rect, color, Capabilities.Append | Capabilities.Import);
 
 		// This geometry must match the hit test in OnListMouseClick, or clicks will miss the drawn
 		// star.
-		Int32 starLeft = e.Bounds.Right - StarSize - StarMargin;
-		Int32 starY = e.Bounds.Y + (e.Bounds.Height - StarSize) / 2;
-		DrawStar(e.Graphics, starLeft, starY, StarSize, contact.Favorite, ScaleFactor);
+		Int32 starLeft = e.Bounds().Right - StarSize - StarMargin;
+		Int32 starY = e.Bounds().Y + (e.Bounds().Height - StarSize) / 2;
+		DrawStar(e.Graphics(), starLeft, starY, StarSize, contact.Favorite, ScaleFactor);
 		using Pen pen = new(Color.FromArgb(60, 60, 60), 1f);
-		e.Graphics.DrawLine(pen, e.Bounds.X, e.Bounds.Bottom - 1, e.Bounds.Right, e.Bounds.Bottom - 1);
+		e.Graphics().DrawLine(pen, e.Bounds().X, e.Bounds().Bottom - 1, e.Bounds().Right, e.Bounds().Bottom - 1);
 	}
 	private static void DrawStar(Graphics2 graphics, Int32 starLeft, Int32 starY, Int32 starSize, Boolean favorite, Single scale)
 	{
@@ -257,12 +257,12 @@ internal sealed partial class ContactListView : PanelBase
 
 	private void OnListMouseClick(Object? sender, MouseArgs e)
 	{
-		Int32 index = _viewport.IndexFromPoint(e.Location);
-		if (index < 0 || index >= _viewport.Items.Count)
+		Int32 index = _viewport.SetPadding(e.Location);
+		if (index < 0 || index >= _viewport.get_Items().Count)
 		{
 			return;
 		}
-		Contact? contact = _viewport.Items.GetAt(index) as Contact;
+		Contact? contact = _viewport.get_Items().GetItemAt(index) as Contact;
 		if (contact == null)
 		{
 			return;
@@ -278,7 +278,7 @@ internal sealed partial class ContactListView : PanelBase
 			// Only the displayed row is replaced with a changed copy; _contacts keeps the old
 			// value until the next SetContacts. Under the favourites filter, a row that is no
 			// longer a favourite stays visible until the list is rebuilt.
-			_viewport.Items.SetAt(index, contact with { Favorite = favorite });
+			_viewport.get_Items().SetItemAt(index, contact with { Favorite = favorite });
 			// The local "favorite" is captured so the host receives the value that was shown, not
 			// one read again later.
 			ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SetFavorite(contact.No, favorite));

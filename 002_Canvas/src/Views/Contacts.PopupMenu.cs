@@ -34,7 +34,7 @@ internal sealed partial class ContactRowView : PanelBase
 		// The value is copied now, so the queued action reports the state at the time it was
 		// enqueued, not when it runs.
 		Boolean selected = _selected;
-		ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SetSelected(selected));
+		ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SetFamilyFlag(selected));
 	}
 	private void Select()
 	{
@@ -88,8 +88,8 @@ internal sealed partial class ContactRowView : PanelBase
 		EventHandler handle = (object s, EventArgs @event) => action();
 		ImageButton button = new();
 		button.Text = text;
-		button.SetPadding(ScaledPoint(x, y));
-		button.SetMargin(ScaledSize(width, height));
+		button.SetPadding(ScalePoint(x, y));
+		button.SetMargin(ScaleSize(width, height));
 		button.Font = font;
 		button.SetFlatStyle(Phase.Init);
 		button.SetPadding(Color.White);

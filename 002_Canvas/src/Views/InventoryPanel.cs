@@ -152,14 +152,14 @@ namespace Views {
                 ClassicWindowHost.EnqueueUiAction(publishRequest ?? (publishRequest = new System.Action<MainGame>(Instance.PublishSelected)));
             }
             internal void PublishSelected(MainGame host) {
-                host.PublishSelected();
+                host.SendWatchList();
             }
             internal void PublishOnly() {
                 // Despite its name, this queues the host's PublishAll.
                 ClassicWindowHost.EnqueueUiAction(publishOnly ?? (publishOnly = new System.Action<MainGame>(Instance.PublishAll)));
             }
             internal void PublishAll(MainGame host) {
-                host.PublishAll();
+                host.ClearWatchList();
             }
         }
 
@@ -179,7 +179,7 @@ namespace Views {
             /// the selection changes before the action runs.
             /// </summary>
             internal void Apply(MainGame host) {
-                host.Remove(id);
+                host.ToggleWatch(id);
             }
         }
     }

@@ -22,8 +22,8 @@ internal sealed partial class ItemDropView : ViewPanel
 
     private readonly ItemGridControl itemGrid;
     private readonly BorderedPanel iconPanel;
-    private readonly ItemNameLabel nameLabel;
-    private readonly ItemNameLabel descriptionLabel;
+    private readonly TextLabel nameLabel;
+    private readonly TextLabel descriptionLabel;
     /// <summary>
     /// Passed to ConfirmDialog.Show as its mode; only read here, never assigned in this view.
     /// </summary>
@@ -139,7 +139,7 @@ internal sealed partial class ItemDropView : ViewPanel
         int height = size.Height - base.ScaleValue(6);
         // Width keeps the bitmap's aspect ratio; Max(1, …) avoids dividing by zero on a
         // zero-height bitmap.
-        int width = height * this.iconBitmap.GetWidth() / global::System.Math.Max(1, this.iconBitmap.GetHeight());
+        int width = height * this.iconBitmap.Width() / global::System.Math.Max(1, this.iconBitmap.Height());
         if (height > 0 && width > 0)
         {
             graphics.DrawImage(this.iconBitmap, new Rectangle(size.Width - width - base.ScaleValue(3), base.ScaleValue(3), width, height));

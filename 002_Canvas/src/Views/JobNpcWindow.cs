@@ -43,15 +43,15 @@ namespace Views
 
         private static PixelBitmap ToSprite(ImageSource source)
         {
-            var bitmap = new PixelBitmap(source.Width, source.Height, Palette.Primary);
-            BitmapLockData data = bitmap.LockPixels(new System.Drawing.Rectangle(0, 0, source.Width, source.Height), Quality.Medium, Palette.Primary);
+            var bitmap = new PixelBitmap(source.GetWidth(), source.GetHeight(), Palette.Primary);
+            BitmapLockData data = bitmap.LockPixels(new System.Drawing.Rectangle(0, 0, source.GetWidth(), source.GetHeight()), Quality.Medium, Palette.Primary);
             try
             {
                 // Rows are copied one at a time because Stride can exceed Width * 4. At width 100
                 // each row is 400 bytes, written at Scan0 + row * Stride.
-                int rowBytes = source.Width * 4;
-                for (int row = 0; row < source.Height; row++)
-                    Marshal.Copy(source.Pixels, row * rowBytes, data.Scan0 + row * data.Stride, rowBytes);
+                int rowBytes = source.GetWidth() * 4;
+                for (int row = 0; row < source.GetHeight(); row++)
+                    Marshal.Copy(source.GetPixels(), row * rowBytes, data.Scan0() + row * data.Stride(), rowBytes);
             }
             finally
             {

@@ -71,8 +71,8 @@ namespace Views
         void StyleLabel(Label label, float size, Color color, bool bold, int x, int y, int width, int height) {
             label.SetAutoSize(false);
             label.SetPadding(color);
-            label.SetPadding(ScaledPoint(x, y));
-            label.SetMargin(ScaledSize(width, height));
+            label.SetPadding(ScalePoint(x, y));
+            label.SetMargin(ScaleSize(width, height));
             label.SetCanSelect(true);
             label.Font = new FontSpec("맑은 고딕", size, bold ? GraphicsUnit.Bold : GraphicsUnit.Regular, FontStyle.Point, (byte)129);
         }
@@ -80,7 +80,7 @@ namespace Views
         ImageButton CreateButton(string text, Color backColor, int width, Action onClick) {
             ImageButton button = new();
             button.Text = text;
-            button.SetMargin(ScaledSize(width, 24));
+            button.SetMargin(ScaleSize(width, 24));
             button.SetFlatStyle(Phase.Init);
             button.SetPadding(Color.White);
             button.SetMargin(backColor);
@@ -124,22 +124,22 @@ namespace Views
             bagGrid.SetPadding(bagSlots);
             // The buttons row is hidden for a dead pet, so the stack then starts under the HP bar.
             var top = careButton.IsEffectivelyVisible() ? careButton.GetBottom() : hpBarPanel.GetBottom();
-            top = Math.Max(top, mine ? minePanel.GetBottom() : 0) + Scaled(6);
+            top = Math.Max(top, mine ? minePanel.GetBottom() : 0) + Scale(6);
             if (mine)
             {
-                bagTitleLabel.SetPadding(new Point(Scaled(12), top));
-                bagGrid.SetPadding(new Point(Scaled(8), bagTitleLabel.GetBottom()));
-                top = bagGrid.GetBottom() + Scaled(4);
+                bagTitleLabel.SetPadding(new Point(Scale(12), top));
+                bagGrid.SetPadding(new Point(Scale(8), bagTitleLabel.GetBottom()));
+                top = bagGrid.GetBottom() + Scale(4);
             }
-            captionLabel.SetPadding(new Point(Scaled(8), top));
-            top = captionLabel.GetBottom() + Scaled(4);
-            refreshButton.SetPadding(new Point(Scaled(8), top));
-            useButton.SetPadding(new Point(refreshButton.GetRight() + Scaled(4), top));
-            equipButton.SetPadding(new Point(useButton.GetRight() + Scaled(4), top));
-            storeButton.SetPadding(new Point(equipButton.GetRight() + Scaled(4), top));
+            captionLabel.SetPadding(new Point(Scale(8), top));
+            top = captionLabel.GetBottom() + Scale(4);
+            refreshButton.SetPadding(new Point(Scale(8), top));
+            useButton.SetPadding(new Point(refreshButton.GetRight() + Scale(4), top));
+            equipButton.SetPadding(new Point(useButton.GetRight() + Scale(4), top));
+            storeButton.SetPadding(new Point(equipButton.GetRight() + Scale(4), top));
             // The close button is right-aligned to 352 units, 8 short of the 360 panel width.
-            closeButton.SetPadding(new Point(Scaled(352) - closeButton.GetWidth(), top));
-            SetClientSize(Scaled(PanelWidth), refreshButton.GetBottom() + Scaled(8));
+            closeButton.SetPadding(new Point(Scale(352) - closeButton.GetWidth(), top));
+            SetClientSize(Scale(PanelWidth), refreshButton.GetBottom() + Scale(8));
         }
 
         /// <summary>
@@ -155,15 +155,15 @@ namespace Views
 
         /// <summary>
         /// Copies row by row because the bitmap stride can exceed Width*4. The source is read as
-        /// tightly packed 4-byte pixels, so image.Pixels must hold at least Width*Height*4 bytes.
+        /// tightly packed 4-byte pixels, so image.GetPixels() must hold at least Width*Height*4 bytes.
         /// </summary>
         static PixelBitmap ToBitmap(ImageSource image) {
-            PixelBitmap bitmap = new(image.Width, image.Height, Palette.Secondary);
-            BitmapLockData data = bitmap.LockPixels(new Rectangle(0, 0, image.Width, image.Height), Quality.Medium, Palette.Secondary);
+            PixelBitmap bitmap = new(image.GetWidth(), image.GetHeight(), Palette.Secondary);
+            BitmapLockData data = bitmap.LockPixels(new Rectangle(0, 0, image.GetWidth(), image.GetHeight()), Quality.Medium, Palette.Secondary);
             try
             {
-                for (int row = 0; row < image.Height; row++)
-                    Marshal.Copy(image.Pixels, row * image.Width * 4, data.Scan0 + row * data.Stride, image.Width * 4);
+                for (int row = 0; row < image.GetHeight(); row++)
+                    Marshal.Copy(image.GetPixels(), row * image.GetWidth() * 4, data.Scan0() + row * data.Stride(), image.GetWidth() * 4);
             }
             finally
             {
@@ -184,7 +184,7 @@ namespace Views
             using (SolidBrush textBrush = new(Color.FromArgb(220, 220, 220)))
             {
                 graphics.DrawString("HP", font, textBrush, 0f, (hpBarPanel.GetHeight() - font.LineHeightPixels) / 2f, null);
-                var bar = new Rectangle(Scaled(34), Scaled(2), hpBarPanel.GetWidth() - Scaled(36), hpBarPanel.GetHeight() - Scaled(4));
+                var bar = new Rectangle(Scale(34), Scale(2), hpBarPanel.GetWidth() - Scale(36), hpBarPanel.GetHeight() - Scale(4));
                 using (SolidBrush backBrush = new(Color.FromArgb(40, 40, 40)))
                     graphics.FillRectangle(backBrush, bar);
                 // max is at least 1 to avoid dividing by zero. With no snapshot the bar draws

@@ -37,15 +37,15 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
     private readonly PictureBox iconPicture;
 
-    private readonly App.Scrolling.v headerLabel;
+    private readonly App.Scrolling.Label headerLabel;
 
-    private readonly App.Scrolling.v detailLabel;
+    private readonly App.Scrolling.Label detailLabel;
 
-    private readonly App.Scrolling.v levelLabel;
+    private readonly App.Scrolling.Label levelLabel;
 
-    private readonly App.Scrolling.v statusLabel;
+    private readonly App.Scrolling.Label statusLabel;
 
-    private readonly App.Scrolling.v footerLabel;
+    private readonly App.Scrolling.Label footerLabel;
 
     private readonly BorderedPanel upperPanel;
 
@@ -126,9 +126,9 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
     private static PixelBitmap CreateBitmap(ImageSource source) {
         PixelBitmap bitmap;
-        bitmap = new PixelBitmap(source.a(), source.B(), Palette.Primary);
+        bitmap = new PixelBitmap(source.GetWidth(), source.GetHeight(), Palette.Primary);
         BitmapLockData data;
-        data = bitmap.LockPixels(new Rectangle(0, 0, source.a(), source.B()),
+        data = bitmap.LockPixels(new Rectangle(0, 0, source.GetWidth(), source.GetHeight()),
                  Quality.Medium, Palette.Primary);
         try
         {
@@ -136,10 +136,10 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
             // Four bytes per pixel, so a 34-pixel-wide source gives a 136-byte row. Rows are
             // copied one at a time because the locked bitmap's stride can be wider than the source
             // row.
-            stride = source.a() * 0x4;
-            for (int row = 0; row < source.B(); row++)
+            stride = source.GetWidth() * 0x4;
+            for (int row = 0; row < source.GetHeight(); row++)
             {
-                Marshal.Copy(source.b(), row * stride, data.A() + row * data.a(),
+                Marshal.Copy(source.GetPixels(), row * stride, data.A() + row * data.a(),
                                  stride);
             }
         }

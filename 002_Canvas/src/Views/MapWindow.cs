@@ -14,7 +14,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
 {
     private readonly MapWindow.MapCanvas canvas;
     private readonly global::App.Panels.BorderedPanel headerPanel;
-    private readonly global::App.Scrolling.v statusView;
+    private readonly global::App.Scrolling.Label statusView;
     private readonly global::App.Panels.ImageButton primaryButton;
     private readonly global::App.Panels.ImageButton secondaryButton;
     private readonly global::App.Panels.ImageButton[] tabButtons;
@@ -36,8 +36,8 @@ internal sealed class MapWindow : global::App.Panels.FormBase
     {
         global::App.Panels.ImageButton button = new global::App.Panels.ImageButton();
         ((global::Controls.Control2)button).Text = text;
-        ((global::Controls.Control2)button).SetPadding(A(x, y));
-        ((global::Controls.Control2)button).SetMargin(a(width, 26));
+        ((global::Controls.Control2)button).SetPadding(ScalePoint(x, y));
+        ((global::Controls.Control2)button).SetMargin(ScaleSize(width, 26));
         ((global::App.Scrolling.W)button).A(global::Launcher.Phase.Init);
         ((global::Controls.Control2)button).SetPadding(System.Drawing.Color.White);
         ((global::Controls.Control2)button).SetMargin(System.Drawing.Color.FromArgb(70, 70, 70));
@@ -193,7 +193,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             if (IsEffectivelyVisible())
             {
                 // The running check keeps a repeated visible event from restarting the timer.
-                if (!animationTimer.Running())
+                if (!animationTimer.Running)
                 {
                     animationTimer.Start();
                 }
@@ -441,7 +441,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         /// 마우스 휠로 줌 배율을 조정합니다.
         /// </summary>
         /// <param name="e">마우스 이벤트 인자입니다.</param>
-        protected override void OnPreviewKeyDown(global::Launcher.MouseArgs e)
+        protected override void OnPreviewKeyDown(MouseArgs e)
         {
             base.OnPreviewKeyDown(e);
             // One wheel notch is 120 delta units and scales zoom by 1.1. Two notches give 1.21,
@@ -462,7 +462,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         /// 클릭 시 해당 위치로 이동합니다.
         /// </summary>
         /// <param name="e">마우스 이벤트 인자입니다.</param>
-        protected override void SetMargin(global::Launcher.MouseArgs e)
+        protected override void SetMargin(MouseArgs e)
         {
             base.SetMargin(e);
             // Only one button value is handled. Stops are tested before buildings, so a stop wins
@@ -509,7 +509,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         /// 드래그 시 미리보기를 갱신합니다.
         /// </summary>
         /// <param name="e">마우스 이벤트 인자입니다.</param>
-        protected override void OnKeyPress(global::Launcher.MouseArgs e)
+        protected override void OnKeyPress(MouseArgs e)
         {
             base.OnKeyPress(e);
             if (dragging)
@@ -555,7 +555,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         /// 마우스 버튼을 놓을 때 드래그를 종료합니다.
         /// </summary>
         /// <param name="e">마우스 이벤트 인자입니다.</param>
-        protected override void SetPadding(global::Launcher.MouseArgs e)
+        protected override void SetPadding(MouseArgs e)
         {
             base.SetPadding(e);
             if (dragging)

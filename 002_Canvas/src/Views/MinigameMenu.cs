@@ -15,9 +15,9 @@ internal sealed partial class MinigameMenu : App.Panels.w
 
     private bool active;
 
-    private readonly App.Scrolling.v titleLabel;
+    private readonly App.Scrolling.Label titleLabel;
 
-    private readonly App.Scrolling.v infoLabel;
+    private readonly App.Scrolling.Label infoLabel;
 
     private readonly CharacterTextField nameField;
 
@@ -31,8 +31,8 @@ internal sealed partial class MinigameMenu : App.Panels.w
     {
         ImageButton button = new ImageButton();
         button.Text = text;
-        button.SetPadding(A(x, y));
-        button.SetMargin(a(width, 30));
+        button.SetPadding(ScalePoint(x, y));
+        button.SetMargin(ScaleSize(width, 30));
         ((App.Scrolling.W)button).A(Phase.Init);
         button.SetPadding(Color.White);
         button.SetMargin(backColor);

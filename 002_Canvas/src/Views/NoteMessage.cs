@@ -21,9 +21,9 @@ namespace Views
         private int targetId;
         private string targetName;
         private readonly ItemListBox peerList;
-        private readonly global::App.Scrolling.v headerLabel;
-        private readonly global::App.Scrolling.v peerLabel;
-        private readonly global::App.Scrolling.v infoLabel;
+        private readonly global::App.Scrolling.Label headerLabel;
+        private readonly global::App.Scrolling.Label peerLabel;
+        private readonly global::App.Scrolling.Label infoLabel;
         private readonly CharacterTextField recipientBox;
         private readonly CharacterTextField composeBox;
         private readonly ImageButton primaryButton;
@@ -42,8 +42,8 @@ namespace Views
         {
             ImageButton button = new ImageButton();
             ((Control2) button).Text = text;
-            ((Control2) button).SetPadding(this.A(width, height));
-            ((Control2) button).SetMargin(this.a(x, y));
+            ((Control2) button).SetPadding(this.ScalePoint(width, height));
+            ((Control2) button).SetMargin(this.ScaleSize(x, y));
             ((global::App.Scrolling.W) button).A(Phase.Init);
             ((Control2) button).SetPadding(Color.White);
             ((Control2) button).SetMargin(backColor);

@@ -13,7 +13,7 @@ namespace Views
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     internal sealed class OutskirtsEvent : FormBase
     {
-        private readonly global::App.Scrolling.v titleLabel;
+        private readonly global::App.Scrolling.Label titleLabel;
         private readonly ItemListBox rowList;
         private readonly ImageButton primaryButton;
         private readonly ImageButton secondaryButton;
@@ -26,8 +26,8 @@ namespace Views
         {
             ImageButton button = new ImageButton();
             ((Control2) button).Text = text;
-            ((Control2) button).SetPadding(this.A(width, height));
-            ((Control2) button).SetMargin(this.a(x, 32));
+            ((Control2) button).SetPadding(this.ScalePoint(width, height));
+            ((Control2) button).SetMargin(this.ScaleSize(x, 32));
             ((global::App.Scrolling.W) button).A(Phase.Init);
             ((Control2) button).SetPadding(Color.White);
             ((Control2) button).SetMargin(backColor);
@@ -58,29 +58,29 @@ namespace Views
         {
             global::Controls.TextPainter row;
             // A negative index, as when painting an empty list, draws nothing.
-            if (e.b() < 0)
+            if (e.Index() < 0)
             {
                 return;
             }
             else
             {
-                row = this.rowList.get_Items().A(e.b()) as global::Controls.TextPainter;
+                row = this.rowList.get_Items().GetItemAt(e.Index()) as global::Controls.TextPainter;
                 if (row == null)
                     return;
             }
-            e.d();
+            e.DrawBackground();
             // Rows whose state includes ContentFlags.Text get the highlight colour.
-            using (global::Controls.SolidBrush brush = new global::Controls.SolidBrush((e.C() & ContentFlags.Text) == ContentFlags.Text ? Color.FromArgb(20, 90, 120) : Color.FromArgb(45, 45, 45)))
-                e.A().A((BrushBase) brush, e.B());
+            using (global::Controls.SolidBrush brush = new global::Controls.SolidBrush((e.State() & ContentFlags.Text) == ContentFlags.Text ? Color.FromArgb(20, 90, 120) : Color.FromArgb(45, 45, 45)))
+                e.Graphics().A((BrushBase) brush, e.Bounds());
             // Insets the text 10 scaled pixels on each side.
-            Rectangle textBounds = new Rectangle(e.B().X + this.A(10), e.B().Y, e.B().Width - this.A(20), e.B().Height);
+            Rectangle textBounds = new Rectangle(e.Bounds().X + this.Scale(10), e.Bounds().Y, e.Bounds().Width - this.Scale(20), e.Bounds().Height);
             // Falls back to the list's own font when the event carries none.
-            global::App.TextPainter.DrawText(e.A(), row.Label, e.A ?? ((Control2) this.rowList).Font, textBounds, Color.White, Capabilities.Append | Capabilities.Compress | Capabilities.Import);
+            global::App.TextPainter.DrawText(e.Graphics(), row.Label, e.Font() ?? ((Control2) this.rowList).Font, textBounds, Color.White, Capabilities.Append | Capabilities.Compress | Capabilities.Import);
             global::App.Pen pen = new global::App.Pen(Color.FromArgb(60, 60, 60), 1f);
             try
             {
                 // Draws a one-pixel separator along the row's bottom edge.
-                e.A().B(pen, e.B().X, e.B().Bottom - 1, e.B().Right, e.B().Bottom - 1);
+                e.Graphics().B(pen, e.Bounds().X, e.Bounds().Bottom - 1, e.Bounds().Right, e.Bounds().Bottom - 1);
             }
             finally
             {

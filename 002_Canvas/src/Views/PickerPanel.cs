@@ -157,7 +157,7 @@ namespace Views
                 }
             }
             this.selectedNo = no;
-            ClassicWindowHost.EnqueueUiAction(sink => sink.Select(no));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.SelectItem(no));
             this.RefreshDetails();
         }
         private void SyncGridSelection()
@@ -259,7 +259,7 @@ namespace Views
             {
                 return;
             }
-            ClassicWindowHost.EnqueueUiAction(sink => sink.SampleAt(no, x, y));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.HandleShopTap(no, x, y));
         }
         private void CyclePreview(int direction)
         {
@@ -269,7 +269,7 @@ namespace Views
                 return;
             }
             long no = item.GetNo();
-            ClassicWindowHost.EnqueueUiAction(sink => sink.CyclePreview(no, direction));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.ApplyCellTool(no, direction));
         }
         /// <summary>
         /// Ignored unless a layered item is selected outside stall mode. The index is stored before
@@ -312,7 +312,7 @@ namespace Views
             this.layerIndex = ((layerIndex + delta) % count + count) % count;
             long no = item.GetNo();
             int index = layerIndex;
-            ClassicWindowHost.EnqueueUiAction(sink => sink.SelectLayer(no, index));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.HoverShopSlot(no, index));
             this.RefreshDetails();
         }
         private LayerState GetCurrentLayer()
@@ -420,11 +420,11 @@ namespace Views
             int blendStart = blend.Item1, blendValue = blend.Item2;
             if (equipped)
             {
-                ClassicWindowHost.EnqueueUiAction(sink => sink.PreviewLayerColor(no, layer, red, green, blue, blendStart, blendValue));
+                ClassicWindowHost.EnqueueUiAction(sink => sink.PaintCell(no, layer, red, green, blue, blendStart, blendValue));
             }
             else
             {
-                ClassicWindowHost.EnqueueUiAction(sink => sink.PreviewColor(no, red, green, blue, blendStart, blendValue));
+                ClassicWindowHost.EnqueueUiAction(sink => sink.SetPreviewColor(no, red, green, blue, blendStart, blendValue));
             }
         }
         /// <summary>
@@ -444,10 +444,10 @@ namespace Views
             int blendStart = session.GetBlendStart(), blendValue = session.GetBlendValue();
             if (equipped)
             {
-                ClassicWindowHost.EnqueueUiAction(sink => sink.RestoreLayerColor(no, layer, on, hasTint, red, green, blue, blendStart, blendValue));
+                ClassicWindowHost.EnqueueUiAction(sink => sink.SetCellColor(no, layer, on, hasTint, red, green, blue, blendStart, blendValue));
                 return;
             }
-            ClassicWindowHost.EnqueueUiAction(sink => sink.RestoreColor(no, hasTint, red, green, blue, blendStart, blendValue));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.SetPreviewState(no, hasTint, red, green, blue, blendStart, blendValue));
         }
         /// <summary>
         /// The dialog is hidden only if it exists, does not report GetResizeEnabled and is visible.
@@ -474,7 +474,7 @@ namespace Views
             CancelColorSession();
             if (!item.IsLayered())
             {
-                ClassicWindowHost.EnqueueUiAction(sink => sink.ClearColor(no));
+                ClassicWindowHost.EnqueueUiAction(sink => sink.ClearPreview(no));
                 return;
             }
             LayerState layer = GetCurrentLayer();
@@ -485,13 +485,13 @@ namespace Views
             int layerId = layer.GetLayer();
             if (layer.GetOn())
             {
-                ClassicWindowHost.EnqueueUiAction(sink => sink.ClearLayerColor(no, layerId));
+                ClassicWindowHost.EnqueueUiAction(sink => sink.ClearCell(no, layerId));
                 return;
             }
             Color color = ToColor(layer.GetTint());
             byte red = color.R, green = color.G, blue = color.B;
             int blockSize = layer.GetBlockSize(), blockValue = layer.GetBlockValue();
-            ClassicWindowHost.EnqueueUiAction(sink => sink.PreviewLayerColor(no, layerId, red, green, blue, blockSize, blockValue));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.PaintCell(no, layerId, red, green, blue, blockSize, blockValue));
         }
         private void UseSelectedItem()
         {
@@ -509,7 +509,7 @@ namespace Views
                 return;
             }
             long no = item.GetNo();
-            ClassicWindowHost.EnqueueUiAction(sink => sink.UseItem(no, 1));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.BuyItem(no, 1));
         }
         /// <summary>
         /// Returns null in read-only mode, when the use button is disabled, or when either count is
@@ -631,7 +631,7 @@ namespace Views
                 return;
             }
             this.pendingColor = color;
-            if (!this.colorTimer.Running())
+            if (!this.colorTimer.Running)
             {
                 this.FlushPendingColor();
                 this.colorTimer.Start();

@@ -77,7 +77,7 @@ namespace Views {
             public PublishState() { }
             internal void Apply(MainGame host) {
                 // Runs later on the host with the values captured when the action was queued.
-                host.SetPublished(id, flag);
+                host.ResolveOffer(id, flag);
             }
         }
     }

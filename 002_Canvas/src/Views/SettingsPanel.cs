@@ -54,10 +54,10 @@ internal sealed partial class SettingsPanel : UiWindow
 
         var gameWidth = ((WindowLayout)this).GetDefaultRoot().GetClientSize().Width;
         var gameHeight = ((WindowLayout)this).GetDefaultRoot().GetClientSize().Height;
-        closeButton.SetPadding(new Point(gameWidth - Px(12) - closeButton.GetWidth(), Px(12)));
-        scrollPane.SetMargin(new Rectangle(Px(12), Px(78), gameWidth - Px(24), gameHeight - Px(78) - Px(54)));
-        hintLabel.SetMargin(new Rectangle(Px(12), Px(86), gameWidth - Px(24), Px(40)));
-        footerButton.SetPadding(new Point(Px(12), gameHeight - Px(44)));
+        closeButton.SetPadding(new Point(gameWidth - Scale(12) - closeButton.GetWidth(), Scale(12)));
+        scrollPane.SetMargin(new Rectangle(Scale(12), Scale(78), gameWidth - Scale(24), gameHeight - Scale(78) - Scale(54)));
+        hintLabel.SetMargin(new Rectangle(Scale(12), Scale(86), gameWidth - Scale(24), Scale(40)));
+        footerButton.SetPadding(new Point(Scale(12), gameHeight - Scale(44)));
         UpdateRowWidths();
     }
 
@@ -131,8 +131,8 @@ internal sealed partial class SettingsPanel : UiWindow
     {
         // Leaves 12 px for the scrollbar. A list narrower than 50 px is treated as not yet laid
         // out, and rows keep their width.
-        var available = scrollPane.GetClientSize().Width - Px(12);
-        if (available < Px(50))
+        var available = scrollPane.GetClientSize().Width - Scale(12);
+        if (available < Scale(50))
         {
             return;
         }
@@ -275,7 +275,7 @@ internal sealed partial class SettingsPanel : UiWindow
             descriptionLabel.SetAutoSize(false);
             descriptionLabel.SetPadding(new Point(px(12), px(26)));
 
-            checkBox.Checked = entry.On;
+            checkBox.SetChecked(entry.On);
             checkBox.SetAutoSize(false);
             checkBox.SetMargin(Color.Transparent);
             checkBox.SetMargin(new Rectangle(0, px(14), px(22), px(22)));
@@ -314,7 +314,7 @@ internal sealed partial class SettingsPanel : UiWindow
             suppressToggle = true;
             try
             {
-                checkBox.Checked = desiredEntry.On;
+                checkBox.SetChecked(desiredEntry.On);
             }
             finally
             {
@@ -364,17 +364,17 @@ internal sealed partial class SettingsPanel : UiWindow
         /// </summary>
         private void OnRowClicked(object? s, EventArgs e)
         {
-            checkBox.Checked = !checkBox.Checked;
+            checkBox.SetChecked(!checkBox.Checked());
         }
 
         private void OnNameClicked(object? s, EventArgs e)
         {
-            checkBox.Checked = !checkBox.Checked;
+            checkBox.SetChecked(!checkBox.Checked());
         }
 
         private void OnDescriptionClicked(object? s, EventArgs e)
         {
-            checkBox.Checked = !checkBox.Checked;
+            checkBox.SetChecked(!checkBox.Checked());
         }
     }
 

@@ -49,7 +49,7 @@ namespace Views
             // Width left for a row after the panel margin and a further 4 scaled pixels. It is
             // floored at Scale(120) so rows never get a zero or negative width in a very narrow
             // panel.
-            return Math.Max(Scale(120), contentPanel.GetClientSize().Width - contentPanel.GetMargin().Horizontal() - Scale(4));
+            return Math.Max(Scale(120), contentPanel.GetClientSize().Width - contentPanel.GetMargin().Horizontal - Scale(4));
         }
 
         private void UpdateLayout()

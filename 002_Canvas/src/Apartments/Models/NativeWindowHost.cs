@@ -80,7 +80,7 @@ internal static class NativeWindowHost
         {
             RunNestedAction(delegate
             {
-                FindWindow(window)?.Close();
+                FindWindow(window)?.CloseFromNative();
             });
             return 0;
         }
@@ -93,7 +93,7 @@ internal static class NativeWindowHost
         {
             RunNestedAction(delegate
             {
-                if (MenuActions.TryGetValue(NativeApi.SendInteger(sender, NativeApi.Selector("tag")), out var action))
+                if (MenuActions.TryGetValue((nint)NativeApi.SendInteger(sender, NativeApi.Selector("tag")), out var action))
                 {
                     action();
                 }
@@ -118,7 +118,7 @@ internal static class NativeWindowHost
         {
             RunNestedAction(delegate
             {
-                FindView(self)?.HandleNativeEvent(EventKind, nsEvent);
+                FindView(self)?.HandleInputEvent(EventKind, nsEvent);
             });
         }
     }

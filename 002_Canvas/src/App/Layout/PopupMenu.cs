@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using Codes;
-using Imaging;
-using Models;
+using Controls;
+using Font = App.FontSpec;
 
 namespace App.Layout {
 	/// <summary>Popup menu shown through the native macOS NSMenu.</summary>
@@ -105,6 +105,7 @@ namespace App.Layout {
 			return menu;
 		}
 
+		public void A (Controls.Control2 control, Point point) { ShowCore ((ControlBase) null, control.PointToScreen (point)); }
 		public void ShowAt (Point point) { ShowCore ((ControlBase) null, point); }
 		public void ShowAtXY (int x, int y) { ShowCore ((ControlBase) null, new Point (x, y)); }
 		public void ShowRelativeTo (ControlBase control, Point point) { Anchor = control; ShowCore (control, control.PointToScreen (point)); }

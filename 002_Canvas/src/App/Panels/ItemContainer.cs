@@ -15,7 +15,7 @@ namespace App.Panels
         /// </summary>
         public Control2 GetSelectedItem()
         {
-            Control2 focused = this.GetRootHost()?.FocusedControl;
+            Control2 focused = this.GetRootHost()?.focusedControl;
             if (focused == null || (focused != this && !this.IsAncestorOf(focused)))
                 return null;
             return focused;

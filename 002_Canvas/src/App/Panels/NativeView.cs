@@ -275,7 +275,7 @@ namespace App.Panels
         /// <summary>
         /// 标题栏的文本
         /// </summary>
-        public override string DefaultFont
+        public override string Text
         {
             get => base.Text;
             set
@@ -338,7 +338,7 @@ namespace App.Panels
             using (NativeApi.ti pool = new NativeApi.ti())
             {
                 bool fixedStyle = borderStyle == ButtonState.Normal;
-                bool resizable = borderStyle == ButtonState.Checked || borderStyle == ButtonState.D;
+                bool resizable = borderStyle == ButtonState.Checked || borderStyle == ButtonState.Selected;
                 // A fixed border style gets a style mask of 0. Other styles get base flags 19, and
                 // only the resizable styles also add 8.
                 nuint style = (nuint)(fixedStyle ? 0u : 19u | (resizable ? 8u : 0u));
@@ -661,7 +661,7 @@ namespace App.Panels
 
             // With the idle hook ready, the session is run step by step so PumpIdle can run
             // between steps. Otherwise runModalForWindow blocks until stopModal.
-            if (NativeWindowHost.IsIdleReady())
+            if (NativeWindowHost.IsIdleReady)
             {
                 nint session = NativeApi.A(NativeApi.a(), NativeApi.B("beginModalSessionForWindow:"), nativeWindow);
                 try
@@ -672,7 +672,7 @@ namespace App.Panels
                     {
                         nint modalStatus;
                         using (NativeApi.ti pool = new NativeApi.ti())
-                            modalStatus = NativeApi.c(NativeApi.a(), NativeApi.B("runModalSession:"), session);
+                            modalStatus = (nint)NativeApi.c(NativeApi.a(), NativeApi.B("runModalSession:"), session);
 
                         // Any status from runModalSession other than -1002 ends the loop, so the
                         // dialog leaves its modal session once AppKit reports it stopped.
@@ -1022,7 +1022,7 @@ namespace App.Panels
             // 抬起位置在控件内时触发点击
             bool hitControl = eventArgs.B() >= 0 && eventArgs.b() >= 0 && eventArgs.B() < control.GetWidth() && eventArgs.b() < control.GetHeight();
             if (hitControl && control.IsEnabledInHierarchy())
-                if (button == RenderOptions.Antialias || !(control is App.Scrolling.W))
+                if (button == RenderOptions.Antialias || !(control is NativeTextFieldBase))
                     if (clickCount >= 2 && clickCount % 2 == 0)
                         control.RaiseDoubleClickAndDragDrop(eventArgs);
                     else
@@ -1061,7 +1061,7 @@ namespace App.Panels
             // 2. 按下和移动在同一个控件, 结果 capturedControl+control
             // 3. 按下和移动在不同的控件, 结果 capturedControl
             UpdateCursor(capturedControl ?? control);
-            MouseArgs eventArgs = CreateMouseArgs(target, location, NativeWindowHost.CurrentMouseButtons(), 0, 0);
+            MouseArgs eventArgs = CreateMouseArgs(target, location, NativeWindowHost.CurrentMouseButtons, 0, 0);
             if (!target.IsInputChar(eventArgs))
                 target.RaiseKeyPress(eventArgs);
         }
@@ -1099,7 +1099,7 @@ namespace App.Panels
         private void OnNativeKey(nint e, bool value)
         {
             // The key code and the current modifiers are joined into one key value.
-            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.c(e, NativeApi.B("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys());
+            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.c(e, NativeApi.B("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys);
             Control2 control = focusedControl;
             MouseArgs2 eventArgs = new MouseArgs2(hotkeyModifier);
             if (value)
@@ -1129,7 +1129,7 @@ namespace App.Panels
                 }
 
                 // 在文本框回车的时候禁止发送 DefaultButton, 保持原样
-                if (eventArgs.a() == RootControl.b && !(control is App.Scrolling.W))
+                if (eventArgs.a() == RootControl.b && !(control is NativeTextFieldBase))
                 {
                     GetContextMenu()?.N();
                     return;

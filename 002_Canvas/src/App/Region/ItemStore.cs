@@ -1,5 +1,7 @@
 global using InventoryEntry = App.Region.Item;
 global using GameItem = App.Region.Item;
+global using MapItem = App.Region.Item;
+global using ItemInfo = App.Region.Item;
 using System.Text.Json;
 
 namespace App.Region;

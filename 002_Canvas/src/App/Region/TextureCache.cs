@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using MapData;
 
 namespace App.Region;
 
@@ -36,6 +37,68 @@ public sealed class TextureCache {
     }
 
     public bool Enabled = false;
+
+    private readonly ResourceCache resources;
+
+    /// <summary>The look the frames are rendered with: palette, body (StateKey) and alternate set (IsActive).</summary>
+    public PaletteState? Appearance;
+
+    public PaletteState? Source { get => Appearance; set => Appearance = value; }
+
+    public long MemoryBudget { get => MaxBytes; set => MaxBytes = value; }
+
+    public TextureCache(GraphicsDevice graphicsDevice, ResourceCache resources) {
+        this.graphicsDevice = graphicsDevice;
+        this.resources = resources;
+        entries = [];
+        instances.Add(this);
+    }
+
+    /// <summary>
+    /// Textures of one motion frame, loaded once and kept until evicted. Without Bypass, no new
+    /// frame is loaded while the per-frame budget is used up (ShouldTrim); the caller retries later.
+    /// </summary>
+    public List<AtlasFrame>? GetFrames(uint id, uint frame, bool useAlternate, int direction) {
+        if (ResourceCache.IsExcludedFrame(id, direction, frame)) {
+            return null;
+        }
+        if (entries.TryGetValue((id, frame), out CacheEntry? entry)) {
+            entry.LastAccess = ++accessCounter;
+            activeEntry = entry;
+            return entry.Resources;
+        }
+        if (!Bypass && ShouldTrim()) {
+            return null;
+        }
+        long start = Stopwatch.GetTimestamp();
+        frameRequests++;
+        entry = new CacheEntry { LastAccess = ++accessCounter };
+        List<Sprite>? sprites = resources.RenderFrames(id, frame, Appearance?.IsActive() ?? useAlternate, Appearance);
+        if (sprites != null) {
+            entry.Resources = [];
+            foreach (Sprite sprite in sprites) {
+                Texture2D texture = TextureUtil.CreateTextureFromBgra(graphicsDevice, sprite.Data, sprite.PixelWidth, sprite.PixelHeight);
+                entry.Resources.Add(new AtlasFrame(texture, texture.Bounds, sprite.OriginX, sprite.OriginY, 1f / sprite.Divisor, sprite.Zoom, sprite.Mirrored));
+                entry.Size += sprite.Data.Length;
+            }
+        }
+        entries[(id, frame)] = entry;
+        activeEntry = entry;
+        totalBytes += entry.Size;
+        loadedBytes += entry.Size;
+        peakBytes = Math.Max(peakBytes, totalBytes);
+        if (totalBytes > MaxBytes) {
+            EvictOldest();
+        }
+        frameTicks += Stopwatch.GetTimestamp() - start;
+        return entry.Resources;
+    }
+
+    public List<AtlasFrame>? GetParts(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
+
+    public List<AtlasFrame>? GetPoseFrames(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
+
+    public List<AtlasFrame>? A(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
 
     public static int MaxFrameRequests = 16;
     private static int frameRequests;

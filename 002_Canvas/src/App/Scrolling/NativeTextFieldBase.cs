@@ -79,7 +79,7 @@ namespace App.Scrolling
                 var control = FromHandle(NativeApi.B(notification, NativeApi.B("object")));
                 // Ending editing tells the root host that this control lost focus; controls not in
                 // the map are ignored.
-                control?.GetRootHost()?.A(control, false);
+                control?.GetRootHost()?.SetNativeFocus(control, false);
             });
             NativeApi.A(delegateClass, "controlTextDidEndEditing:", editingEnded, "v@:@");
             // Returning 1 tells AppKit the command was handled and it must not run its default
@@ -129,7 +129,7 @@ namespace App.Scrolling
                     NativeWindowHost.RunSafely(() =>
                     {
                         var textField = FromHandle(textFieldObject);
-                        textField?.GetRootHost()?.A(textField, true);
+                        textField?.GetRootHost()?.SetNativeFocus(textField, true);
                     });
                 }
                 // The superclass result is passed back unchanged so AppKit's responder chain
@@ -519,7 +519,7 @@ namespace App.Scrolling
             NativeView window = GetRootHost();
             // No native focus change is made unless the host window reports its native state as
             // ready.
-            if (window == null || !window.akw)
+            if (window == null || !window.windowCreated)
             {
                 return;
             }
@@ -527,7 +527,7 @@ namespace App.Scrolling
             // editing.
             if (FieldEditor == nint.Zero)
             {
-                NativeApi.B(window.aku, NativeApi.B("makeFirstResponder:"), nativeView);
+                NativeApi.B(window.nativeWindow, NativeApi.B("makeFirstResponder:"), nativeView);
             }
             // The field editor is checked again because makeFirstResponder can fail to create one.
             if (initialCursorPosition >= 0 && FieldEditor != nint.Zero)
@@ -555,7 +555,7 @@ namespace App.Scrolling
         /// </summary>
         internal void RequiresInvoke()
         {
-            if (nativeView != nint.Zero || GetRootHost() is not { } window || !window.akw)
+            if (nativeView != nint.Zero || GetRootHost() is not { } window || !window.windowCreated)
             {
                 return;
             }
@@ -580,7 +580,7 @@ namespace App.Scrolling
             // frame.
             NativeRect = new Rectangle(int.MinValue, 0, 0, 0);
             UpdateProperties();
-            NativeApi.B(window.akv, NativeApi.B("addSubview:"), nativeView);
+            NativeApi.B(window.nativeView, NativeApi.B("addSubview:"), nativeView);
             window.RaiseMouseUp();
         }
 
@@ -755,10 +755,10 @@ namespace App.Scrolling
             NativeView window = GetRootHost();
             // The command is sent as a key-down carrying the current modifier keys, so handlers
             // can check modifier combinations.
-            var keyDown = new MouseArgs2(command | NativeWindowHost.CurrentModifierKeys());
+            var keyDown = new MouseArgs2(command | NativeWindowHost.CurrentModifierKeys);
             if (window != null)
             {
-                window.A(this, keyDown);
+                window.DispatchKeyDown(this, keyDown);
             }
             else
             {
@@ -780,7 +780,7 @@ namespace App.Scrolling
                 var keyPress = new DragArgs(command == RootControl.b ? '\r' : '\u001B');
                 if (window != null)
                 {
-                    window.A(this, keyPress);
+                    window.DispatchKeyPress(this, keyPress);
                 }
                 else
                 {

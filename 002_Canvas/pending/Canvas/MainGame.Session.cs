@@ -16,11 +16,9 @@ public partial class MainGame
 
 	private void LoginAs(string url) => K(url);
 
-	private bool IsConnected() => gameSession != null && gameSession.Connected;
+	private bool IsConnected() => IsOnline();
 
-	private bool IsOnline() => IsConnected() && isLoggedIn;
-
-	private bool br() => IsOnline();
+	private bool br() => IsOnline() && isLoggedIn;
 
 	private bool IsLoggedIn() => isLoggedIn;
 
