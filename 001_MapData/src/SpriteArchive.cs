@@ -88,15 +88,6 @@ public sealed class SpriteArchive
         return -1;
     }
 
-    // The names the Canvas callers use (TextureCache2.GetIndex() / A()).
-    public bool Contains(uint id) => HasSprite(id);
-    public bool A(uint id) => HasSprite(id);
-    public uint[] GetSequence(uint id, int index) => GetSpriteIds(id, index);
-    public uint[] GetFrameIds(uint id, int index) => GetSpriteIds(id, index);
-    public uint[] A(uint id, int index) => GetSpriteIds(id, index);
-    public int GetDefaultSequence(uint id) => FindFirstSprite(id);
-    public int B(uint id) => FindFirstSprite(id);
-
     /// <summary>
     /// Renders a complete zoukei tile by compositing all layers back to front.
     /// </summary>

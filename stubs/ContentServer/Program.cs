@@ -1,7 +1,7 @@
 // Stand-in for the content and language-pack download servers (GARVINEX_MANIFEST, GARVINEX_LANG_MANIFEST).
 // Serves on 127.0.0.1 only: /manifest.json (baseUrl, files[path, hash, size]) over <root>/Street,
 // /lang.json (baseUrl, assets[lang, path, hash, size, role]) over <root>/Lang/<code|common>/, and /files/<path>.
-// With no CONTENT_ROOT it generates small blank Street data and a font language pack in a temp folder.
+// With no CONTENT_ROOT it generates the blank Street data (BlankStreet.cs) and a font language pack in a temp folder.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -11,8 +11,7 @@ string root = Environment.GetEnvironmentVariable("CONTENT_ROOT");
 if (string.IsNullOrEmpty(root))
 {
     root = Path.Combine(Path.GetTempPath(), "garvinex-content");
-    Directory.CreateDirectory(Path.Combine(root, "Street"));
-    foreach (var name in new[] { "tile.lst", "obj.lst" }) File.WriteAllBytes(Path.Combine(root, "Street", name), Array.Empty<byte>());
+    BlankStreet.Write(Path.Combine(root, "Street"));
     string font = Environment.GetEnvironmentVariable("GARVINEX_CJKFONT") ?? "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
     if (File.Exists(font))
         foreach (var code in new[] { "common", "ja", "zh" })

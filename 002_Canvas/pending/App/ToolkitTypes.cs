@@ -13,7 +13,7 @@ using Canvas;
 namespace Launcher
 {
     /// <summary>Character casing of a text field (a: upper).</summary>
-    public enum p { Normal, a, b }
+    public enum p { Normal, a, B }
     public enum SizeMode { Normal, StretchImage, AutoSize, CenterImage, Zoom }
     public enum CheckState { Unchecked, Checked, Indeterminate }
     /// <summary>Selection mode of a list (None: no selection).</summary>
@@ -54,6 +54,36 @@ namespace Launcher
 namespace App
 {
     public delegate void G(object sender, Launcher.z e);
+    /// <summary>Button text and alignment helpers (Behavior holds ContentAlignment values: Snap top-left … Expand bottom-right).</summary>
+    internal static class DrawingHelpers
+    {
+        /// <summary>Drops single '&amp;' marks and turns "&amp;&amp;" into '&amp;' when mnemonics are on.</summary>
+        public static string ProcessMnemonic(string text, bool useMnemonic)
+        {
+            if (!useMnemonic || text.IndexOf('&') < 0) return text;
+            var sb = new System.Text.StringBuilder(text.Length);
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (text[i] != '&') sb.Append(text[i]);
+                else if (i + 1 < text.Length && text[i + 1] == '&') { sb.Append('&'); i++; }
+            }
+            return sb.ToString();
+        }
+        /// <summary>Column and row, each 0..2 (left/top, centre, right/bottom).</summary>
+        public static (int, int) GetAlignment(Behavior a)
+        {
+            int v = (int)a, row = v >= 0x100 ? 2 : v >= 0x10 ? 1 : 0, col = (v >> (4 * row)) switch { 1 => 0, 2 => 1, _ => 2 };
+            return (col, row);
+        }
+        public static Color AdjustBrightness(Color c, int amount) => Color.FromArgb(c.A, Math.Clamp(c.R + amount, 0, 255), Math.Clamp(c.G + amount, 0, 255), Math.Clamp(c.B + amount, 0, 255));
+        public static Rectangle AlignRectangle(Size size, Rectangle bounds, Behavior a)
+        {
+            var (col, row) = GetAlignment(a);
+            int x = col == 0 ? bounds.X : col == 1 ? bounds.X + (bounds.Width - size.Width) / 2 : bounds.Right - size.Width;
+            int y = row == 0 ? bounds.Y : row == 1 ? bounds.Y + (bounds.Height - size.Height) / 2 : bounds.Bottom - size.Height;
+            return new Rectangle(x, y, size.Width, size.Height);
+        }
+    }
 }
 
 namespace App.Layout
@@ -89,6 +119,8 @@ namespace App.Layout
 
 namespace Controls
 {
+    /// <summary>Base of a scroll viewport's two step buttons (forward: the down/right one).</summary>
+    public class ScrollButtonBase : Control2 { internal ScrollButtonBase(App.Scrolling.ScrollViewport viewport, bool forward) { } }
     /// <summary>An entry of a popup menu: caption, image, click, enabled/shown state.</summary>
     public class MenuItem
     {

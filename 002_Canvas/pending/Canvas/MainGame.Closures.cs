@@ -16,6 +16,7 @@ namespace Canvas;
 public partial class MainGame : Game
 {
     private struct KeyFilterState { public KeyboardState State; public Func<Keys, bool> Filter; }
+    private readonly record struct LocalizedText(string Key, string Text) { public string GetKey() => Key; public string GetText() => Text; }
     private struct KeyInputState { public KeyboardState Keys; public MainGame Owner; }
     private struct KeyHolder { public KeyboardState State; public MainGame Owner; }
     private struct HoverState { public KeyboardState State; public MainGame Owner; public bool IsPressed; }
@@ -78,7 +79,7 @@ public partial class MainGame : Game
     private sealed class DistanceComparer
     {
         public System.Numerics.Vector2 origin;
-        internal int Compare(AtlasEntryInfo left, AtlasEntryInfo right) => System.Numerics.Vector2.DistanceSquared(left.Motion.GetPosition(), origin).CompareTo(System.Numerics.Vector2.DistanceSquared(right.Motion.GetPosition(), origin));
+        internal int Compare(AtlasEntryInfo left, AtlasEntryInfo right) => System.Numerics.Vector2.DistanceSquared(left.Motion.WorldPosition, origin).CompareTo(System.Numerics.Vector2.DistanceSquared(right.Motion.WorldPosition, origin));
     }
 
     private sealed class ItemMatcher

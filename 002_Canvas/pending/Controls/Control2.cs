@@ -52,6 +52,9 @@ namespace Controls
         }
 
         public static FontSpec DefaultFont => SystemFonts.Default();
+        public static Color GetDefaultForeColor() => Color.Black;
+        /// <summary>Nothing in the code docks a control, so every child lays out by its own bounds.</summary>
+        public LayoutKind GetDock() => LayoutKind.None;
         public ControlCollection Controls => controls;
         public Control2 GetParent() => parent;
         public virtual void OnParentChanged() { }
@@ -193,7 +196,7 @@ namespace Controls
         public virtual void SetMargin(FontSpec value) { font = value; PerformLayout(); Invalidate(); }
         public bool HasForeColor() => !foreColor.IsEmpty;
         public bool HasBackColor() => !backColor.IsEmpty;
-        public virtual Color GetForeColor() => !foreColor.IsEmpty ? foreColor : parent?.GetForeColor() ?? Color.Black;
+        public virtual Color GetForeColor() => !foreColor.IsEmpty ? foreColor : parent?.GetForeColor() ?? GetDefaultForeColor();
         public virtual void SetPadding(Color v) { foreColor = v; Invalidate(); }
         public virtual Color GetBackColor() => !backColor.IsEmpty ? backColor : parent?.GetBackColor() ?? SystemColors.Control;
         public virtual void SetMargin(Color v) { backColor = v; Invalidate(); }

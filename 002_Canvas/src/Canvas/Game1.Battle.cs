@@ -162,12 +162,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             var slotRect = new Rectangle(bagX + (slot % 3 * (cellSize + gap)), sectionY + (slot / 3 * (cellSize + gap)), cellSize, cellSize);
             ui.A(slotRect, new Color(0, 0, 0, 200));
-            var isMarked = bagItems.TryGetValue(slot, out var item) && item != null && (item.A == selectedId2 && selectedId2 != 0 || equippedIds.Contains(item.A));
+            var isMarked = bagItems.TryGetValue(slot, out var item) && item != null && (item.Id == selectedId2 && selectedId2 != 0 || equippedIds.Contains(item.Id));
             ui.a(slotRect, slot == selectedSlot ? UiRenderer.C(255) : isMarked ? new Color(255, 214, 130) : UiRenderer.a(110), ui.A(1f));
             if (item != null)
             {
                 DrawSlot(slotRect, item);
-                if (item.a > 1) ui.A($"{item.a}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
+                if (item.Quantity > 1) ui.A($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
             }
             // Clearing clickPending makes one click act on one cell only. Clicking the selected
             // slot deselects it, an occupied slot selects it, and an empty slot receives the
@@ -199,15 +199,15 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 continue;
             }
             // Worn or tracked items are dimmed and cannot be clicked into the bag.
-            var unavailable = item.eto == "worn" || ContainsItem(item.A) || IsMaterialTracked(item.A);
+            var unavailable = item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id);
             DrawSlot(slotRect, item);
             if (unavailable) ui.A(slotRect, new Color(0, 0, 0, 150));
-            if (item.a > 1) ui.A($"{item.a}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
+            if (item.Quantity > 1) ui.A($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
             if (!unavailable && clickPending && !ui.A() && UiRenderer.A(slotRect, pointerPosition))
             {
                 clickPending = false;
                 var freeSlot = FindFreeBagSlot();
-                if (freeSlot >= 0) gameSession?.A(item.A, freeSlot); else ShowNotification(dmm("조이몬 가방이 가득 찼어요."), null);
+                if (freeSlot >= 0) gameSession?.A(item.Id, freeSlot); else ShowNotification(dmm("조이몬 가방이 가득 찼어요."), null);
             }
         }
 
@@ -216,8 +216,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 12f)) { isBagOpen = false; selectedSlot = -1; }
         // Equipment is type "j" with an id in either list. A worn item offers unequip, other
         // equipment offers equip, and anything else is fed.
-        var isEquipment = selectedSlot >= 0 && bagItems.TryGetValue(selectedSlot, out var chosen) && chosen != null && chosen.b == "j" && (Array.IndexOf(RestrictedItemIds, chosen.etr) >= 0 || Array.IndexOf(ExtraItemIds, chosen.etr) >= 0);
-        var isWorn = isEquipment && bagItems.TryGetValue(selectedSlot, out var worn) && worn != null && equippedIds.Contains(worn.A);
+        var isEquipment = selectedSlot >= 0 && bagItems.TryGetValue(selectedSlot, out var chosen) && chosen != null && chosen.FileName == "j" && (Array.IndexOf(RestrictedItemIds, chosen.DefId) >= 0 || Array.IndexOf(ExtraItemIds, chosen.DefId) >= 0);
+        var isWorn = isEquipment && bagItems.TryGetValue(selectedSlot, out var worn) && worn != null && equippedIds.Contains(worn.Id);
 
         // ui.b runs first, so the button is drawn even when nothing is selected and only acts with
         // a selection.

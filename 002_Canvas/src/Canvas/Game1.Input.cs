@@ -29,7 +29,7 @@ public partial class MainGame : Game
             if (target.IsDisabled) BeginRefine(target.Id);
             return;
         }
-        PlayEffect("Eft/eft00016", -8);
+        PlaySoundEffect("Eft/eft00016", -8);
         // Online items with a server id, or pinned items, are only requested for removal here. The
         // local scene is left untouched on this path.
         if (IsOnline() && (target.Id > 0 || target.IsPinned))
@@ -74,6 +74,7 @@ public partial class MainGame : Game
 
         uiScaler.Zoom = target;
     }
+    private float GetMaxZoom(Viewport v) => 3f;
     private void ResetHeldKey() => lastKey = Keys.None;
     private bool CheckKeyRepeat(KeyboardState keyboard, Keys key)
     {
@@ -242,7 +243,7 @@ public partial class MainGame : Game
             pn = PenInput.IsPressed();
             MouseState ms = FilterMouseState(Mouse.GetState());
             // While a modal is being moved, pen contact does not count as a press.
-            if (IsModalMoving()) pn = false;
+            if (IsModalLoopActive()) pn = false;
             pos = ms.Position.ToVector2();
             pressed = (IsActive || pn) && (ms.LeftButton == ButtonState.Pressed || pn);
             // A press over UI is consumed there and never reaches the world as a press.
@@ -311,7 +312,7 @@ public partial class MainGame : Game
         bool hasChatEffect = false;
         foreach (var chat in avatarById.Values)
         {
-            if (chat.Motion.IsActive() ||
+            if (chat.Motion.IsMoving ||
                 chat.Brightness > 0f ||
                 chat.Rotation > 0f ||
                 chat.Depth > 0f)
@@ -372,7 +373,7 @@ public partial class MainGame : Game
 
         foreach (var mo in avatarById.Values)
         {
-            if (IsAvatarHidden(mo)) continue;
+            if (IsAiHidden(mo)) continue;
             bool shopOwner = false; if (mo.IsPinned && mo.SourceIndex > 0)
             {
                 int? localId = gameSession?.LocalPlayerId();
@@ -390,7 +391,7 @@ public partial class MainGame : Game
 
             if (!shopOwner && !npc) continue;
 
-            var center = mo.Motion.Position();
+            var center = mo.Motion.WorldPosition;
             // The hit box is 44 units wide. It runs from 10 below the position up to 32 plus half
             // of ScaleX above it.
             float halfHeight = 32f + mo.ScaleX * 0.5f;
@@ -402,8 +403,8 @@ public partial class MainGame : Game
         }
 
         if (FindBuildingIdAt(worldpos.X, worldpos.Y) is not null) return true;
-        if (FindPortalAt(worldpos.X, worldpos.Y) != 0) return true;
-        return IsOverClickableObject(worldpos);
+        if (FindInteractableAt(worldpos.X, worldpos.Y) != 0) return true;
+        return activeScene.HitTestSpecialItem(worldpos.X, worldpos.Y, frameIndex) != null;
     }
     private bool IsOnline() => gameSession?.Connected == true;
     private bool IsInBlockedArea(int x, int y)
@@ -568,7 +569,7 @@ public partial class MainGame : Game
     }
     private static bool IsWornOutfit(ItemInfo? it)
     {
-        return string.Equals(it?.Status, "worn", StringComparison.OrdinalIgnoreCase);
+        return string.Equals(it?.Location, "worn", StringComparison.OrdinalIgnoreCase);
     }
 
     private void SendMessage(Placement placement)

@@ -186,7 +186,7 @@ public partial class MainGame
             var ic = new Rectangle(cell.X + ui.Scale(1f), cell.Y + ui.Scale(1f), cell.Width - ui.Scale(2f), cell.Height - ui.Scale(2f));
             ui.FillGradient(ic, bg, bo, ui.Scale(5f), (byte)(emph ? 14 : 4));
             if (emph) ui.FillRounded(new Rectangle(cell.X + ui.Scale(7f), cell.Y + cell.Height - ui.Scale(4f), cell.Width - ui.Scale(14f), Math.Max(1, ui.Scale(1f))), UiRenderer.AccentColor(90), ui.Scale(1f));
-            if (item != null && !(panelKind == Alignment.Right && dragMoved && slotIndex == k)) // 드래그 중인 출발 칸은 비워 둔다
+            if (item != null && !(panelKind == Alignment.Right && isDraggingItem && slotIndex == k)) // 드래그 중인 출발 칸은 비워 둔다
             {
                 DrawSlot(cell, item);
                 if (item.Quantity > 1)
@@ -355,7 +355,7 @@ public partial class MainGame
         if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("고급설정"), 15f)) { isPaused2 = true; scrollVelocity = 0f; }
 
         num4 += rowH;
-        if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("연구소"), 15f)) OpenLab();
+        if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("연구소"), 15f)) StartTextInput();
 
         num4 += rowH;
         ui.DrawText(Localize("게임물 이용등급"), new Vector2(in3, num4 + ui.Scale(8f)), 14f, UiRenderer.TitleColor);

@@ -301,7 +301,7 @@ public partial class MainGame : Game
         foreach (Item item in inventory.Items)
         {
             // Only items with location "inventory" or an empty location are offered for trade.
-            if (item.eto == "inventory" || item.eto.Length == 0)
+            if (item.Location == "inventory" || item.Location.Length == 0)
             {
                 tradableItems.Add(item);
             }
@@ -328,14 +328,14 @@ public partial class MainGame : Game
             {
                 continue;
             }
-            bool offered = OfferedIds.Contains(item.A);
+            bool offered = OfferedIds.Contains(item.Id);
             // Also requiring the pointer inside the grid stops half-clipped cells from reacting to
             // the hidden part.
             bool hovered = !layout.Flag && !ui.A() && UiRenderer.A(grid, pointerPosition) && UiRenderer.A(cell, pointerPosition);
             ui.A(cell, offered ? UiRenderer.C(118) : (hovered ? UiRenderer.C(88) : UiRenderer.a(52)), ui.A(4f));
             ui.A(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.A(10, 36, 58, 154) : (hovered ? UiRenderer.A(10, 28, 44, 138) : UiRenderer.A(7, 12, 22, 116)), ui.A(3f));
             DrawSlot(cell, item);
-            DrawListBadge(cell, item.a, ref layout);
+            DrawListBadge(cell, item.Quantity, ref layout);
             if (hovered && clickPending)
             {
                 SelectedItem = item;
@@ -359,7 +359,7 @@ public partial class MainGame : Game
             Rectangle icon = new Rectangle(popup.X + (popupWidth - ui.A(64f)) / 2, popup.Y + ui.A(14f), ui.A(64f), ui.A(64f));
             ui.A(icon, UiRenderer.B(150), ui.A(6f));
             DrawSlot(icon, selectedItem);
-            ui.A(selectedItem.etp + ((selectedItem.a > 1) ? $"  ×{selectedItem.a}" : ""), new Rectangle(popup.X, popup.Y + ui.A(84f), popupWidth, ui.A(22f)), 16f, Color.White);
+            ui.A(selectedItem.Name + ((selectedItem.Quantity > 1) ? $"  ×{selectedItem.Quantity}" : ""), new Rectangle(popup.X, popup.Y + ui.A(84f), popupWidth, ui.A(22f)), 16f, Color.White);
             ui.A((tooltip.Length > 0) ? tooltip : Localize("표시할 상세 정보가 없습니다."), new Vector2(popup.X + ui.A(18f), popup.Y + ui.A(112f)), 13f, new Color(185, 198, 214));
             int buttonHeight = ui.A(34f);
             int buttonY = popup.Bottom - buttonHeight - ui.A(12f);
@@ -367,7 +367,7 @@ public partial class MainGame : Game
             bool close;
             if (CanRaise)
             {
-                bool alreadyOffered = OfferedIds.Contains(selectedItem.A);
+                bool alreadyOffered = OfferedIds.Contains(selectedItem.Id);
                 int buttonWidth = (popupWidth - ui.A(28f) - ui.A(8f)) / 2;
                 // At most five items can be offered at once.
                 string raiseLabel = (alreadyOffered ? Localize("올림됨") : ((OfferedIds.Count >= 5) ? Localize("칸참") : Localize("올리기")));
@@ -382,7 +382,7 @@ public partial class MainGame : Game
             }
             if (raise)
             {
-                OfferedIds.Add(selectedItem.A);
+                OfferedIds.Add(selectedItem.Id);
                 SyncOffer();
                 SelectedItem = null;
                 clickPending = false;

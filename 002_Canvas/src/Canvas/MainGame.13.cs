@@ -186,7 +186,7 @@ public partial class MainGame : Game
                 {
                     // The click is consumed here so no other widget handles it in the same frame.
                     clickPending = false;
-                    OpenColorPicker(LocalizeFormat("{0} 색상", skill.suffix), color, OnSkillColorPicked, null, null, false, null);
+                    OpenColorPicker(LocalizeFormat("{0} 색상", skill.suffix), color, SetDateInputHex, null, null, false, null);
                 }
             }
             else

@@ -780,7 +780,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		// The data handler is attached only once, however often voice is toggled.
 		if (!this.voiceHandlerBound)
 		{
-			MuteSource.DataReceived = new Action<byte[]>(this.OnVoiceData);
+			MuteSource.DataReceived = new Action<byte[]>(this.SendAudioFrame);
 			this.voiceHandlerBound = true;
 		}
 		MuteSource.SetVisible(!this.isHighlighted);

@@ -362,7 +362,7 @@ namespace Canvas {
         private void AppendText(string text) {
             // The appended text is wrapped with the scale in effect before it. The new scale only
             // applies from here on.
-            wrappedText = AppendWrappedText(wrappedText, fontScale, text);
+            wrappedText = AppendChatBubble(wrappedText, fontScale, text);
             pendingFontScale = ScaleForLength(text.Length);
             fontScale = pendingFontScale;
         }
@@ -450,6 +450,13 @@ namespace Canvas {
                 ids[i] = DiamondPackages[i].Item1;
             }
             return ids;
+        }
+
+        // One store purchase receipt waiting to go to the server (SubmitReceipt).
+        public sealed class LoadState {
+            private readonly string productId, transactionId, receiptData; private readonly long amount;
+            public LoadState(string productId, long amount, string transactionId, string receiptData) { this.productId = productId; this.amount = amount; this.transactionId = transactionId; this.receiptData = receiptData; }
+            public string ProductId() => productId; public long Amount() => amount; public string TransactionId() => transactionId; public string ReceiptData() => receiptData;
         }
 
         public static void EnqueueReceipt(LoadState receipt) {
@@ -635,7 +642,7 @@ namespace Canvas {
             purchaseTimeout = 0f;
             if (localizedNames.Count == 0) {
                 if (PurchaseStore?.IsEnabled() ?? false) {
-                    PurchaseStore.ImportFiles(ProductIds(), new Action<ProductInfo[]>(OnProductsLoaded));
+                    PurchaseStore.ImportFiles(ProductIds(), new Action<LocalizedText[]>(ApplyLocalizedNames));
                 }
             }
         }

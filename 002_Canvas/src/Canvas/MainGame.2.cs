@@ -10,10 +10,10 @@ using Views;
 
 namespace Canvas {
 public partial class MainGame:Game {
-private bool tradeWindowOpen, shopWindowOpen, craftWindowOpen, hideWordsWindowOpen, jobNpcWindowOpen, memoWindowOpen, profileWindowOpen, recolorWindowOpen, refineWindowOpen, reportWindowOpen, stallManageWindowOpen, blockWindowOpen, familyWindowOpen, tradeWindowClosePending, wasApartmentMenuOpen, wasAwardOpen, wasBuyerPickerOpen, wasCashShopOpen, wasClubManagerOpen, wasClubOpen, wasCraftOpen, wasFetching, wasLabsOpen, wasLanguageOpen, wasLogoutRequested, wasMemoOpen, wasPlaceConfirmOpen, wasProfileOpen, wasRecolorOpen, wasReportOpen, wasRequestOpen, wasResellOpen, wasShopOpen, wasStallOpen, wasStorageOpen, wasTradeOpen, wasVisitActive, holdTriggered, isHatchOpen, hearOthersCooking, keepScreenOn, mailResyncPending, miniGameSent, miniGameShown, resyncPending, vibrationEnabled;
-private string tradeWindowContentSignature, shopWindowContentSignature, shopWindowDetailSignature, craftWindowContentSignature, hideWordsWindowContentSignature, jobNpcWindowContentSignature, memoWindowContentSignature, profileWindowContentSignature, recolorWindowContentSignature, recolorWindowDetailSignature, refineWindowContentSignature, reportWindowContentSignature, stallManageWindowContentSignature, blockWindowContentSignature, familyWindowContentSignature, awardWindowContentSignature, cashShopWindowContentSignature, requestWindowContentSignature, resellWindowContentSignature, storageWindowContentSignature, apartmentKey, buyerKey, clubKey, clubManagerKey, joyMonKey, labsKey, languageKey, lastSelectionKey, lastTradeKey, logoutKey, placeConfirmKey;
-private int craftInventoryRevision, refineInventoryRevision, tradeInventoryRevision, cachedUnreadIndex, joyMonSpriteId, lastSelectedIndex, storageWindowMode, selectedColumn, pressState, lastLayoutVersion, scrollRow;
-private long chargeStartedAt, holdItemId, lastMapItemId, lastRequestId, mailSentAt, pendingMailRequest, pendingPurchaseRequest, purchaseStartedAt, requestWindowId;
+private bool tradeWindowOpen, shopWindowOpen, craftWindowOpen, hideWordsWindowOpen, jobNpcWindowOpen, memoWindowOpen, profileWindowOpen, recolorWindowOpen, refineWindowOpen, reportWindowOpen, stallManageWindowOpen, blockWindowOpen, familyWindowOpen, tradeWindowClosePending, wasApartmentMenuOpen, wasAwardOpen, wasBuyerPickerOpen, wasCashShopOpen, wasClubManagerOpen, wasClubOpen, wasCraftOpen, wasFetching, wasLabsOpen, wasLanguageOpen, wasLogoutRequested, wasMemoOpen, wasPlaceConfirmOpen, wasProfileOpen, wasRecolorOpen, wasReportOpen, wasRequestOpen, wasResellOpen, wasShopOpen, wasStallOpen, wasStorageOpen, wasTradeOpen, wasVisitActive, holdTriggered, hearOthersCooking, keepScreenOn, mailResyncPending, miniGameSent, miniGameShown, resyncPending, vibrationEnabled;
+private string gradeName = "", tradeWindowContentSignature, shopWindowContentSignature, shopWindowDetailSignature, craftWindowContentSignature, hideWordsWindowContentSignature, jobNpcWindowContentSignature, memoWindowContentSignature, profileWindowContentSignature, recolorWindowContentSignature, recolorWindowDetailSignature, refineWindowContentSignature, reportWindowContentSignature, stallManageWindowContentSignature, blockWindowContentSignature, familyWindowContentSignature, awardWindowContentSignature, cashShopWindowContentSignature, requestWindowContentSignature, resellWindowContentSignature, storageWindowContentSignature, apartmentKey, buyerKey, clubKey, clubManagerKey, joyMonKey, labsKey, languageKey, lastSelectionKey, lastTradeKey, logoutKey, placeConfirmKey;
+private int gradeStep, gradeLevel, score, targetScore, craftInventoryRevision, refineInventoryRevision, tradeInventoryRevision, cachedUnreadIndex, joyMonSpriteId, lastSelectedIndex, storageWindowMode, selectedColumn, pressState, lastLayoutVersion, scrollRow;
+private long refineTargetId, chargeStartedAt, holdItemId, lastMapItemId, lastRequestId, mailSentAt, pendingMailRequest, pendingPurchaseRequest, purchaseStartedAt, requestWindowId;
 private float busScroll, lastShopUpdateTime, scrollTimer, soundTimer, tickTimer, scrollInterval, resizeBaseZoom, resizeStartDistance;
 private readonly HashSet<string> craftMaterialZones=new(), tradeInventoryZones=new(), refineMaterialZones=new(), resellMaterialZones=new(), sentIconKeys=new(), bagIconKeys=new(), refineIconKeys=new(), shopIconKeys=new(), stallIconKeys=new(), warehouseIconKeys=new();
 private readonly ThrottledAction joyMonWindowToggle=new("joymon"), resellWindowToggle=new("resell"), storageWindowToggle=new("storage");
@@ -245,7 +245,7 @@ var snapshot=new JobNpcMessage();
 if(!isJobDialogOpen){if(jobNpcWindowOpen){jobNpcWindowOpen=false;ClassicWindowHost.CloseWindow("jobnpc");}return;}
 if(!jobNpcWindowOpen){jobNpcWindowOpen=true;jobNpcWindowContentSignature="";ClassicWindowHost.ShowWindow("jobnpc",()=>new JobNpcWindow());}
 if(!ClassicWindowHost.IsFlagSet("jobnpc")) return;
-StringBuilder sb=new StringBuilder().Append(jobNpcId).Append('|').Append(hasJobList?1:0).Append('|').Append(currentLanguage);
+StringBuilder sb=new StringBuilder().Append(jobStage).Append('|').Append(hasJobList?1:0).Append('|').Append(currentLanguage);
 foreach(JobEntry job in jobs) sb.Append(',').Append(job.strength).Append(':').Append(job.stamina);
 string signature=sb.ToString();
 if(signature==jobNpcWindowContentSignature) return;
@@ -259,7 +259,7 @@ var snapshot=new StorageMessage();
 // content are sent again.
 if(storageWindowToggle.TryRun(isFilterActive,()=>new StorageWindow())){storageWindowContentSignature="";storageWindowMode=-1;}
 if(!isFilterActive || !ClassicWindowHost.IsFlagSet("storage")) return;
-snapshot.Mode=HasFlag("rcStorage")?1:0;
+snapshot.Mode=IsFeatureEnabled("rcStorage")?1:0;
 // The mode is sent on its own and only when it differs from the last one sent.
 if(snapshot.Mode!=storageWindowMode){storageWindowMode=snapshot.Mode;ClassicWindowHost.WithWindow<StorageWindow>("storage",snapshot.ApplyMode);}
 StringBuilder sb=new StringBuilder().Append(activeFilter).Append('|').Append(playerRegion).Append('|').Append(slotCount).Append('|').Append(inventory.GetMutationToken());

@@ -260,9 +260,9 @@ public partial class MainGame : Game
     private void DrawGlyphBoxes(float x, float y, float width, float height)
     {
         var atlas = activeScene?.GetAtlas("cef");
-        if (atlas == null || !atlas.GetIndex().Contains(1100u))
+        if (atlas == null || !atlas.GetIndex().HasSprite(1100u))
             return;
-        var frameIds = atlas.GetIndex().GetFrameIds(1100u, 11);
+        var frameIds = atlas.GetIndex().GetSpriteIds(1100u, 11);
         if (frameIds == null || frameIds.Length == 0)
             return;
         // cellSize selects the frame, wrapping around the frame count.

@@ -424,7 +424,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         // With confirmation turned off, the item is placed at once. Returning false tells the
         // caller that no dialog was opened.
-        if (!this.IsOptionEnabled("confirmItemDrop"))
+        if (!this.IsFeatureEnabled("confirmItemDrop"))
         {
             this.PlaceItemOnMap(item, column, row);
             return false;
@@ -452,7 +452,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             shiftHeld = keyboard.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || keyboard.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift);
         }
         // The option inverts Shift, so bulk becomes the default and Shift switches it off.
-        if (!this.IsOptionEnabled("bulkMoveDefault")) return shiftHeld;
+        if (!this.IsFeatureEnabled("bulkMoveDefault")) return shiftHeld;
         return !shiftHeld;
     }
 

@@ -15,7 +15,7 @@ public partial class MainGame : Game
     {
         // Nothing is drawn for the left panel, or while a press without a box has moved under 4
         // pixels from the drag start, so a plain click never flashes a preview.
-        if (panelKind == Alignment.Left || (!dragMoved && Vector2.Distance(pointerPosition, dragStart) < 4f))
+        if (panelKind == Alignment.Left || (!isDraggingItem && Vector2.Distance(pointerPosition, dragStart) < 4f))
         {
             return;
         }
@@ -62,7 +62,7 @@ public partial class MainGame : Game
         // cursor icon below is drawn instead.
         if (currentMode != InputState.LowerB || !UiRenderer.Contains(exclusionRect, pointerPosition))
         {
-            Vector2 world = uiScaler.ScreenToWorld(pointerPosition, viewport, GetCameraTransform());
+            Vector2 world = uiScaler.ScreenToWorld(pointerPosition, viewport, GetCameraMatrix());
             // Tiles are 32 world pixels. The int cast truncates toward zero, so -10 maps to tile
             // 0, not -1.
             int tileX = (int)(world.X / 32f);
@@ -84,7 +84,7 @@ public partial class MainGame : Game
                 float scale = uiScaler.GetCombinedScale(viewport);
                 int offsetY = ItemRenderer.GetOffsetFor(tileX, spriteKey);
                 // A valid spot gets a 60% white wash and an invalid one a 55% red wash.
-                Color color = (IsPlacementValid(tileX, tileY) ? (Color.White * 0.6f) : (new Color(255, 80, 70) * 0.55f));
+                Color color = (CanPlaceAt(tileX, tileY) ? (Color.White * 0.6f) : (new Color(255, 80, 70) * 0.55f));
                 foreach (AtlasFrame frame in frames)
                 {
                     Vector2 position = Vector2.Transform(new Vector2(tileX * 32 + frame.OriginX, tileY * 32 + offsetY + frame.OriginY), transform);
@@ -362,7 +362,7 @@ public partial class MainGame : Game
 
         // Stamina 1, 2 and higher map to radius 2, 3 and 4. With no matching job, stamina counts
         // as 1.
-        int radius = (jobs.FirstOrDefault(ButtonHandlers.FontNameFilter.Matches)?.stamina ?? 1) switch
+        int radius = (jobs.FirstOrDefault(job => job.strength == 4)?.stamina ?? 1) switch
         {
             1 => 2,
             2 => 3,

@@ -245,7 +245,7 @@ namespace Canvas
             while (visited.Count > 0)
             {
                 int index = visited.Pop();
-                if (!IsBackgroundPixel(index, ref buffer)) continue;
+                if (!IsDarkPixel(index, ref buffer)) continue;
                 px[index * 4 + 3] = 0;
                 int x = index % width, y = index / width;
                 if (x > 0) visited.Push(index - 1);
@@ -349,7 +349,7 @@ namespace Canvas
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
                     DrawCircleAt(SlotOffset(x), SlotOffset(y), 24.6f, undersea, undersea, ref canvas);
-            FillBoardRect(SlotOffset(0), SlotOffset(0), SlotOffset(4), SlotOffset(4), undersea, ref canvas);
+            FillCanvasRect(SlotOffset(0), SlotOffset(0), SlotOffset(4), SlotOffset(4), undersea, ref canvas);
             for (int y = 0; y < 5; y++)
                 for (int x = 0; x < 5; x++)
                     DrawCircleAt(SlotOffset(x), SlotOffset(y), 22.5f, new(40, 66, 80), new(33, 56, 66), ref canvas);

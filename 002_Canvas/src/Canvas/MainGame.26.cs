@@ -116,7 +116,7 @@ namespace Canvas {
 			}
 			int halfWidth = (sideWidth - ui.A(6f)) / 2;
 			if (ui.b(new Rectangle(sideX, rowY, halfWidth, rowHeight), dmm("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
-			if (ui.b(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.A(slotIndex, 0); recolorModel.b(slotIndex); lastMoveTick = 0; }
+			if (ui.b(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.SetSlot(slotIndex, 0); recolorModel.ClearSlot(slotIndex); lastMoveTick = 0; }
 		}
 
 		private int CurrentSlot() {
@@ -137,9 +137,9 @@ namespace Canvas {
 		private void OpenColorDialog(int slot) {
 			if (recolorModel == null || isLocked) return;
 			var parts = recolorModel;
-			var originalColor = parts.B(slot);
-			var partOffset = parts.C(slot);
-			var priority = parts.a(slot);
+			var originalColor = parts.GetColor(slot);
+			var partOffset = parts.GetOffsets(slot);
+			var priority = parts.GetSlot(slot);
 			// A part with no color starts at white. The channels are packed as 0xRRGGBB, so (255,
 			// 128, 0) gives 0xFF8000.
 			var rgb = originalColor ?? ((byte)255, (byte)255, (byte)255);
@@ -165,7 +165,7 @@ namespace Canvas {
 				int slot = HitTestRepairLayer(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other
 				// click turns the preview left or right, depending on which half was hit.
-				if (slot >= 0 && recolorSlotIds.Contains(slot) && recolorModel.a(slot) != 0) { moveCount = recolorSlotIds.IndexOf(slot); lastMoveTick = 0; OpenColorDialog(slot); }
+				if (slot >= 0 && recolorSlotIds.Contains(slot) && recolorModel.GetSlot(slot) != 0) { moveCount = recolorSlotIds.IndexOf(slot); lastMoveTick = 0; OpenColorDialog(slot); }
 				else CycleVariant(pointerPosition.X < bounds.X + bounds.Width / 2f ? -1 : 1);
 			}
 		}

@@ -633,7 +633,7 @@ namespace Canvas
                 hatchPrice = price;
             }
 
-            isHatchOpen = true;
+            isWardrobeOpen = true;
             chosenSpecies = 1;
             confirmButton.Reset();
         }
@@ -656,7 +656,7 @@ namespace Canvas
 
         private void ClearHover()
         {
-            isHatchOpen = false;
+            isWardrobeOpen = false;
             hatchBounds = Microsoft.Xna.Framework.Rectangle.Empty;
             if (isConfirmOpen)
             {
@@ -758,7 +758,7 @@ namespace Canvas
         private void DrawStatRadar(Microsoft.Xna.Framework.Rectangle bounds)
         {
             string[] labels = [Localize("지능"), Localize("민첩"), Localize("감성"), Localize("매력"), Localize("힘")];
-            int[] values = [statIntelligence, statAgility, statSensibility, statCharm, statStrength];
+            int[] values = [petIntel, petAgility, petSense, petCharm, petStrength];
             Vector2Holder center = default;
             // The centre is shifted down 4 units.
             center.Position = new Microsoft.Xna.Framework.Vector2(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f + ui.Scale(4f));

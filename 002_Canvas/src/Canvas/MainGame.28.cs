@@ -33,7 +33,7 @@ public partial class MainGame : Game
         {
             if (!isLinkEdit)
             {
-                EC();
+                BeginLinkEdit();
             }
             // The click is consumed here so nothing drawn later in this frame reacts to it as
             // well.
@@ -52,29 +52,29 @@ public partial class MainGame : Game
         Rectangle listRect = new Rectangle(x, num4, width, Math.Max(ui.A(40f), bottom - ui.A(10f) - num4));
         int num5 = ui.A(6f);
         int num6 = Math.Max(ui.A(40f), width - ui.A(14f) - ui.A(8f) - ui.A(46f) - ui.A(14f));
-        string text = inputBuffer.fei.Trim();
+        string text = inputBuffer.Text.Trim();
         int num7 = Math.Max(ui.A(40f), width - ui.A(28f));
         int num8 = ui.A(40f);
         List<(LabItem, string, string, bool, int)> list = new List<(LabItem, string, string, bool, int)>();
         int num9 = 0;
-        foreach (LabItem item in dy())
+        foreach (LabItem item in GetVisibleFeatureOptions())
         {
-            bool flag2 = A(item);
+            bool flag2 = IsFeatureChanged(item);
             if (isTyping && !flag2)
             {
                 continue;
             }
-            string text2 = dmm(item.Label());
-            string text3 = dmm(item.Description());
-            if (!a(text2, text3, text))
+            string text2 = dmm(item.Label);
+            string text3 = dmm(item.Description);
+            if (!MatchesFilter(text2, text3, text))
             {
                 continue;
             }
-            int rowWidth = (item.IsSlider() ? num7 : num6);
+            int rowWidth = (item.IsSlider ? num7 : num6);
             // A row is max(52, 30 + measured description height + 10). With a description 40 high
             // that is 80, and a slider row then adds num8, giving 120.
             int num10 = Math.Max(ui.A(52f), ui.A(30f) + (int)ui.A(text3, rowWidth, 11.5f) + ui.A(10f));
-            if (item.IsSlider())
+            if (item.IsSlider)
             {
                 num10 += num8;
             }
@@ -110,25 +110,25 @@ public partial class MainGame : Game
             int num14 = 32400 + num12++;
             if (rowRect.Bottom >= listRect.Y && rowRect.Y <= listRect.Bottom)
             {
-                if (result.IsSlider())
+                if (result.IsSlider)
                 {
                     ui.A(rowRect, UiRenderer.A(8, 12, 22, 46), ui.A(9f));
                     ui.A(new Rectangle(rowRect.X + ui.A(1f), rowRect.Y + ui.A(1f), rowRect.Width - ui.A(2f), rowRect.Height - ui.A(2f)), UiRenderer.A(6, 10, 20, 62), Math.Max(1, ui.A(9f) - ui.A(1f)));
                     ui.A(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
                     ui.a(text7, new Rectangle(rowRect.X + ui.A(14f), rowRect.Y + ui.A(28f), num7, num13 - ui.A(32f) - num8), 11.5f, new Color(150, 162, 178));
-                    int num15 = ah(result.Key());
+                    int num15 = GetFeatureValue(result.Key);
                     float num16 = num15;
                     Rectangle rectangle2 = new Rectangle(rowRect.X + ui.A(6f), rowRect.Bottom - num8, rowRect.Width - ui.A(12f), num8);
                     // A slider only responds when its whole track lies inside the list area, so a
                     // half-scrolled row cannot be dragged.
-                    if (rectangle2.Y >= listRect.Y && rectangle2.Bottom <= listRect.Bottom && ui.A(num14, rectangle2, "", ref num16, result.Min(), result.Max(), num15.ToString(), 14f))
+                    if (rectangle2.Y >= listRect.Y && rectangle2.Bottom <= listRect.Bottom && ui.A(num14, rectangle2, "", ref num16, result.Min, result.Max, num15.ToString(), 14f))
                     {
                         int num17 = (int)MathF.Round(num16);
                         // Only a change in the rounded integer is recorded, so dragging within the
                         // same step writes nothing.
                         if (num17 != num15)
                         {
-                            text5 = result.Key();
+                            text5 = result.Key;
                             value = num17;
                         }
                     }
@@ -139,7 +139,7 @@ public partial class MainGame : Game
                     // view can still sit under a click that lands outside the visible list.
                     if (ui.A(rowRect, "", flag4, 16f) && UiRenderer.A(listRect, pointerPosition))
                     {
-                        text4 = result.Key();
+                        text4 = result.Key;
                         flag3 = !flag4;
                     }
                     ui.A(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
@@ -154,26 +154,26 @@ public partial class MainGame : Game
         // same state. At most one toggle and one slider change are applied per frame.
         if (text4 != null)
         {
-            c(text4, flag3);
+            SetFeatureEnabled(text4, flag3);
         }
         if (text5 != null)
         {
-            c(text5, value);
+            SetFeatureValue(text5, value);
         }
         // Settings are written only once the pointer is up, not on every frame of a drag.
-        if (btd && !pointerDown)
+        if (settingsDirty && !pointerDown)
         {
             FlushSettings(true);
         }
         int width2 = (width - ui.A(10f)) / 2;
         if (ui.b(new Rectangle(x, bottom, width2, num), dmm("\ub4a4\ub85c"), 15f))
         {
-            Eb();
+            StopTextInput();
             FlushSettings(true);
         }
         if (ui.b(new Rectangle(x + width2 + ui.A(10f), bottom, width2, num), dmm("\ub2eb\uae30"), 15f))
         {
-            Eb();
+            StopTextInput();
             FlushSettings(true);
             currentMode = InputState.UpperA;
         }
@@ -191,13 +191,13 @@ public partial class MainGame : Game
         // On mobile nothing here ever mutes.
         if (!IsMobilePlatform())
         {
-            if (aH("muteOnMinimize") && WindowInterop.IsMinimized(base.Window.Handle))
+            if (IsFeatureEnabled("muteOnMinimize") && WindowInterop.IsMinimized(base.Window.Handle))
             {
                 flag = true;
             }
             // Sound is kept while the process still owns the foreground window even though the
             // game window reports inactive. Both conditions must hold to mute.
-            if (aH("soundOnlyActive") && !base.IsActive && !IsForegroundProcess())
+            if (IsFeatureEnabled("soundOnlyActive") && !base.IsActive && !IsForegroundProcess())
             {
                 flag = true;
             }
@@ -216,7 +216,7 @@ public partial class MainGame : Game
         // counts as not in the foreground.
         if (!OperatingSystem.IsWindows())
         {
-            return isReady2?.Invoke() ?? false;
+            return IsForeground?.Invoke() ?? false;
         }
         try
         {
@@ -267,7 +267,7 @@ public partial class MainGame : Game
         if (!cxm)
         {
             cxm = true;
-            if (aH("chatLogSave") && aH("chatLogRestore"))
+            if (IsFeatureEnabled("chatLogSave") && IsFeatureEnabled("chatLogRestore"))
             {
                 LoadChatHistory();
             }
@@ -288,7 +288,7 @@ public partial class MainGame : Game
 
     private void OnChatMessage(LogBuffer.LogEntry entry)
     {
-        if (!cxn && aH("chatLogSave"))
+        if (!cxn && IsFeatureEnabled("chatLogSave"))
         {
             lock (cxj)
             {
@@ -407,12 +407,12 @@ public partial class MainGame : Game
         // The list is rebuilt on every draw. Each entry's texture comes from activeDialog by key,
         // falling back to key + ".jpg", and it may be null.
         emoteIcons.Clear();
-        dialogPanel?.A();
+        dialogPanel?.ProcessQueue();
         for (int i = 0; i < GetMapCount(); i++)
         {
             var (key, item) = GetMapEntry(i);
             List<(Texture2D, string)> list = emoteIcons;
-            Texture2D item2 = activeDialog?.A(key) ?? dialogPanel?.A(key + ".jpg");
+            Texture2D item2 = activeDialog?.GetTexture(key) ?? dialogPanel?.GetTexture(key + ".jpg");
             list.Add((item2, item));
         }
     }
@@ -542,7 +542,7 @@ public partial class MainGame : Game
             return;
         }
         cyi = true;
-        tagInput.d();
+        tagInput.Clear();
         deleteResultMessage = dmm("생년월일을 입력하면 이어서 시작할 수 있어요.");
     }
 
@@ -610,9 +610,9 @@ public partial class MainGame : Game
         {
             return;
         }
-        string text = titleInput.fei.Trim();
+        string text = titleInput.Text.Trim();
         // The password is taken as typed. Only the email is trimmed.
-        string text2 = subtitleInput.fei;
+        string text2 = subtitleInput.Text;
         if (text.Length == 0 || text2.Length == 0)
         {
             deleteResultMessage = dmm("이메일(아이디)과 비밀번호를 입력해주세요.");
@@ -640,14 +640,14 @@ public partial class MainGame : Game
     {
         if (isPanelOpen2 || isDragging4 || isTagEdit)
         {
-            ActiveSession?.b();
+            ActiveSession?.Close();
         }
         isPanelOpen2 = (isDragging4 = (isTagEdit = false));
     }
 
     private void SubmitBirthDate()
     {
-        string text = tagInput.fei.Trim();
+        string text = tagInput.Text.Trim();
         // Only exactly eight digits in yyyyMMdd form are accepted, from 1900 up to today. Parsing
         // uses the invariant culture so that local calendars do not affect it.
         if (text.Length != 8 || !DateTime.TryParseExact(text, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var result) || result.Year < 1900 || result > DateTime.Today)
@@ -683,7 +683,7 @@ public partial class MainGame : Game
         }
         else
         {
-            tagInput.A(ch);
+            tagInput.InsertChar(ch);
             deleteResultMessage = null;
         }
     }
@@ -753,7 +753,7 @@ public partial class MainGame : Game
         DrawGlowSprite(center + new Vector2(0f, (float)(-viewport.Height) * 0.06f), num * 0.95f, new Color(70, 130, 220) * num2);
         spriteBatch.End();
         spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
-        float num3 = uiScaler.a(viewport) * uiScale;
+        float num3 = uiScaler.GetLayoutScale(viewport) * uiScale;
         ui.A(spriteBatch, base.GraphicsDevice, pixelTexture, fontSystem, num3, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
         FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
         if (titleFonts != null)

@@ -30,7 +30,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The click is consumed here so the outside-click check below does not close the dropdown
         // on the same frame.
         if (ui.b(selBtn, "", 15f)) { cyq = !cyq; clickPending = false; }
-        Texture2D icon = altDialog?.A("language");
+        Texture2D icon = altDialog?.GetTexture("language");
         if (icon != null)
         {
             spriteBatch.Draw(icon,
@@ -630,21 +630,21 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 // scrolled out from reacting outside the visible area.
                 bool hover = UiKit.A(row, pointerPosition) && UiKit.A(listRect, pointerPosition);
                 ui.A(row, hover ? UiKit.A(60, 80, 104, 210) : UiKit.A(24, 28, 36, 190), ui.A(6));
-                ui.A(stall.Name(), new Vector2(row.X + ui.A(8), row.Y + ui.A(5)), 12.5f, Color.White);
-                ui.A(A("{0}개 · 최저 {1:#,0}", new object[] { stall.Count(), stall.MinPrice() }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
-                if (stall.Preview().Length > 0)
+                ui.A(stall.Name, new Vector2(row.X + ui.A(8), row.Y + ui.A(5)), 12.5f, Color.White);
+                ui.A(A("{0}개 · 최저 {1:#,0}", new object[] { stall.Count, stall.MinPrice }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
+                if (stall.Preview.Length > 0)
                 {
-                    ui.A(stall.Preview().Length <= 22 ? stall.Preview() : UiKit.A(stall.Preview(), 22) + "…",
+                    ui.A(stall.Preview.Length <= 22 ? stall.Preview : UiKit.A(stall.Preview, 22) + "…",
                         new Vector2(row.X + ui.A(8), row.Y + ui.A(31)), 10.5f, new Color(168, 178, 192));
                 }
                 if (ui.b() && !ui.A() && hover && UiKit.A(row, clickPosition))
                 {
                     // Adding 0.5 before scaling by 32 targets the middle of the stall's cell. For
                     // example, cx 10 and cy 4 give (336, 144), which maps to about (33.34, 24.29).
-                    Vector2 target = TileToWorld((stall.X3() + 0.5f) * 32, (stall.Y2() + 0.5f) * 32);
+                    Vector2 target = TileToWorld((stall.X3 + 0.5f) * 32, (stall.Y2 + 0.5f) * 32);
                     viewOffset = target - new Vector2(viewWidth / 2, viewHeight / 2);
                     dai = false;
-                    gameSession?.C(stall.SellerId());
+                    gameSession?.C(stall.SellerId);
                     clickPending = false;
                 }
             }

@@ -232,7 +232,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		ItemRenderer.RenderedItem val = hoveredMapItem;
+		ItemRenderer.RenderedItem val = czd;
 		if (val == null)
 		{
 			// 0 marks "nothing hovered". RefreshMainMenu runs only on the frame the hover ends.
@@ -387,15 +387,15 @@ public partial class MainGame : Game
 	{
 		// When TryRun returns true, both caches reset so the next ready frame resends the snapshot
 		// and the image.
-		if (joyMonWindowToggle.TryRun(isJoyMonOpen, () => new LabPanel()))
+		if (joyMonWindowToggle.TryRun(isMainOpen, () => new LabPanel()))
 		{
 			joyMonKey = "";
 			joyMonSpriteId = -1;
 		}
-		if (!isJoyMonOpen || !ClassicWindowHost.IsFlagSet("joymon")) return;
+		if (!isMainOpen || !ClassicWindowHost.IsFlagSet("joymon")) return;
 
 		// petTimer goes in as whole minutes, so ticking seconds alone do not rebuild the view.
-		var sbKey = new StringBuilder().Append(nickname2).Append('|').Append(petLevel).Append('|').Append(petSpriteId).Append('|').Append(password).Append('|').Append(fullness).Append(',').Append(fatigue).Append(',').Append(happiness).Append(',').Append(health).Append('|').Append(statPower).Append(',').Append(statSpeed).Append(',').Append(statWisdom).Append(',').Append(statEndurance).Append(',').Append(statLuck).Append('|').Append(hpCurrent2).Append('/').Append(hpMax2).Append('|').Append(petExp).Append(',').Append(petExpMax).Append(',').Append(petAge).Append('|').Append(isEgg ? 1 : 0).Append(isSick ? 1 : 0).Append(isSleeping ? 1 : 0).Append(isFollowing ? 1 : 0).Append(isAdult ? 1 : 0).Append(isBusy2 ? 1 : 0).Append(isOwned ? 1 : 0).Append('|').Append(petState).Append('|').Append(petTimer / 60).Append('|').Append(serverName).Append('|').Append(lastMessage).Append('|').Append(inventory.GetVersion()).Append('|').Append(selectedId2).Append('|').Append(string.Join(",", equippedIds));
+		var sbKey = new StringBuilder().Append(nickname2).Append('|').Append(petLevel).Append('|').Append(petSpriteId).Append('|').Append(password).Append('|').Append(fullness).Append(',').Append(fatigue).Append(',').Append(happiness).Append(',').Append(health).Append('|').Append(petIntel).Append(',').Append(petStrength).Append(',').Append(petAgility).Append(',').Append(petSense).Append(',').Append(petCharm).Append('|').Append(hpCurrent2).Append('/').Append(hpMax2).Append('|').Append(petExp).Append(',').Append(petExpMax).Append(',').Append(petCocoonProgress).Append('|').Append(isEgg ? 1 : 0).Append(petSick ? 1 : 0).Append(petSleeping ? 1 : 0).Append(isFollowing ? 1 : 0).Append(isAdult ? 1 : 0).Append(isBusy2 ? 1 : 0).Append(isOwned ? 1 : 0).Append('|').Append(petHatchSecondsLeft).Append('|').Append(petTimer / 60).Append('|').Append(serverName).Append('|').Append(lastMessage).Append('|').Append(inventory.GetVersion()).Append('|').Append(selectedId2).Append('|').Append(string.Join(",", equippedIds));
 		foreach (KeyValuePair<int, InventoryEntry> keyValuePair in bagItems)
 		{
 			sbKey.Append('|').Append(keyValuePair.Key).Append(':').Append(keyValuePair.Value.Id).Append(':').Append(keyValuePair.Value.Quantity);
@@ -438,10 +438,10 @@ public partial class MainGame : Game
 		}
 		var llist = new List<LabRow>();
 		var sbKey = new StringBuilder().Append(currentLanguage);
-		foreach (LabItem labsEntry in GetLabItems())
+		foreach (LabItem labsEntry in GetVisibleFeatureOptions())
 		{
-			bool done = IsLabEnabled(labsEntry);
-			int cur = (labsEntry.IsSlider ? GetLabValue(labsEntry.Key) : 0);
+			bool done = IsFeatureChanged(labsEntry);
+			int cur = (labsEntry.IsSlider ? GetFeatureValue(labsEntry.Key) : 0);
 			llist.Add(new LabRow(labsEntry.Key, Localize(labsEntry.Label), Localize(labsEntry.Description), done, labsEntry.IsSlider, labsEntry.Min, labsEntry.Max, cur));
 			// The rows are rebuilt every frame while open. Only a change in language, key, enabled
 			// state or value pushes them.
@@ -570,7 +570,7 @@ public partial class MainGame : Game
 
 	internal void NotifyHostOfId(long id)
 	{
-		if (IsHostConnected())
+		if (IsOnline())
 		{
 			gameSession.NotifyHostOfId(id);
 		}
@@ -633,7 +633,7 @@ public partial class MainGame : Game
 		foreach (AtlasEntryInfo cl in avatarById.Values)
 		{
 			if (cl.Name.Length == 0) continue;
-			Vector2 ws = TileToWorld(cl.Motion.GetPosition().X, cl.Motion.GetPosition().Y);
+			Vector2 ws = TileToWorld(cl.Motion.WorldPosition.X, cl.Motion.WorldPosition.Y);
 			// Generation 5 avatars are always marked, with kind 3. They bypass the SourceIndex,
 			// friend and duplicate checks.
 			if (cl.Generation == 5)
@@ -646,7 +646,7 @@ public partial class MainGame : Game
 			if (!claimed.Add(cl.Name)) continue;
 			blg.Add((new System.Drawing.PointF(ws.X, ws.Y), requestsSet.Contains(cl.Name) ? 2 : 1, cl.Name));
 		}
-		Vector2 vs = TileToWorld(playerMotion.GetPosition().X, playerMotion.GetPosition().Y);
+		Vector2 vs = TileToWorld(walker.WorldPosition.X, walker.WorldPosition.Y);
 		return new MinimapData(new System.Drawing.PointF(vs.X, vs.Y), blg);
 	}
 
@@ -656,7 +656,7 @@ public partial class MainGame : Game
 		{
 			Localize(gradeName),
 			Math.Max(1, gradeStep)
-		}) : $"Lv.{level}");
+		}) : $"Lv.{gradeLevel}");
 		// When the family name is the player's own nickname, the other name (Description) is
 		// shown.
 		string text2 = ((currentFamily == null) ? Localize("미혼") : ((currentFamily.Name == nickname) ? currentFamily.Description : currentFamily.Name));
@@ -813,7 +813,7 @@ public partial class MainGame : Game
 	{
 		// Precedence is storage filter, then crafting, then refine, then running. Mode 0 makes
 		// HandleViewAction do nothing.
-		if (isFilterActive && IsPanelOpen("rcStorage"))
+		if (isFilterActive && IsFeatureEnabled("rcStorage"))
 		{
 			return 4;
 		}
@@ -897,6 +897,9 @@ public partial class MainGame : Game
 			PlaceItemAt(id, wx, wy);
 		}
 	}
+
+	// A 32-unit item cell takes an item when its centre is on an open cell of the walk grid.
+	private bool CanPlaceAt(int x, int y) => map != null && !map.Matches(x * 32 + 16f, y * 32 + 16f);
 
 	internal void PlaceItemAt(long id, int x, int y)
 	{

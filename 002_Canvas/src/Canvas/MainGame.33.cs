@@ -231,9 +231,9 @@ public partial class MainGame : Game
         drawing.Width = drawing.Bounds.X + ui.Scale(22f);
         drawing.Height = drawing.Bounds.X + ui.Scale(112f);
         drawing.Index = drawing.Bounds.Y + ui.Scale(58f);
-        string level = jobTitle.Length > 0
-            ? F("{0} {1}단계", new object[] { T(jobTitle), Math.Max(1, jobStage) })
-            : $"Lv.{playerLevel}";
+        string level = gradeName.Length > 0
+            ? F("{0} {1}단계", new object[] { T(gradeName), Math.Max(1, gradeStep) })
+            : $"Lv.{gradeLevel}";
         // Stats show "-" unless avoidOverlap is set. The house address is always shown.
         DrawLabelValueRow(T("시민등급"), avoidOverlap ? level : "-", Color.White, ref drawing);
         DrawLabelValueRow(T("경험치"), avoidOverlap ? $"{expCurrent:#,##0} / {expMax:#,##0}" : "-", new Color(140, 205, 130), ref drawing);
@@ -697,13 +697,21 @@ public partial class MainGame : Game
             itemCards[characterId] = bubble = new BoundsInfo();
         // The label is computed from the old label and the time still left, before the timer below
         // is reset.
-        bubble.label = ComputeBubbleLabel(bubble.label, bubble.minimum, text);
+        bubble.label = AppendChatBubble(bubble.label, bubble.minimum, text);
         bubble.maximum = ScaleForLength(text.Length);
         bubble.minimum = bubble.maximum;
         ItemRenderer.RenderedItem? character = FindCharacter(characterId);
         // Grid cells are 32 px. Chat from characters not found in the scene is still logged.
         if (character == null || IsOnScreen(new System.Numerics.Vector2(character.GridX * 32, character.GridY * 32)))
             messageLog.Add(name, text, NeutralTextColor, 0);
+    }
+
+    // A world point (pixels) counts as on screen when the camera puts it inside the viewport.
+    private bool IsOnScreen(System.Numerics.Vector2 point)
+    {
+        Viewport viewport = ActiveViewport();
+        Vector2 screen = Vector2.Transform(new Vector2(point.X, point.Y), GetCameraMatrix());
+        return screen.X >= 0f && screen.Y >= 0f && screen.X < viewport.Width && screen.Y < viewport.Height;
     }
 
     private void DecayChatBubbles(float elapsed)

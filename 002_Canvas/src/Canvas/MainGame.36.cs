@@ -81,9 +81,9 @@ public partial class MainGame : Game
 			if (stored != null)
 			{
 				DrawSlot(cell, stored);
-				if (stored.Count > 1)
+				if (stored.Quantity > 1)
 				{
-					ui.DrawText($"{stored.Count}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
+					ui.DrawText($"{stored.Quantity}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
 				}
 			}
 			// Quick transfer is checked before the click branch. With the option on and autoEquip
@@ -142,15 +142,15 @@ public partial class MainGame : Game
 			}
 			// Worn, contained or tracked items are dimmed and ignore clicks, so they can never be
 			// sent to storage.
-			bool locked = item.Status == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id);
+			bool locked = item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id);
 			DrawSlot(cell, item);
 			if (locked)
 			{
 				ui.FillRect(cell, new Color(0, 0, 0, 150));
 			}
-			if (item.Count > 1)
+			if (item.Quantity > 1)
 			{
-				ui.DrawText($"{item.Count}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
+				ui.DrawText($"{item.Quantity}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
 			}
 			// A click and a quick-transfer hover both store the item. Both flags are cleared so
 			// one input moves one item.

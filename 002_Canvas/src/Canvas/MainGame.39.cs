@@ -275,7 +275,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	/// Field initializers in one file run top to bottom. Keeping this after FeatureOptions means
 	/// that array is already filled when the builder runs.
 	/// </summary>
-	private static readonly Dictionary<string, LabItem> FeatureOptionsByKey = BuildFeatureOptionsByKey();
+	private static readonly Dictionary<string, LabItem> FeatureOptionsByKey = BuildFeatureOptionIndex();
 	private static readonly Color DisabledColor = new Color(140, 146, 152);
 	/// <summary>
 	/// One shared client for all requests. Anything slower than 10 seconds is cancelled with

@@ -145,7 +145,7 @@ public partial class MainGame : Game
             case "logout":  logoutRequested = true; break;
             case "withdraw": OpenUrl(GetSiteBaseUrl() + "/profile"); break;
             case "resetPanelPos": ResetPanels(); break;
-            case "labs": OpenLabs(); break;
+            case "labs": StartTextInput(); break;
         }
     }
 
@@ -223,7 +223,7 @@ public partial class MainGame : Game
     {
         RegionUpdater updater = new RegionUpdater { Owner = this, Timestamp = previewItemId };
         updater.Region = null;
-        if (updater.Timestamp != 0L) foreach (var item in inventory.Items()) if (item.Id == updater.Timestamp) { updater.Region = item; break; }
+        if (updater.Timestamp != 0L) foreach (var item in inventory.Items) if (item.Id == updater.Timestamp) { updater.Region = item; break; }
         // Any change of item, variant, tint, sprite cache version or window scale changes the key
         // and triggers a re-render. A missing item gives an empty key, which clears the preview
         // key once.
@@ -592,7 +592,7 @@ public partial class MainGame : Game
     private RecolorSnapshot BuildRecolorList()
     {
         List<Item> items = new List<Item>();
-        foreach (Item item in inventory.Items())
+        foreach (Item item in inventory.Items)
         {
             if (IsCostumeItem(item)) items.Add(item);
         }

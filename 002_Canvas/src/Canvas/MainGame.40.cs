@@ -65,7 +65,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         if (isTagEdit)
         {
-            tagInput.SetText(FilterTagText(text), false);
+            tagInput.SetText(ExtractDigits(text), false);
             return;
         }
         if (isCityEdit)
@@ -144,6 +144,17 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             return;
         }
         inputText = text;
+    }
+
+    private void SubmitInputText(string text)
+    {
+        inputText = "";
+        ClearInput();
+        text = text.Trim();
+        if (text.Length == 0) return;
+        PushHistory(text);
+        if (text[0] == '/') HandleChatCommand(text);
+        else if (IsOnline()) { gameSession.SendChat(text); PlaySendSound(); }
     }
 
     /// <summary>
@@ -372,7 +383,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 continue;
             }
             DrawSlot(slot, items[i]);
-            DrawListBadge(slot, items[i].Count, ref layout);
+            DrawListBadge(slot, items[i].Quantity, ref layout);
             if (hovered && clickPending)
             {
                 if (removable)

@@ -957,6 +957,8 @@ namespace Canvas
 			{
 				return left.Equals(right);
 			}
+
+			public bool Equals(MapStall other) => fontId == other.fontId && name == other.name && size == other.size && style == other.style && count == other.count && hash == other.hash && preview == other.preview;
 		}
 	}
 }

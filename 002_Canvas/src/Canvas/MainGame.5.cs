@@ -305,7 +305,7 @@ public partial class MainGame : Game
 		{
 			if (this.pageIndex == 0)
 			{
-				ClassicWindowHost.InvokeOnWindow<PickerPanel>("shop", ButtonHandlers.ColorModeTapHandler ?? (ButtonHandlers.ColorModeTapHandler = new Action<PickerPanel>(ButtonHandlers.FontNameFilter.OnColorModeTap)));
+				ClassicWindowHost.InvokeOnWindow<PickerPanel>("shop", w => w.OpenColorPicker());
 			}
 			return;
 		}
@@ -364,7 +364,7 @@ public partial class MainGame : Game
 			string text = BuildItemKey(h) + (dimmed ? "|dim" : "");
 			if (this.shopIconKeys.Add(text))
 			{
-				ImageSource image = LoadItemImage(h);
+				ImageSource image = RenderItemIcon(h);
 				dictionary[text] = (dimmed ? DimImage(image) : image);
 			}
 			string text2 = ((item.tags.Length != 0) ? (Localize("[기능복 속성]") + " " + string.Join(" · ", item.tags)) : "");
@@ -425,7 +425,7 @@ public partial class MainGame : Game
 			for (int i = 0; i < 20; i++)
 			{
 				JsonElement element = jsonDocument.RootElement;
-				if (TryReadInt(element, $"preorder[{i}]", out var item) && item != 0)
+				if (TryGetIntProperty(element, $"preorder[{i}]", out var item) && item != 0)
 				{
 					list.Add(i);
 				}

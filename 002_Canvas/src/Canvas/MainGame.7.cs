@@ -408,7 +408,7 @@ namespace Canvas
 
         private void DispatchCommand(Severity command)
         {
-            if (!roomHooksEnabled || onRoomChanged == null) return;
+            if (!vibrationEnabled || onRoomChanged == null) return;
             try
             {
                 // Exceptions from the room callback are swallowed so they cannot break input
@@ -482,7 +482,7 @@ namespace Canvas
                 // origin to 10 px below; for example, ScaleX 16 gives 40 px above.
                 if (value.IsPinned && value.SourceIndex > 0 && value.SourceIndex != gameSession?.GetLocalId())
                 {
-                    System.Numerics.Vector2 position = value.Movement.GetPosition();
+                    System.Numerics.Vector2 position = value.Motion.WorldPosition;
                     float top = 32f + value.ScaleX / 2f;
                     if (world.X >= position.X - 22f && world.X <= position.X + 22f && world.Y >= position.Y - top && world.Y <= position.Y + 10f)
                     {
@@ -503,7 +503,7 @@ namespace Canvas
                 // Generation values.
                 if (!(value.Key.Length == 0 && !jobNpc && !kind102 && !kind8 && !kind5 && !otherKind))
                 {
-                    System.Numerics.Vector2 position = value.Movement.GetPosition();
+                    System.Numerics.Vector2 position = value.Motion.WorldPosition;
                     float top = 32f + value.ScaleX / 2f;
                     if (world.X >= position.X - 22f && world.X <= position.X + 22f && world.Y >= position.Y - top && world.Y <= position.Y + 10f)
                     {
@@ -576,7 +576,7 @@ namespace Canvas
 
         private int? FindBuildingIdAt(float x, float y)
         {
-            foreach (OverlayList.Overlay item in mixer.Overlays())
+            foreach (OverlayList.Overlay item in mixer.Overlays)
             {
                 // This is Text == "e", on layer 82 only, and an Id of 0 never counts as a
                 // building.
@@ -644,7 +644,7 @@ namespace Canvas
                 bool isInteractive = value.Key.Length > 0 || !(value.Generation != 4 && value.Generation != 5 && value.Generation != 6 && value.Generation != 7 && value.Generation != 8 && value.Generation != 9 && value.Generation != 10 && (value.Generation < 101 || value.Generation > 104) && value.Generation != 203);
                 if (isShop || isInteractive)
                 {
-                    System.Numerics.Vector2 position = value.Movement.GetPosition();
+                    System.Numerics.Vector2 position = value.Motion.WorldPosition;
                     float top = 32f + value.ScaleX / 2f;
                     if (world.X >= position.X - 22f && world.X <= position.X + 22f && world.Y >= position.Y - top && world.Y <= position.Y + 10f)
                     {
@@ -665,7 +665,7 @@ namespace Canvas
                 // Negative SourceIndex entities are left to the script-inspect loop in
                 // HandleRightClick.
                 if (cha.SourceIndex < 0 || IsAiHidden(cha)) continue;
-                var origin = cha.Movement.GetPosition();
+                var origin = cha.Motion.WorldPosition;
                 float top = 32f + cha.ScaleX / 2f;
                 // The width grows with ScaleY but never drops below ±22 px. For example, ScaleY 2
                 // gives ±44 px.
@@ -674,7 +674,7 @@ namespace Canvas
                 {
                     // A zero Padding beats a nonzero one. Within the same Padding class, the
                     // entity with the greater Y wins.
-                    if (result == null || (result.Padding != 0 && cha.Padding == 0) || (result.Padding == 0) == (cha.Padding == 0) && origin.Y > result.Movement.GetPosition().Y)
+                    if (result == null || (result.Padding != 0 && cha.Padding == 0) || (result.Padding == 0) == (cha.Padding == 0) && origin.Y > result.Motion.WorldPosition.Y)
                         result = cha;
                 }
             }
@@ -694,7 +694,7 @@ namespace Canvas
                         continue;
                     if (value.Key.Length != 0 && !IsAiHidden(value))
                     {
-                        System.Numerics.Vector2 position = value.Movement.GetPosition();
+                        System.Numerics.Vector2 position = value.Motion.WorldPosition;
                         float top = 32f + value.ScaleX / 2f;
                         if (world.X >= position.X - 22f && world.X <= position.X + 22f && world.Y >= position.Y - top && world.Y <= position.Y + 10f)
                         {
@@ -727,7 +727,7 @@ namespace Canvas
             }
             if (activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f) != null)
             {
-                OpenMenuTab(isRoundActive ? 42 : 62);
+                SendEmote(isRoundActive ? 42 : 62);
                 return;
             }
             ItemRenderer.RenderedItem item = activeScene.HitTest(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f);
@@ -862,7 +862,7 @@ namespace Canvas
                     }
                     // Returning false here passes clicks on the excluded area on to other
                     // handlers.
-                    if (RectHelper.Contains(exclusionRect, point))
+                    if (UiRenderer.Contains(exclusionRect, point))
                     {
                         return false;
                     }
@@ -912,7 +912,7 @@ namespace Canvas
             float threshold = (IsMobilePlatform() ? 18f : 14f) * scale;
             bool moved = dragMoved || Vector2.Distance(point, dragStart) > threshold;
             bool inventoryMode = currentMode == InputState.LowerB;
-            bool overExclusion = inventoryMode && RectHelper.Contains(exclusionRect, point);
+            bool overExclusion = inventoryMode && UiRenderer.Contains(exclusionRect, point);
             int targetSlot = ((!inventoryMode) ? (-1) : GetCellIndexAt(point.X, point.Y));
             Vector2 world = uiScaler.ScreenToWorld(point, ActiveViewport(), GetCameraMatrix());
             int tileX = (int)(world.X / 32f);
@@ -945,17 +945,17 @@ namespace Canvas
                         var destination = ((targetSlot >= 0 && targetSlot < slots.Length) ? slots[targetSlot] : null);
                         // Stacking needs the same nonzero TypeId and MaxStack above 1. Room is the
                         // free space left in the destination stack.
-                        bool stackable = destination != null && source.TypeId != 0 && destination.TypeId == source.TypeId && destination.MaxStack > 1;
-                        int room = (stackable ? (destination.MaxStack - destination.Count) : 0);
-                        if (source.Count > 1 && (destination == null || (stackable && room > 0)))
+                        bool stackable = destination != null && source.DefId != 0 && destination.DefId == source.DefId && destination.MaxStack > 1;
+                        int room = (stackable ? (destination.MaxStack - destination.Quantity) : 0);
+                        if (source.Quantity > 1 && (destination == null || (stackable && room > 0)))
                         {
                             if (IsBulkModifierHeld())
                             {
-                                int amount = (destination == null) ? source.Count : Math.Min(source.Count, room);
+                                int amount = (destination == null) ? source.Quantity : Math.Min(source.Quantity, room);
                                 // For example, a source of 10 onto a stack with room 4 moves 4;
                                 // onto an empty slot it moves all 10, sent as 0, meaning the whole
                                 // stack. Offline the real amount is passed.
-                                int splitAmount = (amount >= source.Count) ? 0 : amount;
+                                int splitAmount = (amount >= source.Quantity) ? 0 : amount;
                                 if (IsOnline())
                                 {
                                     gameSession.MoveItem(source.Id, "inventory", targetSlot, splitAmount);
@@ -973,7 +973,7 @@ namespace Canvas
                                 quantitySlot = targetSlot;
                                 pendingFocusReset = true;
                                 ResetInputFlags();
-                                messageKind = ((destination == null) ? source.Count : Math.Min(source.Count, room));
+                                messageKind = ((destination == null) ? source.Quantity : Math.Min(source.Quantity, room));
                             }
                         }
                         else if (IsOnline())
@@ -991,7 +991,7 @@ namespace Canvas
                     {
                         return;
                     }
-                    if (!IsPlaceableTile(tileX, tileY) || IsTileOccupied(tileX, tileY, null))
+                    if (!CanPlaceAt(tileX, tileY) || IsTileOccupied(tileX, tileY, null))
                     {
                         ShowNotification(Translate("그 위치에는 놓을 수 없습니다."), null);
                     }
@@ -1010,7 +1010,7 @@ namespace Canvas
                 {
                     if (moved && item.IsDisabled)
                     {
-                        if (!IsPlaceableTile(tileX, tileY))
+                        if (!CanPlaceAt(tileX, tileY))
                         {
                             ShowNotification(Translate("그 위치에는 놓을 수 없습니다."), null);
                         }
@@ -1034,7 +1034,7 @@ namespace Canvas
                 }
                 else if (moved)
                 {
-                    if (!IsPlaceableTile(tileX, tileY) || IsTileOccupied(tileX, tileY, item))
+                    if (!CanPlaceAt(tileX, tileY) || IsTileOccupied(tileX, tileY, item))
                     {
                         ShowNotification(Translate("그 위치에는 놓을 수 없습니다."), null);
                     }

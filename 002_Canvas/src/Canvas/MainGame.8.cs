@@ -438,7 +438,7 @@ public partial class MainGame : Game
         {
             _bootScaleLogged = true;
             Viewport vp = GraphicsDevice.Viewport;
-            Console.WriteLine($"[boot] deviceScale={deviceScale:F3} vp={vp.Width}x{vp.Height} world={uiScaler.GetWorldScale(vp.Width, vp.Height):F2} ui={uiScaler.GetUiScale(vp.Width, vp.Height):F2}");
+            Console.WriteLine($"[boot] deviceScale={deviceScale:F3} vp={vp.Width}x{vp.Height} world={uiScaler.ComputeFinalScale(vp.Width, vp.Height):F2} ui={uiScaler.ComputeLayoutScale(vp.Width, vp.Height):F2}");
         }
         UpdateIntro();
         GraphicsDevice.Clear(new Color(24, 30, 40));
@@ -477,6 +477,7 @@ public partial class MainGame : Game
         Matrix transform;
         try
         {
+            if (walker != null) uiScaler.Offset = (Vector2)walker.WorldPosition;
             transform = uiScaler.GetWorldMatrix(sceneViewport, GetWorldZoom());
             UpdateFrame(dt, sceneViewport, transform);
             // Shake is added after UpdateFrame, so update logic sees the unshaken transform.
@@ -496,7 +497,7 @@ public partial class MainGame : Game
             BeginFrameEffects(sceneViewport, dt);
             Rectangle savedScissor = GraphicsDevice.ScissorRectangle;
             GraphicsDevice.ScissorRectangle = clip;
-            pointSampler = uiScaler.UseLinearFiltering(sceneViewport) ? SamplerState.LinearClamp : SamplerState.PointClamp;
+            pointSampler = uiScaler.NeedsPixelSnap(sceneViewport) ? SamplerState.LinearClamp : SamplerState.PointClamp;
             spriteBatch.Begin(SpriteSortMode.Deferred, null, pointSampler, null, scissorState, null, transform);
             if (currentMap != null) DrawMap(sceneViewport, transform);
             spriteBatch.End();
@@ -550,7 +551,7 @@ public partial class MainGame : Game
     {
         // No interface is drawn until a font system exists.
         if (fontSystem == null) return;
-        float scale = uiScaler.GetUiScale(viewport) * uiScale;
+        float scale = uiScaler.GetLayoutScale(viewport) * uiScale;
         spriteBatch.Begin();
         ui.Begin(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
         // The layout editor replaces the whole interface for this frame.

@@ -132,7 +132,7 @@ public partial class MainGame : Game
             nearP = walker.WorldPosition; return true;
         }
 
-        if (avatarById.TryGetValue(uid, out var s)) { nearP = s.Motion.GetPosition(); return true; }
+        if (avatarById.TryGetValue(uid, out var s)) { nearP = s.Motion.WorldPosition; return true; }
         nearP = default; return false;
     }
 
@@ -183,8 +183,8 @@ public partial class MainGame : Game
         var pal = new FloatPentaState(); pal.Z2 = alpha;
         tileH = 76f;
         if (spriteAnimations == null) return false;
-        uint groupCode = (uint)(brTex.Appearance?.GetGroupCode() ?? 0);
-        bool hasSkins = brTex.Appearance?.HasSkins() ?? true;
+        uint groupCode = (uint)(brTex.Appearance?.StateKey() ?? 0);
+        bool hasSkins = brTex.Appearance?.IsActive() ?? true;
         // The sequence falls back from dir8 to dirbase and then to 2. Without any of them nothing
         // is drawn, and tileH keeps its default of 76.
         var parts = spriteAnimations.GetPartIds(groupCode, dir8, hasSkins) ?? spriteAnimations.GetPartIds(groupCode, dirbase, hasSkins) ?? spriteAnimations.GetPartIds(groupCode, 2, hasSkins);
@@ -233,7 +233,7 @@ public partial class MainGame : Game
         return true;
     }
 
-    private bool TryDrawEntity(AtlasEntryInfo fixture, int frame, Matrix matrix, out float tileH, int strideIn, bool emissive) { if (fixture.Loader == null) { tileH = 0f; return false; } this.PrepareGlyphRun(fixture.Loader, (Vector2)fixture.Motion.GetPosition(), frame, fixture.Width, matrix, fixture.ScaleY, emissive); return this.DrawGlyphRun(fixture.Loader, (Vector2)fixture.Motion.GetPosition(), frame, fixture.Width, matrix, out tileH, strideIn, fixture.ScaleY, emissive); }
+    private bool TryDrawEntity(AtlasEntryInfo fixture, int frame, Matrix matrix, out float tileH, int strideIn, bool emissive) { if (fixture.Loader == null) { tileH = 0f; return false; } this.PrepareGlyphRun(fixture.Loader, (Vector2)fixture.Motion.WorldPosition, frame, fixture.Width, matrix, fixture.ScaleY, emissive); return this.DrawGlyphRun(fixture.Loader, (Vector2)fixture.Motion.WorldPosition, frame, fixture.Width, matrix, out tileH, strideIn, fixture.ScaleY, emissive); }
 
     private bool DrawHudOverlay(Matrix matrix) {
         if (overlayRenderer == null) return false;
@@ -263,16 +263,17 @@ public partial class MainGame : Game
     /// the player, creates loaders lazily, and requests the current frame's parts ahead of drawing.
     /// It stops as soon as TextureCache.ShouldTrim() is true.
     /// </summary>
-    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = walker.WorldPosition }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsHiddenEntity(contact)) continue; var q = contact.Motion.GetPosition(); if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.GetGroupCode(); bool hasSkins = contact.Appearance.HasSkins(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetPartIds(qq, frame, hasSkins) ?? spriteAnimations.GetPartIds(qq, contact.Width, hasSkins) ?? spriteAnimations.GetPartIds(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetParts(qq, frames[frameIndex % frames.Length], true, frame); } }
+    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = walker.WorldPosition }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsAiHidden(contact)) continue; var q = contact.Motion.WorldPosition; if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.StateKey(); bool hasSkins = contact.Appearance.IsActive(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetPartIds(qq, frame, hasSkins) ?? spriteAnimations.GetPartIds(qq, contact.Width, hasSkins) ?? spriteAnimations.GetPartIds(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetParts(qq, frames[frameIndex % frames.Length], true, frame); } }
     /// <summary>
     /// 409600 is 640², so the light flag is on within 640 px of the player.
     /// </summary>
-    private void DrawEntity(AtlasEntryInfo contact, Matrix matrix) { int eventMax = GetEntityPose(contact); if (spriteAnimations != null) { AtlasEntryInfo fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; } int driverFrame = contact.Depth > 0f && (contact.IsAnimated || contact.IsFlipped) ? contact.Columns : -1; bool intoIndoor = Vector2.DistanceSquared((Vector2)contact.Motion.GetPosition(), (Vector2)walker.WorldPosition) < 409600f; if (contact.Loader == null || !this.TryDrawEntity(contact, eventMax, matrix, out float tileH, driverFrame, intoIndoor)) { float auraH = this.GetEntityValue(contact.Padding); if (contact.Padding != 0 && auraH > 0f) contact.ScaleX = auraH + 30f * Math.Max(1, contact.Margin); else if (contact.Frame != 0) contact.ScaleX = contact.Frame * contact.ScaleY; return; } contact.ScaleX = contact.Frame != 0 ? contact.Frame * contact.ScaleY : tileH; this.DrawEntityLabels(contact.Count, contact.Motion.GetPosition(), contact.ScaleX); }
+    private int GetEntityPose(AtlasEntryInfo contact) => contact.Width;
+    private void DrawEntity(AtlasEntryInfo contact, Matrix matrix) { int eventMax = GetEntityPose(contact); if (spriteAnimations != null) { AtlasEntryInfo fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; } int driverFrame = contact.Depth > 0f && (contact.IsAnimated || contact.IsFlipped) ? contact.Columns : -1; bool intoIndoor = Vector2.DistanceSquared((Vector2)contact.Motion.WorldPosition, (Vector2)walker.WorldPosition) < 409600f; if (contact.Loader == null || !this.TryDrawEntity(contact, eventMax, matrix, out float tileH, driverFrame, intoIndoor)) { float auraH = this.GetEntityValue(contact.Padding); if (contact.Padding != 0 && auraH > 0f) contact.ScaleX = auraH + 30f * Math.Max(1, contact.Margin); else if (contact.Frame != 0) contact.ScaleX = contact.Frame * contact.ScaleY; return; } contact.ScaleX = contact.Frame != 0 ? contact.Frame * contact.ScaleY : tileH; this.DrawEntityLabels(contact.Count, contact.Motion.WorldPosition, contact.ScaleX); }
     /// <summary>
     /// Sequence 11 is used, or the default if it is missing. Mirrored parts go to entities for a
     /// later pass. Half of oy raises the label over the sprite.
     /// </summary>
-    private void DrawEntityLabels(int entityId, System.Numerics.Vector2 v, float oy) { if (entityId <= 0) return; var dl = activeScene?.GetAtlas("cef"); if (dl == null || !dl.GetIndex().Contains((uint)entityId)) return; uint[] sr = dl.GetIndex().GetSequence((uint)entityId, 11) ?? (dl.GetIndex().GetDefaultSequence((uint)entityId) is var wq && wq >= 0 ? dl.GetIndex().GetSequence((uint)entityId, wq) : null); if (sr == null || sr.Length == 0) return; var qss = dl.GetFrames((uint)entityId, sr[cellSize % sr.Length]); if (qss == null) return; const float worldX = 16; const float worldY = 16; const float dW = 12, dH = 38; float BlotX = v.X - worldX - dW, BkbY = v.Y - worldY - dH - oy / 2 + 34; foreach (var q in qss) { if (q.IsMirrored) { entities.Add((q, BlotX + q.OriginX, BkbY + q.OriginY)); continue; } this.DrawSpriteAt(q, new Vector2(BlotX + q.OriginX, BkbY + q.OriginY), Color.White * q.Opacity); } }
+    private void DrawEntityLabels(int entityId, System.Numerics.Vector2 v, float oy) { if (entityId <= 0) return; var dl = activeScene?.GetAtlas("cef"); if (dl == null || !dl.GetIndex().HasSprite((uint)entityId)) return; uint[] sr = dl.GetIndex().GetSpriteIds((uint)entityId, 11) ?? (dl.GetIndex().FindFirstSprite((uint)entityId) is var wq && wq >= 0 ? dl.GetIndex().GetSpriteIds((uint)entityId, wq) : null); if (sr == null || sr.Length == 0) return; var qss = dl.GetFrames((uint)entityId, sr[cellSize % sr.Length]); if (qss == null) return; const float worldX = 16; const float worldY = 16; const float dW = 12, dH = 38; float BlotX = v.X - worldX - dW, BkbY = v.Y - worldY - dH - oy / 2 + 34; foreach (var q in qss) { if (q.IsMirrored) { entities.Add((q, BlotX + q.OriginX, BkbY + q.OriginY)); continue; } this.DrawSpriteAt(q, new Vector2(BlotX + q.OriginX, BkbY + q.OriginY), Color.White * q.Opacity); } }
     private float GetEntityValue(int uid) {
         // 0 means no entity.
         if (uid == 0) return 0f;
@@ -399,7 +400,7 @@ public partial class MainGame : Game
         bool anyCaveFrame = false;
         foreach (var mapCellViewAction in activeScene.Items()) {
             if (IsActiveStatusEffect(mapCellViewAction)) {
-                var frames = mapCellViewAction.Atlas.GetIndex().GetSequence(mapCellViewAction.FrameSet, mapCellViewAction.Variant);
+                var frames = mapCellViewAction.Atlas.GetIndex().GetSpriteIds(mapCellViewAction.FrameSet, mapCellViewAction.Variant);
                 if ((frames?.Length ?? 0) > 1) { anyCaveFrame = true; break; }
             }
         }
@@ -429,7 +430,7 @@ public partial class MainGame : Game
     }
 
     private void ApplyPostEffects(float seconds) {
-        float binaryLoopValue = GetLoopTime();
+        float binaryLoopValue = GetAnimationTime();
 
         // Intensity scales each value's distance from 1. For example, dim 1.08 at 50% gives 1.04.
         float intensity = System.Math.Clamp(intensityPercent, 0, 100) / 100f;

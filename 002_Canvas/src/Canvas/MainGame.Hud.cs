@@ -132,7 +132,7 @@ namespace Canvas
 			// Re-wrapping waits while a selection exists or is being dragged, because selection
 			// offsets point into the current flat text. A width or line-height change forces it
 			// anyway, and line 120 has already cleared the selection in that case.
-			if ((!HasSelection() && !isSelectingText && messageLog.GetVersion() != lastFeedVersion) || conditions)
+			if ((!HasSelection() && !isTextDragging && messageLog.GetVersion() != lastFeedVersion) || conditions)
 			{
 				int count = chatLines.Count;
 				RebuildMessageLines(font, num3);
@@ -240,7 +240,7 @@ namespace Canvas
 
 		private void ResetSelection()
 		{
-			isSelectingText = false;
+			isTextDragging = false;
 			selectionStart = (selectionEnd = -1);
 		}
 
@@ -350,7 +350,7 @@ namespace Canvas
 
 		private float ComputeScale(Viewport viewport)
 		{
-			return uiScaler.a(viewport) * uiScale;
+			return uiScaler.GetLayoutScale(viewport) * uiScale;
 		}
 
 		private float ComputeChatHeight(Viewport viewport, float chatButton)
@@ -370,7 +370,7 @@ namespace Canvas
 			// Hover is tracked only on desktop, with no active touches and no bar drag. The top
 			// 8·s strip of the bar is excluded; DrawMenuBar treats the same strip as the drag
 			// area.
-			if (!IsMobilePlatform() && base.IsActive && !isBarDragging && TouchPanel.GetState().Count == 0 && UiRenderer.A(layout.GetBar(), pointerPosition))
+			if (!IsMobilePlatform() && base.IsActive && !isResizingChat && TouchPanel.GetState().Count == 0 && UiRenderer.A(layout.GetBar(), pointerPosition))
 			{
 				held = pointerPosition.Y >= (float)layout.GetBar().Y + 8f * state.FadeIn;
 			}
@@ -432,7 +432,7 @@ namespace Canvas
 		{
 			// The shared buffer is cleared on every call, so a returned list is only valid until
 			// the next call.
-			List<ValueTuple<MenuButton, Rectangle>> list = menuItemBuffer;
+			List<ValueTuple<MenuButton, Rectangle>> list = menuButtons;
 			list.Clear();
 			int num = (int)(40f * s);
 			int num2 = (int)(4f * s);
@@ -460,7 +460,7 @@ namespace Canvas
 			spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, num), Color.White);
 			spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y + num, hazeRect.Width, num), Color.White * 0.38f);
 			Rectangle rectangle = new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, (int)(8f * s));
-			if (UiRenderer.A(rectangle, pointerPosition) || isBarDragging)
+			if (UiRenderer.A(rectangle, pointerPosition) || isResizingChat)
 			{
 				spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, num), Color.White * 0.6f);
 			}
@@ -480,7 +480,7 @@ namespace Canvas
 				// When several buttons report hover, the last one drawn supplies the tooltip.
 				if (hovered)
 				{
-					text = Localize(item.a);
+					text = Localize(item.label);
 					rect = GetButtonBounds(item.key, item2, s);
 				}
 			}
@@ -541,7 +541,7 @@ namespace Canvas
 					int num6 = MeasureLabelWidth(num3, diamondBalance, Localize("다이아"));
 					int num7 = gaugeX - (int)(6f * s) - num6;
 					DrawGauge(num7, num5, num6, num3, diamondBalance, Localize("다이아"), new Color(150, 220, 255), new Color(40, 130, 190));
-					diamondBadgeBounds = new Rectangle(num7, num5, num6, num3);
+					shopButtonBounds = new Rectangle(num7, num5, num6, num3);
 					nextRight = num7 - (int)(12f * s);
 				}
 				int num8 = (int)(150f * s);
@@ -637,7 +637,7 @@ namespace Canvas
 				ChangeView(id, true);
 			}
 			clickPending = false;
-			menuInputCooldown = 2;
+			clickCooldown = 2;
 		}
 
 		internal void CloseApartmentScreen()
@@ -831,13 +831,13 @@ namespace Canvas
 		{
 			IndexOrderComparer comparer = new IndexOrderComparer();
 			comparer.dus = votedPostIds;
-			clubMembers.Sort(comparer.A);
+			clubs.Sort(comparer.A);
 			SyncClubMemberIds();
 		}
 
 		internal void CloseClubDialog()
 		{
-			isClubDialogOpen = false;
+			isClubManagerOpen = false;
 		}
 
 		internal void AppointMember(long passerbyUserId)
@@ -889,7 +889,7 @@ namespace Canvas
 			if (isClubOwner)
 			{
 				gameSession?.b(clubId);
-				isClubDialogOpen = false;
+				isClubManagerOpen = false;
 			}
 		}
 
@@ -897,7 +897,7 @@ namespace Canvas
 		{
 			foreach (Item item in inventory.a())
 			{
-				if (item.A == p)
+				if (item.Id == p)
 				{
 					return item;
 				}
@@ -920,9 +920,9 @@ namespace Canvas
 		private bool CanShowResident(Item inventoryItem)
 		{
 			// The item qualifies if it is worn, contained, or tracked as a material.
-			if (!(inventoryItem.eto == "worn") && !ContainsItem(inventoryItem.A))
+			if (!(inventoryItem.Location == "worn") && !ContainsItem(inventoryItem.Id))
 			{
-				return IsMaterialTracked(inventoryItem.A);
+				return IsMaterialTracked(inventoryItem.Id);
 			}
 			return true;
 		}

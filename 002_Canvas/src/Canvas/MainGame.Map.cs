@@ -17,6 +17,8 @@ namespace Canvas{public partial class MainGame:Game
 static(int,int)ToGridCell(Vector2 p)=>((int)MathF.Round(p.X/6.35f),(int)MathF.Round((p.Y-10)/3.175f));
 string Translate(string c){for(int i=0;i<GetMapCount();i++){var u=GetMapEntry(i);if(u.Item1==c)return u.Item2;}return c;}
 void PlayEffect(int v){PlaySoundEffect($"Eft/eft{v:D5}",0);}
+void PlaySoundEffect(string n,int c){if(sfxEnabled)VoiceSink?.WriteLevel(Path.Combine(GetDataRoot(),MapData.MapPaths.RootFolder,n+".wav"),c);}
+void PlayMusic(string t)=>VoiceSink?.Write(t);
 void PlayEffectForCode(string t){if(t.Length<2)return;if(t[1]=='0'){PlayEffect(4);return;}if(t[1]=='2'||t[1]=='3')PlayEffect(3);}
 static(int,int)ReadPngSize(string path){try{using var f=File.OpenRead(path);Span<byte> h=stackalloc byte[24];
 // Bytes 12–15 must spell the PNG "IHDR" chunk type, with big-endian width and height following. A
@@ -58,7 +60,7 @@ foreach(var m in flashes){string fc=m.Item1;int fx=m.Item2,fy=m.Item3;bool fr=m.
 // skipped.
 if(!fca.Add(fc))continue;
 floatingLabels.Add((TileCoordToScreen(fx,fy),fr?2:1,fc));}
-foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Movement.CurrentTile().X,d.Movement.CurrentTile().Y);
+foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Movement.TileX,d.Movement.TileY);
 // fca is shared with the flashes, so an avatar already labelled from a flash isn't added twice.
 // Generation 5 avatars bypass this dedupe.
 if(d.Generation==5)floatingLabels.Add((q,3,d.Name));else if(d.SourceIndex>0&&fcn.Contains(d.Name)&&fca.Add(d.Name))floatingLabels.Add((q,fcl.Contains(d.Name)?2:1,d.Name));}}
@@ -131,7 +133,7 @@ this.RunMode(v,x);}
 void RunMode(Viewport v,InputState x){var w=this;
 if(x!=InputState.UpperE){bool h=false;this.CheckPanelAvailable(x,ref h);if(h){currentMode=InputState.UpperA;return;}}
 this.OpenPanel(v,x,()=>w.DrawModeContent(v,x));}
-void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:DrawToolPanel(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
+void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:DrawMapDialog(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
 bool IsExcelOpen()=>isExcelOpen;
 void BeginSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.CollapseAll();}
 void EndSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.RestoreHidden();}

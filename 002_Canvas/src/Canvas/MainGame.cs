@@ -44,6 +44,33 @@ public partial class MainGame : Game
     private bool _restoreWindowMoved, _restoreWindowMaximized, _fullscreenWindowMaximized, _bootScaleLogged;
     private int _pendingSurfaceW, _pendingSurfaceH, _prevScroll;
     private readonly List<(float, string)> _pendingCmds = new();
+    private long frameStartTicks, logicStartTicks, drawStartTicks, drawEndTicks, mapDrawEndTicks, effectsDrawEndTicks, swapEndTicks, pressStartMs, lastTapItemId, lastTapMs;
+    private bool drawStarted, crashHandlersInstalled, dragMoved, longPressed;
+    private string crashLogPath, sampledMapId;
+    private double secondsSinceReport, warmupSeconds, sampleSeconds, slowTotalMs, slowMaxMs, sleepMs, logicMs, drawMs, presentMs, composeMs, mapMs, effectsMs, uiMs, swapMs, pumpMs;
+    private int sampleFrames, slowFrames, backgroundSlowFrames, composeCount, hitchReports, gen0Baseline, gen1Baseline, gen2Baseline, pendingStep, clickCooldown;
+    private float nextMoveTime, heldRightUntil;
+    private ItemRenderer.RenderedItem heldRightItem;
+    private Vector2 heldRightPoint;
+    private bool cxd, cxl, cxm, cxn, cyf, cyi, cyj;
+    private float cxk;
+    private readonly object cxj = new();
+    private string cxr = "", cxw = "", cxz, cyh, cyk;
+    private CancellationTokenSource cya;
+    private static string BK() => GetOrCreateDeviceId();
+    private float chatContentLeft, chatContentTop, chatContentBottom, chatLineHeight, clubTimer;
+    private readonly List<int> lineStartOffsets = new();
+    private Texture2D barGradientTexture, barSheenTexture;
+    private bool isClubManager, isClubActive;
+    private string clubStatusText = "";
+    private float GetWorldZoom() => uiScaler.Zoom;
+    private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
+    // Lost in both copies; written from the callers: no extra world/right-click target, no tile interactable.
+    private bool TryHandleWorldTap(Vector2 world) => false;
+    private bool TryHandleRightTap(Vector2 world) => false;
+    private int FindInteractableAt(float x, float y) => 0;
+    // Plays an emote on the own avatar until the next move (Game1.Input clears hoverTimer).
+    private void SendEmote(int id) { selectedExpression = TranslateKey(id); hoverFrame = selectedExpression; hoverLatched = true; hoverTimer = 1f; }
 
     public MainGame()
     {
@@ -169,7 +196,7 @@ public partial class MainGame : Game
     private long div;
     private long mapSelectedId;
     private long mapHoverId;
-    private long attachedEntityId;
+    private int attachedEntityId;
     private int activeWeatherId;
     private int weatherStrength;
     private int cyu;

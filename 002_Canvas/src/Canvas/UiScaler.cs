@@ -18,6 +18,15 @@ public sealed class UiScaler
     public float ScaleDivisor = 540f;
     public float MinimumScale = 1f;
     public float DefaultPadding = 38f;
+    public float Zoom = 1f, MobileScale = 1f;
+
+    public float FitZoom(Viewport viewport) => GetAlternateScale(viewport) * MobileScale;
+
+    /// <summary>World to screen: Offset sits at the viewport centre, scaled by the fit zoom times zoom.</summary>
+    public Matrix GetWorldMatrix(Viewport viewport, float zoom) => Matrix.CreateTranslation(-Offset.X, -Offset.Y, 0f)
+        * Matrix.CreateScale(FitZoom(viewport) * zoom) * Matrix.CreateTranslation(MathF.Round(viewport.Width / 2f), MathF.Round(viewport.Height / 2f), 0f);
+
+    public Vector2 ScreenToWorld(Vector2 screen, Viewport viewport, Matrix camera) => Vector2.Transform(screen, Matrix.Invert(camera));
 
     public float GetScale(Viewport viewport)
     {

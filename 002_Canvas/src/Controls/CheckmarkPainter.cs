@@ -6,7 +6,7 @@ using Canvas;
 namespace Controls;
 
 [SupportedOSPlatform("windows")]
-internal static class CheckmarkPainter
+internal static partial class CheckmarkPainter
 {
     internal const int DefaultSize = 30;
     internal const int StrokeWidth = 6;

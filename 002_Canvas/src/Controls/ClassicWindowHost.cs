@@ -39,6 +39,10 @@ static ClassicWindow GetOrCreateWindow(string q,System.Func<ClassicWindow> v){if
 /// </summary>
 public static void OpenWindow(string q,System.Func<ClassicWindow> v){EnqueueUiAction(()=>{ClassicWindow w=GetOrCreateWindow(q,v);if(w.IsEffectivelyVisible()){w.Hide();return;}w.Show();});}
 public static void ShowWindow(string q,System.Func<ClassicWindow> v){EnqueueUiAction(()=>GetOrCreateWindow(q,v).Show());}
+public static void ShowWindow<T>(string q,System.Func<T> v,Action<T> a)where T:ClassicWindow{EnqueueUiAction(()=>{var w=(T)GetOrCreateWindow(q,v);a(w);w.Show();});}
+public static void WithWindow<T>(string q,Action<T> a){EnqueueUiAction(()=>{if(windows.TryGetValue(q,out ClassicWindow w)&&w is T t)a(t);});}
+public static void InvokeOnWindow<T>(string q,Action<T> a){WithWindow(q,a);}
+public static void UpdateWindow<T>(string q,Action<T> a){WithWindow(q,a);}
 public static bool IsFlagSet(string q){return flags.TryGetValue(q,out bool v)&&v;}
 /// <summary>
 /// A window parked by CollapseAll is destroyed rather than closed, and leaves the hidden list so
@@ -46,7 +50,7 @@ public static bool IsFlagSet(string q){return flags.TryGetValue(q,out bool v)&&v
 /// </summary>
 public static void CloseWindow(string q){EnqueueUiAction(()=>{if(!windows.TryGetValue(q,out ClassicWindow w)||((Control2)w).GetResizeEnabled())return;if(hiddenWindows.Remove(w)){w.Destroy();return;}if(w.IsEffectivelyVisible())w.Close();});}
 internal static void SetFlag(string q,bool v){if(q.Length>0)flags[q]=v;}
-static partial class WindowPositionStore{}
+static partial class WindowPositionStore{internal static void LoadWindowPositions(){}}
 public static void RefreshAll(){EnqueueUiAction(()=>{var l=new List<ClassicWindow>(windows.Values);foreach(ClassicWindow w in l){if(((Control2)w).GetResizeEnabled())continue;if(w.IsEffectivelyVisible())w.Close();}});}
 /// <summary>
 /// Visible windows are remembered before closing, without duplicates, so RestoreHidden can reopen
@@ -69,11 +73,11 @@ static bool TryGetContentBounds(out Rectangle q){q=Rectangle.Empty;if(gameWindow
 /// The point is mapped even when it lies outside the content area, but false is returned in that
 /// case. Scale is held at no less than 1; at RenderScale 2 an offset of (10,5) maps to (20,10).
 /// </summary>
-public static bool TryMapPoint(Point q,out Point v){v=Point.Empty;if(!TryGetContentBounds(out Rectangle c))return false;float s=Math.Max(0x1,Game.RenderScale);v=new((int)Math.Round((q.X-c.X)*s),(int)Math.Round((q.Y-c.Y)*s));return c.Contains(q);}
+public static bool TryMapPoint(Point q,out Point v){v=Point.Empty;if(!TryGetContentBounds(out Rectangle c))return false;float s=Math.Max(0x1,MainGame.UiScale);v=new((int)Math.Round((q.X-c.X)*s),(int)Math.Round((q.Y-c.Y)*s));return c.Contains(q);}
 /// <summary>
 /// Uses the game content area if possible, then the primary screen's working area, then a fixed
 /// fallback size.
 /// </summary>
-public static Rectangle GetWindowBounds(){return TryGetContentBounds(out var q)?q:Screen.Primary?.WorkingArea??new Rectangle(0x0,0x0,0x5a0,0x384);}
+public static Rectangle GetWindowBounds(){return TryGetContentBounds(out var q)?q:Screen.Primary?.WorkingArea()??new Rectangle(0x0,0x0,0x5a0,0x384);}
 internal static class WindowPositionStore2{}
 }}

@@ -1,4 +1,5 @@
 #nullable enable
+global using RecolorSlot = Controls.RecolorLayer;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -6,6 +7,10 @@ using System.Text;
 namespace Controls;
 
 using Apartments.Models;
+using g = RecolorLayer;
+
+/// <summary>One recolourable layer: Status 0 is not editable; Order 0 has no saved tone.</summary>
+internal sealed record RecolorLayer(int Layer, int Status, int Order, bool HasTint, byte R, byte G, byte B, int BS, int BV);
 
 /// <summary>
 /// Mutable through setters despite value equality; changing a field while the instance sits in a

@@ -103,7 +103,9 @@ public sealed class VoiceSession : IVisibility
     }
 
     /// <summary>인코드된 패킷을 받는 곳.</summary>
-    public Action<byte[]> EncodedFrames { get; set; }
+    public Action<byte[]> DataReceived { get; set; }
+
+    public bool IsEnabled() => GetEncoderReady();
 
     public void SetEnabled(bool enabled)
     {
@@ -263,7 +265,7 @@ public sealed class VoiceSession : IVisibility
                 // A fresh array per packet, because encodeBuffer is reused by the next frame.
                 byte[] packet = new byte[length];
                 Buffer.BlockCopy(encodeBuffer, 0, packet, 0, length);
-                EncodedFrames?.Invoke(packet);
+                DataReceived?.Invoke(packet);
                 // Self-test decodes the same packet into a local player; the sent packet is
                 // unchanged.
                 if (selfTest) DecodeRemoteFrame(SelfTestPeer, packet);

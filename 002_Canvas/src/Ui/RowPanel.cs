@@ -1,41 +1,58 @@
 using System;
 using System.Runtime.Versioning;
-using App.Layout;
-using Codes;
-using Imaging;
-using Input;
-using Widgets;
+using App.Scrolling;
+using Controls;
+using Launcher;
 using Color = System.Drawing.Color;
 
-namespace Ui;
+namespace App.Panels;
 
 [SupportedOSPlatform("windows")]
-internal sealed partial class RowPanel : ResizableWindow
+internal sealed partial class AwardsPanel : PanelBase
 {
     private readonly TextLabel titleLabel;
     private readonly TextLabel emptyLabel;
     private readonly ItemListBox awardList;
-    private readonly ActionButton actionButton;
-    private readonly AwardIconCache iconCache;
-    private readonly Font titleFont;
-    private readonly Font descriptionFont;
+    private readonly ImageButton actionButton;
+    private readonly AwardIconResolver iconCache;
+    private readonly FontSpec titleFont;
+    private readonly FontSpec descriptionFont;
 
-    private void OnAwardDrawItem(object sender, TextPaintEventArgs e)
+    private void OnAwardDrawItem(object sender, ItemPaintEventArgs e)
     {
-        // e.Indent is the list index; negative or non-award entries draw nothing.
-        if (e.Indent < 0 || awardList.GetItems()[e.Indent] is not AwardItem award)
+        // e.Index() is the list index; negative or non-award entries draw nothing.
+        if (e.Index() < 0 || awardList.get_Items().GetItemAt(e.Index()) is not AwardItem award)
         {
             return;
         }
 
         // Fill the whole row before the painter draws; the brush is disposed every row.
-        using (var background = new ColorBrush(Color.FromArgb(45, 45, 45)))
+        using (var background = new SolidBrush(Color.FromArgb(45, 45, 45)))
         {
-            e.Renderer.FillRectangle(background, e.Bounds);
+            e.Graphics().FillRectangle(background, e.Bounds());
         }
-        // ScaleValue goes in as a delegate so the painter scales its sizes the way this window
+        // Scale goes in as a delegate so the painter scales its sizes the way this window
         // does.
-        CheckMarkPainter.DrawAward(e.Renderer, e.Bounds, award, iconCache, new Func<int, int>(ScaleValue), titleFont, descriptionFont, false);
+        CheckmarkPainter.DrawAward(e.Graphics(), e.Bounds(), award, iconCache, new Func<int, int>(Scale), titleFont, descriptionFont, false);
+    }
+
+    private AwardViewModel snapshot;
+
+    public void ApplySnapshot(AwardViewModel s)
+    {
+        snapshot = s;
+        ReloadAwards();
+    }
+
+    private void ReloadAwards()
+    {
+        if (snapshot == null) return;
+        iconCache.AddIcons(snapshot.Icons);
+        titleLabel.Text = snapshot.Name;
+        emptyLabel.Text = snapshot.EmptyText;
+        emptyLabel.SetVisible(snapshot.Awards.Count == 0);
+        awardList.get_Items().Clear();
+        foreach (AwardItem award in snapshot.Awards) awardList.get_Items().Add(award);
     }
 
     private void OnActionButtonClick(object sender, EventArgs e)

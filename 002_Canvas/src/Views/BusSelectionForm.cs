@@ -36,18 +36,18 @@ internal sealed class BusSelectionForm : ModalPopup
     /// for the same id.
     /// </summary>
     private readonly Dictionary<string, FontSource> _images;
-    private List<BusInfoItem> _items;
+    private List<BusDest> _items;
 
     /// <summary>
     /// Cards are appended to the panel after the Theme.Set call; the panel's layout is held until
     /// all of them are added so it runs once.
     /// </summary>
-    public void SetItems(List<BusInfoItem> items)
+    public void SetItems(List<BusDest> items)
     {
         this._items = items;
         this._resultPanel.SuspendLayout();
-        Theme.Set(this._resultPanel.Controls);
-        foreach (BusInfoItem item in items)
+        this._resultPanel.Controls.DisposeAll();
+        foreach (BusDest item in items)
         {
             this._resultPanel.Controls.Add(this.CreateCard(item));
         }
@@ -68,7 +68,7 @@ internal sealed class BusSelectionForm : ModalPopup
         int width = this.Scale(113) + this.Scale(3) * 2;
         int height = this.Scale(98) + this.Scale(3) * 2;
         int paddingX = this._resultPanel.GetMargin().Horizontal;
-        int paddingY = this._resultPanel.GetMargin().Vertical();
+        int paddingY = this._resultPanel.GetMargin().Vertical;
         int maxHeight = (int)(Screen.FromControl(this).WorkingArea().Height * 0.8) - this.GetDefaultBackColor();
         // Zero items still size for one cell so the popup never collapses.
         int count = Math.Max(1, itemCount);
@@ -91,9 +91,9 @@ internal sealed class BusSelectionForm : ModalPopup
         }
         this._resultPanel.SetCanSelect(scroll);
         // Resizing only on a real change avoids relayout when the size already matches.
-        if (this.GetDefaultLocation() != new System.Drawing.Size(width2, height2))
+        if (this.GetClientSize() != new System.Drawing.Size(width2, height2))
         {
-            this.SetSize(width2, height2);
+            this.SetClientSize(width2, height2);
         }
     }
 
@@ -101,36 +101,36 @@ internal sealed class BusSelectionForm : ModalPopup
     /// Card is three nested layers (outer border, inner panel, picture) with the name label over
     /// the picture's lower part at y 66.
     /// </summary>
-    private BorderedPanel CreateCard(BusInfoItem item)
+    private BorderedPanel CreateCard(BusDest item)
     {
         BorderedPanel card = new BorderedPanel();
         card.SetMargin(this.ScaleSize(113, 98));
         card.SetMargin(Color.FromArgb(37, 37, 37));
         card.SetPadding(new Thickness(this.Scale(3)));
         card.SetMargin(new Thickness(this.Scale(3)));
-        card.SetMargin((object)item.GameId());
+        card.SetMargin((object)item.GetNum());
         BorderedPanel inner = new BorderedPanel();
         inner.SetMargin(this.ScaleSize(107, 92));
         inner.SetMargin(Color.FromArgb(55, 55, 55));
         inner.SetPadding(this.ScalePoint(3, 3));
         inner.SetMargin(Cursors.PointingHand());
-        inner.SetMargin((object)item.GameId());
+        inner.SetMargin((object)item.GetNum());
         PictureBox image = new PictureBox();
         image.SetMargin(this.ScaleSize(107, 92));
         image.SetPadding(new Point(0, 0));
         image.SetMargin(SizeMode.Zoom);
-        image.SetMargin((object)item.GameId());
+        image.SetMargin((object)item.GetNum());
         image.SetMargin(Cursors.PointingHand());
         image.SetMargin(Color.FromArgb(55, 55, 55));
         Label label = new Label();
-        label.Text = item.GameName();
+        label.Text = item.GetName();
         label.SetPadding(Color.White);
         label.SetMargin(Color.FromArgb(120, 0, 0, 0));
         label.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, (byte)129);
         label.AutoSize(Behavior.Float);
         label.SetMargin(this.ScaleSize(107, 26));
         label.SetPadding(this.ScalePoint(0, 66));
-        label.SetMargin((object)item.GameId());
+        label.SetMargin((object)item.GetNum());
         label.SetMargin(Cursors.PointingHand());
         inner.Controls.Add(image);
         label.SetPadding(image);
@@ -142,7 +142,7 @@ internal sealed class BusSelectionForm : ModalPopup
             // base gray restores it.
             card.SetMargin(highlighted ? Color.FromArgb(76, 175, 80) : Color.FromArgb(37, 37, 37));
         }
-        EventHandler onClick = (sender, e) => this.SelectBus(item.GameId());
+        EventHandler onClick = (sender, e) => this.SelectBus(item.GetNum());
         EventHandler onEnter = (sender, e) => SetHighlight(true);
         EventHandler onLeave = (sender, e) => SetHighlight(false);
         // Every layer gets the same handlers, since whichever child is under the cursor receives
@@ -164,19 +164,19 @@ internal sealed class BusSelectionForm : ModalPopup
     /// <summary>
     /// async void: every failure is swallowed so a missing image can never end the process.
     /// </summary>
-    private async void LoadImage(BusInfoItem item, PictureBox pictureBox, Label label)
+    private async void LoadImage(BusDest item, PictureBox pictureBox, Label label)
     {
         try
         {
             FontSource source;
-            if (!this._images.TryGetValue(item.GameId(), out source))
+            if (!this._images.TryGetValue(item.GetNum(), out source))
             {
                 source = null;
                 // A local file wins over the download; a missing or empty path falls back to the
                 // URL built from the game id.
-                if (!string.IsNullOrEmpty(item.ImagePath) && File.Exists(item.ImagePath))
+                if (!string.IsNullOrEmpty(item.LocalImage) && File.Exists(item.LocalImage))
                 {
-                    using (FileStream stream = File.OpenRead(item.ImagePath))
+                    using (FileStream stream = File.OpenRead(item.LocalImage))
                     {
                         source = FontSource.FromStream(stream);
                     }
@@ -185,7 +185,7 @@ internal sealed class BusSelectionForm : ModalPopup
                 {
                     try
                     {
-                        using (MemoryStream stream2 = new MemoryStream(await BusSelectionForm.BusImageClient.GetByteArrayAsync(BusImageBaseUrl + item.GameId() + ".jpg")))
+                        using (MemoryStream stream2 = new MemoryStream(await BusSelectionForm.BusImageClient.GetByteArrayAsync(BusImageBaseUrl + item.GetNum() + ".jpg")))
                         {
                             source = FontSource.FromStream(stream2);
                         }
@@ -195,7 +195,7 @@ internal sealed class BusSelectionForm : ModalPopup
                         source = null;
                     }
                 }
-                this._images[item.GameId()] = source;
+                this._images[item.GetNum()] = source;
             }
             // The control may already be gone by the time a download completes, so it is touched
             // only while still usable.

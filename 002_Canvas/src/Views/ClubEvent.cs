@@ -61,7 +61,7 @@ sealed partial class ClubEvent : FormBase
     private ImageButton CreateButton(string text, int x, int y, int width, int height, Color backColor, FontSpec font, Action onClick)
     {
         ImageButton button = new ImageButton() { Text = text };
-        ((Control2)button).SetPadding(AdjustForAnchor(x, y));
+        ((Control2)button).SetPadding(ScalePoint(x, y));
         ((Control2)button).SetMargin(ScaleSize(width, height));
         ((Control2)button).Font = font;
         ((ButtonBase)button).SetFlatStyle(Phase.Init);
@@ -98,10 +98,10 @@ sealed partial class ClubEvent : FormBase
         var color = s.IsHeader ? s.HeaderColor : (s.Id == 0 ? Color.FromArgb(150, 162, 178) : Color.White);
         int pad = SetMargin(8);
         // The name area reserves pad on both sides plus SetMargin(50) for the right-hand text.
-        TextPainter.DrawText(e.Graphics(), s.Text, font, new Rectangle(e.Bounds().X + pad, e.Bounds().Y, e.Bounds().Width - pad * 2 - SetMargin(50), e.Bounds().Height),
+        App.TextPainter.DrawText(e.Graphics(), s.Text, font, new Rectangle(e.Bounds().X + pad, e.Bounds().Y, e.Bounds().Width - pad * 2 - SetMargin(50), e.Bounds().Height),
             color, Capabilities.Append | Capabilities.Move | Capabilities.Compress);
         if (s.RightText.Length > 0)
-            TextPainter.DrawText(e.Graphics(), s.RightText, font, new Rectangle(e.Bounds().Right - pad - SetMargin(50), e.Bounds().Y, SetMargin(50), e.Bounds().Height),
+            App.TextPainter.DrawText(e.Graphics(), s.RightText, font, new Rectangle(e.Bounds().Right - pad - SetMargin(50), e.Bounds().Y, SetMargin(50), e.Bounds().Height),
                 s.IsOwner ? Color.FromArgb(255, 200, 60) : Color.FromArgb(150, 230, 130), Capabilities.Execute | Capabilities.Append | Capabilities.Move);
         // Only the per-draw header font is owned here.
         if (s.IsHeader) font.Dispose();
@@ -117,7 +117,7 @@ sealed partial class ClubEvent : FormBase
         // Flushes any unfinished drag before a new one can start.
         EndDrag();
         if (e.Button != RenderOptions.Antialias) return;
-        int index = memberList.SetPadding(e.Location());
+        int index = memberList.SetPadding(e.Location);
         // Clicks outside the items or on rows that can't be dragged leave no drag state.
         if (index < 0 || index >= memberList.get_Items().Count || !IsDraggableRow(memberList.get_Items().GetItemAt(index))) return;
         dragIndex = index; dragStartY = e.Y; dragMoved = false;

@@ -28,7 +28,7 @@ sealed partial class ClubManagerEvent : FormBase
     private ImageButton CreateButton(string text, int x, int y, int width, int height, Color backColor, FontSpec font, Action onClick)
     {
         ImageButton button = new ImageButton() { Text = text };
-        ((Control2)button).SetPadding(AdjustForAnchor(x, y));
+        ((Control2)button).SetPadding(ScalePoint(x, y));
         ((Control2)button).SetMargin(ScaleSize(width, height));
         ((Control2)button).Font = font;
         ((ButtonBase)button).SetFlatStyle(Phase.Init);

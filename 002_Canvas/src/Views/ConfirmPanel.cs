@@ -32,7 +32,7 @@ internal sealed class ConfirmPanel : ModalPopup
         };
         b.SetMargin(this.ScaleSize(width, 26)); b.SetPhase(Phase.Init); b.SetPadding(Color.White); b.SetMargin(back); b.SetEnableFocus(false); b.SetMargin(Cursors.PointingHand()); b.SetCanSelect(false);
         b.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, (byte)129);
-        b.Accent().SetValue(0);
+        b.Accent().SetBorderSize(0);
         void OnClick(object sender, EventArgs e) => action();
         b.SetMargin(new System.EventHandler(OnClick));
         return b;
@@ -51,7 +51,7 @@ internal sealed class ConfirmPanel : ModalPopup
         _toFlash.SetPadding(new Point(this.Scale(12), buttonY));
         _toMobile.SetPadding(new Point(this.Scale(178), buttonY));
         // Height ends 12 pixels below the 26-pixel buttons.
-        this.SetSize(this.Scale(320), buttonY + this.Scale(26) + this.Scale(12));
+        this.SetClientSize(this.Scale(320), buttonY + this.Scale(26) + this.Scale(12));
     }
 
     private void CloseDialog()

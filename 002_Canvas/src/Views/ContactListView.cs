@@ -210,7 +210,7 @@ internal sealed partial class ContactListView : PanelBase
 			e.Bounds().Y,
 			e.Bounds().Width - dotSize - Scale(20) - starReserve,
 			e.Bounds().Height);
-		TextPainter.DrawText(e.Graphics(), contact.Name, e.Font() ?? _viewport.Font, rect, color, Capabilities.Append | Capabilities.Import);
+		App.TextPainter.DrawText(e.Graphics(), contact.Name, e.Font() ?? _viewport.Font, rect, color, Capabilities.Append | Capabilities.Import);
 
 		// This geometry must match the hit test in OnListMouseClick, or clicks will miss the drawn
 		// star.

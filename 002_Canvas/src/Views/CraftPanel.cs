@@ -37,12 +37,12 @@ internal sealed class CraftPanel : GameMenu
 
     private void SetScaledSize(int Width, int Height)
     {
-        ResizeTo(Scale(Width), Scale(Height));
+        SetClientSize(Scale(Width), Scale(Height));
     }
 
     private void Layout()
     {
-        _ModelStrip.SetPadding(_AvailCount);
+        _ModelStrip.SetSlotCount(_AvailCount);
         ((Control2)_ResultStrip).SetPadding((Scale(_MenuW) - _ResultStrip.GetWidth()) / 2);
 
         int ButtonTop = _ModelStrip.GetBottom() + Scale(8);
@@ -104,7 +104,7 @@ internal sealed class CraftPanel : GameMenu
 
         // The column count is held between 1 and 5, so zero or negative Avail still lays out one
         // column.
-        _ResultStrip.SetItems(PreviewUnits, Math.Clamp(_Snapshot.Avail, 1, 5));
+        _ResultStrip.LoadItems(PreviewUnits, Math.Clamp(_Snapshot.Avail, 1, 5));
         ((Control2)_ResultStrip).SetPadding((Scale(_MenuW) - _ResultStrip.GetWidth()) / 2);
 
         // Counts how many times each model id is chosen, because the same model can fill several
@@ -115,7 +115,7 @@ internal sealed class CraftPanel : GameMenu
             SelectedModelIdCounts[Selection.ModelId] = SelectedModelIdCounts.GetValueOrDefault(Selection.ModelId) + 1;
         }
 
-        _ModelStrip.HighlightedIds.Clear();
+        _ModelStrip.HighlightIds.Clear();
         _ModelStrip.MarkedIds.Clear();
         List<InventoryItem> RenderedUnits = new(_Recipe.Candidates.Count);
         foreach (InventoryItem Candidate in _Recipe.Candidates)
@@ -140,13 +140,13 @@ internal sealed class CraftPanel : GameMenu
                     Model = Model with { SPICol = DimColor(Candidate.SPICol) };
                 }
 
-                _ModelStrip.HighlightedIds.Add(Candidate.ModelId);
+                _ModelStrip.HighlightIds.Add(Candidate.ModelId);
             }
 
             RenderedUnits.Add(Model);
         }
 
-        _ModelStrip.SetItems(RenderedUnits, _AvailCount);
+        _ModelStrip.LoadItems(RenderedUnits, _AvailCount);
     }
 
     private void OnResultClicked(InventoryItem? Unit)

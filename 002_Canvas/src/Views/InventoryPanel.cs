@@ -50,7 +50,7 @@ namespace Views {
         private void UpdateLayout() {
             // The inventory grid is resized to the slot count first because every later position
             // depends on its right and bottom edges.
-            _inventoryGrid.SetPadding(_slotCount);
+            _inventoryGrid.SetSlotCount(_slotCount);
             ((Control2)_inventoryGrid).SetPadding(new System.Drawing.Point(_selectedGrid.GetRight() + this.Scale(12), this.Scale(10)));
             int width = _inventoryGrid.GetRight() + this.Scale(8);
             // The labels sit below whichever grid is taller.
@@ -64,7 +64,7 @@ namespace Views {
             ((Control2)_rightButton).SetPadding(new System.Drawing.Point(width - this.Scale(8) - _rightButton.GetWidth(), buttonTop));
             // Height is the button top plus the scaled 26-unit button height and a 10-unit bottom
             // margin.
-            this.ResizeTo(width, buttonTop + this.Scale(26) + this.Scale(10));
+            this.SetClientSize(width, buttonTop + this.Scale(26) + this.Scale(10));
         }
         /// <summary>
         /// 스냅샷으로 패널을 갱신한다.
@@ -86,12 +86,12 @@ namespace Views {
             // actually changes.
             slotsChanged = !(_slotCount == snapshot.GetInventory().GetSlotCount());
             _slotCount = snapshot.GetInventory().GetSlotCount();
-            _inventoryGrid.SetItems((System.Collections.Generic.IEnumerable<InventoryItem>)snapshot.GetInventory().GetItems(), snapshot.GetInventory().GetSlotCount());
+            _inventoryGrid.LoadItems((System.Collections.Generic.IEnumerable<InventoryItem>)snapshot.GetInventory().GetItems(), snapshot.GetInventory().GetSlotCount());
             // Highlights and marks are cleared and rebuilt, so ids dropped from the snapshot stop
             // showing.
-            _inventoryGrid.HighlightedIds.Clear();
+            _inventoryGrid.HighlightIds.Clear();
             foreach (long selectedId in snapshot.GetSelectedIds()) {
-                _inventoryGrid.HighlightedIds.Add(selectedId);
+                _inventoryGrid.HighlightIds.Add(selectedId);
             }
             _inventoryGrid.MarkedIds.Clear();
             foreach (long lockedId in snapshot.GetLockedIds()) {
@@ -118,7 +118,7 @@ namespace Views {
             if (slotsChanged) {
                 this.UpdateLayout();
             }
-            _selectedGrid.SetItems((System.Collections.Generic.IEnumerable<InventoryItem>)selectedItems, 30);
+            _selectedGrid.LoadItems((System.Collections.Generic.IEnumerable<InventoryItem>)selectedItems, 30);
             // Previous selection in the small grid is cleared because its items were just
             // replaced.
             _selectedGrid.ClearSelection();

@@ -36,7 +36,7 @@ namespace Views
             b.SetMargin(Cursors.PointingHand());
             b.SetCanSelect(false);
             b.Font = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Point, FontStyle.Bold, 129);
-            b.DragLayout().SetOrderIndex(0);
+            b.Accent().SetBorderSize(0);
             b.SetMargin(new EventHandler((_, _) => onClick()));
             return b;
         }

@@ -222,14 +222,14 @@ namespace Views
                     return;
                 // An empty target slot is passed as the destination. An occupied one passes -1
                 // rather than the slot.
-                TakeFromBag(item, inventoryGrid.SetTop(slot) == null ? slot : -1);
+                TakeFromBag(item, inventoryGrid.GetItem(slot) == null ? slot : -1);
                 return;
             }
 
             int target = SlotAt(bagGrid, cursor);
             if (target < 0)
                 return;
-            var toSlot = bagGrid.SetTop(target) == null ? target : -1;
+            var toSlot = bagGrid.GetItem(target) == null ? target : -1;
             // The index is captured now, because the queued action runs later on the session and
             // must not read panel state.
             var index = item.Index;
@@ -248,18 +248,18 @@ namespace Views
             Point local = grid.PointToClient(screenPoint);
             if (!grid.GetClientRectangle().Contains(local))
                 return -1;
-            for (int i = 0; i < grid.Name; i++)
+            for (int i = 0; i < grid.SlotCount; i++)
             {
                 // Cells are 36 units wide on a 42-unit pitch with a 3-unit inset. For example,
                 // with 5 per row, slot 7 starts at (87, 45) before scaling.
-                Rectangle cell = new(Scale(3 + i % grid.Controls * 42), Scale(3 + i / grid.Controls * 42), Scale(36), Scale(36));
+                Rectangle cell = new(Scale(3 + i % grid.Columns * 42), Scale(3 + i / grid.Columns * 42), Scale(36), Scale(36));
                 if (cell.Contains(local))
                     return i;
             }
             return -1;
 
             int Scale(int value) {
-                return (int)Math.Round(value * grid.DefaultFont);
+                return (int)Math.Round(value * grid.Scale);
             }
         }
 

@@ -380,7 +380,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
         protected override void SetMargin(MouseArgs e) {
             base.SetMargin(e);
-            if (e.A() != RenderOptions.Antialias)
+            if (e.Button != RenderOptions.Antialias)
             {
                 return;
             }
@@ -397,7 +397,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
         protected override void OnKeyPress(MouseArgs e) {
             base.OnKeyPress(e);
-            if (pressedLevel == 0 || (e.A() & RenderOptions.Antialias) == 0)
+            if (pressedLevel == 0 || (e.Button & RenderOptions.Antialias) == 0)
             {
                 return;
             }
@@ -467,7 +467,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
         protected override void SetPadding(MouseArgs e) {
             base.SetPadding(e);
-            if (e.A() != RenderOptions.Antialias)
+            if (e.Button != RenderOptions.Antialias)
             {
                 return;
             }

@@ -38,14 +38,14 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         ((global::Controls.Control2)button).Text = text;
         ((global::Controls.Control2)button).SetPadding(ScalePoint(x, y));
         ((global::Controls.Control2)button).SetMargin(ScaleSize(width, 26));
-        ((global::App.Scrolling.W)button).A(global::Launcher.Phase.Init);
+        button.SetFlatStyle(global::Launcher.Phase.Init);
         ((global::Controls.Control2)button).SetPadding(System.Drawing.Color.White);
         ((global::Controls.Control2)button).SetMargin(System.Drawing.Color.FromArgb(70, 70, 70));
         button.B(false);
         ((global::Controls.Control2)button).SetMargin(global::Launcher.Cursors.PointingHand());
         ((global::Controls.Control2)button).SetCanSelect(false);
         ((global::Controls.Control2)button).Font = new global::App.FontSpec("맑은 고딕", 8.5f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte)129);
-        ((global::App.Scrolling.W)button).J().A(0);
+        button.Accent().SetBorderSize(0);
         ((global::Controls.Control2)button).SetMargin(delegate (object sender, System.EventArgs e)
         {
             onClick();
@@ -172,7 +172,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             zoom = 1f;
             animationTimer = new global::App.PollTimer();
             // 33 ms gives roughly 30 animation ticks per second.
-            animationTimer.Interval(33);
+            animationTimer.Interval = 33;
             animationTimer.AddTick(OnTimerTick);
             autoCenterResumeAt = System.DateTime.MinValue;
             titleFont = new global::App.FontSpec("맑은 고딕", 11f, global::App.GraphicsUnit.A, global::App.FontStyle.b, (byte)0);
@@ -467,7 +467,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             base.SetMargin(e);
             // Only one button value is handled. Stops are tested before buildings, so a stop wins
             // where the two overlap, and the first hit in list order is used.
-            if (e.A() != global::Launcher.RenderOptions.Antialias || snapshot == null)
+            if (e.Button != global::Launcher.RenderOptions.Antialias || snapshot == null)
             {
                 return;
             }

@@ -33,15 +33,15 @@ internal sealed partial class MinigameMenu : App.Panels.w
         button.Text = text;
         button.SetPadding(ScalePoint(x, y));
         button.SetMargin(ScaleSize(width, 30));
-        ((App.Scrolling.W)button).A(Phase.Init);
+        button.SetFlatStyle(Phase.Init);
         button.SetPadding(Color.White);
         button.SetMargin(backColor);
         button.SetCanSelect(false);
-        button.SetMargin(Cursors.PointingHand);
+        button.SetMargin(Cursors.PointingHand());
         ((Control2)button).SetCanSelect(false);
         // Uses the same font and charset 129 as the map menu, at 9 pt instead of 10.
         button.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.a, App.FontStyle.b, 129);
-        ((App.Scrolling.W)button).J().A(0);
+        button.Accent().SetBorderSize(0);
         button.SetMargin(delegate (object sender, EventArgs e)
         {
             onClick();

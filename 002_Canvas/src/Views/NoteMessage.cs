@@ -44,14 +44,14 @@ namespace Views
             ((Control2) button).Text = text;
             ((Control2) button).SetPadding(this.ScalePoint(width, height));
             ((Control2) button).SetMargin(this.ScaleSize(x, y));
-            ((global::App.Scrolling.W) button).A(Phase.Init);
+            button.SetFlatStyle(Phase.Init);
             ((Control2) button).SetPadding(Color.White);
             ((Control2) button).SetMargin(backColor);
             button.B(false);
             ((Control2) button).SetMargin(Cursors.PointingHand());
             ((Control2) button).SetCanSelect(false);
             ((Control2) button).Font = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte) 129);
-            ((global::App.Scrolling.W) button).J().A(0);
+            button.Accent().SetBorderSize(0);
             ((Control2) button).SetMargin(new EventHandler((sender, e) => onClick.Invoke()));
             return button;
         }
@@ -125,7 +125,7 @@ namespace Views
             }
             this.L();
             this.ShowConversation();
-            this.composeBox.H();
+            this.composeBox.ClearText();
         }
 
         /// <summary>
@@ -143,13 +143,13 @@ namespace Views
             this.peerList.SetMargin(new EventHandler(this.OnPeerSelected));
             this.noteList.SetMargin(new List<QuestEntry>());
             this.L();
-            this.composeBox.H();
+            this.composeBox.ClearText();
         }
 
         public void ResetSearch()
         {
-            this.recipientBox.H();
-            this.recipientBox.w();
+            this.recipientBox.ClearText();
+            this.recipientBox.Focus();
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace Views
             string name = ((Control2) this.recipientBox).Text.Trim();
             if (name.Length == 0)
             {
-                this.recipientBox.H();
+                this.recipientBox.ClearText();
             }
             else
             {
@@ -185,7 +185,7 @@ namespace Views
                 this.peerList.SetMargin(new EventHandler(this.OnPeerSelected));
                 this.noteList.SetMargin(new List<QuestEntry>());
                 this.L();
-                this.composeBox.H();
+                this.composeBox.ClearText();
             }
         }
 
@@ -252,7 +252,7 @@ namespace Views
         {
             // If no row is under the pointer (index < 0), no menu opens. Otherwise that row is
             // selected first so the menu acts on it.
-            if (e.A() == RenderOptions.Shadow)
+            if (e.Button == RenderOptions.Shadow)
             {
                 int index = this.peerList.SetPadding(e.c());
                 if (index >= 0)
@@ -325,7 +325,7 @@ namespace Views
             protected override void SetPadding(MouseArgs e)
             {
                 base.SetPadding(e);
-                if (e.A() != RenderOptions.Shadow)
+                if (e.Button != RenderOptions.Shadow)
                     return;
                 int scroll = this.scrollBar.aQ() ? this.scrollBar.L() : 0;
                 foreach (ValueTuple<QuestEntry, Rectangle, Rectangle, Rectangle, Rectangle> entry in this.layout)
@@ -425,7 +425,7 @@ namespace Views
             protected override void SetMargin(PaintArgs e)
             {
                 base.SetMargin(e);
-                Graphics2 graphics = e.A();
+                Graphics2 graphics = e.Button;
                 graphics.A(GraphicsState2.C);
                 int scroll = this.scrollBar.aQ() ? this.scrollBar.L() : 0;
                 int radius = this.ScaleValue(15f);

@@ -28,14 +28,14 @@ namespace Views
             ((Control2) button).Text = text;
             ((Control2) button).SetPadding(this.ScalePoint(width, height));
             ((Control2) button).SetMargin(this.ScaleSize(x, 32));
-            ((global::App.Scrolling.W) button).A(Phase.Init);
+            button.SetFlatStyle(Phase.Init);
             ((Control2) button).SetPadding(Color.White);
             ((Control2) button).SetMargin(backColor);
             button.B(false);
             ((Control2) button).SetMargin(Cursors.PointingHand());
             ((Control2) button).SetCanSelect(false);
             ((Control2) button).Font = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte) 129);
-            ((global::App.Scrolling.W) button).J().A(0);
+            button.Accent().SetBorderSize(0);
             ((Control2) button).SetMargin(new EventHandler((sender, e) => onClick.Invoke()));
             return button;
         }

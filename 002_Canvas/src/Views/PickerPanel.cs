@@ -117,8 +117,8 @@ namespace Views
                 }
                 ItemGridControl grid = new ItemGridControl(this.renderContext, 6)
                 {
-                    AccessibleName = false,
-                    LayoutContext = false
+                    AcceptsDrops = false,
+                    HighlightEnabled = false
                 };
                 ((Control2)grid).SetPadding(new Point(0, top));
                 // Slots are rounded up to a whole row of 6. The first page shows at least 30 slots
@@ -131,8 +131,8 @@ namespace Views
                 {
                     grid.CacheIcon(icon.Key, icon.Value);
                 }
-                grid.SetItems(gridItems, Math.Min(64, rows));
-                grid.SetMargin(new Action<InventoryItem>(picked =>
+                grid.LoadItems(gridItems, Math.Min(64, rows));
+                grid.ItemPressed += (new Action<InventoryItem>(picked =>
                 {
                     if (picked != null)
                     {
@@ -207,7 +207,7 @@ namespace Views
                 oldImage?.Dispose();
                 this.CancelColorSession();
             }
-            this.ResizeClient(this.ScaleValue(open ? 521 : 294), this.GetDefaultLocation().Height);
+            this.SetClientSize(this.ScaleValue(open ? 521 : 294), this.GetClientSize().Height);
         }
         public void ShowImage(ImageSource image)
         {

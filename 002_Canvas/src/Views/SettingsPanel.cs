@@ -336,7 +336,7 @@ internal sealed partial class SettingsPanel : UiWindow
             nameLabel.SetMargin(new Size(textWidth, px(18)));
             // Measures the description wrapped at textWidth with unlimited height. The row grows
             // to fit it plus 10 px, but never shrinks below 50 px.
-            var descriptionHeight = TextPainter.MeasureTextWithin(descriptionLabel.Text, descriptionLabel.Font, new Size(textWidth, int.MaxValue), Capabilities.Rename).Height;
+            var descriptionHeight = App.TextPainter.MeasureTextWithin(descriptionLabel.Text, descriptionLabel.Font, new Size(textWidth, int.MaxValue), Capabilities.Rename).Height;
             descriptionLabel.SetMargin(new Size(textWidth, descriptionHeight));
             var height = Math.Max(px(50), descriptionLabel.GetTop() + descriptionHeight + px(10));
             // Only sets the height when it differs, so setting it does not trigger this handler
@@ -490,7 +490,7 @@ internal sealed partial class SettingsPanel : UiWindow
             // at least 40 px wide.
             var textWidth = Math.Max(px(10), GetWidth() - px(24) - valueWidth);
             nameLabel.SetMargin(new Size(textWidth, px(18)));
-            var descriptionHeight = TextPainter.MeasureTextWithin(descriptionLabel.Text, descriptionLabel.Font, new Size(textWidth, int.MaxValue), Capabilities.Rename).Height;
+            var descriptionHeight = App.TextPainter.MeasureTextWithin(descriptionLabel.Text, descriptionLabel.Font, new Size(textWidth, int.MaxValue), Capabilities.Rename).Height;
             descriptionLabel.SetMargin(new Size(textWidth, descriptionHeight));
             var sliderTop = descriptionLabel.GetTop() + descriptionHeight + px(4);
             var sliderHeight = px(28);

@@ -1,9 +1,12 @@
+global using ItemGridControl = Widgets.InventoryGrid;
 using System.ComponentModel;
 using System.Runtime.Versioning;
-using App.Layout;
-using Client;
+using App;
+using Canvas;
+using App.Panels;
 using Codes;
-using Imaging;
+using Controls;
+using Launcher;
 using Models;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
@@ -16,13 +19,13 @@ namespace Widgets;
 ///     处理选择、双击、格子间拖放、拖出控件以及右键拾取移动。
 /// </summary>
 [SupportedOSPlatform("windows")]
-internal sealed class InventoryGrid : ControlBase
+internal sealed class InventoryGrid : Control2
 {
 	public const int CellSize = 36;		//图标边长（不含格子间距）
 
 	public const int CellStride = 42;		//相邻格子之间的步长
 
-	private readonly Dictionary<string, Imaging.Bitmap?> iconCache = new();
+	private readonly Dictionary<string, PixelBitmap?> iconCache = new();
 
 	private readonly InvItem?[] slots = new InvItem?[64];
 
@@ -49,7 +52,7 @@ internal sealed class InventoryGrid : ControlBase
 	private int lastClickIndex = -1;
 
 	private int pressIndex = -1; // 左键按下时命中的格索引（-1 = 无），松开时在同一格则触发 ItemReleased。
-	private readonly Font countFont = new("Arial", 9f, FontStyle.Bold, ImageAttributes.Point, (byte)0);
+	private readonly FontSpec countFont = new("Arial", 9f, GraphicsUnit.Bold, FontStyle.Point, (byte)0);
 	private readonly float scale;		// DPI 缩放因子
 	private readonly int columns;		// 每排格子数
 
@@ -195,8 +198,8 @@ internal sealed class InventoryGrid : ControlBase
 		this.scale = scale;
 		// At least one column, since Columns is a divisor in layout and hit-testing.
 		this.columns = System.Math.Max(1, columns);
-		base.SetStyle(Permissions.WriteAccess | Permissions.DeleteAccess | Permissions.ArchiveAccess | Permissions.RestoreAccess, true);
-		this.SetBackgroundColor(Color.FromArgb(37, 37, 37));
+		base.SetStyle(ControlStyles.a | ControlStyles.b | ControlStyles.f | ControlStyles.h, true);
+		this.SetMargin(Color.FromArgb(37, 37, 37));
 		this.SetSlotCount(30);
 	}
 
@@ -214,7 +217,7 @@ internal sealed class InventoryGrid : ControlBase
 		// Ceiling division: 30 slots in 6 columns gives 5 rows, and 31 gives 6. At scale 1 the
 		// size is 252 by 213.
 		int rows = (slotCount + Columns - 1) / Columns;
-		base.SetOuterSize(new System.Drawing.Size(Scaled(Columns * 42), Scaled(rows * 42 + 3)));
+		base.SetMargin(new System.Drawing.Size(Scaled(Columns * 42), Scaled(rows * 42 + 3)));
 	}
 
 	/// <summary> 返回选中格中的物品。 </summary>
@@ -250,18 +253,18 @@ internal sealed class InventoryGrid : ControlBase
 		{
 			return;
 		}
-		Dictionary<string, Imaging.Bitmap?> dictionary = iconCache;
+		Dictionary<string, PixelBitmap?> dictionary = iconCache;
 		dictionary[key] = ((pixels != null) ? ToBitmap(pixels) : null);
 	}
 
 	/// <summary> 把 BGRA 像素数据逐行复制到新的位图中。 </summary>
-	public static Imaging.Bitmap? ToBitmap(IconPixels pixels)
+	public static PixelBitmap? ToBitmap(IconPixels pixels)
 	{
-		Imaging.Bitmap bitmap = new Imaging.Bitmap(pixels.GetWidth(), pixels.GetHeight(), PixelFormat.Bgra32);
-		FilterOptions data = bitmap.LockBits(
+		PixelBitmap bitmap = new PixelBitmap(pixels.GetWidth(), pixels.GetHeight(), Palette.Primary);
+		BitmapLockData data = bitmap.LockPixels(
 			new System.Drawing.Rectangle(0, 0, pixels.GetWidth(), pixels.GetHeight()),
-			ImageLockMode.WriteOnly,
-			PixelFormat.Bgra32);
+			Quality.Medium,
+			Palette.Primary);
 		try
 		{
 			int rowBytes = pixels.GetWidth() * 4;
@@ -270,15 +273,15 @@ internal sealed class InventoryGrid : ControlBase
 				// Source rows are packed at width*4 bytes, for example 40 bytes for a 10-pixel
 				// row. Destination rows advance by data.Mode, so each row is copied separately.
 				System.Runtime.InteropServices.Marshal.Copy(
-					pixels.GetBgra(),
+					pixels.GetPixels(),
 					i * rowBytes,
-					data.Handle + i * data.Mode,
+					data.Scan0() + i * data.Stride(),
 					rowBytes);
 			}
 		}
 		finally
 		{
-			bitmap.UnlockBits(data);
+			bitmap.Unlock(data);
 		}
 		return bitmap;
 	}
@@ -296,9 +299,9 @@ internal sealed class InventoryGrid : ControlBase
 		}
 		foreach (InvItem item in items)
 		{
-			if (item.GetSlot() >= 0 && item.GetSlot() < slots.Length)
+			if (item.Slot >= 0 && item.Slot < slots.Length)
 			{
-				slots[item.GetSlot()] = item;
+				slots[item.Slot] = item;
 			}
 		}
 		// Selection and pick are kept across reloads only while their slot still holds an item.
@@ -310,7 +313,7 @@ internal sealed class InventoryGrid : ControlBase
 		{
 			pickedIndex = -1;
 		}
-		Redraw();
+		Invalidate();
 	}
 
 	/// <summary> 清除选中格和拾取格。 </summary>
@@ -318,7 +321,7 @@ internal sealed class InventoryGrid : ControlBase
 	{
 		selectedIndex = -1;
 		pickedIndex = -1;
-		Redraw();
+		Invalidate();
 	}
 
 	/// <summary> 返回格子在控件中的像素矩形（不含间距）。</summary>
@@ -348,21 +351,20 @@ internal sealed class InventoryGrid : ControlBase
 	}
 
 	/// <summary> 绘制格子、图标、高亮边框、拖动中的图标和悬停边框。</summary>
-	protected override void OnPaint(PaintEventArgs e)
+	protected override void SetMargin(PaintArgs e)
 	{
-		base.OnPaint(e);
-		Canvas canvas = e.Renderer;
-		canvas.Hinting = HintingMode.None;
-		canvas.Options = OptionSet.HighSpeed;
+		base.SetMargin(e);
+		Graphics2 canvas = e.Renderer;
+		canvas.Hinting = PaintBase.c;
 		using Pen borderPen = new Pen(Color.FromArgb(70, 70, 70), 1f);
 		for (int i = 0; i < slotCount; i++)
 		{
 			Rectangle rectangle = GetCellRect(i);
 			InvItem? item = slots[i];
 			// Background priority is picked, then worn, then selected-with-item.
-			using (ColorBrush background = new ColorBrush(
+			using (SolidBrush background = new SolidBrush(
 				       (i == pickedIndex) ? Color.FromArgb(70, 130, 180) :
-				       (item != null && item.GetWorn()) ? Color.FromArgb(139, 135, 168) :
+				       (item != null && item.Worn) ? Color.FromArgb(139, 135, 168) :
 				       (i == selectedIndex && item != null) ? Color.FromArgb(80, 80, 80) :
 				       Color.Black))
 			{
@@ -395,7 +397,7 @@ internal sealed class InventoryGrid : ControlBase
 			InvItem? dragged = slots[dragIndex];
 			if (dragged != null)
 			{
-				Point cursor = base.PointToClient(CursorManager.MouseLocation);
+				Point cursor = base.PointToClient(CursorInfo.Position);
 				DrawItemIcon(canvas, dragged, new Rectangle(cursor.X - Scaled(36) / 2, cursor.Y - Scaled(36) / 2, Scaled(36), Scaled(36)), 0.75f);
 			}
 		}
@@ -407,12 +409,12 @@ internal sealed class InventoryGrid : ControlBase
 	}
 
 	/// <summary> 在格子矩形中绘制物品图标（带染色和透明度），再绘制锁定标记和堆叠数量。 </summary>
-	private void DrawItemIcon(Canvas canvas, InvItem item, Rectangle cell, float opacity = 1f)
+	private void DrawItemIcon(Graphics2 canvas, InvItem item, Rectangle cell, float opacity = 1f)
 	{
-		if (iconCache.TryGetValue(item.GetIconKey(), out Imaging.Bitmap? texture) && texture != null)
+		if (iconCache.TryGetValue(item.IconKey, out PixelBitmap? texture) && texture != null)
 		{
-			int width = (int)System.Math.Round(texture.Width * Scale);
-			int height = (int)System.Math.Round(texture.Height * Scale);
+			int width = (int)System.Math.Round(texture.Width() * Scale);
+			int height = (int)System.Math.Round(texture.Height() * Scale);
 			Rectangle dst = new Rectangle(cell.X + 1, cell.Y + 1,
 				System.Math.Min(width, cell.Width - 1),
 				System.Math.Min(height, cell.Height - 1));
@@ -420,16 +422,16 @@ internal sealed class InventoryGrid : ControlBase
 			// truncation does not drop the last column. At scale 1, a 40-pixel texture in a 36
 			// cell gives a destination width of 35 and a source width of 36.
 			Rectangle src = new Rectangle(0, 0,
-				System.Math.Min(texture.Width, (int)(dst.Width / Scale) + 1),
-				System.Math.Min(texture.Height, (int)(dst.Height / Scale) + 1));
+				System.Math.Min(texture.Width(), (int)(dst.Width / Scale) + 1),
+				System.Math.Min(texture.Height(), (int)(dst.Height / Scale) + 1));
 			using ColorMatrixFilter filter = new ColorMatrixFilter();
 			float red = 1f;
 			float green = 1f;
 			float blue = 1f;
 			uint tint;
-			if (item.GetTint().HasValue)
+			if (item.Tint.HasValue)
 			{
-				tint = item.GetTint().GetValueOrDefault();
+				tint = item.Tint.GetValueOrDefault();
 				// Only the low 24 bits are used as RGB; alpha comes from opacity. For example,
 				// 0xFF8000 gives red 1, green about 0.502 and blue 0.
 				red = (float)(tint >> 16 & 255U) / 255f;
@@ -444,22 +446,22 @@ internal sealed class InventoryGrid : ControlBase
 				[0f, 0f, 0f, opacity, 0f],
 				[0f, 0f, 0f, 0f, 1f]
 			]));
-			canvas.DrawBitmapRegion(texture, dst, src.X, src.Y, src.Width, src.Height, ImageAttributes.Pixel, filter);
+			canvas.DrawBitmapRegion(texture, dst, src.X, src.Y, src.Width, src.Height, FontStyle.Pixel, filter);
 		}
 		else
 		{
-			using ColorBrush fallback = new ColorBrush(Color.FromArgb((int)(opacity * 255f), 90, 90, 110));
+			using SolidBrush fallback = new SolidBrush(Color.FromArgb((int)(opacity * 255f), 90, 90, 110));
 			// This is used when the key is not cached or is cached as null.
 			canvas.FillRectangle(fallback, Rectangle.Inflate(cell, -Scaled(6), -Scaled(6)));
 		}
-		if (item.GetLocked())
+		if (item.Locked)
 		{
 			DrawLock(canvas, cell, opacity);
 		}
 		// Counts show only above 1. Eight black offset copies form an outline under the cyan text.
-		if (item.GetQty() > 1)
+		if (item.Qty > 1)
 		{
-			string text = item.GetQty().ToString();
+			string text = item.Qty.ToString();
 			Point origin = new Point(cell.X + 1, cell.Y + 1);
 			for (int dx = -1; dx <= 1; dx++)
 			{
@@ -467,16 +469,16 @@ internal sealed class InventoryGrid : ControlBase
 				{
 					if (dx != 0 || dy != 0)
 					{
-						TextRenderer.DrawText(canvas, text, countFont, new Point(origin.X + dx, origin.Y + dy), Color.Black, TextFormatFlags.NoPadding);
+						App.TextPainter.DrawTextAtPoint(canvas, text, countFont, new Point(origin.X + dx, origin.Y + dy), Color.Black, Capabilities.Import);
 					}
 				}
 			}
-			TextRenderer.DrawText(canvas, text, countFont, origin, Color.Cyan, TextFormatFlags.NoPadding);
+			App.TextPainter.DrawTextAtPoint(canvas, text, countFont, origin, Color.Cyan, Capabilities.Import);
 		}
 	}
 
 	/// <summary> 在格子右上角绘制一个带描边的小锁图标。 </summary>
-	private void DrawLock(Canvas canvas, Rectangle cell, float opacity)
+	private void DrawLock(Graphics2 canvas, Rectangle cell, float opacity)
 	{
 		int alpha = (int)(opacity * 255f);
 		int width = Scaled(10);
@@ -484,8 +486,8 @@ internal sealed class InventoryGrid : ControlBase
 		int left = cell.Right - width - Scaled(3);
 		int top = cell.Y + Scaled(7);
 		// The caller's antialias mode is saved and restored at the end.
-		AntialiasMode previous = canvas.Antialias;
-		canvas.Antialias = AntialiasMode.HighQuality;
+		GraphicsState2 previous = canvas.Antialias;
+		canvas.Antialias = GraphicsState2.B;
 		using (Pen shackleOutline = new Pen(Color.FromArgb(alpha, 20, 16, 8), Scaled(4)))
 		{
 			canvas.DrawTransformedPath(shackleOutline, left + Scaled(2), top - Scaled(5), width - Scaled(4), Scaled(9), 180f, 180f);
@@ -494,15 +496,15 @@ internal sealed class InventoryGrid : ControlBase
 		{
 			canvas.DrawTransformedPath(shackle, left + Scaled(2), top - Scaled(5), width - Scaled(4), Scaled(9), 180f, 180f);
 		}
-		using (ColorBrush bodyOutline = new ColorBrush(Color.FromArgb(alpha, 20, 16, 8)))
+		using (SolidBrush bodyOutline = new SolidBrush(Color.FromArgb(alpha, 20, 16, 8)))
 		{
 			canvas.FillRectangle(bodyOutline, left - 1, top - 1, width + 2, height + 2);
 		}
-		using (ColorBrush body = new ColorBrush(Color.FromArgb(alpha, 255, 206, 84)))
+		using (SolidBrush body = new SolidBrush(Color.FromArgb(alpha, 255, 206, 84)))
 		{
 			canvas.FillRectangle(body, left, top, width, height);
 		}
-		using (ColorBrush keyhole = new ColorBrush(Color.FromArgb(alpha, 20, 16, 8)))
+		using (SolidBrush keyhole = new SolidBrush(Color.FromArgb(alpha, 20, 16, 8)))
 		{
 			// The keyhole is at least 2 pixels wide at small scales.
 			canvas.FillRectangle(keyhole, left + width / 2 - 1, top + Scaled(2), System.Math.Max(2, Scaled(2)), Scaled(3));
@@ -527,7 +529,7 @@ internal sealed class InventoryGrid : ControlBase
 			if (slotId.GetValueOrDefault() == stableId && slotId != null)
 			{
 				pickedIndex = i;
-				Redraw();
+				Invalidate();
 				break;
 			}
 		}
@@ -540,22 +542,22 @@ internal sealed class InventoryGrid : ControlBase
 		{
 			// A DropFilter replaces the not-worn default entirely. AcceptsDrops off blocks
 			// everything.
-			return DropFilter?.Invoke(item) ?? !item.GetWorn();
+			return DropFilter?.Invoke(item) ?? !item.Worn;
 		}
 		return false;
 	}
 
 	/// <summary> 更新悬停格，并在按住左键时处理拖动阈值和拖动位置。 </summary>
-	protected override void OnMouseMove(PointerEventArgs e)
+	protected override void OnKeyPress(MouseArgs e)
 	{
-		base.OnMouseMove(e);
+		base.OnKeyPress(e);
 		int hit = HitTest(e.Location);
 		if (hit != hoverIndex)
 		{
 			hoverIndex = hit;
-			Redraw();
+			Invalidate();
 		}
-		if (dragIndex < 0 || e.Button != MouseButtons.Left)
+		if (dragIndex < 0 || e.Button != MouseButtons.Antialias)
 		{
 			return;
 		}
@@ -568,12 +570,12 @@ internal sealed class InventoryGrid : ControlBase
 		}
 		if (dragging)
 		{
-			Redraw();
-			Point screenPoint = CursorManager.MouseLocation;
-			NativeWindow? window = FindParentWindow();
+			Invalidate();
+			Point screenPoint = CursorInfo.Position;
+			NativeView? window = GetRootHost();
 			// With no parent window, outside stays false, so a drop can never be reported as
 			// outside.
-			bool outside = window != null && !window.GetClientBounds().Contains(window.PointToClient(screenPoint));
+			bool outside = window != null && !window.GetClientRectangle().Contains(window.PointToClient(screenPoint));
 			InvItem? item = slots[dragIndex];
 			// ItemDragging and dragOutside only update when the screen position changes. The
 			// int.MinValue start value makes the first move always report.
@@ -591,15 +593,15 @@ internal sealed class InventoryGrid : ControlBase
 	{
 		base.OnMouseLeave(e);
 		hoverIndex = -1;
-		Redraw();
+		Invalidate();
 	}
 
 	/// <summary> 左键选中命中格、准备拖动并检测双击；右键拾取物品或把拾取的物品移到命中格。 </summary>
-	protected override void OnMouseDown(PointerEventArgs e)
+	protected override void SetMargin(MouseArgs e)
 	{
-		base.OnMouseDown(e);
+		base.SetMargin(e);
 		int hit = HitTest(e.Location);
-		if (e.Button == MouseButtons.Left)
+		if (e.Button == MouseButtons.Antialias)
 		{
 			if (hit >= 0)
 			{
@@ -642,10 +644,10 @@ internal sealed class InventoryGrid : ControlBase
 					this.ItemPressed?.Invoke(null);
 				}
 			}
-			Redraw();
+			Invalidate();
 			return;
 		}
-		if (e.Button == MouseButtons.Right)
+		if (e.Button == MouseButtons.Shadow)
 		{
 			// ActivationFilter runs only when nothing is picked and the click hits an item. It
 			// runs even with HighlightEnabled off. Returning true consumes the click.
@@ -654,7 +656,7 @@ internal sealed class InventoryGrid : ControlBase
 				InvItem? target = slots[hit];
 				if (target != null && ActivationFilter != null && ActivationFilter(target))
 				{
-					Redraw();
+					Invalidate();
 					return;
 				}
 			}
@@ -692,15 +694,15 @@ internal sealed class InventoryGrid : ControlBase
 					pickedIndex = -1;
 				}
 			}
-			Redraw();
+			Invalidate();
 		}
 	}
 
 	/// <summary> 松开左键时触发点击释放，并结束拖动：放到另一格则移动，放到窗口外则丢出。 </summary>
-	protected override void OnMouseUp(PointerEventArgs e)
+	protected override void SetPadding(MouseArgs e)
 	{
-		base.OnMouseUp(e);
-		if (e.Button == MouseButtons.Left)
+		base.SetPadding(e);
+		if (e.Button == MouseButtons.Antialias)
 		{
 			int pressed = pressIndex;
 			pressIndex = -1;
@@ -717,7 +719,7 @@ internal sealed class InventoryGrid : ControlBase
 		}
 		// DragCanceled is raised at the end of every real drag, including one that then raises
 		// ItemMoved or ItemDroppedOutside. It is always raised before them.
-		if (e.Button != MouseButtons.Left || dragIndex < 0)
+		if (e.Button != MouseButtons.Antialias || dragIndex < 0)
 		{
 			return;
 		}
@@ -744,12 +746,12 @@ internal sealed class InventoryGrid : ControlBase
 				// window does nothing.
 				if (hit < 0 && wasOutside)
 				{
-					this.ItemDroppedOutside?.Invoke(dragged, CursorManager.MouseLocation);
+					this.ItemDroppedOutside?.Invoke(dragged, CursorInfo.Position);
 				}
 			}
 		}
 		dragIndex = -1;
 		dragging = false;
-		Redraw();
+		Invalidate();
 	}
 }

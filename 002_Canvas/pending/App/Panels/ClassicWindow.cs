@@ -6,6 +6,18 @@ namespace App.Panels
         public string WindowKey;
         public void Close() => GetDefaultMargin();
         public void Destroy() => Dispose();
+        public int Scale(int v) => SetMargin(v);
+        public int ScaleValue(int v) => SetMargin(v);
+        public int Scaled(int v) => SetMargin(v);
+        public int Px(int v) => SetMargin(v);
+        public float ScaleFactor => GetForwardButton();
+        public System.Drawing.Size ScaleSize(int w, int h) => new(SetMargin(w), SetMargin(h));
+        public System.Drawing.Point ScalePoint(int x, int y) => new(SetMargin(x), SetMargin(y));
+        public System.Drawing.Size MakeSize(int w, int h) => ScaleSize(w, h);
+        public System.Drawing.Point MakePoint(int x, int y) => ScalePoint(x, y);
+        public void ResizeTo(int w, int h) => SetClientSize(w, h);
+        public void ResizeClient(int w, int h) => SetClientSize(w, h);
+        public void SetSize(int w, int h) => SetClientSize(w, h);
     }
     public class FormBase : ClassicWindow { }
     public class w : ClassicWindow { }

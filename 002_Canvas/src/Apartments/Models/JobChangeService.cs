@@ -1,3 +1,5 @@
+global using JobAgencySnapshot = Apartments.Models.JobChangeSnapshot;
+global using JobCard = Apartments.Models.JobIntroRow;
 using System.Collections.Generic;
 
 namespace Apartments.Models

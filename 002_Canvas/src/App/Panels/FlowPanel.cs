@@ -88,8 +88,8 @@ namespace App.Panels
                             lineExtent = 0;
                         }
                         child.SetBoundsWithLimits(x + padding.Left, y + padding.Top, child.GetWidth(), child.GetHeight());
-                        x += padding.Horizontal() + child.GetWidth();
-                        lineExtent = Math.Max(lineExtent, padding.Vertical() + child.GetHeight());
+                        x += padding.Horizontal + child.GetWidth();
+                        lineExtent = Math.Max(lineExtent, padding.Vertical + child.GetHeight());
                         // Forced breaks apply only in horizontal flow; vertical flow ignores them.
                         if (this.lineBreaks.Contains(child))
                         {
@@ -109,8 +109,8 @@ namespace App.Panels
                             lineExtent = 0;
                         }
                         child.SetBoundsWithLimits(x + padding.Left, y + padding.Top, child.GetWidth(), child.GetHeight());
-                        y += padding.Vertical() + child.GetHeight();
-                        lineExtent = Math.Max(lineExtent, padding.Horizontal() + child.GetWidth());
+                        y += padding.Vertical + child.GetHeight();
+                        lineExtent = Math.Max(lineExtent, padding.Horizontal + child.GetWidth());
                     }
                     maxRight = Math.Max(maxRight, child.GetRight() + padding.Right);
                     maxBottom = Math.Max(maxBottom, child.GetBottom() + padding.Bottom);

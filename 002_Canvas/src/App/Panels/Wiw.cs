@@ -59,7 +59,7 @@ namespace App.Panels
             SizeF textSize = TextLayout.MeasureString(DrawingHelpers.ProcessMnemonic(this.Text, this.UseMnemonic()), this.Font, 0f, false);
             // Adds 16 pixels of horizontal and 10 of vertical padding plus the margin; text
             // measuring 50x13 with no margin gives 66x23.
-            return new Size((int)textSize.Width + 16 + this.GetMargin().Horizontal(), (int)textSize.Height + 10 + this.GetMargin().Vertical());
+            return new Size((int)textSize.Width + 16 + this.GetMargin().Horizontal, (int)textSize.Height + 10 + this.GetMargin().Vertical);
         }
 
         protected override void OnClick(EventArgs e)
@@ -155,7 +155,7 @@ namespace App.Panels
 
             // Content area is the client area minus the margin and a further 2 pixels left and
             // right and 1 top and bottom.
-            Rectangle contentBounds = new Rectangle(this.GetMargin().Left + 2, this.GetMargin().Top + 1, this.GetWidth() - this.GetMargin().Horizontal() - 4, this.GetHeight() - this.GetMargin().Vertical() - 2);
+            Rectangle contentBounds = new Rectangle(this.GetMargin().Left + 2, this.GetMargin().Top + 1, this.GetWidth() - this.GetMargin().Horizontal - 4, this.GetHeight() - this.GetMargin().Vertical - 2);
             bool hasImage = this.Image != null;
             if (hasImage)
             {
@@ -354,7 +354,7 @@ namespace App.Panels
             SizeF textSize = TextLayout.MeasureString(DrawingHelpers.ProcessMnemonic(this.Text, this.UseMnemonic()), this.Font, 0f, false);
             // 18 pixels are reserved for the box and 4 for the gap before the text; the height is
             // never below 17 plus the margin.
-            return new Size(18 + (int)textSize.Width + 4 + this.GetMargin().Horizontal(), Math.Max(17, (int)textSize.Height + 2) + this.GetMargin().Vertical());
+            return new Size(18 + (int)textSize.Width + 4 + this.GetMargin().Horizontal, Math.Max(17, (int)textSize.Height + 2) + this.GetMargin().Vertical);
         }
 
         protected override void OnPaint(PaintArgs e)

@@ -32,6 +32,9 @@ public sealed class AtlasEntryInfo
     public int Generation;
     public bool IsPinned;
     public TextureCache Loader;
+    public MapData.PathMover Motion = new MapData.PathMover();
+    public MapData.PathMover Movement => Motion;
+    public MapData.PaletteState Appearance;
 
     public void Release()
     {
@@ -63,11 +66,11 @@ public sealed partial class AtlasManager
     /// </summary>
     public bool HasPendingWork => _pendingRequests.Count > 0 || !_completedQueue.IsEmpty;
 
-    public int PageCount => _atlas.PageCount;
+    public int PageCount => _atlas.PageCount();
 
-    public int PageCapacity => _atlas.OverflowCount;
+    public int PageCapacity => _atlas.OverflowCount();
 
-    public int MemoryUsageMb => _atlas.UsedMegabytes;
+    public int MemoryUsageMb => _atlas.UsedMegabytes();
 
     /// <summary>
     /// Returns true only when the atlas was cleared.

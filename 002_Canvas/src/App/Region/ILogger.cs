@@ -8,4 +8,7 @@ public interface ILogger
     void WriteLine(string path);
     void WriteSample(float volume);
     void A(bool muted);
+    void Write(string path, bool loop = true);
+    void WriteLevel(string path, int slot);
+    void WriteNumber(float volume);
 }

@@ -114,10 +114,10 @@ public sealed partial class ItemRenderer
 	private static List<ValueTuple<int, uint[]>> GetVariants(TextureCache2 atlas, uint frameSet)
 	{
 		List<ValueTuple<int, uint[]>> list = new List<ValueTuple<int, uint[]>>();
-		int count = atlas.A().GetFrameCount(frameSet);
+		int count = atlas.GetIndex().GetFrameCount(frameSet);
 		for (int variant = 0; variant < count; variant++)
 		{
-			uint[] frames = atlas.A().A(frameSet, variant);
+			uint[] frames = atlas.GetIndex().GetSpriteIds(frameSet, variant);
 			if (frames != null)
 			{
 				list.Add(new ValueTuple<int, uint[]>(variant, frames));
@@ -128,7 +128,7 @@ public sealed partial class ItemRenderer
 
 	private static bool HasVariant(int variant, ref VariantLookup lookup)
 	{
-		return lookup.Atlas.A().A(lookup.FrameSet, variant) != null;
+		return lookup.Atlas.GetIndex().GetSpriteIds(lookup.FrameSet, variant) != null;
 	}
 
 	/// <summary>
@@ -139,7 +139,7 @@ public sealed partial class ItemRenderer
 	{
 		foreach (uint frame in scan.Sequence)
 		{
-			List<AtlasFrame> frames = key.Atlas.A(key.FrameSet, frame);
+			List<AtlasFrame> frames = key.Atlas.GetFrames(key.FrameSet, frame);
 			if (frames == null)
 			{
 				continue;
@@ -188,19 +188,19 @@ public sealed partial class ItemRenderer
 	public List<AtlasFrame> GetFrames(string file, uint frameSet, ValueTuple<byte, byte, byte>? tint, int frameIndex, bool alternate = false, int fallbackVariant = -1, int extraIndex = 0)
 	{
 		TextureCache2 atlas = this.GetAtlas(file, alternate);
-		if (atlas == null || !atlas.A().A(frameSet))
+		if (atlas == null || !atlas.GetIndex().HasSprite(frameSet))
 		{
 			return null;
 		}
 		// Kinds "t" and "jm" prefer variant 2 whenever the atlas defines it; every other kind uses
 		// the atlas default from B. The same rule is repeated in GetBounds, so change both
 		// together.
-		int variant = ((file == "t" || file == "jm") && atlas.A().A(frameSet, 2) != null) ? 2 : atlas.A().B(frameSet);
+		int variant = ((file == "t" || file == "jm") && atlas.GetIndex().GetSpriteIds(frameSet, 2) != null) ? 2 : atlas.GetIndex().FindFirstSprite(frameSet);
 		if (variant < 0)
 		{
 			return null;
 		}
-		uint[] sequence = atlas.A().A(frameSet, variant);
+		uint[] sequence = atlas.GetIndex().GetSpriteIds(frameSet, variant);
 		if (sequence == null || sequence.Length == 0)
 		{
 			return null;
@@ -208,7 +208,7 @@ public sealed partial class ItemRenderer
 		// The modulo wraps a running frame counter onto the sequence, so callers can pass an
 		// ever-growing index. A negative index would give a negative remainder here.
 		uint frame = sequence[frameIndex % sequence.Length];
-		return atlas.A(frameSet, frame, tint, fallbackVariant, extraIndex);
+		return atlas.GetFrames(frameSet, frame, tint, fallbackVariant, extraIndex);
 	}
 
 	public Rectangle GetBounds(string file, uint frameSet, bool alternate = false)
@@ -224,11 +224,11 @@ public sealed partial class ItemRenderer
 		}
 		Rectangle rectangle = Rectangle.Empty;
 		atlasKey.Atlas = this.GetAtlas(file, alternate);
-		if (atlasKey.Atlas != null && atlasKey.Atlas.A().A(atlasKey.FrameSet))
+		if (atlasKey.Atlas != null && atlasKey.Atlas.GetIndex().HasSprite(atlasKey.FrameSet))
 		{
-			int variant = ((file == "t" || file == "jm") && atlasKey.Atlas.A().A(atlasKey.FrameSet, 2) != null) ? 2 : atlasKey.Atlas.A().B(atlasKey.FrameSet);
+			int variant = ((file == "t" || file == "jm") && atlasKey.Atlas.GetIndex().GetSpriteIds(atlasKey.FrameSet, 2) != null) ? 2 : atlasKey.Atlas.GetIndex().FindFirstSprite(atlasKey.FrameSet);
 			BoundsScan scan = default(BoundsScan);
-			scan.Sequence = ((variant < 0) ? null : atlasKey.Atlas.A().A(atlasKey.FrameSet, variant));
+			scan.Sequence = ((variant < 0) ? null : atlasKey.Atlas.GetIndex().GetSpriteIds(atlasKey.FrameSet, variant));
 			scan.MinX = int.MaxValue;
 			scan.MinY = int.MaxValue;
 			scan.MaxX = int.MinValue;
@@ -270,7 +270,7 @@ public sealed partial class ItemRenderer
 		}
 		// UpdateVariant must run first so that a walking variant whose hold has expired has
 		// already settled before its sequence is read.
-		uint[] sequence = item.Atlas.A().A(item.FrameSet, item.Variant);
+		uint[] sequence = item.Atlas.GetIndex().GetSpriteIds(item.FrameSet, item.Variant);
 		if (sequence == null || sequence.Length == 0)
 		{
 			return null;
@@ -280,7 +280,7 @@ public sealed partial class ItemRenderer
 		{
 			return item.Atlas.A(item.FrameSet, frame, item.ColorOverride);
 		}
-		return item.Atlas.A(item.FrameSet, frame, item.Tint, item.FallbackVariant, item.ExtraIndex);
+		return item.Atlas.GetFrames(item.FrameSet, frame, item.Tint, item.FallbackVariant, item.ExtraIndex);
 	}
 
 	public static int GetVerticalOffset(int column)
@@ -366,7 +366,7 @@ public sealed partial class ItemRenderer
 			// preference is returned unchanged.
 			return item.PreferredVariant;
 		}
-		uint[] frames = item.Atlas.A().A(item.FrameSet, item.PreferredVariant);
+		uint[] frames = item.Atlas.GetIndex().GetSpriteIds(item.FrameSet, item.PreferredVariant);
 		int current = 0;
 		if (frames != null)
 		{
@@ -418,7 +418,7 @@ public sealed partial class ItemRenderer
 		if (list.Count <= 0)
 		{
 			// The atlas default can be negative; SetVariant then leaves Variant unchanged.
-			return lookup.Atlas.A().B(lookup.FrameSet);
+			return lookup.Atlas.GetIndex().FindFirstSprite(lookup.FrameSet);
 		}
 		return list[0].Item1;
 	}
@@ -673,7 +673,7 @@ public sealed partial class ItemRenderer
 	public int GetAlternateIndex(string file, uint frameSet, bool alternate)
 	{
 		TextureCache2 atlas = this.GetAtlas(file, alternate);
-		if (atlas == null || !atlas.A().A(frameSet))
+		if (atlas == null || !atlas.GetIndex().HasSprite(frameSet))
 		{
 			return 0;
 		}
@@ -690,7 +690,7 @@ public sealed partial class ItemRenderer
 	public int GetSecondAlternateIndex(string file, uint frameSet, bool alternate)
 	{
 		TextureCache2 atlas = this.GetAtlas(file, alternate);
-		if (atlas == null || !atlas.A().A(frameSet))
+		if (atlas == null || !atlas.GetIndex().HasSprite(frameSet))
 		{
 			return 0;
 		}
@@ -962,7 +962,7 @@ public sealed partial class ItemRenderer
 					// when moving up. For example, moving right and down gives 15+1−3 = 13. Moving
 					// nowhere in one axis uses 15 ± x.
 					int walkVariant = 15 + stepX + (stepY > 0 ? -3 : (stepY < 0 ? 3 : 0));
-					if (this.Atlas.A().A(this.FrameSet, walkVariant) != null)
+					if (this.Atlas.GetIndex().GetSpriteIds(this.FrameSet, walkVariant) != null)
 					{
 						this.Variant = walkVariant;
 						this.rotationTicks = this.moveStartTicks;
@@ -984,7 +984,7 @@ public sealed partial class ItemRenderer
 			int settled = this.Variant - 10;
 			// Settling falls back from the base direction to PreferredVariant and then to the
 			// atlas default.
-			this.Variant = (this.Atlas.A().A(this.FrameSet, settled) != null) ? settled : ((this.Atlas.A().A(this.FrameSet, this.PreferredVariant) != null) ? this.PreferredVariant : this.Atlas.A().B(this.FrameSet));
+			this.Variant = (this.Atlas.GetIndex().GetSpriteIds(this.FrameSet, settled) != null) ? settled : ((this.Atlas.GetIndex().GetSpriteIds(this.FrameSet, this.PreferredVariant) != null) ? this.PreferredVariant : this.Atlas.GetIndex().FindFirstSprite(this.FrameSet));
 		}
 
 		public bool IsAnimating

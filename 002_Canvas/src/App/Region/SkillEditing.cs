@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using System.Text.Json;
 using Garvinex.Core;
+using h = App.Region.Item;
 
 namespace App.Region
 {
@@ -82,6 +83,8 @@ namespace App.Region
 		private int version;
 
 		public int GetVersion() => version;
+
+		public long GetSelectedId() => Messages.Count > 0 ? Messages[0].Id : -1;
 
 		private void SetVersion(int v) => version = v;
 
@@ -415,3 +418,6 @@ namespace App.Region
 		}
 	}
 }
+
+// The namespace the files import (using Garvinex.Core); no type of it is called.
+namespace Garvinex.Core { }

@@ -32,8 +32,6 @@ public sealed class TextureCache2
 
 	public SpriteArchive GetIndex() => archive;
 
-	public SpriteArchive A() => archive;
-
 	/// <summary>
 	/// Frames of one definition line, cached per tint, layer mask and packed effect.
 	/// </summary>
@@ -44,8 +42,6 @@ public sealed class TextureCache2
 			framesByKey[key] = frames = Pack(archive.Render(frameSet, frame, tint, 0, layerMask, null, effect));
 		return frames;
 	}
-
-	public List<AtlasFrame> A(uint frameSet, uint frame, (byte, byte, byte)? tint = null, int layerMask = -1, int effect = 0) => GetFrames(frameSet, frame, tint, layerMask, effect);
 
 	public List<AtlasFrame> A(uint frameSet, uint frame, PaletteState palette)
 	{

@@ -315,7 +315,7 @@ namespace App.Scrolling
             SetWidth(value == null ? -1 : DefaultFont.IndexOf(value));
         }
 
-        public override string Controls
+        public override string Text
         {
             // With nothing selected, the control's own text is shown.
             get { return SelectedItem()?.ToString() ?? base.Text; }
@@ -354,18 +354,18 @@ namespace App.Scrolling
                 int index = i;
                 // Null items show as empty menu entries.
                 var item = new MenuButton(DefaultFont[i]?.ToString() ?? "");
-                item.Checked(i == selectedIndex);
-                item.AddClick(delegate
+                item.Checked = i == selectedIndex;
+                item.Click += delegate
                 {
                     // The index is set before itemSelected runs, so handlers see the new
                     // selection. itemSelected runs even when the index did not change.
                     SetWidth(index);
                     itemSelected?.Invoke(this, EventArgs.Empty);
-                });
+                };
                 menu.Items.Add(item);
             }
             // Show the list
-            menu.Show(this, new Point(0, GetHeight()));
+            menu.A(this, new Point(0, GetHeight()));
 
             // This is raised after Show returns, so it assumes Show blocks until the menu closes.
             dropDownClosed?.Invoke(this, EventArgs.Empty);

@@ -26,22 +26,22 @@ public sealed class ImeMessageHook : NativeWindow, IDisposable
 		AssignHandle(control.GetHandle());
 	}
 
-	protected override void WndProc(ref CreateParams message)
+	protected override void OnStateChanged(ref CreateParams message)
 	{
 		// IsComposing is set before the base handler runs, so code reacting to the start message
 		// already sees a composition in progress.
-		if (message.Msg == WM_IME_STARTCOMPOSITION)
+		if (message.Flags == WM_IME_STARTCOMPOSITION)
 		{
 			IsComposing = true;
 		}
-		base.WndProc(ref message);
+		base.OnStateChanged(ref message);
 		// IsComposing is cleared only after the base handler, so handling of the end message still
 		// sees it as true.
-		if (message.Msg == WM_IME_ENDCOMPOSITION)
+		if (message.Flags == WM_IME_ENDCOMPOSITION)
 		{
 			IsComposing = false;
 		}
-		if (message.Msg == WM_IME_COMPOSITION || message.Msg == WM_IME_ENDCOMPOSITION)
+		if (message.Flags == WM_IME_COMPOSITION || message.Flags == WM_IME_ENDCOMPOSITION)
 		{
 			// Exceptions are swallowed so the message handler never throws back into the message
 			// loop.
@@ -63,7 +63,7 @@ public sealed class ImeMessageHook : NativeWindow, IDisposable
 		// Releasing can fail if the handle is already gone; Dispose must not throw.
 		try
 		{
-			ReleaseHandle();
+			Reset();
 		}
 		catch
 		{

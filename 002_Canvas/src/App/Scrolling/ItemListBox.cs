@@ -96,7 +96,7 @@ namespace App.Scrolling {
 		/// <summary>
 		/// A height of zero or below falls back to the font-derived height plus 2.
 		/// </summary>
-		public int get_ItemHeight() { return itemHeight <= 0 ? Font.G() + 2 : itemHeight; }
+		public int get_ItemHeight() { return itemHeight <= 0 ? Font.LineHeightPixels() + 2 : itemHeight; }
 		public void SetMargin(int height) { itemHeight = height; Invalidate(); }
 
 		public int get_SelectedIndex() { return selectedIndex; }
