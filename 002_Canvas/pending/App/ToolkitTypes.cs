@@ -3,6 +3,7 @@ global using ListItem = Controls.MenuItem;
 global using MenuItemBase = Controls.MenuItem;
 global using DialogOutcome = Launcher.ItemState;
 global using Padding = Launcher.Thickness;
+global using NumericTextBox = Controls.NumberBox;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -119,6 +120,16 @@ namespace App.Layout
 
 namespace Controls
 {
+    /// <summary>Numeric entry box (also called NumericTextBox): a text field filling the box; the value is the digits of its text.</summary>
+    public class NumberBox : Control2
+    {
+        readonly App.Panels.CharacterTextField field = new App.Panels.CharacterTextField();
+        public NumberBox() { Controls.Add(field); field.AddTextChanged((s, e) => OnTextChanged(e)); }
+        public override string Text2() => field.Text;
+        public override void SetMargin(string value) => field.Text = value;
+        protected override void OnSizeChanged(EventArgs e) { field.SetMargin(GetClientRectangle()); base.OnSizeChanged(e); }
+        public decimal Value() => Apartments.Models.NumberFormatter.TryParseDigits(Text, out long v) ? v : 0;
+    }
     /// <summary>Base of a scroll viewport's two step buttons (forward: the down/right one).</summary>
     public class ScrollButtonBase : Control2 { internal ScrollButtonBase(App.Scrolling.ScrollViewport viewport, bool forward) { } }
     /// <summary>An entry of a popup menu: caption, image, click, enabled/shown state.</summary>

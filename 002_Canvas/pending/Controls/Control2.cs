@@ -252,7 +252,9 @@ namespace Controls
         protected virtual void SetPadding(MouseArgs e) => mouseUp?.Invoke(this, e);
         protected virtual void OnKeyPress(MouseArgs e) => mouseMove?.Invoke(this, e);
         protected virtual void OnPreviewKeyDown(MouseArgs e) => mouseWheel?.Invoke(this, e);
-        protected virtual void SetMargin(MouseArgs2 e) { }
+        EventHandler<MouseArgs2> keyDown;
+        public void AddKeyDown(EventHandler<MouseArgs2> h) => keyDown += h;
+        protected virtual void SetMargin(MouseArgs2 e) => keyDown?.Invoke(this, e);
         protected virtual void SetPadding(MouseArgs2 e) { }
         protected virtual void OnKeyPress(DragArgs e) { }
 

@@ -256,6 +256,32 @@ namespace App
         {
             return ViewFactory.CreateView(null, text, caption, kind, alignment, size);
         }
+
+        /// <summary>
+        /// The message box: the text over a row of buttons (Yes/No for YesNo, otherwise OK), run as a
+        /// dialog over the owner. Size picks the default button; closing without a button gives Ready.
+        /// </summary>
+        public static Launcher.ItemState CreateView(ComponentBase owner, string text, string caption, Launcher.ViewKind kind, Launcher.ViewAlignment alignment, Launcher.ViewSize size)
+        {
+            using WindowLayout box = new WindowLayout();
+            box.Text = caption;
+            Scrolling.Label label = new Scrolling.Label();
+            label.Text = text;
+            label.SetMargin(new Rectangle(12, 12, 296, 64));
+            box.Controls.Add(label);
+            var buttons = kind == Launcher.ViewKind.YesNo ? new[] { (Launcher.ItemState.Saved, "예"), (Launcher.ItemState.Dirty, "아니요") } : new[] { (Launcher.ItemState.Loading, "확인") };
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                ImageButton button = new ImageButton();
+                button.Text = buttons[i].Item2;
+                button.SetIcon(buttons[i].Item1);
+                button.SetMargin(new Rectangle(320 - 87 * (buttons.Length - i), 84, 75, 23));
+                box.Controls.Add(button);
+                if (i == (size == Launcher.ViewSize.Second ? 1 : 0)) box.SetMargin(button);
+            }
+            box.SetClientSize(320, 119);
+            return box.SetPadding(owner);
+        }
     }
 
     public class ItemStyle : IDisposable

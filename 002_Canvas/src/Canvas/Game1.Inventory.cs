@@ -50,26 +50,26 @@ public partial class MainGame
         TextBuffer buffer;
         // A struct local must have every field assigned before it can be passed by ref.
         buffer.Builder = new StringBuilder();
-        if (item.IsLocked) AppendLine(Localize("[잠김] 재료·교환·좌판·판매·바닥 놓기 불가"), ref buffer);
-        if (item.IsBound) AppendLine(Localize("[귀속] 나만 쓸 수 있어요 — 교환·좌판 불가, 바닥은 내 방에만"), ref buffer);
+        if (item.Locked) AppendLine(Localize("[잠김] 재료·교환·좌판·판매·바닥 놓기 불가"), ref buffer);
+        if (item.Bound) AppendLine(Localize("[귀속] 나만 쓸 수 있어요 — 교환·좌판 불가, 바닥은 내 방에만"), ref buffer);
         // ExpiresAt is in Unix seconds, and 0 or less means no expiry. The comparison uses the
         // current local time, so a past time shows the expired line instead of the date.
         if (item.ExpiresAt > 0) { var ex = DateTimeOffset.FromUnixTimeSeconds(item.ExpiresAt).ToLocalTime(); AppendLine(ex <= DateTimeOffset.Now ? Localize("[기간 만료] 더 이상 쓸 수 없어요") : LocalizeFormat("[기간제] {0}까지 쓸 수 있어요", ex.ToString("yyyy-MM-dd HH:mm")), ref buffer); }
         // Zero-valued stats are omitted. "#,##0" groups thousands, so 1234567 prints as
         // "1,234,567".
         if (item.Price != 0) AppendLine(LocalizeFormat("가격: {0:#,##0}", item.Price), ref buffer);
-        if (item.Health != 0) AppendLine(LocalizeFormat("체력: {0:#,##0}", item.Health), ref buffer);
-        if (item.Experience != 0) AppendLine(LocalizeFormat("경험치: {0:#,##0}", item.Experience), ref buffer);
-        if (item.EarnedBn != 0) AppendLine(LocalizeFormat("획득BN: {0:#,##0}BN", item.EarnedBn), ref buffer);
-        if (item.RemainingUses != 0) AppendLine(LocalizeFormat("남은 횟수: {0:#,##0}", item.RemainingUses), ref buffer);
+        if (item.Hp != 0) AppendLine(LocalizeFormat("체력: {0:#,##0}", item.Hp), ref buffer);
+        if (item.Exp != 0) AppendLine(LocalizeFormat("경험치: {0:#,##0}", item.Exp), ref buffer);
+        if (item.BindId != 0) AppendLine(LocalizeFormat("획득BN: {0:#,##0}BN", item.BindId), ref buffer);
+        if (item.Hit != 0) AppendLine(LocalizeFormat("남은 횟수: {0:#,##0}", item.Hit), ref buffer);
         if (item.Fuel != 0) AppendLine(LocalizeFormat("연료: {0:#,##0}", item.Fuel), ref buffer);
         // Shown whenever MaxDurability is nonzero, even when Durability is 0.
-        if (item.MaxDurability != 0) AppendLine(LocalizeFormat("내구도: {0:#,##0}/{1:#,##0}", item.Durability, item.MaxDurability), ref buffer);
+        if (item.QualityMax != 0) AppendLine(LocalizeFormat("내구도: {0:#,##0}/{1:#,##0}", item.Durability, item.QualityMax), ref buffer);
         // Attributes must not be null, because Length is read directly.
-        if (item.Attributes.Length > 0)
+        if (item.Options.Length > 0)
         {
             AppendLine(Localize("[기능복 속성]"), ref buffer);
-            foreach (string line in item.Attributes)
+            foreach (string line in item.Options)
                 AppendLine("  " + line, ref buffer);
         }
         return buffer.Builder.ToString();
@@ -169,7 +169,7 @@ public partial class MainGame
             Item item = slots[k];
             // Excluded while hovered, so a cell is never styled as both selected and hovered.
             bool sel = selectedItemId2 != 0 && item != null && item.Id == selectedItemId2 && !hv;
-            bool isWorn = item != null && item.State == "worn";
+            bool isWorn = item != null && item.Location == "worn";
             bool isLeg = item != null && (ContainsItem(item.Id) || IsMaterialTracked(item.Id));
             bool emph = sel || hv;
             // The green style takes precedence over the gold worn style when both apply.

@@ -247,7 +247,7 @@ public partial class MainGame : Game
         int amountX = amountBox.X + ui.A(56f);
         if (isInputFocused && IsUiEnabled())
         {
-            DrawAmountInput(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.a(), false);
+            SetPendingRequest(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.a(), false);
         }
         else
         {
@@ -271,7 +271,7 @@ public partial class MainGame : Game
         UiRenderer renderer = ui;
         object[] formatArgs = new object[1] { Session.PartnerBn };
         string partnerAmount = LocalizeFormat("상대 BN {0:N0}", formatArgs);
-        string partnerAmountWords = FormatAmountWords(Session.PartnerBn);
+        string partnerAmountWords = FormatMoney(Session.PartnerBn);
         renderer.A(partnerAmount + ((partnerAmountWords != null && partnerAmountWords.Length > 0) ? (" " + partnerAmountWords) : ""), new Vector2(contentX, partnerAmountY + ui.A(2f)), layout.IsActive ? 12f : 13f, new Color(255, 214, 90));
         int statusY = partnerAmountY + (layout.IsActive ? ui.A(20f) : ui.A(24f));
         int statusGap = (layout.IsActive ? ui.A(6f) : ui.A(8f));

@@ -116,7 +116,7 @@ public partial class MainGame : Game
             overControl = true;
             if (IsPinnedClick(layout.GetPhoto(), ref pin))
             {
-                InitializeAsync();
+                AttachSessionImage();
                 clickPending = false;
             }
         }

@@ -46,7 +46,7 @@ if(item!=null) items.Add(BuildItemView(item,craftMaterialZones,icons));
 string assessment=pendingIds.Count==0||progress<0d?"":chanceLabel.Length==0?Format(" — 성공 확률 {0:0.#}%",new object[]{progress}):progress>0d?Format(" — {0} 확률 {1:0.#}%",new object[]{chanceLabel,progress}):" — "+chanceLabel;
 string currentCountText=Format("재료 {0}/{1}{2}",new object[]{pendingIds.Count,requiredCount,assessment});
 HashSet<long> glowIds=new HashSet<long>();
-foreach(Item item in inventory.GetItems()) if(CanShowResident(item)) glowIds.Add(item.ItemId);
+foreach(Item item in inventory.GetItems()) if(CanShowResident(item)) glowIds.Add(item.Id);
 key.Append('|').Append(currentCountText).Append('|');
 foreach(long itemId in glowIds) key.Append(itemId).Append(',');
 sessionKey=key.ToString();
@@ -64,7 +64,7 @@ int sameCount=0;
 // AmountValue 3 and two copies selected, remainingAmount is 1, so one more add succeeds and the
 // next is refused.
 foreach(long selectedId in pendingIds) if(selectedId==itemId) sameCount++;
-int remainingAmount=item.AmountValue-sameCount;
+int remainingAmount=item.Quantity-sameCount;
 // The total selection is also capped at GetMemberRank(), the same count the preview shows as
 // required.
 if(pendingIds.Count<GetMemberRank() && remainingAmount>0){pendingIds.Add(itemId);FlushPendingIds();}
@@ -123,7 +123,7 @@ tradeInventoryRevision=inventory.GetMutationToken();
 List<InventoryItem> offerSlots=new List<InventoryItem>(inventory.GetItemCount());
 Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();
 foreach(Item item in inventory.GetItems())
-if(item.ContainerType=="inventory" || item.ContainerType.Length==0) offerSlots.Add(BuildItemView(item,tradeInventoryZones,icons));
+if(item.Location=="inventory" || item.Location.Length==0) offerSlots.Add(BuildItemView(item,tradeInventoryZones,icons));
 // Page size is kept within 1..60. For example, 0 becomes 1 and 100 becomes 60.
 sync.State=new InventorySnapshot(Math.Clamp(inventory.WindowPageSize,1,60),offerSlots,icons,0L);
 ClassicWindowHost.WithWindow<TradeWindow>("trade",sync.Apply);
@@ -134,8 +134,8 @@ string signature=sb.ToString();if(signature==tradeWindowContentSignature) return
 Dictionary<string,ImageSource> contentIcons=new Dictionary<string,ImageSource>();
 // Only the first five items on each side are shown. The slot index is the item's position among
 // those five.
-List<InventoryItem> myOffers=new List<InventoryItem>(trade.MyItems.Count);for(int i=0;i<trade.MyItems.Count && i<5;i++){List<InventoryItem> offers=myOffers;InventoryItem o=BuildItemView(trade.MyItems[i],tradeInventoryZones,contentIcons).Copy();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
-List<InventoryItem> partnerOffers=new List<InventoryItem>(trade.PartnerItems.Count);for(int i=0;i<trade.PartnerItems.Count && i<5;i++){List<InventoryItem> offers=partnerOffers;InventoryItem o=BuildItemView(trade.PartnerItems[i],tradeInventoryZones,contentIcons).Copy();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
+List<InventoryItem> myOffers=new List<InventoryItem>(trade.MyItems.Count);for(int i=0;i<trade.MyItems.Count && i<5;i++){List<InventoryItem> offers=myOffers;InventoryItem o=BuildItemView(trade.MyItems[i],tradeInventoryZones,contentIcons).Clone();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
+List<InventoryItem> partnerOffers=new List<InventoryItem>(trade.PartnerItems.Count);for(int i=0;i<trade.PartnerItems.Count && i<5;i++){List<InventoryItem> offers=partnerOffers;InventoryItem o=BuildItemView(trade.PartnerItems[i],tradeInventoryZones,contentIcons).Clone();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
 snapshot.State=new TradeState(trade.PartnerName,trade.PartnerBn,trade.MyLock,trade.PartnerLock,OfferAmount,Balance,myOffers,partnerOffers,new HashSet<long>(OfferedIds),contentIcons,IsCharging());ClassicWindowHost.WithWindow<TradeWindow>("trade",snapshot.Apply);
 }
 private void UpdateShopWindow(){
@@ -185,7 +185,7 @@ RebuildSlotIndex();
 StringBuilder sb=new StringBuilder().Append(stallSlots).Append('|').Append(maxStallSlots).Append('|').Append(stallMaterials).Append('|').Append(inventory.GetMutationToken()).Append('|');
 foreach((long itemId,long price,int count) in stallOffers) sb.Append(itemId).Append(',').Append(price).Append(',').Append(count).Append(';');
 sb.Append('|');
-for(int i=0;i<slots.Length;i++){Item item=slots[i];if(item!=null && IsMaterialTracked(item.ItemId)) sb.Append(item.ItemId).Append(',');}
+for(int i=0;i<slots.Length;i++){Item item=slots[i];if(item!=null && IsMaterialTracked(item.Id)) sb.Append(item.Id).Append(',');}
 string signature=sb.ToString();
 if(signature==stallManageWindowContentSignature) return;
 stallManageWindowContentSignature=signature;
@@ -263,9 +263,9 @@ snapshot.Mode=IsFeatureEnabled("rcStorage")?1:0;
 // The mode is sent on its own and only when it differs from the last one sent.
 if(snapshot.Mode!=storageWindowMode){storageWindowMode=snapshot.Mode;ClassicWindowHost.WithWindow<StorageWindow>("storage",snapshot.ApplyMode);}
 StringBuilder sb=new StringBuilder().Append(activeFilter).Append('|').Append(playerRegion).Append('|').Append(slotCount).Append('|').Append(inventory.GetMutationToken());
-foreach(KeyValuePair<int,Item> plot in plotsById) sb.Append('|').Append(plot.Key).Append(':').Append(plot.Value.ItemId).Append(':').Append(plot.Value.AmountValue);
+foreach(KeyValuePair<int,Item> plot in plotsById) sb.Append('|').Append(plot.Key).Append(':').Append(plot.Value.Id).Append(':').Append(plot.Value.Quantity);
 // The "|L" prefix keeps these item ids apart from the plot entries above.
-foreach(Item item in inventory.GetItems()) if(ContainsItem(item.ItemId) || IsMaterialTracked(item.ItemId)) sb.Append("|L").Append(item.ItemId);
+foreach(Item item in inventory.GetItems()) if(ContainsItem(item.Id) || IsMaterialTracked(item.Id)) sb.Append("|L").Append(item.Id);
 string signature=sb.ToString();
 if(signature==storageWindowContentSignature) return;
 storageWindowContentSignature=signature;
@@ -278,12 +278,12 @@ if(resellWindowToggle.TryRun(isResellOpen,()=>new InventoryPanel())) resellWindo
 if(!isResellOpen || !ClassicWindowHost.IsFlagSet("resell")) return;
 StringBuilder sb=new StringBuilder().Append(inventory.GetMutationToken()).Append('|').Append(pendingSaleId);
 foreach(long itemId in resellItems) sb.Append('|').Append(itemId);
-foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) sb.Append("|L").Append(item.ItemId);
+foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) sb.Append("|L").Append(item.Id);
 string signature=sb.ToString();
 if(signature==resellWindowContentSignature) return;
 resellWindowContentSignature=signature;
 HashSet<long> glowIds=new HashSet<long>();
-foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) glowIds.Add(item.ItemId);
+foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) glowIds.Add(item.Id);
 snapshot.State=new ResellSnapshot(BuildItemBag(resellMaterialZones),glowIds,new List<long>(resellItems),pendingSaleId);
 ClassicWindowHost.WithWindow<InventoryPanel>("resell",snapshot.Apply);
 }

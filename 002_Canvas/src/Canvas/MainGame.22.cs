@@ -177,7 +177,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private bool DrawPreviewSprites(Microsoft.Xna.Framework.Rectangle area, Item item, float alpha)
     {
-        uint? tint = item.TintColor;
+        uint? tint = item.Tint;
         (byte, byte, byte)? tintRgb;
         if (!tint.HasValue)
         {
@@ -188,10 +188,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // Unpacks 0xRRGGBB. The byte casts drop any bits above the low 24.
             tintRgb = new (byte, byte, byte)?(((byte) (tint.GetValueOrDefault() >> 16), (byte) (tint.GetValueOrDefault() >> 8), (byte) tint.GetValueOrDefault()));
         }
-        List<AtlasFrame> frames = this.activeScene.GetFrames(item.SpriteKey, (uint) item.Variant, tintRgb, this.cellSize, item.IsFlipped, -1, 0);
+        List<AtlasFrame> frames = this.activeScene.GetFrames(item.FileName, (uint) item.Number, tintRgb, this.cellSize, item.HasCharge, -1, 0);
         if (frames == null || frames.Count == 0)
             return false;
-        Microsoft.Xna.Framework.Rectangle bounds = this.activeScene.GetBounds(item.SpriteKey, (uint) item.Variant, item.IsFlipped);
+        Microsoft.Xna.Framework.Rectangle bounds = this.activeScene.GetBounds(item.FileName, (uint) item.Number, item.HasCharge);
         float minX;
         float minY;
         float width;
@@ -280,25 +280,25 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int dialogHeight = this.ui.Scale(232f);
         Microsoft.Xna.Framework.Rectangle dialog = new Microsoft.Xna.Framework.Rectangle((viewport.Width - dialogWidth) / 2, (viewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
         this.ui.DrawPanel(dialog);
-        this.ui.DrawCenteredText(item.IsLocked ? Localize("아이템 잠금 풀기") : Localize("아이템 잠금"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(14f), dialogWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+        this.ui.DrawCenteredText(item.Locked ? Localize("아이템 잠금 풀기") : Localize("아이템 잠금"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(14f), dialogWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
         int left = dialog.X + this.ui.Scale(16f);
         int innerWidth = dialogWidth - this.ui.Scale(32f);
         Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(left, dialog.Y + this.ui.Scale(52f), this.ui.Scale(44f), this.ui.Scale(44f));
         this.ui.FillRounded(iconRect, UiRenderer.Surface(70), this.ui.Scale(6f));
         this.DrawSlot(iconRect, item);
         this.ui.DrawText(item.Name, new Microsoft.Xna.Framework.Vector2((float) (iconRect.Right + this.ui.Scale(10f)), (float) (iconRect.Y + this.ui.Scale(12f))), 15f, Microsoft.Xna.Framework.Color.White);
-        this.ui.DrawWrappedText(item.IsLocked ? Localize("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : Localize("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요."), new Microsoft.Xna.Framework.Rectangle(left, iconRect.Bottom + this.ui.Scale(10f), innerWidth, this.ui.Scale(48f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
+        this.ui.DrawWrappedText(item.Locked ? Localize("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : Localize("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요."), new Microsoft.Xna.Framework.Rectangle(left, iconRect.Bottom + this.ui.Scale(10f), innerWidth, this.ui.Scale(48f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
         int buttonHeight = this.ui.Scale(42f);
         int buttonY = dialog.Bottom - buttonHeight - this.ui.Scale(14f);
         int buttonWidth = (innerWidth - this.ui.Scale(10f)) / 2;
         if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
             this.activeDialogId = 0L;
         Microsoft.Xna.Framework.Rectangle confirmRect = new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Scale(10f), buttonY, buttonWidth, buttonHeight);
-        bool confirmed = item.IsLocked ? this.ui.Button(confirmRect, Localize("잠금 풀기"), 15f) : this.ui.PrimaryButton(confirmRect, Localize("잠그기"), 15f);
+        bool confirmed = item.Locked ? this.ui.Button(confirmRect, Localize("잠금 풀기"), 15f) : this.ui.PrimaryButton(confirmRect, Localize("잠그기"), 15f);
         if (!confirmed) return;
         // This requests the opposite state. The item's IsLocked is not changed here, and the
         // dialog closes even when offline and nothing was sent.
-        this.SetItemLockState(item.Id, !item.IsLocked);
+        this.SetItemLockState(item.Id, !item.Locked);
         this.activeDialogId = 0L;
     }
 
@@ -417,7 +417,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private bool TryBeginPlacement(Item item, int column, int row)
     {
-        if (item.IsLocked)
+        if (item.Locked)
         {
             this.ShowNotification(Localize("잠근 아이템이에요 — 아이템창에서 잠금을 풀면 쓸 수 있어요"), (string) null);
             return false;
@@ -507,7 +507,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         // Only loose inventory items qualify: not worn, not in use elsewhere, not tracked as
         // material, and not locked.
-        return !IsWornOutfit(item) && !this.ContainsItem(item.Id) && !this.IsMaterialTracked(item.Id) && !item.IsLocked && (string.IsNullOrEmpty(item.Location) || item.Location == "inventory");
+        return !IsWornOutfit(item) && !this.ContainsItem(item.Id) && !this.IsMaterialTracked(item.Id) && !item.Locked && (string.IsNullOrEmpty(item.Location) || item.Location == "inventory");
     }
 
     private Item FindSelectedItem()
@@ -603,7 +603,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
         }
         // A stack of fewer than 2 has nothing to split, so the dialog closes.
-        if (current == null || current.Count < 2)
+        if (current == null || current.Quantity < 2)
         {
             this.ResetQuantityState();
         }
@@ -617,7 +617,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // Merging is limited by the room left in the target stack. Dragging 30 onto a stack of
             // 90 with a maximum of 99 allows 9. A full target gives 0 and closes the dialog. A
             // TypeId of 0 never merges.
-            int limit = target != null && item.TypeId != 0 && target.TypeId == item.TypeId && target.MaxStack > 1 ? Math.Min(item.Count, target.MaxStack - target.Count) : item.Count;
+            int limit = target != null && item.DefId != 0 && target.DefId == item.DefId && target.MaxStack > 1 ? Math.Min(item.Quantity, target.MaxStack - target.Quantity) : item.Quantity;
             if (limit < 1)
             {
                 this.ResetQuantityState();
@@ -625,14 +625,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             else
             {
                 this.maxQuantity = limit;
-                this.isMerge = target != null && item.TypeId != 0 && target.TypeId == item.TypeId && target.MaxStack > 1;
+                this.isMerge = target != null && item.DefId != 0 && target.DefId == item.DefId && target.MaxStack > 1;
                 // Typed text is re-read every frame. The value is then clamped again because the
                 // limit may have shrunk since the last frame.
                 if (this.isQuantityOpen)
                     this.ParseQuantityInput();
                 this.messageKind = Math.Clamp(this.messageKind, 1, limit);
                 // Choosing the whole stack without a merge moves it instead of splitting it.
-                bool moveAll = !this.isMerge && this.messageKind >= item.Count;
+                bool moveAll = !this.isMerge && this.messageKind >= item.Quantity;
                 string confirmLabel = this.isMerge ? Localize("합치기") : (moveAll ? Localize("이동") : Localize("나누기"));
                 this.ui.DimScreen(viewport, (byte) 130);
                 int dialogWidth = this.ui.Scale(300f);
@@ -640,7 +640,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 Microsoft.Xna.Framework.Rectangle dialog = new Microsoft.Xna.Framework.Rectangle((viewport.Width - dialogWidth) / 2, (viewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
                 this.ui.DrawPanel(dialog);
                 this.ui.DrawCenteredText(this.isMerge ? Localize("합치기 수량") : Localize("수량 선택"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(14f), dialog.Width, this.ui.Scale(28f)), 18f, UiRenderer.TitleColor);
-                this.ui.DrawCenteredText(LocalizeFormat("'{0}'  ·  총 {1}개", new object[] { item.Name, (object) item.Count }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(48f), dialog.Width, this.ui.Scale(24f)), 14f, new Microsoft.Xna.Framework.Color(200, 214, 232));
+                this.ui.DrawCenteredText(LocalizeFormat("'{0}'  ·  총 {1}개", new object[] { item.Name, (object) item.Quantity }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(48f), dialog.Width, this.ui.Scale(24f)), 14f, new Microsoft.Xna.Framework.Color(200, 214, 232));
                 int rowY = dialog.Y + this.ui.Scale(90f);
                 int rowHeight = this.ui.Scale(40f);
                 int left = dialog.X + this.ui.Scale(20f);
@@ -744,7 +744,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // Taking the whole stack is sent as 0. The offline path receives the raw count
             // instead.
-            int amount = this.messageKind >= item.Count ? 0 : this.messageKind;
+            int amount = this.messageKind >= item.Quantity ? 0 : this.messageKind;
             if (this.IsOnline())
                 this.gameSession.MoveItem(item.Id, "inventory", slot, amount);
             else

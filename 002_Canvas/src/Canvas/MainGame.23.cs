@@ -34,15 +34,15 @@ public partial class MainGame : Game
         if (panelKind == Alignment.Right && awaySlot != null)
         {
             Item item = awaySlot;
-            uint? color = item.TintColor;
+            uint? color = item.Tint;
             // TintColor is packed as 0xRRGGBB and the byte casts keep the low 8 bits of each
             // shift, so 0x3366CC gives (0x33, 0x66, 0xCC) and any top byte is dropped.
             tint = color.HasValue ? ((byte)(color.Value >> 16), (byte)(color.Value >> 8), (byte)color.Value) : null;
             fill = tint.HasValue ? new Color(tint.Value.R, tint.Value.G, tint.Value.B) : new Color(120, 140, 180);
-            label = item.Label;
-            spriteKey = item.SpriteKey;
-            frameIndex = (uint)item.Frame;
-            mirrored = item.Mirrored;
+            label = item.Name;
+            spriteKey = item.FileName;
+            frameIndex = (uint)item.Number;
+            mirrored = item.HasCharge;
         }
         else if (panelKind == Alignment.Center && mapTarget != null)
         {
@@ -130,7 +130,7 @@ public partial class MainGame : Game
         }
 
         int size = ui.Scale(40f);
-        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetIcon(awaySlot.SpriteKey, awaySlot.Category, awaySlot.Mirrored) : null);
+        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetIcon(awaySlot.FileName, awaySlot.Category, awaySlot.HasCharge) : null);
         if (texture2D != null)
         {
             // Fits inside the square while keeping the aspect ratio, so an 80x40 texture with size
@@ -153,7 +153,7 @@ public partial class MainGame : Game
     private void DrawSlot(Rectangle bounds, Item item)
     {
         this.DrawItemIcon(bounds, item);
-        if (item.HasBadge)
+        if (item.Locked)
         {
             this.DrawBadge(bounds);
         }
@@ -161,9 +161,9 @@ public partial class MainGame : Game
 
     private void DrawItemIcon(Rectangle bounds, Item item)
     {
-        uint? color = item.TintColor;
+        uint? color = item.Tint;
         (byte R, byte G, byte B)? tint = color.HasValue ? ((byte)(color.Value >> 16), (byte)(color.Value >> 8), (byte)color.Value) : null;
-        Texture2D? texture2D = camera?.GetIcon(item.SpriteKey, item.Category, item.Mirrored);
+        Texture2D? texture2D = camera?.GetIcon(item.FileName, item.Category, item.HasCharge);
         if (texture2D != null)
         {
             float inset = ui.Scale(4f);
@@ -184,7 +184,7 @@ public partial class MainGame : Game
             return;
         }
 
-        List<AtlasFrame>? list = ((item.SpriteKey.Length > 0) ? activeScene?.GetFrames(item.SpriteKey, (uint)item.Frame, tint, cellSize, item.Mirrored, -1, 0) : null);
+        List<AtlasFrame>? list = ((item.FileName.Length > 0) ? activeScene?.GetFrames(item.FileName, (uint)item.Number, tint, cellSize, item.HasCharge, -1, 0) : null);
         if (list != null && list.Count > 0)
         {
             // Builds one bounding box over all frames, whose origins may be negative.
@@ -242,7 +242,7 @@ public partial class MainGame : Game
             }
         }
 
-        uint? tintColor = item.TintColor;
+        uint? tintColor = item.Tint;
         Color fill = ((tintColor == null) ? new Color(120, 140, 180) : new Color((int)(byte)(tintColor.GetValueOrDefault() >> 16), (int)(byte)(tintColor.GetValueOrDefault() >> 8), (int)(byte)tintColor.GetValueOrDefault()));
         int margin = ui.Scale(3f);
         ui.FillRoundedRect(new Rectangle(bounds.X + margin, bounds.Y + margin, bounds.Width - margin * 2, bounds.Height - margin * 2), fill, ui.Scale(4f));

@@ -382,11 +382,11 @@ public partial class MainGame : Game
                     continue;
                 }
                 // Unusable items show no selection count even if their id is in pendingIds.
-                bool unusable = ((item.eto == "worn") || ContainsItem(item.A) || IsMaterialTracked(item.A));
-                int selectedCount = (unusable ? 0 : pendingIds.Count((long q) => q == item.A));
+                bool unusable = ((item.Location == "worn") || ContainsItem(item.Id) || IsMaterialTracked(item.Id));
+                int selectedCount = (unusable ? 0 : pendingIds.Count((long q) => q == item.Id));
                 // The same id can be added once per unit in the stack, so remaining is stack size
                 // minus times chosen.
-                int remaining = item.a - selectedCount;
+                int remaining = item.Quantity - selectedCount;
                 DrawSlot(cell, item);
                 if (unusable)
                 {
@@ -410,7 +410,7 @@ public partial class MainGame : Game
                         ui.A(countText, cell, 15f, UiRenderer.C(255));
                     }
                 }
-                if (item.a > 1)
+                if (item.Quantity > 1)
                 {
                     ui.A($"{remaining}", new Vector2((float)(cell.Right - ui.A(14f)), (float)(cell.Bottom - ui.A(15f))), 10f, (selectedCount > 0) ? new Color(255, 224, 130) : Color.White);
                 }
@@ -422,7 +422,7 @@ public partial class MainGame : Game
                     autoEquip = false;
                     if (pendingIds.Count < row.dzd && remaining > 0)
                     {
-                        pendingIds.Add(item.A);
+                        pendingIds.Add(item.Id);
                         FlushPendingIds();
                     }
                 }
@@ -455,7 +455,7 @@ public partial class MainGame : Game
             Item[] array = slots;
             foreach (Item item in array)
             {
-                if (item != null && item.A == id)
+                if (item != null && item.Id == id)
                 {
                     return item;
                 }

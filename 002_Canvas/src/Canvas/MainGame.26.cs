@@ -11,12 +11,12 @@ namespace Canvas {
 		private void DrawRepairPanel(Viewport viewport) {
 			var items = new List<Item>();
 			foreach (var item in inventory.Items) if (IsCostumeItem(item)) items.Add(item);
-			items.Sort((left, right) => left.A.CompareTo(right.A));
+			items.Sort((left, right) => left.Id.CompareTo(right.Id));
 			Item selected = null;
 			// lastSyncTick holds the selected item's A. If that item has left the list, the
 			// selection and its state are dropped.
 			if (lastSyncTick != 0) {
-				foreach (var item in items) if (item.A == lastSyncTick) { selected = item; break; }
+				foreach (var item in items) if (item.Id == lastSyncTick) { selected = item; break; }
 				if (selected == null) { lastSyncTick = 0; ResetState3(); }
 			}
 			int padding = ui.A(14f), gap = ui.A(4f), cell = ui.A(40f);
@@ -56,13 +56,13 @@ namespace Canvas {
 				bool hovered = pointerInGrid && UiRenderer.A(slot, pointerPosition);
 				// Busy items are drawn dimmed and cannot be picked. A material counts as busy only
 				// while a cooldown is active.
-				bool isSelected = item.A == lastSyncTick, busy = ContainsItem(item.A) || IsMaterialTracked(item.A);
+				bool isSelected = item.Id == lastSyncTick, busy = ContainsItem(item.Id) || IsMaterialTracked(item.Id);
 				var frameColor = UiRenderer.a(isSelected, hovered);
 				ui.A(slot, frameColor, ui.A(6f));
 				var inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
 				ui.A(inner, UiRenderer.b(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
-				DrawPartSprite(slot, item.b, item.C, item.ets, busy);
-				if (item.eto == "worn") ui.A(dmm("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.C(230));
+				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
+				if (item.Location == "worn") ui.A(dmm("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.C(230));
 				if (hovered && !busy && clickPending && !ui.A() && !isLocked) { ApplySnapshot(item); clickPending = false; }
 			}
 			if (count == 0) ui.A(dmm("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
@@ -83,7 +83,7 @@ namespace Canvas {
 			ui.A(info, UiRenderer.a(62), ui.A(8f));
 			ui.A(new Rectangle(info.X + ui.A(1f), info.Y + ui.A(1f), info.Width - ui.A(2f), info.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
 			if (selected != null) {
-				ui.A(selected.etp, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
+				ui.A(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
 				int remaining = Math.Max(0, selected.e);
 				ui.A(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
 			} else ui.A(dmm("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
@@ -99,7 +99,7 @@ namespace Canvas {
 					string state = BuildStateJson();
 					// An empty state means every part was deleted, so nothing is sent.
 					if (state.Length == 0) ShowNotification(dmm("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
-					else { gameSession.A(selected.A, state); StopSession(); }
+					else { gameSession.A(selected.Id, state); StopSession(); }
 				}
 			}
 			// ── right: preview + action buttons ──
@@ -236,12 +236,12 @@ namespace Canvas {
 		/// </summary>
 		private void TrackMaterial(Item item, bool all) {
 			if (!HasActiveJob()) {
-				if (CountMaterial(item.A) < item.a && materialIds.Count < 3) materialIds.Add(item.A);
+				if (CountMaterial(item.Id) < item.Quantity && materialIds.Count < 3) materialIds.Add(item.Id);
 				return;
 			}
-			if (!materialCounts.TryGetValue(item.A, out var amount))
-				{ if (materialIds.Count >= 3) return; materialIds.Add(item.A); }
-			materialCounts[item.A] = all ? item.a : Math.Min(item.a, amount + 1);
+			if (!materialCounts.TryGetValue(item.Id, out var amount))
+				{ if (materialIds.Count >= 3) return; materialIds.Add(item.Id); }
+			materialCounts[item.Id] = all ? item.Quantity : Math.Min(item.Quantity, amount + 1);
 		}
 
 		private void RemoveMaterialAt(int index) {
@@ -262,7 +262,7 @@ namespace Canvas {
 		private bool HasBlockingEffect() { foreach (var entry in jobs) if (entry.strength is >= 4 and <= 6) return true; return false; }
 
 		// ── craft facts the UI reads ──
-		private static bool CanRepairItem(Item item) => item.b == "y" && item.etr is >= 79 and <= 92 && item.etr is not 85 and not 89 && item.eto != "worn";
+		private static bool CanRepairItem(Item item) => item.FileName == "y" && item.DefId is >= 79 and <= 92 && item.DefId is not 85 and not 89 && item.Location != "worn";
 		/// <summary>
 		/// Picked materials survive a new job while a cooldown is still running.
 		/// </summary>
@@ -298,7 +298,7 @@ namespace Canvas {
 				if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() < jobEndUnix) return true;
 				activeJobId = 0; if (!IsCooldownActive2()) ClearMaterials(); return false;
 			}
-			foreach (var item in inventory.Items) if (item.A == activeJobId) return true;
+			foreach (var item in inventory.Items) if (item.Id == activeJobId) return true;
 			activeJobId = 0; if (!IsCooldownActive2()) ClearMaterials(); return false;
 		}
 

@@ -19,9 +19,9 @@ namespace Canvas
                 {
                     // The unsigned compare rejects negative indexes and indexes past the end in a
                     // single test, so a bad SlotIndex leaves its cell empty.
-                    if ((uint)entry.SlotIndex < (uint)slots.Length)
+                    if ((uint)entry.Slot < (uint)slots.Length)
                     {
-                        slots[entry.SlotIndex] = entry;
+                        slots[entry.Slot] = entry;
                     }
                 }
             }
@@ -220,7 +220,7 @@ namespace Canvas
 
                 // remaining can be 0 or negative. The overlay gets darker once the whole stack is
                 // in the machine.
-                int remaining = item.Count - inMachineCount;
+                int remaining = item.Quantity - inMachineCount;
                 if (inMachineCount > 0)
                 {
                     ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, remaining <= 0 ? 150 : 110));
@@ -245,13 +245,13 @@ namespace Canvas
                     }
                 }
 
-                if (item.Count > 1)
+                if (item.Quantity > 1)
                 {
                     ui.DrawText($"{remaining}", new Microsoft.Xna.Framework.Vector2(rect.Right - ui.Scale(14f), rect.Bottom - ui.Scale(15f)), 10f, inMachineCount > 0 ? new Microsoft.Xna.Framework.Color(255, 224, 130) : Microsoft.Xna.Framework.Color.White);
                 }
 
                 // A click adds material only while part of the stack is still outside the machine.
-                if (eligible && inMachineCount < item.Count && !busy && UiRenderer.Contains(rect, pointerPosition) && ((clickPending && !ui.IsInputCaptured()) || autoEquip))
+                if (eligible && inMachineCount < item.Quantity && !busy && UiRenderer.Contains(rect, pointerPosition) && ((clickPending && !ui.IsInputCaptured()) || autoEquip))
                 {
                     // A full stack is added only when an active job allows holding and the action
                     // came from autoEquip; an ordinary click uses false.
@@ -278,7 +278,7 @@ namespace Canvas
                     // dwell reaches 1 after 0.5 units of elapsedTime. The fill bar appears once
                     // dwell passes 0.25, i.e. after 0.125.
                     float dwell = (elapsedTime - holdStartTime) / 0.5f;
-                    if (!holdTriggered && inMachineCount < item.Count)
+                    if (!holdTriggered && inMachineCount < item.Quantity)
                     {
                         if (dwell >= 1f)
                         {

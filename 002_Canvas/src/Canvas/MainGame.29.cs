@@ -560,6 +560,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     #endregion
     #region 맵 정보
 
+    private static Dictionary<string, string[][]> Er() => dialogueTable ??= new();
     private static bool HasMapData(string mapKey) { return MapRegions.ContainsKey(mapKey) || Er().ContainsKey(mapKey); }
 
     private static string[][] BuildMapTiles(string mapKey)

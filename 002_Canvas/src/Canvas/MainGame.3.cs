@@ -218,10 +218,10 @@ public partial class MainGame : Game
 
 		// The pending index and cell are in the key, so moving the target resends the same
 		// TypeCode.
-		string key = $"{hit.Id}|{hit.TypeCode}|{pendingPlaceIndex},{pendingPlaceCell}";
+		string key = $"{hit.Id}|{hit.DefId}|{pendingPlaceIndex},{pendingPlaceCell}";
 		if (key == placeConfirmKey) return;
 		placeConfirmKey = key;
-		int cmd_ = hit.TypeCode;
+		int cmd_ = hit.DefId;
 		ClassicWindowHost.WithWindow<PlaceConfirmEvent>("placeconfirm", j => j.ApplySnapshot(cmd_));
 	}
 
@@ -515,7 +515,7 @@ public partial class MainGame : Game
 	internal static string BuildItemKey(InventoryEntry hit)
 	{
 		// Items sharing sprite key, alt flag and frame share one rendered icon.
-		return $"{hit.SpriteKey}|{(hit.UseAltSprite ? 1 : 0)}|{hit.SpriteFrame}";
+		return $"{hit.FileName}|{(hit.HasCharge ? 1 : 0)}|{hit.Number}";
 	}
 
 	private string ResolveIconKey(string primaryKey, string fallbackKey, HashSet<string> knownKeys, Dictionary<string, ImageSource> newIcons)
@@ -552,7 +552,7 @@ public partial class MainGame : Game
 		{
 			newIcons[text] = RenderItemIcon(hit);
 		}
-		return new InventoryItem(hit.Id, hit.Name, hit.Quantity, hit.TypeCode, BuildItemTooltip(hit), text, hit.Grade, IsWornOutfit(hit), hit.Price, hit.Durability, hit.ExpiresAt);
+		return new InventoryItem(hit.Id, hit.Slot, hit.Quantity, hit.Name, BuildItemTooltip(hit), text, hit.Tint, IsWornOutfit(hit), hit.DefId, hit.MaxStack, hit.Locked);
 	}
 
 	internal InventorySnapshot BuildItemBag(HashSet<string> knownKeys)

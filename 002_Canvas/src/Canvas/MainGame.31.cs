@@ -13,6 +13,30 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
+	private void A(SpriteFontBase font, string text, Vector2 position, Vector2 size, float outline, string style, bool animate)
+	{
+		if (!MapData.StyleSpec.Parse(style, out var spec, out _)) { spriteBatch.DrawString(font, text, position, Color.White); return; }
+		static Color ToColor(uint v) => new Color((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+		float cycle = animate && spec.AnimationSeconds > 0f ? elapsedTime / spec.AnimationSeconds * (spec.AnimationReverse ? -1f : 1f) : 0f;
+		if (spec.Border != null && !spec.BorderNone)
+		{
+			Color border = ToColor(spec.Border.SampleAt(0.5f, false));
+			float w = outline * spec.BorderWidth;
+			foreach (var d in new[] { new Vector2(-w, 0f), new Vector2(w, 0f), new Vector2(0f, -w), new Vector2(0f, w) }) spriteBatch.DrawString(font, text, position + d, border);
+		}
+		float x = position.X;
+		foreach (char c in text)
+		{
+			string glyph = c.ToString();
+			float gw = font.MeasureString(glyph).X;
+			float p = size.X > 0f ? (x - position.X + gw / 2f) / size.X : 0f;
+			uint rgba = spec.Color?.SampleAt(spec.Animation == MapData.StyleSpec.AnimationKind.Flow ? p + cycle : p, spec.Animation == MapData.StyleSpec.AnimationKind.Flow) ?? MapData.StyleSpec.WhiteRgba;
+			if (spec.Animation == MapData.StyleSpec.AnimationKind.Hue) rgba = MapData.StyleSpec.ShiftHue(rgba, cycle * 360f);
+			spriteBatch.DrawString(font, glyph, new Vector2(x, position.Y), ToColor(rgba));
+			x += gw;
+		}
+	}
+
 	private void DrawNicknameShop(Viewport viewport)
 	{
 		// activePurchaseId holds the tick count at which a purchase began, and 0 means none is in

@@ -477,7 +477,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		string text = $"{key}:{index}";
 		if (seenRecordKeys.Add(text))
 		{
-			state.Values[text] = LoadRecord(key, index);
+			state.Values[text] = LoadSpriteImage(key, index);
 		}
 	}
 	private static long ReadInt64Property(string name, ref JsonPropertyReader reader)

@@ -426,8 +426,8 @@ public partial class MainGame : Game
 
     internal void ToggleFriend(string @in, bool @do)
     {
-        if (@do) AddFriend(@in);
-        else RemoveFriend(@in);
+        if (@do) AddChild(@in);
+        else RemoveChild(@in);
     }
 
     internal void RefreshBoard() { if (isVisitActive) ClearVisitSelection(); }
@@ -510,6 +510,9 @@ public partial class MainGame : Game
         return new ImageSource(w, h, px);
     }
 
+    private ImageSource RenderItemIcon(Item @in) => RenderPreviewSnapshot(r => DrawItemIcon(r, @in));
+    private ImageSource LoadSpriteImage(string @in, int @do) => RenderPreviewSnapshot(r => DrawTexture(@in, @do, r));
+
     private ImageSource RenderAwardIcon(Texture2D @in)
     {
         if (GraphicsDevice == null || @in.IsDisposed) return null;
@@ -589,6 +592,7 @@ public partial class MainGame : Game
     internal void ReportMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenReport(selectedId, playerName2); }
     internal void CopyName(int @in) { if (!IsPendingMatch(@in)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
 
+    private static int CompareRecolorItems(Item left, Item right) => left.Slot.CompareTo(right.Slot);
     private RecolorSnapshot BuildRecolorList()
     {
         List<Item> items = new List<Item>();

@@ -567,7 +567,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void ApplyQuestList(NoteMessage note)
     {
-        note.SetQuests(BuildQuestList());
+        note.LoadNotes(BuildQuestList());
     }
 
     private static int ReadInt(string name, ref JsonElementHolder holder)

@@ -210,7 +210,7 @@ public partial class MainGame : Game
 
 	private bool IsItemLocked(GameItem item)
 	{
-		return this.ContainsItem(item.Id) || this.IsMaterialTracked(item.Id) || item.IsProtected;
+		return this.ContainsItem(item.Id) || this.IsMaterialTracked(item.Id) || item.Location == "worn";
 	}
 
 	internal void ToggleWatch(long id)
@@ -355,9 +355,9 @@ public partial class MainGame : Game
 			bool dimmed = item.cooldownTicks <= 0 || flag;
 			GameItem h = new GameItem
 			{
-				Model = item.modelName,
-				Variant = item.maxDurability,
-				IsTinted = item.durability != 0
+				FileName = item.modelName,
+				Number = item.maxDurability,
+				HasCharge = item.durability != 0
 			};
 			// Dimmed and normal icons get separate cache keys. An image is loaded and sent only
 			// the first time its key is added to shopIconKeys.

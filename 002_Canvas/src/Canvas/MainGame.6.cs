@@ -91,7 +91,7 @@ public partial class MainGame : Game
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;
                 EndBoardSession();
-                PollBoardAsync();
+                AttachBackdropPhoto();
             }
             act2 = ikz.Bottom + ui.A(10f);
             var ilb = new Rectangle(px, act2, sb2, ui.A(32f));
@@ -288,6 +288,10 @@ public partial class MainGame : Game
         }
         return @for;
     }
+    private void A(uint @if, int @in) { foreach (var @is in activeScene.Items()) if (@is.FrameSet == @if && (@in < 0 || @is.Variant == @in)) ShowNotification($"{@is.FrameSet}/{@is.Variant}: {@is.GridX},{@is.GridY}"); }
+    private void BH() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
+    private void Bf() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
+    private void i(string @if) => bgi = @if;
     private void HandleChatCommand(string @if)
     {
         var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -130,10 +130,10 @@ public partial class MainGame : Game
         Window.Title = UI("조이톡");
         StartInputHooks();
         InitWindowsHooks();
-        SyncDarkTitlebar();
+        EnableProcessTuning();
         Activated += OnWindowActivated;
         if (!IsMobilePlatform()) Window.AllowUserResizing = true;
-        Activated += OnActivatedApplyMode;
+        Activated += OnWindowDeactivated;
         var nm = Environment.GetEnvironmentVariable("GARVINEX_NAME");
         if (!string.IsNullOrWhiteSpace(nm)) nickname = nm.Trim();
         Window.TextInput += OnTextInput;
@@ -150,9 +150,9 @@ public partial class MainGame : Game
 
         if (ActiveSession != null)
         {
-            ActiveSession.SetReadyHandler(OnNativeImeReady);
-            ActiveSession.SetComposingHandler(OnNativeImeComposing);
-            ActiveSession.SetCommitKeyHandler(OnNativeImeCommit);
+            ActiveSession.SetReadyHandler(SetFocusedInputText);
+            ActiveSession.SetComposingHandler(SubmitFocusedInput);
+            ActiveSession.SetCommitKeyHandler(RecallHistory);
         }
 
         StartStreetSync();
@@ -229,7 +229,7 @@ public partial class MainGame : Game
             foreach (string raw in cmds.Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
                 string cmd = raw.Trim();
-                if (cmd.StartsWith("/")) ClientCommand(cmd); else SendServerCommand(cmd);
+                if (cmd.StartsWith("/")) HandleChatCommand(cmd); else gameSession?.SendChat(cmd);
             }
 
         // 예약 명령: "초|명령[;초|명령]".
@@ -283,7 +283,7 @@ public partial class MainGame : Game
         DeleteRunState();
         FlushSettings(true);
         ShutdownSession();
-        SaveWindowPlacement();
+        RestoreProcessTuning();
         base.OnExiting(sender, args);
     }
 
@@ -438,7 +438,7 @@ public partial class MainGame : Game
         {
             _bootScaleLogged = true;
             Viewport vp = GraphicsDevice.Viewport;
-            Console.WriteLine($"[boot] deviceScale={deviceScale:F3} vp={vp.Width}x{vp.Height} world={uiScaler.ComputeFinalScale(vp.Width, vp.Height):F2} ui={uiScaler.ComputeLayoutScale(vp.Width, vp.Height):F2}");
+            Console.WriteLine($"[boot] deviceScale={systemDisplayScale:F3} vp={vp.Width}x{vp.Height} world={uiScaler.ComputeFinalScale(vp.Width, vp.Height):F2} ui={uiScaler.ComputeLayoutScale(vp.Width, vp.Height):F2}");
         }
         UpdateIntro();
         GraphicsDevice.Clear(new Color(24, 30, 40));
@@ -582,7 +582,7 @@ public partial class MainGame : Game
         if (activeMinigame != 0 && !IsNameAvailable("minigame"))
         {
             bool minigameCovered = false;
-            RunZoomedPanel(viewport, $"mg{activeMinigame}", () => minigameCovered = DrawMinigameOverlay(viewport), null);
+            RunZoomedPanel(viewport, $"mg{activeMinigame}", () => minigameCovered = UpdateMinigame(viewport), null);
             // A minigame that covers the screen hides every panel except the captcha dialog.
             if (minigameCovered)
             {
@@ -601,26 +601,26 @@ public partial class MainGame : Game
         DrawTutorialHint(viewport);
         if (isJobDialogOpen && !IsNameAvailable("jobnpc")) DrawJobAgency(viewport);
         if (isResellOpen && !IsNameAvailable("resell")) DrawResellPanel(viewport);
-        if (HasBillboardText()) DrawBillboard(viewport);
+        if (HasBillboardText()) DrawBillboardPanel(viewport);
         if (isSearchOpen) DrawStallListings(viewport);
         if (isShopVisible) DrawNicknameShop(viewport);
         if (isFilterActive && !IsNameAvailable("storage")) DrawStorage(viewport);
         if (isApartmentMenuOpen && !IsNameAvailable("apart")) DrawApartmentPanel(viewport);
-        if (isClubOpen && !IsNameAvailable("club")) DrawClubPanel(viewport);
+        if (isClubPanelOpen && !IsNameAvailable("club")) DrawClubPanel(viewport);
         if (isClubManagerOpen && !IsNameAvailable("clubmgr")) DrawClubManagerPanel(viewport);
         if (isFamilyOpen && !IsNameAvailable("family")) DrawFamilyPanel(viewport);
         if (isBuyerPickerOpen && !IsNameAvailable("villatrade")) DrawTransferWindow(viewport);
         if (isVisitActive && !IsNameAvailable("outskirts")) DrawOutskirtsPanel(viewport);
-        if (isJoyMonOpen && !IsNameAvailable("joymon")) DrawJoyMonPanel(viewport);
-        if (isJoyMonShopOpen && !IsNameAvailable("joymonbuy")) DrawJoyMonShop(viewport);
+        if (isMainOpen && !IsNameAvailable("joymon")) DrawPetInfoWindow(viewport);
+        if (isWardrobeOpen && !IsNameAvailable("joymonbuy")) DrawHatchWindow(viewport);
         if (activeDialogText != null) DrawMessage(viewport);
-        if (isDialogOpen2) DrawNoticeDialog(viewport);
-        if (HasTickerText()) DrawTicker(viewport);
+        if (isDialogOpen2) DrawImportDialog(viewport);
+        if (HasTickerText()) DrawBillboardViewer(viewport);
         if (isFetching) DrawCaptchaDialog(viewport);
         if (isDeleteDialogOpen) DrawDeleteAccountDialog(viewport);
         if (logoutRequested && !IsNameAvailable("logout")) DrawLogoutDialog(viewport);
         if (isDialogOpenFlag) DrawConsentDialog(viewport);
-        if (mapItemMenu != null && !IsNameAvailable("mapitemmenu")) DrawItemMenu(viewport);
+        if (heldRightItem != null && !IsNameAvailable("mapitemmenu")) DrawItemMenu(viewport);
         if (hasOverlay && currentMode != InputState.UpperF && !IsNameAvailable("cashshop")) DrawPurchaseDialog2(viewport);
         if (HasOwnerAwards() && !IsNameAvailable("awardof")) DrawAwardsPanel(viewport);
         if (detailOpen && !IsNameAvailable("profile")) DrawPlayerCard(viewport);
@@ -656,22 +656,22 @@ public partial class MainGame : Game
         bool classic = currentMode == InputState.UpperB;
         Rectangle bar = GetToolbarBounds(viewport);
         ui.DrawToolbar(bar, classic);
-        bool notePinned = pinnedButtons.Contains("note");
+        bool notePinned = btn.Contains("note");
         // The toolbar badge is shown only in the non-classic layout while "note" is not pinned. A
         // pinned note carries the badge on its own button.
         if (mailCount > 0 && !classic && !notePinned) DrawUnreadBadge(bar, 1f, false);
         // Nothing more is drawn when the menu is fully closed, no button is pinned and the layout
         // is not classic.
-        if (!classic && menuProgress <= 0.001f && pinnedButtons.Count == 0) return;
+        if (!classic && revealProgress <= 0.001f && btn.Count == 0) return;
 
         int size = bar.Width;
         int gap = ui.Scale(8f);
         int top = bar.Bottom + gap;
-        float eased = EaseOutCubic(menuProgress);
+        float eased = EaseOutCubic(revealProgress);
         // Rebuilt each frame: the pinned keys that exist and are available, in pin order. A key's
         // index here is its slot in the pinned column.
         keysReleased.Clear();
-        foreach (string key in pinnedButtons)
+        foreach (string key in btn)
         {
             int index = Array.FindIndex(MenuEntries, button => button.key == key);
             if (index >= 0 && IsItemAvailable(in MenuEntries[index])) keysReleased.Add(key);

@@ -63,6 +63,17 @@ public partial class MainGame : Game
     private Texture2D barGradientTexture, barSheenTexture;
     private bool isClubManager, isClubActive;
     private string clubStatusText = "";
+    private bool showFrameStats;
+    private double can;
+    private bool cap;
+    private MapData.PackLoader atlasSource;
+    private MapData.ResourceCache textureSource;
+    private long textureMemoryBudget;
+    private object currentMap;
+    // Lost in both copies; written from the callers in MainGame.8 (Initialize/LoadContent).
+    private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
+    private void LoadMakeBonusSprite() { }
+    private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
     // Lost in both copies; written from the callers: no extra world/right-click target, no tile interactable.
@@ -167,7 +178,7 @@ public partial class MainGame : Game
     private string clubName = "";
     private string currentMapId = "";
     private string pendingPrompt;
-    private (int, int, float, bool, float, long, long, (bool, bool, object)) layoutCacheKey;
+    private (int, int, float, bool, float, long, long, bool, bool, object) layoutCacheKey;
     private Rectangle overlayBounds;
     private Rectangle clubPanelBounds;
     private Rectangle clubManagerBounds;
@@ -1755,6 +1766,7 @@ exit 0
     private int fetchVersion;
     private Texture2D profileTexture;
     private Config config;
+    private F czb;
     /// <summary>
     /// ConcurrentQueue lets any thread enqueue without a lock. TryDequeue returns false on an empty
     /// queue instead of throwing, so draining it needs no separate count check.

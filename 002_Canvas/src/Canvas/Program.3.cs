@@ -517,6 +517,12 @@ namespace Canvas
         }
 
         // ─── 상태창 (HP/EXP/BN/다이아) ────────────────────────────────
+
+        private static int ScaleByAmount(int value, ref FloatState scale)
+        {
+            return Math.Max(1, (int)(value * scale.Amount));
+        }
+
         private void UpdateStatsLayout(float scale)
         {
             FloatState scaleState;

@@ -126,6 +126,59 @@ namespace Canvas
             return true;
         }
 
+        private sealed class UpdateFetcher
+        {
+            public MainGame Owner;
+
+            public ContactRecord Build;
+
+            internal async Task RunAsync()
+            {
+                // Any exception from the download is logged and swallowed, so the returned task
+                // completes normally either way.
+                try
+                {
+                    string bundlePath = await Owner.DownloadUpdateAsync(Build);
+                    // The path is stored before IsDownloading is set.
+                    Owner.stagedAppPath = bundlePath;
+                    Owner.downloadFinished = true;
+                }
+                catch (Exception ex)
+                {
+                    WriteBootLog("mac 업데이트 받기 실패: " + ex.Message);
+                    // Staging is cleaned before IsInstalling is set.
+                    Owner.ClearStagingFolder();
+                    Owner.downloadFailed = true;
+                }
+            }
+        }
+
+        private sealed class TokenRequest
+        {
+            public MainGame Owner;
+
+            public string Language;
+
+            public bool Requested;
+
+            public CancellationToken Token;
+
+            internal Task RunAsync()
+            {
+                return Owner.connection.UpdateAsync(Language, Requested, Token);
+            }
+        }
+
+        private sealed class ClientRunner
+        {
+            public ContentUpdater Downloader;
+
+            internal Task RunAsync()
+            {
+                return Downloader.UpdateAsync(default(CancellationToken));
+            }
+        }
+
         private void StartUpdateDownload()
         {
             UpdateFetcher fetcher = new UpdateFetcher();
@@ -592,7 +645,7 @@ namespace Canvas
                 if (streamReady && Environment.GetEnvironmentVariable("GARVINEX_STREET") == null)
                     Environment.SetEnvironmentVariable("GARVINEX_STREET", downloader.StreetDirectory());
                 streamActive = true;
-                streamTask = Task.Run(RunStreetSyncAsync);
+                streamTask = Task.Run(UpdateContentAsync);
             }
             catch
             {
@@ -701,7 +754,7 @@ namespace Canvas
                 int spawnY = 159;
                 if (map.IsBlocked(spawnX, spawnY))
                 {
-                    (int, int) fallback = map.FindSpawnPoint();
+                    (int, int) fallback = map.FindCenterCell();
                     spawnX = fallback.Item1;
                     spawnY = fallback.Item2;
                 }
@@ -717,18 +770,18 @@ namespace Canvas
                         spawnY = overrideY;
                     }
                 }
-                player.MoveTo(spawnX, spawnY);
+                walker.Place(spawnX, spawnY);
             }
             else
             {
                 Console.WriteLine("[boot] 맵 리소스 로드 실패 — 월드 미표시(팩 상태 확인 필요)");
             }
             // This runs even when the map failed to load.
-            uiScaler.Offset = player.GetPosition();
+            uiScaler.Offset = (Vector2)walker.WorldPosition;
             CreateWorldRenderers();
             if (pendingLoad != null)
             {
-                ApplyPendingLoad(pendingLoad);
+                K(pendingLoad);
                 pendingLoad = null;
             }
         }
@@ -782,6 +835,57 @@ namespace Canvas
         }
 
         /// <summary>
+        /// Loads the first candidate that scores 2 or more. Failing that, it loads the first
+        /// candidate that scores exactly 1. Otherwise it loads nothing and only logs. Among
+        /// equal scores, the order from GetCjkFontCandidates decides which font wins.
+        /// </summary>
+        private static void TryLoadCjkFallbackFont()
+        {
+            byte[] fallbackBytes = null;
+            string fallbackName = "";
+            foreach (string candidate in GetCjkFontPaths())
+            {
+                string fileName = Path.GetFileName(candidate);
+                // Candidates for which IsUnsupportedFont returns false are logged and skipped
+                // without being read.
+                if (!IsSupportedTrueTypeFont(candidate))
+                {
+                    WriteBootLog("cjk 후보 " + fileName + " 건너뜀 — 그릴 수 없는 윤곽 형식(CFF2 등)");
+                    continue;
+                }
+                byte[] fontBytes = LoadFontBytes(candidate);
+                // A candidate whose bytes come back null is skipped without a log line.
+                if (fontBytes != null)
+                {
+                    int score = MeasureCjkSupport(fontBytes);
+                    WriteBootLog($"cjk 후보 {fileName} bytes={fontBytes.Length} score={score}");
+                    // A score of 2 or more ends the search at once, so later candidates are
+                    // never read.
+                    if (score >= 2)
+                    {
+                        SetCjkFallbackFont(fontBytes, fileName);
+                        return;
+                    }
+                    // Only the first score-1 candidate is kept; later ones do not replace it.
+                    if (score == 1 && fallbackBytes == null)
+                    {
+                        fallbackBytes = fontBytes;
+                        fallbackName = fileName;
+                    }
+                }
+            }
+            // Reached only when no candidate scored 2 or more.
+            if (fallbackBytes != null)
+            {
+                SetCjkFallbackFont(fallbackBytes, fallbackName);
+            }
+            else
+            {
+                WriteBootLog("cjk fallback=없음 — 한자는 두부로 보인다");
+            }
+        }
+
+        /// <summary>
         /// Returns 2 when the font has 这, 1 when it has only 日, and 0 otherwise or on any failure.
         /// The width of a code point the font is not expected to cover goes into entry.Size for
         /// HasGlyph to compare against.
@@ -795,9 +899,9 @@ namespace Canvas
                 probe.AddFont(fontBytes);
                 entry.Font = probe.GetFont(20f);
                 entry.Size = entry.Font.MeasureString("\uDBFF\uDFFD").X;
-                if (HasGlyph("这", ref entry))
+                if (ExceedsWidth("这", ref entry))
                     return 2;
-                return HasGlyph("日", ref entry) ? 1 : 0;
+                return ExceedsWidth("日", ref entry) ? 1 : 0;
             }
             catch
             {

@@ -724,11 +724,6 @@ namespace Client
             return point.X >= bounds.Left && point.X <= bounds.Top && point.Y >= bounds.Right && point.Y <= bounds.Bottom;
         }
 
-        private static int ScaleDimension(int value, ref DimensionScale scale)
-        {
-            return Math.Max(1, (int)(value * scale.Opacity));
-        }
-
         private void DrawShadowedText(string text, Vector2 position, Color color, ref FontHolder font)
         {
             // The shadow is drawn first so the text lies over it. The offset grows with font size,

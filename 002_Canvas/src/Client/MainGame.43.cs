@@ -353,57 +353,6 @@ namespace Client
 				return left.OriginX.CompareTo(right.OriginX);
 			}
 
-			/// <summary>
-			/// Loads the first candidate that scores 2 or more. Failing that, it loads the first
-			/// candidate that scores exactly 1. Otherwise it loads nothing and only logs. Among
-			/// equal scores, the order from GetCjkFontCandidates decides which font wins.
-			/// </summary>
-			internal void LoadCjkFallbackFont()
-			{
-				byte[] fallbackBytes = null;
-				string fallbackName = "";
-				foreach (string candidate in GetCjkFontCandidates())
-				{
-					string fileName = Path.GetFileName(candidate);
-					// Candidates for which IsUnsupportedFont returns false are logged and skipped
-					// without being read.
-					if (!IsUnsupportedFont(candidate))
-					{
-						LogBoot("cjk 후보 " + fileName + " 건너뜀 — 그릴 수 없는 윤곽 형식(CFF2 등)");
-						continue;
-					}
-					byte[] fontBytes = ReadFontBytes(candidate);
-					// A candidate whose bytes come back null is skipped without a log line.
-					if (fontBytes != null)
-					{
-						int score = ProbeFontCoverage(fontBytes);
-						LogBoot($"cjk 후보 {fileName} bytes={fontBytes.Length} score={score}");
-						// A score of 2 or more ends the search at once, so later candidates are
-						// never read.
-						if (score >= 2)
-						{
-							LoadFallbackFont(fontBytes, fileName);
-							return;
-						}
-						// Only the first score-1 candidate is kept; later ones do not replace it.
-						if (score == 1 && fallbackBytes == null)
-						{
-							fallbackBytes = fontBytes;
-							fallbackName = fileName;
-						}
-					}
-				}
-				// Reached only when no candidate scored 2 or more.
-				if (fallbackBytes != null)
-				{
-					LoadFallbackFont(fallbackBytes, fallbackName);
-				}
-				else
-				{
-					LogBoot("cjk fallback=없음 — 한자는 두부로 보인다");
-				}
-			}
-
 			internal void HandleCancel(PendingEntry entry)
 			{
 				// A null entry only sets the pending status to "cancel". Any other entry is queued
@@ -541,59 +490,6 @@ namespace Client
 			{
 				// Squared distances keep the same order as true distances and avoid a square root.
 				return Vector2.DistanceSquared((Vector2)left.fdl.E(), (Vector2)origin).CompareTo(Vector2.DistanceSquared((Vector2)right.fdl.E(), (Vector2)origin));
-			}
-		}
-
-		private sealed class UpdateDownloadRunner
-		{
-			public MainGame game;
-
-			public DownloadRequest source;
-
-			internal async Task A()
-			{
-				// Any exception from the download is logged and swallowed, so the returned task
-				// completes normally either way.
-				try
-				{
-					string bundlePath = await game.DownloadUpdateAsync(source);
-					// The path is stored before IsDownloading is set.
-					game.stagedBundlePath = bundlePath;
-					game.IsDownloading = true;
-				}
-				catch (Exception ex)
-				{
-					LogBoot("mac 업데이트 받기 실패: " + ex.Message);
-					// Staging is cleaned before IsInstalling is set.
-					game.CleanupStaging();
-					game.IsInstalling = true;
-				}
-			}
-		}
-
-		private sealed class LanguageApplyRunner
-		{
-			public MainGame game;
-
-			public string fileName;
-
-			public bool overwrite;
-
-			public CancellationToken cancellation;
-
-			internal Task A()
-			{
-				return game.languageManifest.A(fileName, overwrite, cancellation);
-			}
-		}
-
-		private sealed class ResourceCheck
-		{
-			public AsyncRunner worker;
-
-			internal Task A()
-			{
-				return worker.A(default(CancellationToken));
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Runtime.Versioning;
 using App;
+using App.Layout;
 using Launcher;
 
 namespace Controls;
@@ -52,25 +53,25 @@ internal static partial class MainMenu
     /// </summary>
     private static int Scale(int value) => (int)Math.Round(value * ClassicWindowHost.GetScaleFactor());
 
-    public static void QueueAction(a action)
+    public static void QueueAction(TooltipInfo action)
     {
         ClassicWindowHost.EnqueueUiAction(delegate ()
         {
-            a(action);
+            ShowItemMenu(action);
         });
     }
     public static void RefreshMainMenu()
     {
         ClassicWindowHost.EnqueueUiAction(delegate ()
         {
-            if (menu != null && menu.g())
+            if (menu != null && menu.IsOpening)
             {
                 // The finally block resets the flag even if closing throws, so later user closes
                 // still reach the view.
                 closingFromCode = true;
                 try
                 {
-                    menu.A(o.C);
+                    menu.DismissWith(DismissReason.CloseCalled);
                 }
                 finally
                 {
@@ -82,71 +83,71 @@ internal static partial class MainMenu
     private static MenuHost CreateMenu()
     {
         MenuHost host = new MenuHost();
-        host.A(new FontSpec("맑은 고딕", 10f, App.GraphicsUnit.A, App.FontStyle.b, 129));
-        host.A(Color.FromArgb(37, 37, 37));
-        host.a(Color.White);
-        host.A(false);
-        host.a(false);
+        host.Renderer = new FontSpec("맑은 고딕", 10f, App.GraphicsUnit.A, App.FontStyle.b, 129);
+        host.HighlightColor = Color.FromArgb(37, 37, 37);
+        host.BorderColor = Color.White;
+        host.IsVisible = false;
+        host.IsActive = false;
         MenuHost target = host;
         ThemeHost theme = new ThemeHost(new ThemeColors());
         theme.Active = false;
-        target.A(theme);
-        host.A(new Size(Scale(16), Scale(16)));
-        host.A(delegate (object sender, CancelItemEventArgs e)
+        target.Appearance = theme;
+        host.MinimumSize = new Size(Scale(16), Scale(16));
+        host.Dismissed += delegate (object sender, CancelItemEventArgs e)
         {
-            // Cancels only o.B closes. Other close kinds go through even while suppressClose is
+            // Cancels only item-click closes. Other close kinds go through even while suppressClose is
             // set.
-            if (e.Item == o.B && suppressClose)
+            if (e.Item == DismissReason.ItemClicked && suppressClose)
             {
                 e.Cancel = true;
                 suppressClose = false;
             }
-        });
-        host.A(delegate (object sender, ItemEventArgs e)
+        };
+        host.Closed += delegate (object sender, ItemEventArgs e)
         {
             menuOpen = false;
             ClassicWindowHost.SetFlag("mapitemmenu", false);
             pollTimer?.Stop();
             if (!closingFromCode)
             {
-                ClassicWindowHost.EnqueueUiAction(delegate (Canvas.Q view)
+                ClassicWindowHost.EnqueueUiAction(delegate (Canvas.MainGame view)
                 {
-                    view.an();
+                    view.ClearCandidate();
                 });
             }
-        });
+        };
         PollTimer timer = new PollTimer();
         timer.Interval = 50;
         pollTimer = timer;
-        pollTimer.AddTick(delegate (object sender, EventArgs e)
+        pollTimer.Tick += delegate (object sender, EventArgs e)
         {
             RenderOptions buttons = Control2.GetDefaultRenderer();
             // Acts only when buttons go from none pressed to some pressed, so holding a button
             // down closes the menu once. A press inside the menu bounds leaves it open.
-            if (lastButtons == RenderOptions.None && buttons != RenderOptions.None && menu != null && menu.g() && !menu.I().Contains(CursorInfo.B()))
+            if (lastButtons == RenderOptions.None && buttons != RenderOptions.None && menu != null && menu.IsOpening && !menu.Bounds.Contains(CursorInfo.B()))
             {
-                menu.A(o.A);
+                menu.DismissWith(DismissReason.AppClicked);
             }
             // Stored on every tick, so the next tick can detect a new press.
             lastButtons = buttons;
-        });
+        };
         return host;
     }
-    private static void AddItem(MenuHost host, string text, Thickness padding, bool keepOpen, Action<Canvas.Q> action)
+    private static void AddItem(MenuHost host, string text, Thickness padding, bool keepOpen, Action<Canvas.MainGame> action)
     {
         MenuButton item = new MenuButton(text);
-        item.A(Color.White);
-        item.A(padding);
+        item.SetForeColor(Color.White);
+        item.SetPadding(padding);
         // Setting the flag on mouse-down as well as on click covers a close request that comes
         // before the click event.
         if (keepOpen)
         {
-            item.A(delegate (object sender, MouseArgs e)
+            item.MouseDown += delegate (object sender, MouseArgs e)
             {
                 suppressClose = true;
-            });
+            };
         }
-        item.A(delegate (object sender, EventArgs e)
+        item.Click += delegate (object sender, EventArgs e)
         {
             if (keepOpen)
             {
@@ -156,8 +157,27 @@ internal static partial class MainMenu
             {
                 ClassicWindowHost.EnqueueUiAction(action);
             }
-        });
-        host.A.Add(item);
+        };
+        host.Items.Add(item);
+    }
+
+    // The map item's native menu: the rows of MainGame.DrawItemMenu, each acting through MainGame by item id.
+    private static void ShowItemMenu(TooltipInfo info)
+    {
+        menu ??= CreateMenu();
+        menu.Items.Clear();
+        long id = info.Id;
+        Thickness padding = new Thickness(Scale(8), Scale(4), Scale(8), Scale(4));
+        AddItem(menu, info.Name, padding, false, null);
+        AddItem(menu, MapData.Localizer.Translate("줍기"), padding, false, g => g.ApplyCandidate(id));
+        if (info.Cycle) AddItem(menu, MapData.Localizer.Translate("돌리기"), padding, true, g => g.MoveRosterEntry(id));
+        if (info.Toggle) AddItem(menu, MapData.Localizer.Translate(info.ToggleLabel ?? "켜기"), padding, true, g => g.ActivateRosterEntry(id));
+        menuOpen = true;
+        openedTicks = Environment.TickCount64;
+        lastButtons = Control2.GetDefaultRenderer();
+        ClassicWindowHost.SetFlag("mapitemmenu", true);
+        pollTimer.Start();
+        menu.ShowAt(info.Anchor);
     }
 
     private sealed class ThemeColors : ColorScheme

@@ -47,11 +47,11 @@ internal sealed class AwardsPanel : PanelBase
         button.SetFlatStyle(Phase.Init);
         button.SetPadding(Color.White);
         button.SetMargin(bg);
-        button.SetChecked(false);
+        button.SetUseVisualStyleBackColor(false);
         button.SetMargin(Cursors.PointingHand());
         button.SetCanSelect(false);
         button.Font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
-        button.Accent.BorderSize = 0;
+        button.Accent().SetBorderSize(0);
         button.SetMargin(new EventHandler((sender, e) => onClick()));
         return button;
     }

@@ -74,7 +74,7 @@ namespace Views {
             System.Collections.Generic.List<InventoryItem> selectedItems;
             // Icons are cached in both grids before items are set, so each grid can find an item's
             // icon when it draws.
-            foreach (System.Collections.Generic.KeyValuePair<string, ImageSource> icon in snapshot.GetInventory().Icons) {
+            foreach (System.Collections.Generic.KeyValuePair<string, ImageSource> icon in snapshot.GetInventory().NewIcons) {
                 _selectedGrid.CacheIcon(icon.Key, icon.Value);
                 _inventoryGrid.CacheIcon(icon.Key, icon.Value);
             }
@@ -133,6 +133,11 @@ namespace Views {
             if (item != null) {
                 this.ToggleItem(item);
             }
+        }
+        private void ToggleItem(InventoryItem item) {
+            InventoryPanel.RemoveState state = new InventoryPanel.RemoveState();
+            state.id = item.GetId();
+            ClassicWindowHost.EnqueueUiAction(new System.Action<MainGame>(state.Apply));
         }
         private void HidePanel() {
             Hide();

@@ -178,12 +178,12 @@ namespace Views
         }
 
         void OnHpBarPaint(object? sender, PaintArgs e) {
-            Graphics2 graphics = e.Graphics;
+            Graphics2 graphics = e.Graphics();
             var snapshot = creature;
             using (FontSpec font = new("맑은 고딕", 9f, GraphicsUnit.Regular, FontStyle.Point, (byte)0))
             using (SolidBrush textBrush = new(Color.FromArgb(220, 220, 220)))
             {
-                graphics.DrawString("HP", font, textBrush, 0f, (hpBarPanel.GetHeight() - font.LineHeightPixels) / 2f, null);
+                graphics.DrawString("HP", font, textBrush, 0f, (hpBarPanel.GetHeight() - font.LineHeightPixels()) / 2f, null);
                 var bar = new Rectangle(Scale(34), Scale(2), hpBarPanel.GetWidth() - Scale(36), hpBarPanel.GetHeight() - Scale(4));
                 using (SolidBrush backBrush = new(Color.FromArgb(40, 40, 40)))
                     graphics.FillRectangle(backBrush, bar);

@@ -23,7 +23,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
     private readonly System.Collections.Generic.Dictionary<string, PixelBitmap> iconCache;
 
-    private System.Collections.Generic.List<Apartments.Models.w> levels;
+    private System.Collections.Generic.List<Apartments.Models.JobRow> levels;
 
     private System.Collections.Generic.List<int> levelOrder;
 
@@ -74,7 +74,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         button.Text = text;
         button.SetPadding(new Point(x, y));
         button.SetMargin(new Size(width, Scale(26)));
-        button.A(Phase.Init);
+        button.SetFlatStyle(Phase.Init);
         button.SetPadding(Color.White);
         button.SetMargin(Color.FromArgb(70, 70, 70));
         button.B(false);
@@ -82,7 +82,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         button.SetCanSelect(false);
         button.Font = new FontSpec("맑은 고딕",
                           9f, GraphicsUnit.a, FontStyle.b, 129);
-        button.J().A(0);
+        button.Accent().SetBorderSize(0);
         button.SetMargin(delegate(object sender, EventArgs e)
         {
             onClick();
@@ -90,8 +90,8 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         return button;
     }
 
-    public void LoadSnapshot(Apartments.Models.X snapshot) {
-        foreach (KeyValuePair<string, ImageSource> entry in snapshot.a)
+    public void LoadSnapshot(Apartments.Models.JobSnapshot snapshot) {
+        foreach (KeyValuePair<string, ImageSource> entry in snapshot.NewImages)
         {
             // Icons already cached are kept; a key mapped to null stays null and is never rebuilt
             // on later snapshots.
@@ -102,15 +102,15 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
             }
         }
 
-        levels = snapshot.C();
-        defaultLevel = snapshot.a();
-        snapshotFlagA = snapshot.B();
-        snapshotFlagB = snapshot.b();
+        levels = snapshot.Owned;
+        defaultLevel = snapshot.Current;
+        snapshotFlagA = snapshot.HasState;
+        snapshotFlagB = snapshot.MyStallOpen;
         // While a drag is in progress the strip shows its own copy of the order, so a refreshed
         // order from the snapshot is held back until the drag ends.
         if (!levelStrip.IsDragging())
         {
-            levelOrder = snapshot.D();
+            levelOrder = snapshot.Order;
         }
 
         // Keeps the current pick only while it still exists in the new snapshot: 9 needs some
@@ -157,9 +157,9 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
     /// own in levels.
     /// </summary>
     private bool HasSpecialLevels() {
-        return levels.Exists(delegate(Apartments.Models.w level)
+        return levels.Exists(delegate(Apartments.Models.JobRow level)
                                   {
-                                      int num = level.a();
+                                      int num = level.Id;
                                       bool result;
                                       if (num >= 4 && num <= 6)
                                       {
@@ -178,7 +178,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
     /// Returns null for the grouped id 9. Otherwise it looks up the selection, or the default when
     /// nothing is selected, and falls back to the first level, or null when the list is empty.
     /// </summary>
-    private Apartments.Models.w CurrentLevel {
+    private Apartments.Models.JobRow CurrentLevel {
         get {
             if (selectedLevel == 9)
             {
@@ -187,9 +187,9 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
             int num;
             num = (selectedLevel != 0 ? selectedLevel : defaultLevel);
-            foreach (Apartments.Models.w level in levels)
+            foreach (Apartments.Models.JobRow level in levels)
             {
-                if (level.a() == num)
+                if (level.Id == num)
                 {
                     return level;
                 }
@@ -203,7 +203,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         selectedLevel = level;
         ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
-            listener.c(level);
+            listener.SelectSlot(level);
         });
         L();
     }
@@ -212,7 +212,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         int level;
         // Level 9 is passed through as is. A 0 here means there is nothing to confirm, so the
         // listeners are not called.
-        level = (selectedLevel != 9 ? (CurrentLevel?.a() ?? 0) : 9);
+        level = (selectedLevel != 9 ? (CurrentLevel?.Id ?? 0) : 9);
         if (level == 0)
         {
             return;
@@ -220,7 +220,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
         ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
-            listener.D(level);
+            listener.EnterScene(level);
         });
         bool flag;
         int num;
@@ -248,7 +248,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         System.Collections.Generic.List<int> copy = new System.Collections.Generic.List<int>(order);
         ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)
         {
-            listener.A(copy);
+            listener.GetMaxLayer(copy);
         });
     }
 
@@ -256,8 +256,8 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         Hide();
     }
 
-    private bool IsSelectedLevel(Apartments.Models.w level) {
-        return level.a() == selectedLevel;
+    private bool IsSelectedLevel(Apartments.Models.JobRow level) {
+        return level.Id == selectedLevel;
     }
 
     private sealed class LevelStrip: Control2 {
@@ -308,17 +308,17 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
                 if (level == 9
                         ? owner.HasSpecialLevels()
-                        : owner.levels.Exists(item => item.a() == level))
+                        : owner.levels.Exists(item => item.Id == level))
                 {
                     order.Add(level);
                 }
             }
 
-            foreach (Apartments.Models.w item in owner.levels)
+            foreach (Apartments.Models.JobRow item in owner.levels)
             {
-                if (!order.Contains(item.a()))
+                if (!order.Contains(item.Id))
                 {
-                    order.Add(item.a());
+                    order.Add(item.Id);
                 }
             }
 

@@ -92,7 +92,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
                 // is ordinal and ignores case.
                 if (filter.Length == 0 || item.Item1.Contains(filter, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    resultList.get_Items().A(new MapItemEntry(item.Item1, item.Item2, item.Item3));
+                    resultList.get_Items().Add(new MapItemEntry(item.Item1, item.Item2, item.Item3));
                 }
             }
         }
@@ -173,7 +173,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             animationTimer = new global::App.PollTimer();
             // 33 ms gives roughly 30 animation ticks per second.
             animationTimer.Interval = 33;
-            animationTimer.AddTick(OnTimerTick);
+            animationTimer.Tick += OnTimerTick;
             autoCenterResumeAt = System.DateTime.MinValue;
             titleFont = new global::App.FontSpec("맑은 고딕", 11f, global::App.GraphicsUnit.A, global::App.FontStyle.b, (byte)0);
             labelFont = new global::App.FontSpec("맑은 고딕", 8.5f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte)129);
@@ -232,7 +232,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         {
             // A null previous snapshot counts as a change. A snapshot with the same number and
             // base dir keeps the camera and the cached images.
-            var changed = snapshot == null || snapshot.GetNumber() != value.GetNumber() || snapshot.GetBaseDir() != value.GetBaseDir();
+            var changed = snapshot == null || snapshot.Number != value.Number || snapshot.BaseDir != value.BaseDir;
             snapshot = value;
             if (changed)
             {
@@ -249,12 +249,12 @@ internal sealed class MapWindow : global::App.Panels.FormBase
 
             // The icon is loaded only while busIcon is null. A later snapshot with another icon
             // path keeps the first icon that loaded.
-            if (busIcon == null && File.Exists(value.GetBusIconPath()))
+            if (busIcon == null && File.Exists(value.BusIconPath))
             {
                 // A failed load leaves busIcon null, so the next snapshot tries again.
                 try
                 {
-                    busIcon = global::Canvas.FontSource.FromName(value.GetBusIconPath());
+                    busIcon = global::Canvas.FontSource.FromName(value.BusIconPath);
                 }
                 catch
                 {
@@ -296,7 +296,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         /// <returns>배율입니다.</returns>
         private float GetScale()
         {
-            return owner.gfu * zoom;
+            return global::Controls.ClassicWindowHost.GetScaleFactor() * zoom;
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             {
                 return 0f;
             }
-            float[] columns = snapshot.GetColX();
+            float[] columns = snapshot.ColX;
             // The last column boundary is taken as the map width. An empty array throws here.
             return columns[^1];
         }
@@ -324,7 +324,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             {
                 return 0f;
             }
-            float[] rows = snapshot.GetRowY();
+            float[] rows = snapshot.RowY;
             return rows[^1];
         }
 
@@ -366,7 +366,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             // easing, so a new map does not pan in from the old camera.
             if (!cameraReady)
             {
-                camera = new System.Drawing.PointF(minimap.GetSelf().X - viewWidth / 2f, minimap.GetSelf().Y - viewHeight / 2f);
+                camera = new System.Drawing.PointF(minimap.Self.X - viewWidth / 2f, minimap.Self.Y - viewHeight / 2f);
                 cameraReady = true;
             }
 
@@ -384,7 +384,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             }
             else if (AutoCenter && !dragging && System.DateTime.Now >= autoCenterResumeAt)
             {
-                camera = Lerp(camera, new System.Drawing.PointF(minimap.GetSelf().X - viewWidth / 2f, minimap.GetSelf().Y - viewHeight / 2f), 0.15f);
+                camera = Lerp(camera, new System.Drawing.PointF(minimap.Self.X - viewWidth / 2f, minimap.Self.Y - viewHeight / 2f), 0.15f);
             }
 
             ClampCamera();
@@ -483,7 +483,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
                     {
                         game.MoveItem(item.Item1, item.Item2);
                     });
-                    owner.aR();
+                    owner.Hide();
                     return;
                 }
             }
@@ -591,11 +591,11 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         {
             // The white disc is drawn first and is larger, so it leaves a white ring around the
             // coloured dot.
-            var outer = size + owner.A(4);
+            var outer = size + owner.Scale(4);
             using global::Controls.SolidBrush icon = new global::Controls.SolidBrush(System.Drawing.Color.White);
-            graphics.a(icon, center.X - (float)outer / 2f, center.Y - (float)outer / 2f, outer, outer);
+            graphics.FillEllipse(icon, center.X - (float)outer / 2f, center.Y - (float)outer / 2f, outer, outer);
             using global::Controls.SolidBrush icon2 = new global::Controls.SolidBrush(color);
-            graphics.a(icon2, center.X - (float)size / 2f, center.Y - (float)size / 2f, size, size);
+            graphics.FillEllipse(icon2, center.X - (float)size / 2f, center.Y - (float)size / 2f, size, size);
         }
 
         /// <summary>
@@ -630,7 +630,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
             value = null;
             try
             {
-                var text = System.IO.Path.Combine(snapshot.GetBaseDir(), name + ".png");
+                var text = System.IO.Path.Combine(snapshot.BaseDir, name + ".png");
                 if (File.Exists(text))
                 {
                     value = global::Canvas.FontSource.FromName(text);

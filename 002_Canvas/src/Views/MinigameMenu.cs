@@ -62,7 +62,7 @@ internal sealed partial class MinigameMenu : App.Panels.w
         string name = nameField.Text;
         ClassicWindowHost.EnqueueUiAction(delegate (Canvas.MainGame view)
         {
-            view.A(index, name);
+            view.SendMessage(index, name);
         });
     }
 

@@ -77,8 +77,8 @@ namespace Views
                 if (seenPeers.Add(note.PeerNo))
                 {
                     if (note.PeerNo == this.selectedPeerNo)
-                        selectedIndex = this.peerList.get_Items().get_Count();
-                    this.peerList.get_Items().A((object) note);
+                        selectedIndex = this.peerList.get_Items().Count;
+                    this.peerList.get_Items().Add((object) note);
                 }
             }
             this.peerList.SetPadding(selectedIndex);
@@ -110,9 +110,9 @@ namespace Views
                 this.noteList.PinToBottom();
             this.selectedPeerNo = peerNo;
             this.selectedPeerName = peerName;
-            for (int i = 0; i < this.peerList.get_Items().get_Count(); ++i)
+            for (int i = 0; i < this.peerList.get_Items().Count; ++i)
             {
-                QuestEntry entry = this.peerList.get_Items().A(i) as QuestEntry;
+                QuestEntry entry = this.peerList.get_Items().GetItemAt(i) as QuestEntry;
                 // Moves the selection only if the row is not already selected. Peers are unique in
                 // the list, so the first match is the only one.
                 if ((object) entry != null && entry.PeerNo == peerNo && this.peerList.get_SelectedIndex() != i)
@@ -231,7 +231,7 @@ namespace Views
         {
             if (e.a() == RootControl.b)
             {
-                e.a(true);
+                e.Handled = true;
                 this.ApplyRecipient();
             }
         }
@@ -266,9 +266,9 @@ namespace Views
         private void OnComposeKeyDown(object sender, MouseArgs2 e)
         {
             // When e.C() is set, the key passes through instead of sending.
-            if (e.a() == RootControl.b && !e.C())
+            if (e.a() == RootControl.b && !e.HasShift)
             {
-                e.a(true);
+                e.Handled = true;
                 this.M();
             }
         }
@@ -425,7 +425,7 @@ namespace Views
             protected override void SetMargin(PaintArgs e)
             {
                 base.SetMargin(e);
-                Graphics2 graphics = e.Button;
+                Graphics2 graphics = e.A();
                 graphics.A(GraphicsState2.C);
                 int scroll = this.scrollBar.aQ() ? this.scrollBar.L() : 0;
                 int radius = this.ScaleValue(15f);

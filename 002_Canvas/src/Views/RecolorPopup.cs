@@ -89,7 +89,7 @@ namespace Views
             button.Text = text;
             button.SetPadding(this.MakePoint(x, y));
             button.SetMargin(this.MakeSize(width, height));
-            button.FlatStyle = Phase.Init;
+            button.SetFlatStyle(Phase.Init);
             button.SetPadding(System.Drawing.Color.White);
             button.SetMargin(backColor);
             button.SetUseVisualStyleBackColor(false);
@@ -97,7 +97,7 @@ namespace Views
             button.SetCanSelect(false);
             // Bold 9 pt 맑은 고딕 with GDI charset 129.
             button.Font = new App.FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, (byte)129);
-            button.FlatAppearance.BorderSize = 0;
+            button.FlatAppearance().SetBorderSize(0);
             button.SetMargin(new System.EventHandler(
                 delegate (object sender, System.EventArgs e)
                 {
@@ -123,7 +123,7 @@ namespace Views
         {
             // The old image is disposed only after the new one is assigned, so the box never holds
             // a disposed image.
-            FontSource previous = previewBox.Image;
+            FontSource previous = previewBox.Image();
             previewBox.SetMargin((FontSource)PickerPanel.ConvertToBitmap(image));
             if (previous == null)
             {
@@ -181,7 +181,7 @@ namespace Views
         private void PickAt(System.Drawing.Point location)
         {
             RecolorItem item = CurrentItem;
-            FontSource image = previewBox.Image;
+            FontSource image = previewBox.Image();
             if (item == null || image == null)
             {
                 return;
@@ -191,14 +191,14 @@ namespace Views
             // Letterbox fit: the image is scaled uniformly and centered. Example: a 400x200 image
             // in the 203x203 box gives scale 0.5075, offsetX 0 and offsetY 50, so a click at (101,
             // 100) maps to pixel (199, 98).
-            float scale = System.Math.Min((float)previewBox.GetWidth() / (float)image.Width, (float)previewBox.GetHeight() / (float)image.Height);
-            int offsetX = (int)((previewBox.GetWidth() - image.Width * scale) / 2f);
-            int offsetY = (int)((previewBox.GetHeight() - image.Height * scale) / 2f);
+            float scale = System.Math.Min((float)previewBox.GetWidth() / (float)image.Width(), (float)previewBox.GetHeight() / (float)image.Height());
+            int offsetX = (int)((previewBox.GetWidth() - image.Width() * scale) / 2f);
+            int offsetY = (int)((previewBox.GetHeight() - image.Height() * scale) / 2f);
             int pixelX = (int)((location.X - offsetX) / scale);
             int pixelY = (int)((location.Y - offsetY) / scale);
             // Clicks in the letterbox bands, or anywhere outside the image, map outside the pixel
             // range and are ignored.
-            if (pixelX < 0 || pixelY < 0 || pixelX >= image.Width || pixelY >= image.Height)
+            if (pixelX < 0 || pixelY < 0 || pixelX >= image.Width() || pixelY >= image.Height())
             {
                 return;
             }

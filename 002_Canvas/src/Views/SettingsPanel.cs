@@ -71,7 +71,7 @@ internal sealed partial class SettingsPanel : UiWindow
                 .Append('\u0001')
                 .Append(entry.Label)
                 .Append('\u0001')
-                .Append(entry.Description)
+                .Append(entry.Desc)
                 .Append('\u0001')
                 .Append(entry.IsSlider ? $"{entry.Min}~{entry.Max}" : "")
                 .Append('\n');
@@ -125,6 +125,18 @@ internal sealed partial class SettingsPanel : UiWindow
         }
 
         LayoutRows();
+    }
+
+    private void LayoutRows()
+    {
+        // Rows stack top-down at their own heights, each as wide as the list allows.
+        UpdateRowWidths();
+        var top = 0;
+        foreach (var row in rows)
+        {
+            row.SetPadding(new Point(0, top));
+            top += row.GetHeight();
+        }
     }
 
     private void UpdateRowWidths()
@@ -195,7 +207,7 @@ internal sealed partial class SettingsPanel : UiWindow
         {
             key = entry.Key;
             label = entry.Label;
-            description = entry.Description;
+            description = entry.Desc;
         }
 
         /// <summary>
@@ -247,7 +259,7 @@ internal sealed partial class SettingsPanel : UiWindow
         private readonly bool isInitialized;
         private bool suppressToggle;
 
-        public override bool IsChecked => checkBox.Checked;
+        public override bool IsChecked => checkBox.Checked();
 
         public ToggleSettingItem(LabRow entry, Func<int, int> px, Action<string, bool> onToggle) : base(entry)
         {
@@ -268,7 +280,7 @@ internal sealed partial class SettingsPanel : UiWindow
             nameLabel.SetAutoSize(false);
             nameLabel.SetPadding(new Point(px(12), px(6)));
 
-            descriptionLabel.Text = entry.Description;
+            descriptionLabel.Text = entry.Desc;
             descriptionLabel.Font = new FontSpec("맑은 고딕", 8f, GraphicsUnit.Regular, FontStyle.Point, 129);
             descriptionLabel.SetPadding(Color.DarkGray);
             descriptionLabel.SetMargin(Color.Transparent);
@@ -307,7 +319,7 @@ internal sealed partial class SettingsPanel : UiWindow
         /// </summary>
         public override void SetMargin(LabRow desiredEntry)
         {
-            if (checkBox.Checked == desiredEntry.On)
+            if (checkBox.Checked() == desiredEntry.On)
             {
                 return;
             }
@@ -354,7 +366,7 @@ internal sealed partial class SettingsPanel : UiWindow
         {
             if (!suppressToggle)
             {
-                onToggle(GetForwardButton(), checkBox.Checked);
+                onToggle(GetForwardButton(), checkBox.Checked());
             }
         }
 
@@ -413,7 +425,7 @@ internal sealed partial class SettingsPanel : UiWindow
             nameLabel.SetAutoSize(false);
             nameLabel.SetPadding(new Point(px(12), px(6)));
 
-            descriptionLabel.Text = entry.Description;
+            descriptionLabel.Text = entry.Desc;
             descriptionLabel.Font = new FontSpec("맑은 고딕", 8f, GraphicsUnit.Regular, FontStyle.Point, 129);
             descriptionLabel.SetPadding(Color.DarkGray);
             descriptionLabel.SetMargin(Color.Transparent);
@@ -461,7 +473,7 @@ internal sealed partial class SettingsPanel : UiWindow
         public override void SetMargin(LabRow desiredEntry)
         {
             isOn = desiredEntry.On;
-            var value = Math.Clamp(desiredEntry.Value, slider.Minimum, slider.Maximum);
+            var value = Math.Clamp(desiredEntry.Value, slider.Minimum(), slider.Maximum());
             if (slider.GetDefaultRoot() == value)
             {
                 return;

@@ -130,14 +130,14 @@ namespace Views
             ((Control2)checkBox).SetMargin(key);
             // The value is read before queuing, so the queued action applies the state at the
             // moment of the click rather than whatever the box shows later.
-            checkBox.CheckedChanged(new EventHandler((object s, EventArgs e) => {
+            checkBox.CheckedChanged += new EventHandler((object s, EventArgs e) => {
                 if (!isLoading) {
                     bool value = checkBox.Checked();
                     ClassicWindowHost.EnqueueUiAction(delegate (MainGame game) {
                         game.ApplyToggleSetting(key, value);
                     });
                 }
-            }));
+            });
             // Keys must be unique. A second toggle with the same key replaces the dictionary
             // entry, so LoadSettings would no longer reach the first one, though both stay
             // visible.
@@ -229,42 +229,42 @@ namespace Views
         {
             isLoading = true;
             try {
-                this.SetToggle("music", settings.GetMusic());
-                this.SetToggle("sfx", settings.GetSfx());
-                this.SetToggle("notify", settings.GetNotify());
-                this.SetToggle("pushAd", settings.GetPushAd());
-                this.SetToggle("pushNight", settings.GetPushNight());
+                this.SetToggle("music", settings.Music);
+                this.SetToggle("sfx", settings.Sfx);
+                this.SetToggle("notify", settings.Notify);
+                this.SetToggle("pushAd", settings.PushAd);
+                this.SetToggle("pushNight", settings.PushNight);
                 // A display scale of zero or less means automatic. The slider keeps its previous
                 // position and is disabled instead of showing a value.
-                this.SetToggle("displayAuto", settings.GetDisplayScale() <= 0f);
-                if (settings.GetDisplayScale() > 0f) {
-                    this.SetSlider("displayScale", settings.GetDisplayScale());
+                this.SetToggle("displayAuto", settings.DisplayScale <= 0f);
+                if (settings.DisplayScale > 0f) {
+                    this.SetSlider("displayScale", settings.DisplayScale);
                 }
 
                 if (sliders.TryGetValue("displayScale", out var value)) {
-                    value.SetEnabled(settings.GetDisplayScale() > 0f);
+                    value.SetEnabled(settings.DisplayScale > 0f);
                 }
 
-                this.SetSlider("uiScale", settings.GetUiScale());
-                this.SetSlider("bgmVol", settings.GetBgmVolume());
-                this.SetSlider("sfxVol", settings.GetSfxVolume());
-                this.SetSlider("chatOpacity", settings.GetChatOpacity());
-                this.SetToggle("broadcastMusic", settings.GetBroadcastMusic());
-                this.SetToggle("micOff", settings.GetMicOff());
-                this.SetToggle("voiceHidden", settings.GetVoiceHidden());
-                this.SetToggle("photoHidden", settings.GetPhotoHidden());
-                this.SetToggle("mirror", settings.GetMirror());
-                this.SetToggle("classicUi", settings.GetClassicUi());
-                this.SetToggle("photoFrame", settings.GetPhotoFrame());
-                this.SetToggle("autoTranslate", settings.GetAutoTranslate());
-                this.SetToggle("screenFx", settings.GetScreenFx());
-                this.SetToggle("rememberPanelPos", settings.GetRememberPanelPos());
-                this.SetToggle("hideTitleBar", settings.GetHideTitleBar());
-                this.SetToggle("otherMagicSfx", settings.GetOtherMagicSfx());
+                this.SetSlider("uiScale", settings.UiScale);
+                this.SetSlider("bgmVol", settings.BgmVol);
+                this.SetSlider("sfxVol", settings.SfxVol);
+                this.SetSlider("chatOpacity", settings.ChatOpacity);
+                this.SetToggle("broadcastMusic", settings.BroadcastMusic);
+                this.SetToggle("micOff", settings.MicOff);
+                this.SetToggle("voiceHidden", settings.VoiceHidden);
+                this.SetToggle("photoHidden", settings.PhotoHidden);
+                this.SetToggle("mirror", settings.Mirror);
+                this.SetToggle("classicUi", settings.ClassicUi);
+                this.SetToggle("photoFrame", settings.PhotoFrame);
+                this.SetToggle("autoTranslate", settings.AutoTranslate);
+                this.SetToggle("screenFx", settings.ScreenFx);
+                this.SetToggle("rememberPanelPos", settings.RememberPanelPos);
+                this.SetToggle("hideTitleBar", settings.HideTitleBar);
+                this.SetToggle("otherMagicSfx", settings.OtherMagicSfx);
                 // Exactly one of the two account buttons is visible.
-                linkAccountButton.SetVisible(!settings.GetAccountLinked());
-                accountButton.SetVisible(settings.GetAccountLinked());
-                ((Control2)versionLabel).Text = "v" + settings.GetVersion();
+                linkAccountButton.SetVisible(!settings.AccountLinked);
+                accountButton.SetVisible(settings.AccountLinked);
+                ((Control2)versionLabel).Text = "v" + settings.Version;
                 // The policy buttons are rebuilt only when the count or any title differs,
                 // compared in order. Otherwise the existing buttons are kept.
                 bool flag = ((Control2)linksPanel).Controls.Count == settings.Policy.Count;

@@ -30,7 +30,7 @@ internal sealed partial class ConfirmDialog : WindowLayout
     {
         using ConfirmDialog dialog = new ConfirmDialog(owner, mode, itemId, timeout);
         // Takes the owner's text colour so the dialog matches the panel that opened it.
-        dialog.SetForeColor(((NativeView)owner).GetDefaultForeColor());
+        dialog.SetCanSelect(((NativeView)owner).GetDefaultForeColor());
         ((NativeView)dialog).SetMargin(new EventHandler(delegate
         {
             dialog.RequiresInvoke();

@@ -35,7 +35,7 @@ namespace App.Panels
 
             // A negative index or an entry that is not an AwardItem draws nothing, not even the
             // background.
-            if (e.Index() < 0 || this.awardList.get_Items().GetItem(e.Index()) is not
+            if (e.Index() < 0 || this.awardList.get_Items().GetItemAt(e.Index()) is not
             global::Controls.AwardItem found)
             {
                 return;
@@ -54,7 +54,7 @@ namespace App.Panels
             }
 
             // Scaled is passed so the painter sizes its output with this form.
-            global::Controls.CheckmarkPainter.DrawAwardRow(e.Graphics(), e.Bounds(), award, this.iconResolver, new global::System.Func<
+            global::Controls.CheckmarkPainter.DrawAward(e.Graphics(), e.Bounds(), award, this.iconResolver, new global::System.Func<
                 int,
                 int>(this.Scaled), this.titleFont, this.detailFont, false);
         }

@@ -25,7 +25,7 @@ internal sealed partial class NumericInputDialog : WindowLayout
     public static int? Prompt(ViewPanel owner, string title, int amount, int maximum, int minimum, bool allowEmpty = false, bool showAmount = false)
     {
         using NumericInputDialog dialog = new NumericInputDialog(owner, title, amount, maximum, minimum, allowEmpty, showAmount);
-        dialog.SetForeColor(((NativeView)owner).GetDefaultForeColor());
+        dialog.SetCanSelect(((NativeView)owner).GetDefaultForeColor());
         ((NativeView)dialog).SetMargin(new EventHandler(delegate
         {
             dialog.RequiresInvoke();

@@ -106,11 +106,11 @@ internal sealed partial class RoomPanel : PanelBase
 
     private void OnNumberKeyDown(object sender, MouseArgs2 e)
     {
-        if (e.KeyCode() == RootControl.Enter)
+        if (e.KeyCode == RootControl.Enter)
         {
             this.SubmitInput();
-            e.Handled(true);
-            e.SuppressKeyPress(true);
+            e.Handled = true;
+            e.SuppressKeyPress = true;
         }
     }
 

@@ -111,19 +111,19 @@ internal sealed class SkillPanel : PanelBase
     {
         // The source is drawn onto a fresh bitmap first so the downloaded image is left untouched
         // and the copy has a known 4-byte-per-pixel layout for the loop below.
-        PixelBitmap copy = new PixelBitmap(source.GetWidth(), source.GetHeight(), Palette.Primary);
+        PixelBitmap copy = new PixelBitmap(source.Width(), source.Height(), Palette.Primary);
         using (Graphics2 graphics = Graphics2.FromImage(copy))
         {
-            graphics.DrawImage(source, 0, 0, source.GetWidth(), source.GetHeight());
+            graphics.DrawImage(source, 0, 0, source.Width(), source.Height());
         }
-        BitmapLockData lockData = copy.LockPixels(new System.Drawing.Rectangle(0, 0, copy.GetWidth(), copy.GetHeight()), Quality.High, Palette.Primary);
+        BitmapLockData lockData = copy.LockPixels(new System.Drawing.Rectangle(0, 0, copy.Width(), copy.Height()), Quality.High, Palette.Primary);
         try
         {
             // Only width*4 bytes per row are touched; Stride can be larger because of padding, so
             // each row start is computed from Stride, not from rowLength.
-            int rowLength = copy.GetWidth() * 4;
+            int rowLength = copy.Width() * 4;
             byte[] row = new byte[rowLength];
-            for (int i = 0; i < copy.GetHeight(); i++)
+            for (int i = 0; i < copy.Height(); i++)
             {
                 nint rowPointer = lockData.Scan0() + i * lockData.Stride();
                 Marshal.Copy(rowPointer, row, 0, rowLength);
@@ -151,14 +151,14 @@ internal sealed class SkillPanel : PanelBase
     private void PickColor()
     {
         DisplayOptions options = new DisplayOptions();
-        options.ShowHeader(true);
+        options.ShowHeader = true;
         using (DisplayOptions dialog = options)
         {
             try
             {
                 // Text that isn't a valid hex colour throws here; the dialog then just opens with
                 // its default colour.
-                dialog.HighlightColor(System.Drawing.ColorTranslator.FromHtml("#" + this.valueField.Text.Trim()));
+                dialog.HighlightColor = System.Drawing.ColorTranslator.FromHtml("#" + this.valueField.Text.Trim());
             }
             catch
             {
@@ -168,7 +168,7 @@ internal sealed class SkillPanel : PanelBase
                 CharacterTextField field = this.valueField;
                 // The result is written back as six uppercase hex digits without '#', e.g.
                 // RGB(255,128,0) becomes "FF8000".
-                field.Text = $"{dialog.HighlightColor().R:X2}{dialog.HighlightColor().G:X2}{dialog.HighlightColor().B:X2}";
+                field.Text = $"{dialog.HighlightColor.R:X2}{dialog.HighlightColor.G:X2}{dialog.HighlightColor.B:X2}";
             }
         }
     }
@@ -181,17 +181,17 @@ internal sealed class SkillPanel : PanelBase
         }
         // Target type 4 sends the chosen option and the level joined by '|', e.g. option "atk" at
         // level 3 sends "atk|3". Unlike the text path, the editor stays open afterwards.
-        if (this.currentSkill.TargetType() == 4)
+        if (this.currentSkill.TargetType == 4)
         {
             int index = this.optionBox.SelectedIndex();
             // An empty or out-of-range selection sends nothing.
-            if (index < 0 || index >= this.currentSkill.Options().Count)
+            if (index < 0 || index >= this.currentSkill.Options.Count)
             {
                 return;
             }
-            string value = this.currentSkill.Options()[index] + "|" + ((int)this.levelBox.Value()).ToString();
-            string skillId = this.currentSkill.Id();
-            ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplySkill(skillId, value));
+            string value = this.currentSkill.Options[index] + "|" + ((int)this.levelBox.Value()).ToString();
+            string skillId = this.currentSkill.Id;
+            ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplyTextSetting(skillId, value));
             return;
         }
         string text = this.valueField.Text.Trim();
@@ -201,8 +201,8 @@ internal sealed class SkillPanel : PanelBase
             this.valueField.Focus();
             return;
         }
-        string id = this.currentSkill.Id();
-        ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplySkill(id, text));
+        string id = this.currentSkill.Id;
+        ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplyTextSetting(id, text));
         // The id and text are captured into locals before the reset clears currentSkill, because
         // the queued action runs later.
         this.ResetEditor();
@@ -221,9 +221,9 @@ internal sealed class SkillPanel : PanelBase
 
     private void OnValueKeyDown(object sender, MouseArgs2 e)
     {
-        if (e.KeyCode() == RootControl.Enter)
+        if (e.KeyCode == RootControl.Enter)
         {
-            e.SuppressKeyPress(true);
+            e.SuppressKeyPress = true;
             this.ApplySelection();
         }
     }
