@@ -1,5 +1,8 @@
 global using ItemArgs = App.ItemEventArgs;
-global using ListItem = Controls.MenuItem;
+global using ListItem = App.Layout.DismissReason;
+global using MenuStyle = Controls.ThemeHost;
+global using DismissedEventArgs = App.CancelItemEventArgs;
+global using ClosedEventArgs = App.ItemEventArgs;
 global using MenuItemBase = Controls.MenuItem;
 global using DialogOutcome = Launcher.ItemState;
 global using Padding = Launcher.Thickness;
@@ -89,13 +92,10 @@ namespace App
 
 namespace App.Layout
 {
-    public enum MenuStyle { Default }
-    public enum DismissReason { AppClicked, ItemClicked }
+    public enum DismissReason { AppClicked, ItemClicked, CloseCalled }
     public interface IDialogHost { }
-    public delegate void DismissedEventHandler(object sender, DismissedEventArgs e);
-    public class DismissedEventArgs(DismissReason reason) : EventArgs { public DismissReason Reason => reason; }
-    public delegate void ClosedEventHandler(object sender, ClosedEventArgs e);
-    public class ClosedEventArgs(DismissReason reason) : EventArgs { public DismissReason Reason => reason; }
+    public delegate void DismissedEventHandler(object sender, App.CancelItemEventArgs e);
+    public delegate void ClosedEventHandler(object sender, App.ItemEventArgs e);
 
     /// <summary>The native target of every popup menu item: jtMenu: runs the action stored under the item's tag.</summary>
     public static class MenuActionTarget
@@ -140,6 +140,10 @@ namespace Controls
         public string Caption { get; set; } = "";
         public string Text => Caption;
         public event EventHandler Click;
+        public event EventHandler<MouseArgs> MouseDown;
+        Color foreColor; Launcher.Thickness padding;
+        public void SetForeColor(Color v) => foreColor = v;
+        public void SetPadding(Launcher.Thickness v) => padding = v;
         public void SetImage(FontSource value) => image = value;
         public bool IsShown() => shown;
         public bool IsEnabled() => enabled;

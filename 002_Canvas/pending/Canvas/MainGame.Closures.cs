@@ -46,7 +46,7 @@ public partial class MainGame : Game
     private struct FontDrawState { public MainGame Owner; public float Size; public SpriteFontBase Font; }
     private struct FontEntry { public SpriteFontBase Font; public float Size; }
     private struct InsetFrame { public MainGame Owner; public Rectangle Rect; public float Scale; }
-    private struct BarFrame { public MainGame Owner; public Rectangle Rect; public float Scale; public Rectangle Bounds => Rect; }
+    private struct BarFrame { public MainGame Owner; public Rectangle Rect, Bounds; public float Scale; }
     private struct Canvas2 { public MainGame Owner; public Rectangle Rect; public float Scale; }
     private struct BoardLayout { public Rectangle Rect; public float Alpha; }
     private struct DotLayout { public Rectangle Rect; public float Opacity; }

@@ -43,6 +43,12 @@ public partial class MainGame
 				case "queueLeft": LeaveQueue(); break;
 				case "chat": UpdateChatBubble(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
 				case "items": LoadItems(d); break;
+				case "inventory": inventory.LoadItems(d); break;
+				case "friends": renderer.Load(d); break;
+				case "notes": conversations.Load(d); break;
+				case "myInfo": avoidOverlap = true; gradeName = m.GetText("grade"); gradeStep = m.GetInt("step"); gradeLevel = m.GetInt("level"); expCurrent = m.GetInt("exp"); expMax = m.GetInt("expMax"); hpCurrent = m.GetInt("hp"); hpMax = m.GetInt("hpMax"); Balance = m.GetLong("money"); diamondBalance = m.GetLong("diamonds"); break;
+				case "stallOffers": ParseStallOffers(d); break;
+				case "import": ShowImportDialog(m.GetText("title"), m.GetText("name")); break;
 				case "jobs": LoadJobList(d); break;
 				case "job": HandleJobMessage(d); break;
 				case "jobState": HandleJobStateMessage(d); break;

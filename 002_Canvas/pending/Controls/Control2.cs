@@ -53,6 +53,8 @@ namespace Controls
 
         public static FontSpec DefaultFont => SystemFonts.Default();
         public static Color GetDefaultForeColor() => Color.Black;
+        /// <summary>The mouse buttons held now.</summary>
+        public static RenderOptions GetDefaultRenderer() => Apartments.Models.NativeWindowHost.CurrentMouseButtons;
         /// <summary>Nothing in the code docks a control, so every child lays out by its own bounds.</summary>
         public LayoutKind GetDock() => LayoutKind.None;
         public ControlCollection Controls => controls;

@@ -5,9 +5,9 @@ namespace Views;
 // Windows MainGame opens that no file held; each keeps the last state MainGame pushed to it.
 internal sealed class TradeWindow : PanelBase
 {
-    TradeListing listing;
+    InventorySnapshot listing;
     TradeState state;
-    public void ApplySnapshot(TradeListing s) => listing = s;
+    public void ApplySnapshot(InventorySnapshot s) => listing = s;
     public void ApplySnapshot(TradeState s) => state = s;
 }
 

@@ -298,7 +298,7 @@ public sealed class GameSession : IDisposable
 	public void CheckNickname(string name) => Send("checkNickname", "name", name);
 	public void RequestNameShop() => Send("requestNameShop");
 	public void RequestBoard(string id) => Send("requestBoard", "id", id);
-	public void A(long board, long bid, string photo, string text) => Send("placeBid", "board", board, "bid", bid, "photo", photo, "text", text);
+	public void A(string board, long bid, string photo, string text) => Send("placeBid", "board", board, "bid", bid, "photo", photo, "text", text);
 	public void AttachImage(string a, string b, string c, string d) => Send("attachImage", "a", a, "b", b, "c", c, "d", d);
 	public void ReportImageViewed(int player) => Send("reportImageViewed", "player", player);
 	public void RingDoorbell(int room) => Send("ringDoorbell", "room", room);

@@ -543,7 +543,7 @@ public partial class MainGame : Game
             }
             else
             {
-                Task.Run(FetchLatestVersionAsync);
+                Task.Run(CheckAppVersionAsync);
             }
         }
     }
@@ -640,6 +640,6 @@ public partial class MainGame : Game
 
     private void RunMacInstallTask()
     {
-        Task.Run(DownloadMacUpdateAsync);
+        Task.Run(CheckMacAppVersionAsync);
     }
 }

@@ -70,7 +70,7 @@ public partial class MainGame : Game
                                 string value = option.GetString();
                                 if (!string.IsNullOrEmpty(value))
                                 {
-                                    skill.options.Add(value);
+                                    skill.values.Add(value);
                                 }
                             }
                         }
@@ -146,9 +146,9 @@ public partial class MainGame : Game
                 int arrowWidth = ui.Scale(34f);
                 // optionIndex is clamped because it may still hold a value from a skill with more
                 // options.
-                string option = (skill.options.Count > 0) ? skill.options[Math.Clamp(optionIndex, 0, skill.options.Count - 1)] : "";
+                string option = (skill.values.Count > 0) ? skill.values[Math.Clamp(optionIndex, 0, skill.values.Count - 1)] : "";
                 ui.DrawCenteredText((option.Length > 0) ? Localize(option) : Localize("고를 수 있는 날씨가 없어요"), new Rectangle(inputRect.X + arrowWidth, inputRect.Y + ui.Scale(6f), inputRect.Width - arrowWidth * 2, ui.Scale(20f)), 14f, Color.White);
-                if (skill.options.Count > 1)
+                if (skill.values.Count > 1)
                 {
                     if (ui.Button(new Rectangle(inputRect.X, inputRect.Y, arrowWidth, inputRect.Height), "◀", 15f))
                     {
@@ -254,7 +254,7 @@ public partial class MainGame : Game
         {
             SubmitSkill(skill, "");
         }
-        else if (skill.lineHeight == 4 && skill.options.Count == 0)
+        else if (skill.lineHeight == 4 && skill.values.Count == 0)
         {
             ShowNotification(Localize("아직 부를 수 있는 날씨가 없어요."), null);
         }
@@ -302,7 +302,7 @@ public partial class MainGame : Game
 
     private void CycleOption(int step)
     {
-        int count = selectedSkill?.options.Count ?? 0;
+        int count = selectedSkill?.values.Count ?? 0;
         if (count > 0)
         {
             // The double modulo keeps the index non-negative. For example, index 0, step -1 and
@@ -319,7 +319,7 @@ public partial class MainGame : Game
         }
         if (selectedSkill.lineHeight == 4)
         {
-            List<string> options = selectedSkill.options;
+            List<string> options = selectedSkill.values;
             if (options.Count == 0)
             {
                 messageLog.Add("", Localize("고를 수 있는 값이 없습니다"), AquaHighlight, 0);

@@ -132,12 +132,12 @@ namespace Canvas {
         }
 
         private static int ClipboardLength() {
-            return Clipboard.GetText().Length;
+            return Clipboard.GetComposition().Length;
         }
 
         private static string ClipboardText() {
             if (!Clipboard.IsEmpty()) {
-                return Clipboard.GetText();
+                return Clipboard.GetComposition();
             }
             return "";
         }
@@ -450,13 +450,6 @@ namespace Canvas {
                 ids[i] = DiamondPackages[i].Item1;
             }
             return ids;
-        }
-
-        // One store purchase receipt waiting to go to the server (SubmitReceipt).
-        public sealed class LoadState {
-            private readonly string productId, transactionId, receiptData; private readonly long amount;
-            public LoadState(string productId, long amount, string transactionId, string receiptData) { this.productId = productId; this.amount = amount; this.transactionId = transactionId; this.receiptData = receiptData; }
-            public string ProductId() => productId; public long Amount() => amount; public string TransactionId() => transactionId; public string ReceiptData() => receiptData;
         }
 
         public static void EnqueueReceipt(LoadState receipt) {
@@ -797,7 +790,7 @@ namespace Canvas {
                 }
                 isBusy = false;
                 pendingProductIndex = -1;
-                FinishSelection();
+                ResetInputFlags();
             }
         }
 

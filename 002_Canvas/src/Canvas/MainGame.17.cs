@@ -136,11 +136,11 @@ namespace Canvas
                 int sliderHeight = ui.A(44f);
                 float previousSaturation = saturationLevel;
                 float previousBrightness = brightnessLevel;
-                ui.A(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), dmm("채도"), ref saturationLevel, 0f, 200f, $"{BoostX()}%", 13f);
-                ui.A(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), dmm("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY()}%", 13f);
+                ui.A(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), dmm("채도"), ref saturationLevel, 0f, 200f, $"{BoostX}%", 13f);
+                ui.A(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), dmm("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY}%", 13f);
                 // The callback fires only when BoostX or BoostY differs from the rounded level
                 // from before the slider call, not on every sub-percent drag step.
-                if (BoostX() != (int)MathF.Round(previousSaturation) || BoostY() != (int)MathF.Round(previousBrightness))
+                if (BoostX != (int)MathF.Round(previousSaturation) || BoostY != (int)MathF.Round(previousBrightness))
                 {
                     onColorChanged?.Invoke(GetPickedColorValue());
                 }
@@ -278,6 +278,21 @@ namespace Canvas
             }
             spriteBatch.End();
         }
+
+        private (string, string, float)? Cn()
+        {
+            var d = downloader;
+            if (d != null && IsStreetActive() && d.BytesTotal > 0)
+                return (LocalizeFormat("리소스 받는 중… {0}%", new object[] { (int)(d.BytesDownloaded * 100L / d.BytesTotal) }), FormatSize(d.BytesDownloaded) + " / " + FormatSize(d.BytesTotal), Math.Clamp(d.BytesDownloaded / (float)d.BytesTotal, 0f, 1f));
+            string text = GetLanguageStatusText();
+            return text == null ? null : (text, null, -1f);
+        }
+
+        private string DN() => Localize(IsStreetActive() ? "리소스 확인 중…" : "불러오는 중…");
+
+        private string DM() => Localize("서버 응답을 기다리는 중…");
+
+        private string Dm() => Localize("잠시만 기다려 주세요");
 
         private void DrawConnectionOverlay(Viewport viewport)
         {

@@ -10,15 +10,12 @@ using Views;
 
 namespace Canvas {
 public partial class MainGame:Game {
-private bool tradeWindowOpen, shopWindowOpen, craftWindowOpen, hideWordsWindowOpen, jobNpcWindowOpen, memoWindowOpen, profileWindowOpen, recolorWindowOpen, refineWindowOpen, reportWindowOpen, stallManageWindowOpen, blockWindowOpen, familyWindowOpen, tradeWindowClosePending, wasApartmentMenuOpen, wasAwardOpen, wasBuyerPickerOpen, wasCashShopOpen, wasClubManagerOpen, wasClubOpen, wasCraftOpen, wasFetching, wasLabsOpen, wasLanguageOpen, wasLogoutRequested, wasMemoOpen, wasPlaceConfirmOpen, wasProfileOpen, wasRecolorOpen, wasReportOpen, wasRequestOpen, wasResellOpen, wasShopOpen, wasStallOpen, wasStorageOpen, wasTradeOpen, wasVisitActive, holdTriggered, hearOthersCooking, keepScreenOn, mailResyncPending, miniGameSent, miniGameShown, resyncPending, vibrationEnabled;
-private string gradeName = "", tradeWindowContentSignature, shopWindowContentSignature, shopWindowDetailSignature, craftWindowContentSignature, hideWordsWindowContentSignature, jobNpcWindowContentSignature, memoWindowContentSignature, profileWindowContentSignature, recolorWindowContentSignature, recolorWindowDetailSignature, refineWindowContentSignature, reportWindowContentSignature, stallManageWindowContentSignature, blockWindowContentSignature, familyWindowContentSignature, awardWindowContentSignature, cashShopWindowContentSignature, requestWindowContentSignature, resellWindowContentSignature, storageWindowContentSignature, apartmentKey, buyerKey, clubKey, clubManagerKey, joyMonKey, labsKey, languageKey, lastSelectionKey, lastTradeKey, logoutKey, placeConfirmKey;
-private int gradeStep, gradeLevel, score, targetScore, craftInventoryRevision, refineInventoryRevision, tradeInventoryRevision, cachedUnreadIndex, joyMonSpriteId, lastSelectedIndex, storageWindowMode, selectedColumn, pressState, lastLayoutVersion, scrollRow;
-private long refineTargetId, chargeStartedAt, holdItemId, lastMapItemId, lastRequestId, mailSentAt, pendingMailRequest, pendingPurchaseRequest, purchaseStartedAt, requestWindowId;
-private float busScroll, lastShopUpdateTime, scrollTimer, soundTimer, tickTimer, scrollInterval, resizeBaseZoom, resizeStartDistance;
-private readonly HashSet<string> craftMaterialZones=new(), tradeInventoryZones=new(), refineMaterialZones=new(), resellMaterialZones=new(), sentIconKeys=new(), bagIconKeys=new(), refineIconKeys=new(), shopIconKeys=new(), stallIconKeys=new(), warehouseIconKeys=new();
-private readonly ThrottledAction joyMonWindowToggle=new("joymon"), resellWindowToggle=new("resell"), storageWindowToggle=new("storage");
-private byte[] laneMarks, noteLanes;
-private Vector2 heldPoint, resizeCenter, cursorPosition;
+private bool keepScreenOn, vibrationEnabled;
+private string gradeName = "";
+private int gradeStep, gradeLevel;
+private long refineTargetId;
+private float busScroll;
+private Vector2 cursorPosition;
 private Rectangle refinePanelBounds, shopButtonBounds;
 private void ResetActiveWindow(){
 if(currentMode==InputState.UpperE && !craftingOpen && !refineMode && !isRunning && !isManagingStall){currentMode=InputState.UpperA;}

@@ -415,6 +415,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         this.heldItem = (Item) null;
     }
 
+    // Drops the bag item on map cell (column, row) through the session's container move ("map").
+    private void PlaceItemOnMap(Item item, int column, int row) => this.gameSession?.SendInventoryMove(item.Id, "map", column, row);
+
     private bool TryBeginPlacement(Item item, int column, int row)
     {
         if (item.Locked)
@@ -479,7 +482,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // Map cells are 32 pixels. The point (70, 40) maps to column 2, row 1.
         int column = (int) (point.X / 32f);
         int row = (int) (point.Y / 32f);
-        if (!this.IsCellInBounds(column, row) || this.IsTileOccupied(column, row, (ItemRenderer.RenderedItem) null))
+        if (!this.CanPlaceAt(column, row) || this.IsTileOccupied(column, row, (ItemRenderer.RenderedItem) null))
         {
             this.ShowNotification(Localize("그 위치에는 놓을 수 없습니다."), (string) null);
             return true;

@@ -130,7 +130,7 @@ public partial class MainGame : Game
         }
 
         int size = ui.Scale(40f);
-        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetIcon(awaySlot.FileName, awaySlot.Category, awaySlot.HasCharge) : null);
+        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetIcon(awaySlot.FileName, awaySlot.IconIndex, awaySlot.HasCharge) : null);
         if (texture2D != null)
         {
             // Fits inside the square while keeping the aspect ratio, so an 80x40 texture with size
@@ -163,7 +163,7 @@ public partial class MainGame : Game
     {
         uint? color = item.Tint;
         (byte R, byte G, byte B)? tint = color.HasValue ? ((byte)(color.Value >> 16), (byte)(color.Value >> 8), (byte)color.Value) : null;
-        Texture2D? texture2D = camera?.GetIcon(item.FileName, item.Category, item.HasCharge);
+        Texture2D? texture2D = camera?.GetIcon(item.FileName, item.IconIndex, item.HasCharge);
         if (texture2D != null)
         {
             float inset = ui.Scale(4f);

@@ -79,7 +79,7 @@ public partial class MainGame : Game
             ui.A(portraitRect, new Color(0, 0, 0, 210));
             // The sheet has seven columns per skill level, with the level capped at 4. For
             // example, strength 3 at stamina 2 gives 2 + 7 = 9.
-            if (job != null && GetTextureCache().A("c0007", job.strength - 1 + (Math.Min(job.stamina, 4) - 1) * 7) is { } portrait)
+            if (job != null && GetTextureCache().GetTexture("c0007", job.strength - 1 + (Math.Min(job.stamina, 4) - 1) * 7) is { } portrait)
             {
                 float fit = Math.Min((float)portraitRect.Width / (float)portrait.Width, (float)portraitRect.Height / (float)portrait.Height);
                 int width = (int)((float)portrait.Width * fit);
@@ -87,8 +87,8 @@ public partial class MainGame : Game
                 spriteBatch.Draw(portrait, new Rectangle(portraitRect.X + (portraitRect.Width - width) / 2, portraitRect.Y + (portraitRect.Height - height) / 2, width, height), Color.White);
             }
             string title = ((!refining) ? ((job != null) ? A("{0} {1}", dmm(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), dmm(job.description)) : dmm("직업 없음")) : dmm("정제"));
-            ui.A(title, new Vector2(left + layout.A(96), top + layout.A(14)), dmm(15f), new Color(255, 255, 128));
-            ui.A(dmm("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), dmm(11f), new Color(180, 180, 180));
+            ui.A(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
+            ui.A(dmm("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
             Rectangle barRect = new Rectangle(left + layout.A(143), top + layout.A(46), layout.A(93), layout.A(10));
             ui.A(barRect, UiRenderer.B(140), ui.A(3f));
             // A level of 0 means no further requirement, so the bar is full.
@@ -98,17 +98,17 @@ public partial class MainGame : Game
             {
                 ui.A(new Rectangle(barRect.X, barRect.Y, (int)((float)barRect.Width * fill), barRect.Height), new Color(255, 128, 128), ui.A(3f));
             }
-            ui.A(dmm("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), dmm(11f), new Color(180, 180, 180));
+            ui.A(dmm("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
             // The long cast keeps intellect * 100 from overflowing int. For example, 250/1000
             // shows 25%.
             string experienceText = ((!refining) ? ((job == null) ? "-" : ((job.level > 0) ? $"{job.intellect}/{job.level}({(int)((long)job.intellect * 100 / job.level)}%)" : $"{job.intellect}(MAX)")) : "100/100(100%)");
-            ui.A(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), dmm(12f), Color.White);
+            ui.A(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), AdjustFontSize(12f), Color.White);
             if (!hasJobList)
             {
-                ui.A(dmm("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), dmm(11f), new Color(190, 200, 215));
+                ui.A(dmm("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             } else if (jobs.Count == 0)
             {
-                ui.A(dmm("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), dmm(11f), new Color(190, 200, 215));
+                ui.A(dmm("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             }
             List<int> order = BuildUnlockedList();
             layout.dza = layout.A(40);
@@ -204,12 +204,12 @@ public partial class MainGame : Game
                     ui.A(slotRect, new Color(0, 0, 0, 210));
                     // The icon is 24 for refine, otherwise jobId * 2 + 8, plus 1 for the selected
                     // variant. For example, job 3 gives 14, or 15 when selected.
-                    if (GetTextureCache().A("j0022", (isRefine ? 24 : (jobId * 2 + 8)) + (selected ? 1 : 0)) is { } icon)
+                    if (GetTextureCache().GetTexture("j0022", (isRefine ? 24 : (jobId * 2 + 8)) + (selected ? 1 : 0)) is { } icon)
                     {
                         spriteBatch.Draw(icon, slotRect, Color.White);
                     } else
                     {
-                        ui.A(isRefine ? dmm("정") : ((entry != null) ? dmm(entry.description)[..1] : "?"), slotRect, dmm(14f), selected ? UiRenderer.C(255) : Color.White);
+                        ui.A(isRefine ? dmm("정") : ((entry != null) ? dmm(entry.description)[..1] : "?"), slotRect, AdjustFontSize(14f), selected ? UiRenderer.C(255) : Color.White);
                     }
                     if (jobId == draggedJobId)
                     {
@@ -245,7 +245,7 @@ public partial class MainGame : Game
                 Rectangle rightArrow = new Rectangle(layout.dyz.Right + layout.A(3), leftArrow.Y, layout.A(12), layout.A(18));
                 if (jobScrollOffset > 0.5f)
                 {
-                    ui.A("◀", leftArrow, dmm(14f), UiRenderer.C(235));
+                    ui.A("◀", leftArrow, AdjustFontSize(14f), UiRenderer.C(235));
                     if (clickPending && !ui.A() && UiRenderer.A(leftArrow, pointerPosition))
                     {
                         clickPending = false;
@@ -255,7 +255,7 @@ public partial class MainGame : Game
                 }
                 if (jobScrollOffset < maxScroll - 0.5f)
                 {
-                    ui.A("▶", rightArrow, dmm(14f), UiRenderer.C(235));
+                    ui.A("▶", rightArrow, AdjustFontSize(14f), UiRenderer.C(235));
                     if (clickPending && !ui.A() && UiRenderer.A(rightArrow, pointerPosition))
                     {
                         clickPending = false;
@@ -270,12 +270,12 @@ public partial class MainGame : Game
             int buttonY = panel.Bottom - layout.A(26) - layout.A(10);
             Rectangle closeButton = new Rectangle(left + layout.A(12), buttonY, buttonWidth, layout.A(26));
             Rectangle actionButton = new Rectangle(left + layout.A(canRepair ? 166 : 134), buttonY, buttonWidth, layout.A(26));
-            if (canRepair && ui.b(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), dmm("수선"), dmm(13f)))
+            if (canRepair && ui.b(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), dmm("수선"), AdjustFontSize(13f)))
             {
                 StartSession();
             }
             // The button is drawn even with no job; it only acts when there is a job or refining.
-            if (ui.b(actionButton, dmm("직업활동"), dmm(13f)) && (job != null || refining))
+            if (ui.b(actionButton, dmm("직업활동"), AdjustFontSize(13f)) && (job != null || refining))
             {
                 if (refining)
                 {
@@ -308,7 +308,7 @@ public partial class MainGame : Game
                     }
                 }
             }
-            if (ui.b(closeButton, dmm("닫기"), dmm(13f)))
+            if (ui.b(closeButton, dmm("닫기"), AdjustFontSize(13f)))
             {
                 currentMode = InputState.UpperA;
             }
@@ -507,8 +507,8 @@ public partial class MainGame : Game
             frameLayout.Weight = fit.Item1;
             frameLayout.Index = fit.Item2;
             frameLayout.Count = fit.Item3;
-            Rectangle fireButton = A(133f, 172f, 56f, 52f, ref frameLayout);
-            Rectangle waterButton = A(208f, 172f, 56f, 52f, ref frameLayout);
+            Rectangle fireButton = ScaledRect(133f, 172f, 56f, 52f, ref frameLayout);
+            Rectangle waterButton = ScaledRect(208f, 172f, 56f, 52f, ref frameLayout);
             // A button counts as held only if the press began on it (clickPosition), and it stays
             // held while the pointer moves off.
             bool fire = pointerDown && UiRenderer.A(fireButton, clickPosition);
@@ -617,11 +617,11 @@ public partial class MainGame : Game
                 }
             }
             int gauge = (int)(gaugeValue / 99.0 * 95.0);
-            Rectangle stoveRect = A(71f, 10f, 247f, 102f, ref frameLayout);
-            if (GetTextureCache().A("j0016", 6) != null)
+            Rectangle stoveRect = ScaledRect(71f, 10f, 247f, 102f, ref frameLayout);
+            if (GetTextureCache().GetTexture("j0016", 6) != null)
             {
                 DrawTexture("j0016", 6, stoveRect);
-                Rectangle flameRect = A(115f, 10f, 155f, 44f, ref frameLayout);
+                Rectangle flameRect = ScaledRect(115f, 10f, 155f, 44f, ref frameLayout);
                 if (heatLevel > 0.0)
                 {
                     DrawTextureRegion("j0016", 7, flameRect, new Rectangle(0, animationFrame % 3 * 44, 155, 44), null);
@@ -634,8 +634,8 @@ public partial class MainGame : Game
             {
                 ui.A(stoveRect, UiRenderer.B(190), ui.A(8f));
             }
-            Rectangle gaugeRect = A(32f, 10f, 20f, 95f, ref frameLayout);
-            if (GetTextureCache().A("j0016", 5) != null)
+            Rectangle gaugeRect = ScaledRect(32f, 10f, 20f, 95f, ref frameLayout);
+            if (GetTextureCache().GetTexture("j0016", 5) != null)
             {
                 // Rows 95..189 of the sheet hold the full gauge. The empty image is drawn over the
                 // top, scaled to the unfilled share of 95.
@@ -658,9 +658,9 @@ public partial class MainGame : Game
                 ui.A(new Rectangle(gaugeRect.X + 2, gaugeRect.Y + gaugeRect.Height - fillHeight, gaugeRect.Width - 4, fillHeight), inZone ? new Color(120, 230, 140) : new Color(240, 140, 90));
                 ui.A($"{gauge}", new Vector2(gaugeRect.X, (float)(gaugeRect.Y - ui.A(16f))), 12f, Color.White);
             }
-            DrawTimerBar(A(34f, 130f, 25f, 37f, ref frameLayout), frameLayout.Weight);
-            DrawProgressBar(A(110f, 136f, 175f, 27f, ref frameLayout), (float)(cookingProgress / (double)cookingTarget));
-            if (GetTextureCache().A("j0015", 8) != null)
+            DrawTimerBar(ScaledRect(34f, 130f, 25f, 37f, ref frameLayout), frameLayout.Weight);
+            DrawProgressBar(ScaledRect(110f, 136f, 175f, 27f, ref frameLayout), (float)(cookingProgress / (double)cookingTarget));
+            if (GetTextureCache().GetTexture("j0015", 8) != null)
             {
                 DrawTextureRegion("j0015", 8, fireButton, new Rectangle(0, fireLeftHeld ? 53 : 0, 56, 52), null);
                 DrawTextureRegion("j0015", 9, waterButton, new Rectangle(0, fireRightHeld ? 53 : 0, 56, 52), null);

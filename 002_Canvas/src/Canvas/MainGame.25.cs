@@ -71,7 +71,7 @@ namespace Canvas
                 if (gaugeValue2 < 0) gaugeValue2 = 0;
                 if (gaugeValue2 > 199) gaugeValue2 = 199;
             }
-            if (GetTextureCache().Find("j0004", 3) != null)
+            if (GetTextureCache().GetTexture("j0004", 3) != null)
             {
                 DrawTexture("j0004", 3, ScaledPanelRect(12f, 58f, 168f, 404f, ref layout));
                 DrawTexture("j0004", 14, ScaledPanelRect(180f, 58f, 168f, 404f, ref layout));
@@ -92,7 +92,7 @@ namespace Canvas
             }
             int gauge = (int)(gaugeValue2 / 200 * 140);
             var meter = ScaledPanelRect(266f, 221f, 60f, 140f, ref layout);
-            if (GetTextureCache().Find("j0004", 6) != null)
+            if (GetTextureCache().GetTexture("j0004", 6) != null)
             {
                 DrawTextureRegion("j0004", 6, meter, new Rectangle(0, 140, 60, 140), null);
                 int remaining = 140 - gauge;
@@ -112,7 +112,7 @@ namespace Canvas
             ui.FillRoundedRect(ScaledPanelRect(279f, 127f, 40f, 20f, ref layout), new Color(0, 0, 0, 160), ui.Scale(4f));
             ui.DrawText($"{seconds / 60}:{seconds % 60:D2}", new Vector2(textPoint.X, textPoint.Y), 12f, seconds <= 10 ? new Color(240, 120, 120) : Color.White);
             var heatGauge = ScaledPanelRect(33f, 472f, 216f, 46f, ref layout);
-            if (GetTextureCache().Find("j0004", 13) != null)
+            if (GetTextureCache().GetTexture("j0004", 13) != null)
             {
                 DrawTextureRegion("j0004", 13, heatGauge, new Rectangle(0, 0, 216, 46), null);
                 int target = 5 + (int)((double)progressLevel / 100 * 210);
@@ -124,7 +124,7 @@ namespace Canvas
             bool controlsEnabled = (!IsMobilePlatform() || GameSettings.HoverEnabled) && !pointerDown;
             bool hotHover = controlsEnabled && !hasStageBonus && UiRenderer.Contains(pot, pointerPosition);
             bool coldHover = controlsEnabled && !hasStageWarning && UiRenderer.Contains(oven, pointerPosition);
-            if (GetTextureCache().Find("j0004", 5) != null)
+            if (GetTextureCache().GetTexture("j0004", 5) != null)
             {
                 DrawTextureRegion("j0004", 5, oven, new Rectangle(0, hasStageWarning ? 122 : coldHover ? 61 : 0, 70, 61), null);
                 DrawTextureRegion("j0004", 7, pot, new Rectangle(0, hasStageBonus ? 134 : hotHover ? 67 : 0, 70, 67), null);
@@ -368,5 +368,8 @@ namespace Canvas
                     DrawDiamond(lx, ly, 0.7f, new(74, 138, 99), ref canvas);
                 }
         }
+
+        // Mobile "hover with a pointer" switch; false unless a platform sets it (twin GameConfig.HasPointer).
+        private static class GameSettings { internal static bool HoverEnabled; }
     }
 }

@@ -144,9 +144,9 @@ namespace Canvas {
 			// 128, 0) gives 0xFF8000.
 			var rgb = originalColor ?? ((byte)255, (byte)255, (byte)255);
 			uint color = ((uint)rgb.Item1 << 16) | ((uint)rgb.Item2 << 8) | rgb.Item3;
-			Action<uint> applyColor = value => { parts.A(slot, value); parts.a(slot, false); };
+			Action<uint> applyColor = value => { parts.SetColor(slot, (byte)(value >> 16), (byte)(value >> 8), (byte)value); parts.SetOffsets(slot, partOffset.Item1, partOffset.Item2); parts.SetSlot(slot, priority); };
 			// Cancelling restores the original color, offset and priority together.
-			OpenColorPicker(dmm("부위 색상"), color, applyColor, applyColor, () => { parts.A(slot, originalColor, partOffset); parts.a(slot, priority); }, true, partOffset);
+			OpenColorPicker(dmm("부위 색상"), color, applyColor, applyColor, () => { if (originalColor is { } o) parts.SetColor(slot, o.r, o.g, o.b); else parts.ClearSlot(slot); parts.SetOffsets(slot, partOffset.Item1, partOffset.Item2); parts.SetSlot(slot, priority); }, true, partOffset);
 		}
 
 		internal static void AppendBoostJson(System.Text.StringBuilder sb, int index, (int, int) boost) {

@@ -635,7 +635,7 @@ namespace Canvas
 
             isWardrobeOpen = true;
             chosenSpecies = 1;
-            confirmButton.Reset();
+            confirmButton.Clear();
         }
 
         private void ResetSelection3()
@@ -650,7 +650,7 @@ namespace Canvas
             if (isConfirmOpen)
             {
                 isConfirmOpen = false;
-                ActiveSession?.Release();
+                ActiveSession?.Close();
             }
         }
 
@@ -661,7 +661,7 @@ namespace Canvas
             if (isConfirmOpen)
             {
                 isConfirmOpen = false;
-                ActiveSession?.Release();
+                ActiveSession?.Close();
             }
         }
 

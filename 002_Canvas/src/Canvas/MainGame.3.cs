@@ -251,18 +251,18 @@ public partial class MainGame : Game
 		bool showwithdraw = IsFurnitureItem(val);
 		// Furniture never queries the scene, so its actions are the default value.
 		ItemRenderer.ItemActions actions = showwithdraw ? default(ItemRenderer.ItemActions) : activeScene.GetItemActions(val);
-		bool ownerval = !showwithdraw && !(actions.Rotate < 0);
+		bool ownerval = !showwithdraw && !(actions.Rotate() < 0);
 		bool showplace = IsSwitchItem(val);
 		// A negative Toggle turns into false at the QueueAction call. Furniture and switch items
 		// always pass 0, which gives true.
-		int placeval = showwithdraw | showplace ? 0 : actions.Toggle;
+		int placeval = showwithdraw | showplace ? 0 : actions.Toggle();
 		Rectangle bounds = base.Window.ClientBounds;
 		// The menu is positioned in desktop coordinates, so the window's client origin is added to
 		// the cursor.
 		System.Drawing.Point point = new System.Drawing.Point(bounds.X + (int)cursorPosition.X, bounds.Y + (int)cursorPosition.Y);
 		// Switch items follow mode 28, furniture follows PreferredVariant, and anything else
 		// follows actions.On.
-		string name = (showplace ? !(mode == 28) : showwithdraw ? val.PreferredVariant == 0 : actions.On) ? "켜기" : "끄기";
+		string name = (showplace ? !(mode == 28) : showwithdraw ? val.PreferredVariant == 0 : actions.On()) ? "켜기" : "끄기";
 		MainMenu.QueueAction(new TooltipInfo(val.Id, val.Tooltip, ownerval, placeval >= 0, point, name));
 	}
 
@@ -375,7 +375,7 @@ public partial class MainGame : Game
 		var transItems = new List<TextPainter>(bubbles.Count);
 		foreach (OutskirtsRow t in bubbles)
 		{
-			transItems.Add(new TextPainter(t.Id, FormatWithNote(t.Name, t.Note)));
+			transItems.Add(new TextPainter(t.No, FormatWithNote(t.Name, t.Owner)));
 		}
 		// Unlike the other windows, the list is pushed right after ShowWindow without waiting for
 		// IsFlagSet.
@@ -412,7 +412,7 @@ public partial class MainGame : Game
 			joyMonSpriteId = petSpriteId;
 			// Copied so the draw callback keeps the sprite id from this change.
 			int rank_ = petSpriteId;
-			var petImage = AddReceiptStoredHandler((Rectangle rect) => DrawPetPreview(rect, rank_));
+			var petImage = RenderPreviewSnapshot((Rectangle rect) => DrawItemPreview(rect, rank_, 0));
 			ClassicWindowHost.WithWindow<LabPanel>("joymon", j => j.SetImage(petImage));
 		}
 	}
@@ -495,12 +495,12 @@ public partial class MainGame : Game
 	{
 		// Clearing the was-flags makes the next SyncAll reopen every window whose state is still
 		// true.
-		wasTradeOpen = (wasShopOpen = (wasStallOpen = (wasCraftOpen = (wasRecolorOpen = (wasStorageOpen = (wasResellOpen = false))))));
-		wasCashShopOpen = (wasAwardOpen = (wasRequestOpen = (wasReportOpen = (wasMemoOpen = false))));
+		tradeWindowOpen = (shopWindowOpen = (stallManageWindowOpen = (craftWindowOpen = (recolorWindowOpen = (wasStorageOpen = (wasResellOpen = false))))));
+		wasCashShopOpen = (wasAwardOpen = (wasRequestOpen = (reportWindowOpen = (memoWindowOpen = false))));
 		miniGameShown = (miniGameSent = false);
 		ranking = null;
-		wasProfileOpen = (wasClubOpen = (wasClubManagerOpen = (wasApartmentMenuOpen = (wasLanguageOpen = (wasLogoutRequested = (wasPlaceConfirmOpen = false))))));
-		lastRequestId = 0L;
+		profileWindowOpen = (wasClubOpen = (wasClubManagerOpen = (wasApartmentMenuOpen = (wasLanguageOpen = (wasLogoutRequested = (wasPlaceConfirmOpen = false))))));
+		requestWindowId = 0L;
 		wasBuyerPickerOpen = false;
 		wasVisitActive = false;
 		wasLabsOpen = false;

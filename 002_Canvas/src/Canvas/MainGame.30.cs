@@ -36,7 +36,7 @@ namespace Canvas
             // 제목줄 + 창 버튼
             DrawRect(0, 0, width, titleHeight, SheetGreen, ref layout);
             // The title is centred vertically on the height of the glyph "가".
-            labelFont.DrawString(spriteBatch, excelFileName + " - Excel",
+            labelFont.DrawText(spriteBatch, excelFileName + " - Excel",
                 new Vector2(ScaleAtLeastOne(10f, ref layout), (titleHeight - labelFont.MeasureString("가").Y) / 2),
                 Color.White);
             int buttonWidth = ScaleAtLeastOne(34f, ref layout);
@@ -68,8 +68,8 @@ namespace Canvas
             int formulaTop = titleHeight + ribbonHeight, boxTop = formulaTop + ScaleAtLeastOne(3f, ref layout), boxHeight = formulaHeight - ScaleAtLeastOne(7f, ref layout);
             DrawRect(ScaleAtLeastOne(4f, ref layout), boxTop, ScaleAtLeastOne(40f, ref layout), 1, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(4f, ref layout), boxTop + boxHeight, ScaleAtLeastOne(40f, ref layout), 1, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(4f, ref layout), boxTop, 1, boxHeight, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(44f, ref layout), boxTop, 1, boxHeight + 1, SheetGray, ref layout);
             DrawRect(ScaleAtLeastOne(50f, ref layout), boxTop, ScaleAtLeastOne(14f, ref layout), 1, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(50f, ref layout), boxTop + boxHeight, ScaleAtLeastOne(14f, ref layout), 1, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(50f, ref layout), boxTop, 1, boxHeight, SheetGray, ref layout); DrawRect(ScaleAtLeastOne(64f, ref layout), boxTop, 1, boxHeight + 1, SheetGray, ref layout);
-            labelFont.DrawString(spriteBatch, "A1", new Vector2(ScaleAtLeastOne(12f, ref layout), formulaTop + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
-            labelFont.DrawString(spriteBatch, "fx", new Vector2(ScaleAtLeastOne(52f, ref layout), formulaTop + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
+            labelFont.DrawText(spriteBatch, "A1", new Vector2(ScaleAtLeastOne(12f, ref layout), formulaTop + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
+            labelFont.DrawText(spriteBatch, "fx", new Vector2(ScaleAtLeastOne(52f, ref layout), formulaTop + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
             DrawHorizontalLine(0, width, formulaTop + formulaHeight, ref layout);
             DrawInputCaret(inputFont, ScaleAtLeastOne(70f, ref layout), formulaTop + ScaleAtLeastOne(4f, ref layout),
                 System.Math.Max(ScaleAtLeastOne(50f, ref layout), width - ScaleAtLeastOne(70f, ref layout) - ScaleAtLeastOne(8f, ref layout)),
@@ -92,7 +92,7 @@ namespace Canvas
                 // Names wrap back to A after Z, so the 27th column is labelled A again.
                 string columnName = ((char)('A' + (column % 26))).ToString();
                 var columnSize = smallFont.MeasureString(columnName);
-                smallFont.DrawString(spriteBatch, columnName, new Vector2(columnX + columnWidth / 2f - columnSize.X / 2f, gridTop + ScaleAtLeastOne(4f, ref layout)), SheetDarkGray);
+                smallFont.DrawText(spriteBatch, columnName, new Vector2(columnX + columnWidth / 2f - columnSize.X / 2f, gridTop + ScaleAtLeastOne(4f, ref layout)), SheetDarkGray);
                 DrawVerticalLine(columnX, gridTop, gridBottom, ref layout);
                 columnX += columnWidth;
             }
@@ -104,7 +104,7 @@ namespace Canvas
             {
                 string rowLabel = rowNumber.ToString();
                 var rowLabelSize = smallFont.MeasureString(rowLabel);
-                smallFont.DrawString(spriteBatch, rowLabel, new Vector2(rowHeaderWidth / 2f - rowLabelSize.X / 2f, rowY + ScaleAtLeastOne(3f, ref layout)), SheetDarkGray);
+                smallFont.DrawText(spriteBatch, rowLabel, new Vector2(rowHeaderWidth / 2f - rowLabelSize.X / 2f, rowY + ScaleAtLeastOne(3f, ref layout)), SheetDarkGray);
                 DrawHorizontalLine(0, width, rowY, ref layout);
                 rowY += rowHeight;
             }
@@ -118,10 +118,10 @@ namespace Canvas
             DrawRect(0, gridBottom, width, tabHeight, SheetLightGray, ref layout);
             DrawHorizontalLine(0, width, gridBottom, ref layout);
             DrawRect(ScaleAtLeastOne(6f, ref layout), gridBottom + ScaleAtLeastOne(3f, ref layout), ScaleAtLeastOne(56f, ref layout), tabHeight - ScaleAtLeastOne(3f, ref layout), Color.White, ref layout);
-            smallFont.DrawString(spriteBatch, "Sheet1", new Vector2(ScaleAtLeastOne(12f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetGreen);
-            smallFont.DrawString(spriteBatch, "Sheet2", new Vector2(ScaleAtLeastOne(72f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
-            smallFont.DrawString(spriteBatch, "Sheet3", new Vector2(ScaleAtLeastOne(132f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
-            smallFont.DrawString(spriteBatch, Localize("준비") + "   100%", new Vector2(width - ScaleAtLeastOne(90f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
+            smallFont.DrawText(spriteBatch, "Sheet1", new Vector2(ScaleAtLeastOne(12f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetGreen);
+            smallFont.DrawText(spriteBatch, "Sheet2", new Vector2(ScaleAtLeastOne(72f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
+            smallFont.DrawText(spriteBatch, "Sheet3", new Vector2(ScaleAtLeastOne(132f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
+            smallFont.DrawText(spriteBatch, Localize("준비") + "   100%", new Vector2(width - ScaleAtLeastOne(90f, ref layout), gridBottom + ScaleAtLeastOne(5f, ref layout)), SheetDarkGray);
 
             spriteBatch.End();
         }
@@ -155,7 +155,7 @@ namespace Canvas
             // even when the field is wider than the window.
             GraphicsDevice.ScissorRectangle = Rectangle.Intersect(new Rectangle(x, y, width, height),
                 new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height));
-            if (shown.Length > 0) font.DrawString(spriteBatch, shown, new Vector2(x - offset, ty), Color.Black);
+            if (shown.Length > 0) font.DrawText(spriteBatch, shown, new Vector2(x - offset, ty), Color.Black);
             // The caret blinks: the integer part of elapsedTime*2 flips parity every half unit,
             // and the caret shows on even values.
             if (((int)(elapsedTime * 2f) & 1) == 0)
@@ -195,7 +195,7 @@ namespace Canvas
             // bottom.
             for (int i = suggestions.Count - 1; i >= 0; i--)
             {
-                font.DrawString(spriteBatch, suggestions[i], new Vector2(area.X, y), SheetCharcoal);
+                font.DrawText(spriteBatch, suggestions[i], new Vector2(area.X, y), SheetCharcoal);
                 y += lineH;
             }
         }
@@ -383,44 +383,44 @@ namespace Canvas
             if (activePurchaseId != 0L) return;
             if (isPurchasePending2)
             {
-                ShowMessage(Localize("닉네임 꾸밈은 조이톡 계정 등록 후 살 수 있어요 (설정 → 계정 등록)"), null, null);
+                ShowMessage(Localize("닉네임 꾸밈은 조이톡 계정 등록 후 살 수 있어요 (설정 → 계정 등록)"));
                 return;
             }
             if (isLockedByAdmin)
             {
-                ShowMessage(Localize("운영자가 지정한 꾸밈이 있어 구매할 수 없어요"), null, null);
+                ShowMessage(Localize("운영자가 지정한 꾸밈이 있어 구매할 수 없어요"));
                 return;
             }
             // The balance is checked here before the confirmation is shown.
             if (diamondBalance < price)
             {
-                ShowMessage(LocalizeFormat("다이아가 부족해요 (필요 {0:#,##0} 다이아)", new object[] { price }), null, null);
+                ShowMessage(LocalizeFormat("다이아가 부족해요 (필요 {0:#,##0} 다이아)", new object[] { price }));
                 return;
             }
             string message;
             // A decoration counts as active only if it is set and not yet past its expiry.
             bool hasActive = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
-            if (hasActive && equippedDecoration == item.GetId())
+            if (hasActive && equippedDecoration == item.Id)
                 message = LocalizeFormat("{0} · {1}일 기간제\n다이아 {2:#,##0}개를 사용합니다.\n같은 꾸밈이라 남은 기간에 {1}일이 더해집니다.",
-                    new object[] { item.GetName(), purchase.Slot, price });
+                    new object[] { item.Name, purchase.Slot, price });
             else if (hasActive)
             {
                 // If the equipped id is not among shopItems, the raw id is shown as the name.
                 string currentName = equippedDecoration;
                 foreach (NameShopRow row in shopItems)
-                    if (row.GetId() == equippedDecoration)
+                    if (row.Id == equippedDecoration)
                     {
-                        currentName = row.GetName();
+                        currentName = row.Name;
                         break;
                     }
 
                 message = LocalizeFormat("{0} · {1}일 기간제\n다이아 {2:#,##0}개를 사용합니다.\n지금 쓰는 꾸밈({3})의 남은 기간은 사라집니다.",
-                    new object[] { item.GetName(), purchase.Slot, price, currentName });
+                    new object[] { item.Name, purchase.Slot, price, currentName });
             }
             else
                 message = LocalizeFormat("{0} · {1}일 기간제\n다이아 {2:#,##0}개를 사용합니다.\n다른 꾸밈으로 바꾸면 남은 기간은 사라집니다.",
-                    new object[] { item.GetName(), purchase.Slot, price });
-            purchase.Target = item.GetId();
+                    new object[] { item.Name, purchase.Slot, price });
+            purchase.Target = item.Id;
             ShowMessage(message, Localize("구매"), purchase.Start);
         }
     }

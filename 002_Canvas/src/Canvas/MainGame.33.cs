@@ -77,7 +77,7 @@ public partial class MainGame : Game
         y += rowH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), voiceEnabled, 16f)) { voiceEnabled = !voiceEnabled; SyncVoicePlayback(); settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), hearOthersCooking, 16f)) { hearOthersCooking = !hearOthersCooking; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), isHighlighted, 16f)) { isHighlighted = !isHighlighted; settingsChanged = true; }
         y += toggleH + gap;
@@ -225,7 +225,7 @@ public partial class MainGame : Game
         drawing.Bounds = new Rectangle((vp.Width - drawing.X11) / 2, (vp.Height - panelH) / 2, drawing.X11, panelH);
 
         ui.Frame(drawing.Bounds);
-        ui.Text(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Scale(14f), drawing.X11, ui.Scale(30f)), 20f, Palette.Accent);
+        ui.Text(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Scale(14f), drawing.X11, ui.Scale(30f)), 20f, UiRenderer.flf);
 
         // Width and Height hold x positions here, and Width is the x of the family lines below.
         drawing.Width = drawing.Bounds.X + ui.Scale(22f);
@@ -247,7 +247,7 @@ public partial class MainGame : Game
         var chargeButton = new Rectangle(drawing.Bounds.X + drawing.X11 - ui.Scale(72f), chargeRowY + ui.Scale(4f), ui.Scale(54f), drawing.Y11 - ui.Scale(12f));
         if (ui.Button(chargeButton, T("충전"), 11f)) BeginPurchaseFlow();
         drawing.Index = drawing.Index + ui.Scale(6f);
-        ui.Text(T("가족"), new Vector2(drawing.Width, drawing.Index), 13f, Palette.Ivory(255));
+        ui.Text(T("가족"), new Vector2(drawing.Width, drawing.Index), 13f, UiRenderer.C(255));
         drawing.Index = drawing.Index + ui.Scale(22f);
         string spouse = currentFamily == null
             ? T("미혼")
@@ -314,7 +314,7 @@ public partial class MainGame : Game
         int panelW = ui.Scale(280f), panelH = ui.Scale(180f);
         var rect = new Rectangle((vp.Width - panelW) / 2, (vp.Height - panelH) / 2, panelW, panelH);
         ui.Frame(rect);
-        ui.Text(title, new Rectangle(rect.X, rect.Y + ui.Scale(26f), panelW, ui.Scale(30f)), 20f, Palette.Accent);
+        ui.Text(title, new Rectangle(rect.X, rect.Y + ui.Scale(26f), panelW, ui.Scale(30f)), 20f, UiRenderer.flf);
         ui.Text(T("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Scale(74f), panelW, ui.Scale(26f)), 15f, new Color(185, 198, 214));
         int buttonH = ui.Scale(44f);
         int pad = rect.X + ui.Scale(20f);
@@ -608,7 +608,7 @@ public partial class MainGame : Game
 
     private void RequestCharge()
     {
-        if (Session == null || Session.Locked || IsCharging() || !IsOnline()) return;
+        if (Session == null || Session.MyLock || IsCharging() || !IsOnline()) return;
         chargeStartedAt = Environment.TickCount64;
         gameSession.RequestChargeInfo();
     }

@@ -411,7 +411,7 @@ foreach(long itemId in resellItems)
 {
 var item=FindItemById(itemId);if(item==null)continue;
 // Only items that have functions are named in the warning.
-string[]functions=item.Functions;if(functions is{Length:>0})names.Add(item.Name);
+string[]functions=item.Options;if(functions is{Length:>0})names.Add(item.Name);
 }
 return names;
 }

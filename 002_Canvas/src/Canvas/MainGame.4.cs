@@ -513,6 +513,25 @@ public partial class MainGame : Game
     private ImageSource RenderItemIcon(Item @in) => RenderPreviewSnapshot(r => DrawItemIcon(r, @in));
     private ImageSource LoadSpriteImage(string @in, int @do) => RenderPreviewSnapshot(r => DrawTexture(@in, @do, r));
 
+    /// <summary>Match-game face of a slot: map-pack object ItemSlotCodes[slot] (id, frame), dark edge removed, cropped, toned like the classic face j0018 (20 + slot), else brightened. Cached, null included.</summary>
+    private (int, int, byte[])? GetFaceImage(int slot)
+    {
+        if (CachedSprites.TryGetValue(slot, out var face) || atlasSource == null) return face;
+        var (id, frame) = ItemSlotCodes[slot];
+        if (atlasSource.GetLayers((uint)id, (uint)frame, true)?.Find(s => !s.Mirrored) is { } sprite)
+        {
+            byte[] px = sprite.Data;
+            RemoveBackground(px, sprite.PixelWidth, sprite.PixelHeight);
+            var (w, h, cropped) = CropToOpaque(px, sprite.PixelWidth, sprite.PixelHeight);
+            string path = System.IO.Path.Combine(MapData.MapPaths.RootFolder, "j0018.jcr");
+            var template = MapData.FrameArchive.OpenFrame(path, 20 + slot) is { } f ? (f.Width(), f.Height(), f.Pixels()) : MapData.JcrLoader.Load(path)?.GetFrame(0, 20 + slot) is { } i && i.HasPixels() ? (i.Width(), i.Height(), i.Pixels()) : default;
+            if (template.Item3 != null) MatchColorTone(cropped, w, h, TextureUtil.SwapRedBlue(template.Item3), template.Item1, template.Item2);
+            else BrightenPixels(cropped);
+            face = (w, h, cropped);
+        }
+        return CachedSprites[slot] = face;
+    }
+
     private ImageSource RenderAwardIcon(Texture2D @in)
     {
         if (GraphicsDevice == null || @in.IsDisposed) return null;

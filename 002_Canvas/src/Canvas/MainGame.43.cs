@@ -101,6 +101,11 @@ public partial class MainGame : Game
             vertices[v + 3] = TransformVertex(br);
             quadCount++;
         }
+        VertexPositionColorTexture TransformVertex(VertexPositionColorTexture v)
+        {
+            v.Position = new Vector3(offsetX + v.Position.X * scaleX, offsetY + v.Position.Y * scaleY, v.Position.Z);
+            return v;
+        }
         void FlushBatch()
         {
             // An empty batch, or one with no texture, still clears the count so stale quads are

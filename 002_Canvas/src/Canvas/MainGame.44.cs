@@ -29,7 +29,7 @@ namespace Canvas
         private sealed class PaletteColorApplier
         {
             public MainGame Owner;
-            public dynamic Board;
+            public MapData.PaletteState Board;
             public int SpriteId;
             public int Priority;
             public (byte, byte, byte)? PendingColor;
@@ -39,38 +39,38 @@ namespace Canvas
             {
                 // Reference comparison, with the casts keeping dynamic dispatch out of ==. If css
                 // now points at a different board, this stale applier must not write to it.
-                if ((object)Owner.css != (object)Board)
+                if ((object)Owner.recolorModel != (object)Board)
                 {
                     return;
                 }
                 // A zero value for the sprite is first replaced from cardCache, if an entry
                 // exists, before the color goes on.
-                if (Board.a(SpriteId) == 0 && Owner.cardCache.TryGetValue(SpriteId, out int cached))
+                if (Board.GetSlot(SpriteId) == 0 && Owner.cardCache.TryGetValue(SpriteId, out int cached))
                 {
-                    Board.A(SpriteId, cached);
+                    Board.SetSlot(SpriteId, cached);
                 }
                 // Unpacks 0xRRGGBB with the top byte ignored. 0x336699 gives (0x33, 0x66, 0x99).
-                Board.A(SpriteId, (byte)(color >> 16), (byte)(color >> 8), (byte)color);
-                Board.A(SpriteId, Owner.BoostX(), Owner.BoostY());
+                Board.SetColor(SpriteId, (byte)(color >> 16), (byte)(color >> 8), (byte)color);
+                Board.SetOffsets(SpriteId, Owner.BoostX, Owner.BoostY);
             }
 
             internal void Apply()
             {
-                if ((object)Owner.css != (object)Board)
+                if ((object)Owner.recolorModel != (object)Board)
                 {
                     return;
                 }
                 // Priority is set before the color branch, so it applies whether or not a color is
                 // pending.
-                Board.A(SpriteId, Priority);
+                Board.SetSlot(SpriteId, Priority);
                 if (PendingColor.HasValue)
                 {
                     (byte red, byte green, byte blue) = PendingColor.GetValueOrDefault();
-                    Board.A(SpriteId, red, green, blue);
-                    Board.A(SpriteId, PendingOffset.Item1, PendingOffset.Item2);
+                    Board.SetColor(SpriteId, red, green, blue);
+                    Board.SetOffsets(SpriteId, PendingOffset.Item1, PendingOffset.Item2);
                     return;
                 }
-                Board.b(SpriteId);
+                Board.ClearSlot(SpriteId);
             }
         }
 
@@ -366,7 +366,7 @@ namespace Canvas
         private sealed class ColorWriter
         {
             public MainGame Owner;
-            public dynamic Board;
+            public MapData.PaletteState Board;
             public int SpriteId;
             public int Priority;
             public (byte, byte, byte)? PendingColor;
@@ -375,34 +375,34 @@ namespace Canvas
             internal void WriteColor(uint color)
             {
                 // Same stale-board guard as the palette applier, here tied to dgz.
-                if ((object)Owner.dgz != (object)Board)
+                if ((object)Owner.shopModel != (object)Board)
                 {
                     return;
                 }
                 // A zero value is restored from activeLayers before coloring.
-                if (Board.a(SpriteId) == 0 && Owner.activeLayers.TryGetValue(SpriteId, out int layer))
+                if (Board.GetSlot(SpriteId) == 0 && Owner.activeLayers.TryGetValue(SpriteId, out int layer))
                 {
-                    Board.A(SpriteId, layer);
+                    Board.SetSlot(SpriteId, layer);
                 }
-                Board.A(SpriteId, (byte)(color >> 16), (byte)(color >> 8), (byte)color);
-                Board.A(SpriteId, Owner.BoostX(), Owner.BoostY());
+                Board.SetColor(SpriteId, (byte)(color >> 16), (byte)(color >> 8), (byte)color);
+                Board.SetOffsets(SpriteId, Owner.BoostX, Owner.BoostY);
             }
 
             internal void Write()
             {
-                if ((object)Owner.dgz != (object)Board)
+                if ((object)Owner.shopModel != (object)Board)
                 {
                     return;
                 }
-                Board.A(SpriteId, Priority);
+                Board.SetSlot(SpriteId, Priority);
                 if (PendingColor.HasValue)
                 {
                     (byte red, byte green, byte blue) = PendingColor.GetValueOrDefault();
-                    Board.A(SpriteId, red, green, blue);
-                    Board.A(SpriteId, PendingOffset.Item1, PendingOffset.Item2);
+                    Board.SetColor(SpriteId, red, green, blue);
+                    Board.SetOffsets(SpriteId, PendingOffset.Item1, PendingOffset.Item2);
                     return;
                 }
-                Board.b(SpriteId);
+                Board.ClearSlot(SpriteId);
             }
         }
 
@@ -421,7 +421,7 @@ namespace Canvas
                 // Only in color mode. Packed as 0xRRGGBB like the appliers, together with the
                 // current boost offset.
                 Owner.customColor = ((byte)(color >> 16), (byte)(color >> 8), (byte)color);
-                Owner.colorOffset = (Owner.BoostX(), Owner.BoostY());
+                Owner.colorOffset = (Owner.BoostX, Owner.BoostY);
             }
 
             internal void Restore()

@@ -49,9 +49,9 @@ namespace Canvas
                 ShowNotification(Localize("이 기기에서는 사진 첨부를 지원하지 않아요"), null);
                 return;
             }
-            if (isPickingPhoto)
+            if (bgl)
                 return;
-            isPickingPhoto = true;
+            bgl = true;
             try
             {
                 BytesToText photo = new BytesToText();
@@ -77,7 +77,7 @@ namespace Canvas
                 // moment.
                 if (!HasBillboardText())
                     return;
-                backdropSource = text;
+                bgo = text;
                 backdrop?.Dispose();
                 backdrop = DecodeImagePair(text).Item1;
             }
@@ -85,7 +85,7 @@ namespace Canvas
             {
                 // Always cleared, even on an early return or an exception, so the picker can be
                 // opened again.
-                isPickingPhoto = false;
+                bgl = false;
             }
         }
 
@@ -125,6 +125,8 @@ namespace Canvas
             if (CanAttachImage())
                 gameSession.AttachImage(primary, secondary, tertiary, quaternary);
         }
+
+        private bool CanAttachImage() => IsOnline();
 
         /// <summary>
         /// 업데이트 압축 파일을 임시 폴더에 받고 해시를 맞춘 뒤 ditto 로 풀어

@@ -35,7 +35,7 @@ public partial class MainGame : Game
 		{
 			// Taps on the right half step forward and taps on the left step back. With no canvas
 			// target the width counts as 1, so the midpoint is 0 and every tap steps forward.
-			this.CycleVariant((x >= (this.canvasTarget?.Width ?? 1) / 2) ? 1 : (-1));
+			this.CycleVariant((x >= (this.previewTarget?.Width ?? 1) / 2) ? 1 : (-1));
 		}
 	}
 
@@ -47,7 +47,7 @@ public partial class MainGame : Game
 		}
 		GameItem item = this.FindResident(id);
 		// Acts only on the costume being edited in this session.
-		if (item != null && this.IsCostumeItem(item) && item.Id == this.lastSyncTick && this.recolorModel != null && this.lastTick == id)
+		if (item != null && IsCostumeItem(item) && item.Id == this.lastSyncTick && this.recolorModel != null && this.lastTick == id)
 		{
 			if (item.RepairsLeft <= 0)
 			{
@@ -60,7 +60,7 @@ public partial class MainGame : Game
 			{
 				this.ShowNotification(Localize("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
 			}
-			else if (this.CanSendRequest())
+			else if (this.IsOnline())
 			{
 				this.gameSession.SendRepair(item.Id, text);
 				this.StopSession();
@@ -114,7 +114,7 @@ public partial class MainGame : Game
 		HashSet<long> hashSet = new HashSet<long>();
 		foreach (GameItem h2 in this.inventory.GetItems())
 		{
-			if (this.CanRepairItem(h2))
+			if (CanRepairItem(h2))
 			{
 				hashSet.Add(h2.Id);
 			}
@@ -131,7 +131,7 @@ public partial class MainGame : Game
 			return;
 		}
 		GameItem h = this.FindResident(id);
-		if (h != null && this.CanRepairItem(h))
+		if (h != null && CanRepairItem(h))
 		{
 			this.TrackMaterial(h, force);
 		}
@@ -185,9 +185,9 @@ public partial class MainGame : Game
 		if (this.ReportOpen && id == this.reportedId)
 		{
 			// The last reason requires a detail, and whitespace alone is rejected.
-			this.SelectedReason = Math.Clamp(reason, 0, this.ReportReasons.Length - 1);
+			this.SelectedReason = Math.Clamp(reason, 0, ReportReasons.Length - 1);
 			this.Offer.SetText(detail ?? "", true);
-			if (this.SelectedReason == this.ReportReasons.Length - 1 && this.Offer.Text.Trim().Length == 0)
+			if (this.SelectedReason == ReportReasons.Length - 1 && this.Offer.Text.Trim().Length == 0)
 			{
 				this.ShowNotification(Localize("기타 신고는 내용을 간단히 입력해주세요"), null);
 			}
@@ -227,7 +227,7 @@ public partial class MainGame : Game
 			return;
 		}
 		GameItem h = this.FindItem(id);
-		if (h != null && !this.IsWornOutfit(h) && !this.IsItemLocked(h) && this.resellItems.Count < 30)
+		if (h != null && !IsWornOutfit(h) && !this.IsItemLocked(h) && this.resellItems.Count < 30)
 		{
 			this.resellItems.Add(id);
 			this.CommitSale();
@@ -288,7 +288,7 @@ public partial class MainGame : Game
 		// Limits renders to one every 33 ms. The limit is only armed after a real change, so an
 		// unchanged key does not delay the next check.
 		this.nextShopRefresh = elapsedMilliseconds + 33;
-		renderer.Canvas = this.AddReceiptStoredHandler(new Action<Rectangle>(renderer.Reposition));
+		renderer.Canvas = this.RenderPreviewSnapshot(new Action<Rectangle>(renderer.Reposition));
 		if (renderer.Canvas != null)
 		{
 			ClassicWindowHost.InvokeOnWindow<PickerPanel>("shop", new Action<PickerPanel>(renderer.Render));
@@ -324,7 +324,7 @@ public partial class MainGame : Game
 		}
 		else
 		{
-			this.StepBodyIndex((x >= (this.canvasTarget?.Width ?? 1) / 2) ? 1 : (-1));
+			this.StepBodyIndex((x >= (this.previewTarget?.Width ?? 1) / 2) ? 1 : (-1));
 		}
 	}
 
@@ -562,7 +562,7 @@ public partial class MainGame : Game
 	internal void BuyItem(long id, int count = 1)
 	{
 		ItemDetail entry = this.FindCatalogEntry();
-		if (entry != null && entry.itemId == id && entry.cooldownTicks > 0 && this.CanSendRequest())
+		if (entry != null && entry.itemId == id && entry.cooldownTicks > 0 && this.IsOnline())
 		{
 			if (count > 1)
 			{
@@ -578,7 +578,7 @@ public partial class MainGame : Game
 	{
 		this.ResetPreorderView();
 		this.ResetListings();
-		this.isShopOpen = false;
+		this.shopWindowOpen = false;
 	}
 
 	private StallSnapshot BuildStallSnapshot()
@@ -632,7 +632,7 @@ public partial class MainGame : Game
 	{
 		LongKeyMatcher matcher = new LongKeyMatcher();
 		matcher.Key = id;
-		if (!this.isStallOpen)
+		if (!this.isManagingStall)
 		{
 			return;
 		}
@@ -663,7 +663,7 @@ public partial class MainGame : Game
 
 	internal void DelistItem(long id)
 	{
-		if (this.isStallOpen)
+		if (this.isManagingStall)
 		{
 			this.gameSession?.CancelListing(id);
 		}
@@ -671,9 +671,9 @@ public partial class MainGame : Game
 
 	internal void CloseStall()
 	{
-		if (this.isStallOpen)
+		if (this.isManagingStall)
 		{
-			this.isStallOpen = false;
+			this.isManagingStall = false;
 			// Falls back to UpperA only when the stall mode is the current one.
 			if (this.currentMode == InputState.UpperE)
 			{
@@ -685,7 +685,7 @@ public partial class MainGame : Game
 
 	internal void RequestStallRefresh()
 	{
-		if (this.isStallOpen)
+		if (this.isManagingStall)
 		{
 			this.gameSession?.RefreshStall();
 		}
@@ -735,7 +735,7 @@ public partial class MainGame : Game
 			return;
 		}
 		GameItem h = this.FindItem(id);
-		if (h != null && !this.IsWornOutfit(h) && !this.ContainsItem(id) && !this.IsMaterialTracked(id))
+		if (h != null && !IsWornOutfit(h) && !this.ContainsItem(id) && !this.IsMaterialTracked(id))
 		{
 			// An out-of-range or occupied slot is replaced by the first free one; -1 means the
 			// warehouse is full.
@@ -811,7 +811,7 @@ public partial class MainGame : Game
 		if (amount < 0 || amount > this.Balance)
 		{
 			this.ShowNotification(Localize("보유 BN을 초과한 금액은 교환에 반영되지 않습니다"), null);
-			this.amountText = "";
+			this.AmountText = "";
 		}
 		else
 		{
@@ -857,12 +857,12 @@ public partial class MainGame : Game
 
 	private bool HasBillboardText()
 	{
-		return this.boardId.Length > 0;
+		return this.bgb.Length > 0;
 	}
 
 	private bool HasTickerText()
 	{
-		return this.tickerText.Length > 0;
+		return this.bgt.Length > 0;
 	}
 
 	private void DisposeBillboards()
@@ -874,7 +874,7 @@ public partial class MainGame : Game
 		}
 		this.cacheSlots.Clear();
 		this.CloseBoard();
-		this.tickerText = "";
+		this.bgt = "";
 	}
 
 	private void LoadBillboard(JsonElement json)
@@ -1018,12 +1018,12 @@ public partial class MainGame : Game
 
 	private void OpenBoard(string id)
 	{
-		if (this.CanSendRequest())
+		if (this.IsOnline())
 		{
 			// Any previous board is closed before the new request.
 			this.CloseBoard();
-			this.boardId = id;
-			this.boardStateLoaded = false;
+			this.bgb = id;
+			this.bgc = false;
 			this.gameSession.RequestBoard(id);
 			this.ResetInputFlags();
 		}
@@ -1032,12 +1032,12 @@ public partial class MainGame : Game
 	private void CloseBoard()
 	{
 		this.EndBoardSession();
-		this.boardId = "";
-		this.boardPreview = null;
+		this.bgb = "";
+		this.bgo = null;
 		this.backdrop?.Dispose();
 		this.backdrop = null;
 		this.mainPanel.Clear();
-		this.boardRequestPending = false;
+		this.bgk = false;
 	}
 
 	private void ApplyBoardState(JsonElement json)
@@ -1054,29 +1054,29 @@ public partial class MainGame : Game
 			text = value.GetString() ?? "";
 		}
 		// State for any board other than the open one is ignored.
-		if (!(text != this.boardId))
+		if (!(text != this.bgb))
 		{
-			this.boardEndsAt = this.ReadInt64Property("ends", ref reader);
-			this.boardTopBid = this.ReadInt64Property("top", ref reader);
-			this.boardMinBid = this.ReadInt64Property("need", ref reader);
-			this.boardAdUntil = this.ReadInt64Property("adUntil", ref reader);
-			this.boardTopName = this.ReadOptionalString("topName", ref reader);
-			this.boardAdName = this.ReadOptionalString("adName", ref reader);
-			this.boardIsMine = this.ReadInt64Property("mine", ref reader) != 0;
-			this.boardAdLive = this.ReadInt64Property("adLive", ref reader) != 0;
+			this.bgd = ReadInt64Property("ends", ref reader);
+			this.bge = ReadInt64Property("top", ref reader);
+			this.bgf = ReadInt64Property("need", ref reader);
+			this.bgg = ReadInt64Property("adUntil", ref reader);
+			this.bgh = ReadOptionalString("topName", ref reader);
+			this.bgi = ReadOptionalString("adName", ref reader);
+			this.bgj = ReadInt64Property("mine", ref reader) != 0;
+			this.bgm = ReadInt64Property("adLive", ref reader) != 0;
 			// The bid resets to the minimum on the first state, or when it falls below the new
 			// minimum. A higher bid the player typed is kept.
-			if (!this.boardStateLoaded || this.boardBidAmount < this.boardMinBid)
+			if (!this.bgc || this.bgn < this.bgf)
 			{
-				this.boardBidAmount = this.boardMinBid;
+				this.bgn = this.bgf;
 			}
-			this.boardStateLoaded = true;
+			this.bgc = true;
 		}
 	}
 
 	private void ApplyBoardResult(JsonElement json)
 	{
-		this.boardRequestPending = false;
+		this.bgk = false;
 		// The presence of "closed" is enough, whatever its value.
 		if (json.TryGetProperty("closed", out _))
 		{
@@ -1085,12 +1085,12 @@ public partial class MainGame : Game
 		}
 		else if (json.TryGetProperty("ok", out var value) && value.ValueKind == JsonValueKind.Number && value.GetInt32() == 1)
 		{
-			this.boardPreview = null;
+			this.bgo = null;
 			this.backdrop?.Dispose();
 			this.backdrop = null;
 			this.mainPanel.Clear();
 			// Marking state as not loaded makes the next state reset the bid to the minimum.
-			this.boardStateLoaded = false;
+			this.bgc = false;
 		}
 	}
 
@@ -1098,7 +1098,7 @@ public partial class MainGame : Game
 	{
 		this.isPanelOpen = true;
 		this.isPaused = false;
-		this.SetPlacement(Placement.Default);
+		this.SendMessage(Placement.Default);
 	}
 
 	private void EndBoardSession()
@@ -1107,13 +1107,13 @@ public partial class MainGame : Game
 		if (this.isPanelOpen)
 		{
 			this.isPanelOpen = false;
-			this.ActiveSession?.Close();
+			ActiveSession?.Close();
 		}
 	}
 
 	private void AppendBoardChar(char c)
 	{
-		this.mainPanel.Append(c);
+		this.mainPanel.InsertChar(c);
 	}
 
 	private static string FormatUnixTime(long seconds)

@@ -313,14 +313,14 @@ public partial class MainGame : Game {
     }
 
     private void DrawTexture(string sheet, int index, Rectangle destination) {
-        var texture = GetTextureCache().A(sheet, index);
+        var texture = GetTextureCache().GetTexture(sheet, index);
         if (texture is not null) {
             spriteBatch.Draw(texture, destination, Color.White);
         }
     }
 
     private void DrawTextureRegion(string sheet, int index, Rectangle destination, Rectangle source, Rectangle? cacheRegion = null) {
-        var texture = GetTextureCache().A(sheet, index);
+        var texture = GetTextureCache().GetTexture(sheet, index);
         if (texture is null || source.Width <= 0 || source.Height <= 0) {
             return;
         }
@@ -332,7 +332,7 @@ public partial class MainGame : Game {
             return;
         }
         var region = cacheRegion ?? source;
-        var regionTexture = GetTextureCache().A(sheet, index, region);
+        var regionTexture = GetTextureCache().GetTexture(sheet, index, region);
         var dst = new Rectangle(destination.X, destination.Y, destination.Width * visibleWidth / source.Width, destination.Height * visibleHeight / source.Height);
         if (regionTexture is null || regionTexture == texture) {
             spriteBatch.Draw(texture, dst, new Rectangle(source.X, source.Y, visibleWidth, visibleHeight), Color.White);
@@ -349,15 +349,15 @@ public partial class MainGame : Game {
         frame.Owner = this;
         var remaining = timeLimit > 0f ? MathHelper.Clamp(remainingSeconds / timeLimit, 0f, 1f) : 0f;
         frame.Scale = frame.Rect.Height / 37f;
-        ui.A(frame.Rect, new Color(0, 0, 0), a(4f, ref frame));
-        ui.A(A(1f, ref frame), new Color(86, 132, 94), a(3.5f, ref frame));
-        A(new Color(160, 60, 30), new Color(192, 126, 104), new Color(206, 174, 150), new Color(184, 118, 80), new Color(158, 52, 36), ref frame);
+        ui.A(frame.Rect, new Color(0, 0, 0), Thickness(4f, ref frame));
+        ui.A(InsetRect(1f, ref frame), new Color(86, 132, 94), Thickness(3.5f, ref frame));
+        DrawFramedPanel(new Color(160, 60, 30), new Color(192, 126, 104), new Color(206, 174, 150), new Color(184, 118, 80), new Color(158, 52, 36), ref frame);
         // The bar art is 37 rows tall and 35 of them show time. At 50% remaining, 37 − 17 = 20
         // rows are covered, and even a full bar keeps 2 rows covered.
         var emptyRows = 37 - (int) (remaining * 35f);
         if (emptyRows > 0) {
             var clip = ui.d(new Rectangle(frame.Rect.X, frame.Rect.Y, frame.Rect.Width, (int) MathF.Round(emptyRows * frame.Scale)));
-            A(new Color(8, 56, 16), new Color(99, 125, 99), new Color(148, 170, 140), new Color(70, 118, 72), new Color(44, 96, 52), ref frame);
+            DrawFramedPanel(new Color(8, 56, 16), new Color(99, 125, 99), new Color(148, 170, 140), new Color(70, 118, 72), new Color(44, 96, 52), ref frame);
             ui.E(clip);
         }
         var seconds = (int) MathF.Max(0f, remainingSeconds);
@@ -371,22 +371,22 @@ public partial class MainGame : Game {
         frame.Owner = this;
         progress = MathHelper.Clamp(progress, 0f, 1f);
         frame.Scale = frame.Rect.Height / 27f;
-        ui.A(frame.Rect, new Color(0, 0, 0), L(frame.Rect));
-        var outer = A(1f, ref frame);
-        ui.A(outer, new Color(90, 158, 107), new Color(41, 105, 57), L(outer), (byte) 0);
-        var middle = A(2.5f, ref frame);
-        ui.A(middle, new Color(0, 56, 8), L(middle));
-        var inner = A(7f, ref frame);
-        ui.A(inner, new Color(0, 14, 0), L(inner));
-        frame.Bounds = A(8f, ref frame);
-        A(new Color(140, 182, 120), new Color(104, 160, 64), new Color(24, 66, 6), new Color(181, 199, 189), frame.Rect, ref frame);
+        ui.A(frame.Rect, new Color(0, 0, 0), HalfHeight(frame.Rect));
+        var outer = InsetRect(1f, ref frame);
+        ui.A(outer, new Color(90, 158, 107), new Color(41, 105, 57), HalfHeight(outer), (byte) 0);
+        var middle = InsetRect(2.5f, ref frame);
+        ui.A(middle, new Color(0, 56, 8), HalfHeight(middle));
+        var inner = InsetRect(7f, ref frame);
+        ui.A(inner, new Color(0, 14, 0), HalfHeight(inner));
+        frame.Bounds = InsetRect(8f, ref frame);
+        DrawBarGloss(new Color(140, 182, 120), new Color(104, 160, 64), new Color(24, 66, 6), new Color(181, 199, 189), frame.Rect, ref frame);
         // A 5/175 stub plus 170/175 of the width scaled by progress. 0.5 fills 90/175 ≈ 51%, and
         // at zero progress nothing is drawn.
         var fillWidth = (int) MathF.Round((5f + progress * 170f) / 175f * frame.Rect.Width);
         if (progress > 0f) {
             var fill = new Rectangle(frame.Rect.X, frame.Rect.Y, fillWidth, frame.Rect.Height);
             var clip = ui.d(fill);
-            A(new Color(222, 207, 132), new Color(198, 195, 90), new Color(115, 105, 33), new Color(255, 223, 189), fill, ref frame);
+            DrawBarGloss(new Color(222, 207, 132), new Color(198, 195, 90), new Color(115, 105, 33), new Color(255, 223, 189), fill, ref frame);
             ui.E(clip);
         }
     }
@@ -451,9 +451,9 @@ public partial class MainGame : Game {
         for (var tier = 1; tier <= 3; tier++) {
             var tab = new Rectangle(left + (tier - 1) * (tabWidth + ui.A(8f)), top, tabWidth, ui.A(30f));
             if (ui.b(tab, A("{0}차직업", new object[] { tier }), 13f)) {
-                cos = tier;
+                jobStage = tier;
             }
-            if (cos == tier) {
+            if (jobStage == tier) {
                 ui.a(tab, x.C(220), ui.A(2f));
             }
         }
@@ -462,11 +462,11 @@ public partial class MainGame : Game {
             var matcher = new TargetMatcher();
             matcher.Target = info;
             // First throws if an info has no matching definition.
-            if (JobDefinitions.First(matcher.Matches).GetTier() == cos) {
+            if (JobDefinitions.First(matcher.Matches).GetTier() == jobStage) {
                 var owned = jobs.Any(matcher.Matches);
                 var row = new Rectangle(left, top, contentWidth, ui.A(66f));
                 ui.A(row, new Color(50, 50, 50, 235), ui.A(6f));
-                var icon = GetTextureCache().A("j0022", info.Id() * 2 + 8);
+                var icon = GetTextureCache().GetTexture("j0022", info.Id() * 2 + 8);
                 if (icon is not null) {
                     spriteBatch.Draw(icon, new Rectangle(row.X + ui.A(8f), row.Y + ui.A(13f), ui.A(40f), ui.A(40f)), Color.White);
                 }
@@ -504,20 +504,20 @@ public partial class MainGame : Game {
         var unlocked = (from id in BuildUnlockedList()
                         where id != 0
                         select id).ToList();
-        if (A(Keys.S, ref keys)) {
+        if (IsNewKeyDown(Keys.S, ref keys)) {
             // A missing slot yields 0, which SelectJob ignores.
             SelectJob((unlocked.Count > 0) ? unlocked[0] : 0);
             return;
         }
-        if (A(Keys.D, ref keys)) {
+        if (IsNewKeyDown(Keys.D, ref keys)) {
             SelectJob((unlocked.Count > 1) ? unlocked[1] : 0);
             return;
         }
-        if (A(Keys.F, ref keys)) {
+        if (IsNewKeyDown(Keys.F, ref keys)) {
             SelectJob((unlocked.Count > 2) ? unlocked[2] : 0);
             return;
         }
-        if (A(Keys.G, ref keys)) {
+        if (IsNewKeyDown(Keys.G, ref keys)) {
             if (HasBlockingEffect()) {
                 lastSelectedJobId = 9;
                 currentMode = InputState.UpperE;
@@ -526,7 +526,7 @@ public partial class MainGame : Game {
             return;
         }
         // While paused with typed text, A is treated as typing and not as a shortcut.
-        if (A(Keys.A, ref keys) && (!isPaused || inputText.Length <= 0)) {
+        if (IsNewKeyDown(Keys.A, ref keys) && (!isPaused || inputText.Length <= 0)) {
             var first = unlocked.FirstOrDefault(id => id != 0);
             if (first != 0) {
                 SelectJob(first);

@@ -79,7 +79,7 @@ namespace Canvas
 
         private void DrawInfoBar(Microsoft.Xna.Framework.Graphics.Viewport viewport)
         {
-            if (this.world == null || !this.isReady || this.currentPlayer == null)
+            if (this.map == null || !this.isReady || this.walker == null)
             {
                 return;
             }
@@ -89,7 +89,7 @@ namespace Canvas
             // When an earlier bar set barsBottom, this bar stacks under it.
             int y = (this.barsBottom > 0 ? this.barsBottom : System.Math.Max(this.ui.Scale(12f), (int)this.GetSafeBottom(portrait) + this.ui.Scale(4f))) + this.ui.Scale(6f);
             // The X shown is GetX halved with integer division, so 301 shows as 150.
-            string text = string.Concat(this.statusText.Length > 0 ? string.Concat(this.statusText, "   ") : "", $"X {this.currentPlayer.GetX() / 2} · Y {this.currentPlayer.GetY()}");
+            string text = string.Concat(this.statusText.Length > 0 ? string.Concat(this.statusText, "   ") : "", $"X {this.walker.TileX / 2} · Y {this.walker.TileY}");
             if (this.pendingCount > 0)
             {
                 text = string.Concat(text, "   ", FormatText("열라달려 {0}", new object[] { this.pendingCount }));
@@ -119,7 +119,7 @@ namespace Canvas
                 {
                     while (enumerator.MoveNext())
                     {
-                        JsonElementHolder entry;
+                        JsonPropState entry;
                         entry.Element = enumerator.Current;
                         long id;
                         System.Text.Json.JsonElement idElement;
@@ -172,7 +172,7 @@ namespace Canvas
         {
             // The dialog closes even when no request is sent, whether because nothing is selected
             // or CanSendRequest refused.
-            if (this.equippedItemId != 0L && CanSendRequest())
+            if (this.equippedItemId != 0L && IsOnline())
             {
                 this.gameSession.UseRepairItem(this.selectedItemId, this.equippedItemId);
             }
@@ -233,7 +233,7 @@ namespace Canvas
                     // An item missing from the inventory gets no icon and the name "?".
                     if (item != null)
                     {
-                        this.DrawPartSprite(iconRect, item.SpriteKey, item.Variant, item.IsTinted, false);
+                        this.DrawPartSprite(iconRect, item.FileName, item.Number, item.HasCharge, false);
                     }
 
                     int textX = iconRect.Right + this.ui.Scale(10f);
@@ -244,7 +244,7 @@ namespace Canvas
                     }
 
                     string title = itemName;
-                    if ((item != null ? item.Status : null) == "worn")
+                    if ((item != null ? item.Location : null) == "worn")
                     {
                         title = string.Concat(title, "  ", Localize("(착용 중)"));
                     }
@@ -281,7 +281,7 @@ namespace Canvas
         private int TranslateKey(int key)
         {
             // Without a translator the key passes through unchanged.
-            return this.keyTranslator?.MapKey((uint)this.keyboardLayout.GetLayoutId(), this.keyboardLayout.GetModifiers(), key) ?? key;
+            return this.bmq?.RemapDirection((uint)this.bms.StateKey(), this.bms.IsActive(), key) ?? key;
         }
 
         private static bool IsSpecialKey(int key)
@@ -289,9 +289,19 @@ namespace Canvas
             return key == 62 || key == 42;
         }
 
+        private void RefreshExpressionIndices()
+        {
+            this.expressionIndices.Clear();
+            for (int i = 0; i < EmoteOptions.Length; i++)
+            {
+                if (IsSpecialKey(EmoteOptions[i].Id) || this.HasKeyCodes(this.TranslateKey(EmoteOptions[i].Id)))
+                    this.expressionIndices.Add(i);
+            }
+        }
+
         private bool HasKeyCodes(int key)
         {
-            uint[] codes = this.keyTranslator?.GetKeyCodes((uint)this.keyboardLayout.GetLayoutId(), key, this.keyboardLayout.GetModifiers());
+            uint[] codes = this.bmq?.GetPartIds((uint)this.bms.StateKey(), key, this.bms.IsActive());
             // True only for two or more codes. A null result or a single code gives false.
             return codes != null && codes.Length > 1;
         }
@@ -757,11 +767,11 @@ namespace Canvas
             Microsoft.Xna.Framework.Color lineColor = new Microsoft.Xna.Framework.Color(238, 242, 250);
             // Stroke width is 2.4 px per 72 px of button width, never under 1.5.
             float thickness = System.MathF.Max(1.5f, icon.Y7 / 72f * 2.4f);
-            this.DrawCircle(IconX(36f, ref icon), IconY(36f, ref icon), IconScale(17.5f, ref icon), thickness, lineColor, 30);
-            float eyeRadius = IconScale(2.6f, ref icon);
-            this.DrawNinePatchPanel(IconX(30f, ref icon) - eyeRadius, IconY(32.5f, ref icon) - eyeRadius, eyeRadius * 2f, eyeRadius * 2f, eyeRadius, lineColor);
-            this.DrawNinePatchPanel(IconX(42f, ref icon) - eyeRadius, IconY(32.5f, ref icon) - eyeRadius, eyeRadius * 2f, eyeRadius * 2f, eyeRadius, lineColor);
-            this.DrawArc(IconX(36f, ref icon), IconY(40.5f, ref icon), IconScale(7f, ref icon), IconScale(6f, ref icon), 180f, 0f, System.MathF.Max(1.5f, icon.Y7 / 72f * 2.6f), lineColor, 12);
+            this.DrawCircle(ScaleX(36f, ref icon), ScaleY(36f, ref icon), ScaleLength(17.5f, ref icon), thickness, lineColor, 30);
+            float eyeRadius = ScaleLength(2.6f, ref icon);
+            this.DrawNinePatchPanel(ScaleX(30f, ref icon) - eyeRadius, ScaleY(32.5f, ref icon) - eyeRadius, eyeRadius * 2f, eyeRadius * 2f, eyeRadius, lineColor);
+            this.DrawNinePatchPanel(ScaleX(42f, ref icon) - eyeRadius, ScaleY(32.5f, ref icon) - eyeRadius, eyeRadius * 2f, eyeRadius * 2f, eyeRadius, lineColor);
+            this.DrawArc(ScaleX(36f, ref icon), ScaleY(40.5f, ref icon), ScaleLength(7f, ref icon), ScaleLength(6f, ref icon), 180f, 0f, System.MathF.Max(1.5f, icon.Y7 / 72f * 2.6f), lineColor, 12);
             // The ring fills over the 0.5 s hold. At 0.25 s progress is 0.5: a 180 degree arc
             // drawn with 14 segments, never fewer than 4.
             if (this.isRightMenuOpen && !this.rightTriggered && this.rightHoldTime > 0f)

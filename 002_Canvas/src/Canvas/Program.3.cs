@@ -570,7 +570,7 @@ namespace Canvas
             int balanceWidth = Math.Min(width, MeasureLabelWidth(gaugeHeight, Balance, "BN"));
             // A negative bnCap means the gauge shows Balance instead.
             DrawGauge(gaugeX, gaugeY, balanceWidth, gaugeHeight, bnCap < 0L ? Balance : bnCap, "BN", null, null);
-            cmd = Rectangle.Empty;
+            shopButtonBounds = Rectangle.Empty;
             if (avoidOverlap && diamondBalance > 0L)
             {
                 int diamondX = gaugeX + balanceWidth + ScaleByAmount(6, ref scaleState);
@@ -580,7 +580,7 @@ namespace Canvas
                 if (diamondX + diamondWidth <= x + width + ScaleByAmount(64, ref scaleState))
                 {
                     DrawGauge(diamondX, gaugeY, diamondWidth, gaugeHeight, diamondBalance, "다이아", new Color(150, 220, 255), new Color(40, 130, 190));
-                    cmd = new Rectangle(diamondX, gaugeY, diamondWidth, gaugeHeight);
+                    shopButtonBounds = new Rectangle(diamondX, gaugeY, diamondWidth, gaugeHeight);
                 }
             }
             barsBottom = gaugeY + gaugeHeight + ScaleByAmount(4, ref scaleState);

@@ -27,11 +27,11 @@ namespace Canvas
     {
         private void ApplySnapshot(Item item)
         {
-            this.lastSyncTick = item.A;
+            this.lastSyncTick = item.Id;
 
             // The same tick is applied only once, while a state object exists. ResetState3 clears
             // css, so the first snapshot after a reset always goes through.
-            if (this.lastTick == item.A && this.css != null) return;
+            if (this.lastTick == item.Id && this.recolorModel != null) return;
             this.e(item);
         }
 
@@ -40,8 +40,8 @@ namespace Canvas
             DotLayout layout = default;
             layout.Rect = bounds;
             layout.Opacity = Math.Min(layout.Rect.Width, layout.Rect.Height);
-            Rectangle outer = this.A(16.6f, ref layout);
-            Rectangle inner = this.A(15.5f, ref layout);
+            Rectangle outer = DotRect(16.6f, ref layout);
+            Rectangle inner = DotRect(15.5f, ref layout);
             // Cards whose inner area is 2 px wide or less are not drawn.
             if (inner.Width <= 2) return;
 
@@ -114,18 +114,18 @@ namespace Canvas
                 this.ui.A(outer, new Color(150, 176, 214), new Color(96, 128, 176), outer.Width / 2, (byte)0);
             }
             this.ui.A(inner, new Color(181, 227, 247), new Color(74, 166, 212), inner.Width / 2, (byte)40);
-            this.ui.a(this.A(14f, ref layout), Color.White * 0.55f);
+            this.ui.a(DotRect(14f, ref layout), Color.White * 0.55f);
             int slot = face - 20;
-            if (slot < 0 || slot >= this.GetSlotCount()) return;
+            if (slot < 0 || slot >= GetSlotCount()) return;
 
             Texture2D texture = null;
             Rectangle destination = inner;
-            (int, int, byte[])? image = this.aE(slot);
+            (int, int, byte[])? image = this.GetFaceImage(slot);
             if (image.HasValue)
             {
                 (int width, int height, byte[] pixels) = image.Value;
-                (int drawWidth, int drawHeight) = this.ComputeScaledSize(width, height, (float)inner.Width);
-                texture = this.GetTextureCache().A("matchface" + slot, pixels, width, height, drawWidth, drawHeight);
+                (int drawWidth, int drawHeight) = ComputeScaledSize(width, height, (float)inner.Width);
+                texture = this.GetTextureCache().GetResampledTexture("matchface" + slot, pixels, width, height, drawWidth, drawHeight);
                 destination = new Rectangle(inner.Center.X - drawWidth / 2, inner.Center.Y - drawHeight / 2, drawWidth, drawHeight);
             }
             if (texture != null)
@@ -157,7 +157,7 @@ namespace Canvas
 
             // On mobile, hover shows only while the pointer is down, unless GameSettings.esr is
             // set.
-            bool canHover = (!this.IsMobilePlatform() || GameSettings.esr || this.pointerDown) && this.cursorX <= 0f;
+            bool canHover = (!IsMobilePlatform() || GameSettings.HoverEnabled || this.pointerDown) && this.cursorX <= 0f;
             int hoverRow = -1;
             int hoverCol = -1;
             if (canHover)
@@ -177,7 +177,7 @@ namespace Canvas
             {
                 for (int col = 0; col < 5; col++)
                 {
-                    Rectangle cell = this.GetFrameBounds(row, col, ref board);
+                    Rectangle cell = GetFrameBounds(row, col, ref board);
                     cell.Offset(shake);
                     int face = this.faceGrid[row, col];
                     int shownFace = face;
@@ -214,14 +214,14 @@ namespace Canvas
                         // glow is drawn before the card, so it sits behind it.
                         float shakeAmount = this.mismatchShakeTimers[row, col] = MathF.Max(0f, this.mismatchShakeTimers[row, col] - deltaTime * 2f);
                         cell.Offset((int)(MathF.Sin(this.elapsedTime * 55f) * this.ui.A(3f) * shakeAmount), 0);
-                        this.ui.a(this.ScaleAroundCenter(cell, 1.5f), new Color(255, 40, 30) * (0.7f * shakeAmount));
+                        this.ui.a(ScaleAroundCenter(cell, 1.5f), new Color(255, 40, 30) * (0.7f * shakeAmount));
                     }
 
                     bool isHovered = row == hoverRow && col == hoverCol;
                     if (isHovered)
                     {
                         float pulse = 0.5f + 0.5f * MathF.Sin(this.elapsedTime * 6f);
-                        this.ui.a(this.ScaleAroundCenter(cell, 1.55f), new Color(255, 214, 90) * (0.45f + 0.25f * pulse));
+                        this.ui.a(ScaleAroundCenter(cell, 1.55f), new Color(255, 214, 90) * (0.45f + 0.25f * pulse));
                         cardScale *= this.pointerDown ? 0.93f : 1.08f;
                     }
 
@@ -229,12 +229,12 @@ namespace Canvas
                     // or hovered, that is, whenever its scale is not 1.
                     if (this.isTilePlaced[row, col] && this.matchFlashTimers[row, col] <= 0f && cardScale == 1f)
                     {
-                        this.ui.a(this.ScaleAroundCenter(cell, 1.3f), new Color(255, 220, 110) * (0.16f + 0.08f * MathF.Sin(this.elapsedTime * 2.5f + row + col)));
+                        this.ui.a(ScaleAroundCenter(cell, 1.3f), new Color(255, 220, 110) * (0.16f + 0.08f * MathF.Sin(this.elapsedTime * 2.5f + row + col)));
                     }
 
                     // A placed card is not drawn as highlighted while the first half of a flip
                     // still shows its previous face.
-                    this.DrawCard(cardScale == 1f ? cell : this.ScaleAroundCenter(cell, cardScale), shownFace, this.isTilePlaced[row, col] && shownFace == face, isHovered);
+                    this.DrawCard(cardScale == 1f ? cell : ScaleAroundCenter(cell, cardScale), shownFace, this.isTilePlaced[row, col] && shownFace == face, isHovered);
                 }
             }
 
@@ -250,10 +250,10 @@ namespace Canvas
                     // spread grows as the flash fades.
                     float flash = this.matchFlashTimers[row, col] = MathF.Max(0f, this.matchFlashTimers[row, col] - deltaTime * 1.6f);
                     float spread = 1f - flash;
-                    Rectangle cell = this.GetFrameBounds(row, col, ref board);
+                    Rectangle cell = GetFrameBounds(row, col, ref board);
                     cell.Offset(shake);
-                    this.ui.a(this.ScaleAroundCenter(cell, 1.2f + spread * 1.3f), new Color(255, 214, 90) * (0.9f * flash));
-                    this.ui.a(this.ScaleAroundCenter(cell, 0.9f), Color.White * (0.7f * flash * flash));
+                    this.ui.a(ScaleAroundCenter(cell, 1.2f + spread * 1.3f), new Color(255, 214, 90) * (0.9f * flash));
+                    this.ui.a(ScaleAroundCenter(cell, 0.9f), Color.White * (0.7f * flash * flash));
                     float size = cell.Width;
                     for (int ray = 0; ray < 8; ray++)
                     {
@@ -273,12 +273,12 @@ namespace Canvas
 
             if (this.elapsedTime3 > 0f)
             {
-                Rectangle blast = this.GetFrameBounds(this.winRow, this.winCol, ref board);
+                Rectangle blast = GetFrameBounds(this.winRow, this.winCol, ref board);
                 blast.Offset(shake);
                 float strength = this.elapsedTime3;
                 float expansion = 1f - strength;
-                this.ui.a(this.ScaleAroundCenter(blast, 1.5f + expansion * 5f), new Color(255, 120, 30) * (0.85f * strength));
-                this.ui.a(this.ScaleAroundCenter(blast, 1.2f + expansion * 2f), new Color(255, 236, 170) * (strength * strength));
+                this.ui.a(ScaleAroundCenter(blast, 1.5f + expansion * 5f), new Color(255, 120, 30) * (0.85f * strength));
+                this.ui.a(ScaleAroundCenter(blast, 1.2f + expansion * 2f), new Color(255, 236, 170) * (strength * strength));
                 this.ui.a(new Rectangle(board.Rect.X - board.Rect.Width / 4, board.Rect.Y - board.Rect.Height / 4, board.Rect.Width * 3 / 2, board.Rect.Height * 3 / 2), new Color(255, 90, 20) * (0.35f * strength * strength));
             }
         }
@@ -294,7 +294,7 @@ namespace Canvas
                     int face = this.faceGrid[row, col];
                     // The classic board has no flip, hover or flash effects. DrawCard is used only
                     // when no texture exists for the face.
-                    Texture2D texture = this.GetTextureCache().A("j0018", face);
+                    Texture2D texture = this.GetTextureCache().GetTexture("j0018", face);
                     if (texture != null)
                     {
                         this.spriteBatch.Draw(texture, cell, Color.White);
@@ -309,9 +309,9 @@ namespace Canvas
 
         private void DrawScreen(Viewport viewport, float deltaTime)
         {
-            Rectangle panel = this.IsMobilePlatform()
-                ? this.DrawTitledFrame(viewport, this.dmm("주장이"), 440, 590)
-                : this.DrawTitledFrame(viewport, this.dmm("주장이"), 350, 452);
+            Rectangle panel = IsMobilePlatform()
+                ? this.DrawTitledFrame(viewport, dmm("주장이"), 440, 590)
+                : this.DrawTitledFrame(viewport, dmm("주장이"), 350, 452);
 
             if (this.cursorX > 0f)
             {
@@ -334,7 +334,7 @@ namespace Canvas
             // scale of 2.
             float scale = boardSize / 202f;
             Rectangle board = new Rectangle(panel.X + (panel.Width - boardSize) / 2, panel.Y + this.ui.A(36f), boardSize, boardSize);
-            if (this.aH("matchClassic"))
+            if (this.IsFeatureEnabled("matchClassic"))
             {
                 this.DrawClassicBoard(board, scale);
             }
@@ -396,13 +396,13 @@ namespace Canvas
                         this.elapsedTime3 = 1f;
                         this.winRow = row;
                         this.winCol = col;
-                        this.af("w0003");
+                        this.HandleCommandCode("w0003");
                     }
                     else if (this.pendingRow < 0)
                     {
                         this.pendingRow = row;
                         this.pendingCol = col;
-                        this.af("w0001");
+                        this.HandleCommandCode("w0001");
                     }
                     else if (this.pendingRow != row || this.pendingCol != col)
                     {
@@ -414,7 +414,7 @@ namespace Canvas
                             // full, e.g. 12 pairs give 24 / 24 = 1.
                             this.initialMoves += 2;
                             this.matchFlashTimers[this.pendingRow, this.pendingCol] = this.matchFlashTimers[row, col] = 1f;
-                            this.af("w0002");
+                            this.HandleCommandCode("w0002");
                         }
                         else
                         {
@@ -424,7 +424,7 @@ namespace Canvas
                             this.flipBackColB = col;
                             this.cursorY = 1f;
                             this.mismatchShakeTimers[this.pendingRow, this.pendingCol] = this.mismatchShakeTimers[row, col] = 1f;
-                            this.af("w0001");
+                            this.HandleCommandCode("w0001");
                         }
                         this.pendingRow = this.pendingCol = -1;
                     }
@@ -470,9 +470,9 @@ namespace Canvas
             }
             // Clearing css forces the next ApplySnapshot to rebuild even when the tick is
             // unchanged.
-            this.css = null;
+            this.recolorModel = null;
             this.lastTick = 0L;
-            this.csv.Clear();
+            this.recolorSlotIds.Clear();
             this.cardCache.Clear();
             this.windowRectCache.Clear();
             this.hasPreview = false;
@@ -485,31 +485,31 @@ namespace Canvas
         {
             // An item qualifies only as a costume with a non-empty etz that is in the inventory or
             // worn.
-            return item.etq == "costume" && item.etz.Length > 0 && (item.eto == "inventory" || item.eto == "worn");
+            return item.Category == "costume" && item.CustomImageKey.Length > 0 && (item.Location == "inventory" || item.Location == "worn");
         }
         private string BuildStateJson()
         {
             // An empty string, not "{}", is returned when there is no state, no keys, or no key
             // with a non-zero preorder.
-            if (this.css == null || this.csv.Count == 0) return "";
+            if (this.recolorModel == null || this.recolorSlotIds.Count == 0) return "";
             // Room is reserved for about 48 characters per key plus the two braces.
-            System.Text.StringBuilder builder = new System.Text.StringBuilder(this.csv.Count * 48 + 2);
+            System.Text.StringBuilder builder = new System.Text.StringBuilder(this.recolorSlotIds.Count * 48 + 2);
             builder.Append('{');
             bool isFirst = true;
-            foreach (int key in this.csv)
+            foreach (int key in this.recolorSlotIds)
             {
-                int preorder = this.css.a(key);
+                int preorder = this.recolorModel.GetSlot(key);
                 // Keys whose preorder is 0 are left out entirely, colour included.
                 if (preorder != 0)
                 {
-                    (byte red, byte green, byte blue) = this.css.B(key) ?? ((byte)255, (byte)255, (byte)255);
+                    (byte red, byte green, byte blue) = this.recolorModel.GetColor(key) ?? ((byte)255, (byte)255, (byte)255);
                     if (!isFirst) builder.Append(',');
                     isFirst = false;
                     // Every value is written as a quoted string, e.g.
                     // "preorder[3]":"2","r[3]":"255". Any boost fields for the key follow right
                     // after.
                     builder.Append($"\"preorder[{key}]\":\"{preorder}\",\"r[{key}]\":\"{red}\",\"g[{key}]\":\"{green}\",\"b[{key}]\":\"{blue}\"");
-                    this.AppendBoostJson(builder, key, this.css.C(key));
+                    AppendBoostJson(builder, key, this.recolorModel.GetOffsets(key));
                 }
             }
             builder.Append('}');

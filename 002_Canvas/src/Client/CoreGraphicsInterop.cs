@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Apartments.Models;
+using G = Apartments.Models.CoreGraphicsStandIn;
 
 namespace Canvas;
 
@@ -32,6 +33,9 @@ internal static class c
         }
     }
 
+    // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
+    internal static class M
+    {
     // ===== Core Foundation =====
 
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
@@ -264,6 +268,62 @@ internal static class c
     /// </summary>
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathContainsPoint")]
     public static extern byte ContainsPoint(nint path, nint xform, PointD point, byte eof);
+    }
+    static readonly bool Mac = OperatingSystem.IsMacOS();
+    public static readonly Func<nint, byte[], nint, nint> CFDataCreate = Mac ? M.CFDataCreate : G.CFDataCreate;
+    public static readonly Func<nint, nint> CGDataProviderCreateWithCFData = Mac ? M.CGDataProviderCreateWithCFData : G.CGDataProviderCreateWithCFData;
+    public static readonly Action<nint> CGDataProviderRelease = Mac ? M.CGDataProviderRelease : G.CGDataProviderRelease;
+    public static readonly Func<nint> CGColorSpaceCreateDeviceRGB = Mac ? M.CGColorSpaceCreateDeviceRGB : G.CGColorSpaceCreateDeviceRGB;
+    public static readonly Func<nuint, nuint, nuint, nuint, nuint, nint, uint, nint, nint, byte, int, nint> CGImageCreate = Mac ? M.CGImageCreate : G.CGImageCreate;
+    public static readonly Action<nint> CGImageRelease = Mac ? M.CGImageRelease : G.CGImageRelease;
+    public static readonly Func<nint, RectD, nint> CGImageCreateWithImageInRect = Mac ? M.CGImageCreateWithImageInRect : G.CGImageCreateWithImageInRect;
+    public static readonly Func<nint, nuint, nuint, nuint, nuint, nint, uint, nint> CGBitmapContextCreate = Mac ? M.CGBitmapContextCreate : G.CGBitmapContextCreate;
+    public static readonly Action<nint> CGContextRelease = Mac ? M.CGContextRelease : G.CGContextRelease;
+    public static readonly Action<nint> CGContextSaveGState = Mac ? M.CGContextSaveGState : G.CGContextSaveGState;
+    public static readonly Action<nint> CGContextRestoreGState = Mac ? M.CGContextRestoreGState : G.CGContextRestoreGState;
+    public static readonly Action<nint, double, double> CGContextTranslateCTM = Mac ? M.CGContextTranslateCTM : G.CGContextTranslateCTM;
+    public static readonly Action<nint, double, double> CGContextScaleCTM = Mac ? M.CGContextScaleCTM : G.CGContextScaleCTM;
+    public static readonly Action<nint, double> CGContextRotateCTM = Mac ? M.CGContextRotateCTM : G.CGContextRotateCTM;
+    public static readonly Action<nint, RectD> CGContextClipToRect = Mac ? M.CGContextClipToRect : G.CGContextClipToRect;
+    public static readonly Action<nint, double, double, double, double> CGContextSetRGBFillColor = Mac ? M.CGContextSetRGBFillColor : G.CGContextSetRGBFillColor;
+    public static readonly Action<nint, double, double, double, double> CGContextSetRGBStrokeColor = Mac ? M.CGContextSetRGBStrokeColor : G.CGContextSetRGBStrokeColor;
+    public static readonly Action<nint, RectD> CGContextFillRect = Mac ? M.CGContextFillRect : G.CGContextFillRect;
+    public static readonly Action<nint, RectD> CGContextClearRect = Mac ? M.CGContextClearRect : G.CGContextClearRect;
+    public static readonly Action<nint, RectD, double> CGContextStrokeRectWithWidth = Mac ? M.CGContextStrokeRectWithWidth : G.CGContextStrokeRectWithWidth;
+    public static readonly Action<nint, double> CGContextSetLineWidth = Mac ? M.CGContextSetLineWidth : G.CGContextSetLineWidth;
+    public static readonly Action<nint, int> CGContextSetLineCap = Mac ? M.CGContextSetLineCap : G.CGContextSetLineCap;
+    public static readonly Action<nint, int> CGContextSetLineJoin = Mac ? M.CGContextSetLineJoin : G.CGContextSetLineJoin;
+    public static readonly Action<nint, double, double[], nuint> CGContextSetLineDash = Mac ? M.CGContextSetLineDash : G.CGContextSetLineDash;
+    public static readonly Action<nint, RectD> CGContextFillEllipseInRect = Mac ? M.CGContextFillEllipseInRect : G.CGContextFillEllipseInRect;
+    public static readonly Action<nint, RectD> CGContextStrokeEllipseInRect = Mac ? M.CGContextStrokeEllipseInRect : G.CGContextStrokeEllipseInRect;
+    public static readonly Action<nint> CGContextBeginPath = Mac ? M.CGContextBeginPath : G.CGContextBeginPath;
+    public static readonly Action<nint, double, double> CGContextMoveToPoint = Mac ? M.CGContextMoveToPoint : G.CGContextMoveToPoint;
+    public static readonly Action<nint, double, double> CGContextAddLineToPoint = Mac ? M.CGContextAddLineToPoint : G.CGContextAddLineToPoint;
+    public static readonly Action<nint> CGContextClosePath = Mac ? M.CGContextClosePath : G.CGContextClosePath;
+    public static readonly Action<nint, nint> CGContextAddPath = Mac ? M.CGContextAddPath : G.CGContextAddPath;
+    public static readonly Action<nint> CGContextFillPath = Mac ? M.CGContextFillPath : G.CGContextFillPath;
+    public static readonly Action<nint> CGContextStrokePath = Mac ? M.CGContextStrokePath : G.CGContextStrokePath;
+    public static readonly Action<nint> CGContextClip = Mac ? M.CGContextClip : G.CGContextClip;
+    public static readonly Action<nint, RectD, nint> CGContextDrawImage = Mac ? M.CGContextDrawImage : G.CGContextDrawImage;
+    public static readonly Action<nint, byte> CGContextSetShouldAntialias = Mac ? M.CGContextSetShouldAntialias : G.CGContextSetShouldAntialias;
+    public static readonly Action<nint, int> CGContextSetInterpolationQuality = Mac ? M.CGContextSetInterpolationQuality : G.CGContextSetInterpolationQuality;
+    public static readonly Action<nint, double> CGContextSetAlpha = Mac ? M.CGContextSetAlpha : G.CGContextSetAlpha;
+    public static readonly Func<nint, double[], double[], nuint, nint> CGGradientCreateWithColorComponents = Mac ? M.CGGradientCreateWithColorComponents : G.CGGradientCreateWithColorComponents;
+    public static readonly Action<nint> CGGradientRelease = Mac ? M.CGGradientRelease : G.CGGradientRelease;
+    public static readonly Action<nint, nint, PointD, PointD, uint> CGContextDrawLinearGradient = Mac ? M.CGContextDrawLinearGradient : G.CGContextDrawLinearGradient;
+    public static readonly Func<nint> CreateMutable = Mac ? M.CreateMutable : G.CGPathCreateMutable;
+    public static readonly Action<nint> Release = Mac ? M.Release : G.CGPathRelease;
+    public static readonly Action<nint, nint, double, double> MoveToPoint = Mac ? M.MoveToPoint : G.CGPathMoveToPoint;
+    public static readonly Action<nint, nint, double, double> AddLineToPoint = Mac ? M.AddLineToPoint : G.CGPathAddLineToPoint;
+    public static readonly Action<nint, nint, double, double, double, double, double, double> AddCurveToPoint = Mac ? M.AddCurveToPoint : G.CGPathAddCurveToPoint;
+    public delegate void ArcFn(nint path, ref AffineTransform xform, double x, double y, double r, double a1, double a2, byte cw);
+    public static readonly ArcFn AddArc = Mac ? M.AddArc : G.CGPathAddArc;
+    public static readonly Action<nint> CloseSubpath = Mac ? M.CloseSubpath : G.CGPathCloseSubpath;
+    public static readonly Action<nint, nint, RectD> AddRect = Mac ? M.AddRect : G.CGPathAddRect;
+    public static readonly Action<nint, nint, RectD> StrokeRect = Mac ? M.StrokeRect : G.CGPathAddEllipseInRect;
+    public static readonly Func<nint, RectD> GetBoundingBox = Mac ? M.GetBoundingBox : G.CGPathGetBoundingBox;
+    public static readonly Func<nint, byte> IsEmpty = Mac ? M.IsEmpty : G.CGPathIsEmpty;
+    public static readonly Func<nint, nint, PointD, byte, byte> ContainsPoint = Mac ? M.ContainsPoint : G.CGPathContainsPoint;
     public static void SaveGState(nint ctx) => CGContextSaveGState(ctx);
     public static void RestoreGState(nint ctx) => CGContextRestoreGState(ctx);
     public static void SetShouldAntialias(nint ctx, byte s) => CGContextSetShouldAntialias(ctx, s);

@@ -439,25 +439,6 @@ namespace Client
 			}
 		}
 
-		private sealed class IdOrderComparer
-		{
-			public List<long> orderedIds;
-
-			/// <summary>
-			/// Ranks each tuple by the position of Item1 in orderedIds. Ids not in the list rank as
-			/// int.MaxValue, so they sort after every listed id and compare equal to each other.
-			/// With orderedIds [7, 3], id 7 ranks 0, id 3 ranks 1 and id 9 ranks last. IndexOf
-			/// scans the list on every comparison, so the cost grows with its length.
-			/// </summary>
-			internal int A(ValueTuple<long, string, int, bool, string> first, ValueTuple<long, string, int, bool, string> second)
-			{
-				int firstIndex = orderedIds.IndexOf(first.Item1);
-				int secondIndex = orderedIds.IndexOf(second.Item1);
-				int firstRank = ((firstIndex < 0) ? int.MaxValue : firstIndex);
-				return firstRank.CompareTo((secondIndex >= 0) ? secondIndex : int.MaxValue);
-			}
-		}
-
 		private sealed class DrawContext
 		{
 			public bool isVisible;

@@ -1,4 +1,3 @@
-global using HideWordsState = Models.HideWordsSnapshot;
 using System;
 using System.Runtime.Versioning;
 using App;
@@ -91,7 +90,7 @@ namespace Views
             }
         }
 
-        public void ApplySnapshot(HideWordsState s)
+        public void ApplySnapshot(Models.HideWordsSnapshot s)
         {
             maxWords = s.Max;
             wordList.get_Items().Clear();

@@ -36,9 +36,9 @@ internal sealed partial class AwardsPanel : PanelBase
         CheckmarkPainter.DrawAward(e.Graphics(), e.Bounds(), award, iconCache, new Func<int, int>(Scale), titleFont, descriptionFont, false);
     }
 
-    private AwardViewModel snapshot;
+    private Apartments.Models.AwardOfSnapshot snapshot;
 
-    public void ApplySnapshot(AwardViewModel s)
+    public void ApplySnapshot(Apartments.Models.AwardOfSnapshot s)
     {
         snapshot = s;
         ReloadAwards();
@@ -48,11 +48,11 @@ internal sealed partial class AwardsPanel : PanelBase
     {
         if (snapshot == null) return;
         iconCache.AddIcons(snapshot.Icons);
-        titleLabel.Text = snapshot.Name;
-        emptyLabel.Text = snapshot.EmptyText;
-        emptyLabel.SetVisible(snapshot.Awards.Count == 0);
+        titleLabel.Text = snapshot.GetName();
+        emptyLabel.Text = snapshot.GetEmptyText();
+        emptyLabel.SetVisible(snapshot.GetAwards().Count == 0);
         awardList.get_Items().Clear();
-        foreach (AwardItem award in snapshot.Awards) awardList.get_Items().Add(award);
+        foreach (AwardItem award in snapshot.GetAwards()) awardList.get_Items().Add(award);
     }
 
     private void OnActionButtonClick(object sender, EventArgs e)

@@ -208,7 +208,7 @@ internal sealed class AwardsPanel : PanelBase
             if (index >= 0)
             {
                 _awardList.SetPadding(index);
-                _contextMenu.Show(_awardList, e.Location);
+                _contextMenu.A(_awardList, e.Location);
             }
         }
     }

@@ -100,6 +100,19 @@ namespace Views
                         y);
         }
 
+        public void ApplySnapshot(global::Apartments.Models.BlockSnapshot snapshot)
+        {
+            // Set while the boxes are updated from the game, so their clicks are not sent back.
+            this.isRefreshing = true;
+            foreach (global::Apartments.Models.BlockOptRow row in snapshot.GetRows())
+            {
+                if (this.checkBoxesByKey.TryGetValue(row.GetName(), out global::App.Panels.CheckBox box))
+                {
+                    box.SetChecked(row.GetOn());
+                }
+            }
+            this.isRefreshing = false;
+        }
         sealed class ActionHandlers
         {
             public static System.Action<global::Canvas.MainGame>? cachedConfirm;

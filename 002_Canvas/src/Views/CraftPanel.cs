@@ -55,7 +55,7 @@ internal sealed class CraftPanel : GameMenu
         SetScaledSize(_MenuW, (int)Math.Round((double)((ButtonTop + _FilterButton.GetHeight() + Scale(10)) / ScaleFactor)));
     }
 
-    public void LoadRecipe(CraftRecipe Recipe)
+    public void ApplySnapshot(InventorySnapshot Recipe)
     {
         // Icons are cached in both strips before rendering so new items can be drawn at once.
         foreach (KeyValuePair<string, ImageSource> Pair in Recipe.NewIcons)
@@ -67,12 +67,24 @@ internal sealed class CraftPanel : GameMenu
         _Recipe = Recipe;
         // Layout only reruns when the column count changes, since the button row follows the model
         // strip's bottom edge.
-        if (_AvailCount != Recipe.Columns)
+        if (_AvailCount != Recipe.Capacity)
         {
-            _AvailCount = Recipe.Columns;
+            _AvailCount = Recipe.Capacity;
             Layout();
         }
 
+        RenderSnapshot();
+    }
+
+    public void ApplySnapshot(CraftSnapshot Snapshot)
+    {
+        foreach (KeyValuePair<string, ImageSource> Pair in Snapshot.NewIcons)
+        {
+            _ModelStrip.CacheIcon(Pair.Key, Pair.Value);
+            _ResultStrip.CacheIcon(Pair.Key, Pair.Value);
+        }
+
+        _Snapshot = Snapshot;
         RenderSnapshot();
     }
 
@@ -117,8 +129,8 @@ internal sealed class CraftPanel : GameMenu
 
         _ModelStrip.HighlightIds.Clear();
         _ModelStrip.MarkedIds.Clear();
-        List<InventoryItem> RenderedUnits = new(_Recipe.Candidates.Count);
-        foreach (InventoryItem Candidate in _Recipe.Candidates)
+        List<InventoryItem> RenderedUnits = new(_Recipe.Items.Count);
+        foreach (InventoryItem Candidate in _Recipe.Items)
         {
             InventoryItem Model = Candidate;
             int SelectedCount = SelectedModelIdCounts.GetValueOrDefault(Candidate.ModelId);
@@ -180,13 +192,13 @@ internal sealed class CraftPanel : GameMenu
         Hide();
     }
 
-    private CraftRecipe? _Recipe;
+    private InventorySnapshot? _Recipe;
     private CraftSnapshot? _Snapshot;
 
     private const int _MenuW = 270;
 
-    private readonly InfoModal _HelpModal;
-    private readonly InfoModal _InfoModal;
+    private readonly TextLabel _HelpModal;
+    private readonly TextLabel _InfoModal;
     private readonly ItemGridControl _ResultStrip;
     private readonly ItemGridControl _ModelStrip;
     private readonly ImageButton _FilterButton;

@@ -67,7 +67,7 @@ internal sealed partial class ItemDropView : ViewPanel
     /// Shift held, or released when inverted is set: the XOR means inverted flips which state skips
     /// the amount prompt.
     /// </summary>
-    private bool IsModifierActive() => (Control2.GetDefaultRoot() & RootControl.Shift) == RootControl.Shift != this.inverted;
+    private bool IsModifierActive() => (NativeWindowHost.CurrentModifierKeys & RootControl.Shift) == RootControl.Shift != this.inverted;
 
     private void ShowItem(InventoryItem item)
     {

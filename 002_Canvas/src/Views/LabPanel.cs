@@ -98,6 +98,20 @@ namespace Views
             return button;
         }
 
+        public void ApplySnapshot(CreatureSnapshot snapshot) {
+            creature = snapshot;
+            foreach (var icon in snapshot.Inv.NewIcons) {
+                inventoryGrid.CacheIcon(icon.Key, icon.Value);
+                bagGrid.CacheIcon(icon.Key, icon.Value);
+            }
+            inventorySlots = snapshot.Inv.Capacity;
+            bagSlots = snapshot.BagCapacity;
+            inventoryGrid.LoadItems(snapshot.Inv.Items, inventorySlots);
+            bagGrid.LoadItems(snapshot.Bag, bagSlots);
+            LayoutControls();
+            hpBarPanel.Invalidate();
+        }
+
         /// <summary>
         /// Visibility is set first because the vertical layout below reads careButton's visibility
         /// and minePanel's bottom. For a pet that isn't the owner's, the bag rows are skipped and
@@ -120,8 +134,8 @@ namespace Views
             useButton.SetVisible(mine);
             bagGrid.SetVisible(mine);
             bagTitleLabel.SetVisible(mine);
-            inventoryGrid.SetPadding(inventorySlots);
-            bagGrid.SetPadding(bagSlots);
+            inventoryGrid.SetSlotCount(inventorySlots);
+            bagGrid.SetSlotCount(bagSlots);
             // The buttons row is hidden for a dead pet, so the stack then starts under the HP bar.
             var top = careButton.IsEffectivelyVisible() ? careButton.GetBottom() : hpBarPanel.GetBottom();
             top = Math.Max(top, mine ? minePanel.GetBottom() : 0) + Scale(6);
@@ -285,6 +299,19 @@ namespace Views
         /// </summary>
         void OnBagItemDoubleClicked(InventoryItem item) {
             TakeFromBag(item, -1);
+        }
+
+        /// <summary>
+        /// Takes a bag item back into the inventory; slot -1 lets the session choose where it lands.
+        /// </summary>
+        void TakeFromBag(InventoryItem item, int slot) {
+            var index = item.Index;
+            ClassicWindowHost.EnqueueUiAction(Run);
+
+            void Run(GameSession session)
+            {
+                session.B(index, slot);
+            }
         }
 
         void OnBagDragStart(InventoryItem item, Point location, bool isRight) {

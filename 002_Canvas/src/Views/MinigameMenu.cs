@@ -49,6 +49,15 @@ internal sealed partial class MinigameMenu : App.Panels.w
         return button;
     }
 
+    public void ApplySnapshot(MemoSnapshot snapshot)
+    {
+        // RequestLevel sends the field text for this id, and only once the memo is loaded.
+        levelIndex = snapshot.TargetId;
+        active = snapshot.Loaded;
+        titleLabel.Text = snapshot.TargetName;
+        nameField.Text = snapshot.Text;
+    }
+
     private void RequestLevel()
     {
         // Does nothing while inactive, so a stale click sends no level.

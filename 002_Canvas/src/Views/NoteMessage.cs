@@ -327,7 +327,7 @@ namespace Views
                 base.SetPadding(e);
                 if (e.Button != RenderOptions.Shadow)
                     return;
-                int scroll = this.scrollBar.aQ() ? this.scrollBar.L() : 0;
+                int scroll = this.scrollBar.GetVisibleFlag() ? this.scrollBar.GetDefaultBackColor() : 0;
                 foreach (ValueTuple<QuestEntry, Rectangle, Rectangle, Rectangle, Rectangle> entry in this.layout)
                 {
                     QuestEntry note = entry.Item1;
@@ -345,23 +345,23 @@ namespace Views
             protected override void OnPreviewKeyDown(MouseArgs e)
             {
                 base.OnPreviewKeyDown(e);
-                if (!this.scrollBar.aQ())
+                if (!this.scrollBar.GetVisibleFlag())
                     return;
                 // Each wheel event moves 40 scaled pixels. Only the sign of the delta is used. The
                 // inner Max keeps the upper bound at least the lower one, since Math.Clamp throws
                 // when min exceeds max.
-                int value = Math.Clamp(this.scrollBar.L() - Math.Sign(e.C()) * this.ScaleValue(40f), this.scrollBar.i(), Math.Max(this.scrollBar.i(), this.scrollBar.J() - this.scrollBar.j() + 1));
-                this.scrollBar.C(value);
+                int value = Math.Clamp(this.scrollBar.GetDefaultBackColor() - Math.Sign(e.C()) * this.ScaleValue(40f), this.scrollBar.get_Minimum(), Math.Max(this.scrollBar.get_Minimum(), this.scrollBar.get_Maximum() - this.scrollBar.get_LargeChange() + 1));
+                this.scrollBar.SetHeight(value);
                 // Reaching the end re-enables sticking and scrolling up releases it, so new
                 // content auto-scrolls only while the view is at the bottom.
-                this.stickToBottom = value >= this.scrollBar.J() - this.scrollBar.j();
+                this.stickToBottom = value >= this.scrollBar.get_Maximum() - this.scrollBar.get_LargeChange();
                 this.Invalidate();
             }
 
             private void LayoutBubbles()
             {
                 this.layout.Clear();
-                int width = this.GetWidth() - this.scrollBar.af();
+                int width = this.GetWidth() - this.scrollBar.GetWidth();
                 int top = this.ScaleValue(8f);
                 // A panel 400 wide at scale 1 gives bubbles of at most 280, wrapping text at 256.
                 int maxBubbleWidth = (int) ((float) width * 0.7f);
@@ -400,15 +400,15 @@ namespace Views
                 this.contentHeight = top + this.ScaleValue(8f);
                 // Kept at least 1 before the control has a size.
                 int viewHeight = Math.Max(1, this.GetHeight());
-                this.scrollBar.A(0);
-                this.scrollBar.a(Math.Max(0, this.contentHeight - 1));
-                this.scrollBar.B(viewHeight);
-                this.scrollBar.b(this.ScaleValue(24f));
-                this.scrollBar.g(this.contentHeight > viewHeight);
+                this.scrollBar.SetMargin(0);
+                this.scrollBar.SetPadding(Math.Max(0, this.contentHeight - 1));
+                this.scrollBar.SetTop(viewHeight);
+                this.scrollBar.SetWidth(this.ScaleValue(24f));
+                this.scrollBar.SetVisible(this.contentHeight > viewHeight);
                 // For content 500 over a view of 300, the value becomes 200. Content shorter than
                 // the view gives 0.
-                if (this.stickToBottom || !this.scrollBar.aQ())
-                    this.scrollBar.C(Math.Max(0, this.contentHeight - viewHeight));
+                if (this.stickToBottom || !this.scrollBar.GetVisibleFlag())
+                    this.scrollBar.SetHeight(Math.Max(0, this.contentHeight - viewHeight));
                 this.Invalidate();
             }
 
@@ -427,7 +427,7 @@ namespace Views
                 base.SetMargin(e);
                 Graphics2 graphics = e.A();
                 graphics.A(GraphicsState2.C);
-                int scroll = this.scrollBar.aQ() ? this.scrollBar.L() : 0;
+                int scroll = this.scrollBar.GetVisibleFlag() ? this.scrollBar.GetDefaultBackColor() : 0;
                 int radius = this.ScaleValue(15f);
                 foreach (ValueTuple<QuestEntry, Rectangle, Rectangle, Rectangle, Rectangle> entry in this.layout)
                 {

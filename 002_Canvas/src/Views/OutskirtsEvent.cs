@@ -40,6 +40,15 @@ namespace Views
             return button;
         }
 
+        public void ApplySnapshot(List<global::Controls.TextPainter> rows)
+        {
+            this.rowList.GetTabIndex();
+            this.rowList.get_Items().Clear();
+            foreach (global::Controls.TextPainter row in rows)
+                this.rowList.get_Items().Add(row);
+            this.rowList.GetCursor();
+        }
+
         /// <summary>
         /// Ignores a null or non-row selection. The flag is set before queuing so the refresh
         /// caused by this target change is skipped.

@@ -115,7 +115,7 @@ namespace Views
                     int quantity = this.snapshot?.GetStall() ?? false ? (int)Math.Clamp(item.GetCount(), 1L, 2147483647L) : 1;
                     gridItems.Add(new InventoryItem(item.GetNo(), i, quantity, item.GetName(), "", item.GetIconKey(), new uint?(), false, 0, 1, false));
                 }
-                ItemGridControl grid = new ItemGridControl(this.renderContext, 6)
+                ItemGridControl grid = new ItemGridControl(this.GetForwardButton(), 6)
                 {
                     AcceptsDrops = false,
                     HighlightEnabled = false
@@ -159,6 +159,19 @@ namespace Views
             this.selectedNo = no;
             ClassicWindowHost.EnqueueUiAction(sink => sink.SelectItem(no));
             this.RefreshDetails();
+        }
+        public void ApplySnapshot(ShopSnapshot snapshot)
+        {
+            // New icons are cached first, since BuildGrids seeds every new grid from the cache.
+            foreach (KeyValuePair<string, ImageSource> icon in snapshot.NewIcons)
+            {
+                this.iconCache.TryAdd(icon.Key, icon.Value);
+            }
+            this.snapshot = snapshot;
+            this.selectedNo = snapshot.GetSelection();
+            ((Control2)this.titleLabel).Text = snapshot.GetTitle();
+            this.BuildGrids(snapshot.GetItems());
+            this.SyncGridSelection();
         }
         private void SyncGridSelection()
         {
@@ -338,7 +351,7 @@ namespace Views
         /// (255,128,0). No tint gives white.
         /// </summary>
         private static Color ToColor(uint? tint) => !tint.HasValue ? Color.White : Color.FromArgb((int)(byte)(tint.Value >> 16), (int)(byte)(tint.Value >> 8), (int)(byte)tint.Value);
-        private void OpenColorPicker()
+        internal void OpenColorPicker()
         {
             ShopItem item = FindSelectedItem();
             // The picker opens only for the item the snapshot itself reports as selected, never in
@@ -565,7 +578,7 @@ namespace Views
         private void OnHoldTimerTick(object sender, EventArgs e)
         {
             this.holdTimer.Stop();
-            if ((Control2.GetDefaultRenderer() & RenderOptions.Antialias) == 0 || !this.useButton.GetClientRectangle().Contains(((Control2)this.useButton).PointToClient(CursorInfo.GetPosition())))
+            if ((global::Apartments.Models.NativeWindowHost.CurrentMouseButtons & RenderOptions.Antialias) == 0 || !this.useButton.GetClientRectangle().Contains(((Control2)this.useButton).PointToClient(CursorInfo.GetPosition())))
             {
                 return;
             }

@@ -37,6 +37,11 @@ namespace Views {
             ((Control2)button).SetMargin(new System.EventHandler(handler.OnClick));
             return button;
         }
+        public void ApplySnapshot(RequestSnapshot snapshot) {
+            _selectedId = snapshot.GetId();
+            _titleLabel.Text = snapshot.GetTitle();
+            _statusLabel.Text = snapshot.GetBody();
+        }
         private void SetPublished(bool published) {
             SearchButtonPanel.PublishState state = new SearchButtonPanel.PublishState();
             state.flag = published;

@@ -73,6 +73,37 @@ public sealed class ResampledTextureCache
         return texture;
     }
 
+    /// <summary>
+    /// Frame `index` of the UI sheet `sheet` (Street/sheet.jhd through MapData's FrameArchive, else the .jcr); null when missing.
+    /// </summary>
+    public Texture2D GetTexture(string sheet, int index)
+    {
+        if (_edgeTextures.TryGetValue((sheet, index), out Texture2D texture)) return texture;
+        string path = System.IO.Path.Combine(MapData.MapPaths.RootFolder, sheet + ".jcr");
+        if (MapData.FrameArchive.OpenFrame(path, index) is { } frame)
+            texture = TextureRegistry.CreateTexture(_device, frame.Pixels(), frame.Width(), frame.Height());
+        else if (MapData.JcrLoader.Load(path)?.GetFrame(0, index) is { } image && image.HasPixels())
+            texture = TextureRegistry.CreateTexture(_device, image.Pixels(), image.Width(), image.Height());
+        return _edgeTextures[(sheet, index)] = texture;
+    }
+
+    /// <summary>The part of the frame inside region (clamped), as its own texture; the frame itself when region covers it.</summary>
+    public Texture2D GetTexture(string sheet, int index, Rectangle region)
+    {
+        if (_clippedTextures.TryGetValue((sheet, index, region), out Texture2D clipped)) return clipped;
+        Texture2D texture = GetTexture(sheet, index);
+        Rectangle clip = texture == null ? Rectangle.Empty : Rectangle.Intersect(region, texture.Bounds);
+        if (texture == null || clip.IsEmpty || clip == texture.Bounds) clipped = texture;
+        else
+        {
+            var pixels = new Color[clip.Width * clip.Height];
+            texture.GetData(0, clip, pixels, 0, pixels.Length);
+            clipped = new Texture2D(_device, clip.Width, clip.Height);
+            clipped.SetData(pixels);
+        }
+        return _clippedTextures[(sheet, index, region)] = clipped;
+    }
+
     /// <summary>A 채널을 보존하는 프리멀티플라이드 리샘플링</summary>
     private static byte[] Resample(byte[] rgba, int srcWidth, int srcHeight, int dstWidth, int dstHeight)
     {

@@ -278,7 +278,7 @@ public sealed partial class ItemRenderer
 		uint frame = sequence[frameIndex % sequence.Length];
 		if (item.ColorOverride is not null)
 		{
-			return item.Atlas.A(item.FrameSet, frame, item.ColorOverride);
+			return item.Atlas.GetFrames(item.FrameSet, frame, item.ColorOverride);
 		}
 		return item.Atlas.GetFrames(item.FrameSet, frame, item.Tint, item.FallbackVariant, item.ExtraIndex);
 	}

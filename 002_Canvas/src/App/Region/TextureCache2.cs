@@ -43,7 +43,7 @@ public sealed class TextureCache2
 		return frames;
 	}
 
-	public List<AtlasFrame> A(uint frameSet, uint frame, PaletteState palette)
+	public List<AtlasFrame> GetFrames(uint frameSet, uint frame, PaletteState palette)
 	{
 		var key = (frameSet, frame, palette.GetStateString());
 		if (!framesByText.TryGetValue(key, out List<AtlasFrame> frames))

@@ -29,17 +29,22 @@ namespace App.Scrolling
         /// first-responder behaviour.
         /// </summary>
         [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSendSuper")]
-        private static extern byte SendSuper(ref ObjcSuperStruct superValue, nint selector);
+        private static extern byte MacSendSuper(ref ObjcSuperStruct superValue, nint selector);
 
         /// <summary>
         /// NSRange is returned by value, so this entry point is declared with the struct as its
         /// return type.
         /// </summary>
         [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend")]
-        private static extern NSRangeValue GetRange(nint receiver, nint selector);
+        private static extern NSRangeValue MacGetRange(nint receiver, nint selector);
 
         [DllImport("/usr/lib/libobjc.A.dylib", EntryPoint = "objc_msgSend")]
-        private static extern void SetRange(nint receiver, nint selector, NSRangeValue range);
+        private static extern void MacSetRange(nint receiver, nint selector, NSRangeValue range);
+
+        // Off macOS the three calls go to the managed stand-in (stubs/AppKit).
+        private static byte SendSuper(ref ObjcSuperStruct v, nint selector) => OperatingSystem.IsMacOS() ? MacSendSuper(ref v, selector) : AppKitStandIn.SendSuper(v.Receiver, v.SuperClass, selector);
+        private static NSRangeValue GetRange(nint receiver, nint selector) { if (OperatingSystem.IsMacOS()) return MacGetRange(receiver, selector); var (l, n) = AppKitStandIn.Send<(nuint, nuint)>(receiver, selector); return new NSRangeValue { Location = l, Length = n }; }
+        private static void SetRange(nint receiver, nint selector, NSRangeValue range) { if (OperatingSystem.IsMacOS()) MacSetRange(receiver, selector, range); else AppKitStandIn.Send(receiver, selector, (range.Location, range.Length)); }
 
         private static nint TextField;
         private static nint SecureField;
