@@ -84,8 +84,10 @@ internal static unsafe class CoreGraphicsStandIn
 	{
 		var c = Of<Ctx>(ctx);
 		double w = c.S.Width;
+		var r = Corners(c.S, rect);
+		r.Closed = true;
 		c.S.Width = width;
-		Stroke(c, [Corners(c.S, rect)]);
+		Stroke(c, [r]);
 		c.S.Width = w;
 	}
 	public static void CGContextSetLineWidth(nint ctx, double width) => Of<Ctx>(ctx).S.Width = width;
@@ -204,7 +206,7 @@ internal static unsafe class CoreGraphicsStandIn
 	static PointD Map(State s, double x, double y) => new(s.A * x + s.C * y + s.X, s.B * x + s.D * y + s.Y);
 	static PointD Xf(nint xform, double x, double y) => xform == 0 ? new(x, y) : new(((AffineTransform*)xform)->M11 * x + ((AffineTransform*)xform)->M21 * y + ((AffineTransform*)xform)->OffsetX, ((AffineTransform*)xform)->M12 * x + ((AffineTransform*)xform)->M22 * y + ((AffineTransform*)xform)->OffsetY);
 	static Sub Last(List<Sub> subs, bool fresh = false) { if (fresh || subs.Count == 0) subs.Add(new Sub()); return subs[^1]; }
-	static Sub Corners(State s, RectD r) => new() { Closed = true,  Map(s, r.X, r.Y), Map(s, r.X + r.Width, r.Y), Map(s, r.X + r.Width, r.Y + r.Height), Map(s, r.X, r.Y + r.Height) };
+	static Sub Corners(State s, RectD r) => new() { Map(s, r.X, r.Y), Map(s, r.X + r.Width, r.Y), Map(s, r.X + r.Width, r.Y + r.Height), Map(s, r.X, r.Y + r.Height) };
 	static Sub Ellipse(State s, RectD r)
 	{
 		var e = new Sub { Closed = true };

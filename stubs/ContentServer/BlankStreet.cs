@@ -1,5 +1,5 @@
 // Stand-in for the game's Street content pack: writes the smallest blank data the start reads, in MapData's formats.
-// One walkable map M/Map00103 (.jmm, and the .rmm PackLoader.Open looks up) of one flat placeholder tile,
+// Three walkable maps M/Map00103-00105 (.jmm, and the .rmm PackLoader.Open looks up) of one flat placeholder tile,
 // the pack M/_/tile.lst, M/_/obj.lst, M/_/T/Tile00001.irs, M/A/tile.gpd, M/A/obj.gpd, and an empty C/chr.gpc.
 using System.IO.Compression;
 using System.Text;
@@ -24,18 +24,21 @@ static class BlankStreet
 	{
 		if (Directory.Exists(street)) Directory.Delete(street, true);
 		void Put(string rel, byte[] data) { string p = Path.Combine(street, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllBytes(p, data); }
-		Put("M/Map00103.jmm", Bytes(w =>
+		foreach (string map in new[] { "00103", "00104", "00105" })
 		{
-			w.S8("JoyTalk MapData 2.0"); w.Write((ushort)2); w.Write((ushort)0); w.Write(3);
-			Chunk(w, "INFO", Bytes(b => { b.Write((ushort)W); b.Write((ushort)H); b.Write(new byte[8]); b.Write(1); b.Write((ushort)4); b.Write(Encoding.ASCII.GetBytes("Park")); }));
-			Chunk(w, "TILE", Cells(3, b => { b.Write((ushort)1); b.Write((ushort)0); }));
-			Chunk(w, "ATTR", Cells(1, b => b.Write((byte)1)));
-		}));
-		Put("M/Map00103.rmm", Bytes(w =>
-		{
-			w.S8("RedMoon MapData 1.0"); w.Write(W); w.Write(H); w.S8("Park"); w.Write(1); w.Write(0);
-			for (int i = 0; i < W * H; i++) w.Write(new byte[] { 0, 0, 0x40, 0, 0, 0, 1, 0 });
-		}));
+			Put($"M/Map{map}.jmm", Bytes(w =>
+			{
+				w.S8("JoyTalk MapData 2.0"); w.Write((ushort)2); w.Write((ushort)0); w.Write(3);
+				Chunk(w, "INFO", Bytes(b => { b.Write((ushort)W); b.Write((ushort)H); b.Write(new byte[8]); b.Write(1); b.Write((ushort)4); b.Write(Encoding.ASCII.GetBytes("Park")); }));
+				Chunk(w, "TILE", Cells(3, b => { b.Write((ushort)1); b.Write((ushort)0); }));
+				Chunk(w, "ATTR", Cells(1, b => b.Write((byte)1)));
+			}));
+			Put($"M/Map{map}.rmm", Bytes(w =>
+			{
+				w.S8("RedMoon MapData 1.0"); w.Write(W); w.Write(H); w.S8("Park"); w.Write(1); w.Write(0);
+				for (int i = 0; i < W * H; i++) w.Write(new byte[] { 0, 0, 0x40, 0, 0, 0, 1, 0 });
+			}));
+		}
 		Put("M/_/tile.lst", Lst("tile"));
 		Put("M/_/obj.lst", Lst());
 		// One 64x32 frame of a flat RGB565 colour: per row op 1 (pixels), op 3 (next row); op 0 ends.

@@ -14,8 +14,9 @@ await GameServer.Listen(port);
 
 sealed class Player
 {
-    public int Id; public string Name = ""; public string Map = "1"; public int X = 10, Y = 10, Job;
+    public int Id; public string Name = ""; public string Map = "00103"; public int X = 10, Y = 10, Job;
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
+    public readonly HashSet<int> Friends = new();
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -35,10 +36,11 @@ public sealed class GameServer
         }
     }
 
-    static readonly (string Num, string Name)[] Maps = { ("1", "Park"), ("2", "Market"), ("3", "Harbor") };
+    static readonly (string Num, string Name)[] Maps = { ("00103", "Park"), ("00104", "Market"), ("00105", "Harbor") };
     static readonly (int Id, string Name)[] Jobs = { (1, "Cook"), (2, "Tailor"), (3, "Smith") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
+    readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     int nextId = 1000; long nextItem = 1;
 
     public async Task Serve(WebSocket ws)
@@ -83,6 +85,7 @@ public sealed class GameServer
         await SendTo(me, "mapList", new JsonObject { ["maps"] = new JsonArray(Maps.Select(m => (JsonNode)new JsonObject { ["num"] = m.Num, ["name"] = m.Name }).ToArray()) });
         await SendTo(me, "map", MapPayload(me));
         await SendTo(me, "inventory", Inventory(me));
+        await SendTo(me, "myInfo", MyInfo(me));
         return me;
     }
 
@@ -91,8 +94,21 @@ public sealed class GameServer
     static JsonObject Inventory(Player me) => new()
     {
         ["money"] = me.Money,
-        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["type"] = i.Type, ["count"] = i.Count }).ToArray())
+        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory" }).ToArray())
     };
+
+    static JsonObject MyInfo(Player me) => new() { ["grade"] = "", ["level"] = 1, ["exp"] = 0, ["expMax"] = 100, ["hp"] = 100, ["hpMax"] = 100, ["money"] = me.Money, ["diamonds"] = 0 };
+
+    JsonObject FriendList(Player me) => new()
+    {
+        ["list"] = new JsonArray(me.Friends.Select(f => (JsonNode)new JsonObject { ["no"] = f, ["name"] = players.TryGetValue(f, out var o) ? o.Name : "player" + f, ["level"] = 1, ["fav"] = false, ["online"] = players.ContainsKey(f) }).ToArray())
+    };
+
+    JsonObject NoteList(Player me)
+    {
+        lock (notes)
+            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
+    }
 
     JsonObject JobList(Player me) => new()
     {
@@ -167,6 +183,7 @@ public sealed class GameServer
             case "sendPeerMessage" or "sendNamedMessage":
             {
                 var to = players.Values.FirstOrDefault(o => o.Id == L("player") || o.Name == S("name"));
+                if (to != null) lock (notes) notes.Add((notes.Count + 1, me.Id, to.Id, S("text"), DateTime.Now.ToString("yyyy-MM-dd HH:mm")));
                 if (to != null) await SendTo(to, "note", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 await SendTo(me, "mailSent", new JsonObject { ["req"] = L("req"), ["ok"] = to != null });
                 break;
@@ -178,6 +195,27 @@ public sealed class GameServer
                 await SendTo(me, "nickname", new JsonObject { ["ok"] = free, ["name"] = S("name"), ["message"] = free ? "" : "taken" });
                 break;
             }
+            case "requestBoard":
+                await SendTo(me, "board", new JsonObject { ["board"] = S("id"), ["ends"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), ["top"] = 0, ["need"] = 1000, ["adUntil"] = 0, ["topName"] = "", ["adName"] = "", ["mine"] = 0, ["adLive"] = 0 });
+                break;
+            case "placeBid":
+            {
+                bool ok = L("bid") > 0 && me.Money >= L("bid");
+                if (ok) me.Money -= L("bid");
+                await SendTo(me, "boardResult", new JsonObject { ["ok"] = ok ? 1 : 0 });
+                break;
+            }
+            case "requestMyInfo": await SendTo(me, "myInfo", MyInfo(me)); break;
+            case "requestNotes" or "requestMailbox": await SendTo(me, "notes", NoteList(me)); break;
+            case "requestFriends": await SendTo(me, "friends", FriendList(me)); break;
+            case "sendFriendRequest" or "friendWith" or "breakFriendship":
+                if (players.TryGetValue((int)L("player"), out var friend) && friend != me)
+                {
+                    if (t == "breakFriendship") { me.Friends.Remove(friend.Id); friend.Friends.Remove(me.Id); } else { me.Friends.Add(friend.Id); friend.Friends.Add(me.Id); }
+                    await SendTo(friend, "friends", FriendList(friend));
+                }
+                await SendTo(me, "friends", FriendList(me));
+                break;
             case "deleteAccount": await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" }); return true;
         }
         return false;

@@ -100,7 +100,7 @@ public class GameSessionTests
 		using var s = new GameSession($"ws://127.0.0.1:{port}/ws", "token", "t");
 		await Next(s, "welcome");
 		Assert.True(s.GetPlayerId() > 0);
-		Assert.Equal("1", (await Next(s, "map")).GetText("map"));
+		Assert.Equal("00103", (await Next(s, "map")).GetText("map"));
 		s.C("hello");
 		var chat = await Next(s, "chat");
 		Assert.Equal("hello", chat.GetText("text"));

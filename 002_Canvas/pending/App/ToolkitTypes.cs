@@ -18,6 +18,8 @@ namespace Launcher
 {
     /// <summary>Character casing of a text field (a: upper).</summary>
     public enum p { Normal, a, B }
+    /// <summary>Paint flags (a|b|f|h = user paint, resize redraw, all painting in paint, double buffer).</summary>
+    [Flags] public enum ControlStyles { a = 1, b = 2, f = 4, h = 8 }
     public enum SizeMode { Normal, StretchImage, AutoSize, CenterImage, Zoom }
     public enum CheckState { Unchecked, Checked, Indeterminate }
     /// <summary>Selection mode of a list (None: no selection).</summary>

@@ -16,7 +16,6 @@ namespace Canvas;
 public partial class MainGame : Game
 {
     private struct KeyFilterState { public KeyboardState State; public Func<Keys, bool> Filter; }
-    private readonly record struct LocalizedText(string Key, string Text) { public string GetKey() => Key; public string GetText() => Text; }
     private struct KeyInputState { public KeyboardState Keys; public MainGame Owner; }
     private struct KeyHolder { public KeyboardState State; public MainGame Owner; }
     private struct HoverState { public KeyboardState State; public MainGame Owner; public bool IsPressed; }
@@ -36,7 +35,7 @@ public partial class MainGame : Game
     private struct OpacityState { public float Opacity; }
     private struct CounterState { public float Value; }
     private struct HandleScale { public float Value; }
-    private struct GaugeScale { public float Index; }
+    private struct GaugeScale { public int Index; }
     private struct ProgressState { public MainGame Owner; public float Progress; }
     private struct ShadowStyle { public MainGame Owner; public float Speed; }
     private struct FadeState { public MainGame Owner; public float FadeIn, FadeOut; }
@@ -86,6 +85,47 @@ public partial class MainGame : Game
     {
         public int JobId;
         internal bool Matches(JobEntry job) => job.strength == JobId;
+    }
+
+    private sealed class JsonIdMatcher
+    {
+        public JsonElement Element;
+        internal bool Matches(ChatConfig skill) => skill.prefix == (Element.GetProperty("id").GetString() ?? "");
+    }
+
+    private sealed class ScrollLayout
+    {
+        public MainGame dyx;
+        public float dyy;
+        public Rectangle dyz;
+        public int dza;
+        internal int A(int value) => dyx.ui.A(value * dyy);
+        internal int a(int index) => dyz.X + index * dza - (int)dyx.jobScrollOffset;
+    }
+
+    private sealed class LevelRowDrawer
+    {
+        public MainGame dzc;
+        public int dzd;
+        public int a;
+        internal void A(Rectangle bounds, int slot)
+        {
+            bool locked = slot >= dzd;
+            dzc.ui.A(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
+            dzc.ui.a(bounds, UiRenderer.a(locked ? 60 : 120), dzc.ui.A(1f));
+            if (slot < dzc.pendingIds.Count)
+            {
+                Item item = dzc.FindItemById(dzc.pendingIds[slot]);
+                if (item != null) dzc.DrawSlot(bounds, item);
+                if (UiRenderer.A(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.A()) || dzc.autoEquip))
+                {
+                    dzc.clickPending = false;
+                    dzc.autoEquip = false;
+                    a = slot;
+                }
+            }
+            else if (locked) dzc.ui.A($"Lv{(slot == 3 ? 2 : 3)}", bounds, 10f, new Color(120, 126, 134));
+        }
     }
 
     private sealed class LabelMatcher

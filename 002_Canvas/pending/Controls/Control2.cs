@@ -115,6 +115,11 @@ namespace Controls
             SetBoundsWithLimits(nx, ny, Math.Max(0, nw), Math.Max(0, nh));
         }
         public void SetMargin(LayoutFlags v) => anchor = v;
+        public void SetMargin(Thickness v) => margin = v;
+        object tag;
+        public void SetMargin(object v) => tag = v;
+        ControlStyles styles;
+        public void SetStyle(ControlStyles s, bool v) => styles = v ? styles | s : styles & ~s;
         public Size GetMinimumSize() => minimumSize;
         public void SetMinimumSize(Size v) { minimumSize = v; SetBoundsWithLimits(x, y, width, height); }
         public Size GetMaximumSize() => maximumSize;
@@ -221,6 +226,8 @@ namespace Controls
         public void SetPadding(EventHandler h) => click -= h;
         public void AddMouseDown(EventHandler<MouseArgs> h) => mouseDown += h;
         public void AddMouseUp(EventHandler<MouseArgs> h) => mouseUp += h;
+        public void AddMouseDown(EventHandler h) => mouseEnter += h;
+        public void AddMouseUp(EventHandler h) => mouseLeave += h;
         public void AddMouseMove(EventHandler<MouseArgs> h) => mouseMove += h;
         public void AddMouseWheel(EventHandler<MouseArgs> h) => mouseWheel += h;
         public void AddPaint(EventHandler<PaintArgs> h) => paint += h;

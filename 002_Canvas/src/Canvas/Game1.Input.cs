@@ -567,7 +567,7 @@ public partial class MainGame : Game
         {
         }
     }
-    private static bool IsWornOutfit(ItemInfo? it)
+    private static bool IsWornOutfit(Item? it)
     {
         return string.Equals(it?.Location, "worn", StringComparison.OrdinalIgnoreCase);
     }

@@ -400,7 +400,7 @@ public partial class MainGame : Game
             // DrawMarker reads pointer and panel state from fields. These are swapped out so the
             // marker draws at homeSlotPoint as if the menu were held.
             Alignment savedPanelKind = panelKind;
-            MapItem savedAwaySlot = awaySlot;
+            Item savedAwaySlot = awaySlot;
             bool savedMenuHeld = isMenuHeld;
             Vector2 savedPointer = pointerPosition;
             Vector2 savedDragStart = dragStart;

@@ -16,7 +16,8 @@ private int gradeStep, gradeLevel;
 private long refineTargetId;
 private float busScroll;
 private Vector2 cursorPosition;
-private Rectangle refinePanelBounds, shopButtonBounds;
+private Rectangle shopButtonBounds;
+private MapData.PaletteState previewSprite;
 private void ResetActiveWindow(){
 if(currentMode==InputState.UpperE && !craftingOpen && !refineMode && !isRunning && !isManagingStall){currentMode=InputState.UpperA;}
 }
@@ -30,7 +31,7 @@ List<InventoryItem> items=new List<InventoryItem>(pendingIds.Count);
 // The key covers label, cooking flag, required count and the inventory mutation token, then every
 // pending id in selection order, so duplicates and reordering change it. For example, label "X",
 // not cooking, rank 3, token 42 and ids 7,7 give "X|0|3|42,7,7" before the count text is added.
-StringBuilder key=new StringBuilder().Append(label).Append('|').Append(cookingMode?1:0).Append('|').Append(requiredCount).Append('|').Append(inventory.GetMutationToken());
+StringBuilder key=new StringBuilder().Append(label).Append('|').Append(cookingMode?1:0).Append('|').Append(requiredCount).Append('|').Append(inventory.Revision);
 foreach(long itemId in pendingIds){
 key.Append(',').Append(itemId);
 Item item=FindResident(itemId);
@@ -43,7 +44,7 @@ if(item!=null) items.Add(BuildItemView(item,craftMaterialZones,icons));
 string assessment=pendingIds.Count==0||progress<0d?"":chanceLabel.Length==0?Format(" — 성공 확률 {0:0.#}%",new object[]{progress}):progress>0d?Format(" — {0} 확률 {1:0.#}%",new object[]{chanceLabel,progress}):" — "+chanceLabel;
 string currentCountText=Format("재료 {0}/{1}{2}",new object[]{pendingIds.Count,requiredCount,assessment});
 HashSet<long> glowIds=new HashSet<long>();
-foreach(Item item in inventory.GetItems()) if(CanShowResident(item)) glowIds.Add(item.Id);
+foreach(Item item in inventory.Items) if(CanShowResident(item)) glowIds.Add(item.Id);
 key.Append('|').Append(currentCountText).Append('|');
 foreach(long itemId in glowIds) key.Append(itemId).Append(',');
 sessionKey=key.ToString();
@@ -114,15 +115,15 @@ if(!tradeWindowOpen && !tradeWindowClosePending){tradeWindowOpen=true;tradeWindo
 if(!tradeWindowOpen || !ClassicWindowHost.IsFlagSet("trade")) return;
 // The offerable inventory is resent only when the inventory mutation token changes. -1 forces the
 // first send.
-if(inventory.GetMutationToken()!=tradeInventoryRevision){
+if(inventory.Revision!=tradeInventoryRevision){
 var sync=new TradeListingMessage();
-tradeInventoryRevision=inventory.GetMutationToken();
-List<InventoryItem> offerSlots=new List<InventoryItem>(inventory.GetItemCount());
+tradeInventoryRevision=inventory.Revision;
+List<InventoryItem> offerSlots=new List<InventoryItem>(inventory.Count);
 Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();
-foreach(Item item in inventory.GetItems())
+foreach(Item item in inventory.Items)
 if(item.Location=="inventory" || item.Location.Length==0) offerSlots.Add(BuildItemView(item,tradeInventoryZones,icons));
 // Page size is kept within 1..60. For example, 0 becomes 1 and 100 becomes 60.
-sync.State=new InventorySnapshot(Math.Clamp(inventory.WindowPageSize,1,60),offerSlots,icons,0L);
+sync.State=new InventorySnapshot(Math.Clamp(inventory.Cap,1,60),offerSlots,icons,0L);
 ClassicWindowHost.WithWindow<TradeWindow>("trade",sync.Apply);
 }
 StringBuilder sb=new StringBuilder().Append(IsCharging()).Append('|').Append(trade.GetVersion()).Append('|').Append(OfferAmount).Append('|').Append(Balance).Append('|');
@@ -179,7 +180,7 @@ if(!stallManageWindowOpen){stallManageWindowOpen=true;stallManageWindowContentSi
 if(!ClassicWindowHost.IsFlagSet("stallmanage")) return;
 // slots must be rebuilt before the signature reads them below.
 RebuildSlotIndex();
-StringBuilder sb=new StringBuilder().Append(stallSlots).Append('|').Append(maxStallSlots).Append('|').Append(stallMaterials).Append('|').Append(inventory.GetMutationToken()).Append('|');
+StringBuilder sb=new StringBuilder().Append(stallSlots).Append('|').Append(maxStallSlots).Append('|').Append(stallMaterials).Append('|').Append(inventory.Revision).Append('|');
 foreach((long itemId,long price,int count) in stallOffers) sb.Append(itemId).Append(',').Append(price).Append(',').Append(count).Append(';');
 sb.Append('|');
 for(int i=0;i<slots.Length;i++){Item item=slots[i];if(item!=null && IsMaterialTracked(item.Id)) sb.Append(item.Id).Append(',');}
@@ -196,9 +197,9 @@ if(!craftingOpen){if(craftWindowOpen){craftWindowOpen=false;ClassicWindowHost.Cl
 // leaves the old signature in place.
 if(!craftWindowOpen){craftWindowOpen=true;craftWindowContentSignature="";craftInventoryRevision=-1;ClassicWindowHost.ShowWindow("craft",()=>new CraftPanel());}
 if(!ClassicWindowHost.IsFlagSet("craft")) return;
-if(inventory.GetMutationToken()!=craftInventoryRevision){
+if(inventory.Revision!=craftInventoryRevision){
 var recipe=new CraftRecipeMessage();
-craftInventoryRevision=inventory.GetMutationToken();
+craftInventoryRevision=inventory.Revision;
 recipe.State=BuildItemBag(craftMaterialZones);
 ClassicWindowHost.WithWindow<CraftPanel>("craft",recipe.Apply);
 }
@@ -213,9 +214,9 @@ var snapshot=new IConfigApplier();
 if(!refineMode){if(refineWindowOpen){refineWindowOpen=false;ClassicWindowHost.CloseWindow("refine");}return;}
 if(!refineWindowOpen){refineWindowOpen=true;refineWindowContentSignature="";refineInventoryRevision=-1;ClassicWindowHost.ShowWindow("refine",()=>new RefineWindow());}
 if(!ClassicWindowHost.IsFlagSet("refine")) return;
-if(inventory.GetMutationToken()!=refineInventoryRevision){
+if(inventory.Revision!=refineInventoryRevision){
 var recipe=new RefineRecipeMessage();
-refineInventoryRevision=inventory.GetMutationToken();
+refineInventoryRevision=inventory.Revision;
 recipe.State=BuildItemBag(refineMaterialZones);
 ClassicWindowHost.WithWindow<RefineWindow>("refine",recipe.Apply);
 }
@@ -233,7 +234,7 @@ if(lastSyncTick!=0L){
 Item item=FindResident(lastSyncTick);
 if(item==null || !IsCostumeItem(item)){lastSyncTick=0L;ResetState3();}
 }
-string signature=new StringBuilder().Append(lastSyncTick).Append('|').Append(inventory.GetMutationToken()).Append('|').Append(hasStall?1:0).Append('|').Append(stallOffers.Count).Append('|').Append(IsCooldownActive2()?1:0).Append('|').Append(lastTick).Append('|').Append(recolorModel?.StateKey()??-1).Append('|').Append(moveCount).ToString();
+string signature=new StringBuilder().Append(lastSyncTick).Append('|').Append(inventory.Revision).Append('|').Append(hasStall?1:0).Append('|').Append(stallOffers.Count).Append('|').Append(IsCooldownActive2()?1:0).Append('|').Append(lastTick).Append('|').Append(recolorModel?.StateKey()??-1).Append('|').Append(moveCount).ToString();
 if(signature!=recolorWindowContentSignature){var snapshot=new HConfigApplier();recolorWindowContentSignature=signature;snapshot.State=BuildRecolorList();ClassicWindowHost.WithWindow<RecolorPopup>("recolor",snapshot.Apply);}
 UpdateRecolorPreview();
 }
@@ -259,10 +260,10 @@ if(!isFilterActive || !ClassicWindowHost.IsFlagSet("storage")) return;
 snapshot.Mode=IsFeatureEnabled("rcStorage")?1:0;
 // The mode is sent on its own and only when it differs from the last one sent.
 if(snapshot.Mode!=storageWindowMode){storageWindowMode=snapshot.Mode;ClassicWindowHost.WithWindow<StorageWindow>("storage",snapshot.ApplyMode);}
-StringBuilder sb=new StringBuilder().Append(activeFilter).Append('|').Append(playerRegion).Append('|').Append(slotCount).Append('|').Append(inventory.GetMutationToken());
+StringBuilder sb=new StringBuilder().Append(activeFilter).Append('|').Append(playerRegion).Append('|').Append(slotCount).Append('|').Append(inventory.Revision);
 foreach(KeyValuePair<int,Item> plot in plotsById) sb.Append('|').Append(plot.Key).Append(':').Append(plot.Value.Id).Append(':').Append(plot.Value.Quantity);
 // The "|L" prefix keeps these item ids apart from the plot entries above.
-foreach(Item item in inventory.GetItems()) if(ContainsItem(item.Id) || IsMaterialTracked(item.Id)) sb.Append("|L").Append(item.Id);
+foreach(Item item in inventory.Items) if(ContainsItem(item.Id) || IsMaterialTracked(item.Id)) sb.Append("|L").Append(item.Id);
 string signature=sb.ToString();
 if(signature==storageWindowContentSignature) return;
 storageWindowContentSignature=signature;
@@ -273,14 +274,14 @@ private void UpdateResellWindow(){
 var snapshot=new ResellMessage();
 if(resellWindowToggle.TryRun(isResellOpen,()=>new InventoryPanel())) resellWindowContentSignature="";
 if(!isResellOpen || !ClassicWindowHost.IsFlagSet("resell")) return;
-StringBuilder sb=new StringBuilder().Append(inventory.GetMutationToken()).Append('|').Append(pendingSaleId);
+StringBuilder sb=new StringBuilder().Append(inventory.Revision).Append('|').Append(pendingSaleId);
 foreach(long itemId in resellItems) sb.Append('|').Append(itemId);
-foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) sb.Append("|L").Append(item.Id);
+foreach(Item item in inventory.Items) if(IsItemLocked(item)) sb.Append("|L").Append(item.Id);
 string signature=sb.ToString();
 if(signature==resellWindowContentSignature) return;
 resellWindowContentSignature=signature;
 HashSet<long> glowIds=new HashSet<long>();
-foreach(Item item in inventory.GetItems()) if(IsItemLocked(item)) glowIds.Add(item.Id);
+foreach(Item item in inventory.Items) if(IsItemLocked(item)) glowIds.Add(item.Id);
 snapshot.State=new ResellSnapshot(BuildItemBag(resellMaterialZones),glowIds,new List<long>(resellItems),pendingSaleId);
 ClassicWindowHost.WithWindow<InventoryPanel>("resell",snapshot.Apply);
 }
@@ -291,7 +292,7 @@ var snapshot=new CashShopMessage();
 if(hasOverlay && ReservedMenuKeys.Contains("cashshop") && purchaseTimeout>0f && elapsedTime>=purchaseTimeout){hasOverlay=false;purchaseMessage="";purchaseTimeout=0f;}
 if(secondaryBuffer.TryRun(hasOverlay,()=>new ConfirmPanel())) cashShopWindowContentSignature="";
 if(!hasOverlay || !ClassicWindowHost.IsFlagSet("cashshop")) return;
-bool isNativeStoreActive=PurchaseStore?.IsPresenting()??false;
+bool isNativeStoreActive=PurchaseStore?.IsEnabled()??false;
 // Status text priority is an explicit purchase message, then the native store, then the mobile
 // platform, then the desktop text.
 string statusText=purchaseMessage.Length>0?purchaseMessage:isNativeStoreActive?Localize("스토어 결제창이 열립니다."):IsMobilePlatform()?Localize("인앱결제 준비 중이에요. 잠시만 기다려주세요."):Localize("PC 에서는 홈페이지에서 충전할 수 있어요.");
@@ -307,7 +308,7 @@ var snapshot=new AwardMessage();
 // Reopening clears the names pending icon resolution along with the signature.
 if(primaryBuffer.TryRun(HasOwnerAwards(),()=>new App.Panels.AwardsPanel())){awardWindowContentSignature="";pendingNames.Clear();}
 if(!HasOwnerAwards() || !ClassicWindowHost.IsFlagSet("awardof")) return;
-textureCache2?.Refresh();
+textureCache2?.ProcessQueue();
 List<AwardItem> slots=new List<AwardItem>(awardEntries.Count);Dictionary<string,ImageSource> icons=new Dictionary<string,ImageSource>();StringBuilder sb=new StringBuilder().Append(ownerName).Append('|').Append(IsOnline()?1:0);
 // The resolved sprite key is part of the signature, so the window updates once an icon becomes
 // available.

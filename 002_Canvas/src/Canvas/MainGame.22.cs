@@ -144,7 +144,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             this.previewSprite = this.BuildCustomSprite(item.CustomImageKey, item.ImageLayers, item.ImageColors, item.IsFlipped, out this.previewTextureId, out this.previewSmooth, (List<int>) null, (Dictionary<int, int>) null);
             this.previewRenderer = new TextureCache(this.GraphicsDevice, this.bmq)
             {
-                Source = this.previewSprite,
+                Appearance = this.previewSprite,
                 Enabled = true
             };
             this.previewItemId = item.Id;

@@ -130,7 +130,7 @@ public partial class MainGame : Game
         }
 
         int size = ui.Scale(40f);
-        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetIcon(awaySlot.FileName, awaySlot.IconIndex, awaySlot.HasCharge) : null);
+        Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetTexture(awaySlot.FileName, awaySlot.IconIndex, awaySlot.HasCharge) : null);
         if (texture2D != null)
         {
             // Fits inside the square while keeping the aspect ratio, so an 80x40 texture with size
@@ -163,7 +163,7 @@ public partial class MainGame : Game
     {
         uint? color = item.Tint;
         (byte R, byte G, byte B)? tint = color.HasValue ? ((byte)(color.Value >> 16), (byte)(color.Value >> 8), (byte)color.Value) : null;
-        Texture2D? texture2D = camera?.GetIcon(item.FileName, item.IconIndex, item.HasCharge);
+        Texture2D? texture2D = camera?.GetTexture(item.FileName, item.IconIndex, item.HasCharge);
         if (texture2D != null)
         {
             float inset = ui.Scale(4f);
@@ -428,11 +428,11 @@ public partial class MainGame : Game
         // jobOrder sets the leading order. Job 9 is listed only while a blocking effect is active.
         foreach (int item in jobOrder)
         {
-            CandidateMatch match = new CandidateMatch();
-            match.Value = item;
-            if (!list.Contains(match.Value) && ((match.Value == 9) ? flag : jobs.Any(match.Matches)))
+            ItemMatcher match = new ItemMatcher();
+            match.JobId = item;
+            if (!list.Contains(match.JobId) && ((match.JobId == 9) ? flag : jobs.Any(match.Matches)))
             {
-                list.Add(match.Value);
+                list.Add(match.JobId);
             }
         }
 

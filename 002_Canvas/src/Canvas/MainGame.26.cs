@@ -156,7 +156,7 @@ namespace Canvas {
 			sb.Append($",\"s[{index}]\":\"{boost.Item1}\",\"v[{index}]\":\"{boost.Item2}\"");
 		}
 
-		private int HitTestRepairLayer(Vector2 point) => hasPreview ? HitTestFrames(layers.GetPoseFrames((uint)recolorModel.StateKey(), previewColor, true, -1), point, previewX, previewY, previewScale) : -1;
+		private int HitTestRepairLayer(Vector2 point) => hasPreview ? HitTestFrames(layers.GetFrames((uint)recolorModel.StateKey(), previewColor, true, -1), point, previewX, previewY, previewScale) : -1;
 
 		private void HandleWardrobeClick(Rectangle bounds) {
 			if (!DrawAvatarPreview(bounds)) return;
@@ -189,7 +189,7 @@ namespace Canvas {
 			var frames = bmq.GetPartIds(bodyId, initialHints, flag) ?? bmq.GetPartIds(bodyId, 2, flag);
 			if (frames == null || frames.Length == 0) return false;
 			uint frame = frames[frameIndex % frames.Length];
-			var sprites = layers.GetPoseFrames(bodyId, frame, true, -1);
+			var sprites = layers.GetFrames(bodyId, frame, true, -1);
 			if (sprites == null || sprites.Count == 0) return false;
 			var frameBounds = ComputeFrameBounds(bmq.RenderFrames(bodyId, frame, flag, recolorModel));
 			if (frameBounds.Width <= 0 || frameBounds.Height <= 0) return false;

@@ -11,11 +11,11 @@ namespace Canvas
         /// </summary>
         private void DrawRefinePanel(Microsoft.Xna.Framework.Graphics.Viewport viewport)
         {
-            if (slotVersion != inventory.GetVersion())
+            if (slotVersion != inventory.Revision)
             {
-                slotVersion = inventory.GetVersion();
+                slotVersion = inventory.Revision;
                 System.Array.Clear(slots, 0, slots.Length);
-                foreach (Item entry in inventory.GetItems())
+                foreach (Item entry in inventory.Items)
                 {
                     // The unsigned compare rejects negative indexes and indexes past the end in a
                     // single test, so a bad SlotIndex leaves its cell empty.
@@ -48,7 +48,7 @@ namespace Canvas
                 (viewport.Height - panelHeight) / 2 + (int)offset.Y,
                 panelWidth,
                 panelHeight);
-            refinePanelBounds = panel;
+            refineBounds = panel;
             // The exclusion rectangle is set only in LowerB mode.
             if (currentMode == InputState.LowerB)
             {
@@ -675,7 +675,7 @@ namespace Canvas
                 return;
             }
 
-            System.Collections.Generic.List<AtlasFrame>? frames = activeScene.BuildFrames("jm", (uint)itemId, null, cellSize, false, -1, 0);
+            System.Collections.Generic.List<AtlasFrame>? frames = activeScene.GetFrames("jm", (uint)itemId, null, cellSize, false, -1, 0);
             if (frames == null || frames.Count == 0)
             {
                 return;

@@ -720,7 +720,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         mapUnavailable = true;
         // An empty "map" keeps the current scriptPath. czq also needs local data for that map.
-        string m = JsonReader.GetString(payload, "map"); if (m.Length > 0) scriptPath = m;
+        string m = JsonReader.GetString(payload, "map"); if (m.Length > 0) { scriptPath = m; SetCurrentMap(m); }
         czq = JsonReader.GetInt(payload, "on", 0) != 0 && HasMapData(scriptPath);
         pathCells.Clear(); buildingEntries.Clear();
         // A missing array leaves the list empty, and a missing x or y reads as 0.

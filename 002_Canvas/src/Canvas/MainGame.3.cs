@@ -213,7 +213,7 @@ public partial class MainGame : Game
 				ClassicWindowHost.CloseWindow("placeconfirm");
 			}
 		}
-		InventoryEntry hit = heldItem;
+		Item hit = heldItem;
 		if (hit == null || !ClassicWindowHost.IsFlagSet("placeconfirm")) return;
 
 		// The pending index and cell are in the key, so moving the target resends the same
@@ -395,8 +395,8 @@ public partial class MainGame : Game
 		if (!isMainOpen || !ClassicWindowHost.IsFlagSet("joymon")) return;
 
 		// petTimer goes in as whole minutes, so ticking seconds alone do not rebuild the view.
-		var sbKey = new StringBuilder().Append(nickname2).Append('|').Append(petLevel).Append('|').Append(petSpriteId).Append('|').Append(password).Append('|').Append(fullness).Append(',').Append(fatigue).Append(',').Append(happiness).Append(',').Append(health).Append('|').Append(petIntel).Append(',').Append(petStrength).Append(',').Append(petAgility).Append(',').Append(petSense).Append(',').Append(petCharm).Append('|').Append(hpCurrent2).Append('/').Append(hpMax2).Append('|').Append(petExp).Append(',').Append(petExpMax).Append(',').Append(petCocoonProgress).Append('|').Append(isEgg ? 1 : 0).Append(petSick ? 1 : 0).Append(petSleeping ? 1 : 0).Append(isFollowing ? 1 : 0).Append(isAdult ? 1 : 0).Append(isBusy2 ? 1 : 0).Append(isOwned ? 1 : 0).Append('|').Append(petHatchSecondsLeft).Append('|').Append(petTimer / 60).Append('|').Append(serverName).Append('|').Append(lastMessage).Append('|').Append(inventory.GetVersion()).Append('|').Append(selectedId2).Append('|').Append(string.Join(",", equippedIds));
-		foreach (KeyValuePair<int, InventoryEntry> keyValuePair in bagItems)
+		var sbKey = new StringBuilder().Append(nickname2).Append('|').Append(petLevel).Append('|').Append(petSpriteId).Append('|').Append(password).Append('|').Append(fullness).Append(',').Append(fatigue).Append(',').Append(happiness).Append(',').Append(health).Append('|').Append(petIntel).Append(',').Append(petStrength).Append(',').Append(petAgility).Append(',').Append(petSense).Append(',').Append(petCharm).Append('|').Append(hpCurrent2).Append('/').Append(hpMax2).Append('|').Append(petExp).Append(',').Append(petExpMax).Append(',').Append(petCocoonProgress).Append('|').Append(isEgg ? 1 : 0).Append(petSick ? 1 : 0).Append(petSleeping ? 1 : 0).Append(isFollowing ? 1 : 0).Append(isAdult ? 1 : 0).Append(isBusy2 ? 1 : 0).Append(isOwned ? 1 : 0).Append('|').Append(petHatchSecondsLeft).Append('|').Append(petTimer / 60).Append('|').Append(serverName).Append('|').Append(lastMessage).Append('|').Append(inventory.Revision).Append('|').Append(selectedId2).Append('|').Append(string.Join(",", equippedIds));
+		foreach (KeyValuePair<int, Item> keyValuePair in bagItems)
 		{
 			sbKey.Append('|').Append(keyValuePair.Key).Append(':').Append(keyValuePair.Value.Id).Append(':').Append(keyValuePair.Value.Quantity);
 		}
@@ -512,7 +512,7 @@ public partial class MainGame : Game
 		pendingNames.Clear();
 	}
 
-	internal static string BuildItemKey(InventoryEntry hit)
+	internal static string BuildItemKey(Item hit)
 	{
 		// Items sharing sprite key, alt flag and frame share one rendered icon.
 		return $"{hit.FileName}|{(hit.HasCharge ? 1 : 0)}|{hit.Number}";
@@ -525,11 +525,11 @@ public partial class MainGame : Game
 		{
 			return "";
 		}
-		var b = textureCache2.Find(primaryKey);
+		var b = textureCache2.GetTexture(primaryKey);
 		string result = primaryKey;
 		if ((object)b == null)
 		{
-			b = textureCache2.Find(fallbackKey);
+			b = textureCache2.GetTexture(fallbackKey);
 			result = fallbackKey;
 		}
 		if ((object)b == null)
@@ -545,7 +545,7 @@ public partial class MainGame : Game
 		return result;
 	}
 
-	internal InventoryItem BuildItemView(InventoryEntry hit, HashSet<string> knownKeys, Dictionary<string, ImageSource> newIcons)
+	internal InventoryItem BuildItemView(Item hit, HashSet<string> knownKeys, Dictionary<string, ImageSource> newIcons)
 	{
 		string text = BuildItemKey(hit);
 		if (knownKeys.Add(text))
@@ -557,15 +557,15 @@ public partial class MainGame : Game
 
 	internal InventorySnapshot BuildItemBag(HashSet<string> knownKeys)
 	{
-		List<InventoryItem> list = new List<InventoryItem>(inventory.GetCount());
+		List<InventoryItem> list = new List<InventoryItem>(inventory.Count);
 		Dictionary<string, ImageSource> dictionary = new Dictionary<string, ImageSource>();
-		foreach (InventoryEntry item in inventory.GetItems())
+		foreach (Item item in inventory.Items)
 		{
 			list.Add(BuildItemView(item, knownKeys, dictionary));
 		}
 		// The slot count is clamped to 1..60. The expansion price is 0 when expanding is not
 		// allowed.
-		return new InventorySnapshot(Math.Clamp(inventory.SlotCount, 1, 60), list, dictionary, CanExpandInventory() ? inventory.ExpansionPrice : 0L);
+		return new InventorySnapshot(Math.Clamp(inventory.Cap, 1, 60), list, dictionary, CanExpandInventory() ? inventory.CapCost : 0L);
 	}
 
 	internal void NotifyHostOfId(long id)
@@ -670,7 +670,7 @@ public partial class MainGame : Game
 		{
 			text4 += Localize(" (가족방)");
 		}
-		textureCache2?.Refresh();
+		textureCache2?.ProcessQueue();
 		var avts = new List<AwardItem>(awardEntries.Count);
 		var at = new Dictionary<string, ImageSource>();
 		var sh = new StringBuilder();
@@ -868,7 +868,7 @@ public partial class MainGame : Game
 		if (homeSlot == null || homeSlot.Id != id)
 		{
 			homeSlot = null;
-			foreach (InventoryEntry item in inventory.GetItems())
+			foreach (Item item in inventory.Items)
 			{
 				if (item.Id == id)
 				{
@@ -907,8 +907,8 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		InventoryEntry val = null;
-		foreach (InventoryEntry item in inventory.GetItems())
+		Item val = null;
+		foreach (Item item in inventory.Items)
 		{
 			if (item.Id == id)
 			{

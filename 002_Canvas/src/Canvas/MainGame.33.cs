@@ -734,7 +734,7 @@ public partial class MainGame : Game
 
     private ItemRenderer.RenderedItem? FindCharacter(long id)
     {
-        foreach (ItemRenderer.RenderedItem character in activeScene.Characters())
+        foreach (ItemRenderer.RenderedItem character in activeScene.Items())
             if (character.Id == id)
                 return character;
         return null;

@@ -456,7 +456,7 @@ namespace Canvas {
             }
             // The modulo keeps an ever-growing frameIndex inside the motion's frame list.
             uint frameId = motionFrames[frameIndex % motionFrames.Length];
-            List<AtlasFrame> frames = currentStage.GetPoseFrames(characterKey, frameId, true, -1);
+            List<AtlasFrame> frames = currentStage.GetFrames(characterKey, frameId, true, -1);
             if (frames == null || frames.Count == 0) {
                 return false;
             }
@@ -516,7 +516,7 @@ namespace Canvas {
             ui.PopClip(previousClip);
         }
         private int GetPreviewSlotAt(Vector2 point) {
-            return hasResult ? HitTestFrames(currentStage.GetPoseFrames((uint)characterId, previewPartId, true, -1), point, previewOffsetX, previewOffsetY, previewScale2) : -1;
+            return hasResult ? HitTestFrames(currentStage.GetFrames((uint)characterId, previewPartId, true, -1), point, previewOffsetX, previewOffsetY, previewScale2) : -1;
         }
         // The top-most unmirrored frame under the point names the slot (its DelayMs), as in DrawPreviewSprites.
         private static int HitTestFrames(List<AtlasFrame> frames, Vector2 point, float originX, float originY, float scale) {

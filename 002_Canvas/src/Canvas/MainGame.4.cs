@@ -323,7 +323,7 @@ public partial class MainGame : Game
         var entry = FindRosterEntry(@in);
         if (entry == null) return;
         SwapCandidate(entry);
-        int variant = activeScene.GetItemActions(entry).Next();
+        int variant = activeScene.GetItemActions(entry).Rotate();
         // A negative variant means none is available. The preferred variant is not re-applied.
         if (variant < 0 || variant == entry.PreferredVariant) return;
         activeScene.SetVariant(entry, variant);
@@ -339,7 +339,7 @@ public partial class MainGame : Game
         else if (IsFurnitureItem(entry)) SetItemState(entry);
         else
         {
-            int variant = activeScene.GetItemActions(entry).Previous();
+            int variant = activeScene.GetItemActions(entry).Toggle();
             if (variant < 0 || variant == entry.PreferredVariant) return;
             activeScene.SetVariant(entry, variant);
             ApplyEffectTint(entry);

@@ -636,6 +636,13 @@ public partial class MainGame : Game
 			UpdatePointerState();
 			HandleKeyboardInput(keyboard);
 			UpdateFrame(dt);
+			PollSession();
+			CheckStreetResult();
+			UpdateLanguageState();
+			NotifyUpdate();
+			if (clickPending && currentMap != null && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
+			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
+			walker?.Advance(dt, map, moveX, moveY);
 			TickSaveDelay(dt);
 			TrackWindowBounds();
 			UpdateLowSpecDetection(dt);
@@ -1001,7 +1008,7 @@ public partial class MainGame : Game
 
 	private void TickRunningState(float deltaSeconds)
 	{
-		if (pendingFile.Length != 0 && !runningStateSuspended && (!((pendingFileTimer += deltaSeconds) < 15f) || runningStateMap != currentMapId))
+		if (pendingFile.Length != 0 && !runningStateSuspended && (!((pendingFileTimer += deltaSeconds) < 15f) || runningStateMap != blr))
 		{
 			pendingFileTimer = 0f;
 			WriteRunningState();
@@ -1014,7 +1021,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		runningStateMap = currentMapId;
+		runningStateMap = blr;
 		try
 		{
 			using MemoryStream memoryStream = new MemoryStream();
@@ -1025,7 +1032,7 @@ public partial class MainGame : Game
 				utf8JsonWriter.WriteString("alive", DateTime.UtcNow.ToString("o"));
 				utf8JsonWriter.WriteNumber("ver", 1.0);
 				utf8JsonWriter.WriteNumber("rev", 9);
-				utf8JsonWriter.WriteString("map", currentMapId);
+				utf8JsonWriter.WriteString("map", blr);
 				utf8JsonWriter.WriteString("ui", forceBlur ? "classic" : "default");
 				utf8JsonWriter.WriteNumber("job", currentJobId);
 				if (IsMobilePlatform())

@@ -45,7 +45,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		GameItem item = this.FindResident(id);
+		Item item = this.FindResident(id);
 		// Acts only on the costume being edited in this session.
 		if (item != null && IsCostumeItem(item) && item.Id == this.lastSyncTick && this.recolorModel != null && this.lastTick == id)
 		{
@@ -93,7 +93,7 @@ public partial class MainGame : Game
 		// changes.
 		StringBuilder stringBuilder = new StringBuilder().Append(flag ? 1 : 0).Append('|').Append(num)
 			.Append('|')
-			.Append(this.inventory.GetRevision())
+			.Append(this.inventory.Revision)
 			.Append('|')
 			.Append(this.activeJobId);
 		foreach (long item in this.materialIds)
@@ -102,7 +102,7 @@ public partial class MainGame : Game
 			bool flag2 = this.materialCounts.ContainsKey(item);
 			stringBuilder.Append(',').Append(item).Append('x')
 				.Append(flag2 ? num3 : 1);
-			GameItem h = this.FindResident(item);
+			Item h = this.FindResident(item);
 			if (h != null)
 			{
 				InventoryItem view = this.BuildItemView(h, this.refineIconKeys, dictionary).Clone();
@@ -112,7 +112,7 @@ public partial class MainGame : Game
 		}
 		string text = (flag ? LocalizeFormat("정제 중… {0}초 남음", new object[] { num }) : this.GetMaterialSummary());
 		HashSet<long> hashSet = new HashSet<long>();
-		foreach (GameItem h2 in this.inventory.GetItems())
+		foreach (Item h2 in this.inventory.Items)
 		{
 			if (CanRepairItem(h2))
 			{
@@ -130,7 +130,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		GameItem h = this.FindResident(id);
+		Item h = this.FindResident(id);
 		if (h != null && CanRepairItem(h))
 		{
 			this.TrackMaterial(h, force);
@@ -208,7 +208,7 @@ public partial class MainGame : Game
 		}
 	}
 
-	private bool IsItemLocked(GameItem item)
+	private bool IsItemLocked(Item item)
 	{
 		return this.ContainsItem(item.Id) || this.IsMaterialTracked(item.Id) || item.Location == "worn";
 	}
@@ -226,7 +226,7 @@ public partial class MainGame : Game
 			this.CommitSale();
 			return;
 		}
-		GameItem h = this.FindItem(id);
+		Item h = this.FindItem(id);
 		if (h != null && !IsWornOutfit(h) && !this.IsItemLocked(h) && this.resellItems.Count < 30)
 		{
 			this.resellItems.Add(id);
@@ -353,7 +353,7 @@ public partial class MainGame : Game
 		{
 			bool flag = this.IsNotWearable(item);
 			bool dimmed = item.cooldownTicks <= 0 || flag;
-			GameItem h = new GameItem
+			Item h = new Item
 			{
 				FileName = item.modelName,
 				Number = item.maxDurability,
@@ -590,7 +590,7 @@ public partial class MainGame : Game
 		foreach (var (num, item2, item3) in this.stallOffers)
 		{
 			set.Add(num);
-			GameItem h = this.FindItemById(num);
+			Item h = this.FindItemById(num);
 			InventoryItem item;
 			if (h == null)
 			{
@@ -612,7 +612,7 @@ public partial class MainGame : Game
 		// Only the first 30 slots are shown, or fewer if the slot array is shorter.
 		for (int i = 0; i < 30 && i < this.slots.Length; i++)
 		{
-			GameItem h2 = this.slots[i];
+			Item h2 = this.slots[i];
 			if (h2 != null)
 			{
 				// Worn items, the stall material and tracked refine materials are shown but
@@ -642,7 +642,7 @@ public partial class MainGame : Game
 			return;
 		}
 		this.RebuildSlotIndex();
-		GameItem h = this.FindItemById(matcher.Key);
+		Item h = this.FindItemById(matcher.Key);
 		if (h == null || h.Location == "worn" || h.Id == this.stallMaterials || this.IsMaterialTracked(h.Id))
 		{
 			return;
@@ -695,12 +695,12 @@ public partial class MainGame : Game
 	{
 		InventorySnapshot bag = this.BuildItemBag(this.warehouseIconKeys);
 		List<InventoryItem> list = new List<InventoryItem>(this.plotsById.Count);
-		foreach (KeyValuePair<int, GameItem> entry in this.plotsById)
+		foreach (KeyValuePair<int, Item> entry in this.plotsById)
 		{
 			list.Add(this.BuildItemView(entry.Value, this.warehouseIconKeys, bag.NewIcons));
 		}
 		HashSet<long> hashSet = new HashSet<long>();
-		foreach (GameItem h in this.inventory.GetItems())
+		foreach (Item h in this.inventory.Items)
 		{
 			if (this.ContainsItem(h.Id) || this.IsMaterialTracked(h.Id))
 			{
@@ -711,9 +711,9 @@ public partial class MainGame : Game
 		return new WarehouseSnapshot(this.playerRegion, Math.Clamp(this.slotCount, 1, 60), list, bag, hashSet);
 	}
 
-	private GameItem FindItem(long id)
+	private Item FindItem(long id)
 	{
-		foreach (GameItem h in this.inventory.GetItems())
+		foreach (Item h in this.inventory.Items)
 		{
 			if (h.Id == id)
 			{
@@ -734,7 +734,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		GameItem h = this.FindItem(id);
+		Item h = this.FindItem(id);
 		if (h != null && !IsWornOutfit(h) && !this.ContainsItem(id) && !this.IsMaterialTracked(id))
 		{
 			// An out-of-range or occupied slot is replaced by the first free one; -1 means the
@@ -777,7 +777,7 @@ public partial class MainGame : Game
 			return;
 		}
 		bool flag = false;
-		foreach (GameItem h in this.inventory.GetItems())
+		foreach (Item h in this.inventory.Items)
 		{
 			// An empty location counts as inventory. At most 5 items can be offered.
 			if (h.Id == id && (h.Location == "inventory" || h.Location.Length == 0))

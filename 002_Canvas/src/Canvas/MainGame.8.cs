@@ -646,9 +646,181 @@ public partial class MainGame : Game
             DrawColorDialog(viewport);
         }
         // Busy and nickname dialogs come last, so they sit above every other panel.
-        if (isBusy) DrawBusyIndicator(viewport);
+        if (isBusy) DrawConfirmDialog(viewport);
         if (isBusy3) DrawNicknameDialog(viewport);
         spriteBatch.End();
+    }
+
+    private void DrawMap(Viewport viewport, Matrix transform)
+    {
+        entities.Clear();
+        GetViewBounds(viewport, transform, out float left, out float top, out float right, out float bottom);
+        if (board != null)
+        {
+            MapData.FrameRect[,] cells = currentMap.GetCells();
+            Color tint = Color.White * ComputeStatusBlend();
+            tint.A = 255;
+            for (int y = Math.Max(0, (int)(top / 32f)); y <= Math.Min(currentMap.Height - 1, (int)(bottom / 32f)); y++)
+                for (int x = Math.Max(0, (int)(left / 64f)); x <= Math.Min(currentMap.Width - 1, (int)(right / 64f)); x++)
+                {
+                    List<AtlasFrame> frames = cells[x, y].Right == 0 ? null : board.GetWidthBatches(cells[x, y].Right, cells[x, y].Bottom, -1);
+                    if (frames == null) continue;
+                    foreach (AtlasFrame frame in frames)
+                    {
+                        if (frame.IsMirrored) entities.Add((frame, x * 64 + frame.OriginX, y * 32 + frame.OriginY));
+                        else DrawSpriteAt(frame, new Vector2(x * 64 + frame.OriginX, y * 32 + frame.OriginY), tint * frame.Opacity);
+                    }
+                }
+        }
+        DrawVisibleEntities(left, top, right, bottom);
+        avatars.Sort((a, b) => a.Motion.WorldPosition.Y.CompareTo(b.Motion.WorldPosition.Y));
+        foreach (AtlasEntryInfo avatar in avatars) DrawEntity(avatar, transform);
+        ApplyTransform(transform);
+    }
+
+    private void DrawWorldOverlay(Viewport viewport, Matrix transform)
+    {
+        spriteBatch.Begin(SpriteSortMode.Deferred, overlayBlend, SamplerState.LinearClamp, null, null, null, transform);
+        DrawParticles();
+        spriteBatch.End();
+    }
+
+    private void DrawFrameStats(Viewport viewport, float dt)
+    {
+        if (fontSystem == null) return;
+        spriteBatch.Begin();
+        spriteBatch.DrawString(fontSystem.GetFont(14), $"{(dt > 0f ? 1f / dt : 0f):0} fps · {logicMs:0} / {drawMs:0} / {mapMs:0} ms", new Vector2(8f, viewport.Height - 24f), Color.White);
+        spriteBatch.End();
+    }
+
+    /// <summary>
+    /// Draws the resell panel: the selected items on one grid and the scrollable inventory on
+    /// another, placed side by side when the viewport is wide enough.
+    /// </summary>
+    private void DrawResellPanel(Viewport viewport)
+    {
+        RebuildSlotIndex();
+        int cell = ui.A(46f);
+        int gap = ui.A(5f);
+        int gridWidth = 6 * cell + 5 * gap;
+        int columnGap = ui.A(16f);
+        // The side-by-side layout needs two grid widths plus the gap and 32 of padding. With cell
+        // 46 and gap 5 a grid is 6*46 + 5*5 = 301 wide, so this needs 650 of the width left after
+        // the 16 margin.
+        bool sideBySide = 2 * gridWidth + columnGap + ui.A(32f) <= viewport.Width - ui.A(16f);
+        int panelWidth = (sideBySide ? (2 * gridWidth + columnGap + ui.A(32f)) : Math.Min(gridWidth + ui.A(32f), viewport.Width - ui.A(16f)));
+        // The stacked layout adds one row per six selections, up to five rows. 0 to 5 items give 1
+        // row, 6 give 2 and 30 give 5, which matches the cap of 30 below.
+        int sellRows = (sideBySide ? 5 : Math.Clamp(resellItems.Count / 6 + 1, 1, 5));
+        int sellHeight = sellRows * (cell + gap) - gap;
+        int inventoryHeight = 5 * (cell + gap) - gap;
+        // Both layouts are capped at the viewport height minus 24.
+        int panelHeight = (sideBySide ? Math.Min(ui.A(40f) + Math.Max(sellHeight, inventoryHeight) + ui.A(24f) + ui.A(64f), viewport.Height - ui.A(24f)) : Math.Min(ui.A(70f) + sellHeight + ui.A(16f) + 5 * (cell + gap) + ui.A(64f), viewport.Height - ui.A(24f)));
+        Vector2 offset = GetPanelOffset("resell", panelWidth, panelHeight, viewport, 12);
+        Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
+        resellBounds = panel;
+        ui.f(panel);
+        TryDragPanel("resell", 59, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
+        int left = panel.X + ui.A(16f);
+        int contentWidth = panelWidth - ui.A(32f);
+        ui.A(dmm("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+        int top = panel.Y + ui.A(40f);
+        int gridTop = top;
+        int sellLeft = (sideBySide ? left : (left + (contentWidth - gridWidth) / 2));
+        int removeIndex = -1;
+        // A click only records the index here and the removal happens after the loop, so indices
+        // stay aligned with the slots drawn this frame.
+        for (int i = 0; i < sellRows * 6; i++)
+        {
+            Rectangle slot = new Rectangle(sellLeft + i % 6 * (cell + gap), top + i / 6 * (cell + gap), cell, cell);
+            ui.A(slot, new Color(0, 0, 0, 210));
+            ui.a(slot, UiRenderer.a(120), ui.A(1f));
+            if (i < resellItems.Count)
+            {
+                Item item = FindItemById(resellItems[i]);
+                if (item != null)
+                {
+                    DrawSlot(slot, item);
+                    if (item.Quantity > 1)
+                    {
+                        ui.A((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
+                    }
+                }
+                if (clickPending && !ui.A() && UiRenderer.A(slot, pointerPosition))
+                {
+                    clickPending = false;
+                    removeIndex = i;
+                }
+            }
+        }
+        if (removeIndex >= 0 && removeIndex < resellItems.Count)
+        {
+            resellItems.RemoveAt(removeIndex);
+            CommitSale();
+        }
+        // Order of precedence: the equipped-item warning, then the empty selection, then the
+        // amount once pendingSaleId is zero or more, and otherwise the waiting text.
+        string status = (resellBlocked ? dmm("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? dmm("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? A("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : dmm("금액 계산 중…"))));
+        int statusY = (sideBySide ? (gridTop + Math.Max(sellHeight, inventoryHeight) + ui.A(6f)) : (top + sellHeight + ui.A(6f)));
+        ui.A(status, new Rectangle(panel.X, statusY, panelWidth, ui.A(16f)), 10f, resellBlocked ? new Color(255, 110, 100) : ((pendingSaleId >= 0 && resellItems.Count > 0) ? new Color(255, 214, 90) : new Color(170, 182, 198)));
+        top = (sideBySide ? gridTop : (statusY + ui.A(18f)));
+        int inventoryLeft = (sideBySide ? (left + gridWidth + columnGap) : (left + (contentWidth - gridWidth) / 2));
+        int firstRow = DrawScrollbar(new Rectangle(inventoryLeft, top, gridWidth, 5 * (cell + gap)), 6, cell + gap, 5);
+        for (int j = firstRow * 6; j < (firstRow + 5) * 6 && j < ResolveSlotCount(); j++)
+        {
+            Rectangle slot = new Rectangle(inventoryLeft + j % 6 * (cell + gap), top + (j / 6 - firstRow) * (cell + gap), cell, cell);
+            ui.A(slot, UiRenderer.B(150), ui.A(6f));
+            Item item = slots[j];
+            if (item == null)
+            {
+                continue;
+            }
+            // Locked items are never marked as picked, even if their id is already in
+            // resellItems, and cannot be clicked.
+            bool locked = IsItemLocked(item) || item.Locked;
+            bool picked = !locked && resellItems.Contains(item.Id);
+            DrawSlot(slot, item);
+            if (locked)
+            {
+                ui.A(slot, new Color(0, 0, 0, 150));
+            }
+            if (picked)
+            {
+                ui.A(slot, new Color(0, 0, 0, 130));
+                int markSize = (int)((float)slot.Width * 0.52f);
+                ui.DrawCheckBadge(new Rectangle(slot.X + (slot.Width - markSize) / 2, slot.Y + (slot.Height - markSize) / 2, markSize, markSize));
+            }
+            if (item.Quantity > 1)
+            {
+                ui.A((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
+            }
+            if (!locked && !picked && clickPending && !ui.A() && UiRenderer.A(slot, pointerPosition))
+            {
+                clickPending = false;
+                // 30 fills the 5 rows of 6 in the sell grid.
+                if (resellItems.Count < 30)
+                {
+                    resellItems.Add(item.Id);
+                    CommitSale();
+                }
+            }
+        }
+        int buttonHeight = ui.A(38f);
+        int buttonWidth = (contentWidth - ui.A(10f)) / 2;
+        int y = panel.Bottom - buttonHeight - ui.A(12f);
+        if (ui.b(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
+        {
+            isResellOpen = false;
+            resellItems.Clear();
+            resellBlocked = false;
+        }
+        // ui.b runs first so the button is always drawn; ConfirmSell is reached only with a click
+        // and a non-empty selection.
+        if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), resellBlocked ? dmm("그래도 팔기") : dmm("팔기"), 15f) && resellItems.Count > 0 && ConfirmSale())
+        {
+            // Passes the list itself, not a copy.
+            gameSession?.SendResell(resellItems);
+        }
     }
 
     private void DrawMenuButtons(Viewport viewport)

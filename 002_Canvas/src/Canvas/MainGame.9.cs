@@ -192,7 +192,7 @@ public partial class MainGame : Game
         // A non-negative frame plays from an offset clamped to the first or last frame. A negative
         // frame loops with frameIndex.
         uint qq = frame >= 0 ? parts[Math.Clamp(frameIndex - frame, 0, parts.Length - 1)] : parts[frameIndex % parts.Length];
-        var draws = brTex.GetParts(groupCode, qq, light, dir8);
+        var draws = brTex.GetFrames(groupCode, qq, light, dir8);
         if (draws == null || draws.Count == 0) return false;
         // Parts are placed relative to a point 16 px up and left of the position.
         pal.X4 = v.X - 16f;
@@ -266,7 +266,7 @@ public partial class MainGame : Game
     /// the player, creates loaders lazily, and requests the current frame's parts ahead of drawing.
     /// It stops as soon as TextureCache.ShouldTrim() is true.
     /// </summary>
-    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = walker.WorldPosition }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsAiHidden(contact)) continue; var q = contact.Motion.WorldPosition; if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.StateKey(); bool hasSkins = contact.Appearance.IsActive(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetPartIds(qq, frame, hasSkins) ?? spriteAnimations.GetPartIds(qq, contact.Width, hasSkins) ?? spriteAnimations.GetPartIds(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetParts(qq, frames[frameIndex % frames.Length], true, frame); } }
+    private void DrawVisibleEntities(float leftU, float topV, float rightU, float bottomV) { var target = new DistanceComparer() { origin = walker.WorldPosition }; if (spriteAnimations == null || TextureCache.ShouldTrim()) return; avatars.Clear(); foreach (var contact in avatarById.Values) { if (this.IsAiHidden(contact)) continue; var q = contact.Motion.WorldPosition; if (q.X < leftU || q.X > rightU || q.Y < topV || q.Y > bottomV) continue; avatars.Add(contact); } avatars.Sort(target.Compare); foreach (var contact in avatars) { if (TextureCache.ShouldTrim()) return; var fp = contact; if (fp.Loader == null) fp.Loader = new TextureCache(base.GraphicsDevice, spriteAnimations) { Appearance = contact.Appearance, Bypass = true }; uint qq = (uint)contact.Appearance.StateKey(); bool hasSkins = contact.Appearance.IsActive(); int frame = GetEntityPose(contact); var frames = spriteAnimations.GetPartIds(qq, frame, hasSkins) ?? spriteAnimations.GetPartIds(qq, contact.Width, hasSkins) ?? spriteAnimations.GetPartIds(qq, 2, hasSkins); if (frames == null || frames.Length == 0) continue; contact.Loader.GetFrames(qq, frames[frameIndex % frames.Length], true, frame); } }
     /// <summary>
     /// 409600 is 640², so the light flag is on within 640 px of the player.
     /// </summary>
@@ -410,8 +410,8 @@ public partial class MainGame : Game
         long envTick = Environment.TickCount64;
         float target = anyCaveFrame ? 1f : 0f;
         // A map change snaps the blend instead of fading it.
-        if (lastError != currentMapId) {
-            lastError = currentMapId;
+        if (lastError != blr) {
+            lastError = blr;
             caveBlend = target;
         } else {
             // The elapsed time is capped at 100 ms, so a stall moves the blend at most 1/6. A full

@@ -914,7 +914,7 @@ namespace Canvas
 
 		private Item FindResident(long p)
 		{
-			foreach (Item item in inventory.a())
+			foreach (Item item in inventory.Items)
 			{
 				if (item.Id == p)
 				{

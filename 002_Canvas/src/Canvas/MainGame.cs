@@ -70,7 +70,7 @@ public partial class MainGame : Game
     private MapData.PackLoader atlasSource;
     private MapData.ResourceCache textureSource;
     private long textureMemoryBudget;
-    private object currentMap;
+    private MapData.Level currentMap;
     // Lost in both copies; written from the callers in MainGame.8 (Initialize/LoadContent).
     private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
     private void LoadMakeBonusSprite() { }
@@ -177,7 +177,6 @@ public partial class MainGame : Game
     private string mapStatus = "";
     private string mapFilter = "";
     private string clubName = "";
-    private string currentMapId = "";
     private string pendingPrompt;
     private (int, int, float, bool, float, long, long, bool, bool, object) layoutCacheKey;
     private Rectangle overlayBounds;
@@ -2146,6 +2145,8 @@ internal static class Start
     private static void Main()
     {
         NativeResolver.Install();
+        MainGame.MuteSource = new MacInterop.VoiceSession();
+        if (OperatingSystem.IsMacOS()) { MainGame.ActiveHouse = new MacInterop.PhotoPicker(); MainGame.sharer = new MacInterop.PhotoSaver(); }
         using var game = new MainGame();
         game.Run();
     }

@@ -388,6 +388,7 @@ namespace Canvas
             if (!force && connection.IsInstalled(request.Language))
             {
                 BuildFontSystems();
+                MapData.Localizer.LoadLanguageFolder(Path.Combine(GetDataRoot(), "Lang"));
                 return;
             }
             // Any earlier run is cancelled before its token source is replaced.
@@ -416,6 +417,7 @@ namespace Canvas
             if (!updater.IsCancelRequested || !updater.IsFinished)
                 return;
             BuildFontSystems();
+            MapData.Localizer.LoadLanguageFolder(Path.Combine(GetDataRoot(), "Lang"));
             if (languageRequested)
                 LogCjkCheck("공용 폰트");
         }
@@ -786,6 +788,36 @@ namespace Canvas
             }
         }
 
+        private void LoadMap()
+        {
+            MapData.MapPaths.RootFolder = Environment.GetEnvironmentVariable("GARVINEX_STREET") ?? Path.Combine(GetDataRoot(), "Street");
+            atlasSource ??= MapData.PackLoader.Create();
+            textureSource ??= MapData.ResourceCache.Create();
+            bmq ??= textureSource;
+            spriteAnimations ??= textureSource;
+            if (blr.Length == 0)
+                blr = DefaultMapFile;
+            MapData.Level level = atlasSource?.Open(blr);
+            map = level == null ? null : new global::Navigation.PathGrid(level);
+            walker ??= new MapData.PathMover();
+            currentMap = level;
+        }
+
+        private void SetCurrentMap(string key)
+        {
+            if (blr == "Map" + key + ".rmm")
+                return;
+            blr = "Map" + key + ".rmm";
+            if (currentMap == null)
+                return;
+            LoadMap();
+            if (map != null && map.IsBlocked(walker.TileX, walker.TileY))
+            {
+                (int x, int y) = map.FindCenterCell();
+                walker.Place(x, y);
+            }
+        }
+
         private void CreateWorldRenderers()
         {
             // Without a device nothing is created. Each renderer is made only once, so a later
@@ -797,7 +829,7 @@ namespace Canvas
             if (textureSource != null && overlayRenderer == null)
             {
                 TextureCache cache = new TextureCache(GraphicsDevice, textureSource);
-                cache.MemoryBudget = textureMemoryBudget;
+                TextureCache.MaxBytes = textureMemoryBudget;
                 cache.Enabled = true;
                 cache.Bypass = true;
                 overlayRenderer = cache;

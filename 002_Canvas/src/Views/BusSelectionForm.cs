@@ -133,7 +133,7 @@ internal sealed class BusSelectionForm : ModalPopup
         label.SetMargin((object)item.GetNum());
         label.SetMargin(Cursors.PointingHand());
         inner.Controls.Add(image);
-        label.SetPadding(image);
+        image.Controls.Add(label);
         label.BringToFront();
         card.Controls.Add(inner);
         void SetHighlight(bool highlighted)

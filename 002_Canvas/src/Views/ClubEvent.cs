@@ -46,7 +46,7 @@ sealed partial class ClubEvent : FormBase
         if (memberList.DefaultFont is not ListRow s || s.IsHeader || s.Id == 0) return;
         // The Id is copied to a local so the queued lambda keeps this row's value.
         long rowId = s.Id;
-        ClassicWindowHost.EnqueueUiAction(m => m.ShowMember(rowId));
+        ClassicWindowHost.EnqueueUiAction(m => m.OpenClubThread(rowId));
     }
 
     private static void StyleTextField(CharacterTextField field, FontSpec font)

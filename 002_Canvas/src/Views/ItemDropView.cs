@@ -60,7 +60,7 @@ internal sealed partial class ItemDropView : ViewPanel
         {
             return;
         }
-        ClassicWindowHost.EnqueueUiAction(listener => listener.ConfirmAction(itemId));
+        ClassicWindowHost.EnqueueUiAction(listener => listener.NotifyHostOfId(itemId));
     }
 
     /// <summary>

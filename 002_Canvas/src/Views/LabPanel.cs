@@ -64,7 +64,7 @@ namespace Views
         class LockedPanel: BorderedPanel
         {
             public LockedPanel() {
-                SetIsPainting(true);
+                SetStyle(ControlStyles.h, true);
             }
         }
 
@@ -247,7 +247,7 @@ namespace Views
             // The index is captured now, because the queued action runs later on the session and
             // must not read panel state.
             var index = item.Index;
-            ClassicWindowHost.EnqueueUiAction(Run);
+            ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(Run));
 
             void Run(GameSession session)
             {
@@ -306,7 +306,7 @@ namespace Views
         /// </summary>
         void TakeFromBag(InventoryItem item, int slot) {
             var index = item.Index;
-            ClassicWindowHost.EnqueueUiAction(Run);
+            ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(Run));
 
             void Run(GameSession session)
             {
@@ -324,7 +324,7 @@ namespace Views
             if (item != null)
             {
                 var index = item.Index;
-                ClassicWindowHost.EnqueueUiAction(Run);
+                ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(Run));
 
                 void Run(GameSession session)
                 {
@@ -341,7 +341,7 @@ namespace Views
                 // against what the owner saw then.
                 bool worn = IsWorn(item.Id);
                 var index = item.Index;
-                ClassicWindowHost.EnqueueUiAction(Run);
+                ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(Run));
 
                 void Run(GameSession session)
                 {
@@ -358,7 +358,7 @@ namespace Views
             if (item != null)
             {
                 var index = item.Index;
-                ClassicWindowHost.EnqueueUiAction(Run);
+                ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(Run));
 
                 void Run(GameSession session)
                 {

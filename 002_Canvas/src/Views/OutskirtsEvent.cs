@@ -89,7 +89,7 @@ namespace Views
             try
             {
                 // Draws a one-pixel separator along the row's bottom edge.
-                e.Graphics().B(pen, e.Bounds().X, e.Bounds().Bottom - 1, e.Bounds().Right, e.Bounds().Bottom - 1);
+                e.Graphics().DrawLine(pen, e.Bounds().X, e.Bounds().Bottom - 1, e.Bounds().Right, e.Bounds().Bottom - 1);
             }
             finally
             {

@@ -207,7 +207,7 @@ namespace Views
             // selection or image at the time it runs.
             ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.PickColorAt(itemId, pixelX, pixelY);
+                bridge.HandleCanvasTap(itemId, pixelX, pixelY);
             });
         }
 
@@ -410,7 +410,7 @@ namespace Views
             long itemId = item.GetItem().Id;
             ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge)
             {
-                bridge.ResetAllLayers(itemId);
+                bridge.RepairStallItem(itemId);
             });
         }
 

@@ -99,14 +99,14 @@ internal sealed partial class SettingsPanel : UiWindow
                     row = new ToggleSettingItem(
                         entry,
                         Px,
-                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetLabEnabled(key, value)));
+                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetFeatureEnabled(key, value)));
                 }
                 else
                 {
                     row = new SliderSettingItem(
                         entry,
                         Px,
-                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetLabValue(key, value)));
+                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetFeatureValue(key, value)));
                 }
                 rows.Add(row);
                 scrollPane.Controls.Add(row);

@@ -33,7 +33,6 @@ public sealed class AtlasEntryInfo
     public bool IsPinned;
     public TextureCache Loader;
     public MapData.PathMover Motion = new MapData.PathMover();
-    public MapData.PathMover Movement => Motion;
     public MapData.PaletteState Appearance;
 
     public void Release()

@@ -20,6 +20,40 @@ public sealed class TextureRegistry
     public Point GetSize(Texture2D texture)
         => _sourceSizes.TryGetValue(texture, out Point edge) ? edge : new Point(texture.Width, texture.Height);
 
+    private readonly Dictionary<string, MapData.SpriteArchive> _archives = new();
+
+    /// <summary>
+    /// Item icon: the first frame of sprite `index` in the item archive `file` (its "jm" list when alternate, as
+    /// ItemRenderer.GetAtlas opens it), layers laid back to front by origin into one image; null when missing.
+    /// </summary>
+    public Texture2D GetTexture(string file, int index, bool alternate)
+    {
+        string list = (alternate ? ItemRenderer.AltFileName : file) + ".gpc";
+        if (_textures.TryGetValue((file + "|" + list + "|" + index, false, 0), out Texture2D texture)) return texture;
+        if (!_archives.TryGetValue(file + "|" + list, out MapData.SpriteArchive archive))
+            _archives[file + "|" + list] = archive = string.IsNullOrEmpty(file) ? null : MapData.SpriteArchive.Open(file, list);
+        int line = archive?.FindFirstSprite((uint)index) ?? -1;
+        List<MapData.Sprite> layers = line < 0 ? null : archive.Render((uint)index, archive.GetSpriteIds((uint)index, line)[0]);
+        if (layers is { Count: > 0 })
+        {
+            int left = layers.Min(s => s.OriginX), top = layers.Min(s => s.OriginY);
+            int width = layers.Max(s => s.OriginX + s.PixelWidth) - left, height = layers.Max(s => s.OriginY + s.PixelHeight) - top;
+            var pixels = new byte[width * height * 4];
+            foreach (MapData.Sprite s in layers)
+                for (int y = 0; y < s.PixelHeight; y++)
+                    for (int x = 0; x < s.PixelWidth; x++)
+                    {
+                        int from = (y * s.PixelWidth + x) * 4, to = ((s.OriginY - top + y) * width + s.OriginX - left + x) * 4, a = s.Data[from + 3];
+                        if (a == 0) continue;
+                        for (int c = 0; c < 3; c++)
+                            pixels[to + c] = pixels[to + 3] == 0 ? s.Data[from + c] : (byte)((s.Data[from + c] * a + pixels[to + c] * (255 - a)) / 255);
+                        pixels[to + 3] = Math.Max(pixels[to + 3], (byte)a);
+                    }
+            texture = CreateTexture(_device, pixels, width, height);
+        }
+        return _textures[(file + "|" + list + "|" + index, false, 0)] = texture;
+    }
+
     /// <summary>RGBA를 BGRA 순서로 바꾸고 알파를 미리 곱해 업로드한다.</summary>
     internal static Texture2D CreateTexture(GraphicsDevice device, byte[] sRgba, int width, int height)
     {

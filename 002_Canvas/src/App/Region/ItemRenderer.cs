@@ -106,10 +106,6 @@ public sealed partial class ItemRenderer
 		return atlas;
 	}
 
-	public IReadOnlyList<RenderedItem> Characters() => this.items;
-
-	public List<AtlasFrame> BuildFrames(string file, uint frameSet, ValueTuple<byte, byte, byte>? tint, int frameIndex, bool alternate = false, int fallbackVariant = -1, int extraIndex = 0) => this.GetFrames(file, frameSet, tint, frameIndex, alternate, fallbackVariant, extraIndex);
-
 	/// <summary>Every definition line of the frame set that has frames, with its sequence.</summary>
 	private static List<ValueTuple<int, uint[]>> GetVariants(TextureCache2 atlas, uint frameSet)
 	{
@@ -1020,10 +1016,6 @@ public sealed partial class ItemRenderer
 		public int Toggle() => toggle;
 
 		public bool On() => on;
-
-		public int Next() => rotate;
-
-		public int Previous() => toggle;
 	}
 
 	private sealed class VariantState

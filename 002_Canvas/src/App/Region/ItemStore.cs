@@ -1,7 +1,3 @@
-global using InventoryEntry = App.Region.Item;
-global using GameItem = App.Region.Item;
-global using MapItem = App.Region.Item;
-global using ItemInfo = App.Region.Item;
 using System.Text.Json;
 
 namespace App.Region;
@@ -33,19 +29,6 @@ public sealed class ItemStore
     public int Count => items.Count;
 
     public long CapCost;
-
-    // The names MainGame calls these by.
-    public IReadOnlyCollection<Item> GetItems() => items.Values;
-    public IReadOnlyCollection<Item> a() => items.Values;
-    public int GetCount() => items.Count;
-    public int GetItemCount() => items.Count;
-    public int GetRevision() => Revision;
-    public int GetVersion() => Revision;
-    public int GetMutationToken() => Revision;
-    public int SlotCount => Cap;
-    public int WindowPageSize => Cap;
-    public long ExpansionPrice => CapCost;
-    public void MoveToSlot(long itemId, int targetSlot, int amount) => TransferStack(itemId, targetSlot, amount);
 
     private long nextTempId = -1;
 

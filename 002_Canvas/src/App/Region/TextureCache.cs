@@ -43,10 +43,6 @@ public sealed class TextureCache {
     /// <summary>The look the frames are rendered with: palette, body (StateKey) and alternate set (IsActive).</summary>
     public PaletteState? Appearance;
 
-    public PaletteState? Source { get => Appearance; set => Appearance = value; }
-
-    public long MemoryBudget { get => MaxBytes; set => MaxBytes = value; }
-
     public TextureCache(GraphicsDevice graphicsDevice, ResourceCache resources) {
         this.graphicsDevice = graphicsDevice;
         this.resources = resources;
@@ -93,12 +89,6 @@ public sealed class TextureCache {
         frameTicks += Stopwatch.GetTimestamp() - start;
         return entry.Resources;
     }
-
-    public List<AtlasFrame>? GetParts(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
-
-    public List<AtlasFrame>? GetPoseFrames(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
-
-    public List<AtlasFrame>? A(uint id, uint frame, bool useAlternate, int direction) => GetFrames(id, frame, useAlternate, direction);
 
     public static int MaxFrameRequests = 16;
     private static int frameRequests;
