@@ -19,4 +19,16 @@ public partial class MainGame
 	internal void RefreshAwards() => gameSession?.RequestAwards();
 	internal void SelectAwards() => OpenAwards();
 	internal void SetAwards(List<(string Code, bool Hidden)> order) => gameSession?.SaveAwardOrder(order);
+
+	// item window: the bag is resent while the window is shown and the inventory changed (as UpdateTradeWindow does).
+	private readonly HashSet<string> itemWindowIconKeys = new();
+	private int itemWindowRevision = -1;
+	private void SyncItemWindow()
+	{
+		if (!Controls.ClassicWindowHost.IsFlagSet("item")) { itemWindowRevision = -1; itemWindowIconKeys.Clear(); return; }
+		if (inventory.Revision == itemWindowRevision) return;
+		itemWindowRevision = inventory.Revision;
+		InventorySnapshot bag = BuildItemBag(itemWindowIconKeys);
+		Controls.ClassicWindowHost.WithWindow<Views.ItemDropView>("item", w => w.ApplySnapshot(bag));
+	}
 }

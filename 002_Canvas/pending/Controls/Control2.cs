@@ -130,6 +130,7 @@ namespace Controls
         public void SetPadding(Thickness v) { padding = v; PerformLayout(); Invalidate(); }
         public Thickness GetMargin() => padding;
         public bool GetAutoSize() => autoSize;
+        /// <summary>An auto-sized control takes its preferred size after each layout pass.</summary>
         public void SetAutoSize(bool v) { autoSize = v; PerformLayout(); }
         public virtual Size GetPreferredSizeCore(Size proposed) => GetSize();
         public virtual Size GetPreferredSize(Size proposed) => GetPreferredSizeCore(proposed);
@@ -166,7 +167,7 @@ namespace Controls
         public void SuspendLayout() => layoutSuspended++;
         public void ResumeLayout() => ResumeLayoutCore(true);
         public void ResumeLayoutCore(bool perform) { if (layoutSuspended > 0) layoutSuspended--; if (perform) PerformLayout(); }
-        public void PerformLayout() { if (layoutSuspended == 0) LayoutDockedChildren(); }
+        public void PerformLayout() { if (layoutSuspended != 0) return; LayoutDockedChildren(); if (autoSize) SetMargin(GetPreferredSize(Size.Empty)); }
         internal virtual void LayoutDockedChildren() { }
         internal void RaiseFontChangedAndLoadChildren() { foreach (Control2 c in controls.ToArray()) c.RaiseFontChangedAndLoadChildren(); }
 

@@ -554,7 +554,7 @@ public partial class MainGame : Game
         {
             return;
         }
-        if (div != 0)
+        if (pendingListingItemId != 0)
         {
             ConfirmListingPrice();
             return;

@@ -430,7 +430,7 @@ namespace Canvas {
                 return false;
             }
             VoiceSink.WriteSample(voiceVolume);
-            if (MuteSource?.IsMuted() ?? false) {
+            if (MuteSource?.IsEnabled() ?? false) {
                 return false;
             }
             if (!soundsLoaded) {

@@ -204,7 +204,7 @@ public partial class MainGame : Game
         // missing MuteSource draws nothing.
         if (bounds.Y9 <= 0f || MuteSource == null) return;
 
-        var isActive = MuteSource.IsActive();
+        var isActive = MuteSource.IsEnabled();
         var highlighted = isActive && isHighlighted;
         DrawBubbleAt(bounds.X9, bounds.Width, bounds.Y9, isActive ? accentColor : (Color?)null);
 

@@ -96,6 +96,48 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         this.spriteBounds.Clear();
     }
 
+    // A costume's look: the slot JSON of its "detail" (preorder/r/g/b/s/v[slot], as BuildStateJson writes it) on
+    // character body `body` (ridx; -1 fits any, so the player's own body). Slots in use go to slotIds, their tones to tones.
+    private MapData.PaletteState BuildCustomSprite(string style, int body, bool alternate, out int textureId, out bool smooth, List<int> slotIds, Dictionary<int, int> tones)
+    {
+        textureId = body >= 0 ? body : this.bms.StateKey();
+        smooth = body >= 0 ? alternate : this.bms.IsActive();
+        MapData.PaletteState palette = new MapData.PaletteState();
+        palette.SetState(textureId, smooth);
+        try
+        {
+            using System.Text.Json.JsonDocument document = System.Text.Json.JsonDocument.Parse(style);
+            System.Text.Json.JsonElement root = document.RootElement;
+            if (root.ValueKind != System.Text.Json.JsonValueKind.Object) return palette;
+            for (int slot = 0; slot < MapData.PaletteState.SlotCount; slot++)
+            {
+                if (!TryGetIntProperty(root, $"preorder[{slot}]", out int tone) || tone == 0) continue;
+                palette.SetSlot(slot, tone);
+                slotIds?.Add(slot);
+                if (tones != null) tones[slot] = tone;
+                if (TryGetIntProperty(root, $"r[{slot}]", out int red) | TryGetIntProperty(root, $"g[{slot}]", out int green) | TryGetIntProperty(root, $"b[{slot}]", out int blue))
+                    palette.SetColor(slot, (byte) Math.Clamp(red, 0, 255), (byte) Math.Clamp(green, 0, 255), (byte) Math.Clamp(blue, 0, 255));
+                palette.SetOffsets(slot, TryGetIntProperty(root, $"s[{slot}]", out int saturation) ? saturation : 100, TryGetIntProperty(root, $"v[{slot}]", out int value) ? value : 100);
+            }
+        }
+        catch (System.Text.Json.JsonException)
+        {
+        }
+        return palette;
+    }
+
+    // Union of the frames of a sequence, cached per texture until ResetPreview.
+    private Microsoft.Xna.Framework.Rectangle GetSequenceBounds(uint textureId, uint[] sequence)
+    {
+        if (this.spriteBounds.TryGetValue(textureId, out Microsoft.Xna.Framework.Rectangle bounds)) return bounds;
+        foreach (uint frame in sequence)
+        {
+            Microsoft.Xna.Framework.Rectangle part = ComputeFrameBounds(this.bmq.RenderFrames(textureId, frame, this.previewSmooth, this.previewSprite));
+            if (!part.IsEmpty) bounds = bounds.IsEmpty ? part : Microsoft.Xna.Framework.Rectangle.Union(bounds, part);
+        }
+        return this.spriteBounds[textureId] = bounds;
+    }
+
     private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(Microsoft.Xna.Framework.Rectangle area)
     {
         int padding = this.ui.Scale(4f);
@@ -117,7 +159,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private bool TryDrawItemPreview(Microsoft.Xna.Framework.Rectangle area, Item item, bool enlarged = false, float alpha = 1f)
     {
         // Items without a custom image key fall back to the scene's regular sprite frames.
-        if (!item.HasCustomImage || item.CustomImageKey.Length <= 0)
+        if (item.Category != "costume" || item.Detail.Length <= 0)
             return this.DrawPreviewSprites(area, item, alpha);
         return this.DrawPreviewTiles(area, item, enlarged, alpha);
     }
@@ -128,7 +170,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         long now = System.Environment.TickCount64;
         // The cached sprite is rebuilt when the item, its image key, or the asset store revision
         // changes.
-        if (this.previewItemId != item.Id || this.previewItemKey != item.CustomImageKey || this.previewVersion != this.bms.GetRevision())
+        if (this.previewItemId != item.Id || this.previewItemKey != item.Detail || this.previewVersion != this.bms.GetRevision())
         {
             if (this.lastItemId != item.Id)
             {
@@ -141,14 +183,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (!enlarged && this.previewItemId != item.Id && now - this.lastItemTick < 130L)
                 return false;
             this.ResetPreview();
-            this.previewSprite = this.BuildCustomSprite(item.CustomImageKey, item.ImageLayers, item.ImageColors, item.IsFlipped, out this.previewTextureId, out this.previewSmooth, (List<int>) null, (Dictionary<int, int>) null);
+            this.previewSprite = this.BuildCustomSprite(item.Detail, item.ResourceIndex, item.HasCharge, out this.previewTextureId, out this.previewSmooth, (List<int>) null, (Dictionary<int, int>) null);
             this.previewRenderer = new TextureCache(this.GraphicsDevice, this.bmq)
             {
                 Appearance = this.previewSprite,
                 Enabled = true
             };
             this.previewItemId = item.Id;
-            this.previewItemKey = item.CustomImageKey;
+            this.previewItemKey = item.Detail;
             this.previewVersion = this.bms.GetRevision();
         }
         if (this.previewSprite == null || this.previewRenderer == null) return false;

@@ -34,7 +34,7 @@ public partial class MainGame : Game
             }
             if (isManagingStall && !IsNameAvailable("stallmanage"))
             {
-                BJ(viewport);
+                DrawStallManagePanel(viewport);
                 return;
             }
             // A flag still set here had its screen skipped, so the panel closes instead of
@@ -312,6 +312,48 @@ public partial class MainGame : Game
             {
                 currentMode = InputState.UpperA;
             }
+        }
+
+        // Own stall when classic windows are off: listed offers (take down), the bag (click = price entry on the
+        // input bar, ConfirmListingPrice), close, refresh and fold.
+        private void DrawStallManagePanel(Viewport viewport)
+        {
+            RebuildSlotIndex();
+            int cellSize = ui.A(46f), cellGap = ui.A(5f), gridWidth = 6 * cellSize + 5 * cellGap, rowHeight = ui.A(30f);
+            int panelWidth = Math.Min(gridWidth + ui.A(32f), viewport.Width - ui.A(16f));
+            int panelHeight = Math.Min(ui.A(52f) + Math.Max(1, stallOffers.Count) * rowHeight + 4 * (cellSize + cellGap) + ui.A(64f), viewport.Height - ui.A(24f));
+            Vector2 offset = GetPanelOffset("stallmanage", panelWidth, panelHeight, viewport, 12);
+            Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
+            ui.f(panel);
+            TryDragPanel("stallmanage", 58, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
+            int left = panel.X + ui.A(16f), width = panelWidth - ui.A(32f), y = panel.Y + ui.A(40f);
+            ui.A(dmm("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            if (stallOffers.Count == 0) y += rowHeight;
+            foreach ((long itemId, long price, int _) in stallOffers.ToArray())
+            {
+                Rectangle row = new Rectangle(left, y, width, rowHeight - ui.A(3f));
+                y += rowHeight;
+                Item item = FindItemById(itemId);
+                if (item != null) DrawSlot(new Rectangle(row.X, row.Y, row.Height, row.Height), item);
+                ui.A($"{item?.Name} · {price:#,0} BN", new Vector2(row.X + row.Height + ui.A(6f), row.Y + ui.A(6f)), 12f, Color.White);
+                if (ui.b(new Rectangle(row.Right - ui.A(56f), row.Y, ui.A(56f), row.Height), dmm("취소"), 12f)) DelistItem(itemId);
+            }
+            int gridLeft = left + (width - gridWidth) / 2, top = y + ui.A(6f);
+            int firstRow = DrawScrollbar(new Rectangle(gridLeft, top, gridWidth, 4 * (cellSize + cellGap)), 6, cellSize + cellGap, 4);
+            for (int j = firstRow * 6; j < (firstRow + 4) * 6 && j < ResolveSlotCount(); j++)
+            {
+                Rectangle cell = new Rectangle(gridLeft + j % 6 * (cellSize + cellGap), top + (j / 6 - firstRow) * (cellSize + cellGap), cellSize, cellSize);
+                Item item = slots[j];
+                ui.A(cell, item != null && item.Id == pendingListingItemId ? new Color(255, 224, 130, 120) : UiRenderer.B(150), ui.A(6f));
+                if (item == null) continue;
+                DrawSlot(cell, item);
+                if (item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id)) ui.A(cell, new Color(0, 0, 0, 150));
+                else if (clickPending && !ui.A() && UiRenderer.A(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
+            }
+            int buttonHeight = ui.A(38f), buttonWidth = (width - ui.A(20f)) / 3, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
+            if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
+            if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) RequestStallRefresh();
+            if (ui.b(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm("좌판 걷기"), 15f)) { CancelPriceEntry(); CloseStall(); }
         }
 
         private void DrawCraftPanel(Viewport viewport)

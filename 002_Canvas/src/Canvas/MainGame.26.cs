@@ -84,17 +84,17 @@ namespace Canvas {
 			ui.A(new Rectangle(info.X + ui.A(1f), info.Y + ui.A(1f), info.Width - ui.A(2f), info.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
 			if (selected != null) {
 				ui.A(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
-				int remaining = Math.Max(0, selected.e);
+				int remaining = Math.Max(0, selected.Durability);
 				ui.A(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
 			} else ui.A(dmm("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
 			int buttonY = panel.Bottom - buttonHeight - ui.A(12f), buttonWidth = (gridWidth - ui.A(10f)) / 2;
 			bool locked = isLocked;
 			if (ui.b(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), dmm("뒤로"), 15f) && !locked) StopSession();
-			bool canRepair = selected != null && selected.e > 0 && recolorModel != null && !locked;
+			bool canRepair = selected != null && selected.Durability > 0 && recolorModel != null && !locked;
 			if (ui.b(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("수선하기"), 15f) && !locked) {
 				// With no repairs left, pressing the button still gives feedback even though a
 				// repair is not allowed.
-				if (selected != null && selected.e <= 0) ShowNotification(dmm("더 이상 수선할 수 없어요"), null);
+				if (selected != null && selected.Durability <= 0) ShowNotification(dmm("더 이상 수선할 수 없어요"), null);
 				else if (canRepair && IsOnline()) {
 					string state = BuildStateJson();
 					// An empty state means every part was deleted, so nothing is sent.

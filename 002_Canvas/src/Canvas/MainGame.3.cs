@@ -489,6 +489,7 @@ public partial class MainGame : Game
 		SyncJoyMon();
 		SyncInputCapture();
 		SyncLabs();
+		SyncItemWindow();
 	}
 
 	private void ResetState2()

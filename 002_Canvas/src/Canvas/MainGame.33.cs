@@ -85,7 +85,7 @@ public partial class MainGame : Game
         {
             isProfileHidden = !isProfileHidden;
             // Voice chat is only updated when the button is being hidden and a connection is live.
-            if (isProfileHidden && (MuteSource?.IsConnected() ?? false)) UpdateVoiceChat();
+            if (isProfileHidden && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat();
             settingsChanged = true;
         }
         y += toggleH + gap;

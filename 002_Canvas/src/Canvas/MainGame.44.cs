@@ -78,9 +78,9 @@ namespace Canvas
         {
             public bool IsHit;
             public MainGame Owner;
-            public global::App.Region.h Region;
+            public global::App.Region.Item Region;
             public long Timestamp;
-            public global::Apartments.Models.ImageSource Canvas;
+            public ImageSource Canvas;
 
             internal void Update2(Rectangle bounds)
             {
@@ -443,19 +443,19 @@ namespace Canvas
             {
                 // Ordinal, case-insensitive. An empty SearchText matches every item, and a null
                 // one throws.
-                return item.B().Contains(SearchText, StringComparison.OrdinalIgnoreCase)
-                    || item.a().Contains(SearchText, StringComparison.OrdinalIgnoreCase);
+                return item.Name.Contains(SearchText, StringComparison.OrdinalIgnoreCase)
+                    || item.SellerName.Contains(SearchText, StringComparison.OrdinalIgnoreCase);
             }
         }
 
         private sealed class HandleMatcher
         {
-            public global::App.Region.h Handle;
+            public global::App.Region.Item Handle;
 
             internal bool Matches((long, long, int) value)
             {
                 // Only the first tuple field is compared. The other two are ignored.
-                return value.Item1 == Handle.A;
+                return value.Item1 == Handle.Id;
             }
         }
 
@@ -473,7 +473,7 @@ namespace Canvas
         private sealed class RectRenderer
         {
             public MainGame Owner;
-            public global::Apartments.Models.ImageSource Canvas;
+            public ImageSource Canvas;
 
             internal void Refresh(Rectangle bounds)
             {
@@ -499,7 +499,7 @@ namespace Canvas
         private sealed class RegionRenderer
         {
             public MainGame Owner;
-            public global::Apartments.Models.ImageSource Canvas;
+            public ImageSource Canvas;
 
             internal void Reposition(Rectangle bounds)
             {
@@ -558,7 +558,7 @@ namespace Canvas
 
             internal string Resolve()
             {
-                return MainGame.o(Path);
+                return MainGame.FindWavPath(Path);
             }
         }
 
@@ -621,7 +621,7 @@ namespace Canvas
             {
                 // Desktop-only options are hidden on mobile. Evaluation is lazy, so the platform
                 // check runs on each enumeration.
-                if (option.DesktopOnly() && IsMobilePlatform())
+                if (option.DesktopOnly && IsMobilePlatform())
                 {
                     continue;
                 }
@@ -631,7 +631,7 @@ namespace Canvas
 
         private async void SavePhoto()
         {
-            if (sharer == null || dfu)
+            if (sharer == null || titleSaving)
             {
                 return;
             }
@@ -641,21 +641,21 @@ namespace Canvas
                 ShowNotification(dmm("저장할 이미지를 못 찾았어요"), null);
                 return;
             }
-            // dfu blocks a second save while this one is awaited. It is set only after the null
+            // titleSaving blocks a second save while this one is awaited. It is set only after the null
             // check, so a missing image never leaves it stuck.
-            dfu = true;
+            titleSaving = true;
             bool saved;
             try
             {
-                saved = await sharer.A(bytes);
+                saved = await sharer.SaveAsync(bytes);
             }
             catch
             {
-                // A throwing sharer counts as a failed save, so dfu is still cleared and the
+                // A throwing sharer counts as a failed save, so titleSaving is still cleared and the
                 // failure notice shows.
                 saved = false;
             }
-            dfu = false;
+            titleSaving = false;
             ShowNotification(saved ? dmm("사진을 저장했어요") : dmm("저장하지 못했어요"), null);
         }
     }

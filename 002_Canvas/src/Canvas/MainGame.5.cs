@@ -49,7 +49,7 @@ public partial class MainGame : Game
 		// Acts only on the costume being edited in this session.
 		if (item != null && IsCostumeItem(item) && item.Id == this.lastSyncTick && this.recolorModel != null && this.lastTick == id)
 		{
-			if (item.RepairsLeft <= 0)
+			if (item.Durability <= 0)
 			{
 				this.ShowNotification(Localize("더 이상 수선할 수 없어요"), null);
 				return;
@@ -622,7 +622,7 @@ public partial class MainGame : Game
 				item.SetDisabled(disabled);
 				list4.Add(item);
 				// A condition of 0 or below is reported as 100.
-				dictionary2[h2.Id] = ((h2.Condition > 0) ? h2.Condition : 100);
+				dictionary2[h2.Id] = ((h2.Quality > 0) ? h2.Quality : 100);
 			}
 		}
 		return new StallSnapshot(this.stallSlots, this.maxStallSlots, list, list2, list4, 30, set, dictionary2, dictionary);

@@ -486,7 +486,7 @@ namespace Canvas
 			}
 			if (layout.GetVoice().Width > 0)
 			{
-				bool flag = MuteSource?.A() == true;
+				bool flag = MuteSource?.IsEnabled() == true;
 				DrawMenuButton("voice", layout.GetVoice(), flag, s, out var hovered2);
 				Rectangle rectangle2 = GetButtonBounds("voice", layout.GetVoice(), s);
 				if (flag && isHighlighted)

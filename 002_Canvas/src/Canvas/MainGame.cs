@@ -69,7 +69,7 @@ public partial class MainGame : Game
     private bool cap;
     private MapData.PackLoader atlasSource;
     private MapData.ResourceCache textureSource;
-    private long textureMemoryBudget;
+    private long textureMemoryBudget = TextureCache.MaxBytes;
     private MapData.Level currentMap;
     // Lost in both copies; written from the callers in MainGame.8 (Initialize/LoadContent).
     private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
@@ -279,7 +279,7 @@ public partial class MainGame : Game
     private bool macRightClick;
     private bool dai;
     private bool czq;
-    private bool dal;
+    private bool dal, dam;
     private bool dad;
     private bool dac;
     private bool czx;

@@ -32,7 +32,15 @@ namespace Canvas
             // The same tick is applied only once, while a state object exists. ResetState3 clears
             // css, so the first snapshot after a reset always goes through.
             if (this.lastTick == item.Id && this.recolorModel != null) return;
-            this.e(item);
+            this.LoadRecolorItem(item);
+        }
+
+        private void LoadRecolorItem(Item item)
+        {
+            this.ResetState3();
+            this.recolorModel = this.BuildCustomSprite(item.Detail, item.ResourceIndex, item.HasCharge, out _, out _, this.recolorSlotIds, this.cardCache);
+            this.lastTick = item.Id;
+            this.layers = new TextureCache(this.GraphicsDevice, this.bmq) { Appearance = this.recolorModel, Enabled = true };
         }
 
         private void DrawCard(Rectangle bounds, int face, bool highlighted = false, bool hovered = false)
@@ -485,7 +493,7 @@ namespace Canvas
         {
             // An item qualifies only as a costume with a non-empty etz that is in the inventory or
             // worn.
-            return item.Category == "costume" && item.CustomImageKey.Length > 0 && (item.Location == "inventory" || item.Location == "worn");
+            return item.Category == "costume" && item.Detail.Length > 0 && (item.Location == "inventory" || item.Location == "worn");
         }
         private string BuildStateJson()
         {

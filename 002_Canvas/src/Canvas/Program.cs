@@ -795,6 +795,7 @@ namespace Canvas
             textureSource ??= MapData.ResourceCache.Create();
             bmq ??= textureSource;
             spriteAnimations ??= textureSource;
+            bms ??= new MapData.PaletteState();
             if (blr.Length == 0)
                 blr = DefaultMapFile;
             MapData.Level level = atlasSource?.Open(blr);
@@ -831,6 +832,7 @@ namespace Canvas
                 TextureCache cache = new TextureCache(GraphicsDevice, textureSource);
                 TextureCache.MaxBytes = textureMemoryBudget;
                 cache.Enabled = true;
+                cache.Appearance = bms;
                 cache.Bypass = true;
                 overlayRenderer = cache;
             }

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using ImagingBitmap = Imaging.Bitmap;
+using ImagingBitmap = Controls.PixelBitmap;
+using Bitmap = Canvas.FontSource;
 
 namespace Client
 {
@@ -78,10 +79,10 @@ namespace Client
             ImagingBitmap filtered;
             if (!cache.TryGetValue(bitmap, out filtered))
             {
-                filtered = new ImagingBitmap(source.A(), source.a(), d.A);
+                filtered = new ImagingBitmap(source.Width(), source.Height(), Canvas.Palette.Secondary);
                 float[][] m = matrix.matrix;
-                byte[] src = source.aya;
-                byte[] dst = filtered.aya;
+                byte[] src = source.Pixels;
+                byte[] dst = filtered.Pixels;
                 // Pixels are 4 bytes in blue, green, red, alpha order. A trailing partial pixel is
                 // skipped.
                 for (int i = 0; i + 3 < src.Length; i += 4)
@@ -91,7 +92,7 @@ namespace Client
                     float green = src[i + 1] / 255f;
                     float red = src[i + 2] / 255f;
                     // Alpha 0 is excluded to avoid dividing by zero.
-                    if (source.ayb && alpha > 0f)
+                    if (source.HasAlpha && alpha > 0f)
                     {
                         red /= alpha;
                         green /= alpha;
@@ -116,7 +117,7 @@ namespace Client
                 }
                 cache[bitmap] = filtered;
             }
-            return new nint?(filtered.B());
+            return new nint?(filtered.NativeHandle());
         }
 
         private void ClearCache()
@@ -137,4 +138,9 @@ namespace Client
 
         private readonly Dictionary<Bitmap, ImagingBitmap> cache = new Dictionary<Bitmap, ImagingBitmap>();
     }
+
+    // Parameter types of the two overloads nothing calls (GDI+ flag, adjust type, options); no file declares them.
+    public enum e { }
+    public enum F { }
+    public sealed class N { }
 }

@@ -1,3 +1,4 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 namespace MacInterop;
 
 /// <summary>Voice activity gate for VoiceSession: sends frames above a level, plus a short hangover after speech.</summary>

@@ -46,6 +46,11 @@ internal sealed class ButtonFactory : UiWindow
         ClassicWindowHost.EnqueueUiAction(host => host.ConfirmLink());
     }
 
+    public void ApplySnapshot(bool guest)
+    {
+        titleLabel.Text = guest ? "계정 등록이 안 된 게스트예요.\n로그아웃하면 이 캐릭터를 다시 찾을 수 없어요.\n설정의 [조이톡 계정 등록]을 먼저 하면 안전해요." : "정말로 로그아웃 하시겠습니까?";
+    }
+
     private void HideOverlays()
     {
         // Consumes the one-shot skip. Every hide after that is queued to the host.

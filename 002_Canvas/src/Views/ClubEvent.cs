@@ -150,6 +150,29 @@ sealed partial class ClubEvent : FormBase
         dragIndex = targetIndex;   // 잡은 항목이 이동 중에도 선택대로 유지
     }
 
+    /// <summary>My clubs (draggable, role on the right) under one header, public clubs under another.</summary>
+    public void ApplySnapshot(Models.ClubSnapshot snapshot)
+    {
+        if (dragIndex >= 0) return;
+        memberList.GetTabIndex();
+        memberList.get_Items().Clear();
+        memberList.get_Items().Add(new ListRow(0, "내 동아리", "", true, false, Color.FromArgb(255, 200, 60)));
+        foreach (var row in snapshot.GetMine())
+            memberList.get_Items().Add(new ListRow(row.GetId(), row.GetName(), row.GetRole(), false, row.GetOwner(), Color.Empty));
+        memberList.get_Items().Add(new ListRow(0, "인기 동아리", "", true, false, Color.FromArgb(150, 230, 130)));
+        foreach (var row in snapshot.GetPublic())
+            memberList.get_Items().Add(new ListRow(row.GetId(), row.GetName(), "", false, false, Color.Empty));
+        memberList.GetCursor();
+    }
+
+    /// <summary>Enter in the name field creates a club; in the code field it joins one.</summary>
+    void ConfirmSelection()
+    {
+        string name = infoField.Text.Trim(), code = noteField.Text.Trim();
+        if (noteField.Focused()) ClassicWindowHost.EnqueueUiAction(m => m.JoinClub(code));
+        else if (infoField.Focused()) ClassicWindowHost.EnqueueUiAction(m => m.CreateClub(name));
+    }
+
     private void CaptureView(string name)
     {
         ControlCapture.CaptureControl(this, name, Text, ViewKind.Dialog, ViewAlignment.Center, ViewSize.Default);

@@ -55,6 +55,28 @@ sealed partial class ClubManagerEvent : FormBase
         ((Control2)disbandButton).SetMargin(ScaleSize(isWatched && !isMember ? 130 : 276, 32));
     }
 
+    public void ApplySnapshot(ClubManagerSnapshot snapshot)
+    {
+        Text = snapshot.Name;
+        suppressEvents = true;
+        publicCheck.SetChecked(snapshot.IsPublic);
+        suppressEvents = false;
+        clubList.GetTabIndex();
+        clubList.get_Items().Clear();
+        foreach (ClubToken token in snapshot.Managers) clubList.get_Items().Add(token);
+        clubList.GetCursor();
+        disbandButton.SetEnabled(snapshot.IsOwner);
+        ApplyMembership(snapshot.IsOwner || snapshot.IsManager, snapshot.ClosureRemainSec >= 0);
+    }
+
+    /// <summary>Enter on a listed person appoints them.</summary>
+    void ConfirmSelection()
+    {
+        if (clubList.DefaultFont is not ClubToken token) return;
+        long id = token.TokenId;
+        ClassicWindowHost.EnqueueUiAction(m => m.AppointMember(id));
+    }
+
     private void CaptureView(string name)
     {
         ControlCapture.CaptureControl(this, name, Text, ViewKind.Dialog, ViewAlignment.Center, ViewSize.Default);

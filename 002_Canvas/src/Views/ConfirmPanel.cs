@@ -54,6 +54,28 @@ internal sealed class ConfirmPanel : ModalPopup
         this.SetClientSize(this.Scale(320), buttonY + this.Scale(26) + this.Scale(12));
     }
 
+    /// <summary>Balance, guide text and one row per package (diamonds, price button); the buttons buy through the game only when the store can pay.</summary>
+    public void ApplySnapshot(Apartments.Models.CashShopSnapshot snapshot)
+    {
+        _desc.Text = snapshot.Cash();
+        _bmt.Text = snapshot.Guide();
+        foreach (var row in _youthRows) { row.Icon.Dispose(); row.Text.Dispose(); row.Link.Dispose(); }
+        _youthRows.Clear();
+        foreach (Apartments.Models.CashPackageRow package in snapshot.Packages())
+        {
+            int y = this.Scale(46) * _youthRows.Count;
+            string id = package.Id();
+            Label icon = new() { Text = "◆" }, text = new() { Text = $"{package.Diamonds():#,##0} 다이아" };
+            ImageButton link = CreateButton(package.PriceText(), 100, Color.FromArgb(76, 175, 80), () => { _pendingKey = id; global::Controls.ClassicWindowHost.EnqueueUiAction(game => game.BuyDiamondPackage(id)); });
+            icon.SetPadding(Color.FromArgb(100, 200, 255)); icon.SetPadding(new Point(this.Scale(8), y + this.Scale(12))); icon.SetMargin(this.ScaleSize(20, 22));
+            text.SetPadding(Color.White); text.SetPadding(new Point(this.Scale(32), y + this.Scale(12))); text.SetMargin(this.ScaleSize(150, 22));
+            link.SetPadding(new Point(this.Scale(188), y + this.Scale(10))); link.SetEnabled(snapshot.CanPay());
+            _youthList.Controls.Add(icon); _youthList.Controls.Add(text); _youthList.Controls.Add(link);
+            _youthRows.Add((icon, text, link));
+        }
+        UpdateLayout();
+    }
+
     private void CloseDialog()
     {
         this.Hide();

@@ -168,6 +168,10 @@ internal sealed partial class ContactListView : PanelBase
 		// confirmation, without looking it up.
 		WithSelectedContact((Contact contact) => ClassicWindowHost.EnqueueUiAction((MainGame host) => host.DeleteContact(contact.No, contact.Name)));
 	}
+	private void OpenContact(Contact contact)
+	{
+		ClassicWindowHost.EnqueueUiAction((MainGame host) => host.SubmitWithMessage(contact.No, contact.Name));
+	}
 	private void ActivateSelected()
 	{
 		WithSelectedContact(OpenContact);

@@ -29,6 +29,14 @@ internal sealed partial class ContactRowView : PanelBase
 		_selected = value;
 		RefreshView();
 	}
+	private void RefreshView()
+	{
+		Family original = _snapshot?.GetOriginal(), current = _snapshot?.GetCurrent();
+		_label1.Text = original == null ? "-" : original.Spouse1 + " ♥ " + original.Spouse2;
+		_label2.Text = current == null ? "-" : current.Spouse1 + " ♥ " + current.Spouse2;
+		_label3.Text = current == null ? "" : String.Join(", ", current.Children);
+		_button4.SetMargin(_selected ? Color.FromArgb(76, 175, 80) : Color.FromArgb(70, 70, 70));
+	}
 	private void PublishSelection()
 	{
 		// The value is copied now, so the queued action reports the state at the time it was

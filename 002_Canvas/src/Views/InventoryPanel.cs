@@ -124,6 +124,13 @@ namespace Views {
             _selectedGrid.ClearSelection();
             this.RefreshButtons();
         }
+        private void RefreshButtons() {
+            // Nothing to register or clear while the list is empty or a sale is still pending.
+            bool ready = _selectedIds.Count > 0 && _money == 0L;
+            _leftButton.SetEnabled(ready);
+            _rightButton.SetEnabled(ready);
+            ((Control2)_infoLabel).Text = $"{_selectedIds.Count}/{MaxSelected}";
+        }
         private void OnItemClicked(InventoryItem item) {
             if (item != null) {
                 this.ToggleItem(item);

@@ -39,6 +39,63 @@ internal sealed partial class ItemDropView : ViewPanel
     private long iconItemId;
     private long currentItemId;
 
+    public ItemDropView()
+    {
+        this.Text = "아이템";
+        this.itemStyle = new ItemStyle();
+        this.itemGrid = new ItemGridControl(this.GetForwardButton(), 6);
+        ((Control2)this.itemGrid).SetPadding(base.ScalePoint(8, 8));
+        this.itemGrid.ItemPressed += this.OnItemSelected;
+        this.itemGrid.ItemDoubleClicked += item => this.HandleItemRelease(item);
+        this.itemGrid.ItemMoved += this.DropOnSlot;
+        // Dropping an item outside the window asks to throw it away.
+        this.itemGrid.ItemDroppedOutside += (item, point) => { this.pendingItemId = item.GetId(); this.ConfirmPending(); };
+        this.itemGrid.AddMouseMove(this.OnMouseChanged);
+        this.iconPanel = new BorderedPanel();
+        ((Control2)this.iconPanel).SetMargin(new Size(this.itemGrid.GetWidth(), base.ScaleValue(72)));
+        ((Control2)this.iconPanel).SetMargin(Color.FromArgb(45, 45, 45));
+        this.iconPanel.AddPaint((sender, e) => this.DrawIcon(e.A()));
+        this.nameLabel = new TextLabel();
+        ((Control2)this.nameLabel).SetPadding(base.ScalePoint(6, 4));
+        ((Control2)this.nameLabel).SetMargin(base.ScaleSize(180, 20));
+        ((Control2)this.nameLabel).SetPadding(Color.White);
+        this.descriptionLabel = new TextLabel();
+        ((Control2)this.descriptionLabel).SetPadding(base.ScalePoint(6, 24));
+        ((Control2)this.descriptionLabel).SetMargin(base.ScaleSize(180, 46));
+        ((Control2)this.descriptionLabel).SetPadding(Color.FromArgb(180, 180, 180));
+        ((Control2)this.iconPanel).Controls.Add(this.nameLabel);
+        ((Control2)this.iconPanel).Controls.Add(this.descriptionLabel);
+        this.actionButton = new ImageButton();
+        ((Control2)this.actionButton).Text = "버리기";
+        ((Control2)this.actionButton).SetMargin(new Size(this.itemGrid.GetWidth(), base.ScaleValue(26)));
+        ((Control2)this.actionButton).SetMargin(new EventHandler(this.OnConfirmClicked));
+        ((Control2)this).Controls.Add(this.itemGrid);
+        ((Control2)this).Controls.Add(this.iconPanel);
+        ((Control2)this).Controls.Add(this.actionButton);
+        ((Control2)this).SetMargin(Color.FromArgb(37, 37, 37));
+        this.LayoutBody();
+    }
+
+    /// <summary>Info panel and button sit under the grid, whose height follows the slot count.</summary>
+    private void LayoutBody()
+    {
+        ((Control2)this.iconPanel).SetPadding(new Point(base.ScaleValue(8), this.itemGrid.GetBottom() + base.ScaleValue(6)));
+        ((Control2)this.actionButton).SetPadding(new Point(base.ScaleValue(8), this.iconPanel.GetBottom() + base.ScaleValue(6)));
+        this.SetClientSize(this.itemGrid.GetRight() + base.ScaleValue(8), this.actionButton.GetBottom() + base.ScaleValue(8));
+    }
+
+    /// <summary>The bag: icons first, then the items (Client twin ItemPanel.A(InvSnapshot)).</summary>
+    public void ApplySnapshot(InventorySnapshot snapshot)
+    {
+        foreach (var icon in snapshot.NewIcons)
+        {
+            this.itemGrid.CacheIcon(icon.Key, icon.Value);
+        }
+        this.itemGrid.LoadItems(snapshot.GetItems(), snapshot.GetSlotCount());
+        this.LayoutBody();
+        this.ShowItem(this.itemGrid.SelectedItem);
+    }
+
     public void SetDisplayMode(int mode)
     {
         this.displayMode = mode;
@@ -191,7 +248,13 @@ internal sealed partial class ItemDropView : ViewPanel
         return true;
     }
 
-    private void OnItemSelected(object sender, PaintArgs e) => this.ShowItem(e.GetItem());
+    private void OnItemSelected(InventoryItem item) => this.ShowItem(item);
+
+    private void ActivateItem(InventoryItem item)
+    {
+        long itemId = item.GetId();
+        ClassicWindowHost.EnqueueUiAction((MainGame listener) => listener.WithSession(session => session.UseItem(itemId)));
+    }
 
     private void OnScrolled(object sender, ScrolledEventArgs e) => this.iconPanel.Invalidate(true);
 

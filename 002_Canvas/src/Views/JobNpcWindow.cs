@@ -75,6 +75,58 @@ namespace Views
             RebuildBody();
         }
 
+        private readonly List<Control2> _rows = new();
+
+        /// <summary>One row per job of the selected tier: icon, title, description; a job not yet owned changes on click, after the same warning the HUD shows.</summary>
+        private void RebuildBody()
+        {
+            foreach (var row in _rows) { Controls.Remove(row); row.Dispose(); }
+            _rows.Clear();
+            if (_view is null) return;
+            int y = 44;
+            foreach (var intro in _view.Intros)
+            {
+                if (intro.Tier != _selectedTier) continue;
+                var row = new BorderedPanel();
+                ((Control2)row).SetPadding(ScalePoint(17, y));
+                row.SetMargin(ScaleSize(BASE_W, BASE_H));
+                row.SetMargin(System.Drawing.Color.FromArgb(45, 45, 45));
+                var icon = new App.Scrolling.PictureBox();
+                icon.SetPadding(ScalePoint(6, 6));
+                icon.SetMargin(ScaleSize(73, 73));
+                icon.SetMargin(SizeMode.Zoom);
+                if (_images.TryGetValue($"j0022:{intro.Id * 2 + 8}", out var image)) icon.SetMargin((FontSource?)image);
+                var title = new App.Scrolling.Label { Text = intro.Title };
+                title.SetPadding(intro.TitleColor);
+                title.SetPadding(ScalePoint(88, 6));
+                title.SetMargin(ScaleSize(370, 20));
+                var desc = new App.Scrolling.Label { Text = _view.Owned.Contains(intro.Id) ? intro.Desc + " (보유)" : intro.Desc };
+                desc.SetPadding(System.Drawing.Color.FromArgb(200, 200, 200));
+                desc.SetPadding(ScalePoint(88, 28));
+                desc.SetMargin(ScaleSize(370, 52));
+                row.Controls.Add(icon);
+                row.Controls.Add(title);
+                row.Controls.Add(desc);
+                if (!_view.Owned.Contains(intro.Id))
+                {
+                    int id = intro.Id;
+                    EventHandler change = (_, _) => ChangeJob(id);
+                    foreach (Control2 c in new Control2[] { row, icon, title, desc }) { c.SetMargin(change); c.SetMargin(Cursors.PointingHand()); }
+                }
+                Controls.Add(row);
+                _rows.Add(row);
+                y += BASE_H + 6;
+            }
+        }
+
+        private void ChangeJob(int id)
+        {
+            var lost = new List<string>();
+            foreach (var job in _view!.NonMaster) if (job.Id != id) lost.Add(job.Name);
+            if (lost.Count > 0 && ControlCapture.CaptureControl(this, "마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: " + string.Join(", ", lost) + "\n정말 변경하시겠습니까?", Text, ViewKind.YesNo, ViewAlignment.Question, ViewSize.Second) != ItemState.Saved) return;
+            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.WithSession(s => s.b(id)));
+        }
+
         private void SelectTier(int tier)
         {
             // Picking the tab already shown does nothing and sends no costume change.

@@ -277,6 +277,13 @@ namespace Views
             }
         }
 
+        void RefreshSelection() {
+            bool picked = inventoryGrid.SelectedItem != null;
+            useButton.SetEnabled(picked);
+            equipButton.SetEnabled(picked);
+            storeButton.SetEnabled(picked);
+        }
+
         void OnInventoryItemClicked(InventoryItem item) {
             RefreshSelection();
         }

@@ -199,6 +199,18 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         }
     }
 
+    /// <summary>Shows the current pick: name, grade (LevelNames by Level), experience and the c0007 icon, and repaints the strip.</summary>
+    private void L() {
+        Apartments.Models.JobRow level = CurrentLevel;
+        headerLabel.Text = selectedLevel == 9 ? LevelNames[4] : level?.Name ?? "";
+        levelLabel.Text = level == null ? "" : LevelNames[Math.Clamp(level.Level, 1, 4)];
+        detailLabel.Text = level == null ? "" : $"{level.Exp:#,##0} / {level.Next:#,##0}";
+        PixelBitmap icon = null;
+        if (level != null) iconCache.TryGetValue($"c0007:{level.Id - 1 + (Math.Clamp(level.Level, 1, 4) - 1) * 7}", out icon);
+        iconPicture.SetMargin((FontSource)icon);
+        levelStrip.Invalidate();
+    }
+
     private void SelectLevel(int level) {
         selectedLevel = level;
         ClassicWindowHost.EnqueueUiAction(delegate(MainGame listener)

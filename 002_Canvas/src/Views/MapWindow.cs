@@ -63,6 +63,13 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         }
     }
 
+    private void k()
+    {
+        HighlightSelectedTab();
+        ((global::Controls.Control2)primaryButton).SetMargin(canvas.AutoCenter ? System.Drawing.Color.FromArgb(0, 120, 215) : System.Drawing.Color.FromArgb(70, 70, 70));
+        ((global::Controls.Control2)statusView).Text = snapshot?.Name ?? "";
+    }
+
     internal void RefreshLayout()
     {
         k();

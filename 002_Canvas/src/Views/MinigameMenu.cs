@@ -75,6 +75,13 @@ internal sealed partial class MinigameMenu : App.Panels.w
         });
     }
 
+    /// <summary>Shows the length against the 300 characters the game keeps.</summary>
+    private void K()
+    {
+        infoLabel.Text = $"{nameField.Text.Length}/300";
+        leftButton.SetEnabled(active);
+    }
+
     private void OnUpdate(object sender, EventArgs e)
     {
         K();

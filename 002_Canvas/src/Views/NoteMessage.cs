@@ -172,7 +172,7 @@ namespace Views
                     if (string.Equals(note.PeerName, name, StringComparison.Ordinal))
                     {
                         this.SelectNote(note.PeerNo, note.PeerName);
-                        this.recipientBox.S();
+                        this.recipientBox.ClearText();
                         return;
                     }
                 }
@@ -227,6 +227,31 @@ namespace Views
             ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(game => game.CopyMessage(text)));
         }
 
+        /// <summary>Shows who the next memo goes to; sending needs a peer, a target id or a typed name.</summary>
+        private void L()
+        {
+            ((Control2) this.peerLabel).Text = this.selectedPeerName ?? "";
+            this.primaryButton.SetEnabled(this.selectedPeerNo != 0L || this.targetId != 0 || this.targetName.Length > 0);
+        }
+
+        /// <summary>Sends the composed text to the open peer, else the staged id, else the typed name; the box clears once the game reports success.</summary>
+        private void M()
+        {
+            string text = ((Control2) this.composeBox).Text.Trim();
+            if (text.Length == 0 || !this.primaryButton.IsEnabledInHierarchy())
+                return;
+            long peer = this.selectedPeerNo;
+            int id = this.targetId;
+            string name = this.targetName, label = this.selectedPeerName;
+            Action<bool> done = ok => this.SetPadding(() => { if (ok) this.composeBox.ClearText(); });
+            ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(game =>
+            {
+                if (peer != 0L) game.StartLongStringRequest(peer, label, text, done);
+                else if (id != 0) game.StartIntStringRequest(id, text, done);
+                else game.ShowMessage(name, text, done);
+            }));
+        }
+
         private void OnRecipientKeyDown(object sender, MouseArgs2 e)
         {
             if (e.a() == RootControl.b)
@@ -245,7 +270,7 @@ namespace Views
 
         private void OnSendClick(object sender, EventArgs e)
         {
-            this.m();
+            this.M();
         }
 
         private void OnPeerMouseUp(object sender, MouseArgs e)

@@ -528,6 +528,35 @@ namespace Views
         /// Returns null in read-only mode, when the use button is disabled, or when either count is
         /// zero or below.
         /// </summary>
+        /// <summary>Asks how many to use (1 to the usable count) and uses that many.</summary>
+        private void PromptUseCount()
+        {
+            ShopItem item = this.GetUsableItem();
+            if (item == null)
+            {
+                return;
+            }
+            int? count = NumericInputDialog.Prompt(this, item.GetName(), 1, item.GetUsableCount(), 1);
+            if (!count.HasValue)
+            {
+                return;
+            }
+            long no = item.GetNo();
+            int n = count.Value;
+            ClassicWindowHost.EnqueueUiAction(sink => sink.BuyItem(no, n));
+        }
+        /// <summary>Shows the selected item's count, stats and layer, and opens the preview for tintable items outside stall mode.</summary>
+        private void RefreshDetails()
+        {
+            ShopItem item = this.FindSelectedItem();
+            LayerState layer = this.GetCurrentLayer();
+            ((Control2)this.countLabel).Text = item == null ? "" : item.GetCount().ToString("#,##0");
+            ((Control2)this.detailLabel).Text = item?.Stats ?? "";
+            ((Control2)this.layerLabel).Text = layer == null ? "" : $"{Math.Clamp(layerIndex, 0, item.GetLayerIds().Count - 1) + 1}/{item.GetLayerIds().Count}";
+            this.useButton.SetEnabled(!this.isReadOnly && item != null && item.GetCount() > 0L);
+            this.colorButton.SetEnabled(item != null && item.Tintable && !this.snapshot.GetStall());
+            this.SetPreviewOpen(item != null && item.Tintable && !this.snapshot.GetStall());
+        }
         private ShopItem GetUsableItem()
         {
             ShopItem item = this.FindSelectedItem();

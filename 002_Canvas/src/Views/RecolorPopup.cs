@@ -119,6 +119,27 @@ namespace Views
             this.RefreshView();
         }
 
+        /// <summary>Reloads the item grid and shows the selected item and layer; layer buttons need the host's preview of that item.</summary>
+        private void RefreshView()
+        {
+            var items = new System.Collections.Generic.List<InventoryItem>();
+            foreach (RecolorItem item in snapshot.GetItems())
+            {
+                items.Add(item.GetItem());
+            }
+            itemGrid.LoadItems(items, System.Math.Max(30, items.Count));
+            RecolorItem current = CurrentItem;
+            RecolorLayer layer = CurrentLayer();
+            titleLabel.Text = current?.GetItem().GetName() ?? "";
+            layerLabel.Text = layer == null ? "" : $"{snapshot.GetLayerIndex() + 1}/{snapshot.GetLayers().Count}";
+            bool previewed = IsSelectedItemPreviewed;
+            foreach (ImageButton button in new[] { previousButton, nextButton, editButton, resetLayerButton })
+            {
+                button.SetEnabled(layer != null);
+            }
+            resetItemButton.SetEnabled(previewed);
+        }
+
         public void ShowImage(ImageSource image)
         {
             // The old image is disposed only after the new one is assigned, so the box never holds
@@ -307,7 +328,7 @@ namespace Views
         {
             // A new picker is built when none exists yet or when GetResizeEnabled reports true;
             // only then are the handlers attached, so each picker gets them once.
-            if (colorPicker == null || colorPicker.GetResizeEnabled())
+            if (colorPicker == null || ((Control2)colorPicker).GetResizeEnabled())
             {
                 colorPicker = new ColorPickerPopup();
                 colorPicker.AddColorChanged(this.OnPickerColorChanged);
@@ -357,7 +378,7 @@ namespace Views
             session = null;
             pendingColor = default(System.Nullable<System.Drawing.Color>);
             throttleTimer.Stop();
-            if (colorPicker != null && !colorPicker.GetResizeEnabled() && colorPicker.IsEffectivelyVisible())
+            if (colorPicker != null && !((Control2)colorPicker).GetResizeEnabled() && colorPicker.IsEffectivelyVisible())
             {
                 colorPicker.Hide();
             }

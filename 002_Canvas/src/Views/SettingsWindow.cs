@@ -44,6 +44,70 @@ namespace Views
         /// </summary>
         private bool isLoading;
 
+        /// <summary>The HUD settings list (Game1.Inventory / MainGame.33) as one scrolling column; values come from LoadSettings.</summary>
+        public SettingsWindow()
+        {
+            Text = "설정";
+            contentPanel = new FlowPanel();
+            contentPanel.SetMargin(Density.Regular);
+            ((ScrollViewport)contentPanel).SetCanSelect(true);
+            ((Control2)contentPanel).SetMargin(new Size(Scale(320), Scale(520)));
+            ((Control2)contentPanel).SetPadding(new Thickness(Scale(10), Scale(4), Scale(10), Scale(10)));
+            ((Control2)contentPanel).SetMargin(LayoutFlags.Left | LayoutFlags.Right | LayoutFlags.Top | LayoutFlags.Bottom);
+            ((Control2)contentPanel).SetMargin(Color.FromArgb(37, 37, 37));
+            ((Control2)contentPanel).AddSizeChanged(OnContentResize);
+            AddHeader("기본");
+            AddToggle("music", "배경음악");
+            AddToggle("sfx", "효과음");
+            AddToggle("notify", "알림");
+            AddToggle("pushAd", "광고·이벤트 알림");
+            AddToggle("pushNight", "야간 알림 (21시~익일 8시)");
+            AddButton("차단", () => SendCommand("block"));
+            AddButton("연구소", () => SendCommand("labs"));
+            AddHeader("고급설정");
+            AddToggle("displayAuto", "화면 배율: 윈도우 배율 따르기");
+            AddSlider("displayScale", "화면 배율", 75, 250);
+            AddSlider("uiScale", "UI 크기", 80, 130);
+            AddSlider("bgmVol", "배경음 볼륨", 0, 100);
+            AddSlider("sfxVol", "효과음 볼륨", 0, 100);
+            AddSlider("chatOpacity", "채팅로그 투명도", 35, 100);
+            AddToggle("broadcastMusic", "방송국 음악 듣기");
+            AddToggle("otherMagicSfx", "다른 사람 마법요리 소리 듣기");
+            AddToggle("micOff", "마이크 송출 끄기");
+            AddToggle("voiceHidden", "보이스톡 버튼 숨기기");
+            AddToggle("photoHidden", "사진 버튼 가리기");
+            AddToggle("mirror", "조작 버튼 왼쪽 배치");
+            AddToggle("classicUi", "클래식 UI (조이톡2 배치)");
+            AddToggle("hideTitleBar", "제목 막대 숨기기");
+            AddToggle("photoFrame", "사진 액자 모드");
+            AddToggle("autoTranslate", "채팅 자동 번역");
+            AddToggle("screenFx", "화면 효과 (틴트·블룸·조명)");
+            AddToggle("rememberPanelPos", "창 위치 기억");
+            AddButton("창 위치 초기화", () => SendCommand("resetPanelPos"));
+            AddHeader("게임물 이용등급");
+            AddButton("이용등급 표시", () => SendCommand("grade"));
+            AddHeader("고객센터");
+            AddNote("예시상사 · 대표 홍길동", true);
+            AddNote("사업자등록번호 000-00-00000", true);
+            AddNote("전화 02-000-0000 (평일 10:00~18:00)", true);
+            AddButton("고객센터 전화하기", () => SendCommand("tel"));
+            AddHeader("약관 및 정책");
+            linksPanel = new FlowPanel();
+            linksPanel.SetMargin(Density.Regular);
+            linksPanel.SetAutoSize(true);
+            ((Control2)contentPanel).Controls.Add(linksPanel);
+            AddHeader("계정");
+            linkAccountButton = AddButton("조이톡 계정 등록", () => SendCommand("account"));
+            AddButton("로그아웃", () => SendCommand("logout"));
+            accountButton = AddButton("회원 탈퇴", () => SendCommand("withdraw"));
+            versionLabel = new Label();
+            ((Control2)versionLabel).SetPadding(Color.FromArgb(150, 150, 150));
+            versionLabel.SetAutoSize(true);
+            ((Control2)contentPanel).Controls.Add(versionLabel);
+            ((Control2)this).Controls.Add(contentPanel);
+            SetClientSize(Scale(320), Scale(520));
+        }
+
         private int ContentWidth()
         {
             // Width left for a row after the panel margin and a further 4 scaled pixels. It is

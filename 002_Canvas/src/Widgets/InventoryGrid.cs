@@ -7,6 +7,7 @@ using App.Panels;
 using Codes;
 using Controls;
 using Launcher;
+using Client;
 using Models;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;

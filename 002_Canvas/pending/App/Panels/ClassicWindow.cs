@@ -19,7 +19,7 @@ namespace App.Panels
         public void ResizeClient(int w, int h) => SetClientSize(w, h);
         public void SetSize(int w, int h) => SetClientSize(w, h);
         /// <summary>The host's flag for this window's key follows its visibility (MainGame pushes content only while it is set).</summary>
-        protected override void OnVisibleChanged(System.EventArgs e) { base.OnVisibleChanged(e); Controls.ClassicWindowHost.SetFlag(WindowKey ?? "", GetVisibleFlag()); }
+        protected override void OnVisibleChanged(System.EventArgs e) { base.OnVisibleChanged(e); global::Controls.ClassicWindowHost.SetFlag(WindowKey ?? "", GetVisibleFlag()); }
         protected virtual bool SupportsScaling => true;
         protected virtual bool AllowsSelection() => true;
         protected virtual bool ShowWithoutActivation => false;

@@ -1,0 +1,80 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Concentus;
+using Concentus.Enums;
+using MacInterop;
+using Xunit;
+
+namespace Tests.Support;
+
+public class SupportTests
+{
+	[DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+	// No sound card here: OpenAL Soft's null output stands in for one (set before MonoGame first opens OpenAL).
+	static SupportTests() { if (OperatingSystem.IsLinux()) setenv("ALSOFT_DRIVERS", "null", 1); }
+
+	[Fact]
+	public void BgmPlaysAnMp3AndReportsAFileThatIsNone()
+	{
+		// Silent MPEG-1 layer III frames: 128 kbps, 44.1 kHz, mono, 417 bytes, empty side info.
+		var frame = new byte[417]; frame[0] = 0xFF; frame[1] = 0xFB; frame[2] = 0x90; frame[3] = 0xC0;
+		string mp3 = Path.GetTempFileName(), junk = Path.GetTempFileName();
+		File.WriteAllBytes(mp3, Enumerable.Repeat(frame, 20).SelectMany(b => b).ToArray());
+		File.WriteAllBytes(junk, new byte[4096]);
+		var log = new StringWriter(); var console = Console.Out; Console.SetOut(log);
+		try
+		{
+			var player = new Audio.BgmPlayer();
+			player.Write(mp3, false); Thread.Sleep(300);
+			Assert.DoesNotContain("[audio]", log.ToString());
+			player.Write(junk);
+			Assert.Contains("[audio] BGM 열기 실패", log.ToString());
+			player.Flush();
+		}
+		finally { Console.SetOut(console); }
+	}
+
+	[Fact]
+	public void VoiceIsListenOnlyWithoutMicAndDecodesAPeersOpusFrame()
+	{
+		var voice = new VoiceSession();
+		voice.SetEnabled(true);
+		Assert.True(voice.IsEnabled());
+		Assert.False(voice.IsPinned());
+		var tone = new short[960];
+		for (int i = 0; i < tone.Length; i++) tone[i] = (short)(8000 * Math.Sin(i / 5.0));
+		var packet = new byte[4000];
+		int length = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP).Encode(tone, 960, packet, packet.Length);
+		voice.DecodeRemoteFrame(7, packet[..length]);
+		var decoded = (short[])typeof(VoiceSession).GetField("decodeBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(voice);
+		Assert.InRange(decoded.Take(960).Max(s => Math.Abs((int)s)), 4000, 12000);
+		voice.SetEnabled(false);
+		Assert.False(voice.IsEnabled());
+	}
+
+	[Fact]
+	public void SilenceGateHoldsFifteenFramesAfterSpeechAndConstantFramesAreDropped()
+	{
+		short[] loud = Enumerable.Repeat((short)1000, 960).ToArray(), quiet = new short[960];
+		var gate = new SilenceDetector();
+		Assert.False(gate.ShouldSend(quiet, 960));
+		Assert.True(gate.ShouldSend(loud, 960));
+		for (int i = 0; i < 15; i++) Assert.True(gate.ShouldSend(quiet, 960));
+		Assert.False(gate.ShouldSend(quiet, 960));
+		string logged = null;
+		var validator = new FrameValidator { Log = m => logged = m };
+		Assert.True(validator.IsValid(new short[] { 5, 6 }, 2));
+		Assert.Null(logged);
+		Assert.False(validator.IsValid(loud, 960));
+		Assert.NotNull(logged);
+	}
+
+	[Fact]
+	public async Task PhotoPickerAndSaverGiveNothingWithoutOsascript()
+	{
+		if (File.Exists("/usr/bin/osascript")) return;
+		Assert.Null(await new PhotoPicker().CaptureSnapshotAsync());
+		Assert.False(await new PhotoSaver().SaveAsync(new byte[] { 1 }));
+	}
+}
