@@ -489,7 +489,7 @@ public partial class MainGame : Game
 		SyncJoyMon();
 		SyncInputCapture();
 		SyncLabs();
-		SyncItemWindow();
+		SyncHudWindows();
 	}
 
 	private void ResetState2()

@@ -1138,8 +1138,11 @@ namespace Canvas {
 		}
 		if (entry.isEquipped)
 		{
-			ParsePreorderJson(entry);
-			shopModel = new MapData.PaletteState();
+			// Wearables preview on a body: ridx (-1 = the player's own), hc, the slot JSON of "detail".
+			ClearPreorderState();
+			shopModel = BuildCustomSprite(entry.tooltip, entry.rarity, entry.durability != 0, out characterId, out useAlternateBody, equippedSlots, activeLayers);
+			currentStage = new TextureCache(GraphicsDevice, bmq) { Appearance = shopModel, Enabled = true };
+			loadedId = entry.itemId;
 			return;
 		}
 		ParsePreorderJson(entry);

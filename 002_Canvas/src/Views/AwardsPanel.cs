@@ -36,6 +36,61 @@ internal sealed class AwardsPanel : PanelBase
     private readonly FontSpec _titleFont;
     private readonly FontSpec _descriptionFont;
 
+    public AwardsPanel()
+    {
+        Text = "내 정보";
+        _awards = new List<AwardItem>();
+        _iconResolver = new AwardIconResolver();
+        _titleFont = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, 129);
+        _descriptionFont = new FontSpec("맑은 고딕", 8f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
+        FontSpec labelFont = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
+        int y = 0;
+        foreach ((string label, TextLabel value) in new[] { ("이름", _nameValue = new TextLabel()), ("등급", _gradeValue = new TextLabel()), ("경험치", _experienceValue = new TextLabel()), ("체력", _healthValue = new TextLabel()), ("집", _homeValue = new TextLabel()), ("소지금", _birthplaceValue = new TextLabel()), ("다이아", _cashValue = new TextLabel()), ("배우자", _spouseValue = new TextLabel()), ("자녀", _kidsValue = new TextLabel()), ("부모", _parentsValue = new TextLabel()) })
+            AddInfoRow(label, value, _titleFont, Color.White, 205, labelFont, ref y);
+        _awardList = new ItemListBox();
+        ((Control2)_awardList).SetPadding(ScalePoint(12, y + 16));
+        _awardList.SetMargin(ScaleSize(316, 220));
+        _awardList.SetMargin(ListBoxStyle.OwnerDraw);
+        _awardList.SetMargin(Scale(44));
+        _awardList.SetMargin(new ItemPaintHandler(OnDrawAward));
+        _awardList.AddMouseUp(OnAwardListMouseUp);
+        Controls.Add(_awardList);
+        _moveUpButton = CreateButton("위로", 12, y + 244, Color.FromArgb(70, 70, 70), () => OnMoveUpClick(this, EventArgs.Empty));
+        _moveDownButton = CreateButton("아래로", 92, y + 244, Color.FromArgb(70, 70, 70), () => OnMoveDownClick(this, EventArgs.Empty));
+        _toggleHiddenButton = CreateButton("숨기기", 172, y + 244, Color.FromArgb(70, 70, 70), () => OnToggleHiddenClick(this, EventArgs.Empty));
+        Controls.Add(_moveUpButton);
+        Controls.Add(_moveDownButton);
+        Controls.Add(_toggleHiddenButton);
+        _contextMenu = new MenuHost();
+        foreach ((string text, EventHandler click) in new (string, EventHandler)[] { ("위로", OnMoveUpClick), ("아래로", OnMoveDownClick), ("숨기기/보이기", OnToggleHiddenClick) })
+        {
+            var item = new MenuButton(text);
+            item.Click += click;
+            _contextMenu.Items.Add(item);
+        }
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(Scale(340), Scale(y + 282));
+    }
+
+    /// <summary>Profile rows and the award list (the order is kept while the user has reordered and not yet been answered).</summary>
+    public void ApplySnapshot(PlayerProfile profile)
+    {
+        _nameValue.Text = profile.Name;
+        _gradeValue.Text = profile.Grade;
+        _experienceValue.Text = profile.Experience;
+        _healthValue.Text = profile.Health;
+        _homeValue.Text = profile.Home;
+        _birthplaceValue.Text = profile.Birthplace;
+        _cashValue.Text = profile.Cash;
+        _spouseValue.Text = profile.Spouse;
+        _kidsValue.Text = profile.Kids;
+        _parentsValue.Text = profile.Parents;
+        _iconResolver.AddIcons(profile.AwardIcons);
+        _awards = new List<AwardItem>(profile.Awards);
+        _isLoaded = true;
+        RefreshList();
+    }
+
     // ========== 버튼 렌더링 헬퍼 ==========
 
     private ImageButton CreateButton(string text, int x, int y, Color bg, Action onClick)

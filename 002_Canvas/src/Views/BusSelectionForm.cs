@@ -38,6 +38,19 @@ internal sealed class BusSelectionForm : ModalPopup
     private readonly Dictionary<string, FontSource> _images;
     private List<BusDest> _items;
 
+    public BusSelectionForm()
+    {
+        this.Text = "버스";
+        this._images = new Dictionary<string, FontSource>();
+        this._items = new List<BusDest>();
+        this._resultPanel = new FlowPanel();
+        this._resultPanel.SetCanSelect(true);
+        ((Control2)this._resultPanel).SetMargin(LayoutFlags.Left | LayoutFlags.Right | LayoutFlags.Top | LayoutFlags.Bottom);
+        ((Control2)this._resultPanel).SetMargin(Color.FromArgb(30, 30, 30));
+        this.Controls.Add(this._resultPanel);
+        this.UpdateSize(0);
+    }
+
     /// <summary>
     /// Cards are appended to the panel after the Theme.Set call; the panel's layout is held until
     /// all of them are added so it runs once.

@@ -32,6 +32,42 @@ internal sealed partial class ContactListView : PanelBase
 	private readonly ImageButton _btnSelectedSecondary;
 	private readonly CharacterTextField _search;
 
+	public ContactListView()
+	{
+		Text = "친구";
+		_contacts = new List<Contact>();
+		_findText = "";
+		_btnFilterAll = CreateFilterButton("전체", 8, 8, 70, ShowAll);
+		_btnFilterFavorites = CreateFilterButton("즐겨찾기", 82, 8, 80, ShowFavorites);
+		_search = new CharacterTextField();
+		_search.SetPadding(ScalePoint(170, 8));
+		_search.SetMargin(ScaleSize(122, 24));
+		_search.AddTextChanged(OnSearchTextChanged);
+		_viewport = new ItemListBox();
+		((Control2)_viewport).SetPadding(ScalePoint(8, 40));
+		_viewport.SetMargin(ScaleSize(284, 300));
+		_viewport.SetMargin(ListBoxStyle.OwnerDraw);
+		_viewport.SetMargin(Scale(32));
+		_viewport.SetMargin(Color.FromArgb(45, 45, 45));
+		_viewport.SetMargin(new ItemPaintHandler(OnDrawItem));
+		_viewport.SetMargin(new EventHandler(OnSelectionChanged));
+		_viewport.AddDoubleClick((s, e) => ActivateSelected());
+		_viewport.AddMouseUp(OnListMouseClick);
+		_viewport.AddKeyDown((s, e) => { if (e.KeyCode == KeyCategory.Delete) OnDeleteRequested(s, e); });
+		_btnSelectedPrimary = CreateButton("쪽지", 8, 348, 138, Color.FromArgb(70, 70, 70), ActivateSelected);
+		_btnSelectedSecondary = CreateButton("절교", 154, 348, 138, Color.FromArgb(120, 50, 50), DeleteSelected);
+		_btnOnlinePrimary = CreateButton("소환", 8, 380, 138, Color.FromArgb(70, 70, 70), EditSelected);
+		_btnOnlineSecondary = CreateButton("이동", 154, 380, 138, Color.FromArgb(70, 70, 70), RenameSelected);
+		foreach (Control2 control in new Control2[] { _btnFilterAll, _btnFilterFavorites, _search, _viewport, _btnSelectedPrimary, _btnSelectedSecondary, _btnOnlinePrimary, _btnOnlineSecondary })
+		{
+			Controls.Add(control);
+		}
+		SetMargin(Color.FromArgb(37, 37, 37));
+		UpdateFilterButtons();
+		UpdateActionButtons();
+		SetClientSize(Scale(300), Scale(414));
+	}
+
 	private Int32 StarSize =>
 		Scale(14);
 	private Int32 StarMargin =>

@@ -59,6 +59,62 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
 
     private readonly ImageButton rightButton;
 
+    /// <summary>Upper panel: icon, name, grade and experience of the pick; lower panel: the draggable strip of owned jobs and the buttons.</summary>
+    public LevelSelectPanel() {
+        Text = "직업";
+        iconCache = new System.Collections.Generic.Dictionary<string, PixelBitmap>();
+        levels = new System.Collections.Generic.List<Apartments.Models.JobRow>();
+        levelOrder = new System.Collections.Generic.List<int>();
+        upperPanel = new BorderedPanel();
+        ((Control2)upperPanel).SetPadding(new Point(Scale(8), Scale(8)));
+        ((Control2)upperPanel).SetMargin(new Size(Scale(304), Scale(84)));
+        ((Control2)upperPanel).SetMargin(Color.FromArgb(45, 45, 45));
+        iconPicture = new PictureBox();
+        iconPicture.SetPadding(new Point(Scale(8), Scale(8)));
+        iconPicture.SetMargin(new Size(Scale(68), Scale(68)));
+        iconPicture.SetMargin(SizeMode.Zoom);
+        headerLabel = new App.Scrolling.Label();
+        levelLabel = new App.Scrolling.Label();
+        detailLabel = new App.Scrolling.Label();
+        statusLabel = new App.Scrolling.Label();
+        footerLabel = new App.Scrolling.Label { Text = "아이콘을 끌어 순서를 바꿀 수 있어요" };
+        int row = 8;
+        foreach (App.Scrolling.Label label in new[] { headerLabel, levelLabel, detailLabel })
+        {
+            label.SetPadding(new Point(Scale(84), Scale(row)));
+            label.SetMargin(new Size(Scale(212), Scale(20)));
+            label.SetPadding(Color.White);
+            ((Control2)upperPanel).Controls.Add(label);
+            row += 24;
+        }
+        ((Control2)upperPanel).Controls.Add(iconPicture);
+        lowerPanel = new BorderedPanel();
+        ((Control2)lowerPanel).SetPadding(new Point(Scale(8), Scale(98)));
+        ((Control2)lowerPanel).SetMargin(new Size(Scale(304), Scale(104)));
+        ((Control2)lowerPanel).SetMargin(Color.FromArgb(45, 45, 45));
+        levelStrip = new LevelStrip(this);
+        levelStrip.SetPadding(new Point(Scale(8), Scale(8)));
+        levelStrip.SetMargin(new Size(Scale(288), Scale(34)));
+        footerLabel.SetPadding(new Point(Scale(8), Scale(46)));
+        footerLabel.SetMargin(new Size(Scale(288), Scale(18)));
+        footerLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        statusLabel.SetPadding(new Point(Scale(8), Scale(66)));
+        statusLabel.SetMargin(new Size(Scale(288), Scale(18)));
+        statusLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        ((Control2)lowerPanel).Controls.Add(levelStrip);
+        ((Control2)lowerPanel).Controls.Add(footerLabel);
+        ((Control2)lowerPanel).Controls.Add(statusLabel);
+        leftButton = CreateButton("사용", Scale(8), Scale(210), Scale(98), ConfirmLevel);
+        middleButton = CreateButton("직업소개소", Scale(111), Scale(210), Scale(98), () => ClassicWindowHost.EnqueueUiAction(delegate (MainGame listener) { listener.LeaveScene(); }));
+        rightButton = CreateButton("닫기", Scale(214), Scale(210), Scale(98), HidePanel);
+        foreach (Control2 control in new Control2[] { upperPanel, lowerPanel, leftButton, middleButton, rightButton })
+        {
+            Controls.Add(control);
+        }
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(Scale(320), Scale(244));
+    }
+
     protected override bool AllowsSelection() {
         return true;
     }
@@ -508,6 +564,24 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
                 {
                     owner.SelectLevel(num);
                 }
+            }
+        }
+
+        /// <summary>Each job's icon at its slot; the pick (or the default) is framed.</summary>
+        protected override void SetMargin(PaintArgs e) {
+            base.SetMargin(e);
+            System.Collections.Generic.List<int> order = GetOrder();
+            int current = owner.selectedLevel != 0 ? owner.selectedLevel : owner.defaultLevel;
+            for (int index = 0; index < order.Count; index++)
+            {
+                Rectangle cell = new Rectangle(index * this.ItemSpacing() - scrollOffset, 0, this.ItemSize(), this.ItemSize());
+                Apartments.Models.JobRow level = owner.levels.Find(item => item.Id == order[index]);
+                string key = level == null ? "j0022:24" : $"c0007:{level.Id - 1 + (Math.Clamp(level.Level, 1, 4) - 1) * 7}";
+                if (owner.iconCache.TryGetValue(key, out PixelBitmap icon) && icon != null)
+                    e.A().DrawImage(icon, cell);
+                if (order[index] == current)
+                    using (App.Pen pen = new App.Pen(Color.FromArgb(76, 175, 80), 2f))
+                        e.A().DrawRectangle(pen, cell);
             }
         }
 

@@ -23,6 +23,66 @@ internal sealed class MapWindow : global::App.Panels.FormBase
     private readonly global::App.Scrolling.ItemListBox resultList;
     private MapSnapshot snapshot;
 
+    /// <summary>Header bar (auto-centre, search, five tabs, map name) over the map; the search panel opens on the right.</summary>
+    public MapWindow()
+    {
+        Text = "지도";
+        headerPanel = new global::App.Panels.BorderedPanel();
+        ((global::Controls.Control2)headerPanel).SetMargin(ScaleSize(520, 34));
+        ((global::Controls.Control2)headerPanel).SetMargin(System.Drawing.Color.FromArgb(45, 45, 45));
+        ((global::Controls.Control2)headerPanel).SetMargin(global::Launcher.LayoutFlags.Left | global::Launcher.LayoutFlags.Right | global::Launcher.LayoutFlags.Top);
+        primaryButton = CreateButton("자동 중심", 4, 4, 70, ToggleAutoCenter);
+        secondaryButton = CreateButton("검색", 78, 4, 50, ToggleSearchPanel);
+        tabButtons = new global::App.Panels.ImageButton[5];
+        for (int i = 0; i < 5; i++)
+        {
+            int tab = i;
+            tabButtons[i] = CreateButton((i + 1).ToString(), 136 + i * 30, 4, 26, () => { canvas.SelectedIndex = tab; k(); canvas.Invalidate(); });
+        }
+        statusView = new global::App.Scrolling.Label();
+        ((global::Controls.Control2)statusView).SetPadding(ScalePoint(290, 8));
+        ((global::Controls.Control2)statusView).SetMargin(ScaleSize(222, 20));
+        ((global::Controls.Control2)statusView).SetPadding(System.Drawing.Color.White);
+        foreach (global::Controls.Control2 c in new global::Controls.Control2[] { primaryButton, secondaryButton, statusView })
+            ((global::Controls.Control2)headerPanel).Controls.Add(c);
+        foreach (var tab in tabButtons)
+            ((global::Controls.Control2)headerPanel).Controls.Add(tab);
+        canvas = new MapCanvas(this);
+        ((global::Controls.Control2)canvas).SetPadding(ScalePoint(0, 34));
+        ((global::Controls.Control2)canvas).SetMargin(ScaleSize(520, 386));
+        ((global::Controls.Control2)canvas).SetMargin(global::Launcher.LayoutFlags.Left | global::Launcher.LayoutFlags.Right | global::Launcher.LayoutFlags.Top | global::Launcher.LayoutFlags.Bottom);
+        searchPanel = new global::App.Panels.BorderedPanel();
+        ((global::Controls.Control2)searchPanel).SetPadding(ScalePoint(320, 34));
+        ((global::Controls.Control2)searchPanel).SetMargin(ScaleSize(200, 386));
+        ((global::Controls.Control2)searchPanel).SetMargin(System.Drawing.Color.FromArgb(45, 45, 45));
+        ((global::Controls.Control2)searchPanel).SetMargin(global::Launcher.LayoutFlags.Right | global::Launcher.LayoutFlags.Top | global::Launcher.LayoutFlags.Bottom);
+        searchField = new global::App.Panels.CharacterTextField();
+        ((global::Controls.Control2)searchField).SetPadding(ScalePoint(6, 6));
+        ((global::Controls.Control2)searchField).SetMargin(ScaleSize(188, 24));
+        searchField.AddTextChanged(OnSearchTextChanged);
+        resultList = new global::App.Scrolling.ItemListBox();
+        ((global::Controls.Control2)resultList).SetPadding(ScalePoint(6, 36));
+        ((global::Controls.Control2)resultList).SetMargin(ScaleSize(188, 344));
+        resultList.SetMargin(new System.EventHandler(OnResultSelected));
+        ((global::Controls.Control2)searchPanel).Controls.Add(searchField);
+        ((global::Controls.Control2)searchPanel).Controls.Add(resultList);
+        searchPanel.SetVisible(false);
+        Controls.Add(canvas);
+        Controls.Add(searchPanel);
+        Controls.Add(headerPanel);
+        k();
+        SetClientSize(ScaleValue(520), ScaleValue(420));
+    }
+
+    /// <summary>The map pack's layout and buildings (MainGame does not build a MapSnapshot yet).</summary>
+    public void ApplySnapshot(MapSnapshot value)
+    {
+        snapshot = value;
+        canvas.SetMargin(value);
+        RefreshList();
+        k();
+    }
+
     /// <summary>
     /// 메뉴 버튼을 만듭니다.
     /// </summary>

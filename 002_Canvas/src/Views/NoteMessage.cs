@@ -35,6 +35,69 @@ namespace Views
         private readonly FontSpec boldFont;
 
         /// <summary>
+        /// Peer list on the left; on the right the recipient box, the bubble view and the compose
+        /// box with its send button. Right-clicking a peer offers to delete that conversation.
+        /// </summary>
+        public NoteMessage()
+        {
+            this.Text = "쪽지";
+            this.notes = new List<QuestEntry>();
+            this.selectedPeerName = "";
+            this.targetName = "";
+            this.regularFont = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte) 129);
+            this.boldFont = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.A, global::App.FontStyle.b, (byte) 129);
+            this.headerLabel = new global::App.Scrolling.Label { Text = "대화 상대" };
+            this.peerList = new ItemListBox();
+            this.peerLabel = new global::App.Scrolling.Label();
+            this.infoLabel = new global::App.Scrolling.Label { Text = "받는 사람" };
+            this.recipientBox = new CharacterTextField();
+            this.noteList = new NoteListPanel(this.ScaleFactor, this.regularFont, this.boldFont);
+            this.composeBox = new CharacterTextField();
+            this.primaryButton = this.CreateButton("보내기", 488, 402, 72, 26, Color.FromArgb(76, 175, 80), () => this.OnSendClick(this, EventArgs.Empty));
+            this.secondaryButton = this.CreateButton("새 쪽지", 8, 402, 140, 26, Color.FromArgb(70, 70, 70), this.ResetSearch);
+            Place(this.headerLabel, 8, 8, 140, 20);
+            Place(this.peerList, 8, 30, 140, 364);
+            Place(this.infoLabel, 156, 8, 70, 20);
+            Place(this.recipientBox, 228, 6, 200, 24);
+            Place(this.peerLabel, 436, 8, 124, 20);
+            Place(this.noteList, 156, 36, 404, 358);
+            Place(this.composeBox, 156, 402, 324, 26);
+            foreach (var label in new[] { this.headerLabel, this.peerLabel, this.infoLabel })
+            {
+                ((Control2) label).SetPadding(Color.White);
+                ((Control2) label).Font = this.boldFont;
+            }
+            this.peerList.SetMargin(new EventHandler(this.OnPeerSelected));
+            ((Control2) this.peerList).SetMargin(new EventHandler(this.OnPeerClicked));
+            // Rows are notes; each shows its peer's name.
+            this.peerList.SetMargin(ListBoxStyle.OwnerDraw);
+            this.peerList.SetMargin(new ItemPaintHandler((sender, e) =>
+            {
+                e.DrawBackground();
+                if (e.Index() >= 0 && this.peerList.get_Items().GetItemAt(e.Index()) is QuestEntry entry)
+                    global::App.TextPainter.DrawText(e.Graphics(), entry.PeerName, e.Font(), e.Bounds(), e.ForeColor(), Capabilities.Append | Capabilities.Import);
+            }));
+            this.peerList.AddMouseUp(this.OnPeerMouseUp);
+            this.recipientBox.AddKeyDown(this.OnRecipientKeyDown);
+            this.composeBox.AddKeyDown(this.OnComposeKeyDown);
+            this.contextMenu = new MenuHost();
+            var delete = new MenuButton("대화 삭제");
+            delete.Click += (sender, e) => { long peer = this.selectedPeerNo; ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(game => game.RemoveById(peer))); };
+            this.contextMenu.Items.Add(delete);
+            ((Control2) this).SetMargin(PanelBackColor);
+            this.initialized = true;
+            this.L();
+            this.SetClientSize(this.ScaleValue(568), this.ScaleValue(436));
+
+            void Place(Control2 control, int x, int y, int width, int height)
+            {
+                control.SetPadding(this.ScalePoint(x, y));
+                control.SetMargin(this.ScaleSize(width, height));
+                ((Control2) this).Controls.Add(control);
+            }
+        }
+
+        /// <summary>
         /// Builds a fixed-size button at (x, y) whose click runs onClick. Every button made here
         /// shares the same font and colours.
         /// </summary>
@@ -321,6 +384,26 @@ namespace Views
             /// Math.Round rounds halves to even. At scale 1.5, 40 becomes 60 and 15 (22.5) becomes
             /// 22.
             /// </summary>
+            public NoteListPanel(float scale, FontSpec regular, FontSpec bold)
+            {
+                this.scale = scale;
+                this.notes = new List<QuestEntry>();
+                this.layout = new List<ValueTuple<QuestEntry, Rectangle, Rectangle, Rectangle, Rectangle>>();
+                this.nameFont = bold;
+                this.bodyFont = regular;
+                this.timeFont = new FontSpec("맑은 고딕", 7.5f, global::App.GraphicsUnit.a, global::App.FontStyle.b, (byte) 129);
+                this.scrollBar = new VerticalSlider();
+                this.scrollBar.SetMargin(new EventHandler((sender, e) => this.Invalidate()));
+                this.scrollBar.SetMargin(LayoutFlags.Top | LayoutFlags.Bottom | LayoutFlags.Right);
+                this.Controls.Add(this.scrollBar);
+                this.contextMenu = new MenuHost();
+                var copy = new MenuButton("복사");
+                copy.Click += (sender, e) => { if (this.menuNote != null) CopyText(this.menuNote.Body); };
+                this.contextMenu.Items.Add(copy);
+                this.SetMargin(Color.FromArgb(30, 30, 30));
+                this.AddSizeChanged((sender, e) => { ((Control2) this.scrollBar).SetPadding(new Point(this.GetWidth() - this.scrollBar.GetWidth(), 0)); ((Control2) this.scrollBar).SetMargin(new Size(this.scrollBar.GetWidth(), this.GetHeight())); this.LayoutBubbles(); });
+            }
+
             private int ScaleValue(float value)
             {
                 return (int) Math.Round((double) (value * this.scale));

@@ -63,6 +63,8 @@ namespace App
 
         protected virtual Size DefaultSize() => Size.Empty;
         protected override Size GetDefaultSize() => DefaultSize();
+        /// <summary>Auto-sized (check boxes): the text plus the 18-pixel box and gap.</summary>
+        public override Size GetPreferredSizeCore(Size proposed) { Size t = TextPainter.MeasureText(Text, Font); return new Size(t.Width + 22, System.Math.Max(t.Height + 4, 17)); }
         protected override void SetMargin(PaintArgs e) { OnPaintBackground(e); OnPaint(e); }
         protected virtual void OnPaintBackground(PaintArgs e) { }
         protected virtual void OnPaint(PaintArgs e) => base.SetMargin(e);
