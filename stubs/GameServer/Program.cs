@@ -17,6 +17,7 @@ sealed class Player
     public int Id; public string Name = ""; public string Map = "00103"; public int X = 10, Y = 10, Job;
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
+    public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -24,7 +25,7 @@ public sealed class GameServer
 {
     public static async Task Listen(int port)
     {
-        var server = new GameServer();
+        var server = Current = new GameServer();
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/ws/");
         listener.Start();
@@ -36,8 +37,13 @@ public sealed class GameServer
         }
     }
 
+    // For tests: the last server started, the messages it took once a test sets Received (binary frames as "audio"), and a way to send one unasked.
+    public static GameServer Current;
+    public static ConcurrentQueue<(int Player, string Kind, JsonObject Data)> Received;
+    public Task Push(int player, string kind, JsonObject d) => SendTo(players[player], kind, d);
+
     static readonly (string Num, string Name)[] Maps = { ("00103", "Park"), ("00104", "Market"), ("00105", "Harbor") };
-    static readonly (int Id, string Name)[] Jobs = { (1, "Cook"), (2, "Tailor"), (3, "Smith") };
+    static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
@@ -57,11 +63,11 @@ public sealed class GameServer
                 ms.Write(buf, 0, r.Count);
                 if (!r.EndOfMessage) continue;
                 byte[] data = ms.ToArray(); ms.SetLength(0);
-                if (r.MessageType != WebSocketMessageType.Text) continue;
+                if (r.MessageType != WebSocketMessageType.Text) { if (me != null) Received?.Enqueue((me.Id, "audio", null)); continue; }
                 var msg = JsonNode.Parse(data);
                 string t = (string)msg["t"]; var d = msg["d"] as JsonObject ?? new JsonObject();
                 if (t == "login") me = await Login(ws, d);
-                else if (me != null && await Handle(me, t, d)) break;
+                else if (me != null) { Received?.Enqueue((me.Id, t, d)); if (await Handle(me, t, d)) break; }
             }
         }
         catch (Exception e) when (e is WebSocketException || e is JsonException) { }
@@ -81,7 +87,8 @@ public sealed class GameServer
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
-        await SendTo(me, "playerState", new JsonObject { ["userStamina"] = 100, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray() });
+        await SendTo(me, "playerState", PlayerState(me));
+        await SendTo(me, "jobs", JobList(me));
         await SendTo(me, "mapList", new JsonObject { ["maps"] = new JsonArray(Maps.Select(m => (JsonNode)new JsonObject { ["num"] = m.Num, ["name"] = m.Name }).ToArray()) });
         await SendTo(me, "map", MapPayload(me));
         await SendTo(me, "inventory", Inventory(me));
@@ -91,10 +98,13 @@ public sealed class GameServer
 
     static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray() };
 
+    // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
+    static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
+
     static JsonObject Inventory(Player me) => new()
     {
         ["money"] = me.Money,
-        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory" }).ToArray())
+        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id) }).ToArray())
     };
 
     static JsonObject MyInfo(Player me) => new() { ["grade"] = "", ["level"] = 1, ["exp"] = 0, ["expMax"] = 100, ["hp"] = 100, ["hpMax"] = 100, ["money"] = me.Money, ["diamonds"] = 0 };
@@ -176,7 +186,7 @@ public sealed class GameServer
             case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
-                await SendTo(me, "awards", new JsonObject { ["of"] = (owner ?? me).Name, ["awards"] = new JsonArray() });
+                await SendTo(me, "awards", new JsonObject { ["of"] = t == "requestOwnAwards" ? "" : (owner ?? me).Name, ["awards"] = new JsonArray() });
                 break;
             case "requestMemo": await SendTo(me, "memo", new JsonObject { ["player"] = L("player"), ["text"] = memos.GetValueOrDefault(me.Id + ":" + L("player"), "") }); break;
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
@@ -205,8 +215,9 @@ public sealed class GameServer
                 await SendTo(me, "boardResult", new JsonObject { ["ok"] = ok ? 1 : 0 });
                 break;
             }
-            case "requestMyInfo": await SendTo(me, "myInfo", MyInfo(me)); break;
-            case "requestNotes" or "requestMailbox": await SendTo(me, "notes", NoteList(me)); break;
+            case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;
+            case "requestMyInfo" or "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
+            case "requestNotes" or "requestMailbox" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
             case "requestFriends": await SendTo(me, "friends", FriendList(me)); break;
             case "sendFriendRequest" or "friendWith" or "breakFriendship":
                 if (players.TryGetValue((int)L("player"), out var friend) && friend != me)
@@ -216,6 +227,22 @@ public sealed class GameServer
                 }
                 await SendTo(me, "friends", FriendList(me));
                 break;
+            case "setItemLocked":
+                if (d["locked"]?.GetValue<bool>() == true) me.Locked.Add(L("id")); else me.Locked.Remove(L("id"));
+                await SendTo(me, "inventory", Inventory(me));
+                break;
+            case "useSkill":
+                if (me.Stamina >= 10) me.Stamina -= 10;
+                await SendTo(me, "playerState", PlayerState(me));
+                break;
+            case "sendRefine" or "startRefine": await SendTo(me, "jobState", new JsonObject { ["state"] = "start", ["secs"] = 30 }); break;
+            case "listStallItem" or "listItem": me.Stall.Add((L("id"), L("price"))); break;
+            case "searchStallItems":
+            {
+                var found = players.Values.SelectMany(o => o.Stall.Select(s => (o, s, name: "item" + s.Id))).Where(x => x.name.Contains(S("text"))).ToList();
+                await SendTo(me, "listings", new JsonObject { ["total"] = found.Count, ["items"] = new JsonArray(found.Select(x => (JsonNode)new JsonObject { ["seller"] = x.o.Id, ["sellerName"] = x.o.Name, ["name"] = x.name, ["qty"] = 1, ["price"] = x.s.Price }).ToArray()) });
+                break;
+            }
             case "deleteAccount": await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" }); return true;
         }
         return false;

@@ -55,7 +55,7 @@ namespace App
         public void SetTabStop(bool v) => SetCanSelect(v);
         public void SetEnableFocus(bool v) => SetCanSelect(v);
         public void SetInteractive(bool v) => SetEnabled(v);
-        public void SetButtonEnable(bool v) => SetEnabled(v);
+        public void SetButtonEnable(bool v) => B(v);
         public bool AutoEllipsis() => autoEllipsis;
         public Behavior TextAlign() => textAlign;
         public void SetTextAlign(Behavior v) { textAlign = v; Invalidate(); }

@@ -102,21 +102,8 @@ namespace App.Layout
     /// <summary>The native target of every popup menu item: jtMenu: runs the action stored under the item's tag.</summary>
     public static class MenuActionTarget
     {
-        public static readonly Dictionary<nint, Action> Actions = new();
-        delegate void MenuAction(nint self, nint sel, nint sender);
-        static readonly MenuAction callback = (self, sel, sender) => { if (Actions.TryGetValue((nint)NativeApi.SendInteger(sender, NativeApi.Selector("tag")), out var a)) a(); };
-        static nint handle;
-        public static nint Handle
-        {
-            get
-            {
-                if (handle != 0) return handle;
-                nint cls = NativeApi.AllocateClassPair(NativeApi.GetClass("NSObject"), "JTMenuTarget", 0);
-                NativeApi.AddMethod(cls, "jtMenu:", callback, "v@:@");
-                NativeApi.RegisterClassPair(cls);
-                return handle = NativeApi.NewObject("JTMenuTarget");
-            }
-        }
+        public static Dictionary<nint, Action> Actions => Apartments.Models.NativeWindowHost.MenuActions;
+        public static nint Handle => Apartments.Models.NativeWindowHost.MenuTargetHandle;
     }
 }
 

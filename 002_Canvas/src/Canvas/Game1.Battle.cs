@@ -341,7 +341,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private bool IsFeatureChanged(LabItem option)
         => option.IsSlider ? GetFeatureValue(option.Key) != option.DefaultValue : IsFeatureEnabled(option.Key);
 
-    internal void SetFeatureEnabled(string key, bool enabled)
+    private void SetFeatureEnabled(string key, bool enabled)
     {
         var option = FindFeatureOption(key);
         if (option == null || option.IsSlider) return;
@@ -349,7 +349,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         StoreFeatureValue(key, enabled ? 1 : 0);
     }
 
-    internal void SetFeatureValue(string key, int value)
+    private void SetFeatureValue(string key, int value)
     {
         var option = FindFeatureOption(key);
         if (option == null || !option.IsSlider) return;

@@ -113,7 +113,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	};
 	private static readonly Color WarmLight = new Color(255, 226, 158);
 	private static string SearchText = "";
-	private static readonly (string, string)[] BlockOptionNames = new (string, string)[7]
+	internal static readonly (string, string)[] BlockOptionNames = new (string, string)[7]
 	{
 		("blockBell", "초인종 거부"),
 		("blockNote", "쪽지 거부"),

@@ -637,6 +637,9 @@ public partial class MainGame : Game
 			HandleKeyboardInput(keyboard);
 			UpdateFrame(dt);
 			PollSession();
+			ProcessPendingActions();
+			if (forceBlur && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
+			if (Controls.ClassicWindowHost.IsInitialized()) Controls.ClassicWindowHost.DrainUiQueue(this);
 			CheckStreetResult();
 			UpdateLanguageState();
 			NotifyUpdate();

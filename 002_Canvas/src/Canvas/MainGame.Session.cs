@@ -41,7 +41,7 @@ public partial class MainGame
 				case "favorites": ApplyFavoriteList(d); break;
 				case "queue": EnterQueue(m.GetText("place")); break;
 				case "queueLeft": LeaveQueue(); break;
-				case "chat": UpdateChatBubble(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
+				case "chat": if (!ContainsBannedWord(m.GetText("text"))) UpdateChatBubble(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
 				case "items": LoadItems(d); break;
 				case "inventory": inventory.LoadItems(d); break;
 				case "friends": renderer.Load(d); break;

@@ -23,9 +23,9 @@ public partial class MainGame
 	internal void SetAwards(List<(string Code, bool Hidden)> order) => gameSession?.SaveAwardOrder(order);
 
 	// HUD windows opened as classic windows: their content is pushed while the window is shown (flag set) and the data changed,
-	// through the friend list and the builders MainGame already has (BuildCurrentItemBag, BuildPlayerProfile, BuildRoomData, BuildMinimap).
-	private int itemWindowRevision = -1;
-	private int friendWindowVersion = -1;
+	// through the friend list, the bus stops (GetMapEntry) and the builders MainGame already has (BuildCurrentItemBag, BuildPlayerProfile, BuildRoomData, BuildMinimap).
+	private int itemWindowRevision = -1, itemWindowMode = -1;
+	private int friendWindowVersion = -1, busWindowCount = -1;
 	private string myInfoWindowKey, jobWindowKey;
 	private void SyncHudWindows()
 	{
@@ -37,12 +37,18 @@ public partial class MainGame
 			foreach (var f in renderer.Friends) list.Add(new Contact(f.UserNumber, f.Name, f.Online, f.Favorite));
 			ClassicWindowHost.WithWindow<Views.ContactListView>("friend", w => w.SetContacts(list));
 		}
-		if (!ClassicWindowHost.IsFlagSet("item")) { if (itemWindowRevision != -1) bagIconKeys.Clear(); itemWindowRevision = -1; }
-		else if (inventory.Revision != itemWindowRevision)
+		if (!ClassicWindowHost.IsFlagSet("item")) { if (itemWindowRevision != -1) bagIconKeys.Clear(); itemWindowRevision = itemWindowMode = -1; }
+		else
 		{
-			itemWindowRevision = inventory.Revision;
-			InventorySnapshot bag = BuildCurrentItemBag();
-			ClassicWindowHost.WithWindow<Views.ItemDropView>("item", w => w.ApplySnapshot(bag));
+			if (inventory.Revision != itemWindowRevision)
+			{
+				itemWindowRevision = inventory.Revision;
+				InventorySnapshot bag = BuildCurrentItemBag();
+				ClassicWindowHost.WithWindow<Views.ItemDropView>("item", w => w.ApplySnapshot(bag));
+			}
+			// What a double-click on an item does follows the open crafting/refine/recolour/storage window (HandleViewAction).
+			int mode = GetCurrentViewMode();
+			if (mode != itemWindowMode) { itemWindowMode = mode; ClassicWindowHost.WithWindow<Views.ItemDropView>("item", w => w.SetDisplayMode(mode)); }
 		}
 		if (!ClassicWindowHost.IsFlagSet("myinfo")) myInfoWindowKey = null;
 		else
@@ -53,9 +59,18 @@ public partial class MainGame
 		if (!ClassicWindowHost.IsFlagSet("job")) jobWindowKey = null;
 		else
 		{
-			JobSnapshot jobs = BuildRoomData();
-			string key = currentJobId + "|" + string.Join(",", jobs.Owned) + "|" + string.Join(",", jobs.Order);
-			if (key != jobWindowKey) { jobWindowKey = key; ClassicWindowHost.WithWindow<Views.LevelSelectPanel>("job", w => w.LoadSnapshot(jobs)); }
+			// Keyed on the job data before building, since BuildRoomData loads the sheet icons each time.
+			var key = new System.Text.StringBuilder().Append(currentJobId).Append(hasJobList).Append(hasStall).Append(string.Join(",", BuildUnlockedList()));
+			foreach (JobEntry ch in jobs) key.Append('|').Append(ch.strength).Append(',').Append(ch.description).Append(',').Append(ch.agility).Append(',').Append(ch.intellect).Append(',').Append(ch.stamina).Append(',').Append(ch.level);
+			if (key.ToString() != jobWindowKey) { jobWindowKey = key.ToString(); JobSnapshot snapshot = BuildRoomData(); ClassicWindowHost.WithWindow<Views.LevelSelectPanel>("job", w => w.LoadSnapshot(snapshot)); }
+		}
+		if (!ClassicWindowHost.IsFlagSet("bus")) busWindowCount = -1;
+		else if (GetMapCount() != busWindowCount)
+		{
+			busWindowCount = GetMapCount();
+			var stops = new List<BusDest>(busWindowCount);
+			for (int i = 0; i < busWindowCount; i++) { var (id, label) = GetMapEntry(i); stops.Add(new BusDest(id, label, "")); }
+			ClassicWindowHost.WithWindow<Views.BusSelectionForm>("bus", w => w.SetItems(stops));
 		}
 		if (ClassicWindowHost.IsFlagSet("map"))
 		{

@@ -109,7 +109,7 @@ public partial class MainGame : Game
         renderer = new(); inventory = new(); messageLog = new(); conversations = new(); mixer = new(); uiScaler = new(); ui = new();
         Offer = new(); bannedWordInput = new(); bodyInput = new(); broadcastInput = new(); cityInput = new(); confirmButton = new(); dateInput = new();
         emailInput = new(); freeInput = new(); hexInput = new(); inputBuffer = new(); mainPanel = new(); memoInput = new(); regionInput = new();
-        subtitleInput = new(); tagInput = new(); titleInput = new();
+        subtitleInput = new(); tagInput = new(); titleInput = new(); avatarById = new(); emoteIcons = new();
         primaryBuffer = new("awardof"); secondaryBuffer = new("cashshop"); storageWindowToggle = new("storage"); resellWindowToggle = new("resell"); joyMonWindowToggle = new("joymon");
         random = new(); random2 = new(); rng = new(); frameClock = Stopwatch.StartNew(); gameClock = Stopwatch.StartNew();
         additiveBlend = BlendState.Additive; overlayBlend = BlendState.AlphaBlend; scissorState = new RasterizerState { ScissorTestEnable = true };
@@ -1471,7 +1471,7 @@ exit 0
     private const float PreviewScale = 0.96f;
     private const float PreviewAlpha = 0.55f;
     private long activeDialogId;
-    private Item[] slots;
+    private Item[] slots = new Item[60];
     private int slotVersion;
     private Item hoveredItem;
     private long selectedItemId2;
@@ -1930,7 +1930,7 @@ exit 0
     private readonly Dictionary<long, BoundsInfo> itemCards;
     private const float CardSpacing = 30f;
     private readonly Dictionary<int, SpriteEntry> rooms;
-    private int viewingId;
+    private int viewingId = -1;
     private Texture2D avatarTexture;
     private string ownerName3;
     private bool viewerFlagged;

@@ -101,6 +101,7 @@ namespace Controls
             int dw = w - width, dh = h - height;
             this.x = x; this.y = y; width = w; height = h;
             if (resized) { foreach (Control2 c in controls) c.AdjustForAnchor(dw, dh); OnSizeChanged(EventArgs.Empty); }
+            if (resized && parent != null && parent.autoSize) parent.PerformLayout();
             OnBoundsChangedCore();
             parent?.Invalidate();
             Invalidate();

@@ -23,6 +23,33 @@ namespace Views
         private readonly ImageButton removeButton;
         private readonly ImageButton closeButton;
 
+        /// <summary>Banned words: the list, an input with add, remove for the selected word, close (MainGame's RefreshVoiceChat closes the panel).</summary>
+        public HideWordsWindow()
+        {
+            Text = "금지어";
+            infoLabel = new TextLabel { Text = "이 말이 들어간 채팅은 가려요" };
+            infoLabel.SetPadding(ScalePoint(12, 10));
+            infoLabel.SetMargin(ScaleSize(296, 20));
+            infoLabel.SetPadding(System.Drawing.Color.White);
+            wordList = new ItemListBox();
+            ((Control2)wordList).SetPadding(ScalePoint(12, 34));
+            wordList.SetMargin(ScaleSize(296, 200));
+            wordList.SetMargin(new EventHandler(OnListSelectionChanged));
+            wordList.AddKeyDown(OnListKeyDown);
+            wordInput = new CharacterTextField();
+            wordInput.SetPadding(ScalePoint(12, 242));
+            wordInput.SetMargin(ScaleSize(208, 26));
+            wordInput.AddKeyDown(OnInputKeyDown);
+            addButton = CreateButton("추가", 228, 242, 80, 26, System.Drawing.Color.FromArgb(76, 175, 80), AddWord);
+            removeButton = CreateButton("삭제", 12, 276, 144, 28, System.Drawing.Color.FromArgb(120, 50, 50), RemoveSelectedWord);
+            closeButton = CreateButton("닫기", 164, 276, 144, 28, System.Drawing.Color.FromArgb(70, 70, 70), () => ClassicWindowHost.EnqueueUiAction((MainGame game) => game.RefreshVoiceChat()));
+            foreach (Control2 c in new Control2[] { infoLabel, wordList, wordInput, addButton, removeButton, closeButton })
+                Controls.Add(c);
+            SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+            removeButton.SetEnabled(false);
+            SetClientSize(ScaleValue(PanelWidth), ScaleValue(316));
+        }
+
         private ImageButton CreateButton(string text, int x, int y, int width, int height, System.Drawing.Color backColor, Action onClick)
         {
             var button = new ImageButton();

@@ -18,6 +18,39 @@ internal sealed partial class AwardsPanel : PanelBase
     private readonly FontSpec titleFont;
     private readonly FontSpec descriptionFont;
 
+    /// <summary>Another player's awards: name, list (or the empty text), reload.</summary>
+    public AwardsPanel()
+    {
+        Text = "어워드";
+        iconCache = new AwardIconResolver();
+        titleFont = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Point, FontStyle.Bold, 129);
+        descriptionFont = new FontSpec("맑은 고딕", 8f, GraphicsUnit.Point, FontStyle.Regular, 129);
+        titleLabel = new TextLabel();
+        titleLabel.SetPadding(ScalePoint(12, 10));
+        titleLabel.SetMargin(ScaleSize(316, 22));
+        titleLabel.SetPadding(Color.White);
+        titleLabel.Font = titleFont;
+        awardList = new ItemListBox();
+        ((Control2)awardList).SetPadding(ScalePoint(12, 36));
+        awardList.SetMargin(ScaleSize(316, 300));
+        awardList.SetMargin(ListBoxStyle.OwnerDraw);
+        awardList.SetMargin(Scale(44));
+        awardList.SetMargin(new ItemPaintHandler(OnAwardDrawItem));
+        emptyLabel = new TextLabel();
+        emptyLabel.SetPadding(ScalePoint(20, 48));
+        emptyLabel.SetMargin(ScaleSize(300, 40));
+        emptyLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        actionButton = new ImageButton { Text = "새로고침" };
+        actionButton.SetPadding(ScalePoint(12, 344));
+        actionButton.SetMargin(ScaleSize(316, 28));
+        actionButton.SetPadding(Color.White);
+        actionButton.SetMargin(OnActionButtonClick);
+        foreach (Control2 c in new Control2[] { titleLabel, awardList, emptyLabel, actionButton })
+            Controls.Add(c);
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(ScaleValue(340), ScaleValue(384));
+    }
+
     private void OnAwardDrawItem(object sender, ItemPaintEventArgs e)
     {
         // e.Index() is the list index; negative or non-award entries draw nothing.

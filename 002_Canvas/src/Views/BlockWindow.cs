@@ -33,6 +33,35 @@ namespace Views
         static readonly global::System.Drawing.Color BackgroundColor =
             global::System.Drawing.Color.FromArgb(37, 37, 37);
 
+        /// <summary>One check box per block option (MainGame.BlockOptionNames), then banned words and close.</summary>
+        public BlockWindow()
+        {
+            this.Text = "차단";
+            this.checkBoxesByKey = new global::System.Collections.Generic.Dictionary<string, global::App.Panels.CheckBox>();
+            this.checkBoxes = new global::System.Collections.Generic.List<global::App.Panels.CheckBox>();
+            this.hideWordsLabel = new global::App.Scrolling.Label { Text = "받지 않을 요청을 고르세요" };
+            this.hideWordsLabel.SetPadding(this.ScalePoint(12, 10));
+            this.hideWordsLabel.SetMargin(this.ScaleSize(276, 20));
+            this.hideWordsLabel.SetPadding(global::System.Drawing.Color.White);
+            this.Controls.Add(this.hideWordsLabel);
+            foreach (var (key, caption) in global::Canvas.MainGame.BlockOptionNames)
+            {
+                var box = new global::App.Panels.CheckBox { Text = caption };
+                box.SetMargin(this.ScaleSize(268, 26));
+                box.SetPadding(global::System.Drawing.Color.White);
+                box.CheckedChanged += new ItemClickState { item = box, key = key, owner = this }.HandleClick;
+                this.checkBoxesByKey[key] = box;
+                this.checkBoxes.Add(box);
+                this.Controls.Add(box);
+            }
+            this.hideWordsButton = this.CreateButton("금지어 설정", global::System.Drawing.Color.FromArgb(70, 70, 70), ActionHandlers.instance.ScheduleConfirm);
+            this.closeButton = this.CreateButton("닫기", global::System.Drawing.Color.FromArgb(70, 70, 70), ActionHandlers.instance.ScheduleDiscard);
+            this.Controls.Add(this.hideWordsButton);
+            this.Controls.Add(this.closeButton);
+            this.SetMargin(BackgroundColor);
+            this.LayoutControls();
+        }
+
         /// <summary>
         /// Builds a flat, unselectable button that calls onClick when clicked. At scale 1 it is 276
         /// wide, so placed at x 12 in the 300-wide client it leaves 12 on the right.

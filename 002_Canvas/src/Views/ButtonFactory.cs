@@ -14,6 +14,29 @@ internal sealed class ButtonFactory : UiWindow
     private readonly TextLabel titleLabel;
     private bool suppressNextHide;
 
+    /// <summary>Logout confirmation: the text (guest warning or question), then logout and cancel.</summary>
+    public ButtonFactory()
+    {
+        Text = "로그아웃";
+        var font = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, 129);
+        titleLabel = new TextLabel();
+        titleLabel.SetPadding(ScalePoint(12, 12));
+        titleLabel.SetMargin(ScaleSize(296, 60));
+        titleLabel.SetPadding(Color.White);
+        Controls.Add(titleLabel);
+        Controls.Add(CreateButton("로그아웃", 12, 80, 144, 30, Color.FromArgb(200, 60, 60), font, ShowOverlays));
+        Controls.Add(CreateButton("취소", 164, 80, 144, 30, Color.FromArgb(70, 70, 70), font, Hide));
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(ScaleValue(320), ScaleValue(122));
+    }
+
+    /// <summary>Any hide (cancel, close box, the game closing it) clears the game's logout prompt, except right after a confirm.</summary>
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (!GetVisibleFlag()) HideOverlays();
+    }
+
     /// <summary>
     /// Position and size are given in logical units and scaled through PxPoint and PxSize.
     /// Selection is turned off so clicks do not take focus.

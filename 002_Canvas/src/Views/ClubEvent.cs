@@ -49,6 +49,42 @@ sealed partial class ClubEvent : FormBase
         ClassicWindowHost.EnqueueUiAction(m => m.OpenClubThread(rowId));
     }
 
+    /// <summary>Club list (my clubs, drag to reorder; public clubs), a name field to create a club, a name field to join one, close.</summary>
+    public ClubEvent()
+    {
+        Text = "동아리";
+        var font = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Point, FontStyle.Regular, 129);
+        memberList = new ItemListBox();
+        ((Control2)memberList).SetPadding(ScalePoint(12, 12));
+        ((Control2)memberList).SetMargin(ScaleSize(296, 260));
+        memberList.SetMargin(ListBoxStyle.OwnerDraw);
+        memberList.SetMargin(SetMargin(28));
+        memberList.SetMargin(new ItemPaintHandler(OnDrawItem));
+        memberList.AddDoubleClick(OnListActivated);
+        memberList.AddMouseDown(new EventHandler<MouseArgs>(OnListMouseDown));
+        memberList.AddMouseMove(OnListMouseMove);
+        memberList.AddMouseUp(new EventHandler<MouseArgs>(OnListMouseUp));
+        memberList.AddMouseUp(new EventHandler(OnListMouseLeave));
+        memberList.AddKeyDown(OnListKeyDown);
+        infoField = new CharacterTextField();
+        noteField = new CharacterTextField();
+        int y = 280;
+        foreach ((CharacterTextField field, string caption, Action<Canvas.MainGame, string> act) in new (CharacterTextField, string, Action<Canvas.MainGame, string>)[] { (infoField, "만들기", (m, t) => m.CreateClub(t)), (noteField, "가입", (m, t) => m.JoinClub(t)) })
+        {
+            StyleTextField(field, font);
+            ((Control2)field).SetPadding(ScalePoint(12, y));
+            ((Control2)field).SetMargin(ScaleSize(210, 26));
+            field.AddKeyDown(OnDialogKeyDown);
+            Controls.Add(field);
+            Controls.Add(CreateButton(caption, 228, y, 80, 26, Color.FromArgb(70, 70, 70), font, () => { string text = field.Text.Trim(); ClassicWindowHost.EnqueueUiAction(m => act(m, text)); }));
+            y += 32;
+        }
+        Controls.Add(memberList);
+        Controls.Add(CreateButton("닫기", 12, y, 296, 28, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.CloseClub())));
+        ((Control2)this).SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(SetMargin(320), SetMargin(y + 40));
+    }
+
     private static void StyleTextField(CharacterTextField field, FontSpec font)
     {
         ((Control2)field).SetMargin(Color.FromArgb(60, 60, 60));

@@ -25,6 +25,44 @@ sealed partial class ClubManagerEvent : FormBase
     bool suppressEvents;
     int selectedRow;
 
+    /// <summary>Club settings: public flag, managers list (Enter appoints), appoint by nickname, closing timer, dissolve, close.</summary>
+    public ClubManagerEvent()
+    {
+        Text = "동아리 관리";
+        var font = new FontSpec("맑은 고딕", 9f, GraphicsUnit.Point, FontStyle.Regular, 129);
+        memoView = new ScrollViewport();
+        ((Control2)memoView).SetPadding(ScalePoint(12, 8));
+        ((Control2)memoView).SetMargin(ScaleSize(276, 4));
+        publicCheck = new CheckBox { Text = "공개 동아리" };
+        publicCheck.SetPadding(ScalePoint(12, 16));
+        publicCheck.SetMargin(ScaleSize(276, 24));
+        publicCheck.SetPadding(Color.White);
+        publicCheck.CheckedChanged += OnPublicCheckedChanged;
+        clubList = new ItemListBox();
+        ((Control2)clubList).SetPadding(ScalePoint(12, 46));
+        ((Control2)clubList).SetMargin(ScaleSize(276, 120));
+        clubList.AddKeyDown(OnClubListKeyDown);
+        memberPanel = new BorderedPanel();
+        ((Control2)memberPanel).SetPadding(ScalePoint(12, 172));
+        ((Control2)memberPanel).SetMargin(ScaleSize(276, 32));
+        nameField = new CharacterTextField();
+        nameField.SetMargin(ScaleSize(190, 28));
+        createButton = CreateButton("임명", 196, 0, 80, 28, Color.FromArgb(70, 70, 70), font, () => { string name = nameField.Text; ClassicWindowHost.EnqueueUiAction(m => m.AppointByNickname(name)); });
+        ((Control2)memberPanel).Controls.Add(nameField);
+        ((Control2)memberPanel).Controls.Add(createButton);
+        extraPanel = new BorderedPanel();
+        ((Control2)extraPanel).SetPadding(ScalePoint(12, 210));
+        ((Control2)extraPanel).SetMargin(ScaleSize(276, 32));
+        ((Control2)extraPanel).Controls.Add(CreateButton("마감 타이머", 0, 0, 276, 28, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.SubmitClubTimer())));
+        unwatchButton = CreateButton("닫기", 158, 250, 130, 32, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.CloseClubDialog()));
+        disbandButton = CreateButton("동아리 해체", 12, 250, 276, 32, Color.FromArgb(120, 50, 50), font, () => ClassicWindowHost.EnqueueUiAction(m => m.DissolveClub()));
+        foreach (Control2 c in new Control2[] { memoView, publicCheck, clubList, memberPanel, extraPanel, unwatchButton, disbandButton })
+            Controls.Add(c);
+        ((Control2)this).SetMargin(Color.FromArgb(37, 37, 37));
+        ApplyMembership(false, false);
+        SetClientSize(SetMargin(300), SetMargin(294));
+    }
+
     private ImageButton CreateButton(string text, int x, int y, int width, int height, Color backColor, FontSpec font, Action onClick)
     {
         ImageButton button = new ImageButton() { Text = text };

@@ -24,6 +24,28 @@ internal sealed class ConfirmPanel : ModalPopup
     private readonly List<(Label Icon, Label Text, ImageButton Link)> _youthRows;
     private string _pendingKey;
 
+    /// <summary>Diamond shop: balance, one row per package, the guide text, homepage and close.</summary>
+    public ConfirmPanel()
+    {
+        Text = "다이아 충전";
+        _youthRows = new List<(Label Icon, Label Text, ImageButton Link)>();
+        _desc = new Label();
+        _desc.SetPadding(new Point(this.Scale(12), this.Scale(12)));
+        _desc.SetMargin(this.ScaleSize(296, 22));
+        _desc.SetPadding(Color.White);
+        _youthList = new BorderedPanel();
+        ((Controls.Control2)_youthList).SetPadding(new Point(this.Scale(12), this.Scale(40)));
+        ((Controls.Control2)_youthList).SetMargin(Color.FromArgb(45, 45, 45));
+        _bmt = new Label();
+        _bmt.SetPadding(Color.FromArgb(185, 198, 214));
+        _toFlash = CreateButton("홈페이지", 130, Color.FromArgb(70, 70, 70), () => global::Controls.ClassicWindowHost.EnqueueUiAction(game => game.OpenHomepage()));
+        _toMobile = CreateButton("닫기", 130, Color.FromArgb(70, 70, 70), () => { global::Controls.ClassicWindowHost.EnqueueUiAction(game => game.CloseDiamondShop()); CloseDialog(); });
+        foreach (Controls.Control2 c in new Controls.Control2[] { _desc, _youthList, _bmt, _toFlash, _toMobile })
+            this.Controls.Add(c);
+        this.SetMargin(Color.FromArgb(37, 37, 37));
+        UpdateLayout();
+    }
+
     private ImageButton CreateButton(string text, int width, Color back, Action action)
     {
         ImageButton b = new()

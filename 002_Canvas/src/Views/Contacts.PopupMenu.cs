@@ -14,6 +14,47 @@ using System.Runtime.Versioning;
 [SupportedOSPlatform("windows")]
 internal sealed partial class ContactRowView : PanelBase
 {
+	/// <summary>Origin family, current family and children; a nickname field for the spouse or child; marriage, divorce, add and remove child (the HUD family panel's actions).</summary>
+	public ContactRowView()
+	{
+		Text = "가족";
+		_font1 = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, 129);
+		_font2 = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
+		_label1 = new TextLabel();
+		_label2 = new TextLabel();
+		_label3 = new TextLabel();
+		Int32 y = 12;
+		foreach ((String caption, TextLabel label) in new[] { ("원가족 (부모)", _label1), ("현가족 (배우자/자녀)", _label2), ("자녀", _label3) })
+		{
+			var title = new TextLabel { Text = caption };
+			title.SetPadding(ScalePoint(12, y));
+			title.SetMargin(ScaleSize(276, 18));
+			title.SetPadding(Color.FromArgb(160, 168, 180));
+			title.Font = _font2;
+			label.SetPadding(ScalePoint(12, y + 18));
+			label.SetMargin(ScaleSize(276, 20));
+			label.SetPadding(Color.White);
+			label.Font = _font1;
+			Controls.Add(title);
+			Controls.Add(label);
+			y += 44;
+		}
+		_nameField = new CharacterTextField();
+		_nameField.SetPadding(ScalePoint(12, y));
+		_nameField.SetMargin(ScaleSize(276, 26));
+		_button1 = CreateButton("혼인신고", 12, y + 34, 134, 28, Color.FromArgb(76, 175, 80), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.ProposeMarriage(name)); });
+		_button2 = CreateButton("이혼신고", 154, y + 34, 134, 28, Color.FromArgb(120, 50, 50), _font1, () => { if (Confirm("정말 이혼신고를 할까요?")) ClassicWindowHost.EnqueueUiAction((MainGame host) => host.DivorceSpouse()); });
+		_button3 = CreateButton("자녀 등록", 12, y + 68, 134, 28, Color.FromArgb(70, 70, 70), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.AddChild(name)); });
+		_button4 = CreateButton("자녀 삭제", 154, y + 68, 134, 28, Color.FromArgb(70, 70, 70), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.RemoveChild(name)); });
+		foreach (Control2 control in new Control2[] { _nameField, _button1, _button2, _button3, _button4 })
+		{
+			Controls.Add(control);
+		}
+		SetMargin(Color.FromArgb(37, 37, 37));
+		RefreshView();
+		SetClientSize(ScaleValue(300), ScaleValue(y + 108));
+	}
+
 	public void SetSnapshot(FamilySnapshot snapshot)
 	{
 		_snapshot = snapshot;
@@ -35,7 +76,6 @@ internal sealed partial class ContactRowView : PanelBase
 		_label1.Text = original == null ? "-" : original.Spouse1 + " ♥ " + original.Spouse2;
 		_label2.Text = current == null ? "-" : current.Spouse1 + " ♥ " + current.Spouse2;
 		_label3.Text = current == null ? "" : String.Join(", ", current.Children);
-		_button4.SetMargin(_selected ? Color.FromArgb(76, 175, 80) : Color.FromArgb(70, 70, 70));
 	}
 	private void PublishSelection()
 	{

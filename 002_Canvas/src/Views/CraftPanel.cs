@@ -18,6 +18,36 @@ internal sealed class CraftPanel : GameMenu
 {
     protected override bool SupportsScaling => true;
 
+    /// <summary>Chosen materials (up to five) above the bag's candidates; close cancels, make sends the request.</summary>
+    public CraftPanel()
+    {
+        Text = "제작";
+        _AvailCount = 30;
+        _HelpModal = new TextLabel { Text = "재료를 골라 주세요" };
+        ((Control2)_HelpModal).SetPadding(ScalePoint(8, 8));
+        ((Control2)_HelpModal).SetMargin(ScaleSize(254, 20));
+        ((Control2)_HelpModal).SetPadding(Color.White);
+        _ResultStrip = new ItemGridControl(GetForwardButton(), 5);
+        _ResultStrip.SetSlotCount(5);
+        ((Control2)_ResultStrip).SetPadding(new Point((Scale(_MenuW) - _ResultStrip.GetWidth()) / 2, Scale(32)));
+        _ResultStrip.ItemPressed += OnResultClicked;
+        _InfoModal = new TextLabel { Text = "가방" };
+        ((Control2)_InfoModal).SetPadding(new Point(Scale(8), _ResultStrip.GetBottom() + Scale(6)));
+        ((Control2)_InfoModal).SetMargin(ScaleSize(254, 20));
+        ((Control2)_InfoModal).SetPadding(Color.FromArgb(160, 168, 180));
+        _ModelStrip = new ItemGridControl(GetForwardButton(), 6);
+        ((Control2)_ModelStrip).SetPadding(new Point(Scale(9), _InfoModal.GetBottom() + Scale(4)));
+        _ModelStrip.ItemPressed += OnAvailableClicked;
+        _FilterButton = CreateButton("닫기", Color.FromArgb(70, 70, 70), () => { ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(View => View.CancelCraft())); OnCloseClicked(); });
+        _ApplyButton = CreateButton("만들기", Color.FromArgb(76, 175, 80), () => ClassicWindowHost.EnqueueUiAction(new Action<MainGame>(View => View.SendCraftRequest())));
+        foreach (Control2 Child in new Control2[] { _HelpModal, _ResultStrip, _InfoModal, _ModelStrip, _FilterButton, _ApplyButton })
+        {
+            ((Control2)this).Controls.Add(Child);
+        }
+        ((Control2)this).SetMargin(Color.FromArgb(37, 37, 37));
+        Layout();
+    }
+
     private ImageButton CreateButton(string Caption, Color Fill, Action Clicked)
     {
         ImageButton NewButton = new();

@@ -27,6 +27,30 @@ namespace Views {
         /// </summary>
         private const int MaxSelected = 30;
         private long _money;
+        /// <summary>Picked items (left grid) next to the bag (right grid); a click on either toggles an item; register or clear the list.</summary>
+        public InventoryPanel() {
+            Text = "재판매";
+            _lockedIds = new System.Collections.Generic.HashSet<long>();
+            _selectedIds = new System.Collections.Generic.List<long>();
+            _slotCount = 30;
+            _selectedGrid = new ItemGridControl(this.GetForwardButton(), 5);
+            ((Control2)_selectedGrid).SetPadding(this.ScalePoint(8, 10));
+            _selectedGrid.SetSlotCount(MaxSelected);
+            _selectedGrid.ItemPressed += this.OnSelectedItemClicked;
+            _inventoryGrid = new ItemGridControl(this.GetForwardButton(), DefaultColumns);
+            _inventoryGrid.ItemPressed += this.OnItemClicked;
+            _titleLabel = new TextLabel { Text = "재판매할 아이템을 고르세요" };
+            ((Control2)_titleLabel).SetPadding(System.Drawing.Color.White);
+            _infoLabel = new TextLabel();
+            ((Control2)_infoLabel).SetPadding(System.Drawing.Color.FromArgb(160, 168, 180));
+            _leftButton = this.CreateButton("등록", System.Drawing.Color.FromArgb(76, 175, 80), PublishActions.Instance.PublishRequests);
+            _rightButton = this.CreateButton("비우기", System.Drawing.Color.FromArgb(70, 70, 70), PublishActions.Instance.PublishOnly);
+            foreach (Control2 c in new Control2[] { _selectedGrid, _inventoryGrid, _titleLabel, _infoLabel, _leftButton, _rightButton })
+                ((Control2)this).Controls.Add(c);
+            ((Control2)this).SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+            this.UpdateLayout();
+            this.RefreshButtons();
+        }
         private ImageButton CreateButton(string text, System.Drawing.Color backColor, System.Action onClick) {
             InventoryPanel.ButtonClickHandler handler = new InventoryPanel.ButtonClickHandler();
             handler.callback = onClick;

@@ -24,6 +24,27 @@ namespace Views
         private JobChangeSnapshot? _view;
         private int _selectedTier;
 
+        /// <summary>Tier tabs on top, the jobs of the tier below (RebuildBody), close at the bottom.</summary>
+        public JobNpcWindow()
+        {
+            Text = "직업소개소";
+            _tabStrip = new FlowPanel();
+            ((Control2)_tabStrip).SetPadding(ScalePoint(17, 8));
+            ((Control2)_tabStrip).SetMargin(ScaleSize(BASE_W, 32));
+            for (int t = 1; t <= 3; t++)
+            {
+                int tier = t;
+                _tabButtons[t - 1] = Tier($"{t}차", 0, 0, 80, 28, System.Drawing.Color.FromArgb(50, 50, 50), () => SelectTier(tier));
+                _tabStrip.Controls.Add(_tabButtons[t - 1]);
+            }
+            _actionButton = Tier("닫기", 17, WIN_H - 40, BASE_W, 30, System.Drawing.Color.FromArgb(70, 70, 70), () => { CloseWindow(); ClassicWindowHost.EnqueueUiAction((MainGame game) => game.ClearCraftPending()); });
+            Controls.Add(_tabStrip);
+            Controls.Add(_actionButton);
+            SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+            LayoutTabs();
+            SetClientSize(ScaleValue(WIN_W), ScaleValue(WIN_H));
+        }
+
         private ImageButton Tier(string name, int x, int y, int w, int h, System.Drawing.Color bg, Action onClick)
         {
             var b = new ImageButton { Text = name };

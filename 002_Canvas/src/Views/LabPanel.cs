@@ -53,6 +53,74 @@ namespace Views
         const int DefaultHeight = 500;
 
         /// <summary>
+        /// Pet picture and labels, HP bar, stay/follow, then (own pet) the inventory grid, the pet bag, the caption and the
+        /// item buttons; LayoutControls places the lower part from the snapshot.
+        /// </summary>
+        public LabPanel() {
+            Text = "조이몬";
+            wornItemIds = Array.Empty<long>();
+            inventorySlots = 30;
+            bagSlots = 10;
+            creatureImage = new PictureBox();
+            creatureImage.SetPadding(ScalePoint(8, 8));
+            creatureImage.SetMargin(ScaleSize(100, 100));
+            creatureImage.SetMargin(SizeMode.Zoom);
+            headerLabel = new Label();
+            subLabel = new Label();
+            detailLabel = new Label();
+            extraLabel = new Label();
+            int y = 8;
+            foreach (Label label in new[] { headerLabel, subLabel, detailLabel, extraLabel })
+            {
+                StyleLabel(label, 9f, Color.White, label == headerLabel, 116, y, 236, 20);
+                y += 24;
+            }
+            statsPanel = new BorderedPanel();
+            ((Control2)statsPanel).SetMargin(Size.Empty);
+            hpBarPanel = new BorderedPanel();
+            ((Control2)hpBarPanel).SetPadding(ScalePoint(8, 114));
+            ((Control2)hpBarPanel).SetMargin(ScaleSize(344, 20));
+            hpBarPanel.AddPaint(OnHpBarPaint);
+            careButton = CreateButton("따라다니기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.e(true))));
+            careButton.SetPadding(ScalePoint(8, 140));
+            trainButton = CreateButton("집에 있기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.e(false))));
+            trainButton.SetPadding(ScalePoint(182, 140));
+            minePanel = new LockedPanel();
+            ((Control2)minePanel).SetPadding(ScalePoint(0, 168));
+            minePanel.SetAutoSize(true);
+            mineInfoLabel = new Label();
+            StyleLabel(mineInfoLabel, 8.5f, Color.FromArgb(160, 168, 180), false, 12, 0, 336, 18);
+            inventoryTitleLabel = new Label { Text = "내 가방" };
+            StyleLabel(inventoryTitleLabel, 9f, Color.White, true, 12, 20, 336, 20);
+            inventoryGrid = new ItemGridControl(GetForwardButton(), 8);
+            inventoryGrid.SetPadding(ScalePoint(8, 42));
+            inventoryGrid.ItemPressed += OnInventoryItemClicked;
+            inventoryGrid.ItemDragging += OnInventoryDragStart;
+            inventoryGrid.DragCanceled += CompleteDrag;
+            foreach (Control2 c in new Control2[] { mineInfoLabel, inventoryTitleLabel, inventoryGrid })
+                ((Control2)minePanel).Controls.Add(c);
+            bagTitleLabel = new Label { Text = "조이몬 가방" };
+            StyleLabel(bagTitleLabel, 9f, Color.White, true, 12, 0, 336, 20);
+            bagGrid = new ItemGridControl(GetForwardButton(), 8);
+            bagGrid.ItemPressed += OnBagItemClicked;
+            bagGrid.ItemDoubleClicked += OnBagItemDoubleClicked;
+            bagGrid.ItemDragging += OnBagDragStart;
+            bagGrid.DragCanceled += CompleteDrag;
+            captionLabel = new Label();
+            StyleLabel(captionLabel, 8.5f, Color.FromArgb(255, 200, 60), false, 8, 0, 344, 18);
+            refreshButton = CreateButton("새로고침", Color.FromArgb(70, 70, 70), 70, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.RequestLiveSnapshot()));
+            useButton = CreateButton("사용", Color.FromArgb(70, 70, 70), 56, UseSelected);
+            equipButton = CreateButton("장착", Color.FromArgb(70, 70, 70), 56, ToggleEquipSelected);
+            storeButton = CreateButton("넣기", Color.FromArgb(70, 70, 70), 56, StoreSelected);
+            closeButton = CreateButton("닫기", Color.FromArgb(70, 70, 70), 70, () => { ClassicWindowHost.EnqueueUiAction((MainGame g) => g.RefreshNeighborhood()); Hide(); });
+            foreach (Control2 c in new Control2[] { creatureImage, headerLabel, subLabel, detailLabel, extraLabel, hpBarPanel, careButton, trainButton, minePanel, bagTitleLabel, bagGrid, captionLabel, refreshButton, useButton, equipButton, storeButton, closeButton })
+                Controls.Add(c);
+            SetMargin(Color.FromArgb(37, 37, 37));
+            LayoutControls();
+            RefreshSelection();
+        }
+
+        /// <summary>
         /// Id 0 never counts as worn, so an empty slot whose id is 0 cannot match an unset
         /// equippedItemId of 0. Any id found in wornItemIds also counts.
         /// </summary>

@@ -21,6 +21,41 @@ internal sealed class LanguagePicker : UiWindow
     private readonly FontSpec selectedFont;
     private readonly FontSpec regularFont;
 
+    public LanguagePicker()
+    {
+        Text = "언어";
+        regularFont = new FontSpec("맑은 고딕", 10f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
+        selectedFont = new FontSpec("맑은 고딕", 10f, App.GraphicsUnit.Point, App.FontStyle.Bold, 129);
+        optionButtons = new Dictionary<string, ImageButton>();
+        int y = 12;
+        foreach (var (code, label) in LanguageOptions)
+        {
+            var button = new ImageButton { Text = label };
+            button.SetPadding(ScalePoint(12, y));
+            button.SetMargin(ScaleSize(216, 32));
+            button.SetPadding(Color.White);
+            button.SetMargin((s, e) => global::Controls.ClassicWindowHost.EnqueueUiAction((Canvas.MainGame game) => game.ApplyPanelChange(code)));
+            optionButtons[code] = button;
+            Controls.Add(button);
+            y += 38;
+        }
+        statusLabel = new TextLabel();
+        statusLabel.SetPadding(ScalePoint(12, y));
+        statusLabel.SetMargin(ScaleSize(216, 20));
+        statusLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        var close = new ImageButton { Text = "닫기" };
+        close.SetPadding(ScalePoint(12, y + 26));
+        close.SetMargin(ScaleSize(216, 28));
+        close.SetPadding(Color.White);
+        close.SetMargin(OnCloseClicked);
+        close.SetMargin((s, e) => global::Controls.ClassicWindowHost.EnqueueUiAction((Canvas.MainGame game) => game.ClearNotice()));
+        Controls.Add(statusLabel);
+        Controls.Add(close);
+        SetMargin(Color.FromArgb(37, 37, 37));
+        UpdateSelection();
+        SetClientSize(ScaleValue(240), ScaleValue(y + 66));
+    }
+
     public void ApplySnapshot(LanguageSnapshot snapshot)
     {
         currentLanguage = snapshot.Language;

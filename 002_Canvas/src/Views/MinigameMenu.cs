@@ -27,6 +27,33 @@ internal sealed partial class MinigameMenu : App.Panels.w
 
     private readonly ImageButton rightButton;
 
+    /// <summary>Memo about a player: name, text field, length, and save / delete / close (MainGame SendMessage, CancelMessage, RefreshSpeaking).</summary>
+    public MinigameMenu()
+    {
+        Text = "메모";
+        titleLabel = new App.Scrolling.Label();
+        titleLabel.SetPadding(ScalePoint(10, 8));
+        titleLabel.SetMargin(ScaleSize(280, 22));
+        titleLabel.SetPadding(Color.White);
+        nameField = new CharacterTextField();
+        nameField.SetPadding(ScalePoint(10, 34));
+        nameField.SetMargin(ScaleSize(280, 26));
+        nameField.SetMargin(300);
+        nameField.AddTextChanged(OnUpdate);
+        infoLabel = new App.Scrolling.Label();
+        infoLabel.SetPadding(ScalePoint(10, 64));
+        infoLabel.SetMargin(ScaleSize(280, 18));
+        infoLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        leftButton = CreateButton("저장", 10, 88, 90, Color.FromArgb(76, 175, 80), RequestLevel);
+        middleButton = CreateButton("삭제", 105, 88, 90, Color.FromArgb(120, 50, 50), () => { int index = levelIndex; ClassicWindowHost.EnqueueUiAction((Canvas.MainGame view) => view.CancelMessage(index)); });
+        rightButton = CreateButton("닫기", 200, 88, 90, Color.FromArgb(70, 70, 70), () => ClassicWindowHost.EnqueueUiAction((Canvas.MainGame view) => view.RefreshSpeaking()));
+        foreach (Control2 c in new Control2[] { titleLabel, nameField, infoLabel, leftButton, middleButton, rightButton })
+            Controls.Add(c);
+        SetMargin(Color.FromArgb(37, 37, 37));
+        K();
+        SetClientSize(ScaleValue(300), ScaleValue(126));
+    }
+
     private ImageButton CreateButton(string text, int x, int y, int width, Color backColor, Action onClick)
     {
         ImageButton button = new ImageButton();

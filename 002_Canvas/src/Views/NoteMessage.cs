@@ -62,6 +62,8 @@ namespace Views
             Place(this.peerLabel, 436, 8, 124, 20);
             Place(this.noteList, 156, 36, 404, 358);
             Place(this.composeBox, 156, 402, 324, 26);
+            ((Control2) this).Controls.Add(this.primaryButton);
+            ((Control2) this).Controls.Add(this.secondaryButton);
             foreach (var label in new[] { this.headerLabel, this.peerLabel, this.infoLabel })
             {
                 ((Control2) label).SetPadding(Color.White);

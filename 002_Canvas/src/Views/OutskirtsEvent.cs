@@ -19,6 +19,35 @@ namespace Views
         private readonly ImageButton secondaryButton;
         private bool suppressRefresh;
 
+        /// <summary>Destinations list (double-click or Go moves there); any hide ends the visit choice, except right after a pick.</summary>
+        public OutskirtsEvent()
+        {
+            this.Text = "교외";
+            this.titleLabel = new global::App.Scrolling.Label { Text = "어디로 갈까요?" };
+            ((Control2) this.titleLabel).SetPadding(this.ScalePoint(12, 8));
+            ((Control2) this.titleLabel).SetMargin(this.ScaleSize(276, 20));
+            ((Control2) this.titleLabel).SetPadding(Color.White);
+            this.primaryButton = this.CreateButton("이동", 12, 32, 134, Color.FromArgb(76, 175, 80), this.SelectRow);
+            this.secondaryButton = this.CreateButton("닫기", 154, 32, 134, Color.FromArgb(70, 70, 70), this.Hide);
+            this.rowList = new ItemListBox();
+            ((Control2) this.rowList).SetPadding(this.ScalePoint(12, 72));
+            ((Control2) this.rowList).SetMargin(this.ScaleSize(276, 240));
+            this.rowList.SetMargin(ListBoxStyle.OwnerDraw);
+            this.rowList.SetMargin(this.ScaleValue(30));
+            this.rowList.SetMargin(new ItemPaintHandler(this.OnDrawItem));
+            this.rowList.AddDoubleClick(this.OnRowActivated);
+            foreach (Control2 c in new Control2[] { this.titleLabel, this.primaryButton, this.secondaryButton, this.rowList })
+                ((Control2) this).Controls.Add(c);
+            ((Control2) this).SetMargin(Color.FromArgb(37, 37, 37));
+            this.SetClientSize(this.ScaleValue(300), this.ScaleValue(324));
+        }
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            if (!this.GetVisibleFlag()) this.RequestRefresh();
+        }
+
         /// <summary>
         /// Same button style as the memo window, but always at y = 32.
         /// </summary>

@@ -64,6 +64,77 @@ namespace Views
         private static readonly Color PanelBackColor = Color.FromArgb(37, 37, 37);
         private static readonly Color ButtonBackColor = Color.FromArgb(45, 45, 45);
         private static readonly Color MutedTextColor = Color.FromArgb(160, 168, 180);
+        /// <summary>
+        /// Details of the picked item with colour / use / close on top, the item pages below (ListTop); the preview column
+        /// (image and layer buttons) widens the window while a tintable item is picked.
+        /// </summary>
+        public PickerPanel()
+        {
+            this.Text = "상점";
+            this.grids = new List<ItemGridControl>();
+            this.iconCache = new Dictionary<string, ImageSource>();
+            this.itemStyle = new ItemStyle();
+            FontSpec bold = new FontSpec("맑은 고딕", 10f, global::App.GraphicsUnit.Point, global::App.FontStyle.Bold, 129);
+            FontSpec regular = new FontSpec("맑은 고딕", 9f, global::App.GraphicsUnit.Point, global::App.FontStyle.Regular, 129);
+            this.infoPanel = new BorderedPanel();
+            ((Control2)this.infoPanel).SetMargin(this.ScaleSize(CollapsedWidth, ListTop));
+            ((Control2)this.infoPanel).SetMargin(PanelBackColor);
+            this.titleLabel = new TextLabel();
+            this.countLabel = new TextLabel();
+            this.detailLabel = new TextLabel();
+            this.statusLabel = new TextLabel();
+            this.hintLabel = new TextLabel { Text = "길게 누르면 여러 개를 씁니다" };
+            this.SetupLabel(this.titleLabel, LeftMargin, 8, bold, Color.White);
+            this.SetupLabel(this.countLabel, LeftMargin, 32, regular, MutedTextColor);
+            this.SetupLabel(this.detailLabel, LeftMargin, 56, regular, Color.White);
+            ((Control2)this.detailLabel).SetMargin(this.ScaleSize(254, 110));
+            this.SetupLabel(this.statusLabel, LeftMargin, 170, regular, Color.FromArgb(255, 200, 60));
+            this.SetupLabel(this.hintLabel, LeftMargin, 192, regular, MutedTextColor);
+            this.colorButton = this.CreateButton("색상", LeftMargin, 216, 88, 28, ButtonBackColor, this.OpenColorPicker);
+            this.useButton = this.CreateButton("사용", 100, 216, 88, 28, ButtonBackColor, this.UseSelectedItem);
+            this.useButton.AddMouseDown(new EventHandler<MouseArgs>(this.OnUseMouseDown));
+            this.useButton.AddMouseUp(new EventHandler<MouseArgs>(this.OnUseMouseUp));
+            this.closeButton = this.CreateButton("닫기", 192, 216, 94, 28, ButtonBackColor, this.ClosePanel);
+            foreach (Control2 c in new Control2[] { this.titleLabel, this.countLabel, this.detailLabel, this.statusLabel, this.hintLabel, this.colorButton, this.useButton, this.closeButton })
+                ((Control2)this.infoPanel).Controls.Add(c);
+            this.gridHost = new BorderedPanel();
+            ((ScrollViewport)this.gridHost).SetCanSelect(true);
+            ((Control2)this.gridHost).SetPadding(this.ScalePoint(LeftMargin, ListTop));
+            ((Control2)this.gridHost).SetMargin(this.ScaleSize(CollapsedWidth - LeftMargin * 2, PanelHeight - ListTop - LeftMargin));
+            this.previewImage = new PictureBox();
+            ((Control2)this.previewImage).SetPadding(this.ScalePoint(PreviewLeft, LeftMargin));
+            ((Control2)this.previewImage).SetMargin(this.ScaleSize(PreviewWidth, PreviewHeight));
+            this.previewImage.SetMargin(SizeMode.Zoom);
+            this.previewImage.AddMouseDown(new EventHandler<MouseArgs>(this.OnPreviewMouseDown));
+            this.previewImage.SetVisible(false);
+            this.previewPanel = new BorderedPanel();
+            this.previewPanel.SetVisible(false);
+            this.previewLabel = new TextLabel { Text = "미리보기: 왼쪽 클릭 색 고르기, 오른쪽 클릭 돌리기" };
+            this.SetupLabel(this.previewLabel, PreviewLeft, 260, regular, MutedTextColor);
+            ((Control2)this.previewLabel).SetMargin(this.ScaleSize(PreviewWidth, 36));
+            this.layerLabel = new TextLabel();
+            this.SetupLabel(this.layerLabel, PreviewLeft + 44, 304, regular, Color.White);
+            ((Control2)this.layerLabel).SetMargin(this.ScaleSize(PreviewWidth - 88, 24));
+            this.prevLayerButton = this.CreateButton("◀", PreviewLeft, 302, 40, 28, ButtonBackColor, this.PreviousLayer);
+            this.nextLayerButton = this.CreateButton("▶", PreviewLeft + PreviewWidth - 40, 302, 40, 28, ButtonBackColor, this.NextLayer);
+            this.clearButton = this.CreateButton("색 지우기", PreviewLeft, 338, PreviewWidth, 28, ButtonBackColor, this.ResetColor);
+            foreach (Control2 c in new Control2[] { this.infoPanel, this.gridHost, this.previewImage, this.previewPanel, this.previewLabel, this.layerLabel, this.prevLayerButton, this.nextLayerButton, this.clearButton })
+                ((Control2)this).Controls.Add(c);
+            this.colorTimer = new PollTimer { Interval = 50 };
+            this.colorTimer.Tick += this.OnColorTimerTick;
+            this.holdTimer = new PollTimer { Interval = 500 };
+            this.holdTimer.Tick += this.OnHoldTimerTick;
+            ((Control2)this).SetMargin(PanelBackColor);
+            this.RefreshDetails();
+            this.SetClientSize(this.ScaleValue(CollapsedWidth), this.ScaleValue(PanelHeight));
+        }
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            this.OnPanelVisibleChanged(this, e);
+        }
+
         private void SetupLabel(TextLabel label, int x, int y, FontSpec font, Color color)
         {
             label.SetAutoSize(false);

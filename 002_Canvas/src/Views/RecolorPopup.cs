@@ -83,6 +83,63 @@ namespace Views
             }
         }
 
+        /// <summary>
+        /// Preview (left click picks a part, right click turns it) with the layer buttons under it, the costume grid on
+        /// the right; close ends the game's repair session.
+        /// </summary>
+        public RecolorPopup()
+        {
+            Text = "수선";
+            contentWidth = EdgeMargin * 3 + PreviewSize + 252;
+            contentHeight = EdgeMargin * 2 + PreviewSize + 150;
+            previewFrame = new BorderedPanel();
+            ((Control2)previewFrame).SetPadding(MakePoint(EdgeMargin, EdgeMargin));
+            ((Control2)previewFrame).SetMargin(MakeSize(PreviewSize, PreviewSize));
+            ((Control2)previewFrame).SetMargin(System.Drawing.Color.FromArgb(30, 30, 30));
+            previewBox = new PictureBox();
+            previewBox.SetMargin(MakeSize(PreviewSize, PreviewSize));
+            previewBox.SetMargin(SizeMode.Zoom);
+            previewBox.AddMouseDown(new System.EventHandler<MouseArgs>(OnPreviewMouseDown));
+            ((Control2)previewFrame).Controls.Add(previewBox);
+            itemGrid = new ItemGridControl(GetForwardButton(), 6);
+            ((Control2)itemGrid).SetPadding(MakePoint(EdgeMargin * 2 + PreviewSize, EdgeMargin));
+            titleLabel = new TextLabel();
+            layerLabel = new TextLabel();
+            statusLabel = new TextLabel();
+            int y = EdgeMargin + PreviewSize + ItemGap;
+            foreach (TextLabel label in new[] { titleLabel, layerLabel, statusLabel })
+            {
+                label.SetPadding(MakePoint(EdgeMargin, y));
+                label.SetMargin(MakeSize(PreviewSize, 20));
+                label.SetPadding(System.Drawing.Color.White);
+                y += 22;
+            }
+            buttonBar = new BorderedPanel();
+            ((Control2)buttonBar).SetPadding(MakePoint(EdgeMargin, y));
+            ((Control2)buttonBar).SetMargin(MakeSize(contentWidth - EdgeMargin * 2, 64));
+            System.Drawing.Color grey = System.Drawing.Color.FromArgb(70, 70, 70);
+            previousButton = CreateButton("◀", 0, 0, 60, 28, grey, OnPreviousClicked);
+            editButton = CreateButton("색상", 64, 0, 75, 28, grey, OnEditClicked);
+            nextButton = CreateButton("▶", 143, 0, 60, 28, grey, OnNextClicked);
+            resetLayerButton = CreateButton("부위 초기화", 0, 34, 100, 28, grey, ResetCurrentLayer);
+            resetItemButton = CreateButton("수선하기", 104, 34, 99, 28, System.Drawing.Color.FromArgb(76, 175, 80), ResetItem);
+            closeButton = CreateButton("닫기", 207, 0, 240, 62, grey, () => { OnCloseClicked(); ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge) { bridge.ResetSelection2(); }); });
+            foreach (Control2 c in new Control2[] { previousButton, editButton, nextButton, resetLayerButton, resetItemButton, closeButton })
+                ((Control2)buttonBar).Controls.Add(c);
+            throttleTimer = new App.PollTimer { Interval = 50 };
+            throttleTimer.Tick += OnThrottleTick;
+            foreach (Control2 c in new Control2[] { previewFrame, itemGrid, titleLabel, layerLabel, statusLabel, buttonBar })
+                Controls.Add(c);
+            SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+            ResizeTo(ScaleValue(contentWidth), ScaleValue(y + 70));
+        }
+
+        protected override void OnVisibleChanged(System.EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            HandleVisibleChanged(this, e);
+        }
+
         private ImageButton CreateButton(string text, int x, int y, int width, int height, System.Drawing.Color backColor, System.Action onClick)
         {
             ImageButton button = new ImageButton();

@@ -37,6 +37,24 @@ namespace Views {
             ((Control2)button).SetMargin(new System.EventHandler(handler.OnClick));
             return button;
         }
+        /// <summary>A request (title, text) answered with accept or decline.</summary>
+        public SearchButtonPanel() {
+            Text = "요청";
+            _titleLabel = new TextLabel();
+            ((Control2)_titleLabel).SetPadding(this.ScalePoint(12, 12));
+            ((Control2)_titleLabel).SetMargin(this.ScaleSize(276, 22));
+            ((Control2)_titleLabel).SetPadding(System.Drawing.Color.White);
+            _statusLabel = new TextLabel();
+            ((Control2)_statusLabel).SetPadding(this.ScalePoint(12, 38));
+            ((Control2)_statusLabel).SetMargin(this.ScaleSize(276, 54));
+            ((Control2)_statusLabel).SetPadding(System.Drawing.Color.FromArgb(185, 198, 214));
+            _publishButton = this.CreateButton("수락", 12, 100, 134, System.Drawing.Color.FromArgb(76, 175, 80), this.Publish);
+            _cancelButton = this.CreateButton("거절", 154, 100, 134, System.Drawing.Color.FromArgb(70, 70, 70), this.Cancel);
+            foreach (Control2 c in new Control2[] { _titleLabel, _statusLabel, _publishButton, _cancelButton })
+                ((Control2)this).Controls.Add(c);
+            ((Control2)this).SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+            this.SetClientSize(this.ScaleValue(300), this.ScaleValue(144));
+        }
         public void ApplySnapshot(RequestSnapshot snapshot) {
             _selectedId = snapshot.GetId();
             _titleLabel.Text = snapshot.GetTitle();

@@ -44,6 +44,34 @@ internal sealed partial class SettingsPanel : UiWindow
     /// Returns early while the root or list does not exist yet, since resize can fire during
     /// construction.
     /// </summary>
+    /// <summary>Labs: a scrolling list of feature rows (toggles and sliders) filled by LoadSettings; close ends the game's labs mode.</summary>
+    public SettingsPanel()
+    {
+        Text = "연구소";
+        titleLabel = new TextLabel { Text = "연구소" };
+        titleLabel.SetPadding(new Point(Scale(12), Scale(12)));
+        titleLabel.SetMargin(new Size(Scale(300), Scale(24)));
+        titleLabel.SetPadding(Color.White);
+        closeButton = new CharacterTextField { Text = "닫기" };
+        closeButton.SetMargin(new Size(Scale(60), Scale(24)));
+        closeButton.SetMargin(OnCloseClicked);
+        hintLabel = new TextLabel { Text = "실험 중인 기능이에요. 켜고 끌 수 있어요." };
+        hintLabel.SetPadding(Color.FromArgb(160, 168, 180));
+        scrollPane = new FlowPanel();
+        scrollPane.SetMargin(Density.Regular);
+        ((ScrollViewport)scrollPane).SetCanSelect(true);
+        ((Control2)scrollPane).AddSizeChanged(OnLayoutRows);
+        footerButton = new ImageButton { Text = "닫기" };
+        footerButton.SetMargin(new Size(Scale(120), Scale(32)));
+        footerButton.SetPadding(Color.White);
+        footerButton.SetMargin(OnCloseClicked);
+        foreach (Control2 c in new Control2[] { titleLabel, closeButton, hintLabel, scrollPane, footerButton })
+            Controls.Add(c);
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetMinimumSize(new Size(Scale(MinWidth), Scale(MinHeight)));
+        SetClientSize(Scale(MinWidth), Scale(MinHeight));
+    }
+
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);
@@ -99,14 +127,14 @@ internal sealed partial class SettingsPanel : UiWindow
                     row = new ToggleSettingItem(
                         entry,
                         Px,
-                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetFeatureEnabled(key, value)));
+                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetChatOption(key, value)));
                 }
                 else
                 {
                     row = new SliderSettingItem(
                         entry,
                         Px,
-                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetFeatureValue(key, value)));
+                        (key, value) => ClassicWindowHost.EnqueueUiAction(host => host.SetChatLimit(key, value)));
                 }
                 rows.Add(row);
                 scrollPane.Controls.Add(row);
@@ -134,7 +162,7 @@ internal sealed partial class SettingsPanel : UiWindow
         var top = 0;
         foreach (var row in rows)
         {
-            row.SetPadding(new Point(0, top));
+            ((Control2)row).SetPadding(new Point(0, top));
             top += row.GetHeight();
         }
     }
@@ -171,6 +199,7 @@ internal sealed partial class SettingsPanel : UiWindow
 
     private void OnCloseClicked(object? s, EventArgs e)
     {
+        ClassicWindowHost.EnqueueUiAction((Canvas.MainGame host) => host.ReloadSaved());
         Hide();
     }
 

@@ -41,6 +41,50 @@ internal sealed class SkillPanel : PanelBase
     private readonly ImageButton closeButton;
     private SkillRow currentSkill;
 
+    /// <summary>Skill list above an editor that opens for one skill: a text value, or an option and a level (target type 4).</summary>
+    public SkillPanel()
+    {
+        Text = "능력";
+        titleLabel = new TextLabel { Text = "능력" };
+        titleLabel.SetPadding(ScalePoint(10, 8));
+        titleLabel.SetMargin(ScaleSize(300, 22));
+        titleLabel.SetPadding(System.Drawing.Color.White);
+        skillList = new FlowPanel();
+        skillList.SetMargin(Density.Regular);
+        ((ScrollViewport)skillList).SetCanSelect(true);
+        ((Control2)skillList).SetPadding(ScalePoint(8, 34));
+        ((Control2)skillList).SetMargin(ScaleSize(304, 250));
+        ((Control2)skillList).SetMargin(System.Drawing.Color.FromArgb(30, 30, 30));
+        editPanel = new BorderedPanel();
+        ((Control2)editPanel).SetPadding(ScalePoint(8, 290));
+        ((Control2)editPanel).SetMargin(ScaleSize(304, 100));
+        ((Control2)editPanel).SetMargin(System.Drawing.Color.FromArgb(45, 45, 45));
+        editTitleLabel = new TextLabel();
+        editTitleLabel.SetPadding(ScalePoint(8, 6));
+        editTitleLabel.SetMargin(ScaleSize(288, 20));
+        editTitleLabel.SetPadding(System.Drawing.Color.White);
+        valueField = new CharacterTextField();
+        valueField.SetPadding(ScalePoint(8, 30));
+        valueField.SetMargin(ScaleSize(288, 24));
+        valueField.AddKeyDown(OnValueKeyDown);
+        optionBox = new DropDownBox();
+        optionBox.SetPadding(ScalePoint(8, 30));
+        optionBox.SetMargin(ScaleSize(200, 24));
+        levelBox = new NumberBox();
+        levelBox.SetPadding(ScalePoint(216, 30));
+        levelBox.SetMargin(ScaleSize(80, 24));
+        applyButton = CreateButton("적용", 8, 62, 140, System.Drawing.Color.FromArgb(76, 175, 80), ApplySelection);
+        cancelButton = CreateButton("취소", 156, 62, 140, System.Drawing.Color.FromArgb(70, 70, 70), ResetEditor);
+        foreach (Control2 c in new Control2[] { editTitleLabel, valueField, optionBox, levelBox, applyButton, cancelButton })
+            ((Control2)editPanel).Controls.Add(c);
+        closeButton = CreateButton("닫기", 8, 396, 304, System.Drawing.Color.FromArgb(70, 70, 70), Hide);
+        foreach (Control2 c in new Control2[] { titleLabel, skillList, editPanel, closeButton })
+            Controls.Add(c);
+        SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
+        ResetEditor();
+        SetClientSize(ScaleValue(320), ScaleValue(432));
+    }
+
     private ImageButton CreateButton(string text, int x, int y, int width, System.Drawing.Color backColor, Action onClick)
     {
         ImageButton button = new ImageButton();

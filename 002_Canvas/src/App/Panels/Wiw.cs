@@ -18,7 +18,7 @@ namespace App.Panels
     {
         private ItemState icon;
 
-        private Appearance accent;
+        private Appearance accent = new Appearance();
 
         public ItemState Icon()
         {

@@ -281,12 +281,12 @@ namespace App.Scrolling
 
         public override FontSpec Font2()
         {
-            return base.Font;
+            return base.Font2();
         }
 
         public override void SetMargin(FontSpec value)
         {
-            base.Font = value;
+            base.SetMargin(value);
             this.UpdateProperties();
         }
 
@@ -372,7 +372,7 @@ namespace App.Scrolling
         /// While a native field exists, its string is the current text, because typing changes it
         /// directly.
         /// </summary>
-        public override string Text2() => nativeView == nint.Zero ? base.Text : NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue")));
+        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue")));
         public override void SetMargin(string value)
         {
             value = value == null ? "" : value;
@@ -385,7 +385,7 @@ namespace App.Scrolling
             }
             // The managed text is always updated, so it still holds the value when no native field
             // exists.
-            base.Text = value;
+            base.SetMargin(value);
         }
 
         public int GetRegion() => Text.Length;
@@ -615,7 +615,7 @@ namespace App.Scrolling
         private void SetTextWithoutNotify(string value)
         {
             ignoreNativeUpdate = true;
-            try { base.Text = value; }
+            try { base.SetMargin(value); }
             finally { ignoreNativeUpdate = false; }
         }
 
@@ -738,7 +738,7 @@ namespace App.Scrolling
                 NativeApi.B(nativeView, NativeApi.B("setStringValue:"), NativeApi.D(converted));
             }
             SetIsPainting(true);
-            base.Text = converted;
+            base.SetMargin(converted);
         }
 
         /// <summary>

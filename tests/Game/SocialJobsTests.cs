@@ -1,0 +1,193 @@
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using App.Region;
+using Xunit;
+
+namespace Tests.Game;
+
+// Program jobs 28-38 (shared/JOBS.md), each through the game's own entry method against the game-server stand-in.
+[Collection("Game")]
+public class SocialJobsTests
+{
+	static SocialJobsTests() => Listen();
+	internal static void Listen() => GameServer.Received ??= new ConcurrentQueue<(int, string, JsonObject)>();
+
+	// The next message of that kind the stand-in took from this game's player (null if none came in time).
+	internal static JsonObject Sent(Harness h, string kind, int ms = 5000)
+	{
+		int me = h.Session.GetPlayerId();
+		for (var end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(10))
+			while (GameServer.Received.TryDequeue(out var m))
+				if (m.Player == me && m.Kind == kind) return m.Data ?? new JsonObject();
+		return null;
+	}
+
+	static Harness Open() { var h = new Harness().Connect(); GameServer.Received.Clear(); return h; }
+	static void Push(Harness h, string kind, JsonObject d) => GameServer.Current.Push(h.Session.GetPlayerId(), kind, d).Wait();
+	static string LastNote(Harness h) => h.Get<LogBuffer>("messageLog").Entries()[^1].Message;
+	static void Type(Harness h, string method, string text) { foreach (char c in text) h.Call(method, c); }
+
+	[Fact]
+	public void OutskirtsVisitSendsTheChosenHouseAndPropertySaleNeedsABuyer()
+	{
+		using var h = Open();
+		Push(h, "visits", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["no"] = 42, ["name"] = "Hill", ["owner"] = "kim" }) });
+		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive")));
+		h.Call("SetBoardTarget", 42L);
+		Assert.Equal(42, (long)Sent(h, "visitHouse")["id"]);
+		Assert.False(h.Get<bool>("isVisitActive"));
+
+		Push(h, "buyers", new JsonObject { ["tax"] = 500 });
+		Assert.True(h.Pump(() => h.Get<bool>("isBuyerPickerOpen")));
+		Assert.Equal(500, h.Get<long>("transferTax"));
+		h.Call("ConfirmTransfer");
+		Assert.Contains("구매자", LastNote(h));
+	}
+
+	[Fact]
+	public void ClubPanelAsksForOwnAndPopularClubs()
+	{
+		using var h = Open();
+		h.Call("ResetClubState");
+		Assert.True(h.Get<bool>("isClubPanelOpen"));
+		Assert.NotNull(Sent(h, "requestClubs"));
+		Assert.NotNull(Sent(h, "requestPopularClubs"));
+		h.Call("CloseClubPanel");
+		Assert.False(h.Get<bool>("isClubPanelOpen"));
+	}
+
+	[Fact]
+	public void FamilyPanelProposesToTheTrimmedNameAndRefusesWithoutMarriage()
+	{
+		using var h = Open();
+		h.Call("OpenFamilyPanel");
+		Assert.NotNull(Sent(h, "requestFamily"));
+		h.Call("ProposeMarriage", "  bob ");
+		Assert.Equal("bob", (string)Sent(h, "propose")["name"]);
+		Assert.NotNull(Sent(h, "refreshFamily"));
+		h.Call("DivorceSpouse");
+		Assert.Contains("결혼한 상태가 아니에요", LastNote(h));
+		h.Call("ProposeMarriage", " ");
+		Assert.Null(Sent(h, "propose", 300));
+	}
+
+	[Fact]
+	public void BillboardOpensOnTheStandInsStateAndCouponBroadcastsOneLine()
+	{
+		using var h = Open();
+		h.Call("OpenBoard", "b1");
+		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
+		Assert.Equal(1000, h.Get<long>("bgn"));
+
+		h.Call("OpenBroadcastPanel");
+		Type(h, "HandleBroadcastChar", " hi   there\n");
+		h.Call("SendBroadcast");
+		Assert.Equal("/방송쿠폰 hi there", (string)Sent(h, "chat")["text"]);
+		Assert.False(h.Get<bool>("isBroadcastOpen"));
+	}
+
+	[Fact]
+	public void NicknameIsTakenOnlyWhenTheStandInAcceptsAndDecorationShopAsksForItsList()
+	{
+		using var h = Open();
+		h.Set("isBusy3", true);
+		Type(h, "HandleNicknameKey", "x\r");
+		Assert.Null(Sent(h, "checkNickname", 300));
+		Type(h, "HandleNicknameKey", "yz\r");
+		Assert.True(h.Pump(() => !h.Get<bool>("isBusy3")));
+		Assert.Equal("xyz", h.Get<string>("nickname"));
+
+		h.Call("OpenShop");
+		Assert.True(h.Get<bool>("isShopVisible"));
+		Assert.NotNull(Sent(h, "requestNameShop"));
+	}
+
+	[Fact]
+	public void AwardsOpenOwnThenAnothersAndQuestsLoad()
+	{
+		using var h = Open();
+		h.Call("OpenAwards");
+		Assert.NotNull(Sent(h, "requestOwnAwards"));
+		Assert.True(h.Get<bool>("awardsOpen"));
+		h.Call("ResetSelection", h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<string>("ownerName") == "player" + h.Session.GetPlayerId()));
+
+		h.Call("OpenQuestPanel");
+		Assert.True(h.Pump(() => h.Get<bool>("questsLoaded")));
+		Assert.True(h.Get<bool>("isQuestPanelOpen"));
+	}
+
+	[Fact]
+	public void VoiceFramesGoThroughTheSessionAndPhotoAttachIsRefusedHere()
+	{
+		using var h = Open();
+		var saved = Canvas.MainGame.MuteSource;
+		Canvas.MainGame.MuteSource = new MacInterop.VoiceSession();
+		try
+		{
+			h.Call("UpdateVoiceChat");
+			Canvas.MainGame.MuteSource.DataReceived(new byte[] { 1, 2, 3 });
+			Assert.NotNull(Sent(h, "audio"));
+		}
+		finally { Canvas.MainGame.MuteSource.SetEnabled(false); Canvas.MainGame.MuteSource = saved; }
+
+		h.Call("AttachSessionImage");
+		Assert.Contains("사진 첨부를 지원하지 않아요", LastNote(h));
+		Assert.Null(Sent(h, "attachImage", 300));
+	}
+
+	[Fact]
+	public void CaptchaKeepsDigitsRetriesAfterAMissAndClosesWhenPassed()
+	{
+		using var h = Open();
+		Push(h, "captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
+		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
+		Type(h, "HandleCaptchaChar", "0a00\r");
+		Assert.Null(Sent(h, "captcha", 300));
+		Type(h, "HandleCaptchaChar", "0\r");
+		Assert.Equal("0000", (string)Sent(h, "captcha")["code"]);
+		Assert.True(h.Pump(() => h.Get<bool>("cyw")));
+		Assert.Equal(2, h.Get<int>("cyx"));
+		Type(h, "HandleCaptchaChar", "1234\r");
+		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
+	}
+
+	[Fact]
+	public void SettingsToggleTellsTheServerSlidersClampAndLogoutEndsTheSession()
+	{
+		using var h = Open();
+		h.Call("ApplyToggleSetting", "notify", false);
+		Assert.True((bool)Sent(h, "setOption")["on"]);
+		h.Call("ApplySliderSetting", "uiScale", 3f);
+		Assert.Equal(1.30f, h.Get<float>("uiScale"));
+
+		h.Call("ConfirmLink");
+		Assert.True(h.Get<bool>("isLoggedIn"));
+		h.Call("RunCommand", "logout", "");
+		h.Call("ConfirmLink");
+		Assert.False(h.Get<bool>("isLoggedIn"));
+	}
+
+	[Fact]
+	public void AccountDeleteResultClearsTheLoginAndReconnects()
+	{
+		using var h = Open();
+		h.Session.DeleteAccount();
+		Assert.True(h.Pump(() => h.Get<string>("deleteResultMessage") != null));
+		Assert.False(h.Get<bool>("isLoggedIn"));
+	}
+
+	[Fact]
+	public void LanguagePickerSwitchesTheLocalizer()
+	{
+		using var h = Open();
+		string before = global::MapData.Localizer.CurrentLanguage;
+		try
+		{
+			h.Call("ApplyPanelChange", "en");
+			Assert.Equal("en", h.Get<string>("currentLanguage"));
+			Assert.Equal("en", global::MapData.Localizer.CurrentLanguage);
+		}
+		finally { global::MapData.Localizer.CurrentLanguage = before; }
+	}
+}
