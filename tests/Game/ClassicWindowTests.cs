@@ -105,4 +105,30 @@ public class ClassicWindowTests
 		ClassicWindowHost.CloseWindow("item");
 		ClassicWindowHost.DrainUiQueue(h.Game);
 	}
+
+	[Fact]
+	public void FriendWindowStarMarksTheFavoriteThroughTheSession()
+	{
+		SocialJobsTests.Listen();
+		using var h = new Harness().Connect();
+		GameServer.Current.Push(h.Session.GetPlayerId(), "friends", new System.Text.Json.Nodes.JsonObject { ["list"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["no"] = 77, ["name"] = "pal", ["level"] = 1, ["fav"] = false, ["online"] = true }) }).Wait();
+		Assert.True(h.Pump(() => h.Get<App.Region.FriendList>("renderer").Friends.Count == 1));
+		ClassicWindowHost.InitializeWindow();
+		ClassicWindow win = null;
+		ClassicWindowHost.ShowWindow("friend", () => (ClassicWindow)h.Call("CreateWindow", "friend"), (ClassicWindow w) => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		h.Call("SyncHudWindows");
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		var list = Harness.GetOn<Control2>(win, "_viewport");
+		var row = (System.Drawing.Rectangle)Harness.CallOn(list, "GetItemRectangle", 0);
+		int star = Harness.GetOn<int>(win, "StarSize"), x = row.Right - star / 2 - Harness.GetOn<int>(win, "StarMargin");
+		var at = list.GetScreenOffset();
+		AppKitStandIn.Click(Harness.GetOn<nint>(win, "nativeWindow"), at.X + x, at.Y + row.Y + row.Height / 2);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		var sent = SocialJobsTests.Sent(h, "setFriendFavorite");
+		Assert.Equal(77, (long)sent["player"]);
+		Assert.True((bool)sent["on"]);
+		ClassicWindowHost.CloseWindow("friend");
+		ClassicWindowHost.DrainUiQueue(h.Game);
+	}
 }

@@ -178,16 +178,36 @@ public class SocialJobsTests
 	}
 
 	[Fact]
-	public void LanguagePickerSwitchesTheLocalizer()
+	public void LanguagePickerSwitchesTheLocalizerAndFetchesThePack()
 	{
 		using var h = Open();
+		int port = Harness.FreePort();
+		string url = $"http://127.0.0.1:{port}/", font = "font";
+		var web = new System.Net.HttpListener();
+		web.Prefixes.Add(url);
+		web.Start();
+		_ = Task.Run(async () =>
+		{
+			while (web.IsListening)
+			{
+				var c = await web.GetContextAsync();
+				string body = c.Request.Url.AbsolutePath == "/lang.json"
+					? $"{{\"baseUrl\":\"{url}\",\"assets\":[{{\"lang\":\"ja\",\"path\":\"Lang/ja/Font-Bold.ttf\",\"hash\":\"{Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(font)))}\",\"role\":\"font\"}}]}}" : font;
+				c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body));
+				c.Response.Close();
+			}
+		});
 		string before = global::MapData.Localizer.CurrentLanguage;
+		Environment.SetEnvironmentVariable("GARVINEX_LANG_MANIFEST", url + "lang.json");
 		try
 		{
-			h.Call("ApplyPanelChange", "en");
-			Assert.Equal("en", h.Get<string>("currentLanguage"));
-			Assert.Equal("en", global::MapData.Localizer.CurrentLanguage);
+			h.Call("LoadLanguageManifest");
+			h.Call("ApplyPanelChange", "ja");
+			Assert.Equal("ja", h.Get<string>("currentLanguage"));
+			Assert.Equal("ja", global::MapData.Localizer.CurrentLanguage);
+			var packs = h.Get<Apartments.Models.LanguagePackUpdater>("connection");
+			Assert.True(h.Pump(() => packs.IsInstalled("ja")));
 		}
-		finally { global::MapData.Localizer.CurrentLanguage = before; }
+		finally { global::MapData.Localizer.CurrentLanguage = before; Environment.SetEnvironmentVariable("GARVINEX_LANG_MANIFEST", null); web.Stop(); }
 	}
 }
