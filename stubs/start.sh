@@ -12,6 +12,7 @@ fonts=/usr/share/fonts/truetype/nanum
 export GARVINEX_SERVER=ws://127.0.0.1:5299/ws
 export GARVINEX_MANIFEST=http://127.0.0.1:5298/manifest.json
 export GARVINEX_LANG_MANIFEST=http://127.0.0.1:5298/lang.json
+export GARVINEX_SITE=http://127.0.0.1:5298 # site links and the bus/skill window images (404 there: cards show their names)
 export GARVINEX_STREET_DATA="${GARVINEX_STREET_DATA:-${XDG_DATA_HOME:-/tmp}/garvinex}"
 export GARVINEX_CJKFONT="${GARVINEX_CJKFONT:-$fonts/NanumGothic.ttf}"
 

@@ -18,6 +18,8 @@ sealed class Player
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
+    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House;
+    public List<string> Children = new(); public int Moves;
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -47,6 +49,7 @@ public sealed class GameServer
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
+    readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     int nextId = 1000; long nextItem = 1;
 
     public async Task Serve(WebSocket ws)
@@ -63,7 +66,14 @@ public sealed class GameServer
                 ms.Write(buf, 0, r.Count);
                 if (!r.EndOfMessage) continue;
                 byte[] data = ms.ToArray(); ms.SetLength(0);
-                if (r.MessageType != WebSocketMessageType.Text) { if (me != null) Received?.Enqueue((me.Id, "audio", null)); continue; }
+                if (r.MessageType != WebSocketMessageType.Text)
+                {
+                    // Voice: relayed to the others on the same map, prefixed with the sender's id (4 bytes, little-endian).
+                    if (me == null) continue;
+                    Received?.Enqueue((me.Id, "audio", null));
+                    foreach (var o in players.Values.Where(o => o != me && o.Map == me.Map).ToList()) await SendTo(o, null, null, BitConverter.GetBytes(me.Id).Concat(data).ToArray());
+                    continue;
+                }
                 var msg = JsonNode.Parse(data);
                 string t = (string)msg["t"]; var d = msg["d"] as JsonObject ?? new JsonObject();
                 if (t == "login") me = await Login(ws, d);
@@ -71,7 +81,7 @@ public sealed class GameServer
             }
         }
         catch (Exception e) when (e is WebSocketException || e is JsonException) { }
-        if (me != null) players.TryRemove(me.Id, out _);
+        if (me != null) { players.TryRemove(me.Id, out _); if (me.Partner != null) me.Partner.Partner = null; }
     }
 
     async Task<Player> Login(WebSocket ws, JsonObject d)
@@ -104,8 +114,67 @@ public sealed class GameServer
     static JsonObject Inventory(Player me) => new()
     {
         ["money"] = me.Money,
-        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id) }).ToArray())
+        ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)ItemJson(me, i)).ToArray())
     };
+
+    static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id) };
+
+    static JsonArray Offered(Player p) => new(p.Items.Where(i => p.Offer.Contains(i.Id)).Select(i => (JsonNode)ItemJson(p, i)).ToArray());
+
+    async Task TradeState(Player me)
+    {
+        foreach (var (a, b) in new[] { (me, me.Partner), (me.Partner, me) })
+            await SendTo(a, "tradeState", new JsonObject { ["myLock"] = a.TradeLock, ["partnerLock"] = b.TradeLock, ["myBn"] = a.OfferBn, ["partnerBn"] = b.OfferBn, ["mine"] = Offered(a), ["partner"] = Offered(b) });
+    }
+
+    static void Give(Player from, Player to)
+    {
+        foreach (var id in from.Offer) { int at = from.Items.FindIndex(i => i.Id == id); if (at >= 0) { to.Items.Add(from.Items[at]); from.Items.RemoveAt(at); } }
+        from.Money -= from.OfferBn; to.Money += from.OfferBn;
+    }
+
+    async Task EndTrade(Player me)
+    {
+        var p = me.Partner; me.Partner = p.Partner = null;
+        foreach (var a in new[] { me, p }) { await SendTo(a, "tradeEnd", new JsonObject()); await SendTo(a, "inventory", Inventory(a)); }
+    }
+
+    JsonObject ClubList(Player me, bool popular)
+    {
+        lock (clubs)
+            return new() { ["list"] = new JsonArray((popular ? clubs.OrderByDescending(c => c.Members.Count).Take(10) : clubs.Where(c => c.Members.Contains(me.Id))).Select(c => (JsonNode)new JsonObject { ["id"] = c.Id, ["name"] = c.Name, ["members"] = c.Members.Count, ["public"] = true, ["role"] = c.Owner == me.Id ? "방장" : "회원" }).ToArray()) };
+    }
+
+    static JsonObject Family(Player me) => new()
+    {
+        ["current"] = me.Spouse == null ? null : new JsonObject { ["name"] = me.Name, ["partner"] = me.Spouse.Name, ["room"] = me.Room, ["children"] = new JsonArray(me.Children.Select(c => (JsonNode)c).ToArray()) },
+        ["origin"] = null
+    };
+
+    // The anti-macro prompt: the code "1234" drawn in a 3x5 digit font, scaled 4x, as a grey PNG (base64).
+    static string CaptchaPng(string code)
+    {
+        int[] font = { 0x7B6F, 0x2C97, 0x73E7, 0x73CF, 0x5BC9, 0x79CF, 0x79EF, 0x7292, 0x7BEF, 0x7BCF };
+        int w = code.Length * 16 + 4, h = 28;
+        var raw = new byte[(w + 1) * h];
+        for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
+        {
+            int c = (x - 4) / 16, cx = (x - 4) % 16 / 4, cy = (y - 4) / 4;
+            raw[y * (w + 1) + 1 + x] = (byte)(x >= 4 && c < code.Length && cx < 3 && cy is >= 0 and < 5 && (font[code[c] - '0'] >> (14 - cy * 3 - cx) & 1) != 0 ? 0 : 230);
+        }
+        var z = new MemoryStream(); using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) zs.Write(raw);
+        var png = new MemoryStream(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        void Chunk(string type, byte[] body)
+        {
+            byte[] td = Encoding.ASCII.GetBytes(type).Concat(body).ToArray(); uint crc = 0xFFFFFFFF;
+            foreach (byte b in td) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1)); }
+            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(body.Length))); png.Write(td);
+            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(~crc)));
+        }
+        Chunk("IHDR", BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(w)).Concat(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(h))).Concat(new byte[] { 8, 0, 0, 0, 0 }).ToArray());
+        Chunk("IDAT", z.ToArray()); Chunk("IEND", Array.Empty<byte>());
+        return Convert.ToBase64String(png.ToArray());
+    }
 
     static JsonObject MyInfo(Player me) => new() { ["grade"] = "", ["level"] = 1, ["exp"] = 0, ["expMax"] = 100, ["hp"] = 100, ["hpMax"] = 100, ["money"] = me.Money, ["diamonds"] = 0 };
 
@@ -131,6 +200,7 @@ public sealed class GameServer
     {
         long L(string k) => d[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
         string S(string k) => d[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
+        IEnumerable<long> Ids() => d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>();
         switch (t)
         {
             case "logout": return true;
@@ -143,6 +213,7 @@ public sealed class GameServer
                 me.X = (int)L("x"); me.Y = (int)L("y");
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "move", new JsonObject { ["id"] = me.Id, ["x"] = me.X, ["y"] = me.Y });
+                if (++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
                 break;
             case "enterMap" or "travelTo":
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
@@ -160,10 +231,74 @@ public sealed class GameServer
                 await SendTo(me, "inventory", Inventory(me));
                 break;
             }
-            case "sellToDealer":
-                foreach (var id in d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>())
-                    if (me.Items.RemoveAll(i => i.Id == id) > 0) me.Money += 50;
+            case "sellToDealer": // the junk dealer's price quote; sendResell is the sale
+                await SendTo(me, "dealerQuote", new JsonObject { ["amount"] = 50 * Ids().Count(id => me.Items.Any(i => i.Id == id)) });
+                break;
+            case "sendResell":
+            {
+                long got = 0;
+                foreach (var id in Ids().ToList()) if (me.Items.RemoveAll(i => i.Id == id) > 0) got += 50;
+                me.Money += got;
+                await SendTo(me, "saleResult", new JsonObject { ["amount"] = got });
                 await SendTo(me, "inventory", Inventory(me));
+                break;
+            }
+            case "sendTradeRequest":
+                if (players.TryGetValue((int)L("player"), out var other) && other != me && me.Partner == null && other.Partner == null)
+                {
+                    (me.Partner, other.Partner) = (other, me);
+                    foreach (var (a, b) in new[] { (me, other), (other, me) }) { a.Offer.Clear(); a.OfferBn = 0; a.TradeLock = false; await SendTo(a, "trade", new JsonObject { ["partnerId"] = b.Id, ["partnerName"] = b.Name }); }
+                }
+                break;
+            case "tradeOffer" when me.Partner != null:
+                me.Offer.Clear();
+                me.Offer.AddRange(S("ids").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).Where(id => me.Items.Any(i => i.Id == id)));
+                me.OfferBn = Math.Clamp(L("amount"), 0, me.Money); me.TradeLock = me.Partner.TradeLock = false;
+                await TradeState(me);
+                break;
+            case "requestChargeInfo": // the trade's final confirm; both confirmed = the exchange
+                if (me.Partner != null)
+                {
+                    me.TradeLock = true;
+                    if (me.Partner.TradeLock) { Give(me, me.Partner); Give(me.Partner, me); await EndTrade(me); } else await TradeState(me);
+                }
+                await SendTo(me, "charge", new JsonObject { ["ok"] = true });
+                break;
+            case "cancelTradeOffer" when me.Partner != null: await EndTrade(me); break;
+            case "requestClubs": await SendTo(me, "clubs", ClubList(me, false)); break;
+            case "requestPopularClubs": await SendTo(me, "popularClubs", ClubList(me, true)); break;
+            case "createClub" or "joinClub":
+                lock (clubs)
+                {
+                    var club = clubs.FirstOrDefault(c => c.Name == S("name"));
+                    if (t == "createClub" && club.Name == null && S("name").Length > 0) clubs.Add(club = (Interlocked.Increment(ref nextItem), S("name"), me.Id, new HashSet<int>()));
+                    club.Members?.Add(me.Id);
+                }
+                await SendTo(me, "clubs", ClubList(me, false));
+                break;
+            case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); break;
+            case "propose":
+                if (me.Spouse == null && players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } spouse)
+                {
+                    (me.Spouse, spouse.Spouse) = (spouse, me); me.Children = spouse.Children = new();
+                    await SendTo(spouse, "family", Family(spouse));
+                }
+                break;
+            case "divorce":
+                if (me.Spouse is { } ex) { foreach (var a in new[] { me, ex }) { a.Spouse = null; a.Room = false; a.Children = new(); } await SendTo(ex, "family", Family(ex)); }
+                break;
+            case "createFamilyRoom": if (me.Spouse != null) me.Room = me.Spouse.Room = true; break;
+            case "addChild" or "removeChild":
+                if (me.Spouse != null) { if (t == "addChild") me.Children.Add(S("name")); else me.Children.Remove(S("name")); }
+                await SendTo(me, "family", Family(me));
+                break;
+            case "moveHouse": me.House = true; break;
+            case "enterBuilding": // the outskirts: the houses players moved into
+                await SendTo(me, "visits", new JsonObject { ["list"] = new JsonArray(players.Values.Where(o => o.House).Select(o => (JsonNode)new JsonObject { ["no"] = o.Id, ["name"] = o.Name + " house", ["owner"] = o.Name }).ToArray()) });
+                break;
+            case "attachImage":
+                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
+                    await SendTo(o, "image", new JsonObject { ["player"] = me.Id, ["image"] = S("a"), ["shareable"] = S("b").Length > 0, ["sheet"] = S("c"), ["spec"] = S("d") });
                 break;
             case "useItem" or "dropItem":
             {
@@ -172,7 +307,7 @@ public sealed class GameServer
                 await SendTo(me, "inventory", Inventory(me));
                 break;
             }
-            case "purchaseStart" or "submitReceipt" or "submitSelection" or "requestChargeInfo":
+            case "purchaseStart" or "submitReceipt" or "submitSelection":
                 // Billing: the stand-in never takes payment, so nothing is ever credited.
                 await SendTo(me, "charge", new JsonObject { ["paid"] = false, ["reason"] = "unpaid" });
                 break;
@@ -248,11 +383,12 @@ public sealed class GameServer
         return false;
     }
 
-    static async Task SendTo(Player to, string kind, JsonObject d)
+    static async Task SendTo(Player to, string kind, JsonObject d, byte[] audio = null)
     {
         await to.Lock.WaitAsync();
         try
         {
+            if (audio != null) { await to.Socket.SendAsync(audio, WebSocketMessageType.Binary, true, CancellationToken.None); return; }
             var frame = new JsonObject { ["s"] = ++to.Seq, ["t"] = kind, ["d"] = d };
             await to.Socket.SendAsync(Encoding.UTF8.GetBytes(frame.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
         }

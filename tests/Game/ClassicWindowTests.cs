@@ -27,7 +27,7 @@ public class ClassicWindowTests
 	// Button label to click, the game state set before, and what the game must show after.
 	static readonly Dictionary<string, (string Label, Action<Harness> Arrange, Func<Harness, bool> Done)> Actions = new()
 	{
-		["settings"] = ("notify", h => h.Set("notificationsEnabled", false), h => h.Get<bool>("notificationsEnabled")),
+		["settings"] = ("알림", h => h.Set("notificationsEnabled", false), h => h.Get<bool>("notificationsEnabled")),
 		["logout"] = ("로그아웃", h => { h.Set("logoutRequested", true); h.Set("isLoggedIn", true); }, h => !h.Get<bool>("isLoggedIn")),
 		["lang"] = ("English", h => { }, h => h.Get<string>("currentLanguage") == "en"),
 		["outskirts"] = ("닫기", h => h.Set("isVisitActive", true), h => !h.Get<bool>("isVisitActive")),
@@ -42,15 +42,51 @@ public class ClassicWindowTests
 		["labs"] = ("닫기", h => h.Set("isTracking", true), h => !h.Get<bool>("isTracking")),
 		["joymon"] = ("따라다니기", h => { SocialJobsTests.Listen(); h.Connect(); }, h => SocialJobsTests.Sent(h, "petFollow") is { } d && (bool)d["follow"]),
 		["club"] = ("닫기", h => h.Set("isClubPanelOpen", true), h => !h.Get<bool>("isClubPanelOpen")),
+		["shop"] = ("닫기", h => { h.Set("lobbyHeader", "x"); h.Set("shopWindowOpen", true); }, h => !h.Get<bool>("shopWindowOpen") && h.Get<string>("lobbyHeader") == ""),
+		["request"] = ("수락", h => { h.Set("activePanel", new App.Region.StatRecord { Id = 5, Summary = "s" }); h.Call("UpdateRequestWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }, h => h.Get<object>("activePanel") == null),
 		["family"] = ("혼인신고", h => { }, h => h.Get<App.Region.LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("배우자 닉네임"))),
 	};
 
-	static Control2 Find(Control2 c, string text)
+	// Title-bar close box: the state the game's closer for the key leaves (the "닫기" actions above, and these).
+	static readonly Dictionary<string, (Action<Harness> Arrange, Func<Harness, bool> Done)> CloseOnly = new()
 	{
-		if (c.IsEffectivelyVisible() && c.Text2() == text && c.Controls.Count == 0) return c;
-		foreach (Control2 k in c.Controls) if (Find(k, text) is { } f) return f;
+		["awardof"] = (h => { h.Set("awardsOpen", true); h.Set("ownerName", "pal"); }, h => h.Get<string>("ownerName") == "" && !h.Get<bool>("awardsOpen")),
+		["resell"] = (h => h.Set("isResellOpen", true), h => !h.Get<bool>("isResellOpen")),
+	};
+	public static IEnumerable<object[]> Closed => Actions.Where(a => a.Value.Label == "닫기").Select(a => a.Key).Concat(CloseOnly.Keys).Select(k => new object[] { k });
+
+	static Control2 Find(Control2 c, string text) => Find(c, k => k.Text2() == text);
+	static Control2 Find(Control2 c, Func<Control2, bool> ok)
+	{
+		if (c.IsEffectivelyVisible() && c.Controls.Count == 0 && ok(c)) return c;
+		foreach (Control2 k in c.Controls) if (Find(k, ok) is { } f) return f;
 		return null;
 	}
+	static IEnumerable<Control2> Leaves(Control2 c) => c.Controls.Count == 0 ? new[] { c } : c.Controls.Cast<Control2>().Where(k => k.IsEffectivelyVisible()).SelectMany(Leaves);
+
+	// A connected game with its data in; the window opened as CreateWindow (or make) does and filled by the game's own sync.
+	static (Harness H, ClassicWindow Win, nint Ns) Fed(string key, Func<Harness, bool> ready, string sync = "SyncHudWindows", Func<ClassicWindow> make = null, Action<Harness> arrange = null)
+	{
+		SocialJobsTests.Listen();
+		var h = new Harness().Connect();
+		arrange?.Invoke(h);
+		Assert.True(h.Pump(() => ready(h)), key);
+		ClassicWindowHost.InitializeWindow();
+		ClassicWindow win = null;
+		ClassicWindowHost.ShowWindow(key, make ?? (() => (ClassicWindow)h.Call("CreateWindow", key)), (ClassicWindow w) => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		h.Call(sync);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		GameServer.Received.Clear();
+		return (h, win, Harness.GetOn<nint>(win, "nativeWindow"));
+	}
+	static void Click(Harness h, nint ns, Control2 c, int x = -1, int y = -1)
+	{
+		var at = c.GetScreenOffset();
+		AppKitStandIn.Click(ns, at.X + (x < 0 ? c.GetWidth() / 2 : x), at.Y + (y < 0 ? c.GetHeight() / 2 : y));
+		ClassicWindowHost.DrainUiQueue(h.Game);
+	}
+	static void Shut(Harness h, string key) { ClassicWindowHost.CloseWindow(key); ClassicWindowHost.DrainUiQueue(h.Game); h.Dispose(); }
 
 	[Theory, MemberData(nameof(Keys))]
 	public void OpensPaintsAndAnswersAClick(string key)
@@ -67,6 +103,7 @@ public class ClassicWindowTests
 		AppKitStandIn.Paint(ns);
 		var size = AppKitStandIn.Bounds(ns).Size;
 		Assert.NotEqual(0u, AppKitStandIn.Pixel(ns, size.Width / 2, size.Height / 2) >> 24);
+		if (key == "settings") foreach (var c in Leaves(win)) Assert.True(c.GetScreenOffset().X + c.GetWidth() <= size.Width, $"{key}: '{c.Text2()}' ends at {c.GetScreenOffset().X + c.GetWidth()} > {size.Width}");
 
 		string before = global::MapData.Localizer.CurrentLanguage;
 		try
@@ -130,5 +167,82 @@ public class ClassicWindowTests
 		Assert.True((bool)sent["on"]);
 		ClassicWindowHost.CloseWindow("friend");
 		ClassicWindowHost.DrainUiQueue(h.Game);
+	}
+
+	[Theory, MemberData(nameof(Closed))]
+	public void TitleBarCloseBoxRunsTheGamesCloser(string key)
+	{
+		using var h = new Harness();
+		ClassicWindowHost.InitializeWindow();
+		ClassicWindow win = null;
+		ClassicWindowHost.ShowWindow(key, Made[key], (ClassicWindow w) => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		var (arrange, done) = CloseOnly.TryGetValue(key, out var c) ? c : (Actions[key].Arrange, Actions[key].Done);
+		arrange(h);
+		AppKitStandIn.Close(Harness.GetOn<nint>(win, "nativeWindow"));
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		Assert.True(done(h), key);
+		Assert.False(ClassicWindowHost.IsFlagSet(key));
+	}
+
+	[Fact]
+	public void AbilityWindowUsesTheGamesSkillThroughTheSession()
+	{
+		var (h, win, ns) = Fed("ability", h => h.Get<bool>("skillsLoaded"));
+		Click(h, ns, Find(win, k => k.Text2()?.StartsWith("Wave") == true));
+		Assert.Equal("wave", (string)SocialJobsTests.Sent(h, "useSkill")?["skill"]);
+		Shut(h, "ability");
+	}
+
+	[Fact]
+	public void NoteWindowGetsTheGamesNotesAndWritesToThePickedPeer()
+	{
+		var note = new System.Text.Json.Nodes.JsonObject { ["id"] = 1, ["peerNo"] = 77, ["peerName"] = "pal", ["body"] = "hi", ["created"] = "", ["read"] = false, ["mine"] = false };
+		var (h, win, ns) = Fed("note", h => Harness.GetOn<System.Collections.IList>(h.Get<object>("conversations"), "Messages").Count == 1,
+			arrange: h => GameServer.Current.Push(h.Session.GetPlayerId(), "notes", new System.Text.Json.Nodes.JsonObject { ["list"] = new System.Text.Json.Nodes.JsonArray(note) }).Wait());
+		var peers = Harness.GetOn<Control2>(win, "peerList");
+		var row = (System.Drawing.Rectangle)Harness.CallOn(peers, "GetItemRectangle", 0);
+		Click(h, ns, peers, row.X + 4, row.Y + row.Height / 2);
+		Assert.True(Harness.GetOn<bool>(Harness.GetOn<System.Collections.IList>(h.Get<object>("conversations"), "Messages")[0], "IsRead"));
+		Click(h, ns, Harness.GetOn<Control2>(win, "composeBox"));
+		AppKitStandIn.Type(ns, "yo");
+		Click(h, ns, Find(win, "보내기"));
+		Assert.Equal(77, (long)SocialJobsTests.Sent(h, "sendPeerMessage")?["player"]);
+		Shut(h, "note");
+	}
+
+	[Fact]
+	public void MyInfoWindowMovesTheGamesAwardThroughTheSession()
+	{
+		System.Text.Json.Nodes.JsonObject Award(string code) => new() { ["id"] = code, ["code"] = code, ["title"] = code, ["desc"] = "", ["cur"] = 1, ["max"] = 1, ["done"] = true, ["hidden"] = false };
+		var (h, win, ns) = Fed("myinfo", h => Harness.GetOn<System.Collections.IList>(h.Game, "awardEntries").Count == 2,
+			arrange: h => GameServer.Current.Push(h.Session.GetPlayerId(), "awards", new System.Text.Json.Nodes.JsonObject { ["of"] = "", ["awards"] = new System.Text.Json.Nodes.JsonArray(Award("A"), Award("B")) }).Wait());
+		var list = Harness.GetOn<Control2>(win, "_awardList");
+		var row = (System.Drawing.Rectangle)Harness.CallOn(list, "GetItemRectangle", 1);
+		Click(h, ns, list, row.X + 4, row.Y + row.Height / 2);
+		Click(h, ns, Find(win, "위로"));
+		Assert.Equal("B", (string)SocialJobsTests.Sent(h, "saveAwardOrder")?["order"]?[0]?[0]);
+		Shut(h, "myinfo");
+	}
+
+	[Fact]
+	public void BusWindowCardTakesThatBusThroughTheSession()
+	{
+		var (h, win, ns) = Fed("bus", h => true);
+		Click(h, ns, Harness.GetOn<Control2>(win, "_resultPanel").Controls.ItemAt(0));
+		Assert.Equal((((string, string))h.Call("GetMapEntry", 0)).Item1, (string)SocialJobsTests.Sent(h, "submitText")?["text"]);
+		Shut(h, "bus");
+	}
+
+	[Fact]
+	public void ResellWindowSendsThePickedItemThroughTheSession()
+	{
+		var (h, win, ns) = Fed("resell", h => Harness.GetOn<int>(h.Get<object>("inventory"), "Count") > 0, "UpdateResellWindow", () => new InventoryPanel(), h => h.Set("isResellOpen", true));
+		Click(h, ns, Harness.GetOn<Control2>(win, "_inventoryGrid"), 21, 21);
+		h.Call("UpdateResellWindow");
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		Click(h, ns, Find(win, "등록"));
+		Assert.NotNull(SocialJobsTests.Sent(h, "sendResell"));
+		Shut(h, "resell");
 	}
 }

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Reflection;
+using System.Text;
 using Canvas;
 using Xunit;
 
@@ -21,12 +23,20 @@ public sealed class Harness : IDisposable
 
 	static Harness()
 	{
-		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "share"));
+		CallOn(typeof(MainGame).Assembly.GetType("Canvas.NativeResolver"), "Install");
+		// Settings, account, device id and chat logs go under ApplicationData (XDG_CONFIG_HOME; it must exist).
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "share")).FullName);
 		Environment.SetEnvironmentVariable("GARVINEX_STREET_DATA", Path.Combine(Root, "data"));
 		Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", "http://127.0.0.1:9/manifest.json");
+		Environment.SetEnvironmentVariable("GARVINEX_SITE", "http://127.0.0.1:9"); // site links, bus/skill images: nothing listens
 		BlankStreet.Write(Path.Combine(Root, "data", "Street"));
 		File.WriteAllText(Path.Combine(Root, "data", "street.done"), "");
+		// The UI font is read from Assets/ beside the exe (as stubs/start.sh links it for the game).
+		string assets = Path.Combine(AppContext.BaseDirectory, "Assets"), nanum = "/usr/share/fonts/truetype/nanum/NanumGothic";
+		Directory.CreateDirectory(assets);
+		foreach (var (to, from) in new[] { ("Regular", ".ttf"), ("Bold", "Bold.ttf") })
+			if (File.Exists(nanum + from) && !File.Exists(Path.Combine(assets, $"NanumGothic-{to}.ttf"))) File.Copy(nanum + from, Path.Combine(assets, $"NanumGothic-{to}.ttf"));
 		int port = FreePort();
 		_ = GameServer.Listen(port);
 		Server = GameServer.Current; // kept here: another test class may start its own stand-in later
@@ -68,12 +78,12 @@ public sealed class Harness : IDisposable
 		if (m is FieldInfo f) f.SetValue(f.IsStatic ? null : Game, value); else ((PropertyInfo)m).SetValue(Game, value);
 	}
 
-	// Runs the game's own PollSession (as Update does) until the condition holds; false after ms.
-	public bool Pump(Func<bool> until, int ms = 5000)
+	// Runs the game's own PollSession (or whole frames) until the condition holds; false after ms.
+	public bool Pump(Func<bool> until, int ms = 5000, bool frames = false)
 	{
 		for (var end = DateTime.Now.AddMilliseconds(ms); ; Thread.Sleep(10))
 		{
-			Call("PollSession");
+			if (frames) Game.RunOneFrame(); else Call("PollSession");
 			if (until()) return true;
 			if (DateTime.Now > end) return false;
 		}
@@ -85,6 +95,58 @@ public sealed class Harness : IDisposable
 		Call("K", Url);
 		Assert.True(Pump(() => Get<bool>("isLoggedIn")), "no welcome from the stand-in");
 		return this;
+	}
+
+	// One Update and Draw of the game (needs a display: CI runs under xvfb-run); the first also runs Initialize/LoadContent.
+	public Harness Frame() { Game.RunOneFrame(); return this; }
+
+	// A one-connection loopback game server: after the client's first frame (login) it sends the given envelopes.
+	// Returns its URL and the text frames it received.
+	public static (string Url, List<string> Got) Script(params string[] envelopes)
+	{
+		int port = FreePort();
+		var l = new HttpListener();
+		l.Prefixes.Add($"http://127.0.0.1:{port}/ws/");
+		l.Start();
+		var got = new List<string>();
+		_ = Task.Run(async () =>
+		{
+			var ws = (await (await l.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+			var buf = new byte[65536];
+			try
+			{
+				for (bool first = true; ; first = false)
+				{
+					var r = await ws.ReceiveAsync(buf, default);
+					if (r.MessageType == WebSocketMessageType.Close) break;
+					lock (got) got.Add(Encoding.UTF8.GetString(buf, 0, r.Count));
+					if (first) foreach (var e in envelopes) await ws.SendAsync(Encoding.UTF8.GetBytes(e), WebSocketMessageType.Text, true, default);
+				}
+			}
+			catch (WebSocketException) { }
+			l.Stop();
+		});
+		return ($"ws://127.0.0.1:{port}/ws", got);
+	}
+
+	// Stands in for the sign-in portal (its fixed https address can't be had): MainGame's shared HttpSender gets a
+	// handler that answers each form post in-process with Portal(form).
+	public static Func<Dictionary<string, string>, string> Portal = _ => "{}";
+	static bool portalSet;
+	public static void UsePortal(Func<Dictionary<string, string>, string> answer)
+	{
+		Portal = answer;
+		if (portalSet) return;
+		portalSet = true;
+		typeof(HttpMessageInvoker).GetField("_handler", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(GetOn<HttpClient>(typeof(MainGame), "HttpSender"), new PortalHandler());
+	}
+	sealed class PortalHandler : HttpMessageHandler
+	{
+		protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken t)
+		{
+			var form = (await r.Content.ReadAsStringAsync(t)).Split('&').Select(kv => kv.Split('=')).ToDictionary(a => WebUtility.UrlDecode(a[0]), a => WebUtility.UrlDecode(a[1]));
+			return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Portal(form)) };
+		}
 	}
 
 	public GameSession Session => Get<GameSession>("gameSession");

@@ -19,6 +19,7 @@ public sealed class GameSession : IDisposable
 	private readonly object[] login;
 	private readonly CancellationTokenSource cts = new CancellationTokenSource();
 	private readonly ConcurrentQueue<Envelope> inbox = new ConcurrentQueue<Envelope>();
+	private readonly ConcurrentQueue<(int Peer, byte[] Packet)> audio = new ConcurrentQueue<(int, byte[])>();
 	private readonly Channel<(byte[], WebSocketMessageType)> outbox = System.Threading.Channels.Channel.CreateUnbounded<(byte[], WebSocketMessageType)>();
 	private ClientWebSocket socket;
 	private long requestId;
@@ -121,6 +122,8 @@ public sealed class GameSession : IDisposable
 			if (!result.EndOfMessage) continue;
 			if (result.MessageType == WebSocketMessageType.Text && Envelope.TryParse(message.ToArray().AsMemory(), out Envelope envelope))
 				inbox.Enqueue(envelope);
+			else if (result.MessageType == WebSocketMessageType.Binary && message.Length > 4)
+				audio.Enqueue((BitConverter.ToInt32(message.GetBuffer(), 0), message.ToArray()[4..]));
 			message.SetLength(0);
 		}
 	}
@@ -135,6 +138,9 @@ public sealed class GameSession : IDisposable
 	});
 
 	private void Send(string kind, params object[] fields) => outbox.Writer.TryWrite((Encoding.UTF8.GetBytes(Serialize(kind, fields)), WebSocketMessageType.Text));
+
+	// A relayed voice frame: the sender's id (4 bytes, little-endian), then the Opus packet.
+	public bool TryTakeAudio(out (int Peer, byte[] Packet) frame) => audio.TryDequeue(out frame);
 
 	public void SendAudio(byte[] data) => outbox.Writer.TryWrite((data, WebSocketMessageType.Binary));
 

@@ -633,17 +633,23 @@ public partial class MainGame : Game
 			ThrottleFrame();
 			MarkLogicStart();
 			ApplyBackBufferSize();
+			bool wasDown = pointerDown;
 			UpdatePointerState();
 			HandleKeyboardInput(keyboard);
 			UpdateFrame(dt);
 			PollSession();
 			ProcessPendingActions();
+			CheckPendingOperations();
 			if (forceBlur && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
 			if (Controls.ClassicWindowHost.IsInitialized()) Controls.ClassicWindowHost.DrainUiQueue(this);
 			CheckStreetResult();
 			UpdateLanguageState();
 			NotifyUpdate();
-			if (clickPending && currentMap != null && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
+			bool inWorld = currentMap != null && isReady && !isMenuOpen2 && !IsStreetActive();
+			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
+			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
+			if (clickPending && inWorld && !isUiHandled && !isPaused && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
 			TickSaveDelay(dt);

@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using MapData;
+using App.Region;
 
 namespace Canvas;
 
@@ -22,14 +23,26 @@ public partial class MainGame
 
 	private bool IsLoggedIn() => isLoggedIn;
 
+	private static IEnumerable<JsonElement> Arr(JsonElement d, string key) => d.TryGetProperty(key, out JsonElement a) && a.ValueKind == JsonValueKind.Array ? a.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+	// A family as the family panel reads it (name ♥ partner, children, family room, divorce date); null when absent.
+	private static ChatLine ReadFamily(JsonElement d, string key)
+	{
+		if (!d.TryGetProperty(key, out JsonElement f) || f.ValueKind != JsonValueKind.Object) return null;
+		var line = new ChatLine { Name = JsonReader.GetString(f, "name"), Description = JsonReader.GetString(f, "partner"), Title = JsonReader.GetString(f, "divorceAt"), isActive = JsonReader.GetBool(f, "room"), isLocked = JsonReader.GetBool(f, "canCancel") };
+		foreach (JsonElement c in Arr(f, "children")) line.Tags.Add(c.GetString());
+		return line;
+	}
+
 	private void PollSession()
 	{
+		while (gameSession != null && gameSession.TryTakeAudio(out var frame)) (MuteSource as MacInterop.VoiceSession)?.DecodeRemoteFrame(frame.Peer, frame.Packet);
 		while (gameSession != null && gameSession.TryTake(out Envelope m))
 		{
 			JsonElement d = m.Payload;
 			switch (m.Kind)
 			{
-				case "welcome": isLoggedIn = true; isReady = !gameSession.E() && !gameSession.b(); break;
+				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); break;
 				case "closed": ResetConnection(); break;
 				case "sessionExpired": HandleSessionExpired(); break;
 				case "duplicateLogin": HandleDuplicateLogin(); break;
@@ -60,6 +73,15 @@ public partial class MainGame
 				case "stallStatus": ApplyStallStatus(d); break;
 				case "stall": OpenStall(d); break;
 				case "stallInfo": ParseStallInfo(d); break;
+				case "purchaseResult": if (m.GetLong("req") == pendingPurchaseRequest) pendingPurchaseRequest = 0L; break;
+				case "charge": chargeStartedAt = 0L; break;
+				case "dealerQuote": pendingSaleId = m.GetLong("amount"); break;
+				case "trade": (Session = new MatchState()).LoadPartner(d); OfferedIds.Clear(); currentMode = InputState.UpperD; break;
+				case "tradeState": Session?.LoadState(d); break;
+				case "tradeEnd": Session = null; break;
+				case "clubs": clubs.Clear(); foreach (JsonElement c in Arr(d, "list")) clubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"), JsonReader.GetBool(c, "public"), JsonReader.GetString(c, "role"))); break;
+				case "popularClubs": popularClubs.Clear(); foreach (JsonElement c in Arr(d, "list")) popularClubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"))); break;
+				case "family": originFamily = ReadFamily(d, "origin"); currentFamily = ReadFamily(d, "current"); break;
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;
 				case "buyers": OpenBuyerPicker(m.GetLong("tax")); break;
 				case "quests": ApplyQuestData(d); break;

@@ -22,11 +22,42 @@ public partial class MainGame
 	internal void SelectAwards() => OpenAwards();
 	internal void SetAwards(List<(string Code, bool Hidden)> order) => gameSession?.SaveAwardOrder(order);
 
+	// A classic window closed by its title-bar box (ClassicWindow.CloseFromNative): the closer its own close button or the HUD panel uses.
+	internal void OnWindowClosed(string key)
+	{
+		switch (key)
+		{
+			case "shop": ResetShop(); break;
+			case "stallmanage": CloseStall(); break;
+			case "craft": CancelCraft(); break;
+			case "refine": EndSession2(); break;
+			case "recolor": ResetSelection2(); break;
+			case "jobnpc": ClearCraftPending(); break;
+			case "storage": ResetPlotState(); break;
+			case "resell": ClearWatchList(); break;
+			case "cashshop": CloseDiamondShop(); break;
+			case "awardof": CloseOwnerAwards(); break;
+			case "profile": ClearPendingMatch(); break;
+			case "report": CloseReport(); break;
+			case "memo": RefreshSpeaking(); break;
+			case "block": DismissBlockPanel(); break;
+			case "hidewords": RefreshVoiceChat(); break;
+			case "family": ReloadProfile(); break;
+			case "club": CloseClub(); break;
+			case "clubmgr": CloseClubDialog(); break;
+			case "apart": CloseApartmentScreen(); break;
+			case "labs": ReloadSaved(); break;
+			case "joymon": RefreshNeighborhood(); break;
+			case "lang": ClearNotice(); break;
+		}
+	}
+
 	// HUD windows opened as classic windows: their content is pushed while the window is shown (flag set) and the data changed,
 	// through the friend list, the bus stops (GetMapEntry) and the builders MainGame already has (BuildCurrentItemBag, BuildPlayerProfile, BuildRoomData, BuildMinimap).
 	private int itemWindowRevision = -1, itemWindowMode = -1;
 	private int friendWindowVersion = -1, busWindowCount = -1;
-	private string myInfoWindowKey, jobWindowKey;
+	private string myInfoWindowKey, jobWindowKey, abilityWindowKey;
+	private int noteWindowVersion = -1;
 	private void SyncHudWindows()
 	{
 		if (!ClassicWindowHost.IsFlagSet("friend")) friendWindowVersion = -1;
@@ -36,6 +67,17 @@ public partial class MainGame
 			var list = new List<Contact>(renderer.Friends.Count);
 			foreach (var f in renderer.Friends) list.Add(new Contact(f.UserNumber, f.Name, f.Online, f.Favorite));
 			ClassicWindowHost.WithWindow<Views.ContactListView>("friend", w => w.SetContacts(list));
+		}
+		if (!ClassicWindowHost.IsFlagSet("note")) noteWindowVersion = -1;
+		else if (conversations.GetVersion() != noteWindowVersion) { noteWindowVersion = conversations.GetVersion(); ClassicWindowHost.WithWindow<Views.NoteMessage>("note", ApplyQuestList); }
+		if (!ClassicWindowHost.IsFlagSet("ability")) abilityWindowKey = null;
+		else
+		{
+			// The skills LoadPlayerState keeps, as the HUD list shows them (rank title of the level, stage, stamina).
+			var rows = new List<SkillRow>(skills.Count);
+			foreach (ChatConfig s in skills) rows.Add(new SkillRow(s.prefix, s.suffix, s.format, s.placeholder, GetRankTitle(s.columns), s.rows, s.maxLines, s.lineHeight, s.showTimestamps, s.values.ToArray()));
+			string key = $"{userStamina}|{skillsLoaded}|" + string.Join(";", rows.Select(r => $"{r.Id},{r.Name},{r.Grade},{r.ExpLevel},{r.Stamina},{r.TargetType},{r.CanUse},{string.Join(",", r.Options)}"));
+			if (key != abilityWindowKey) { abilityWindowKey = key; var snapshot = new AbilitySnapshot(userStamina, skillsLoaded, rows); ClassicWindowHost.WithWindow<App.Panels.SkillPanel>("ability", w => w.ApplySnapshot(snapshot)); }
 		}
 		if (!ClassicWindowHost.IsFlagSet("item")) { if (itemWindowRevision != -1) bagIconKeys.Clear(); itemWindowRevision = itemWindowMode = -1; }
 		else

@@ -116,7 +116,8 @@ public partial class MainGame : Game
         cellRects = new Rectangle[NpcNames.Length]; particles3 = new QuadPoints[900]; audioLevels = new float[6];
         faceGrid = new int[5, 5]; previousFaceGrid = new int[5, 5]; shuffledTiles = new int[5, 5]; isTilePlaced = new bool[5, 5];
         flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
-        pendingFile = ""; systemDisplayScale = ComputeUiScale();
+        pendingFile = ""; hostName = ""; equippedDecoration = ""; houseName = ""; nickname2 = ""; ownerName2 = ""; selectedRoomKey = ""; inputText = ""; savedInputText = "";
+        tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; systemDisplayScale = ComputeUiScale();
         _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
         if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
     }
@@ -1243,7 +1244,7 @@ exit 0
     private readonly List<AwardEntry> awardEntries;
     private float scrollOffset4;
     private bool awardsRequested;
-    private int dragIndex;
+    private int dragIndex = -1;
     private float hoverTime;
     private int hoverIndex;
     private float dragY;
@@ -1329,7 +1330,7 @@ exit 0
     private Texture2D glowTexture;
     private Texture2D dotTexture;
     private int pendingCount;
-    private string statusText;
+    private string statusText = "";
     private bool isDialogOpen;
     private long selectedItemId;
     private long equippedItemId;

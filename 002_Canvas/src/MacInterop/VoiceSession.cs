@@ -328,7 +328,9 @@ public sealed class VoiceSession : IVisibility
             if (!decoders.TryGetValue(peer, out (IOpusDecoder dec, DynamicSoundEffectInstance sfx) entry))
             {
                 IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(SampleRate, 1);
-                DynamicSoundEffectInstance sound = new DynamicSoundEffectInstance(SampleRate, AudioChannels.Mono);
+                DynamicSoundEffectInstance sound;
+                // With no audio output device the frame is dropped (listen fails quietly, the game goes on).
+                try { sound = new DynamicSoundEffectInstance(SampleRate, AudioChannels.Mono); } catch (NoAudioHardwareException) { return; }
                 sound.Play();
                 entry = (decoder, sound);
                 decoders[peer] = entry;

@@ -149,11 +149,11 @@ namespace Views {
             this.RefreshButtons();
         }
         private void RefreshButtons() {
-            // Nothing to register or clear while the list is empty or a sale is still pending.
-            bool ready = _selectedIds.Count > 0 && _money == 0L;
+            // Nothing to sell or clear while the list is empty (as the HUD's sell button); the money is the game's quote, -1 while it is computed.
+            bool ready = _selectedIds.Count > 0;
             _leftButton.SetEnabled(ready);
             _rightButton.SetEnabled(ready);
-            ((Control2)_infoLabel).Text = $"{_selectedIds.Count}/{MaxSelected}";
+            ((Control2)_infoLabel).Text = _money >= 0 && ready ? $"{_selectedIds.Count}/{MaxSelected} · {_money:N0} BN" : $"{_selectedIds.Count}/{MaxSelected}";
         }
         private void OnItemClicked(InventoryItem item) {
             if (item != null) {

@@ -639,6 +639,7 @@ namespace Views
         }
         private void ClosePanel()
         {
+            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.ResetShop());
             this.Hide();
         }
         /// <summary>

@@ -51,6 +51,7 @@ namespace Views
             contentPanel = new FlowPanel();
             contentPanel.SetMargin(Density.Regular);
             ((ScrollViewport)contentPanel).SetCanSelect(true);
+            contentPanel.SetCanSelect(false); // one scrolling column: the flow does not wrap
             ((Control2)contentPanel).SetMargin(new Size(Scale(320), Scale(520)));
             ((Control2)contentPanel).SetPadding(new Thickness(Scale(10), Scale(4), Scale(10), Scale(10)));
             ((Control2)contentPanel).SetMargin(LayoutFlags.Left | LayoutFlags.Right | LayoutFlags.Top | LayoutFlags.Bottom);
@@ -104,8 +105,8 @@ namespace Views
             ((Control2)versionLabel).SetPadding(Color.FromArgb(150, 150, 150));
             versionLabel.SetAutoSize(true);
             ((Control2)contentPanel).Controls.Add(versionLabel);
-            ((Control2)this).Controls.Add(contentPanel);
             SetClientSize(Scale(320), Scale(520));
+            ((Control2)this).Controls.Add(contentPanel);
         }
 
         private int ContentWidth()
@@ -191,7 +192,7 @@ namespace Views
             ((Control2)checkBox).Font = new FontSpec("맑은 고딕", 9.5f, GraphicsUnit.Regular, FontStyle.Point, 129);
             ((Control2)checkBox).SetPadding(new Thickness(Scale(2), Scale(6), 0, Scale(6)));
             ((Control2)checkBox).SetMargin(Cursors.PointingHand());
-            ((Control2)checkBox).SetMargin(key);
+            ((Control2)checkBox).SetMargin((object)key);
             // The value is read before queuing, so the queued action applies the state at the
             // moment of the click rather than whatever the box shows later.
             checkBox.CheckedChanged += new EventHandler((object s, EventArgs e) => {
@@ -236,7 +237,7 @@ namespace Views
             ((Control2)slider).SetPadding(new Point(0, Scale(20)));
             ((Control2)slider).SetMargin(new Size(ContentWidth(), Scale(30)));
             slider.SetAutoSize(false);
-            ((Control2)slider).SetMargin(key);
+            ((Control2)slider).SetMargin((object)key);
             // The label is refreshed even while loading. Only the push to the game is skipped.
             slider.SetMargin(new EventHandler((object s, EventArgs e) => {
                 ((Control2)valueLabel).Text = $"{slider.GetDefaultRoot()}%";

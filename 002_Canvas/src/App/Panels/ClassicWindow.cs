@@ -20,6 +20,8 @@ namespace App.Panels
         public void SetSize(int w, int h) => SetClientSize(w, h);
         /// <summary>The host's flag for this window's key follows its visibility (MainGame pushes content only while it is set).</summary>
         protected override void OnVisibleChanged(System.EventArgs e) { base.OnVisibleChanged(e); global::Controls.ClassicWindowHost.SetFlag(WindowKey ?? "", GetVisibleFlag()); }
+        /// <summary>The title-bar close box closes the window, then MainGame runs its closer for this key (MainGame.OnWindowClosed).</summary>
+        internal override void CloseFromNative() { base.CloseFromNative(); if (!GetVisibleFlag()) global::Controls.ClassicWindowHost.EnqueueUiAction((global::Canvas.MainGame g) => g.OnWindowClosed(WindowKey)); }
         protected virtual bool SupportsScaling => true;
         protected virtual bool AllowsSelection() => true;
         protected virtual bool ShowWithoutActivation => false;

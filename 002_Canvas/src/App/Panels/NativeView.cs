@@ -602,7 +602,7 @@ namespace App.Panels
                 isClosing = false;
             }
         }
-        internal void CloseFromNative()
+        internal virtual void CloseFromNative()
         {
             GetDefaultMargin();
         }

@@ -19,7 +19,7 @@ namespace App.Panels;
 [SupportedOSPlatform("windows")]
 internal sealed class SkillPanel : PanelBase
 {
-    private const string SkillImageBaseUrl = "https://game-host.example/client/skill/";
+    private static readonly string SkillImageBaseUrl = Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + "/client/skill/" : "https://game-host.example/client/skill/";
 
     // 스킬 이미지 출력용 HttpClient.
     private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -83,6 +83,51 @@ internal sealed class SkillPanel : PanelBase
         SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));
         ResetEditor();
         SetClientSize(ScaleValue(320), ScaleValue(432));
+    }
+
+    /// <summary>One row per skill (icon, then name · rank stage · stamina), greyed when it can't be used; a click picks it.</summary>
+    public void ApplySnapshot(AbilitySnapshot snapshot)
+    {
+        titleLabel.Text = snapshot.HasSkills ? $"능력   체력 {snapshot.Stamina:#,##0}" : "불러오는 중...";
+        skillList.SuspendLayout();
+        skillList.Controls.DisposeAll();
+        foreach (SkillRow skill in snapshot.Skills)
+        {
+            PictureBox icon = new PictureBox();
+            icon.SetMargin(ScaleSize(28, 28));
+            icon.SetMargin(SizeMode.Zoom);
+            ImageButton row = CreateButton($"{skill.Name} · {skill.Grade} {skill.ExpLevel}단계 · 체력 {skill.Stamina}", 0, 0, 264, System.Drawing.Color.FromArgb(55, 55, 55), () => SelectSkill(skill));
+            if (!skill.CanUse) row.SetPadding(System.Drawing.Color.FromArgb(96, 104, 120));
+            skillList.Controls.Add(icon);
+            skillList.Controls.Add(row);
+            LoadSkillImage(skill.Img, icon);
+        }
+        skillList.ResumeLayout();
+    }
+
+    /// <summary>As the HUD list: an unusable skill makes the game tell its requirement, one without a target is used at once,
+    /// the others open the editor (a colour picks through the colour dialog, weather takes an option and a level).</summary>
+    private void SelectSkill(SkillRow skill)
+    {
+        string id = skill.Id;
+        if (!skill.CanUse) { ClassicWindowHost.EnqueueUiAction(bridge => bridge.TriggerSetting(id)); return; }
+        if (skill.TargetType == 0) { ClassicWindowHost.EnqueueUiAction(bridge => bridge.ApplyTextSetting(id, "")); return; }
+        ResetEditor();
+        currentSkill = skill;
+        editTitleLabel.Text = skill.Name;
+        if (skill.TargetType == 4)
+        {
+            valueField.SetVisible(false);
+            optionBox.DefaultFont.Clear();
+            optionBox.DefaultFont.AppendItems(new List<object>(skill.Options).ToArray());
+            optionBox.SetWidth(skill.Options.Count > 0 ? 0 : -1);
+            levelBox.Text = "30";
+            optionBox.SetVisible(true);
+            levelBox.SetVisible(true);
+        }
+        else valueField.Text = skill.TargetType == 3 ? "FF4040" : "";
+        editPanel.SetVisible(true);
+        if (skill.TargetType == 3) PickColor();
     }
 
     private ImageButton CreateButton(string text, int x, int y, int width, System.Drawing.Color backColor, Action onClick)

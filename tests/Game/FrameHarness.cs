@@ -1,0 +1,90 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Canvas;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Runs Canvas.MainGame's own loop in its real SDL window (CI: xvfb-run): Initialize/LoadContent through RunOneFrame,
+// then SDL event pumping + Game.Tick per frame, as SdlGamePlatform.RunLoop does. Clicks and keys go in through the
+// X server (XTest), where MonoGame's Mouse/Keyboard.GetState read them back.
+public sealed class FrameHarness : IDisposable
+{
+	public readonly Harness H;
+	public MainGame Game => H.Game;
+	static readonly IntPtr X = XOpenDisplay(null);
+	readonly object platform;
+	readonly MethodInfo pump;
+
+	static FrameHarness() => GameServer.Received ??= new();
+
+	public FrameHarness(Action<Harness> before = null)
+	{
+		string font = Path.Combine(AppContext.BaseDirectory, "Assets", "NanumGothic-Regular.ttf");
+		if (!File.Exists(font)) { Directory.CreateDirectory(Path.GetDirectoryName(font)); File.Copy("/usr/share/fonts/truetype/nanum/NanumGothic.ttf", font); }
+		Harness.CallOn(typeof(MainGame).Assembly.GetType("Canvas.NativeResolver"), "Install"); // as Main does
+		H = new Harness();
+		before?.Invoke(H);
+		platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game);
+		pump = platform.GetType().GetMethod("SdlRunLoop", BindingFlags.Instance | BindingFlags.NonPublic);
+		Game.RunOneFrame();
+		IntPtr w = Game.Window.Handle;
+		SDL_ShowWindow(w);
+		SDL_RaiseWindow(w);
+		Frames(5);
+		SDL_SetWindowInputFocus(w);
+		Frames(5);
+	}
+
+	public void Frame() { pump.Invoke(platform, null); Game.Tick(); }
+	public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
+	// Runs frames until the condition holds; false after max frames.
+	public bool Until(Func<bool> ok, int max = 300) { for (int i = 0; i < max; i++) { if (ok()) return true; Frame(); } return ok(); }
+
+	public void Move(int x, int y) { var b = Game.Window.ClientBounds; XTestFakeMotionEvent(X, -1, b.X + x, b.Y + y, 0); XSync(X, false); Frames(2); }
+	// A left click at (x, y) in the window: move, press, release, each seen by the game on its own frames.
+	public void Click(int x, int y) { Move(x, y); XTestFakeButtonEvent(X, 1, true, 0); XSync(X, false); Frames(2); XTestFakeButtonEvent(X, 1, false, 0); XSync(X, false); Frames(3); }
+	public void Click(Rectangle r) => Click(r.Center.X, r.Center.Y);
+	public void Key(uint keysym) { uint k = XKeysymToKeycode(X, keysym); XTestFakeKeyEvent(X, k, true, 0); XSync(X, false); Frames(1); XTestFakeKeyEvent(X, k, false, 0); XSync(X, false); Frames(2); }
+	public void Type(string text) { foreach (char c in text) Key(c); }
+
+	// The game's own pixel scale (ui.A(f)) for recomputing a panel's layout.
+	public int Px(float f) => (int)Harness.CallOn(H.Get<object>("ui"), "A", f);
+	public Microsoft.Xna.Framework.Graphics.Viewport Viewport => Game.GraphicsDevice.Viewport;
+
+	// Past the login screen the game's own way (terms taken, ResumeLogin), into the world with the stand-in's welcome.
+	public FrameHarness Enter()
+	{
+		H.Set("termsStage", 1);
+		H.Call("ResumeLogin");
+		Assert.True(Until(() => H.Get<bool>("isLoggedIn") && H.Get<bool>("isReady") && H.Get<object>("currentMap") != null), "not in the world");
+		Frames(10);
+		GameServer.Received.Clear();
+		return this;
+	}
+
+	// The next message of that kind the stand-in took from this game (null if none came while frames ran).
+	public System.Text.Json.Nodes.JsonObject Sent(string kind, int frames = 60)
+	{
+		int me = H.Session.GetPlayerId();
+		for (int i = 0; i < frames; i++, Frame())
+			while (GameServer.Received.TryDequeue(out var m))
+				if (m.Player == me && m.Kind == kind) return m.Data ?? new();
+		return null;
+	}
+	public void Push(string kind, System.Text.Json.Nodes.JsonObject d) => Harness.Server.Push(H.Session.GetPlayerId(), kind, d).Wait();
+
+	public void Dispose() { Move(-1000, -1000); H.Dispose(); }
+
+	// The SDL library MonoGame loaded (same soname, so the loader hands back the loaded copy).
+	[DllImport("libSDL2-2.0.so.0")] static extern void SDL_ShowWindow(IntPtr w);
+	[DllImport("libSDL2-2.0.so.0")] static extern void SDL_RaiseWindow(IntPtr w);
+	[DllImport("libSDL2-2.0.so.0")] static extern int SDL_SetWindowInputFocus(IntPtr w);
+	[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+	[DllImport("libX11.so.6")] static extern int XSync(IntPtr d, bool discard);
+	[DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr d, nuint keysym);
+	[DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr d, int screen, int x, int y, nuint delay);
+	[DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr d, uint button, bool press, nuint delay);
+	[DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr d, uint keycode, bool press, nuint delay);
+}

@@ -1,0 +1,335 @@
+using System.Net;
+using System.Security.Cryptography;
+using App.Region;
+using Canvas;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Program jobs 1-10 and 39 (shared/JOBS.md) through MainGame's own entry methods, against the game-server stand-in.
+[Collection("Game")]
+public class StartJobsTests
+{
+	static void Type(TextEditor e, string s) { e.Text = s; e.CaretIndex = s.Length; }
+	static string Mode(Harness h) => h.Get<object>("currentMode").ToString();
+	static IEnumerable<string> Chat(Harness h) => h.Get<LogBuffer>("messageLog").Entries().Select(e => e.Message);
+	static string Account() => (string)Harness.CallOn(typeof(MainGame), "LoadAccount");
+	static void ClearAccount() => Harness.CallOn(typeof(MainGame), "ClearAccount");
+
+	[Fact]
+	public void TermsConsentSavesItAndResumesTheWaitingLogin()
+	{
+		using var h = new Harness();
+		h.Call("BeginConnect", Harness.Url);
+		h.Set("termsPending", true);
+		Assert.False((bool)h.Call("IsTermsAccepted"));
+		h.Call("AcceptTerms");
+		Assert.True((bool)h.Call("IsTermsAccepted"));
+		Assert.Contains("eulaVer=1", File.ReadAllText((string)h.Call("GetSettingsFilePath")));
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+		Assert.False(h.Get<bool>("isMenuOpen2"));
+	}
+
+	[Fact]
+	public void EmailLoginConnectsWithThePortalTokenAndAutoLoginReusesIt()
+	{
+		var forms = new List<Dictionary<string, string>>();
+		Harness.UsePortal(f => { forms.Add(f); return "{\"token\":\"tok-mail\"}"; });
+		ClearAccount();
+		using (var h = new Harness())
+		{
+			h.Set("termsStage", 1);
+			h.Frame();
+			Assert.True(h.Get<bool>("isMenuOpen2"));
+			h.Set("AutoLoginOn", true);
+			Type(h.Get<TextEditor>("titleInput"), " a@b.c ");
+			Type(h.Get<TextEditor>("subtitleInput"), "pw 1");
+			h.Call("TryStartLogin");
+			Assert.True(h.Pump(() => !h.Get<bool>("isMenuOpen2"), frames: true));
+			Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+			Assert.Equal(("login", "a@b.c", "pw 1"), (forms[0]["action"], forms[0]["email"], forms[0]["password"]));
+			Assert.Equal("tok-mail", Account());
+		}
+		using (var h = new Harness())
+		{
+			h.Set("termsStage", 1);
+			h.Set("AutoLoginOn", true);
+			h.Frame();
+			Assert.False(h.Get<bool>("isMenuOpen2"));
+			Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+		}
+		ClearAccount();
+	}
+
+	[Fact]
+	public void DeviceCodeLoginShowsTheCodeThenConnectsOnApproval()
+	{
+		var actions = new List<string>();
+		Harness.UsePortal(f => { actions.Add(f["action"]); return f["action"] == "start" ? "{\"code\":\"AB12CD\"}" : "{\"token\":\"tok-web\"}"; });
+		using var h = new Harness();
+		h.Set("termsStage", 1);
+		h.Frame();
+		h.Call("StartSocialLogin", false);
+		Assert.True(h.Pump(() => h.Get<string>("cxw") == "AB12CD"));
+		Assert.True(h.Pump(() => !h.Get<bool>("isMenuOpen2"), 8000, frames: true));
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+		Assert.Equal(new[] { "start", "poll" }, actions);
+	}
+
+	[Fact]
+	public void GuestStartChecksTheBirthDateAndRefusesUnderSixteen()
+	{
+		using var h = new Harness();
+		h.Call("BeginConnect", Harness.Url);
+		void Enter(string s) { h.Get<TextEditor>("tagInput").Clear(); foreach (char c in s + "\r") h.Call("HandleTextInput", c); }
+		Enter(DateTime.Today.AddYears(-16).AddDays(1).ToString("yyyyMMdd"));
+		Assert.Contains("16", h.Get<string>("deleteResultMessage"));
+		Assert.Null(h.Session);
+		Enter("19900101");
+		Assert.Equal("1990-01-01", h.Get<string>("cyk"));
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+	}
+
+	[Fact]
+	public void ContentDownloadWaitsForSizeConsentThenEntersTheWorld()
+	{
+		string src = Directory.CreateTempSubdirectory("street-src").FullName, root = Directory.CreateTempSubdirectory("street-dst").FullName;
+		BlankStreet.Write(Path.Combine(src, "Street"));
+		var files = Directory.GetFiles(src, "*", SearchOption.AllDirectories);
+		int port = Harness.FreePort();
+		var l = new HttpListener();
+		l.Prefixes.Add($"http://127.0.0.1:{port}/");
+		l.Start();
+		string manifest = System.Text.Json.JsonSerializer.Serialize(new { baseUrl = $"http://127.0.0.1:{port}/f/", files = files.Select(f => new { path = Path.GetRelativePath(src, f), hash = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f))), size = new FileInfo(f).Length }) });
+		_ = Task.Run(async () =>
+		{
+			while (l.IsListening)
+			{
+				var c = await l.GetContextAsync();
+				string p = c.Request.Url.AbsolutePath;
+				c.Response.OutputStream.Write(p == "/manifest.json" ? System.Text.Encoding.UTF8.GetBytes(manifest) : File.ReadAllBytes(Path.Combine(src, p[3..])));
+				c.Response.Close();
+			}
+		});
+		string oldRoot = Harness.GetOn<string>(typeof(MainGame), "cachedDataRoot"), oldManifest = Environment.GetEnvironmentVariable("GARVINEX_MANIFEST");
+		using var h = new Harness();
+		try
+		{
+			h.Set("cachedDataRoot", root);
+			Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
+			Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", $"http://127.0.0.1:{port}/manifest.json");
+			h.Call("StartStreetSync");
+			Assert.True(h.Pump(() => h.Get<bool>("showResourcePrompt")));
+			Assert.Equal(files.Sum(f => new FileInfo(f).Length), h.Get<long>("resourceBytes"));
+			Assert.False(Directory.Exists(Path.Combine(root, "Street")));
+			h.Call("AcceptResourceDownload");
+			Assert.True(h.Pump(() => { h.Call("CheckStreetResult"); return h.Get<object>("map") != null; }));
+			Assert.True(File.Exists(Path.Combine(root, "Street", "M", "Map00103.jmm")));
+			Assert.Equal(Path.Combine(root, "Street"), Environment.GetEnvironmentVariable("GARVINEX_STREET"));
+		}
+		finally
+		{
+			l.Stop();
+			h.Set("cachedDataRoot", oldRoot);
+			Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
+			Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", oldManifest);
+		}
+	}
+
+	[Fact]
+	public void QueueForACrowdedAreaHoldsTheScreenUntilTheServerLetsIn()
+	{
+		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":3}}", "{\"s\":2,\"t\":\"queue\",\"d\":{\"place\":\"00104\"}}");
+		using var h = new Harness();
+		h.Call("K", url);
+		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene")));
+		Assert.Equal("00104", h.Get<string>("cxr"));
+		Assert.True((bool)h.Call("IsQueued"));
+	}
+
+	[Fact]
+	public void ClickingTheParkWalksThereAlongThePath()
+	{
+		using var h = new Harness().Frame();
+		var walker = h.Get<global::MapData.PathMover>("walker");
+		var (x, y) = (walker.TileX, walker.TileY);
+		var vp = h.Game.GraphicsDevice.Viewport;
+		h.Call("HandleLeftClick", new Vector2(vp.Width / 2 + 96, vp.Height / 2 + 48));
+		Assert.Equal(global::MapData.PathMover.TileCenter(x + 3, y + 2), walker.TargetWorldPosition);
+		Assert.True(h.Pump(() => (walker.TileX, walker.TileY) == (x + 3, y + 2) && !walker.IsMoving, frames: true));
+	}
+
+	[Fact]
+	public void ChatLineComesBackFromTheServerAndIsWrittenToTheDailyLog()
+	{
+		using var h = new Harness().Frame().Connect();
+		h.Call("SetFeatureEnabled", "chatLogSave", true);
+		h.Call("SubmitInputText", "  hello park ");
+		Assert.True(h.Pump(() => Chat(h).Contains("hello park"), frames: true));
+		h.Call("FlushChatLog");
+		string log = Path.Combine(Harness.Root, "config", "Garvinex", "채팅기록", DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+		Assert.Contains("hello park", File.ReadAllText(log));
+	}
+
+	[Fact]
+	public void SlashCommandKnownIsHandledLocallyUnknownGoesToTheServer()
+	{
+		using var h = new Harness().Frame().Connect();
+		h.Call("SubmitInputText", "/inv");
+		Assert.Equal("LowerB", Mode(h));
+		h.Call("SubmitInputText", "/dance now");
+		Assert.True(h.Pump(() => Chat(h).Contains("/dance now")));
+		Assert.DoesNotContain("/inv", Chat(h));
+	}
+
+	[Fact]
+	public void MainMenuKeysOpenTheirModes()
+	{
+		using var h = new Harness().Frame().Connect();
+		var modes = new List<string>();
+		for (int i = 0; i < 9; i++)
+		{
+			h.Set("currentMode", Enum.Parse(h.Get<object>("currentMode").GetType(), "UpperA"));
+			h.Call("TryToggleFunctionSlot", i);
+			modes.Add(Mode(h));
+		}
+		// item, job, ability, myinfo, friend, note, bus, map, settings (F8/F9 swapped)
+		Assert.Equal(new[] { "LowerB", "UpperE", "LowerE", "UpperF", "LowerC", "LowerD", "LowerA", "UpperG", "UpperC" }, modes);
+		Assert.True(h.Get<bool>("dai"));
+	}
+
+	// Rules the start jobs rest on: welcome flags, refusals, login failures, consent thresholds, the update notice.
+
+	[Theory]
+	[InlineData("{}", true)]
+	[InlineData("{\"banned\":true,\"banReason\":\"spam\"}", false)]
+	[InlineData("{\"update\":true,\"version\":2.5}", false)]
+	public void WelcomeFlagsDecideBetweenTheParkAndTheBanOrUpdateScreen(string flags, bool ready)
+	{
+		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":" + flags.Replace("{", "{\"id\":9,").Replace(",}", "}") + "}");
+		using var h = new Harness().Frame();
+		h.Call("BeginConnect", url);
+		h.Call("ResumeLogin");
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+		Assert.Equal(ready, h.Get<bool>("isReady"));
+		Assert.Equal(flags.Contains("banned"), h.Session.E());
+		Assert.Equal(flags.Contains("update"), h.Session.b());
+		if (!ready) h.Frame();
+	}
+
+	[Theory]
+	[InlineData("underage", true)]
+	[InlineData("birth", false)]
+	public void UnderageAnswerDropsTheSessionAndAsksForTheBirthDateOnlyWhenNotRefused(string reason, bool refused)
+	{
+		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"underage\",\"d\":{\"reason\":\"" + reason + "\"}}");
+		using var h = new Harness();
+		h.Call("K", url);
+		Assert.True(h.Pump(() => h.Session == null));
+		Assert.True(h.Get<bool>("isMenuOpen2"));
+		Assert.True(h.Get<bool>("cyj"));
+		Assert.Equal(!refused, h.Get<bool>("cyi"));
+		Assert.Equal(refused, h.Get<string>("deleteResultMessage").Contains("16"));
+	}
+
+	[Fact]
+	public void StandInRefusesAnUnderageBirthDateSentPastTheLocalCheck()
+	{
+		using var h = new Harness();
+		h.Call("BeginConnect", Harness.Url);
+		h.Set("cyk", DateTime.Today.AddYears(-10).ToString("yyyy-MM-dd"));
+		h.Call("ResumeLogin");
+		Assert.True(h.Pump(() => h.Session == null));
+		Assert.False(h.Get<bool>("isLoggedIn"));
+		Assert.Contains("16", h.Get<string>("deleteResultMessage"));
+	}
+
+	[Theory]
+	[InlineData("sessionExpired")]
+	[InlineData("duplicateLogin")]
+	public void SessionEndedByTheServerReturnsToTheLoginScreen(string kind)
+	{
+		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":4}}", "{\"s\":2,\"t\":\"" + kind + "\",\"d\":{}}");
+		using var h = new Harness();
+		h.Call("K", url);
+		Assert.True(h.Pump(() => h.Session == null));
+		Assert.False(h.Get<bool>("isLoggedIn"));
+		Assert.True(h.Get<bool>("isMenuOpen2"));
+		Assert.Equal(url, h.Get<string>("serverUrl"));
+		Assert.NotNull(h.Get<string>("deleteResultMessage"));
+	}
+
+	[Theory]
+	[InlineData("{\"error\":\"wrong\"}", "올바르지 않습니다")]
+	[InlineData("{\"error\":\"throttled\"}", "10분")]
+	[InlineData("{\"error\":\"migrate\"}", "이관")]
+	[InlineData("{}", "로그인에 실패했습니다")]
+	[InlineData(null, "서버에 연결할 수 없습니다")]
+	public void EmailLoginFailuresShowTheirMessageAndAllowARetry(string answer, string message)
+	{
+		Harness.UsePortal(_ => answer ?? throw new HttpRequestException("down"));
+		using var h = new Harness();
+		Type(h.Get<TextEditor>("titleInput"), "a@b.c");
+		Type(h.Get<TextEditor>("subtitleInput"), "pw");
+		h.Call("TryStartLogin");
+		Assert.True(h.Pump(() => !h.Get<bool>("cyf")));
+		Assert.Contains(message, h.Get<string>("deleteResultMessage"));
+		Assert.Null(h.Get<string>("sessionToken"));
+	}
+
+	[Fact]
+	public void EmailLoginWithAnEmptyFieldAsksWithoutCallingThePortal()
+	{
+		int calls = 0;
+		Harness.UsePortal(_ => { calls++; return "{}"; });
+		using var h = new Harness();
+		Type(h.Get<TextEditor>("titleInput"), "   ");
+		Type(h.Get<TextEditor>("subtitleInput"), "pw");
+		h.Call("TryStartLogin");
+		Assert.False(h.Get<bool>("cyf"));
+		Assert.Contains("비밀번호를 입력", h.Get<string>("deleteResultMessage"));
+		Assert.Equal(0, calls);
+	}
+
+	[Fact]
+	public void DeviceCodeExpiryClearsTheCode()
+	{
+		Harness.UsePortal(f => f["action"] == "start" ? "{\"code\":\"ZZ99\"}" : "{\"error\":\"expired\"}");
+		using var h = new Harness();
+		h.Call("StartSocialLogin", false);
+		Assert.True(h.Pump(() => h.Get<string>("cxw") == "ZZ99"));
+		Assert.True(h.Pump(() => h.Get<string>("cxw") == ""));
+		Assert.Contains("만료", h.Get<string>("deleteResultMessage"));
+	}
+
+	[Theory]
+	[InlineData(false, 1000L, false)]
+	[InlineData(true, 1000L, true)]
+	[InlineData(true, 20971520L, false)]
+	public void SizeConsentIsSkippedOnlyForSmallUpdatesOfInstalledContent(bool installed, long size, bool skipped)
+	{
+		using var h = new Harness();
+		h.Set("streamReady", installed);
+		var answer = (Task<bool>)h.Call("RequestResourceConsent", size);
+		Assert.Equal(skipped, answer.IsCompleted);
+		Assert.Equal(!skipped, h.Get<bool>("showResourcePrompt"));
+		h.Call("AcceptResourceDownload");
+		Assert.True(answer.Result);
+		Assert.True(((Task<bool>)h.Call("RequestResourceConsent", size * 100)).IsCompleted);
+	}
+
+	[Fact]
+	public void UpdateNoticeWaitsUntilReadyAndShowsOnce()
+	{
+		using var h = new Harness();
+		h.Set("latestVersion", "9.9");
+		h.Set("updateFound", true);
+		h.Call("NotifyUpdate");
+		Assert.DoesNotContain(Chat(h), m => m.Contains("9.9"));
+		h.Set("isReady", true);
+		h.Call("NotifyUpdate");
+		h.Call("NotifyUpdate");
+		Assert.Single(Chat(h), m => m.Contains("9.9"));
+	}
+}
