@@ -12,7 +12,8 @@ fonts=/usr/share/fonts/truetype/nanum
 export GARVINEX_SERVER=ws://127.0.0.1:5299/ws
 export GARVINEX_MANIFEST=http://127.0.0.1:5298/manifest.json
 export GARVINEX_LANG_MANIFEST=http://127.0.0.1:5298/lang.json
-export GARVINEX_SITE=http://127.0.0.1:5298 # site links and the bus/skill window images (404 there: cards show their names)
+export GARVINEX_SITE=http://127.0.0.1:5298 # site links, the bus/skill/award/room images (404 there: cards show their names), the version file
+export CONTENT_APP_VER="$(cat 002_Canvas/bin/Debug/net10.0/app.ver 2>/dev/null || true)" # the built one: the update check finds no newer version
 export GARVINEX_STREET_DATA="${GARVINEX_STREET_DATA:-${XDG_DATA_HOME:-/tmp}/garvinex}"
 export GARVINEX_CJKFONT="${GARVINEX_CJKFONT:-$fonts/NanumGothic.ttf}"
 

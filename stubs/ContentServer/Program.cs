@@ -1,6 +1,9 @@
 // Stand-in for the content and language-pack download servers (GARVINEX_MANIFEST, GARVINEX_LANG_MANIFEST).
 // Serves on 127.0.0.1 only: /manifest.json (baseUrl, files[path, hash, size]) over <root>/Street,
 // /lang.json (baseUrl, assets[lang, path, hash, size, role]) over <root>/Lang/<code|common>/, and /files/<path>.
+// Also the site's account endpoint (GARVINEX_SITE): POST /api/game-auth, action=login (any e-mail with a password),
+// start (a link code) and poll (the code counts as confirmed at once), each answering {token} or {code,url} or {error}.
+// And the update check's version file (GARVINEX_SITE): /Online/App/app.ver answers CONTENT_APP_VER (404 when unset).
 // With no CONTENT_ROOT it generates the blank Street data (BlankStreet.cs) and a font language pack in a temp folder.
 using System.Net;
 using System.Security.Cryptography;
@@ -44,6 +47,18 @@ while (true)
         byte[] body = null;
         if (path == "/manifest.json") body = JsonSerializer.SerializeToUtf8Bytes(Manifest());
         else if (path == "/lang.json") body = JsonSerializer.SerializeToUtf8Bytes(LangManifest());
+        else if (path == "/api/game-auth")
+        {
+            var f = System.Web.HttpUtility.ParseQueryString(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+            body = JsonSerializer.SerializeToUtf8Bytes<object>(f["action"] switch
+            {
+                "login" => (f["password"] ?? "").Length > 0 ? new { token = "acct-" + f["email"] } : new { error = "wrong" },
+                "start" => new { code = "L" + Math.Abs((f["device"] ?? "").GetHashCode() % 100000), url = prefix + "link" },
+                "poll" => new { token = "dev-" + f["device"] },
+                _ => new { error = "action" }
+            });
+        }
+        else if (path == "/Online/App/app.ver" && Environment.GetEnvironmentVariable("CONTENT_APP_VER") is { Length: > 0 } ver) body = System.Text.Encoding.UTF8.GetBytes(ver);
         else if (path.StartsWith("/files/"))
         {
             string full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring(7))));

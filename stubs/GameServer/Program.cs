@@ -18,7 +18,7 @@ sealed class Player
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
-    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House;
+    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet;
     public List<string> Children = new(); public int Moves;
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
@@ -163,7 +163,7 @@ public sealed class GameServer
             raw[y * (w + 1) + 1 + x] = (byte)(x >= 4 && c < code.Length && cx < 3 && cy is >= 0 and < 5 && (font[code[c] - '0'] >> (14 - cy * 3 - cx) & 1) != 0 ? 0 : 230);
         }
         var z = new MemoryStream(); using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) zs.Write(raw);
-        var png = new MemoryStream(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        var png = new MemoryStream(); png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
         void Chunk(string type, byte[] body)
         {
             byte[] td = Encoding.ASCII.GetBytes(type).Concat(body).ToArray(); uint crc = 0xFFFFFFFF;
@@ -291,6 +291,11 @@ public sealed class GameServer
             case "addChild" or "removeChild":
                 if (me.Spouse != null) { if (t == "addChild") me.Children.Add(S("name")); else me.Children.Remove(S("name")); }
                 await SendTo(me, "family", Family(me));
+                break;
+            case "petInfo" or "petBag" when !me.Pet: await SendTo(me, "petAdopt", new JsonObject { ["price"] = 5000 }); break;
+            case "adoptPet" when !me.Pet && me.Money >= 5000 && S("name").Length >= 2:
+                me.Pet = true; me.Money -= 5000;
+                await SendTo(me, "inventory", Inventory(me));
                 break;
             case "moveHouse": me.House = true; break;
             case "enterBuilding": // the outskirts: the houses players moved into

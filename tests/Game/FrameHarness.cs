@@ -21,9 +21,10 @@ public sealed class FrameHarness : IDisposable
 
 	public FrameHarness(Action<Harness> before = null)
 	{
+		Assert.True(X != IntPtr.Zero, "no X display: run the tests under xvfb-run");
+		// LoadFontFiles takes the UI font only from Assets/ beside the exe (no font: DrawInterface draws nothing).
 		string font = Path.Combine(AppContext.BaseDirectory, "Assets", "NanumGothic-Regular.ttf");
-		if (!File.Exists(font)) { Directory.CreateDirectory(Path.GetDirectoryName(font)); File.Copy("/usr/share/fonts/truetype/nanum/NanumGothic.ttf", font); }
-		Harness.CallOn(typeof(MainGame).Assembly.GetType("Canvas.NativeResolver"), "Install"); // as Main does
+		if (!File.Exists(font)) { Directory.CreateDirectory(Path.GetDirectoryName(font)); File.Copy(Environment.GetEnvironmentVariable("GARVINEX_CJKFONT") ?? "/usr/share/fonts/truetype/nanum/NanumGothic.ttf", font); }
 		H = new Harness();
 		before?.Invoke(H);
 		platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game);
@@ -43,11 +44,12 @@ public sealed class FrameHarness : IDisposable
 	public bool Until(Func<bool> ok, int max = 300) { for (int i = 0; i < max; i++) { if (ok()) return true; Frame(); } return ok(); }
 
 	public void Move(int x, int y) { var b = Game.Window.ClientBounds; XTestFakeMotionEvent(X, -1, b.X + x, b.Y + y, 0); XSync(X, false); Frames(2); }
-	// A left click at (x, y) in the window: move, press, release, each seen by the game on its own frames.
-	public void Click(int x, int y) { Move(x, y); XTestFakeButtonEvent(X, 1, true, 0); XSync(X, false); Frames(2); XTestFakeButtonEvent(X, 1, false, 0); XSync(X, false); Frames(3); }
+	// A left click at (x, y) in the window: move, press, release on the next frame. (Held longer, a press in the stall
+	// search list drags its panel: DesktopUi's ScrollArea and DragHandle share the id 93 there.)
+	public void Click(int x, int y) { Move(x, y); Press(true); Press(false); Frames(2); }
+	void Press(bool down) { XTestFakeButtonEvent(X, 1, down, 0); XSync(X, false); Frame(); }
 	public void Click(Rectangle r) => Click(r.Center.X, r.Center.Y);
 	public void Key(uint keysym) { uint k = XKeysymToKeycode(X, keysym); XTestFakeKeyEvent(X, k, true, 0); XSync(X, false); Frames(1); XTestFakeKeyEvent(X, k, false, 0); XSync(X, false); Frames(2); }
-	public void Type(string text) { foreach (char c in text) Key(c); }
 
 	// The game's own pixel scale (ui.A(f)) for recomputing a panel's layout.
 	public int Px(float f) => (int)Harness.CallOn(H.Get<object>("ui"), "A", f);

@@ -84,4 +84,117 @@ public class FrameJobsTests
 		Assert.Equal(MapKey(f, 2), (string)f.Sent("travelTo")?["map"]);
 		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
 	}
+
+	[Fact]
+	public void StallSearchOpenButtonAsksForThatSellersStall()
+	{
+		using var f = new FrameHarness().Enter();
+		var peer = new Canvas.GameSession(Harness.Url, "token", "seller");
+		try
+		{
+			Assert.True(f.Until(() => { while (peer.TryTake(out _)) { } return peer.GetPlayerId() > 0; }));
+			peer.ListStallItem(4343, 90, 0);
+			Thread.Sleep(200);
+			// The search overlay's only opener is the stall list of the lost map view (DrawStallList), so it is opened
+			// through the method that list's button calls.
+			f.H.Call("ToggleSearch");
+			Assert.True(f.Until(() => f.H.Get<bool>("isListingLoaded")));
+			var shown = f.H.Get<System.Collections.IList>("chatLog").Cast<object>().ToList();
+			int i = shown.FindIndex(o => Harness.GetOn<int>(o, "Seller") == peer.GetPlayerId());
+			Assert.InRange(i, 0, 3);
+			f.Frames(3);
+			// DrawStallListings: panel (recorded in panelBounds2), sort row, search field, then 48-high rows whose
+			// right end holds the "열기" button.
+			var panel = f.H.Get<Rectangle>("panelBounds2");
+			int x = panel.X + f.Px(12), w = panel.Width - f.Px(24), y = panel.Y + f.Px(38) + f.Px(28) + f.Px(6) + f.Px(32) + f.Px(6) + i * f.Px(48);
+			int rh = f.Px(48) - f.Px(4);
+			f.Click(new Rectangle(x + w - f.Px(56) - f.Px(6), y + (rh - f.Px(28)) / 2, f.Px(56), f.Px(28)));
+			Assert.Equal(peer.GetPlayerId(), (int)f.Sent("requestStallView")?["seller"]);
+		}
+		finally { peer.Dispose(); }
+	}
+
+	[Fact]
+	public void ContentDownloadWaitsForSizeConsentThenInstalls()
+	{
+		// A fresh data root and a loopback manifest listing the blank Street files: the first start must ask.
+		string root = Directory.CreateTempSubdirectory("frame-dl").FullName, src = Path.Combine(root, "src");
+		BlankStreet.Write(Path.Combine(src, "Street"));
+		var files = Directory.GetFiles(src, "*", SearchOption.AllDirectories).ToDictionary(p => "/f/" + Path.GetRelativePath(src, p).Replace('\\', '/'), File.ReadAllBytes);
+		var http = new System.Net.HttpListener();
+		string url = $"http://127.0.0.1:{Harness.FreePort()}/";
+		http.Prefixes.Add(url);
+		http.Start();
+		string manifest = new JsonObject { ["baseUrl"] = url + "f/", ["files"] = new JsonArray(files.Select(e => (JsonNode)new JsonObject { ["path"] = e.Key[3..], ["hash"] = Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(e.Value)), ["size"] = e.Value.Length }).ToArray()) }.ToJsonString();
+		_ = Task.Run(async () =>
+		{
+			while (http.IsListening)
+			{
+				var c = await http.GetContextAsync();
+				byte[] b = c.Request.Url.AbsolutePath == "/manifest.json" ? System.Text.Encoding.UTF8.GetBytes(manifest) : files.GetValueOrDefault(c.Request.Url.AbsolutePath);
+				if (b == null) c.Response.StatusCode = 404; else c.Response.OutputStream.Write(b);
+				c.Response.Close();
+			}
+		});
+		string[] vars = { "GARVINEX_STREET_DATA", "GARVINEX_MANIFEST", "GARVINEX_STREET" };
+		var saved = vars.Select(Environment.GetEnvironmentVariable).ToArray();
+		object savedRoot = Harness.GetOn<string>(typeof(Canvas.MainGame), "cachedDataRoot");
+		try
+		{
+			using var f = new FrameHarness(h =>
+			{
+				Environment.SetEnvironmentVariable("GARVINEX_STREET_DATA", Path.Combine(root, "data"));
+				Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", url + "manifest.json");
+				Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
+				h.Set("cachedDataRoot", null); // GetDataRoot settles once per process
+			});
+			Assert.True(f.Until(() => f.H.Get<bool>("showResourcePrompt")));
+			f.Frames(3);
+			Assert.False(File.Exists(Path.Combine(root, "data", "street.done")));
+			var v = f.Viewport;
+			// DrawResourcePrompt: centred 340x214 panel, "지금 받기" on the right of the bottom row.
+			int pw = Math.Min(f.Px(340), v.Width - f.Px(24)), ph = f.Px(214), aw = (pw - f.Px(52)) / 2;
+			var panel = new Rectangle((v.Width - pw) / 2, (v.Height - ph) / 2, pw, ph);
+			f.Click(new Rectangle(panel.X + pw - f.Px(16) - aw, panel.Bottom - f.Px(42) - f.Px(14), aw, f.Px(42)));
+			Assert.True(f.H.Get<bool>("resourceAccepted"));
+			Assert.True(f.Until(() => File.Exists(Path.Combine(root, "data", "Street", "M", "Map00103.jmm")) && !f.H.Get<bool>("streamActive")));
+		}
+		finally
+		{
+			http.Stop();
+			for (int i = 0; i < vars.Length; i++) Environment.SetEnvironmentVariable(vars[i], saved[i]);
+			typeof(Canvas.MainGame).GetField("cachedDataRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, savedRoot);
+		}
+	}
+
+	[Fact]
+	public void TailorRepairsTheChosenCostumeKeepingItsParts()
+	{
+		using var f = new FrameHarness().Enter();
+		f.Push("jobs", new JsonObject { ["job"] = 4, ["jobs"] = new JsonArray(new JsonObject { ["id"] = 4, ["name"] = "tailor", ["tier"] = 1, ["exp"] = 0, ["level"] = 2, ["next"] = 100 }) });
+		f.Push("inventory", new JsonObject { ["money"] = 5000, ["items"] = new JsonArray(new JsonObject { ["id"] = 601, ["def"] = 9, ["qty"] = 1, ["loc"] = "inventory", ["cat"] = "costume", ["dur"] = 3, ["name"] = "coat", ["detail"] = "{\"preorder[2]\":5}" }) });
+		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory").Items.Any(i => i.Id == 601) && f.H.Get<int>("currentJobId") == 4));
+		f.H.Call("TryToggleFunctionSlot", 1); // F2: the job panel
+		f.Frames(3);
+		var v = f.Viewport;
+		// DrawJobPanel: a tier-2 tailor gets the middle "수선" button in the bottom row.
+		int pw = Math.Min(f.Px(254), v.Width - f.Px(16)), ph = Math.Min(f.Px(208) + f.Px(26), v.Height - f.Px(24));
+		var off = (Vector2)f.H.Call("GetPanelOffset", "job", pw, ph, v, 12);
+		var job = new Rectangle((v.Width - pw) / 2 + (int)off.X, (v.Height - ph) / 2 + (int)off.Y, pw, ph);
+		f.Click(new Rectangle(job.X + f.Px(89), job.Bottom - f.Px(36), f.Px(70), f.Px(26)));
+		Assert.True(f.H.Get<bool>("isRunning"));
+		// DrawRepairPanel: the costume in the first grid cell, then "수선하기" right of "뒤로".
+		int pad = f.Px(14), gap = f.Px(4), side = f.Px(172), cell = Math.Min(f.Px(40), Math.Max(f.Px(24), (v.Width - f.Px(24) - pad * 3 - 5 * gap - side) / 6));
+		int gw = 6 * cell + 5 * gap, rw = pad * 3 + gw + side, rh = f.Px(46) + 2 * cell + gap + f.Px(10) + f.Px(64) + f.Px(10) + f.Px(46) + f.Px(12);
+		off = (Vector2)f.H.Call("GetPanelOffset", "recolor", rw, rh, v, 12);
+		var panel = new Rectangle((int)((v.Width - rw) / 2f + off.X), (int)((v.Height - rh) / 2f + off.Y), rw, rh);
+		f.Click(new Rectangle(panel.X + pad, panel.Y + f.Px(46), cell, cell));
+		Assert.Equal(601L, f.H.Get<long>("lastSyncTick"));
+		int bw = (gw - f.Px(10)) / 2;
+		f.Click(new Rectangle(panel.X + pad + bw + f.Px(10), panel.Bottom - f.Px(46) - f.Px(12), bw, f.Px(46)));
+		var sent = f.Sent("repairItem");
+		Assert.Equal(601, (long)sent?["id"]);
+		Assert.Contains("preorder", (string)sent["state"]);
+		Assert.False(f.H.Get<bool>("isRunning"));
+	}
 }

@@ -151,5 +151,7 @@ public sealed class Harness : IDisposable
 
 	public GameSession Session => Get<GameSession>("gameSession");
 
-	public void Dispose() { Session?.Dispose(); Game.Dispose(); }
+	// Each game starts with no saved settings (settings.txt is read back at LoadContent).
+	public void Dispose() { Session?.Dispose(); Game.Dispose(); if (File.Exists(Settings)) File.Delete(Settings); }
+	public static string Settings => (string)CallOn(typeof(MainGame), "GetSettingsFilePath");
 }

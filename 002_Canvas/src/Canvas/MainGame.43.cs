@@ -263,7 +263,7 @@ public partial class MainGame : Game
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(4) };
             // The tick suffix makes every request URL distinct, so caches do not return an old
             // file.
-            string url = "https://download.app-updates.example/Online/App/app.ver" + "?t=" + Environment.TickCount64;
+            string url = SiteUrl("https://download.app-updates.example/Online/App/app.ver") + "?t=" + Environment.TickCount64;
             var remote = (await http.GetStringAsync(url)).Trim();
             WriteBootLog($"appver local={localVersion} remote={remote} url=https://download.app-updates.example/Online/App/app.ver");
             // Only a reply of 1 to 64 characters counts. Any text that differs from the local

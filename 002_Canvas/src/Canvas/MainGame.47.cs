@@ -647,8 +647,10 @@ public partial class MainGame : Game
 			NotifyUpdate();
 			bool inWorld = currentMap != null && isReady && !isMenuOpen2 && !IsStreetActive();
 			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
+			if (inWorld) HandleFunctionKeys(keyboard);
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
-			if (clickPending && inWorld && !isUiHandled && !isPaused && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
+			UpdateScrollSmoothing(dt);
+			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);

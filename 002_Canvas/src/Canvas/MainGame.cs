@@ -73,7 +73,40 @@ public partial class MainGame : Game
     private MapData.Level currentMap;
     // Lost in both copies; written from the callers in MainGame.8 (Initialize/LoadContent).
     private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
-    private void LoadMakeBonusSprite() { }
+    // Client LoadOptions: reads settings.txt back, the inverse of SaveSettings (MainGame.47).
+    private void LoadMakeBonusSprite()
+    {
+        string path = GetSettingsFilePath();
+        if (!File.Exists(path)) return;
+        var s = new Dictionary<string, string>();
+        foreach (string line in File.ReadAllLines(path))
+        {
+            int eq = line.IndexOf('=');
+            if (eq <= 0) continue;
+            string key = line[..eq], value = line[(eq + 1)..];
+            if (key.StartsWith("lab.")) SetRawFeatureValue(key[4..], value);
+            else if (key.StartsWith("panel.")) ParsePanelLayout(key[6..], value);
+            else if (key.StartsWith("hud.")) ParseRegionOffset(key[4..], value);
+            else if (key.StartsWith("panelzoom.")) LoadZoomSetting(key[10..], value);
+            else s[key] = value;
+        }
+        void B(string k, ref bool f) { if (s.TryGetValue(k, out var v)) f = v == "1"; }
+        void N(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
+        void F(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
+        void L<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
+        B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref voiceEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
+        F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref voiceVolume, 100f); F("chatLogOpacity", ref fadeAlpha2, 100f);
+        B("micTransmitOff", ref isHighlighted); B("voiceBtnHidden", ref isProfileHidden); B("mobileStatusHud", ref isDragging2); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
+        B("virtualStick", ref StickEnabled); B("photoFrame", ref isCompact); B("photoBtnHidden", ref hideActiveHouse); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
+        B("classicUi", ref forceBlur); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref panelHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
+        B("autoTranslate", ref autoTranslate); B("screenFx", ref isMuted); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
+        if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
+        if (s.TryGetValue("server", out var server) && server.Length > 0) serverName = server;
+        L("hideWords", bannedWords, w => w); L("favorites", btn, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
+        ApplyUiSettings();
+    }
+    // A fixed address of the code, moved onto GARVINEX_SITE when that is set (as the bus/skill images are).
+    private static string SiteUrl(string url) => Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + new Uri(url).PathAndQuery : url;
     private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
@@ -117,7 +150,7 @@ public partial class MainGame : Game
         faceGrid = new int[5, 5]; previousFaceGrid = new int[5, 5]; shuffledTiles = new int[5, 5]; isTilePlaced = new bool[5, 5];
         flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
         pendingFile = ""; hostName = ""; equippedDecoration = ""; houseName = ""; nickname2 = ""; ownerName2 = ""; selectedRoomKey = ""; inputText = ""; savedInputText = "";
-        tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; systemDisplayScale = ComputeUiScale();
+        tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
         _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
         if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
     }

@@ -48,6 +48,8 @@ namespace App.Region
         {
             this.device = device;
             this.baseUrl = baseUrl ?? "https://skills.example/client/skill/";
+            // GARVINEX_SITE, when set, takes the place of the host (the path stays: /client/bus/ ...).
+            if (Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site) this.baseUrl = site.TrimEnd('/') + new Uri(this.baseUrl).AbsolutePath;
             whitenDark = dark;
         }
 

@@ -1,0 +1,183 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using App.Region;
+using Canvas;
+using Concentus;
+using Concentus.Enums;
+using MacInterop;
+using Xunit;
+
+namespace Tests.Game;
+
+// No sound card here: OpenAL Soft's null output, set before any test opens OpenAL (as tests/Support does).
+static class NullAudio
+{
+	[System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+	[System.Runtime.CompilerServices.ModuleInitializer] internal static void Set() { if (OperatingSystem.IsLinux()) setenv("ALSOFT_DRIVERS", "null", 1); }
+}
+
+// The session's dispatch of the stand-in's replies: purchase/charge results, account link, junk dealer, trade, clubs,
+// family, voice, photos, outskirts, pets, captcha.
+[Collection("Game")]
+public class SessionGapsTests
+{
+	static SessionGapsTests() => GameServer.Received ??= new ConcurrentQueue<(int, string, JsonObject)>();
+
+	static Harness Open(Harness h = null) { h = (h ?? new Harness()).Connect(); Assert.True(h.Pump(() => Bag(h).Items.Count > 0)); return h; }
+	static ItemStore Bag(Harness h) => h.Get<ItemStore>("inventory");
+	static void Push(Harness h, string kind, JsonObject d) => Harness.Server.Push(h.Session.GetPlayerId(), kind, d).Wait();
+	static bool Has(object dictionary, int key) => ((IDictionary)dictionary).Contains(key);
+	static GameSession Peer()
+	{
+		var s = new GameSession(Harness.Url, "token", "peer");
+		for (var end = DateTime.Now.AddSeconds(5); s.GetPlayerId() == 0 && DateTime.Now < end; Thread.Sleep(10)) while (s.TryTake(out _)) { }
+		Assert.True(s.GetPlayerId() > 0);
+		return s;
+	}
+
+	[Fact]
+	public void PurchaseReplyEndsThePendingPurchaseAndAnUnansweredOneTimesOutInTheFrame()
+	{
+		using var h = Open(new Harness().Frame());
+		Push(h, "stallInfo", new JsonObject { ["seller"] = 0, ["items"] = new JsonArray(new JsonObject { ["itemId"] = 80, ["defId"] = 80, ["price"] = 100, ["qty"] = 5, ["name"] = "tea" }) });
+		Assert.True(h.Pump(() => h.Get<object>("currentMode").ToString() == "LowerF"));
+		h.Call("OpenListing", 80L);
+		h.Call("BuyItem", 80L, 1);
+		Assert.NotEqual(0L, h.Get<long>("pendingPurchaseRequest"));
+		Assert.True(h.Pump(() => h.Get<long>("pendingPurchaseRequest") == 0L));
+		h.Set("pendingPurchaseRequest", 99L);
+		h.Set("purchaseStartedAt", Environment.TickCount64 - 16000);
+		Assert.True(h.Pump(() => h.Get<long>("pendingPurchaseRequest") == 0L, frames: true));
+	}
+
+	[Fact]
+	public void OnlyAnAccountWithATokenIsLinked()
+	{
+		using var guest = new Harness().Connect();
+		Assert.True((bool)guest.Call("IsGuestAccount"));
+		using var member = new Harness();
+		member.Set("cyh", "account-token");
+		member.Connect();
+		Assert.False((bool)member.Call("IsGuestAccount"));
+	}
+
+	[Fact]
+	public void JunkDealerQuotesThePriceAndOnlyTheSaleSells()
+	{
+		using var h = Open();
+		long id = Bag(h).Items.First().Id;
+		h.Call("BeginSelling");
+		h.Call("ToggleWatch", id);
+		Assert.True(h.Pump(() => h.Get<long>("pendingSaleId") == 50));
+		Assert.Contains(Bag(h).Items, i => i.Id == id);
+		h.Call("SendWatchList");
+		Assert.True(h.Pump(() => !Bag(h).Items.Any(i => i.Id == id) && h.Get<long>("pendingSaleId") == -1));
+	}
+
+	[Fact]
+	public void TradeOpensOnTheRequestShowsTheOfferAndBothConfirmsExchange()
+	{
+		using var h = Open();
+		using var peer = Peer();
+		long id = Bag(h).Items.First().Id;
+		h.Session.SendTradeRequest(peer.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<MatchState>("Session")?.PartnerId == peer.GetPlayerId()));
+		Assert.Equal("UpperD", h.Get<object>("currentMode").ToString());
+		h.Call("AddCompareItem", id);
+		Assert.True(h.Pump(() => h.Get<MatchState>("Session").MyItems.Count == 1));
+		h.Call("RequestCharge");
+		Assert.True(h.Pump(() => h.Get<long>("chargeStartedAt") == 0L && h.Get<MatchState>("Session").MyLock));
+		peer.RequestChargeInfo();
+		Assert.True(h.Pump(() => h.Get<MatchState>("Session") == null && !Bag(h).Items.Any(i => i.Id == id)));
+	}
+
+	[Fact]
+	public void ClubsAndPopularClubsFillThePanel()
+	{
+		using var h = Open();
+		string name = "club" + h.Session.GetPlayerId();
+		h.Session.CreateClub(name);
+		var clubs = h.Get<List<(long, string, int, bool, string)>>("clubs");
+		Assert.True(h.Pump(() => clubs.Any(c => c.Item2 == name && c.Item5 == "방장")));
+		h.Call("ResetClubState");
+		Assert.True(h.Pump(() => h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == name)));
+	}
+
+	[Fact]
+	public void MarriageChildAndDivorceShowInTheFamily()
+	{
+		using var h = Open();
+		using var peer = Peer();
+		h.Call("ProposeMarriage", " player" + peer.GetPlayerId() + " ");
+		Assert.True(h.Pump(() => h.Get<object>("currentFamily") is { } f && Harness.GetOn<string>(f, "Description") == "player" + peer.GetPlayerId()));
+		h.Call("AddChild", "kid");
+		Assert.True(h.Pump(() => Harness.GetOn<List<string>>(h.Get<object>("currentFamily"), "Tags").Contains("kid")));
+		h.Call("DivorceSpouse");
+		Assert.True(h.Pump(() => h.Get<object>("currentFamily") == null));
+	}
+
+	[Fact]
+	public void AVoiceFrameFromAPlayerOnTheMapIsDecodedForThatPlayer()
+	{
+		var before = MainGame.MuteSource;
+		var voice = new VoiceSession();
+		voice.SetEnabled(true);
+		MainGame.MuteSource = voice;
+		try
+		{
+			// An earlier game's Dispose may have shut MonoGame's sound down (the program has one game); start it again.
+			typeof(Microsoft.Xna.Framework.Audio.SoundEffect).Assembly.GetType("Microsoft.Xna.Framework.Audio.OpenALSoundController")
+				.GetMethod("EnsureInitialized", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+			using var h = Open();
+			using var peer = Peer();
+			var packet = new byte[4000];
+			int n = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP).Encode(new short[960], 960, packet, packet.Length);
+			peer.SendAudio(packet[..n]);
+			Assert.True(h.Pump(() => Has(Harness.GetOn<object>(voice, "decoders"), peer.GetPlayerId())));
+		}
+		finally { voice.SetEnabled(false); MainGame.MuteSource = before; }
+	}
+
+	[Fact]
+	public void APhotoIsShownToThePlayersOnTheMap()
+	{
+		using var h = Open();
+		using var peer = Peer();
+		peer.AttachImage("iVBORw0KGgo=", "", "", "");
+		Assert.True(h.Pump(() => Has(h.Get<object>("rooms"), peer.GetPlayerId())));
+	}
+
+	[Fact]
+	public void OutskirtsListTheHousesPlayersMovedInto()
+	{
+		using var h = Open();
+		using var peer = Peer();
+		peer.MoveHouse();
+		Thread.Sleep(200);
+		h.Session.EnterBuilding(1);
+		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive") && h.Get<IList>("bubbles").Count > 0));
+	}
+
+	[Fact]
+	public void PetInfoWithoutAPetOffersTheEggAndAdoptingPaysForIt()
+	{
+		using var h = Open();
+		h.Session.C(0L);
+		Assert.True(h.Pump(() => h.Get<bool>("isWardrobeOpen") && h.Get<long>("hatchPrice") == 5000));
+		long money = h.Get<long>("Balance");
+		h.Session.A(1, "Kiyu");
+		h.Session.RequestMyInfo();
+		Assert.True(h.Pump(() => h.Get<long>("Balance") == money - 5000));
+	}
+
+	[Fact]
+	public void TheHundredthMoveBringsACaptchaWithAReadableCode()
+	{
+		using var h = Open(new Harness().Frame());
+		for (int i = 0; i < 100; i++) h.Session.MoveTo(i % 5, 1);
+		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
+		Assert.NotNull(h.Get<object>("cyy"));
+		Assert.Equal(4, h.Get<int>("cyu"));
+	}
+}

@@ -1,0 +1,62 @@
+using System.Net;
+using App.Region;
+using Canvas;
+using Xunit;
+
+namespace Tests.Game;
+
+// Program jobs 37 (settings read back at the next start) and 39 (the update check against the site's version file).
+[Collection("Game")]
+public class SettingsUpdateTests
+{
+	[Fact]
+	public void AcceptedTermsAndAToggleAreReadBackAtTheNextStart()
+	{
+		string saved;
+		using (var h = new Harness())
+		{
+			h.Call("AcceptTerms");
+			h.Call("ApplyToggleSetting", "sfx", true);
+			saved = File.ReadAllText(Harness.Settings);
+		}
+		File.WriteAllText(Harness.Settings, saved);
+		using (var h = new Harness().Frame())
+		{
+			Assert.True((bool)h.Call("IsTermsAccepted"));
+			Assert.True(h.Get<bool>("sfxEnabled"));
+		}
+	}
+
+	[Theory]
+	[InlineData("1.3", true)]
+	[InlineData("1.2", false)]
+	public void UpdateCheckNoticesOnlyAVersionFileThatDiffers(string served, bool notice)
+	{
+		int port = Harness.FreePort();
+		var l = new HttpListener();
+		l.Prefixes.Add($"http://127.0.0.1:{port}/");
+		l.Start();
+		_ = Task.Run(async () =>
+		{
+			var c = await l.GetContextAsync();
+			if (c.Request.Url.AbsolutePath == "/Online/App/app.ver") c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(served + "\n"));
+			else c.Response.StatusCode = 404;
+			c.Response.Close();
+		});
+		using var h = new Harness();
+		Environment.SetEnvironmentVariable("GARVINEX_SITE", $"http://127.0.0.1:{port}");
+		try
+		{
+			h.Set("localVersion", "1.2");
+			((Task)h.Call("CheckAppVersionAsync")).Wait();
+			h.Set("isReady", true);
+			h.Call("NotifyUpdate");
+			Assert.Equal(notice, h.Get<LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("새 버전") && e.Message.Contains(served)));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("GARVINEX_SITE", "http://127.0.0.1:9");
+			l.Stop();
+		}
+	}
+}
