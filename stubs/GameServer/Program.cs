@@ -18,7 +18,7 @@ sealed class Player
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
-    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet;
+    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves;
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
@@ -93,7 +93,7 @@ public sealed class GameServer
             return null;
         }
         var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws };
-        me.Name = "player" + me.Id;
+        me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
@@ -205,6 +205,9 @@ public sealed class GameServer
         {
             case "logout": return true;
             case "sever": await me.Socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "sever", CancellationToken.None); return true;
+            case "chat" when S("text") == "/창고": // the warehouse command: guests are refused
+                await SendTo(me, me.Guest ? "error" : "storage", me.Guest ? new JsonObject { ["code"] = "guest" } : new JsonObject { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray() });
+                break;
             case "chat" or "sendChat":
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
@@ -294,8 +297,11 @@ public sealed class GameServer
                 break;
             case "petInfo" or "petBag" when !me.Pet: await SendTo(me, "petAdopt", new JsonObject { ["price"] = 5000 }); break;
             case "adoptPet" when !me.Pet && me.Money >= 5000 && S("name").Length >= 2:
-                me.Pet = true; me.Money -= 5000;
+                me.Pet = true; me.PetName = S("name"); me.Money -= 5000;
                 await SendTo(me, "inventory", Inventory(me));
+                break;
+            case "petInfo": // an egg just adopted
+                await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = 1, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = 3600 });
                 break;
             case "moveHouse": me.House = true; break;
             case "enterBuilding": // the outskirts: the houses players moved into

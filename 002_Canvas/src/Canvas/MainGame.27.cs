@@ -622,7 +622,7 @@ namespace Canvas
         {
             lastRefreshTime = elapsedTime;
             refineTargetId = jobId;
-            gameSession?.RequestRefineInfo(jobId);
+            gameSession?.C(jobId);
         }
 
         private void StartCountdown(long price)

@@ -34,6 +34,16 @@ public partial class MainGame
 		return line;
 	}
 
+	// The pet window (DrawPetInfoWindow) from the stand-in's petInfo; keys are CreatureSnapshot's names.
+	private void ReadPet(JsonElement d)
+	{
+		int I(string k) => JsonReader.GetInt(d, k); bool B(string k) => JsonReader.GetBool(d, k);
+		nickname2 = JsonReader.GetString(d, "name"); password = JsonReader.GetString(d, "status"); ownerName2 = JsonReader.GetString(d, "owner");
+		(petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health) = (I("level"), I("idx"), I("hp"), I("hpMax"), I("hunger"), I("fatigue"), I("happy"), I("health"));
+		(petIntel, petStrength, petAgility, petSense, petCharm, petCocoonProgress, petHatchSecondsLeft) = (I("intel"), I("str"), I("agi"), I("sen"), I("cha"), I("cocoonProgress"), I("hatchLeftSec"));
+		(isEgg, isFollowing, isAdult, isBusy2, isOwned, isMainOpen) = (B("hatched"), B("outdoor"), B("cocoon"), B("dead"), B("mine"), true);
+	}
+
 	private void PollSession()
 	{
 		while (gameSession != null && gameSession.TryTakeAudio(out var frame)) (MuteSource as MacInterop.VoiceSession)?.DecodeRemoteFrame(frame.Peer, frame.Packet);
@@ -82,6 +92,9 @@ public partial class MainGame
 				case "clubs": clubs.Clear(); foreach (JsonElement c in Arr(d, "list")) clubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"), JsonReader.GetBool(c, "public"), JsonReader.GetString(c, "role"))); break;
 				case "popularClubs": popularClubs.Clear(); foreach (JsonElement c in Arr(d, "list")) popularClubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"))); break;
 				case "petAdopt": StartCountdown(m.GetLong("price")); break;
+				case "storage": isFilterActive = true; activeFilter = m.GetText("box"); slotCount = m.GetInt("slots"); plotsById.Clear(); foreach (JsonElement e in Arr(d, "items")) if (ItemStore.ParseItem(e) is { } it) plotsById[it.Slot] = it; break;
+				case "error": ShowNotification(GetErrorMessage(m.GetText("code"))); break;
+				case "petInfo": ReadPet(d); break;
 				case "family": originFamily = ReadFamily(d, "origin"); currentFamily = ReadFamily(d, "current"); break;
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;
 				case "buyers": OpenBuyerPicker(m.GetLong("tax")); break;

@@ -1,0 +1,54 @@
+using App.Region;
+using Xunit;
+
+namespace Tests.Game;
+
+// The openers joined to the slash commands: warehouse (server-side, guests refused), family, clubs, pet.
+[Collection("Game")]
+public class OpenersTests
+{
+	[Fact]
+	public void TheWarehouseRefusesAGuestAndOpensForAMember()
+	{
+		using var guest = new Harness().Connect();
+		guest.Call("HandleChatCommand", "/창고");
+		Assert.True(guest.Pump(() => guest.Get<LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("게스트는 창고"))));
+		Assert.False(guest.Get<bool>("isFilterActive"));
+		using var member = new Harness();
+		member.Set("cyh", "account-token");
+		member.Connect().Call("HandleChatCommand", "/창고");
+		Assert.True(member.Pump(() => member.Get<bool>("isFilterActive") && member.Get<string>("activeFilter") == "bank" && member.Get<int>("slotCount") == 20));
+	}
+
+	[Fact]
+	public void TheClubCommandOpensThePanelAndFillsPopularClubs()
+	{
+		using var h = new Harness().Connect();
+		h.Session.CreateClub("club" + h.Session.GetPlayerId());
+		h.Call("HandleChatCommand", "/동아리");
+		Assert.True(h.Get<bool>("isClubPanelOpen"));
+		Assert.True(h.Pump(() => h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == "club" + h.Session.GetPlayerId())));
+	}
+
+	[Fact]
+	public void TheFamilyCommandOpensThePanelAndReloadsTheFamily()
+	{
+		using var h = new Harness().Connect();
+		using var peer = new Harness().Connect();
+		h.Call("ProposeMarriage", "player" + peer.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<object>("currentFamily") != null));
+		h.Set("currentFamily", null);
+		h.Call("HandleChatCommand", "/가족");
+		Assert.True(h.Get<bool>("isFamilyOpen"));
+		Assert.True(h.Pump(() => h.Get<object>("currentFamily") != null));
+	}
+
+	[Fact]
+	public void ThePetCommandShowsTheAdoptedPetsInfo()
+	{
+		using var h = new Harness().Connect();
+		h.Session.A(1, "Kiyu");
+		h.Call("HandleChatCommand", "/펫");
+		Assert.True(h.Pump(() => h.Get<bool>("isMainOpen") && h.Get<string>("nickname2") == "Kiyu" && h.Get<int>("petHatchSecondsLeft") == 3600 && h.Get<bool>("isOwned")));
+	}
+}
