@@ -50,7 +50,15 @@ public sealed class GameServer
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
+    readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock)>> shops = new();
     int nextId = 1000; long nextItem = 1;
+
+    List<(long Id, long Def, long Price, long Stock)> Shop(string id) => shops.GetOrAdd(id, _ => new());
+    JsonObject ShopAdmin(string shop)
+    {
+        lock (Shop(shop))
+            return new() { ["shop"] = shop, ["name"] = "Shop " + shop, ["listings"] = new JsonArray(Shop(shop).Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["def"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["stock"] = x.Stock }).ToArray()) };
+    }
 
     public async Task Serve(WebSocket ws)
     {
@@ -106,7 +114,8 @@ public sealed class GameServer
         return me;
     }
 
-    static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray() };
+    // The map's buildings: its name's hall and shop, at fixed map-image points.
+    static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray(new[] { ("Hall", 120, 80), ("Shop", 300, 200) }.Select(b => (JsonNode)new JsonObject { ["n"] = Maps.First(m => m.Num == me.Map).Name + " " + b.Item1, ["x"] = b.Item2, ["y"] = b.Item3 }).ToArray()) };
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
     static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
@@ -208,6 +217,9 @@ public sealed class GameServer
             case "chat" when S("text") == "/창고": // the warehouse command: guests are refused
                 await SendTo(me, me.Guest ? "error" : "storage", me.Guest ? new JsonObject { ["code"] = "guest" } : new JsonObject { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray() });
                 break;
+            case "chat" when S("text").StartsWith("/상점관리 "): await SendTo(me, "shopAdmin", ShopAdmin(S("text")[6..].Trim())); break; // a shop's admin panel
+            case "addShopListing": lock (Shop(S("shop"))) Shop(S("shop")).Add((Interlocked.Increment(ref nextItem), L("item"), L("price"), L("stock"))); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
+            case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "chat" or "sendChat":
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
@@ -222,7 +234,7 @@ public sealed class GameServer
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
                 await SendTo(me, "map", MapPayload(me));
                 break;
-            case "requestStalls": await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
+            case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
             case "requestFavorites": await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
             case "refreshInventory": await SendTo(me, "inventory", Inventory(me)); break;
             case "purchase" or "purchaseFromPage":

@@ -97,6 +97,16 @@ bool over=UiToolkit.Hit(o,pointerPosition)&&UiToolkit.Hit(g,pointerPosition);ui.
 ui.DrawText(s.Item1,new Vector2(o.X+ui.Px(10),o.Y+ui.Px(8)),13,Color.White);
 if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Hit(g,clickPosition)&&UiToolkit.Hit(o,clickPosition))FocusAt(s.Item2,s.Item3);}
 ui.PopClip(sc);}
+void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Px(10),sw=ui.Px(200);
+ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Px(10),w,ui.Px(26)),17,UiToolkit.TextColor);
+if(ui.Button(new Rectangle(p.Right-ui.Px(40),p.Y+ui.Px(8),ui.Px(30),ui.Px(28)),"X",14)){LeaveMap();currentMode=InputState.UpperA;return;}
+var a=new Rectangle(p.X+m,p.Y+ui.Px(44),w-sw-m*3,h-ui.Px(44)-m);viewBounds=a;if(zoomedSize<=0)zoomedSize=zoomScale=1;ui.FillRounded(a,new Color(20,26,36,235),ui.Px(6));
+if(pendingFocus is Vector2 f){viewOffset=f-new Vector2(a.Width,a.Height)/(2*zoomedSize);pendingFocus=null;}
+if(borderWidth!=0&&UiToolkit.Hit(a,pointerPosition))ZoomAt(pointerPosition,MathF.Pow(1.1f,borderWidth/120f));
+Func<Vector2,Vector2> g=q=>new Vector2(a.X,a.Y)+(q-viewOffset)*zoomedSize;var c=ui.PushClip(a);
+if(focusTimer>0)DrawDot(g(focusPoint+new Vector2(25)),ui.Px(14),UiToolkit.Accent(230));
+DrawMarkers(a,gameClock.ElapsedMilliseconds,g,TileCoordToScreen(walker.TileX,walker.TileY));ui.PopClip(c);
+int sh=(a.Height-m)/2;DrawSearchPanel(new Rectangle(a.Right+m,a.Y,sw,sh));DrawStallList(new Rectangle(a.Right+m,a.Y+sh+m,sw,sh),a.Width/zoomedSize,a.Height/zoomedSize);}
 void DrawMapDialog(Viewport v){int w=ui.Px(300),h=ui.Px(170);var p=new Rectangle((v.Width-w)/2,(v.Height-h)/2,w,h);boundsRect=p;ui.DrawPanel(p);
 ui.DrawTextCentered(Localize("지도"),new Rectangle(p.X,p.Y+ui.Px(18),w,ui.Px(28)),19,UiToolkit.TextColor);
 ui.DrawTextCentered(mapUnavailable?Localize("이 지역에서는 지도를 볼 수 없어요"):Localize("지도 정보 불러오는 중…"),new Rectangle(p.X,p.Y+ui.Px(58),w,ui.Px(24)),14,new Color(185,198,214));
@@ -133,7 +143,7 @@ this.RunMode(v,x);}
 void RunMode(Viewport v,InputState x){var w=this;
 if(x!=InputState.UpperE){bool h=false;this.CheckPanelAvailable(x,ref h);if(h){currentMode=InputState.UpperA;return;}}
 this.OpenPanel(v,x,()=>w.DrawModeContent(v,x));}
-void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:DrawMapDialog(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
+void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:if(czq)DrawMapView(v);else DrawMapDialog(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
 bool IsExcelOpen()=>isExcelOpen;
 void BeginSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.CollapseAll();}
 void EndSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.RestoreHidden();}

@@ -87,6 +87,7 @@ public partial class MainGame
 				case "charge": chargeStartedAt = 0L; break;
 				case "dealerQuote": pendingSaleId = m.GetLong("amount"); break;
 				case "trade": (Session = new MatchState()).LoadPartner(d); OfferedIds.Clear(); currentMode = InputState.UpperD; break;
+				case "shopAdmin": inviteCode = m.GetText("shop"); roomTitle = m.GetText("name"); listings.Clear(); foreach (JsonElement e in Arr(d, "listings")) listings.Add(new RecordData { id5 = JsonReader.GetLong(e, "id"), level = JsonReader.GetInt(e, "def"), label = JsonReader.GetString(e, "name"), note = JsonReader.GetString(e, "file"), rank = JsonReader.GetInt(e, "icon"), count = JsonReader.GetInt(e, "hc"), createdTicks = JsonReader.GetLong(e, "price"), updatedTicks = JsonReader.GetLong(e, "diamonds"), expiresTicks = JsonReader.GetLong(e, "stock"), slot = JsonReader.GetInt(e, "order"), flags = JsonReader.GetInt(e, "days") }); currentMode = InputState.LowerG; break;
 				case "tradeState": Session?.LoadState(d); break;
 				case "tradeEnd": Session = null; break;
 				case "clubs": clubs.Clear(); foreach (JsonElement c in Arr(d, "list")) clubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"), JsonReader.GetBool(c, "public"), JsonReader.GetString(c, "role"))); break;
