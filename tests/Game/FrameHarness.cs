@@ -47,6 +47,8 @@ public sealed class FrameHarness : IDisposable
 	// A left click at (x, y) in the window: move, press, release on the next frame. (Held longer, a press in the stall
 	// search list drags its panel: DesktopUi's ScrollArea and DragHandle share the id 93 there.)
 	public void Click(int x, int y) { Move(x, y); Press(true); Press(false); Frames(2); }
+	// Press at a, move to b while held, release there.
+	public void Drag(Point a, Point b) { Move(a.X, a.Y); Press(true); Move(b.X, b.Y); Press(false); Frames(2); }
 	void Press(bool down) { XTestFakeButtonEvent(X, 1, down, 0); XSync(X, false); Frame(); }
 	public void Click(Rectangle r) => Click(r.Center.X, r.Center.Y);
 	public void Key(uint keysym) { uint k = XKeysymToKeycode(X, keysym); XTestFakeKeyEvent(X, k, true, 0); XSync(X, false); Frames(1); XTestFakeKeyEvent(X, k, false, 0); XSync(X, false); Frames(2); }

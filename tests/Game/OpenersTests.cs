@@ -21,29 +21,6 @@ public class OpenersTests
 	}
 
 	[Fact]
-	public void TheClubCommandOpensThePanelAndFillsPopularClubs()
-	{
-		using var h = new Harness().Connect();
-		h.Session.CreateClub("club" + h.Session.GetPlayerId());
-		h.Call("HandleChatCommand", "/동아리");
-		Assert.True(h.Get<bool>("isClubPanelOpen"));
-		Assert.True(h.Pump(() => h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == "club" + h.Session.GetPlayerId())));
-	}
-
-	[Fact]
-	public void TheFamilyCommandOpensThePanelAndReloadsTheFamily()
-	{
-		using var h = new Harness().Connect();
-		using var peer = new Harness().Connect();
-		h.Call("ProposeMarriage", "player" + peer.Session.GetPlayerId());
-		Assert.True(h.Pump(() => h.Get<object>("currentFamily") != null));
-		h.Set("currentFamily", null);
-		h.Call("HandleChatCommand", "/가족");
-		Assert.True(h.Get<bool>("isFamilyOpen"));
-		Assert.True(h.Pump(() => h.Get<object>("currentFamily") != null));
-	}
-
-	[Fact]
 	public void ThePetCommandShowsTheAdoptedPetsInfo()
 	{
 		using var h = new Harness().Connect();

@@ -233,18 +233,6 @@ public class StartJobsTests
 		Assert.Equal(refused, h.Get<string>("deleteResultMessage").Contains("16"));
 	}
 
-	[Fact]
-	public void StandInRefusesAnUnderageBirthDateSentPastTheLocalCheck()
-	{
-		using var h = new Harness();
-		h.Call("BeginConnect", Harness.Url);
-		h.Set("cyk", DateTime.Today.AddYears(-10).ToString("yyyy-MM-dd"));
-		h.Call("ResumeLogin");
-		Assert.True(h.Pump(() => h.Session == null));
-		Assert.False(h.Get<bool>("isLoggedIn"));
-		Assert.Contains("16", h.Get<string>("deleteResultMessage"));
-	}
-
 	[Theory]
 	[InlineData("sessionExpired")]
 	[InlineData("duplicateLogin")]

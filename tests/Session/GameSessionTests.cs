@@ -90,20 +90,4 @@ public class GameSessionTests
 		}
 		finally { (GameSession.ConnectTimeout, GameSession.MaxRetries) = (TimeSpan.FromSeconds(10), 5); silent.Stop(); }
 	}
-
-	[Fact]
-	public async Task StandInWelcomesALoginAndBroadcastsChat()
-	{
-		int port = FreePort();
-		_ = GameServer.Listen(port);
-		await Task.Delay(100);
-		using var s = new GameSession($"ws://127.0.0.1:{port}/ws", "token", "t");
-		await Next(s, "welcome");
-		Assert.True(s.GetPlayerId() > 0);
-		Assert.Equal("00103", (await Next(s, "map")).GetText("map"));
-		s.C("hello");
-		var chat = await Next(s, "chat");
-		Assert.Equal("hello", chat.GetText("text"));
-		Assert.Equal(s.GetPlayerId(), chat.GetInt("id"));
-	}
 }

@@ -281,7 +281,7 @@ public partial class MainGame : Game
     }
     private void ResetInputFlags()
     {
-        this.ui.ResetInput();
+        this.ui.ConsumeRelease();
         // If the pointer is down during a reset, its coming release is flagged to be ignored so it
         // does not count as a click.
         if (pointerDown) ignoreNextRelease = true;

@@ -21,7 +21,7 @@ public partial class MainGame
         int pw = ui.Scale(264f);
         int ph = ui.Scale(250f);
         var mr = new Rectangle((vp.Width - pw) / 2, (vp.Height - ph) / 2, pw, ph);
-        ui.DrawWindow(mr);
+        ui.DrawDefaultPanel(mr);
         ui.DrawTextCentered(p.Name, new Rectangle(mr.X, mr.Y + ui.Scale(12f), pw, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
         int px = mr.X + ui.Scale(16f), inW = pw - ui.Scale(32f), ah = ui.Scale(38f), half = (inW - ui.Scale(10f)) / 2;
         int by = mr.Y + ui.Scale(48f);
@@ -149,7 +149,7 @@ public partial class MainGame
         var size = GetPanelOffset("item", innerW, innerH, vp, 12);
         var wp = new Vector2((vp.Width - innerW) / 2f, (vp.Height - innerH) / 2f) + size;
         var mr = new Rectangle((int)wp.X, (int)wp.Y, innerW, innerH);
-        ui.DrawWindow(mr);
+        ui.DrawDefaultPanel(mr);
         int cX = DrawExpandButton(mr);
         // The drag strip stops before the expand button, so clicking that button does not start a
         // panel drag.
@@ -175,16 +175,16 @@ public partial class MainGame
             // The green style takes precedence over the gold worn style when both apply.
             var fb = isLeg ? UiRenderer.Rgba(84, 190, 110, emph ? 220 : 170)
                 : isWorn ? UiRenderer.Rgba(202, 160, 66, emph ? 220 : 170)
-                : UiRenderer.SlotFrameColor(sel, hv);
+                : UiRenderer.BorderColor(sel, hv);
             var bg = isLeg ? UiRenderer.Rgba(26, 84, 44, sel || hv ? 220 : 176)
                 : isWorn ? UiRenderer.Rgba(96, 72, 28, sel || hv ? 220 : 176)
-                : UiRenderer.SlotFillColor(emph);
+                : UiRenderer.CardFill(emph);
             var bo = isLeg ? UiRenderer.Rgba(12, 36, 20, sel || hv ? 214 : 170)
                 : isWorn ? UiRenderer.Rgba(38, 28, 16, sel || hv ? 214 : 170)
                 : UiRenderer.SlotBorderColor(emph);
             ui.FillRounded(cell, fb, ui.Scale(6f));
             var ic = new Rectangle(cell.X + ui.Scale(1f), cell.Y + ui.Scale(1f), cell.Width - ui.Scale(2f), cell.Height - ui.Scale(2f));
-            ui.FillGradient(ic, bg, bo, ui.Scale(5f), (byte)(emph ? 14 : 4));
+            ui.RoundGradient(ic, bg, bo, ui.Scale(5f), (byte)(emph ? 14 : 4));
             if (emph) ui.FillRounded(new Rectangle(cell.X + ui.Scale(7f), cell.Y + cell.Height - ui.Scale(4f), cell.Width - ui.Scale(14f), Math.Max(1, ui.Scale(1f))), UiRenderer.AccentColor(90), ui.Scale(1f));
             if (item != null && !(panelKind == Alignment.Right && isDraggingItem && slotIndex == k)) // 드래그 중인 출발 칸은 비워 둔다
             {
@@ -203,8 +203,8 @@ public partial class MainGame
         bool busy = draggedItem != null || activeDialogId != 0L;
         var detail = info2 ? new Rectangle(gx + gw + ui.Scale(10f), gy, rightW, infH)
             : new Rectangle(gx, gy + gh + ui.Scale(10f), gw, infH);
-        ui.FillRounded(detail, UiRenderer.PanelFrameColor(62), ui.Scale(8f));
-        ui.FillGradient(new Rectangle(detail.X + ui.Scale(1f), detail.Y + ui.Scale(1f), detail.Width - ui.Scale(2f), detail.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
+        ui.FillRounded(detail, UiRenderer.Steel(62), ui.Scale(8f));
+        ui.RoundGradient(new Rectangle(detail.X + ui.Scale(1f), detail.Y + ui.Scale(1f), detail.Width - ui.Scale(2f), detail.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
         if (isConfirmOpen2) DrawExpandPrompt(detail);
         else if (show != null)
         {
@@ -245,7 +245,7 @@ public partial class MainGame
         // margin. Four languages give 76 + 208 + 24 + 26 + 42 + 14 = 390.
         int num5 = ui.Scale(76f) + num * array.Length + num2 * (array.Length - 1) + ui.Scale(26f) + num3 + ui.Scale(14f);
         var mr = new Rectangle((vp.Width - num4) / 2, (vp.Height - num5) / 2, num4, num5);
-        ui.DrawWindow(mr);
+        ui.DrawDefaultPanel(mr);
         ui.DrawTextCentered("Language", new Rectangle(mr.X, mr.Y + ui.Scale(16f), num4, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
         int num6 = mr.X + ui.Scale(18f);
         int num7 = num4 - ui.Scale(36f);
@@ -254,7 +254,7 @@ public partial class MainGame
         {
             bool flag = currentLanguage == array[num9].Item1;
             var rect = new Rectangle(num6, num8, num7, num);
-            if (flag ? ui.SelectedButton(rect, array[num9].Item2, 16f) : ui.Button(rect, array[num9].Item2, 16f))
+            if (flag ? ui.WarmButton(rect, array[num9].Item2, 16f) : ui.Button(rect, array[num9].Item2, 16f))
             {
                 if (!flag)
                     SetLanguage(array[num9].Item1);
@@ -284,7 +284,7 @@ public partial class MainGame
         var size = GetPanelOffset("settings", num, num2, vp, 12);
         var wp = new Vector2((vp.Width - num) / 2f, (vp.Height - num2) / 2f) + size;
         var mr = new Rectangle((int)wp.X, (int)wp.Y, num, num2);
-        ui.DrawWindow(mr);
+        ui.DrawDefaultPanel(mr);
         int cX = ui.Scale(34f);
         // The drag strip excludes the language button at the right of the title bar.
         TryDragPanel("settings", 32, new Rectangle(mr.X, mr.Y, mr.Width - cX - ui.Scale(12f), ui.Scale(46f)));
@@ -432,7 +432,7 @@ public partial class MainGame
             foreach (string text4 in array2)
             {
                 string text5 = text3.Length == 0 ? text4 : text3 + " " + text4;
-                if (text3.Length > 0 && ui.MeasureWidth(text5, 11f) > width)
+                if (text3.Length > 0 && ui.MeasureTextWidth(text5, 11f) > width)
                 {
                     list.Add(text3);
                     text3 = text4;

@@ -310,7 +310,7 @@ public partial class MainGame : Game
         blurHalf = null;
         blurQuarter = (blurEighthA = (blurEighthB = null));
         // The UI drops its backdrop reference so it never draws a disposed target.
-        ui.SetBlurBackdrop(null, Rectangle.Empty);
+        ui.SetBackdrop(null, Rectangle.Empty);
     }
 
     private void ApplyPanelBlur(RenderTarget2D source, Viewport viewport)
@@ -343,7 +343,7 @@ public partial class MainGame : Game
             BlurPass(blurEighthB, blurEighthA, 2.5f);
             BlurPass(blurEighthA, blurEighthB, 3.5f);
             BlurPass(blurEighthB, blurHalf, 0f);
-            ui.SetBlurBackdrop(blurHalf, new Rectangle(viewport.X, viewport.Y, viewport.Width, viewport.Height));
+            ui.SetBackdrop(blurHalf, new Rectangle(viewport.X, viewport.Y, viewport.Width, viewport.Height));
         }
         catch (Exception ex)
         {

@@ -293,7 +293,7 @@ public partial class MainGame : Game
     {
         if (!chatOpen) return;
 
-        ui.DimBackground(view, 150);
+        ui.DimScreen(view, 150);
         var rowHeight = ui.Scale(46f);
         var buttonHeight = ui.Scale(42f);
         var gap = ui.Scale(8f);
@@ -425,7 +425,7 @@ public partial class MainGame : Game
     {
         if (!isBroadcastOpen) return;
 
-        ui.DimBackground(view, 150);
+        ui.DimScreen(view, 150);
         var width = Math.Min(ui.Scale(390f), view.Width - ui.Scale(18f));
         var height = Math.Min(ui.Scale(250f), view.Height - ui.Scale(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
@@ -541,7 +541,7 @@ public partial class MainGame : Game
     {
         if (!friendsOpen) return;
 
-        ui.DimBackground(view, 150);
+        ui.DimScreen(view, 150);
         var width = Math.Min(ui.Scale(360f), view.Width - ui.Scale(18f));
         var height = Math.Min(ui.Scale(420f), view.Height - ui.Scale(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
@@ -558,7 +558,7 @@ public partial class MainGame : Game
         var rowHeight = ui.Scale(34f);
         var rowGap = ui.Scale(5f);
         var list = new Rectangle(left, panel.Y + ui.Scale(74f), innerWidth, inputY - ui.Scale(10f) - (panel.Y + ui.Scale(74f)));
-        ui.FillRounded(list, UiRenderer.Shade(34), ui.Scale(6f));
+        ui.FillRounded(list, UiRenderer.Ink(34), ui.Scale(6f));
         // At scale 1, n rows take n*(34+5) minus the last gap, so 3 words take 112. An empty list
         // reserves 40 for the placeholder.
         var contentHeight = bannedWords.Count > 0 ? bannedWords.Count * (rowHeight + rowGap) - rowGap : ui.Scale(40f);
@@ -577,7 +577,7 @@ public partial class MainGame : Game
             // Rows wholly outside the list are skipped, neither drawn nor clickable.
             if (row.Bottom >= list.Y && row.Y <= list.Bottom)
             {
-                ui.FillRounded(row, UiRenderer.Tint(150), ui.Scale(6f));
+                ui.FillRounded(row, UiRenderer.Ink(150), ui.Scale(6f));
                 ui.DrawText(bannedWords[i], new Vector2(row.X + ui.Scale(10f), row.Y + ui.Scale(8f)), 13f, Color.White);
                 var deleteWidth = ui.Scale(48f);
                 var deleteHeight = ui.Scale(26f);
@@ -709,7 +709,7 @@ public partial class MainGame : Game
     {
         if (!isMemoPanelOpen) return;
 
-        ui.DimBackground(view, 150);
+        ui.DimScreen(view, 150);
         var width = Math.Min(ui.Scale(380f), view.Width - ui.Scale(18f));
         var height = Math.Min(ui.Scale(330f), view.Height - ui.Scale(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);

@@ -140,7 +140,7 @@ public partial class MainGame : Game
             int promptY = listRect.Bottom + ui.Scale(8f);
             ui.DrawText(prompt, new Vector2(left, promptY), 13f, new Color(185, 198, 214));
             Rectangle inputRect = new Rectangle(left, promptY + ui.Scale(20f), innerWidth, ui.Scale(30f));
-            ui.FillRoundedRect(inputRect, UiRenderer.FieldColor(170), ui.Scale(6f));
+            ui.FillRoundedRect(inputRect, UiRenderer.Ink(170), ui.Scale(6f));
             if (isWeatherTarget)
             {
                 int arrowWidth = ui.Scale(34f);
@@ -160,7 +160,7 @@ public partial class MainGame : Game
                     }
                 }
                 Rectangle intensityRect = new Rectangle(left, inputRect.Bottom + ui.Scale(6f), innerWidth, ui.Scale(30f));
-                ui.FillRoundedRect(intensityRect, UiRenderer.FieldColor(170), ui.Scale(6f));
+                ui.FillRoundedRect(intensityRect, UiRenderer.Ink(170), ui.Scale(6f));
                 ui.DrawCenteredText(LocalizeFormat("강도 {0}", intensity), new Rectangle(intensityRect.X + arrowWidth, intensityRect.Y + ui.Scale(6f), intensityRect.Width - arrowWidth * 2, ui.Scale(20f)), 14f, new Color(255, 214, 90));
                 if (ui.Button(new Rectangle(intensityRect.X, intensityRect.Y, arrowWidth, intensityRect.Height), "◀", 15f))
                 {
@@ -402,7 +402,7 @@ public partial class MainGame : Game
 
     private void DrawDeleteAccountDialog(Viewport viewport)
     {
-        ui.DimBackground(viewport, 150);
+        ui.DimScreen(viewport, 150);
         int width = Math.Min(ui.Scale(340f), viewport.Width - ui.Scale(24f));
         int height = ui.Scale(262f);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
@@ -411,7 +411,7 @@ public partial class MainGame : Game
         string notice = IsGuestAccount() ? Localize("이 기기의 캐릭터와 아이템·친구·기록이 모두 삭제돼요.\n삭제 후에는 되돌릴 수 없어요.") : Localize("조이톡 계정과 캐릭터, 아이템·다이아·친구·기록이 모두 삭제돼요.\n홈페이지 로그인도 더 이상 할 수 없고, 되돌릴 수 없어요.");
         ui.DrawWrappedText(notice, new Rectangle(panel.X + ui.Scale(20f), panel.Y + ui.Scale(52f), width - ui.Scale(40f), ui.Scale(84f)), 13.5f, new Color(255, 208, 140));
         int checkY = panel.Y + ui.Scale(142f);
-        if (ui.Checkbox(new Rectangle(panel.X + ui.Scale(20f), checkY, width - ui.Scale(40f), ui.Scale(26f)), Localize("되돌릴 수 없음을 이해했어요"), isDeleteConfirmed, 14f))
+        if (ui.Toggle(new Rectangle(panel.X + ui.Scale(20f), checkY, width - ui.Scale(40f), ui.Scale(26f)), Localize("되돌릴 수 없음을 이해했어요"), isDeleteConfirmed, 14f))
         {
             isDeleteConfirmed = !isDeleteConfirmed;
         }
@@ -484,12 +484,12 @@ public partial class MainGame : Game
         // stored, compared by reference. If activeDialogText is replaced without going through
         // ShowMessage, the dialog falls back to a single OK button.
         bool hasAction = messageAction != null && (object)messageKey == (object)text;
-        ui.DimBackground(viewport, 130);
+        ui.DimScreen(viewport, 130);
         int width = Math.Min(ui.Scale(320f), viewport.Width - ui.Scale(24f));
         int height = ui.Scale(hasAction ? 176f : 150f);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawTextBlock(text, new Rectangle(panel.X + ui.Scale(18f), panel.Y + ui.Scale(20f), width - ui.Scale(36f), height - ui.Scale(74f)), 14f, Color.White);
+        ui.DrawWrappedText(text, new Rectangle(panel.X + ui.Scale(18f), panel.Y + ui.Scale(20f), width - ui.Scale(36f), height - ui.Scale(74f)), 14f, Color.White);
         int buttonHeight = ui.Scale(38f);
         int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
         if (!hasAction)
@@ -595,7 +595,7 @@ public partial class MainGame : Game
         bool dialogPending = pendingAction != 0;
         if (dialogPending)
         {
-            ui.BlockInput(panel);
+            ui.BlockInputUnder(panel);
         }
         ui.DrawPanel(panel);
         TryDragPanel("apart", 62, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
@@ -604,8 +604,8 @@ public partial class MainGame : Game
         ui.DrawCenteredText(Localize("아파트"), new Rectangle(panel.X, panel.Y + ui.Scale(10f), width, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
         int rowY = panel.Y + ui.Scale(42f);
         Rectangle inputRect = new Rectangle(left, rowY, innerWidth - ui.Scale(96f), ui.Scale(30f));
-        ui.FillRoundedRect(inputRect, IsQueued3 ? UiRenderer.HighlightColor(165) : UiRenderer.MutedColor(80), ui.Scale(6f));
-        ui.FillGradientRect(new Rectangle(inputRect.X + ui.Scale(1f), inputRect.Y + ui.Scale(1f), inputRect.Width - ui.Scale(2f), inputRect.Height - ui.Scale(2f)), UiRenderer.Rgba(20, 44, 48, 178), UiRenderer.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
+        ui.FillRoundedRect(inputRect, IsQueued3 ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Scale(6f));
+        ui.RoundGradient(new Rectangle(inputRect.X + ui.Scale(1f), inputRect.Y + ui.Scale(1f), inputRect.Width - ui.Scale(2f), inputRect.Height - ui.Scale(2f)), UiRenderer.Rgba(20, 44, 48, 178), UiRenderer.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
         string inputText = IsQueued3 ? (AmountText + "|") : ((roomNumberInput.Length > 0) ? roomNumberInput : Localize("호수 입력"));
         ui.DrawText(inputText, new Vector2(inputRect.X + ui.Scale(10f), inputRect.Y + ui.Scale(8f)), 13f, (roomNumberInput.Length > 0 || IsQueued3) ? new Color(255, 214, 90) : new Color(150, 162, 178));
         if (!dialogPending && clickPending && UiRenderer.Contains(inputRect, pointerPosition) && !IsQueued3)
@@ -680,7 +680,7 @@ public partial class MainGame : Game
                 pendingAction = 3;
             }
         }
-        ui.EndPanel();
+        ui.EndPanelCapture();
         // The confirmation is drawn after EndPanel so it sits over the panel. The keypad is drawn
         // last of all.
         DrawConfirmDialog(viewport, panel, width, height);
@@ -709,7 +709,7 @@ public partial class MainGame : Game
         bool dialogPending = pendingAction != 0;
         if (dialogPending)
         {
-            ui.BlockInput(panel);
+            ui.BlockInputUnder(panel);
         }
         ui.DrawPanel(panel);
         TryDragPanel("apart", 63, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
@@ -726,7 +726,7 @@ public partial class MainGame : Game
         {
             Rectangle rowRect = new Rectangle(left, top + index * (rowHeight + ui.Scale(3f)), listWidth, rowHeight);
             bool isSelected = purchaseIndex == index;
-            ui.FillRoundedRect(rowRect, isSelected ? UiRenderer.HighlightColor(140) : UiRenderer.FieldColor(120), ui.Scale(6f));
+            ui.FillRoundedRect(rowRect, isSelected ? UiRenderer.Cyan(140) : UiRenderer.Ink(120), ui.Scale(6f));
             bool isCurrentRoom = hasOwnedRoom && selectedRoomKey.Length > 0 && selectedRoomKey == GetAwardCode(index);
             ui.DrawText((isCurrentRoom ? "★ " : "") + Localize(RoomNames[index]), new Vector2(rowRect.X + ui.Scale(8f), rowRect.Y + (rowHeight - ui.Scale(14f)) / 2), 11f, Color.White);
             // IsPointerConsumed keeps a click already taken by another widget from changing the
@@ -778,7 +778,7 @@ public partial class MainGame : Game
                 pendingAction = (hasOwnedRoom ? 2 : 1);
             }
         }
-        ui.EndPanel();
+        ui.EndPanelCapture();
         DrawConfirmDialog(viewport, panel, width, height);
     }
 }

@@ -20,7 +20,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		{
 			return;
 		}
-		this.ui.DimBackground(viewport, 130);
+		this.ui.DimScreen(viewport, 130);
 		int dialogWidth = Math.Min(this.ui.Scale(270f), width - this.ui.Scale(16f));
 		int dialogHeight = this.ui.Scale(150f);
 		Rectangle dialog = new Rectangle(
@@ -291,7 +291,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 				this.DrawAwardRow(this.awardEntries[this.dragIndex], new Rectangle(list.X, dragRowY, list.Width, rowHeight - this.ui.Scale(6f)), list, true);
 			}
 			this.ui.PopClip(previousClip);
-			this.ui.DrawScrollbar(list, (float)contentHeight, this.scrollOffset4, this.elapsedTime);
+			this.ui.DrawScrollHint(list, (float)contentHeight, this.scrollOffset4, this.elapsedTime);
 		}
 		int closeY = panel.Bottom - buttonHeight - this.ui.Scale(12f);
 		if (this.ui.Button(new Rectangle(left, closeY, contentWidth, buttonHeight), Localize("닫기"), 15f))
@@ -334,20 +334,20 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		}
 		else
 		{
-			this.ui.FillRoundedRect(icon, UiRenderer.Shade(140), this.ui.Scale(6f));
+			this.ui.FillRoundedRect(icon, UiRenderer.Ink(140), this.ui.Scale(6f));
 		}
 		if (award.isVisible)
 		{
 			int badgeSize = this.ui.Scale(13f);
 			Rectangle badge = new Rectangle(icon.Right - badgeSize, icon.Bottom - badgeSize, badgeSize, badgeSize);
 			this.ui.FillRoundedRect(badge, UiRenderer.Accent(award.isEnabled ? 140 : 240), badgeSize / 2);
-			this.ui.DrawCheckmark(badge, new Color(12, 22, 30), Math.Max(1.6f, badgeSize * 0.18f));
+			this.ui.DrawCheck(badge, new Color(12, 22, 30), Math.Max(1.6f, badgeSize * 0.18f));
 		}
 		int textX = icon.Right + this.ui.Scale(8f);
 		this.ui.DrawText(award.iconPath, new Vector2((float)textX, (float)(row.Y + this.ui.Scale(7f))), 13f, (award.isVisible ? new Color(255, 214, 130) : new Color(150, 158, 172)) * fade);
-		this.ui.DrawText(award.group.Length <= 26 ? award.group : UiRenderer.Truncate(award.group, 26) + "…", new Vector2((float)textX, (float)(row.Y + this.ui.Scale(24f))), 10.5f, new Color(160, 170, 186) * fade);
+		this.ui.DrawText(award.group.Length <= 26 ? award.group : UiRenderer.SafePrefix(award.group, 26) + "…", new Vector2((float)textX, (float)(row.Y + this.ui.Scale(24f))), 10.5f, new Color(160, 170, 186) * fade);
 		Rectangle bar = new Rectangle(textX, row.Y + this.ui.Scale(40f), row.Width - (textX - row.X) - this.ui.Scale(76f), this.ui.Scale(7f));
-		this.ui.FillRoundedRect(bar, UiRenderer.Shade(200), bar.Height / 2);
+		this.ui.FillRoundedRect(bar, UiRenderer.Ink(200), bar.Height / 2);
 		// Progress is cur/max clamped to 0..1, and max of 0 or less gives an empty bar. For
 		// example, 3/10 on a 200 px bar fills 60 px.
 		int fillWidth = award.height > 0 ? (int)(bar.Width * Math.Clamp((float)award.width / (float)award.height, 0f, 1f)) : 0;

@@ -678,7 +678,7 @@ namespace Canvas {
             bool storeReady = PurchaseStore?.IsEnabled() ?? false;
             foreach ((string productId, int amount, string fallbackPrice) in DiamondPackages) {
                 Rectangle row = new Rectangle(rowX, rowY, rowWidth, rowHeight - ui.Scale(6f));
-                ui.FillRoundedRect(row, UiRenderer.PanelColor(160), ui.Scale(6f));
+                ui.FillRoundedRect(row, UiRenderer.Ink(160), ui.Scale(6f));
                 string buttonLabel = storeReady ? Localize("구매") : Localize("준비 중");
                 int buttonWidth = Math.Max(ui.Scale(58f), (int)ui.MeasureText(buttonLabel, 12f) + ui.Scale(22f));
                 Rectangle buttonBounds = new Rectangle(row.Right - ui.Scale(8f) - buttonWidth, row.Y + ui.Scale(5f), buttonWidth, row.Height - ui.Scale(10f));
@@ -779,10 +779,10 @@ namespace Canvas {
             int buttonHeight = ui.Scale(42f);
             int gap = ui.Scale(20f);
             int buttonY = panel.Bottom - buttonHeight - ui.Scale(16f);
-            if (ui.DialogButton(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonY, buttonWidth, buttonHeight), Localize("아니오"), 15f)) {
+            if (ui.Button(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonY, buttonWidth, buttonHeight), Localize("아니오"), 15f)) {
                 pendingProductIndex = -1;
             }
-            if (ui.DialogButton(new Rectangle(panel.X + width / 2 + gap / 2, buttonY, buttonWidth, buttonHeight), Localize("예"), 15f)) {
+            if (ui.Button(new Rectangle(panel.X + width / 2 + gap / 2, buttonY, buttonWidth, buttonHeight), Localize("예"), 15f)) {
                 // The selection is sent only when online, but the dialog state is cleared and
                 // FinishSelection runs either way.
                 if (IsOnline()) {

@@ -604,8 +604,8 @@ public partial class MainGame : Game
 
     private Rectangle DrawTitledBox(Rectangle bounds, string placeholder)
     {
-        ui.FillRounded(bounds, isConfirmOpen ? UiKit.Accent(165) : UiKit.Border(80), ui.Scale(6f));
-        ui.FillGradient(new Rectangle(bounds.X + ui.Scale(1f), bounds.Y + ui.Scale(1f), bounds.Width - ui.Scale(2f), bounds.Height - ui.Scale(2f)), UiKit.Rgba(20, 44, 48, 178), UiKit.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
+        ui.FillRounded(bounds, isConfirmOpen ? UiKit.Accent(165) : UiKit.Steel(80), ui.Scale(6f));
+        ui.RoundGradient(new Rectangle(bounds.X + ui.Scale(1f), bounds.Y + ui.Scale(1f), bounds.Width - ui.Scale(2f), bounds.Height - ui.Scale(2f)), UiKit.Rgba(20, 44, 48, 178), UiKit.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
         float textX = (float)bounds.X + ui.Scale(10f);
         float textY = (float)bounds.Y + ui.Scale(8f);
         DrawTextField(confirmButton, isConfirmOpen, textX, textY, 13f, placeholder, new Color(140, 152, 168), bounds);
@@ -666,7 +666,7 @@ public partial class MainGame : Game
             }
         }
         y += ui.Scale(38f);
-        ui.DrawText(Localize("내 동아리"), new Vector2(left, y), 12f, UiKit.Highlight(255));
+        ui.DrawText(Localize("내 동아리"), new Vector2(left, y), 12f, UiKit.Gold(255));
         // The sort button appears only when there is more than one club.
         if (clubs.Count > 1 && ui.Button(new Rectangle(left + contentWidth - ui.Scale(72f), y - ui.Scale(4f), ui.Scale(72f), ui.Scale(20f)), Localize("가나다순"), 10f))
         {
@@ -702,7 +702,7 @@ public partial class MainGame : Game
                 int arrowsWidth = arrowWidth * 2 + ui.Scale(2f);
                 Rectangle nameArea = new Rectangle(row.X, row.Y, row.Width - arrowsWidth, row.Height);
                 ui.DrawText(ui.Ellipsize(club.Item2, nameArea.Width - ui.Scale(58f), 11f), new Vector2(row.X + ui.Scale(8f), row.Y + ui.Scale(5f)), 11f, Color.White);
-                ui.DrawText(club.Item5, new Vector2(nameArea.Right - ui.Scale(46f), row.Y + ui.Scale(5f)), 10f, (club.Item5 == "방장") ? UiKit.Highlight(255) : new Color(150, 230, 130));
+                ui.DrawText(club.Item5, new Vector2(nameArea.Right - ui.Scale(46f), row.Y + ui.Scale(5f)), 10f, (club.Item5 == "방장") ? UiKit.Gold(255) : new Color(150, 230, 130));
                 bool canMoveUp = index > 0 && clubs[index - 1].Item5 == club.Item5;
                 bool canMoveDown = index + 1 < clubs.Count && clubs[index + 1].Item5 == club.Item5;
                 bool pointerInList = UiKit.Contains(list, pointerPosition);
@@ -729,7 +729,7 @@ public partial class MainGame : Game
                 }
             }
             ui.PopClip(previousClip);
-            ui.DrawScrollbar(list, contentHeight, clubScroll, elapsedTime);
+            ui.DrawScrollHint(list, contentHeight, clubScroll, elapsedTime);
             y = list.Bottom + ui.Scale(3f);
         }
         y += ui.Scale(6f);
@@ -817,7 +817,7 @@ public partial class MainGame : Game
                 }
             }
             ui.PopClip(previousClip);
-            ui.DrawScrollbar(list, contentHeight, subManagerScroll, elapsedTime);
+            ui.DrawScrollHint(list, contentHeight, subManagerScroll, elapsedTime);
             y = list.Bottom + ui.Scale(7f);
         }
         if (isClubOwner)

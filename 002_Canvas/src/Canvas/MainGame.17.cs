@@ -283,16 +283,16 @@ namespace Canvas
         {
             var d = downloader;
             if (d != null && IsStreetActive() && d.BytesTotal > 0)
-                return (LocalizeFormat("리소스 받는 중… {0}%", new object[] { (int)(d.BytesDownloaded * 100L / d.BytesTotal) }), FormatSize(d.BytesDownloaded) + " / " + FormatSize(d.BytesTotal), Math.Clamp(d.BytesDownloaded / (float)d.BytesTotal, 0f, 1f));
+                return (Localize("불러오는 중…"), FormatSize(d.BytesDownloaded) + " / " + FormatSize(d.BytesTotal), Math.Clamp(d.BytesDownloaded / (float)d.BytesTotal, 0f, 1f));
             string text = GetLanguageStatusText();
             return text == null ? null : (text, null, -1f);
         }
 
-        private string DN() => Localize(IsStreetActive() ? "리소스 확인 중…" : "불러오는 중…");
+        private string DN() => Localize("불러오는 중…");
 
-        private string DM() => Localize("서버 응답을 기다리는 중…");
+        private string DM() => Localize("확인 중...");
 
-        private string Dm() => Localize("잠시만 기다려 주세요");
+        private string Dm() => "";
 
         private void DrawConnectionOverlay(Viewport viewport)
         {

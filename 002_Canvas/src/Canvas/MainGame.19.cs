@@ -94,7 +94,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The first panel is a soft shadow offset down-right. It must be drawn before the pill so
         // the pill covers it.
         DrawNinePatchPanel(x + state.Size, y + state.Size * 1.4f, width, height, radius, new Microsoft.Xna.Framework.Color(0, 0, 0, 42));
-        DrawNinePatchPanel(x, y, width, height, radius, global::App.Region.UiColors.Light(30));
+        DrawNinePatchPanel(x, y, width, height, radius, global::App.Region.UiColors.Steel(30));
         DrawGradientPanel(x + state.Size, y + state.Size, width - state.Size * 2f, height - state.Size * 2f,
             System.MathF.Max(1f, radius - state.Size),
             global::App.Region.UiColors.Rgba(9, 17, 29, 168), global::App.Region.UiColors.Rgba(5, 11, 21, 150), 2);
@@ -105,9 +105,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         cursorX += clockSize.X + gap;
 
         float batteryY = y + (height - batteryHeight) * 0.5f;
-        DrawNinePatchPanel(cursorX, batteryY, batteryWidth, batteryHeight, batteryHeight * 0.3f, global::App.Region.UiColors.Light(112));
+        DrawNinePatchPanel(cursorX, batteryY, batteryWidth, batteryHeight, batteryHeight * 0.3f, global::App.Region.UiColors.Steel(112));
         DrawNinePatchPanel(cursorX + state.Size, batteryY + state.Size, batteryWidth - state.Size * 2f, batteryHeight - state.Size * 2f, System.MathF.Max(1f, batteryHeight * 0.22f), global::App.Region.UiColors.Rgba(3, 8, 14, 188));
-        DrawNinePatchPanel(cursorX + batteryWidth + state.Size * 0.5f, batteryY + batteryHeight * 0.3f, System.MathF.Max(1f, state.Size * 1.7f), batteryHeight * 0.4f, System.MathF.Max(1f, state.Size * 0.65f), global::App.Region.UiColors.Light(112));
+        DrawNinePatchPanel(cursorX + batteryWidth + state.Size * 0.5f, batteryY + batteryHeight * 0.3f, System.MathF.Max(1f, state.Size * 1.7f), batteryHeight * 0.4f, System.MathF.Max(1f, state.Size * 0.65f), global::App.Region.UiColors.Steel(112));
 
         if (level.HasValue)
         {
@@ -166,7 +166,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             float barHeight = height * (0.38f + i * 0.24f);
             float barX = x + i * (barWidth + barGap);
             float barY = y + height - barHeight;
-            var barColor = i < bars ? color : global::App.Region.UiColors.Light(54);
+            var barColor = i < bars ? color : global::App.Region.UiColors.Steel(54);
             DrawNinePatchPanel(barX, barY, barWidth, barHeight, barWidth * 0.5f, barColor);
         }
 

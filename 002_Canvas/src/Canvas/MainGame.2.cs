@@ -132,8 +132,8 @@ string signature=sb.ToString();if(signature==tradeWindowContentSignature) return
 Dictionary<string,ImageSource> contentIcons=new Dictionary<string,ImageSource>();
 // Only the first five items on each side are shown. The slot index is the item's position among
 // those five.
-List<InventoryItem> myOffers=new List<InventoryItem>(trade.MyItems.Count);for(int i=0;i<trade.MyItems.Count && i<5;i++){List<InventoryItem> offers=myOffers;InventoryItem o=BuildItemView(trade.MyItems[i],tradeInventoryZones,contentIcons).Clone();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
-List<InventoryItem> partnerOffers=new List<InventoryItem>(trade.PartnerItems.Count);for(int i=0;i<trade.PartnerItems.Count && i<5;i++){List<InventoryItem> offers=partnerOffers;InventoryItem o=BuildItemView(trade.PartnerItems[i],tradeInventoryZones,contentIcons).Clone();o.SetSlot(i);o.SetMine(false);offers.Add(o);}
+List<InventoryItem> myOffers=new List<InventoryItem>(trade.MyItems.Count);for(int i=0;i<trade.MyItems.Count && i<5;i++){List<InventoryItem> offers=myOffers;InventoryItem o=BuildItemView(trade.MyItems[i],tradeInventoryZones,contentIcons).Clone();o.Slot = i;o.Worn = false;offers.Add(o);}
+List<InventoryItem> partnerOffers=new List<InventoryItem>(trade.PartnerItems.Count);for(int i=0;i<trade.PartnerItems.Count && i<5;i++){List<InventoryItem> offers=partnerOffers;InventoryItem o=BuildItemView(trade.PartnerItems[i],tradeInventoryZones,contentIcons).Clone();o.Slot = i;o.Worn = false;offers.Add(o);}
 snapshot.State=new TradeState(trade.PartnerName,trade.PartnerBn,trade.MyLock,trade.PartnerLock,OfferAmount,Balance,myOffers,partnerOffers,new HashSet<long>(OfferedIds),contentIcons,IsCharging());ClassicWindowHost.WithWindow<TradeWindow>("trade",snapshot.Apply);
 }
 private void UpdateShopWindow(){

@@ -227,7 +227,7 @@ public partial class MainGame : Game
             var badgeY = bounds.Width + bounds.Height - badgeSize * 0.86f;
             DrawNinePatchPanel(badgeX + shadowOffset, badgeY + shadowOffset, badgeSize, badgeSize, badgeSize * 0.5f, new Color((byte)0, (byte)0, (byte)0, (byte)72));
             DrawNinePatchPanel(badgeX, badgeY, badgeSize, badgeSize, badgeSize * 0.5f, UiTheme.Rgba(5, 14, 24, 220));
-            DrawFilledQuad(badgeX + badgeSize * 0.24f, badgeY + badgeSize * 0.47f, badgeSize * 0.52f, MathF.Max(1f, badgeSize * 0.1f), UiTheme.Tone(210));
+            DrawFilledQuad(badgeX + badgeSize * 0.24f, badgeY + badgeSize * 0.47f, badgeSize * 0.52f, MathF.Max(1f, badgeSize * 0.1f), UiTheme.Cyan(210));
         }
     }
 

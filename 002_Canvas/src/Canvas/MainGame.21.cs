@@ -623,14 +623,14 @@ public partial class MainGame : Game
         // Content only shrinks: fitScale has a floor of 0.5, the swapped value is relative to the
         // current scale and is capped at 1, and the finally block restores the scale even if draw
         // throws.
-        float previousScale = this.ui.SwapScale(Math.Min(1f, Math.Max(0.5f, fitScale) / this.ui.GetScale()));
+        float previousScale = this.ui.MultiplyScale(Math.Min(1f, Math.Max(0.5f, fitScale) / this.ui.GetScale()));
         try
         {
             draw(scaledViewport);
         }
         finally
         {
-            this.ui.RestoreScale(previousScale);
+            this.ui.SetScale(previousScale);
         }
     }
     private bool CanExpandInventory()

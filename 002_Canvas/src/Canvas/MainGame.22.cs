@@ -33,7 +33,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // button is painted by the fill and label below instead, which is why the label passed
         // here is empty.
         bool clicked = !tooPoor && this.ui.Button(expandRect, "", 15f);
-        this.ui.FillRounded(expandRect, tooPoor ? new Microsoft.Xna.Framework.Color(60, 80, 96) : UiRenderer.IsHovered(expandRect, this.pointerPosition) ? new Microsoft.Xna.Framework.Color(70, 170, 235) : new Microsoft.Xna.Framework.Color(40, 140, 215), this.ui.Scale(8f));
+        this.ui.FillRounded(expandRect, tooPoor ? new Microsoft.Xna.Framework.Color(60, 80, 96) : UiRenderer.Contains(expandRect, this.pointerPosition) ? new Microsoft.Xna.Framework.Color(70, 170, 235) : new Microsoft.Xna.Framework.Color(40, 140, 215), this.ui.Scale(8f));
         this.ui.DrawCenteredText(Localize("늘리기"), expandRect, 15f, tooPoor ? new Microsoft.Xna.Framework.Color(150, 160, 170) : Microsoft.Xna.Framework.Color.White);
         if (clicked && !blocked)
         {
@@ -71,7 +71,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int firstRow = Math.Clamp((int) MathF.Round(this.scrollOffset6 / (float) rowHeight), 0, rowCount - visibleRows);
         int trackWidth = Math.Max(2, this.ui.Scale(3f));
         Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(area.Right + this.ui.Scale(3f), area.Y, trackWidth, area.Height - this.ui.Scale(4f));
-        this.ui.FillRounded(track, UiRenderer.Surface(70), trackWidth);
+        this.ui.FillRounded(track, UiRenderer.Steel(70), trackWidth);
         // The thumb size is proportional to the visible share of rows, with a minimum so it stays
         // grabbable. A 200-high track with 4 of 10 rows visible gives an 80-high thumb.
         int thumbHeight = Math.Max(this.ui.Scale(14f), track.Height * visibleRows / rowCount);
@@ -326,7 +326,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int left = dialog.X + this.ui.Scale(16f);
         int innerWidth = dialogWidth - this.ui.Scale(32f);
         Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(left, dialog.Y + this.ui.Scale(52f), this.ui.Scale(44f), this.ui.Scale(44f));
-        this.ui.FillRounded(iconRect, UiRenderer.Surface(70), this.ui.Scale(6f));
+        this.ui.FillRounded(iconRect, UiRenderer.Steel(70), this.ui.Scale(6f));
         this.DrawSlot(iconRect, item);
         this.ui.DrawText(item.Name, new Microsoft.Xna.Framework.Vector2((float) (iconRect.Right + this.ui.Scale(10f)), (float) (iconRect.Y + this.ui.Scale(12f))), 15f, Microsoft.Xna.Framework.Color.White);
         this.ui.DrawWrappedText(item.Locked ? Localize("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : Localize("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요."), new Microsoft.Xna.Framework.Rectangle(left, iconRect.Bottom + this.ui.Scale(10f), innerWidth, this.ui.Scale(48f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
@@ -713,10 +713,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                         this.confirmVisible = true;
                     }
                 }
-                bool hovered = UiRenderer.IsHovered(inputRect, this.pointerPosition);
+                bool hovered = UiRenderer.Contains(inputRect, this.pointerPosition);
                 if (hovered)
                     this.ui.WantsHandCursor = true;
-                this.ui.FillRounded(inputRect, this.isQuantityOpen ? UiRenderer.Accent(120) : hovered ? UiRenderer.Surface(94) : UiRenderer.Field(180), this.ui.Scale(6f));
+                this.ui.FillRounded(inputRect, this.isQuantityOpen ? UiRenderer.Accent(120) : hovered ? UiRenderer.Steel(94) : UiRenderer.Field(180), this.ui.Scale(6f));
                 this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(inputRect.X + this.ui.Scale(1f), inputRect.Y + this.ui.Scale(1f), inputRect.Width - this.ui.Scale(2f), inputRect.Height - this.ui.Scale(2f)), UiRenderer.Field(this.isQuantityOpen ? 198 : 172), Math.Max(1, this.ui.Scale(5f)));
                 // While editing, a text field is placed over the box. Otherwise the current value
                 // is drawn, with a caret after the text while editing.

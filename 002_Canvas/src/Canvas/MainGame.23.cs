@@ -146,7 +146,7 @@ public partial class MainGame : Game
         // Without an icon, this draws a backdrop square with a fill square inset 3 units on every
         // side.
         Rectangle frameRect = new Rectangle((int)pointerPosition.X - size / 2, (int)pointerPosition.Y - size / 2, size, size);
-        ui.FillRoundedRect(frameRect, UiRenderer.BackdropColor(200), ui.Scale(6f));
+        ui.FillRoundedRect(frameRect, UiRenderer.Steel(200), ui.Scale(6f));
         ui.FillRoundedRect(new Rectangle(frameRect.X + ui.Scale(3f), frameRect.Y + ui.Scale(3f), frameRect.Width - ui.Scale(6f), frameRect.Height - ui.Scale(6f)), fill, ui.Scale(4f));
     }
 

@@ -81,7 +81,7 @@ namespace Canvas
                 DrawTexture("j0004", 9, ScaledPanelRect(52f, 208f, 205f, 140f, ref layout));
                 DrawTexture("j0004", pressIntensity > 0.02 ? 21 + stageCount % 6 : 10, ScaledPanelRect(52f, 348f, 208f, 79f, ref layout));
             }
-            else ui.FillRoundedRect(ScaledPanelRect(12f, 58f, 336f, 404f, ref layout), UiRenderer.Shade(190), ui.Scale(8f));
+            else ui.FillRoundedRect(ScaledPanelRect(12f, 58f, 336f, 404f, ref layout), UiRenderer.Ink(190), ui.Scale(8f));
             for (int i = 0; i < pendingIds.Count && i < 5; i++)
             {
                 var texture = FindItemById(pendingIds[i]);
@@ -101,7 +101,7 @@ namespace Canvas
             }
             else
             {
-                ui.FillRoundedRect(meter, UiRenderer.Shade(170), ui.Scale(4f));
+                ui.FillRoundedRect(meter, UiRenderer.Ink(170), ui.Scale(4f));
                 bool perfect = gauge >= 70 && gauge <= 80;
                 int filled = (int)(meter.Height * gauge / 140d);
                 ui.FillRect(new Rectangle(meter.X + 2, meter.Y + meter.Height - filled, meter.Width - 4, filled), perfect ? new Color(160, 120, 240) : new Color(240, 140, 90));
@@ -131,8 +131,8 @@ namespace Canvas
             }
             else
             {
-                ui.FillRoundedRect(oven, hasStageWarning ? new Color(80, 140, 230) : coldHover ? new Color(60, 70, 100) : UiRenderer.Shade(190), ui.Scale(10f));
-                ui.FillRoundedRect(pot, hasStageBonus ? new Color(220, 110, 70) : hotHover ? new Color(100, 70, 60) : UiRenderer.Shade(190), ui.Scale(10f));
+                ui.FillRoundedRect(oven, hasStageWarning ? new Color(80, 140, 230) : coldHover ? new Color(60, 70, 100) : UiRenderer.Ink(190), ui.Scale(10f));
+                ui.FillRoundedRect(pot, hasStageBonus ? new Color(220, 110, 70) : hotHover ? new Color(100, 70, 60) : UiRenderer.Ink(190), ui.Scale(10f));
                 ui.DrawCenteredText(Localize("찬물"), oven, 14f, Color.White);
                 ui.DrawCenteredText(Localize("불"), pot, 14f, Color.White);
             }

@@ -77,7 +77,7 @@ namespace Canvas
                 {
                     Microsoft.Xna.Framework.Rectangle rect = new(stripLeft + i * cell, stripTop, machineSlot, machineSlot);
                     ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
-                    ui.DrawOutline(rect, UiRenderer.OutlineColor(120), ui.Scale(1f));
+                    ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Scale(1f));
                     if (i < materialIds.Count)
                     {
                         Item? item = FindItemById(materialIds[i]);
@@ -91,7 +91,7 @@ namespace Canvas
                 int progressTop = stripTop + machineSlot + ui.Scale(10f);
                 ui.DrawText(Localize("정제 중…"), new Microsoft.Xna.Framework.Rectangle(panel.X, progressTop, panelWidth, ui.Scale(24f)), 15f, UiRenderer.AccentColor(255));
                 Microsoft.Xna.Framework.Rectangle bar = new(inset, progressTop + ui.Scale(32f), innerWidth, ui.Scale(14f));
-                ui.FillRect(bar, UiRenderer.SurfaceColor(180), bar.Height / 2);
+                ui.FillRect(bar, UiRenderer.Ink(180), bar.Height / 2);
                 int fill = (int)(bar.Width * progress);
                 // A fill of 2 pixels or less is not drawn.
                 if (fill > 2)
@@ -153,7 +153,7 @@ namespace Canvas
             {
                 Microsoft.Xna.Framework.Rectangle rect = new(left + i * step, rowY, machineSlot, machineSlot);
                 ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
-                ui.DrawOutline(rect, UiRenderer.OutlineColor(120), ui.Scale(1f));
+                ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Scale(1f));
                 if (i < materialIds.Count)
                 {
                     Item? item = FindItemById(materialIds[i]);
@@ -203,7 +203,7 @@ namespace Canvas
                 // The column is index % 6 and the row is counted from firstRow. For example, with
                 // firstRow 2, index 14 lands in column 2 of the top visible row.
                 Microsoft.Xna.Framework.Rectangle rect = new(invLeft + index % 6 * (slot + gap), rowY + (index / 6 - firstRow) * (slot + gap), slot, slot);
-                ui.FillRect(rect, UiRenderer.SurfaceColor(150), ui.Scale(6f));
+                ui.FillRect(rect, UiRenderer.Ink(150), ui.Scale(6f));
                 Item? item = slots[index];
                 if (item == null)
                 {
@@ -225,7 +225,7 @@ namespace Canvas
                 {
                     ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, remaining <= 0 ? 150 : 110));
                     int badgeSize = (int)(rect.Width * 0.34f);
-                    ui.DrawBadge(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Scale(2f), rect.Y + ui.Scale(2f), badgeSize, badgeSize));
+                    ui.DrawCheckBadge(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Scale(2f), rect.Y + ui.Scale(2f), badgeSize, badgeSize));
                     string countText = $"{inMachineCount}";
                     // The count badge prefers the fallback font system. With no font available it
                     // falls back to ui.DrawText.
@@ -327,7 +327,7 @@ namespace Canvas
             Microsoft.Xna.Framework.Rectangle startRect = new(inset + actionWidth + ui.Scale(10f), actionY, actionWidth, actionHeight);
             if (busy)
             {
-                ui.FillRect(startRect, UiRenderer.SurfaceColor(150), ui.Scale(6f));
+                ui.FillRect(startRect, UiRenderer.Ink(150), ui.Scale(6f));
                 ui.DrawText(FormatLocalized("{0}초…", new object[] { System.Math.Max(0L, (cooldownEnd - System.Environment.TickCount64 + 999L) / 1000L) }), startRect, 13f, new Microsoft.Xna.Framework.Color(170, 182, 198));
                 return;
             }
@@ -476,8 +476,8 @@ namespace Canvas
                 pressState = 0;
             }
 
-            ui.FillRect(leftButton, leftHeld || pressState == 1 ? UiRenderer.AccentColor(160) : UiRenderer.SurfaceColor(190), ui.Scale(10f));
-            ui.FillRect(rightButton, rightHeld || pressState == 2 ? UiRenderer.AccentColor(160) : UiRenderer.SurfaceColor(190), ui.Scale(10f));
+            ui.FillRect(leftButton, leftHeld || pressState == 1 ? UiRenderer.AccentColor(160) : UiRenderer.Ink(190), ui.Scale(10f));
+            ui.FillRect(rightButton, rightHeld || pressState == 2 ? UiRenderer.AccentColor(160) : UiRenderer.Ink(190), ui.Scale(10f));
             ui.DrawText(Localize("◀ 왼박음"), leftButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
             ui.DrawText(Localize("오른박음 ▶"), rightButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
             if (pressState == 1 || pressState == 2)
@@ -668,7 +668,7 @@ namespace Canvas
         private void DrawItemPreview(Microsoft.Xna.Framework.Rectangle bounds, int itemId, int variant)
         {
             ui.FillRect(bounds, new Microsoft.Xna.Framework.Color(0, 0, 0, 120));
-            ui.DrawOutline(bounds, UiRenderer.OutlineColor(110), ui.Scale(1f));
+            ui.DrawOutline(bounds, UiRenderer.Steel(110), ui.Scale(1f));
             // A non-positive id or no scene leaves just the empty frame.
             if (itemId <= 0 || activeScene == null)
             {
@@ -764,7 +764,7 @@ namespace Canvas
             center.Position = new Microsoft.Xna.Framework.Vector2(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f + ui.Scale(4f));
             // The 30-unit inset leaves room for the labels placed 17 units outside the outer ring.
             float radius = System.Math.Min(bounds.Width, bounds.Height) / 2f - ui.Scale(30f);
-            Microsoft.Xna.Framework.Color gridColor = UiRenderer.OutlineColor(70);
+            Microsoft.Xna.Framework.Color gridColor = UiRenderer.Steel(70);
             float lineWidth = System.Math.Max(1f, ui.Scale(1f));
             // Five grid rings at 20 percent steps.
             for (int ring = 1; ring <= 5; ring++)

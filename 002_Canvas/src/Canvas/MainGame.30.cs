@@ -294,8 +294,8 @@ namespace Canvas
                 new Rectangle(left, y, contentWidth, ui.Scale(40f)), 12.5f, new Color(205, 214, 226));
             y += ui.Scale(46f);
             var inputBox = new Rectangle(left, y, contentWidth, ui.Scale(38f));
-            ui.DrawRoundedRect(inputBox, isCityEdit ? UiRenderer.FocusBorder(165) : UiRenderer.IdleBorder(80), ui.Scale(6f));
-            ui.DrawGradientRect(new Rectangle(inputBox.X + ui.Scale(1f), inputBox.Y + ui.Scale(1f), inputBox.Width - ui.Scale(2f), inputBox.Height - ui.Scale(2f)),
+            ui.RoundRect(inputBox, isCityEdit ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Scale(6f));
+            ui.RoundGradient(new Rectangle(inputBox.X + ui.Scale(1f), inputBox.Y + ui.Scale(1f), inputBox.Width - ui.Scale(2f), inputBox.Height - ui.Scale(2f)),
                 UiRenderer.Rgba(20, 44, 48, 178), UiRenderer.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
             float textX = inputBox.X + ui.Scale(10f), textY = inputBox.Y + ui.Scale(10f);
             DrawTextField(cityInput, isCityEdit, textX, textY, 14f,

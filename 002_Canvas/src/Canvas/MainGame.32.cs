@@ -77,10 +77,10 @@ public partial class MainGame : Game
         ui.DrawCenteredText(LocalizeFormat("{0} / {1}", tutorialStep + 1, 5), new Rectangle(box.X, box.Bottom - ui.Scale(20f), boxWidth, ui.Scale(16f)), 10f, new Color(140, 152, 170));
         // Without target geometry, the hint still draws but offers no skip or next links.
         if (!TryGetTutorialTarget(viewport, out Rectangle skipButton, out Rectangle nextButton)) { return; }
-        if (ui.LinkButton(skipButton, Localize("건너뛰기"), 12f)) { FinishTutorial(); }
+        if (ui.TextButton(skipButton, Localize("건너뛰기"), 12f)) { FinishTutorial(); }
         // An empty nextButton hides the per-step link. Advancing past index 4 finishes the
         // tutorial.
-        if (nextButton != Rectangle.Empty && ui.LinkButton(nextButton, Localize("이 단계 넘기기"), 11f)) { tutorialStep++; stepElapsed = 0f; if (tutorialStep >= 5) { FinishTutorial(); } }
+        if (nextButton != Rectangle.Empty && ui.TextButton(nextButton, Localize("이 단계 넘기기"), 11f)) { tutorialStep++; stepElapsed = 0f; if (tutorialStep >= 5) { FinishTutorial(); } }
     }
     private void ParseVisitList(JsonElement payload)
     {
@@ -132,7 +132,7 @@ public partial class MainGame : Game
         int buttonY = destination.Bottom - buttonHeight - ui.Scale(12f);
         int listHeight = buttonY - ui.Scale(10f) - cursorY;
         Rectangle listRect = new(contentX, cursorY, contentWidth, listHeight);
-        ui.FillRoundedRect(listRect, UiRenderer.PanelFill(150), ui.Scale(6f));
+        ui.FillRoundedRect(listRect, UiRenderer.Ink(150), ui.Scale(6f));
         int rowHeight = ui.Scale(34f);
         int rowGap = ui.Scale(3f);
         int contentHeight = bubbles.Count * (rowHeight + rowGap);
@@ -163,7 +163,7 @@ public partial class MainGame : Game
                 if (rowRect.Bottom >= listRect.Y && rowRect.Y <= listRect.Bottom)
                 {
                     bool selected = item.No == selectedVisitId;
-                    ui.FillRoundedRect(rowRect, selected ? UiRenderer.AccentFill(140) : UiRenderer.PanelFill(90), ui.Scale(5f));
+                    ui.FillRoundedRect(rowRect, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Scale(5f));
                     ui.DrawText(FormatWithNote(item.Name, item.Owner), new Vector2(rowRect.X + ui.Scale(10f), rowRect.Y + (rowHeight - ui.Scale(15f)) / 2), 13f, Color.White);
                     // The pointer must be inside both the row and the list, so a clipped-off part
                     // of a partly visible row can't take the click. Clearing clickPending lets
@@ -397,7 +397,7 @@ public partial class MainGame : Game
         cursorY += levelHeight;
         if (jobHeight > 0)
         {
-            ui.DrawCenteredWrappedText(jobText, new Rectangle(card.X + (cardWidth - textWidth) / 2, cursorY + ui.Scale(2f), textWidth, jobHeight), 12f, new Color(150, 220, 160));
+            ui.DrawWrappedTextCentered(jobText, new Rectangle(card.X + (cardWidth - textWidth) / 2, cursorY + ui.Scale(2f), textWidth, jobHeight), 12f, new Color(150, 220, 160));
             cursorY += jobHeight;
         }
         if (spouseHeight > 0)
@@ -407,7 +407,7 @@ public partial class MainGame : Game
         }
         if (titlesHeight > 0)
         {
-            ui.DrawCenteredWrappedText(Localize("칭호: ") + string.Join(" · ", detailLines), new Rectangle(card.X + ui.Scale(14f), cursorY + ui.Scale(2f), cardWidth - ui.Scale(28f), titlesHeight - ui.Scale(2f)), 12f, new Color(255, 214, 130));
+            ui.DrawWrappedTextCentered(Localize("칭호: ") + string.Join(" · ", detailLines), new Rectangle(card.X + ui.Scale(14f), cursorY + ui.Scale(2f), cardWidth - ui.Scale(28f), titlesHeight - ui.Scale(2f)), 12f, new Color(255, 214, 130));
             cursorY += titlesHeight;
         }
         cursorY += ui.Scale(16f);
@@ -478,7 +478,7 @@ public partial class MainGame : Game
             {
                 RectState list;
                 list.Bounds = new Rectangle(row.Tick, listTop, row.Width, listHeight);
-                ui.FillRoundedRect(list.Bounds, UiRenderer.BorderFill(34), ui.Scale(6f));
+                ui.FillRoundedRect(list.Bounds, UiRenderer.Steel(34), ui.Scale(6f));
                 ui.FillRoundedRect(new Rectangle(list.Bounds.X + ui.Scale(1f), list.Bounds.Y + ui.Scale(1f), list.Bounds.Width - ui.Scale(2f), list.Bounds.Height - ui.Scale(2f)), UiRenderer.Rgba(5, 9, 18, 64), ui.Scale(5f));
                 ui.HandleScroll(41000, list.Bounds, contentHeight, ref listScrollOffset);
                 Rectangle scissorBackup = ui.PushClip(list.Bounds);
@@ -544,7 +544,7 @@ public partial class MainGame : Game
                     // down.
                     int thumbHeight = Math.Max(ui.Scale(22f), (int)((float)track.Height * ((float)list.Bounds.Height / MathF.Max(contentHeight, list.Bounds.Height))));
                     int top = track.Y + (int)((float)(track.Height - thumbHeight) * (listScrollOffset / maxScroll));
-                    ui.FillRoundedRect(new Rectangle(track.X, top, track.Width, thumbHeight), UiRenderer.AccentFill(118), trackWidth);
+                    ui.FillRoundedRect(new Rectangle(track.X, top, track.Width, thumbHeight), UiRenderer.Cyan(118), trackWidth);
                 }
             }
             // The buttons sit at the footerTop line used to end the list.

@@ -31,7 +31,7 @@ public partial class MainGame : Game
         // zoom: 64·5 + 52·14 + 8·18 = 1192.
         int contentH = rowH * maxRows + toggleH * rows + gap * (maxRows - 1 + rows);
         ui.BeginScroll(32100, boundsRect, contentH, ref scrollVelocity);
-        Rectangle scroll = ui.ScrollViewport(boundsRect);
+        Rectangle scroll = ui.BeginClip(boundsRect);
         // scrollVelocity is passed by ref to BeginScroll and is used here as the scroll offset, so
         // rows shift up as it grows.
         int y = boundsRect.Y - (int)scrollVelocity;
@@ -143,7 +143,7 @@ public partial class MainGame : Game
         if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Scale(8f)), T("창 위치 초기화"), 15f))
             ResetPanels();
         ui.EndScroll(scroll);
-        ui.DrawScrollbar(boundsRect, contentH, scrollVelocity, elapsedTime);
+        ui.DrawScrollHint(boundsRect, contentH, scrollVelocity, elapsedTime);
 
         if (settingsChanged)
         {
@@ -180,7 +180,7 @@ public partial class MainGame : Game
         Vector2 shift = GetPanelOffset("bus", btnsW, panelH, vp, 12);
         Vector2 origin = new Vector2((vp.Width - btnsW) / 2f, (vp.Height - panelH) / 2f) + shift;
         var rect = new Rectangle((int)origin.X, (int)origin.Y, btnsW, panelH);
-        ui.Panel(rect, null);
+        ui.DrawPanel(rect, null);
         var header = new Rectangle(rect.X, rect.Y, rect.Width, ui.Scale(40f));
         TryDragPanel("bus", 10, header);
         ui.Text(T("버스 — 어디로 갈까요?"), header, 18f, new Color(180, 220, 255));
@@ -195,7 +195,7 @@ public partial class MainGame : Game
             currentMode = InputState.UpperA;
         }
         int closeH = ui.Scale(44f);
-        if (ui.FlatButton(new Rectangle(rect.X + ui.Scale(12f), rect.Bottom - closeH - ui.Scale(12f), rect.Width - ui.Scale(24f), closeH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(rect.X + ui.Scale(12f), rect.Bottom - closeH - ui.Scale(12f), rect.Width - ui.Scale(24f), closeH), T("닫기"), 15f))
             currentMode = InputState.UpperA;
     }
 
@@ -403,7 +403,7 @@ public partial class MainGame : Game
         bool resizing = helpText == sceneId;
         // A resize only starts when a press lands on the screen rectangle stored last frame.
         // helpText holds the scene id of the panel being resized.
-        if (!resizing && labelBounds.TryGetValue(sceneId, out Rectangle previousRect) && ui.IsPressed(previousRect))
+        if (!resizing && labelBounds.TryGetValue(sceneId, out Rectangle previousRect) && ui.PressedIn(previousRect))
         {
             helpText = sceneId;
             resizing = true;
@@ -424,26 +424,26 @@ public partial class MainGame : Game
             {
                 helpText = null;
                 resizing = false;
-                ui.ReleasePointer();
+                ui.ConsumeRelease();
                 MarkSettingsDirty(0.35f);
             }
             else
             {
                 // The whole viewport is captured while the pointer is held. The matching
                 // EndCapture runs only when handling was set this frame.
-                ui.BeginCapture(new Rectangle(0, 0, vp.Width, vp.Height));
+                ui.BlockInputUnder(new Rectangle(0, 0, vp.Width, vp.Height));
                 handling = true;
             }
         }
 
         int margin = ui.Scale(IsMobilePlatform() ? 18 : 11);
         int titleH = ui.Scale(2f);
-        float previousZoom = ui.PushZoom(GetZoomFor(sceneId));
-        ui.BeginPanel(margin, titleH, resizing);
+        float previousZoom = ui.MultiplyScale(GetZoomFor(sceneId));
+        ui.BeginPanelCapture(margin, titleH, resizing);
         body();
-        Rectangle? rect = ui.EndPanel();
-        ui.PopZoom(previousZoom);
-        if (handling) ui.EndCapture();
+        Rectangle? rect = ui.EndPanelCapture();
+        ui.SetScale(previousZoom);
+        if (handling) ui.RestoreInput();
         // Dropping the stored rectangle stops a closed or undrawn panel from starting a resize
         // from stale bounds.
         if (!rect.HasValue || (stillOpen != null && !stillOpen())) { labelBounds.Remove(sceneId); return; }
@@ -454,7 +454,7 @@ public partial class MainGame : Game
         float fit = MathF.Min((float)(vp.Width - ui.Scale(16f)) / rect.Value.Width, (float)(vp.Height - ui.Scale(16f)) / rect.Value.Height);
         if (fit < 1f && GetZoomFor(sceneId) > 0.6f)
             panelScales[sceneId] = MathF.Max(0.6f, MathF.Floor(GetZoomFor(sceneId) * fit * 100f) / 100f);
-        labelBounds[sceneId] = ui.ToScreen(rect.Value);
+        labelBounds[sceneId] = ui.GetResizeGripRect(rect.Value);
         buttonBounds[sceneId] = rect.Value;
     }
 

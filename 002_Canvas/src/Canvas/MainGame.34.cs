@@ -288,7 +288,7 @@ void DrawButton(Rectangle bounds,char kind)
 {
 ClipState2 clip=default;
 clip.Bounds=bounds;
-bool hovered=UiRenderer.IsHit(clip.Bounds,pointerPosition);
+bool hovered=UiRenderer.Contains(clip.Bounds,pointerPosition);
 Color? fill=kind=='x'?(hovered?new Color(186,198,214):(Color?)null):new Color?(kind=='u'?TierPurple:accentColor);
 DrawBubbleAt(clip.Bounds.X,clip.Bounds.Y,clip.Bounds.Width,fill);
 var ink=new Color(238,242,250);
@@ -333,8 +333,8 @@ var viewport=GraphicsDevice.Viewport;
 if(sharer!=null)
 {
 GetShareButtonLayout(viewport,out var saveRect,out var shareRect,out _,out bool canShare);
-if(!saveRect.IsEmpty&&UiRenderer.IsHit(saveRect,point)){ShareViewerImage();return true;}
-if(canShare&&UiRenderer.IsHit(shareRect,point)){ShareViewerImage();return true;}
+if(!saveRect.IsEmpty&&UiRenderer.Contains(saveRect,point)){ShareViewerImage();return true;}
+if(canShare&&UiRenderer.Contains(shareRect,point)){ShareViewerImage();return true;}
 // Any tap outside save or share closes the viewer, including taps on the close button.
 CloseViewer();return true;
 }
@@ -369,24 +369,24 @@ void RequestNightOptIn(){if(!adNotifyEnabled){activeDialogText=Localize("광고�
 void SaveSettings(bool adsOn,bool nightOn,string source){gameSession?.SendAdConsent(adsOn,nightOn,source);}
 void DrawConsentDialog(Viewport viewport)
 {
-ui.DrawDim(viewport,150);
+ui.DimScreen(viewport,150);
 int width=Math.Min(ui.Scale(360f),viewport.Width-ui.Scale(24f)),height=ui.Scale(324f);
 var panel=new Rectangle((viewport.Width-width)/2,(viewport.Height-height)/2,width,height);
 ui.DrawPanel(panel);
-ui.DrawTitle(Localize("알림 수신 동의"),new Rectangle(panel.X,panel.Y+ui.Scale(16f),width,ui.Scale(26f)),18f,UiRenderer.TitleColor);
+ui.DrawTextCentered(Localize("알림 수신 동의"),new Rectangle(panel.X,panel.Y+ui.Scale(16f),width,ui.Scale(26f)),18f,UiRenderer.TitleColor);
 int left=panel.X+ui.Scale(18f);
 int innerWidth=width-ui.Scale(36f);
 int y=panel.Y+ui.Scale(52f);
 ui.DrawText(Localize("이벤트·혜택 소식을 알림으로 보내드려요.\n쪽지 도착 같은 서비스 알림은 이 동의와 상관없이 그대로 받아요."),new Rectangle(left,y,innerWidth,ui.Scale(64f)),13.5f,new(196,208,222));
 y+=ui.Scale(68f);
 int rowHeight=ui.Scale(46f);
-if(ui.DrawCheckbox(new(left,y,innerWidth,rowHeight),Localize("광고·이벤트 알림 받기 (선택)"),adsEnabled,16f))
+if(ui.Toggle(new(left,y,innerWidth,rowHeight),Localize("광고·이벤트 알림 받기 (선택)"),adsEnabled,16f))
 {
 // Unchecking ads clears the night choice as well, keeping night dependent on ads.
 adsEnabled=!adsEnabled;if(!adsEnabled)nightAdsEnabled=false;dialogHint="";
 }
 y+=rowHeight+ui.Scale(6f);
-if(ui.DrawCheckbox(new(left,y,innerWidth,rowHeight),Localize("야간(21시~익일 8시)에도 받기 (선택)"),nightAdsEnabled,16f))
+if(ui.Toggle(new(left,y,innerWidth,rowHeight),Localize("야간(21시~익일 8시)에도 받기 (선택)"),nightAdsEnabled,16f))
 {
 // The warning replaces the footer text for 3 seconds.
 if(!adsEnabled){dialogHint=Localize("광고·이벤트 알림을 먼저 켜주세요.");hintUntil=elapsedTime+3;}

@@ -65,7 +65,7 @@ namespace Canvas {
             Vector2 dragOffset = this.GetPanelOffset("shop", panelWidth, panelHeight, viewport, 12);
             Vector2 panelPosition = new Vector2((viewport.Width - panelWidth) / 2f, (viewport.Height - panelHeight) / 2f) + dragOffset;
             Microsoft.Xna.Framework.Rectangle panel = new Microsoft.Xna.Framework.Rectangle((int)panelPosition.X, (int)panelPosition.Y, panelWidth, panelHeight);
-            ui.DrawWindowFrame(panel);
+            ui.DrawDefaultPanel(panel);
             this.TryDragPanel("shop", 51, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
             // The title is centered over the grid and detail area only, not the preview column.
             ui.DrawTextCentered(lobbyHeader.Length > 0 ? lobbyHeader : Localize("상점"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Scale(12f), sideLayout ? padding + gridWidth + ui.Scale(10f) + sideDetailWidth + padding : padding + gridWidth + padding, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
@@ -95,7 +95,7 @@ namespace Canvas {
                     Color borderColor = UiRenderer.SlotBorderColor(isSelected, hovered);
                     ui.FillRoundedRect(slot, borderColor, ui.Scale(6f));
                     Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(slot.X + ui.Scale(1f), slot.Y + ui.Scale(1f), slot.Width - ui.Scale(2f), slot.Height - ui.Scale(2f));
-                    ui.FillGradientRect(inner, UiRenderer.SlotTopColor(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.Scale(5f), (byte)(isSelected | hovered ? 12 : 4));
+                    ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.Scale(5f), (byte)(isSelected | hovered ? 12 : 4));
                     bool notWearable = this.IsNotWearable(entry);
                     this.DrawItemCard(slot, entry, soldOut | notWearable);
                     if (soldOut) {
@@ -130,7 +130,7 @@ namespace Canvas {
             }
             Microsoft.Xna.Framework.Rectangle details = sideLayout ? new Microsoft.Xna.Framework.Rectangle(gridX + gridWidth + ui.Scale(10f), gridY, sideDetailWidth, detailHeight) : new Microsoft.Xna.Framework.Rectangle(gridX, gridY + gridHeight + ui.Scale(10f), gridWidth, detailHeight);
             ui.FillRoundedRect(details, UiRenderer.BorderColor(62), ui.Scale(8f));
-            ui.FillGradientRect(new Microsoft.Xna.Framework.Rectangle(details.X + ui.Scale(1f), details.Y + ui.Scale(1f), details.Width - ui.Scale(2f), details.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
+            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(details.X + ui.Scale(1f), details.Y + ui.Scale(1f), details.Width - ui.Scale(2f), details.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
             if (selected != null) {
                 ui.DrawText(selected.iconName, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(10f))), 16f, Color.White);
                 // A positive sellPrice means the item is priced in diamonds. Otherwise buyPrice is
@@ -196,7 +196,7 @@ namespace Canvas {
             this.DrawPurchaseHoldProgress(buyButton, selected, canBuy);
             // The single & makes TrackedButton run every frame even when canBuy is false, so the
             // button keeps its tracking state. A short-circuiting && would skip that call.
-            if (ui.TrackedButton(buyButton, Localize(IsPurchasing() ? "처리 중" : "구입"), 15f, 52001) & canBuy && IsOnline() && purchasingItemId == 0L && !IsPurchasing()) {
+            if (ui.PulseButton(buyButton, Localize(IsPurchasing() ? "처리 중" : "구입"), 15f, 52001) & canBuy && IsOnline() && purchasingItemId == 0L && !IsPurchasing()) {
                 this.TryPurchase(selected, 1, false, false);
             }
             if (hasPreview) {
@@ -436,7 +436,7 @@ namespace Canvas {
         }
         private bool DrawPreviewPanel(Microsoft.Xna.Framework.Rectangle area) {
             ui.FillRoundedRect(area, UiRenderer.BorderColor(70), ui.Scale(8f));
-            ui.FillGradientRect(new Microsoft.Xna.Framework.Rectangle(area.X + ui.Scale(1f), area.Y + ui.Scale(1f), area.Width - ui.Scale(2f), area.Height - ui.Scale(2f)), new Microsoft.Xna.Framework.Color(38, 22, 66, 200), new Microsoft.Xna.Framework.Color(12, 8, 28, 200), ui.Scale(7f), 8);
+            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(area.X + ui.Scale(1f), area.Y + ui.Scale(1f), area.Width - ui.Scale(2f), area.Height - ui.Scale(2f)), new Microsoft.Xna.Framework.Color(38, 22, 66, 200), new Microsoft.Xna.Framework.Color(12, 8, 28, 200), ui.Scale(7f), 8);
             // hasResult is cleared every frame. previewOffsetX/Y, previewScale2 and previewPartId
             // are only current when it ends up true.
             hasResult = false;

@@ -76,7 +76,7 @@ public partial class MainGame : Game
 		{
 			Rectangle cell = new Rectangle(storageLeft + slot % 6 * (cellSize + gap), storageTop + slot / 6 * (cellSize + gap), cellSize, cellSize);
 			ui.FillRect(cell, new Color(0, 0, 0, 200));
-			ui.DrawOutline(cell, (slot == selectedPlot) ? UiRenderer.HighlightColor(255) : UiRenderer.OutlineColor(110), ui.Scale(1f));
+			ui.DrawOutline(cell, (slot == selectedPlot) ? UiRenderer.Cyan(255) : UiRenderer.Steel(110), ui.Scale(1f));
 			plotsById.TryGetValue(slot, out Item stored);
 			if (stored != null)
 			{
@@ -126,7 +126,7 @@ public partial class MainGame : Game
 		for (int index = firstRow * 6; index < (firstRow + inventoryRows) * 6 && index < ResolveSlotCount(); index++)
 		{
 			Rectangle cell = new Rectangle(inventoryLeft + index % 6 * (cellSize + gap), inventoryTop + (index / 6 - firstRow) * (cellSize + gap), cellSize, cellSize);
-			ui.FillRect(cell, UiRenderer.PanelColor(150), ui.Scale(6f));
+			ui.FillRect(cell, UiRenderer.Ink(150), ui.Scale(6f));
 			Item item = slots[index];
 			if (item == null)
 			{
@@ -516,7 +516,7 @@ public partial class MainGame : Game
 		int buttonHeight = ui.Scale(38f);
 		int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
 		Rectangle listArea = new Rectangle(innerX, textTop, innerWidth, buttonY - ui.Scale(10f) - textTop);
-		ui.FillRect(listArea, UiRenderer.PanelColor(150), ui.Scale(6f));
+		ui.FillRect(listArea, UiRenderer.Ink(150), ui.Scale(6f));
 		int rowHeight = ui.Scale(34f);
 		int rowGap = ui.Scale(3f);
 		int contentHeight = buyers.Count * (rowHeight + rowGap);
@@ -545,7 +545,7 @@ public partial class MainGame : Game
 				if (row.Bottom >= listArea.Y && row.Y <= listArea.Bottom)
 				{
 					bool selected = buyer.SourceIndex == selectedBuyerId;
-					ui.FillRect(row, selected ? UiRenderer.HighlightColor(140) : UiRenderer.PanelColor(90), ui.Scale(5f));
+					ui.FillRect(row, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Scale(5f));
 					ui.DrawText(buyer.Name, new Vector2(row.X + ui.Scale(10f), row.Y + (rowHeight - ui.Scale(15f)) / 2), 13f, Color.White);
 					// The pointer must also be inside the list, so a row clipped at an edge does
 					// not take clicks outside the visible area.

@@ -460,7 +460,7 @@ public partial class MainGame : Game
             device.SetRenderTarget(previewTarget);
             device.Clear(Color.Transparent);
             device.ScissorRectangle = new Rectangle(0, 0, w, h);
-            ui.Bind(spriteBatch, device, pixelTexture, fontSystem, scale);
+            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, scale);
             spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
             try
             {
@@ -489,7 +489,7 @@ public partial class MainGame : Game
             device.SetRenderTarget(null);
             device.Viewport = oldViewport;
             device.ScissorRectangle = oldScissor;
-            ui.Bind(spriteBatch, device, pixelTexture, fontSystem, renderFs);
+            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, renderFs);
         }
         Color[] pixels = previewPixels;
         previewTarget.GetData(pixels);

@@ -605,7 +605,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private void DrawFamilySection(string heading, ChatLine family, bool isOwn, ref LayoutCursor cursor)
     {
-        ui.DrawText(heading, new Vector2(cursor.Start, cursor.End), 12f, isOwn ? Ui.HighlightColor(255) : Ui.AccentColor(255));
+        ui.DrawText(heading, new Vector2(cursor.Start, cursor.End), 12f, isOwn ? Ui.Cyan(255) : Ui.AccentColor(255));
         cursor.End += ui.Scale(17f);
         if (family == null)
         {
@@ -787,7 +787,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.FillRounded(InsetRect(2f, ref frame), outer, Thickness(3f, ref frame));
         ui.FillRounded(InsetRect(3f, ref frame), inner, Thickness(2.5f, ref frame));
         Rectangle body = InsetRect(5f, ref frame);
-        ui.FillRoundedGradient(body, top, bottom, Thickness(1.5f, ref frame), 0);
+        ui.RoundGradient(body, top, bottom, Thickness(1.5f, ref frame), 0);
         ui.Fill(new Rectangle(body.X, body.Y, body.Width, Thickness(1f, ref frame)), highlight);
     }
 
@@ -804,12 +804,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void DrawBarGloss(Color top, Color middle, Color bottom, Color line, Rectangle clip, ref BarFrame bar)
     {
-        ui.FillRoundedGradient(bar.Bounds, middle, bottom, HalfHeight(bar.Bounds), 0);
+        ui.RoundGradient(bar.Bounds, middle, bottom, HalfHeight(bar.Bounds), 0);
         // The middle→bottom gradient first covers the whole bar. The top→middle gradient is then
         // clipped to the upper 55% of the bar. The previous clip must be restored, or later
         // drawing stays clipped.
         Rectangle previousClip = ui.PushClip(Rectangle.Intersect(clip, new Rectangle(bar.Bounds.X, bar.Bounds.Y, bar.Bounds.Width, bar.Bounds.Height * 55 / 100)));
-        ui.FillRoundedGradient(bar.Bounds, top, middle, HalfHeight(bar.Bounds), 0);
+        ui.RoundGradient(bar.Bounds, top, middle, HalfHeight(bar.Bounds), 0);
         ui.PopClip(previousClip);
         int lineY = bar.Bounds.Y + (int)MathF.Round(2f * bar.Scale);
         // The shine line is inset by the corner radius at each end so it stays inside the rounded
@@ -869,7 +869,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The corner radius is half the size, so the rect draws as a circle. The size is at least
         // 2 so it stays visible.
         int size = Math.Max(2, (int)MathF.Round(radius * 2f * canvas.Scale));
-        ui.FillRoundedGradient(new Rectangle(left, top, size, size), inner, outer, size / 2, 0);
+        ui.RoundGradient(new Rectangle(left, top, size, size), inner, outer, size / 2, 0);
     }
 
     private void FillCanvasRect(float left, float top, float right, float bottom, Color color, ref Canvas2 canvas)

@@ -635,11 +635,13 @@ public partial class MainGame : Game
 			ApplyBackBufferSize();
 			bool wasDown = pointerDown;
 			UpdatePointerState();
-			HandleKeyboardInput(keyboard);
+			if (!IsUiBlocking()) HandleKeyboardInput(keyboard);
 			UpdateFrame(dt);
+			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
 			PollSession();
 			ProcessPendingActions();
 			CheckPendingOperations();
+			CheckResultTimeout(); FlushRemoteSettings(); CheckFontLoad();
 			if (forceBlur && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
 			if (Controls.ClassicWindowHost.IsInitialized()) Controls.ClassicWindowHost.DrainUiQueue(this);
 			CheckStreetResult();
@@ -647,13 +649,17 @@ public partial class MainGame : Game
 			NotifyUpdate();
 			bool inWorld = currentMap != null && isReady && !isMenuOpen2 && !IsStreetActive();
 			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
+			if (inWorld) ProcessTextInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true, dt, ref isUiHandled);
 			if (inWorld) HandleFunctionKeys(keyboard);
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
+			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true)) clickPending = false;
+			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
+			if (inWorld) { ApplyPendingTarget(); UpdateCursorShape(pointerPosition, pointerDown); }
 			TickSaveDelay(dt);
 			TrackWindowBounds();
 			UpdateLowSpecDetection(dt);

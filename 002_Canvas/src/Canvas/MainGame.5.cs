@@ -106,7 +106,7 @@ public partial class MainGame : Game
 			if (h != null)
 			{
 				InventoryItem view = this.BuildItemView(h, this.refineIconKeys, dictionary).Clone();
-				view.SetQuantity(flag2 ? num3 : 1);
+				view.Qty = flag2 ? num3 : 1;
 				list.Add(view);
 			}
 		}
@@ -601,8 +601,8 @@ public partial class MainGame : Game
 			else
 			{
 				item = this.BuildItemView(h, this.stallIconKeys, dictionary).Clone();
-				item.SetListedCount(item3);
-				item.SetDisabled(false);
+				item.Slot = item3;
+				item.Worn = false;
 			}
 			list.Add(item);
 			list2.Add(item2);
@@ -619,7 +619,7 @@ public partial class MainGame : Game
 				// disabled.
 				bool disabled = h2.Location == "worn" || h2.Id == this.stallMaterials || this.IsMaterialTracked(h2.Id);
 				InventoryItem item = this.BuildItemView(h2, this.stallIconKeys, dictionary).Clone();
-				item.SetDisabled(disabled);
+				item.Worn = disabled;
 				list4.Add(item);
 				// A condition of 0 or below is reported as 100.
 				dictionary2[h2.Id] = ((h2.Quality > 0) ? h2.Quality : 100);

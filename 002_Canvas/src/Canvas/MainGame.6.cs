@@ -317,12 +317,6 @@ public partial class MainGame : Game
                 if (!@is) { break; }
                 BH();
                 return;
-            case "/가족":
-                OpenFamilyPanel();
-                return;
-            case "/동아리":
-                ResetClubState();
-                return;
             case "/조이몬창":
             case "/펫":
                 BeginRefine(0L);

@@ -170,7 +170,7 @@ public partial class MainGame : Game
         pixelTexture.SetData(new[] { Color.White });
         atlasTexture = CreateRadialGlowTexture(64, 24);
         arrowTexture = CreateFadeTexture(32, 18);
-        ui.SetGlowTexture(atlasTexture, 24);
+        ui.SetRoundedTexture(atlasTexture, 24);
 
         activeDialog = new TextureFileCache(GraphicsDevice, Path.Combine("Assets", "Bus"));
         dialogPanel = new TextureLoader(GraphicsDevice, "https://assets.example/client/bus/", false);
@@ -572,7 +572,7 @@ public partial class MainGame : Game
         if (currentMode != InputState.LowerE && hasDraft) CancelSkill();
         // While the picker is open, the modal bounds are set before the panels draw. They are
         // cleared and the picker drawn again near the end, so it stays on top.
-        if (isLocked && isColorPickerMode) ui.SetModalBounds(GetDialogBounds(viewport));
+        if (isLocked && isColorPickerMode) ui.BlockInputUnder(GetDialogBounds(viewport));
         if (isLocked && !isColorPickerMode)
         {
             DrawColorDialog(viewport);
@@ -642,7 +642,7 @@ public partial class MainGame : Game
         DrawToast(viewport);
         if (isLocked && isColorPickerMode)
         {
-            ui.ClearModalBounds();
+            ui.RestoreInput();
             DrawColorDialog(viewport);
         }
         // Busy and nickname dialogs come last, so they sit above every other panel.
@@ -827,7 +827,7 @@ public partial class MainGame : Game
     {
         bool classic = currentMode == InputState.UpperB;
         Rectangle bar = GetToolbarBounds(viewport);
-        ui.DrawToolbar(bar, classic);
+        ui.MenuButton(bar, classic);
         bool notePinned = btn.Contains("note");
         // The toolbar badge is shown only in the non-classic layout while "note" is not pinned. A
         // pinned note carries the badge on its own button.
@@ -874,7 +874,7 @@ public partial class MainGame : Game
             // Only classic or pinned buttons react to hover, and classic tests the unanimated
             // slot.
             bool hovered = (classic | pinned) && UiHelpers.Contains(classic ? home : rect, pointerPosition);
-            ui.DrawMenuButton(rect, null, classic ? UI(button.label) : null, hovered, pinned, GetSelectionProgress(i), alpha, button.key);
+            ui.IconTile(rect, null, classic ? UI(button.label) : null, hovered, pinned, GetSelectionProgress(i), alpha, button.key);
             if (button.key == "note" && mailCount > 0) DrawUnreadBadge(rect, alpha, pinned);
         }
     }

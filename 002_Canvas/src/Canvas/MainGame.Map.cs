@@ -75,7 +75,7 @@ var me=g(o);this.DrawDot(me,ui.Px(11),new Color(235,40,40));}
 void DrawDot(Vector2 c,int d,Color g){var o=d+ui.Px(4);ui.FillRounded(new Rectangle((int)c.X-o/2,(int)c.Y-o/2,o,o),Color.White,o/2);ui.FillRounded(new Rectangle((int)c.X-d/2,(int)c.Y-d/2,d,d),g,d/2);}
 void DrawSearchPanel(Rectangle area){ui.DrawPanel(area);int m=ui.Px(10);
 var f=new Rectangle(area.X+m,area.Y+m,area.Width-m*2,ui.Px(34));
-var p=UiToolkit.Hit(f,pointerPosition);ui.FillRounded(f,isRegionEdit?UiToolkit.Accent(110):UiToolkit.Muted(70),ui.Px(7));ui.FillRounded(new Rectangle(f.X+ui.Px(1),f.Y+ui.Px(1),f.Width-ui.Px(2),f.Height-ui.Px(2)),new Color(12,16,26,235),ui.Px(6));
+var p=UiToolkit.Hit(f,pointerPosition);ui.FillRounded(f,isRegionEdit?UiToolkit.Accent(110):UiToolkit.Steel(70),ui.Px(7));ui.FillRounded(new Rectangle(f.X+ui.Px(1),f.Y+ui.Px(1),f.Width-ui.Px(2),f.Height-ui.Px(2)),new Color(12,16,26,235),ui.Px(6));
 float qi=f.X+ui.Px(10),qx=f.Y+ui.Px(8);
 DrawTextField(regionInput,isRegionEdit,qi,qx,14,Localize("건물 이름 검색"),new Color(140,150,164),f);
 // The click must land in the field and be unconsumed. The browser opens only when editing wasn't
@@ -93,7 +93,7 @@ var sc=ui.PushClip(g);int fst=g.Y-(int)listScroll;
 foreach(var s in vis){var o=new Rectangle(g.X,fst,g.Width,rowH-ui.Px(3));fst+=rowH;
 if(o.Bottom<g.Y||o.Y>g.Bottom)continue;
 // Hover also requires the pointer inside the list, so clipped parts of rows don't react.
-bool over=UiToolkit.Hit(o,pointerPosition)&&UiToolkit.Hit(g,pointerPosition);ui.FillRounded(o,over?UiToolkit.Accent(70):UiToolkit.Surface(140),ui.Px(6));
+bool over=UiToolkit.Hit(o,pointerPosition)&&UiToolkit.Hit(g,pointerPosition);ui.FillRounded(o,over?UiToolkit.Accent(70):UiToolkit.Steel(140),ui.Px(6));
 ui.DrawText(s.Item1,new Vector2(o.X+ui.Px(10),o.Y+ui.Px(8)),13,Color.White);
 if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Hit(g,clickPosition)&&UiToolkit.Hit(o,clickPosition))FocusAt(s.Item2,s.Item3);}
 ui.PopClip(sc);}
@@ -126,7 +126,7 @@ ui.FillRounded(r,new Color(28,52,96,190),ui.Px(9));
 ui.DrawTextCentered(label,new Rectangle(r.X,r.Y,textW,ch),12.5f,new Color(206,226,255));
 var btn=new Rectangle(r.Right-btnW-ui.Px(4),r.Y+ui.Px(3),btnW,ch-ui.Px(6));
 // Local queue state is cleared immediately, even when gameSession is null.
-if(ui.SmallButton(btn,Localize("취소"),11.5f)){gameSession?.CancelQueue();queuePosition=0;queueLabel="";}
+if(ui.Button(btn,Localize("취소"),11.5f)){gameSession?.CancelQueue();queuePosition=0;queueLabel="";}
 queueBottom=r.Bottom;}
 /// <summary>
 /// These range checks depend on the declaration order of InputState.

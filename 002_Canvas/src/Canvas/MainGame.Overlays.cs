@@ -57,8 +57,8 @@ namespace Canvas
             }
             bool qtyHov = UiRenderer.Hit(qtyBox, pointerPosition);
             if (qtyHov) ui.HandCursor = true;
-            ui.FillRounded(qtyBox, isQuantityOpen ? UiRenderer.Accent(120) : qtyHov ? UiRenderer.Frame(94) : UiRenderer.Dark(180), ui.Scale(6));
-            ui.FillRounded(new Rectangle(qtyBox.X + ui.Scale(1), qtyBox.Y + ui.Scale(1), qtyBox.Width - ui.Scale(2), qtyBox.Height - ui.Scale(2)), UiRenderer.Dark(isQuantityOpen ? 198 : 172), Math.Max(1, ui.Scale(5)));
+            ui.FillRounded(qtyBox, isQuantityOpen ? UiRenderer.Accent(120) : qtyHov ? UiRenderer.Frame(94) : UiRenderer.Ink(180), ui.Scale(6));
+            ui.FillRounded(new Rectangle(qtyBox.X + ui.Scale(1), qtyBox.Y + ui.Scale(1), qtyBox.Width - ui.Scale(2), qtyBox.Height - ui.Scale(2)), UiRenderer.Ink(isQuantityOpen ? 198 : 172), Math.Max(1, ui.Scale(5)));
             if (isQuantityOpen && IsUiEnabled())
             {
                 SetPendingRequest(qtyBox.X + ui.Scale(10), qtyBox.Y, qtyBox.Width - ui.Scale(20), qtyBox.Height, 20f * ui.ScaleFactor(), false);
@@ -295,7 +295,7 @@ namespace Canvas
                     if ((clickPending && !ui.IsPointerConsumed()) && gHov && UiRenderer.Hit(gR, clickPosition)) { clickPending = false; gameSession?.RequestStallView(s.Seller); }
                 }
                 ui.PopClip(saveClip);
-                ui.DrawScrollbar(agR, filt.Count * listItemH, listScrollOffset3, elapsedTime);
+                ui.DrawScrollHint(agR, filt.Count * listItemH, listScrollOffset3, elapsedTime);
             }
             // The server sent only part of the total, so the user is told that a search covers
             // everything.

@@ -195,7 +195,7 @@ namespace Canvas
                 return;
             }
 
-            this.ui.DimBackground(viewport, (byte)140);
+            this.ui.DimScreen(viewport, (byte)140);
             // Width and height are capped to leave a 9 px margin on each side of small viewports.
             int width = System.Math.Min(this.ui.Scale(380f), viewport.Width - this.ui.Scale(18f));
             int height = System.Math.Min(this.ui.Scale(430f), viewport.Height - this.ui.Scale(18f));

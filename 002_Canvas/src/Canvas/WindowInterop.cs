@@ -12,11 +12,11 @@ internal static class WindowInterop
     [DllImport("SDL2", EntryPoint = "SDL_MaximizeWindow", CallingConvention = CallingConvention.Cdecl)]
     private static extern void SDL_MaximizeWindow(nint window);
 
-    private static uint Flags(nint window) { try { return SDL_GetWindowFlags(window); } catch (DllNotFoundException) { return 0; } }
+    private static uint Flags(nint window) => SDL_GetWindowFlags(window);
     public static bool IsWindowZoomed(nint window) => (Flags(window) & 0x80) != 0;
     public static bool IsMinimized(nint window) => (Flags(window) & 0x40) != 0;
     public static string Describe(nint window) => $"winflags=0x{Flags(window):x}";
-    public static void MaximizeWindow(nint window) { try { SDL_MaximizeWindow(window); } catch (DllNotFoundException) { } }
+    public static void MaximizeWindow(nint window) => SDL_MaximizeWindow(window);
     public static bool IsWindowPosOnScreen(int x, int y, int width, int height)
     {
         var mode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;

@@ -21,11 +21,6 @@ namespace Models
         public int Slot { get; set; } = Slot;
         public int Qty { get; set; } = Qty;
         public bool Worn { get; set; } = Worn;
-        public void SetSlot(int value) => Slot = value;
-        public void SetListedCount(int value) => Slot = value;
-        public void SetQuantity(int value) => Qty = value;
-        public void SetMine(bool value) => Worn = value;
-        public void SetDisabled(bool value) => Worn = value;
         public int Index => Slot;
         public long GetId() => Id;
         public long ModelId => Id;
@@ -33,8 +28,6 @@ namespace Models
         public string GetDescription() => Detail;
         public int GetCount() => Qty;
         public int Level { get => Qty; init => Qty = value; }
-        public int GetKind() => Def;
-        public int GetMaxStack() => Max;
         public bool AllowDed { get => Worn; init => Worn = value; }
         public uint? SPICol { get => Tint; init => Tint = value; }
     }

@@ -131,7 +131,7 @@ namespace Views {
                         // Items are cloned before their slot is reassigned so the inventory grid's
                         // item keeps its own slot.
                         InventoryItem copy = item.Clone();
-                        copy.SetSlot(i);
+                        copy.Slot = i;
                         selectedItems.Add(copy);
                         break;
                     }

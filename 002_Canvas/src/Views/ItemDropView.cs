@@ -208,11 +208,11 @@ internal sealed partial class ItemDropView : ViewPanel
         int amount = 0;
         // Only a stack of more than one can be split, and only onto an empty slot or a matching,
         // non-full stack.
-        if (item.GetCount() > 1 && (target == null || (item.GetKind() == target.GetKind() && target.GetMaxStack() > 1 && target.GetCount() < target.GetMaxStack())))
+        if (item.GetCount() > 1 && (target == null || (item.Def == target.Def && target.Max > 1 && target.GetCount() < target.Max)))
         {
             // Limited by the room left on the target: moving 10 onto a stack of 95 with max 99
             // gives 4.
-            int limit = ((target == null) ? item.GetCount() : global::System.Math.Min(item.GetCount(), target.GetMaxStack() - target.GetCount()));
+            int limit = ((target == null) ? item.GetCount() : global::System.Math.Min(item.GetCount(), target.Max - target.GetCount()));
             int value;
             if (this.IsModifierActive())
             {

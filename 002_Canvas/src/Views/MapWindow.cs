@@ -74,15 +74,6 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         SetClientSize(ScaleValue(520), ScaleValue(420));
     }
 
-    /// <summary>The map pack's layout and buildings (MainGame does not build a MapSnapshot yet).</summary>
-    public void ApplySnapshot(MapSnapshot value)
-    {
-        snapshot = value;
-        canvas.SetMargin(value);
-        RefreshList();
-        k();
-    }
-
     /// <summary>
     /// 메뉴 버튼을 만듭니다.
     /// </summary>

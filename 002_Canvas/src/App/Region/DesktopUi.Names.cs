@@ -10,8 +10,3 @@ namespace App.Region
     public sealed class UiHelpers : DesktopUi;
     public sealed class Ui : DesktopUi;
 }
-
-namespace b
-{
-    public sealed class UiRenderer : App.Region.DesktopUi;
-}

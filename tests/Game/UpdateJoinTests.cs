@@ -1,0 +1,41 @@
+using System.Text.Json.Nodes;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Per-frame handlers the frame loop (Update) joins.
+[Collection("Game")]
+public class UpdateJoinTests
+{
+	[Fact]
+	public void InventoryDragMovesTheItemToTheDroppedSlot()
+	{
+		using var f = new FrameHarness().Enter();
+		f.Push("inventory", new JsonObject { ["money"] = 0, ["items"] = new JsonArray(new JsonObject { ["id"] = 701, ["def"] = 9, ["qty"] = 1, ["loc"] = "inventory", ["name"] = "cap" }) });
+		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory").Items.Any(i => i.Id == 701)));
+		f.H.Call("HandleChatCommand", "/inv");
+		Assert.True(f.Until(() => f.H.Get<object>("currentMode").ToString() == "LowerB"));
+		f.Frames(3);
+		// The grid DrawInventory records: cell 0 holds the item, cell 1 is empty.
+		int x = f.H.Get<int>("gridOriginX"), y = f.H.Get<int>("gridOriginY"), c = f.H.Get<int>("cellSize2"), pitch = c + f.H.Get<int>("cellGap");
+		f.Drag(new Point(x + c / 2, y + c / 2), new Point(x + pitch + c / 2, y + c / 2));
+		var sent = f.Sent("moveItem");
+		Assert.Equal(701, (long)sent?["id"]);
+		Assert.Equal(1, (int)sent["slot"]);
+	}
+
+	[Fact]
+	public void JobShortcutLetterIsTypingWhileASearchBoxIsEdited()
+	{
+		using var f = new FrameHarness().Enter();
+		f.Push("jobs", new JsonObject { ["job"] = 0, ["jobs"] = new JsonArray(new JsonObject { ["id"] = 4, ["name"] = "tailor", ["tier"] = 1, ["exp"] = 0, ["level"] = 1, ["next"] = 100 }) });
+		Assert.True(f.Until(() => f.H.Get<System.Collections.ICollection>("jobs").Count > 0));
+		f.H.Set("isRegionEdit", true);
+		f.Key('s');
+		Assert.Equal(0, f.H.Get<int>("lastSelectedJobId"));
+		f.H.Set("isRegionEdit", false);
+		f.Key('s');
+		Assert.Equal(4, f.H.Get<int>("lastSelectedJobId"));
+	}
+}
