@@ -36,9 +36,9 @@ public class ClassicWindowTests
 		["jobnpc"] = ("닫기", h => h.Set("isJobDialogOpen", true), h => !h.Get<bool>("isJobDialogOpen")),
 		["craft"] = ("닫기", h => h.Set("craftingOpen", true), h => !h.Get<bool>("craftingOpen")),
 		["block"] = ("닫기", h => h.Set("chatOpen", true), h => !h.Get<bool>("chatOpen")),
-		["clubmgr"] = ("동아리 해체", h => { h.Set("isClubOwner", true); h.Set("isClubManagerOpen", true); }, h => !h.Get<bool>("isClubManagerOpen")),
+		["clubmgr"] = ("#disbandButton", h => { h.Set("isClubOwner", true); h.Set("isClubManagerOpen", true); }, h => !h.Get<bool>("isClubManagerOpen")),
 		["apart"] = ("닫기", h => h.Set("isApartmentMenuOpen", true), h => !h.Get<bool>("isApartmentMenuOpen")),
-		["job"] = ("직업소개소", h => { }, h => h.Get<object>("currentMode").ToString() == "UpperE"),
+		["job"] = ("직업 소개소", h => { }, h => h.Get<object>("currentMode").ToString() == "UpperE"),
 		["labs"] = ("닫기", h => h.Set("isTracking", true), h => !h.Get<bool>("isTracking")),
 		["joymon"] = ("따라다니기", h => { SocialJobsTests.Listen(); h.Connect(); }, h => SocialJobsTests.Sent(h, "petFollow") is { } d && (bool)d["follow"]),
 		["club"] = ("닫기", h => h.Set("isClubPanelOpen", true), h => !h.Get<bool>("isClubPanelOpen")),
@@ -110,7 +110,7 @@ public class ClassicWindowTests
 		{
 			if (!Actions.TryGetValue(key, out var a)) { AppKitStandIn.Click(ns, size.Width / 2, size.Height / 2); ClassicWindowHost.DrainUiQueue(h.Game); return; }
 			a.Arrange(h);
-			var button = Find(win, a.Label);
+			var button = a.Label.StartsWith('#') ? Harness.GetOn<Control2>(win, a.Label[1..]) : Find(win, a.Label);
 			Assert.NotNull(button);
 			var at = button.GetScreenOffset();
 			AppKitStandIn.Click(ns, at.X + button.GetWidth() / 2, at.Y + button.GetHeight() / 2);
@@ -223,15 +223,6 @@ public class ClassicWindowTests
 		Click(h, ns, Find(win, "위로"));
 		Assert.Equal("B", (string)SocialJobsTests.Sent(h, "saveAwardOrder")?["order"]?[0]?[0]);
 		Shut(h, "myinfo");
-	}
-
-	[Fact]
-	public void BusWindowCardTakesThatBusThroughTheSession()
-	{
-		var (h, win, ns) = Fed("bus", h => true);
-		Click(h, ns, Harness.GetOn<Control2>(win, "_resultPanel").Controls.ItemAt(0));
-		Assert.Equal((((string, string))h.Call("GetMapEntry", 0)).Item1, (string)SocialJobsTests.Sent(h, "submitText")?["text"]);
-		Shut(h, "bus");
 	}
 
 	[Fact]

@@ -21,6 +21,7 @@ public class FrameJobsTests
 		var panel = new Rectangle((v.Width - w) / 2, top + f.Px(46) + f.Px(24), w, h);
 		f.Click(new Rectangle(panel.X + f.Px(16), panel.Bottom - f.Px(42) - f.Px(12), w - f.Px(32), f.Px(42)));
 		Assert.Equal(1, f.H.Get<int>("termsStage"));
+		Assert.True((bool)f.H.Call("IsTermsAccepted"));
 	}
 
 	[Fact]
@@ -29,6 +30,8 @@ public class FrameJobsTests
 		using var f = new FrameHarness().Enter();
 		f.Push("queue", new JsonObject { ["place"] = "00101" });
 		Assert.True(f.Until(() => f.H.Get<bool>("isInCutscene")));
+		Assert.Equal("00101", f.H.Get<string>("cxr"));
+		Assert.True((bool)f.H.Call("IsQueued"));
 		f.Frames(3);
 		var v = f.Viewport;
 		// DrawQueueScreen: a 3-column card grid over the "wait" button.
@@ -102,6 +105,7 @@ public class FrameJobsTests
 			var shown = f.H.Get<System.Collections.IList>("chatLog").Cast<object>().ToList();
 			int i = shown.FindIndex(o => Harness.GetOn<int>(o, "Seller") == peer.GetPlayerId());
 			Assert.InRange(i, 0, 3);
+			Assert.Equal(90, Harness.GetOn<long>(shown[i], "Price"));
 			f.Frames(3);
 			// DrawStallListings: panel (recorded in panelBounds2), sort row, search field, then 48-high rows whose
 			// right end holds the "열기" button.

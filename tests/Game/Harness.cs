@@ -101,14 +101,13 @@ public sealed class Harness : IDisposable
 	public Harness Frame() { Game.RunOneFrame(); return this; }
 
 	// A one-connection loopback game server: after the client's first frame (login) it sends the given envelopes.
-	// Returns its URL and the text frames it received.
-	public static (string Url, List<string> Got) Script(params string[] envelopes)
+	// Returns its URL.
+	public static string Script(params string[] envelopes)
 	{
 		int port = FreePort();
 		var l = new HttpListener();
 		l.Prefixes.Add($"http://127.0.0.1:{port}/ws/");
 		l.Start();
-		var got = new List<string>();
 		_ = Task.Run(async () =>
 		{
 			var ws = (await (await l.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
@@ -119,14 +118,13 @@ public sealed class Harness : IDisposable
 				{
 					var r = await ws.ReceiveAsync(buf, default);
 					if (r.MessageType == WebSocketMessageType.Close) break;
-					lock (got) got.Add(Encoding.UTF8.GetString(buf, 0, r.Count));
 					if (first) foreach (var e in envelopes) await ws.SendAsync(Encoding.UTF8.GetBytes(e), WebSocketMessageType.Text, true, default);
 				}
 			}
 			catch (WebSocketException) { }
 			l.Stop();
 		});
-		return ($"ws://127.0.0.1:{port}/ws", got);
+		return $"ws://127.0.0.1:{port}/ws";
 	}
 
 	// Stands in for the sign-in portal (its fixed https address can't be had): MainGame's shared HttpSender gets a

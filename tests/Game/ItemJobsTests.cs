@@ -211,20 +211,6 @@ public class ItemJobsTests
 	}
 
 	[Fact]
-	public void StallSearchFindsAnotherPlayersListing()
-	{
-		using var h = Open();
-		using var peer = Peer();
-		peer.ListStallItem(4242, 70, 0);
-		Assert.NotNull(Sent(peer.GetPlayerId(), "listStallItem"));
-		h.Call("SetSearchText", "item4242");
-		Assert.True(h.Pump(() => h.Get<bool>("isListingLoaded")));
-		var hit = h.Get<IList>("chatLog").Cast<object>().Single();
-		Assert.Equal(peer.GetPlayerId(), Harness.GetOn<int>(hit, "Seller"));
-		Assert.Equal(70, Harness.GetOn<long>(hit, "Price"));
-	}
-
-	[Fact]
 	public void ApartmentDoorbellBuyAndRemodelSendTheRoom()
 	{
 		using var h = Open();
@@ -234,20 +220,6 @@ public class ItemJobsTests
 		Assert.Equal(3, (int)Sent(h, "buyApartment")["room"]);
 		h.Call("RemodelRoom", 4);
 		Assert.Equal(4, (int)Sent(h, "remodelApartment")["room"]);
-	}
-
-	[Fact]
-	public void DiamondShopOnThisDesktopSellsNothingAndCreditsNothing()
-	{
-		using var h = Open();
-		h.Call("BeginPurchaseFlow");
-		h.Call("BuyDiamondPackage", "dia_110");
-		Assert.Contains("인앱결제 준비 중", h.Get<string>("purchaseMessage"));
-		h.Set("Balance", 0L);
-		h.Call("TryOpenMenu", 3);
-		Assert.True(h.Pump(() => h.Get<long>("Balance") == 10000));
-		Assert.Equal(0, h.Get<long>("diamondBalance"));
-		Assert.False(h.Get<bool>("isPurchasePending"));
 	}
 
 	// ── rules the jobs rest on ─────────────────────────────────────
@@ -437,7 +409,14 @@ public class ItemJobsTests
 			Assert.Contains("계정 등록 후에", h.Get<string>("purchaseMessage"));
 			Assert.Contains("계정 등록 후에", LastNote(h));
 			Assert.Equal(0, store.Calls);
+			MainGame.PurchaseStore = null; // this desktop has no store: nothing is sold
+			h.Call("BuyDiamondPackage", "dia_110");
+			Assert.Contains("인앱결제 준비 중", h.Get<string>("purchaseMessage"));
+			h.Set("Balance", 0L);
+			h.Call("TryOpenMenu", 3);
+			Assert.True(h.Pump(() => h.Get<long>("Balance") == 10000));
 			Assert.Equal(0, h.Get<long>("diamondBalance"));
+			Assert.False(h.Get<bool>("isPurchasePending"));
 		}
 		finally { MainGame.PurchaseStore = null; }
 	}

@@ -21,10 +21,15 @@ public class OpenersTests
 	}
 
 	[Fact]
-	public void ThePetCommandShowsTheAdoptedPetsInfo()
+	public void ThePetCommandOffersTheEggThenShowsThePaidForPetsInfo()
 	{
 		using var h = new Harness().Connect();
+		h.Call("HandleChatCommand", "/펫");
+		Assert.True(h.Pump(() => h.Get<bool>("isWardrobeOpen") && h.Get<long>("hatchPrice") == 5000 && h.Get<ItemStore>("inventory").Items.Count > 0));
+		long money = h.Get<long>("Balance");
 		h.Session.A(1, "Kiyu");
+		h.Session.RequestMyInfo();
+		Assert.True(h.Pump(() => h.Get<long>("Balance") == money - 5000));
 		h.Call("HandleChatCommand", "/펫");
 		Assert.True(h.Pump(() => h.Get<bool>("isMainOpen") && h.Get<string>("nickname2") == "Kiyu" && h.Get<int>("petHatchSecondsLeft") == 3600 && h.Get<bool>("isOwned")));
 	}

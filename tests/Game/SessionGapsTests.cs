@@ -123,6 +123,7 @@ public class SessionGapsTests
 		var before = MainGame.MuteSource;
 		var voice = new VoiceSession();
 		voice.SetEnabled(true);
+		Assert.False(voice.IsPinned()); // no microphone here: listen only
 		MainGame.MuteSource = voice;
 		try
 		{
@@ -132,9 +133,12 @@ public class SessionGapsTests
 			using var h = Open();
 			using var peer = Peer();
 			var packet = new byte[4000];
-			int n = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP).Encode(new short[960], 960, packet, packet.Length);
+			var tone = new short[960];
+			for (int i = 0; i < tone.Length; i++) tone[i] = (short)(8000 * Math.Sin(i / 5.0));
+			int n = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP).Encode(tone, 960, packet, packet.Length);
 			peer.SendAudio(packet[..n]);
 			Assert.True(h.Pump(() => Has(Harness.GetOn<object>(voice, "decoders"), peer.GetPlayerId())));
+			Assert.InRange(Harness.GetOn<short[]>(voice, "decodeBuffer").Take(960).Max(s => Math.Abs((int)s)), 4000, 12000);
 		}
 		finally { voice.SetEnabled(false); MainGame.MuteSource = before; }
 	}
@@ -149,7 +153,7 @@ public class SessionGapsTests
 	}
 
 	[Fact]
-	public void OutskirtsListTheHousesPlayersMovedInto()
+	public void OutskirtsListTheHousesPlayersMovedIntoAndSendTheChosenOneAndPropertySaleNeedsABuyer()
 	{
 		using var h = Open();
 		using var peer = Peer();
@@ -157,18 +161,14 @@ public class SessionGapsTests
 		Thread.Sleep(200);
 		h.Session.EnterBuilding(1);
 		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive") && h.Get<IList>("bubbles").Count > 0));
-	}
-
-	[Fact]
-	public void PetInfoWithoutAPetOffersTheEggAndAdoptingPaysForIt()
-	{
-		using var h = Open();
-		h.Session.C(0L);
-		Assert.True(h.Pump(() => h.Get<bool>("isWardrobeOpen") && h.Get<long>("hatchPrice") == 5000));
-		long money = h.Get<long>("Balance");
-		h.Session.A(1, "Kiyu");
-		h.Session.RequestMyInfo();
-		Assert.True(h.Pump(() => h.Get<long>("Balance") == money - 5000));
+		h.Call("SetBoardTarget", (long)peer.GetPlayerId());
+		Assert.Equal(peer.GetPlayerId(), (long)SocialJobsTests.Sent(h, "visitHouse")["id"]);
+		Assert.False(h.Get<bool>("isVisitActive"));
+		Push(h, "buyers", new JsonObject { ["tax"] = 500 });
+		Assert.True(h.Pump(() => h.Get<bool>("isBuyerPickerOpen")));
+		Assert.Equal(500, h.Get<long>("transferTax"));
+		h.Call("ConfirmTransfer");
+		Assert.Contains("구매자", h.Get<LogBuffer>("messageLog").Entries()[^1].Message);
 	}
 
 	[Fact]
@@ -179,5 +179,14 @@ public class SessionGapsTests
 		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
 		Assert.NotNull(h.Get<object>("cyy"));
 		Assert.Equal(4, h.Get<int>("cyu"));
+		void Type(string s) { foreach (char c in s) h.Call("HandleCaptchaChar", c); }
+		Type("0a00\r");
+		Assert.Null(SocialJobsTests.Sent(h, "captcha", 300));
+		Type("0\r");
+		Assert.Equal("0000", (string)SocialJobsTests.Sent(h, "captcha")["code"]);
+		Assert.True(h.Pump(() => h.Get<bool>("cyw")));
+		Assert.Equal(2, h.Get<int>("cyx"));
+		Type("1234\r");
+		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
 	}
 }

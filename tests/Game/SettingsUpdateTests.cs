@@ -30,7 +30,7 @@ public class SettingsUpdateTests
 	[Theory]
 	[InlineData("1.3", true)]
 	[InlineData("1.2", false)]
-	public void UpdateCheckNoticesOnlyAVersionFileThatDiffers(string served, bool notice)
+	public void UpdateCheckNoticesOnlyAVersionFileThatDiffersAndOnlyOnceInThePark(string served, bool notice)
 	{
 		int port = Harness.FreePort();
 		var l = new HttpListener();
@@ -49,9 +49,13 @@ public class SettingsUpdateTests
 		{
 			h.Set("localVersion", "1.2");
 			((Task)h.Call("CheckAppVersionAsync")).Wait();
+			int Notices() => h.Get<LogBuffer>("messageLog").Entries().Count(e => e.Message.Contains("새 버전") && e.Message.Contains(served));
+			h.Call("NotifyUpdate"); // not in the park yet: the notice waits
+			Assert.Equal(0, Notices());
 			h.Set("isReady", true);
 			h.Call("NotifyUpdate");
-			Assert.Equal(notice, h.Get<LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("새 버전") && e.Message.Contains(served)));
+			h.Call("NotifyUpdate");
+			Assert.Equal(notice ? 1 : 0, Notices());
 		}
 		finally
 		{

@@ -23,26 +23,8 @@ public class SocialJobsTests
 	}
 
 	static Harness Open() { var h = new Harness().Connect(); GameServer.Received.Clear(); return h; }
-	static void Push(Harness h, string kind, JsonObject d) => GameServer.Current.Push(h.Session.GetPlayerId(), kind, d).Wait();
 	static string LastNote(Harness h) => h.Get<LogBuffer>("messageLog").Entries()[^1].Message;
 	static void Type(Harness h, string method, string text) { foreach (char c in text) h.Call(method, c); }
-
-	[Fact]
-	public void OutskirtsVisitSendsTheChosenHouseAndPropertySaleNeedsABuyer()
-	{
-		using var h = Open();
-		Push(h, "visits", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["no"] = 42, ["name"] = "Hill", ["owner"] = "kim" }) });
-		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive")));
-		h.Call("SetBoardTarget", 42L);
-		Assert.Equal(42, (long)Sent(h, "visitHouse")["id"]);
-		Assert.False(h.Get<bool>("isVisitActive"));
-
-		Push(h, "buyers", new JsonObject { ["tax"] = 500 });
-		Assert.True(h.Pump(() => h.Get<bool>("isBuyerPickerOpen")));
-		Assert.Equal(500, h.Get<long>("transferTax"));
-		h.Call("ConfirmTransfer");
-		Assert.Contains("구매자", LastNote(h));
-	}
 
 	[Fact]
 	public void ClubPanelAsksForOwnAndPopularClubs()
@@ -134,22 +116,6 @@ public class SocialJobsTests
 		h.Call("AttachSessionImage");
 		Assert.Contains("사진 첨부를 지원하지 않아요", LastNote(h));
 		Assert.Null(Sent(h, "attachImage", 300));
-	}
-
-	[Fact]
-	public void CaptchaKeepsDigitsRetriesAfterAMissAndClosesWhenPassed()
-	{
-		using var h = Open();
-		Push(h, "captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
-		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
-		Type(h, "HandleCaptchaChar", "0a00\r");
-		Assert.Null(Sent(h, "captcha", 300));
-		Type(h, "HandleCaptchaChar", "0\r");
-		Assert.Equal("0000", (string)Sent(h, "captcha")["code"]);
-		Assert.True(h.Pump(() => h.Get<bool>("cyw")));
-		Assert.Equal(2, h.Get<int>("cyx"));
-		Type(h, "HandleCaptchaChar", "1234\r");
-		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
 	}
 
 	[Fact]

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Security.Cryptography;
 using App.Region;
 using Canvas;
 using Microsoft.Xna.Framework;
@@ -16,20 +14,6 @@ public class StartJobsTests
 	static IEnumerable<string> Chat(Harness h) => h.Get<LogBuffer>("messageLog").Entries().Select(e => e.Message);
 	static string Account() => (string)Harness.CallOn(typeof(MainGame), "LoadAccount");
 	static void ClearAccount() => Harness.CallOn(typeof(MainGame), "ClearAccount");
-
-	[Fact]
-	public void TermsConsentSavesItAndResumesTheWaitingLogin()
-	{
-		using var h = new Harness();
-		h.Call("BeginConnect", Harness.Url);
-		h.Set("termsPending", true);
-		Assert.False((bool)h.Call("IsTermsAccepted"));
-		h.Call("AcceptTerms");
-		Assert.True((bool)h.Call("IsTermsAccepted"));
-		Assert.Contains("eulaVer=1", File.ReadAllText((string)h.Call("GetSettingsFilePath")));
-		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
-		Assert.False(h.Get<bool>("isMenuOpen2"));
-	}
 
 	[Fact]
 	public void EmailLoginConnectsWithThePortalTokenAndAutoLoginReusesIt()
@@ -92,63 +76,6 @@ public class StartJobsTests
 	}
 
 	[Fact]
-	public void ContentDownloadWaitsForSizeConsentThenEntersTheWorld()
-	{
-		string src = Directory.CreateTempSubdirectory("street-src").FullName, root = Directory.CreateTempSubdirectory("street-dst").FullName;
-		BlankStreet.Write(Path.Combine(src, "Street"));
-		var files = Directory.GetFiles(src, "*", SearchOption.AllDirectories);
-		int port = Harness.FreePort();
-		var l = new HttpListener();
-		l.Prefixes.Add($"http://127.0.0.1:{port}/");
-		l.Start();
-		string manifest = System.Text.Json.JsonSerializer.Serialize(new { baseUrl = $"http://127.0.0.1:{port}/f/", files = files.Select(f => new { path = Path.GetRelativePath(src, f), hash = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f))), size = new FileInfo(f).Length }) });
-		_ = Task.Run(async () =>
-		{
-			while (l.IsListening)
-			{
-				var c = await l.GetContextAsync();
-				string p = c.Request.Url.AbsolutePath;
-				c.Response.OutputStream.Write(p == "/manifest.json" ? System.Text.Encoding.UTF8.GetBytes(manifest) : File.ReadAllBytes(Path.Combine(src, p[3..])));
-				c.Response.Close();
-			}
-		});
-		string oldRoot = Harness.GetOn<string>(typeof(MainGame), "cachedDataRoot"), oldManifest = Environment.GetEnvironmentVariable("GARVINEX_MANIFEST");
-		using var h = new Harness();
-		try
-		{
-			h.Set("cachedDataRoot", root);
-			Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
-			Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", $"http://127.0.0.1:{port}/manifest.json");
-			h.Call("StartStreetSync");
-			Assert.True(h.Pump(() => h.Get<bool>("showResourcePrompt")));
-			Assert.Equal(files.Sum(f => new FileInfo(f).Length), h.Get<long>("resourceBytes"));
-			Assert.False(Directory.Exists(Path.Combine(root, "Street")));
-			h.Call("AcceptResourceDownload");
-			Assert.True(h.Pump(() => { h.Call("CheckStreetResult"); return h.Get<object>("map") != null; }));
-			Assert.True(File.Exists(Path.Combine(root, "Street", "M", "Map00103.jmm")));
-			Assert.Equal(Path.Combine(root, "Street"), Environment.GetEnvironmentVariable("GARVINEX_STREET"));
-		}
-		finally
-		{
-			l.Stop();
-			h.Set("cachedDataRoot", oldRoot);
-			Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
-			Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", oldManifest);
-		}
-	}
-
-	[Fact]
-	public void QueueForACrowdedAreaHoldsTheScreenUntilTheServerLetsIn()
-	{
-		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":3}}", "{\"s\":2,\"t\":\"queue\",\"d\":{\"place\":\"00104\"}}");
-		using var h = new Harness();
-		h.Call("K", url);
-		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene")));
-		Assert.Equal("00104", h.Get<string>("cxr"));
-		Assert.True((bool)h.Call("IsQueued"));
-	}
-
-	[Fact]
 	public void ClickingTheParkWalksThereAlongThePath()
 	{
 		using var h = new Harness().Frame();
@@ -207,7 +134,7 @@ public class StartJobsTests
 	[InlineData("{\"update\":true,\"version\":2.5}", false)]
 	public void WelcomeFlagsDecideBetweenTheParkAndTheBanOrUpdateScreen(string flags, bool ready)
 	{
-		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":" + flags.Replace("{", "{\"id\":9,").Replace(",}", "}") + "}");
+		var url = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":" + flags.Replace("{", "{\"id\":9,").Replace(",}", "}") + "}");
 		using var h = new Harness().Frame();
 		h.Call("BeginConnect", url);
 		h.Call("ResumeLogin");
@@ -223,7 +150,7 @@ public class StartJobsTests
 	[InlineData("birth", false)]
 	public void UnderageAnswerDropsTheSessionAndAsksForTheBirthDateOnlyWhenNotRefused(string reason, bool refused)
 	{
-		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"underage\",\"d\":{\"reason\":\"" + reason + "\"}}");
+		var url = Harness.Script("{\"s\":1,\"t\":\"underage\",\"d\":{\"reason\":\"" + reason + "\"}}");
 		using var h = new Harness();
 		h.Call("K", url);
 		Assert.True(h.Pump(() => h.Session == null));
@@ -238,7 +165,7 @@ public class StartJobsTests
 	[InlineData("duplicateLogin")]
 	public void SessionEndedByTheServerReturnsToTheLoginScreen(string kind)
 	{
-		var (url, _) = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":4}}", "{\"s\":2,\"t\":\"" + kind + "\",\"d\":{}}");
+		var url = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":4}}", "{\"s\":2,\"t\":\"" + kind + "\",\"d\":{}}");
 		using var h = new Harness();
 		h.Call("K", url);
 		Assert.True(h.Pump(() => h.Session == null));
@@ -305,19 +232,5 @@ public class StartJobsTests
 		h.Call("AcceptResourceDownload");
 		Assert.True(answer.Result);
 		Assert.True(((Task<bool>)h.Call("RequestResourceConsent", size * 100)).IsCompleted);
-	}
-
-	[Fact]
-	public void UpdateNoticeWaitsUntilReadyAndShowsOnce()
-	{
-		using var h = new Harness();
-		h.Set("latestVersion", "9.9");
-		h.Set("updateFound", true);
-		h.Call("NotifyUpdate");
-		Assert.DoesNotContain(Chat(h), m => m.Contains("9.9"));
-		h.Set("isReady", true);
-		h.Call("NotifyUpdate");
-		h.Call("NotifyUpdate");
-		Assert.Single(Chat(h), m => m.Contains("9.9"));
 	}
 }

@@ -1,7 +1,4 @@
-using System.Reflection;
 using System.Runtime.InteropServices;
-using Concentus;
-using Concentus.Enums;
 using MacInterop;
 using Xunit;
 
@@ -33,24 +30,6 @@ public class SupportTests
 			player.Flush();
 		}
 		finally { Console.SetOut(console); }
-	}
-
-	[Fact]
-	public void VoiceIsListenOnlyWithoutMicAndDecodesAPeersOpusFrame()
-	{
-		var voice = new VoiceSession();
-		voice.SetEnabled(true);
-		Assert.True(voice.IsEnabled());
-		Assert.False(voice.IsPinned());
-		var tone = new short[960];
-		for (int i = 0; i < tone.Length; i++) tone[i] = (short)(8000 * Math.Sin(i / 5.0));
-		var packet = new byte[4000];
-		int length = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP).Encode(tone, 960, packet, packet.Length);
-		voice.DecodeRemoteFrame(7, packet[..length]);
-		var decoded = (short[])typeof(VoiceSession).GetField("decodeBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(voice);
-		Assert.InRange(decoded.Take(960).Max(s => Math.Abs((int)s)), 4000, 12000);
-		voice.SetEnabled(false);
-		Assert.False(voice.IsEnabled());
 	}
 
 	[Fact]

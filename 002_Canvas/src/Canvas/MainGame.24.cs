@@ -353,7 +353,7 @@ public partial class MainGame : Game
             int buttonHeight = ui.A(38f), buttonWidth = (width - ui.A(20f)) / 3, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
             if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
             if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) RequestStallRefresh();
-            if (ui.b(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm("좌판 걷기"), 15f)) { CancelPriceEntry(); CloseStall(); }
+            if (ui.b(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm(""), 15f)) { CancelPriceEntry(); CloseStall(); }
         }
 
         private void DrawCraftPanel(Viewport viewport)

@@ -26,8 +26,8 @@ namespace Views
         /// <summary>Banned words: the list, an input with add, remove for the selected word, close (MainGame's RefreshVoiceChat closes the panel).</summary>
         public HideWordsWindow()
         {
-            Text = "금지어";
-            infoLabel = new TextLabel { Text = "이 말이 들어간 채팅은 가려요" };
+            Text = "";
+            infoLabel = new TextLabel { Text = "" };
             infoLabel.SetPadding(ScalePoint(12, 10));
             infoLabel.SetMargin(ScaleSize(296, 20));
             infoLabel.SetPadding(System.Drawing.Color.White);

@@ -38,14 +38,14 @@ internal sealed class AwardsPanel : PanelBase
 
     public AwardsPanel()
     {
-        Text = "내 정보";
+        Text = "";
         _awards = new List<AwardItem>();
         _iconResolver = new AwardIconResolver();
         _titleFont = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Bold, 129);
         _descriptionFont = new FontSpec("맑은 고딕", 8f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
         FontSpec labelFont = new FontSpec("맑은 고딕", 9f, App.GraphicsUnit.Point, App.FontStyle.Regular, 129);
         int y = 0;
-        foreach ((string label, TextLabel value) in new[] { ("이름", _nameValue = new TextLabel()), ("등급", _gradeValue = new TextLabel()), ("경험치", _experienceValue = new TextLabel()), ("체력", _healthValue = new TextLabel()), ("집", _homeValue = new TextLabel()), ("소지금", _birthplaceValue = new TextLabel()), ("다이아", _cashValue = new TextLabel()), ("배우자", _spouseValue = new TextLabel()), ("자녀", _kidsValue = new TextLabel()), ("부모", _parentsValue = new TextLabel()) })
+        foreach ((string label, TextLabel value) in new[] { ("이름", _nameValue = new TextLabel()), ("등급", _gradeValue = new TextLabel()), ("경험치", _experienceValue = new TextLabel()), ("체력", _healthValue = new TextLabel()), ("집", _homeValue = new TextLabel()), ("", _birthplaceValue = new TextLabel()), ("다이아", _cashValue = new TextLabel()), ("배우자", _spouseValue = new TextLabel()), ("자녀", _kidsValue = new TextLabel()), ("부모", _parentsValue = new TextLabel()) })
             AddInfoRow(label, value, _titleFont, Color.White, 205, labelFont, ref y);
         _awardList = new ItemListBox();
         ((Control2)_awardList).SetPadding(ScalePoint(12, y + 16));
@@ -62,7 +62,7 @@ internal sealed class AwardsPanel : PanelBase
         Controls.Add(_moveDownButton);
         Controls.Add(_toggleHiddenButton);
         _contextMenu = new MenuHost();
-        foreach ((string text, EventHandler click) in new (string, EventHandler)[] { ("위로", OnMoveUpClick), ("아래로", OnMoveDownClick), ("숨기기/보이기", OnToggleHiddenClick) })
+        foreach ((string text, EventHandler click) in new (string, EventHandler)[] { ("위로", OnMoveUpClick), ("아래로", OnMoveDownClick), ("", OnToggleHiddenClick) })
         {
             var item = new MenuButton(text);
             item.Click += click;

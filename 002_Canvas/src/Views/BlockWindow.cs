@@ -39,7 +39,7 @@ namespace Views
             this.Text = "차단";
             this.checkBoxesByKey = new global::System.Collections.Generic.Dictionary<string, global::App.Panels.CheckBox>();
             this.checkBoxes = new global::System.Collections.Generic.List<global::App.Panels.CheckBox>();
-            this.hideWordsLabel = new global::App.Scrolling.Label { Text = "받지 않을 요청을 고르세요" };
+            this.hideWordsLabel = new global::App.Scrolling.Label { Text = "켜두면 그 요청을 받지 않아요" };
             this.hideWordsLabel.SetPadding(this.ScalePoint(12, 10));
             this.hideWordsLabel.SetMargin(this.ScaleSize(276, 20));
             this.hideWordsLabel.SetPadding(global::System.Drawing.Color.White);
@@ -54,7 +54,7 @@ namespace Views
                 this.checkBoxes.Add(box);
                 this.Controls.Add(box);
             }
-            this.hideWordsButton = this.CreateButton("금지어 설정", global::System.Drawing.Color.FromArgb(70, 70, 70), ActionHandlers.instance.ScheduleConfirm);
+            this.hideWordsButton = this.CreateButton("", global::System.Drawing.Color.FromArgb(70, 70, 70), ActionHandlers.instance.ScheduleConfirm);
             this.closeButton = this.CreateButton("닫기", global::System.Drawing.Color.FromArgb(70, 70, 70), ActionHandlers.instance.ScheduleDiscard);
             this.Controls.Add(this.hideWordsButton);
             this.Controls.Add(this.closeButton);

@@ -33,7 +33,7 @@ sealed partial class ClubManagerEvent : FormBase
         memoView = new ScrollViewport();
         ((Control2)memoView).SetPadding(ScalePoint(12, 8));
         ((Control2)memoView).SetMargin(ScaleSize(276, 4));
-        publicCheck = new CheckBox { Text = "공개 동아리" };
+        publicCheck = new CheckBox { Text = "" };
         publicCheck.SetPadding(ScalePoint(12, 16));
         publicCheck.SetMargin(ScaleSize(276, 24));
         publicCheck.SetPadding(Color.White);
@@ -53,9 +53,9 @@ sealed partial class ClubManagerEvent : FormBase
         extraPanel = new BorderedPanel();
         ((Control2)extraPanel).SetPadding(ScalePoint(12, 210));
         ((Control2)extraPanel).SetMargin(ScaleSize(276, 32));
-        ((Control2)extraPanel).Controls.Add(CreateButton("마감 타이머", 0, 0, 276, 28, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.SubmitClubTimer())));
+        ((Control2)extraPanel).Controls.Add(CreateButton("동아리 폐쇄 예약 (24시간 뒤 삭제)", 0, 0, 276, 28, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.SubmitClubTimer())));
         unwatchButton = CreateButton("닫기", 158, 250, 130, 32, Color.FromArgb(70, 70, 70), font, () => ClassicWindowHost.EnqueueUiAction(m => m.CloseClubDialog()));
-        disbandButton = CreateButton("동아리 해체", 12, 250, 276, 32, Color.FromArgb(120, 50, 50), font, () => ClassicWindowHost.EnqueueUiAction(m => m.DissolveClub()));
+        disbandButton = CreateButton("", 12, 250, 276, 32, Color.FromArgb(120, 50, 50), font, () => ClassicWindowHost.EnqueueUiAction(m => m.DissolveClub()));
         foreach (Control2 c in new Control2[] { memoView, publicCheck, clubList, memberPanel, extraPanel, unwatchButton, disbandButton })
             Controls.Add(c);
         ((Control2)this).SetMargin(Color.FromArgb(37, 37, 37));

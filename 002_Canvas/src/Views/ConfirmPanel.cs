@@ -87,7 +87,7 @@ internal sealed class ConfirmPanel : ModalPopup
         {
             int y = this.Scale(46) * _youthRows.Count;
             string id = package.Id();
-            Label icon = new() { Text = "◆" }, text = new() { Text = $"{package.Diamonds():#,##0} 다이아" };
+            Label icon = new() { Text = "◆" }, text = new() { Text = string.Format("{0:#,##0} 다이아", package.Diamonds()) };
             ImageButton link = CreateButton(package.PriceText(), 100, Color.FromArgb(76, 175, 80), () => { _pendingKey = id; global::Controls.ClassicWindowHost.EnqueueUiAction(game => game.BuyDiamondPackage(id)); });
             icon.SetPadding(Color.FromArgb(100, 200, 255)); icon.SetPadding(new Point(this.Scale(8), y + this.Scale(12))); icon.SetMargin(this.ScaleSize(20, 22));
             text.SetPadding(Color.White); text.SetPadding(new Point(this.Scale(32), y + this.Scale(12))); text.SetMargin(this.ScaleSize(150, 22));

@@ -43,7 +43,7 @@ internal sealed partial class ContactRowView : PanelBase
 		_nameField.SetPadding(ScalePoint(12, y));
 		_nameField.SetMargin(ScaleSize(276, 26));
 		_button1 = CreateButton("혼인신고", 12, y + 34, 134, 28, Color.FromArgb(76, 175, 80), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.ProposeMarriage(name)); });
-		_button2 = CreateButton("이혼신고", 154, y + 34, 134, 28, Color.FromArgb(120, 50, 50), _font1, () => { if (Confirm("정말 이혼신고를 할까요?")) ClassicWindowHost.EnqueueUiAction((MainGame host) => host.DivorceSpouse()); });
+		_button2 = CreateButton("이혼신고", 154, y + 34, 134, 28, Color.FromArgb(120, 50, 50), _font1, () => { if (Confirm("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?")) ClassicWindowHost.EnqueueUiAction((MainGame host) => host.DivorceSpouse()); });
 		_button3 = CreateButton("자녀 등록", 12, y + 68, 134, 28, Color.FromArgb(70, 70, 70), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.AddChild(name)); });
 		_button4 = CreateButton("자녀 삭제", 154, y + 68, 134, 28, Color.FromArgb(70, 70, 70), _font1, () => { String name = InputText; ClassicWindowHost.EnqueueUiAction((MainGame host) => host.RemoveChild(name)); });
 		foreach (Control2 control in new Control2[] { _nameField, _button1, _button2, _button3, _button4 })

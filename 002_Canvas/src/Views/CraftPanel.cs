@@ -23,7 +23,7 @@ internal sealed class CraftPanel : GameMenu
     {
         Text = "제작";
         _AvailCount = 30;
-        _HelpModal = new TextLabel { Text = "재료를 골라 주세요" };
+        _HelpModal = new TextLabel { Text = "" };
         ((Control2)_HelpModal).SetPadding(ScalePoint(8, 8));
         ((Control2)_HelpModal).SetMargin(ScaleSize(254, 20));
         ((Control2)_HelpModal).SetPadding(Color.White);

@@ -39,12 +39,12 @@ namespace Views {
             _selectedGrid.ItemPressed += this.OnSelectedItemClicked;
             _inventoryGrid = new ItemGridControl(this.GetForwardButton(), DefaultColumns);
             _inventoryGrid.ItemPressed += this.OnItemClicked;
-            _titleLabel = new TextLabel { Text = "재판매할 아이템을 고르세요" };
+            _titleLabel = new TextLabel { Text = "" };
             ((Control2)_titleLabel).SetPadding(System.Drawing.Color.White);
             _infoLabel = new TextLabel();
             ((Control2)_infoLabel).SetPadding(System.Drawing.Color.FromArgb(160, 168, 180));
             _leftButton = this.CreateButton("등록", System.Drawing.Color.FromArgb(76, 175, 80), PublishActions.Instance.PublishRequests);
-            _rightButton = this.CreateButton("비우기", System.Drawing.Color.FromArgb(70, 70, 70), PublishActions.Instance.PublishOnly);
+            _rightButton = this.CreateButton("", System.Drawing.Color.FromArgb(70, 70, 70), PublishActions.Instance.PublishOnly);
             foreach (Control2 c in new Control2[] { _selectedGrid, _inventoryGrid, _titleLabel, _infoLabel, _leftButton, _rightButton })
                 ((Control2)this).Controls.Add(c);
             ((Control2)this).SetMargin(System.Drawing.Color.FromArgb(37, 37, 37));

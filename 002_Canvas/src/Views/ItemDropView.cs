@@ -66,7 +66,7 @@ internal sealed partial class ItemDropView : ViewPanel
         ((Control2)this.iconPanel).Controls.Add(this.nameLabel);
         ((Control2)this.iconPanel).Controls.Add(this.descriptionLabel);
         this.actionButton = new ImageButton();
-        ((Control2)this.actionButton).Text = "버리기";
+        ((Control2)this.actionButton).Text = "";
         ((Control2)this.actionButton).SetMargin(new Size(this.itemGrid.GetWidth(), base.ScaleValue(26)));
         ((Control2)this.actionButton).SetMargin(new EventHandler(this.OnConfirmClicked));
         ((Control2)this).Controls.Add(this.itemGrid);

@@ -27,14 +27,14 @@ namespace Views
         /// <summary>Tier tabs on top, the jobs of the tier below (RebuildBody), close at the bottom.</summary>
         public JobNpcWindow()
         {
-            Text = "직업소개소";
+            Text = "직업 소개소";
             _tabStrip = new FlowPanel();
             ((Control2)_tabStrip).SetPadding(ScalePoint(17, 8));
             ((Control2)_tabStrip).SetMargin(ScaleSize(BASE_W, 32));
             for (int t = 1; t <= 3; t++)
             {
                 int tier = t;
-                _tabButtons[t - 1] = Tier($"{t}차", 0, 0, 80, 28, System.Drawing.Color.FromArgb(50, 50, 50), () => SelectTier(tier));
+                _tabButtons[t - 1] = Tier(string.Format("{0}차직업", t), 0, 0, 80, 28, System.Drawing.Color.FromArgb(50, 50, 50), () => SelectTier(tier));
                 _tabStrip.Controls.Add(_tabButtons[t - 1]);
             }
             _actionButton = Tier("닫기", 17, WIN_H - 40, BASE_W, 30, System.Drawing.Color.FromArgb(70, 70, 70), () => { CloseWindow(); ClassicWindowHost.EnqueueUiAction((MainGame game) => game.ClearCraftPending()); });
@@ -121,7 +121,7 @@ namespace Views
                 title.SetPadding(intro.TitleColor);
                 title.SetPadding(ScalePoint(88, 6));
                 title.SetMargin(ScaleSize(370, 20));
-                var desc = new App.Scrolling.Label { Text = _view.Owned.Contains(intro.Id) ? intro.Desc + " (보유)" : intro.Desc };
+                var desc = new App.Scrolling.Label { Text = intro.Desc };
                 desc.SetPadding(System.Drawing.Color.FromArgb(200, 200, 200));
                 desc.SetPadding(ScalePoint(88, 28));
                 desc.SetMargin(ScaleSize(370, 52));

@@ -90,7 +90,7 @@ namespace Views
             minePanel.SetAutoSize(true);
             mineInfoLabel = new Label();
             StyleLabel(mineInfoLabel, 8.5f, Color.FromArgb(160, 168, 180), false, 12, 0, 336, 18);
-            inventoryTitleLabel = new Label { Text = "내 가방" };
+            inventoryTitleLabel = new Label { Text = "" };
             StyleLabel(inventoryTitleLabel, 9f, Color.White, true, 12, 20, 336, 20);
             inventoryGrid = new ItemGridControl(GetForwardButton(), 8);
             inventoryGrid.SetPadding(ScalePoint(8, 42));
@@ -110,8 +110,8 @@ namespace Views
             StyleLabel(captionLabel, 8.5f, Color.FromArgb(255, 200, 60), false, 8, 0, 344, 18);
             refreshButton = CreateButton("새로고침", Color.FromArgb(70, 70, 70), 70, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.RequestLiveSnapshot()));
             useButton = CreateButton("사용", Color.FromArgb(70, 70, 70), 56, UseSelected);
-            equipButton = CreateButton("장착", Color.FromArgb(70, 70, 70), 56, ToggleEquipSelected);
-            storeButton = CreateButton("넣기", Color.FromArgb(70, 70, 70), 56, StoreSelected);
+            equipButton = CreateButton("착용", Color.FromArgb(70, 70, 70), 56, ToggleEquipSelected);
+            storeButton = CreateButton("", Color.FromArgb(70, 70, 70), 56, StoreSelected);
             closeButton = CreateButton("닫기", Color.FromArgb(70, 70, 70), 70, () => { ClassicWindowHost.EnqueueUiAction((MainGame g) => g.RefreshNeighborhood()); Hide(); });
             foreach (Control2 c in new Control2[] { creatureImage, headerLabel, subLabel, detailLabel, extraLabel, hpBarPanel, careButton, trainButton, minePanel, bagTitleLabel, bagGrid, captionLabel, refreshButton, useButton, equipButton, storeButton, closeButton })
                 Controls.Add(c);

@@ -77,7 +77,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         levelLabel = new App.Scrolling.Label();
         detailLabel = new App.Scrolling.Label();
         statusLabel = new App.Scrolling.Label();
-        footerLabel = new App.Scrolling.Label { Text = "아이콘을 끌어 순서를 바꿀 수 있어요" };
+        footerLabel = new App.Scrolling.Label { Text = "" };
         int row = 8;
         foreach (App.Scrolling.Label label in new[] { headerLabel, levelLabel, detailLabel })
         {
@@ -105,7 +105,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.w
         ((Control2)lowerPanel).Controls.Add(footerLabel);
         ((Control2)lowerPanel).Controls.Add(statusLabel);
         leftButton = CreateButton("사용", Scale(8), Scale(210), Scale(98), ConfirmLevel);
-        middleButton = CreateButton("직업소개소", Scale(111), Scale(210), Scale(98), () => ClassicWindowHost.EnqueueUiAction(delegate (MainGame listener) { listener.LeaveScene(); }));
+        middleButton = CreateButton("직업 소개소", Scale(111), Scale(210), Scale(98), () => ClassicWindowHost.EnqueueUiAction(delegate (MainGame listener) { listener.LeaveScene(); }));
         rightButton = CreateButton("닫기", Scale(214), Scale(210), Scale(98), HidePanel);
         foreach (Control2 control in new Control2[] { upperPanel, lowerPanel, leftButton, middleButton, rightButton })
         {

@@ -31,7 +31,7 @@ internal sealed class MapWindow : global::App.Panels.FormBase
         ((global::Controls.Control2)headerPanel).SetMargin(ScaleSize(520, 34));
         ((global::Controls.Control2)headerPanel).SetMargin(System.Drawing.Color.FromArgb(45, 45, 45));
         ((global::Controls.Control2)headerPanel).SetMargin(global::Launcher.LayoutFlags.Left | global::Launcher.LayoutFlags.Right | global::Launcher.LayoutFlags.Top);
-        primaryButton = CreateButton("자동 중심", 4, 4, 70, ToggleAutoCenter);
+        primaryButton = CreateButton("", 4, 4, 70, ToggleAutoCenter);
         secondaryButton = CreateButton("검색", 78, 4, 50, ToggleSearchPanel);
         tabButtons = new global::App.Panels.ImageButton[5];
         for (int i = 0; i < 5; i++)

@@ -22,7 +22,7 @@ namespace Views
         /// <summary>Destinations list (double-click or Go moves there); any hide ends the visit choice, except right after a pick.</summary>
         public OutskirtsEvent()
         {
-            this.Text = "교외";
+            this.Text = "외곽지대";
             this.titleLabel = new global::App.Scrolling.Label { Text = "어디로 갈까요?" };
             ((Control2) this.titleLabel).SetPadding(this.ScalePoint(12, 8));
             ((Control2) this.titleLabel).SetMargin(this.ScaleSize(276, 20));

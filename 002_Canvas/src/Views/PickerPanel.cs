@@ -83,7 +83,7 @@ namespace Views
             this.countLabel = new TextLabel();
             this.detailLabel = new TextLabel();
             this.statusLabel = new TextLabel();
-            this.hintLabel = new TextLabel { Text = "길게 누르면 여러 개를 씁니다" };
+            this.hintLabel = new TextLabel { Text = "" };
             this.SetupLabel(this.titleLabel, LeftMargin, 8, bold, Color.White);
             this.SetupLabel(this.countLabel, LeftMargin, 32, regular, MutedTextColor);
             this.SetupLabel(this.detailLabel, LeftMargin, 56, regular, Color.White);
@@ -109,7 +109,7 @@ namespace Views
             this.previewImage.SetVisible(false);
             this.previewPanel = new BorderedPanel();
             this.previewPanel.SetVisible(false);
-            this.previewLabel = new TextLabel { Text = "미리보기: 왼쪽 클릭 색 고르기, 오른쪽 클릭 돌리기" };
+            this.previewLabel = new TextLabel { Text = "" };
             this.SetupLabel(this.previewLabel, PreviewLeft, 260, regular, MutedTextColor);
             ((Control2)this.previewLabel).SetMargin(this.ScaleSize(PreviewWidth, 36));
             this.layerLabel = new TextLabel();
@@ -117,7 +117,7 @@ namespace Views
             ((Control2)this.layerLabel).SetMargin(this.ScaleSize(PreviewWidth - 88, 24));
             this.prevLayerButton = this.CreateButton("◀", PreviewLeft, 302, 40, 28, ButtonBackColor, this.PreviousLayer);
             this.nextLayerButton = this.CreateButton("▶", PreviewLeft + PreviewWidth - 40, 302, 40, 28, ButtonBackColor, this.NextLayer);
-            this.clearButton = this.CreateButton("색 지우기", PreviewLeft, 338, PreviewWidth, 28, ButtonBackColor, this.ResetColor);
+            this.clearButton = this.CreateButton("", PreviewLeft, 338, PreviewWidth, 28, ButtonBackColor, this.ResetColor);
             foreach (Control2 c in new Control2[] { this.infoPanel, this.gridHost, this.previewImage, this.previewPanel, this.previewLabel, this.layerLabel, this.prevLayerButton, this.nextLayerButton, this.clearButton })
                 ((Control2)this).Controls.Add(c);
             this.colorTimer = new PollTimer { Interval = 50 };

@@ -121,7 +121,7 @@ namespace Views
             previousButton = CreateButton("◀", 0, 0, 60, 28, grey, OnPreviousClicked);
             editButton = CreateButton("색상", 64, 0, 75, 28, grey, OnEditClicked);
             nextButton = CreateButton("▶", 143, 0, 60, 28, grey, OnNextClicked);
-            resetLayerButton = CreateButton("부위 초기화", 0, 34, 100, 28, grey, ResetCurrentLayer);
+            resetLayerButton = CreateButton("", 0, 34, 100, 28, grey, ResetCurrentLayer);
             resetItemButton = CreateButton("수선하기", 104, 34, 99, 28, System.Drawing.Color.FromArgb(76, 175, 80), ResetItem);
             closeButton = CreateButton("닫기", 207, 0, 240, 62, grey, () => { OnCloseClicked(); ClassicWindowHost.EnqueueUiAction(delegate (MainGame bridge) { bridge.ResetSelection2(); }); });
             foreach (Control2 c in new Control2[] { previousButton, editButton, nextButton, resetLayerButton, resetItemButton, closeButton })

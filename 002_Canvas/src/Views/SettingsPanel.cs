@@ -55,7 +55,7 @@ internal sealed partial class SettingsPanel : UiWindow
         closeButton = new CharacterTextField { Text = "닫기" };
         closeButton.SetMargin(new Size(Scale(60), Scale(24)));
         closeButton.SetMargin(OnCloseClicked);
-        hintLabel = new TextLabel { Text = "실험 중인 기능이에요. 켜고 끌 수 있어요." };
+        hintLabel = new TextLabel { Text = "" };
         hintLabel.SetPadding(Color.FromArgb(160, 168, 180));
         scrollPane = new FlowPanel();
         scrollPane.SetMargin(Density.Regular);

@@ -13,7 +13,7 @@ namespace App.Panels
         {
             Text = owner.Text;
             Scrolling.Label label = new Scrolling.Label();
-            label.Text = WrapSentences("계속할까요?");
+            label.Text = WrapSentences("");
             label.SetMargin(new Rectangle(12, 12, 256, 48));
             Controls.Add(label);
             AddButton(this, "예", ItemState.Saved, 112, AccentColor).SetMargin(new EventHandler((s, e) => confirmed = true));

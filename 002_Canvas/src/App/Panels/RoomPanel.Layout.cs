@@ -53,7 +53,7 @@ internal sealed partial class RoomPanel
     private void RefreshRooms()
     {
         if (snapshot == null) return;
-        ownerLabel.Text = snapshot.Owned ? $"내 집: {snapshot.MyNumber}호" + (snapshot.MyLobby ? " (이 로비)" : " (다른 로비)") : "보유한 집이 없어요 — 아래에서 구매할 수 있어요.";
+        ownerLabel.Text = snapshot.Owned ? string.Format("내 집: {0}호", snapshot.MyNumber) + (snapshot.MyLobby ? " (이 로비)" : " (다른 로비)") : "보유한 집이 없어요 — 아래에서 구매할 수 있어요.";
         buyButton.Text = titleLabel.Text = snapshot.Owned ? "방 개조" : "방 구매";
         int selected = roomBox.SelectedIndex();
         roomBox.DefaultFont.Clear();
@@ -75,7 +75,7 @@ internal sealed partial class RoomPanel
         int index = roomBox.SelectedIndex();
         if (snapshot == null || index < 0 || index >= snapshot.Rooms.Count) { ClassicWindowHost.EnqueueUiAction(g => g.BuyRoom(-1)); return; }
         var room = snapshot.Rooms[index];
-        if (!AskYesNo(string.Format(snapshot.Owned ? "{0}(으)로 {1:N0} BN에 개조할까요?" : "{0}을(를) {1:N0} BN에 구매할까요?", room.Name, room.Price))) return;
+        if (!AskYesNo(string.Format(snapshot.Owned ? "{0}(으)로\n{1:N0} BN에 개조할까요?" : "{0}을(를)\n{1:N0} BN에 구매할까요?", room.Name, room.Price))) return;
         bool owned = snapshot.Owned;
         ClassicWindowHost.EnqueueUiAction(g => { if (owned) g.RemodelRoom(index); else g.BuyRoom(index); });
     }

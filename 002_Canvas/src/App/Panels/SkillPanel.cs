@@ -88,7 +88,7 @@ internal sealed class SkillPanel : PanelBase
     /// <summary>One row per skill (icon, then name · rank stage · stamina), greyed when it can't be used; a click picks it.</summary>
     public void ApplySnapshot(AbilitySnapshot snapshot)
     {
-        titleLabel.Text = snapshot.HasSkills ? $"능력   체력 {snapshot.Stamina:#,##0}" : "불러오는 중...";
+        titleLabel.Text = snapshot.HasSkills ? string.Format("능력   체력 {0:#,##0}", snapshot.Stamina) : "불러오는 중...";
         skillList.SuspendLayout();
         skillList.Controls.DisposeAll();
         foreach (SkillRow skill in snapshot.Skills)
@@ -96,7 +96,7 @@ internal sealed class SkillPanel : PanelBase
             PictureBox icon = new PictureBox();
             icon.SetMargin(ScaleSize(28, 28));
             icon.SetMargin(SizeMode.Zoom);
-            ImageButton row = CreateButton($"{skill.Name} · {skill.Grade} {skill.ExpLevel}단계 · 체력 {skill.Stamina}", 0, 0, 264, System.Drawing.Color.FromArgb(55, 55, 55), () => SelectSkill(skill));
+            ImageButton row = CreateButton(string.Format("{0} · {1}{2}단계 · 체력{3}{4}", skill.Name, skill.Grade, skill.ExpLevel, skill.Stamina, ""), 0, 0, 264, System.Drawing.Color.FromArgb(55, 55, 55), () => SelectSkill(skill));
             if (!skill.CanUse) row.SetPadding(System.Drawing.Color.FromArgb(96, 104, 120));
             skillList.Controls.Add(icon);
             skillList.Controls.Add(row);
