@@ -35,7 +35,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             for (var k = 0; k + 1 < crossings.Count; k += 2)
             {
                 var left = (int)MathF.Round(crossings[k]); var right = (int)MathF.Round(crossings[k + 1]);
-                if (right > left) ui.A(new Rectangle(left, row, right - left, 1), color);
+                if (right > left) ui.Fill(new Rectangle(left, row, right - left, 1), color);
             }
         }
     }
@@ -43,12 +43,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void DrawConditionBar(Rectangle bounds, string label, int percent, Color fill)
     {
         var labelWidth = ui.A(34f);
-        ui.A(label, new Vector2(bounds.X, bounds.Y), 11f, new Color(220, 220, 220));
+        ui.DrawText(label, new Vector2(bounds.X, bounds.Y), 11f, new Color(220, 220, 220));
         var bar = new Rectangle(bounds.X + labelWidth, bounds.Y + ui.A(3f), bounds.Width - labelWidth, bounds.Height - ui.A(6f));
-        ui.A(bar, new Color(40, 40, 40)); ui.a(bar, new Color(100, 100, 100), ui.A(1f));
+        ui.Fill(bar, new Color(40, 40, 40)); ui.DrawOutline(bar, new Color(100, 100, 100), ui.A(1f));
         // Out-of-range percents are clamped. A 100-pixel bar at 45 fills 45 pixels.
         var filled = (int)(bar.Width * Math.Clamp(percent, 0, 100) / 100f);
-        if (filled > 0) ui.A(new Rectangle(bar.X, bar.Y, filled, bar.Height), fill);
+        if (filled > 0) ui.Fill(new Rectangle(bar.X, bar.Y, filled, bar.Height), fill);
     }
 
     private void DrawPetInfoWindow(Viewport viewport)
@@ -62,16 +62,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var footerHeight = ui.A(50f);
         var height = Math.Min(bodyHeight + messageHeight + footerHeight, viewport.Height - ui.A(24f));
         windowOffset = ClampToViewport(windowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)windowOffset.X, (viewport.Height - height) / 2 + (int)windowOffset.Y, width, height);
-        mainBounds = bounds; ui.f(bounds); ui.A(71, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)), ref windowOffset); cell.X10 = bounds.X + ui.A(14f);
-        var contentWidth = width - ui.A(28f); ui.A(dmm("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        mainBounds = bounds; ui.DrawDefaultPanel(bounds); ui.DragHandle(71, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)), ref windowOffset); cell.X10 = bounds.X + ui.A(14f);
+        var contentWidth = width - ui.A(28f); ui.DrawTextCentered(dmm("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.fhh);
         cell.Height = bounds.Y + ui.A(40f); var portrait = ui.A(52f); DrawItemPreview(new Rectangle(cell.X10, cell.Height, portrait, portrait), petSpriteId, 0);
         var textX = cell.X10 + portrait + ui.A(10f);
-        ui.A(nickname2.Length > 0 ? nickname2 : dmm("조이몬"), new Vector2(textX, cell.Height), 17f, Color.White);
-        ui.A($"Lv.{petLevel}", new Vector2(textX, cell.Height + ui.A(28f)), 12f, new Color(150, 220, 150));
+        ui.DrawText(nickname2.Length > 0 ? nickname2 : dmm("조이몬"), new Vector2(textX, cell.Height), 17f, Color.White);
+        ui.DrawText($"Lv.{petLevel}", new Vector2(textX, cell.Height + ui.A(28f)), 12f, new Color(150, 220, 150));
         var status = !isEgg ? dmm("알 상태") : isAdult ? dmm("고치 상태") : password;
-        ui.A(status, new Vector2(textX + ui.A(54f), cell.Height + ui.A(28f)), 12f, !isEgg ? new Color(255, 200, 100) : isAdult ? new Color(200, 150, 255) : new Color(150, 220, 170));
+        ui.DrawText(status, new Vector2(textX + ui.A(54f), cell.Height + ui.A(28f)), 12f, !isEgg ? new Color(255, 200, 100) : isAdult ? new Color(200, 150, 255) : new Color(150, 220, 170));
         var owner = isOwned ? dmm("내 조이몬") : ownerName2.Length > 0 ? A("주인: {0}", ownerName2) : "";
-        if (owner.Length > 0) ui.A(owner, new Vector2(cell.X10 + contentWidth - ui.A(owner, 11f), cell.Height + ui.A(4f)), 11f, new Color(185, 198, 214));
+        if (owner.Length > 0) ui.DrawText(owner, new Vector2(cell.X10 + contentWidth - ui.MeasureTextWidth(owner, 11f), cell.Height + ui.A(4f)), 11f, new Color(185, 198, 214));
         cell.Height += portrait + ui.A(4f);
 
         var radarWidth = ui.A(190f); var radarHeight = ui.A(160f);
@@ -80,7 +80,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             var barX = cell.X10 + radarWidth + ui.A(8f); var barWidth = contentWidth - radarWidth - ui.A(8f); var barHeight = ui.A(16f);
             var barY = cell.Height + ui.A(36f);
-            ui.A(dmm("컨디션"), new Vector2(barX, barY), 12f, new Color(200, 200, 200)); barY += ui.A(22f);
+            ui.DrawText(dmm("컨디션"), new Vector2(barX, barY), 12f, new Color(200, 200, 200)); barY += ui.A(22f);
             DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("포만"), fullness, new Color(200, 160, 80)); barY += barHeight + ui.A(4f);
             // Fatigue is inverted, so a fuller bar means a less tired companion.
             DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("피로"), 100 - fatigue, new Color(100, 200, 100)); barY += barHeight + ui.A(4f);
@@ -90,14 +90,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         cell.Height += radarHeight + ui.A(2f);
 
         var hpRow = new Rectangle(cell.X10, cell.Height, radarWidth, ui.A(18f));
-        ui.A("HP", new Vector2(hpRow.X, hpRow.Y + ui.A(1f)), 12f, new Color(220, 220, 220));
+        ui.DrawText("HP", new Vector2(hpRow.X, hpRow.Y + ui.A(1f)), 12f, new Color(220, 220, 220));
         var hpBar = new Rectangle(hpRow.X + ui.A(30f), hpRow.Y + ui.A(2f), hpRow.Width - ui.A(30f), hpRow.Height - ui.A(4f));
-        ui.A(hpBar, new Color(40, 40, 40));
+        ui.Fill(hpBar, new Color(40, 40, 40));
         // Math.Max(1, hpMax2) keeps a zero max from dividing by zero. The clamp covers current HP
         // above max or below zero.
         var hpFilled = (int)(hpBar.Width * Math.Clamp(hpCurrent2 / (float)Math.Max(1, hpMax2), 0f, 1f));
-        if (hpFilled > 0) ui.A(new Rectangle(hpBar.X, hpBar.Y, hpFilled, hpBar.Height), new Color(200, 80, 80));
-        ui.a(hpBar, new Color(100, 100, 100), ui.A(1f));
+        if (hpFilled > 0) ui.Fill(new Rectangle(hpBar.X, hpBar.Y, hpFilled, hpBar.Height), new Color(200, 80, 80));
+        ui.DrawOutline(hpBar, new Color(100, 100, 100), ui.A(1f));
 
         cell.Height += hpRow.Height + ui.A(8f);
         cell.Step = ui.A(34f); cell.Width = ui.A(6f);
@@ -110,23 +110,23 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (!isEgg || isAdult)
             {
                 var placeholder = GetGridCell(1, ref cell);
-                ui.A(placeholder, new Color(60, 60, 60, 200), ui.A(6f));
-                ui.A(!isEgg ? dmm("알 상태") : dmm("고치 상태"), placeholder, 12f, new Color(170, 170, 170));
+                ui.RoundRect(placeholder, new Color(60, 60, 60, 200), ui.A(6f));
+                ui.DrawTextCentered(!isEgg ? dmm("알 상태") : dmm("고치 상태"), placeholder, 12f, new Color(170, 170, 170));
             }
             else
             {
                 // A request is sent only when the choice differs from the current state. The
                 // outline below marks the current one.
-                if (ui.b(GetGridCell(0, ref cell), dmm("집에 있기"), 12f) && isFollowing) gameSession?.e(false);
-                if (ui.b(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.e(true);
-                ui.a(GetGridCell(isFollowing ? 1 : 0, ref cell), UiRenderer.C(230), ui.A(2f));
+                if (ui.TextButton(GetGridCell(0, ref cell), dmm("집에 있기"), 12f) && isFollowing) gameSession?.e(false);
+                if (ui.TextButton(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.e(true);
+                ui.DrawOutline(GetGridCell(isFollowing ? 1 : 0, ref cell), UiRenderer.Cyan(230), ui.A(2f));
             }
-            if (ui.b(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
             cell.Height += cell.Step + cell.Width;
         }
         else if (isOwned && isBusy2)
         {
-            if (ui.b(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
             cell.Height += cell.Step + cell.Width;
         }
 
@@ -134,10 +134,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         contentHeight = cell.Height - bounds.Y;
         var messageY = bounds.Bottom - footerHeight - messageHeight;
         // The last message shows for 12 seconds after toastStart.
-        if (lastMessage.Length > 0 && elapsedTime - toastStart < 12f) ui.a(lastMessage, new Rectangle(cell.X10, messageY, contentWidth, messageHeight), 11.5f, new Color(230, 226, 200));
+        if (lastMessage.Length > 0 && elapsedTime - toastStart < 12f) ui.DrawWrappedText(lastMessage, new Rectangle(cell.X10, messageY, contentWidth, messageHeight), 11.5f, new Color(230, 226, 200));
         var buttonHeight = ui.A(36f); var buttonWidth = (contentWidth - cell.Width) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.b(new Rectangle(cell.X10, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ResetSelection3();
-        if (ui.b(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.C(0L); }
+        if (ui.TextButton(new Rectangle(cell.X10, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ResetSelection3();
+        if (ui.TextButton(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.C(0L); }
         // Drawn last so the bag sits above the info window.
         if (isBagOpen) DrawPetBag(viewport);
     }
@@ -152,27 +152,27 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var height = Math.Min(headerHeight + (bagRows * (cellSize + gap)) + sectionGap + (invRows * (cellSize + gap)) + footerHeight, viewport.Height - ui.A(24f));
 
         bagOffset = ClampToViewport(bagOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)bagOffset.X, (viewport.Height - height) / 2 + (int)bagOffset.Y, width, height);
-        bagBounds = bounds; ui.f(bounds);
-        ui.A(72, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref bagOffset);
+        bagBounds = bounds; ui.DrawDefaultPanel(bounds);
+        ui.DragHandle(72, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref bagOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.A(A("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.fhh);
+        ui.DrawTextCentered(A("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.fhh);
         var sectionY = bounds.Y + headerHeight;
         var bagX = left + ((innerWidth - ((3 * cellSize) + (2 * gap))) / 2);
         for (var slot = 0; slot < bagCapacity; slot++)
         {
             var slotRect = new Rectangle(bagX + (slot % 3 * (cellSize + gap)), sectionY + (slot / 3 * (cellSize + gap)), cellSize, cellSize);
-            ui.A(slotRect, new Color(0, 0, 0, 200));
+            ui.Fill(slotRect, new Color(0, 0, 0, 200));
             var isMarked = bagItems.TryGetValue(slot, out var item) && item != null && (item.Id == selectedId2 && selectedId2 != 0 || equippedIds.Contains(item.Id));
-            ui.a(slotRect, slot == selectedSlot ? UiRenderer.C(255) : isMarked ? new Color(255, 214, 130) : UiRenderer.a(110), ui.A(1f));
+            ui.DrawOutline(slotRect, slot == selectedSlot ? UiRenderer.Cyan(255) : isMarked ? new Color(255, 214, 130) : UiRenderer.Steel(110), ui.A(1f));
             if (item != null)
             {
                 DrawSlot(slotRect, item);
-                if (item.Quantity > 1) ui.A($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
+                if (item.Quantity > 1) ui.DrawText($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
             }
             // Clearing clickPending makes one click act on one cell only. Clicking the selected
             // slot deselects it, an occupied slot selects it, and an empty slot receives the
             // selected item.
-            if (clickPending && !ui.A() && UiRenderer.A(slotRect, pointerPosition))
+            if (clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition))
             {
                 clickPending = false;
                 if (selectedSlot == slot) selectedSlot = -1;
@@ -190,20 +190,20 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         for (var index = firstRow * invColumns; index < (firstRow + invRows) * invColumns && index < ResolveSlotCount(); index++)
         {
             var slotRect = new Rectangle(gridX + (index % invColumns * (cellSize + gap)), sectionY + ((index / invColumns - firstRow) * (cellSize + gap)), cellSize, cellSize);
-            ui.A(slotRect, UiRenderer.B(150), ui.A(6f));
+            ui.RoundRect(slotRect, UiRenderer.Ink(150), ui.A(6f));
             var item = slots[index];
             if (item == null)
             {
                 // An empty inventory cell takes the selected bag item into that index.
-                if (selectedSlot >= 0 && clickPending && !ui.A() && UiRenderer.A(slotRect, pointerPosition)) { clickPending = false; gameSession?.B(selectedSlot, index); selectedSlot = -1; }
+                if (selectedSlot >= 0 && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition)) { clickPending = false; gameSession?.B(selectedSlot, index); selectedSlot = -1; }
                 continue;
             }
             // Worn or tracked items are dimmed and cannot be clicked into the bag.
             var unavailable = item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id);
             DrawSlot(slotRect, item);
-            if (unavailable) ui.A(slotRect, new Color(0, 0, 0, 150));
-            if (item.Quantity > 1) ui.A($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
-            if (!unavailable && clickPending && !ui.A() && UiRenderer.A(slotRect, pointerPosition))
+            if (unavailable) ui.Fill(slotRect, new Color(0, 0, 0, 150));
+            if (item.Quantity > 1) ui.DrawText($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
+            if (!unavailable && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition))
             {
                 clickPending = false;
                 var freeSlot = FindFreeBagSlot();
@@ -213,7 +213,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         sectionY += invRows * (cellSize + gap);
         var buttonHeight = ui.A(34f); var buttonGap = ui.A(6f); var buttonWidth = (innerWidth - (buttonGap * 2)) / 3; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 12f)) { isBagOpen = false; selectedSlot = -1; }
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 12f)) { isBagOpen = false; selectedSlot = -1; }
         // Equipment is type "j" with an id in either list. A worn item offers unequip, other
         // equipment offers equip, and anything else is fed.
         var isEquipment = selectedSlot >= 0 && bagItems.TryGetValue(selectedSlot, out var chosen) && chosen != null && chosen.FileName == "j" && (Array.IndexOf(RestrictedItemIds, chosen.DefId) >= 0 || Array.IndexOf(ExtraItemIds, chosen.DefId) >= 0);
@@ -221,7 +221,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         // ui.b runs first, so the button is drawn even when nothing is selected and only acts with
         // a selection.
-        if (ui.b(new Rectangle(left + buttonWidth + buttonGap, buttonY, buttonWidth, buttonHeight), isWorn ? dmm("해제") : isEquipment ? dmm("착용") : dmm("먹이기"), 12f) && selectedSlot >= 0)
+        if (ui.TextButton(new Rectangle(left + buttonWidth + buttonGap, buttonY, buttonWidth, buttonHeight), isWorn ? dmm("해제") : isEquipment ? dmm("착용") : dmm("먹이기"), 12f) && selectedSlot >= 0)
         {
             if (isWorn) gameSession?.G(selectedSlot);
             else if (isEquipment) gameSession?.f(selectedSlot);
@@ -230,7 +230,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
 
         // -1 is passed as the destination, with no particular inventory index.
-        if (ui.b(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), dmm("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.B(selectedSlot, -1); selectedSlot = -1; }
+        if (ui.TextButton(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), dmm("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.B(selectedSlot, -1); selectedSlot = -1; }
     }
 
     /// <summary>
@@ -247,29 +247,29 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         var width = Math.Min(ui.A(320f), viewport.Width - ui.A(16f)); var height = Math.Min(ui.A(340f), viewport.Height - ui.A(24f));
         hatchWindowOffset = ClampToViewport(hatchWindowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)hatchWindowOffset.X, (viewport.Height - height) / 2 + (int)hatchWindowOffset.Y, width, height);
-        hatchBounds = bounds; ui.A(viewport, (byte)130); ui.f(bounds); ui.A(73, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref hatchWindowOffset);
+        hatchBounds = bounds; ui.DimScreen(viewport, (byte)130); ui.DrawDefaultPanel(bounds); ui.DragHandle(73, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref hatchWindowOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.A(dmm("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.fhh);
-        var y = bounds.Y + ui.A(42f); ui.A(dmm("어느 별에서 온 알을 받을까요?"), new Rectangle(bounds.X, y, width, ui.A(18f)), 12f, new Color(185, 198, 214));
+        ui.DrawTextCentered(dmm("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        var y = bounds.Y + ui.A(42f); ui.DrawTextCentered(dmm("어느 별에서 온 알을 받을까요?"), new Rectangle(bounds.X, y, width, ui.A(18f)), 12f, new Color(185, 198, 214));
         y += ui.A(24f);
         (int Species, int SpriteId, string Name, string Description)[] choices = [(1, 111, dmm("키유"), dmm("침착하고 착함")), (2, 121, dmm("피유"), dmm("쾌활하고 밝음")), (3, 131, dmm("치유"), dmm("불같고 의리"))];
         var cardGap = ui.A(8f); var cardWidth = (innerWidth - (cardGap * 2)) / 3; var cardHeight = ui.A(110f);
         for (var i = 0; i < 3; i++)
         {
             var card = new Rectangle(left + (i * (cardWidth + cardGap)), y, cardWidth, cardHeight); var selected = chosenSpecies == choices[i].Species;
-            ui.A(card, selected ? UiRenderer.C(60) : UiRenderer.B(150), ui.A(6f));
-            ui.a(card, selected ? UiRenderer.C(255) : UiRenderer.a(110), ui.A(1f));
+            ui.RoundRect(card, selected ? UiRenderer.Cyan(60) : UiRenderer.Ink(150), ui.A(6f));
+            ui.DrawOutline(card, selected ? UiRenderer.Cyan(255) : UiRenderer.Steel(110), ui.A(1f));
             DrawItemPreview(new Rectangle(card.X + ui.A(4f), card.Y + ui.A(4f), card.Width - ui.A(8f), ui.A(62f)), choices[i].SpriteId, 0);
-            ui.A(choices[i].Name, new Rectangle(card.X, card.Y + ui.A(70f), card.Width, ui.A(18f)), 13f, UiRenderer.fhh);
-            ui.A(choices[i].Description, new Rectangle(card.X, card.Y + ui.A(88f), card.Width, ui.A(16f)), 9.5f, new Color(175, 188, 204));
-            if (clickPending && !ui.A() && UiRenderer.A(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
+            ui.DrawTextCentered(choices[i].Name, new Rectangle(card.X, card.Y + ui.A(70f), card.Width, ui.A(18f)), 13f, UiRenderer.fhh);
+            ui.DrawTextCentered(choices[i].Description, new Rectangle(card.X, card.Y + ui.A(88f), card.Width, ui.A(16f)), 9.5f, new Color(175, 188, 204));
+            if (clickPending && !ui.A() && UiRenderer.Contains(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
         }
         y += cardHeight + ui.A(10f);
         DrawTitledBox(new Rectangle(left, y, innerWidth, ui.A(32f)), dmm("조이몬 이름(2~10자)")); y += ui.A(38f);
-        ui.A(A("가격 {0:N0} BN · 24시간 뒤 부화", hatchPrice), new Rectangle(bounds.X, y, width, ui.A(18f)), 11.5f, new Color(255, 214, 130));
+        ui.DrawTextCentered(A("가격 {0:N0} BN · 24시간 뒤 부화", hatchPrice), new Rectangle(bounds.X, y, width, ui.A(18f)), 11.5f, new Color(255, 214, 130));
         var buttonHeight = ui.A(38f); var buttonWidth = (innerWidth - ui.A(10f)) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ClearHover();
-        if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("분양받기"), 15f))
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ClearHover();
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("분양받기"), 15f))
         {
             // Only the trimmed length's lower bound is checked here.
             var name = confirmButton.Text.Trim();
@@ -293,20 +293,20 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void DrawImportDialog(Viewport viewport)
     {
         if (!isDialogOpen2) return;
-        ui.A(viewport, (byte)140);
+        ui.DimScreen(viewport, (byte)140);
         var width = Math.Min(ui.A(360f), viewport.Width - ui.A(24f));
         var height = ui.A(226f);
         // Always centred, with no drag offset.
         var bounds = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
-        ui.f(bounds);
-        ui.A(dmm("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.fhh);
-        ui.A(importTitle, new Rectangle(bounds.X, bounds.Y + ui.A(52f), width, ui.A(24f)), 16f, new Color(255, 224, 150));
-        ui.A(importName, new Rectangle(bounds.X, bounds.Y + ui.A(78f), width, ui.A(24f)), 15f, Color.White);
-        ui.B(dmm("이 칭호를 조이톡3로 가져올까요?\n한 번 정하면 등급은 그때 그대로 남아요."),
+        ui.DrawDefaultPanel(bounds);
+        ui.DrawTextCentered(dmm("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(importTitle, new Rectangle(bounds.X, bounds.Y + ui.A(52f), width, ui.A(24f)), 16f, new Color(255, 224, 150));
+        ui.DrawTextCentered(importName, new Rectangle(bounds.X, bounds.Y + ui.A(78f), width, ui.A(24f)), 15f, Color.White);
+        ui.DrawWrappedTextCentered(dmm("이 칭호를 조이톡3로 가져올까요?\n한 번 정하면 등급은 그때 그대로 남아요."),
             new Rectangle(bounds.X + ui.A(20f), bounds.Y + ui.A(110f), width - ui.A(40f), ui.A(56f)), 13f, new Color(200, 212, 226));
         var buttonHeight = ui.A(42f); var buttonWidth = (width - ui.A(52f)) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(14f);
-        if (ui.b(new Rectangle(bounds.X + ui.A(16f), buttonY, buttonWidth, buttonHeight), dmm("안 가져올래요"), 15f)) AnswerImport(false);
-        if (ui.b(new Rectangle(bounds.X + width - ui.A(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), dmm("가져오기"), 15f)) AnswerImport(true);
+        if (ui.TextButton(new Rectangle(bounds.X + ui.A(16f), buttonY, buttonWidth, buttonHeight), dmm("안 가져올래요"), 15f)) AnswerImport(false);
+        if (ui.TextButton(new Rectangle(bounds.X + width - ui.A(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), dmm("가져오기"), 15f)) AnswerImport(true);
     }
 
     private static Dictionary<string, LabItem> BuildFeatureOptionIndex()

@@ -17,31 +17,31 @@ public partial class MainGame
     private void DrawFriendMenu(Viewport vp)
     {
         var p = selectedFriend;
-        ui.FillRect(new Rectangle(0, 0, vp.Width, vp.Height), new Color(0, 0, 0, 150));
-        int pw = ui.Scale(264f);
-        int ph = ui.Scale(250f);
+        ui.Fill(new Rectangle(0, 0, vp.Width, vp.Height), new Color(0, 0, 0, 150));
+        int pw = ui.Sc(264f);
+        int ph = ui.Sc(250f);
         var mr = new Rectangle((vp.Width - pw) / 2, (vp.Height - ph) / 2, pw, ph);
         ui.DrawDefaultPanel(mr);
-        ui.DrawTextCentered(p.Name, new Rectangle(mr.X, mr.Y + ui.Scale(12f), pw, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-        int px = mr.X + ui.Scale(16f), inW = pw - ui.Scale(32f), ah = ui.Scale(38f), half = (inW - ui.Scale(10f)) / 2;
-        int by = mr.Y + ui.Scale(48f);
+        ui.DrawTextCentered(p.Name, new Rectangle(mr.X, mr.Y + ui.Sc(12f), pw, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
+        int px = mr.X + ui.Sc(16f), inW = pw - ui.Sc(32f), ah = ui.Sc(38f), half = (inW - ui.Sc(10f)) / 2;
+        int by = mr.Y + ui.Sc(48f);
         if (p.Online)
         {
             if (ui.Button(new Rectangle(px, by, half, ah), Localize("소환"), 15f)) { gameSession?.SummonFriend(p.UserNumber); selectedFriend = null; }
-            if (ui.Button(new Rectangle(px + half + ui.Scale(10f), by, half, ah), Localize("이동"), 15f)) { gameSession?.MoveToFriend(p.UserNumber); selectedFriend = null; }
+            if (ui.Button(new Rectangle(px + half + ui.Sc(10f), by, half, ah), Localize("이동"), 15f)) { gameSession?.MoveToFriend(p.UserNumber); selectedFriend = null; }
         }
         else
         {
             // The offline notice takes the place of the two buttons, and the row still advances by
             // the button height.
-            ui.DrawTextCentered(Localize("오프라인 — 소환/이동 불가"), new Rectangle(px, by + ui.Scale(8f), inW, ui.Scale(22f)), 13f, new Color(150, 160, 172));
+            ui.DrawTextCentered(Localize("오프라인 — 소환/이동 불가"), new Rectangle(px, by + ui.Sc(8f), inW, ui.Sc(22f)), 13f, new Color(150, 160, 172));
         }
 
-        by += ah + ui.Scale(10f);
+        by += ah + ui.Sc(10f);
         if (ui.Button(new Rectangle(px, by, inW, ah), p.Favorite ? Localize("즐겨찾기 해제") : Localize("즐겨찾기 추가"), 15f)) { gameSession?.SetFriendFavorite(p.UserNumber, !p.Favorite); selectedFriend = null; }
-        by += ah + ui.Scale(10f);
+        by += ah + ui.Sc(10f);
         if (ui.Button(new Rectangle(px, by, inW, ah), Localize("절교"), 15f)) { gameSession?.BreakFriendship(p.UserNumber); selectedFriend = null; }
-        by += ah + ui.Scale(10f);
+        by += ah + ui.Sc(10f);
         if (ui.Button(new Rectangle(px, by, inW, ah), Localize("닫기"), 15f)) selectedFriend = null;
     }
 
@@ -98,34 +98,34 @@ public partial class MainGame
         // cells.
         int maxSlots = Math.Clamp(inventory.Cap, 1, 60);
         int sl = 6;
-        int sp = ui.Scale(4f);
-        int mg = ui.Scale(14f);
-        int sq = ui.Scale(40f);
+        int sp = ui.Sc(4f);
+        int mg = ui.Sc(14f);
+        int sq = ui.Sc(40f);
         // This is the square size that fits six columns across the viewport. Squares only ever
         // shrink from 40 here, never below 24.
-        int fit = (vp.Width - ui.Scale(24f) - mg * 2 - (sl - 1) * sp) / sl;
+        int fit = (vp.Width - ui.Sc(24f) - mg * 2 - (sl - 1) * sp) / sl;
         if (fit < sq)
-            sq = Math.Max(ui.Scale(24f), fit);
-        int maxSq = vp.Height - ui.Scale(24f) - ui.Scale(46f) - ui.Scale(46f) - ui.Scale(22f);
+            sq = Math.Max(ui.Sc(24f), fit);
+        int maxSq = vp.Height - ui.Sc(24f) - ui.Sc(46f) - ui.Sc(46f) - ui.Sc(22f);
         // Adds columns while the grid is taller than maxSq, up to 12, and only while the wider
         // grid plus the 230-wide side pane still fits. For example, with 60 slots, sq 40 and sp 4,
         // six columns give 10 rows of 436; if maxSq is 400, seven columns give 9 rows of 392 and
         // the loop stops.
-        for (; (maxSlots + sl - 1) / sl * (sq + sp) - sp > maxSq && sl < 12 && (sl + 1) * (sq + sp) + mg * 2 + ui.Scale(230f) <= vp.Width - ui.Scale(16f); sl++) { }
+        for (; (maxSlots + sl - 1) / sl * (sq + sp) - sp > maxSq && sl < 12 && (sl + 1) * (sq + sp) + mg * 2 + ui.Sc(230f) <= vp.Width - ui.Sc(16f); sl++) { }
         int rows = (maxSlots + sl - 1) / sl;
         if (vp.Height >= vp.Width)
         {
             // In portrait, 124 more is reserved for the detail pane under the grid, and squares
             // shrink to fit with a floor of 26. For example, maxG 300 with 10 rows and sp 4 gives
             // (304 / 10) - 4 = 26.
-            int maxG = maxSq - ui.Scale(124f);
+            int maxG = maxSq - ui.Sc(124f);
             if (rows * (sq + sp) - sp > maxG)
-                sq = Math.Max(ui.Scale(26f), (maxG + sp) / rows - sp);
+                sq = Math.Max(ui.Sc(26f), (maxG + sp) / rows - sp);
         }
         int gw = sl * sq + (sl - 1) * sp;
         int gh = rows * sq + (rows - 1) * sp;
-        int mt = ui.Scale(46f);
-        int mb = ui.Scale(46f);
+        int mt = ui.Sc(46f);
+        int mb = ui.Sc(46f);
         // hoveredItem is cleared and recomputed in the slot loop below, so this reads last frame's
         // hover. The detail pane height has to be known before the grid is laid out.
         var show = hoveredItem ?? FindSelectedItem();
@@ -133,18 +133,18 @@ public partial class MainGame
         int infLines = CountLines(txt);
         // The pane is at least 104 tall, or else 38 for the name, 16 per tooltip line and 10
         // padding. Five lines give 38 + 80 + 10 = 128.
-        int infH = Math.Max(ui.Scale(104f), ui.Scale(38f) + infLines * ui.Scale(16f) + ui.Scale(10f));
+        int infH = Math.Max(ui.Sc(104f), ui.Sc(38f) + infLines * ui.Sc(16f) + ui.Sc(10f));
         int innerW = gw + mg * 2;
-        int innerH = mt + gh + ui.Scale(10f) + infH + ui.Scale(10f) + mb + ui.Scale(12f);
+        int innerH = mt + gh + ui.Sc(10f) + infH + ui.Sc(10f) + mb + ui.Sc(12f);
         // The side-by-side layout is used only in landscape and only when the stacked layout would
         // overflow the viewport height.
-        bool info2 = vp.Width > vp.Height && innerH > vp.Height - ui.Scale(24f);
-        int rightW = ui.Scale(220f);
+        bool info2 = vp.Width > vp.Height && innerH > vp.Height - ui.Sc(24f);
+        int rightW = ui.Sc(220f);
         if (info2)
         {
             infH = Math.Max(gh, infH);
-            innerW = gw + ui.Scale(10f) + rightW + mg * 2;
-            innerH = mt + infH + ui.Scale(10f) + mb + ui.Scale(12f);
+            innerW = gw + ui.Sc(10f) + rightW + mg * 2;
+            innerH = mt + infH + ui.Sc(10f) + mb + ui.Sc(12f);
         }
         var size = GetPanelOffset("item", innerW, innerH, vp, 12);
         var wp = new Vector2((vp.Width - innerW) / 2f, (vp.Height - innerH) / 2f) + size;
@@ -155,7 +155,7 @@ public partial class MainGame
         // panel drag.
         var drag = new Rectangle(mr.X, mr.Y, mr.Width - cX, mt);
         TryDragPanel("item", 31, drag);
-        ui.DrawTextCentered(LocalizeFormat("아이템   {0}/{1}", inventory.Count, maxSlots), new Rectangle(mr.X, mr.Y + ui.Scale(12f), mr.Width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(LocalizeFormat("아이템   {0}/{1}", inventory.Count, maxSlots), new Rectangle(mr.X, mr.Y + ui.Sc(12f), mr.Width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
         RebuildSlotIndex();
         hoveredItem = null;
         int gx = mr.X + mg, gy = mr.Y + mt;
@@ -173,24 +173,24 @@ public partial class MainGame
             bool isLeg = item != null && (ContainsItem(item.Id) || IsMaterialTracked(item.Id));
             bool emph = sel || hv;
             // The green style takes precedence over the gold worn style when both apply.
-            var fb = isLeg ? UiRenderer.Rgba(84, 190, 110, emph ? 220 : 170)
-                : isWorn ? UiRenderer.Rgba(202, 160, 66, emph ? 220 : 170)
+            var fb = isLeg ? UiRenderer.Premul(84, 190, 110, emph ? 220 : 170)
+                : isWorn ? UiRenderer.Premul(202, 160, 66, emph ? 220 : 170)
                 : UiRenderer.BorderColor(sel, hv);
-            var bg = isLeg ? UiRenderer.Rgba(26, 84, 44, sel || hv ? 220 : 176)
-                : isWorn ? UiRenderer.Rgba(96, 72, 28, sel || hv ? 220 : 176)
+            var bg = isLeg ? UiRenderer.Premul(26, 84, 44, sel || hv ? 220 : 176)
+                : isWorn ? UiRenderer.Premul(96, 72, 28, sel || hv ? 220 : 176)
                 : UiRenderer.CardFill(emph);
-            var bo = isLeg ? UiRenderer.Rgba(12, 36, 20, sel || hv ? 214 : 170)
-                : isWorn ? UiRenderer.Rgba(38, 28, 16, sel || hv ? 214 : 170)
+            var bo = isLeg ? UiRenderer.Premul(12, 36, 20, sel || hv ? 214 : 170)
+                : isWorn ? UiRenderer.Premul(38, 28, 16, sel || hv ? 214 : 170)
                 : UiRenderer.SlotBorderColor(emph);
-            ui.FillRounded(cell, fb, ui.Scale(6f));
-            var ic = new Rectangle(cell.X + ui.Scale(1f), cell.Y + ui.Scale(1f), cell.Width - ui.Scale(2f), cell.Height - ui.Scale(2f));
-            ui.RoundGradient(ic, bg, bo, ui.Scale(5f), (byte)(emph ? 14 : 4));
-            if (emph) ui.FillRounded(new Rectangle(cell.X + ui.Scale(7f), cell.Y + cell.Height - ui.Scale(4f), cell.Width - ui.Scale(14f), Math.Max(1, ui.Scale(1f))), UiRenderer.AccentColor(90), ui.Scale(1f));
+            ui.RoundRect(cell, fb, ui.Sc(6f));
+            var ic = new Rectangle(cell.X + ui.Sc(1f), cell.Y + ui.Sc(1f), cell.Width - ui.Sc(2f), cell.Height - ui.Sc(2f));
+            ui.RoundGradient(ic, bg, bo, ui.Sc(5f), (byte)(emph ? 14 : 4));
+            if (emph) ui.RoundRect(new Rectangle(cell.X + ui.Sc(7f), cell.Y + cell.Height - ui.Sc(4f), cell.Width - ui.Sc(14f), Math.Max(1, ui.Sc(1f))), UiRenderer.Cyan(90), ui.Sc(1f));
             if (item != null && !(panelKind == Alignment.Right && isDraggingItem && slotIndex == k)) // 드래그 중인 출발 칸은 비워 둔다
             {
                 DrawSlot(cell, item);
                 if (item.Quantity > 1)
-                    ui.DrawText(item.Quantity.ToString(), new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(15f)), 11f, Color.White);
+                    ui.DrawText(item.Quantity.ToString(), new Vector2(cell.Right - ui.Sc(13f), cell.Bottom - ui.Sc(15f)), 11f, Color.White);
                 // Hovering also selects, so the detail pane keeps this item through
                 // FindSelectedItem after the pointer leaves.
                 if (hv) { hoveredItem = item; selectedItemId2 = item.Id; }
@@ -201,19 +201,19 @@ public partial class MainGame
         }
 
         bool busy = draggedItem != null || activeDialogId != 0L;
-        var detail = info2 ? new Rectangle(gx + gw + ui.Scale(10f), gy, rightW, infH)
-            : new Rectangle(gx, gy + gh + ui.Scale(10f), gw, infH);
-        ui.FillRounded(detail, UiRenderer.Steel(62), ui.Scale(8f));
-        ui.RoundGradient(new Rectangle(detail.X + ui.Scale(1f), detail.Y + ui.Scale(1f), detail.Width - ui.Scale(2f), detail.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
+        var detail = info2 ? new Rectangle(gx + gw + ui.Sc(10f), gy, rightW, infH)
+            : new Rectangle(gx, gy + gh + ui.Sc(10f), gw, infH);
+        ui.RoundRect(detail, UiRenderer.Steel(62), ui.Sc(8f));
+        ui.RoundGradient(new Rectangle(detail.X + ui.Sc(1f), detail.Y + ui.Sc(1f), detail.Width - ui.Sc(2f), detail.Height - ui.Sc(2f)), UiRenderer.Premul(13, 18, 32, 150), UiRenderer.Premul(7, 10, 20, 142), ui.Sc(7f), (byte)4);
         if (isConfirmOpen2) DrawExpandPrompt(detail);
         else if (show != null)
         {
             ShowItemPreview(detail, show);
-            ui.DrawText(show.Name, new Vector2(detail.X + ui.Scale(12f), detail.Y + ui.Scale(10f)), 16f, Color.White);
-            if (txt.Length > 0) ui.DrawText(txt, new Vector2(detail.X + ui.Scale(12f), detail.Y + ui.Scale(38f)), 13f, new Color(185, 198, 214));
+            ui.DrawText(show.Name, new Vector2(detail.X + ui.Sc(12f), detail.Y + ui.Sc(10f)), 16f, Color.White);
+            if (txt.Length > 0) ui.DrawText(txt, new Vector2(detail.X + ui.Sc(12f), detail.Y + ui.Sc(38f)), 13f, new Color(185, 198, 214));
         }
 
-        int cbY = mr.Bottom - mb - ui.Scale(12f);
+        int cbY = mr.Bottom - mb - ui.Sc(12f);
         // In the side-by-side layout the button row spans both grid and detail pane.
         var cb = new Rectangle(gx, cbY, info2 ? mr.Width - mg * 2 : gw, mb);
         if (isConfirmOpen2) DrawConfirmButtons(cb, busy);
@@ -227,7 +227,7 @@ public partial class MainGame
         if (ui.Button(bounds, "", 15f)) { isPanelOpen3 = true; clickPending = false; }
         var texture = altDialog?.GetTexture("language");
         if (texture == null) return;
-        int num = Math.Min(bounds.Width, bounds.Height) - ui.Scale(9f);
+        int num = Math.Min(bounds.Width, bounds.Height) - ui.Sc(9f);
         spriteBatch.Draw(texture, new Rectangle(bounds.X + (bounds.Width - num) / 2, bounds.Y + (bounds.Height - num) / 2, num, num), Color.White);
     }
 
@@ -236,20 +236,20 @@ public partial class MainGame
         if (!isPanelOpen3) return;
         ui.DimScreen(vp, 150);
         var array = new (string, string)[4] { ("ko", "한국어"), ("en", "English"), ("ja", "日本語"), ("zh", "繁體中文") };
-        int num = ui.Scale(52f);
-        int num2 = ui.Scale(8f);
-        int num3 = ui.Scale(42f);
+        int num = ui.Sc(52f);
+        int num2 = ui.Sc(8f);
+        int num3 = ui.Sc(42f);
         // Capped to leave a 9-unit margin on each side on narrow screens.
-        int num4 = Math.Min(ui.Scale(320f), vp.Width - ui.Scale(18f));
+        int num4 = Math.Min(ui.Sc(320f), vp.Width - ui.Sc(18f));
         // Header 76, then the rows and gaps, 26 for the status line, the close button and a 14
         // margin. Four languages give 76 + 208 + 24 + 26 + 42 + 14 = 390.
-        int num5 = ui.Scale(76f) + num * array.Length + num2 * (array.Length - 1) + ui.Scale(26f) + num3 + ui.Scale(14f);
+        int num5 = ui.Sc(76f) + num * array.Length + num2 * (array.Length - 1) + ui.Sc(26f) + num3 + ui.Sc(14f);
         var mr = new Rectangle((vp.Width - num4) / 2, (vp.Height - num5) / 2, num4, num5);
         ui.DrawDefaultPanel(mr);
-        ui.DrawTextCentered("Language", new Rectangle(mr.X, mr.Y + ui.Scale(16f), num4, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        int num6 = mr.X + ui.Scale(18f);
-        int num7 = num4 - ui.Scale(36f);
-        int num8 = mr.Y + ui.Scale(60f);
+        ui.DrawTextCentered("Language", new Rectangle(mr.X, mr.Y + ui.Sc(16f), num4, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        int num6 = mr.X + ui.Sc(18f);
+        int num7 = num4 - ui.Sc(36f);
+        int num8 = mr.Y + ui.Sc(60f);
         for (int num9 = 0; num9 < array.Length; num9++)
         {
             bool flag = currentLanguage == array[num9].Item1;
@@ -266,8 +266,8 @@ public partial class MainGame
 
         string str = GetLanguageStatusText();
         if (str != null)
-            ui.DrawTextCentered(str, new Rectangle(num6, num8 + ui.Scale(2f), num7, ui.Scale(20f)), 12f, new Color(150, 200, 230));
-        if (ui.Button(new Rectangle(num6, mr.Bottom - num3 - ui.Scale(14f), num7, num3), Localize("닫기"), 15f))
+            ui.DrawTextCentered(str, new Rectangle(num6, num8 + ui.Sc(2f), num7, ui.Sc(20f)), 12f, new Color(150, 200, 230));
+        if (ui.Button(new Rectangle(num6, mr.Bottom - num3 - ui.Sc(14f), num7, num3), Localize("닫기"), 15f))
         {
             isPanelOpen3 = false;
             clickPending = false;
@@ -278,21 +278,21 @@ public partial class MainGame
     {
         // The settings page is not drawn while any of these overlays is open.
         if (logoutRequested || isDeleteDialogOpen || chatOpen || friendsOpen || isPanelOpen3 || isDialogOpenFlag) return;
-        int num = ui.Scale(320f);
-        int rowH = ui.Scale(52f);
-        int num2 = ui.Scale(430f);
+        int num = ui.Sc(320f);
+        int rowH = ui.Sc(52f);
+        int num2 = ui.Sc(430f);
         var size = GetPanelOffset("settings", num, num2, vp, 12);
         var wp = new Vector2((vp.Width - num) / 2f, (vp.Height - num2) / 2f) + size;
         var mr = new Rectangle((int)wp.X, (int)wp.Y, num, num2);
         ui.DrawDefaultPanel(mr);
-        int cX = ui.Scale(34f);
+        int cX = ui.Sc(34f);
         // The drag strip excludes the language button at the right of the title bar.
-        TryDragPanel("settings", 32, new Rectangle(mr.X, mr.Y, mr.Width - cX - ui.Scale(12f), ui.Scale(46f)));
-        ui.DrawTextCentered(isTracking ? Localize("연구소") : isPaused2 ? Localize("고급설정") : Localize("설정"), new Rectangle(mr.X, mr.Y + ui.Scale(14f), mr.Width, ui.Scale(30f)), 19f, UiRenderer.TitleColor);
-        DrawLanguageButton(new Rectangle(mr.Right - cX - ui.Scale(10f), mr.Y + ui.Scale(10f), cX, ui.Scale(28f)));
-        int in3 = mr.X + ui.Scale(20f);
-        int num3 = mr.Width - ui.Scale(40f);
-        int num4 = mr.Y + ui.Scale(56f);
+        TryDragPanel("settings", 32, new Rectangle(mr.X, mr.Y, mr.Width - cX - ui.Sc(12f), ui.Sc(46f)));
+        ui.DrawTextCentered(isTracking ? Localize("연구소") : isPaused2 ? Localize("고급설정") : Localize("설정"), new Rectangle(mr.X, mr.Y + ui.Sc(14f), mr.Width, ui.Sc(30f)), 19f, UiRenderer.TitleColor);
+        DrawLanguageButton(new Rectangle(mr.Right - cX - ui.Sc(10f), mr.Y + ui.Sc(10f), cX, ui.Sc(28f)));
+        int in3 = mr.X + ui.Sc(20f);
+        int num3 = mr.Width - ui.Sc(40f);
+        int num4 = mr.Y + ui.Sc(56f);
         if (isTracking)
         {
             DrawFilterList(mr, in3, num3);
@@ -303,19 +303,19 @@ public partial class MainGame
             DrawSettingsPanel(mr, in3, num3);
             return;
         }
-        int btA = ui.Scale(42f);
-        int btB = mr.Bottom - btA - ui.Scale(12f);
-        var viewport = new Rectangle(in3, num4, num3, btB - ui.Scale(10f) - num4);
-        int btn = ui.Scale(42f), small = ui.Scale(30f), smalls = ui.Scale(22f);
+        int btA = ui.Sc(42f);
+        int btB = mr.Bottom - btA - ui.Sc(12f);
+        var viewport = new Rectangle(in3, num4, num3, btB - ui.Sc(10f) - num4);
+        int btn = ui.Sc(42f), small = ui.Sc(30f), smalls = ui.Sc(22f);
         (string, string)[] vs = LanguageLinks;
-        int keys = vs.Length, num5 = ui.Scale(26f), noticeH = MeasureNoticeHeight(num3) + ui.Scale(14f);
+        int keys = vs.Length, num5 = ui.Sc(26f), noticeH = MeasureNoticeHeight(num3) + ui.Sc(14f);
         // This total must mirror every advance of num4 below, row by row: 8 rowH rows, the rating
         // block (small + 3 smalls + 6 + button + 10), the support block (small + 4 smalls + 6 +
         // button + 10), the policy links and the 2 or 3 account buttons. Changing a row without
         // updating this sum skews the scroll range.
-        int contentH = num5 + noticeH + rowH * 8 + small + smalls * 3 + ui.Scale(6f) + btn + ui.Scale(10f) + small + smalls * 4 + ui.Scale(6f) + btn + ui.Scale(10f) + small + btn * keys + ui.Scale(6f) * keys + small + btn * (isAccountLinked ? 2 : 3) + ui.Scale(6f) * (isAccountLinked ? 2 : 3);
-        ui.BeginScroll(32200, viewport, contentH, ref scrollOffset2);
-        var in2 = ui.PushClip(viewport);
+        int contentH = num5 + noticeH + rowH * 8 + small + smalls * 3 + ui.Sc(6f) + btn + ui.Sc(10f) + small + smalls * 4 + ui.Sc(6f) + btn + ui.Sc(10f) + small + btn * keys + ui.Sc(6f) * keys + small + btn * (isAccountLinked ? 2 : 3) + ui.Sc(6f) * (isAccountLinked ? 2 : 3);
+        ui.ScrollArea(32200, viewport, contentH, ref scrollOffset2);
+        var in2 = ui.BeginClip(viewport);
         // Rows start above the viewport top by the scroll offset, and the clip hides whatever
         // falls outside.
         num4 = viewport.Y - (int)scrollOffset2;
@@ -347,28 +347,28 @@ public partial class MainGame
         if (ui.Toggle(new Rectangle(in3, num4, num3, rowH), Localize("야간 알림 (21시~익일 8시)"), nightNotifyEnabled, 16f)) RequestNightOptIn();
 
         num4 += rowH;
-        if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("차단"), 15f)) OpenBlockPanel();
+        if (ui.Button(new Rectangle(in3, num4 + ui.Sc(4f), num3, btn), Localize("차단"), 15f)) OpenBlockPanel();
 
         num4 += rowH;
         // Zeroing the velocity keeps leftover scroll momentum from carrying into the advanced
         // page.
-        if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("고급설정"), 15f)) { isPaused2 = true; scrollVelocity = 0f; }
+        if (ui.Button(new Rectangle(in3, num4 + ui.Sc(4f), num3, btn), Localize("고급설정"), 15f)) { isPaused2 = true; scrollVelocity = 0f; }
 
         num4 += rowH;
-        if (ui.Button(new Rectangle(in3, num4 + ui.Scale(4f), num3, btn), Localize("연구소"), 15f)) StartTextInput();
+        if (ui.Button(new Rectangle(in3, num4 + ui.Sc(4f), num3, btn), Localize("연구소"), 15f)) StartTextInput();
 
         num4 += rowH;
-        ui.DrawText(Localize("게임물 이용등급"), new Vector2(in3, num4 + ui.Scale(8f)), 14f, UiRenderer.TitleColor);
+        ui.DrawText(Localize("게임물 이용등급"), new Vector2(in3, num4 + ui.Sc(8f)), 14f, UiRenderer.TitleColor);
         num4 += small;
         ui.DrawText("12세이용가 · 내용정보: 선정성", new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
         num4 += smalls;
         ui.DrawText("등급분류번호 GC-CC-NP-261002-001", new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
         num4 += smalls;
         ui.DrawText("등급분류일자 2026.10.02", new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
-        num4 += smalls + ui.Scale(6f);
+        num4 += smalls + ui.Sc(6f);
         if (ui.Button(new Rectangle(in3, num4, num3, btn), Localize("이용등급 표시"), 15f)) StartCooldown();
-        num4 += btn + ui.Scale(10f);
-        ui.DrawText(Localize("고객센터"), new Vector2(in3, num4 + ui.Scale(8f)), 14f, UiRenderer.TitleColor);
+        num4 += btn + ui.Sc(10f);
+        ui.DrawText(Localize("고객센터"), new Vector2(in3, num4 + ui.Sc(8f)), 14f, UiRenderer.TitleColor);
         num4 += small;
         ui.DrawText(Localize("예시상사 · 대표 홍길동"), new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
         num4 += smalls;
@@ -377,39 +377,39 @@ public partial class MainGame
         ui.DrawText(Localize("전화 02-000-0000 (평일 10:00~18:00)"), new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
         num4 += smalls;
         ui.DrawText("support@chatplaza.example", new Vector2(in3, num4), 12.5f, new Color(185, 198, 214));
-        num4 += smalls + ui.Scale(6f);
+        num4 += smalls + ui.Sc(6f);
         if (ui.Button(new Rectangle(in3, num4, num3, btn), Localize("고객센터 전화하기"), 15f)) OpenUrl("tel:020000000");
-        num4 += btn + ui.Scale(10f);
-        ui.DrawText(Localize("약관 및 정책"), new Vector2(in3, num4 + ui.Scale(8f)), 14f, UiRenderer.TitleColor);
+        num4 += btn + ui.Sc(10f);
+        ui.DrawText(Localize("약관 및 정책"), new Vector2(in3, num4 + ui.Sc(8f)), 14f, UiRenderer.TitleColor);
         num4 += small;
         foreach (var (item, item2) in vs)
         {
             if (ui.Button(new Rectangle(in3, num4, num3, btn), item, 15f))
                 OpenUrl($"{GetSiteBaseUrl()}{item2}");
-            num4 += btn + ui.Scale(6f);
+            num4 += btn + ui.Sc(6f);
         }
 
-        ui.DrawText(Localize("계정"), new Vector2(in3, num4 + ui.Scale(8f)), 14f, UiRenderer.TitleColor);
+        ui.DrawText(Localize("계정"), new Vector2(in3, num4 + ui.Sc(8f)), 14f, UiRenderer.TitleColor);
         num4 += small;
         // The register button and its row advance exist only when the account is unlinked. This
         // matches the 3 versus 2 buttons counted in contentH.
         if (!isAccountLinked && ui.Button(new Rectangle(in3, num4, num3, btn), Localize("조이톡 계정 등록"), 15f))
             ResetConnection();
         if (!isAccountLinked)
-            num4 += btn + ui.Scale(6f);
+            num4 += btn + ui.Sc(6f);
         if (ui.Button(new Rectangle(in3, num4, num3, btn), Localize("로그아웃"), 15f))
             logoutRequested = true;
-        num4 += btn + ui.Scale(6f);
+        num4 += btn + ui.Sc(6f);
         if (ui.Button(new Rectangle(in3, num4, num3, btn), Localize("회원 탈퇴"), 15f))
             BeginAccountDeletion();
-        num4 += btn + ui.Scale(6f);
-        DrawVersionLabel(new Rectangle(in3, num4 + ui.Scale(4f), num3, ui.Scale(18f)), 11.5f);
-        num4 += num5 + ui.Scale(14f);
+        num4 += btn + ui.Sc(6f);
+        DrawVersionLabel(new Rectangle(in3, num4 + ui.Sc(4f), num3, ui.Sc(18f)), 11.5f);
+        num4 += num5 + ui.Sc(14f);
         DrawNotice(new Rectangle(in3, num4, num3, noticeH));
         // The clip is popped before the fixed Close button, which stays pinned below the scroll
         // viewport.
-        ui.PopClip(in2);
-        ui.EndScroll(viewport, (float)contentH, scrollOffset2, elapsedTime);
+        ui.EndClip(in2);
+        ui.DrawScrollHint(viewport, (float)contentH, scrollOffset2, elapsedTime);
         if (ui.Button(new Rectangle(in3, btB, num3, btA), Localize("닫기"), 15f))
             currentMode = InputState.UpperA;
         // Drawn last so it sits above the settings page.
@@ -453,11 +453,11 @@ public partial class MainGame
     /// <summary>
     /// Must use the same 15 line height as DrawNotice so the reserved space matches what is drawn.
     /// </summary>
-    private int MeasureNoticeHeight(int width) => WrapNoticeLines(width).Count * ui.Scale(15f);
+    private int MeasureNoticeHeight(int width) => WrapNoticeLines(width).Count * ui.Sc(15f);
 
     private void DrawNotice(Rectangle bounds)
     {
-        int num = ui.Scale(15f);
+        int num = ui.Sc(15f);
         int num2 = bounds.Y;
         foreach (string item in WrapNoticeLines(bounds.Width))
         {

@@ -12,7 +12,7 @@ public partial class MainGame
     private void DrawInbox(Rectangle bounds)
     {
         int width = bounds.Width;
-        ui.A(Localize("쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
+        ui.DrawTextCentered(Localize("쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
                    19f, UiRenderer.fhh);
 
         var threads = conversations.GetOnePerPeer();
@@ -24,7 +24,7 @@ public partial class MainGame
 
         if (threads.Count == 0)
         {
-            ui.A(Localize("대화가 없습니다"), new Rectangle(bounds.X, bounds.Y + ui.A(132), width, ui.A(24)),
+            ui.DrawTextCentered(Localize("대화가 없습니다"), new Rectangle(bounds.X, bounds.Y + ui.A(132), width, ui.A(24)),
                        14f, new Color(150, 160, 172));
         }
 
@@ -36,8 +36,8 @@ public partial class MainGame
         float maxScroll = threads.Count > 0
             ? threads.Count * (cardH + cardGap) - cardGap
             : 0f;
-        ui.A(52100, listRect, maxScroll, ref scrollOffset3);
-        Rectangle previousClip = ui.d(listRect);
+        ui.ScrollArea(52100, listRect, maxScroll, ref scrollOffset3);
+        Rectangle previousClip = ui.BeginClip(listRect);
 
         for (int index = 0; index < threads.Count; index++)
         {
@@ -50,39 +50,39 @@ public partial class MainGame
             if (card.Bottom < listRect.Y || card.Y > listRect.Bottom) continue;
             // The pointer must be inside both the list and the card, so a card clipped at the list
             // edge does not react outside the visible area.
-            bool hover = UiRenderer.A(listRect, pointerPosition) && UiRenderer.A(card, pointerPosition) && !ui.A();
+            bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.A();
             if (hover) ui.fga = true;
 
-            ui.A(card, hover ? UiRenderer.C(unread > 0 ? 132 : 108)
-                : unread > 0 ? UiRenderer.A(24, 52, 74, 92) : UiRenderer.a(44), ui.A(6f));
+            ui.RoundRect(card, hover ? UiRenderer.Cyan(unread > 0 ? 132 : 108)
+                : unread > 0 ? UiRenderer.Premul(24, 52, 74, 92) : UiRenderer.Steel(44), ui.A(6f));
             var inner = new Rectangle(card.X + ui.A(1), card.Y + ui.A(1),
                 card.Width - ui.A(2), card.Height - ui.A(2));
-            ui.A(inner, hover ? UiRenderer.A(12, 48, 78, unread > 0 ? 184 : 158)
-                : unread > 0 ? UiRenderer.A(12, 22, 38, 168) : UiRenderer.A(8, 12, 22, 132),
-                hover ? UiRenderer.A(5, 22, 42, unread > 0 ? 178 : 148)
-                : unread > 0 ? UiRenderer.A(7, 14, 28, 158) : UiRenderer.A(5, 8, 16, 124),
+            ui.RoundGradient(inner, hover ? UiRenderer.Premul(12, 48, 78, unread > 0 ? 184 : 158)
+                : unread > 0 ? UiRenderer.Premul(12, 22, 38, 168) : UiRenderer.Premul(8, 12, 22, 132),
+                hover ? UiRenderer.Premul(5, 22, 42, unread > 0 ? 178 : 148)
+                : unread > 0 ? UiRenderer.Premul(7, 14, 28, 158) : UiRenderer.Premul(5, 8, 16, 124),
                 ui.A(5f), (byte)(hover ? 10 : 3));
 
-            ui.A(conversation.PeerName, new Vector2(card.X + ui.A(12), card.Y + ui.A(8)), 15f,
+            ui.DrawText(conversation.PeerName, new Vector2(card.X + ui.A(12), card.Y + ui.A(8)), 15f,
                 hover || unread > 0 ? Color.White : new Color(198, 208, 220));
             int badgeSize = ui.A(20);
             int badgeGap = ui.A(10);
             // With a badge, the timestamp shifts left by the badge width plus its gap so the two
             // do not overlap.
             int timeRight = unread > 0 ? card.Right - badgeSize - badgeGap - ui.A(10) : card.Right - ui.A(12);
-            ui.A(conversation.Created, new Vector2(timeRight - ui.A(86), card.Y + ui.A(10)), 11f,
+            ui.DrawText(conversation.Created, new Vector2(timeRight - ui.A(86), card.Y + ui.A(10)), 11f,
                 new Color(140, 150, 164));
             string preview = (conversation.IsMine ? Localize("나: ") : "") + Truncate(conversation.Body, 28);
-            ui.A(preview, new Vector2(card.X + ui.A(12), card.Y + ui.A(30)), 13f,
+            ui.DrawText(preview, new Vector2(card.X + ui.A(12), card.Y + ui.A(30)), 13f,
                 new Color(180, 190, 204));
 
             if (unread > 0)
             {
                 var badge = new Rectangle(card.Right - badgeSize - ui.A(10),
                     card.Y + (card.Height - badgeSize) / 2, badgeSize, badgeSize);
-                ui.A(badge, new Color(229, 92, 92), ui.A(10f));
+                ui.RoundRect(badge, new Color(229, 92, 92), ui.A(10f));
                 // Counts above 9 are shown as "9+" to fit the badge.
-                ui.A(unread > 9 ? "9+" : unread.ToString(), badge, 11f, Color.White);
+                ui.DrawTextCentered(unread > 9 ? "9+" : unread.ToString(), badge, 11f, Color.White);
             }
 
             // The hold bar fills over 0.5 s; after 0.25 s held it is half the card width. It is
@@ -90,14 +90,14 @@ public partial class MainGame
             if (pendingPeerId == conversation.PeerNumber && !isPeerPending && pointerDown && hover)
             {
                 float progress = Math.Clamp((elapsedTime - pressTime) / 0.5f, 0f, 1f);
-                ui.A(new Rectangle(card.X + ui.A(1), card.Bottom - ui.A(4),
-                    (int)((card.Width - ui.A(2)) * progress), ui.A(3)), UiRenderer.C(210), ui.A(2f));
+                ui.RoundRect(new Rectangle(card.X + ui.A(1), card.Bottom - ui.A(4),
+                    (int)((card.Width - ui.A(2)) * progress), ui.A(3)), UiRenderer.Cyan(210), ui.A(2f));
             }
 
             // The press state machine runs only while no delete dialog is open.
             if (deleteId == 0)
             {
-                bool pressedInside = UiRenderer.A(card, clickPosition) && UiRenderer.A(listRect, clickPosition);
+                bool pressedInside = UiRenderer.Contains(card, clickPosition) && UiRenderer.Contains(listRect, clickPosition);
                 // On release over the card, the thread opens unless this press already became a
                 // long press. In that case the release is only consumed.
                 if (clickPending && hover)
@@ -132,7 +132,7 @@ public partial class MainGame
             }
         }
 
-        ui.E(previousClip);
+        ui.EndClip(previousClip);
 
         int buttonH = ui.A(42);
         int buttonGap = ui.A(10);
@@ -140,8 +140,8 @@ public partial class MainGame
         int buttonW = (contentW - buttonGap) / 2;
         int buttonY = bounds.Bottom - buttonH - ui.A(12);
         var closeButton = new Rectangle(contentX, buttonY, buttonW, buttonH);
-        if (ui.b(closeButton, Localize("닫기"), 15f)) currentMode = InputState.UpperA;
-        if (ui.b(new Rectangle(contentX + buttonW + ui.A(10), buttonY, buttonW, buttonH),
+        if (ui.TextButton(closeButton, Localize("닫기"), 15f)) currentMode = InputState.UpperA;
+        if (ui.TextButton(new Rectangle(contentX + buttonW + ui.A(10), buttonY, buttonW, buttonH),
             Localize("새 쪽지"), 15f)) SelectByNameDraft();
     }
 
@@ -151,16 +151,16 @@ public partial class MainGame
         // cannot be deleted.
         if (deleteId == 0) return;
 
-        ui.A(viewport, 120);
+        ui.DimScreen(viewport, 120);
         int dw = ui.A(320), dh = ui.A(188);
         var dlg = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
-        ui.f(dlg);
-        ui.A(Localize("대화 삭제"), new Rectangle(dlg.X, dlg.Y + ui.A(16), dlg.Width, ui.A(28)),
+        ui.DrawDefaultPanel(dlg);
+        ui.DrawTextCentered(Localize("대화 삭제"), new Rectangle(dlg.X, dlg.Y + ui.A(16), dlg.Width, ui.A(28)),
                    18f, UiRenderer.fhh);
-        ui.A(LocalizeFormat("'{0}' 님과의", partnerName),
+        ui.DrawTextCentered(LocalizeFormat("'{0}' 님과의", partnerName),
                    new Rectangle(dlg.X, dlg.Y + ui.A(58), dlg.Width, ui.A(24)),
                    15f, Color.White);
-        ui.A(Localize("대화를 삭제할까요?"),
+        ui.DrawTextCentered(Localize("대화를 삭제할까요?"),
                    new Rectangle(dlg.X, dlg.Y + ui.A(82), dlg.Width, ui.A(24)),
                    15f, Color.White);
 
@@ -169,8 +169,8 @@ public partial class MainGame
         int y = dlg.Bottom - btnH - ui.A(14);
         // clickPending is cleared so the release that pressed this button is not also handled by
         // the list beneath.
-        if (ui.b(new Rectangle(contentX, y, btnW, btnH), Localize("취소"), 15f)) { deleteId = 0; clickPending = false; }
-        if (ui.b(new Rectangle(contentX + btnW + ui.A(10), y, btnW, btnH), Localize("삭제"), 15f))
+        if (ui.TextButton(new Rectangle(contentX, y, btnW, btnH), Localize("취소"), 15f)) { deleteId = 0; clickPending = false; }
+        if (ui.TextButton(new Rectangle(contentX + btnW + ui.A(10), y, btnW, btnH), Localize("삭제"), 15f))
         {
             DeleteConversation(deleteId);
             deleteId = 0;
@@ -191,10 +191,10 @@ public partial class MainGame
 
     private void DrawButton(Rectangle bounds, bool pressed, bool hover)
     {
-        ui.A(bounds, pressed ? UiRenderer.C(132) : hover ? UiRenderer.C(92) : UiRenderer.a(66), ui.A(6f));
-        ui.A(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2), bounds.Height - ui.A(2)),
-                   pressed ? UiRenderer.A(12, 40, 60, 178) : hover ? UiRenderer.A(14, 34, 52, 164) : UiRenderer.A(10, 18, 30, 144),
-                   pressed ? UiRenderer.A(5, 20, 34, 168) : hover ? UiRenderer.A(7, 19, 32, 154) : UiRenderer.A(5, 10, 20, 134),
+        ui.RoundRect(bounds, pressed ? UiRenderer.Cyan(132) : hover ? UiRenderer.Cyan(92) : UiRenderer.Steel(66), ui.A(6f));
+        ui.RoundGradient(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2), bounds.Height - ui.A(2)),
+                   pressed ? UiRenderer.Premul(12, 40, 60, 178) : hover ? UiRenderer.Premul(14, 34, 52, 164) : UiRenderer.Premul(10, 18, 30, 144),
+                   pressed ? UiRenderer.Premul(5, 20, 34, 168) : hover ? UiRenderer.Premul(7, 19, 32, 154) : UiRenderer.Premul(5, 10, 20, 134),
                    ui.A(5f), (byte)(pressed ? 8 : hover ? 8 : 3));
     }
 
@@ -202,12 +202,12 @@ public partial class MainGame
     {
         if (!sender)
         {
-            ui.A(bounds, UiRenderer.B(205), ui.A(9f));
+            ui.RoundRect(bounds, UiRenderer.Ink(205), ui.A(9f));
             return;
         }
-        ui.A(bounds, UiRenderer.C(72), ui.A(9f));
-        ui.A(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2), bounds.Height - ui.A(2)),
-            UiRenderer.A(12, 46, 70, 184), UiRenderer.A(5, 22, 38, 176), ui.A(8f), 4);
+        ui.RoundRect(bounds, UiRenderer.Cyan(72), ui.A(9f));
+        ui.RoundGradient(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2), bounds.Height - ui.A(2)),
+            UiRenderer.Premul(12, 46, 70, 184), UiRenderer.Premul(5, 22, 38, 176), ui.A(8f), 4);
     }
 
     private void DrawThread(Rectangle bounds)
@@ -226,7 +226,7 @@ public partial class MainGame
             }
         }
         int backW = ui.A(62);
-        if (ui.b(new Rectangle(bounds.X + ui.A(10), bounds.Y + ui.A(10), backW, ui.A(30)),
+        if (ui.TextButton(new Rectangle(bounds.X + ui.A(10), bounds.Y + ui.A(10), backW, ui.A(30)),
                    isAutoTarget ? Localize("닫기") : Localize("뒤로"), 13f))
         {
             if (isAutoTarget) ClearTarget();
@@ -234,7 +234,7 @@ public partial class MainGame
             // Return right away so nothing else draws for the thread that was just left.
             return;
         }
-        ui.A(selectedPeerName, new Rectangle(bounds.X + ui.A(64), bounds.Y + ui.A(12), width - ui.A(128), ui.A(26)),
+        ui.DrawTextCentered(selectedPeerName, new Rectangle(bounds.X + ui.A(64), bounds.Y + ui.A(12), width - ui.A(128), ui.A(26)),
                    18f, UiRenderer.fhh);
 
         int contentX = bounds.X + ui.A(14), contentW = width - ui.A(28);
@@ -253,9 +253,9 @@ public partial class MainGame
             // Text width is the measured single-line width plus 2, capped at the bubble maximum
             // minus 20 of padding, with a floor of 20. For example, contentW 400 gives bubbleMaxW
             // 296, so the text is at most 276 wide before scaling.
-            int textMaxW = Math.Min(bubbleMaxW - ui.A(20), (int)ui.A(message.Body, 13f) + ui.A(2));
+            int textMaxW = Math.Min(bubbleMaxW - ui.A(20), (int)ui.MeasureTextWidth(message.Body, 13f) + ui.A(2));
             if (textMaxW < ui.A(20)) textMaxW = ui.A(20);
-            int textH = (int)ui.A(message.Body, textMaxW, 13f);
+            int textH = (int)ui.MeasureWrappedHeight(message.Body, textMaxW, 13f);
             int messageH = textH + bubblePad * 2;
             measured.Add((message, textMaxW, textH, messageH));
             totalH += messageH + bubbleGap;
@@ -282,17 +282,17 @@ public partial class MainGame
         lastCount = messages.Count;
         elapsedTime2 = maxScroll;
 
-        ui.A(52200, listRect, totalH, ref closestDistance);
+        ui.ScrollArea(52200, listRect, totalH, ref closestDistance);
         // Scrolling back to the bottom by hand clears the counter.
         if (closestDistance >= maxScroll - ui.A(4)) attemptCount = 0;
 
-        if (attemptCount > 0 && ui.b(new Rectangle(bounds.Right - ui.A(62), bounds.Y + ui.A(10), ui.A(52), ui.A(30)),
+        if (attemptCount > 0 && ui.TextButton(new Rectangle(bounds.Right - ui.A(62), bounds.Y + ui.A(10), ui.A(52), ui.A(30)),
             "↓ " + attemptCount, 12f)) { closestDistance = maxScroll; attemptCount = 0; }
 
         // When everything fits, bubbles are aligned to the bottom against the compose row. For
         // example, with totalH 120 they start 120 above composeTop.
         int messageY = maxScroll <= 0f ? composeTop - totalH : listRect.Y - (int)closestDistance;
-        var previousClip = ui.d(listRect);
+        var previousClip = ui.BeginClip(listRect);
         foreach (var item in measured)
         {
             ChatMessage message = item.Message;
@@ -304,12 +304,12 @@ public partial class MainGame
             if (bubble.Bottom >= listRect.Y && bubble.Y <= listRect.Bottom)
             {
                 DrawToggle(bubble, message.IsMine);
-                ui.a(message.Body, new Rectangle(bubble.X + ui.A(10), bubble.Y + bubblePad,
+                ui.DrawWrappedText(message.Body, new Rectangle(bubble.X + ui.A(10), bubble.Y + bubblePad,
                     textMaxW, textH), 13f, Color.White);
 
                 // autoEquip is a one-shot copy request. It is cleared on the first visible bubble
                 // under the pointer, so one request copies one message.
-                if (autoEquip && UiRenderer.A(bubble, pointerPosition) && UiRenderer.A(listRect, pointerPosition))
+                if (autoEquip && UiRenderer.Contains(bubble, pointerPosition) && UiRenderer.Contains(listRect, pointerPosition))
                 {
                     autoEquip = false;
                     CopyMessage(message.Body);
@@ -317,17 +317,17 @@ public partial class MainGame
             }
             messageY += messageH + bubbleGap;
         }
-        ui.E(previousClip);
+        ui.EndClip(previousClip);
 
         if (messages.Count == 0)
         {
-            ui.A(Localize("첫 쪽지를 보내보세요"), new Rectangle(bounds.X, (listTop + composeTop) / 2, width, ui.A(22)),
+            ui.DrawTextCentered(Localize("첫 쪽지를 보내보세요"), new Rectangle(bounds.X, (listTop + composeTop) / 2, width, ui.A(22)),
                        13f, new Color(150, 160, 172));
         }
 
         int sendW = ui.A(64);
         var inputRect = new Rectangle(contentX, buttonY, contentW - sendW - ui.A(8), buttonH);
-        bool inputHover = UiRenderer.A(inputRect, pointerPosition);
+        bool inputHover = UiRenderer.Contains(inputRect, pointerPosition);
         DrawButton(inputRect, bodyFocused, inputHover);
         float textX = inputRect.X + ui.A(10), textY = inputRect.Y + ui.A(13);
         DrawTextField(bodyInput, bodyFocused, textX, textY, 14f, Localize("메시지 입력"),
@@ -344,7 +344,7 @@ public partial class MainGame
 
         // The button is drawn and hit-tested first, but sending is blocked while a send is in
         // progress.
-        if (ui.b(new Rectangle(inputRect.Right + ui.A(8), buttonY, sendW, buttonH),
+        if (ui.TextButton(new Rectangle(inputRect.Right + ui.A(8), buttonY, sendW, buttonH),
             Localize(IsSendingMail() ? "전송 중" : "전송"), 13f) && !IsSendingMail()) SendPeerRequest();
     }
 
@@ -359,7 +359,7 @@ public partial class MainGame
     private void DrawCompose(Rectangle bounds)
     {
         int width = bounds.Width;
-        ui.A(Localize("새 쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
+        ui.DrawTextCentered(Localize("새 쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
                    19f, UiRenderer.fhh);
 
         int contentX = bounds.X + ui.A(18), contentW = width - ui.A(36);
@@ -368,11 +368,11 @@ public partial class MainGame
         // emailInput.
         if (isNamedTarget)
         {
-            ui.A(Localize("받는 사람 (닉네임)"),
+            ui.DrawText(Localize("받는 사람 (닉네임)"),
                        new Vector2(contentX, y), 12f, new Color(160, 172, 188));
             y += ui.A(19);
             var targetRect = new Rectangle(contentX, y, contentW, ui.A(38));
-            bool targetHover = UiRenderer.A(targetRect, pointerPosition);
+            bool targetHover = UiRenderer.Contains(targetRect, pointerPosition);
             DrawButton(targetRect, isCameraLocked, targetHover);
             float targetTextX = targetRect.X + ui.A(10), targetTextY = targetRect.Y + ui.A(9);
             DrawTextField(emailInput, isCameraLocked, targetTextX, targetTextY, 14f,
@@ -388,7 +388,7 @@ public partial class MainGame
         }
         else
         {
-            ui.A(LocalizeFormat("받는 사람 :  {0}", emailInput.Text),
+            ui.DrawText(LocalizeFormat("받는 사람 :  {0}", emailInput.Text),
                        new Vector2(contentX, y), 14f, new Color(200, 210, 224));
             y += ui.A(28);
         }
@@ -397,7 +397,7 @@ public partial class MainGame
         int buttonY = bounds.Bottom - buttonH - ui.A(12);
         // The message box fills the space from y down to 10 above the buttons.
         var messageRect = new Rectangle(contentX, y, contentW, buttonY - ui.A(10) - y);
-        bool messageHover = UiRenderer.A(messageRect, pointerPosition);
+        bool messageHover = UiRenderer.Contains(messageRect, pointerPosition);
         DrawButton(messageRect, bodyFocused, messageHover);
         var messageText = new Rectangle(messageRect.X + ui.A(10), messageRect.Y + ui.A(8),
             messageRect.Width - ui.A(20), messageRect.Height - ui.A(16));
@@ -411,9 +411,9 @@ public partial class MainGame
         }
 
         int btnW = (contentW - ui.A(10)) / 2;
-        if (ui.b(new Rectangle(contentX, buttonY, btnW, buttonH),
+        if (ui.TextButton(new Rectangle(contentX, buttonY, btnW, buttonH),
             isAutoTarget ? Localize("닫기") : Localize("취소"), 15f)) { if (isAutoTarget) ClearTarget(); else ResetToDefaultView(); }
-        if (ui.b(new Rectangle(contentX + btnW + ui.A(10), buttonY, btnW, buttonH),
+        if (ui.TextButton(new Rectangle(contentX + btnW + ui.A(10), buttonY, btnW, buttonH),
             Localize(IsSendingMail() ? "전송 중" : "보내기"), 15f) && !IsSendingMail()) SendNameRequest();
     }
 
@@ -422,7 +422,7 @@ public partial class MainGame
         // Line breaks become spaces, and CR is removed, before the length check, so the preview
         // stays on one line.
         text = text.Replace('\n', ' ').Replace("\r", "");
-        return text.Length <= chars ? text : UiRenderer.A(text, chars) + "…";
+        return text.Length <= chars ? text : UiRenderer.SafePrefix(text, chars) + "…";
     }
 
     private void ShowToast(long conversationId, string name, string body)
@@ -465,7 +465,7 @@ public partial class MainGame
     {
         // Taps in the last 0.12 s are ignored, while the toast is nearly faded out.
         if (toastTimer <= 0.12f || toastBounds.IsEmpty) return false;
-        if (!UiRenderer.A(toastBounds, pointerPosition)) return false;
+        if (!UiRenderer.Contains(toastBounds, pointerPosition)) return false;
         if (!pointerReleased) return false;
         // A release counts as a tap only if the pointer moved at most 8 times the UI scale from
         // the press point. The scale is floored at 0.5, so the limit is never below 4; at scale 2
@@ -508,16 +508,16 @@ public partial class MainGame
         var toast = new Rectangle(left, baseY, w, h);
         // Stored every frame for hit-testing in TryDismissToast.
         toastBounds = toast;
-        bool hover = UiRenderer.A(toast, pointerPosition);
+        bool hover = UiRenderer.Contains(toast, pointerPosition);
         if (hover) ui.fga = true;
 
         int radius = ui.A(11);
-        ui.A(new Rectangle(toast.X + ui.A(2), toast.Y + ui.A(4), toast.Width, toast.Height),
-            UiRenderer.A(0, 0, 0, ScaleAlpha(58, ref fade)), radius);
-        ui.A(toast, hover ? UiRenderer.C(ScaleAlpha(132, ref fade)) : UiRenderer.a(ScaleAlpha(74, ref fade)), radius);
+        ui.RoundRect(new Rectangle(toast.X + ui.A(2), toast.Y + ui.A(4), toast.Width, toast.Height),
+            UiRenderer.Premul(0, 0, 0, ScaleAlpha(58, ref fade)), radius);
+        ui.RoundRect(toast, hover ? UiRenderer.Cyan(ScaleAlpha(132, ref fade)) : UiRenderer.Steel(ScaleAlpha(74, ref fade)), radius);
         var inner = new Rectangle(toast.X + ui.A(1), toast.Y + ui.A(1), toast.Width - ui.A(2), toast.Height - ui.A(2));
-        ui.A(inner, hover ? UiRenderer.A(9, 34, 54, ScaleAlpha(214, ref fade)) : UiRenderer.A(8, 18, 32, ScaleAlpha(198, ref fade)),
-                   hover ? UiRenderer.A(6, 78, 104, ScaleAlpha(214, ref fade)) : UiRenderer.A(5, 34, 56, ScaleAlpha(190, ref fade)),
+        ui.RoundGradient(inner, hover ? UiRenderer.Premul(9, 34, 54, ScaleAlpha(214, ref fade)) : UiRenderer.Premul(8, 18, 32, ScaleAlpha(198, ref fade)),
+                   hover ? UiRenderer.Premul(6, 78, 104, ScaleAlpha(214, ref fade)) : UiRenderer.Premul(5, 34, 56, ScaleAlpha(190, ref fade)),
                    Math.Max(1, radius - ui.A(1)), (byte)ScaleAlpha(hover ? 16 : 8, ref fade));
 
         int iconSize = ui.A(32);
@@ -527,15 +527,15 @@ public partial class MainGame
         int textX = iconRect.Right + ui.A(10), closeW = ui.A(52);
         float textW = inner.Right - closeW - textX;
         string title = toastIsInbox ? toastTitle : LocalizeFormat("쪽지 · {0}", toastTitle);
-        ui.A(ui.A(title, textW, 12.5f), new Vector2(textX, inner.Y + ui.A(10)), 12.5f,
+        ui.DrawText(ui.Ellipsize(title, textW, 12.5f), new Vector2(textX, inner.Y + ui.A(10)), 12.5f,
             new Color(194, 242, 255), ScaleAlpha(255, ref fade));
-        ui.A(ui.A(toastBody.Length > 0 ? toastBody : Localize("새 쪽지가 도착했어요"), textW, 13.5f),
+        ui.DrawText(ui.Ellipsize(toastBody.Length > 0 ? toastBody : Localize("새 쪽지가 도착했어요"), textW, 13.5f),
             new Vector2(textX, inner.Y + ui.A(34)), 13.5f,
             new Color(232, 242, 248), ScaleAlpha(255, ref fade));
         var closeRect = new Rectangle(inner.Right - closeW + ui.A(4), inner.Y + ui.A(20),
                                       closeW - ui.A(12), ui.A(28));
-        ui.A(closeRect, hover ? UiRenderer.C(ScaleAlpha(104, ref fade)) : UiRenderer.a(ScaleAlpha(52, ref fade)), ui.A(14));
-        ui.a(Localize("보기"), closeRect, 12f,
+        ui.RoundRect(closeRect, hover ? UiRenderer.Cyan(ScaleAlpha(104, ref fade)) : UiRenderer.Steel(ScaleAlpha(52, ref fade)), ui.A(14));
+        ui.DrawTextCentered(Localize("보기"), closeRect, 12f,
                    new Color(232, 250, 255), ScaleAlpha(255, ref fade));
     }
 
@@ -547,18 +547,18 @@ public partial class MainGame
         int radius = ui.A(8);
         // Alphas are scaled by opacity; for example, opacity 128 turns 76 into 76 * 128 / 255 =
         // 38.
-        ui.A(bounds, active ? UiRenderer.C(76 * opacity / 255) : UiRenderer.a(52 * opacity / 255), radius);
-        ui.A(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2),
+        ui.RoundRect(bounds, active ? UiRenderer.Cyan(76 * opacity / 255) : UiRenderer.Steel(52 * opacity / 255), radius);
+        ui.RoundGradient(new Rectangle(bounds.X + ui.A(1), bounds.Y + ui.A(1), bounds.Width - ui.A(2),
                                    bounds.Height - ui.A(2)),
-                   active ? UiRenderer.A(10, 64, 90, 156 * opacity / 255) : UiRenderer.A(7, 28, 48, 132 * opacity / 255),
-                   active ? UiRenderer.A(7, 102, 126, 178 * opacity / 255) : UiRenderer.A(5, 52, 76, 146 * opacity / 255),
+                   active ? UiRenderer.Premul(10, 64, 90, 156 * opacity / 255) : UiRenderer.Premul(7, 28, 48, 132 * opacity / 255),
+                   active ? UiRenderer.Premul(7, 102, 126, 178 * opacity / 255) : UiRenderer.Premul(5, 52, 76, 146 * opacity / 255),
                    Math.Max(1, radius - ui.A(1)), (byte)(active ? 10 * opacity / 255 : 5 * opacity / 255));
 
         var icon = new Rectangle(bounds.X + ui.A(7), bounds.Y + ui.A(9), bounds.Width - ui.A(14),
                                          bounds.Height - ui.A(16));
         style.Speed = MathF.Max(1f, ui.A(1.25f));
-        Color fillTop = UiRenderer.A(212, 248, 255, active ? 238 * opacity / 255 : 210 * opacity / 255);
-        Color fillBottom = UiRenderer.A(0, 18, 28, 120 * opacity / 255);
+        Color fillTop = UiRenderer.Premul(212, 248, 255, active ? 238 * opacity / 255 : 210 * opacity / 255);
+        Color fillBottom = UiRenderer.Premul(0, 18, 28, 120 * opacity / 255);
         var topLeft = new Vector2(icon.X, icon.Y);
         var topRight = new Vector2(icon.Right, icon.Y);
         var bottomLeft = new Vector2(icon.X, icon.Bottom);
@@ -580,8 +580,8 @@ public partial class MainGame
         // corners to 46%.
         DrawStyledLine(topLeft, mid, fillTop, ref style);
         DrawStyledLine(topRight, mid, fillTop, ref style);
-        DrawStyledLine(bottomLeft, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
-        DrawStyledLine(bottomRight, fold, UiRenderer.A(150, 232, 250, 164 * opacity / 255), ref style);
+        DrawStyledLine(bottomLeft, fold, UiRenderer.Premul(150, 232, 250, 164 * opacity / 255), ref style);
+        DrawStyledLine(bottomRight, fold, UiRenderer.Premul(150, 232, 250, 164 * opacity / 255), ref style);
     }
 
     /// <summary>

@@ -294,32 +294,32 @@ public partial class MainGame : Game
         if (!chatOpen) return;
 
         ui.DimScreen(view, 150);
-        var rowHeight = ui.Scale(46f);
-        var buttonHeight = ui.Scale(42f);
-        var gap = ui.Scale(8f);
-        var width = Math.Min(ui.Scale(320f), view.Width - ui.Scale(18f));
+        var rowHeight = ui.Sc(46f);
+        var buttonHeight = ui.Sc(42f);
+        var gap = ui.Sc(8f);
+        var width = Math.Min(ui.Sc(320f), view.Width - ui.Sc(18f));
         // Height fits the header, one row per option, two buttons with gaps and a bottom margin,
         // capped to the view. At scale 1 with 6 options that is 74 + 276 + 100 + 14 = 464.
-        var height = Math.Min(ui.Scale(74f) + rowHeight * BlockOptionNames.Length + (buttonHeight + gap) * 2 + ui.Scale(14f), view.Height - ui.Scale(18f));
+        var height = Math.Min(ui.Sc(74f) + rowHeight * BlockOptionNames.Length + (buttonHeight + gap) * 2 + ui.Sc(14f), view.Height - ui.Sc(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
 
-        ui.DrawCenteredText(Localize("차단"), new Rectangle(panel.X, panel.Y + ui.Scale(16f), width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        ui.DrawCenteredText(Localize("켜두면 그 요청을 받지 않아요"), new Rectangle(panel.X, panel.Y + ui.Scale(44f), width, ui.Scale(22f)), 12f, new Color(158, 178, 194));
+        ui.DrawTextCentered(Localize("차단"), new Rectangle(panel.X, panel.Y + ui.Sc(16f), width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(Localize("켜두면 그 요청을 받지 않아요"), new Rectangle(panel.X, panel.Y + ui.Sc(44f), width, ui.Sc(22f)), 12f, new Color(158, 178, 194));
 
-        var left = panel.X + ui.Scale(18f);
-        var innerWidth = width - ui.Scale(36f);
-        var closeY = panel.Bottom - buttonHeight - ui.Scale(14f);
+        var left = panel.X + ui.Sc(18f);
+        var innerWidth = width - ui.Sc(36f);
+        var closeY = panel.Bottom - buttonHeight - ui.Sc(14f);
         var wordsY = closeY - buttonHeight - gap;
-        var top = panel.Y + ui.Scale(70f);
+        var top = panel.Y + ui.Sc(70f);
         // When the height was capped, rows shrink to share the space between the header and the
         // banned-word button, but never below 30 scaled.
-        rowHeight = Math.Min(rowHeight, Math.Max(ui.Scale(30f), (wordsY - gap - top) / BlockOptionNames.Length));
+        rowHeight = Math.Min(rowHeight, Math.Max(ui.Sc(30f), (wordsY - gap - top) / BlockOptionNames.Length));
         var y = top;
         foreach (var (key, caption) in BlockOptionNames)
         {
             var blocked = blockedTypes.Contains(key);
-            if (ui.Toggle(new Rectangle(left, y, innerWidth, rowHeight - ui.Scale(4f)), Localize(caption), blocked, 16f))
+            if (ui.Toggle(new Rectangle(left, y, innerWidth, rowHeight - ui.Sc(4f)), Localize(caption), blocked, 16f))
             {
                 // Local state flips first, and the server is told the new state (!blocked). With
                 // no session the change stays local.
@@ -426,23 +426,23 @@ public partial class MainGame : Game
         if (!isBroadcastOpen) return;
 
         ui.DimScreen(view, 150);
-        var width = Math.Min(ui.Scale(390f), view.Width - ui.Scale(18f));
-        var height = Math.Min(ui.Scale(250f), view.Height - ui.Scale(18f));
+        var width = Math.Min(ui.Sc(390f), view.Width - ui.Sc(18f));
+        var height = Math.Min(ui.Sc(250f), view.Height - ui.Sc(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawCenteredText(Localize("중계방송 쿠폰"), new Rectangle(panel.X, panel.Y + ui.Scale(16f), width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(Localize("중계방송 쿠폰"), new Rectangle(panel.X, panel.Y + ui.Sc(16f), width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
 
-        var left = panel.X + ui.Scale(18f);
-        var innerWidth = width - ui.Scale(36f);
-        var y = panel.Y + ui.Scale(52f);
+        var left = panel.X + ui.Sc(18f);
+        var innerWidth = width - ui.Sc(36f);
+        var y = panel.Y + ui.Sc(52f);
         ui.DrawText(LocalizeFormat("방송할 내용  {0}/{1}", new object[] { broadcastInput.Text.Length, 100 }), new Vector2(left, y), 12f, new Color(158, 178, 194));
-        y += ui.Scale(22f);
-        var buttonHeight = ui.Scale(42f);
-        var buttonY = panel.Bottom - buttonHeight - ui.Scale(14f);
-        var box = new Rectangle(left, y, innerWidth, Math.Max(ui.Scale(64f), buttonY - ui.Scale(12f) - y));
-        var hovered = UiRenderer.Hit(box, pointerPosition);
+        y += ui.Sc(22f);
+        var buttonHeight = ui.Sc(42f);
+        var buttonY = panel.Bottom - buttonHeight - ui.Sc(14f);
+        var box = new Rectangle(left, y, innerWidth, Math.Max(ui.Sc(64f), buttonY - ui.Sc(12f) - y));
+        var hovered = UiRenderer.Contains(box, pointerPosition);
         DrawSlotFrame(box, hovered);
-        var textArea = new Rectangle(box.X + ui.Scale(10f), box.Y + ui.Scale(8f), box.Width - ui.Scale(20f), box.Height - ui.Scale(16f));
+        var textArea = new Rectangle(box.X + ui.Sc(10f), box.Y + ui.Sc(8f), box.Width - ui.Sc(20f), box.Height - ui.Sc(16f));
         DrawTextBox(broadcastInput, isBroadcastEditing, textArea, 13.5f, Localize("쿠폰 1장으로 모두에게 방송돼요"), new Color(118, 134, 150));
         // A click in the box starts editing only if it isn't already on, then moves the caret to
         // the click. clickPending is cleared so this click is handled once.
@@ -454,9 +454,9 @@ public partial class MainGame : Game
         }
 
         // Two equal buttons with a 10-scaled gap. For example, innerWidth 354 gives 172 each.
-        var half = (innerWidth - ui.Scale(10f)) / 2;
+        var half = (innerWidth - ui.Sc(10f)) / 2;
         if (ui.Button(new Rectangle(left, buttonY, half, buttonHeight), Localize("취소"), 15f)) CloseBroadcastPanel();
-        if (ui.Button(new Rectangle(left + half + ui.Scale(10f), buttonY, half, buttonHeight), Localize("방송"), 15f)) SendBroadcast();
+        if (ui.Button(new Rectangle(left + half + ui.Sc(10f), buttonY, half, buttonHeight), Localize("방송"), 15f)) SendBroadcast();
     }
 
     /// <summary>
@@ -542,48 +542,48 @@ public partial class MainGame : Game
         if (!friendsOpen) return;
 
         ui.DimScreen(view, 150);
-        var width = Math.Min(ui.Scale(360f), view.Width - ui.Scale(18f));
-        var height = Math.Min(ui.Scale(420f), view.Height - ui.Scale(18f));
+        var width = Math.Min(ui.Sc(360f), view.Width - ui.Sc(18f));
+        var height = Math.Min(ui.Sc(420f), view.Height - ui.Sc(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawCenteredText(Localize("채팅 금칙어"), new Rectangle(panel.X, panel.Y + ui.Scale(16f), width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        ui.DrawCenteredText(Localize("이 단어가 든 채팅은 보이지 않아요"), new Rectangle(panel.X, panel.Y + ui.Scale(44f), width, ui.Scale(22f)), 12f, new Color(158, 178, 194));
+        ui.DrawTextCentered(Localize("채팅 금칙어"), new Rectangle(panel.X, panel.Y + ui.Sc(16f), width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(Localize("이 단어가 든 채팅은 보이지 않아요"), new Rectangle(panel.X, panel.Y + ui.Sc(44f), width, ui.Sc(22f)), 12f, new Color(158, 178, 194));
 
-        var left = panel.X + ui.Scale(18f);
-        var innerWidth = width - ui.Scale(36f);
-        var inputHeight = ui.Scale(38f);
-        var buttonHeight = ui.Scale(42f);
-        var buttonY = panel.Bottom - buttonHeight - ui.Scale(14f);
-        var inputY = buttonY - inputHeight - ui.Scale(10f);
-        var rowHeight = ui.Scale(34f);
-        var rowGap = ui.Scale(5f);
-        var list = new Rectangle(left, panel.Y + ui.Scale(74f), innerWidth, inputY - ui.Scale(10f) - (panel.Y + ui.Scale(74f)));
-        ui.FillRounded(list, UiRenderer.Ink(34), ui.Scale(6f));
+        var left = panel.X + ui.Sc(18f);
+        var innerWidth = width - ui.Sc(36f);
+        var inputHeight = ui.Sc(38f);
+        var buttonHeight = ui.Sc(42f);
+        var buttonY = panel.Bottom - buttonHeight - ui.Sc(14f);
+        var inputY = buttonY - inputHeight - ui.Sc(10f);
+        var rowHeight = ui.Sc(34f);
+        var rowGap = ui.Sc(5f);
+        var list = new Rectangle(left, panel.Y + ui.Sc(74f), innerWidth, inputY - ui.Sc(10f) - (panel.Y + ui.Sc(74f)));
+        ui.RoundRect(list, UiRenderer.Ink(34), ui.Sc(6f));
         // At scale 1, n rows take n*(34+5) minus the last gap, so 3 words take 112. An empty list
         // reserves 40 for the placeholder.
-        var contentHeight = bannedWords.Count > 0 ? bannedWords.Count * (rowHeight + rowGap) - rowGap : ui.Scale(40f);
-        ui.Scroll(47000, list, contentHeight, ref bannedWordScroll);
+        var contentHeight = bannedWords.Count > 0 ? bannedWords.Count * (rowHeight + rowGap) - rowGap : ui.Sc(40f);
+        ui.ScrollArea(47000, list, contentHeight, ref bannedWordScroll);
         var clip = ui.BeginClip(list);
         if (bannedWords.Count == 0)
         {
-            ui.DrawCenteredText(Localize("등록된 단어가 없어요"), list, 13f, new Color(145, 158, 174));
+            ui.DrawTextCentered(Localize("등록된 단어가 없어요"), list, 13f, new Color(145, 158, 174));
         }
 
-        var rowY = list.Y + ui.Scale(6f) - (int)bannedWordScroll;
+        var rowY = list.Y + ui.Sc(6f) - (int)bannedWordScroll;
         var removeIndex = -1;
         for (int i = 0; i < bannedWords.Count; i++)
         {
-            var row = new Rectangle(left + ui.Scale(6f), rowY, innerWidth - ui.Scale(12f), rowHeight);
+            var row = new Rectangle(left + ui.Sc(6f), rowY, innerWidth - ui.Sc(12f), rowHeight);
             // Rows wholly outside the list are skipped, neither drawn nor clickable.
             if (row.Bottom >= list.Y && row.Y <= list.Bottom)
             {
-                ui.FillRounded(row, UiRenderer.Ink(150), ui.Scale(6f));
-                ui.DrawText(bannedWords[i], new Vector2(row.X + ui.Scale(10f), row.Y + ui.Scale(8f)), 13f, Color.White);
-                var deleteWidth = ui.Scale(48f);
-                var deleteHeight = ui.Scale(26f);
+                ui.RoundRect(row, UiRenderer.Ink(150), ui.Sc(6f));
+                ui.DrawText(bannedWords[i], new Vector2(row.X + ui.Sc(10f), row.Y + ui.Sc(8f)), 13f, Color.White);
+                var deleteWidth = ui.Sc(48f);
+                var deleteHeight = ui.Sc(26f);
                 // The delete click also needs the pointer inside the list, so the part of a button
                 // outside the clip cannot fire.
-                if (ui.Button(new Rectangle(row.Right - deleteWidth - ui.Scale(6f), row.Y + (rowHeight - deleteHeight) / 2, deleteWidth, deleteHeight), Localize("삭제"), 12f) && UiRenderer.Hit(list, pointerPosition))
+                if (ui.Button(new Rectangle(row.Right - deleteWidth - ui.Sc(6f), row.Y + (rowHeight - deleteHeight) / 2, deleteWidth, deleteHeight), Localize("삭제"), 12f) && UiRenderer.Contains(list, pointerPosition))
                 {
                     removeIndex = i;
                 }
@@ -599,12 +599,12 @@ public partial class MainGame : Game
             SaveSettings();
         }
 
-        var addWidth = ui.Scale(64f);
-        var input = new Rectangle(left, inputY, innerWidth - addWidth - ui.Scale(8f), inputHeight);
-        var hovered = UiRenderer.Hit(input, pointerPosition);
+        var addWidth = ui.Sc(64f);
+        var input = new Rectangle(left, inputY, innerWidth - addWidth - ui.Sc(8f), inputHeight);
+        var hovered = UiRenderer.Contains(input, pointerPosition);
         DrawSlotFrame(input, hovered);
-        float textX = input.X + ui.Scale(10f);
-        float textY = input.Y + ui.Scale(9f);
+        float textX = input.X + ui.Sc(10f);
+        float textY = input.Y + ui.Sc(9f);
         DrawTextField(bannedWordInput, isBannedWordEditing, textX, textY, 13f, Localize("숨길 단어 입력"), new Color(118, 134, 150), input);
         // Same click handling as the broadcast box, but the caret is placed from the x position
         // only.
@@ -614,7 +614,7 @@ public partial class MainGame : Game
             clickPending = false;
             SetCaretFromPoint(bannedWordInput, textX, pointerPosition.X, 13f);
         }
-        if (ui.Button(new Rectangle(input.Right + ui.Scale(8f), inputY, addWidth, inputHeight), Localize("추가"), 15f)) AddBannedWord();
+        if (ui.Button(new Rectangle(input.Right + ui.Sc(8f), inputY, addWidth, inputHeight), Localize("추가"), 15f)) AddBannedWord();
         if (ui.Button(new Rectangle(left, buttonY, innerWidth, buttonHeight), Localize("닫기"), 15f)) CloseBannedWordPanel();
     }
 
@@ -710,24 +710,24 @@ public partial class MainGame : Game
         if (!isMemoPanelOpen) return;
 
         ui.DimScreen(view, 150);
-        var width = Math.Min(ui.Scale(380f), view.Width - ui.Scale(18f));
-        var height = Math.Min(ui.Scale(330f), view.Height - ui.Scale(18f));
+        var width = Math.Min(ui.Sc(380f), view.Width - ui.Sc(18f));
+        var height = Math.Min(ui.Sc(330f), view.Height - ui.Sc(18f));
         var panel = new Rectangle((view.Width - width) / 2, (view.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawCenteredText(LocalizeFormat("{0} 메모", new object[] { memoTargetName }), new Rectangle(panel.X, panel.Y + ui.Scale(16f), width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        ui.DrawCenteredText(Localize("나만 보는 메모예요"), new Rectangle(panel.X, panel.Y + ui.Scale(44f), width, ui.Scale(22f)), 12f, new Color(158, 178, 194));
+        ui.DrawTextCentered(LocalizeFormat("{0} 메모", new object[] { memoTargetName }), new Rectangle(panel.X, panel.Y + ui.Sc(16f), width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(Localize("나만 보는 메모예요"), new Rectangle(panel.X, panel.Y + ui.Sc(44f), width, ui.Sc(22f)), 12f, new Color(158, 178, 194));
 
-        var left = panel.X + ui.Scale(18f);
-        var innerWidth = width - ui.Scale(36f);
-        var y = panel.Y + ui.Scale(74f);
+        var left = panel.X + ui.Sc(18f);
+        var innerWidth = width - ui.Sc(36f);
+        var y = panel.Y + ui.Sc(74f);
         ui.DrawText(LocalizeFormat("내용  {0}/{1}", new object[] { memoInput.Text.Length, 300 }), new Vector2(left, y), 12f, new Color(158, 178, 194));
-        y += ui.Scale(22f);
-        var buttonHeight = ui.Scale(42f);
-        var buttonY = panel.Bottom - buttonHeight - ui.Scale(14f);
-        var box = new Rectangle(left, y, innerWidth, Math.Max(ui.Scale(80f), buttonY - ui.Scale(12f) - y));
-        var hovered = UiRenderer.Hit(box, pointerPosition);
+        y += ui.Sc(22f);
+        var buttonHeight = ui.Sc(42f);
+        var buttonY = panel.Bottom - buttonHeight - ui.Sc(14f);
+        var box = new Rectangle(left, y, innerWidth, Math.Max(ui.Sc(80f), buttonY - ui.Sc(12f) - y));
+        var hovered = UiRenderer.Contains(box, pointerPosition);
         DrawSlotFrame(box, hovered);
-        var textArea = new Rectangle(box.X + ui.Scale(10f), box.Y + ui.Scale(8f), box.Width - ui.Scale(20f), box.Height - ui.Scale(16f));
+        var textArea = new Rectangle(box.X + ui.Sc(10f), box.Y + ui.Sc(8f), box.Width - ui.Sc(20f), box.Height - ui.Sc(16f));
         // Until the memo arrives, editing, delete and save stay disabled, so a save cannot replace
         // the stored memo with the empty text shown while loading.
         if (!isMemoLoaded)
@@ -746,16 +746,16 @@ public partial class MainGame : Game
         }
 
         // Three buttons with two 10-scaled gaps. For example, innerWidth 344 gives 108 each.
-        var third = (innerWidth - ui.Scale(20f)) / 3;
+        var third = (innerWidth - ui.Sc(20f)) / 3;
         if (ui.Button(new Rectangle(left, buttonY, third, buttonHeight), Localize("닫기"), 15f)) CloseMemo();
         // The button is evaluated first, so it is drawn even while loading; the click acts only
         // once loaded. Deleting saves an empty string.
-        if (ui.Button(new Rectangle(left + third + ui.Scale(10f), buttonY, third, buttonHeight), Localize("삭제"), 15f) && isMemoLoaded)
+        if (ui.Button(new Rectangle(left + third + ui.Sc(10f), buttonY, third, buttonHeight), Localize("삭제"), 15f) && isMemoLoaded)
         {
             gameSession?.SaveMemo(memoTargetId, "");
             CloseMemo();
         }
-        if (ui.Button(new Rectangle(left + (third + ui.Scale(10f)) * 2, buttonY, third, buttonHeight), Localize("저장"), 15f) && isMemoLoaded)
+        if (ui.Button(new Rectangle(left + (third + ui.Sc(10f)) * 2, buttonY, third, buttonHeight), Localize("저장"), 15f) && isMemoLoaded)
         {
             gameSession?.SaveMemo(memoTargetId, memoInput.Text.Trim());
             CloseMemo();
@@ -1002,19 +1002,19 @@ public partial class MainGame : Game
 
     private void DrawSocialPanel(Viewport view)
     {
-        var width = Math.Min(ui.Scale(360f), view.Width - ui.Scale(16f));
+        var width = Math.Min(ui.Sc(360f), view.Width - ui.Sc(16f));
         var viewHeight = view.Height;
         // The compose view is shorter than the thread or inbox view, and either is capped to the
         // view less a margin.
-        var height = Math.Min(ui.Scale(forceOpen ? 300 : 452), viewHeight - ui.Scale(16f));
+        var height = Math.Min(ui.Sc(forceOpen ? 300 : 452), viewHeight - ui.Sc(16f));
         var offset = GetPanelOffset("note", width, height, view, 12);
         // The top is kept at least 8 scaled from the edge before the drag offset is added.
-        var top = Math.Max(ui.Scale(8f), (viewHeight - height) / 2);
+        var top = Math.Max(ui.Sc(8f), (viewHeight - height) / 2);
         var position = new Vector2((view.Width - width) / 2f, top) + offset;
         var panel = new Rectangle((int)position.X, (int)position.Y, width, height);
         ui.DrawPanel(panel);
         // Only the top 46 scaled pixels act as the drag handle.
-        TryDragPanel("note", 52, new Rectangle(panel.X, panel.Y, width, ui.Scale(46f)));
+        TryDragPanel("note", 52, new Rectangle(panel.X, panel.Y, width, ui.Sc(46f)));
         // Compose wins over an open thread, which wins over the inbox.
         if (forceOpen)
         {

@@ -24,17 +24,17 @@ public partial class MainGame : Game
             DrawReceiptDialog(viewport);
             return;
         }
-        ui.A(viewport, (byte)150);
+        ui.DimScreen(viewport, (byte)150);
         int width = Math.Min(ui.A(390f), viewport.Width - ui.A(18f));
         int height = Math.Min(ui.A(494f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
-        ui.f(panel);
-        ui.A(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.fhh);
-        ui.A(TargetName, new Rectangle(panel.X + ui.A(18f), panel.Y + ui.A(44f), width - ui.A(36f), ui.A(24f)), 13f, new Color(184, 202, 214));
+        ui.DrawDefaultPanel(panel);
+        ui.DrawTextCentered(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawTextCentered(TargetName, new Rectangle(panel.X + ui.A(18f), panel.Y + ui.A(44f), width - ui.A(36f), ui.A(24f)), 13f, new Color(184, 202, 214));
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
         int y = panel.Y + ui.A(82f);
-        ui.A(Localize("사유 선택"), new Vector2(left, y), 12f, new Color(158, 178, 194));
+        ui.DrawText(Localize("사유 선택"), new Vector2(left, y), 12f, new Color(158, 178, 194));
         y += ui.A(22f);
         int rowHeight = ui.A(32f);
         int rowGap = ui.A(6f);
@@ -43,7 +43,7 @@ public partial class MainGame : Game
             Rectangle row = new Rectangle(left, y, contentWidth, rowHeight);
             DrawOfferRow(row, Localize(ReportReasons[i]), i == SelectedReason);
             // Clearing clickPending stops later controls this frame from handling the same click.
-            if (clickPending && UiRenderer.A(row, pointerPosition) && !ui.A())
+            if (clickPending && UiRenderer.Contains(row, pointerPosition) && !ui.A())
             {
                 SelectedReason = i;
                 // Changing the reason closes any open receipt.
@@ -53,14 +53,14 @@ public partial class MainGame : Game
             y += rowHeight + rowGap;
         }
         y += ui.A(4f);
-        ui.A(LocalizeFormat("추가 내용  {0}/{1}", new object[] { Offer.Text.Length, 120 }), new Vector2(left, y), 12f, new Color(158, 178, 194));
+        ui.DrawText(LocalizeFormat("추가 내용  {0}/{1}", new object[] { Offer.Text.Length, 120 }), new Vector2(left, y), 12f, new Color(158, 178, 194));
         y += ui.A(22f);
         int buttonHeight = ui.A(42f);
         int buttonY = panel.Bottom - buttonHeight - ui.A(14f);
         // Fills the space between the counter and the buttons, leaving 12 units above the buttons,
         // but is never shorter than 74 scaled units.
         Rectangle detailBox = new Rectangle(left, y, contentWidth, Math.Max(ui.A(74f), buttonY - ui.A(12f) - y));
-        bool detailHovered = UiRenderer.A(detailBox, pointerPosition);
+        bool detailHovered = UiRenderer.Contains(detailBox, pointerPosition);
         DrawSlotFrame(detailBox, detailHovered);
         Rectangle textArea = new Rectangle(detailBox.X + ui.A(10f), detailBox.Y + ui.A(8f), detailBox.Width - ui.A(20f), detailBox.Height - ui.A(16f));
         DrawTextBox(Offer, IsConfirmed, textArea, 13.5f, Localize("상황을 짧게 적어주세요"), new Color(118, 134, 150));
@@ -78,11 +78,11 @@ public partial class MainGame : Game
         // Two buttons share the width around a 10-unit gap. Example: width 354 gives (354 - 10) /
         // 2 = 172 each.
         int buttonWidth = (contentWidth - ui.A(10f)) / 2;
-        if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
         {
             CloseReport();
         }
-        if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("다음"), 15f))
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("다음"), 15f))
         {
             SubmitReport();
         }
@@ -90,31 +90,31 @@ public partial class MainGame : Game
 
     private void DrawReceiptDialog(Viewport viewport)
     {
-        ui.A(viewport, (byte)156);
+        ui.DimScreen(viewport, (byte)156);
         int width = Math.Min(ui.A(350f), viewport.Width - ui.A(18f));
         int height = Math.Min(ui.A(250f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
-        ui.f(panel);
-        ui.A(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawDefaultPanel(panel);
+        ui.DrawTextCentered(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.fhh);
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
         int y = panel.Y + ui.A(62f);
-        ui.A(TargetName, new Rectangle(left, y, contentWidth, ui.A(24f)), 14f, Color.White);
+        ui.DrawTextCentered(TargetName, new Rectangle(left, y, contentWidth, ui.A(24f)), 14f, Color.White);
         y += ui.A(34f);
         // Clamping keeps the index inside the reason list even if no valid reason was chosen.
         string reason = ReportReasons[Math.Clamp(SelectedReason, 0, ReportReasons.Length - 1)];
-        ui.a(LocalizeFormat("사유: {0}", new object[] { reason }), new Rectangle(left, y, contentWidth, ui.A(44f)), 13f, new Color(204, 224, 234));
+        ui.DrawWrappedText(LocalizeFormat("사유: {0}", new object[] { reason }), new Rectangle(left, y, contentWidth, ui.A(44f)), 13f, new Color(204, 224, 234));
         y += ui.A(48f);
-        ui.a(Localize("접수 후 운영자가 기록을 확인합니다."), new Rectangle(left, y, contentWidth, ui.A(40f)), 12.5f, new Color(154, 174, 190));
+        ui.DrawWrappedText(Localize("접수 후 운영자가 기록을 확인합니다."), new Rectangle(left, y, contentWidth, ui.A(40f)), 12.5f, new Color(154, 174, 190));
         int buttonHeight = ui.A(42f);
         int buttonY = panel.Bottom - buttonHeight - ui.A(14f);
         int buttonWidth = (contentWidth - ui.A(10f)) / 2;
-        if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("돌아가기"), 15f))
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("돌아가기"), 15f))
         {
             // Going back leaves the chosen reason and text in place.
             ReceiptOpen = false;
         }
-        if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("접수"), 15f))
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("접수"), 15f))
         {
             SendReport();
         }
@@ -122,32 +122,32 @@ public partial class MainGame : Game
 
     private void DrawOfferRow(Rectangle bounds, string label, bool selected)
     {
-        bool hovered = UiRenderer.A(bounds, pointerPosition);
+        bool hovered = UiRenderer.Contains(bounds, pointerPosition);
         if (hovered)
         {
             ui.fga = true;
         }
         int radius = ui.A(8f);
-        ui.A(bounds, selected ? UiRenderer.C(124) : (hovered ? UiRenderer.C(78) : UiRenderer.a(48)), radius);
+        ui.RoundRect(bounds, selected ? UiRenderer.Cyan(124) : (hovered ? UiRenderer.Cyan(78) : UiRenderer.Steel(48)), radius);
         // The inner fill is inset by one unit with a radius one smaller, so it sits inside the
         // outline. Max keeps the radius at least 1.
-        ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), selected ? UiRenderer.A(7, 44, 66, 178) : (hovered ? UiRenderer.A(8, 28, 44, 146) : UiRenderer.A(7, 12, 22, 112)), selected ? UiRenderer.A(6, 76, 96, 178) : (hovered ? UiRenderer.A(5, 42, 62, 142) : UiRenderer.A(5, 9, 18, 102)), Math.Max(1, radius - ui.A(1f)), (byte)(selected ? 10 : (hovered ? 7 : 3)));
+        ui.RoundGradient(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), selected ? UiRenderer.Premul(7, 44, 66, 178) : (hovered ? UiRenderer.Premul(8, 28, 44, 146) : UiRenderer.Premul(7, 12, 22, 112)), selected ? UiRenderer.Premul(6, 76, 96, 178) : (hovered ? UiRenderer.Premul(5, 42, 62, 142) : UiRenderer.Premul(5, 9, 18, 102)), Math.Max(1, radius - ui.A(1f)), (byte)(selected ? 10 : (hovered ? 7 : 3)));
         int markSize = ui.A(14f);
         Rectangle mark = new Rectangle(bounds.X + ui.A(10f), bounds.Y + (bounds.Height - markSize) / 2, markSize, markSize);
-        ui.A(mark, selected ? UiRenderer.C(176) : UiRenderer.a(80), markSize / 2);
+        ui.RoundRect(mark, selected ? UiRenderer.Cyan(176) : UiRenderer.Steel(80), markSize / 2);
         if (selected)
         {
-            ui.A(new Rectangle(mark.X + ui.A(4f), mark.Y + ui.A(4f), mark.Width - ui.A(8f), mark.Height - ui.A(8f)), new Color(228, 250, 255), Math.Max(1, markSize / 2 - ui.A(4f)));
+            ui.RoundRect(new Rectangle(mark.X + ui.A(4f), mark.Y + ui.A(4f), mark.Width - ui.A(8f), mark.Height - ui.A(8f)), new Color(228, 250, 255), Math.Max(1, markSize / 2 - ui.A(4f)));
         }
-        ui.A(label, new Vector2(mark.Right + ui.A(8f), bounds.Y + ui.A(7f)), 13f, selected ? Color.White : new Color(196, 208, 220));
+        ui.DrawText(label, new Vector2(mark.Right + ui.A(8f), bounds.Y + ui.A(7f)), 13f, selected ? Color.White : new Color(196, 208, 220));
     }
 
     private void DrawSlotFrame(Rectangle bounds, bool hovered)
     {
         int radius = ui.A(8f);
         // Confirmed styling takes priority over hover.
-        ui.A(bounds, IsConfirmed ? UiRenderer.C(126) : (hovered ? UiRenderer.C(78) : UiRenderer.a(54)), radius);
-        ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), IsConfirmed ? UiRenderer.A(10, 36, 56, 168) : (hovered ? UiRenderer.A(9, 28, 46, 148) : UiRenderer.A(7, 14, 26, 126)), IsConfirmed ? UiRenderer.A(5, 22, 36, 164) : (hovered ? UiRenderer.A(5, 18, 32, 140) : UiRenderer.A(4, 9, 18, 118)), Math.Max(1, radius - ui.A(1f)), (byte)(IsConfirmed ? 9 : (hovered ? 7 : 3)));
+        ui.RoundRect(bounds, IsConfirmed ? UiRenderer.Cyan(126) : (hovered ? UiRenderer.Cyan(78) : UiRenderer.Steel(54)), radius);
+        ui.RoundGradient(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), IsConfirmed ? UiRenderer.Premul(10, 36, 56, 168) : (hovered ? UiRenderer.Premul(9, 28, 46, 148) : UiRenderer.Premul(7, 14, 26, 126)), IsConfirmed ? UiRenderer.Premul(5, 22, 36, 164) : (hovered ? UiRenderer.Premul(5, 18, 32, 140) : UiRenderer.Premul(4, 9, 18, 118)), Math.Max(1, radius - ui.A(1f)), (byte)(IsConfirmed ? 9 : (hovered ? 7 : 3)));
     }
 
     private void DrawTradeScreen(Viewport viewport)
@@ -187,11 +187,11 @@ public partial class MainGame : Game
         offset.Y = Math.Clamp(offset.Y, Math.Min(minOffsetY, maxOffsetY), Math.Max(minOffsetY, maxOffsetY));
         Vector2 position = new Vector2(baseX, baseY) + offset;
         Rectangle panel = new Rectangle((int)position.X, (int)position.Y, panelWidth, panelHeight);
-        ui.f(panel);
+        ui.DrawDefaultPanel(panel);
         int titleHeight = (layout.IsActive ? ui.A(38f) : ui.A(44f));
         Rectangle titleBar = new Rectangle(panel.X, panel.Y, panelWidth, titleHeight);
         TryDragPanel("trade", 42, titleBar);
-        ui.A(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.fhh);
         bool detailOpen = SelectedItem != null;
         // While the item popup or amount entry is open, this flag blocks the cancel and confirm
         // actions and grid hovering.
@@ -237,10 +237,10 @@ public partial class MainGame : Game
         int contentWidth = layout.Count;
         int myAmountY = DrawItemRow(contentTop, Localize("내 교환"), Session.MyItems, true, ref layout) + sectionGap;
         Rectangle amountBox = new Rectangle(contentX, myAmountY, contentWidth, amountHeight);
-        bool amountHovered = !detailOpen && UiRenderer.A(amountBox, pointerPosition);
-        ui.A(amountBox, isInputFocused ? UiRenderer.C(165) : UiRenderer.a((uint)(amountHovered ? 96 : 70)), ui.A(6f));
-        ui.A(new Rectangle(amountBox.X + ui.A(1f), amountBox.Y + ui.A(1f), amountBox.Width - ui.A(2f), amountBox.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
-        ui.A(Localize("내 BN"), new Vector2(amountBox.X + ui.A(10f), amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 12f : 13f, new Color(185, 198, 214));
+        bool amountHovered = !detailOpen && UiRenderer.Contains(amountBox, pointerPosition);
+        ui.RoundRect(amountBox, isInputFocused ? UiRenderer.Cyan(165) : UiRenderer.a((uint)(amountHovered ? 96 : 70)), ui.A(6f));
+        ui.RoundGradient(new Rectangle(amountBox.X + ui.A(1f), amountBox.Y + ui.A(1f), amountBox.Width - ui.A(2f), amountBox.Height - ui.A(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.A(5f), (byte)28);
+        ui.DrawText(Localize("내 BN"), new Vector2(amountBox.X + ui.A(10f), amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 12f : 13f, new Color(185, 198, 214));
         bool parsed = TryParseAmount(out var enteredAmount);
         // Only while typing does an amount above the balance turn the text red.
         bool overBalance = isInputFocused && parsed && enteredAmount > Balance;
@@ -254,7 +254,7 @@ public partial class MainGame : Game
             // Shows the formatted digits followed by a bar as a caret. An empty entry shows the
             // bar alone.
             string amountText = (isInputFocused ? (((!(AmountText.Length > 0)) ? "" : enteredAmount.ToString("N0")) + "|") : OfferAmount.ToString("N0"));
-            ui.A(amountText, new Vector2(amountX, amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 13f : 14f, overBalance ? new Color(235, 112, 120) : new Color(255, 214, 90));
+            ui.DrawText(amountText, new Vector2(amountX, amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 13f : 14f, overBalance ? new Color(235, 112, 120) : new Color(255, 214, 90));
         }
         // A click on the amount box starts entry. A click anywhere else while entering commits it.
         if (amountHovered && clickPending && !isInputFocused)
@@ -272,7 +272,7 @@ public partial class MainGame : Game
         object[] formatArgs = new object[1] { Session.PartnerBn };
         string partnerAmount = LocalizeFormat("상대 BN {0:N0}", formatArgs);
         string partnerAmountWords = FormatMoney(Session.PartnerBn);
-        renderer.A(partnerAmount + ((partnerAmountWords != null && partnerAmountWords.Length > 0) ? (" " + partnerAmountWords) : ""), new Vector2(contentX, partnerAmountY + ui.A(2f)), layout.IsActive ? 12f : 13f, new Color(255, 214, 90));
+        renderer.DrawText(partnerAmount + ((partnerAmountWords != null && partnerAmountWords.Length > 0) ? (" " + partnerAmountWords) : ""), new Vector2(contentX, partnerAmountY + ui.A(2f)), layout.IsActive ? 12f : 13f, new Color(255, 214, 90));
         int statusY = partnerAmountY + (layout.IsActive ? ui.A(20f) : ui.A(24f));
         int statusGap = (layout.IsActive ? ui.A(6f) : ui.A(8f));
         int statusWidth = (contentWidth - statusGap) / 2;
@@ -283,11 +283,11 @@ public partial class MainGame : Game
         int actionWidth = (contentWidth - actionGap) / 2;
         // The button is still drawn and animates while blocked, but only acts when no popup or
         // entry is open.
-        if (ui.b(new Rectangle(contentX, actionY, actionWidth, actionHeight), Localize("취소"), layout.IsActive ? 13f : 14f) && !layout.Flag)
+        if (ui.TextButton(new Rectangle(contentX, actionY, actionWidth, actionHeight), Localize("취소"), layout.IsActive ? 13f : 14f) && !layout.Flag)
         {
             gameSession?.v();
         }
-        if (ui.b(new Rectangle(contentX + actionWidth + actionGap, actionY, actionWidth, actionHeight), Session.MyLock ? Localize("확인 완료") : Localize(IsCharging() ? "확인 중" : "최종 확인"), layout.IsActive ? 13f : 14f) && !layout.Flag)
+        if (ui.TextButton(new Rectangle(contentX + actionWidth + actionGap, actionY, actionWidth, actionHeight), Session.MyLock ? Localize("확인 완료") : Localize(IsCharging() ? "확인 중" : "최종 확인"), layout.IsActive ? 13f : 14f) && !layout.Flag)
         {
             RequestCharge();
         }
@@ -312,11 +312,11 @@ public partial class MainGame : Game
         int rowCount = (tradableItems.Count + columns - 1) / columns;
         // Omits the gap after the last row. No items give 0.
         float scrollHeight = ((rowCount > 0) ? (rowCount * (cellSize + cellGap) - cellGap) : 0);
-        ui.A(42100, grid, scrollHeight, ref ScrollOffset);
-        ui.A(grid, UiRenderer.a(38), ui.A(6f));
-        ui.A(new Rectangle(grid.X + ui.A(1f), grid.Y + ui.A(1f), grid.Width - ui.A(2f), grid.Height - ui.A(2f)), UiRenderer.A(5, 9, 18, 84), ui.A(5f));
+        ui.ScrollArea(42100, grid, scrollHeight, ref ScrollOffset);
+        ui.RoundRect(grid, UiRenderer.Steel(38), ui.A(6f));
+        ui.RoundRect(new Rectangle(grid.X + ui.A(1f), grid.Y + ui.A(1f), grid.Width - ui.A(2f), grid.Height - ui.A(2f)), UiRenderer.Premul(5, 9, 18, 84), ui.A(5f));
         // The clip is restored before the popup is drawn, so the popup is not cut to the grid.
-        Rectangle previousClip = ui.d(grid);
+        Rectangle previousClip = ui.BeginClip(grid);
         for (int i = 0; i < tradableItems.Count; i++)
         {
             Item item = tradableItems[i];
@@ -331,9 +331,9 @@ public partial class MainGame : Game
             bool offered = OfferedIds.Contains(item.Id);
             // Also requiring the pointer inside the grid stops half-clipped cells from reacting to
             // the hidden part.
-            bool hovered = !layout.Flag && !ui.A() && UiRenderer.A(grid, pointerPosition) && UiRenderer.A(cell, pointerPosition);
-            ui.A(cell, offered ? UiRenderer.C(118) : (hovered ? UiRenderer.C(88) : UiRenderer.a(52)), ui.A(4f));
-            ui.A(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.A(10, 36, 58, 154) : (hovered ? UiRenderer.A(10, 28, 44, 138) : UiRenderer.A(7, 12, 22, 116)), ui.A(3f));
+            bool hovered = !layout.Flag && !ui.A() && UiRenderer.Contains(grid, pointerPosition) && UiRenderer.Contains(cell, pointerPosition);
+            ui.RoundRect(cell, offered ? UiRenderer.Cyan(118) : (hovered ? UiRenderer.Cyan(88) : UiRenderer.Steel(52)), ui.A(4f));
+            ui.RoundRect(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.Premul(10, 36, 58, 154) : (hovered ? UiRenderer.Premul(10, 28, 44, 138) : UiRenderer.Premul(7, 12, 22, 116)), ui.A(3f));
             DrawSlot(cell, item);
             DrawListBadge(cell, item.Quantity, ref layout);
             if (hovered && clickPending)
@@ -344,23 +344,23 @@ public partial class MainGame : Game
                 clickPending = false;
             }
         }
-        ui.E(previousClip);
+        ui.EndClip(previousClip);
         Item selectedItem = SelectedItem;
         if (selectedItem != null)
         {
-            ui.A(viewport, (byte)130);
+            ui.DimScreen(viewport, (byte)130);
             string tooltip = BuildItemTooltip(selectedItem);
             int lineCount = Math.Max(1, CountLines(tooltip));
             int popupWidth = Math.Max(1, Math.Min(ui.A(260f), panel.Width - ui.A(22f)));
             int desiredHeight = Math.Max(ui.A(214f), ui.A(112f) + lineCount * ui.A(16f) + ui.A(58f));
             int popupHeight = Math.Max(1, Math.Min(desiredHeight, panel.Height - ui.A(22f)));
             Rectangle popup = new Rectangle(panel.X + (panelWidth - popupWidth) / 2, panel.Y + (panelHeight - popupHeight) / 2, popupWidth, popupHeight);
-            ui.f(popup);
+            ui.DrawDefaultPanel(popup);
             Rectangle icon = new Rectangle(popup.X + (popupWidth - ui.A(64f)) / 2, popup.Y + ui.A(14f), ui.A(64f), ui.A(64f));
-            ui.A(icon, UiRenderer.B(150), ui.A(6f));
+            ui.RoundRect(icon, UiRenderer.Ink(150), ui.A(6f));
             DrawSlot(icon, selectedItem);
-            ui.A(selectedItem.Name + ((selectedItem.Quantity > 1) ? $"  ×{selectedItem.Quantity}" : ""), new Rectangle(popup.X, popup.Y + ui.A(84f), popupWidth, ui.A(22f)), 16f, Color.White);
-            ui.A((tooltip.Length > 0) ? tooltip : Localize("표시할 상세 정보가 없습니다."), new Vector2(popup.X + ui.A(18f), popup.Y + ui.A(112f)), 13f, new Color(185, 198, 214));
+            ui.DrawTextCentered(selectedItem.Name + ((selectedItem.Quantity > 1) ? $"  ×{selectedItem.Quantity}" : ""), new Rectangle(popup.X, popup.Y + ui.A(84f), popupWidth, ui.A(22f)), 16f, Color.White);
+            ui.DrawText((tooltip.Length > 0) ? tooltip : Localize("표시할 상세 정보가 없습니다."), new Vector2(popup.X + ui.A(18f), popup.Y + ui.A(112f)), 13f, new Color(185, 198, 214));
             int buttonHeight = ui.A(34f);
             int buttonY = popup.Bottom - buttonHeight - ui.A(12f);
             bool raise = false;
@@ -373,12 +373,12 @@ public partial class MainGame : Game
                 string raiseLabel = (alreadyOffered ? Localize("올림됨") : ((OfferedIds.Count >= 5) ? Localize("칸참") : Localize("올리기")));
                 // A press has no effect when the item is already offered or five items are up,
                 // even though the button is drawn.
-                raise = ui.b(new Rectangle(popup.X + ui.A(14f), buttonY, buttonWidth, buttonHeight), raiseLabel, 15f) && !alreadyOffered && OfferedIds.Count < 5;
-                close = ui.b(new Rectangle(popup.X + ui.A(14f) + buttonWidth + ui.A(8f), buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f);
+                raise = ui.TextButton(new Rectangle(popup.X + ui.A(14f), buttonY, buttonWidth, buttonHeight), raiseLabel, 15f) && !alreadyOffered && OfferedIds.Count < 5;
+                close = ui.TextButton(new Rectangle(popup.X + ui.A(14f) + buttonWidth + ui.A(8f), buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f);
             }
             else
             {
-                close = ui.b(new Rectangle(popup.X + ui.A(14f), buttonY, popupWidth - ui.A(28f), buttonHeight), Localize("닫기"), 15f);
+                close = ui.TextButton(new Rectangle(popup.X + ui.A(14f), buttonY, popupWidth - ui.A(28f), buttonHeight), Localize("닫기"), 15f);
             }
             if (raise)
             {
@@ -387,7 +387,7 @@ public partial class MainGame : Game
                 SelectedItem = null;
                 clickPending = false;
             }
-            else if (close || (clickPending && !UiRenderer.A(popup, pointerPosition)))
+            else if (close || (clickPending && !UiRenderer.Contains(popup, pointerPosition)))
             {
                 SelectedItem = null;
                 clickPending = false;
@@ -421,7 +421,7 @@ public partial class MainGame : Game
 
     private void DrawKeypad(Rectangle bounds, bool compact)
     {
-        ui.f(bounds);
+        ui.DrawDefaultPanel(bounds);
         int gap = ui.A(6f);
         int padding = ui.A(10f);
         // Rebuilds the key size from the same four-row, three-gap layout ComputeTradePanel sized.
@@ -437,7 +437,7 @@ public partial class MainGame : Game
             {
                 Rectangle key = new Rectangle(startX + column * (keyWidth + gap), startY + row * (keyHeight + gap), keyWidth, keyHeight);
                 string digit = digitRows[row][column].ToString();
-                if (ui.b(key, digit, fontSize))
+                if (ui.TextButton(key, digit, fontSize))
                 {
                     SetAmountText(AmountText + digit);
                 }
@@ -445,16 +445,16 @@ public partial class MainGame : Game
         }
         int lastRowY = startY + 3 * (keyHeight + gap);
         // Backspace does nothing on empty text.
-        if (ui.b(new Rectangle(startX, lastRowY, keyWidth, keyHeight), "←", fontSize) && AmountText.Length > 0)
+        if (ui.TextButton(new Rectangle(startX, lastRowY, keyWidth, keyHeight), "←", fontSize) && AmountText.Length > 0)
         {
             string current = AmountText;
             SetAmountText(current.Substring(0, current.Length - 1));
         }
-        if (ui.b(new Rectangle(startX + (keyWidth + gap), lastRowY, keyWidth, keyHeight), "0", fontSize))
+        if (ui.TextButton(new Rectangle(startX + (keyWidth + gap), lastRowY, keyWidth, keyHeight), "0", fontSize))
         {
             SetAmountText(AmountText + "0");
         }
-        if (ui.B(new Rectangle(startX + (keyWidth + gap) * 2, lastRowY, keyWidth, keyHeight), Localize("완료"), compact ? 15f : 16f))
+        if (ui.WarmButton(new Rectangle(startX + (keyWidth + gap) * 2, lastRowY, keyWidth, keyHeight), Localize("완료"), compact ? 15f : 16f))
         {
             ConfirmTrade();
         }
@@ -602,13 +602,13 @@ public partial class MainGame : Game
         int badgeHeight = Math.Max(1, Math.Min(bounds.Height - ui.A(4f), ui.A(compact ? 16f : 18f)));
         // At least as wide as it is tall, so short counts give a round badge. It is capped to the
         // slot width.
-        int badgeWidth = Math.Min(Math.Max(1, bounds.Width - ui.A(4f)), Math.Max(badgeHeight, (int)MathF.Ceiling(ui.A(text, fontSize)) + ui.A(8f)));
+        int badgeWidth = Math.Min(Math.Max(1, bounds.Width - ui.A(4f)), Math.Max(badgeHeight, (int)MathF.Ceiling(ui.MeasureTextWidth(text, fontSize)) + ui.A(8f)));
         Rectangle badge = new Rectangle(bounds.Right - badgeWidth - ui.A(2f), bounds.Bottom - badgeHeight - ui.A(2f), badgeWidth, badgeHeight);
         int radius = Math.Max(1, badgeHeight / 2);
-        ui.A(new Rectangle(badge.X + ui.A(1f), badge.Y + ui.A(1f), badge.Width, badge.Height), UiRenderer.A(0, 0, 0, 118), radius);
-        ui.A(badge, UiRenderer.A(255, 255, 255, 44), radius);
-        ui.A(new Rectangle(badge.X + ui.A(1f), badge.Y + ui.A(1f), badge.Width - ui.A(2f), badge.Height - ui.A(2f)), UiRenderer.A(4, 13, 24, 214), Math.Max(1, radius - ui.A(1f)));
-        ui.A(text, badge, fontSize, Color.White);
+        ui.RoundRect(new Rectangle(badge.X + ui.A(1f), badge.Y + ui.A(1f), badge.Width, badge.Height), UiRenderer.Premul(0, 0, 0, 118), radius);
+        ui.RoundRect(badge, UiRenderer.Premul(255, 255, 255, 44), radius);
+        ui.RoundRect(new Rectangle(badge.X + ui.A(1f), badge.Y + ui.A(1f), badge.Width - ui.A(2f), badge.Height - ui.A(2f)), UiRenderer.Premul(4, 13, 24, 214), Math.Max(1, radius - ui.A(1f)));
+        ui.DrawTextCentered(text, badge, fontSize, Color.White);
     }
 
     private static void WarmTitleStrings()

@@ -84,24 +84,24 @@ public partial class MainGame : Game
     private void DrawSkillMenu(Viewport viewport)
     {
         imageCache?.ProcessQueue();
-        int width = Math.Min(ui.Scale(360f), viewport.Width - ui.Scale(16f));
-        int height = Math.Min(ui.Scale(470f), viewport.Height - ui.Scale(24f));
+        int width = Math.Min(ui.Sc(360f), viewport.Width - ui.Sc(16f));
+        int height = Math.Min(ui.Sc(470f), viewport.Height - ui.Sc(24f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawCenteredText(skillsLoaded ? LocalizeFormat("능력   체력 {0:#,##0}", userStamina) : Localize("능력"), new Rectangle(panel.X, panel.Y + ui.Scale(12f), width, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        int left = panel.X + ui.Scale(14f);
-        int innerWidth = width - ui.Scale(28f);
-        int top = panel.Y + ui.Scale(50f);
+        ui.DrawTextCentered(skillsLoaded ? LocalizeFormat("능력   체력 {0:#,##0}", userStamina) : Localize("능력"), new Rectangle(panel.X, panel.Y + ui.Sc(12f), width, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        int left = panel.X + ui.Sc(14f);
+        int innerWidth = width - ui.Sc(28f);
+        int top = panel.Y + ui.Sc(50f);
         bool hasSelection = selectedSkill != null;
         // The weather target reserves a taller area for its second (intensity) row. Other
         // selections reserve one prompt and one field.
-        int inputHeight = hasSelection ? (selectedSkill!.lineHeight == 4 ? ui.Scale(124f) : ui.Scale(88f)) : 0;
-        int listBottom = panel.Bottom - ui.Scale(60f) - inputHeight;
+        int inputHeight = hasSelection ? (selectedSkill!.lineHeight == 4 ? ui.Sc(124f) : ui.Sc(88f)) : 0;
+        int listBottom = panel.Bottom - ui.Sc(60f) - inputHeight;
         // The list keeps at least 60 scaled pixels even when the panel is too short.
-        Rectangle listRect = new Rectangle(left, top, innerWidth, Math.Max(ui.Scale(60f), listBottom - top));
+        Rectangle listRect = new Rectangle(left, top, innerWidth, Math.Max(ui.Sc(60f), listBottom - top));
         if (!skillsLoaded)
         {
-            ui.DrawCenteredText(Localize("불러오는 중..."), new Rectangle(panel.X, top + ui.Scale(40f), width, ui.Scale(24f)), 14f, new Color(185, 198, 214));
+            ui.DrawTextCentered(Localize("불러오는 중..."), new Rectangle(panel.X, top + ui.Sc(40f), width, ui.Sc(24f)), 14f, new Color(185, 198, 214));
         }
         else
         {
@@ -117,7 +117,7 @@ public partial class MainGame : Game
                 skillIcons.Add(imageCache?.GetTexture(skill.placeholder));
                 skillTints.Add(skill.showTimestamps ? Color.White : new Color(96, 104, 120));
             }
-            int clicked = ui.DrawList(51, listRect, skillLabels, skillIcons, skillTints, ref listScrollOffset2, ui.Scale(44f), 14f);
+            int clicked = ui.ListBox(51, listRect, skillLabels, skillIcons, skillTints, ref listScrollOffset2, ui.Sc(44f), 14f);
             if (clicked >= 0 && clicked < skills.Count)
             {
                 UseSkill(skills[clicked]);
@@ -137,17 +137,17 @@ public partial class MainGame : Game
                 _ when isWeatherTarget => LocalizeFormat("[{0}] 날씨", skill.suffix),
                 _ => LocalizeFormat("[{0}] 내용", skill.suffix),
             };
-            int promptY = listRect.Bottom + ui.Scale(8f);
+            int promptY = listRect.Bottom + ui.Sc(8f);
             ui.DrawText(prompt, new Vector2(left, promptY), 13f, new Color(185, 198, 214));
-            Rectangle inputRect = new Rectangle(left, promptY + ui.Scale(20f), innerWidth, ui.Scale(30f));
-            ui.FillRoundedRect(inputRect, UiRenderer.Ink(170), ui.Scale(6f));
+            Rectangle inputRect = new Rectangle(left, promptY + ui.Sc(20f), innerWidth, ui.Sc(30f));
+            ui.RoundRect(inputRect, UiRenderer.Ink(170), ui.Sc(6f));
             if (isWeatherTarget)
             {
-                int arrowWidth = ui.Scale(34f);
+                int arrowWidth = ui.Sc(34f);
                 // optionIndex is clamped because it may still hold a value from a skill with more
                 // options.
                 string option = (skill.values.Count > 0) ? skill.values[Math.Clamp(optionIndex, 0, skill.values.Count - 1)] : "";
-                ui.DrawCenteredText((option.Length > 0) ? Localize(option) : Localize("고를 수 있는 날씨가 없어요"), new Rectangle(inputRect.X + arrowWidth, inputRect.Y + ui.Scale(6f), inputRect.Width - arrowWidth * 2, ui.Scale(20f)), 14f, Color.White);
+                ui.DrawTextCentered((option.Length > 0) ? Localize(option) : Localize("고를 수 있는 날씨가 없어요"), new Rectangle(inputRect.X + arrowWidth, inputRect.Y + ui.Sc(6f), inputRect.Width - arrowWidth * 2, ui.Sc(20f)), 14f, Color.White);
                 if (skill.values.Count > 1)
                 {
                     if (ui.Button(new Rectangle(inputRect.X, inputRect.Y, arrowWidth, inputRect.Height), "◀", 15f))
@@ -159,9 +159,9 @@ public partial class MainGame : Game
                         CycleOption(1);
                     }
                 }
-                Rectangle intensityRect = new Rectangle(left, inputRect.Bottom + ui.Scale(6f), innerWidth, ui.Scale(30f));
-                ui.FillRoundedRect(intensityRect, UiRenderer.Ink(170), ui.Scale(6f));
-                ui.DrawCenteredText(LocalizeFormat("강도 {0}", intensity), new Rectangle(intensityRect.X + arrowWidth, intensityRect.Y + ui.Scale(6f), intensityRect.Width - arrowWidth * 2, ui.Scale(20f)), 14f, new Color(255, 214, 90));
+                Rectangle intensityRect = new Rectangle(left, inputRect.Bottom + ui.Sc(6f), innerWidth, ui.Sc(30f));
+                ui.RoundRect(intensityRect, UiRenderer.Ink(170), ui.Sc(6f));
+                ui.DrawTextCentered(LocalizeFormat("강도 {0}", intensity), new Rectangle(intensityRect.X + arrowWidth, intensityRect.Y + ui.Sc(6f), intensityRect.Width - arrowWidth * 2, ui.Sc(20f)), 14f, new Color(255, 214, 90));
                 if (ui.Button(new Rectangle(intensityRect.X, intensityRect.Y, arrowWidth, intensityRect.Height), "◀", 15f))
                 {
                     // Intensity moves in steps of 10 and stays within 10..100. UseSkill starts it
@@ -179,9 +179,9 @@ public partial class MainGame : Game
                 byte red = (byte)(color >> 16);
                 byte green = (byte)(color >> 8);
                 byte blue = (byte)color;
-                Rectangle swatch = new Rectangle(inputRect.X + ui.Scale(6f), inputRect.Y + ui.Scale(5f), ui.Scale(20f), ui.Scale(20f));
-                ui.FillRoundedRect(swatch, new Color(red, green, blue), ui.Scale(4f));
-                ui.DrawText(LocalizeFormat("#{0:X6}  (탭하여 색 선택)", color), new Vector2(swatch.Right + ui.Scale(8f), inputRect.Y + ui.Scale(7f)), 14f, Color.White);
+                Rectangle swatch = new Rectangle(inputRect.X + ui.Sc(6f), inputRect.Y + ui.Sc(5f), ui.Sc(20f), ui.Sc(20f));
+                ui.RoundRect(swatch, new Color(red, green, blue), ui.Sc(4f));
+                ui.DrawText(LocalizeFormat("#{0:X6}  (탭하여 색 선택)", color), new Vector2(swatch.Right + ui.Sc(8f), inputRect.Y + ui.Sc(7f)), 14f, Color.White);
                 if (UiRenderer.Contains(inputRect, pointerPosition) && clickPending)
                 {
                     // The click is consumed here so no other widget handles it in the same frame.
@@ -191,8 +191,8 @@ public partial class MainGame : Game
             }
             else
             {
-                float textX = inputRect.X + ui.Scale(8f);
-                float textY = inputRect.Y + ui.Scale(7f);
+                float textX = inputRect.X + ui.Sc(8f);
+                float textY = inputRect.Y + ui.Sc(7f);
                 DrawTextField(dateInput, hasDraft, textX, textY, 14f, Localize("입력하세요"), new Color(120, 130, 145), inputRect);
                 if (UiRenderer.Contains(inputRect, pointerPosition) && clickPending)
                 {
@@ -202,9 +202,9 @@ public partial class MainGame : Game
                 }
             }
         }
-        int buttonHeight = ui.Scale(40f);
-        int halfWidth = (innerWidth - ui.Scale(10f)) / 2;
-        int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+        int buttonHeight = ui.Sc(40f);
+        int halfWidth = (innerWidth - ui.Sc(10f)) / 2;
+        int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
         if (!hasSelection)
         {
             if (ui.Button(new Rectangle(left, buttonY, innerWidth, buttonHeight), Localize("닫기"), 15f))
@@ -220,7 +220,7 @@ public partial class MainGame : Game
         {
             CancelSkill();
         }
-        if (ui.Button(new Rectangle(left + halfWidth + ui.Scale(10f), buttonY, halfWidth, buttonHeight), Localize("사용"), 15f))
+        if (ui.Button(new Rectangle(left + halfWidth + ui.Sc(10f), buttonY, halfWidth, buttonHeight), Localize("사용"), 15f))
         {
             ConfirmSkill();
         }
@@ -403,26 +403,26 @@ public partial class MainGame : Game
     private void DrawDeleteAccountDialog(Viewport viewport)
     {
         ui.DimScreen(viewport, 150);
-        int width = Math.Min(ui.Scale(340f), viewport.Width - ui.Scale(24f));
-        int height = ui.Scale(262f);
+        int width = Math.Min(ui.Sc(340f), viewport.Width - ui.Sc(24f));
+        int height = ui.Sc(262f);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawCenteredText(Localize("회원 탈퇴"), new Rectangle(panel.X, panel.Y + ui.Scale(16f), width, ui.Scale(26f)), 18f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(Localize("회원 탈퇴"), new Rectangle(panel.X, panel.Y + ui.Sc(16f), width, ui.Sc(26f)), 18f, UiRenderer.TitleColor);
         string notice = IsGuestAccount() ? Localize("이 기기의 캐릭터와 아이템·친구·기록이 모두 삭제돼요.\n삭제 후에는 되돌릴 수 없어요.") : Localize("조이톡 계정과 캐릭터, 아이템·다이아·친구·기록이 모두 삭제돼요.\n홈페이지 로그인도 더 이상 할 수 없고, 되돌릴 수 없어요.");
-        ui.DrawWrappedText(notice, new Rectangle(panel.X + ui.Scale(20f), panel.Y + ui.Scale(52f), width - ui.Scale(40f), ui.Scale(84f)), 13.5f, new Color(255, 208, 140));
-        int checkY = panel.Y + ui.Scale(142f);
-        if (ui.Toggle(new Rectangle(panel.X + ui.Scale(20f), checkY, width - ui.Scale(40f), ui.Scale(26f)), Localize("되돌릴 수 없음을 이해했어요"), isDeleteConfirmed, 14f))
+        ui.DrawWrappedText(notice, new Rectangle(panel.X + ui.Sc(20f), panel.Y + ui.Sc(52f), width - ui.Sc(40f), ui.Sc(84f)), 13.5f, new Color(255, 208, 140));
+        int checkY = panel.Y + ui.Sc(142f);
+        if (ui.Toggle(new Rectangle(panel.X + ui.Sc(20f), checkY, width - ui.Sc(40f), ui.Sc(26f)), Localize("되돌릴 수 없음을 이해했어요"), isDeleteConfirmed, 14f))
         {
             isDeleteConfirmed = !isDeleteConfirmed;
         }
         if (deleteError != null)
         {
-            ui.DrawCenteredText(deleteError, new Rectangle(panel.X + ui.Scale(12f), checkY + ui.Scale(32f), width - ui.Scale(24f), ui.Scale(18f)), 12f, new Color(235, 110, 90));
+            ui.DrawTextCentered(deleteError, new Rectangle(panel.X + ui.Sc(12f), checkY + ui.Sc(32f), width - ui.Sc(24f), ui.Sc(18f)), 12f, new Color(235, 110, 90));
         }
-        int buttonHeight = ui.Scale(42f);
-        int buttonWidth = (width - ui.Scale(52f)) / 2;
-        int buttonY = panel.Bottom - buttonHeight - ui.Scale(14f);
-        if (ui.Button(new Rectangle(panel.X + ui.Scale(16f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
+        int buttonHeight = ui.Sc(42f);
+        int buttonWidth = (width - ui.Sc(52f)) / 2;
+        int buttonY = panel.Bottom - buttonHeight - ui.Sc(14f);
+        if (ui.Button(new Rectangle(panel.X + ui.Sc(16f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
         {
             // Cancel closes the dialog even while a request is in flight; the result still arrives
             // through HandleDeleteResult.
@@ -432,7 +432,7 @@ public partial class MainGame : Game
         // ui.Button is evaluated first, so the delete button is always drawn. Clicks only go
         // through when the box is ticked and no request is in flight, which blocks a second
         // DeleteAccount until HandleDeleteResult clears isDeleting.
-        if (!ui.Button(new Rectangle(panel.X + width - ui.Scale(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), deleteLabel, 15f) || !isDeleteConfirmed || isDeleting)
+        if (!ui.Button(new Rectangle(panel.X + width - ui.Sc(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), deleteLabel, 15f) || !isDeleteConfirmed || isDeleting)
         {
             return;
         }
@@ -485,29 +485,29 @@ public partial class MainGame : Game
         // ShowMessage, the dialog falls back to a single OK button.
         bool hasAction = messageAction != null && (object)messageKey == (object)text;
         ui.DimScreen(viewport, 130);
-        int width = Math.Min(ui.Scale(320f), viewport.Width - ui.Scale(24f));
-        int height = ui.Scale(hasAction ? 176f : 150f);
+        int width = Math.Min(ui.Sc(320f), viewport.Width - ui.Sc(24f));
+        int height = ui.Sc(hasAction ? 176f : 150f);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawPanel(panel);
-        ui.DrawWrappedText(text, new Rectangle(panel.X + ui.Scale(18f), panel.Y + ui.Scale(20f), width - ui.Scale(36f), height - ui.Scale(74f)), 14f, Color.White);
-        int buttonHeight = ui.Scale(38f);
-        int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+        ui.DrawWrappedText(text, new Rectangle(panel.X + ui.Sc(18f), panel.Y + ui.Sc(20f), width - ui.Sc(36f), height - ui.Sc(74f)), 14f, Color.White);
+        int buttonHeight = ui.Sc(38f);
+        int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
         if (!hasAction)
         {
-            if (ui.Button(new Rectangle(panel.X + ui.Scale(16f), buttonY, width - ui.Scale(32f), buttonHeight), Localize("확인"), 15f))
+            if (ui.Button(new Rectangle(panel.X + ui.Sc(16f), buttonY, width - ui.Sc(32f), buttonHeight), Localize("확인"), 15f))
             {
                 ClearMessage();
             }
             return;
         }
-        int gap = ui.Scale(8f);
-        int buttonWidth = (width - ui.Scale(32f) - gap) / 2;
-        if (ui.Button(new Rectangle(panel.X + ui.Scale(16f), buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f))
+        int gap = ui.Sc(8f);
+        int buttonWidth = (width - ui.Sc(32f) - gap) / 2;
+        if (ui.Button(new Rectangle(panel.X + ui.Sc(16f), buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f))
         {
             ClearMessage();
             return;
         }
-        if (ui.Button(new Rectangle(panel.X + ui.Scale(16f) + buttonWidth + gap, buttonY, width - ui.Scale(32f) - buttonWidth - gap, buttonHeight), messageButtonLabel, 15f))
+        if (ui.Button(new Rectangle(panel.X + ui.Sc(16f) + buttonWidth + gap, buttonY, width - ui.Sc(32f) - buttonWidth - gap, buttonHeight), messageButtonLabel, 15f))
         {
             // The callback is copied before ClearMessage so it can open a new message without that
             // message being wiped straight afterwards.
@@ -578,8 +578,8 @@ public partial class MainGame : Game
             DrawRoomShop(viewport);
             return;
         }
-        int width = Math.Min(ui.Scale(320f), viewport.Width - ui.Scale(16f));
-        int height = Math.Min(ui.Scale(236f), viewport.Height - ui.Scale(24f));
+        int width = Math.Min(ui.Sc(320f), viewport.Width - ui.Sc(16f));
+        int height = Math.Min(ui.Sc(236f), viewport.Height - ui.Sc(24f));
         Vector2 offset = GetPanelOffset("apart", width, height, viewport, 12);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2 + (int)offset.X, (viewport.Height - height) / 2 + (int)offset.Y, width, height);
         bool portrait = viewport.Height >= viewport.Width;
@@ -587,9 +587,9 @@ public partial class MainGame : Game
         Rectangle keypad = (IsMobilePlatform() && isInputFocused && IsQueued3) ? ComputeTradePanel(viewport, (int)GetSafeTop(portrait), (int)GetSafeRight(portrait), (int)GetSafeLeft(portrait), true) : Rectangle.Empty;
         // The panel is raised so its input row stays above the keypad, but never above
         // GetSafeBottom plus 4 scaled pixels.
-        if (!keypad.IsEmpty && panel.Y + ui.Scale(80f) > keypad.Y)
+        if (!keypad.IsEmpty && panel.Y + ui.Sc(80f) > keypad.Y)
         {
-            panel.Y = Math.Max((int)GetSafeBottom(portrait) + ui.Scale(4f), keypad.Y - ui.Scale(80f));
+            panel.Y = Math.Max((int)GetSafeBottom(portrait) + ui.Sc(4f), keypad.Y - ui.Sc(80f));
         }
         apartmentBounds = panel;
         bool dialogPending = pendingAction != 0;
@@ -598,16 +598,16 @@ public partial class MainGame : Game
             ui.BlockInputUnder(panel);
         }
         ui.DrawPanel(panel);
-        TryDragPanel("apart", 62, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
-        int left = panel.X + ui.Scale(16f);
-        int innerWidth = width - ui.Scale(32f);
-        ui.DrawCenteredText(Localize("아파트"), new Rectangle(panel.X, panel.Y + ui.Scale(10f), width, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-        int rowY = panel.Y + ui.Scale(42f);
-        Rectangle inputRect = new Rectangle(left, rowY, innerWidth - ui.Scale(96f), ui.Scale(30f));
-        ui.FillRoundedRect(inputRect, IsQueued3 ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Scale(6f));
-        ui.RoundGradient(new Rectangle(inputRect.X + ui.Scale(1f), inputRect.Y + ui.Scale(1f), inputRect.Width - ui.Scale(2f), inputRect.Height - ui.Scale(2f)), UiRenderer.Rgba(20, 44, 48, 178), UiRenderer.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
+        TryDragPanel("apart", 62, new Rectangle(panel.X, panel.Y, width, ui.Sc(34f)));
+        int left = panel.X + ui.Sc(16f);
+        int innerWidth = width - ui.Sc(32f);
+        ui.DrawTextCentered(Localize("아파트"), new Rectangle(panel.X, panel.Y + ui.Sc(10f), width, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
+        int rowY = panel.Y + ui.Sc(42f);
+        Rectangle inputRect = new Rectangle(left, rowY, innerWidth - ui.Sc(96f), ui.Sc(30f));
+        ui.RoundRect(inputRect, IsQueued3 ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Sc(6f));
+        ui.RoundGradient(new Rectangle(inputRect.X + ui.Sc(1f), inputRect.Y + ui.Sc(1f), inputRect.Width - ui.Sc(2f), inputRect.Height - ui.Sc(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.Sc(5f), 28);
         string inputText = IsQueued3 ? (AmountText + "|") : ((roomNumberInput.Length > 0) ? roomNumberInput : Localize("호수 입력"));
-        ui.DrawText(inputText, new Vector2(inputRect.X + ui.Scale(10f), inputRect.Y + ui.Scale(8f)), 13f, (roomNumberInput.Length > 0 || IsQueued3) ? new Color(255, 214, 90) : new Color(150, 162, 178));
+        ui.DrawText(inputText, new Vector2(inputRect.X + ui.Sc(10f), inputRect.Y + ui.Sc(8f)), 13f, (roomNumberInput.Length > 0 || IsQueued3) ? new Color(255, 214, 90) : new Color(150, 162, 178));
         if (!dialogPending && clickPending && UiRenderer.Contains(inputRect, pointerPosition) && !IsQueued3)
         {
             BeginRoomNumberInput();
@@ -618,7 +618,7 @@ public partial class MainGame : Game
             EndRoomNumberInput();
             clickPending = false;
         }
-        if (ui.Button(new Rectangle(inputRect.Right + ui.Scale(8f), rowY, ui.Scale(88f), ui.Scale(30f)), Localize("초인종"), 13f) && !dialogPending)
+        if (ui.Button(new Rectangle(inputRect.Right + ui.Sc(8f), rowY, ui.Sc(88f), ui.Sc(30f)), Localize("초인종"), 13f) && !dialogPending)
         {
             // Editing is ended first so roomNumberInput holds the latest typed text before it is
             // parsed.
@@ -637,20 +637,20 @@ public partial class MainGame : Game
                 ShowNotification(Localize("방문할 호수를 입력해주세요."), null);
             }
         }
-        rowY += ui.Scale(38f);
+        rowY += ui.Sc(38f);
         string status = hasOwnedRoom ? (LocalizeFormat("내 집: {0}호", ownedRoomNumber) + (isInOwnLobby ? Localize(" (이 로비)") : Localize(" (다른 로비)"))) : Localize("보유한 집이 없어요 — 아래에서 구매할 수 있어요.");
         ui.DrawText(status, new Vector2(left, rowY), 11f, hasOwnedRoom ? new Color(255, 214, 90) : new Color(170, 182, 198));
-        rowY += ui.Scale(20f);
-        int buttonHeight = ui.Scale(34f);
-        int halfWidth = (innerWidth - ui.Scale(10f)) / 2;
+        rowY += ui.Sc(20f);
+        int buttonHeight = ui.Sc(34f);
+        int halfWidth = (innerWidth - ui.Sc(10f)) / 2;
         // When a room is owned, the button row moves up one row to make room for the move button
         // below it.
-        int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f) - (hasOwnedRoom ? (buttonHeight + ui.Scale(8f)) : 0);
+        int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f) - (hasOwnedRoom ? (buttonHeight + ui.Sc(8f)) : 0);
         if (ui.Button(new Rectangle(left, buttonY, halfWidth, buttonHeight), Localize("닫기"), 15f) && !dialogPending)
         {
             CloseApartment();
         }
-        if (ui.Button(new Rectangle(left + halfWidth + ui.Scale(10f), buttonY, halfWidth, buttonHeight), hasOwnedRoom ? Localize("방 개조") : Localize("방 구매"), 15f) && !dialogPending)
+        if (ui.Button(new Rectangle(left + halfWidth + ui.Sc(10f), buttonY, halfWidth, buttonHeight), hasOwnedRoom ? Localize("방 개조") : Localize("방 구매"), 15f) && !dialogPending)
         {
             // Remodelling is allowed only from the owner's own lobby; buying has no such check.
             if (hasOwnedRoom && !isInOwnLobby)
@@ -667,7 +667,7 @@ public partial class MainGame : Game
                 }
             }
         }
-        if (hasOwnedRoom && ui.Button(new Rectangle(left, buttonY + buttonHeight + ui.Scale(8f), innerWidth, buttonHeight), Localize("이 로비로 이사 (10만 BN)"), 15f) && !dialogPending)
+        if (hasOwnedRoom && ui.Button(new Rectangle(left, buttonY + buttonHeight + ui.Sc(8f), innerWidth, buttonHeight), Localize("이 로비로 이사 (10만 BN)"), 15f) && !dialogPending)
         {
             if (isInOwnLobby)
             {
@@ -699,8 +699,8 @@ public partial class MainGame : Game
             activePanel2 = new TextureLoader(GraphicsDevice, "https://service.example/client/park/img/room/", false);
         }
         activePanel2.ProcessQueue();
-        int width = Math.Min(ui.Scale(560f), viewport.Width - ui.Scale(16f));
-        int height = Math.Min(ui.Scale(360f), viewport.Height - ui.Scale(24f));
+        int width = Math.Min(ui.Sc(560f), viewport.Width - ui.Sc(16f));
+        int height = Math.Min(ui.Sc(360f), viewport.Height - ui.Sc(24f));
         // This uses the same "apart" offset key as the apartment panel, so both appear at the same
         // dragged position.
         Vector2 offset = GetPanelOffset("apart", width, height, viewport, 12);
@@ -712,23 +712,23 @@ public partial class MainGame : Game
             ui.BlockInputUnder(panel);
         }
         ui.DrawPanel(panel);
-        TryDragPanel("apart", 63, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
-        ui.DrawCenteredText(hasOwnedRoom ? Localize("방 개조") : Localize("방 구매"), new Rectangle(panel.X, panel.Y + ui.Scale(10f), width, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-        int left = panel.X + ui.Scale(16f);
-        int top = panel.Y + ui.Scale(42f);
-        int buttonHeight = ui.Scale(34f);
-        int listWidth = ui.Scale(190f);
-        int contentHeight = panel.Bottom - ui.Scale(12f) - buttonHeight - ui.Scale(10f) - top;
+        TryDragPanel("apart", 63, new Rectangle(panel.X, panel.Y, width, ui.Sc(34f)));
+        ui.DrawTextCentered(hasOwnedRoom ? Localize("방 개조") : Localize("방 구매"), new Rectangle(panel.X, panel.Y + ui.Sc(10f), width, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
+        int left = panel.X + ui.Sc(16f);
+        int top = panel.Y + ui.Sc(42f);
+        int buttonHeight = ui.Sc(34f);
+        int listWidth = ui.Sc(190f);
+        int contentHeight = panel.Bottom - ui.Sc(12f) - buttonHeight - ui.Sc(10f) - top;
         // The rows share the content height with 3 scaled pixels between them. For example, 240 px
         // and 9 rooms give (240 - 24) / 9 = 24 px rows.
-        int rowHeight = (contentHeight - ui.Scale(3f) * (RoomNames.Length - 1)) / RoomNames.Length;
+        int rowHeight = (contentHeight - ui.Sc(3f) * (RoomNames.Length - 1)) / RoomNames.Length;
         for (int index = 0; index < RoomNames.Length; index++)
         {
-            Rectangle rowRect = new Rectangle(left, top + index * (rowHeight + ui.Scale(3f)), listWidth, rowHeight);
+            Rectangle rowRect = new Rectangle(left, top + index * (rowHeight + ui.Sc(3f)), listWidth, rowHeight);
             bool isSelected = purchaseIndex == index;
-            ui.FillRoundedRect(rowRect, isSelected ? UiRenderer.Cyan(140) : UiRenderer.Ink(120), ui.Scale(6f));
+            ui.RoundRect(rowRect, isSelected ? UiRenderer.Cyan(140) : UiRenderer.Ink(120), ui.Sc(6f));
             bool isCurrentRoom = hasOwnedRoom && selectedRoomKey.Length > 0 && selectedRoomKey == GetAwardCode(index);
-            ui.DrawText((isCurrentRoom ? "★ " : "") + Localize(RoomNames[index]), new Vector2(rowRect.X + ui.Scale(8f), rowRect.Y + (rowHeight - ui.Scale(14f)) / 2), 11f, Color.White);
+            ui.DrawText((isCurrentRoom ? "★ " : "") + Localize(RoomNames[index]), new Vector2(rowRect.X + ui.Sc(8f), rowRect.Y + (rowHeight - ui.Sc(14f)) / 2), 11f, Color.White);
             // IsPointerConsumed keeps a click already taken by another widget from changing the
             // selection.
             if (!dialogPending && clickPending && !ui.IsPointerConsumed() && UiRenderer.Contains(rowRect, pointerPosition))
@@ -737,37 +737,37 @@ public partial class MainGame : Game
                 purchaseIndex = index;
             }
         }
-        Rectangle previewRect = new Rectangle(left + listWidth + ui.Scale(12f), top, panel.Right - ui.Scale(16f) - (left + listWidth + ui.Scale(12f)), contentHeight - ui.Scale(44f));
-        ui.FillRoundedRect(previewRect, new Color(0, 0, 0, 200), ui.Scale(8f));
+        Rectangle previewRect = new Rectangle(left + listWidth + ui.Sc(12f), top, panel.Right - ui.Sc(16f) - (left + listWidth + ui.Sc(12f)), contentHeight - ui.Sc(44f));
+        ui.RoundRect(previewRect, new Color(0, 0, 0, 200), ui.Sc(8f));
         // The preview file name is the room index. A null texture means it is still loading.
         Texture2D? preview = (purchaseIndex >= 0) ? activePanel2.GetTexture($"{purchaseIndex}.png") : null;
         if (preview != null)
         {
             // The image is fitted inside a 4-pixel margin on each side with its aspect kept. For
             // example, a 400x300 image in a 208x158 area scales by 0.5 to 200x150.
-            float scale = Math.Min((float)(previewRect.Width - ui.Scale(8f)) / (float)preview.Width, (float)(previewRect.Height - ui.Scale(8f)) / (float)preview.Height);
+            float scale = Math.Min((float)(previewRect.Width - ui.Sc(8f)) / (float)preview.Width, (float)(previewRect.Height - ui.Sc(8f)) / (float)preview.Height);
             int drawWidth = (int)((float)preview.Width * scale);
             int drawHeight = (int)((float)preview.Height * scale);
             spriteBatch.Draw(preview, new Rectangle(previewRect.X + (previewRect.Width - drawWidth) / 2, previewRect.Y + (previewRect.Height - drawHeight) / 2, drawWidth, drawHeight), Color.White);
         }
         else
         {
-            ui.DrawCenteredText((purchaseIndex >= 0) ? Localize("미리보기 불러오는 중…") : Localize("방을 선택해주세요"), previewRect, 12f, new Color(150, 162, 178));
+            ui.DrawTextCentered((purchaseIndex >= 0) ? Localize("미리보기 불러오는 중…") : Localize("방을 선택해주세요"), previewRect, 12f, new Color(150, 162, 178));
         }
         if (purchaseIndex >= 0)
         {
-            ui.DrawText(Localize(RoomNames[purchaseIndex]), new Vector2(previewRect.X, previewRect.Bottom + ui.Scale(8f)), 14f, Color.White);
+            ui.DrawText(Localize(RoomNames[purchaseIndex]), new Vector2(previewRect.X, previewRect.Bottom + ui.Sc(8f)), 14f, Color.White);
             // RoomPrices is indexed like RoomNames, so both arrays must stay the same length and
             // order.
-            ui.DrawText($"{RoomPrices[purchaseIndex]:N0} BN", new Vector2(previewRect.X, previewRect.Bottom + ui.Scale(28f)), 13f, new Color(255, 214, 90));
+            ui.DrawText($"{RoomPrices[purchaseIndex]:N0} BN", new Vector2(previewRect.X, previewRect.Bottom + ui.Sc(28f)), 13f, new Color(255, 214, 90));
         }
-        int halfWidth = (width - ui.Scale(32f) - ui.Scale(10f)) / 2;
-        int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+        int halfWidth = (width - ui.Sc(32f) - ui.Sc(10f)) / 2;
+        int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
         if (ui.Button(new Rectangle(left, buttonY, halfWidth, buttonHeight), Localize("뒤로"), 15f) && !dialogPending)
         {
             isRoomEditorOpen = false;
         }
-        if (ui.Button(new Rectangle(left + halfWidth + ui.Scale(10f), buttonY, halfWidth, buttonHeight), hasOwnedRoom ? Localize("개조") : Localize("구매"), 15f) && !dialogPending)
+        if (ui.Button(new Rectangle(left + halfWidth + ui.Sc(10f), buttonY, halfWidth, buttonHeight), hasOwnedRoom ? Localize("개조") : Localize("구매"), 15f) && !dialogPending)
         {
             if (purchaseIndex < 0)
             {

@@ -21,8 +21,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			return;
 		}
 		this.ui.DimScreen(viewport, 130);
-		int dialogWidth = Math.Min(this.ui.Scale(270f), width - this.ui.Scale(16f));
-		int dialogHeight = this.ui.Scale(150f);
+		int dialogWidth = Math.Min(this.ui.Sc(270f), width - this.ui.Sc(16f));
+		int dialogHeight = this.ui.Sc(150f);
 		Rectangle dialog = new Rectangle(
 			area.X + (width - dialogWidth) / 2,
 			area.Y + (height - dialogHeight) / 2,
@@ -42,15 +42,15 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			message = Localize("이사 비용은 10만 BN이며 기존 호수는\n되돌릴 수 없어요(리치빌은 빈집이 돼요). 이사할까요?");
 			break;
 		}
-		this.ui.DrawWrappedText(message, new Rectangle(dialog.X + this.ui.Scale(14f), dialog.Y + this.ui.Scale(16f), dialogWidth - this.ui.Scale(28f), dialogHeight - this.ui.Scale(70f)), 12f, Color.White);
-		int buttonHeight = this.ui.Scale(32f);
-		int buttonWidth = (dialogWidth - this.ui.Scale(28f) - this.ui.Scale(8f)) / 2;
-		int buttonY = dialog.Bottom - buttonHeight - this.ui.Scale(12f);
-		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
+		this.ui.DrawWrappedText(message, new Rectangle(dialog.X + this.ui.Sc(14f), dialog.Y + this.ui.Sc(16f), dialogWidth - this.ui.Sc(28f), dialogHeight - this.ui.Sc(70f)), 12f, Color.White);
+		int buttonHeight = this.ui.Sc(32f);
+		int buttonWidth = (dialogWidth - this.ui.Sc(28f) - this.ui.Sc(8f)) / 2;
+		int buttonY = dialog.Bottom - buttonHeight - this.ui.Sc(12f);
+		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Sc(14f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
 		{
 			this.pendingAction = 0;
 		}
-		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Scale(14f) + buttonWidth + this.ui.Scale(8f), buttonY, buttonWidth, buttonHeight), Localize("확인"), 15f))
+		if (this.ui.Button(new Rectangle(dialog.X + this.ui.Sc(14f) + buttonWidth + this.ui.Sc(8f), buttonY, buttonWidth, buttonHeight), Localize("확인"), 15f))
 		{
 			switch (this.pendingAction)
 			{
@@ -218,8 +218,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
 	private void DrawAwardsPanel(Viewport viewport)
 	{
-		int panelWidth = Math.Min(this.ui.Scale(360f), viewport.Width - this.ui.Scale(16f));
-		int panelHeight = Math.Min(this.ui.Scale(460f), viewport.Height - this.ui.Scale(24f));
+		int panelWidth = Math.Min(this.ui.Sc(360f), viewport.Width - this.ui.Sc(16f));
+		int panelHeight = Math.Min(this.ui.Sc(460f), viewport.Height - this.ui.Sc(24f));
 		Rectangle panel = new Rectangle(
 			(viewport.Width - panelWidth) / 2,
 			(viewport.Height - panelHeight) / 2,
@@ -227,23 +227,23 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			panelHeight);
 		this.ui.DrawPanel(panel);
 		bool viewingOther = this.ownerName.Length > 0;
-		this.ui.DrawCenteredText(viewingOther ? LocalizeFormat("{0} 님의 어워드", new object[] { this.ownerName }) : Localize("어워드"), new Rectangle(panel.X, panel.Y + this.ui.Scale(12f), panelWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+		this.ui.DrawTextCentered(viewingOther ? LocalizeFormat("{0} 님의 어워드", new object[] { this.ownerName }) : Localize("어워드"), new Rectangle(panel.X, panel.Y + this.ui.Sc(12f), panelWidth, this.ui.Sc(28f)), 19f, UiRenderer.TitleColor);
 		this.textureCache2?.ProcessQueue();
 		int publicCount = this.CountPublicAwards();
-		this.ui.DrawCenteredText(viewingOther ? LocalizeFormat("달성한 어워드 {0}개", new object[] { this.awardEntries.Count }) : LocalizeFormat("프로필에 {0}개 표시 중 — 꾸욱 눌러 끌면 순서가 바뀌어요", new object[] { publicCount }), new Rectangle(panel.X, panel.Y + this.ui.Scale(40f), panelWidth, this.ui.Scale(18f)), 11.5f, new Color(170, 182, 198));
-		int left = panel.X + this.ui.Scale(14f);
-		int contentWidth = panelWidth - this.ui.Scale(28f);
-		int buttonHeight = this.ui.Scale(40f);
-		Rectangle list = new Rectangle(left, panel.Y + this.ui.Scale(62f), contentWidth, panelHeight - this.ui.Scale(62f) - buttonHeight - this.ui.Scale(22f));
-		int rowHeight = this.ui.Scale(58f);
-		int separatorHeight = this.ui.Scale(26f);
+		this.ui.DrawTextCentered(viewingOther ? LocalizeFormat("달성한 어워드 {0}개", new object[] { this.awardEntries.Count }) : LocalizeFormat("프로필에 {0}개 표시 중 — 꾸욱 눌러 끌면 순서가 바뀌어요", new object[] { publicCount }), new Rectangle(panel.X, panel.Y + this.ui.Sc(40f), panelWidth, this.ui.Sc(18f)), 11.5f, new Color(170, 182, 198));
+		int left = panel.X + this.ui.Sc(14f);
+		int contentWidth = panelWidth - this.ui.Sc(28f);
+		int buttonHeight = this.ui.Sc(40f);
+		Rectangle list = new Rectangle(left, panel.Y + this.ui.Sc(62f), contentWidth, panelHeight - this.ui.Sc(62f) - buttonHeight - this.ui.Sc(22f));
+		int rowHeight = this.ui.Sc(58f);
+		int separatorHeight = this.ui.Sc(26f);
 		// The separator adds height only on your own list, because it is drawn only there.
 		int contentHeight = this.awardEntries.Count * rowHeight + (viewingOther ? 0 : separatorHeight);
 		if (this.awardEntries.Count == 0)
 		{
 			// awardsRequested tells "still loading" apart from "no awards yet" on your own list.
 			string message = !IsOnline() ? Localize("연결 중…") : viewingOther ? Localize("아직 달성한 어워드가 없어요") : this.awardsRequested ? Localize("아직 받은 어워드가 없어요. 칭찬을 받거나 집들이를 열어보세요") : Localize("불러오는 중…");
-			this.ui.DrawWrappedText(message, new Rectangle(list.X + this.ui.Scale(10f), list.Y + this.ui.Scale(20f), list.Width - this.ui.Scale(20f), this.ui.Scale(48f)), 12f, new Color(180, 190, 204));
+			this.ui.DrawWrappedText(message, new Rectangle(list.X + this.ui.Sc(10f), list.Y + this.ui.Sc(20f), list.Width - this.ui.Sc(20f), this.ui.Sc(48f)), 12f, new Color(180, 190, 204));
 		}
 		else
 		{
@@ -251,13 +251,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			{
 				// Scrolling is turned off while dragging so it does not fight the edge auto-scroll
 				// below.
-				this.ui.HandleScroll(84, list, (float)contentHeight, ref this.scrollOffset4);
+				this.ui.ScrollArea(84, list, (float)contentHeight, ref this.scrollOffset4);
 			}
 			if (!viewingOther)
 			{
 				this.HandleDragReorder(list, rowHeight, separatorHeight, (float)contentHeight);
 			}
-			Rectangle previousClip = this.ui.PushClip(list);
+			Rectangle previousClip = this.ui.BeginClip(list);
 			int rowY = list.Y - (int)this.scrollOffset4;
 			// The loop runs one step past the last entry so the hidden notice is still drawn when
 			// every award is public.
@@ -280,7 +280,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 				}
 				else
 				{
-					this.DrawAwardRow(this.awardEntries[i], new Rectangle(list.X, rowY, list.Width, rowHeight - this.ui.Scale(6f)), list, false);
+					this.DrawAwardRow(this.awardEntries[i], new Rectangle(list.X, rowY, list.Width, rowHeight - this.ui.Sc(6f)), list, false);
 					rowY += rowHeight;
 				}
 			}
@@ -288,12 +288,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			{
 				// Centres the floating row on the pointer.
 				int dragRowY = (int)(list.Y - this.scrollOffset4 + this.dragY - rowHeight / 2f);
-				this.DrawAwardRow(this.awardEntries[this.dragIndex], new Rectangle(list.X, dragRowY, list.Width, rowHeight - this.ui.Scale(6f)), list, true);
+				this.DrawAwardRow(this.awardEntries[this.dragIndex], new Rectangle(list.X, dragRowY, list.Width, rowHeight - this.ui.Sc(6f)), list, true);
 			}
-			this.ui.PopClip(previousClip);
+			this.ui.EndClip(previousClip);
 			this.ui.DrawScrollHint(list, (float)contentHeight, this.scrollOffset4, this.elapsedTime);
 		}
-		int closeY = panel.Bottom - buttonHeight - this.ui.Scale(12f);
+		int closeY = panel.Bottom - buttonHeight - this.ui.Sc(12f);
 		if (this.ui.Button(new Rectangle(left, closeY, contentWidth, buttonHeight), Localize("닫기"), 15f))
 		{
 			this.awardsOpen = false;
@@ -309,10 +309,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		string text = Localize("숨긴 어워드 — 남에게 안 보여요");
 		// The two lines stop half the text width plus 8 scaled pixels from the centre, leaving
 		// room for the label.
-		int gap = (int)this.ui.MeasureText(text, 10.5f) / 2 + this.ui.Scale(8f);
-		this.ui.FillRect(new Rectangle(bounds.X, centerY, bounds.Width / 2 - gap, 1), lineColor * 0.6f);
-		this.ui.FillRect(new Rectangle(bounds.X + bounds.Width / 2 + gap, centerY, bounds.Width / 2 - gap, 1), lineColor * 0.6f);
-		this.ui.DrawCenteredText(text, new Rectangle(bounds.X, bounds.Y + this.ui.Scale(6f), bounds.Width, bounds.Height), 10.5f, lineColor);
+		int gap = (int)this.ui.MeasureTextWidth(text, 10.5f) / 2 + this.ui.Sc(8f);
+		this.ui.Fill(new Rectangle(bounds.X, centerY, bounds.Width / 2 - gap, 1), lineColor * 0.6f);
+		this.ui.Fill(new Rectangle(bounds.X + bounds.Width / 2 + gap, centerY, bounds.Width / 2 - gap, 1), lineColor * 0.6f);
+		this.ui.DrawTextCentered(text, new Rectangle(bounds.X, bounds.Y + this.ui.Sc(6f), bounds.Width, bounds.Height), 10.5f, lineColor);
 	}
 
 	private void DrawAwardRow(AwardEntry award, Rectangle row, Rectangle clip, bool dragging)
@@ -322,11 +322,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		{
 			return;
 		}
-		Color background = dragging ? UiRenderer.Rgba(52, 74, 104, 245) : award.isEnabled ? UiRenderer.Rgba(18, 20, 26, 170) : award.isVisible ? UiRenderer.Rgba(30, 44, 58, 210) : UiRenderer.Rgba(20, 22, 28, 190);
-		this.ui.FillRoundedRect(row, background, this.ui.Scale(6f));
+		Color background = dragging ? UiRenderer.Premul(52, 74, 104, 245) : award.isEnabled ? UiRenderer.Premul(18, 20, 26, 170) : award.isVisible ? UiRenderer.Premul(30, 44, 58, 210) : UiRenderer.Premul(20, 22, 28, 190);
+		this.ui.RoundRect(row, background, this.ui.Sc(6f));
 		float fade = award.isEnabled ? 0.55f : 1f;
-		int iconSize = this.ui.Scale(30f);
-		Rectangle icon = new Rectangle(row.X + this.ui.Scale(6f), row.Y + (row.Height - iconSize) / 2, iconSize, iconSize);
+		int iconSize = this.ui.Sc(30f);
+		Rectangle icon = new Rectangle(row.X + this.ui.Sc(6f), row.Y + (row.Height - iconSize) / 2, iconSize, iconSize);
 		Texture2D texture = this.textureCache2?.GetTexture(award.label) ?? this.textureCache2?.GetTexture(award.tooltip);
 		if (texture != null)
 		{
@@ -334,34 +334,34 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		}
 		else
 		{
-			this.ui.FillRoundedRect(icon, UiRenderer.Ink(140), this.ui.Scale(6f));
+			this.ui.RoundRect(icon, UiRenderer.Ink(140), this.ui.Sc(6f));
 		}
 		if (award.isVisible)
 		{
-			int badgeSize = this.ui.Scale(13f);
+			int badgeSize = this.ui.Sc(13f);
 			Rectangle badge = new Rectangle(icon.Right - badgeSize, icon.Bottom - badgeSize, badgeSize, badgeSize);
-			this.ui.FillRoundedRect(badge, UiRenderer.Accent(award.isEnabled ? 140 : 240), badgeSize / 2);
+			this.ui.RoundRect(badge, UiRenderer.Cyan(award.isEnabled ? 140 : 240), badgeSize / 2);
 			this.ui.DrawCheck(badge, new Color(12, 22, 30), Math.Max(1.6f, badgeSize * 0.18f));
 		}
-		int textX = icon.Right + this.ui.Scale(8f);
-		this.ui.DrawText(award.iconPath, new Vector2((float)textX, (float)(row.Y + this.ui.Scale(7f))), 13f, (award.isVisible ? new Color(255, 214, 130) : new Color(150, 158, 172)) * fade);
-		this.ui.DrawText(award.group.Length <= 26 ? award.group : UiRenderer.SafePrefix(award.group, 26) + "…", new Vector2((float)textX, (float)(row.Y + this.ui.Scale(24f))), 10.5f, new Color(160, 170, 186) * fade);
-		Rectangle bar = new Rectangle(textX, row.Y + this.ui.Scale(40f), row.Width - (textX - row.X) - this.ui.Scale(76f), this.ui.Scale(7f));
-		this.ui.FillRoundedRect(bar, UiRenderer.Ink(200), bar.Height / 2);
+		int textX = icon.Right + this.ui.Sc(8f);
+		this.ui.DrawText(award.iconPath, new Vector2((float)textX, (float)(row.Y + this.ui.Sc(7f))), 13f, (award.isVisible ? new Color(255, 214, 130) : new Color(150, 158, 172)) * fade);
+		this.ui.DrawText(award.group.Length <= 26 ? award.group : UiRenderer.SafePrefix(award.group, 26) + "…", new Vector2((float)textX, (float)(row.Y + this.ui.Sc(24f))), 10.5f, new Color(160, 170, 186) * fade);
+		Rectangle bar = new Rectangle(textX, row.Y + this.ui.Sc(40f), row.Width - (textX - row.X) - this.ui.Sc(76f), this.ui.Sc(7f));
+		this.ui.RoundRect(bar, UiRenderer.Ink(200), bar.Height / 2);
 		// Progress is cur/max clamped to 0..1, and max of 0 or less gives an empty bar. For
 		// example, 3/10 on a 200 px bar fills 60 px.
 		int fillWidth = award.height > 0 ? (int)(bar.Width * Math.Clamp((float)award.width / (float)award.height, 0f, 1f)) : 0;
 		// Very thin fills are skipped, since a rounded rect cannot be drawn that narrow.
 		if (fillWidth > 2)
 		{
-			this.ui.FillRoundedRect(new Rectangle(bar.X, bar.Y, fillWidth, bar.Height), (award.isVisible ? UiRenderer.Accent(200) : new Color(120, 150, 180, 220)) * fade, bar.Height / 2);
+			this.ui.RoundRect(new Rectangle(bar.X, bar.Y, fillWidth, bar.Height), (award.isVisible ? UiRenderer.Cyan(200) : new Color(120, 150, 180, 220)) * fade, bar.Height / 2);
 		}
-		this.ui.DrawText($"{award.width}/{award.height}", new Vector2((float)(bar.Right + this.ui.Scale(6f)), (float)(row.Y + this.ui.Scale(36f))), 10f, new Color(190, 200, 214) * fade);
-		int handleX = row.Right - this.ui.Scale(20f);
-		int handleY = row.Y + row.Height / 2 - this.ui.Scale(4f);
+		this.ui.DrawText($"{award.width}/{award.height}", new Vector2((float)(bar.Right + this.ui.Sc(6f)), (float)(row.Y + this.ui.Sc(36f))), 10f, new Color(190, 200, 214) * fade);
+		int handleX = row.Right - this.ui.Sc(20f);
+		int handleY = row.Y + row.Height / 2 - this.ui.Sc(4f);
 		for (int i = 0; i < 3; i++)
 		{
-			this.ui.FillRect(new Rectangle(handleX, handleY + i * this.ui.Scale(4f), this.ui.Scale(12f), Math.Max(1, this.ui.Scale(1.5f))), new Color(150, 162, 180, 200));
+			this.ui.Fill(new Rectangle(handleX, handleY + i * this.ui.Sc(4f), this.ui.Sc(12f), Math.Max(1, this.ui.Sc(1.5f))), new Color(150, 162, 180, 200));
 		}
 	}
 
@@ -413,16 +413,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		}
 		this.ui.pointerCaptured = true;
 		this.dragY = pointerY;
-		float edge = this.ui.Scale(28f);
+		float edge = this.ui.Sc(28f);
 		// Within 28 scaled pixels of either edge, the list scrolls at 220 scaled pixels per
 		// second, then the offset is clamped to the content.
 		if (pointer.Y < list.Y + edge)
 		{
-			this.scrollOffset4 -= this.ui.Scale(220f) * delta;
+			this.scrollOffset4 -= this.ui.Sc(220f) * delta;
 		}
 		else if (pointer.Y > list.Bottom - edge)
 		{
-			this.scrollOffset4 += this.ui.Scale(220f) * delta;
+			this.scrollOffset4 += this.ui.Sc(220f) * delta;
 		}
 		this.scrollOffset4 = Math.Clamp(this.scrollOffset4, 0f, Math.Max(0f, contentHeight - list.Height));
 		int target = this.GetAwardIndexAt(this.dragY, ref layout);
@@ -825,7 +825,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		slots.Clear();
 		Rectangle anchor = this.GetToolbarBounds(viewport);
 		int size = anchor.Width;
-		int gap = this.ui.Scale(8f);
+		int gap = this.ui.Sc(8f);
 		int top = anchor.Bottom + gap;
 		if (showAll)
 		{

@@ -661,33 +661,33 @@ namespace Canvas {
                 purchaseTimeout = 0f;
                 return;
             }
-            int width = Math.Min(ui.Scale(320f), viewport.Width - ui.Scale(16f));
-            int rowHeight = ui.Scale(46f);
+            int width = Math.Min(ui.Sc(320f), viewport.Width - ui.Sc(16f));
+            int rowHeight = ui.Sc(46f);
             // The height is 96 plus 46 per package plus 84, in scaled units. At scale 1 with three
             // packages that gives 96 + 138 + 84 = 318. It is capped at the viewport height minus
             // 24.
-            int height = Math.Min(ui.Scale(96f) + rowHeight * DiamondPackages.Length + ui.Scale(84f), viewport.Height - ui.Scale(24f));
+            int height = Math.Min(ui.Sc(96f) + rowHeight * DiamondPackages.Length + ui.Sc(84f), viewport.Height - ui.Sc(24f));
             Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.DimScreen(viewport, 140);
             ui.DrawPanel(panel);
-            ui.DrawCenteredText(Localize("다이아 충전"), new Rectangle(panel.X, panel.Y + ui.Scale(12f), width, ui.Scale(28f)), 18f, UiRenderer.TitleColor);
-            ui.DrawCenteredText(LocalizeFormat("보유 {0:#,##0} 다이아", new object[] { diamondBalance }), new Rectangle(panel.X, panel.Y + ui.Scale(42f), width, ui.Scale(18f)), 12f, new Color(150, 220, 255));
-            int rowX = panel.X + ui.Scale(16f);
-            int rowWidth = width - ui.Scale(32f);
-            int rowY = panel.Y + ui.Scale(70f);
+            ui.DrawTextCentered(Localize("다이아 충전"), new Rectangle(panel.X, panel.Y + ui.Sc(12f), width, ui.Sc(28f)), 18f, UiRenderer.TitleColor);
+            ui.DrawTextCentered(LocalizeFormat("보유 {0:#,##0} 다이아", new object[] { diamondBalance }), new Rectangle(panel.X, panel.Y + ui.Sc(42f), width, ui.Sc(18f)), 12f, new Color(150, 220, 255));
+            int rowX = panel.X + ui.Sc(16f);
+            int rowWidth = width - ui.Sc(32f);
+            int rowY = panel.Y + ui.Sc(70f);
             bool storeReady = PurchaseStore?.IsEnabled() ?? false;
             foreach ((string productId, int amount, string fallbackPrice) in DiamondPackages) {
-                Rectangle row = new Rectangle(rowX, rowY, rowWidth, rowHeight - ui.Scale(6f));
-                ui.FillRoundedRect(row, UiRenderer.Ink(160), ui.Scale(6f));
+                Rectangle row = new Rectangle(rowX, rowY, rowWidth, rowHeight - ui.Sc(6f));
+                ui.RoundRect(row, UiRenderer.Ink(160), ui.Sc(6f));
                 string buttonLabel = storeReady ? Localize("구매") : Localize("준비 중");
-                int buttonWidth = Math.Max(ui.Scale(58f), (int)ui.MeasureText(buttonLabel, 12f) + ui.Scale(22f));
-                Rectangle buttonBounds = new Rectangle(row.Right - ui.Scale(8f) - buttonWidth, row.Y + ui.Scale(5f), buttonWidth, row.Height - ui.Scale(10f));
+                int buttonWidth = Math.Max(ui.Sc(58f), (int)ui.MeasureTextWidth(buttonLabel, 12f) + ui.Sc(22f));
+                Rectangle buttonBounds = new Rectangle(row.Right - ui.Sc(8f) - buttonWidth, row.Y + ui.Sc(5f), buttonWidth, row.Height - ui.Sc(10f));
                 // The store's price string is used once OnProductsLoaded has filled
                 // localizedNames. Until then the package's own fallback price is shown.
                 string price = localizedNames.TryGetValue(productId, out string localized) ? localized : fallbackPrice;
-                float priceWidth = ui.MeasureText(price, 13f);
-                ui.DrawText(price, new Vector2(buttonBounds.X - ui.Scale(10f) - priceWidth, row.Y + ui.Scale(13f)), 13f, new Color(200, 210, 224));
-                ui.DrawText(LocalizeFormat("{0:#,##0} 다이아", new object[] { amount }), new Vector2(row.X + ui.Scale(12f), row.Y + ui.Scale(12f)), 14f, new Color(150, 220, 255));
+                float priceWidth = ui.MeasureTextWidth(price, 13f);
+                ui.DrawText(price, new Vector2(buttonBounds.X - ui.Sc(10f) - priceWidth, row.Y + ui.Sc(13f)), 13f, new Color(200, 210, 224));
+                ui.DrawText(LocalizeFormat("{0:#,##0} 다이아", new object[] { amount }), new Vector2(row.X + ui.Sc(12f), row.Y + ui.Sc(12f)), 14f, new Color(150, 220, 255));
                 // The non-short-circuit & makes sure ui.Button runs for every row on every frame,
                 // even while the store is not ready. Only the purchase itself is gated on
                 // storeReady.
@@ -696,7 +696,7 @@ namespace Canvas {
                 }
                 rowY += rowHeight;
             }
-            rowY += ui.Scale(4f);
+            rowY += ui.Sc(4f);
             // Precedence is: an explicit purchaseMessage, then the guest warning, then the
             // store-ready hint. After that comes the mobile loading text, and finally the PC text.
             string message = purchaseMessage.Length > 0 ? purchaseMessage
@@ -704,9 +704,9 @@ namespace Canvas {
                 : storeReady ? Localize("스토어 결제창이 열립니다.")
                 : IsMobilePlatform() ? Localize(kLoading)
                 : Localize("PC 에서는 홈페이지에서 충전할 수 있어요.");
-            ui.DrawWrappedText(message, new Rectangle(rowX, rowY, rowWidth, ui.Scale(34f)), 11.5f, new Color(178, 190, 206));
-            int closeHeight = ui.Scale(40f);
-            if (ui.Button(new Rectangle(rowX, panel.Bottom - closeHeight - ui.Scale(12f), rowWidth, closeHeight), Localize("닫기"), 15f)) {
+            ui.DrawWrappedText(message, new Rectangle(rowX, rowY, rowWidth, ui.Sc(34f)), 11.5f, new Color(178, 190, 206));
+            int closeHeight = ui.Sc(40f);
+            if (ui.Button(new Rectangle(rowX, panel.Bottom - closeHeight - ui.Sc(12f), rowWidth, closeHeight), Localize("닫기"), 15f)) {
                 hasOverlay = false;
                 purchaseMessage = "";
                 purchaseTimeout = 0f;
@@ -770,15 +770,15 @@ namespace Canvas {
                 }
             }
             ui.DimScreen(viewport, 150);
-            int width = ui.Scale(340f);
-            int height = ui.Scale(160f);
+            int width = ui.Sc(340f);
+            int height = ui.Sc(160f);
             Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.DrawPanel(panel);
-            ui.DrawCenteredText(LocalizeFormat("정말 {0}를 선택하시겠습니까?", new object[] { name }), new Rectangle(panel.X, panel.Y + ui.Scale(30f), width, ui.Scale(24f)), 15f, Color.White);
-            int buttonWidth = ui.Scale(120f);
-            int buttonHeight = ui.Scale(42f);
-            int gap = ui.Scale(20f);
-            int buttonY = panel.Bottom - buttonHeight - ui.Scale(16f);
+            ui.DrawTextCentered(LocalizeFormat("정말 {0}를 선택하시겠습니까?", new object[] { name }), new Rectangle(panel.X, panel.Y + ui.Sc(30f), width, ui.Sc(24f)), 15f, Color.White);
+            int buttonWidth = ui.Sc(120f);
+            int buttonHeight = ui.Sc(42f);
+            int gap = ui.Sc(20f);
+            int buttonY = panel.Bottom - buttonHeight - ui.Sc(16f);
             if (ui.Button(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonY, buttonWidth, buttonHeight), Localize("아니오"), 15f)) {
                 pendingProductIndex = -1;
             }
@@ -899,7 +899,7 @@ namespace Canvas {
             }
             HudLayout layout = cached.Value;
             float scale = ComputeScale(viewport);
-            ui.Begin(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale);
+            ui.BindGraphics(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale);
             barsBottom = 0;
             shopButtonBounds = Rectangle.Empty;
             spriteBatch.Begin();

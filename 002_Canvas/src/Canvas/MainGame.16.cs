@@ -604,10 +604,10 @@ public partial class MainGame : Game
 
     private Rectangle DrawTitledBox(Rectangle bounds, string placeholder)
     {
-        ui.FillRounded(bounds, isConfirmOpen ? UiKit.Accent(165) : UiKit.Steel(80), ui.Scale(6f));
-        ui.RoundGradient(new Rectangle(bounds.X + ui.Scale(1f), bounds.Y + ui.Scale(1f), bounds.Width - ui.Scale(2f), bounds.Height - ui.Scale(2f)), UiKit.Rgba(20, 44, 48, 178), UiKit.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
-        float textX = (float)bounds.X + ui.Scale(10f);
-        float textY = (float)bounds.Y + ui.Scale(8f);
+        ui.RoundRect(bounds, isConfirmOpen ? UiKit.Cyan(165) : UiKit.Steel(80), ui.Sc(6f));
+        ui.RoundGradient(new Rectangle(bounds.X + ui.Sc(1f), bounds.Y + ui.Sc(1f), bounds.Width - ui.Sc(2f), bounds.Height - ui.Sc(2f)), UiKit.Premul(20, 44, 48, 178), UiKit.Premul(8, 18, 25, 168), ui.Sc(5f), 28);
+        float textX = (float)bounds.X + ui.Sc(10f);
+        float textY = (float)bounds.Y + ui.Sc(8f);
         DrawTextField(confirmButton, isConfirmOpen, textX, textY, 13f, placeholder, new Color(140, 152, 168), bounds);
         // A click on the box consumes the click, focuses the field and places the caret at the
         // pointer.
@@ -627,22 +627,22 @@ public partial class MainGame : Game
 
     private void DrawClubPanel(Viewport viewport)
     {
-        int width = Math.Min(ui.Scale(330f), viewport.Width - ui.Scale(16f));
-        int height = Math.Min(ui.Scale(430f), viewport.Height - ui.Scale(24f));
+        int width = Math.Min(ui.Sc(330f), viewport.Width - ui.Sc(16f));
+        int height = Math.Min(ui.Sc(430f), viewport.Height - ui.Sc(24f));
         Vector2 offset = GetPanelOffset("club", width, height, viewport, 12);
         // The panel is centered, then shifted by the offset stored for "club".
         Rectangle panel = new Rectangle((viewport.Width - width) / 2 + (int)offset.X, (viewport.Height - height) / 2 + (int)offset.Y, width, height);
         clubPanelBounds = panel;
         ui.DrawPanel(panel);
-        TryDragPanel("club", 63, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
-        int left = panel.X + ui.Scale(16f);
-        int contentWidth = width - ui.Scale(32f);
-        ui.DrawTextCentered(Localize("동아리"), new Rectangle(panel.X, panel.Y + ui.Scale(10f), width, ui.Scale(26f)), 17f, UiKit.TitleColor);
-        int y = panel.Y + ui.Scale(42f);
-        DrawTitledBox(new Rectangle(left, y, contentWidth, ui.Scale(30f)), Localize("동아리 이름 입력"));
-        y += ui.Scale(36f);
-        int halfWidth = (contentWidth - ui.Scale(8f)) / 2;
-        if (ui.Button(new Rectangle(left, y, halfWidth, ui.Scale(30f)), Localize("만들기 (열쇠 5개)"), 12f))
+        TryDragPanel("club", 63, new Rectangle(panel.X, panel.Y, width, ui.Sc(34f)));
+        int left = panel.X + ui.Sc(16f);
+        int contentWidth = width - ui.Sc(32f);
+        ui.DrawTextCentered(Localize("동아리"), new Rectangle(panel.X, panel.Y + ui.Sc(10f), width, ui.Sc(26f)), 17f, UiKit.TitleColor);
+        int y = panel.Y + ui.Sc(42f);
+        DrawTitledBox(new Rectangle(left, y, contentWidth, ui.Sc(30f)), Localize("동아리 이름 입력"));
+        y += ui.Sc(36f);
+        int halfWidth = (contentWidth - ui.Sc(8f)) / 2;
+        if (ui.Button(new Rectangle(left, y, halfWidth, ui.Sc(30f)), Localize("만들기 (열쇠 5개)"), 12f))
         {
             // Names that are empty after trimming are rejected locally and never sent.
             if (confirmButton.Text.Trim().Length == 0)
@@ -654,7 +654,7 @@ public partial class MainGame : Game
                 gameSession?.CreateClub(confirmButton.Text.Trim());
             }
         }
-        if (ui.Button(new Rectangle(left + halfWidth + ui.Scale(8f), y, halfWidth, ui.Scale(30f)), Localize("동방갈래 (입장)"), 12f))
+        if (ui.Button(new Rectangle(left + halfWidth + ui.Sc(8f), y, halfWidth, ui.Sc(30f)), Localize("동방갈래 (입장)"), 12f))
         {
             if (confirmButton.Text.Trim().Length == 0)
             {
@@ -665,29 +665,29 @@ public partial class MainGame : Game
                 gameSession?.JoinClub(confirmButton.Text.Trim());
             }
         }
-        y += ui.Scale(38f);
+        y += ui.Sc(38f);
         ui.DrawText(Localize("내 동아리"), new Vector2(left, y), 12f, UiKit.Gold(255));
         // The sort button appears only when there is more than one club.
-        if (clubs.Count > 1 && ui.Button(new Rectangle(left + contentWidth - ui.Scale(72f), y - ui.Scale(4f), ui.Scale(72f), ui.Scale(20f)), Localize("가나다순"), 10f))
+        if (clubs.Count > 1 && ui.Button(new Rectangle(left + contentWidth - ui.Sc(72f), y - ui.Sc(4f), ui.Sc(72f), ui.Sc(20f)), Localize("가나다순"), 10f))
         {
             SortMembersByGroup();
         }
-        y += ui.Scale(18f);
-        int rowHeight = ui.Scale(24f);
+        y += ui.Sc(18f);
+        int rowHeight = ui.Sc(24f);
         if (clubs.Count == 0)
         {
-            ui.DrawText(Localize("소속된 동아리가 없어요."), new Vector2(left + ui.Scale(4f), (float)y + ui.Scale(2f)), 10f, new Color(150, 162, 178));
+            ui.DrawText(Localize("소속된 동아리가 없어요."), new Vector2(left + ui.Sc(4f), (float)y + ui.Sc(2f)), 10f, new Color(150, 162, 178));
             y += rowHeight;
         }
         else
         {
-            int rowH = rowHeight + ui.Scale(3f);
+            int rowH = rowHeight + ui.Sc(3f);
             // At most 5 rows are visible, and the trailing gap is removed. At scale 1, rowH is 27,
             // so 7 clubs give a 132 px list over 186 px of content.
-            Rectangle list = new Rectangle(left, y, contentWidth, rowH * Math.Min(clubs.Count, 5) - ui.Scale(3f));
-            int contentHeight = clubs.Count * rowH - ui.Scale(3f);
-            ui.UpdateScroll(63401, list, contentHeight, ref clubScroll);
-            Rectangle previousClip = ui.PushClip(list);
+            Rectangle list = new Rectangle(left, y, contentWidth, rowH * Math.Min(clubs.Count, 5) - ui.Sc(3f));
+            int contentHeight = clubs.Count * rowH - ui.Sc(3f);
+            ui.ScrollArea(63401, list, contentHeight, ref clubScroll);
+            Rectangle previousClip = ui.BeginClip(list);
             for (int index = 0; index < clubs.Count; index++)
             {
                 ValueTuple<long, string, int, bool, string> club = clubs[index];
@@ -697,25 +697,25 @@ public partial class MainGame : Game
                 {
                     continue;
                 }
-                ui.FillRounded(row, UiKit.RowFill(120), ui.Scale(6f));
-                int arrowWidth = ui.Scale(26f);
-                int arrowsWidth = arrowWidth * 2 + ui.Scale(2f);
+                ui.RoundRect(row, UiKit.Ink(120), ui.Sc(6f));
+                int arrowWidth = ui.Sc(26f);
+                int arrowsWidth = arrowWidth * 2 + ui.Sc(2f);
                 Rectangle nameArea = new Rectangle(row.X, row.Y, row.Width - arrowsWidth, row.Height);
-                ui.DrawText(ui.Ellipsize(club.Item2, nameArea.Width - ui.Scale(58f), 11f), new Vector2(row.X + ui.Scale(8f), row.Y + ui.Scale(5f)), 11f, Color.White);
-                ui.DrawText(club.Item5, new Vector2(nameArea.Right - ui.Scale(46f), row.Y + ui.Scale(5f)), 10f, (club.Item5 == "방장") ? UiKit.Gold(255) : new Color(150, 230, 130));
+                ui.DrawText(ui.Ellipsize(club.Item2, nameArea.Width - ui.Sc(58f), 11f), new Vector2(row.X + ui.Sc(8f), row.Y + ui.Sc(5f)), 11f, Color.White);
+                ui.DrawText(club.Item5, new Vector2(nameArea.Right - ui.Sc(46f), row.Y + ui.Sc(5f)), 10f, (club.Item5 == "방장") ? UiKit.Gold(255) : new Color(150, 230, 130));
                 bool canMoveUp = index > 0 && clubs[index - 1].Item5 == club.Item5;
                 bool canMoveDown = index + 1 < clubs.Count && clubs[index + 1].Item5 == club.Item5;
                 bool pointerInList = UiKit.Contains(list, pointerPosition);
                 // Arrows act only while the pointer is inside the list, since a clipped arrow can
                 // lie under rows drawn outside it.
-                if ((canMoveUp && ui.Button(new Rectangle(row.Right - arrowsWidth, row.Y + ui.Scale(1f), arrowWidth, rowHeight - ui.Scale(2f)), "▲", 10f)) & pointerInList)
+                if ((canMoveUp && ui.Button(new Rectangle(row.Right - arrowsWidth, row.Y + ui.Sc(1f), arrowWidth, rowHeight - ui.Sc(2f)), "▲", 10f)) & pointerInList)
                 {
                     clickPending = false;
                     SwapMembers(index, index - 1);
                     // The loop stops after a swap because the list it iterates has just changed.
                     break;
                 }
-                if ((canMoveDown && ui.Button(new Rectangle(row.Right - arrowWidth, row.Y + ui.Scale(1f), arrowWidth, rowHeight - ui.Scale(2f)), "▼", 10f)) & pointerInList)
+                if ((canMoveDown && ui.Button(new Rectangle(row.Right - arrowWidth, row.Y + ui.Sc(1f), arrowWidth, rowHeight - ui.Sc(2f)), "▼", 10f)) & pointerInList)
                 {
                     clickPending = false;
                     SwapMembers(index, index + 1);
@@ -728,36 +728,36 @@ public partial class MainGame : Game
                     gameSession?.OpenClub(club.Item1);
                 }
             }
-            ui.PopClip(previousClip);
+            ui.EndClip(previousClip);
             ui.DrawScrollHint(list, contentHeight, clubScroll, elapsedTime);
-            y = list.Bottom + ui.Scale(3f);
+            y = list.Bottom + ui.Sc(3f);
         }
-        y += ui.Scale(6f);
-        ui.DrawText(Localize("인기 동아리"), new Vector2(left, y), 12f, UiKit.Accent(255));
-        y += ui.Scale(18f);
+        y += ui.Sc(6f);
+        ui.DrawText(Localize("인기 동아리"), new Vector2(left, y), 12f, UiKit.Cyan(255));
+        y += ui.Sc(18f);
         if (popularClubs.Count == 0)
         {
-            ui.DrawText(Localize("공개된 동아리가 아직 없어요."), new Vector2(left + ui.Scale(4f), (float)y + ui.Scale(2f)), 10f, new Color(150, 162, 178));
+            ui.DrawText(Localize("공개된 동아리가 아직 없어요."), new Vector2(left + ui.Sc(4f), (float)y + ui.Sc(2f)), 10f, new Color(150, 162, 178));
             y += rowHeight;
         }
         // Popular rows fill only the space left above the close button, which reserves 58 scaled
         // px. The count can be 0.
-        int visibleCount = Math.Max(0, (panel.Bottom - ui.Scale(58f) - y) / (rowHeight + ui.Scale(3f)));
+        int visibleCount = Math.Max(0, (panel.Bottom - ui.Sc(58f) - y) / (rowHeight + ui.Sc(3f)));
         for (int index = 0; index < popularClubs.Count && index < visibleCount; index++)
         {
             ValueTuple<long, string, int> popular = popularClubs[index];
             Rectangle row = new Rectangle(left, y, contentWidth, rowHeight);
-            ui.FillRounded(row, UiKit.RowFill(120), ui.Scale(6f));
-            ui.DrawText(index + 1 + ". " + popular.Item2, new Vector2(row.X + ui.Scale(8f), row.Y + ui.Scale(5f)), 11f, Color.White);
+            ui.RoundRect(row, UiKit.Ink(120), ui.Sc(6f));
+            ui.DrawText(index + 1 + ". " + popular.Item2, new Vector2(row.X + ui.Sc(8f), row.Y + ui.Sc(5f)), 11f, Color.White);
             if (clickPending && !ui.IsScrollDragging() && UiKit.Contains(row, pointerPosition))
             {
                 clickPending = false;
                 gameSession?.OpenClub(popular.Item1);
             }
-            y += rowHeight + ui.Scale(3f);
+            y += rowHeight + ui.Sc(3f);
         }
-        int closeHeight = ui.Scale(34f);
-        if (ui.Button(new Rectangle(left, panel.Bottom - closeHeight - ui.Scale(12f), contentWidth, closeHeight), Localize("닫기"), 15f))
+        int closeHeight = ui.Sc(34f);
+        if (ui.Button(new Rectangle(left, panel.Bottom - closeHeight - ui.Sc(12f), contentWidth, closeHeight), Localize("닫기"), 15f))
         {
             CloseClubPanel();
         }
@@ -768,33 +768,33 @@ public partial class MainGame : Game
         // remaining is -1 when no closure is scheduled. Otherwise it is the seconds left, never
         // below 0.
         float remaining = ((clubClosureTime >= 0f) ? Math.Max(0f, clubClosureTime - elapsedTime) : (-1f));
-        int width = Math.Min(ui.Scale(300f), viewport.Width - ui.Scale(16f));
-        int height = Math.Min(ui.Scale(360f), viewport.Height - ui.Scale(24f));
+        int width = Math.Min(ui.Sc(300f), viewport.Width - ui.Sc(16f));
+        int height = Math.Min(ui.Sc(360f), viewport.Height - ui.Sc(24f));
         Vector2 offset = GetPanelOffset("clubManager", width, height, viewport, 12);
         Rectangle panel = new Rectangle((viewport.Width - width) / 2 + (int)offset.X, (viewport.Height - height) / 2 + (int)offset.Y, width, height);
         clubManagerBounds = panel;
         ui.DrawPanel(panel);
-        TryDragPanel("clubManager", 64, new Rectangle(panel.X, panel.Y, width, ui.Scale(34f)));
-        int left = panel.X + ui.Scale(14f);
-        int contentWidth = width - ui.Scale(28f);
-        ui.DrawTextCentered(LocalizeFormat("{0} — 동아리 관리", clubName), new Rectangle(panel.X, panel.Y + ui.Scale(10f), width, ui.Scale(26f)), 14f, UiKit.TitleColor);
-        int y = panel.Y + ui.Scale(42f);
+        TryDragPanel("clubManager", 64, new Rectangle(panel.X, panel.Y, width, ui.Sc(34f)));
+        int left = panel.X + ui.Sc(14f);
+        int contentWidth = width - ui.Sc(28f);
+        ui.DrawTextCentered(LocalizeFormat("{0} — 동아리 관리", clubName), new Rectangle(panel.X, panel.Y + ui.Sc(10f), width, ui.Sc(26f)), 14f, UiKit.TitleColor);
+        int y = panel.Y + ui.Sc(42f);
         ui.DrawText(Localize("부매니저"), new Vector2(left, y), 12f, new Color(150, 230, 130));
-        y += ui.Scale(18f);
-        int rowHeight = ui.Scale(24f);
+        y += ui.Sc(18f);
+        int rowHeight = ui.Sc(24f);
         if (subManagers.Count == 0)
         {
-            ui.DrawText(Localize("부매니저가 없어요."), new Vector2(left + ui.Scale(4f), (float)y + ui.Scale(2f)), 10f, new Color(150, 162, 178));
-            y += rowHeight + ui.Scale(4f);
+            ui.DrawText(Localize("부매니저가 없어요."), new Vector2(left + ui.Sc(4f), (float)y + ui.Sc(2f)), 10f, new Color(150, 162, 178));
+            y += rowHeight + ui.Sc(4f);
         }
         else
         {
-            int rowH = rowHeight + ui.Scale(3f);
+            int rowH = rowHeight + ui.Sc(3f);
             // The sub-manager list always reserves 4 rows of height.
-            Rectangle list = new Rectangle(left, y, contentWidth, rowH * 4 - ui.Scale(3f));
-            int contentHeight = subManagers.Count * rowH - ui.Scale(3f);
-            ui.UpdateScroll(63400, list, contentHeight, ref subManagerScroll);
-            Rectangle previousClip = ui.PushClip(list);
+            Rectangle list = new Rectangle(left, y, contentWidth, rowH * 4 - ui.Sc(3f));
+            int contentHeight = subManagers.Count * rowH - ui.Sc(3f);
+            ui.ScrollArea(63400, list, contentHeight, ref subManagerScroll);
+            Rectangle previousClip = ui.BeginClip(list);
             for (int index = 0; index < subManagers.Count; index++)
             {
                 ValueTuple<long, string> member = subManagers[index];
@@ -803,27 +803,27 @@ public partial class MainGame : Game
                 {
                     continue;
                 }
-                ui.FillRounded(row, UiKit.RowFill(120), ui.Scale(6f));
-                ui.DrawText(member.Item2, new Vector2(row.X + ui.Scale(8f), row.Y + ui.Scale(5f)), 11f, Color.White);
+                ui.RoundRect(row, UiKit.Ink(120), ui.Sc(6f));
+                ui.DrawText(member.Item2, new Vector2(row.X + ui.Sc(8f), row.Y + ui.Sc(5f)), 11f, Color.White);
                 // Only the owner gets dismiss buttons.
                 if (!isClubOwner)
                 {
                     continue;
                 }
-                Rectangle dismissButton = new Rectangle(row.Right - ui.Scale(48f), row.Y + ui.Scale(2f), ui.Scale(44f), rowHeight - ui.Scale(4f));
+                Rectangle dismissButton = new Rectangle(row.Right - ui.Sc(48f), row.Y + ui.Sc(2f), ui.Sc(44f), rowHeight - ui.Sc(4f));
                 if (ui.Button(dismissButton, Localize("해임"), 10f))
                 {
                     gameSession?.DismissSubManager(clubId, member.Item1);
                 }
             }
-            ui.PopClip(previousClip);
+            ui.EndClip(previousClip);
             ui.DrawScrollHint(list, contentHeight, subManagerScroll, elapsedTime);
-            y = list.Bottom + ui.Scale(7f);
+            y = list.Bottom + ui.Sc(7f);
         }
         if (isClubOwner)
         {
-            DrawTitledBox(new Rectangle(left, y, contentWidth - ui.Scale(66f), ui.Scale(28f)), Localize("닉네임 입력"));
-            if (ui.Button(new Rectangle(left + contentWidth - ui.Scale(60f), y, ui.Scale(60f), ui.Scale(28f)), Localize("임명"), 11f))
+            DrawTitledBox(new Rectangle(left, y, contentWidth - ui.Sc(66f), ui.Sc(28f)), Localize("닉네임 입력"));
+            if (ui.Button(new Rectangle(left + contentWidth - ui.Sc(60f), y, ui.Sc(60f), ui.Sc(28f)), Localize("임명"), 11f))
             {
                 if (confirmButton.Text.Trim().Length == 0)
                 {
@@ -835,34 +835,34 @@ public partial class MainGame : Game
                     confirmButton.Clear();
                 }
             }
-            y += ui.Scale(34f);
-            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Scale(28f)), isClubPublic ? Localize("공개 중 — 비공개로 전환") : Localize("비공개 — 공개로 전환"), 11f))
+            y += ui.Sc(34f);
+            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Sc(28f)), isClubPublic ? Localize("공개 중 — 비공개로 전환") : Localize("비공개 — 공개로 전환"), 11f))
             {
                 gameSession?.SetClubPublic(clubId, !isClubPublic);
             }
-            y += ui.Scale(34f);
+            y += ui.Sc(34f);
             // 5400 seconds remaining shows as 1 hour 30 minutes.
             string text = ((remaining >= 0f) ? LocalizeFormat("폐쇄 취소 (남은 {0}시간 {1}분)", (int)(remaining / 3600f), (int)((remaining % 3600f) / 60f)) : Localize("동아리 폐쇄 예약 (24시간 뒤 삭제)"));
-            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Scale(28f)), text, 11f))
+            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Sc(28f)), text, 11f))
             {
                 // The flag is true exactly when a countdown is shown, the case where the label
                 // offers cancelling.
                 gameSession?.SetClubClosing(clubId, remaining >= 0f);
             }
-            y += ui.Scale(34f);
+            y += ui.Sc(34f);
         }
         else if (isSubManager)
         {
-            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Scale(28f)), Localize("부매니저 사임"), 11f))
+            if (ui.Button(new Rectangle(left, y, contentWidth, ui.Sc(28f)), Localize("부매니저 사임"), 11f))
             {
                 gameSession?.ResignSubManager(clubId);
                 // Resigning closes the manager panel at once.
                 isClubManagerOpen = false;
             }
-            y += ui.Scale(34f);
+            y += ui.Sc(34f);
         }
-        int closeHeight = ui.Scale(32f);
-        if (ui.Button(new Rectangle(left, panel.Bottom - closeHeight - ui.Scale(12f), contentWidth, closeHeight), Localize("닫기"), 15f))
+        int closeHeight = ui.Sc(32f);
+        if (ui.Button(new Rectangle(left, panel.Bottom - closeHeight - ui.Sc(12f), contentWidth, closeHeight), Localize("닫기"), 15f))
         {
             isClubManagerOpen = false;
         }
@@ -907,7 +907,7 @@ public partial class MainGame : Game
         // moved panel keeps its own offset afterward.
         if (pickerMode && !panelLayouts.ContainsKey("colorPicker"))
         {
-            GetPanelLayout("colorPicker").first = new Vector2((float)(-ui.Scale(300f)), 0f);
+            GetPanelLayout("colorPicker").first = new Vector2((float)(-ui.Sc(300f)), 0f);
         }
         isLocked = true;
     }

@@ -58,12 +58,12 @@ namespace Canvas
             }
             if (!isColorPickerMode)
             {
-                ui.A(viewport, 150);
+                ui.DimScreen(viewport, 150);
             }
             Rectangle rectangle = GetDialogBounds(viewport);
             int width = rectangle.Width;
             int height = rectangle.Height;
-            ui.A(rectangle, null);
+            ui.DrawPanel(rectangle, null);
             int padding = ui.A(16f);
             int left = rectangle.X + padding;
             int innerWidth = width - padding * 2;
@@ -73,11 +73,11 @@ namespace Canvas
                 // mode.
                 TryDragPanel("colorPicker", 71, new Rectangle(rectangle.X, rectangle.Y, width, ui.A(40f)));
             }
-            ui.A(dialogTitle, new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(dialogTitle, new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(26f)), 17f, UiRenderer.fhh);
             int pickerTop = rectangle.Y + ui.A(46f);
             int pickerHeight = height - ui.A(46f) - ui.A(112f) - GetExtraControlsHeight();
             Rectangle pickerRect = new Rectangle(left, pickerTop, innerWidth, Math.Max(ui.A(80f), pickerHeight));
-            if (ui.A(7100, pickerRect, ref hue, ref saturation2, ref brightness))
+            if (ui.ColorPicker(7100, pickerRect, ref hue, ref saturation2, ref brightness))
             {
                 // A drag on the picker drops the preset selection and ends any hex edit before
                 // notifying.
@@ -100,11 +100,11 @@ namespace Canvas
             int rowTop = pickerRect.Bottom + ui.A(12f);
             int rowHeight = ui.A(34f);
             Rectangle swatchRect = new Rectangle(left, rowTop, ui.A(48f), rowHeight);
-            ui.A(swatchRect, new Color((int)red, (int)green, (int)blue), ui.A(6f));
+            ui.RoundRect(swatchRect, new Color((int)red, (int)green, (int)blue), ui.A(6f));
             Rectangle hexRect = new Rectangle(swatchRect.Right + ui.A(10f), rowTop, left + innerWidth - swatchRect.Right - ui.A(10f), rowHeight);
-            bool hovered = UiRenderer.A(hexRect, pointerPosition);
-            ui.A(hexRect, isHexEditing ? UiRenderer.C(110) : ((!hovered) ? UiRenderer.a(70) : UiRenderer.C(72)), ui.A(7f));
-            ui.A(new Rectangle(hexRect.X + ui.A(1f), hexRect.Y + ui.A(1f), hexRect.Width - ui.A(2f), hexRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+            bool hovered = UiRenderer.Contains(hexRect, pointerPosition);
+            ui.RoundRect(hexRect, isHexEditing ? UiRenderer.Cyan(110) : ((!hovered) ? UiRenderer.Steel(70) : UiRenderer.Cyan(72)), ui.A(7f));
+            ui.RoundRect(new Rectangle(hexRect.X + ui.A(1f), hexRect.Y + ui.A(1f), hexRect.Width - ui.A(2f), hexRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
             float textX = hexRect.X + ui.A(10f);
             float textY = hexRect.Y + ui.A(8f);
             if (isHexEditing)
@@ -114,8 +114,8 @@ namespace Canvas
             else
             {
                 // X6 always prints six hex digits, zero-padded.
-                ui.A($"#{colorValue:X6}", new Vector2(textX, textY), 15f, Color.White);
-                ui.A(dmm("코드 입력"), new Vector2(hexRect.Right - ui.A(70f), textY + ui.A(2f)), 11f, new Color(140, 150, 164));
+                ui.DrawText($"#{colorValue:X6}", new Vector2(textX, textY), 15f, Color.White);
+                ui.DrawText(dmm("코드 입력"), new Vector2(hexRect.Right - ui.A(70f), textY + ui.A(2f)), 11f, new Color(140, 150, 164));
             }
             if (clickPending && hovered)
             {
@@ -136,8 +136,8 @@ namespace Canvas
                 int sliderHeight = ui.A(44f);
                 float previousSaturation = saturationLevel;
                 float previousBrightness = brightnessLevel;
-                ui.A(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), dmm("채도"), ref saturationLevel, 0f, 200f, $"{BoostX}%", 13f);
-                ui.A(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), dmm("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY}%", 13f);
+                ui.Slider(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), dmm("채도"), ref saturationLevel, 0f, 200f, $"{BoostX}%", 13f);
+                ui.Slider(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), dmm("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY}%", 13f);
                 // The callback fires only when BoostX or BoostY differs from the rounded level
                 // from before the slider call, not on every sub-percent drag step.
                 if (BoostX != (int)MathF.Round(previousSaturation) || BoostY != (int)MathF.Round(previousBrightness))
@@ -150,7 +150,7 @@ namespace Canvas
             // of 308 gives 149 each.
             int buttonWidth = (innerWidth - ui.A(10f)) / 2;
             int y = rectangle.Bottom - buttonHeight - ui.A(12f);
-            if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), "확인", 15f))
+            if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), "확인", 15f))
             {
                 if (isHexEditing)
                 {
@@ -163,7 +163,7 @@ namespace Canvas
                 CloseColorPicker();
                 action?.Invoke(arg);
             }
-            if (ui.b(new Rectangle(left, y, buttonWidth, buttonHeight), "취소", 15f))
+            if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), "취소", 15f))
             {
                 // The cancel callback is captured before closing, the same way as confirm.
                 Action obj = onCancel;
@@ -257,7 +257,7 @@ namespace Canvas
             spriteBatch.Begin();
             if (fullScreen)
             {
-                spriteBatch.Draw(pixelTexture, new Rectangle(0, 0, viewport.Width, viewport.Height), UiRenderer.A(0, 0, 0, 118));
+                spriteBatch.Draw(pixelTexture, new Rectangle(0, 0, viewport.Width, viewport.Height), UiRenderer.Premul(0, 0, 0, 118));
                 Vector2 center = new Vector2((float)viewport.Width / 2f, (float)viewport.Height / 2f);
                 DrawSpinner(center + new Vector2(0f, -22f * scale), 18f * scale, 3.2f * scale, SkyBlue);
                 FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
@@ -326,9 +326,9 @@ namespace Canvas
             float top = MathF.Max((float)WindowBounds.Left + GetClassicOffset() + 8f * scale, 10f * scale);
             float radius = height * 0.5f;
             // A dark copy offset by 1.5 and 2.5 * scale serves as the drop shadow.
-            DrawNinePatchPanel(left + 1.5f * scale, top + 2.5f * scale, width, height, radius, UiRenderer.A(0, 0, 0, 52) * opacity);
-            DrawNinePatchPanel(left, top, width, height, radius, UiRenderer.a(58) * opacity);
-            DrawNinePatchPanel(left + scale, top + scale, width - 2f * scale, height - 2f * scale, MathF.Max(1f, radius - scale), UiRenderer.A(8, 13, 26, 178) * opacity);
+            DrawNinePatchPanel(left + 1.5f * scale, top + 2.5f * scale, width, height, radius, UiRenderer.Premul(0, 0, 0, 52) * opacity);
+            DrawNinePatchPanel(left, top, width, height, radius, UiRenderer.Steel(58) * opacity);
+            DrawNinePatchPanel(left + scale, top + scale, width - 2f * scale, height - 2f * scale, MathF.Max(1f, radius - scale), UiRenderer.Premul(8, 13, 26, 178) * opacity);
             float dotSize = 8f * scale;
             DrawNinePatchPanel(left + 16f * scale, top + (height - dotSize) / 2f, dotSize, dotSize, dotSize * 0.5f, dotColor * (dotAlpha * opacity));
             if (fontSystem != null)

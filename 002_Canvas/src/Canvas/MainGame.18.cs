@@ -34,14 +34,14 @@ namespace Canvas
 			string title = dmm("표정 선택");
 			Vector2 titleSize = titleFont.MeasureString(title);
 			Vector2 titlePosition = new Vector2((float)(bounds.X + cellPadding), (float)bounds.Y + (float)cellPadding + ((float)cellHeight - titleSize.Y) / 2f);
-			this.DrawOutlinedText(titleFont, title, titlePosition, new Color(224, 242, 250), UiRenderer.A(0, 12, 22, 235));
+			this.DrawOutlinedText(titleFont, title, titlePosition, new Color(224, 242, 250), UiRenderer.Premul(0, 12, 22, 235));
 			for (int i = 0; i < cells.Count; i++)
 			{
 				// expressionIndices maps a cell position to an EmoteOptions index, so it needs at
 				// least as many entries as there are cells.
 				int index = expressionIndices[i];
 				Rectangle cell = cells[i];
-				bool hovered = UiRenderer.A(cell, pointerPosition);
+				bool hovered = UiRenderer.Contains(cell, pointerPosition);
 				// The selection highlight lasts only while hoverTimer is positive.
 				bool selected = hoverTimer > 0f && selectedExpression == this.TranslateKey(EmoteOptions[index].Id);
 				bool highlighted = hovered || selected;
@@ -52,7 +52,7 @@ namespace Canvas
 				float iconSize = MathF.Min((float)cell.Height * 0.56f, (float)cell.Width * 0.25f);
 				float iconX = (float)cell.X + MathF.Max((float)cell.Height * 0.19f, iconSize * 0.68f);
 				float iconY = (float)cell.Y + (float)cell.Height * 0.5f;
-				this.DrawNinePatchPanel(iconX - iconSize * 0.5f, iconY - iconSize * 0.5f, iconSize, iconSize, iconSize * 0.5f, highlighted ? UiRenderer.A(18, 155, 190, 116) : UiRenderer.A(16, 72, 96, 92));
+				this.DrawNinePatchPanel(iconX - iconSize * 0.5f, iconY - iconSize * 0.5f, iconSize, iconSize, iconSize * 0.5f, highlighted ? UiRenderer.Premul(18, 155, 190, 116) : UiRenderer.Premul(16, 72, 96, 92));
 				this.DrawExpressionIcon(index, iconX, iconY, iconSize * 0.68f, highlighted ? Color.White : new Color(196, 220, 232));
 				string label = dmm(EmoteOptions[index].Label);
 				SpriteFontBase labelFont = (fallbackFontSystem ?? fontSystem).GetFont(Math.Max(IsMobilePlatform() ? 18 : 15, (int)((float)cell.Height * (IsMobilePlatform() ? 0.39f : 0.36f))));
@@ -61,7 +61,7 @@ namespace Canvas
 				// The label is centred in the space between the icon's right edge and the cell's
 				// right edge.
 				Vector2 labelPosition = new Vector2(labelLeft + ((float)cell.Right - labelLeft - labelSize.X) / 2f, (float)cell.Y + ((float)cell.Height - labelSize.Y) / 2f);
-				this.DrawOutlinedText(labelFont, label, labelPosition, highlighted ? Color.White : new Color(224, 234, 242), UiRenderer.A(0, 12, 22, 238));
+				this.DrawOutlinedText(labelFont, label, labelPosition, highlighted ? Color.White : new Color(224, 234, 242), UiRenderer.Premul(0, 12, 22, 238));
 			}
 		}
 
@@ -99,7 +99,7 @@ namespace Canvas
 				else if (kind == 1)
 				{
 					this.DrawArc(x, y + size * 0.22f, size * 0.18f, size * 0.12f, 0f, 180f, lineWidth, color, 8);
-					this.DrawNinePatchPanel(x + size * 0.29f, y + size * 0.02f, size * 0.1f, size * 0.18f, size * 0.05f, UiRenderer.C(220));
+					this.DrawNinePatchPanel(x + size * 0.29f, y + size * 0.02f, size * 0.1f, size * 0.18f, size * 0.05f, UiRenderer.Cyan(220));
 				}
 				else
 				{
@@ -230,23 +230,23 @@ namespace Canvas
 
 		private void DrawTermsDialog(Rectangle bounds, int left, int top, int width, int buttonHeight)
 		{
-			ui.A(dmm("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.fhh);
+			ui.DrawTextCentered(dmm("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.fhh);
 			top += ui.A(28f);
 			string text = dmm("조이톡은 여러 사람이 함께 쓰는 공간이에요. 계속하려면 아래 약관에 동의해 주세요.\n\n• 욕설·혐오·성적 표현 등 불쾌한 콘텐츠와 괴롭힘은 허용하지 않아요.\n• 신고된 콘텐츠는 24시간 안에 검토해 삭제하고, 위반한 이용자는 이용을 제한하거나 퇴출해요.\n• 상대 프로필의 [신고하기]·[차단]으로 누구든 신고하고 차단할 수 있어요.");
 			// Leaves room for two button rows plus the 12, 8 and 12 gaps below the text.
 			int textHeight = bounds.Bottom - top - buttonHeight * 2 - ui.A(12f) - ui.A(8f) - ui.A(12f);
-			ui.a(text, new Rectangle(left, top, width, textHeight), 12.5f, new Color(222, 230, 240));
+			ui.DrawWrappedText(text, new Rectangle(left, top, width, textHeight), 12.5f, new Color(222, 230, 240));
 			int linkTop = bounds.Bottom - buttonHeight * 2 - ui.A(12f) - ui.A(8f);
 			int halfWidth = (width - ui.A(8f)) / 2;
-			if (ui.b(new Rectangle(left, linkTop, halfWidth, buttonHeight), dmm("이용약관"), 13f))
+			if (ui.TextButton(new Rectangle(left, linkTop, halfWidth, buttonHeight), dmm("이용약관"), 13f))
 			{
 				OpenUrl(GetSiteBaseUrl() + "/terms");
 			}
-			if (ui.b(new Rectangle(left + halfWidth + ui.A(8f), linkTop, width - halfWidth - ui.A(8f), buttonHeight), dmm("개인정보처리방침"), 13f))
+			if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), linkTop, width - halfWidth - ui.A(8f), buttonHeight), dmm("개인정보처리방침"), 13f))
 			{
 				OpenUrl(GetSiteBaseUrl() + "/privacy");
 			}
-			if (ui.b(new Rectangle(left, bounds.Bottom - buttonHeight - ui.A(12f), width, buttonHeight), dmm("동의하고 시작하기"), 15f))
+			if (ui.TextButton(new Rectangle(left, bounds.Bottom - buttonHeight - ui.A(12f), width, buttonHeight), dmm("동의하고 시작하기"), 15f))
 			{
 				AcceptTerms();
 			}
@@ -297,18 +297,18 @@ namespace Canvas
 			// The panel is centred, then shifted by the saved drag offset.
 			Rectangle block = new Rectangle((viewport.Width - width) / 2 + (int)offset.X, (viewport.Height - height) / 2 + (int)offset.Y, width, height);
 			familyBounds = block;
-			ui.f(block);
+			ui.DrawDefaultPanel(block);
 			this.TryDragPanel("family", 65, new Rectangle(block.X, block.Y, width, ui.A(34f)));
 			cursor.Start = block.X + ui.A(16f);
 			int contentWidth = width - ui.A(32f);
-			ui.A(dmm("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+			ui.DrawTextCentered(dmm("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
 			// While a confirmation is pending, every panel action below is gated on
 			// !cursor.Enabled. ui.b is still evaluated first, but its result is ignored until the
 			// dialog is resolved.
 			cursor.Enabled = pendingAction2 != 0;
 			if (cursor.Enabled)
 			{
-				ui.a(block);
+				ui.BlockInputUnder(block);
 			}
 			cursor.End = block.Y + ui.A(40f);
 			DrawFamilySection(dmm("원가족 (부모)"), originFamily, false, ref cursor);
@@ -319,7 +319,7 @@ namespace Canvas
 			cursor.End += ui.A(34f);
 			int buttonWidth = (contentWidth - ui.A(8f)) / 2;
 			int buttonHeight = ui.A(28f);
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("혼인신고 (10만)"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("혼인신고 (10만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily != null)
 				{
@@ -334,7 +334,7 @@ namespace Canvas
 					pendingAction2 = 1;
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("이혼신고"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("이혼신고"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
@@ -348,7 +348,7 @@ namespace Canvas
 			cursor.End += buttonHeight + ui.A(6f);
 			// Registering or deleting a child goes straight to gameSession with no confirmation
 			// step, unlike the four actions with codes.
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("자녀 등록"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("자녀 등록"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
@@ -359,7 +359,7 @@ namespace Canvas
 					gameSession?.g(confirmButton.Text.Trim());
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("자녀 삭제"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("자녀 삭제"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
@@ -371,7 +371,7 @@ namespace Canvas
 				}
 			}
 			cursor.End += buttonHeight + ui.A(6f);
-			if (ui.b(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("가족 탈퇴"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("가족 탈퇴"), 11f) && !cursor.Enabled)
 			{
 				if (originFamily == null)
 				{
@@ -382,7 +382,7 @@ namespace Canvas
 					pendingAction2 = 4;
 				}
 			}
-			if (ui.b(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
@@ -398,31 +398,31 @@ namespace Canvas
 				}
 			}
 			int closeHeight = ui.A(32f);
-			if (ui.b(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), dmm("닫기"), 15f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), dmm("닫기"), 15f) && !cursor.Enabled)
 			{
 				CloseFamilyPanel();
 			}
 			// The dialog is drawn after ui.c(), so it is laid over the panel.
-			ui.c();
+			ui.RestoreInput();
 			if (pendingAction2 != 0)
 			{
-				ui.A(viewport, 130);
+				ui.DimScreen(viewport, 130);
 				int dialogWidth = Math.Min(ui.A(272f), width - ui.A(16f));
 				int dialogHeight = ui.A(150f);
 				Rectangle dialog = new Rectangle(block.X + (width - dialogWidth) / 2, block.Y + (height - dialogHeight) / 2, dialogWidth, dialogHeight);
-				ui.f(dialog);
+				ui.DrawDefaultPanel(dialog);
 				// Text by pending code: 1 is the proposal naming the trimmed nickname, 2 divorce,
 				// 3 family room purchase, and any other value leaving the origin family.
 				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? dmm("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? dmm("가족방을 10,000,000 BN에 구입할까요?") : dmm("원가족에서 탈퇴할까요?"))) : A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
-				ui.a(text, new Rectangle(dialog.X + ui.A(14f), dialog.Y + ui.A(16f), dialogWidth - ui.A(28f), dialogHeight - ui.A(70f)), 12f, Color.White);
+				ui.DrawWrappedText(text, new Rectangle(dialog.X + ui.A(14f), dialog.Y + ui.A(16f), dialogWidth - ui.A(28f), dialogHeight - ui.A(70f)), 12f, Color.White);
 				int dialogButtonHeight = ui.A(32f);
 				int dialogButtonWidth = (dialogWidth - ui.A(28f) - ui.A(8f)) / 2;
 				int dialogButtonTop = dialog.Bottom - dialogButtonHeight - ui.A(12f);
-				if (ui.b(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("취소"), 15f))
+				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("취소"), 15f))
 				{
 					pendingAction2 = 0;
 				}
-				if (ui.b(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("확인"), 15f))
+				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("확인"), 15f))
 				{
 					// The codes must match the ones set above: 1 marriage, 2 divorce, 3 family
 					// room, 4 leave. The pending code is cleared after any confirm, and P is

@@ -97,7 +97,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         DrawNinePatchPanel(x, y, width, height, radius, global::App.Region.UiColors.Steel(30));
         DrawGradientPanel(x + state.Size, y + state.Size, width - state.Size * 2f, height - state.Size * 2f,
             System.MathF.Max(1f, radius - state.Size),
-            global::App.Region.UiColors.Rgba(9, 17, 29, 168), global::App.Region.UiColors.Rgba(5, 11, 21, 150), 2);
+            global::App.Region.UiColors.Premul(9, 17, 29, 168), global::App.Region.UiColors.Premul(5, 11, 21, 150), 2);
 
         float cursorX = x + padding;
         float textY = y + (height - clockSize.Y) * 0.5f;
@@ -106,7 +106,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         float batteryY = y + (height - batteryHeight) * 0.5f;
         DrawNinePatchPanel(cursorX, batteryY, batteryWidth, batteryHeight, batteryHeight * 0.3f, global::App.Region.UiColors.Steel(112));
-        DrawNinePatchPanel(cursorX + state.Size, batteryY + state.Size, batteryWidth - state.Size * 2f, batteryHeight - state.Size * 2f, System.MathF.Max(1f, batteryHeight * 0.22f), global::App.Region.UiColors.Rgba(3, 8, 14, 188));
+        DrawNinePatchPanel(cursorX + state.Size, batteryY + state.Size, batteryWidth - state.Size * 2f, batteryHeight - state.Size * 2f, System.MathF.Max(1f, batteryHeight * 0.22f), global::App.Region.UiColors.Premul(3, 8, 14, 188));
         DrawNinePatchPanel(cursorX + batteryWidth + state.Size * 0.5f, batteryY + batteryHeight * 0.3f, System.MathF.Max(1f, state.Size * 1.7f), batteryHeight * 0.4f, System.MathF.Max(1f, state.Size * 0.65f), global::App.Region.UiColors.Steel(112));
 
         if (level.HasValue)
@@ -114,7 +114,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             float fraction = System.Math.Clamp(level.Value, 0f, 1f);
             // At or below 18% the fill turns red. Otherwise the accent colour is used, stronger
             // while charging.
-            var fillColor = fraction <= 0.18f ? new Microsoft.Xna.Framework.Color(235, 112, 120) : global::App.Region.UiColors.Accent(charging ? 218 : 174);
+            var fillColor = fraction <= 0.18f ? new Microsoft.Xna.Framework.Color(235, 112, 120) : global::App.Region.UiColors.Cyan(charging ? 218 : 174);
             // The inner shell takes 2 units per side, which leaves batteryWidth minus 4 units for
             // the fill.
             float maxFill = batteryWidth - state.Size * 4f;
@@ -208,16 +208,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int rightPadding = ScaleUnit(12f, ref state);
 
         float radius = state.Value * 0.42f;
-        DrawNinePatchPanel(x + ScaleUnit(1f, ref state), y + ScaleUnit(2f, ref state), width, state.Value, radius, global::App.Region.UiColors.Rgba(0, 0, 0, 54));
-        DrawGradientPanel(x, y, width, state.Value, radius, global::App.Region.UiColors.Rgba(166, 211, 222, 70), global::App.Region.UiColors.Rgba(20, 51, 65, 50), 3);
+        DrawNinePatchPanel(x + ScaleUnit(1f, ref state), y + ScaleUnit(2f, ref state), width, state.Value, radius, global::App.Region.UiColors.Premul(0, 0, 0, 54));
+        DrawGradientPanel(x, y, width, state.Value, radius, global::App.Region.UiColors.Premul(166, 211, 222, 70), global::App.Region.UiColors.Premul(20, 51, 65, 50), 3);
 
         float innerX = x + ScaleUnit(1f, ref state);
         float innerY = y + ScaleUnit(1f, ref state);
         float innerWidth = width - ScaleUnit(2f, ref state);
         float innerHeight = state.Value - ScaleUnit(2f, ref state);
         float innerRadius = System.MathF.Max(1f, radius - ScaleUnit(1f, ref state));
-        var innerTop = global::App.Region.UiColors.Rgba(16, 28, 35, 164);
-        var innerBottom = global::App.Region.UiColors.Rgba(2, 9, 15, 220);
+        var innerTop = global::App.Region.UiColors.Premul(16, 28, 35, 164);
+        var innerBottom = global::App.Region.UiColors.Premul(2, 9, 15, 220);
 
         DrawShadowedPanel(innerX, innerY, innerWidth, innerHeight, innerRadius, innerTop, innerBottom, fillColor ?? new Microsoft.Xna.Framework.Color(22, 146, 192), 30, 4);
 
@@ -287,9 +287,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int barHeight = ScaleUnit(16f, ref state);
         int barY = y + (state.Index - barHeight) / 2;
         float barRadius = barHeight * 0.5f;
-        DrawNinePatchPanel(barX, barY + ScaleUnit(2f, ref state), barWidth, barHeight, barRadius, global::App.Region.UiColors.Rgba(0, 0, 0, 76));
-        DrawGradientPanel(barX, barY, barWidth, barHeight, barRadius, isLow ? global::App.Region.UiColors.Rgba(238, 92, 102, 118) : global::App.Region.UiColors.Rgba(148, 196, 210, 94),
-            isLow ? global::App.Region.UiColors.Rgba(72, 20, 27, 132) : global::App.Region.UiColors.Rgba(17, 48, 62, 112), 4);
+        DrawNinePatchPanel(barX, barY + ScaleUnit(2f, ref state), barWidth, barHeight, barRadius, global::App.Region.UiColors.Premul(0, 0, 0, 76));
+        DrawGradientPanel(barX, barY, barWidth, barHeight, barRadius, isLow ? global::App.Region.UiColors.Premul(238, 92, 102, 118) : global::App.Region.UiColors.Premul(148, 196, 210, 94),
+            isLow ? global::App.Region.UiColors.Premul(72, 20, 27, 132) : global::App.Region.UiColors.Premul(17, 48, 62, 112), 4);
 
         int inset = ScaleUnit(2f, ref state);
         int fillX = barX + inset;
@@ -297,7 +297,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int fillWidth = barWidth - inset * 2;
         int fillHeight = barHeight - inset * 2;
         DrawGradientPanel(barX + ScaleUnit(1f, ref state), barY + ScaleUnit(1f, ref state), barWidth - ScaleUnit(2f, ref state), barHeight - ScaleUnit(2f, ref state),
-            System.MathF.Max(1f, barRadius - ScaleUnit(1f, ref state)), global::App.Region.UiColors.Rgba(2, 8, 13, 228), isLow ? global::App.Region.UiColors.Rgba(30, 8, 12, 222) : global::App.Region.UiColors.Rgba(5, 20, 29, 220), 0);
+            System.MathF.Max(1f, barRadius - ScaleUnit(1f, ref state)), global::App.Region.UiColors.Premul(2, 8, 13, 228), isLow ? global::App.Region.UiColors.Premul(30, 8, 12, 222) : global::App.Region.UiColors.Premul(5, 20, 29, 220), 0);
 
         float target = pending >= 0f ? System.Math.Clamp(pending, 0f, 1f) : ratio;
         // A pending segment exists only for non-EXP bars whose target is more than 0.2% above the
@@ -353,7 +353,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // Darkens the top quarter of the track, fading to clear, and is always at least 1 px tall.
         int highlightHeight = System.Math.Max(1, fillHeight / 4);
         DrawGradientPanel(fillX, fillY, fillWidth, highlightHeight, System.MathF.Min(fillHeight * 0.5f, highlightHeight * 0.5f),
-            global::App.Region.UiColors.Rgba(0, 0, 0, 78), global::App.Region.UiColors.Rgba(0, 0, 0, 0), 0);
+            global::App.Region.UiColors.Premul(0, 0, 0, 78), global::App.Region.UiColors.Premul(0, 0, 0, 0), 0);
 
         // The setting hides the numbers on every bar, not only on EXP.
         if (!IsFeatureEnabled("showExpNumbers"))
@@ -551,7 +551,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             (int)System.MathF.Round(y),
             System.Math.Max(1, (int)System.MathF.Round(right - left)),
             System.Math.Max(1, (int)System.MathF.Round(height)));
-        spriteBatch.Draw(texture, destination, source, global::App.Region.UiColors.Rgba(color.R, color.G, color.B, alpha));
+        spriteBatch.Draw(texture, destination, source, global::App.Region.UiColors.Premul(color.R, color.G, color.B, alpha));
     }
 
     private Microsoft.Xna.Framework.Graphics.Texture2D[] shineTextures;

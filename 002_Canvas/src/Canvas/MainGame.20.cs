@@ -226,7 +226,7 @@ public partial class MainGame : Game
             var badgeX = bounds.X9 + bounds.Y9 - badgeSize * 0.86f;
             var badgeY = bounds.Width + bounds.Height - badgeSize * 0.86f;
             DrawNinePatchPanel(badgeX + shadowOffset, badgeY + shadowOffset, badgeSize, badgeSize, badgeSize * 0.5f, new Color((byte)0, (byte)0, (byte)0, (byte)72));
-            DrawNinePatchPanel(badgeX, badgeY, badgeSize, badgeSize, badgeSize * 0.5f, UiTheme.Rgba(5, 14, 24, 220));
+            DrawNinePatchPanel(badgeX, badgeY, badgeSize, badgeSize, badgeSize * 0.5f, UiTheme.Premul(5, 14, 24, 220));
             DrawFilledQuad(badgeX + badgeSize * 0.24f, badgeY + badgeSize * 0.47f, badgeSize * 0.52f, MathF.Max(1f, badgeSize * 0.1f), UiTheme.Cyan(210));
         }
     }
@@ -470,28 +470,28 @@ public partial class MainGame : Game
 
         // The drop shadow is offset by the thickness to the right and twice that downward. It is
         // drawn first so the bubble covers it.
-        DrawNinePatchPanel(x + thickness, y + thickness * 2, width, height, radius, UiTheme.Rgba(0, 0, 0, ScaleByFraction(58, ref opacity)));
+        DrawNinePatchPanel(x + thickness, y + thickness * 2, width, height, radius, UiTheme.Premul(0, 0, 0, ScaleByFraction(58, ref opacity)));
 
         // Without a fill colour, a fixed palette is used. With one, the tones are derived from it,
         // such as a third of each channel for the ring's bottom.
         DrawGradientPanel(x, y, width, height, radius,
             hasFill
-                ? UiTheme.Rgba(Midpoint(fill.R, 236), Midpoint(fill.G, 236), Midpoint(fill.B, 236), ScaleByFraction(148, ref opacity))
-                : UiTheme.Rgba(178, 222, 230, ScaleByFraction(94, ref opacity)),
+                ? UiTheme.Premul(Midpoint(fill.R, 236), Midpoint(fill.G, 236), Midpoint(fill.B, 236), ScaleByFraction(148, ref opacity))
+                : UiTheme.Premul(178, 222, 230, ScaleByFraction(94, ref opacity)),
             hasFill
-                ? UiTheme.Rgba(fill.R / 3, fill.G / 3, fill.B / 3, ScaleByFraction(78, ref opacity))
-                : UiTheme.Rgba(32, 78, 88, ScaleByFraction(58, ref opacity)),
+                ? UiTheme.Premul(fill.R / 3, fill.G / 3, fill.B / 3, ScaleByFraction(78, ref opacity))
+                : UiTheme.Premul(32, 78, 88, ScaleByFraction(58, ref opacity)),
             (byte)10);
 
         // The inner panel is inset by the thickness, and its radius is reduced by the same amount
         // (at least 1), so the ring keeps an even width.
         DrawShadowedPanel(x + thickness, y + thickness, width - thickness * 2, height - thickness * 2, MathF.Max(1f, radius - thickness),
             hasFill
-                ? UiTheme.Rgba(fill.R / 6 + 16, fill.G / 6 + 16, fill.B / 6 + 20, ScaleByFraction(150, ref opacity))
-                : UiTheme.Rgba(24, 46, 50, ScaleByFraction(142, ref opacity)),
+                ? UiTheme.Premul(fill.R / 6 + 16, fill.G / 6 + 16, fill.B / 6 + 20, ScaleByFraction(150, ref opacity))
+                : UiTheme.Premul(24, 46, 50, ScaleByFraction(142, ref opacity)),
             hasFill
-                ? UiTheme.Rgba(fill.R / 12, fill.G / 12, fill.B / 12 + 14, ScaleByFraction(206, ref opacity))
-                : UiTheme.Rgba(2, 14, 22, ScaleByFraction(202, ref opacity)),
+                ? UiTheme.Premul(fill.R / 12, fill.G / 12, fill.B / 12 + 14, ScaleByFraction(206, ref opacity))
+                : UiTheme.Premul(2, 14, 22, ScaleByFraction(202, ref opacity)),
             hasFill ? fill : new Color(20, 166, 190),
             hasFill ? (byte)88 : (byte)72,
             (byte)10);

@@ -412,7 +412,7 @@ public partial class MainGame : Game
         }
         else
         {
-            this.DrawShadowedPanel(backX, backY, backWidth, backHeight, cornerRadius, UiRenderer.Rgba(8, 13, 26, 104), UiRenderer.Rgba(5, 9, 20, 172), new Microsoft.Xna.Framework.Color(12, 100, 132), 12, 0);
+            this.DrawShadowedPanel(backX, backY, backWidth, backHeight, cornerRadius, UiRenderer.Premul(8, 13, 26, 104), UiRenderer.Premul(5, 9, 20, 172), new Microsoft.Xna.Framework.Color(12, 100, 132), 12, 0);
         }
         this.spriteBatch.End();
         // The clip is limited to the viewport; if it is empty, the method returns while no batch
@@ -655,17 +655,17 @@ public partial class MainGame : Game
             this.isConfirmOpen2 = false;
             return 0;
         }
-        int size = this.ui.Scale(IsMobilePlatform() ? 34f : 28f);
-        Microsoft.Xna.Framework.Rectangle button = new Microsoft.Xna.Framework.Rectangle(row.Right - size - this.ui.Scale(12f), row.Y + (this.ui.Scale(46f) - size) / 2, size, size);
-        int hitPadding = this.ui.Scale(IsMobilePlatform() ? 10f : 4f);
+        int size = this.ui.Sc(IsMobilePlatform() ? 34f : 28f);
+        Microsoft.Xna.Framework.Rectangle button = new Microsoft.Xna.Framework.Rectangle(row.Right - size - this.ui.Sc(12f), row.Y + (this.ui.Sc(46f) - size) / 2, size, size);
+        int hitPadding = this.ui.Sc(IsMobilePlatform() ? 10f : 4f);
         Microsoft.Xna.Framework.Rectangle hitArea = new Microsoft.Xna.Framework.Rectangle(button.X - hitPadding, button.Y - hitPadding, button.Width + hitPadding * 2, button.Height + hitPadding * 2);
         bool hovered = UiRenderer.Contains(hitArea, this.pointerPosition);
-        this.ui.FillRect(button, this.isConfirmOpen2 ? new Microsoft.Xna.Framework.Color(120, 205, 255) : (hovered ? new Microsoft.Xna.Framework.Color(100, 195, 255) : new Microsoft.Xna.Framework.Color(64, 176, 255)), size / 2);
+        this.ui.RoundRect(button, this.isConfirmOpen2 ? new Microsoft.Xna.Framework.Color(120, 205, 255) : (hovered ? new Microsoft.Xna.Framework.Color(100, 195, 255) : new Microsoft.Xna.Framework.Color(64, 176, 255)), size / 2);
         // The plus sign's arms are 26% of the button size, and their thickness is at least 2 px.
         int armLength = size * 26 / 100;
         int armThickness = Math.Max(2, size * 13 / 100);
-        this.ui.FillRect(new Microsoft.Xna.Framework.Rectangle(button.Center.X - armLength, button.Center.Y - armThickness / 2, armLength * 2, armThickness), Microsoft.Xna.Framework.Color.White);
-        this.ui.FillRect(new Microsoft.Xna.Framework.Rectangle(button.Center.X - armThickness / 2, button.Center.Y - armLength, armThickness, armLength * 2), Microsoft.Xna.Framework.Color.White);
+        this.ui.Fill(new Microsoft.Xna.Framework.Rectangle(button.Center.X - armLength, button.Center.Y - armThickness / 2, armLength * 2, armThickness), Microsoft.Xna.Framework.Color.White);
+        this.ui.Fill(new Microsoft.Xna.Framework.Rectangle(button.Center.X - armThickness / 2, button.Center.Y - armLength, armThickness, armLength * 2), Microsoft.Xna.Framework.Color.White);
         // A click toggles the prompt only if both the pointer and the click point are in the hit
         // area, with no dragged item or open dialog; the click is then consumed.
         if (this.clickPending && !this.ui.IsInputBlocked() && hovered && UiRenderer.Contains(hitArea, this.clickPosition) && this.draggedItem == null && this.activeDialogId == 0L)
@@ -674,7 +674,7 @@ public partial class MainGame : Game
             this.clickPending = false;
         }
         // The return value is the width taken including the gap, or 0 when the button is hidden.
-        return size + this.ui.Scale(18f);
+        return size + this.ui.Sc(18f);
     }
     private void DrawExpandPrompt(Microsoft.Xna.Framework.Rectangle area)
     {
@@ -682,11 +682,11 @@ public partial class MainGame : Game
         long cost = this.inventory.CapCost;
         // A low balance only changes the colour and the message shown here.
         bool insufficient = this.Balance < cost;
-        int textX = area.X + this.ui.Scale(12f);
-        int textWidth = area.Width - this.ui.Scale(24f);
-        this.ui.DrawText("+1", new Microsoft.Xna.Framework.Vector2(area.Right - this.ui.Scale(12f) - this.ui.MeasureText("+1", 24f), area.Y + this.ui.Scale(6f)), 24f, new Microsoft.Xna.Framework.Color(64, 176, 255));
-        this.ui.DrawText(LocalizeFormat("아이템창을 한 칸 늘릴까요? ({0}칸 → {1}칸)", cap, cap + 1), new Microsoft.Xna.Framework.Vector2(textX, area.Y + this.ui.Scale(10f)), 14f, Microsoft.Xna.Framework.Color.White);
-        this.ui.DrawText(LocalizeFormat("비용 {0:#,0} BN (보유 {1:#,0} BN)", cost, this.Balance), new Microsoft.Xna.Framework.Vector2(textX, area.Y + this.ui.Scale(32f)), 13f, insufficient ? new Microsoft.Xna.Framework.Color(255, 150, 140) : new Microsoft.Xna.Framework.Color(255, 214, 90));
-        this.ui.DrawWrappedText(insufficient ? Localize("BN 이 모자라요") : Localize("다음 칸은 더 비싸져요. 늘린 칸은 되돌릴 수 없어요."), new Microsoft.Xna.Framework.Rectangle(textX, area.Y + this.ui.Scale(54f), textWidth, area.Height - this.ui.Scale(58f)), 12f, new Microsoft.Xna.Framework.Color(185, 198, 214));
+        int textX = area.X + this.ui.Sc(12f);
+        int textWidth = area.Width - this.ui.Sc(24f);
+        this.ui.DrawText("+1", new Microsoft.Xna.Framework.Vector2(area.Right - this.ui.Sc(12f) - this.ui.MeasureTextWidth("+1", 24f), area.Y + this.ui.Sc(6f)), 24f, new Microsoft.Xna.Framework.Color(64, 176, 255));
+        this.ui.DrawText(LocalizeFormat("아이템창을 한 칸 늘릴까요? ({0}칸 → {1}칸)", cap, cap + 1), new Microsoft.Xna.Framework.Vector2(textX, area.Y + this.ui.Sc(10f)), 14f, Microsoft.Xna.Framework.Color.White);
+        this.ui.DrawText(LocalizeFormat("비용 {0:#,0} BN (보유 {1:#,0} BN)", cost, this.Balance), new Microsoft.Xna.Framework.Vector2(textX, area.Y + this.ui.Sc(32f)), 13f, insufficient ? new Microsoft.Xna.Framework.Color(255, 150, 140) : new Microsoft.Xna.Framework.Color(255, 214, 90));
+        this.ui.DrawWrappedText(insufficient ? Localize("BN 이 모자라요") : Localize("다음 칸은 더 비싸져요. 늘린 칸은 되돌릴 수 없어요."), new Microsoft.Xna.Framework.Rectangle(textX, area.Y + this.ui.Sc(54f), textWidth, area.Height - this.ui.Sc(58f)), 12f, new Microsoft.Xna.Framework.Color(185, 198, 214));
     }
 }

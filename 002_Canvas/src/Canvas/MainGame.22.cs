@@ -18,7 +18,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         // Two equal buttons with a 10-unit gap between them. At scale 1 with a 250-wide area, each
         // button is 120 wide.
-        int buttonWidth = (area.Width - this.ui.Scale(10f)) / 2;
+        int buttonWidth = (area.Width - this.ui.Sc(10f)) / 2;
         // The Button call comes first, so the cancel button is always drawn and hit-tested. Only
         // its effect is suppressed while blocked.
         if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(area.X, area.Y, buttonWidth, area.Height), Localize("취소"), 15f) && !blocked)
@@ -27,14 +27,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             this.clickPending = false;
         }
         long cost = this.inventory.CapCost;
-        Microsoft.Xna.Framework.Rectangle expandRect = new Microsoft.Xna.Framework.Rectangle(area.X + buttonWidth + this.ui.Scale(10f), area.Y, buttonWidth, area.Height);
+        Microsoft.Xna.Framework.Rectangle expandRect = new Microsoft.Xna.Framework.Rectangle(area.X + buttonWidth + this.ui.Sc(10f), area.Y, buttonWidth, area.Height);
         bool tooPoor = this.Balance < cost;
         // When the balance is too low, Button is never called, so no click can register. The
         // button is painted by the fill and label below instead, which is why the label passed
         // here is empty.
         bool clicked = !tooPoor && this.ui.Button(expandRect, "", 15f);
-        this.ui.FillRounded(expandRect, tooPoor ? new Microsoft.Xna.Framework.Color(60, 80, 96) : UiRenderer.Contains(expandRect, this.pointerPosition) ? new Microsoft.Xna.Framework.Color(70, 170, 235) : new Microsoft.Xna.Framework.Color(40, 140, 215), this.ui.Scale(8f));
-        this.ui.DrawCenteredText(Localize("늘리기"), expandRect, 15f, tooPoor ? new Microsoft.Xna.Framework.Color(150, 160, 170) : Microsoft.Xna.Framework.Color.White);
+        this.ui.RoundRect(expandRect, tooPoor ? new Microsoft.Xna.Framework.Color(60, 80, 96) : UiRenderer.Contains(expandRect, this.pointerPosition) ? new Microsoft.Xna.Framework.Color(70, 170, 235) : new Microsoft.Xna.Framework.Color(40, 140, 215), this.ui.Sc(8f));
+        this.ui.DrawTextCentered(Localize("늘리기"), expandRect, 15f, tooPoor ? new Microsoft.Xna.Framework.Color(150, 160, 170) : Microsoft.Xna.Framework.Color.White);
         if (clicked && !blocked)
         {
             this.clickPending = false;
@@ -65,20 +65,20 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             this.scrollOffset6 = 0f;
             return 0;
         }
-        this.ui.Scroll(98, area, (float) (rowCount * rowHeight), ref this.scrollOffset6);
+        this.ui.ScrollArea(98, area, (float) (rowCount * rowHeight), ref this.scrollOffset6);
         // Snaps the pixel offset to whole rows. The upper bound keeps the last page full rather
         // than leaving empty rows below it.
         int firstRow = Math.Clamp((int) MathF.Round(this.scrollOffset6 / (float) rowHeight), 0, rowCount - visibleRows);
-        int trackWidth = Math.Max(2, this.ui.Scale(3f));
-        Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(area.Right + this.ui.Scale(3f), area.Y, trackWidth, area.Height - this.ui.Scale(4f));
-        this.ui.FillRounded(track, UiRenderer.Steel(70), trackWidth);
+        int trackWidth = Math.Max(2, this.ui.Sc(3f));
+        Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(area.Right + this.ui.Sc(3f), area.Y, trackWidth, area.Height - this.ui.Sc(4f));
+        this.ui.RoundRect(track, UiRenderer.Steel(70), trackWidth);
         // The thumb size is proportional to the visible share of rows, with a minimum so it stays
         // grabbable. A 200-high track with 4 of 10 rows visible gives an 80-high thumb.
-        int thumbHeight = Math.Max(this.ui.Scale(14f), track.Height * visibleRows / rowCount);
+        int thumbHeight = Math.Max(this.ui.Sc(14f), track.Height * visibleRows / rowCount);
         // Max(1, ...) keeps the divisor non-zero. The thumb moves from the top of the track (first
         // row 0) to the bottom (last page).
         int thumbY = track.Y + (track.Height - thumbHeight) * firstRow / Math.Max(1, rowCount - visibleRows);
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(track.X, thumbY, trackWidth, thumbHeight), UiRenderer.Accent(210), trackWidth);
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(track.X, thumbY, trackWidth, thumbHeight), UiRenderer.Cyan(210), trackWidth);
         return firstRow;
     }
 
@@ -140,10 +140,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(Microsoft.Xna.Framework.Rectangle area)
     {
-        int padding = this.ui.Scale(4f);
+        int padding = this.ui.Sc(4f);
         // The preview is square-ish: at most half the area width, and at least 96 units when width
         // allows. A 300×60 area at scale 1 gives a size of 96.
-        int size = Math.Min(area.Width / 2, Math.Max(area.Height, this.ui.Scale(96f)));
+        int size = Math.Min(area.Width / 2, Math.Max(area.Height, this.ui.Sc(96f)));
         return new Microsoft.Xna.Framework.Rectangle(area.Right - size - padding, area.Y + padding, size, area.Height - padding * 2);
     }
 
@@ -151,7 +151,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         Microsoft.Xna.Framework.Rectangle bounds = this.GetPreviewBounds(area);
         // Previews that would be smaller than 40 units on either side are not drawn at all.
-        if (bounds.Width < this.ui.Scale(40f) || bounds.Height < this.ui.Scale(40f))
+        if (bounds.Width < this.ui.Sc(40f) || bounds.Height < this.ui.Sc(40f))
             return;
         this.TryDrawItemPreview(bounds, item, false, 0.55f);
     }
@@ -205,7 +205,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Microsoft.Xna.Framework.Rectangle bounds = this.GetSequenceBounds(textureId, sequence);
         if (bounds.Width <= 0 || bounds.Height <= 0) return false;
         // The base zoom is 4× when enlarged and 1.4× otherwise, both multiplied by the UI scale.
-        float scale = (enlarged ? 4f : 1.4f) * (this.ui.Scale(100f) / 100f);
+        float scale = (enlarged ? 4f : 1.4f) * (this.ui.Sc(100f) / 100f);
         float fitScale = MathF.Min((float) area.Width / (float) bounds.Width, (float) area.Height / (float) bounds.Height) * 0.96f;
         // The fit scale can only shrink the sprite, never enlarge it. 0.96 leaves a small margin
         // around the edges.
@@ -266,7 +266,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         float scale = Math.Min((float) area.Width / width, (float) area.Height / height) * 0.96f;
         // Small sprites are capped at 2× the UI scale instead of being stretched to fill the box.
-        scale = Math.Min(scale, 2f * (this.ui.Scale(100f) / 100f));
+        scale = Math.Min(scale, 2f * (this.ui.Sc(100f) / 100f));
         float offsetX = area.X + area.Width / 2f - (minX + width / 2f) * scale;
         float offsetY = area.Y + area.Height / 2f - (minY + height / 2f) * scale;
         // The clip is restored to its previous value after drawing, so sprites cannot spill
@@ -318,24 +318,24 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             return;
         }
         this.ui.DimScreen(viewport, (byte) 140);
-        int dialogWidth = Math.Min(this.ui.Scale(340f), viewport.Width - this.ui.Scale(18f));
-        int dialogHeight = this.ui.Scale(232f);
+        int dialogWidth = Math.Min(this.ui.Sc(340f), viewport.Width - this.ui.Sc(18f));
+        int dialogHeight = this.ui.Sc(232f);
         Microsoft.Xna.Framework.Rectangle dialog = new Microsoft.Xna.Framework.Rectangle((viewport.Width - dialogWidth) / 2, (viewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
         this.ui.DrawPanel(dialog);
-        this.ui.DrawCenteredText(item.Locked ? Localize("아이템 잠금 풀기") : Localize("아이템 잠금"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(14f), dialogWidth, this.ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        int left = dialog.X + this.ui.Scale(16f);
-        int innerWidth = dialogWidth - this.ui.Scale(32f);
-        Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(left, dialog.Y + this.ui.Scale(52f), this.ui.Scale(44f), this.ui.Scale(44f));
-        this.ui.FillRounded(iconRect, UiRenderer.Steel(70), this.ui.Scale(6f));
+        this.ui.DrawTextCentered(item.Locked ? Localize("아이템 잠금 풀기") : Localize("아이템 잠금"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Sc(14f), dialogWidth, this.ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        int left = dialog.X + this.ui.Sc(16f);
+        int innerWidth = dialogWidth - this.ui.Sc(32f);
+        Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(left, dialog.Y + this.ui.Sc(52f), this.ui.Sc(44f), this.ui.Sc(44f));
+        this.ui.RoundRect(iconRect, UiRenderer.Steel(70), this.ui.Sc(6f));
         this.DrawSlot(iconRect, item);
-        this.ui.DrawText(item.Name, new Microsoft.Xna.Framework.Vector2((float) (iconRect.Right + this.ui.Scale(10f)), (float) (iconRect.Y + this.ui.Scale(12f))), 15f, Microsoft.Xna.Framework.Color.White);
-        this.ui.DrawWrappedText(item.Locked ? Localize("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : Localize("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요."), new Microsoft.Xna.Framework.Rectangle(left, iconRect.Bottom + this.ui.Scale(10f), innerWidth, this.ui.Scale(48f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
-        int buttonHeight = this.ui.Scale(42f);
-        int buttonY = dialog.Bottom - buttonHeight - this.ui.Scale(14f);
-        int buttonWidth = (innerWidth - this.ui.Scale(10f)) / 2;
+        this.ui.DrawText(item.Name, new Microsoft.Xna.Framework.Vector2((float) (iconRect.Right + this.ui.Sc(10f)), (float) (iconRect.Y + this.ui.Sc(12f))), 15f, Microsoft.Xna.Framework.Color.White);
+        this.ui.DrawWrappedText(item.Locked ? Localize("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : Localize("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요."), new Microsoft.Xna.Framework.Rectangle(left, iconRect.Bottom + this.ui.Sc(10f), innerWidth, this.ui.Sc(48f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
+        int buttonHeight = this.ui.Sc(42f);
+        int buttonY = dialog.Bottom - buttonHeight - this.ui.Sc(14f);
+        int buttonWidth = (innerWidth - this.ui.Sc(10f)) / 2;
         if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
             this.activeDialogId = 0L;
-        Microsoft.Xna.Framework.Rectangle confirmRect = new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Scale(10f), buttonY, buttonWidth, buttonHeight);
+        Microsoft.Xna.Framework.Rectangle confirmRect = new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Sc(10f), buttonY, buttonWidth, buttonHeight);
         bool confirmed = item.Locked ? this.ui.Button(confirmRect, Localize("잠금 풀기"), 15f) : this.ui.PrimaryButton(confirmRect, Localize("잠그기"), 15f);
         if (!confirmed) return;
         // This requests the opposite state. The item's IsLocked is not changed here, and the
@@ -347,11 +347,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void DrawBadge(Microsoft.Xna.Framework.Rectangle area)
     {
         // Padlock badge sized from the cell, with minimums so it stays readable in small cells.
-        int bodyWidth = Math.Max(this.ui.Scale(9f), area.Width / 4);
-        int bodyHeight = Math.Max(this.ui.Scale(7f), bodyWidth * 3 / 4);
-        int bodyX = area.X + this.ui.Scale(3f);
-        int bodyY = area.Y + this.ui.Scale(3f) + bodyHeight * 2 / 3;
-        int stroke = Math.Max(1, this.ui.Scale(2f));
+        int bodyWidth = Math.Max(this.ui.Sc(9f), area.Width / 4);
+        int bodyHeight = Math.Max(this.ui.Sc(7f), bodyWidth * 3 / 4);
+        int bodyX = area.X + this.ui.Sc(3f);
+        int bodyY = area.Y + this.ui.Sc(3f) + bodyHeight * 2 / 3;
+        int stroke = Math.Max(1, this.ui.Sc(2f));
         Microsoft.Xna.Framework.Color gold = new Microsoft.Xna.Framework.Color(byte.MaxValue, (byte) 206, (byte) 84);
         Microsoft.Xna.Framework.Color outline = new Microsoft.Xna.Framework.Color((byte) 20, (byte) 16, (byte) 8, (byte) 220);
         int shackleWidth = bodyWidth * 3 / 5;
@@ -359,13 +359,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int shackleHeight = bodyHeight * 2 / 3;
         // The outlines are drawn first, one pixel larger on every side, so the gold strokes sit on
         // top of a dark border.
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(shackleX - 1, bodyY - shackleHeight - 1, shackleWidth + 2, shackleHeight + 2), outline, this.ui.Scale(3f));
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(bodyX - 1, bodyY - 1, bodyWidth + 2, bodyHeight + 2), outline, this.ui.Scale(2f));
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(shackleX, bodyY - shackleHeight, stroke, shackleHeight + 1), gold, 0);
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(shackleX + shackleWidth - stroke, bodyY - shackleHeight, stroke, shackleHeight + 1), gold, 0);
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(shackleX, bodyY - shackleHeight, shackleWidth, stroke), gold, 0);
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(bodyX, bodyY, bodyWidth, bodyHeight), gold, this.ui.Scale(2f));
-        this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(bodyX + bodyWidth / 2 - Math.Max(1, stroke / 2), bodyY + bodyHeight / 3, Math.Max(1, stroke), bodyHeight / 3 + 1), outline, 0);
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(shackleX - 1, bodyY - shackleHeight - 1, shackleWidth + 2, shackleHeight + 2), outline, this.ui.Sc(3f));
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(bodyX - 1, bodyY - 1, bodyWidth + 2, bodyHeight + 2), outline, this.ui.Sc(2f));
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(shackleX, bodyY - shackleHeight, stroke, shackleHeight + 1), gold, 0);
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(shackleX + shackleWidth - stroke, bodyY - shackleHeight, stroke, shackleHeight + 1), gold, 0);
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(shackleX, bodyY - shackleHeight, shackleWidth, stroke), gold, 0);
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(bodyX, bodyY, bodyWidth, bodyHeight), gold, this.ui.Sc(2f));
+        this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(bodyX + bodyWidth / 2 - Math.Max(1, stroke / 2), bodyY + bodyHeight / 3, Math.Max(1, stroke), bodyHeight / 3 + 1), outline, 0);
     }
 
     private void RebuildSlotIndex()
@@ -429,22 +429,22 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Item item = this.heldItem;
         if (item == null) return;
         this.ui.DimScreen(viewport, (byte) 120);
-        int dialogWidth = this.ui.Scale(320f);
-        int dialogHeight = this.ui.Scale(180f);
+        int dialogWidth = this.ui.Sc(320f);
+        int dialogHeight = this.ui.Sc(180f);
         Microsoft.Xna.Framework.Rectangle dialog = new Microsoft.Xna.Framework.Rectangle((viewport.Width - dialogWidth) / 2, (viewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
         this.ui.DrawPanel(dialog);
-        this.ui.DrawCenteredText(Localize("맵에 놓기"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(16f), dialog.Width, this.ui.Scale(28f)), 18f, UiRenderer.TitleColor);
-        this.ui.DrawCenteredText(LocalizeFormat("'{0}'을(를) 맵에 놓으시겠습니까?", new object[] { item.Name }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(60f), dialog.Width, this.ui.Scale(26f)), 15f, Microsoft.Xna.Framework.Color.White);
-        int left = dialog.X + this.ui.Scale(16f);
-        int innerWidth = dialog.Width - this.ui.Scale(32f);
-        int buttonHeight = this.ui.Scale(46f);
-        int buttonWidth = (innerWidth - this.ui.Scale(10f)) / 2;
-        int buttonY = dialog.Bottom - buttonHeight - this.ui.Scale(14f);
+        this.ui.DrawTextCentered(Localize("맵에 놓기"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Sc(16f), dialog.Width, this.ui.Sc(28f)), 18f, UiRenderer.TitleColor);
+        this.ui.DrawTextCentered(LocalizeFormat("'{0}'을(를) 맵에 놓으시겠습니까?", new object[] { item.Name }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Sc(60f), dialog.Width, this.ui.Sc(26f)), 15f, Microsoft.Xna.Framework.Color.White);
+        int left = dialog.X + this.ui.Sc(16f);
+        int innerWidth = dialog.Width - this.ui.Sc(32f);
+        int buttonHeight = this.ui.Sc(46f);
+        int buttonWidth = (innerWidth - this.ui.Sc(10f)) / 2;
+        int buttonY = dialog.Bottom - buttonHeight - this.ui.Sc(14f);
         // Cancel clears the held item. The confirm check below then finds it null, so both buttons
         // cannot act in the same frame.
         if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
             this.heldItem = (Item) null;
-        if (!this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("놓기"), 15f))
+        if (!this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("놓기"), 15f))
             return;
         this.ConfirmPlacement();
     }
@@ -680,28 +680,28 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 bool moveAll = !this.isMerge && this.messageKind >= item.Quantity;
                 string confirmLabel = this.isMerge ? Localize("합치기") : (moveAll ? Localize("이동") : Localize("나누기"));
                 this.ui.DimScreen(viewport, (byte) 130);
-                int dialogWidth = this.ui.Scale(300f);
-                int dialogHeight = this.ui.Scale(230f);
+                int dialogWidth = this.ui.Sc(300f);
+                int dialogHeight = this.ui.Sc(230f);
                 Microsoft.Xna.Framework.Rectangle dialog = new Microsoft.Xna.Framework.Rectangle((viewport.Width - dialogWidth) / 2, (viewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
                 this.ui.DrawPanel(dialog);
-                this.ui.DrawCenteredText(this.isMerge ? Localize("합치기 수량") : Localize("수량 선택"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(14f), dialog.Width, this.ui.Scale(28f)), 18f, UiRenderer.TitleColor);
-                this.ui.DrawCenteredText(LocalizeFormat("'{0}'  ·  총 {1}개", new object[] { item.Name, (object) item.Quantity }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Scale(48f), dialog.Width, this.ui.Scale(24f)), 14f, new Microsoft.Xna.Framework.Color(200, 214, 232));
-                int rowY = dialog.Y + this.ui.Scale(90f);
-                int rowHeight = this.ui.Scale(40f);
-                int left = dialog.X + this.ui.Scale(20f);
-                int innerWidth = dialog.Width - this.ui.Scale(40f);
-                int arrowWidth = this.ui.Scale(44f);
+                this.ui.DrawTextCentered(this.isMerge ? Localize("합치기 수량") : Localize("수량 선택"), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Sc(14f), dialog.Width, this.ui.Sc(28f)), 18f, UiRenderer.TitleColor);
+                this.ui.DrawTextCentered(LocalizeFormat("'{0}'  ·  총 {1}개", new object[] { item.Name, (object) item.Quantity }), new Microsoft.Xna.Framework.Rectangle(dialog.X, dialog.Y + this.ui.Sc(48f), dialog.Width, this.ui.Sc(24f)), 14f, new Microsoft.Xna.Framework.Color(200, 214, 232));
+                int rowY = dialog.Y + this.ui.Sc(90f);
+                int rowHeight = this.ui.Sc(40f);
+                int left = dialog.X + this.ui.Sc(20f);
+                int innerWidth = dialog.Width - this.ui.Sc(40f);
+                int arrowWidth = this.ui.Sc(44f);
                 if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left, rowY, arrowWidth, rowHeight), "‹", 15f))
                 {
                     this.CloseQuantityIfOpen();
                     this.messageKind = Math.Max(1, this.messageKind - 1);
                 }
-                if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(dialog.Right - this.ui.Scale(20f) - arrowWidth, rowY, arrowWidth, rowHeight), "›", 15f))
+                if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(dialog.Right - this.ui.Sc(20f) - arrowWidth, rowY, arrowWidth, rowHeight), "›", 15f))
                 {
                     this.CloseQuantityIfOpen();
                     this.messageKind = Math.Min(limit, this.messageKind + 1);
                 }
-                Microsoft.Xna.Framework.Rectangle inputRect = new Microsoft.Xna.Framework.Rectangle(left + arrowWidth + this.ui.Scale(6f), rowY, innerWidth - (arrowWidth + this.ui.Scale(6f)) * 2, rowHeight);
+                Microsoft.Xna.Framework.Rectangle inputRect = new Microsoft.Xna.Framework.Rectangle(left + arrowWidth + this.ui.Sc(6f), rowY, innerWidth - (arrowWidth + this.ui.Sc(6f)) * 2, rowHeight);
                 // On desktop, the field opens already focused. confirmVisible makes the first
                 // typed digit replace the preset number.
                 if (this.pendingFocusReset)
@@ -716,18 +716,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 bool hovered = UiRenderer.Contains(inputRect, this.pointerPosition);
                 if (hovered)
                     this.ui.WantsHandCursor = true;
-                this.ui.FillRounded(inputRect, this.isQuantityOpen ? UiRenderer.Accent(120) : hovered ? UiRenderer.Steel(94) : UiRenderer.Field(180), this.ui.Scale(6f));
-                this.ui.FillRounded(new Microsoft.Xna.Framework.Rectangle(inputRect.X + this.ui.Scale(1f), inputRect.Y + this.ui.Scale(1f), inputRect.Width - this.ui.Scale(2f), inputRect.Height - this.ui.Scale(2f)), UiRenderer.Field(this.isQuantityOpen ? 198 : 172), Math.Max(1, this.ui.Scale(5f)));
+                this.ui.RoundRect(inputRect, this.isQuantityOpen ? UiRenderer.Cyan(120) : hovered ? UiRenderer.Steel(94) : UiRenderer.Ink(180), this.ui.Sc(6f));
+                this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(inputRect.X + this.ui.Sc(1f), inputRect.Y + this.ui.Sc(1f), inputRect.Width - this.ui.Sc(2f), inputRect.Height - this.ui.Sc(2f)), UiRenderer.Ink(this.isQuantityOpen ? 198 : 172), Math.Max(1, this.ui.Sc(5f)));
                 // While editing, a text field is placed over the box. Otherwise the current value
                 // is drawn, with a caret after the text while editing.
                 if (this.isQuantityOpen && this.IsUiEnabled())
                 {
-                    this.SetPendingRequest((float) (inputRect.X + this.ui.Scale(10f)), (float) inputRect.Y, (float) (inputRect.Width - this.ui.Scale(20f)), (float) inputRect.Height, 20f * this.ui.TextScale(), false);
+                    this.SetPendingRequest((float) (inputRect.X + this.ui.Sc(10f)), (float) inputRect.Y, (float) (inputRect.Width - this.ui.Sc(20f)), (float) inputRect.Height, 20f * this.ui.TextScale(), false);
                 }
                 else
                 {
                     string str = this.isQuantityOpen ? (this.nameInput.Length > 0 ? this.nameInput : "") + "|" : this.messageKind.ToString();
-                    this.ui.DrawCenteredText(str + " / " + limit, new Microsoft.Xna.Framework.Rectangle(inputRect.X, inputRect.Y + this.ui.Scale(8f), inputRect.Width, this.ui.Scale(24f)), 20f, Microsoft.Xna.Framework.Color.White);
+                    this.ui.DrawTextCentered(str + " / " + limit, new Microsoft.Xna.Framework.Rectangle(inputRect.X, inputRect.Y + this.ui.Sc(8f), inputRect.Width, this.ui.Sc(24f)), 20f, Microsoft.Xna.Framework.Color.White);
                 }
                 // Clicking the box starts editing and consumes the click.
                 if (hovered && this.clickPending && !this.ui.IsPointerConsumed())
@@ -735,24 +735,24 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                     this.OpenQuantityDialog(limit, inputRect);
                     this.clickPending = false;
                 }
-                int presetY = rowY + rowHeight + this.ui.Scale(10f);
-                int presetHeight = this.ui.Scale(30f);
-                int presetWidth = (innerWidth - this.ui.Scale(10f)) / 2;
+                int presetY = rowY + rowHeight + this.ui.Sc(10f);
+                int presetHeight = this.ui.Sc(30f);
+                int presetWidth = (innerWidth - this.ui.Sc(10f)) / 2;
                 if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left, presetY, presetWidth, presetHeight), Localize("절반"), 15f))
                 {
                     this.CloseQuantityIfOpen();
                     // Half, but at least 1. A limit of 7 gives 3, and a limit of 1 gives 1.
                     this.messageKind = Math.Max(1, limit / 2);
                 }
-                if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left + presetWidth + this.ui.Scale(10f), presetY, presetWidth, presetHeight), Localize("전부"), 15f))
+                if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(left + presetWidth + this.ui.Sc(10f), presetY, presetWidth, presetHeight), Localize("전부"), 15f))
                 {
                     this.CloseQuantityIfOpen();
                     this.messageKind = limit;
                 }
-                int buttonY = dialog.Bottom - rowHeight - this.ui.Scale(14f);
-                int buttonWidth = (innerWidth - this.ui.Scale(10f)) / 2;
+                int buttonY = dialog.Bottom - rowHeight - this.ui.Sc(14f);
+                int buttonWidth = (innerWidth - this.ui.Sc(10f)) / 2;
                 Microsoft.Xna.Framework.Rectangle cancelRect = new Microsoft.Xna.Framework.Rectangle(left, buttonY, buttonWidth, rowHeight);
-                Microsoft.Xna.Framework.Rectangle confirmRect = new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Scale(10f), buttonY, buttonWidth, rowHeight);
+                Microsoft.Xna.Framework.Rectangle confirmRect = new Microsoft.Xna.Framework.Rectangle(left + buttonWidth + this.ui.Sc(10f), buttonY, buttonWidth, rowHeight);
                 // Cancel clears draggedItem, so a confirm click in the same frame does nothing.
                 if (this.ui.Button(cancelRect, Localize("취소"), 15f))
                     this.ResetQuantityState();

@@ -129,7 +129,7 @@ public partial class MainGame : Game
             }
         }
 
-        int size = ui.Scale(40f);
+        int size = ui.Sc(40f);
         Texture2D? texture2D = ((panelKind == Alignment.Right && awaySlot != null) ? camera?.GetTexture(awaySlot.FileName, awaySlot.IconIndex, awaySlot.HasCharge) : null);
         if (texture2D != null)
         {
@@ -146,8 +146,8 @@ public partial class MainGame : Game
         // Without an icon, this draws a backdrop square with a fill square inset 3 units on every
         // side.
         Rectangle frameRect = new Rectangle((int)pointerPosition.X - size / 2, (int)pointerPosition.Y - size / 2, size, size);
-        ui.FillRoundedRect(frameRect, UiRenderer.Steel(200), ui.Scale(6f));
-        ui.FillRoundedRect(new Rectangle(frameRect.X + ui.Scale(3f), frameRect.Y + ui.Scale(3f), frameRect.Width - ui.Scale(6f), frameRect.Height - ui.Scale(6f)), fill, ui.Scale(4f));
+        ui.RoundRect(frameRect, UiRenderer.Steel(200), ui.Sc(6f));
+        ui.RoundRect(new Rectangle(frameRect.X + ui.Sc(3f), frameRect.Y + ui.Sc(3f), frameRect.Width - ui.Sc(6f), frameRect.Height - ui.Sc(6f)), fill, ui.Sc(4f));
     }
 
     private void DrawSlot(Rectangle bounds, Item item)
@@ -166,7 +166,7 @@ public partial class MainGame : Game
         Texture2D? texture2D = camera?.GetTexture(item.FileName, item.IconIndex, item.HasCharge);
         if (texture2D != null)
         {
-            float inset = ui.Scale(4f);
+            float inset = ui.Sc(4f);
             float available = bounds.Width - inset * 2f;
             Point size = camera.GetSize(texture2D);
             float scale = Math.Min(available / size.X, available / size.Y);
@@ -220,7 +220,7 @@ public partial class MainGame : Game
             // A zero span would divide by zero, so such frames fall through to the swatch.
             if (spanX > 0 && spanY > 0)
             {
-                float inset = ui.Scale(4f);
+                float inset = ui.Sc(4f);
                 float available = bounds.Width - inset * 2f;
                 float scale = Math.Min(available / (float)spanX, available / (float)spanY);
                 if (scale > 3f)
@@ -244,8 +244,8 @@ public partial class MainGame : Game
 
         uint? tintColor = item.Tint;
         Color fill = ((tintColor == null) ? new Color(120, 140, 180) : new Color((int)(byte)(tintColor.GetValueOrDefault() >> 16), (int)(byte)(tintColor.GetValueOrDefault() >> 8), (int)(byte)tintColor.GetValueOrDefault()));
-        int margin = ui.Scale(3f);
-        ui.FillRoundedRect(new Rectangle(bounds.X + margin, bounds.Y + margin, bounds.Width - margin * 2, bounds.Height - margin * 2), fill, ui.Scale(4f));
+        int margin = ui.Sc(3f);
+        ui.RoundRect(new Rectangle(bounds.X + margin, bounds.Y + margin, bounds.Width - margin * 2, bounds.Height - margin * 2), fill, ui.Sc(4f));
     }
 
     private static void AddMerchantNames()
@@ -375,9 +375,9 @@ public partial class MainGame : Game
         Vector2 vector = Vector2.Transform(new Vector2((tileX - radius * 2) * 32, (tileY - radius) * 32), transform);
         Vector2 vector2 = Vector2.Transform(new Vector2((tileX + radius * 2 + 1) * 32, (tileY + radius + 1) * 32), transform);
         Rectangle position = new Rectangle((int)vector.X, (int)vector.Y, (int)(vector2.X - vector.X), (int)(vector2.Y - vector.Y));
-        ui.FillRect(position, new Color(28, 90, 36, 78));
+        ui.Fill(position, new Color(28, 90, 36, 78));
         // Keeps the outline at least one pixel wide at small UI scales.
-        ui.DrawOutline(position, new Color(60, 170, 70, 140), Math.Max(1, ui.Scale(1f)));
+        ui.DrawOutline(position, new Color(60, 170, 70, 140), Math.Max(1, ui.Sc(1f)));
     }
 
     private void DrawFloatingTexts(Matrix transform)

@@ -56,9 +56,9 @@ public partial class MainGame : Game
             int panelHeight = Math.Min(layout.A(208) + ui.A(26f), viewport.Height - ui.A(24f));
             Vector2 offset = GetPanelOffset("job", panelWidth, panelHeight, viewport, 12);
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
-            ui.f(panel);
+            ui.DrawDefaultPanel(panel);
             TryDragPanel("job", 56, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(26f) + layout.A(124)));
-            ui.A(dmm("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
+            ui.DrawTextCentered(dmm("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
             int left = panel.X;
             int top = panel.Y + ui.A(26f);
             // When id 9 is selected and HasBlockingEffect() holds, the panel shows refining, with
@@ -76,7 +76,7 @@ public partial class MainGame : Game
                 job = null;
             }
             Rectangle portraitRect = new Rectangle(left + layout.A(12), top + layout.A(12), layout.A(75), layout.A(108));
-            ui.A(portraitRect, new Color(0, 0, 0, 210));
+            ui.Fill(portraitRect, new Color(0, 0, 0, 210));
             // The sheet has seven columns per skill level, with the level capped at 4. For
             // example, strength 3 at stamina 2 gives 2 + 7 = 9.
             if (job != null && GetTextureCache().GetTexture("c0007", job.strength - 1 + (Math.Min(job.stamina, 4) - 1) * 7) is { } portrait)
@@ -87,28 +87,28 @@ public partial class MainGame : Game
                 spriteBatch.Draw(portrait, new Rectangle(portraitRect.X + (portraitRect.Width - width) / 2, portraitRect.Y + (portraitRect.Height - height) / 2, width, height), Color.White);
             }
             string title = ((!refining) ? ((job != null) ? A("{0} {1}", dmm(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), dmm(job.description)) : dmm("직업 없음")) : dmm("정제"));
-            ui.A(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
-            ui.A(dmm("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
+            ui.DrawText(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
+            ui.DrawText(dmm("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
             Rectangle barRect = new Rectangle(left + layout.A(143), top + layout.A(46), layout.A(93), layout.A(10));
-            ui.A(barRect, UiRenderer.B(140), ui.A(3f));
+            ui.RoundRect(barRect, UiRenderer.Ink(140), ui.A(3f));
             // A level of 0 means no further requirement, so the bar is full.
             float fill = ((!refining) ? ((job == null) ? 0f : ((job.level > 0) ? MathHelper.Clamp((float)job.intellect / (float)job.level, 0f, 1f) : 1f)) : 1f);
             // Fills under 3% are not drawn at all.
             if (fill > 0.03f)
             {
-                ui.A(new Rectangle(barRect.X, barRect.Y, (int)((float)barRect.Width * fill), barRect.Height), new Color(255, 128, 128), ui.A(3f));
+                ui.RoundRect(new Rectangle(barRect.X, barRect.Y, (int)((float)barRect.Width * fill), barRect.Height), new Color(255, 128, 128), ui.A(3f));
             }
-            ui.A(dmm("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
+            ui.DrawText(dmm("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
             // The long cast keeps intellect * 100 from overflowing int. For example, 250/1000
             // shows 25%.
             string experienceText = ((!refining) ? ((job == null) ? "-" : ((job.level > 0) ? $"{job.intellect}/{job.level}({(int)((long)job.intellect * 100 / job.level)}%)" : $"{job.intellect}(MAX)")) : "100/100(100%)");
-            ui.A(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), AdjustFontSize(12f), Color.White);
+            ui.DrawText(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), AdjustFontSize(12f), Color.White);
             if (!hasJobList)
             {
-                ui.A(dmm("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(dmm("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             } else if (jobs.Count == 0)
             {
-                ui.A(dmm("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(dmm("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             }
             List<int> order = BuildUnlockedList();
             layout.dza = layout.A(40);
@@ -124,14 +124,14 @@ public partial class MainGame : Game
             // once per drawn frame.
             bool justPressed = pointerDown && !wasPointerDown;
             wasPointerDown = pointerDown;
-            if (justPressed && UiRenderer.A(layout.dyz, pointerPosition))
+            if (justPressed && UiRenderer.Contains(layout.dyz, pointerPosition))
             {
                 isDraggingJobs = true;
                 dragStartScroll = jobScrollOffset;
                 pressedSlotIndex = -1;
                 for (int i = 0; i < order.Count; i++)
                 {
-                    if (UiRenderer.A(new Rectangle(layout.a(i), layout.dyz.Y, slotSize, slotSize), pointerPosition))
+                    if (UiRenderer.Contains(new Rectangle(layout.a(i), layout.dyz.Y, slotSize, slotSize), pointerPosition))
                     {
                         pressedSlotIndex = i;
                         pressStartTicks = Environment.TickCount64;
@@ -184,7 +184,7 @@ public partial class MainGame : Game
                 isDraggingJobs = false;
                 pressedSlotIndex = -1;
             }
-            Rectangle savedClip = ui.d(layout.dyz);
+            Rectangle savedClip = ui.BeginClip(layout.dyz);
             for (int i = 0; i < order.Count; i++)
             {
                 int jobId = order[i];
@@ -201,7 +201,7 @@ public partial class MainGame : Game
                 // under the clip set above.
                 if (slotRect.Right >= layout.dyz.X && slotRect.X <= layout.dyz.Right)
                 {
-                    ui.A(slotRect, new Color(0, 0, 0, 210));
+                    ui.Fill(slotRect, new Color(0, 0, 0, 210));
                     // The icon is 24 for refine, otherwise jobId * 2 + 8, plus 1 for the selected
                     // variant. For example, job 3 gives 14, or 15 when selected.
                     if (GetTextureCache().GetTexture("j0022", (isRefine ? 24 : (jobId * 2 + 8)) + (selected ? 1 : 0)) is { } icon)
@@ -209,22 +209,22 @@ public partial class MainGame : Game
                         spriteBatch.Draw(icon, slotRect, Color.White);
                     } else
                     {
-                        ui.A(isRefine ? dmm("정") : ((entry != null) ? dmm(entry.description)[..1] : "?"), slotRect, AdjustFontSize(14f), selected ? UiRenderer.C(255) : Color.White);
+                        ui.DrawTextCentered(isRefine ? dmm("정") : ((entry != null) ? dmm(entry.description)[..1] : "?"), slotRect, AdjustFontSize(14f), selected ? UiRenderer.Cyan(255) : Color.White);
                     }
                     if (jobId == draggedJobId)
                     {
-                        ui.a(slotRect, new Color(255, 220, 120), ui.A(2f));
+                        ui.DrawOutline(slotRect, new Color(255, 220, 120), ui.A(2f));
                     } else if (selected)
                     {
-                        ui.a(slotRect, UiRenderer.C(220), ui.A(2f));
+                        ui.DrawOutline(slotRect, UiRenderer.Cyan(220), ui.A(2f));
                     }
                     if (!isRefine && jobId == currentJobId)
                     {
-                        ui.A(new Rectangle(slotRect.X + slotRect.Width / 2 - ui.A(2f), slotRect.Bottom + ui.A(3f), ui.A(5f), ui.A(5f)), UiRenderer.C(255), ui.A(2f));
+                        ui.RoundRect(new Rectangle(slotRect.X + slotRect.Width / 2 - ui.A(2f), slotRect.Bottom + ui.A(3f), ui.A(5f), ui.A(5f)), UiRenderer.Cyan(255), ui.A(2f));
                     }
                     // The pointer must be in both the slot and the strip, so the clipped-off part
                     // of an edge slot ignores clicks.
-                    if (clickPending && !ui.A() && draggedJobId == 0 && UiRenderer.A(slotRect, pointerPosition) && UiRenderer.A(layout.dyz, pointerPosition))
+                    if (clickPending && !ui.A() && draggedJobId == 0 && UiRenderer.Contains(slotRect, pointerPosition) && UiRenderer.Contains(layout.dyz, pointerPosition))
                     {
                         clickPending = false;
                         lastSelectedJobId = jobId;
@@ -237,7 +237,7 @@ public partial class MainGame : Game
                     }
                 }
             }
-            ui.E(savedClip);
+            ui.EndClip(savedClip);
             // The 0.5 margin stops arrows showing for float leftovers at either end.
             if (maxScroll > 0.5f)
             {
@@ -245,8 +245,8 @@ public partial class MainGame : Game
                 Rectangle rightArrow = new Rectangle(layout.dyz.Right + layout.A(3), leftArrow.Y, layout.A(12), layout.A(18));
                 if (jobScrollOffset > 0.5f)
                 {
-                    ui.A("◀", leftArrow, AdjustFontSize(14f), UiRenderer.C(235));
-                    if (clickPending && !ui.A() && UiRenderer.A(leftArrow, pointerPosition))
+                    ui.DrawTextCentered("◀", leftArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
+                    if (clickPending && !ui.A() && UiRenderer.Contains(leftArrow, pointerPosition))
                     {
                         clickPending = false;
                         // One arrow click scrolls by one slot pitch, clamped to the range.
@@ -255,8 +255,8 @@ public partial class MainGame : Game
                 }
                 if (jobScrollOffset < maxScroll - 0.5f)
                 {
-                    ui.A("▶", rightArrow, AdjustFontSize(14f), UiRenderer.C(235));
-                    if (clickPending && !ui.A() && UiRenderer.A(rightArrow, pointerPosition))
+                    ui.DrawTextCentered("▶", rightArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
+                    if (clickPending && !ui.A() && UiRenderer.Contains(rightArrow, pointerPosition))
                     {
                         clickPending = false;
                         jobScrollOffset = Math.Min(maxScroll, jobScrollOffset + (float)layout.dza);
@@ -270,12 +270,12 @@ public partial class MainGame : Game
             int buttonY = panel.Bottom - layout.A(26) - layout.A(10);
             Rectangle closeButton = new Rectangle(left + layout.A(12), buttonY, buttonWidth, layout.A(26));
             Rectangle actionButton = new Rectangle(left + layout.A(canRepair ? 166 : 134), buttonY, buttonWidth, layout.A(26));
-            if (canRepair && ui.b(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), dmm("수선"), AdjustFontSize(13f)))
+            if (canRepair && ui.TextButton(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), dmm("수선"), AdjustFontSize(13f)))
             {
                 StartSession();
             }
             // The button is drawn even with no job; it only acts when there is a job or refining.
-            if (ui.b(actionButton, dmm("직업활동"), AdjustFontSize(13f)) && (job != null || refining))
+            if (ui.TextButton(actionButton, dmm("직업활동"), AdjustFontSize(13f)) && (job != null || refining))
             {
                 if (refining)
                 {
@@ -308,7 +308,7 @@ public partial class MainGame : Game
                     }
                 }
             }
-            if (ui.b(closeButton, dmm("닫기"), AdjustFontSize(13f)))
+            if (ui.TextButton(closeButton, dmm("닫기"), AdjustFontSize(13f)))
             {
                 currentMode = InputState.UpperA;
             }
@@ -324,10 +324,10 @@ public partial class MainGame : Game
             int panelHeight = Math.Min(ui.A(52f) + Math.Max(1, stallOffers.Count) * rowHeight + 4 * (cellSize + cellGap) + ui.A(64f), viewport.Height - ui.A(24f));
             Vector2 offset = GetPanelOffset("stallmanage", panelWidth, panelHeight, viewport, 12);
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
-            ui.f(panel);
+            ui.DrawDefaultPanel(panel);
             TryDragPanel("stallmanage", 58, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
             int left = panel.X + ui.A(16f), width = panelWidth - ui.A(32f), y = panel.Y + ui.A(40f);
-            ui.A(dmm("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(dmm("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
             if (stallOffers.Count == 0) y += rowHeight;
             foreach ((long itemId, long price, int _) in stallOffers.ToArray())
             {
@@ -335,8 +335,8 @@ public partial class MainGame : Game
                 y += rowHeight;
                 Item item = FindItemById(itemId);
                 if (item != null) DrawSlot(new Rectangle(row.X, row.Y, row.Height, row.Height), item);
-                ui.A($"{item?.Name} · {price:#,0} BN", new Vector2(row.X + row.Height + ui.A(6f), row.Y + ui.A(6f)), 12f, Color.White);
-                if (ui.b(new Rectangle(row.Right - ui.A(56f), row.Y, ui.A(56f), row.Height), dmm("취소"), 12f)) DelistItem(itemId);
+                ui.DrawText($"{item?.Name} · {price:#,0} BN", new Vector2(row.X + row.Height + ui.A(6f), row.Y + ui.A(6f)), 12f, Color.White);
+                if (ui.TextButton(new Rectangle(row.Right - ui.A(56f), row.Y, ui.A(56f), row.Height), dmm("취소"), 12f)) DelistItem(itemId);
             }
             int gridLeft = left + (width - gridWidth) / 2, top = y + ui.A(6f);
             int firstRow = DrawScrollbar(new Rectangle(gridLeft, top, gridWidth, 4 * (cellSize + cellGap)), 6, cellSize + cellGap, 4);
@@ -344,16 +344,16 @@ public partial class MainGame : Game
             {
                 Rectangle cell = new Rectangle(gridLeft + j % 6 * (cellSize + cellGap), top + (j / 6 - firstRow) * (cellSize + cellGap), cellSize, cellSize);
                 Item item = slots[j];
-                ui.A(cell, item != null && item.Id == pendingListingItemId ? new Color(255, 224, 130, 120) : UiRenderer.B(150), ui.A(6f));
+                ui.RoundRect(cell, item != null && item.Id == pendingListingItemId ? new Color(255, 224, 130, 120) : UiRenderer.Ink(150), ui.A(6f));
                 if (item == null) continue;
                 DrawSlot(cell, item);
-                if (item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id)) ui.A(cell, new Color(0, 0, 0, 150));
-                else if (clickPending && !ui.A() && UiRenderer.A(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
+                if (item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id)) ui.Fill(cell, new Color(0, 0, 0, 150));
+                else if (clickPending && !ui.A() && UiRenderer.Contains(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
             }
             int buttonHeight = ui.A(38f), buttonWidth = (width - ui.A(20f)) / 3, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
-            if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
-            if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) RequestStallRefresh();
-            if (ui.b(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm(""), 15f)) { CancelPriceEntry(); CloseStall(); }
+            if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
+            if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) RequestStallRefresh();
+            if (ui.TextButton(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm(""), 15f)) { CancelPriceEntry(); CloseStall(); }
         }
 
         private void DrawCraftPanel(Viewport viewport)
@@ -378,12 +378,12 @@ public partial class MainGame : Game
             int panelHeight = Math.Min(ui.A(70f) + materialSize + ui.A(16f) + 5 * (cellSize + cellGap) + ui.A(64f), viewport.Height - ui.A(24f));
             Vector2 offset = GetPanelOffset("craft", panelWidth, panelHeight, viewport, 12);
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
-            ui.f(panel);
+            ui.DrawDefaultPanel(panel);
             TryDragPanel("craft", 57, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
             int contentLeft = panel.X + ui.A(16f);
             int contentWidth = panelWidth - ui.A(32f);
             JobEntry job = jobs.FirstOrDefault((JobEntry q) => q.strength == currentJobId);
-            ui.A(cookingMode ? dmm("마법요리") : ((job != null) ? dmm(job.description) : dmm("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(cookingMode ? dmm("마법요리") : ((job != null) ? dmm(job.description) : dmm("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
             // Cooking always allows 5 materials. Otherwise the cap is 3, plus one each at stamina
             // 2 and 3.
             row.dzd = (cookingMode ? 5 : (3 + ((job != null && job.stamina >= 2) ? 1 : 0) + ((job != null && job.stamina >= 3) ? 1 : 0)));
@@ -408,7 +408,7 @@ public partial class MainGame : Game
             // Empty when nothing is chosen or progress is negative. A zero progress with a label
             // shows the label only.
             string chanceText = ((pendingIds.Count != 0 && !(progress < 0.0)) ? ((chanceLabel.Length == 0) ? A(" — 성공 확률 {0:0.#}%", progress) : ((!(progress > 0.0)) ? (" — " + chanceLabel) : A(" — {0} 확률 {1:0.#}%", chanceLabel, progress))) : "");
-            ui.A(A("재료 {0}/{1}{2}", pendingIds.Count, row.dzd, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
+            ui.DrawTextCentered(A("재료 {0}/{1}{2}", pendingIds.Count, row.dzd, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
             y += ui.A(18f);
             int gridLeft = contentLeft + (contentWidth - gridWidth) / 2;
             int firstRow = DrawScrollbar(new Rectangle(gridLeft, y, gridWidth, 5 * (cellSize + cellGap)), 6, cellSize + cellGap, 5);
@@ -417,7 +417,7 @@ public partial class MainGame : Game
             for (int j = firstRow * 6; j < (firstRow + 5) * 6 && j < ResolveSlotCount(); j++)
             {
                 Rectangle cell = new Rectangle(gridLeft + j % 6 * (cellSize + cellGap), y + (j / 6 - firstRow) * (cellSize + cellGap), cellSize, cellSize);
-                ui.A(cell, UiRenderer.B(150), ui.A(6f));
+                ui.RoundRect(cell, UiRenderer.Ink(150), ui.A(6f));
                 Item item = slots[j];
                 if (item == null)
                 {
@@ -432,11 +432,11 @@ public partial class MainGame : Game
                 DrawSlot(cell, item);
                 if (unusable)
                 {
-                    ui.A(cell, new Color(0, 0, 0, 150));
+                    ui.Fill(cell, new Color(0, 0, 0, 150));
                 }
                 if (selectedCount > 0)
                 {
-                    ui.A(cell, new Color(0, 0, 0, (remaining <= 0) ? 150 : 110));
+                    ui.Fill(cell, new Color(0, 0, 0, (remaining <= 0) ? 150 : 110));
                     string countText = $"{selectedCount}";
                     // The font is at least 12 px. The count is drawn twice, offset by 1 px, as a
                     // shadow.
@@ -446,19 +446,19 @@ public partial class MainGame : Game
                         Vector2 size = font.MeasureString(countText);
                         Vector2 position = new Vector2((float)cell.X + ((float)cell.Width - size.X) / 2f, (float)cell.Y + ((float)cell.Height - size.Y) / 2f);
                         SpriteBatchExtensions.DrawString(spriteBatch, font, countText, position + new Vector2(1f, 1f), new Color(0, 0, 0, 200));
-                        SpriteBatchExtensions.DrawString(spriteBatch, font, countText, position, UiRenderer.C(255));
+                        SpriteBatchExtensions.DrawString(spriteBatch, font, countText, position, UiRenderer.Cyan(255));
                     } else
                     {
-                        ui.A(countText, cell, 15f, UiRenderer.C(255));
+                        ui.DrawTextCentered(countText, cell, 15f, UiRenderer.Cyan(255));
                     }
                 }
                 if (item.Quantity > 1)
                 {
-                    ui.A($"{remaining}", new Vector2((float)(cell.Right - ui.A(14f)), (float)(cell.Bottom - ui.A(15f))), 10f, (selectedCount > 0) ? new Color(255, 224, 130) : Color.White);
+                    ui.DrawText($"{remaining}", new Vector2((float)(cell.Right - ui.A(14f)), (float)(cell.Bottom - ui.A(15f))), 10f, (selectedCount > 0) ? new Color(255, 224, 130) : Color.White);
                 }
                 // autoEquip also adds without a click. Both flags are cleared so at most one item
                 // is added per frame.
-                if (!unusable && UiRenderer.A(cell, pointerPosition) && ((clickPending && !ui.A()) || autoEquip))
+                if (!unusable && UiRenderer.Contains(cell, pointerPosition) && ((clickPending && !ui.A()) || autoEquip))
                 {
                     clickPending = false;
                     autoEquip = false;
@@ -473,7 +473,7 @@ public partial class MainGame : Game
             int buttonWidth = (contentWidth - ui.A(10f)) / 2;
             int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
             // In cooking mode this button also leaves the job mode and calls gameSession.k().
-            if (ui.b(new Rectangle(contentLeft, buttonY, buttonWidth, buttonHeight), cookingMode ? dmm("닫기") : dmm("뒤로"), 15f))
+            if (ui.TextButton(new Rectangle(contentLeft, buttonY, buttonWidth, buttonHeight), cookingMode ? dmm("닫기") : dmm("뒤로"), 15f))
             {
                 craftingOpen = false;
                 pendingIds.Clear();
@@ -485,7 +485,7 @@ public partial class MainGame : Game
                 }
             }
             // Starting needs at least one material. pendingIds is kept after sending.
-            if (ui.b(new Rectangle(contentLeft + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("시작"), 15f) && pendingIds.Count > 0)
+            if (ui.TextButton(new Rectangle(contentLeft + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("시작"), 15f) && pendingIds.Count > 0)
             {
                 gameSession?.A(pendingIds, cookingMode);
             }
@@ -553,8 +553,8 @@ public partial class MainGame : Game
             Rectangle waterButton = ScaledRect(208f, 172f, 56f, 52f, ref frameLayout);
             // A button counts as held only if the press began on it (clickPosition), and it stays
             // held while the pointer moves off.
-            bool fire = pointerDown && UiRenderer.A(fireButton, clickPosition);
-            bool water = pointerDown && UiRenderer.A(waterButton, clickPosition);
+            bool fire = pointerDown && UiRenderer.Contains(fireButton, clickPosition);
+            bool water = pointerDown && UiRenderer.Contains(waterButton, clickPosition);
             if (!IsMobilePlatform() && !isPaused)
             {
                 KeyboardState keyboard = Keyboard.GetState();
@@ -674,7 +674,7 @@ public partial class MainGame : Game
                 }
             } else
             {
-                ui.A(stoveRect, UiRenderer.B(190), ui.A(8f));
+                ui.RoundRect(stoveRect, UiRenderer.Ink(190), ui.A(8f));
             }
             Rectangle gaugeRect = ScaledRect(32f, 10f, 20f, 95f, ref frameLayout);
             if (GetTextureCache().GetTexture("j0016", 5) != null)
@@ -689,16 +689,16 @@ public partial class MainGame : Game
                 }
             } else
             {
-                ui.A(gaugeRect, UiRenderer.B(170), ui.A(4f));
+                ui.RoundRect(gaugeRect, UiRenderer.Ink(170), ui.A(4f));
                 // Without the texture, the scoring band 44..65 is drawn so the player can see the
                 // range.
                 int zoneTop = gaugeRect.Y + gaugeRect.Height - (int)((double)gaugeRect.Height * 65.0 / 95.0);
                 int zoneBottom = gaugeRect.Y + gaugeRect.Height - (int)((double)gaugeRect.Height * 44.0 / 95.0);
-                ui.A(new Rectangle(gaugeRect.X, zoneTop, gaugeRect.Width, Math.Max(2, zoneBottom - zoneTop)), new Color(60, 160, 90, 120));
+                ui.Fill(new Rectangle(gaugeRect.X, zoneTop, gaugeRect.Width, Math.Max(2, zoneBottom - zoneTop)), new Color(60, 160, 90, 120));
                 int fillHeight = (int)((double)gaugeRect.Height * (double)gauge / 95.0);
                 bool inZone = gauge >= 44 && gauge <= 65;
-                ui.A(new Rectangle(gaugeRect.X + 2, gaugeRect.Y + gaugeRect.Height - fillHeight, gaugeRect.Width - 4, fillHeight), inZone ? new Color(120, 230, 140) : new Color(240, 140, 90));
-                ui.A($"{gauge}", new Vector2(gaugeRect.X, (float)(gaugeRect.Y - ui.A(16f))), 12f, Color.White);
+                ui.Fill(new Rectangle(gaugeRect.X + 2, gaugeRect.Y + gaugeRect.Height - fillHeight, gaugeRect.Width - 4, fillHeight), inZone ? new Color(120, 230, 140) : new Color(240, 140, 90));
+                ui.DrawText($"{gauge}", new Vector2(gaugeRect.X, (float)(gaugeRect.Y - ui.A(16f))), 12f, Color.White);
             }
             DrawTimerBar(ScaledRect(34f, 130f, 25f, 37f, ref frameLayout), frameLayout.Weight);
             DrawProgressBar(ScaledRect(110f, 136f, 175f, 27f, ref frameLayout), (float)(cookingProgress / (double)cookingTarget));
@@ -708,10 +708,10 @@ public partial class MainGame : Game
                 DrawTextureRegion("j0015", 9, waterButton, new Rectangle(0, fireRightHeld ? 53 : 0, 56, 52), null);
             } else
             {
-                ui.A(fireButton, fireLeftHeld ? new Color(220, 110, 70) : UiRenderer.B(190), ui.A(10f));
-                ui.A(waterButton, fireRightHeld ? new Color(80, 140, 230) : UiRenderer.B(190), ui.A(10f));
-                ui.A(dmm("불"), fireButton, 14f, Color.White);
-                ui.A(dmm("찬물"), waterButton, 14f, Color.White);
+                ui.RoundRect(fireButton, fireLeftHeld ? new Color(220, 110, 70) : UiRenderer.Ink(190), ui.A(10f));
+                ui.RoundRect(waterButton, fireRightHeld ? new Color(80, 140, 230) : UiRenderer.Ink(190), ui.A(10f));
+                ui.DrawTextCentered(dmm("불"), fireButton, 14f, Color.White);
+                ui.DrawTextCentered(dmm("찬물"), waterButton, 14f, Color.White);
             }
             if (IsInfoButtonClicked(frame))
             {

@@ -13,7 +13,7 @@ namespace Canvas
         {
             var rect = DrawTitledFrame(viewport, Localize("마법요리"), 300, 400);
             PanelLayout layout = default;
-            var fit = ComputeFitScale(rect, 363, 460, ui.Scale(6f));
+            var fit = ComputeFitScale(rect, 363, 460, ui.Sc(6f));
             layout.Ratio = fit.Item1;
             layout.Index = fit.Item2;
             layout.Count = fit.Item3;
@@ -81,13 +81,13 @@ namespace Canvas
                 DrawTexture("j0004", 9, ScaledPanelRect(52f, 208f, 205f, 140f, ref layout));
                 DrawTexture("j0004", pressIntensity > 0.02 ? 21 + stageCount % 6 : 10, ScaledPanelRect(52f, 348f, 208f, 79f, ref layout));
             }
-            else ui.FillRoundedRect(ScaledPanelRect(12f, 58f, 336f, 404f, ref layout), UiRenderer.Ink(190), ui.Scale(8f));
+            else ui.RoundRect(ScaledPanelRect(12f, 58f, 336f, 404f, ref layout), UiRenderer.Ink(190), ui.Sc(8f));
             for (int i = 0; i < pendingIds.Count && i < 5; i++)
             {
                 var texture = FindItemById(pendingIds[i]);
                 if (texture == null) continue;
                 var slot = ScaledPanelRect(12 + SeatPoints[i].X, 58 + SeatPoints[i].Y, 36f, 36f, ref layout);
-                ui.FillRect(slot, new Color(0, 0, 0, 140));
+                ui.Fill(slot, new Color(0, 0, 0, 140));
                 DrawSlot(slot, texture);
             }
             int gauge = (int)(gaugeValue2 / 200 * 140);
@@ -101,15 +101,15 @@ namespace Canvas
             }
             else
             {
-                ui.FillRoundedRect(meter, UiRenderer.Ink(170), ui.Scale(4f));
+                ui.RoundRect(meter, UiRenderer.Ink(170), ui.Sc(4f));
                 bool perfect = gauge >= 70 && gauge <= 80;
                 int filled = (int)(meter.Height * gauge / 140d);
-                ui.FillRect(new Rectangle(meter.X + 2, meter.Y + meter.Height - filled, meter.Width - 4, filled), perfect ? new Color(160, 120, 240) : new Color(240, 140, 90));
+                ui.Fill(new Rectangle(meter.X + 2, meter.Y + meter.Height - filled, meter.Width - 4, filled), perfect ? new Color(160, 120, 240) : new Color(240, 140, 90));
             }
             DrawTexture("j0004", 4, ScaledPanelRect(283f, 77f, 32f, 49f, ref layout));
             int seconds = (int)MathF.Max(0f, remainingSeconds);
             var textPoint = ScaledPanelRect(283f, 130f, 0f, 0f, ref layout);
-            ui.FillRoundedRect(ScaledPanelRect(279f, 127f, 40f, 20f, ref layout), new Color(0, 0, 0, 160), ui.Scale(4f));
+            ui.RoundRect(ScaledPanelRect(279f, 127f, 40f, 20f, ref layout), new Color(0, 0, 0, 160), ui.Sc(4f));
             ui.DrawText($"{seconds / 60}:{seconds % 60:D2}", new Vector2(textPoint.X, textPoint.Y), 12f, seconds <= 10 ? new Color(240, 120, 120) : Color.White);
             var heatGauge = ScaledPanelRect(33f, 472f, 216f, 46f, ref layout);
             if (GetTextureCache().GetTexture("j0004", 13) != null)
@@ -131,10 +131,10 @@ namespace Canvas
             }
             else
             {
-                ui.FillRoundedRect(oven, hasStageWarning ? new Color(80, 140, 230) : coldHover ? new Color(60, 70, 100) : UiRenderer.Ink(190), ui.Scale(10f));
-                ui.FillRoundedRect(pot, hasStageBonus ? new Color(220, 110, 70) : hotHover ? new Color(100, 70, 60) : UiRenderer.Ink(190), ui.Scale(10f));
-                ui.DrawCenteredText(Localize("찬물"), oven, 14f, Color.White);
-                ui.DrawCenteredText(Localize("불"), pot, 14f, Color.White);
+                ui.RoundRect(oven, hasStageWarning ? new Color(80, 140, 230) : coldHover ? new Color(60, 70, 100) : UiRenderer.Ink(190), ui.Sc(10f));
+                ui.RoundRect(pot, hasStageBonus ? new Color(220, 110, 70) : hotHover ? new Color(100, 70, 60) : UiRenderer.Ink(190), ui.Sc(10f));
+                ui.DrawTextCentered(Localize("찬물"), oven, 14f, Color.White);
+                ui.DrawTextCentered(Localize("불"), pot, 14f, Color.White);
             }
             if (IsInfoButtonClicked(rect)) EndJobSession(false);
             if (progressScore >= 100) FinishMinigame();

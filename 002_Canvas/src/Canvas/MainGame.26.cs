@@ -39,59 +39,59 @@ namespace Canvas {
 			var offset = GetPanelOffset("recolor", panelWidth, panelHeight, viewport, 12);
 			var origin = new Vector2((viewport.Width - panelWidth) / 2f, (viewport.Height - panelHeight) / 2f) + offset;
 			var panel = new Rectangle((int)origin.X, (int)origin.Y, panelWidth, panelHeight);
-			ui.f(panel);
+			ui.DrawDefaultPanel(panel);
 			TryDragPanel("recolor", 60, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-			ui.A(dmm("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
+			ui.DrawTextCentered(dmm("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
 			int gridX = panel.X + padding, gridY = panel.Y + headerHeight;
 			var grid = new Rectangle(gridX, gridY, gridWidth, gridHeight);
-			ui.A(60000, grid, (float)contentHeight, ref scrollOffset7);
-			var clip = ui.d(grid);
-			bool pointerInGrid = UiRenderer.A(grid, pointerPosition);
+			ui.ScrollArea(60000, grid, (float)contentHeight, ref scrollOffset7);
+			var clip = ui.BeginClip(grid);
+			bool pointerInGrid = UiRenderer.Contains(grid, pointerPosition);
 			for (int index = 0; index < count; index++) {
 				int column = index % 6, row = index / 6;
 				var slot = new Rectangle(gridX + column * (cell + gap), gridY + row * (cell + gap) - (int)scrollOffset7, cell, cell);
 				// Slots that are only partly visible are still drawn, and the clip trims them.
 				if (slot.Bottom < grid.Y || slot.Y > grid.Bottom) continue;
 				var item = items[index];
-				bool hovered = pointerInGrid && UiRenderer.A(slot, pointerPosition);
+				bool hovered = pointerInGrid && UiRenderer.Contains(slot, pointerPosition);
 				// Busy items are drawn dimmed and cannot be picked. A material counts as busy only
 				// while a cooldown is active.
 				bool isSelected = item.Id == lastSyncTick, busy = ContainsItem(item.Id) || IsMaterialTracked(item.Id);
-				var frameColor = UiRenderer.a(isSelected, hovered);
-				ui.A(slot, frameColor, ui.A(6f));
+				var frameColor = UiRenderer.BorderColor(isSelected, hovered);
+				ui.RoundRect(slot, frameColor, ui.A(6f));
 				var inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
-				ui.A(inner, UiRenderer.b(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
+				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
 				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
-				if (item.Location == "worn") ui.A(dmm("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.C(230));
+				if (item.Location == "worn") ui.DrawText(dmm("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
 				if (hovered && !busy && clickPending && !ui.A() && !isLocked) { ApplySnapshot(item); clickPending = false; }
 			}
-			if (count == 0) ui.A(dmm("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
-			ui.E(clip);
+			if (count == 0) ui.DrawTextCentered(dmm("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
+			ui.EndClip(clip);
 			// gallery scroll rail
 			float maxScroll = MathF.Max(0f, (float)(contentHeight - grid.Height));
 			if (maxScroll > 0.5f) {
 				int railWidth = ui.A(3f);
 				var rail = new Rectangle(grid.Right - ui.A(5f), grid.Y + ui.A(6f), railWidth, grid.Height - ui.A(12f));
-				ui.A(rail, UiRenderer.A(255, 255, 255, 26), railWidth);
+				ui.RoundRect(rail, UiRenderer.Premul(255, 255, 255, 26), railWidth);
 				// The thumb height follows the visible share of the content, with a minimum of 20.
 				// Content 256 in a grid 172 high fills about two thirds of the rail.
 				int thumbHeight = Math.Max(ui.A(20f), (int)(rail.Height * (grid.Height / MathF.Max(contentHeight, grid.Height))));
 				int thumbY = rail.Y + (int)((rail.Height - thumbHeight) * (scrollOffset7 / maxScroll));
-				ui.A(new Rectangle(rail.X, thumbY, rail.Width, thumbHeight), UiRenderer.C(118), railWidth);
+				ui.RoundRect(new Rectangle(rail.X, thumbY, rail.Width, thumbHeight), UiRenderer.Cyan(118), railWidth);
 			}
 			var info = new Rectangle(gridX, gridY + gridHeight + ui.A(10f), gridWidth, infoHeight);
-			ui.A(info, UiRenderer.a(62), ui.A(8f));
-			ui.A(new Rectangle(info.X + ui.A(1f), info.Y + ui.A(1f), info.Width - ui.A(2f), info.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
+			ui.RoundRect(info, UiRenderer.Steel(62), ui.A(8f));
+			ui.RoundGradient(new Rectangle(info.X + ui.A(1f), info.Y + ui.A(1f), info.Width - ui.A(2f), info.Height - ui.A(2f)), UiRenderer.Premul(13, 18, 32, 150), UiRenderer.Premul(7, 10, 20, 142), ui.A(7f), (byte)4);
 			if (selected != null) {
-				ui.A(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
+				ui.DrawText(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
 				int remaining = Math.Max(0, selected.Durability);
-				ui.A(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
-			} else ui.A(dmm("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
+				ui.DrawText(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
+			} else ui.DrawTextCentered(dmm("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
 			int buttonY = panel.Bottom - buttonHeight - ui.A(12f), buttonWidth = (gridWidth - ui.A(10f)) / 2;
 			bool locked = isLocked;
-			if (ui.b(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), dmm("뒤로"), 15f) && !locked) StopSession();
+			if (ui.TextButton(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), dmm("뒤로"), 15f) && !locked) StopSession();
 			bool canRepair = selected != null && selected.Durability > 0 && recolorModel != null && !locked;
-			if (ui.b(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("수선하기"), 15f) && !locked) {
+			if (ui.TextButton(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("수선하기"), 15f) && !locked) {
 				// With no repairs left, pressing the button still gives feedback even though a
 				// repair is not allowed.
 				if (selected != null && selected.Durability <= 0) ShowNotification(dmm("더 이상 수선할 수 없어요"), null);
@@ -110,13 +110,13 @@ namespace Canvas {
 			int rowHeight = ui.A(34f), rowY = preview.Bottom + ui.A(6f), arrowWidth = ui.A(40f);
 			int slotIndex = CurrentSlot();
 			if (recolorSlotIds.Count > 1) {
-				if (ui.b(new Rectangle(sideX, rowY, arrowWidth, rowHeight), "◀", 15f) && !locked) CycleSlot(-1);
-				if (ui.b(new Rectangle(sideX + sideWidth - arrowWidth, rowY, arrowWidth, rowHeight), "▶", 15f) && !locked) CycleSlot(1);
+				if (ui.TextButton(new Rectangle(sideX, rowY, arrowWidth, rowHeight), "◀", 15f) && !locked) CycleSlot(-1);
+				if (ui.TextButton(new Rectangle(sideX + sideWidth - arrowWidth, rowY, arrowWidth, rowHeight), "▶", 15f) && !locked) CycleSlot(1);
 				rowY += rowHeight + ui.A(6f);
 			}
 			int halfWidth = (sideWidth - ui.A(6f)) / 2;
-			if (ui.b(new Rectangle(sideX, rowY, halfWidth, rowHeight), dmm("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
-			if (ui.b(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.SetSlot(slotIndex, 0); recolorModel.ClearSlot(slotIndex); lastMoveTick = 0; }
+			if (ui.TextButton(new Rectangle(sideX, rowY, halfWidth, rowHeight), dmm("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
+			if (ui.TextButton(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.SetSlot(slotIndex, 0); recolorModel.ClearSlot(slotIndex); lastMoveTick = 0; }
 		}
 
 		private int CurrentSlot() {
@@ -160,7 +160,7 @@ namespace Canvas {
 
 		private void HandleWardrobeClick(Rectangle bounds) {
 			if (!DrawAvatarPreview(bounds)) return;
-			if (!isLocked && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A()) {
+			if (!isLocked && UiRenderer.Contains(bounds, pointerPosition) && clickPending && !ui.A()) {
 				clickPending = false;
 				int slot = HitTestRepairLayer(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other
@@ -179,10 +179,10 @@ namespace Canvas {
 		}
 
 		private bool DrawAvatarPreview(Rectangle bounds) {
-			ui.A(bounds, UiRenderer.a(70), ui.A(8f));
-			ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
+			ui.RoundRect(bounds, UiRenderer.Steel(70), ui.A(8f));
+			ui.RoundGradient(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
 			hasPreview = false;
-			if (recolorModel == null || layers == null || bmq == null) { ui.A(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
+			if (recolorModel == null || layers == null || bmq == null) { ui.DrawTextCentered(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
 			uint bodyId = (uint)recolorModel.StateKey();
 			bool flag = recolorModel.IsActive();
 			// If the chosen variant has no frames, variant 2 is tried.

@@ -28,20 +28,20 @@ namespace Canvas
 
             cellSize2 = 0;
             bool busy = IsCooldownActive2();
-            int slot = ui.Scale(46f);
-            int gap = ui.Scale(5f);
+            int slot = ui.Sc(46f);
+            int gap = ui.Sc(5f);
             // Six columns with five gaps between them. At scale 1 this is 6*46 + 5*5 = 301.
             int boardWidth = 6 * slot + 5 * gap;
             // The panel width is capped at the viewport width minus a 16-unit margin, so on narrow
             // screens the board can be wider than the panel.
-            int panelWidth = System.Math.Min(boardWidth + ui.Scale(32f), viewport.Width - ui.Scale(16f));
-            int machineSlot = ui.Scale(52f);
+            int panelWidth = System.Math.Min(boardWidth + ui.Sc(32f), viewport.Width - ui.Sc(16f));
+            int machineSlot = ui.Sc(52f);
             // The busy view is a fixed 300 tall. The idle view stacks the title, machine row,
             // hint, five inventory rows and the buttons; at scale 1 that is 70 + 52 + 16 + 5*51 +
             // 64 = 457. Both heights are capped to the viewport.
             int panelHeight = busy
-                ? System.Math.Min(ui.Scale(300f), viewport.Height - ui.Scale(24f))
-                : System.Math.Min(ui.Scale(70f) + machineSlot + ui.Scale(16f) + 5 * (slot + gap) + ui.Scale(64f), viewport.Height - ui.Scale(24f));
+                ? System.Math.Min(ui.Sc(300f), viewport.Height - ui.Sc(24f))
+                : System.Math.Min(ui.Sc(70f) + machineSlot + ui.Sc(16f) + 5 * (slot + gap) + ui.Sc(64f), viewport.Height - ui.Sc(24f));
             Microsoft.Xna.Framework.Vector2 offset = GetPanelOffset("refine", panelWidth, panelHeight, viewport, 12);
             Microsoft.Xna.Framework.Rectangle panel = new(
                 (viewport.Width - panelWidth) / 2 + (int)offset.X,
@@ -56,10 +56,10 @@ namespace Canvas
             }
 
             ui.DrawPanel(panel);
-            TryDragPanel("refine", 59, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, ui.Scale(34f)));
-            int inset = panel.X + ui.Scale(16f);
-            int innerWidth = panelWidth - ui.Scale(32f);
-            ui.DrawText(GetJobTimeLabel(busy), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Scale(10f), panelWidth, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
+            TryDragPanel("refine", 59, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, ui.Sc(34f)));
+            int inset = panel.X + ui.Sc(16f);
+            int innerWidth = panelWidth - ui.Sc(32f);
+            ui.DrawTextCentered(GetJobTimeLabel(busy), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Sc(10f), panelWidth, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
 
             if (busy)
             {
@@ -68,16 +68,16 @@ namespace Canvas
                 long msLeft = System.Math.Max(0L, cooldownEnd - System.Environment.TickCount64);
                 float progress = cooldownMs > 0 ? 1f - (float)msLeft / cooldownMs : 0f;
                 progress = System.Math.Clamp(progress, 0f, 1f);
-                int stripTop = panel.Y + ui.Scale(44f);
-                int cell = machineSlot + ui.Scale(10f);
+                int stripTop = panel.Y + ui.Sc(44f);
+                int cell = machineSlot + ui.Sc(10f);
                 // Centres three cells and drops the trailing gap. With machineSlot 52 and a gap of
                 // 10 the strip is 3*62 - 10 = 176 wide.
-                int stripLeft = inset + (innerWidth - (3 * cell - ui.Scale(10f))) / 2;
+                int stripLeft = inset + (innerWidth - (3 * cell - ui.Sc(10f))) / 2;
                 for (int i = 0; i < 3; i++)
                 {
                     Microsoft.Xna.Framework.Rectangle rect = new(stripLeft + i * cell, stripTop, machineSlot, machineSlot);
-                    ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
-                    ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Scale(1f));
+                    ui.Fill(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
+                    ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Sc(1f));
                     if (i < materialIds.Count)
                     {
                         Item? item = FindItemById(materialIds[i]);
@@ -88,26 +88,26 @@ namespace Canvas
                     }
                 }
 
-                int progressTop = stripTop + machineSlot + ui.Scale(10f);
-                ui.DrawText(Localize("정제 중…"), new Microsoft.Xna.Framework.Rectangle(panel.X, progressTop, panelWidth, ui.Scale(24f)), 15f, UiRenderer.AccentColor(255));
-                Microsoft.Xna.Framework.Rectangle bar = new(inset, progressTop + ui.Scale(32f), innerWidth, ui.Scale(14f));
-                ui.FillRect(bar, UiRenderer.Ink(180), bar.Height / 2);
+                int progressTop = stripTop + machineSlot + ui.Sc(10f);
+                ui.DrawTextCentered(Localize("정제 중…"), new Microsoft.Xna.Framework.Rectangle(panel.X, progressTop, panelWidth, ui.Sc(24f)), 15f, UiRenderer.Cyan(255));
+                Microsoft.Xna.Framework.Rectangle bar = new(inset, progressTop + ui.Sc(32f), innerWidth, ui.Sc(14f));
+                ui.RoundRect(bar, UiRenderer.Ink(180), bar.Height / 2);
                 int fill = (int)(bar.Width * progress);
                 // A fill of 2 pixels or less is not drawn.
                 if (fill > 2)
                 {
-                    ui.FillRect(new Microsoft.Xna.Framework.Rectangle(bar.X, bar.Y, fill, bar.Height), UiRenderer.AccentColor(200), bar.Height / 2);
+                    ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(bar.X, bar.Y, fill, bar.Height), UiRenderer.Cyan(200), bar.Height / 2);
                 }
 
                 // Rounds the remaining time up to whole seconds: 1 ms and 1000 ms both show 1,
                 // 1001 ms shows 2. The label reaches 0 only when nothing is left.
-                ui.DrawText(FormatLocalized("{0}초 남음", new object[] { (msLeft + 999L) / 1000L }), new Microsoft.Xna.Framework.Rectangle(panel.X, bar.Bottom + ui.Scale(8f), panelWidth, ui.Scale(20f)), 13f, Microsoft.Xna.Framework.Color.White);
+                ui.DrawTextCentered(FormatLocalized("{0}초 남음", new object[] { (msLeft + 999L) / 1000L }), new Microsoft.Xna.Framework.Rectangle(panel.X, bar.Bottom + ui.Sc(8f), panelWidth, ui.Sc(20f)), 13f, Microsoft.Xna.Framework.Color.White);
                 // cooldownNotified also marks that a cancel is awaiting confirmation. In that
                 // state the text becomes the warning that materials are lost.
-                ui.DrawWrappedText(cooldownNotified ? Localize("취소하면 넣은 재료는 돌아오지 않고 결과물도 없어요. 정말 취소할까요?") : Localize("창을 닫아도 정제는 계속돼요. 끝나면 알려드릴게요."), new Microsoft.Xna.Framework.Rectangle(inset, bar.Bottom + ui.Scale(32f), innerWidth, ui.Scale(36f)), 11.5f, cooldownNotified ? new Microsoft.Xna.Framework.Color(255, 208, 140) : new Microsoft.Xna.Framework.Color(170, 182, 198));
-                int actionsHeight = ui.Scale(38f);
-                int cancelActionWidth = (innerWidth - ui.Scale(10f)) / 2;
-                int cancelActionY = panel.Bottom - actionsHeight - ui.Scale(12f);
+                ui.DrawWrappedText(cooldownNotified ? Localize("취소하면 넣은 재료는 돌아오지 않고 결과물도 없어요. 정말 취소할까요?") : Localize("창을 닫아도 정제는 계속돼요. 끝나면 알려드릴게요."), new Microsoft.Xna.Framework.Rectangle(inset, bar.Bottom + ui.Sc(32f), innerWidth, ui.Sc(36f)), 11.5f, cooldownNotified ? new Microsoft.Xna.Framework.Color(255, 208, 140) : new Microsoft.Xna.Framework.Color(170, 182, 198));
+                int actionsHeight = ui.Sc(38f);
+                int cancelActionWidth = (innerWidth - ui.Sc(10f)) / 2;
+                int cancelActionY = panel.Bottom - actionsHeight - ui.Sc(12f);
                 // Cancelling takes two steps. "정제 취소" only arms the confirmation; "취소 확정" then
                 // calls FlushPendingRepair, and "아니요" disarms it.
                 if (cooldownNotified)
@@ -117,7 +117,7 @@ namespace Canvas
                         cooldownNotified = false;
                     }
 
-                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(inset + cancelActionWidth + ui.Scale(10f), cancelActionY, cancelActionWidth, actionsHeight), Localize("취소 확정"), 15f))
+                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(inset + cancelActionWidth + ui.Sc(10f), cancelActionY, cancelActionWidth, actionsHeight), Localize("취소 확정"), 15f))
                     {
                         FlushPendingRepair();
                     }
@@ -131,7 +131,7 @@ namespace Canvas
 
                     // Closing hides the window but leaves the job running, and clears any pending
                     // cancel confirmation.
-                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(inset + cancelActionWidth + ui.Scale(10f), cancelActionY, cancelActionWidth, actionsHeight), Localize("닫기 (계속 진행)"), 15f))
+                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(inset + cancelActionWidth + ui.Sc(10f), cancelActionY, cancelActionWidth, actionsHeight), Localize("닫기 (계속 진행)"), 15f))
                     {
                         refineMode = false;
                         cooldownNotified = false;
@@ -143,17 +143,17 @@ namespace Canvas
                 return;
             }
 
-            int rowY = panel.Y + ui.Scale(40f);
-            int step = machineSlot + ui.Scale(10f);
-            int left = inset + (innerWidth - (3 * step - ui.Scale(10f))) / 2;
+            int rowY = panel.Y + ui.Sc(40f);
+            int step = machineSlot + ui.Sc(10f);
+            int left = inset + (innerWidth - (3 * step - ui.Sc(10f))) / 2;
             // The removal waits until after the loop, so materialIds keeps its indexes while the
             // three slots are still being drawn and hit-tested.
             int pickedSlot = -1;
             for (int i = 0; i < 3; i++)
             {
                 Microsoft.Xna.Framework.Rectangle rect = new(left + i * step, rowY, machineSlot, machineSlot);
-                ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
-                ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Scale(1f));
+                ui.Fill(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 210));
+                ui.DrawOutline(rect, UiRenderer.Steel(120), ui.Sc(1f));
                 if (i < materialIds.Count)
                 {
                     Item? item = FindItemById(materialIds[i]);
@@ -164,7 +164,7 @@ namespace Canvas
 
                     if (materialCounts.TryGetValue(materialIds[i], out int count) && count > 1)
                     {
-                        ui.DrawText($"x{count}", new Microsoft.Xna.Framework.Vector2(rect.X + ui.Scale(3f), rect.Bottom - ui.Scale(16f)), 11f, UiRenderer.AccentColor(255));
+                        ui.DrawText($"x{count}", new Microsoft.Xna.Framework.Vector2(rect.X + ui.Sc(3f), rect.Bottom - ui.Sc(16f)), 11f, UiRenderer.Cyan(255));
                     }
 
                     // Clearing clickPending and autoEquip consumes the click, so the inventory
@@ -183,12 +183,12 @@ namespace Canvas
                 RemoveMaterialAt(pickedSlot);
             }
 
-            rowY += machineSlot + ui.Scale(6f);
+            rowY += machineSlot + ui.Sc(6f);
             string hint = busy
                 ? FormatLocalized("정제 중… {0}초 남음", new object[] { System.Math.Max(0L, (cooldownEnd - System.Environment.TickCount64 + 999L) / 1000L) })
                 : GetMaterialSummary();
-            ui.DrawText(hint, new Microsoft.Xna.Framework.Rectangle(panel.X, rowY, panelWidth, ui.Scale(16f)), 10f, busy ? UiRenderer.AccentColor(255) : new Microsoft.Xna.Framework.Color(170, 182, 198));
-            rowY += ui.Scale(18f);
+            ui.DrawTextCentered(hint, new Microsoft.Xna.Framework.Rectangle(panel.X, rowY, panelWidth, ui.Sc(16f)), 10f, busy ? UiRenderer.Cyan(255) : new Microsoft.Xna.Framework.Color(170, 182, 198));
+            rowY += ui.Sc(18f);
             // Centres the six-column board inside the inner width. When the panel is narrower than
             // the board this offset is negative.
             int invLeft = inset + (innerWidth - boardWidth) / 2;
@@ -203,7 +203,7 @@ namespace Canvas
                 // The column is index % 6 and the row is counted from firstRow. For example, with
                 // firstRow 2, index 14 lands in column 2 of the top visible row.
                 Microsoft.Xna.Framework.Rectangle rect = new(invLeft + index % 6 * (slot + gap), rowY + (index / 6 - firstRow) * (slot + gap), slot, slot);
-                ui.FillRect(rect, UiRenderer.Ink(150), ui.Scale(6f));
+                ui.RoundRect(rect, UiRenderer.Ink(150), ui.Sc(6f));
                 Item? item = slots[index];
                 if (item == null)
                 {
@@ -215,7 +215,7 @@ namespace Canvas
                 DrawSlot(rect, item);
                 if (!eligible)
                 {
-                    ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 160));
+                    ui.Fill(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, 160));
                 }
 
                 // remaining can be 0 or negative. The overlay gets darker once the whole stack is
@@ -223,31 +223,31 @@ namespace Canvas
                 int remaining = item.Quantity - inMachineCount;
                 if (inMachineCount > 0)
                 {
-                    ui.FillRect(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, remaining <= 0 ? 150 : 110));
+                    ui.Fill(rect, new Microsoft.Xna.Framework.Color(0, 0, 0, remaining <= 0 ? 150 : 110));
                     int badgeSize = (int)(rect.Width * 0.34f);
-                    ui.DrawCheckBadge(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Scale(2f), rect.Y + ui.Scale(2f), badgeSize, badgeSize));
+                    ui.DrawCheckBadge(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Sc(2f), rect.Y + ui.Sc(2f), badgeSize, badgeSize));
                     string countText = $"{inMachineCount}";
                     // The count badge prefers the fallback font system. With no font available it
                     // falls back to ui.DrawText.
                     FontSystem? fonts = fallbackFontSystem ?? fontSystem;
-                    SpriteFontBase? countFont = fonts?.GetFont(System.Math.Max(12, ui.Scale(15f)));
+                    SpriteFontBase? countFont = fonts?.GetFont(System.Math.Max(12, ui.Sc(15f)));
                     if (countFont != null)
                     {
                         Microsoft.Xna.Framework.Vector2 measure = countFont.MeasureString(countText);
                         Microsoft.Xna.Framework.Vector2 textPos = new(rect.X + (rect.Width - measure.X) / 2f, rect.Y + (rect.Height - measure.Y) / 2f);
                         // The first pass draws a 1-pixel dark shadow under the count.
                         spriteBatch.DrawString(countFont, countText, textPos + new Microsoft.Xna.Framework.Vector2(1f, 1f), new Microsoft.Xna.Framework.Color(0, 0, 0, 200));
-                        spriteBatch.DrawString(countFont, countText, textPos, UiRenderer.AccentColor(255));
+                        spriteBatch.DrawString(countFont, countText, textPos, UiRenderer.Cyan(255));
                     }
                     else
                     {
-                        ui.DrawText(countText, rect, 15f, UiRenderer.AccentColor(255));
+                        ui.DrawTextCentered(countText, rect, 15f, UiRenderer.Cyan(255));
                     }
                 }
 
                 if (item.Quantity > 1)
                 {
-                    ui.DrawText($"{remaining}", new Microsoft.Xna.Framework.Vector2(rect.Right - ui.Scale(14f), rect.Bottom - ui.Scale(15f)), 10f, inMachineCount > 0 ? new Microsoft.Xna.Framework.Color(255, 224, 130) : Microsoft.Xna.Framework.Color.White);
+                    ui.DrawText($"{remaining}", new Microsoft.Xna.Framework.Vector2(rect.Right - ui.Sc(14f), rect.Bottom - ui.Sc(15f)), 10f, inMachineCount > 0 ? new Microsoft.Xna.Framework.Color(255, 224, 130) : Microsoft.Xna.Framework.Color.White);
                 }
 
                 // A click adds material only while part of the stack is still outside the machine.
@@ -290,8 +290,8 @@ namespace Canvas
                         }
                         else if (dwell > 0.25f)
                         {
-                            int barHeight = System.Math.Max(2, ui.Scale(3f));
-                            ui.FillRect(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Scale(3f), rect.Bottom - barHeight - ui.Scale(2f), (int)((rect.Width - ui.Scale(6f)) * System.Math.Clamp(dwell, 0f, 1f)), barHeight), UiRenderer.AccentColor(230), barHeight);
+                            int barHeight = System.Math.Max(2, ui.Sc(3f));
+                            ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(rect.X + ui.Sc(3f), rect.Bottom - barHeight - ui.Sc(2f), (int)((rect.Width - ui.Sc(6f)) * System.Math.Clamp(dwell, 0f, 1f)), barHeight), UiRenderer.Cyan(230), barHeight);
                         }
                     }
                 }
@@ -305,9 +305,9 @@ namespace Canvas
                 holdTriggered = false;
             }
 
-            int actionHeight = ui.Scale(38f);
-            int actionWidth = (innerWidth - ui.Scale(10f)) / 2;
-            int actionY = panel.Bottom - actionHeight - ui.Scale(12f);
+            int actionHeight = ui.Sc(38f);
+            int actionWidth = (innerWidth - ui.Sc(10f)) / 2;
+            int actionY = panel.Bottom - actionHeight - ui.Sc(12f);
             if (ui.Button(new Microsoft.Xna.Framework.Rectangle(inset, actionY, actionWidth, actionHeight), Localize("뒤로"), 15f))
             {
                 refineMode = false;
@@ -324,11 +324,11 @@ namespace Canvas
                 }
             }
 
-            Microsoft.Xna.Framework.Rectangle startRect = new(inset + actionWidth + ui.Scale(10f), actionY, actionWidth, actionHeight);
+            Microsoft.Xna.Framework.Rectangle startRect = new(inset + actionWidth + ui.Sc(10f), actionY, actionWidth, actionHeight);
             if (busy)
             {
-                ui.FillRect(startRect, UiRenderer.Ink(150), ui.Scale(6f));
-                ui.DrawText(FormatLocalized("{0}초…", new object[] { System.Math.Max(0L, (cooldownEnd - System.Environment.TickCount64 + 999L) / 1000L) }), startRect, 13f, new Microsoft.Xna.Framework.Color(170, 182, 198));
+                ui.RoundRect(startRect, UiRenderer.Ink(150), ui.Sc(6f));
+                ui.DrawTextCentered(FormatLocalized("{0}초…", new object[] { System.Math.Max(0L, (cooldownEnd - System.Environment.TickCount64 + 999L) / 1000L) }), startRect, 13f, new Microsoft.Xna.Framework.Color(170, 182, 198));
                 return;
             }
 
@@ -401,7 +401,7 @@ namespace Canvas
             int frameHeight = 324 + controlHeight;
             Microsoft.Xna.Framework.Rectangle frame = DrawTitledFrame(viewport, Localize("의장이"), 334, frameHeight);
             // Offset is never below 1.
-            layout.Offset = System.MathF.Max(1f, frame.Height / (float)ui.Scale(frameHeight));
+            layout.Offset = System.MathF.Max(1f, frame.Height / (float)ui.Sc(frameHeight));
             (float, int, int) fit = ComputeFitScale(frame, 318, 277, ApplyZoom(controlHeight, ref layout));
             layout.Speed = fit.Item1;
             layout.Count = fit.Item2;
@@ -414,7 +414,7 @@ namespace Canvas
             }
             else
             {
-                ui.FillRect(board, new Microsoft.Xna.Framework.Color((byte)30, (byte)26, (byte)40, (byte)235), ui.Scale(6f));
+                ui.RoundRect(board, new Microsoft.Xna.Framework.Color((byte)30, (byte)26, (byte)40, (byte)235), ui.Sc(6f));
             }
 
             scrollTimer += deltaSeconds;
@@ -476,10 +476,10 @@ namespace Canvas
                 pressState = 0;
             }
 
-            ui.FillRect(leftButton, leftHeld || pressState == 1 ? UiRenderer.AccentColor(160) : UiRenderer.Ink(190), ui.Scale(10f));
-            ui.FillRect(rightButton, rightHeld || pressState == 2 ? UiRenderer.AccentColor(160) : UiRenderer.Ink(190), ui.Scale(10f));
-            ui.DrawText(Localize("◀ 왼박음"), leftButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
-            ui.DrawText(Localize("오른박음 ▶"), rightButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
+            ui.RoundRect(leftButton, leftHeld || pressState == 1 ? UiRenderer.Cyan(160) : UiRenderer.Ink(190), ui.Sc(10f));
+            ui.RoundRect(rightButton, rightHeld || pressState == 2 ? UiRenderer.Cyan(160) : UiRenderer.Ink(190), ui.Sc(10f));
+            ui.DrawTextCentered(Localize("◀ 왼박음"), leftButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
+            ui.DrawTextCentered(Localize("오른박음 ▶"), rightButton, IsMobilePlatform() ? 17f : 14f, Microsoft.Xna.Framework.Color.White);
             if (pressState == 1 || pressState == 2)
             {
                 soundTimer -= deltaSeconds;
@@ -577,7 +577,7 @@ namespace Canvas
                     }
                     else
                     {
-                        ui.FillRect(cell, mark switch
+                        ui.Fill(cell, mark switch
                         {
                             3 => new Microsoft.Xna.Framework.Color(230, 90, 90),
                             4 or 5 => new Microsoft.Xna.Framework.Color(120, 230, 150),
@@ -598,7 +598,7 @@ namespace Canvas
             }
             else
             {
-                ui.FillRect(new Microsoft.Xna.Framework.Rectangle(cursor.X, board.Y + (int)(120f * layout.Speed) - ui.Scale(2f), (int)(37f * layout.Speed), ui.Scale(4f)), new Microsoft.Xna.Framework.Color((byte)255, (byte)255, (byte)255, (byte)90));
+                ui.Fill(new Microsoft.Xna.Framework.Rectangle(cursor.X, board.Y + (int)(120f * layout.Speed) - ui.Sc(2f), (int)(37f * layout.Speed), ui.Sc(4f)), new Microsoft.Xna.Framework.Color((byte)255, (byte)255, (byte)255, (byte)90));
             }
 
             DrawTimerBar(ToScaledRectangle(48f, 216f, 25f, 37f, ref layout), layout.Speed);
@@ -606,7 +606,7 @@ namespace Canvas
             // targetScore is at least 250 after InitializeRound, so the ratio never divides by
             // zero.
             DrawProgressBar(gauge, score / (float)targetScore);
-            ui.DrawText(score + "/" + targetScore, gauge, 11f, Microsoft.Xna.Framework.Color.White);
+            ui.DrawTextCentered(score + "/" + targetScore, gauge, 11f, Microsoft.Xna.Framework.Color.White);
             if (IsInfoButtonClicked(frame))
             {
                 EndJobSession(false);
@@ -667,8 +667,8 @@ namespace Canvas
 
         private void DrawItemPreview(Microsoft.Xna.Framework.Rectangle bounds, int itemId, int variant)
         {
-            ui.FillRect(bounds, new Microsoft.Xna.Framework.Color(0, 0, 0, 120));
-            ui.DrawOutline(bounds, UiRenderer.Steel(110), ui.Scale(1f));
+            ui.Fill(bounds, new Microsoft.Xna.Framework.Color(0, 0, 0, 120));
+            ui.DrawOutline(bounds, UiRenderer.Steel(110), ui.Sc(1f));
             // A non-positive id or no scene leaves just the empty frame.
             if (itemId <= 0 || activeScene == null)
             {
@@ -717,7 +717,7 @@ namespace Canvas
                 return;
             }
 
-            float padding = ui.Scale(6f);
+            float padding = ui.Sc(6f);
             float available = System.Math.Min(bounds.Width, bounds.Height) - padding * 2f;
             // Fits the box inside the bounds minus padding and caps the zoom at 2.5. For example,
             // bounds 60x60 with padding 6 leave 48, and a 24x16 box scales by min(2, 3) = 2.
@@ -739,20 +739,20 @@ namespace Canvas
 
         private void DrawStatBar(Microsoft.Xna.Framework.Rectangle bounds, string label, int value, int maxValue, Microsoft.Xna.Framework.Color fillColor)
         {
-            int labelWidth = ui.Scale(48f);
-            ui.DrawText(label, new Microsoft.Xna.Framework.Vector2(bounds.X, bounds.Y + ui.Scale(1f)), 11f, new Microsoft.Xna.Framework.Color(180, 192, 208));
+            int labelWidth = ui.Sc(48f);
+            ui.DrawText(label, new Microsoft.Xna.Framework.Vector2(bounds.X, bounds.Y + ui.Sc(1f)), 11f, new Microsoft.Xna.Framework.Color(180, 192, 208));
             // 48 units on the left are for the label and 38 on the right for the number.
-            Microsoft.Xna.Framework.Rectangle track = new(bounds.X + labelWidth, bounds.Y + ui.Scale(2f), bounds.Width - labelWidth - ui.Scale(38f), bounds.Height - ui.Scale(4f));
-            ui.FillRect(track, new Microsoft.Xna.Framework.Color(0, 0, 0, 150), ui.Scale(3f));
+            Microsoft.Xna.Framework.Rectangle track = new(bounds.X + labelWidth, bounds.Y + ui.Sc(2f), bounds.Width - labelWidth - ui.Sc(38f), bounds.Height - ui.Sc(4f));
+            ui.RoundRect(track, new Microsoft.Xna.Framework.Color(0, 0, 0, 150), ui.Sc(3f));
             // A max of 0 or less draws an empty track. For example, value 30 of 120 on a 100-wide
             // track fills 25.
             int fill = maxValue > 0 ? (int)(track.Width * System.Math.Clamp(value / (float)maxValue, 0f, 1f)) : 0;
             if (fill > 0)
             {
-                ui.FillRect(new Microsoft.Xna.Framework.Rectangle(track.X, track.Y, fill, track.Height), fillColor, ui.Scale(3f));
+                ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(track.X, track.Y, fill, track.Height), fillColor, ui.Sc(3f));
             }
 
-            ui.DrawText($"{value}", new Microsoft.Xna.Framework.Vector2(track.Right + ui.Scale(6f), bounds.Y + ui.Scale(1f)), 11f, Microsoft.Xna.Framework.Color.White);
+            ui.DrawText($"{value}", new Microsoft.Xna.Framework.Vector2(track.Right + ui.Sc(6f), bounds.Y + ui.Sc(1f)), 11f, Microsoft.Xna.Framework.Color.White);
         }
 
         private void DrawStatRadar(Microsoft.Xna.Framework.Rectangle bounds)
@@ -761,23 +761,23 @@ namespace Canvas
             int[] values = [petIntel, petAgility, petSense, petCharm, petStrength];
             Vector2Holder center = default;
             // The centre is shifted down 4 units.
-            center.Position = new Microsoft.Xna.Framework.Vector2(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f + ui.Scale(4f));
+            center.Position = new Microsoft.Xna.Framework.Vector2(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f + ui.Sc(4f));
             // The 30-unit inset leaves room for the labels placed 17 units outside the outer ring.
-            float radius = System.Math.Min(bounds.Width, bounds.Height) / 2f - ui.Scale(30f);
+            float radius = System.Math.Min(bounds.Width, bounds.Height) / 2f - ui.Sc(30f);
             Microsoft.Xna.Framework.Color gridColor = UiRenderer.Steel(70);
-            float lineWidth = System.Math.Max(1f, ui.Scale(1f));
+            float lineWidth = System.Math.Max(1f, ui.Sc(1f));
             // Five grid rings at 20 percent steps.
             for (int ring = 1; ring <= 5; ring++)
             {
                 for (int corner = 0; corner < 5; corner++)
                 {
-                    ui.DrawLine(GetPentagonVertex(corner, radius * ring / 5f, ref center), GetPentagonVertex((corner + 1) % 5, radius * ring / 5f, ref center), lineWidth, gridColor);
+                    ui.Line(GetPentagonVertex(corner, radius * ring / 5f, ref center), GetPentagonVertex((corner + 1) % 5, radius * ring / 5f, ref center), lineWidth, gridColor);
                 }
             }
 
             for (int corner = 0; corner < 5; corner++)
             {
-                ui.DrawLine(center.Position, GetPentagonVertex(corner, radius, ref center), lineWidth, gridColor);
+                ui.Line(center.Position, GetPentagonVertex(corner, radius, ref center), lineWidth, gridColor);
             }
 
             Microsoft.Xna.Framework.Vector2[] points = new Microsoft.Xna.Framework.Vector2[5];
@@ -788,18 +788,18 @@ namespace Canvas
                 points[i] = GetPentagonVertex(i, radius * System.Math.Clamp(values[i] / 500f, 0f, 1f), ref center);
             }
 
-            FillPolygon(points, UiRenderer.AccentColor(80));
+            FillPolygon(points, UiRenderer.Cyan(80));
             for (int i = 0; i < 5; i++)
             {
-                ui.DrawLine(points[i], points[(i + 1) % 5], System.Math.Max(1.5f, ui.Scale(2f)), UiRenderer.AccentColor(230));
+                ui.Line(points[i], points[(i + 1) % 5], System.Math.Max(1.5f, ui.Sc(2f)), UiRenderer.Cyan(230));
             }
 
             for (int i = 0; i < 5; i++)
             {
-                Microsoft.Xna.Framework.Vector2 labelPos = GetPentagonVertex(i, radius + ui.Scale(17f), ref center);
-                Microsoft.Xna.Framework.Rectangle labelRect = new((int)labelPos.X - ui.Scale(34f), (int)labelPos.Y - ui.Scale(14f), ui.Scale(68f), ui.Scale(14f));
-                ui.DrawText(labels[i], labelRect, 10f, new Microsoft.Xna.Framework.Color(196, 206, 220));
-                ui.DrawText(values[i].ToString(), new Microsoft.Xna.Framework.Rectangle(labelRect.X, labelRect.Bottom, labelRect.Width, ui.Scale(14f)), 11f, new Microsoft.Xna.Framework.Color(140, 240, 170));
+                Microsoft.Xna.Framework.Vector2 labelPos = GetPentagonVertex(i, radius + ui.Sc(17f), ref center);
+                Microsoft.Xna.Framework.Rectangle labelRect = new((int)labelPos.X - ui.Sc(34f), (int)labelPos.Y - ui.Sc(14f), ui.Sc(68f), ui.Sc(14f));
+                ui.DrawTextCentered(labels[i], labelRect, 10f, new Microsoft.Xna.Framework.Color(196, 206, 220));
+                ui.DrawTextCentered(values[i].ToString(), new Microsoft.Xna.Framework.Rectangle(labelRect.X, labelRect.Bottom, labelRect.Width, ui.Sc(14f)), 11f, new Microsoft.Xna.Framework.Color(140, 240, 170));
             }
         }
     }

@@ -23,9 +23,9 @@ public partial class MainGame : Game
         int num = ui.A(42f);
         int bottom = bounds.Bottom - num - ui.A(12f);
         Rectangle searchRect = new Rectangle(x, bounds.Y + ui.A(54f), width, ui.A(34f));
-        bool flag = UiRenderer.A(searchRect, pointerPosition);
-        ui.A(searchRect, isLinkEdit ? UiRenderer.C(110) : (flag ? UiRenderer.C(72) : UiRenderer.a(70)), ui.A(7f));
-        ui.A(new Rectangle(searchRect.X + ui.A(1f), searchRect.Y + ui.A(1f), searchRect.Width - ui.A(2f), searchRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+        bool flag = UiRenderer.Contains(searchRect, pointerPosition);
+        ui.RoundRect(searchRect, isLinkEdit ? UiRenderer.Cyan(110) : (flag ? UiRenderer.Cyan(72) : UiRenderer.Steel(70)), ui.A(7f));
+        ui.RoundRect(new Rectangle(searchRect.X + ui.A(1f), searchRect.Y + ui.A(1f), searchRect.Width - ui.A(2f), searchRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
         float num2 = searchRect.X + ui.A(10f);
         float num3 = searchRect.Y + ui.A(8f);
         DrawTextField(inputBuffer, isLinkEdit, num2, num3, 13f, dmm("\uac80\uc0c9"), new Color(140, 150, 164), searchRect);
@@ -41,7 +41,7 @@ public partial class MainGame : Game
             SetCaretFromPoint(inputBuffer, num2, pointerPosition.X, 13f);
         }
         Rectangle toggleRect = new Rectangle(x, searchRect.Bottom + ui.A(6f), width, ui.A(40f));
-        if (ui.A(toggleRect, dmm("\ucf1c\ub454 \uac83\ub9cc \ubcf4\uae30"), isTyping, 16f))
+        if (ui.Toggle(toggleRect, dmm("\ucf1c\ub454 \uac83\ub9cc \ubcf4\uae30"), isTyping, 16f))
         {
             isTyping = !isTyping;
             // Switching the filter changes which rows exist, so the scroll offset goes back to the
@@ -73,7 +73,7 @@ public partial class MainGame : Game
             int rowWidth = (item.IsSlider ? num7 : num6);
             // A row is max(52, 30 + measured description height + 10). With a description 40 high
             // that is 80, and a slider row then adds num8, giving 120.
-            int num10 = Math.Max(ui.A(52f), ui.A(30f) + (int)ui.A(text3, rowWidth, 11.5f) + ui.A(10f));
+            int num10 = Math.Max(ui.A(52f), ui.A(30f) + (int)ui.MeasureWrappedHeight(text3, rowWidth, 11.5f) + ui.A(10f));
             if (item.IsSlider)
             {
                 num10 += num8;
@@ -89,11 +89,11 @@ public partial class MainGame : Game
         }
         // The total scroll height must be known before any row is drawn, so that the scroll offset
         // in trackTimer is settled for this frame.
-        ui.A(32300, listRect, (float)num9, ref trackTimer);
-        Rectangle rectangle = ui.d(listRect);
+        ui.ScrollArea(32300, listRect, (float)num9, ref trackTimer);
+        Rectangle rectangle = ui.BeginClip(listRect);
         if (list.Count == 0)
         {
-            ui.A(isTyping && text.Length == 0 ? dmm("\ucf1c\ub454 \ud56d\ubaa9\uc774 \uc5c6\uc5b4\uc694") : dmm("\uac80\uc0c9 \uacb0\uacfc\uac00 \uc5c6\uc5b4\uc694"), listRect, 13f, new Color(150, 160, 172));
+            ui.DrawTextCentered(isTyping && text.Length == 0 ? dmm("\ucf1c\ub454 \ud56d\ubaa9\uc774 \uc5c6\uc5b4\uc694") : dmm("\uac80\uc0c9 \uacb0\uacfc\uac00 \uc5c6\uc5b4\uc694"), listRect, 13f, new Color(150, 160, 172));
         }
         int num11 = listRect.Y - (int)trackTimer;
         string text4 = null;
@@ -112,16 +112,16 @@ public partial class MainGame : Game
             {
                 if (result.IsSlider)
                 {
-                    ui.A(rowRect, UiRenderer.A(8, 12, 22, 46), ui.A(9f));
-                    ui.A(new Rectangle(rowRect.X + ui.A(1f), rowRect.Y + ui.A(1f), rowRect.Width - ui.A(2f), rowRect.Height - ui.A(2f)), UiRenderer.A(6, 10, 20, 62), Math.Max(1, ui.A(9f) - ui.A(1f)));
-                    ui.A(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
-                    ui.a(text7, new Rectangle(rowRect.X + ui.A(14f), rowRect.Y + ui.A(28f), num7, num13 - ui.A(32f) - num8), 11.5f, new Color(150, 162, 178));
+                    ui.RoundRect(rowRect, UiRenderer.Premul(8, 12, 22, 46), ui.A(9f));
+                    ui.RoundRect(new Rectangle(rowRect.X + ui.A(1f), rowRect.Y + ui.A(1f), rowRect.Width - ui.A(2f), rowRect.Height - ui.A(2f)), UiRenderer.Premul(6, 10, 20, 62), Math.Max(1, ui.A(9f) - ui.A(1f)));
+                    ui.DrawText(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
+                    ui.DrawWrappedText(text7, new Rectangle(rowRect.X + ui.A(14f), rowRect.Y + ui.A(28f), num7, num13 - ui.A(32f) - num8), 11.5f, new Color(150, 162, 178));
                     int num15 = GetFeatureValue(result.Key);
                     float num16 = num15;
                     Rectangle rectangle2 = new Rectangle(rowRect.X + ui.A(6f), rowRect.Bottom - num8, rowRect.Width - ui.A(12f), num8);
                     // A slider only responds when its whole track lies inside the list area, so a
                     // half-scrolled row cannot be dragged.
-                    if (rectangle2.Y >= listRect.Y && rectangle2.Bottom <= listRect.Bottom && ui.A(num14, rectangle2, "", ref num16, result.Min, result.Max, num15.ToString(), 14f))
+                    if (rectangle2.Y >= listRect.Y && rectangle2.Bottom <= listRect.Bottom && ui.Slider(num14, rectangle2, "", ref num16, result.Min, result.Max, num15.ToString(), 14f))
                     {
                         int num17 = (int)MathF.Round(num16);
                         // Only a change in the rounded integer is recorded, so dragging within the
@@ -137,19 +137,19 @@ public partial class MainGame : Game
                 {
                     // The pointer must also be inside the list area. A row scrolled partly out of
                     // view can still sit under a click that lands outside the visible list.
-                    if (ui.A(rowRect, "", flag4, 16f) && UiRenderer.A(listRect, pointerPosition))
+                    if (ui.Toggle(rowRect, "", flag4, 16f) && UiRenderer.Contains(listRect, pointerPosition))
                     {
                         text4 = result.Key;
                         flag3 = !flag4;
                     }
-                    ui.A(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
-                    ui.a(text7, new Rectangle(rowRect.X + ui.A(14f), rowRect.Y + ui.A(28f), num6, num13 - ui.A(32f)), 11.5f, new Color(150, 162, 178));
+                    ui.DrawText(text6, new Vector2(rowRect.X + ui.A(14f), rowRect.Y + ui.A(8f)), 14f, flag4 ? Color.White : new Color(206, 216, 228));
+                    ui.DrawWrappedText(text7, new Rectangle(rowRect.X + ui.A(14f), rowRect.Y + ui.A(28f), num6, num13 - ui.A(32f)), 11.5f, new Color(150, 162, 178));
                 }
             }
             num11 += num13 + num5;
         }
-        ui.E(rectangle);
-        ui.A(listRect, (float)num9, trackTimer, elapsedTime);
+        ui.EndClip(rectangle);
+        ui.DrawScrollHint(listRect, (float)num9, trackTimer, elapsedTime);
         // Changes are applied only after both loops, so every row in this frame is drawn from the
         // same state. At most one toggle and one slider change are applied per frame.
         if (text4 != null)
@@ -166,12 +166,12 @@ public partial class MainGame : Game
             FlushSettings(true);
         }
         int width2 = (width - ui.A(10f)) / 2;
-        if (ui.b(new Rectangle(x, bottom, width2, num), dmm("\ub4a4\ub85c"), 15f))
+        if (ui.TextButton(new Rectangle(x, bottom, width2, num), dmm("\ub4a4\ub85c"), 15f))
         {
             StopTextInput();
             FlushSettings(true);
         }
-        if (ui.b(new Rectangle(x + width2 + ui.A(10f), bottom, width2, num), dmm("\ub2eb\uae30"), 15f))
+        if (ui.TextButton(new Rectangle(x + width2 + ui.A(10f), bottom, width2, num), dmm("\ub2eb\uae30"), 15f))
         {
             StopTextInput();
             FlushSettings(true);
@@ -438,14 +438,14 @@ public partial class MainGame : Game
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
         string text = ((cxr.Length > 0) ? Translate(cxr) : "");
-        ui.A((text.Length > 0) ? A("지금 {0}가 붐벼요", text) : dmm("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
+        ui.DrawTextCentered((text.Length > 0) ? A("지금 {0}가 붐벼요", text) : dmm("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
         num7 += ui.A(26f);
-        ui.A((queuePosition > 0) ? A("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : dmm("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
+        ui.DrawTextCentered((queuePosition > 0) ? A("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : dmm("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
         num7 += ui.A(24f);
         int num8 = ui.A(44f);
         Rectangle grid = new Rectangle(x, num7, num6, panel.Bottom - ui.A(12f) - num8 - ui.A(8f) - num7);
         RefreshServerThumbnails();
-        int num9 = ui.A(21, grid, emoteIcons, ref btv, num3, num, num2);
+        int num9 = ui.CardGrid(21, grid, emoteIcons, ref btv, num3, num, num2);
         if (num9 >= 0)
         {
             gameSession?.E(GetMapEntry(num9).Item1);
@@ -454,7 +454,7 @@ public partial class MainGame : Game
         Rectangle button = new Rectangle(x, panel.Bottom - ui.A(12f) - num8, num6, num8);
         if (queuePosition > 0)
         {
-            if (ui.b(button, (text.Length > 0) ? A("{0} 대기 취소", text) : dmm("대기 취소"), 15f))
+            if (ui.TextButton(button, (text.Length > 0) ? A("{0} 대기 취소", text) : dmm("대기 취소"), 15f))
             {
                 gameSession?.j();
                 // The position is reset locally right away, so the cancel button turns back into
@@ -462,7 +462,7 @@ public partial class MainGame : Game
                 queuePosition = 0;
             }
         }
-        else if (ui.A(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : dmm("그냥 기다릴래요"), 15f))
+        else if (ui.Button(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : dmm("그냥 기다릴래요"), 15f))
         {
             gameSession?.J();
         }
@@ -754,7 +754,7 @@ public partial class MainGame : Game
         spriteBatch.End();
         spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
         float num3 = uiScaler.GetLayoutScale(viewport) * uiScale;
-        ui.A(spriteBatch, base.GraphicsDevice, pixelTexture, fontSystem, num3, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
+        ui.BeginFrame(spriteBatch, base.GraphicsDevice, pixelTexture, fontSystem, num3, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
         FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
         if (titleFonts != null)
         {
@@ -778,7 +778,7 @@ public partial class MainGame : Game
         // this frame.
         hitRects.Clear();
         Rectangle rectangle = new Rectangle((viewport.Width - num) / 2, num5 + num3 + num4, num, num2);
-        ui.f(rectangle);
+        ui.DrawDefaultPanel(rectangle);
         int x = rectangle.X + ui.A(16f);
         int num6 = num - ui.A(32f);
         int num7 = rectangle.Y + ui.A(14f);
@@ -789,14 +789,14 @@ public partial class MainGame : Game
         }
         else if (cxw.Length > 0)
         {
-            ui.A(dmm("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(dmm("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
-            ui.A(rectangle2, new Color(22, 26, 34), ui.A(10f));
-            ui.A(FormatCode(cxw), rectangle2, 26f, new Color(120, 220, 255));
+            ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
+            ui.DrawTextCentered(FormatCode(cxw), rectangle2, 26f, new Color(120, 220, 255));
             num7 += rectangle2.Height + ui.A(8f);
-            ui.a(dmm("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
-            if (ui.b(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), dmm("취소")))
+            ui.DrawWrappedText(dmm("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
+            if (ui.TextButton(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), dmm("취소")))
             {
                 cya?.Cancel();
                 cya = null;
@@ -806,20 +806,20 @@ public partial class MainGame : Game
         }
         else if (cyi)
         {
-            ui.A(dmm("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(dmm("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
             num7 += ui.A(26f);
-            ui.a(A("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
+            ui.DrawWrappedText(A("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             num7 += ui.A(44f);
             DrawTextInput(tagInput, ref isTagEdit, () => { }, x, num7, num6, dmm("생년월일 8자리 (예: 20100215)"), false, Placement.Custom);
             int num9 = (num6 - ui.A(8f)) / 2;
             int y = rectangle.Bottom - num8 - ui.A(12f);
-            if (ui.b(new Rectangle(x, y, num9, num8), dmm("뒤로")))
+            if (ui.TextButton(new Rectangle(x, y, num9, num8), dmm("뒤로")))
             {
                 CancelPendingInput();
                 cyi = false;
                 deleteResultMessage = null;
             }
-            if (ui.b(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), dmm("시작하기")))
+            if (ui.TextButton(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), dmm("시작하기")))
             {
                 SubmitBirthDate();
             }
@@ -827,36 +827,36 @@ public partial class MainGame : Game
         else
         {
             num7 += ui.A(4f);
-            ui.A(dmm("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
+            ui.DrawTextCentered(dmm("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
             num7 += ui.A(32f);
             num7 = DrawTextInput(titleInput, ref isPanelOpen2, StopDragging, x, num7, num6, dmm("이메일 또는 아이디"), false, Placement.Default);
             num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, dmm("비밀번호"), true, Placement.Default);
             if (!IsMobilePlatform())
             {
-                if (ui.A(new Rectangle(x, num7, num6, ui.A(32f)), dmm("자동 로그인 (공용 PC에선 해제)"), AutoLoginOn, 13f))
+                if (ui.Toggle(new Rectangle(x, num7, num6, ui.A(32f)), dmm("자동 로그인 (공용 PC에선 해제)"), AutoLoginOn, 13f))
                 {
                     AutoLoginOn = !AutoLoginOn;
                 }
                 num7 += ui.A(42f);
             }
-            if (ui.a(new Rectangle(x, num7, num6, num8), cyf ? dmm("로그인 중...") : dmm("로그인")))
+            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), cyf ? dmm("로그인 중...") : dmm("로그인")))
             {
                 TryStartLogin();
             }
             num7 += num8 + ui.A(14f);
-            if (ui.b(new Rectangle(x, num7, num6, num8), dmm("소셜·웹으로 로그인")))
+            if (ui.TextButton(new Rectangle(x, num7, num6, num8), dmm("소셜·웹으로 로그인")))
             {
                 CancelPendingInput();
                 StartSocialLogin();
             }
             num7 += num8 + ui.A(8f);
-            if (ui.b(new Rectangle(x, num7, num6, num8), dmm("회원가입")))
+            if (ui.TextButton(new Rectangle(x, num7, num6, num8), dmm("회원가입")))
             {
                 CancelPendingInput();
                 StartSocialLogin(register: true);
             }
             num7 += num8 + ui.A(8f);
-            if (ui.b(new Rectangle(x + num6 / 4, num7, num6 / 2, ui.A(30f)), dmm("게스트로 시작"), 13f))
+            if (ui.TextButton(new Rectangle(x + num6 / 4, num7, num6 / 2, ui.A(30f)), dmm("게스트로 시작"), 13f))
             {
                 CancelPendingInput();
                 // The guest start goes straight in only with a saved device and no underage
@@ -874,7 +874,7 @@ public partial class MainGame : Game
         }
         if (deleteResultMessage != null)
         {
-            ui.A(deleteResultMessage, new Rectangle(x, rectangle.Bottom + ui.A(8f), num6, ui.A(18f)), 12f, new Color(235, 110, 90));
+            ui.DrawTextCentered(deleteResultMessage, new Rectangle(x, rectangle.Bottom + ui.A(8f), num6, ui.A(18f)), 12f, new Color(235, 110, 90));
         }
         int num10 = rectangle.Bottom + ui.A((deleteResultMessage != null) ? 30f : 10f);
         DrawVersionLabel(new Rectangle(x, num10, num6, ui.A(18f)), 11.5f);
@@ -894,7 +894,7 @@ public partial class MainGame : Game
         {
             foreach (Rectangle item in hitRects)
             {
-                if (UiRenderer.A(item, pointerPosition))
+                if (UiRenderer.Contains(item, pointerPosition))
                 {
                     return;
                 }

@@ -29,7 +29,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle selBtn = new Rectangle(bx, by, bw, bh);
         // The click is consumed here so the outside-click check below does not close the dropdown
         // on the same frame.
-        if (ui.b(selBtn, "", 15f)) { cyq = !cyq; clickPending = false; }
+        if (ui.TextButton(selBtn, "", 15f)) { cyq = !cyq; clickPending = false; }
         Texture2D icon = altDialog?.GetTexture("language");
         if (icon != null)
         {
@@ -37,7 +37,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 new Rectangle(selBtn.X + padX, selBtn.Y + (bh - iconSize) / 2, iconSize, iconSize),
                 Color.White);
         }
-        ui.A("Language", new Vector2(selBtn.X + padX + iconSize + textGap, selBtn.Y + (bh - ls.Y) / 2f), 12f, Color.White);
+        ui.DrawText("Language", new Vector2(selBtn.X + padX + iconSize + textGap, selBtn.Y + (bh - ls.Y) / 2f), 12f, Color.White);
 
         if (!cyq) return;
         int rowH = ui.A(32);
@@ -45,12 +45,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The dropdown is right-aligned under the button. Four rows of 32 plus 8 padding make it
         // 136 tall.
         Rectangle drop = new Rectangle(selBtn.Right - dropW, selBtn.Bottom + ui.A(6), dropW, rowH * langs.Length + ui.A(8));
-        ui.f(drop);
+        ui.DrawDefaultPanel(drop);
         for (int i = 0; i < langs.Length; i++)
         {
             Rectangle row = new Rectangle(drop.X + ui.A(4), drop.Y + ui.A(4) + i * rowH, dropW - ui.A(8), rowH - ui.A(2));
             bool isCurrent = currentLanguage == langs[i].Code;
-            if (isCurrent ? ui.B(row, langs[i].Label, 12f) : ui.b(row, langs[i].Label, 12f))
+            if (isCurrent ? ui.WarmButton(row, langs[i].Label, 12f) : ui.TextButton(row, langs[i].Label, 12f))
             {
                 // Picking the current language only closes the dropdown without calling M again.
                 if (!isCurrent)
@@ -66,7 +66,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // A click that reached this point was not taken by the button or a row. It closes the
             // dropdown only when it lands outside both.
-            if (!UiKit.A(drop, pointerPosition) && !UiKit.A(selBtn, pointerPosition)) { cyq = false; clickPending = false; }
+            if (!UiKit.Contains(drop, pointerPosition) && !UiKit.Contains(selBtn, pointerPosition)) { cyq = false; clickPending = false; }
         }
     }
     private void SetLanguage(string code) { currentLanguage = code; MapData.Localizer.CurrentLanguage = code; MarkSettingsDirty(); ShowLocalizedMessage(code); }
@@ -83,9 +83,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         Rectangle rect = new Rectangle(left, top, width, ui.A(40));
         hitRects.Add(rect);
-        ui.A(rect, focused ? UiKit.C(200) : UiKit.a(112), ui.A(7));
-        ui.A(new Rectangle(rect.X + ui.A(1), rect.Y + ui.A(1), rect.Width - ui.A(2), rect.Height - ui.A(2)),
-            UiKit.A(6, 9, 18, 236), UiKit.A(13, 19, 34, 230), ui.A(6), (byte)0);
+        ui.RoundRect(rect, focused ? UiKit.Cyan(200) : UiKit.Steel(112), ui.A(7));
+        ui.RoundGradient(new Rectangle(rect.X + ui.A(1), rect.Y + ui.A(1), rect.Width - ui.A(2), rect.Height - ui.A(2)),
+            UiKit.Premul(6, 9, 18, 236), UiKit.Premul(13, 19, 34, 230), ui.A(6), (byte)0);
 
         int fs = System.Math.Max(10, (int)(13 * ui.a()));
         float lh = fontSystem.GetFont(fs).MeasureString("가").Y;
@@ -99,16 +99,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // The placeholder shows only when the field is empty and unfocused. A focused empty
             // field shows just the caret.
             if (editor.Text.Length == 0 && !focused)
-                ui.A(placeholder, new Vector2(fx, fy), 13, new Color(140, 152, 168));
+                ui.DrawText(placeholder, new Vector2(fx, fy), 13, new Color(140, 152, 168));
             else
-                ui.A(new string('●', editor.Text.Length) + (caret ? "|" : ""), new Vector2(fx, fy), 13, Color.White);
+                ui.DrawText(new string('●', editor.Text.Length) + (caret ? "|" : ""), new Vector2(fx, fy), 13, Color.White);
         }
         else
         {
             DrawTextField(editor, focused, fx, fy, 13, placeholder, new Color(140, 152, 168), rect);
         }
 
-        if (UiKit.A(rect, pointerPosition) && clickPending)
+        if (UiKit.Contains(rect, pointerPosition) && clickPending)
         {
             clickPending = false;
             // onFocus runs before focused is set, so a callback that clears focus flags cannot
@@ -205,19 +205,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void DrawLogoutDialog(Microsoft.Xna.Framework.Graphics.Viewport viewport)
     {
         // 255 * 0.55 = 140.25, cast to 140.
-        ui.A(viewport, (byte)(255 * 0.55f));
+        ui.DimScreen(viewport, (byte)(255 * 0.55f));
 
         int dw = System.Math.Min(ui.A(340), viewport.Width - ui.A(24));
         int dh = ui.A(184);
         Rectangle dialog = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
-        ui.f(dialog);
-        ui.A(dmm("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.fhh);
+        ui.DrawDefaultPanel(dialog);
+        ui.DrawTextCentered(dmm("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.fhh);
 
         bool warnGuest = IsGuestAccount();
         string msg = warnGuest
             ? dmm("계정 등록이 안 된 게스트예요.\n로그아웃하면 이 캐릭터를 다시 찾을 수 없어요.\n설정의 [조이톡 계정 등록]을 먼저 하면 안전해요.")
             : dmm("정말로 로그아웃 하시겠습니까?");
-        ui.B(msg,
+        ui.DrawWrappedTextCentered(msg,
             new Rectangle(dialog.X + ui.A(20), dialog.Y + ui.A(54), dw - ui.A(40), ui.A(72)),
             14f, warnGuest ? new Color(255, 208, 140) : Color.White);
 
@@ -226,8 +226,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // gives 144 each.
         int bw2 = (dw - ui.A(52)) / 2;
         int by = dialog.Bottom - bh2 - ui.A(14);
-        if (ui.b(new Rectangle(dialog.X + ui.A(16), by, bw2, bh2), dmm("취소"), 15f)) logoutRequested = false;
-        if (ui.b(new Rectangle(dialog.X + dw - ui.A(16) - bw2, by, bw2, bh2), dmm("로그아웃"), 15f)) ResetSession();
+        if (ui.TextButton(new Rectangle(dialog.X + ui.A(16), by, bw2, bh2), dmm("취소"), 15f)) logoutRequested = false;
+        if (ui.TextButton(new Rectangle(dialog.X + dw - ui.A(16) - bw2, by, bw2, bh2), dmm("로그아웃"), 15f)) ResetSession();
     }
     #endregion
     #region 입력 훅·확인코드
@@ -338,24 +338,24 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         if (!isFetching) return;
 
-        ui.A(viewport, (byte)170);
+        ui.DimScreen(viewport, (byte)170);
         int dw = System.Math.Min(ui.A(340), viewport.Width - ui.A(24));
         int dh = ui.A(316);
         Rectangle dialog = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
-        ui.f(dialog);
+        ui.DrawDefaultPanel(dialog);
 
         int left = dialog.X + ui.A(16);
         int inner = dw - ui.A(32);
         int y = dialog.Y + ui.A(14);
-        ui.A(dmm("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
+        ui.DrawTextCentered(dmm("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
         y += ui.A(28);
 
-        ui.a(A("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
+        ui.DrawWrappedText(A("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
             new Rectangle(left, y, inner, ui.A(56)), 12.5f, new Color(205, 214, 226));
         y += ui.A(60);
 
         Rectangle imgRect = new Rectangle(left, y, inner, ui.A(72));
-        ui.A(imgRect, new Color(22, 26, 34), ui.A(10));
+        ui.RoundRect(imgRect, new Color(22, 26, 34), ui.A(10));
         if (cyy != null)
         {
             float s = System.Math.Min((float)imgRect.Width / cyy.Width, (float)imgRect.Height / cyy.Height);
@@ -365,30 +365,30 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         else
         {
-            ui.A(dmm("확인코드를 불러오지 못했습니다 — 클라이언트를 업데이트해 주세요"), imgRect, 12f, new Color(235, 110, 90));
+            ui.DrawTextCentered(dmm("확인코드를 불러오지 못했습니다 — 클라이언트를 업데이트해 주세요"), imgRect, 12f, new Color(235, 110, 90));
         }
         y += imgRect.Height + ui.A(8);
 
         // Ceiling makes 0.2 s show as 1. At zero or below the timeout text shows.
         string remain = cyv > 0f ? A("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : dmm("시간 초과 — 잠시 후 접속이 종료됩니다");
-        ui.A(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
+        ui.DrawTextCentered(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
             cyv > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
         y += ui.A(24);
 
         Rectangle entryRect = new Rectangle(left, y, inner, ui.A(34));
-        ui.A(entryRect, new Color(30, 36, 48), ui.A(8));
-        ui.A(cyt + "|", entryRect, 17f, Color.White);
+        ui.RoundRect(entryRect, new Color(30, 36, 48), ui.A(8));
+        ui.DrawTextCentered(cyt + "|", entryRect, 17f, Color.White);
         y += entryRect.Height + ui.A(4);
 
         if (cyw)
         {
-            ui.A(cyx > 0 ? A("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : dmm("코드가 일치하지 않습니다. 다시 입력해 주세요."),
+            ui.DrawTextCentered(cyx > 0 ? A("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : dmm("코드가 일치하지 않습니다. 다시 입력해 주세요."),
                 new Rectangle(left, y, inner, ui.A(16)), 11.5f, new Color(235, 110, 90));
         }
 
         int bh = ui.A(38);
         Rectangle okRect = new Rectangle(left, dialog.Bottom - bh - ui.A(12), inner, bh);
-        if (ui.b(okRect, dmm("확인"), 15f)) SubmitCaptcha();
+        if (ui.TextButton(okRect, dmm("확인"), 15f)) SubmitCaptcha();
         if (IsMobilePlatform()) DrawNumberPad(viewport, dialog);
     }
 
@@ -408,7 +408,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle panel = viewport.Width - rw - dialog.Right >= pw + ui.A(16)
             ? new Rectangle(dialog.Right + ui.A(8), dialog.Y + (dialog.Height - ph) / 2, pw, ph)
             : new Rectangle((viewport.Width - pw) / 2, viewport.Height - rh - ph - ui.A(8), pw, ph);
-        ui.f(panel);
+        ui.DrawDefaultPanel(panel);
 
         // Three columns: (220 - 16 - 12) / 3 = 64.
         int bw = (panel.Width - pad * 2 - gap * 2) / 3;
@@ -420,18 +420,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             for (int col = 0; col < 3; col++)
             {
                 Rectangle btn = new Rectangle(bx + col * (bw + gap), y + row * (bh + gap), bw, bh);
-                if (ui.b(btn, rows[row][col].ToString(), 18f)) AppendCaptchaDigit(rows[row][col]);
+                if (ui.TextButton(btn, rows[row][col].ToString(), 18f)) AppendCaptchaDigit(rows[row][col]);
             }
         }
         int by = y + 3 * (bh + gap);
-        if (ui.b(new Rectangle(bx, by, bw, bh), "←", 18f))
+        if (ui.TextButton(new Rectangle(bx, by, bw, bh), "←", 18f))
         {
             if (cyt.Length > 0) cyt = cyt[..^1];
             // The click is consumed so nothing underneath handles it on this frame.
             clickPending = false;
         }
-        if (ui.b(new Rectangle(bx + (bw + gap), by, bw, bh), "0", 18f)) AppendCaptchaDigit('0');
-        if (ui.b(new Rectangle(bx + (bw + gap) * 2, by, bw, bh), dmm("확인"), 15f))
+        if (ui.TextButton(new Rectangle(bx + (bw + gap), by, bw, bh), "0", 18f)) AppendCaptchaDigit('0');
+        if (ui.TextButton(new Rectangle(bx + (bw + gap) * 2, by, bw, bh), dmm("확인"), 15f))
         {
             SubmitCaptcha();
             clickPending = false;
@@ -507,18 +507,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle panel = new Rectangle(x0, y0, w, h);
 
         // 메뉴 밖을 누르면 닫는다
-        if (clickPending && elapsedTime > czf && !UiKit.A(panel, pointerPosition))
+        if (clickPending && elapsedTime > czf && !UiKit.Contains(panel, pointerPosition))
         {
             czd = null;
             clickPending = false;
             return;
         }
 
-        ui.f(panel);
-        ui.A(st.Session.Tooltip, new Rectangle(x0, y0 + gap, w, dh), 13f, UiKit.fhh);
+        ui.DrawDefaultPanel(panel);
+        ui.DrawTextCentered(st.Session.Tooltip, new Rectangle(x0, y0 + gap, w, dh), 13f, UiKit.fhh);
         int bx = x0 + gap, btnW = w - gap * 2;
         int by = y0 + gap + dh;
-        if (ui.b(new Rectangle(bx, by, btnW, rh), dmm("줍기"), 15f))
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("줍기"), 15f))
         {
             RemoveEffect(ResolveInventoryItem(ref st));
             czd = null;
@@ -526,7 +526,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         by += rh + gap;
         if (canRotate)
         {
-            if (ui.b(new Rectangle(bx, by, btnW, rh), dmm("돌리기"), 15f))
+            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("돌리기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
                 // czd is set again so the menu stays open on the resolved item.
@@ -542,7 +542,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // For furniture the label is "켜기" while the variant is 0. Switches use the same mode
             // test as ToggleSwitchItem.
             bool wantOn = isSwitch ? mode != 28 : isFurniture ? ResolveInventoryItem(ref st).PreferredVariant == 0 : actions.On();
-            if (ui.b(new Rectangle(bx, by, btnW, rh), dmm(wantOn ? "켜기" : "끄기"), 15f))
+            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm(wantOn ? "켜기" : "끄기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
                 czd = item;
@@ -555,7 +555,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
             by += rh + gap;
         }
-        if (ui.b(new Rectangle(bx, by, btnW, rh), dmm("닫기"), 15f)) czd = null;
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("닫기"), 15f)) czd = null;
     }
     #endregion
     #region 맵 정보
@@ -591,15 +591,15 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void DrawStallList(Rectangle bounds, float viewWidth, float viewHeight)
     {
-        ui.f(bounds);
+        ui.DrawDefaultPanel(bounds);
         int pad = ui.A(8), rowH = ui.A(46);
 
         Rectangle countBar = new Rectangle(bounds.X, bounds.Y + ui.A(6), bounds.Width, ui.A(22));
-        ui.A(A("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.fhh);
+        ui.DrawTextCentered(A("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.fhh);
 
         int bsrh = ui.A(32);
         Rectangle searchBtn = new Rectangle(bounds.X + pad, bounds.Bottom - bsrh - ui.A(8), bounds.Width - pad * 2, bsrh);
-        if (ui.b(searchBtn, dmm("물품 검색"), 13f))
+        if (ui.TextButton(searchBtn, dmm("물품 검색"), 13f))
         {
             // The search button only opens the search, never closes it. The early return skips the
             // list for this frame.
@@ -612,12 +612,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle listRect = new Rectangle(bounds.X + pad, countBar.Bottom + ui.A(4), bounds.Width - pad * 2, searchBtn.Y - countBar.Bottom - ui.A(10));
         if (badges.Count == 0)
         {
-            ui.A(IsOnline() ? dmm("펼쳐진 좌판이 없어요") : dmm("연결 중…"),
+            ui.DrawTextCentered(IsOnline() ? dmm("펼쳐진 좌판이 없어요") : dmm("연결 중…"),
                 new Rectangle(listRect.X, listRect.Y + ui.A(10), listRect.Width, ui.A(20)), 12f, new Color(180, 190, 204));
             return;
         }
-        ui.A(80, listRect, badges.Count * rowH, ref dao);
-        Rectangle scissor = ui.d(listRect);
+        ui.ScrollArea(80, listRect, badges.Count * rowH, ref dao);
+        Rectangle scissor = ui.BeginClip(listRect);
 
         int gy = listRect.Y - (int)dao;
         foreach (MapStall stall in badges)
@@ -629,16 +629,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 // Hover also needs the pointer inside the list. This stops a row that is partly
                 // scrolled out from reacting outside the visible area.
-                bool hover = UiKit.A(row, pointerPosition) && UiKit.A(listRect, pointerPosition);
-                ui.A(row, hover ? UiKit.A(60, 80, 104, 210) : UiKit.A(24, 28, 36, 190), ui.A(6));
-                ui.A(stall.Name, new Vector2(row.X + ui.A(8), row.Y + ui.A(5)), 12.5f, Color.White);
-                ui.A(A("{0}개 · 최저 {1:#,0}", new object[] { stall.Count, stall.MinPrice }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
+                bool hover = UiKit.Contains(row, pointerPosition) && UiKit.Contains(listRect, pointerPosition);
+                ui.RoundRect(row, hover ? UiKit.Premul(60, 80, 104, 210) : UiKit.Premul(24, 28, 36, 190), ui.A(6));
+                ui.DrawText(stall.Name, new Vector2(row.X + ui.A(8), row.Y + ui.A(5)), 12.5f, Color.White);
+                ui.DrawText(A("{0}개 · 최저 {1:#,0}", new object[] { stall.Count, stall.MinPrice }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
                 if (stall.Preview.Length > 0)
                 {
-                    ui.A(stall.Preview.Length <= 22 ? stall.Preview : UiKit.A(stall.Preview, 22) + "…",
+                    ui.DrawText(stall.Preview.Length <= 22 ? stall.Preview : UiKit.SafePrefix(stall.Preview, 22) + "…",
                         new Vector2(row.X + ui.A(8), row.Y + ui.A(31)), 10.5f, new Color(168, 178, 192));
                 }
-                if (ui.b() && !ui.A() && hover && UiKit.A(row, clickPosition))
+                if (ui.b() && !ui.A() && hover && UiKit.Contains(row, clickPosition))
                 {
                     // Adding 0.5 before scaling by 32 targets the middle of the stall's cell. For
                     // example, cx 10 and cy 4 give (336, 144), which maps to about (33.34, 24.29).
@@ -651,7 +651,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
             gy += rowH;
         }
-        ui.E(scissor);
+        ui.EndClip(scissor);
     }
     #endregion
     #region 맵 조회

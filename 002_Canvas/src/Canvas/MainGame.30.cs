@@ -282,22 +282,22 @@ namespace Canvas
             ui.DimScreen(viewport, 100);
             // The panel is at most 340 wide but shrinks to leave 12 scaled units on each side in
             // narrow windows.
-            int panelWidth = System.Math.Min(ui.Scale(340f), viewport.Width - ui.Scale(24f)), panelHeight = ui.Scale(238f);
-            var panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2 - ui.Scale(30f), panelWidth, panelHeight);
+            int panelWidth = System.Math.Min(ui.Sc(340f), viewport.Width - ui.Sc(24f)), panelHeight = ui.Sc(238f);
+            var panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2 - ui.Sc(30f), panelWidth, panelHeight);
             ui.DrawPanel(panel);
-            int left = panel.X + ui.Scale(16f), contentWidth = panelWidth - ui.Scale(32f);
-            int y = panel.Y + ui.Scale(14f);
-            ui.DrawText(Localize("닉네임 정하기"), new Rectangle(left, y, contentWidth, ui.Scale(22f)),
+            int left = panel.X + ui.Sc(16f), contentWidth = panelWidth - ui.Sc(32f);
+            int y = panel.Y + ui.Sc(14f);
+            ui.DrawTextCentered(Localize("닉네임 정하기"), new Rectangle(left, y, contentWidth, ui.Sc(22f)),
                 17f, UiRenderer.TitleColor);
-            y += ui.Scale(28f);
+            y += ui.Sc(28f);
             ui.DrawWrappedText(Localize("조이톡에서 사용할 닉네임을 정해주세요.\n한글·영문·숫자 2~8자, 나중에 바꿀 수 없어요."),
-                new Rectangle(left, y, contentWidth, ui.Scale(40f)), 12.5f, new Color(205, 214, 226));
-            y += ui.Scale(46f);
-            var inputBox = new Rectangle(left, y, contentWidth, ui.Scale(38f));
-            ui.RoundRect(inputBox, isCityEdit ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Scale(6f));
-            ui.RoundGradient(new Rectangle(inputBox.X + ui.Scale(1f), inputBox.Y + ui.Scale(1f), inputBox.Width - ui.Scale(2f), inputBox.Height - ui.Scale(2f)),
-                UiRenderer.Rgba(20, 44, 48, 178), UiRenderer.Rgba(8, 18, 25, 168), ui.Scale(5f), 28);
-            float textX = inputBox.X + ui.Scale(10f), textY = inputBox.Y + ui.Scale(10f);
+                new Rectangle(left, y, contentWidth, ui.Sc(40f)), 12.5f, new Color(205, 214, 226));
+            y += ui.Sc(46f);
+            var inputBox = new Rectangle(left, y, contentWidth, ui.Sc(38f));
+            ui.RoundRect(inputBox, isCityEdit ? UiRenderer.Cyan(165) : UiRenderer.Steel(80), ui.Sc(6f));
+            ui.RoundGradient(new Rectangle(inputBox.X + ui.Sc(1f), inputBox.Y + ui.Sc(1f), inputBox.Width - ui.Sc(2f), inputBox.Height - ui.Sc(2f)),
+                UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.Sc(5f), 28);
+            float textX = inputBox.X + ui.Sc(10f), textY = inputBox.Y + ui.Sc(10f);
             DrawTextField(cityInput, isCityEdit, textX, textY, 14f,
                 Localize("닉네임 입력"),
                 new Color(140, 152, 168), inputBox);
@@ -310,11 +310,11 @@ namespace Canvas
                 SendMessage(Placement.Default);
                 SetCaretFromPoint(cityInput, textX, pointerPosition.X, 14f);
             }
-            y += inputBox.Height + ui.Scale(8f);
-            if (nicknameError != null) ui.DrawText(nicknameError, new Rectangle(left, y, contentWidth, ui.Scale(16f)), 11.5f,
+            y += inputBox.Height + ui.Sc(8f);
+            if (nicknameError != null) ui.DrawTextCentered(nicknameError, new Rectangle(left, y, contentWidth, ui.Sc(16f)), 11.5f,
                 new Color(235, 110, 90));
-            int buttonHeight = ui.Scale(38f);
-            if (ui.Button(new Rectangle(left, panel.Bottom - buttonHeight - ui.Scale(12f), contentWidth, buttonHeight),
+            int buttonHeight = ui.Sc(38f);
+            if (ui.Button(new Rectangle(left, panel.Bottom - buttonHeight - ui.Sc(12f), contentWidth, buttonHeight),
                 isSubmitting ? Localize("확인 중...") : Localize("이 닉네임으로 시작"), 15f)) SubmitNickname();
             // The button is processed first, so a click that lands on it is already consumed and
             // does not count as an outside click.

@@ -56,13 +56,13 @@ public partial class MainGame : Game
 		bool blockInput = activeDialogText != null || hasOverlay;
 		if (blockInput)
 		{
-			ui.a(bounds);
+			ui.BlockInputUnder(bounds);
 		}
-		ui.f(bounds);
+		ui.DrawDefaultPanel(bounds);
 		TryDragPanel("nameshop", 96, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)));
 		int left = bounds.X + ui.A(12f);
 		int contentWidth = width - ui.A(24f);
-		ui.A(dmm("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, x.fhh);
+		ui.DrawTextCentered(dmm("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, x.fhh);
 		int top = bounds.Y + ui.A(38f);
 		// A decoration counts only when it has a name and has not yet expired.
 		bool hasDecoration = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
@@ -92,9 +92,9 @@ public partial class MainGame : Game
 		{
 			text = dmm("지금 꾸밈: 없음");
 		}
-		ui.A(text, new Vector2(left, top), 12f, fmt);
+		ui.DrawText(text, new Vector2(left, top), 12f, fmt);
 		top += ui.A(19f);
-		ui.A(A("보유 {0:#,##0} 다이아", diamondBalance), new Vector2(left, top), 12f, new Color(150, 220, 255));
+		ui.DrawText(A("보유 {0:#,##0} 다이아", diamondBalance), new Vector2(left, top), 12f, new Color(150, 220, 255));
 		top += ui.A(22f);
 		int buttonHeight = ui.A(36f);
 		// The message strip takes space only when there is something to show, and the list shrinks
@@ -106,12 +106,12 @@ public partial class MainGame : Game
 		if (shopItems.Count == 0)
 		{
 			string emptyText = (IsOnline() ? (hasPendingPurchase ? dmm("지금은 살 수 있는 꾸밈이 없어요") : dmm("불러오는 중…")) : dmm("연결 중…"));
-			ui.A(emptyText, new Rectangle(listBounds.X, listBounds.Y + ui.A(16f), listBounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
+			ui.DrawTextCentered(emptyText, new Rectangle(listBounds.X, listBounds.Y + ui.A(16f), listBounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else
 		{
-			ui.A(97, listBounds, contentHeight, ref pulse);
-			Rectangle result = ui.d(listBounds);
+			ui.ScrollArea(97, listBounds, contentHeight, ref pulse);
+			Rectangle result = ui.BeginClip(listBounds);
 			FontSystem nameFontSystem = fallbackFontSystem ?? fontSystem;
 			SpriteFontBase spriteFontBase = nameFontSystem?.GetFont(Math.Max(14, ui.A(15f)));
 			string previewName = ((nickname.Length > 0) ? nickname : dmm("닉네임"));
@@ -121,7 +121,7 @@ public partial class MainGame : Game
 			// 58–84. At scale 1 with contentWidth 376, (376-140)/2 = 118, which clamps to 84.
 			int buttonWidth = Math.Clamp((contentWidth - ui.A(140f)) / 2, ui.A(58f), ui.A(84f));
 			int priceButtonHeight = rowHeight - ui.A(4f) - ui.A(14f);
-			bool pointerInList = x.A(listBounds, pointerPosition);
+			bool pointerInList = x.Contains(listBounds, pointerPosition);
 			int rowY = listBounds.Y - (int)pulse;
 			foreach (NameShopRow item in shopItems)
 			{
@@ -135,11 +135,11 @@ public partial class MainGame : Game
 				bool isEquipped = hasDecoration && item.Id == equippedDecoration;
 				if (isEquipped)
 				{
-					ui.A(rectangle, x.C(150), ui.A(7f));
+					ui.RoundRect(rectangle, x.Cyan(150), ui.A(7f));
 				}
 				// The equipped row is inset by 1 on each side so the highlight shows as a border.
 				Rectangle innerBounds = (isEquipped ? new Rectangle(rectangle.X + ui.A(1f), rectangle.Y + ui.A(1f), rectangle.Width - ui.A(2f), rectangle.Height - ui.A(2f)) : rectangle);
-				ui.A(innerBounds, x.A(24, 28, 36, isEquipped ? 235 : 190), ui.A(6f));
+				ui.RoundRect(innerBounds, x.Premul(24, 28, 36, isEquipped ? 235 : 190), ui.A(6f));
 				int textLeft = rectangle.X + ui.A(10f);
 				Vector2 position = new Vector2(textLeft, rectangle.Y + ui.A(9f));
 				if (spriteFontBase != null)
@@ -147,13 +147,13 @@ public partial class MainGame : Game
 					if (item.Style != null)
 					{
 						Vector2 textSize = spriteFontBase.MeasureString(previewName);
-						ui.I();
+						ui.EndBatch();
 						A(spriteFontBase, previewName, position, textSize, outline, item.Style, true);
-						ui.B(true);
+						ui.BeginBatch(true);
 					}
 					else
 					{
-						ui.A(previewName, position, 15f, Color.White);
+						ui.DrawText(previewName, position, 15f, Color.White);
 					}
 				}
 				// ModeNames is indexed from 1. A value of 0 or one past the array end gives no
@@ -164,7 +164,7 @@ public partial class MainGame : Game
 				{
 					caption = caption + " · " + dmm("사용 중");
 				}
-				ui.A(caption, new Vector2(textLeft, rectangle.Bottom - ui.A(21f)), 11f, isEquipped ? new Color(255, 214, 90) : new Color(170, 182, 198));
+				ui.DrawText(caption, new Vector2(textLeft, rectangle.Bottom - ui.A(21f)), 11f, isEquipped ? new Color(255, 214, 90) : new Color(170, 182, 198));
 				for (int tier = 0; tier < 2; tier++)
 				{
 					int days = ((tier == 0) ? shortDays : longDays);
@@ -182,22 +182,22 @@ public partial class MainGame : Game
 					bool canBuy = !isLockedByAdmin && !isPurchasePending2 && activePurchaseId == 0L;
 					// Hover counts only inside the list, so parts of a button clipped by scrolling
 					// do not respond.
-					bool hovered = !blockInput && pointerInList && x.A(buttonBounds, pointerPosition);
-					ui.A(buttonBounds, canBuy ? (hovered ? x.C(200) : x.C(120)) : x.a(60), ui.A(7f));
-					ui.A(A("{0}일", days), new Rectangle(buttonBounds.X, buttonBounds.Y + ui.A(3f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 12f, Color.White);
+					bool hovered = !blockInput && pointerInList && x.Contains(buttonBounds, pointerPosition);
+					ui.RoundRect(buttonBounds, canBuy ? (hovered ? x.Cyan(200) : x.Cyan(120)) : x.Steel(60), ui.A(7f));
+					ui.DrawTextCentered(A("{0}일", days), new Rectangle(buttonBounds.X, buttonBounds.Y + ui.A(3f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 12f, Color.White);
 					bool insufficient = diamondBalance < price;
-					ui.A(A("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
+					ui.DrawTextCentered(A("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
 					// The click must land on the same button the pointer hovers. Input flags are
 					// reset before buying so the same click cannot trigger a second purchase.
-					if (hovered && clickPending && !ui.A() && x.A(buttonBounds, clickPosition))
+					if (hovered && clickPending && !ui.A() && x.Contains(buttonBounds, clickPosition))
 					{
 						ResetInputFlags();
 						TryPurchaseDecoration(item, days, price);
 					}
 				}
 			}
-			ui.E(result);
-			ui.A(listBounds, contentHeight, pulse, elapsedTime);
+			ui.EndClip(result);
+			ui.DrawScrollHint(listBounds, contentHeight, pulse, elapsedTime);
 		}
 		if (messageHeight > 0)
 		{
@@ -206,20 +206,20 @@ public partial class MainGame : Game
 			// purchaseSucceeded is set. The in-flight state has the highest priority, then the
 			// stored text, then the account registration hint.
 			Color defaultColor = ((activePurchaseId != 0L) ? new Color(180, 190, 204) : ((purchaseError.Length <= 0 || !purchaseSucceeded) ? ((purchaseError.Length <= 0) ? new Color(180, 190, 204) : new Color(255, 150, 140)) : new Color(140, 205, 130)));
-			ui.a(message, new Rectangle(left, listBounds.Bottom + ui.A(4f), contentWidth, messageHeight - ui.A(4f)), 11f, defaultColor);
+			ui.DrawWrappedText(message, new Rectangle(left, listBounds.Bottom + ui.A(4f), contentWidth, messageHeight - ui.A(4f)), 11f, defaultColor);
 		}
 		int halfWidth = (contentWidth - ui.A(8f)) / 2;
 		int y = bounds.Bottom - buttonHeight - ui.A(10f);
 		// The buttons are drawn even while input is blocked, but their clicks are ignored.
-		if (ui.b(new Rectangle(left, y, halfWidth, buttonHeight), dmm("닫기"), 15f) && !blockInput)
+		if (ui.TextButton(new Rectangle(left, y, halfWidth, buttonHeight), dmm("닫기"), 15f) && !blockInput)
 		{
 			CloseShop();
 		}
-		if (ui.b(new Rectangle(left + halfWidth + ui.A(8f), y, contentWidth - halfWidth - ui.A(8f), buttonHeight), dmm("다이아 충전"), 15f) && !blockInput)
+		if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), y, contentWidth - halfWidth - ui.A(8f), buttonHeight), dmm("다이아 충전"), 15f) && !blockInput)
 		{
 			BeginPurchaseFlow();
 		}
-		ui.c();
+		ui.RestoreInput();
 	}
 
 	private bool IsInteractive()
@@ -349,13 +349,13 @@ public partial class MainGame : Game
 		// in the frame or this reads a stale value.
 		int top = ((nameTagBottom > 0) ? nameTagBottom : ((barsBottom > 0) ? barsBottom : Math.Max(ui.A(12f), (int)GetSafeBottom(portrait) + ui.A(4f))));
 		label = A("새내기 과제 {0}/{1}", CountCompletedQuests(), chatLines2.Count);
-		bounds = new Rectangle(left, top + ui.A(8f), (int)ui.A(label, 12f) + ui.A(22f), ui.A(24f));
+		bounds = new Rectangle(left, top + ui.A(8f), (int)ui.MeasureTextWidth(label, 12f) + ui.A(22f), ui.A(24f));
 		return true;
 	}
 
 	private void DrawQuestBanner(Viewport viewport)
 	{
-		if (TryGetQuestBanner(viewport, out var bounds, out var label) && ui.A(bounds, label, 12f))
+		if (TryGetQuestBanner(viewport, out var bounds, out var label) && ui.Button(bounds, label, 12f))
 		{
 			OpenQuestPanel();
 		}
@@ -401,9 +401,9 @@ public partial class MainGame : Game
 		int width = Math.Min(ui.A(340f), viewport.Width - ui.A(16f));
 		int height = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
 		Rectangle rectangle = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
-		ui.f(rectangle);
-		ui.A(dmm("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, x.fhh);
-		ui.A(dmm("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
+		ui.DrawDefaultPanel(rectangle);
+		ui.DrawTextCentered(dmm("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, x.fhh);
+		ui.DrawTextCentered(dmm("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
 		int left = rectangle.X + ui.A(14f);
 		int contentWidth = width - ui.A(28f);
 		int buttonHeight = ui.A(40f);
@@ -412,7 +412,7 @@ public partial class MainGame : Game
 		if (chatLines2.Count == 0)
 		{
 			string text = (IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"));
-			ui.A(text, new Rectangle(bounds.X, bounds.Y + ui.A(20f), bounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
+			ui.DrawTextCentered(text, new Rectangle(bounds.X, bounds.Y + ui.A(20f), bounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else
 		{
@@ -427,8 +427,8 @@ public partial class MainGame : Game
 					break;
 				}
 			}
-			ui.A(87, bounds, chatLines2.Count * rowHeight, ref questScrollOffset);
-			Rectangle result = ui.d(bounds);
+			ui.ScrollArea(87, bounds, chatLines2.Count * rowHeight, ref questScrollOffset);
+			Rectangle result = ui.BeginClip(bounds);
 			int rowY = bounds.Y - (int)questScrollOffset;
 			for (int j = 0; j < chatLines2.Count; j++)
 			{
@@ -440,24 +440,24 @@ public partial class MainGame : Game
 					rowY += rowHeight;
 					continue;
 				}
-				ui.A(rowBounds, quest.isVisible ? x.A(28, 42, 56, 200) : ((j != nextIndex) ? x.A(20, 22, 28, 185) : x.A(38, 52, 74, 225)), ui.A(6f));
+				ui.RoundRect(rowBounds, quest.isVisible ? x.Premul(28, 42, 56, 200) : ((j != nextIndex) ? x.Premul(20, 22, 28, 185) : x.Premul(38, 52, 74, 225)), ui.A(6f));
 				int markSize = ui.A(20f);
 				Rectangle markBounds = new Rectangle(rowBounds.X + ui.A(9f), rowBounds.Y + ui.A(10f), markSize, markSize);
 				if (quest.isVisible)
 				{
-					ui.A(markBounds, x.C(230), markSize / 2);
-					ui.A(markBounds, new Color(12, 22, 30), Math.Max(2f, (float)markSize * 0.16f));
+					ui.RoundRect(markBounds, x.Cyan(230), markSize / 2);
+					ui.DrawCheck(markBounds, new Color(12, 22, 30), Math.Max(2f, (float)markSize * 0.16f));
 				}
 				else
 				{
-					ui.A(markBounds, x.B(170), markSize / 2);
-					ui.A((j + 1).ToString(), markBounds, 11f, (j == nextIndex) ? new Color(255, 214, 130) : new Color(140, 150, 165));
+					ui.RoundRect(markBounds, x.Ink(170), markSize / 2);
+					ui.DrawTextCentered((j + 1).ToString(), markBounds, 11f, (j == nextIndex) ? new Color(255, 214, 130) : new Color(140, 150, 165));
 				}
 				Rectangle visibleBounds = Rectangle.Intersect(rowBounds, bounds);
 				// Only the visible part of a row takes clicks, and not while a picture is open.
 				// The quest code becomes the picture name, and photoShownAt starts the loading
 				// timeout.
-				if (joinCode.Length == 0 && x.A(visibleBounds, pointerPosition) && clickPending && !ui.A())
+				if (joinCode.Length == 0 && x.Contains(visibleBounds, pointerPosition) && clickPending && !ui.A())
 				{
 					joinCode = quest.title;
 					photoShownAt = elapsedTime;
@@ -465,29 +465,29 @@ public partial class MainGame : Game
 				}
 				int textLeft = markBounds.Right + ui.A(9f);
 				int textWidth = rowBounds.Right - textLeft - ui.A(10f);
-				ui.A(quest.subtitle, new Vector2(textLeft, rowBounds.Y + ui.A(7f)), 13.5f, quest.isVisible ? new Color(130, 190, 205) : ((j == nextIndex) ? new Color(255, 214, 130) : new Color(200, 208, 220)));
+				ui.DrawText(quest.subtitle, new Vector2(textLeft, rowBounds.Y + ui.A(7f)), 13.5f, quest.isVisible ? new Color(130, 190, 205) : ((j == nextIndex) ? new Color(255, 214, 130) : new Color(200, 208, 220)));
 				DrawWrappedText(quest.caption, textLeft, rowBounds.Y + ui.A(25f), textWidth, 10.5f, quest.isVisible ? new Color(120, 132, 148) : new Color(178, 188, 202), 2);
 				// The bar appears only for quests with a target above 1.
 				if (quest.scrollOffset > 1)
 				{
 					Rectangle barBounds = new Rectangle(textLeft, rowBounds.Bottom - ui.A(13f), textWidth - ui.A(40f), ui.A(6f));
-					ui.A(barBounds, x.B(200), barBounds.Height / 2);
+					ui.RoundRect(barBounds, x.Ink(200), barBounds.Height / 2);
 					// For example, cur 3 of max 5 fills 60% of the bar. The clamp keeps an
 					// over-count at full width.
 					int fillWidth = (int)((float)barBounds.Width * Math.Clamp((float)quest.selectedIndex / (float)quest.scrollOffset, 0f, 1f));
 					if (fillWidth > 2)
 					{
-						ui.A(new Rectangle(barBounds.X, barBounds.Y, fillWidth, barBounds.Height), quest.isVisible ? x.C(200) : new Color(120, 150, 180, 220), barBounds.Height / 2);
+						ui.RoundRect(new Rectangle(barBounds.X, barBounds.Y, fillWidth, barBounds.Height), quest.isVisible ? x.Cyan(200) : new Color(120, 150, 180, 220), barBounds.Height / 2);
 					}
-					ui.A((string)$"{quest.selectedIndex}/{quest.scrollOffset}", new Vector2(barBounds.Right + ui.A(6f), barBounds.Y - ui.A(4f)), 10f, new Color(190, 200, 214));
+					ui.DrawText((string)$"{quest.selectedIndex}/{quest.scrollOffset}", new Vector2(barBounds.Right + ui.A(6f), barBounds.Y - ui.A(4f)), 10f, new Color(190, 200, 214));
 				}
 				rowY += rowHeight;
 			}
-			ui.E(result);
+			ui.EndClip(result);
 		}
 		int y = rectangle.Bottom - buttonHeight - ui.A(12f);
 		int buttonWidth = (contentWidth - ui.A(10f)) / 2;
-		if (ui.b(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
+		if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
 		{
 			isQuestPanelOpen = false;
 			isConfirmingDismiss = false;
@@ -495,7 +495,7 @@ public partial class MainGame : Game
 		Rectangle dismissBounds = new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight);
 		// Dismissing takes two presses. The first only changes the label, and Close clears that
 		// armed state.
-		if (ui.b(dismissBounds, isConfirmingDismiss ? dmm("정말 그만 볼까요?") : dmm("그만 보기"), 15f))
+		if (ui.TextButton(dismissBounds, isConfirmingDismiss ? dmm("정말 그만 볼까요?") : dmm("그만 보기"), 15f))
 		{
 			if (!isConfirmingDismiss)
 			{
@@ -533,7 +533,7 @@ public partial class MainGame : Game
 			}
 			return;
 		}
-		ui.A(viewport, (byte)210);
+		ui.DimScreen(viewport, (byte)210);
 		int margin = ui.A(14f);
 		int captionHeight = ui.A(34f);
 		float availableWidth = (float)viewport.Width - (float)(margin * 2);
@@ -544,9 +544,9 @@ public partial class MainGame : Game
 		int imageWidth = (int)((float)texture2D.Width * scale);
 		int imageHeight = (int)((float)texture2D.Height * scale);
 		Rectangle rectangle = new Rectangle((viewport.Width - imageWidth) / 2, (viewport.Height - captionHeight - imageHeight) / 2, imageWidth, imageHeight);
-		ui.A(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), x.A(0, 0, 0, 160), ui.A(8f));
+		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), x.Premul(0, 0, 0, 160), ui.A(8f));
 		spriteBatch.Draw(texture2D, rectangle, Color.White);
-		ui.A(dmm("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
+		ui.DrawTextCentered(dmm("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
 		if (clickPending && !ui.A())
 		{
 			joinCode = "";
@@ -564,7 +564,7 @@ public partial class MainGame : Game
 		for (; start < text.Length && line < maxLines; line++)
 		{
 			int length = 0;
-			while (start + length < text.Length && ui.A(text.Substring(start, length + 1), fontSize) <= maxWidth)
+			while (start + length < text.Length && ui.MeasureTextWidth(text.Substring(start, length + 1), fontSize) <= maxWidth)
 			{
 				length++;
 			}
@@ -579,7 +579,7 @@ public partial class MainGame : Game
 			string segment = text.Substring(start, length);
 			if (truncate)
 			{
-				while (segment.Length > 1 && ui.A(segment + "…", fontSize) > maxWidth)
+				while (segment.Length > 1 && ui.MeasureTextWidth(segment + "…", fontSize) > maxWidth)
 				{
 					// A trailing low surrogate is removed together with its high surrogate so no
 					// half pair is left.
@@ -588,7 +588,7 @@ public partial class MainGame : Game
 				}
 				segment += "…";
 			}
-			ui.A(segment, new Vector2(left, top + line * lineHeight), fontSize, color);
+			ui.DrawText(segment, new Vector2(left, top + line * lineHeight), fontSize, color);
 			start += length;
 		}
 	}
@@ -608,12 +608,12 @@ public partial class MainGame : Game
 		int maxWidth = viewport.Width - left - ui.A(96f);
 		string text = hostName;
 		// The font shrinks once before any trimming.
-		if (ui.A(text, fontSize) > maxWidth)
+		if (ui.MeasureTextWidth(text, fontSize) > maxWidth)
 		{
 			fontSize = 11.5f;
 		}
 		// Trimming stops at 4 characters even if the text still overflows.
-		while (text.Length > 4 && ui.A(text + "…", fontSize) > (float)maxWidth)
+		while (text.Length > 4 && ui.MeasureTextWidth(text + "…", fontSize) > (float)maxWidth)
 		{
 			string dst = text;
 			int count = (char.IsLowSurrogate(text[text.Length - 1]) ? 2 : 1);
@@ -624,10 +624,10 @@ public partial class MainGame : Game
 			text += "…";
 		}
 		int padding = ui.A(8f);
-		int boxWidth = (int)ui.A(text, fontSize) + padding * 2;
+		int boxWidth = (int)ui.MeasureTextWidth(text, fontSize) + padding * 2;
 		int boxHeight = ui.A(24f);
-		ui.A(new Rectangle(left, top, boxWidth, boxHeight), new Color(0, 0, 0, 110), ui.A(8f));
-		ui.A(text, new Rectangle(left, top, boxWidth, boxHeight), fontSize, Color.White);
+		ui.RoundRect(new Rectangle(left, top, boxWidth, boxHeight), new Color(0, 0, 0, 110), ui.A(8f));
+		ui.DrawTextCentered(text, new Rectangle(left, top, boxWidth, boxHeight), fontSize, Color.White);
 		nameTagBottom = top + boxHeight;
 	}
 

@@ -16,44 +16,44 @@ public partial class MainGame : Game
         if (tutorialStep < 0) { return; }
         bool hasTarget = TryGetTutorialBounds(viewport, out Rectangle target);
         Color color = new(0, 0, 0, 150);
-        if (!hasTarget) { ui.FillRect(new Rectangle(0, 0, viewport.Width, viewport.Height), color); }
+        if (!hasTarget) { ui.Fill(new Rectangle(0, 0, viewport.Width, viewport.Height), color); }
         else
         {
-            int spotlightPad = ui.Scale(6f);
+            int spotlightPad = ui.Sc(6f);
             // The hole is padded by spotlightPad on every side. For example, a target of
             // (100,200,50,40) with pad 6 becomes (94,194,62,52).
             Rectangle expanded = new(target.X - spotlightPad, target.Y - spotlightPad, target.Width + spotlightPad * 2, target.Height + spotlightPad * 2);
             // Four dim bands around the hole leave it undimmed. Top and bottom span the full
             // width, while the sides cover only the hole's height, so nothing is filled twice.
-            ui.FillRect(new Rectangle(0, 0, viewport.Width, expanded.Y), color);
-            ui.FillRect(new Rectangle(0, expanded.Bottom, viewport.Width, viewport.Height - expanded.Bottom), color);
-            ui.FillRect(new Rectangle(0, expanded.Y, expanded.X, expanded.Height), color);
-            ui.FillRect(new Rectangle(expanded.Right, expanded.Y, viewport.Width - expanded.Right, expanded.Height), color);
+            ui.Fill(new Rectangle(0, 0, viewport.Width, expanded.Y), color);
+            ui.Fill(new Rectangle(0, expanded.Bottom, viewport.Width, viewport.Height - expanded.Bottom), color);
+            ui.Fill(new Rectangle(0, expanded.Y, expanded.X, expanded.Height), color);
+            ui.Fill(new Rectangle(expanded.Right, expanded.Y, viewport.Width - expanded.Right, expanded.Height), color);
             // pulse runs from 0 to 1, so the border alpha swings between 140 and 230.
             float pulse = 0.5f + 0.5f * MathF.Sin(elapsedTime4 * 3.4f);
             Color border = new(255, 190, 90, (int)(140f + 90f * pulse));
-            int borderThickness = Math.Max(2, ui.Scale(3f));
+            int borderThickness = Math.Max(2, ui.Sc(3f));
             // The border lies outside the hole. The top and bottom bars are 2*borderThickness
             // wider so they also fill the corners.
-            ui.FillRect(new Rectangle(expanded.X - borderThickness, expanded.Y - borderThickness, expanded.Width + borderThickness * 2, borderThickness), border);
-            ui.FillRect(new Rectangle(expanded.X - borderThickness, expanded.Bottom, expanded.Width + borderThickness * 2, borderThickness), border);
-            ui.FillRect(new Rectangle(expanded.X - borderThickness, expanded.Y, borderThickness, expanded.Height), border);
-            ui.FillRect(new Rectangle(expanded.Right, expanded.Y, borderThickness, expanded.Height), border);
+            ui.Fill(new Rectangle(expanded.X - borderThickness, expanded.Y - borderThickness, expanded.Width + borderThickness * 2, borderThickness), border);
+            ui.Fill(new Rectangle(expanded.X - borderThickness, expanded.Bottom, expanded.Width + borderThickness * 2, borderThickness), border);
+            ui.Fill(new Rectangle(expanded.X - borderThickness, expanded.Y, borderThickness, expanded.Height), border);
+            ui.Fill(new Rectangle(expanded.Right, expanded.Y, borderThickness, expanded.Height), border);
         }
         (string stepTitle, string stepDesc) = GetTutorialText();
-        int boxWidth = Math.Min(ui.Scale(268f), viewport.Width - ui.Scale(32f));
-        int boxHeight = ui.Scale(74f);
+        int boxWidth = Math.Min(ui.Sc(268f), viewport.Width - ui.Sc(32f));
+        int boxHeight = ui.Sc(74f);
         int boxY;
         int boxX;
         if (hasTarget)
         {
             // The Math.Max upper bound keeps max at or above min when the viewport is narrower
             // than the box plus 24 scaled pixels, because Math.Clamp throws if min exceeds max.
-            int clampedX = Math.Clamp(target.Center.X - boxWidth / 2, ui.Scale(12f), Math.Max(ui.Scale(12f), viewport.Width - boxWidth - ui.Scale(12f)));
-            boxY = target.Bottom + ui.Scale(20f);
+            int clampedX = Math.Clamp(target.Center.X - boxWidth / 2, ui.Sc(12f), Math.Max(ui.Sc(12f), viewport.Width - boxWidth - ui.Sc(12f)));
+            boxY = target.Bottom + ui.Sc(20f);
             // If the box below the target would reach into the bottom 80 scaled pixels, it flips
             // above the target and stays at least 12 from the top.
-            if (boxY + boxHeight > viewport.Height - ui.Scale(80f)) { boxY = Math.Max(ui.Scale(12f), target.Y - boxHeight - ui.Scale(20f)); }
+            if (boxY + boxHeight > viewport.Height - ui.Sc(80f)) { boxY = Math.Max(ui.Sc(12f), target.Y - boxHeight - ui.Sc(20f)); }
             boxX = clampedX;
         }
         else
@@ -67,14 +67,14 @@ public partial class MainGame : Game
             // This is decided from the final box position, so after a flip the arrow points down
             // toward the target.
             bool below = boxY > target.Y;
-            int arrowX = Math.Clamp(target.Center.X, box.X + ui.Scale(14f), box.Right - ui.Scale(14f));
-            ui.DrawCenteredText(below ? "▲" : "▼", new Rectangle(arrowX - ui.Scale(10f), below ? box.Y - ui.Scale(15f) : box.Bottom + ui.Scale(1f), ui.Scale(20f), ui.Scale(16f)), 13f, new Color(255, 190, 90));
+            int arrowX = Math.Clamp(target.Center.X, box.X + ui.Sc(14f), box.Right - ui.Sc(14f));
+            ui.DrawTextCentered(below ? "▲" : "▼", new Rectangle(arrowX - ui.Sc(10f), below ? box.Y - ui.Sc(15f) : box.Bottom + ui.Sc(1f), ui.Sc(20f), ui.Sc(16f)), 13f, new Color(255, 190, 90));
         }
-        ui.FillRoundedRect(box, UiRenderer.Rgba(18, 24, 38, 244), ui.Scale(10f));
-        ui.DrawCenteredText(stepTitle, new Rectangle(box.X + ui.Scale(10f), box.Y + ui.Scale(12f), boxWidth - ui.Scale(20f), ui.Scale(22f)), 14.5f, new Color(255, 214, 130));
-        ui.DrawCenteredText(stepDesc, new Rectangle(box.X + ui.Scale(10f), box.Y + ui.Scale(36f), boxWidth - ui.Scale(20f), ui.Scale(18f)), 11.5f, new Color(196, 206, 220));
+        ui.RoundRect(box, UiRenderer.Premul(18, 24, 38, 244), ui.Sc(10f));
+        ui.DrawTextCentered(stepTitle, new Rectangle(box.X + ui.Sc(10f), box.Y + ui.Sc(12f), boxWidth - ui.Sc(20f), ui.Sc(22f)), 14.5f, new Color(255, 214, 130));
+        ui.DrawTextCentered(stepDesc, new Rectangle(box.X + ui.Sc(10f), box.Y + ui.Sc(36f), boxWidth - ui.Sc(20f), ui.Sc(18f)), 11.5f, new Color(196, 206, 220));
         // The shown step is 1-based out of 5, matching the limit checked when advancing.
-        ui.DrawCenteredText(LocalizeFormat("{0} / {1}", tutorialStep + 1, 5), new Rectangle(box.X, box.Bottom - ui.Scale(20f), boxWidth, ui.Scale(16f)), 10f, new Color(140, 152, 170));
+        ui.DrawTextCentered(LocalizeFormat("{0} / {1}", tutorialStep + 1, 5), new Rectangle(box.X, box.Bottom - ui.Sc(20f), boxWidth, ui.Sc(16f)), 10f, new Color(140, 152, 170));
         // Without target geometry, the hint still draws but offers no skip or next links.
         if (!TryGetTutorialTarget(viewport, out Rectangle skipButton, out Rectangle nextButton)) { return; }
         if (ui.TextButton(skipButton, Localize("건너뛰기"), 12f)) { FinishTutorial(); }
@@ -114,27 +114,27 @@ public partial class MainGame : Game
     }
     private void DrawOutskirtsPanel(Viewport virtualViewport)
     {
-        int panelWidth = Math.Min(ui.Scale(320f), virtualViewport.Width - ui.Scale(16f));
-        int panelHeight = Math.Min(ui.Scale(420f), virtualViewport.Height - ui.Scale(24f));
+        int panelWidth = Math.Min(ui.Sc(320f), virtualViewport.Width - ui.Sc(16f));
+        int panelHeight = Math.Min(ui.Sc(420f), virtualViewport.Height - ui.Sc(24f));
         // Clamping every frame keeps a dragged panel on screen after the viewport shrinks.
         panelOffset = ClampToViewport(panelOffset, panelWidth, panelHeight, virtualViewport);
         Rectangle destination = new((virtualViewport.Width - panelWidth) / 2 + (int)panelOffset.X, (virtualViewport.Height - panelHeight) / 2 + (int)panelOffset.Y, panelWidth, panelHeight);
         ui.DimScreen(virtualViewport, 110);
         ui.DrawPanel(destination);
-        ui.HandleDrag(68, new Rectangle(destination.X, destination.Y, panelWidth, ui.Scale(34f)), ref panelOffset);
-        ui.DrawCenteredText(Localize("외곽지대"), new Rectangle(destination.X, destination.Y + ui.Scale(10f), panelWidth, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-        int contentX = destination.X + ui.Scale(16f);
-        int contentWidth = panelWidth - ui.Scale(32f);
-        int cursorY = destination.Y + ui.Scale(42f);
-        ui.DrawWrappedText(Localize("외곽지대에 있는 집이에요. 방문할 집을 고르세요."), new Rectangle(contentX, cursorY, contentWidth, ui.Scale(22f)), 11.5f, new Color(170, 182, 198));
-        cursorY += ui.Scale(28f);
-        int buttonHeight = ui.Scale(38f);
-        int buttonY = destination.Bottom - buttonHeight - ui.Scale(12f);
-        int listHeight = buttonY - ui.Scale(10f) - cursorY;
+        ui.DragHandle(68, new Rectangle(destination.X, destination.Y, panelWidth, ui.Sc(34f)), ref panelOffset);
+        ui.DrawTextCentered(Localize("외곽지대"), new Rectangle(destination.X, destination.Y + ui.Sc(10f), panelWidth, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
+        int contentX = destination.X + ui.Sc(16f);
+        int contentWidth = panelWidth - ui.Sc(32f);
+        int cursorY = destination.Y + ui.Sc(42f);
+        ui.DrawWrappedText(Localize("외곽지대에 있는 집이에요. 방문할 집을 고르세요."), new Rectangle(contentX, cursorY, contentWidth, ui.Sc(22f)), 11.5f, new Color(170, 182, 198));
+        cursorY += ui.Sc(28f);
+        int buttonHeight = ui.Sc(38f);
+        int buttonY = destination.Bottom - buttonHeight - ui.Sc(12f);
+        int listHeight = buttonY - ui.Sc(10f) - cursorY;
         Rectangle listRect = new(contentX, cursorY, contentWidth, listHeight);
-        ui.FillRoundedRect(listRect, UiRenderer.Ink(150), ui.Scale(6f));
-        int rowHeight = ui.Scale(34f);
-        int rowGap = ui.Scale(3f);
+        ui.RoundRect(listRect, UiRenderer.Ink(150), ui.Sc(6f));
+        int rowHeight = ui.Sc(34f);
+        int rowGap = ui.Sc(3f);
         int contentHeight = bubbles.Count * (rowHeight + rowGap);
         // The rowGap term matches the gap above the first row. With 10 rows of 34 and gap 3,
         // content is 370, so a 300-high list gets maxScroll 73 and the last row ends 3 pixels
@@ -149,11 +149,11 @@ public partial class MainGame : Game
         visitScrollOffset = MathHelper.Clamp(visitScrollOffset, 0f, maxScroll);
         if (bubbles.Count == 0)
         {
-            ui.DrawCenteredText(Localize("외곽지대에 집이 없어요"), listRect, 12f, new Color(150, 162, 178));
+            ui.DrawTextCentered(Localize("외곽지대에 집이 없어요"), listRect, 12f, new Color(150, 162, 178));
         }
         else
         {
-            Rectangle savedClip = ui.PushClip(listRect);
+            Rectangle savedClip = ui.BeginClip(listRect);
             int rowY = listRect.Y + rowGap - (int)visitScrollOffset;
             foreach (OutskirtsRow item in bubbles)
             {
@@ -163,8 +163,8 @@ public partial class MainGame : Game
                 if (rowRect.Bottom >= listRect.Y && rowRect.Y <= listRect.Bottom)
                 {
                     bool selected = item.No == selectedVisitId;
-                    ui.FillRoundedRect(rowRect, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Scale(5f));
-                    ui.DrawText(FormatWithNote(item.Name, item.Owner), new Vector2(rowRect.X + ui.Scale(10f), rowRect.Y + (rowHeight - ui.Scale(15f)) / 2), 13f, Color.White);
+                    ui.RoundRect(rowRect, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Sc(5f));
+                    ui.DrawText(FormatWithNote(item.Name, item.Owner), new Vector2(rowRect.X + ui.Sc(10f), rowRect.Y + (rowHeight - ui.Sc(15f)) / 2), 13f, Color.White);
                     // The pointer must be inside both the row and the list, so a clipped-off part
                     // of a partly visible row can't take the click. Clearing clickPending lets
                     // only one row select per click.
@@ -177,11 +177,11 @@ public partial class MainGame : Game
                 rowY += rowHeight + rowGap;
             }
             // The clip is restored before the buttons, so they are not cut off by the list area.
-            ui.PopClip(savedClip);
+            ui.EndClip(savedClip);
         }
-        int buttonWidth = (contentWidth - ui.Scale(10f)) / 2;
+        int buttonWidth = (contentWidth - ui.Sc(10f)) / 2;
         if (ui.Button(new Rectangle(contentX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { ClearVisitSelection(); }
-        if (ui.Button(new Rectangle(contentX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("방문"), 15f)) { ConfirmVisit(); }
+        if (ui.Button(new Rectangle(contentX + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("방문"), 15f)) { ConfirmVisit(); }
     }
     private Vector2Pair GetPanelLayout(string key)
     {
@@ -198,7 +198,7 @@ public partial class MainGame : Game
     private bool TryDragPanel(string key, int touchId, Rectangle handle)
     {
         Vector2Pair layout = GetPanelLayout(key);
-        if (!ui.HandleDrag(touchId, handle, ref layout.first))
+        if (!ui.DragHandle(touchId, handle, ref layout.first))
         {
             return false;
         }
@@ -287,44 +287,44 @@ public partial class MainGame : Game
             return;
         }
         ui.DimScreen(vp, 150);
-        int dialogWidth = ui.Scale(340f);
-        int dialogHeight = ui.Scale(196f);
+        int dialogWidth = ui.Sc(340f);
+        int dialogHeight = ui.Sc(196f);
         Rectangle dialog = new((vp.Width - dialogWidth) / 2, (vp.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
         ui.DrawPanel(dialog);
-        ui.DrawCenteredText((request.Summary.Length > 0) ? request.Summary : Localize("신청"), new Rectangle(dialog.X, dialog.Y + ui.Scale(16f), dialogWidth, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        ui.DrawWrappedText(request.Caption, new Rectangle(dialog.X + ui.Scale(16f), dialog.Y + ui.Scale(52f), dialogWidth - ui.Scale(32f), ui.Scale(40f)), 13f, Color.White);
+        ui.DrawTextCentered((request.Summary.Length > 0) ? request.Summary : Localize("신청"), new Rectangle(dialog.X, dialog.Y + ui.Sc(16f), dialogWidth, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        ui.DrawWrappedText(request.Caption, new Rectangle(dialog.X + ui.Sc(16f), dialog.Y + ui.Sc(52f), dialogWidth - ui.Sc(32f), ui.Sc(40f)), 13f, Color.White);
         // Weight is shown as whole seconds rounded up and floored at zero, so 2.3 shows 3 and -0.5
         // shows 0.
-        ui.DrawCenteredText(LocalizeFormat("{0}초 후 자동 거절", Math.Max(0, (int)Math.Ceiling(request.Weight))), new Rectangle(dialog.X, dialog.Y + ui.Scale(92f), dialogWidth, ui.Scale(22f)), 12f, new Color(190, 200, 214));
-        int buttonX = dialog.X + ui.Scale(16f);
-        int buttonsWidth = dialogWidth - ui.Scale(32f);
-        int buttonHeight = ui.Scale(46f);
-        int buttonWidth = (buttonsWidth - ui.Scale(10f)) / 2;
-        int buttonY = dialog.Bottom - buttonHeight - ui.Scale(14f);
+        ui.DrawTextCentered(LocalizeFormat("{0}초 후 자동 거절", Math.Max(0, (int)Math.Ceiling(request.Weight))), new Rectangle(dialog.X, dialog.Y + ui.Sc(92f), dialogWidth, ui.Sc(22f)), 12f, new Color(190, 200, 214));
+        int buttonX = dialog.X + ui.Sc(16f);
+        int buttonsWidth = dialogWidth - ui.Sc(32f);
+        int buttonHeight = ui.Sc(46f);
+        int buttonWidth = (buttonsWidth - ui.Sc(10f)) / 2;
+        int buttonY = dialog.Bottom - buttonHeight - ui.Sc(14f);
         // The dialog closes locally even when there is no session to send the answer to.
         if (ui.Button(new Rectangle(buttonX, buttonY, buttonWidth, buttonHeight), Localize("거절"), 15f)) { gameSession?.RespondToRequest(request.Id, false); activePanel = null; }
-        if (ui.Button(new Rectangle(buttonX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("수락"), 15f)) { gameSession?.RespondToRequest(request.Id, true); activePanel = null; }
+        if (ui.Button(new Rectangle(buttonX + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("수락"), 15f)) { gameSession?.RespondToRequest(request.Id, true); activePanel = null; }
     }
     private void DrawCopyNameDialog(Viewport virtualViewport)
     {
-        int dialogWidth = Math.Min(ui.Scale(280f), virtualViewport.Width - ui.Scale(16f));
-        int dialogHeight = ui.Scale(150f);
+        int dialogWidth = Math.Min(ui.Sc(280f), virtualViewport.Width - ui.Sc(16f));
+        int dialogHeight = ui.Sc(150f);
         Rectangle dialog = new((virtualViewport.Width - dialogWidth) / 2, (virtualViewport.Height - dialogHeight) / 2, dialogWidth, dialogHeight);
         ui.DimScreen(virtualViewport, 150);
         ui.DrawPanel(dialog);
-        ui.DrawCenteredText(Localize("이름 복사"), new Rectangle(dialog.X, dialog.Y + ui.Scale(12f), dialogWidth, ui.Scale(22f)), 15f, UiRenderer.TitleColor);
-        ui.DrawCenteredText(playerName2, new Rectangle(dialog.X, dialog.Y + ui.Scale(40f), dialogWidth, ui.Scale(26f)), 18f, new Color(255, 214, 130));
-        ui.DrawCenteredText(Localize("이 이름을 복사할까요?"), new Rectangle(dialog.X, dialog.Y + ui.Scale(68f), dialogWidth, ui.Scale(18f)), 12f, new Color(178, 190, 206));
-        int buttonHeight = ui.Scale(36f);
-        int buttonWidth = (dialogWidth - ui.Scale(28f) - ui.Scale(8f)) / 2;
-        int buttonY = dialog.Bottom - buttonHeight - ui.Scale(12f);
-        if (ui.Button(new Rectangle(dialog.X + ui.Scale(14f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 13f))
+        ui.DrawTextCentered(Localize("이름 복사"), new Rectangle(dialog.X, dialog.Y + ui.Sc(12f), dialogWidth, ui.Sc(22f)), 15f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(playerName2, new Rectangle(dialog.X, dialog.Y + ui.Sc(40f), dialogWidth, ui.Sc(26f)), 18f, new Color(255, 214, 130));
+        ui.DrawTextCentered(Localize("이 이름을 복사할까요?"), new Rectangle(dialog.X, dialog.Y + ui.Sc(68f), dialogWidth, ui.Sc(18f)), 12f, new Color(178, 190, 206));
+        int buttonHeight = ui.Sc(36f);
+        int buttonWidth = (dialogWidth - ui.Sc(28f) - ui.Sc(8f)) / 2;
+        int buttonY = dialog.Bottom - buttonHeight - ui.Sc(12f);
+        if (ui.Button(new Rectangle(dialog.X + ui.Sc(14f), buttonY, buttonWidth, buttonHeight), Localize("취소"), 13f))
         {
             isCopyDialogOpen = false;
             // Clearing clickPending stops this click from reaching other widgets.
             clickPending = false;
         }
-        if (ui.Button(new Rectangle(dialog.X + ui.Scale(14f) + buttonWidth + ui.Scale(8f), buttonY, buttonWidth, buttonHeight), Localize("복사"), 13f))
+        if (ui.Button(new Rectangle(dialog.X + ui.Sc(14f) + buttonWidth + ui.Sc(8f), buttonY, buttonWidth, buttonHeight), Localize("복사"), 13f))
         {
             ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null);
             isCopyDialogOpen = false;
@@ -338,34 +338,34 @@ public partial class MainGame : Game
             DrawCopyNameDialog(viewport);
             return;
         }
-        int padding = ui.Scale(20f);
-        int nameHeight = ui.Scale(32f);
-        int levelHeight = ui.Scale(24f);
-        int buttonHeight = ui.Scale(42f);
-        int buttonGap = ui.Scale(9f);
+        int padding = ui.Sc(20f);
+        int nameHeight = ui.Sc(32f);
+        int levelHeight = ui.Sc(24f);
+        int buttonHeight = ui.Sc(42f);
+        int buttonGap = ui.Sc(9f);
         // The extra stall button row appears only for a pinned entry.
         bool hasStall = avatarById.TryGetValue(selectedId, out AtlasEntryInfo entry) && entry.IsPinned;
-        int titlesHeight = ((detailLines.Count > 0) ? ui.Scale(38f) : 0);
-        int spouseHeight = ((detailSubtitle.Length > 0) ? ui.Scale(20f) : 0);
+        int titlesHeight = ((detailLines.Count > 0) ? ui.Sc(38f) : 0);
+        int spouseHeight = ((detailSubtitle.Length > 0) ? ui.Sc(20f) : 0);
         string jobText = ((detailNote.Length > 0) ? LocalizeFormat("직업: {0}", detailNote) : "");
-        int textWidth = Math.Min(ui.Scale(280f), viewport.Width - ui.Scale(16f)) - ui.Scale(24f);
+        int textWidth = Math.Min(ui.Sc(280f), viewport.Width - ui.Sc(16f)) - ui.Sc(24f);
         // The job line is at least 20 scaled pixels tall, otherwise its wrapped height plus 4.
-        int jobHeight = ((jobText.Length > 0) ? Math.Max(ui.Scale(20f), (int)ui.MeasureWrappedHeight(jobText, textWidth, 12f) + ui.Scale(4f)) : 0);
+        int jobHeight = ((jobText.Length > 0) ? Math.Max(ui.Sc(20f), (int)ui.MeasureWrappedHeight(jobText, textWidth, 12f) + ui.Sc(4f)) : 0);
         int buttonRows = 5 + (hasStall ? 1 : 0);
         // This sum must match every cursorY advance below, or the buttons spill past the panel.
         // With scale 1, no optional lines and no stall, it is 20+32+24+16+42*5+9*4+20 = 358.
-        int cardHeight = padding + nameHeight + levelHeight + jobHeight + spouseHeight + titlesHeight + ui.Scale(16f) + buttonHeight * buttonRows + buttonGap * (buttonRows - 1) + padding;
-        int cardWidth = Math.Min(ui.Scale(280f), viewport.Width - ui.Scale(16f));
+        int cardHeight = padding + nameHeight + levelHeight + jobHeight + spouseHeight + titlesHeight + ui.Sc(16f) + buttonHeight * buttonRows + buttonGap * (buttonRows - 1) + padding;
+        int cardWidth = Math.Min(ui.Sc(280f), viewport.Width - ui.Sc(16f));
         int cardX = (viewport.Width - cardWidth) / 2;
         // The Math.Max upper bound keeps Math.Clamp from throwing on short viewports, so a card
         // taller than the screen is pinned 8 scaled pixels from the top.
-        int cardY = Math.Clamp((viewport.Height - cardHeight) / 2, ui.Scale(8f), Math.Max(ui.Scale(8f), viewport.Height - cardHeight - ui.Scale(8f)));
+        int cardY = Math.Clamp((viewport.Height - cardHeight) / 2, ui.Sc(8f), Math.Max(ui.Sc(8f), viewport.Height - cardHeight - ui.Sc(8f)));
         Rectangle card = new(cardX, cardY, cardWidth, cardHeight);
         ui.DimScreen(viewport, 130);
         ui.DrawPanel(card);
         int cursorY = card.Y + padding;
         Rectangle nameRect = new(card.X, cursorY, cardWidth, nameHeight);
-        ui.DrawCenteredText(playerName2, nameRect, 20f, UiRenderer.TitleColor);
+        ui.DrawTextCentered(playerName2, nameRect, 20f, UiRenderer.TitleColor);
         // A long press counts only while the press began on the name and the pointer is still on
         // it.
         if (pointerDown && !ui.IsPointerCaptured() && UiRenderer.Contains(nameRect, clickPosition) && UiRenderer.Contains(nameRect, pointerPosition))
@@ -393,28 +393,28 @@ public partial class MainGame : Game
         cursorY += nameHeight;
         // A job title shows with its stage, floored at 1, and otherwise the plain level is shown.
         string levelText = ((jobTitle.Length > 0) ? LocalizeFormat("{0} {1}단계", Localize(jobTitle), Math.Max(1, jobStage)) : $"Lv.{playerLevel}");
-        ui.DrawCenteredText(levelText, new Rectangle(card.X, cursorY, cardWidth, levelHeight), 14f, new Color(185, 198, 214));
+        ui.DrawTextCentered(levelText, new Rectangle(card.X, cursorY, cardWidth, levelHeight), 14f, new Color(185, 198, 214));
         cursorY += levelHeight;
         if (jobHeight > 0)
         {
-            ui.DrawWrappedTextCentered(jobText, new Rectangle(card.X + (cardWidth - textWidth) / 2, cursorY + ui.Scale(2f), textWidth, jobHeight), 12f, new Color(150, 220, 160));
+            ui.DrawWrappedTextCentered(jobText, new Rectangle(card.X + (cardWidth - textWidth) / 2, cursorY + ui.Sc(2f), textWidth, jobHeight), 12f, new Color(150, 220, 160));
             cursorY += jobHeight;
         }
         if (spouseHeight > 0)
         {
-            ui.DrawCenteredText(LocalizeFormat("배우자: {0}", detailSubtitle), new Rectangle(card.X, cursorY, cardWidth, spouseHeight), 12f, new Color(255, 170, 190));
+            ui.DrawTextCentered(LocalizeFormat("배우자: {0}", detailSubtitle), new Rectangle(card.X, cursorY, cardWidth, spouseHeight), 12f, new Color(255, 170, 190));
             cursorY += spouseHeight;
         }
         if (titlesHeight > 0)
         {
-            ui.DrawWrappedTextCentered(Localize("칭호: ") + string.Join(" · ", detailLines), new Rectangle(card.X + ui.Scale(14f), cursorY + ui.Scale(2f), cardWidth - ui.Scale(28f), titlesHeight - ui.Scale(2f)), 12f, new Color(255, 214, 130));
+            ui.DrawWrappedTextCentered(Localize("칭호: ") + string.Join(" · ", detailLines), new Rectangle(card.X + ui.Sc(14f), cursorY + ui.Sc(2f), cardWidth - ui.Sc(28f), titlesHeight - ui.Sc(2f)), 12f, new Color(255, 214, 130));
             cursorY += titlesHeight;
         }
-        cursorY += ui.Scale(16f);
+        cursorY += ui.Sc(16f);
         int buttonX = card.X + padding;
         int fullWidth = cardWidth - padding * 2;
-        int halfWidth = (fullWidth - ui.Scale(8f)) / 2;
-        int rightX = buttonX + halfWidth + ui.Scale(8f);
+        int halfWidth = (fullWidth - ui.Sc(8f)) / 2;
+        int rightX = buttonX + halfWidth + ui.Sc(8f);
         if (ui.Button(new Rectangle(buttonX, cursorY, halfWidth, buttonHeight), Localize("친구 신청"), 15f)) { gameSession?.SendFriendRequest(selectedId); detailOpen = false; }
         if (ui.Button(new Rectangle(rightX, cursorY, halfWidth, buttonHeight), Localize("쪽지"), 15f)) { SelectSession(selectedId, playerName2, true); detailOpen = false; }
         cursorY += buttonHeight + buttonGap;
@@ -436,21 +436,21 @@ public partial class MainGame : Game
         // LoopState carries the row geometry into the row helpers by ref.
         LoopState row = default(LoopState);
         row.Owner = this;
-        int panelWidth = ui.Scale(340f);
-        int panelHeight = ui.Scale(440f);
+        int panelWidth = ui.Sc(340f);
+        int panelHeight = ui.Sc(440f);
         Vector2 offset = GetPanelOffset("friends", panelWidth, panelHeight, viewport);
         Vector2 position = new Vector2((viewport.Width - panelWidth) / 2f, (viewport.Height - panelHeight) / 2f) + offset;
         Rectangle panel = new((int)position.X, (int)position.Y, panelWidth, panelHeight);
         ui.DrawPanel(panel);
-        Rectangle header = new(panel.X, panel.Y, panelWidth, ui.Scale(46f));
+        Rectangle header = new(panel.X, panel.Y, panelWidth, ui.Sc(46f));
         TryDragPanel("friends", 41, header);
-        ui.DrawCenteredText(LocalizeFormat("친구  {0}", renderer.Friends.Count), new Rectangle(panel.X, panel.Y + ui.Scale(12f), panelWidth, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
-        row.Tick = panel.X + ui.Scale(14f);
-        row.Width = panelWidth - ui.Scale(28f);
-        row.Height = ui.Scale(38f);
-        int rowGap = ui.Scale(4f);
-        int listTop = panel.Y + ui.Scale(52f);
-        int footerTop = panel.Bottom - ui.Scale(50f);
+        ui.DrawTextCentered(LocalizeFormat("친구  {0}", renderer.Friends.Count), new Rectangle(panel.X, panel.Y + ui.Sc(12f), panelWidth, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
+        row.Tick = panel.X + ui.Sc(14f);
+        row.Width = panelWidth - ui.Sc(28f);
+        row.Height = ui.Sc(38f);
+        int rowGap = ui.Sc(4f);
+        int listTop = panel.Y + ui.Sc(52f);
+        int footerTop = panel.Bottom - ui.Sc(50f);
         int nearbyCount = 0;
         // Nearby people are counted up front to size the scroll content. The same SourceIndex > 0
         // filter is used when drawing them.
@@ -461,27 +461,27 @@ public partial class MainGame : Game
                 nearbyCount++;
             }
         }
-        int listBottom = footerTop - ui.Scale(10f);
+        int listBottom = footerTop - ui.Sc(10f);
         bool hasSelection = selectedFriend != null;
         int rowStep = row.Height + rowGap;
         int listHeight = listBottom - listTop;
-        int emptyHeight = ui.Scale(42f);
+        int emptyHeight = ui.Sc(42f);
         // Heights leave out the trailing gap. Three friends with rows of 38 and gaps of 4 give
         // 3*42-4 = 122.
         int friendsHeight = ((renderer.Friends.Count <= 0) ? emptyHeight : (renderer.Friends.Count * rowStep - rowGap));
         // The nearby section adds a 10-pixel spacer and a 24-pixel heading before its rows.
-        int nearbyHeight = ((nearbyCount > 0) ? (ui.Scale(10f) + ui.Scale(24f) + nearbyCount * rowStep - rowGap) : 0);
+        int nearbyHeight = ((nearbyCount > 0) ? (ui.Sc(10f) + ui.Sc(24f) + nearbyCount * rowStep - rowGap) : 0);
         int contentHeight = friendsHeight + nearbyHeight;
         if (!hasSelection)
         {
-            if (listHeight > ui.Scale(42f))
+            if (listHeight > ui.Sc(42f))
             {
                 RectState list;
                 list.Bounds = new Rectangle(row.Tick, listTop, row.Width, listHeight);
-                ui.FillRoundedRect(list.Bounds, UiRenderer.Steel(34), ui.Scale(6f));
-                ui.FillRoundedRect(new Rectangle(list.Bounds.X + ui.Scale(1f), list.Bounds.Y + ui.Scale(1f), list.Bounds.Width - ui.Scale(2f), list.Bounds.Height - ui.Scale(2f)), UiRenderer.Rgba(5, 9, 18, 64), ui.Scale(5f));
-                ui.HandleScroll(41000, list.Bounds, contentHeight, ref listScrollOffset);
-                Rectangle scissorBackup = ui.PushClip(list.Bounds);
+                ui.RoundRect(list.Bounds, UiRenderer.Steel(34), ui.Sc(6f));
+                ui.RoundRect(new Rectangle(list.Bounds.X + ui.Sc(1f), list.Bounds.Y + ui.Sc(1f), list.Bounds.Width - ui.Sc(2f), list.Bounds.Height - ui.Sc(2f)), UiRenderer.Premul(5, 9, 18, 64), ui.Sc(5f));
+                ui.ScrollArea(41000, list.Bounds, contentHeight, ref listScrollOffset);
+                Rectangle scissorBackup = ui.BeginClip(list.Bounds);
                 int rowY = list.Bounds.Y - (int)listScrollOffset;
                 if (renderer.Friends.Count != 0)
                 {
@@ -499,26 +499,26 @@ public partial class MainGame : Game
                 }
                 else if (nearbyCount == 0)
                 {
-                    ui.DrawCenteredText(Localize("친구가 없습니다"), list.Bounds, 13f, new Color(145, 158, 174));
+                    ui.DrawTextCentered(Localize("친구가 없습니다"), list.Bounds, 13f, new Color(145, 158, 174));
                 }
                 else
                 {
                     Rectangle other2 = new(row.Tick, rowY, row.Width, emptyHeight);
                     if (IsVerticallyOverlapping(list.Bounds, other2))
                     {
-                        ui.DrawCenteredText(Localize("친구가 없습니다"), other2, 13f, new Color(145, 158, 174));
+                        ui.DrawTextCentered(Localize("친구가 없습니다"), other2, 13f, new Color(145, 158, 174));
                     }
                     rowY += emptyHeight;
                 }
                 if (nearbyCount > 0)
                 {
-                    rowY += ui.Scale(10f);
-                    Rectangle other3 = new(row.Tick, rowY, row.Width, ui.Scale(20f));
+                    rowY += ui.Sc(10f);
+                    Rectangle other3 = new(row.Tick, rowY, row.Width, ui.Sc(20f));
                     if (IsVerticallyOverlapping(list.Bounds, other3))
                     {
                         ui.DrawText(Localize("근처 사람"), new Vector2(row.Tick, rowY), 13f, new Color(185, 198, 214));
                     }
-                    rowY += ui.Scale(24f);
+                    rowY += ui.Sc(24f);
                     foreach (AtlasEntryInfo nearby in avatarById.Values)
                     {
                         if (nearby.SourceIndex > 0)
@@ -532,27 +532,27 @@ public partial class MainGame : Game
                         }
                     }
                 }
-                ui.PopClip(scissorBackup);
+                ui.EndClip(scissorBackup);
                 float maxScroll = MathF.Max(0f, (float)contentHeight - (float)list.Bounds.Height);
                 if (maxScroll > 0.5f)
                 {
-                    int trackWidth = ui.Scale(3f);
-                    Rectangle track = new(list.Bounds.Right - ui.Scale(6f), list.Bounds.Y + ui.Scale(8f), trackWidth, list.Bounds.Height - ui.Scale(16f));
-                    ui.FillRoundedRect(track, UiRenderer.Rgba(255, 255, 255, 26), trackWidth);
+                    int trackWidth = ui.Sc(3f);
+                    Rectangle track = new(list.Bounds.Right - ui.Sc(6f), list.Bounds.Y + ui.Sc(8f), trackWidth, list.Bounds.Height - ui.Sc(16f));
+                    ui.RoundRect(track, UiRenderer.Premul(255, 255, 255, 26), trackWidth);
                     // The thumb is proportional but at least 22 scaled pixels. With content 600,
                     // list 300 and track 284, it is 142 tall, and an offset of 150 places it 71
                     // down.
-                    int thumbHeight = Math.Max(ui.Scale(22f), (int)((float)track.Height * ((float)list.Bounds.Height / MathF.Max(contentHeight, list.Bounds.Height))));
+                    int thumbHeight = Math.Max(ui.Sc(22f), (int)((float)track.Height * ((float)list.Bounds.Height / MathF.Max(contentHeight, list.Bounds.Height))));
                     int top = track.Y + (int)((float)(track.Height - thumbHeight) * (listScrollOffset / maxScroll));
-                    ui.FillRoundedRect(new Rectangle(track.X, top, track.Width, thumbHeight), UiRenderer.Cyan(118), trackWidth);
+                    ui.RoundRect(new Rectangle(track.X, top, track.Width, thumbHeight), UiRenderer.Cyan(118), trackWidth);
                 }
             }
             // The buttons sit at the footerTop line used to end the list.
-            int buttonHeight = ui.Scale(40f);
-            int buttonWidth = (row.Width - ui.Scale(10f)) / 2;
-            int buttonY = panel.Bottom - ui.Scale(50f);
+            int buttonHeight = ui.Sc(40f);
+            int buttonWidth = (row.Width - ui.Sc(10f)) / 2;
+            int buttonY = panel.Bottom - ui.Sc(50f);
             if (ui.Button(new Rectangle(row.Tick, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { currentMode = InputState.UpperA; }
-            if (ui.Button(new Rectangle(row.Tick + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight), mailCount > 0 ? LocalizeFormat("쪽지함 ({0})", mailCount) : Localize("쪽지함"), 15f)) { ResetToDefaultView(); }
+            if (ui.Button(new Rectangle(row.Tick + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight), mailCount > 0 ? LocalizeFormat("쪽지함 ({0})", mailCount) : Localize("쪽지함"), 15f)) { ResetToDefaultView(); }
         }
         else
         {

@@ -12,12 +12,12 @@ public partial class MainGame : Game
 {
     private void DrawSettingsPanel(Rectangle panel, int left, int width)
     {
-        int bottomH = ui.Scale(42f);
-        int bottomY = panel.Bottom - bottomH - ui.Scale(12f);
-        Rectangle boundsRect = new Rectangle(left, panel.Y + ui.Scale(54f), width, bottomY - ui.Scale(10f) - (panel.Y + ui.Scale(54f)));
-        int rowH = ui.Scale(64f);
-        int toggleH = ui.Scale(52f);
-        int gap = ui.Scale(8f);
+        int bottomH = ui.Sc(42f);
+        int bottomY = panel.Bottom - bottomH - ui.Sc(12f);
+        Rectangle boundsRect = new Rectangle(left, panel.Y + ui.Sc(54f), width, bottomY - ui.Sc(10f) - (panel.Y + ui.Sc(54f)));
+        int rowH = ui.Sc(64f);
+        int toggleH = ui.Sc(52f);
+        int gap = ui.Sc(8f);
         // Every row drawn below must be counted here, or the scroll height drifts. Desktop has 13
         // full-height rows plus the Windows title-bar toggle. Mobile has 16, and its "UI 편집"
         // button is counted at full toggle height.
@@ -30,7 +30,7 @@ public partial class MainGame : Game
         // There is one gap between each pair of items. Example at scale 1 on Windows with a fixed
         // zoom: 64·5 + 52·14 + 8·18 = 1192.
         int contentH = rowH * maxRows + toggleH * rows + gap * (maxRows - 1 + rows);
-        ui.BeginScroll(32100, boundsRect, contentH, ref scrollVelocity);
+        ui.ScrollArea(32100, boundsRect, contentH, ref scrollVelocity);
         Rectangle scroll = ui.BeginClip(boundsRect);
         // scrollVelocity is passed by ref to BeginScroll and is used here as the scroll offset, so
         // rows shift up as it grows.
@@ -108,7 +108,7 @@ public partial class MainGame : Game
             y += toggleH + gap;
             if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("가상 조이스틱"), StickEnabled, 16f)) { StickEnabled = !StickEnabled; settingsChanged = true; }
             y += toggleH + gap;
-            if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Scale(8f)), T("UI 편집"), 15f)) BeginLayoutEdit();
+            if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("UI 편집"), 15f)) BeginLayoutEdit();
         }
         else
         {
@@ -140,9 +140,9 @@ public partial class MainGame : Game
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), layoutEditEnabled, 16f))
             SetPanelMode(!layoutEditEnabled);
         y += toggleH + gap;
-        if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Scale(8f)), T("창 위치 초기화"), 15f))
+        if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("창 위치 초기화"), 15f))
             ResetPanels();
-        ui.EndScroll(scroll);
+        ui.EndClip(scroll);
         ui.DrawScrollHint(boundsRect, contentH, scrollVelocity, elapsedTime);
 
         if (settingsChanged)
@@ -158,13 +158,13 @@ public partial class MainGame : Game
         {
             FlushSettings(true);
         }
-        int half = (width - ui.Scale(10f)) / 2;
+        int half = (width - ui.Sc(10f)) / 2;
         if (ui.Button(new Rectangle(left, bottomY, half, bottomH), T("뒤로"), 15f))
         {
             FlushSettings(true);
             isPaused2 = false;
         }
-        if (ui.Button(new Rectangle(left + half + ui.Scale(10f), bottomY, half, bottomH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(left + half + ui.Sc(10f), bottomY, half, bottomH), T("닫기"), 15f))
         {
             FlushSettings(true);
             currentMode = InputState.UpperA;
@@ -173,29 +173,29 @@ public partial class MainGame : Game
 
     private void DrawBusMap(Viewport vp)
     {
-        int btnW = ui.Scale(122f), btnH = ui.Scale(108f);
+        int btnW = ui.Sc(122f), btnH = ui.Sc(108f);
         int cols = 3;
-        int btnsW = cols * btnW + ui.Scale(36f);
-        int panelH = Math.Min(ui.Scale(470f), vp.Height - ui.Scale(30f));
+        int btnsW = cols * btnW + ui.Sc(36f);
+        int panelH = Math.Min(ui.Sc(470f), vp.Height - ui.Sc(30f));
         Vector2 shift = GetPanelOffset("bus", btnsW, panelH, vp, 12);
         Vector2 origin = new Vector2((vp.Width - btnsW) / 2f, (vp.Height - panelH) / 2f) + shift;
         var rect = new Rectangle((int)origin.X, (int)origin.Y, btnsW, panelH);
         ui.DrawPanel(rect, null);
-        var header = new Rectangle(rect.X, rect.Y, rect.Width, ui.Scale(40f));
+        var header = new Rectangle(rect.X, rect.Y, rect.Width, ui.Sc(40f));
         TryDragPanel("bus", 10, header);
-        ui.Text(T("버스 — 어디로 갈까요?"), header, 18f, new Color(180, 220, 255));
+        ui.DrawTextCentered(T("버스 — 어디로 갈까요?"), header, 18f, new Color(180, 220, 255));
         RefreshServerThumbnails();
-        var listRect = new Rectangle(rect.X + ui.Scale(12f), rect.Y + ui.Scale(48f), rect.Width - ui.Scale(24f), panelH - ui.Scale(48f) - ui.Scale(62f));
+        var listRect = new Rectangle(rect.X + ui.Sc(12f), rect.Y + ui.Sc(48f), rect.Width - ui.Sc(24f), panelH - ui.Sc(48f) - ui.Sc(62f));
         // id is a grid index, and a negative value means nothing was picked.
-        int id = ui.IconGrid(20, listRect, emoteIcons, ref busScroll, cols, btnW, btnH);
+        int id = ui.CardGrid(20, listRect, emoteIcons, ref busScroll, cols, btnW, btnH);
         if (id >= 0)
         {
             gameSession?.TravelTo(GetMapEntry(id).Item1);
             PlayEffectForCode(GetMapEntry(id).Item1);
             currentMode = InputState.UpperA;
         }
-        int closeH = ui.Scale(44f);
-        if (ui.Button(new Rectangle(rect.X + ui.Scale(12f), rect.Bottom - closeH - ui.Scale(12f), rect.Width - ui.Scale(24f), closeH), T("닫기"), 15f))
+        int closeH = ui.Sc(44f);
+        if (ui.Button(new Rectangle(rect.X + ui.Sc(12f), rect.Bottom - closeH - ui.Sc(12f), rect.Width - ui.Sc(24f), closeH), T("닫기"), 15f))
             currentMode = InputState.UpperA;
     }
 
@@ -215,22 +215,22 @@ public partial class MainGame : Game
             DrawPurchaseDialog2(vp);
             return;
         }
-        drawing.X11 = ui.Scale(300f);
-        drawing.Y11 = ui.Scale(40f);
+        drawing.X11 = ui.Sc(300f);
+        drawing.Y11 = ui.Sc(40f);
         bool hasFamilyRoom = (currentFamily?.isActive ?? false) || (originFamily?.isActive ?? false);
-        int familyH = ui.Scale(94f) + (hasFamilyRoom ? ui.Scale(40f) : 0);
+        int familyH = ui.Sc(94f) + (hasFamilyRoom ? ui.Sc(40f) : 0);
         // The height is the header, six 40-scaled rows, the family block, then the action rows. At
         // scale 1 with a family room: 58 + 240 + 134 + 70 + 52 = 554.
-        int panelH = ui.Scale(58f) + drawing.Y11 * 6 + familyH + ui.Scale(70f) + ui.Scale(52f);
+        int panelH = ui.Sc(58f) + drawing.Y11 * 6 + familyH + ui.Sc(70f) + ui.Sc(52f);
         drawing.Bounds = new Rectangle((vp.Width - drawing.X11) / 2, (vp.Height - panelH) / 2, drawing.X11, panelH);
 
-        ui.Frame(drawing.Bounds);
-        ui.Text(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Scale(14f), drawing.X11, ui.Scale(30f)), 20f, UiRenderer.flf);
+        ui.DrawDefaultPanel(drawing.Bounds);
+        ui.DrawTextCentered(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Sc(14f), drawing.X11, ui.Sc(30f)), 20f, UiRenderer.flf);
 
         // Width and Height hold x positions here, and Width is the x of the family lines below.
-        drawing.Width = drawing.Bounds.X + ui.Scale(22f);
-        drawing.Height = drawing.Bounds.X + ui.Scale(112f);
-        drawing.Index = drawing.Bounds.Y + ui.Scale(58f);
+        drawing.Width = drawing.Bounds.X + ui.Sc(22f);
+        drawing.Height = drawing.Bounds.X + ui.Sc(112f);
+        drawing.Index = drawing.Bounds.Y + ui.Sc(58f);
         string level = gradeName.Length > 0
             ? F("{0} {1}단계", new object[] { T(gradeName), Math.Max(1, gradeStep) })
             : $"Lv.{gradeLevel}";
@@ -244,42 +244,42 @@ public partial class MainGame : Game
         // the diamond row.
         int chargeRowY = drawing.Index;
         DrawLabelValueRow(T("다이아"), avoidOverlap ? $"{diamondBalance:#,##0}" : "-", new Color(150, 220, 255), ref drawing);
-        var chargeButton = new Rectangle(drawing.Bounds.X + drawing.X11 - ui.Scale(72f), chargeRowY + ui.Scale(4f), ui.Scale(54f), drawing.Y11 - ui.Scale(12f));
+        var chargeButton = new Rectangle(drawing.Bounds.X + drawing.X11 - ui.Sc(72f), chargeRowY + ui.Sc(4f), ui.Sc(54f), drawing.Y11 - ui.Sc(12f));
         if (ui.Button(chargeButton, T("충전"), 11f)) BeginPurchaseFlow();
-        drawing.Index = drawing.Index + ui.Scale(6f);
-        ui.Text(T("가족"), new Vector2(drawing.Width, drawing.Index), 13f, UiRenderer.C(255));
-        drawing.Index = drawing.Index + ui.Scale(22f);
+        drawing.Index = drawing.Index + ui.Sc(6f);
+        ui.DrawText(T("가족"), new Vector2(drawing.Width, drawing.Index), 13f, UiRenderer.Cyan(255));
+        drawing.Index = drawing.Index + ui.Sc(22f);
         string spouse = currentFamily == null
             ? T("미혼")
             : (currentFamily.Name == nickname
                 ? currentFamily.Description
                 : currentFamily.Name);
-        ui.Text(string.Concat(F("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Scale(4f), drawing.Index), 12f, Color.White);
-        drawing.Index = drawing.Index + ui.Scale(20f);
+        ui.DrawText(string.Concat(F("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, Color.White);
+        drawing.Index = drawing.Index + ui.Sc(20f);
         // Count > 0 implies currentFamily is non-null here.
         string children = (currentFamily?.Tags.Count ?? 0) > 0 ? string.Join(", ", currentFamily!.Tags) : T("없음");
-        ui.Text(F("자녀 : {0}", new object[] { children }), new Vector2(drawing.Width + ui.Scale(4f), drawing.Index), 12f, new Color(190, 200, 214));
-        drawing.Index = drawing.Index + ui.Scale(20f);
+        ui.DrawText(F("자녀 : {0}", new object[] { children }), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
+        drawing.Index = drawing.Index + ui.Sc(20f);
         string parent = originFamily == null
             ? T("없음")
             : string.Concat(originFamily.Name, " ♥ ", originFamily.Description);
-        ui.Text(string.Concat(F("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Scale(4f), drawing.Index), 12f, new Color(190, 200, 214));
-        drawing.Index = drawing.Index + ui.Scale(20f);
+        ui.DrawText(string.Concat(F("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
+        drawing.Index = drawing.Index + ui.Sc(20f);
 
-        int actionX = drawing.Bounds.X + ui.Scale(20f), actionW = drawing.X11 - ui.Scale(40f);
+        int actionX = drawing.Bounds.X + ui.Sc(20f), actionW = drawing.X11 - ui.Sc(40f);
         if (hasFamilyRoom)
         {
             bool currentFamilyActive = currentFamily?.isActive ?? false;
             bool originFamilyActive = originFamily?.isActive ?? false;
-            int fwChat = (actionW - ui.Scale(8f)) / 2;
+            int fwChat = (actionW - ui.Sc(8f)) / 2;
             // Each room button takes the full row unless both rooms are active. Then the row is
             // split, e.g. 260 wide gives 126 + 8 + 126.
             Rectangle currentFamilyRect = originFamilyActive
-                ? new Rectangle(actionX, drawing.Index + ui.Scale(2f), fwChat, ui.Scale(34f))
-                : new Rectangle(actionX, drawing.Index + ui.Scale(2f), actionW, ui.Scale(34f));
+                ? new Rectangle(actionX, drawing.Index + ui.Sc(2f), fwChat, ui.Sc(34f))
+                : new Rectangle(actionX, drawing.Index + ui.Sc(2f), actionW, ui.Sc(34f));
             Rectangle originFamilyRect = currentFamilyActive
-                ? new Rectangle(actionX + fwChat + ui.Scale(8f), drawing.Index + ui.Scale(2f), actionW - fwChat - ui.Scale(8f), ui.Scale(34f))
-                : new Rectangle(actionX, drawing.Index + ui.Scale(2f), actionW, ui.Scale(34f));
+                ? new Rectangle(actionX + fwChat + ui.Sc(8f), drawing.Index + ui.Sc(2f), actionW - fwChat - ui.Sc(8f), ui.Sc(34f))
+                : new Rectangle(actionX, drawing.Index + ui.Sc(2f), actionW, ui.Sc(34f));
             // With else-if, at most one room opens per frame.
             if (currentFamilyActive && ui.Button(currentFamilyRect, T("현가족방 가기"), 15f))
             {
@@ -292,34 +292,34 @@ public partial class MainGame : Game
                 currentMode = InputState.UpperA;
             }
         }
-        int actionBtnH = ui.Scale(44f);
-        int actionW2 = (actionW - ui.Scale(8f)) / 2;
+        int actionBtnH = ui.Sc(44f);
+        int actionW2 = (actionW - ui.Sc(8f)) / 2;
         // This row sits two button heights plus 22 above the bottom. The close button sits one
         // height plus 14 above it, leaving an 8 px gap.
-        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH * 2 - ui.Scale(22f), actionW2, actionBtnH), T("어워드"), 15f))
+        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW2, actionBtnH), T("어워드"), 15f))
         {
             OpenAwards();
         }
-        else if (ui.Button(new Rectangle(actionX + actionW2 + ui.Scale(8f), drawing.Bounds.Bottom - actionBtnH * 2 - ui.Scale(22f), actionW - actionW2 - ui.Scale(8f), actionBtnH), T("닉네임 꾸밈"), 15f))
+        else if (ui.Button(new Rectangle(actionX + actionW2 + ui.Sc(8f), drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW - actionW2 - ui.Sc(8f), actionBtnH), T("닉네임 꾸밈"), 15f))
         {
             currentMode = InputState.UpperA;
             OpenShop();
         }
-        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH - ui.Scale(14f), actionW, actionBtnH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH - ui.Sc(14f), actionW, actionBtnH), T("닫기"), 15f))
             currentMode = InputState.UpperA;
     }
 
     private void DrawComingSoon(Viewport vp, string title)
     {
-        int panelW = ui.Scale(280f), panelH = ui.Scale(180f);
+        int panelW = ui.Sc(280f), panelH = ui.Sc(180f);
         var rect = new Rectangle((vp.Width - panelW) / 2, (vp.Height - panelH) / 2, panelW, panelH);
-        ui.Frame(rect);
-        ui.Text(title, new Rectangle(rect.X, rect.Y + ui.Scale(26f), panelW, ui.Scale(30f)), 20f, UiRenderer.flf);
-        ui.Text(T("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Scale(74f), panelW, ui.Scale(26f)), 15f, new Color(185, 198, 214));
-        int buttonH = ui.Scale(44f);
-        int pad = rect.X + ui.Scale(20f);
-        int innerW = panelW - ui.Scale(40f);
-        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Scale(16f), innerW, buttonH), T("닫기"), 15f)) currentMode = InputState.UpperA;
+        ui.DrawDefaultPanel(rect);
+        ui.DrawTextCentered(title, new Rectangle(rect.X, rect.Y + ui.Sc(26f), panelW, ui.Sc(30f)), 20f, UiRenderer.flf);
+        ui.DrawTextCentered(T("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Sc(74f), panelW, ui.Sc(26f)), 15f, new Color(185, 198, 214));
+        int buttonH = ui.Sc(44f);
+        int pad = rect.X + ui.Sc(20f);
+        int innerW = panelW - ui.Sc(40f);
+        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Sc(16f), innerW, buttonH), T("닫기"), 15f)) currentMode = InputState.UpperA;
     }
 
     private static float GetClassicOffset() => !IsMobilePlatform() ? Opacity : 0f;
@@ -436,8 +436,8 @@ public partial class MainGame : Game
             }
         }
 
-        int margin = ui.Scale(IsMobilePlatform() ? 18 : 11);
-        int titleH = ui.Scale(2f);
+        int margin = ui.Sc(IsMobilePlatform() ? 18 : 11);
+        int titleH = ui.Sc(2f);
         float previousZoom = ui.MultiplyScale(GetZoomFor(sceneId));
         ui.BeginPanelCapture(margin, titleH, resizing);
         body();
@@ -451,7 +451,7 @@ public partial class MainGame : Game
         // This is the share of the viewport (minus 16 scaled px) the panel may fill. Below 1, the
         // zoom is floored down for the next frame, never under 0.6. Example: zoom 1.5 and fit 0.8
         // give 1.2.
-        float fit = MathF.Min((float)(vp.Width - ui.Scale(16f)) / rect.Value.Width, (float)(vp.Height - ui.Scale(16f)) / rect.Value.Height);
+        float fit = MathF.Min((float)(vp.Width - ui.Sc(16f)) / rect.Value.Width, (float)(vp.Height - ui.Sc(16f)) / rect.Value.Height);
         if (fit < 1f && GetZoomFor(sceneId) > 0.6f)
             panelScales[sceneId] = MathF.Max(0.6f, MathF.Floor(GetZoomFor(sceneId) * fit * 100f) / 100f);
         labelBounds[sceneId] = ui.GetResizeGripRect(rect.Value);

@@ -370,37 +370,37 @@ void SaveSettings(bool adsOn,bool nightOn,string source){gameSession?.SendAdCons
 void DrawConsentDialog(Viewport viewport)
 {
 ui.DimScreen(viewport,150);
-int width=Math.Min(ui.Scale(360f),viewport.Width-ui.Scale(24f)),height=ui.Scale(324f);
+int width=Math.Min(ui.Sc(360f),viewport.Width-ui.Sc(24f)),height=ui.Sc(324f);
 var panel=new Rectangle((viewport.Width-width)/2,(viewport.Height-height)/2,width,height);
 ui.DrawPanel(panel);
-ui.DrawTextCentered(Localize("알림 수신 동의"),new Rectangle(panel.X,panel.Y+ui.Scale(16f),width,ui.Scale(26f)),18f,UiRenderer.TitleColor);
-int left=panel.X+ui.Scale(18f);
-int innerWidth=width-ui.Scale(36f);
-int y=panel.Y+ui.Scale(52f);
-ui.DrawText(Localize("이벤트·혜택 소식을 알림으로 보내드려요.\n쪽지 도착 같은 서비스 알림은 이 동의와 상관없이 그대로 받아요."),new Rectangle(left,y,innerWidth,ui.Scale(64f)),13.5f,new(196,208,222));
-y+=ui.Scale(68f);
-int rowHeight=ui.Scale(46f);
+ui.DrawTextCentered(Localize("알림 수신 동의"),new Rectangle(panel.X,panel.Y+ui.Sc(16f),width,ui.Sc(26f)),18f,UiRenderer.TitleColor);
+int left=panel.X+ui.Sc(18f);
+int innerWidth=width-ui.Sc(36f);
+int y=panel.Y+ui.Sc(52f);
+ui.DrawTextCentered(Localize("이벤트·혜택 소식을 알림으로 보내드려요.\n쪽지 도착 같은 서비스 알림은 이 동의와 상관없이 그대로 받아요."),new Rectangle(left,y,innerWidth,ui.Sc(64f)),13.5f,new(196,208,222));
+y+=ui.Sc(68f);
+int rowHeight=ui.Sc(46f);
 if(ui.Toggle(new(left,y,innerWidth,rowHeight),Localize("광고·이벤트 알림 받기 (선택)"),adsEnabled,16f))
 {
 // Unchecking ads clears the night choice as well, keeping night dependent on ads.
 adsEnabled=!adsEnabled;if(!adsEnabled)nightAdsEnabled=false;dialogHint="";
 }
-y+=rowHeight+ui.Scale(6f);
+y+=rowHeight+ui.Sc(6f);
 if(ui.Toggle(new(left,y,innerWidth,rowHeight),Localize("야간(21시~익일 8시)에도 받기 (선택)"),nightAdsEnabled,16f))
 {
 // The warning replaces the footer text for 3 seconds.
 if(!adsEnabled){dialogHint=Localize("광고·이벤트 알림을 먼저 켜주세요.");hintUntil=elapsedTime+3;}
 else nightAdsEnabled=!nightAdsEnabled;
 }
-y+=rowHeight+ui.Scale(4f);
+y+=rowHeight+ui.Sc(4f);
 string hint=dialogHint.Length>0&&elapsedTime<hintUntil?dialogHint:Localize("설정에서 언제든 바꿀 수 있어요.");
-ui.DrawText(hint,new Rectangle(left,y,innerWidth,ui.Scale(34f)),12.5f,dialogHint.Length>0&&elapsedTime<hintUntil?new(255,208,140):new(170,184,200));
-int buttonHeight=ui.Scale(42f);
-int buttonWidth=(width-ui.Scale(52f))/2;
-int buttonY=panel.Bottom-buttonHeight-ui.Scale(14f);
+ui.DrawTextCentered(hint,new Rectangle(left,y,innerWidth,ui.Sc(34f)),12.5f,dialogHint.Length>0&&elapsedTime<hintUntil?new(255,208,140):new(170,184,200));
+int buttonHeight=ui.Sc(42f);
+int buttonWidth=(width-ui.Sc(52f))/2;
+int buttonY=panel.Bottom-buttonHeight-ui.Sc(14f);
 // Choosing "later" sends a refusal for both options.
-if(ui.DrawButton(new((int)panel.X+ui.Scale(16f),buttonY,buttonWidth,buttonHeight),Localize("나중에"),15f)){isDialogOpenFlag=false;SaveSettings(false,false,"modal");}
-if(ui.DrawButton(new((int)panel.X+width-ui.Scale(16f)-buttonWidth,buttonY,buttonWidth,buttonHeight),Localize("확인"),15f)){isDialogOpenFlag=false;SaveSettings(adsEnabled,nightAdsEnabled,"modal");}
+if(ui.Button(new((int)panel.X+ui.Sc(16f),buttonY,buttonWidth,buttonHeight),Localize("나중에"),15f)){isDialogOpenFlag=false;SaveSettings(false,false,"modal");}
+if(ui.Button(new((int)panel.X+width-ui.Sc(16f)-buttonWidth,buttonY,buttonWidth,buttonHeight),Localize("확인"),15f)){isDialogOpenFlag=false;SaveSettings(adsEnabled,nightAdsEnabled,"modal");}
 }
 void BeginSelling(){isResellOpen=true;resellItems.Clear();pendingSaleId=-1;resellBlocked=false;}
 void CommitSale(){pendingSaleId=-1;resellBlocked=false;if(resellItems.Count>0)gameSession?.SellToDealer(resellItems);}

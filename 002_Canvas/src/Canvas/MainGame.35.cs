@@ -13,16 +13,16 @@ namespace Canvas {
         private void DrawShop(Viewport viewport) {
             MainGame.ItemDetail selected = FindCatalogEntry();
             bool hasPreview = selected != null && selected.tooltip.Length > 0;
-            int padding = ui.Scale(14f);
-            int gap = ui.Scale(4f);
-            int slotSize = ui.Scale(40f);
-            int previewWidth = hasPreview ? ui.Scale(172f) : 0;
+            int padding = ui.Sc(14f);
+            int gap = ui.Sc(4f);
+            int slotSize = ui.Sc(40f);
+            int previewWidth = hasPreview ? ui.Sc(172f) : 0;
             // This is the slot size that lets six columns fit the viewport. At scale 1 with no
             // preview, a 300 px wide viewport gives (300-24-28-20)/6 = 38, so slots shrink from 40
             // to 38. They never shrink below Scale(24).
-            int fittedSlot = (viewport.Width - ui.Scale(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0)) / 6;
+            int fittedSlot = (viewport.Width - ui.Sc(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0)) / 6;
             if (fittedSlot < slotSize) {
-                slotSize = System.Math.Max(ui.Scale(24f), fittedSlot);
+                slotSize = System.Math.Max(ui.Sc(24f), fittedSlot);
             }
             int itemCount = catalogEntries.Count;
             // There is at least one row, so an empty catalog still has a one-slot-high grid. For
@@ -36,22 +36,22 @@ namespace Canvas {
             int contentHeight = rowCount * (slotSize + gap) - gap;
             // One 16-unit line per tag plus one for the header line. Another 20 is added when the
             // not-wearable warning pushes the tags down (see the 96/116 offsets below).
-            int tagsHeight = selected != null && selected.tags.Length != 0 ? ui.Scale(16f) * (selected.tags.Length + 1) + (this.IsNotWearable(selected) ? ui.Scale(20f) : 0) : 0;
-            int headerHeight = ui.Scale(46f);
-            int detailHeight = ui.Scale(118f) + tagsHeight;
-            int buttonHeight = ui.Scale(46f);
+            int tagsHeight = selected != null && selected.tags.Length != 0 ? ui.Sc(16f) * (selected.tags.Length + 1) + (this.IsNotWearable(selected) ? ui.Sc(20f) : 0) : 0;
+            int headerHeight = ui.Sc(46f);
+            int detailHeight = ui.Sc(118f) + tagsHeight;
+            int buttonHeight = ui.Sc(46f);
             int panelWidth = padding + gridWidth + padding + (previewWidth > 0 ? previewWidth + padding : 0);
-            int panelHeight = headerHeight + gridHeight + ui.Scale(10f) + detailHeight + ui.Scale(10f) + buttonHeight + ui.Scale(12f);
+            int panelHeight = headerHeight + gridHeight + ui.Sc(10f) + detailHeight + ui.Sc(10f) + buttonHeight + ui.Sc(12f);
             // The detail box moves beside the grid only on a landscape viewport where the stacked
             // panel would not fit within the height minus a 24-unit margin.
-            bool sideLayout = viewport.Width > viewport.Height && panelHeight > viewport.Height - ui.Scale(24f);
-            int sideDetailWidth = ui.Scale(220f);
+            bool sideLayout = viewport.Width > viewport.Height && panelHeight > viewport.Height - ui.Sc(24f);
+            int sideDetailWidth = ui.Sc(220f);
             if (sideLayout) {
                 // The side layout must also fit the detail column and its 10-unit gap across the
                 // width.
-                int sideSlot = (viewport.Width - ui.Scale(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0) - sideDetailWidth - ui.Scale(10f)) / 6;
+                int sideSlot = (viewport.Width - ui.Sc(24f) - padding * 2 - 5 * gap - (previewWidth > 0 ? previewWidth + padding : 0) - sideDetailWidth - ui.Sc(10f)) / 6;
                 if (sideSlot < slotSize) {
-                    slotSize = System.Math.Max(ui.Scale(24f), sideSlot);
+                    slotSize = System.Math.Max(ui.Sc(24f), sideSlot);
                     // Everything derived from slotSize is recomputed after it shrinks.
                     gridWidth = 6 * slotSize + 5 * gap;
                     gridHeight = visibleRows * slotSize + (visibleRows - 1) * gap;
@@ -59,8 +59,8 @@ namespace Canvas {
                 }
                 // The detail box is at least as tall as the grid so both columns end level.
                 detailHeight = System.Math.Max(gridHeight, detailHeight);
-                panelWidth = padding + gridWidth + ui.Scale(10f) + sideDetailWidth + padding + (previewWidth > 0 ? previewWidth + padding : 0);
-                panelHeight = headerHeight + detailHeight + ui.Scale(10f) + buttonHeight + ui.Scale(12f);
+                panelWidth = padding + gridWidth + ui.Sc(10f) + sideDetailWidth + padding + (previewWidth > 0 ? previewWidth + padding : 0);
+                panelHeight = headerHeight + detailHeight + ui.Sc(10f) + buttonHeight + ui.Sc(12f);
             }
             Vector2 dragOffset = this.GetPanelOffset("shop", panelWidth, panelHeight, viewport, 12);
             Vector2 panelPosition = new Vector2((viewport.Width - panelWidth) / 2f, (viewport.Height - panelHeight) / 2f) + dragOffset;
@@ -68,16 +68,16 @@ namespace Canvas {
             ui.DrawDefaultPanel(panel);
             this.TryDragPanel("shop", 51, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
             // The title is centered over the grid and detail area only, not the preview column.
-            ui.DrawTextCentered(lobbyHeader.Length > 0 ? lobbyHeader : Localize("상점"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Scale(12f), sideLayout ? padding + gridWidth + ui.Scale(10f) + sideDetailWidth + padding : padding + gridWidth + padding, ui.Scale(28f)), 19f, UiRenderer.TitleColor);
+            ui.DrawTextCentered(lobbyHeader.Length > 0 ? lobbyHeader : Localize("상점"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.Sc(12f), sideLayout ? padding + gridWidth + ui.Sc(10f) + sideDetailWidth + padding : padding + gridWidth + padding, ui.Sc(28f)), 19f, UiRenderer.TitleColor);
             int gridX = panel.X + padding;
             int gridY = panel.Y + headerHeight;
             Microsoft.Xna.Framework.Rectangle gridArea = new Microsoft.Xna.Framework.Rectangle(gridX, gridY, gridWidth, gridHeight);
             // Scroll is updated before slots are placed, so this frame's slots already use the new
             // offset.
-            ui.HandleScroll(51000, gridArea, (float)contentHeight, ref scrollOffset8);
+            ui.ScrollArea(51000, gridArea, (float)contentHeight, ref scrollOffset8);
             // Clipping cuts partly scrolled slots at the grid edge. It must be popped before the
             // scrollbar and details are drawn.
-            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(gridArea);
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.BeginClip(gridArea);
             bool pointerInGrid = UiRenderer.Contains(gridArea, pointerPosition);
             for (int index = 0; index < itemCount; index++) {
                 int column = index % 6;
@@ -92,10 +92,10 @@ namespace Canvas {
                     // out, and the same field is shown as stock or quantity in the details and
                     // gates the buy button.
                     bool soldOut = entry.cooldownTicks <= 0L;
-                    Color borderColor = UiRenderer.SlotBorderColor(isSelected, hovered);
-                    ui.FillRoundedRect(slot, borderColor, ui.Scale(6f));
-                    Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(slot.X + ui.Scale(1f), slot.Y + ui.Scale(1f), slot.Width - ui.Scale(2f), slot.Height - ui.Scale(2f));
-                    ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.Scale(5f), (byte)(isSelected | hovered ? 12 : 4));
+                    Color borderColor = UiRenderer.BorderColor(isSelected, hovered);
+                    ui.RoundRect(slot, borderColor, ui.Sc(6f));
+                    Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(slot.X + ui.Sc(1f), slot.Y + ui.Sc(1f), slot.Width - ui.Sc(2f), slot.Height - ui.Sc(2f));
+                    ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.Sc(5f), (byte)(isSelected | hovered ? 12 : 4));
                     bool notWearable = this.IsNotWearable(entry);
                     this.DrawItemCard(slot, entry, soldOut | notWearable);
                     if (soldOut) {
@@ -114,25 +114,25 @@ namespace Canvas {
                     }
                 }
             }
-            ui.PopClip(previousClip);
+            ui.EndClip(previousClip);
             float maxScroll = System.MathF.Max(0f, (float)(contentHeight - gridArea.Height));
             if (maxScroll > 0.5f) {
-                int barWidth = ui.Scale(3f);
-                Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(gridArea.Right - ui.Scale(5f), gridArea.Y + ui.Scale(6f), barWidth, gridArea.Height - ui.Scale(12f));
-                ui.FillRoundedRect(track, UiRenderer.Rgba(255, 255, 255, 26), barWidth);
+                int barWidth = ui.Sc(3f);
+                Microsoft.Xna.Framework.Rectangle track = new Microsoft.Xna.Framework.Rectangle(gridArea.Right - ui.Sc(5f), gridArea.Y + ui.Sc(6f), barWidth, gridArea.Height - ui.Sc(12f));
+                ui.RoundRect(track, UiRenderer.Premul(255, 255, 255, 26), barWidth);
                 // The thumb length is proportional to the visible share and at least Scale(20). A
                 // 4-row grid of 172 with 8 rows of content (348) gives a track of 160 and a thumb
                 // of 160*172/348 ≈ 79.
-                int thumbHeight = System.Math.Max(ui.Scale(20f), (int)(track.Height * (gridArea.Height / System.MathF.Max((float)contentHeight, (float)gridArea.Height))));
+                int thumbHeight = System.Math.Max(ui.Sc(20f), (int)(track.Height * (gridArea.Height / System.MathF.Max((float)contentHeight, (float)gridArea.Height))));
                 // The offset maps linearly so the thumb reaches the track end at maxScroll.
                 int thumbY = track.Y + (int)((track.Height - thumbHeight) * (scrollOffset8 / maxScroll));
-                ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.AccentColor(118), barWidth);
+                ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.Cyan(118), barWidth);
             }
-            Microsoft.Xna.Framework.Rectangle details = sideLayout ? new Microsoft.Xna.Framework.Rectangle(gridX + gridWidth + ui.Scale(10f), gridY, sideDetailWidth, detailHeight) : new Microsoft.Xna.Framework.Rectangle(gridX, gridY + gridHeight + ui.Scale(10f), gridWidth, detailHeight);
-            ui.FillRoundedRect(details, UiRenderer.BorderColor(62), ui.Scale(8f));
-            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(details.X + ui.Scale(1f), details.Y + ui.Scale(1f), details.Width - ui.Scale(2f), details.Height - ui.Scale(2f)), UiRenderer.Rgba(13, 18, 32, 150), UiRenderer.Rgba(7, 10, 20, 142), ui.Scale(7f), (byte)4);
+            Microsoft.Xna.Framework.Rectangle details = sideLayout ? new Microsoft.Xna.Framework.Rectangle(gridX + gridWidth + ui.Sc(10f), gridY, sideDetailWidth, detailHeight) : new Microsoft.Xna.Framework.Rectangle(gridX, gridY + gridHeight + ui.Sc(10f), gridWidth, detailHeight);
+            ui.RoundRect(details, UiRenderer.Steel(62), ui.Sc(8f));
+            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(details.X + ui.Sc(1f), details.Y + ui.Sc(1f), details.Width - ui.Sc(2f), details.Height - ui.Sc(2f)), UiRenderer.Premul(13, 18, 32, 150), UiRenderer.Premul(7, 10, 20, 142), ui.Sc(7f), (byte)4);
             if (selected != null) {
-                ui.DrawText(selected.iconName, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(10f))), 16f, Color.White);
+                ui.DrawText(selected.iconName, new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(10f))), 16f, Color.White);
                 // A positive sellPrice means the item is priced in diamonds. Otherwise buyPrice is
                 // shown in BN.
                 bool paidWithDiamonds = selected.sellPrice > 0L;
@@ -150,47 +150,47 @@ namespace Canvas {
                 }
                 // The price is drawn red when the matching balance cannot cover it.
                 Microsoft.Xna.Framework.Color priceColor = ((paidWithDiamonds ? selected.sellPrice <= diamondBalance : selected.buyPrice <= Balance) ? paidWithDiamonds ? new Microsoft.Xna.Framework.Color(150, 220, 255) : new Microsoft.Xna.Framework.Color(255, 210, 120) : new Microsoft.Xna.Framework.Color(240, 120, 110));
-                ui.DrawText(priceText, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(36f))), 13f, priceColor);
+                ui.DrawText(priceText, new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(36f))), 13f, priceColor);
                 if (pageIndex == 0) {
                     ui.DrawText(FormatLocalized("재고: {0:#,##0}", new object[] {
                         selected.cooldownTicks
-                    }), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
+                    }), new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
                 } else {
                     ui.DrawText(FormatLocalized("수량: {0:#,##0}", new object[] {
                         selected.cooldownTicks
-                    }), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
+                    }), new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(56f))), 13f, new Microsoft.Xna.Framework.Color(185, 198, 214));
                 }
                 string effects = FormatEffects(selected);
                 if (effects.Length > 0) {
-                    ui.DrawText(effects, new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(76f))), 12f, new Microsoft.Xna.Framework.Color(160, 175, 195));
+                    ui.DrawText(effects, new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(76f))), 12f, new Microsoft.Xna.Framework.Color(160, 175, 195));
                 }
                 if (this.IsNotWearable(selected)) {
-                    ui.DrawText(Localize("지금 캐릭터로는 착용할 수 없어요"), new Vector2((float)(details.X + ui.Scale(12f)), (float)(details.Y + ui.Scale(96f))), 12f, new Microsoft.Xna.Framework.Color(240, 150, 110));
+                    ui.DrawText(Localize("지금 캐릭터로는 착용할 수 없어요"), new Vector2((float)(details.X + ui.Sc(12f)), (float)(details.Y + ui.Sc(96f))), 12f, new Microsoft.Xna.Framework.Color(240, 150, 110));
                 }
                 if (selected.tags.Length != 0) {
                     // Tags start at 96, or at 116 when the not-wearable warning already occupies
                     // 96.
-                    int lineY = details.Y + ui.Scale((float)(this.IsNotWearable(selected) ? 116 : 96));
-                    ui.DrawText(Localize("[기능복 속성]"), new Vector2((float)(details.X + ui.Scale(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
+                    int lineY = details.Y + ui.Sc((float)(this.IsNotWearable(selected) ? 116 : 96));
+                    ui.DrawText(Localize("[기능복 속성]"), new Vector2((float)(details.X + ui.Sc(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
                     foreach (string tag in selected.tags) {
-                        lineY += ui.Scale(16f);
-                        ui.DrawText(string.Concat("  ", tag), new Vector2((float)(details.X + ui.Scale(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
+                        lineY += ui.Sc(16f);
+                        ui.DrawText(string.Concat("  ", tag), new Vector2((float)(details.X + ui.Sc(12f)), (float)lineY), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
                     }
                 }
             } else {
                 ui.DrawTextCentered(Localize("아이템을 선택하세요"), details, 13f, new Microsoft.Xna.Framework.Color(145, 158, 174));
             }
-            int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+            int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
             // Close and buy split the width with a 10-unit gap. In the side layout they span both
             // grid and details.
-            int buttonWidth = ((sideLayout ? details.Right - gridX : gridWidth) - ui.Scale(10f)) / 2;
+            int buttonWidth = ((sideLayout ? details.Right - gridX : gridWidth) - ui.Sc(10f)) / 2;
             bool locked = isLocked;
             bool canBuy = selected != null && selected.cooldownTicks > 0L && !locked;
             // Close is still drawn while locked, but its click is ignored.
             if (ui.Button(new Microsoft.Xna.Framework.Rectangle(gridX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !locked) {
                 ResetPreorderView();
             }
-            Microsoft.Xna.Framework.Rectangle buyButton = new Microsoft.Xna.Framework.Rectangle(gridX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight);
+            Microsoft.Xna.Framework.Rectangle buyButton = new Microsoft.Xna.Framework.Rectangle(gridX + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight);
             // Hold-to-buy is processed here. A 0.5 hold starts the purchase flow even without a
             // tap.
             this.DrawPurchaseHoldProgress(buyButton, selected, canBuy);
@@ -204,13 +204,13 @@ namespace Canvas {
                 // Slot arrows appear only outside color mode with more than one equipped slot, and
                 // add 40 units to the controls height.
                 bool showSlotArrows = !colorMode && equippedSlots.Count > 1;
-                int controlsHeight = showSlotArrows ? ui.Scale(96f) : ui.Scale(56f);
-                int previewHeight = panelHeight - headerHeight - ui.Scale(12f) - controlsHeight;
+                int controlsHeight = showSlotArrows ? ui.Sc(96f) : ui.Sc(56f);
+                int previewHeight = panelHeight - headerHeight - ui.Sc(12f) - controlsHeight;
                 Microsoft.Xna.Framework.Rectangle previewArea = new Microsoft.Xna.Framework.Rectangle(previewX, gridY, previewWidth, previewHeight);
                 this.HandleSlotArrows(previewArea);
-                int controlHeight = ui.Scale(34f);
-                int controlY = previewArea.Bottom + ui.Scale(6f);
-                int arrowWidth = ui.Scale(40f);
+                int controlHeight = ui.Sc(34f);
+                int controlY = previewArea.Bottom + ui.Sc(6f);
+                int arrowWidth = ui.Sc(40f);
                 int slotId = GetSelectedSlotId();
                 if (pageIndex == 0) {
                     if (showSlotArrows) {
@@ -220,10 +220,10 @@ namespace Canvas {
                         if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX + previewWidth - arrowWidth, controlY, arrowWidth, controlHeight), "▶", 15f) && !locked) {
                             CycleSlot2(1);
                         }
-                        controlY += controlHeight + ui.Scale(6f);
+                        controlY += controlHeight + ui.Sc(6f);
                     }
                 }
-                int halfWidth = (previewWidth - ui.Scale(6f)) / 2;
+                int halfWidth = (previewWidth - ui.Sc(6f)) / 2;
                 if (pageIndex == 0) {
                     if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX, controlY, halfWidth, controlHeight), Localize("색상"), 13f) && !locked) {
                         if (colorMode) {
@@ -232,7 +232,7 @@ namespace Canvas {
                             OpenSlotColorPicker(slotId);
                         }
                     }
-                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX + halfWidth + ui.Scale(6f), controlY, halfWidth, controlHeight), colorMode ? Localize("원래색") : Localize("삭제"), 13f) && !locked) {
+                    if (ui.Button(new Microsoft.Xna.Framework.Rectangle(previewX + halfWidth + ui.Sc(6f), controlY, halfWidth, controlHeight), colorMode ? Localize("원래색") : Localize("삭제"), 13f) && !locked) {
                         if (colorMode) {
                             customColor = null;
                             // Resetting to (100,100) makes PackColorOffset pass 0, the same value
@@ -325,19 +325,19 @@ namespace Canvas {
             // A floor of 1 avoids dividing by zero for empty or degenerate frames.
             float contentWidth = System.Math.Max(1f, maxX - minX);
             float contentHeight = System.Math.Max(1f, maxY - minY);
-            int margin = ui.Scale(18f);
+            int margin = ui.Sc(18f);
             // Fit the frames' bounding box inside the area minus a margin. The scale is capped at
             // 2.4× the UI scale so small items are not blown up.
             float scale = System.Math.Min((area.Width - margin) / contentWidth, (area.Height - margin) / contentHeight);
-            scale = System.Math.Min(scale, 2.4f * (ui.Scale(100f) / 100f));
+            scale = System.Math.Min(scale, 2.4f * (ui.Sc(100f) / 100f));
             // The bounding box center is placed on the area center.
             float originX = area.X + area.Width / 2f - (minX + contentWidth / 2f) * scale;
             float originY = area.Y + area.Height / 2f - (minY + contentHeight / 2f) * scale;
-            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.BeginClip(area);
             foreach (AtlasFrame frame in frames) {
                 spriteBatch.Draw(frame.Texture, new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth * scale)), System.Math.Max(1, (int)(frame.ScaledHeight * scale))), frame.SourceRectangle, Color.White * frame.Opacity);
             }
-            ui.PopClip(previousClip);
+            ui.EndClip(previousClip);
             return true;
         }
         private void OpenCustomColorPicker() {
@@ -379,7 +379,7 @@ namespace Canvas {
             Texture2D texture = camera?.GetTexture(partName, partIndex, alternate);
             Color tint = dimmed ? (Color.White * 0.35f) : Color.White;
             if (texture != null) {
-                float inset = ui.Scale(4f);
+                float inset = ui.Sc(4f);
                 float available = bounds.Width - inset * 2f;
                 Microsoft.Xna.Framework.Point size = camera.GetSize(texture);
                 // The icon is fitted uniformly inside the inset slot and never upscaled beyond 3×.
@@ -393,8 +393,8 @@ namespace Canvas {
                 return;
             }
             // A placeholder tile is drawn when there is no camera or no texture.
-            int placeholderInset = ui.Scale(3f);
-            ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(bounds.X + placeholderInset, bounds.Y + placeholderInset, bounds.Width - placeholderInset * 2, bounds.Height - placeholderInset * 2), dimmed ? new Microsoft.Xna.Framework.Color(60, 70, 90) : new Microsoft.Xna.Framework.Color(120, 140, 180), ui.Scale(4f));
+            int placeholderInset = ui.Sc(3f);
+            ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(bounds.X + placeholderInset, bounds.Y + placeholderInset, bounds.Width - placeholderInset * 2, bounds.Height - placeholderInset * 2), dimmed ? new Microsoft.Xna.Framework.Color(60, 70, 90) : new Microsoft.Xna.Framework.Color(120, 140, 180), ui.Sc(4f));
         }
         private void HandleSlotArrows(Microsoft.Xna.Framework.Rectangle area) {
             bool drawn = this.DrawPreviewPanel(area);
@@ -435,8 +435,8 @@ namespace Canvas {
             bodyIndex = SlotOrder[(position + step + SlotOrder.Length) % SlotOrder.Length];
         }
         private bool DrawPreviewPanel(Microsoft.Xna.Framework.Rectangle area) {
-            ui.FillRoundedRect(area, UiRenderer.BorderColor(70), ui.Scale(8f));
-            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(area.X + ui.Scale(1f), area.Y + ui.Scale(1f), area.Width - ui.Scale(2f), area.Height - ui.Scale(2f)), new Microsoft.Xna.Framework.Color(38, 22, 66, 200), new Microsoft.Xna.Framework.Color(12, 8, 28, 200), ui.Scale(7f), 8);
+            ui.RoundRect(area, UiRenderer.Steel(70), ui.Sc(8f));
+            ui.RoundGradient(new Microsoft.Xna.Framework.Rectangle(area.X + ui.Sc(1f), area.Y + ui.Sc(1f), area.Width - ui.Sc(2f), area.Height - ui.Sc(2f)), new Microsoft.Xna.Framework.Color(38, 22, 66, 200), new Microsoft.Xna.Framework.Color(12, 8, 28, 200), ui.Sc(7f), 8);
             // hasResult is cleared every frame. previewOffsetX/Y, previewScale2 and previewPartId
             // are only current when it ends up true.
             hasResult = false;
@@ -465,7 +465,7 @@ namespace Canvas {
                 return false;
             }
             // The avatar uses a fixed 1.4× UI scale, unlike the fitted item preview.
-            float scale = 1.4f * (ui.Scale(100f) / 100f);
+            float scale = 1.4f * (ui.Sc(100f) / 100f);
             float originX = area.X + area.Width / 2f - (bounds.X + bounds.Width / 2f) * scale;
             float originY = area.Y + area.Height / 2f - (bounds.Y + bounds.Height / 2f) * scale;
             long now = Environment.TickCount64;
@@ -482,7 +482,7 @@ namespace Canvas {
             return true;
         }
         private void DrawPreviewSprites(Microsoft.Xna.Framework.Rectangle area, List<AtlasFrame> frames, float originX, float originY, float scale, int highlightSlot, float opacity = 1f) {
-            Microsoft.Xna.Framework.Rectangle previousClip = ui.PushClip(area);
+            Microsoft.Xna.Framework.Rectangle previousClip = ui.BeginClip(area);
             List<System.ValueTuple<AtlasFrame, Microsoft.Xna.Framework.Rectangle>> highlighted = null;
             foreach (AtlasFrame frame in frames) {
                 Microsoft.Xna.Framework.Rectangle target = new Microsoft.Xna.Framework.Rectangle((int)(originX + frame.OriginX * scale), (int)(originY + frame.OriginY * scale), System.Math.Max(1, (int)(frame.ScaledWidth * scale)), System.Math.Max(1, (int)(frame.ScaledHeight * scale)));
@@ -513,7 +513,7 @@ namespace Canvas {
                 spriteBatch.End();
                 spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, scissorState, null);
             }
-            ui.PopClip(previousClip);
+            ui.EndClip(previousClip);
         }
         private int GetPreviewSlotAt(Vector2 point) {
             return hasResult ? HitTestFrames(currentStage.GetFrames((uint)characterId, previewPartId, true, -1), point, previewOffsetX, previewOffsetY, previewScale2) : -1;
@@ -598,8 +598,8 @@ namespace Canvas {
                 ResetInputFlags();
                 return;
             }
-            int barHeight = System.Math.Max(2, ui.Scale(3f));
-            ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(button.X + ui.Scale(8f), button.Bottom - barHeight - ui.Scale(4f), (int)((button.Width - ui.Scale(16f)) * System.Math.Clamp(progress, 0f, 1f)), barHeight), UiRenderer.AccentColor(210), barHeight);
+            int barHeight = System.Math.Max(2, ui.Sc(3f));
+            ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(button.X + ui.Sc(8f), button.Bottom - barHeight - ui.Sc(4f), (int)((button.Width - ui.Sc(16f)) * System.Math.Clamp(progress, 0f, 1f)), barHeight), UiRenderer.Cyan(210), barHeight);
         }
         private void BeginPurchase(MainGame.ItemDetail item) {
             if (IsPurchasing()) {
@@ -764,7 +764,7 @@ namespace Canvas {
 		bool dialogOpen = isAddPanelOpen;
 		if (dialogOpen)
 		{
-			ui.a(panel);
+			ui.BlockInputUnder(panel);
 		}
 		Rectangle detail = new Rectangle(left, panel.Y + headerHeight + listHeight + spacing, contentWidth, detailHeight);
 		// The field rectangles are built before anything is drawn so the click-outside test below
@@ -779,24 +779,24 @@ namespace Canvas {
 		int field = PendingAction;
 		// This handles listing fields 1 to 5 only; dialog fields 11 to 13 are handled inside the
 		// dialog.
-		if (field >= 1 && field <= 5 && clickPending && !UiRenderer.A(fields[PendingAction - 1], pointerPosition) && !UiRenderer.A(numpad, pointerPosition))
+		if (field >= 1 && field <= 5 && clickPending && !UiRenderer.Contains(fields[PendingAction - 1], pointerPosition) && !UiRenderer.Contains(numpad, pointerPosition))
 		{
 			SubmitPendingAction();
 			clickPending = false;
 		}
-		ui.f(panel);
+		ui.DrawDefaultPanel(panel);
 		TryDragPanel("shopAdmin", 66, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.A(A("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
+		ui.DrawTextCentered(A("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
 		Rectangle list = new Rectangle(left, panel.Y + headerHeight, contentWidth, listHeight);
 		// Kept at 1 or more so the scroll range is never computed from zero content.
 		int contentHeight = Math.Max(1, count * rowHeight);
 		// Scroll input is taken only while the dialog is closed.
 		if (!dialogOpen)
 		{
-			ui.A(66000, list, (float)contentHeight, ref listingScroll);
+			ui.ScrollArea(66000, list, (float)contentHeight, ref listingScroll);
 		}
-		Rectangle clip = ui.d(list);
-		bool listHovered = !dialogOpen && UiRenderer.A(list, pointerPosition);
+		Rectangle clip = ui.BeginClip(list);
+		bool listHovered = !dialogOpen && UiRenderer.Contains(list, pointerPosition);
 		for (int i = 0; i < count; i++)
 		{
 			RecordData listing = listings[i];
@@ -805,15 +805,15 @@ namespace Canvas {
 			if (row.Bottom >= list.Y && row.Y <= list.Bottom)
 			{
 				bool selected = listing.id5 == selectedItemId3;
-				bool hovered = listHovered && UiRenderer.A(row, pointerPosition);
-				ui.A(row, selected ? UiRenderer.C(150) : (hovered ? UiRenderer.a(110) : UiRenderer.a(64)), ui.A(6f));
-				ui.A(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.b(selected | hovered), UiRenderer.C(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
+				bool hovered = listHovered && UiRenderer.Contains(row, pointerPosition);
+				ui.RoundRect(row, selected ? UiRenderer.Cyan(150) : (hovered ? UiRenderer.Steel(110) : UiRenderer.Steel(64)), ui.A(6f));
+				ui.RoundGradient(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.CardFill(selected | hovered), UiRenderer.C(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
 				Rectangle icon = new Rectangle(row.X + ui.A(4f), row.Y + ui.A(2f), row.Height - ui.A(4f), row.Height - ui.A(4f));
 				DrawPartSprite(icon, listing.note, listing.rank, listing.count != 0, listing.expiresTicks <= 0L);
-				ui.A(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);
-				ui.A((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
-				ui.A((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
-				ui.A(A("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
+				ui.DrawText(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);
+				ui.DrawText((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
+				ui.DrawText((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
+				ui.DrawText(A("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
 				if (hovered && clickPending && !ui.A())
 				{
 					selectedItemId3 = listing.id5;
@@ -823,34 +823,34 @@ namespace Canvas {
 		}
 		if (count == 0)
 		{
-			ui.A(Localize("판매 품목 없음 — [품목 추가]로 시작"), list, 12f, new Color(150, 162, 178));
+			ui.DrawTextCentered(Localize("판매 품목 없음 — [품목 추가]로 시작"), list, 12f, new Color(150, 162, 178));
 		}
-		ui.E(clip);
+		ui.EndClip(clip);
 		float maxScroll = MathF.Max(0f, contentHeight - list.Height);
 		if (maxScroll > 0.5f)
 		{
 			int barWidth = ui.A(3f);
 			Rectangle track = new Rectangle(list.Right - ui.A(5f), list.Y + ui.A(6f), barWidth, list.Height - ui.A(12f));
-			ui.A(track, UiRenderer.A(255, 255, 255, 26), barWidth);
+			ui.RoundRect(track, UiRenderer.Premul(255, 255, 255, 26), barWidth);
 			// Example: a list of 240 with content of 400 gives maxScroll 160 and a track of 228.
 			// The thumb is 228*240/400 = 136.8, cut to 136, and at dir 80 it sits (228-136)*0.5 =
 			// 46 below the top of the track.
 			int thumbHeight = Math.Max(ui.A(20f), (int)((float)track.Height * (list.Height / MathF.Max(contentHeight, list.Height))));
 			int thumbY = track.Y + (int)((float)(track.Height - thumbHeight) * (listingScroll / maxScroll));
-			ui.A(new Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.C(118), barWidth);
+			ui.RoundRect(new Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.Cyan(118), barWidth);
 		}
-		ui.A(detail, UiRenderer.a(62), ui.A(8f));
-		ui.A(new Rectangle(detail.X + ui.A(1f), detail.Y + ui.A(1f), detail.Width - ui.A(2f), detail.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
+		ui.RoundRect(detail, UiRenderer.Steel(62), ui.A(8f));
+		ui.RoundGradient(new Rectangle(detail.X + ui.A(1f), detail.Y + ui.A(1f), detail.Width - ui.A(2f), detail.Height - ui.A(2f)), UiRenderer.Premul(13, 18, 32, 150), UiRenderer.Premul(7, 10, 20, 142), ui.A(7f), (byte)4);
 		RecordData current = FindSelectedListing();
 		if (current == null)
 		{
-			ui.A(Localize("품목을 선택하세요"), detail, 12f, new Color(145, 158, 174));
+			ui.DrawTextCentered(Localize("품목을 선택하세요"), detail, 12f, new Color(145, 158, 174));
 		}
 		else
 		{
-			ui.A(current.label, new Vector2(detail.X + ui.A(10f), detail.Y + ui.A(8f)), 13f, Color.White);
+			ui.DrawText(current.label, new Vector2(detail.X + ui.A(10f), detail.Y + ui.A(8f)), 13f, Color.White);
 			Rectangle deleteButton = new Rectangle(detail.Right - ui.A(66f), detail.Y + ui.A(6f), ui.A(58f), ui.A(24f));
-			if (ui.b(deleteButton, Localize("삭제"), 12f) && !dialogOpen && IsOnline())
+			if (ui.TextButton(deleteButton, Localize("삭제"), 12f) && !dialogOpen && IsOnline())
 			{
 				gameSession.A(inviteCode, current.id5);
 			}
@@ -867,9 +867,9 @@ namespace Canvas {
 			{
 				Rectangle box = fields[l - 1];
 				bool active = PendingAction == l;
-				ui.A(labels[l - 1], new Vector2(box.X + ui.A(2f), box.Y - ui.A(14f)), 10f, new Color(170, 182, 198));
-				ui.A(box, active ? UiRenderer.C(165) : UiRenderer.a(90), ui.A(6f));
-				ui.A(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
+				ui.DrawText(labels[l - 1], new Vector2(box.X + ui.A(2f), box.Y - ui.A(14f)), 10f, new Color(170, 182, 198));
+				ui.RoundRect(box, active ? UiRenderer.Cyan(165) : UiRenderer.Steel(90), ui.A(6f));
+				ui.RoundGradient(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.A(5f), (byte)28);
 				string text;
 				if (active)
 				{
@@ -882,8 +882,8 @@ namespace Canvas {
 				{
 					text = values[l - 1].ToString("N0");
 				}
-				ui.A(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-				if (!dialogOpen && !active && clickPending && UiRenderer.A(box, pointerPosition) && !ui.A())
+				ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
+				if (!dialogOpen && !active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
 				{
 					clickPending = false;
 					BeginEdit(l, values[l - 1]);
@@ -893,11 +893,11 @@ namespace Canvas {
 		int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
 		int buttonWidth = (contentWidth - ui.A(10f)) / 2;
 		// Both buttons are still drawn while the dialog is open, but their clicks are ignored.
-		if (ui.b(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !dialogOpen)
+		if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f) && !dialogOpen)
 		{
 			CancelEdit();
 		}
-		if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("품목 추가"), 14f) && !dialogOpen)
+		if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("품목 추가"), 14f) && !dialogOpen)
 		{
 			isAddPanelOpen = true;
 			addItemDefId = "";
@@ -907,7 +907,7 @@ namespace Canvas {
 			// read a pending click outside itself as a request to close.
 			clickPending = false;
 		}
-		ui.c();
+		ui.RestoreInput();
 		if (isAddPanelOpen)
 		{
 			DrawAddItemDialog(viewport, panel, numpad);
@@ -920,7 +920,7 @@ namespace Canvas {
 
 	private void DrawAddItemDialog(Viewport viewport, Rectangle parent, Rectangle numpad)
 	{
-		ui.A(viewport, (byte)130);
+		ui.DimScreen(viewport, (byte)130);
 		int width = Math.Min(ui.A(260f), parent.Width - ui.A(20f));
 		int height = ui.A(196f);
 		Rectangle dialog = new Rectangle(parent.X + (parent.Width - width) / 2, parent.Y + (parent.Height - height) / 2, width, height);
@@ -942,7 +942,7 @@ namespace Canvas {
 		}
 		// A click outside the dialog and the numpad first ends an edit in a dialog field; only
 		// when no dialog field is active does it close the dialog.
-		if (clickPending && !UiRenderer.A(dialog, pointerPosition) && !UiRenderer.A(numpad, pointerPosition))
+		if (clickPending && !UiRenderer.Contains(dialog, pointerPosition) && !UiRenderer.Contains(numpad, pointerPosition))
 		{
 			if (PendingAction >= 11)
 			{
@@ -954,8 +954,8 @@ namespace Canvas {
 			}
 			clickPending = false;
 		}
-		ui.f(dialog);
-		ui.A(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
+		ui.DrawDefaultPanel(dialog);
+		ui.DrawTextCentered(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
 		string[] values = new string[3] { addItemDefId, addPrice, addDays };
 		for (int j = 0; j < 3; j++)
 		{
@@ -964,14 +964,14 @@ namespace Canvas {
 			int fieldIndex = 11 + j;
 			Rectangle box = boxes[j];
 			bool active = PendingAction == fieldIndex;
-			ui.A(labels[j], new Vector2(dialog.X + ui.A(12f), box.Y + ui.A(7f)), 11f, new Color(185, 198, 214));
-			ui.A(box, active ? UiRenderer.C(165) : UiRenderer.a(90), ui.A(6f));
-			ui.A(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
+			ui.DrawText(labels[j], new Vector2(dialog.X + ui.A(12f), box.Y + ui.A(7f)), 11f, new Color(185, 198, 214));
+			ui.RoundRect(box, active ? UiRenderer.Cyan(165) : UiRenderer.Steel(90), ui.A(6f));
+			ui.RoundGradient(new Rectangle(box.X + ui.A(1f), box.Y + ui.A(1f), box.Width - ui.A(2f), box.Height - ui.A(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.A(5f), (byte)28);
 			// Unlike the listing fields, the active text here is shown raw, without digit
 			// grouping.
 			string text = (active ? (AmountText + "|") : values[j]);
-			ui.A(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-			if (!active && clickPending && UiRenderer.A(box, pointerPosition) && !ui.A())
+			ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
+			if (!active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
 			{
 				if (PendingAction != 0)
 				{
@@ -987,7 +987,7 @@ namespace Canvas {
 		int buttonHeight = ui.A(32f);
 		int buttonWidth = (width - ui.A(24f) - ui.A(8f)) / 2;
 		int y = dialog.Bottom - buttonHeight - ui.A(10f);
-		if (ui.b(new Rectangle(dialog.X + ui.A(12f), y, buttonWidth, buttonHeight), Localize("취소"), 13f))
+		if (ui.TextButton(new Rectangle(dialog.X + ui.A(12f), y, buttonWidth, buttonHeight), Localize("취소"), 13f))
 		{
 			// The camera is released only when the active field belongs to this dialog.
 			if (PendingAction >= 11)
@@ -1000,7 +1000,7 @@ namespace Canvas {
 			// Returning here skips drawing the add button for this frame.
 			return;
 		}
-		if (ui.b(new Rectangle(dialog.X + ui.A(12f) + buttonWidth + ui.A(8f), y, buttonWidth, buttonHeight), Localize("추가"), 13f))
+		if (ui.TextButton(new Rectangle(dialog.X + ui.A(12f) + buttonWidth + ui.A(8f), y, buttonWidth, buttonHeight), Localize("추가"), 13f))
 		{
 			if (PendingAction >= 11)
 			{

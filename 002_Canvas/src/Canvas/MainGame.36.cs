@@ -24,24 +24,24 @@ public partial class MainGame : Game
 		// 0 slots give 0 rows.
 		int storageRows = (slotCount + 6 - 1) / 6;
 		int inventoryRows = 5;
-		int gap = ui.Scale(4f);
-		int headerHeight = ui.Scale(46f);
-		int sectionGap = ui.Scale(8f);
-		int footerHeight = ui.Scale(88f);
-		int columnGap = ui.Scale(12f);
+		int gap = ui.Sc(4f);
+		int headerHeight = ui.Sc(46f);
+		int sectionGap = ui.Sc(8f);
+		int footerHeight = ui.Sc(88f);
+		int columnGap = ui.Sc(12f);
 		int chromeHeight = headerHeight + sectionGap + footerHeight;
 		bool portrait = viewport.Height >= viewport.Width;
 		// The larger of the bottom and right safe insets, doubled, is taken from the usable
 		// height.
 		int safeMargin = 2 * (int)Math.Max(GetSafeBottom(portrait), GetSafeRight(portrait));
-		int maxHeight = viewport.Height - ui.Scale(24f) - safeMargin;
-		int maxWidth = viewport.Width - ui.Scale(16f);
-		int cellSize = ui.Scale(40f);
+		int maxHeight = viewport.Height - ui.Sc(24f) - safeMargin;
+		int maxWidth = viewport.Width - ui.Sc(16f);
+		int cellSize = ui.Sc(40f);
 		int rowCount = storageRows + inventoryRows;
 		// The grids go side by side only when the stacked layout is too tall, the screen is
 		// landscape, and two full-size grids fit the width. At scale 1 that width is
 		// 2*(240+20)+12+32 = 564.
-		bool sideBySide = chromeHeight + rowCount * (cellSize + gap) > maxHeight && !portrait && 2 * (6 * cellSize + 5 * gap) + columnGap + ui.Scale(32f) <= maxWidth;
+		bool sideBySide = chromeHeight + rowCount * (cellSize + gap) > maxHeight && !portrait && 2 * (6 * cellSize + 5 * gap) + columnGap + ui.Sc(32f) <= maxWidth;
 		if (sideBySide)
 		{
 			// Side by side, the taller of the two columns sets the height.
@@ -52,50 +52,50 @@ public partial class MainGame : Game
 			// Cells shrink to fit the height, clamped between 24 and 40 scaled. At scale 1 with 9
 			// rows and maxHeight 400: chrome is 142, so (400-142)/9-4 = 24. Below the floor the
 			// grid can be taller than the panel, which is capped at maxHeight below.
-			cellSize = Math.Clamp((maxHeight - chromeHeight) / rowCount - gap, ui.Scale(24f), ui.Scale(40f));
+			cellSize = Math.Clamp((maxHeight - chromeHeight) / rowCount - gap, ui.Sc(24f), ui.Sc(40f));
 		}
 		int gridWidth = 6 * cellSize + 5 * gap;
 		int contentWidth = (sideBySide ? (gridWidth * 2 + columnGap) : gridWidth);
-		int panelWidth = Math.Min(contentWidth + ui.Scale(32f), maxWidth);
+		int panelWidth = Math.Min(contentWidth + ui.Sc(32f), maxWidth);
 		int panelHeight = Math.Min(chromeHeight + rowCount * (cellSize + gap), maxHeight);
 		Vector2 offset = GetPanelOffset("storage", panelWidth, panelHeight, viewport, 12);
 		Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
 		panelBounds3 = panel;
 		ui.DrawPanel(panel);
 		// The 34-unit strip along the top edge is the drag handle.
-		TryDragPanel("storage", 61, new Rectangle(panel.X, panel.Y, panelWidth, ui.Scale(34f)));
-		int innerX = panel.X + ui.Scale(16f);
-		int innerWidth = panelWidth - ui.Scale(32f);
-		ui.DrawCenteredText(playerRegion, new Rectangle(panel.X, panel.Y + ui.Scale(10f), panelWidth, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
+		TryDragPanel("storage", 61, new Rectangle(panel.X, panel.Y, panelWidth, ui.Sc(34f)));
+		int innerX = panel.X + ui.Sc(16f);
+		int innerWidth = panelWidth - ui.Sc(32f);
+		ui.DrawTextCentered(playerRegion, new Rectangle(panel.X, panel.Y + ui.Sc(10f), panelWidth, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
 		bool quickTransfer = IsFeatureEnabled("rcStorage");
-		int storageTop = panel.Y + ui.Scale(40f);
+		int storageTop = panel.Y + ui.Sc(40f);
 		int storageLeft = innerX + (innerWidth - contentWidth) / 2;
 		int inventoryLeft = (sideBySide ? (storageLeft + gridWidth + columnGap) : storageLeft);
 		int inventoryTop = (sideBySide ? storageTop : (storageTop + storageRows * (cellSize + gap) + sectionGap));
 		for (int slot = 0; slot < slotCount && slot < 6 * storageRows; slot++)
 		{
 			Rectangle cell = new Rectangle(storageLeft + slot % 6 * (cellSize + gap), storageTop + slot / 6 * (cellSize + gap), cellSize, cellSize);
-			ui.FillRect(cell, new Color(0, 0, 0, 200));
-			ui.DrawOutline(cell, (slot == selectedPlot) ? UiRenderer.Cyan(255) : UiRenderer.Steel(110), ui.Scale(1f));
+			ui.Fill(cell, new Color(0, 0, 0, 200));
+			ui.DrawOutline(cell, (slot == selectedPlot) ? UiRenderer.Cyan(255) : UiRenderer.Steel(110), ui.Sc(1f));
 			plotsById.TryGetValue(slot, out Item stored);
 			if (stored != null)
 			{
 				DrawSlot(cell, stored);
 				if (stored.Quantity > 1)
 				{
-					ui.DrawText($"{stored.Quantity}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
+					ui.DrawText($"{stored.Quantity}", new Vector2(cell.Right - ui.Sc(13f), cell.Bottom - ui.Sc(14f)), 9f, Color.White);
 				}
 			}
 			// Quick transfer is checked before the click branch. With the option on and autoEquip
 			// set, just hovering an occupied storage cell takes its item out to the bag (-1
 			// destination).
-			if (quickTransfer && stored != null && autoEquip && UiRenderer.HitTest(cell, pointerPosition))
+			if (quickTransfer && stored != null && autoEquip && UiRenderer.Contains(cell, pointerPosition))
 			{
 				autoEquip = false;
 				gameSession?.TransferStorageItem(activeFilter, slot, -1);
 				selectedPlot = -1;
 			}
-			else if (clickPending && !ui.IsPopupOpen() && UiRenderer.HitTest(cell, pointerPosition))
+			else if (clickPending && !ui.IsPopupOpen() && UiRenderer.Contains(cell, pointerPosition))
 			{
 				clickPending = false;
 				// The first click selects only an occupied slot. Clicking the same slot again
@@ -126,13 +126,13 @@ public partial class MainGame : Game
 		for (int index = firstRow * 6; index < (firstRow + inventoryRows) * 6 && index < ResolveSlotCount(); index++)
 		{
 			Rectangle cell = new Rectangle(inventoryLeft + index % 6 * (cellSize + gap), inventoryTop + (index / 6 - firstRow) * (cellSize + gap), cellSize, cellSize);
-			ui.FillRect(cell, UiRenderer.Ink(150), ui.Scale(6f));
+			ui.RoundRect(cell, UiRenderer.Ink(150), ui.Sc(6f));
 			Item item = slots[index];
 			if (item == null)
 			{
 				// An empty bag cell reacts only while a storage slot is selected, and it becomes
 				// that item's destination.
-				if (selectedPlot >= 0 && clickPending && !ui.IsPopupOpen() && UiRenderer.HitTest(cell, pointerPosition))
+				if (selectedPlot >= 0 && clickPending && !ui.IsPopupOpen() && UiRenderer.Contains(cell, pointerPosition))
 				{
 					clickPending = false;
 					gameSession?.TransferStorageItem(activeFilter, selectedPlot, index);
@@ -146,15 +146,15 @@ public partial class MainGame : Game
 			DrawSlot(cell, item);
 			if (locked)
 			{
-				ui.FillRect(cell, new Color(0, 0, 0, 150));
+				ui.Fill(cell, new Color(0, 0, 0, 150));
 			}
 			if (item.Quantity > 1)
 			{
-				ui.DrawText($"{item.Quantity}", new Vector2(cell.Right - ui.Scale(13f), cell.Bottom - ui.Scale(14f)), 9f, Color.White);
+				ui.DrawText($"{item.Quantity}", new Vector2(cell.Right - ui.Sc(13f), cell.Bottom - ui.Sc(14f)), 9f, Color.White);
 			}
 			// A click and a quick-transfer hover both store the item. Both flags are cleared so
 			// one input moves one item.
-			if (!locked && UiRenderer.HitTest(cell, pointerPosition) && ((clickPending && !ui.IsPopupOpen()) || (quickTransfer && autoEquip)))
+			if (!locked && UiRenderer.Contains(cell, pointerPosition) && ((clickPending && !ui.IsPopupOpen()) || (quickTransfer && autoEquip)))
 			{
 				clickPending = false;
 				autoEquip = false;
@@ -171,16 +171,16 @@ public partial class MainGame : Game
 				}
 			}
 		}
-		int buttonHeight = ui.Scale(38f);
-		int buttonWidth = (innerWidth - ui.Scale(10f)) / 2;
-		int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
+		int buttonHeight = ui.Sc(38f);
+		int buttonWidth = (innerWidth - ui.Sc(10f)) / 2;
+		int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
 		if (ui.Button(new Rectangle(innerX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f))
 		{
 			ResetPlotState();
 		}
 		// The button is evaluated before the selection test so it is drawn every frame, even with
 		// nothing selected.
-		if (ui.Button(new Rectangle(innerX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("꺼내기"), 15f) && selectedPlot >= 0)
+		if (ui.Button(new Rectangle(innerX + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("꺼내기"), 15f) && selectedPlot >= 0)
 		{
 			gameSession?.TransferStorageItem(activeFilter, selectedPlot, -1);
 			selectedPlot = -1;
@@ -242,7 +242,7 @@ public partial class MainGame : Game
 		if (shown.Length > 0)
 		{
 			int caretEnd = caret + composition.Length;
-			float caretX = ui.MeasureText(shown.Substring(0, caretEnd), fontSize);
+			float caretX = ui.MeasureTextWidth(shown.Substring(0, caretEnd), fontSize);
 			float scroll = 0f;
 			Rectangle previousClip = default(Rectangle);
 			bool clipped = false;
@@ -253,11 +253,11 @@ public partial class MainGame : Game
 				int visibleWidth = Math.Max(0, area.Width - inset * 2);
 				// Scrolls just enough to keep the caret plus 2 units inside the visible width. For
 				// example, caretX 310 with visible width 280 at scale 1 gives 32.
-				scroll = Math.Max(0f, caretX + ui.Scale(2f) - visibleWidth);
+				scroll = Math.Max(0f, caretX + ui.Sc(2f) - visibleWidth);
 				// The scroll offset is kept in editor.FontSize. The CharIndexAt callers subtract
 				// it so hit tests line up with the shifted text.
 				editor.FontSize = scroll;
-				previousClip = ui.PushClip(new Rectangle((int)x, area.Y, visibleWidth, area.Height));
+				previousClip = ui.BeginClip(new Rectangle((int)x, area.Y, visibleWidth, area.Height));
 				clipped = true;
 			}
 			// The selection is measured on editor.Text, which equals the shown text only while
@@ -265,29 +265,29 @@ public partial class MainGame : Game
 			if (focused && !IsMobilePlatform() && editor.HasSelection && composition.Length == 0)
 			{
 				(int selectionStart, int selectionEnd) = editor.SelectionRange;
-				float startX = x - scroll + ui.MeasureText(editor.Text.Substring(0, selectionStart), fontSize);
-				float endX = x - scroll + ui.MeasureText(editor.Text.Substring(0, selectionEnd), fontSize);
+				float startX = x - scroll + ui.MeasureTextWidth(editor.Text.Substring(0, selectionStart), fontSize);
+				float endX = x - scroll + ui.MeasureTextWidth(editor.Text.Substring(0, selectionEnd), fontSize);
 				float highlightHeight = fontSize * ui.FontScale() * 1.25f;
-				ui.FillRect(new Rectangle((int)startX, (int)y, (int)MathF.Max(2f, endX - startX), (int)highlightHeight), new Color(70, 120, 200, 120), ui.Scale(2f));
+				ui.RoundRect(new Rectangle((int)startX, (int)y, (int)MathF.Max(2f, endX - startX), (int)highlightHeight), new Color(70, 120, 200, 120), ui.Sc(2f));
 			}
 			ui.DrawText(shown, new Vector2(x - scroll, y), fontSize, Color.White);
 			// The caret is hidden while a selection exists, unless a composition is in progress.
 			if (caretVisible && (!editor.HasSelection || composition.Length > 0))
 			{
-				float barX = x - scroll + caretX - ui.Scale(1f);
+				float barX = x - scroll + caretX - ui.Sc(1f);
 				ui.DrawText("|", new Vector2(barX, y), fontSize, Color.White);
 			}
 			if (composition.Length > 0)
 			{
-				float underlineX = x - scroll + ui.MeasureText(shown.Substring(0, caret), fontSize);
-				float underlineWidth = ui.MeasureText(composition, fontSize);
+				float underlineX = x - scroll + ui.MeasureTextWidth(shown.Substring(0, caret), fontSize);
+				float underlineWidth = ui.MeasureTextWidth(composition, fontSize);
 				float underlineY = y + fontSize * ui.FontScale() * 1.15f;
-				ui.FillRect(new Rectangle((int)underlineX, (int)underlineY, (int)MathF.Max(2f, underlineWidth), Math.Max(1, ui.Scale(2f))), Color.White);
+				ui.Fill(new Rectangle((int)underlineX, (int)underlineY, (int)MathF.Max(2f, underlineWidth), Math.Max(1, ui.Sc(2f))), Color.White);
 			}
 			if (clipped)
 			{
 				// Restores the clip pushed above, after all clipped drawing is done.
-				ui.PopClip(previousClip);
+				ui.EndClip(previousClip);
 			}
 		}
 		else
@@ -301,10 +301,10 @@ public partial class MainGame : Game
 		// Drag selection runs only for a press that began inside the field, with no composition
 		// pending. It applies only when anchor and pointer differ, so a plain click stays with the
 		// clickPending handling.
-		if (!IsMobilePlatform() && focused && clip.HasValue && UiRenderer.HitTest(clip.GetValueOrDefault(), clickPosition) && (pointerDown || clickPending) && ClipboardLength() == 0)
+		if (!IsMobilePlatform() && focused && clip.HasValue && UiRenderer.Contains(clip.GetValueOrDefault(), clickPosition) && (pointerDown || clickPending) && ClipboardLength() == 0)
 		{
-			int anchor = ui.CharIndexAt(editor.Text, x - editor.FontSize, clickPosition.X, fontSize);
-			int current = ui.CharIndexAt(editor.Text, x - editor.FontSize, pointerPosition.X, fontSize);
+			int anchor = ui.CaretIndexAt(editor.Text, x - editor.FontSize, clickPosition.X, fontSize);
+			int current = ui.CaretIndexAt(editor.Text, x - editor.FontSize, pointerPosition.X, fontSize);
 			if (anchor != current)
 			{
 				editor.AnchorIndex = anchor;
@@ -329,7 +329,7 @@ public partial class MainGame : Game
 
 	private void SetCaretFromPoint(TextEditor editor, float x, float pointerX, float fontSize)
 	{
-		int index = ui.CharIndexAt(editor.Text, x - editor.FontSize, pointerX, fontSize);
+		int index = ui.CaretIndexAt(editor.Text, x - editor.FontSize, pointerX, fontSize);
 		if (IsMobilePlatform())
 		{
 			ActiveSession?.SetLayer(index);
@@ -405,25 +405,25 @@ public partial class MainGame : Game
 			// edge to the end.
 			if (end.Y - start.Y < lineHeight * 0.5f)
 			{
-				ui.FillRect(new Rectangle((int)start.X, (int)start.Y, (int)MathF.Max(2f, end.X - start.X), (int)lineHeight), selectionColor, ui.Scale(2f));
+				ui.RoundRect(new Rectangle((int)start.X, (int)start.Y, (int)MathF.Max(2f, end.X - start.X), (int)lineHeight), selectionColor, ui.Sc(2f));
 			}
 			else
 			{
-				ui.FillRect(new Rectangle((int)start.X, (int)start.Y, (int)MathF.Max(2f, bounds.Right - start.X), (int)lineHeight), selectionColor, ui.Scale(2f));
+				ui.RoundRect(new Rectangle((int)start.X, (int)start.Y, (int)MathF.Max(2f, bounds.Right - start.X), (int)lineHeight), selectionColor, ui.Sc(2f));
 				// The half-line margin keeps float rounding from adding an extra middle row over
 				// the last line.
 				for (float lineY = start.Y + lineHeight; lineY < end.Y - lineHeight * 0.5f; lineY += lineHeight)
 				{
-					ui.FillRect(new Rectangle(bounds.X, (int)lineY, bounds.Width, (int)lineHeight), selectionColor, ui.Scale(2f));
+					ui.RoundRect(new Rectangle(bounds.X, (int)lineY, bounds.Width, (int)lineHeight), selectionColor, ui.Sc(2f));
 				}
-				ui.FillRect(new Rectangle(bounds.X, (int)end.Y, (int)MathF.Max(2f, end.X - bounds.X), (int)lineHeight), selectionColor, ui.Scale(2f));
+				ui.RoundRect(new Rectangle(bounds.X, (int)end.Y, (int)MathF.Max(2f, end.X - bounds.X), (int)lineHeight), selectionColor, ui.Sc(2f));
 			}
 		}
 		ui.DrawWrappedText(shown, bounds, fontSize, Color.White);
 		if (caretVisible && (!editor.HasSelection || composition.Length > 0))
 		{
 			Vector2 caretPosition = ui.CaretPosition(shown, bounds, fontSize, caret + composition.Length);
-			ui.DrawText("|", new Vector2(caretPosition.X - ui.Scale(1f), caretPosition.Y), fontSize, Color.White);
+			ui.DrawText("|", new Vector2(caretPosition.X - ui.Sc(1f), caretPosition.Y), fontSize, Color.White);
 		}
 		if (composition.Length > 0)
 		{
@@ -434,13 +434,13 @@ public partial class MainGame : Game
 			// width, so a wrapped composition gets none.
 			if (MathF.Abs(end.Y - start.Y) < lineHeight * 0.5f && end.X > start.X)
 			{
-				ui.FillRect(new Rectangle((int)start.X, (int)(start.Y + lineHeight * 0.88f), (int)(end.X - start.X), Math.Max(1, ui.Scale(2f))), Color.White);
+				ui.Fill(new Rectangle((int)start.X, (int)(start.Y + lineHeight * 0.88f), (int)(end.X - start.X), Math.Max(1, ui.Sc(2f))), Color.White);
 			}
 		}
-		if (!IsMobilePlatform() && focused && UiRenderer.HitTest(bounds, clickPosition) && (pointerDown || clickPending) && ClipboardLength() == 0)
+		if (!IsMobilePlatform() && focused && UiRenderer.Contains(bounds, clickPosition) && (pointerDown || clickPending) && ClipboardLength() == 0)
 		{
-			int anchor = ui.CharIndexAt(editor.Text, bounds, fontSize, clickPosition.X, clickPosition.Y);
-			int current = ui.CharIndexAt(editor.Text, bounds, fontSize, pointerPosition.X, pointerPosition.Y);
+			int anchor = ui.CaretIndexAtPoint(editor.Text, bounds, fontSize, clickPosition.X, clickPosition.Y);
+			int current = ui.CaretIndexAtPoint(editor.Text, bounds, fontSize, pointerPosition.X, pointerPosition.Y);
 			if (anchor != current)
 			{
 				editor.AnchorIndex = anchor;
@@ -452,7 +452,7 @@ public partial class MainGame : Game
 
 	private void SetCaretFromRect(TextEditor editor, Rectangle bounds, float pointerX, float pointerY, float fontSize)
 	{
-		int index = ui.CharIndexAt(editor.Text, bounds, fontSize, pointerX, pointerY);
+		int index = ui.CaretIndexAtPoint(editor.Text, bounds, fontSize, pointerX, pointerY);
 		if (IsMobilePlatform())
 		{
 			ActiveSession?.SetLayer(index);
@@ -498,32 +498,32 @@ public partial class MainGame : Game
 	private void DrawTransferWindow(Viewport viewport)
 	{
 		List<AtlasEntryInfo> buyers = GetNearbyBuyers();
-		int panelWidth = Math.Min(ui.Scale(320f), viewport.Width - ui.Scale(16f));
-		int panelHeight = Math.Min(ui.Scale(400f), viewport.Height - ui.Scale(24f));
+		int panelWidth = Math.Min(ui.Sc(320f), viewport.Width - ui.Sc(16f));
+		int panelHeight = Math.Min(ui.Sc(400f), viewport.Height - ui.Sc(24f));
 		// The offset is clamped every frame against the current viewport, so the window stays on
 		// screen after a resize.
 		buyerWindowOffset = ClampToViewport(buyerWindowOffset, panelWidth, panelHeight, viewport, 12);
 		Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)buyerWindowOffset.X, (viewport.Height - panelHeight) / 2 + (int)buyerWindowOffset.Y, panelWidth, panelHeight);
 		ui.DimScreen(viewport, (byte)110);
 		ui.DrawPanel(panel);
-		ui.DragTitleBar(67, new Rectangle(panel.X, panel.Y, panelWidth, ui.Scale(34f)), ref buyerWindowOffset);
-		ui.DrawCenteredText(Localize("리치빌 매매"), new Rectangle(panel.X, panel.Y + ui.Scale(10f), panelWidth, ui.Scale(26f)), 17f, UiRenderer.TitleColor);
-		int innerX = panel.X + ui.Scale(16f);
-		int innerWidth = panelWidth - ui.Scale(32f);
-		int textTop = panel.Y + ui.Scale(42f);
-		ui.DrawWrappedText(LocalizeFormat("리치빌을 넘길 사람을 고르세요. 같은 곳에 있는 사람만 보여요.\n양도세 {0:N0} BN 은 받는 분이 내요.", (object)transferTax), new Rectangle(innerX, textTop, innerWidth, ui.Scale(40f)), 11.5f, new Color(170, 182, 198));
-		textTop += ui.Scale(46f);
-		int buttonHeight = ui.Scale(38f);
-		int buttonY = panel.Bottom - buttonHeight - ui.Scale(12f);
-		Rectangle listArea = new Rectangle(innerX, textTop, innerWidth, buttonY - ui.Scale(10f) - textTop);
-		ui.FillRect(listArea, UiRenderer.Ink(150), ui.Scale(6f));
-		int rowHeight = ui.Scale(34f);
-		int rowGap = ui.Scale(3f);
+		ui.DragHandle(67, new Rectangle(panel.X, panel.Y, panelWidth, ui.Sc(34f)), ref buyerWindowOffset);
+		ui.DrawTextCentered(Localize("리치빌 매매"), new Rectangle(panel.X, panel.Y + ui.Sc(10f), panelWidth, ui.Sc(26f)), 17f, UiRenderer.TitleColor);
+		int innerX = panel.X + ui.Sc(16f);
+		int innerWidth = panelWidth - ui.Sc(32f);
+		int textTop = panel.Y + ui.Sc(42f);
+		ui.DrawWrappedText(LocalizeFormat("리치빌을 넘길 사람을 고르세요. 같은 곳에 있는 사람만 보여요.\n양도세 {0:N0} BN 은 받는 분이 내요.", (object)transferTax), new Rectangle(innerX, textTop, innerWidth, ui.Sc(40f)), 11.5f, new Color(170, 182, 198));
+		textTop += ui.Sc(46f);
+		int buttonHeight = ui.Sc(38f);
+		int buttonY = panel.Bottom - buttonHeight - ui.Sc(12f);
+		Rectangle listArea = new Rectangle(innerX, textTop, innerWidth, buttonY - ui.Sc(10f) - textTop);
+		ui.RoundRect(listArea, UiRenderer.Ink(150), ui.Sc(6f));
+		int rowHeight = ui.Sc(34f);
+		int rowGap = ui.Sc(3f);
 		int contentHeight = buyers.Count * (rowHeight + rowGap);
 		// Includes the trailing gap. For 10 buyers at scale 1, the content is 370 high, so a
 		// 200-high list gives 173.
 		float maxScroll = Math.Max(0, contentHeight - listArea.Height + rowGap);
-		if (borderWidth != 0 && UiRenderer.HitTest(listArea, pointerPosition))
+		if (borderWidth != 0 && UiRenderer.Contains(listArea, pointerPosition))
 		{
 			// borderWidth is read as the wheel delta. One 120-unit step scrolls one row height,
 			// and a positive delta scrolls up.
@@ -533,11 +533,11 @@ public partial class MainGame : Game
 		listScroll2 = MathHelper.Clamp(listScroll2, 0f, maxScroll);
 		if (buyers.Count == 0)
 		{
-			ui.DrawCenteredText(Localize("주변에 다른 사람이 없어요"), listArea, 12f, new Color(150, 162, 178));
+			ui.DrawTextCentered(Localize("주변에 다른 사람이 없어요"), listArea, 12f, new Color(150, 162, 178));
 		}
 		else
 		{
-			Rectangle previousClip = ui.PushClip(listArea);
+			Rectangle previousClip = ui.BeginClip(listArea);
 			int rowY = listArea.Y + rowGap - (int)listScroll2;
 			foreach (AtlasEntryInfo buyer in buyers)
 			{
@@ -545,11 +545,11 @@ public partial class MainGame : Game
 				if (row.Bottom >= listArea.Y && row.Y <= listArea.Bottom)
 				{
 					bool selected = buyer.SourceIndex == selectedBuyerId;
-					ui.FillRect(row, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Scale(5f));
-					ui.DrawText(buyer.Name, new Vector2(row.X + ui.Scale(10f), row.Y + (rowHeight - ui.Scale(15f)) / 2), 13f, Color.White);
+					ui.RoundRect(row, selected ? UiRenderer.Cyan(140) : UiRenderer.Ink(90), ui.Sc(5f));
+					ui.DrawText(buyer.Name, new Vector2(row.X + ui.Sc(10f), row.Y + (rowHeight - ui.Sc(15f)) / 2), 13f, Color.White);
 					// The pointer must also be inside the list, so a row clipped at an edge does
 					// not take clicks outside the visible area.
-					if (clickPending && !ui.IsPopupOpen() && UiRenderer.HitTest(row, pointerPosition) && UiRenderer.HitTest(listArea, pointerPosition))
+					if (clickPending && !ui.IsPopupOpen() && UiRenderer.Contains(row, pointerPosition) && UiRenderer.Contains(listArea, pointerPosition))
 					{
 						clickPending = false;
 						selectedBuyerId = buyer.SourceIndex;
@@ -557,14 +557,14 @@ public partial class MainGame : Game
 				}
 				rowY += rowHeight + rowGap;
 			}
-			ui.PopClip(previousClip);
+			ui.EndClip(previousClip);
 		}
-		int buttonWidth = (innerWidth - ui.Scale(10f)) / 2;
+		int buttonWidth = (innerWidth - ui.Sc(10f)) / 2;
 		if (ui.Button(new Rectangle(innerX, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
 		{
 			CloseBuyerPicker();
 		}
-		if (ui.Button(new Rectangle(innerX + buttonWidth + ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("넘기기"), 15f))
+		if (ui.Button(new Rectangle(innerX + buttonWidth + ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("넘기기"), 15f))
 		{
 			ConfirmTransfer();
 		}

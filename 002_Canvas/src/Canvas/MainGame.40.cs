@@ -351,7 +351,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void DrawStyledLine(Vector2 from, Vector2 to, Color color, ref ShadowStyle style)
     {
-        ui.DrawLine(from, to, style.Speed, color);
+        ui.Line(from, to, style.Speed, color);
     }
 
     private void DrawListBadge(Rectangle bounds, int count, ref ListLayout layout)
@@ -367,17 +367,17 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private int DrawItemRow(int y, string title, List<Item> items, bool removable, ref ListLayout layout)
     {
         Rectangle frame = new Rectangle(layout.Index, y, layout.Count, layout.X5);
-        ui.FillRounded(frame, Ui.BorderColor(52), ui.Scale(5f));
-        ui.FillRounded(new Rectangle(frame.X + ui.Scale(1f), frame.Y + ui.Scale(1f), frame.Width - ui.Scale(2f), frame.Height - ui.Scale(2f)), Ui.Rgba(9, 16, 28, 174), ui.Scale(4f));
-        ui.DrawText(title, new Rectangle(layout.Index, y + ui.Scale((float)(layout.IsActive ? 1 : 2)), layout.Count, ui.Scale(18f)), layout.IsActive ? 12f : 13f, Color.White);
+        ui.RoundRect(frame, Ui.Steel(52), ui.Sc(5f));
+        ui.RoundRect(new Rectangle(frame.X + ui.Sc(1f), frame.Y + ui.Sc(1f), frame.Width - ui.Sc(2f), frame.Height - ui.Sc(2f)), Ui.Premul(9, 16, 28, 174), ui.Sc(4f));
+        ui.DrawTextCentered(title, new Rectangle(layout.Index, y + ui.Sc((float)(layout.IsActive ? 1 : 2)), layout.Count, ui.Sc(18f)), layout.IsActive ? 12f : 13f, Color.White);
         int slotY = y + layout.Y5;
         for (int i = 0; i < 5; i++)
         {
             Rectangle slot = new Rectangle(layout.Width + i * (layout.Height + layout.Mode), slotY, layout.Height, layout.Height);
             bool hasItem = i < items.Count;
             bool hovered = hasItem && !layout.Flag && Ui.Contains(slot, pointerPosition);
-            ui.FillRounded(slot, hovered ? Ui.AccentColor(118) : Ui.BorderColor(66), ui.Scale(6f));
-            ui.FillRounded(new Rectangle(slot.X + ui.Scale(1f), slot.Y + ui.Scale(1f), slot.Width - ui.Scale(2f), slot.Height - ui.Scale(2f)), hovered ? Ui.Rgba(10, 32, 52, 150) : Ui.Rgba(8, 13, 24, 128), ui.Scale(5f));
+            ui.RoundRect(slot, hovered ? Ui.Cyan(118) : Ui.Steel(66), ui.Sc(6f));
+            ui.RoundRect(new Rectangle(slot.X + ui.Sc(1f), slot.Y + ui.Sc(1f), slot.Width - ui.Sc(2f), slot.Height - ui.Sc(2f)), hovered ? Ui.Premul(10, 32, 52, 150) : Ui.Premul(8, 13, 24, 128), ui.Sc(5f));
             if (!hasItem)
             {
                 continue;
@@ -405,9 +405,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void DrawListTab(Rectangle bounds, string label, bool selected, ref ListLayout layout)
     {
-        ui.FillRounded(bounds, selected ? Ui.AccentColor(128) : Ui.BorderColor(64), ui.Scale(8f));
-        ui.FillRounded(new Rectangle(bounds.X + ui.Scale(1f), bounds.Y + ui.Scale(1f), bounds.Width - ui.Scale(2f), bounds.Height - ui.Scale(2f)), selected ? Ui.Rgba(8, 42, 58, 176) : Ui.Rgba(8, 12, 22, 126), ui.Scale(7f));
-        ui.DrawText(label, bounds, layout.IsActive ? 11f : 12f, selected ? Color.White : new Color(160, 168, 180));
+        ui.RoundRect(bounds, selected ? Ui.Cyan(128) : Ui.Steel(64), ui.Sc(8f));
+        ui.RoundRect(new Rectangle(bounds.X + ui.Sc(1f), bounds.Y + ui.Sc(1f), bounds.Width - ui.Sc(2f), bounds.Height - ui.Sc(2f)), selected ? Ui.Premul(8, 42, 58, 176) : Ui.Premul(8, 12, 22, 126), ui.Sc(7f));
+        ui.DrawTextCentered(label, bounds, layout.IsActive ? 11f : 12f, selected ? Color.White : new Color(160, 168, 180));
     }
 
     private void SetDateInputHex(uint color)
@@ -605,26 +605,26 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private void DrawFamilySection(string heading, ChatLine family, bool isOwn, ref LayoutCursor cursor)
     {
-        ui.DrawText(heading, new Vector2(cursor.Start, cursor.End), 12f, isOwn ? Ui.Cyan(255) : Ui.AccentColor(255));
-        cursor.End += ui.Scale(17f);
+        ui.DrawText(heading, new Vector2(cursor.Start, cursor.End), 12f, isOwn ? Ui.Cyan(255) : Ui.Cyan(255));
+        cursor.End += ui.Sc(17f);
         if (family == null)
         {
-            ui.DrawText(isOwn ? Localize("미혼 — 아래에서 혼인신고를 할 수 있어요.") : Localize("소속된 원가족이 없어요."), new Vector2(cursor.Start + ui.Scale(4f), cursor.End), 10f, new Color(150, 162, 178));
-            cursor.End += ui.Scale(17f);
+            ui.DrawText(isOwn ? Localize("미혼 — 아래에서 혼인신고를 할 수 있어요.") : Localize("소속된 원가족이 없어요."), new Vector2(cursor.Start + ui.Sc(4f), cursor.End), 10f, new Color(150, 162, 178));
+            cursor.End += ui.Sc(17f);
             return;
         }
-        ui.DrawText(family.Name + " ♥ " + family.Description + (family.isActive ? Localize(" (가족방)") : ""), new Vector2(cursor.Start + ui.Scale(4f), cursor.End), 11f, Color.White);
-        cursor.End += ui.Scale(16f);
+        ui.DrawText(family.Name + " ♥ " + family.Description + (family.isActive ? Localize(" (가족방)") : ""), new Vector2(cursor.Start + ui.Sc(4f), cursor.End), 11f, Color.White);
+        cursor.End += ui.Sc(16f);
         string children = ((family.Tags.Count > 0) ? (Localize("자녀: ") + string.Join(", ", family.Tags)) : Localize("자녀 없음"));
-        ui.DrawText(children, new Vector2(cursor.Start + ui.Scale(4f), cursor.End), 10f, new Color(190, 200, 214));
-        cursor.End += ui.Scale(16f);
-        if (family.isActive && ui.Button(new Rectangle(cursor.Start + ui.Scale(4f), cursor.End, ui.Scale(140f), ui.Scale(24f)), Localize("가족방 가기"), 11f) && !cursor.Enabled)
+        ui.DrawText(children, new Vector2(cursor.Start + ui.Sc(4f), cursor.End), 10f, new Color(190, 200, 214));
+        cursor.End += ui.Sc(16f);
+        if (family.isActive && ui.Button(new Rectangle(cursor.Start + ui.Sc(4f), cursor.End, ui.Sc(140f), ui.Sc(24f)), Localize("가족방 가기"), 11f) && !cursor.Enabled)
         {
             gameSession?.EnterFamilyRoom(!isOwn);
         }
         if (family.isActive)
         {
-            cursor.End += ui.Scale(28f);
+            cursor.End += ui.Sc(28f);
         }
         // The divorce notice appears only for the player's own family and only when Title is
         // non-empty.
@@ -632,16 +632,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             return;
         }
-        ui.DrawText(FormatLocalized("이혼 진행 중 — 합의 없으면 {0} 자동 이혼", new object[] { family.Title }), new Vector2(cursor.Start + ui.Scale(4f), cursor.End), 10f, new Color(240, 150, 120));
-        cursor.End += ui.Scale(16f);
-        if (family.isLocked && ui.Button(new Rectangle(cursor.Start + ui.Scale(4f), cursor.End, ui.Scale(140f), ui.Scale(24f)), Localize("이혼 요청 취소"), 11f) && !cursor.Enabled)
+        ui.DrawText(FormatLocalized("이혼 진행 중 — 합의 없으면 {0} 자동 이혼", new object[] { family.Title }), new Vector2(cursor.Start + ui.Sc(4f), cursor.End), 10f, new Color(240, 150, 120));
+        cursor.End += ui.Sc(16f);
+        if (family.isLocked && ui.Button(new Rectangle(cursor.Start + ui.Sc(4f), cursor.End, ui.Sc(140f), ui.Sc(24f)), Localize("이혼 요청 취소"), 11f) && !cursor.Enabled)
         {
             gameSession?.CancelDivorce();
             gameSession?.RefreshFamily();
         }
         if (family.isLocked)
         {
-            cursor.End += ui.Scale(28f);
+            cursor.End += ui.Sc(28f);
         }
     }
 
@@ -784,8 +784,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private void DrawFramedPanel(Color outer, Color inner, Color highlight, Color top, Color bottom, ref InsetFrame frame)
     {
-        ui.FillRounded(InsetRect(2f, ref frame), outer, Thickness(3f, ref frame));
-        ui.FillRounded(InsetRect(3f, ref frame), inner, Thickness(2.5f, ref frame));
+        ui.RoundRect(InsetRect(2f, ref frame), outer, Thickness(3f, ref frame));
+        ui.RoundRect(InsetRect(3f, ref frame), inner, Thickness(2.5f, ref frame));
         Rectangle body = InsetRect(5f, ref frame);
         ui.RoundGradient(body, top, bottom, Thickness(1.5f, ref frame), 0);
         ui.Fill(new Rectangle(body.X, body.Y, body.Width, Thickness(1f, ref frame)), highlight);
@@ -808,9 +808,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The middle→bottom gradient first covers the whole bar. The top→middle gradient is then
         // clipped to the upper 55% of the bar. The previous clip must be restored, or later
         // drawing stays clipped.
-        Rectangle previousClip = ui.PushClip(Rectangle.Intersect(clip, new Rectangle(bar.Bounds.X, bar.Bounds.Y, bar.Bounds.Width, bar.Bounds.Height * 55 / 100)));
+        Rectangle previousClip = ui.BeginClip(Rectangle.Intersect(clip, new Rectangle(bar.Bounds.X, bar.Bounds.Y, bar.Bounds.Width, bar.Bounds.Height * 55 / 100)));
         ui.RoundGradient(bar.Bounds, top, middle, HalfHeight(bar.Bounds), 0);
-        ui.PopClip(previousClip);
+        ui.EndClip(previousClip);
         int lineY = bar.Bounds.Y + (int)MathF.Round(2f * bar.Scale);
         // The shine line is inset by the corner radius at each end so it stays inside the rounded
         // caps. Its width is kept at 0 or more on very short bars.

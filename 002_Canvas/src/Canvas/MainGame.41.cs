@@ -170,7 +170,7 @@ public partial class MainGame : Game
 
     private bool IsPointerInRow(ref LoopState row, ref RectState hit)
     {
-        return UiRenderer.A(hit.Bounds, pointerPosition);
+        return UiRenderer.Contains(hit.Bounds, pointerPosition);
     }
 
     internal static bool IsVerticallyOverlapping(Rectangle first, Rectangle second)
@@ -183,13 +183,13 @@ public partial class MainGame : Game
     private void DrawPlayerRow(FriendEntry friend, int y, ref LoopState row, ref RectState hit)
     {
         var rectangle = new Rectangle(row.Tick, y, row.Width, row.Height);
-        ui.A(rectangle, UiRenderer.B(150), ui.A(6f));
+        ui.RoundRect(rectangle, UiRenderer.Ink(150), ui.A(6f));
         var rectangle2 = new Rectangle(rectangle.X + ui.A(10f), rectangle.Y + row.Height / 2 - ui.A(4f), ui.A(8f), ui.A(8f));
-        ui.A(rectangle2, friend.Online ? UiRenderer.C(210) : new Color(120, 120, 120), ui.A(4f));
+        ui.RoundRect(rectangle2, friend.Online ? UiRenderer.Cyan(210) : new Color(120, 120, 120), ui.A(4f));
         // Favourites use gold, dimmed when offline. Others use white when online and grey when
         // offline.
         var color = friend.Favorite ? (friend.Online ? new Color(255, 205, 80) : new Color(170, 150, 90)) : (friend.Online ? Color.White : new Color(150, 160, 172));
-        ui.A(friend.Name, new Vector2(rectangle.X + ui.A(26f), rectangle.Y + ui.A(10f)), 14f, color);
+        ui.DrawText(friend.Name, new Vector2(rectangle.X + ui.A(26f), rectangle.Y + ui.A(10f)), 14f, color);
         var noteWidth = ui.A(44f);
         var moreWidth = ui.A(34f);
         var buttonHeight = ui.A(26f);
@@ -198,12 +198,12 @@ public partial class MainGame : Game
         var x = rectangle.Right - ui.A(8f) - moreWidth;
         // A click counts only when IsPointerInRow is also true for hit, so a button drawn outside
         // hit's bounds does not act.
-        if (ui.b(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, moreWidth, buttonHeight), "...", 13f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, moreWidth, buttonHeight), "...", 13f) && IsPointerInRow(ref row, ref hit))
         {
             selectedFriend = friend;
         }
         x -= noteWidth + ui.A(6f);
-        if (ui.b(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, noteWidth, buttonHeight), dmm("쪽지"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, noteWidth, buttonHeight), dmm("쪽지"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             this.SelectPeer(friend.UserNumber, friend.Name, true);
         }
@@ -212,20 +212,20 @@ public partial class MainGame : Game
     private void DrawTradeRow(AtlasEntryInfo entry, int y, ref LoopState row, ref RectState hit)
     {
         var rectangle = new Rectangle(row.Tick, y, row.Width, row.Height);
-        ui.A(rectangle, UiRenderer.B(150), ui.A(6f));
-        ui.A(entry.Name, new Vector2(rectangle.X + ui.A(10f), rectangle.Y + ui.A(10f)), 14f, Color.White);
+        ui.RoundRect(rectangle, UiRenderer.Ink(150), ui.A(6f));
+        ui.DrawText(entry.Name, new Vector2(rectangle.X + ui.A(10f), rectangle.Y + ui.A(10f)), 14f, Color.White);
         var buttonWidth = ui.A(52f);
         var buttonHeight = ui.A(26f);
         var x = rectangle.Right - ui.A(8f) - buttonWidth;
         // Same right-to-left layout as the friend row, and both buttons need IsPointerInRow as
         // well as the click.
-        if (ui.b(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("교환"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("교환"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             // Does nothing when there is no gameSession.
             gameSession?.H(entry.SourceIndex);
         }
         x -= buttonWidth + ui.A(6f);
-        if (ui.b(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("친구"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("친구"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             gameSession?.g(entry.SourceIndex);
         }
@@ -252,9 +252,9 @@ public partial class MainGame : Game
     private void DrawLabelValueRow(string label, string value, Color valueColor, ref RectIntState state)
     {
         var rectangle = new Rectangle(state.Bounds.X + ui.A(14f), state.Index, state.X11 - ui.A(28f), state.Y11 - ui.A(4f));
-        ui.A(rectangle, UiRenderer.B(150), ui.A(6f));
-        ui.A(label, new Vector2(state.Width, state.Index + ui.A(9f)), 14f, new Color(170, 182, 198));
-        ui.A(value, new Vector2(state.Height, state.Index + ui.A(9f)), 14f, valueColor);
+        ui.RoundRect(rectangle, UiRenderer.Ink(150), ui.A(6f));
+        ui.DrawText(label, new Vector2(state.Width, state.Index + ui.A(9f)), 14f, new Color(170, 182, 198));
+        ui.DrawText(value, new Vector2(state.Height, state.Index + ui.A(9f)), 14f, valueColor);
         // Moves down by the full row pitch Y11, while the background is Y11 minus a gap.
         // Successive calls therefore stack with spacing.
         state.Index += state.Y11;

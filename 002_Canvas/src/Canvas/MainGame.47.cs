@@ -738,7 +738,7 @@ public partial class MainGame : Game
 	{
 		string text = (IsTestServer() ? $"v{GetGameVersion()} · TEST" : $"v{GetGameVersion()}");
 		Color col = (IsTestServer() ? new Color(255, 176, 64) : new Color(120, 132, 148));
-		ui.DrawCenteredText(text, bounds, fontSize, col);
+		ui.DrawTextCentered(text, bounds, fontSize, col);
 		if (serverSelectOpen)
 		{
 			return;
@@ -763,7 +763,7 @@ public partial class MainGame : Game
 			// The bar grows from the middle half of the label. At 0.25 s it covers half of that
 			// span.
 			float progress = Math.Clamp((elapsedTime - versionPressStart) / 0.5f, 0f, 1f);
-			ui.FillRoundedRect(new Rectangle(bounds.X + bounds.Width / 4, bounds.Bottom - ui.Px(2f), (int)((float)(bounds.Width / 2) * progress), ui.Px(2f)), UiRenderer.AccentColor(200), ui.Px(1f));
+			ui.RoundRect(new Rectangle(bounds.X + bounds.Width / 4, bounds.Bottom - ui.Sc(2f), (int)((float)(bounds.Width / 2) * progress), ui.Sc(2f)), UiRenderer.Cyan(200), ui.Sc(1f));
 			return;
 		}
 		if (!pointerDown || !hovered)
@@ -779,20 +779,20 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		int width = Math.Min(ui.Px(300f), viewport.Width - ui.Px(24f));
-		int rowHeight = ui.Px(46f);
+		int width = Math.Min(ui.Sc(300f), viewport.Width - ui.Sc(24f));
+		int rowHeight = ui.Sc(46f);
 		// The base height is 150 plus two 46-pixel rows, 242 before scaling. The width is capped
 		// to the viewport minus 24.
-		int height = ui.Px(150f) + rowHeight * 2;
+		int height = ui.Sc(150f) + rowHeight * 2;
 		Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DimScreen(viewport, 160);
 		ui.DrawPanel(panel);
-		ui.DrawCenteredText(Localize("접속 서버"), new Rectangle(panel.X, panel.Y + ui.Px(14f), width, ui.Px(28f)), 18f, UiRenderer.TitleColor);
-		int left = panel.X + ui.Px(16f);
-		int innerWidth = width - ui.Px(32f);
-		int y = panel.Y + ui.Px(52f);
-		ui.DrawWrappedText(Localize("테스트 서버는 계정과 데이터가 완전히 다릅니다. 개발 확인용이에요."), new Rectangle(left, y, innerWidth, ui.Px(34f)), 11.5f, new Color(178, 190, 206));
-		y += ui.Px(40f);
+		ui.DrawTextCentered(Localize("접속 서버"), new Rectangle(panel.X, panel.Y + ui.Sc(14f), width, ui.Sc(28f)), 18f, UiRenderer.TitleColor);
+		int left = panel.X + ui.Sc(16f);
+		int innerWidth = width - ui.Sc(32f);
+		int y = panel.Y + ui.Sc(52f);
+		ui.DrawWrappedText(Localize("테스트 서버는 계정과 데이터가 완전히 다릅니다. 개발 확인용이에요."), new Rectangle(left, y, innerWidth, ui.Sc(34f)), 11.5f, new Color(178, 190, 206));
+		y += ui.Sc(40f);
 		(string, string)[] servers = new(string, string)[2]
 		{
 			("live", Localize("본서버")),
@@ -802,8 +802,8 @@ public partial class MainGame : Game
 		{
 			var (key, label) = servers[i];
 			bool selected = serverName == key;
-			Rectangle rowBounds = new Rectangle(left, y, innerWidth, rowHeight - ui.Px(6f));
-			if (selected ? ui.DrawSelectedButton(rowBounds, label, 14f) : ui.DrawButton(rowBounds, label, 14f))
+			Rectangle rowBounds = new Rectangle(left, y, innerWidth, rowHeight - ui.Sc(6f));
+			if (selected ? ui.WarmButton(rowBounds, label, 14f) : ui.Button(rowBounds, label, 14f))
 			{
 				serverSelectOpen = false;
 				// Picking the current server only closes the dialog and does not reconnect.
@@ -814,8 +814,8 @@ public partial class MainGame : Game
 			}
 			y += rowHeight;
 		}
-		int closeHeight = ui.Px(40f);
-		if (ui.DrawButton(new Rectangle(left, panel.Bottom - closeHeight - ui.Px(12f), innerWidth, closeHeight), Localize("닫기"), 15f))
+		int closeHeight = ui.Sc(40f);
+		if (ui.Button(new Rectangle(left, panel.Bottom - closeHeight - ui.Sc(12f), innerWidth, closeHeight), Localize("닫기"), 15f))
 		{
 			serverSelectOpen = false;
 		}
@@ -839,12 +839,12 @@ public partial class MainGame : Game
 		}
 		string text = Localize("테스트 서버");
 		float fontSize = 12f;
-		int width = (int)ui.MeasureText(text, fontSize) + ui.Px(22f);
-		int height = ui.Px(22f);
+		int width = (int)ui.MeasureTextWidth(text, fontSize) + ui.Sc(22f);
+		int height = ui.Sc(22f);
 		bool portrait = (float)viewport.Height > (float)viewport.Width;
-		Rectangle badge = new Rectangle((viewport.Width - width) / 2, (int)GetSafeBottom(portrait) + ui.Px(4f), width, height);
-		ui.FillRoundedRect(badge, new Color(196, 118, 16, 225), ui.Px(6f));
-		ui.DrawCenteredText(text, badge, fontSize, Color.White);
+		Rectangle badge = new Rectangle((viewport.Width - width) / 2, (int)GetSafeBottom(portrait) + ui.Sc(4f), width, height);
+		ui.RoundRect(badge, new Color(196, 118, 16, 225), ui.Sc(6f));
+		ui.DrawTextCentered(text, badge, fontSize, Color.White);
 	}
 
 	private void UpdateNativeMouseCapture()

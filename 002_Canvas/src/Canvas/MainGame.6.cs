@@ -22,56 +22,56 @@ public partial class MainGame : Game
         var and = GetPanelOffset("billboard", act, @add, @if, 12);
         var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
         bgs = or;
-        ui.f(or);
+        ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
-        ui.A(dmm("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(dmm("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
         if (!bgc)
         {
-            ui.A(IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.DrawTextCentered(IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
         }
         else
         {
-            ui.A(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : dmm("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : dmm("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
             long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
             string iku = ikt >= 86400 ? A("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? A("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : A("{0}분 {1}초", ikt / 60, ikt % 60);
             var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
-            ui.A(ikv, new Color(24, 44, 66), ui.A(8f));
+            ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
             if (bgd <= 0)
             {
-                ui.A(dmm("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.A(dmm("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+                ui.DrawTextCentered(dmm("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(dmm("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
-                ui.A(A("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.A(A("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+                ui.DrawTextCentered(A("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(A("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
             act2 = ikv.Bottom + ui.A(4f);
             if (bgm)
             {
-                ui.A(dmm("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+                ui.DrawText(dmm("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.A(dmm("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+                ui.DrawText(dmm("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
             }
             act2 += ui.A(18f);
             string ikw = bge <= 0 ? dmm("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
-            ui.A(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
             int ikx = sb2;
             // The height is width × 73 / 132. For example, 328 gives 181.
             int iky = ikx * 73 / 132;
             var ikz = new Rectangle(px, act2, ikx, iky);
-            bool ila = UiRenderer.A(ikz, pointerPosition);
-            ui.A(ikz, ila ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
+            bool ila = UiRenderer.Contains(ikz, pointerPosition);
+            ui.RoundRect(ikz, ila ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
             if (backdrop != null)
             {
                 spriteBatch.Draw(backdrop, new Rectangle(ikz.X + ui.A(4f), ikz.Y + ui.A(4f), ikz.Width - ui.A(8f), ikz.Height - ui.A(8f)), Color.White);
@@ -80,13 +80,13 @@ public partial class MainGame : Game
             {
                 int ill = ui.A(44f);
                 var ilm = new Rectangle(ikz.Center.X - ill / 2, ikz.Center.Y - ill / 2 - ui.A(8f), ill, ill);
-                ui.A(ilm, ila ? new Color(100, 195, 255) : new Color(64, 176, 255), ill / 2);
+                ui.RoundRect(ilm, ila ? new Color(100, 195, 255) : new Color(64, 176, 255), ill / 2);
                 int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
-                ui.A(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
-                ui.A(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.A(bgl ? dmm("불러오는 중…") : dmm("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
+                ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
+                ui.DrawTextCentered(bgl ? dmm("불러오는 중…") : dmm("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
-            if (clickPending && !ui.A() && ila && UiRenderer.A(ikz, clickPosition) && !bgk)
+            if (clickPending && !ui.A() && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;
@@ -95,9 +95,9 @@ public partial class MainGame : Game
             }
             act2 = ikz.Bottom + ui.A(10f);
             var ilb = new Rectangle(px, act2, sb2, ui.A(32f));
-            bool ilc = UiRenderer.A(ilb, pointerPosition);
-            ui.A(ilb, isPanelOpen ? UiRenderer.C(110) : ilc ? UiRenderer.C(72) : UiRenderer.a(70), ui.A(7f));
-            ui.A(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+            bool ilc = UiRenderer.Contains(ilb, pointerPosition);
+            ui.RoundRect(ilb, isPanelOpen ? UiRenderer.Cyan(110) : ilc ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
+            ui.RoundRect(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
             float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
             DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, dmm("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
             if (clickPending && ilc)
@@ -115,14 +115,14 @@ public partial class MainGame : Game
             var ili = new Rectangle(px, act2, ilg, ilh);
             var ilj = new Rectangle(px + sb2 - ilg, act2, ilg, ilh);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
-            if (ui.b(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
-            if (ui.b(ilj, "+", 18f)) { bgn += ilf; }
-            ui.A(A("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
+            if (ui.TextButton(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
+            if (ui.TextButton(ilj, "+", 18f)) { bgn += ilf; }
+            ui.DrawTextCentered(A("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
             act2 += ilh + ui.A(2f);
-            ui.A(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            ui.DrawTextCentered(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
-        if (ui.b(new Rectangle(px, fmt, dst, @and2), dmm("닫기"), 15f)) { CloseBoard(); return; }
+        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), dmm("닫기"), 15f)) { CloseBoard(); return; }
         var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
         // If the player already holds the top bid (bgj), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
@@ -131,9 +131,9 @@ public partial class MainGame : Game
         bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
-        bool ind = ui.b(@for, "", 15f);
-        ui.A(@for, !iks ? new Color(60, 80, 96) : UiRenderer.A(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.A(bgk ? dmm("보내는 중…") : dmm("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
+        bool ind = ui.TextButton(@for, "", 15f);
+        ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.DrawTextCentered(bgk ? dmm("보내는 중…") : dmm("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
         if (ind)
         {
             if (bgo == null) { ShowNotification(dmm("광고할 사진을 먼저 첨부해 주세요"), null); }
@@ -152,7 +152,7 @@ public partial class MainGame : Game
         if (!HasTickerText()) { return; }
         // A missing entry or icon clears bgt, which closes the viewer.
         if (!cacheSlots.TryGetValue(bgt, out var @in) || @in.icon == null) { bgt = ""; return; }
-        ui.A(@if, 170);
+        ui.DimScreen(@if, 170);
         int @get = @if.Width - ui.A(40f);
         int @is = @if.Height - ui.A(140f);
         // Fits within the viewport minus 40 px across and 140 px down, capped at 3×. For example,
@@ -162,13 +162,13 @@ public partial class MainGame : Game
         int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
         var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
         spriteBatch.Draw(@in.icon, sb, Color.White);
-        ui.A(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
+        ui.DrawTextCentered(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
         int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
         bool dst = @in.path.Length > 0;
         int fmt = dst ? act * 2 + ui.A(12f) : act;
         int @for = (@if.Width - fmt) / 2;
-        if (ui.b(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
-        if (dst && ui.b(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
+        if (ui.TextButton(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
+        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
     {

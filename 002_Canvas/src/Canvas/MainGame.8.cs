@@ -272,7 +272,7 @@ public partial class MainGame : Game
         activeDialog?.DisposeAll();
         altDialog?.DisposeAll();
         ClearToasts();
-        ui?.Dispose();
+        ui?.DisposeResources();
         base.UnloadContent();
     }
 
@@ -433,7 +433,7 @@ public partial class MainGame : Game
     private void DrawFrame(GameTime gameTime)
     {
         MarkDrawStart();
-        ui.BeginFrame();
+        ui.EvictRoundGradients();
         if (!_bootScaleLogged)
         {
             _bootScaleLogged = true;
@@ -553,7 +553,7 @@ public partial class MainGame : Game
         if (fontSystem == null) return;
         float scale = uiScaler.GetLayoutScale(viewport) * uiScale;
         spriteBatch.Begin();
-        ui.Begin(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
+        ui.BeginFrame(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
         // The layout editor replaces the whole interface for this frame.
         if (HasPositionBackup())
         {
@@ -719,11 +719,11 @@ public partial class MainGame : Game
         Vector2 offset = GetPanelOffset("resell", panelWidth, panelHeight, viewport, 12);
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
         resellBounds = panel;
-        ui.f(panel);
+        ui.DrawDefaultPanel(panel);
         TryDragPanel("resell", 59, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
         int left = panel.X + ui.A(16f);
         int contentWidth = panelWidth - ui.A(32f);
-        ui.A(dmm("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+        ui.DrawTextCentered(dmm("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
         int top = panel.Y + ui.A(40f);
         int gridTop = top;
         int sellLeft = (sideBySide ? left : (left + (contentWidth - gridWidth) / 2));
@@ -733,8 +733,8 @@ public partial class MainGame : Game
         for (int i = 0; i < sellRows * 6; i++)
         {
             Rectangle slot = new Rectangle(sellLeft + i % 6 * (cell + gap), top + i / 6 * (cell + gap), cell, cell);
-            ui.A(slot, new Color(0, 0, 0, 210));
-            ui.a(slot, UiRenderer.a(120), ui.A(1f));
+            ui.Fill(slot, new Color(0, 0, 0, 210));
+            ui.DrawOutline(slot, UiRenderer.Steel(120), ui.A(1f));
             if (i < resellItems.Count)
             {
                 Item item = FindItemById(resellItems[i]);
@@ -743,10 +743,10 @@ public partial class MainGame : Game
                     DrawSlot(slot, item);
                     if (item.Quantity > 1)
                     {
-                        ui.A((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
+                        ui.DrawText((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
                     }
                 }
-                if (clickPending && !ui.A() && UiRenderer.A(slot, pointerPosition))
+                if (clickPending && !ui.A() && UiRenderer.Contains(slot, pointerPosition))
                 {
                     clickPending = false;
                     removeIndex = i;
@@ -762,14 +762,14 @@ public partial class MainGame : Game
         // amount once pendingSaleId is zero or more, and otherwise the waiting text.
         string status = (resellBlocked ? dmm("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? dmm("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? A("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : dmm("금액 계산 중…"))));
         int statusY = (sideBySide ? (gridTop + Math.Max(sellHeight, inventoryHeight) + ui.A(6f)) : (top + sellHeight + ui.A(6f)));
-        ui.A(status, new Rectangle(panel.X, statusY, panelWidth, ui.A(16f)), 10f, resellBlocked ? new Color(255, 110, 100) : ((pendingSaleId >= 0 && resellItems.Count > 0) ? new Color(255, 214, 90) : new Color(170, 182, 198)));
+        ui.DrawTextCentered(status, new Rectangle(panel.X, statusY, panelWidth, ui.A(16f)), 10f, resellBlocked ? new Color(255, 110, 100) : ((pendingSaleId >= 0 && resellItems.Count > 0) ? new Color(255, 214, 90) : new Color(170, 182, 198)));
         top = (sideBySide ? gridTop : (statusY + ui.A(18f)));
         int inventoryLeft = (sideBySide ? (left + gridWidth + columnGap) : (left + (contentWidth - gridWidth) / 2));
         int firstRow = DrawScrollbar(new Rectangle(inventoryLeft, top, gridWidth, 5 * (cell + gap)), 6, cell + gap, 5);
         for (int j = firstRow * 6; j < (firstRow + 5) * 6 && j < ResolveSlotCount(); j++)
         {
             Rectangle slot = new Rectangle(inventoryLeft + j % 6 * (cell + gap), top + (j / 6 - firstRow) * (cell + gap), cell, cell);
-            ui.A(slot, UiRenderer.B(150), ui.A(6f));
+            ui.RoundRect(slot, UiRenderer.Ink(150), ui.A(6f));
             Item item = slots[j];
             if (item == null)
             {
@@ -782,19 +782,19 @@ public partial class MainGame : Game
             DrawSlot(slot, item);
             if (locked)
             {
-                ui.A(slot, new Color(0, 0, 0, 150));
+                ui.Fill(slot, new Color(0, 0, 0, 150));
             }
             if (picked)
             {
-                ui.A(slot, new Color(0, 0, 0, 130));
+                ui.Fill(slot, new Color(0, 0, 0, 130));
                 int markSize = (int)((float)slot.Width * 0.52f);
                 ui.DrawCheckBadge(new Rectangle(slot.X + (slot.Width - markSize) / 2, slot.Y + (slot.Height - markSize) / 2, markSize, markSize));
             }
             if (item.Quantity > 1)
             {
-                ui.A((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
+                ui.DrawText((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
             }
-            if (!locked && !picked && clickPending && !ui.A() && UiRenderer.A(slot, pointerPosition))
+            if (!locked && !picked && clickPending && !ui.A() && UiRenderer.Contains(slot, pointerPosition))
             {
                 clickPending = false;
                 // 30 fills the 5 rows of 6 in the sell grid.
@@ -808,7 +808,7 @@ public partial class MainGame : Game
         int buttonHeight = ui.A(38f);
         int buttonWidth = (contentWidth - ui.A(10f)) / 2;
         int y = panel.Bottom - buttonHeight - ui.A(12f);
-        if (ui.b(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
+        if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
         {
             isResellOpen = false;
             resellItems.Clear();
@@ -816,7 +816,7 @@ public partial class MainGame : Game
         }
         // ui.b runs first so the button is always drawn; ConfirmSell is reached only with a click
         // and a non-empty selection.
-        if (ui.b(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), resellBlocked ? dmm("그래도 팔기") : dmm("팔기"), 15f) && resellItems.Count > 0 && ConfirmSale())
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), resellBlocked ? dmm("그래도 팔기") : dmm("팔기"), 15f) && resellItems.Count > 0 && ConfirmSale())
         {
             // Passes the list itself, not a copy.
             gameSession?.SendResell(resellItems);
@@ -837,7 +837,7 @@ public partial class MainGame : Game
         if (!classic && revealProgress <= 0.001f && btn.Count == 0) return;
 
         int size = bar.Width;
-        int gap = ui.Scale(8f);
+        int gap = ui.Sc(8f);
         int top = bar.Bottom + gap;
         float eased = EaseOutCubic(revealProgress);
         // Rebuilt each frame: the pinned keys that exist and are available, in pin order. A key's
@@ -892,17 +892,17 @@ public partial class MainGame : Game
         SpriteFontBase font = fontSystem.GetFont(Math.Max(9, (int)(11f * ui.GetScale())));
         Vector2 size = font.MeasureString(text);
         // Width is never less than height, so a one-character badge is a circle.
-        int height = Math.Max(ui.Scale(17f), rect.Height / 4);
-        int width = Math.Max(height, (int)MathF.Ceiling(size.X) + ui.Scale(10f));
+        int height = Math.Max(ui.Sc(17f), rect.Height / 4);
+        int width = Math.Max(height, (int)MathF.Ceiling(size.X) + ui.Sc(10f));
         // Pinned buttons carry the badge on their left edge, others on the right.
-        int x = leftSide ? rect.X - ui.Scale(4f) : rect.Right - width + ui.Scale(5f);
-        int y = rect.Y - ui.Scale(5f);
+        int x = leftSide ? rect.X - ui.Sc(4f) : rect.Right - width + ui.Sc(5f);
+        int y = rect.Y - ui.Sc(5f);
         var badge = new Rectangle(x, y, width, height);
         int radius = Math.Max(1, height / 2);
-        ui.FillRoundedRect(new Rectangle(badge.X + ui.Scale(1f), badge.Y + ui.Scale(2f), badge.Width, badge.Height), UiHelpers.Rgba(0, 0, 0, Fade(90)), radius);
-        ui.FillRoundedRect(badge, UiHelpers.Rgba(255, 255, 255, Fade(58)), radius);
-        ui.FillRoundedRect(new Rectangle(badge.X + ui.Scale(1f), badge.Y + ui.Scale(1f), badge.Width - ui.Scale(2f), badge.Height - ui.Scale(2f)),
-            UiHelpers.Rgba(228, 76, 96, Fade(232)), Math.Max(1, radius - ui.Scale(1f)));
+        ui.RoundRect(new Rectangle(badge.X + ui.Sc(1f), badge.Y + ui.Sc(2f), badge.Width, badge.Height), UiHelpers.Premul(0, 0, 0, Fade(90)), radius);
+        ui.RoundRect(badge, UiHelpers.Premul(255, 255, 255, Fade(58)), radius);
+        ui.RoundRect(new Rectangle(badge.X + ui.Sc(1f), badge.Y + ui.Sc(1f), badge.Width - ui.Sc(2f), badge.Height - ui.Sc(2f)),
+            UiHelpers.Premul(228, 76, 96, Fade(232)), Math.Max(1, radius - ui.Sc(1f)));
         Vector2 textSize = font.MeasureString(text);
         var pos = new Vector2(badge.X + (badge.Width - textSize.X) / 2f, badge.Y + (badge.Height - textSize.Y) / 2f);
         spriteBatch.DrawString(font, text, pos + new Vector2(1f, 1f), new Color(0, 0, 0, Fade(150)));

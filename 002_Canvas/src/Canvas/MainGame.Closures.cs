@@ -111,20 +111,20 @@ public partial class MainGame : Game
         internal void A(Rectangle bounds, int slot)
         {
             bool locked = slot >= dzd;
-            dzc.ui.A(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
-            dzc.ui.a(bounds, UiRenderer.a(locked ? 60 : 120), dzc.ui.A(1f));
+            dzc.ui.Fill(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
+            dzc.ui.DrawOutline(bounds, UiRenderer.Steel(locked ? 60 : 120), dzc.ui.A(1f));
             if (slot < dzc.pendingIds.Count)
             {
                 Item item = dzc.FindItemById(dzc.pendingIds[slot]);
                 if (item != null) dzc.DrawSlot(bounds, item);
-                if (UiRenderer.A(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.A()) || dzc.autoEquip))
+                if (UiRenderer.Contains(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.A()) || dzc.autoEquip))
                 {
                     dzc.clickPending = false;
                     dzc.autoEquip = false;
                     a = slot;
                 }
             }
-            else if (locked) dzc.ui.A($"Lv{(slot == 3 ? 2 : 3)}", bounds, 10f, new Color(120, 126, 134));
+            else if (locked) dzc.ui.DrawTextCentered($"Lv{(slot == 3 ? 2 : 3)}", bounds, 10f, new Color(120, 126, 134));
         }
     }
 

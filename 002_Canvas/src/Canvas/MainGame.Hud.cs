@@ -62,13 +62,13 @@ namespace Canvas
 				if (x2 + padX * 2f > contentW)
 				{
 					float ellW = contentW - padX * 2f;
-					text = ui.A(text, ellW, 13f);
+					text = ui.Ellipsize(text, ellW, 13f);
 					// The text is re-measured after shortening so the background fits what is
 					// actually drawn.
 					x2 = font.MeasureString(text).X;
 				}
 				Rectangle rect = new Rectangle((int)left, (int)y, (int)Math.Max(60f * s, x2 + padX * 2f), (int)rowH);
-				ui.A(rect, new Color(0, 0, 0) * (0.6f * num), (int)(8f * s));
+				ui.RoundRect(rect, new Color(0, 0, 0) * (0.6f * num), (int)(8f * s));
 				float num4 = y + (rowH - font.LineHeight) / 2f;
 				spriteBatch.DrawString(font, text, new Vector2(MathF.Round((float)rect.X + padX), MathF.Round(num4)), tuple.Item2 * num);
 			}
@@ -101,7 +101,7 @@ namespace Canvas
 			// the black row is drawn.
 			int value = Math.Max(1, a / 2);
 			spriteBatch.Draw(pixelTexture, new Rectangle(x, y, w, value), Color.Black);
-			spriteBatch.Draw(pixelTexture, new Rectangle(x, y + value, w, a - value), UiRenderer.A(255, 255, 255, 13));
+			spriteBatch.Draw(pixelTexture, new Rectangle(x, y + value, w, a - value), UiRenderer.Premul(255, 255, 255, 13));
 		}
 
 		private void DrawChatLog(Viewport viewport, Rectangle rect, float s)
@@ -215,14 +215,14 @@ namespace Canvas
 				spriteBatch.Begin();
 				float num11 = (float)rect.Right - px - dpx;
 				Rectangle rect2 = new Rectangle((int)num11, (int)contentTop, (int)dpx, (int)num6);
-				ui.A(rect2, new Color(0, 0, 0, 70), (int)(dpx / 2f));
+				ui.RoundRect(rect2, new Color(0, 0, 0, 70), (int)(dpx / 2f));
 				// Thumb length is the visible share of the track, with a minimum of two track
 				// widths. Example: 300×300/1000 = 90 px. An offset of 0 puts the thumb at the
 				// bottom.
 				float num12 = Math.Max(dpx * 2f, num6 * num6 / ((float)count2 * num));
 				float num13 = scrollOffset / nlMax;
 				float num14 = num5 - num12 - num13 * (num6 - num12);
-				ui.A(new Rectangle((int)num11, (int)num14, (int)dpx, (int)num12), UiRenderer.A(74, 122, 78, 200), (int)(dpx / 2f));
+				ui.RoundRect(new Rectangle((int)num11, (int)num14, (int)dpx, (int)num12), UiRenderer.Premul(74, 122, 78, 200), (int)(dpx / 2f));
 				spriteBatch.End();
 			}
 		}
@@ -370,7 +370,7 @@ namespace Canvas
 			// Hover is tracked only on desktop, with no active touches and no bar drag. The top
 			// 8·s strip of the bar is excluded; DrawMenuBar treats the same strip as the drag
 			// area.
-			if (!IsMobilePlatform() && base.IsActive && !isResizingChat && TouchPanel.GetState().Count == 0 && UiRenderer.A(layout.GetBar(), pointerPosition))
+			if (!IsMobilePlatform() && base.IsActive && !isResizingChat && TouchPanel.GetState().Count == 0 && UiRenderer.Contains(layout.GetBar(), pointerPosition))
 			{
 				held = pointerPosition.Y >= (float)layout.GetBar().Y + 8f * state.FadeIn;
 			}
@@ -460,7 +460,7 @@ namespace Canvas
 			spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, num), Color.White);
 			spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y + num, hazeRect.Width, num), Color.White * 0.38f);
 			Rectangle rectangle = new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, (int)(8f * s));
-			if (UiRenderer.A(rectangle, pointerPosition) || isResizingChat)
+			if (UiRenderer.Contains(rectangle, pointerPosition) || isResizingChat)
 			{
 				spriteBatch.Draw(barSheenTexture, new Rectangle(hazeRect.X, hazeRect.Y, hazeRect.Width, num), Color.White * 0.6f);
 			}
@@ -491,7 +491,7 @@ namespace Canvas
 				Rectangle rectangle2 = GetButtonBounds("voice", layout.GetVoice(), s);
 				if (flag && isHighlighted)
 				{
-					ui.A(new Vector2((float)rectangle2.X + (float)rectangle2.Width * 0.25f, (float)rectangle2.Bottom - (float)rectangle2.Height * 0.25f), new Vector2((float)rectangle2.Right - (float)rectangle2.Width * 0.25f, (float)rectangle2.Y + (float)rectangle2.Height * 0.25f), MathF.Max(1.5f, 2f * s), UiRenderer.fhc);
+					ui.Line(new Vector2((float)rectangle2.X + (float)rectangle2.Width * 0.25f, (float)rectangle2.Bottom - (float)rectangle2.Height * 0.25f), new Vector2((float)rectangle2.Right - (float)rectangle2.Width * 0.25f, (float)rectangle2.Y + (float)rectangle2.Height * 0.25f), MathF.Max(1.5f, 2f * s), UiRenderer.fhc);
 				}
 				if (hovered2)
 				{
@@ -561,18 +561,18 @@ namespace Canvas
 				// placed 6·s above it.
 				int num12 = Math.Clamp(rect.X + (rect.Width - num10) / 2, (int)(4f * s), viewport.Width - num10 - (int)(4f * s));
 				Rectangle rectangle3 = new Rectangle(num12, rect.Y - num11 - (int)(6f * s), num10, num11);
-				ui.A(rectangle3, UiRenderer.A(20, 14, 10, 235), ui.A(6f));
+				ui.RoundRect(rectangle3, UiRenderer.Premul(20, 14, 10, 235), ui.A(6f));
 				spriteBatch.DrawString(spriteFontBase, text, new Vector2((float)rectangle3.X + 7f * s, (float)rectangle3.Y + 4f * s), UiRenderer.fhd);
 			}
 		}
 
 		private void DrawMenuButton(string key, Rectangle d, bool active, float s, out bool hovered)
 		{
-			hovered = isPointerDown && UiRenderer.A(d, pointerPosition);
+			hovered = isPointerDown && UiRenderer.Contains(d, pointerPosition);
 			hoverProgress.TryGetValue(key, out var value);
 			Color color = (active ? UiRenderer.fhd : Color.Lerp(UiRenderer.fhe, UiRenderer.fhf, value));
 			Rectangle rect = GetButtonBounds(key, d, s);
-			ui.A(key, rect, color, 0.66f);
+			ui.DrawVectorIcon(key, rect, color, 0.66f);
 		}
 
 		private void EnsureGradientTextures()

@@ -36,15 +36,15 @@ void ZoomAt(Vector2 f,float x){float s=Math.Clamp(zoomScale*x,.5f,2f);if(zoomedS
 /// The lower bound is capped at 95% of the viewport so Math.Clamp never gets a minimum above its
 /// maximum, which would throw.
 /// </summary>
-Vector2 ClampToViewport(Vector2 p,Viewport v)=>new(Math.Clamp(p.X,Math.Min(ui.Px(360),v.Width*0.95f),v.Width*0.95f),Math.Clamp(p.Y,Math.Min(ui.Px(240),v.Height*0.95f),v.Height*0.95f));
+Vector2 ClampToViewport(Vector2 p,Viewport v)=>new(Math.Clamp(p.X,Math.Min(ui.Sc(360),v.Width*0.95f),v.Width*0.95f),Math.Clamp(p.Y,Math.Min(ui.Sc(240),v.Height*0.95f),v.Height*0.95f));
 Rectangle CenterRect(Viewport v,int w,int h){var o=new Vector2((v.Width-w)/2f,(v.Height-h)/2f)+CurrentMapState().first;return new((int)o.X,(int)o.Y,w,h);}
-Rectangle GetCornerHandle(Rectangle w){int s=ui.Px(26);return new Rectangle(w.Right-s,w.Bottom-s,s,s);}
+Rectangle GetCornerHandle(Rectangle w){int s=ui.Sc(26);return new Rectangle(w.Right-s,w.Bottom-s,s,s);}
 /// <summary>
 /// The corner handle is tested first so it works on mobile too. The top 44 px band is excluded, and
 /// the right edge wins over the bottom edge.
 /// </summary>
-Vector2 GetResizeDirection(Rectangle w,Vector2 p){if(UiToolkit.Hit(GetCornerHandle(w),p))return Vector2.One;if(IsMobilePlatform()||!UiToolkit.Hit(w,p))return Vector2.Zero;int b=ui.Px(8);if(p.Y<w.Y+ui.Px(44))return Vector2.Zero;if(p.X>=w.Right-b)return Vector2.UnitX;if(p.Y>=w.Bottom-b)return Vector2.UnitY;return Vector2.Zero;}
-bool DrawButton(Rectangle r,string t,bool d){bool over=ui.Button(r,t,13);if(d)ui.FillRounded(new Rectangle(r.X+ui.Px(8),r.Bottom-ui.Px(5),r.Width-ui.Px(16),ui.Px(2)),UiToolkit.Accent(200),ui.Px(1));return over;}
+Vector2 GetResizeDirection(Rectangle w,Vector2 p){if(UiToolkit.Contains(GetCornerHandle(w),p))return Vector2.One;if(IsMobilePlatform()||!UiToolkit.Contains(w,p))return Vector2.Zero;int b=ui.Sc(8);if(p.Y<w.Y+ui.Sc(44))return Vector2.Zero;if(p.X>=w.Right-b)return Vector2.UnitX;if(p.Y>=w.Bottom-b)return Vector2.UnitY;return Vector2.Zero;}
+bool DrawButton(Rectangle r,string t,bool d){bool over=ui.Button(r,t,13);if(d)ui.RoundRect(new Rectangle(r.X+ui.Sc(8),r.Bottom-ui.Sc(5),r.Width-ui.Sc(16),ui.Sc(2)),UiToolkit.Cyan(200),ui.Sc(1));return over;}
 void FocusAt(int f,int x){pendingFocus=new Vector2(f+25,x+25);focusPoint=new Vector2(f,x);focusTimer=3;dragThreshold=5;}
 /// <summary>
 /// The label list is rebuilt at most once per 300 units of p. Between rebuilds the cached labels
@@ -67,64 +67,64 @@ if(d.Generation==5)floatingLabels.Add((q,3,d.Name));else if(d.SourceIndex>0&&fcn
 // Kind 1 shows under filter 0 or 2, kind 2 under 0, 2 or 3, and kind 3 under 0 or 4. Points more
 // than 60 px outside r are culled.
 foreach(var t in floatingLabels){var q=t.Item1;int md=t.Item2;string lb=t.Item3;bool show;switch(md){case 1:show=filterMode==0||filterMode==2;break;case 2:show=filterMode==0||(filterMode>=2&&filterMode<=3);break;case 3:show=filterMode==0||filterMode==4;break;default:show=false;break;}if(!show)continue;var v=g(q);if(v.X<r.X-60||v.Y<r.Y-60||v.X>r.Right+60||v.Y>r.Bottom+60)continue;
-var c=md==3?new Color(255,140,58):md==2?new Color(255,210,74):new Color(62,200,255);this.DrawDot(v,ui.Px(9),c);
-var f=fontSystem.GetFont(Math.Max(9,(int)(10*ui.ScaleFactor())));var ml=f.MeasureString(lb);var pl=new Vector2(v.X-ml.X/2,v.Y+ui.Px(7));
+var c=md==3?new Color(255,140,58):md==2?new Color(255,210,74):new Color(62,200,255);this.DrawDot(v,ui.Sc(9),c);
+var f=fontSystem.GetFont(Math.Max(9,(int)(10*ui.ScaleFactor())));var ml=f.MeasureString(lb);var pl=new Vector2(v.X-ml.X/2,v.Y+ui.Sc(7));
 spriteBatch.DrawString(f,lb,pl+Vector2.One,new Color(0,0,0,220));spriteBatch.DrawString(f,lb,pl,md==3?new Color(255,230,207):md==2?new Color(255,243,214):new Color(234,247,255));}
 // The own marker is drawn last and unfiltered, so it always sits on top.
-var me=g(o);this.DrawDot(me,ui.Px(11),new Color(235,40,40));}
-void DrawDot(Vector2 c,int d,Color g){var o=d+ui.Px(4);ui.FillRounded(new Rectangle((int)c.X-o/2,(int)c.Y-o/2,o,o),Color.White,o/2);ui.FillRounded(new Rectangle((int)c.X-d/2,(int)c.Y-d/2,d,d),g,d/2);}
-void DrawSearchPanel(Rectangle area){ui.DrawPanel(area);int m=ui.Px(10);
-var f=new Rectangle(area.X+m,area.Y+m,area.Width-m*2,ui.Px(34));
-var p=UiToolkit.Hit(f,pointerPosition);ui.FillRounded(f,isRegionEdit?UiToolkit.Accent(110):UiToolkit.Steel(70),ui.Px(7));ui.FillRounded(new Rectangle(f.X+ui.Px(1),f.Y+ui.Px(1),f.Width-ui.Px(2),f.Height-ui.Px(2)),new Color(12,16,26,235),ui.Px(6));
-float qi=f.X+ui.Px(10),qx=f.Y+ui.Px(8);
+var me=g(o);this.DrawDot(me,ui.Sc(11),new Color(235,40,40));}
+void DrawDot(Vector2 c,int d,Color g){var o=d+ui.Sc(4);ui.RoundRect(new Rectangle((int)c.X-o/2,(int)c.Y-o/2,o,o),Color.White,o/2);ui.RoundRect(new Rectangle((int)c.X-d/2,(int)c.Y-d/2,d,d),g,d/2);}
+void DrawSearchPanel(Rectangle area){ui.DrawPanel(area);int m=ui.Sc(10);
+var f=new Rectangle(area.X+m,area.Y+m,area.Width-m*2,ui.Sc(34));
+var p=UiToolkit.Contains(f,pointerPosition);ui.RoundRect(f,isRegionEdit?UiToolkit.Cyan(110):UiToolkit.Steel(70),ui.Sc(7));ui.RoundRect(new Rectangle(f.X+ui.Sc(1),f.Y+ui.Sc(1),f.Width-ui.Sc(2),f.Height-ui.Sc(2)),new Color(12,16,26,235),ui.Sc(6));
+float qi=f.X+ui.Sc(10),qx=f.Y+ui.Sc(8);
 DrawTextField(regionInput,isRegionEdit,qi,qx,14,Localize("건물 이름 검색"),new Color(140,150,164),f);
 // The click must land in the field and be unconsumed. The browser opens only when editing wasn't
 // already active.
-if(ui.Clicked()&&!ui.ClickConsumed()&&p&&UiToolkit.Hit(f,clickPosition)){if(!isRegionEdit)OpenStallBrowser();SetCaretFromPoint(regionInput,qi,clickPosition.X,14);}
-var g=new Rectangle(area.X+m,f.Bottom+ui.Px(8),area.Width-m*2,area.Bottom-m-(f.Bottom+ui.Px(8)));
-int rowH=ui.Px(34);
+if(ui.Clicked()&&!ui.ClickConsumed()&&p&&UiToolkit.Contains(f,clickPosition)){if(!isRegionEdit)OpenStallBrowser();SetCaretFromPoint(regionInput,qi,clickPosition.X,14);}
+var g=new Rectangle(area.X+m,f.Bottom+ui.Sc(8),area.Width-m*2,area.Bottom-m-(f.Bottom+ui.Sc(8)));
+int rowH=ui.Sc(34);
 var vis=new System.Collections.Generic.List<(string,int,int)>();
 foreach(var s in buildingEntries)if(regionInput.IsEmpty||s.Item1.Contains(regionInput.Text,StringComparison.OrdinalIgnoreCase))vis.Add(s);
 if(vis.Count==0){ui.DrawTextCentered(buildingEntries.Count==0?Localize("등록된 건물이 없습니다"):Localize("검색 결과 없음"),g,13,new Color(150,160,172));return;}
-ui.Scroll(77000,g,vis.Count*rowH,ref listScroll);
-var sc=ui.PushClip(g);int fst=g.Y-(int)listScroll;
+ui.ScrollArea(77000,g,vis.Count*rowH,ref listScroll);
+var sc=ui.BeginClip(g);int fst=g.Y-(int)listScroll;
 // fst advances before culling so rows after skipped ones keep their positions. The 3 px cut leaves
 // a gap between rows.
-foreach(var s in vis){var o=new Rectangle(g.X,fst,g.Width,rowH-ui.Px(3));fst+=rowH;
+foreach(var s in vis){var o=new Rectangle(g.X,fst,g.Width,rowH-ui.Sc(3));fst+=rowH;
 if(o.Bottom<g.Y||o.Y>g.Bottom)continue;
 // Hover also requires the pointer inside the list, so clipped parts of rows don't react.
-bool over=UiToolkit.Hit(o,pointerPosition)&&UiToolkit.Hit(g,pointerPosition);ui.FillRounded(o,over?UiToolkit.Accent(70):UiToolkit.Steel(140),ui.Px(6));
-ui.DrawText(s.Item1,new Vector2(o.X+ui.Px(10),o.Y+ui.Px(8)),13,Color.White);
-if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Hit(g,clickPosition)&&UiToolkit.Hit(o,clickPosition))FocusAt(s.Item2,s.Item3);}
-ui.PopClip(sc);}
-void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Px(10),sw=ui.Px(200);
-ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Px(10),w,ui.Px(26)),17,UiToolkit.TextColor);
-if(ui.Button(new Rectangle(p.Right-ui.Px(40),p.Y+ui.Px(8),ui.Px(30),ui.Px(28)),"X",14)){LeaveMap();currentMode=InputState.UpperA;return;}
-var a=new Rectangle(p.X+m,p.Y+ui.Px(44),w-sw-m*3,h-ui.Px(44)-m);viewBounds=a;if(zoomedSize<=0)zoomedSize=zoomScale=1;ui.FillRounded(a,new Color(20,26,36,235),ui.Px(6));
+bool over=UiToolkit.Contains(o,pointerPosition)&&UiToolkit.Contains(g,pointerPosition);ui.RoundRect(o,over?UiToolkit.Cyan(70):UiToolkit.Steel(140),ui.Sc(6));
+ui.DrawText(s.Item1,new Vector2(o.X+ui.Sc(10),o.Y+ui.Sc(8)),13,Color.White);
+if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Contains(g,clickPosition)&&UiToolkit.Contains(o,clickPosition))FocusAt(s.Item2,s.Item3);}
+ui.EndClip(sc);}
+void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Sc(10),sw=ui.Sc(200);
+ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Sc(10),w,ui.Sc(26)),17,UiToolkit.TextColor);
+if(ui.Button(new Rectangle(p.Right-ui.Sc(40),p.Y+ui.Sc(8),ui.Sc(30),ui.Sc(28)),"X",14)){LeaveMap();currentMode=InputState.UpperA;return;}
+var a=new Rectangle(p.X+m,p.Y+ui.Sc(44),w-sw-m*3,h-ui.Sc(44)-m);viewBounds=a;if(zoomedSize<=0)zoomedSize=zoomScale=1;ui.RoundRect(a,new Color(20,26,36,235),ui.Sc(6));
 if(pendingFocus is Vector2 f){viewOffset=f-new Vector2(a.Width,a.Height)/(2*zoomedSize);pendingFocus=null;}
-if(borderWidth!=0&&UiToolkit.Hit(a,pointerPosition))ZoomAt(pointerPosition,MathF.Pow(1.1f,borderWidth/120f));
-Func<Vector2,Vector2> g=q=>new Vector2(a.X,a.Y)+(q-viewOffset)*zoomedSize;var c=ui.PushClip(a);
-if(focusTimer>0)DrawDot(g(focusPoint+new Vector2(25)),ui.Px(14),UiToolkit.Accent(230));
-DrawMarkers(a,gameClock.ElapsedMilliseconds,g,TileCoordToScreen(walker.TileX,walker.TileY));ui.PopClip(c);
+if(borderWidth!=0&&UiToolkit.Contains(a,pointerPosition))ZoomAt(pointerPosition,MathF.Pow(1.1f,borderWidth/120f));
+Func<Vector2,Vector2> g=q=>new Vector2(a.X,a.Y)+(q-viewOffset)*zoomedSize;var c=ui.BeginClip(a);
+if(focusTimer>0)DrawDot(g(focusPoint+new Vector2(25)),ui.Sc(14),UiToolkit.Cyan(230));
+DrawMarkers(a,gameClock.ElapsedMilliseconds,g,TileCoordToScreen(walker.TileX,walker.TileY));ui.EndClip(c);
 int sh=(a.Height-m)/2;DrawSearchPanel(new Rectangle(a.Right+m,a.Y,sw,sh));DrawStallList(new Rectangle(a.Right+m,a.Y+sh+m,sw,sh),a.Width/zoomedSize,a.Height/zoomedSize);}
-void DrawMapDialog(Viewport v){int w=ui.Px(300),h=ui.Px(170);var p=new Rectangle((v.Width-w)/2,(v.Height-h)/2,w,h);boundsRect=p;ui.DrawPanel(p);
-ui.DrawTextCentered(Localize("지도"),new Rectangle(p.X,p.Y+ui.Px(18),w,ui.Px(28)),19,UiToolkit.TextColor);
-ui.DrawTextCentered(mapUnavailable?Localize("이 지역에서는 지도를 볼 수 없어요"):Localize("지도 정보 불러오는 중…"),new Rectangle(p.X,p.Y+ui.Px(58),w,ui.Px(24)),14,new Color(185,198,214));
-int bh=ui.Px(42);if(ui.Button(new Rectangle(p.X+ui.Px(20),p.Bottom-bh-ui.Px(16),w-ui.Px(40),bh),Localize("닫기"),15))currentMode=InputState.UpperA;}
+void DrawMapDialog(Viewport v){int w=ui.Sc(300),h=ui.Sc(170);var p=new Rectangle((v.Width-w)/2,(v.Height-h)/2,w,h);boundsRect=p;ui.DrawPanel(p);
+ui.DrawTextCentered(Localize("지도"),new Rectangle(p.X,p.Y+ui.Sc(18),w,ui.Sc(28)),19,UiToolkit.TextColor);
+ui.DrawTextCentered(mapUnavailable?Localize("이 지역에서는 지도를 볼 수 없어요"):Localize("지도 정보 불러오는 중…"),new Rectangle(p.X,p.Y+ui.Sc(58),w,ui.Sc(24)),14,new Color(185,198,214));
+int bh=ui.Sc(42);if(ui.Button(new Rectangle(p.X+ui.Sc(20),p.Bottom-bh-ui.Sc(16),w-ui.Sc(40),bh),Localize("닫기"),15))currentMode=InputState.UpperA;}
 public bool IsQueued2()=>queuePosition>0;
 /// <summary>
 /// Reset every frame so layout below reads 0 when no banner shows.
 /// </summary>
 void DrawQueueBanner(Viewport v){queueBottom=0;if(queuePosition<=0)return;
-bool portrait=v.Height>v.Width;int left=Math.Max(ui.Px(12),(int)GetSafeTop(portrait)+ui.Px(4))-ui.Px(6);
-int top=(nameTagBottom>0?nameTagBottom:barsBottom>0?barsBottom:Math.Max(ui.Px(12),(int)GetSafeBottom(portrait)+ui.Px(4)))+ui.Px(8);
-string label=LocalizeFormat("입장 대기 {0}번째",queuePosition);int pad=ui.Px(10),ch=ui.Px(26);
-int textW=(int)ui.MeasureText(label,12.5f)+pad*2;
-int btnW=ui.Px(46);
-var r=new Rectangle(left,top,textW+btnW+ui.Px(6),ch);
-ui.FillRounded(r,new Color(28,52,96,190),ui.Px(9));
+bool portrait=v.Height>v.Width;int left=Math.Max(ui.Sc(12),(int)GetSafeTop(portrait)+ui.Sc(4))-ui.Sc(6);
+int top=(nameTagBottom>0?nameTagBottom:barsBottom>0?barsBottom:Math.Max(ui.Sc(12),(int)GetSafeBottom(portrait)+ui.Sc(4)))+ui.Sc(8);
+string label=LocalizeFormat("입장 대기 {0}번째",queuePosition);int pad=ui.Sc(10),ch=ui.Sc(26);
+int textW=(int)ui.MeasureTextWidth(label,12.5f)+pad*2;
+int btnW=ui.Sc(46);
+var r=new Rectangle(left,top,textW+btnW+ui.Sc(6),ch);
+ui.RoundRect(r,new Color(28,52,96,190),ui.Sc(9));
 ui.DrawTextCentered(label,new Rectangle(r.X,r.Y,textW,ch),12.5f,new Color(206,226,255));
-var btn=new Rectangle(r.Right-btnW-ui.Px(4),r.Y+ui.Px(3),btnW,ch-ui.Px(6));
+var btn=new Rectangle(r.Right-btnW-ui.Sc(4),r.Y+ui.Sc(3),btnW,ch-ui.Sc(6));
 // Local queue state is cleared immediately, even when gameSession is null.
 if(ui.Button(btn,Localize("취소"),11.5f)){gameSession?.CancelQueue();queuePosition=0;queueLabel="";}
 queueBottom=r.Bottom;}
@@ -157,5 +157,5 @@ BeginSession();if(!isPaused&&!HasBlockingState())OpenInput();}}
 /// returns true only when it consumed the key.
 /// </summary>
 bool HandleKeyboard(KeyboardState s){if(!isExcelOpen)return false;if(s.IsKeyDown(Keys.Escape)&&!keyboardState.IsKeyDown(Keys.Escape)){ToggleExcel(null);return true;}if(!isPaused&&currentMode==InputState.UpperA&&!HasBlockingState())OpenInput();return false;}
-void HandleExcelClick(Vector2 p){if(isExcelOpen&&UiToolkit.Hit(closeButtonBounds,p))ToggleExcel(null);}
+void HandleExcelClick(Vector2 p){if(isExcelOpen&&UiToolkit.Contains(closeButtonBounds,p))ToggleExcel(null);}
 }}

@@ -29,21 +29,21 @@ namespace Canvas
             messageKind = Math.Clamp(messageKind, 1, maxQty);
 
             ui.DimScreen(vp, 130);
-            int W = ui.Scale(300), H = ui.Scale(262);
+            int W = ui.Sc(300), H = ui.Sc(262);
             Rectangle dlg = new Rectangle((vp.Width - W) / 2, (vp.Height - H) / 2, W, H);
             ui.DrawPanel(dlg);
-            ui.DrawCenteredText(Tr("구매 수량"), new Rectangle(dlg.X, dlg.Y + ui.Scale(14), dlg.Width, ui.Scale(28)), 18f, UiRenderer.TitleColor);
-            ui.DrawCenteredText(item.iconName, new Rectangle(dlg.X, dlg.Y + ui.Scale(48), dlg.Width, ui.Scale(24)), 14f, new Color(200, 214, 232));
+            ui.DrawTextCentered(Tr("구매 수량"), new Rectangle(dlg.X, dlg.Y + ui.Sc(14), dlg.Width, ui.Sc(28)), 18f, UiRenderer.TitleColor);
+            ui.DrawTextCentered(item.iconName, new Rectangle(dlg.X, dlg.Y + ui.Sc(48), dlg.Width, ui.Sc(24)), 14f, new Color(200, 214, 232));
 
-            int btnY = dlg.Y + ui.Scale(82);
-            int btnH = ui.Scale(40);
-            int pad = dlg.X + ui.Scale(20);
-            int innerW = dlg.Width - ui.Scale(40);
-            int sideW = ui.Scale(44);
+            int btnY = dlg.Y + ui.Sc(82);
+            int btnH = ui.Sc(40);
+            int pad = dlg.X + ui.Sc(20);
+            int innerW = dlg.Width - ui.Sc(40);
+            int sideW = ui.Sc(44);
             if (ui.Button(new Rectangle(pad, btnY, sideW, btnH), "‹", 15f)) { CloseQuantityIfOpen(); messageKind = Math.Max(1, messageKind - 1); }
-            if (ui.Button(new Rectangle(dlg.Right - ui.Scale(20) - sideW, btnY, sideW, btnH), "›", 15f)) { CloseQuantityIfOpen(); messageKind = Math.Min(maxQty, messageKind + 1); }
-            Rectangle qtyBox = new Rectangle(pad + sideW + ui.Scale(6), btnY,
-                innerW - (sideW + ui.Scale(6)) * 2, btnH);
+            if (ui.Button(new Rectangle(dlg.Right - ui.Sc(20) - sideW, btnY, sideW, btnH), "›", 15f)) { CloseQuantityIfOpen(); messageKind = Math.Min(maxQty, messageKind + 1); }
+            Rectangle qtyBox = new Rectangle(pad + sideW + ui.Sc(6), btnY,
+                innerW - (sideW + ui.Sc(6)) * 2, btnH);
             // This is a one-shot flag. Desktop opens text entry on the quantity box straight away,
             // while mobile only clears the flag.
             if (pendingSubmit)
@@ -55,43 +55,43 @@ namespace Canvas
                     confirmVisible = true;
                 }
             }
-            bool qtyHov = UiRenderer.Hit(qtyBox, pointerPosition);
+            bool qtyHov = UiRenderer.Contains(qtyBox, pointerPosition);
             if (qtyHov) ui.HandCursor = true;
-            ui.FillRounded(qtyBox, isQuantityOpen ? UiRenderer.Accent(120) : qtyHov ? UiRenderer.Frame(94) : UiRenderer.Ink(180), ui.Scale(6));
-            ui.FillRounded(new Rectangle(qtyBox.X + ui.Scale(1), qtyBox.Y + ui.Scale(1), qtyBox.Width - ui.Scale(2), qtyBox.Height - ui.Scale(2)), UiRenderer.Ink(isQuantityOpen ? 198 : 172), Math.Max(1, ui.Scale(5)));
+            ui.RoundRect(qtyBox, isQuantityOpen ? UiRenderer.Cyan(120) : qtyHov ? UiRenderer.Steel(94) : UiRenderer.Ink(180), ui.Sc(6));
+            ui.RoundRect(new Rectangle(qtyBox.X + ui.Sc(1), qtyBox.Y + ui.Sc(1), qtyBox.Width - ui.Sc(2), qtyBox.Height - ui.Sc(2)), UiRenderer.Ink(isQuantityOpen ? 198 : 172), Math.Max(1, ui.Sc(5)));
             if (isQuantityOpen && IsUiEnabled())
             {
-                SetPendingRequest(qtyBox.X + ui.Scale(10), qtyBox.Y, qtyBox.Width - ui.Scale(20), qtyBox.Height, 20f * ui.ScaleFactor(), false);
+                SetPendingRequest(qtyBox.X + ui.Sc(10), qtyBox.Y, qtyBox.Width - ui.Sc(20), qtyBox.Height, 20f * ui.ScaleFactor(), false);
             }
             else
             {
                 string qtyDisp = isQuantityOpen ? nameInput + "|" : messageKind.ToString();
-                ui.DrawCenteredText($"{qtyDisp} / {maxQty}", new Rectangle(qtyBox.X, qtyBox.Y + ui.Scale(8), qtyBox.Width, ui.Scale(24)), 20f,
+                ui.DrawTextCentered($"{qtyDisp} / {maxQty}", new Rectangle(qtyBox.X, qtyBox.Y + ui.Sc(8), qtyBox.Width, ui.Sc(24)), 20f,
                           Color.White);
             }
             // Clearing clickPending stops the same click from also reaching controls drawn later
             // in the frame.
             if (qtyHov && clickPending && !ui.IsPointerConsumed()) { OpenQuantityDialog(maxQty, qtyBox); clickPending = false; }
-            int row2Y = btnY + btnH + ui.Scale(10);
-            int bh = ui.Scale(30);
-            int bw = (innerW - ui.Scale(10)) / 2;
+            int row2Y = btnY + btnH + ui.Sc(10);
+            int bh = ui.Sc(30);
+            int bw = (innerW - ui.Sc(10)) / 2;
             // A quantity of 1 counts as 0 here, so the first press gives 10 rather than 11. For
             // example 1 becomes 10, 10 becomes 20, and the result is capped at maxQty.
             if (ui.Button(new Rectangle(pad, row2Y, bw, bh), "+10", 15f)) { CloseQuantityIfOpen(); messageKind = Math.Min(maxQty, (messageKind == 1 ? 0 : messageKind) + 10); }
-            if (ui.Button(new Rectangle(pad + bw + ui.Scale(10), row2Y, bw, bh), Tr("최대"), 15f)) { CloseQuantityIfOpen(); messageKind = maxQty; }
+            if (ui.Button(new Rectangle(pad + bw + ui.Sc(10), row2Y, bw, bh), Tr("최대"), 15f)) { CloseQuantityIfOpen(); messageKind = maxQty; }
 
             bool pF = item.sellPrice > 0;
             // A positive sellPrice means the total is priced in 다이아, otherwise buyPrice in BN, and
             // the label and colour below follow the same choice.
             long total = (pF ? item.sellPrice : item.buyPrice) * messageKind;
-            ui.DrawCenteredText(pF ? TrFormat("합계: {0:#,##0} 다이아", new object[] { total }) : TrFormat("합계: {0:#,##0} BN", new object[] { total }),
-                      new Rectangle(dlg.X, row2Y + bh + ui.Scale(8), dlg.Width, ui.Scale(22)), 14f,
+            ui.DrawTextCentered(pF ? TrFormat("합계: {0:#,##0} 다이아", new object[] { total }) : TrFormat("합계: {0:#,##0} BN", new object[] { total }),
+                      new Rectangle(dlg.X, row2Y + bh + ui.Sc(8), dlg.Width, ui.Sc(22)), 14f,
                       pF ? new Color(150, 220, 255) : new Color(255, 210, 120));
 
-            int footY = dlg.Bottom - btnH - ui.Scale(14);
-            int fw = (innerW - ui.Scale(10)) / 2;
+            int footY = dlg.Bottom - btnH - ui.Sc(14);
+            int fw = (innerW - ui.Sc(10)) / 2;
             if (ui.Button(new Rectangle(pad, footY, fw, btnH), Tr("취소"), 15f)) ResetPurchaseState();
-            if (ui.Button(new Rectangle(pad + fw + ui.Scale(10), footY, fw, btnH), Tr("구입"), 15f)) ConfirmPurchase();
+            if (ui.Button(new Rectangle(pad + fw + ui.Sc(10), footY, fw, btnH), Tr("구입"), 15f)) ConfirmPurchase();
         }
 
         private void ConfirmPurchase()
@@ -212,31 +212,31 @@ namespace Canvas
         private void DrawStallListings(Viewport vp)
         {
             TextFilter filter = new TextFilter();
-            int swW = Math.Min(ui.Scale(440), vp.Width - ui.Scale(16)), swH = Math.Min(ui.Scale(540), vp.Height - ui.Scale(24));
+            int swW = Math.Min(ui.Sc(440), vp.Width - ui.Sc(16)), swH = Math.Min(ui.Sc(540), vp.Height - ui.Sc(24));
             Vector2 cOff = GetPanelOffset("stallitems", swW, swH, vp, 12);
             Rectangle panel = new Rectangle((vp.Width - swW) / 2 + (int)cOff.X, (vp.Height - swH) / 2 + (int)cOff.Y, swW, swH);
             panelBounds2 = panel;
             ui.DrawPanel(panel);
-            TryDragPanel("stallitems", 93, new Rectangle(panel.X, panel.Y, swW, ui.Scale(34)));
-            int cX = panel.X + ui.Scale(12); int cW = swW - ui.Scale(24);
+            TryDragPanel("stallitems", 93, new Rectangle(panel.X, panel.Y, swW, ui.Sc(34)));
+            int cX = panel.X + ui.Sc(12); int cW = swW - ui.Sc(24);
 
             filter.SearchText = freeInput.Text.Trim();
             // With an empty search, filt is chatLog itself rather than a copy. FindAll returns a
             // new list.
             List<SearchableItem> filt = filter.SearchText.Length == 0 ? chatLog
                 : chatLog.FindAll(filter.Matches);
-            ui.DrawCenteredText(filter.SearchText.Length == 0 ? TrFormat("이 맵 좌판 물품 {0}", new object[] { chatLog.Count })
-                : TrFormat("이 맵 좌판 물품 {0}/{1}", new object[] { filt.Count, chatLog.Count }), new Rectangle(panel.X, panel.Y + ui.Scale(8), swW, ui.Scale(24)), 16f, UiRenderer.TitleColor);
-            int rY = panel.Y + ui.Scale(38); int btnH2 = ui.Scale(28); int sw2 = (cW - ui.Scale(8)) / 2;
+            ui.DrawTextCentered(filter.SearchText.Length == 0 ? TrFormat("이 맵 좌판 물품 {0}", new object[] { chatLog.Count })
+                : TrFormat("이 맵 좌판 물품 {0}/{1}", new object[] { filt.Count, chatLog.Count }), new Rectangle(panel.X, panel.Y + ui.Sc(8), swW, ui.Sc(24)), 16f, UiRenderer.TitleColor);
+            int rY = panel.Y + ui.Sc(38); int btnH2 = ui.Sc(28); int sw2 = (cW - ui.Sc(8)) / 2;
             string arr = sortDescending ? "▲" : "▼";
             if (ui.Button(new Rectangle(cX, rY, sw2, btnH2), sortByPrice ? Tr("가격순") : Tr("가격순") + " " + arr, 12f)) SetSortKey(false);
-            if (ui.Button(new Rectangle(cX + sw2 + ui.Scale(8), rY, sw2, btnH2), sortByPrice ? Tr("이름순") + " " + arr : Tr("이름순"), 12f)) SetSortKey(true);
-            rY += btnH2 + ui.Scale(6);
-            Rectangle sR = new Rectangle(cX, rY, cW, ui.Scale(32));
-            bool sHov = UiRenderer.Hit(sR, pointerPosition);
-            ui.FillRounded(sR, isFreeEdit ? UiRenderer.Accent(110) : sHov ? UiRenderer.Accent(72) : UiRenderer.Frame(70), ui.Scale(7));
-            ui.FillRounded(new Rectangle(sR.X + ui.Scale(1), sR.Y + ui.Scale(1), sR.Width - ui.Scale(2), sR.Height - ui.Scale(2)), new Color(12, 16, 26, 235), ui.Scale(6));
-            float sX = sR.X + ui.Scale(10); float sY = sR.Y + ui.Scale(7);
+            if (ui.Button(new Rectangle(cX + sw2 + ui.Sc(8), rY, sw2, btnH2), sortByPrice ? Tr("이름순") + " " + arr : Tr("이름순"), 12f)) SetSortKey(true);
+            rY += btnH2 + ui.Sc(6);
+            Rectangle sR = new Rectangle(cX, rY, cW, ui.Sc(32));
+            bool sHov = UiRenderer.Contains(sR, pointerPosition);
+            ui.RoundRect(sR, isFreeEdit ? UiRenderer.Cyan(110) : sHov ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.Sc(7));
+            ui.RoundRect(new Rectangle(sR.X + ui.Sc(1), sR.Y + ui.Sc(1), sR.Width - ui.Sc(2), sR.Height - ui.Sc(2)), new Color(12, 16, 26, 235), ui.Sc(6));
+            float sX = sR.X + ui.Sc(10); float sY = sR.Y + ui.Sc(7);
             DrawTextField(freeInput, isFreeEdit, sX, sY, 13f, Tr("물건·판매자 이름 검색"), new Color(140, 150, 164), sR);
             if (clickPending && sHov) { if (!isFreeEdit) FocusSearch(); clickPending = false; SetCaretFromPoint(freeInput, sX, pointerPosition.X, 13f); }
 
@@ -254,58 +254,58 @@ namespace Canvas
             // once.
             if (searchDebounceTime >= 0f && elapsedTime >= searchDebounceTime) SetSearchText(filter.SearchText);
 
-            rY = sR.Bottom + ui.Scale(6);
-            int footH = ui.Scale(50);
+            rY = sR.Bottom + ui.Sc(6);
+            int footH = ui.Sc(50);
             Rectangle agR = new Rectangle(cX, rY, cW, panel.Bottom - footH - rY);
-            int listItemH = ui.Scale(48);
+            int listItemH = ui.Sc(48);
             if (filt.Count == 0)
             {
                 // The order of checks picks the most basic cause first: no connection, then not
                 // loaded, then no matches versus an empty map.
                 string em = !IsOnline() ? Tr("연결 중…") : !isListingLoaded ? Tr("불러오는 중…") : chatLog.Count > 0 ? Tr("검색 결과가 없어요") : Tr("이 맵에 펼쳐진 좌판이 없어요");
-                ui.DrawCenteredText(em, new Rectangle(agR.X, agR.Y + ui.Scale(16), agR.Width, ui.Scale(20)), 12f, new Color(180, 190, 204));
+                ui.DrawTextCentered(em, new Rectangle(agR.X, agR.Y + ui.Sc(16), agR.Width, ui.Sc(20)), 12f, new Color(180, 190, 204));
             }
             else
             {
-                ui.HandleScroll(93, agR, filt.Count * listItemH, ref listScrollOffset3);
-                Rectangle saveClip = ui.PushClip(agR); int yy = agR.Y - (int)listScrollOffset3;
-                int gW = ui.Scale(56);
+                ui.ScrollArea(93, agR, filt.Count * listItemH, ref listScrollOffset3);
+                Rectangle saveClip = ui.BeginClip(agR); int yy = agR.Y - (int)listScrollOffset3;
+                int gW = ui.Sc(56);
                 foreach (SearchableItem s in filt)
                 {
-                    Rectangle row = new Rectangle(agR.X, yy, agR.Width, listItemH - ui.Scale(4)); yy += listItemH;
+                    Rectangle row = new Rectangle(agR.X, yy, agR.Width, listItemH - ui.Sc(4)); yy += listItemH;
                     // yy is advanced before this skip, so rows below an off-screen row keep their
                     // positions.
                     if (row.Bottom <= agR.Y || row.Y >= agR.Bottom) continue;
                     // Rows can extend past the clipped list area, so hover also requires the
                     // pointer to be inside it.
-                    bool rHov = UiRenderer.Hit(row, pointerPosition) && UiRenderer.Hit(agR, pointerPosition);
-                    ui.FillRounded(row, rHov ? UiRenderer.Rgba(60, 80, 104, 210) : UiRenderer.Rgba(24, 28, 36, 190), ui.Scale(6));
-                    Rectangle ico = new Rectangle(row.X + ui.Scale(4), row.Y + ui.Scale(2), row.Height - ui.Scale(4), row.Height - ui.Scale(4));
+                    bool rHov = UiRenderer.Contains(row, pointerPosition) && UiRenderer.Contains(agR, pointerPosition);
+                    ui.RoundRect(row, rHov ? UiRenderer.Premul(60, 80, 104, 210) : UiRenderer.Premul(24, 28, 36, 190), ui.Sc(6));
+                    Rectangle ico = new Rectangle(row.X + ui.Sc(4), row.Y + ui.Sc(2), row.Height - ui.Sc(4), row.Height - ui.Sc(4));
                     DrawPartSprite(ico, s.File, s.Icon, s.Hc, false);
-                    int tX = ico.Right + ui.Scale(6);
+                    int tX = ico.Right + ui.Sc(6);
                     string nm2 = s.Qty > 1 ? $"{s.Name} x{s.Qty}" : s.Name;
-                    ui.DrawText(nm2, new Vector2(tX, row.Y + ui.Scale(5)), 12.5f, Color.White);
-                    ui.DrawText(TrFormat("{0:#,0} BN · {1}", new object[] { s.Price, s.SellerName }), new Vector2(tX, row.Y + ui.Scale(23)), 11f, new Color(255, 214, 90));
-                    Rectangle gR = new Rectangle(row.Right - gW - ui.Scale(6), row.Y + (row.Height - ui.Scale(28)) / 2, gW, ui.Scale(28));
-                    bool gHov = UiRenderer.Hit(gR, pointerPosition) && UiRenderer.Hit(agR, pointerPosition);
-                    ui.FillRounded(gR, gHov ? UiRenderer.Accent(200) : UiRenderer.Accent(130), ui.Scale(6));
-                    ui.DrawCenteredText(Tr("열기"), gR, 12f, Color.White);
+                    ui.DrawText(nm2, new Vector2(tX, row.Y + ui.Sc(5)), 12.5f, Color.White);
+                    ui.DrawText(TrFormat("{0:#,0} BN · {1}", new object[] { s.Price, s.SellerName }), new Vector2(tX, row.Y + ui.Sc(23)), 11f, new Color(255, 214, 90));
+                    Rectangle gR = new Rectangle(row.Right - gW - ui.Sc(6), row.Y + (row.Height - ui.Sc(28)) / 2, gW, ui.Sc(28));
+                    bool gHov = UiRenderer.Contains(gR, pointerPosition) && UiRenderer.Contains(agR, pointerPosition);
+                    ui.RoundRect(gR, gHov ? UiRenderer.Cyan(200) : UiRenderer.Cyan(130), ui.Sc(6));
+                    ui.DrawTextCentered(Tr("열기"), gR, 12f, Color.White);
                     // Both the current pointer and the press position must be on the button, and
                     // the click is consumed so only one stall opens.
-                    if ((clickPending && !ui.IsPointerConsumed()) && gHov && UiRenderer.Hit(gR, clickPosition)) { clickPending = false; gameSession?.RequestStallView(s.Seller); }
+                    if ((clickPending && !ui.IsPointerConsumed()) && gHov && UiRenderer.Contains(gR, clickPosition)) { clickPending = false; gameSession?.RequestStallView(s.Seller); }
                 }
-                ui.PopClip(saveClip);
+                ui.EndClip(saveClip);
                 ui.DrawScrollHint(agR, filt.Count * listItemH, listScrollOffset3, elapsedTime);
             }
             // The server sent only part of the total, so the user is told that a search covers
             // everything.
             if (totalListings > chatLog.Count)
-                ui.DrawCenteredText(TrFormat("가장 싼 {0}개만 보여요 (전체 {1}개) — 검색하면 전체에서 찾아요", new object[] { chatLog.Count, totalListings }), new Rectangle(panel.X, agR.Bottom + ui.Scale(2), swW, ui.Scale(14)), 10f, new Color(170, 182, 198));
+                ui.DrawTextCentered(TrFormat("가장 싼 {0}개만 보여요 (전체 {1}개) — 검색하면 전체에서 찾아요", new object[] { chatLog.Count, totalListings }), new Rectangle(panel.X, agR.Bottom + ui.Sc(2), swW, ui.Sc(14)), 10f, new Color(170, 182, 198));
 
-            int gbH = ui.Scale(36);
-            int gbY = panel.Bottom - gbH - ui.Scale(10);
+            int gbH = ui.Sc(36);
+            int gbY = panel.Bottom - gbH - ui.Sc(10);
             if (ui.Button(new Rectangle(cX, gbY, sw2, gbH), Tr("닫기"), 15f)) CloseSearch();
-            if (ui.Button(new Rectangle(cX + sw2 + ui.Scale(8), gbY, sw2, gbH), Tr("새로고침"), 15f)) SetSearchText(lastSearch);
+            if (ui.Button(new Rectangle(cX + sw2 + ui.Sc(8), gbY, sw2, gbH), Tr("새로고침"), 15f)) SetSearchText(lastSearch);
         }
 
         // ── Own stall ─────────────────────────────────────────────────

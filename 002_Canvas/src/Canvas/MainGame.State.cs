@@ -95,7 +95,7 @@ public partial class MainGame : Game {
 
     private bool IsInfoButtonClicked(Rectangle frame) {
         var size = ui.A(34f);
-        return ui.a(new Rectangle(frame.Right - size - ui.A(8f), frame.Y + ui.A(8f), size, size), false);
+        return ui.CloseButton(new Rectangle(frame.Right - size - ui.A(8f), frame.Y + ui.A(8f), size, size), false);
     }
 
     private void EndJobSession(bool failed = false) {
@@ -166,19 +166,19 @@ public partial class MainGame : Game {
             wasGaugeHeld = true;
             DispatchCommand(Severity.Error);
         }
-        var held = pointerDown && x.A(minigameBounds, pointerPosition);
+        var held = pointerDown && x.Contains(minigameBounds, pointerPosition);
         if (!isPaused) {
             var keyboard = Keyboard.GetState();
             held |= IsKeyActive(keyboard, Keys.OemComma) || IsKeyActive(keyboard, Keys.OemPeriod) || IsKeyActive(keyboard, Keys.N) || IsKeyActive(keyboard, Keys.M);
         }
-        if (base.IsActive && x.A(minigameBounds, pointerPosition)) {
+        if (base.IsActive && x.Contains(minigameBounds, pointerPosition)) {
             held |= Mouse.GetState().RightButton == ButtonState.Pressed;
         }
         if (gaugeState == 3) {
             gaugeCooldown += elapsed;
             // In state 3 any hold, a click inside the frame, or 8 s of waiting ends the gauge.
             // gaugeTime does not advance here.
-            if (held || (clickPending && x.A(minigameBounds, pointerPosition)) || gaugeCooldown >= 8f) {
+            if (held || (clickPending && x.Contains(minigameBounds, pointerPosition)) || gaugeCooldown >= 8f) {
                 gaugeState = 2;
                 return false;
             }
@@ -219,19 +219,19 @@ public partial class MainGame : Game {
         var waiting = gaugeState == 3;
         var tint = waiting ? new Color(96, 190, 96) : isGaugeActive ? new Color(214, 72, 60) : new Color(236, 178, 52);
         var thickness = Math.Max(2, ui.A(3f));
-        ui.A(new Rectangle(frame.X, frame.Y, frame.Width, thickness), tint);
-        ui.A(new Rectangle(frame.X, frame.Bottom - thickness, frame.Width, thickness), tint);
-        ui.A(new Rectangle(frame.X, frame.Y, thickness, frame.Height), tint);
-        ui.A(new Rectangle(frame.Right - thickness, frame.Y, thickness, frame.Height), tint);
+        ui.Fill(new Rectangle(frame.X, frame.Y, frame.Width, thickness), tint);
+        ui.Fill(new Rectangle(frame.X, frame.Bottom - thickness, frame.Width, thickness), tint);
+        ui.Fill(new Rectangle(frame.X, frame.Y, thickness, frame.Height), tint);
+        ui.Fill(new Rectangle(frame.Right - thickness, frame.Y, thickness, frame.Height), tint);
         var banner = new Rectangle(frame.X + ui.A(6f), frame.Y + ui.A(4f), frame.Width - ui.A(54f), ui.A(30f));
-        ui.A(banner, tint, ui.A(6f));
+        ui.RoundRect(banner, tint, ui.A(6f));
         var secondsLeft = Math.Max(1, (int) MathF.Ceiling(gaugeCharge));
         var message = isGaugeActive ? dmm("손을 떼야 다시 시작해요") : dmm("잠깐! 손을 떼고 기다려 주세요");
         if (waiting) {
-            ui.A(dmm("이제 눌러서 이어 하세요"), banner, 15f, new Color(10, 40, 10));
+            ui.DrawTextCentered(dmm("이제 눌러서 이어 하세요"), banner, 15f, new Color(10, 40, 10));
             return;
         }
-        ui.A($"{message}  {secondsLeft}", banner, 15f, isGaugeActive ? Color.White : new Color(40, 28, 0));
+        ui.DrawTextCentered($"{message}  {secondsLeft}", banner, 15f, isGaugeActive ? Color.White : new Color(40, 28, 0));
     }
 
     private bool UpdateMinigame(Viewport viewport) {
@@ -297,10 +297,10 @@ public partial class MainGame : Game {
         // Stored for the gauge and pointer hit tests, so this must run before UpdateGauge reads it
         // on the next frame.
         minigameBounds = frame;
-        ui.A(new Rectangle(frame.X - ui.A(2f), frame.Y - ui.A(2f), frameWidth + ui.A(4f), frameHeight + ui.A(4f)), new Color(58, 108, 46), ui.A(10f));
-        ui.A(frame, new Color(23, 59, 21), ui.A(9f));
-        ui.C(frame);
-        ui.A(title, new Rectangle(frame.X, frame.Y + ui.A(8f), frameWidth, ui.A(24f)), 16f, Color.White);
+        ui.RoundRect(new Rectangle(frame.X - ui.A(2f), frame.Y - ui.A(2f), frameWidth + ui.A(4f), frameHeight + ui.A(4f)), new Color(58, 108, 46), ui.A(10f));
+        ui.RoundRect(frame, new Color(23, 59, 21), ui.A(9f));
+        ui.CapturePanel(frame);
+        ui.DrawTextCentered(title, new Rectangle(frame.X, frame.Y + ui.A(8f), frameWidth, ui.A(24f)), 16f, Color.White);
         return frame;
     }
 
@@ -349,20 +349,20 @@ public partial class MainGame : Game {
         frame.Owner = this;
         var remaining = timeLimit > 0f ? MathHelper.Clamp(remainingSeconds / timeLimit, 0f, 1f) : 0f;
         frame.Scale = frame.Rect.Height / 37f;
-        ui.A(frame.Rect, new Color(0, 0, 0), Thickness(4f, ref frame));
-        ui.A(InsetRect(1f, ref frame), new Color(86, 132, 94), Thickness(3.5f, ref frame));
+        ui.RoundRect(frame.Rect, new Color(0, 0, 0), Thickness(4f, ref frame));
+        ui.RoundRect(InsetRect(1f, ref frame), new Color(86, 132, 94), Thickness(3.5f, ref frame));
         DrawFramedPanel(new Color(160, 60, 30), new Color(192, 126, 104), new Color(206, 174, 150), new Color(184, 118, 80), new Color(158, 52, 36), ref frame);
         // The bar art is 37 rows tall and 35 of them show time. At 50% remaining, 37 − 17 = 20
         // rows are covered, and even a full bar keeps 2 rows covered.
         var emptyRows = 37 - (int) (remaining * 35f);
         if (emptyRows > 0) {
-            var clip = ui.d(new Rectangle(frame.Rect.X, frame.Rect.Y, frame.Rect.Width, (int) MathF.Round(emptyRows * frame.Scale)));
+            var clip = ui.BeginClip(new Rectangle(frame.Rect.X, frame.Rect.Y, frame.Rect.Width, (int) MathF.Round(emptyRows * frame.Scale)));
             DrawFramedPanel(new Color(8, 56, 16), new Color(99, 125, 99), new Color(148, 170, 140), new Color(70, 118, 72), new Color(44, 96, 52), ref frame);
-            ui.E(clip);
+            ui.EndClip(clip);
         }
         var seconds = (int) MathF.Max(0f, remainingSeconds);
         // For example, 125 s shows "2:05". The text turns red at 10 s or less.
-        ui.A($"{seconds / 60}:{seconds % 60:D2}", new Vector2(frame.Rect.X, frame.Rect.Y + 42f * scale), 12f, seconds <= 10 ? new Color(240, 120, 120) : Color.White);
+        ui.DrawText($"{seconds / 60}:{seconds % 60:D2}", new Vector2(frame.Rect.X, frame.Rect.Y + 42f * scale), 12f, seconds <= 10 ? new Color(240, 120, 120) : Color.White);
     }
 
     private void DrawProgressBar(Rectangle bounds, float progress) {
@@ -371,13 +371,13 @@ public partial class MainGame : Game {
         frame.Owner = this;
         progress = MathHelper.Clamp(progress, 0f, 1f);
         frame.Scale = frame.Rect.Height / 27f;
-        ui.A(frame.Rect, new Color(0, 0, 0), HalfHeight(frame.Rect));
+        ui.RoundRect(frame.Rect, new Color(0, 0, 0), HalfHeight(frame.Rect));
         var outer = InsetRect(1f, ref frame);
-        ui.A(outer, new Color(90, 158, 107), new Color(41, 105, 57), HalfHeight(outer), (byte) 0);
+        ui.RoundGradient(outer, new Color(90, 158, 107), new Color(41, 105, 57), HalfHeight(outer), (byte) 0);
         var middle = InsetRect(2.5f, ref frame);
-        ui.A(middle, new Color(0, 56, 8), HalfHeight(middle));
+        ui.RoundRect(middle, new Color(0, 56, 8), HalfHeight(middle));
         var inner = InsetRect(7f, ref frame);
-        ui.A(inner, new Color(0, 14, 0), HalfHeight(inner));
+        ui.RoundRect(inner, new Color(0, 14, 0), HalfHeight(inner));
         frame.Bounds = InsetRect(8f, ref frame);
         DrawBarGloss(new Color(140, 182, 120), new Color(104, 160, 64), new Color(24, 66, 6), new Color(181, 199, 189), frame.Rect, ref frame);
         // A 5/175 stub plus 170/175 of the width scaled by progress. 0.5 fills 90/175 ≈ 51%, and
@@ -385,9 +385,9 @@ public partial class MainGame : Game {
         var fillWidth = (int) MathF.Round((5f + progress * 170f) / 175f * frame.Rect.Width);
         if (progress > 0f) {
             var fill = new Rectangle(frame.Rect.X, frame.Rect.Y, fillWidth, frame.Rect.Height);
-            var clip = ui.d(fill);
+            var clip = ui.BeginClip(fill);
             DrawBarGloss(new Color(222, 207, 132), new Color(198, 195, 90), new Color(115, 105, 33), new Color(255, 223, 189), fill, ref frame);
-            ui.E(clip);
+            ui.EndClip(clip);
         }
     }
     private static void ListJobDescriptions() {
@@ -438,23 +438,23 @@ public partial class MainGame : Game {
         if (activeDialogText is not null) {
             return;
         }
-        ui.A(viewport, (byte) 150);
+        ui.DimScreen(viewport, (byte) 150);
         var panelWidth = Math.Min(ui.A(440f), viewport.Width - ui.A(16f));
         var panelHeight = Math.Min(ui.A(420f), viewport.Height - ui.A(24f));
         var panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
-        ui.f(panel);
+        ui.DrawDefaultPanel(panel);
         var left = panel.X + ui.A(14f);
         var contentWidth = panelWidth - ui.A(28f);
-        ui.A(dmm("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, x.fhh);
+        ui.DrawTextCentered(dmm("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, x.fhh);
         var top = panel.Y + ui.A(42f);
         var tabWidth = (contentWidth - ui.A(16f)) / 3;
         for (var tier = 1; tier <= 3; tier++) {
             var tab = new Rectangle(left + (tier - 1) * (tabWidth + ui.A(8f)), top, tabWidth, ui.A(30f));
-            if (ui.b(tab, A("{0}차직업", new object[] { tier }), 13f)) {
+            if (ui.TextButton(tab, A("{0}차직업", new object[] { tier }), 13f)) {
                 jobStage = tier;
             }
             if (jobStage == tier) {
-                ui.a(tab, x.C(220), ui.A(2f));
+                ui.DrawOutline(tab, x.Cyan(220), ui.A(2f));
             }
         }
         top += ui.A(40f);
@@ -465,26 +465,26 @@ public partial class MainGame : Game {
             if (JobDefinitions.First(matcher.Matches).GetTier() == jobStage) {
                 var owned = jobs.Any(matcher.Matches);
                 var row = new Rectangle(left, top, contentWidth, ui.A(66f));
-                ui.A(row, new Color(50, 50, 50, 235), ui.A(6f));
+                ui.RoundRect(row, new Color(50, 50, 50, 235), ui.A(6f));
                 var icon = GetTextureCache().GetTexture("j0022", info.Id() * 2 + 8);
                 if (icon is not null) {
                     spriteBatch.Draw(icon, new Rectangle(row.X + ui.A(8f), row.Y + ui.A(13f), ui.A(40f), ui.A(40f)), Color.White);
                 }
                 var textLeft = row.X + ui.A(56f);
                 var buttonLeft = row.Right - ui.A(96f);
-                ui.A(dmm(info.Title()), new Vector2(textLeft, row.Y + ui.A(8f)), 14f, info.TitleColor());
-                ui.a(dmm(info.Description()), new Rectangle(textLeft, row.Y + ui.A(30f), buttonLeft - textLeft - ui.A(6f), row.Height - ui.A(34f)), 10f, new Color(200, 208, 218));
+                ui.DrawText(dmm(info.Title()), new Vector2(textLeft, row.Y + ui.A(8f)), 14f, info.TitleColor());
+                ui.DrawWrappedText(dmm(info.Description()), new Rectangle(textLeft, row.Y + ui.A(30f), buttonLeft - textLeft - ui.A(6f), row.Height - ui.A(34f)), 10f, new Color(200, 208, 218));
                 var button = new Rectangle(buttonLeft, row.Y + ui.A(16f), ui.A(86f), ui.A(34f));
                 if (owned) {
-                    ui.A(dmm("보유중"), button, 12f, new Color(150, 160, 175));
-                } else if (ui.b(button, dmm("직업 얻기"), 12f)) {
+                    ui.DrawTextCentered(dmm("보유중"), button, 12f, new Color(150, 160, 175));
+                } else if (ui.TextButton(button, dmm("직업 얻기"), 12f)) {
                     ConfirmJobChange(info.Id());
                 }
                 top += ui.A(72f);
             }
         }
         var closeHeight = ui.A(36f);
-        if (ui.b(new Rectangle(left, panel.Bottom - closeHeight - ui.A(10f), contentWidth, closeHeight), dmm("닫기"), 15f)) {
+        if (ui.TextButton(new Rectangle(left, panel.Bottom - closeHeight - ui.A(10f), contentWidth, closeHeight), dmm("닫기"), 15f)) {
             isJobDialogOpen = false;
         }
     }

@@ -85,9 +85,9 @@ namespace Canvas
             }
 
             bool portrait = viewport.Height > viewport.Width;
-            int x = System.Math.Max(this.ui.Scale(12f), (int)this.GetSafeTop(portrait) + this.ui.Scale(4f)) - this.ui.Scale(6f);
+            int x = System.Math.Max(this.ui.Sc(12f), (int)this.GetSafeTop(portrait) + this.ui.Sc(4f)) - this.ui.Sc(6f);
             // When an earlier bar set barsBottom, this bar stacks under it.
-            int y = (this.barsBottom > 0 ? this.barsBottom : System.Math.Max(this.ui.Scale(12f), (int)this.GetSafeBottom(portrait) + this.ui.Scale(4f))) + this.ui.Scale(6f);
+            int y = (this.barsBottom > 0 ? this.barsBottom : System.Math.Max(this.ui.Sc(12f), (int)this.GetSafeBottom(portrait) + this.ui.Sc(4f))) + this.ui.Sc(6f);
             // The X shown is GetX halved with integer division, so 301 shows as 150.
             string text = string.Concat(this.statusText.Length > 0 ? string.Concat(this.statusText, "   ") : "", $"X {this.walker.TileX / 2} · Y {this.walker.TileY}");
             if (this.pendingCount > 0)
@@ -95,11 +95,11 @@ namespace Canvas
                 text = string.Concat(text, "   ", FormatText("열라달려 {0}", new object[] { this.pendingCount }));
             }
 
-            int padding = this.ui.Scale(7f);
-            int width = (int)this.ui.MeasureText(text, 12f) + padding * 2;
-            int height = this.ui.Scale(20f);
-            this.ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(x, y, width, height), new Microsoft.Xna.Framework.Color(0, 0, 0, 100), this.ui.Scale(7f));
-            this.ui.DrawCenteredText(text, new Microsoft.Xna.Framework.Rectangle(x, y, width, height), 12f, this.pendingCount > 0 ? new Microsoft.Xna.Framework.Color(255, 225, 120) : new Microsoft.Xna.Framework.Color(220, 230, 240));
+            int padding = this.ui.Sc(7f);
+            int width = (int)this.ui.MeasureTextWidth(text, 12f) + padding * 2;
+            int height = this.ui.Sc(20f);
+            this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(x, y, width, height), new Microsoft.Xna.Framework.Color(0, 0, 0, 100), this.ui.Sc(7f));
+            this.ui.DrawTextCentered(text, new Microsoft.Xna.Framework.Rectangle(x, y, width, height), 12f, this.pendingCount > 0 ? new Microsoft.Xna.Framework.Color(255, 225, 120) : new Microsoft.Xna.Framework.Color(220, 230, 240));
             // Stores this bar's bottom so anything drawn later stacks beneath it.
             this.barsBottom = y + height;
         }
@@ -197,23 +197,23 @@ namespace Canvas
 
             this.ui.DimScreen(viewport, (byte)140);
             // Width and height are capped to leave a 9 px margin on each side of small viewports.
-            int width = System.Math.Min(this.ui.Scale(380f), viewport.Width - this.ui.Scale(18f));
-            int height = System.Math.Min(this.ui.Scale(430f), viewport.Height - this.ui.Scale(18f));
+            int width = System.Math.Min(this.ui.Sc(380f), viewport.Width - this.ui.Sc(18f));
+            int height = System.Math.Min(this.ui.Sc(430f), viewport.Height - this.ui.Sc(18f));
             Microsoft.Xna.Framework.Rectangle panel = new Microsoft.Xna.Framework.Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             this.ui.DrawPanel(panel);
-            this.ui.DrawCenteredText(Localize("번쩍번쩍 세제"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + this.ui.Scale(14f), width, this.ui.Scale(28f)), 19f, global::App.Region.UiRenderer.TitleColor);
-            int contentX = panel.X + this.ui.Scale(16f);
-            int contentWidth = width - this.ui.Scale(32f);
-            this.ui.DrawWrappedText(Localize("옷 한 벌의 내구도를 최대치의 1/3 만큼 회복하고 수선 횟수가 1회 늘어요.\n쓸 때마다 그 옷의 최대 내구도는 1/3 씩 줄어들어요."), new Microsoft.Xna.Framework.Rectangle(contentX, panel.Y + this.ui.Scale(46f), contentWidth, this.ui.Scale(40f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
-            int buttonHeight = this.ui.Scale(42f);
-            int buttonY = panel.Bottom - buttonHeight - this.ui.Scale(14f);
-            Microsoft.Xna.Framework.Rectangle listArea = new Microsoft.Xna.Framework.Rectangle(contentX, panel.Y + this.ui.Scale(94f), contentWidth, buttonY - this.ui.Scale(10f) - (panel.Y + this.ui.Scale(94f)));
-            int rowHeight = this.ui.Scale(54f);
-            int rowGap = this.ui.Scale(6f);
+            this.ui.DrawTextCentered(Localize("번쩍번쩍 세제"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + this.ui.Sc(14f), width, this.ui.Sc(28f)), 19f, global::App.Region.UiRenderer.TitleColor);
+            int contentX = panel.X + this.ui.Sc(16f);
+            int contentWidth = width - this.ui.Sc(32f);
+            this.ui.DrawWrappedText(Localize("옷 한 벌의 내구도를 최대치의 1/3 만큼 회복하고 수선 횟수가 1회 늘어요.\n쓸 때마다 그 옷의 최대 내구도는 1/3 씩 줄어들어요."), new Microsoft.Xna.Framework.Rectangle(contentX, panel.Y + this.ui.Sc(46f), contentWidth, this.ui.Sc(40f)), 12f, new Microsoft.Xna.Framework.Color(190, 202, 218));
+            int buttonHeight = this.ui.Sc(42f);
+            int buttonY = panel.Bottom - buttonHeight - this.ui.Sc(14f);
+            Microsoft.Xna.Framework.Rectangle listArea = new Microsoft.Xna.Framework.Rectangle(contentX, panel.Y + this.ui.Sc(94f), contentWidth, buttonY - this.ui.Sc(10f) - (panel.Y + this.ui.Sc(94f)));
+            int rowHeight = this.ui.Sc(54f);
+            int rowGap = this.ui.Sc(6f);
             // Height includes a trailing gap after the last row. Six rows at 54 + 6 give 360
             // before scaling.
             float contentHeight = this.repairEntries.Count * (rowHeight + rowGap);
-            this.ui.UpdateScroll(61000, listArea, contentHeight, ref this.scrollOffset5);
+            this.ui.ScrollArea(61000, listArea, contentHeight, ref this.scrollOffset5);
             Microsoft.Xna.Framework.Rectangle previousClip = this.ui.BeginClip(listArea);
             bool pointerInList = global::App.Region.UiRenderer.Contains(listArea, this.pointerPosition);
             int buttonWidth;
@@ -227,16 +227,16 @@ namespace Canvas
                     global::App.Region.Item item = this.FindItem2(entry.Id);
                     bool selected = entry.Id == this.equippedItemId;
                     bool hovered = pointerInList && global::App.Region.UiRenderer.Contains(row, this.pointerPosition);
-                    this.ui.FillRoundedRect(row, selected ? global::App.Region.UiRenderer.AccentColor(170) : hovered ? global::App.Region.UiRenderer.AccentColor(110) : global::App.Region.UiRenderer.BorderColor(70), this.ui.Scale(8f));
-                    this.ui.FillRoundedRect(new Microsoft.Xna.Framework.Rectangle(row.X + this.ui.Scale(1f), row.Y + this.ui.Scale(1f), row.Width - this.ui.Scale(2f), row.Height - this.ui.Scale(2f)), selected ? global::App.Region.UiRenderer.Rgba(10, 54, 112, 150) : global::App.Region.UiRenderer.Rgba(9, 14, 26, 130), this.ui.Scale(7f));
-                    Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(row.X + this.ui.Scale(6f), row.Y + this.ui.Scale(6f), rowHeight - this.ui.Scale(12f), rowHeight - this.ui.Scale(12f));
+                    this.ui.RoundRect(row, selected ? global::App.Region.UiRenderer.Cyan(170) : hovered ? global::App.Region.UiRenderer.Cyan(110) : global::App.Region.UiRenderer.Steel(70), this.ui.Sc(8f));
+                    this.ui.RoundRect(new Microsoft.Xna.Framework.Rectangle(row.X + this.ui.Sc(1f), row.Y + this.ui.Sc(1f), row.Width - this.ui.Sc(2f), row.Height - this.ui.Sc(2f)), selected ? global::App.Region.UiRenderer.Premul(10, 54, 112, 150) : global::App.Region.UiRenderer.Premul(9, 14, 26, 130), this.ui.Sc(7f));
+                    Microsoft.Xna.Framework.Rectangle iconRect = new Microsoft.Xna.Framework.Rectangle(row.X + this.ui.Sc(6f), row.Y + this.ui.Sc(6f), rowHeight - this.ui.Sc(12f), rowHeight - this.ui.Sc(12f));
                     // An item missing from the inventory gets no icon and the name "?".
                     if (item != null)
                     {
                         this.DrawPartSprite(iconRect, item.FileName, item.Number, item.HasCharge, false);
                     }
 
-                    int textX = iconRect.Right + this.ui.Scale(10f);
+                    int textX = iconRect.Right + this.ui.Sc(10f);
                     string itemName = item != null ? item.Name : null;
                     if (itemName == null)
                     {
@@ -249,10 +249,10 @@ namespace Canvas
                         title = string.Concat(title, "  ", Localize("(착용 중)"));
                     }
 
-                    this.ui.DrawText(title, new Microsoft.Xna.Framework.Vector2(textX, row.Y + this.ui.Scale(7f)), 13.5f, Microsoft.Xna.Framework.Color.White);
+                    this.ui.DrawText(title, new Microsoft.Xna.Framework.Vector2(textX, row.Y + this.ui.Sc(7f)), 13.5f, Microsoft.Xna.Framework.Color.White);
                     // The before and after durability figures come from the message. Nothing here
                     // computes the 1/3 change the text describes.
-                    this.ui.DrawText(FormatText("내구도 {0:N0}/{1:N0} → {2:N0}/{3:N0}", new object[] { entry.Quantity, entry.QuantityMax, entry.NewQuantity, entry.NewQuantityMax }), new Microsoft.Xna.Framework.Vector2(textX, row.Y + this.ui.Scale(29f)), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
+                    this.ui.DrawText(FormatText("내구도 {0:N0}/{1:N0} → {2:N0}/{3:N0}", new object[] { entry.Quantity, entry.QuantityMax, entry.NewQuantity, entry.NewQuantityMax }), new Microsoft.Xna.Framework.Vector2(textX, row.Y + this.ui.Sc(29f)), 12f, new Microsoft.Xna.Framework.Color(150, 220, 255));
                     // A click only selects a row while the pointer is inside the visible list area
                     // and not captured by another control. Clearing clickPending keeps one click
                     // from selecting more than one row.
@@ -266,13 +266,13 @@ namespace Canvas
 
             // The buttons are drawn after the clip ends so scrolling never hides them.
             this.ui.EndClip(previousClip);
-            buttonWidth = (contentWidth - this.ui.Scale(10f)) / 2;
+            buttonWidth = (contentWidth - this.ui.Sc(10f)) / 2;
             if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(contentX, buttonY, buttonWidth, buttonHeight), Localize("취소"), 15f))
             {
                 this.isDialogOpen = false;
             }
 
-            if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(contentX + buttonWidth + this.ui.Scale(10f), buttonY, buttonWidth, buttonHeight), Localize("사용"), 15f))
+            if (this.ui.Button(new Microsoft.Xna.Framework.Rectangle(contentX + buttonWidth + this.ui.Sc(10f), buttonY, buttonWidth, buttonHeight), Localize("사용"), 15f))
             {
                 this.UseSelectedItem();
             }
@@ -777,7 +777,7 @@ namespace Canvas
             if (this.isRightMenuOpen && !this.rightTriggered && this.rightHoldTime > 0f)
             {
                 float progress = System.Math.Clamp(this.rightHoldTime / 0.5f, 0f, 1f);
-                this.DrawArc(centerX, centerY, radius * 0.91f, radius * 0.91f, -90f, -90f + 360f * progress, System.MathF.Max(1.5f, icon.Y7 * 0.045f), global::App.Region.UiRenderer.AccentColor(205), System.Math.Max(4, (int)(28f * progress)));
+                this.DrawArc(centerX, centerY, radius * 0.91f, radius * 0.91f, -90f, -90f + 360f * progress, System.MathF.Max(1.5f, icon.Y7 * 0.045f), global::App.Region.UiRenderer.Cyan(205), System.Math.Max(4, (int)(28f * progress)));
             }
 
             if (IsMobilePlatform() && this.fontSystem != null)

@@ -220,14 +220,14 @@ namespace Canvas
                 {
                     continue;
                 }
-                Rectangle frame = new Rectangle(bounds.X - ui.Scale(3f), bounds.Y - ui.Scale(3f), bounds.Width + ui.Scale(6f), bounds.Height + ui.Scale(6f));
+                Rectangle frame = new Rectangle(bounds.X - ui.Sc(3f), bounds.Y - ui.Sc(3f), bounds.Width + ui.Sc(6f), bounds.Height + ui.Sc(6f));
                 bool round = key == "photo" || key == "voice" || key == "emote" || key == "rclick" || key == "stick";
                 Color outline = new Color(110, 190, 255);
                 // Round controls get a radius of half their width, which makes them a circle or
                 // pill.
-                ui.FillRounded(frame, new Color(60, 140, 255, 60), round ? frame.Width / 2 : ui.Scale(10f));
-                DrawBorder(frame, outline, Math.Max(1, ui.Scale(2f)));
-                ui.DrawCenteredText(Localize(label), new Rectangle(frame.X - ui.Scale(20f), frame.Y - ui.Scale(22f), frame.Width + ui.Scale(40f), ui.Scale(20f)), 13f, Color.White);
+                ui.RoundRect(frame, new Color(60, 140, 255, 60), round ? frame.Width / 2 : ui.Sc(10f));
+                DrawBorder(frame, outline, Math.Max(1, ui.Sc(2f)));
+                ui.DrawTextCentered(Localize(label), new Rectangle(frame.X - ui.Sc(20f), frame.Y - ui.Sc(22f), frame.Width + ui.Sc(40f), ui.Sc(20f)), 13f, Color.White);
                 string layoutKey = GetLayoutKey(viewport, key);
                 // The drag works in screen space, and the result is flipped back before it is
                 // stored. Stats is never mirrored, which matches UpdateStatsLayout passing mirrorX
@@ -248,15 +248,15 @@ namespace Canvas
                     RecordRegionOffset(viewport, key);
                 }
             }
-            int buttonWidth = ui.Scale(96f);
-            int buttonHeight = ui.Scale(44f);
-            int spacing = ui.Scale(10f);
+            int buttonWidth = ui.Sc(96f);
+            int buttonHeight = ui.Sc(44f);
+            int spacing = ui.Sc(10f);
             int rowWidth = buttonWidth * 3 + spacing * 2;
             int left = (viewport.Width - rowWidth) / 2;
             int top = viewport.Height / 2 - buttonHeight / 2;
-            Rectangle panel = new Rectangle(left - ui.Scale(12f), top - ui.Scale(34f), rowWidth + ui.Scale(24f), buttonHeight + ui.Scale(46f));
+            Rectangle panel = new Rectangle(left - ui.Sc(12f), top - ui.Sc(34f), rowWidth + ui.Sc(24f), buttonHeight + ui.Sc(46f));
             ui.DrawPanel(panel, null);
-            ui.DrawCenteredText(Localize("끌어서 옮기세요"), new Rectangle(panel.X, panel.Y + ui.Scale(6f), panel.Width, ui.Scale(22f)), 14f, new Color(200, 214, 230));
+            ui.DrawTextCentered(Localize("끌어서 옮기세요"), new Rectangle(panel.X, panel.Y + ui.Sc(6f), panel.Width, ui.Sc(22f)), 14f, new Color(200, 214, 230));
             if (ui.Button(new Rectangle(left, top, buttonWidth, buttonHeight), Localize("취소"), 15f))
             {
                 // Editing has ended here, so no further buttons are processed this frame.
@@ -341,10 +341,10 @@ namespace Canvas
         private void DrawBorder(Rectangle rect, Color color, int thickness)
         {
             // All four strips lie inside rect, and they overlap at the corners.
-            ui.FillRect(new Rectangle(rect.X, rect.Y, rect.Width, thickness), color);
-            ui.FillRect(new Rectangle(rect.X, rect.Bottom - thickness, rect.Width, thickness), color);
-            ui.FillRect(new Rectangle(rect.X, rect.Y, thickness, rect.Height), color);
-            ui.FillRect(new Rectangle(rect.Right - thickness, rect.Y, thickness, rect.Height), color);
+            ui.Fill(new Rectangle(rect.X, rect.Y, rect.Width, thickness), color);
+            ui.Fill(new Rectangle(rect.X, rect.Bottom - thickness, rect.Width, thickness), color);
+            ui.Fill(new Rectangle(rect.X, rect.Y, thickness, rect.Height), color);
+            ui.Fill(new Rectangle(rect.Right - thickness, rect.Y, thickness, rect.Height), color);
         }
 
         private void ParseRegionOffset(string key, string value)
@@ -591,9 +591,9 @@ namespace Canvas
             border = Math.Max(1, border);
             // The drop shadow is offset by (border, 2·border) and drawn first. The inner panel is
             // inset by border, and its radius shrinks to match, with a minimum of 1.
-            DrawNinePatchPanel(x + border, y + border * 2, width, height, radius, UiRenderer.Rgba(0, 0, 0, 62));
-            DrawGradientPanel(x, y, width, height, radius, UiRenderer.Rgba(180, 218, 228, 78), UiRenderer.Rgba(22, 54, 70, 58), 4);
-            DrawShadowedPanel(x + border, y + border, width - border * 2, height - border * 2, MathF.Max(1f, radius - border), UiRenderer.Rgba(18, 31, 39, 166), UiRenderer.Rgba(2, 9, 16, 224), new Color(24, 156, 202), 42, 5);
+            DrawNinePatchPanel(x + border, y + border * 2, width, height, radius, UiRenderer.Premul(0, 0, 0, 62));
+            DrawGradientPanel(x, y, width, height, radius, UiRenderer.Premul(180, 218, 228, 78), UiRenderer.Premul(22, 54, 70, 58), 4);
+            DrawShadowedPanel(x + border, y + border, width - border * 2, height - border * 2, MathF.Max(1f, radius - border), UiRenderer.Premul(18, 31, 39, 166), UiRenderer.Premul(2, 9, 16, 224), new Color(24, 156, 202), 42, 5);
         }
     }
 }

@@ -57,8 +57,8 @@ namespace Canvas
             // slots starting at 0.
             if (face == 18)
             {
-                this.ui.A(outer, hovered ? new Color(255, 226, 120) : new Color(8, 20, 16), hovered ? new Color(196, 140, 40) : new Color(0, 4, 0), outer.Width / 2, (byte)0);
-                this.ui.A(inner, hovered ? new Color(150, 238, 182) : new Color(122, 221, 160), hovered ? new Color(90, 220, 132) : new Color(74, 203, 115), inner.Width / 2, (byte)24);
+                this.ui.RoundGradient(outer, hovered ? new Color(255, 226, 120) : new Color(8, 20, 16), hovered ? new Color(196, 140, 40) : new Color(0, 4, 0), outer.Width / 2, (byte)0);
+                this.ui.RoundGradient(inner, hovered ? new Color(150, 238, 182) : new Color(122, 221, 160), hovered ? new Color(90, 220, 132) : new Color(74, 203, 115), inner.Width / 2, (byte)24);
                 FontSystem fonts = this.fallbackFontSystem ?? this.fontSystem;
                 if (fonts == null) return;
                 SpriteFontBase font = fonts.GetFont(Math.Max(10, (int)(inner.Height * 0.74f)));
@@ -89,40 +89,40 @@ namespace Canvas
 
             if (face == 19)
             {
-                this.ui.A(outer, new Color(255, 190, 165), new Color(200, 120, 90), outer.Width / 2, (byte)0);
-                this.ui.A(inner, new Color(244, 132, 96), new Color(226, 96, 38), inner.Width / 2, (byte)40);
+                this.ui.RoundGradient(outer, new Color(255, 190, 165), new Color(200, 120, 90), outer.Width / 2, (byte)0);
+                this.ui.RoundGradient(inner, new Color(244, 132, 96), new Color(226, 96, 38), inner.Width / 2, (byte)40);
                 // For example, a 100 px card gives a 60 px bomb, moved 3 px left and 8 px down.
                 // Its shadow is 80 px and offset by 10, so it stays centred.
                 int bombSize = inner.Width * 60 / 100;
                 Rectangle bomb = new Rectangle(inner.Center.X - bombSize / 2 - inner.Width / 30, inner.Center.Y - bombSize / 2 + inner.Height / 12, bombSize, bombSize);
-                this.ui.a(new Rectangle(bomb.X - bombSize / 6, bomb.Y - bombSize / 6, bombSize * 4 / 3, bombSize * 4 / 3), new Color(60, 20, 0) * 0.5f);
-                this.ui.A(bomb, new Color(92, 92, 100), new Color(10, 10, 14), bombSize / 2, (byte)0);
-                this.ui.a(new Rectangle(bomb.X + bombSize * 14 / 100, bomb.Y + bombSize * 12 / 100, bombSize * 38 / 100, bombSize * 30 / 100), Color.White * 0.75f);
+                this.ui.DrawSoftCircle(new Rectangle(bomb.X - bombSize / 6, bomb.Y - bombSize / 6, bombSize * 4 / 3, bombSize * 4 / 3), new Color(60, 20, 0) * 0.5f);
+                this.ui.RoundGradient(bomb, new Color(92, 92, 100), new Color(10, 10, 14), bombSize / 2, (byte)0);
+                this.ui.DrawSoftCircle(new Rectangle(bomb.X + bombSize * 14 / 100, bomb.Y + bombSize * 12 / 100, bombSize * 38 / 100, bombSize * 30 / 100), Color.White * 0.75f);
                 int capWidth = Math.Max(2, bombSize * 28 / 100);
                 int capHeight = Math.Max(2, bombSize * 20 / 100);
                 Rectangle cap = new Rectangle(bomb.Center.X + bombSize * 16 / 100, bomb.Y - capHeight / 3, capWidth, capHeight);
-                this.ui.A(cap, new Color(120, 120, 128), new Color(40, 40, 46), Math.Max(1, capHeight / 3), (byte)0);
+                this.ui.RoundGradient(cap, new Color(120, 120, 128), new Color(40, 40, 46), Math.Max(1, capHeight / 3), (byte)0);
                 Vector2 fuseStart = new Vector2(cap.Center.X, cap.Y);
                 Vector2 fuseEnd = new Vector2(cap.Center.X + bombSize * 0.16f, cap.Y - bombSize * 0.2f);
-                this.ui.A(fuseStart, fuseEnd, Math.Max(1.5f, bombSize * 0.06f), new Color(214, 180, 120));
+                this.ui.Line(fuseStart, fuseEnd, Math.Max(1.5f, bombSize * 0.06f), new Color(214, 180, 120));
                 // The product of two sines stays within -1..1, so flicker ranges from 0.5 to 1.0.
                 float flicker = 0.75f + 0.25f * MathF.Sin(this.elapsedTime * 31f) * MathF.Sin(this.elapsedTime * 17f);
                 int sparkSize = Math.Max(4, (int)(bombSize * 0.5f * flicker));
-                this.ui.a(new Rectangle((int)fuseEnd.X - sparkSize / 2, (int)fuseEnd.Y - sparkSize / 2, sparkSize, sparkSize), new Color(255, 190, 60));
-                this.ui.a(new Rectangle((int)fuseEnd.X - sparkSize / 5, (int)fuseEnd.Y - sparkSize / 5, sparkSize * 2 / 5, sparkSize * 2 / 5), Color.White);
+                this.ui.DrawSoftCircle(new Rectangle((int)fuseEnd.X - sparkSize / 2, (int)fuseEnd.Y - sparkSize / 2, sparkSize, sparkSize), new Color(255, 190, 60));
+                this.ui.DrawSoftCircle(new Rectangle((int)fuseEnd.X - sparkSize / 5, (int)fuseEnd.Y - sparkSize / 5, sparkSize * 2 / 5, sparkSize * 2 / 5), Color.White);
                 return;
             }
 
             if (highlighted)
             {
-                this.ui.A(outer, new Color(255, 236, 150), new Color(206, 150, 44), outer.Width / 2, (byte)0);
+                this.ui.RoundGradient(outer, new Color(255, 236, 150), new Color(206, 150, 44), outer.Width / 2, (byte)0);
             }
             else
             {
-                this.ui.A(outer, new Color(150, 176, 214), new Color(96, 128, 176), outer.Width / 2, (byte)0);
+                this.ui.RoundGradient(outer, new Color(150, 176, 214), new Color(96, 128, 176), outer.Width / 2, (byte)0);
             }
-            this.ui.A(inner, new Color(181, 227, 247), new Color(74, 166, 212), inner.Width / 2, (byte)40);
-            this.ui.a(DotRect(14f, ref layout), Color.White * 0.55f);
+            this.ui.RoundGradient(inner, new Color(181, 227, 247), new Color(74, 166, 212), inner.Width / 2, (byte)40);
+            this.ui.DrawSoftCircle(DotRect(14f, ref layout), Color.White * 0.55f);
             int slot = face - 20;
             if (slot < 0 || slot >= GetSlotCount()) return;
 
@@ -143,7 +143,7 @@ namespace Canvas
             }
             // With no cached image for the slot, the card falls back to showing its 1-based slot
             // number.
-            this.ui.A((slot + 1).ToString(), inner, inner.Height * 0.5f / this.ui.a(), Color.White);
+            this.ui.DrawTextCentered((slot + 1).ToString(), inner, inner.Height * 0.5f / this.ui.a(), Color.White);
         }
 
         private void DrawCardGrid(Rectangle bounds, float scale, float deltaTime)
@@ -222,14 +222,14 @@ namespace Canvas
                         // glow is drawn before the card, so it sits behind it.
                         float shakeAmount = this.mismatchShakeTimers[row, col] = MathF.Max(0f, this.mismatchShakeTimers[row, col] - deltaTime * 2f);
                         cell.Offset((int)(MathF.Sin(this.elapsedTime * 55f) * this.ui.A(3f) * shakeAmount), 0);
-                        this.ui.a(ScaleAroundCenter(cell, 1.5f), new Color(255, 40, 30) * (0.7f * shakeAmount));
+                        this.ui.DrawSoftCircle(ScaleAroundCenter(cell, 1.5f), new Color(255, 40, 30) * (0.7f * shakeAmount));
                     }
 
                     bool isHovered = row == hoverRow && col == hoverCol;
                     if (isHovered)
                     {
                         float pulse = 0.5f + 0.5f * MathF.Sin(this.elapsedTime * 6f);
-                        this.ui.a(ScaleAroundCenter(cell, 1.55f), new Color(255, 214, 90) * (0.45f + 0.25f * pulse));
+                        this.ui.DrawSoftCircle(ScaleAroundCenter(cell, 1.55f), new Color(255, 214, 90) * (0.45f + 0.25f * pulse));
                         cardScale *= this.pointerDown ? 0.93f : 1.08f;
                     }
 
@@ -237,7 +237,7 @@ namespace Canvas
                     // or hovered, that is, whenever its scale is not 1.
                     if (this.isTilePlaced[row, col] && this.matchFlashTimers[row, col] <= 0f && cardScale == 1f)
                     {
-                        this.ui.a(ScaleAroundCenter(cell, 1.3f), new Color(255, 220, 110) * (0.16f + 0.08f * MathF.Sin(this.elapsedTime * 2.5f + row + col)));
+                        this.ui.DrawSoftCircle(ScaleAroundCenter(cell, 1.3f), new Color(255, 220, 110) * (0.16f + 0.08f * MathF.Sin(this.elapsedTime * 2.5f + row + col)));
                     }
 
                     // A placed card is not drawn as highlighted while the first half of a flip
@@ -260,8 +260,8 @@ namespace Canvas
                     float spread = 1f - flash;
                     Rectangle cell = GetFrameBounds(row, col, ref board);
                     cell.Offset(shake);
-                    this.ui.a(ScaleAroundCenter(cell, 1.2f + spread * 1.3f), new Color(255, 214, 90) * (0.9f * flash));
-                    this.ui.a(ScaleAroundCenter(cell, 0.9f), Color.White * (0.7f * flash * flash));
+                    this.ui.DrawSoftCircle(ScaleAroundCenter(cell, 1.2f + spread * 1.3f), new Color(255, 214, 90) * (0.9f * flash));
+                    this.ui.DrawSoftCircle(ScaleAroundCenter(cell, 0.9f), Color.White * (0.7f * flash * flash));
                     float size = cell.Width;
                     for (int ray = 0; ray < 8; ray++)
                     {
@@ -285,9 +285,9 @@ namespace Canvas
                 blast.Offset(shake);
                 float strength = this.elapsedTime3;
                 float expansion = 1f - strength;
-                this.ui.a(ScaleAroundCenter(blast, 1.5f + expansion * 5f), new Color(255, 120, 30) * (0.85f * strength));
-                this.ui.a(ScaleAroundCenter(blast, 1.2f + expansion * 2f), new Color(255, 236, 170) * (strength * strength));
-                this.ui.a(new Rectangle(board.Rect.X - board.Rect.Width / 4, board.Rect.Y - board.Rect.Height / 4, board.Rect.Width * 3 / 2, board.Rect.Height * 3 / 2), new Color(255, 90, 20) * (0.35f * strength * strength));
+                this.ui.DrawSoftCircle(ScaleAroundCenter(blast, 1.5f + expansion * 5f), new Color(255, 120, 30) * (0.85f * strength));
+                this.ui.DrawSoftCircle(ScaleAroundCenter(blast, 1.2f + expansion * 2f), new Color(255, 236, 170) * (strength * strength));
+                this.ui.DrawSoftCircle(new Rectangle(board.Rect.X - board.Rect.Width / 4, board.Rect.Y - board.Rect.Height / 4, board.Rect.Width * 3 / 2, board.Rect.Height * 3 / 2), new Color(255, 90, 20) * (0.35f * strength * strength));
             }
         }
 

@@ -498,33 +498,33 @@ namespace Canvas
                 return;
             spriteBatch.Begin();
             float scale = uiScaler.GetLayoutScale(viewport) * uiScale;
-            ui.Begin(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
+            ui.BeginFrame(spriteBatch, GraphicsDevice, pixelTexture, fontSystem, scale, pointerPosition, clickPosition, pointerDown, clickPending, borderWidth);
             // After "later" the request stays pending and only a single download button below the
             // centre remains. The waiting download does not continue until that button is pressed.
             if (!showResourcePrompt)
             {
-                int buttonWidth = Math.Min(ui.Scale(240f), viewport.Width - ui.Scale(48f));
-                int buttonHeight = ui.Scale(44f);
-                Rectangle button = new Rectangle((viewport.Width - buttonWidth) / 2, (int)(viewport.Height / 2f) + ui.Scale(126f), buttonWidth, buttonHeight);
+                int buttonWidth = Math.Min(ui.Sc(240f), viewport.Width - ui.Sc(48f));
+                int buttonHeight = ui.Sc(44f);
+                Rectangle button = new Rectangle((viewport.Width - buttonWidth) / 2, (int)(viewport.Height / 2f) + ui.Sc(126f), buttonWidth, buttonHeight);
                 if (ui.Button(button, LocalizeFormat("내려받기 ({0})", new object[] { FormatSize(resourceBytes) }), 15f))
                     AcceptResourceDownload();
                 spriteBatch.End();
                 return;
             }
             ui.DimScreen(viewport, 140);
-            int panelWidth = Math.Min(ui.Scale(340f), viewport.Width - ui.Scale(24f));
-            int panelHeight = ui.Scale(214f);
+            int panelWidth = Math.Min(ui.Sc(340f), viewport.Width - ui.Sc(24f));
+            int panelHeight = ui.Sc(214f);
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
             ui.DrawPanel(panel);
-            ui.DrawCenteredText(Localize("추가 리소스 다운로드"), new Rectangle(panel.X, panel.Y + ui.Scale(16f), panelWidth, ui.Scale(26f)), 18f, UiRenderer.TitleColor);
+            ui.DrawTextCentered(Localize("추가 리소스 다운로드"), new Rectangle(panel.X, panel.Y + ui.Sc(16f), panelWidth, ui.Sc(26f)), 18f, UiRenderer.TitleColor);
             string body = LocalizeFormat("게임 리소스 {0}를 내려받아야 해요.\n한 번만 받으면 다음부터는 바로 시작돼요.\nWi-Fi 에서 받는 것을 권장해요.", new object[] { FormatSize(resourceBytes) });
-            ui.DrawWrappedText(body, new Rectangle(panel.X + ui.Scale(20f), panel.Y + ui.Scale(54f), panelWidth - ui.Scale(40f), ui.Scale(96f)), 14f, Color.White);
-            int actionHeight = ui.Scale(42f);
-            int actionWidth = (panelWidth - ui.Scale(52f)) / 2;
-            int actionY = panel.Bottom - actionHeight - ui.Scale(14f);
-            if (ui.Button(new Rectangle(panel.X + ui.Scale(16f), actionY, actionWidth, actionHeight), Localize("나중에"), 15f))
+            ui.DrawWrappedText(body, new Rectangle(panel.X + ui.Sc(20f), panel.Y + ui.Sc(54f), panelWidth - ui.Sc(40f), ui.Sc(96f)), 14f, Color.White);
+            int actionHeight = ui.Sc(42f);
+            int actionWidth = (panelWidth - ui.Sc(52f)) / 2;
+            int actionY = panel.Bottom - actionHeight - ui.Sc(14f);
+            if (ui.Button(new Rectangle(panel.X + ui.Sc(16f), actionY, actionWidth, actionHeight), Localize("나중에"), 15f))
                 showResourcePrompt = false;
-            if (ui.Button(new Rectangle(panel.X + panelWidth - ui.Scale(16f) - actionWidth, actionY, actionWidth, actionHeight), Localize("지금 받기"), 15f))
+            if (ui.Button(new Rectangle(panel.X + panelWidth - ui.Sc(16f) - actionWidth, actionY, actionWidth, actionHeight), Localize("지금 받기"), 15f))
                 AcceptResourceDownload();
             spriteBatch.End();
         }
