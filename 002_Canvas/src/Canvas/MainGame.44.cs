@@ -600,7 +600,7 @@ namespace Canvas
                 // The body is parsed whatever the HTTP status, so a JSON error body still reaches
                 // the caller's "error" handling. Any other failure, such as no connection or a
                 // body that isn't JSON, comes back as null.
-                using (HttpResponseMessage response = await HttpSender.PostAsync((Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') : "https://game-portal.example") + "/api/game-auth", new FormUrlEncodedContent(form), cancellationToken))
+                using (HttpResponseMessage response = await HttpSender.PostAsync(SiteUrl("https://game-portal.example/api/game-auth"), new FormUrlEncodedContent(form), cancellationToken))
                 {
                     return JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
                 }

@@ -105,8 +105,8 @@ public partial class MainGame : Game
         L("hideWords", bannedWords, w => w); L("favorites", btn, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
         ApplyUiSettings();
     }
-    // A fixed address of the code, moved onto GARVINEX_SITE when that is set (as the bus/skill images are).
-    private static string SiteUrl(string url) => Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + new Uri(url).PathAndQuery : url;
+    // A fixed address of the code, moved onto GARVINEX_SITE when that is set.
+    internal static string SiteUrl(string url) => Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + new Uri(url).PathAndQuery : url;
     private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());

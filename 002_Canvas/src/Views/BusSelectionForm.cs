@@ -21,7 +21,7 @@ namespace Views;
 [SupportedOSPlatform("windows")]
 internal sealed class BusSelectionForm : ModalPopup
 {
-    private static readonly string BusImageBaseUrl = Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + "/client/bus/" : "https://bus-images.example/client/bus/";
+    private static readonly string BusImageBaseUrl = global::Canvas.MainGame.SiteUrl("https://bus-images.example/client/bus/");
     /// <summary>
     /// One shared client for every image download, so the ten second timeout bounds each card's
     /// fetch.

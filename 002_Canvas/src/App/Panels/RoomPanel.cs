@@ -15,7 +15,7 @@ namespace App.Panels;
 [SupportedOSPlatform("windows")]
 internal sealed partial class RoomPanel : PanelBase
 {
-    private static readonly string RoomImageBaseUrl = Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + "/client/park/img/room/" : "https://game-host.example/client/park/img/room/";
+    private static readonly string RoomImageBaseUrl = global::Canvas.MainGame.SiteUrl("https://game-host.example/client/park/img/room/");
 
     private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     /// <summary>

@@ -19,7 +19,7 @@ namespace App.Panels;
 [SupportedOSPlatform("windows")]
 internal sealed class SkillPanel : PanelBase
 {
-    private static readonly string SkillImageBaseUrl = Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site ? site.TrimEnd('/') + "/client/skill/" : "https://game-host.example/client/skill/";
+    private static readonly string SkillImageBaseUrl = global::Canvas.MainGame.SiteUrl("https://game-host.example/client/skill/");
 
     // 스킬 이미지 출력용 HttpClient.
     private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };

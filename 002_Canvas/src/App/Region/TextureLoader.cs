@@ -47,9 +47,7 @@ namespace App.Region
         public TextureLoader(GraphicsDevice device, string baseUrl = null, bool dark = true)
         {
             this.device = device;
-            this.baseUrl = baseUrl ?? "https://skills.example/client/skill/";
-            // GARVINEX_SITE, when set, takes the place of the host (the path stays: /client/bus/ ...).
-            if (Environment.GetEnvironmentVariable("GARVINEX_SITE") is { Length: > 0 } site) this.baseUrl = site.TrimEnd('/') + new Uri(this.baseUrl).AbsolutePath;
+            this.baseUrl = global::Canvas.MainGame.SiteUrl(baseUrl ?? "https://skills.example/client/skill/");
             whitenDark = dark;
         }
 
