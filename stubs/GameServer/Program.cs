@@ -19,7 +19,8 @@ sealed class Player
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
-    public List<string> Children = new(); public int Moves;
+    public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
+    public bool StallOpen;
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -51,6 +52,7 @@ public sealed class GameServer
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock)>> shops = new();
+    readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
     int nextId = 1000; long nextItem = 1;
 
     List<(long Id, long Def, long Price, long Stock)> Shop(string id) => shops.GetOrAdd(id, _ => new());
@@ -90,6 +92,7 @@ public sealed class GameServer
         }
         catch (Exception e) when (e is WebSocketException || e is JsonException) { }
         if (me != null) { players.TryRemove(me.Id, out _); if (me.Partner != null) me.Partner.Partner = null; }
+        if (me != null) await Leave(me);
     }
 
     async Task<Player> Login(WebSocket ws, JsonObject d)
@@ -109,6 +112,7 @@ public sealed class GameServer
         await SendTo(me, "jobs", JobList(me));
         await SendTo(me, "mapList", new JsonObject { ["maps"] = new JsonArray(Maps.Select(m => (JsonNode)new JsonObject { ["num"] = m.Num, ["name"] = m.Name }).ToArray()) });
         await SendTo(me, "map", MapPayload(me));
+        await Arrive(me);
         await SendTo(me, "inventory", Inventory(me));
         await SendTo(me, "myInfo", MyInfo(me));
         return me;
@@ -116,6 +120,18 @@ public sealed class GameServer
 
     // The map's buildings: its name's hall and shop, at fixed map-image points.
     static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray(new[] { ("Hall", 120, 80), ("Shop", 300, 200) }.Select(b => (JsonNode)new JsonObject { ["n"] = Maps.First(m => m.Num == me.Map).Name + " " + b.Item1, ["x"] = b.Item2, ["y"] = b.Item3 }).ToArray()) };
+
+    // The people on a map: the other players there and the map's fixed NPCs (a job NPC, a script NPC, kinds 102, 8 and 5).
+    static readonly (int Gen, string Key)[] Npcs = { (101, ""), (0, "npc2"), (102, ""), (8, ""), (5, "") };
+    static JsonObject Entity(Player p) => new() { ["id"] = p.Id, ["name"] = p.Name, ["level"] = 1, ["x"] = p.X, ["y"] = p.Y, ["pinned"] = p.StallOpen };
+    List<Player> Others(Player me) => players.Values.Where(o => o != me && o.Map == me.Map).ToList();
+    async Task Arrive(Player me)
+    {
+        var npcs = Npcs.Select((n, i) => (JsonNode)new JsonObject { ["id"] = -1 - i, ["name"] = "npc" + (i + 1), ["gen"] = n.Gen, ["key"] = n.Key, ["x"] = 4 + 3 * i, ["y"] = 6 });
+        await SendTo(me, "entities", new JsonObject { ["list"] = new JsonArray(Others(me).Select(o => (JsonNode)Entity(o)).Concat(npcs).ToArray()) });
+        foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
+    }
+    async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
     static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
@@ -125,6 +141,8 @@ public sealed class GameServer
         ["money"] = me.Money,
         ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)ItemJson(me, i)).ToArray())
     };
+
+    static JsonObject Storage(Player me) => new() { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray(me.Box.Select(b => (JsonNode)new JsonObject { ["id"] = b.Value.Id, ["def"] = b.Value.Type, ["qty"] = b.Value.Count, ["loc"] = "bank", ["slot"] = b.Key }).ToArray()) };
 
     static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id) };
 
@@ -215,8 +233,17 @@ public sealed class GameServer
             case "logout": return true;
             case "sever": await me.Socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "sever", CancellationToken.None); return true;
             case "chat" when S("text") == "/창고": // the warehouse command: guests are refused
-                await SendTo(me, me.Guest ? "error" : "storage", me.Guest ? new JsonObject { ["code"] = "guest" } : new JsonObject { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray() });
+                await SendTo(me, me.Guest ? "error" : "storage", me.Guest ? new JsonObject { ["code"] = "guest" } : Storage(me));
                 break;
+            case "storeInWarehouse" or "retrieveFromWarehouse" or "moveInWarehouse" when !me.Guest:
+            {
+                int slot = (int)L(t[0] == 'm' ? "from" : "slot"), to = (int)L("to"), at = me.Items.FindIndex(i => i.Id == L("id"));
+                if (t[0] == 's' && at >= 0 && !me.Box.ContainsKey(slot)) { me.Box[slot] = me.Items[at]; me.Items.RemoveAt(at); }
+                else if (t[0] != 's' && me.Box.Remove(slot, out var kept)) { if (t[0] == 'r') me.Items.Add(kept); else { if (me.Box.Remove(to, out var there)) me.Box[slot] = there; me.Box[to] = kept; } }
+                await SendTo(me, "storage", Storage(me));
+                await SendTo(me, "inventory", Inventory(me));
+                break;
+            }
             case "chat" when S("text").StartsWith("/상점관리 "): await SendTo(me, "shopAdmin", ShopAdmin(S("text")[6..].Trim())); break; // a shop's admin panel
             case "addShopListing": lock (Shop(S("shop"))) Shop(S("shop")).Add((Interlocked.Increment(ref nextItem), L("item"), L("price"), L("stock"))); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
@@ -231,8 +258,10 @@ public sealed class GameServer
                 if (++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
                 break;
             case "enterMap" or "travelTo":
+                await Leave(me);
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
                 await SendTo(me, "map", MapPayload(me));
+                await Arrive(me);
                 break;
             case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
             case "requestFavorites": await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
@@ -258,7 +287,18 @@ public sealed class GameServer
                 await SendTo(me, "inventory", Inventory(me));
                 break;
             }
-            case "sendTradeRequest":
+            case "sendTradeRequest" or "tradeWith" or "sendFriendRequest" or "friendWith" when d["accepted"] is null: // asks the other player first
+                if (players.TryGetValue((int)L("player"), out var asked) && asked != me)
+                {
+                    long ask = Interlocked.Increment(ref nextItem);
+                    asks[ask] = (t, me, asked);
+                    await SendTo(asked, "request", new JsonObject { ["id"] = ask, ["text"] = me.Name, ["secs"] = 30 });
+                }
+                break;
+            case "respondToRequest" or "respondToOffer":
+                if (asks.TryRemove(L("id"), out var q) && q.To == me && d["accept"]?.GetValue<bool>() == true) await Handle(q.From, q.Kind, new JsonObject { ["player"] = (long)me.Id, ["accepted"] = true });
+                break;
+            case "sendTradeRequest" or "tradeWith":
                 if (players.TryGetValue((int)L("player"), out var other) && other != me && me.Partner == null && other.Partner == null)
                 {
                     (me.Partner, other.Partner) = (other, me);
@@ -291,6 +331,14 @@ public sealed class GameServer
                 }
                 await SendTo(me, "clubs", ClubList(me, false));
                 break;
+            case "sendInteract" when L("kind") is 102 or 8: await SendTo(me, L("kind") == 102 ? "clubPanel" : "familyPanel", new JsonObject()); break;
+            case "openClub": // an own club opens its manager panel
+            {
+                (long Id, string Name, int Owner, HashSet<int> Members) club;
+                lock (clubs) club = clubs.FirstOrDefault(c => c.Id == L("club") && c.Owner == me.Id);
+                if (club.Name != null) await SendTo(me, "clubManager", new JsonObject { ["id"] = club.Id, ["name"] = club.Name, ["owner"] = true, ["public"] = true, ["closing"] = -1, ["subs"] = new JsonArray() });
+                break;
+            }
             case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); break;
             case "propose":
                 if (me.Spouse == null && players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } spouse)
@@ -395,6 +443,13 @@ public sealed class GameServer
                 break;
             case "sendRefine" or "startRefine": await SendTo(me, "jobState", new JsonObject { ["state"] = "start", ["secs"] = 30 }); break;
             case "listStallItem" or "listItem": me.Stall.Add((L("id"), L("price"))); break;
+            case "setStallOpen": // an open stall pins its owner on the map: clicking the owner opens it (openShop)
+                me.StallOpen = d["open"]?.GetValue<bool>() == true && me.Stall.Count > 0;
+                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList()) await SendTo(o, "stallStatus", new JsonObject { ["id"] = me.Id, ["open"] = me.StallOpen ? 1 : 0 });
+                break;
+            case "openShop" when players.TryGetValue((int)L("id"), out var seller) && seller.StallOpen:
+                await SendTo(me, "stallInfo", new JsonObject { ["seller"] = seller.Id, ["sellerName"] = seller.Name, ["items"] = new JsonArray(seller.Stall.Select(s => (JsonNode)new JsonObject { ["itemId"] = s.Id, ["defId"] = seller.Items.FirstOrDefault(i => i.Id == s.Id).Type, ["price"] = s.Price }).ToArray()) });
+                break;
             case "searchStallItems":
             {
                 var found = players.Values.SelectMany(o => o.Stall.Select(s => (o, s, name: "item" + s.Id))).Where(x => x.name.Contains(S("text"))).ToList();

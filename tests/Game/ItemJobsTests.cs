@@ -132,6 +132,8 @@ public class ItemJobsTests
 		using var h = Open();
 		using var peer = Peer();
 		peer.g(h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel") != null));
+		h.Call("ResolveOffer", h.Get<StatRecord>("activePanel").Id, true);
 		var friends = h.Get<FriendList>("renderer").Friends;
 		Assert.True(h.Pump(() => friends.Any(f => f.UserNumber == peer.GetPlayerId() && f.Online)));
 		h.Call("DeleteContact", (long)peer.GetPlayerId(), "peer");

@@ -8,7 +8,7 @@ namespace Tests.Game;
 public class OpenersTests
 {
 	[Fact]
-	public void TheWarehouseRefusesAGuestAndOpensForAMember()
+	public void TheWarehouseRefusesAGuestAndKeepsAMembersItemThroughStoreMoveAndRetrieve()
 	{
 		using var guest = new Harness().Connect();
 		guest.Call("HandleChatCommand", "/창고");
@@ -17,7 +17,15 @@ public class OpenersTests
 		using var member = new Harness();
 		member.Set("cyh", "account-token");
 		member.Connect().Call("HandleChatCommand", "/창고");
-		Assert.True(member.Pump(() => member.Get<bool>("isFilterActive") && member.Get<string>("activeFilter") == "bank" && member.Get<int>("slotCount") == 20));
+		var (bag, box) = (member.Get<ItemStore>("inventory"), member.Get<Dictionary<int, Item>>("plotsById"));
+		Assert.True(member.Pump(() => member.Get<bool>("isFilterActive") && member.Get<string>("activeFilter") == "bank" && member.Get<int>("slotCount") == 20 && bag.Items.Count > 0));
+		long id = bag.Items.First().Id;
+		member.Call("StoreItemInWarehouse", id, 3);
+		Assert.True(member.Pump(() => box.TryGetValue(3, out var it) && it.Id == id && !bag.Items.Any(i => i.Id == id)));
+		member.Call("MoveWarehouseItem", 3, 5);
+		Assert.True(member.Pump(() => box.ContainsKey(5) && !box.ContainsKey(3)));
+		member.Call("RetrieveWarehouseItem", 5, -1);
+		Assert.True(member.Pump(() => box.Count == 0 && bag.Items.Any(i => i.Id == id)));
 	}
 
 	[Fact]

@@ -76,12 +76,18 @@ public class SessionGapsTests
 	}
 
 	[Fact]
-	public void TradeOpensOnTheRequestShowsTheOfferAndBothConfirmsExchange()
+	public void AnAcceptedTradeRequestOpensTheTradeShowsTheOfferAndBothConfirmsExchange()
 	{
 		using var h = Open();
 		using var peer = Peer();
 		long id = Bag(h).Items.First().Id;
-		h.Session.SendTradeRequest(peer.GetPlayerId());
+		peer.SendTradeRequest(h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel")?.Caption == "player" + peer.GetPlayerId()));
+		long ask = h.Get<StatRecord>("activePanel").Id;
+		h.Call("ResolveOffer", ask + 1, true);
+		Assert.NotNull(h.Get<StatRecord>("activePanel"));
+		h.Call("ResolveOffer", ask, true);
+		Assert.Null(h.Get<StatRecord>("activePanel"));
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session")?.PartnerId == peer.GetPlayerId()));
 		Assert.Equal("UpperD", h.Get<object>("currentMode").ToString());
 		h.Call("AddCompareItem", id);
@@ -90,18 +96,6 @@ public class SessionGapsTests
 		Assert.True(h.Pump(() => h.Get<long>("chargeStartedAt") == 0L && h.Get<MatchState>("Session").MyLock));
 		peer.RequestChargeInfo();
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session") == null && !Bag(h).Items.Any(i => i.Id == id)));
-	}
-
-	[Fact]
-	public void ClubsAndPopularClubsFillThePanel()
-	{
-		using var h = Open();
-		string name = "club" + h.Session.GetPlayerId();
-		h.Session.CreateClub(name);
-		var clubs = h.Get<List<(long, string, int, bool, string)>>("clubs");
-		Assert.True(h.Pump(() => clubs.Any(c => c.Item2 == name && c.Item5 == "방장")));
-		h.Call("ResetClubState");
-		Assert.True(h.Pump(() => h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == name)));
 	}
 
 	[Fact]

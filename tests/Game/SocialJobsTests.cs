@@ -27,22 +27,28 @@ public class SocialJobsTests
 	static void Type(Harness h, string method, string text) { foreach (char c in text) h.Call(method, c); }
 
 	[Fact]
-	public void ClubPanelAsksForOwnAndPopularClubs()
+	public void ClubNpcOpensThePanelWithOwnAndPopularClubsAndAnOwnClubOpensItsManager()
 	{
 		using var h = Open();
-		h.Call("ResetClubState");
-		Assert.True(h.Get<bool>("isClubPanelOpen"));
-		Assert.NotNull(Sent(h, "requestClubs"));
-		Assert.NotNull(Sent(h, "requestPopularClubs"));
+		string name = "club" + h.Session.GetPlayerId();
+		h.Session.CreateClub(name);
+		h.Session.SendInteract(102, -1, -1, true);
+		Assert.True(h.Pump(() => h.Get<bool>("isClubPanelOpen") && h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == name)));
+		var own = h.Get<List<(long, string, int, bool, string)>>("clubs").Single(c => c.Item2 == name);
+		Assert.Equal("방장", own.Item5);
+		h.Session.OpenClub(own.Item1);
+		Assert.True(h.Pump(() => h.Get<bool>("isClubManagerOpen") && h.Get<long>("clubId") == own.Item1));
+		Assert.True(h.Get<bool>("isClubOwner") && h.Get<string>("clubName") == name && h.Get<float>("clubClosureTime") < 0);
 		h.Call("CloseClubPanel");
-		Assert.False(h.Get<bool>("isClubPanelOpen"));
+		Assert.False(h.Get<bool>("isClubPanelOpen") || h.Get<bool>("isClubManagerOpen"));
 	}
 
 	[Fact]
-	public void FamilyPanelProposesToTheTrimmedNameAndRefusesWithoutMarriage()
+	public void FamilyNpcOpensThePanelThatProposesToTheTrimmedNameAndRefusesWithoutMarriage()
 	{
 		using var h = Open();
-		h.Call("OpenFamilyPanel");
+		h.Session.SendInteract(8, -1, -1, true);
+		Assert.True(h.Pump(() => h.Get<bool>("isFamilyOpen")));
 		Assert.NotNull(Sent(h, "requestFamily"));
 		h.Call("ProposeMarriage", "  bob ");
 		Assert.Equal("bob", (string)Sent(h, "propose")["name"]);

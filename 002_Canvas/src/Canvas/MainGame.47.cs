@@ -659,6 +659,7 @@ public partial class MainGame : Game
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
+			foreach (var other in avatarById.Values) other.Motion.Advance(dt, map, 0, 0);
 			if (inWorld) { ApplyPendingTarget(); UpdateCursorShape(pointerPosition, pointerDown); }
 			TickSaveDelay(dt);
 			TrackWindowBounds();

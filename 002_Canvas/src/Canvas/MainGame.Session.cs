@@ -44,6 +44,15 @@ public partial class MainGame
 		(isEgg, isFollowing, isAdult, isBusy2, isOwned, isMainOpen) = (B("hatched"), B("outdoor"), B("cocoon"), B("dead"), B("mine"), true);
 	}
 
+	// Another player (id > 0) or a map NPC (id < 0) on the current map, placed on its tile; a repeat replaces the old one.
+	private void ReadEntity(JsonElement e)
+	{
+		int id = JsonReader.GetInt(e, "id");
+		RemoveEntity(id);
+		var a = avatarById[id] = new AtlasEntryInfo { SourceIndex = id, Name = JsonReader.GetString(e, "name"), Key = JsonReader.GetString(e, "key"), Tag = JsonReader.GetString(e, "job"), OffsetX = JsonReader.GetInt(e, "level"), Generation = JsonReader.GetInt(e, "gen"), IsPinned = JsonReader.GetBool(e, "pinned"), Width = 2, ScaleY = 1f, Appearance = new PaletteState() };
+		a.Motion.Place(JsonReader.GetInt(e, "x"), JsonReader.GetInt(e, "y"));
+	}
+
 	private void PollSession()
 	{
 		while (gameSession != null && gameSession.TryTakeAudio(out var frame)) (MuteSource as MacInterop.VoiceSession)?.DecodeRemoteFrame(frame.Peer, frame.Packet);
@@ -90,13 +99,17 @@ public partial class MainGame
 				case "shopAdmin": inviteCode = m.GetText("shop"); roomTitle = m.GetText("name"); listings.Clear(); foreach (JsonElement e in Arr(d, "listings")) listings.Add(new RecordData { id5 = JsonReader.GetLong(e, "id"), level = JsonReader.GetInt(e, "def"), label = JsonReader.GetString(e, "name"), note = JsonReader.GetString(e, "file"), rank = JsonReader.GetInt(e, "icon"), count = JsonReader.GetInt(e, "hc"), createdTicks = JsonReader.GetLong(e, "price"), updatedTicks = JsonReader.GetLong(e, "diamonds"), expiresTicks = JsonReader.GetLong(e, "stock"), slot = JsonReader.GetInt(e, "order"), flags = JsonReader.GetInt(e, "days") }); currentMode = InputState.LowerG; break;
 				case "tradeState": Session?.LoadState(d); break;
 				case "tradeEnd": Session = null; break;
+				case "request": activePanel = new StatRecord { Id = m.GetLong("id"), Summary = m.GetText("title"), Caption = m.GetText("text"), Weight = m.GetInt("secs") }; break;
 				case "clubs": clubs.Clear(); foreach (JsonElement c in Arr(d, "list")) clubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"), JsonReader.GetBool(c, "public"), JsonReader.GetString(c, "role"))); break;
 				case "popularClubs": popularClubs.Clear(); foreach (JsonElement c in Arr(d, "list")) popularClubs.Add((JsonReader.GetLong(c, "id"), JsonReader.GetString(c, "name"), JsonReader.GetInt(c, "members"))); break;
+				case "clubPanel": ResetClubState(); break;
+				case "clubManager": isClubManagerOpen = true; clubId = m.GetLong("id"); clubName = m.GetText("name"); isClubOwner = m.GetFlag("owner"); isSubManager = m.GetFlag("sub"); isClubPublic = m.GetFlag("public"); clubClosureTime = m.GetInt("closing", -1) < 0 ? -1f : elapsedTime + m.GetInt("closing"); subManagers.Clear(); foreach (JsonElement e in Arr(d, "subs")) subManagers.Add((JsonReader.GetLong(e, "id"), JsonReader.GetString(e, "name"))); break;
 				case "petAdopt": StartCountdown(m.GetLong("price")); break;
 				case "storage": isFilterActive = true; activeFilter = m.GetText("box"); slotCount = m.GetInt("slots"); plotsById.Clear(); foreach (JsonElement e in Arr(d, "items")) if (ItemStore.ParseItem(e) is { } it) plotsById[it.Slot] = it; break;
 				case "error": ShowNotification(GetErrorMessage(m.GetText("code"))); break;
 				case "petInfo": ReadPet(d); break;
 				case "family": originFamily = ReadFamily(d, "origin"); currentFamily = ReadFamily(d, "current"); break;
+				case "familyPanel": OpenFamilyPanel(); break;
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;
 				case "buyers": OpenBuyerPicker(m.GetLong("tax")); break;
 				case "quests": ApplyQuestData(d); break;
@@ -116,6 +129,10 @@ public partial class MainGame
 				case "adConsent": SetDialogFlags(m.GetFlag("prompt"), m.GetFlag("ads"), m.GetFlag("night")); break;
 				case "settings": ApplyRemoteSettings(m.GetText("settings")); break;
 				case "diamondsCredited": OnDiamondsCredited(m.GetLong("amount")); break;
+				case "entities": ClearEntities(); foreach (JsonElement e in Arr(d, "list")) ReadEntity(e); break;
+				case "entity": ReadEntity(d); break;
+				case "leave": RemoveEntity(m.GetInt("id")); break;
+				case "move": if (avatarById.TryGetValue(m.GetInt("id"), out AtlasEntryInfo mover)) mover.Motion.MoveToTile(m.GetInt("x"), m.GetInt("y"), map); break;
 			}
 		}
 	}

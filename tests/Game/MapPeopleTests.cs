@@ -1,0 +1,55 @@
+using App.Region;
+using Canvas;
+using MapData;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Other players and NPCs on the map (jobs 7, 17, 24): another client on the stand-in shows up in avatarById and is clicked.
+[Collection("Game")]
+public class MapPeopleTests
+{
+	static Envelope Next(GameSession s, string kind)
+	{
+		for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(10))
+			while (s.TryTake(out var m)) if (m.Kind == kind) return m;
+		throw new TimeoutException(kind);
+	}
+
+	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
+
+	[Fact]
+	public void ClickingTheJobNpcAndAnotherPlayersOpenStall()
+	{
+		using var h = new Harness().Frame().Connect();
+		using var other = new GameSession(Harness.Url, "token", "b");
+		long item = Next(other, "inventory").Payload.GetProperty("items")[0].GetProperty("id").GetInt64();
+		int id = other.GetPlayerId();
+		var people = h.Get<Dictionary<int, AtlasEntryInfo>>("avatarById");
+		Assert.True(h.Pump(() => people.ContainsKey(id)));
+		h.Call("HandleLeftClick", Screen(h, people.Values.First(e => e.Generation == 101)));
+		Assert.True(h.Get<bool>("isJobDialogOpen"));
+		other.ListStallItem(item, 500, 0);
+		other.SetStallOpen(true);
+		Assert.True(h.Pump(() => people[id].IsPinned));
+		h.Call("HandleLeftClick", Screen(h, people[id]));
+		Assert.True(h.Pump(() => h.Get<int>("pageIndex") == id));
+	}
+
+	[Fact]
+	public void AnotherPlayerWalksWhereTheyMovedAndLeavesTheMap()
+	{
+		using var h = new Harness().Frame().Connect();
+		var other = new GameSession(Harness.Url, "token", "b");
+		Next(other, "welcome");
+		var people = h.Get<Dictionary<int, AtlasEntryInfo>>("avatarById");
+		Assert.True(h.Pump(() => people.ContainsKey(other.GetPlayerId())));
+		var walker = people[other.GetPlayerId()].Motion;
+		int x = walker.TileX + 2;
+		other.MoveTo(x, walker.TileY);
+		Assert.True(h.Pump(() => walker.TileX == x && !walker.IsMoving, frames: true));
+		other.Dispose();
+		Assert.True(h.Pump(() => !people.ContainsKey(other.GetPlayerId())));
+	}
+}
