@@ -51,7 +51,9 @@ public sealed class FrameHarness : IDisposable
 	public void Drag(Point a, Point b) { Move(a.X, a.Y); Press(true); Move(b.X, b.Y); Press(false); Frames(2); }
 	void Press(bool down) { XTestFakeButtonEvent(X, 1, down, 0); XSync(X, false); Frame(); }
 	public void Click(Rectangle r) => Click(r.Center.X, r.Center.Y);
-	public void Key(uint keysym) { uint k = XKeysymToKeycode(X, keysym); XTestFakeKeyEvent(X, k, true, 0); XSync(X, false); Frames(1); XTestFakeKeyEvent(X, k, false, 0); XSync(X, false); Frames(2); }
+	// A key tap held for hold frames; mod (a keysym, e.g. 0xffe3 Control_L) is held around it.
+	public void Key(uint keysym, uint mod = 0, int hold = 1) { if (mod != 0) Fake(mod, true); Fake(keysym, true); Frames(hold); Fake(keysym, false); if (mod != 0) Fake(mod, false); Frames(2); }
+	void Fake(uint keysym, bool down) { XTestFakeKeyEvent(X, XKeysymToKeycode(X, keysym), down, 0); XSync(X, false); }
 
 	// The game's own pixel scale (ui.A(f)) for recomputing a panel's layout.
 	public int Px(float f) => (int)Harness.CallOn(H.Get<object>("ui"), "A", f);

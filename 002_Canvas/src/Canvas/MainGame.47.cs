@@ -636,6 +636,8 @@ public partial class MainGame : Game
 			bool wasDown = pointerDown;
 			UpdatePointerState();
 			if (!IsUiBlocking()) HandleKeyboardInput(keyboard);
+			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
+			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
 			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
 			PollSession();
@@ -666,6 +668,8 @@ public partial class MainGame : Game
 			UpdateLowSpecDetection(dt);
 			TickRunningState(dt);
 			UpdateIdleDraw(keyboard);
+			// The press-edge checks (IsNewKeyDown, IsNewKeyPress, copy, paste) compare with this snapshot of the frame before.
+			keyboardState = keyboard;
 			base.Update(gameTime);
 		}
 		finally

@@ -97,13 +97,22 @@ bool over=UiToolkit.Contains(o,pointerPosition)&&UiToolkit.Contains(g,pointerPos
 ui.DrawText(s.Item1,new Vector2(o.X+ui.Sc(10),o.Y+ui.Sc(8)),13,Color.White);
 if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Contains(g,clickPosition)&&UiToolkit.Contains(o,clickPosition))FocusAt(s.Item2,s.Item3);}
 ui.EndClip(sc);}
+/// <summary>
+/// The map picture: BuildMapTiles' grid of PNGs under the Street folder, stitched once per map into czu and drawn at map point
+/// (0,0). A missing tile stays a blank cell of ReadPngSize's 250x250.
+/// </summary>
+void DrawMapPicture(Func<Vector2,Vector2> g){if(czv!=scriptPath){czu?.Dispose();czu=null;czv=scriptPath;var t=BuildMapTiles(scriptPath);if(t==null)return;
+string P(string n)=>Path.Combine(MapData.MapPaths.RootFolder,n+".png");var s=t.Select(r=>r.Select(n=>n==null?(0,0):ReadPngSize(P(n))).ToArray()).ToArray();
+var x=new Texture2D(GraphicsDevice,s.Max(r=>r.Sum(q=>q.Item1)),s.Sum(r=>r.Max(q=>q.Item2)));x.SetData(new Color[x.Width*x.Height]);czu=x;
+for(int i=0,y=0;i<t.Length;y+=s[i].Max(q=>q.Item2),i++)for(int j=0,l=0;j<t[i].Length;l+=s[i][j].Item1,j++)if(t[i][j]!=null)try{using var f=File.OpenRead(P(t[i][j]));var im=StbImageSharp.ImageResult.FromStream(f,StbImageSharp.ColorComponents.RedGreenBlueAlpha);x.SetData(0,new Rectangle(l,y,im.Width,im.Height),im.Data,0,im.Data.Length);}catch{}}
+if(czu is Texture2D p)spriteBatch.Draw(p,g(Vector2.Zero),null,Color.White,0,Vector2.Zero,zoomedSize,SpriteEffects.None,0);}
 void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Sc(10),sw=ui.Sc(200);
 ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Sc(10),w,ui.Sc(26)),17,UiToolkit.TextColor);
 if(ui.Button(new Rectangle(p.Right-ui.Sc(40),p.Y+ui.Sc(8),ui.Sc(30),ui.Sc(28)),"X",14)){LeaveMap();currentMode=InputState.UpperA;return;}
 var a=new Rectangle(p.X+m,p.Y+ui.Sc(44),w-sw-m*3,h-ui.Sc(44)-m);viewBounds=a;if(zoomedSize<=0)zoomedSize=zoomScale=1;ui.RoundRect(a,new Color(20,26,36,235),ui.Sc(6));
 if(pendingFocus is Vector2 f){viewOffset=f-new Vector2(a.Width,a.Height)/(2*zoomedSize);pendingFocus=null;}
 if(borderWidth!=0&&UiToolkit.Contains(a,pointerPosition))ZoomAt(pointerPosition,MathF.Pow(1.1f,borderWidth/120f));
-Func<Vector2,Vector2> g=q=>new Vector2(a.X,a.Y)+(q-viewOffset)*zoomedSize;var c=ui.BeginClip(a);
+Func<Vector2,Vector2> g=q=>new Vector2(a.X,a.Y)+(q-viewOffset)*zoomedSize;var c=ui.BeginClip(a);DrawMapPicture(g);
 if(focusTimer>0)DrawDot(g(focusPoint+new Vector2(25)),ui.Sc(14),UiToolkit.Cyan(230));
 DrawMarkers(a,gameClock.ElapsedMilliseconds,g,TileCoordToScreen(walker.TileX,walker.TileY));ui.EndClip(c);
 int sh=(a.Height-m)/2;DrawSearchPanel(new Rectangle(a.Right+m,a.Y,sw,sh));DrawStallList(new Rectangle(a.Right+m,a.Y+sh+m,sw,sh),a.Width/zoomedSize,a.Height/zoomedSize);}
