@@ -20,6 +20,8 @@ public class ClassicWindowTests
 		["apart"] = () => new RoomPanel(), ["lang"] = () => new LanguagePicker(), ["logout"] = () => new ButtonFactory(),
 		["outskirts"] = () => new OutskirtsEvent(), ["labs"] = () => new SettingsPanel(), ["cashshop"] = () => new ConfirmPanel(),
 		["resell"] = () => new InventoryPanel(), ["joymon"] = () => new LabPanel(), ["awardof"] = () => new App.Panels.AwardsPanel(),
+		["trade"] = () => new TradeWindow(), ["stallmanage"] = () => new StallWindow(), ["refine"] = () => new RefineWindow(),
+		["villatrade"] = () => new VillaTradeEvent(), ["placeconfirm"] = () => new PlaceConfirmEvent(),
 	};
 	static readonly string[] Hud = { "friend", "note", "item", "myinfo", "bus", "settings", "ability", "job", "map" };
 	public static IEnumerable<object[]> Keys => Hud.Concat(Made.Keys).Select(k => new object[] { k });
@@ -45,6 +47,11 @@ public class ClassicWindowTests
 		["shop"] = ("닫기", h => { h.Set("lobbyHeader", "x"); h.Set("shopWindowOpen", true); }, h => !h.Get<bool>("shopWindowOpen") && h.Get<string>("lobbyHeader") == ""),
 		["request"] = ("수락", h => { h.Set("activePanel", new App.Region.StatRecord { Id = 5, Summary = "s" }); h.Call("UpdateRequestWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }, h => h.Get<object>("activePanel") == null),
 		["family"] = ("혼인신고", h => { }, h => h.Get<App.Region.LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("배우자 닉네임"))),
+		["trade"] = ("취소", h => { SocialJobsTests.Listen(); h.Connect(); }, h => SocialJobsTests.Sent(h, "cancelTradeOffer") != null),
+		["stallmanage"] = ("닫기", h => h.Set("isManagingStall", true), h => !h.Get<bool>("isManagingStall")),
+		["refine"] = ("뒤로", h => h.Set("refineMode", true), h => !h.Get<bool>("refineMode")),
+		["villatrade"] = ("취소", h => h.Set("isBuyerPickerOpen", true), h => !h.Get<bool>("isBuyerPickerOpen")),
+		["placeconfirm"] = ("취소", h => h.Set("heldItem", new App.Region.Item()), h => h.Get<object>("heldItem") == null),
 	};
 
 	// Title-bar close box: the state the game's closer for the key leaves (the "닫기" actions above, and these).
@@ -235,5 +242,16 @@ public class ClassicWindowTests
 		Click(h, ns, Find(win, "등록"));
 		Assert.NotNull(SocialJobsTests.Sent(h, "sendResell"));
 		Shut(h, "resell");
+	}
+
+	[Fact]
+	public void TradeWindowOffersTheClickedBagItemThroughTheSession()
+	{
+		var (h, win, ns) = Fed("trade", h => h.Get<object>("Session") != null && Harness.GetOn<int>(h.Get<object>("inventory"), "Count") > 0, "UpdateTradeWindow", () => new TradeWindow(),
+			h => GameServer.Current.Push(h.Session.GetPlayerId(), "trade", new System.Text.Json.Nodes.JsonObject { ["partnerId"] = 2, ["partnerName"] = "pal" }).Wait());
+		Click(h, ns, Harness.GetOn<Control2>(win, "bag"), 21, 21);
+		Assert.Single(h.Get<List<long>>("OfferedIds"));
+		Assert.Equal(h.Get<List<long>>("OfferedIds")[0].ToString(), (string)SocialJobsTests.Sent(h, "tradeOffer")?["ids"]);
+		Shut(h, "trade");
 	}
 }
