@@ -169,8 +169,20 @@ public sealed class GameServer
     JsonObject ClubList(Player me, bool popular)
     {
         lock (clubs)
-            return new() { ["list"] = new JsonArray((popular ? clubs.OrderByDescending(c => c.Members.Count).Take(10) : clubs.Where(c => c.Members.Contains(me.Id))).Select(c => (JsonNode)new JsonObject { ["id"] = c.Id, ["name"] = c.Name, ["members"] = c.Members.Count, ["public"] = true, ["role"] = c.Owner == me.Id ? "방장" : "회원" }).ToArray()) };
+            return new() { ["list"] = new JsonArray((popular ? clubs.Where(c => Mgr(c.Id).Public).OrderByDescending(c => c.Members.Count).Take(10) : clubs.Where(c => c.Members.Contains(me.Id)).OrderBy(c => (uint)clubOrder.GetValueOrDefault(me.Id, new()).IndexOf(c.Id))).Select(c => (JsonNode)new JsonObject { ["id"] = c.Id, ["name"] = c.Name, ["members"] = c.Members.Count, ["public"] = Mgr(c.Id).Public, ["role"] = c.Owner == me.Id ? "방장" : Mgr(c.Id).Subs.Contains(me.Id) ? "부매니저" : "회원" }).ToArray()) };
     }
+
+    // Club management: per club its sub-managers, public flag and closure deadline (null = none); per player the order of their clubs.
+    sealed class ClubMgr { public readonly HashSet<int> Subs = new(); public bool Public = true; public DateTime? Closes; }
+    readonly ConcurrentDictionary<long, ClubMgr> clubMgr = new();
+    readonly ConcurrentDictionary<int, List<long>> clubOrder = new();
+    ClubMgr Mgr(long club) => clubMgr.GetOrAdd(club, _ => new());
+    JsonObject ClubManager((long Id, string Name, int Owner, HashSet<int> Members) c, Player me) => new()
+    {
+        ["id"] = c.Id, ["name"] = c.Name, ["owner"] = c.Owner == me.Id, ["sub"] = Mgr(c.Id).Subs.Contains(me.Id), ["public"] = Mgr(c.Id).Public,
+        ["closing"] = Mgr(c.Id).Closes is { } at ? (long)Math.Max(0, (at - DateTime.UtcNow).TotalSeconds) : -1,
+        ["subs"] = new JsonArray(Mgr(c.Id).Subs.Select(s => (JsonNode)new JsonObject { ["id"] = s, ["name"] = players.TryGetValue(s, out var o) ? o.Name : "player" + s }).ToArray())
+    };
 
     static JsonObject Family(Player me) => new()
     {
@@ -335,8 +347,39 @@ public sealed class GameServer
             case "openClub": // an own club opens its manager panel
             {
                 (long Id, string Name, int Owner, HashSet<int> Members) club;
-                lock (clubs) club = clubs.FirstOrDefault(c => c.Id == L("club") && c.Owner == me.Id);
-                if (club.Name != null) await SendTo(me, "clubManager", new JsonObject { ["id"] = club.Id, ["name"] = club.Name, ["owner"] = true, ["public"] = true, ["closing"] = -1, ["subs"] = new JsonArray() });
+                JsonObject panel = null;
+                lock (clubs) { club = clubs.FirstOrDefault(c => c.Id == L("club") && (c.Owner == me.Id || Mgr(c.Id).Subs.Contains(me.Id))); if (club.Name != null) panel = ClubManager(club, me); }
+                if (panel != null) await SendTo(me, "clubManager", panel);
+                break;
+            }
+            case "createClubNamed" or "joinClubCode" or "openClubThread": // the classic club window's forms of createClub, joinClub and openClub
+                return await Handle(me, t == "createClubNamed" ? "createClub" : t == "joinClubCode" ? "joinClub" : "openClub", new JsonObject { ["name"] = S("name") + S("code"), ["club"] = L("thread") });
+            case "reorderClubs": clubOrder[me.Id] = Ids().ToList(); await SendTo(me, "clubs", ClubList(me, false)); break;
+            case "appointSubManager" or "appointByName" or "appointMember" or "dismissSubManager" or "resignSubManager" or "setClubPublic" or "setClubFlag" or "setClubClosing" or "setClubTimer" or "dissolveClub":
+            {
+                // Only the owner manages; a sub-manager can only resign. Closing "on" cancels a scheduled closure (the client sends on while a countdown shows).
+                int who = players.Values.FirstOrDefault(o => o.Name == S("name"))?.Id ?? (int)L("player");
+                bool on = d["on"]?.GetValue<bool>() == true, gone = t is "resignSubManager" or "dissolveClub";
+                JsonObject panel = null;
+                lock (clubs)
+                {
+                    var club = clubs.FirstOrDefault(c => c.Id == L("club"));
+                    if (club.Name == null) break;
+                    var m = Mgr(club.Id);
+                    if (t == "resignSubManager") m.Subs.Remove(me.Id);
+                    else if (club.Owner == me.Id)
+                        switch (t)
+                        {
+                            case "appointSubManager" or "appointByName" or "appointMember" when who > 0 && who != me.Id: m.Subs.Add(who); club.Members.Add(who); break;
+                            case "dismissSubManager": m.Subs.Remove(who); break;
+                            case "setClubPublic" or "setClubFlag": m.Public = on; break;
+                            case "setClubClosing" or "setClubTimer": m.Closes = on ? null : DateTime.UtcNow.AddHours(24); break;
+                            case "dissolveClub": clubs.Remove(club); clubMgr.TryRemove(club.Id, out _); break;
+                        }
+                    else gone = !m.Subs.Contains(me.Id);
+                    if (!gone) panel = ClubManager(club, me);
+                }
+                await SendTo(me, panel == null ? "clubs" : "clubManager", panel ?? ClubList(me, false));
                 break;
             }
             case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); break;

@@ -38,7 +38,7 @@ public class ItemJobsTests
 	static string Mode(Harness h) => h.Get<object>("currentMode").ToString();
 
 	// A second player on the stand-in, through the game's own session class.
-	static GameSession Peer()
+	internal static GameSession Peer()
 	{
 		var s = new GameSession(Harness.Url, "token", "peer");
 		for (var end = DateTime.Now.AddSeconds(5); s.GetPlayerId() == 0 && DateTime.Now < end; Thread.Sleep(10))

@@ -39,6 +39,14 @@ public class SocialJobsTests
 		h.Session.OpenClub(own.Item1);
 		Assert.True(h.Pump(() => h.Get<bool>("isClubManagerOpen") && h.Get<long>("clubId") == own.Item1));
 		Assert.True(h.Get<bool>("isClubOwner") && h.Get<string>("clubName") == name && h.Get<float>("clubClosureTime") < 0);
+		// The club manager window's own actions: appoint by nickname (trimmed), make private, schedule the closure.
+		using var peer = ItemJobsTests.Peer();
+		h.Call("AppointByNickname", " player" + peer.GetPlayerId() + " ");
+		Assert.True(h.Pump(() => h.Get<List<(long, string)>>("subManagers").Any(s => s.Item1 == peer.GetPlayerId())));
+		h.Call("SetFlag", false);
+		Assert.True(h.Pump(() => !h.Get<bool>("isClubPublic")));
+		h.Call("SubmitClubTimer");
+		Assert.True(h.Pump(() => h.Get<float>("clubClosureTime") >= 0));
 		h.Call("CloseClubPanel");
 		Assert.False(h.Get<bool>("isClubPanelOpen") || h.Get<bool>("isClubManagerOpen"));
 	}
