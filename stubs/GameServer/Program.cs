@@ -121,7 +121,7 @@ public sealed class GameServer
     // The map's buildings: its name's hall and shop, at fixed map-image points.
     static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray(new[] { ("Hall", 120, 80), ("Shop", 300, 200) }.Select(b => (JsonNode)new JsonObject { ["n"] = Maps.First(m => m.Num == me.Map).Name + " " + b.Item1, ["x"] = b.Item2, ["y"] = b.Item3 }).ToArray()) };
 
-    // The people on a map: the other players there and the map's fixed NPCs (a job NPC, a script NPC, kinds 102, 8 and 5).
+    // The people on a map: the other players there and the map's fixed NPCs (a job NPC, a script NPC, kinds 102, 8 and 5); its building.
     static readonly (int Gen, string Key)[] Npcs = { (101, ""), (0, "npc2"), (102, ""), (8, ""), (5, "") };
     static JsonObject Entity(Player p) => new() { ["id"] = p.Id, ["name"] = p.Name, ["level"] = 1, ["x"] = p.X, ["y"] = p.Y, ["pinned"] = p.StallOpen };
     List<Player> Others(Player me) => players.Values.Where(o => o != me && o.Map == me.Map).ToList();
@@ -129,6 +129,8 @@ public sealed class GameServer
     {
         var npcs = Npcs.Select((n, i) => (JsonNode)new JsonObject { ["id"] = -1 - i, ["name"] = "npc" + (i + 1), ["gen"] = n.Gen, ["key"] = n.Key, ["x"] = 4 + 3 * i, ["y"] = 6 });
         await SendTo(me, "entities", new JsonObject { ["list"] = new JsonArray(Others(me).Select(o => (JsonNode)Entity(o)).Concat(npcs).ToArray()) });
+        // One building entrance (text "e" on layer 82, as the client's building hit test reads them) a map, id 1.
+        await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }) });
         foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
     }
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }

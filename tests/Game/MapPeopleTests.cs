@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Other players and NPCs on the map (jobs 7, 17, 24): another client on the stand-in shows up in avatarById and is clicked.
+// Other players, NPCs and buildings on the map (jobs 7, 17, 24): another client on the stand-in shows up in avatarById and is clicked.
 [Collection("Game")]
 public class MapPeopleTests
 {
@@ -20,8 +20,9 @@ public class MapPeopleTests
 	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
 
 	[Fact]
-	public void ClickingTheJobNpcAndAnotherPlayersOpenStall()
+	public void ClickingTheJobNpcTheBuildingAndAnotherPlayersOpenStall()
 	{
+		SocialJobsTests.Listen();
 		using var h = new Harness().Frame().Connect();
 		using var other = new GameSession(Harness.Url, "token", "b");
 		long item = Next(other, "inventory").Payload.GetProperty("items")[0].GetProperty("id").GetInt64();
@@ -30,6 +31,9 @@ public class MapPeopleTests
 		Assert.True(h.Pump(() => people.ContainsKey(id)));
 		h.Call("HandleLeftClick", Screen(h, people.Values.First(e => e.Generation == 101)));
 		Assert.True(h.Get<bool>("isJobDialogOpen"));
+		h.Set("isJobDialogOpen", false);
+		h.Call("HandleLeftClick", Vector2.Transform(new Vector2(464, 300), (Matrix)h.Call("GetCameraMatrix")));
+		Assert.Equal(1, (int)SocialJobsTests.Sent(h, "enterBuilding")?["id"]);
 		other.ListStallItem(item, 500, 0);
 		other.SetStallOpen(true);
 		Assert.True(h.Pump(() => people[id].IsPinned));

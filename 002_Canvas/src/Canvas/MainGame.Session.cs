@@ -132,6 +132,7 @@ public partial class MainGame
 				case "entities": ClearEntities(); foreach (JsonElement e in Arr(d, "list")) ReadEntity(e); break;
 				case "entity": ReadEntity(d); break;
 				case "leave": RemoveEntity(m.GetInt("id")); break;
+				case "overlays": mixer.ClearOverlays(); foreach (JsonElement e in Arr(d, "list")) mixer.AddOverlay(new OverlayList.Overlay { Id = JsonReader.GetInt(e, "id"), Text = JsonReader.GetString(e, "text"), Layer = JsonReader.GetInt(e, "layer"), OffsetX = JsonReader.GetInt(e, "x"), OffsetY = JsonReader.GetInt(e, "y"), Width = JsonReader.GetInt(e, "w") }); break;
 				case "move": if (avatarById.TryGetValue(m.GetInt("id"), out AtlasEntryInfo mover)) mover.Motion.MoveToTile(m.GetInt("x"), m.GetInt("y"), map); break;
 			}
 		}
