@@ -478,6 +478,9 @@ public sealed class GameServer
                 }
                 await SendTo(me, "friends", FriendList(me));
                 break;
+            case "requestProfile" when players.TryGetValue((int)L("player"), out var shown): // the player card: job, spouse, titles
+                await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = false, ["titles"] = new JsonArray() });
+                break;
             case "setItemLocked":
                 if (d["locked"]?.GetValue<bool>() == true) me.Locked.Add(L("id")); else me.Locked.Remove(L("id"));
                 await SendTo(me, "inventory", Inventory(me));

@@ -20,6 +20,7 @@ public class ClassicWindowTests
 		["apart"] = () => new RoomPanel(), ["lang"] = () => new LanguagePicker(), ["logout"] = () => new ButtonFactory(),
 		["outskirts"] = () => new OutskirtsEvent(), ["labs"] = () => new SettingsPanel(), ["cashshop"] = () => new ConfirmPanel(),
 		["resell"] = () => new InventoryPanel(), ["joymon"] = () => new LabPanel(), ["awardof"] = () => new App.Panels.AwardsPanel(),
+		["profile"] = () => new ProfileWindow(), ["report"] = () => new ReportWindow(), ["storage"] = () => new StorageWindow(),
 		["trade"] = () => new TradeWindow(), ["stallmanage"] = () => new StallWindow(), ["refine"] = () => new RefineWindow(),
 		["villatrade"] = () => new VillaTradeEvent(), ["placeconfirm"] = () => new PlaceConfirmEvent(),
 	};
@@ -46,6 +47,9 @@ public class ClassicWindowTests
 		["club"] = ("닫기", h => h.Set("isClubPanelOpen", true), h => !h.Get<bool>("isClubPanelOpen")),
 		["shop"] = ("닫기", h => { h.Set("lobbyHeader", "x"); h.Set("shopWindowOpen", true); }, h => !h.Get<bool>("shopWindowOpen") && h.Get<string>("lobbyHeader") == ""),
 		["request"] = ("수락", h => { h.Set("activePanel", new App.Region.StatRecord { Id = 5, Summary = "s" }); h.Call("UpdateRequestWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }, h => h.Get<object>("activePanel") == null),
+		["profile"] = ("친구 신청", h => { SocialJobsTests.Listen(); h.Connect().Set("detailOpen", true); h.Set("selectedId", 77); h.Set("playerName2", "pal"); h.Set("jobTitle", ""); h.Call("UpdateProfileWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }, h => SocialJobsTests.Sent(h, "sendFriendRequest") is { } d && (int)d["player"] == 77 && !h.Get<bool>("detailOpen")),
+		["report"] = ("접수", h => { SocialJobsTests.Listen(); h.Connect().Call("OpenReport", 77, "kim"); h.Call("UpdateReportWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }, h => SocialJobsTests.Sent(h, "report") is { } d && (string)d["reason"] == "불쾌한 말" && !h.Get<bool>("ReportOpen")),
+		["storage"] = ("닫기", h => h.Set("isFilterActive", true), h => !h.Get<bool>("isFilterActive")),
 		["family"] = ("혼인신고", h => { }, h => h.Get<App.Region.LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("배우자 닉네임"))),
 		["trade"] = ("취소", h => { SocialJobsTests.Listen(); h.Connect(); }, h => SocialJobsTests.Sent(h, "cancelTradeOffer") != null),
 		["stallmanage"] = ("닫기", h => h.Set("isManagingStall", true), h => !h.Get<bool>("isManagingStall")),
@@ -230,6 +234,29 @@ public class ClassicWindowTests
 		Click(h, ns, Find(win, "위로"));
 		Assert.Equal("B", (string)SocialJobsTests.Sent(h, "saveAwardOrder")?["order"]?[0]?[0]);
 		Shut(h, "myinfo");
+	}
+
+	[Fact]
+	public void StorageWindowTakesThePickedStoredItemOutThroughTheSession()
+	{
+		SocialJobsTests.Listen();
+		var h = new Harness();
+		h.Set("cyh", "account-token");
+		h.Connect().Call("HandleChatCommand", "/창고");
+		var bag = h.Get<App.Region.ItemStore>("inventory");
+		Assert.True(h.Pump(() => h.Get<bool>("isFilterActive") && bag.Items.Count > 0));
+		h.Call("StoreItemInWarehouse", bag.Items.First().Id, 3);
+		Assert.True(h.Pump(() => h.Get<Dictionary<int, App.Region.Item>>("plotsById").ContainsKey(3)));
+		ClassicWindowHost.InitializeWindow();
+		StorageWindow win = null;
+		for (int i = 0; i < 2; i++) { h.Call("UpdateStorageWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }
+		ClassicWindowHost.WithWindow<StorageWindow>("storage", w => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		nint ns = Harness.GetOn<nint>(win, "nativeWindow");
+		Click(h, ns, Harness.GetOn<Control2>(win, "storageGrid"), 3 * 42 + 21, 21);
+		Click(h, ns, Find(win, "꺼내기"));
+		Assert.Equal(3, (int)SocialJobsTests.Sent(h, "retrieveFromWarehouse")?["slot"]);
+		Shut(h, "storage");
 	}
 
 	[Fact]

@@ -272,12 +272,12 @@ public sealed class GameSession : IDisposable
 	public void SetFriendFavorite(long player, bool on) => Send("setFriendFavorite", "player", player, "on", on);
 	public void SummonFriend(long player) => Send("summonFriend", "player", player);
 	public void MoveToFriend(long player) => Send("moveToFriend", "player", player);
-	public void FollowPlayer(int player) => Send("followPlayer", "player", player);
-	public void BlockPlayer(int player) => Send("blockPlayer", "player", player);
-	public void ReportPlayer(int player) => Send("reportPlayer", "player", player);
+	public void FollowPlayer(int player) => SendFriendRequest(player);
+	public void BlockPlayer(int player) => SendTradeRequest(player);
+	public void ReportPlayer(int player) => SendPraise(player);
 	public void a(int player, string reason) => Send("report", "player", player, "reason", reason);
 	public void SetBlocked(int player, bool on) => Send("setBlocked", "player", player, "on", on);
-	public void SetPlayerPinned(int player, bool on) => Send("setPlayerPinned", "player", player, "on", on);
+	public void SetPlayerPinned(int player, bool on) => SetBlocked(player, on);
 	public void SetPlayerFlag(long player, bool on) => Send("setPlayerFlag", "player", player, "on", on);
 	public void SetRefusal(string key, bool on) => Send("setRefusal", "key", key, "on", on);
 	public void A(string key, bool on) => Send("setBlockOption", "key", key, "on", on);

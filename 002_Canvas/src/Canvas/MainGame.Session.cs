@@ -118,6 +118,7 @@ public partial class MainGame
 				case "boardResult": ApplyBoardResult(d); break;
 				case "billboard": LoadBillboard(d); break;
 				case "visits": ParseVisitList(d); break;
+				case "profile": detailNote = m.GetText("job"); detailSubtitle = m.GetText("spouse"); detailHidden = m.GetFlag("blocked"); detailLines.Clear(); foreach (JsonElement e in Arr(d, "titles")) detailLines.Add(e.GetString()); break;
 				case "memo": OnMemoLoaded(m.GetInt("player"), m.GetText("text")); break;
 				case "nickname": OnNicknameChecked(m.GetFlag("ok"), m.GetText("name"), m.GetText("message")); break;
 				case "note": ShowToast(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;

@@ -233,24 +233,157 @@ internal sealed class RefineWindow : PanelBase
     }
 }
 
+/// <summary>The warehouse (DrawStorage): its slots above the bag; a bag click stores the item, dragging a stored one moves it, 꺼내기 takes the picked one out; mode 1 (rcStorage) adds the right click both ways.</summary>
+[SupportedOSPlatform("windows")]
 internal sealed class StorageWindow : PanelBase
 {
-    int mode;
-    WarehouseSnapshot state;
-    public void ApplyMode(int m) => mode = m;
-    public void ApplySnapshot(WarehouseSnapshot s) => state = s;
+    readonly ItemGridControl storageGrid, bagGrid;
+    readonly ImageButton closeButton, takeButton;
+
+    public StorageWindow()
+    {
+        storageGrid = WindowParts.Grid(this, 6, 30, 8, 8, null);
+        storageGrid.ItemMoved += (item, to, _) => WindowParts.Queue(g => g.MoveWarehouseItem(item.Slot, to));
+        bagGrid = WindowParts.Grid(this, 6, 30, 8, 0, i => WindowParts.Queue(g => g.StoreItemInWarehouse(i.Id, -1)));
+        closeButton = WindowParts.Button(this, "닫기", 8, 0, 122, () => WindowParts.Queue(g => g.ReloadShopState()));
+        takeButton = WindowParts.Button(this, "꺼내기", 138, 0, 122, () => { if (storageGrid.SelectedItem is { } item) WindowParts.Queue(g => g.RetrieveWarehouseItem(item.Slot)); });
+        SetMargin(Color.FromArgb(37, 37, 37));
+        Layout();
+    }
+
+    static bool Queue(Action<MainGame> action) { WindowParts.Queue(action); return true; }
+
+    void Layout()
+    {
+        bagGrid.SetPadding(new Point(Scale(8), storageGrid.GetBottom() + Scale(8)));
+        int y = bagGrid.GetBottom() + Scale(8);
+        closeButton.SetPadding(new Point(Scale(8), y));
+        takeButton.SetPadding(new Point(Scale(138), y));
+        SetClientSize(storageGrid.GetRight() + Scale(8), y + Scale(38));
+    }
+
+    public void ApplyMode(int m)
+    {
+        storageGrid.ActivationFilter = m == 1 ? item => Queue(g => g.RetrieveWarehouseItem(item.Slot)) : null;
+        bagGrid.ActivationFilter = m == 1 ? item => Queue(g => g.StoreItemInWarehouse(item.Id, -1)) : null;
+    }
+
+    public void ApplySnapshot(WarehouseSnapshot s)
+    {
+        Text = s.Region;
+        WindowParts.Load(storageGrid, s.Bag.NewIcons, s.Stored, s.Slots);
+        WindowParts.Load(bagGrid, s.Bag.NewIcons, s.Bag.Items, s.Bag.Capacity);
+        bagGrid.MarkedIds.Clear();
+        bagGrid.MarkedIds.UnionWith(s.LockedIds);
+        Layout();
+    }
 }
 
+/// <summary>The player card (DrawPlayerCard; title: the name): level, job, spouse, titles and the card's buttons, each run by MainGame for the player shown.</summary>
+[SupportedOSPlatform("windows")]
 internal sealed class ProfileWindow : PanelBase
 {
     ProfileState state;
-    public void ApplySnapshot(ProfileState s) => state = s;
+    readonly TextLabel[] lines = new TextLabel[4];
+    readonly ImageButton blockButton, stallButton;
+
+    public ProfileWindow()
+    {
+        Color[] colors = { Color.FromArgb(185, 198, 214), Color.FromArgb(150, 220, 160), Color.FromArgb(255, 170, 190), Color.FromArgb(255, 214, 130) };
+        for (int i = 0; i < 4; i++) { lines[i] = WindowParts.Label(this, "", 12, 14 + 24 * i, i == 0 ? 188 : 256, i == 3 ? 40 : 20); lines[i].SetPadding(colors[i]); }
+        WindowParts.Button(this, "복사", 208, 10, 60, () => Run((g, id) => g.CopyName(id)));
+        WindowParts.Button(this, "친구 신청", 12, 130, 124, () => Run((g, id) => g.AcceptMatch(id)));
+        WindowParts.Button(this, "쪽지", 144, 130, 124, () => Run((g, id) => g.ReplyMatch(id)));
+        WindowParts.Button(this, "교환 신청", 12, 166, 124, () => Run((g, id) => g.DeclineMatch(id)));
+        WindowParts.Button(this, "칭찬", 144, 166, 124, () => Run((g, id) => g.IgnoreMatch(id)));
+        WindowParts.Button(this, "메모", 12, 202, 124, () => Run((g, id) => g.CopyMatch(id)));
+        blockButton = WindowParts.Button(this, "차단", 144, 202, 124, () => { bool on = !(state?.Hidden ?? false); Run((g, id) => g.SetMatchPinned(id, on)); });
+        WindowParts.Button(this, "어워드 보기", 12, 238, 256, () => Run((g, id) => g.ShareMatch(id)));
+        stallButton = WindowParts.Button(this, "좌판 보기", 12, 274, 256, () => Run((g, id) => g.RemoveMatch(id)));
+        WindowParts.Button(this, "신고하기", 12, 310, 124, () => Run((g, id) => g.ReportMatch(id)));
+        WindowParts.Button(this, "닫기", 144, 310, 124, () => WindowParts.Queue(g => g.ClearPendingMatch()));
+        SetMargin(Color.FromArgb(37, 37, 37));
+        SetClientSize(Scale(280), Scale(350));
+    }
+
+    void Run(Action<MainGame, int> act) { int id = state?.Id ?? 0; WindowParts.Queue(g => act(g, id)); }
+
+    public void ApplySnapshot(ProfileState s)
+    {
+        state = s;
+        Text = s.Name;
+        lines[0].Text = s.Level;
+        lines[1].Text = s.Note.Length > 0 ? string.Format("직업: {0}", s.Note) : "";
+        lines[2].Text = s.Subtitle.Length > 0 ? string.Format("배우자: {0}", s.Subtitle) : "";
+        lines[3].Text = s.Lines.Count > 0 ? "칭호: " + string.Join(" · ", s.Lines) : "";
+        blockButton.Text = s.Hidden ? "차단해제" : "차단";
+        stallButton.SetVisible(s.CanRequestMerchant);
+    }
 }
 
+/// <summary>The report form (DrawReportDialog): the player, one choice per reason, the detail text; 접수 sends it through MainGame, 취소 closes it.</summary>
+[SupportedOSPlatform("windows")]
 internal sealed class ReportWindow : PanelBase
 {
     ReportState state;
-    public void ApplySnapshot(ReportState s) => state = s;
+    readonly TextLabel nameLabel, countLabel;
+    readonly CharacterTextField detailField = new();
+    readonly List<RadioButton> reasons = new();
+    readonly ImageButton cancelButton, sendButton;
+
+    public ReportWindow()
+    {
+        Text = "신고하기";
+        nameLabel = WindowParts.Label(this, "", 12, 12, 276);
+        nameLabel.SetPadding(Color.FromArgb(184, 202, 214));
+        WindowParts.Label(this, "사유 선택", 12, 38, 276).SetPadding(Color.FromArgb(158, 178, 194));
+        countLabel = WindowParts.Label(this, "", 12, 0, 276);
+        countLabel.SetPadding(Color.FromArgb(158, 178, 194));
+        detailField.SetMargin(ScaleSize(276, 60));
+        detailField.SetMargin(Color.FromArgb(60, 60, 60));
+        detailField.SetPadding(Color.White);
+        detailField.SetPadding("상황을 짧게 적어주세요");
+        detailField.AddTextChanged((_, _) => Count());
+        Controls.Add(detailField);
+        cancelButton = WindowParts.Button(this, "취소", 12, 0, 134, () => WindowParts.Queue(g => g.ApplyPendingEdit()));
+        sendButton = WindowParts.Button(this, "접수", 154, 0, 134, () => { int id = state?.Id ?? 0, reason = reasons.FindIndex(r => r.Checked()); string detail = detailField.Text; WindowParts.Queue(g => g.SubmitReport(id, reason, detail)); });
+        SetMargin(Color.FromArgb(37, 37, 37));
+        Layout();
+    }
+
+    void Count() => countLabel.Text = string.Format("추가 내용  {0}/{1}", detailField.Text.Length, state?.MaxLength ?? 0);
+
+    void Layout()
+    {
+        int y = 60;
+        foreach (RadioButton r in reasons) { r.SetPadding(ScalePoint(16, y)); y += 26; }
+        countLabel.SetPadding(ScalePoint(12, y + 4));
+        detailField.SetPadding(ScalePoint(12, y + 26));
+        cancelButton.SetPadding(ScalePoint(12, y + 96));
+        sendButton.SetPadding(ScalePoint(154, y + 96));
+        SetClientSize(Scale(300), Scale(y + 136));
+    }
+
+    public void ApplySnapshot(ReportState s)
+    {
+        state = s;
+        nameLabel.Text = s.Name;
+        foreach (RadioButton r in reasons) r.Dispose();
+        reasons.Clear();
+        foreach (string reason in s.Reasons)
+        {
+            RadioButton r = new() { Text = reason };
+            r.SetMargin(ScaleSize(268, 24));
+            r.SetPadding(Color.White);
+            Controls.Add(r);
+            reasons.Add(r);
+        }
+        if (reasons.Count > 0) reasons[0].SetChecked(true);
+        detailField.SetMargin(s.MaxLength);
+        detailField.Text = "";
+        Count();
+        Layout();
+    }
 }
 
 /// <summary>Placing a held item on the map (DrawPlacementDialog): cancel or place.</summary>
