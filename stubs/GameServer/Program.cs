@@ -46,6 +46,7 @@ public sealed class GameServer
     public Task Push(int player, string kind, JsonObject d) => SendTo(players[player], kind, d);
 
     static readonly (string Num, string Name)[] Maps = { ("00103", "Park"), ("00104", "Market"), ("00105", "Harbor") };
+    const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
     static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
@@ -108,6 +109,7 @@ public sealed class GameServer
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
+        if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
         await SendTo(me, "playerState", PlayerState(me));
         await SendTo(me, "jobs", JobList(me));
         await SendTo(me, "mapList", new JsonObject { ["maps"] = new JsonArray(Maps.Select(m => (JsonNode)new JsonObject { ["num"] = m.Num, ["name"] = m.Name }).ToArray()) });
@@ -261,6 +263,11 @@ public sealed class GameServer
             case "chat" when S("text").StartsWith("/상점관리 "): await SendTo(me, "shopAdmin", ShopAdmin(S("text")[6..].Trim())); break; // a shop's admin panel
             case "addShopListing": lock (Shop(S("shop"))) Shop(S("shop")).Add((Interlocked.Increment(ref nextItem), L("item"), L("price"), L("stock"))); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
+            case "chat" when S("text").StartsWith("/방송쿠폰 ") && me.Items.FindIndex(i => i.Type == BroadcastCoupon) is int c and >= 0: // one coupon broadcasts to everyone
+                me.Items[c] = (me.Items[c].Id, BroadcastCoupon, me.Items[c].Count - 1); me.Items.RemoveAll(i => i.Count <= 0);
+                foreach (var o in players.Values.ToList()) await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text")[6..] });
+                await SendTo(me, "inventory", Inventory(me));
+                break;
             case "chat" or "sendChat":
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
@@ -416,6 +423,7 @@ public sealed class GameServer
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "image", new JsonObject { ["player"] = me.Id, ["image"] = S("a"), ["shareable"] = S("b").Length > 0, ["sheet"] = S("c"), ["spec"] = S("d") });
                 break;
+            case "useItem" when me.Items.Any(i => i.Id == L("id") && i.Type == BroadcastCoupon): await SendTo(me, "broadcastPanel", new JsonObject()); break; // the coupon is taken when the broadcast is sent
             case "useItem" or "dropItem":
             {
                 int at = me.Items.FindIndex(i => i.Id == L("id"));

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using App.Region;
 using Canvas;
+using Controls;
 using Xunit;
 
 namespace Tests.Game;
@@ -86,7 +87,13 @@ public class ItemJobsTests
 		h.Call("AddMaterial", First(h).Id);
 		Assert.Equal(First(h).Id, (long)Sent(h, "submitMaterials")["ids"][0]);
 		Assert.True(h.Pump(() => h.Get<int>("activeMinigame") == 5));
-		h.Call("RefreshGroup", false);
+		// The minigame's classic window closed by its title-bar close box ends the game normally.
+		ClassicWindowHost.InitializeWindow();
+		App.Panels.ClassicWindow win = null;
+		ClassicWindowHost.ShowWindow("minigame", () => new Views.MiniGameView(), (App.Panels.ClassicWindow w) => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		Apartments.Models.AppKitStandIn.Close(Harness.GetOn<nint>(win, "nativeWindow"));
+		ClassicWindowHost.DrainUiQueue(h.Game);
 		Assert.False((bool)Sent(h, "endJob")["failed"]);
 		Assert.Equal(0, h.Get<int>("activeMinigame"));
 		Assert.False(h.Get<bool>("craftingOpen"));
@@ -121,7 +128,15 @@ public class ItemJobsTests
 	{
 		using var h = Open();
 		h.Set("Balance", 0L);
-		h.Call("TryOpenMenu", 3);
+		// F4 pressed in a classic window opens the game's fourth menu (my info).
+		ClassicWindowHost.InitializeWindow();
+		App.Panels.ClassicWindow win = null;
+		ClassicWindowHost.ShowWindow("friend", () => (App.Panels.ClassicWindow)h.Call("CreateWindow", "friend"), (App.Panels.ClassicWindow w) => win = w);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		Apartments.Models.AppKitStandIn.Key(Harness.GetOn<nint>(win, "nativeWindow"), 118);
+		ClassicWindowHost.DrainUiQueue(h.Game);
+		ClassicWindowHost.CloseWindow("friend");
+		ClassicWindowHost.DrainUiQueue(h.Game);
 		Assert.Equal("UpperF", Mode(h));
 		Assert.True(h.Pump(() => h.Get<long>("Balance") == 10000));
 	}

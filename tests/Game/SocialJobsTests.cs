@@ -75,18 +75,28 @@ public class SocialJobsTests
 		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
 		Assert.Equal(1000, h.Get<long>("bgn"));
 
-		h.Call("OpenBroadcastPanel");
+		// Using a broadcast coupon (the stand-in's def 90): the server's answer opens the panel; sending takes the coupon.
+		h.Set("activeScene", new ItemRenderer(null)); // the scene the broadcast's chat line is looked up in
+		h.Session.Purchase(90, "", 1);
+		var bag = h.Get<ItemStore>("inventory");
+		Assert.True(h.Pump(() => bag.Items.Any(i => i.DefId == 90)));
+		h.Session.UseItem(bag.Items.First(i => i.DefId == 90).Id);
+		Assert.True(h.Pump(() => h.Get<bool>("isBroadcastOpen")));
 		Type(h, "HandleBroadcastChar", " hi   there\n");
 		h.Call("SendBroadcast");
 		Assert.Equal("/방송쿠폰 hi there", (string)Sent(h, "chat")["text"]);
 		Assert.False(h.Get<bool>("isBroadcastOpen"));
+		Assert.True(h.Pump(() => !bag.Items.Any(i => i.DefId == 90)));
 	}
 
 	[Fact]
 	public void NicknameIsTakenOnlyWhenTheStandInAcceptsAndDecorationShopAsksForItsList()
 	{
-		using var h = Open();
-		h.Set("isBusy3", true);
+		// A new guest (started with a birth date) is asked for a nickname by the server.
+		using var h = new Harness();
+		h.Set("cyk", "1990-01-01");
+		h.Connect();
+		Assert.True(h.Pump(() => h.Get<bool>("isBusy3")));
 		Type(h, "HandleNicknameKey", "x\r");
 		Assert.Null(Sent(h, "checkNickname", 300));
 		Type(h, "HandleNicknameKey", "yz\r");

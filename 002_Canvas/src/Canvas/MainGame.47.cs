@@ -653,6 +653,7 @@ public partial class MainGame : Game
 			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
 			if (inWorld) ProcessTextInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true, dt, ref isUiHandled);
 			if (inWorld) HandleFunctionKeys(keyboard);
+			if (inWorld) AdvanceTutorial(dt);
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }

@@ -121,6 +121,8 @@ public partial class MainGame
 				case "profile": detailNote = m.GetText("job"); detailSubtitle = m.GetText("spouse"); detailHidden = m.GetFlag("blocked"); detailLines.Clear(); foreach (JsonElement e in Arr(d, "titles")) detailLines.Add(e.GetString()); break;
 				case "memo": OnMemoLoaded(m.GetInt("player"), m.GetText("text")); break;
 				case "nickname": OnNicknameChecked(m.GetFlag("ok"), m.GetText("name"), m.GetText("message")); break;
+				case "nicknameRequired": OpenNicknameDialog(); break;
+				case "broadcastPanel": OpenBroadcastPanel(); break;
 				case "note": ShowToast(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
 				case "unread": ShowUnreadSummary(m.GetInt("count")); break;
 				case "mailSent": CompleteSend(m.GetFlag("ok")); break;

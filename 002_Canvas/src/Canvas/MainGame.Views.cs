@@ -49,6 +49,7 @@ public partial class MainGame
 			case "labs": ReloadSaved(); break;
 			case "joymon": RefreshNeighborhood(); break;
 			case "lang": ClearNotice(); break;
+			case "minigame": RefreshGroup(); break;
 		}
 	}
 

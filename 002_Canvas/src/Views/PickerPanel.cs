@@ -228,7 +228,7 @@ namespace Views
                 }
             }
             this.selectedNo = no;
-            ClassicWindowHost.EnqueueUiAction(sink => sink.SelectItem(no));
+            ClassicWindowHost.EnqueueUiAction(sink => sink.OpenListing(no));
             this.RefreshDetails();
         }
         public void ApplySnapshot(ShopSnapshot snapshot)

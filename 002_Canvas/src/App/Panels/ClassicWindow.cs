@@ -4,6 +4,8 @@ namespace App.Panels
     public class ClassicWindow : WindowLayout
     {
         public string WindowKey;
+        /// <summary>F1-F9 with no modifier open the game's menus from any classic window, as the game's own keys do (MainGame.TryOpenMenu).</summary>
+        public ClassicWindow() => AddKeyDown((s, e) => { if (e.KeyCode < Launcher.RootControl.F1 || e.KeyCode > Launcher.RootControl.F9 || e.HasShift || e.HasAlt || e.HasControl) return; int n = e.KeyCode - Launcher.RootControl.F1; global::Controls.ClassicWindowHost.EnqueueUiAction((global::Canvas.MainGame g) => g.TryOpenMenu(n)); e.Handled = e.SuppressKeyPress = true; });
         public void Close() => GetDefaultMargin();
         public void Destroy() => Dispose();
         public int Scale(int v) => SetMargin(v);
