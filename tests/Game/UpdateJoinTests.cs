@@ -38,4 +38,23 @@ public class UpdateJoinTests
 		f.Key('s');
 		Assert.Equal(4, f.H.Get<int>("lastSelectedJobId"));
 	}
+
+	[Fact]
+	public void StackDraggedToAnEmptySlotMovesOnTheQuantityDialogsConfirm()
+	{
+		using var f = new FrameHarness().Enter();
+		f.Push("inventory", new JsonObject { ["money"] = 0, ["items"] = new JsonArray(new JsonObject { ["id"] = 702, ["def"] = 9, ["qty"] = 4, ["loc"] = "inventory", ["name"] = "cap" }) });
+		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory").Items.Any(i => i.Id == 702)));
+		f.H.Call("HandleChatCommand", "/inv");
+		f.Frames(3);
+		int x = f.H.Get<int>("gridOriginX"), y = f.H.Get<int>("gridOriginY"), c = f.H.Get<int>("cellSize2"), pitch = c + f.H.Get<int>("cellGap");
+		f.Drag(new Point(x + c / 2, y + c / 2), new Point(x + pitch + c / 2, y + c / 2));
+		Assert.NotNull(f.H.Get<object>("draggedItem"));
+		// DrawQuantityDialog's confirm button: the right half of the bottom row of the centred 300x230 dialog.
+		int dw = f.Px(300f), dh = f.Px(230f), bw = (dw - f.Px(50f)) / 2;
+		f.Click((f.Viewport.Width - dw) / 2 + f.Px(30f) + bw + bw / 2, (f.Viewport.Height + dh) / 2 - f.Px(34f));
+		var sent = f.Sent("moveItem");
+		Assert.Equal(702, (long)sent?["id"]);
+		Assert.Equal(1, (int)sent["slot"]);
+	}
 }

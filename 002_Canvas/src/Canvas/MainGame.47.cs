@@ -628,6 +628,7 @@ public partial class MainGame : Game
 		try
 		{
 			float dt = (float)gameTime.ElapsedGameTime.TotalSeconds;
+			elapsedTime += dt; totalSeconds = gameTime.TotalGameTime.TotalSeconds;
 			KeyboardState keyboard = Keyboard.GetState();
 			BeginFrameTiming();
 			ThrottleFrame();
@@ -635,6 +636,7 @@ public partial class MainGame : Game
 			ApplyBackBufferSize();
 			bool wasDown = pointerDown;
 			UpdatePointerState();
+			borderWidth = Mouse.GetState().ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
 			if (!IsUiBlocking()) HandleKeyboardInput(keyboard);
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
@@ -657,7 +659,7 @@ public partial class MainGame : Game
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
-			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true)) clickPending = false;
+			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
