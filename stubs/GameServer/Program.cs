@@ -21,6 +21,7 @@ sealed class Player
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen;
+    public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -143,12 +144,19 @@ public sealed class GameServer
     static JsonObject Inventory(Player me) => new()
     {
         ["money"] = me.Money,
+        ["cap"] = me.Cap, ["capMax"] = 60, ["capCost"] = me.Cap * 100L, // one more slot costs 100 BN a slot held
         ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)ItemJson(me, i)).ToArray())
     };
 
     static JsonObject Storage(Player me) => new() { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray(me.Box.Select(b => (JsonNode)new JsonObject { ["id"] = b.Value.Id, ["def"] = b.Value.Type, ["qty"] = b.Value.Count, ["loc"] = "bank", ["slot"] = b.Key }).ToArray()) };
 
-    static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id) };
+    static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id), ["slot"] = SlotOf(me, i.Id), ["name"] = "item " + i.Type };
+    static int SlotOf(Player me, long id)
+    {
+        foreach (var gone in me.Slots.Keys.Where(k => !me.Items.Any(i => i.Id == k)).ToList()) me.Slots.Remove(gone);
+        if (!me.Slots.TryGetValue(id, out int s)) { while (me.Slots.ContainsValue(s)) s++; me.Slots[id] = s; }
+        return s;
+    }
 
     static JsonArray Offered(Player p) => new(p.Items.Where(i => p.Offer.Contains(i.Id)).Select(i => (JsonNode)ItemJson(p, i)).ToArray());
 
@@ -488,6 +496,22 @@ public sealed class GameServer
                 break;
             case "requestProfile" when players.TryGetValue((int)L("player"), out var shown): // the player card: job, spouse, titles
                 await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = false, ["titles"] = new JsonArray() });
+                break;
+            case "moveItem" when me.Items.FindIndex(i => i.Id == L("id")) is int from and >= 0 && L("slot") >= 0 && L("slot") < me.Cap:
+            {
+                // As the client's own offline move (ItemStore.TransferStack): a whole stack moves, or swaps with the item there; a part splits off to an empty slot.
+                var src = me.Items[from]; int to = (int)L("slot"), amount = (int)L("amount");
+                var there = me.Items.FirstOrDefault(i => i.Id != src.Id && SlotOf(me, i.Id) == to);
+                if (amount <= 0 || amount >= src.Count) { if (there.Id != 0) me.Slots[there.Id] = SlotOf(me, src.Id); me.Slots[src.Id] = to; }
+                else if (there.Id == 0) { me.Items[from] = (src.Id, src.Type, src.Count - amount); long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, src.Type, amount)); me.Slots[id] = to; }
+                await SendTo(me, "inventory", Inventory(me));
+                break;
+            }
+            case "sendInventoryMove" when S("to") == "inventory": return await Handle(me, "moveItem", new JsonObject { ["id"] = L("id"), ["slot"] = L("x"), ["amount"] = L("y") }); // the classic item window's move (x = slot, y = amount)
+            case "expandInventory" when me.Cap < 60 && me.Money >= me.Cap * 100L:
+                me.Money -= me.Cap * 100L; me.Cap++;
+                await SendTo(me, "inventory", Inventory(me));
+                await SendTo(me, "myInfo", MyInfo(me));
                 break;
             case "setItemLocked":
                 if (d["locked"]?.GetValue<bool>() == true) me.Locked.Add(L("id")); else me.Locked.Remove(L("id"));

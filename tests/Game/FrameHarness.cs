@@ -49,6 +49,7 @@ public sealed class FrameHarness : IDisposable
 	public void Click(int x, int y) { Move(x, y); Press(true); Press(false); Frames(2); }
 	// Press at a, move to b while held, release there.
 	public void Drag(Point a, Point b) { Move(a.X, a.Y); Press(true); Move(b.X, b.Y); Press(false); Frames(2); }
+	public void RightClick(int x, int y) { Move(x, y); foreach (bool down in new[] { true, false }) { XTestFakeButtonEvent(X, 3, down, 0); XSync(X, false); Frame(); } Frames(2); }
 	void Press(bool down) { XTestFakeButtonEvent(X, 1, down, 0); XSync(X, false); Frame(); }
 	public void Click(Rectangle r) => Click(r.Center.X, r.Center.Y);
 	// A key tap held for hold frames; mod (a keysym, e.g. 0xffe3 Control_L) is held around it.

@@ -58,8 +58,9 @@ public class FrameJobsTests
 	public void InventoryPlusButtonBuysOneMoreSlot()
 	{
 		using var f = new FrameHarness().Enter();
-		f.Push("inventory", new JsonObject { ["money"] = 5000, ["items"] = new JsonArray(), ["cap"] = 20, ["capMax"] = 60, ["capCost"] = 1000 });
-		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory") is var b && b.CapCost == 1000 && f.H.Get<long>("Balance") >= 1000));
+		var bag = f.H.Get<App.Region.ItemStore>("inventory");
+		Assert.True(f.Until(() => bag.CapCost > 0 && f.H.Get<long>("Balance") >= bag.CapCost));
+		int cap = bag.Cap; long cost = bag.CapCost, bn = f.H.Get<long>("Balance");
 		Open(f, "/inv", "LowerB");
 		// DrawExpandButton's "+" at the top right of the panel DrawInventory records (exclusionRect), then the
 		// confirm row's right half (DrawConfirmButtons) at the panel's bottom.
@@ -69,8 +70,9 @@ public class FrameJobsTests
 		Assert.True(f.H.Get<bool>("isConfirmOpen2"));
 		int mg = f.Px(14), cw = mr.Width - mg * 2, bw = (cw - f.Px(10)) / 2;
 		f.Click(new Rectangle(mr.X + mg + bw + f.Px(10), mr.Bottom - f.Px(46) - f.Px(12), bw, f.Px(46)));
-		Assert.Equal(1000, (long)f.Sent("expandInventory")?["cost"]);
+		Assert.Equal(cost, (long)f.Sent("expandInventory")?["cost"]);
 		Assert.False(f.H.Get<bool>("isConfirmOpen2"));
+		Assert.True(f.Until(() => bag.Cap == cap + 1 && f.H.Get<long>("Balance") == bn - cost));
 	}
 
 	[Fact]

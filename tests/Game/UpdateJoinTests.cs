@@ -40,11 +40,12 @@ public class UpdateJoinTests
 	}
 
 	[Fact]
-	public void StackDraggedToAnEmptySlotMovesOnTheQuantityDialogsConfirm()
+	public void StackDraggedToAnEmptySlotMovesOnTheQuantityDialogsConfirmAndLocksOnARightClick()
 	{
 		using var f = new FrameHarness().Enter();
-		f.Push("inventory", new JsonObject { ["money"] = 0, ["items"] = new JsonArray(new JsonObject { ["id"] = 702, ["def"] = 9, ["qty"] = 4, ["loc"] = "inventory", ["name"] = "cap" }) });
-		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory").Items.Any(i => i.Id == 702)));
+		var bag = f.H.Get<App.Region.ItemStore>("inventory");
+		Assert.True(f.Until(() => bag.Items.Any(i => i.Quantity > 1 && i.Slot == 0)));
+		var item = bag.Items.Single();
 		f.H.Call("HandleChatCommand", "/inv");
 		f.Frames(3);
 		int x = f.H.Get<int>("gridOriginX"), y = f.H.Get<int>("gridOriginY"), c = f.H.Get<int>("cellSize2"), pitch = c + f.H.Get<int>("cellGap");
@@ -54,7 +55,15 @@ public class UpdateJoinTests
 		int dw = f.Px(300f), dh = f.Px(230f), bw = (dw - f.Px(50f)) / 2;
 		f.Click((f.Viewport.Width - dw) / 2 + f.Px(30f) + bw + bw / 2, (f.Viewport.Height + dh) / 2 - f.Px(34f));
 		var sent = f.Sent("moveItem");
-		Assert.Equal(702, (long)sent?["id"]);
+		Assert.Equal(item.Id, (long)sent?["id"]);
 		Assert.Equal(1, (int)sent["slot"]);
+		Assert.True(f.Until(() => bag.Items.Single().Slot == 1));
+		// A right click on the item opens the lock dialog (DrawLockDialog: a centred 340x232 panel, 잠그기 at the bottom row's right half).
+		f.RightClick(x + pitch + c / 2, y + c / 2);
+		Assert.Equal(item.Id, f.H.Get<long>("activeDialogId"));
+		int lw = Math.Min(f.Px(340f), f.Viewport.Width - f.Px(18f)), lb = (lw - f.Px(42f)) / 2;
+		f.Click((f.Viewport.Width - lw) / 2 + f.Px(26f) + lb + lb / 2, (f.Viewport.Height + f.Px(232f)) / 2 - f.Px(35f));
+		Assert.True((bool)f.Sent("setItemLocked")?["locked"]);
+		Assert.True(f.Until(() => bag.Items.Single().Locked));
 	}
 }
