@@ -1,6 +1,6 @@
 // Stand-in for the game's Street content pack: writes the smallest blank data the start reads, in MapData's formats.
 // Three walkable maps M/Map00103-00105 (.jmm, and the .rmm PackLoader.Open looks up) of one flat placeholder tile,
-// the pack M/_/tile.lst, M/_/obj.lst, M/_/T/Tile00001.irs, M/A/tile.gpd, M/A/obj.gpd, and an empty C/chr.gpc.
+// the pack M/_/tile.lst, M/_/obj.lst, M/_/T/Tile00001.irs, M/A/tile.gpd, M/A/obj.gpd, an empty C/chr.gpc, and map items' packs.
 using System.IO.Compression;
 using System.Text;
 
@@ -52,5 +52,17 @@ static class BlankStreet
 		}));
 		Put("M/A/obj.gpd", new byte[4]);
 		Put("C/chr.gpc", new byte[4]);
+		// Blank placeholder sprite packs for map items (ItemRenderer.GetAtlas(kind) reads <kind>/<kind>.gpc): the billboard (kind "e",
+		// frame set 52) and the starting item's art ("jm", def 1), each one frame of the tile above (<kind>/_/tile.lst, <kind>/tile/).
+		foreach (var (kind, set) in new[] { ("e", 52), ("jm", 1) })
+		{
+			Put($"{kind}/{kind}.gpc", Bytes(w =>
+			{
+				w.Write(1); w.S8("CSMI File 2.0"); w.Write(set); w.Write(0L); w.S8(kind); w.Write(0L); w.S8(""); w.S8("tile");
+				w.Write(1); w.Write(1); foreach (int v in new[] { 0, 0, 64, 32, 0, 0, 0, 0, 0, 0, 1, 1 }) w.Write(v); w.Write(1); w.Write(1); w.Write((ushort)0); w.Write(0);
+			}));
+			Put($"{kind}/_/tile.lst", Lst("tile"));
+			Put($"{kind}/tile/tile00001.irs", File.ReadAllBytes(Path.Combine(street, "M/_/T/Tile00001.irs")));
+		}
 	}
 }

@@ -135,7 +135,15 @@ public sealed class GameServer
         // One building entrance (text "e" on layer 82, as the client's building hit test reads them) a map, id 1.
         await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }) });
         foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
+        await SendTo(me, "mapItems", MapItems(me.Map));
     }
+
+    // The items on a map: its billboard (kind "e", frame set 52; the board's id is the item's) and what players placed there
+    // (item art "jm", frame set = the item's def); removing gives the item back.
+    readonly ConcurrentDictionary<long, (string Map, (long Id, long Type, int Count) Item, int X, int Y)> placed = new();
+    static JsonObject MapItem(long id, string kind, long set, int x, int y) => new() { ["id"] = id, ["kind"] = kind, ["set"] = set, ["x"] = x, ["y"] = y };
+    JsonObject MapItems(string map) => new() { ["list"] = new JsonArray(placed.Values.Where(p => p.Map == map).Select(p => (JsonNode)MapItem(p.Item.Id, "jm", p.Item.Type, p.X, p.Y)).Prepend(MapItem(1_000_000 + int.Parse(map), "e", 52, 22, 4)).ToArray()) };
+    async Task ToMap(string map, string kind, JsonObject d) { foreach (var o in players.Values.Where(o => o.Map == map).ToList()) await SendTo(o, kind, d); }
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
@@ -536,6 +544,16 @@ public sealed class GameServer
                 await SendTo(me, "listings", new JsonObject { ["total"] = found.Count, ["items"] = new JsonArray(found.Select(x => (JsonNode)new JsonObject { ["seller"] = x.o.Id, ["sellerName"] = x.o.Name, ["name"] = x.name, ["qty"] = 1, ["price"] = x.s.Price }).ToArray()) });
                 break;
             }
+            case "sendInventoryMove" when S("to") == "map" && me.Items.FindIndex(i => i.Id == L("id")) is int put and >= 0:
+                placed[L("id")] = (me.Map, me.Items[put], (int)L("x"), (int)L("y")); me.Items.RemoveAt(put);
+                await ToMap(me.Map, "mapItem", MapItem(L("id"), "jm", placed[L("id")].Item.Type, (int)L("x"), (int)L("y")));
+                await SendTo(me, "inventory", Inventory(me));
+                break;
+            case "requestRemove" when placed.TryRemove(L("id"), out var taken):
+                me.Items.Add(taken.Item);
+                await ToMap(taken.Map, "mapItemGone", new JsonObject { ["id"] = L("id") });
+                await SendTo(me, "inventory", Inventory(me));
+                break;
             case "deleteAccount": await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" }); return true;
         }
         return false;

@@ -48,6 +48,23 @@ public class MapPeopleTests
 	}
 
 	[Fact]
+	public void AnItemPutOnTheMapShowsInTheSceneAndRemovingItGivesItBack()
+	{
+		using var h = new Harness().Frame().Connect();
+		var scene = h.Get<ItemRenderer>("activeScene");
+		var bag = h.Get<ItemStore>("inventory");
+		Assert.True(h.Pump(() => bag.Items.Any()));
+		long id = bag.Items.First().Id;
+		// Dropped (the bag's drop onto the map, PlaceItemAt) a little left of the screen's centre.
+		var at = h.Game.GraphicsDevice.Viewport.Bounds.Center - new Point(40, 0);
+		h.Call("PlaceItemAt", id, at.X, at.Y);
+		h.Call("ConfirmPlacement"); // the drop's confirm dialog (confirmItemDrop is on by default): 놓기
+		Assert.True(h.Pump(() => scene.FindItemById(id) is { Kind: "jm" } && !bag.Items.Any(i => i.Id == id)));
+		h.Call("RemoveEffect", scene.FindItemById(id));
+		Assert.True(h.Pump(() => scene.FindItemById(id) == null && bag.Items.Any(i => i.Id == id)));
+	}
+
+	[Fact]
 	public void AnotherPlayerWalksWhereTheyMovedAndLeavesTheMap()
 	{
 		using var h = new Harness().Frame().Connect();

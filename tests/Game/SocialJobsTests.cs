@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using App.Region;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Tests.Game;
@@ -70,13 +71,18 @@ public class SocialJobsTests
 	[Fact]
 	public void BillboardOpensOnTheStandInsStateAndCouponBroadcastsOneLine()
 	{
-		using var h = Open();
-		h.Call("OpenBoard", "b1");
+		using var h = new Harness().Frame().Connect();
+		// A click on the map's billboard (the stand-in's item of kind "e", frame set 52) opens its board with the stand-in's state.
+		var scene = h.Get<ItemRenderer>("activeScene");
+		Assert.True(h.Pump(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
+		var board = scene.Items().First(i => i.Kind == "e");
+		h.Call("HandleLeftClick", Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")));
 		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
+		Assert.Equal(board.Id.ToString(), h.Get<string>("bgb"));
 		Assert.Equal(1000, h.Get<long>("bgn"));
 
 		// Using a broadcast coupon (the stand-in's def 90): the server's answer opens the panel; sending takes the coupon.
-		h.Set("activeScene", new ItemRenderer(null)); // the scene the broadcast's chat line is looked up in
+		GameServer.Received.Clear();
 		h.Session.Purchase(90, "", 1);
 		var bag = h.Get<ItemStore>("inventory");
 		Assert.True(h.Pump(() => bag.Items.Any(i => i.DefId == 90)));

@@ -53,6 +53,19 @@ public partial class MainGame
 		a.Motion.Place(JsonReader.GetInt(e, "x"), JsonReader.GetInt(e, "y"));
 	}
 
+	// An item on the current map (the billboard is kind "e", frame set 52), drawn from its kind's sprite pack; a repeat replaces it.
+	// Without a pack (or before LoadContent made the scene) it is left out: there is no art to draw or hit.
+	private void ReadMapItem(JsonElement e)
+	{
+		string kind = JsonReader.GetString(e, "kind");
+		activeScene?.RemoveItemById(JsonReader.GetLong(e, "id"));
+		if (activeScene?.GetAtlas(kind) is not { } atlas) return;
+		var item = new ItemRenderer.RenderedItem { Id = JsonReader.GetLong(e, "id"), Kind = kind, Atlas = atlas, FrameSet = (uint)JsonReader.GetInt(e, "set") };
+		activeScene.SetVariant(item, JsonReader.GetInt(e, "variant"));
+		item.MoveTo(JsonReader.GetInt(e, "x"), JsonReader.GetInt(e, "y"), true);
+		activeScene.AddItem(item);
+	}
+
 	private void PollSession()
 	{
 		while (gameSession != null && gameSession.TryTakeAudio(out var frame)) (MuteSource as MacInterop.VoiceSession)?.DecodeRemoteFrame(frame.Peer, frame.Packet);
@@ -136,6 +149,9 @@ public partial class MainGame
 				case "entity": ReadEntity(d); break;
 				case "leave": RemoveEntity(m.GetInt("id")); break;
 				case "overlays": mixer.ClearOverlays(); foreach (JsonElement e in Arr(d, "list")) mixer.AddOverlay(new OverlayList.Overlay { Id = JsonReader.GetInt(e, "id"), Text = JsonReader.GetString(e, "text"), Layer = JsonReader.GetInt(e, "layer"), OffsetX = JsonReader.GetInt(e, "x"), OffsetY = JsonReader.GetInt(e, "y"), Width = JsonReader.GetInt(e, "w") }); break;
+				case "mapItems": activeScene?.ClearItems(); foreach (JsonElement e in Arr(d, "list")) ReadMapItem(e); break;
+				case "mapItem": ReadMapItem(d); break;
+				case "mapItemGone": activeScene?.RemoveItemById(m.GetLong("id")); break;
 				case "move": if (avatarById.TryGetValue(m.GetInt("id"), out AtlasEntryInfo mover)) mover.Motion.MoveToTile(m.GetInt("x"), m.GetInt("y"), map); break;
 			}
 		}

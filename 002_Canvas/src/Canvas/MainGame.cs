@@ -110,8 +110,9 @@ public partial class MainGame : Game
     private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
-    // Lost in both copies; written from the callers: no extra world/right-click target, no tile interactable.
-    private bool TryHandleWorldTap(Vector2 world) => false;
+    // Lost in both copies; written from the callers: a tap on the billboard (HitTestSpecialItem, which the hover cursor
+    // shows as clickable) opens its board as /전광판창 does; no right-click target, no tile interactable.
+    private bool TryHandleWorldTap(Vector2 world) { var board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f); if (board != null) OpenBoard(board.Id.ToString()); return board != null; }
     private bool TryHandleRightTap(Vector2 world) => false;
     private int FindInteractableAt(float x, float y) => 0;
     // Plays an emote on the own avatar until the next move (Game1.Input clears hoverTimer).

@@ -181,6 +181,11 @@ public sealed partial class ItemRenderer
 		this.items.Clear();
 	}
 
+	public void AddItem(RenderedItem item)
+	{
+		this.items.Add(item);
+	}
+
 	public List<AtlasFrame> GetFrames(string file, uint frameSet, ValueTuple<byte, byte, byte>? tint, int frameIndex, bool alternate = false, int fallbackVariant = -1, int extraIndex = 0)
 	{
 		TextureCache2 atlas = this.GetAtlas(file, alternate);
