@@ -301,7 +301,6 @@ public sealed class GameServer
                 await Arrive(me);
                 break;
             case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
-            case "requestFavorites": await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
             case "refreshInventory": await SendTo(me, "inventory", Inventory(me)); break;
             case "purchase" or "purchaseFromPage":
             {
@@ -407,7 +406,7 @@ public sealed class GameServer
                 await SendTo(me, panel == null ? "clubs" : "clubManager", panel ?? ClubList(me, false));
                 break;
             }
-            case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); break;
+            case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
             case "propose":
                 if (me.Spouse == null && players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } spouse)
                 {
@@ -493,7 +492,7 @@ public sealed class GameServer
             case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;
             case "requestMyInfo" or "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
             case "requestNotes" or "requestMailbox" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
-            case "requestFriends": await SendTo(me, "friends", FriendList(me)); break;
+            case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
             case "sendFriendRequest" or "friendWith" or "breakFriendship":
                 if (players.TryGetValue((int)L("player"), out var friend) && friend != me)
                 {
@@ -531,11 +530,11 @@ public sealed class GameServer
                 break;
             case "sendRefine" or "startRefine": await SendTo(me, "jobState", new JsonObject { ["state"] = "start", ["secs"] = 30 }); break;
             case "listStallItem" or "listItem": me.Stall.Add((L("id"), L("price"))); break;
-            case "setStallOpen": // an open stall pins its owner on the map: clicking the owner opens it (openShop)
+            case "setStallOpen": // an open stall pins its owner on the map: clicking the owner opens it (requestStallView)
                 me.StallOpen = d["open"]?.GetValue<bool>() == true && me.Stall.Count > 0;
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList()) await SendTo(o, "stallStatus", new JsonObject { ["id"] = me.Id, ["open"] = me.StallOpen ? 1 : 0 });
                 break;
-            case "openShop" when players.TryGetValue((int)L("id"), out var seller) && seller.StallOpen:
+            case "requestStallView" when players.TryGetValue((int)L("seller"), out var seller) && seller.StallOpen:
                 await SendTo(me, "stallInfo", new JsonObject { ["seller"] = seller.Id, ["sellerName"] = seller.Name, ["items"] = new JsonArray(seller.Stall.Select(s => (JsonNode)new JsonObject { ["itemId"] = s.Id, ["defId"] = seller.Items.FirstOrDefault(i => i.Id == s.Id).Type, ["price"] = s.Price }).ToArray()) });
                 break;
             case "searchStallItems":

@@ -41,7 +41,7 @@ public class FrameJobsTests
 		f.Click(new Rectangle(x, panel.Bottom - f.Px(12) - bh, iw, bh));
 		Assert.NotNull(f.Sent("keepWaiting"));
 		f.Click(x + (iw - 3 * cw) / 2 + cw + cw / 2, gy + ch / 2);
-		Assert.Equal(MapKey(f, 1), (string)f.Sent("enterMap")?["map"]);
+		Assert.Equal(MapKey(f, 1), (string)f.Sent("travelTo")?["map"]);
 	}
 
 	static string MapKey(FrameHarness f, int i) => (((string, string))f.H.Call("GetMapEntry", i)).Item1;

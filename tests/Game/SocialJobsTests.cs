@@ -58,7 +58,7 @@ public class SocialJobsTests
 		using var h = Open();
 		h.Session.SendInteract(8, -1, -1, true);
 		Assert.True(h.Pump(() => h.Get<bool>("isFamilyOpen")));
-		Assert.NotNull(Sent(h, "requestFamily"));
+		Assert.NotNull(Sent(h, "refreshFamily"));
 		h.Call("ProposeMarriage", "  bob ");
 		Assert.Equal("bob", (string)Sent(h, "propose")["name"]);
 		Assert.NotNull(Sent(h, "refreshFamily"));
