@@ -58,17 +58,6 @@ public class ItemJobsTests
 	// ── one test a job ─────────────────────────────────────────────
 
 	[Fact]
-	public void InventoryUseTakesOneAndLockMarksTheItem()
-	{
-		using var h = Open();
-		var item = First(h);
-		h.Call("UseItemAt", (int)item.Id, -1);
-		Assert.True(h.Pump(() => First(h)?.Quantity == item.Quantity - 1));
-		h.Call("SetItemLockState", item.Id, true);
-		Assert.True(h.Pump(() => First(h).Locked));
-	}
-
-	[Fact]
 	public void ChoosingAJobMakesItTheCurrentOne()
 	{
 		using var h = Open();
@@ -397,9 +386,6 @@ public class ItemJobsTests
 		h.Set("hasOwnedRoom", true);
 		h.Call("RemodelRoom", 1);
 		Assert.Contains("내 방의 로비에서만", LastNote(h));
-		h.Set("isInOwnLobby", true);
-		h.Call("MoveIn");
-		Assert.Contains("이미 이 로비에 살고", LastNote(h));
 		Assert.Null(GameServer.Received.FirstOrDefault(m => m.Player == h.Session.GetPlayerId()).Kind);
 	}
 

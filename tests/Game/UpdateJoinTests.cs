@@ -40,7 +40,7 @@ public class UpdateJoinTests
 	}
 
 	[Fact]
-	public void StackDraggedToAnEmptySlotMovesOnTheQuantityDialogsConfirmAndLocksOnARightClick()
+	public void StackDraggedToAnEmptySlotMovesOnTheQuantityDialogsConfirmIsUsedOnADoubleTapAndLocksOnARightClick()
 	{
 		using var f = new FrameHarness().Enter();
 		var bag = f.H.Get<App.Region.ItemStore>("inventory");
@@ -58,6 +58,10 @@ public class UpdateJoinTests
 		Assert.Equal(item.Id, (long)sent?["id"]);
 		Assert.Equal(1, (int)sent["slot"]);
 		Assert.True(f.Until(() => bag.Items.Single().Slot == 1));
+		// Two taps on the item within 500 ms use it (HandlePointerRelease).
+		f.Click(x + pitch + c / 2, y + c / 2);
+		f.Click(x + pitch + c / 2, y + c / 2);
+		Assert.True(f.Until(() => bag.Items.Single().Quantity == item.Quantity - 1));
 		// A right click on the item opens the lock dialog (DrawLockDialog: a centred 340x232 panel, 잠그기 at the bottom row's right half).
 		f.RightClick(x + pitch + c / 2, y + c / 2);
 		Assert.Equal(item.Id, f.H.Get<long>("activeDialogId"));
