@@ -426,9 +426,14 @@ public sealed class GameServer
             case "adoptPet" when !me.Pet && me.Money >= 5000 && S("name").Length >= 2:
                 me.Pet = true; me.PetName = S("name"); me.Money -= 5000;
                 await SendTo(me, "inventory", Inventory(me));
+                await SendTo(me, "myInfo", MyInfo(me));
+                await Handle(me, "petInfo", d); // the new egg's info
                 break;
             case "petInfo": // an egg just adopted
                 await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = 1, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = 3600 });
+                break;
+            case "requestNameShop": // nickname decorations, priced in diamonds (bought through purchaseStart: billing, unpaid); guests must register first
+                await SendTo(me, "nameShop", new JsonObject { ["shortDays"] = 7, ["longDays"] = 30, ["needAccount"] = me.Guest, ["items"] = new JsonArray(new[] { ("gold", "Gold", "color: #ffd700", 1, 30, 100), ("sunset", "Sunset", "color: linear-gradient(90deg, #ff5e62, #ff9966)", 2, 50, 150), ("rainbow", "Rainbow", "color: rainbow; animation: flow 3s", 3, 80, 250) }.Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2, ["style"] = x.Item3, ["tier"] = x.Item4, ["price1"] = x.Item5, ["price2"] = x.Item6 }).ToArray()) });
                 break;
             case "moveHouse": me.House = true; break;
             case "enterBuilding": // the outskirts: the houses players moved into

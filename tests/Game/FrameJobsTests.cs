@@ -203,4 +203,22 @@ public class FrameJobsTests
 		Assert.Contains("preorder", (string)sent["state"]);
 		Assert.False(f.H.Get<bool>("isRunning"));
 	}
+	[Fact]
+	public void DecorationShopDrawsItsStyledRowsAndThePetFormsAdoptButtonShowsTheEgg()
+	{
+		using var f = new FrameHarness().Enter();
+		f.H.Call("OpenShop"); // a player with no nickname yet: the rows preview "닉네임" in each style
+		Assert.True(f.Until(() => f.H.Get<System.Collections.IList>("shopItems").Count == 3));
+		f.Frames(3);
+		f.H.Call("CloseShop");
+		f.H.Call("HandleChatCommand", "/펫");
+		Assert.True(f.Until(() => f.H.Get<bool>("isWardrobeOpen")));
+		foreach (char c in "Kiyu") Harness.CallOn(f.H.Get<object>("confirmButton"), "InsertChar", c);
+		// DrawHatchWindow: "분양받기" right of "닫기".
+		var v = f.Viewport;
+		int w = Math.Min(f.Px(320), v.Width - f.Px(16)), h = Math.Min(f.Px(340), v.Height - f.Px(24)), bw = (w - f.Px(38)) / 2, bottom = (v.Height - h) / 2 + h;
+		f.Click(new Rectangle((v.Width - w) / 2 + f.Px(24) + bw, bottom - f.Px(50), bw, f.Px(38)));
+		Assert.True(f.Until(() => !f.H.Get<bool>("isWardrobeOpen") && f.H.Get<bool>("isMainOpen") && f.H.Get<long>("Balance") == 5000));
+		f.Frames(3);
+	}
 }

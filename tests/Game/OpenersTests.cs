@@ -36,9 +36,8 @@ public class OpenersTests
 		Assert.True(h.Pump(() => h.Get<bool>("isWardrobeOpen") && h.Get<long>("hatchPrice") == 5000 && h.Get<ItemStore>("inventory").Items.Count > 0));
 		long money = h.Get<long>("Balance");
 		h.Session.A(1, "Kiyu");
-		h.Session.RequestMyInfo();
-		Assert.True(h.Pump(() => h.Get<long>("Balance") == money - 5000));
-		h.Call("HandleChatCommand", "/펫");
-		Assert.True(h.Pump(() => h.Get<bool>("isMainOpen") && h.Get<string>("nickname2") == "Kiyu" && h.Get<int>("petHatchSecondsLeft") == 3600 && h.Get<bool>("isOwned")));
+		// The adoption's answer alone: the money drops and the egg's info takes the form's place.
+		Assert.True(h.Pump(() => h.Get<long>("Balance") == money - 5000 && !h.Get<bool>("isWardrobeOpen") && h.Get<bool>("isMainOpen")));
+		Assert.True(h.Get<string>("nickname2") == "Kiyu" && h.Get<int>("petHatchSecondsLeft") == 3600 && h.Get<bool>("isOwned"));
 	}
 }

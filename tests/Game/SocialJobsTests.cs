@@ -112,6 +112,12 @@ public class SocialJobsTests
 		h.Call("OpenShop");
 		Assert.True(h.Get<bool>("isShopVisible"));
 		Assert.NotNull(Sent(h, "requestNameShop"));
+		// The list loads; a guest is sent to account registration and no purchase goes out.
+		var rows = h.Get<System.Collections.IList>("shopItems");
+		Assert.True(h.Pump(() => h.Get<bool>("hasPendingPurchase") && rows.Count == 3 && h.Get<int>("longDays") == 30));
+		h.Call("TryPurchaseDecoration", rows[0], 7, 30);
+		Assert.Null(Sent(h, "purchaseStart", 300));
+		Assert.True(h.Get<bool>("isPurchasePending2"));
 	}
 
 	[Fact]

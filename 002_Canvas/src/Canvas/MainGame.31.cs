@@ -15,7 +15,8 @@ public partial class MainGame : Game
 {
 	private void A(SpriteFontBase font, string text, Vector2 position, Vector2 size, float outline, string style, bool animate)
 	{
-		if (!MapData.StyleSpec.Parse(style, out var spec, out _)) { spriteBatch.DrawString(font, text, position, Color.White); return; }
+		ui.BeginBatch(true); // the caller ends the UI batch around this call
+		if (!MapData.StyleSpec.Parse(style, out var spec, out _)) { spriteBatch.DrawString(font, text, position, Color.White); ui.EndBatch(); return; }
 		static Color ToColor(uint v) => new Color((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
 		float cycle = animate && spec.AnimationSeconds > 0f ? elapsedTime / spec.AnimationSeconds * (spec.AnimationReverse ? -1f : 1f) : 0f;
 		if (spec.Border != null && !spec.BorderNone)
@@ -35,6 +36,7 @@ public partial class MainGame : Game
 			spriteBatch.DrawString(font, glyph, new Vector2(x, position.Y), ToColor(rgba));
 			x += gw;
 		}
+		ui.EndBatch();
 	}
 
 	private void DrawNicknameShop(Viewport viewport)

@@ -42,6 +42,7 @@ public partial class MainGame
 		(petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health) = (I("level"), I("idx"), I("hp"), I("hpMax"), I("hunger"), I("fatigue"), I("happy"), I("health"));
 		(petIntel, petStrength, petAgility, petSense, petCharm, petCocoonProgress, petHatchSecondsLeft) = (I("intel"), I("str"), I("agi"), I("sen"), I("cha"), I("cocoonProgress"), I("hatchLeftSec"));
 		(isEgg, isFollowing, isAdult, isBusy2, isOwned, isMainOpen) = (B("hatched"), B("outdoor"), B("cocoon"), B("dead"), B("mine"), true);
+		ClearHover(); // an adopted egg's info takes the adoption form's place
 	}
 
 	// Another player (id > 0) or a map NPC (id < 0) on the current map, placed on its tile; a repeat replaces the old one.
@@ -121,6 +122,7 @@ public partial class MainGame
 				case "storage": isFilterActive = true; activeFilter = m.GetText("box"); slotCount = m.GetInt("slots"); plotsById.Clear(); foreach (JsonElement e in Arr(d, "items")) if (ItemStore.ParseItem(e) is { } it) plotsById[it.Slot] = it; break;
 				case "error": ShowNotification(GetErrorMessage(m.GetText("code"))); break;
 				case "petInfo": ReadPet(d); break;
+				case "nameShop": hasPendingPurchase = true; (shortDays, longDays, equippedDecoration, decorationExpiresAt, isLockedByAdmin, isPurchasePending2) = (m.GetInt("shortDays"), m.GetInt("longDays"), m.GetText("equipped"), Environment.TickCount64 + m.GetLong("secsLeft") * 1000L, m.GetFlag("locked"), m.GetFlag("needAccount")); shopItems.Clear(); foreach (JsonElement e in Arr(d, "items")) shopItems.Add(new NameShopRow(JsonReader.GetString(e, "id"), JsonReader.GetString(e, "name"), JsonReader.GetString(e, "style"), JsonReader.GetString(e, "style"), JsonReader.GetInt(e, "tier"), JsonReader.GetInt(e, "price1"), JsonReader.GetInt(e, "price2"))); break;
 				case "family": originFamily = ReadFamily(d, "origin"); currentFamily = ReadFamily(d, "current"); break;
 				case "familyPanel": OpenFamilyPanel(); break;
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;

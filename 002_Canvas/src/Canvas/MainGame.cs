@@ -151,6 +151,7 @@ public partial class MainGame : Game
         faceGrid = new int[5, 5]; previousFaceGrid = new int[5, 5]; shuffledTiles = new int[5, 5]; isTilePlaced = new bool[5, 5];
         flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
         pendingFile = ""; hostName = ""; equippedDecoration = ""; houseName = ""; nickname2 = ""; ownerName2 = ""; selectedRoomKey = ""; inputText = ""; savedInputText = "";
+        nickname = ""; lastMessage = ""; // read by the decoration shop and the pet window before anything sets them
         tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
         _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
         if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
