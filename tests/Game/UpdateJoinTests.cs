@@ -70,4 +70,27 @@ public class UpdateJoinTests
 		Assert.True((bool)f.Sent("setItemLocked")?["locked"]);
 		Assert.True(f.Until(() => bag.Items.Single().Locked));
 	}
+
+	[Fact]
+	public void RightClickOnAnotherPlayerOpensTheirCardAndTheTradeTheyAcceptDraws()
+	{
+		using var f = new FrameHarness().Enter();
+		using var other = new Canvas.GameSession(Harness.Url, "token", "b");
+		var people = f.H.Get<Dictionary<int, App.Region.AtlasEntryInfo>>("avatarById");
+		Assert.True(f.Until(() => { while (other.TryTake(out _)) { } return other.GetPlayerId() > 0 && people.ContainsKey(other.GetPlayerId()); }));
+		var them = people[other.GetPlayerId()].Motion;
+		f.H.Get<global::MapData.PathMover>("walker").Place(them.TileX - 2, them.TileY); // stand two tiles left of them
+		f.Frames(5);
+		var at = Vector2.Transform((Vector2)them.WorldPosition, (Matrix)f.H.Call("GetCameraMatrix"));
+		f.RightClick((int)at.X, (int)at.Y - 10);
+		Assert.True(f.H.Get<bool>("detailOpen"));
+		Assert.True(f.Until(() => f.H.Get<int>("selectedId") == other.GetPlayerId()));
+		// The card's 교환 신청, accepted by the other player: the trade screen (its BN field read from the first frame) draws.
+		f.H.Session.SendTradeRequest(other.GetPlayerId());
+		long ask = 0;
+		Assert.True(f.Until(() => { while (other.TryTake(out var m)) if (m.Kind == "request") ask = m.GetLong("id"); return ask != 0; }));
+		other.RespondToRequest(ask, true);
+		Assert.True(f.Until(() => f.H.Get<object>("currentMode").ToString() == "UpperD"));
+		f.Frames(5);
+	}
 }

@@ -90,8 +90,8 @@ public partial class MainGame : Game
     private bool IsTouchOnUiElement(Vector2 v)
     {
         if (isFilterActive && RectHelper.Contains(panelBounds3, v)) return true;
-        if (isPopupOpen && RectHelper.Contains(popupBounds, v)) return true;
-        if (isSidePanelOpen && RectHelper.Contains(sidePanelBounds, v)) return true;
+        if (isClubPanelOpen && RectHelper.Contains(clubPanelBounds, v)) return true;
+        if (isClubManagerOpen && RectHelper.Contains(clubManagerBounds, v)) return true;
         if (isResellOpen && RectHelper.Contains(resellBounds, v)) return true;
         if (isApartmentMenuOpen && RectHelper.Contains(apartmentBounds, v)) return true;
         if (isFamilyOpen && RectHelper.Contains(familyBounds, v)) return true;
@@ -671,7 +671,7 @@ public partial class MainGame : Game
     }
     private bool IsGameplayLocked()
     {
-        return currentMode != InputState.UpperA || isFilterActive || isPopupOpen || isSidePanelOpen || isResellOpen || isApartmentMenuOpen ||
+        return currentMode != InputState.UpperA || isFilterActive || isClubPanelOpen || isClubManagerOpen || isResellOpen || isApartmentMenuOpen ||
             isFamilyOpen || isMainOpen || isBagOpen || isWardrobeOpen || isSearchOpen || isShopVisible || HasBillboardText() || HasTickerText() ||
             detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen ||
             isPanelOpen3 || activePanel != null || isLocked || isJobDialogOpen || pendingPrompt != null || activeDialogText != null || isBusy ||

@@ -252,8 +252,9 @@ public sealed class GameSession : IDisposable
 	public void StoreInWarehouse(string box, long id, int slot) => Send("storeInWarehouse", "box", box, "id", id, "slot", slot);
 	public void RetrieveFromWarehouse(string box, int slot, int target) => Send("retrieveFromWarehouse", "box", box, "slot", slot, "target", target);
 	public void MoveInWarehouse(string box, int from, int to) => Send("moveInWarehouse", "box", box, "from", from, "to", to);
-	public void MoveStorageItem(string box, int plot, int slot) => Send("moveStorageItem", "box", box, "plot", plot, "slot", slot);
-	public void TransferStorageItem(string box, long id, int slot) => Send("transferStorageItem", "box", box, "id", id, "slot", slot);
+	public void MoveStorageItem(string box, int plot, int slot) => MoveInWarehouse(box, plot, slot);
+	public void TransferStorageItem(string box, long id, int slot) => StoreInWarehouse(box, id, slot);
+	public void TransferStorageItem(string box, int slot, int target) => RetrieveFromWarehouse(box, slot, target);
 	public void TransferOwnership(string buyer) => Send("transferOwnership", "buyer", buyer);
 	public void SendTradeRequest(int player) => Send("sendTradeRequest", "player", player);
 	public void H(int player) => Send("tradeWith", "player", player);

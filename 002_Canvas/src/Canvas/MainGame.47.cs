@@ -371,7 +371,7 @@ public partial class MainGame : Game
 
 	private bool NeedsUpdate()
 	{
-		if (!isFilterActive && !isPopupOpen && !isSidePanelOpen && !isResellOpen && !isApartmentMenuOpen && !isFamilyOpen && !isMainOpen && !isBagOpen && !isSearchOpen && !isShopVisible && !HasBillboardText())
+		if (!isFilterActive && !isClubPanelOpen && !isClubManagerOpen && !isResellOpen && !isApartmentMenuOpen && !isFamilyOpen && !isMainOpen && !isBagOpen && !isSearchOpen && !isShopVisible && !HasBillboardText())
 		{
 			return HasTickerText();
 		}
@@ -664,6 +664,7 @@ public partial class MainGame : Game
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
+			if (autoEquip && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(pointerPosition)) HandleRightClick(pointerPosition); // the right-button release in the world: a person's card, a script NPC's inspect
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
 			foreach (var other in avatarById.Values) other.Motion.Advance(dt, map, 0, 0);

@@ -1228,7 +1228,7 @@ exit 0
     private Item SelectedItem;
     private bool CanRaise;
     private bool isInputFocused;
-    private string AmountText;
+    private string AmountText = "";
     private long LastSentAmount;
     private float ScrollOffset;
     private readonly List<ChatConfig> skills;
@@ -1272,7 +1272,7 @@ exit 0
     private int pendingAction;
     private bool isRoomEditorOpen;
     private TextureLoader activePanel2;
-    private string roomNumberInput;
+    private string roomNumberInput = "";
     private bool IsQueued3;
     private Rectangle apartmentBounds;
     private bool awardsOpen;
@@ -1670,7 +1670,7 @@ exit 0
     private Vector2 windowOffset;
     private Rectangle mainBounds;
     private float lastRefreshTime;
-    private string lastMessage;
+    private string lastMessage = "";
     private float toastStart;
     private long petOwnerId;
     private long petBirthTime;
@@ -2073,7 +2073,7 @@ exit 0
     private string playerRegion;
     private int slotCount;
     private readonly Dictionary<int, Item> plotsById;
-    private int selectedPlot;
+    private int selectedPlot = -1;
     private Rectangle panelBounds3;
     private Rectangle lastClip;
     private long lastKeyTick;
