@@ -21,6 +21,7 @@ sealed class Player
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen;
+    public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
@@ -48,6 +49,7 @@ public sealed class GameServer
 
     static readonly (string Num, string Name)[] Maps = { ("00103", "Park"), ("00104", "Market"), ("00105", "Harbor") };
     const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
+    const long MarriageCost = 100000; // 혼인신고, paid by the proposer
     static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
@@ -58,6 +60,7 @@ public sealed class GameServer
     int nextId = 1000; long nextItem = 1;
 
     List<(long Id, long Def, long Price, long Stock)> Shop(string id) => shops.GetOrAdd(id, _ => new());
+    public GameServer() => Shop("npc2").Add((Interlocked.Increment(ref nextItem), BroadcastCoupon, 100, 99)); // the script NPC's shop (runScript "npc2")
     JsonObject ShopAdmin(string shop)
     {
         lock (Shop(shop))
@@ -108,6 +111,8 @@ public sealed class GameServer
         var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws };
         me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
+        foreach (var (def, n, slot, x) in new[] { (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a refine material and a costume to repair, in the bag's last slots
+        { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
@@ -158,7 +163,10 @@ public sealed class GameServer
 
     static JsonObject Storage(Player me) => new() { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray(me.Box.Select(b => (JsonNode)new JsonObject { ["id"] = b.Value.Id, ["def"] = b.Value.Type, ["qty"] = b.Value.Count, ["loc"] = "bank", ["slot"] = b.Key }).ToArray()) };
 
-    static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id), ["slot"] = SlotOf(me, i.Id), ["name"] = "item " + i.Type };
+    // Per-item fields beyond def/qty (refine material file, costume category/repairs left/parts, bound), by item id.
+    static readonly ConcurrentDictionary<long, JsonObject> Extra = new();
+    static JsonObject With(JsonObject j, long id) { if (Extra.TryGetValue(id, out var x)) foreach (var (k, v) in x) j[k] = v?.DeepClone(); return j; }
+    static JsonObject ItemJson(Player me, (long Id, long Type, int Count) i) => With(new() { ["id"] = i.Id, ["def"] = i.Type, ["qty"] = i.Count, ["loc"] = "inventory", ["lk"] = me.Locked.Contains(i.Id), ["slot"] = SlotOf(me, i.Id), ["name"] = "item " + i.Type }, i.Id);
     static int SlotOf(Player me, long id)
     {
         foreach (var gone in me.Slots.Keys.Where(k => !me.Items.Any(i => i.Id == k)).ToList()) me.Slots.Remove(gone);
@@ -166,6 +174,7 @@ public sealed class GameServer
         return s;
     }
 
+    static void Take(Player p, long id, int n) { int at = p.Items.FindIndex(i => i.Id == id); if (at >= 0) { var i = p.Items[at]; if (i.Count > n) p.Items[at] = (i.Id, i.Type, i.Count - n); else p.Items.RemoveAt(at); } }
     static JsonArray Offered(Player p) => new(p.Items.Where(i => p.Offer.Contains(i.Id)).Select(i => (JsonNode)ItemJson(p, i)).ToArray());
 
     async Task TradeState(Player me)
@@ -183,7 +192,7 @@ public sealed class GameServer
     async Task EndTrade(Player me)
     {
         var p = me.Partner; me.Partner = p.Partner = null;
-        foreach (var a in new[] { me, p }) { await SendTo(a, "tradeEnd", new JsonObject()); await SendTo(a, "inventory", Inventory(a)); }
+        foreach (var a in new[] { me, p }) { await SendTo(a, "tradeEnd", new JsonObject()); await SendTo(a, "inventory", Inventory(a)); await SendTo(a, "myInfo", MyInfo(a)); }
     }
 
     JsonObject ClubList(Player me, bool popular)
@@ -251,7 +260,7 @@ public sealed class GameServer
     JsonObject JobList(Player me) => new()
     {
         ["job"] = me.Job,
-        ["jobs"] = new JsonArray(Jobs.Select(j => (JsonNode)new JsonObject { ["id"] = j.Id, ["name"] = j.Name, ["tier"] = 1, ["exp"] = 0, ["level"] = 1, ["next"] = 100 }).ToArray())
+        ["jobs"] = new JsonArray(Jobs.Select(j => (JsonNode)new JsonObject { ["id"] = j.Id, ["name"] = j.Name, ["tier"] = 1, ["exp"] = 0, ["level"] = j.Id == 4 ? 2 : 1, ["next"] = 100 }).ToArray())
     };
 
     // Returns true when the connection is to be dropped.
@@ -302,13 +311,31 @@ public sealed class GameServer
                 break;
             case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
             case "refreshInventory": await SendTo(me, "inventory", Inventory(me)); break;
+            case "purchaseFromPage" when players.TryGetValue((int)L("page"), out var stallOwner) && stallOwner.Stall.FindIndex(s => s.Id == L("item")) is int sold and >= 0: // a stall's item: its owner is paid
+            {
+                var (id, price) = stallOwner.Stall[sold]; int held = stallOwner.Items.FindIndex(i => i.Id == id);
+                bool ok = me.Money >= price && held >= 0;
+                if (ok) { me.Money -= price; stallOwner.Money += price; me.Items.Add(stallOwner.Items[held]); stallOwner.Items.RemoveAt(held); stallOwner.Stall.RemoveAt(sold); }
+                await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money });
+                foreach (var a in new[] { me, stallOwner }) { await SendTo(a, "inventory", Inventory(a)); await SendTo(a, "myInfo", MyInfo(a)); }
+                break;
+            }
             case "purchase" or "purchaseFromPage":
             {
-                long cost = 100 * Math.Max(1, L("count"));
+                var listed = shops.Values.SelectMany(s => s).FirstOrDefault(x => x.Id == L("item")); // an NPC shop's listing, else the def itself at 100 BN
+                long cost = (listed.Id != 0 ? listed.Price : 100) * Math.Max(1, L("count"));
                 bool ok = me.Money >= cost;
-                if (ok) { me.Money -= cost; me.Items.Add((Interlocked.Increment(ref nextItem), L("item"), (int)Math.Max(1, L("count")))); }
+                if (ok) { me.Money -= cost; me.Items.Add((Interlocked.Increment(ref nextItem), listed.Id != 0 ? listed.Def : L("item"), (int)Math.Max(1, L("count")))); }
                 await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money });
                 await SendTo(me, "inventory", Inventory(me));
+                await SendTo(me, "myInfo", MyInfo(me));
+                break;
+            }
+            case "runScript" when shops.ContainsKey(S("key")): // a script NPC's key names its shop (as the client's shop refresh asks for a category): the NPC shop opens
+            {
+                JsonObject shop;
+                lock (Shop(S("key"))) shop = new() { ["sellerName"] = "", ["items"] = new JsonArray(Shop(S("key")).Select(x => (JsonNode)new JsonObject { ["itemId"] = x.Id, ["defId"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["qty"] = x.Stock }).ToArray()) };
+                await SendTo(me, "stallInfo", shop);
                 break;
             }
             case "sellToDealer": // the junk dealer's price quote; sendResell is the sale
@@ -321,6 +348,7 @@ public sealed class GameServer
                 me.Money += got;
                 await SendTo(me, "saleResult", new JsonObject { ["amount"] = got });
                 await SendTo(me, "inventory", Inventory(me));
+                await SendTo(me, "myInfo", MyInfo(me));
                 break;
             }
             case "sendTradeRequest" or "tradeWith" or "sendFriendRequest" or "friendWith" when d["accepted"] is null: // asks the other player first
@@ -332,7 +360,7 @@ public sealed class GameServer
                 }
                 break;
             case "respondToRequest" or "respondToOffer":
-                if (asks.TryRemove(L("id"), out var q) && q.To == me && d["accept"]?.GetValue<bool>() == true) await Handle(q.From, q.Kind, new JsonObject { ["player"] = (long)me.Id, ["accepted"] = true });
+                if (asks.TryRemove(L("id"), out var q) && q.To == me && d["accept"]?.GetValue<bool>() == true) await Handle(q.From, q.Kind, new JsonObject { ["player"] = (long)me.Id, ["name"] = me.Name, ["accepted"] = true });
                 break;
             case "sendTradeRequest" or "tradeWith":
                 if (players.TryGetValue((int)L("player"), out var other) && other != me && me.Partner == null && other.Partner == null)
@@ -407,11 +435,22 @@ public sealed class GameServer
                 break;
             }
             case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
-            case "propose":
-                if (me.Spouse == null && players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } spouse)
+            case "propose" when d["accepted"] is null: // asks the named player first; the proposer pays the registration (the client's 혼인신고 100,000 BN)
+                if (me.Money < MarriageCost) await SendTo(me, "error", new JsonObject { ["code"] = "bn" });
+                else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } wooed)
                 {
-                    (me.Spouse, spouse.Spouse) = (spouse, me); me.Children = spouse.Children = new();
+                    long ask = Interlocked.Increment(ref nextItem);
+                    asks[ask] = (t, me, wooed);
+                    await SendTo(wooed, "request", new JsonObject { ["id"] = ask, ["title"] = "청혼", ["text"] = me.Name, ["secs"] = 30 });
+                }
+                break;
+            case "propose":
+                if (me.Spouse == null && me.Money >= MarriageCost && players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } spouse)
+                {
+                    (me.Spouse, spouse.Spouse) = (spouse, me); me.Children = spouse.Children = new(); me.Money -= MarriageCost;
                     await SendTo(spouse, "family", Family(spouse));
+                    await SendTo(me, "family", Family(me));
+                    await SendTo(me, "myInfo", MyInfo(me));
                 }
                 break;
             case "divorce":
@@ -492,6 +531,7 @@ public sealed class GameServer
                 bool ok = L("bid") > 0 && me.Money >= L("bid");
                 if (ok) me.Money -= L("bid");
                 await SendTo(me, "boardResult", new JsonObject { ["ok"] = ok ? 1 : 0 });
+                await SendTo(me, "myInfo", MyInfo(me));
                 break;
             }
             case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;
@@ -533,7 +573,26 @@ public sealed class GameServer
                 if (me.Stamina >= 10) me.Stamina -= 10;
                 await SendTo(me, "playerState", PlayerState(me));
                 break;
-            case "sendRefine" or "startRefine": await SendTo(me, "jobState", new JsonObject { ["state"] = "start", ["secs"] = 30 }); break;
+            case "sendRefine" or "startRefine": // the materials (levels = amount per id, else one per entry) are used up when it ends or is cancelled; it gives one bound item of the first material's def
+            {
+                var ids = Ids().ToList(); var levels = d["levels"] as JsonArray; var cts = me.Refine = new CancellationTokenSource();
+                long def = me.Items.FirstOrDefault(i => ids.Contains(i.Id)).Type;
+                await SendTo(me, "jobState", new JsonObject { ["state"] = "start", ["secs"] = 30 });
+                _ = Task.Delay(30_000, cts.Token).ContinueWith(async r =>
+                {
+                    me.Refine = null;
+                    for (int k = 0; k < ids.Count; k++) Take(me, ids[k], levels == null ? 1 : (int)levels[k]);
+                    if (!r.IsCanceled && def != 0) { long id = Interlocked.Increment(ref nextItem); Extra[id] = new JsonObject { ["bound"] = true }; me.Items.Add((id, def, 1)); }
+                    await SendTo(me, "jobState", new JsonObject { ["state"] = r.IsCanceled ? "cancel" : "done" });
+                    await SendTo(me, "inventory", Inventory(me));
+                });
+                break;
+            }
+            case "repairFlush": me.Refine?.Cancel(); break; // the refine's cancel
+            case "repairItem" or "sendRepair" when Extra.TryGetValue(L("id"), out var worn) && (int?)worn["dur"] > 0 && me.Items.Any(i => i.Id == L("id")): // one repair used; the costume keeps the parts sent
+                Extra[L("id")] = new JsonObject { ["cat"] = "costume", ["dur"] = (int)worn["dur"] - 1, ["detail"] = S("state") };
+                await SendTo(me, "inventory", Inventory(me));
+                break;
             case "listStallItem" or "listItem": me.Stall.Add((L("id"), L("price"))); break;
             case "setStallOpen": // an open stall pins its owner on the map: clicking the owner opens it (requestStallView)
                 me.StallOpen = d["open"]?.GetValue<bool>() == true && me.Stall.Count > 0;

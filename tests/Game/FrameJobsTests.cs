@@ -177,9 +177,10 @@ public class FrameJobsTests
 	public void TailorRepairsTheChosenCostumeKeepingItsParts()
 	{
 		using var f = new FrameHarness().Enter();
-		f.Push("jobs", new JsonObject { ["job"] = 4, ["jobs"] = new JsonArray(new JsonObject { ["id"] = 4, ["name"] = "tailor", ["tier"] = 1, ["exp"] = 0, ["level"] = 2, ["next"] = 100 }) });
-		f.Push("inventory", new JsonObject { ["money"] = 5000, ["items"] = new JsonArray(new JsonObject { ["id"] = 601, ["def"] = 9, ["qty"] = 1, ["loc"] = "inventory", ["cat"] = "costume", ["dur"] = 3, ["name"] = "coat", ["detail"] = "{\"preorder[2]\":5}" }) });
-		Assert.True(f.Until(() => f.H.Get<App.Region.ItemStore>("inventory").Items.Any(i => i.Id == 601) && f.H.Get<int>("currentJobId") == 4));
+		f.H.Session.SelectJob(4); // the stand-in's tier-2 tailor, with the costume it starts with
+		var bag = f.H.Get<App.Region.ItemStore>("inventory");
+		Assert.True(f.Until(() => bag.Items.Any(i => i.Category == "costume") && f.H.Get<int>("currentJobId") == 4));
+		long coat = bag.Items.First(i => i.Category == "costume").Id;
 		f.H.Call("TryToggleFunctionSlot", 1); // F2: the job panel
 		f.Frames(3);
 		var v = f.Viewport;
@@ -195,13 +196,14 @@ public class FrameJobsTests
 		off = (Vector2)f.H.Call("GetPanelOffset", "recolor", rw, rh, v, 12);
 		var panel = new Rectangle((int)((v.Width - rw) / 2f + off.X), (int)((v.Height - rh) / 2f + off.Y), rw, rh);
 		f.Click(new Rectangle(panel.X + pad, panel.Y + f.Px(46), cell, cell));
-		Assert.Equal(601L, f.H.Get<long>("lastSyncTick"));
+		Assert.Equal(coat, f.H.Get<long>("lastSyncTick"));
 		int bw = (gw - f.Px(10)) / 2;
 		f.Click(new Rectangle(panel.X + pad + bw + f.Px(10), panel.Bottom - f.Px(46) - f.Px(12), bw, f.Px(46)));
 		var sent = f.Sent("repairItem");
-		Assert.Equal(601, (long)sent?["id"]);
+		Assert.Equal(coat, (long)sent?["id"]);
 		Assert.Contains("preorder", (string)sent["state"]);
 		Assert.False(f.H.Get<bool>("isRunning"));
+		Assert.True(f.Until(() => bag.Items.First(i => i.Id == coat).Durability == 2));
 	}
 	[Fact]
 	public void DecorationShopDrawsItsStyledRowsAndThePetFormsAdoptButtonShowsTheEgg()

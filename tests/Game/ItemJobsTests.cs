@@ -92,14 +92,15 @@ public class ItemJobsTests
 	public void RefiningAPickedMaterialStartsTheCooldown()
 	{
 		using var h = Open();
-		Push(h, "inventory", new JsonObject { ["items"] = new JsonArray(new JsonObject { ["id"] = 900, ["def"] = 80, ["file"] = "y", ["qty"] = 2, ["loc"] = "inventory" }) });
-		Assert.True(h.Pump(() => First(h)?.Id == 900));
+		long mat = Bag(h).Items.First(i => i.FileName == "y" && i.Quantity == 3).Id; // the stand-in's refine material
 		h.Call("EnterScene", 9);
 		Assert.True(h.Get<bool>("refineMode"));
-		h.Call("SelectItem", 900L, false);
+		h.Call("SelectItem", mat, false);
 		h.Call("SendSaveRequest");
 		Assert.True(h.Pump(() => (bool)h.Call("IsCooldownActive2")));
 		Assert.Contains("정제를 시작했어요", LastNote(h));
+		h.Call("FlushPendingRepair"); // a cancel ends it and the material put in is lost
+		Assert.True(h.Pump(() => !(bool)h.Call("IsCooldownActive2") && Bag(h).Items.First(i => i.Id == mat).Quantity == 2));
 	}
 
 	[Fact]

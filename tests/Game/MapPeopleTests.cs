@@ -45,6 +45,10 @@ public class MapPeopleTests
 		Assert.True(h.Pump(() => people[id].IsPinned));
 		h.Call("HandleLeftClick", Screen(h, people[id]));
 		Assert.True(h.Pump(() => h.Get<int>("pageIndex") == id));
+		h.Call("OpenListing", item);
+		h.Call("BuyItem", item, 1);
+		Assert.True(h.Pump(() => h.Get<long>("Balance") == 9500 && h.Get<ItemStore>("inventory").Items.Any(i => i.Id == item)));
+		for (var m = Next(other, "myInfo"); m.GetLong("money") != 10500; m = Next(other, "myInfo")) { } // the seller is paid
 	}
 
 	[Fact]

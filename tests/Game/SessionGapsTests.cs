@@ -35,17 +35,24 @@ public class SessionGapsTests
 		Assert.True(s.GetPlayerId() > 0);
 		return s;
 	}
+	static global::MapData.Envelope? Take(GameSession s, Func<global::MapData.Envelope, bool> ok)
+	{
+		for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(10)) while (s.TryTake(out global::MapData.Envelope m)) if (ok(m)) return m;
+		return null;
+	}
+	static void Fund(int player, long bn) { object p = ((IDictionary)Harness.GetOn<object>(Harness.Server, "players"))[player]; p.GetType().GetField("Money").SetValue(p, bn); }
 
 	[Fact]
 	public void PurchaseReplyEndsThePendingPurchaseAndAnUnansweredOneTimesOutInTheFrame()
 	{
 		using var h = Open(new Harness().Frame());
-		Push(h, "stallInfo", new JsonObject { ["seller"] = 0, ["items"] = new JsonArray(new JsonObject { ["itemId"] = 80, ["defId"] = 80, ["price"] = 100, ["qty"] = 5, ["name"] = "tea" }) });
-		Assert.True(h.Pump(() => h.Get<object>("currentMode").ToString() == "LowerF"));
-		h.Call("OpenListing", 80L);
-		h.Call("BuyItem", 80L, 1);
+		h.Session.RunScript("npc2"); // the script NPC opens its shop
+		Assert.True(h.Pump(() => h.Get<object>("currentMode").ToString() == "LowerF" && h.Get<IList>("catalogEntries").Count == 1));
+		long listing = Harness.GetOn<long>(h.Get<IList>("catalogEntries")[0], "itemId");
+		h.Call("OpenListing", listing);
+		h.Call("BuyItem", listing, 1);
 		Assert.NotEqual(0L, h.Get<long>("pendingPurchaseRequest"));
-		Assert.True(h.Pump(() => h.Get<long>("pendingPurchaseRequest") == 0L));
+		Assert.True(h.Pump(() => h.Get<long>("pendingPurchaseRequest") == 0L && h.Get<long>("Balance") == 9900 && Bag(h).Items.Any(i => i.DefId == 90)));
 		h.Set("pendingPurchaseRequest", 99L);
 		h.Set("purchaseStartedAt", Environment.TickCount64 - 16000);
 		Assert.True(h.Pump(() => h.Get<long>("pendingPurchaseRequest") == 0L, frames: true));
@@ -91,11 +98,13 @@ public class SessionGapsTests
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session")?.PartnerId == peer.GetPlayerId()));
 		Assert.Equal("UpperD", h.Get<object>("currentMode").ToString());
 		h.Call("AddCompareItem", id);
-		Assert.True(h.Pump(() => h.Get<MatchState>("Session").MyItems.Count == 1));
+		peer.a("", 300);
+		Assert.True(h.Pump(() => h.Get<MatchState>("Session").MyItems.Count == 1 && h.Get<MatchState>("Session").PartnerBn == 300));
 		h.Call("RequestCharge");
 		Assert.True(h.Pump(() => h.Get<long>("chargeStartedAt") == 0L && h.Get<MatchState>("Session").MyLock));
 		peer.RequestChargeInfo();
-		Assert.True(h.Pump(() => h.Get<MatchState>("Session") == null && !Bag(h).Items.Any(i => i.Id == id)));
+		Assert.True(h.Pump(() => h.Get<MatchState>("Session") == null && !Bag(h).Items.Any(i => i.Id == id) && h.Get<long>("Balance") == 10300));
+		Assert.NotNull(Take(peer, m => m.Kind == "myInfo" && m.GetLong("money") == 9700));
 	}
 
 	[Fact]
@@ -103,8 +112,10 @@ public class SessionGapsTests
 	{
 		using var h = Open();
 		using var peer = Peer();
+		Fund(h.Session.GetPlayerId(), 150000); // the proposer pays the 100,000 BN registration
 		h.Call("ProposeMarriage", " player" + peer.GetPlayerId() + " ");
-		Assert.True(h.Pump(() => h.Get<object>("currentFamily") is { } f && Harness.GetOn<string>(f, "Description") == "player" + peer.GetPlayerId()));
+		peer.RespondToRequest(Take(peer, m => m.Kind == "request").Value.GetLong("id"), true);
+		Assert.True(h.Pump(() => h.Get<object>("currentFamily") is { } f && Harness.GetOn<string>(f, "Description") == "player" + peer.GetPlayerId() && h.Get<long>("Balance") == 50000));
 		h.Call("AddChild", "kid");
 		Assert.True(h.Pump(() => Harness.GetOn<List<string>>(h.Get<object>("currentFamily"), "Tags").Contains("kid")));
 		h.Call("DivorceSpouse");

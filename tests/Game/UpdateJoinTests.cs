@@ -45,7 +45,7 @@ public class UpdateJoinTests
 		using var f = new FrameHarness().Enter();
 		var bag = f.H.Get<App.Region.ItemStore>("inventory");
 		Assert.True(f.Until(() => bag.Items.Any(i => i.Quantity > 1 && i.Slot == 0)));
-		var item = bag.Items.Single();
+		var item = bag.Items.Single(i => i.DefId == 1);
 		f.H.Call("HandleChatCommand", "/inv");
 		f.Frames(3);
 		int x = f.H.Get<int>("gridOriginX"), y = f.H.Get<int>("gridOriginY"), c = f.H.Get<int>("cellSize2"), pitch = c + f.H.Get<int>("cellGap");
@@ -57,18 +57,18 @@ public class UpdateJoinTests
 		var sent = f.Sent("moveItem");
 		Assert.Equal(item.Id, (long)sent?["id"]);
 		Assert.Equal(1, (int)sent["slot"]);
-		Assert.True(f.Until(() => bag.Items.Single().Slot == 1));
+		Assert.True(f.Until(() => bag.Items.Single(i => i.DefId == 1).Slot == 1));
 		// Two taps on the item within 500 ms use it (HandlePointerRelease).
 		f.Click(x + pitch + c / 2, y + c / 2);
 		f.Click(x + pitch + c / 2, y + c / 2);
-		Assert.True(f.Until(() => bag.Items.Single().Quantity == item.Quantity - 1));
+		Assert.True(f.Until(() => bag.Items.Single(i => i.DefId == 1).Quantity == item.Quantity - 1));
 		// A right click on the item opens the lock dialog (DrawLockDialog: a centred 340x232 panel, 잠그기 at the bottom row's right half).
 		f.RightClick(x + pitch + c / 2, y + c / 2);
 		Assert.Equal(item.Id, f.H.Get<long>("activeDialogId"));
 		int lw = Math.Min(f.Px(340f), f.Viewport.Width - f.Px(18f)), lb = (lw - f.Px(42f)) / 2;
 		f.Click((f.Viewport.Width - lw) / 2 + f.Px(26f) + lb + lb / 2, (f.Viewport.Height + f.Px(232f)) / 2 - f.Px(35f));
 		Assert.True((bool)f.Sent("setItemLocked")?["locked"]);
-		Assert.True(f.Until(() => bag.Items.Single().Locked));
+		Assert.True(f.Until(() => bag.Items.Single(i => i.DefId == 1).Locked));
 	}
 
 	[Fact]
