@@ -22,6 +22,7 @@ sealed class Player
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen;
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
+    public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
@@ -138,7 +139,7 @@ public sealed class GameServer
         var npcs = Npcs.Select((n, i) => (JsonNode)new JsonObject { ["id"] = -1 - i, ["name"] = "npc" + (i + 1), ["gen"] = n.Gen, ["key"] = n.Key, ["x"] = 4 + 3 * i, ["y"] = 6 });
         await SendTo(me, "entities", new JsonObject { ["list"] = new JsonArray(Others(me).Select(o => (JsonNode)Entity(o)).Concat(npcs).ToArray()) });
         // One building entrance (text "e" on layer 82, as the client's building hit test reads them) a map, id 1.
-        await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }) });
+        await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }, new JsonObject { ["id"] = 2, ["text"] = "e", ["layer"] = 82, ["x"] = 20, ["y"] = 9 }) }); // 2: the apartment lobby
         foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
         await SendTo(me, "mapItems", MapItems(me.Map));
     }
@@ -243,6 +244,12 @@ public sealed class GameServer
         Chunk("IDAT", z.ToArray()); Chunk("IEND", Array.Empty<byte>());
         return Convert.ToBase64String(png.ToArray());
     }
+
+    // The apartment lobby (building 2 of each map): the room kinds (code, price) as the client lists them; rooms are numbered from 101.
+    static readonly (string Code, long Price)[] Rooms = { ("00001", 1000000), ("00002", 10000000), ("00003", 50000000), ("02070", 1000000), ("02071", 10000000), ("02072", 50000000), ("02113", 20000000), ("02114", 30000000), ("02115", 35000000) };
+    int nextRoom = 100;
+    const long VillaTax = 1000; // the transfer tax the buyer of a house (리치빌) pays
+    static JsonObject Apartment(Player me) => new() { ["owned"] = me.AptRoom > 0, ["room"] = me.AptRoom, ["kind"] = me.AptRoom > 0 ? Rooms[me.AptKind].Code : "", ["here"] = me.AptRoom > 0 && me.AptMap == me.Map, ["house"] = me.AptRoom > 0 ? Maps.First(m => m.Num == me.AptMap).Name + " Apartments" : "" };
 
     static JsonObject MyInfo(Player me) => new() { ["grade"] = "", ["level"] = 1, ["exp"] = 0, ["expMax"] = 100, ["hp"] = 100, ["hpMax"] = 100, ["money"] = me.Money, ["diamonds"] = 0 };
 
@@ -473,6 +480,28 @@ public sealed class GameServer
                 break;
             case "requestNameShop": // nickname decorations, priced in diamonds (bought through purchaseStart: billing, unpaid); guests must register first
                 await SendTo(me, "nameShop", new JsonObject { ["shortDays"] = 7, ["longDays"] = 30, ["needAccount"] = me.Guest, ["items"] = new JsonArray(new[] { ("gold", "Gold", "color: #ffd700", 1, 30, 100), ("sunset", "Sunset", "color: linear-gradient(90deg, #ff5e62, #ff9966)", 2, 50, 150), ("rainbow", "Rainbow", "color: rainbow; animation: flow 3s", 3, 80, 250) }.Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2, ["style"] = x.Item3, ["tier"] = x.Item4, ["price1"] = x.Item5, ["price2"] = x.Item6 }).ToArray()) });
+                break;
+            case "enterBuilding" when L("id") == 2:
+            case "ringDoorbell" or "visitRoom": // a room has no inside here: the lobby as it is
+                await SendTo(me, "apartment", Apartment(me));
+                break;
+            case "buyRoom" or "buyApartment" or "remodelRoom" or "remodelApartment" or "moveHouse" or "moveIn" when me.AptRoom > 0 || t.StartsWith("buy"):
+            {
+                // Buy needs no room; remodel only in the own lobby; a move (100,000 BN) to this lobby gives a new number and empties the house.
+                int i = (int)(L("index") + L("room")); bool move = t is "moveHouse" or "moveIn";
+                long cost = move ? 100000 : i >= 0 && i < Rooms.Length ? Rooms[i].Price : -1;
+                bool ok = cost >= 0 && me.Money >= cost && (t.StartsWith("buy") ? me.AptRoom == 0 : move ? me.AptMap != me.Map : me.AptMap == me.Map);
+                if (ok) { me.Money -= cost; if (!t.StartsWith("remodel")) (me.AptRoom, me.AptMap) = (Interlocked.Increment(ref nextRoom), me.Map); if (!move) me.AptKind = i; else me.House = false; }
+                if (!ok && cost > me.Money) await SendTo(me, "error", new JsonObject { ["code"] = "bn" });
+                await SendTo(me, "apartment", Apartment(me));
+                if (ok) await SendTo(me, "myInfo", MyInfo(me));
+                break;
+            }
+            case "visitHouse" when L("id") == me.Id && me.House: await SendTo(me, "buyers", new JsonObject { ["tax"] = VillaTax }); break; // the owner at their own house may hand it over
+            case "transferOwnership" when me.House && players.Values.FirstOrDefault(o => o != me && o.Map == me.Map && o.Name == S("buyer")) is { } buyer:
+                if (buyer.Money < VillaTax) { await SendTo(me, "error", new JsonObject { ["code"] = "bn" }); break; }
+                (me.House, buyer.House) = (false, true); buyer.Money -= VillaTax;
+                await SendTo(buyer, "myInfo", MyInfo(buyer));
                 break;
             case "moveHouse": me.House = true; break;
             case "enterBuilding": // the outskirts: the houses players moved into

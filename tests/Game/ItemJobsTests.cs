@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using App.Region;
 using Canvas;
 using Controls;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Tests.Game;
@@ -379,7 +380,20 @@ public class ItemJobsTests
 	[Fact]
 	public void ApartmentNeedsARoomNumberAKnownRoomAndRemodelsOnlyInTheOwnLobby()
 	{
-		using var h = Open();
+		using var f = new FrameHarness().Enter();
+		var h = f.H;
+		// The lobby is the map's second building entrance (tile 20,9): entering it opens the drawn apartment panel.
+		h.Call("HandleLeftClick", Vector2.Transform(new Vector2(656, 300), (Matrix)h.Call("GetCameraMatrix")));
+		Assert.True(f.Until(() => h.Get<bool>("isApartmentMenuOpen")));
+		// 방 구매, then 구매 (the first room is preselected), then the confirm's 확인: the stand-in finds the BN short.
+		Rectangle Right(Rectangle p) => new(p.X + f.Px(26) + (p.Width - f.Px(42)) / 2, p.Bottom - f.Px(46), (p.Width - f.Px(42)) / 2, f.Px(34));
+		for (int i = 0; i < 2; i++) f.Click(Right(h.Get<Rectangle>("apartmentBounds")));
+		var shop = h.Get<Rectangle>("apartmentBounds");
+		int dw = Math.Min(f.Px(270), shop.Width - f.Px(16)), bw = (dw - f.Px(36)) / 2;
+		f.Click(new Rectangle(shop.X + (shop.Width - dw) / 2 + f.Px(22) + bw, shop.Y + (shop.Height + f.Px(150)) / 2 - f.Px(44), bw, f.Px(32)));
+		Assert.Equal(0, (int)f.Sent("buyRoom")["index"]);
+		Assert.True(f.Until(() => LastNote(h).Contains("BN이 부족")));
+		GameServer.Received.Clear();
 		h.Call("VisitRoom", 0);
 		Assert.Contains("방문할 호수를 입력해주세요", LastNote(h));
 		h.Call("BuyRoom", 9);

@@ -169,11 +169,20 @@ public class SessionGapsTests
 		h.Call("SetBoardTarget", (long)peer.GetPlayerId());
 		Assert.Equal(peer.GetPlayerId(), (long)SocialJobsTests.Sent(h, "visitHouse")["id"]);
 		Assert.False(h.Get<bool>("isVisitActive"));
-		Push(h, "buyers", new JsonObject { ["tax"] = 500 });
-		Assert.True(h.Pump(() => h.Get<bool>("isBuyerPickerOpen")));
-		Assert.Equal(500, h.Get<long>("transferTax"));
+		// The owner at their own house is offered the sale; handing it to the peer leaves only the peer's house listed.
+		h.Session.MoveHouse();
+		h.Session.EnterBuilding(1);
+		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive")));
+		h.Call("SetBoardTarget", (long)h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<bool>("isBuyerPickerOpen") && Has(h.Get<object>("avatarById"), peer.GetPlayerId())));
+		Assert.Equal(1000, h.Get<long>("transferTax"));
 		h.Call("ConfirmTransfer");
 		Assert.Contains("구매자", h.Get<LogBuffer>("messageLog").Entries()[^1].Message);
+		h.Call("SetSelectedTab", peer.GetPlayerId());
+		Assert.False(h.Get<bool>("isBuyerPickerOpen"));
+		h.Session.EnterBuilding(1);
+		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive")));
+		Assert.Contains("No = " + peer.GetPlayerId(), Assert.Single(h.Get<IList>("bubbles")).ToString());
 	}
 
 	[Fact]

@@ -680,7 +680,7 @@ public partial class MainGame : Game
                 pendingAction = 3;
             }
         }
-        ui.EndPanelCapture();
+        ui.RestoreInput();
         // The confirmation is drawn after EndPanel so it sits over the panel. The keypad is drawn
         // last of all.
         DrawConfirmDialog(viewport, panel, width, height);
@@ -778,7 +778,7 @@ public partial class MainGame : Game
                 pendingAction = (hasOwnedRoom ? 2 : 1);
             }
         }
-        ui.EndPanelCapture();
+        ui.RestoreInput();
         DrawConfirmDialog(viewport, panel, width, height);
     }
 }

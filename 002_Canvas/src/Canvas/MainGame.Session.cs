@@ -127,6 +127,7 @@ public partial class MainGame
 				case "familyPanel": OpenFamilyPanel(); break;
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;
 				case "buyers": OpenBuyerPicker(m.GetLong("tax")); break;
+				case "apartment": isApartmentMenuOpen = true; (hasOwnedRoom, ownedRoomNumber, selectedRoomKey, isInOwnLobby) = (m.GetFlag("owned"), m.GetInt("room"), m.GetText("kind"), m.GetFlag("here")); (houseName, roomNumber) = (m.GetText("house"), ownedRoomNumber); break; // the lobby (building 2): the own room, its kind code, whether it is in this lobby
 				case "quests": ApplyQuestData(d); break;
 				case "awards": LoadAwardsFromJson(d); break;
 				case "board": ApplyBoardState(d); break;
