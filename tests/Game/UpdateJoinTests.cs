@@ -26,7 +26,7 @@ public class UpdateJoinTests
 	}
 
 	[Fact]
-	public void JobShortcutLetterIsTypingWhileASearchBoxIsEdited()
+	public void JobShortcutLetterIsTypingWhileASearchBoxOrTheNicknameFieldIsEdited()
 	{
 		using var f = new FrameHarness().Enter();
 		f.Push("jobs", new JsonObject { ["job"] = 0, ["jobs"] = new JsonArray(new JsonObject { ["id"] = 4, ["name"] = "tailor", ["tier"] = 1, ["exp"] = 0, ["level"] = 1, ["next"] = 100 }) });
@@ -35,6 +35,10 @@ public class UpdateJoinTests
 		f.Key('s');
 		Assert.Equal(0, f.H.Get<int>("lastSelectedJobId"));
 		f.H.Set("isRegionEdit", false);
+		f.H.Set("isCityEdit", true); // the nickname field
+		f.Key('s');
+		Assert.Equal(0, f.H.Get<int>("lastSelectedJobId"));
+		f.H.Set("isCityEdit", false);
 		f.Key('s');
 		Assert.Equal(4, f.H.Get<int>("lastSelectedJobId"));
 	}

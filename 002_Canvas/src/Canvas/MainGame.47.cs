@@ -639,7 +639,7 @@ public partial class MainGame : Game
 			// A right-button release (Control+click on macOS) is this frame's one-shot secondary click (lock dialog, copy, add-all); Draw clears it with clickPending.
 			MouseState mouse = FixMacMouseState(FilterMouseState(Mouse.GetState()), keyboard); if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true; mouseState2 = mouse;
 			borderWidth = Mouse.GetState().ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
-			if (!IsUiBlocking()) HandleKeyboardInput(keyboard);
+			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
