@@ -310,7 +310,7 @@ public sealed class GameServer
                     await SendTo(o, "move", new JsonObject { ["id"] = me.Id, ["x"] = me.X, ["y"] = me.Y });
                 if (++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
                 break;
-            case "enterMap" or "travelTo":
+            case "travelTo":
                 await Leave(me);
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
                 await SendTo(me, "map", MapPayload(me));
@@ -441,7 +441,7 @@ public sealed class GameServer
                 await SendTo(me, panel == null ? "clubs" : "clubManager", panel ?? ClubList(me, false));
                 break;
             }
-            case "requestFamily" or "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
+            case "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
             case "propose" when d["accepted"] is null: // asks the named player first; the proposer pays the registration (the client's 혼인신고 100,000 BN)
                 if (me.Money < MarriageCost) await SendTo(me, "error", new JsonObject { ["code"] = "bn" });
                 else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } wooed)
@@ -564,8 +564,8 @@ public sealed class GameServer
                 break;
             }
             case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;
-            case "requestMyInfo" or "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
-            case "requestNotes" or "requestMailbox" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
+            case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
+            case "requestNotes" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
             case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
             case "sendFriendRequest" or "friendWith" or "breakFriendship":
                 if (players.TryGetValue((int)L("player"), out var friend) && friend != me)

@@ -245,8 +245,10 @@ public class ClassicWindowTests
 		h.Connect().Call("HandleChatCommand", "/창고");
 		var bag = h.Get<App.Region.ItemStore>("inventory");
 		Assert.True(h.Pump(() => h.Get<bool>("isFilterActive") && bag.Items.Count > 0));
-		h.Call("StoreItemInWarehouse", bag.Items.First().Id, 3);
-		Assert.True(h.Pump(() => h.Get<Dictionary<int, App.Region.Item>>("plotsById").ContainsKey(3)));
+		long id = bag.Items.First().Id;
+		h.Call("StoreItemInWarehouse", id, 3);
+		var box = h.Get<Dictionary<int, App.Region.Item>>("plotsById");
+		Assert.True(h.Pump(() => box.ContainsKey(3)));
 		ClassicWindowHost.InitializeWindow();
 		StorageWindow win = null;
 		for (int i = 0; i < 2; i++) { h.Call("UpdateStorageWindow"); ClassicWindowHost.DrainUiQueue(h.Game); }
@@ -256,6 +258,7 @@ public class ClassicWindowTests
 		Click(h, ns, Harness.GetOn<Control2>(win, "storageGrid"), 3 * 42 + 21, 21);
 		Click(h, ns, Find(win, "꺼내기"));
 		Assert.Equal(3, (int)SocialJobsTests.Sent(h, "retrieveFromWarehouse")?["slot"]);
+		Assert.True(h.Pump(() => box.Count == 0 && bag.Items.Any(i => i.Id == id)));
 		Shut(h, "storage");
 	}
 

@@ -214,13 +214,14 @@ public class FrameJobsTests
 		f.Frames(3);
 		f.H.Call("CloseShop");
 		f.H.Call("HandleChatCommand", "/펫");
-		Assert.True(f.Until(() => f.H.Get<bool>("isWardrobeOpen")));
+		Assert.True(f.Until(() => f.H.Get<bool>("isWardrobeOpen") && f.H.Get<long>("hatchPrice") == 5000));
 		foreach (char c in "Kiyu") Harness.CallOn(f.H.Get<object>("confirmButton"), "InsertChar", c);
 		// DrawHatchWindow: "분양받기" right of "닫기".
 		var v = f.Viewport;
 		int w = Math.Min(f.Px(320), v.Width - f.Px(16)), h = Math.Min(f.Px(340), v.Height - f.Px(24)), bw = (w - f.Px(38)) / 2, bottom = (v.Height - h) / 2 + h;
 		f.Click(new Rectangle((v.Width - w) / 2 + f.Px(24) + bw, bottom - f.Px(50), bw, f.Px(38)));
 		Assert.True(f.Until(() => !f.H.Get<bool>("isWardrobeOpen") && f.H.Get<bool>("isMainOpen") && f.H.Get<long>("Balance") == 5000));
+		Assert.True(f.H.Get<string>("nickname2") == "Kiyu" && f.H.Get<int>("petHatchSecondsLeft") == 3600 && f.H.Get<bool>("isOwned"));
 		f.Frames(3);
 	}
 }

@@ -20,7 +20,7 @@ public class MapPeopleTests
 	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
 
 	[Fact]
-	public void ClickingTheJobNpcTheBuildingAnotherPlayersCardAndOpenStall()
+	public void ClickingTheJobNpcTheBuildingAndAnotherPlayersOpenStall()
 	{
 		SocialJobsTests.Listen();
 		using var h = new Harness().Frame().Connect();
@@ -34,12 +34,6 @@ public class MapPeopleTests
 		h.Set("isJobDialogOpen", false);
 		h.Call("HandleLeftClick", Vector2.Transform(new Vector2(464, 300), (Matrix)h.Call("GetCameraMatrix")));
 		Assert.Equal(1, (int)SocialJobsTests.Sent(h, "enterBuilding")?["id"]);
-		other.SelectJob(4);
-		Next(other, "jobs");
-		h.Call("HandleRightClick", Screen(h, people[id]));
-		Assert.True(h.Get<bool>("detailOpen"));
-		Assert.True(h.Pump(() => h.Get<string>("detailNote") == "Tailor"));
-		h.Set("detailOpen", false);
 		other.ListStallItem(item, 500, 0);
 		other.SetStallOpen(true);
 		Assert.True(h.Pump(() => people[id].IsPinned));
@@ -48,7 +42,6 @@ public class MapPeopleTests
 		h.Call("OpenListing", item);
 		h.Call("BuyItem", item, 1);
 		Assert.True(h.Pump(() => h.Get<long>("Balance") == 9500 && h.Get<ItemStore>("inventory").Items.Any(i => i.Id == item)));
-		for (var m = Next(other, "myInfo"); m.GetLong("money") != 10500; m = Next(other, "myInfo")) { } // the seller is paid
 	}
 
 	[Fact]

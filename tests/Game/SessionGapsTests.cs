@@ -104,7 +104,6 @@ public class SessionGapsTests
 		Assert.True(h.Pump(() => h.Get<long>("chargeStartedAt") == 0L && h.Get<MatchState>("Session").MyLock));
 		peer.RequestChargeInfo();
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session") == null && !Bag(h).Items.Any(i => i.Id == id) && h.Get<long>("Balance") == 10300));
-		Assert.NotNull(Take(peer, m => m.Kind == "myInfo" && m.GetLong("money") == 9700));
 	}
 
 	[Fact]

@@ -82,13 +82,15 @@ public class UpdateJoinTests
 		using var other = new Canvas.GameSession(Harness.Url, "token", "b");
 		var people = f.H.Get<Dictionary<int, App.Region.AtlasEntryInfo>>("avatarById");
 		Assert.True(f.Until(() => { while (other.TryTake(out _)) { } return other.GetPlayerId() > 0 && people.ContainsKey(other.GetPlayerId()); }));
+		other.SelectJob(4); // the card shows their job from the server's profile reply
+		Assert.True(f.Until(() => { while (other.TryTake(out var m)) if (m.Kind == "jobs") return true; return false; }));
 		var them = people[other.GetPlayerId()].Motion;
 		f.H.Get<global::MapData.PathMover>("walker").Place(them.TileX - 2, them.TileY); // stand two tiles left of them
 		f.Frames(5);
 		var at = Vector2.Transform((Vector2)them.WorldPosition, (Matrix)f.H.Call("GetCameraMatrix"));
 		f.RightClick((int)at.X, (int)at.Y - 10);
 		Assert.True(f.H.Get<bool>("detailOpen"));
-		Assert.True(f.Until(() => f.H.Get<int>("selectedId") == other.GetPlayerId()));
+		Assert.True(f.Until(() => f.H.Get<int>("selectedId") == other.GetPlayerId() && f.H.Get<string>("detailNote") == "Tailor"));
 		// The card's 교환 신청, accepted by the other player: the trade screen (its BN field read from the first frame) draws.
 		f.H.Session.SendTradeRequest(other.GetPlayerId());
 		long ask = 0;

@@ -637,7 +637,9 @@ public partial class MainGame : Game
 			bool wasDown = pointerDown;
 			UpdatePointerState();
 			// A right-button release (Control+click on macOS) is this frame's one-shot secondary click (lock dialog, copy, add-all); Draw clears it with clickPending.
-			MouseState mouse = FixMacMouseState(FilterMouseState(Mouse.GetState()), keyboard); if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true; mouseState2 = mouse;
+			MouseState mouse = FixMacMouseState(FilterMouseState(Mouse.GetState()), keyboard);
+			if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true;
+			mouseState2 = mouse;
 			borderWidth = Mouse.GetState().ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
 			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.

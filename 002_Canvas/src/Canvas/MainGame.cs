@@ -1670,7 +1670,7 @@ exit 0
     private Vector2 windowOffset;
     private Rectangle mainBounds;
     private float lastRefreshTime;
-    private string lastMessage = "";
+    private string lastMessage;
     private float toastStart;
     private long petOwnerId;
     private long petBirthTime;
