@@ -18,6 +18,14 @@ public class MapPeopleTests
 	}
 
 	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
+	// A click on the map's NPC of that kind, once the stand-in's entities have come in (needs a frame: the camera).
+	internal static void ClickNpc(Harness h, int generation, string key = "")
+	{
+		var people = h.Get<Dictionary<int, AtlasEntryInfo>>("avatarById");
+		Assert.True(h.Pump(() => people.Values.Any(e => e.Generation == generation && e.Key == key)));
+		h.Call("HandleLeftClick", Screen(h, people.Values.First(e => e.Generation == generation && e.Key == key)));
+	}
+
 
 	[Fact]
 	public void ClickingTheJobNpcTheBuildingAndAnotherPlayersOpenStall()

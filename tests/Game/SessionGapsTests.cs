@@ -46,7 +46,7 @@ public class SessionGapsTests
 	public void PurchaseReplyEndsThePendingPurchaseAndAnUnansweredOneTimesOutInTheFrame()
 	{
 		using var h = Open(new Harness().Frame());
-		h.Session.RunScript("npc2"); // the script NPC opens its shop
+		MapPeopleTests.ClickNpc(h, 0, "npc2"); // the script NPC opens its shop
 		Assert.True(h.Pump(() => h.Get<object>("currentMode").ToString() == "LowerF" && h.Get<IList>("catalogEntries").Count == 1));
 		long listing = Harness.GetOn<long>(h.Get<IList>("catalogEntries")[0], "itemId");
 		h.Call("OpenListing", listing);

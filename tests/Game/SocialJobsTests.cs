@@ -30,10 +30,10 @@ public class SocialJobsTests
 	[Fact]
 	public void ClubNpcOpensThePanelWithOwnAndPopularClubsAndAnOwnClubOpensItsManager()
 	{
-		using var h = Open();
+		using var h = new Harness().Frame().Connect();
 		string name = "club" + h.Session.GetPlayerId();
 		h.Session.CreateClub(name);
-		h.Session.SendInteract(102, -1, -1, true);
+		MapPeopleTests.ClickNpc(h, 102);
 		Assert.True(h.Pump(() => h.Get<bool>("isClubPanelOpen") && h.Get<List<(long, string, int)>>("popularClubs").Any(c => c.Item2 == name)));
 		var own = h.Get<List<(long, string, int, bool, string)>>("clubs").Single(c => c.Item2 == name);
 		Assert.Equal("방장", own.Item5);
@@ -55,8 +55,9 @@ public class SocialJobsTests
 	[Fact]
 	public void FamilyNpcOpensThePanelThatProposesToTheTrimmedNameAndRefusesWithoutMarriage()
 	{
-		using var h = Open();
-		h.Session.SendInteract(8, -1, -1, true);
+		using var h = new Harness().Frame().Connect();
+		GameServer.Received.Clear();
+		MapPeopleTests.ClickNpc(h, 8);
 		Assert.True(h.Pump(() => h.Get<bool>("isFamilyOpen")));
 		Assert.NotNull(Sent(h, "refreshFamily"));
 		h.Call("ProposeMarriage", "  bob ");
