@@ -47,6 +47,7 @@ public sealed class FrameHarness : IDisposable
 	// A left click at (x, y) in the window: move, press, release on the next frame. (Held longer, a press in the stall
 	// search list drags its panel: DesktopUi's ScrollArea and DragHandle share the id 93 there.)
 	public void Click(int x, int y) { Move(x, y); Press(true); Press(false); Frames(2); }
+	public void DoubleClick(int x, int y) { Move(x, y); Press(true); Press(false); Press(true); Press(false); Frames(2); }
 	// Press at a, move to b while held, release there.
 	public void Drag(Point a, Point b) { Move(a.X, a.Y); Press(true); Move(b.X, b.Y); Press(false); Frames(2); }
 	public void RightClick(int x, int y) { Move(x, y); foreach (bool down in new[] { true, false }) { XTestFakeButtonEvent(X, 3, down, 0); XSync(X, false); Frame(); } Frames(2); }

@@ -63,8 +63,7 @@ public class UpdateJoinTests
 		Assert.Equal(1, (int)sent["slot"]);
 		Assert.True(f.Until(() => bag.Items.Single(i => i.DefId == 1).Slot == 1));
 		// Two taps on the item within 500 ms use it (HandlePointerRelease).
-		f.Click(x + pitch + c / 2, y + c / 2);
-		f.Click(x + pitch + c / 2, y + c / 2);
+		f.DoubleClick(x + pitch + c / 2, y + c / 2);
 		Assert.True(f.Until(() => bag.Items.Single(i => i.DefId == 1).Quantity == item.Quantity - 1));
 		// A right click on the item opens the lock dialog (DrawLockDialog: a centred 340x232 panel, 잠그기 at the bottom row's right half).
 		f.RightClick(x + pitch + c / 2, y + c / 2);
