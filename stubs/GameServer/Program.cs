@@ -276,6 +276,8 @@ public sealed class GameServer
         long L(string k) => d[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
         string S(string k) => d[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
         IEnumerable<long> Ids() => d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>();
+        // The anti-macro check: every 100th action of a player brings a captcha.
+        if (t != "captcha" && ++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
         switch (t)
         {
             case "logout": return true;
@@ -308,7 +310,6 @@ public sealed class GameServer
                 me.X = (int)L("x"); me.Y = (int)L("y");
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "move", new JsonObject { ["id"] = me.Id, ["x"] = me.X, ["y"] = me.Y });
-                if (++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
                 break;
             case "travelTo":
                 await Leave(me);

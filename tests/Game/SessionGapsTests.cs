@@ -185,7 +185,7 @@ public class SessionGapsTests
 	}
 
 	[Fact]
-	public void TheHundredthMoveBringsACaptchaWithAReadableCode()
+	public void TheHundredthActionBringsACaptchaWithAReadableCode()
 	{
 		using var h = Open(new Harness().Frame());
 		for (int i = 0; i < 100; i++) h.Session.MoveTo(i % 5, 1);
