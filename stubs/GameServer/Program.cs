@@ -111,6 +111,7 @@ public sealed class GameServer
         }
         var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws };
         me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
+        me.House = !me.Guest; // a member starts with a house (리치빌) in the outskirts: a move to an apartment lobby empties it, the owner may sell it
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         foreach (var (def, n, slot, x) in new[] { (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }

@@ -98,4 +98,20 @@ public class UpdateJoinTests
 		Assert.True(f.Until(() => f.H.Get<object>("currentMode").ToString() == "UpperD"));
 		f.Frames(5);
 	}
+
+	[Fact]
+	public void AClickOnTheVillaSalesBuyerRowPicksThemAndDoesNotWalk()
+	{
+		using var f = new FrameHarness().Enter();
+		using var other = new Canvas.GameSession(Harness.Url, "token", "b");
+		var people = f.H.Get<Dictionary<int, App.Region.AtlasEntryInfo>>("avatarById");
+		Assert.True(f.Until(() => { while (other.TryTake(out _)) { } return other.GetPlayerId() > 0 && people.ContainsKey(other.GetPlayerId()); }));
+		f.H.Call("OpenBuyerPicker", 1000L);
+		f.Frames(3);
+		// DrawTransferWindow: a centred panel (at most 400 high); its list starts 88 below the top, the first 34-high row 3 below that.
+		int ph = Math.Min(f.Px(400f), f.Viewport.Height - f.Px(24f));
+		f.Click(f.Viewport.Width / 2, (f.Viewport.Height - ph) / 2 + f.Px(88f) + f.Px(3f) + f.Px(17f));
+		Assert.Equal(other.GetPlayerId(), f.H.Get<int>("selectedBuyerId"));
+		Assert.False(f.H.Get<global::MapData.PathMover>("walker").IsMoving);
+	}
 }

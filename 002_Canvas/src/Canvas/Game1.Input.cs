@@ -677,7 +677,7 @@ public partial class MainGame : Game
             isPanelOpen3 || activePanel != null || isLocked || isJobDialogOpen || pendingPrompt != null || activeDialogText != null || isBusy ||
             isBusy3 || logoutRequested || isDeleteDialogOpen || isDialogOpenFlag || IsViewerOpen() || isFetching ||
             isQuestPanelOpen || HasOwnerAwards() || (hasOverlay || isInCutscene) || draggedItem != null || purchasingItemId != 0 ||
-            heldItem != null || Session != null || SelectedItem != null;
+            heldItem != null || Session != null || SelectedItem != null || isBuyerPickerOpen || isVisitActive;
     }
 
     private static bool IsMobilePlatform() => OperatingSystem.IsIOS() || OperatingSystem.IsAndroid();

@@ -663,6 +663,7 @@ public partial class MainGame : Game
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
+			if (clickPending && inWorld && !isUiHandled && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);

@@ -73,6 +73,7 @@ public partial class MainGame
 		while (gameSession != null && gameSession.TryTake(out Envelope m))
 		{
 			JsonElement d = m.Payload;
+			lastInputTime = elapsedTime; // what the server changes is drawn as input is (the idle draw skip)
 			switch (m.Kind)
 			{
 				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); break;
