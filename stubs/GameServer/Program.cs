@@ -24,6 +24,7 @@ sealed class Player
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
+    public readonly Dictionary<int, (long Id, long Type, int Count)> PetBag = new(); public readonly HashSet<long> PetWear = new(); // the pet's bag (PetSlots slots) and the ids it wears
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -163,6 +164,8 @@ public sealed class GameServer
         ["items"] = new JsonArray(me.Items.Select(i => (JsonNode)ItemJson(me, i)).ToArray())
     };
 
+    const int PetSlots = 6;
+    static JsonObject PetBag(Player me) => new() { ["bagCapacity"] = PetSlots, ["bag"] = new JsonArray(me.PetBag.Select(b => (JsonNode)With(new JsonObject { ["id"] = b.Value.Id, ["def"] = b.Value.Type, ["qty"] = b.Value.Count, ["loc"] = "pet", ["slot"] = b.Key }, b.Value.Id)).ToArray()), ["wearIds"] = new JsonArray(me.PetWear.Select(w => (JsonNode)w).ToArray()) };
     static JsonObject Storage(Player me) => new() { ["box"] = "bank", ["slots"] = 20, ["items"] = new JsonArray(me.Box.Select(b => (JsonNode)new JsonObject { ["id"] = b.Value.Id, ["def"] = b.Value.Type, ["qty"] = b.Value.Count, ["loc"] = "bank", ["slot"] = b.Key }).ToArray()) };
 
     // Per-item fields beyond def/qty (refine material file, costume category/repairs left/parts, bound), by item id.
@@ -480,6 +483,18 @@ public sealed class GameServer
             case "petInfo": // an egg just adopted
                 await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = 1, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = 3600 });
                 break;
+            case "petBag" or "petBagPut" or "petBagTake" or "petBagSwap" or "petEquip" or "petFeed" or "petUnequip": // the pet's bag: items go in from / back to the player's bag; feeding uses one up
+            {
+                int slot = (int)L(t is "petBagTake" or "petBagSwap" ? "from" : "slot"), to = (int)L("to"), at = me.Items.FindIndex(i => i.Id == L("item"));
+                if (t == "petBagPut" && at >= 0 && slot is >= 0 and < PetSlots && !me.PetBag.ContainsKey(slot)) { me.PetBag[slot] = me.Items[at]; me.Items.RemoveAt(at); }
+                else if (t == "petBagTake" && me.PetBag.Remove(slot, out var kept)) { me.Items.Add(kept); me.PetWear.Remove(kept.Id); if (to >= 0) me.Slots[kept.Id] = to; }
+                else if (t == "petBagSwap" && to is >= 0 and < PetSlots && me.PetBag.Remove(slot, out var moved)) { if (me.PetBag.Remove(to, out var there)) me.PetBag[slot] = there; me.PetBag[to] = moved; }
+                else if (t == "petFeed" && me.PetBag.TryGetValue(slot, out var food)) { if (food.Count > 1) me.PetBag[slot] = (food.Id, food.Type, food.Count - 1); else me.PetBag.Remove(slot); }
+                else if (t is "petEquip" or "petUnequip" && me.PetBag.TryGetValue(slot, out var gear)) { if (t == "petEquip") me.PetWear.Add(gear.Id); else me.PetWear.Remove(gear.Id); }
+                await SendTo(me, "petBag", PetBag(me));
+                if (t is "petBagPut" or "petBagTake") await SendTo(me, "inventory", Inventory(me));
+                break;
+            }
             case "requestNameShop": // nickname decorations, priced in diamonds (bought through purchaseStart: billing, unpaid); guests must register first
                 await SendTo(me, "nameShop", new JsonObject { ["shortDays"] = 7, ["longDays"] = 30, ["needAccount"] = me.Guest, ["items"] = new JsonArray(new[] { ("gold", "Gold", "color: #ffd700", 1, 30, 100), ("sunset", "Sunset", "color: linear-gradient(90deg, #ff5e62, #ff9966)", 2, 50, 150), ("rainbow", "Rainbow", "color: rainbow; animation: flow 3s", 3, 80, 250) }.Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2, ["style"] = x.Item3, ["tier"] = x.Item4, ["price1"] = x.Item5, ["price2"] = x.Item6 }).ToArray()) });
                 break;

@@ -223,5 +223,17 @@ public class FrameJobsTests
 		Assert.True(f.Until(() => !f.H.Get<bool>("isWardrobeOpen") && f.H.Get<bool>("isMainOpen") && f.H.Get<long>("Balance") == 5000));
 		Assert.True(f.H.Get<string>("nickname2") == "Kiyu" && f.H.Get<int>("petHatchSecondsLeft") == 3600 && f.H.Get<bool>("isOwned"));
 		f.Frames(3);
+		// DrawPetInfoWindow: "가방" is the third grid cell under the HP row; the bag (DrawPetBag) shows the stand-in's 6 slots.
+		var b = f.H.Get<Rectangle>("mainBounds");
+		int cw = (b.Width - f.Px(28) - 2 * f.Px(6)) / 3, y = b.Y + f.Px(40) + f.Px(52) + f.Px(4) + f.Px(160) + f.Px(2) + f.Px(18) + f.Px(8);
+		f.Click(new Rectangle(b.X + f.Px(14) + 2 * (cw + f.Px(6)), y, cw, f.Px(34)));
+		Assert.True(f.Until(() => f.H.Get<int>("bagCapacity") == 6));
+		f.Frames(3);
+		// Inventory slot 0 (item def 1) sits under the bag's two rows of three; a click puts it into the bag's first free slot.
+		var bag = f.H.Get<App.Region.ItemStore>("inventory"); long first = bag.Items.First(i => i.Slot == 0).Id;
+		var bb = f.H.Get<Rectangle>("bagBounds"); int cell = f.Px(38), gap = f.Px(4), inner = bb.Width - f.Px(28);
+		f.Click(new Rectangle(bb.X + f.Px(14) + (inner - (6 * cell + 5 * gap)) / 2, bb.Y + f.Px(44) + 2 * (cell + gap) + f.Px(10), cell, cell));
+		var bagItems = f.H.Get<System.Collections.Generic.Dictionary<int, App.Region.Item>>("bagItems");
+		Assert.True(f.Until(() => bagItems.TryGetValue(0, out var put) && put.Id == first && bag.Items.All(i => i.Id != first)));
 	}
 }
