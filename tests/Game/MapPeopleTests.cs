@@ -10,12 +10,7 @@ namespace Tests.Game;
 [Collection("Game")]
 public class MapPeopleTests
 {
-	static Envelope Next(GameSession s, string kind)
-	{
-		for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(10))
-			while (s.TryTake(out var m)) if (m.Kind == kind) return m;
-		throw new TimeoutException(kind);
-	}
+	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
 
 	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
 	// A click on the map's NPC of that kind, once the stand-in's entities have come in (needs a frame: the camera).

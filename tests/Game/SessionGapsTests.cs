@@ -28,14 +28,7 @@ public class SessionGapsTests
 	static ItemStore Bag(Harness h) => h.Get<ItemStore>("inventory");
 	static void Push(Harness h, string kind, JsonObject d) => Harness.Server.Push(h.Session.GetPlayerId(), kind, d).Wait();
 	static bool Has(object dictionary, int key) => ((IDictionary)dictionary).Contains(key);
-	static GameSession Peer()
-	{
-		var s = new GameSession(Harness.Url, "token", "peer");
-		for (var end = DateTime.Now.AddSeconds(5); s.GetPlayerId() == 0 && DateTime.Now < end; Thread.Sleep(10)) while (s.TryTake(out _)) { }
-		Assert.True(s.GetPlayerId() > 0);
-		return s;
-	}
-	static global::MapData.Envelope? Take(GameSession s, Func<global::MapData.Envelope, bool> ok)
+	internal static global::MapData.Envelope? Take(GameSession s, Func<global::MapData.Envelope, bool> ok)
 	{
 		for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(10)) while (s.TryTake(out global::MapData.Envelope m)) if (ok(m)) return m;
 		return null;
@@ -86,7 +79,7 @@ public class SessionGapsTests
 	public void AnAcceptedTradeRequestOpensTheTradeShowsTheOfferAndBothConfirmsExchange()
 	{
 		using var h = Open();
-		using var peer = Peer();
+		using var peer = ItemJobsTests.Peer();
 		long id = Bag(h).Items.First().Id;
 		peer.SendTradeRequest(h.Session.GetPlayerId());
 		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel")?.Caption == "player" + peer.GetPlayerId()));
@@ -110,7 +103,7 @@ public class SessionGapsTests
 	public void MarriageChildAndDivorceShowInTheFamily()
 	{
 		using var h = Open();
-		using var peer = Peer();
+		using var peer = ItemJobsTests.Peer();
 		Fund(h.Session.GetPlayerId(), 150000); // the proposer pays the 100,000 BN registration
 		h.Call("ProposeMarriage", " player" + peer.GetPlayerId() + " ");
 		peer.RespondToRequest(Take(peer, m => m.Kind == "request").Value.GetLong("id"), true);
@@ -135,7 +128,7 @@ public class SessionGapsTests
 			typeof(Microsoft.Xna.Framework.Audio.SoundEffect).Assembly.GetType("Microsoft.Xna.Framework.Audio.OpenALSoundController")
 				.GetMethod("EnsureInitialized", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
 			using var h = Open();
-			using var peer = Peer();
+			using var peer = ItemJobsTests.Peer();
 			var packet = new byte[4000];
 			var tone = new short[960];
 			for (int i = 0; i < tone.Length; i++) tone[i] = (short)(8000 * Math.Sin(i / 5.0));
@@ -151,7 +144,7 @@ public class SessionGapsTests
 	public void APhotoIsShownToThePlayersOnTheMap()
 	{
 		using var h = Open();
-		using var peer = Peer();
+		using var peer = ItemJobsTests.Peer();
 		peer.AttachImage("iVBORw0KGgo=", "", "", "");
 		Assert.True(h.Pump(() => Has(h.Get<object>("rooms"), peer.GetPlayerId())));
 	}
@@ -160,7 +153,7 @@ public class SessionGapsTests
 	public void OutskirtsListTheHousesPlayersMovedIntoAndSendTheChosenOneAndPropertySaleNeedsABuyer()
 	{
 		using var h = Open();
-		using var peer = Peer();
+		using var peer = ItemJobsTests.Peer();
 		peer.MoveHouse();
 		Thread.Sleep(200);
 		h.Session.EnterBuilding(1);

@@ -640,7 +640,7 @@ public partial class MainGame : Game
 			MouseState mouse = FixMacMouseState(FilterMouseState(Mouse.GetState()), keyboard);
 			if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true;
 			mouseState2 = mouse;
-			borderWidth = Mouse.GetState().ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
+			borderWidth = mouse.ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
 			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
