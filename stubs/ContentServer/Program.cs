@@ -1,10 +1,12 @@
 // Stand-in for the content and language-pack download servers (GARVINEX_MANIFEST, GARVINEX_LANG_MANIFEST).
-// Serves on 127.0.0.1 only: /manifest.json (baseUrl, files[path, hash, size]) over <root>/Street,
+// Serves on 127.0.0.1 only: /manifest.json (baseUrl, files[path, hash, size]) over <root>/Street and the translation
+// tables <root>/Lang/<code>.json (Localizer's flat { "source text": "translation" } objects; the data root's Lang folder),
 // /lang.json (baseUrl, assets[lang, path, hash, size, role]) over <root>/Lang/<code|common>/, and /files/<path>.
 // Also the site's account endpoint (GARVINEX_SITE): POST /api/game-auth, action=login (any e-mail with a password),
 // start (a link code) and poll (the code counts as confirmed at once), each answering {token} or {code,url} or {error}.
 // And the update check's version file (GARVINEX_SITE): /Online/App/app.ver answers CONTENT_APP_VER (404 when unset).
-// With no CONTENT_ROOT it generates the blank Street data (BlankStreet.cs) and a font language pack in a temp folder.
+// With no CONTENT_ROOT it generates the blank Street data (BlankStreet.cs) and a font language pack in a temp folder, and
+// copies the small tables of Lang/ beside it (en, ja, zh: the login screen's and the main menu's strings).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -22,16 +24,20 @@ if (string.IsNullOrEmpty(root))
             Directory.CreateDirectory(Path.Combine(root, "Lang", code));
             File.Copy(font, Path.Combine(root, "Lang", code, "LangFont.ttf"), true);
         }
+    Directory.CreateDirectory(Path.Combine(root, "Lang"));
+    foreach (string table in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Lang"), "*.json"))
+        File.Copy(table, Path.Combine(root, "Lang", Path.GetFileName(table)), true);
 }
 string prefix = $"http://127.0.0.1:{port}/";
 string Rel(string f) => Path.GetRelativePath(root, f).Replace('\\', '/');
 string Md5(string f) => Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f)));
 IEnumerable<string> Files(string dir) => Directory.Exists(Path.Combine(root, dir)) ? Directory.GetFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories) : Array.Empty<string>();
-object Manifest() => new { version = "1", baseUrl = prefix + "files/", files = Files("Street").Select(f => new { path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length }) };
+IEnumerable<string> Tables() => Directory.Exists(Path.Combine(root, "Lang")) ? Directory.GetFiles(Path.Combine(root, "Lang"), "*.json") : Array.Empty<string>();
+object Manifest() => new { version = "1", baseUrl = prefix + "files/", files = Files("Street").Concat(Tables()).Select(f => new { path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length }) };
 object LangManifest() => new
 {
     version = "1", baseUrl = prefix + "files/",
-    assets = Files("Lang").Select(f => { string code = Rel(f).Split('/')[1]; return new { lang = code == "common" ? "*" : code, path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length, role = "font" }; })
+    assets = Files("Lang").Except(Tables()).Select(f => { string code = Rel(f).Split('/')[1]; return new { lang = code == "common" ? "*" : code, path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length, role = "font" }; })
 };
 
 var listener = new HttpListener();

@@ -855,7 +855,7 @@ public partial class MainGame : Game
     private bool bgmEnabled;
     private bool sfxEnabled;
     private bool notificationsEnabled;
-    private string currentLanguage;
+    private string currentLanguage = MapData.Localizer.CurrentLanguage;
     private bool isPaused2;
     private float scrollVelocity;
     private float scrollOffset2;

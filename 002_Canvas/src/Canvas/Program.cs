@@ -369,6 +369,8 @@ namespace Canvas
             TokenRequest request = new TokenRequest();
             request.Owner = this;
             request.Language = language;
+            // The translation tables are read wherever the language is set: at start and on a pick.
+            MapData.Localizer.LoadLanguageFolder(Path.Combine(GetDataRoot(), "Lang"));
             if (connection == null)
                 return;
             // Korean and English need no pack and build from the bundled fonts unless forced.
@@ -388,7 +390,6 @@ namespace Canvas
             if (!force && connection.IsInstalled(request.Language))
             {
                 BuildFontSystems();
-                MapData.Localizer.LoadLanguageFolder(Path.Combine(GetDataRoot(), "Lang"));
                 return;
             }
             // Any earlier run is cancelled before its token source is replaced.
