@@ -14,13 +14,9 @@ namespace App
         public void SetBorderSize(int v) => borderSize = v;
         public void SetSize(int v) => borderSize = v;
         public Color BorderColor() => borderColor;
-        public void SetBorderColor(Color v) => borderColor = v;
         public Color MouseDownBackColor() => mouseDownBackColor;
-        public void SetMouseDownBackColor(Color v) => mouseDownBackColor = v;
         public Color MouseOverBackColor() => mouseOverBackColor;
-        public void SetMouseOverBackColor(Color v) => mouseOverBackColor = v;
         public Color CheckedBackColor() => checkedBackColor;
-        public void SetCheckedBackColor(Color v) => checkedBackColor = v;
     }
 
     /// <summary>
@@ -54,7 +50,6 @@ namespace App
         public void B(bool v) => useVisualStyleBackColor = v;
         public void SetTabStop(bool v) => SetCanSelect(v);
         public void SetEnableFocus(bool v) => SetCanSelect(v);
-        public void SetInteractive(bool v) => SetEnabled(v);
         public void SetButtonEnable(bool v) => B(v);
         public bool AutoEllipsis() => autoEllipsis;
         public Behavior TextAlign() => textAlign;

@@ -35,10 +35,6 @@ namespace Launcher
     {
         readonly ScrollChangeReason reason; readonly int oldValue, newValue; readonly ScrollSource source;
         public ScrolledEventArgs(ScrollChangeReason reason, int oldValue, int newValue, ScrollSource source) { this.reason = reason; this.oldValue = oldValue; this.newValue = newValue; this.source = source; }
-        public ScrollChangeReason Reason() => reason;
-        public int OldValue() => oldValue;
-        public int NewValue() => newValue;
-        public ScrollSource Source() => source;
     }
     public delegate void ItemPaintHandler(object sender, ItemPaintEventArgs e);
     /// <summary>One owner-drawn list row: where, which item, its state and colours.</summary>

@@ -223,7 +223,6 @@ public sealed class GameSession : IDisposable
 	public void L() => Send("repairFlush");
 	public void SendRefine(List<long> ids, long job, List<int> levels) => Send("sendRefine", "ids", ids, "job", job, "levels", levels);
 	public void StartRefine(List<long> ids, long job, List<int> levels) => Send("startRefine", "ids", ids, "job", job, "levels", levels);
-	public void RequestRefineInfo(long job) => Send("requestRefineInfo", "job", job);
 	public void SelectJob(int job) => Send("selectJob", "job", job);
 	public void b(int job) => Send("changeJob", "job", job);
 	public void D(bool failed) => Send("endJob", "failed", failed);

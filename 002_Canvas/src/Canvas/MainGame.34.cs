@@ -209,7 +209,7 @@ avatarTexture=DecodeTexture(bubble.name);
 ownerName3=bubble.name;viewerFlagged=bubble.isLoaded;viewerImageLoaded=false;
 lobby?.sheetTexture.Dispose();lobby=BuildViewerSheet(bubble.category,bubble.description);viewerTime=bubble.frameTicks;
 // Views are reported only for shareable images and only when logged in.
-if(bubble.isLoaded&&IsOnline())gameSession.ReportImageViewed(playerId);
+if(bubble.isLoaded&&IsLoggedIn())gameSession.ReportImageViewed(playerId);
 }
 void SetViewerImage(int playerId,string image)
 {

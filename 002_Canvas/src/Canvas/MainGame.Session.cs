@@ -34,7 +34,7 @@ public partial class MainGame
 		return line;
 	}
 
-	// The pet window (DrawPetInfoWindow) from the stand-in's petInfo; keys are CreatureSnapshot's names.
+	// The pet window (DrawPetInfoWindow) from the server's petInfo; keys are CreatureSnapshot's names.
 	private void ReadPet(JsonElement d)
 	{
 		int I(string k) => JsonReader.GetInt(d, k); bool B(string k) => JsonReader.GetBool(d, k);

@@ -71,7 +71,7 @@ public partial class MainGame : Game
     private MapData.ResourceCache textureSource;
     private long textureMemoryBudget = TextureCache.MaxBytes;
     private MapData.Level currentMap;
-    // Lost in both copies; written from the callers in MainGame.8 (Initialize/LoadContent).
+    // The IME switch that Initialize/LoadContent (MainGame.8) call: EnableIME sets Enabled; ActivateModeFromEnv changes nothing.
     private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
     // Client LoadOptions: reads settings.txt back, the inverse of SaveSettings (MainGame.47).
     private void LoadMakeBonusSprite()
@@ -110,8 +110,8 @@ public partial class MainGame : Game
     private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
-    // Lost in both copies; written from the callers: a tap on the billboard (HitTestSpecialItem, which the hover cursor
-    // shows as clickable) opens its board as /전광판창 does; no right-click target, no tile interactable.
+    // A tap on the billboard (HitTestSpecialItem, which the hover cursor shows as clickable) opens its board as
+    // /전광판창 does; a right tap and the other tiles have no target.
     private bool TryHandleWorldTap(Vector2 world) { var board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f); if (board != null) OpenBoard(board.Id.ToString()); return board != null; }
     private bool TryHandleRightTap(Vector2 world) => false;
     private int FindInteractableAt(float x, float y) => 0;

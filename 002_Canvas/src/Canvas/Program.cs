@@ -880,7 +880,7 @@ namespace Canvas
             foreach (string candidate in GetCjkFontPaths())
             {
                 string fileName = Path.GetFileName(candidate);
-                // Candidates for which IsUnsupportedFont returns false are logged and skipped
+                // Candidates that IsSupportedTrueTypeFont refuses are logged and skipped
                 // without being read.
                 if (!IsSupportedTrueTypeFont(candidate))
                 {

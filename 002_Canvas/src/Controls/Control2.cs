@@ -231,7 +231,6 @@ namespace Controls
         public void AddMouseDown(EventHandler h) => mouseEnter += h;
         public void AddMouseUp(EventHandler h) => mouseLeave += h;
         public void AddMouseMove(EventHandler<MouseArgs> h) => mouseMove += h;
-        public void AddMouseWheel(EventHandler<MouseArgs> h) => mouseWheel += h;
         public void AddPaint(EventHandler<PaintArgs> h) => paint += h;
         public void AddTextChanged(EventHandler h) => textChanged += h;
         public void AddSizeChanged(EventHandler h) => sizeChanged += h;

@@ -8,9 +8,8 @@ using Launcher;
 namespace Views;
 
 /// <summary>
-/// Colour picker of the recolor (RecolorPopup) and shop (PickerPanel) windows, written from their calls; the Client-family
-/// Ui/ColorPickerControl.cs is not joined. A palette click raises ColorChanged, OK raises ColorCommitted, and every hide
-/// raises Cancelled (callers ignore it once committed). The shade pair given to ShowFor is handed back unchanged.
+/// Colour picker of the recolor (RecolorPopup) and shop (PickerPanel) windows. A palette click raises ColorChanged, OK
+/// raises ColorCommitted, and every hide raises Cancelled (callers ignore it once committed). The shade pair given to ShowFor is handed back unchanged.
 /// </summary>
 internal sealed class ColorPickerPopup : PopupForm
 {

@@ -291,7 +291,7 @@ namespace Views
                 oldImage?.Dispose();
                 this.CancelColorSession();
             }
-            this.SetClientSize(this.ScaleValue(open ? 521 : 294), this.GetClientSize().Height);
+            this.ResizeClient(this.ScaleValue(open ? 521 : 294), this.GetClientSize().Height);
         }
         public void ShowImage(ImageSource image)
         {

@@ -47,7 +47,7 @@ internal static class ControlCapture
         }
         NativeView anchor = new NativeView();
         anchor.SetCanSelect(true);
-        anchor.SetShowInTaskbar(false);
+        anchor.SetInteractive(false);
         anchor.SetMargin(ButtonState.Normal);
         anchor.SetMargin(Stage.Draft);
         anchor.SetMargin(new Size(1, 1));

@@ -49,6 +49,7 @@ namespace App.Panels
 
         public bool GetDefaultLocation() => showInTaskbar;
         public void SetShowInTaskbar(bool value) => showInTaskbar = value;
+        public void SetInteractive(bool value) => showInTaskbar = value;
 
         /// <summary>
         /// 按键先交给窗体处理

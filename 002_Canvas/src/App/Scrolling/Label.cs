@@ -6,8 +6,7 @@ using Launcher;
 namespace App.Scrolling
 {
     /// <summary>
-    /// The classic windows' text label (callers also name it TextLabel and v; its Client-family twin is
-    /// Input.TextLabel): paints Text by its alignment, and sizes itself to the text when AutoSize is on,
+    /// The classic windows' text label (also named TextLabel): paints Text by its alignment, and sizes itself to the text when AutoSize is on,
     /// wrapping at a set maximum width.
     /// </summary>
     public class Label : Control2
