@@ -21,6 +21,7 @@ sealed class Player
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen;
+    public string Captcha = ""; public int CaptchaTries; public DateTime CaptchaDue; // the open anti-macro code ("" = none), the tries left, its deadline
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
@@ -224,7 +225,7 @@ public sealed class GameServer
         ["origin"] = null
     };
 
-    // The anti-macro prompt: the code "1234" drawn in a 3x5 digit font, scaled 4x, as a grey PNG (base64).
+    // The anti-macro prompt: the code drawn in a 3x5 digit font, scaled 4x, as a grey PNG (base64).
     static string CaptchaPng(string code)
     {
         int[] font = { 0x7B6F, 0x2C97, 0x73E7, 0x73CF, 0x5BC9, 0x79CF, 0x79EF, 0x7292, 0x7BEF, 0x7BCF };
@@ -280,8 +281,12 @@ public sealed class GameServer
         long L(string k) => d[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
         string S(string k) => d[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
         IEnumerable<long> Ids() => d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>();
-        // The anti-macro check: every 100th action of a player brings a captcha.
-        if (t != "captcha" && ++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
+        // The anti-macro check: every 100th action of a player brings a captcha with a new code, three tries and 60 seconds.
+        if (t != "captcha" && ++me.Moves % 100 == 0)
+        {
+            (me.Captcha, me.CaptchaTries, me.CaptchaDue) = (Random.Shared.Next(10000).ToString("D4"), 3, DateTime.Now.AddSeconds(60));
+            await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng(me.Captcha), ["secs"] = 60, ["length"] = me.Captcha.Length });
+        }
         switch (t)
         {
             case "logout": return true;
@@ -387,14 +392,17 @@ public sealed class GameServer
                 me.OfferBn = Math.Clamp(L("amount"), 0, me.Money); me.TradeLock = me.Partner.TradeLock = false;
                 await TradeState(me);
                 break;
-            case "requestChargeInfo": // the trade's final confirm; both confirmed = the exchange
-                if (me.Partner != null)
+            case "requestChargeInfo": // the trade's final confirm; both confirmed = the exchange; ok only within a trade
+            {
+                bool trading = me.Partner != null;
+                if (trading)
                 {
                     me.TradeLock = true;
                     if (me.Partner.TradeLock) { Give(me, me.Partner); Give(me.Partner, me); await EndTrade(me); } else await TradeState(me);
                 }
-                await SendTo(me, "charge", new JsonObject { ["ok"] = true });
+                await SendTo(me, "charge", new JsonObject { ["ok"] = trading });
                 break;
+            }
             case "cancelTradeOffer" when me.Partner != null: await EndTrade(me); break;
             case "requestClubs": await SendTo(me, "clubs", ClubList(me, false)); break;
             case "requestPopularClubs": await SendTo(me, "popularClubs", ClubList(me, true)); break;
@@ -580,7 +588,16 @@ public sealed class GameServer
                 await SendTo(me, "myInfo", MyInfo(me));
                 break;
             }
-            case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;
+            case "captcha" when me.Captcha.Length > 0:
+            {
+                // A right code closes the check; a wrong one uses a try; no tries left or past the deadline ends the connection.
+                bool passed = S("code") == me.Captcha && DateTime.Now <= me.CaptchaDue;
+                if (!passed) me.CaptchaTries--;
+                if (passed || me.CaptchaTries == 0 || DateTime.Now > me.CaptchaDue) me.Captcha = "";
+                await SendTo(me, "captchaResult", new JsonObject { ["passed"] = passed, ["remaining"] = Math.Max(0, me.CaptchaTries) });
+                if (!passed && me.Captcha.Length == 0) return true;
+                break;
+            }
             case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
             case "requestNotes" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
             case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
@@ -663,9 +680,21 @@ public sealed class GameServer
                 await ToMap(taken.Map, "mapItemGone", new JsonObject { ["id"] = L("id") });
                 await SendTo(me, "inventory", Inventory(me));
                 break;
-            case "deleteAccount": await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" }); return true;
+            case "deleteAccount": // the player's notes, memos, friendships, marriage and clubs (owned ones close) go, then the connection
+                Forget(me);
+                await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" });
+                return true;
         }
         return false;
+    }
+
+    void Forget(Player me)
+    {
+        lock (notes) notes.RemoveAll(n => n.From == me.Id || n.To == me.Id);
+        foreach (var key in memos.Keys.Where(k => k.StartsWith(me.Id + ":") || k.EndsWith(":" + me.Id))) memos.TryRemove(key, out _);
+        foreach (var o in players.Values) { o.Friends.Remove(me.Id); if (o.Spouse == me) { o.Spouse = null; o.Room = false; o.Children = new(); } }
+        lock (clubs) { clubs.RemoveAll(c => c.Owner == me.Id); foreach (var c in clubs) c.Members.Remove(me.Id); }
+        clubOrder.TryRemove(me.Id, out _);
     }
 
     static async Task SendTo(Player to, string kind, JsonObject d, byte[] audio = null)

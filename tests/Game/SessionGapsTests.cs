@@ -178,21 +178,24 @@ public class SessionGapsTests
 	}
 
 	[Fact]
-	public void TheHundredthActionBringsACaptchaWithAReadableCode()
+	public void TheHundredthActionBringsACaptchaWhereAWrongCodeCostsATryAndTheRightOneClosesIt()
 	{
 		using var h = Open(new Harness().Frame());
 		for (int i = 0; i < 100; i++) h.Session.MoveTo(i % 5, 1);
 		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
 		Assert.NotNull(h.Get<object>("cyy"));
 		Assert.Equal(4, h.Get<int>("cyu"));
+		// The code drawn in the image (the player reads it): the stand-in's code for this captcha.
+		object me = ((IDictionary)Harness.GetOn<object>(Harness.Server, "players"))[h.Session.GetPlayerId()];
+		string code = (string)me.GetType().GetField("Captcha").GetValue(me), wrong = code == "0000" ? "1111" : "0000";
 		void Type(string s) { foreach (char c in s) h.Call("HandleCaptchaChar", c); }
-		Type("0a00\r");
+		Type(wrong[..2] + "a" + wrong[2] + "\r");
 		Assert.Null(SocialJobsTests.Sent(h, "captcha", 300));
-		Type("0\r");
-		Assert.Equal("0000", (string)SocialJobsTests.Sent(h, "captcha")["code"]);
+		Type(wrong[3] + "\r");
+		Assert.Equal(wrong, (string)SocialJobsTests.Sent(h, "captcha")["code"]);
 		Assert.True(h.Pump(() => h.Get<bool>("cyw")));
 		Assert.Equal(2, h.Get<int>("cyx"));
-		Type("1234\r");
+		Type(code + "\r");
 		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
 	}
 }
