@@ -12,61 +12,71 @@ using System.Text.Json;
 int port = int.TryParse(Environment.GetEnvironmentVariable("CONTENT_PORT"), out var p) ? p : 5298;
 string root = Environment.GetEnvironmentVariable("CONTENT_ROOT");
 if (string.IsNullOrEmpty(root))
-{
-    root = Path.Combine(Path.GetTempPath(), "garvinex-content");
-    BlankStreet.Write(Path.Combine(root, "Street"));
-    string font = Environment.GetEnvironmentVariable("GARVINEX_CJKFONT") ?? "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
-    if (File.Exists(font))
-        foreach (var code in new[] { "common", "ja", "zh" })
-        {
-            Directory.CreateDirectory(Path.Combine(root, "Lang", code));
-            File.Copy(font, Path.Combine(root, "Lang", code, "LangFont.ttf"), true);
-        }
-}
-string prefix = $"http://127.0.0.1:{port}/";
-string Rel(string f) => Path.GetRelativePath(root, f).Replace('\\', '/');
-string Md5(string f) => Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f)));
-IEnumerable<string> Files(string dir) => Directory.Exists(Path.Combine(root, dir)) ? Directory.GetFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories) : Array.Empty<string>();
-object Manifest() => new { version = "1", baseUrl = prefix + "files/", files = Files("Street").Select(f => new { path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length }) };
-object LangManifest() => new
-{
-    version = "1", baseUrl = prefix + "files/",
-    assets = Files("Lang").Select(f => { string code = Rel(f).Split('/')[1]; return new { lang = code == "common" ? "*" : code, path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length, role = "font" }; })
-};
+    ContentServer.WriteBlank(root = Path.Combine(Path.GetTempPath(), "garvinex-content"), Environment.GetEnvironmentVariable("GARVINEX_CJKFONT") ?? "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+Console.WriteLine($"content stand-in on http://127.0.0.1:{port}/ root={root}\n  GARVINEX_MANIFEST=http://127.0.0.1:{port}/manifest.json\n  GARVINEX_LANG_MANIFEST=http://127.0.0.1:{port}/lang.json");
+await ContentServer.Listen(port, root);
 
-var listener = new HttpListener();
-listener.Prefixes.Add(prefix);
-listener.Start();
-Console.WriteLine($"content stand-in on {prefix} root={root}\n  GARVINEX_MANIFEST={prefix}manifest.json\n  GARVINEX_LANG_MANIFEST={prefix}lang.json");
-while (true)
+public static class ContentServer
 {
-    var ctx = await listener.GetContextAsync();
-    try
+    // The blank Street data under <root>/Street and the font as the common, ja and zh language packs under <root>/Lang.
+    public static void WriteBlank(string root, string font)
     {
-        string path = ctx.Request.Url.AbsolutePath;
-        byte[] body = null;
-        if (path == "/manifest.json") body = JsonSerializer.SerializeToUtf8Bytes(Manifest());
-        else if (path == "/lang.json") body = JsonSerializer.SerializeToUtf8Bytes(LangManifest());
-        else if (path == "/api/game-auth")
-        {
-            var f = System.Web.HttpUtility.ParseQueryString(new StreamReader(ctx.Request.InputStream).ReadToEnd());
-            body = JsonSerializer.SerializeToUtf8Bytes<object>(f["action"] switch
+        BlankStreet.Write(Path.Combine(root, "Street"));
+        if (File.Exists(font))
+            foreach (var code in new[] { "common", "ja", "zh" })
             {
-                "login" => (f["password"] ?? "").Length > 0 ? new { token = "acct-" + f["email"] } : new { error = "wrong" },
-                "start" => new { code = "L" + Math.Abs((f["device"] ?? "").GetHashCode() % 100000), url = prefix + "link" },
-                "poll" => new { token = "dev-" + f["device"] },
-                _ => new { error = "action" }
-            });
-        }
-        else if (path == "/Online/App/app.ver" && Environment.GetEnvironmentVariable("CONTENT_APP_VER") is { Length: > 0 } ver) body = System.Text.Encoding.UTF8.GetBytes(ver);
-        else if (path.StartsWith("/files/"))
-        {
-            string full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring(7))));
-            if (full.StartsWith(Path.GetFullPath(root)) && File.Exists(full)) body = File.ReadAllBytes(full);
-        }
-        if (body == null) ctx.Response.StatusCode = 404;
-        else await ctx.Response.OutputStream.WriteAsync(body);
+                Directory.CreateDirectory(Path.Combine(root, "Lang", code));
+                File.Copy(font, Path.Combine(root, "Lang", code, "LangFont.ttf"), true);
+            }
     }
-    catch (Exception ex) { Console.WriteLine(ex.Message); ctx.Response.StatusCode = 500; }
-    ctx.Response.Close();
+
+    public static async Task Listen(int port, string root)
+    {
+        string prefix = $"http://127.0.0.1:{port}/";
+        string Rel(string f) => Path.GetRelativePath(root, f).Replace('\\', '/');
+        string Md5(string f) => Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(f)));
+        IEnumerable<string> Files(string dir) => Directory.Exists(Path.Combine(root, dir)) ? Directory.GetFiles(Path.Combine(root, dir), "*", SearchOption.AllDirectories) : Array.Empty<string>();
+        object Manifest() => new { version = "1", baseUrl = prefix + "files/", files = Files("Street").Select(f => new { path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length }) };
+        object LangManifest() => new
+        {
+            version = "1", baseUrl = prefix + "files/",
+            assets = Files("Lang").Select(f => { string code = Rel(f).Split('/')[1]; return new { lang = code == "common" ? "*" : code, path = Rel(f), hash = Md5(f), size = new FileInfo(f).Length, role = "font" }; })
+        };
+
+        var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        while (true)
+        {
+            var ctx = await listener.GetContextAsync();
+            try
+            {
+                string path = ctx.Request.Url.AbsolutePath;
+                byte[] body = null;
+                if (path == "/manifest.json") body = JsonSerializer.SerializeToUtf8Bytes(Manifest());
+                else if (path == "/lang.json") body = JsonSerializer.SerializeToUtf8Bytes(LangManifest());
+                else if (path == "/api/game-auth")
+                {
+                    var f = System.Web.HttpUtility.ParseQueryString(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                    body = JsonSerializer.SerializeToUtf8Bytes<object>(f["action"] switch
+                    {
+                        "login" => (f["password"] ?? "").Length > 0 ? new { token = "acct-" + f["email"] } : new { error = "wrong" },
+                        "start" => new { code = "L" + Math.Abs((f["device"] ?? "").GetHashCode() % 100000), url = prefix + "link" },
+                        "poll" => new { token = "dev-" + f["device"] },
+                        _ => new { error = "action" }
+                    });
+                }
+                else if (path == "/Online/App/app.ver" && Environment.GetEnvironmentVariable("CONTENT_APP_VER") is { Length: > 0 } ver) body = System.Text.Encoding.UTF8.GetBytes(ver);
+                else if (path.StartsWith("/files/"))
+                {
+                    string full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring(7))));
+                    if (full.StartsWith(Path.GetFullPath(root)) && File.Exists(full)) body = File.ReadAllBytes(full);
+                }
+                if (body == null) ctx.Response.StatusCode = 404;
+                else await ctx.Response.OutputStream.WriteAsync(body);
+            }
+            catch (Exception ex) { Console.WriteLine(ex.Message); ctx.Response.StatusCode = 500; }
+            ctx.Response.Close();
+        }
+    }
 }

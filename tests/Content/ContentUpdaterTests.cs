@@ -54,37 +54,19 @@ public class ContentUpdaterTests
         Assert.Equal(goodHash, File.Exists(Path.Combine(updater.StreetDirectory(), "a.lst")));
     }
 
+    // (A good pack installs through the game's language picker: SocialJobsTests.LanguagePickerSwitchesTheLocalizerAndFetchesThePack.)
     [Fact]
-    public async Task StreetDownloadWaitsForSizeConsent()
+    public async Task LanguagePackWithAWrongHashIsNotInstalled()
     {
-        var routes = new Dictionary<string, Func<string>> { ["/f/Street/a.lst"] = () => "blank" };
-        var (listener, url) = Serve(routes);
-        routes["/manifest.json"] = () => $"{{\"baseUrl\":\"{url}f/\",\"files\":[{{\"path\":\"Street/a.lst\",\"hash\":\"{Md5("blank")}\",\"size\":5}}]}}";
-        long asked = -1;
-        var updater = new ContentUpdater(TempDir(), url + "manifest.json") { ContinueCheck = size => { asked = size; return Task.FromResult(false); } };
-        try { await updater.UpdateAsync(); } finally { listener.Stop(); }
-        Assert.Equal(5, asked);
-        Assert.False(updater.IsInstalled());
-    }
-
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task LanguagePackVerifiesHash(bool goodHash)
-    {
-        var routes = new Dictionary<string, Func<string>> { ["/f/Lang/ja/Font-Bold.ttf"] = () => goodHash ? "font" : "tampered" };
+        var routes = new Dictionary<string, Func<string>> { ["/f/Lang/ja/Font-Bold.ttf"] = () => "tampered" };
         var (listener, url) = Serve(routes);
         routes["/lang.json"] = () => $"{{\"baseUrl\":\"{url}f/\",\"assets\":[{{\"lang\":\"ja\",\"path\":\"Lang/ja/Font-Bold.ttf\",\"hash\":\"{Md5("font")}\",\"role\":\"font\"}}]}}";
         var updater = new LanguagePackUpdater(TempDir(), url + "lang.json");
-        try
-        {
-            if (goodHash) await updater.UpdateAsync("ja", false, default);
-            else await Assert.ThrowsAsync<InvalidDataException>(() => updater.UpdateAsync("ja", false, default));
-        }
+        try { await Assert.ThrowsAsync<InvalidDataException>(() => updater.UpdateAsync("ja", false, default)); }
         finally { listener.Stop(); }
-        Assert.Equal(goodHash, updater.IsInstalled("ja"));
-        Assert.Equal(goodHash, updater.IsCancelRequested && updater.IsFinished);
+        Assert.False(updater.IsInstalled("ja"));
+        Assert.False(updater.IsCancelRequested && updater.IsFinished);
         Assert.True(updater.IsDownloading);
-        Assert.Equal(goodHash ? 1 : 0, updater.ListFontFiles("ja").Count(f => f.Item1 == "bold"));
+        Assert.Empty(updater.ListFontFiles("ja"));
     }
 }

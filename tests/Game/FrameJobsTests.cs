@@ -45,8 +45,7 @@ public class FrameJobsTests
 	}
 
 	static string MapKey(FrameHarness f, int i) => (((string, string))f.H.Call("GetMapEntry", i)).Item1;
-	// The menu's toolbar and F-keys are not read by Update yet (UpdateInput/HandleFunctionKeys have no caller), so a
-	// panel is opened through the game's own slash command, as typed in chat.
+	// Opens a panel through the game's own slash command, as typed in chat.
 	static void Open(FrameHarness f, string cmd, string mode)
 	{
 		f.H.Call("HandleChatCommand", cmd);
@@ -100,9 +99,15 @@ public class FrameJobsTests
 			Assert.True(f.Until(() => { while (peer.TryTake(out _)) { } return peer.GetPlayerId() > 0; }));
 			peer.ListStallItem(4343, 90, 0);
 			Thread.Sleep(200);
-			// The search overlay's only opener is the stall list of the lost map view (DrawStallList), so it is opened
-			// through the method that list's button calls.
-			f.H.Call("ToggleSearch");
+			// The map view (menu "map"): DrawStallList under the search panel in its 200-wide side column ends in "물품 검색".
+			f.H.Call("ChangeView", Enum.Parse(typeof(Canvas.MainGame).GetNestedType("InputState", System.Reflection.BindingFlags.NonPublic), "UpperG"), true);
+			Assert.True(f.Until(() => f.H.Get<System.Collections.IList>("buildingEntries").Count == 2));
+			f.Frames(3);
+			var (mw, mh) = ((int, int))f.H.Call("ComputePanelSize", f.Viewport);
+			var map = (Rectangle)f.H.Call("CenterRect", f.Viewport, mw, mh);
+			int m = f.Px(10), sw = f.Px(200), sh = (mh - f.Px(44) - m - m) / 2;
+			var stalls = new Rectangle(map.X + m + (mw - sw - m * 3) + m, map.Y + f.Px(44) + sh + m, sw, sh);
+			f.Click(new Rectangle(stalls.X + f.Px(8), stalls.Bottom - f.Px(32) - f.Px(8), sw - f.Px(16), f.Px(32)));
 			Assert.True(f.Until(() => f.H.Get<bool>("isListingLoaded")));
 			var shown = f.H.Get<System.Collections.IList>("chatLog").Cast<object>().ToList();
 			int i = shown.FindIndex(o => Harness.GetOn<int>(o, "Seller") == peer.GetPlayerId());
@@ -123,26 +128,9 @@ public class FrameJobsTests
 	[Fact]
 	public void ContentDownloadWaitsForSizeConsentThenInstalls()
 	{
-		// A fresh data root and a loopback manifest listing the blank Street files: the first start must ask.
-		string root = Directory.CreateTempSubdirectory("frame-dl").FullName, src = Path.Combine(root, "src");
-		BlankStreet.Write(Path.Combine(src, "Street"));
-		var files = Directory.GetFiles(src, "*", SearchOption.AllDirectories).ToDictionary(p => "/f/" + Path.GetRelativePath(src, p).Replace('\\', '/'), File.ReadAllBytes);
-		var http = new System.Net.HttpListener();
-		string url = $"http://127.0.0.1:{Harness.FreePort()}/";
-		http.Prefixes.Add(url);
-		http.Start();
-		string manifest = new JsonObject { ["baseUrl"] = url + "f/", ["files"] = new JsonArray(files.Select(e => (JsonNode)new JsonObject { ["path"] = e.Key[3..], ["hash"] = Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(e.Value)), ["size"] = e.Value.Length }).ToArray()) }.ToJsonString();
-		_ = Task.Run(async () =>
-		{
-			while (http.IsListening)
-			{
-				var c = await http.GetContextAsync();
-				byte[] b = c.Request.Url.AbsolutePath == "/manifest.json" ? System.Text.Encoding.UTF8.GetBytes(manifest) : files.GetValueOrDefault(c.Request.Url.AbsolutePath);
-				if (b == null) c.Response.StatusCode = 404; else c.Response.OutputStream.Write(b);
-				c.Response.Close();
-			}
-		});
-		string[] vars = { "GARVINEX_STREET_DATA", "GARVINEX_MANIFEST", "GARVINEX_STREET" };
+		// A fresh data root with the content stand-in's manifest (the blank Street files): the first start must ask.
+		string root = Directory.CreateTempSubdirectory("frame-dl").FullName;
+		string[] vars = { "GARVINEX_STREET_DATA", "GARVINEX_STREET" };
 		var saved = vars.Select(Environment.GetEnvironmentVariable).ToArray();
 		object savedRoot = Harness.GetOn<string>(typeof(Canvas.MainGame), "cachedDataRoot");
 		try
@@ -150,7 +138,6 @@ public class FrameJobsTests
 			using var f = new FrameHarness(h =>
 			{
 				Environment.SetEnvironmentVariable("GARVINEX_STREET_DATA", Path.Combine(root, "data"));
-				Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", url + "manifest.json");
 				Environment.SetEnvironmentVariable("GARVINEX_STREET", null);
 				h.Set("cachedDataRoot", null); // GetDataRoot settles once per process
 			});
@@ -167,7 +154,6 @@ public class FrameJobsTests
 		}
 		finally
 		{
-			http.Stop();
 			for (int i = 0; i < vars.Length; i++) Environment.SetEnvironmentVariable(vars[i], saved[i]);
 			typeof(Canvas.MainGame).GetField("cachedDataRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, savedRoot);
 		}

@@ -12,12 +12,12 @@ namespace Tests.Game;
 [CollectionDefinition("Game", DisableParallelization = true)]
 public sealed class GameCollection { }
 
-// Drives Canvas.MainGame's own (private) members by reflection against the game-server stand-in on loopback
-// and a blank Street data root (stubs/ContentServer/BlankStreet.cs).
+// Drives Canvas.MainGame's own (private) members by reflection against the game-server and content stand-ins on
+// loopback (the content stand-in is also the site: sign-in, version file) and a blank Street data root.
 public sealed class Harness : IDisposable
 {
 	public static readonly string Root = Directory.CreateTempSubdirectory("game-test").FullName;
-	public static readonly string Url;
+	public static readonly string Url, Site;
 	public static readonly GameServer Server;
 	public readonly MainGame Game = new MainGame();
 
@@ -28,8 +28,6 @@ public sealed class Harness : IDisposable
 		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "share")).FullName);
 		Environment.SetEnvironmentVariable("GARVINEX_STREET_DATA", Path.Combine(Root, "data"));
-		Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", "http://127.0.0.1:9/manifest.json");
-		Environment.SetEnvironmentVariable("GARVINEX_SITE", "http://127.0.0.1:9"); // site links, bus/skill images: nothing listens
 		BlankStreet.Write(Path.Combine(Root, "data", "Street"));
 		File.WriteAllText(Path.Combine(Root, "data", "street.done"), "");
 		// The UI font is read from Assets/ beside the exe (as stubs/start.sh links it for the game).
@@ -37,6 +35,14 @@ public sealed class Harness : IDisposable
 		Directory.CreateDirectory(assets);
 		foreach (var (to, from) in new[] { ("Regular", ".ttf"), ("Bold", "Bold.ttf") })
 			if (File.Exists(nanum + from) && !File.Exists(Path.Combine(assets, $"NanumGothic-{to}.ttf"))) File.Copy(nanum + from, Path.Combine(assets, $"NanumGothic-{to}.ttf"));
+		// The content stand-in: the Street data and language-pack manifests, and the site (links, images, sign-in, app.ver).
+		int web = FreePort();
+		ContentServer.WriteBlank(Path.Combine(Root, "content"), nanum + ".ttf");
+		_ = ContentServer.Listen(web, Path.Combine(Root, "content"));
+		Site = $"http://127.0.0.1:{web}";
+		Environment.SetEnvironmentVariable("GARVINEX_SITE", Site);
+		Environment.SetEnvironmentVariable("GARVINEX_MANIFEST", Site + "/manifest.json");
+		Environment.SetEnvironmentVariable("GARVINEX_LANG_MANIFEST", Site + "/lang.json");
 		int port = FreePort();
 		_ = GameServer.Listen(port);
 		Server = GameServer.Current; // kept here: another test class may start its own stand-in later
@@ -125,26 +131,6 @@ public sealed class Harness : IDisposable
 			l.Stop();
 		});
 		return $"ws://127.0.0.1:{port}/ws";
-	}
-
-	// Stands in for the sign-in portal (its fixed https address can't be had): MainGame's shared HttpSender gets a
-	// handler that answers each form post in-process with Portal(form).
-	public static Func<Dictionary<string, string>, string> Portal = _ => "{}";
-	static bool portalSet;
-	public static void UsePortal(Func<Dictionary<string, string>, string> answer)
-	{
-		Portal = answer;
-		if (portalSet) return;
-		portalSet = true;
-		typeof(HttpMessageInvoker).GetField("_handler", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(GetOn<HttpClient>(typeof(MainGame), "HttpSender"), new PortalHandler());
-	}
-	sealed class PortalHandler : HttpMessageHandler
-	{
-		protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken t)
-		{
-			var form = (await r.Content.ReadAsStringAsync(t)).Split('&').Select(kv => kv.Split('=')).ToDictionary(a => WebUtility.UrlDecode(a[0]), a => WebUtility.UrlDecode(a[1]));
-			return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Portal(form)) };
-		}
 	}
 
 	public GameSession Session => Get<GameSession>("gameSession");

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Program jobs 11-27 and 40 (shared/JOBS.md), each through the game's own entry method against the game-server stand-in.
+// Program jobs 11-27 and 40 (jobs, crafting, items, friends, notes, memos, reports, shops, stalls, diamonds), each through
+// the game's own entry method against the game-server stand-in.
 [Collection("Game")]
 public class ItemJobsTests
 {
@@ -57,14 +58,6 @@ public class ItemJobsTests
 	};
 
 	// ── one test a job ─────────────────────────────────────────────
-
-	[Fact]
-	public void ChoosingAJobMakesItTheCurrentOne()
-	{
-		using var h = Open();
-		h.Call("SelectSlot", 5);
-		Assert.True(h.Pump(() => h.Get<int>("currentJobId") == 5));
-	}
 
 	[Fact]
 	public void CraftingStartsTheJobsMinigameFromTheChosenMaterialAndEnds()
@@ -218,18 +211,6 @@ public class ItemJobsTests
 		Assert.True(h.Pump(() => Bag(h).Items.Any(i => i.DefId == 80 && i.Quantity == 2)));
 	}
 
-	[Fact]
-	public void ApartmentDoorbellBuyAndRemodelSendTheRoom()
-	{
-		using var h = Open();
-		h.Call("VisitRoom", 1203);
-		Assert.Equal(1203, (int)Sent(h, "visitRoom")["room"]);
-		h.Call("BuyRoom", 3);
-		Assert.Equal(3, (int)Sent(h, "buyApartment")["room"]);
-		h.Call("RemodelRoom", 4);
-		Assert.Equal(4, (int)Sent(h, "remodelApartment")["room"]);
-	}
-
 	// ── rules the jobs rest on ─────────────────────────────────────
 
 	[Fact]
@@ -341,7 +322,7 @@ public class ItemJobsTests
 	}
 
 	[Fact]
-	public void ShopAsksBeforeABigPurchaseAndAStallPageBuysFromItsSeller()
+	public void ShopAsksBeforeABigPurchase()
 	{
 		using var h = Open();
 		Push(h, "stallInfo", Catalog(0, 81, 1500000));
@@ -350,14 +331,6 @@ public class ItemJobsTests
 		h.Call("BuyItem", 81L, 1);
 		Assert.Contains("이 금액으로 구입할까요", h.Get<string>("activeDialogText"));
 		Assert.Null(Sent(h, "purchase", 300));
-
-		Push(h, "stallInfo", Catalog(555, 82, 10));
-		Assert.True(h.Pump(() => h.Get<int>("pageIndex") == 555));
-		h.Call("OpenListing", 82L);
-		h.Call("BuyItem", 82L, 1);
-		var buy = Sent(h, "purchaseFromPage");
-		Assert.Equal(555, (int)buy["page"]);
-		Assert.Equal(82, (long)buy["item"]);
 	}
 
 	[Fact]

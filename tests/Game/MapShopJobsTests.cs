@@ -24,9 +24,8 @@ public class MapShopJobsTests
 		var field = new Rectangle(p.X + m + aw + m + m, p.Y + f.Px(44) + m, f.Px(200) - m * 2, f.Px(34));
 		f.Click(field);
 		Assert.True(f.H.Get<bool>("isRegionEdit"));
-		// (Not "shop": the job shortcuts S/D/F/G/A are read even while a text field is edited.)
-		foreach (char c in "hop") f.Key(c);
-		Assert.Equal("hop", f.H.Get<App.Region.TextEditor>("regionInput").Text);
+		foreach (char c in "shop") f.Key(c);
+		Assert.Equal("shop", f.H.Get<App.Region.TextEditor>("regionInput").Text);
 		// The one matching row ("Park Shop") under the field.
 		f.Click(new Rectangle(field.X, field.Bottom + f.Px(8), field.Width, f.Px(34) - f.Px(3)));
 		Assert.Equal(new Vector2(300, 200), f.H.Get<Vector2>("focusPoint"));

@@ -1,4 +1,3 @@
-using System.Net;
 using App.Region;
 using Canvas;
 using Xunit;
@@ -32,19 +31,8 @@ public class SettingsUpdateTests
 	[InlineData("1.2", false)]
 	public void UpdateCheckNoticesOnlyAVersionFileThatDiffersAndOnlyOnceInThePark(string served, bool notice)
 	{
-		int port = Harness.FreePort();
-		var l = new HttpListener();
-		l.Prefixes.Add($"http://127.0.0.1:{port}/");
-		l.Start();
-		_ = Task.Run(async () =>
-		{
-			var c = await l.GetContextAsync();
-			if (c.Request.Url.AbsolutePath == "/Online/App/app.ver") c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(served + "\n"));
-			else c.Response.StatusCode = 404;
-			c.Response.Close();
-		});
 		using var h = new Harness();
-		Environment.SetEnvironmentVariable("GARVINEX_SITE", $"http://127.0.0.1:{port}");
+		Environment.SetEnvironmentVariable("CONTENT_APP_VER", served + "\n"); // the content stand-in's app.ver
 		try
 		{
 			h.Set("localVersion", "1.2");
@@ -57,10 +45,6 @@ public class SettingsUpdateTests
 			h.Call("NotifyUpdate");
 			Assert.Equal(notice ? 1 : 0, Notices());
 		}
-		finally
-		{
-			Environment.SetEnvironmentVariable("GARVINEX_SITE", "http://127.0.0.1:9");
-			l.Stop();
-		}
+		finally { Environment.SetEnvironmentVariable("CONTENT_APP_VER", null); }
 	}
 }

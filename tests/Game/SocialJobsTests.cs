@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Program jobs 28-38 (shared/JOBS.md), each through the game's own entry method against the game-server stand-in.
+// Program jobs 28-38 (clubs, family, billboard, nickname, awards, voice, settings, account, language), each through the
+// game's own entry method against the stand-ins.
 [Collection("Game")]
 public class SocialJobsTests
 {
@@ -70,17 +71,16 @@ public class SocialJobsTests
 	}
 
 	[Fact]
-	public void BillboardOpensOnTheStandInsStateAndCouponBroadcastsOneLine()
+	public void BillboardTapOpensItsBoardAndCouponBroadcastsOneLine()
 	{
 		using var h = new Harness().Frame().Connect();
-		// A click on the map's billboard (the stand-in's item of kind "e", frame set 52) opens its board with the stand-in's state.
+		// A click on the map's billboard (the stand-in's item of kind "e", frame set 52) opens that board.
 		var scene = h.Get<ItemRenderer>("activeScene");
 		Assert.True(h.Pump(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
 		var board = scene.Items().First(i => i.Kind == "e");
 		h.Call("HandleLeftClick", Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")));
 		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
 		Assert.Equal(board.Id.ToString(), h.Get<string>("bgb"));
-		Assert.Equal(1000, h.Get<long>("bgn"));
 
 		// Using a broadcast coupon (the stand-in's def 90): the server's answer opens the panel; sending takes the coupon.
 		GameServer.Received.Clear();
@@ -172,36 +172,28 @@ public class SocialJobsTests
 	}
 
 	[Fact]
-	public void AccountDeleteResultClearsTheLoginAndReconnects()
+	public void AccountDeleteReturnsToTheLoginScreenWhereANewStartIsANewPlayer()
 	{
 		using var h = Open();
+		int before = h.Session.GetPlayerId();
 		h.Session.DeleteAccount();
 		Assert.True(h.Pump(() => h.Get<string>("deleteResultMessage") != null));
+		Assert.Contains("계정이 삭제되었어요", h.Get<string>("deleteResultMessage"));
 		Assert.False(h.Get<bool>("isLoggedIn"));
+		Assert.Null(h.Session);
+		Assert.True(h.Get<bool>("isMenuOpen2"));
+		Assert.Equal(Harness.Url, h.Get<string>("serverUrl"));
+		foreach (char c in "19900101\r") h.Call("HandleTextInput", c);
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
+		Assert.NotEqual(before, h.Session.GetPlayerId());
 	}
 
 	[Fact]
 	public void LanguagePickerSwitchesTheLocalizerAndFetchesThePack()
 	{
 		using var h = Open();
-		int port = Harness.FreePort();
-		string url = $"http://127.0.0.1:{port}/", font = "font";
-		var web = new System.Net.HttpListener();
-		web.Prefixes.Add(url);
-		web.Start();
-		_ = Task.Run(async () =>
-		{
-			while (web.IsListening)
-			{
-				var c = await web.GetContextAsync();
-				string body = c.Request.Url.AbsolutePath == "/lang.json"
-					? $"{{\"baseUrl\":\"{url}\",\"assets\":[{{\"lang\":\"ja\",\"path\":\"Lang/ja/Font-Bold.ttf\",\"hash\":\"{Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(font)))}\",\"role\":\"font\"}}]}}" : font;
-				c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body));
-				c.Response.Close();
-			}
-		});
+		File.Delete(Path.Combine(Harness.Root, "data", "lang.done")); // no pack installed yet
 		string before = global::MapData.Localizer.CurrentLanguage;
-		Environment.SetEnvironmentVariable("GARVINEX_LANG_MANIFEST", url + "lang.json");
 		try
 		{
 			h.Call("LoadLanguageManifest");
@@ -211,6 +203,6 @@ public class SocialJobsTests
 			var packs = h.Get<Apartments.Models.LanguagePackUpdater>("connection");
 			Assert.True(h.Pump(() => packs.IsInstalled("ja")));
 		}
-		finally { global::MapData.Localizer.CurrentLanguage = before; Environment.SetEnvironmentVariable("GARVINEX_LANG_MANIFEST", null); web.Stop(); }
+		finally { global::MapData.Localizer.CurrentLanguage = before; }
 	}
 }

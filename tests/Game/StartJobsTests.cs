@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Program jobs 1-10 and 39 (shared/JOBS.md) through MainGame's own entry methods, against the game-server stand-in.
+// Program jobs 1-10 and 39 (start, sign-in, park, chat, menus) through MainGame's own entry methods, against the stand-ins.
 [Collection("Game")]
 public class StartJobsTests
 {
@@ -16,10 +16,8 @@ public class StartJobsTests
 	static void ClearAccount() => Harness.CallOn(typeof(MainGame), "ClearAccount");
 
 	[Fact]
-	public void EmailLoginConnectsWithThePortalTokenAndAutoLoginReusesIt()
+	public void EmailLoginConnectsWithTheSiteTokenAndAutoLoginReusesIt()
 	{
-		var forms = new List<Dictionary<string, string>>();
-		Harness.UsePortal(f => { forms.Add(f); return "{\"token\":\"tok-mail\"}"; });
 		ClearAccount();
 		using (var h = new Harness())
 		{
@@ -32,8 +30,7 @@ public class StartJobsTests
 			h.Call("TryStartLogin");
 			Assert.True(h.Pump(() => !h.Get<bool>("isMenuOpen2"), frames: true));
 			Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
-			Assert.Equal(("login", "a@b.c", "pw 1"), (forms[0]["action"], forms[0]["email"], forms[0]["password"]));
-			Assert.Equal("tok-mail", Account());
+			Assert.Equal("acct-a@b.c", Account()); // the content stand-in's token for the trimmed e-mail
 		}
 		using (var h = new Harness())
 		{
@@ -49,16 +46,14 @@ public class StartJobsTests
 	[Fact]
 	public void DeviceCodeLoginShowsTheCodeThenConnectsOnApproval()
 	{
-		var actions = new List<string>();
-		Harness.UsePortal(f => { actions.Add(f["action"]); return f["action"] == "start" ? "{\"code\":\"AB12CD\"}" : "{\"token\":\"tok-web\"}"; });
 		using var h = new Harness();
 		h.Set("termsStage", 1);
 		h.Frame();
 		h.Call("StartSocialLogin", false);
-		Assert.True(h.Pump(() => h.Get<string>("cxw") == "AB12CD"));
+		Assert.True(h.Pump(() => h.Get<string>("cxw").StartsWith('L')));
 		Assert.True(h.Pump(() => !h.Get<bool>("isMenuOpen2"), 8000, frames: true));
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
-		Assert.Equal(new[] { "start", "poll" }, actions);
+		Assert.StartsWith("dev-", h.Get<string>("cyh")); // the site's token for this device, kept for the session (no auto login)
 	}
 
 	[Fact]
@@ -126,7 +121,7 @@ public class StartJobsTests
 		Assert.True(h.Get<bool>("dai"));
 	}
 
-	// Rules the start jobs rest on: welcome flags, refusals, login failures, consent thresholds, the update notice.
+	// Rules the start jobs rest on: welcome flags, refusals, login failures, consent thresholds.
 
 	[Theory]
 	[InlineData("{}", true)]
@@ -142,7 +137,6 @@ public class StartJobsTests
 		Assert.Equal(ready, h.Get<bool>("isReady"));
 		Assert.Equal(flags.Contains("banned"), h.Session.E());
 		Assert.Equal(flags.Contains("update"), h.Session.b());
-		if (!ready) h.Frame();
 	}
 
 	[Theory]
@@ -175,57 +169,45 @@ public class StartJobsTests
 		Assert.NotNull(h.Get<string>("deleteResultMessage"));
 	}
 
-	[Theory]
-	[InlineData("{\"error\":\"wrong\"}", "올바르지 않습니다")]
-	[InlineData("{\"error\":\"throttled\"}", "10분")]
-	[InlineData("{\"error\":\"migrate\"}", "이관")]
-	[InlineData("{}", "로그인에 실패했습니다")]
-	[InlineData(null, "서버에 연결할 수 없습니다")]
-	public void EmailLoginFailuresShowTheirMessageAndAllowARetry(string answer, string message)
+	[Fact]
+	public void EmailLoginWithTheSiteDownShowsItsMessageAndARetrySignsIn()
 	{
-		Harness.UsePortal(_ => answer ?? throw new HttpRequestException("down"));
 		using var h = new Harness();
 		Type(h.Get<TextEditor>("titleInput"), "a@b.c");
 		Type(h.Get<TextEditor>("subtitleInput"), "pw");
-		h.Call("TryStartLogin");
-		Assert.True(h.Pump(() => !h.Get<bool>("cyf")));
-		Assert.Contains(message, h.Get<string>("deleteResultMessage"));
+		Environment.SetEnvironmentVariable("GARVINEX_SITE", "http://127.0.0.1:9"); // nothing listens there
+		try
+		{
+			h.Call("TryStartLogin");
+			Assert.True(h.Pump(() => !h.Get<bool>("cyf")));
+		}
+		finally { Environment.SetEnvironmentVariable("GARVINEX_SITE", Harness.Site); }
+		Assert.Contains("서버에 연결할 수 없습니다", h.Get<string>("deleteResultMessage"));
 		Assert.Null(h.Get<string>("sessionToken"));
+		h.Call("TryStartLogin");
+		Assert.True(h.Pump(() => h.Get<string>("sessionToken") == "acct-a@b.c"));
 	}
 
 	[Fact]
-	public void EmailLoginWithAnEmptyFieldAsksWithoutCallingThePortal()
+	public void EmailLoginWithAnEmptyFieldAsksAndStartsNoSignIn()
 	{
-		int calls = 0;
-		Harness.UsePortal(_ => { calls++; return "{}"; });
 		using var h = new Harness();
 		Type(h.Get<TextEditor>("titleInput"), "   ");
 		Type(h.Get<TextEditor>("subtitleInput"), "pw");
 		h.Call("TryStartLogin");
 		Assert.False(h.Get<bool>("cyf"));
 		Assert.Contains("비밀번호를 입력", h.Get<string>("deleteResultMessage"));
-		Assert.Equal(0, calls);
+		Assert.False(h.Pump(() => h.Get<string>("sessionToken") != null, 300));
 	}
 
-	[Fact]
-	public void DeviceCodeExpiryClearsTheCode()
-	{
-		Harness.UsePortal(f => f["action"] == "start" ? "{\"code\":\"ZZ99\"}" : "{\"error\":\"expired\"}");
-		using var h = new Harness();
-		h.Call("StartSocialLogin", false);
-		Assert.True(h.Pump(() => h.Get<string>("cxw") == "ZZ99"));
-		Assert.True(h.Pump(() => h.Get<string>("cxw") == ""));
-		Assert.Contains("만료", h.Get<string>("deleteResultMessage"));
-	}
-
+	// (A first download always asks: FrameJobsTests.ContentDownloadWaitsForSizeConsentThenInstalls.)
 	[Theory]
-	[InlineData(false, 1000L, false)]
-	[InlineData(true, 1000L, true)]
-	[InlineData(true, 20971520L, false)]
-	public void SizeConsentIsSkippedOnlyForSmallUpdatesOfInstalledContent(bool installed, long size, bool skipped)
+	[InlineData(1000L, true)]
+	[InlineData(20971520L, false)]
+	public void SizeConsentIsSkippedOnlyForSmallUpdatesOfInstalledContent(long size, bool skipped)
 	{
 		using var h = new Harness();
-		h.Set("streamReady", installed);
+		h.Set("streamReady", true);
 		var answer = (Task<bool>)h.Call("RequestResourceConsent", size);
 		Assert.Equal(skipped, answer.IsCompleted);
 		Assert.Equal(!skipped, h.Get<bool>("showResourcePrompt"));

@@ -90,13 +90,16 @@ public class UpdateJoinTests
 		f.RightClick((int)at.X, (int)at.Y - 10);
 		Assert.True(f.H.Get<bool>("detailOpen"));
 		Assert.True(f.Until(() => f.H.Get<int>("selectedId") == other.GetPlayerId() && f.H.Get<string>("detailNote") == "Tailor"));
-		// The card's 교환 신청, accepted by the other player: the trade screen (its BN field read from the first frame) draws.
+		// The card's 교환 신청, accepted by the other player: the trade screen (its BN field read from the first frame) draws
+		// and stays (DrawTradeScreen leaves the mode when there is no trade).
 		f.H.Session.SendTradeRequest(other.GetPlayerId());
 		long ask = 0;
 		Assert.True(f.Until(() => { while (other.TryTake(out var m)) if (m.Kind == "request") ask = m.GetLong("id"); return ask != 0; }));
 		other.RespondToRequest(ask, true);
 		Assert.True(f.Until(() => f.H.Get<object>("currentMode").ToString() == "UpperD"));
 		f.Frames(5);
+		Assert.Equal("UpperD", f.H.Get<object>("currentMode").ToString());
+		Assert.Equal(other.GetPlayerId(), f.H.Get<App.Region.MatchState>("Session").PartnerId);
 	}
 
 	[Fact]

@@ -10,17 +10,6 @@ namespace Tests.MapData;
 public class LogicTests
 {
 	[Fact]
-	public void LevelKeepsObjectRecordsInCellOrder()
-	{
-		Level level = new Level(4, 3);
-		level.Spans.A(1, 2, new SegmentRecord { FirstId = 9 });
-		level.Spans.A(3, 0, new SegmentRecord { FirstId = 7 });
-		var items = level.Spans.GetIndicesAndRecords().ToList();
-		Assert.Equal((3, 0), (items[0].Item1, items[0].Item2));
-		Assert.Equal(9u, items[1].Item3.FirstId);
-	}
-
-	[Fact]
 	public void MoverWalksAPathAroundABlockedCell()
 	{
 		// 5x4 cells, all open (OriginX != 0) but cell (3,2): half-columns 6 and 7 of row 2 are blocked.

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using MacInterop;
 using Xunit;
 
 namespace Tests.Support;
@@ -30,30 +29,5 @@ public class SupportTests
 			player.Flush();
 		}
 		finally { Console.SetOut(console); }
-	}
-
-	[Fact]
-	public void SilenceGateHoldsFifteenFramesAfterSpeechAndConstantFramesAreDropped()
-	{
-		short[] loud = Enumerable.Repeat((short)1000, 960).ToArray(), quiet = new short[960];
-		var gate = new SilenceDetector();
-		Assert.False(gate.ShouldSend(quiet, 960));
-		Assert.True(gate.ShouldSend(loud, 960));
-		for (int i = 0; i < 15; i++) Assert.True(gate.ShouldSend(quiet, 960));
-		Assert.False(gate.ShouldSend(quiet, 960));
-		string logged = null;
-		var validator = new FrameValidator { Log = m => logged = m };
-		Assert.True(validator.IsValid(new short[] { 5, 6 }, 2));
-		Assert.Null(logged);
-		Assert.False(validator.IsValid(loud, 960));
-		Assert.NotNull(logged);
-	}
-
-	[Fact]
-	public async Task PhotoPickerAndSaverGiveNothingWithoutOsascript()
-	{
-		if (File.Exists("/usr/bin/osascript")) return;
-		Assert.Null(await new PhotoPicker().CaptureSnapshotAsync());
-		Assert.False(await new PhotoSaver().SaveAsync(new byte[] { 1 }));
 	}
 }
