@@ -651,6 +651,7 @@ public partial class MainGame : Game
 			CheckPendingOperations();
 			CheckResultTimeout(); FlushRemoteSettings(); CheckFontLoad();
 			if (forceBlur && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
+			if (Controls.ClassicWindowHost.IsInitialized()) SyncAll(); // each classic window opens, fills and closes from the game's state
 			if (Controls.ClassicWindowHost.IsInitialized()) Controls.ClassicWindowHost.DrainUiQueue(this);
 			CheckStreetResult();
 			UpdateLanguageState();

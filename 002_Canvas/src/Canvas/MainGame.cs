@@ -2006,8 +2006,8 @@ exit 0
     private string addItemDefId;
     private string addPrice;
     private string addDays;
-    private string lobbyFooter;
-    private string lobbyHeader;
+    private string lobbyFooter = "";
+    private string lobbyHeader = "";
     private readonly List<ItemDetail> catalogEntries;
     private long selectedCatalogId;
     private float scrollOffset8;
