@@ -57,7 +57,7 @@ public partial class MainGame
 	// through the friend list, the bus stops (GetMapEntry) and the builders MainGame already has (BuildCurrentItemBag, BuildPlayerProfile, BuildRoomData, BuildMinimap).
 	private int itemWindowRevision = -1, itemWindowMode = -1;
 	private int friendWindowVersion = -1, busWindowCount = -1;
-	private string myInfoWindowKey, jobWindowKey, abilityWindowKey;
+	private string myInfoWindowKey, jobWindowKey, abilityWindowKey, settingsWindowKey;
 	private int noteWindowVersion = -1;
 	private void SyncHudWindows()
 	{
@@ -114,6 +114,16 @@ public partial class MainGame
 			var stops = new List<BusDest>(busWindowCount);
 			for (int i = 0; i < busWindowCount; i++) { var (id, label) = GetMapEntry(i); stops.Add(new BusDest(id, label, "")); }
 			ClassicWindowHost.WithWindow<Views.BusSelectionForm>("bus", w => w.SetItems(stops));
+		}
+		if (!ClassicWindowHost.IsFlagSet("settings")) settingsWindowKey = null;
+		else
+		{
+			// The values the HUD settings pages show; the policy links (title, site path) follow the language.
+			var settings = new SettingsSnapshot(bgmEnabled, sfxEnabled, notificationsEnabled, adNotifyEnabled, nightNotifyEnabled, uiScale, bgmVolume, voiceVolume, fadeAlpha2, displayScale,
+				voiceEnabled, isHighlighted, isProfileHidden, hideActiveHouse, mirrored, forceBlur, isCompact, autoTranslate, isMuted, layoutEditEnabled, titleBarHidden, otherMagicSfxEnabled,
+				isAccountLinked, GetGameVersion(), new List<(string, string)>(LanguageLinks));
+			string key = (settings with { Policy = null }) + currentLanguage;
+			if (key != settingsWindowKey) { settingsWindowKey = key; ClassicWindowHost.WithWindow<Views.SettingsWindow>("settings", w => w.LoadSettings(settings)); }
 		}
 		if (ClassicWindowHost.IsFlagSet("map"))
 		{

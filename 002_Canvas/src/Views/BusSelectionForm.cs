@@ -47,6 +47,8 @@ internal sealed class BusSelectionForm : ModalPopup
         this._resultPanel.SetCanSelect(true);
         ((Control2)this._resultPanel).SetMargin(LayoutFlags.Left | LayoutFlags.Right | LayoutFlags.Top | LayoutFlags.Bottom);
         ((Control2)this._resultPanel).SetMargin(Color.FromArgb(30, 30, 30));
+        // The panel starts as large as the client area, so its anchors keep it filling the window as UpdateSize resizes it.
+        ((Control2)this._resultPanel).SetMargin(this.GetClientSize());
         this.Controls.Add(this._resultPanel);
         this.UpdateSize(0);
     }
