@@ -20,7 +20,8 @@ sealed class Player
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
-    public bool StallOpen;
+    public bool StallOpen; public long StallMat; // the stall is open while its owner holds the stall item it was opened with
+    public List<long> Craft; public bool Cooking; public string HouseMap = "00103"; // the materials of the craft under way; the map whose outskirts hold the house
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
@@ -51,22 +52,23 @@ public sealed class GameServer
 
     static readonly (string Num, string Name)[] Maps = { ("00103", "Park"), ("00104", "Market"), ("00105", "Harbor") };
     const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
+    const long StallItem = 91; // the item def of the stall (좌판): using it opens the stall where its owner stands
     const long MarriageCost = 100000; // 혼인신고, paid by the proposer
-    static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith") };
+    static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
-    readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock)>> shops = new();
+    readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
     int nextId = 1000; long nextItem = 1;
 
-    List<(long Id, long Def, long Price, long Stock)> Shop(string id) => shops.GetOrAdd(id, _ => new());
-    public GameServer() => Shop("npc2").Add((Interlocked.Increment(ref nextItem), BroadcastCoupon, 100, 99)); // the script NPC's shop (runScript "npc2")
+    List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)> Shop(string id) => shops.GetOrAdd(id, _ => new());
+    public GameServer() => Shop("npc2").Add((Interlocked.Increment(ref nextItem), BroadcastCoupon, 100, 99, 0, 0, 0)); // the script NPC's shop (runScript "npc2")
     JsonObject ShopAdmin(string shop)
     {
         lock (Shop(shop))
-            return new() { ["shop"] = shop, ["name"] = "Shop " + shop, ["listings"] = new JsonArray(Shop(shop).Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["def"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["stock"] = x.Stock }).ToArray()) };
+            return new() { ["shop"] = shop, ["name"] = "Shop " + shop, ["listings"] = new JsonArray(Shop(shop).OrderBy(x => x.Order).Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["def"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["diamonds"] = x.Diamonds, ["stock"] = x.Stock, ["order"] = x.Order, ["days"] = x.Days }).ToArray()) };
     }
 
     public async Task Serve(WebSocket ws)
@@ -114,7 +116,7 @@ public sealed class GameServer
         me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
         me.House = !me.Guest; // a member starts with a house (리치빌) in the outskirts: a move to an apartment lobby empties it, the owner may sell it
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
-        foreach (var (def, n, slot, x) in new[] { (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a refine material and a costume to repair, in the bag's last slots
+        foreach (var (def, n, slot, x) in new[] { (StallItem, 1, 27, new JsonObject { ["name"] = "좌판" }), (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a stall, a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
@@ -179,6 +181,11 @@ public sealed class GameServer
         return s;
     }
 
+    // A stall: its offers (item ids still held, with their price and slot), the stall item and the number of slots.
+    const int StallSlots = 8;
+    static IEnumerable<(long Id, long Price, (long Id, long Type, int Count) Item)> Offers(Player p) => p.Stall.Select(s => (s.Id, s.Price, p.Items.FirstOrDefault(i => i.Id == s.Id))).Where(x => x.Item3.Id != 0);
+    static JsonObject StallJson(Player p) => new() { ["mat"] = p.StallMat, ["slots"] = StallSlots, ["max"] = StallSlots, ["items"] = new JsonArray(p.Stall.Select((s, k) => (JsonNode)new JsonObject { ["itemId"] = s.Id, ["price"] = s.Price, ["slot"] = k }).ToArray()) };
+    static bool Held(Player p, IEnumerable<long> ids) => ids.Any() && ids.GroupBy(id => id).All(g => p.Items.Any(i => i.Id == g.Key && i.Count >= g.Count()));
     static void Take(Player p, long id, int n) { int at = p.Items.FindIndex(i => i.Id == id); if (at >= 0) { var i = p.Items[at]; if (i.Count > n) p.Items[at] = (i.Id, i.Type, i.Count - n); else p.Items.RemoveAt(at); } }
     static JsonArray Offered(Player p) => new(p.Items.Where(i => p.Offer.Contains(i.Id)).Select(i => (JsonNode)ItemJson(p, i)).ToArray());
 
@@ -299,7 +306,15 @@ public sealed class GameServer
                 break;
             }
             case "chat" when S("text").StartsWith("/상점관리 "): await SendTo(me, "shopAdmin", ShopAdmin(S("text")[6..].Trim())); break; // a shop's admin panel
-            case "addShopListing": lock (Shop(S("shop"))) Shop(S("shop")).Add((Interlocked.Increment(ref nextItem), L("item"), L("price"), L("stock"))); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
+            case "addShopListing": lock (Shop(S("shop"))) Shop(S("shop")).Add((Interlocked.Increment(ref nextItem), L("item"), L("price"), L("stock"), 0, 0, 0)); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
+            case "updateShopListing": // the admin's field edit: 1 price, 2 diamonds, 3 stock, 4 order, 5 days
+                lock (Shop(S("shop")))
+                {
+                    var list = Shop(S("shop")); int at = list.FindIndex(x => x.Id == L("listing")); long v = L("value");
+                    if (at >= 0) { var x = list[at]; switch (L("field")) { case 1: x.Price = v; break; case 2: x.Diamonds = v; break; case 3: x.Stock = v; break; case 4: x.Order = v; break; case 5: x.Days = v; break; } list[at] = x; }
+                }
+                await SendTo(me, "shopAdmin", ShopAdmin(S("shop")));
+                break;
             case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "chat" when S("text").StartsWith("/방송쿠폰 ") && me.Items.FindIndex(i => i.Type == BroadcastCoupon) is int c and >= 0: // one coupon broadcasts to everyone
                 me.Items[c] = (me.Items[c].Id, BroadcastCoupon, me.Items[c].Count - 1); me.Items.RemoveAll(i => i.Count <= 0);
@@ -321,24 +336,28 @@ public sealed class GameServer
                 await SendTo(me, "map", MapPayload(me));
                 await Arrive(me);
                 break;
-            case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
+            case "requestStalls": // the open stalls on this map: where they stand, how many offers, the cheapest, the first item's name
+                await SendTo(me, "map", MapPayload(me));
+                await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray(Others(me).Prepend(me).Where(o => o.StallOpen).Select(o => (JsonNode)new JsonObject { ["seller"] = o.Id, ["name"] = o.Name, ["cx"] = o.X, ["cy"] = o.Y, ["count"] = Offers(o).Count(), ["minPrice"] = Offers(o).Select(x => x.Price).DefaultIfEmpty().Min(), ["preview"] = string.Join(", ", Offers(o).Select(x => "item " + x.Item.Type)) }).ToArray()) });
+                break;
             case "refreshInventory": await SendTo(me, "inventory", Inventory(me)); break;
-            case "purchaseFromPage" when players.TryGetValue((int)L("page"), out var stallOwner) && stallOwner.Stall.FindIndex(s => s.Id == L("item")) is int sold and >= 0: // a stall's item: its owner is paid
+            case "purchaseFromPage" when players.TryGetValue((int)L("page"), out var stallOwner) && stallOwner.StallOpen && stallOwner.Stall.FindIndex(s => s.Id == L("item")) is int sold and >= 0: // an open stall's item: its owner is paid
             {
                 var (id, price) = stallOwner.Stall[sold]; int held = stallOwner.Items.FindIndex(i => i.Id == id);
                 bool ok = me.Money >= price && held >= 0;
                 if (ok) { me.Money -= price; stallOwner.Money += price; me.Items.Add(stallOwner.Items[held]); stallOwner.Items.RemoveAt(held); stallOwner.Stall.RemoveAt(sold); }
-                await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money });
+                await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money, ["code"] = ok ? "" : held < 0 ? "no_item" : "bn" });
                 foreach (var a in new[] { me, stallOwner }) { await SendTo(a, "inventory", Inventory(a)); await SendTo(a, "myInfo", MyInfo(a)); }
+                await SendTo(stallOwner, "stallOffers", StallJson(stallOwner));
                 break;
             }
             case "purchase" or "purchaseFromPage":
             {
                 var listed = shops.Values.SelectMany(s => s).FirstOrDefault(x => x.Id == L("item")); // an NPC shop's listing, else the def itself at 100 BN
                 long cost = (listed.Id != 0 ? listed.Price : 100) * Math.Max(1, L("count"));
-                bool ok = me.Money >= cost;
+                bool ok = me.Money >= cost && listed.Diamonds == 0; // a diamond price is billing: unpaid
                 if (ok) { me.Money -= cost; me.Items.Add((Interlocked.Increment(ref nextItem), listed.Id != 0 ? listed.Def : L("item"), (int)Math.Max(1, L("count")))); }
-                await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money });
+                await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money, ["code"] = ok ? "" : listed.Diamonds > 0 ? "cash" : "bn" });
                 await SendTo(me, "inventory", Inventory(me));
                 await SendTo(me, "myInfo", MyInfo(me));
                 break;
@@ -346,7 +365,7 @@ public sealed class GameServer
             case "runScript" when shops.ContainsKey(S("key")): // a script NPC's key names its shop (as the client's shop refresh asks for a category): the NPC shop opens
             {
                 JsonObject shop;
-                lock (Shop(S("key"))) shop = new() { ["sellerName"] = "", ["items"] = new JsonArray(Shop(S("key")).Select(x => (JsonNode)new JsonObject { ["itemId"] = x.Id, ["defId"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["qty"] = x.Stock }).ToArray()) };
+                lock (Shop(S("key"))) shop = new() { ["sellerName"] = "", ["items"] = new JsonArray(Shop(S("key")).OrderBy(x => x.Order).Select(x => (JsonNode)new JsonObject { ["itemId"] = x.Id, ["defId"] = x.Def, ["name"] = "item " + x.Def, ["price"] = x.Price, ["qty"] = x.Stock }).ToArray()) };
                 await SendTo(me, "stallInfo", shop);
                 break;
             }
@@ -515,12 +534,15 @@ public sealed class GameServer
                 break;
             }
             case "visitHouse" when L("id") == me.Id && me.House: await SendTo(me, "buyers", new JsonObject { ["tax"] = VillaTax }); break; // the owner at their own house may hand it over
+            case "visitHouse" when players.TryGetValue((int)L("id"), out var host) && host.House: // a house has no inside here: the visitor goes to the map whose outskirts hold it
+                await Handle(me, "travelTo", new JsonObject { ["map"] = host.HouseMap });
+                break;
             case "transferOwnership" when me.House && players.Values.FirstOrDefault(o => o != me && o.Map == me.Map && o.Name == S("buyer")) is { } buyer:
                 if (buyer.Money < VillaTax) { await SendTo(me, "error", new JsonObject { ["code"] = "bn" }); break; }
-                (me.House, buyer.House) = (false, true); buyer.Money -= VillaTax;
+                (me.House, buyer.House, buyer.HouseMap) = (false, true, me.HouseMap); buyer.Money -= VillaTax;
                 await SendTo(buyer, "myInfo", MyInfo(buyer));
                 break;
-            case "moveHouse": me.House = true; break;
+            case "moveHouse": (me.House, me.HouseMap) = (true, me.Map); break;
             case "enterBuilding": // the outskirts: the houses players moved into
                 await SendTo(me, "visits", new JsonObject { ["list"] = new JsonArray(players.Values.Where(o => o.House).Select(o => (JsonNode)new JsonObject { ["no"] = o.Id, ["name"] = o.Name + " house", ["owner"] = o.Name }).ToArray()) });
                 break;
@@ -528,6 +550,7 @@ public sealed class GameServer
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "image", new JsonObject { ["player"] = me.Id, ["image"] = S("a"), ["shareable"] = S("b").Length > 0, ["sheet"] = S("c"), ["spec"] = S("d") });
                 break;
+            case "useItem" when me.Items.FirstOrDefault(i => i.Id == L("id")).Type == StallItem: return await Handle(me, "setStallOpen", new JsonObject { ["open"] = true, ["mat"] = L("id") }); // the stall item opens the stall
             case "useItem" when me.Items.Any(i => i.Id == L("id") && i.Type == BroadcastCoupon): await SendTo(me, "broadcastPanel", new JsonObject()); break; // the coupon is taken when the broadcast is sent
             case "useItem" or "dropItem":
             {
@@ -541,11 +564,24 @@ public sealed class GameServer
                 await SendTo(me, "charge", new JsonObject { ["paid"] = false, ["reason"] = "unpaid" });
                 break;
             case "selectJob" or "changeJob": me.Job = (int)L("job"); await SendTo(me, "jobs", JobList(me)); break;
-            case "sendCraft" or "submitMaterials" or "startCraft":
-                await SendTo(me, "job", new JsonObject { ["state"] = "start", ["job"] = me.Job, ["mats"] = d["ids"]?.AsArray().Count ?? 0, ["sp"] = 1, ["ta"] = 3, ["tl"] = 30 });
+            case "submitMaterials": // the picked materials' success chance: 30% and 15 more for each one held
+                await SendTo(me, "materials", new JsonObject { ["chance"] = Math.Min(95, 30 + 15 * (Held(me, Ids()) ? Ids().Count() : 0)), ["label"] = "" });
                 break;
-            case "endJob": await SendTo(me, "job", new JsonObject { ["state"] = d["failed"]?.GetValue<bool>() == true ? "fail" : "done" }); break;
-            case "cancelCooking" or "endCooking": await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
+            case "sendCraft" or "startCraft": // the job's minigame (magic cooking: kind 8) on materials held; its result uses them up
+                (me.Craft, me.Cooking) = Held(me, Ids()) ? (Ids().ToList(), d["cooking"]?.GetValue<bool>() == true) : (null, false);
+                await SendTo(me, "job", me.Craft == null ? new JsonObject { ["state"] = "cancel" } : new JsonObject { ["state"] = "start", ["job"] = me.Cooking ? 8 : me.Job, ["mats"] = me.Craft.Count, ["sp"] = 1, ["ta"] = 3, ["tl"] = 30 });
+                break;
+            case "minigameResult" or "endJob" when me.Craft != null: // a won minigame gives one product (def 200 + the minigame kind); a lost one only uses the materials
+            {
+                bool won = t == "minigameResult", lost = d["failed"]?.GetValue<bool>() == true;
+                if (won || lost) foreach (var id in me.Craft) Take(me, id, 1);
+                if (won) me.Items.Add((Interlocked.Increment(ref nextItem), 200 + (me.Cooking ? 8 : me.Job), 1));
+                me.Craft = null;
+                await SendTo(me, "job", new JsonObject { ["state"] = won ? "done" : lost ? "fail" : "cancel" });
+                await SendTo(me, "inventory", Inventory(me));
+                break;
+            }
+            case "cancelCooking" or "endCooking": me.Craft = null; await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
             case "requestQuests": await SendTo(me, "quests", new JsonObject { ["all"] = false, ["skip"] = false, ["tasks"] = new JsonArray() }); break;
             case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
             case "requestAwards" or "requestOwnAwards":
@@ -639,18 +675,29 @@ public sealed class GameServer
                 Extra[L("id")] = new JsonObject { ["cat"] = "costume", ["dur"] = (int)worn["dur"] - 1, ["detail"] = S("state") };
                 await SendTo(me, "inventory", Inventory(me));
                 break;
-            case "listStallItem" or "listItem": me.Stall.Add((L("id"), L("price"))); break;
-            case "setStallOpen": // an open stall pins its owner on the map: clicking the owner opens it (requestStallView)
-                me.StallOpen = d["open"]?.GetValue<bool>() == true && me.Stall.Count > 0;
-                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList()) await SendTo(o, "stallStatus", new JsonObject { ["id"] = me.Id, ["open"] = me.StallOpen ? 1 : 0 });
+            case "listStallItem" or "listItem" when me.Items.Any(i => i.Id == L("id") && i.Type != StallItem) && me.Stall.Count < StallSlots && !me.Stall.Any(s => s.Id == L("id")):
+                me.Stall.Add((L("id"), L("price")));
+                await SendTo(me, "stallOffers", StallJson(me));
                 break;
-            case "requestStallView" when players.TryGetValue((int)L("seller"), out var seller) && seller.StallOpen:
-                await SendTo(me, "stallInfo", new JsonObject { ["seller"] = seller.Id, ["sellerName"] = seller.Name, ["items"] = new JsonArray(seller.Stall.Select(s => (JsonNode)new JsonObject { ["itemId"] = s.Id, ["defId"] = seller.Items.FirstOrDefault(i => i.Id == s.Id).Type, ["price"] = s.Price }).ToArray()) });
-                break;
-            case "searchStallItems":
+            case "cancelListing": me.Stall.RemoveAll(s => s.Id == L("id")); await SendTo(me, "stallOffers", StallJson(me)); break;
+            case "refreshStall": await SendTo(me, "stallOffers", StallJson(me)); break;
+            case "setStallOpen": // an open stall pins its owner where they stand (clicking the owner opens it, requestStallView); closing takes its offers down
             {
-                var found = players.Values.SelectMany(o => o.Stall.Select(s => (o, s, name: "item" + s.Id))).Where(x => x.name.Contains(S("text"))).ToList();
-                await SendTo(me, "listings", new JsonObject { ["total"] = found.Count, ["items"] = new JsonArray(found.Select(x => (JsonNode)new JsonObject { ["seller"] = x.o.Id, ["sellerName"] = x.o.Name, ["name"] = x.name, ["qty"] = 1, ["price"] = x.s.Price }).ToArray()) });
+                var mat = me.Items.FirstOrDefault(i => i.Type == StallItem && (d["mat"] == null || i.Id == L("mat")));
+                bool open = d["open"]?.GetValue<bool>() == true && mat.Id != 0;
+                if (open) me.StallMat = me.StallOpen ? me.StallMat : mat.Id; else me.Stall.Clear();
+                me.StallOpen = open;
+                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList()) await SendTo(o, "stallStatus", new JsonObject { ["id"] = me.Id, ["open"] = open ? 1 : 0, ["cx"] = me.X, ["cy"] = me.Y });
+                if (open) await SendTo(me, "stall", StallJson(me));
+                break;
+            }
+            case "requestStallView" when players.TryGetValue((int)L("seller"), out var seller) && seller.StallOpen:
+                await SendTo(me, "stallInfo", new JsonObject { ["seller"] = seller.Id, ["sellerName"] = seller.Name, ["items"] = new JsonArray(Offers(seller).Select(x => (JsonNode)new JsonObject { ["itemId"] = x.Id, ["defId"] = x.Item.Type, ["name"] = "item " + x.Item.Type, ["qty"] = x.Item.Count, ["price"] = x.Price }).ToArray()) });
+                break;
+            case "searchStallItems": // the offers of the open stalls on this map whose item or seller name holds the text
+            {
+                var found = Others(me).Prepend(me).Where(o => o.StallOpen).SelectMany(o => Offers(o).Select(x => (o, x))).Where(f => ("item " + f.x.Item.Type).Contains(S("text")) || f.o.Name.Contains(S("text"))).ToList();
+                await SendTo(me, "listings", new JsonObject { ["total"] = found.Count, ["items"] = new JsonArray(found.Select(f => (JsonNode)new JsonObject { ["seller"] = f.o.Id, ["sellerName"] = f.o.Name, ["name"] = "item " + f.x.Item.Type, ["qty"] = f.x.Item.Count, ["price"] = f.x.Price }).ToArray()) });
                 break;
             }
             case "sendInventoryMove" when S("to") == "map" && me.Items.FindIndex(i => i.Id == L("id")) is int put and >= 0:

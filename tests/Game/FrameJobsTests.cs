@@ -97,8 +97,10 @@ public class FrameJobsTests
 		var peer = new Canvas.GameSession(Harness.Url, "token", "seller");
 		try
 		{
-			Assert.True(f.Until(() => { while (peer.TryTake(out _)) { } return peer.GetPlayerId() > 0; }));
-			peer.ListStallItem(4343, 90, 0);
+			long item = 0;
+			Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "inventory") item = m.Payload.GetProperty("items")[0].GetProperty("id").GetInt64(); return item != 0; }));
+			peer.ListStallItem(item, 90, 0);
+			peer.SetStallOpen(true);
 			Thread.Sleep(200);
 			// The search overlay's only opener is the stall list of the lost map view (DrawStallList), so it is opened
 			// through the method that list's button calls.

@@ -76,6 +76,7 @@ public class ItemJobsTests
 		Assert.True(h.Get<bool>("craftingOpen"));
 		h.Call("AddMaterial", First(h).Id);
 		Assert.Equal(First(h).Id, (long)Sent(h, "submitMaterials")["ids"][0]);
+		h.Call("SendCraftRequest");
 		Assert.True(h.Pump(() => h.Get<int>("activeMinigame") == 5));
 		// The minigame's classic window closed by its title-bar close box ends the game normally.
 		ClassicWindowHost.InitializeWindow();

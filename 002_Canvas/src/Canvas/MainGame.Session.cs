@@ -98,6 +98,7 @@ public partial class MainGame
 				case "import": ShowImportDialog(m.GetText("title"), m.GetText("name")); break;
 				case "jobs": LoadJobList(d); break;
 				case "job": HandleJobMessage(d); break;
+				case "materials": (progress, chanceLabel) = (m.GetDouble("chance", -1d), m.GetText("label")); break; // the picked materials' success chance (FlushPendingIds)
 				case "jobState": HandleJobStateMessage(d); break;
 				case "round": StartRound(m.GetInt("step"), m.GetInt("total"), m.GetInt("successes"), m.GetInt("rate"), m.GetInt("offset"), m.GetInt("amplitude")); break;
 				case "serverCode": HandleServerCode(m.GetInt("code")); break;
@@ -107,7 +108,7 @@ public partial class MainGame
 				case "stallStatus": ApplyStallStatus(d); break;
 				case "stall": OpenStall(d); break;
 				case "stallInfo": ParseStallInfo(d); break;
-				case "purchaseResult": if (m.GetLong("req") == pendingPurchaseRequest) pendingPurchaseRequest = 0L; break;
+				case "purchaseResult": if (m.GetLong("req") == pendingPurchaseRequest) { pendingPurchaseRequest = 0L; if (!m.GetFlag("ok")) ShowNotification(GetErrorMessage(m.GetText("code"))); } break;
 				case "charge": chargeStartedAt = 0L; break;
 				case "dealerQuote": pendingSaleId = m.GetLong("amount"); break;
 				case "trade": (Session = new MatchState()).LoadPartner(d); OfferedIds.Clear(); currentMode = InputState.UpperD; break;
