@@ -349,6 +349,7 @@ public sealed class GameServer
                 await SendTo(me, "purchaseResult", new JsonObject { ["req"] = L("req"), ["ok"] = ok, ["money"] = me.Money, ["code"] = ok ? "" : held < 0 ? "no_item" : "bn" });
                 foreach (var a in new[] { me, stallOwner }) { await SendTo(a, "inventory", Inventory(a)); await SendTo(a, "myInfo", MyInfo(a)); }
                 await SendTo(stallOwner, "stallOffers", StallJson(stallOwner));
+                await Handle(me, "requestStallView", new JsonObject { ["seller"] = stallOwner.Id }); // the page as it is now
                 break;
             }
             case "purchase" or "purchaseFromPage":

@@ -80,11 +80,11 @@ public class ShopCraftTests
 		f.DoubleClick(h.Get<int>("gridOriginX") + stall.Slot % cols * pitch + c / 2, h.Get<int>("gridOriginY") + stall.Slot / cols * pitch + c / 2);
 		Assert.True(f.Until(() => h.Get<bool>("hasStall") && h.Get<bool>("isManagingStall")));
 		Assert.Equal(stall.Id, h.Get<long>("stallMaterials"));
-		// A bag item clicked in the stall panel (BeginListing) is priced on the input bar.
+		// A bag item clicked in the stall panel (BeginListing) is priced by typing; Enter lists it.
 		var goods = bag.Items.Single(i => i.DefId == 1);
 		h.Call("BeginListing", goods, -1);
-		h.Set("AmountText", "700");
-		h.Call("ConfirmListingPrice");
+		f.Key('7'); f.Key('0'); f.Key('0'); f.Key(0xff0d);
+		Assert.Equal(700, (long)f.Sent("listStallItem")?["price"]);
 		Assert.True(f.Until(() => h.Get<IList>("stallOffers").Count == 1));
 		Assert.True(h.Get<bool>("hasStall"));
 	}

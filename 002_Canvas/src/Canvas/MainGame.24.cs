@@ -347,6 +347,7 @@ public partial class MainGame : Game
                 ui.RoundRect(cell, item != null && item.Id == pendingListingItemId ? new Color(255, 224, 130, 120) : UiRenderer.Ink(150), ui.A(6f));
                 if (item == null) continue;
                 DrawSlot(cell, item);
+                if (item.Id == pendingListingItemId) ui.DrawTextCentered(AmountText + "|", cell, 11f, Color.White); // the price being typed
                 if (item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id)) ui.Fill(cell, new Color(0, 0, 0, 150));
                 else if (clickPending && !ui.A() && UiRenderer.Contains(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
             }
