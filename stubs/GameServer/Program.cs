@@ -20,7 +20,7 @@ sealed class Player
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
-    public bool StallOpen; public long StallMat; // the stall is open while its owner holds the stall item it was opened with
+    public bool StallOpen; public long StallMat; // the stall item the open stall was opened with
     public List<long> Craft; public bool Cooking; public string HouseMap = "00103"; // the materials of the craft under way; the map whose outskirts hold the house
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
