@@ -96,8 +96,10 @@ public class FrameJobsTests
 		var peer = new Canvas.GameSession(Harness.Url, "token", "seller");
 		try
 		{
-			Assert.True(f.Until(() => { while (peer.TryTake(out _)) { } return peer.GetPlayerId() > 0; }));
-			peer.ListStallItem(4343, 90, 0);
+			long item = 0;
+			Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "inventory") item = m.Payload.GetProperty("items")[0].GetProperty("id").GetInt64(); return item != 0; }));
+			peer.ListStallItem(item, 90, 0);
+			peer.SetStallOpen(true);
 			Thread.Sleep(200);
 			// The map view (menu "map"): DrawStallList under the search panel in its 200-wide side column ends in "물품 검색".
 			f.H.Call("ChangeView", Enum.Parse(typeof(Canvas.MainGame).GetNestedType("InputState", System.Reflection.BindingFlags.NonPublic), "UpperG"), true);
