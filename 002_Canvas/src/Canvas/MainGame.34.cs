@@ -146,7 +146,7 @@ foreach(var entry in rooms)
 {
 int playerId=entry.Key;SpriteEntry bubble=entry.Value;
 System.Numerics.Vector2 position;float height;
-if(playerId==gameSession.GetLocalPlayerId()){position=playerPosition.ToNumerics();height=playerScale;}else if(!avatarById.TryGetValue(playerId,out var avatar))continue;else{position=avatar.Motion.WorldPosition;height=avatar.ScaleX;}
+if(playerId==gameSession.GetLocalPlayerId()){position=walker.WorldPosition;height=playerScale;}else if(!avatarById.TryGetValue(playerId,out var avatar))continue;else{position=avatar.Motion.WorldPosition;height=avatar.ScaleX;}
 var sheet=EnsureSheet(bubble);
 if(sheet!=null)DrawToast(bubble,sheet.sheetTexture,sheet.GetFrameRect(Environment.TickCount64-bubble.frameTicks),position,height,transform,zoom);else{var texture=LoadToastImage(bubble);if(texture!=null)DrawToast(bubble,texture,texture.Bounds,position,height,transform,zoom);}
 }

@@ -339,7 +339,7 @@ public partial class MainGame : Game
 		fadeAlpha2 = Math.Clamp(fadeAlpha2, 0.35f, 1f);
 		VoiceSink?.WriteNumber(bgmVolume);
 		VoiceSink?.WriteSample(voiceVolume);
-		MuteSource?.SetEnabled(!isHighlighted);
+		MuteSource?.SetVisible(!isHighlighted);
 		if (IsMobilePlatform())
 		{
 			onFocusChanged?.Invoke(keepScreenOn);
@@ -646,6 +646,7 @@ public partial class MainGame : Game
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
 			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
+			UpdateToasts(dt); // received photo bubbles age, expire and take hover
 			PollSession();
 			ProcessPendingActions();
 			CheckPendingOperations();
@@ -664,6 +665,8 @@ public partial class MainGame : Game
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
 			if (clickPending && inWorld && !isUiHandled && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle
+			if (clickPending && inWorld && !isUiHandled && IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; } // the default HUD's mic button
+			if (clickPending && inWorld && !isUiHandled && IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; } // and its photo button
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);

@@ -594,6 +594,7 @@ public partial class MainGame : Game
         DrawRoundBar(viewport, transform);
         DrawSelectionHighlight(viewport, transform);
         DrawFloatingTexts(transform);
+        DrawToasts(transform, transform.M11);
         DrawMode(viewport, currentMode);
         ShowPendingQuestHint();
         if (isQuestPanelOpen) DrawQuestPanel(viewport);
