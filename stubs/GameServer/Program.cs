@@ -25,6 +25,9 @@ sealed class Player
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public readonly Dictionary<int, (long Id, long Type, int Count)> PetBag = new(); public readonly HashSet<long> PetWear = new(); // the pet's bag (PetSlots slots) and the ids it wears
+    public readonly Dictionary<string, int> Quests = new(); public bool QuestsSkipped; // newcomer quest counts by code; the list dismissed
+    public readonly ConcurrentDictionary<string, int> Earned = new(); public List<(string Code, bool Hidden)> AwardOrder = new(); // award counts by code; the order and hidden flags the player saved
+    public bool Ads, Night; // the ad and night notification consent
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
 }
 
@@ -144,6 +147,54 @@ public sealed class GameServer
         await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }, new JsonObject { ["id"] = 2, ["text"] = "e", ["layer"] = 82, ["x"] = 20, ["y"] = 9 }) }); // 2: the apartment lobby
         foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
         await SendTo(me, "mapItems", MapItems(me.Map));
+        foreach (var (id, b) in boards.Where(x => BoardMap(x.Key) == me.Map && x.Value.AdUntil > 0).ToList()) await SendTo(me, "billboard", Billboard(id, b));
+    }
+
+    // Each billboard's auction (job 32), by board id: the ad up now (owner, photo, link, end) and the highest bid for the
+    // turn after it; when the ad ends the highest bid goes up for AdSecs, or the board empties.
+    sealed class Board { public string AdName = "", AdImg = "", AdLink = "", TopImg = "", TopLink = ""; public long AdUntil, TopBid; public Player Top; }
+    readonly ConcurrentDictionary<string, Board> boards = new();
+    const long MinBid = 1000, AdSecs = 24 * 3600;
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    static long Need(Board b) => b.Top == null ? MinBid : b.TopBid + Math.Max(MinBid, b.TopBid / 10);
+    static string BoardMap(string id) => long.TryParse(id, out long n) ? (n - 1_000_000).ToString("D5") : "";
+    static JsonObject Billboard(string id, Board b) => new() { ["board"] = id, ["img"] = b.AdImg, ["name"] = b.AdName, ["link"] = b.AdLink, ["until"] = b.AdUntil };
+    static JsonObject BoardState(string id, Board b, Player me) => new() { ["board"] = id, ["ends"] = b.AdUntil, ["top"] = b.TopBid, ["need"] = Need(b), ["adUntil"] = b.AdUntil, ["topName"] = b.Top?.Name ?? "", ["adName"] = b.AdName, ["mine"] = b.Top == me ? 1 : 0, ["adLive"] = b.AdUntil == 0 ? 1 : 0 };
+    async Task<Board> OpenBoard(string id)
+    {
+        var b = boards.GetOrAdd(id, _ => new Board()); bool turned = false;
+        lock (b) if (b.AdUntil > 0 && b.AdUntil <= Now) { (b.AdName, b.AdImg, b.AdLink, b.AdUntil) = b.Top == null ? ("", "", "", 0) : (b.Top.Name, b.TopImg, b.TopLink, Now + AdSecs); (b.Top, b.TopBid, turned) = (null, 0, true); }
+        if (turned) await ToMap(BoardMap(id), "billboard", Billboard(id, b));
+        return b;
+    }
+
+    // The newcomer quests (code, title, description, count to reach) and the message kinds that count toward each; the
+    // awards (code, title, description, count to reach): praises received and guests at the own apartment room.
+    static readonly (string Code, string Title, string Desc, int Max, string[] Kinds)[] Quests =
+    {
+        ("walk", "걸어 보기", "바닥을 눌러 다섯 번 걸어 보세요", 5, new[] { "moveTo" }),
+        ("chat", "인사하기", "채팅으로 인사해 보세요", 1, new[] { "chat", "sendChat" }),
+        ("friend", "친구 신청", "다른 사람에게 친구 신청을 해 보세요", 1, new[] { "sendFriendRequest", "friendWith" }),
+        ("praise", "칭찬하기", "다른 사람의 카드에서 칭찬을 눌러 보세요", 1, new[] { "sendPraise" }),
+    };
+    static readonly (string Code, string Title, string Desc, int Max)[] Awards = { ("praise", "칭찬 받기", "칭찬을 받았어요", 10), ("housewarming", "집들이", "내 방에 손님이 왔어요", 5) };
+    static JsonObject QuestList(Player me) => new()
+    {
+        ["all"] = Quests.All(q => me.Quests.GetValueOrDefault(q.Code) >= q.Max), ["skip"] = me.QuestsSkipped,
+        ["tasks"] = new JsonArray(Quests.Select(q => (JsonNode)new JsonObject { ["code"] = q.Code, ["title"] = q.Title, ["desc"] = q.Desc, ["cur"] = me.Quests.GetValueOrDefault(q.Code), ["max"] = q.Max, ["done"] = me.Quests.GetValueOrDefault(q.Code) >= q.Max }).ToArray())
+    };
+    async Task Progress(Player me, string kind)
+    {
+        bool counted = false;
+        foreach (var q in Quests.Where(q => !me.QuestsSkipped && q.Kinds.Contains(kind) && me.Quests.GetValueOrDefault(q.Code) < q.Max)) { me.Quests[q.Code] = me.Quests.GetValueOrDefault(q.Code) + 1; counted = true; }
+        if (counted) await SendTo(me, "quests", QuestList(me));
+    }
+    // The awards a player has a count in, in their saved order; another player's view leaves the hidden ones out.
+    static JsonObject AwardList(Player p, bool own)
+    {
+        var list = Awards.Where(a => p.Earned.GetValueOrDefault(a.Code) > 0).Select(a => (a, At: p.AwardOrder.FindIndex(o => o.Code == a.Code), Hidden: p.AwardOrder.Any(o => o.Code == a.Code && o.Hidden)))
+            .Where(x => own || !x.Hidden).OrderBy(x => x.Hidden).ThenBy(x => (uint)x.At).ToList();
+        return new() { ["of"] = own ? "" : p.Name, ["awards"] = new JsonArray(list.Select((x, i) => (JsonNode)new JsonObject { ["id"] = x.a.Code, ["code"] = x.a.Code, ["title"] = x.a.Title, ["desc"] = x.a.Desc, ["cur"] = p.Earned[x.a.Code], ["max"] = x.a.Max, ["ord"] = i, ["done"] = p.Earned[x.a.Code] >= x.a.Max, ["hidden"] = x.Hidden }).ToArray()) };
     }
 
     // The items on a map: its billboard (kind "e", frame set 52; the board's id is the item's) and what players placed there
@@ -282,6 +333,7 @@ public sealed class GameServer
         IEnumerable<long> Ids() => d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>();
         // The anti-macro check: every 100th action of a player brings a captcha.
         if (t != "captcha" && ++me.Moves % 100 == 0) await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng("1234"), ["secs"] = 60, ["length"] = 4 });
+        await Progress(me, t);
         switch (t)
         {
             case "logout": return true;
@@ -499,7 +551,8 @@ public sealed class GameServer
                 await SendTo(me, "nameShop", new JsonObject { ["shortDays"] = 7, ["longDays"] = 30, ["needAccount"] = me.Guest, ["items"] = new JsonArray(new[] { ("gold", "Gold", "color: #ffd700", 1, 30, 100), ("sunset", "Sunset", "color: linear-gradient(90deg, #ff5e62, #ff9966)", 2, 50, 150), ("rainbow", "Rainbow", "color: rainbow; animation: flow 3s", 3, 80, 250) }.Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2, ["style"] = x.Item3, ["tier"] = x.Item4, ["price1"] = x.Item5, ["price2"] = x.Item6 }).ToArray()) });
                 break;
             case "enterBuilding" when L("id") == 2:
-            case "ringDoorbell" or "visitRoom": // a room has no inside here: the lobby as it is
+            case "ringDoorbell" or "visitRoom": // a room has no inside here: the lobby as it is; a guest at another's room counts toward its owner's housewarming award
+                if (players.Values.FirstOrDefault(o => o != me && o.AptRoom > 0 && o.AptRoom == L("room") && o.AptMap == me.Map) is { } host) host.Earned.AddOrUpdate("housewarming", 1, (_, n) => n + 1);
                 await SendTo(me, "apartment", Apartment(me));
                 break;
             case "buyRoom" or "buyApartment" or "remodelRoom" or "remodelApartment" or "moveHouse" or "moveIn" when me.AptRoom > 0 || t.StartsWith("buy"):
@@ -546,12 +599,18 @@ public sealed class GameServer
                 break;
             case "endJob": await SendTo(me, "job", new JsonObject { ["state"] = d["failed"]?.GetValue<bool>() == true ? "fail" : "done" }); break;
             case "cancelCooking" or "endCooking": await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
-            case "requestQuests": await SendTo(me, "quests", new JsonObject { ["all"] = false, ["skip"] = false, ["tasks"] = new JsonArray() }); break;
-            case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
+            case "requestQuests": await SendTo(me, "quests", QuestList(me)); break;
+            case "dismissQuests": me.QuestsSkipped = true; await SendTo(me, "quests", QuestList(me)); break;
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
-                await SendTo(me, "awards", new JsonObject { ["of"] = t == "requestOwnAwards" ? "" : (owner ?? me).Name, ["awards"] = new JsonArray() });
+                await SendTo(me, "awards", AwardList(owner ?? me, t == "requestOwnAwards"));
                 break;
+            case "saveAwardOrder": me.AwardOrder = d["order"]?.AsArray().Select(e => ((string)e?[0] ?? "", e?[1]?.GetValue<bool>() == true)).ToList() ?? new(); break;
+            case "sendPraise" when players.TryGetValue((int)L("player"), out var praised) && praised != me: // counted toward the praised player's award; the answer is their awards
+                praised.Earned.AddOrUpdate("praise", 1, (_, n) => n + 1);
+                await SendTo(me, "awards", AwardList(praised, false));
+                break;
+            case "sendAdConsent": me.Ads = d["ads"]?.GetValue<bool>() == true; me.Night = d["night"]?.GetValue<bool>() == true; await SendTo(me, "adConsent", new JsonObject { ["prompt"] = false, ["ads"] = me.Ads, ["night"] = me.Night }); break;
             case "requestMemo": await SendTo(me, "memo", new JsonObject { ["player"] = L("player"), ["text"] = memos.GetValueOrDefault(me.Id + ":" + L("player"), "") }); break;
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
             case "sendPeerMessage" or "sendNamedMessage":
@@ -569,15 +628,28 @@ public sealed class GameServer
                 await SendTo(me, "nickname", new JsonObject { ["ok"] = free, ["name"] = S("name"), ["message"] = free ? "" : "taken" });
                 break;
             }
-            case "requestBoard":
-                await SendTo(me, "board", new JsonObject { ["board"] = S("id"), ["ends"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), ["top"] = 0, ["need"] = 1000, ["adUntil"] = 0, ["topName"] = "", ["adName"] = "", ["mine"] = 0, ["adLive"] = 0 });
-                break;
+            case "requestBoard": await SendTo(me, "board", BoardState(S("id"), await OpenBoard(S("id")), me)); break;
             case "placeBid":
             {
-                bool ok = L("bid") > 0 && me.Money >= L("bid");
-                if (ok) me.Money -= L("bid");
+                // On an empty board the bid goes up at once for AdSecs; while an ad is up it is a bid for the next turn,
+                // held until outbid (then given back). A raise of one's own top bid spends only the difference.
+                var b = await OpenBoard(S("board")); long bid = L("bid"); bool ok, up = false; Player outbid = null;
+                lock (b)
+                {
+                    ok = bid >= Need(b) && me.Money + (b.Top == me ? b.TopBid : 0) >= bid;
+                    if (ok)
+                    {
+                        if (b.Top != null) { b.Top.Money += b.TopBid; outbid = b.Top == me ? null : b.Top; }
+                        me.Money -= bid;
+                        if (up = b.AdUntil == 0) (b.AdName, b.AdImg, b.AdLink, b.AdUntil, b.Top, b.TopBid) = (me.Name, S("photo"), S("text"), Now + AdSecs, null, 0);
+                        else (b.Top, b.TopBid, b.TopImg, b.TopLink) = (me, bid, S("photo"), S("text"));
+                    }
+                }
                 await SendTo(me, "boardResult", new JsonObject { ["ok"] = ok ? 1 : 0 });
+                if (up) await ToMap(BoardMap(S("board")), "billboard", Billboard(S("board"), b));
+                await SendTo(me, "board", BoardState(S("board"), b, me));
                 await SendTo(me, "myInfo", MyInfo(me));
+                if (outbid != null) await SendTo(outbid, "myInfo", MyInfo(outbid));
                 break;
             }
             case "captcha": await SendTo(me, "captchaResult", new JsonObject { ["passed"] = S("code") == "1234", ["remaining"] = 2 }); break;

@@ -76,7 +76,7 @@ public partial class MainGame
 			lastInputTime = elapsedTime; // what the server changes is drawn as input is (the idle draw skip)
 			switch (m.Kind)
 			{
-				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); break;
+				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); gameSession.N(); break; // the newcomer quests come with the login
 				case "closed": ResetConnection(); break;
 				case "sessionExpired": HandleSessionExpired(); break;
 				case "duplicateLogin": HandleDuplicateLogin(); break;
