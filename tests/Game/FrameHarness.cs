@@ -16,6 +16,8 @@ public sealed class FrameHarness : IDisposable
 	static readonly IntPtr X = XOpenDisplay(null);
 	readonly object platform;
 	readonly MethodInfo pump;
+	// What other threads queued for the game thread (a texture made after an awaited picker), run after each Tick.
+	static readonly MethodInfo queued = typeof(Microsoft.Xna.Framework.Game).Assembly.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
 	static FrameHarness() => GameServer.Received ??= new();
 
@@ -38,7 +40,7 @@ public sealed class FrameHarness : IDisposable
 		Frames(5);
 	}
 
-	public void Frame() { pump.Invoke(platform, null); Game.Tick(); }
+	public void Frame() { pump.Invoke(platform, null); Game.Tick(); queued.Invoke(null, null); }
 	public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
 	// Runs frames until the condition holds; false after max frames.
 	public bool Until(Func<bool> ok, int max = 300) { for (int i = 0; i < max; i++) { if (ok()) return true; Frame(); } return ok(); }

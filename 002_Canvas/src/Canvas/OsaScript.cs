@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Canvas;
 
-/// <summary>/usr/bin/osascript -e로 스크립트를 실행하고 stdout을 돌려준다.</summary>
+/// <summary>osascript -e로 스크립트를 실행하고 stdout을 돌려준다 (PATH에서 찾는다: macOS에서는 /usr/bin/osascript).</summary>
 internal static class OsaScript
 {
     /// <summary>
@@ -11,7 +11,7 @@ internal static class OsaScript
     /// </summary>
     public static async Task<string?> RunScriptAsync(string script)
     {
-        var psi = new ProcessStartInfo("/usr/bin/osascript")
+        var psi = new ProcessStartInfo("osascript")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -1,0 +1,180 @@
+using System.Collections;
+using App.Region;
+using Canvas;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Jobs 32, 34, 35 and 37 through the game's own entry points: the billboard bid with a photo from the picker, the newcomer
+// quests and the awards a praise earns, the HUD's mic and photo buttons with the photo bubble, the ad consent.
+[Collection("Game")]
+public class MediaQuestTests
+{
+	static MediaQuestTests() => SocialJobsTests.Listen();
+
+	// MacInterop.PhotoPicker, which the start makes on macOS, asks osascript to choose a file: stubs/osascript goes first on
+	// PATH and answers with a picture written here; the picker and the voice session are put back after.
+	sealed class Picker : IDisposable
+	{
+		readonly string path = Environment.GetEnvironmentVariable("PATH");
+		readonly ISnapshotSource house = MainGame.ActiveHouse;
+		readonly IVisibility voice = MainGame.MuteSource;
+		public Picker()
+		{
+			var dir = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "osascript"))) dir = dir.Parent;
+			Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "osascript") + ":" + path);
+			string png = Path.Combine(Harness.Root, "photo.png");
+			var rgba = new byte[16 * 16 * 4];
+			for (int i = 0; i < rgba.Length; i++) rgba[i] = (byte)(i % 4 == 3 ? 255 : i * 7);
+			using (var file = File.Create(png)) new StbImageWriteSharp.ImageWriter().WritePng(rgba, 16, 16, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file);
+			Environment.SetEnvironmentVariable("OSASCRIPT_CHOOSE_FILE", png);
+			MainGame.ActiveHouse = new MacInterop.PhotoPicker();
+		}
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("PATH", path);
+			Environment.SetEnvironmentVariable("OSASCRIPT_CHOOSE_FILE", null);
+			if (MainGame.MuteSource is { } v && v != voice) v.SetEnabled(false);
+			(MainGame.ActiveHouse, MainGame.MuteSource) = (house, voice);
+		}
+	}
+
+	static Point Center((float X, float Y, float W, float H) b) => new((int)(b.X + b.W / 2), (int)(b.Y + b.H / 2));
+	static string LastNote(Harness h) => h.Get<LogBuffer>("messageLog").Entries()[^1].Message;
+
+	[Fact]
+	public void MicAndPhotoButtonsTakeClicksAndTheSentPhotoShowsAsABubbleThatOpensTheViewerAndExpires()
+	{
+		using var picker = new Picker();
+		using var f = new FrameHarness(_ => MainGame.MuteSource = new MacInterop.VoiceSession()).Enter();
+		var voice = MainGame.MuteSource;
+		var walker = f.H.Get<global::MapData.PathMover>("walker");
+		// The start applied its settings with voice left off; the mic button toggles it and does not walk.
+		Assert.False(voice.IsEnabled());
+		var mic = Center(((float, float, float, float))f.H.Call("GetVoiceBounds", f.Viewport));
+		f.Click(mic.X, mic.Y);
+		Assert.True(voice.IsEnabled());
+		f.Click(mic.X, mic.Y);
+		Assert.False(voice.IsEnabled());
+		Assert.Equal("보이스톡 꺼짐", LastNote(f.H));
+		Assert.Null(walker.TargetWorldPosition);
+		// Applying a settings change (here: the microphone off) sets the microphone flag and leaves voice off.
+		f.H.Call("ApplyToggleSetting", "micOff", true);
+		Assert.False(voice.IsEnabled());
+		Assert.False(voice.GetVisible());
+
+		// The photo button: the picker's file goes out as the session's image; the stand-in shows it to the map.
+		var photo = Center(((float, float, float, float))f.H.Call("GetPhotoBounds", f.Viewport));
+		f.Click(photo.X, photo.Y);
+		Assert.NotNull(f.Sent("attachImage"));
+		var bubbles = f.H.Get<IDictionary>("rooms");
+		int me = f.H.Session.GetPlayerId();
+		object bubble = null;
+		// It is drawn above the player, and its time (30 s) runs down.
+		Assert.True(f.Until(() => (bubble = bubbles[me]) != null && Harness.GetOn<Rectangle>(bubble, "sourceRect") != Rectangle.Empty && Harness.GetOn<float>(bubble, "scale") < 30f));
+		f.Click(Harness.GetOn<Rectangle>(bubble, "sourceRect"));
+		Assert.True((bool)f.H.Call("IsViewerOpen"));
+		// Its time running out removes it.
+		bubble.GetType().GetField("scale").SetValue(bubble, 0.05f);
+		Assert.True(f.Until(() => bubbles.Count == 0, 30));
+	}
+
+	[Fact]
+	public void QuestsComeWithTheLoginAndCountTheWalksAndAPraiseEarnsTheOtherPlayerItsAward()
+	{
+		using var h = new Harness().Frame().Connect();
+		var quests = h.Get<IList>("chatLines2");
+		Assert.True(h.Pump(() => h.Get<bool>("questsLoaded") && quests.Count > 0));
+		Assert.All(quests.Cast<object>(), q => Assert.Equal(0, Harness.GetOn<int>(q, "selectedIndex")));
+		Assert.True(h.Get<bool>("isQuestHintReady"));
+		object Quest(string code) => quests.Cast<object>().Single(q => Harness.GetOn<string>(q, "title") == code);
+		// Walking by the map (the classic map window's move) counts toward the walk quest.
+		for (int i = 0; i < 2; i++) h.Call("MoveItem", 10 + i, 10);
+		Assert.True(h.Pump(() => Harness.GetOn<int>(Quest("walk"), "selectedIndex") == 2));
+
+		// The praise on another player's card: their award counts it, and their awards open; the praise quest is done.
+		using var peer = ItemJobsTests.Peer();
+		h.Set("detailOpen", true);
+		h.Set("selectedId", peer.GetPlayerId());
+		h.Call("IgnoreMatch", peer.GetPlayerId());
+		Assert.Equal(peer.GetPlayerId(), (int)SocialJobsTests.Sent(h, "sendPraise")["player"]);
+		Assert.True(h.Pump(() => h.Get<bool>("awardsOpen") && h.Get<string>("ownerName") == "player" + peer.GetPlayerId()));
+		Assert.False(h.Get<bool>("detailOpen"));
+		var award = h.Get<IList>("awardEntries").Cast<object>().Single();
+		Assert.Equal("praise", Harness.GetOn<string>(award, "tooltip"));
+		Assert.Equal(1, Harness.GetOn<int>(award, "width"));
+		Assert.True(h.Pump(() => Harness.GetOn<bool>(Quest("praise"), "isVisible")));
+	}
+
+	[Fact]
+	public void ABidWithAPickedPhotoGoesUpOnTheEmptyBoardAndTheNextBidsCompeteAboveTheStatedMinimum()
+	{
+		using var picker = new Picker();
+		using var f = new FrameHarness().Enter();
+		var h = f.H;
+		var scene = h.Get<ItemRenderer>("activeScene");
+		Assert.True(f.Until(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
+		var board = scene.Items().First(i => i.Kind == "e");
+		void Open()
+		{
+			h.Call("OpenBoard", board.Id.ToString());
+			Assert.True(f.Until(() => h.Get<bool>("bgc")));
+			f.Frames(2);
+		}
+		// The panel's photo area and bid button, laid out as DrawBillboardPanel does.
+		Rectangle Panel() => h.Get<Rectangle>("bgs");
+		Point PhotoArea() { var p = Panel(); int w = p.Width - f.Px(32f); return new(p.X + f.Px(16f) + w / 2, p.Y + f.Px(44f) + f.Px(20f) + f.Px(44f) + f.Px(4f) + f.Px(18f) + f.Px(26f) + w * 73 / 132 / 2); }
+		Point BidButton() { var p = Panel(); int half = (p.Width - f.Px(32f) - f.Px(10f)) / 2; return new(p.X + f.Px(16f) + half + f.Px(10f) + half / 2, p.Bottom - f.Px(38f) - f.Px(12f) + f.Px(38f) / 2); }
+		void Bid()
+		{
+			f.Click(PhotoArea().X, PhotoArea().Y);
+			Assert.True(f.Until(() => h.Get<string>("bgo") != null));
+			f.Click(BidButton().X, BidButton().Y);
+		}
+
+		Open();
+		Assert.True(h.Get<bool>("bgm")); // nothing up: a bid goes up at once
+		long money = h.Get<long>("Balance");
+		Bid();
+		var placed = f.Sent("placeBid");
+		Assert.Equal(1000L, (long)placed["bid"]);
+		Assert.NotEmpty((string)placed["photo"]);
+		string myName = "player" + h.Session.GetPlayerId();
+		Assert.True(f.Until(() => h.Get<bool>("bgc") && h.Get<string>("bgi") == myName));
+		Assert.False(h.Get<bool>("bgm"));
+		Assert.True(h.Get<long>("bgd") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.True(f.Until(() => h.Get<long>("Balance") == money - 1000));
+		Assert.True(f.Until(() => h.Get<IDictionary>("cacheSlots").Contains(board.Id.ToString())));
+
+		// While it is up, bids are for the next turn: another player's 1,000 tops the board, the stated minimum rises
+		// above it, and outbidding it gives their money back.
+		using var peer = ItemJobsTests.Peer();
+		peer.A(board.Id.ToString(), 1000, "x", "");
+		Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "boardResult") return m.GetInt("ok") == 1; return false; }));
+		Open();
+		Assert.Equal(1000L, h.Get<long>("bge"));
+		Assert.Equal("player" + peer.GetPlayerId(), h.Get<string>("bgh"));
+		Assert.False(h.Get<bool>("bgj"));
+		long need = h.Get<long>("bgf");
+		Assert.True(need > 1000);
+		Assert.Equal(need, h.Get<long>("bgn"));
+		Bid();
+		Assert.Equal(need, (long)f.Sent("placeBid")["bid"]);
+		Assert.True(f.Until(() => h.Get<bool>("bgc") && h.Get<bool>("bgj") && h.Get<long>("bge") == need));
+	}
+
+	[Fact]
+	public void AdConsentTogglesAreKeptAndAnsweredByTheServer()
+	{
+		using var h = new Harness().Connect();
+		h.Call("ApplyToggleSetting", "pushAd", true);
+		Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")));
+		h.Call("ApplyToggleSetting", "pushNight", true);
+		Assert.True(h.Pump(() => h.Get<bool>("nightNotifyEnabled")));
+		// Ads off turns the night notifications off with them.
+		h.Call("ApplyToggleSetting", "pushAd", false);
+		Assert.True(h.Pump(() => !h.Get<bool>("adNotifyEnabled") && !h.Get<bool>("nightNotifyEnabled")));
+	}
+}
