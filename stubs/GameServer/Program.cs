@@ -172,8 +172,8 @@ public sealed class GameServer
     // awards (code, title, description, count to reach): praises received and guests at the own apartment room.
     static readonly (string Code, string Title, string Desc, int Max, string[] Kinds)[] Quests =
     {
-        ("walk", "걸어 보기", "바닥을 눌러 다섯 번 걸어 보세요", 5, new[] { "moveTo" }),
-        ("chat", "인사하기", "채팅으로 인사해 보세요", 1, new[] { "chat", "sendChat" }),
+        ("chat", "인사하기", "채팅으로 세 번 말해 보세요", 3, new[] { "chat", "sendChat" }),
+        ("job", "직업 구하기", "직업 소개소에서 직업을 골라 보세요", 1, new[] { "selectJob", "changeJob" }),
         ("friend", "친구 신청", "다른 사람에게 친구 신청을 해 보세요", 1, new[] { "sendFriendRequest", "friendWith" }),
         ("praise", "칭찬하기", "다른 사람의 카드에서 칭찬을 눌러 보세요", 1, new[] { "sendPraise" }),
     };

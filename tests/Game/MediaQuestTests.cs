@@ -82,30 +82,43 @@ public class MediaQuestTests
 	}
 
 	[Fact]
-	public void QuestsComeWithTheLoginAndCountTheWalksAndAPraiseEarnsTheOtherPlayerItsAward()
+	public void QuestsComeWithTheLoginCountWhatIsSaidAndAPraiseEarnsTheOtherPlayerItsAward()
 	{
-		using var h = new Harness().Frame().Connect();
+		using var f = new FrameHarness().Enter();
+		var h = f.H;
 		var quests = h.Get<IList>("chatLines2");
-		Assert.True(h.Pump(() => h.Get<bool>("questsLoaded") && quests.Count > 0));
+		Assert.True(f.Until(() => h.Get<bool>("questsLoaded") && quests.Count > 0));
 		Assert.All(quests.Cast<object>(), q => Assert.Equal(0, Harness.GetOn<int>(q, "selectedIndex")));
-		Assert.True(h.Get<bool>("isQuestHintReady"));
+		// None begun: the newcomer tutorial starts from the quest hint.
+		Assert.True(f.Until(() => h.Get<int>("tutorialStep") == 0));
 		object Quest(string code) => quests.Cast<object>().Single(q => Harness.GetOn<string>(q, "title") == code);
-		// Walking by the map (the classic map window's move) counts toward the walk quest.
-		for (int i = 0; i < 2; i++) h.Call("MoveItem", 10 + i, 10);
-		Assert.True(h.Pump(() => Harness.GetOn<int>(Quest("walk"), "selectedIndex") == 2));
+		// What the player says counts toward the chat quest.
+		for (int i = 0; i < 2; i++) h.Call("SubmitInputText", "hi");
+		Assert.True(f.Until(() => Harness.GetOn<int>(Quest("chat"), "selectedIndex") == 2));
+		Assert.False(Harness.GetOn<bool>(Quest("chat"), "isVisible"));
 
 		// The praise on another player's card: their award counts it, and their awards open; the praise quest is done.
 		using var peer = ItemJobsTests.Peer();
 		h.Set("detailOpen", true);
 		h.Set("selectedId", peer.GetPlayerId());
 		h.Call("IgnoreMatch", peer.GetPlayerId());
-		Assert.Equal(peer.GetPlayerId(), (int)SocialJobsTests.Sent(h, "sendPraise")["player"]);
-		Assert.True(h.Pump(() => h.Get<bool>("awardsOpen") && h.Get<string>("ownerName") == "player" + peer.GetPlayerId()));
+		Assert.Equal(peer.GetPlayerId(), (int)f.Sent("sendPraise")["player"]);
+		Assert.True(f.Until(() => h.Get<bool>("awardsOpen") && h.Get<string>("ownerName") == "player" + peer.GetPlayerId()));
 		Assert.False(h.Get<bool>("detailOpen"));
 		var award = h.Get<IList>("awardEntries").Cast<object>().Single();
 		Assert.Equal("praise", Harness.GetOn<string>(award, "tooltip"));
 		Assert.Equal(1, Harness.GetOn<int>(award, "width"));
-		Assert.True(h.Pump(() => Harness.GetOn<bool>(Quest("praise"), "isVisible")));
+		Assert.True(f.Until(() => Harness.GetOn<bool>(Quest("praise"), "isVisible")));
+		h.Set("awardsOpen", false);
+
+		// The banner (새내기 과제 1/4) opens the list, which draws.
+		var banner = typeof(MainGame).GetMethod("TryGetQuestBanner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+		object[] args = { f.Viewport, null, null };
+		Assert.True(f.Until(() => (bool)banner.Invoke(f.Game, args)));
+		Assert.Equal("새내기 과제 1/4", args[2]);
+		f.Click((Rectangle)args[1]);
+		Assert.True(h.Get<bool>("isQuestPanelOpen"));
+		f.Frames(3);
 	}
 
 	[Fact]

@@ -1918,7 +1918,7 @@ exit 0
     private bool isConfirmingDismiss;
     private float questScrollOffset;
     private int nameTagBottom;
-    private string joinCode;
+    private string joinCode = "";
     private float photoShownAt;
     private string hostName;
     private int barsBottom;
