@@ -76,6 +76,9 @@ public class MediaQuestTests
 		Assert.True(f.Until(() => (bubble = bubbles[me]) != null && Harness.GetOn<Rectangle>(bubble, "sourceRect") != Rectangle.Empty && Harness.GetOn<float>(bubble, "scale") < 30f));
 		f.Click(Harness.GetOn<Rectangle>(bubble, "sourceRect"));
 		Assert.True((bool)f.H.Call("IsViewerOpen"));
+		// With no photo saver here, a tap anywhere closes the viewer.
+		f.Click(f.Viewport.Width / 2, f.Viewport.Height / 2);
+		Assert.False((bool)f.H.Call("IsViewerOpen"));
 		// Its time running out removes it.
 		bubble.GetType().GetField("scale").SetValue(bubble, 0.05f);
 		Assert.True(f.Until(() => bubbles.Count == 0, 30));

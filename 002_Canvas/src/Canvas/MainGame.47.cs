@@ -665,6 +665,7 @@ public partial class MainGame : Game
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
 			if (clickPending && inWorld && !isUiHandled && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle
+			if (clickPending && inWorld && HandleViewerTap(clickPosition)) clickPending = false; // a tap on the open photo viewer closes it (or saves / shares)
 			if (clickPending && inWorld && !isUiHandled && IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; } // the default HUD's mic button
 			if (clickPending && inWorld && !isUiHandled && IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; } // and its photo button
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
