@@ -74,7 +74,11 @@ public class MediaQuestTests
 		object bubble = null;
 		// It is drawn above the player, and its time (30 s) runs down.
 		Assert.True(f.Until(() => (bubble = bubbles[me]) != null && Harness.GetOn<Rectangle>(bubble, "sourceRect") != Rectangle.Empty && Harness.GetOn<float>(bubble, "scale") < 30f));
-		f.Click(Harness.GetOn<Rectangle>(bubble, "sourceRect"));
+		// The pointer over it brightens it (its hover flag); a click opens the viewer.
+		var at = Harness.GetOn<Rectangle>(bubble, "sourceRect").Center;
+		f.Move(at.X, at.Y);
+		Assert.True(f.Until(() => Harness.GetOn<bool>(bubble, "isFlipped"), 60));
+		f.Click(at.X, at.Y);
 		Assert.True((bool)f.H.Call("IsViewerOpen"));
 		// With no photo saver here, a tap anywhere closes the viewer.
 		f.Click(f.Viewport.Width / 2, f.Viewport.Height / 2);

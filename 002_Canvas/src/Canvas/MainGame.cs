@@ -226,7 +226,6 @@ public partial class MainGame : Game
     private Vector2 cze;
     private Vector2 dragOrigin;
     private Vector2 homeSlotPoint;
-    private Vector2 playerPosition;
     private long bgn;
     private long bgf;
     private long bgd;
