@@ -226,7 +226,6 @@ public partial class MainGame : Game
     private Vector2 cze;
     private Vector2 dragOrigin;
     private Vector2 homeSlotPoint;
-    private Vector2 playerPosition;
     private long bgn;
     private long bgf;
     private long bgd;
@@ -1918,7 +1917,7 @@ exit 0
     private bool isConfirmingDismiss;
     private float questScrollOffset;
     private int nameTagBottom;
-    private string joinCode;
+    private string joinCode = "";
     private float photoShownAt;
     private string hostName;
     private int barsBottom;
