@@ -26,6 +26,9 @@ sealed class Player
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public readonly Dictionary<int, (long Id, long Type, int Count)> PetBag = new(); public readonly HashSet<long> PetWear = new(); // the pet's bag (PetSlots slots) and the ids it wears
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
+    public readonly HashSet<int> Blocked = new(); public readonly HashSet<string> Refused = new(); // the players this one blocks, the requests it refuses (setOption keys)
+    public string Key = ""; // the account token, else the device id: what a ban holds on to
+    public string QueueFor; public bool OnQueueScreen; // the crowded map asked for (in line once keepWaiting), whether its queue screen shows
 }
 
 public sealed class GameServer
@@ -59,6 +62,8 @@ public sealed class GameServer
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
+    readonly ConcurrentDictionary<string, (DateTime Until, string Reason)> bans = new(); // by Player.Key: a reported player is banned for an hour
+    readonly List<Player> line = new(); // the players waiting for a crowded map, in order
     int nextId = 1000; long nextItem = 1;
 
     List<(long Id, long Def, long Price, long Stock)> Shop(string id) => shops.GetOrAdd(id, _ => new());
@@ -100,6 +105,7 @@ public sealed class GameServer
         catch (Exception e) when (e is WebSocketException || e is JsonException) { }
         if (me != null) { players.TryRemove(me.Id, out _); if (me.Partner != null) me.Partner.Partner = null; }
         if (me != null) await Leave(me);
+        if (me != null) { lock (line) line.Remove(me); await Admit(me.Map); await Positions(me.QueueFor); }
     }
 
     async Task<Player> Login(WebSocket ws, JsonObject d)
@@ -110,14 +116,20 @@ public sealed class GameServer
             await SendTo(new Player { Socket = ws }, "underage", new JsonObject { ["reason"] = "underage" });
             return null;
         }
-        var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws };
-        me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
+        string key = ((string)d["token"] ?? "").Length > 0 ? (string)d["token"] : (string)d["device"] ?? "";
+        if (key.Length > 0 && bans.TryGetValue(key, out var ban) && ban.Until > DateTime.UtcNow) // a banned account gets the ban's end, reason and seconds left, and no more
+        {
+            await SendTo(new Player { Socket = ws }, "welcome", new JsonObject { ["id"] = 0, ["banned"] = true, ["update"] = false, ["version"] = 0, ["banUntil"] = ban.Until.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), ["banReason"] = ban.Reason, ["banSecs"] = (long)(ban.Until - DateTime.UtcNow).TotalSeconds });
+            return null;
+        }
+        var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws, Key = key };
+        me.Guest = ((string)d["token"] ?? "").Length == 0; me.Name = me.Guest && birth.Length > 0 ? "손님" : "player" + me.Id; // a new guest is 손님 until it names itself
         me.House = !me.Guest; // a member starts with a house (리치빌) in the outskirts: a move to an apartment lobby empties it, the owner may sell it
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         foreach (var (def, n, slot, x) in new[] { (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
         players[me.Id] = me;
-        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
+        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
         await SendTo(me, "playerState", PlayerState(me));
         await SendTo(me, "jobs", JobList(me));
@@ -153,6 +165,32 @@ public sealed class GameServer
     JsonObject MapItems(string map) => new() { ["list"] = new JsonArray(placed.Values.Where(p => p.Map == map).Select(p => (JsonNode)MapItem(p.Item.Id, "jm", p.Item.Type, p.X, p.Y)).Prepend(MapItem(1_000_000 + int.Parse(map), "e", 52, 22, 4)).ToArray()) };
     async Task ToMap(string map, string kind, JsonObject d) { foreach (var o in players.Values.Where(o => o.Map == map).ToList()) await SendTo(o, kind, d); }
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
+
+    // The crowded map: the Harbor holds one player; the others wait in line (keepWaiting) and go in, in order, as places free up.
+    static int Capacity(string map) => map == "00105" ? 1 : int.MaxValue;
+    int Place(Player me) { lock (line) { var l = line.Where(w => w.QueueFor == me.QueueFor).ToList(); return l.IndexOf(me) + 1; } }
+    JsonObject Queue(Player me) => new() { ["place"] = Maps.FirstOrDefault(m => m.Num == me.QueueFor).Name ?? "", ["position"] = Place(me) };
+    // Each one waiting for the map gets its place: on the queue screen as "queue", in the world as "queueLeft".
+    async Task Positions(string map)
+    {
+        List<Player> waiting; lock (line) waiting = line.Where(w => w.QueueFor == map).ToList();
+        foreach (var w in waiting) await SendTo(w, w.OnQueueScreen ? "queue" : "queueLeft", Queue(w));
+    }
+    // While the map has room, the first in line for it moves in (its queue screen or banner closes).
+    async Task Admit(string map)
+    {
+        Player next;
+        lock (line) { next = players.Values.Count(o => o.Map == map) < Capacity(map) ? line.FirstOrDefault(w => w.QueueFor == map) : null; line.Remove(next); }
+        if (next == null) return;
+        string from = next.Map;
+        await Leave(next);
+        (next.Map, next.QueueFor, next.OnQueueScreen) = (map, null, false);
+        await SendTo(next, "queueLeft", new JsonObject());
+        await SendTo(next, "map", MapPayload(next));
+        await Arrive(next);
+        await Positions(map);
+        await Admit(from);
+    }
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
     static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
@@ -265,7 +303,7 @@ public sealed class GameServer
     JsonObject NoteList(Player me)
     {
         lock (notes)
-            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
+            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).OrderByDescending(n => n.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
     }
 
     JsonObject JobList(Player me) => new()
@@ -303,11 +341,11 @@ public sealed class GameServer
             case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "chat" when S("text").StartsWith("/방송쿠폰 ") && me.Items.FindIndex(i => i.Type == BroadcastCoupon) is int c and >= 0: // one coupon broadcasts to everyone
                 me.Items[c] = (me.Items[c].Id, BroadcastCoupon, me.Items[c].Count - 1); me.Items.RemoveAll(i => i.Count <= 0);
-                foreach (var o in players.Values.ToList()) await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text")[6..] });
+                foreach (var o in players.Values.Where(o => !o.Blocked.Contains(me.Id)).ToList()) await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text")[6..] });
                 await SendTo(me, "inventory", Inventory(me));
                 break;
             case "chat" or "sendChat":
-                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
+                foreach (var o in players.Values.Where(o => o.Map == me.Map && !o.Blocked.Contains(me.Id)).ToList())
                     await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 break;
             case "moveTo":
@@ -315,12 +353,35 @@ public sealed class GameServer
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "move", new JsonObject { ["id"] = me.Id, ["x"] = me.X, ["y"] = me.Y });
                 break;
+            case "travelTo" when S("map") != me.Map && players.Values.Count(o => o.Map == S("map")) >= Capacity(S("map")): // crowded: the queue screen (pick another map, or wait)
+                lock (line) if (me.QueueFor != S("map")) line.Remove(me);
+                (me.QueueFor, me.OnQueueScreen) = (S("map"), true);
+                await SendTo(me, "queue", Queue(me));
+                break;
             case "travelTo":
+            {
                 await Leave(me);
+                string left = me.Map;
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
                 await SendTo(me, "map", MapPayload(me));
                 await Arrive(me);
+                if (me.OnQueueScreen) { me.OnQueueScreen = false; await SendTo(me, "queueLeft", Queue(me)); } // still in line: the banner shows the place
+                await Admit(left);
                 break;
+            }
+            case "keepWaiting" when me.QueueFor != null:
+                lock (line) if (!line.Contains(me)) line.Add(me);
+                await SendTo(me, "queue", Queue(me));
+                break;
+            case "leaveQueue" or "cancelQueue" when me.QueueFor != null: // the screen's 대기 취소 (the screen stays), the banner's 취소
+            {
+                string map = me.QueueFor;
+                lock (line) line.Remove(me);
+                if (t == "cancelQueue") me.QueueFor = null;
+                await SendTo(me, t == "cancelQueue" ? "queueLeft" : "queue", t == "cancelQueue" ? new JsonObject() : Queue(me));
+                await Positions(map);
+                break;
+            }
             case "requestStalls": await SendTo(me, "map", MapPayload(me)); await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray() }); break;
             case "refreshInventory": await SendTo(me, "inventory", Inventory(me)); break;
             case "purchaseFromPage" when players.TryGetValue((int)L("page"), out var stallOwner) && stallOwner.Stall.FindIndex(s => s.Id == L("item")) is int sold and >= 0: // a stall's item: its owner is paid
@@ -364,7 +425,7 @@ public sealed class GameServer
                 break;
             }
             case "sendTradeRequest" or "tradeWith" or "sendFriendRequest" or "friendWith" when d["accepted"] is null: // asks the other player first
-                if (players.TryGetValue((int)L("player"), out var asked) && asked != me)
+                if (players.TryGetValue((int)L("player"), out var asked) && asked != me && !asked.Blocked.Contains(me.Id) && !asked.Refused.Contains(t is "sendTradeRequest" or "tradeWith" ? "blockExchange" : "blockFriend")) // a blocker or a refusal of the kind hears nothing
                 {
                     long ask = Interlocked.Increment(ref nextItem);
                     asks[ask] = (t, me, asked);
@@ -449,7 +510,7 @@ public sealed class GameServer
             case "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
             case "propose" when d["accepted"] is null: // asks the named player first; the proposer pays the registration (the client's 혼인신고 100,000 BN)
                 if (me.Money < MarriageCost) await SendTo(me, "error", new JsonObject { ["code"] = "bn" });
-                else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } wooed)
+                else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null && !o.Blocked.Contains(me.Id)) is { } wooed)
                 {
                     long ask = Interlocked.Increment(ref nextItem);
                     asks[ask] = (t, me, wooed);
@@ -556,7 +617,7 @@ public sealed class GameServer
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
             case "sendPeerMessage" or "sendNamedMessage":
             {
-                var to = players.Values.FirstOrDefault(o => o.Id == L("player") || o.Name == S("name"));
+                var to = players.Values.FirstOrDefault(o => (o.Id == L("player") || o.Name == S("name")) && !o.Blocked.Contains(me.Id) && !o.Refused.Contains("blockNote")); // not to a blocker or one refusing notes
                 if (to != null) lock (notes) notes.Add((notes.Count + 1, me.Id, to.Id, S("text"), DateTime.Now.ToString("yyyy-MM-dd HH:mm")));
                 if (to != null) await SendTo(to, "note", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 await SendTo(me, "mailSent", new JsonObject { ["req"] = L("req"), ["ok"] = to != null });
@@ -593,7 +654,7 @@ public sealed class GameServer
                 await SendTo(me, "friends", FriendList(me));
                 break;
             case "requestProfile" when players.TryGetValue((int)L("player"), out var shown): // the player card: job, spouse, titles
-                await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = false, ["titles"] = new JsonArray() });
+                await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = me.Blocked.Contains(shown.Id), ["titles"] = new JsonArray() });
                 break;
             case "moveItem" when me.Items.FindIndex(i => i.Id == L("id")) is int from and >= 0 && L("slot") >= 0 && L("slot") < me.Cap:
             {
@@ -662,6 +723,15 @@ public sealed class GameServer
                 me.Items.Add(taken.Item);
                 await ToMap(taken.Map, "mapItemGone", new JsonObject { ["id"] = L("id") });
                 await SendTo(me, "inventory", Inventory(me));
+                break;
+            case "setBlocked": // the card shows the new state
+                if (d["on"]?.GetValue<bool>() == true) me.Blocked.Add((int)L("player")); else me.Blocked.Remove((int)L("player"));
+                return await Handle(me, "requestProfile", new JsonObject { ["player"] = L("player") });
+            case "setOption" or "setBlockOption": if (d["on"]?.GetValue<bool>() == true) me.Refused.Add(S("key")); else me.Refused.Remove(S("key")); break;
+            case "report" when players.TryGetValue((int)L("player"), out var reported) && reported != me && reported.Key.Length > 0: // banned for an hour: the connection drops and the client's reconnect gets the ban
+                bans[reported.Key] = (DateTime.UtcNow.AddHours(1), S("reason"));
+                await reported.Lock.WaitAsync();
+                try { await reported.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "banned", CancellationToken.None); } catch (WebSocketException) { } finally { reported.Lock.Release(); }
                 break;
             case "deleteAccount": await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" }); return true;
         }

@@ -27,6 +27,7 @@ public sealed class GameSession : IDisposable
 	private bool banned, updateRequired;
 	private double requiredVersion, banSecondsLeft = -1;
 	private string banUntil = "", banReason = "", reason = "";
+	private long banTakenAt; // Environment.TickCount64 when the ban's seconds came
 
 	public GameSession(string url, params object[] login)
 	{
@@ -49,6 +50,7 @@ public sealed class GameSession : IDisposable
 			banUntil = message.GetText("banUntil");
 			banReason = message.GetText("banReason");
 			banSecondsLeft = message.GetDouble("banSecs", -1);
+			banTakenAt = Environment.TickCount64;
 		}
 		if (message.HasValue("reason")) reason = message.GetText("reason");
 		return true;
@@ -167,7 +169,7 @@ public sealed class GameSession : IDisposable
 	public double g() => requiredVersion;
 	public string e() => banUntil;
 	public string F() => banReason;
-	public double f() => banSecondsLeft;
+	public double f() => banSecondsLeft < 0 ? banSecondsLeft : Math.Max(0, banSecondsLeft - (Environment.TickCount64 - banTakenAt) / 1000.0); // counts down from when the ban came
 	public string d() => reason;
 
 	public void I() { Send("logout"); Close(); }

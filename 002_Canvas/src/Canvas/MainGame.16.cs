@@ -633,6 +633,9 @@ public partial class MainGame : Game
         // The panel is centered, then shifted by the offset stored for "club".
         Rectangle panel = new Rectangle((viewport.Width - width) / 2 + (int)offset.X, (viewport.Height - height) / 2 + (int)offset.Y, width, height);
         clubPanelBounds = panel;
+        // The club manager is drawn over this panel: where it lies, clicks are its own.
+        bool underManager = isClubManagerOpen && UiKit.Contains(clubManagerBounds, pointerPosition);
+        if (underManager) ui.BlockInputUnder(clubManagerBounds);
         ui.DrawPanel(panel);
         TryDragPanel("club", 63, new Rectangle(panel.X, panel.Y, width, ui.Sc(34f)));
         int left = panel.X + ui.Sc(16f);
@@ -722,7 +725,7 @@ public partial class MainGame : Game
                     break;
                 }
                 // Clicks are ignored while the scrollbar is being dragged.
-                if (clickPending && !ui.IsScrollDragging() && pointerInList && UiKit.Contains(nameArea, pointerPosition))
+                if (clickPending && !underManager && !ui.IsScrollDragging() && pointerInList && UiKit.Contains(nameArea, pointerPosition))
                 {
                     clickPending = false;
                     gameSession?.OpenClub(club.Item1);
@@ -749,7 +752,7 @@ public partial class MainGame : Game
             Rectangle row = new Rectangle(left, y, contentWidth, rowHeight);
             ui.RoundRect(row, UiKit.Ink(120), ui.Sc(6f));
             ui.DrawText(index + 1 + ". " + popular.Item2, new Vector2(row.X + ui.Sc(8f), row.Y + ui.Sc(5f)), 11f, Color.White);
-            if (clickPending && !ui.IsScrollDragging() && UiKit.Contains(row, pointerPosition))
+            if (clickPending && !underManager && !ui.IsScrollDragging() && UiKit.Contains(row, pointerPosition))
             {
                 clickPending = false;
                 gameSession?.OpenClub(popular.Item1);
@@ -761,6 +764,7 @@ public partial class MainGame : Game
         {
             CloseClubPanel();
         }
+        ui.RestoreInput();
     }
 
     private void DrawClubManagerPanel(Viewport viewport)

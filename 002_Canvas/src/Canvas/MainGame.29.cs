@@ -296,6 +296,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         cyx = remaining;
     }
 
+    // The answer's time left runs down with the frames; at zero the dialog shows the timeout and takes no answer.
+    private void TickCaptcha(float dt)
+    {
+        if (isFetching && cyv > 0f) cyv = System.Math.Max(0f, cyv - dt);
+    }
+
     private void ClearCaptcha()
     {
         isFetching = false;

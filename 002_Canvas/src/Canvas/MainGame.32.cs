@@ -277,6 +277,13 @@ public partial class MainGame : Game
         }
         return stringBuilder.ToString();
     }
+    // The request's seconds run down with the frames; at zero it is refused ("자동 거절") and the dialog closes.
+    private void TickRequest(float dt)
+    {
+        if (activePanel == null || (activePanel.Weight -= dt) > 0f) return;
+        gameSession?.RespondToRequest(activePanel.Id, false);
+        activePanel = null;
+    }
     private void DrawRequestDialog(Viewport vp)
     {
         // The local copy keeps the request usable for the rest of the frame after a button clears

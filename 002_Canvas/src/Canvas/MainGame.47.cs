@@ -641,11 +641,12 @@ public partial class MainGame : Game
 			if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true;
 			mouseState2 = mouse;
 			borderWidth = mouse.ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
-			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
+			if (!IsUiBlocking() && !isPaused && !isFetching && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login, the chat field, the captcha's answer)
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
 			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
+			TickCaptcha(dt); TickRequest(dt);
 			PollSession();
 			ProcessPendingActions();
 			CheckPendingOperations();
@@ -663,7 +664,7 @@ public partial class MainGame : Game
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
-			if (clickPending && inWorld && !isUiHandled && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle, unless a panel is drawn over it
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
@@ -671,6 +672,7 @@ public partial class MainGame : Game
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
 			foreach (var other in avatarById.Values) other.Motion.Advance(dt, map, 0, 0);
+			if (inWorld) ReportWalk();
 			if (inWorld) { ApplyPendingTarget(); UpdateCursorShape(pointerPosition, pointerDown); }
 			TickSaveDelay(dt);
 			TrackWindowBounds();

@@ -756,6 +756,23 @@ namespace Canvas
             pendingKey = index < 0 ? null : (nickname, blr, walker.TileX, walker.TileY, index, invType);
         }
 
+        // The player id and tile last sent with MoveTo.
+        private (int Id, int X, int Y)? sentWalk;
+
+        /// <summary>
+        /// The own walk reaches the server: the tile the walker heads for (a click's target, a keyboard step's next tile, the
+        /// start tile after login) goes out with MoveTo each time it changes, and again after a new login.
+        /// </summary>
+        private void ReportWalk()
+        {
+            if (walker == null || gameSession == null || !isLoggedIn) return;
+            var (x, y) = walker.TargetWorldPosition is System.Numerics.Vector2 t ? ((int)System.MathF.Floor(t.X / 32f), (int)System.MathF.Floor(t.Y / 32f)) : (walker.DisplayTileX, walker.DisplayTileY);
+            var walk = (gameSession.GetPlayerId(), x, y);
+            if (sentWalk == walk) return;
+            sentWalk = walk;
+            gameSession.MoveTo(x, y);
+        }
+
         /// <summary>기억해 둔 칸에 그대로 서 있으면 보류된 요청을 보낸다</summary>
         private void ApplyPendingTarget()
         {

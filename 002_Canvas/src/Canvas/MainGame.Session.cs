@@ -76,7 +76,7 @@ public partial class MainGame
 			lastInputTime = elapsedTime; // what the server changes is drawn as input is (the idle draw skip)
 			switch (m.Kind)
 			{
-				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); break;
+				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.E() && !gameSession.b(); nickname = m.GetText("name", nickname); break;
 				case "closed": ResetConnection(); break;
 				case "sessionExpired": HandleSessionExpired(); break;
 				case "duplicateLogin": HandleDuplicateLogin(); break;
@@ -86,8 +86,8 @@ public partial class MainGame
 				case "mapList": LoadMapList(d); break;
 				case "map": ApplyMapPayload(d); break;
 				case "favorites": ApplyFavoriteList(d); break;
-				case "queue": EnterQueue(m.GetText("place")); break;
-				case "queueLeft": LeaveQueue(); break;
+				case "queue": EnterQueue(m.GetText("place")); queuePosition = m.GetInt("position"); break; // position 0: not in line yet (그냥 기다릴래요)
+				case "queueLeft": LeaveQueue(); queuePosition = m.GetInt("position"); break; // still in line elsewhere: the HUD banner shows the place
 				case "chat": if (!ContainsBannedWord(m.GetText("text"))) UpdateChatBubble(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
 				case "items": LoadItems(d); break;
 				case "inventory": inventory.LoadItems(d); break;
@@ -141,9 +141,9 @@ public partial class MainGame
 				case "nickname": OnNicknameChecked(m.GetFlag("ok"), m.GetText("name"), m.GetText("message")); break;
 				case "nicknameRequired": OpenNicknameDialog(); break;
 				case "broadcastPanel": OpenBroadcastPanel(); break;
-				case "note": ShowToast(m.GetLong("id"), m.GetText("name"), m.GetText("text")); break;
+				case "note": ShowToast(m.GetLong("id"), m.GetText("name"), m.GetText("text")); gameSession.RequestNotes(); break; // the thread and the inbox take the new note
 				case "unread": ShowUnreadSummary(m.GetInt("count")); break;
-				case "mailSent": CompleteSend(m.GetFlag("ok")); break;
+				case "mailSent": CompleteSend(m.GetFlag("ok")); if (m.GetFlag("ok")) gameSession.RequestNotes(); break; // the thread shows the sent note
 				case "captcha": LoadCaptchaImage(m.GetText("image"), m.GetInt("secs"), m.GetInt("length")); break;
 				case "captchaResult": UpdateCaptchaState(m.GetFlag("passed"), m.GetInt("remaining")); break;
 				case "image": ShowImageBubble(m.GetInt("player"), m.GetText("image"), m.GetFlag("shareable"), m.GetText("sheet"), m.GetText("spec")); break;

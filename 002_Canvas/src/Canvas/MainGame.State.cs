@@ -504,12 +504,14 @@ public partial class MainGame : Game {
         var unlocked = (from id in BuildUnlockedList()
                         where id != 0
                         select id).ToList();
-        if (IsNewKeyDown(Keys.S, ref keys)) {
+        // With the keyboard walk on, S, D and A walk (GetKeyboardMoveInput) and switch no job.
+        bool walkKeys = IsFeatureEnabled("keyboardWalk");
+        if (!walkKeys && IsNewKeyDown(Keys.S, ref keys)) {
             // A missing slot yields 0, which SelectJob ignores.
             SelectJob((unlocked.Count > 0) ? unlocked[0] : 0);
             return;
         }
-        if (IsNewKeyDown(Keys.D, ref keys)) {
+        if (!walkKeys && IsNewKeyDown(Keys.D, ref keys)) {
             SelectJob((unlocked.Count > 1) ? unlocked[1] : 0);
             return;
         }
@@ -526,7 +528,7 @@ public partial class MainGame : Game {
             return;
         }
         // While paused with typed text, A is treated as typing and not as a shortcut.
-        if (IsNewKeyDown(Keys.A, ref keys) && (!isPaused || inputText.Length <= 0)) {
+        if (!walkKeys && IsNewKeyDown(Keys.A, ref keys) && (!isPaused || inputText.Length <= 0)) {
             var first = unlocked.FirstOrDefault(id => id != 0);
             if (first != 0) {
                 SelectJob(first);
