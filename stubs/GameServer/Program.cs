@@ -615,9 +615,9 @@ public sealed class GameServer
                 break;
             case "requestMemo": await SendTo(me, "memo", new JsonObject { ["player"] = L("player"), ["text"] = memos.GetValueOrDefault(me.Id + ":" + L("player"), "") }); break;
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
-            case "sendPeerMessage" or "sendNamedMessage":
+            case "sendPeerMessage" or "sendNamedMessage" or "sendGroupMessage": // to a player by id (a thread's reply), name, or the card's session id (group)
             {
-                var to = players.Values.FirstOrDefault(o => (o.Id == L("player") || o.Name == S("name")) && !o.Blocked.Contains(me.Id) && !o.Refused.Contains("blockNote")); // not to a blocker or one refusing notes
+                var to = players.Values.FirstOrDefault(o => (o.Id == L("player") || o.Id == L("group") || o.Name == S("name")) && !o.Blocked.Contains(me.Id) && !o.Refused.Contains("blockNote")); // not to a blocker or one refusing notes
                 if (to != null) lock (notes) notes.Add((notes.Count + 1, me.Id, to.Id, S("text"), DateTime.Now.ToString("yyyy-MM-dd HH:mm")));
                 if (to != null) await SendTo(to, "note", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 await SendTo(me, "mailSent", new JsonObject { ["req"] = L("req"), ["ok"] = to != null });

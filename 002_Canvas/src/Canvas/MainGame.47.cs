@@ -672,7 +672,7 @@ public partial class MainGame : Game
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
 			foreach (var other in avatarById.Values) other.Motion.Advance(dt, map, 0, 0);
-			if (inWorld) ReportWalk();
+			ReportWalk();
 			if (inWorld) { ApplyPendingTarget(); UpdateCursorShape(pointerPosition, pointerDown); }
 			TickSaveDelay(dt);
 			TrackWindowBounds();

@@ -765,7 +765,7 @@ namespace Canvas
         /// </summary>
         private void ReportWalk()
         {
-            if (walker == null || gameSession == null || !isLoggedIn) return;
+            if (walker == null || gameSession == null || !isLoggedIn || !isReady) return;
             var (x, y) = walker.TargetWorldPosition is System.Numerics.Vector2 t ? ((int)System.MathF.Floor(t.X / 32f), (int)System.MathF.Floor(t.Y / 32f)) : (walker.DisplayTileX, walker.DisplayTileY);
             var walk = (gameSession.GetPlayerId(), x, y);
             if (sentWalk == walk) return;

@@ -1,0 +1,169 @@
+using System.Text.Json.Nodes;
+using App.Region;
+using Canvas;
+using MapData;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests.Game;
+
+// Park and social jobs with another player on the game-server stand-in: the walk, typed keys, notes, the name, blocks and
+// refusals, the queue for a crowded map, the ban screen's timer and the request dialog's countdown (jobs 5, 6, 7, 16, 18, 20).
+[Collection("Game")]
+public class ParkSocialTests
+{
+	static ParkSocialTests() => SocialJobsTests.Listen();
+
+	static GameSession Player(string token)
+	{
+		var s = new GameSession(Harness.Url, "token", token + Guid.NewGuid().ToString("N"));
+		Assert.NotNull(SessionGapsTests.Take(s, m => m.Kind == "welcome"));
+		return s;
+	}
+	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
+	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
+
+	[Fact]
+	public void TheStartTileAndAClickedWalkReachTheServerAndAnotherPlayerSeesThemThere()
+	{
+		using var h = new Harness().Frame().Connect();
+		Assert.Equal("player" + h.Session.GetPlayerId(), h.Get<string>("nickname"));
+		var walker = h.Get<PathMover>("walker");
+		var (x, y) = (walker.TileX, walker.TileY);
+		h.Frame();
+		var start = SocialJobsTests.Sent(h, "moveTo");
+		Assert.Equal((x, y), ((int)start["x"], (int)start["y"]));
+		var vp = h.Game.GraphicsDevice.Viewport;
+		h.Call("HandleLeftClick", new Vector2(vp.Width / 2 + 96, vp.Height / 2 + 48));
+		h.Frame();
+		var to = SocialJobsTests.Sent(h, "moveTo");
+		Assert.Equal((x + 3, y + 2), ((int)to["x"], (int)to["y"]));
+		using var other = Player("walk");
+		var me = Next(other, "entities").Payload.GetProperty("list").EnumerateArray().Single(e => e.GetProperty("id").GetInt32() == h.Session.GetPlayerId());
+		Assert.Equal((x + 3, y + 2), (me.GetProperty("x").GetInt32(), me.GetProperty("y").GetInt32()));
+	}
+
+	[Fact]
+	public void TypedLettersGoOnlyIntoTheChatFieldOrTheCaptchaAndTheCaptchaCountsDown()
+	{
+		using var f = new FrameHarness().Enter();
+		Assert.True(f.Until(() => f.H.Get<System.Collections.IList>("jobs").Count > 0));
+		f.H.Call("OpenInput");
+		foreach (char c in "sdfga") f.Key(c);
+		Assert.Equal("sdfga", f.H.Get<string>("inputText"));
+		Assert.Null(f.Sent("changeJob", 10));
+		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
+		f.H.Call("ClearInput");
+		f.Push("captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
+		Assert.True(f.Until(() => f.H.Get<bool>("isFetching")));
+		foreach (char c in "a1s2") f.Key(c);
+		Assert.Equal("12", f.H.Get<string>("cyt"));
+		Assert.Null(f.Sent("changeJob", 10));
+		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
+		Assert.InRange(f.H.Get<float>("cyv"), 0f, 59.9f);
+		// Out of time: the answer is no longer sent.
+		f.H.Set("cyv", 0.05f);
+		f.Frames(3);
+		Assert.Equal(0f, f.H.Get<float>("cyv"));
+		foreach (char c in "34\r") f.H.Call("HandleCaptchaChar", c);
+		Assert.Null(f.Sent("captcha", 10));
+	}
+
+	[Fact]
+	public void AReplyInAThreadShowsAfterTheNoteItAnswersAndLeadsTheInbox()
+	{
+		using var h = new Harness().Connect();
+		using var peer = Player("pen");
+		int id = peer.GetPlayerId();
+		peer.SendPeerMessage(1, h.Session.GetPlayerId(), "first");
+		var inbox = h.Get<MessageInbox>("conversations");
+		Assert.True(h.Pump(() => inbox.GetByPeer(id).Count == 1));
+		h.Set("currentThreadId", (long)id);
+		h.Get<TextEditor>("bodyInput").SetText("reply");
+		h.Call("SendPeerRequest");
+		Assert.True(h.Pump(() => inbox.GetByPeer(id).Count == 2));
+		Assert.Equal(new[] { "first", "reply" }, inbox.GetByPeer(id).Select(m => m.Body));
+		Assert.Equal("reply", inbox.GetOnePerPeer().Single(m => m.PeerNumber == id).Body);
+	}
+
+	[Fact]
+	public void ABlockedPlayersChatAndNotesStopTheCardShowsTheBlockAndARefusedRequestNeverComes()
+	{
+		using var h = new Harness().Frame().Connect();
+		using var peer = Player("rude");
+		int id = peer.GetPlayerId();
+		var people = h.Get<Dictionary<int, AtlasEntryInfo>>("avatarById");
+		Assert.True(h.Pump(() => people.ContainsKey(id)));
+		h.Call("HandleRightClick", Screen(h, people[id]));
+		Assert.True(h.Get<bool>("detailOpen"));
+		h.Call("SetMatchPinned", id, true);
+		h.Set("detailOpen", false);
+		h.Call("HandleRightClick", Screen(h, people[id]));
+		Assert.False(h.Get<bool>("detailHidden"));
+		Assert.True(h.Pump(() => h.Get<bool>("detailHidden")));
+		peer.SendChat("blocked line");
+		peer.SendPeerMessage(1, h.Session.GetPlayerId(), "blocked note");
+		Assert.False(Next(peer, "mailSent").GetFlag("ok"));
+		Assert.False(h.Pump(() => h.Get<LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("blocked line")), 500, true));
+
+		using var asker = Player("ask");
+		h.Call("OpenBlockPanel");
+		h.Call("SetBlockOption", "blockFriend", true);
+		Assert.NotNull(SocialJobsTests.Sent(h, "setBlockOption"));
+		asker.SendFriendRequest(h.Session.GetPlayerId());
+		Assert.False(h.Pump(() => h.Get<StatRecord>("activePanel") != null, 500));
+		h.Call("SetBlockOption", "blockFriend", false);
+		Assert.NotNull(SocialJobsTests.Sent(h, "setBlockOption"));
+		h.Call("CloseBlockPanel");
+		asker.SendFriendRequest(h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel") != null));
+		// The dialog's "30초 후 자동 거절": the seconds run with the frames and at zero the request is refused.
+		var request = h.Get<StatRecord>("activePanel");
+		Assert.Equal(30f, request.Weight);
+		h.Frame();
+		Assert.InRange(request.Weight, 0f, 29.99f);
+		request.Weight = 0.01f;
+		h.Frame();
+		Assert.Null(h.Get<StatRecord>("activePanel"));
+		Assert.False((bool)SocialJobsTests.Sent(h, "respondToRequest")["accept"]);
+	}
+
+	[Fact]
+	public void ACrowdedMapQueuesAndTheLineMovesInWhenAPlaceFrees()
+	{
+		using var h = new Harness().Frame().Connect();
+		using var first = Player("harbor");
+		first.TravelTo("00105");
+		Assert.NotNull(SessionGapsTests.Take(first, m => m.Kind == "map" && m.GetText("map") == "00105"));
+		h.Session.TravelTo("00105");
+		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("cxr") == "Harbor"));
+		Assert.Equal(0, h.Get<int>("queuePosition"));
+		h.Session.J(); // 그냥 기다릴래요
+		Assert.True(h.Pump(() => h.Get<int>("queuePosition") == 1));
+		// Another map meanwhile: the world shows again with the banner's place in line.
+		h.Session.TravelTo("00104");
+		Assert.True(h.Pump(() => !h.Get<bool>("isInCutscene") && h.Get<string>("scriptPath") == "00104"));
+		Assert.Equal(1, h.Get<int>("queuePosition"));
+		first.TravelTo("00103");
+		Assert.True(h.Pump(() => h.Get<string>("scriptPath") == "00105" && h.Get<int>("queuePosition") == 0));
+	}
+
+	[Fact]
+	public void AReportedPlayerReconnectsToTheBanScreenWhoseTimeLeftCountsDown()
+	{
+		using var h = new Harness();
+		h.Set("cyh", "banned" + Guid.NewGuid().ToString("N"));
+		h.Frame().Connect();
+		Assert.True(h.Get<bool>("isReady"));
+		using var reporter = Player("report");
+		reporter.a(h.Session.GetPlayerId(), "욕설");
+		Assert.True(h.Pump(() => h.Session.E(), 10000));
+		Assert.False(h.Get<bool>("isReady"));
+		Assert.Equal("욕설", h.Session.F());
+		double left = h.Session.f();
+		Assert.InRange(left, 3590, 3600);
+		Thread.Sleep(1100);
+		Assert.InRange(h.Session.f(), 0, left - 1);
+		h.Frame();
+	}
+}
