@@ -166,4 +166,48 @@ public class ParkSocialTests
 		Assert.InRange(h.Session.f(), 0, left - 1);
 		h.Frame();
 	}
+
+	[Fact]
+	public void AClickOnThePanelsButtonOverTheChatToggleGoesToThePanelOnly()
+	{
+		using var f = new FrameHarness().Enter();
+		Assert.True(f.Until(() => f.H.Get<System.Collections.IList>("jobs").Count > 0));
+		var v = f.Viewport;
+		var (tx, ty, tw, th) = ((float, float, float, float))f.H.Call("GetChatToggleBounds", v);
+		var at = new Point((int)tx + f.Px(6), (int)(ty + th / 2));
+		// The job panel (DrawJobPanel: width 254, height 208 + 26, 닫기 at 12 from its left and 36 above its bottom, 26 high)
+		// moved so that its 닫기 lies on the chat's toggle.
+		int pw = Math.Min(f.Px(254), v.Width - f.Px(16)), ph = Math.Min(f.Px(208) + f.Px(26), v.Height - f.Px(24));
+		var layout = f.H.Call("GetPanelLayout", "job");
+		layout.GetType().GetField("first").SetValue(layout, new Vector2(at.X - f.Px(12) - f.Px(6) - (v.Width - pw) / 2, at.Y + f.Px(23) - ph - (v.Height - ph) / 2));
+		f.H.Set("currentMode", Enum.Parse(f.H.Get<object>("currentMode").GetType(), "UpperE"));
+		f.Frames(3);
+		bool collapsed = f.H.Get<bool>("isChatCollapsed");
+		f.Click(at.X, at.Y);
+		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
+		Assert.Equal(collapsed, f.H.Get<bool>("isChatCollapsed"));
+	}
+
+	[Fact]
+	public void AClickOnTheClubManagerOpensNoClubOfTheListUnderIt()
+	{
+		using var f = new FrameHarness().Enter();
+		string name = "top" + f.H.Session.GetPlayerId();
+		f.H.Session.CreateClub(name + "a");
+		f.H.Session.CreateClub(name + "b");
+		f.Push("clubPanel", new JsonObject()); // the club NPC's answer
+		var clubs = f.H.Get<List<(long, string, int, bool, string)>>("clubs");
+		Assert.True(f.Until(() => f.H.Get<bool>("isClubPanelOpen") && clubs.Count == 2));
+		f.H.Session.OpenClub(clubs[0].Item1);
+		Assert.True(f.Until(() => f.H.Get<bool>("isClubManagerOpen")));
+		f.Frames(3);
+		// The first row of DrawClubPanel's own club list (16 in from the panel, 134 down, 24 high), under the manager.
+		var panel = f.H.Get<Rectangle>("clubPanelBounds");
+		var at = new Point(panel.X + f.Px(16) + f.Px(20), panel.Y + f.Px(134) + f.Px(12));
+		Assert.True(f.H.Get<Rectangle>("clubManagerBounds").Contains(at));
+		GameServer.Received.Clear();
+		f.Click(at.X, at.Y);
+		Assert.Null(f.Sent("openClub", 20));
+		Assert.True(f.H.Get<bool>("isClubManagerOpen"));
+	}
 }
