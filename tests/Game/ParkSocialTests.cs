@@ -54,6 +54,14 @@ public class ParkSocialTests
 		Assert.Null(f.Sent("changeJob", 10));
 		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
 		f.H.Call("ClearInput");
+		// The keyboard walk (labs) walks on D and switches no job.
+		f.H.Call("SetFeatureEnabled", "keyboardWalk", true);
+		var walker = f.H.Get<PathMover>("walker");
+		int x = walker.TileX;
+		f.Key('d', 0, 20);
+		Assert.True(f.Until(() => walker.TileX > x && !walker.IsMoving));
+		Assert.Null(f.Sent("changeJob", 10));
+		f.H.Call("SetFeatureEnabled", "keyboardWalk", false);
 		f.Push("captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
 		Assert.True(f.Until(() => f.H.Get<bool>("isFetching")));
 		foreach (char c in "a1s2") f.Key(c);
