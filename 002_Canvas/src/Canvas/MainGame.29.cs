@@ -296,10 +296,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         cyx = remaining;
     }
 
-    // The answer's time left runs down with the frames; at zero the dialog shows the timeout and takes no answer.
+    // The answer's time left runs down with the frames (drawn as input is, past the idle draw skip); at zero the dialog
+    // shows the timeout and takes no answer.
     private void TickCaptcha(float dt)
     {
-        if (isFetching && cyv > 0f) cyv = System.Math.Max(0f, cyv - dt);
+        if (!isFetching || cyv <= 0f) return;
+        cyv = System.Math.Max(0f, cyv - dt);
+        lastInputTime = elapsedTime;
     }
 
     private void ClearCaptcha()

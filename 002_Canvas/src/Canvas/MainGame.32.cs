@@ -283,6 +283,7 @@ public partial class MainGame : Game
         if (activePanel == null || (activePanel.Weight -= dt) > 0f) return;
         gameSession?.RespondToRequest(activePanel.Id, false);
         activePanel = null;
+        lastInputTime = elapsedTime; // the closed dialog is drawn away (the idle draw skip)
     }
     private void DrawRequestDialog(Viewport vp)
     {
