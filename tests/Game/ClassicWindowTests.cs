@@ -32,7 +32,7 @@ public class ClassicWindowTests
 		["club"] = (On("isClubPanelOpen"), Press("닫기"), Closed("club", Off("isClubPanelOpen"))),
 		["craft"] = (On("craftingOpen"), Press("닫기"), Closed("craft", Off("craftingOpen"))),
 		["jobnpc"] = (On("isJobDialogOpen"), Press("닫기"), Closed("jobnpc", Off("isJobDialogOpen"))),
-		["request"] = (h => h.Set("activePanel", new App.Region.StatRecord { Id = 5, Summary = "s" }), Press("수락"), Closed("request", h => h.Get<object>("activePanel") == null)),
+		["request"] = (h => h.Set("activePanel", new App.Region.StatRecord { Id = 5, Summary = "s", Weight = 30 }), Press("수락"), Closed("request", h => h.Get<object>("activePanel") == null)),
 		["memo"] = (On("isMemoPanelOpen"), Press("닫기"), Closed("memo", Off("isMemoPanelOpen"))),
 		["block"] = (On("chatOpen"), Press("닫기"), Closed("block", Off("chatOpen"))),
 		["family"] = (On("isFamilyOpen"), Press("혼인신고"), (h, w) => h.Get<App.Region.LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("배우자 닉네임"))),

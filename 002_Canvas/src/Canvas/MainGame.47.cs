@@ -641,12 +641,13 @@ public partial class MainGame : Game
 			if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true;
 			mouseState2 = mouse;
 			borderWidth = mouse.ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
-			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
+			if (!IsUiBlocking() && !isPaused && !isFetching && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login, the chat field, the captcha's answer)
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
 			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
 			UpdateToasts(dt); // received photo bubbles age, expire and take hover
+			TickCaptcha(dt); TickRequest(dt);
 			PollSession();
 			ProcessPendingActions();
 			CheckPendingOperations();
@@ -665,10 +666,10 @@ public partial class MainGame : Game
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
-			if (clickPending && inWorld && !isUiHandled && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle, unless a panel is drawn over it
 			if (clickPending && inWorld && HandleViewerTap(clickPosition)) clickPending = false; // a tap on the open photo viewer closes it (or saves / shares)
-			if (clickPending && inWorld && !isUiHandled && IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; } // the default HUD's mic button
-			if (clickPending && inWorld && !isUiHandled && IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; } // and its photo button
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; } // the default HUD's mic button
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; } // and its photo button
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
@@ -676,6 +677,7 @@ public partial class MainGame : Game
 			(int moveX, int moveY) = GetKeyboardMoveInput(keyboard);
 			walker?.Advance(dt, map, moveX, moveY);
 			foreach (var other in avatarById.Values) other.Motion.Advance(dt, map, 0, 0);
+			ReportWalk();
 			if (inWorld) { ApplyPendingTarget(); UpdateCursorShape(pointerPosition, pointerDown); }
 			TickSaveDelay(dt);
 			TrackWindowBounds();
