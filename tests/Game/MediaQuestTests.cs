@@ -98,6 +98,9 @@ public class MediaQuestTests
 		Assert.All(quests.Cast<object>(), q => Assert.Equal(0, Harness.GetOn<int>(q, "selectedIndex")));
 		// None begun: the newcomer tutorial starts from the quest hint.
 		Assert.True(f.Until(() => h.Get<int>("tutorialStep") == 0));
+		// Its first step, a tap on the floor, walks and moves it on.
+		f.Click(f.Viewport.Width * 3 / 4, f.Viewport.Height / 3);
+		Assert.True(f.Until(() => h.Get<int>("tutorialStep") == 1));
 		object Quest(string code) => quests.Cast<object>().Single(q => Harness.GetOn<string>(q, "title") == code);
 		// What the player says counts toward the chat quest.
 		for (int i = 0; i < 2; i++) h.Call("SubmitInputText", "hi");

@@ -570,6 +570,7 @@ namespace Canvas
                 {
                     hoverTimer = 0f;
                     walker.MoveToPosition(world.ToNumerics(), map);
+                    stepDone = true; // the tutorial's first step: a tap on the floor walks
                 }
             }
         }
