@@ -158,7 +158,7 @@ public sealed class GameServer
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
-    static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
+    static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10, ["ready"] = true }) };
 
     static JsonObject Inventory(Player me) => new()
     {
@@ -303,9 +303,9 @@ public sealed class GameServer
                 break;
             case "storeInWarehouse" or "retrieveFromWarehouse" or "moveInWarehouse" when !me.Guest:
             {
-                int slot = (int)L(t[0] == 'm' ? "from" : "slot"), to = (int)L("to"), at = me.Items.FindIndex(i => i.Id == L("id"));
+                int slot = (int)L(t[0] == 'm' ? "from" : "slot"), to = (int)L(t[0] == 'r' ? "target" : "to"), at = me.Items.FindIndex(i => i.Id == L("id"));
                 if (t[0] == 's' && at >= 0 && !me.Box.ContainsKey(slot)) { me.Box[slot] = me.Items[at]; me.Items.RemoveAt(at); }
-                else if (t[0] != 's' && me.Box.Remove(slot, out var kept)) { if (t[0] == 'r') me.Items.Add(kept); else { if (me.Box.Remove(to, out var there)) me.Box[slot] = there; me.Box[to] = kept; } }
+                else if (t[0] != 's' && me.Box.Remove(slot, out var kept)) { if (t[0] == 'r') { me.Items.Add(kept); if (to >= 0) me.Slots[kept.Id] = to; } else { if (me.Box.Remove(to, out var there)) me.Box[slot] = there; me.Box[to] = kept; } }
                 await SendTo(me, "storage", Storage(me));
                 await SendTo(me, "inventory", Inventory(me));
                 break;

@@ -60,7 +60,7 @@ foreach(var m in flashes){string fc=m.Item1;int fx=m.Item2,fy=m.Item3;bool fr=m.
 // skipped.
 if(!fca.Add(fc))continue;
 floatingLabels.Add((TileCoordToScreen(fx,fy),fr?2:1,fc));}
-foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Motion.TileX,d.Motion.TileY);
+foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Motion.WorldPosition.X,d.Motion.WorldPosition.Y);
 // fca is shared with the flashes, so an avatar already labelled from a flash isn't added twice.
 // Generation 5 avatars bypass this dedupe.
 if(d.Generation==5)floatingLabels.Add((q,3,d.Name));else if(d.SourceIndex>0&&fcn.Contains(d.Name)&&fca.Add(d.Name))floatingLabels.Add((q,fcl.Contains(d.Name)?2:1,d.Name));}}
