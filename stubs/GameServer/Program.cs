@@ -15,6 +15,7 @@ await GameServer.Listen(port);
 sealed class Player
 {
     public int Id; public string Name = ""; public string Map = "00103"; public int X = 10, Y = 10, Job;
+    public readonly Dictionary<int, int> JobLevels = new() { [4] = 2, [5] = 1, [6] = 1, [7] = 1 }; // the jobs held and their levels
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
@@ -55,7 +56,8 @@ public sealed class GameServer
     const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
     const long StallItem = 91; // the item def of the stall (좌판): using it opens the stall where its owner stands
     const long MarriageCost = 100000; // 혼인신고, paid by the proposer
-    static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
+    static readonly (int Id, string Name)[] Jobs = { (1, "Forager"), (2, "Fairy catcher"), (3, "Miner"), (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
+    const long MerchantCost = 100000; // the job agency's price of the merchant (거래사)
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
@@ -279,7 +281,7 @@ public sealed class GameServer
     JsonObject JobList(Player me) => new()
     {
         ["job"] = me.Job,
-        ["jobs"] = new JsonArray(Jobs.Select(j => (JsonNode)new JsonObject { ["id"] = j.Id, ["name"] = j.Name, ["tier"] = 1, ["exp"] = 0, ["level"] = j.Id == 4 ? 2 : 1, ["next"] = 100 }).ToArray())
+        ["jobs"] = new JsonArray(me.JobLevels.OrderBy(j => j.Key).Select(j => (JsonNode)new JsonObject { ["id"] = j.Key, ["name"] = Jobs.First(x => x.Id == j.Key).Name, ["tier"] = 1, ["exp"] = 0, ["level"] = j.Value, ["next"] = 100 }).ToArray())
     };
 
     // Returns true when the connection is to be dropped.
@@ -572,7 +574,20 @@ public sealed class GameServer
                 // Billing: the stand-in never takes payment, so nothing is ever credited.
                 await SendTo(me, "charge", new JsonObject { ["paid"] = false, ["reason"] = "unpaid" });
                 break;
-            case "selectJob" or "changeJob": me.Job = (int)L("job"); await SendTo(me, "jobs", JobList(me)); break;
+            case "selectJob" or "changeJob" when Jobs.Any(j => j.Id == L("job")): // a job not held is taken on (the merchant for its price): the jobs below master level (4) go
+            {
+                int job = (int)L("job");
+                if (!me.JobLevels.ContainsKey(job))
+                {
+                    if (job == 7 && me.Money < MerchantCost) { await SendTo(me, "error", new JsonObject { ["code"] = "bn" }); break; }
+                    if (job == 7) { me.Money -= MerchantCost; await SendTo(me, "myInfo", MyInfo(me)); }
+                    foreach (int left in me.JobLevels.Where(j => j.Value < 4).Select(j => j.Key).ToList()) me.JobLevels.Remove(left);
+                    me.JobLevels[job] = 1;
+                }
+                me.Job = job;
+                await SendTo(me, "jobs", JobList(me));
+                break;
+            }
             case "submitMaterials": // the picked materials' success chance: 30% and 15 more for each one held
                 await SendTo(me, "materials", new JsonObject { ["chance"] = Math.Min(95, 30 + 15 * (Held(me, Ids()) ? Ids().Count() : 0)), ["label"] = "" });
                 break;

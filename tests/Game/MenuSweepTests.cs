@@ -4,10 +4,25 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Menu jobs tried as a user: the map view's people markers (job 22) and the warehouse's take-out into a picked bag cell (job 25).
+// Menu jobs tried as a user: a job taken at the job agency (job 12), the map view's people markers (job 22) and the warehouse's
+// take-out into a picked bag cell (job 25).
 [Collection("Game")]
 public class MenuSweepTests
 {
+	[Fact]
+	public void AJobTakenAtTheAgencyIsHeldAndTheJobsBelowMasterGo()
+	{
+		using var h = new Harness().Connect();
+		var jobs = h.Get<System.Collections.IList>("jobs");
+		Assert.True(h.Pump(() => jobs.Count == 4));
+		// DrawJobAgency's "직업 얻기" on the forager (1): the change warning lists the jobs that go, its "변경" sends the change.
+		h.Call("ConfirmJobChange", 1);
+		Assert.Contains("의장이", h.Get<string>("activeDialogText"));
+		h.Get<Action>("messageAction")();
+		Assert.True(h.Pump(() => h.Get<int>("currentJobId") == 1));
+		Assert.Equal(new[] { 1 }, jobs.Cast<object>().Select(j => Harness.GetOn<int>(j, "strength")));
+	}
+
 	[Fact]
 	public void TheMapViewMarksAnNpcWhereItStands()
 	{
