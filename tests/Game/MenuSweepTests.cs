@@ -4,11 +4,36 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Menu jobs tried as a user: a job taken at the job agency (job 12), the map view's people markers (job 22) and the warehouse's
+// Menu jobs tried as a user: the job strip's reorder and a job taken at the job agency (job 12), the map view's people markers (job 22) and the warehouse's
 // take-out into a picked bag cell (job 25).
 [Collection("Game")]
 public class MenuSweepTests
 {
+	[Fact]
+	public void AJobHeldDownInTheJobPanelsStripIsDraggedToANewPlace()
+	{
+		using var f = new FrameHarness().Enter();
+		f.H.Call("ChangeView", Enum.Parse(typeof(Canvas.MainGame).GetNestedType("InputState", System.Reflection.BindingFlags.NonPublic), "UpperE"), true);
+		Assert.True(f.Until(() => f.H.Get<System.Collections.IList>("jobs").Count == 4));
+		f.Frames(3);
+		// DrawJobPanel: the panel, then the strip of 34-wide job slots at a 40 pitch, 28 in and 128 down from under the title.
+		var v = f.Viewport;
+		int pw = Math.Min(f.Px(254), v.Width - f.Px(16)), ph = Math.Min(f.Px(208) + f.Px(26), v.Height - f.Px(24));
+		var off = (Vector2)f.H.Call("GetPanelOffset", "job", pw, ph, v, 12);
+		int x = (v.Width - pw) / 2 + (int)off.X + f.Px(28) + f.Px(17), y = (v.Height - ph) / 2 + (int)off.Y + f.Px(26) + f.Px(128) + f.Px(17);
+		// A press held 400 ms on the first slot (the tailor, 4) picks it up; released over the fourth slot, it is put there.
+		var press = typeof(FrameHarness).GetMethod("Press", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+		f.Move(x, y);
+		press.Invoke(f, new object[] { true });
+		Thread.Sleep(450);
+		f.Frames(3);
+		Assert.Equal(4, f.H.Get<int>("draggedJobId"));
+		f.Move(x + 3 * f.Px(40), y);
+		press.Invoke(f, new object[] { false });
+		f.Frames(2);
+		Assert.Equal(new[] { 5, 6, 7, 4 }, f.H.Get<List<int>>("jobOrder").Take(4));
+	}
+
 	[Fact]
 	public void AJobTakenAtTheAgencyIsHeldAndTheJobsBelowMasterGo()
 	{

@@ -120,10 +120,10 @@ public partial class MainGame : Game
             // units of scroll; it is 0 when everything fits.
             float maxScroll = Math.Max(0, order.Count * layout.dza - (layout.dza - slotSize) - layout.dyz.Width);
             jobScrollOffset = MathHelper.Clamp(jobScrollOffset, 0f, maxScroll);
-            // wasPointerDown is updated only here, so the press edge depends on this line running
-            // once per drawn frame.
-            bool justPressed = pointerDown && !wasPointerDown;
-            wasPointerDown = pointerDown;
+            // jobStripWasDown is updated only here (UpdatePointerState keeps wasPointerDown for its
+            // own edge), so the press edge depends on this line running once per drawn frame.
+            bool justPressed = pointerDown && !jobStripWasDown;
+            jobStripWasDown = pointerDown;
             if (justPressed && UiRenderer.Contains(layout.dyz, pointerPosition))
             {
                 isDraggingJobs = true;

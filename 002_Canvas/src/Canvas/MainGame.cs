@@ -1546,6 +1546,7 @@ exit 0
     private long pressStartTicks;
     private int draggedJobId;
     private bool wasPointerDown;
+    private bool jobStripWasDown;
     private readonly List<int> jobOrder;
     private double gaugeValue;
     private double heatLevel;
