@@ -593,6 +593,7 @@ public sealed class GameServer
             case "cancelCooking" or "endCooking": me.Craft = null; await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
             case "requestQuests": await SendTo(me, "quests", new JsonObject { ["all"] = false, ["skip"] = false, ["tasks"] = new JsonArray() }); break;
             case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
+            case "sendAdConsent": await SendTo(me, "adConsent", new JsonObject { ["ads"] = d["ads"]?.GetValue<bool>() == true, ["night"] = d["night"]?.GetValue<bool>() == true }); break; // the settings' ad and night notice choice, as sent
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
                 await SendTo(me, "awards", new JsonObject { ["of"] = t == "requestOwnAwards" ? "" : (owner ?? me).Name, ["awards"] = new JsonArray() });
