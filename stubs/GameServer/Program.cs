@@ -24,7 +24,7 @@ sealed class Player
     public string Captcha = ""; public int CaptchaTries; public DateTime CaptchaDue; // the open anti-macro code ("" = none), the tries left, its deadline
     public List<long> Craft; public bool Cooking; public string HouseMap = "00103"; // the materials of the craft under way; the map whose outskirts hold the house
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
-    public string Account = ""; // the sign-in token (a member's synced settings are kept under it)
+    public string Account = ""; // the sign-in token, else the device id: its ad notice choice (and a member's synced settings) are kept under it
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public readonly Dictionary<int, (long Id, long Type, int Count)> PetBag = new(); public readonly HashSet<long> PetWear = new(); // the pet's bag (PetSlots slots) and the ids it wears
@@ -60,6 +60,7 @@ public sealed class GameServer
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
     readonly ConcurrentDictionary<string, string> synced = new(); // the synced settings (saveSettings) by account
+    readonly ConcurrentDictionary<string, (bool Ads, bool Night)> consents = new(); // the ad and night notice choice (sendAdConsent) by account
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
@@ -121,7 +122,7 @@ public sealed class GameServer
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         foreach (var (def, n, slot, x) in new[] { (StallItem, 1, 27, new JsonObject { ["name"] = "좌판" }), (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a stall, a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
-        me.Account = (string)d["token"] ?? "";
+        me.Account = me.Guest ? (string)d["device"] ?? "" : (string)d["token"];
         players[me.Id] = me;
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
@@ -132,6 +133,7 @@ public sealed class GameServer
         await Arrive(me);
         await SendTo(me, "inventory", Inventory(me));
         await SendTo(me, "myInfo", MyInfo(me));
+        await SendTo(me, "adConsent", new JsonObject { ["prompt"] = !consents.TryGetValue(me.Account, out var consent), ["ads"] = consent.Ads, ["night"] = consent.Night }); // prompt: no choice made yet
         if (!me.Guest) await SendTo(me, "settings", new JsonObject { ["settings"] = synced.GetValueOrDefault(me.Account, "") }); // a guest has no account to keep them: no sync
         return me;
     }
@@ -598,7 +600,10 @@ public sealed class GameServer
             case "requestQuests": await SendTo(me, "quests", new JsonObject { ["all"] = false, ["skip"] = false, ["tasks"] = new JsonArray() }); break;
             case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
             case "saveSettings" when !me.Guest: synced[me.Account] = S("settings"); break;
-            case "sendAdConsent": await SendTo(me, "adConsent", new JsonObject { ["ads"] = d["ads"]?.GetValue<bool>() == true, ["night"] = d["night"]?.GetValue<bool>() == true }); break; // the settings' ad and night notice choice, as sent
+            case "sendAdConsent": // the settings' ad and night notice choice
+                consents[me.Account] = (d["ads"]?.GetValue<bool>() == true, d["night"]?.GetValue<bool>() == true);
+                await SendTo(me, "adConsent", new JsonObject { ["ads"] = consents[me.Account].Ads, ["night"] = consents[me.Account].Night });
+                break;
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
                 await SendTo(me, "awards", new JsonObject { ["of"] = t == "requestOwnAwards" ? "" : (owner ?? me).Name, ["awards"] = new JsonArray() });

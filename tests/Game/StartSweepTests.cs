@@ -7,16 +7,22 @@ namespace Tests.Game;
 public class StartSweepTests
 {
 	[Fact]
-	public void AdAndNightNoticeTogglesTakeTheServersAnswer()
+	public void AdAndNightNoticeTogglesTakeTheServersAnswerAndComeBackAtTheNextLogin()
 	{
-		using var h = new Harness().Frame().Connect();
-		h.Call("ToggleAdsOptIn");
-		Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")), "the ad toggle stays off");
-		h.Call("RequestNightOptIn");
-		Assert.True(h.Pump(() => h.Get<bool>("nightNotifyEnabled")), "the night toggle stays off");
-		// Ads off takes the night notices with them.
-		h.Call("ToggleAdsOptIn");
-		Assert.True(h.Pump(() => !h.Get<bool>("adNotifyEnabled") && !h.Get<bool>("nightNotifyEnabled")));
+		using (var h = new Harness().Frame().Connect())
+		{
+			h.Call("ToggleAdsOptIn");
+			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")), "the ad toggle stays off");
+			h.Call("RequestNightOptIn");
+			Assert.True(h.Pump(() => h.Get<bool>("nightNotifyEnabled")), "the night toggle stays off");
+		}
+		using (var h = new Harness().Frame().Connect())
+		{
+			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled") && h.Get<bool>("nightNotifyEnabled")), "the choice is not kept");
+			// Ads off takes the night notices with them.
+			h.Call("ToggleAdsOptIn");
+			Assert.True(h.Pump(() => !h.Get<bool>("adNotifyEnabled") && !h.Get<bool>("nightNotifyEnabled")));
+		}
 	}
 
 	[Fact]
