@@ -754,6 +754,7 @@ public sealed class GameServer
         foreach (var o in players.Values) { o.Friends.Remove(me.Id); if (o.Spouse == me) { o.Spouse = null; o.Room = false; o.Children = new(); } }
         lock (clubs) { clubs.RemoveAll(c => c.Owner == me.Id); foreach (var c in clubs) c.Members.Remove(me.Id); }
         clubOrder.TryRemove(me.Id, out _);
+        synced.TryRemove(me.Account, out _); consents.TryRemove(me.Account, out _); // the kept settings and notice choice
     }
 
     static async Task SendTo(Player to, string kind, JsonObject d, byte[] audio = null)
