@@ -24,11 +24,16 @@ sealed class Player
     public string Captcha = ""; public int CaptchaTries; public DateTime CaptchaDue; // the open anti-macro code ("" = none), the tries left, its deadline
     public List<long> Craft; public bool Cooking; public string HouseMap = "00103"; // the materials of the craft under way; the map whose outskirts hold the house
     public CancellationTokenSource Refine; // the refine under way (the repairFlush cancel stops it)
-    public string Account = ""; // the sign-in token, else the device id: its ad notice choice (and a member's synced settings) are kept under it
     public int AptRoom, AptKind; public string AptMap = ""; // the own apartment room (0 = none), its kind (index into Rooms) and its lobby's map
     public readonly Dictionary<long, int> Slots = new(); public int Cap = 30; // bag slots by item id (given lazily, lowest free), bag size
     public readonly Dictionary<int, (long Id, long Type, int Count)> PetBag = new(); public readonly HashSet<long> PetWear = new(); // the pet's bag (PetSlots slots) and the ids it wears
+    public readonly Dictionary<string, int> Quests = new(); public bool QuestsSkipped; // newcomer quest counts by code; the list dismissed
+    public readonly ConcurrentDictionary<string, int> Earned = new(); public List<(string Code, bool Hidden)> AwardOrder = new(); // award counts by code; the order and hidden flags the player saved
+    public bool Ads, Night; // the ad and night notification consent
     public WebSocket Socket; public long Seq; public readonly SemaphoreSlim Lock = new(1, 1);
+    public readonly HashSet<int> Blocked = new(); public readonly HashSet<string> Refused = new(); // the players this one blocks, the requests it refuses (setOption keys)
+    public string Key = ""; // the account token, else the device id: what a ban holds on to
+    public string QueueFor; public bool OnQueueScreen; // the crowded map asked for (in line once keepWaiting), whether its queue screen shows
 }
 
 public sealed class GameServer
@@ -59,12 +64,14 @@ public sealed class GameServer
     static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
-    readonly ConcurrentDictionary<string, string> synced = new(); // the synced settings (saveSettings) by account
-    readonly ConcurrentDictionary<string, (bool Ads, bool Night)> consents = new(); // the ad and night notice choice (sendAdConsent) by account
+    readonly ConcurrentDictionary<string, string> synced = new(); // the synced settings (saveSettings) by Player.Key
+    readonly ConcurrentDictionary<string, (bool Ads, bool Night)> consents = new(); // the ad and night notice choice (sendAdConsent) by Player.Key
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
+    readonly ConcurrentDictionary<string, (DateTime Until, string Reason)> bans = new(); // by Player.Key: a reported player is banned for an hour
+    readonly List<Player> line = new(); // the players waiting for a crowded map, in order
     int nextId = 1000; long nextItem = 1;
 
     List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)> Shop(string id) => shops.GetOrAdd(id, _ => new());
@@ -106,6 +113,7 @@ public sealed class GameServer
         catch (Exception e) when (e is WebSocketException || e is JsonException) { }
         if (me != null) { players.TryRemove(me.Id, out _); if (me.Partner != null) me.Partner.Partner = null; }
         if (me != null) await Leave(me);
+        if (me != null) { lock (line) line.Remove(me); await Admit(me.Map); await Positions(me.QueueFor); }
     }
 
     async Task<Player> Login(WebSocket ws, JsonObject d)
@@ -116,15 +124,20 @@ public sealed class GameServer
             await SendTo(new Player { Socket = ws }, "underage", new JsonObject { ["reason"] = "underage" });
             return null;
         }
-        var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws };
-        me.Name = "player" + me.Id; me.Guest = ((string)d["token"] ?? "").Length == 0;
+        string key = ((string)d["token"] ?? "").Length > 0 ? (string)d["token"] : (string)d["device"] ?? "";
+        if (key.Length > 0 && bans.TryGetValue(key, out var ban) && ban.Until > DateTime.UtcNow) // a banned account gets the ban's end, reason and seconds left, and no more
+        {
+            await SendTo(new Player { Socket = ws }, "welcome", new JsonObject { ["id"] = 0, ["banned"] = true, ["update"] = false, ["version"] = 0, ["banUntil"] = ban.Until.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), ["banReason"] = ban.Reason, ["banSecs"] = (long)(ban.Until - DateTime.UtcNow).TotalSeconds });
+            return null;
+        }
+        var me = new Player { Id = Interlocked.Increment(ref nextId), Socket = ws, Key = key };
+        me.Guest = ((string)d["token"] ?? "").Length == 0; me.Name = me.Guest && birth.Length > 0 ? "손님" : "player" + me.Id; // a new guest is 손님 until it names itself
         me.House = !me.Guest; // a member starts with a house (리치빌) in the outskirts: a move to an apartment lobby empties it, the owner may sell it
         me.Items.Add((Interlocked.Increment(ref nextItem), 1, 3));
         foreach (var (def, n, slot, x) in new[] { (StallItem, 1, 27, new JsonObject { ["name"] = "좌판" }), (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a stall, a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
-        me.Account = me.Guest ? (string)d["device"] ?? "" : (string)d["token"];
         players[me.Id] = me;
-        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
+        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
         await SendTo(me, "playerState", PlayerState(me));
         await SendTo(me, "jobs", JobList(me));
@@ -133,8 +146,9 @@ public sealed class GameServer
         await Arrive(me);
         await SendTo(me, "inventory", Inventory(me));
         await SendTo(me, "myInfo", MyInfo(me));
-        await SendTo(me, "adConsent", new JsonObject { ["prompt"] = !consents.TryGetValue(me.Account, out var consent), ["ads"] = consent.Ads, ["night"] = consent.Night }); // prompt: no choice made yet
-        if (!me.Guest) await SendTo(me, "settings", new JsonObject { ["settings"] = synced.GetValueOrDefault(me.Account, "") }); // a guest has no account to keep them: no sync
+        (me.Ads, me.Night) = consents.GetValueOrDefault(me.Key);
+        await SendTo(me, "adConsent", new JsonObject { ["prompt"] = !consents.ContainsKey(me.Key), ["ads"] = me.Ads, ["night"] = me.Night }); // prompt: no choice made yet
+        if (!me.Guest) await SendTo(me, "settings", new JsonObject { ["settings"] = synced.GetValueOrDefault(me.Key, "") }); // a guest has no account to keep them: no sync
         return me;
     }
 
@@ -153,6 +167,54 @@ public sealed class GameServer
         await SendTo(me, "overlays", new JsonObject { ["list"] = new JsonArray(new JsonObject { ["id"] = 1, ["text"] = "e", ["layer"] = 82, ["x"] = 14, ["y"] = 9 }, new JsonObject { ["id"] = 2, ["text"] = "e", ["layer"] = 82, ["x"] = 20, ["y"] = 9 }) }); // 2: the apartment lobby
         foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me));
         await SendTo(me, "mapItems", MapItems(me.Map));
+        foreach (var (id, b) in boards.Where(x => BoardMap(x.Key) == me.Map && x.Value.AdUntil > 0).ToList()) await SendTo(me, "billboard", Billboard(id, b));
+    }
+
+    // Each billboard's auction (job 32), by board id: the ad up now (owner, photo, link, end) and the highest bid for the
+    // turn after it; when the ad ends the highest bid goes up for AdSecs, or the board empties.
+    sealed class Board { public string AdName = "", AdImg = "", AdLink = "", TopImg = "", TopLink = ""; public long AdUntil, TopBid; public Player Top; }
+    readonly ConcurrentDictionary<string, Board> boards = new();
+    const long MinBid = 1000, AdSecs = 24 * 3600;
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    static long Need(Board b) => b.Top == null ? MinBid : b.TopBid + Math.Max(MinBid, b.TopBid / 10);
+    static string BoardMap(string id) => long.TryParse(id, out long n) ? (n - 1_000_000).ToString("D5") : "";
+    static JsonObject Billboard(string id, Board b) => new() { ["board"] = id, ["img"] = b.AdImg, ["name"] = b.AdName, ["link"] = b.AdLink, ["until"] = b.AdUntil };
+    static JsonObject BoardState(string id, Board b, Player me) => new() { ["board"] = id, ["ends"] = b.AdUntil, ["top"] = b.TopBid, ["need"] = Need(b), ["adUntil"] = b.AdUntil, ["topName"] = b.Top?.Name ?? "", ["adName"] = b.AdName, ["mine"] = b.Top == me ? 1 : 0, ["adLive"] = b.AdUntil == 0 ? 1 : 0 };
+    async Task<Board> OpenBoard(string id)
+    {
+        var b = boards.GetOrAdd(id, _ => new Board()); bool turned = false;
+        lock (b) if (b.AdUntil > 0 && b.AdUntil <= Now) { (b.AdName, b.AdImg, b.AdLink, b.AdUntil) = b.Top == null ? ("", "", "", 0) : (b.Top.Name, b.TopImg, b.TopLink, Now + AdSecs); (b.Top, b.TopBid, turned) = (null, 0, true); }
+        if (turned) await ToMap(BoardMap(id), "billboard", Billboard(id, b));
+        return b;
+    }
+
+    // The newcomer quests (code, title, description, count to reach) and the message kinds that count toward each; the
+    // awards (code, title, description, count to reach): praises received and guests at the own apartment room.
+    static readonly (string Code, string Title, string Desc, int Max, string[] Kinds)[] Quests =
+    {
+        ("chat", "인사하기", "채팅으로 세 번 말해 보세요", 3, new[] { "chat", "sendChat" }),
+        ("job", "직업 구하기", "직업 소개소에서 직업을 골라 보세요", 1, new[] { "selectJob", "changeJob" }),
+        ("friend", "친구 신청", "다른 사람에게 친구 신청을 해 보세요", 1, new[] { "sendFriendRequest", "friendWith" }),
+        ("praise", "칭찬하기", "다른 사람의 카드에서 칭찬을 눌러 보세요", 1, new[] { "sendPraise" }),
+    };
+    static readonly (string Code, string Title, string Desc, int Max)[] Awards = { ("praise", "칭찬 받기", "칭찬을 받았어요", 10), ("housewarming", "집들이", "내 방에 손님이 왔어요", 5) };
+    static JsonObject QuestList(Player me) => new()
+    {
+        ["all"] = Quests.All(q => me.Quests.GetValueOrDefault(q.Code) >= q.Max), ["skip"] = me.QuestsSkipped,
+        ["tasks"] = new JsonArray(Quests.Select(q => (JsonNode)new JsonObject { ["code"] = q.Code, ["title"] = q.Title, ["desc"] = q.Desc, ["cur"] = me.Quests.GetValueOrDefault(q.Code), ["max"] = q.Max, ["done"] = me.Quests.GetValueOrDefault(q.Code) >= q.Max }).ToArray())
+    };
+    async Task Progress(Player me, string kind)
+    {
+        bool counted = false;
+        foreach (var q in Quests.Where(q => !me.QuestsSkipped && q.Kinds.Contains(kind) && me.Quests.GetValueOrDefault(q.Code) < q.Max)) { me.Quests[q.Code] = me.Quests.GetValueOrDefault(q.Code) + 1; counted = true; }
+        if (counted) await SendTo(me, "quests", QuestList(me));
+    }
+    // The awards a player has a count in, in their saved order; another player's view leaves the hidden ones out.
+    static JsonObject AwardList(Player p, bool own)
+    {
+        var list = Awards.Where(a => p.Earned.GetValueOrDefault(a.Code) > 0).Select(a => (a, At: p.AwardOrder.FindIndex(o => o.Code == a.Code), Hidden: p.AwardOrder.Any(o => o.Code == a.Code && o.Hidden)))
+            .Where(x => own || !x.Hidden).OrderBy(x => x.Hidden).ThenBy(x => (uint)x.At).ToList();
+        return new() { ["of"] = own ? "" : p.Name, ["awards"] = new JsonArray(list.Select((x, i) => (JsonNode)new JsonObject { ["id"] = x.a.Code, ["code"] = x.a.Code, ["title"] = x.a.Title, ["desc"] = x.a.Desc, ["cur"] = p.Earned[x.a.Code], ["max"] = x.a.Max, ["ord"] = i, ["done"] = p.Earned[x.a.Code] >= x.a.Max, ["hidden"] = x.Hidden }).ToArray()) };
     }
 
     // The items on a map: its billboard (kind "e", frame set 52; the board's id is the item's) and what players placed there
@@ -162,6 +224,32 @@ public sealed class GameServer
     JsonObject MapItems(string map) => new() { ["list"] = new JsonArray(placed.Values.Where(p => p.Map == map).Select(p => (JsonNode)MapItem(p.Item.Id, "jm", p.Item.Type, p.X, p.Y)).Prepend(MapItem(1_000_000 + int.Parse(map), "e", 52, 22, 4)).ToArray()) };
     async Task ToMap(string map, string kind, JsonObject d) { foreach (var o in players.Values.Where(o => o.Map == map).ToList()) await SendTo(o, kind, d); }
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
+
+    // The crowded map: the Harbor holds one player; the others wait in line (keepWaiting) and go in, in order, as places free up.
+    static int Capacity(string map) => map == "00105" ? 1 : int.MaxValue;
+    int Place(Player me) { lock (line) { var l = line.Where(w => w.QueueFor == me.QueueFor).ToList(); return l.IndexOf(me) + 1; } }
+    JsonObject Queue(Player me) => new() { ["place"] = Maps.FirstOrDefault(m => m.Num == me.QueueFor).Name ?? "", ["position"] = Place(me) };
+    // Each one waiting for the map gets its place: on the queue screen as "queue", in the world as "queueLeft".
+    async Task Positions(string map)
+    {
+        List<Player> waiting; lock (line) waiting = line.Where(w => w.QueueFor == map).ToList();
+        foreach (var w in waiting) await SendTo(w, w.OnQueueScreen ? "queue" : "queueLeft", Queue(w));
+    }
+    // While the map has room, the first in line for it moves in (its queue screen or banner closes).
+    async Task Admit(string map)
+    {
+        Player next;
+        lock (line) { next = players.Values.Count(o => o.Map == map) < Capacity(map) ? line.FirstOrDefault(w => w.QueueFor == map) : null; line.Remove(next); }
+        if (next == null) return;
+        string from = next.Map;
+        await Leave(next);
+        (next.Map, next.QueueFor, next.OnQueueScreen) = (map, null, false);
+        await SendTo(next, "queueLeft", new JsonObject());
+        await SendTo(next, "map", MapPayload(next));
+        await Arrive(next);
+        await Positions(map);
+        await Admit(from);
+    }
 
     // One skill ("wave", 10 stamina) that can be used while the stamina lasts.
     static JsonObject PlayerState(Player me) => new() { ["userStamina"] = me.Stamina, ["userLevel"] = 1, ["userExpLevel"] = 1, ["skills"] = new JsonArray(new JsonObject { ["id"] = "wave", ["name"] = "Wave", ["level"] = 1, ["expLevel"] = 1, ["stamina"] = 10, ["targetType"] = 0, ["canUse"] = me.Stamina >= 10 }) };
@@ -279,7 +367,7 @@ public sealed class GameServer
     JsonObject NoteList(Player me)
     {
         lock (notes)
-            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
+            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).OrderByDescending(n => n.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
     }
 
     JsonObject JobList(Player me) => new()
@@ -300,6 +388,7 @@ public sealed class GameServer
             (me.Captcha, me.CaptchaTries, me.CaptchaDue) = (Random.Shared.Next(10000).ToString("D4"), 3, DateTime.Now.AddSeconds(60));
             await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng(me.Captcha), ["secs"] = 60, ["length"] = me.Captcha.Length });
         }
+        await Progress(me, t);
         switch (t)
         {
             case "logout": return true;
@@ -329,11 +418,11 @@ public sealed class GameServer
             case "removeShopListing": lock (Shop(S("shop"))) Shop(S("shop")).RemoveAll(x => x.Id == L("listing")); await SendTo(me, "shopAdmin", ShopAdmin(S("shop"))); break;
             case "chat" when S("text").StartsWith("/방송쿠폰 ") && me.Items.FindIndex(i => i.Type == BroadcastCoupon) is int c and >= 0: // one coupon broadcasts to everyone
                 me.Items[c] = (me.Items[c].Id, BroadcastCoupon, me.Items[c].Count - 1); me.Items.RemoveAll(i => i.Count <= 0);
-                foreach (var o in players.Values.ToList()) await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text")[6..] });
+                foreach (var o in players.Values.Where(o => !o.Blocked.Contains(me.Id)).ToList()) await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text")[6..] });
                 await SendTo(me, "inventory", Inventory(me));
                 break;
             case "chat" or "sendChat":
-                foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
+                foreach (var o in players.Values.Where(o => o.Map == me.Map && !o.Blocked.Contains(me.Id)).ToList())
                     await SendTo(o, "chat", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 break;
             case "moveTo":
@@ -341,12 +430,35 @@ public sealed class GameServer
                 foreach (var o in players.Values.Where(o => o.Map == me.Map).ToList())
                     await SendTo(o, "move", new JsonObject { ["id"] = me.Id, ["x"] = me.X, ["y"] = me.Y });
                 break;
+            case "travelTo" when S("map") != me.Map && players.Values.Count(o => o.Map == S("map")) >= Capacity(S("map")): // crowded: the queue screen (pick another map, or wait)
+                lock (line) if (me.QueueFor != S("map")) line.Remove(me);
+                (me.QueueFor, me.OnQueueScreen) = (S("map"), true);
+                await SendTo(me, "queue", Queue(me));
+                break;
             case "travelTo":
+            {
                 await Leave(me);
+                string left = me.Map;
                 if (Maps.Any(m => m.Num == S("map"))) me.Map = S("map");
                 await SendTo(me, "map", MapPayload(me));
                 await Arrive(me);
+                if (me.OnQueueScreen) { me.OnQueueScreen = false; await SendTo(me, "queueLeft", Queue(me)); } // still in line: the banner shows the place
+                await Admit(left);
                 break;
+            }
+            case "keepWaiting" when me.QueueFor != null:
+                lock (line) if (!line.Contains(me)) line.Add(me);
+                await SendTo(me, "queue", Queue(me));
+                break;
+            case "leaveQueue" or "cancelQueue" when me.QueueFor != null: // the screen's 대기 취소 (the screen stays), the banner's 취소
+            {
+                string map = me.QueueFor;
+                lock (line) line.Remove(me);
+                if (t == "cancelQueue") me.QueueFor = null;
+                await SendTo(me, t == "cancelQueue" ? "queueLeft" : "queue", t == "cancelQueue" ? new JsonObject() : Queue(me));
+                await Positions(map);
+                break;
+            }
             case "requestStalls": // the open stalls on this map: where they stand, how many offers, the cheapest, the first item's name
                 await SendTo(me, "map", MapPayload(me));
                 await SendTo(me, "stalls", new JsonObject { ["stalls"] = new JsonArray(Others(me).Prepend(me).Where(o => o.StallOpen).Select(o => (JsonNode)new JsonObject { ["seller"] = o.Id, ["name"] = o.Name, ["cx"] = o.X, ["cy"] = o.Y, ["count"] = Offers(o).Count(), ["minPrice"] = Offers(o).Select(x => x.Price).DefaultIfEmpty().Min(), ["preview"] = string.Join(", ", Offers(o).Select(x => "item " + x.Item.Type)) }).ToArray()) });
@@ -395,7 +507,7 @@ public sealed class GameServer
                 break;
             }
             case "sendTradeRequest" or "tradeWith" or "sendFriendRequest" or "friendWith" when d["accepted"] is null: // asks the other player first
-                if (players.TryGetValue((int)L("player"), out var asked) && asked != me)
+                if (players.TryGetValue((int)L("player"), out var asked) && asked != me && !asked.Blocked.Contains(me.Id) && !asked.Refused.Contains(t is "sendTradeRequest" or "tradeWith" ? "blockExchange" : "blockFriend")) // a blocker or a refusal of the kind hears nothing
                 {
                     long ask = Interlocked.Increment(ref nextItem);
                     asks[ask] = (t, me, asked);
@@ -483,7 +595,7 @@ public sealed class GameServer
             case "refreshFamily": await SendTo(me, "family", Family(me)); await SendTo(me, "myInfo", MyInfo(me)); break; // also the myinfo window's request
             case "propose" when d["accepted"] is null: // asks the named player first; the proposer pays the registration (the client's 혼인신고 100,000 BN)
                 if (me.Money < MarriageCost) await SendTo(me, "error", new JsonObject { ["code"] = "bn" });
-                else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null) is { } wooed)
+                else if (players.Values.FirstOrDefault(o => o.Name == S("name") && o != me && o.Spouse == null && !o.Blocked.Contains(me.Id)) is { } wooed)
                 {
                     long ask = Interlocked.Increment(ref nextItem);
                     asks[ask] = (t, me, wooed);
@@ -533,7 +645,8 @@ public sealed class GameServer
                 await SendTo(me, "nameShop", new JsonObject { ["shortDays"] = 7, ["longDays"] = 30, ["needAccount"] = me.Guest, ["items"] = new JsonArray(new[] { ("gold", "Gold", "color: #ffd700", 1, 30, 100), ("sunset", "Sunset", "color: linear-gradient(90deg, #ff5e62, #ff9966)", 2, 50, 150), ("rainbow", "Rainbow", "color: rainbow; animation: flow 3s", 3, 80, 250) }.Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2, ["style"] = x.Item3, ["tier"] = x.Item4, ["price1"] = x.Item5, ["price2"] = x.Item6 }).ToArray()) });
                 break;
             case "enterBuilding" when L("id") == 2:
-            case "ringDoorbell" or "visitRoom": // a room has no inside here: the lobby as it is
+            case "ringDoorbell" or "visitRoom": // a room has no inside here: the lobby as it is; a guest at another's room counts toward its owner's housewarming award
+                if (players.Values.FirstOrDefault(o => o != me && o.AptRoom > 0 && o.AptRoom == L("room") && o.AptMap == me.Map) is { } roomHost) roomHost.Earned.AddOrUpdate("housewarming", 1, (_, n) => n + 1);
                 await SendTo(me, "apartment", Apartment(me));
                 break;
             case "buyRoom" or "buyApartment" or "remodelRoom" or "remodelApartment" or "moveHouse" or "moveIn" when me.AptRoom > 0 || t.StartsWith("buy"):
@@ -597,22 +710,24 @@ public sealed class GameServer
                 break;
             }
             case "cancelCooking" or "endCooking": me.Craft = null; await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
-            case "requestQuests": await SendTo(me, "quests", new JsonObject { ["all"] = false, ["skip"] = false, ["tasks"] = new JsonArray() }); break;
-            case "dismissQuests": await SendTo(me, "quests", new JsonObject { ["all"] = true }); break;
-            case "saveSettings" when !me.Guest: synced[me.Account] = S("settings"); break;
-            case "sendAdConsent": // the settings' ad and night notice choice
-                consents[me.Account] = (d["ads"]?.GetValue<bool>() == true, d["night"]?.GetValue<bool>() == true);
-                await SendTo(me, "adConsent", new JsonObject { ["ads"] = consents[me.Account].Ads, ["night"] = consents[me.Account].Night });
-                break;
+            case "requestQuests": await SendTo(me, "quests", QuestList(me)); break;
+            case "dismissQuests": me.QuestsSkipped = true; await SendTo(me, "quests", QuestList(me)); break;
+            case "saveSettings" when !me.Guest: synced[me.Key] = S("settings"); break;
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
-                await SendTo(me, "awards", new JsonObject { ["of"] = t == "requestOwnAwards" ? "" : (owner ?? me).Name, ["awards"] = new JsonArray() });
+                await SendTo(me, "awards", AwardList(owner ?? me, t == "requestOwnAwards"));
                 break;
+            case "saveAwardOrder": me.AwardOrder = d["order"]?.AsArray().Select(e => ((string)e?[0] ?? "", e?[1]?.GetValue<bool>() == true)).ToList() ?? new(); break;
+            case "sendPraise" when players.TryGetValue((int)L("player"), out var praised) && praised != me: // counted toward the praised player's award; the answer is their awards
+                praised.Earned.AddOrUpdate("praise", 1, (_, n) => n + 1);
+                await SendTo(me, "awards", AwardList(praised, false));
+                break;
+            case "sendAdConsent": me.Ads = d["ads"]?.GetValue<bool>() == true; me.Night = d["night"]?.GetValue<bool>() == true; consents[me.Key] = (me.Ads, me.Night); await SendTo(me, "adConsent", new JsonObject { ["prompt"] = false, ["ads"] = me.Ads, ["night"] = me.Night }); break;
             case "requestMemo": await SendTo(me, "memo", new JsonObject { ["player"] = L("player"), ["text"] = memos.GetValueOrDefault(me.Id + ":" + L("player"), "") }); break;
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
-            case "sendPeerMessage" or "sendNamedMessage":
+            case "sendPeerMessage" or "sendNamedMessage" or "sendGroupMessage": // to a player by id (a thread's reply), name, or the card's session id (group)
             {
-                var to = players.Values.FirstOrDefault(o => o.Id == L("player") || o.Name == S("name"));
+                var to = players.Values.FirstOrDefault(o => (o.Id == L("player") || o.Id == L("group") || o.Name == S("name")) && !o.Blocked.Contains(me.Id) && !o.Refused.Contains("blockNote")); // not to a blocker or one refusing notes
                 if (to != null) lock (notes) notes.Add((notes.Count + 1, me.Id, to.Id, S("text"), DateTime.Now.ToString("yyyy-MM-dd HH:mm")));
                 if (to != null) await SendTo(to, "note", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["text"] = S("text") });
                 await SendTo(me, "mailSent", new JsonObject { ["req"] = L("req"), ["ok"] = to != null });
@@ -625,15 +740,28 @@ public sealed class GameServer
                 await SendTo(me, "nickname", new JsonObject { ["ok"] = free, ["name"] = S("name"), ["message"] = free ? "" : "taken" });
                 break;
             }
-            case "requestBoard":
-                await SendTo(me, "board", new JsonObject { ["board"] = S("id"), ["ends"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), ["top"] = 0, ["need"] = 1000, ["adUntil"] = 0, ["topName"] = "", ["adName"] = "", ["mine"] = 0, ["adLive"] = 0 });
-                break;
+            case "requestBoard": await SendTo(me, "board", BoardState(S("id"), await OpenBoard(S("id")), me)); break;
             case "placeBid":
             {
-                bool ok = L("bid") > 0 && me.Money >= L("bid");
-                if (ok) me.Money -= L("bid");
+                // On an empty board the bid goes up at once for AdSecs; while an ad is up it is a bid for the next turn,
+                // held until outbid (then given back). A raise of one's own top bid spends only the difference.
+                var b = await OpenBoard(S("board")); long bid = L("bid"); bool ok, up = false; Player outbid = null;
+                lock (b)
+                {
+                    ok = bid >= Need(b) && me.Money + (b.Top == me ? b.TopBid : 0) >= bid;
+                    if (ok)
+                    {
+                        if (b.Top != null) { b.Top.Money += b.TopBid; outbid = b.Top == me ? null : b.Top; }
+                        me.Money -= bid;
+                        if (up = b.AdUntil == 0) (b.AdName, b.AdImg, b.AdLink, b.AdUntil, b.Top, b.TopBid) = (me.Name, S("photo"), S("text"), Now + AdSecs, null, 0);
+                        else (b.Top, b.TopBid, b.TopImg, b.TopLink) = (me, bid, S("photo"), S("text"));
+                    }
+                }
                 await SendTo(me, "boardResult", new JsonObject { ["ok"] = ok ? 1 : 0 });
+                if (up) await ToMap(BoardMap(S("board")), "billboard", Billboard(S("board"), b));
+                await SendTo(me, "board", BoardState(S("board"), b, me));
                 await SendTo(me, "myInfo", MyInfo(me));
+                if (outbid != null) await SendTo(outbid, "myInfo", MyInfo(outbid));
                 break;
             }
             case "captcha" when me.Captcha.Length > 0:
@@ -658,7 +786,7 @@ public sealed class GameServer
                 await SendTo(me, "friends", FriendList(me));
                 break;
             case "requestProfile" when players.TryGetValue((int)L("player"), out var shown): // the player card: job, spouse, titles
-                await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = false, ["titles"] = new JsonArray() });
+                await SendTo(me, "profile", new JsonObject { ["id"] = shown.Id, ["job"] = Jobs.FirstOrDefault(j => j.Id == shown.Job).Name ?? "", ["spouse"] = shown.Spouse?.Name ?? "", ["blocked"] = me.Blocked.Contains(shown.Id), ["titles"] = new JsonArray() });
                 break;
             case "moveItem" when me.Items.FindIndex(i => i.Id == L("id")) is int from and >= 0 && L("slot") >= 0 && L("slot") < me.Cap:
             {
@@ -739,6 +867,15 @@ public sealed class GameServer
                 await ToMap(taken.Map, "mapItemGone", new JsonObject { ["id"] = L("id") });
                 await SendTo(me, "inventory", Inventory(me));
                 break;
+            case "setBlocked": // the card shows the new state
+                if (d["on"]?.GetValue<bool>() == true) me.Blocked.Add((int)L("player")); else me.Blocked.Remove((int)L("player"));
+                return await Handle(me, "requestProfile", new JsonObject { ["player"] = L("player") });
+            case "setOption" or "setBlockOption": if (d["on"]?.GetValue<bool>() == true) me.Refused.Add(S("key")); else me.Refused.Remove(S("key")); break;
+            case "report" when players.TryGetValue((int)L("player"), out var reported) && reported != me && reported.Key.Length > 0: // banned for an hour: the connection drops and the client's reconnect gets the ban
+                bans[reported.Key] = (DateTime.UtcNow.AddHours(1), S("reason"));
+                await reported.Lock.WaitAsync();
+                try { await reported.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "banned", CancellationToken.None); } catch (WebSocketException) { } finally { reported.Lock.Release(); }
+                break;
             case "deleteAccount": // the player's notes, memos, friendships, marriage and clubs (owned ones close) go, then the connection
                 Forget(me);
                 await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" });
@@ -754,7 +891,7 @@ public sealed class GameServer
         foreach (var o in players.Values) { o.Friends.Remove(me.Id); if (o.Spouse == me) { o.Spouse = null; o.Room = false; o.Children = new(); } }
         lock (clubs) { clubs.RemoveAll(c => c.Owner == me.Id); foreach (var c in clubs) c.Members.Remove(me.Id); }
         clubOrder.TryRemove(me.Id, out _);
-        synced.TryRemove(me.Account, out _); consents.TryRemove(me.Account, out _); // the kept settings and notice choice
+        synced.TryRemove(me.Key, out _); consents.TryRemove(me.Key, out _); // the kept settings and notice choice
     }
 
     static async Task SendTo(Player to, string kind, JsonObject d, byte[] audio = null)

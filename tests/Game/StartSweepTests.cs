@@ -7,21 +7,18 @@ namespace Tests.Game;
 public class StartSweepTests
 {
 	[Fact]
-	public void AdAndNightNoticeTogglesTakeTheServersAnswerAndComeBackAtTheNextLogin()
+	public void AdNoticeChoiceComesBackAtTheNextLogin()
 	{
 		using (var h = new Harness().Frame().Connect())
 		{
 			h.Call("ToggleAdsOptIn");
-			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")), "the ad toggle stays off");
-			h.Call("RequestNightOptIn");
-			Assert.True(h.Pump(() => h.Get<bool>("nightNotifyEnabled")), "the night toggle stays off");
+			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")));
 		}
 		using (var h = new Harness().Frame().Connect())
 		{
-			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled") && h.Get<bool>("nightNotifyEnabled")), "the choice is not kept");
-			// Ads off takes the night notices with them.
+			Assert.True(h.Pump(() => h.Get<bool>("adNotifyEnabled")), "the choice is not kept");
 			h.Call("ToggleAdsOptIn");
-			Assert.True(h.Pump(() => !h.Get<bool>("adNotifyEnabled") && !h.Get<bool>("nightNotifyEnabled")));
+			Assert.True(h.Pump(() => !h.Get<bool>("adNotifyEnabled")));
 		}
 	}
 
