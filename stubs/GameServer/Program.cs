@@ -66,6 +66,8 @@ public sealed class GameServer
     const long MerchantCost = 100000; // the job agency's price of the merchant (거래사)
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
+    readonly ConcurrentDictionary<string, string> synced = new(); // the synced settings (saveSettings) by Player.Key
+    readonly ConcurrentDictionary<string, (bool Ads, bool Night)> consents = new(); // the ad and night notice choice (sendAdConsent) by Player.Key
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
@@ -146,6 +148,9 @@ public sealed class GameServer
         await Arrive(me);
         await SendTo(me, "inventory", Inventory(me));
         await SendTo(me, "myInfo", MyInfo(me));
+        (me.Ads, me.Night) = consents.GetValueOrDefault(me.Key);
+        await SendTo(me, "adConsent", new JsonObject { ["prompt"] = !consents.ContainsKey(me.Key), ["ads"] = me.Ads, ["night"] = me.Night }); // prompt: no choice made yet
+        if (!me.Guest) await SendTo(me, "settings", new JsonObject { ["settings"] = synced.GetValueOrDefault(me.Key, "") }); // a guest has no account to keep them: no sync
         return me;
     }
 
@@ -722,6 +727,7 @@ public sealed class GameServer
             case "cancelCooking" or "endCooking": me.Craft = null; await SendTo(me, "job", new JsonObject { ["state"] = "cancel" }); break;
             case "requestQuests": await SendTo(me, "quests", QuestList(me)); break;
             case "dismissQuests": me.QuestsSkipped = true; await SendTo(me, "quests", QuestList(me)); break;
+            case "saveSettings" when !me.Guest: synced[me.Key] = S("settings"); break;
             case "requestAwards" or "requestOwnAwards":
                 players.TryGetValue(d["player"] is null ? me.Id : (int)L("player"), out var owner);
                 await SendTo(me, "awards", AwardList(owner ?? me, t == "requestOwnAwards"));
@@ -731,7 +737,7 @@ public sealed class GameServer
                 praised.Earned.AddOrUpdate("praise", 1, (_, n) => n + 1);
                 await SendTo(me, "awards", AwardList(praised, false));
                 break;
-            case "sendAdConsent": me.Ads = d["ads"]?.GetValue<bool>() == true; me.Night = d["night"]?.GetValue<bool>() == true; await SendTo(me, "adConsent", new JsonObject { ["prompt"] = false, ["ads"] = me.Ads, ["night"] = me.Night }); break;
+            case "sendAdConsent": me.Ads = d["ads"]?.GetValue<bool>() == true; me.Night = d["night"]?.GetValue<bool>() == true; consents[me.Key] = (me.Ads, me.Night); await SendTo(me, "adConsent", new JsonObject { ["prompt"] = false, ["ads"] = me.Ads, ["night"] = me.Night }); break;
             case "requestMemo": await SendTo(me, "memo", new JsonObject { ["player"] = L("player"), ["text"] = memos.GetValueOrDefault(me.Id + ":" + L("player"), "") }); break;
             case "saveMemo": memos[me.Id + ":" + L("player")] = S("text"); break;
             case "sendPeerMessage" or "sendNamedMessage" or "sendGroupMessage": // to a player by id (a thread's reply), name, or the card's session id (group)
@@ -900,6 +906,7 @@ public sealed class GameServer
         foreach (var o in players.Values) { o.Friends.Remove(me.Id); if (o.Spouse == me) { o.Spouse = null; o.Room = false; o.Children = new(); } }
         lock (clubs) { clubs.RemoveAll(c => c.Owner == me.Id); foreach (var c in clubs) c.Members.Remove(me.Id); }
         clubOrder.TryRemove(me.Id, out _);
+        synced.TryRemove(me.Key, out _); consents.TryRemove(me.Key, out _); // the kept settings and notice choice
     }
 
     static async Task SendTo(Player to, string kind, JsonObject d, byte[] audio = null)
