@@ -55,6 +55,7 @@ public sealed class GameServer
     const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
     const long StallItem = 91; // the item def of the stall (좌판): using it opens the stall where its owner stands
     const long MarriageCost = 100000; // 혼인신고, paid by the proposer
+    const long FamilyRoomCost = 10000000; // 가족방, paid by the spouse who buys it
     static readonly (int Id, string Name)[] Jobs = { (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
@@ -496,7 +497,10 @@ public sealed class GameServer
             case "divorce":
                 if (me.Spouse is { } ex) { foreach (var a in new[] { me, ex }) { a.Spouse = null; a.Room = false; a.Children = new(); } await SendTo(ex, "family", Family(ex)); }
                 break;
-            case "createFamilyRoom": if (me.Spouse != null) me.Room = me.Spouse.Room = true; break;
+            case "createFamilyRoom" when me.Spouse != null && !me.Room:
+                if (me.Money < FamilyRoomCost) { await SendTo(me, "error", new JsonObject { ["code"] = "bn" }); break; }
+                me.Room = me.Spouse.Room = true; me.Money -= FamilyRoomCost;
+                break;
             case "addChild" or "removeChild":
                 if (me.Spouse != null) { if (t == "addChild") me.Children.Add(S("name")); else me.Children.Remove(S("name")); }
                 await SendTo(me, "family", Family(me));
