@@ -18,7 +18,7 @@ sealed class Player
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
-    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
+    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = ""; public int PetSprite; public DateTime PetHatch; // the egg's frame set and hatch time
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen; public long StallMat; // the stall item the open stall was opened with
     public string Captcha = ""; public int CaptchaTries; public DateTime CaptchaDue; // the open anti-macro code ("" = none), the tries left, its deadline
@@ -508,12 +508,13 @@ public sealed class GameServer
             case "petInfo" or "petBag" when !me.Pet: await SendTo(me, "petAdopt", new JsonObject { ["price"] = 5000 }); break;
             case "adoptPet" when !me.Pet && me.Money >= 5000 && S("name").Length >= 2:
                 me.Pet = true; me.PetName = S("name"); me.Money -= 5000;
+                (me.PetSprite, me.PetHatch) = (101 + 10 * (int)L("species"), DateTime.UtcNow.AddHours(24)); // the species' egg as the adoption form's cards show it (111, 121, 131); it hatches in 24 hours
                 await SendTo(me, "inventory", Inventory(me));
                 await SendTo(me, "myInfo", MyInfo(me));
                 await Handle(me, "petInfo", d); // the new egg's info
                 break;
             case "petInfo": // an egg just adopted
-                await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = 1, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = 3600 });
+                await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = me.PetSprite, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = (long)Math.Max(0, (me.PetHatch - DateTime.UtcNow).TotalSeconds) });
                 break;
             case "petBag" or "petBagPut" or "petBagTake" or "petBagSwap" or "petEquip" or "petFeed" or "petUnequip": // the pet's bag: items go in from / back to the player's bag; feeding uses one up
             {

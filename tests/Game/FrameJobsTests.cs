@@ -209,7 +209,7 @@ public class FrameJobsTests
 		int w = Math.Min(f.Px(320), v.Width - f.Px(16)), h = Math.Min(f.Px(340), v.Height - f.Px(24)), bw = (w - f.Px(38)) / 2, bottom = (v.Height - h) / 2 + h;
 		f.Click(new Rectangle((v.Width - w) / 2 + f.Px(24) + bw, bottom - f.Px(50), bw, f.Px(38)));
 		Assert.True(f.Until(() => !f.H.Get<bool>("isWardrobeOpen") && f.H.Get<bool>("isMainOpen") && f.H.Get<long>("Balance") == 5000));
-		Assert.True(f.H.Get<string>("nickname2") == "Kiyu" && f.H.Get<int>("petHatchSecondsLeft") == 3600 && f.H.Get<bool>("isOwned"));
+		Assert.True(f.H.Get<string>("nickname2") == "Kiyu" && f.H.Get<int>("petSpriteId") == 111 && f.H.Get<int>("petHatchSecondsLeft") > 86000 && f.H.Get<bool>("isOwned"));
 		f.Frames(3);
 		// DrawPetInfoWindow: "가방" is the third grid cell under the HP row; the bag (DrawPetBag) shows the stand-in's 6 slots.
 		var b = f.H.Get<Rectangle>("mainBounds");
