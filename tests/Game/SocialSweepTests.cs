@@ -1,10 +1,11 @@
 using System.Collections;
 using App.Region;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Tests.Game;
 
-// Family (job 30) as a user meets it against the game-server stand-in: what each of the panel's purchases costs.
+// Family and pet (jobs 30, 31) as a user meets them: what the family panel's purchases cost; the pet window's bag button.
 [Collection("Game")]
 public class SocialSweepTests
 {
@@ -26,5 +27,25 @@ public class SocialSweepTests
 		Fund(h.Session.GetPlayerId(), 10050000);
 		h.Call("CreateFamilyRoom");
 		Assert.True(h.Pump(() => HasRoom(h) && h.Get<long>("Balance") == 50000));
+	}
+
+	[Fact]
+	public void ThePetWindowsBagButtonOpensTheBagAndItsClickStaysOnTheButton()
+	{
+		using var f = new FrameHarness().Enter();
+		f.H.Call("HandleChatCommand", "/펫");
+		Assert.True(f.Until(() => f.H.Get<bool>("isWardrobeOpen")));
+		f.H.Session.A(1, "Kiyu");
+		Assert.True(f.Until(() => f.H.Get<bool>("isMainOpen")));
+		f.Frames(3);
+		// DrawPetInfoWindow: "가방" is the third grid cell under the HP row; the bag opens over it in the same frame.
+		var b = f.H.Get<Rectangle>("mainBounds");
+		int cw = (b.Width - f.Px(28) - 2 * f.Px(6)) / 3, y = b.Y + f.Px(40) + f.Px(52) + f.Px(4) + f.Px(160) + f.Px(2) + f.Px(18) + f.Px(8);
+		GameServer.Received.Clear();
+		f.Click(new Rectangle(b.X + f.Px(14) + 2 * (cw + f.Px(6)), y, cw, f.Px(34)));
+		Assert.True(f.Until(() => f.H.Get<int>("bagCapacity") == 6));
+		f.Frames(10);
+		Assert.DoesNotContain(GameServer.Received, m => m.Kind is "petBagPut" or "petBagTake");
+		Assert.DoesNotContain(f.H.Get<LogBuffer>("messageLog").Entries(), e => e.Message.Contains("가득 찼어요"));
 	}
 }

@@ -121,12 +121,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 if (ui.TextButton(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.e(true);
                 ui.DrawOutline(GetGridCell(isFollowing ? 1 : 0, ref cell), UiRenderer.Cyan(230), ui.A(2f));
             }
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.s(); }
             cell.Height += cell.Step + cell.Width;
         }
         else if (isOwned && isBusy2)
         {
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; gameSession?.s(); }
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.s(); }
             cell.Height += cell.Step + cell.Width;
         }
 
