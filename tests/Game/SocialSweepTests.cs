@@ -1,11 +1,13 @@
 using System.Collections;
+using System.Text.Json.Nodes;
 using App.Region;
 using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Tests.Game;
 
-// Family and pet (jobs 30, 31) as a user meets them: what the family panel's purchases cost; the pet window's bag button.
+// Family, pet and nickname (jobs 30, 31, 33) as a user meets them: what the family panel's purchases cost; the pet window's
+// bag button; the new guest's nickname dialog.
 [Collection("Game")]
 public class SocialSweepTests
 {
@@ -47,5 +49,18 @@ public class SocialSweepTests
 		f.Frames(10);
 		Assert.DoesNotContain(GameServer.Received, m => m.Kind is "petBagPut" or "petBagTake");
 		Assert.DoesNotContain(f.H.Get<LogBuffer>("messageLog").Entries(), e => e.Message.Contains("가득 찼어요"));
+	}
+
+	[Fact]
+	public void JobShortcutLettersTypedBeforeTheNicknameFieldIsClickedOpenNothingBehindTheDialog()
+	{
+		using var f = new FrameHarness().Enter();
+		f.Push("jobs", new JsonObject { ["job"] = 0, ["jobs"] = new JsonArray(new JsonObject { ["id"] = 4, ["name"] = "tailor", ["tier"] = 1, ["exp"] = 0, ["level"] = 1, ["next"] = 100 }) });
+		Assert.True(f.Until(() => f.H.Get<ICollection>("jobs").Count > 0));
+		f.Push("nicknameRequired", new JsonObject());
+		Assert.True(f.Until(() => f.H.Get<bool>("isBusy3")));
+		f.Key('s');
+		f.Key('a');
+		Assert.Equal(0, f.H.Get<int>("lastSelectedJobId"));
 	}
 }

@@ -641,7 +641,7 @@ public partial class MainGame : Game
 			if (mouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && mouseState2.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed) autoEquip = true;
 			mouseState2 = mouse;
 			borderWidth = mouse.ScrollWheelValue - _prevScroll; _prevScroll += borderWidth;
-			if (!IsUiBlocking() && GetActiveScene() == null) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login)
+			if (!IsUiBlocking() && GetActiveScene() == null && !isBusy3) HandleKeyboardInput(keyboard); // job keys stay out of any focused text field (nickname, login) and of the open nickname dialog
 			// Ctrl+V (Command+V on macOS) pastes into the text field being edited, once per press.
 			if ((keyboard.IsKeyDown(Keys.LeftControl) || keyboard.IsKeyDown(Keys.RightControl) || OperatingSystem.IsMacOS() && (keyboard.IsKeyDown(Keys.LeftWindows) || keyboard.IsKeyDown(Keys.RightWindows))) && keyboard.IsKeyDown(Keys.V) && !keyboardState.IsKeyDown(Keys.V)) ProcessBlockingState();
 			UpdateFrame(dt);
