@@ -19,7 +19,7 @@ sealed class Player
     public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
-    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = "";
+    public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = ""; public int PetSprite; public DateTime PetHatch; // the egg's frame set and hatch time
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
     public bool StallOpen; public long StallMat; // the stall item the open stall was opened with
     public string Captcha = ""; public int CaptchaTries; public DateTime CaptchaDue; // the open anti-macro code ("" = none), the tries left, its deadline
@@ -62,6 +62,7 @@ public sealed class GameServer
     const long BroadcastCoupon = 90; // the item def of the broadcast coupon (중계방송 쿠폰)
     const long StallItem = 91; // the item def of the stall (좌판): using it opens the stall where its owner stands
     const long MarriageCost = 100000; // 혼인신고, paid by the proposer
+    const long FamilyRoomCost = 10000000; // 가족방, paid by the spouse who buys it
     static readonly (int Id, string Name)[] Jobs = { (1, "Forager"), (2, "Fairy catcher"), (3, "Miner"), (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
     const long MerchantCost = 100000; // the job agency's price of the merchant (거래사)
     readonly ConcurrentDictionary<int, Player> players = new();
@@ -616,7 +617,10 @@ public sealed class GameServer
             case "divorce":
                 if (me.Spouse is { } ex) { foreach (var a in new[] { me, ex }) { a.Spouse = null; a.Room = false; a.Children = new(); } await SendTo(ex, "family", Family(ex)); }
                 break;
-            case "createFamilyRoom": if (me.Spouse != null) me.Room = me.Spouse.Room = true; break;
+            case "createFamilyRoom" when me.Spouse != null && !me.Room:
+                if (me.Money < FamilyRoomCost) { await SendTo(me, "error", new JsonObject { ["code"] = "bn" }); break; }
+                me.Room = me.Spouse.Room = true; me.Money -= FamilyRoomCost;
+                break;
             case "addChild" or "removeChild":
                 if (me.Spouse != null) { if (t == "addChild") me.Children.Add(S("name")); else me.Children.Remove(S("name")); }
                 await SendTo(me, "family", Family(me));
@@ -624,12 +628,13 @@ public sealed class GameServer
             case "petInfo" or "petBag" when !me.Pet: await SendTo(me, "petAdopt", new JsonObject { ["price"] = 5000 }); break;
             case "adoptPet" when !me.Pet && me.Money >= 5000 && S("name").Length >= 2:
                 me.Pet = true; me.PetName = S("name"); me.Money -= 5000;
+                (me.PetSprite, me.PetHatch) = (101 + 10 * (int)L("species"), DateTime.UtcNow.AddHours(24)); // the species' egg as the adoption form's cards show it (111, 121, 131); it hatches in 24 hours
                 await SendTo(me, "inventory", Inventory(me));
                 await SendTo(me, "myInfo", MyInfo(me));
                 await Handle(me, "petInfo", d); // the new egg's info
                 break;
             case "petInfo": // an egg just adopted
-                await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = 1, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = 3600 });
+                await SendTo(me, "petInfo", new JsonObject { ["name"] = me.PetName, ["owner"] = me.Name, ["level"] = 1, ["idx"] = me.PetSprite, ["hp"] = 100, ["hpMax"] = 100, ["hunger"] = 100, ["happy"] = 100, ["health"] = 100, ["hatched"] = false, ["mine"] = true, ["hatchLeftSec"] = (long)Math.Max(0, (me.PetHatch - DateTime.UtcNow).TotalSeconds) });
                 break;
             case "petBag" or "petBagPut" or "petBagTake" or "petBagSwap" or "petEquip" or "petFeed" or "petUnequip": // the pet's bag: items go in from / back to the player's bag; feeding uses one up
             {
