@@ -32,6 +32,9 @@ public class MapShopJobsTests
 		f.Frames(2);
 		float z = f.H.Get<float>("zoomedSize");
 		Assert.Equal(new Vector2(325 - aw / (2 * z), 225 - ah / (2 * z)), f.H.Get<Vector2>("viewOffset"));
+		// Its dot shows for three seconds.
+		Assert.True(f.H.Get<float>("focusTimer") > 0f);
+		Assert.True(f.Until(() => f.H.Get<float>("focusTimer") == 0f, 400));
 	}
 
 	[Fact]

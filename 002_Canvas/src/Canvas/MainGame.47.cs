@@ -648,6 +648,7 @@ public partial class MainGame : Game
 			UpdateTimers(dt); TickToast(dt); DecayChatBubbles(dt);
 			UpdateToasts(dt); // received photo bubbles age, expire and take hover
 			TickCaptcha(dt); TickRequest(dt);
+			if (focusTimer > 0f) focusTimer = Math.Max(0f, focusTimer - dt); // the map view's dot on a found building shows for its seconds
 			PollSession();
 			ProcessPendingActions();
 			CheckPendingOperations();
