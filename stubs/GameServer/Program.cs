@@ -16,7 +16,8 @@ sealed class Player
 {
     public int Id; public string Name = ""; public string Map = "00103"; public int X = 10, Y = 10, Job;
     public readonly Dictionary<int, int> JobLevels = new() { [4] = 2, [5] = 1, [6] = 1, [7] = 1 }; // the jobs held and their levels
-    public long Money = 10000; public readonly List<(long Id, long Type, int Count)> Items = new();
+    public long Money = StartMoney; public static long StartMoney = long.TryParse(Environment.GetEnvironmentVariable("GAMESERVER_START_BN"), out var bn) ? bn : 10000; // BN each player starts with
+    public readonly List<(long Id, long Type, int Count)> Items = new();
     public readonly HashSet<int> Friends = new();
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = ""; public int PetSprite; public DateTime PetHatch; // the egg's frame set and hatch time
