@@ -172,7 +172,6 @@ public class ParkSocialTests
 		Assert.InRange(left, 3590, 3600);
 		Thread.Sleep(1100);
 		Assert.InRange(h.Session.f(), 0, left - 1);
-		h.Frame();
 	}
 
 	[Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Gaps found trying the start jobs as a user (program job 37: settings).
+// Settings the server keeps across logins (program job 37: settings).
 [Collection("Game")]
 public class StartSweepTests
 {
