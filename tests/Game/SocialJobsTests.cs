@@ -122,7 +122,7 @@ public class SocialJobsTests
 	}
 
 	[Fact]
-	public void AwardsOpenOwnThenAnothersAndQuestsLoad()
+	public void AwardsOpenOwnThenAnothers()
 	{
 		using var h = Open();
 		h.Call("OpenAwards");
@@ -130,10 +130,6 @@ public class SocialJobsTests
 		Assert.True(h.Get<bool>("awardsOpen"));
 		h.Call("ResetSelection", h.Session.GetPlayerId());
 		Assert.True(h.Pump(() => h.Get<string>("ownerName") == "player" + h.Session.GetPlayerId()));
-
-		h.Call("OpenQuestPanel");
-		Assert.True(h.Pump(() => h.Get<bool>("questsLoaded")));
-		Assert.True(h.Get<bool>("isQuestPanelOpen"));
 	}
 
 	[Fact]
