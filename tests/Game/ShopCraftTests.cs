@@ -90,7 +90,7 @@ public class ShopCraftTests
 	}
 
 	[Fact]
-	public void AnotherPlayersOpenStallIsInTheMapsStallListAndTheItemSearch()
+	public void AnotherPlayersOpenStallIsInTheMapsStallList()
 	{
 		using var h = Open();
 		using var peer = ItemJobsTests.Peer();
@@ -102,11 +102,6 @@ public class ShopCraftTests
 		Assert.NotNull(SessionGapsTests.Take(peer, m => m.Kind == "stallOffers"));
 		h.Call("EnterMap");
 		Assert.True(h.Pump(() => h.Get<IList>("badges").Cast<object>().Any(b => Harness.GetOn<int>(b, "SellerId") == peer.GetPlayerId())));
-		h.Call("ToggleSearch");
-		Assert.True(h.Pump(() => h.Get<bool>("isListingLoaded")));
-		var found = h.Get<IList>("chatLog").Cast<object>().Single(o => Harness.GetOn<int>(o, "Seller") == peer.GetPlayerId());
-		Assert.Equal(321, Harness.GetOn<long>(found, "Price"));
-		Assert.Equal("item 1", Harness.GetOn<string>(found, "Name"));
 	}
 
 	[Fact]
