@@ -65,6 +65,7 @@ public sealed class GameServer
     const long MarriageCost = 100000; // 혼인신고, paid by the proposer
     const long FamilyRoomCost = 10000000; // 가족방, paid by the spouse who buys it
     static readonly (int Id, string Name)[] Jobs = { (1, "Forager"), (2, "Fairy catcher"), (3, "Miner"), (4, "Tailor"), (5, "Cook"), (6, "Smith"), (7, "Merchant") };
+    static readonly double RequiredVersion = double.TryParse(Environment.GetEnvironmentVariable("GAMESERVER_REQUIRED_VERSION"), System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0; // set: every login is told to update to it
     const long MerchantCost = 100000; // the job agency's price of the merchant (거래사)
     readonly ConcurrentDictionary<int, Player> players = new();
     readonly ConcurrentDictionary<string, string> memos = new();
@@ -141,7 +142,7 @@ public sealed class GameServer
         foreach (var (def, n, slot, x) in new[] { (StallItem, 1, 27, new JsonObject { ["name"] = "좌판" }), (80L, 3, 28, new JsonObject { ["file"] = "y" }), (9L, 1, 29, new JsonObject { ["cat"] = "costume", ["dur"] = 3, ["detail"] = "{\"preorder[2]\":5}" }) }) // a stall, a refine material and a costume to repair, in the bag's last slots
         { long id = Interlocked.Increment(ref nextItem); me.Items.Add((id, def, n)); Extra[id] = x; me.Slots[id] = slot; }
         players[me.Id] = me;
-        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = false, ["version"] = 0 });
+        await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = RequiredVersion > 0, ["version"] = RequiredVersion });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
         await SendTo(me, "playerState", PlayerState(me));
         await SendTo(me, "jobs", JobList(me));
