@@ -75,6 +75,7 @@ public sealed class GameServer
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
     readonly ConcurrentDictionary<string, (DateTime Until, string Reason)> bans = new(); // by Player.Key: a reported player is banned for an hour
+    readonly ConcurrentDictionary<string, bool> checks = new(); // by Player.Key: an anti-macro check not passed yet, asked again at the next login
     readonly List<Player> line = new(); // the players waiting for a crowded map, in order
     int nextId = 1000; long nextItem = 1;
 
@@ -153,6 +154,7 @@ public sealed class GameServer
         (me.Ads, me.Night) = consents.GetValueOrDefault(me.Key);
         await SendTo(me, "adConsent", new JsonObject { ["prompt"] = !consents.ContainsKey(me.Key), ["ads"] = me.Ads, ["night"] = me.Night }); // prompt: no choice made yet
         if (!me.Guest) await SendTo(me, "settings", new JsonObject { ["settings"] = synced.GetValueOrDefault(me.Key, "") }); // a guest has no account to keep them: no sync
+        if (checks.ContainsKey(me.Key)) await AskCaptcha(me); // a check not passed before the connection ended
         return me;
     }
 
@@ -380,6 +382,27 @@ public sealed class GameServer
         ["jobs"] = new JsonArray(me.JobLevels.OrderBy(j => j.Key).Select(j => (JsonNode)new JsonObject { ["id"] = j.Key, ["name"] = Jobs.First(x => x.Id == j.Key).Name, ["tier"] = 1, ["exp"] = 0, ["level"] = j.Value, ["next"] = 100 }).ToArray())
     };
 
+    // A captcha with a new code, three tries and 60 seconds; unanswered by then, the connection ends (as the dialog says),
+    // and until it is passed the next login asks again.
+    async Task AskCaptcha(Player me)
+    {
+        string code = Random.Shared.Next(10000).ToString("D4");
+        (me.Captcha, me.CaptchaTries, me.CaptchaDue) = (code, 3, DateTime.Now.AddSeconds(60));
+        if (me.Key.Length > 0) checks[me.Key] = true;
+        await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng(code), ["secs"] = 60, ["length"] = code.Length });
+        _ = Task.Delay(TimeSpan.FromSeconds(61)).ContinueWith(async _ =>
+        {
+            if (me.Captcha == code && me.Socket.State == WebSocketState.Open) await EndCaptcha(me);
+        });
+    }
+
+    // Ends the connection (the client's reconnect logs in again).
+    static async Task EndCaptcha(Player me)
+    {
+        await me.Lock.WaitAsync();
+        try { await me.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "captcha", CancellationToken.None); } catch (WebSocketException) { } finally { me.Lock.Release(); }
+    }
+
     // Returns true when the connection is to be dropped.
     async Task<bool> Handle(Player me, string t, JsonObject d)
     {
@@ -387,11 +410,7 @@ public sealed class GameServer
         string S(string k) => d[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
         IEnumerable<long> Ids() => d["ids"]?.AsArray().Select(n => (long)n) ?? Enumerable.Empty<long>();
         // The anti-macro check: every 100th action of a player brings a captcha with a new code, three tries and 60 seconds.
-        if (t != "captcha" && ++me.Moves % 100 == 0)
-        {
-            (me.Captcha, me.CaptchaTries, me.CaptchaDue) = (Random.Shared.Next(10000).ToString("D4"), 3, DateTime.Now.AddSeconds(60));
-            await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng(me.Captcha), ["secs"] = 60, ["length"] = me.Captcha.Length });
-        }
+        if (t != "captcha" && ++me.Moves % 100 == 0) await AskCaptcha(me);
         await Progress(me, t);
         switch (t)
         {
@@ -791,8 +810,9 @@ public sealed class GameServer
                 bool passed = S("code") == me.Captcha && DateTime.Now <= me.CaptchaDue;
                 if (!passed) me.CaptchaTries--;
                 if (passed || me.CaptchaTries == 0 || DateTime.Now > me.CaptchaDue) me.Captcha = "";
+                if (passed) checks.TryRemove(me.Key, out _);
                 await SendTo(me, "captchaResult", new JsonObject { ["passed"] = passed, ["remaining"] = Math.Max(0, me.CaptchaTries) });
-                if (!passed && me.Captcha.Length == 0) return true;
+                if (!passed && me.Captcha.Length == 0) { await EndCaptcha(me); return true; }
                 break;
             }
             case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;

@@ -1,0 +1,34 @@
+using System.Collections;
+using Xunit;
+
+namespace Tests.Game;
+
+// Job 36 as a user meets it: the captcha's end of the connection and the next login.
+[Collection("Game")]
+public class MediaSweepTests
+{
+	static MediaSweepTests() => SocialJobsTests.Listen();
+
+	static string Code(Harness h)
+	{
+		object me = ((IDictionary)Harness.GetOn<object>(Harness.Server, "players"))[h.Session.GetPlayerId()];
+		return (string)me.GetType().GetField("Captcha").GetValue(me);
+	}
+
+	[Fact]
+	public void ACaptchaFailedThreeTimesEndsTheConnectionAndTheReconnectAsksANewOneThatCanBePassed()
+	{
+		using var h = new Harness().Connect();
+		for (int i = 0; i < 100; i++) h.Session.MoveTo(i % 5, 1);
+		Assert.True(h.Pump(() => h.Get<bool>("isFetching") && Code(h).Length == 4));
+		int first = h.Session.GetPlayerId();
+		string wrong = Code(h) == "0000" ? "1111" : "0000";
+		void Type(string s) { foreach (char c in s) h.Call("HandleCaptchaChar", c); }
+		for (int i = 0; i < 3; i++) { Type(wrong + "\r"); Assert.True(h.Pump(() => h.Get<bool>("cyw") && h.Get<int>("cyx") == 2 - i)); h.Set("cyw", false); }
+		// The connection ends; the client logs in again and the check comes back with a new timer, not the stale dialog.
+		Assert.True(h.Pump(() => h.Session.GetPlayerId() != first && Code(h).Length == 4 && h.Get<float>("cyv") > 50f, 15000));
+		Assert.True(h.Get<bool>("isFetching"));
+		Type(Code(h) + "\r");
+		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
+	}
+}
