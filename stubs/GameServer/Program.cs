@@ -18,7 +18,7 @@ sealed class Player
     public readonly Dictionary<int, int> JobLevels = new() { [4] = 2, [5] = 1, [6] = 1, [7] = 1 }; // the jobs held and their levels
     public long Money = StartMoney; public static long StartMoney = long.TryParse(Environment.GetEnvironmentVariable("GAMESERVER_START_BN"), out var bn) ? bn : 10000; // BN each player starts with
     public readonly List<(long Id, long Type, int Count)> Items = new();
-    public readonly HashSet<int> Friends = new();
+    public readonly HashSet<int> Friends = new(), Favorites = new(); // the friends, and those marked favourite
     public readonly HashSet<long> Locked = new(); public readonly List<(long Id, long Price)> Stall = new(); public int Stamina = 100;
     public Player Partner, Spouse; public readonly List<long> Offer = new(); public long OfferBn; public bool TradeLock, Room, House, Pet, Guest; public string PetName = ""; public int PetSprite; public DateTime PetHatch; // the egg's frame set and hatch time
     public List<string> Children = new(); public int Moves; public readonly Dictionary<int, (long Id, long Type, int Count)> Box = new();
@@ -365,7 +365,7 @@ public sealed class GameServer
 
     JsonObject FriendList(Player me) => new()
     {
-        ["list"] = new JsonArray(me.Friends.Select(f => (JsonNode)new JsonObject { ["no"] = f, ["name"] = players.TryGetValue(f, out var o) ? o.Name : "player" + f, ["level"] = 1, ["fav"] = false, ["online"] = players.ContainsKey(f) }).ToArray())
+        ["list"] = new JsonArray(me.Friends.Select(f => (JsonNode)new JsonObject { ["no"] = f, ["name"] = players.TryGetValue(f, out var o) ? o.Name : "player" + f, ["level"] = 1, ["fav"] = me.Favorites.Contains(f), ["online"] = players.ContainsKey(f) }).ToArray())
     };
 
     JsonObject NoteList(Player me)
@@ -797,11 +797,18 @@ public sealed class GameServer
             }
             case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
             case "requestNotes" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
-            case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray() }); break;
+            case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray(Others(me).Where(o => me.Friends.Contains(o.Id)).Select(o => (JsonNode)new JsonObject { ["name"] = o.Name, ["cx"] = o.X, ["cy"] = o.Y, ["fav"] = me.Favorites.Contains(o.Id) ? 1 : 0 }).ToArray()) }); break; // the friends on this map, where they stand
+            case "setFriendFavorite" when me.Friends.Contains((int)L("player")):
+                if (d["on"]?.GetValue<bool>() == true) me.Favorites.Add((int)L("player")); else me.Favorites.Remove((int)L("player"));
+                await SendTo(me, "friends", FriendList(me));
+                break;
+            case "moveToFriend" or "summonFriend" when me.Friends.Contains((int)L("player")) && players.TryGetValue((int)L("player"), out var pal) && !pal.Blocked.Contains(me.Id) && !pal.Refused.Contains(t == "moveToFriend" ? "blockTeleport" : "blockSummon"): // to the friend's map, or the friend to this one
+                await Handle(t == "moveToFriend" ? me : pal, "travelTo", new JsonObject { ["map"] = t == "moveToFriend" ? pal.Map : me.Map });
+                break;
             case "sendFriendRequest" or "friendWith" or "breakFriendship":
                 if (players.TryGetValue((int)L("player"), out var friend) && friend != me)
                 {
-                    if (t == "breakFriendship") { me.Friends.Remove(friend.Id); friend.Friends.Remove(me.Id); } else { me.Friends.Add(friend.Id); friend.Friends.Add(me.Id); }
+                    if (t == "breakFriendship") { me.Friends.Remove(friend.Id); friend.Friends.Remove(me.Id); me.Favorites.Remove(friend.Id); friend.Favorites.Remove(me.Id); } else { me.Friends.Add(friend.Id); friend.Friends.Add(me.Id); }
                     await SendTo(friend, "friends", FriendList(friend));
                 }
                 await SendTo(me, "friends", FriendList(me));

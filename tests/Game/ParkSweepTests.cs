@@ -1,0 +1,50 @@
+using App.Region;
+using Canvas;
+using MapData;
+using Xunit;
+
+namespace Tests.Game;
+
+// Friends (job 17) with another player on the game-server stand-in: the friend menu's favourite, move and summon.
+[Collection("Game")]
+public class ParkSweepTests
+{
+	static ParkSweepTests() => SocialJobsTests.Listen();
+
+	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
+
+	[Fact]
+	public void AFavouriteFriendStaysMarkedAndMoveAndSummonTakeOneToTheOthersMapUnlessRefused()
+	{
+		using var h = new Harness().Frame().Connect();
+		using var pal = new GameSession(Harness.Url, "token", "pal" + Guid.NewGuid().ToString("N"));
+		Next(pal, "welcome");
+		int id = pal.GetPlayerId();
+		h.Session.SendFriendRequest(id);
+		pal.RespondToRequest(Next(pal, "request").Payload.GetProperty("id").GetInt64(), true);
+		FriendEntry Pal() => h.Get<FriendList>("renderer").Friends.FirstOrDefault(f => f.UserNumber == id);
+		Assert.True(h.Pump(() => Pal() is { Favorite: false }));
+		// 즐겨찾기 추가: the list comes back with the friend marked, and the map's friend list (where they stand) too.
+		h.Session.SetFriendFavorite(id, true);
+		Assert.True(h.Pump(() => Pal() is { Favorite: true }));
+		h.Session.RequestFriends();
+		Assert.True(h.Pump(() => h.Get<List<(string, int, int, bool)>>("flashes").Any(f => f.Item1 == Pal()?.Name && f.Item4)));
+		// 이동: to the friend's map; 소환: the friend comes to this one.
+		pal.TravelTo("00104");
+		Next(pal, "map");
+		h.Session.MoveToFriend(id);
+		Assert.True(h.Pump(() => h.Get<string>("scriptPath") == "00104"));
+		h.Session.TravelTo("00103");
+		Assert.True(h.Pump(() => h.Get<string>("scriptPath") == "00103"));
+		h.Session.SummonFriend(id);
+		Assert.Equal("00103", Next(pal, "map").GetText("map"));
+		// 순간이동 거부: the move is refused.
+		pal.TravelTo("00104");
+		Next(pal, "map");
+		pal.SetOption("blockTeleport", true);
+		pal.RequestFriends();
+		Next(pal, "friends"); // the refusal is in before the move
+		h.Session.MoveToFriend(id);
+		Assert.False(h.Pump(() => h.Get<string>("scriptPath") == "00104", 500));
+	}
+}
