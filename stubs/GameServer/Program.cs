@@ -71,6 +71,7 @@ public sealed class GameServer
     readonly ConcurrentDictionary<string, string> synced = new(); // the synced settings (saveSettings) by Player.Key
     readonly ConcurrentDictionary<string, (bool Ads, bool Night)> consents = new(); // the ad and night notice choice (sendAdConsent) by Player.Key
     readonly List<(long Id, int From, int To, string Body, string Created)> notes = new();
+    readonly HashSet<long> readNotes = new(); readonly HashSet<(int Player, long Note)> goneNotes = new(); // the notes their recipient read; the notes a player deleted (a conversation deleted)
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
@@ -371,7 +372,7 @@ public sealed class GameServer
     JsonObject NoteList(Player me)
     {
         lock (notes)
-            return new() { ["list"] = new JsonArray(notes.Where(n => n.From == me.Id || n.To == me.Id).OrderByDescending(n => n.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = true, ["mine"] = n.From == me.Id }).ToArray()) };
+            return new() { ["list"] = new JsonArray(notes.Where(n => (n.From == me.Id || n.To == me.Id) && !goneNotes.Contains((me.Id, n.Id))).OrderByDescending(n => n.Id).Select(n => (JsonNode)new JsonObject { ["id"] = n.Id, ["peerNo"] = n.From == me.Id ? n.To : n.From, ["peerName"] = players.TryGetValue(n.From == me.Id ? n.To : n.From, out var o) ? o.Name : "", ["body"] = n.Body, ["created"] = n.Created, ["read"] = n.From == me.Id || readNotes.Contains(n.Id), ["mine"] = n.From == me.Id }).ToArray()) };
     }
 
     JsonObject JobList(Player me) => new()
@@ -797,6 +798,8 @@ public sealed class GameServer
             }
             case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
             case "requestNotes" or "notifyModeReset": await SendTo(me, "notes", NoteList(me)); break;
+            case "markMessageRead": lock (notes) if (notes.Any(n => n.Id == L("id") && n.To == me.Id)) readNotes.Add(L("id")); break;
+            case "deleteConversation": lock (notes) foreach (var n in notes.Where(n => (n.From == me.Id && n.To == L("id")) || (n.To == me.Id && n.From == L("id")))) goneNotes.Add((me.Id, n.Id)); break; // gone for this player only
             case "requestFriends": await SendTo(me, "friends", FriendList(me)); await SendTo(me, "favorites", new JsonObject { ["list"] = new JsonArray(Others(me).Where(o => me.Friends.Contains(o.Id)).Select(o => (JsonNode)new JsonObject { ["name"] = o.Name, ["cx"] = o.X, ["cy"] = o.Y, ["fav"] = me.Favorites.Contains(o.Id) ? 1 : 0 }).ToArray()) }); break; // the friends on this map, where they stand
             case "setFriendFavorite" when me.Friends.Contains((int)L("player")):
                 if (d["on"]?.GetValue<bool>() == true) me.Favorites.Add((int)L("player")); else me.Favorites.Remove((int)L("player"));

@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Friends (job 17) with another player on the game-server stand-in: the friend menu's favourite, move and summon.
+// Friends and notes (jobs 17, 18) with another player on the game-server stand-in: the friend menu's favourite, move and
+// summon; a note's unread state and a deleted conversation.
 [Collection("Game")]
 public class ParkSweepTests
 {
@@ -46,5 +47,27 @@ public class ParkSweepTests
 		Next(pal, "friends"); // the refusal is in before the move
 		h.Session.MoveToFriend(id);
 		Assert.False(h.Pump(() => h.Get<string>("scriptPath") == "00104", 500));
+	}
+
+	[Fact]
+	public void ANoteCountsAsUnreadUntilReadAndADeletedConversationStaysGone()
+	{
+		using var h = new Harness().Frame().Connect();
+		using var pal = new GameSession(Harness.Url, "token", "pen" + Guid.NewGuid().ToString("N"));
+		Next(pal, "welcome");
+		long id = pal.GetPlayerId();
+		var inbox = h.Get<MessageInbox>("conversations");
+		void Reload() { int v = inbox.GetVersion(); h.Session.RequestNotes(); Assert.True(h.Pump(() => inbox.GetVersion() > v)); }
+		pal.SendPeerMessage(1, h.Session.GetPlayerId(), "hello");
+		Assert.True(h.Pump(() => h.Get<int>("mailCount") == 1 && inbox.CountUnreadFrom(id) == 1));
+		// Read (the thread marks it): it stays read when the inbox comes again.
+		h.Call("CompleteQuestById", id);
+		Reload();
+		Assert.Equal(0, inbox.CountUnreadFrom(id));
+		Assert.Equal(0, h.Get<int>("mailCount"));
+		// Deleted (the inbox's long press): it doesn't come back.
+		h.Call("DeleteConversation", id);
+		Reload();
+		Assert.DoesNotContain(inbox.Messages, m => m.PeerNumber == id);
 	}
 }

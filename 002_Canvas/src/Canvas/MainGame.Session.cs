@@ -92,7 +92,7 @@ public partial class MainGame
 				case "items": LoadItems(d); break;
 				case "inventory": inventory.LoadItems(d); break;
 				case "friends": renderer.Load(d); break;
-				case "notes": conversations.Load(d); break;
+				case "notes": conversations.Load(d); mailCount = conversations.Messages.Count(n => !n.IsRead && !n.IsMine); break; // the menu's unread badge: the notes not read yet
 				case "myInfo": avoidOverlap = true; gradeName = m.GetText("grade"); gradeStep = m.GetInt("step"); gradeLevel = m.GetInt("level"); expCurrent = m.GetInt("exp"); expMax = m.GetInt("expMax"); hpCurrent = m.GetInt("hp"); hpMax = m.GetInt("hpMax"); Balance = m.GetLong("money"); diamondBalance = m.GetLong("diamonds"); break;
 				case "stallOffers": ParseStallOffers(d); break;
 				case "import": ShowImportDialog(m.GetText("title"), m.GetText("name")); break;
