@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests.Game;
 
 // Friends and notes (jobs 17, 18) with another player on the game-server stand-in: the friend menu's favourite, move and
-// summon; a note's unread state and a deleted conversation.
+// summon; a note's unread state and a deleted conversation. The park's emote button (job 7).
 [Collection("Game")]
 public class ParkSweepTests
 {
@@ -69,5 +69,17 @@ public class ParkSweepTests
 		h.Call("DeleteConversation", id);
 		Reload();
 		Assert.DoesNotContain(inbox.Messages, m => m.PeerNumber == id);
+	}
+
+	[Fact]
+	public void ATapOnTheEmoteButtonShowsTheEmoteAndWalksNowhere()
+	{
+		using var f = new FrameHarness().Enter();
+		var walker = f.H.Get<PathMover>("walker");
+		f.Frames(5);
+		var (x, y, w, h) = ((float, float, float, float))f.H.Call("GetEmoteBounds", f.Viewport);
+		f.Click((int)(x + w / 2), (int)(y + h / 2));
+		Assert.Equal(f.H.Call("TranslateKey", 62), f.H.Get<object>("selectedExpression"));
+		Assert.False(walker.IsMoving);
 	}
 }

@@ -661,6 +661,7 @@ public partial class MainGame : Game
 			NotifyUpdate();
 			bool inWorld = currentMap != null && isReady && !isMenuOpen2 && !IsStreetActive();
 			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
+			if (inWorld && !isUiHandled) UpdateInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, dt); // the emote button: a tap shows emote 62, a hold opens the picker (its release is no walk)
 			if (inWorld) ProcessTextInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true, dt, ref isUiHandled);
 			if (inWorld) HandleFunctionKeys(keyboard);
 			if (inWorld) AdvanceTutorial(dt);
