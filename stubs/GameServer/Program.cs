@@ -516,7 +516,7 @@ public sealed class GameServer
                 {
                     long ask = Interlocked.Increment(ref nextItem);
                     asks[ask] = (t, me, asked);
-                    await SendTo(asked, "request", new JsonObject { ["id"] = ask, ["text"] = me.Name, ["secs"] = 30 });
+                    await SendTo(asked, "request", new JsonObject { ["id"] = ask, ["title"] = t is "sendTradeRequest" or "tradeWith" ? "교환 신청" : "친구 신청", ["text"] = me.Name, ["secs"] = 30 }); // titled as the card's buttons
                 }
                 break;
             case "respondToRequest" or "respondToOffer":

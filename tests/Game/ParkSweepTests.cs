@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Friends and notes (jobs 17, 18) with another player on the game-server stand-in: the friend menu's favourite, move and
-// summon; a note's unread state and a deleted conversation. The park's emote button (job 7).
+// Friends and notes (jobs 17, 18) with another player on the game-server stand-in: a request's title, the friend menu's
+// favourite, move and summon; a note's unread state and a deleted conversation. The park's emote button (job 7).
 [Collection("Game")]
 public class ParkSweepTests
 {
@@ -15,7 +15,7 @@ public class ParkSweepTests
 	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
 
 	[Fact]
-	public void AFavouriteFriendStaysMarkedAndMoveAndSummonTakeOneToTheOthersMapUnlessRefused()
+	public void ARequestSaysItsKindAFavouriteFriendStaysMarkedAndMoveAndSummonTakeOneToTheOthersMapUnlessRefused()
 	{
 		using var h = new Harness().Frame().Connect();
 		using var pal = new GameSession(Harness.Url, "token", "pal" + Guid.NewGuid().ToString("N"));
@@ -23,6 +23,10 @@ public class ParkSweepTests
 		int id = pal.GetPlayerId();
 		h.Session.SendFriendRequest(id);
 		pal.RespondToRequest(Next(pal, "request").Payload.GetProperty("id").GetInt64(), true);
+		// A trade request is titled as one (a friend request's title is the card's 친구 신청).
+		pal.SendTradeRequest(h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel")?.Summary == "교환 신청"));
+		h.Set("activePanel", null);
 		FriendEntry Pal() => h.Get<FriendList>("renderer").Friends.FirstOrDefault(f => f.UserNumber == id);
 		Assert.True(h.Pump(() => Pal() is { Favorite: false }));
 		// 즐겨찾기 추가: the list comes back with the friend marked, and the map's friend list (where they stand) too.
