@@ -1,12 +1,14 @@
 using App.Region;
 using Canvas;
+using Microsoft.Xna.Framework;
 using MapData;
 using Xunit;
 
 namespace Tests.Game;
 
 // Friends and notes (jobs 17, 18) with another player on the game-server stand-in: a request's title, the friend menu's
-// favourite, move and summon; a note's unread state and a deleted conversation. The park's emote button (job 7).
+// favourite, move and summon; a note's unread state, its toast and a deleted
+// conversation. The park's emote button (job 7).
 [Collection("Game")]
 public class ParkSweepTests
 {
@@ -85,5 +87,19 @@ public class ParkSweepTests
 		f.Click((int)(x + w / 2), (int)(y + h / 2));
 		Assert.Equal(f.H.Call("TranslateKey", 62), f.H.Get<object>("selectedExpression"));
 		Assert.False(walker.IsMoving);
+	}
+
+	[Fact]
+	public void ATapOnANotesToastOpensItsThread()
+	{
+		using var f = new FrameHarness().Enter();
+		using var pal = new GameSession(Harness.Url, "token", "toast" + Guid.NewGuid().ToString("N"));
+		Next(pal, "welcome");
+		f.H.Set("notificationsEnabled", true); // the settings' 알림
+		pal.SendPeerMessage(1, f.H.Session.GetPlayerId(), "look");
+		Assert.True(f.Until(() => !f.H.Get<Rectangle>("toastBounds").IsEmpty));
+		f.Click(f.H.Get<Rectangle>("toastBounds"));
+		Assert.Equal(pal.GetPlayerId(), f.H.Get<long>("currentThreadId"));
+		Assert.Equal("LowerD", f.H.Get<object>("currentMode").ToString());
 	}
 }
