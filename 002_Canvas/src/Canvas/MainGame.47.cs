@@ -661,11 +661,13 @@ public partial class MainGame : Game
 			NotifyUpdate();
 			bool inWorld = currentMap != null && isReady && !isMenuOpen2 && !IsStreetActive();
 			if (inWorld) UpdateInput(pointerDown && !wasDown, wasDown && !pointerDown, dt);
+			if (inWorld && !isUiHandled) UpdateInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, dt); // the emote button: a tap shows emote 62, a hold opens the picker (its release is no walk)
 			if (inWorld) ProcessTextInput(pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true, dt, ref isUiHandled);
 			if (inWorld) HandleFunctionKeys(keyboard);
 			if (inWorld) AdvanceTutorial(dt);
 			revealProgress = Math.Clamp(revealProgress + (currentMode == InputState.UpperB ? dt : -dt) * 5f, 0f, 1f);
 			UpdateScrollSmoothing(dt);
+			if (clickPending && inWorld && TryDismissToast(true)) clickPending = false; // the note toast (drawn on top): its tap opens the thread, or the inbox
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle, unless a panel is drawn over it
 			if (clickPending && inWorld && HandleViewerTap(clickPosition)) clickPending = false; // a tap on the open photo viewer closes it (or saves / shares)
