@@ -4,7 +4,7 @@ namespace Tests.Game;
 
 // Settings the server keeps across logins (program job 37: settings).
 [Collection("Game")]
-public class StartSweepTests
+public class SettingsKeptTests
 {
 	[Fact]
 	public void AdNoticeChoiceComesBackAtTheNextLogin()

@@ -10,9 +10,9 @@ namespace Tests.Game;
 // favourite, move and summon; a note's unread state, its toast and a deleted
 // conversation. The park's emote button (job 7).
 [Collection("Game")]
-public class ParkSweepTests
+public class FriendsNotesTests
 {
-	static ParkSweepTests() => SocialJobsTests.Listen();
+	static FriendsNotesTests() => SocialJobsTests.Listen();
 
 	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
 

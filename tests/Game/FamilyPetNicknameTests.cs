@@ -6,10 +6,10 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Family, pet and nickname (jobs 30, 31, 33) as a user meets them: what the family panel's purchases cost; the pet window's
+// Family, pet and nickname (jobs 30, 31, 33): what the family panel's purchases cost; the pet window's
 // bag button; the new guest's nickname dialog.
 [Collection("Game")]
-public class SocialSweepTests
+public class FamilyPetNicknameTests
 {
 	static void Fund(int player, long bn) { object p = ((IDictionary)Harness.GetOn<object>(Harness.Server, "players"))[player]; p.GetType().GetField("Money").SetValue(p, bn); }
 	static bool HasRoom(Harness h) => h.Get<object>("currentFamily") is { } f && Harness.GetOn<bool>(f, "isActive");

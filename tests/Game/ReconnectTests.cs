@@ -10,7 +10,7 @@ namespace Tests.Game;
 
 // The game's reconnect to a restarted game-server stand-in (a new one on the same address, which hands out the same ids again).
 [Collection("Game")]
-public class ReconnectSweepTests
+public class ReconnectTests
 {
 	[Fact]
 	public void AfterTheServerRestartsTheReconnectedGameReportsItsTileAgainAndAnotherPlayerSeesItThere()

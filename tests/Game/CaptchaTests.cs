@@ -3,11 +3,11 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Job 36 as a user meets it: the captcha's end of the connection and the next login.
+// Job 36: the captcha's end of the connection and the next login.
 [Collection("Game")]
-public class MediaSweepTests
+public class CaptchaTests
 {
-	static MediaSweepTests() => SocialJobsTests.Listen();
+	static CaptchaTests() => SocialJobsTests.Listen();
 
 	static string Code(Harness h)
 	{

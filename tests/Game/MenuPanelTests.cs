@@ -4,10 +4,10 @@ using Xunit;
 
 namespace Tests.Game;
 
-// Menu jobs tried as a user: the job strip's reorder and a job taken at the job agency (job 12), the map view's people markers (job 22) and the warehouse's
+// Menu jobs: the job strip's reorder and a job taken at the job agency (job 12), the map view's people markers (job 22) and the warehouse's
 // take-out into a picked bag cell (job 25).
 [Collection("Game")]
-public class MenuSweepTests
+public class MenuPanelTests
 {
 	[Fact]
 	public void AJobHeldDownInTheJobPanelsStripIsDraggedToANewPlace()
