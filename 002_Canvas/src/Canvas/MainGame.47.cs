@@ -669,10 +669,14 @@ public partial class MainGame : Game
 			UpdateScrollSmoothing(dt);
 			if (clickPending && inWorld && TryDismissToast(true)) clickPending = false; // the note toast (drawn on top): its tap opens the thread, or the inbox
 			if (clickPending && inWorld && !isUiHandled && !isPaused && !IsGameplayLocked() && ContainsPoint(clickPosition.X, clickPosition.Y)) { OpenInput(); clickPending = false; }
-			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; } // the chat's 닫기/열기 toggle, unless a panel is drawn over it
 			if (clickPending && inWorld && HandleViewerTap(clickPosition)) clickPending = false; // a tap on the open photo viewer closes it (or saves / shares)
-			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; } // the default HUD's mic button
-			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition) && IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; } // and its photo button
+			// The HUD's chat 닫기/열기 toggle, mic and photo buttons, unless a panel is drawn over them.
+			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition))
+			{
+				if (IsChatToggleHit(clickPosition)) { ToggleChat(); clickPending = false; }
+				else if (IsPointInVoiceButton(clickPosition.X, clickPosition.Y)) { UpdateVoiceChat(); clickPending = false; }
+				else if (IsPointInPhotoButton(clickPosition.X, clickPosition.Y)) { AttachSessionImage(); clickPending = false; }
+			}
 			if (inWorld && !isUiHandled && HandlePointerInput(pointerPosition, pointerDown && !wasDown, pointerDown, wasDown && !pointerDown, true) && draggedItem == null && heldItem == null && activeDialogId == 0L) clickPending = false;
 			if (clickPending && inWorld && !isUiHandled && inputMode != 0) HandleRightRelease(clickPosition);
 			if (clickPending && inWorld && !isUiHandled && !IsGameplayLocked() && !IsTouchOnUiElement(clickPosition)) HandleLeftClick(clickPosition);
