@@ -3,6 +3,8 @@ using Canvas;
 using Microsoft.Xna.Framework;
 using MapData;
 using Xunit;
+using static Tests.Game.MapPeopleTests;
+using static Tests.Game.ParkSocialTests;
 
 namespace Tests.Game;
 
@@ -14,14 +16,12 @@ public class FriendsNotesTests
 {
 	static FriendsNotesTests() => SocialJobsTests.Listen();
 
-	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
 
 	[Fact]
 	public void ARequestSaysItsKindAFavouriteFriendStaysMarkedAndMoveAndSummonTakeOneToTheOthersMapUnlessRefused()
 	{
 		using var h = new Harness().Frame().Connect();
-		using var pal = new GameSession(Harness.Url, "token", "pal" + Guid.NewGuid().ToString("N"));
-		Next(pal, "welcome");
+		using var pal = Player("pal");
 		int id = pal.GetPlayerId();
 		h.Session.SendFriendRequest(id);
 		pal.RespondToRequest(Next(pal, "request").Payload.GetProperty("id").GetInt64(), true);
@@ -59,8 +59,7 @@ public class FriendsNotesTests
 	public void ANoteCountsAsUnreadUntilReadAndADeletedConversationStaysGone()
 	{
 		using var h = new Harness().Frame().Connect();
-		using var pal = new GameSession(Harness.Url, "token", "pen" + Guid.NewGuid().ToString("N"));
-		Next(pal, "welcome");
+		using var pal = Player("pen");
 		long id = pal.GetPlayerId();
 		var inbox = h.Get<MessageInbox>("conversations");
 		void Reload() { int v = inbox.GetVersion(); h.Session.RequestNotes(); Assert.True(h.Pump(() => inbox.GetVersion() > v)); }
@@ -93,8 +92,7 @@ public class FriendsNotesTests
 	public void ATapOnANotesToastOpensItsThread()
 	{
 		using var f = new FrameHarness().Enter();
-		using var pal = new GameSession(Harness.Url, "token", "toast" + Guid.NewGuid().ToString("N"));
-		Next(pal, "welcome");
+		using var pal = Player("toast");
 		f.H.Set("notificationsEnabled", true); // the settings' 알림
 		pal.SendPeerMessage(1, f.H.Session.GetPlayerId(), "look");
 		Assert.True(f.Until(() => !f.H.Get<Rectangle>("toastBounds").IsEmpty));

@@ -10,9 +10,9 @@ namespace Tests.Game;
 [Collection("Game")]
 public class MapPeopleTests
 {
-	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
+	internal static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
 
-	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
+	internal static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
 	// A click on the map's NPC of that kind, once the stand-in's entities have come in (needs a frame: the camera).
 	internal static void ClickNpc(Harness h, int generation, string key = "")
 	{

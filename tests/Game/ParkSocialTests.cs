@@ -4,6 +4,7 @@ using Canvas;
 using MapData;
 using Microsoft.Xna.Framework;
 using Xunit;
+using static Tests.Game.MapPeopleTests;
 
 namespace Tests.Game;
 
@@ -14,14 +15,12 @@ public class ParkSocialTests
 {
 	static ParkSocialTests() => SocialJobsTests.Listen();
 
-	static GameSession Player(string token)
+	internal static GameSession Player(string token)
 	{
 		var s = new GameSession(Harness.Url, "token", token + Guid.NewGuid().ToString("N"));
 		Assert.NotNull(SessionGapsTests.Take(s, m => m.Kind == "welcome"));
 		return s;
 	}
-	static Envelope Next(GameSession s, string kind) => SessionGapsTests.Take(s, m => m.Kind == kind) ?? throw new TimeoutException(kind);
-	static Vector2 Screen(Harness h, AtlasEntryInfo e) => Vector2.Transform((Vector2)e.Motion.WorldPosition, (Matrix)h.Call("GetCameraMatrix"));
 
 	[Fact]
 	public void TheStartTileAndAClickedWalkReachTheServerAndAnotherPlayerSeesThemThere()
