@@ -394,15 +394,15 @@ public sealed class GameServer
         await SendTo(me, "captcha", new JsonObject { ["image"] = CaptchaPng(code), ["secs"] = 60, ["length"] = code.Length });
         _ = Task.Delay(TimeSpan.FromSeconds(61)).ContinueWith(async _ =>
         {
-            if (me.Captcha == code && me.Socket.State == WebSocketState.Open) await EndCaptcha(me);
+            if (me.Captcha == code && me.Socket.State == WebSocketState.Open) await Drop(me, "captcha");
         });
     }
 
-    // Ends the connection (the client's reconnect logs in again).
-    static async Task EndCaptcha(Player me)
+    // Ends the connection for a failed captcha or a ban (the client's reconnect logs in again).
+    static async Task Drop(Player me, string reason)
     {
         await me.Lock.WaitAsync();
-        try { await me.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "captcha", CancellationToken.None); } catch (WebSocketException) { } finally { me.Lock.Release(); }
+        try { await me.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, reason, CancellationToken.None); } catch (WebSocketException) { } finally { me.Lock.Release(); }
     }
 
     // Returns true when the connection is to be dropped.
@@ -814,7 +814,7 @@ public sealed class GameServer
                 if (passed || me.CaptchaTries == 0 || DateTime.Now > me.CaptchaDue) me.Captcha = "";
                 if (passed) checks.TryRemove(me.Key, out _);
                 await SendTo(me, "captchaResult", new JsonObject { ["passed"] = passed, ["remaining"] = Math.Max(0, me.CaptchaTries) });
-                if (!passed && me.Captcha.Length == 0) { await EndCaptcha(me); return true; }
+                if (!passed && me.Captcha.Length == 0) { await Drop(me, "captcha"); return true; }
                 break;
             }
             case "notifyModeOpened": await SendTo(me, "myInfo", MyInfo(me)); break;
@@ -925,8 +925,7 @@ public sealed class GameServer
             case "setOption" or "setBlockOption": if (d["on"]?.GetValue<bool>() == true) me.Refused.Add(S("key")); else me.Refused.Remove(S("key")); break;
             case "report" when players.TryGetValue((int)L("player"), out var reported) && reported != me && reported.Key.Length > 0: // banned for an hour: the connection drops and the client's reconnect gets the ban
                 bans[reported.Key] = (DateTime.UtcNow.AddHours(1), S("reason"));
-                await reported.Lock.WaitAsync();
-                try { await reported.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "banned", CancellationToken.None); } catch (WebSocketException) { } finally { reported.Lock.Release(); }
+                await Drop(reported, "banned");
                 break;
             case "deleteAccount": // the player's notes, memos, friendships, marriage and clubs (owned ones close) go, then the connection
                 Forget(me);
