@@ -147,6 +147,7 @@ public sealed class GameServer
         await SendTo(me, "welcome", new JsonObject { ["id"] = me.Id, ["name"] = me.Name, ["linked"] = ((string)d["token"] ?? "").Length > 0, ["banned"] = false, ["update"] = RequiredVersion > 0, ["version"] = RequiredVersion });
         if (me.Guest && birth.Length > 0) await SendTo(me, "nicknameRequired", new JsonObject()); // a new guest (start with a birth date) names itself first
         await SendTo(me, "playerState", PlayerState(me));
+        await SendTo(me, "friends", FriendList(me)); // this login's own friends: the client's list is refilled, not kept from an earlier login
         await SendTo(me, "jobs", JobList(me));
         await SendTo(me, "mapList", new JsonObject { ["maps"] = new JsonArray(Maps.Select(m => (JsonNode)new JsonObject { ["num"] = m.Num, ["name"] = m.Name }).ToArray()) });
         await SendTo(me, "map", MapPayload(me));
@@ -929,6 +930,7 @@ public sealed class GameServer
                 break;
             case "deleteAccount": // the player's notes, memos, friendships, marriage and clubs (owned ones close) go, then the connection
                 Forget(me);
+                foreach (var f in me.Friends) if (players.TryGetValue(f, out var left)) await SendTo(left, "friends", FriendList(left)); // its friends' lists without it
                 await SendTo(me, "deleteResult", new JsonObject { ["ok"] = true, ["reason"] = "" });
                 return true;
         }

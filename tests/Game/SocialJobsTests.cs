@@ -172,7 +172,14 @@ public class SocialJobsTests
 	{
 		using var h = Open();
 		int before = h.Session.GetPlayerId();
+		using var pal = ParkSocialTests.Player("pal");
+		h.Session.SendFriendRequest(pal.GetPlayerId());
+		pal.RespondToRequest(MapPeopleTests.Next(pal, "request").Payload.GetProperty("id").GetInt64(), true);
+		var friends = h.Get<FriendList>("renderer").Friends;
+		Assert.True(h.Pump(() => friends.Count == 1));
+		MapPeopleTests.Next(pal, "friends");
 		h.Session.DeleteAccount();
+		Assert.Equal(0, MapPeopleTests.Next(pal, "friends").Payload.GetProperty("list").GetArrayLength()); // the friend's list without the deleted account
 		Assert.True(h.Pump(() => h.Get<string>("deleteResultMessage") != null));
 		Assert.Contains("계정이 삭제되었어요", h.Get<string>("deleteResultMessage"));
 		Assert.False(h.Get<bool>("isLoggedIn"));
@@ -182,6 +189,7 @@ public class SocialJobsTests
 		foreach (char c in "19900101\r") h.Call("HandleTextInput", c);
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
 		Assert.NotEqual(before, h.Session.GetPlayerId());
+		Assert.True(h.Pump(() => friends.Count == 0)); // the new login's own friends: none
 	}
 
 	[Fact]
