@@ -163,8 +163,8 @@ public sealed class GameServer
     // The map's buildings: its name's hall and shop, at fixed map-image points.
     static JsonObject MapPayload(Player me) => new() { ["map"] = me.Map, ["on"] = 1, ["stops"] = new JsonArray(), ["bldgs"] = new JsonArray(new[] { ("Hall", 120, 80), ("Shop", 300, 200) }.Select(b => (JsonNode)new JsonObject { ["n"] = Maps.First(m => m.Num == me.Map).Name + " " + b.Item1, ["x"] = b.Item2, ["y"] = b.Item3 }).ToArray()) };
 
-    // The people on a map: the other players there and the map's fixed NPCs (a job NPC, a script NPC, kinds 102, 8 and 5); its building.
-    static readonly (int Gen, string Key)[] Npcs = { (101, ""), (0, "npc2"), (102, ""), (8, ""), (5, "") };
+    // The people on a map: the other players there and the map's fixed NPCs (a job NPC, a script NPC, kinds 102, 8, 5 the junk dealer and 4 the cook); its building.
+    static readonly (int Gen, string Key)[] Npcs = { (101, ""), (0, "npc2"), (102, ""), (8, ""), (5, ""), (4, "") };
     static JsonObject Entity(Player p) => new() { ["id"] = p.Id, ["name"] = p.Name, ["level"] = 1, ["x"] = p.X, ["y"] = p.Y, ["pinned"] = p.StallOpen };
     List<Player> Others(Player me) => players.Values.Where(o => o != me && o.Map == me.Map).ToList();
     async Task Arrive(Player me)
@@ -578,7 +578,7 @@ public sealed class GameServer
                 }
                 await SendTo(me, "clubs", ClubList(me, false));
                 break;
-            case "sendInteract" when L("kind") is 102 or 8: await SendTo(me, L("kind") == 102 ? "clubPanel" : "familyPanel", new JsonObject()); break;
+            case "sendInteract" when L("kind") is 102 or 8 or 5 or 4: await SendTo(me, L("kind") switch { 102 => "clubPanel", 8 => "familyPanel", 5 => "resellPanel", _ => "cookingPanel" }, new JsonObject()); break;
             case "openClub": // an own club opens its manager panel
             {
                 (long Id, string Name, int Owner, HashSet<int> Members) club;

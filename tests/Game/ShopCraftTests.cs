@@ -3,11 +3,13 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using App.Region;
 using Canvas;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Tests.Game;
 
-// Crafting, the NPC shop and its admin, stalls and visiting a house (jobs 13, 23, 24, 28) against the game-server stand-in.
+// Crafting and magic cooking, the NPC shop and its admin, stalls, visiting a house and selling to the junk dealer (jobs 13, 23,
+// 24, 28, 42) against the game-server stand-in.
 [Collection("Game")]
 public class ShopCraftTests
 {
@@ -116,5 +118,71 @@ public class ShopCraftTests
 		Assert.True(h.Pump(() => h.Get<bool>("isVisitActive")));
 		h.Call("SetBoardTarget", (long)peer.GetPlayerId());
 		Assert.True(h.Pump(() => h.Get<string>("scriptPath") == "00104"));
+	}
+
+	// A click on the map's NPC of that kind in the running window, the player placed two tiles left of it.
+	static void ClickNpc(FrameHarness f, int generation)
+	{
+		var people = f.H.Get<Dictionary<int, AtlasEntryInfo>>("avatarById");
+		Assert.True(f.Until(() => people.Values.Any(e => e.Generation == generation)));
+		var npc = people.Values.First(e => e.Generation == generation);
+		f.H.Get<global::MapData.PathMover>("walker").Place(npc.Motion.TileX - 2, npc.Motion.TileY);
+		f.Frames(5);
+		var at = MapPeopleTests.Screen(f.H, npc);
+		f.Click((int)at.X, (int)at.Y - 10);
+	}
+
+	[Fact]
+	public void TheJunkDealerNpcOpensTheResellPanelWhereASalePaysTheQuoteAndTakesTheItem()
+	{
+		using var f = new FrameHarness().Enter();
+		var h = f.H;
+		Assert.True(f.Until(() => Bag(h).Items.Any(i => i.DefId == 1)));
+		var mat = Bag(h).Items.Single(i => i.DefId == 1);
+		long bn = h.Get<long>("Balance");
+		ClickNpc(f, 5);
+		Assert.True(f.Until(() => h.Get<bool>("isResellOpen")));
+		f.Frames(3);
+		// DrawResellPanel (recorded in resellBounds): the bag's grid beside the empty sell grid, or under its one row and
+		// the status line; "팔기" right of "닫기".
+		var p = h.Get<Rectangle>("resellBounds");
+		int cell = f.Px(46), pitch = cell + f.Px(5), grid = 6 * pitch - f.Px(5), left = p.X + f.Px(16), inner = p.Width - f.Px(32);
+		bool wide = 2 * grid + f.Px(16) + f.Px(32) <= f.Viewport.Width - f.Px(16);
+		int x = wide ? left + grid + f.Px(16) : left + (inner - grid) / 2, y = wide ? p.Y + f.Px(40) : p.Y + f.Px(40) + cell + f.Px(6) + f.Px(18);
+		f.Click(x + mat.Slot % 6 * pitch + cell / 2, y + mat.Slot / 6 * pitch + cell / 2);
+		Assert.True(f.Until(() => h.Get<long>("pendingSaleId") > 0));
+		long quote = h.Get<long>("pendingSaleId");
+		int bw = (inner - f.Px(10)) / 2;
+		f.Click(new Rectangle(left + bw + f.Px(10), p.Bottom - f.Px(38) - f.Px(12), bw, f.Px(38)));
+		Assert.True(f.Until(() => h.Get<long>("Balance") == bn + quote && Bag(h).Items.All(i => i.Id != mat.Id)));
+		Assert.Contains($"{quote:N0} BN을 받았어요", LastNote(h));
+	}
+
+	[Fact]
+	public void TheCookNpcOpensMagicCookingWhoseRoundEndsInItsProduct()
+	{
+		using var f = new FrameHarness().Enter();
+		var h = f.H;
+		Assert.True(f.Until(() => Bag(h).Items.Any(i => i.DefId == 1)));
+		var mat = Bag(h).Items.Single(i => i.DefId == 1);
+		int held = mat.Quantity;
+		ClickNpc(f, 4);
+		Assert.True(f.Until(() => h.Get<bool>("craftingOpen") && h.Get<bool>("cookingMode")));
+		f.Frames(3);
+		// DrawCraftPanel: five material slots, the chance line, the bag's grid; "시작" right of "닫기".
+		var v = f.Viewport;
+		int cell = f.Px(46), pitch = cell + f.Px(5), grid = 6 * pitch - f.Px(5), pw = Math.Min(grid + f.Px(32), v.Width - f.Px(16));
+		int ph = Math.Min(f.Px(70) + f.Px(52) + f.Px(16) + 5 * pitch + f.Px(64), v.Height - f.Px(24));
+		var off = (Vector2)h.Call("GetPanelOffset", "craft", pw, ph, v, 12);
+		var p = new Rectangle((v.Width - pw) / 2 + (int)off.X, (v.Height - ph) / 2 + (int)off.Y, pw, ph);
+		int left = p.X + f.Px(16), inner = pw - f.Px(32), top = p.Y + f.Px(40) + f.Px(52) + f.Px(6) + f.Px(18);
+		f.Click(left + (inner - grid) / 2 + mat.Slot % 6 * pitch + cell / 2, top + mat.Slot / 6 * pitch + cell / 2);
+		Assert.Equal(new List<long> { mat.Id }, h.Get<List<long>>("pendingIds"));
+		int bw = (inner - f.Px(10)) / 2;
+		f.Click(new Rectangle(left + bw + f.Px(10), p.Bottom - f.Px(38) - f.Px(12), bw, f.Px(38)));
+		Assert.True(f.Until(() => h.Get<int>("activeMinigame") == 8));
+		// The classic minigame window's win hands its log to FinishMinigame.
+		h.Call("SetGroupMembers", new List<string> { "F" }, "");
+		Assert.True(f.Until(() => Bag(h).Items.Any(i => i.DefId == 208) && Bag(h).Items.Single(i => i.Id == mat.Id).Quantity == held - 1));
 	}
 }

@@ -128,6 +128,8 @@ public partial class MainGame
 				case "nameShop": hasPendingPurchase = true; (shortDays, longDays, equippedDecoration, decorationExpiresAt, isLockedByAdmin, isPurchasePending2) = (m.GetInt("shortDays"), m.GetInt("longDays"), m.GetText("equipped"), Environment.TickCount64 + m.GetLong("secsLeft") * 1000L, m.GetFlag("locked"), m.GetFlag("needAccount")); shopItems.Clear(); foreach (JsonElement e in Arr(d, "items")) shopItems.Add(new NameShopRow(JsonReader.GetString(e, "id"), JsonReader.GetString(e, "name"), JsonReader.GetString(e, "style"), JsonReader.GetString(e, "style"), JsonReader.GetInt(e, "tier"), JsonReader.GetInt(e, "price1"), JsonReader.GetInt(e, "price2"))); break;
 				case "family": originFamily = ReadFamily(d, "origin"); currentFamily = ReadFamily(d, "current"); break;
 				case "familyPanel": OpenFamilyPanel(); break;
+				case "resellPanel": BeginSelling(); break; // the junk dealer NPC's answer
+				case "cookingPanel": BeginRecording(); break; // the cook NPC's answer: the craft panel in cooking mode
 				case "saleResult": ShowSaleResult(m.GetLong("amount")); break;
 				case "buyers": OpenBuyerPicker(m.GetLong("tax")); break;
 				case "apartment": isApartmentMenuOpen = true; (hasOwnedRoom, ownedRoomNumber, selectedRoomKey, isInOwnLobby) = (m.GetFlag("owned"), m.GetInt("room"), m.GetText("kind"), m.GetFlag("here")); (houseName, roomNumber) = (m.GetText("house"), ownedRoomNumber); break; // the lobby (building 2): the own room, its kind code, whether it is in this lobby
