@@ -76,7 +76,8 @@ public sealed class GameServer
     readonly List<(long Id, string Name, int Owner, HashSet<int> Members)> clubs = new();
     readonly ConcurrentDictionary<string, List<(long Id, long Def, long Price, long Stock, long Diamonds, long Order, long Days)>> shops = new();
     readonly ConcurrentDictionary<long, (string Kind, Player From, Player To)> asks = new();
-    readonly ConcurrentDictionary<string, (DateTime Until, string Reason)> bans = new(); // by Player.Key: a reported player is banned for an hour
+    readonly ConcurrentDictionary<string, (DateTime Until, string Reason)> bans = new(); // by Player.Key: a reported player is banned for BanSecs
+    public static double BanSecs = double.TryParse(Environment.GetEnvironmentVariable("GAMESERVER_BAN_SECS"), out var bs) ? bs : 3600; // a report's ban: an hour, or GAMESERVER_BAN_SECS
     readonly ConcurrentDictionary<string, bool> checks = new(); // by Player.Key: an anti-macro check not passed yet, asked again at the next login
     readonly List<Player> line = new(); // the players waiting for a crowded map, in order
     int nextId = 1000; long nextItem = 1;
@@ -923,8 +924,8 @@ public sealed class GameServer
                 if (d["on"]?.GetValue<bool>() == true) me.Blocked.Add((int)L("player")); else me.Blocked.Remove((int)L("player"));
                 return await Handle(me, "requestProfile", new JsonObject { ["player"] = L("player") });
             case "setOption" or "setBlockOption": if (d["on"]?.GetValue<bool>() == true) me.Refused.Add(S("key")); else me.Refused.Remove(S("key")); break;
-            case "report" when players.TryGetValue((int)L("player"), out var reported) && reported != me && reported.Key.Length > 0: // banned for an hour: the connection drops and the client's reconnect gets the ban
-                bans[reported.Key] = (DateTime.UtcNow.AddHours(1), S("reason"));
+            case "report" when players.TryGetValue((int)L("player"), out var reported) && reported != me && reported.Key.Length > 0: // banned for BanSecs: the connection drops and the client's reconnect gets the ban
+                bans[reported.Key] = (DateTime.UtcNow.AddSeconds(BanSecs), S("reason"));
                 await Drop(reported, "banned");
                 break;
             case "deleteAccount": // the player's notes, memos, friendships, marriage and clubs (owned ones close) go, then the connection

@@ -156,8 +156,9 @@ public class ParkSocialTests
 	}
 
 	[Fact]
-	public void AReportedPlayerReconnectsToTheBanScreenWhoseTimeLeftCountsDown()
+	public void AReportedPlayerReconnectsToTheBanScreenWhoseTimeLeftCountsDownThenLogsInAgain()
 	{
+		GameServer.BanSecs = 5; // the stand-in's hour, shortened
 		using var h = new Harness();
 		h.Set("cyh", "banned" + Guid.NewGuid().ToString("N"));
 		h.Frame().Connect();
@@ -168,9 +169,12 @@ public class ParkSocialTests
 		Assert.False(h.Get<bool>("isReady"));
 		Assert.Equal("욕설", h.Session.F());
 		double left = h.Session.f();
-		Assert.InRange(left, 3590, 3600);
+		Assert.InRange(left, 1, 5);
 		Thread.Sleep(1100);
 		Assert.InRange(h.Session.f(), 0, left - 1);
+		// The seconds run out: the game logs in again by itself, the ban is over and the park shows.
+		Assert.True(h.Pump(() => !h.Session.E() && h.Get<bool>("isReady"), 10000, frames: true));
+		GameServer.BanSecs = 3600;
 	}
 
 	[Fact]

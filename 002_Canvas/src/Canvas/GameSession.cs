@@ -9,7 +9,8 @@ namespace Canvas;
 
 // MainGame's network session: one ClientWebSocket; text frames {"t":kind,"d":{…}} out (EnvelopeWriter), {"s","t","d"} in
 // (Envelope), audio as binary frames. Incoming envelopes wait in a queue until the game thread takes them (TryTake).
-// A dropped socket is reopened (login resent) up to MaxRetries times; then a local "closed" envelope is queued.
+// A dropped socket is reopened (login resent) up to MaxRetries times; then a local "closed" envelope is queued. A ban's
+// welcome holds the socket until the ban's seconds run out (f, the ban screen's countdown); then it is reopened the same way.
 public sealed class GameSession : IDisposable
 {
 	public static TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
@@ -74,7 +75,7 @@ public sealed class GameSession : IDisposable
 					socket = ws;
 					await ws.SendAsync(Encoding.UTF8.GetBytes(Serialize("login", login)), WebSocketMessageType.Text, true, live.Token);
 					Task sending = SendLoop(ws, live.Token);
-					await ReceiveLoop(ws, live.Token);
+					await ReceiveLoop(ws, live);
 					live.Cancel();
 					await sending.ContinueWith(_ => { });
 					if (ws.CloseStatus == WebSocketCloseStatus.NormalClosure) break;
@@ -108,8 +109,9 @@ public sealed class GameSession : IDisposable
 		}
 	}
 
-	private async Task ReceiveLoop(ClientWebSocket ws, CancellationToken token)
+	private async Task ReceiveLoop(ClientWebSocket ws, CancellationTokenSource live)
 	{
+		CancellationToken token = live.Token;
 		var buffer = new byte[16384];
 		var message = new MemoryStream();
 		while (true)
@@ -123,7 +125,10 @@ public sealed class GameSession : IDisposable
 			message.Write(buffer, 0, result.Count);
 			if (!result.EndOfMessage) continue;
 			if (result.MessageType == WebSocketMessageType.Text && Envelope.TryParse(message.ToArray().AsMemory(), out Envelope envelope))
+			{
 				inbox.Enqueue(envelope);
+				if (envelope.Kind == "welcome" && envelope.GetFlag("banned") && envelope.GetDouble("banSecs", -1) >= 0) live.CancelAfter(TimeSpan.FromSeconds(envelope.GetDouble("banSecs")));
+			}
 			else if (result.MessageType == WebSocketMessageType.Binary && message.Length > 4)
 				audio.Enqueue((BitConverter.ToInt32(message.GetBuffer(), 0), message.ToArray()[4..]));
 			message.SetLength(0);
