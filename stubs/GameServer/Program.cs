@@ -230,7 +230,7 @@ public sealed class GameServer
     readonly ConcurrentDictionary<long, (string Map, (long Id, long Type, int Count) Item, int X, int Y)> placed = new();
     static JsonObject MapItem(long id, string kind, long set, int x, int y) => new() { ["id"] = id, ["kind"] = kind, ["set"] = set, ["x"] = x, ["y"] = y };
     JsonObject MapItems(string map) => new() { ["list"] = new JsonArray(placed.Values.Where(p => p.Map == map).Select(p => (JsonNode)MapItem(p.Item.Id, "jm", p.Item.Type, p.X, p.Y)).Prepend(MapItem(1_000_000 + int.Parse(map), "e", 52, 22, 4)).ToArray()) };
-    async Task ToMap(string map, string kind, JsonObject d) { foreach (var o in players.Values.Where(o => o.Map == map).ToList()) await SendTo(o, kind, d); }
+    async Task ToMap(string map, string kind, JsonObject d) { foreach (var o in players.Values.Where(o => o.Map == map).ToList()) await SendTo(o, kind, (JsonObject)d.DeepClone()); } // each its own copy: a node has one parent
     async Task Leave(Player me) { foreach (var o in Others(me)) await SendTo(o, "leave", new JsonObject { ["id"] = me.Id }); }
 
     // The crowded map: the Harbor holds one player; the others wait in line (keepWaiting) and go in, in order, as places free up.
