@@ -137,9 +137,13 @@ public class MediaQuestTests
 		using var picker = new Picker();
 		using var f = new FrameHarness().Enter();
 		var h = f.H;
-		var scene = h.Get<ItemRenderer>("activeScene");
-		Assert.True(f.Until(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
-		var board = scene.Items().First(i => i.Kind == "e");
+		// On the Market's board (the Park's stays empty for SocialJobsTests' tap), with another player there.
+		using var peer = ItemJobsTests.Peer();
+		peer.TravelTo("00104");
+		h.Session.TravelTo("00104");
+		ItemRenderer scene = null;
+		Assert.True(f.Until(() => (scene = h.Get<ItemRenderer>("activeScene")).Items().Any(i => i.Kind == "e" && i.FrameSet == 52 && i.Id == 1_000_104)));
+		var board = scene.Items().First(i => i.Id == 1_000_104);
 		void Open()
 		{
 			h.Call("OpenBoard", board.Id.ToString());
@@ -150,6 +154,7 @@ public class MediaQuestTests
 		Rectangle Panel() => h.Get<Rectangle>("bgs");
 		Point PhotoArea() { var p = Panel(); int w = p.Width - f.Px(32f); return new(p.X + f.Px(16f) + w / 2, p.Y + f.Px(44f) + f.Px(20f) + f.Px(44f) + f.Px(4f) + f.Px(18f) + f.Px(26f) + w * 73 / 132 / 2); }
 		Point BidButton() { var p = Panel(); int half = (p.Width - f.Px(32f) - f.Px(10f)) / 2; return new(p.X + f.Px(16f) + half + f.Px(10f) + half / 2, p.Bottom - f.Px(38f) - f.Px(12f) + f.Px(38f) / 2); }
+		Point CloseButton() { var p = Panel(); int half = (p.Width - f.Px(32f) - f.Px(10f)) / 2; return new(p.X + f.Px(16f) + half / 2, p.Bottom - f.Px(38f) - f.Px(12f) + f.Px(38f) / 2); }
 		void Bid()
 		{
 			f.Click(PhotoArea().X, PhotoArea().Y);
@@ -170,10 +175,11 @@ public class MediaQuestTests
 		Assert.True(h.Get<long>("bgd") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 		Assert.True(f.Until(() => h.Get<long>("Balance") == money - 1000));
 		Assert.True(f.Until(() => h.Get<IDictionary>("cacheSlots").Contains(board.Id.ToString())));
+		// The other player on the map gets it too.
+		Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "billboard") return m.GetText("board") == board.Id.ToString() && m.GetText("img") == (string)placed["photo"]; return false; }));
 
 		// While it is up, bids are for the next turn: another player's 1,000 tops the board, the stated minimum rises
 		// above it, and outbidding it gives their money back.
-		using var peer = ItemJobsTests.Peer();
 		peer.A(board.Id.ToString(), 1000, "x", "");
 		Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "boardResult") return m.GetInt("ok") == 1; return false; }));
 		Open();
@@ -186,6 +192,18 @@ public class MediaQuestTests
 		Bid();
 		Assert.Equal(need, (long)f.Sent("placeBid")["bid"]);
 		Assert.True(f.Until(() => h.Get<bool>("bgc") && h.Get<bool>("bgj") && h.Get<long>("bge") == need));
+
+		// With the panel closed, walked up to the board (taps on the floor toward it), a tap on it shows its ad in the viewer
+		// (bgt; DrawBillboardViewer keeps it while the board's picture is there) instead of the panel.
+		f.Click(CloseButton().X, CloseButton().Y);
+		Assert.Equal("", h.Get<string>("bgb"));
+		var walker = h.Get<global::MapData.PathMover>("walker");
+		Point At() => Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")).ToPoint();
+		for (int i = 0; i < 10 && At().Y < f.Viewport.Height / 6; i++) { f.Click(Math.Max(At().X, f.Viewport.Width / 4), f.Viewport.Height / 5); Assert.True(f.Until(() => !walker.IsMoving)); }
+		f.Click(At().X, At().Y);
+		f.Frames(3);
+		Assert.Equal(board.Id.ToString(), h.Get<string>("bgt"));
+		Assert.Equal("", h.Get<string>("bgb"));
 	}
 
 	[Fact]

@@ -110,9 +110,10 @@ public partial class MainGame : Game
     private void LoadProfileReverseCards() => VoiceSink ??= new Audio.BgmPlayer();
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
-    // A tap on the billboard (HitTestSpecialItem, which the hover cursor shows as clickable) opens its board as
-    // /전광판창 does; a right tap and the other tiles have no target.
-    private bool TryHandleWorldTap(Vector2 world) { var board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f); if (board != null) OpenBoard(board.Id.ToString()); return board != null; }
+    // A tap on the billboard (HitTestSpecialItem, which the hover cursor shows as clickable) shows its ad in the viewer
+    // (bgt, DrawBillboardViewer) when LoadBillboard holds one, else opens its board as /전광판창 does; a right tap and the
+    // other tiles have no target.
+    private bool TryHandleWorldTap(Vector2 world) { string board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f)?.Id.ToString(); if (board != null && cacheSlots.ContainsKey(board)) bgt = board; else if (board != null) OpenBoard(board); return board != null; }
     private bool TryHandleRightTap(Vector2 world) => false;
     private int FindInteractableAt(float x, float y) => 0;
     // Plays an emote on the own avatar until the next move (Game1.Input clears hoverTimer).
