@@ -450,8 +450,14 @@ namespace Canvas
                 return;
             if (IsViewerOpen())
                 return;
+            // A tap the photo bubbles take is spent here: an update run again before the draw
+            // clears clickPending (a slow frame's catch-up) would hand the same tap to the viewer
+            // it just opened, which closes it.
             if (HandleToastTap(screenPoint))
+            {
+                clickPending = false;
                 return;
+            }
             if (isRoundActive)
             {
                 // During a round, a click only polls round progress.
