@@ -781,6 +781,7 @@ public sealed class GameServer
             {
                 bool free = S("name").Length >= 2 && !players.Values.Any(o => o.Name == S("name"));
                 if (free) me.Name = S("name");
+                if (free) foreach (var o in Others(me)) await SendTo(o, "entity", Entity(me)); // the others on the map see the new name
                 await SendTo(me, "nickname", new JsonObject { ["ok"] = free, ["name"] = S("name"), ["message"] = free ? "" : "taken" });
                 break;
             }

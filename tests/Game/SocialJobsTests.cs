@@ -99,7 +99,8 @@ public class SocialJobsTests
 	[Fact]
 	public void NicknameIsTakenOnlyWhenTheStandInAcceptsAndDecorationShopAsksForItsList()
 	{
-		// A new guest (started with a birth date) is asked for a nickname by the server.
+		// A new guest (started with a birth date) is asked for a nickname by the server; another player on the map sees it.
+		using var peer = ItemJobsTests.Peer();
 		using var h = new Harness();
 		h.Set("cyk", "1990-01-01");
 		h.Connect();
@@ -109,6 +110,7 @@ public class SocialJobsTests
 		Type(h, "HandleNicknameKey", "yz\r");
 		Assert.True(h.Pump(() => !h.Get<bool>("isBusy3")));
 		Assert.Equal("xyz", h.Get<string>("nickname"));
+		Assert.NotNull(SessionGapsTests.Take(peer, m => m.Kind == "entity" && m.GetInt("id") == h.Session.GetPlayerId() && m.GetText("name") == "xyz"));
 
 		h.Call("OpenShop");
 		Assert.True(h.Get<bool>("isShopVisible"));
