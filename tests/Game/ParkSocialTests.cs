@@ -161,8 +161,9 @@ public class ParkSocialTests
 		GameServer.BanSecs = 5; // the stand-in's hour, shortened
 		using var h = new Harness();
 		h.Set("cyh", "banned" + Guid.NewGuid().ToString("N"));
-		h.Frame().Connect();
-		Assert.True(h.Get<bool>("isReady"));
+		h.Frame().Set("termsStage", 1); // past the login screen the game's own way (as FrameHarness.Enter): no menu stays open
+		h.Call("ResumeLogin");
+		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn") && h.Get<bool>("isReady")));
 		using var reporter = Player("report");
 		reporter.a(h.Session.GetPlayerId(), "욕설");
 		Assert.True(h.Pump(() => h.Session.E(), 10000));
@@ -172,6 +173,15 @@ public class ParkSocialTests
 		Assert.InRange(left, 1, 5);
 		Thread.Sleep(1100);
 		Assert.InRange(h.Session.f(), 0, left - 1);
+		// With the labs' idle draw skip on (its default) and no input, each frame is still drawn, so the seconds count
+		// down on screen: past the second of drawing that the ban's message gave, a frame still ends in a draw.
+		Assert.True((bool)h.Call("IsFeatureEnabled", "idleDrawSkip"));
+		Assert.True(h.Pump(() => h.Get<float>("elapsedTime") - h.Get<float>("lastInputTime") > 1.1f, frames: true));
+		for (int i = 0; i < 5; i++)
+		{
+			long drawn = h.Get<long>("drawEndTicks");
+			Assert.NotEqual(drawn, h.Frame().Get<long>("drawEndTicks"));
+		}
 		// The seconds run out: the game logs in again by itself, the ban is over and the park shows.
 		Assert.True(h.Pump(() => !h.Session.E() && h.Get<bool>("isReady"), 10000, frames: true));
 		GameServer.BanSecs = 3600;
