@@ -204,6 +204,21 @@ public class MediaQuestTests
 		f.Frames(3);
 		Assert.Equal(board.Id.ToString(), h.Get<string>("bgt"));
 		Assert.Equal("", h.Get<string>("bgb"));
+
+		// The viewer's 입찰하기 (beside 닫기 under the picture, laid out as DrawBillboardViewer does) closes it and opens the
+		// board's panel with the next turn's state: the running ad's name (지금 광고) and the deadline.
+		var icon = Harness.GetOn<Microsoft.Xna.Framework.Graphics.Texture2D>(h.Get<IDictionary>("cacheSlots")[board.Id.ToString()], "icon");
+		var v = f.Viewport;
+		int bw = f.Px(140f), ih = (int)(icon.Height * Math.Min(3f, Math.Min((float)(v.Width - f.Px(40f)) / icon.Width, (float)(v.Height - f.Px(140f)) / icon.Height)));
+		f.Click((v.Width - bw * 2 - f.Px(12f)) / 2 + bw + f.Px(12f) + bw / 2, (v.Height - ih) / 2 - f.Px(30f) + ih + f.Px(36f) + f.Px(40f) / 2);
+		Assert.Equal("", h.Get<string>("bgt"));
+		Assert.Equal(board.Id.ToString(), (string)f.Sent("requestBoard")["id"]);
+		Assert.True(f.Until(() => h.Get<string>("bgb") == board.Id.ToString() && h.Get<bool>("bgc")));
+		Assert.Equal(myName, h.Get<string>("bgi"));
+		Assert.True(h.Get<long>("bgg") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.True(h.Get<long>("bgd") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.False(h.Get<bool>("bgm"));
+		Assert.Equal(need, h.Get<long>("bge"));
 	}
 
 	[Fact]

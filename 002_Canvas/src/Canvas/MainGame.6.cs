@@ -165,9 +165,10 @@ public partial class MainGame : Game
         ui.DrawTextCentered(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
         int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
         bool dst = @in.path.Length > 0;
-        int fmt = dst ? act * 2 + ui.A(12f) : act;
+        int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
         int @for = (@if.Width - fmt) / 2;
         if (ui.TextButton(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
+        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), dmm("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
         if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
