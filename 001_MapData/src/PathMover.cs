@@ -618,11 +618,11 @@ public sealed class PathMover
         }
         var x = TileX + dx;
         var y = TileY + dy;
-        if (x < 0 || y < 0 || x >= map.Minimum || y >= map.Maximum)
+        if (map is not null && (x < 0 || y < 0 || x >= map.Minimum || y >= map.Maximum))
         {
             return false;
         }
-        if (!IgnoreBlocking && (IsBlocked(map, x, y) || (dx != 0 && dy != 0 && IsBlocked(map, TileX + dx, TileY) && IsBlocked(map, TileX, TileY + dy))))
+        if (!IgnoreBlocking && map is not null && (IsBlocked(map, x, y) || (dx != 0 && dy != 0 && IsBlocked(map, TileX + dx, TileY) && IsBlocked(map, TileX, TileY + dy))))
         {
             return false;
         }

@@ -33,6 +33,12 @@ public class LogicTests
 		Assert.DoesNotContain(seen, t => grid.Covers(t.Item1, t.Item2));
 		Assert.Contains(seen, t => t.Item2 != 2);
 		Assert.False(mover.IsMoving);
+
+		// With no map loaded (null) the mover still walks to its target.
+		var free = new PathMover();
+		free.MoveToTile(2, 0);
+		free.Advance(1f, null, 0, 0);
+		Assert.Equal((2, 0), (free.TileX, free.TileY));
 	}
 
 	[Fact]
