@@ -52,6 +52,7 @@ public sealed class PackLoader
   public void SetSegments(List<MapSegment> segmentList)
   {
     this.segments = segmentList ?? new List<MapSegment>();
+    this.cycleCache.Clear();
     foreach (MapSegment segment in this.segments)
       this.LoadPack(segment.Name);
   }
@@ -194,7 +195,7 @@ public sealed class PackLoader
     return TileCache.LoadLegacyMap(Path.ChangeExtension(mapPath, ".rmm"));
   }
 
-  public int CountFrames(uint id, uint frame) => this.GetTileMap().GetDescriptorsById(id, frame)?.Count ?? 0;
+  public int CountFrames(uint id, uint frame) => this.ResolvePack(id, false, out uint localId).tileMap.GetDescriptorsById(localId, frame)?.Count ?? 0;
 
   public bool HasTile(uint id)
   {
@@ -204,7 +205,7 @@ public sealed class PackLoader
 
   /// <summary>
   /// Returns how many ticks pass before every animated part of the object lines up again, as the
-  /// LCM of all group lengths involved. Results are cached per (id, frame) and never cleared.
+  /// LCM of all group lengths involved. Results are cached per (id, frame) until SetSegments.
   /// </summary>
   public int GetCycleLength(uint id, uint frame)
   {
@@ -212,15 +213,16 @@ public sealed class PackLoader
     if (this.cycleCache.TryGetValue(key, out int cached))
       return cached;
     int length = 1;
-    System.ValueTuple<int, int> grid = this.GetObjectMap().GetGridSize(id);
+    DescriptorRegistry registry = this.ResolvePack(id, true, out uint localId).objectMap;
+    System.ValueTuple<int, int> grid = registry.GetGridSize(localId);
     // Grid animation only applies to frames inside the first grid row (frame < Item2), matching
     // how GetLayersNamed steps frames.
     if (grid.Item1 > 1 && frame < (uint) grid.Item2)
       length = PackLoader.LeastCommonMultiple(length, grid.Item1 * grid.Item2);
-    List<IdIndex> indexes = this.GetObjectMap().GetIndexes(id);
+    List<IdIndex> indexes = registry.GetIndexes(localId);
     if (indexes != null && indexes.Count > 0)
     {
-      List<Descriptor> descriptors = this.GetObjectMap().GetDescriptorsById(id, frame);
+      List<Descriptor> descriptors = registry.GetDescriptorsById(localId, frame);
       if (descriptors != null)
       {
         int baseCount = indexes[0].GroupCount(0);
@@ -239,8 +241,8 @@ public sealed class PackLoader
         // place GetLayersNamed attaches it from.
         if (!hasShadow)
         {
-          uint baseId = this.GetObjectMap().GetBaseId(id);
-          List<Descriptor> next = baseId > 0U ? this.GetObjectMap().GetDescriptorsById(id, frame + baseId) : null;
+          uint baseId = registry.GetBaseId(localId);
+          List<Descriptor> next = baseId > 0U ? registry.GetDescriptorsById(localId, frame + baseId) : null;
           if (next != null)
           {
             foreach (Descriptor descriptor in next)

@@ -46,6 +46,9 @@ public class SpriteTests
 		var layers = pack.GetLayers(50, 0, true);
 		Assert.Equal(new[] { Red, Red }, layers.Select(x => x.Data));
 		Assert.Equal(5, layers[1].Padding); // rows 4 - layer 0 + frame 1
+		// A map segment numbering pack M's tiles from 1000: global tile 1050 is M's 50, with two layers.
+		pack.SetSegments(new List<MapSegment> { new MapSegment { Name = "M", TileOffset = 1000, TileCount = 100 } });
+		Assert.Equal(2, pack.CountFrames(1050, 0));
 
 		var px = (byte[])Red.Clone();
 		ImageEffects.ApplyHueSaturation(px, 1, 1, 255, 128, 0, 100, 100);
