@@ -64,7 +64,10 @@ public sealed class TileSheet
 
 	public void AddTile(uint id, TileImage tile)
 	{
-		tiles.TryAdd(id, tile);
+		lock (sync)
+		{
+			tiles.TryAdd(id, tile);
+		}
 	}
 
 	public TileImage GetTile(uint id)
