@@ -172,6 +172,8 @@ internal static class NativeWindowHost
 
     private static bool sendEventResolved;
 
+    private static readonly List<Delegate> relayDelegates = new List<Delegate>();
+
     public static Action IdleCallback;
 
     public static bool IdleSuspended;
@@ -230,13 +232,15 @@ internal static class NativeWindowHost
             ("keyDown:", 5),
             ("keyUp:", 6)
         };
-        // The relays are captured only by delegates handed to native code. Nothing keeps these
-        // delegates alive on the managed side.
+        // The relays are captured only by delegates handed to native code. relayDelegates keeps
+        // these delegates alive on the managed side.
         foreach (var (selectorName, eventKind) in viewSelectors)
         {
             MouseEventRelay relay = new MouseEventRelay();
             relay.EventKind = eventKind;
-            NativeApi.AddMethod(viewClass, selectorName, new NativeApi.ObjCVoidMethod(relay.DispatchMouseEvent), "v@:@");
+            NativeApi.ObjCVoidMethod callback = new NativeApi.ObjCVoidMethod(relay.DispatchMouseEvent);
+            relayDelegates.Add(callback);
+            NativeApi.AddMethod(viewClass, selectorName, callback, "v@:@");
         }
         NativeApi.RegisterClassPair(viewClass);
         ViewHandle = viewClass;
@@ -261,7 +265,9 @@ internal static class NativeWindowHost
             int eventKind = entry.Item2;
             WindowEventRelay relay = new WindowEventRelay();
             relay.WindowEventKind = eventKind;
-            NativeApi.AddMethod(delegateClass, selectorName, new NativeApi.ObjCVoidMethod(relay.DispatchWindowEvent), "v@:@");
+            NativeApi.ObjCVoidMethod callback = new NativeApi.ObjCVoidMethod(relay.DispatchWindowEvent);
+            relayDelegates.Add(callback);
+            NativeApi.AddMethod(delegateClass, selectorName, callback, "v@:@");
         }
         NativeApi.RegisterClassPair(delegateClass);
         WindowDelegateHandle = NativeApi.NewObject("JTWindowDelegate");
