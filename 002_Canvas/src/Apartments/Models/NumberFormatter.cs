@@ -35,7 +35,7 @@ internal static class NumberFormatter
                     // At most 15 digits are kept, so the value always fits in a long.
                     if (char.IsDigit(value) && stringBuilder.Length < 15)
                     {
-                        stringBuilder.Append(value);
+                        stringBuilder.Append((char)('0' + (int)char.GetNumericValue(value)));
                     }
                 }
                 // Example: "1234567" becomes "1,234,567" under the current culture.
@@ -94,7 +94,7 @@ internal static class NumberFormatter
         {
             if (char.IsDigit(character) && stringBuilder.Length < 15)
             {
-                stringBuilder.Append(character);
+                stringBuilder.Append((char)('0' + (int)char.GetNumericValue(character)));
             }
         }
         return long.TryParse(stringBuilder.ToString(), out value);
