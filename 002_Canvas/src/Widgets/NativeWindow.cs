@@ -1258,10 +1258,10 @@ modalResult = DialogOutcome.None;
 keepAfterClose = true;
 // The native window must exist here, because setHidesOnDeactivate is sent right after Show.
 CreateNativeWindow();
-if (GetPlacement() == WindowPlacement.Manual && GetParentWindow() == null)
+if (GetPlacement() == WindowPlacement.CenterParent && GetParentWindow() == null)
 {
-// A manual window with no parent would keep its stored position, so it is switched to centred. The
-// change persists on the window.
+// A parent-centred window with no parent has no parent to centre on, so it is switched to centred on
+// the screen. The change persists on the window.
 SetPlacement(WindowPlacement.CenterScreen);
 }
 Show();

@@ -643,9 +643,9 @@ namespace App.Panels
             // open, so the caller can still read dialogResult afterwards.
             keepAfterClose = true;
             CreateNativeWindow();
-            // A Draft start position with no owner falls back to Review, since there is no owner
+            // An Archived start position with no owner falls back to Review, since there is no owner
             // rectangle to centre on.
-            if (startPosition == Stage.Draft && GetCursor() == null)
+            if (startPosition == Stage.Archived && GetCursor() == null)
                 SetMargin(Stage.Review);
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
