@@ -439,7 +439,7 @@ namespace App.Scrolling
         public int GetIsCreated()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? initialTextLength : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetPaintStyle())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
         }
 
         public void SetTop(int value) => SetSelection(GetPaintStyle(), value);
