@@ -148,6 +148,7 @@ public class SliderBar : ControlBase
         // Both bounds are set before re-clamping, so order does not matter the way it does with
         // separate SetMinimum and SetMaximum calls.
         SetValue(current);
+        Redraw();
     }
 
     protected virtual void RaiseValueChanged(EventArgs e)
@@ -236,12 +237,12 @@ public class SliderBar : ControlBase
         {
             canvas.FillRectangle(x2, 8, num - 2, GetThumbPosition() - 8, 4);
         }
-        // Ticks are spaced by SmallChange, not tick frequency, and are drawn only when there are
-        // at most 50 intervals.
-        if (GetOrientation() != ScrollMode.None && maximum > minimum && GetSmallChange() > 0 && (maximum - minimum) / GetSmallChange() <= 50)
+        // Ticks are spaced by the tick frequency, and are drawn only when there are at most 50
+        // intervals.
+        if (GetOrientation() != ScrollMode.None && maximum > minimum && GetTickFrequency() > 0 && (maximum - minimum) / GetTickFrequency() <= 50)
         {
             using Pen squarePen = new Pen(Color.FromArgb(110, 110, 110), 1f);
-            for (int i = minimum; i <= maximum; i += GetSmallChange())
+            for (int i = minimum; i <= maximum; i += GetTickFrequency())
             {
                 int num2 = 8 + (int)((long)(GetWidth() - 16) * (long)(i - minimum) / (maximum - minimum));
                 canvas.DrawLine(squarePen, num2, num + 10, num2, num + 13);

@@ -251,6 +251,7 @@ namespace App.Scrolling
             // Re-applying the current value clamps it into the new range and raises the change
             // event only if clamping moved it.
             this.SetValue(this.currentValue);
+            this.Invalidate();
         }
 
         /// <summary>
@@ -370,12 +371,12 @@ namespace App.Scrolling
             }
             // Ticks are skipped for an empty range, a non-positive step, or more than 50 steps,
             // which would crowd the track and make a long loop.
-            bool drawTicks = this.GetDefaultBackColor() != Orientation.Unset && this.maximum > this.minimum && this.SmallChange() > 0 && (this.maximum - this.minimum) / this.SmallChange() <= 50;
+            bool drawTicks = this.GetDefaultBackColor() != Orientation.Unset && this.maximum > this.minimum && this.TickFrequency() > 0 && (this.maximum - this.minimum) / this.TickFrequency() <= 50;
             if (drawTicks)
             {
                 using (Pen tickPen = new Pen(Color.FromArgb(110, 110, 110), 1f))
                 {
-                    for (int tick = this.minimum; tick <= this.maximum; tick += this.SmallChange())
+                    for (int tick = this.minimum; tick <= this.maximum; tick += this.TickFrequency())
                     {
                         int tickX = TrackMargin + (int)((long)(this.GetWidth() - 2 * TrackMargin) * (long)(tick - this.minimum) / (long)(this.maximum - this.minimum));
                         graphics.DrawLine(tickPen, tickX, center + 10, tickX, center + 13);
