@@ -17,6 +17,11 @@ public static class DpiScaler
     /// is never divided by the scale.
     /// </summary>
     private const int WindowPositionMask = 536805376;
+    /// <summary>
+    /// The centered placement code; a position whose masked bits all match it is also left
+    /// undivided.
+    /// </summary>
+    private const int WindowPositionCenteredMask = 805240832;
 
     /// <summary>
     /// The scale reported to callers; it stays 1.0 unless the hooks were installed.
@@ -198,7 +203,8 @@ public static class DpiScaler
 
     /// <summary>특수 창 위치 값은 그대로 두고 나머지만 배율로 나눈다.</summary>
     private static int ScaleDownPosition(int p0)
-        => (p0 & WindowPositionMask) != WindowPositionMask ? ScaleDown(p0) : p0;
+        => (p0 & WindowPositionMask) != WindowPositionMask
+            && (p0 & WindowPositionCenteredMask) != WindowPositionCenteredMask ? ScaleDown(p0) : p0;
 
     private static Expression ScaleUp(Expression p0) => Expression.Call(null, _scaleUp, p0);
 
