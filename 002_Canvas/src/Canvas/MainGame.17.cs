@@ -493,6 +493,10 @@ namespace Canvas
                     spriteBatch.Draw(glowTexture, new Vector2(x, top + height / 2f), null, new Color((byte)90, (byte)150, (byte)220, (byte)26), 0f, origin, scale, SpriteEffects.None, 0f);
                     spriteBatch.End();
                 }
+                else
+                {
+                    spriteBatch.End();
+                }
                 GraphicsDevice.ScissorRectangle = scissorRectangle;
                 spriteBatch.Begin();
             }
