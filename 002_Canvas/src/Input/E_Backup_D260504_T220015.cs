@@ -317,7 +317,7 @@ namespace Input
 			}
 			// Pending typed text is parsed first, so the step starts from what the user sees. The
 			// result never goes past the maximum.
-			SetValue(Math.Min(maximum, currentValue + GetIncrement()));
+			SetValue((GetWrapAround() && currentValue >= maximum) ? minimum : Math.Min(maximum, currentValue + GetIncrement()));
 		}
 
 		public void StepDown()
@@ -326,7 +326,7 @@ namespace Input
 			{
 				ParseEditorText();
 			}
-			SetValue(Math.Max(minimum, currentValue - GetIncrement()));
+			SetValue((GetWrapAround() && currentValue <= minimum) ? maximum : Math.Max(minimum, currentValue - GetIncrement()));
 		}
 
 		public void SelectRange(int start, int length)
