@@ -23,7 +23,7 @@ internal static class NumericText
             foreach (char c in raw)
             {
                 // Non-digits are dropped and at most 15 digits kept, so the value fits a long.
-                if (char.IsDigit(c) && digits.Length < 15) digits.Append(c);
+                if (char.IsDigit(c) && digits.Length < 15) digits.Append((char)('0' + (int)char.GetNumericValue(c)));
             }
             string wonText = digits.Length == 0 ? "" : long.Parse(digits.ToString()).ToString("N0");
             if (wonText == raw)
@@ -66,7 +66,7 @@ internal static class NumericText
         var digits = new global::System.Text.StringBuilder();
         foreach (char c in str)
         {
-            if (char.IsDigit(c) && digits.Length < 15) digits.Append(c);
+            if (char.IsDigit(c) && digits.Length < 15) digits.Append((char)('0' + (int)char.GetNumericValue(c)));
         }
         // Empty input fails and yields 0.
         return long.TryParse(digits.ToString(), out result);
