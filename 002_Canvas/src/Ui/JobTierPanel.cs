@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using App.Layout;
 using Client;
+using Bitmap = Imaging.Bitmap;
 using Codes;
 using Imaging;
 using Models;

@@ -1,5 +1,6 @@
 using App.Layout;
 using Client;
+using Bitmap = Imaging.Bitmap;
 using Codes;
 using Imaging;
 using Input;
