@@ -40,7 +40,7 @@ internal sealed partial class JobTierPanel : ResizableWindow
         button.UseVisualStyleBackColor = false;
         button.Cursor = Theme.GetHandCursor();
         button.TabStop = false;
-        button.Font = new Font("맑은 고딕", 9f, FontStyle.Regular, ImageAttributes.Point, 129);
+        button.Font = new App.Layout.Font("맑은 고딕", 9f, App.Layout.FontStyle.Regular, ImageAttributes.Point, 129);
         button.GetBorderSettings().BorderSize = 0;
         button.Click += (sender, e) => onClick();
         return button;

@@ -38,7 +38,7 @@ namespace Ui {
             button.SetShowFrame(false);
             button.SetCursor(Theme.GetHandCursor());
             button.SetTabStop(false);
-            button.Font = new Font("맑은 고딕", 9f, FontStyle.Regular, ImageAttributes.Point, charset);
+            button.Font = new App.Layout.Font("맑은 고딕", 9f, App.Layout.FontStyle.Regular, ImageAttributes.Point, charset);
             ((InteractiveBase)button).GetBorderSettings().SetBorderSize(0);
             button.AddClick(delegate {
                 onClick();
