@@ -535,16 +535,21 @@ namespace Views
         }
         /// <summary>
         /// The dialog is hidden only if it exists, does not report GetResizeEnabled and is visible.
-        /// Its Closed handler then finds no session and restores nothing.
+        /// Its Closed handler then finds no session, so the starting tint is restored here instead.
         /// </summary>
         private void CancelColorSession()
         {
+            PickSession session = pickSession;
             pickSession = null;
             pendingColor = null;
             this.colorTimer.Stop();
             if (this.colorDialog != null && !((Control2)this.colorDialog).GetResizeEnabled() && this.colorDialog.IsEffectivelyVisible())
             {
                 this.colorDialog.Hide();
+            }
+            if (session != null)
+            {
+                CommitSession(session);
             }
         }
         private void ResetColor()
