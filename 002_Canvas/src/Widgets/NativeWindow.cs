@@ -1404,6 +1404,7 @@ syncingFrame = false;
 if (notification == 1)
 {
 RedrawIfVisible();
+resizedHandlers?.Invoke(this, System.EventArgs.Empty);
 }
 break;
 }

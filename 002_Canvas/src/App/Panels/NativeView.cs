@@ -772,7 +772,10 @@ namespace App.Panels
                         syncingFrame = false;
                     }
                     if (eventId == 1)
+                    {
                         RaiseMouseUp();
+                        reservedHandler?.Invoke(this, EventArgs.Empty);
+                    }
                     break;
                 case 2:
                     OnLayout(EventArgs.Empty);
