@@ -55,6 +55,9 @@ namespace App.Scrolling
         /// </summary>
         private static readonly Dictionary<nint, NativeTextFieldBase> Controls = new Dictionary<nint, NativeTextFieldBase>();
 
+        // Keeps the callbacks handed to native code alive.
+        private static readonly List<Delegate> Callbacks = new List<Delegate>();
+
         /* Static Methods */
         internal static void RegisterClasses()
         {
@@ -141,6 +144,7 @@ namespace App.Scrolling
                 // behaves as it would without the subclass.
                 return responded;
             };
+            Callbacks.Add(becomeFirstResponder);
             NativeApi.A(textFieldClass, "becomeFirstResponder", becomeFirstResponder, "c@:");
             NativeApi.A(textFieldClass);
             return textFieldClass;
@@ -435,7 +439,7 @@ namespace App.Scrolling
         public int GetIsCreated()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? initialTextLength : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetPaintStyle())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
         }
 
         public void SetTop(int value) => SetSelection(GetPaintStyle(), value);
