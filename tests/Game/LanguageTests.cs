@@ -29,7 +29,7 @@ public class LanguageTests
 			// At the first start the language in force is marked and the settings show its (Korean) policy links.
 			Assert.Equal(global::MapData.Localizer.CurrentLanguage, f.H.Get<string>("currentLanguage"));
 			Assert.Equal(4, f.H.Get<(string, string)[]>("LanguageLinks").Length);
-			// DrawLanguageButton (MainGame.29): the button at the top right, its dropdown's rows under it (English second).
+			// DrawLanguageButton (MainGame.Captcha): the button at the top right, its dropdown's rows under it (English second).
 			var v = f.Viewport;
 			int right = v.Width - f.Px(12), bottom = f.Px(12) + f.Px(30);
 			f.Click(right - f.Px(10), bottom - f.Px(15));

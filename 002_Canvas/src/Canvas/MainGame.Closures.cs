@@ -12,7 +12,7 @@ using Views;
 
 namespace Canvas;
 
-// State carried by ref into the helper methods of MainGame.39-41, and the small closure classes.
+// State carried by ref into the helper methods of MainGame.Constants, MainGame.Helpers and MainGame.NestedClasses, and the small closure classes.
 public partial class MainGame : Game
 {
     private struct KeyFilterState { public KeyboardState State; public Func<Keys, bool> Filter; }

@@ -71,9 +71,9 @@ public partial class MainGame : Game
     private MapData.ResourceCache textureSource;
     private long textureMemoryBudget = TextureCache.MaxBytes;
     private MapData.Level currentMap;
-    // The IME switch that Initialize/LoadContent (MainGame.8) call: EnableIME sets Enabled; ActivateModeFromEnv changes nothing.
+    // The IME switch that Initialize/LoadContent (MainGame.Lifecycle) call: EnableIME sets Enabled; ActivateModeFromEnv changes nothing.
     private static class ImeSupport { internal static bool Enabled; internal static void EnableIME() => Enabled = true; internal static void ActivateModeFromEnv() { } }
-    // Client LoadOptions: reads settings.txt back, the inverse of SaveSettings (MainGame.47).
+    // Client LoadOptions: reads settings.txt back, the inverse of SaveSettings (MainGame.AppState).
     private void LoadMakeBonusSprite()
     {
         string path = GetSettingsFilePath();

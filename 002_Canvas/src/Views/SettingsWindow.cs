@@ -44,7 +44,7 @@ namespace Views
         /// </summary>
         private bool isLoading;
 
-        /// <summary>The HUD settings list (Game1.Inventory / MainGame.33) as one scrolling column; values come from LoadSettings.</summary>
+        /// <summary>The HUD settings list (Game1.Inventory / MainGame.SettingsPanel) as one scrolling column; values come from LoadSettings.</summary>
         public SettingsWindow()
         {
             Text = "설정";
