@@ -393,7 +393,7 @@ namespace Canvas {
         /// is called.
         /// </summary>
         private void SyncVoicePlayback() {
-            bool shouldPlay = bgmEnabled && voiceEnabled && voiceClipPath != null;
+            bool shouldPlay = bgmEnabled && broadcastMusicEnabled && voiceClipPath != null;
             if (shouldPlay && !isConnected) {
                 isConnected = true;
                 double position = voiceStartTime + (elapsedTime - voiceStartElapsed);
@@ -429,7 +429,7 @@ namespace Canvas {
             if (!sfxEnabled || VoiceSink == null) {
                 return false;
             }
-            VoiceSink.WriteSample(voiceVolume);
+            VoiceSink.WriteSample(sfxVolume);
             if (MuteSource?.IsEnabled() ?? false) {
                 return false;
             }

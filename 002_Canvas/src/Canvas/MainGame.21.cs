@@ -447,7 +447,7 @@ public partial class MainGame : Game
                 break;
             }
             // While scrolled, every line is drawn at full alpha; otherwise older lines fade.
-            float alpha = (scrolled ? 1f : ComputeFadeAlpha(panelBottom - lineBottom, visibleHeight)) * this.fadeAlpha2;
+            float alpha = (scrolled ? 1f : ComputeFadeAlpha(panelBottom - lineBottom, visibleHeight)) * this.chatLogOpacity;
             var (lineText, lineColor, isContinuation, _) = this.chatLines[index];
             float lineX = textX + (isContinuation ? 14f : 0f);
             this.DrawOutlinedText(font, lineText, new Microsoft.Xna.Framework.Vector2(lineX, lineTop), lineColor, alpha, scrolled ? 1f : ApplyAlphaCurve(alpha));

@@ -71,11 +71,11 @@ public partial class MainGame : Game
         y += rowH + gap;
         settingsChanged |= ui.Slider(32102, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("배경음 볼륨"), ref bgmVolume, 0f, 1f, FormatPercent(bgmVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("효과음 볼륨"), ref voiceVolume, 0f, 1f, FormatPercent(voiceVolume), 14f);
+        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("효과음 볼륨"), ref sfxVolume, 0f, 1f, FormatPercent(sfxVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("채팅로그 투명도"), ref fadeAlpha2, 0.35f, 1f, FormatPercent(fadeAlpha2), 14f);
+        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("채팅로그 투명도"), ref chatLogOpacity, 0.35f, 1f, FormatPercent(chatLogOpacity), 14f);
         y += rowH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), voiceEnabled, 16f)) { voiceEnabled = !voiceEnabled; SyncVoicePlayback(); settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), broadcastMusicEnabled, 16f)) { broadcastMusicEnabled = !broadcastMusicEnabled; SyncVoicePlayback(); settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
         y += toggleH + gap;

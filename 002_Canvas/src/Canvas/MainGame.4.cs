@@ -40,7 +40,7 @@ public partial class MainGame : Game
             case "pushNight":
                 if (@do != nightNotifyEnabled) RequestNightOptIn();
                 pendingPushNote = ""; return;
-            case "broadcastMusic": voiceEnabled = @do; SyncVoicePlayback(); break;
+            case "broadcastMusic": broadcastMusicEnabled = @do; SyncVoicePlayback(); break;
             case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
             case "micOff": isHighlighted = @do; break;
             case "voiceHidden":
@@ -81,8 +81,8 @@ public partial class MainGame : Game
                 // quarter steps, so 1.6 becomes 1.5.
                 if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(@do * 4) / 4, 0.75f, 2.5f); break;
             case "bgmVol":  bgmVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "sfxVol":  voiceVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "chatOpacity": fadeAlpha2 = Math.Clamp(@do, 0.35f, 1f); break;
+            case "sfxVol":  sfxVolume = Math.Clamp(@do, 0f, 1f); break;
+            case "chatOpacity": chatLogOpacity = Math.Clamp(@do, 0.35f, 1f); break;
             default:        return; // 등록 키만
         }
         ApplyUiSettings();

@@ -94,8 +94,8 @@ public partial class MainGame : Game
         void N(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
         void F(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
         void L<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
-        B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref voiceEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
-        F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref voiceVolume, 100f); F("chatLogOpacity", ref fadeAlpha2, 100f);
+        B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref broadcastMusicEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
+        F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref sfxVolume, 100f); F("chatLogOpacity", ref chatLogOpacity, 100f);
         B("micTransmitOff", ref isHighlighted); B("voiceBtnHidden", ref isProfileHidden); B("mobileStatusHud", ref isDragging2); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
         B("virtualStick", ref StickEnabled); B("photoFrame", ref isCompact); B("photoBtnHidden", ref hideActiveHouse); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
         B("classicUi", ref forceBlur); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref panelHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
@@ -153,7 +153,7 @@ public partial class MainGame : Game
         flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
         pendingFile = ""; hostName = ""; equippedDecoration = ""; houseName = ""; nickname2 = ""; ownerName2 = ""; selectedRoomKey = ""; inputText = ""; savedInputText = "";
         nickname = ""; lastMessage = ""; // read by the decoration shop and the pet window before anything sets them
-        tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
+        tutorialStep = -1; uiScale = 1f; chatLogOpacity = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
         _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
         if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
     }
@@ -802,7 +802,7 @@ public partial class MainGame : Game
     public static IMetrics Battery;
     private string pendingMusic;
     private bool isConnected;
-    private bool voiceEnabled;
+    private bool broadcastMusicEnabled;
     private bool voiceRecording;
     private string voiceClipPath;
     private double voiceStartTime;
@@ -863,8 +863,8 @@ public partial class MainGame : Game
     private float settingsScroll;
     private float uiScale;
     private float bgmVolume;
-    private float voiceVolume;
-    private float fadeAlpha2;
+    private float sfxVolume;
+    private float chatLogOpacity;
     private bool isHighlighted;
     private bool isDragging2;
     private bool keysLocked;
