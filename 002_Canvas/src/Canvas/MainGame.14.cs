@@ -696,7 +696,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 	{
 		// Zero bounds mean the button is absent. The hit tests check for this through the zero
 		// width.
-		if (MuteSource == null || this.isProfileHidden)
+		if (MuteSource == null || this.voiceButtonHidden)
 		{
 			return new ValueTuple<float, float, float, float>(0f, 0f, 0f, 0f);
 		}
@@ -783,7 +783,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			MuteSource.DataReceived = new Action<byte[]>(this.SendAudioFrame);
 			this.voiceHandlerBound = true;
 		}
-		MuteSource.SetVisible(!this.isHighlighted);
+		MuteSource.SetVisible(!this.micTransmitOff);
 		// Each call flips the current state.
 		MuteSource.SetEnabled(!MuteSource.IsEnabled());
 		bool enabled = MuteSource.IsEnabled();
@@ -799,7 +799,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 			this.pendingMusic = "";
 			this.PlayMusic(track);
 		}
-		message = !enabled ? Localize("보이스톡 꺼짐") : this.isHighlighted ? Localize("보이스톡 켜짐 — 듣기 전용(설정에서 마이크 송출 꺼둠)") : MuteSource.IsPinned() ? Localize("보이스톡 켜짐 — 근처 사람과 대화") : Localize("보이스톡 켜짐 — 듣기만 됩니다(마이크를 열지 못했어요. 다른 앱이 쓰는 중이거나 Windows 마이크 권한 확인)");
+		message = !enabled ? Localize("보이스톡 꺼짐") : this.micTransmitOff ? Localize("보이스톡 켜짐 — 듣기 전용(설정에서 마이크 송출 꺼둠)") : MuteSource.IsPinned() ? Localize("보이스톡 켜짐 — 근처 사람과 대화") : Localize("보이스톡 켜짐 — 듣기만 됩니다(마이크를 열지 못했어요. 다른 앱이 쓰는 중이거나 Windows 마이크 권한 확인)");
 		this.messageLog.Add("", message, AquaHighlight, 0);
 	}
 

@@ -205,7 +205,7 @@ public partial class MainGame : Game
         if (bounds.Y9 <= 0f || MuteSource == null) return;
 
         var isActive = MuteSource.IsEnabled();
-        var highlighted = isActive && isHighlighted;
+        var highlighted = isActive && micTransmitOff;
         DrawBubbleAt(bounds.X9, bounds.Width, bounds.Y9, isActive ? accentColor : (Color?)null);
 
         // Highlighted takes precedence over active, and it can only be set while active.

@@ -79,13 +79,13 @@ public partial class MainGame : Game
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), isHighlighted, 16f)) { isHighlighted = !isHighlighted; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), micTransmitOff, 16f)) { micTransmitOff = !micTransmitOff; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("보이스톡 버튼 숨기기"), isProfileHidden, 16f))
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("보이스톡 버튼 숨기기"), voiceButtonHidden, 16f))
         {
-            isProfileHidden = !isProfileHidden;
+            voiceButtonHidden = !voiceButtonHidden;
             // Voice chat is only updated when the button is being hidden and a connection is live.
-            if (isProfileHidden && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat();
+            if (voiceButtonHidden && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat();
             settingsChanged = true;
         }
         y += toggleH + gap;

@@ -42,9 +42,9 @@ public partial class MainGame : Game
                 pendingPushNote = ""; return;
             case "broadcastMusic": broadcastMusicEnabled = @do; SyncVoicePlayback(); break;
             case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
-            case "micOff": isHighlighted = @do; break;
+            case "micOff": micTransmitOff = @do; break;
             case "voiceHidden":
-                isProfileHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
+                voiceButtonHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
             case "photoHidden": hideActiveHouse = @do; break;
             case "mirror": mirrored = @do; break;
             case "classicUi":

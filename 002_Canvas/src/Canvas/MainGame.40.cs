@@ -493,11 +493,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     }
 
     /// <summary>
-    /// Frames are dropped while isHighlighted is set.
+    /// Frames are dropped while micTransmitOff is set.
     /// </summary>
     private void SendAudioFrame(byte[] data)
     {
-        if (!isHighlighted)
+        if (!micTransmitOff)
         {
             gameSession?.SendAudio(data);
         }

@@ -489,7 +489,7 @@ namespace Canvas
 				bool flag = MuteSource?.IsEnabled() == true;
 				DrawMenuButton("voice", layout.GetVoice(), flag, s, out var hovered2);
 				Rectangle rectangle2 = GetButtonBounds("voice", layout.GetVoice(), s);
-				if (flag && isHighlighted)
+				if (flag && micTransmitOff)
 				{
 					ui.Line(new Vector2((float)rectangle2.X + (float)rectangle2.Width * 0.25f, (float)rectangle2.Bottom - (float)rectangle2.Height * 0.25f), new Vector2((float)rectangle2.Right - (float)rectangle2.Width * 0.25f, (float)rectangle2.Y + (float)rectangle2.Height * 0.25f), MathF.Max(1.5f, 2f * s), UiRenderer.fhc);
 				}
