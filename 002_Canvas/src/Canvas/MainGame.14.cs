@@ -631,7 +631,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		float left = this.MaxWithTopMargin(portrait, 24f);
 		float bottom = this.MaxWithLeftMargin(portrait, 16f);
 		int houseButtons;
-		if (ActiveHouse == null || this.hideActiveHouse)
+		if (ActiveHouse == null || this.photoButtonHidden)
 		{
 			houseButtons = 0;
 		}
@@ -706,7 +706,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		float x = chat.Item1 + chat.Item3 + gap;
 		// The photo button, when shown, takes the first slot after the chat bar, so the voice
 		// button moves one slot further.
-		if (ActiveHouse != null && !this.hideActiveHouse)
+		if (ActiveHouse != null && !this.photoButtonHidden)
 		{
 			x += size + gap;
 		}
@@ -744,7 +744,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
 	private ValueTuple<float, float, float, float> GetPhotoIconBounds(Viewport viewport)
 	{
-		if (ActiveHouse == null || this.hideActiveHouse)
+		if (ActiveHouse == null || this.photoButtonHidden)
 		{
 			return new ValueTuple<float, float, float, float>(0f, 0f, 0f, 0f);
 		}

@@ -879,7 +879,7 @@ namespace Canvas {
             Rectangle toggleBounds = NextCursorSlot(ref cursor);
             inputBounds = NextCursorSlot(ref cursor);
             Rectangle emoteBounds = NextCursorSlot(ref cursor);
-            Rectangle photoBounds = ActiveHouse != null && !hideActiveHouse ? NextCursorSlot(ref cursor) : Rectangle.Empty;
+            Rectangle photoBounds = ActiveHouse != null && !photoButtonHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
             Rectangle voiceBounds = MuteSource != null && !voiceButtonHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
             toggleButtonBounds = toggleBounds;
             layout = new HudLayout(Math.Max(1, barTop), bar, chatPanel, chatLog, chatInput, voiceBounds, photoBounds, emoteBounds);

@@ -470,7 +470,7 @@ public partial class MainGame : Game
         // The key holds everything the layout depends on: viewport size, chat height, scale,
         // balances, which side widgets show, and the font system. A change to any of them forces a
         // recompute.
-        ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>> key = new ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>>(viewport.Width, viewport.Height, panelHeight, forceBlur, uiScaler.GetScale(viewport) * uiScale, Balance, diamondBalance, new ValueTuple<bool, bool, object>(MuteSource != null && !voiceButtonHidden, ActiveHouse != null && !hideActiveHouse, fallbackFontSystem ?? fontSystem));
+        ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>> key = new ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>>(viewport.Width, viewport.Height, panelHeight, forceBlur, uiScaler.GetScale(viewport) * uiScale, Balance, diamondBalance, new ValueTuple<bool, bool, object>(MuteSource != null && !voiceButtonHidden, ActiveHouse != null && !photoButtonHidden, fallbackFontSystem ?? fontSystem));
         // A cached null is returned too, so a missing layout is not recomputed every call.
         if (layoutCacheValid && layoutCacheKey.Equals(key))
         {

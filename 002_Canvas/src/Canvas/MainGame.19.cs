@@ -10,8 +10,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         FontDrawState state = default;
 
         state.Owner = this;
-        // Draws nothing unless on a mobile platform with isDragging2 set and a font loaded.
-        if (!IsMobilePlatform() || !isDragging2 || fontSystem == null)
+        // Draws nothing unless on a mobile platform with showMobileStatusHud set and a font loaded.
+        if (!IsMobilePlatform() || !showMobileStatusHud || fontSystem == null)
             return;
 
         state.Size = System.MathF.Max(1f, scale);

@@ -89,13 +89,13 @@ public partial class MainGame : Game
             settingsChanged = true;
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 버튼 가리기"), hideActiveHouse, 16f)) { hideActiveHouse = !hideActiveHouse; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 버튼 가리기"), photoButtonHidden, 16f)) { photoButtonHidden = !photoButtonHidden; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("조작 버튼 왼쪽 배치"), mirrored, 16f)) { mirrored = !mirrored; settingsChanged = true; }
         if (IsMobilePlatform())
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("상단 상태 표시"), isDragging2, 16f)) { isDragging2 = !isDragging2; settingsChanged = true; }
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("상단 상태 표시"), showMobileStatusHud, 16f)) { showMobileStatusHud = !showMobileStatusHud; settingsChanged = true; }
             y += toggleH + gap;
             if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 항상 켜짐"), keepScreenOn, 16f)) { keepScreenOn = !keepScreenOn; onFocusChanged?.Invoke(keepScreenOn); settingsChanged = true; }
             y += toggleH + gap;
@@ -131,7 +131,7 @@ public partial class MainGame : Game
             }
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 액자 모드"), isCompact, 16f)) { isCompact = !isCompact; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 액자 모드"), photoFrameMode, 16f)) { photoFrameMode = !photoFrameMode; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("채팅 자동 번역"), autoTranslate, 16f)) { autoTranslate = !autoTranslate; gameSession?.SetAutoTranslate(autoTranslate); settingsChanged = true; }
         y += toggleH + gap;

@@ -157,7 +157,7 @@ float left=anchor.X-16f;float top=anchor.Y-16f;
 Vector2 screen=Vector2.Transform(new Vector2(left,top-121f-height/2f),transform);
 // Opacity fades over the last second, so a scale of 0.5 draws at half strength.
 float fade=bubble.scale<1f?MathF.Max(0f,bubble.scale):1f;
-if(isCompact)
+if(photoFrameMode)
 {
 // The image keeps its aspect ratio inside a 34-unit square, so 68x34 fits at 0.5 to 34x17, then
 // scales by zoom.
@@ -194,7 +194,7 @@ int hitId=-1;SpriteEntry hit=null;
 // When bubbles overlap, the first one in dictionary order wins.
 foreach(var entry in rooms)if(entry.Value.sourceRect.Contains((int)point.X,(int)point.Y)){hitId=entry.Key;hit=entry.Value;break;}
 if(hit==null)return false;
-if(isCompact){OpenViewer(hitId,hit);return true;}
+if(photoFrameMode){OpenViewer(hitId,hit);return true;}
 // On touch, the first tap expands the bubble and the second opens the viewer. With a mouse, hover
 // has already set isFlipped, so one click opens it.
 if(!hit.isFlipped){hit.isFlipped=true;return true;}

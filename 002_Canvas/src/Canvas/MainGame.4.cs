@@ -45,14 +45,14 @@ public partial class MainGame : Game
             case "micOff": micTransmitOff = @do; break;
             case "voiceHidden":
                 voiceButtonHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
-            case "photoHidden": hideActiveHouse = @do; break;
+            case "photoHidden": photoButtonHidden = @do; break;
             case "mirror": mirrored = @do; break;
             case "classicUi":
                 forceBlur = @do;
                 // Toggling this key in either direction leaves Classic mode for Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
-            case "photoFrame": isCompact = @do; break;
+            case "photoFrame": photoFrameMode = @do; break;
             case "hideTitleBar": titleBarHidden = @do; break;
             case "autoTranslate":
                 autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;

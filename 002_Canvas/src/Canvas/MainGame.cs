@@ -96,8 +96,8 @@ public partial class MainGame : Game
         void L<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
         B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref broadcastMusicEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
         F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref sfxVolume, 100f); F("chatLogOpacity", ref chatLogOpacity, 100f);
-        B("micTransmitOff", ref micTransmitOff); B("voiceBtnHidden", ref voiceButtonHidden); B("mobileStatusHud", ref isDragging2); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
-        B("virtualStick", ref StickEnabled); B("photoFrame", ref isCompact); B("photoBtnHidden", ref hideActiveHouse); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
+        B("micTransmitOff", ref micTransmitOff); B("voiceBtnHidden", ref voiceButtonHidden); B("mobileStatusHud", ref showMobileStatusHud); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
+        B("virtualStick", ref StickEnabled); B("photoFrame", ref photoFrameMode); B("photoBtnHidden", ref photoButtonHidden); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
         B("classicUi", ref forceBlur); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref panelHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
         B("autoTranslate", ref autoTranslate); B("screenFx", ref isMuted); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
         if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
@@ -866,7 +866,7 @@ public partial class MainGame : Game
     private float sfxVolume;
     private float chatLogOpacity;
     private bool micTransmitOff;
-    private bool isDragging2;
+    private bool showMobileStatusHud;
     private bool keysLocked;
     private readonly List<string> keysPressed;
     private readonly List<string> keysReleased;
@@ -1291,7 +1291,7 @@ exit 0
     private float listBottom;
     private float chatTop;
     private bool mirrored;
-    private bool hideActiveHouse;
+    private bool photoButtonHidden;
     private bool autoTranslate;
     private bool voiceButtonHidden;
     private readonly List<(MenuButton, Rectangle)> buttonSlots;
@@ -1974,7 +1974,7 @@ exit 0
     private bool viewerImageLoaded;
     private SpriteSheet lobby;
     private long viewerTime;
-    private bool isCompact;
+    private bool photoFrameMode;
     public static ISnapshotSource ActiveHouse;
     public static IBlobStore sharer;
     private float viewerZoom;
