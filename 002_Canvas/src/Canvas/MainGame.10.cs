@@ -285,7 +285,7 @@ public partial class MainGame : Game
         {
             if (!ui.HasOpenPanel())
             {
-                if (forceBlur || currentMode == default || currentMode == InputState.UpperB)
+                if (classicUi || currentMode == default || currentMode == InputState.UpperB)
                 {
                     return Opacity > 0f;
                 }
@@ -447,8 +447,8 @@ public partial class MainGame : Game
 
     private void SpawnPetHearts(List<AtlasFrame> frames, float x, float y)
     {
-        // At most 256 hearts, and only while hearts are enabled and isMuted is set.
-        if (!heartsEnabled || !isMuted || petHearts.Count >= 256)
+        // At most 256 hearts, and only while hearts are enabled and screenFxEnabled is set.
+        if (!heartsEnabled || !screenFxEnabled || petHearts.Count >= 256)
         {
             return;
         }

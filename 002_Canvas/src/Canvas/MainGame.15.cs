@@ -39,9 +39,9 @@ namespace Canvas {
                     return;
                 }
             }
-            // While forceBlur is set, an open menu is collapsed and all taps go to HandleTapInput.
+            // While classicUi is set, an open menu is collapsed and all taps go to HandleTapInput.
             // The toolbar is not processed.
-            if (forceBlur) {
+            if (classicUi) {
                 if (currentMode == InputState.UpperB) {
                     currentMode = InputState.UpperA;
                 }
@@ -859,7 +859,7 @@ namespace Canvas {
             int barHeight = (int)(46f * scale);
             int inputHeight = (int)(42f * scale);
             int border = Math.Max(2, (int)(2f * scale));
-            int chatHeight = (int)(Math.Clamp(panelHeight, 80f, ComputeChatHeight(viewport, scale)) * scale);
+            int chatHeight = (int)(Math.Clamp(classicChatHeight, 80f, ComputeChatHeight(viewport, scale)) * scale);
             int chatTop = viewport.Height - chatHeight;
             int barTop = chatTop - barHeight;
             Rectangle bar = new Rectangle(0, barTop, viewport.Width, barHeight);
@@ -910,10 +910,10 @@ namespace Canvas {
         }
 
         /// <summary>
-        /// Lines are kept only while forceBlur is set, and only the 3 most recent are retained.
+        /// Lines are kept only while classicUi is set, and only the 3 most recent are retained.
         /// </summary>
         private void AddChatLine(string text, Color color) {
-            if (!forceBlur || string.IsNullOrEmpty(text)) {
+            if (!classicUi || string.IsNullOrEmpty(text)) {
                 return;
             }
             if (recentMessages.Count >= 3) {

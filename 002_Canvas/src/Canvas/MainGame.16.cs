@@ -48,7 +48,7 @@ public partial class MainGame : Game
             float height = resizeStartHeight + (resizeStartY - pin.Offset.Y);
             // The height is stored unscaled, so 250 px at scale 1.25 becomes 200. It is clamped
             // between 80 and the largest height the viewport allows.
-            panelHeight = Math.Clamp(height / scale, 80f, ComputeChatHeight(viewport, scale));
+            classicChatHeight = Math.Clamp(height / scale, 80f, ComputeChatHeight(viewport, scale));
             return;
         }
         bool overBar = UiKit.Contains(layout.GetBar(), pin.Offset);
@@ -139,9 +139,9 @@ public partial class MainGame : Game
 
     private void ProcessTextInput(bool pressed, bool held, bool released, bool focused, float deltaSeconds, ref bool handled)
     {
-        // Text selection runs only on this path, which needs a non-mobile platform, forceBlur set
+        // Text selection runs only on this path, which needs a non-mobile platform, classicUi set
         // and a loaded font. Otherwise any selection is dropped.
-        if (IsMobilePlatform() || !forceBlur || fontRegular == null)
+        if (IsMobilePlatform() || !classicUi || fontRegular == null)
         {
             ResetSelection();
             awaitingDragRelease = false;
@@ -243,7 +243,7 @@ public partial class MainGame : Game
     private void ResolveTextFocus(ref bool focused)
     {
         // Text focus holds only while a selection exists or a drag is running.
-        focused = !IsMobilePlatform() && forceBlur && (HasSelection() || isTextDragging);
+        focused = !IsMobilePlatform() && classicUi && (HasSelection() || isTextDragging);
     }
 
     private void EndTextDrag()
@@ -269,7 +269,7 @@ public partial class MainGame : Game
     {
         ResolveCache cache = new ResolveCache();
         cache.Owner = this;
-        if (!forceBlur || !IsDesktopPlatform() || !isReady)
+        if (!classicUi || !IsDesktopPlatform() || !isReady)
         {
             return;
         }
@@ -350,7 +350,7 @@ public partial class MainGame : Game
 
     private void ReadPanelValue(InputState state, ref bool handled)
     {
-        if (!forceBlur || !IsDesktopPlatform())
+        if (!classicUi || !IsDesktopPlatform())
         {
             return;
         }
@@ -367,7 +367,7 @@ public partial class MainGame : Game
         applier.NoteId = noteId;
         applier.Text = text;
         applier.Page = page;
-        if (!forceBlur || !IsDesktopPlatform() || !isReady)
+        if (!classicUi || !IsDesktopPlatform() || !isReady)
         {
             return;
         }
@@ -427,7 +427,7 @@ public partial class MainGame : Game
 
     private void CheckPanelAvailable(InputState state, ref bool handled)
     {
-        if (!forceBlur || !IsDesktopPlatform())
+        if (!classicUi || !IsDesktopPlatform())
         {
             return;
         }
@@ -448,7 +448,7 @@ public partial class MainGame : Game
     private void CheckNameAvailable(string name, ref bool handled)
     {
         // A reserved name is marked handled only when no map item menu covers it.
-        if (forceBlur && IsDesktopPlatform() && ReservedMenuKeys.Contains(name) && !IsMapItemMenuAvailable(name))
+        if (classicUi && IsDesktopPlatform() && ReservedMenuKeys.Contains(name) && !IsMapItemMenuAvailable(name))
         {
             handled = true;
         }
@@ -463,21 +463,21 @@ public partial class MainGame : Game
 
     private HudLayout? GetCachedLayout(Viewport viewport)
     {
-        if (!forceBlur)
+        if (!classicUi)
         {
             return null;
         }
         // The key holds everything the layout depends on: viewport size, chat height, scale,
         // balances, which side widgets show, and the font system. A change to any of them forces a
         // recompute.
-        ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>> key = new ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>>(viewport.Width, viewport.Height, panelHeight, forceBlur, uiScaler.GetScale(viewport) * uiScale, Balance, diamondBalance, new ValueTuple<bool, bool, object>(MuteSource != null && !voiceButtonHidden, ActiveHouse != null && !photoButtonHidden, fallbackFontSystem ?? fontSystem));
+        ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>> key = new ValueTuple<int, int, float, bool, float, long, long, ValueTuple<bool, bool, object>>(viewport.Width, viewport.Height, classicChatHeight, classicUi, uiScaler.GetScale(viewport) * uiScale, Balance, diamondBalance, new ValueTuple<bool, bool, object>(MuteSource != null && !voiceButtonHidden, ActiveHouse != null && !photoButtonHidden, fallbackFontSystem ?? fontSystem));
         // A cached null is returned too, so a missing layout is not recomputed every call.
         if (layoutCacheValid && layoutCacheKey.Equals(key))
         {
             return pendingChoice;
         }
         HudLayout? result = null;
-        if (forceBlur)
+        if (classicUi)
         {
             ComputeLayout(viewport, ref result);
         }

@@ -725,9 +725,9 @@ public partial class MainGame : Game
 	private void AdvanceTutorial(float deltaTime)
 	{
 		elapsedTime4 += deltaTime;
-		// forceBlur aborts the tutorial and hands over to the quest hint without marking the
+		// classicUi aborts the tutorial and hands over to the quest hint without marking the
 		// tutorial finished.
-		if (forceBlur)
+		if (classicUi)
 		{
 			if (tutorialStep >= 0)
 			{

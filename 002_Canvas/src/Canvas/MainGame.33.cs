@@ -113,9 +113,9 @@ public partial class MainGame : Game
         else
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("클래식 UI (조이톡2 배치)"), forceBlur, 16f))
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("클래식 UI (조이톡2 배치)"), classicUi, 16f))
             {
-                forceBlur = !forceBlur;
+                classicUi = !classicUi;
                 // Whichever way the toggle goes, an open Classic mode falls back to Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 settingsChanged = true;
@@ -135,7 +135,7 @@ public partial class MainGame : Game
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("채팅 자동 번역"), autoTranslate, 16f)) { autoTranslate = !autoTranslate; gameSession?.SetAutoTranslate(autoTranslate); settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), isMuted, 16f)) { isMuted = !isMuted; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), screenFxEnabled, 16f)) { screenFxEnabled = !screenFxEnabled; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), layoutEditEnabled, 16f))
             SetPanelMode(!layoutEditEnabled);

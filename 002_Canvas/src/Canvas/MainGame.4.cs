@@ -48,7 +48,7 @@ public partial class MainGame : Game
             case "photoHidden": photoButtonHidden = @do; break;
             case "mirror": mirrored = @do; break;
             case "classicUi":
-                forceBlur = @do;
+                classicUi = @do;
                 // Toggling this key in either direction leaves Classic mode for Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
@@ -56,7 +56,7 @@ public partial class MainGame : Game
             case "hideTitleBar": titleBarHidden = @do; break;
             case "autoTranslate":
                 autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;
-            case "screenFx": isMuted = @do; break;
+            case "screenFx": screenFxEnabled = @do; break;
             case "displayAuto":
                 // A displayScale of 0 means automatic. Turning auto off snaps the system scale to
                 // quarter steps within 0.75..2.5, so 1.37 becomes 1.25.

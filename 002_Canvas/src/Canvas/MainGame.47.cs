@@ -224,7 +224,7 @@ public partial class MainGame : Game
 			// percentages (uiScale 1.15 becomes "uiScale=115"). The window line is added only once
 			// a size has been recorded (MouseEnd.X > 0). MouseStart holds the position and
 			// MouseEnd holds the size.
-			File.WriteAllText(tempPath, string.Concat($"music={(bgmEnabled ? 1 : 0)}\n" + $"sfx={(sfxEnabled ? 1 : 0)}\n" + $"notify={(notificationsEnabled ? 1 : 0)}\n" + $"broadcastMusic={(broadcastMusicEnabled ? 1 : 0)}\n" + $"otherMagicSfx={(otherMagicSfxEnabled ? 1 : 0)}\n" + $"uiScale={(int)MathF.Round(uiScale * 100f)}\n" + $"displayScale={(int)MathF.Round(displayScale * 100f)}\n" + $"bgmVolume={(int)MathF.Round(bgmVolume * 100f)}\n" + $"sfxVolume={(int)MathF.Round(sfxVolume * 100f)}\n" + $"chatLogOpacity={(int)MathF.Round(chatLogOpacity * 100f)}\n" + $"micTransmitOff={(micTransmitOff ? 1 : 0)}\n" + $"voiceBtnHidden={(voiceButtonHidden ? 1 : 0)}\n" + $"mobileStatusHud={(showMobileStatusHud ? 1 : 0)}\n" + $"keepScreenOn={(keepScreenOn ? 1 : 0)}\n" + $"haptics={(vibrationEnabled ? 1 : 0)}\n" + $"virtualStick={(StickEnabled ? 1 : 0)}\n" + $"photoFrame={(photoFrameMode ? 1 : 0)}\n" + $"photoBtnHidden={(photoButtonHidden ? 1 : 0)}\n" + $"chatLogHidden={(isChatCollapsed ? 1 : 0)}\n" + $"btnMirror={(mirrored ? 1 : 0)}\n" + $"classicUi={(forceBlur ? 1 : 0)}\n" + $"hideTitleBar={(titleBarHidden ? 1 : 0)}\n" + $"classicChatH={(int)MathF.Round(panelHeight)}\n" + $"autoLogin={(AutoLoginOn ? 1 : 0)}\n" + $"eulaVer={termsStage}\n" + $"autoTranslate={(autoTranslate ? 1 : 0)}\n" + $"screenFx={(isMuted ? 1 : 0)}\n" + $"lowSpec={lowSpecMode}\n" + $"onboarded={(tutorialFinished ? 1 : 0)}\n" + $"lang={currentLanguage}\n" + $"hideWords={string.Join(",", bannedWords)}\n" + $"favorites={string.Join(",", btn)}\n" + $"server={serverName}\n" + $"iapSeen={string.Join(",", processedTxns)}\n" + $"jobOrder={string.Join(",", jobOrder)}\n" + $"rememberPanelPos={(layoutEditEnabled ? 1 : 0)}\n", SerializeFeatures(), SerializePanelLayout(), SerializeOffsets(), SerializeZoomSettings(), (windowSize.X > 0) ? $"window={windowPosition.X},{windowPosition.Y},{windowSize.X},{windowSize.Y},{(windowMaximized ? 1 : 0)}\n" : ""));
+			File.WriteAllText(tempPath, string.Concat($"music={(bgmEnabled ? 1 : 0)}\n" + $"sfx={(sfxEnabled ? 1 : 0)}\n" + $"notify={(notificationsEnabled ? 1 : 0)}\n" + $"broadcastMusic={(broadcastMusicEnabled ? 1 : 0)}\n" + $"otherMagicSfx={(otherMagicSfxEnabled ? 1 : 0)}\n" + $"uiScale={(int)MathF.Round(uiScale * 100f)}\n" + $"displayScale={(int)MathF.Round(displayScale * 100f)}\n" + $"bgmVolume={(int)MathF.Round(bgmVolume * 100f)}\n" + $"sfxVolume={(int)MathF.Round(sfxVolume * 100f)}\n" + $"chatLogOpacity={(int)MathF.Round(chatLogOpacity * 100f)}\n" + $"micTransmitOff={(micTransmitOff ? 1 : 0)}\n" + $"voiceBtnHidden={(voiceButtonHidden ? 1 : 0)}\n" + $"mobileStatusHud={(showMobileStatusHud ? 1 : 0)}\n" + $"keepScreenOn={(keepScreenOn ? 1 : 0)}\n" + $"haptics={(vibrationEnabled ? 1 : 0)}\n" + $"virtualStick={(StickEnabled ? 1 : 0)}\n" + $"photoFrame={(photoFrameMode ? 1 : 0)}\n" + $"photoBtnHidden={(photoButtonHidden ? 1 : 0)}\n" + $"chatLogHidden={(isChatCollapsed ? 1 : 0)}\n" + $"btnMirror={(mirrored ? 1 : 0)}\n" + $"classicUi={(classicUi ? 1 : 0)}\n" + $"hideTitleBar={(titleBarHidden ? 1 : 0)}\n" + $"classicChatH={(int)MathF.Round(classicChatHeight)}\n" + $"autoLogin={(AutoLoginOn ? 1 : 0)}\n" + $"eulaVer={termsStage}\n" + $"autoTranslate={(autoTranslate ? 1 : 0)}\n" + $"screenFx={(screenFxEnabled ? 1 : 0)}\n" + $"lowSpec={lowSpecMode}\n" + $"onboarded={(tutorialFinished ? 1 : 0)}\n" + $"lang={currentLanguage}\n" + $"hideWords={string.Join(",", bannedWords)}\n" + $"favorites={string.Join(",", btn)}\n" + $"server={serverName}\n" + $"iapSeen={string.Join(",", processedTxns)}\n" + $"jobOrder={string.Join(",", jobOrder)}\n" + $"rememberPanelPos={(layoutEditEnabled ? 1 : 0)}\n", SerializeFeatures(), SerializePanelLayout(), SerializeOffsets(), SerializeZoomSettings(), (windowSize.X > 0) ? $"window={windowPosition.X},{windowPosition.Y},{windowSize.X},{windowSize.Y},{(windowMaximized ? 1 : 0)}\n" : ""));
 			File.Move(tempPath, settingsPath, overwrite: true);
 			settingsRetryTime = default(DateTime);
 			return true;
@@ -414,7 +414,7 @@ public partial class MainGame : Game
 
 	private void RequireClassicUiRedraw(ref bool redraw)
 	{
-		if (!forceBlur)
+		if (!classicUi)
 		{
 			return;
 		}
@@ -559,7 +559,7 @@ public partial class MainGame : Game
 		WriteBootLog($"[lowspec] 프레임 간격 중앙값 {median * 1000f:0.0}ms → {(isLowSpec ? "저사양 모드" : "보통")}");
 		if (isLowSpec)
 		{
-			isMuted = false;
+			screenFxEnabled = false;
 			SetFeatureValue("fpsCap", 30);
 			ShowNotification(Localize("PC 사양에 맞춰 화면 효과를 끄고 초당 30장으로 그려요. 고급설정·연구소에서 바꿀 수 있어요."), null);
 		}
@@ -653,7 +653,7 @@ public partial class MainGame : Game
 			ProcessPendingActions();
 			CheckPendingOperations();
 			CheckResultTimeout(); FlushRemoteSettings(); CheckFontLoad();
-			if (forceBlur && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
+			if (classicUi && IsDesktopPlatform()) { Controls.ClassicWindowHost.SetWindowHandleFactory(() => TitlebarHider.GetCocoaWindow(Window.Handle)); Controls.ClassicWindowHost.InitializeWindow(); }
 			if (Controls.ClassicWindowHost.IsInitialized()) SyncAll(); // each classic window opens, fills and closes from the game's state
 			if (Controls.ClassicWindowHost.IsInitialized()) Controls.ClassicWindowHost.DrainUiQueue(this);
 			CheckStreetResult();
@@ -1078,7 +1078,7 @@ public partial class MainGame : Game
 				utf8JsonWriter.WriteNumber("ver", 1.0);
 				utf8JsonWriter.WriteNumber("rev", 9);
 				utf8JsonWriter.WriteString("map", blr);
-				utf8JsonWriter.WriteString("ui", forceBlur ? "classic" : "default");
+				utf8JsonWriter.WriteString("ui", classicUi ? "classic" : "default");
 				utf8JsonWriter.WriteNumber("job", currentJobId);
 				if (IsMobilePlatform())
 				{

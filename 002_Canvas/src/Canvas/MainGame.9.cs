@@ -492,8 +492,8 @@ public partial class MainGame : Game
         petHearts.Clear();
         if (effectsFailed)
             return false;
-        // Post-effect values are computed only when isMuted is set.
-        if (isMuted) {
+        // Post-effect values are computed only when screenFxEnabled is set.
+        if (screenFxEnabled) {
             ApplyPostEffects(seconds);
             blurActive = effectsActive;
         }

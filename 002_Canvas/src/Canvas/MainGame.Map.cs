@@ -145,7 +145,7 @@ static bool CanInteract(InputState x)=>x!=InputState.LowerB&&(x<InputState.Lower
 void SetMode(InputState x){if(!IsOverlayMode(x))return;activeSelector=x;modeTimer=0;}
 void AdvanceModeTimer(float s){if(modeTimer<.14f)modeTimer=Math.Min(.14f,modeTimer+MathF.Max(0,s));}
 float GetModeAlpha(InputState x)=>x!=activeSelector?1:Math.Clamp(modeTimer/.14f,0,1);
-void DrawMode(Viewport v,InputState x){if(!IsOverlayMode(x)){if(!forceBlur)this.DrawMenuButtons(v);return;}
+void DrawMode(Viewport v,InputState x){if(!IsOverlayMode(x)){if(!classicUi)this.DrawMenuButtons(v);return;}
 // The 1.3 factor makes the dim reach its full 150 at about 77% of the fade.
 if(CanInteract(x)){float t=this.GetModeAlpha(x);ui.DimScreen(v,(byte)Math.Clamp(150*Math.Min(1,t*1.3f),0,150));}
 this.RunMode(v,x);}

@@ -98,8 +98,8 @@ public partial class MainGame : Game
         F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref sfxVolume, 100f); F("chatLogOpacity", ref chatLogOpacity, 100f);
         B("micTransmitOff", ref micTransmitOff); B("voiceBtnHidden", ref voiceButtonHidden); B("mobileStatusHud", ref showMobileStatusHud); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
         B("virtualStick", ref StickEnabled); B("photoFrame", ref photoFrameMode); B("photoBtnHidden", ref photoButtonHidden); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
-        B("classicUi", ref forceBlur); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref panelHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
-        B("autoTranslate", ref autoTranslate); B("screenFx", ref isMuted); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
+        B("classicUi", ref classicUi); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref classicChatHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
+        B("autoTranslate", ref autoTranslate); B("screenFx", ref screenFxEnabled); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
         if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
         if (s.TryGetValue("server", out var server) && server.Length > 0) serverName = server;
         L("hideWords", bannedWords, w => w); L("favorites", btn, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
@@ -965,7 +965,7 @@ public partial class MainGame : Game
     private float sparkleTimer;
     private long lastErrorTicks;
     private string lastError;
-    private bool isMuted;
+    private bool screenFxEnabled;
     private bool heartsEnabled;
     private int effectWidth;
     private int effectHeight;
@@ -1319,8 +1319,8 @@ exit 0
     private readonly Random rng;
     private int pendingProductIndex;
     private bool isChatCollapsed;
-    private bool forceBlur;
-    private float panelHeight;
+    private bool classicUi;
+    private float classicChatHeight;
     private HudLayout? pendingChoice;
     private bool layoutDirty;
     /// <summary>
