@@ -842,7 +842,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		else
 		{
 			int y = top;
-			foreach (string key in this.btn)
+			foreach (string key in this.pinnedMenuKeys)
 			{
 				LabelMatcher matcher = new LabelMatcher();
 				matcher.Key = key;
@@ -870,13 +870,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
 	private void ToggleBuddy(string key)
 	{
-		if (this.btn.Contains(key))
+		if (this.pinnedMenuKeys.Contains(key))
 		{
-			this.btn.Remove(key);
+			this.pinnedMenuKeys.Remove(key);
 		}
 		else
 		{
-			this.btn.Add(key);
+			this.pinnedMenuKeys.Add(key);
 		}
 		// Every toggle is saved at once.
 		this.SaveSettings();

@@ -710,7 +710,7 @@ public partial class MainGame : Game
 			done = currentMode == InputState.UpperB;
 			break;
 		case 2:
-			done = btn.Count > 0;
+			done = pinnedMenuKeys.Count > 0;
 			break;
 		case 3:
 			done = currentMode == InputState.UpperA;

@@ -208,7 +208,7 @@ public partial class MainGame : Game
     }
     private void NotifyPanelChanged()
     {
-        if (layoutEditEnabled)
+        if (rememberPanelPositions)
         {
             // Outside edit mode a drag moves the panel but nothing is marked for saving.
             MarkSettingsDirty(0.35f);
@@ -222,9 +222,9 @@ public partial class MainGame : Game
     }
     private void SetPanelMode(bool value)
     {
-        if (layoutEditEnabled != value)
+        if (rememberPanelPositions != value)
         {
-            layoutEditEnabled = value;
+            rememberPanelPositions = value;
             if (!value)
             {
                 // Leaving edit mode discards custom positions, but panelScales are kept.
@@ -256,7 +256,7 @@ public partial class MainGame : Game
     {
         // Layouts are only persisted in edit mode, which matches SetPanelMode clearing them on
         // exit.
-        if (!layoutEditEnabled || panelLayouts.Count == 0)
+        if (!rememberPanelPositions || panelLayouts.Count == 0)
         {
             return "";
         }

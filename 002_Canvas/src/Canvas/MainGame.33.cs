@@ -137,8 +137,8 @@ public partial class MainGame : Game
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), screenFxEnabled, 16f)) { screenFxEnabled = !screenFxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), layoutEditEnabled, 16f))
-            SetPanelMode(!layoutEditEnabled);
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), rememberPanelPositions, 16f))
+            SetPanelMode(!rememberPanelPositions);
         y += toggleH + gap;
         if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("창 위치 초기화"), 15f))
             ResetPanels();

@@ -829,13 +829,13 @@ public partial class MainGame : Game
         bool classic = currentMode == InputState.UpperB;
         Rectangle bar = GetToolbarBounds(viewport);
         ui.MenuButton(bar, classic);
-        bool notePinned = btn.Contains("note");
+        bool notePinned = pinnedMenuKeys.Contains("note");
         // The toolbar badge is shown only in the non-classic layout while "note" is not pinned. A
         // pinned note carries the badge on its own button.
         if (mailCount > 0 && !classic && !notePinned) DrawUnreadBadge(bar, 1f, false);
         // Nothing more is drawn when the menu is fully closed, no button is pinned and the layout
         // is not classic.
-        if (!classic && revealProgress <= 0.001f && btn.Count == 0) return;
+        if (!classic && revealProgress <= 0.001f && pinnedMenuKeys.Count == 0) return;
 
         int size = bar.Width;
         int gap = ui.Sc(8f);
@@ -844,7 +844,7 @@ public partial class MainGame : Game
         // Rebuilt each frame: the pinned keys that exist and are available, in pin order. A key's
         // index here is its slot in the pinned column.
         keysReleased.Clear();
-        foreach (string key in btn)
+        foreach (string key in pinnedMenuKeys)
         {
             int index = Array.FindIndex(MenuEntries, button => button.key == key);
             if (index >= 0 && IsItemAvailable(in MenuEntries[index])) keysReleased.Add(key);

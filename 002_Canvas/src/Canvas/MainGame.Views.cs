@@ -120,7 +120,7 @@ public partial class MainGame
 		{
 			// The values the HUD settings pages show; the policy links (title, site path) follow the language.
 			var settings = new SettingsSnapshot(bgmEnabled, sfxEnabled, notificationsEnabled, adNotifyEnabled, nightNotifyEnabled, uiScale, bgmVolume, sfxVolume, chatLogOpacity, displayScale,
-				broadcastMusicEnabled, micTransmitOff, voiceButtonHidden, photoButtonHidden, mirrored, classicUi, photoFrameMode, autoTranslate, screenFxEnabled, layoutEditEnabled, titleBarHidden, otherMagicSfxEnabled,
+				broadcastMusicEnabled, micTransmitOff, voiceButtonHidden, photoButtonHidden, mirrored, classicUi, photoFrameMode, autoTranslate, screenFxEnabled, rememberPanelPositions, titleBarHidden, otherMagicSfxEnabled,
 				isAccountLinked, GetGameVersion(), new List<(string, string)>(LanguageLinks));
 			string key = (settings with { Policy = null }) + currentLanguage;
 			if (key != settingsWindowKey) { settingsWindowKey = key; ClassicWindowHost.WithWindow<Views.SettingsWindow>("settings", w => w.LoadSettings(settings)); }

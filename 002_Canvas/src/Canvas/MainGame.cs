@@ -99,10 +99,10 @@ public partial class MainGame : Game
         B("micTransmitOff", ref micTransmitOff); B("voiceBtnHidden", ref voiceButtonHidden); B("mobileStatusHud", ref showMobileStatusHud); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
         B("virtualStick", ref StickEnabled); B("photoFrame", ref photoFrameMode); B("photoBtnHidden", ref photoButtonHidden); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
         B("classicUi", ref classicUi); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref classicChatHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
-        B("autoTranslate", ref autoTranslate); B("screenFx", ref screenFxEnabled); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
+        B("autoTranslate", ref autoTranslate); B("screenFx", ref screenFxEnabled); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref rememberPanelPositions);
         if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
         if (s.TryGetValue("server", out var server) && server.Length > 0) serverName = server;
-        L("hideWords", bannedWords, w => w); L("favorites", btn, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
+        L("hideWords", bannedWords, w => w); L("favorites", pinnedMenuKeys, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
         ApplyUiSettings();
     }
     // A fixed address of the code, moved onto GARVINEX_SITE when that is set.
@@ -188,7 +188,7 @@ public partial class MainGame : Game
     private readonly HashSet<string> loadedSpriteKeys = new();
     private readonly HashSet<string> loadedIconKeys = new();
     private readonly Dictionary<string, object> myInfoCache = new();
-    private readonly List<string> btn = new();
+    private readonly List<string> pinnedMenuKeys = new();
     private ItemRenderer.RenderedItem pendingCandidate;
     private ItemRenderer.RenderedItem czd;
     private IDisposable czu;
@@ -300,7 +300,7 @@ public partial class MainGame : Game
     private bool cyq;
     private bool cyw;
     private bool isManagingStall;
-    private bool layoutEditEnabled;
+    private bool rememberPanelPositions;
     private bool bgj;
     private bool bgk;
     private bool bgc;
