@@ -90,19 +90,19 @@ public partial class MainGame : Game
             else if (key.StartsWith("panelzoom.")) LoadZoomSetting(key[10..], value);
             else s[key] = value;
         }
-        void B(string k, ref bool f) { if (s.TryGetValue(k, out var v)) f = v == "1"; }
-        void N(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
-        void F(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
-        void L<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
-        B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref broadcastMusicEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
-        F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref sfxVolume, 100f); F("chatLogOpacity", ref chatLogOpacity, 100f);
-        B("micTransmitOff", ref micTransmitOff); B("voiceBtnHidden", ref voiceButtonHidden); B("mobileStatusHud", ref showMobileStatusHud); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
-        B("virtualStick", ref StickEnabled); B("photoFrame", ref photoFrameMode); B("photoBtnHidden", ref photoButtonHidden); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
-        B("classicUi", ref classicUi); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref classicChatHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
-        B("autoTranslate", ref autoTranslate); B("screenFx", ref screenFxEnabled); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref rememberPanelPositions);
+        void ReadBool(string k, ref bool f) { if (s.TryGetValue(k, out var v)) f = v == "1"; }
+        void ReadInt(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
+        void ReadScaled(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
+        void ReadList<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
+        ReadBool("music", ref bgmEnabled); ReadBool("sfx", ref sfxEnabled); ReadBool("notify", ref notificationsEnabled); ReadBool("broadcastMusic", ref broadcastMusicEnabled); ReadBool("otherMagicSfx", ref otherMagicSfxEnabled);
+        ReadScaled("uiScale", ref uiScale, 100f); ReadScaled("displayScale", ref displayScale, 100f); ReadScaled("bgmVolume", ref bgmVolume, 100f); ReadScaled("sfxVolume", ref sfxVolume, 100f); ReadScaled("chatLogOpacity", ref chatLogOpacity, 100f);
+        ReadBool("micTransmitOff", ref micTransmitOff); ReadBool("voiceBtnHidden", ref voiceButtonHidden); ReadBool("mobileStatusHud", ref showMobileStatusHud); ReadBool("keepScreenOn", ref keepScreenOn); ReadBool("haptics", ref vibrationEnabled);
+        ReadBool("virtualStick", ref StickEnabled); ReadBool("photoFrame", ref photoFrameMode); ReadBool("photoBtnHidden", ref photoButtonHidden); ReadBool("chatLogHidden", ref isChatCollapsed); ReadBool("btnMirror", ref mirrored);
+        ReadBool("classicUi", ref classicUi); ReadBool("hideTitleBar", ref titleBarHidden); ReadScaled("classicChatH", ref classicChatHeight, 1f); ReadBool("autoLogin", ref AutoLoginOn); ReadInt("eulaVer", ref termsStage);
+        ReadBool("autoTranslate", ref autoTranslate); ReadBool("screenFx", ref screenFxEnabled); ReadInt("lowSpec", ref lowSpecMode); ReadBool("onboarded", ref tutorialFinished); ReadBool("rememberPanelPos", ref rememberPanelPositions);
         if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
         if (s.TryGetValue("server", out var server) && server.Length > 0) serverName = server;
-        L("hideWords", bannedWords, w => w); L("favorites", pinnedMenuKeys, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
+        ReadList("hideWords", bannedWords, w => w); ReadList("favorites", pinnedMenuKeys, w => w); ReadList("iapSeen", processedTxns, w => w); ReadList("jobOrder", jobOrder, int.Parse);
         ApplyUiSettings();
     }
     // A fixed address of the code, moved onto GARVINEX_SITE when that is set.
