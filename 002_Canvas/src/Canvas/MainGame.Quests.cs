@@ -710,7 +710,7 @@ public partial class MainGame : Game
 			done = currentMode == InputState.UpperB;
 			break;
 		case 2:
-			done = btn.Count > 0;
+			done = pinnedMenuKeys.Count > 0;
 			break;
 		case 3:
 			done = currentMode == InputState.UpperA;
@@ -725,9 +725,9 @@ public partial class MainGame : Game
 	private void AdvanceTutorial(float deltaTime)
 	{
 		elapsedTime4 += deltaTime;
-		// forceBlur aborts the tutorial and hands over to the quest hint without marking the
+		// classicUi aborts the tutorial and hands over to the quest hint without marking the
 		// tutorial finished.
-		if (forceBlur)
+		if (classicUi)
 		{
 			if (tutorialStep >= 0)
 			{

@@ -71,31 +71,31 @@ public partial class MainGame : Game
         y += rowH + gap;
         settingsChanged |= ui.Slider(32102, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("배경음 볼륨"), ref bgmVolume, 0f, 1f, FormatPercent(bgmVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("효과음 볼륨"), ref voiceVolume, 0f, 1f, FormatPercent(voiceVolume), 14f);
+        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("효과음 볼륨"), ref sfxVolume, 0f, 1f, FormatPercent(sfxVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("채팅로그 투명도"), ref fadeAlpha2, 0.35f, 1f, FormatPercent(fadeAlpha2), 14f);
+        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("채팅로그 투명도"), ref chatLogOpacity, 0.35f, 1f, FormatPercent(chatLogOpacity), 14f);
         y += rowH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), voiceEnabled, 16f)) { voiceEnabled = !voiceEnabled; SyncVoicePlayback(); settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), broadcastMusicEnabled, 16f)) { broadcastMusicEnabled = !broadcastMusicEnabled; SyncVoicePlayback(); settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), isHighlighted, 16f)) { isHighlighted = !isHighlighted; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), micTransmitOff, 16f)) { micTransmitOff = !micTransmitOff; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("보이스톡 버튼 숨기기"), isProfileHidden, 16f))
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("보이스톡 버튼 숨기기"), voiceButtonHidden, 16f))
         {
-            isProfileHidden = !isProfileHidden;
+            voiceButtonHidden = !voiceButtonHidden;
             // Voice chat is only updated when the button is being hidden and a connection is live.
-            if (isProfileHidden && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat();
+            if (voiceButtonHidden && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat();
             settingsChanged = true;
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 버튼 가리기"), hideActiveHouse, 16f)) { hideActiveHouse = !hideActiveHouse; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 버튼 가리기"), photoButtonHidden, 16f)) { photoButtonHidden = !photoButtonHidden; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("조작 버튼 왼쪽 배치"), mirrored, 16f)) { mirrored = !mirrored; settingsChanged = true; }
         if (IsMobilePlatform())
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("상단 상태 표시"), isDragging2, 16f)) { isDragging2 = !isDragging2; settingsChanged = true; }
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("상단 상태 표시"), showMobileStatusHud, 16f)) { showMobileStatusHud = !showMobileStatusHud; settingsChanged = true; }
             y += toggleH + gap;
             if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 항상 켜짐"), keepScreenOn, 16f)) { keepScreenOn = !keepScreenOn; onFocusChanged?.Invoke(keepScreenOn); settingsChanged = true; }
             y += toggleH + gap;
@@ -113,9 +113,9 @@ public partial class MainGame : Game
         else
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("클래식 UI (조이톡2 배치)"), forceBlur, 16f))
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("클래식 UI (조이톡2 배치)"), classicUi, 16f))
             {
-                forceBlur = !forceBlur;
+                classicUi = !classicUi;
                 // Whichever way the toggle goes, an open Classic mode falls back to Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 settingsChanged = true;
@@ -131,14 +131,14 @@ public partial class MainGame : Game
             }
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 액자 모드"), isCompact, 16f)) { isCompact = !isCompact; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 액자 모드"), photoFrameMode, 16f)) { photoFrameMode = !photoFrameMode; settingsChanged = true; }
         y += toggleH + gap;
         if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("채팅 자동 번역"), autoTranslate, 16f)) { autoTranslate = !autoTranslate; gameSession?.SetAutoTranslate(autoTranslate); settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), isMuted, 16f)) { isMuted = !isMuted; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), screenFxEnabled, 16f)) { screenFxEnabled = !screenFxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), layoutEditEnabled, 16f))
-            SetPanelMode(!layoutEditEnabled);
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), rememberPanelPositions, 16f))
+            SetPanelMode(!rememberPanelPositions);
         y += toggleH + gap;
         if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("창 위치 초기화"), 15f))
             ResetPanels();

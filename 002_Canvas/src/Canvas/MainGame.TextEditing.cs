@@ -39,9 +39,9 @@ namespace Canvas {
                     return;
                 }
             }
-            // While forceBlur is set, an open menu is collapsed and all taps go to HandleTapInput.
+            // While classicUi is set, an open menu is collapsed and all taps go to HandleTapInput.
             // The toolbar is not processed.
-            if (forceBlur) {
+            if (classicUi) {
                 if (currentMode == InputState.UpperB) {
                     currentMode = InputState.UpperA;
                 }
@@ -393,7 +393,7 @@ namespace Canvas {
         /// is called.
         /// </summary>
         private void SyncVoicePlayback() {
-            bool shouldPlay = bgmEnabled && voiceEnabled && voiceClipPath != null;
+            bool shouldPlay = bgmEnabled && broadcastMusicEnabled && voiceClipPath != null;
             if (shouldPlay && !isConnected) {
                 isConnected = true;
                 double position = voiceStartTime + (elapsedTime - voiceStartElapsed);
@@ -429,7 +429,7 @@ namespace Canvas {
             if (!sfxEnabled || VoiceSink == null) {
                 return false;
             }
-            VoiceSink.WriteSample(voiceVolume);
+            VoiceSink.WriteSample(sfxVolume);
             if (MuteSource?.IsEnabled() ?? false) {
                 return false;
             }
@@ -859,7 +859,7 @@ namespace Canvas {
             int barHeight = (int)(46f * scale);
             int inputHeight = (int)(42f * scale);
             int border = Math.Max(2, (int)(2f * scale));
-            int chatHeight = (int)(Math.Clamp(panelHeight, 80f, ComputeChatHeight(viewport, scale)) * scale);
+            int chatHeight = (int)(Math.Clamp(classicChatHeight, 80f, ComputeChatHeight(viewport, scale)) * scale);
             int chatTop = viewport.Height - chatHeight;
             int barTop = chatTop - barHeight;
             Rectangle bar = new Rectangle(0, barTop, viewport.Width, barHeight);
@@ -879,8 +879,8 @@ namespace Canvas {
             Rectangle toggleBounds = NextCursorSlot(ref cursor);
             inputBounds = NextCursorSlot(ref cursor);
             Rectangle emoteBounds = NextCursorSlot(ref cursor);
-            Rectangle photoBounds = ActiveHouse != null && !hideActiveHouse ? NextCursorSlot(ref cursor) : Rectangle.Empty;
-            Rectangle voiceBounds = MuteSource != null && !isProfileHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
+            Rectangle photoBounds = ActiveHouse != null && !photoButtonHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
+            Rectangle voiceBounds = MuteSource != null && !voiceButtonHidden ? NextCursorSlot(ref cursor) : Rectangle.Empty;
             toggleButtonBounds = toggleBounds;
             layout = new HudLayout(Math.Max(1, barTop), bar, chatPanel, chatLog, chatInput, voiceBounds, photoBounds, emoteBounds);
         }
@@ -910,10 +910,10 @@ namespace Canvas {
         }
 
         /// <summary>
-        /// Lines are kept only while forceBlur is set, and only the 3 most recent are retained.
+        /// Lines are kept only while classicUi is set, and only the 3 most recent are retained.
         /// </summary>
         private void AddChatLine(string text, Color color) {
-            if (!forceBlur || string.IsNullOrEmpty(text)) {
+            if (!classicUi || string.IsNullOrEmpty(text)) {
                 return;
             }
             if (recentMessages.Count >= 3) {

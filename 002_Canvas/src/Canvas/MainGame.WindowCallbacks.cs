@@ -40,23 +40,23 @@ public partial class MainGame : Game
             case "pushNight":
                 if (@do != nightNotifyEnabled) RequestNightOptIn();
                 pendingPushNote = ""; return;
-            case "broadcastMusic": voiceEnabled = @do; SyncVoicePlayback(); break;
+            case "broadcastMusic": broadcastMusicEnabled = @do; SyncVoicePlayback(); break;
             case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
-            case "micOff": isHighlighted = @do; break;
+            case "micOff": micTransmitOff = @do; break;
             case "voiceHidden":
-                isProfileHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
-            case "photoHidden": hideActiveHouse = @do; break;
+                voiceButtonHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
+            case "photoHidden": photoButtonHidden = @do; break;
             case "mirror": mirrored = @do; break;
             case "classicUi":
-                forceBlur = @do;
+                classicUi = @do;
                 // Toggling this key in either direction leaves Classic mode for Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
-            case "photoFrame": isCompact = @do; break;
+            case "photoFrame": photoFrameMode = @do; break;
             case "hideTitleBar": titleBarHidden = @do; break;
             case "autoTranslate":
                 autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;
-            case "screenFx": isMuted = @do; break;
+            case "screenFx": screenFxEnabled = @do; break;
             case "displayAuto":
                 // A displayScale of 0 means automatic. Turning auto off snaps the system scale to
                 // quarter steps within 0.75..2.5, so 1.37 becomes 1.25.
@@ -81,8 +81,8 @@ public partial class MainGame : Game
                 // quarter steps, so 1.6 becomes 1.5.
                 if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(@do * 4) / 4, 0.75f, 2.5f); break;
             case "bgmVol":  bgmVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "sfxVol":  voiceVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "chatOpacity": fadeAlpha2 = Math.Clamp(@do, 0.35f, 1f); break;
+            case "sfxVol":  sfxVolume = Math.Clamp(@do, 0f, 1f); break;
+            case "chatOpacity": chatLogOpacity = Math.Clamp(@do, 0.35f, 1f); break;
             default:        return; // 등록 키만
         }
         ApplyUiSettings();

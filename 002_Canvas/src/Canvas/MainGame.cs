@@ -90,19 +90,19 @@ public partial class MainGame : Game
             else if (key.StartsWith("panelzoom.")) LoadZoomSetting(key[10..], value);
             else s[key] = value;
         }
-        void B(string k, ref bool f) { if (s.TryGetValue(k, out var v)) f = v == "1"; }
-        void N(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
-        void F(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
-        void L<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
-        B("music", ref bgmEnabled); B("sfx", ref sfxEnabled); B("notify", ref notificationsEnabled); B("broadcastMusic", ref voiceEnabled); B("otherMagicSfx", ref otherMagicSfxEnabled);
-        F("uiScale", ref uiScale, 100f); F("displayScale", ref displayScale, 100f); F("bgmVolume", ref bgmVolume, 100f); F("sfxVolume", ref voiceVolume, 100f); F("chatLogOpacity", ref fadeAlpha2, 100f);
-        B("micTransmitOff", ref isHighlighted); B("voiceBtnHidden", ref isProfileHidden); B("mobileStatusHud", ref isDragging2); B("keepScreenOn", ref keepScreenOn); B("haptics", ref vibrationEnabled);
-        B("virtualStick", ref StickEnabled); B("photoFrame", ref isCompact); B("photoBtnHidden", ref hideActiveHouse); B("chatLogHidden", ref isChatCollapsed); B("btnMirror", ref mirrored);
-        B("classicUi", ref forceBlur); B("hideTitleBar", ref titleBarHidden); F("classicChatH", ref panelHeight, 1f); B("autoLogin", ref AutoLoginOn); N("eulaVer", ref termsStage);
-        B("autoTranslate", ref autoTranslate); B("screenFx", ref isMuted); N("lowSpec", ref lowSpecMode); B("onboarded", ref tutorialFinished); B("rememberPanelPos", ref layoutEditEnabled);
+        void ReadBool(string k, ref bool f) { if (s.TryGetValue(k, out var v)) f = v == "1"; }
+        void ReadInt(string k, ref int f) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n; }
+        void ReadScaled(string k, ref float f, float per) { if (s.TryGetValue(k, out var v) && int.TryParse(v, out int n)) f = n / per; }
+        void ReadList<T>(string k, List<T> l, Func<string, T> p) { if (s.TryGetValue(k, out var v)) { l.Clear(); l.AddRange(v.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p)); } }
+        ReadBool("music", ref bgmEnabled); ReadBool("sfx", ref sfxEnabled); ReadBool("notify", ref notificationsEnabled); ReadBool("broadcastMusic", ref broadcastMusicEnabled); ReadBool("otherMagicSfx", ref otherMagicSfxEnabled);
+        ReadScaled("uiScale", ref uiScale, 100f); ReadScaled("displayScale", ref displayScale, 100f); ReadScaled("bgmVolume", ref bgmVolume, 100f); ReadScaled("sfxVolume", ref sfxVolume, 100f); ReadScaled("chatLogOpacity", ref chatLogOpacity, 100f);
+        ReadBool("micTransmitOff", ref micTransmitOff); ReadBool("voiceBtnHidden", ref voiceButtonHidden); ReadBool("mobileStatusHud", ref showMobileStatusHud); ReadBool("keepScreenOn", ref keepScreenOn); ReadBool("haptics", ref vibrationEnabled);
+        ReadBool("virtualStick", ref StickEnabled); ReadBool("photoFrame", ref photoFrameMode); ReadBool("photoBtnHidden", ref photoButtonHidden); ReadBool("chatLogHidden", ref isChatCollapsed); ReadBool("btnMirror", ref mirrored);
+        ReadBool("classicUi", ref classicUi); ReadBool("hideTitleBar", ref titleBarHidden); ReadScaled("classicChatH", ref classicChatHeight, 1f); ReadBool("autoLogin", ref AutoLoginOn); ReadInt("eulaVer", ref termsStage);
+        ReadBool("autoTranslate", ref autoTranslate); ReadBool("screenFx", ref screenFxEnabled); ReadInt("lowSpec", ref lowSpecMode); ReadBool("onboarded", ref tutorialFinished); ReadBool("rememberPanelPos", ref rememberPanelPositions);
         if (s.TryGetValue("lang", out var lang) && lang.Length > 0) MapData.Localizer.CurrentLanguage = currentLanguage = lang;
         if (s.TryGetValue("server", out var server) && server.Length > 0) serverName = server;
-        L("hideWords", bannedWords, w => w); L("favorites", btn, w => w); L("iapSeen", processedTxns, w => w); L("jobOrder", jobOrder, int.Parse);
+        ReadList("hideWords", bannedWords, w => w); ReadList("favorites", pinnedMenuKeys, w => w); ReadList("iapSeen", processedTxns, w => w); ReadList("jobOrder", jobOrder, int.Parse);
         ApplyUiSettings();
     }
     // A fixed address of the code, moved onto GARVINEX_SITE when that is set.
@@ -153,7 +153,7 @@ public partial class MainGame : Game
         flipProgress = new float[5, 5]; matchFlashTimers = new float[5, 5]; mismatchShakeTimers = new float[5, 5];
         pendingFile = ""; hostName = ""; equippedDecoration = ""; houseName = ""; nickname2 = ""; ownerName2 = ""; selectedRoomKey = ""; inputText = ""; savedInputText = "";
         nickname = ""; lastMessage = ""; // read by the decoration shop and the pet window before anything sets them
-        tutorialStep = -1; uiScale = 1f; fadeAlpha2 = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
+        tutorialStep = -1; uiScale = 1f; chatLogOpacity = 1f; bnCap = -1; hpDisplay = expDisplay = -1f; systemDisplayScale = ComputeUiScale();
         _restoreWindowMoved = TryLoadWindowState(out _restoreWindowPos, out windowSize, out _restoreWindowMaximized);
         if (_restoreWindowMoved) { windowPosition = _restoreWindowPos; graphicsManager.PreferredBackBufferWidth = windowSize.X; graphicsManager.PreferredBackBufferHeight = windowSize.Y; }
     }
@@ -188,7 +188,7 @@ public partial class MainGame : Game
     private readonly HashSet<string> loadedSpriteKeys = new();
     private readonly HashSet<string> loadedIconKeys = new();
     private readonly Dictionary<string, object> myInfoCache = new();
-    private readonly List<string> btn = new();
+    private readonly List<string> pinnedMenuKeys = new();
     private ItemRenderer.RenderedItem pendingCandidate;
     private ItemRenderer.RenderedItem czd;
     private IDisposable czu;
@@ -300,7 +300,7 @@ public partial class MainGame : Game
     private bool cyq;
     private bool cyw;
     private bool isManagingStall;
-    private bool layoutEditEnabled;
+    private bool rememberPanelPositions;
     private bool bgj;
     private bool bgk;
     private bool bgc;
@@ -802,7 +802,7 @@ public partial class MainGame : Game
     public static IMetrics Battery;
     private string pendingMusic;
     private bool isConnected;
-    private bool voiceEnabled;
+    private bool broadcastMusicEnabled;
     private bool voiceRecording;
     private string voiceClipPath;
     private double voiceStartTime;
@@ -863,10 +863,10 @@ public partial class MainGame : Game
     private float settingsScroll;
     private float uiScale;
     private float bgmVolume;
-    private float voiceVolume;
-    private float fadeAlpha2;
-    private bool isHighlighted;
-    private bool isDragging2;
+    private float sfxVolume;
+    private float chatLogOpacity;
+    private bool micTransmitOff;
+    private bool showMobileStatusHud;
     private bool keysLocked;
     private readonly List<string> keysPressed;
     private readonly List<string> keysReleased;
@@ -965,7 +965,7 @@ public partial class MainGame : Game
     private float sparkleTimer;
     private long lastErrorTicks;
     private string lastError;
-    private bool isMuted;
+    private bool screenFxEnabled;
     private bool heartsEnabled;
     private int effectWidth;
     private int effectHeight;
@@ -1291,9 +1291,9 @@ exit 0
     private float listBottom;
     private float chatTop;
     private bool mirrored;
-    private bool hideActiveHouse;
+    private bool photoButtonHidden;
     private bool autoTranslate;
-    private bool isProfileHidden;
+    private bool voiceButtonHidden;
     private readonly List<(MenuButton, Rectangle)> buttonSlots;
     private int selectionAnchor;
     private bool selectionActive;
@@ -1319,8 +1319,8 @@ exit 0
     private readonly Random rng;
     private int pendingProductIndex;
     private bool isChatCollapsed;
-    private bool forceBlur;
-    private float panelHeight;
+    private bool classicUi;
+    private float classicChatHeight;
     private HudLayout? pendingChoice;
     private bool layoutDirty;
     /// <summary>
@@ -1974,7 +1974,7 @@ exit 0
     private bool viewerImageLoaded;
     private SpriteSheet lobby;
     private long viewerTime;
-    private bool isCompact;
+    private bool photoFrameMode;
     public static ISnapshotSource ActiveHouse;
     public static IBlobStore sharer;
     private float viewerZoom;
