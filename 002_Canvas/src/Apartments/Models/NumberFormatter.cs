@@ -43,7 +43,7 @@ internal static class NumberFormatter
                 if (!(text == current))
                 {
                     CharacterTextField field = ((Control2)box).Controls.OfType<CharacterTextField>().FirstOrDefault();
-                    int caret = field?.GetPaintStyle() ?? current.Length;
+                    int caret = field?.GetSelectionStart() ?? current.Length;
                     int digitsAfter = 0;
                     // Counts digits to the right of the caret so its place relative to them
                     // survives the separators being added.

@@ -423,7 +423,7 @@ namespace App.Scrolling
         /// <summary>
         /// Gets/Sets the start of the selection.
         /// </summary>
-        public int GetPaintStyle()
+        public int GetSelectionStart()
         {
             nint fieldEditor = FieldEditor;
             // A negative pending position means none was requested, and the caret is then reported
@@ -439,14 +439,14 @@ namespace App.Scrolling
         public int GetIsCreated()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetPaintStyle())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
         }
 
-        public void SetTop(int value) => SetSelection(GetPaintStyle(), value);
+        public void SetTop(int value) => SetSelection(GetSelectionStart(), value);
 
         public string SelectedText()
         {
-            int start = GetPaintStyle();
+            int start = GetSelectionStart();
             int length = GetIsCreated();
             string text = Text;
             if (start < 0 || start + length > text.Length) return "";
