@@ -174,7 +174,7 @@ namespace App.Scrolling
         /// <summary>
         /// The selection length requested while no field editor exists.
         /// </summary>
-        private int initialTextLength;
+        private int initialSelectionLength;
 
         /// <summary>
         /// The last frame given to the native text field.
@@ -439,7 +439,7 @@ namespace App.Scrolling
         public int GetIsCreated()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialSelectionLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
         }
 
         public void SetTop(int value) => SetSelection(GetSelectionStart(), value);
@@ -473,7 +473,7 @@ namespace App.Scrolling
             // Without a field editor, the selection is stored and applied by IsActive once the
             // field takes focus.
             initialCursorPosition = position;
-            initialTextLength = length;
+            initialSelectionLength = length;
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace App.Scrolling
             initialCursorPosition = 0;
             // int.MaxValue is clamped to the remaining text length when applied, so the whole text
             // gets selected.
-            initialTextLength = int.MaxValue;
+            initialSelectionLength = int.MaxValue;
         }
 
         /// <summary>
@@ -546,7 +546,7 @@ namespace App.Scrolling
                 SetRange(FieldEditor, NativeApi.B("setSelectedRange:"), new NSRangeValue
                 {
                     Location = (nuint)position,
-                    Length = (nuint)Math.Clamp(initialTextLength, 0, textLength - position),
+                    Length = (nuint)Math.Clamp(initialSelectionLength, 0, textLength - position),
                 });
                 // The pending selection is applied only once; later focus changes put the caret at
                 // the end.
