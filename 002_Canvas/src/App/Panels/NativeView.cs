@@ -80,7 +80,7 @@ namespace App.Panels
         /// <summary>
         /// 父窗口
         /// </summary>
-        public NativeView GetCursor() => ownerWindow;
+        public NativeView GetOwnerWindow() => ownerWindow;
         public void SetMargin(NativeView value) => ownerWindow = value;
 
         /// <summary>
@@ -528,7 +528,7 @@ namespace App.Panels
             Stage position = GetForwardButton();
             // Archived centres on the owner when one is set, and otherwise on the working area of
             // the screen under the cursor. Other positions keep the current location.
-            if (position == Stage.Archived && GetCursor() is NativeView owner)
+            if (position == Stage.Archived && GetOwnerWindow() is NativeView owner)
                 bounds = owner.GetBounds();
             else if (position == Stage.Review || position == Stage.Approved || position == Stage.Published || position == Stage.Archived)
                 bounds = Screen.FromPoint(CursorInfo.B()).WorkingArea();
@@ -645,7 +645,7 @@ namespace App.Panels
             CreateNativeWindow();
             // An Archived start position with no owner falls back to Review, since there is no owner
             // rectangle to centre on.
-            if (startPosition == Stage.Archived && GetCursor() == null)
+            if (startPosition == Stage.Archived && GetOwnerWindow() == null)
                 SetMargin(Stage.Review);
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
