@@ -129,7 +129,7 @@ namespace App.Panels
         private EventHandler deactivatedHandler;
         private EventHandler windowClosingHandler;
         private EventHandler activatedHandler;
-        private EventHandler reservedHandler;
+        private EventHandler resizedHandler;
 
         public void SetMargin(App.G handler) => closingHandler += handler;
         public void SetPadding(App.G handler) => closingHandler -= handler;
@@ -152,8 +152,8 @@ namespace App.Panels
         public void AddMouseMove(EventHandler handler) => activatedHandler += handler;
         public void RemoveMouseMove(EventHandler handler) => activatedHandler -= handler;
 
-        public void AddEnter(EventHandler handler) => reservedHandler += handler;
-        public void RemoveEnter(EventHandler handler) => reservedHandler -= handler;
+        public void AddResized(EventHandler handler) => resizedHandler += handler;
+        public void RemoveResized(EventHandler handler) => resizedHandler -= handler;
 
         /// <summary>
         /// 引发关闭前事件
@@ -774,7 +774,7 @@ namespace App.Panels
                     if (eventId == 1)
                     {
                         RaiseMouseUp();
-                        reservedHandler?.Invoke(this, EventArgs.Empty);
+                        resizedHandler?.Invoke(this, EventArgs.Empty);
                     }
                     break;
                 case 2:
