@@ -498,7 +498,7 @@ namespace App.Panels
                     SetVisibleFlag(true);
                     OnVisibleChanged(EventArgs.Empty);
                     NativeApi.B(nativeWindow, NativeApi.B("orderFront:"), IntPtr.Zero);
-                    RaiseMouseUp();
+                    RedrawIfVisible();
                     // The shown event fires once per form, after the window is ordered front.
                     if (!shownRaised)
                     {
@@ -773,7 +773,7 @@ namespace App.Panels
                     }
                     if (eventId == 1)
                     {
-                        RaiseMouseUp();
+                        RedrawIfVisible();
                         resizedHandler?.Invoke(this, EventArgs.Empty);
                     }
                     break;
@@ -792,7 +792,7 @@ namespace App.Panels
         /// <summary>
         /// 请求重绘窗口
         /// </summary>
-        internal void RaiseMouseUp()
+        internal void RedrawIfVisible()
         {
             if (windowCreated && GetVisibleFlag())
                 NativeApi.A(nativeView, NativeApi.B("setNeedsDisplay:"), (byte)1);
@@ -800,7 +800,7 @@ namespace App.Panels
         /// <summary>
         /// 请求内容无效, 需要重绘
         /// </summary>
-        public override void Invalidate() => RaiseMouseUp();
+        public override void Invalidate() => RedrawIfVisible();
 
         // 内容区触发重绘
         internal void RaiseBackColorAndEnabledChanged()

@@ -590,7 +590,7 @@ namespace App.Scrolling
             NativeRect = new Rectangle(int.MinValue, 0, 0, 0);
             UpdateProperties();
             NativeApi.B(window.nativeView, NativeApi.B("addSubview:"), nativeView);
-            window.RaiseMouseUp();
+            window.RedrawIfVisible();
         }
 
         /// <summary>
