@@ -152,7 +152,7 @@ namespace App.Scrolling
         /// <summary>
         /// 値を表す目盛りを保持する変数
         /// </summary>
-        public Orientation GetDefaultBackColor()
+        public Orientation TickStyle()
         {
             return this.tickStyle;
         }
@@ -371,7 +371,7 @@ namespace App.Scrolling
             }
             // Ticks are skipped for an empty range, a non-positive step, or more than 50 steps,
             // which would crowd the track and make a long loop.
-            bool drawTicks = this.GetDefaultBackColor() != Orientation.Unset && this.maximum > this.minimum && this.TickFrequency() > 0 && (this.maximum - this.minimum) / this.TickFrequency() <= 50;
+            bool drawTicks = this.TickStyle() != Orientation.Unset && this.maximum > this.minimum && this.TickFrequency() > 0 && (this.maximum - this.minimum) / this.TickFrequency() <= 50;
             if (drawTicks)
             {
                 using (Pen tickPen = new Pen(Color.FromArgb(110, 110, 110), 1f))
