@@ -333,7 +333,7 @@ internal sealed class SettingsPanel : ResizableWindow
     {
         if (toggles.TryGetValue(key, out ToggleBox toggle) && toggle.GetChecked() != isChecked)
         {
-            toggle.SetIsHovered(isChecked);
+            toggle.SetChecked(isChecked);
         }
     }
 

@@ -87,7 +87,7 @@ public class ToggleBox : InteractiveBase
         return isChecked;
     }
 
-    public void SetIsHovered(bool value)
+    public void SetChecked(bool value)
     {
         // Events and the redraw happen only on a real change, so setting the same value again
         // raises nothing.
@@ -111,7 +111,7 @@ public class ToggleBox : InteractiveBase
     public void SetCheckState(CheckState value)
     {
         // Any state other than Unchecked turns the box on.
-        SetIsHovered(value != CheckState.Unchecked);
+        SetChecked(value != CheckState.Unchecked);
     }
 
     protected virtual void RaiseCheckedChanged(EventArgs e)
@@ -127,7 +127,7 @@ public class ToggleBox : InteractiveBase
         // When GetStyle is false, a click leaves the state alone but Click is still raised.
         if (GetStyle())
         {
-            SetIsHovered(!GetChecked());
+            SetChecked(!GetChecked());
         }
         base.OnClick(e);
     }
