@@ -49,7 +49,7 @@ internal static class ControlCapture
         anchor.SetCanSelect(true);
         anchor.SetInteractive(false);
         anchor.SetMargin(ButtonState.Normal);
-        anchor.SetMargin(Stage.Draft);
+        anchor.SetMargin(FormStartPosition.Manual);
         anchor.SetMargin(new Size(1, 1));
         anchor.SetMargin(0d);
         // Placed at the owner's centre so a centred dialog opens over the control.

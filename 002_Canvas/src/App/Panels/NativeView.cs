@@ -16,7 +16,7 @@ namespace App.Panels
     {
         private ButtonState borderStyle = ButtonState.Checked;
         private double opacity = 1;
-        private Stage startPosition = Stage.Approved;
+        private FormStartPosition startPosition = FormStartPosition.WindowsDefaultLocation;
         private bool showIcon = true;
         private bool showInTaskbar = true;
         private bool maximizeBox = true;
@@ -32,8 +32,8 @@ namespace App.Panels
         /// <summary>
         /// 窗体的启动位置
         /// </summary>
-        public Stage GetForwardButton() => startPosition;
-        public void SetMargin(Stage value) => startPosition = value;
+        public FormStartPosition GetForwardButton() => startPosition;
+        public void SetMargin(FormStartPosition value) => startPosition = value;
 
         /// <summary>
         /// 窗口模式
@@ -525,12 +525,12 @@ namespace App.Panels
         private void CenterOnStart()
         {
             System.Drawing.Rectangle bounds;
-            Stage position = GetForwardButton();
-            // Archived centres on the owner when one is set, and otherwise on the working area of
+            FormStartPosition position = GetForwardButton();
+            // CenterParent centres on the owner when one is set, and otherwise on the working area of
             // the screen under the cursor. Other positions keep the current location.
-            if (position == Stage.Archived && GetOwnerWindow() is NativeView owner)
+            if (position == FormStartPosition.CenterParent && GetOwnerWindow() is NativeView owner)
                 bounds = owner.GetBounds();
-            else if (position == Stage.Review || position == Stage.Approved || position == Stage.Published || position == Stage.Archived)
+            else if (position == FormStartPosition.CenterScreen || position == FormStartPosition.WindowsDefaultLocation || position == FormStartPosition.WindowsDefaultBounds || position == FormStartPosition.CenterParent)
                 bounds = Screen.FromPoint(CursorInfo.B()).WorkingArea();
             else
                 return;
@@ -643,10 +643,10 @@ namespace App.Panels
             // open, so the caller can still read dialogResult afterwards.
             keepAfterClose = true;
             CreateNativeWindow();
-            // An Archived start position with no owner falls back to Review, since there is no owner
-            // rectangle to centre on.
-            if (startPosition == Stage.Archived && GetOwnerWindow() == null)
-                SetMargin(Stage.Review);
+            // A CenterParent start position with no owner falls back to CenterScreen, since there is no
+            // owner rectangle to centre on.
+            if (startPosition == FormStartPosition.CenterParent && GetOwnerWindow() == null)
+                SetMargin(FormStartPosition.CenterScreen);
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
             // switched off here. It is turned on for every new window.
