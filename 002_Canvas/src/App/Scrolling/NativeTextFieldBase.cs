@@ -436,7 +436,7 @@ namespace App.Scrolling
         /// <summary>
         /// Gets/Sets the length of the selection.
         /// </summary>
-        public int GetIsCreated()
+        public int GetSelectionLength()
         {
             nint fieldEditor = FieldEditor;
             return fieldEditor == nint.Zero ? Math.Min(initialSelectionLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
@@ -447,7 +447,7 @@ namespace App.Scrolling
         public string SelectedText()
         {
             int start = GetSelectionStart();
-            int length = GetIsCreated();
+            int length = GetSelectionLength();
             string text = Text;
             if (start < 0 || start + length > text.Length) return "";
             return text.Substring(start, length);
