@@ -479,7 +479,7 @@ namespace App.Scrolling
         /// <summary>
         /// Selects all text.
         /// </summary>
-        public void GetIsPainting()
+        public void SelectAll()
         {
             if (nativeView != nint.Zero && FieldEditor != nint.Zero)
             {
