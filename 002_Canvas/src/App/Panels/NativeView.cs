@@ -16,7 +16,7 @@ namespace App.Panels
     {
         private ButtonState borderStyle = ButtonState.Checked;
         private double opacity = 1;
-        private Stage startPosition = Stage.Approved;
+        private FormStartPosition startPosition = FormStartPosition.WindowsDefaultLocation;
         private bool showIcon = true;
         private bool showInTaskbar = true;
         private bool maximizeBox = true;
@@ -32,8 +32,8 @@ namespace App.Panels
         /// <summary>
         /// 窗体的启动位置
         /// </summary>
-        public Stage GetForwardButton() => startPosition;
-        public void SetMargin(Stage value) => startPosition = value;
+        public FormStartPosition GetForwardButton() => startPosition;
+        public void SetMargin(FormStartPosition value) => startPosition = value;
 
         /// <summary>
         /// 窗口模式
@@ -80,7 +80,7 @@ namespace App.Panels
         /// <summary>
         /// 父窗口
         /// </summary>
-        public NativeView GetCursor() => ownerWindow;
+        public NativeView GetOwnerWindow() => ownerWindow;
         public void SetMargin(NativeView value) => ownerWindow = value;
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace App.Panels
         private EventHandler deactivatedHandler;
         private EventHandler windowClosingHandler;
         private EventHandler activatedHandler;
-        private EventHandler reservedHandler;
+        private EventHandler resizedHandler;
 
         public void SetMargin(App.G handler) => closingHandler += handler;
         public void SetPadding(App.G handler) => closingHandler -= handler;
@@ -152,8 +152,8 @@ namespace App.Panels
         public void AddMouseMove(EventHandler handler) => activatedHandler += handler;
         public void RemoveMouseMove(EventHandler handler) => activatedHandler -= handler;
 
-        public void AddEnter(EventHandler handler) => reservedHandler += handler;
-        public void RemoveEnter(EventHandler handler) => reservedHandler -= handler;
+        public void AddResized(EventHandler handler) => resizedHandler += handler;
+        public void RemoveResized(EventHandler handler) => resizedHandler -= handler;
 
         /// <summary>
         /// 引发关闭前事件
@@ -498,7 +498,7 @@ namespace App.Panels
                     SetVisibleFlag(true);
                     OnVisibleChanged(EventArgs.Empty);
                     NativeApi.B(nativeWindow, NativeApi.B("orderFront:"), IntPtr.Zero);
-                    RaiseMouseUp();
+                    RedrawIfVisible();
                     // The shown event fires once per form, after the window is ordered front.
                     if (!shownRaised)
                     {
@@ -525,12 +525,12 @@ namespace App.Panels
         private void CenterOnStart()
         {
             System.Drawing.Rectangle bounds;
-            Stage position = GetForwardButton();
-            // Archived centres on the owner when one is set, and otherwise on the working area of
+            FormStartPosition position = GetForwardButton();
+            // CenterParent centres on the owner when one is set, and otherwise on the working area of
             // the screen under the cursor. Other positions keep the current location.
-            if (position == Stage.Archived && GetCursor() is NativeView owner)
+            if (position == FormStartPosition.CenterParent && GetOwnerWindow() is NativeView owner)
                 bounds = owner.GetBounds();
-            else if (position == Stage.Review || position == Stage.Approved || position == Stage.Published || position == Stage.Archived)
+            else if (position == FormStartPosition.CenterScreen || position == FormStartPosition.WindowsDefaultLocation || position == FormStartPosition.WindowsDefaultBounds || position == FormStartPosition.CenterParent)
                 bounds = Screen.FromPoint(CursorInfo.B()).WorkingArea();
             else
                 return;
@@ -643,10 +643,10 @@ namespace App.Panels
             // open, so the caller can still read dialogResult afterwards.
             keepAfterClose = true;
             CreateNativeWindow();
-            // An Archived start position with no owner falls back to Review, since there is no owner
-            // rectangle to centre on.
-            if (startPosition == Stage.Archived && GetCursor() == null)
-                SetMargin(Stage.Review);
+            // A CenterParent start position with no owner falls back to CenterScreen, since there is no
+            // owner rectangle to centre on.
+            if (startPosition == FormStartPosition.CenterParent && GetOwnerWindow() == null)
+                SetMargin(FormStartPosition.CenterScreen);
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
             // switched off here. It is turned on for every new window.
@@ -773,8 +773,8 @@ namespace App.Panels
                     }
                     if (eventId == 1)
                     {
-                        RaiseMouseUp();
-                        reservedHandler?.Invoke(this, EventArgs.Empty);
+                        RedrawIfVisible();
+                        resizedHandler?.Invoke(this, EventArgs.Empty);
                     }
                     break;
                 case 2:
@@ -792,7 +792,7 @@ namespace App.Panels
         /// <summary>
         /// 请求重绘窗口
         /// </summary>
-        internal void RaiseMouseUp()
+        internal void RedrawIfVisible()
         {
             if (windowCreated && GetVisibleFlag())
                 NativeApi.A(nativeView, NativeApi.B("setNeedsDisplay:"), (byte)1);
@@ -800,7 +800,7 @@ namespace App.Panels
         /// <summary>
         /// 请求内容无效, 需要重绘
         /// </summary>
-        public override void Invalidate() => RaiseMouseUp();
+        public override void Invalidate() => RedrawIfVisible();
 
         // 内容区触发重绘
         internal void RaiseBackColorAndEnabledChanged()

@@ -174,7 +174,7 @@ namespace App.Scrolling
         /// <summary>
         /// The selection length requested while no field editor exists.
         /// </summary>
-        private int initialTextLength;
+        private int initialSelectionLength;
 
         /// <summary>
         /// The last frame given to the native text field.
@@ -423,7 +423,7 @@ namespace App.Scrolling
         /// <summary>
         /// Gets/Sets the start of the selection.
         /// </summary>
-        public int GetPaintStyle()
+        public int GetSelectionStart()
         {
             nint fieldEditor = FieldEditor;
             // A negative pending position means none was requested, and the caret is then reported
@@ -436,18 +436,18 @@ namespace App.Scrolling
         /// <summary>
         /// Gets/Sets the length of the selection.
         /// </summary>
-        public int GetIsCreated()
+        public int GetSelectionLength()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? Math.Min(initialTextLength, Math.Max(0, Text.Length - GetPaintStyle())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialSelectionLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
         }
 
-        public void SetTop(int value) => SetSelection(GetPaintStyle(), value);
+        public void SetTop(int value) => SetSelection(GetSelectionStart(), value);
 
         public string SelectedText()
         {
-            int start = GetPaintStyle();
-            int length = GetIsCreated();
+            int start = GetSelectionStart();
+            int length = GetSelectionLength();
             string text = Text;
             if (start < 0 || start + length > text.Length) return "";
             return text.Substring(start, length);
@@ -473,13 +473,13 @@ namespace App.Scrolling
             // Without a field editor, the selection is stored and applied by IsActive once the
             // field takes focus.
             initialCursorPosition = position;
-            initialTextLength = length;
+            initialSelectionLength = length;
         }
 
         /// <summary>
         /// Selects all text.
         /// </summary>
-        public void GetIsPainting()
+        public void SelectAll()
         {
             if (nativeView != nint.Zero && FieldEditor != nint.Zero)
             {
@@ -489,7 +489,7 @@ namespace App.Scrolling
             initialCursorPosition = 0;
             // int.MaxValue is clamped to the remaining text length when applied, so the whole text
             // gets selected.
-            initialTextLength = int.MaxValue;
+            initialSelectionLength = int.MaxValue;
         }
 
         /// <summary>
@@ -546,7 +546,7 @@ namespace App.Scrolling
                 SetRange(FieldEditor, NativeApi.B("setSelectedRange:"), new NSRangeValue
                 {
                     Location = (nuint)position,
-                    Length = (nuint)Math.Clamp(initialTextLength, 0, textLength - position),
+                    Length = (nuint)Math.Clamp(initialSelectionLength, 0, textLength - position),
                 });
                 // The pending selection is applied only once; later focus changes put the caret at
                 // the end.
@@ -590,7 +590,7 @@ namespace App.Scrolling
             NativeRect = new Rectangle(int.MinValue, 0, 0, 0);
             UpdateProperties();
             NativeApi.B(window.nativeView, NativeApi.B("addSubview:"), nativeView);
-            window.RaiseMouseUp();
+            window.RedrawIfVisible();
         }
 
         /// <summary>
