@@ -114,11 +114,11 @@ int rows=(frameCount+columns-1)/columns;
 if(texture.Width<frameWidth*columns||texture.Height<frameHeight*rows){texture.Dispose();return null;}
 int[] durations=new int[frameCount];
 int total=0;
-// Each duration is floored at 20 ms, and frameCount receives the summed duration rather than the
+// Each duration is floored at 20 ms, and period receives the summed duration rather than the
 // number of frames. For example, spec 64,64,2,10,50,100 gives durations 20,50,100 and a total of
 // 170.
 for(int i=0;i<frameCount;i++){durations[i]=Math.Max(20,values[i+3]);total+=durations[i];}
-return new SpriteSheet{sheetTexture=texture,frameWidth=frameWidth,frameHeight=frameHeight,columns=columns,frameDurations=durations,frameCount=total};
+return new SpriteSheet{sheetTexture=texture,frameWidth=frameWidth,frameHeight=frameHeight,columns=columns,frameDurations=durations,period=total};
 }
 SpriteSheet EnsureSheet(SpriteEntry bubble)
 {

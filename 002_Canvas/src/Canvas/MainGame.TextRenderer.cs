@@ -205,13 +205,13 @@ public partial class MainGame : Game
     {
         public Texture2D sheetTexture = null!;
         public int frameWidth;
-        public int frameHeight, columns, frameCount;
+        public int frameHeight, columns, period;
         public int[] frameDurations = Array.Empty<int>();
         public Rectangle GetFrameRect(long q)
         {
-            // Needs frameCount and columns above zero. Each duration is subtracted in turn, and
+            // Needs period and columns above zero. Each duration is subtracted in turn, and
             // the last frame takes any remainder. With durations {3,5}, x=4 gives frame 1.
-            long x = q % frameCount;
+            long x = q % period;
             int i = 0;
             while (i < frameDurations.Length - 1 && x >= frameDurations[i])
             {
