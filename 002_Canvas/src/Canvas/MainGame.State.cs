@@ -14,12 +14,12 @@ using Path = System.IO.Path;
 namespace Canvas;
 
 public partial class MainGame : Game {
-    private void StartMinigame(int kind, int jobId, int difficulty = 0, int gaugeDelayMs = 0, int gaugeDurationMs = 0) {
+    private void StartMinigame(int kind, int materialCount, int difficulty = 0, int gaugeDelayMs = 0, int gaugeDurationMs = 0) {
         // Must run before the kind setup, because it clears inputBlocked and the gauge state for
         // the new round.
         this.ConfigureGauge(gaugeDelayMs, gaugeDurationMs);
         activeMinigame = kind;
-        minigameJob = jobId;
+        minigameJob = materialCount;
         isFinishing = false;
         // Resets the frame clock so the first update does not count time that passed before the
         // start.
@@ -30,12 +30,12 @@ public partial class MainGame : Game {
         minigameDifficulty = level;
         switch (kind) {
             case 5: {
-                    ResetCooking(jobId, level);
-                    remainingSeconds = timeLimit = GetBaseSpacing(jobId);
+                    ResetCooking(materialCount, level);
+                    remainingSeconds = timeLimit = GetBaseSpacing(materialCount);
                     break;
                 }
             case 4: {
-                    InitializeRound(jobId, level);
+                    InitializeRound(materialCount, level);
                     remainingSeconds = timeLimit = 90f;
                     break;
                 }
@@ -45,7 +45,7 @@ public partial class MainGame : Game {
                     break;
                 }
             case 8: {
-                    ResetStageState(jobId, level);
+                    ResetStageState(materialCount, level);
                     remainingSeconds = timeLimit = 30f;
                     break;
                 }
