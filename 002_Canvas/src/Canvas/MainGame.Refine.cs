@@ -512,8 +512,8 @@ namespace Canvas
                         if (noteLanes[lane, row] == 0)
                         {
                             // Pressing on an empty cell costs 3, 4 or 6 points depending on
-                            // minigameJob, and the score never drops below 0.
-                            score = System.Math.Max(0, score - (minigameJob switch
+                            // minigameMaterialCount, and the score never drops below 0.
+                            score = System.Math.Max(0, score - (minigameMaterialCount switch
                             {
                                 >= 5 => 6,
                                 4 => 4,
@@ -523,7 +523,7 @@ namespace Canvas
                         }
                         else
                         {
-                            score += minigameJob switch
+                            score += minigameMaterialCount switch
                             {
                                 >= 5 => 3,
                                 4 => 2,

@@ -19,7 +19,7 @@ public partial class MainGame : Game {
         // the new round.
         this.ConfigureGauge(gaugeDelayMs, gaugeDurationMs);
         activeMinigame = kind;
-        minigameJob = materialCount;
+        minigameMaterialCount = materialCount;
         isFinishing = false;
         // Resets the frame clock so the first update does not count time that passed before the
         // start.

@@ -408,7 +408,7 @@ public partial class MainGame : Game
             }
         // Difficulty is clamped to 0..50. Seconds become milliseconds, so a delay of 0.75 is 750,
         // and a non-positive delay is 0.
-        return new MinigameSnapshot(activeMinigame, minigameJob, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && IsFeatureEnabled("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
+        return new MinigameSnapshot(activeMinigame, minigameMaterialCount, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && IsFeatureEnabled("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
     }
 
     internal void SetGroupMembers(List<string> @in, string @do = "")

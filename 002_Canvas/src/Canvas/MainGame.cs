@@ -1562,7 +1562,7 @@ exit 0
     private double heatDecay;
     private double cookingTarget;
     private int activeMinigame;
-    private int minigameJob;
+    private int minigameMaterialCount;
     private int minigameDifficulty;
     private float remainingSeconds;
     private float timeLimit;
