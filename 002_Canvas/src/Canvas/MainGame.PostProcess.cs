@@ -279,8 +279,8 @@ public partial class MainGame : Game
 
     private bool ShouldBlurPanel()
     {
-        // An open panel always gets the backdrop. Otherwise it is drawn only in the listed modes
-        // and while Opacity is above zero.
+        // An open panel always gets the backdrop. Without one, the listed modes get it only while
+        // Opacity is above zero, and every other mode always gets it.
         if (!blurDisabled)
         {
             if (!ui.HasOpenPanel())
