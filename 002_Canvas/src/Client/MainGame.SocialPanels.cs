@@ -93,10 +93,11 @@ public partial class MainGame : Game
   return r.ToArray();
  }
  /// <summary>
- /// For a collection, the first face's offset table is read in place of the file header. A short
- /// read, or a table count outside 1..512, counts as unsupported, as does any I/O error.
+ /// True when the file has a glyf or "CFF " table. For a collection, the first face's offset table
+ /// is read in place of the file header. A short read, a table count outside 1..512 and any I/O
+ /// error also return true, which leaves the final say to the font loader.
  /// </summary>
- static bool IsUnsupportedFont(string p){ try{ using(var f=new FileStream(p,FileMode.Open,FileAccess.Read,FileShare.Read)){ Span<byte> h=stackalloc byte[12]; if(f.Read(h)!=12) return true; long off=0; if(h[0]=='t'&&h[1]=='t'&&h[2]=='c'&&h[3]=='f'){ Span<byte> b=stackalloc byte[4]; f.Position=12; if(f.Read(b)!=4) return true; off=BinaryPrimitives.ReadUInt32BigEndian(b); f.Position=off; if(f.Read(h)!=12) return true; } int n=(int)BinaryPrimitives.ReadUInt16BigEndian(h.Slice(4,2)); if(n<=0||n>512) return true; var dt=new byte[16*n]; f.Position=off+12; if(f.Read(dt,0,dt.Length)!=dt.Length) return true; for(int i=0;i<n;i++){ string tt=Encoding.ASCII.GetString(dt,16*i,4); if(tt=="glyf"||tt=="CFF ") return true; } return false; } }catch{ return true; } }
+ static bool IsSupportedTrueTypeFont(string p){ try{ using(var f=new FileStream(p,FileMode.Open,FileAccess.Read,FileShare.Read)){ Span<byte> h=stackalloc byte[12]; if(f.Read(h)!=12) return true; long off=0; if(h[0]=='t'&&h[1]=='t'&&h[2]=='c'&&h[3]=='f'){ Span<byte> b=stackalloc byte[4]; f.Position=12; if(f.Read(b)!=4) return true; off=BinaryPrimitives.ReadUInt32BigEndian(b); f.Position=off; if(f.Read(h)!=12) return true; } int n=(int)BinaryPrimitives.ReadUInt16BigEndian(h.Slice(4,2)); if(n<=0||n>512) return true; var dt=new byte[16*n]; f.Position=off+12; if(f.Read(dt,0,dt.Length)!=dt.Length) return true; for(int i=0;i<n;i++){ string tt=Encoding.ASCII.GetString(dt,16*i,4); if(tt=="glyf"||tt=="CFF ") return true; } return false; } }catch{ return true; } }
  /// <summary>
  /// A collection file is reduced to its first face. A missing file or a failed read gives null.
  /// </summary>
