@@ -305,7 +305,7 @@ public partial class MainGame : Game
             gameSession?.RequestNotes();
             // This flag records that notes were already requested, so SendNote does not request
             // them a second time.
-            isPendingClose = true;
+            notesRequested = true;
         }
         if (cache.Key == "item")
         {
@@ -379,10 +379,10 @@ public partial class MainGame : Game
         applier.Quests = BuildQuestList();
         noteSelection = conversations.GetSelectedId();
         // Notes are requested only if no request is already marked as pending.
-        if (!isPendingClose)
+        if (!notesRequested)
         {
             gameSession?.RequestNotes();
-            isPendingClose = true;
+            notesRequested = true;
         }
         ClassicWindowHost.ShowWindow<NoteMessage>("note", () => new NoteMessage(), new Action<NoteMessage>(applier.Apply));
     }

@@ -711,7 +711,7 @@ namespace Canvas {
 	private void BeginEdit(int step, long currentValue)
 	{
 		ResetInputFlags();
-		if (isPendingClose)
+		if (notesRequested)
 		{
 			ClearInput();
 		}

@@ -820,7 +820,7 @@ public partial class MainGame : Game
         isPeerPending = false;
         currentMode = InputState.LowerD;
         gameSession?.NotifyModeReset();
-        isPendingClose = true;
+        notesRequested = true;
     }
 
     private void SelectPeer(long peerId, string name, bool auto = false)

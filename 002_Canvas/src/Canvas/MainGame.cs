@@ -1202,7 +1202,7 @@ exit 0
     private bool isCameraLocked;
     private readonly TextEditor bodyInput;
     private readonly TextEditor emailInput;
-    private bool isPendingClose;
+    private bool notesRequested;
     private const int MaxMailLength = 500;
     private const int MaxMailTitleLength = 24;
     private const float ToastSeconds = 5.2f;

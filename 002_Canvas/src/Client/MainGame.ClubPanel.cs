@@ -268,9 +268,9 @@ public partial class MainGame : Game
             if (resolver.key == "note") {
                 noteSelection = -1;
                 connection?.X();
-                // exitRequested records that X has been sent. SendNote skips its own X while the
+                // notesRequested records that X has been sent. SendNote skips its own X while the
                 // flag is set.
-                exitRequested = true;
+                notesRequested = true;
             }
             if (resolver.key == "item") {
                 itemSelection = (itemSubSelection = (itemHoverSelection = -1));
@@ -329,9 +329,9 @@ public partial class MainGame : Game
         // the note window is registered.
         request.items = BuildTradeList();
         noteSelection = conversations.A();
-        if (!exitRequested) {
+        if (!notesRequested) {
             connection?.X();
-            exitRequested = true;
+            notesRequested = true;
         }
         WindowRegistry.A<NoteListPanel>("note", CjkFontLoader.CreateScene ?? (CjkFontLoader.CreateScene = CjkFontLoader.Instance.CreateDefaultScene), request.A);
     }

@@ -69,7 +69,7 @@ namespace Client
             isLongPressed = false;
             screen = ScreenState.GroupDSecondary;
             connection?.RequestInbox();
-            exitRequested = true;
+            notesRequested = true;
         }
 
         // 대화창 열기. 'closeOnBack'이면 뒤로 대신 닫기로 창을 닫는다
