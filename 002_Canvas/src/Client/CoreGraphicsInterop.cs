@@ -12,7 +12,7 @@ internal static class c
     /// 8194, to get BGRA bytes in memory with premultiplied alpha.
     /// </summary>
     public const uint PremultipliedFirstAlphaFlag = 2u;
-    public const uint NoneSkipLastAlphaFlag = 4u;
+    public const uint FirstAlphaFlag = 4u;
     public const uint ByteOrder32LittleFlag = 8192u;
 
     /// <summary>
