@@ -1202,7 +1202,7 @@ exit 0
     private bool isCameraLocked;
     private readonly TextEditor bodyInput;
     private readonly TextEditor emailInput;
-    private bool isPendingClose;
+    private bool notesRequested;
     private const int MaxMailLength = 500;
     private const int MaxMailTitleLength = 24;
     private const float ToastSeconds = 5.2f;
@@ -1562,7 +1562,7 @@ exit 0
     private double heatDecay;
     private double cookingTarget;
     private int activeMinigame;
-    private int minigameJob;
+    private int minigameMaterialCount;
     private int minigameDifficulty;
     private float remainingSeconds;
     private float timeLimit;
