@@ -129,7 +129,7 @@ namespace Controls
                 if (nativeHandle != System.IntPtr.Zero) return nativeHandle;
                 nint stream = Canvas.c.A(System.IntPtr.Zero, Pixels, Pixels.Length);
                 nint decoder = Canvas.c.A(stream);
-                uint flags = (uint)((HasAlpha ? 2 : 4) | 0x2000);
+                uint flags = (HasAlpha ? Canvas.c.PremultipliedFirstAlphaFlag : Canvas.c.FirstAlphaFlag) | Canvas.c.ByteOrder32LittleFlag;
                 nativeHandle = Canvas.c.A((nuint)width, (nuint)height, (nuint)8, (nuint)32, (nuint)(width * 4), Canvas.c.B(), flags, decoder, System.IntPtr.Zero, 1, 0);
                 // The decoder and stream are released once the handle is made.
                 Canvas.c.a(decoder);
