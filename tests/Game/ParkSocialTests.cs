@@ -166,13 +166,13 @@ public class ParkSocialTests
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn") && h.Get<bool>("isReady")));
 		using var reporter = Player("report");
 		reporter.a(h.Session.GetPlayerId(), "욕설");
-		Assert.True(h.Pump(() => h.Session.E(), 10000));
+		Assert.True(h.Pump(() => h.Session.IsBanned(), 10000));
 		Assert.False(h.Get<bool>("isReady"));
-		Assert.Equal("욕설", h.Session.F());
-		double left = h.Session.f();
+		Assert.Equal("욕설", h.Session.GetBanReason());
+		double left = h.Session.GetBanSecondsLeft();
 		Assert.InRange(left, 1, 5);
 		Thread.Sleep(1100);
-		Assert.InRange(h.Session.f(), 0, left - 1);
+		Assert.InRange(h.Session.GetBanSecondsLeft(), 0, left - 1);
 		// With the labs' idle draw skip on (its default) and no input, each frame is still drawn, so the seconds count
 		// down on screen: past the second of drawing that the ban's message gave, a frame still ends in a draw.
 		Assert.True((bool)h.Call("IsFeatureEnabled", "idleDrawSkip"));
@@ -183,7 +183,7 @@ public class ParkSocialTests
 			Assert.NotEqual(drawn, h.Frame().Get<long>("drawEndTicks"));
 		}
 		// The seconds run out: the game logs in again by itself, the ban is over and the park shows.
-		Assert.True(h.Pump(() => !h.Session.E() && h.Get<bool>("isReady"), 10000, frames: true));
+		Assert.True(h.Pump(() => !h.Session.IsBanned() && h.Get<bool>("isReady"), 10000, frames: true));
 		GameServer.BanSecs = 3600;
 	}
 

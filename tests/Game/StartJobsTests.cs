@@ -135,8 +135,8 @@ public class StartJobsTests
 		h.Call("ResumeLogin");
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
 		Assert.Equal(ready, h.Get<bool>("isReady"));
-		Assert.Equal(flags.Contains("banned"), h.Session.E());
-		Assert.Equal(flags.Contains("update"), h.Session.b());
+		Assert.Equal(flags.Contains("banned"), h.Session.IsBanned());
+		Assert.Equal(flags.Contains("update"), h.Session.IsUpdateRequired());
 	}
 
 	[Theory]

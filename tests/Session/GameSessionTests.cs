@@ -52,8 +52,8 @@ public class GameSessionTests
 		var welcome = await Next(s, "welcome");
 		Assert.Equal(1, welcome.Sequence);
 		Assert.Equal(7, s.GetPlayerId());
-		Assert.True(s.E());
-		Assert.Equal(1.5, s.g());
+		Assert.True(s.IsBanned());
+		Assert.Equal(1.5, s.GetRequiredVersion());
 		s.MoveTo(3, 4);
 		Assert.Equal("{\"t\":\"moveTo\",\"d\":{\"x\":3,\"y\":4}}", (await Read(ws)).GetRawText());
 		s.SendAudio(new byte[] { 1, 2 });

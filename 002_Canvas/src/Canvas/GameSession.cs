@@ -10,7 +10,7 @@ namespace Canvas;
 // MainGame's network session: one ClientWebSocket; text frames {"t":kind,"d":{…}} out (EnvelopeWriter), {"s","t","d"} in
 // (Envelope), audio as binary frames. Incoming envelopes wait in a queue until the game thread takes them (TryTake).
 // A dropped socket is reopened (login resent) up to MaxRetries times; then a local "closed" envelope is queued. A ban's
-// welcome holds the socket until the ban's seconds run out (f, the ban screen's countdown); then it is reopened the same way.
+// welcome holds the socket until the ban's seconds run out (GetBanSecondsLeft, the ban screen's countdown); then it is reopened the same way.
 public sealed class GameSession : IDisposable
 {
 	public static TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
@@ -169,13 +169,13 @@ public sealed class GameSession : IDisposable
 	public int GetLocalId() => GetPlayerId();
 	public int GetLocalPlayerId() => GetPlayerId();
 	public int? LocalPlayerId() => playerId;
-	public bool E() => banned;
-	public bool b() => updateRequired;
-	public double g() => requiredVersion;
-	public string e() => banUntil;
-	public string F() => banReason;
-	public double f() => banSecondsLeft < 0 ? banSecondsLeft : Math.Max(0, banSecondsLeft - (Environment.TickCount64 - banTakenAt) / 1000.0); // counts down from when the ban came
-	public string d() => reason;
+	public bool IsBanned() => banned;
+	public bool IsUpdateRequired() => updateRequired;
+	public double GetRequiredVersion() => requiredVersion;
+	public string GetBanUntil() => banUntil;
+	public string GetBanReason() => banReason;
+	public double GetBanSecondsLeft() => banSecondsLeft < 0 ? banSecondsLeft : Math.Max(0, banSecondsLeft - (Environment.TickCount64 - banTakenAt) / 1000.0); // counts down from when the ban came
+	public string GetReason() => reason;
 
 	public void I() { Send("logout"); Close(); }
 	public void C(string text) => SendChat(text);

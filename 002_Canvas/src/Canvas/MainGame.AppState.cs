@@ -474,7 +474,7 @@ public partial class MainGame : Game
 		{
 			return true;
 		}
-		if (stateTimer >= 0.65f || successFadeTimer > 0f || isConnecting || gameSession?.E() == true) // the ban screen's seconds count down (DrawBanNotice)
+		if (stateTimer >= 0.65f || successFadeTimer > 0f || isConnecting || gameSession?.IsBanned() == true) // the ban screen's seconds count down (DrawBanNotice)
 		{
 			return true;
 		}

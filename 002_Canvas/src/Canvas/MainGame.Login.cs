@@ -527,7 +527,7 @@ public partial class MainGame : Game
     private void HandleUnderage()
     {
         // The reason must be read before the session is disposed and dropped.
-        bool underage = gameSession?.d() == "underage";
+        bool underage = gameSession?.GetReason() == "underage";
         gameSession?.Dispose();
         gameSession = null;
         isLoggedIn = false;

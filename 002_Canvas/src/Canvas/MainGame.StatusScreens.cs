@@ -196,13 +196,13 @@ namespace Canvas
             spriteBatch.Begin();
             // The ban check comes before the update check, so a suspended account never sees the
             // update notice. Each early exit closes the open batch.
-            if (gameSession != null && gameSession.E())
+            if (gameSession != null && gameSession.IsBanned())
             {
                 DrawBanNotice(center, scale);
                 spriteBatch.End();
                 return;
             }
-            if (gameSession != null && gameSession.b())
+            if (gameSession != null && gameSession.IsUpdateRequired())
             {
                 DrawUpdateNotice(center, scale);
                 spriteBatch.End();
@@ -357,7 +357,7 @@ namespace Canvas
             if (fontSystem != null)
             {
                 DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), dmm("최신 버전으로 업데이트한 뒤 다시 실행해 주세요."), center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
-                string text = ((gameSession != null && gameSession.g() > 0.0) ? A("필요 버전 v{0:0.0#} · 내 버전 v{1:0.0#}", gameSession.g(), 1.0) : A("내 버전 v{0:0.0#}", 1.0));
+                string text = ((gameSession != null && gameSession.GetRequiredVersion() > 0.0) ? A("필요 버전 v{0:0.0#} · 내 버전 v{1:0.0#}", gameSession.GetRequiredVersion(), 1.0) : A("내 버전 v{0:0.0#}", 1.0));
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), text, center + new Vector2(0f, 56f * scale), new Color(150, 162, 178));
             }
             if (fontSystem != null)
@@ -379,12 +379,12 @@ namespace Canvas
             DrawCenteredText(titleFonts.GetFont((int)(26f * scale)), dmm("접속이 정지되었습니다"), center + new Vector2(0f, -6f * scale), Color.White);
             if (fontSystem != null)
             {
-                string until = gameSession?.e() ?? "";
+                string until = gameSession?.GetBanUntil() ?? "";
                 // An empty end time is shown as a permanent suspension.
                 string periodText = ((!string.IsNullOrEmpty(until)) ? A("{0} 까지 접속이 제한됩니다.", until) : dmm("영구 정지되었습니다."));
                 DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), periodText, center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
                 string reasonText;
-                string reason = gameSession?.F();
+                string reason = gameSession?.GetBanReason();
                 if (reason != null && reason.Length > 0)
                 {
                     // The server-supplied reason is passed through dmm before display.
@@ -396,7 +396,7 @@ namespace Canvas
                 }
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), reasonText, center + new Vector2(0f, 56f * scale), new Color(150, 162, 178));
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), dmm("부당하다고 생각되면 운영팀에 문의해 주세요."), center + new Vector2(0f, 78f * scale), new Color(150, 162, 178));
-                double secondsLeft = gameSession?.f() ?? (-1.0);
+                double secondsLeft = gameSession?.GetBanSecondsLeft() ?? (-1.0);
                 if (secondsLeft >= 0.0)
                 {
                     // 3725 s shows as 1 hour 2 minutes, 125 s as 2 minutes 5 seconds, and under 60
