@@ -52,7 +52,7 @@ public class ClassicWindowTests
 				// The pet form's adoption, as its 분양받기 button sends it; the reply opens the pet window.
 				h.Call("HandleChatCommand", "/펫");
 				Assert.True(h.Pump(() => h.Get<bool>("isWardrobeOpen")));
-				h.Session.A(h.Get<int>("chosenSpecies"), "Kiyu");
+				h.Session.AdoptPet(h.Get<int>("chosenSpecies"), "Kiyu");
 				Assert.True(h.Pump(() => h.Get<bool>("isMainOpen") && h.Get<bool>("isOwned")));
 			}, Press("따라다니기"), (h, w) => Got(h, "petFollow") is { } d && (bool)d["follow"]),
 		["awardof"] = (h => { h.Set("awardsOpen", true); h.Set("ownerName", "pal"); }, (h, w) => AppKitStandIn.Close(Ns(w)), Closed("awardof", h => h.Get<string>("ownerName") == "" && !h.Get<bool>("awardsOpen"))),

@@ -37,7 +37,7 @@ public class FamilyPetNicknameTests
 		using var f = new FrameHarness().Enter();
 		f.H.Call("HandleChatCommand", "/펫");
 		Assert.True(f.Until(() => f.H.Get<bool>("isWardrobeOpen")));
-		f.H.Session.A(1, "Kiyu");
+		f.H.Session.AdoptPet(1, "Kiyu");
 		Assert.True(f.Until(() => f.H.Get<bool>("isMainOpen")));
 		f.Frames(3);
 		// DrawPetInfoWindow: "가방" is the third grid cell under the HP row; the bag opens over it in the same frame.

@@ -131,7 +131,7 @@ public class ItemJobsTests
 	{
 		using var h = Open();
 		using var peer = Peer();
-		peer.g(h.Session.GetPlayerId());
+		peer.FriendWith(h.Session.GetPlayerId());
 		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel") != null));
 		h.Call("ResolveOffer", h.Get<StatRecord>("activePanel").Id, true);
 		var friends = h.Get<FriendList>("renderer").Friends;

@@ -180,7 +180,7 @@ public class MediaQuestTests
 
 		// While it is up, bids are for the next turn: another player's 1,000 tops the board, the stated minimum rises
 		// above it, and outbidding it gives their money back.
-		peer.A(board.Id.ToString(), 1000, "x", "");
+		peer.PlaceBid(board.Id.ToString(), 1000, "x", "");
 		Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "boardResult") return m.GetInt("ok") == 1; return false; }));
 		Open();
 		Assert.Equal(1000L, h.Get<long>("bge"));

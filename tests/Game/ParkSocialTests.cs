@@ -145,7 +145,7 @@ public class ParkSocialTests
 		h.Session.TravelTo("00105");
 		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("cxr") == "Harbor"));
 		Assert.Equal(0, h.Get<int>("queuePosition"));
-		h.Session.J(); // 그냥 기다릴래요
+		h.Session.KeepWaiting(); // 그냥 기다릴래요
 		Assert.True(h.Pump(() => h.Get<int>("queuePosition") == 1));
 		// Another map meanwhile: the world shows again with the banner's place in line.
 		h.Session.TravelTo("00104");
@@ -165,7 +165,7 @@ public class ParkSocialTests
 		h.Call("ResumeLogin");
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn") && h.Get<bool>("isReady")));
 		using var reporter = Player("report");
-		reporter.a(h.Session.GetPlayerId(), "욕설");
+		reporter.Report(h.Session.GetPlayerId(), "욕설");
 		Assert.True(h.Pump(() => h.Session.IsBanned(), 10000));
 		Assert.False(h.Get<bool>("isReady"));
 		Assert.Equal("욕설", h.Session.GetBanReason());

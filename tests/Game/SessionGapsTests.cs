@@ -91,7 +91,7 @@ public class SessionGapsTests
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session")?.PartnerId == peer.GetPlayerId()));
 		Assert.Equal("UpperD", h.Get<object>("currentMode").ToString());
 		h.Call("AddCompareItem", id);
-		peer.a("", 300);
+		peer.SendTradeOffer("", 300);
 		Assert.True(h.Pump(() => h.Get<MatchState>("Session").MyItems.Count == 1 && h.Get<MatchState>("Session").PartnerBn == 300));
 		h.Call("RequestCharge");
 		Assert.True(h.Pump(() => h.Get<long>("chargeStartedAt") == 0L && h.Get<MatchState>("Session").MyLock));

@@ -51,7 +51,7 @@ public class ShopCraftTests
 	{
 		using var h = Open();
 		h.Call("HandleChatCommand", "/상점관리 t17");
-		h.Session.A("t17", 77, 100, 5); // the add dialog's 추가
+		h.Session.AddShopListing("t17", 77, 100, 5); // the add dialog's 추가
 		Assert.True(h.Pump(() => h.Get<IList>("listings").Count == 1));
 		long id = Harness.GetOn<long>(h.Get<IList>("listings")[0], "id5");
 		// The row's click selects it; the price field is edited and ended (SubmitPendingAction).

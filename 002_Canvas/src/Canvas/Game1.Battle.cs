@@ -117,16 +117,16 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 // A request is sent only when the choice differs from the current state. The
                 // outline below marks the current one.
-                if (ui.TextButton(GetGridCell(0, ref cell), dmm("집에 있기"), 12f) && isFollowing) gameSession?.e(false);
-                if (ui.TextButton(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.e(true);
+                if (ui.TextButton(GetGridCell(0, ref cell), dmm("집에 있기"), 12f) && isFollowing) gameSession?.SetPetFollow(false);
+                if (ui.TextButton(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.SetPetFollow(true);
                 ui.DrawOutline(GetGridCell(isFollowing ? 1 : 0, ref cell), UiRenderer.Cyan(230), ui.A(2f));
             }
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.s(); } // the click opens the bag, and lands in none of its cells
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
             cell.Height += cell.Step + cell.Width;
         }
         else if (isOwned && isBusy2)
         {
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.s(); } // the click opens the bag, and lands in none of its cells
+            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
             cell.Height += cell.Step + cell.Width;
         }
 
@@ -137,7 +137,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (lastMessage.Length > 0 && elapsedTime - toastStart < 12f) ui.DrawWrappedText(lastMessage, new Rectangle(cell.X10, messageY, contentWidth, messageHeight), 11.5f, new Color(230, 226, 200));
         var buttonHeight = ui.A(36f); var buttonWidth = (contentWidth - cell.Width) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
         if (ui.TextButton(new Rectangle(cell.X10, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ResetSelection3();
-        if (ui.TextButton(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.C(0L); }
+        if (ui.TextButton(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.RequestPetInfo(0L); }
         // Drawn last so the bag sits above the info window.
         if (isBagOpen) DrawPetBag(viewport);
     }
@@ -177,7 +177,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 clickPending = false;
                 if (selectedSlot == slot) selectedSlot = -1;
                 else if (item != null) selectedSlot = slot;
-                else if (selectedSlot >= 0) { gameSession?.b(selectedSlot, slot); selectedSlot = -1; }
+                else if (selectedSlot >= 0) { gameSession?.SwapInPetBag(selectedSlot, slot); selectedSlot = -1; }
             }
         }
 
@@ -195,7 +195,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (item == null)
             {
                 // An empty inventory cell takes the selected bag item into that index.
-                if (selectedSlot >= 0 && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition)) { clickPending = false; gameSession?.B(selectedSlot, index); selectedSlot = -1; }
+                if (selectedSlot >= 0 && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition)) { clickPending = false; gameSession?.TakeFromPetBag(selectedSlot, index); selectedSlot = -1; }
                 continue;
             }
             // Worn or tracked items are dimmed and cannot be clicked into the bag.
@@ -207,7 +207,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 clickPending = false;
                 var freeSlot = FindFreeBagSlot();
-                if (freeSlot >= 0) gameSession?.A(item.Id, freeSlot); else ShowNotification(dmm("조이몬 가방이 가득 찼어요."), null);
+                if (freeSlot >= 0) gameSession?.PutInPetBag(item.Id, freeSlot); else ShowNotification(dmm("조이몬 가방이 가득 찼어요."), null);
             }
         }
 
@@ -223,14 +223,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // a selection.
         if (ui.TextButton(new Rectangle(left + buttonWidth + buttonGap, buttonY, buttonWidth, buttonHeight), isWorn ? dmm("해제") : isEquipment ? dmm("착용") : dmm("먹이기"), 12f) && selectedSlot >= 0)
         {
-            if (isWorn) gameSession?.G(selectedSlot);
-            else if (isEquipment) gameSession?.f(selectedSlot);
-            else gameSession?.F(selectedSlot);
+            if (isWorn) gameSession?.UnequipPetItem(selectedSlot);
+            else if (isEquipment) gameSession?.EquipPetItem(selectedSlot);
+            else gameSession?.FeedPet(selectedSlot);
             selectedSlot = -1;
         }
 
         // -1 is passed as the destination, with no particular inventory index.
-        if (ui.TextButton(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), dmm("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.B(selectedSlot, -1); selectedSlot = -1; }
+        if (ui.TextButton(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), dmm("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.TakeFromPetBag(selectedSlot, -1); selectedSlot = -1; }
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // Only the trimmed length's lower bound is checked here.
             var name = confirmButton.Text.Trim();
             if (name.Length < 2) ShowNotification(dmm("조이몬 이름은 2~10자로 입력해주세요."), null);
-            else gameSession?.A(chosenSpecies, name);
+            else gameSession?.AdoptPet(chosenSpecies, name);
         }
     }
 
@@ -287,7 +287,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The flag is cleared before the session call, so the dialog closes whatever the call
         // does.
         isDialogOpen2 = false;
-        gameSession?.c(accept);
+        gameSession?.AnswerImport(accept);
     }
 
     private void DrawImportDialog(Viewport viewport)
@@ -416,7 +416,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         foreach (var option in FeatureOptions)
             if (IsSyncedFeature(option))
                 builder.Append(option.Key).Append('=').Append(countByKey.TryGetValue(option.Key, out var stored) ? stored : (option.IsSlider ? option.DefaultValue : (option.Default ? 1 : 0))).Append(';');
-        gameSession.e(builder.ToString());
+        gameSession.SaveSettings(builder.ToString());
     }
 
     /// <summary>

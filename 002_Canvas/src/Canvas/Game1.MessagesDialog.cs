@@ -185,7 +185,7 @@ public partial class MainGame
         // left to count. mailCount never drops below 0.
         int removedUnread = conversations.CountUnreadFrom(conversationId);
         if (removedUnread > 0) mailCount = Math.Max(0, mailCount - removedUnread);
-        gameSession?.H(conversationId);
+        gameSession?.DeleteConversation(conversationId);
         conversations.RemovePeer(conversationId);
     }
 
@@ -667,7 +667,7 @@ public partial class MainGame
     private void SendReport()
     {
         string reason = BuildReportReason();
-        gameSession?.a(reportedId, reason);
+        gameSession?.Report(reportedId, reason);
         ShowNotification(LocalizeFormat("{0} 님 신고가 접수되었습니다", TargetName), null);
         CloseReport();
     }

@@ -143,7 +143,7 @@ public partial class MainGame : Game
                 // bgk is set before sending. This greys out the bid button and blocks the
                 // picture-area click until bgk is cleared.
                 bgk = true;
-                gameSession.A(bgb, bgn, bgo, mainPanel.Text.Trim());
+                gameSession.PlaceBid(bgb, bgn, bgo, mainPanel.Text.Trim());
             }
         }
     }
@@ -396,7 +396,7 @@ public partial class MainGame : Game
             case "/끊기":
             {
                 if (!@is) { break; }
-                gameSession?.A(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
+                gameSession?.Sever(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
                 return;
             }
             case "/광고시험":

@@ -180,7 +180,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         currentMode = InputState.UpperA;
         isPaused2 = false;
 
-        try { gameSession?.I(); } catch { }
+        try { gameSession?.Logout(); } catch { }
         // The stored identifiers are cleared before BeginConnect is called.
         ClearDeviceRecord();
         ClearAccount();
@@ -340,7 +340,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // Submitting needs at least cyu digits and time left. Entries longer than cyu, up to 8,
         // are sent as typed.
         if (cyt.Length < cyu || cyv <= 0f) return;
-        gameSession?.D(cyt);
+        gameSession?.SendCaptcha(cyt);
     }
 
     private void DrawCaptchaDialog(Microsoft.Xna.Framework.Graphics.Viewport viewport)
@@ -488,7 +488,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         if (IsOnline())
         {
-            gameSession.B(item.Id, on);
+            gameSession.ToggleItem(item.Id, on);
         }
     }
 
@@ -706,7 +706,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         flashes.Clear();
         dbe = 0;
         daw = gameClock.ElapsedMilliseconds;
-        gameSession?.i();
+        gameSession?.RequestStalls();
         gameSession?.U();
         currentMode = InputState.UpperG;
     }

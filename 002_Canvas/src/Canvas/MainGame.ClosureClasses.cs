@@ -302,7 +302,7 @@ namespace Canvas
                 // The tick count since startup doubles as the start time and the in-flight marker.
                 Owner.activePurchaseId = Environment.TickCount64;
                 Owner.purchaseError = "";
-                Owner.gameSession.A(Target, Slot);
+                Owner.gameSession.StartPurchase(Target, Slot);
             }
         }
 

@@ -569,7 +569,7 @@ namespace Canvas
 			if (now >= expectedResultMs || now >= minimumWaitMs)
 			{
 				isWaitingForServer = false;
-				gameSession.W();
+				gameSession.SendRoundTimeout();
 			}
 		}
 
@@ -585,7 +585,7 @@ namespace Canvas
 			{
 				lastTickMs = now;
 				this.DispatchCommand(Severity.Information);
-				gameSession.j(this.ComputeTriangleWave(now - roundStartMs));
+				gameSession.SendRoundProgress(this.ComputeTriangleWave(now - roundStartMs));
 			}
 		}
 

@@ -649,7 +649,7 @@ namespace Canvas
 		{
 			if (i > 0)
 			{
-				gameSession?.d(i);
+				gameSession?.VisitRoom(i);
 			}
 			else
 			{
@@ -665,7 +665,7 @@ namespace Canvas
 				return;
 			}
 			purchaseIndex = i;
-			gameSession?.E(i);
+			gameSession?.BuyApartment(i);
 		}
 
 		internal void RemodelRoom(int i)
@@ -682,7 +682,7 @@ namespace Canvas
 				return;
 			}
 			purchaseIndex = i;
-			gameSession?.e(i);
+			gameSession?.RemodelApartment(i);
 		}
 
 		internal void MoveIn()
@@ -693,7 +693,7 @@ namespace Canvas
 			}
 			else
 			{
-				gameSession?.O();
+				gameSession?.MoveIn();
 			}
 		}
 
@@ -742,7 +742,7 @@ namespace Canvas
 				{
 					blockedTypes.Remove(key);
 				}
-				gameSession?.A(key, enabled);
+				gameSession?.SetBlockOption(key, enabled);
 			}
 		}
 
@@ -800,7 +800,7 @@ namespace Canvas
 			}
 			else
 			{
-				gameSession?.h(name);
+				gameSession?.CreateClubNamed(name);
 			}
 		}
 
@@ -813,13 +813,13 @@ namespace Canvas
 			}
 			else
 			{
-				gameSession?.I(code);
+				gameSession?.JoinClubByCode(code);
 			}
 		}
 
 		internal void OpenClubThread(long threadId)
 		{
-			gameSession?.B(threadId);
+			gameSession?.OpenClubThread(threadId);
 		}
 
 		internal void SortClubMembers()
@@ -863,7 +863,7 @@ namespace Canvas
 		{
 			if (isClubManager)
 			{
-				gameSession?.A(clubId, passerbyUserId);
+				gameSession?.AppointMember(clubId, passerbyUserId);
 			}
 		}
 
@@ -880,7 +880,7 @@ namespace Canvas
 			}
 			else
 			{
-				gameSession?.a(clubId, nickname);
+				gameSession?.AppointByName(clubId, nickname);
 			}
 		}
 
@@ -890,7 +890,7 @@ namespace Canvas
 			// way.
 			if (isClubManager && active != isClubActive)
 			{
-				gameSession?.A(clubId, active);
+				gameSession?.SetClubFlag(clubId, active);
 			}
 			clubStatusText = "";
 		}
@@ -899,7 +899,7 @@ namespace Canvas
 		{
 			if (isClubManager)
 			{
-				gameSession?.a(clubId, clubTimer >= 0f);
+				gameSession?.SetClubTimer(clubId, clubTimer >= 0f);
 			}
 		}
 
@@ -907,7 +907,7 @@ namespace Canvas
 		{
 			if (isClubOwner)
 			{
-				gameSession?.b(clubId);
+				gameSession?.DissolveClub(clubId);
 				isClubManagerOpen = false;
 			}
 		}

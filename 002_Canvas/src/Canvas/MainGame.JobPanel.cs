@@ -232,7 +232,7 @@ public partial class MainGame : Game
                         // sent to the session only when it differs from the current one.
                         if (!isRefine && jobId != currentJobId)
                         {
-                            gameSession?.b(jobId);
+                            gameSession?.ChangeJob(jobId);
                         }
                     }
                 }
@@ -473,7 +473,7 @@ public partial class MainGame : Game
             int buttonHeight = ui.A(38f);
             int buttonWidth = (contentWidth - ui.A(10f)) / 2;
             int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
-            // In cooking mode this button also leaves the job mode and calls gameSession.k().
+            // In cooking mode this button also leaves the job mode and calls gameSession.EndCooking().
             if (ui.TextButton(new Rectangle(contentLeft, buttonY, buttonWidth, buttonHeight), cookingMode ? dmm("닫기") : dmm("뒤로"), 15f))
             {
                 craftingOpen = false;
@@ -482,13 +482,13 @@ public partial class MainGame : Game
                 {
                     cookingMode = false;
                     currentMode = InputState.UpperA;
-                    gameSession?.k();
+                    gameSession?.EndCooking();
                 }
             }
             // Starting needs at least one material. pendingIds is kept after sending.
             if (ui.TextButton(new Rectangle(contentLeft + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("시작"), 15f) && pendingIds.Count > 0)
             {
-                gameSession?.A(pendingIds, cookingMode);
+                gameSession?.StartCraft(pendingIds, cookingMode);
             }
         }
 

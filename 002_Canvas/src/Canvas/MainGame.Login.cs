@@ -456,7 +456,7 @@ public partial class MainGame : Game
         {
             if (ui.TextButton(button, (text.Length > 0) ? A("{0} 대기 취소", text) : dmm("대기 취소"), 15f))
             {
-                gameSession?.j();
+                gameSession?.LeaveQueue();
                 // The position is reset locally right away, so the cancel button turns back into
                 // the wait button on the next frame.
                 queuePosition = 0;
@@ -464,7 +464,7 @@ public partial class MainGame : Game
         }
         else if (ui.Button(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : dmm("그냥 기다릴래요"), 15f))
         {
-            gameSession?.J();
+            gameSession?.KeepWaiting();
         }
     }
 
@@ -483,7 +483,7 @@ public partial class MainGame : Game
         try
         {
             // Teardown errors are ignored so the reset always completes.
-            gameSession?.I();
+            gameSession?.Logout();
         }
         catch
         {

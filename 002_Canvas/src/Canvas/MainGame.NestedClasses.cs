@@ -222,12 +222,12 @@ public partial class MainGame : Game
         if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("교환"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             // Does nothing when there is no gameSession.
-            gameSession?.H(entry.SourceIndex);
+            gameSession?.TradeWith(entry.SourceIndex);
         }
         x -= buttonWidth + ui.A(6f);
         if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("친구"), 12f) && IsPointerInRow(ref row, ref hit))
         {
-            gameSession?.g(entry.SourceIndex);
+            gameSession?.FriendWith(entry.SourceIndex);
         }
     }
 

@@ -374,7 +374,7 @@ public partial class MainGame : Game
 		isQuestHintSuppressed = true;
 		if (!questsLoaded)
 		{
-			gameSession?.N();
+			gameSession?.RequestQuests();
 		}
 	}
 
@@ -505,7 +505,7 @@ public partial class MainGame : Game
 			}
 			else
 			{
-				gameSession?.n();
+				gameSession?.DismissQuests();
 				isConfirmingDismiss = false;
 				isQuestPanelOpen = false;
 				isQuestsDismissed = true;

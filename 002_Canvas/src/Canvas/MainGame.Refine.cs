@@ -622,7 +622,7 @@ namespace Canvas
         {
             lastRefreshTime = elapsedTime;
             refineTargetId = jobId;
-            gameSession?.C(jobId);
+            gameSession?.RequestPetInfo(jobId);
         }
 
         private void StartCountdown(long price)

@@ -99,7 +99,7 @@ namespace Canvas {
 					string state = BuildStateJson();
 					// An empty state means every part was deleted, so nothing is sent.
 					if (state.Length == 0) ShowNotification(dmm("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
-					else { gameSession.A(selected.Id, state); StopSession(); }
+					else { gameSession.RepairItem(selected.Id, state); StopSession(); }
 				}
 			}
 			// ── right: preview + action buttons ──
@@ -305,7 +305,7 @@ namespace Canvas {
 		private void FlushPendingRepair() {
 			if (!IsCooldownActive2()) return;
 			cooldownNotified = false;
-			gameSession?.L();
+			gameSession?.FlushRepair();
 		}
 
 		// ── craft result ──

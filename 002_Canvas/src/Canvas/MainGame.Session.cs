@@ -76,7 +76,7 @@ public partial class MainGame
 			lastInputTime = elapsedTime; // what the server changes is drawn as input is (the idle draw skip)
 			switch (m.Kind)
 			{
-				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.IsBanned() && !gameSession.IsUpdateRequired(); nickname = m.GetText("name", nickname); gameSession.N(); sentWalk = null; break; // the newcomer quests come with the login; the walk is reported again (a restarted server may give the same id)
+				case "welcome": isLoggedIn = true; isAccountLinked = m.GetFlag("linked"); isReady = !gameSession.IsBanned() && !gameSession.IsUpdateRequired(); nickname = m.GetText("name", nickname); gameSession.RequestQuests(); sentWalk = null; break; // the newcomer quests come with the login; the walk is reported again (a restarted server may give the same id)
 				case "closed": ResetConnection(); break;
 				case "sessionExpired": HandleSessionExpired(); break;
 				case "duplicateLogin": HandleDuplicateLogin(); break;

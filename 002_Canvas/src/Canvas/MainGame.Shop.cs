@@ -852,7 +852,7 @@ namespace Canvas {
 			Rectangle deleteButton = new Rectangle(detail.Right - ui.A(66f), detail.Y + ui.A(6f), ui.A(58f), ui.A(24f));
 			if (ui.TextButton(deleteButton, Localize("삭제"), 12f) && !dialogOpen && IsOnline())
 			{
-				gameSession.A(inviteCode, current.id5);
+				gameSession.RemoveShopListing(inviteCode, current.id5);
 			}
 			string[] labels = new string[5]
 			{
@@ -1020,7 +1020,7 @@ namespace Canvas {
 				// sending.
 				int.TryParse(addPrice, out var price);
 				long.TryParse(addDays, out var stock);
-				gameSession.A(inviteCode, defId, price, stock);
+				gameSession.AddShopListing(inviteCode, defId, price, stock);
 			}
 		}
 	}

@@ -90,7 +90,7 @@ public partial class MainGame : Game {
         activeMinigame = 0;
         DispatchCommand(Severity.Warning);
         SetInputHooksActive(false);
-        gameSession?.a(string.Join(",", eventLog), BuildResultText());
+        gameSession?.SendMinigameResult(string.Join(",", eventLog), BuildResultText());
     }
 
     private bool IsInfoButtonClicked(Rectangle frame) {
@@ -105,7 +105,7 @@ public partial class MainGame : Game {
         }
         activeMinigame = 0;
         SetInputHooksActive(false);
-        gameSession?.D(failed);
+        gameSession?.EndJob(failed);
         craftingOpen = false;
         cookingMode = false;
         pendingIds.Clear();
@@ -426,10 +426,10 @@ public partial class MainGame : Game {
         var lost = GetDisappearingJobs(jobId);
         // With nothing to lose, the change is sent without a confirmation dialog.
         if (lost.Count == 0) {
-            gameSession?.b(jobId);
+            gameSession?.ChangeJob(jobId);
             return;
         }
-        ShowMessage(A("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), dmm("변경"), () => gameSession?.b(jobId));
+        ShowMessage(A("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), dmm("변경"), () => gameSession?.ChangeJob(jobId));
     }
 
     private void DrawJobAgency(Viewport viewport) {
@@ -544,7 +544,7 @@ public partial class MainGame : Game {
         // The change is sent only when the job differs, but the local mode below is applied either
         // way.
         if (jobId != currentJobId) {
-            gameSession?.b(jobId);
+            gameSession?.ChangeJob(jobId);
         }
         switch (jobId) {
             default:

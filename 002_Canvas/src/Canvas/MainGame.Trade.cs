@@ -285,7 +285,7 @@ public partial class MainGame : Game
         // entry is open.
         if (ui.TextButton(new Rectangle(contentX, actionY, actionWidth, actionHeight), Localize("취소"), layout.IsActive ? 13f : 14f) && !layout.Flag)
         {
-            gameSession?.v();
+            gameSession?.CancelTradeOffer();
         }
         if (ui.TextButton(new Rectangle(contentX + actionWidth + actionGap, actionY, actionWidth, actionHeight), Session.MyLock ? Localize("확인 완료") : Localize(IsCharging() ? "확인 중" : "최종 확인"), layout.IsActive ? 13f : 14f) && !layout.Flag)
         {
@@ -543,7 +543,7 @@ public partial class MainGame : Game
     private void SyncOffer()
     {
         // The whole offer is sent each time: every offered item ID comma-joined, plus the amount.
-        gameSession?.a(string.Join(",", OfferedIds), OfferAmount);
+        gameSession?.SendTradeOffer(string.Join(",", OfferedIds), OfferAmount);
         // Recording this lets ApplyAmount and ConfirmTrade skip resending an unchanged amount.
         LastSentAmount = OfferAmount;
     }

@@ -83,7 +83,7 @@ internal sealed class TradeWindow : PanelBase
         partnerBn = WindowParts.Label(this, "", 8, 188, 210);
         myStatus = WindowParts.Label(this, "", 8, 212, 102);
         partnerStatus = WindowParts.Label(this, "", 116, 212, 102);
-        WindowParts.Button(this, "취소", 8, 238, 102, () => WindowParts.Queue(g => g.WithSession(s => s.v())));
+        WindowParts.Button(this, "취소", 8, 238, 102, () => WindowParts.Queue(g => g.WithSession(s => s.CancelTradeOffer())));
         confirm = WindowParts.Button(this, "최종 확인", 116, 238, 102, () => WindowParts.Queue(g => g.ResetTradeDraft()));
         bag = WindowParts.Grid(this, 6, 30, 230, 8, i => WindowParts.Queue(g => g.AddCompareItem(i.GetId())));
         SetMargin(Color.FromArgb(37, 37, 37));

@@ -145,7 +145,7 @@ namespace Views
             var lost = new List<string>();
             foreach (var job in _view!.NonMaster) if (job.Id != id) lost.Add(job.Name);
             if (lost.Count > 0 && ControlCapture.CaptureControl(this, "마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: " + string.Join(", ", lost) + "\n정말 변경하시겠습니까?", Text, ViewKind.YesNo, ViewAlignment.Question, ViewSize.Second) != ItemState.Saved) return;
-            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.WithSession(s => s.b(id)));
+            ClassicWindowHost.EnqueueUiAction((MainGame game) => game.WithSession(s => s.ChangeJob(id)));
         }
 
         private void SelectTier(int tier)

@@ -81,9 +81,9 @@ namespace Views
             ((Control2)hpBarPanel).SetPadding(ScalePoint(8, 114));
             ((Control2)hpBarPanel).SetMargin(ScaleSize(344, 20));
             hpBarPanel.AddPaint(OnHpBarPaint);
-            careButton = CreateButton("따라다니기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.e(true))));
+            careButton = CreateButton("따라다니기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.SetPetFollow(true))));
             careButton.SetPadding(ScalePoint(8, 140));
-            trainButton = CreateButton("집에 있기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.e(false))));
+            trainButton = CreateButton("집에 있기", Color.FromArgb(70, 70, 70), 170, () => ClassicWindowHost.EnqueueUiAction((MainGame g) => g.WithSession(s => s.SetPetFollow(false))));
             trainButton.SetPadding(ScalePoint(182, 140));
             minePanel = new LockedPanel();
             ((Control2)minePanel).SetPadding(ScalePoint(0, 168));
@@ -385,7 +385,7 @@ namespace Views
 
             void Run(GameSession session)
             {
-                session.B(index, slot);
+                session.TakeFromPetBag(index, slot);
             }
         }
 
