@@ -191,8 +191,8 @@ public class ItemJobsTests
 		h.Get<TextEditor>("bannedWordInput").SetText(" spoiler ");
 		h.Call("AddBannedWord");
 		using var peer = Peer();
-		peer.C("big spoiler here");
-		peer.C("hello");
+		peer.SendChat("big spoiler here");
+		peer.SendChat("hello");
 		var log = h.Get<LogBuffer>("messageLog");
 		Assert.True(h.Pump(() => log.Entries().Any(e => e.Message == "hello")));
 		Assert.DoesNotContain(log.Entries(), e => e.Message.Contains("spoiler"));

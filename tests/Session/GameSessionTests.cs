@@ -70,7 +70,7 @@ public class GameSessionTests
 		var first = await accept();
 		await Read(first);
 		await first.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "", CancellationToken.None);
-		s.C("after drop");
+		s.SendChat("after drop");
 		var second = await accept();
 		Assert.Equal("login", (await Read(second)).GetProperty("t").GetString());
 		Assert.Equal("after drop", (await Read(second)).GetProperty("d").GetProperty("text").GetString());

@@ -222,7 +222,7 @@ public partial class MainGame
             {
                 unreadMessage.IsRead = true;
                 if (mailCount > 0) mailCount--;
-                gameSession?.G(unreadMessage.Id);
+                gameSession?.MarkMessageRead(unreadMessage.Id);
             }
         }
         int backW = ui.A(62);

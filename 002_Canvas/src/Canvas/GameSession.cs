@@ -178,13 +178,10 @@ public sealed class GameSession : IDisposable
 	public string GetReason() => reason;
 
 	public void Logout() { Send("logout"); Close(); }
-	public void C(string text) => SendChat(text);
 	public void SendChat(string text) => Send("chat", "text", text);
 	public void Sever(float seconds) => Send("sever", "secs", seconds);
-	public void E(string map) => TravelTo(map);
 	public void TravelTo(string map) => Send("travelTo", "map", map);
 	public void RequestStalls() => Send("requestStalls");
-	public void U() => RequestFriends();
 	public void LeaveQueue() => Send("leaveQueue");
 	public void KeepWaiting() => Send("keepWaiting");
 	public void CancelQueue() => Send("cancelQueue");
@@ -252,7 +249,6 @@ public sealed class GameSession : IDisposable
 	public void RequestStallManage(bool open) => SetStallOpen(open);
 	public void RequestStallView(int seller) => Send("requestStallView", "seller", seller);
 	public void ViewStall(int seller) => RequestStallView(seller);
-	public void C(int seller) => RequestStallView(seller);
 	public void SearchStallItems(string text) => Send("searchStallItems", "text", text);
 	public void RequestFilteredStalls(string filter) => Send("requestFilteredStalls", "filter", filter);
 	public void StoreInWarehouse(string box, long id, int slot) => Send("storeInWarehouse", "box", box, "id", id, "slot", slot);
@@ -303,7 +299,6 @@ public sealed class GameSession : IDisposable
 	public void RequestNotes() => Send("requestNotes");
 	public void RequestMailbox() => RequestNotes();
 	public void MarkMessageRead(long id) => Send("markMessageRead", "id", id);
-	public void G(long id) => MarkMessageRead(id);
 	public void DeleteConversation(long id) => Send("deleteConversation", "id", id);
 	public void SendPeerMessage(long req, long player, string text) => Send("sendPeerMessage", "req", req, "player", player, "text", text);
 	public void SendGroupMessage(long req, int group, string text) => Send("sendGroupMessage", "req", req, "group", group, "text", text);
@@ -342,13 +337,8 @@ public sealed class GameSession : IDisposable
 	public void SetClubFlag(long club, bool on) => Send("setClubFlag", "club", club, "on", on);
 	public void SetClubTimer(long club, bool on) => Send("setClubTimer", "club", club, "on", on);
 	public void DissolveClub(long club) => Send("dissolveClub", "club", club);
-	public void P() => RefreshFamily();
 	public void RefreshFamily() => Send("refreshFamily");
 	public void Propose(string name) => Send("propose", "name", name);
-	public void G(string name) => Propose(name);
-	public void p() => Divorce();
-	public void R() => CreateFamilyRoom();
-	public void q() => LeaveOriginFamily();
 	public void Divorce() => Send("divorce");
 	public void CancelDivorce() => Send("cancelDivorce");
 	public void CreateFamilyRoom() => Send("createFamilyRoom");
@@ -357,8 +347,6 @@ public sealed class GameSession : IDisposable
 	public void SetFamilyFlag(bool on) => OpenFamilyRoom(on);
 	public void AddChild(string name) => Send("addChild", "name", name);
 	public void RemoveChild(string name) => Send("removeChild", "name", name);
-	public void g(string name) => AddChild(name);
-	public void H(string name) => RemoveChild(name);
 	public void OpenFamilyRoom(bool other) => Send("openFamilyRoom", "other", other);
 	public void EnterFamilyRoom(bool other) => OpenFamilyRoom(other);
 	public void AdoptPet(int species, string name) => Send("adoptPet", "species", species, "name", name);

@@ -327,7 +327,7 @@ public partial class MainGame : Game
                 if (@in.Length <= 1) { break; }
                 // While IsOnline() is true, the rename is sent to the server and the local nickname
                 // stays unchanged.
-                if (IsOnline()) { gameSession.C("/이름 " + @in[1]); return; }
+                if (IsOnline()) { gameSession.SendChat("/이름 " + @in[1]); return; }
                 nickname = @in[1];
                 return;
             case "/menu":
@@ -390,7 +390,7 @@ public partial class MainGame : Game
             case "/맵":
             case "/map":
                 if (!@is || @in.Length <= 1) { break; }
-                gameSession?.E(@in[1]);
+                gameSession?.TravelTo(@in[1]);
                 return;
             case "/sever":
             case "/끊기":
@@ -420,7 +420,7 @@ public partial class MainGame : Game
                 return;
             }
             default:
-                if (IsOnline()) { gameSession.C(@if); }
+                if (IsOnline()) { gameSession.SendChat(@if); }
                 break;
         }
     }

@@ -654,7 +654,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                     Vector2 target = TileToWorld((stall.X3 + 0.5f) * 32, (stall.Y2 + 0.5f) * 32);
                     viewOffset = target - new Vector2(viewWidth / 2, viewHeight / 2);
                     dai = false;
-                    gameSession?.C(stall.SellerId);
+                    gameSession?.RequestStallView(stall.SellerId);
                     clickPending = false;
                 }
             }
@@ -707,7 +707,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         dbe = 0;
         daw = gameClock.ElapsedMilliseconds;
         gameSession?.RequestStalls();
-        gameSession?.U();
+        gameSession?.RequestFriends();
         currentMode = InputState.UpperG;
     }
 

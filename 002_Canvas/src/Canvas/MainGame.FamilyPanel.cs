@@ -272,7 +272,7 @@ namespace Canvas
 			// Opening starts with no pending action and an empty nickname input.
 			pendingAction2 = 0;
 			confirmButton.Clear();
-			gameSession?.P();
+			gameSession?.RefreshFamily();
 		}
 
 		private void CloseFamilyPanel()
@@ -356,7 +356,7 @@ namespace Canvas
 				}
 				else
 				{
-					gameSession?.g(confirmButton.Text.Trim());
+					gameSession?.AddChild(confirmButton.Text.Trim());
 				}
 			}
 			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("자녀 삭제"), 11f) && !cursor.Enabled)
@@ -367,7 +367,7 @@ namespace Canvas
 				}
 				else
 				{
-					gameSession?.H(confirmButton.Text.Trim());
+					gameSession?.RemoveChild(confirmButton.Text.Trim());
 				}
 			}
 			cursor.End += buttonHeight + ui.A(6f);
@@ -430,20 +430,20 @@ namespace Canvas
 					switch (pendingAction2)
 					{
 					case 1:
-						gameSession?.G(confirmButton.Text.Trim());
+						gameSession?.Propose(confirmButton.Text.Trim());
 						break;
 					case 2:
-						gameSession?.p();
+						gameSession?.Divorce();
 						break;
 					case 3:
-						gameSession?.R();
+						gameSession?.CreateFamilyRoom();
 						break;
 					case 4:
-						gameSession?.q();
+						gameSession?.LeaveOriginFamily();
 						break;
 					}
 					pendingAction2 = 0;
-					gameSession?.P();
+					gameSession?.RefreshFamily();
 				}
 			}
 		}

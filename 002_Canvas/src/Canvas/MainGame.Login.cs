@@ -448,7 +448,7 @@ public partial class MainGame : Game
         int num9 = ui.CardGrid(21, grid, emoteIcons, ref btv, num3, num, num2);
         if (num9 >= 0)
         {
-            gameSession?.E(GetMapEntry(num9).Item1);
+            gameSession?.TravelTo(GetMapEntry(num9).Item1);
             PlayEffectForCode(GetMapEntry(num9).Item1);
         }
         Rectangle button = new Rectangle(x, panel.Bottom - ui.A(12f) - num8, num6, num8);
