@@ -36,7 +36,7 @@ public class LanguageTests
 			var drop = new Rectangle(right - f.Px(108), bottom + f.Px(6), f.Px(108), 0);
 			f.Click(new Rectangle(drop.X + f.Px(4), drop.Y + f.Px(4) + f.Px(32), f.Px(108) - f.Px(8), f.Px(32) - f.Px(2)));
 			Assert.Equal("en", f.H.Get<string>("currentLanguage"));
-			Assert.Equal(en["로그인"], f.H.Call("dmm", "로그인"));
+			Assert.Equal(en["로그인"], f.H.Call("Localize", "로그인"));
 			Assert.Equal(en["설정"], f.H.Call("UI", "설정"));
 			Assert.Equal(3, f.H.Get<(string, string)[]>("LanguageLinks").Length);
 		}
@@ -51,7 +51,7 @@ public class LanguageTests
 		{
 			using var f = new FrameHarness(h => { Directory.CreateDirectory(Path.GetDirectoryName(Harness.Settings)); File.WriteAllText(Harness.Settings, "lang=ja\n"); });
 			Assert.Equal("ja", f.H.Get<string>("currentLanguage"));
-			Assert.Equal(ja["게스트로 시작"], f.H.Call("dmm", "게스트로 시작"));
+			Assert.Equal(ja["게스트로 시작"], f.H.Call("Localize", "게스트로 시작"));
 		}
 		finally { global::MapData.Localizer.CurrentLanguage = "ko"; }
 	}

@@ -63,14 +63,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var height = Math.Min(bodyHeight + messageHeight + footerHeight, viewport.Height - ui.A(24f));
         windowOffset = ClampToViewport(windowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)windowOffset.X, (viewport.Height - height) / 2 + (int)windowOffset.Y, width, height);
         mainBounds = bounds; ui.DrawDefaultPanel(bounds); ui.DragHandle(71, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)), ref windowOffset); cell.X10 = bounds.X + ui.A(14f);
-        var contentWidth = width - ui.A(28f); ui.DrawTextCentered(dmm("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        var contentWidth = width - ui.A(28f); ui.DrawTextCentered(Localize("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.fhh);
         cell.Height = bounds.Y + ui.A(40f); var portrait = ui.A(52f); DrawItemPreview(new Rectangle(cell.X10, cell.Height, portrait, portrait), petSpriteId, 0);
         var textX = cell.X10 + portrait + ui.A(10f);
-        ui.DrawText(nickname2.Length > 0 ? nickname2 : dmm("조이몬"), new Vector2(textX, cell.Height), 17f, Color.White);
+        ui.DrawText(nickname2.Length > 0 ? nickname2 : Localize("조이몬"), new Vector2(textX, cell.Height), 17f, Color.White);
         ui.DrawText($"Lv.{petLevel}", new Vector2(textX, cell.Height + ui.A(28f)), 12f, new Color(150, 220, 150));
-        var status = !isEgg ? dmm("알 상태") : isAdult ? dmm("고치 상태") : password;
+        var status = !isEgg ? Localize("알 상태") : isAdult ? Localize("고치 상태") : password;
         ui.DrawText(status, new Vector2(textX + ui.A(54f), cell.Height + ui.A(28f)), 12f, !isEgg ? new Color(255, 200, 100) : isAdult ? new Color(200, 150, 255) : new Color(150, 220, 170));
-        var owner = isOwned ? dmm("내 조이몬") : ownerName2.Length > 0 ? A("주인: {0}", ownerName2) : "";
+        var owner = isOwned ? Localize("내 조이몬") : ownerName2.Length > 0 ? A("주인: {0}", ownerName2) : "";
         if (owner.Length > 0) ui.DrawText(owner, new Vector2(cell.X10 + contentWidth - ui.MeasureTextWidth(owner, 11f), cell.Height + ui.A(4f)), 11f, new Color(185, 198, 214));
         cell.Height += portrait + ui.A(4f);
 
@@ -80,12 +80,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             var barX = cell.X10 + radarWidth + ui.A(8f); var barWidth = contentWidth - radarWidth - ui.A(8f); var barHeight = ui.A(16f);
             var barY = cell.Height + ui.A(36f);
-            ui.DrawText(dmm("컨디션"), new Vector2(barX, barY), 12f, new Color(200, 200, 200)); barY += ui.A(22f);
-            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("포만"), fullness, new Color(200, 160, 80)); barY += barHeight + ui.A(4f);
+            ui.DrawText(Localize("컨디션"), new Vector2(barX, barY), 12f, new Color(200, 200, 200)); barY += ui.A(22f);
+            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), Localize("포만"), fullness, new Color(200, 160, 80)); barY += barHeight + ui.A(4f);
             // Fatigue is inverted, so a fuller bar means a less tired companion.
-            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("피로"), 100 - fatigue, new Color(100, 200, 100)); barY += barHeight + ui.A(4f);
-            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("건강"), health, new Color(200, 80, 80)); barY += barHeight + ui.A(4f);
-            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), dmm("행복"), happiness, new Color(200, 200, 80));
+            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), Localize("피로"), 100 - fatigue, new Color(100, 200, 100)); barY += barHeight + ui.A(4f);
+            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), Localize("건강"), health, new Color(200, 80, 80)); barY += barHeight + ui.A(4f);
+            DrawConditionBar(new Rectangle(barX, barY, barWidth, barHeight), Localize("행복"), happiness, new Color(200, 200, 80));
         }
         cell.Height += radarHeight + ui.A(2f);
 
@@ -111,22 +111,22 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 var placeholder = GetGridCell(1, ref cell);
                 ui.RoundRect(placeholder, new Color(60, 60, 60, 200), ui.A(6f));
-                ui.DrawTextCentered(!isEgg ? dmm("알 상태") : dmm("고치 상태"), placeholder, 12f, new Color(170, 170, 170));
+                ui.DrawTextCentered(!isEgg ? Localize("알 상태") : Localize("고치 상태"), placeholder, 12f, new Color(170, 170, 170));
             }
             else
             {
                 // A request is sent only when the choice differs from the current state. The
                 // outline below marks the current one.
-                if (ui.TextButton(GetGridCell(0, ref cell), dmm("집에 있기"), 12f) && isFollowing) gameSession?.SetPetFollow(false);
-                if (ui.TextButton(GetGridCell(1, ref cell), dmm("따라다니기"), 12f) && !isFollowing) gameSession?.SetPetFollow(true);
+                if (ui.TextButton(GetGridCell(0, ref cell), Localize("집에 있기"), 12f) && isFollowing) gameSession?.SetPetFollow(false);
+                if (ui.TextButton(GetGridCell(1, ref cell), Localize("따라다니기"), 12f) && !isFollowing) gameSession?.SetPetFollow(true);
                 ui.DrawOutline(GetGridCell(isFollowing ? 1 : 0, ref cell), UiRenderer.Cyan(230), ui.A(2f));
             }
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
+            if (ui.TextButton(GetGridCell(2, ref cell), Localize("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
             cell.Height += cell.Step + cell.Width;
         }
         else if (isOwned && isBusy2)
         {
-            if (ui.TextButton(GetGridCell(2, ref cell), dmm("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
+            if (ui.TextButton(GetGridCell(2, ref cell), Localize("가방"), 12f)) { isBagOpen = true; clickPending = false; gameSession?.RequestPetBag(); } // the click opens the bag, and lands in none of its cells
             cell.Height += cell.Step + cell.Width;
         }
 
@@ -136,8 +136,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The last message shows for 12 seconds after toastStart.
         if (lastMessage.Length > 0 && elapsedTime - toastStart < 12f) ui.DrawWrappedText(lastMessage, new Rectangle(cell.X10, messageY, contentWidth, messageHeight), 11.5f, new Color(230, 226, 200));
         var buttonHeight = ui.A(36f); var buttonWidth = (contentWidth - cell.Width) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.TextButton(new Rectangle(cell.X10, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ResetSelection3();
-        if (ui.TextButton(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.RequestPetInfo(0L); }
+        if (ui.TextButton(new Rectangle(cell.X10, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) ResetSelection3();
+        if (ui.TextButton(new Rectangle(cell.X10 + buttonWidth + cell.Width, buttonY, buttonWidth, buttonHeight), Localize("새로고침"), 15f)) { lastRefreshTime = elapsedTime; gameSession?.RequestPetInfo(0L); }
         // Drawn last so the bag sits above the info window.
         if (isBagOpen) DrawPetBag(viewport);
     }
@@ -207,13 +207,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             {
                 clickPending = false;
                 var freeSlot = FindFreeBagSlot();
-                if (freeSlot >= 0) gameSession?.PutInPetBag(item.Id, freeSlot); else ShowNotification(dmm("조이몬 가방이 가득 찼어요."), null);
+                if (freeSlot >= 0) gameSession?.PutInPetBag(item.Id, freeSlot); else ShowNotification(Localize("조이몬 가방이 가득 찼어요."), null);
             }
         }
 
         sectionY += invRows * (cellSize + gap);
         var buttonHeight = ui.A(34f); var buttonGap = ui.A(6f); var buttonWidth = (innerWidth - (buttonGap * 2)) / 3; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 12f)) { isBagOpen = false; selectedSlot = -1; }
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 12f)) { isBagOpen = false; selectedSlot = -1; }
         // Equipment is type "j" with an id in either list. A worn item offers unequip, other
         // equipment offers equip, and anything else is fed.
         var isEquipment = selectedSlot >= 0 && bagItems.TryGetValue(selectedSlot, out var chosen) && chosen != null && chosen.FileName == "j" && (Array.IndexOf(RestrictedItemIds, chosen.DefId) >= 0 || Array.IndexOf(ExtraItemIds, chosen.DefId) >= 0);
@@ -221,7 +221,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         // ui.b runs first, so the button is drawn even when nothing is selected and only acts with
         // a selection.
-        if (ui.TextButton(new Rectangle(left + buttonWidth + buttonGap, buttonY, buttonWidth, buttonHeight), isWorn ? dmm("해제") : isEquipment ? dmm("착용") : dmm("먹이기"), 12f) && selectedSlot >= 0)
+        if (ui.TextButton(new Rectangle(left + buttonWidth + buttonGap, buttonY, buttonWidth, buttonHeight), isWorn ? Localize("해제") : isEquipment ? Localize("착용") : Localize("먹이기"), 12f) && selectedSlot >= 0)
         {
             if (isWorn) gameSession?.UnequipPetItem(selectedSlot);
             else if (isEquipment) gameSession?.EquipPetItem(selectedSlot);
@@ -230,7 +230,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
 
         // -1 is passed as the destination, with no particular inventory index.
-        if (ui.TextButton(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), dmm("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.TakeFromPetBag(selectedSlot, -1); selectedSlot = -1; }
+        if (ui.TextButton(new Rectangle(left + ((buttonWidth + buttonGap) * 2), buttonY, buttonWidth, buttonHeight), Localize("꺼내기"), 12f) && selectedSlot >= 0) { gameSession?.TakeFromPetBag(selectedSlot, -1); selectedSlot = -1; }
     }
 
     /// <summary>
@@ -249,10 +249,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         hatchWindowOffset = ClampToViewport(hatchWindowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)hatchWindowOffset.X, (viewport.Height - height) / 2 + (int)hatchWindowOffset.Y, width, height);
         hatchBounds = bounds; ui.DimScreen(viewport, (byte)130); ui.DrawDefaultPanel(bounds); ui.DragHandle(73, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref hatchWindowOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.DrawTextCentered(dmm("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.fhh);
-        var y = bounds.Y + ui.A(42f); ui.DrawTextCentered(dmm("어느 별에서 온 알을 받을까요?"), new Rectangle(bounds.X, y, width, ui.A(18f)), 12f, new Color(185, 198, 214));
+        ui.DrawTextCentered(Localize("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        var y = bounds.Y + ui.A(42f); ui.DrawTextCentered(Localize("어느 별에서 온 알을 받을까요?"), new Rectangle(bounds.X, y, width, ui.A(18f)), 12f, new Color(185, 198, 214));
         y += ui.A(24f);
-        (int Species, int SpriteId, string Name, string Description)[] choices = [(1, 111, dmm("키유"), dmm("침착하고 착함")), (2, 121, dmm("피유"), dmm("쾌활하고 밝음")), (3, 131, dmm("치유"), dmm("불같고 의리"))];
+        (int Species, int SpriteId, string Name, string Description)[] choices = [(1, 111, Localize("키유"), Localize("침착하고 착함")), (2, 121, Localize("피유"), Localize("쾌활하고 밝음")), (3, 131, Localize("치유"), Localize("불같고 의리"))];
         var cardGap = ui.A(8f); var cardWidth = (innerWidth - (cardGap * 2)) / 3; var cardHeight = ui.A(110f);
         for (var i = 0; i < 3; i++)
         {
@@ -265,15 +265,15 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (clickPending && !ui.A() && UiRenderer.Contains(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
         }
         y += cardHeight + ui.A(10f);
-        DrawTitledBox(new Rectangle(left, y, innerWidth, ui.A(32f)), dmm("조이몬 이름(2~10자)")); y += ui.A(38f);
+        DrawTitledBox(new Rectangle(left, y, innerWidth, ui.A(32f)), Localize("조이몬 이름(2~10자)")); y += ui.A(38f);
         ui.DrawTextCentered(A("가격 {0:N0} BN · 24시간 뒤 부화", hatchPrice), new Rectangle(bounds.X, y, width, ui.A(18f)), 11.5f, new Color(255, 214, 130));
         var buttonHeight = ui.A(38f); var buttonWidth = (innerWidth - ui.A(10f)) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
-        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) ClearHover();
-        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("분양받기"), 15f))
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) ClearHover();
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("분양받기"), 15f))
         {
             // Only the trimmed length's lower bound is checked here.
             var name = confirmButton.Text.Trim();
-            if (name.Length < 2) ShowNotification(dmm("조이몬 이름은 2~10자로 입력해주세요."), null);
+            if (name.Length < 2) ShowNotification(Localize("조이몬 이름은 2~10자로 입력해주세요."), null);
             else gameSession?.AdoptPet(chosenSpecies, name);
         }
     }
@@ -299,14 +299,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // Always centred, with no drag offset.
         var bounds = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(bounds);
-        ui.DrawTextCentered(dmm("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.fhh);
         ui.DrawTextCentered(importTitle, new Rectangle(bounds.X, bounds.Y + ui.A(52f), width, ui.A(24f)), 16f, new Color(255, 224, 150));
         ui.DrawTextCentered(importName, new Rectangle(bounds.X, bounds.Y + ui.A(78f), width, ui.A(24f)), 15f, Color.White);
-        ui.DrawWrappedTextCentered(dmm("이 칭호를 조이톡3로 가져올까요?\n한 번 정하면 등급은 그때 그대로 남아요."),
+        ui.DrawWrappedTextCentered(Localize("이 칭호를 조이톡3로 가져올까요?\n한 번 정하면 등급은 그때 그대로 남아요."),
             new Rectangle(bounds.X + ui.A(20f), bounds.Y + ui.A(110f), width - ui.A(40f), ui.A(56f)), 13f, new Color(200, 212, 226));
         var buttonHeight = ui.A(42f); var buttonWidth = (width - ui.A(52f)) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(14f);
-        if (ui.TextButton(new Rectangle(bounds.X + ui.A(16f), buttonY, buttonWidth, buttonHeight), dmm("안 가져올래요"), 15f)) AnswerImport(false);
-        if (ui.TextButton(new Rectangle(bounds.X + width - ui.A(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), dmm("가져오기"), 15f)) AnswerImport(true);
+        if (ui.TextButton(new Rectangle(bounds.X + ui.A(16f), buttonY, buttonWidth, buttonHeight), Localize("안 가져올래요"), 15f)) AnswerImport(false);
+        if (ui.TextButton(new Rectangle(bounds.X + width - ui.A(16f) - buttonWidth, buttonY, buttonWidth, buttonHeight), Localize("가져오기"), 15f)) AnswerImport(true);
     }
 
     private static Dictionary<string, LabItem> BuildFeatureOptionIndex()

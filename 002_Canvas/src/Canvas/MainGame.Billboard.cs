@@ -25,17 +25,17 @@ public partial class MainGame : Game
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(dmm("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
         if (!bgc)
         {
-            ui.DrawTextCentered(IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
         }
         else
         {
-            ui.DrawText(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : dmm("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
             long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
@@ -45,8 +45,8 @@ public partial class MainGame : Game
             ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
             if (bgd <= 0)
             {
-                ui.DrawTextCentered(dmm("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(dmm("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
@@ -56,14 +56,14 @@ public partial class MainGame : Game
             act2 = ikv.Bottom + ui.A(4f);
             if (bgm)
             {
-                ui.DrawText(dmm("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(dmm("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
             }
             act2 += ui.A(18f);
-            string ikw = bge <= 0 ? dmm("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
+            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
             ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
             int ikx = sb2;
@@ -84,7 +84,7 @@ public partial class MainGame : Game
                 int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
                 ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
                 ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.DrawTextCentered(bgl ? dmm("불러오는 중…") : dmm("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
             if (clickPending && !ui.A() && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
             {
@@ -99,7 +99,7 @@ public partial class MainGame : Game
             ui.RoundRect(ilb, isPanelOpen ? UiRenderer.Cyan(110) : ilc ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
             ui.RoundRect(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
             float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
-            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, dmm("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
+            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
             if (clickPending && ilc)
             {
                 if (!isPanelOpen) { BeginBoardSession(); }
@@ -122,7 +122,7 @@ public partial class MainGame : Game
             ui.DrawTextCentered(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
-        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), dmm("닫기"), 15f)) { CloseBoard(); return; }
+        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
         var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
         // If the player already holds the top bid (bgj), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
@@ -133,10 +133,10 @@ public partial class MainGame : Game
         // state instead.
         bool ind = ui.TextButton(@for, "", 15f);
         ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bgk ? dmm("보내는 중…") : dmm("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
+        ui.DrawTextCentered(bgk ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
         if (ind)
         {
-            if (bgo == null) { ShowNotification(dmm("광고할 사진을 먼저 첨부해 주세요"), null); }
+            if (bgo == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
             else if (iks)
             {
                 EndBoardSession();
@@ -167,9 +167,9 @@ public partial class MainGame : Game
         bool dst = @in.path.Length > 0;
         int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
         int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), dmm("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
-        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
+        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { bgt = ""; return; }
+        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
+        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
     {
@@ -350,7 +350,7 @@ public partial class MainGame : Game
             case "/light":
             case "/조명":
                 heartsEnabled = !heartsEnabled;
-                ShowNotification(heartsEnabled ? dmm("[지역조명] 가로등 주변 밝히기 ON") : dmm("[지역조명] 가로등 주변 밝히기 OFF"), null);
+                ShowNotification(heartsEnabled ? Localize("[지역조명] 가로등 주변 밝히기 ON") : Localize("[지역조명] 가로등 주변 밝히기 OFF"), null);
                 return;
             case "/투명도":
             {

@@ -211,12 +211,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int dh = ui.A(184);
         Rectangle dialog = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
         ui.DrawDefaultPanel(dialog);
-        ui.DrawTextCentered(dmm("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.fhh);
+        ui.DrawTextCentered(Localize("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.fhh);
 
         bool warnGuest = IsGuestAccount();
         string msg = warnGuest
-            ? dmm("계정 등록이 안 된 게스트예요.\n로그아웃하면 이 캐릭터를 다시 찾을 수 없어요.\n설정의 [조이톡 계정 등록]을 먼저 하면 안전해요.")
-            : dmm("정말로 로그아웃 하시겠습니까?");
+            ? Localize("계정 등록이 안 된 게스트예요.\n로그아웃하면 이 캐릭터를 다시 찾을 수 없어요.\n설정의 [조이톡 계정 등록]을 먼저 하면 안전해요.")
+            : Localize("정말로 로그아웃 하시겠습니까?");
         ui.DrawWrappedTextCentered(msg,
             new Rectangle(dialog.X + ui.A(20), dialog.Y + ui.A(54), dw - ui.A(40), ui.A(72)),
             14f, warnGuest ? new Color(255, 208, 140) : Color.White);
@@ -226,8 +226,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // gives 144 each.
         int bw2 = (dw - ui.A(52)) / 2;
         int by = dialog.Bottom - bh2 - ui.A(14);
-        if (ui.TextButton(new Rectangle(dialog.X + ui.A(16), by, bw2, bh2), dmm("취소"), 15f)) logoutRequested = false;
-        if (ui.TextButton(new Rectangle(dialog.X + dw - ui.A(16) - bw2, by, bw2, bh2), dmm("로그아웃"), 15f)) ResetSession();
+        if (ui.TextButton(new Rectangle(dialog.X + ui.A(16), by, bw2, bh2), Localize("취소"), 15f)) logoutRequested = false;
+        if (ui.TextButton(new Rectangle(dialog.X + dw - ui.A(16) - bw2, by, bw2, bh2), Localize("로그아웃"), 15f)) ResetSession();
     }
     #endregion
     #region 입력 훅·확인코드
@@ -356,7 +356,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int left = dialog.X + ui.A(16);
         int inner = dw - ui.A(32);
         int y = dialog.Y + ui.A(14);
-        ui.DrawTextCentered(dmm("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
+        ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
         y += ui.A(28);
 
         ui.DrawWrappedText(A("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
@@ -374,12 +374,12 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         else
         {
-            ui.DrawTextCentered(dmm("확인코드를 불러오지 못했습니다 — 클라이언트를 업데이트해 주세요"), imgRect, 12f, new Color(235, 110, 90));
+            ui.DrawTextCentered(Localize("확인코드를 불러오지 못했습니다 — 클라이언트를 업데이트해 주세요"), imgRect, 12f, new Color(235, 110, 90));
         }
         y += imgRect.Height + ui.A(8);
 
         // Ceiling makes 0.2 s show as 1. At zero or below the timeout text shows.
-        string remain = cyv > 0f ? A("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : dmm("시간 초과 — 잠시 후 접속이 종료됩니다");
+        string remain = cyv > 0f ? A("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
         ui.DrawTextCentered(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
             cyv > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
         y += ui.A(24);
@@ -391,13 +391,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         if (cyw)
         {
-            ui.DrawTextCentered(cyx > 0 ? A("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : dmm("코드가 일치하지 않습니다. 다시 입력해 주세요."),
+            ui.DrawTextCentered(cyx > 0 ? A("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
                 new Rectangle(left, y, inner, ui.A(16)), 11.5f, new Color(235, 110, 90));
         }
 
         int bh = ui.A(38);
         Rectangle okRect = new Rectangle(left, dialog.Bottom - bh - ui.A(12), inner, bh);
-        if (ui.TextButton(okRect, dmm("확인"), 15f)) SubmitCaptcha();
+        if (ui.TextButton(okRect, Localize("확인"), 15f)) SubmitCaptcha();
         if (IsMobilePlatform()) DrawNumberPad(viewport, dialog);
     }
 
@@ -440,7 +440,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             clickPending = false;
         }
         if (ui.TextButton(new Rectangle(bx + (bw + gap), by, bw, bh), "0", 18f)) AppendCaptchaDigit('0');
-        if (ui.TextButton(new Rectangle(bx + (bw + gap) * 2, by, bw, bh), dmm("확인"), 15f))
+        if (ui.TextButton(new Rectangle(bx + (bw + gap) * 2, by, bw, bh), Localize("확인"), 15f))
         {
             SubmitCaptcha();
             clickPending = false;
@@ -527,7 +527,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.DrawTextCentered(st.Session.Tooltip, new Rectangle(x0, y0 + gap, w, dh), 13f, UiKit.fhh);
         int bx = x0 + gap, btnW = w - gap * 2;
         int by = y0 + gap + dh;
-        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("줍기"), 15f))
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("줍기"), 15f))
         {
             RemoveEffect(ResolveInventoryItem(ref st));
             czd = null;
@@ -535,7 +535,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         by += rh + gap;
         if (canRotate)
         {
-            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("돌리기"), 15f))
+            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("돌리기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
                 // czd is set again so the menu stays open on the resolved item.
@@ -551,7 +551,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // For furniture the label is "켜기" while the variant is 0. Switches use the same mode
             // test as ToggleSwitchItem.
             bool wantOn = isSwitch ? mode != 28 : isFurniture ? ResolveInventoryItem(ref st).PreferredVariant == 0 : actions.On();
-            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm(wantOn ? "켜기" : "끄기"), 15f))
+            if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize(wantOn ? "켜기" : "끄기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
                 czd = item;
@@ -564,7 +564,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
             by += rh + gap;
         }
-        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), dmm("닫기"), 15f)) czd = null;
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("닫기"), 15f)) czd = null;
     }
     #endregion
     #region 맵 정보
@@ -608,7 +608,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         int bsrh = ui.A(32);
         Rectangle searchBtn = new Rectangle(bounds.X + pad, bounds.Bottom - bsrh - ui.A(8), bounds.Width - pad * 2, bsrh);
-        if (ui.TextButton(searchBtn, dmm("물품 검색"), 13f))
+        if (ui.TextButton(searchBtn, Localize("물품 검색"), 13f))
         {
             // The search button only opens the search, never closes it. The early return skips the
             // list for this frame.
@@ -621,7 +621,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle listRect = new Rectangle(bounds.X + pad, countBar.Bottom + ui.A(4), bounds.Width - pad * 2, searchBtn.Y - countBar.Bottom - ui.A(10));
         if (badges.Count == 0)
         {
-            ui.DrawTextCentered(IsOnline() ? dmm("펼쳐진 좌판이 없어요") : dmm("연결 중…"),
+            ui.DrawTextCentered(IsOnline() ? Localize("펼쳐진 좌판이 없어요") : Localize("연결 중…"),
                 new Rectangle(listRect.X, listRect.Y + ui.A(10), listRect.Width, ui.A(20)), 12f, new Color(180, 190, 204));
             return;
         }

@@ -318,8 +318,8 @@ namespace Canvas
         private void DrawScreen(Viewport viewport, float deltaTime)
         {
             Rectangle panel = IsMobilePlatform()
-                ? this.DrawTitledFrame(viewport, dmm("주장이"), 440, 590)
-                : this.DrawTitledFrame(viewport, dmm("주장이"), 350, 452);
+                ? this.DrawTitledFrame(viewport, Localize("주장이"), 440, 590)
+                : this.DrawTitledFrame(viewport, Localize("주장이"), 350, 452);
 
             if (this.cursorX > 0f)
             {

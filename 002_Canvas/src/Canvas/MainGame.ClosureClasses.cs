@@ -113,7 +113,7 @@ namespace Canvas
                     }, CancellationToken.None);
                     if (document == null)
                     {
-                        Owner.deleteResultMessage = dmm("서버에 연결할 수 없습니다. 잠시 후 다시 시도해주세요.");
+                        Owner.deleteResultMessage = Localize("서버에 연결할 수 없습니다. 잠시 후 다시 시도해주세요.");
                         return;
                     }
                     JsonElement root = document.RootElement;
@@ -127,10 +127,10 @@ namespace Canvas
                     string error = root.TryGetProperty("error", out JsonElement errorElement) ? errorElement.GetString() ?? "" : "";
                     Owner.deleteResultMessage = error switch
                     {
-                        "wrong" => dmm("이메일(아이디) 또는 비밀번호가 올바르지 않습니다."),
-                        "throttled" => dmm("시도가 너무 많습니다. 10분 후 다시 시도해주세요."),
-                        "migrate" => dmm("구름나라 회원은 홈페이지(game-portal.example)에서 같은 아이디로 로그인해 이관을 먼저 해 주세요."),
-                        _ => dmm("로그인에 실패했습니다. 잠시 후 다시 시도해주세요.")
+                        "wrong" => Localize("이메일(아이디) 또는 비밀번호가 올바르지 않습니다."),
+                        "throttled" => Localize("시도가 너무 많습니다. 10분 후 다시 시도해주세요."),
+                        "migrate" => Localize("구름나라 회원은 홈페이지(game-portal.example)에서 같은 아이디로 로그인해 이관을 먼저 해 주세요."),
+                        _ => Localize("로그인에 실패했습니다. 잠시 후 다시 시도해주세요.")
                     };
                 }
                 finally
@@ -160,7 +160,7 @@ namespace Canvas
                     }, CancelToken);
                     if (document == null || !document.RootElement.TryGetProperty("code", out JsonElement codeElement))
                     {
-                        Owner.deleteResultMessage = dmm("서버에 연결할 수 없습니다. 잠시 후 다시 시도해주세요.");
+                        Owner.deleteResultMessage = Localize("서버에 연결할 수 없습니다. 잠시 후 다시 시도해주세요.");
                         return;
                     }
                     string code = codeElement.GetString() ?? "";
@@ -205,7 +205,7 @@ namespace Canvas
                             }
                             if (root.TryGetProperty("error", out JsonElement error) && error.GetString() == "expired")
                             {
-                                Owner.deleteResultMessage = dmm("코드가 만료되었습니다. 다시 시도해주세요.");
+                                Owner.deleteResultMessage = Localize("코드가 만료되었습니다. 다시 시도해주세요.");
                                 Owner.cxw = "";
                                 return;
                             }
@@ -217,7 +217,7 @@ namespace Canvas
                 }
                 catch (Exception ex)
                 {
-                    Owner.deleteResultMessage = dmm("로그인 처리 중 오류: ") + ex.Message;
+                    Owner.deleteResultMessage = Localize("로그인 처리 중 오류: ") + ex.Message;
                     Owner.cxw = "";
                 }
             }
@@ -638,7 +638,7 @@ namespace Canvas
             byte[] bytes = GetViewerBytes();
             if (bytes == null)
             {
-                ShowNotification(dmm("저장할 이미지를 못 찾았어요"), null);
+                ShowNotification(Localize("저장할 이미지를 못 찾았어요"), null);
                 return;
             }
             // titleSaving blocks a second save while this one is awaited. It is set only after the null
@@ -656,7 +656,7 @@ namespace Canvas
                 saved = false;
             }
             titleSaving = false;
-            ShowNotification(saved ? dmm("사진을 저장했어요") : dmm("저장하지 못했어요"), null);
+            ShowNotification(saved ? Localize("사진을 저장했어요") : Localize("저장하지 못했어요"), null);
         }
     }
 }

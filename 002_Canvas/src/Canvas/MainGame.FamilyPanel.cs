@@ -31,7 +31,7 @@ namespace Canvas
 			float panelRadius = MathF.Max(7f, (float)cells[0].Height * 0.22f);
 			this.DrawBubble(bounds.X, bounds.Y, bounds.Width, bounds.Height, panelRadius, 1, null, 1f);
 			SpriteFontBase titleFont = (fallbackFontSystem ?? fontSystem).GetFont(Math.Max(IsMobilePlatform() ? 17 : 14, (int)((float)cellHeight * 0.48f)));
-			string title = dmm("표정 선택");
+			string title = Localize("표정 선택");
 			Vector2 titleSize = titleFont.MeasureString(title);
 			Vector2 titlePosition = new Vector2((float)(bounds.X + cellPadding), (float)bounds.Y + (float)cellPadding + ((float)cellHeight - titleSize.Y) / 2f);
 			this.DrawOutlinedText(titleFont, title, titlePosition, new Color(224, 242, 250), UiRenderer.Premul(0, 12, 22, 235));
@@ -54,7 +54,7 @@ namespace Canvas
 				float iconY = (float)cell.Y + (float)cell.Height * 0.5f;
 				this.DrawNinePatchPanel(iconX - iconSize * 0.5f, iconY - iconSize * 0.5f, iconSize, iconSize, iconSize * 0.5f, highlighted ? UiRenderer.Premul(18, 155, 190, 116) : UiRenderer.Premul(16, 72, 96, 92));
 				this.DrawExpressionIcon(index, iconX, iconY, iconSize * 0.68f, highlighted ? Color.White : new Color(196, 220, 232));
-				string label = dmm(EmoteOptions[index].Label);
+				string label = Localize(EmoteOptions[index].Label);
 				SpriteFontBase labelFont = (fallbackFontSystem ?? fontSystem).GetFont(Math.Max(IsMobilePlatform() ? 18 : 15, (int)((float)cell.Height * (IsMobilePlatform() ? 0.39f : 0.36f))));
 				Vector2 labelSize = labelFont.MeasureString(label);
 				float labelLeft = iconX + iconSize * 0.62f;
@@ -230,23 +230,23 @@ namespace Canvas
 
 		private void DrawTermsDialog(Rectangle bounds, int left, int top, int width, int buttonHeight)
 		{
-			ui.DrawTextCentered(dmm("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.fhh);
 			top += ui.A(28f);
-			string text = dmm("조이톡은 여러 사람이 함께 쓰는 공간이에요. 계속하려면 아래 약관에 동의해 주세요.\n\n• 욕설·혐오·성적 표현 등 불쾌한 콘텐츠와 괴롭힘은 허용하지 않아요.\n• 신고된 콘텐츠는 24시간 안에 검토해 삭제하고, 위반한 이용자는 이용을 제한하거나 퇴출해요.\n• 상대 프로필의 [신고하기]·[차단]으로 누구든 신고하고 차단할 수 있어요.");
+			string text = Localize("조이톡은 여러 사람이 함께 쓰는 공간이에요. 계속하려면 아래 약관에 동의해 주세요.\n\n• 욕설·혐오·성적 표현 등 불쾌한 콘텐츠와 괴롭힘은 허용하지 않아요.\n• 신고된 콘텐츠는 24시간 안에 검토해 삭제하고, 위반한 이용자는 이용을 제한하거나 퇴출해요.\n• 상대 프로필의 [신고하기]·[차단]으로 누구든 신고하고 차단할 수 있어요.");
 			// Leaves room for two button rows plus the 12, 8 and 12 gaps below the text.
 			int textHeight = bounds.Bottom - top - buttonHeight * 2 - ui.A(12f) - ui.A(8f) - ui.A(12f);
 			ui.DrawWrappedText(text, new Rectangle(left, top, width, textHeight), 12.5f, new Color(222, 230, 240));
 			int linkTop = bounds.Bottom - buttonHeight * 2 - ui.A(12f) - ui.A(8f);
 			int halfWidth = (width - ui.A(8f)) / 2;
-			if (ui.TextButton(new Rectangle(left, linkTop, halfWidth, buttonHeight), dmm("이용약관"), 13f))
+			if (ui.TextButton(new Rectangle(left, linkTop, halfWidth, buttonHeight), Localize("이용약관"), 13f))
 			{
 				OpenUrl(GetSiteBaseUrl() + "/terms");
 			}
-			if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), linkTop, width - halfWidth - ui.A(8f), buttonHeight), dmm("개인정보처리방침"), 13f))
+			if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), linkTop, width - halfWidth - ui.A(8f), buttonHeight), Localize("개인정보처리방침"), 13f))
 			{
 				OpenUrl(GetSiteBaseUrl() + "/privacy");
 			}
-			if (ui.TextButton(new Rectangle(left, bounds.Bottom - buttonHeight - ui.A(12f), width, buttonHeight), dmm("동의하고 시작하기"), 15f))
+			if (ui.TextButton(new Rectangle(left, bounds.Bottom - buttonHeight - ui.A(12f), width, buttonHeight), Localize("동의하고 시작하기"), 15f))
 			{
 				AcceptTerms();
 			}
@@ -259,11 +259,11 @@ namespace Canvas
 				// A building number of zero or less leaves out the building part.
 				if (buildingNumber <= 0)
 				{
-					return A("{0} {1}호", new object[] { dmm(houseName), roomNumber });
+					return A("{0} {1}호", new object[] { Localize(houseName), roomNumber });
 				}
-				return A("{0} {1}동 {2}호", new object[] { dmm(houseName), buildingNumber, roomNumber });
+				return A("{0} {1}동 {2}호", new object[] { Localize(houseName), buildingNumber, roomNumber });
 			}
-			return dmm("없음");
+			return Localize("없음");
 		}
 
 		private void OpenFamilyPanel()
@@ -301,7 +301,7 @@ namespace Canvas
 			this.TryDragPanel("family", 65, new Rectangle(block.X, block.Y, width, ui.A(34f)));
 			cursor.Start = block.X + ui.A(16f);
 			int contentWidth = width - ui.A(32f);
-			ui.DrawTextCentered(dmm("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
 			// While a confirmation is pending, every panel action below is gated on
 			// !cursor.Enabled. ui.b is still evaluated first, but its result is ignored until the
 			// dialog is resolved.
@@ -311,34 +311,34 @@ namespace Canvas
 				ui.BlockInputUnder(block);
 			}
 			cursor.End = block.Y + ui.A(40f);
-			DrawFamilySection(dmm("원가족 (부모)"), originFamily, false, ref cursor);
+			DrawFamilySection(Localize("원가족 (부모)"), originFamily, false, ref cursor);
 			cursor.End += ui.A(4f);
-			DrawFamilySection(dmm("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
+			DrawFamilySection(Localize("현가족 (배우자/자녀)"), currentFamily, true, ref cursor);
 			cursor.End += ui.A(6f);
-			this.DrawTitledBox(new Rectangle(cursor.Start, cursor.End, contentWidth, ui.A(28f)), dmm("배우자/자녀 닉네임 입력"));
+			this.DrawTitledBox(new Rectangle(cursor.Start, cursor.End, contentWidth, ui.A(28f)), Localize("배우자/자녀 닉네임 입력"));
 			cursor.End += ui.A(34f);
 			int buttonWidth = (contentWidth - ui.A(8f)) / 2;
 			int buttonHeight = ui.A(28f);
-			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("혼인신고 (10만)"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), Localize("혼인신고 (10만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily != null)
 				{
-					this.ShowNotification(dmm("이미 결혼한 상태예요."), null);
+					this.ShowNotification(Localize("이미 결혼한 상태예요."), null);
 				}
 				else if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(dmm("배우자 닉네임을 입력해주세요."), null);
+					this.ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
 					pendingAction2 = 1;
 				}
 			}
-			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("이혼신고"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), Localize("이혼신고"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
-					this.ShowNotification(dmm("결혼한 상태가 아니에요."), null);
+					this.ShowNotification(Localize("결혼한 상태가 아니에요."), null);
 				}
 				else
 				{
@@ -348,22 +348,22 @@ namespace Canvas
 			cursor.End += buttonHeight + ui.A(6f);
 			// Registering or deleting a child goes straight to gameSession with no confirmation
 			// step, unlike the four actions with codes.
-			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("자녀 등록"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), Localize("자녀 등록"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(dmm("자녀 닉네임을 입력해주세요."), null);
+					this.ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
 					gameSession?.AddChild(confirmButton.Text.Trim());
 				}
 			}
-			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("자녀 삭제"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), Localize("자녀 삭제"), 11f) && !cursor.Enabled)
 			{
 				if (confirmButton.Text.Trim().Length == 0)
 				{
-					this.ShowNotification(dmm("삭제할 자녀 닉네임을 입력해주세요."), null);
+					this.ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null);
 				}
 				else
 				{
@@ -371,26 +371,26 @@ namespace Canvas
 				}
 			}
 			cursor.End += buttonHeight + ui.A(6f);
-			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), dmm("가족 탈퇴"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, cursor.End, buttonWidth, buttonHeight), Localize("가족 탈퇴"), 11f) && !cursor.Enabled)
 			{
 				if (originFamily == null)
 				{
-					this.ShowNotification(dmm("소속된 원가족이 없어요."), null);
+					this.ShowNotification(Localize("소속된 원가족이 없어요."), null);
 				}
 				else
 				{
 					pendingAction2 = 4;
 				}
 			}
-			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), dmm("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start + buttonWidth + ui.A(8f), cursor.End, buttonWidth, buttonHeight), Localize("가족방 구입 (1천만)"), 11f) && !cursor.Enabled)
 			{
 				if (currentFamily == null)
 				{
-					this.ShowNotification(dmm("결혼한 상태에서만 살 수 있어요."), null);
+					this.ShowNotification(Localize("결혼한 상태에서만 살 수 있어요."), null);
 				}
 				else if (currentFamily.isActive)
 				{
-					this.ShowNotification(dmm("이미 가족방이 있어요."), null);
+					this.ShowNotification(Localize("이미 가족방이 있어요."), null);
 				}
 				else
 				{
@@ -398,7 +398,7 @@ namespace Canvas
 				}
 			}
 			int closeHeight = ui.A(32f);
-			if (ui.TextButton(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), dmm("닫기"), 15f) && !cursor.Enabled)
+			if (ui.TextButton(new Rectangle(cursor.Start, block.Bottom - closeHeight - ui.A(12f), contentWidth, closeHeight), Localize("닫기"), 15f) && !cursor.Enabled)
 			{
 				CloseFamilyPanel();
 			}
@@ -413,16 +413,16 @@ namespace Canvas
 				ui.DrawDefaultPanel(dialog);
 				// Text by pending code: 1 is the proposal naming the trimmed nickname, 2 divorce,
 				// 3 family room purchase, and any other value leaving the origin family.
-				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? dmm("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? dmm("가족방을 10,000,000 BN에 구입할까요?") : dmm("원가족에서 탈퇴할까요?"))) : A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
+				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? Localize("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? Localize("가족방을 10,000,000 BN에 구입할까요?") : Localize("원가족에서 탈퇴할까요?"))) : A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
 				ui.DrawWrappedText(text, new Rectangle(dialog.X + ui.A(14f), dialog.Y + ui.A(16f), dialogWidth - ui.A(28f), dialogHeight - ui.A(70f)), 12f, Color.White);
 				int dialogButtonHeight = ui.A(32f);
 				int dialogButtonWidth = (dialogWidth - ui.A(28f) - ui.A(8f)) / 2;
 				int dialogButtonTop = dialog.Bottom - dialogButtonHeight - ui.A(12f);
-				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("취소"), 15f))
+				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), Localize("취소"), 15f))
 				{
 					pendingAction2 = 0;
 				}
-				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), dmm("확인"), 15f))
+				if (ui.TextButton(new Rectangle(dialog.X + ui.A(14f) + dialogButtonWidth + ui.A(8f), dialogButtonTop, dialogButtonWidth, dialogButtonHeight), Localize("확인"), 15f))
 				{
 					// The codes must match the ones set above: 1 marriage, 2 divorce, 3 family
 					// room, 4 leave. The pending code is cleared after any confirm, and P is

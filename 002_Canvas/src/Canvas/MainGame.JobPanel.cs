@@ -58,7 +58,7 @@ public partial class MainGame : Game
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
             ui.DrawDefaultPanel(panel);
             TryDragPanel("job", 56, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(26f) + layout.A(124)));
-            ui.DrawTextCentered(dmm("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
             int left = panel.X;
             int top = panel.Y + ui.A(26f);
             // When id 9 is selected and HasBlockingEffect() holds, the panel shows refining, with
@@ -86,9 +86,9 @@ public partial class MainGame : Game
                 int height = (int)((float)portrait.Height * fit);
                 spriteBatch.Draw(portrait, new Rectangle(portraitRect.X + (portraitRect.Width - width) / 2, portraitRect.Y + (portraitRect.Height - height) / 2, width, height), Color.White);
             }
-            string title = ((!refining) ? ((job != null) ? A("{0} {1}", dmm(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), dmm(job.description)) : dmm("직업 없음")) : dmm("정제"));
+            string title = ((!refining) ? ((job != null) ? A("{0} {1}", Localize(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), Localize(job.description)) : Localize("직업 없음")) : Localize("정제"));
             ui.DrawText(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
-            ui.DrawText(dmm("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
+            ui.DrawText(Localize("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
             Rectangle barRect = new Rectangle(left + layout.A(143), top + layout.A(46), layout.A(93), layout.A(10));
             ui.RoundRect(barRect, UiRenderer.Ink(140), ui.A(3f));
             // A level of 0 means no further requirement, so the bar is full.
@@ -98,17 +98,17 @@ public partial class MainGame : Game
             {
                 ui.RoundRect(new Rectangle(barRect.X, barRect.Y, (int)((float)barRect.Width * fill), barRect.Height), new Color(255, 128, 128), ui.A(3f));
             }
-            ui.DrawText(dmm("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
+            ui.DrawText(Localize("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
             // The long cast keeps intellect * 100 from overflowing int. For example, 250/1000
             // shows 25%.
             string experienceText = ((!refining) ? ((job == null) ? "-" : ((job.level > 0) ? $"{job.intellect}/{job.level}({(int)((long)job.intellect * 100 / job.level)}%)" : $"{job.intellect}(MAX)")) : "100/100(100%)");
             ui.DrawText(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), AdjustFontSize(12f), Color.White);
             if (!hasJobList)
             {
-                ui.DrawText(dmm("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(Localize("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             } else if (jobs.Count == 0)
             {
-                ui.DrawText(dmm("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(Localize("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             }
             List<int> order = BuildUnlockedList();
             layout.dza = layout.A(40);
@@ -209,7 +209,7 @@ public partial class MainGame : Game
                         spriteBatch.Draw(icon, slotRect, Color.White);
                     } else
                     {
-                        ui.DrawTextCentered(isRefine ? dmm("정") : ((entry != null) ? dmm(entry.description)[..1] : "?"), slotRect, AdjustFontSize(14f), selected ? UiRenderer.Cyan(255) : Color.White);
+                        ui.DrawTextCentered(isRefine ? Localize("정") : ((entry != null) ? Localize(entry.description)[..1] : "?"), slotRect, AdjustFontSize(14f), selected ? UiRenderer.Cyan(255) : Color.White);
                     }
                     if (jobId == draggedJobId)
                     {
@@ -270,12 +270,12 @@ public partial class MainGame : Game
             int buttonY = panel.Bottom - layout.A(26) - layout.A(10);
             Rectangle closeButton = new Rectangle(left + layout.A(12), buttonY, buttonWidth, layout.A(26));
             Rectangle actionButton = new Rectangle(left + layout.A(canRepair ? 166 : 134), buttonY, buttonWidth, layout.A(26));
-            if (canRepair && ui.TextButton(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), dmm("수선"), AdjustFontSize(13f)))
+            if (canRepair && ui.TextButton(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), Localize("수선"), AdjustFontSize(13f)))
             {
                 StartSession();
             }
             // The button is drawn even with no job; it only acts when there is a job or refining.
-            if (ui.TextButton(actionButton, dmm("직업활동"), AdjustFontSize(13f)) && (job != null || refining))
+            if (ui.TextButton(actionButton, Localize("직업활동"), AdjustFontSize(13f)) && (job != null || refining))
             {
                 if (refining)
                 {
@@ -299,7 +299,7 @@ public partial class MainGame : Game
                                 ManageStall();
                             } else
                             {
-                                ShowNotification(dmm("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null);
+                                ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null);
                             }
                             break;
                         default:
@@ -308,7 +308,7 @@ public partial class MainGame : Game
                     }
                 }
             }
-            if (ui.TextButton(closeButton, dmm("닫기"), AdjustFontSize(13f)))
+            if (ui.TextButton(closeButton, Localize("닫기"), AdjustFontSize(13f)))
             {
                 currentMode = InputState.UpperA;
             }
@@ -327,7 +327,7 @@ public partial class MainGame : Game
             ui.DrawDefaultPanel(panel);
             TryDragPanel("stallmanage", 58, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
             int left = panel.X + ui.A(16f), width = panelWidth - ui.A(32f), y = panel.Y + ui.A(40f);
-            ui.DrawTextCentered(dmm("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
             if (stallOffers.Count == 0) y += rowHeight;
             foreach ((long itemId, long price, int _) in stallOffers.ToArray())
             {
@@ -336,7 +336,7 @@ public partial class MainGame : Game
                 Item item = FindItemById(itemId);
                 if (item != null) DrawSlot(new Rectangle(row.X, row.Y, row.Height, row.Height), item);
                 ui.DrawText($"{item?.Name} · {price:#,0} BN", new Vector2(row.X + row.Height + ui.A(6f), row.Y + ui.A(6f)), 12f, Color.White);
-                if (ui.TextButton(new Rectangle(row.Right - ui.A(56f), row.Y, ui.A(56f), row.Height), dmm("취소"), 12f)) DelistItem(itemId);
+                if (ui.TextButton(new Rectangle(row.Right - ui.A(56f), row.Y, ui.A(56f), row.Height), Localize("취소"), 12f)) DelistItem(itemId);
             }
             int gridLeft = left + (width - gridWidth) / 2, top = y + ui.A(6f);
             int firstRow = DrawScrollbar(new Rectangle(gridLeft, top, gridWidth, 4 * (cellSize + cellGap)), 6, cellSize + cellGap, 4);
@@ -352,9 +352,9 @@ public partial class MainGame : Game
                 else if (clickPending && !ui.A() && UiRenderer.Contains(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
             }
             int buttonHeight = ui.A(38f), buttonWidth = (width - ui.A(20f)) / 3, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
-            if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), dmm("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
-            if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("새로고침"), 15f)) RequestStallRefresh();
-            if (ui.TextButton(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), dmm(""), 15f)) { CancelPriceEntry(); CloseStall(); }
+            if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
+            if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("새로고침"), 15f)) RequestStallRefresh();
+            if (ui.TextButton(new Rectangle(left + 2 * (buttonWidth + ui.A(10f)), buttonY, buttonWidth, buttonHeight), Localize(""), 15f)) { CancelPriceEntry(); CloseStall(); }
         }
 
         private void DrawCraftPanel(Viewport viewport)
@@ -384,7 +384,7 @@ public partial class MainGame : Game
             int contentLeft = panel.X + ui.A(16f);
             int contentWidth = panelWidth - ui.A(32f);
             JobEntry job = jobs.FirstOrDefault((JobEntry q) => q.strength == currentJobId);
-            ui.DrawTextCentered(cookingMode ? dmm("마법요리") : ((job != null) ? dmm(job.description) : dmm("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(cookingMode ? Localize("마법요리") : ((job != null) ? Localize(job.description) : Localize("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
             // Cooking always allows 5 materials. Otherwise the cap is 3, plus one each at stamina
             // 2 and 3.
             row.dzd = (cookingMode ? 5 : (3 + ((job != null && job.stamina >= 2) ? 1 : 0) + ((job != null && job.stamina >= 3) ? 1 : 0)));
@@ -474,7 +474,7 @@ public partial class MainGame : Game
             int buttonWidth = (contentWidth - ui.A(10f)) / 2;
             int buttonY = panel.Bottom - buttonHeight - ui.A(12f);
             // In cooking mode this button also leaves the job mode and calls gameSession.EndCooking().
-            if (ui.TextButton(new Rectangle(contentLeft, buttonY, buttonWidth, buttonHeight), cookingMode ? dmm("닫기") : dmm("뒤로"), 15f))
+            if (ui.TextButton(new Rectangle(contentLeft, buttonY, buttonWidth, buttonHeight), cookingMode ? Localize("닫기") : Localize("뒤로"), 15f))
             {
                 craftingOpen = false;
                 pendingIds.Clear();
@@ -486,7 +486,7 @@ public partial class MainGame : Game
                 }
             }
             // Starting needs at least one material. pendingIds is kept after sending.
-            if (ui.TextButton(new Rectangle(contentLeft + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("시작"), 15f) && pendingIds.Count > 0)
+            if (ui.TextButton(new Rectangle(contentLeft + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("시작"), 15f) && pendingIds.Count > 0)
             {
                 gameSession?.StartCraft(pendingIds, cookingMode);
             }
@@ -545,7 +545,7 @@ public partial class MainGame : Game
         private void DrawCookingScene(Viewport viewport, float deltaTime)
         {
             MixedState frameLayout = default;
-            Rectangle frame = DrawTitledFrame(viewport, dmm("식장이"), 370, 252);
+            Rectangle frame = DrawTitledFrame(viewport, Localize("식장이"), 370, 252);
             (float, int, int) fit = ComputeFitScale(frame, 353, 230, ui.A(6f));
             frameLayout.Weight = fit.Item1;
             frameLayout.Index = fit.Item2;
@@ -711,8 +711,8 @@ public partial class MainGame : Game
             {
                 ui.RoundRect(fireButton, fireLeftHeld ? new Color(220, 110, 70) : UiRenderer.Ink(190), ui.A(10f));
                 ui.RoundRect(waterButton, fireRightHeld ? new Color(80, 140, 230) : UiRenderer.Ink(190), ui.A(10f));
-                ui.DrawTextCentered(dmm("불"), fireButton, 14f, Color.White);
-                ui.DrawTextCentered(dmm("찬물"), waterButton, 14f, Color.White);
+                ui.DrawTextCentered(Localize("불"), fireButton, 14f, Color.White);
+                ui.DrawTextCentered(Localize("찬물"), waterButton, 14f, Color.White);
             }
             if (IsInfoButtonClicked(frame))
             {

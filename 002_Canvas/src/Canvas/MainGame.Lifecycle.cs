@@ -724,7 +724,7 @@ public partial class MainGame : Game
         TryDragPanel("resell", 59, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
         int left = panel.X + ui.A(16f);
         int contentWidth = panelWidth - ui.A(32f);
-        ui.DrawTextCentered(dmm("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
         int top = panel.Y + ui.A(40f);
         int gridTop = top;
         int sellLeft = (sideBySide ? left : (left + (contentWidth - gridWidth) / 2));
@@ -761,7 +761,7 @@ public partial class MainGame : Game
         }
         // Order of precedence: the equipped-item warning, then the empty selection, then the
         // amount once pendingSaleId is zero or more, and otherwise the waiting text.
-        string status = (resellBlocked ? dmm("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? dmm("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? A("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : dmm("금액 계산 중…"))));
+        string status = (resellBlocked ? Localize("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? Localize("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? A("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : Localize("금액 계산 중…"))));
         int statusY = (sideBySide ? (gridTop + Math.Max(sellHeight, inventoryHeight) + ui.A(6f)) : (top + sellHeight + ui.A(6f)));
         ui.DrawTextCentered(status, new Rectangle(panel.X, statusY, panelWidth, ui.A(16f)), 10f, resellBlocked ? new Color(255, 110, 100) : ((pendingSaleId >= 0 && resellItems.Count > 0) ? new Color(255, 214, 90) : new Color(170, 182, 198)));
         top = (sideBySide ? gridTop : (statusY + ui.A(18f)));
@@ -809,7 +809,7 @@ public partial class MainGame : Game
         int buttonHeight = ui.A(38f);
         int buttonWidth = (contentWidth - ui.A(10f)) / 2;
         int y = panel.Bottom - buttonHeight - ui.A(12f);
-        if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
+        if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), Localize("닫기"), 15f))
         {
             isResellOpen = false;
             resellItems.Clear();
@@ -817,7 +817,7 @@ public partial class MainGame : Game
         }
         // ui.b runs first so the button is always drawn; ConfirmSell is reached only with a click
         // and a non-empty selection.
-        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), resellBlocked ? dmm("그래도 팔기") : dmm("팔기"), 15f) && resellItems.Count > 0 && ConfirmSale())
+        if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight), resellBlocked ? Localize("그래도 팔기") : Localize("팔기"), 15f) && resellItems.Count > 0 && ConfirmSale())
         {
             // Passes the list itself, not a copy.
             gameSession?.SendResell(resellItems);

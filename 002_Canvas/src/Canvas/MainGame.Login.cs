@@ -28,7 +28,7 @@ public partial class MainGame : Game
         ui.RoundRect(new Rectangle(searchRect.X + ui.A(1f), searchRect.Y + ui.A(1f), searchRect.Width - ui.A(2f), searchRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
         float num2 = searchRect.X + ui.A(10f);
         float num3 = searchRect.Y + ui.A(8f);
-        DrawTextField(inputBuffer, isLinkEdit, num2, num3, 13f, dmm("\uac80\uc0c9"), new Color(140, 150, 164), searchRect);
+        DrawTextField(inputBuffer, isLinkEdit, num2, num3, 13f, Localize("\uac80\uc0c9"), new Color(140, 150, 164), searchRect);
         if (clickPending && flag)
         {
             if (!isLinkEdit)
@@ -41,7 +41,7 @@ public partial class MainGame : Game
             SetCaretFromPoint(inputBuffer, num2, pointerPosition.X, 13f);
         }
         Rectangle toggleRect = new Rectangle(x, searchRect.Bottom + ui.A(6f), width, ui.A(40f));
-        if (ui.Toggle(toggleRect, dmm("\ucf1c\ub454 \uac83\ub9cc \ubcf4\uae30"), isTyping, 16f))
+        if (ui.Toggle(toggleRect, Localize("\ucf1c\ub454 \uac83\ub9cc \ubcf4\uae30"), isTyping, 16f))
         {
             isTyping = !isTyping;
             // Switching the filter changes which rows exist, so the scroll offset goes back to the
@@ -64,8 +64,8 @@ public partial class MainGame : Game
             {
                 continue;
             }
-            string text2 = dmm(item.Label);
-            string text3 = dmm(item.Description);
+            string text2 = Localize(item.Label);
+            string text3 = Localize(item.Description);
             if (!MatchesFilter(text2, text3, text))
             {
                 continue;
@@ -93,7 +93,7 @@ public partial class MainGame : Game
         Rectangle rectangle = ui.BeginClip(listRect);
         if (list.Count == 0)
         {
-            ui.DrawTextCentered(isTyping && text.Length == 0 ? dmm("\ucf1c\ub454 \ud56d\ubaa9\uc774 \uc5c6\uc5b4\uc694") : dmm("\uac80\uc0c9 \uacb0\uacfc\uac00 \uc5c6\uc5b4\uc694"), listRect, 13f, new Color(150, 160, 172));
+            ui.DrawTextCentered(isTyping && text.Length == 0 ? Localize("\ucf1c\ub454 \ud56d\ubaa9\uc774 \uc5c6\uc5b4\uc694") : Localize("\uac80\uc0c9 \uacb0\uacfc\uac00 \uc5c6\uc5b4\uc694"), listRect, 13f, new Color(150, 160, 172));
         }
         int num11 = listRect.Y - (int)trackTimer;
         string text4 = null;
@@ -166,12 +166,12 @@ public partial class MainGame : Game
             FlushSettings(true);
         }
         int width2 = (width - ui.A(10f)) / 2;
-        if (ui.TextButton(new Rectangle(x, bottom, width2, num), dmm("\ub4a4\ub85c"), 15f))
+        if (ui.TextButton(new Rectangle(x, bottom, width2, num), Localize("\ub4a4\ub85c"), 15f))
         {
             StopTextInput();
             FlushSettings(true);
         }
-        if (ui.TextButton(new Rectangle(x + width2 + ui.A(10f), bottom, width2, num), dmm("\ub2eb\uae30"), 15f))
+        if (ui.TextButton(new Rectangle(x + width2 + ui.A(10f), bottom, width2, num), Localize("\ub2eb\uae30"), 15f))
         {
             StopTextInput();
             FlushSettings(true);
@@ -368,7 +368,7 @@ public partial class MainGame : Game
         cxn = true;
         try
         {
-            messageLog.Add("", dmm("이전 대화"), DisabledColor, 0);
+            messageLog.Add("", Localize("이전 대화"), DisabledColor, 0);
             foreach (string item in list)
             {
                 messageLog.Add("", item, DisabledColor, 0);
@@ -438,9 +438,9 @@ public partial class MainGame : Game
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
         string text = ((cxr.Length > 0) ? Translate(cxr) : "");
-        ui.DrawTextCentered((text.Length > 0) ? A("지금 {0}가 붐벼요", text) : dmm("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
+        ui.DrawTextCentered((text.Length > 0) ? A("지금 {0}가 붐벼요", text) : Localize("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
         num7 += ui.A(26f);
-        ui.DrawTextCentered((queuePosition > 0) ? A("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : dmm("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
+        ui.DrawTextCentered((queuePosition > 0) ? A("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : Localize("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
         num7 += ui.A(24f);
         int num8 = ui.A(44f);
         Rectangle grid = new Rectangle(x, num7, num6, panel.Bottom - ui.A(12f) - num8 - ui.A(8f) - num7);
@@ -454,7 +454,7 @@ public partial class MainGame : Game
         Rectangle button = new Rectangle(x, panel.Bottom - ui.A(12f) - num8, num6, num8);
         if (queuePosition > 0)
         {
-            if (ui.TextButton(button, (text.Length > 0) ? A("{0} 대기 취소", text) : dmm("대기 취소"), 15f))
+            if (ui.TextButton(button, (text.Length > 0) ? A("{0} 대기 취소", text) : Localize("대기 취소"), 15f))
             {
                 gameSession?.LeaveQueue();
                 // The position is reset locally right away, so the cancel button turns back into
@@ -462,7 +462,7 @@ public partial class MainGame : Game
                 queuePosition = 0;
             }
         }
-        else if (ui.Button(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : dmm("그냥 기다릴래요"), 15f))
+        else if (ui.Button(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : Localize("그냥 기다릴래요"), 15f))
         {
             gameSession?.KeepWaiting();
         }
@@ -511,7 +511,7 @@ public partial class MainGame : Game
         isLoggedIn = false;
         isReady = false;
         BeginConnect((serverUrl.Length > 0) ? serverUrl : "wss://game.service.example:5300/ws");
-        deleteResultMessage = dmm("로그인이 만료되었습니다. 다시 로그인해주세요.");
+        deleteResultMessage = Localize("로그인이 만료되었습니다. 다시 로그인해주세요.");
     }
 
     private void HandleDuplicateLogin()
@@ -521,7 +521,7 @@ public partial class MainGame : Game
         isLoggedIn = false;
         isReady = false;
         BeginConnect((serverUrl.Length > 0) ? serverUrl : "wss://game.service.example:5300/ws");
-        deleteResultMessage = dmm("다른 기기에서 접속했습니다. 한 계정은 한 곳에서만 플레이할 수 있어요.");
+        deleteResultMessage = Localize("다른 기기에서 접속했습니다. 한 계정은 한 곳에서만 플레이할 수 있어요.");
     }
 
     private void HandleUnderage()
@@ -543,7 +543,7 @@ public partial class MainGame : Game
         }
         cyi = true;
         tagInput.Clear();
-        deleteResultMessage = dmm("생년월일을 입력하면 이어서 시작할 수 있어요.");
+        deleteResultMessage = Localize("생년월일을 입력하면 이어서 시작할 수 있어요.");
     }
 
     private void ProcessPendingActions()
@@ -615,13 +615,13 @@ public partial class MainGame : Game
         string text2 = subtitleInput.Text;
         if (text.Length == 0 || text2.Length == 0)
         {
-            deleteResultMessage = dmm("이메일(아이디)과 비밀번호를 입력해주세요.");
+            deleteResultMessage = Localize("이메일(아이디)과 비밀번호를 입력해주세요.");
             return;
         }
         string text3 = BK();
         if (text3.Length == 0)
         {
-            deleteResultMessage = dmm("기기 저장소에 접근할 수 없습니다.");
+            deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
         cyf = true;
@@ -652,7 +652,7 @@ public partial class MainGame : Game
         // uses the invariant culture so that local calendars do not affect it.
         if (text.Length != 8 || !DateTime.TryParseExact(text, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var result) || result.Year < 1900 || result > DateTime.Today)
         {
-            deleteResultMessage = dmm("생년월일 8자리를 정확히 입력해주세요.");
+            deleteResultMessage = Localize("생년월일 8자리를 정확히 입력해주세요.");
             return;
         }
         // Age in whole years. For someone whose 16th birthday is tomorrow, the year difference is
@@ -699,7 +699,7 @@ public partial class MainGame : Game
         string text = BK();
         if (text.Length == 0)
         {
-            deleteResultMessage = dmm("기기 저장소에 접근할 수 없습니다.");
+            deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
         cya = new CancellationTokenSource();
@@ -758,7 +758,7 @@ public partial class MainGame : Game
         FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
         if (titleFonts != null)
         {
-            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.a())), dmm("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
+            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.a())), Localize("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
         }
     }
 
@@ -789,14 +789,14 @@ public partial class MainGame : Game
         }
         else if (cxw.Length > 0)
         {
-            ui.DrawTextCentered(dmm("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
             ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
             ui.DrawTextCentered(FormatCode(cxw), rectangle2, 26f, new Color(120, 220, 255));
             num7 += rectangle2.Height + ui.A(8f);
-            ui.DrawWrappedText(dmm("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
-            if (ui.TextButton(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), dmm("취소")))
+            ui.DrawWrappedText(Localize("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
+            if (ui.TextButton(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), Localize("취소")))
             {
                 cya?.Cancel();
                 cya = null;
@@ -806,20 +806,20 @@ public partial class MainGame : Game
         }
         else if (cyi)
         {
-            ui.DrawTextCentered(dmm("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
             num7 += ui.A(26f);
             ui.DrawWrappedText(A("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             num7 += ui.A(44f);
-            DrawTextInput(tagInput, ref isTagEdit, () => { }, x, num7, num6, dmm("생년월일 8자리 (예: 20100215)"), false, Placement.Custom);
+            DrawTextInput(tagInput, ref isTagEdit, () => { }, x, num7, num6, Localize("생년월일 8자리 (예: 20100215)"), false, Placement.Custom);
             int num9 = (num6 - ui.A(8f)) / 2;
             int y = rectangle.Bottom - num8 - ui.A(12f);
-            if (ui.TextButton(new Rectangle(x, y, num9, num8), dmm("뒤로")))
+            if (ui.TextButton(new Rectangle(x, y, num9, num8), Localize("뒤로")))
             {
                 CancelPendingInput();
                 cyi = false;
                 deleteResultMessage = null;
             }
-            if (ui.TextButton(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), dmm("시작하기")))
+            if (ui.TextButton(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), Localize("시작하기")))
             {
                 SubmitBirthDate();
             }
@@ -827,36 +827,36 @@ public partial class MainGame : Game
         else
         {
             num7 += ui.A(4f);
-            ui.DrawTextCentered(dmm("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
             num7 += ui.A(32f);
-            num7 = DrawTextInput(titleInput, ref isPanelOpen2, StopDragging, x, num7, num6, dmm("이메일 또는 아이디"), false, Placement.Default);
-            num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, dmm("비밀번호"), true, Placement.Default);
+            num7 = DrawTextInput(titleInput, ref isPanelOpen2, StopDragging, x, num7, num6, Localize("이메일 또는 아이디"), false, Placement.Default);
+            num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, Localize("비밀번호"), true, Placement.Default);
             if (!IsMobilePlatform())
             {
-                if (ui.Toggle(new Rectangle(x, num7, num6, ui.A(32f)), dmm("자동 로그인 (공용 PC에선 해제)"), AutoLoginOn, 13f))
+                if (ui.Toggle(new Rectangle(x, num7, num6, ui.A(32f)), Localize("자동 로그인 (공용 PC에선 해제)"), AutoLoginOn, 13f))
                 {
                     AutoLoginOn = !AutoLoginOn;
                 }
                 num7 += ui.A(42f);
             }
-            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), cyf ? dmm("로그인 중...") : dmm("로그인")))
+            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), cyf ? Localize("로그인 중...") : Localize("로그인")))
             {
                 TryStartLogin();
             }
             num7 += num8 + ui.A(14f);
-            if (ui.TextButton(new Rectangle(x, num7, num6, num8), dmm("소셜·웹으로 로그인")))
+            if (ui.TextButton(new Rectangle(x, num7, num6, num8), Localize("소셜·웹으로 로그인")))
             {
                 CancelPendingInput();
                 StartSocialLogin();
             }
             num7 += num8 + ui.A(8f);
-            if (ui.TextButton(new Rectangle(x, num7, num6, num8), dmm("회원가입")))
+            if (ui.TextButton(new Rectangle(x, num7, num6, num8), Localize("회원가입")))
             {
                 CancelPendingInput();
                 StartSocialLogin(register: true);
             }
             num7 += num8 + ui.A(8f);
-            if (ui.TextButton(new Rectangle(x + num6 / 4, num7, num6 / 2, ui.A(30f)), dmm("게스트로 시작"), 13f))
+            if (ui.TextButton(new Rectangle(x + num6 / 4, num7, num6 / 2, ui.A(30f)), Localize("게스트로 시작"), 13f))
             {
                 CancelPendingInput();
                 // The guest start goes straight in only with a saved device and no underage

@@ -203,7 +203,7 @@ public partial class MainGame : Game
             selectedFriend = friend;
         }
         x -= noteWidth + ui.A(6f);
-        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, noteWidth, buttonHeight), dmm("쪽지"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, noteWidth, buttonHeight), Localize("쪽지"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             this.SelectPeer(friend.UserNumber, friend.Name, true);
         }
@@ -219,13 +219,13 @@ public partial class MainGame : Game
         var x = rectangle.Right - ui.A(8f) - buttonWidth;
         // Same right-to-left layout as the friend row, and both buttons need IsPointerInRow as
         // well as the click.
-        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("교환"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), Localize("교환"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             // Does nothing when there is no gameSession.
             gameSession?.TradeWith(entry.SourceIndex);
         }
         x -= buttonWidth + ui.A(6f);
-        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), dmm("친구"), 12f) && IsPointerInRow(ref row, ref hit))
+        if (ui.TextButton(new Rectangle(x, rectangle.Y + (row.Height - buttonHeight) / 2, buttonWidth, buttonHeight), Localize("친구"), 12f) && IsPointerInRow(ref row, ref hit))
         {
             gameSession?.FriendWith(entry.SourceIndex);
         }

@@ -47,7 +47,7 @@ public partial class MainGame : Game
 		if (activePurchaseId != 0L && Environment.TickCount64 - activePurchaseId > 15000L)
 		{
 			activePurchaseId = 0L;
-			purchaseError = dmm("처리 결과를 확인하지 못했어요. 창을 다시 열어 꾸밈과 다이아를 확인해 주세요");
+			purchaseError = Localize("처리 결과를 확인하지 못했어요. 창을 다시 열어 꾸밈과 다이아를 확인해 주세요");
 			purchaseSucceeded = false;
 		}
 		int width = Math.Min(ui.A(400f), viewport.Width - ui.A(16f));
@@ -64,7 +64,7 @@ public partial class MainGame : Game
 		TryDragPanel("nameshop", 96, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)));
 		int left = bounds.X + ui.A(12f);
 		int contentWidth = width - ui.A(24f);
-		ui.DrawTextCentered(dmm("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, x.fhh);
+		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, x.fhh);
 		int top = bounds.Y + ui.A(38f);
 		// A decoration counts only when it has a name and has not yet expired.
 		bool hasDecoration = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
@@ -72,7 +72,7 @@ public partial class MainGame : Game
 		Color fmt = new Color(170, 182, 198);
 		if (isLockedByAdmin)
 		{
-			text = dmm("운영자가 지정한 꾸밈을 쓰고 있어요 (구매할 수 없어요)");
+			text = Localize("운영자가 지정한 꾸밈을 쓰고 있어요 (구매할 수 없어요)");
 			fmt = new Color(255, 214, 90);
 		}
 		else if (hasDecoration)
@@ -92,7 +92,7 @@ public partial class MainGame : Game
 		}
 		else
 		{
-			text = dmm("지금 꾸밈: 없음");
+			text = Localize("지금 꾸밈: 없음");
 		}
 		ui.DrawText(text, new Vector2(left, top), 12f, fmt);
 		top += ui.A(19f);
@@ -107,7 +107,7 @@ public partial class MainGame : Game
 		int contentHeight = shopItems.Count * rowHeight;
 		if (shopItems.Count == 0)
 		{
-			string emptyText = (IsOnline() ? (hasPendingPurchase ? dmm("지금은 살 수 있는 꾸밈이 없어요") : dmm("불러오는 중…")) : dmm("연결 중…"));
+			string emptyText = (IsOnline() ? (hasPendingPurchase ? Localize("지금은 살 수 있는 꾸밈이 없어요") : Localize("불러오는 중…")) : Localize("연결 중…"));
 			ui.DrawTextCentered(emptyText, new Rectangle(listBounds.X, listBounds.Y + ui.A(16f), listBounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else
@@ -116,7 +116,7 @@ public partial class MainGame : Game
 			Rectangle result = ui.BeginClip(listBounds);
 			FontSystem nameFontSystem = fallbackFontSystem ?? fontSystem;
 			SpriteFontBase spriteFontBase = nameFontSystem?.GetFont(Math.Max(14, ui.A(15f)));
-			string previewName = ((nickname.Length > 0) ? nickname : dmm("닉네임"));
+			string previewName = ((nickname.Length > 0) ? nickname : Localize("닉네임"));
 			float outline = Math.Max(1f, ui.A(1f));
 			int buttonGap = ui.A(6f);
 			// Each price button gets half of what is left after 140 units for the text, clamped to
@@ -160,11 +160,11 @@ public partial class MainGame : Game
 				}
 				// ModeNames is indexed from 1. A value of 0 or one past the array end gives no
 				// mode suffix instead of throwing.
-				string modeName = ((item.Tier <= 0 || item.Tier > ModeNames.Length) ? "" : dmm(ModeNames[item.Tier - 1]));
+				string modeName = ((item.Tier <= 0 || item.Tier > ModeNames.Length) ? "" : Localize(ModeNames[item.Tier - 1]));
 				string caption = ((modeName.Length <= 0) ? item.Name : (item.Name + " · " + modeName));
 				if (isEquipped)
 				{
-					caption = caption + " · " + dmm("사용 중");
+					caption = caption + " · " + Localize("사용 중");
 				}
 				ui.DrawText(caption, new Vector2(textLeft, rectangle.Bottom - ui.A(21f)), 11f, isEquipped ? new Color(255, 214, 90) : new Color(170, 182, 198));
 				for (int tier = 0; tier < 2; tier++)
@@ -203,7 +203,7 @@ public partial class MainGame : Game
 		}
 		if (messageHeight > 0)
 		{
-			string message = ((activePurchaseId != 0L) ? dmm("처리하고 있어요…") : ((purchaseError.Length > 0) ? purchaseError : dmm("닉네임 꾸밈은 조이톡 계정 등록 후 살 수 있어요 (설정 → 계정 등록)")));
+			string message = ((activePurchaseId != 0L) ? Localize("처리하고 있어요…") : ((purchaseError.Length > 0) ? purchaseError : Localize("닉네임 꾸밈은 조이톡 계정 등록 후 살 수 있어요 (설정 → 계정 등록)")));
 			// purchaseError also carries the success text, and it shows green only when
 			// purchaseSucceeded is set. The in-flight state has the highest priority, then the
 			// stored text, then the account registration hint.
@@ -213,11 +213,11 @@ public partial class MainGame : Game
 		int halfWidth = (contentWidth - ui.A(8f)) / 2;
 		int y = bounds.Bottom - buttonHeight - ui.A(10f);
 		// The buttons are drawn even while input is blocked, but their clicks are ignored.
-		if (ui.TextButton(new Rectangle(left, y, halfWidth, buttonHeight), dmm("닫기"), 15f) && !blockInput)
+		if (ui.TextButton(new Rectangle(left, y, halfWidth, buttonHeight), Localize("닫기"), 15f) && !blockInput)
 		{
 			CloseShop();
 		}
-		if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), y, contentWidth - halfWidth - ui.A(8f), buttonHeight), dmm("다이아 충전"), 15f) && !blockInput)
+		if (ui.TextButton(new Rectangle(left + halfWidth + ui.A(8f), y, contentWidth - halfWidth - ui.A(8f), buttonHeight), Localize("다이아 충전"), 15f) && !blockInput)
 		{
 			BeginPurchaseFlow();
 		}
@@ -404,8 +404,8 @@ public partial class MainGame : Game
 		int height = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
 		Rectangle rectangle = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DrawDefaultPanel(rectangle);
-		ui.DrawTextCentered(dmm("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, x.fhh);
-		ui.DrawTextCentered(dmm("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
+		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, x.fhh);
+		ui.DrawTextCentered(Localize("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
 		int left = rectangle.X + ui.A(14f);
 		int contentWidth = width - ui.A(28f);
 		int buttonHeight = ui.A(40f);
@@ -413,7 +413,7 @@ public partial class MainGame : Game
 		int rowHeight = ui.A(74f);
 		if (chatLines2.Count == 0)
 		{
-			string text = (IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"));
+			string text = (IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"));
 			ui.DrawTextCentered(text, new Rectangle(bounds.X, bounds.Y + ui.A(20f), bounds.Width, ui.A(20f)), 12f, new Color(180, 190, 204));
 		}
 		else
@@ -489,7 +489,7 @@ public partial class MainGame : Game
 		}
 		int y = rectangle.Bottom - buttonHeight - ui.A(12f);
 		int buttonWidth = (contentWidth - ui.A(10f)) / 2;
-		if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), dmm("닫기"), 15f))
+		if (ui.TextButton(new Rectangle(left, y, buttonWidth, buttonHeight), Localize("닫기"), 15f))
 		{
 			isQuestPanelOpen = false;
 			isConfirmingDismiss = false;
@@ -497,7 +497,7 @@ public partial class MainGame : Game
 		Rectangle dismissBounds = new Rectangle(left + buttonWidth + ui.A(10f), y, buttonWidth, buttonHeight);
 		// Dismissing takes two presses. The first only changes the label, and Close clears that
 		// armed state.
-		if (ui.TextButton(dismissBounds, isConfirmingDismiss ? dmm("정말 그만 볼까요?") : dmm("그만 보기"), 15f))
+		if (ui.TextButton(dismissBounds, isConfirmingDismiss ? Localize("정말 그만 볼까요?") : Localize("그만 보기"), 15f))
 		{
 			if (!isConfirmingDismiss)
 			{
@@ -509,7 +509,7 @@ public partial class MainGame : Game
 				isConfirmingDismiss = false;
 				isQuestPanelOpen = false;
 				isQuestsDismissed = true;
-				ShowNotification(dmm("새내기 과제를 더 이상 보지 않을게요"), null);
+				ShowNotification(Localize("새내기 과제를 더 이상 보지 않을게요"), null);
 			}
 		}
 		// The overlay is drawn last so it covers the panel and consumes the click that closes it.
@@ -548,7 +548,7 @@ public partial class MainGame : Game
 		Rectangle rectangle = new Rectangle((viewport.Width - imageWidth) / 2, (viewport.Height - captionHeight - imageHeight) / 2, imageWidth, imageHeight);
 		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), x.Premul(0, 0, 0, 160), ui.A(8f));
 		spriteBatch.Draw(texture2D, rectangle, Color.White);
-		ui.DrawTextCentered(dmm("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
+		ui.DrawTextCentered(Localize("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
 		if (clickPending && !ui.A())
 		{
 			joinCode = "";
@@ -686,15 +686,15 @@ public partial class MainGame : Game
 		switch (tutorialStep)
 		{
 		case 0:
-			return (dmm("바닥을 눌러서 걸어보세요"), dmm("가고 싶은 곳을 누르면 그리로 걸어가요."));
+			return (Localize("바닥을 눌러서 걸어보세요"), Localize("가고 싶은 곳을 누르면 그리로 걸어가요."));
 		case 1:
-			return (dmm("오른쪽 위 ≡ 를 눌러보세요"), dmm("아이템·직업·버스 창이 전부 여기 있어요."));
+			return (Localize("오른쪽 위 ≡ 를 눌러보세요"), Localize("아이템·직업·버스 창이 전부 여기 있어요."));
 		case 2:
-			return (dmm("아이콘을 꾸욱 눌러보세요"), dmm("자주 쓰는 것은 ≡ 아래에 남아 바로 열 수 있어요."));
+			return (Localize("아이콘을 꾸욱 눌러보세요"), Localize("자주 쓰는 것은 ≡ 아래에 남아 바로 열 수 있어요."));
 		case 3:
-			return (dmm("≡ 를 한 번 더 누르면 닫혀요"), dmm("창을 닫으면 다시 게임으로 돌아와요."));
+			return (Localize("≡ 를 한 번 더 누르면 닫혀요"), Localize("창을 닫으면 다시 게임으로 돌아와요."));
 		default:
-			return (dmm("왼쪽 위 [새내기 과제] 를 눌러보세요"), dmm("무엇부터 하면 되는지 여기에 적혀 있어요."));
+			return (Localize("왼쪽 위 [새내기 과제] 를 눌러보세요"), Localize("무엇부터 하면 되는지 여기에 적혀 있어요."));
 		}
 	}
 

@@ -41,7 +41,7 @@ namespace Canvas {
 			var panel = new Rectangle((int)origin.X, (int)origin.Y, panelWidth, panelHeight);
 			ui.DrawDefaultPanel(panel);
 			TryDragPanel("recolor", 60, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-			ui.DrawTextCentered(dmm("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
 			int gridX = panel.X + padding, gridY = panel.Y + headerHeight;
 			var grid = new Rectangle(gridX, gridY, gridWidth, gridHeight);
 			ui.ScrollArea(60000, grid, (float)contentHeight, ref scrollOffset7);
@@ -62,10 +62,10 @@ namespace Canvas {
 				var inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
 				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
 				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
-				if (item.Location == "worn") ui.DrawText(dmm("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
+				if (item.Location == "worn") ui.DrawText(Localize("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
 				if (hovered && !busy && clickPending && !ui.A() && !isLocked) { ApplySnapshot(item); clickPending = false; }
 			}
-			if (count == 0) ui.DrawTextCentered(dmm("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
+			if (count == 0) ui.DrawTextCentered(Localize("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
 			ui.EndClip(clip);
 			// gallery scroll rail
 			float maxScroll = MathF.Max(0f, (float)(contentHeight - grid.Height));
@@ -86,19 +86,19 @@ namespace Canvas {
 				ui.DrawText(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
 				int remaining = Math.Max(0, selected.Durability);
 				ui.DrawText(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
-			} else ui.DrawTextCentered(dmm("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
+			} else ui.DrawTextCentered(Localize("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
 			int buttonY = panel.Bottom - buttonHeight - ui.A(12f), buttonWidth = (gridWidth - ui.A(10f)) / 2;
 			bool locked = isLocked;
-			if (ui.TextButton(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), dmm("뒤로"), 15f) && !locked) StopSession();
+			if (ui.TextButton(new Rectangle(gridX, buttonY, buttonWidth, buttonHeight), Localize("뒤로"), 15f) && !locked) StopSession();
 			bool canRepair = selected != null && selected.Durability > 0 && recolorModel != null && !locked;
-			if (ui.TextButton(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), dmm("수선하기"), 15f) && !locked) {
+			if (ui.TextButton(new Rectangle(gridX + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("수선하기"), 15f) && !locked) {
 				// With no repairs left, pressing the button still gives feedback even though a
 				// repair is not allowed.
-				if (selected != null && selected.Durability <= 0) ShowNotification(dmm("더 이상 수선할 수 없어요"), null);
+				if (selected != null && selected.Durability <= 0) ShowNotification(Localize("더 이상 수선할 수 없어요"), null);
 				else if (canRepair && IsOnline()) {
 					string state = BuildStateJson();
 					// An empty state means every part was deleted, so nothing is sent.
-					if (state.Length == 0) ShowNotification(dmm("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
+					if (state.Length == 0) ShowNotification(Localize("남길 부위가 없어요 — 색상 버튼으로 부위를 되살려 주세요"), null);
 					else { gameSession.RepairItem(selected.Id, state); StopSession(); }
 				}
 			}
@@ -115,8 +115,8 @@ namespace Canvas {
 				rowY += rowHeight + ui.A(6f);
 			}
 			int halfWidth = (sideWidth - ui.A(6f)) / 2;
-			if (ui.TextButton(new Rectangle(sideX, rowY, halfWidth, rowHeight), dmm("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
-			if (ui.TextButton(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), dmm("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.SetSlot(slotIndex, 0); recolorModel.ClearSlot(slotIndex); lastMoveTick = 0; }
+			if (ui.TextButton(new Rectangle(sideX, rowY, halfWidth, rowHeight), Localize("색상"), 13f) && slotIndex >= 0 && !locked) OpenColorDialog(slotIndex);
+			if (ui.TextButton(new Rectangle(sideX + halfWidth + ui.A(6f), rowY, halfWidth, rowHeight), Localize("삭제"), 13f) && slotIndex >= 0 && recolorModel != null && !locked) { recolorModel.SetSlot(slotIndex, 0); recolorModel.ClearSlot(slotIndex); lastMoveTick = 0; }
 		}
 
 		private int CurrentSlot() {
@@ -146,7 +146,7 @@ namespace Canvas {
 			uint color = ((uint)rgb.Item1 << 16) | ((uint)rgb.Item2 << 8) | rgb.Item3;
 			Action<uint> applyColor = value => { parts.SetColor(slot, (byte)(value >> 16), (byte)(value >> 8), (byte)value); parts.SetOffsets(slot, partOffset.Item1, partOffset.Item2); parts.SetSlot(slot, priority); };
 			// Cancelling restores the original color, offset and priority together.
-			OpenColorPicker(dmm("부위 색상"), color, applyColor, applyColor, () => { if (originalColor is { } o) parts.SetColor(slot, o.r, o.g, o.b); else parts.ClearSlot(slot); parts.SetOffsets(slot, partOffset.Item1, partOffset.Item2); parts.SetSlot(slot, priority); }, true, partOffset);
+			OpenColorPicker(Localize("부위 색상"), color, applyColor, applyColor, () => { if (originalColor is { } o) parts.SetColor(slot, o.r, o.g, o.b); else parts.ClearSlot(slot); parts.SetOffsets(slot, partOffset.Item1, partOffset.Item2); parts.SetSlot(slot, priority); }, true, partOffset);
 		}
 
 		internal static void AppendBoostJson(System.Text.StringBuilder sb, int index, (int, int) boost) {
@@ -182,7 +182,7 @@ namespace Canvas {
 			ui.RoundRect(bounds, UiRenderer.Steel(70), ui.A(8f));
 			ui.RoundGradient(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
 			hasPreview = false;
-			if (recolorModel == null || layers == null || bmq == null) { ui.DrawTextCentered(dmm("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
+			if (recolorModel == null || layers == null || bmq == null) { ui.DrawTextCentered(Localize("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
 			uint bodyId = (uint)recolorModel.StateKey();
 			bool flag = recolorModel.IsActive();
 			// If the chosen variant has no frames, variant 2 is tried.
@@ -278,13 +278,13 @@ namespace Canvas {
 
 		// the big action button reads per phase
 		private string GetJobTimeLabel(bool idle) {
-			if (idle || !HasActiveJob()) return dmm("정제");
-			if (activeJobId != -1) return dmm("정제기");
+			if (idle || !HasActiveJob()) return Localize("정제");
+			if (activeJobId != -1) return Localize("정제기");
 			long secondsLeft = jobEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			// 90000 s shows 1 day, 7200 s shows 2 hours, and anything under a minute shows 1
 			// minute.
 			string remaining = secondsLeft >= 86400 ? A("{0}일 남음", new object[] { secondsLeft / 86400 }) : secondsLeft >= 3600 ? A("{0}시간 남음", new object[] { secondsLeft / 3600 }) : A("{0}분 남음", new object[] { Math.Max(1L, secondsLeft / 60) });
-			return dmm("즉시 정제") + " · " + remaining;
+			return Localize("즉시 정제") + " · " + remaining;
 		}
 
 		/// <summary>

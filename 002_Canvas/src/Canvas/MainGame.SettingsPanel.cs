@@ -39,7 +39,7 @@ public partial class MainGame : Game
         if (!IsMobilePlatform())
         {
             bool followOs = displayScale <= 0f;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 배율: 윈도우 배율 따르기"), followOs, 16f))
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("화면 배율: 윈도우 배율 따르기"), followOs, 16f))
             {
                 // followOs holds the value from before the click. Leaving OS-follow snaps the
                 // window scale to quarter steps, so 1.3 gives round(5.2)/4 = 1.25. Returning
@@ -56,7 +56,7 @@ public partial class MainGame : Game
             if (displayScale > 0f)
             {
                 float zoomPercent = displayScale;
-                if (ui.Slider(32105, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("화면 배율"),
+                if (ui.Slider(32105, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), Localize("화면 배율"),
                     ref zoomPercent, 0.75f, 2.5f, FormatPercent(MathF.Round(zoomPercent * 4f) / 4f), 14f))
                 {
                     // The slider moves freely, but only quarter steps are stored. The label
@@ -67,21 +67,21 @@ public partial class MainGame : Game
                 y += rowH + gap;
             }
         }
-        settingsChanged |= ui.Slider(32101, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("UI 크기"), ref uiScale, 0.8f, 1.3f, FormatPercent(uiScale), 14f);
+        settingsChanged |= ui.Slider(32101, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), Localize("UI 크기"), ref uiScale, 0.8f, 1.3f, FormatPercent(uiScale), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32102, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("배경음 볼륨"), ref bgmVolume, 0f, 1f, FormatPercent(bgmVolume), 14f);
+        settingsChanged |= ui.Slider(32102, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), Localize("배경음 볼륨"), ref bgmVolume, 0f, 1f, FormatPercent(bgmVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("효과음 볼륨"), ref sfxVolume, 0f, 1f, FormatPercent(sfxVolume), 14f);
+        settingsChanged |= ui.Slider(32103, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), Localize("효과음 볼륨"), ref sfxVolume, 0f, 1f, FormatPercent(sfxVolume), 14f);
         y += rowH + gap;
-        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), T("채팅로그 투명도"), ref chatLogOpacity, 0.35f, 1f, FormatPercent(chatLogOpacity), 14f);
+        settingsChanged |= ui.Slider(32104, new Rectangle(boundsRect.X, y, boundsRect.Width, rowH), Localize("채팅로그 투명도"), ref chatLogOpacity, 0.35f, 1f, FormatPercent(chatLogOpacity), 14f);
         y += rowH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("방송국 음악 듣기"), broadcastMusicEnabled, 16f)) { broadcastMusicEnabled = !broadcastMusicEnabled; SyncVoicePlayback(); settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("방송국 음악 듣기"), broadcastMusicEnabled, 16f)) { broadcastMusicEnabled = !broadcastMusicEnabled; SyncVoicePlayback(); settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("다른 사람 마법요리 소리 듣기"), otherMagicSfxEnabled, 16f)) { otherMagicSfxEnabled = !otherMagicSfxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("마이크 송출 끄기"), micTransmitOff, 16f)) { micTransmitOff = !micTransmitOff; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("마이크 송출 끄기"), micTransmitOff, 16f)) { micTransmitOff = !micTransmitOff; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("보이스톡 버튼 숨기기"), voiceButtonHidden, 16f))
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("보이스톡 버튼 숨기기"), voiceButtonHidden, 16f))
         {
             voiceButtonHidden = !voiceButtonHidden;
             // Voice chat is only updated when the button is being hidden and a connection is live.
@@ -89,31 +89,31 @@ public partial class MainGame : Game
             settingsChanged = true;
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 버튼 가리기"), photoButtonHidden, 16f)) { photoButtonHidden = !photoButtonHidden; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("사진 버튼 가리기"), photoButtonHidden, 16f)) { photoButtonHidden = !photoButtonHidden; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("조작 버튼 왼쪽 배치"), mirrored, 16f)) { mirrored = !mirrored; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("조작 버튼 왼쪽 배치"), mirrored, 16f)) { mirrored = !mirrored; settingsChanged = true; }
         if (IsMobilePlatform())
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("상단 상태 표시"), showMobileStatusHud, 16f)) { showMobileStatusHud = !showMobileStatusHud; settingsChanged = true; }
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("상단 상태 표시"), showMobileStatusHud, 16f)) { showMobileStatusHud = !showMobileStatusHud; settingsChanged = true; }
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 항상 켜짐"), keepScreenOn, 16f)) { keepScreenOn = !keepScreenOn; onFocusChanged?.Invoke(keepScreenOn); settingsChanged = true; }
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("화면 항상 켜짐"), keepScreenOn, 16f)) { keepScreenOn = !keepScreenOn; onFocusChanged?.Invoke(keepScreenOn); settingsChanged = true; }
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("진동 효과"), vibrationEnabled, 16f))
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("진동 효과"), vibrationEnabled, 16f))
             {
                 vibrationEnabled = !vibrationEnabled;
                 if (vibrationEnabled) DispatchCommand(Severity.Trace);
                 settingsChanged = true;
             }
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("가상 조이스틱"), StickEnabled, 16f)) { StickEnabled = !StickEnabled; settingsChanged = true; }
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("가상 조이스틱"), StickEnabled, 16f)) { StickEnabled = !StickEnabled; settingsChanged = true; }
             y += toggleH + gap;
-            if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("UI 편집"), 15f)) BeginLayoutEdit();
+            if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), Localize("UI 편집"), 15f)) BeginLayoutEdit();
         }
         else
         {
             y += toggleH + gap;
-            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("클래식 UI (조이톡2 배치)"), classicUi, 16f))
+            if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("클래식 UI (조이톡2 배치)"), classicUi, 16f))
             {
                 classicUi = !classicUi;
                 // Whichever way the toggle goes, an open Classic mode falls back to Home.
@@ -123,7 +123,7 @@ public partial class MainGame : Game
             if (OperatingSystem.IsWindows())
             {
                 y += toggleH + gap;
-                if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("제목 막대 숨기기"), titleBarHidden, 16f))
+                if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("제목 막대 숨기기"), titleBarHidden, 16f))
                 {
                     titleBarHidden = !titleBarHidden;
                     settingsChanged = true;
@@ -131,16 +131,16 @@ public partial class MainGame : Game
             }
         }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("사진 액자 모드"), photoFrameMode, 16f)) { photoFrameMode = !photoFrameMode; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("사진 액자 모드"), photoFrameMode, 16f)) { photoFrameMode = !photoFrameMode; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("채팅 자동 번역"), autoTranslate, 16f)) { autoTranslate = !autoTranslate; gameSession?.SetAutoTranslate(autoTranslate); settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("채팅 자동 번역"), autoTranslate, 16f)) { autoTranslate = !autoTranslate; gameSession?.SetAutoTranslate(autoTranslate); settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("화면 효과 (틴트·블룸·조명)"), screenFxEnabled, 16f)) { screenFxEnabled = !screenFxEnabled; settingsChanged = true; }
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("화면 효과 (틴트·블룸·조명)"), screenFxEnabled, 16f)) { screenFxEnabled = !screenFxEnabled; settingsChanged = true; }
         y += toggleH + gap;
-        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), T("창 위치 기억"), rememberPanelPositions, 16f))
+        if (ui.Toggle(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH), Localize("창 위치 기억"), rememberPanelPositions, 16f))
             SetPanelMode(!rememberPanelPositions);
         y += toggleH + gap;
-        if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), T("창 위치 초기화"), 15f))
+        if (ui.Button(new Rectangle(boundsRect.X, y, boundsRect.Width, toggleH - ui.Sc(8f)), Localize("창 위치 초기화"), 15f))
             ResetPanels();
         ui.EndClip(scroll);
         ui.DrawScrollHint(boundsRect, contentH, scrollVelocity, elapsedTime);
@@ -159,12 +159,12 @@ public partial class MainGame : Game
             FlushSettings(true);
         }
         int half = (width - ui.Sc(10f)) / 2;
-        if (ui.Button(new Rectangle(left, bottomY, half, bottomH), T("뒤로"), 15f))
+        if (ui.Button(new Rectangle(left, bottomY, half, bottomH), Localize("뒤로"), 15f))
         {
             FlushSettings(true);
             isPaused2 = false;
         }
-        if (ui.Button(new Rectangle(left + half + ui.Sc(10f), bottomY, half, bottomH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(left + half + ui.Sc(10f), bottomY, half, bottomH), Localize("닫기"), 15f))
         {
             FlushSettings(true);
             currentMode = InputState.UpperA;
@@ -183,7 +183,7 @@ public partial class MainGame : Game
         ui.DrawPanel(rect, null);
         var header = new Rectangle(rect.X, rect.Y, rect.Width, ui.Sc(40f));
         TryDragPanel("bus", 10, header);
-        ui.DrawTextCentered(T("버스 — 어디로 갈까요?"), header, 18f, new Color(180, 220, 255));
+        ui.DrawTextCentered(Localize("버스 — 어디로 갈까요?"), header, 18f, new Color(180, 220, 255));
         RefreshServerThumbnails();
         var listRect = new Rectangle(rect.X + ui.Sc(12f), rect.Y + ui.Sc(48f), rect.Width - ui.Sc(24f), panelH - ui.Sc(48f) - ui.Sc(62f));
         // id is a grid index, and a negative value means nothing was picked.
@@ -195,7 +195,7 @@ public partial class MainGame : Game
             currentMode = InputState.UpperA;
         }
         int closeH = ui.Sc(44f);
-        if (ui.Button(new Rectangle(rect.X + ui.Sc(12f), rect.Bottom - closeH - ui.Sc(12f), rect.Width - ui.Sc(24f), closeH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(rect.X + ui.Sc(12f), rect.Bottom - closeH - ui.Sc(12f), rect.Width - ui.Sc(24f), closeH), Localize("닫기"), 15f))
             currentMode = InputState.UpperA;
     }
 
@@ -232,38 +232,38 @@ public partial class MainGame : Game
         drawing.Height = drawing.Bounds.X + ui.Sc(112f);
         drawing.Index = drawing.Bounds.Y + ui.Sc(58f);
         string level = gradeName.Length > 0
-            ? F("{0} {1}단계", new object[] { T(gradeName), Math.Max(1, gradeStep) })
+            ? F("{0} {1}단계", new object[] { Localize(gradeName), Math.Max(1, gradeStep) })
             : $"Lv.{gradeLevel}";
         // Stats show "-" unless avoidOverlap is set. The house address is always shown.
-        DrawLabelValueRow(T("시민등급"), avoidOverlap ? level : "-", Color.White, ref drawing);
-        DrawLabelValueRow(T("경험치"), avoidOverlap ? $"{expCurrent:#,##0} / {expMax:#,##0}" : "-", new Color(140, 205, 130), ref drawing);
-        DrawLabelValueRow(T("체력"), avoidOverlap ? $"{hpCurrent:#,##0} / {hpMax:#,##0}" : "-", new Color(239, 120, 116), ref drawing);
-        DrawLabelValueRow(T("집주소"), GetHouseLabel(), new Color(200, 220, 240), ref drawing);
-        DrawLabelValueRow(T("머니"), avoidOverlap ? $"{Balance:#,##0} BN" : "-", new Color(255, 210, 120), ref drawing);
+        DrawLabelValueRow(Localize("시민등급"), avoidOverlap ? level : "-", Color.White, ref drawing);
+        DrawLabelValueRow(Localize("경험치"), avoidOverlap ? $"{expCurrent:#,##0} / {expMax:#,##0}" : "-", new Color(140, 205, 130), ref drawing);
+        DrawLabelValueRow(Localize("체력"), avoidOverlap ? $"{hpCurrent:#,##0} / {hpMax:#,##0}" : "-", new Color(239, 120, 116), ref drawing);
+        DrawLabelValueRow(Localize("집주소"), GetHouseLabel(), new Color(200, 220, 240), ref drawing);
+        DrawLabelValueRow(Localize("머니"), avoidOverlap ? $"{Balance:#,##0} BN" : "-", new Color(255, 210, 120), ref drawing);
         // The y is read before DrawLabelValueRow advances Index, which keeps the charge button on
         // the diamond row.
         int chargeRowY = drawing.Index;
-        DrawLabelValueRow(T("다이아"), avoidOverlap ? $"{diamondBalance:#,##0}" : "-", new Color(150, 220, 255), ref drawing);
+        DrawLabelValueRow(Localize("다이아"), avoidOverlap ? $"{diamondBalance:#,##0}" : "-", new Color(150, 220, 255), ref drawing);
         var chargeButton = new Rectangle(drawing.Bounds.X + drawing.X11 - ui.Sc(72f), chargeRowY + ui.Sc(4f), ui.Sc(54f), drawing.Y11 - ui.Sc(12f));
-        if (ui.Button(chargeButton, T("충전"), 11f)) BeginPurchaseFlow();
+        if (ui.Button(chargeButton, Localize("충전"), 11f)) BeginPurchaseFlow();
         drawing.Index = drawing.Index + ui.Sc(6f);
-        ui.DrawText(T("가족"), new Vector2(drawing.Width, drawing.Index), 13f, UiRenderer.Cyan(255));
+        ui.DrawText(Localize("가족"), new Vector2(drawing.Width, drawing.Index), 13f, UiRenderer.Cyan(255));
         drawing.Index = drawing.Index + ui.Sc(22f);
         string spouse = currentFamily == null
-            ? T("미혼")
+            ? Localize("미혼")
             : (currentFamily.Name == nickname
                 ? currentFamily.Description
                 : currentFamily.Name);
-        ui.DrawText(string.Concat(F("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, Color.White);
+        ui.DrawText(string.Concat(F("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, Color.White);
         drawing.Index = drawing.Index + ui.Sc(20f);
         // Count > 0 implies currentFamily is non-null here.
-        string children = (currentFamily?.Tags.Count ?? 0) > 0 ? string.Join(", ", currentFamily!.Tags) : T("없음");
+        string children = (currentFamily?.Tags.Count ?? 0) > 0 ? string.Join(", ", currentFamily!.Tags) : Localize("없음");
         ui.DrawText(F("자녀 : {0}", new object[] { children }), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
         drawing.Index = drawing.Index + ui.Sc(20f);
         string parent = originFamily == null
-            ? T("없음")
+            ? Localize("없음")
             : string.Concat(originFamily.Name, " ♥ ", originFamily.Description);
-        ui.DrawText(string.Concat(F("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? T(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
+        ui.DrawText(string.Concat(F("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
         drawing.Index = drawing.Index + ui.Sc(20f);
 
         int actionX = drawing.Bounds.X + ui.Sc(20f), actionW = drawing.X11 - ui.Sc(40f);
@@ -281,12 +281,12 @@ public partial class MainGame : Game
                 ? new Rectangle(actionX + fwChat + ui.Sc(8f), drawing.Index + ui.Sc(2f), actionW - fwChat - ui.Sc(8f), ui.Sc(34f))
                 : new Rectangle(actionX, drawing.Index + ui.Sc(2f), actionW, ui.Sc(34f));
             // With else-if, at most one room opens per frame.
-            if (currentFamilyActive && ui.Button(currentFamilyRect, T("현가족방 가기"), 15f))
+            if (currentFamilyActive && ui.Button(currentFamilyRect, Localize("현가족방 가기"), 15f))
             {
                 gameSession?.OpenFamilyRoom(false);
                 currentMode = InputState.UpperA;
             }
-            else if (originFamilyActive && ui.Button(originFamilyRect, T("원가족방 가기"), 15f))
+            else if (originFamilyActive && ui.Button(originFamilyRect, Localize("원가족방 가기"), 15f))
             {
                 gameSession?.OpenFamilyRoom(true);
                 currentMode = InputState.UpperA;
@@ -296,16 +296,16 @@ public partial class MainGame : Game
         int actionW2 = (actionW - ui.Sc(8f)) / 2;
         // This row sits two button heights plus 22 above the bottom. The close button sits one
         // height plus 14 above it, leaving an 8 px gap.
-        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW2, actionBtnH), T("어워드"), 15f))
+        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW2, actionBtnH), Localize("어워드"), 15f))
         {
             OpenAwards();
         }
-        else if (ui.Button(new Rectangle(actionX + actionW2 + ui.Sc(8f), drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW - actionW2 - ui.Sc(8f), actionBtnH), T("닉네임 꾸밈"), 15f))
+        else if (ui.Button(new Rectangle(actionX + actionW2 + ui.Sc(8f), drawing.Bounds.Bottom - actionBtnH * 2 - ui.Sc(22f), actionW - actionW2 - ui.Sc(8f), actionBtnH), Localize("닉네임 꾸밈"), 15f))
         {
             currentMode = InputState.UpperA;
             OpenShop();
         }
-        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH - ui.Sc(14f), actionW, actionBtnH), T("닫기"), 15f))
+        if (ui.Button(new Rectangle(actionX, drawing.Bounds.Bottom - actionBtnH - ui.Sc(14f), actionW, actionBtnH), Localize("닫기"), 15f))
             currentMode = InputState.UpperA;
     }
 
@@ -315,11 +315,11 @@ public partial class MainGame : Game
         var rect = new Rectangle((vp.Width - panelW) / 2, (vp.Height - panelH) / 2, panelW, panelH);
         ui.DrawDefaultPanel(rect);
         ui.DrawTextCentered(title, new Rectangle(rect.X, rect.Y + ui.Sc(26f), panelW, ui.Sc(30f)), 20f, UiRenderer.flf);
-        ui.DrawTextCentered(T("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Sc(74f), panelW, ui.Sc(26f)), 15f, new Color(185, 198, 214));
+        ui.DrawTextCentered(Localize("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Sc(74f), panelW, ui.Sc(26f)), 15f, new Color(185, 198, 214));
         int buttonH = ui.Sc(44f);
         int pad = rect.X + ui.Sc(20f);
         int innerW = panelW - ui.Sc(40f);
-        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Sc(16f), innerW, buttonH), T("닫기"), 15f)) currentMode = InputState.UpperA;
+        if (ui.Button(new Rectangle(pad, rect.Bottom - buttonH - ui.Sc(16f), innerW, buttonH), Localize("닫기"), 15f)) currentMode = InputState.UpperA;
     }
 
     private static float GetClassicOffset() => !IsMobilePlatform() ? Opacity : 0f;
@@ -585,7 +585,7 @@ public partial class MainGame : Game
         if (!skipNotice && pageIndex == 0 && purchase.Section.weightGrams > 0 && purchase.Section.modelName == "r" && purchase.Section.stackSize == 142)
         {
             ShowMessage(F("{0} · {1}일 이용권\n지금 이 캐릭터에 등록되고, 다른 캐릭터로 옮길 수 없어요.\n즉시 정제로 만든 물건은 귀속이라 교환·좌판·다른 캐릭터에게 주기가 안 돼요.\n구입할까요?",
-                new object[] { purchase.Section.iconName, purchase.Section.weightGrams }), T("구입"), purchase.Show);
+                new object[] { purchase.Section.iconName, purchase.Section.weightGrams }), Localize("구입"), purchase.Show);
             return;
         }
         // A count below 1 is priced as 1. A total of 1,000,000 BN or more needs a confirm step
@@ -595,7 +595,7 @@ public partial class MainGame : Game
         {
             string price = currentLanguage == "ko" ? $"{total:N0} BN ({FormatMoney(total)})" : $"{total:N0} BN";
             string label = purchase.Index > 1 ? $"{purchase.Section.iconName} x{purchase.Index}" : purchase.Section.iconName;
-            ShowMessage(F("{0}\n{1}\n이 금액으로 구입할까요?", new object[] { label, price }), T("구입"), purchase.Hide);
+            ShowMessage(F("{0}\n{1}\n이 금액으로 구입할까요?", new object[] { label, price }), Localize("구입"), purchase.Hide);
             return;
         }
         // The start time is set before the request, so CheckPendingOperations times out from this
@@ -619,7 +619,7 @@ public partial class MainGame : Game
         // left waiting.
         if (IsSendingMail() || !IsOnline())
         {
-            ShowNotification(T(IsSendingMail() ? "쪽지를 전송하고 있어요" : "연결을 확인한 뒤 다시 보내주세요"), null);
+            ShowNotification(Localize(IsSendingMail() ? "쪽지를 전송하고 있어요" : "연결을 확인한 뒤 다시 보내주세요"), null);
             onDone(false);
             return;
         }
@@ -654,7 +654,7 @@ public partial class MainGame : Game
             pendingPurchaseRequest = 0L;
             chargeStartedAt = 0L;
             resyncPending = true;
-            ShowNotification(T("처리 결과를 확인하지 못했어요. 연결되면 보유 아이템과 잔액을 다시 확인할게요."), null);
+            ShowNotification(Localize("처리 결과를 확인하지 못했어요. 연결되면 보유 아이템과 잔액을 다시 확인할게요."), null);
         }
         // The resync waits for a connection, and it refreshes the shop view only when the shop is
         // open.
@@ -676,7 +676,7 @@ public partial class MainGame : Game
         {
             CompleteSend(false);
             mailResyncPending = true;
-            ShowNotification(T("전송 결과를 확인하지 못했어요. 쪽지함을 확인한 뒤 다시 보내주세요. 작성한 내용은 보관했어요."), null);
+            ShowNotification(Localize("전송 결과를 확인하지 못했어요. 쪽지함을 확인한 뒤 다시 보내주세요. 작성한 내용은 보관했어요."), null);
         }
         if (mailResyncPending && IsOnline())
         {

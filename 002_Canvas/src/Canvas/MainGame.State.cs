@@ -226,9 +226,9 @@ public partial class MainGame : Game {
         var banner = new Rectangle(frame.X + ui.A(6f), frame.Y + ui.A(4f), frame.Width - ui.A(54f), ui.A(30f));
         ui.RoundRect(banner, tint, ui.A(6f));
         var secondsLeft = Math.Max(1, (int) MathF.Ceiling(gaugeCharge));
-        var message = isGaugeActive ? dmm("손을 떼야 다시 시작해요") : dmm("잠깐! 손을 떼고 기다려 주세요");
+        var message = isGaugeActive ? Localize("손을 떼야 다시 시작해요") : Localize("잠깐! 손을 떼고 기다려 주세요");
         if (waiting) {
-            ui.DrawTextCentered(dmm("이제 눌러서 이어 하세요"), banner, 15f, new Color(10, 40, 10));
+            ui.DrawTextCentered(Localize("이제 눌러서 이어 하세요"), banner, 15f, new Color(10, 40, 10));
             return;
         }
         ui.DrawTextCentered($"{message}  {secondsLeft}", banner, 15f, isGaugeActive ? Color.White : new Color(40, 28, 0));
@@ -391,20 +391,20 @@ public partial class MainGame : Game {
         }
     }
     private static void ListJobDescriptions() {
-        dmm("주스리 (노랑꽃 10개)");
-        dmm("자브리 (파랑꽃 10개)");
-        dmm("캐리 (빨강꽃 10개)");
-        dmm("식장이 (아까비깡 10개)");
-        dmm("의장이 (아까비깡 10개)");
-        dmm("주장이 (아까비깡 10개)");
-        dmm("거래사 (10만삥 필요)");
-        dmm("땅에서 씨앗, 버섯, 열매, 땅의요정석을 줍는 직업이에요. 음식의 원료를 채집해요.");
-        dmm("요정을 잡아 가루, 깃털, 고치, 바람의요정석을 얻는 직업이에요. 옷의 원료를 얻어요.");
-        dmm("바위에서 돌, 철광석, 금광석, 불의요정석을 캐는 직업이에요. 가전제품의 원료를 캐요.");
-        dmm("HP를 채워주는 음식을 만드는 직업이에요. 주스리의 재료를 사용해요.");
-        dmm("시민들이 입는 옷을 만드는 직업이에요. 자브리의 재료를 사용해요.");
-        dmm("가전제품을 만드는 직업이에요. 캐리의 재료를 사용해요.");
-        dmm("좌판을 펴고 각종 아이템을 사고 팔 수 있는 직업이에요.");
+        Localize("주스리 (노랑꽃 10개)");
+        Localize("자브리 (파랑꽃 10개)");
+        Localize("캐리 (빨강꽃 10개)");
+        Localize("식장이 (아까비깡 10개)");
+        Localize("의장이 (아까비깡 10개)");
+        Localize("주장이 (아까비깡 10개)");
+        Localize("거래사 (10만삥 필요)");
+        Localize("땅에서 씨앗, 버섯, 열매, 땅의요정석을 줍는 직업이에요. 음식의 원료를 채집해요.");
+        Localize("요정을 잡아 가루, 깃털, 고치, 바람의요정석을 얻는 직업이에요. 옷의 원료를 얻어요.");
+        Localize("바위에서 돌, 철광석, 금광석, 불의요정석을 캐는 직업이에요. 가전제품의 원료를 캐요.");
+        Localize("HP를 채워주는 음식을 만드는 직업이에요. 주스리의 재료를 사용해요.");
+        Localize("시민들이 입는 옷을 만드는 직업이에요. 자브리의 재료를 사용해요.");
+        Localize("가전제품을 만드는 직업이에요. 캐리의 재료를 사용해요.");
+        Localize("좌판을 펴고 각종 아이템을 사고 팔 수 있는 직업이에요.");
     }
 
     private List<string> GetDisappearingJobs(int jobId) {
@@ -415,7 +415,7 @@ public partial class MainGame : Game {
             if (entry.strength != jobId && entry.stamina < 4) {
                 var definition = JobDefinitions.FirstOrDefault(candidate => candidate.GetId() == entry.strength);
                 if (definition is not null) {
-                    names.Add(dmm(definition.GetName()));
+                    names.Add(Localize(definition.GetName()));
                 }
             }
         }
@@ -429,7 +429,7 @@ public partial class MainGame : Game {
             gameSession?.ChangeJob(jobId);
             return;
         }
-        ShowMessage(A("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), dmm("변경"), () => gameSession?.ChangeJob(jobId));
+        ShowMessage(A("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), Localize("변경"), () => gameSession?.ChangeJob(jobId));
     }
 
     private void DrawJobAgency(Viewport viewport) {
@@ -445,7 +445,7 @@ public partial class MainGame : Game {
         ui.DrawDefaultPanel(panel);
         var left = panel.X + ui.A(14f);
         var contentWidth = panelWidth - ui.A(28f);
-        ui.DrawTextCentered(dmm("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, x.fhh);
+        ui.DrawTextCentered(Localize("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, x.fhh);
         var top = panel.Y + ui.A(42f);
         var tabWidth = (contentWidth - ui.A(16f)) / 3;
         for (var tier = 1; tier <= 3; tier++) {
@@ -472,19 +472,19 @@ public partial class MainGame : Game {
                 }
                 var textLeft = row.X + ui.A(56f);
                 var buttonLeft = row.Right - ui.A(96f);
-                ui.DrawText(dmm(info.Title()), new Vector2(textLeft, row.Y + ui.A(8f)), 14f, info.TitleColor());
-                ui.DrawWrappedText(dmm(info.Description()), new Rectangle(textLeft, row.Y + ui.A(30f), buttonLeft - textLeft - ui.A(6f), row.Height - ui.A(34f)), 10f, new Color(200, 208, 218));
+                ui.DrawText(Localize(info.Title()), new Vector2(textLeft, row.Y + ui.A(8f)), 14f, info.TitleColor());
+                ui.DrawWrappedText(Localize(info.Description()), new Rectangle(textLeft, row.Y + ui.A(30f), buttonLeft - textLeft - ui.A(6f), row.Height - ui.A(34f)), 10f, new Color(200, 208, 218));
                 var button = new Rectangle(buttonLeft, row.Y + ui.A(16f), ui.A(86f), ui.A(34f));
                 if (owned) {
-                    ui.DrawTextCentered(dmm("보유중"), button, 12f, new Color(150, 160, 175));
-                } else if (ui.TextButton(button, dmm("직업 얻기"), 12f)) {
+                    ui.DrawTextCentered(Localize("보유중"), button, 12f, new Color(150, 160, 175));
+                } else if (ui.TextButton(button, Localize("직업 얻기"), 12f)) {
                     ConfirmJobChange(info.Id());
                 }
                 top += ui.A(72f);
             }
         }
         var closeHeight = ui.A(36f);
-        if (ui.TextButton(new Rectangle(left, panel.Bottom - closeHeight - ui.A(10f), contentWidth, closeHeight), dmm("닫기"), 15f)) {
+        if (ui.TextButton(new Rectangle(left, panel.Bottom - closeHeight - ui.A(10f), contentWidth, closeHeight), Localize("닫기"), 15f)) {
             isJobDialogOpen = false;
         }
     }
@@ -561,7 +561,7 @@ public partial class MainGame : Game {
                 if (hasStall) {
                     ManageStall();
                 } else {
-                    ShowNotification(dmm("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null);
+                    ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null);
                 }
                 break;
         }

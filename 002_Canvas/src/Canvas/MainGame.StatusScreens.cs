@@ -109,13 +109,13 @@ namespace Canvas
             float textY = hexRect.Y + ui.A(8f);
             if (isHexEditing)
             {
-                DrawTextField(hexInput, true, textX, textY, 15f, dmm("색 코드 (예: FF8800)"), new Color(140, 150, 164), hexRect);
+                DrawTextField(hexInput, true, textX, textY, 15f, Localize("색 코드 (예: FF8800)"), new Color(140, 150, 164), hexRect);
             }
             else
             {
                 // X6 always prints six hex digits, zero-padded.
                 ui.DrawText($"#{colorValue:X6}", new Vector2(textX, textY), 15f, Color.White);
-                ui.DrawText(dmm("코드 입력"), new Vector2(hexRect.Right - ui.A(70f), textY + ui.A(2f)), 11f, new Color(140, 150, 164));
+                ui.DrawText(Localize("코드 입력"), new Vector2(hexRect.Right - ui.A(70f), textY + ui.A(2f)), 11f, new Color(140, 150, 164));
             }
             if (clickPending && hovered)
             {
@@ -136,8 +136,8 @@ namespace Canvas
                 int sliderHeight = ui.A(44f);
                 float previousSaturation = saturationLevel;
                 float previousBrightness = brightnessLevel;
-                ui.Slider(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), dmm("채도"), ref saturationLevel, 0f, 200f, $"{BoostX}%", 13f);
-                ui.Slider(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), dmm("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY}%", 13f);
+                ui.Slider(7101, new Rectangle(left, sliderTop, innerWidth, sliderHeight), Localize("채도"), ref saturationLevel, 0f, 200f, $"{BoostX}%", 13f);
+                ui.Slider(7102, new Rectangle(left, sliderTop + sliderHeight + ui.A(4f), innerWidth, sliderHeight), Localize("명도 (100 넘으면 형광)"), ref brightnessLevel, 0f, 200f, $"{BoostY}%", 13f);
                 // The callback fires only when BoostX or BoostY differs from the rounded level
                 // from before the slider call, not on every sub-percent drag step.
                 if (BoostX != (int)MathF.Round(previousSaturation) || BoostY != (int)MathF.Round(previousBrightness))
@@ -212,7 +212,7 @@ namespace Canvas
             FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
             if (titleFonts != null)
             {
-                DrawCenteredText(titleFonts.GetFont((int)(34f * scale)), dmm("조이톡"), center + new Vector2(0f, 24f * scale), Color.White);
+                DrawCenteredText(titleFonts.GetFont((int)(34f * scale)), Localize("조이톡"), center + new Vector2(0f, 24f * scale), Color.White);
                 var progress = Cn();
                 if (progress.HasValue && fontSystem != null)
                 {
@@ -304,14 +304,14 @@ namespace Canvas
                 float fadeIn = Math.Clamp((1.8f - successFadeTimer) / 0.15f, 0f, 1f);
                 float fadeOut = Math.Clamp(successFadeTimer / 0.3f, 0f, 1f);
                 spriteBatch.Begin();
-                DrawToast(viewport, dmm("연결이 완료되었습니다"), MintGreen, 1f, MathF.Min(fadeIn, fadeOut));
+                DrawToast(viewport, Localize("연결이 완료되었습니다"), MintGreen, 1f, MathF.Min(fadeIn, fadeOut));
                 spriteBatch.End();
             }
             else if (isConnecting)
             {
                 float pulse = 0.42f + 0.58f * (float)((Math.Sin(elapsedTime * 5.2) + 1.0) * 0.5);
                 spriteBatch.Begin();
-                DrawToast(viewport, dmm("연결이 지연되고 있습니다…"), AmberSoft, pulse, 1f);
+                DrawToast(viewport, Localize("연결이 지연되고 있습니다…"), AmberSoft, pulse, 1f);
                 spriteBatch.End();
             }
         }
@@ -353,16 +353,16 @@ namespace Canvas
             float radius = 26f * scale;
             DrawNinePatchPanel(center.X - radius, center.Y - 62f * scale - radius, radius * 2f, radius * 2f, radius, new Color(232, 138, 96));
             DrawCenteredText(titleFonts.GetFont((int)(30f * scale)), "!", new Vector2(center.X, center.Y - 62f * scale), Color.White);
-            DrawCenteredText(titleFonts.GetFont((int)(26f * scale)), dmm("업데이트가 필요합니다"), center + new Vector2(0f, -6f * scale), Color.White);
+            DrawCenteredText(titleFonts.GetFont((int)(26f * scale)), Localize("업데이트가 필요합니다"), center + new Vector2(0f, -6f * scale), Color.White);
             if (fontSystem != null)
             {
-                DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), dmm("최신 버전으로 업데이트한 뒤 다시 실행해 주세요."), center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
+                DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), Localize("최신 버전으로 업데이트한 뒤 다시 실행해 주세요."), center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
                 string text = ((gameSession != null && gameSession.GetRequiredVersion() > 0.0) ? A("필요 버전 v{0:0.0#} · 내 버전 v{1:0.0#}", gameSession.GetRequiredVersion(), 1.0) : A("내 버전 v{0:0.0#}", 1.0));
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), text, center + new Vector2(0f, 56f * scale), new Color(150, 162, 178));
             }
             if (fontSystem != null)
             {
-                DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), IsMobilePlatform() ? dmm("스토어에서 업데이트할 수 있어요.") : "", center + new Vector2(0f, 78f * scale), new Color(150, 162, 178));
+                DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), IsMobilePlatform() ? Localize("스토어에서 업데이트할 수 있어요.") : "", center + new Vector2(0f, 78f * scale), new Color(150, 162, 178));
             }
         }
 
@@ -376,26 +376,26 @@ namespace Canvas
             float radius = 26f * scale;
             DrawNinePatchPanel(center.X - radius, center.Y - 62f * scale - radius, radius * 2f, radius * 2f, radius, new Color(214, 74, 74));
             DrawCenteredText(titleFonts.GetFont((int)(30f * scale)), "!", new Vector2(center.X, center.Y - 62f * scale), Color.White);
-            DrawCenteredText(titleFonts.GetFont((int)(26f * scale)), dmm("접속이 정지되었습니다"), center + new Vector2(0f, -6f * scale), Color.White);
+            DrawCenteredText(titleFonts.GetFont((int)(26f * scale)), Localize("접속이 정지되었습니다"), center + new Vector2(0f, -6f * scale), Color.White);
             if (fontSystem != null)
             {
                 string until = gameSession?.GetBanUntil() ?? "";
                 // An empty end time is shown as a permanent suspension.
-                string periodText = ((!string.IsNullOrEmpty(until)) ? A("{0} 까지 접속이 제한됩니다.", until) : dmm("영구 정지되었습니다."));
+                string periodText = ((!string.IsNullOrEmpty(until)) ? A("{0} 까지 접속이 제한됩니다.", until) : Localize("영구 정지되었습니다."));
                 DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), periodText, center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
                 string reasonText;
                 string reason = gameSession?.GetBanReason();
                 if (reason != null && reason.Length > 0)
                 {
-                    // The server-supplied reason is passed through dmm before display.
-                    reasonText = A("사유: {0}", dmm(reason));
+                    // The server-supplied reason is passed through Localize before display.
+                    reasonText = A("사유: {0}", Localize(reason));
                 }
                 else
                 {
-                    reasonText = dmm("부적절한 언행이 감지되어 정지되었습니다.");
+                    reasonText = Localize("부적절한 언행이 감지되어 정지되었습니다.");
                 }
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), reasonText, center + new Vector2(0f, 56f * scale), new Color(150, 162, 178));
-                DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), dmm("부당하다고 생각되면 운영팀에 문의해 주세요."), center + new Vector2(0f, 78f * scale), new Color(150, 162, 178));
+                DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), Localize("부당하다고 생각되면 운영팀에 문의해 주세요."), center + new Vector2(0f, 78f * scale), new Color(150, 162, 178));
                 double secondsLeft = gameSession?.GetBanSecondsLeft() ?? (-1.0);
                 if (secondsLeft >= 0.0)
                 {

@@ -18,8 +18,6 @@ namespace Canvas;
 public partial class MainGame : Game
 {
     private static string Localize(string s) => MapData.Localizer.Translate(s);
-    private static string dmm(string s) => Localize(s);
-    private static string T(string s) => Localize(s);
     private static string Tr(string s) => Localize(s);
     private static string UI(string s) => Localize(s);
     private static string AddName(string s) => Localize(s);
