@@ -70,7 +70,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.DrawText($"Lv.{petLevel}", new Vector2(textX, cell.Height + ui.A(28f)), 12f, new Color(150, 220, 150));
         var status = !isEgg ? Localize("알 상태") : isAdult ? Localize("고치 상태") : password;
         ui.DrawText(status, new Vector2(textX + ui.A(54f), cell.Height + ui.A(28f)), 12f, !isEgg ? new Color(255, 200, 100) : isAdult ? new Color(200, 150, 255) : new Color(150, 220, 170));
-        var owner = isOwned ? Localize("내 조이몬") : ownerName2.Length > 0 ? A("주인: {0}", ownerName2) : "";
+        var owner = isOwned ? Localize("내 조이몬") : ownerName2.Length > 0 ? LocalizeFormat("주인: {0}", ownerName2) : "";
         if (owner.Length > 0) ui.DrawText(owner, new Vector2(cell.X10 + contentWidth - ui.MeasureTextWidth(owner, 11f), cell.Height + ui.A(4f)), 11f, new Color(185, 198, 214));
         cell.Height += portrait + ui.A(4f);
 
@@ -155,7 +155,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         bagBounds = bounds; ui.DrawDefaultPanel(bounds);
         ui.DragHandle(72, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref bagOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.DrawTextCentered(A("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.fhh);
+        ui.DrawTextCentered(LocalizeFormat("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.fhh);
         var sectionY = bounds.Y + headerHeight;
         var bagX = left + ((innerWidth - ((3 * cellSize) + (2 * gap))) / 2);
         for (var slot = 0; slot < bagCapacity; slot++)
@@ -266,7 +266,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         y += cardHeight + ui.A(10f);
         DrawTitledBox(new Rectangle(left, y, innerWidth, ui.A(32f)), Localize("조이몬 이름(2~10자)")); y += ui.A(38f);
-        ui.DrawTextCentered(A("가격 {0:N0} BN · 24시간 뒤 부화", hatchPrice), new Rectangle(bounds.X, y, width, ui.A(18f)), 11.5f, new Color(255, 214, 130));
+        ui.DrawTextCentered(LocalizeFormat("가격 {0:N0} BN · 24시간 뒤 부화", hatchPrice), new Rectangle(bounds.X, y, width, ui.A(18f)), 11.5f, new Color(255, 214, 130));
         var buttonHeight = ui.A(38f); var buttonWidth = (innerWidth - ui.A(10f)) / 2; var buttonY = bounds.Bottom - buttonHeight - ui.A(12f);
         if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) ClearHover();
         if (ui.TextButton(new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight), Localize("분양받기"), 15f))

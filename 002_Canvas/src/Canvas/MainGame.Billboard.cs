@@ -35,12 +35,12 @@ public partial class MainGame : Game
         }
         else
         {
-            ui.DrawText(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(bgi.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
             long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
-            string iku = ikt >= 86400 ? A("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? A("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : A("{0}분 {1}초", ikt / 60, ikt % 60);
+            string iku = ikt >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? LocalizeFormat("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : LocalizeFormat("{0}분 {1}초", ikt / 60, ikt % 60);
             var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
             ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
             if (bgd <= 0)
@@ -50,8 +50,8 @@ public partial class MainGame : Game
             }
             else
             {
-                ui.DrawTextCentered(A("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(A("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
             act2 = ikv.Bottom + ui.A(4f);
             if (bgm)
@@ -63,7 +63,7 @@ public partial class MainGame : Game
                 ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
             }
             act2 += ui.A(18f);
-            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
+            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? LocalizeFormat("최고가 {0:#,0} BN (나)", bge) : LocalizeFormat("최고가 {0:#,0} BN ({1})", bge, bgh);
             ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
             int ikx = sb2;
@@ -117,9 +117,9 @@ public partial class MainGame : Game
             // Minus never drops below the minimum bid. Plus has no upper bound here.
             if (ui.TextButton(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
             if (ui.TextButton(ilj, "+", 18f)) { bgn += ilf; }
-            ui.DrawTextCentered(A("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
             act2 += ilh + ui.A(2f);
-            ui.DrawTextCentered(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
         if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
@@ -162,7 +162,7 @@ public partial class MainGame : Game
         int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
         var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
         spriteBatch.Draw(@in.icon, sb, Color.White);
-        ui.DrawTextCentered(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
+        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
         int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
         bool dst = @in.path.Length > 0;
         int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
@@ -311,7 +311,7 @@ public partial class MainGame : Game
             case "/오브젝트덤프":
             {
                 if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
-                A(@in[1], @or, sb, act, @add);
+                LocalizeFormat(@in[1], @or, sb, act, @add);
                 return;
             }
             case "/전광판찾기":

@@ -359,7 +359,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
         y += ui.A(28);
 
-        ui.DrawWrappedText(A("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
+        ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
             new Rectangle(left, y, inner, ui.A(56)), 12.5f, new Color(205, 214, 226));
         y += ui.A(60);
 
@@ -379,7 +379,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         y += imgRect.Height + ui.A(8);
 
         // Ceiling makes 0.2 s show as 1. At zero or below the timeout text shows.
-        string remain = cyv > 0f ? A("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
+        string remain = cyv > 0f ? LocalizeFormat("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
         ui.DrawTextCentered(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
             cyv > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
         y += ui.A(24);
@@ -391,7 +391,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
         if (cyw)
         {
-            ui.DrawTextCentered(cyx > 0 ? A("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
+            ui.DrawTextCentered(cyx > 0 ? LocalizeFormat("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
                 new Rectangle(left, y, inner, ui.A(16)), 11.5f, new Color(235, 110, 90));
         }
 
@@ -604,7 +604,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int pad = ui.A(8), rowH = ui.A(46);
 
         Rectangle countBar = new Rectangle(bounds.X, bounds.Y + ui.A(6), bounds.Width, ui.A(22));
-        ui.DrawTextCentered(A("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.fhh);
+        ui.DrawTextCentered(LocalizeFormat("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.fhh);
 
         int bsrh = ui.A(32);
         Rectangle searchBtn = new Rectangle(bounds.X + pad, bounds.Bottom - bsrh - ui.A(8), bounds.Width - pad * 2, bsrh);
@@ -641,7 +641,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 bool hover = UiKit.Contains(row, pointerPosition) && UiKit.Contains(listRect, pointerPosition);
                 ui.RoundRect(row, hover ? UiKit.Premul(60, 80, 104, 210) : UiKit.Premul(24, 28, 36, 190), ui.A(6));
                 ui.DrawText(stall.Name, new Vector2(row.X + ui.A(8), row.Y + ui.A(5)), 12.5f, Color.White);
-                ui.DrawText(A("{0}개 · 최저 {1:#,0}", new object[] { stall.Count, stall.MinPrice }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
+                ui.DrawText(LocalizeFormat("{0}개 · 최저 {1:#,0}", new object[] { stall.Count, stall.MinPrice }), new Vector2(row.X + ui.A(8), row.Y + ui.A(21)), 11f, new Color(150, 200, 230));
                 if (stall.Preview.Length > 0)
                 {
                     ui.DrawText(stall.Preview.Length <= 22 ? stall.Preview : UiKit.SafePrefix(stall.Preview, 22) + "…",

@@ -259,9 +259,9 @@ namespace Canvas
 				// A building number of zero or less leaves out the building part.
 				if (buildingNumber <= 0)
 				{
-					return A("{0} {1}호", new object[] { Localize(houseName), roomNumber });
+					return LocalizeFormat("{0} {1}호", new object[] { Localize(houseName), roomNumber });
 				}
-				return A("{0} {1}동 {2}호", new object[] { Localize(houseName), buildingNumber, roomNumber });
+				return LocalizeFormat("{0} {1}동 {2}호", new object[] { Localize(houseName), buildingNumber, roomNumber });
 			}
 			return Localize("없음");
 		}
@@ -413,7 +413,7 @@ namespace Canvas
 				ui.DrawDefaultPanel(dialog);
 				// Text by pending code: 1 is the proposal naming the trimmed nickname, 2 divorce,
 				// 3 family room purchase, and any other value leaving the origin family.
-				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? Localize("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? Localize("가족방을 10,000,000 BN에 구입할까요?") : Localize("원가족에서 탈퇴할까요?"))) : A("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
+				string text = ((pendingAction2 != 1) ? ((pendingAction2 == 2) ? Localize("이혼하면 가족방과 자녀 등록이 사라져요.\n(가족방 안 아이템도 잃게 돼요) 진행할까요?") : ((pendingAction2 == 3) ? Localize("가족방을 10,000,000 BN에 구입할까요?") : Localize("원가족에서 탈퇴할까요?"))) : LocalizeFormat("'{0}' 님에게 청혼할까요?\n혼인신고 비용 100,000 BN (신청자 부담)", new object[] { confirmButton.Text.Trim() }));
 				ui.DrawWrappedText(text, new Rectangle(dialog.X + ui.A(14f), dialog.Y + ui.A(16f), dialogWidth - ui.A(28f), dialogHeight - ui.A(70f)), 12f, Color.White);
 				int dialogButtonHeight = ui.A(32f);
 				int dialogButtonWidth = (dialogWidth - ui.A(28f) - ui.A(8f)) / 2;
@@ -628,7 +628,7 @@ namespace Canvas
 			spriteBatch.Draw(pixelTexture, MakeRectangle(markerX - 3f * scale, top - scale, 7f * scale, barHeight + 2f * scale), new Color(102, 179, 255));
 			if (fontSystem != null)
 			{
-				string label = A("{0}/{1} (성공:{2})", new object[] { currentStep, totalSteps, successCount });
+				string label = LocalizeFormat("{0}/{1} (성공:{2})", new object[] { currentStep, totalSteps, successCount });
 				SpriteFontBase font = fontSystem.GetFont(Math.Max(12, (int)(12f * scale)));
 				Vector2 position = new Vector2(left + barWidth + 6f * scale, top - 3f * scale);
 				spriteBatch.DrawString(font, label, position + new Vector2(1f, 1f), new Color(0, 0, 0, 160));

@@ -86,7 +86,7 @@ public partial class MainGame : Game
                 int height = (int)((float)portrait.Height * fit);
                 spriteBatch.Draw(portrait, new Rectangle(portraitRect.X + (portraitRect.Width - width) / 2, portraitRect.Y + (portraitRect.Height - height) / 2, width, height), Color.White);
             }
-            string title = ((!refining) ? ((job != null) ? A("{0} {1}", Localize(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), Localize(job.description)) : Localize("직업 없음")) : Localize("정제"));
+            string title = ((!refining) ? ((job != null) ? LocalizeFormat("{0} {1}", Localize(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), Localize(job.description)) : Localize("직업 없음")) : Localize("정제"));
             ui.DrawText(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
             ui.DrawText(Localize("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
             Rectangle barRect = new Rectangle(left + layout.A(143), top + layout.A(46), layout.A(93), layout.A(10));
@@ -408,8 +408,8 @@ public partial class MainGame : Game
             }
             // Empty when nothing is chosen or progress is negative. A zero progress with a label
             // shows the label only.
-            string chanceText = ((pendingIds.Count != 0 && !(progress < 0.0)) ? ((chanceLabel.Length == 0) ? A(" — 성공 확률 {0:0.#}%", progress) : ((!(progress > 0.0)) ? (" — " + chanceLabel) : A(" — {0} 확률 {1:0.#}%", chanceLabel, progress))) : "");
-            ui.DrawTextCentered(A("재료 {0}/{1}{2}", pendingIds.Count, row.dzd, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
+            string chanceText = ((pendingIds.Count != 0 && !(progress < 0.0)) ? ((chanceLabel.Length == 0) ? LocalizeFormat(" — 성공 확률 {0:0.#}%", progress) : ((!(progress > 0.0)) ? (" — " + chanceLabel) : LocalizeFormat(" — {0} 확률 {1:0.#}%", chanceLabel, progress))) : "");
+            ui.DrawTextCentered(LocalizeFormat("재료 {0}/{1}{2}", pendingIds.Count, row.dzd, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
             y += ui.A(18f);
             int gridLeft = contentLeft + (contentWidth - gridWidth) / 2;
             int firstRow = DrawScrollbar(new Rectangle(gridLeft, y, gridWidth, 5 * (cellSize + cellGap)), 6, cellSize + cellGap, 5);

@@ -761,7 +761,7 @@ public partial class MainGame : Game
         }
         // Order of precedence: the equipped-item warning, then the empty selection, then the
         // amount once pendingSaleId is zero or more, and otherwise the waiting text.
-        string status = (resellBlocked ? Localize("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? Localize("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? A("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : Localize("금액 계산 중…"))));
+        string status = (resellBlocked ? Localize("기능복이 있어요! 팔면 기능도 사라져요") : ((resellItems.Count == 0) ? Localize("팔 물건을 올려보세요") : ((pendingSaleId >= 0) ? LocalizeFormat("받을 금액: {0:N0} BN", new object[] { pendingSaleId }) : Localize("금액 계산 중…"))));
         int statusY = (sideBySide ? (gridTop + Math.Max(sellHeight, inventoryHeight) + ui.A(6f)) : (top + sellHeight + ui.A(6f)));
         ui.DrawTextCentered(status, new Rectangle(panel.X, statusY, panelWidth, ui.A(16f)), 10f, resellBlocked ? new Color(255, 110, 100) : ((pendingSaleId >= 0 && resellItems.Count > 0) ? new Color(255, 214, 90) : new Color(170, 182, 198)));
         top = (sideBySide ? gridTop : (statusY + ui.A(18f)));

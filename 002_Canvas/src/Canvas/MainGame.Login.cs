@@ -438,9 +438,9 @@ public partial class MainGame : Game
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
         string text = ((cxr.Length > 0) ? Translate(cxr) : "");
-        ui.DrawTextCentered((text.Length > 0) ? A("지금 {0}가 붐벼요", text) : Localize("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
+        ui.DrawTextCentered((text.Length > 0) ? LocalizeFormat("지금 {0}가 붐벼요", text) : Localize("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
         num7 += ui.A(26f);
-        ui.DrawTextCentered((queuePosition > 0) ? A("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : Localize("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
+        ui.DrawTextCentered((queuePosition > 0) ? LocalizeFormat("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : Localize("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
         num7 += ui.A(24f);
         int num8 = ui.A(44f);
         Rectangle grid = new Rectangle(x, num7, num6, panel.Bottom - ui.A(12f) - num8 - ui.A(8f) - num7);
@@ -454,7 +454,7 @@ public partial class MainGame : Game
         Rectangle button = new Rectangle(x, panel.Bottom - ui.A(12f) - num8, num6, num8);
         if (queuePosition > 0)
         {
-            if (ui.TextButton(button, (text.Length > 0) ? A("{0} 대기 취소", text) : Localize("대기 취소"), 15f))
+            if (ui.TextButton(button, (text.Length > 0) ? LocalizeFormat("{0} 대기 취소", text) : Localize("대기 취소"), 15f))
             {
                 gameSession?.LeaveQueue();
                 // The position is reset locally right away, so the cancel button turns back into
@@ -462,7 +462,7 @@ public partial class MainGame : Game
                 queuePosition = 0;
             }
         }
-        else if (ui.Button(button, (text.Length > 0) ? A("{0}에서 그냥 기다릴래요", text) : Localize("그냥 기다릴래요"), 15f))
+        else if (ui.Button(button, (text.Length > 0) ? LocalizeFormat("{0}에서 그냥 기다릴래요", text) : Localize("그냥 기다릴래요"), 15f))
         {
             gameSession?.KeepWaiting();
         }
@@ -538,7 +538,7 @@ public partial class MainGame : Game
         // result asks for a birthdate. cyj makes a later guest start ask for the birthdate again.
         if (underage)
         {
-            deleteResultMessage = A("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
+            deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
         cyi = true;
@@ -665,7 +665,7 @@ public partial class MainGame : Game
         }
         if (num < 16)
         {
-            deleteResultMessage = A("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
+            deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
         cyk = result.ToString("yyyy-MM-dd");
@@ -808,7 +808,7 @@ public partial class MainGame : Game
         {
             ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
             num7 += ui.A(26f);
-            ui.DrawWrappedText(A("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
+            ui.DrawWrappedText(LocalizeFormat("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             num7 += ui.A(44f);
             DrawTextInput(tagInput, ref isTagEdit, () => { }, x, num7, num6, Localize("생년월일 8자리 (예: 20100215)"), false, Placement.Custom);
             int num9 = (num6 - ui.A(8f)) / 2;

@@ -87,7 +87,7 @@ public partial class MainGame : Game
 					break;
 				}
 			}
-			text = A("지금 꾸밈: {0} · {1}", decorationName, FormatTimeRemaining());
+			text = LocalizeFormat("지금 꾸밈: {0} · {1}", decorationName, FormatTimeRemaining());
 			fmt = new Color(255, 214, 90);
 		}
 		else
@@ -96,7 +96,7 @@ public partial class MainGame : Game
 		}
 		ui.DrawText(text, new Vector2(left, top), 12f, fmt);
 		top += ui.A(19f);
-		ui.DrawText(A("보유 {0:#,##0} 다이아", diamondBalance), new Vector2(left, top), 12f, new Color(150, 220, 255));
+		ui.DrawText(LocalizeFormat("보유 {0:#,##0} 다이아", diamondBalance), new Vector2(left, top), 12f, new Color(150, 220, 255));
 		top += ui.A(22f);
 		int buttonHeight = ui.A(36f);
 		// The message strip takes space only when there is something to show, and the list shrinks
@@ -186,9 +186,9 @@ public partial class MainGame : Game
 					// do not respond.
 					bool hovered = !blockInput && pointerInList && x.Contains(buttonBounds, pointerPosition);
 					ui.RoundRect(buttonBounds, canBuy ? (hovered ? x.Cyan(200) : x.Cyan(120)) : x.Steel(60), ui.A(7f));
-					ui.DrawTextCentered(A("{0}일", days), new Rectangle(buttonBounds.X, buttonBounds.Y + ui.A(3f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 12f, Color.White);
+					ui.DrawTextCentered(LocalizeFormat("{0}일", days), new Rectangle(buttonBounds.X, buttonBounds.Y + ui.A(3f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 12f, Color.White);
 					bool insufficient = diamondBalance < price;
-					ui.DrawTextCentered(A("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
+					ui.DrawTextCentered(LocalizeFormat("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
 					// The click must land on the same button the pointer hovers. Input flags are
 					// reset before buying so the same click cannot trigger a second purchase.
 					if (hovered && clickPending && !ui.A() && x.Contains(buttonBounds, clickPosition))
@@ -350,7 +350,7 @@ public partial class MainGame : Game
 		// then under the safe margin. DrawTitleBanner sets nameTagBottom, so it must run earlier
 		// in the frame or this reads a stale value.
 		int top = ((nameTagBottom > 0) ? nameTagBottom : ((barsBottom > 0) ? barsBottom : Math.Max(ui.A(12f), (int)GetSafeBottom(portrait) + ui.A(4f))));
-		label = A("새내기 과제 {0}/{1}", CountCompletedQuests(), chatLines2.Count);
+		label = LocalizeFormat("새내기 과제 {0}/{1}", CountCompletedQuests(), chatLines2.Count);
 		bounds = new Rectangle(left, top + ui.A(8f), (int)ui.MeasureTextWidth(label, 12f) + ui.A(22f), ui.A(24f));
 		return true;
 	}

@@ -85,7 +85,7 @@ namespace Canvas {
 			if (selected != null) {
 				ui.DrawText(selected.Name, new Vector2(info.X + ui.A(12f), info.Y + ui.A(10f)), 15f, Color.White);
 				int remaining = Math.Max(0, selected.Durability);
-				ui.DrawText(A("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
+				ui.DrawText(LocalizeFormat("남은 수선: {0}회", new object[] { remaining }), new Vector2(info.X + ui.A(12f), info.Y + ui.A(36f)), 13f, remaining > 0 ? new Color(255, 210, 120) : new Color(240, 120, 110));
 			} else ui.DrawTextCentered(Localize("수선할 옷을 선택하세요"), info, 13f, new Color(145, 158, 174));
 			int buttonY = panel.Bottom - buttonHeight - ui.A(12f), buttonWidth = (gridWidth - ui.A(10f)) / 2;
 			bool locked = isLocked;
@@ -269,11 +269,11 @@ namespace Canvas {
 		private void BeginRepairJob(long jobId = 0) { activeJobId = jobId; refineMode = true; cooldownNotified = false; if (!IsCooldownActive2()) { cooldownEnd = 0; ClearMaterials(); } }
 
 		private string GetMaterialSummary() {
-			if (!HasActiveJob()) return A("재료 {0}/{1}", new object[] { materialIds.Count, 3 });
+			if (!HasActiveJob()) return LocalizeFormat("재료 {0}/{1}", new object[] { materialIds.Count, 3 });
 			int total = 0;
 			foreach (long id in materialIds) total += CountMaterial(id);
-			if (!IsMobilePlatform()) return A("재료 {0}개 · 우클릭하면 묶음 전부 · 결과물은 귀속(교환 불가)", new object[] { total });
-			return A("재료 {0}개 · 꾸욱 누르면 묶음 전부 · 결과물은 귀속(교환 불가)", new object[] { total });
+			if (!IsMobilePlatform()) return LocalizeFormat("재료 {0}개 · 우클릭하면 묶음 전부 · 결과물은 귀속(교환 불가)", new object[] { total });
+			return LocalizeFormat("재료 {0}개 · 꾸욱 누르면 묶음 전부 · 결과물은 귀속(교환 불가)", new object[] { total });
 		}
 
 		// the big action button reads per phase
@@ -283,7 +283,7 @@ namespace Canvas {
 			long secondsLeft = jobEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			// 90000 s shows 1 day, 7200 s shows 2 hours, and anything under a minute shows 1
 			// minute.
-			string remaining = secondsLeft >= 86400 ? A("{0}일 남음", new object[] { secondsLeft / 86400 }) : secondsLeft >= 3600 ? A("{0}시간 남음", new object[] { secondsLeft / 3600 }) : A("{0}분 남음", new object[] { Math.Max(1L, secondsLeft / 60) });
+			string remaining = secondsLeft >= 86400 ? LocalizeFormat("{0}일 남음", new object[] { secondsLeft / 86400 }) : secondsLeft >= 3600 ? LocalizeFormat("{0}시간 남음", new object[] { secondsLeft / 3600 }) : LocalizeFormat("{0}분 남음", new object[] { Math.Max(1L, secondsLeft / 60) });
 			return Localize("즉시 정제") + " · " + remaining;
 		}
 
@@ -319,7 +319,7 @@ namespace Canvas {
 					int seconds = message.TryGetProperty("secs", out var secondsElement) ? secondsElement.GetInt32() : 30;
 					cooldownMs = Math.Max(1, seconds * 1000);
 					cooldownEnd = Environment.TickCount64 + seconds * 1000L;
-					ShowNotification(A("정제를 시작했어요 — {0}초 뒤에 알려드릴게요", new object[] { seconds }), null);
+					ShowNotification(LocalizeFormat("정제를 시작했어요 — {0}초 뒤에 알려드릴게요", new object[] { seconds }), null);
 					break;
 				// Every terminal state ends the cooldown and drops the picked materials.
 				case "done": case "fail": case "cancel":

@@ -232,7 +232,7 @@ public partial class MainGame : Game
         drawing.Height = drawing.Bounds.X + ui.Sc(112f);
         drawing.Index = drawing.Bounds.Y + ui.Sc(58f);
         string level = gradeName.Length > 0
-            ? F("{0} {1}단계", new object[] { Localize(gradeName), Math.Max(1, gradeStep) })
+            ? LocalizeFormat("{0} {1}단계", new object[] { Localize(gradeName), Math.Max(1, gradeStep) })
             : $"Lv.{gradeLevel}";
         // Stats show "-" unless avoidOverlap is set. The house address is always shown.
         DrawLabelValueRow(Localize("시민등급"), avoidOverlap ? level : "-", Color.White, ref drawing);
@@ -254,16 +254,16 @@ public partial class MainGame : Game
             : (currentFamily.Name == nickname
                 ? currentFamily.Description
                 : currentFamily.Name);
-        ui.DrawText(string.Concat(F("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, Color.White);
+        ui.DrawText(string.Concat(LocalizeFormat("배우자 : {0}", new object[] { spouse }), (currentFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, Color.White);
         drawing.Index = drawing.Index + ui.Sc(20f);
         // Count > 0 implies currentFamily is non-null here.
         string children = (currentFamily?.Tags.Count ?? 0) > 0 ? string.Join(", ", currentFamily!.Tags) : Localize("없음");
-        ui.DrawText(F("자녀 : {0}", new object[] { children }), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
+        ui.DrawText(LocalizeFormat("자녀 : {0}", new object[] { children }), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
         drawing.Index = drawing.Index + ui.Sc(20f);
         string parent = originFamily == null
             ? Localize("없음")
             : string.Concat(originFamily.Name, " ♥ ", originFamily.Description);
-        ui.DrawText(string.Concat(F("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
+        ui.DrawText(string.Concat(LocalizeFormat("부모 : {0}", new object[] { parent }), (originFamily?.isActive ?? false) ? Localize(" (가족방)") : ""), new Vector2(drawing.Width + ui.Sc(4f), drawing.Index), 12f, new Color(190, 200, 214));
         drawing.Index = drawing.Index + ui.Sc(20f);
 
         int actionX = drawing.Bounds.X + ui.Sc(20f), actionW = drawing.X11 - ui.Sc(40f);
@@ -584,7 +584,7 @@ public partial class MainGame : Game
         // is the callback for the dialog's button.
         if (!skipNotice && pageIndex == 0 && purchase.Section.weightGrams > 0 && purchase.Section.modelName == "r" && purchase.Section.stackSize == 142)
         {
-            ShowMessage(F("{0} · {1}일 이용권\n지금 이 캐릭터에 등록되고, 다른 캐릭터로 옮길 수 없어요.\n즉시 정제로 만든 물건은 귀속이라 교환·좌판·다른 캐릭터에게 주기가 안 돼요.\n구입할까요?",
+            ShowMessage(LocalizeFormat("{0} · {1}일 이용권\n지금 이 캐릭터에 등록되고, 다른 캐릭터로 옮길 수 없어요.\n즉시 정제로 만든 물건은 귀속이라 교환·좌판·다른 캐릭터에게 주기가 안 돼요.\n구입할까요?",
                 new object[] { purchase.Section.iconName, purchase.Section.weightGrams }), Localize("구입"), purchase.Show);
             return;
         }
@@ -595,7 +595,7 @@ public partial class MainGame : Game
         {
             string price = currentLanguage == "ko" ? $"{total:N0} BN ({FormatMoney(total)})" : $"{total:N0} BN";
             string label = purchase.Index > 1 ? $"{purchase.Section.iconName} x{purchase.Index}" : purchase.Section.iconName;
-            ShowMessage(F("{0}\n{1}\n이 금액으로 구입할까요?", new object[] { label, price }), Localize("구입"), purchase.Hide);
+            ShowMessage(LocalizeFormat("{0}\n{1}\n이 금액으로 구입할까요?", new object[] { label, price }), Localize("구입"), purchase.Hide);
             return;
         }
         // The start time is set before the request, so CheckPendingOperations times out from this

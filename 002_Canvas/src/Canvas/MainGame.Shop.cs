@@ -786,7 +786,7 @@ namespace Canvas {
 		}
 		ui.DrawDefaultPanel(panel);
 		TryDragPanel("shopAdmin", 66, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.DrawTextCentered(A("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
+		ui.DrawTextCentered(LocalizeFormat("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
 		Rectangle list = new Rectangle(left, panel.Y + headerHeight, contentWidth, listHeight);
 		// Kept at 1 or more so the scroll range is never computed from zero content.
 		int contentHeight = Math.Max(1, count * rowHeight);
@@ -813,7 +813,7 @@ namespace Canvas {
 				ui.DrawText(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);
 				ui.DrawText((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
 				ui.DrawText((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
-				ui.DrawText(A("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
+				ui.DrawText(LocalizeFormat("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
 				if (hovered && clickPending && !ui.A())
 				{
 					selectedItemId3 = listing.id5;
@@ -1034,31 +1034,31 @@ namespace Canvas {
 		StringBuilder stringBuilder = new StringBuilder();
 		if (item.weightGrams > 0)
 		{
-			stringBuilder.Append(A("기간 {0}일  ", new object[] { item.weightGrams }));
+			stringBuilder.Append(LocalizeFormat("기간 {0}일  ", new object[] { item.weightGrams }));
 		}
 		if (item.maxLevel != 0)
 		{
-			stringBuilder.Append(A("체력 {0:#,##0}  ", new object[] { item.maxLevel }));
+			stringBuilder.Append(LocalizeFormat("체력 {0:#,##0}  ", new object[] { item.maxLevel }));
 		}
 		if (item.slotIndex != 0)
 		{
-			stringBuilder.Append(A("경험치 {0:#,##0}  ", new object[] { item.slotIndex }));
+			stringBuilder.Append(LocalizeFormat("경험치 {0:#,##0}  ", new object[] { item.slotIndex }));
 		}
 		if (item.socketCount != 0)
 		{
-			stringBuilder.Append(A("획득BN {0:#,##0}  ", new object[] { item.socketCount }));
+			stringBuilder.Append(LocalizeFormat("획득BN {0:#,##0}  ", new object[] { item.socketCount }));
 		}
 		if (item.enchantLevel != 0)
 		{
-			stringBuilder.Append(A("횟수 {0:#,##0}", new object[] { item.enchantLevel })).Append("  ");
+			stringBuilder.Append(LocalizeFormat("횟수 {0:#,##0}", new object[] { item.enchantLevel })).Append("  ");
 		}
 		if (item.damage != 0)
 		{
-			stringBuilder.Append(A("연료: {0:#,##0}", new object[] { item.damage })).Append("  ");
+			stringBuilder.Append(LocalizeFormat("연료: {0:#,##0}", new object[] { item.damage })).Append("  ");
 		}
 		if (item.magicPower != 0)
 		{
-			stringBuilder.Append(A("내구도: {0:#,##0}/{1:#,##0}", new object[] { item.defense, item.magicPower }));
+			stringBuilder.Append(LocalizeFormat("내구도: {0:#,##0}/{1:#,##0}", new object[] { item.defense, item.magicPower }));
 		}
 		return stringBuilder.ToString().TrimEnd();
 	}

@@ -429,7 +429,7 @@ public partial class MainGame : Game {
             gameSession?.ChangeJob(jobId);
             return;
         }
-        ShowMessage(A("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), Localize("변경"), () => gameSession?.ChangeJob(jobId));
+        ShowMessage(LocalizeFormat("마스터 레벨이 아닌 직업은 사라집니다.\n사라지는 직업: {0}\n정말 변경하시겠습니까?", new object[] { string.Join(", ", lost) }), Localize("변경"), () => gameSession?.ChangeJob(jobId));
     }
 
     private void DrawJobAgency(Viewport viewport) {
@@ -450,7 +450,7 @@ public partial class MainGame : Game {
         var tabWidth = (contentWidth - ui.A(16f)) / 3;
         for (var tier = 1; tier <= 3; tier++) {
             var tab = new Rectangle(left + (tier - 1) * (tabWidth + ui.A(8f)), top, tabWidth, ui.A(30f));
-            if (ui.TextButton(tab, A("{0}차직업", new object[] { tier }), 13f)) {
+            if (ui.TextButton(tab, LocalizeFormat("{0}차직업", new object[] { tier }), 13f)) {
                 jobStage = tier;
             }
             if (jobStage == tier) {

@@ -357,7 +357,7 @@ namespace Canvas
             if (fontSystem != null)
             {
                 DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), Localize("최신 버전으로 업데이트한 뒤 다시 실행해 주세요."), center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
-                string text = ((gameSession != null && gameSession.GetRequiredVersion() > 0.0) ? A("필요 버전 v{0:0.0#} · 내 버전 v{1:0.0#}", gameSession.GetRequiredVersion(), 1.0) : A("내 버전 v{0:0.0#}", 1.0));
+                string text = ((gameSession != null && gameSession.GetRequiredVersion() > 0.0) ? LocalizeFormat("필요 버전 v{0:0.0#} · 내 버전 v{1:0.0#}", gameSession.GetRequiredVersion(), 1.0) : LocalizeFormat("내 버전 v{0:0.0#}", 1.0));
                 DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), text, center + new Vector2(0f, 56f * scale), new Color(150, 162, 178));
             }
             if (fontSystem != null)
@@ -381,14 +381,14 @@ namespace Canvas
             {
                 string until = gameSession?.GetBanUntil() ?? "";
                 // An empty end time is shown as a permanent suspension.
-                string periodText = ((!string.IsNullOrEmpty(until)) ? A("{0} 까지 접속이 제한됩니다.", until) : Localize("영구 정지되었습니다."));
+                string periodText = ((!string.IsNullOrEmpty(until)) ? LocalizeFormat("{0} 까지 접속이 제한됩니다.", until) : Localize("영구 정지되었습니다."));
                 DrawCenteredText(fontSystem.GetFont((int)(15f * scale)), periodText, center + new Vector2(0f, 30f * scale), new Color(205, 214, 226));
                 string reasonText;
                 string reason = gameSession?.GetBanReason();
                 if (reason != null && reason.Length > 0)
                 {
                     // The server-supplied reason is passed through Localize before display.
-                    reasonText = A("사유: {0}", Localize(reason));
+                    reasonText = LocalizeFormat("사유: {0}", Localize(reason));
                 }
                 else
                 {
@@ -401,8 +401,8 @@ namespace Canvas
                 {
                     // 3725 s shows as 1 hour 2 minutes, 125 s as 2 minutes 5 seconds, and under 60
                     // only seconds. A negative value or no session omits the line.
-                    string remaining = ((secondsLeft >= 3600.0) ? A("{0}시간 {1}분", (int)(secondsLeft / 3600.0), (int)(secondsLeft % 3600.0 / 60.0)) : ((!(secondsLeft >= 60.0)) ? A("{0}초", (int)secondsLeft) : A("{0}분 {1}초", (int)(secondsLeft / 60.0), (int)(secondsLeft % 60.0))));
-                    DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), A("{0} 후 자동으로 다시 접속합니다.", remaining), center + new Vector2(0f, 100f * scale), new Color(150, 162, 178));
+                    string remaining = ((secondsLeft >= 3600.0) ? LocalizeFormat("{0}시간 {1}분", (int)(secondsLeft / 3600.0), (int)(secondsLeft % 3600.0 / 60.0)) : ((!(secondsLeft >= 60.0)) ? LocalizeFormat("{0}초", (int)secondsLeft) : LocalizeFormat("{0}분 {1}초", (int)(secondsLeft / 60.0), (int)(secondsLeft % 60.0))));
+                    DrawCenteredText(fontSystem.GetFont((int)(13f * scale)), LocalizeFormat("{0} 후 자동으로 다시 접속합니다.", remaining), center + new Vector2(0f, 100f * scale), new Color(150, 162, 178));
                 }
             }
         }

@@ -22,8 +22,6 @@ public partial class MainGame : Game
     private static string UI(string s) => Localize(s);
     private static string AddName(string s) => Localize(s);
     private static string LocalizeFormat(string s, params object[] a) => MapData.Localizer.TranslateFormat(s, a);
-    private static string A(string s, params object[] a) => LocalizeFormat(s, a);
-    private static string F(string s, params object[] a) => LocalizeFormat(s, a);
     private static string Format(string s, params object[] a) => LocalizeFormat(s, a);
     private static string TrFormat(string s, params object[] a) => LocalizeFormat(s, a);
     private static string FormatLocalized(string s, params object[] a) => LocalizeFormat(s, a);
