@@ -131,7 +131,7 @@ public class ItemJobsTests
 	{
 		using var h = Open();
 		using var peer = Peer();
-		peer.g(h.Session.GetPlayerId());
+		peer.FriendWith(h.Session.GetPlayerId());
 		Assert.True(h.Pump(() => h.Get<StatRecord>("activePanel") != null));
 		h.Call("ResolveOffer", h.Get<StatRecord>("activePanel").Id, true);
 		var friends = h.Get<FriendList>("renderer").Friends;
@@ -191,8 +191,8 @@ public class ItemJobsTests
 		h.Get<TextEditor>("bannedWordInput").SetText(" spoiler ");
 		h.Call("AddBannedWord");
 		using var peer = Peer();
-		peer.C("big spoiler here");
-		peer.C("hello");
+		peer.SendChat("big spoiler here");
+		peer.SendChat("hello");
 		var log = h.Get<LogBuffer>("messageLog");
 		Assert.True(h.Pump(() => log.Entries().Any(e => e.Message == "hello")));
 		Assert.DoesNotContain(log.Entries(), e => e.Message.Contains("spoiler"));

@@ -25,45 +25,45 @@ public partial class MainGame : Game
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(dmm("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
         if (!bgc)
         {
-            ui.DrawTextCentered(IsOnline() ? dmm("불러오는 중…") : dmm("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
         }
         else
         {
-            ui.DrawText(bgi.Length > 0 ? A("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : dmm("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(bgi.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
             long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
-            string iku = ikt >= 86400 ? A("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? A("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : A("{0}분 {1}초", ikt / 60, ikt % 60);
+            string iku = ikt >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? LocalizeFormat("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : LocalizeFormat("{0}분 {1}초", ikt / 60, ikt % 60);
             var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
             ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
             if (bgd <= 0)
             {
-                ui.DrawTextCentered(dmm("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(dmm("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawTextCentered(A("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(A("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
             act2 = ikv.Bottom + ui.A(4f);
             if (bgm)
             {
-                ui.DrawText(dmm("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(dmm("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
             }
             act2 += ui.A(18f);
-            string ikw = bge <= 0 ? dmm("아직 입찰 없음") : bgj ? A("최고가 {0:#,0} BN (나)", bge) : A("최고가 {0:#,0} BN ({1})", bge, bgh);
+            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? LocalizeFormat("최고가 {0:#,0} BN (나)", bge) : LocalizeFormat("최고가 {0:#,0} BN ({1})", bge, bgh);
             ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
             int ikx = sb2;
@@ -84,7 +84,7 @@ public partial class MainGame : Game
                 int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
                 ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
                 ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.DrawTextCentered(bgl ? dmm("불러오는 중…") : dmm("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
             if (clickPending && !ui.A() && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
             {
@@ -99,7 +99,7 @@ public partial class MainGame : Game
             ui.RoundRect(ilb, isPanelOpen ? UiRenderer.Cyan(110) : ilc ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
             ui.RoundRect(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
             float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
-            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, dmm("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
+            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
             if (clickPending && ilc)
             {
                 if (!isPanelOpen) { BeginBoardSession(); }
@@ -117,12 +117,12 @@ public partial class MainGame : Game
             // Minus never drops below the minimum bid. Plus has no upper bound here.
             if (ui.TextButton(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
             if (ui.TextButton(ilj, "+", 18f)) { bgn += ilf; }
-            ui.DrawTextCentered(A("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
             act2 += ilh + ui.A(2f);
-            ui.DrawTextCentered(A("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
-        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), dmm("닫기"), 15f)) { CloseBoard(); return; }
+        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
         var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
         // If the player already holds the top bid (bgj), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
@@ -133,17 +133,17 @@ public partial class MainGame : Game
         // state instead.
         bool ind = ui.TextButton(@for, "", 15f);
         ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bgk ? dmm("보내는 중…") : dmm("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
+        ui.DrawTextCentered(bgk ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
         if (ind)
         {
-            if (bgo == null) { ShowNotification(dmm("광고할 사진을 먼저 첨부해 주세요"), null); }
+            if (bgo == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
             else if (iks)
             {
                 EndBoardSession();
                 // bgk is set before sending. This greys out the bid button and blocks the
                 // picture-area click until bgk is cleared.
                 bgk = true;
-                gameSession.A(bgb, bgn, bgo, mainPanel.Text.Trim());
+                gameSession.PlaceBid(bgb, bgn, bgo, mainPanel.Text.Trim());
             }
         }
     }
@@ -162,14 +162,14 @@ public partial class MainGame : Game
         int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
         var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
         spriteBatch.Draw(@in.icon, sb, Color.White);
-        ui.DrawTextCentered(A("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
+        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
         int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
         bool dst = @in.path.Length > 0;
         int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
         int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), dmm("닫기"), 15f)) { bgt = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), dmm("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
-        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), dmm("링크 열기"), 15f)) { OpenUrl(@in.path); }
+        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { bgt = ""; return; }
+        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
+        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
     {
@@ -311,7 +311,7 @@ public partial class MainGame : Game
             case "/오브젝트덤프":
             {
                 if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
-                A(@in[1], @or, sb, act, @add);
+                LocalizeFormat(@in[1], @or, sb, act, @add);
                 return;
             }
             case "/전광판찾기":
@@ -327,7 +327,7 @@ public partial class MainGame : Game
                 if (@in.Length <= 1) { break; }
                 // While IsOnline() is true, the rename is sent to the server and the local nickname
                 // stays unchanged.
-                if (IsOnline()) { gameSession.C("/이름 " + @in[1]); return; }
+                if (IsOnline()) { gameSession.SendChat("/이름 " + @in[1]); return; }
                 nickname = @in[1];
                 return;
             case "/menu":
@@ -350,7 +350,7 @@ public partial class MainGame : Game
             case "/light":
             case "/조명":
                 heartsEnabled = !heartsEnabled;
-                ShowNotification(heartsEnabled ? dmm("[지역조명] 가로등 주변 밝히기 ON") : dmm("[지역조명] 가로등 주변 밝히기 OFF"), null);
+                ShowNotification(heartsEnabled ? Localize("[지역조명] 가로등 주변 밝히기 ON") : Localize("[지역조명] 가로등 주변 밝히기 OFF"), null);
                 return;
             case "/투명도":
             {
@@ -390,13 +390,13 @@ public partial class MainGame : Game
             case "/맵":
             case "/map":
                 if (!@is || @in.Length <= 1) { break; }
-                gameSession?.E(@in[1]);
+                gameSession?.TravelTo(@in[1]);
                 return;
             case "/sever":
             case "/끊기":
             {
                 if (!@is) { break; }
-                gameSession?.A(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
+                gameSession?.Sever(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
                 return;
             }
             case "/광고시험":
@@ -420,7 +420,7 @@ public partial class MainGame : Game
                 return;
             }
             default:
-                if (IsOnline()) { gameSession.C(@if); }
+                if (IsOnline()) { gameSession.SendChat(@if); }
                 break;
         }
     }
