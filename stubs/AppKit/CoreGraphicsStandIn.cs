@@ -1,4 +1,4 @@
-// Stands in for macOS CoreGraphics and CoreFoundation (the calls of Canvas.c), off macOS. Bitmap
+// Stands in for macOS CoreGraphics and CoreFoundation (the calls of Canvas.CoreGraphicsInterop), off macOS. Bitmap
 // contexts draw into their own memory (32-bit BGRA, premultiplied, first row on top) without
 // antialiasing: fills and strokes are polygons (curves, arcs and ellipses flattened), the clip is a
 // rectangle, images are sampled nearest. Text never comes here (AppKitStandIn draws it as blocks).

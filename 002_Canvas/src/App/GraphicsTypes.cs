@@ -1,5 +1,5 @@
-global using CoreGraphics = Canvas.c;
-global using CoreGraphicsPath = Canvas.c;
+global using CoreGraphics = Canvas.CoreGraphicsInterop;
+global using CoreGraphicsPath = Canvas.CoreGraphicsInterop;
 using System;
 using System.Drawing;
 

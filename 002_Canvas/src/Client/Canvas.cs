@@ -35,7 +35,7 @@ public sealed partial class Graphics2 : IDisposable
     {
       antialias = value;
       // Only modes B and C enable native antialiasing.
-      c.CGContextSetShouldAntialias(NativeHandle, (byte)(value is GraphicsState2.B or GraphicsState2.C ? 1 : 0));
+      CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, (byte)(value is GraphicsState2.B or GraphicsState2.C ? 1 : 0));
     }
   }
 
@@ -47,7 +47,7 @@ public sealed partial class Graphics2 : IDisposable
       hinting = value;
       // Maps to Core Graphics interpolation quality: none for c, low for a and b, high otherwise.
       var quality = value == PaintBase.c ? 1 : value is PaintBase.a or PaintBase.b ? 2 : 3;
-      c.CGContextSetInterpolationQuality(NativeHandle, quality);
+      CoreGraphicsInterop.CGContextSetInterpolationQuality(NativeHandle, quality);
     }
   }
 
@@ -67,8 +67,8 @@ public sealed partial class Graphics2 : IDisposable
     NativeHandle = handle;
     // Base level for a wrapped context. Antialiasing starts off natively, while the tracked mode
     // keeps its default value.
-    c.CGContextSaveGState(NativeHandle);
-    c.CGContextSetShouldAntialias(NativeHandle, 0);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, 0);
   }
 
   private Graphics2(PixelBitmap image)
@@ -99,24 +99,24 @@ public sealed partial class Graphics2 : IDisposable
     // The buffer stays pinned for the life of the native context, because the context draws
     // straight into it. It is freed in Dispose.
     pixelsHandle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-    NativeHandle = c.CGBitmapContextCreate(
+    NativeHandle = CoreGraphicsInterop.CGBitmapContextCreate(
       pixelsHandle.AddrOfPinnedObject(),
       (nuint)image.Width(),
       (nuint)image.Height(),
       8,
       (nuint)(image.Width() * 4),
-      c.DeviceRgbColorSpace,
+      CoreGraphicsInterop.DeviceRgbColorSpace,
       8194u
     );
     ownsContext = true;
     // Moves the origin and flips y so that logical y grows downward from the top edge, against the
     // Core Graphics bottom-left origin.
-    c.CGContextTranslateCTM(NativeHandle, 0.0, image.Height());
-    c.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
+    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, 0.0, image.Height());
+    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
     // Base level that ApplyState and Dispose restore to. It sits under every level that Save
     // pushes.
-    c.CGContextSaveGState(NativeHandle);
-    c.CGContextSetShouldAntialias(NativeHandle, 0);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, 0);
   }
 
   /// <summary>
@@ -128,9 +128,9 @@ public sealed partial class Graphics2 : IDisposable
   /// <summary>Release all native resources: pop outstanding state levels, flush pixel data back to the managed image.</summary>
   public void Dispose()
   {
-    while (saveDepth-- > 0) c.CGContextRestoreGState(NativeHandle);
+    while (saveDepth-- > 0) CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
     // Pops the base level pushed by the constructor.
-    c.CGContextRestoreGState(NativeHandle);
+    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
 
     // Only a canvas created from a bitmap owns its context and copies pixels back. A wrapped
     // handle is never released here.
@@ -138,7 +138,7 @@ public sealed partial class Graphics2 : IDisposable
     {
       // The context is released before the buffer is unpinned, so the native side never holds a
       // pointer to memory that can move.
-      if (ownsContext) c.CGContextRelease(NativeHandle);
+      if (ownsContext) CoreGraphicsInterop.CGContextRelease(NativeHandle);
       if (pixelsHandle.IsAllocated) pixelsHandle.Free();
 
       // The native context uses premultiplied alpha; restore straight alpha in the managed buffer.
@@ -167,7 +167,7 @@ public sealed partial class Graphics2 : IDisposable
   /// <summary>Push a new graphics state level and capture the logical clip and transform for <see cref="Restore" />.</summary>
   public GraphicsState Save()
   {
-    c.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
     saveDepth++;
     return new GraphicsState
     {
@@ -185,7 +185,7 @@ public sealed partial class Graphics2 : IDisposable
     // base level. For example, Save at depth 0 records 1, a nested Save records 2, and Restore
     // with the first state pops both, leaving depth 0. After a clip change, ApplyState has already
     // set the depth to 0, so this loop pops nothing and only the tracked fields are reset.
-    while (saveDepth >= state.LineCap && saveDepth > 0) { c.CGContextRestoreGState(NativeHandle); saveDepth--; }
+    while (saveDepth >= state.LineCap && saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
     clip = state.ClipBounds;      offsetX = state.Thickness; offsetY = state.DashPhase;
     scaleX = state.MiterLimit;    scaleY = state.Flatness;
     antialias = state.Transform;    hinting = state.Paint;
@@ -194,7 +194,7 @@ public sealed partial class Graphics2 : IDisposable
   /// <summary>Translate the current logical transform by (x y).</summary>
   public void Translate(float x, float y)
   {
-    c.CGContextTranslateCTM(NativeHandle, x, y);
+    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, x, y);
     // The offset is kept in device units, so the translation is multiplied by the current scale.
     // Scale 2 followed by Translate(10,5) adds (20,10).
     offsetX += x * scaleX;
@@ -204,13 +204,13 @@ public sealed partial class Graphics2 : IDisposable
   /// <summary>Scale the current logical transform by (xScale yScale).</summary>
   public void Scale(float xScale, float yScale)
   {
-    c.CGContextScaleCTM(NativeHandle, xScale, yScale);
+    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, xScale, yScale);
     scaleX *= xScale;
     scaleY *= yScale;
   }
 
   /// <summary>Rotate the current transform by degrees.</summary>
-  public void Rotate(float degrees) => c.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
+  public void Rotate(float degrees) => CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
 
   /// <summary>Undo the tracked translation and scale. Skips the native reset if any scale factor is zero.</summary>
   public void ResetTransform()
@@ -222,8 +222,8 @@ public sealed partial class Graphics2 : IDisposable
       // The inverse must run in this order: undo the scale first, then the device-space
       // translation. With scale 2 and offset (20,10), scaling by 0.5 gives offset + p, and
       // translating by (-20,-10) then gives p.
-      c.CGContextScaleCTM(NativeHandle, 1.0 / scaleX, 1.0 / scaleY);
-      c.CGContextTranslateCTM(NativeHandle, -offsetX, -offsetY);
+      CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0 / scaleX, 1.0 / scaleY);
+      CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, -offsetX, -offsetY);
     }
     offsetX = offsetY = 0f;
     scaleX = scaleY = 1f;
@@ -238,22 +238,22 @@ public sealed partial class Graphics2 : IDisposable
     // Popping every Save level and then the base level is the only way to widen a native clip,
     // because a clip can only shrink within a graphics state. Afterwards a new base level is
     // pushed, so one level always remains under the Save levels.
-    while (saveDepth > 0) { c.CGContextRestoreGState(NativeHandle); saveDepth--; }
-    c.CGContextRestoreGState(NativeHandle);
-    c.CGContextSaveGState(NativeHandle);
-    c.CGContextSetShouldAntialias(NativeHandle, (byte)(useAntialias ? 1 : 0));
+    while (saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
+    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSetShouldAntialias(NativeHandle, (byte)(useAntialias ? 1 : 0));
     // The default mode is not pushed to the context again.
     if (savedHinting != default) Hinting = savedHinting;
 
     // The clip is stored in device space, so it is applied before the translate and scale below
     // and is unaffected by them.
     if (clip is { } clipRect)
-      c.CGContextClipToRect(NativeHandle, new RectD(clipRect.X, clipRect.Y, clipRect.Width, clipRect.Height));
+      CoreGraphicsInterop.CGContextClipToRect(NativeHandle, new RectD(clipRect.X, clipRect.Y, clipRect.Width, clipRect.Height));
 
     // Translate before scale, so a logical point p maps to offset + scale * p, the same model that
     // ToDeviceRect and ClipBounds use.
-    c.CGContextTranslateCTM(NativeHandle, offsetX, offsetY);
-    c.CGContextScaleCTM(NativeHandle, scaleX, scaleY);
+    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, offsetX, offsetY);
+    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, scaleX, scaleY);
   }
 
   /// <summary>
@@ -341,23 +341,23 @@ public sealed partial class Graphics2 : IDisposable
   // ── Draw modes ────────────────────────────────────────────────────────
 
   private void SetFillColor(Color color)
-    => c.CGContextSetRGBFillColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
+    => CoreGraphicsInterop.CGContextSetRGBFillColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
 
   private void ApplyPen(App.Pen pen)
   {
     var color = pen.PenColor();
-    c.CGContextSetRGBStrokeColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
+    CoreGraphicsInterop.CGContextSetRGBStrokeColor(NativeHandle, color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
     // Stroke width is never below 1.
-    c.CGContextSetLineWidth(NativeHandle, Math.Max(1f, pen.PenWidth()));
+    CoreGraphicsInterop.CGContextSetLineWidth(NativeHandle, Math.Max(1f, pen.PenWidth()));
     // Round caps are used if either cap style is B.
-    c.CGContextSetLineCap(NativeHandle, pen.StartCap() == StartCapStyle.Round || pen.EndCap() == CapStyle.Round ? 1 : 0);
-    c.CGContextSetLineJoin(NativeHandle, pen.LineJoin() == LineJoinStyle.Round ? 1 : 0);
+    CoreGraphicsInterop.CGContextSetLineCap(NativeHandle, pen.StartCap() == StartCapStyle.Round || pen.EndCap() == CapStyle.Round ? 1 : 0);
+    CoreGraphicsInterop.CGContextSetLineJoin(NativeHandle, pen.LineJoin() == LineJoinStyle.Round ? 1 : 0);
     // Dash patterns scale with the raw pen width. Width 2 gives [6,2] for DashStyle.a and [2,2]
     // for DashStyle.B.
     if (pen.DashPattern() is { Length: > 0 } dash)
-      c.CGContextSetLineDash(NativeHandle, 0, Array.ConvertAll(dash, d => (double)(d * pen.PenWidth())), (nuint)dash.Length);
+      CoreGraphicsInterop.CGContextSetLineDash(NativeHandle, 0, Array.ConvertAll(dash, d => (double)(d * pen.PenWidth())), (nuint)dash.Length);
     else
-      c.CGContextSetLineDash(NativeHandle, 0, null, 0);
+      CoreGraphicsInterop.CGContextSetLineDash(NativeHandle, 0, null, 0);
   }
 
   // Odd stroke widths are shifted by half a pixel so that the stroke lands on whole pixels
@@ -379,12 +379,12 @@ public sealed partial class Graphics2 : IDisposable
 
     // A translucent colour is drawn over a cleared surface; an opaque one simply covers it.
     if (color.A < 255)
-      c.CGContextClearRect(NativeHandle, noClip);
+      CoreGraphicsInterop.CGContextClearRect(NativeHandle, noClip);
     // A fully transparent colour only clears.
     if (color.A > 0)
     {
       SetFillColor(color);
-      c.CGContextFillRect(NativeHandle, noClip);
+      CoreGraphicsInterop.CGContextFillRect(NativeHandle, noClip);
     }
   }
 
@@ -402,7 +402,7 @@ public sealed partial class Graphics2 : IDisposable
       return;
     }
     SetFillColor(((SolidBrush)(object)brush).Color());
-    c.CGContextFillRect(NativeHandle, new RectD(x, y, width, height));
+    CoreGraphicsInterop.CGContextFillRect(NativeHandle, new RectD(x, y, width, height));
   }
 
   /// <summary>Fill a rectangle in logical coordinates.</summary>
@@ -421,7 +421,7 @@ public sealed partial class Graphics2 : IDisposable
   {
     ApplyPen(pen);
     var offset = GetPenOffset(pen);
-    c.CGContextStrokeRectWithWidth(NativeHandle, new RectD(x + offset, y + offset, width, height), Math.Max(1f, pen.PenWidth()));
+    CoreGraphicsInterop.CGContextStrokeRectWithWidth(NativeHandle, new RectD(x + offset, y + offset, width, height), Math.Max(1f, pen.PenWidth()));
   }
 
   /// <summary>Stroke the outline of the rectangle in logical coordinates.</summary>
@@ -442,7 +442,7 @@ public sealed partial class Graphics2 : IDisposable
     // throwing.
     var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
-    c.CGContextFillEllipseInRect(NativeHandle, new RectD(x, y, width, height));
+    CoreGraphicsInterop.CGContextFillEllipseInRect(NativeHandle, new RectD(x, y, width, height));
   }
 
   /// <summary>Fill an ellipse in logical coordinates.</summary>
@@ -461,7 +461,7 @@ public sealed partial class Graphics2 : IDisposable
   {
     ApplyPen(pen);
     // A fixed half-pixel offset is used here, whatever the pen width.
-    c.CGContextStrokeEllipseInRect(NativeHandle, new RectD(x + 0.5, y + 0.5, width, height));
+    CoreGraphicsInterop.CGContextStrokeEllipseInRect(NativeHandle, new RectD(x + 0.5, y + 0.5, width, height));
   }
 
   /// <summary>Stroke the outline of an ellipse in logical coordinates.</summary>
@@ -480,10 +480,10 @@ public sealed partial class Graphics2 : IDisposable
   {
     ApplyPen(pen);
     var offset = GetPenOffset(pen);
-    c.CGContextBeginPath(NativeHandle);
-    c.CGContextMoveToPoint(NativeHandle, x1 + offset, y1 + offset);
-    c.CGContextAddLineToPoint(NativeHandle, x2 + offset, y2 + offset);
-    c.CGContextStrokePath(NativeHandle);
+    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, x1 + offset, y1 + offset);
+    CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, x2 + offset, y2 + offset);
+    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Draw a straight line in logical coordinates.</summary>
@@ -503,11 +503,11 @@ public sealed partial class Graphics2 : IDisposable
     // Fewer than two points draw nothing.
     if (points.Length < 2) return;
     ApplyPen(pen);
-    c.CGContextBeginPath(NativeHandle);
-    c.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
+    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
     for (var i = 1; i < points.Length; i++)
-      c.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
-    c.CGContextStrokePath(NativeHandle);
+      CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
+    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Draw connected line segments through <paramref name="points" />.</summary>
@@ -517,12 +517,12 @@ public sealed partial class Graphics2 : IDisposable
 
   private void AddPolygonPath(PointF[] points)
   {
-    c.CGContextBeginPath(NativeHandle);
+    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
     // Expects at least one point; callers check the count first.
-    c.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
+    CoreGraphicsInterop.CGContextMoveToPoint(NativeHandle, points[0].X, points[0].Y);
     for (var i = 1; i < points.Length; i++)
-      c.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
-    c.CGContextClosePath(NativeHandle);
+      CoreGraphicsInterop.CGContextAddLineToPoint(NativeHandle, points[i].X, points[i].Y);
+    CoreGraphicsInterop.CGContextClosePath(NativeHandle);
   }
 
   /// <summary>Fill the closed polygon through <paramref name="points" />. Needs at least three points.</summary>
@@ -533,7 +533,7 @@ public sealed partial class Graphics2 : IDisposable
     var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
     AddPolygonPath(points);
-    c.CGContextFillPath(NativeHandle);
+    CoreGraphicsInterop.CGContextFillPath(NativeHandle);
   }
 
   /// <summary>Fill the closed polygon through <paramref name="points" />.</summary>
@@ -547,7 +547,7 @@ public sealed partial class Graphics2 : IDisposable
     if (points.Length < 2) return;
     ApplyPen(pen);
     AddPolygonPath(points);
-    c.CGContextStrokePath(NativeHandle);
+    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Stroke the closed polygon through <paramref name="points" />.</summary>
@@ -596,9 +596,9 @@ public sealed partial class Graphics2 : IDisposable
     }
     var fillColor = brush is SolidBrush solidBrush ? solidBrush.Color() : Color.Gray;
     SetFillColor(fillColor);
-    c.CGContextBeginPath(NativeHandle);
-    c.CGContextAddPath(NativeHandle, path.Handle);
-    c.CGContextFillPath(NativeHandle);
+    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+    CoreGraphicsInterop.CGContextAddPath(NativeHandle, path.Handle);
+    CoreGraphicsInterop.CGContextFillPath(NativeHandle);
   }
 
   // ── DrawPath ──────────────────────────────────────────────────────────
@@ -607,9 +607,9 @@ public sealed partial class Graphics2 : IDisposable
   public void DrawPath(App.Pen pen, PathContext path)
   {
     ApplyPen(pen);
-    c.CGContextBeginPath(NativeHandle);
-    c.CGContextAddPath(NativeHandle, path.Handle);
-    c.CGContextStrokePath(NativeHandle);
+    CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+    CoreGraphicsInterop.CGContextAddPath(NativeHandle, path.Handle);
+    CoreGraphicsInterop.CGContextStrokePath(NativeHandle);
   }
 
   /// <summary>Fill the rect held by <paramref name="state" />. Does nothing when it holds no clip.</summary>
@@ -624,36 +624,36 @@ public sealed partial class Graphics2 : IDisposable
   private void FillGradient(GradientBrush gradient, RectangleF bounds, nint path)
   {
     // Save and restore keep the path or rect clip from outliving the gradient fill.
-    c.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
     if (path != IntPtr.Zero)
     {
-      c.CGContextBeginPath(NativeHandle);
-      c.CGContextAddPath(NativeHandle, path);
+      CoreGraphicsInterop.CGContextBeginPath(NativeHandle);
+      CoreGraphicsInterop.CGContextAddPath(NativeHandle, path);
       // CGContextClip consumes the current path, so it is added again just before clipping.
-      c.CGContextClip(NativeHandle);
+      CoreGraphicsInterop.CGContextClip(NativeHandle);
     }
     else
     {
-      c.CGContextClipToRect(NativeHandle, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
+      CoreGraphicsInterop.CGContextClipToRect(NativeHandle, new RectD(bounds.X, bounds.Y, bounds.Width, bounds.Height));
     }
     var startColor = gradient.StartColor;
     var endColor   = gradient.EndColor;
     // With null locations the two colour stops are spaced evenly at the ends of the axis.
-    var gradientHandle = c.CGGradientCreateWithColorComponents(
-      c.DeviceRgbColorSpace,
+    var gradientHandle = CoreGraphicsInterop.CGGradientCreateWithColorComponents(
+      CoreGraphicsInterop.DeviceRgbColorSpace,
       [
         startColor.R / 255.0, startColor.G / 255.0, startColor.B / 255.0, startColor.A / 255.0,
         endColor.R / 255.0, endColor.G / 255.0, endColor.B / 255.0, endColor.A / 255.0,
       ],
       null,
       2);
-    c.CGContextDrawLinearGradient(NativeHandle, gradientHandle,
+    CoreGraphicsInterop.CGContextDrawLinearGradient(NativeHandle, gradientHandle,
       new PointD(gradient.StartPoint.X, gradient.StartPoint.Y),
       new PointD(gradient.EndPoint.X, gradient.EndPoint.Y),
       3u);
     // Released after drawing; the context does not need the gradient afterwards.
-    c.CGGradientRelease(gradientHandle);
-    c.CGContextRestoreGState(NativeHandle);
+    CoreGraphicsInterop.CGGradientRelease(gradientHandle);
+    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
   }
 
   /// <summary>
@@ -662,17 +662,17 @@ public sealed partial class Graphics2 : IDisposable
   private void DrawNativeImage(nint nativeImage, float x, float y, float width, float height, float opacity = 1f)
   {
     if (nativeImage == IntPtr.Zero || width == 0f || height == 0f) return;
-    c.CGContextSaveGState(NativeHandle);
+    CoreGraphicsInterop.CGContextSaveGState(NativeHandle);
     // The surface is flipped, so the image is drawn from its bottom edge with y inverted again to
     // keep it upright.
-    c.CGContextTranslateCTM(NativeHandle, x, y + height);
-    c.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
+    CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, x, y + height);
+    CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0, -1.0);
     // Alpha is set only for opacity below 1. Save and restore keep the alpha and flip from leaking
     // into later drawing.
     if (opacity < 1f)
-      c.CGContextSetAlpha(NativeHandle, opacity);
-    c.CGContextDrawImage(NativeHandle, new RectD(0, 0, width, height), nativeImage);
-    c.CGContextRestoreGState(NativeHandle);
+      CoreGraphicsInterop.CGContextSetAlpha(NativeHandle, opacity);
+    CoreGraphicsInterop.CGContextDrawImage(NativeHandle, new RectD(0, 0, width, height), nativeImage);
+    CoreGraphicsInterop.CGContextRestoreGState(NativeHandle);
   }
 
   // ── DrawBitmap ────────────────────────────────────────────────────────

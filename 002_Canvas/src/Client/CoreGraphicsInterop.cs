@@ -5,7 +5,7 @@ using G = Apartments.Models.CoreGraphicsStandIn;
 namespace Canvas;
 
 /// <summary>macOS CoreGraphics (CGContext/CGImage/CGPath) interop.</summary>
-internal static class c
+internal static class CoreGraphicsInterop
 {
     /// <summary>
     /// 8192 is the 32-bit little-endian byte-order bit; OR it with an alpha value, e.g. 8192 | 2 =
