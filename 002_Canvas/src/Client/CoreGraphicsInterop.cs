@@ -328,10 +328,4 @@ internal static class CoreGraphicsInterop
     public static void RestoreGState(nint ctx) => CGContextRestoreGState(ctx);
     public static void SetShouldAntialias(nint ctx, byte s) => CGContextSetShouldAntialias(ctx, s);
     public static void ClipToRect(nint ctx, RectD rect) => CGContextClipToRect(ctx, rect);
-    public static nint A(nint allocator, byte[] bytes, nint length) => CFDataCreate(allocator, bytes, length);
-    public static nint A(nint data) => CGDataProviderCreateWithCFData(data);
-    public static nint A(nuint w, nuint h, nuint bpc, nuint bpp, nuint stride, nint space, uint info, nint provider, nint decode, byte interpolate, int intent) => CGImageCreate(w, h, bpc, bpp, stride, space, info, provider, decode, interpolate, intent);
-    public static void a(nint provider) => CGDataProviderRelease(provider);
-    public static void B(nint image) => CGImageRelease(image);
-    public static nint B() => DeviceRgbColorSpace;
 }

@@ -118,7 +118,7 @@ namespace Controls
         {
             if (nativeHandle != System.IntPtr.Zero)
             {
-                Canvas.CoreGraphicsInterop.B(nativeHandle);
+                Canvas.CoreGraphicsInterop.CGImageRelease(nativeHandle);
                 nativeHandle = System.IntPtr.Zero;
             }
         }
@@ -127,12 +127,12 @@ namespace Controls
             {
                 // The handle is built lazily and cached until ReleaseNative or Dispose.
                 if (nativeHandle != System.IntPtr.Zero) return nativeHandle;
-                nint stream = Canvas.CoreGraphicsInterop.A(System.IntPtr.Zero, Pixels, Pixels.Length);
-                nint decoder = Canvas.CoreGraphicsInterop.A(stream);
+                nint stream = Canvas.CoreGraphicsInterop.CFDataCreate(System.IntPtr.Zero, Pixels, Pixels.Length);
+                nint decoder = Canvas.CoreGraphicsInterop.CGDataProviderCreateWithCFData(stream);
                 uint flags = (HasAlpha ? Canvas.CoreGraphicsInterop.PremultipliedFirstAlphaFlag : Canvas.CoreGraphicsInterop.FirstAlphaFlag) | Canvas.CoreGraphicsInterop.ByteOrder32LittleFlag;
-                nativeHandle = Canvas.CoreGraphicsInterop.A((nuint)width, (nuint)height, (nuint)8, (nuint)32, (nuint)(width * 4), Canvas.CoreGraphicsInterop.B(), flags, decoder, System.IntPtr.Zero, 1, 0);
+                nativeHandle = Canvas.CoreGraphicsInterop.CGImageCreate((nuint)width, (nuint)height, (nuint)8, (nuint)32, (nuint)(width * 4), Canvas.CoreGraphicsInterop.DeviceRgbColorSpace, flags, decoder, System.IntPtr.Zero, 1, 0);
                 // The decoder and stream are released once the handle is made.
-                Canvas.CoreGraphicsInterop.a(decoder);
+                Canvas.CoreGraphicsInterop.CGDataProviderRelease(decoder);
                 Apartments.Models.NativeApi.D(stream);
                 return nativeHandle;
             }
