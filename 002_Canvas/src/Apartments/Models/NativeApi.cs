@@ -19,7 +19,7 @@ namespace Apartments.Models
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte th(nint self, nint sel, nint a, nint b, nint c);
 
     // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
-    internal static class M {
+    internal static class MacImports {
     [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint b(string name);
     [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint B(string name);
     [DllImport(Objc, EntryPoint = "object_getClass")] public static extern nint GetObjectClass(nint obj);
@@ -64,46 +64,46 @@ namespace Apartments.Models
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD f(nint o, nint s);
     }
     static readonly bool Mac = OperatingSystem.IsMacOS();
-    public static nint b(string name) => Mac ? M.b(name) : AppKitStandIn.GetClass(name);
-    public static nint B(string name) => Mac ? M.B(name) : AppKitStandIn.Selector(name);
-    public static nint GetObjectClass(nint obj) => Mac ? M.GetObjectClass(obj) : AppKitStandIn.ClassOf(obj);
-    public static nint GetInstanceMethod(nint cls, nint sel) => Mac ? M.GetInstanceMethod(cls, sel) : 0;
-    public static nint GetMethodImplementation(nint method) => Mac ? M.GetMethodImplementation(method) : 0;
-    public static nint AllocateClassPair(nint super, string name, nint extra) => Mac ? M.AllocateClassPair(super, name, extra) : AppKitStandIn.AllocateClassPair(super, name);
-    public static void RegisterClassPair(nint cls) { if (Mac) M.RegisterClassPair(cls); }
-    static nint PoolPush() => Mac ? M.PoolPush() : 0;
-    static void PoolPop(nint pool) { if (Mac) M.PoolPop(pool); }
-    static nint dlopen(string path, int mode) => Mac ? M.dlopen(path, mode) : 0;
-    static nint dlsym(nint handle, string name) => Mac ? M.dlsym(handle, name) : 0;
-    public static nint B(nint o, nint s) => Mac ? M.B(o, s) : AppKitStandIn.Send<nint>(o, s);
-    public static nint B(nint o, nint s, nint a) => Mac ? M.B(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static nint B(nint o, nint s, nint a, nint b) => Mac ? M.B(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
-    public static nint B(nint o, nint s, nint a, nint b, nint c) => Mac ? M.B(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
-    public static void A(nint o, nint s, byte a) { if (Mac) M.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, nuint a) { if (Mac) M.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, SizeD a) { if (Mac) M.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static nint A(nint o, nint s, RectD a) => Mac ? M.A(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void A(nint o, nint s, RectD a, byte b) { if (Mac) M.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static void A(nint o, nint s, RectD a, nuint b) { if (Mac) M.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? M.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static nint A(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? M.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? M.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
-    public static RectD A(nint o, nint s, SizeD a, nuint b) => Mac ? M.A(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
-    static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? M.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
-    public static nint A(nint o, nint s, double r, double g, double b, double a) => Mac ? M.A(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
-    public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? M.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
-    public static void a(nint o, nint s, double a) { if (Mac) M.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static nint SendMessage(nint o, nint s, double a) => Mac ? M.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void a(nint o, nint s, RectD a) { if (Mac) M.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s, long a) { if (Mac) M.b(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s) { if (Mac) M.b(o, s); else AppKitStandIn.Send(o, s); }
-    public static long c(nint o, nint s) => Mac ? M.c(o, s) : AppKitStandIn.Send<long>(o, s);
-    public static long c(nint o, nint s, nint a) => Mac ? M.c(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
-    public static byte C(nint o, nint s) => Mac ? M.C(o, s) : AppKitStandIn.Send<byte>(o, s);
-    public static nuint SendUInteger(nint o, nint s) => Mac ? M.SendUInteger(o, s) : AppKitStandIn.Send<nuint>(o, s);
-    public static double d(nint o, nint s) => Mac ? M.d(o, s) : AppKitStandIn.Send<double>(o, s);
-    public static PointD E(nint o, nint s) => Mac ? M.E(o, s) : AppKitStandIn.Send<PointD>(o, s);
-    public static RectD f(nint o, nint s) => Mac ? M.f(o, s) : AppKitStandIn.Send<RectD>(o, s);
+    public static nint b(string name) => Mac ? MacImports.b(name) : AppKitStandIn.GetClass(name);
+    public static nint B(string name) => Mac ? MacImports.B(name) : AppKitStandIn.Selector(name);
+    public static nint GetObjectClass(nint obj) => Mac ? MacImports.GetObjectClass(obj) : AppKitStandIn.ClassOf(obj);
+    public static nint GetInstanceMethod(nint cls, nint sel) => Mac ? MacImports.GetInstanceMethod(cls, sel) : 0;
+    public static nint GetMethodImplementation(nint method) => Mac ? MacImports.GetMethodImplementation(method) : 0;
+    public static nint AllocateClassPair(nint super, string name, nint extra) => Mac ? MacImports.AllocateClassPair(super, name, extra) : AppKitStandIn.AllocateClassPair(super, name);
+    public static void RegisterClassPair(nint cls) { if (Mac) MacImports.RegisterClassPair(cls); }
+    static nint PoolPush() => Mac ? MacImports.PoolPush() : 0;
+    static void PoolPop(nint pool) { if (Mac) MacImports.PoolPop(pool); }
+    static nint dlopen(string path, int mode) => Mac ? MacImports.dlopen(path, mode) : 0;
+    static nint dlsym(nint handle, string name) => Mac ? MacImports.dlsym(handle, name) : 0;
+    public static nint B(nint o, nint s) => Mac ? MacImports.B(o, s) : AppKitStandIn.Send<nint>(o, s);
+    public static nint B(nint o, nint s, nint a) => Mac ? MacImports.B(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static nint B(nint o, nint s, nint a, nint b) => Mac ? MacImports.B(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
+    public static nint B(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.B(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
+    public static void A(nint o, nint s, byte a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void A(nint o, nint s, nuint a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void A(nint o, nint s, SizeD a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static nint A(nint o, nint s, RectD a) => Mac ? MacImports.A(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static void A(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static void A(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static nint A(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
+    public static RectD A(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
+    static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? MacImports.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
+    public static nint A(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.A(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
+    public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
+    public static void a(nint o, nint s, double a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static nint SendMessage(nint o, nint s, double a) => Mac ? MacImports.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static void a(nint o, nint s, RectD a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void b(nint o, nint s, long a) { if (Mac) MacImports.b(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void b(nint o, nint s) { if (Mac) MacImports.b(o, s); else AppKitStandIn.Send(o, s); }
+    public static long c(nint o, nint s) => Mac ? MacImports.c(o, s) : AppKitStandIn.Send<long>(o, s);
+    public static long c(nint o, nint s, nint a) => Mac ? MacImports.c(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
+    public static byte C(nint o, nint s) => Mac ? MacImports.C(o, s) : AppKitStandIn.Send<byte>(o, s);
+    public static nuint SendUInteger(nint o, nint s) => Mac ? MacImports.SendUInteger(o, s) : AppKitStandIn.Send<nuint>(o, s);
+    public static double d(nint o, nint s) => Mac ? MacImports.d(o, s) : AppKitStandIn.Send<double>(o, s);
+    public static PointD E(nint o, nint s) => Mac ? MacImports.E(o, s) : AppKitStandIn.Send<PointD>(o, s);
+    public static RectD f(nint o, nint s) => Mac ? MacImports.f(o, s) : AppKitStandIn.Send<RectD>(o, s);
 
     // the same shapes under the names other callers use
     public static nint GetClass(string n) => b(n);
@@ -146,7 +146,7 @@ namespace Apartments.Models
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
     public static nint A(nint super, string name, nint extra) => AllocateClassPair(super, name, extra);
     public static void A(nint cls) => RegisterClassPair(cls);
-    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) M.class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, B(sel), imp); }
+    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, B(sel), imp); }
     public static void A(nint cls, string sel, Delegate imp, string types) => AddMethod(cls, sel, imp, types);
     public static void Release(nint o) => B(o, B("release"));
     public static void C(nint o) => Release(o);
