@@ -24,17 +24,21 @@ global using PanelWindow = App.Panels.ClassicWindow;
 global using PendingTask = App.Panels.ClassicWindow;
 global using MouseButtons = Launcher.RenderOptions;
 global using KeyCategory = Launcher.RootControl;
-global using CloseKind = Launcher.k;
+global using CloseKind = Codes.CloseKind;
 global using SelectionArgs = App.Layout.SelectionEventArgs;
+
+namespace Codes
+{
+    /// <summary>Why a window closes.</summary>
+    public enum CloseKind { None, UserClosing = 3 }
+}
 
 namespace Launcher
 {
-    /// <summary>Why a window closes (b: the user closed it).</summary>
-    public enum k { None, b = 3 }
-    public class z : Codes.ClosingEventArgs { public z(k reason, bool cancel) : base(reason, cancel) { } }
+    public class z : Codes.ClosingEventArgs { public z(CloseKind reason, bool cancel) : base(reason, cancel) { } }
 }
 
 namespace App
 {
-    public class A : Layout.SelectionEventArgs { public A(Launcher.k reason) : base(reason) { } }
+    public class A : Layout.SelectionEventArgs { public A(CloseKind reason) : base(reason) { } }
 }

@@ -584,7 +584,7 @@ namespace App.Panels
             isClosing = true;
             try
             {
-                Launcher.z e = new Launcher.z(Launcher.k.b, false);
+                Launcher.z e = new Launcher.z(CloseKind.UserClosing, false);
                 SetMargin(e);
                 // A cancelled closing event leaves the form shown and undisposed.
                 if (e.Cancel)
@@ -592,7 +592,7 @@ namespace App.Panels
                 Hide();
                 if (isModal)
                     StopModal();
-                SetMargin(new App.A(Launcher.k.b));
+                SetMargin(new App.A(CloseKind.UserClosing));
                 // Dialogs are not disposed here; the modal loop resets keepAfterClose after it
                 // returns.
                 if (!keepAfterClose)
