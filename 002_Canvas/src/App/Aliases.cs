@@ -33,11 +33,6 @@ namespace Codes
     public enum CloseKind { None, UserClosing = 3 }
 }
 
-namespace Launcher
-{
-    public class z : Codes.ClosingEventArgs { public z(CloseKind reason, bool cancel) : base(reason, cancel) { } }
-}
-
 namespace App
 {
     public class A : Layout.SelectionEventArgs { public A(CloseKind reason) : base(reason) { } }

@@ -158,7 +158,7 @@ namespace App.Panels
         /// <summary>
         /// 引发关闭前事件
         /// </summary>
-        protected virtual void SetMargin(Launcher.z e) => closingHandler?.Invoke(this, e);
+        protected virtual void SetMargin(Codes.ClosingEventArgs e) => closingHandler?.Invoke(this, e);
 
         /// <summary>
         /// 引发关闭后事件
@@ -584,7 +584,7 @@ namespace App.Panels
             isClosing = true;
             try
             {
-                Launcher.z e = new Launcher.z(CloseKind.UserClosing, false);
+                Codes.ClosingEventArgs e = new Codes.ClosingEventArgs(CloseKind.UserClosing, false);
                 SetMargin(e);
                 // A cancelled closing event leaves the form shown and undisposed.
                 if (e.Cancel)
