@@ -32,8 +32,3 @@ namespace Codes
     /// <summary>Why a window closes.</summary>
     public enum CloseKind { None, UserClosing = 3 }
 }
-
-namespace App
-{
-    public class A : Layout.SelectionEventArgs { public A(CloseKind reason) : base(reason) { } }
-}

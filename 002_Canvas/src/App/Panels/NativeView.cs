@@ -163,7 +163,7 @@ namespace App.Panels
         /// <summary>
         /// 引发关闭后事件
         /// </summary>
-        protected virtual void SetMargin(App.A e) => closedHandler?.Invoke(this, e);
+        protected virtual void SetMargin(App.Layout.SelectionEventArgs e) => closedHandler?.Invoke(this, e);
 
         /// <summary>
         /// 引发首次显示事件
@@ -592,7 +592,7 @@ namespace App.Panels
                 Hide();
                 if (isModal)
                     StopModal();
-                SetMargin(new App.A(CloseKind.UserClosing));
+                SetMargin(new App.Layout.SelectionEventArgs(CloseKind.UserClosing));
                 // Dialogs are not disposed here; the modal loop resets keepAfterClose after it
                 // returns.
                 if (!keepAfterClose)
