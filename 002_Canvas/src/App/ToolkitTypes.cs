@@ -55,7 +55,7 @@ namespace Launcher
 
 namespace App
 {
-    public delegate void G(object sender, Codes.ClosingEventArgs e);
+    public delegate void ClosingHandler(object sender, Codes.ClosingEventArgs e);
     /// <summary>Button text and alignment helpers (Behavior holds ContentAlignment values: Snap top-left … Expand bottom-right).</summary>
     internal static class DrawingHelpers
     {

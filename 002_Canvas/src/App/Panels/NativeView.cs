@@ -122,7 +122,7 @@ namespace App.Panels
             return null;
         }
 
-        private App.G closingHandler;
+        private App.ClosingHandler closingHandler;
         private SelectionHandler closedHandler;
         private EventHandler shownHandler;
         private EventHandler loadHandler;
@@ -131,8 +131,8 @@ namespace App.Panels
         private EventHandler activatedHandler;
         private EventHandler resizedHandler;
 
-        public void SetMargin(App.G handler) => closingHandler += handler;
-        public void SetPadding(App.G handler) => closingHandler -= handler;
+        public void SetMargin(App.ClosingHandler handler) => closingHandler += handler;
+        public void SetPadding(App.ClosingHandler handler) => closingHandler -= handler;
 
         public void SetMargin(SelectionHandler handler) => closedHandler += handler;
         public void SetPadding(SelectionHandler handler) => closedHandler -= handler;
