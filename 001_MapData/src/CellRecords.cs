@@ -5,13 +5,13 @@ namespace MapData;
 /// <summary>
 /// The level's object records, one at most per cell, kept in row-major cell order.
 /// </summary>
-public sealed class M
+public sealed class CellRecords
 {
 	private readonly int width;
 
 	private readonly SortedDictionary<int, SegmentRecord> records = new SortedDictionary<int, SegmentRecord>();
 
-	public M(int width)
+	public CellRecords(int width)
 	{
 		this.width = width;
 	}
