@@ -15,7 +15,7 @@ using GraphicsUnit = App.GraphicsUnit;
 namespace Views;
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-internal sealed partial class LevelSelectPanel: App.Panels.w
+internal sealed partial class LevelSelectPanel: App.Panels.ClassicWindow
 {
     private const int SpecialLevelId = 9;
 

@@ -9,7 +9,7 @@ using Launcher;
 namespace Views;
 
 [SupportedOSPlatform("windows")]
-internal sealed partial class MinigameMenu : App.Panels.w
+internal sealed partial class MinigameMenu : App.Panels.ClassicWindow
 {
     private int levelIndex;
 

@@ -29,5 +29,4 @@ namespace App.Panels
         protected virtual bool ShowWithoutActivation => false;
     }
     public class FormBase : ClassicWindow { }
-    public class w : ClassicWindow { }
 }
