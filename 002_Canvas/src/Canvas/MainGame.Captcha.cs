@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using FontStashSharp;
 using App.Region;
-using UiKit = App.Region.x;
 
 namespace Canvas;
 

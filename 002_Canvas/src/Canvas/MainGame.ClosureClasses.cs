@@ -244,17 +244,17 @@ namespace Canvas
             {
                 // The board counts as hit when GetResizeDirection is non-zero, not by plain
                 // containment.
-                if (global::App.Region.x.Contains(HudArea, point) || global::App.Region.x.Contains(MenuArea, point)
+                if (global::App.Region.UiRenderer.Contains(HudArea, point) || global::App.Region.UiRenderer.Contains(MenuArea, point)
                     || Camera.GetResizeDirection(BoardArea, point) != Vector2.Zero)
                 {
                     return true;
                 }
                 // The extra and dock areas count only while their flags are set.
-                if (Camera.dal && global::App.Region.x.Contains(ExtraArea, point))
+                if (Camera.dal && global::App.Region.UiRenderer.Contains(ExtraArea, point))
                 {
                     return true;
                 }
-                return Camera.dam && global::App.Region.x.Contains(DockArea, point);
+                return Camera.dam && global::App.Region.UiRenderer.Contains(DockArea, point);
             }
 
             internal Vector2 ToScreen(Vector2 point)

@@ -64,7 +64,7 @@ public partial class MainGame : Game
 		TryDragPanel("nameshop", 96, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)));
 		int left = bounds.X + ui.A(12f);
 		int contentWidth = width - ui.A(24f);
-		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, x.fhh);
+		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.fhh);
 		int top = bounds.Y + ui.A(38f);
 		// A decoration counts only when it has a name and has not yet expired.
 		bool hasDecoration = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
@@ -123,7 +123,7 @@ public partial class MainGame : Game
 			// 58–84. At scale 1 with contentWidth 376, (376-140)/2 = 118, which clamps to 84.
 			int buttonWidth = Math.Clamp((contentWidth - ui.A(140f)) / 2, ui.A(58f), ui.A(84f));
 			int priceButtonHeight = rowHeight - ui.A(4f) - ui.A(14f);
-			bool pointerInList = x.Contains(listBounds, pointerPosition);
+			bool pointerInList = UiRenderer.Contains(listBounds, pointerPosition);
 			int rowY = listBounds.Y - (int)pulse;
 			foreach (NameShopRow item in shopItems)
 			{
@@ -137,11 +137,11 @@ public partial class MainGame : Game
 				bool isEquipped = hasDecoration && item.Id == equippedDecoration;
 				if (isEquipped)
 				{
-					ui.RoundRect(rectangle, x.Cyan(150), ui.A(7f));
+					ui.RoundRect(rectangle, UiRenderer.Cyan(150), ui.A(7f));
 				}
 				// The equipped row is inset by 1 on each side so the highlight shows as a border.
 				Rectangle innerBounds = (isEquipped ? new Rectangle(rectangle.X + ui.A(1f), rectangle.Y + ui.A(1f), rectangle.Width - ui.A(2f), rectangle.Height - ui.A(2f)) : rectangle);
-				ui.RoundRect(innerBounds, x.Premul(24, 28, 36, isEquipped ? 235 : 190), ui.A(6f));
+				ui.RoundRect(innerBounds, UiRenderer.Premul(24, 28, 36, isEquipped ? 235 : 190), ui.A(6f));
 				int textLeft = rectangle.X + ui.A(10f);
 				Vector2 position = new Vector2(textLeft, rectangle.Y + ui.A(9f));
 				if (spriteFontBase != null)
@@ -184,14 +184,14 @@ public partial class MainGame : Game
 					bool canBuy = !isLockedByAdmin && !isPurchasePending2 && activePurchaseId == 0L;
 					// Hover counts only inside the list, so parts of a button clipped by scrolling
 					// do not respond.
-					bool hovered = !blockInput && pointerInList && x.Contains(buttonBounds, pointerPosition);
-					ui.RoundRect(buttonBounds, canBuy ? (hovered ? x.Cyan(200) : x.Cyan(120)) : x.Steel(60), ui.A(7f));
+					bool hovered = !blockInput && pointerInList && UiRenderer.Contains(buttonBounds, pointerPosition);
+					ui.RoundRect(buttonBounds, canBuy ? (hovered ? UiRenderer.Cyan(200) : UiRenderer.Cyan(120)) : UiRenderer.Steel(60), ui.A(7f));
 					ui.DrawTextCentered(LocalizeFormat("{0}일", days), new Rectangle(buttonBounds.X, buttonBounds.Y + ui.A(3f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 12f, Color.White);
 					bool insufficient = diamondBalance < price;
 					ui.DrawTextCentered(LocalizeFormat("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
 					// The click must land on the same button the pointer hovers. Input flags are
 					// reset before buying so the same click cannot trigger a second purchase.
-					if (hovered && clickPending && !ui.A() && x.Contains(buttonBounds, clickPosition))
+					if (hovered && clickPending && !ui.A() && UiRenderer.Contains(buttonBounds, clickPosition))
 					{
 						ResetInputFlags();
 						TryPurchaseDecoration(item, days, price);
@@ -404,7 +404,7 @@ public partial class MainGame : Game
 		int height = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
 		Rectangle rectangle = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DrawDefaultPanel(rectangle);
-		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, x.fhh);
+		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, UiRenderer.fhh);
 		ui.DrawTextCentered(Localize("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
 		int left = rectangle.X + ui.A(14f);
 		int contentWidth = width - ui.A(28f);
@@ -442,24 +442,24 @@ public partial class MainGame : Game
 					rowY += rowHeight;
 					continue;
 				}
-				ui.RoundRect(rowBounds, quest.isVisible ? x.Premul(28, 42, 56, 200) : ((j != nextIndex) ? x.Premul(20, 22, 28, 185) : x.Premul(38, 52, 74, 225)), ui.A(6f));
+				ui.RoundRect(rowBounds, quest.isVisible ? UiRenderer.Premul(28, 42, 56, 200) : ((j != nextIndex) ? UiRenderer.Premul(20, 22, 28, 185) : UiRenderer.Premul(38, 52, 74, 225)), ui.A(6f));
 				int markSize = ui.A(20f);
 				Rectangle markBounds = new Rectangle(rowBounds.X + ui.A(9f), rowBounds.Y + ui.A(10f), markSize, markSize);
 				if (quest.isVisible)
 				{
-					ui.RoundRect(markBounds, x.Cyan(230), markSize / 2);
+					ui.RoundRect(markBounds, UiRenderer.Cyan(230), markSize / 2);
 					ui.DrawCheck(markBounds, new Color(12, 22, 30), Math.Max(2f, (float)markSize * 0.16f));
 				}
 				else
 				{
-					ui.RoundRect(markBounds, x.Ink(170), markSize / 2);
+					ui.RoundRect(markBounds, UiRenderer.Ink(170), markSize / 2);
 					ui.DrawTextCentered((j + 1).ToString(), markBounds, 11f, (j == nextIndex) ? new Color(255, 214, 130) : new Color(140, 150, 165));
 				}
 				Rectangle visibleBounds = Rectangle.Intersect(rowBounds, bounds);
 				// Only the visible part of a row takes clicks, and not while a picture is open.
 				// The quest code becomes the picture name, and photoShownAt starts the loading
 				// timeout.
-				if (joinCode.Length == 0 && x.Contains(visibleBounds, pointerPosition) && clickPending && !ui.A())
+				if (joinCode.Length == 0 && UiRenderer.Contains(visibleBounds, pointerPosition) && clickPending && !ui.A())
 				{
 					joinCode = quest.title;
 					photoShownAt = elapsedTime;
@@ -473,13 +473,13 @@ public partial class MainGame : Game
 				if (quest.scrollOffset > 1)
 				{
 					Rectangle barBounds = new Rectangle(textLeft, rowBounds.Bottom - ui.A(13f), textWidth - ui.A(40f), ui.A(6f));
-					ui.RoundRect(barBounds, x.Ink(200), barBounds.Height / 2);
+					ui.RoundRect(barBounds, UiRenderer.Ink(200), barBounds.Height / 2);
 					// For example, cur 3 of max 5 fills 60% of the bar. The clamp keeps an
 					// over-count at full width.
 					int fillWidth = (int)((float)barBounds.Width * Math.Clamp((float)quest.selectedIndex / (float)quest.scrollOffset, 0f, 1f));
 					if (fillWidth > 2)
 					{
-						ui.RoundRect(new Rectangle(barBounds.X, barBounds.Y, fillWidth, barBounds.Height), quest.isVisible ? x.Cyan(200) : new Color(120, 150, 180, 220), barBounds.Height / 2);
+						ui.RoundRect(new Rectangle(barBounds.X, barBounds.Y, fillWidth, barBounds.Height), quest.isVisible ? UiRenderer.Cyan(200) : new Color(120, 150, 180, 220), barBounds.Height / 2);
 					}
 					ui.DrawText((string)$"{quest.selectedIndex}/{quest.scrollOffset}", new Vector2(barBounds.Right + ui.A(6f), barBounds.Y - ui.A(4f)), 10f, new Color(190, 200, 214));
 				}
@@ -546,7 +546,7 @@ public partial class MainGame : Game
 		int imageWidth = (int)((float)texture2D.Width * scale);
 		int imageHeight = (int)((float)texture2D.Height * scale);
 		Rectangle rectangle = new Rectangle((viewport.Width - imageWidth) / 2, (viewport.Height - captionHeight - imageHeight) / 2, imageWidth, imageHeight);
-		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), x.Premul(0, 0, 0, 160), ui.A(8f));
+		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), UiRenderer.Premul(0, 0, 0, 160), ui.A(8f));
 		spriteBatch.Draw(texture2D, rectangle, Color.White);
 		ui.DrawTextCentered(Localize("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
 		if (clickPending && !ui.A())

@@ -166,19 +166,19 @@ public partial class MainGame : Game {
             wasGaugeHeld = true;
             DispatchCommand(Severity.Error);
         }
-        var held = pointerDown && x.Contains(minigameBounds, pointerPosition);
+        var held = pointerDown && UiRenderer.Contains(minigameBounds, pointerPosition);
         if (!isPaused) {
             var keyboard = Keyboard.GetState();
             held |= IsKeyActive(keyboard, Keys.OemComma) || IsKeyActive(keyboard, Keys.OemPeriod) || IsKeyActive(keyboard, Keys.N) || IsKeyActive(keyboard, Keys.M);
         }
-        if (base.IsActive && x.Contains(minigameBounds, pointerPosition)) {
+        if (base.IsActive && UiRenderer.Contains(minigameBounds, pointerPosition)) {
             held |= Mouse.GetState().RightButton == ButtonState.Pressed;
         }
         if (gaugeState == 3) {
             gaugeCooldown += elapsed;
             // In state 3 any hold, a click inside the frame, or 8 s of waiting ends the gauge.
             // gaugeTime does not advance here.
-            if (held || (clickPending && x.Contains(minigameBounds, pointerPosition)) || gaugeCooldown >= 8f) {
+            if (held || (clickPending && UiRenderer.Contains(minigameBounds, pointerPosition)) || gaugeCooldown >= 8f) {
                 gaugeState = 2;
                 return false;
             }
@@ -445,7 +445,7 @@ public partial class MainGame : Game {
         ui.DrawDefaultPanel(panel);
         var left = panel.X + ui.A(14f);
         var contentWidth = panelWidth - ui.A(28f);
-        ui.DrawTextCentered(Localize("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, x.fhh);
+        ui.DrawTextCentered(Localize("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, UiRenderer.fhh);
         var top = panel.Y + ui.A(42f);
         var tabWidth = (contentWidth - ui.A(16f)) / 3;
         for (var tier = 1; tier <= 3; tier++) {
@@ -454,7 +454,7 @@ public partial class MainGame : Game {
                 jobStage = tier;
             }
             if (jobStage == tier) {
-                ui.DrawOutline(tab, x.Cyan(220), ui.A(2f));
+                ui.DrawOutline(tab, UiRenderer.Cyan(220), ui.A(2f));
             }
         }
         top += ui.A(40f);

@@ -1,7 +1,6 @@
 // Other names MainGame gives DesktopUi; they only carry its static members.
 namespace App.Region
 {
-    public sealed class x : DesktopUi;
     public sealed class UiRenderer : DesktopUi;
     public sealed class UiColors : DesktopUi;
     public sealed class UiKit : DesktopUi;
