@@ -16,8 +16,8 @@ using Canvas;
 
 namespace Launcher
 {
-    /// <summary>Character casing of a text field (a: upper).</summary>
-    public enum p { Normal, a, B }
+    /// <summary>Character casing of a text field.</summary>
+    public enum CharacterCasing { Normal, Upper, Lower }
     /// <summary>Paint flags (a|b|f|h = user paint, resize redraw, all painting in paint, double buffer).</summary>
     [Flags] public enum ControlStyles { a = 1, b = 2, f = 4, h = 8 }
     public enum SizeMode { Normal, StretchImage, AutoSize, CenterImage, Zoom }

@@ -203,7 +203,7 @@ namespace App.Scrolling
         private bool cacheable = true;
         private bool created = true;
         private SortOrder sortOrder;
-        private Launcher.p casing;
+        private Launcher.CharacterCasing casing;
         private bool valueSynced;
         private bool ignoreNativeUpdate;
 
@@ -235,8 +235,8 @@ namespace App.Scrolling
         /// <summary>
         /// Gets/Sets the letter-case conversion performed when text changes.
         /// </summary>
-        public Launcher.p GetDefaultRenderer() => casing;
-        public void SetMargin(Launcher.p value) => casing = value;
+        public Launcher.CharacterCasing GetDefaultRenderer() => casing;
+        public void SetMargin(Launcher.CharacterCasing value) => casing = value;
 
         public bool ValueSynced() => valueSynced;
         public void SetIsPainting(bool value) => valueSynced = value;
@@ -726,11 +726,11 @@ namespace App.Scrolling
             {
                 converted = converted.Substring(0, MaxLength());
             }
-            if (GetDefaultRenderer() == Launcher.p.a)
+            if (GetDefaultRenderer() == Launcher.CharacterCasing.Upper)
             {
                 converted = converted.ToUpperInvariant();
             }
-            else if (GetDefaultRenderer() == Launcher.p.B)
+            else if (GetDefaultRenderer() == Launcher.CharacterCasing.Lower)
             {
                 converted = converted.ToLowerInvariant();
             }
