@@ -18,7 +18,7 @@ namespace Client
             ClearCache();
         }
 
-        public void SetMatrix(ColorMatrix colorMatrix, e flags, F adjustType)
+        public void SetMatrix(ColorMatrix colorMatrix, ColorMatrixFlag flags, F adjustType)
         {
             SetMatrix(colorMatrix);
         }
@@ -140,7 +140,7 @@ namespace Client
     }
 
     // Parameter types of the two overloads nothing calls (GDI+ flag, adjust type, options); no file declares them.
-    public enum e { }
+    public enum ColorMatrixFlag { }
     public enum F { }
     public sealed class N { }
 }
