@@ -18,7 +18,7 @@ namespace Client
             ClearCache();
         }
 
-        public void SetMatrix(ColorMatrix colorMatrix, ColorMatrixFlag flags, F adjustType)
+        public void SetMatrix(ColorMatrix colorMatrix, ColorMatrixFlag flags, ColorAdjustType adjustType)
         {
             SetMatrix(colorMatrix);
         }
@@ -141,6 +141,6 @@ namespace Client
 
     // Parameter types of the two overloads nothing calls (GDI+ flag, adjust type, options); no file declares them.
     public enum ColorMatrixFlag { }
-    public enum F { }
+    public enum ColorAdjustType { }
     public sealed class N { }
 }
