@@ -5,7 +5,7 @@ using G = Apartments.Models.CoreGraphicsStandIn;
 namespace Canvas;
 
 /// <summary>macOS CoreGraphics (CGContext/CGImage/CGPath) interop.</summary>
-internal static class c
+internal static class CoreGraphicsInterop
 {
     /// <summary>
     /// 8192 is the 32-bit little-endian byte-order bit; OR it with an alpha value, e.g. 8192 | 2 =
@@ -34,7 +34,7 @@ internal static class c
     }
 
     // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
-    internal static class M
+    internal static class MacImports
     {
     // ===== Core Foundation =====
 
@@ -270,68 +270,62 @@ internal static class c
     public static extern byte ContainsPoint(nint path, nint xform, PointD point, byte eof);
     }
     static readonly bool Mac = OperatingSystem.IsMacOS();
-    public static readonly Func<nint, byte[], nint, nint> CFDataCreate = Mac ? M.CFDataCreate : G.CFDataCreate;
-    public static readonly Func<nint, nint> CGDataProviderCreateWithCFData = Mac ? M.CGDataProviderCreateWithCFData : G.CGDataProviderCreateWithCFData;
-    public static readonly Action<nint> CGDataProviderRelease = Mac ? M.CGDataProviderRelease : G.CGDataProviderRelease;
-    public static readonly Func<nint> CGColorSpaceCreateDeviceRGB = Mac ? M.CGColorSpaceCreateDeviceRGB : G.CGColorSpaceCreateDeviceRGB;
-    public static readonly Func<nuint, nuint, nuint, nuint, nuint, nint, uint, nint, nint, byte, int, nint> CGImageCreate = Mac ? M.CGImageCreate : G.CGImageCreate;
-    public static readonly Action<nint> CGImageRelease = Mac ? M.CGImageRelease : G.CGImageRelease;
-    public static readonly Func<nint, RectD, nint> CGImageCreateWithImageInRect = Mac ? M.CGImageCreateWithImageInRect : G.CGImageCreateWithImageInRect;
-    public static readonly Func<nint, nuint, nuint, nuint, nuint, nint, uint, nint> CGBitmapContextCreate = Mac ? M.CGBitmapContextCreate : G.CGBitmapContextCreate;
-    public static readonly Action<nint> CGContextRelease = Mac ? M.CGContextRelease : G.CGContextRelease;
-    public static readonly Action<nint> CGContextSaveGState = Mac ? M.CGContextSaveGState : G.CGContextSaveGState;
-    public static readonly Action<nint> CGContextRestoreGState = Mac ? M.CGContextRestoreGState : G.CGContextRestoreGState;
-    public static readonly Action<nint, double, double> CGContextTranslateCTM = Mac ? M.CGContextTranslateCTM : G.CGContextTranslateCTM;
-    public static readonly Action<nint, double, double> CGContextScaleCTM = Mac ? M.CGContextScaleCTM : G.CGContextScaleCTM;
-    public static readonly Action<nint, double> CGContextRotateCTM = Mac ? M.CGContextRotateCTM : G.CGContextRotateCTM;
-    public static readonly Action<nint, RectD> CGContextClipToRect = Mac ? M.CGContextClipToRect : G.CGContextClipToRect;
-    public static readonly Action<nint, double, double, double, double> CGContextSetRGBFillColor = Mac ? M.CGContextSetRGBFillColor : G.CGContextSetRGBFillColor;
-    public static readonly Action<nint, double, double, double, double> CGContextSetRGBStrokeColor = Mac ? M.CGContextSetRGBStrokeColor : G.CGContextSetRGBStrokeColor;
-    public static readonly Action<nint, RectD> CGContextFillRect = Mac ? M.CGContextFillRect : G.CGContextFillRect;
-    public static readonly Action<nint, RectD> CGContextClearRect = Mac ? M.CGContextClearRect : G.CGContextClearRect;
-    public static readonly Action<nint, RectD, double> CGContextStrokeRectWithWidth = Mac ? M.CGContextStrokeRectWithWidth : G.CGContextStrokeRectWithWidth;
-    public static readonly Action<nint, double> CGContextSetLineWidth = Mac ? M.CGContextSetLineWidth : G.CGContextSetLineWidth;
-    public static readonly Action<nint, int> CGContextSetLineCap = Mac ? M.CGContextSetLineCap : G.CGContextSetLineCap;
-    public static readonly Action<nint, int> CGContextSetLineJoin = Mac ? M.CGContextSetLineJoin : G.CGContextSetLineJoin;
-    public static readonly Action<nint, double, double[], nuint> CGContextSetLineDash = Mac ? M.CGContextSetLineDash : G.CGContextSetLineDash;
-    public static readonly Action<nint, RectD> CGContextFillEllipseInRect = Mac ? M.CGContextFillEllipseInRect : G.CGContextFillEllipseInRect;
-    public static readonly Action<nint, RectD> CGContextStrokeEllipseInRect = Mac ? M.CGContextStrokeEllipseInRect : G.CGContextStrokeEllipseInRect;
-    public static readonly Action<nint> CGContextBeginPath = Mac ? M.CGContextBeginPath : G.CGContextBeginPath;
-    public static readonly Action<nint, double, double> CGContextMoveToPoint = Mac ? M.CGContextMoveToPoint : G.CGContextMoveToPoint;
-    public static readonly Action<nint, double, double> CGContextAddLineToPoint = Mac ? M.CGContextAddLineToPoint : G.CGContextAddLineToPoint;
-    public static readonly Action<nint> CGContextClosePath = Mac ? M.CGContextClosePath : G.CGContextClosePath;
-    public static readonly Action<nint, nint> CGContextAddPath = Mac ? M.CGContextAddPath : G.CGContextAddPath;
-    public static readonly Action<nint> CGContextFillPath = Mac ? M.CGContextFillPath : G.CGContextFillPath;
-    public static readonly Action<nint> CGContextStrokePath = Mac ? M.CGContextStrokePath : G.CGContextStrokePath;
-    public static readonly Action<nint> CGContextClip = Mac ? M.CGContextClip : G.CGContextClip;
-    public static readonly Action<nint, RectD, nint> CGContextDrawImage = Mac ? M.CGContextDrawImage : G.CGContextDrawImage;
-    public static readonly Action<nint, byte> CGContextSetShouldAntialias = Mac ? M.CGContextSetShouldAntialias : G.CGContextSetShouldAntialias;
-    public static readonly Action<nint, int> CGContextSetInterpolationQuality = Mac ? M.CGContextSetInterpolationQuality : G.CGContextSetInterpolationQuality;
-    public static readonly Action<nint, double> CGContextSetAlpha = Mac ? M.CGContextSetAlpha : G.CGContextSetAlpha;
-    public static readonly Func<nint, double[], double[], nuint, nint> CGGradientCreateWithColorComponents = Mac ? M.CGGradientCreateWithColorComponents : G.CGGradientCreateWithColorComponents;
-    public static readonly Action<nint> CGGradientRelease = Mac ? M.CGGradientRelease : G.CGGradientRelease;
-    public static readonly Action<nint, nint, PointD, PointD, uint> CGContextDrawLinearGradient = Mac ? M.CGContextDrawLinearGradient : G.CGContextDrawLinearGradient;
-    public static readonly Func<nint> CreateMutable = Mac ? M.CreateMutable : G.CGPathCreateMutable;
-    public static readonly Action<nint> Release = Mac ? M.Release : G.CGPathRelease;
-    public static readonly Action<nint, nint, double, double> MoveToPoint = Mac ? M.MoveToPoint : G.CGPathMoveToPoint;
-    public static readonly Action<nint, nint, double, double> AddLineToPoint = Mac ? M.AddLineToPoint : G.CGPathAddLineToPoint;
-    public static readonly Action<nint, nint, double, double, double, double, double, double> AddCurveToPoint = Mac ? M.AddCurveToPoint : G.CGPathAddCurveToPoint;
+    public static readonly Func<nint, byte[], nint, nint> CFDataCreate = Mac ? MacImports.CFDataCreate : G.CFDataCreate;
+    public static readonly Func<nint, nint> CGDataProviderCreateWithCFData = Mac ? MacImports.CGDataProviderCreateWithCFData : G.CGDataProviderCreateWithCFData;
+    public static readonly Action<nint> CGDataProviderRelease = Mac ? MacImports.CGDataProviderRelease : G.CGDataProviderRelease;
+    public static readonly Func<nint> CGColorSpaceCreateDeviceRGB = Mac ? MacImports.CGColorSpaceCreateDeviceRGB : G.CGColorSpaceCreateDeviceRGB;
+    public static readonly Func<nuint, nuint, nuint, nuint, nuint, nint, uint, nint, nint, byte, int, nint> CGImageCreate = Mac ? MacImports.CGImageCreate : G.CGImageCreate;
+    public static readonly Action<nint> CGImageRelease = Mac ? MacImports.CGImageRelease : G.CGImageRelease;
+    public static readonly Func<nint, RectD, nint> CGImageCreateWithImageInRect = Mac ? MacImports.CGImageCreateWithImageInRect : G.CGImageCreateWithImageInRect;
+    public static readonly Func<nint, nuint, nuint, nuint, nuint, nint, uint, nint> CGBitmapContextCreate = Mac ? MacImports.CGBitmapContextCreate : G.CGBitmapContextCreate;
+    public static readonly Action<nint> CGContextRelease = Mac ? MacImports.CGContextRelease : G.CGContextRelease;
+    public static readonly Action<nint> CGContextSaveGState = Mac ? MacImports.CGContextSaveGState : G.CGContextSaveGState;
+    public static readonly Action<nint> CGContextRestoreGState = Mac ? MacImports.CGContextRestoreGState : G.CGContextRestoreGState;
+    public static readonly Action<nint, double, double> CGContextTranslateCTM = Mac ? MacImports.CGContextTranslateCTM : G.CGContextTranslateCTM;
+    public static readonly Action<nint, double, double> CGContextScaleCTM = Mac ? MacImports.CGContextScaleCTM : G.CGContextScaleCTM;
+    public static readonly Action<nint, double> CGContextRotateCTM = Mac ? MacImports.CGContextRotateCTM : G.CGContextRotateCTM;
+    public static readonly Action<nint, RectD> CGContextClipToRect = Mac ? MacImports.CGContextClipToRect : G.CGContextClipToRect;
+    public static readonly Action<nint, double, double, double, double> CGContextSetRGBFillColor = Mac ? MacImports.CGContextSetRGBFillColor : G.CGContextSetRGBFillColor;
+    public static readonly Action<nint, double, double, double, double> CGContextSetRGBStrokeColor = Mac ? MacImports.CGContextSetRGBStrokeColor : G.CGContextSetRGBStrokeColor;
+    public static readonly Action<nint, RectD> CGContextFillRect = Mac ? MacImports.CGContextFillRect : G.CGContextFillRect;
+    public static readonly Action<nint, RectD> CGContextClearRect = Mac ? MacImports.CGContextClearRect : G.CGContextClearRect;
+    public static readonly Action<nint, RectD, double> CGContextStrokeRectWithWidth = Mac ? MacImports.CGContextStrokeRectWithWidth : G.CGContextStrokeRectWithWidth;
+    public static readonly Action<nint, double> CGContextSetLineWidth = Mac ? MacImports.CGContextSetLineWidth : G.CGContextSetLineWidth;
+    public static readonly Action<nint, int> CGContextSetLineCap = Mac ? MacImports.CGContextSetLineCap : G.CGContextSetLineCap;
+    public static readonly Action<nint, int> CGContextSetLineJoin = Mac ? MacImports.CGContextSetLineJoin : G.CGContextSetLineJoin;
+    public static readonly Action<nint, double, double[], nuint> CGContextSetLineDash = Mac ? MacImports.CGContextSetLineDash : G.CGContextSetLineDash;
+    public static readonly Action<nint, RectD> CGContextFillEllipseInRect = Mac ? MacImports.CGContextFillEllipseInRect : G.CGContextFillEllipseInRect;
+    public static readonly Action<nint, RectD> CGContextStrokeEllipseInRect = Mac ? MacImports.CGContextStrokeEllipseInRect : G.CGContextStrokeEllipseInRect;
+    public static readonly Action<nint> CGContextBeginPath = Mac ? MacImports.CGContextBeginPath : G.CGContextBeginPath;
+    public static readonly Action<nint, double, double> CGContextMoveToPoint = Mac ? MacImports.CGContextMoveToPoint : G.CGContextMoveToPoint;
+    public static readonly Action<nint, double, double> CGContextAddLineToPoint = Mac ? MacImports.CGContextAddLineToPoint : G.CGContextAddLineToPoint;
+    public static readonly Action<nint> CGContextClosePath = Mac ? MacImports.CGContextClosePath : G.CGContextClosePath;
+    public static readonly Action<nint, nint> CGContextAddPath = Mac ? MacImports.CGContextAddPath : G.CGContextAddPath;
+    public static readonly Action<nint> CGContextFillPath = Mac ? MacImports.CGContextFillPath : G.CGContextFillPath;
+    public static readonly Action<nint> CGContextStrokePath = Mac ? MacImports.CGContextStrokePath : G.CGContextStrokePath;
+    public static readonly Action<nint> CGContextClip = Mac ? MacImports.CGContextClip : G.CGContextClip;
+    public static readonly Action<nint, RectD, nint> CGContextDrawImage = Mac ? MacImports.CGContextDrawImage : G.CGContextDrawImage;
+    public static readonly Action<nint, byte> CGContextSetShouldAntialias = Mac ? MacImports.CGContextSetShouldAntialias : G.CGContextSetShouldAntialias;
+    public static readonly Action<nint, int> CGContextSetInterpolationQuality = Mac ? MacImports.CGContextSetInterpolationQuality : G.CGContextSetInterpolationQuality;
+    public static readonly Action<nint, double> CGContextSetAlpha = Mac ? MacImports.CGContextSetAlpha : G.CGContextSetAlpha;
+    public static readonly Func<nint, double[], double[], nuint, nint> CGGradientCreateWithColorComponents = Mac ? MacImports.CGGradientCreateWithColorComponents : G.CGGradientCreateWithColorComponents;
+    public static readonly Action<nint> CGGradientRelease = Mac ? MacImports.CGGradientRelease : G.CGGradientRelease;
+    public static readonly Action<nint, nint, PointD, PointD, uint> CGContextDrawLinearGradient = Mac ? MacImports.CGContextDrawLinearGradient : G.CGContextDrawLinearGradient;
+    public static readonly Func<nint> CreateMutable = Mac ? MacImports.CreateMutable : G.CGPathCreateMutable;
+    public static readonly Action<nint> Release = Mac ? MacImports.Release : G.CGPathRelease;
+    public static readonly Action<nint, nint, double, double> MoveToPoint = Mac ? MacImports.MoveToPoint : G.CGPathMoveToPoint;
+    public static readonly Action<nint, nint, double, double> AddLineToPoint = Mac ? MacImports.AddLineToPoint : G.CGPathAddLineToPoint;
+    public static readonly Action<nint, nint, double, double, double, double, double, double> AddCurveToPoint = Mac ? MacImports.AddCurveToPoint : G.CGPathAddCurveToPoint;
     public delegate void ArcFn(nint path, ref AffineTransform xform, double x, double y, double r, double a1, double a2, byte cw);
-    public static readonly ArcFn AddArc = Mac ? M.AddArc : G.CGPathAddArc;
-    public static readonly Action<nint> CloseSubpath = Mac ? M.CloseSubpath : G.CGPathCloseSubpath;
-    public static readonly Action<nint, nint, RectD> AddRect = Mac ? M.AddRect : G.CGPathAddRect;
-    public static readonly Action<nint, nint, RectD> StrokeRect = Mac ? M.StrokeRect : G.CGPathAddEllipseInRect;
-    public static readonly Func<nint, RectD> GetBoundingBox = Mac ? M.GetBoundingBox : G.CGPathGetBoundingBox;
-    public static readonly Func<nint, byte> IsEmpty = Mac ? M.IsEmpty : G.CGPathIsEmpty;
-    public static readonly Func<nint, nint, PointD, byte, byte> ContainsPoint = Mac ? M.ContainsPoint : G.CGPathContainsPoint;
+    public static readonly ArcFn AddArc = Mac ? MacImports.AddArc : G.CGPathAddArc;
+    public static readonly Action<nint> CloseSubpath = Mac ? MacImports.CloseSubpath : G.CGPathCloseSubpath;
+    public static readonly Action<nint, nint, RectD> AddRect = Mac ? MacImports.AddRect : G.CGPathAddRect;
+    public static readonly Action<nint, nint, RectD> StrokeRect = Mac ? MacImports.StrokeRect : G.CGPathAddEllipseInRect;
+    public static readonly Func<nint, RectD> GetBoundingBox = Mac ? MacImports.GetBoundingBox : G.CGPathGetBoundingBox;
+    public static readonly Func<nint, byte> IsEmpty = Mac ? MacImports.IsEmpty : G.CGPathIsEmpty;
+    public static readonly Func<nint, nint, PointD, byte, byte> ContainsPoint = Mac ? MacImports.ContainsPoint : G.CGPathContainsPoint;
     public static void SaveGState(nint ctx) => CGContextSaveGState(ctx);
     public static void RestoreGState(nint ctx) => CGContextRestoreGState(ctx);
     public static void SetShouldAntialias(nint ctx, byte s) => CGContextSetShouldAntialias(ctx, s);
     public static void ClipToRect(nint ctx, RectD rect) => CGContextClipToRect(ctx, rect);
-    public static nint A(nint allocator, byte[] bytes, nint length) => CFDataCreate(allocator, bytes, length);
-    public static nint A(nint data) => CGDataProviderCreateWithCFData(data);
-    public static nint A(nuint w, nuint h, nuint bpc, nuint bpp, nuint stride, nint space, uint info, nint provider, nint decode, byte interpolate, int intent) => CGImageCreate(w, h, bpc, bpp, stride, space, info, provider, decode, interpolate, intent);
-    public static void a(nint provider) => CGDataProviderRelease(provider);
-    public static void B(nint image) => CGImageRelease(image);
-    public static nint B() => DeviceRgbColorSpace;
 }

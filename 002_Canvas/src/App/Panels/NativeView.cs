@@ -122,7 +122,7 @@ namespace App.Panels
             return null;
         }
 
-        private App.G closingHandler;
+        private App.ClosingHandler closingHandler;
         private SelectionHandler closedHandler;
         private EventHandler shownHandler;
         private EventHandler loadHandler;
@@ -131,8 +131,8 @@ namespace App.Panels
         private EventHandler activatedHandler;
         private EventHandler resizedHandler;
 
-        public void SetMargin(App.G handler) => closingHandler += handler;
-        public void SetPadding(App.G handler) => closingHandler -= handler;
+        public void SetMargin(App.ClosingHandler handler) => closingHandler += handler;
+        public void SetPadding(App.ClosingHandler handler) => closingHandler -= handler;
 
         public void SetMargin(SelectionHandler handler) => closedHandler += handler;
         public void SetPadding(SelectionHandler handler) => closedHandler -= handler;
@@ -158,12 +158,12 @@ namespace App.Panels
         /// <summary>
         /// 引发关闭前事件
         /// </summary>
-        protected virtual void SetMargin(Launcher.z e) => closingHandler?.Invoke(this, e);
+        protected virtual void SetMargin(Codes.ClosingEventArgs e) => closingHandler?.Invoke(this, e);
 
         /// <summary>
         /// 引发关闭后事件
         /// </summary>
-        protected virtual void SetMargin(App.A e) => closedHandler?.Invoke(this, e);
+        protected virtual void SetMargin(App.Layout.SelectionEventArgs e) => closedHandler?.Invoke(this, e);
 
         /// <summary>
         /// 引发首次显示事件
@@ -584,7 +584,7 @@ namespace App.Panels
             isClosing = true;
             try
             {
-                Launcher.z e = new Launcher.z(Launcher.k.b, false);
+                Codes.ClosingEventArgs e = new Codes.ClosingEventArgs(CloseKind.UserClosing, false);
                 SetMargin(e);
                 // A cancelled closing event leaves the form shown and undisposed.
                 if (e.Cancel)
@@ -592,7 +592,7 @@ namespace App.Panels
                 Hide();
                 if (isModal)
                     StopModal();
-                SetMargin(new App.A(Launcher.k.b));
+                SetMargin(new App.Layout.SelectionEventArgs(CloseKind.UserClosing));
                 // Dialogs are not disposed here; the modal loop resets keepAfterClose after it
                 // returns.
                 if (!keepAfterClose)
