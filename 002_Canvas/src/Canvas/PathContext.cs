@@ -136,25 +136,25 @@ public sealed class PathContext : IDisposable
         AddRectangle((RectangleF)rect);
     }
 
-    public void StrokeRectangle(float x, float y, float width, float height)
+    public void AddEllipse(float x, float y, float width, float height)
     {
         _hasCurrentPoint = false;
-        CoreGraphicsPath.StrokeRect(Handle, IntPtr.Zero, new RectD(x, y, width, height));
+        CoreGraphicsPath.AddEllipseInRect(Handle, IntPtr.Zero, new RectD(x, y, width, height));
     }
 
-    public void StrokeRectangle(int x, int y, int width, int height)
+    public void AddEllipse(int x, int y, int width, int height)
     {
-        StrokeRectangle((float)x, (float)y, (float)width, (float)height);
+        AddEllipse((float)x, (float)y, (float)width, (float)height);
     }
 
-    public void StrokeRectangle(RectangleF rect)
+    public void AddEllipse(RectangleF rect)
     {
-        StrokeRectangle(rect.X, rect.Y, rect.Width, rect.Height);
+        AddEllipse(rect.X, rect.Y, rect.Width, rect.Height);
     }
 
-    public void StrokeRectangle(Rectangle rect)
+    public void AddEllipse(Rectangle rect)
     {
-        StrokeRectangle((float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height);
+        AddEllipse((float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height);
     }
 
     /// <summary>

@@ -252,7 +252,7 @@ internal static class CoreGraphicsInterop
     public static extern void AddRect(nint path, nint xform, RectD rect);
 
     [DllImport("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics", EntryPoint = "CGPathAddEllipseInRect")]
-    public static extern void StrokeRect(nint path, nint xform, RectD rect);
+    public static extern void AddEllipseInRect(nint path, nint xform, RectD rect);
 
     /// <summary>
     /// An empty path yields the null rect, not a zero-sized rect at the origin.
@@ -320,7 +320,7 @@ internal static class CoreGraphicsInterop
     public static readonly ArcFn AddArc = Mac ? MacImports.AddArc : G.CGPathAddArc;
     public static readonly Action<nint> CloseSubpath = Mac ? MacImports.CloseSubpath : G.CGPathCloseSubpath;
     public static readonly Action<nint, nint, RectD> AddRect = Mac ? MacImports.AddRect : G.CGPathAddRect;
-    public static readonly Action<nint, nint, RectD> StrokeRect = Mac ? MacImports.StrokeRect : G.CGPathAddEllipseInRect;
+    public static readonly Action<nint, nint, RectD> AddEllipseInRect = Mac ? MacImports.AddEllipseInRect : G.CGPathAddEllipseInRect;
     public static readonly Func<nint, RectD> GetBoundingBox = Mac ? MacImports.GetBoundingBox : G.CGPathGetBoundingBox;
     public static readonly Func<nint, byte> IsEmpty = Mac ? MacImports.IsEmpty : G.CGPathIsEmpty;
     public static readonly Func<nint, nint, PointD, byte, byte> ContainsPoint = Mac ? MacImports.ContainsPoint : G.CGPathContainsPoint;
