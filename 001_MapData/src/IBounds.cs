@@ -2,10 +2,10 @@ namespace MapData
 {
     public interface IBounds
     {
-        int Minimum { get; }
-        int Maximum { get; }
+        int Width { get; }
+        int Height { get; }
         /// <summary>
-        /// Coordinates are tested against the shape, apart from the Minimum and Maximum values.
+        /// Coordinates are tested against the shape, apart from Width and Height.
         /// </summary>
         bool Covers(int x, int y);
     }

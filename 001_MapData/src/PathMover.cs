@@ -383,9 +383,7 @@ public sealed class PathMover
     {
         var nx = x + dx;
         var ny = y + dy;
-        // Minimum is used as the x bound and Maximum as the y bound, here and throughout this
-        // class.
-        if (nx < 0 || ny < 0 || nx >= map.Minimum || ny >= map.Maximum)
+        if (nx < 0 || ny < 0 || nx >= map.Width || ny >= map.Height)
         {
             return false;
         }
@@ -415,7 +413,7 @@ public sealed class PathMover
         {
             return;
         }
-        if (goalX < 0 || goalY < 0 || goalX >= map.Minimum || goalY >= map.Maximum)
+        if (goalX < 0 || goalY < 0 || goalX >= map.Width || goalY >= map.Height)
         {
             return;
         }
@@ -423,7 +421,7 @@ public sealed class PathMover
         {
             return;
         }
-        int height = map.Maximum;
+        int height = map.Height;
         // A cell is encoded as x * height + y and decoded with / and %. This is valid only for 0
         // <= y < height, which the bounds checks ensure.
         long start = (long)TileX * height + TileY;
@@ -596,7 +594,7 @@ public sealed class PathMover
     }
 
     private bool IsBlockedOrOutside(IBounds map, int x, int y)
-        => x < 0 || y < 0 || x >= map.Minimum || y >= map.Maximum || (!IgnoreBlocking && IsBlocked(map, x, y));
+        => x < 0 || y < 0 || x >= map.Width || y >= map.Height || (!IgnoreBlocking && IsBlocked(map, x, y));
 
     /// <summary>
     /// Octile distance using the same 10/14 costs. Example: offsets 3 and 5 give 14*3 + 10*2 = 62.
@@ -618,7 +616,7 @@ public sealed class PathMover
         }
         var x = TileX + dx;
         var y = TileY + dy;
-        if (map is not null && (x < 0 || y < 0 || x >= map.Minimum || y >= map.Maximum))
+        if (map is not null && (x < 0 || y < 0 || x >= map.Width || y >= map.Height))
         {
             return false;
         }

@@ -18,7 +18,7 @@ public class LogicTests
 			for (int y = 0; y < 4; y++)
 				level.SetCell(x, y, new FrameRect(0, 0, 0, 0, x == 3 && y == 2 ? 0u : 1u, 0));
 		var grid = new PathGrid(level);
-		Assert.Equal((10, 4), (grid.Minimum, grid.Maximum));
+		Assert.Equal((10, 4), (grid.Width, grid.Height));
 		Assert.True(grid.Covers(6, 2) && grid.Covers(2, 2) && !grid.Covers(5, 2));
 		var mover = new PathMover();
 		mover.Place(4, 2);

@@ -6,7 +6,7 @@ namespace Navigation;
 
 /// <summary>
 /// Uses two coordinate spaces: level cells of 64x32 pixels, and a half-cell column grid where x
-/// &gt;&gt; 1 gives the cell. Minimum is therefore Width * 2.
+/// &gt;&gt; 1 gives the cell. Width is therefore the level's Width * 2.
 /// </summary>
 public sealed class PathGrid : IScoring, IBounds
 {
@@ -67,12 +67,12 @@ public sealed class PathGrid : IScoring, IBounds
 		return IsBlocked((int)MathF.Floor(x / 64f), (int)MathF.Floor(y / 32f));
 	}
 
-	public int Minimum
+	public int Width
 	{
 		get => GetLevel().Width * 2;
 	}
 
-	public int Maximum
+	public int Height
 	{
 		get => GetLevel().Height;
 	}
@@ -112,8 +112,8 @@ public sealed class PathGrid : IScoring, IBounds
 	{
 		// Max keeps the upper bound at or above the lower one, so Math.Clamp does not throw on
 		// tiny levels.
-		int clampedX = Math.Clamp(x, 3, Math.Max(3, Minimum - 1));
-		int clampedY = Math.Clamp(y, 1, Math.Max(1, Maximum - 1));
+		int clampedX = Math.Clamp(x, 3, Math.Max(3, Width - 1));
+		int clampedY = Math.Clamp(y, 1, Math.Max(1, Height - 1));
 		return (clampedX, clampedY);
 	}
 
