@@ -3,10 +3,11 @@ namespace MapData
     public interface IScoring
     {
         /// <summary>
-        /// Decides membership of a point; Weight and Bias accompany a match.
+        /// Tells whether the cell under a pixel point is blocked; PixelWidth and PixelHeight are
+        /// the map's size in pixels.
         /// </summary>
-        bool Matches(float x, float y);
-        float Weight { get; }
-        float Bias { get; }
+        bool IsBlockedAt(float x, float y);
+        float PixelWidth { get; }
+        float PixelHeight { get; }
     }
 }

@@ -42,12 +42,12 @@ public sealed class PathGrid : IScoring, IBounds
 		cells = level.GetCells();
 	}
 
-	public float Weight
+	public float PixelWidth
 	{
 		get => (float)(GetLevel().Width * 64);
 	}
 
-	public float Bias
+	public float PixelHeight
 	{
 		get => (float)(GetLevel().Height * 32);
 	}
@@ -62,7 +62,7 @@ public sealed class PathGrid : IScoring, IBounds
 		return cells[x, y].OriginX == 0;
 	}
 
-	public bool Matches(float x, float y)
+	public bool IsBlockedAt(float x, float y)
 	{
 		return IsBlocked((int)MathF.Floor(x / 64f), (int)MathF.Floor(y / 32f));
 	}

@@ -900,7 +900,7 @@ public partial class MainGame : Game
 	}
 
 	// A 32-unit item cell takes an item when its centre is on an open cell of the walk grid.
-	private bool CanPlaceAt(int x, int y) => map != null && !map.Matches(x * 32 + 16f, y * 32 + 16f);
+	private bool CanPlaceAt(int x, int y) => map != null && !map.IsBlockedAt(x * 32 + 16f, y * 32 + 16f);
 
 	internal void PlaceItemAt(long id, int x, int y)
 	{
