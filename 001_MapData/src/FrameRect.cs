@@ -3,13 +3,13 @@ namespace MapData;
 public readonly struct FrameRect
 {
     /// <summary>
-    /// These are six unsigned edge and origin values. No ordering between the edges is enforced
-    /// here.
+    /// One map cell: the id range of its first object, its tile id and frame, its attribute (0
+    /// blocks the cell) and its tag.
     /// </summary>
-    public readonly uint Left, Top, Right, Bottom, OriginX, OriginY;
+    public readonly uint ObjectFirstId, ObjectLastId, TileId, TileFrame, Attribute, Tag;
 
-    public FrameRect(uint left, uint top, uint right, uint bottom, uint originX, uint originY)
+    public FrameRect(uint objectFirstId, uint objectLastId, uint tileId, uint tileFrame, uint attribute, uint tag)
     {
-        this.Left = left; this.Top = top; this.Right = right; this.Bottom = bottom; this.OriginX = originX; this.OriginY = originY;
+        this.ObjectFirstId = objectFirstId; this.ObjectLastId = objectLastId; this.TileId = tileId; this.TileFrame = tileFrame; this.Attribute = attribute; this.Tag = tag;
     }
 }

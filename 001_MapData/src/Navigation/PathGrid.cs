@@ -58,8 +58,8 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return true;
 		}
-		// A cell counts as blocked when OriginX is 0. Out-of-range cells are also blocked.
-		return cells[x, y].OriginX == 0;
+		// A cell counts as blocked when its Attribute is 0. Out-of-range cells are also blocked.
+		return cells[x, y].Attribute == 0;
 	}
 
 	public bool IsBlockedAt(float x, float y)
@@ -123,7 +123,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return 0u;
 		}
-		return cells[x, y].Right;
+		return cells[x, y].TileId;
 	}
 
 	public uint GetCostAt(int x, int y)
@@ -133,7 +133,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return 0u;
 		}
-		return cells[cellX, y].OriginY;
+		return cells[cellX, y].Tag;
 	}
 
 	/// <summary>
@@ -173,7 +173,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			for (int j = 0; j < GetLevel().Width; j++)
 			{
-				if (cells[j, i].OriginX != 0)
+				if (cells[j, i].Attribute != 0)
 				{
 					long distance = (long)(j - centerX) * (j - centerX) + (long)(i - centerY) * (i - centerY);
 					if (distance < bestDistance)

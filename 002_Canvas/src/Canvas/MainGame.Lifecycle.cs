@@ -664,7 +664,7 @@ public partial class MainGame : Game
             for (int y = Math.Max(0, (int)(top / 32f)); y <= Math.Min(currentMap.Height - 1, (int)(bottom / 32f)); y++)
                 for (int x = Math.Max(0, (int)(left / 64f)); x <= Math.Min(currentMap.Width - 1, (int)(right / 64f)); x++)
                 {
-                    List<AtlasFrame> frames = cells[x, y].Right == 0 ? null : board.GetWidthBatches(cells[x, y].Right, cells[x, y].Bottom, -1);
+                    List<AtlasFrame> frames = cells[x, y].TileId == 0 ? null : board.GetWidthBatches(cells[x, y].TileId, cells[x, y].TileFrame, -1);
                     if (frames == null) continue;
                     foreach (AtlasFrame frame in frames)
                     {
