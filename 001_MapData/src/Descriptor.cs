@@ -14,13 +14,13 @@ public sealed class Descriptor
 
 	public uint Frame;
 
-	public uint Sequence;
+	public uint Left;
 
-	public uint OffsetX;
+	public uint Top;
 
-	public uint OffsetY;
+	public uint Right;
 
-	public uint SizeX;
+	public uint Bottom;
 
 	public uint SizeY;
 
@@ -48,17 +48,17 @@ public sealed class Descriptor
 
 	public List<uint> Links;
 
-	public Descriptor(uint id, uint frame, string name, string layout, string tags, uint sequence, uint offsetX, uint offsetY, uint sizeX, uint sizeY, uint pivotX, int columns, int rows, int layer, uint kind, uint mode, List<uint> links)
+	public Descriptor(uint id, uint frame, string name, string layout, string tags, uint left, uint top, uint right, uint bottom, uint sizeY, uint pivotX, int columns, int rows, int layer, uint kind, uint mode, List<uint> links)
 	{
 		Id = id;
 		Frame = frame;
 		Name = name;
 		Layout = layout;
 		Tags = tags;
-		Sequence = sequence;
-		OffsetX = offsetX;
-		OffsetY = offsetY;
-		SizeX = sizeX;
+		Left = left;
+		Top = top;
+		Right = right;
+		Bottom = bottom;
 		SizeY = sizeY;
 		PivotX = pivotX;
 		Columns = columns;

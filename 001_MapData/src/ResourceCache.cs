@@ -143,10 +143,10 @@ public sealed class ResourceCache
                 }
 
                 int scale = sheet?.GetScale() ?? 1;
-                int srcX = (int)item.Sequence * scale;
-                int srcY = (int)item.OffsetX * scale;
-                int width = (int)(item.OffsetY - item.Sequence) * scale;
-                int height = (int)(item.SizeX - item.OffsetX) * scale;
+                int srcX = (int)item.Left * scale;
+                int srcY = (int)item.Top * scale;
+                int width = (int)(item.Right - item.Left) * scale;
+                int height = (int)(item.Bottom - item.Top) * scale;
                 if (width <= 0 || height <= 0)
                 {
                     continue;

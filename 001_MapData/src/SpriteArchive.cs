@@ -127,12 +127,12 @@ public sealed class SpriteArchive
                 TileImage setData = addMatrix?.GetTile(eventList.Column);
                 if (setData == null || !setData.IsValid()) continue;
                 // Crop bounds are in unscaled sheet units and are multiplied by the sheet scale.
-                // With scale 2, Sequence 10 and OffsetY 30, this gives cropX 20 and cropW 40.
+                // With scale 2, Left 10 and Right 30, this gives cropX 20 and cropW 40.
                 int scale = addMatrix?.GetScale() ?? 1;
-                int cropX = (int)q.Sequence * scale;
-                int cropY = (int)q.OffsetX * scale;
-                int cropW = (int)(q.OffsetY - q.Sequence) * scale;
-                int cropH = (int)(q.SizeX - q.OffsetX) * scale;
+                int cropX = (int)q.Left * scale;
+                int cropY = (int)q.Top * scale;
+                int cropW = (int)(q.Right - q.Left) * scale;
+                int cropH = (int)(q.Bottom - q.Top) * scale;
                 // Reversed or empty bounds are skipped before clamping, so a negative width never
                 // reaches the crop call.
                 if (cropW <= 0 || cropH <= 0) continue;

@@ -590,8 +590,8 @@ public sealed class PackLoader
       if (image == null || !image.IsValid())
         return null;
       int scale = TileCache.GetObject(label.Row)?.GetScale() ?? 1;
-      int left = (int) descriptor.Sequence * scale;
-      int top = (int) descriptor.OffsetX * scale;
+      int left = (int) descriptor.Left * scale;
+      int top = (int) descriptor.Top * scale;
       // Crops are limited to a 320 x 300 area per scale unit, measured from the crop origin.
       int maxWidth = 320 * scale - left;
       int maxHeight = 300 * scale - top;
@@ -774,12 +774,12 @@ public sealed class PackLoader
     if (image == null || !image.IsValid())
       return false;
     int scale = sheet.GetScale();
-    int left = (int) descriptor.Sequence * scale;
-    int top = (int) descriptor.OffsetX * scale;
+    int left = (int) descriptor.Left * scale;
+    int top = (int) descriptor.Top * scale;
     // Unlike RenderTile, the crop size comes from the descriptor's extents minus its origin, and
     // is then clamped to the image.
-    int width = (int) (descriptor.OffsetY - descriptor.Sequence) * scale;
-    int height = (int) (descriptor.SizeX - descriptor.OffsetX) * scale;
+    int width = (int) (descriptor.Right - descriptor.Left) * scale;
+    int height = (int) (descriptor.Bottom - descriptor.Top) * scale;
     if (width <= 0 || height <= 0)
       return false;
     width = Math.Min(width, image.Width - left);
