@@ -26,9 +26,9 @@ public sealed class Descriptor
 
 	public uint PivotX;
 
-	public int Columns;
+	public int OriginX;
 
-	public int Rows;
+	public int OriginY;
 
 	public int Layer;
 
@@ -48,7 +48,7 @@ public sealed class Descriptor
 
 	public List<uint> Links;
 
-	public Descriptor(uint id, uint frame, string name, string layout, string tags, uint left, uint top, uint right, uint bottom, uint sizeY, uint pivotX, int columns, int rows, int layer, uint kind, uint mode, List<uint> links)
+	public Descriptor(uint id, uint frame, string name, string layout, string tags, uint left, uint top, uint right, uint bottom, uint sizeY, uint pivotX, int originX, int originY, int layer, uint kind, uint mode, List<uint> links)
 	{
 		Id = id;
 		Frame = frame;
@@ -61,8 +61,8 @@ public sealed class Descriptor
 		Bottom = bottom;
 		SizeY = sizeY;
 		PivotX = pivotX;
-		Columns = columns;
-		Rows = rows;
+		OriginX = originX;
+		OriginY = originY;
 		Layer = layer;
 		Kind = kind;
 		Mode = mode;

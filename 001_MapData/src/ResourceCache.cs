@@ -187,7 +187,7 @@ public sealed class ResourceCache
                     _ => 1f,
                 }) : 0.9f);
 
-                sprites.Add(new Sprite(pixels, width, height, item.Columns, item.Rows, alpha, isAdditive, (int)item.Frame, scale));
+                sprites.Add(new Sprite(pixels, width, height, item.OriginX, item.OriginY, alpha, isAdditive, (int)item.Frame, scale));
             }
 
             return (sprites.Count > 0) ? sprites : null;

@@ -204,7 +204,7 @@ public sealed class SpriteArchive
                     typeAlpha = kindAlpha;
                 }
                 // The last value is the layer order: the frame number minus the layer offset.
-                frames.Add(new Sprite(pixels, cropW, cropH, q.Columns, q.Rows, typeAlpha, cm, (int)q.Frame - q.Layer, scale));
+                frames.Add(new Sprite(pixels, cropW, cropH, q.OriginX, q.OriginY, typeAlpha, cm, (int)q.Frame - q.Layer, scale));
             }
             return frames.Count > 0 ? frames : null;
         }

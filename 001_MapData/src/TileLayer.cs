@@ -638,9 +638,9 @@ public sealed class PackLoader
             break;
         }
       }
-      // Draw depth is Rows - Layer + Frame.
-      int depth = descriptor.Rows - descriptor.Layer + (int) descriptor.Frame;
-      return new Sprite(pixels, width, height, descriptor.Columns, descriptor.Rows, opacity, isShadow, depth, scale);
+      // Draw depth is OriginY - Layer + Frame.
+      int depth = descriptor.OriginY - descriptor.Layer + (int) descriptor.Frame;
+      return new Sprite(pixels, width, height, descriptor.OriginX, descriptor.OriginY, opacity, isShadow, depth, scale);
     }
     catch
     {
@@ -810,8 +810,8 @@ public sealed class PackLoader
           break;
       }
     }
-    int depth = descriptor.Rows - descriptor.Layer + (int) descriptor.Frame;
-    sprite = new Sprite(pixels, width, height, descriptor.Columns, descriptor.Rows, opacity, isShadow, depth, scale);
+    int depth = descriptor.OriginY - descriptor.Layer + (int) descriptor.Frame;
+    sprite = new Sprite(pixels, width, height, descriptor.OriginX, descriptor.OriginY, opacity, isShadow, depth, scale);
     return true;
   }
 

@@ -98,7 +98,7 @@ public class MapFileTests
 		var reg = TileCache.LoadCsmiFile(csmi);
 		Assert.Equal(new uint[] { 50, 60 }, reg.GetKeys().OrderBy(k => k));
 		var d = reg.GetDescriptor(50, 0);
-		Assert.Equal((0u, 1u, 2u, 3u, 4u, 2u, 4, 50u, "t"), (d.Frame, d.Left, d.Top, d.Right, d.Bottom, d.Kind, d.Rows, d.Mode, d.Tags));
+		Assert.Equal((0u, 1u, 2u, 3u, 4u, 2u, 4, 50u, "t"), (d.Frame, d.Left, d.Top, d.Right, d.Bottom, d.Kind, d.OriginY, d.Mode, d.Tags));
 		Assert.Equal(new uint[] { 12 }, reg.GetDescriptor(50, 1).Links);
 		Assert.Equal(new uint[] { 12 }, reg.GetIndexes(50)[0].GetGroupIds(1));
 		Assert.Equal(new uint[] { 7, 8 }, reg.GetIndexes(50)[1].GetIds());
