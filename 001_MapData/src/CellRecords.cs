@@ -16,7 +16,7 @@ public sealed class CellRecords
 		this.width = width;
 	}
 
-	public void A(int x, int y, SegmentRecord record)
+	public void Set(int x, int y, SegmentRecord record)
 	{
 		records[y * width + x] = record;
 	}

@@ -315,7 +315,7 @@ namespace MapData {
 						vac.SetCell( (int)x, (int)w, new FrameRect( ah, ai, aj, ak, al, am ) );
 						// Only cells with a nonzero first or last id are added to Spans.
 						if ( ah != 0 || ai != 0 ) {
-							vac.Spans.A( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
+							vac.Spans.Set( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
 						}
 					}
 				}
