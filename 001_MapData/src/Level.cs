@@ -15,7 +15,7 @@ public sealed class Level
 
 	private bool[] revealed;
 
-	public readonly CellRecords Spans;
+	public readonly CellRecords Objects;
 
 	public string Title = "";
 
@@ -26,7 +26,7 @@ public sealed class Level
 		cells = new FrameRect[width, height];
 		Width = width;
 		Height = height;
-		Spans = new CellRecords(width);
+		Objects = new CellRecords(width);
 	}
 
 	public bool IsRevealed(int x, int y)

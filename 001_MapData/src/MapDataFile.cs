@@ -350,7 +350,7 @@ public static class MapDataFile
 
         foreach ((int cellX, int cellY, SegmentRecord record) in objects)
         {
-            level.Spans.Set(cellX, cellY, record);
+            level.Objects.Set(cellX, cellY, record);
         }
 
         for (int cell = 0; cell < cellCount; cell++)

@@ -65,7 +65,7 @@ namespace MapData
             List<MapCell> boards = new List<MapCell>();
             string fileName = MapPaths.GetMapKind(commandKey);
 
-            foreach (var (u, v, rec) in map.Spans.GetIndicesAndRecords())
+            foreach (var (u, v, rec) in map.Objects.GetIndicesAndRecords())
             {
                 int tx = u;
                 int ty = v;

@@ -313,9 +313,9 @@ namespace MapData {
 						uint al = (uint)ad;
 						uint am = (uint)( ac / 8 );
 						vac.SetCell( (int)x, (int)w, new FrameRect( ah, ai, aj, ak, al, am ) );
-						// Only cells with a nonzero first or last id are added to Spans.
+						// Only cells with a nonzero first or last id are added to Objects.
 						if ( ah != 0 || ai != 0 ) {
-							vac.Spans.Set( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
+							vac.Objects.Set( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
 						}
 					}
 				}

@@ -38,7 +38,7 @@ public class MapFileTests
 		var c = lvl.GetCells();
 		Assert.Equal(new FrameRect(0, 0, 101, 201, 1, 10), c[1, 0]);
 		Assert.Equal(new FrameRect(301, 0, 105, 205, 5, 50), c[2, 1]);
-		var objs = lvl.Spans.GetIndicesAndRecords().ToList();
+		var objs = lvl.Objects.GetIndicesAndRecords().ToList();
 		Assert.Single(objs);
 		Assert.Equal((2, 1, 77u, (short)-4, (byte)1), (objs[0].Item1, objs[0].Item2, objs[0].Item3.Extra, objs[0].Item3.OffsetX, objs[0].Item3.Variant));
 		Assert.True(lvl.IsRevealed(1, 0));
@@ -63,7 +63,7 @@ public class MapFileTests
 		Assert.Equal(new uint[] { 4, 1, 2, 3, 4 }, Assert.Single(lvl.Paths));
 		Assert.Equal(new FrameRect(301, 0, 7, 0, 1, 2), lvl.GetCells()[0, 0]);
 		Assert.Equal(new FrameRect(302, 3, 0, 0, 0, 0), lvl.GetCells()[1, 0]);
-		Assert.Equal(2, lvl.Spans.GetIndicesAndRecords().Count());
+		Assert.Equal(2, lvl.Objects.GetIndicesAndRecords().Count());
 		var cell = Assert.Single(MapLoader.LoadMapCells(dir, "00002"));
 		Assert.Equal((0, 0, 301u), (cell.TileX, cell.TileY, cell.FileId));
 	}
