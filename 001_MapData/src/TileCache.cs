@@ -195,7 +195,7 @@ namespace MapData {
 				}
 				Objects[key] = loaded;
 				Touch( false, key );
-				LastObjectId = loaded.GetScale();
+				LastObjectScale = loaded.GetScale();
 			}
 
 			return loaded;
@@ -888,7 +888,7 @@ namespace MapData {
 		public static readonly Dictionary<uint , TileSheet> Objects = [];
 		private static readonly Dictionary<(bool tile, uint id), long> accessStamps = []; // (캐시종류, 키) → 마지막 접근 시각 (LRU 판단)
 		private static long accessCounter; // 마지막 접근 시각 (누적)
-		public static int LastObjectId = 1;
+		public static int LastObjectScale = 1;
 
 		// 맵 리소스 예산 상한(바이트) — 0 이하면 해제하지 않는다.
 		public static long BudgetBytes = 512L << 20;
