@@ -65,7 +65,7 @@ public sealed class PaletteState
         SetRevision(GetRevision() + 1);
     }
 
-    public (int r, int g) GetOffsets(int slot)
+    public (int saturation, int brightness) GetOffsets(int slot)
     {
         if ((uint)slot >= SlotCount) return (100, 100);
         return (100 + saturations[slot], 100 + brightnesses[slot]);
