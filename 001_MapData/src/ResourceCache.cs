@@ -248,7 +248,7 @@ public sealed class ResourceCache
 
         foreach (var sheet in sheets.Values)
         {
-            sheet?.ReleasePixels();
+            sheet?.ReleasePremultiplied();
         }
 
         long afterRelease = GetTotalSize();

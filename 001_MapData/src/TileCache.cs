@@ -62,7 +62,7 @@ namespace MapData {
 			}
 
 			foreach ( TileSheet ar in w ) {
-				ar.ReleasePixels();
+				ar.ReleasePremultiplied();
 			}
 
 			long x = GetCachedBytes(); // 회수 후, 바이트

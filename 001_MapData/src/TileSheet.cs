@@ -147,10 +147,7 @@ public sealed class TileSheet
 		}
 	}
 
-	/// <summary>
-	/// This frees only the premultiplied copies; the decoded pixels are kept.
-	/// </summary>
-	public void ReleasePixels()
+	public void ReleasePremultiplied()
 	{
 		lock (sync)
 		{
