@@ -165,18 +165,18 @@ public sealed class DescriptorRegistry
 	{
 		if (layoutIndexCache.TryGetValue(key, out var value))
 		{
-			if (value.TryGetValue(slot, out var value2))
+			if (value.TryGetValue(slot, out var cachedIndex))
 			{
-				return value2;
+				return cachedIndex;
 			}
 			return -1;
 		}
 		// A key without usable layout still caches an empty map, so later calls return -1 without
 		// parsing again.
 		ConcurrentDictionary<uint, int> concurrentDictionary = new ConcurrentDictionary<uint, int>();
-		if (DescriptorsByKey.TryGetValue(key, out var value3) && value3.Count > 0)
+		if (DescriptorsByKey.TryGetValue(key, out var descriptors) && descriptors.Count > 0)
 		{
-			string text = value3[0].Layout;
+			string text = descriptors[0].Layout;
 			if (!string.IsNullOrEmpty(text))
 			{
 				try
@@ -211,29 +211,29 @@ public sealed class DescriptorRegistry
 			}
 		}
 		layoutIndexCache[key] = concurrentDictionary;
-		if (!concurrentDictionary.TryGetValue(slot, out var value4))
+		if (!concurrentDictionary.TryGetValue(slot, out var layoutIndex))
 		{
 			return -1;
 		}
-		return value4;
+		return layoutIndex;
 	}
 
 	public List<Descriptor> GetDescriptorsById(uint key, uint id)
 	{
-		if (byIdCache.TryGetValue(key, out var value) && value.TryGetValue(id, out var value2))
+		if (byIdCache.TryGetValue(key, out var value) && value.TryGetValue(id, out var cached))
 		{
-			return value2;
+			return cached;
 		}
-		if (!DescriptorsByKey.TryGetValue(key, out var value3))
+		if (!DescriptorsByKey.TryGetValue(key, out var descriptors))
 		{
 			return null;
 		}
 		List<Descriptor> list = new List<Descriptor>();
-		for (int i = 0; i < value3.Count; i++)
+		for (int i = 0; i < descriptors.Count; i++)
 		{
-			if (value3[i].Id == id)
+			if (descriptors[i].Id == id)
 			{
-				list.Add(value3[i]);
+				list.Add(descriptors[i]);
 			}
 		}
 		// The list is cached and handed out shared, so callers must not modify it.
@@ -255,16 +255,16 @@ public sealed class DescriptorRegistry
 		try
 		{
 			Dictionary<uint, List<Descriptor>> dictionary = DescriptorsByKey;
-			if (dictionary != null && dictionary.TryGetValue(key, out var value2) && value2.Count > 0)
+			if (dictionary != null && dictionary.TryGetValue(key, out var descriptors) && descriptors.Count > 0)
 			{
-				string text = value2[0].Layout;
+				string text = descriptors[0].Layout;
 				if (!string.IsNullOrEmpty(text))
 				{
 					string[] parts = text.Split(' ');
 					if (parts.Length >= 2 && int.TryParse(parts[0], out var columns) && int.TryParse(parts[1], out var rows) && columns > 1 && rows > 0)
 					{
 						uint maxId = 0u;
-						foreach (Descriptor item in value2)
+						foreach (Descriptor item in descriptors)
 						{
 							if (item.Id > maxId)
 							{
@@ -297,10 +297,10 @@ public sealed class DescriptorRegistry
 			return value;
 		}
 		uint baseId = 0u;
-		if (DescriptorsByKey.TryGetValue(key, out var value2))
+		if (DescriptorsByKey.TryGetValue(key, out var descriptors))
 		{
 			uint minId = uint.MaxValue;
-			foreach (Descriptor item in value2)
+			foreach (Descriptor item in descriptors)
 			{
 				if (item.Kind == 4 && item.Id < minId)
 				{
