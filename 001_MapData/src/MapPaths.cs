@@ -217,8 +217,8 @@ namespace MapData
 			// in case, the enumeration order decides which one.
 			foreach (string text in Directory.EnumerateFiles(directoryName))
 			{
-				string fileName2 = Path.GetFileName(text);
-				if (string.Equals(fileName2, fileName, StringComparison.OrdinalIgnoreCase))
+				string candidateName = Path.GetFileName(text);
+				if (string.Equals(candidateName, fileName, StringComparison.OrdinalIgnoreCase))
 				{
 					return text;
 				}
