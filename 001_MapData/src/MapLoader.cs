@@ -106,17 +106,17 @@ namespace MapData
 
         /// <summary>
         /// Accepts "KKKKK:x:y" as built by MapCell.Key, with a key of exactly five characters; on
-        /// failure keyH is empty and x and y are zero.
+        /// failure mapName is empty and x and y are zero.
         /// </summary>
-        public static bool TryParseMapName(string s, out string keyH, out int x, out int y)
+        public static bool TryParseMapName(string s, out string mapName, out int x, out int y)
         {
-            keyH = "";
+            mapName = "";
             x = y = 0;
             string[] parts = s.Split(':');
             // int.TryParse allows a sign and surrounding spaces, so "00123: -4:7" parses with x =
             // -4.
             if (parts.Length != 3 || parts[0].Length != 5 || !int.TryParse(parts[1], out x) || !int.TryParse(parts[2], out y)) return false;
-            keyH = parts[0];
+            mapName = parts[0];
             return true;
         }
 
