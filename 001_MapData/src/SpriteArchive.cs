@@ -97,7 +97,7 @@ public sealed class SpriteArchive
     /// <param name="variant">Variant index used when no appearance data</param>
     /// <param name="layerMask">Bit mask of layers that receive the tint; negative tints all layers</param>
     /// <param name="appearance">Appearance lookup (if null, uses target-layer-only tinting)</param>
-    /// <param name="defaultEffect">Default effect packed as (alpha &lt;&lt; 8) | blend when no appearance data</param>
+    /// <param name="defaultEffect">Default effect packed as (saturation &lt;&lt; 8) | brightness when no appearance data</param>
     public List<Sprite> Render(uint id, uint lineIndex, System.ValueTuple<byte, byte, byte>? tint = null, int variant = 0, int layerMask = -1, PaletteState appearance = null, int defaultEffect = 0)
     {
         // Any exception while loading or compositing is swallowed, and the whole render returns
@@ -151,27 +151,27 @@ public sealed class SpriteArchive
                     color = appearance.GetColor((int)q.Frame);
                 else
                     color = (layerMask < 0 || (q.Frame < 31 && (layerMask & (1 << (int)q.Frame)) != 0)) ? tint : default(System.ValueTuple<byte, byte, byte>?);
-                int alpha;
-                int blend;
+                int saturation;
+                int brightness;
                 if (appearance != null)
                 {
                     System.ValueTuple<int, int> offsets = appearance.GetOffsets((int)q.Frame);
-                    alpha = offsets.Item1;
-                    blend = offsets.Item2;
+                    saturation = offsets.Item1;
+                    brightness = offsets.Item2;
                 }
                 else if (defaultEffect == 0)
                 {
-                    alpha = 100;
-                    blend = 100;
+                    saturation = 100;
+                    brightness = 100;
                 }
                 else
                 {
-                    // The packed default holds alpha in bits 8–15 and blend in bits 0–7, so 0x6432
-                    // gives alpha 100 and blend 50.
-                    int effectAlpha = (defaultEffect >> 8) & 0xFF;
-                    int effectBlend = defaultEffect & 0xFF;
-                    blend = effectBlend;
-                    alpha = effectAlpha;
+                    // The packed default holds saturation in bits 8–15 and brightness in bits 0–7,
+                    // so 0x6432 gives saturation 100 and brightness 50.
+                    int effectSaturation = (defaultEffect >> 8) & 0xFF;
+                    int effectBrightness = defaultEffect & 0xFF;
+                    brightness = effectBrightness;
+                    saturation = effectSaturation;
                 }
                 if (!cm)
                 {
@@ -182,10 +182,10 @@ public sealed class SpriteArchive
                         byte tr = rgb.Item1;
                         byte tg = rgb.Item2;
                         byte tb = rgb.Item3;
-                        // White with alpha 100 and blend 100 is treated as a no-op, so the
+                        // White with saturation 100 and brightness 100 is treated as a no-op, so the
                         // adjustment pass is skipped.
-                        if (tr != 255 || tg != 255 || tb != 255 || alpha != 100 || blend != 100)
-                            ImageEffects.ApplyHueSaturation(pixels, cropW, cropH, tr, tg, tb, alpha, blend);
+                        if (tr != 255 || tg != 255 || tb != 255 || saturation != 100 || brightness != 100)
+                            ImageEffects.ApplyHueSaturation(pixels, cropW, cropH, tr, tg, tb, saturation, brightness);
                     }
                 }
                 float typeAlpha;
