@@ -121,14 +121,14 @@ public sealed class SpriteArchive
                 // layer.
                 int selected = bufVariant >= 0 && bufVariant < q.Links.Count
                     ? bufVariant : 0;
-                Label eventList = entryMap.Find(q.Links[selected]);
-                if (eventList == null) continue;
-                TileSheet addMatrix = LoadSheet(q.Tags, eventList.Row);
-                TileImage setData = addMatrix?.GetTile(eventList.Column);
-                if (setData == null || !setData.IsValid()) continue;
+                Label label = entryMap.Find(q.Links[selected]);
+                if (label == null) continue;
+                TileSheet sheet = LoadSheet(q.Tags, label.Row);
+                TileImage image = sheet?.GetTile(label.Column);
+                if (image == null || !image.IsValid()) continue;
                 // Crop bounds are in unscaled sheet units and are multiplied by the sheet scale.
                 // With scale 2, Left 10 and Right 30, this gives cropX 20 and cropW 40.
-                int scale = addMatrix?.GetScale() ?? 1;
+                int scale = sheet?.GetScale() ?? 1;
                 int cropX = (int)q.Left * scale;
                 int cropY = (int)q.Top * scale;
                 int cropW = (int)(q.Right - q.Left) * scale;
@@ -138,13 +138,13 @@ public sealed class SpriteArchive
                 if (cropW <= 0 || cropH <= 0) continue;
                 // Width and height are clamped to the image, so a rectangle that runs past the
                 // edge is trimmed rather than rejected.
-                cropW = System.Math.Min(cropW, setData.Width - cropX);
-                cropH = System.Math.Min(cropH, setData.Height - cropY);
+                cropW = System.Math.Min(cropW, image.Width - cropX);
+                cropH = System.Math.Min(cropH, image.Height - cropY);
                 if (cropW <= 0 || cropH <= 0) continue;
                 // Bit 0x04 of Kind marks an alpha-only layer. Such layers are never tinted and
                 // always get 0.9 transparency.
-                bool cm = (q.Kind & 0x04) == 0x04;
-                byte[] pixels = cm ? setData.CropAsAlpha(cropX, cropY, cropW, cropH) : setData.Crop(cropX, cropY, cropW, cropH);
+                bool alphaOnly = (q.Kind & 0x04) == 0x04;
+                byte[] pixels = alphaOnly ? image.CropAsAlpha(cropX, cropY, cropW, cropH) : image.Crop(cropX, cropY, cropW, cropH);
                 if (pixels == null) continue;
                 System.ValueTuple<byte, byte, byte>? color;
                 if (appearance != null)
@@ -173,7 +173,7 @@ public sealed class SpriteArchive
                     brightness = effectBrightness;
                     saturation = effectSaturation;
                 }
-                if (!cm)
+                if (!alphaOnly)
                 {
                     // Frame 0 is never colour-adjusted, even when a tint is given.
                     if (q.Frame >= 1 && color.HasValue)
@@ -189,7 +189,7 @@ public sealed class SpriteArchive
                     }
                 }
                 float typeAlpha;
-                if (cm)
+                if (alphaOnly)
                     typeAlpha = 0.9f;
                 else
                 {
@@ -204,7 +204,7 @@ public sealed class SpriteArchive
                     typeAlpha = kindAlpha;
                 }
                 // The last value is the layer order: the frame number minus the layer offset.
-                frames.Add(new Sprite(pixels, cropW, cropH, q.OriginX, q.OriginY, typeAlpha, cm, (int)q.Frame - q.Layer, scale));
+                frames.Add(new Sprite(pixels, cropW, cropH, q.OriginX, q.OriginY, typeAlpha, alphaOnly, (int)q.Frame - q.Layer, scale));
             }
             return frames.Count > 0 ? frames : null;
         }
