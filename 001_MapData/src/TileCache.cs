@@ -132,12 +132,12 @@ namespace MapData {
 			return (uint)( MapPaths.GetMapSetFlag( v ) << 24 ) | ( w & 0x00FFFFFFu );
 		}
 
-		public static TileSheet GetTile( uint v ) {
-			return LoadTile( MapPaths.DefaultMapType, v );
+		public static TileSheet GetTile( uint id ) {
+			return LoadTile( MapPaths.DefaultMapType, id );
 		}
 
-		public static TileSheet LoadTile( string v , uint w ) {
-			uint key = MakeKey( v, w );
+		public static TileSheet LoadTile( string mapType , uint id ) {
+			uint key = MakeKey( mapType, id );
 			lock ( syncRoot ) {
 				if ( Tiles.TryGetValue( key, out TileSheet hit ) ) {
 					Touch( true, key ); // LRU 갱신
@@ -145,7 +145,7 @@ namespace MapData {
 				}
 			}
 
-			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetTileFolder( v ), $"Tile{w:D5}.irs" ) );
+			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetTileFolder( mapType ), $"Tile{id:D5}.irs" ) );
 			if ( path == null ) {
 				return null;
 			}
@@ -166,12 +166,12 @@ namespace MapData {
 			return loaded;
 		}
 
-		public static TileSheet GetObject( uint v ) {
-			return LoadObject( MapPaths.DefaultMapType, v );
+		public static TileSheet GetObject( uint id ) {
+			return LoadObject( MapPaths.DefaultMapType, id );
 		}
 
-		public static TileSheet LoadObject( string v , uint w ) {
-			uint key = MakeKey( v, w );
+		public static TileSheet LoadObject( string mapType , uint id ) {
+			uint key = MakeKey( mapType, id );
 			lock ( syncRoot ) {
 				if ( Objects.TryGetValue( key, out TileSheet hit ) ) {
 					Touch( false, key ); // LRU 갱신
@@ -179,7 +179,7 @@ namespace MapData {
 				}
 			}
 
-			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetObjectFolder( v ), $"Obj{w:D5}.irs" ) );
+			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetObjectFolder( mapType ), $"Obj{id:D5}.irs" ) );
 			if ( path == null ) {
 				return null;
 			}
@@ -216,11 +216,11 @@ namespace MapData {
 		}
 
 		// .jmm 이 있고 읽을 수 있으면 그것을 쓰고, 아니면 같은 이름의 .rmm (1.0) 으로 간다.
-		public static Level LoadMap( string v ) {
+		public static Level LoadMap( string path ) {
 			// Any exception on the .jmm path is swallowed, and loading falls through to the .rmm
 			// file with the same name.
 			try {
-				string mmFile = Path.ChangeExtension( v, ".jmm" );
+				string mmFile = Path.ChangeExtension( path, ".jmm" );
 				if ( File.Exists( mmFile ) && MapDataFile.IsValidFile( mmFile ) ) {
 					Level jmap = MapDataFile.Read( mmFile, out List<MapSegment> miss, out List<string> fails );
 					if ( jmap != null ) {
@@ -238,15 +238,15 @@ namespace MapData {
 				}
 			} catch {
 			}
-			return LoadLegacyMap( Path.ChangeExtension( v, ".rmm" ) );
+			return LoadLegacyMap( Path.ChangeExtension( path, ".rmm" ) );
 		}
 
 		// 맵 데이터 1.0 (rmm): 헤더(u8+bytes) + u32 폭, u32 높이 + 이름(u8+bytes) + u32 리비전 + u32 경로수,
 		// 경로수×(u16, u32 x4) + 폭*높이×8바이트 셀.
-		public static Level LoadLegacyMap( string v ) {
+		public static Level LoadLegacyMap( string path ) {
 			// Any parse or IO failure returns null rather than throwing.
 			try {
-				using FileStream vs = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream vs = File.Open( path, FileMode.Open, FileAccess.Read );
 				byte[] vd = new byte[vs.Length];
 				vs.ReadExactly( vd, 0, vd.Length );
 				uint vu = 0; // 커서
@@ -327,11 +327,11 @@ namespace MapData {
 		}
 
 		// .lst — "RedMoon Lst File". 항목: 이름(u8+bytes) + u32 두 개, 두 값이 다르면 u32 하나 더.
-		public static EntryMap LoadLstIndex( string v ) {
+		public static EntryMap LoadLstIndex( string path ) {
 			byte[] readbuf = null;
 			try {
 				EntryMap k = new EntryMap();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -385,11 +385,11 @@ namespace MapData {
 
 		// "CSMI File 2.0" 묶음 — u32 파일수, 파일마다 헤더·이름·설명·부가정보, 페이지별 패턴, 인덱스 표.
 		// 이름이 obj.gpd / tile.gpd 이면 패턴 항목을 패턴 번호별 그룹 인덱스에도 모은다.
-		public static DescriptorRegistry LoadCsmiFile( string v ) {
+		public static DescriptorRegistry LoadCsmiFile( string path ) {
 			byte[] readbuf = null;
 			try {
 				DescriptorRegistry z = new DescriptorRegistry();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -415,7 +415,7 @@ namespace MapData {
 					u += nameLen;
 					// An empty name falls back to the file name of the catalog.
 					if ( name == "" ) {
-						name = Path.GetFileName( v );
+						name = Path.GetFileName( path );
 					}
 					u += 4;
 					u += 4;
@@ -516,11 +516,11 @@ namespace MapData {
 		}
 
 		// "CSMI File 2.0" 묶음 (간단형) — u32 파일수, 파일마다 헤더·이름 세 개, 페이지별 패턴(u32 x8, s32, u32, u32 항목수 + 항목들), 인덱스 표.
-		public static DescriptorRegistry LoadCsmiFileCompact( string v ) {
+		public static DescriptorRegistry LoadCsmiFileCompact( string path ) {
 			byte[] readbuf = null;
 			try {
 				DescriptorRegistry a1 = new DescriptorRegistry();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -620,9 +620,9 @@ namespace MapData {
 
 		// ──────────────────────────────── Graphics ────────────────────────────────
 
-		public static TileSheet LoadResource( string v , uint w = 0 ) {
+		public static TileSheet LoadResource( string path , uint format = 0 ) {
 			try {
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int len = (int)s.Length;
 				byte[] t = new byte[len];
 				s.ReadExactly( t, 0, len );
@@ -648,7 +648,7 @@ namespace MapData {
 
 				TileSheet ac = new TileSheet();
 				ac.SetScale( TileSheet.ParseScale( x ) );
-				ac.Initialize( t, z, w, Path.GetFileNameWithoutExtension( v ) );
+				ac.Initialize( t, z, format, Path.GetFileNameWithoutExtension( path ) );
 				return ac;
 			} catch {
 				return null;
