@@ -655,30 +655,29 @@ namespace MapData {
 			}
 		}
 
-		// v = 파일 바이트, w = 프레임 오프셋 표, x = 프레임 번호, y = 4/5 이면 어두운 픽셀을 반투명으로, z = 라벨.
-		public static TileImage DecodeImage( byte[] v , uint[] w , int x , uint y , string z ) {
+		public static TileImage DecodeImage( byte[] data , uint[] offsets , int index , uint format , string label ) {
 			try {
 				// An offset of 0 marks an empty frame and returns a blank image.
-				if ( w[x] == 0 ) {
+				if ( offsets[index] == 0 ) {
 					return new TileImage();
 				}
 
-				uint aa = w[x];
-				uint ab = ByteReader.ReadUInt32( v, aa );
+				uint aa = offsets[index];
+				uint ab = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				// mc counts the frame bytes read after the u32 length ab. The loop stops once it
 				// goes past ab or past the end of the file.
 				uint mc = 0;
-				uint ad = ByteReader.ReadUInt32( v, aa );
+				uint ad = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint ae = ByteReader.ReadUInt32( v, aa );
+				uint ae = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint af = ByteReader.ReadUInt32( v, aa );
+				uint af = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint ag = ByteReader.ReadUInt32( v, aa );
+				uint ag = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
 				aa += 16;
@@ -700,10 +699,10 @@ namespace MapData {
 				// stride of ak = ad+af pixels. For example, ad=2, af=10 and ae=1 give ak=12 and
 				// 12*1*4 + 2*4 = 56.
 				long al = ak * ae * 4 + ad * 4;
-				bool am = y == 4 || y == 5;
-				while ( mc <= ab && aa < v.Length ) {
+				bool am = format == 4 || format == 5;
+				while ( mc <= ab && aa < data.Length ) {
 					bool ao = false;
-					byte ap = ByteReader.ReadByte( v, aa );
+					byte ap = ByteReader.ReadByte( data, aa );
 					aa++;
 					mc++;
 					switch ( ap ) {
@@ -711,11 +710,11 @@ namespace MapData {
 							ao = true;
 							break;
 						case 1:
-							uint aq = ByteReader.ReadUInt32( v, aa );
+							uint aq = ByteReader.ReadUInt32( data, aa );
 							aa += 4;
 							mc += 4;
 							for ( int ar = 0 ; ar < aq; ar++ ) {
-								uint @as = ByteReader.ReadUInt16( v, aa ); // RGB16 5:6:5
+								uint @as = ByteReader.ReadUInt16( data, aa ); // RGB16 5:6:5
 								byte at = FiveBitLevels[( @as >>> 11 ) & 31];
 								byte au = SixBitLevels[( @as >>> 5 ) & 63];
 								byte av = FiveBitLevels[@as & 31];
@@ -740,7 +739,7 @@ namespace MapData {
 
 							break;
 						case 2:
-							int ay = (int)ByteReader.ReadUInt32( v, aa );
+							int ay = (int)ByteReader.ReadUInt32( data, aa );
 							aa += 4;
 							mc += 4;
 							// The skip count read from the file is halved before it advances the
@@ -766,7 +765,7 @@ namespace MapData {
 					}
 				}
 
-				return new TileImage( ad, ae, af, ag, ah ) { Label = z };
+				return new TileImage( ad, ae, af, ag, ah ) { Label = label };
 			} catch {
 				return new TileImage();
 			}
