@@ -22,9 +22,8 @@ namespace MapData {
 		}
 
 		// LRU 접근 시각 갱신.
-		// v : 캐시 종류 (true=타일,false=오브젝트), w : 캐시 키.
-		private static void Touch( bool v , uint w ) {
-			accessStamps[( v, w )] = ++accessCounter;
+		private static void Touch( bool isTile , uint key ) {
+			accessStamps[( isTile, key )] = ++accessCounter;
 		}
 
 		// 캐시에 쌓인 전체 바이트 계산 — 같은 리소스를 두 엔트리가 들고 있으면 이중 계산(보수적).
@@ -126,10 +125,10 @@ namespace MapData {
 		// ───────────────────────────────── 불러오기 ─────────────────────────────────
 
 		// 캐시 키: 맵 세트 값(상위 8비트)과 id(하위 24비트)를 합침.
-		private static uint MakeKey( string v , uint w ) {
+		private static uint MakeKey( string mapType , uint id ) {
 			// The set flag goes in the top 8 bits and the id in the low 24. For example, flag 2
 			// and id 0x123456 give 0x02123456. Ids that differ only above bit 23 share a key.
-			return (uint)( MapPaths.GetMapSetFlag( v ) << 24 ) | ( w & 0x00FFFFFFu );
+			return (uint)( MapPaths.GetMapSetFlag( mapType ) << 24 ) | ( id & 0x00FFFFFFu );
 		}
 
 		public static TileSheet GetTile( uint id ) {
