@@ -143,10 +143,10 @@ public sealed class ResourceCache
                 }
 
                 int scale = sheet?.GetScale() ?? 1;
-                int srcX = (int)item.Sequence * scale;
-                int srcY = (int)item.OffsetX * scale;
-                int width = (int)(item.OffsetY - item.Sequence) * scale;
-                int height = (int)(item.SizeX - item.OffsetX) * scale;
+                int srcX = (int)item.Left * scale;
+                int srcY = (int)item.Top * scale;
+                int width = (int)(item.Right - item.Left) * scale;
+                int height = (int)(item.Bottom - item.Top) * scale;
                 if (width <= 0 || height <= 0)
                 {
                     continue;
@@ -187,7 +187,7 @@ public sealed class ResourceCache
                     _ => 1f,
                 }) : 0.9f);
 
-                sprites.Add(new Sprite(pixels, width, height, item.Columns, item.Rows, alpha, isAdditive, (int)item.Frame, scale));
+                sprites.Add(new Sprite(pixels, width, height, item.OriginX, item.OriginY, alpha, isAdditive, (int)item.Frame, scale));
             }
 
             return (sprites.Count > 0) ? sprites : null;
@@ -248,7 +248,7 @@ public sealed class ResourceCache
 
         foreach (var sheet in sheets.Values)
         {
-            sheet?.ReleasePixels();
+            sheet?.ReleasePremultiplied();
         }
 
         long afterRelease = GetTotalSize();

@@ -97,7 +97,7 @@ public sealed class SpriteArchive
     /// <param name="variant">Variant index used when no appearance data</param>
     /// <param name="layerMask">Bit mask of layers that receive the tint; negative tints all layers</param>
     /// <param name="appearance">Appearance lookup (if null, uses target-layer-only tinting)</param>
-    /// <param name="defaultEffect">Default effect packed as (alpha &lt;&lt; 8) | blend when no appearance data</param>
+    /// <param name="defaultEffect">Default effect packed as (saturation &lt;&lt; 8) | brightness when no appearance data</param>
     public List<Sprite> Render(uint id, uint lineIndex, System.ValueTuple<byte, byte, byte>? tint = null, int variant = 0, int layerMask = -1, PaletteState appearance = null, int defaultEffect = 0)
     {
         // Any exception while loading or compositing is swallowed, and the whole render returns
@@ -121,59 +121,59 @@ public sealed class SpriteArchive
                 // layer.
                 int selected = bufVariant >= 0 && bufVariant < q.Links.Count
                     ? bufVariant : 0;
-                Label eventList = entryMap.Find(q.Links[selected]);
-                if (eventList == null) continue;
-                TileSheet addMatrix = LoadSheet(q.Tags, eventList.Row);
-                TileImage setData = addMatrix?.GetTile(eventList.Column);
-                if (setData == null || !setData.IsValid()) continue;
+                Label label = entryMap.Find(q.Links[selected]);
+                if (label == null) continue;
+                TileSheet sheet = LoadSheet(q.Tags, label.Row);
+                TileImage image = sheet?.GetTile(label.Column);
+                if (image == null || !image.IsValid()) continue;
                 // Crop bounds are in unscaled sheet units and are multiplied by the sheet scale.
-                // With scale 2, Sequence 10 and OffsetY 30, this gives cropX 20 and cropW 40.
-                int scale = addMatrix?.GetScale() ?? 1;
-                int cropX = (int)q.Sequence * scale;
-                int cropY = (int)q.OffsetX * scale;
-                int cropW = (int)(q.OffsetY - q.Sequence) * scale;
-                int cropH = (int)(q.SizeX - q.OffsetX) * scale;
+                // With scale 2, Left 10 and Right 30, this gives cropX 20 and cropW 40.
+                int scale = sheet?.GetScale() ?? 1;
+                int cropX = (int)q.Left * scale;
+                int cropY = (int)q.Top * scale;
+                int cropW = (int)(q.Right - q.Left) * scale;
+                int cropH = (int)(q.Bottom - q.Top) * scale;
                 // Reversed or empty bounds are skipped before clamping, so a negative width never
                 // reaches the crop call.
                 if (cropW <= 0 || cropH <= 0) continue;
                 // Width and height are clamped to the image, so a rectangle that runs past the
                 // edge is trimmed rather than rejected.
-                cropW = System.Math.Min(cropW, setData.Width - cropX);
-                cropH = System.Math.Min(cropH, setData.Height - cropY);
+                cropW = System.Math.Min(cropW, image.Width - cropX);
+                cropH = System.Math.Min(cropH, image.Height - cropY);
                 if (cropW <= 0 || cropH <= 0) continue;
                 // Bit 0x04 of Kind marks an alpha-only layer. Such layers are never tinted and
                 // always get 0.9 transparency.
-                bool cm = (q.Kind & 0x04) == 0x04;
-                byte[] pixels = cm ? setData.CropAsAlpha(cropX, cropY, cropW, cropH) : setData.Crop(cropX, cropY, cropW, cropH);
+                bool alphaOnly = (q.Kind & 0x04) == 0x04;
+                byte[] pixels = alphaOnly ? image.CropAsAlpha(cropX, cropY, cropW, cropH) : image.Crop(cropX, cropY, cropW, cropH);
                 if (pixels == null) continue;
                 System.ValueTuple<byte, byte, byte>? color;
                 if (appearance != null)
                     color = appearance.GetColor((int)q.Frame);
                 else
                     color = (layerMask < 0 || (q.Frame < 31 && (layerMask & (1 << (int)q.Frame)) != 0)) ? tint : default(System.ValueTuple<byte, byte, byte>?);
-                int alpha;
-                int blend;
+                int saturation;
+                int brightness;
                 if (appearance != null)
                 {
                     System.ValueTuple<int, int> offsets = appearance.GetOffsets((int)q.Frame);
-                    alpha = offsets.Item1;
-                    blend = offsets.Item2;
+                    saturation = offsets.Item1;
+                    brightness = offsets.Item2;
                 }
                 else if (defaultEffect == 0)
                 {
-                    alpha = 100;
-                    blend = 100;
+                    saturation = 100;
+                    brightness = 100;
                 }
                 else
                 {
-                    // The packed default holds alpha in bits 8–15 and blend in bits 0–7, so 0x6432
-                    // gives alpha 100 and blend 50.
-                    int effectAlpha = (defaultEffect >> 8) & 0xFF;
-                    int effectBlend = defaultEffect & 0xFF;
-                    blend = effectBlend;
-                    alpha = effectAlpha;
+                    // The packed default holds saturation in bits 8–15 and brightness in bits 0–7,
+                    // so 0x6432 gives saturation 100 and brightness 50.
+                    int effectSaturation = (defaultEffect >> 8) & 0xFF;
+                    int effectBrightness = defaultEffect & 0xFF;
+                    brightness = effectBrightness;
+                    saturation = effectSaturation;
                 }
-                if (!cm)
+                if (!alphaOnly)
                 {
                     // Frame 0 is never colour-adjusted, even when a tint is given.
                     if (q.Frame >= 1 && color.HasValue)
@@ -182,14 +182,14 @@ public sealed class SpriteArchive
                         byte tr = rgb.Item1;
                         byte tg = rgb.Item2;
                         byte tb = rgb.Item3;
-                        // White with alpha 100 and blend 100 is treated as a no-op, so the
+                        // White with saturation 100 and brightness 100 is treated as a no-op, so the
                         // adjustment pass is skipped.
-                        if (tr != 255 || tg != 255 || tb != 255 || alpha != 100 || blend != 100)
-                            ImageEffects.ApplyHueSaturation(pixels, cropW, cropH, tr, tg, tb, alpha, blend);
+                        if (tr != 255 || tg != 255 || tb != 255 || saturation != 100 || brightness != 100)
+                            ImageEffects.ApplyHueSaturation(pixels, cropW, cropH, tr, tg, tb, saturation, brightness);
                     }
                 }
                 float typeAlpha;
-                if (cm)
+                if (alphaOnly)
                     typeAlpha = 0.9f;
                 else
                 {
@@ -204,7 +204,7 @@ public sealed class SpriteArchive
                     typeAlpha = kindAlpha;
                 }
                 // The last value is the layer order: the frame number minus the layer offset.
-                frames.Add(new Sprite(pixels, cropW, cropH, q.Columns, q.Rows, typeAlpha, cm, (int)q.Frame - q.Layer, scale));
+                frames.Add(new Sprite(pixels, cropW, cropH, q.OriginX, q.OriginY, typeAlpha, alphaOnly, (int)q.Frame - q.Layer, scale));
             }
             return frames.Count > 0 ? frames : null;
         }

@@ -22,9 +22,8 @@ namespace MapData {
 		}
 
 		// LRU 접근 시각 갱신.
-		// v : 캐시 종류 (true=타일,false=오브젝트), w : 캐시 키.
-		private static void Touch( bool v , uint w ) {
-			accessStamps[( v, w )] = ++accessCounter;
+		private static void Touch( bool isTile , uint key ) {
+			accessStamps[( isTile, key )] = ++accessCounter;
 		}
 
 		// 캐시에 쌓인 전체 바이트 계산 — 같은 리소스를 두 엔트리가 들고 있으면 이중 계산(보수적).
@@ -62,7 +61,7 @@ namespace MapData {
 			}
 
 			foreach ( TileSheet ar in w ) {
-				ar.ReleasePixels();
+				ar.ReleasePremultiplied();
 			}
 
 			long x = GetCachedBytes(); // 회수 후, 바이트
@@ -126,18 +125,18 @@ namespace MapData {
 		// ───────────────────────────────── 불러오기 ─────────────────────────────────
 
 		// 캐시 키: 맵 세트 값(상위 8비트)과 id(하위 24비트)를 합침.
-		private static uint MakeKey( string v , uint w ) {
+		private static uint MakeKey( string mapType , uint id ) {
 			// The set flag goes in the top 8 bits and the id in the low 24. For example, flag 2
 			// and id 0x123456 give 0x02123456. Ids that differ only above bit 23 share a key.
-			return (uint)( MapPaths.GetMapSetFlag( v ) << 24 ) | ( w & 0x00FFFFFFu );
+			return (uint)( MapPaths.GetMapSetFlag( mapType ) << 24 ) | ( id & 0x00FFFFFFu );
 		}
 
-		public static TileSheet GetTile( uint v ) {
-			return LoadTile( MapPaths.DefaultMapType, v );
+		public static TileSheet GetTile( uint id ) {
+			return LoadTile( MapPaths.DefaultMapType, id );
 		}
 
-		public static TileSheet LoadTile( string v , uint w ) {
-			uint key = MakeKey( v, w );
+		public static TileSheet LoadTile( string mapType , uint id ) {
+			uint key = MakeKey( mapType, id );
 			lock ( syncRoot ) {
 				if ( Tiles.TryGetValue( key, out TileSheet hit ) ) {
 					Touch( true, key ); // LRU 갱신
@@ -145,7 +144,7 @@ namespace MapData {
 				}
 			}
 
-			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetTileFolder( v ), $"Tile{w:D5}.irs" ) );
+			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetTileFolder( mapType ), $"Tile{id:D5}.irs" ) );
 			if ( path == null ) {
 				return null;
 			}
@@ -166,12 +165,12 @@ namespace MapData {
 			return loaded;
 		}
 
-		public static TileSheet GetObject( uint v ) {
-			return LoadObject( MapPaths.DefaultMapType, v );
+		public static TileSheet GetObject( uint id ) {
+			return LoadObject( MapPaths.DefaultMapType, id );
 		}
 
-		public static TileSheet LoadObject( string v , uint w ) {
-			uint key = MakeKey( v, w );
+		public static TileSheet LoadObject( string mapType , uint id ) {
+			uint key = MakeKey( mapType, id );
 			lock ( syncRoot ) {
 				if ( Objects.TryGetValue( key, out TileSheet hit ) ) {
 					Touch( false, key ); // LRU 갱신
@@ -179,7 +178,7 @@ namespace MapData {
 				}
 			}
 
-			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetObjectFolder( v ), $"Obj{w:D5}.irs" ) );
+			string path = MapPaths.FindFileIgnoreCase( Path.Combine( MapPaths.GetObjectFolder( mapType ), $"Obj{id:D5}.irs" ) );
 			if ( path == null ) {
 				return null;
 			}
@@ -195,7 +194,7 @@ namespace MapData {
 				}
 				Objects[key] = loaded;
 				Touch( false, key );
-				LastObjectId = loaded.GetScale();
+				LastObjectScale = loaded.GetScale();
 			}
 
 			return loaded;
@@ -216,11 +215,11 @@ namespace MapData {
 		}
 
 		// .jmm 이 있고 읽을 수 있으면 그것을 쓰고, 아니면 같은 이름의 .rmm (1.0) 으로 간다.
-		public static Level LoadMap( string v ) {
+		public static Level LoadMap( string path ) {
 			// Any exception on the .jmm path is swallowed, and loading falls through to the .rmm
 			// file with the same name.
 			try {
-				string mmFile = Path.ChangeExtension( v, ".jmm" );
+				string mmFile = Path.ChangeExtension( path, ".jmm" );
 				if ( File.Exists( mmFile ) && MapDataFile.IsValidFile( mmFile ) ) {
 					Level jmap = MapDataFile.Read( mmFile, out List<MapSegment> miss, out List<string> fails );
 					if ( jmap != null ) {
@@ -238,15 +237,15 @@ namespace MapData {
 				}
 			} catch {
 			}
-			return LoadLegacyMap( Path.ChangeExtension( v, ".rmm" ) );
+			return LoadLegacyMap( Path.ChangeExtension( path, ".rmm" ) );
 		}
 
 		// 맵 데이터 1.0 (rmm): 헤더(u8+bytes) + u32 폭, u32 높이 + 이름(u8+bytes) + u32 리비전 + u32 경로수,
 		// 경로수×(u16, u32 x4) + 폭*높이×8바이트 셀.
-		public static Level LoadLegacyMap( string v ) {
+		public static Level LoadLegacyMap( string path ) {
 			// Any parse or IO failure returns null rather than throwing.
 			try {
-				using FileStream vs = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream vs = File.Open( path, FileMode.Open, FileAccess.Read );
 				byte[] vd = new byte[vs.Length];
 				vs.ReadExactly( vd, 0, vd.Length );
 				uint vu = 0; // 커서
@@ -313,9 +312,9 @@ namespace MapData {
 						uint al = (uint)ad;
 						uint am = (uint)( ac / 8 );
 						vac.SetCell( (int)x, (int)w, new FrameRect( ah, ai, aj, ak, al, am ) );
-						// Only cells with a nonzero first or last id are added to Spans.
+						// Only cells with a nonzero first or last id are added to Objects.
 						if ( ah != 0 || ai != 0 ) {
-							vac.Spans.A( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
+							vac.Objects.Set( (int)x, (int)w, new SegmentRecord { FirstId = ah, LastId = ai } );
 						}
 					}
 				}
@@ -327,11 +326,11 @@ namespace MapData {
 		}
 
 		// .lst — "RedMoon Lst File". 항목: 이름(u8+bytes) + u32 두 개, 두 값이 다르면 u32 하나 더.
-		public static EntryMap LoadLstIndex( string v ) {
+		public static EntryMap LoadLstIndex( string path ) {
 			byte[] readbuf = null;
 			try {
 				EntryMap k = new EntryMap();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -385,11 +384,11 @@ namespace MapData {
 
 		// "CSMI File 2.0" 묶음 — u32 파일수, 파일마다 헤더·이름·설명·부가정보, 페이지별 패턴, 인덱스 표.
 		// 이름이 obj.gpd / tile.gpd 이면 패턴 항목을 패턴 번호별 그룹 인덱스에도 모은다.
-		public static DescriptorRegistry LoadCsmiFile( string v ) {
+		public static DescriptorRegistry LoadCsmiFile( string path ) {
 			byte[] readbuf = null;
 			try {
 				DescriptorRegistry z = new DescriptorRegistry();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -415,7 +414,7 @@ namespace MapData {
 					u += nameLen;
 					// An empty name falls back to the file name of the catalog.
 					if ( name == "" ) {
-						name = Path.GetFileName( v );
+						name = Path.GetFileName( path );
 					}
 					u += 4;
 					u += 4;
@@ -516,11 +515,11 @@ namespace MapData {
 		}
 
 		// "CSMI File 2.0" 묶음 (간단형) — u32 파일수, 파일마다 헤더·이름 세 개, 페이지별 패턴(u32 x8, s32, u32, u32 항목수 + 항목들), 인덱스 표.
-		public static DescriptorRegistry LoadCsmiFileCompact( string v ) {
+		public static DescriptorRegistry LoadCsmiFileCompact( string path ) {
 			byte[] readbuf = null;
 			try {
 				DescriptorRegistry a1 = new DescriptorRegistry();
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int fl0 = (int)s.Length;
 				readbuf = ArrayPool<byte>.Shared.Rent( fl0 );
 				s.ReadExactly( readbuf, 0, fl0 );
@@ -620,9 +619,9 @@ namespace MapData {
 
 		// ──────────────────────────────── Graphics ────────────────────────────────
 
-		public static TileSheet LoadResource( string v , uint w = 0 ) {
+		public static TileSheet LoadResource( string path , uint format = 0 ) {
 			try {
-				using FileStream s = File.Open( v, FileMode.Open, FileAccess.Read );
+				using FileStream s = File.Open( path, FileMode.Open, FileAccess.Read );
 				int len = (int)s.Length;
 				byte[] t = new byte[len];
 				s.ReadExactly( t, 0, len );
@@ -648,37 +647,36 @@ namespace MapData {
 
 				TileSheet ac = new TileSheet();
 				ac.SetScale( TileSheet.ParseScale( x ) );
-				ac.Initialize( t, z, w, Path.GetFileNameWithoutExtension( v ) );
+				ac.Initialize( t, z, format, Path.GetFileNameWithoutExtension( path ) );
 				return ac;
 			} catch {
 				return null;
 			}
 		}
 
-		// v = 파일 바이트, w = 프레임 오프셋 표, x = 프레임 번호, y = 4/5 이면 어두운 픽셀을 반투명으로, z = 라벨.
-		public static TileImage DecodeImage( byte[] v , uint[] w , int x , uint y , string z ) {
+		public static TileImage DecodeImage( byte[] data , uint[] offsets , int index , uint format , string label ) {
 			try {
 				// An offset of 0 marks an empty frame and returns a blank image.
-				if ( w[x] == 0 ) {
+				if ( offsets[index] == 0 ) {
 					return new TileImage();
 				}
 
-				uint aa = w[x];
-				uint ab = ByteReader.ReadUInt32( v, aa );
+				uint aa = offsets[index];
+				uint ab = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				// mc counts the frame bytes read after the u32 length ab. The loop stops once it
 				// goes past ab or past the end of the file.
 				uint mc = 0;
-				uint ad = ByteReader.ReadUInt32( v, aa );
+				uint ad = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint ae = ByteReader.ReadUInt32( v, aa );
+				uint ae = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint af = ByteReader.ReadUInt32( v, aa );
+				uint af = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
-				uint ag = ByteReader.ReadUInt32( v, aa );
+				uint ag = ByteReader.ReadUInt32( data, aa );
 				aa += 4;
 				mc += 4;
 				aa += 16;
@@ -700,10 +698,10 @@ namespace MapData {
 				// stride of ak = ad+af pixels. For example, ad=2, af=10 and ae=1 give ak=12 and
 				// 12*1*4 + 2*4 = 56.
 				long al = ak * ae * 4 + ad * 4;
-				bool am = y == 4 || y == 5;
-				while ( mc <= ab && aa < v.Length ) {
+				bool am = format == 4 || format == 5;
+				while ( mc <= ab && aa < data.Length ) {
 					bool ao = false;
-					byte ap = ByteReader.ReadByte( v, aa );
+					byte ap = ByteReader.ReadByte( data, aa );
 					aa++;
 					mc++;
 					switch ( ap ) {
@@ -711,11 +709,11 @@ namespace MapData {
 							ao = true;
 							break;
 						case 1:
-							uint aq = ByteReader.ReadUInt32( v, aa );
+							uint aq = ByteReader.ReadUInt32( data, aa );
 							aa += 4;
 							mc += 4;
 							for ( int ar = 0 ; ar < aq; ar++ ) {
-								uint @as = ByteReader.ReadUInt16( v, aa ); // RGB16 5:6:5
+								uint @as = ByteReader.ReadUInt16( data, aa ); // RGB16 5:6:5
 								byte at = FiveBitLevels[( @as >>> 11 ) & 31];
 								byte au = SixBitLevels[( @as >>> 5 ) & 63];
 								byte av = FiveBitLevels[@as & 31];
@@ -740,7 +738,7 @@ namespace MapData {
 
 							break;
 						case 2:
-							int ay = (int)ByteReader.ReadUInt32( v, aa );
+							int ay = (int)ByteReader.ReadUInt32( data, aa );
 							aa += 4;
 							mc += 4;
 							// The skip count read from the file is halved before it advances the
@@ -766,7 +764,7 @@ namespace MapData {
 					}
 				}
 
-				return new TileImage( ad, ae, af, ag, ah ) { Label = z };
+				return new TileImage( ad, ae, af, ag, ah ) { Label = label };
 			} catch {
 				return new TileImage();
 			}
@@ -888,7 +886,7 @@ namespace MapData {
 		public static readonly Dictionary<uint , TileSheet> Objects = [];
 		private static readonly Dictionary<(bool tile, uint id), long> accessStamps = []; // (캐시종류, 키) → 마지막 접근 시각 (LRU 판단)
 		private static long accessCounter; // 마지막 접근 시각 (누적)
-		public static int LastObjectId = 1;
+		public static int LastObjectScale = 1;
 
 		// 맵 리소스 예산 상한(바이트) — 0 이하면 해제하지 않는다.
 		public static long BudgetBytes = 512L << 20;

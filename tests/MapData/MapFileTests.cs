@@ -38,7 +38,7 @@ public class MapFileTests
 		var c = lvl.GetCells();
 		Assert.Equal(new FrameRect(0, 0, 101, 201, 1, 10), c[1, 0]);
 		Assert.Equal(new FrameRect(301, 0, 105, 205, 5, 50), c[2, 1]);
-		var objs = lvl.Spans.GetIndicesAndRecords().ToList();
+		var objs = lvl.Objects.GetIndicesAndRecords().ToList();
 		Assert.Single(objs);
 		Assert.Equal((2, 1, 77u, (short)-4, (byte)1), (objs[0].Item1, objs[0].Item2, objs[0].Item3.Extra, objs[0].Item3.OffsetX, objs[0].Item3.Variant));
 		Assert.True(lvl.IsRevealed(1, 0));
@@ -63,7 +63,7 @@ public class MapFileTests
 		Assert.Equal(new uint[] { 4, 1, 2, 3, 4 }, Assert.Single(lvl.Paths));
 		Assert.Equal(new FrameRect(301, 0, 7, 0, 1, 2), lvl.GetCells()[0, 0]);
 		Assert.Equal(new FrameRect(302, 3, 0, 0, 0, 0), lvl.GetCells()[1, 0]);
-		Assert.Equal(2, lvl.Spans.GetIndicesAndRecords().Count());
+		Assert.Equal(2, lvl.Objects.GetIndicesAndRecords().Count());
 		var cell = Assert.Single(MapLoader.LoadMapCells(dir, "00002"));
 		Assert.Equal((0, 0, 301u), (cell.TileX, cell.TileY, cell.FileId));
 	}
@@ -98,7 +98,7 @@ public class MapFileTests
 		var reg = TileCache.LoadCsmiFile(csmi);
 		Assert.Equal(new uint[] { 50, 60 }, reg.GetKeys().OrderBy(k => k));
 		var d = reg.GetDescriptor(50, 0);
-		Assert.Equal((0u, 1u, 2u, 3u, 4u, 2u, 4, 50u, "t"), (d.Frame, d.Sequence, d.OffsetX, d.OffsetY, d.SizeX, d.Kind, d.Rows, d.Mode, d.Tags));
+		Assert.Equal((0u, 1u, 2u, 3u, 4u, 2u, 4, 50u, "t"), (d.Frame, d.Left, d.Top, d.Right, d.Bottom, d.Kind, d.OriginY, d.Mode, d.Tags));
 		Assert.Equal(new uint[] { 12 }, reg.GetDescriptor(50, 1).Links);
 		Assert.Equal(new uint[] { 12 }, reg.GetIndexes(50)[0].GetGroupIds(1));
 		Assert.Equal(new uint[] { 7, 8 }, reg.GetIndexes(50)[1].GetIds());

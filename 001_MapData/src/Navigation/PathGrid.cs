@@ -6,7 +6,7 @@ namespace Navigation;
 
 /// <summary>
 /// Uses two coordinate spaces: level cells of 64x32 pixels, and a half-cell column grid where x
-/// &gt;&gt; 1 gives the cell. Minimum is therefore Width * 2.
+/// &gt;&gt; 1 gives the cell. Width is therefore the level's Width * 2.
 /// </summary>
 public sealed class PathGrid : IScoring, IBounds
 {
@@ -42,12 +42,12 @@ public sealed class PathGrid : IScoring, IBounds
 		cells = level.GetCells();
 	}
 
-	public float Weight
+	public float PixelWidth
 	{
 		get => (float)(GetLevel().Width * 64);
 	}
 
-	public float Bias
+	public float PixelHeight
 	{
 		get => (float)(GetLevel().Height * 32);
 	}
@@ -58,21 +58,21 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return true;
 		}
-		// A cell counts as blocked when OriginX is 0. Out-of-range cells are also blocked.
-		return cells[x, y].OriginX == 0;
+		// A cell counts as blocked when its Attribute is 0. Out-of-range cells are also blocked.
+		return cells[x, y].Attribute == 0;
 	}
 
-	public bool Matches(float x, float y)
+	public bool IsBlockedAt(float x, float y)
 	{
 		return IsBlocked((int)MathF.Floor(x / 64f), (int)MathF.Floor(y / 32f));
 	}
 
-	public int Minimum
+	public int Width
 	{
 		get => GetLevel().Width * 2;
 	}
 
-	public int Maximum
+	public int Height
 	{
 		get => GetLevel().Height;
 	}
@@ -112,8 +112,8 @@ public sealed class PathGrid : IScoring, IBounds
 	{
 		// Max keeps the upper bound at or above the lower one, so Math.Clamp does not throw on
 		// tiny levels.
-		int clampedX = Math.Clamp(x, 3, Math.Max(3, Minimum - 1));
-		int clampedY = Math.Clamp(y, 1, Math.Max(1, Maximum - 1));
+		int clampedX = Math.Clamp(x, 3, Math.Max(3, Width - 1));
+		int clampedY = Math.Clamp(y, 1, Math.Max(1, Height - 1));
 		return (clampedX, clampedY);
 	}
 
@@ -123,7 +123,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return 0u;
 		}
-		return cells[x, y].Right;
+		return cells[x, y].TileId;
 	}
 
 	public uint GetCostAt(int x, int y)
@@ -133,7 +133,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			return 0u;
 		}
-		return cells[cellX, y].OriginY;
+		return cells[cellX, y].Tag;
 	}
 
 	/// <summary>
@@ -173,7 +173,7 @@ public sealed class PathGrid : IScoring, IBounds
 		{
 			for (int j = 0; j < GetLevel().Width; j++)
 			{
-				if (cells[j, i].OriginX != 0)
+				if (cells[j, i].Attribute != 0)
 				{
 					long distance = (long)(j - centerX) * (j - centerX) + (long)(i - centerY) * (i - centerY);
 					if (distance < bestDistance)
