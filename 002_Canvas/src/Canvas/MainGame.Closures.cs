@@ -99,8 +99,8 @@ public partial class MainGame : Game
         public float dyy;
         public Rectangle dyz;
         public int dza;
-        internal int A(int value) => dyx.ui.A(value * dyy);
-        internal int a(int index) => dyz.X + index * dza - (int)dyx.jobScrollOffset;
+        internal int Scale(int value) => dyx.ui.A(value * dyy);
+        internal int SlotX(int index) => dyz.X + index * dza - (int)dyx.jobScrollOffset;
     }
 
     private sealed class LevelRowDrawer
@@ -108,7 +108,7 @@ public partial class MainGame : Game
         public MainGame dzc;
         public int dzd;
         public int a;
-        internal void A(Rectangle bounds, int slot)
+        internal void DrawMaterialSlot(Rectangle bounds, int slot)
         {
             bool locked = slot >= dzd;
             dzc.ui.Fill(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));

@@ -52,12 +52,12 @@ public partial class MainGame : Game
                 return;
             }
             layout.dyy = (IsMobilePlatform() ? 1.5f : 1f);
-            int panelWidth = Math.Min(layout.A(254), viewport.Width - ui.A(16f));
-            int panelHeight = Math.Min(layout.A(208) + ui.A(26f), viewport.Height - ui.A(24f));
+            int panelWidth = Math.Min(layout.Scale(254), viewport.Width - ui.A(16f));
+            int panelHeight = Math.Min(layout.Scale(208) + ui.A(26f), viewport.Height - ui.A(24f));
             Vector2 offset = GetPanelOffset("job", panelWidth, panelHeight, viewport, 12);
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
             ui.DrawDefaultPanel(panel);
-            TryDragPanel("job", 56, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(26f) + layout.A(124)));
+            TryDragPanel("job", 56, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(26f) + layout.Scale(124)));
             ui.DrawTextCentered(Localize("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
             int left = panel.X;
             int top = panel.Y + ui.A(26f);
@@ -75,7 +75,7 @@ public partial class MainGame : Game
             {
                 job = null;
             }
-            Rectangle portraitRect = new Rectangle(left + layout.A(12), top + layout.A(12), layout.A(75), layout.A(108));
+            Rectangle portraitRect = new Rectangle(left + layout.Scale(12), top + layout.Scale(12), layout.Scale(75), layout.Scale(108));
             ui.Fill(portraitRect, new Color(0, 0, 0, 210));
             // The sheet has seven columns per skill level, with the level capped at 4. For
             // example, strength 3 at stamina 2 gives 2 + 7 = 9.
@@ -87,9 +87,9 @@ public partial class MainGame : Game
                 spriteBatch.Draw(portrait, new Rectangle(portraitRect.X + (portraitRect.Width - width) / 2, portraitRect.Y + (portraitRect.Height - height) / 2, width, height), Color.White);
             }
             string title = ((!refining) ? ((job != null) ? LocalizeFormat("{0} {1}", Localize(SkillLevelNames[Math.Clamp(job.stamina, 1, 4)]), Localize(job.description)) : Localize("직업 없음")) : Localize("정제"));
-            ui.DrawText(title, new Vector2(left + layout.A(96), top + layout.A(14)), AdjustFontSize(15f), new Color(255, 255, 128));
-            ui.DrawText(Localize("숙련도"), new Vector2(left + layout.A(96), top + layout.A(46)), AdjustFontSize(11f), new Color(180, 180, 180));
-            Rectangle barRect = new Rectangle(left + layout.A(143), top + layout.A(46), layout.A(93), layout.A(10));
+            ui.DrawText(title, new Vector2(left + layout.Scale(96), top + layout.Scale(14)), AdjustFontSize(15f), new Color(255, 255, 128));
+            ui.DrawText(Localize("숙련도"), new Vector2(left + layout.Scale(96), top + layout.Scale(46)), AdjustFontSize(11f), new Color(180, 180, 180));
+            Rectangle barRect = new Rectangle(left + layout.Scale(143), top + layout.Scale(46), layout.Scale(93), layout.Scale(10));
             ui.RoundRect(barRect, UiRenderer.Ink(140), ui.A(3f));
             // A level of 0 means no further requirement, so the bar is full.
             float fill = ((!refining) ? ((job == null) ? 0f : ((job.level > 0) ? MathHelper.Clamp((float)job.intellect / (float)job.level, 0f, 1f) : 1f)) : 1f);
@@ -98,24 +98,24 @@ public partial class MainGame : Game
             {
                 ui.RoundRect(new Rectangle(barRect.X, barRect.Y, (int)((float)barRect.Width * fill), barRect.Height), new Color(255, 128, 128), ui.A(3f));
             }
-            ui.DrawText(Localize("숙련치"), new Vector2(left + layout.A(96), top + layout.A(75)), AdjustFontSize(11f), new Color(180, 180, 180));
+            ui.DrawText(Localize("숙련치"), new Vector2(left + layout.Scale(96), top + layout.Scale(75)), AdjustFontSize(11f), new Color(180, 180, 180));
             // The long cast keeps intellect * 100 from overflowing int. For example, 250/1000
             // shows 25%.
             string experienceText = ((!refining) ? ((job == null) ? "-" : ((job.level > 0) ? $"{job.intellect}/{job.level}({(int)((long)job.intellect * 100 / job.level)}%)" : $"{job.intellect}(MAX)")) : "100/100(100%)");
-            ui.DrawText(experienceText, new Vector2(left + layout.A(96), top + layout.A(92)), AdjustFontSize(12f), Color.White);
+            ui.DrawText(experienceText, new Vector2(left + layout.Scale(96), top + layout.Scale(92)), AdjustFontSize(12f), Color.White);
             if (!hasJobList)
             {
-                ui.DrawText(Localize("직업 정보를 불러오는 중…"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(Localize("직업 정보를 불러오는 중…"), new Vector2(left + layout.Scale(12), top + layout.Scale(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             } else if (jobs.Count == 0)
             {
-                ui.DrawText(Localize("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.A(12), top + layout.A(126)), AdjustFontSize(11f), new Color(190, 200, 215));
+                ui.DrawText(Localize("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.Scale(12), top + layout.Scale(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             }
             List<int> order = BuildUnlockedList();
-            layout.dza = layout.A(40);
-            int slotSize = layout.A(34);
+            layout.dza = layout.Scale(40);
+            int slotSize = layout.Scale(34);
             // The strip is sized for five slots minus the trailing gap. With pitch 40 and slot 34
             // units, that is 200 - 6 = 194 units.
-            layout.dyz = new Rectangle(left + layout.A(28), top + layout.A(128), 5 * layout.dza - (layout.dza - slotSize), slotSize + ui.A(9f));
+            layout.dyz = new Rectangle(left + layout.Scale(28), top + layout.Scale(128), 5 * layout.dza - (layout.dza - slotSize), slotSize + ui.A(9f));
             // Content width minus visible width. For example, eight slots give 320 - 6 - 194 = 120
             // units of scroll; it is 0 when everything fits.
             float maxScroll = Math.Max(0, order.Count * layout.dza - (layout.dza - slotSize) - layout.dyz.Width);
@@ -131,7 +131,7 @@ public partial class MainGame : Game
                 pressedSlotIndex = -1;
                 for (int i = 0; i < order.Count; i++)
                 {
-                    if (UiRenderer.Contains(new Rectangle(layout.a(i), layout.dyz.Y, slotSize, slotSize), pointerPosition))
+                    if (UiRenderer.Contains(new Rectangle(layout.SlotX(i), layout.dyz.Y, slotSize, slotSize), pointerPosition))
                     {
                         pressedSlotIndex = i;
                         pressStartTicks = Environment.TickCount64;
@@ -191,7 +191,7 @@ public partial class MainGame : Game
                 bool isRefine = jobId == 9;
                 JobEntry entry = ((!isRefine) ? jobs.FirstOrDefault((JobEntry q) => q.strength == jobId) : null);
                 bool selected = (isRefine ? refining : (job != null && jobId == job.strength));
-                Rectangle slotRect = new Rectangle(layout.a(i), layout.dyz.Y, slotSize, slotSize);
+                Rectangle slotRect = new Rectangle(layout.SlotX(i), layout.dyz.Y, slotSize, slotSize);
                 if (jobId == draggedJobId)
                 {
                     // The dragged slot follows the pointer but stays inside the strip.
@@ -241,8 +241,8 @@ public partial class MainGame : Game
             // The 0.5 margin stops arrows showing for float leftovers at either end.
             if (maxScroll > 0.5f)
             {
-                Rectangle leftArrow = new Rectangle(layout.dyz.X - layout.A(15), layout.dyz.Y + (slotSize - layout.A(18)) / 2, layout.A(12), layout.A(18));
-                Rectangle rightArrow = new Rectangle(layout.dyz.Right + layout.A(3), leftArrow.Y, layout.A(12), layout.A(18));
+                Rectangle leftArrow = new Rectangle(layout.dyz.X - layout.Scale(15), layout.dyz.Y + (slotSize - layout.Scale(18)) / 2, layout.Scale(12), layout.Scale(18));
+                Rectangle rightArrow = new Rectangle(layout.dyz.Right + layout.Scale(3), leftArrow.Y, layout.Scale(12), layout.Scale(18));
                 if (jobScrollOffset > 0.5f)
                 {
                     ui.DrawTextCentered("◀", leftArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
@@ -266,11 +266,11 @@ public partial class MainGame : Game
             // Job 4 at stamina 2 or more adds a middle repair button, so all three buttons narrow
             // to 70.
             bool canRepair = !refining && job != null && job.strength == 4 && job.stamina >= 2;
-            int buttonWidth = (canRepair ? layout.A(70) : layout.A(102));
-            int buttonY = panel.Bottom - layout.A(26) - layout.A(10);
-            Rectangle closeButton = new Rectangle(left + layout.A(12), buttonY, buttonWidth, layout.A(26));
-            Rectangle actionButton = new Rectangle(left + layout.A(canRepair ? 166 : 134), buttonY, buttonWidth, layout.A(26));
-            if (canRepair && ui.TextButton(new Rectangle(left + layout.A(89), buttonY, buttonWidth, layout.A(26)), Localize("수선"), AdjustFontSize(13f)))
+            int buttonWidth = (canRepair ? layout.Scale(70) : layout.Scale(102));
+            int buttonY = panel.Bottom - layout.Scale(26) - layout.Scale(10);
+            Rectangle closeButton = new Rectangle(left + layout.Scale(12), buttonY, buttonWidth, layout.Scale(26));
+            Rectangle actionButton = new Rectangle(left + layout.Scale(canRepair ? 166 : 134), buttonY, buttonWidth, layout.Scale(26));
+            if (canRepair && ui.TextButton(new Rectangle(left + layout.Scale(89), buttonY, buttonWidth, layout.Scale(26)), Localize("수선"), AdjustFontSize(13f)))
             {
                 StartSession();
             }
@@ -396,7 +396,7 @@ public partial class MainGame : Game
             int materialLeft = contentLeft + (contentWidth - (5 * materialPitch - ui.A(10f))) / 2;
             for (int i = 0; i < 5; i++)
             {
-                row.A(new Rectangle(materialLeft + i * materialPitch, y, materialSize, materialSize), i);
+                row.DrawMaterialSlot(new Rectangle(materialLeft + i * materialPitch, y, materialSize, materialSize), i);
             }
             y += materialSize + ui.A(6f);
             // The removal happens after all five slots are drawn, so indices stay valid while

@@ -1212,7 +1212,7 @@ namespace Client
 
 			public int spacing;
 
-			internal int A(int value)
+			internal int Scale(int value)
 			{
 				return game.ui.A((float)value * scale);
 			}
@@ -1223,7 +1223,7 @@ namespace Client
 				return entry.Width == ((game.selectedJobId != 0) ? game.selectedJobId : game.jobId);
 			}
 
-			internal int a(int index)
+			internal int SlotX(int index)
 			{
 				// Gives the x position of column index, shifted left by the scroll offset. With
 				// bounds.X 100, spacing 50, index 2 and scrollOffset7 30, this gives 100 + 100 -
@@ -1255,7 +1255,7 @@ namespace Client
 				return entry.Width == game.jobId;
 			}
 
-			internal void A(Rectangle bounds, int slot)
+			internal void DrawMaterialSlot(Rectangle bounds, int slot)
 			{
 				// Slots at or beyond threshold are drawn as locked, with a grey fill and a dimmer
 				// border.
