@@ -831,7 +831,7 @@ namespace Canvas
 		{
 			IdOrderComparer comparer = new IdOrderComparer();
 			comparer.orderedIds = votedPostIds;
-			clubs.Sort(comparer.A);
+			clubs.Sort(comparer.Compare);
 			SyncClubMemberIds();
 		}
 
@@ -845,7 +845,7 @@ namespace Canvas
 			/// With orderedIds [7, 3], id 7 ranks 0, id 3 ranks 1 and id 9 ranks last. IndexOf
 			/// scans the list on every comparison, so the cost grows with its length.
 			/// </summary>
-			internal int A(ValueTuple<long, string, int, bool, string> first, ValueTuple<long, string, int, bool, string> second)
+			internal int Compare(ValueTuple<long, string, int, bool, string> first, ValueTuple<long, string, int, bool, string> second)
 			{
 				int firstIndex = orderedIds.IndexOf(first.Item1);
 				int secondIndex = orderedIds.IndexOf(second.Item1);
