@@ -95,10 +95,10 @@ public sealed class Harness : IDisposable
 		}
 	}
 
-	// Connects the way the game does after the login screen (K(url)) and waits for the welcome.
+	// Connects the way the game does after the login screen (Connect(url)) and waits for the welcome.
 	public Harness Connect()
 	{
-		Call("K", Url);
+		Call("Connect", Url);
 		Assert.True(Pump(() => Get<bool>("isLoggedIn")), "no welcome from the stand-in");
 		return this;
 	}

@@ -25,7 +25,7 @@ public class ReconnectTests
 		string url = $"ws://127.0.0.1:{port}/ws";
 		GameSession.RetryDelay = TimeSpan.FromMilliseconds(50);
 		using var h = new Harness().Frame();
-		h.Call("K", url);
+		h.Call("Connect", url);
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
 		PathMover walker = null;
 		Assert.True(h.Pump(() => (walker = h.Get<PathMover>("walker")) != null, frames: true));

@@ -146,7 +146,7 @@ public class StartJobsTests
 	{
 		var url = Harness.Script("{\"s\":1,\"t\":\"underage\",\"d\":{\"reason\":\"" + reason + "\"}}");
 		using var h = new Harness();
-		h.Call("K", url);
+		h.Call("Connect", url);
 		Assert.True(h.Pump(() => h.Session == null));
 		Assert.True(h.Get<bool>("isMenuOpen2"));
 		Assert.True(h.Get<bool>("cyj"));
@@ -161,7 +161,7 @@ public class StartJobsTests
 	{
 		var url = Harness.Script("{\"s\":1,\"t\":\"welcome\",\"d\":{\"id\":4}}", "{\"s\":2,\"t\":\"" + kind + "\",\"d\":{}}");
 		using var h = new Harness();
-		h.Call("K", url);
+		h.Call("Connect", url);
 		Assert.True(h.Pump(() => h.Session == null));
 		Assert.False(h.Get<bool>("isLoggedIn"));
 		Assert.True(h.Get<bool>("isMenuOpen2"));

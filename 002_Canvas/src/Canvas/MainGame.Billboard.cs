@@ -375,7 +375,7 @@ public partial class MainGame : Game
             case "/접속":
             case "/connect":
                 if (!@is) { break; }
-                K(@in.Length > 1 ? @in[1] : "wss://game.example:5300/ws");
+                Connect(@in.Length > 1 ? @in[1] : "wss://game.example:5300/ws");
                 return;
             case "/글로우":
                 if (!@is) { break; }
@@ -385,7 +385,7 @@ public partial class MainGame : Game
                 return;
             case "/로컬":
                 if (!@is) { break; }
-                K("ws://127.0.0.1:5299/ws");
+                Connect("ws://127.0.0.1:5299/ws");
                 return;
             case "/맵":
             case "/map":

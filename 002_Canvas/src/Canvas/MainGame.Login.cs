@@ -595,7 +595,7 @@ public partial class MainGame : Game
         }
         else
         {
-            K(serverUrl);
+            Connect(serverUrl);
         }
     }
 

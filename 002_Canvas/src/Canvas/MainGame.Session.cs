@@ -8,14 +8,14 @@ namespace Canvas;
 // Connects gameSession and hands its incoming messages to MainGame's handlers on the game thread (PollSession, from Update).
 public partial class MainGame
 {
-	private void K(string url)
+	private void Connect(string url)
 	{
 		gameSession?.Dispose();
 		serverUrl = url;
 		gameSession = new GameSession(url, "token", cyh ?? LoadAccount(), "device", BK(), "birth", cyk ?? "", "lang", currentLanguage ?? "");
 	}
 
-	private void LoginAs(string url) => K(url);
+	private void LoginAs(string url) => Connect(url);
 
 	private bool IsConnected() => IsOnline();
 

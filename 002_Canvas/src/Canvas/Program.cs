@@ -784,7 +784,7 @@ namespace Canvas
             CreateWorldRenderers();
             if (pendingLoad != null)
             {
-                K(pendingLoad);
+                Connect(pendingLoad);
                 pendingLoad = null;
             }
         }
