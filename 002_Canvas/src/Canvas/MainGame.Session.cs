@@ -37,11 +37,11 @@ public partial class MainGame
 	// The pet window (DrawPetInfoWindow) from the server's petInfo; keys are CreatureSnapshot's names.
 	private void ReadPet(JsonElement d)
 	{
-		int I(string k) => JsonReader.GetInt(d, k); bool B(string k) => JsonReader.GetBool(d, k);
+		int ReadInt(string key) => JsonReader.GetInt(d, key); bool ReadBool(string key) => JsonReader.GetBool(d, key);
 		nickname2 = JsonReader.GetString(d, "name"); password = JsonReader.GetString(d, "status"); ownerName2 = JsonReader.GetString(d, "owner");
-		(petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health) = (I("level"), I("idx"), I("hp"), I("hpMax"), I("hunger"), I("fatigue"), I("happy"), I("health"));
-		(petIntel, petStrength, petAgility, petSense, petCharm, petCocoonProgress, petHatchSecondsLeft) = (I("intel"), I("str"), I("agi"), I("sen"), I("cha"), I("cocoonProgress"), I("hatchLeftSec"));
-		(isEgg, isFollowing, isAdult, isBusy2, isOwned, isMainOpen) = (B("hatched"), B("outdoor"), B("cocoon"), B("dead"), B("mine"), true);
+		(petLevel, petSpriteId, hpCurrent2, hpMax2, fullness, fatigue, happiness, health) = (ReadInt("level"), ReadInt("idx"), ReadInt("hp"), ReadInt("hpMax"), ReadInt("hunger"), ReadInt("fatigue"), ReadInt("happy"), ReadInt("health"));
+		(petIntel, petStrength, petAgility, petSense, petCharm, petCocoonProgress, petHatchSecondsLeft) = (ReadInt("intel"), ReadInt("str"), ReadInt("agi"), ReadInt("sen"), ReadInt("cha"), ReadInt("cocoonProgress"), ReadInt("hatchLeftSec"));
+		(isEgg, isFollowing, isAdult, isBusy2, isOwned, isMainOpen) = (ReadBool("hatched"), ReadBool("outdoor"), ReadBool("cocoon"), ReadBool("dead"), ReadBool("mine"), true);
 		ClearHover(); // an adopted egg's info takes the adoption form's place
 	}
 
