@@ -289,10 +289,10 @@ public partial class MainGame : Game
         }
         return @for;
     }
-    private void A(uint @if, int @in) { foreach (var @is in activeScene.Items()) if (@is.FrameSet == @if && (@in < 0 || @is.Variant == @in)) ShowNotification($"{@is.FrameSet}/{@is.Variant}: {@is.GridX},{@is.GridY}"); }
+    private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
     private void BH() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
     private void Bf() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
-    private void i(string @if) => bgi = @if;
+    private void SetCurrentAd(string name) => bgi = name;
     private void HandleChatCommand(string @if)
     {
         var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -305,7 +305,7 @@ public partial class MainGame : Game
             case "/오브젝트위치":
             {
                 if (!@is || @in.Length < 2 || !uint.TryParse(@in[1], out var @or)) { break; }
-                A(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
+                ShowObjectPositions(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
                 return;
             }
             case "/오브젝트덤프":
@@ -402,7 +402,7 @@ public partial class MainGame : Game
             case "/광고시험":
                 if (!@is || @in.Length <= 1) { break; }
                 // Split dropped empty entries, so runs of spaces collapse to single spaces.
-                i(string.Join(' ', @in, 1, @in.Length - 1));
+                SetCurrentAd(string.Join(' ', @in, 1, @in.Length - 1));
                 return;
             case "/전광판창":
                 if (!@is) { break; }

@@ -353,7 +353,7 @@ if (isDev && parts.Length >= 2 && uint.TryParse(parts[1], out uint objectId))
 {
 int variant;
 // Without a valid second number the variant is -1.
-this.A(objectId, parts.Length >= 3 && int.TryParse(parts[2], out variant) ? variant : -1);
+this.ShowObjectPositions(objectId, parts.Length >= 3 && int.TryParse(parts[2], out variant) ? variant : -1);
 }
 return;
 case "/오브젝트덤프":
@@ -452,7 +452,7 @@ return;
 case "/광고시험":
 if (!isDev || parts.Length <= 1) return;
 // The arguments are joined again with single spaces.
-this.i(string.Join(' ', parts, 1, parts.Length - 1));
+this.SetCurrentAd(string.Join(' ', parts, 1, parts.Length - 1));
 return;
 case "/전광판창":
 if (!isDev) return;
