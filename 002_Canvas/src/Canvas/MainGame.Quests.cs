@@ -13,7 +13,7 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-	private void A(SpriteFontBase font, string text, Vector2 position, Vector2 size, float outline, string style, bool animate)
+	private void DrawStyledText(SpriteFontBase font, string text, Vector2 position, Vector2 size, float outline, string style, bool animate)
 	{
 		ui.BeginBatch(true); // the caller ends the UI batch around this call
 		if (!MapData.StyleSpec.Parse(style, out var spec, out _)) { spriteBatch.DrawString(font, text, position, Color.White); ui.EndBatch(); return; }
@@ -150,7 +150,7 @@ public partial class MainGame : Game
 					{
 						Vector2 textSize = spriteFontBase.MeasureString(previewName);
 						ui.EndBatch();
-						A(spriteFontBase, previewName, position, textSize, outline, item.Style, true);
+						DrawStyledText(spriteFontBase, previewName, position, textSize, outline, item.Style, true);
 						ui.BeginBatch(true);
 					}
 					else

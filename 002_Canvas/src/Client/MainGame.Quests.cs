@@ -124,7 +124,7 @@ public partial class MainGame : Game
                         {
                             Vector2 nameSize = nameFont.MeasureString(nickname);
                             ui.I();
-                            A(nameFont, nickname, namePosition, nameSize, outline, item.a, true);
+                            DrawStyledText(nameFont, nickname, namePosition, nameSize, outline, item.a, true);
                             ui.B(true);
                         }
                         else
