@@ -102,9 +102,9 @@ ui.EndClip(sc);}
 /// (0,0). A missing tile stays a blank cell of ReadPngSize's 250x250.
 /// </summary>
 void DrawMapPicture(Func<Vector2,Vector2> g){if(czv!=scriptPath){czu?.Dispose();czu=null;czv=scriptPath;var t=BuildMapTiles(scriptPath);if(t==null)return;
-string P(string n)=>Path.Combine(MapData.MapPaths.RootFolder,n+".png");var s=t.Select(r=>r.Select(n=>n==null?(0,0):ReadPngSize(P(n))).ToArray()).ToArray();
+string TilePath(string name)=>Path.Combine(MapData.MapPaths.RootFolder,name+".png");var s=t.Select(r=>r.Select(n=>n==null?(0,0):ReadPngSize(TilePath(n))).ToArray()).ToArray();
 var x=new Texture2D(GraphicsDevice,s.Max(r=>r.Sum(q=>q.Item1)),s.Sum(r=>r.Max(q=>q.Item2)));x.SetData(new Color[x.Width*x.Height]);czu=x;
-for(int i=0,y=0;i<t.Length;y+=s[i].Max(q=>q.Item2),i++)for(int j=0,l=0;j<t[i].Length;l+=s[i][j].Item1,j++)if(t[i][j]!=null)try{using var f=File.OpenRead(P(t[i][j]));var im=StbImageSharp.ImageResult.FromStream(f,StbImageSharp.ColorComponents.RedGreenBlueAlpha);x.SetData(0,new Rectangle(l,y,im.Width,im.Height),im.Data,0,im.Data.Length);}catch{}}
+for(int i=0,y=0;i<t.Length;y+=s[i].Max(q=>q.Item2),i++)for(int j=0,l=0;j<t[i].Length;l+=s[i][j].Item1,j++)if(t[i][j]!=null)try{using var f=File.OpenRead(TilePath(t[i][j]));var im=StbImageSharp.ImageResult.FromStream(f,StbImageSharp.ColorComponents.RedGreenBlueAlpha);x.SetData(0,new Rectangle(l,y,im.Width,im.Height),im.Data,0,im.Data.Length);}catch{}}
 if(czu is Texture2D p)spriteBatch.Draw(p,g(Vector2.Zero),null,Color.White,0,Vector2.Zero,zoomedSize,SpriteEffects.None,0);}
 void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Sc(10),sw=ui.Sc(200);
 ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Sc(10),w,ui.Sc(26)),17,UiToolkit.TextColor);
