@@ -78,7 +78,7 @@ namespace App
 
             for (int i = 0; i < count; i++)
             {
-                nint screen = NativeApi.a(screens, NativeApi.B("objectAtIndex:"), (nint)i);
+                nint screen = NativeApi.Send(screens, NativeApi.B("objectAtIndex:"), (nint)i);
 
                 // The first array entry is treated as primary, and all coordinates are flipped
                 // against it.

@@ -133,7 +133,7 @@ namespace Controls
                 nativeHandle = Canvas.CoreGraphicsInterop.CGImageCreate((nuint)width, (nuint)height, (nuint)8, (nuint)32, (nuint)(width * 4), Canvas.CoreGraphicsInterop.DeviceRgbColorSpace, flags, decoder, System.IntPtr.Zero, 1, 0);
                 // The decoder and stream are released once the handle is made.
                 Canvas.CoreGraphicsInterop.CGDataProviderRelease(decoder);
-                Apartments.Models.NativeApi.D(stream);
+                Apartments.Models.NativeApi.Release(stream);
                 return nativeHandle;
             }
         }

@@ -107,7 +107,6 @@ namespace Apartments.Models
 
     // the same shapes under the names other callers use
     public static nint GetClass(string n) => b(n);
-    public static nint C(string n) => NewObject(n);
     public static nint Selector(string n) => B(n);
     public static nint GetSelector(string n) => B(n);
     public static nint RegisterSelector(string n) => B(n);
@@ -121,8 +120,6 @@ namespace Apartments.Models
     public static nint SendPtr(nint o, nint s) => B(o, s);
     public static nint SendPtr(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
     public static nint SendPtr(nint o, nint s, nint a, byte b2) => B(o, s, a, b2);
-    public static nint a(nint o, nint s, nint a) => B(o, s, a);
-    public static nint A(nint o, nint s, nint a) => B(o, s, a);
     public static nint SendPtrInteger(nint o, nint s, int a) => B(o, s, a);
     public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b2, double a) => A(o, s, r, g, b2, a);
     public static void SendVoid(nint o, nint s, nint a) => B(o, s, a);
@@ -144,13 +141,8 @@ namespace Apartments.Models
     public static nint NewObject(string cls) => B(B(b(cls), B("alloc")), B("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
-    public static nint A(nint super, string name, nint extra) => AllocateClassPair(super, name, extra);
-    public static void A(nint cls) => RegisterClassPair(cls);
     public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, B(sel), imp); }
-    public static void A(nint cls, string sel, Delegate imp, string types) => AddMethod(cls, sel, imp, types);
     public static void Release(nint o) => B(o, B("release"));
-    public static void C(nint o) => Release(o);
-    public static void D(nint o) => Release(o);
     public static nint Retain(nint o) => B(o, B("retain"));
     public static nint D(string s) => B(b("NSString"), B("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
     public static nint CreateString(string s) => D(s);

@@ -359,7 +359,7 @@ namespace App.Panels
                 NativeApi.A(nativeWindow, NativeApi.B("setCollectionBehavior:"), (nuint)(1u << 8));
                 NativeApi.B(nativeWindow, NativeApi.B("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
 
-                nint darkAppearance = NativeApi.A(NativeApi.b("NSAppearance"), NativeApi.B("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
+                nint darkAppearance = NativeApi.Send(NativeApi.b("NSAppearance"), NativeApi.B("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
                 // The appearance is set only if AppKit returns one for that name. A zero handle
                 // leaves the default.
                 if (darkAppearance != IntPtr.Zero)
@@ -385,7 +385,7 @@ namespace App.Panels
                 NativeApi.B(nativeView, NativeApi.B("addTrackingArea:"), trackingArea);
                 // addTrackingArea keeps its own reference, so this releases the one from
                 // alloc/init.
-                NativeApi.C(trackingArea);
+                NativeApi.Release(trackingArea);
 
                 RectD frame = NativeApi.f(nativeWindow, NativeApi.B("frame"));
                 // The title bar height is whatever the native frame adds to the requested content
@@ -664,7 +664,7 @@ namespace App.Panels
             // between steps. Otherwise runModalForWindow blocks until stopModal.
             if (NativeWindowHost.IsIdleReady)
             {
-                nint session = NativeApi.A(NativeApi.a(), NativeApi.B("beginModalSessionForWindow:"), nativeWindow);
+                nint session = NativeApi.Send(NativeApi.a(), NativeApi.B("beginModalSessionForWindow:"), nativeWindow);
                 try
                 {
                     // The loop also ends when the form is hidden, disposed or StopModal clears
@@ -741,8 +741,8 @@ namespace App.Panels
                 NativeWindowHost.WindowsByHandle.Remove(nativeWindow);
                 NativeApi.B(nativeWindow, NativeApi.B("setDelegate:"), IntPtr.Zero);
                 NativeApi.b(nativeWindow, NativeApi.B("close"));
-                NativeApi.C(nativeView);
-                NativeApi.C(nativeWindow);
+                NativeApi.Release(nativeView);
+                NativeApi.Release(nativeWindow);
                 // Handles are zeroed so later calls cannot use released objects.
                 nativeView = nativeWindow = IntPtr.Zero;
             }

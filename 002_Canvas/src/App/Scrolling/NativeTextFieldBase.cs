@@ -74,14 +74,14 @@ namespace App.Scrolling
             SecureField = BridgeClass("NSSecureTextField", "JTSecureField");
 
             // The shared delegate that relays text field notifications to the managed controls.
-            nint delegateClass = NativeApi.A(NativeApi.b("NSObject"), "JTTextDelegate", nint.Zero);
+            nint delegateClass = NativeApi.AllocateClassPair(NativeApi.b("NSObject"), "JTTextDelegate", nint.Zero);
             // Each edit reapplies the length and case limits and takes the native text over as the
             // managed text.
             NativeApi.td textChanged = (delegateObject, selector, notification) =>
                 NativeWindowHost.RunSafely(() => FromHandle(NativeApi.B(notification, NativeApi.B("object")))?.ResetDefaults());
             // The type encoding "v@:@" means a void return with self, selector and the
             // notification object.
-            NativeApi.A(delegateClass, "controlTextDidChange:", textChanged, "v@:@");
+            NativeApi.AddMethod(delegateClass, "controlTextDidChange:", textChanged, "v@:@");
             NativeApi.td editingEnded = (delegateObject, selector, notification) => NativeWindowHost.RunSafely(() =>
             {
                 var control = FromHandle(NativeApi.B(notification, NativeApi.B("object")));
@@ -89,7 +89,7 @@ namespace App.Scrolling
                 // the map are ignored.
                 control?.GetRootHost()?.SetNativeFocus(control, false);
             });
-            NativeApi.A(delegateClass, "controlTextDidEndEditing:", editingEnded, "v@:@");
+            NativeApi.AddMethod(delegateClass, "controlTextDidEndEditing:", editingEnded, "v@:@");
             // Returning 1 tells AppKit the command was handled and it must not run its default
             // action.
             NativeApi.th doCommand = (delegateObject, selector, control, textView, commandSelector) =>
@@ -109,11 +109,11 @@ namespace App.Scrolling
             };
             // The encoding "c@:@@:" means a BOOL return with self, selector, control, text view
             // and command selector.
-            NativeApi.A(delegateClass, "control:textView:doCommandBySelector:", doCommand, "c@:@@:");
+            NativeApi.AddMethod(delegateClass, "control:textView:doCommandBySelector:", doCommand, "c@:@@:");
             // The class must be registered after all its methods are added and before any instance
             // is created.
-            NativeApi.A(delegateClass);
-            TextDelegate = NativeApi.C("JTTextDelegate");
+            NativeApi.RegisterClassPair(delegateClass);
+            TextDelegate = NativeApi.NewObject("JTTextDelegate");
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace App.Scrolling
         private static nint BridgeClass(string bridgedName, string className)
         {
             nint baseClass = NativeApi.b(bridgedName);
-            nint textFieldClass = NativeApi.A(baseClass, className, nint.Zero);
+            nint textFieldClass = NativeApi.AllocateClassPair(baseClass, className, nint.Zero);
             // Focus is reported only when the superclass accepted first responder, so a refused
             // focus change is never forwarded.
             NativeApi.tf becomeFirstResponder = (textFieldObject, selector) =>
@@ -145,8 +145,8 @@ namespace App.Scrolling
                 return responded;
             };
             Callbacks.Add(becomeFirstResponder);
-            NativeApi.A(textFieldClass, "becomeFirstResponder", becomeFirstResponder, "c@:");
-            NativeApi.A(textFieldClass);
+            NativeApi.AddMethod(textFieldClass, "becomeFirstResponder", becomeFirstResponder, "c@:");
+            NativeApi.RegisterClassPair(textFieldClass);
             return textFieldClass;
         }
 
@@ -609,7 +609,7 @@ namespace App.Scrolling
             Controls.Remove(nativeView);
             NativeApi.B(nativeView, NativeApi.B("setDelegate:"), nint.Zero);
             NativeApi.b(nativeView, NativeApi.B("removeFromSuperview"));
-            NativeApi.C(nativeView);
+            NativeApi.Release(nativeView);
             nativeView = nint.Zero;
         }
 
