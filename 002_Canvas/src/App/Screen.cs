@@ -27,8 +27,8 @@ namespace App
             // top-left.
             double primaryHeight = NativeApi.B();
 
-            RectD frame = NativeApi.f(screen, NativeApi.B("frame"));
-            RectD visibleFrame = NativeApi.f(screen, NativeApi.B("visibleFrame"));
+            RectD frame = NativeApi.f(screen, NativeApi.Selector("frame"));
+            RectD visibleFrame = NativeApi.f(screen, NativeApi.Selector("visibleFrame"));
 
             // A frame at Y 0, height 900, on a 900-high primary screen maps to top 900 - 0 - 900 =
             // 0.
@@ -54,11 +54,11 @@ namespace App
         public static Screen[] AllScreens()
         {
             // `NSScreen.Screens` returns an Objective-C array of NSScreen objects
-            nint screens = NativeApi.B(NativeApi.b("NSScreen"), NativeApi.B("screens"));
+            nint screens = NativeApi.B(NativeApi.GetClass("NSScreen"), NativeApi.Selector("screens"));
 
             // Number of elements in the ObjC array:
             // `-[NSArray count]` returns unsigned long (NSUInteger)
-            int count = screens == IntPtr.Zero ? 0 : (int)NativeApi.c(screens, NativeApi.B("count"));
+            int count = screens == IntPtr.Zero ? 0 : (int)NativeApi.c(screens, NativeApi.Selector("count"));
 
             // With no reported displays, one 1440x900 screen is returned so callers indexing [0]
             // never fail.
@@ -78,7 +78,7 @@ namespace App
 
             for (int i = 0; i < count; i++)
             {
-                nint screen = NativeApi.Send(screens, NativeApi.B("objectAtIndex:"), (nint)i);
+                nint screen = NativeApi.Send(screens, NativeApi.Selector("objectAtIndex:"), (nint)i);
 
                 // The first array entry is treated as primary, and all coordinates are flipped
                 // against it.

@@ -36,11 +36,11 @@ namespace Launcher
         readonly string selector;
         public CursorInfo(string selector) { this.selector = selector; }
         /// <summary>Makes this the current cursor.</summary>
-        public void A() => NativeApi.B(NativeApi.B(NativeApi.b("NSCursor"), NativeApi.B(selector)), NativeApi.B("set"));
+        public void A() => NativeApi.B(NativeApi.B(NativeApi.GetClass("NSCursor"), NativeApi.Selector(selector)), NativeApi.Selector("set"));
         /// <summary>Mouse position in top-left screen coordinates (AppKit counts Y up from the bottom).</summary>
         public static Point B()
         {
-            PointD p = NativeApi.E(NativeApi.b("NSEvent"), NativeApi.B("mouseLocation"));
+            PointD p = NativeApi.E(NativeApi.GetClass("NSEvent"), NativeApi.Selector("mouseLocation"));
             return new Point((int)Math.Round(p.X), (int)Math.Round(NativeApi.GetScreenHeight() - p.Y));
         }
         public static Point GetPosition() => B();

@@ -20,8 +20,8 @@ namespace Apartments.Models
 
     // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
     internal static class MacImports {
-    [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint b(string name);
-    [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint B(string name);
+    [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint GetClass(string name);
+    [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint RegisterName(string name);
     [DllImport(Objc, EntryPoint = "object_getClass")] public static extern nint GetObjectClass(nint obj);
     [DllImport(Objc, EntryPoint = "class_getInstanceMethod")] public static extern nint GetInstanceMethod(nint cls, nint sel);
     [DllImport(Objc, EntryPoint = "method_getImplementation")] public static extern nint GetMethodImplementation(nint method);
@@ -64,8 +64,8 @@ namespace Apartments.Models
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD f(nint o, nint s);
     }
     static readonly bool Mac = OperatingSystem.IsMacOS();
-    public static nint b(string name) => Mac ? MacImports.b(name) : AppKitStandIn.GetClass(name);
-    public static nint B(string name) => Mac ? MacImports.B(name) : AppKitStandIn.Selector(name);
+    public static nint GetClass(string name) => Mac ? MacImports.GetClass(name) : AppKitStandIn.GetClass(name);
+    public static nint Selector(string name) => Mac ? MacImports.RegisterName(name) : AppKitStandIn.Selector(name);
     public static nint GetObjectClass(nint obj) => Mac ? MacImports.GetObjectClass(obj) : AppKitStandIn.ClassOf(obj);
     public static nint GetInstanceMethod(nint cls, nint sel) => Mac ? MacImports.GetInstanceMethod(cls, sel) : 0;
     public static nint GetMethodImplementation(nint method) => Mac ? MacImports.GetMethodImplementation(method) : 0;
@@ -106,10 +106,8 @@ namespace Apartments.Models
     public static RectD f(nint o, nint s) => Mac ? MacImports.f(o, s) : AppKitStandIn.Send<RectD>(o, s);
 
     // the same shapes under the names other callers use
-    public static nint GetClass(string n) => b(n);
-    public static nint Selector(string n) => B(n);
-    public static nint GetSelector(string n) => B(n);
-    public static nint RegisterSelector(string n) => B(n);
+    public static nint GetSelector(string n) => Selector(n);
+    public static nint RegisterSelector(string n) => Selector(n);
     public static nint Send(nint o, nint s) => B(o, s);
     public static nint Send(nint o, nint s, nint a) => B(o, s, a);
     public static nint Send(nint o, nint s, nint a, nint b2, nint c) => B(o, s, a, b2, c);
@@ -136,20 +134,20 @@ namespace Apartments.Models
     public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
     public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => A(o, s, a, new PointD(p.X, p.Y), c);
 
-    public static nint a() => B(b("NSApplication"), B("sharedApplication"));
+    public static nint a() => B(GetClass("NSApplication"), Selector("sharedApplication"));
     public static nint SharedApplication() => a();
-    public static nint NewObject(string cls) => B(B(b(cls), B("alloc")), B("init"));
+    public static nint NewObject(string cls) => B(B(GetClass(cls), Selector("alloc")), Selector("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
-    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, B(sel), imp); }
-    public static void Release(nint o) => B(o, B("release"));
-    public static nint Retain(nint o) => B(o, B("retain"));
-    public static nint D(string s) => B(b("NSString"), B("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
+    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
+    public static void Release(nint o) => B(o, Selector("release"));
+    public static nint Retain(nint o) => B(o, Selector("retain"));
+    public static nint D(string s) => B(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
     public static nint CreateString(string s) => D(s);
-    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(B(ns, B("UTF8String")));
+    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(B(ns, Selector("UTF8String")));
     /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
     public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
-    public static double B() => f(B(b("NSScreen"), B("mainScreen")), B("frame")).Height;
+    public static double B() => f(B(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
     public static double GetScreenHeight() => B();
     public static double MainScreenHeight() => B();
 

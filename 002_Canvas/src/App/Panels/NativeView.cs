@@ -106,7 +106,7 @@ namespace App.Panels
         {
             opacity = value;
             if (windowCreated)
-                NativeApi.a(nativeWindow, NativeApi.B("setAlphaValue:"), value);
+                NativeApi.a(nativeWindow, NativeApi.Selector("setAlphaValue:"), value);
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace App.Panels
             // height 330 on a 900 high screen gives y 470.
             double screenHeight = NativeApi.B();
             double height = GetHeight() + titleBarHeight;
-            NativeApi.A(nativeWindow, NativeApi.B("setFrame:display:"), new RectD(GetLeft(), screenHeight - GetTop() - height, GetWidth(), height), (byte)1);
+            NativeApi.A(nativeWindow, NativeApi.Selector("setFrame:display:"), new RectD(GetLeft(), screenHeight - GetTop() - height, GetWidth(), height), (byte)1);
         }
 
         internal System.Drawing.Point GetContentLocation() => new System.Drawing.Point(GetLeft(), GetTop() + titleBarHeight);
@@ -283,7 +283,7 @@ namespace App.Panels
             {
                 base.Text = value;
                 if (windowCreated)
-                    NativeApi.B(nativeWindow, NativeApi.B("setTitle:"), NativeApi.D(value));
+                    NativeApi.B(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(value));
             }
         }
 
@@ -300,7 +300,7 @@ namespace App.Panels
         {
             base.SetMargin(value);
             if (windowCreated)
-                NativeApi.B(nativeWindow, NativeApi.B("setBackgroundColor:"), TextLayout.ToNSColor(value));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(value));
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace App.Panels
         /// <summary>
         /// Counts as active only when the window exists and AppKit reports it as the key window.
         /// </summary>
-        internal bool GetIsCreated() => windowCreated && NativeApi.C(nativeWindow, NativeApi.B("isKeyWindow")) != 0;
+        internal bool GetIsCreated() => windowCreated && NativeApi.C(nativeWindow, NativeApi.Selector("isKeyWindow")) != 0;
 
         internal nint nativeWindow, nativeView;
         internal bool windowCreated;
@@ -344,50 +344,50 @@ namespace App.Panels
                 // only the resizable styles also add 8.
                 nuint style = (nuint)(fixedStyle ? 0u : 19u | (resizable ? 8u : 0u));
                 double screenHeight = NativeApi.B();
-                nativeWindow = NativeApi.A(NativeApi.B(NativeWindowHost.PanelHandle, NativeApi.B("alloc")),
-                    NativeApi.B("initWithContentRect:styleMask:backing:defer:"),
+                nativeWindow = NativeApi.A(NativeApi.B(NativeWindowHost.PanelHandle, NativeApi.Selector("alloc")),
+                    NativeApi.Selector("initWithContentRect:styleMask:backing:defer:"),
                     new RectD(GetLeft(), screenHeight - GetTop() - GetHeight(), GetWidth(), GetHeight()), style, (nuint)2, (byte)0);
 
                 // The window stays allocated on close because Dispose releases it explicitly.
                 // Auto-release on close would make that second release go too far.
-                NativeApi.A(nativeWindow, NativeApi.B("setReleasedWhenClosed:"), (byte)0);
-                NativeApi.A(nativeWindow, NativeApi.B("setFloatingPanel:"), (byte)1);
-                NativeApi.A(nativeWindow, NativeApi.B("setHidesOnDeactivate:"), (byte)1);
-                NativeApi.A(nativeWindow, NativeApi.B("setBecomesKeyOnlyIfNeeded:"), (byte)0);
-                NativeApi.A(nativeWindow, NativeApi.B("setAcceptsMouseMovedEvents:"), (byte)1);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setReleasedWhenClosed:"), (byte)0);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setFloatingPanel:"), (byte)1);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)1);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setBecomesKeyOnlyIfNeeded:"), (byte)0);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setAcceptsMouseMovedEvents:"), (byte)1);
                 // Sets the collection behaviour to 1 << 8; the value is passed as given.
-                NativeApi.A(nativeWindow, NativeApi.B("setCollectionBehavior:"), (nuint)(1u << 8));
-                NativeApi.B(nativeWindow, NativeApi.B("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
+                NativeApi.A(nativeWindow, NativeApi.Selector("setCollectionBehavior:"), (nuint)(1u << 8));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
 
-                nint darkAppearance = NativeApi.Send(NativeApi.b("NSAppearance"), NativeApi.B("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
+                nint darkAppearance = NativeApi.Send(NativeApi.GetClass("NSAppearance"), NativeApi.Selector("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
                 // The appearance is set only if AppKit returns one for that name. A zero handle
                 // leaves the default.
                 if (darkAppearance != IntPtr.Zero)
-                    NativeApi.B(nativeWindow, NativeApi.B("setAppearance:"), darkAppearance);
+                    NativeApi.B(nativeWindow, NativeApi.Selector("setAppearance:"), darkAppearance);
 
-                NativeApi.B(nativeWindow, NativeApi.B("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
-                NativeApi.B(nativeWindow, NativeApi.B("setTitle:"), NativeApi.D(base.Text));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(base.Text));
 
                 // Alpha is set only below 1, since a new window is already opaque. Later changes
                 // go through the opacity setter.
                 if (opacity < 1)
-                    NativeApi.a(nativeWindow, NativeApi.B("setAlphaValue:"), opacity);
+                    NativeApi.a(nativeWindow, NativeApi.Selector("setAlphaValue:"), opacity);
                 if (fixedStyle)
-                    NativeApi.A(nativeWindow, NativeApi.B("setHasShadow:"), (byte)1);
+                    NativeApi.A(nativeWindow, NativeApi.Selector("setHasShadow:"), (byte)1);
 
-                nativeView = NativeApi.A(NativeApi.B(NativeWindowHost.ViewHandle, NativeApi.B("alloc")), NativeApi.B("initWithFrame:"), new RectD(0, 0, GetWidth(), GetHeight()));
-                NativeApi.B(nativeWindow, NativeApi.B("setContentView:"), nativeView);
-                NativeApi.B(nativeWindow, NativeApi.B("makeFirstResponder:"), nativeView);
+                nativeView = NativeApi.A(NativeApi.B(NativeWindowHost.ViewHandle, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0, 0, GetWidth(), GetHeight()));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setContentView:"), nativeView);
+                NativeApi.B(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
 
-                nint trackingArea = NativeApi.A(NativeApi.B(NativeApi.b("NSTrackingArea"), NativeApi.B("alloc")),
-                    NativeApi.B("initWithRect:options:owner:userInfo:"),
+                nint trackingArea = NativeApi.A(NativeApi.B(NativeApi.GetClass("NSTrackingArea"), NativeApi.Selector("alloc")),
+                    NativeApi.Selector("initWithRect:options:owner:userInfo:"),
                     new RectD(0, 0, 0, 0), (nuint)(0x01 | 0x02 | 0x80 | 0x200), nativeView, IntPtr.Zero);
-                NativeApi.B(nativeView, NativeApi.B("addTrackingArea:"), trackingArea);
+                NativeApi.B(nativeView, NativeApi.Selector("addTrackingArea:"), trackingArea);
                 // addTrackingArea keeps its own reference, so this releases the one from
                 // alloc/init.
                 NativeApi.Release(trackingArea);
 
-                RectD frame = NativeApi.f(nativeWindow, NativeApi.B("frame"));
+                RectD frame = NativeApi.f(nativeWindow, NativeApi.Selector("frame"));
                 // The title bar height is whatever the native frame adds to the requested content
                 // height. The Size, Bounds and size-limit conversions depend on it, so it is
                 // measured before the window is registered and synced.
@@ -413,11 +413,11 @@ namespace App.Panels
             if (!windowCreated)
                 return;
             if (!base.GetMinimumSize().IsEmpty)
-                NativeApi.A(nativeWindow, NativeApi.B("setContentMinSize:"), new SizeD(base.GetMinimumSize().Width, Math.Max(1, base.GetMinimumSize().Height - titleBarHeight)));
+                NativeApi.A(nativeWindow, NativeApi.Selector("setContentMinSize:"), new SizeD(base.GetMinimumSize().Width, Math.Max(1, base.GetMinimumSize().Height - titleBarHeight)));
             // A maximum is applied only when both sides are positive, so a zero width or height
             // means no maximum.
             if (GetMaximumSize().Width > 0 && GetMaximumSize().Height > 0)
-                NativeApi.A(nativeWindow, NativeApi.B("setContentMaxSize:"), new SizeD(GetMaximumSize().Width, Math.Max(1, GetMaximumSize().Height - titleBarHeight)));
+                NativeApi.A(nativeWindow, NativeApi.Selector("setContentMaxSize:"), new SizeD(GetMaximumSize().Width, Math.Max(1, GetMaximumSize().Height - titleBarHeight)));
         }
 
         // 枚举所有原生控件
@@ -497,7 +497,7 @@ namespace App.Panels
                     PerformLayout();
                     SetVisibleFlag(true);
                     OnVisibleChanged(EventArgs.Empty);
-                    NativeApi.B(nativeWindow, NativeApi.B("orderFront:"), IntPtr.Zero);
+                    NativeApi.B(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
                     RedrawIfVisible();
                     // The shown event fires once per form, after the window is ordered front.
                     if (!shownRaised)
@@ -510,7 +510,7 @@ namespace App.Panels
                 {
                     SetVisibleFlag(false);
                     if (windowCreated)
-                        NativeApi.B(nativeWindow, NativeApi.B("orderOut:"), IntPtr.Zero);
+                        NativeApi.B(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
                     // Capture and press state are dropped on hide, so a mouse-up that arrives
                     // after a later show is not sent to a stale control.
                     capturedControl = null;
@@ -559,7 +559,7 @@ namespace App.Panels
         {
             if (!windowCreated || !GetVisibleFlag())
                 return;
-            NativeApi.B(nativeWindow, NativeApi.B("makeKeyAndOrderFront:"), IntPtr.Zero);
+            NativeApi.B(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
         }
 
         /// <summary>
@@ -569,7 +569,7 @@ namespace App.Panels
         {
             if (!windowCreated || !GetVisibleFlag())
                 return;
-            NativeApi.B(nativeWindow, NativeApi.B("orderFront:"), IntPtr.Zero);
+            NativeApi.B(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
         }
 
         /// <summary>
@@ -650,9 +650,9 @@ namespace App.Panels
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
             // switched off here. It is turned on for every new window.
-            NativeApi.A(nativeWindow, NativeApi.B("setHidesOnDeactivate:"), (byte)0);
+            NativeApi.A(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)0);
             isModal = true;
-            NativeApi.B(nativeWindow, NativeApi.B("makeKeyAndOrderFront:"), IntPtr.Zero);
+            NativeApi.B(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
             foreach (NativeTextFieldBase i in GetIsTransparent())
                 if (i.CanEdit())
                 {
@@ -664,7 +664,7 @@ namespace App.Panels
             // between steps. Otherwise runModalForWindow blocks until stopModal.
             if (NativeWindowHost.IsIdleReady)
             {
-                nint session = NativeApi.Send(NativeApi.a(), NativeApi.B("beginModalSessionForWindow:"), nativeWindow);
+                nint session = NativeApi.Send(NativeApi.a(), NativeApi.Selector("beginModalSessionForWindow:"), nativeWindow);
                 try
                 {
                     // The loop also ends when the form is hidden, disposed or StopModal clears
@@ -673,7 +673,7 @@ namespace App.Panels
                     {
                         nint modalStatus;
                         using (NativeApi.ti pool = new NativeApi.ti())
-                            modalStatus = (nint)NativeApi.c(NativeApi.a(), NativeApi.B("runModalSession:"), session);
+                            modalStatus = (nint)NativeApi.c(NativeApi.a(), NativeApi.Selector("runModalSession:"), session);
 
                         // Any status from runModalSession other than -1002 ends the loop, so the
                         // dialog leaves its modal session once AppKit reports it stopped.
@@ -687,12 +687,12 @@ namespace App.Panels
                 {
                     // endModalSession runs in finally so the session is closed even when a handler
                     // throws during a step.
-                    NativeApi.B(NativeApi.a(), NativeApi.B("endModalSession:"), session);
+                    NativeApi.B(NativeApi.a(), NativeApi.Selector("endModalSession:"), session);
                 }
             }
             else
             {
-                NativeApi.c(NativeApi.a(), NativeApi.B("runModalForWindow:"), nativeWindow);
+                NativeApi.c(NativeApi.a(), NativeApi.Selector("runModalForWindow:"), nativeWindow);
             }
 
             isModal = false;
@@ -711,7 +711,7 @@ namespace App.Panels
             if (!isModal)
                 return;
             isModal = false;
-            NativeApi.b(NativeApi.a(), NativeApi.B("stopModal"));
+            NativeApi.b(NativeApi.a(), NativeApi.Selector("stopModal"));
         }
 
         /// <summary>
@@ -727,7 +727,7 @@ namespace App.Panels
             {
                 SetVisibleFlag(false);
                 if (windowCreated)
-                    NativeApi.B(nativeWindow, NativeApi.B("orderOut:"), IntPtr.Zero);
+                    NativeApi.B(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
             }
 
             base.SetPadding(e);
@@ -739,8 +739,8 @@ namespace App.Panels
                 windowCreated = false;
                 NativeWindowHost.ViewsByHandle.Remove(nativeView);
                 NativeWindowHost.WindowsByHandle.Remove(nativeWindow);
-                NativeApi.B(nativeWindow, NativeApi.B("setDelegate:"), IntPtr.Zero);
-                NativeApi.b(nativeWindow, NativeApi.B("close"));
+                NativeApi.B(nativeWindow, NativeApi.Selector("setDelegate:"), IntPtr.Zero);
+                NativeApi.b(nativeWindow, NativeApi.Selector("close"));
                 NativeApi.Release(nativeView);
                 NativeApi.Release(nativeWindow);
                 // Handles are zeroed so later calls cannot use released objects.
@@ -755,8 +755,8 @@ namespace App.Panels
             {
                 case 0:
                 case 1:
-                    RectD windowFrame = NativeApi.f(nativeWindow, NativeApi.B("frame"));
-                    RectD contentFrame = NativeApi.f(nativeView, NativeApi.B("frame"));
+                    RectD windowFrame = NativeApi.f(nativeWindow, NativeApi.Selector("frame"));
+                    RectD contentFrame = NativeApi.f(nativeView, NativeApi.Selector("frame"));
                     double screenHeight = NativeApi.B();
                     try
                     {
@@ -795,7 +795,7 @@ namespace App.Panels
         internal void RedrawIfVisible()
         {
             if (windowCreated && GetVisibleFlag())
-                NativeApi.A(nativeView, NativeApi.B("setNeedsDisplay:"), (byte)1);
+                NativeApi.A(nativeView, NativeApi.Selector("setNeedsDisplay:"), (byte)1);
         }
         /// <summary>
         /// 请求内容无效, 需要重绘
@@ -808,10 +808,10 @@ namespace App.Panels
             if (!windowCreated)
                 return;
             RaiseParentAndForeColorChanged();
-            nint context = NativeApi.B(NativeApi.b("NSGraphicsContext"), NativeApi.B("currentContext"));
+            nint context = NativeApi.B(NativeApi.GetClass("NSGraphicsContext"), NativeApi.Selector("currentContext"));
             if (context == IntPtr.Zero)
                 return;
-            nint cgContext = NativeApi.B(context, NativeApi.B("CGContext"));
+            nint cgContext = NativeApi.B(context, NativeApi.Selector("CGContext"));
             if (cgContext == IntPtr.Zero)
                 return;
             using (Graphics2 graphics = new Graphics2(cgContext))
@@ -845,7 +845,7 @@ namespace App.Panels
             if (control is NativeTextFieldBase v)
                 v.IsActive();
             else if (windowCreated)
-                NativeApi.B(nativeWindow, NativeApi.B("makeFirstResponder:"), nativeView);
+                NativeApi.B(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
 
             control?.RaiseBackColorAndEnabledChanged();
         }
@@ -890,8 +890,8 @@ namespace App.Panels
 
         private System.Drawing.Point GetEventLocation(nint e)
         {
-            PointD locationInWindow = NativeApi.E(e, NativeApi.B("locationInWindow"));
-            PointD local = NativeApi.A(nativeView, NativeApi.B("convertPoint:fromView:"), locationInWindow, IntPtr.Zero);
+            PointD locationInWindow = NativeApi.E(e, NativeApi.Selector("locationInWindow"));
+            PointD local = NativeApi.A(nativeView, NativeApi.Selector("convertPoint:fromView:"), locationInWindow, IntPtr.Zero);
             // Floors so fractional points map to the pixel that contains them. Y is used as
             // returned by convertPoint.
             return new System.Drawing.Point((int)Math.Floor(local.X), (int)Math.Floor(local.Y));
@@ -899,7 +899,7 @@ namespace App.Panels
 
         private static RenderOptions GetMouseButton(nint e)
         {
-            long buttonNumber = NativeApi.c(e, NativeApi.B("buttonNumber"));
+            long buttonNumber = NativeApi.c(e, NativeApi.Selector("buttonNumber"));
             return buttonNumber switch
             {
                 0 => RenderOptions.Antialias,
@@ -958,7 +958,7 @@ namespace App.Panels
             if (tooltip != currentToolTip && windowCreated)
             {
                 currentToolTip = tooltip;
-                NativeApi.B(nativeView, NativeApi.B("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.D(tooltip));
+                NativeApi.B(nativeView, NativeApi.Selector("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.D(tooltip));
             }
         }
 
@@ -975,7 +975,7 @@ namespace App.Panels
         {
             System.Drawing.Point location = GetEventLocation(e);
             RenderOptions button = GetMouseButton(e);
-            int clickCount = (int)NativeApi.c(e, NativeApi.B("clickCount"));
+            int clickCount = (int)NativeApi.c(e, NativeApi.Selector("clickCount"));
             // A captured control gets every press until it is released, whatever is under the
             // pointer.
             Control2 control = capturedControl ?? HitTest(location);
@@ -1001,7 +1001,7 @@ namespace App.Panels
         {
             System.Drawing.Point location = GetEventLocation(e);
             RenderOptions button = GetMouseButton(e);
-            int clickCount = (int)NativeApi.c(e, NativeApi.B("clickCount"));
+            int clickCount = (int)NativeApi.c(e, NativeApi.Selector("clickCount"));
 
             Control2 capture = pressedControl;
             pressedControl = null;
@@ -1072,8 +1072,8 @@ namespace App.Panels
 
         private void OnNativeScrollWheel(nint e)
         {
-            double deltaY = NativeApi.d(e, NativeApi.B("scrollingDeltaY"));
-            bool preciseScrolling = NativeApi.C(e, NativeApi.B("hasPreciseScrollingDeltas")) != 0;
+            double deltaY = NativeApi.d(e, NativeApi.Selector("scrollingDeltaY"));
+            bool preciseScrolling = NativeApi.C(e, NativeApi.Selector("hasPreciseScrollingDeltas")) != 0;
             // Precise deltas count 3 per unit and line deltas 120. Remainders build up in
             // scrollDelta: 0.2 lines adds 24, and a precise 0.1 adds 0.3, which is kept until it
             // reaches a whole unit.
@@ -1103,7 +1103,7 @@ namespace App.Panels
         private void OnNativeKey(nint e, bool value)
         {
             // The key code and the current modifiers are joined into one key value.
-            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.c(e, NativeApi.B("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys);
+            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.c(e, NativeApi.Selector("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys);
             Control2 control = focusedControl;
             MouseArgs2 eventArgs = new MouseArgs2(hotkeyModifier);
             if (value)
@@ -1112,7 +1112,7 @@ namespace App.Panels
                 if (eventArgs.d() || eventArgs.E())
                     return;
 
-                string text = NativeApi.e(NativeApi.B(e, NativeApi.B("characters")));
+                string text = NativeApi.e(NativeApi.B(e, NativeApi.Selector("characters")));
                 for (int i = 0; i < text.Length; i++)
                 {
                     char charCode = text[i];

@@ -74,17 +74,17 @@ namespace App.Scrolling
             SecureField = BridgeClass("NSSecureTextField", "JTSecureField");
 
             // The shared delegate that relays text field notifications to the managed controls.
-            nint delegateClass = NativeApi.AllocateClassPair(NativeApi.b("NSObject"), "JTTextDelegate", nint.Zero);
+            nint delegateClass = NativeApi.AllocateClassPair(NativeApi.GetClass("NSObject"), "JTTextDelegate", nint.Zero);
             // Each edit reapplies the length and case limits and takes the native text over as the
             // managed text.
             NativeApi.td textChanged = (delegateObject, selector, notification) =>
-                NativeWindowHost.RunSafely(() => FromHandle(NativeApi.B(notification, NativeApi.B("object")))?.ResetDefaults());
+                NativeWindowHost.RunSafely(() => FromHandle(NativeApi.B(notification, NativeApi.Selector("object")))?.ResetDefaults());
             // The type encoding "v@:@" means a void return with self, selector and the
             // notification object.
             NativeApi.AddMethod(delegateClass, "controlTextDidChange:", textChanged, "v@:@");
             NativeApi.td editingEnded = (delegateObject, selector, notification) => NativeWindowHost.RunSafely(() =>
             {
-                var control = FromHandle(NativeApi.B(notification, NativeApi.B("object")));
+                var control = FromHandle(NativeApi.B(notification, NativeApi.Selector("object")));
                 // Ending editing tells the root host that this control lost focus; controls not in
                 // the map are ignored.
                 control?.GetRootHost()?.SetNativeFocus(control, false);
@@ -124,7 +124,7 @@ namespace App.Scrolling
         /// <returns>A handle to the created class.</returns>
         private static nint BridgeClass(string bridgedName, string className)
         {
-            nint baseClass = NativeApi.b(bridgedName);
+            nint baseClass = NativeApi.GetClass(bridgedName);
             nint textFieldClass = NativeApi.AllocateClassPair(baseClass, className, nint.Zero);
             // Focus is reported only when the superclass accepted first responder, so a refused
             // focus change is never forwarded.
@@ -376,16 +376,16 @@ namespace App.Scrolling
         /// While a native field exists, its string is the current text, because typing changes it
         /// directly.
         /// </summary>
-        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue")));
+        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue")));
         public override void SetMargin(string value)
         {
             value = value == null ? "" : value;
             // The native string is written only when it differs, so an unchanged value does not
             // reset the caret or selection.
-            if (nativeView != nint.Zero && NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue"))) != value)
+            if (nativeView != nint.Zero && NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue"))) != value)
             {
                 using var _ = new NativeApi.ti();
-                NativeApi.B(nativeView, NativeApi.B("setStringValue:"), NativeApi.D(value));
+                NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(value));
             }
             // The managed text is always updated, so it still holds the value when no native field
             // exists.
@@ -418,7 +418,7 @@ namespace App.Scrolling
         /// There is a field editor only while the native field is being edited; otherwise the
         /// selection lives in the pending fields.
         /// </summary>
-        private nint FieldEditor => nativeView == nint.Zero ? nint.Zero : NativeApi.B(nativeView, NativeApi.B("currentEditor"));
+        private nint FieldEditor => nativeView == nint.Zero ? nint.Zero : NativeApi.B(nativeView, NativeApi.Selector("currentEditor"));
 
         /// <summary>
         /// Gets/Sets the start of the selection.
@@ -428,7 +428,7 @@ namespace App.Scrolling
             nint fieldEditor = FieldEditor;
             // A negative pending position means none was requested, and the caret is then reported
             // at the end of the text.
-            return fieldEditor == nint.Zero ? Math.Max(0, initialCursorPosition < 0 ? Text.Length : initialCursorPosition) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Location;
+            return fieldEditor == nint.Zero ? Math.Max(0, initialCursorPosition < 0 ? Text.Length : initialCursorPosition) : (int)GetRange(fieldEditor, NativeApi.Selector("selectedRange")).Location;
         }
 
         public void SetPadding(int value) => SetSelection(value, 0);
@@ -439,7 +439,7 @@ namespace App.Scrolling
         public int GetSelectionLength()
         {
             nint fieldEditor = FieldEditor;
-            return fieldEditor == nint.Zero ? Math.Min(initialSelectionLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.B("selectedRange")).Length;
+            return fieldEditor == nint.Zero ? Math.Min(initialSelectionLength, Math.Max(0, Text.Length - GetSelectionStart())) : (int)GetRange(fieldEditor, NativeApi.Selector("selectedRange")).Length;
         }
 
         public void SetTop(int value) => SetSelection(GetSelectionStart(), value);
@@ -467,7 +467,7 @@ namespace App.Scrolling
             length = Math.Clamp(length, 0, textLength - position);
             if (fieldEditor != nint.Zero)
             {
-                SetRange(fieldEditor, NativeApi.B("setSelectedRange:"), new NSRangeValue { Location = (nuint)position, Length = (nuint)length });
+                SetRange(fieldEditor, NativeApi.Selector("setSelectedRange:"), new NSRangeValue { Location = (nuint)position, Length = (nuint)length });
                 return;
             }
             // Without a field editor, the selection is stored and applied by IsActive once the
@@ -483,7 +483,7 @@ namespace App.Scrolling
         {
             if (nativeView != nint.Zero && FieldEditor != nint.Zero)
             {
-                NativeApi.B(nativeView, NativeApi.B("selectText:"), nint.Zero);
+                NativeApi.B(nativeView, NativeApi.Selector("selectText:"), nint.Zero);
                 return;
             }
             initialCursorPosition = 0;
@@ -536,14 +536,14 @@ namespace App.Scrolling
             // editing.
             if (FieldEditor == nint.Zero)
             {
-                NativeApi.B(window.nativeWindow, NativeApi.B("makeFirstResponder:"), nativeView);
+                NativeApi.B(window.nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
             }
             // The field editor is checked again because makeFirstResponder can fail to create one.
             if (initialCursorPosition >= 0 && FieldEditor != nint.Zero)
             {
                 int textLength = Text.Length;
                 int position = Math.Clamp(initialCursorPosition, 0, textLength);
-                SetRange(FieldEditor, NativeApi.B("setSelectedRange:"), new NSRangeValue
+                SetRange(FieldEditor, NativeApi.Selector("setSelectedRange:"), new NSRangeValue
                 {
                     Location = (nuint)position,
                     Length = (nuint)Math.Clamp(initialSelectionLength, 0, textLength - position),
@@ -555,7 +555,7 @@ namespace App.Scrolling
             else if (FieldEditor != nint.Zero)
             {
                 int textLength = Text.Length;
-                SetRange(FieldEditor, NativeApi.B("setSelectedRange:"), new NSRangeValue { Location = (nuint)textLength, Length = 0 });
+                SetRange(FieldEditor, NativeApi.Selector("setSelectedRange:"), new NSRangeValue { Location = (nuint)textLength, Length = 0 });
             }
         }
 
@@ -572,24 +572,24 @@ namespace App.Scrolling
             using var pool = new NativeApi.ti();
             // The field starts with a small placeholder frame; LayoutNativeView sets the real
             // frame.
-            nativeView = NativeApi.A(NativeApi.B(useSecureField ? SecureField : TextField, NativeApi.B("alloc")), NativeApi.B("initWithFrame:"), new RectD(0d, 0d, 10d, 10d));
+            nativeView = NativeApi.A(NativeApi.B(useSecureField ? SecureField : TextField, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0d, 0d, 10d, 10d));
             // The map entry lets the delegate callbacks, which only receive the native handle,
             // find this control.
             Controls[nativeView] = this;
-            NativeApi.A(nativeView, NativeApi.B("setBordered:"), (byte)0);
-            NativeApi.A(nativeView, NativeApi.B("setBezeled:"), (byte)0);
-            NativeApi.A(nativeView, NativeApi.B("setFocusRingType:"), NSFocusRingTypeNone);
+            NativeApi.A(nativeView, NativeApi.Selector("setBordered:"), (byte)0);
+            NativeApi.A(nativeView, NativeApi.Selector("setBezeled:"), (byte)0);
+            NativeApi.A(nativeView, NativeApi.Selector("setFocusRingType:"), NSFocusRingTypeNone);
             // The field starts hidden, and LayoutNativeView shows it only when the control is
             // fully visible.
-            NativeApi.A(nativeView, NativeApi.B("setHidden:"), (byte)1);
-            NativeApi.B(nativeView, NativeApi.B("setDelegate:"), TextDelegate);
-            NativeApi.B(nativeView, NativeApi.B("setStringValue:"), NativeApi.D(Text));
+            NativeApi.A(nativeView, NativeApi.Selector("setHidden:"), (byte)1);
+            NativeApi.B(nativeView, NativeApi.Selector("setDelegate:"), TextDelegate);
+            NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(Text));
             hidden = true;
             // The sentinel frame never equals a real frame, so the next layout always sets the
             // frame.
             NativeRect = new Rectangle(int.MinValue, 0, 0, 0);
             UpdateProperties();
-            NativeApi.B(window.nativeView, NativeApi.B("addSubview:"), nativeView);
+            NativeApi.B(window.nativeView, NativeApi.Selector("addSubview:"), nativeView);
             window.RedrawIfVisible();
         }
 
@@ -603,12 +603,12 @@ namespace App.Scrolling
                 return;
             }
             // The typed text is copied back first so it is kept after the native field is removed.
-            SetTextWithoutNotify(NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue"))));
+            SetTextWithoutNotify(NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue"))));
             // The map entry and delegate are removed before release, so late notifications cannot
             // reach this control.
             Controls.Remove(nativeView);
-            NativeApi.B(nativeView, NativeApi.B("setDelegate:"), nint.Zero);
-            NativeApi.b(nativeView, NativeApi.B("removeFromSuperview"));
+            NativeApi.B(nativeView, NativeApi.Selector("setDelegate:"), nint.Zero);
+            NativeApi.b(nativeView, NativeApi.Selector("removeFromSuperview"));
             NativeApi.Release(nativeView);
             nativeView = nint.Zero;
         }
@@ -633,23 +633,23 @@ namespace App.Scrolling
             }
 
             using var pool = new NativeApi.ti();
-            NativeApi.B(nativeView, NativeApi.B("setFont:"), Font.GetNativeFont());
-            NativeApi.B(nativeView, NativeApi.B("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
-            NativeApi.B(nativeView, NativeApi.B("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
-            NativeApi.A(nativeView, NativeApi.B("setDrawsBackground:"), (byte)1);
-            NativeApi.A(nativeView, NativeApi.B("setEditable:"), (byte)(readOnly ? 0 : 1));
-            NativeApi.A(nativeView, NativeApi.B("setSelectable:"), (byte)1);
-            NativeApi.A(nativeView, NativeApi.B("setEnabled:"), (byte)(IsEnabledInHierarchy() ? 1 : 0));
+            NativeApi.B(nativeView, NativeApi.Selector("setFont:"), Font.GetNativeFont());
+            NativeApi.B(nativeView, NativeApi.Selector("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
+            NativeApi.B(nativeView, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
+            NativeApi.A(nativeView, NativeApi.Selector("setDrawsBackground:"), (byte)1);
+            NativeApi.A(nativeView, NativeApi.Selector("setEditable:"), (byte)(readOnly ? 0 : 1));
+            NativeApi.A(nativeView, NativeApi.Selector("setSelectable:"), (byte)1);
+            NativeApi.A(nativeView, NativeApi.Selector("setEnabled:"), (byte)(IsEnabledInHierarchy() ? 1 : 0));
             // NSTextAlignment numbers center and right swap between x64 and arm64.
             bool oppositeAlignmentModel = RuntimeInformation.ProcessArchitecture == Architecture.X64;
-            NativeApi.b(nativeView, NativeApi.B("setAlignment:"), alignment == Scale.Large ? (oppositeAlignmentModel ? 2 : 1) : alignment == Scale.Medium ? (oppositeAlignmentModel ? 1 : 2) : 0);
+            NativeApi.b(nativeView, NativeApi.Selector("setAlignment:"), alignment == Scale.Large ? (oppositeAlignmentModel ? 2 : 1) : alignment == Scale.Medium ? (oppositeAlignmentModel ? 1 : 2) : 0);
 
-            nint cell = NativeApi.B(nativeView, NativeApi.B("cell"));
+            nint cell = NativeApi.B(nativeView, NativeApi.Selector("cell"));
             // Multiline fields wrap; single-line fields scroll horizontally and keep to one line.
-            NativeApi.A(cell, NativeApi.B("setWraps:"), (byte)(multiline ? 1 : 0));
-            NativeApi.A(cell, NativeApi.B("setScrollable:"), (byte)(!multiline ? 1 : 0));
-            NativeApi.A(cell, NativeApi.B("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
-            NativeApi.B(nativeView, NativeApi.B("setPlaceholderString:"), NativeApi.D(placeholder));
+            NativeApi.A(cell, NativeApi.Selector("setWraps:"), (byte)(multiline ? 1 : 0));
+            NativeApi.A(cell, NativeApi.Selector("setScrollable:"), (byte)(!multiline ? 1 : 0));
+            NativeApi.A(cell, NativeApi.Selector("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
+            NativeApi.B(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.D(placeholder));
         }
 
         protected override void OnEnabledChanged(EventArgs e)
@@ -705,12 +705,12 @@ namespace App.Scrolling
             if (shown != !hidden)
             {
                 hidden = !shown;
-                NativeApi.A(nativeView, NativeApi.B("setHidden:"), (byte)(shown ? 0 : 1));
+                NativeApi.A(nativeView, NativeApi.Selector("setHidden:"), (byte)(shown ? 0 : 1));
             }
             if (shown && frame != NativeRect)
             {
                 NativeRect = frame;
-                NativeApi.a(nativeView, NativeApi.B("setFrame:"), new RectD(frame.X, frame.Y, frame.Width, frame.Height));
+                NativeApi.a(nativeView, NativeApi.Selector("setFrame:"), new RectD(frame.X, frame.Y, frame.Width, frame.Height));
             }
         }
 
@@ -719,7 +719,7 @@ namespace App.Scrolling
         /// </summary>
         internal void ResetDefaults()
         {
-            string current = NativeApi.e(NativeApi.B(nativeView, NativeApi.B("stringValue")));
+            string current = NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue")));
             string converted = current;
             // A MaxLength of zero or less disables truncation.
             if (MaxLength() > 0 && converted.Length > MaxLength())
@@ -739,7 +739,7 @@ namespace App.Scrolling
             if (converted != current)
             {
                 using var _at = new NativeApi.ti();
-                NativeApi.B(nativeView, NativeApi.B("setStringValue:"), NativeApi.D(converted));
+                NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(converted));
             }
             SetIsPainting(true);
             base.SetMargin(converted);
@@ -752,13 +752,13 @@ namespace App.Scrolling
         internal bool HandleCommand(nint textView, nint selector)
         {
             RootControl command;
-            if (selector == NativeApi.B("insertNewline:") || selector == NativeApi.B("insertLineBreak:") || selector == NativeApi.B("insertNewlineIgnoringFieldEditor:")) command = RootControl.b;
-            else if (selector == NativeApi.B("cancelOperation:")) command = RootControl.e;
-            else if (selector == NativeApi.B("moveUp:")) command = RootControl.J;
-            else if (selector == NativeApi.B("moveDown:")) command = RootControl.K;
-            else if (selector == NativeApi.B("insertTab:")) command = RootControl.B;
-            else if (selector == NativeApi.B("scrollPageUp:") || selector == NativeApi.B("pageUp:")) command = RootControl.f;
-            else if (selector == NativeApi.B("scrollPageDown:") || selector == NativeApi.B("pageDown:")) command = RootControl.g;
+            if (selector == NativeApi.Selector("insertNewline:") || selector == NativeApi.Selector("insertLineBreak:") || selector == NativeApi.Selector("insertNewlineIgnoringFieldEditor:")) command = RootControl.b;
+            else if (selector == NativeApi.Selector("cancelOperation:")) command = RootControl.e;
+            else if (selector == NativeApi.Selector("moveUp:")) command = RootControl.J;
+            else if (selector == NativeApi.Selector("moveDown:")) command = RootControl.K;
+            else if (selector == NativeApi.Selector("insertTab:")) command = RootControl.B;
+            else if (selector == NativeApi.Selector("scrollPageUp:") || selector == NativeApi.Selector("pageUp:")) command = RootControl.f;
+            else if (selector == NativeApi.Selector("scrollPageDown:") || selector == NativeApi.Selector("pageDown:")) command = RootControl.g;
             else return false;
 
             NativeView window = GetRootHost();
@@ -812,7 +812,7 @@ namespace App.Scrolling
                 // window's default action.
                 if (multiline)
                 {
-                    NativeApi.B(textView, NativeApi.B("insertNewlineIgnoringFieldEditor:"), nint.Zero);
+                    NativeApi.B(textView, NativeApi.Selector("insertNewlineIgnoringFieldEditor:"), nint.Zero);
                     return true;
                 }
                 window?.GetContextMenu()?.N();
