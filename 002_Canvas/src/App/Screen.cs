@@ -54,7 +54,7 @@ namespace App
         public static Screen[] AllScreens()
         {
             // `NSScreen.Screens` returns an Objective-C array of NSScreen objects
-            nint screens = NativeApi.B(NativeApi.GetClass("NSScreen"), NativeApi.Selector("screens"));
+            nint screens = NativeApi.Send(NativeApi.GetClass("NSScreen"), NativeApi.Selector("screens"));
 
             // Number of elements in the ObjC array:
             // `-[NSArray count]` returns unsigned long (NSUInteger)

@@ -36,7 +36,7 @@ namespace Launcher
         readonly string selector;
         public CursorInfo(string selector) { this.selector = selector; }
         /// <summary>Makes this the current cursor.</summary>
-        public void A() => NativeApi.B(NativeApi.B(NativeApi.GetClass("NSCursor"), NativeApi.Selector(selector)), NativeApi.Selector("set"));
+        public void A() => NativeApi.Send(NativeApi.Send(NativeApi.GetClass("NSCursor"), NativeApi.Selector(selector)), NativeApi.Selector("set"));
         /// <summary>Mouse position in top-left screen coordinates (AppKit counts Y up from the bottom).</summary>
         public static Point B()
         {

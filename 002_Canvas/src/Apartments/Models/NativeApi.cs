@@ -33,22 +33,22 @@ namespace Apartments.Models
     [DllImport("/usr/lib/libSystem.dylib")] public static extern nint dlopen(string path, int mode);
     [DllImport("/usr/lib/libSystem.dylib")] public static extern nint dlsym(nint handle, string name);
 
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b, nint c);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, byte a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, nuint a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, SizeD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, byte b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, nuint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nint c, nint d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD A(nint o, nint s, PointD a, nint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD A(nint o, nint s, SizeD a, nuint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD RectWithRect(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, double r, double g, double b, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte A(nint o, nint s, nint a, PointD b, nint c);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendMessage(nint o, nint s, double a);
@@ -75,22 +75,22 @@ namespace Apartments.Models
     static void PoolPop(nint pool) { if (Mac) MacImports.PoolPop(pool); }
     static nint dlopen(string path, int mode) => Mac ? MacImports.dlopen(path, mode) : 0;
     static nint dlsym(nint handle, string name) => Mac ? MacImports.dlsym(handle, name) : 0;
-    public static nint B(nint o, nint s) => Mac ? MacImports.B(o, s) : AppKitStandIn.Send<nint>(o, s);
-    public static nint B(nint o, nint s, nint a) => Mac ? MacImports.B(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static nint B(nint o, nint s, nint a, nint b) => Mac ? MacImports.B(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
-    public static nint B(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.B(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
+    public static nint Send(nint o, nint s) => Mac ? MacImports.Send(o, s) : AppKitStandIn.Send<nint>(o, s);
+    public static nint Send(nint o, nint s, nint a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static nint Send(nint o, nint s, nint a, nint b) => Mac ? MacImports.Send(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
+    public static nint Send(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.Send(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
     public static void A(nint o, nint s, byte a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static void A(nint o, nint s, nuint a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static void A(nint o, nint s, SizeD a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static nint A(nint o, nint s, RectD a) => Mac ? MacImports.A(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static nint Send(nint o, nint s, RectD a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
     public static void A(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
     public static void A(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static nint A(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
     public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
     public static RectD A(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
     static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? MacImports.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
-    public static nint A(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.A(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
+    public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.SendPtrDoubles(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
     public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
     public static void a(nint o, nint s, double a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static nint SendMessage(nint o, nint s, double a) => Mac ? MacImports.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
@@ -108,24 +108,20 @@ namespace Apartments.Models
     // the same shapes under the names other callers use
     public static nint GetSelector(string n) => Selector(n);
     public static nint RegisterSelector(string n) => Selector(n);
-    public static nint Send(nint o, nint s) => B(o, s);
-    public static nint Send(nint o, nint s, nint a) => B(o, s, a);
-    public static nint Send(nint o, nint s, nint a, nint b2, nint c) => B(o, s, a, b2, c);
-    public static nint SendMessage(nint o, nint s, nint a) => B(o, s, a);
-    public static nint SendMessage(nint o, nint s) => B(o, s);
-    public static nint SendMessage(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
+    public static nint SendMessage(nint o, nint s, nint a) => Send(o, s, a);
+    public static nint SendMessage(nint o, nint s) => Send(o, s);
+    public static nint SendMessage(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
     public static double SendMessageDouble(nint o, nint s) => d(o, s);
-    public static nint SendPtr(nint o, nint s) => B(o, s);
-    public static nint SendPtr(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
-    public static nint SendPtr(nint o, nint s, nint a, byte b2) => B(o, s, a, b2);
-    public static nint SendPtrInteger(nint o, nint s, int a) => B(o, s, a);
-    public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b2, double a) => A(o, s, r, g, b2, a);
-    public static void SendVoid(nint o, nint s, nint a) => B(o, s, a);
-    public static void SendVoid(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
-    public static void SendVoidInteger(nint o, nint s, nint a) => B(o, s, a);
+    public static nint SendPtr(nint o, nint s) => Send(o, s);
+    public static nint SendPtr(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
+    public static nint SendPtr(nint o, nint s, nint a, byte b2) => Send(o, s, a, b2);
+    public static nint SendPtrInteger(nint o, nint s, int a) => Send(o, s, a);
+    public static void SendVoid(nint o, nint s, nint a) => Send(o, s, a);
+    public static void SendVoid(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
+    public static void SendVoidInteger(nint o, nint s, nint a) => Send(o, s, a);
     public static void SendVoidUInteger(nint o, nint s, nuint a) => A(o, s, a);
     public static void SendVoidRect(nint o, nint s, RectD a, nuint b2) => A(o, s, a, b2);
-    public static void SendInteger(nint o, nint s, nint a) => B(o, s, a);
+    public static void SendInteger(nint o, nint s, nint a) => Send(o, s, a);
     public static long SendInteger(nint o, nint s) => c(o, s);
     public static void SendBool(nint o, nint s, byte a) => A(o, s, a);
     public static byte SendBool(nint o, nint s) => C(o, s);
@@ -134,20 +130,20 @@ namespace Apartments.Models
     public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
     public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => A(o, s, a, new PointD(p.X, p.Y), c);
 
-    public static nint a() => B(GetClass("NSApplication"), Selector("sharedApplication"));
+    public static nint a() => Send(GetClass("NSApplication"), Selector("sharedApplication"));
     public static nint SharedApplication() => a();
-    public static nint NewObject(string cls) => B(B(GetClass(cls), Selector("alloc")), Selector("init"));
+    public static nint NewObject(string cls) => Send(Send(GetClass(cls), Selector("alloc")), Selector("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
     public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
-    public static void Release(nint o) => B(o, Selector("release"));
-    public static nint Retain(nint o) => B(o, Selector("retain"));
-    public static nint D(string s) => B(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
+    public static void Release(nint o) => Send(o, Selector("release"));
+    public static nint Retain(nint o) => Send(o, Selector("retain"));
+    public static nint D(string s) => Send(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
     public static nint CreateString(string s) => D(s);
-    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(B(ns, Selector("UTF8String")));
+    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(Send(ns, Selector("UTF8String")));
     /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
     public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
-    public static double B() => f(B(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
+    public static double B() => f(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
     public static double GetScreenHeight() => B();
     public static double MainScreenHeight() => B();
 

@@ -283,7 +283,7 @@ namespace App.Panels
             {
                 base.Text = value;
                 if (windowCreated)
-                    NativeApi.B(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(value));
+                    NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(value));
             }
         }
 
@@ -300,7 +300,7 @@ namespace App.Panels
         {
             base.SetMargin(value);
             if (windowCreated)
-                NativeApi.B(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(value));
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(value));
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace App.Panels
                 // only the resizable styles also add 8.
                 nuint style = (nuint)(fixedStyle ? 0u : 19u | (resizable ? 8u : 0u));
                 double screenHeight = NativeApi.B();
-                nativeWindow = NativeApi.A(NativeApi.B(NativeWindowHost.PanelHandle, NativeApi.Selector("alloc")),
+                nativeWindow = NativeApi.Send(NativeApi.Send(NativeWindowHost.PanelHandle, NativeApi.Selector("alloc")),
                     NativeApi.Selector("initWithContentRect:styleMask:backing:defer:"),
                     new RectD(GetLeft(), screenHeight - GetTop() - GetHeight(), GetWidth(), GetHeight()), style, (nuint)2, (byte)0);
 
@@ -357,16 +357,16 @@ namespace App.Panels
                 NativeApi.A(nativeWindow, NativeApi.Selector("setAcceptsMouseMovedEvents:"), (byte)1);
                 // Sets the collection behaviour to 1 << 8; the value is passed as given.
                 NativeApi.A(nativeWindow, NativeApi.Selector("setCollectionBehavior:"), (nuint)(1u << 8));
-                NativeApi.B(nativeWindow, NativeApi.Selector("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
 
                 nint darkAppearance = NativeApi.Send(NativeApi.GetClass("NSAppearance"), NativeApi.Selector("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
                 // The appearance is set only if AppKit returns one for that name. A zero handle
                 // leaves the default.
                 if (darkAppearance != IntPtr.Zero)
-                    NativeApi.B(nativeWindow, NativeApi.Selector("setAppearance:"), darkAppearance);
+                    NativeApi.Send(nativeWindow, NativeApi.Selector("setAppearance:"), darkAppearance);
 
-                NativeApi.B(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
-                NativeApi.B(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(base.Text));
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(base.Text));
 
                 // Alpha is set only below 1, since a new window is already opaque. Later changes
                 // go through the opacity setter.
@@ -375,14 +375,14 @@ namespace App.Panels
                 if (fixedStyle)
                     NativeApi.A(nativeWindow, NativeApi.Selector("setHasShadow:"), (byte)1);
 
-                nativeView = NativeApi.A(NativeApi.B(NativeWindowHost.ViewHandle, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0, 0, GetWidth(), GetHeight()));
-                NativeApi.B(nativeWindow, NativeApi.Selector("setContentView:"), nativeView);
-                NativeApi.B(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
+                nativeView = NativeApi.Send(NativeApi.Send(NativeWindowHost.ViewHandle, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0, 0, GetWidth(), GetHeight()));
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setContentView:"), nativeView);
+                NativeApi.Send(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
 
-                nint trackingArea = NativeApi.A(NativeApi.B(NativeApi.GetClass("NSTrackingArea"), NativeApi.Selector("alloc")),
+                nint trackingArea = NativeApi.Send(NativeApi.Send(NativeApi.GetClass("NSTrackingArea"), NativeApi.Selector("alloc")),
                     NativeApi.Selector("initWithRect:options:owner:userInfo:"),
                     new RectD(0, 0, 0, 0), (nuint)(0x01 | 0x02 | 0x80 | 0x200), nativeView, IntPtr.Zero);
-                NativeApi.B(nativeView, NativeApi.Selector("addTrackingArea:"), trackingArea);
+                NativeApi.Send(nativeView, NativeApi.Selector("addTrackingArea:"), trackingArea);
                 // addTrackingArea keeps its own reference, so this releases the one from
                 // alloc/init.
                 NativeApi.Release(trackingArea);
@@ -497,7 +497,7 @@ namespace App.Panels
                     PerformLayout();
                     SetVisibleFlag(true);
                     OnVisibleChanged(EventArgs.Empty);
-                    NativeApi.B(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
+                    NativeApi.Send(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
                     RedrawIfVisible();
                     // The shown event fires once per form, after the window is ordered front.
                     if (!shownRaised)
@@ -510,7 +510,7 @@ namespace App.Panels
                 {
                     SetVisibleFlag(false);
                     if (windowCreated)
-                        NativeApi.B(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
+                        NativeApi.Send(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
                     // Capture and press state are dropped on hide, so a mouse-up that arrives
                     // after a later show is not sent to a stale control.
                     capturedControl = null;
@@ -559,7 +559,7 @@ namespace App.Panels
         {
             if (!windowCreated || !GetVisibleFlag())
                 return;
-            NativeApi.B(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
+            NativeApi.Send(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
         }
 
         /// <summary>
@@ -569,7 +569,7 @@ namespace App.Panels
         {
             if (!windowCreated || !GetVisibleFlag())
                 return;
-            NativeApi.B(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
+            NativeApi.Send(nativeWindow, NativeApi.Selector("orderFront:"), IntPtr.Zero);
         }
 
         /// <summary>
@@ -652,7 +652,7 @@ namespace App.Panels
             // switched off here. It is turned on for every new window.
             NativeApi.A(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)0);
             isModal = true;
-            NativeApi.B(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
+            NativeApi.Send(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
             foreach (NativeTextFieldBase i in GetIsTransparent())
                 if (i.CanEdit())
                 {
@@ -687,7 +687,7 @@ namespace App.Panels
                 {
                     // endModalSession runs in finally so the session is closed even when a handler
                     // throws during a step.
-                    NativeApi.B(NativeApi.a(), NativeApi.Selector("endModalSession:"), session);
+                    NativeApi.Send(NativeApi.a(), NativeApi.Selector("endModalSession:"), session);
                 }
             }
             else
@@ -727,7 +727,7 @@ namespace App.Panels
             {
                 SetVisibleFlag(false);
                 if (windowCreated)
-                    NativeApi.B(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
+                    NativeApi.Send(nativeWindow, NativeApi.Selector("orderOut:"), IntPtr.Zero);
             }
 
             base.SetPadding(e);
@@ -739,7 +739,7 @@ namespace App.Panels
                 windowCreated = false;
                 NativeWindowHost.ViewsByHandle.Remove(nativeView);
                 NativeWindowHost.WindowsByHandle.Remove(nativeWindow);
-                NativeApi.B(nativeWindow, NativeApi.Selector("setDelegate:"), IntPtr.Zero);
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setDelegate:"), IntPtr.Zero);
                 NativeApi.b(nativeWindow, NativeApi.Selector("close"));
                 NativeApi.Release(nativeView);
                 NativeApi.Release(nativeWindow);
@@ -808,10 +808,10 @@ namespace App.Panels
             if (!windowCreated)
                 return;
             RaiseParentAndForeColorChanged();
-            nint context = NativeApi.B(NativeApi.GetClass("NSGraphicsContext"), NativeApi.Selector("currentContext"));
+            nint context = NativeApi.Send(NativeApi.GetClass("NSGraphicsContext"), NativeApi.Selector("currentContext"));
             if (context == IntPtr.Zero)
                 return;
-            nint cgContext = NativeApi.B(context, NativeApi.Selector("CGContext"));
+            nint cgContext = NativeApi.Send(context, NativeApi.Selector("CGContext"));
             if (cgContext == IntPtr.Zero)
                 return;
             using (Graphics2 graphics = new Graphics2(cgContext))
@@ -845,7 +845,7 @@ namespace App.Panels
             if (control is NativeTextFieldBase v)
                 v.IsActive();
             else if (windowCreated)
-                NativeApi.B(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
+                NativeApi.Send(nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
 
             control?.RaiseBackColorAndEnabledChanged();
         }
@@ -958,7 +958,7 @@ namespace App.Panels
             if (tooltip != currentToolTip && windowCreated)
             {
                 currentToolTip = tooltip;
-                NativeApi.B(nativeView, NativeApi.Selector("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.D(tooltip));
+                NativeApi.Send(nativeView, NativeApi.Selector("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.D(tooltip));
             }
         }
 
@@ -1112,7 +1112,7 @@ namespace App.Panels
                 if (eventArgs.d() || eventArgs.E())
                     return;
 
-                string text = NativeApi.e(NativeApi.B(e, NativeApi.Selector("characters")));
+                string text = NativeApi.e(NativeApi.Send(e, NativeApi.Selector("characters")));
                 for (int i = 0; i < text.Length; i++)
                 {
                     char charCode = text[i];

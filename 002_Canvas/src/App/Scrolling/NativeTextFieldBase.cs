@@ -78,13 +78,13 @@ namespace App.Scrolling
             // Each edit reapplies the length and case limits and takes the native text over as the
             // managed text.
             NativeApi.td textChanged = (delegateObject, selector, notification) =>
-                NativeWindowHost.RunSafely(() => FromHandle(NativeApi.B(notification, NativeApi.Selector("object")))?.ResetDefaults());
+                NativeWindowHost.RunSafely(() => FromHandle(NativeApi.Send(notification, NativeApi.Selector("object")))?.ResetDefaults());
             // The type encoding "v@:@" means a void return with self, selector and the
             // notification object.
             NativeApi.AddMethod(delegateClass, "controlTextDidChange:", textChanged, "v@:@");
             NativeApi.td editingEnded = (delegateObject, selector, notification) => NativeWindowHost.RunSafely(() =>
             {
-                var control = FromHandle(NativeApi.B(notification, NativeApi.Selector("object")));
+                var control = FromHandle(NativeApi.Send(notification, NativeApi.Selector("object")));
                 // Ending editing tells the root host that this control lost focus; controls not in
                 // the map are ignored.
                 control?.GetRootHost()?.SetNativeFocus(control, false);
@@ -376,16 +376,16 @@ namespace App.Scrolling
         /// While a native field exists, its string is the current text, because typing changes it
         /// directly.
         /// </summary>
-        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue")));
+        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
         public override void SetMargin(string value)
         {
             value = value == null ? "" : value;
             // The native string is written only when it differs, so an unchanged value does not
             // reset the caret or selection.
-            if (nativeView != nint.Zero && NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue"))) != value)
+            if (nativeView != nint.Zero && NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))) != value)
             {
                 using var _ = new NativeApi.ti();
-                NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(value));
+                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(value));
             }
             // The managed text is always updated, so it still holds the value when no native field
             // exists.
@@ -418,7 +418,7 @@ namespace App.Scrolling
         /// There is a field editor only while the native field is being edited; otherwise the
         /// selection lives in the pending fields.
         /// </summary>
-        private nint FieldEditor => nativeView == nint.Zero ? nint.Zero : NativeApi.B(nativeView, NativeApi.Selector("currentEditor"));
+        private nint FieldEditor => nativeView == nint.Zero ? nint.Zero : NativeApi.Send(nativeView, NativeApi.Selector("currentEditor"));
 
         /// <summary>
         /// Gets/Sets the start of the selection.
@@ -483,7 +483,7 @@ namespace App.Scrolling
         {
             if (nativeView != nint.Zero && FieldEditor != nint.Zero)
             {
-                NativeApi.B(nativeView, NativeApi.Selector("selectText:"), nint.Zero);
+                NativeApi.Send(nativeView, NativeApi.Selector("selectText:"), nint.Zero);
                 return;
             }
             initialCursorPosition = 0;
@@ -536,7 +536,7 @@ namespace App.Scrolling
             // editing.
             if (FieldEditor == nint.Zero)
             {
-                NativeApi.B(window.nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
+                NativeApi.Send(window.nativeWindow, NativeApi.Selector("makeFirstResponder:"), nativeView);
             }
             // The field editor is checked again because makeFirstResponder can fail to create one.
             if (initialCursorPosition >= 0 && FieldEditor != nint.Zero)
@@ -572,7 +572,7 @@ namespace App.Scrolling
             using var pool = new NativeApi.ti();
             // The field starts with a small placeholder frame; LayoutNativeView sets the real
             // frame.
-            nativeView = NativeApi.A(NativeApi.B(useSecureField ? SecureField : TextField, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0d, 0d, 10d, 10d));
+            nativeView = NativeApi.Send(NativeApi.Send(useSecureField ? SecureField : TextField, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0d, 0d, 10d, 10d));
             // The map entry lets the delegate callbacks, which only receive the native handle,
             // find this control.
             Controls[nativeView] = this;
@@ -582,14 +582,14 @@ namespace App.Scrolling
             // The field starts hidden, and LayoutNativeView shows it only when the control is
             // fully visible.
             NativeApi.A(nativeView, NativeApi.Selector("setHidden:"), (byte)1);
-            NativeApi.B(nativeView, NativeApi.Selector("setDelegate:"), TextDelegate);
-            NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(Text));
+            NativeApi.Send(nativeView, NativeApi.Selector("setDelegate:"), TextDelegate);
+            NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(Text));
             hidden = true;
             // The sentinel frame never equals a real frame, so the next layout always sets the
             // frame.
             NativeRect = new Rectangle(int.MinValue, 0, 0, 0);
             UpdateProperties();
-            NativeApi.B(window.nativeView, NativeApi.Selector("addSubview:"), nativeView);
+            NativeApi.Send(window.nativeView, NativeApi.Selector("addSubview:"), nativeView);
             window.RedrawIfVisible();
         }
 
@@ -603,11 +603,11 @@ namespace App.Scrolling
                 return;
             }
             // The typed text is copied back first so it is kept after the native field is removed.
-            SetTextWithoutNotify(NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue"))));
+            SetTextWithoutNotify(NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))));
             // The map entry and delegate are removed before release, so late notifications cannot
             // reach this control.
             Controls.Remove(nativeView);
-            NativeApi.B(nativeView, NativeApi.Selector("setDelegate:"), nint.Zero);
+            NativeApi.Send(nativeView, NativeApi.Selector("setDelegate:"), nint.Zero);
             NativeApi.b(nativeView, NativeApi.Selector("removeFromSuperview"));
             NativeApi.Release(nativeView);
             nativeView = nint.Zero;
@@ -633,9 +633,9 @@ namespace App.Scrolling
             }
 
             using var pool = new NativeApi.ti();
-            NativeApi.B(nativeView, NativeApi.Selector("setFont:"), Font.GetNativeFont());
-            NativeApi.B(nativeView, NativeApi.Selector("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
-            NativeApi.B(nativeView, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
+            NativeApi.Send(nativeView, NativeApi.Selector("setFont:"), Font.GetNativeFont());
+            NativeApi.Send(nativeView, NativeApi.Selector("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
+            NativeApi.Send(nativeView, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
             NativeApi.A(nativeView, NativeApi.Selector("setDrawsBackground:"), (byte)1);
             NativeApi.A(nativeView, NativeApi.Selector("setEditable:"), (byte)(readOnly ? 0 : 1));
             NativeApi.A(nativeView, NativeApi.Selector("setSelectable:"), (byte)1);
@@ -644,12 +644,12 @@ namespace App.Scrolling
             bool oppositeAlignmentModel = RuntimeInformation.ProcessArchitecture == Architecture.X64;
             NativeApi.b(nativeView, NativeApi.Selector("setAlignment:"), alignment == Scale.Large ? (oppositeAlignmentModel ? 2 : 1) : alignment == Scale.Medium ? (oppositeAlignmentModel ? 1 : 2) : 0);
 
-            nint cell = NativeApi.B(nativeView, NativeApi.Selector("cell"));
+            nint cell = NativeApi.Send(nativeView, NativeApi.Selector("cell"));
             // Multiline fields wrap; single-line fields scroll horizontally and keep to one line.
             NativeApi.A(cell, NativeApi.Selector("setWraps:"), (byte)(multiline ? 1 : 0));
             NativeApi.A(cell, NativeApi.Selector("setScrollable:"), (byte)(!multiline ? 1 : 0));
             NativeApi.A(cell, NativeApi.Selector("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
-            NativeApi.B(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.D(placeholder));
+            NativeApi.Send(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.D(placeholder));
         }
 
         protected override void OnEnabledChanged(EventArgs e)
@@ -719,7 +719,7 @@ namespace App.Scrolling
         /// </summary>
         internal void ResetDefaults()
         {
-            string current = NativeApi.e(NativeApi.B(nativeView, NativeApi.Selector("stringValue")));
+            string current = NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
             string converted = current;
             // A MaxLength of zero or less disables truncation.
             if (MaxLength() > 0 && converted.Length > MaxLength())
@@ -739,7 +739,7 @@ namespace App.Scrolling
             if (converted != current)
             {
                 using var _at = new NativeApi.ti();
-                NativeApi.B(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(converted));
+                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(converted));
             }
             SetIsPainting(true);
             base.SetMargin(converted);
@@ -812,7 +812,7 @@ namespace App.Scrolling
                 // window's default action.
                 if (multiline)
                 {
-                    NativeApi.B(textView, NativeApi.Selector("insertNewlineIgnoringFieldEditor:"), nint.Zero);
+                    NativeApi.Send(textView, NativeApi.Selector("insertNewlineIgnoringFieldEditor:"), nint.Zero);
                     return true;
                 }
                 window?.GetContextMenu()?.N();
