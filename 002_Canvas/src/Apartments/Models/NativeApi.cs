@@ -37,12 +37,12 @@ namespace Apartments.Models
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b, nint c);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, byte a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, nuint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, SizeD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendBool(nint o, nint s, byte a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidUInteger(nint o, nint s, nuint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidSize(nint o, nint s, SizeD a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, byte b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a, byte b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a, nuint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD A(nint o, nint s, PointD a, nint b);
@@ -50,11 +50,11 @@ namespace Apartments.Models
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD RectWithRect(nint o, nint s, RectD a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte A(nint o, nint s, nint a, PointD b, nint c);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidDouble(nint o, nint s, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendMessage(nint o, nint s, double a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s, long a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidLong(nint o, nint s, long a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoid(nint o, nint s);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s, nint a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte C(nint o, nint s);
@@ -79,12 +79,12 @@ namespace Apartments.Models
     public static nint Send(nint o, nint s, nint a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
     public static nint Send(nint o, nint s, nint a, nint b) => Mac ? MacImports.Send(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
     public static nint Send(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.Send(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
-    public static void A(nint o, nint s, byte a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, nuint a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, SizeD a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendBool(nint o, nint s, byte a) { if (Mac) MacImports.SendBool(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidUInteger(nint o, nint s, nuint a) { if (Mac) MacImports.SendVoidUInteger(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidSize(nint o, nint s, SizeD a) { if (Mac) MacImports.SendVoidSize(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static nint Send(nint o, nint s, RectD a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void A(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static void A(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static void SendVoidRect(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.SendVoidRect(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static void SendVoidRect(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.SendVoidRect(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
     public static nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
     public static nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
     public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
@@ -92,11 +92,11 @@ namespace Apartments.Models
     static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? MacImports.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
     public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.SendPtrDoubles(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
     public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
-    public static void a(nint o, nint s, double a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidDouble(nint o, nint s, double a) { if (Mac) MacImports.SendVoidDouble(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static nint SendMessage(nint o, nint s, double a) => Mac ? MacImports.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void a(nint o, nint s, RectD a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s, long a) { if (Mac) MacImports.b(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s) { if (Mac) MacImports.b(o, s); else AppKitStandIn.Send(o, s); }
+    public static void SendVoidRect(nint o, nint s, RectD a) { if (Mac) MacImports.SendVoidRect(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidLong(nint o, nint s, long a) { if (Mac) MacImports.SendVoidLong(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoid(nint o, nint s) { if (Mac) MacImports.SendVoid(o, s); else AppKitStandIn.Send(o, s); }
     public static long c(nint o, nint s) => Mac ? MacImports.c(o, s) : AppKitStandIn.Send<long>(o, s);
     public static long c(nint o, nint s, nint a) => Mac ? MacImports.c(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
     public static byte C(nint o, nint s) => Mac ? MacImports.C(o, s) : AppKitStandIn.Send<byte>(o, s);
@@ -119,11 +119,8 @@ namespace Apartments.Models
     public static void SendVoid(nint o, nint s, nint a) => Send(o, s, a);
     public static void SendVoid(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
     public static void SendVoidInteger(nint o, nint s, nint a) => Send(o, s, a);
-    public static void SendVoidUInteger(nint o, nint s, nuint a) => A(o, s, a);
-    public static void SendVoidRect(nint o, nint s, RectD a, nuint b2) => A(o, s, a, b2);
     public static void SendInteger(nint o, nint s, nint a) => Send(o, s, a);
     public static long SendInteger(nint o, nint s) => c(o, s);
-    public static void SendBool(nint o, nint s, byte a) => A(o, s, a);
     public static byte SendBool(nint o, nint s) => C(o, s);
     public static RectD SendRect(nint o, nint s) => f(o, s);
     public static RectD SendRect(nint o, nint s, SizeD a, nuint b2) => A(o, s, a, b2);

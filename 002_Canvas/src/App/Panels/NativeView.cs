@@ -106,7 +106,7 @@ namespace App.Panels
         {
             opacity = value;
             if (windowCreated)
-                NativeApi.a(nativeWindow, NativeApi.Selector("setAlphaValue:"), value);
+                NativeApi.SendVoidDouble(nativeWindow, NativeApi.Selector("setAlphaValue:"), value);
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace App.Panels
             // height 330 on a 900 high screen gives y 470.
             double screenHeight = NativeApi.B();
             double height = GetHeight() + titleBarHeight;
-            NativeApi.A(nativeWindow, NativeApi.Selector("setFrame:display:"), new RectD(GetLeft(), screenHeight - GetTop() - height, GetWidth(), height), (byte)1);
+            NativeApi.SendVoidRect(nativeWindow, NativeApi.Selector("setFrame:display:"), new RectD(GetLeft(), screenHeight - GetTop() - height, GetWidth(), height), (byte)1);
         }
 
         internal System.Drawing.Point GetContentLocation() => new System.Drawing.Point(GetLeft(), GetTop() + titleBarHeight);
@@ -350,13 +350,13 @@ namespace App.Panels
 
                 // The window stays allocated on close because Dispose releases it explicitly.
                 // Auto-release on close would make that second release go too far.
-                NativeApi.A(nativeWindow, NativeApi.Selector("setReleasedWhenClosed:"), (byte)0);
-                NativeApi.A(nativeWindow, NativeApi.Selector("setFloatingPanel:"), (byte)1);
-                NativeApi.A(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)1);
-                NativeApi.A(nativeWindow, NativeApi.Selector("setBecomesKeyOnlyIfNeeded:"), (byte)0);
-                NativeApi.A(nativeWindow, NativeApi.Selector("setAcceptsMouseMovedEvents:"), (byte)1);
+                NativeApi.SendBool(nativeWindow, NativeApi.Selector("setReleasedWhenClosed:"), (byte)0);
+                NativeApi.SendBool(nativeWindow, NativeApi.Selector("setFloatingPanel:"), (byte)1);
+                NativeApi.SendBool(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)1);
+                NativeApi.SendBool(nativeWindow, NativeApi.Selector("setBecomesKeyOnlyIfNeeded:"), (byte)0);
+                NativeApi.SendBool(nativeWindow, NativeApi.Selector("setAcceptsMouseMovedEvents:"), (byte)1);
                 // Sets the collection behaviour to 1 << 8; the value is passed as given.
-                NativeApi.A(nativeWindow, NativeApi.Selector("setCollectionBehavior:"), (nuint)(1u << 8));
+                NativeApi.SendVoidUInteger(nativeWindow, NativeApi.Selector("setCollectionBehavior:"), (nuint)(1u << 8));
                 NativeApi.Send(nativeWindow, NativeApi.Selector("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
 
                 nint darkAppearance = NativeApi.Send(NativeApi.GetClass("NSAppearance"), NativeApi.Selector("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
@@ -371,9 +371,9 @@ namespace App.Panels
                 // Alpha is set only below 1, since a new window is already opaque. Later changes
                 // go through the opacity setter.
                 if (opacity < 1)
-                    NativeApi.a(nativeWindow, NativeApi.Selector("setAlphaValue:"), opacity);
+                    NativeApi.SendVoidDouble(nativeWindow, NativeApi.Selector("setAlphaValue:"), opacity);
                 if (fixedStyle)
-                    NativeApi.A(nativeWindow, NativeApi.Selector("setHasShadow:"), (byte)1);
+                    NativeApi.SendBool(nativeWindow, NativeApi.Selector("setHasShadow:"), (byte)1);
 
                 nativeView = NativeApi.Send(NativeApi.Send(NativeWindowHost.ViewHandle, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0, 0, GetWidth(), GetHeight()));
                 NativeApi.Send(nativeWindow, NativeApi.Selector("setContentView:"), nativeView);
@@ -413,11 +413,11 @@ namespace App.Panels
             if (!windowCreated)
                 return;
             if (!base.GetMinimumSize().IsEmpty)
-                NativeApi.A(nativeWindow, NativeApi.Selector("setContentMinSize:"), new SizeD(base.GetMinimumSize().Width, Math.Max(1, base.GetMinimumSize().Height - titleBarHeight)));
+                NativeApi.SendVoidSize(nativeWindow, NativeApi.Selector("setContentMinSize:"), new SizeD(base.GetMinimumSize().Width, Math.Max(1, base.GetMinimumSize().Height - titleBarHeight)));
             // A maximum is applied only when both sides are positive, so a zero width or height
             // means no maximum.
             if (GetMaximumSize().Width > 0 && GetMaximumSize().Height > 0)
-                NativeApi.A(nativeWindow, NativeApi.Selector("setContentMaxSize:"), new SizeD(GetMaximumSize().Width, Math.Max(1, GetMaximumSize().Height - titleBarHeight)));
+                NativeApi.SendVoidSize(nativeWindow, NativeApi.Selector("setContentMaxSize:"), new SizeD(GetMaximumSize().Width, Math.Max(1, GetMaximumSize().Height - titleBarHeight)));
         }
 
         // 枚举所有原生控件
@@ -650,7 +650,7 @@ namespace App.Panels
             Show();
             // Modal dialogs must stay visible when the app deactivates, so hide-on-deactivate is
             // switched off here. It is turned on for every new window.
-            NativeApi.A(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)0);
+            NativeApi.SendBool(nativeWindow, NativeApi.Selector("setHidesOnDeactivate:"), (byte)0);
             isModal = true;
             NativeApi.Send(nativeWindow, NativeApi.Selector("makeKeyAndOrderFront:"), IntPtr.Zero);
             foreach (NativeTextFieldBase i in GetIsTransparent())
@@ -711,7 +711,7 @@ namespace App.Panels
             if (!isModal)
                 return;
             isModal = false;
-            NativeApi.b(NativeApi.a(), NativeApi.Selector("stopModal"));
+            NativeApi.SendVoid(NativeApi.a(), NativeApi.Selector("stopModal"));
         }
 
         /// <summary>
@@ -740,7 +740,7 @@ namespace App.Panels
                 NativeWindowHost.ViewsByHandle.Remove(nativeView);
                 NativeWindowHost.WindowsByHandle.Remove(nativeWindow);
                 NativeApi.Send(nativeWindow, NativeApi.Selector("setDelegate:"), IntPtr.Zero);
-                NativeApi.b(nativeWindow, NativeApi.Selector("close"));
+                NativeApi.SendVoid(nativeWindow, NativeApi.Selector("close"));
                 NativeApi.Release(nativeView);
                 NativeApi.Release(nativeWindow);
                 // Handles are zeroed so later calls cannot use released objects.
@@ -795,7 +795,7 @@ namespace App.Panels
         internal void RedrawIfVisible()
         {
             if (windowCreated && GetVisibleFlag())
-                NativeApi.A(nativeView, NativeApi.Selector("setNeedsDisplay:"), (byte)1);
+                NativeApi.SendBool(nativeView, NativeApi.Selector("setNeedsDisplay:"), (byte)1);
         }
         /// <summary>
         /// 请求内容无效, 需要重绘

@@ -576,12 +576,12 @@ namespace App.Scrolling
             // The map entry lets the delegate callbacks, which only receive the native handle,
             // find this control.
             Controls[nativeView] = this;
-            NativeApi.A(nativeView, NativeApi.Selector("setBordered:"), (byte)0);
-            NativeApi.A(nativeView, NativeApi.Selector("setBezeled:"), (byte)0);
-            NativeApi.A(nativeView, NativeApi.Selector("setFocusRingType:"), NSFocusRingTypeNone);
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setBordered:"), (byte)0);
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setBezeled:"), (byte)0);
+            NativeApi.SendVoidUInteger(nativeView, NativeApi.Selector("setFocusRingType:"), NSFocusRingTypeNone);
             // The field starts hidden, and LayoutNativeView shows it only when the control is
             // fully visible.
-            NativeApi.A(nativeView, NativeApi.Selector("setHidden:"), (byte)1);
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setHidden:"), (byte)1);
             NativeApi.Send(nativeView, NativeApi.Selector("setDelegate:"), TextDelegate);
             NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(Text));
             hidden = true;
@@ -608,7 +608,7 @@ namespace App.Scrolling
             // reach this control.
             Controls.Remove(nativeView);
             NativeApi.Send(nativeView, NativeApi.Selector("setDelegate:"), nint.Zero);
-            NativeApi.b(nativeView, NativeApi.Selector("removeFromSuperview"));
+            NativeApi.SendVoid(nativeView, NativeApi.Selector("removeFromSuperview"));
             NativeApi.Release(nativeView);
             nativeView = nint.Zero;
         }
@@ -636,19 +636,19 @@ namespace App.Scrolling
             NativeApi.Send(nativeView, NativeApi.Selector("setFont:"), Font.GetNativeFont());
             NativeApi.Send(nativeView, NativeApi.Selector("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
             NativeApi.Send(nativeView, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
-            NativeApi.A(nativeView, NativeApi.Selector("setDrawsBackground:"), (byte)1);
-            NativeApi.A(nativeView, NativeApi.Selector("setEditable:"), (byte)(readOnly ? 0 : 1));
-            NativeApi.A(nativeView, NativeApi.Selector("setSelectable:"), (byte)1);
-            NativeApi.A(nativeView, NativeApi.Selector("setEnabled:"), (byte)(IsEnabledInHierarchy() ? 1 : 0));
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setDrawsBackground:"), (byte)1);
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setEditable:"), (byte)(readOnly ? 0 : 1));
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setSelectable:"), (byte)1);
+            NativeApi.SendBool(nativeView, NativeApi.Selector("setEnabled:"), (byte)(IsEnabledInHierarchy() ? 1 : 0));
             // NSTextAlignment numbers center and right swap between x64 and arm64.
             bool oppositeAlignmentModel = RuntimeInformation.ProcessArchitecture == Architecture.X64;
-            NativeApi.b(nativeView, NativeApi.Selector("setAlignment:"), alignment == Scale.Large ? (oppositeAlignmentModel ? 2 : 1) : alignment == Scale.Medium ? (oppositeAlignmentModel ? 1 : 2) : 0);
+            NativeApi.SendVoidLong(nativeView, NativeApi.Selector("setAlignment:"), alignment == Scale.Large ? (oppositeAlignmentModel ? 2 : 1) : alignment == Scale.Medium ? (oppositeAlignmentModel ? 1 : 2) : 0);
 
             nint cell = NativeApi.Send(nativeView, NativeApi.Selector("cell"));
             // Multiline fields wrap; single-line fields scroll horizontally and keep to one line.
-            NativeApi.A(cell, NativeApi.Selector("setWraps:"), (byte)(multiline ? 1 : 0));
-            NativeApi.A(cell, NativeApi.Selector("setScrollable:"), (byte)(!multiline ? 1 : 0));
-            NativeApi.A(cell, NativeApi.Selector("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
+            NativeApi.SendBool(cell, NativeApi.Selector("setWraps:"), (byte)(multiline ? 1 : 0));
+            NativeApi.SendBool(cell, NativeApi.Selector("setScrollable:"), (byte)(!multiline ? 1 : 0));
+            NativeApi.SendBool(cell, NativeApi.Selector("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
             NativeApi.Send(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.D(placeholder));
         }
 
@@ -705,12 +705,12 @@ namespace App.Scrolling
             if (shown != !hidden)
             {
                 hidden = !shown;
-                NativeApi.A(nativeView, NativeApi.Selector("setHidden:"), (byte)(shown ? 0 : 1));
+                NativeApi.SendBool(nativeView, NativeApi.Selector("setHidden:"), (byte)(shown ? 0 : 1));
             }
             if (shown && frame != NativeRect)
             {
                 NativeRect = frame;
-                NativeApi.a(nativeView, NativeApi.Selector("setFrame:"), new RectD(frame.X, frame.Y, frame.Width, frame.Height));
+                NativeApi.SendVoidRect(nativeView, NativeApi.Selector("setFrame:"), new RectD(frame.X, frame.Y, frame.Width, frame.Height));
             }
         }
 
