@@ -27,8 +27,8 @@ namespace App
             // top-left.
             double primaryHeight = NativeApi.B();
 
-            RectD frame = NativeApi.f(screen, NativeApi.Selector("frame"));
-            RectD visibleFrame = NativeApi.f(screen, NativeApi.Selector("visibleFrame"));
+            RectD frame = NativeApi.SendRect(screen, NativeApi.Selector("frame"));
+            RectD visibleFrame = NativeApi.SendRect(screen, NativeApi.Selector("visibleFrame"));
 
             // A frame at Y 0, height 900, on a 900-high primary screen maps to top 900 - 0 - 900 =
             // 0.
@@ -58,7 +58,7 @@ namespace App
 
             // Number of elements in the ObjC array:
             // `-[NSArray count]` returns unsigned long (NSUInteger)
-            int count = screens == IntPtr.Zero ? 0 : (int)NativeApi.c(screens, NativeApi.Selector("count"));
+            int count = screens == IntPtr.Zero ? 0 : (int)NativeApi.SendLong(screens, NativeApi.Selector("count"));
 
             // With no reported displays, one 1440x900 screen is returned so callers indexing [0]
             // never fail.

@@ -40,7 +40,7 @@ namespace Launcher
         /// <summary>Mouse position in top-left screen coordinates (AppKit counts Y up from the bottom).</summary>
         public static Point B()
         {
-            PointD p = NativeApi.E(NativeApi.GetClass("NSEvent"), NativeApi.Selector("mouseLocation"));
+            PointD p = NativeApi.SendPoint(NativeApi.GetClass("NSEvent"), NativeApi.Selector("mouseLocation"));
             return new Point((int)Math.Round(p.X), (int)Math.Round(NativeApi.GetScreenHeight() - p.Y));
         }
         public static Point GetPosition() => B();

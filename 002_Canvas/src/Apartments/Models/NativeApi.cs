@@ -45,23 +45,23 @@ namespace Apartments.Models
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a, nuint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD A(nint o, nint s, PointD a, nint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD A(nint o, nint s, SizeD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD SendPoint(nint o, nint s, PointD a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD SendRect(nint o, nint s, SizeD a, nuint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD RectWithRect(nint o, nint s, RectD a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte A(nint o, nint s, nint a, PointD b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte SendBool(nint o, nint s, nint a, PointD b, nint c);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidDouble(nint o, nint s, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendMessage(nint o, nint s, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidLong(nint o, nint s, long a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoid(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s, nint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte C(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long SendLong(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long SendLong(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte SendBool(nint o, nint s);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nuint SendUInteger(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern double d(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD E(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD f(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern double SendMessageDouble(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD SendPoint(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD SendRect(nint o, nint s);
     }
     static readonly bool Mac = OperatingSystem.IsMacOS();
     public static nint GetClass(string name) => Mac ? MacImports.GetClass(name) : AppKitStandIn.GetClass(name);
@@ -87,23 +87,23 @@ namespace Apartments.Models
     public static void SendVoidRect(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.SendVoidRect(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
     public static nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
     public static nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
-    public static RectD A(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
+    public static PointD SendPoint(nint o, nint s, PointD a, nint b) => Mac ? MacImports.SendPoint(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
+    public static RectD SendRect(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.SendRect(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
     static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? MacImports.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
     public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.SendPtrDoubles(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
-    public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
+    public static byte SendBool(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.SendBool(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
     public static void SendVoidDouble(nint o, nint s, double a) { if (Mac) MacImports.SendVoidDouble(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static nint SendMessage(nint o, nint s, double a) => Mac ? MacImports.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
     public static void SendVoidRect(nint o, nint s, RectD a) { if (Mac) MacImports.SendVoidRect(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static void SendVoidLong(nint o, nint s, long a) { if (Mac) MacImports.SendVoidLong(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static void SendVoid(nint o, nint s) { if (Mac) MacImports.SendVoid(o, s); else AppKitStandIn.Send(o, s); }
-    public static long c(nint o, nint s) => Mac ? MacImports.c(o, s) : AppKitStandIn.Send<long>(o, s);
-    public static long c(nint o, nint s, nint a) => Mac ? MacImports.c(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
-    public static byte C(nint o, nint s) => Mac ? MacImports.C(o, s) : AppKitStandIn.Send<byte>(o, s);
+    public static long SendLong(nint o, nint s) => Mac ? MacImports.SendLong(o, s) : AppKitStandIn.Send<long>(o, s);
+    public static long SendLong(nint o, nint s, nint a) => Mac ? MacImports.SendLong(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
+    public static byte SendBool(nint o, nint s) => Mac ? MacImports.SendBool(o, s) : AppKitStandIn.Send<byte>(o, s);
     public static nuint SendUInteger(nint o, nint s) => Mac ? MacImports.SendUInteger(o, s) : AppKitStandIn.Send<nuint>(o, s);
-    public static double d(nint o, nint s) => Mac ? MacImports.d(o, s) : AppKitStandIn.Send<double>(o, s);
-    public static PointD E(nint o, nint s) => Mac ? MacImports.E(o, s) : AppKitStandIn.Send<PointD>(o, s);
-    public static RectD f(nint o, nint s) => Mac ? MacImports.f(o, s) : AppKitStandIn.Send<RectD>(o, s);
+    public static double SendMessageDouble(nint o, nint s) => Mac ? MacImports.SendMessageDouble(o, s) : AppKitStandIn.Send<double>(o, s);
+    public static PointD SendPoint(nint o, nint s) => Mac ? MacImports.SendPoint(o, s) : AppKitStandIn.Send<PointD>(o, s);
+    public static RectD SendRect(nint o, nint s) => Mac ? MacImports.SendRect(o, s) : AppKitStandIn.Send<RectD>(o, s);
 
     // the same shapes under the names other callers use
     public static nint GetSelector(string n) => Selector(n);
@@ -111,7 +111,6 @@ namespace Apartments.Models
     public static nint SendMessage(nint o, nint s, nint a) => Send(o, s, a);
     public static nint SendMessage(nint o, nint s) => Send(o, s);
     public static nint SendMessage(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
-    public static double SendMessageDouble(nint o, nint s) => d(o, s);
     public static nint SendPtr(nint o, nint s) => Send(o, s);
     public static nint SendPtr(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
     public static nint SendPtr(nint o, nint s, nint a, byte b2) => Send(o, s, a, b2);
@@ -120,12 +119,9 @@ namespace Apartments.Models
     public static void SendVoid(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
     public static void SendVoidInteger(nint o, nint s, nint a) => Send(o, s, a);
     public static void SendInteger(nint o, nint s, nint a) => Send(o, s, a);
-    public static long SendInteger(nint o, nint s) => c(o, s);
-    public static byte SendBool(nint o, nint s) => C(o, s);
-    public static RectD SendRect(nint o, nint s) => f(o, s);
-    public static RectD SendRect(nint o, nint s, SizeD a, nuint b2) => A(o, s, a, b2);
+    public static long SendInteger(nint o, nint s) => SendLong(o, s);
     public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
-    public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => A(o, s, a, new PointD(p.X, p.Y), c);
+    public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => SendBool(o, s, a, new PointD(p.X, p.Y), c);
 
     public static nint a() => Send(GetClass("NSApplication"), Selector("sharedApplication"));
     public static nint SharedApplication() => a();
@@ -140,7 +136,7 @@ namespace Apartments.Models
     public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(Send(ns, Selector("UTF8String")));
     /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
     public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
-    public static double B() => f(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
+    public static double B() => SendRect(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
     public static double GetScreenHeight() => B();
     public static double MainScreenHeight() => B();
 

@@ -322,7 +322,7 @@ namespace App.Panels
         /// <summary>
         /// Counts as active only when the window exists and AppKit reports it as the key window.
         /// </summary>
-        internal bool GetIsCreated() => windowCreated && NativeApi.C(nativeWindow, NativeApi.Selector("isKeyWindow")) != 0;
+        internal bool GetIsCreated() => windowCreated && NativeApi.SendBool(nativeWindow, NativeApi.Selector("isKeyWindow")) != 0;
 
         internal nint nativeWindow, nativeView;
         internal bool windowCreated;
@@ -387,7 +387,7 @@ namespace App.Panels
                 // alloc/init.
                 NativeApi.Release(trackingArea);
 
-                RectD frame = NativeApi.f(nativeWindow, NativeApi.Selector("frame"));
+                RectD frame = NativeApi.SendRect(nativeWindow, NativeApi.Selector("frame"));
                 // The title bar height is whatever the native frame adds to the requested content
                 // height. The Size, Bounds and size-limit conversions depend on it, so it is
                 // measured before the window is registered and synced.
@@ -673,7 +673,7 @@ namespace App.Panels
                     {
                         nint modalStatus;
                         using (NativeApi.ti pool = new NativeApi.ti())
-                            modalStatus = (nint)NativeApi.c(NativeApi.a(), NativeApi.Selector("runModalSession:"), session);
+                            modalStatus = (nint)NativeApi.SendLong(NativeApi.a(), NativeApi.Selector("runModalSession:"), session);
 
                         // Any status from runModalSession other than -1002 ends the loop, so the
                         // dialog leaves its modal session once AppKit reports it stopped.
@@ -692,7 +692,7 @@ namespace App.Panels
             }
             else
             {
-                NativeApi.c(NativeApi.a(), NativeApi.Selector("runModalForWindow:"), nativeWindow);
+                NativeApi.SendLong(NativeApi.a(), NativeApi.Selector("runModalForWindow:"), nativeWindow);
             }
 
             isModal = false;
@@ -755,8 +755,8 @@ namespace App.Panels
             {
                 case 0:
                 case 1:
-                    RectD windowFrame = NativeApi.f(nativeWindow, NativeApi.Selector("frame"));
-                    RectD contentFrame = NativeApi.f(nativeView, NativeApi.Selector("frame"));
+                    RectD windowFrame = NativeApi.SendRect(nativeWindow, NativeApi.Selector("frame"));
+                    RectD contentFrame = NativeApi.SendRect(nativeView, NativeApi.Selector("frame"));
                     double screenHeight = NativeApi.B();
                     try
                     {
@@ -890,8 +890,8 @@ namespace App.Panels
 
         private System.Drawing.Point GetEventLocation(nint e)
         {
-            PointD locationInWindow = NativeApi.E(e, NativeApi.Selector("locationInWindow"));
-            PointD local = NativeApi.A(nativeView, NativeApi.Selector("convertPoint:fromView:"), locationInWindow, IntPtr.Zero);
+            PointD locationInWindow = NativeApi.SendPoint(e, NativeApi.Selector("locationInWindow"));
+            PointD local = NativeApi.SendPoint(nativeView, NativeApi.Selector("convertPoint:fromView:"), locationInWindow, IntPtr.Zero);
             // Floors so fractional points map to the pixel that contains them. Y is used as
             // returned by convertPoint.
             return new System.Drawing.Point((int)Math.Floor(local.X), (int)Math.Floor(local.Y));
@@ -899,7 +899,7 @@ namespace App.Panels
 
         private static RenderOptions GetMouseButton(nint e)
         {
-            long buttonNumber = NativeApi.c(e, NativeApi.Selector("buttonNumber"));
+            long buttonNumber = NativeApi.SendLong(e, NativeApi.Selector("buttonNumber"));
             return buttonNumber switch
             {
                 0 => RenderOptions.Antialias,
@@ -975,7 +975,7 @@ namespace App.Panels
         {
             System.Drawing.Point location = GetEventLocation(e);
             RenderOptions button = GetMouseButton(e);
-            int clickCount = (int)NativeApi.c(e, NativeApi.Selector("clickCount"));
+            int clickCount = (int)NativeApi.SendLong(e, NativeApi.Selector("clickCount"));
             // A captured control gets every press until it is released, whatever is under the
             // pointer.
             Control2 control = capturedControl ?? HitTest(location);
@@ -1001,7 +1001,7 @@ namespace App.Panels
         {
             System.Drawing.Point location = GetEventLocation(e);
             RenderOptions button = GetMouseButton(e);
-            int clickCount = (int)NativeApi.c(e, NativeApi.Selector("clickCount"));
+            int clickCount = (int)NativeApi.SendLong(e, NativeApi.Selector("clickCount"));
 
             Control2 capture = pressedControl;
             pressedControl = null;
@@ -1072,8 +1072,8 @@ namespace App.Panels
 
         private void OnNativeScrollWheel(nint e)
         {
-            double deltaY = NativeApi.d(e, NativeApi.Selector("scrollingDeltaY"));
-            bool preciseScrolling = NativeApi.C(e, NativeApi.Selector("hasPreciseScrollingDeltas")) != 0;
+            double deltaY = NativeApi.SendMessageDouble(e, NativeApi.Selector("scrollingDeltaY"));
+            bool preciseScrolling = NativeApi.SendBool(e, NativeApi.Selector("hasPreciseScrollingDeltas")) != 0;
             // Precise deltas count 3 per unit and line deltas 120. Remainders build up in
             // scrollDelta: 0.2 lines adds 24, and a precise 0.1 adds 0.3, which is kept until it
             // reaches a whole unit.
@@ -1103,7 +1103,7 @@ namespace App.Panels
         private void OnNativeKey(nint e, bool value)
         {
             // The key code and the current modifiers are joined into one key value.
-            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.c(e, NativeApi.Selector("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys);
+            RootControl hotkeyModifier = (RootControl)((int)NativeWindowHost.MapKeyCode((int)(ushort)NativeApi.SendLong(e, NativeApi.Selector("keyCode"))) | (int)NativeWindowHost.CurrentModifierKeys);
             Control2 control = focusedControl;
             MouseArgs2 eventArgs = new MouseArgs2(hotkeyModifier);
             if (value)
