@@ -25,7 +25,7 @@ namespace App
         {
             // Height of the primary screen, used to flip the native bottom-left origin to
             // top-left.
-            double primaryHeight = NativeApi.B();
+            double primaryHeight = NativeApi.MainScreenHeight();
 
             RectD frame = NativeApi.SendRect(screen, NativeApi.Selector("frame"));
             RectD visibleFrame = NativeApi.SendRect(screen, NativeApi.Selector("visibleFrame"));

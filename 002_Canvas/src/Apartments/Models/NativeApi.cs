@@ -123,22 +123,19 @@ namespace Apartments.Models
     public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
     public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => SendBool(o, s, a, new PointD(p.X, p.Y), c);
 
-    public static nint a() => Send(GetClass("NSApplication"), Selector("sharedApplication"));
-    public static nint SharedApplication() => a();
+    public static nint SharedApplication() => Send(GetClass("NSApplication"), Selector("sharedApplication"));
     public static nint NewObject(string cls) => Send(Send(GetClass(cls), Selector("alloc")), Selector("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
     public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
     public static void Release(nint o) => Send(o, Selector("release"));
     public static nint Retain(nint o) => Send(o, Selector("retain"));
-    public static nint D(string s) => Send(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
-    public static nint CreateString(string s) => D(s);
-    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(Send(ns, Selector("UTF8String")));
+    public static nint CreateString(string s) => Send(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
+    public static string ToManagedString(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(Send(ns, Selector("UTF8String")));
     /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
-    public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
-    public static double B() => SendRect(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
-    public static double GetScreenHeight() => B();
-    public static double MainScreenHeight() => B();
+    public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? CreateString(name) : Marshal.ReadIntPtr(p); }
+    public static double MainScreenHeight() => SendRect(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
+    public static double GetScreenHeight() => MainScreenHeight();
 
     public sealed class ti : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
     public sealed class AutoreleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }

@@ -266,7 +266,7 @@ namespace App.Panels
             // AppKit frames use a bottom-left origin while this control uses top-left. Y flips as
             // screenHeight - top - height, where height includes the title bar: top 100 with
             // height 330 on a 900 high screen gives y 470.
-            double screenHeight = NativeApi.B();
+            double screenHeight = NativeApi.MainScreenHeight();
             double height = GetHeight() + titleBarHeight;
             NativeApi.SendVoidRect(nativeWindow, NativeApi.Selector("setFrame:display:"), new RectD(GetLeft(), screenHeight - GetTop() - height, GetWidth(), height), (byte)1);
         }
@@ -283,7 +283,7 @@ namespace App.Panels
             {
                 base.Text = value;
                 if (windowCreated)
-                    NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(value));
+                    NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.CreateString(value));
             }
         }
 
@@ -343,7 +343,7 @@ namespace App.Panels
                 // A fixed border style gets a style mask of 0. Other styles get base flags 19, and
                 // only the resizable styles also add 8.
                 nuint style = (nuint)(fixedStyle ? 0u : 19u | (resizable ? 8u : 0u));
-                double screenHeight = NativeApi.B();
+                double screenHeight = NativeApi.MainScreenHeight();
                 nativeWindow = NativeApi.Send(NativeApi.Send(NativeWindowHost.PanelHandle, NativeApi.Selector("alloc")),
                     NativeApi.Selector("initWithContentRect:styleMask:backing:defer:"),
                     new RectD(GetLeft(), screenHeight - GetTop() - GetHeight(), GetWidth(), GetHeight()), style, (nuint)2, (byte)0);
@@ -359,14 +359,14 @@ namespace App.Panels
                 NativeApi.SendVoidUInteger(nativeWindow, NativeApi.Selector("setCollectionBehavior:"), (nuint)(1u << 8));
                 NativeApi.Send(nativeWindow, NativeApi.Selector("setDelegate:"), NativeWindowHost.WindowDelegateHandle);
 
-                nint darkAppearance = NativeApi.Send(NativeApi.GetClass("NSAppearance"), NativeApi.Selector("appearanceNamed:"), NativeApi.D("NSAppearanceNameDarkAqua"));
+                nint darkAppearance = NativeApi.Send(NativeApi.GetClass("NSAppearance"), NativeApi.Selector("appearanceNamed:"), NativeApi.CreateString("NSAppearanceNameDarkAqua"));
                 // The appearance is set only if AppKit returns one for that name. A zero handle
                 // leaves the default.
                 if (darkAppearance != IntPtr.Zero)
                     NativeApi.Send(nativeWindow, NativeApi.Selector("setAppearance:"), darkAppearance);
 
                 NativeApi.Send(nativeWindow, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
-                NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.D(base.Text));
+                NativeApi.Send(nativeWindow, NativeApi.Selector("setTitle:"), NativeApi.CreateString(base.Text));
 
                 // Alpha is set only below 1, since a new window is already opaque. Later changes
                 // go through the opacity setter.
@@ -664,7 +664,7 @@ namespace App.Panels
             // between steps. Otherwise runModalForWindow blocks until stopModal.
             if (NativeWindowHost.IsIdleReady)
             {
-                nint session = NativeApi.Send(NativeApi.a(), NativeApi.Selector("beginModalSessionForWindow:"), nativeWindow);
+                nint session = NativeApi.Send(NativeApi.SharedApplication(), NativeApi.Selector("beginModalSessionForWindow:"), nativeWindow);
                 try
                 {
                     // The loop also ends when the form is hidden, disposed or StopModal clears
@@ -673,7 +673,7 @@ namespace App.Panels
                     {
                         nint modalStatus;
                         using (NativeApi.ti pool = new NativeApi.ti())
-                            modalStatus = (nint)NativeApi.SendLong(NativeApi.a(), NativeApi.Selector("runModalSession:"), session);
+                            modalStatus = (nint)NativeApi.SendLong(NativeApi.SharedApplication(), NativeApi.Selector("runModalSession:"), session);
 
                         // Any status from runModalSession other than -1002 ends the loop, so the
                         // dialog leaves its modal session once AppKit reports it stopped.
@@ -687,12 +687,12 @@ namespace App.Panels
                 {
                     // endModalSession runs in finally so the session is closed even when a handler
                     // throws during a step.
-                    NativeApi.Send(NativeApi.a(), NativeApi.Selector("endModalSession:"), session);
+                    NativeApi.Send(NativeApi.SharedApplication(), NativeApi.Selector("endModalSession:"), session);
                 }
             }
             else
             {
-                NativeApi.SendLong(NativeApi.a(), NativeApi.Selector("runModalForWindow:"), nativeWindow);
+                NativeApi.SendLong(NativeApi.SharedApplication(), NativeApi.Selector("runModalForWindow:"), nativeWindow);
             }
 
             isModal = false;
@@ -711,7 +711,7 @@ namespace App.Panels
             if (!isModal)
                 return;
             isModal = false;
-            NativeApi.SendVoid(NativeApi.a(), NativeApi.Selector("stopModal"));
+            NativeApi.SendVoid(NativeApi.SharedApplication(), NativeApi.Selector("stopModal"));
         }
 
         /// <summary>
@@ -757,7 +757,7 @@ namespace App.Panels
                 case 1:
                     RectD windowFrame = NativeApi.SendRect(nativeWindow, NativeApi.Selector("frame"));
                     RectD contentFrame = NativeApi.SendRect(nativeView, NativeApi.Selector("frame"));
-                    double screenHeight = NativeApi.B();
+                    double screenHeight = NativeApi.MainScreenHeight();
                     try
                     {
                         // syncingFrame makes SetBoundsCore skip SyncNativeFrame, so a size read
@@ -958,7 +958,7 @@ namespace App.Panels
             if (tooltip != currentToolTip && windowCreated)
             {
                 currentToolTip = tooltip;
-                NativeApi.Send(nativeView, NativeApi.Selector("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.D(tooltip));
+                NativeApi.Send(nativeView, NativeApi.Selector("setToolTip:"), tooltip == null ? IntPtr.Zero : NativeApi.CreateString(tooltip));
             }
         }
 
@@ -1112,7 +1112,7 @@ namespace App.Panels
                 if (eventArgs.d() || eventArgs.E())
                     return;
 
-                string text = NativeApi.e(NativeApi.Send(e, NativeApi.Selector("characters")));
+                string text = NativeApi.ToManagedString(NativeApi.Send(e, NativeApi.Selector("characters")));
                 for (int i = 0; i < text.Length; i++)
                 {
                     char charCode = text[i];

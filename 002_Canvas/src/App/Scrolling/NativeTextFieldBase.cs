@@ -376,16 +376,16 @@ namespace App.Scrolling
         /// While a native field exists, its string is the current text, because typing changes it
         /// directly.
         /// </summary>
-        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
+        public override string Text2() => nativeView == nint.Zero ? base.Text2() : NativeApi.ToManagedString(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
         public override void SetMargin(string value)
         {
             value = value == null ? "" : value;
             // The native string is written only when it differs, so an unchanged value does not
             // reset the caret or selection.
-            if (nativeView != nint.Zero && NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))) != value)
+            if (nativeView != nint.Zero && NativeApi.ToManagedString(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))) != value)
             {
                 using var _ = new NativeApi.ti();
-                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(value));
+                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.CreateString(value));
             }
             // The managed text is always updated, so it still holds the value when no native field
             // exists.
@@ -583,7 +583,7 @@ namespace App.Scrolling
             // fully visible.
             NativeApi.SendBool(nativeView, NativeApi.Selector("setHidden:"), (byte)1);
             NativeApi.Send(nativeView, NativeApi.Selector("setDelegate:"), TextDelegate);
-            NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(Text));
+            NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.CreateString(Text));
             hidden = true;
             // The sentinel frame never equals a real frame, so the next layout always sets the
             // frame.
@@ -603,7 +603,7 @@ namespace App.Scrolling
                 return;
             }
             // The typed text is copied back first so it is kept after the native field is removed.
-            SetTextWithoutNotify(NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))));
+            SetTextWithoutNotify(NativeApi.ToManagedString(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))));
             // The map entry and delegate are removed before release, so late notifications cannot
             // reach this control.
             Controls.Remove(nativeView);
@@ -649,7 +649,7 @@ namespace App.Scrolling
             NativeApi.SendBool(cell, NativeApi.Selector("setWraps:"), (byte)(multiline ? 1 : 0));
             NativeApi.SendBool(cell, NativeApi.Selector("setScrollable:"), (byte)(!multiline ? 1 : 0));
             NativeApi.SendBool(cell, NativeApi.Selector("setUsesSingleLineMode:"), (byte)(!multiline ? 1 : 0));
-            NativeApi.Send(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.D(placeholder));
+            NativeApi.Send(nativeView, NativeApi.Selector("setPlaceholderString:"), NativeApi.CreateString(placeholder));
         }
 
         protected override void OnEnabledChanged(EventArgs e)
@@ -719,7 +719,7 @@ namespace App.Scrolling
         /// </summary>
         internal void ResetDefaults()
         {
-            string current = NativeApi.e(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
+            string current = NativeApi.ToManagedString(NativeApi.Send(nativeView, NativeApi.Selector("stringValue")));
             string converted = current;
             // A MaxLength of zero or less disables truncation.
             if (MaxLength() > 0 && converted.Length > MaxLength())
@@ -739,7 +739,7 @@ namespace App.Scrolling
             if (converted != current)
             {
                 using var _at = new NativeApi.ti();
-                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.D(converted));
+                NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.CreateString(converted));
             }
             SetIsPainting(true);
             base.SetMargin(converted);
