@@ -14,9 +14,7 @@ namespace Apartments.Models
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethod(nint self, nint sel);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethodWithArg(nint self, nint sel, nint arg);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void ObjCDrawRectMethod(nint self, nint sel, RectD rect);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void td(nint self, nint sel, nint arg);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte tf(nint self, nint sel);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte th(nint self, nint sel, nint a, nint b, nint c);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethodWithThreeArgs(nint self, nint sel, nint a, nint b, nint c);
 
     // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
     internal static class MacImports {
@@ -137,7 +135,6 @@ namespace Apartments.Models
     public static double MainScreenHeight() => SendRect(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
     public static double GetScreenHeight() => MainScreenHeight();
 
-    public sealed class ti : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
     public sealed class AutoreleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
     public sealed class AutoReleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
 }

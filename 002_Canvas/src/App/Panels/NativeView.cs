@@ -336,7 +336,7 @@ namespace App.Panels
             // Calling this again does nothing once the window exists or the control is disposed.
             if (windowCreated || base.GetResizeEnabled())
                 return;
-            using (NativeApi.ti pool = new NativeApi.ti())
+            using (NativeApi.AutoreleasePool pool = new NativeApi.AutoreleasePool())
             {
                 bool fixedStyle = borderStyle == ButtonState.Normal;
                 bool resizable = borderStyle == ButtonState.Checked || borderStyle == ButtonState.Selected;
@@ -479,7 +479,7 @@ namespace App.Panels
             // Repeated Show or Hide calls with the same value do nothing.
             if (value == GetVisibleFlag())
                 return;
-            using (NativeApi.ti pool = new NativeApi.ti())
+            using (NativeApi.AutoreleasePool pool = new NativeApi.AutoreleasePool())
             {
                 if (value)
                 {
@@ -672,7 +672,7 @@ namespace App.Panels
                     while (isModal && GetVisibleFlag() && !base.GetResizeEnabled())
                     {
                         nint modalStatus;
-                        using (NativeApi.ti pool = new NativeApi.ti())
+                        using (NativeApi.AutoreleasePool pool = new NativeApi.AutoreleasePool())
                             modalStatus = (nint)NativeApi.SendLong(NativeApi.SharedApplication(), NativeApi.Selector("runModalSession:"), session);
 
                         // Any status from runModalSession other than -1002 ends the loop, so the
@@ -918,7 +918,7 @@ namespace App.Panels
 
         internal void HandleInputEvent(int eventId, nint e)
         {
-            using (NativeApi.ti pool = new NativeApi.ti())
+            using (NativeApi.AutoreleasePool pool = new NativeApi.AutoreleasePool())
                 switch (eventId)
                 {
                     case 0:

@@ -77,12 +77,12 @@ namespace App.Scrolling
             nint delegateClass = NativeApi.AllocateClassPair(NativeApi.GetClass("NSObject"), "JTTextDelegate", nint.Zero);
             // Each edit reapplies the length and case limits and takes the native text over as the
             // managed text.
-            NativeApi.td textChanged = (delegateObject, selector, notification) =>
+            NativeApi.ObjCVoidMethod textChanged = (delegateObject, selector, notification) =>
                 NativeWindowHost.RunSafely(() => FromHandle(NativeApi.Send(notification, NativeApi.Selector("object")))?.ResetDefaults());
             // The type encoding "v@:@" means a void return with self, selector and the
             // notification object.
             NativeApi.AddMethod(delegateClass, "controlTextDidChange:", textChanged, "v@:@");
-            NativeApi.td editingEnded = (delegateObject, selector, notification) => NativeWindowHost.RunSafely(() =>
+            NativeApi.ObjCVoidMethod editingEnded = (delegateObject, selector, notification) => NativeWindowHost.RunSafely(() =>
             {
                 var control = FromHandle(NativeApi.Send(notification, NativeApi.Selector("object")));
                 // Ending editing tells the root host that this control lost focus; controls not in
@@ -92,7 +92,7 @@ namespace App.Scrolling
             NativeApi.AddMethod(delegateClass, "controlTextDidEndEditing:", editingEnded, "v@:@");
             // Returning 1 tells AppKit the command was handled and it must not run its default
             // action.
-            NativeApi.th doCommand = (delegateObject, selector, control, textView, commandSelector) =>
+            NativeApi.ObjCBoolMethodWithThreeArgs doCommand = (delegateObject, selector, control, textView, commandSelector) =>
             {
                 // Set inside the nested action, so the result is read only after that action has
                 // run.
@@ -128,7 +128,7 @@ namespace App.Scrolling
             nint textFieldClass = NativeApi.AllocateClassPair(baseClass, className, nint.Zero);
             // Focus is reported only when the superclass accepted first responder, so a refused
             // focus change is never forwarded.
-            NativeApi.tf becomeFirstResponder = (textFieldObject, selector) =>
+            NativeApi.ObjCBoolMethod becomeFirstResponder = (textFieldObject, selector) =>
             {
                 var superValue = new ObjcSuperStruct { Receiver = textFieldObject, SuperClass = baseClass };
                 byte responded = SendSuper(ref superValue, selector);
@@ -384,7 +384,7 @@ namespace App.Scrolling
             // reset the caret or selection.
             if (nativeView != nint.Zero && NativeApi.ToManagedString(NativeApi.Send(nativeView, NativeApi.Selector("stringValue"))) != value)
             {
-                using var _ = new NativeApi.ti();
+                using var _ = new NativeApi.AutoreleasePool();
                 NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.CreateString(value));
             }
             // The managed text is always updated, so it still holds the value when no native field
@@ -569,7 +569,7 @@ namespace App.Scrolling
                 return;
             }
 
-            using var pool = new NativeApi.ti();
+            using var pool = new NativeApi.AutoreleasePool();
             // The field starts with a small placeholder frame; LayoutNativeView sets the real
             // frame.
             nativeView = NativeApi.Send(NativeApi.Send(useSecureField ? SecureField : TextField, NativeApi.Selector("alloc")), NativeApi.Selector("initWithFrame:"), new RectD(0d, 0d, 10d, 10d));
@@ -632,7 +632,7 @@ namespace App.Scrolling
                 return;
             }
 
-            using var pool = new NativeApi.ti();
+            using var pool = new NativeApi.AutoreleasePool();
             NativeApi.Send(nativeView, NativeApi.Selector("setFont:"), Font.GetNativeFont());
             NativeApi.Send(nativeView, NativeApi.Selector("setTextColor:"), TextLayout.ToNSColor(GetForeColor()));
             NativeApi.Send(nativeView, NativeApi.Selector("setBackgroundColor:"), TextLayout.ToNSColor(GetBackColor()));
@@ -738,7 +738,7 @@ namespace App.Scrolling
             // typing keeps the caret where it is.
             if (converted != current)
             {
-                using var _at = new NativeApi.ti();
+                using var _at = new NativeApi.AutoreleasePool();
                 NativeApi.Send(nativeView, NativeApi.Selector("setStringValue:"), NativeApi.CreateString(converted));
             }
             SetIsPainting(true);
