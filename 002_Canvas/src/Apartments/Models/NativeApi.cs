@@ -14,14 +14,12 @@ namespace Apartments.Models
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethod(nint self, nint sel);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethodWithArg(nint self, nint sel, nint arg);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void ObjCDrawRectMethod(nint self, nint sel, RectD rect);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void td(nint self, nint sel, nint arg);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte tf(nint self, nint sel);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte th(nint self, nint sel, nint a, nint b, nint c);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate byte ObjCBoolMethodWithThreeArgs(nint self, nint sel, nint a, nint b, nint c);
 
     // the real imports (macOS); elsewhere each entry point below goes to the managed stand-in (stubs/AppKit)
     internal static class MacImports {
-    [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint b(string name);
-    [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint B(string name);
+    [DllImport(Objc, EntryPoint = "objc_getClass")] public static extern nint GetClass(string name);
+    [DllImport(Objc, EntryPoint = "sel_registerName")] public static extern nint RegisterName(string name);
     [DllImport(Objc, EntryPoint = "object_getClass")] public static extern nint GetObjectClass(nint obj);
     [DllImport(Objc, EntryPoint = "class_getInstanceMethod")] public static extern nint GetInstanceMethod(nint cls, nint sel);
     [DllImport(Objc, EntryPoint = "method_getImplementation")] public static extern nint GetMethodImplementation(nint method);
@@ -33,39 +31,39 @@ namespace Apartments.Models
     [DllImport("/usr/lib/libSystem.dylib")] public static extern nint dlopen(string path, int mode);
     [DllImport("/usr/lib/libSystem.dylib")] public static extern nint dlsym(nint handle, string name);
 
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint B(nint o, nint s, nint a, nint b, nint c);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, byte a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, nuint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, SizeD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, byte b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void A(nint o, nint s, RectD a, nuint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, RectD a, nuint b, nint c, nint d);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD A(nint o, nint s, PointD a, nint b);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD A(nint o, nint s, SizeD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, nint a, nint b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendBool(nint o, nint s, byte a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidUInteger(nint o, nint s, nuint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidSize(nint o, nint s, SizeD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a, byte b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a, nuint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD SendPoint(nint o, nint s, PointD a, nint b);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD SendRect(nint o, nint s, SizeD a, nuint b);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD RectWithRect(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint A(nint o, nint s, double r, double g, double b, double a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte A(nint o, nint s, nint a, PointD b, nint c);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte SendBool(nint o, nint s, nint a, PointD b, nint c);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidDouble(nint o, nint s, double a);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nint SendMessage(nint o, nint s, double a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void a(nint o, nint s, RectD a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s, long a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void b(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long c(nint o, nint s, nint a);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte C(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidRect(nint o, nint s, RectD a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoidLong(nint o, nint s, long a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern void SendVoid(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long SendLong(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern long SendLong(nint o, nint s, nint a);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern byte SendBool(nint o, nint s);
     [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern nuint SendUInteger(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern double d(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD E(nint o, nint s);
-    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD f(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern double SendMessageDouble(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern PointD SendPoint(nint o, nint s);
+    [DllImport(Objc, EntryPoint = "objc_msgSend")] public static extern RectD SendRect(nint o, nint s);
     }
     static readonly bool Mac = OperatingSystem.IsMacOS();
-    public static nint b(string name) => Mac ? MacImports.b(name) : AppKitStandIn.GetClass(name);
-    public static nint B(string name) => Mac ? MacImports.B(name) : AppKitStandIn.Selector(name);
+    public static nint GetClass(string name) => Mac ? MacImports.GetClass(name) : AppKitStandIn.GetClass(name);
+    public static nint Selector(string name) => Mac ? MacImports.RegisterName(name) : AppKitStandIn.Selector(name);
     public static nint GetObjectClass(nint obj) => Mac ? MacImports.GetObjectClass(obj) : AppKitStandIn.ClassOf(obj);
     public static nint GetInstanceMethod(nint cls, nint sel) => Mac ? MacImports.GetInstanceMethod(cls, sel) : 0;
     public static nint GetMethodImplementation(nint method) => Mac ? MacImports.GetMethodImplementation(method) : 0;
@@ -75,93 +73,68 @@ namespace Apartments.Models
     static void PoolPop(nint pool) { if (Mac) MacImports.PoolPop(pool); }
     static nint dlopen(string path, int mode) => Mac ? MacImports.dlopen(path, mode) : 0;
     static nint dlsym(nint handle, string name) => Mac ? MacImports.dlsym(handle, name) : 0;
-    public static nint B(nint o, nint s) => Mac ? MacImports.B(o, s) : AppKitStandIn.Send<nint>(o, s);
-    public static nint B(nint o, nint s, nint a) => Mac ? MacImports.B(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static nint B(nint o, nint s, nint a, nint b) => Mac ? MacImports.B(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
-    public static nint B(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.B(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
-    public static void A(nint o, nint s, byte a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, nuint a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void A(nint o, nint s, SizeD a) { if (Mac) MacImports.A(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static nint A(nint o, nint s, RectD a) => Mac ? MacImports.A(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void A(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static void A(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.A(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
-    public static nint A(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static nint A(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.A(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
-    public static PointD A(nint o, nint s, PointD a, nint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
-    public static RectD A(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.A(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
+    public static nint Send(nint o, nint s) => Mac ? MacImports.Send(o, s) : AppKitStandIn.Send<nint>(o, s);
+    public static nint Send(nint o, nint s, nint a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static nint Send(nint o, nint s, nint a, nint b) => Mac ? MacImports.Send(o, s, a, b) : AppKitStandIn.Send<nint>(o, s, a, b);
+    public static nint Send(nint o, nint s, nint a, nint b, nint c) => Mac ? MacImports.Send(o, s, a, b, c) : AppKitStandIn.Send<nint>(o, s, a, b, c);
+    public static void SendBool(nint o, nint s, byte a) { if (Mac) MacImports.SendBool(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidUInteger(nint o, nint s, nuint a) { if (Mac) MacImports.SendVoidUInteger(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidSize(nint o, nint s, SizeD a) { if (Mac) MacImports.SendVoidSize(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static nint Send(nint o, nint s, RectD a) => Mac ? MacImports.Send(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
+    public static void SendVoidRect(nint o, nint s, RectD a, byte b) { if (Mac) MacImports.SendVoidRect(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static void SendVoidRect(nint o, nint s, RectD a, nuint b) { if (Mac) MacImports.SendVoidRect(o, s, a, b); else AppKitStandIn.Send(o, s, a, b); }
+    public static nint Send(nint o, nint s, RectD a, nuint b, nuint c, byte d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static nint Send(nint o, nint s, RectD a, nuint b, nint c, nint d) => Mac ? MacImports.Send(o, s, a, b, c, d) : AppKitStandIn.Send<nint>(o, s, a, b, c, d);
+    public static PointD SendPoint(nint o, nint s, PointD a, nint b) => Mac ? MacImports.SendPoint(o, s, a, b) : AppKitStandIn.Send<PointD>(o, s, a, b);
+    public static RectD SendRect(nint o, nint s, SizeD a, nuint b) => Mac ? MacImports.SendRect(o, s, a, b) : AppKitStandIn.Send<RectD>(o, s, a, b);
     static RectD RectWithRect(nint o, nint s, RectD a) => Mac ? MacImports.RectWithRect(o, s, a) : AppKitStandIn.Send<RectD>(o, s, a);
-    public static nint A(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.A(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
-    public static byte A(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.A(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
-    public static void a(nint o, nint s, double a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b, double a) => Mac ? MacImports.SendPtrDoubles(o, s, r, g, b, a) : AppKitStandIn.Send<nint>(o, s, r, g, b, a);
+    public static byte SendBool(nint o, nint s, nint a, PointD b, nint c) => Mac ? MacImports.SendBool(o, s, a, b, c) : AppKitStandIn.Send<byte>(o, s, a, b, c);
+    public static void SendVoidDouble(nint o, nint s, double a) { if (Mac) MacImports.SendVoidDouble(o, s, a); else AppKitStandIn.Send(o, s, a); }
     public static nint SendMessage(nint o, nint s, double a) => Mac ? MacImports.SendMessage(o, s, a) : AppKitStandIn.Send<nint>(o, s, a);
-    public static void a(nint o, nint s, RectD a) { if (Mac) MacImports.a(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s, long a) { if (Mac) MacImports.b(o, s, a); else AppKitStandIn.Send(o, s, a); }
-    public static void b(nint o, nint s) { if (Mac) MacImports.b(o, s); else AppKitStandIn.Send(o, s); }
-    public static long c(nint o, nint s) => Mac ? MacImports.c(o, s) : AppKitStandIn.Send<long>(o, s);
-    public static long c(nint o, nint s, nint a) => Mac ? MacImports.c(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
-    public static byte C(nint o, nint s) => Mac ? MacImports.C(o, s) : AppKitStandIn.Send<byte>(o, s);
+    public static void SendVoidRect(nint o, nint s, RectD a) { if (Mac) MacImports.SendVoidRect(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoidLong(nint o, nint s, long a) { if (Mac) MacImports.SendVoidLong(o, s, a); else AppKitStandIn.Send(o, s, a); }
+    public static void SendVoid(nint o, nint s) { if (Mac) MacImports.SendVoid(o, s); else AppKitStandIn.Send(o, s); }
+    public static long SendLong(nint o, nint s) => Mac ? MacImports.SendLong(o, s) : AppKitStandIn.Send<long>(o, s);
+    public static long SendLong(nint o, nint s, nint a) => Mac ? MacImports.SendLong(o, s, a) : AppKitStandIn.Send<long>(o, s, a);
+    public static byte SendBool(nint o, nint s) => Mac ? MacImports.SendBool(o, s) : AppKitStandIn.Send<byte>(o, s);
     public static nuint SendUInteger(nint o, nint s) => Mac ? MacImports.SendUInteger(o, s) : AppKitStandIn.Send<nuint>(o, s);
-    public static double d(nint o, nint s) => Mac ? MacImports.d(o, s) : AppKitStandIn.Send<double>(o, s);
-    public static PointD E(nint o, nint s) => Mac ? MacImports.E(o, s) : AppKitStandIn.Send<PointD>(o, s);
-    public static RectD f(nint o, nint s) => Mac ? MacImports.f(o, s) : AppKitStandIn.Send<RectD>(o, s);
+    public static double SendMessageDouble(nint o, nint s) => Mac ? MacImports.SendMessageDouble(o, s) : AppKitStandIn.Send<double>(o, s);
+    public static PointD SendPoint(nint o, nint s) => Mac ? MacImports.SendPoint(o, s) : AppKitStandIn.Send<PointD>(o, s);
+    public static RectD SendRect(nint o, nint s) => Mac ? MacImports.SendRect(o, s) : AppKitStandIn.Send<RectD>(o, s);
 
     // the same shapes under the names other callers use
-    public static nint GetClass(string n) => b(n);
-    public static nint C(string n) => NewObject(n);
-    public static nint Selector(string n) => B(n);
-    public static nint GetSelector(string n) => B(n);
-    public static nint RegisterSelector(string n) => B(n);
-    public static nint Send(nint o, nint s) => B(o, s);
-    public static nint Send(nint o, nint s, nint a) => B(o, s, a);
-    public static nint Send(nint o, nint s, nint a, nint b2, nint c) => B(o, s, a, b2, c);
-    public static nint SendMessage(nint o, nint s, nint a) => B(o, s, a);
-    public static nint SendMessage(nint o, nint s) => B(o, s);
-    public static nint SendMessage(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
-    public static double SendMessageDouble(nint o, nint s) => d(o, s);
-    public static nint SendPtr(nint o, nint s) => B(o, s);
-    public static nint SendPtr(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
-    public static nint SendPtr(nint o, nint s, nint a, byte b2) => B(o, s, a, b2);
-    public static nint a(nint o, nint s, nint a) => B(o, s, a);
-    public static nint A(nint o, nint s, nint a) => B(o, s, a);
-    public static nint SendPtrInteger(nint o, nint s, int a) => B(o, s, a);
-    public static nint SendPtrDoubles(nint o, nint s, double r, double g, double b2, double a) => A(o, s, r, g, b2, a);
-    public static void SendVoid(nint o, nint s, nint a) => B(o, s, a);
-    public static void SendVoid(nint o, nint s, nint a, nint b2) => B(o, s, a, b2);
-    public static void SendVoidInteger(nint o, nint s, nint a) => B(o, s, a);
-    public static void SendVoidUInteger(nint o, nint s, nuint a) => A(o, s, a);
-    public static void SendVoidRect(nint o, nint s, RectD a, nuint b2) => A(o, s, a, b2);
-    public static void SendInteger(nint o, nint s, nint a) => B(o, s, a);
-    public static long SendInteger(nint o, nint s) => c(o, s);
-    public static void SendBool(nint o, nint s, byte a) => A(o, s, a);
-    public static byte SendBool(nint o, nint s) => C(o, s);
-    public static RectD SendRect(nint o, nint s) => f(o, s);
-    public static RectD SendRect(nint o, nint s, SizeD a, nuint b2) => A(o, s, a, b2);
+    public static nint GetSelector(string n) => Selector(n);
+    public static nint RegisterSelector(string n) => Selector(n);
+    public static nint SendMessage(nint o, nint s, nint a) => Send(o, s, a);
+    public static nint SendMessage(nint o, nint s) => Send(o, s);
+    public static nint SendMessage(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
+    public static nint SendPtr(nint o, nint s) => Send(o, s);
+    public static nint SendPtr(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
+    public static nint SendPtr(nint o, nint s, nint a, byte b2) => Send(o, s, a, b2);
+    public static nint SendPtrInteger(nint o, nint s, int a) => Send(o, s, a);
+    public static void SendVoid(nint o, nint s, nint a) => Send(o, s, a);
+    public static void SendVoid(nint o, nint s, nint a, nint b2) => Send(o, s, a, b2);
+    public static void SendVoidInteger(nint o, nint s, nint a) => Send(o, s, a);
+    public static void SendInteger(nint o, nint s, nint a) => Send(o, s, a);
+    public static long SendInteger(nint o, nint s) => SendLong(o, s);
     public static RectD SendRectWithRect(nint o, nint s, RectD a) => RectWithRect(o, s, a);
-    public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => A(o, s, a, new PointD(p.X, p.Y), c);
+    public static byte SendPoint(nint o, nint s, nint a, CGPoint p, nint c) => SendBool(o, s, a, new PointD(p.X, p.Y), c);
 
-    public static nint a() => B(b("NSApplication"), B("sharedApplication"));
-    public static nint SharedApplication() => a();
-    public static nint NewObject(string cls) => B(B(b(cls), B("alloc")), B("init"));
+    public static nint SharedApplication() => Send(GetClass("NSApplication"), Selector("sharedApplication"));
+    public static nint NewObject(string cls) => Send(Send(GetClass(cls), Selector("alloc")), Selector("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
-    public static nint A(nint super, string name, nint extra) => AllocateClassPair(super, name, extra);
-    public static void A(nint cls) => RegisterClassPair(cls);
-    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, B(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, B(sel), imp); }
-    public static void A(nint cls, string sel, Delegate imp, string types) => AddMethod(cls, sel, imp, types);
-    public static void Release(nint o) => B(o, B("release"));
-    public static void C(nint o) => Release(o);
-    public static void D(nint o) => Release(o);
-    public static nint Retain(nint o) => B(o, B("retain"));
-    public static nint D(string s) => B(b("NSString"), B("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
-    public static nint CreateString(string s) => D(s);
-    public static string e(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(B(ns, B("UTF8String")));
+    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
+    public static void Release(nint o) => Send(o, Selector("release"));
+    public static nint Retain(nint o) => Send(o, Selector("retain"));
+    public static nint CreateString(string s) => Send(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));
+    public static string ToManagedString(nint ns) => ns == 0 ? null : Marshal.PtrToStringUTF8(Send(ns, Selector("UTF8String")));
     /// <summary>An AppKit string constant such as NSFont (the symbol NSFontAttributeName).</summary>
-    public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? D(name) : Marshal.ReadIntPtr(p); }
-    public static double B() => f(B(b("NSScreen"), B("mainScreen")), B("frame")).Height;
-    public static double GetScreenHeight() => B();
-    public static double MainScreenHeight() => B();
+    public static nint StringConstant(string name) { nint h = dlopen("/System/Library/Frameworks/AppKit.framework/AppKit", 1); nint p = dlsym(h, name + "AttributeName"); return p == 0 ? CreateString(name) : Marshal.ReadIntPtr(p); }
+    public static double MainScreenHeight() => SendRect(Send(GetClass("NSScreen"), Selector("mainScreen")), Selector("frame")).Height;
+    public static double GetScreenHeight() => MainScreenHeight();
 
-    public sealed class ti : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
     public sealed class AutoreleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
     public sealed class AutoReleasePool : IDisposable { readonly nint pool = PoolPush(); public void Dispose() => PoolPop(pool); }
 }
