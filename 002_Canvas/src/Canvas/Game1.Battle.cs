@@ -63,7 +63,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         var height = Math.Min(bodyHeight + messageHeight + footerHeight, viewport.Height - ui.A(24f));
         windowOffset = ClampToViewport(windowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)windowOffset.X, (viewport.Height - height) / 2 + (int)windowOffset.Y, width, height);
         mainBounds = bounds; ui.DrawDefaultPanel(bounds); ui.DragHandle(71, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)), ref windowOffset); cell.X10 = bounds.X + ui.A(14f);
-        var contentWidth = width - ui.A(28f); ui.DrawTextCentered(Localize("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        var contentWidth = width - ui.A(28f); ui.DrawTextCentered(Localize("조이몬 정보"), new Rectangle(bounds.X, bounds.Y + ui.A(9f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
         cell.Height = bounds.Y + ui.A(40f); var portrait = ui.A(52f); DrawItemPreview(new Rectangle(cell.X10, cell.Height, portrait, portrait), petSpriteId, 0);
         var textX = cell.X10 + portrait + ui.A(10f);
         ui.DrawText(nickname2.Length > 0 ? nickname2 : Localize("조이몬"), new Vector2(textX, cell.Height), 17f, Color.White);
@@ -155,7 +155,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         bagBounds = bounds; ui.DrawDefaultPanel(bounds);
         ui.DragHandle(72, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref bagOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.DrawTextCentered(LocalizeFormat("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.fhh);
+        ui.DrawTextCentered(LocalizeFormat("{0}의 가방", nickname2), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 15f, UiRenderer.TextLight);
         var sectionY = bounds.Y + headerHeight;
         var bagX = left + ((innerWidth - ((3 * cellSize) + (2 * gap))) / 2);
         for (var slot = 0; slot < bagCapacity; slot++)
@@ -249,7 +249,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         hatchWindowOffset = ClampToViewport(hatchWindowOffset, width, height, viewport, 12); var bounds = new Rectangle((viewport.Width - width) / 2 + (int)hatchWindowOffset.X, (viewport.Height - height) / 2 + (int)hatchWindowOffset.Y, width, height);
         hatchBounds = bounds; ui.DimScreen(viewport, (byte)130); ui.DrawDefaultPanel(bounds); ui.DragHandle(73, new Rectangle(bounds.X, bounds.Y, width, ui.A(32f)), ref hatchWindowOffset);
         var left = bounds.X + ui.A(14f); var innerWidth = width - ui.A(28f);
-        ui.DrawTextCentered(Localize("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("조이몬 분양"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
         var y = bounds.Y + ui.A(42f); ui.DrawTextCentered(Localize("어느 별에서 온 알을 받을까요?"), new Rectangle(bounds.X, y, width, ui.A(18f)), 12f, new Color(185, 198, 214));
         y += ui.A(24f);
         (int Species, int SpriteId, string Name, string Description)[] choices = [(1, 111, Localize("키유"), Localize("침착하고 착함")), (2, 121, Localize("피유"), Localize("쾌활하고 밝음")), (3, 131, Localize("치유"), Localize("불같고 의리"))];
@@ -260,7 +260,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             ui.RoundRect(card, selected ? UiRenderer.Cyan(60) : UiRenderer.Ink(150), ui.A(6f));
             ui.DrawOutline(card, selected ? UiRenderer.Cyan(255) : UiRenderer.Steel(110), ui.A(1f));
             DrawItemPreview(new Rectangle(card.X + ui.A(4f), card.Y + ui.A(4f), card.Width - ui.A(8f), ui.A(62f)), choices[i].SpriteId, 0);
-            ui.DrawTextCentered(choices[i].Name, new Rectangle(card.X, card.Y + ui.A(70f), card.Width, ui.A(18f)), 13f, UiRenderer.fhh);
+            ui.DrawTextCentered(choices[i].Name, new Rectangle(card.X, card.Y + ui.A(70f), card.Width, ui.A(18f)), 13f, UiRenderer.TextLight);
             ui.DrawTextCentered(choices[i].Description, new Rectangle(card.X, card.Y + ui.A(88f), card.Width, ui.A(16f)), 9.5f, new Color(175, 188, 204));
             if (clickPending && !ui.A() && UiRenderer.Contains(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
         }
@@ -299,7 +299,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // Always centred, with no drag offset.
         var bounds = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(bounds);
-        ui.DrawTextCentered(Localize("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("조이톡2 기록을 찾았어요"), new Rectangle(bounds.X, bounds.Y + ui.A(16f), width, ui.A(26f)), 18f, UiRenderer.TextLight);
         ui.DrawTextCentered(importTitle, new Rectangle(bounds.X, bounds.Y + ui.A(52f), width, ui.A(24f)), 16f, new Color(255, 224, 150));
         ui.DrawTextCentered(importName, new Rectangle(bounds.X, bounds.Y + ui.A(78f), width, ui.A(24f)), 15f, Color.White);
         ui.DrawWrappedTextCentered(Localize("이 칭호를 조이톡3로 가져올까요?\n한 번 정하면 등급은 그때 그대로 남아요."),

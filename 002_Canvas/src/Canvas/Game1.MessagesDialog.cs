@@ -13,7 +13,7 @@ public partial class MainGame
     {
         int width = bounds.Width;
         ui.DrawTextCentered(Localize("쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
-                   19f, UiRenderer.fhh);
+                   19f, UiRenderer.TextLight);
 
         var threads = conversations.GetOnePerPeer();
         int contentX = bounds.X + ui.A(14);
@@ -156,7 +156,7 @@ public partial class MainGame
         var dlg = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
         ui.DrawDefaultPanel(dlg);
         ui.DrawTextCentered(Localize("대화 삭제"), new Rectangle(dlg.X, dlg.Y + ui.A(16), dlg.Width, ui.A(28)),
-                   18f, UiRenderer.fhh);
+                   18f, UiRenderer.TextLight);
         ui.DrawTextCentered(LocalizeFormat("'{0}' 님과의", partnerName),
                    new Rectangle(dlg.X, dlg.Y + ui.A(58), dlg.Width, ui.A(24)),
                    15f, Color.White);
@@ -235,7 +235,7 @@ public partial class MainGame
             return;
         }
         ui.DrawTextCentered(selectedPeerName, new Rectangle(bounds.X + ui.A(64), bounds.Y + ui.A(12), width - ui.A(128), ui.A(26)),
-                   18f, UiRenderer.fhh);
+                   18f, UiRenderer.TextLight);
 
         int contentX = bounds.X + ui.A(14), contentW = width - ui.A(28);
         int listTop = bounds.Y + ui.A(48), buttonH = ui.A(44);
@@ -360,7 +360,7 @@ public partial class MainGame
     {
         int width = bounds.Width;
         ui.DrawTextCentered(Localize("새 쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
-                   19f, UiRenderer.fhh);
+                   19f, UiRenderer.TextLight);
 
         int contentX = bounds.X + ui.A(18), contentW = width - ui.A(36);
         int y = bounds.Y + ui.A(50);

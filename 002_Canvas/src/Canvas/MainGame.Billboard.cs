@@ -25,7 +25,7 @@ public partial class MainGame : Game
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);

@@ -210,7 +210,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int dh = ui.A(184);
         Rectangle dialog = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
         ui.DrawDefaultPanel(dialog);
-        ui.DrawTextCentered(Localize("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.fhh);
+        ui.DrawTextCentered(Localize("로그아웃"), new Rectangle(dialog.X, dialog.Y + ui.A(16), dw, ui.A(26)), 18f, UiKit.TextLight);
 
         bool warnGuest = IsGuestAccount();
         string msg = warnGuest
@@ -355,7 +355,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int left = dialog.X + ui.A(16);
         int inner = dw - ui.A(32);
         int y = dialog.Y + ui.A(14);
-        ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.fhh);
+        ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.TextLight);
         y += ui.A(28);
 
         ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
@@ -523,7 +523,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
 
         ui.DrawDefaultPanel(panel);
-        ui.DrawTextCentered(st.Session.Tooltip, new Rectangle(x0, y0 + gap, w, dh), 13f, UiKit.fhh);
+        ui.DrawTextCentered(st.Session.Tooltip, new Rectangle(x0, y0 + gap, w, dh), 13f, UiKit.TextLight);
         int bx = x0 + gap, btnW = w - gap * 2;
         int by = y0 + gap + dh;
         if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("줍기"), 15f))
@@ -603,7 +603,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int pad = ui.A(8), rowH = ui.A(46);
 
         Rectangle countBar = new Rectangle(bounds.X, bounds.Y + ui.A(6), bounds.Width, ui.A(22));
-        ui.DrawTextCentered(LocalizeFormat("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.fhh);
+        ui.DrawTextCentered(LocalizeFormat("이 맵 좌판 {0}", new object[] { badges.Count }), countBar, 14f, UiKit.TextLight);
 
         int bsrh = ui.A(32);
         Rectangle searchBtn = new Rectangle(bounds.X + pad, bounds.Bottom - bsrh - ui.A(8), bounds.Width - pad * 2, bsrh);

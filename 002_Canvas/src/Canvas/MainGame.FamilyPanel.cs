@@ -230,7 +230,7 @@ namespace Canvas
 
 		private void DrawTermsDialog(Rectangle bounds, int left, int top, int width, int buttonHeight)
 		{
-			ui.DrawTextCentered(Localize("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("이용약관 동의"), new Rectangle(left, top, width, ui.A(22f)), 15f, UiRenderer.TextLight);
 			top += ui.A(28f);
 			string text = Localize("조이톡은 여러 사람이 함께 쓰는 공간이에요. 계속하려면 아래 약관에 동의해 주세요.\n\n• 욕설·혐오·성적 표현 등 불쾌한 콘텐츠와 괴롭힘은 허용하지 않아요.\n• 신고된 콘텐츠는 24시간 안에 검토해 삭제하고, 위반한 이용자는 이용을 제한하거나 퇴출해요.\n• 상대 프로필의 [신고하기]·[차단]으로 누구든 신고하고 차단할 수 있어요.");
 			// Leaves room for two button rows plus the 12, 8 and 12 gaps below the text.
@@ -301,7 +301,7 @@ namespace Canvas
 			this.TryDragPanel("family", 65, new Rectangle(block.X, block.Y, width, ui.A(34f)));
 			cursor.Start = block.X + ui.A(16f);
 			int contentWidth = width - ui.A(32f);
-			ui.DrawTextCentered(Localize("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("가족"), new Rectangle(block.X, block.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
 			// While a confirmation is pending, every panel action below is gated on
 			// !cursor.Enabled. ui.b is still evaluated first, but its result is ignored until the
 			// dialog is resolved.

@@ -491,7 +491,7 @@ namespace Canvas
 				Rectangle rectangle2 = GetButtonBounds("voice", layout.GetVoice(), s);
 				if (flag && micTransmitOff)
 				{
-					ui.Line(new Vector2((float)rectangle2.X + (float)rectangle2.Width * 0.25f, (float)rectangle2.Bottom - (float)rectangle2.Height * 0.25f), new Vector2((float)rectangle2.Right - (float)rectangle2.Width * 0.25f, (float)rectangle2.Y + (float)rectangle2.Height * 0.25f), MathF.Max(1.5f, 2f * s), UiRenderer.fhc);
+					ui.Line(new Vector2((float)rectangle2.X + (float)rectangle2.Width * 0.25f, (float)rectangle2.Bottom - (float)rectangle2.Height * 0.25f), new Vector2((float)rectangle2.Right - (float)rectangle2.Width * 0.25f, (float)rectangle2.Y + (float)rectangle2.Height * 0.25f), MathF.Max(1.5f, 2f * s), UiRenderer.AccentOrange);
 				}
 				if (hovered2)
 				{
@@ -562,7 +562,7 @@ namespace Canvas
 				int num12 = Math.Clamp(rect.X + (rect.Width - num10) / 2, (int)(4f * s), viewport.Width - num10 - (int)(4f * s));
 				Rectangle rectangle3 = new Rectangle(num12, rect.Y - num11 - (int)(6f * s), num10, num11);
 				ui.RoundRect(rectangle3, UiRenderer.Premul(20, 14, 10, 235), ui.A(6f));
-				spriteBatch.DrawString(spriteFontBase, text, new Vector2((float)rectangle3.X + 7f * s, (float)rectangle3.Y + 4f * s), UiRenderer.fhd);
+				spriteBatch.DrawString(spriteFontBase, text, new Vector2((float)rectangle3.X + 7f * s, (float)rectangle3.Y + 4f * s), UiRenderer.AccentHover);
 			}
 		}
 
@@ -570,7 +570,7 @@ namespace Canvas
 		{
 			hovered = isPointerDown && UiRenderer.Contains(d, pointerPosition);
 			hoverProgress.TryGetValue(key, out var value);
-			Color color = (active ? UiRenderer.fhd : Color.Lerp(UiRenderer.fhe, UiRenderer.fhf, value));
+			Color color = (active ? UiRenderer.AccentHover : Color.Lerp(UiRenderer.TextDim, UiRenderer.HighlightLine, value));
 			Rectangle rect = GetButtonBounds(key, d, s);
 			ui.DrawVectorIcon(key, rect, color, 0.66f);
 		}
@@ -594,8 +594,8 @@ namespace Canvas
 			}
 			Color[] array2 = new Color[256];
 			Color transparent = Color.Transparent;
-			Color fhc = UiRenderer.fhc;
-			Color fhd = UiRenderer.fhd;
+			Color fhc = UiRenderer.AccentOrange;
+			Color fhd = UiRenderer.AccentHover;
 			for (int j = 0; j < 256; j++)
 			{
 				// The sheen is transparent at both ends, rises through fhc and peaks at fhd in the

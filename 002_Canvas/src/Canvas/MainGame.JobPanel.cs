@@ -58,7 +58,7 @@ public partial class MainGame : Game
             Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
             ui.DrawDefaultPanel(panel);
             TryDragPanel("job", 56, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(26f) + layout.Scale(124)));
-            ui.DrawTextCentered(Localize("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("직업"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(22f)), 16f, UiRenderer.TextLight);
             int left = panel.X;
             int top = panel.Y + ui.A(26f);
             // When id 9 is selected and HasBlockingEffect() holds, the panel shows refining, with
@@ -327,7 +327,7 @@ public partial class MainGame : Game
             ui.DrawDefaultPanel(panel);
             TryDragPanel("stallmanage", 58, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
             int left = panel.X + ui.A(16f), width = panelWidth - ui.A(32f), y = panel.Y + ui.A(40f);
-            ui.DrawTextCentered(Localize("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("좌판") + $" {stallOffers.Count}/{maxStallSlots}", new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.TextLight);
             if (stallOffers.Count == 0) y += rowHeight;
             foreach ((long itemId, long price, int _) in stallOffers.ToArray())
             {
@@ -384,7 +384,7 @@ public partial class MainGame : Game
             int contentLeft = panel.X + ui.A(16f);
             int contentWidth = panelWidth - ui.A(32f);
             JobEntry job = jobs.FirstOrDefault((JobEntry q) => q.strength == currentJobId);
-            ui.DrawTextCentered(cookingMode ? Localize("마법요리") : ((job != null) ? Localize(job.description) : Localize("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(cookingMode ? Localize("마법요리") : ((job != null) ? Localize(job.description) : Localize("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.TextLight);
             // Cooking always allows 5 materials. Otherwise the cap is 3, plus one each at stamina
             // 2 and 3.
             row.dzd = (cookingMode ? 5 : (3 + ((job != null && job.stamina >= 2) ? 1 : 0) + ((job != null && job.stamina >= 3) ? 1 : 0)));

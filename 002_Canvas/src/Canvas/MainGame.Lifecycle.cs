@@ -724,7 +724,7 @@ public partial class MainGame : Game
         TryDragPanel("resell", 59, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
         int left = panel.X + ui.A(16f);
         int contentWidth = panelWidth - ui.A(32f);
-        ui.DrawTextCentered(Localize("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("고물상 — 되팔기"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.TextLight);
         int top = panel.Y + ui.A(40f);
         int gridTop = top;
         int sellLeft = (sideBySide ? left : (left + (contentWidth - gridWidth) / 2));

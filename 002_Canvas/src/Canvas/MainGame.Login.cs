@@ -789,7 +789,7 @@ public partial class MainGame : Game
         }
         else if (cxw.Length > 0)
         {
-            ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
             ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
@@ -806,7 +806,7 @@ public partial class MainGame : Game
         }
         else if (cyi)
         {
-            ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             ui.DrawWrappedText(LocalizeFormat("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             num7 += ui.A(44f);
@@ -827,7 +827,7 @@ public partial class MainGame : Game
         else
         {
             num7 += ui.A(4f);
-            ui.DrawTextCentered(Localize("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.TextLight);
             num7 += ui.A(32f);
             num7 = DrawTextInput(titleInput, ref isPanelOpen2, StopDragging, x, num7, num6, Localize("이메일 또는 아이디"), false, Placement.Default);
             num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, Localize("비밀번호"), true, Placement.Default);

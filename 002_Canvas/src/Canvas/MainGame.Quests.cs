@@ -64,7 +64,7 @@ public partial class MainGame : Game
 		TryDragPanel("nameshop", 96, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)));
 		int left = bounds.X + ui.A(12f);
 		int contentWidth = width - ui.A(24f);
-		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.fhh);
+		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.TextLight);
 		int top = bounds.Y + ui.A(38f);
 		// A decoration counts only when it has a name and has not yet expired.
 		bool hasDecoration = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
@@ -404,7 +404,7 @@ public partial class MainGame : Game
 		int height = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
 		Rectangle rectangle = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DrawDefaultPanel(rectangle);
-		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
 		ui.DrawTextCentered(Localize("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
 		int left = rectangle.X + ui.A(14f);
 		int contentWidth = width - ui.A(28f);

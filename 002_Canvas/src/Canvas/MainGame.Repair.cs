@@ -41,7 +41,7 @@ namespace Canvas {
 			var panel = new Rectangle((int)origin.X, (int)origin.Y, panelWidth, panelHeight);
 			ui.DrawDefaultPanel(panel);
 			TryDragPanel("recolor", 60, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-			ui.DrawTextCentered(Localize("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.TextLight);
 			int gridX = panel.X + padding, gridY = panel.Y + headerHeight;
 			var grid = new Rectangle(gridX, gridY, gridWidth, gridHeight);
 			ui.ScrollArea(60000, grid, (float)contentHeight, ref scrollOffset7);

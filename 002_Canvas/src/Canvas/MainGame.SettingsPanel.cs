@@ -225,7 +225,7 @@ public partial class MainGame : Game
         drawing.Bounds = new Rectangle((vp.Width - drawing.X11) / 2, (vp.Height - panelH) / 2, drawing.X11, panelH);
 
         ui.DrawDefaultPanel(drawing.Bounds);
-        ui.DrawTextCentered(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Sc(14f), drawing.X11, ui.Sc(30f)), 20f, UiRenderer.flf);
+        ui.DrawTextCentered(nickname, new Rectangle(drawing.Bounds.X, drawing.Bounds.Y + ui.Sc(14f), drawing.X11, ui.Sc(30f)), 20f, UiRenderer.TextLight);
 
         // Width and Height hold x positions here, and Width is the x of the family lines below.
         drawing.Width = drawing.Bounds.X + ui.Sc(22f);
@@ -314,7 +314,7 @@ public partial class MainGame : Game
         int panelW = ui.Sc(280f), panelH = ui.Sc(180f);
         var rect = new Rectangle((vp.Width - panelW) / 2, (vp.Height - panelH) / 2, panelW, panelH);
         ui.DrawDefaultPanel(rect);
-        ui.DrawTextCentered(title, new Rectangle(rect.X, rect.Y + ui.Sc(26f), panelW, ui.Sc(30f)), 20f, UiRenderer.flf);
+        ui.DrawTextCentered(title, new Rectangle(rect.X, rect.Y + ui.Sc(26f), panelW, ui.Sc(30f)), 20f, UiRenderer.TextLight);
         ui.DrawTextCentered(Localize("준비 중입니다"), new Rectangle(rect.X, rect.Y + ui.Sc(74f), panelW, ui.Sc(26f)), 15f, new Color(185, 198, 214));
         int buttonH = ui.Sc(44f);
         int pad = rect.X + ui.Sc(20f);

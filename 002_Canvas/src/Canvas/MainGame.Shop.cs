@@ -786,7 +786,7 @@ namespace Canvas {
 		}
 		ui.DrawDefaultPanel(panel);
 		TryDragPanel("shopAdmin", 66, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.DrawTextCentered(LocalizeFormat("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
+		ui.DrawTextCentered(LocalizeFormat("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.TextLight);
 		Rectangle list = new Rectangle(left, panel.Y + headerHeight, contentWidth, listHeight);
 		// Kept at 1 or more so the scroll range is never computed from zero content.
 		int contentHeight = Math.Max(1, count * rowHeight);
@@ -955,7 +955,7 @@ namespace Canvas {
 			clickPending = false;
 		}
 		ui.DrawDefaultPanel(dialog);
-		ui.DrawTextCentered(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
+		ui.DrawTextCentered(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.TextLight);
 		string[] values = new string[3] { addItemDefId, addPrice, addDays };
 		for (int j = 0; j < 3; j++)
 		{

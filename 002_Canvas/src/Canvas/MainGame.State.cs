@@ -445,7 +445,7 @@ public partial class MainGame : Game {
         ui.DrawDefaultPanel(panel);
         var left = panel.X + ui.A(14f);
         var contentWidth = panelWidth - ui.A(28f);
-        ui.DrawTextCentered(Localize("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("직업 소개소"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, UiRenderer.TextLight);
         var top = panel.Y + ui.A(42f);
         var tabWidth = (contentWidth - ui.A(16f)) / 3;
         for (var tier = 1; tier <= 3; tier++) {

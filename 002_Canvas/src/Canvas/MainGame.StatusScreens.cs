@@ -73,7 +73,7 @@ namespace Canvas
                 // mode.
                 TryDragPanel("colorPicker", 71, new Rectangle(rectangle.X, rectangle.Y, width, ui.A(40f)));
             }
-            ui.DrawTextCentered(dialogTitle, new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(26f)), 17f, UiRenderer.fhh);
+            ui.DrawTextCentered(dialogTitle, new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
             int pickerTop = rectangle.Y + ui.A(46f);
             int pickerHeight = height - ui.A(46f) - ui.A(112f) - GetExtraControlsHeight();
             Rectangle pickerRect = new Rectangle(left, pickerTop, innerWidth, Math.Max(ui.A(80f), pickerHeight));

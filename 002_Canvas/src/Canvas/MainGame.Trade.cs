@@ -29,7 +29,7 @@ public partial class MainGame : Game
         int height = Math.Min(ui.A(494f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(panel);
-        ui.DrawTextCentered(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
         ui.DrawTextCentered(TargetName, new Rectangle(panel.X + ui.A(18f), panel.Y + ui.A(44f), width - ui.A(36f), ui.A(24f)), 13f, new Color(184, 202, 214));
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
@@ -95,7 +95,7 @@ public partial class MainGame : Game
         int height = Math.Min(ui.A(250f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(panel);
-        ui.DrawTextCentered(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
         int y = panel.Y + ui.A(62f);
@@ -191,7 +191,7 @@ public partial class MainGame : Game
         int titleHeight = (layout.IsActive ? ui.A(38f) : ui.A(44f));
         Rectangle titleBar = new Rectangle(panel.X, panel.Y, panelWidth, titleHeight);
         TryDragPanel("trade", 42, titleBar);
-        ui.DrawTextCentered(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.TextLight);
         bool detailOpen = SelectedItem != null;
         // While the item popup or amount entry is open, this flag blocks the cancel and confirm
         // actions and grid hovering.

@@ -529,7 +529,7 @@ public partial class MainGame : Game
         TryDragPanel("club", 63, new Rectangle(rectangle.X, rectangle.Y, width, ui.A(34f)));
         int num = rectangle.X + ui.A(16f);
         int num2 = width - ui.A(32f);
-        ui.A(Localize("동아리"), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.flf);
+        ui.A(Localize("동아리"), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
         int num3 = rectangle.Y + ui.A(42f);
         DrawColorPickerPanel(new Rectangle(num, num3, num2, ui.A(30f)), Localize("동아리 이름 입력"));
         num3 += ui.A(36f);
@@ -655,7 +655,7 @@ public partial class MainGame : Game
 		TryDragPanel("clubManager", 64, new Rectangle(rectangle.X, rectangle.Y, num2, ui.A(34f)));
 		int num4 = rectangle.X + ui.A(14f);
 		int num5 = num2 - ui.A(28f);
-		ui.A(LocalizeFormat("{0} — 동아리 관리", managedClubName), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), num2, ui.A(26f)), 14f, UiRenderer.flf);
+		ui.A(LocalizeFormat("{0} — 동아리 관리", managedClubName), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), num2, ui.A(26f)), 14f, UiRenderer.TextLight);
 		int num6 = rectangle.Y + ui.A(42f);
 		ui.A(Localize("부매니저"), new Vector2(num4, num6), 12f, new Color(150, 230, 130));
 		num6 += ui.A(18f);

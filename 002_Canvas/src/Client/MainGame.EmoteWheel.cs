@@ -195,7 +195,7 @@ public partial class MainGame : Game
         int panelHeight = Math.Min(ui.A(430f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
         ui.f(panel);
-        ui.A(dop("번쩍번쩍 세제"), new Rectangle(panel.X, panel.Y + ui.A(14f), panelWidth, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("번쩍번쩍 세제"), new Rectangle(panel.X, panel.Y + ui.A(14f), panelWidth, ui.A(28f)), 19f, UiRenderer.TextLight);
         int contentX = panel.X + ui.A(16f);
         int contentWidth = panelWidth - ui.A(32f);
         ui.B(dop("옷 한 벌의 내구도를 최대치의 1/3 만큼 회복하고 수선 횟수가 1회 늘어요.\n쓸 때마다 그 옷의 최대 내구도는 1/3 씩 줄어들어요."), new Rectangle(contentX, panel.Y + ui.A(46f), contentWidth, ui.A(40f)), 12f, new Color(190, 202, 218));

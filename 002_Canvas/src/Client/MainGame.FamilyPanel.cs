@@ -242,7 +242,7 @@ public partial class MainGame : Game
 
 	private void DrawTermsPanel(Rectangle panel, int x, int y, int width, int buttonHeight)
 	{
-		ui.A(dop("이용약관 동의"), new Rectangle(x, y, width, ui.A(22f)), 15f, UiRenderer.flf);
+		ui.A(dop("이용약관 동의"), new Rectangle(x, y, width, ui.A(22f)), 15f, UiRenderer.TextLight);
 		y += ui.A(28f);
 		string intro = dop("조이톡은 여러 사람이 함께 쓰는 공간이에요. 계속하려면 아래 약관에 동의해 주세요.\n\n• 욕설·혐오·성적 표현 등 불쾌한 콘텐츠와 괴롭힘은 허용하지 않아요.\n• 신고된 콘텐츠는 24시간 안에 검토해 삭제하고, 위반한 이용자는 이용을 제한하거나 퇴출해요.\n• 상대 프로필의 [신고하기]·[차단]으로 누구든 신고하고 차단할 수 있어요.");
 		// The text area leaves room for two button rows, with gaps of 12, 8 and 12 scaled units.
@@ -312,7 +312,7 @@ public partial class MainGame : Game
 		TryDragPanel("family", 65, new Rectangle(window.X, window.Y, width, ui.A(34f)));
 		cursor.Page = window.X + ui.A(16f);
 		int contentWidth = width - ui.A(32f);
-		ui.A(dop("가족"), new Rectangle(window.X, window.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.flf);
+		ui.A(dop("가족"), new Rectangle(window.X, window.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
 		// While a confirmation dialog is pending, every button below is still drawn, but its click
 		// is ignored through `!cursor.Loaded`.
 		cursor.Loaded = pendingAction != 0;

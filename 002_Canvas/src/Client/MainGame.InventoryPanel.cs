@@ -169,7 +169,7 @@ namespace Client
             // the panel.
             Rectangle dragArea = new Rectangle(panel.X, panel.Y, panel.Width - toggleWidth, headerHeight);
             TryDragPanel("item", 31, dragArea);
-            ui.A(Format("아이템   {0}/{1}", inventory.B(), slotTotal), new Rectangle(panel.X, panel.Y + ui.A(12f), panel.Width, ui.A(28f)), 19f, UiRenderer.flf);
+            ui.A(Format("아이템   {0}/{1}", inventory.B(), slotTotal), new Rectangle(panel.X, panel.Y + ui.A(12f), panel.Width, ui.A(28f)), 19f, UiRenderer.TextLight);
             RefreshSlotCache();
             selectedItem2 = null;
             int gridX = panel.X + padding;
@@ -300,7 +300,7 @@ namespace Client
             int height = ui.A(76f) + rowHeight * languages.Length + rowGap * (languages.Length - 1) + ui.A(26f) + closeHeight + ui.A(14f);
             Rectangle dialog = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.f(dialog);
-            ui.A("Language", new Rectangle(dialog.X, dialog.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.flf);
+            ui.A("Language", new Rectangle(dialog.X, dialog.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
             int left = dialog.X + ui.A(18f);
             int innerWidth = width - ui.A(36f);
             int y = dialog.Y + ui.A(60f);
@@ -352,7 +352,7 @@ namespace Client
             ui.f(panel);
             int languageButtonWidth = iconSize;
             this.TryDragPanel("settings", 32, new Rectangle(panel.X, panel.Y, panel.Width - languageButtonWidth - ui.A(12f), ui.A(46f)));
-            ui.A(isLabMode ? Translate("연구소") : isAccountPending ? Translate("고급설정") : Translate("설정"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(30f)), 19f, UiRenderer.flf);
+            ui.A(isLabMode ? Translate("연구소") : isAccountPending ? Translate("고급설정") : Translate("설정"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(30f)), 19f, UiRenderer.TextLight);
             this.DrawLanguageButton(new Rectangle(panel.Right - languageButtonWidth - ui.A(10f), panel.Y + ui.A(10f), languageButtonWidth, ui.A(28f)));
             int left = panel.X + ui.A(20f);
             int contentWidth = panel.Width - ui.A(40f);
@@ -442,7 +442,7 @@ namespace Client
                 BeginTextEntry();
             }
             y += rowHeight;
-            ui.A(Translate("게임물 이용등급"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.flf);
+            ui.A(Translate("게임물 이용등급"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.TextLight);
             y += headerHeight;
             ui.A("12세이용가 · 내용정보: 선정성", new Vector2(left, y), 12.5f, new Color(185, 198, 214));
             y += lineHeight;
@@ -455,7 +455,7 @@ namespace Client
                 ResetCountdown();
             }
             y += buttonHeight + ui.A(10f);
-            ui.A(Translate("고객센터"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.flf);
+            ui.A(Translate("고객센터"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.TextLight);
             y += headerHeight;
             ui.A(Translate("운영사 · 대표 홍길동"), new Vector2(left, y), 12.5f, new Color(185, 198, 214));
             y += lineHeight;
@@ -470,7 +470,7 @@ namespace Client
                 OpenUrl("tel:00000000000");
             }
             y += buttonHeight + ui.A(10f);
-            ui.A(Translate("약관 및 정책"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.flf);
+            ui.A(Translate("약관 및 정책"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.TextLight);
             y += headerHeight;
             (string, string)[] linkArray = links;
             for (int i = 0; i < linkArray.Length; i++)
@@ -484,7 +484,7 @@ namespace Client
                 }
                 y += buttonHeight + ui.A(6f);
             }
-            ui.A(Translate("계정"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.flf);
+            ui.A(Translate("계정"), new Vector2(left, y + ui.A(8f)), 14f, UiRenderer.TextLight);
             y += headerHeight;
             // Because && short-circuits, the register button is not drawn at all once the account
             // is linked. The y step is separate so 2 or 3 buttons match the height formula.

@@ -309,7 +309,7 @@ public partial class MainGame : Game {
       int num2 = ui.A(232f);
       Rectangle rectangle = new Rectangle((viewport.Width - num) / 2, (viewport.Height - num2) / 2, num, num2);
       ui.f(rectangle);
-      ui.A(item.exw ? dop("아이템 잠금 풀기") : dop("아이템 잠금"), new Rectangle(rectangle.X, rectangle.Y + ui.A(14f), num, ui.A(28f)), 19f, UiRenderer.flf);
+      ui.A(item.exw ? dop("아이템 잠금 풀기") : dop("아이템 잠금"), new Rectangle(rectangle.X, rectangle.Y + ui.A(14f), num, ui.A(28f)), 19f, UiRenderer.TextLight);
       int num3 = rectangle.X + ui.A(16f);
       int num4 = num - ui.A(32f);
       Rectangle rectangle2 = new Rectangle(num3, rectangle.Y + ui.A(52f), ui.A(44f), ui.A(44f));
@@ -419,7 +419,7 @@ public partial class MainGame : Game {
       int num2 = ui.A(180f);
       Rectangle rectangle = new Rectangle((viewport.Width - num) / 2, (viewport.Height - num2) / 2, num, num2);
       ui.f(rectangle);
-      ui.A(dop("맵에 놓기"), new Rectangle(rectangle.X, rectangle.Y + ui.A(16f), rectangle.Width, ui.A(28f)), 18f, UiRenderer.flf);
+      ui.A(dop("맵에 놓기"), new Rectangle(rectangle.X, rectangle.Y + ui.A(16f), rectangle.Width, ui.A(28f)), 18f, UiRenderer.TextLight);
       ui.A(A("'{0}'을(를) 맵에 놓으시겠습니까?", i.exn), new Rectangle(rectangle.X, rectangle.Y + ui.A(60f), rectangle.Width, ui.A(26f)), 15f, Color.White);
       int num3 = rectangle.X + ui.A(16f);
       int num4 = rectangle.Width - ui.A(32f);

@@ -44,7 +44,7 @@ public partial class MainGame : Game
 		return;
 	}
 	ui.f(panel);
-	ui.A(session.Model.eze,new Rectangle(left,top+gap,width,titleHeight),13f,UiRenderer.flf);
+	ui.A(session.Model.eze,new Rectangle(left,top+gap,width,titleHeight),13f,UiRenderer.TextLight);
 	int buttonX=left+gap;
 	int buttonY=top+gap+titleHeight;
 	int buttonWidth=width-gap*2;
@@ -130,7 +130,7 @@ private void DrawStallList(Rectangle bounds,float viewWidth,float viewHeight){
 	int padding=ui.A(8f);
 	int rowHeight=ui.A(46f);
 	Rectangle header=new Rectangle(bounds.X,bounds.Y+ui.A(6f),bounds.Width,ui.A(22f));
-	ui.A(A("이 맵 좌판 {0}",SpawnPoints.Count),header,14f,UiRenderer.flf);
+	ui.A(A("이 맵 좌판 {0}",SpawnPoints.Count),header,14f,UiRenderer.TextLight);
 	int buttonHeight=ui.A(32f);
 	Rectangle searchButton=new Rectangle(bounds.X+padding,bounds.Bottom-buttonHeight-ui.A(8f),bounds.Width-padding*2,buttonHeight);
 	if(ui.b(searchButton,dop("물품 검색"),13f)){
@@ -532,7 +532,7 @@ private void DrawMapWindow(Viewport viewport){
 	Rectangle window=new Rectangle((viewport.Width-width)/2,(viewport.Height-height)/2,width,height);
 	viewArea=window;
 	ui.f(window);
-	ui.A(dop("지도"),new Rectangle(window.X,window.Y+ui.A(18f),width,ui.A(28f)),19f,UiRenderer.flf);
+	ui.A(dop("지도"),new Rectangle(window.X,window.Y+ui.A(18f),width,ui.A(28f)),19f,UiRenderer.TextLight);
 	ui.A(MapUnavailable?dop("이 지역에서는 지도를 볼 수 없어요"):dop("지도 정보 불러오는 중…"),new Rectangle(window.X,window.Y+ui.A(58f),width,ui.A(24f)),14f,new Color(185,198,214));
 	int buttonHeight=ui.A(42f);
 	if(ui.b(new Rectangle(window.X+ui.A(20f),window.Bottom-buttonHeight-ui.A(16f),width-ui.A(40f),buttonHeight),dop("닫기"),15f))screen=ScreenState.GroupAPrimary;

@@ -37,7 +37,7 @@ public partial class MainGame : Game
         var height = ui.A(262f);
         var panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.f(panel);
-        ui.A(dop("구매 수량"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(28f)), 18f, UiRenderer.flf);
+        ui.A(dop("구매 수량"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(28f)), 18f, UiRenderer.TextLight);
         ui.A(item.Name, new Rectangle(panel.X, panel.Y + ui.A(48f), panel.Width, ui.A(24f)), 14f, new Color(200, 214, 232));
         var rowY = panel.Y + ui.A(82f);
         var rowHeight = ui.A(40f);
@@ -251,7 +251,7 @@ public partial class MainGame : Game
         filter.term = logField.fig.Trim();
         // An empty term shows PlayerRecords itself rather than a filtered copy.
         var visible = filter.term.Length == 0 ? PlayerRecords : PlayerRecords.FindAll(new Predicate<ListingEntry>(filter.Matches));
-        ui.A(filter.term.Length == 0 ? A("이 맵 좌판 물품 {0}", PlayerRecords.Count) : A("이 맵 좌판 물품 {0}/{1}", visible.Count, PlayerRecords.Count), new Rectangle(panel.X, panel.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.flf);
+        ui.A(filter.term.Length == 0 ? A("이 맵 좌판 물품 {0}", PlayerRecords.Count) : A("이 맵 좌판 물품 {0}/{1}", visible.Count, PlayerRecords.Count), new Rectangle(panel.X, panel.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.TextLight);
         var y = panel.Y + ui.A(38f);
         var sortHeight = ui.A(28f);
         var halfWidth = (innerWidth - ui.A(8f)) / 2;

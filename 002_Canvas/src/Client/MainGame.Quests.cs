@@ -36,7 +36,7 @@ public partial class MainGame : Game
         TryDragPanel("nameshop", 96, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
         int left = panel.X + ui.A(12f);
         int contentWidth = panelWidth - ui.A(24f);
-        ui.A(dop("닉네임 꾸밈"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(24f)), 16f, UiRenderer.flf);
+        ui.A(dop("닉네임 꾸밈"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(24f)), 16f, UiRenderer.TextLight);
         int y = panel.Y + ui.A(38f);
         // An equipped decoration counts only while its expiry is still ahead. After that it is
         // treated as none.
@@ -378,7 +378,7 @@ public partial class MainGame : Game
         int panelHeight = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
         ui.f(panel);
-        ui.A(dop("새내기 과제"), new Rectangle(panel.X, panel.Y + ui.A(12f), panelWidth, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("새내기 과제"), new Rectangle(panel.X, panel.Y + ui.A(12f), panelWidth, ui.A(28f)), 19f, UiRenderer.TextLight);
         ui.A(dop("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(panel.X, panel.Y + ui.A(40f), panelWidth, ui.A(18f)), 11f, new Color(170, 182, 198));
         int left = panel.X + ui.A(14f);
         int contentWidth = panelWidth - ui.A(28f);

@@ -140,7 +140,7 @@ public partial class MainGame : Game
         int ck = Math.Min(ui.A(494f), ej.Height - ui.A(18f));
         var eh = new Rectangle((ej.Width - cf) / 2, (ej.Height - ck) / 2, cf, ck);
         ui.f(eh);
-        ui.A(dop("신고하기"), new Rectangle(eh.X, eh.Y + ui.A(16f), cf, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("신고하기"), new Rectangle(eh.X, eh.Y + ui.A(16f), cf, ui.A(28f)), 19f, UiRenderer.TextLight);
         ui.A(reportedName, new Rectangle(eh.X + ui.A(18f), eh.Y + ui.A(44f), cf - ui.A(36f), ui.A(24f)), 13f, new Color(184, 202, 214));
         int cl = eh.X + ui.A(18f);
         int px = cf - ui.A(36f);
@@ -185,7 +185,7 @@ public partial class MainGame : Game
         int ck = Math.Min(ui.A(250f), ej.Height - ui.A(18f));
         var eh = new Rectangle((ej.Width - cf) / 2, (ej.Height - ck) / 2, cf, ck);
         ui.f(eh);
-        ui.A(dop("신고 접수 확인"), new Rectangle(eh.X, eh.Y + ui.A(18f), cf, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("신고 접수 확인"), new Rectangle(eh.X, eh.Y + ui.A(18f), cf, ui.A(28f)), 19f, UiRenderer.TextLight);
         int dl = eh.X + ui.A(18f);
         int em = cf - ui.A(36f);
         int ep = eh.Y + ui.A(62f);
@@ -262,7 +262,7 @@ public partial class MainGame : Game
         int vw = lw.Enabled ? ui.A(38f) : ui.A(44f);
         Rectangle fj = new(ei.X, ei.Y, py, vw);
         TryDragPanel("trade", 42, fj);
-        ui.A(A("교환  ·  {0}", ck.fhf), new Rectangle(ei.X, ei.Y + ui.A(lw.Enabled ? 8f : 11f), py, ui.A(26f)), lw.Enabled ? 16f : 18f, UiRenderer.flf);
+        ui.A(A("교환  ·  {0}", ck.fhf), new Rectangle(ei.X, ei.Y + ui.A(lw.Enabled ? 8f : 11f), py, ui.A(26f)), lw.Enabled ? 16f : 18f, UiRenderer.TextLight);
 
         bool gk = selectedItem != null;
         lw.Active = gk || cameraFrozen;

@@ -280,7 +280,7 @@ public partial class MainGame : global::Microsoft.Xna.Framework.Game
 			int panelHeight = ui.A(58f) + row.Column * 6 + familyHeight + ui.A(70f) + ui.A(52f);
 			row.Bounds = new Rectangle((viewport.Width - row.Row) / 2, (viewport.Height - panelHeight) / 2, row.Row, panelHeight);
 			ui.f(row.Bounds);
-			ui.A(playerName, new Rectangle(row.Bounds.X, row.Bounds.Y + ui.A(14f), row.Row, ui.A(30f)), 20f, UiRenderer.flf);
+			ui.A(playerName, new Rectangle(row.Bounds.X, row.Bounds.Y + ui.A(14f), row.Row, ui.A(30f)), 20f, UiRenderer.TextLight);
 			row.Width = row.Bounds.X + ui.A(22f);
 			row.Height = row.Bounds.X + ui.A(112f);
 			row.Count = row.Bounds.Y + ui.A(58f);
@@ -358,7 +358,7 @@ public partial class MainGame : global::Microsoft.Xna.Framework.Game
 			int panelHeight = ui.A(180f);
 			Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
 			ui.f(panel);
-			ui.A(title, new Rectangle(panel.X, panel.Y + ui.A(26f), panelWidth, ui.A(30f)), 20f, UiRenderer.flf);
+			ui.A(title, new Rectangle(panel.X, panel.Y + ui.A(26f), panelWidth, ui.A(30f)), 20f, UiRenderer.TextLight);
 			ui.A(Localize("준비 중입니다"), new Rectangle(panel.X, panel.Y + ui.A(74f), panelWidth, ui.A(26f)), 15f, new Color(185, 198, 214));
 			int buttonHeight = ui.A(44f);
 			int buttonLeft = panel.X + ui.A(20f);

@@ -75,7 +75,7 @@ public partial class MainGame : Game
 		ui.f(panel);
 		// Only the header strip acts as the drag handle.
 		TryDragPanel("shop", 51, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.A((shopTitle.Length > 0) ? shopTitle : dop("상점"), new Rectangle(panel.X, panel.Y + ui.A(12f), isWide ? (padding + gridWidth + ui.A(10f) + detailWidth + padding) : (padding + gridWidth + padding), ui.A(28f)), 19f, UiRenderer.flf);
+		ui.A((shopTitle.Length > 0) ? shopTitle : dop("상점"), new Rectangle(panel.X, panel.Y + ui.A(12f), isWide ? (padding + gridWidth + ui.A(10f) + detailWidth + padding) : (padding + gridWidth + padding), ui.A(28f)), 19f, UiRenderer.TextLight);
 		int gridX = panel.X + padding;
 		int gridY = panel.Y + headerHeight;
 		Rectangle gridRect = new Rectangle(gridX, gridY, gridWidth, gridHeight);

@@ -479,7 +479,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		int left = dialog.X + ui.A(16f);
 		int contentWidth = dialogWidth - ui.A(32f);
 		int y = dialog.Y + ui.A(14f);
-		ui.A(dop("닉네임 정하기"), new Rectangle(left, y, contentWidth, ui.A(22f)), 17f, UiRenderer.flf);
+		ui.A(dop("닉네임 정하기"), new Rectangle(left, y, contentWidth, ui.A(22f)), 17f, UiRenderer.TextLight);
 		y += ui.A(28f);
 		ui.a(dop("조이톡에서 사용할 닉네임을 정해주세요.\n한글·영문·숫자 2~8자, 나중에 바꿀 수 없어요."), new Rectangle(left, y, contentWidth, ui.A(40f)), 12.5f, new Color(205, 214, 226));
 		y += ui.A(46f);

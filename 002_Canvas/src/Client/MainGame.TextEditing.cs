@@ -553,7 +553,7 @@ public partial class MainGame : Game {
         var panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         this.ui.A(viewport, 140);
         this.ui.f(panel);
-        this.ui.A(dop("다이아 충전"), new Rectangle(panel.X, panel.Y + this.ui.A(12f), width, this.ui.A(28f)), 18f, UiRenderer.flf);
+        this.ui.A(dop("다이아 충전"), new Rectangle(panel.X, panel.Y + this.ui.A(12f), width, this.ui.A(28f)), 18f, UiRenderer.TextLight);
         this.ui.A(A("보유 {0:#,##0} 다이아", this.diamondBalance), new Rectangle(panel.X, panel.Y + this.ui.A(42f), width, this.ui.A(18f)), 12f, new Color(150, 220, 255));
         var left = panel.X + this.ui.A(16f);
         var innerWidth = width - this.ui.A(32f);

@@ -814,7 +814,7 @@ public partial class MainGame : Game
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
         ui.f(panel);
 
-        ui.A(Translate("추가 리소스 다운로드"), new Rectangle(panel.X, panel.Y + ui.A(16f), panelWidth, ui.A(26f)), 18f, UiRenderer.flf);
+        ui.A(Translate("추가 리소스 다운로드"), new Rectangle(panel.X, panel.Y + ui.A(16f), panelWidth, ui.A(26f)), 18f, UiRenderer.TextLight);
 
         string message = TranslateFormat("게임 리소스 {0}를 내려받아야 해요.\n한 번만 받으면 다음부터는 바로 시작돼요.\nWi-Fi 에서 받는 것을 권장해요.", new object[] { FormatByteSize(pendingDownloadBytes) });
         ui.B(message, new Rectangle(panel.X + ui.A(20f), panel.Y + ui.A(54f), panelWidth - ui.A(40f), ui.A(96f)), 14f, Color.White);

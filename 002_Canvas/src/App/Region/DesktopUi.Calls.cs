@@ -18,12 +18,6 @@ public partial class DesktopUi
     public static Color a(uint a) => Steel((int)a);
     // The lower stop of the CardFill gradient: the same hue at about half the brightness.
     public static Color C(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
-    public static Color fhc => AccentOrange;
-    public static Color fhd => AccentHover;
-    public static Color fhe => TextDim;
-    public static Color fhf => HighlightLine;
-    public static Color fhh => TextLight;
-    public static Color flf => TextLight;
 
     public bool HandCursor { set => HandCursorActive = value; }
     public bool WantsHandCursor { set => HandCursorActive = value; }
