@@ -51,7 +51,7 @@ public partial class MainGame
             // The pointer must be inside both the list and the card, so a card clipped at the list
             // edge does not react outside the visible area.
             bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.A();
-            if (hover) ui.fga = true;
+            if (hover) ui.HandCursorActive = true;
 
             ui.RoundRect(card, hover ? UiRenderer.Cyan(unread > 0 ? 132 : 108)
                 : unread > 0 ? UiRenderer.Premul(24, 52, 74, 92) : UiRenderer.Steel(44), ui.A(6f));
@@ -509,7 +509,7 @@ public partial class MainGame
         // Stored every frame for hit-testing in TryDismissToast.
         toastBounds = toast;
         bool hover = UiRenderer.Contains(toast, pointerPosition);
-        if (hover) ui.fga = true;
+        if (hover) ui.HandCursorActive = true;
 
         int radius = ui.A(11);
         ui.RoundRect(new Rectangle(toast.X + ui.A(2), toast.Y + ui.A(4), toast.Width, toast.Height),

@@ -554,7 +554,7 @@ public partial class MainGame : Game
 			joinCode = "";
 			clickPending = false;
 		}
-		ui.fga = true;
+		ui.HandCursorActive = true;
 	}
 
 	/// <summary>글을 폭에 맞춰 줄바꿈해 그린다. 마지막 줄에 다 들어가지 않으면 "…"로 줄인다</summary>

@@ -125,7 +125,7 @@ public partial class MainGame : Game
         bool hovered = UiRenderer.Contains(bounds, pointerPosition);
         if (hovered)
         {
-            ui.fga = true;
+            ui.HandCursorActive = true;
         }
         int radius = ui.A(8f);
         ui.RoundRect(bounds, selected ? UiRenderer.Cyan(124) : (hovered ? UiRenderer.Cyan(78) : UiRenderer.Steel(48)), radius);

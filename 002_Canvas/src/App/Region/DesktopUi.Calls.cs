@@ -21,7 +21,6 @@ public partial class DesktopUi
 
     public bool HandCursor { set => HandCursorActive = value; }
     public bool WantsHandCursor { set => HandCursorActive = value; }
-    public bool fga { set => HandCursorActive = value; }
     public bool pointerCaptured { set => HandCursorActive = value; }
     public float GetFontScale() => _fontScale;
     public float GetScale() => _fontScale;
