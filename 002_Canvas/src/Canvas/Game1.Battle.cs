@@ -172,7 +172,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             // Clearing clickPending makes one click act on one cell only. Clicking the selected
             // slot deselects it, an occupied slot selects it, and an empty slot receives the
             // selected item.
-            if (clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition))
+            if (clickPending && !ui.IsDragging && UiRenderer.Contains(slotRect, pointerPosition))
             {
                 clickPending = false;
                 if (selectedSlot == slot) selectedSlot = -1;
@@ -195,7 +195,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (item == null)
             {
                 // An empty inventory cell takes the selected bag item into that index.
-                if (selectedSlot >= 0 && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition)) { clickPending = false; gameSession?.TakeFromPetBag(selectedSlot, index); selectedSlot = -1; }
+                if (selectedSlot >= 0 && clickPending && !ui.IsDragging && UiRenderer.Contains(slotRect, pointerPosition)) { clickPending = false; gameSession?.TakeFromPetBag(selectedSlot, index); selectedSlot = -1; }
                 continue;
             }
             // Worn or tracked items are dimmed and cannot be clicked into the bag.
@@ -203,7 +203,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             DrawSlot(slotRect, item);
             if (unavailable) ui.Fill(slotRect, new Color(0, 0, 0, 150));
             if (item.Quantity > 1) ui.DrawText($"{item.Quantity}", new Vector2(slotRect.Right - ui.A(13f), slotRect.Bottom - ui.A(14f)), 9f, Color.White);
-            if (!unavailable && clickPending && !ui.A() && UiRenderer.Contains(slotRect, pointerPosition))
+            if (!unavailable && clickPending && !ui.IsDragging && UiRenderer.Contains(slotRect, pointerPosition))
             {
                 clickPending = false;
                 var freeSlot = FindFreeBagSlot();
@@ -262,7 +262,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             DrawItemPreview(new Rectangle(card.X + ui.A(4f), card.Y + ui.A(4f), card.Width - ui.A(8f), ui.A(62f)), choices[i].SpriteId, 0);
             ui.DrawTextCentered(choices[i].Name, new Rectangle(card.X, card.Y + ui.A(70f), card.Width, ui.A(18f)), 13f, UiRenderer.TextLight);
             ui.DrawTextCentered(choices[i].Description, new Rectangle(card.X, card.Y + ui.A(88f), card.Width, ui.A(16f)), 9.5f, new Color(175, 188, 204));
-            if (clickPending && !ui.A() && UiRenderer.Contains(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
+            if (clickPending && !ui.IsDragging && UiRenderer.Contains(card, pointerPosition)) { clickPending = false; chosenSpecies = choices[i].Species; }
         }
         y += cardHeight + ui.A(10f);
         DrawTitledBox(new Rectangle(left, y, innerWidth, ui.A(32f)), Localize("조이몬 이름(2~10자)")); y += ui.A(38f);

@@ -50,7 +50,7 @@ public partial class MainGame
             if (card.Bottom < listRect.Y || card.Y > listRect.Bottom) continue;
             // The pointer must be inside both the list and the card, so a card clipped at the list
             // edge does not react outside the visible area.
-            bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.A();
+            bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.IsDragging;
             if (hover) ui.HandCursorActive = true;
 
             ui.RoundRect(card, hover ? UiRenderer.Cyan(unread > 0 ? 132 : 108)
@@ -470,7 +470,7 @@ public partial class MainGame
         // A release counts as a tap only if the pointer moved at most 8 times the UI scale from
         // the press point. The scale is floored at 0.5, so the limit is never below 4; at scale 2
         // it is 16.
-        if (Vector2.Distance(pointerPosition, clickPosition) > 8f * MathF.Max(0.5f, ui.a())) return false;
+        if (Vector2.Distance(pointerPosition, clickPosition) > 8f * MathF.Max(0.5f, ui.FontScale())) return false;
 
         if (toastIsInbox || toastId == 0) ResetToDefaultView();
         else SelectPeer(toastId, toastTitle, false);

@@ -86,7 +86,7 @@ public partial class MainGame : Game
                 ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
                 ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
-            if (clickPending && !ui.A() && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
+            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;

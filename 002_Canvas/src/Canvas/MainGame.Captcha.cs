@@ -14,7 +14,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         (string Code, string Label)[] langs = new[] { ("ko", "한국어"), ("en", "English"), ("ja", "日本語"), ("zh", "繁體中文") };
         // The size is floored at 10. A factor of 0.5 would give 6, which is raised to 10.
-        int fs = System.Math.Max(10, (int)(12 * ui.a()));
+        int fs = System.Math.Max(10, (int)(12 * ui.FontScale()));
         var ls = fontSystem.GetFont(fs).MeasureString("Language");
         int iconSize = ui.A(17);
         int padX = ui.A(10);
@@ -86,7 +86,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.RoundGradient(new Rectangle(rect.X + ui.A(1), rect.Y + ui.A(1), rect.Width - ui.A(2), rect.Height - ui.A(2)),
             UiKit.Premul(6, 9, 18, 236), UiKit.Premul(13, 19, 34, 230), ui.A(6), (byte)0);
 
-        int fs = System.Math.Max(10, (int)(13 * ui.a()));
+        int fs = System.Math.Max(10, (int)(13 * ui.FontScale()));
         float lh = fontSystem.GetFont(fs).MeasureString("가").Y;
         float fx = rect.X + ui.A(12);
         float fy = rect.Y + (rect.Height - lh) / 2;
@@ -646,7 +646,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                     ui.DrawText(stall.Preview.Length <= 22 ? stall.Preview : UiKit.SafePrefix(stall.Preview, 22) + "…",
                         new Vector2(row.X + ui.A(8), row.Y + ui.A(31)), 10.5f, new Color(168, 178, 192));
                 }
-                if (ui.b() && !ui.A() && hover && UiKit.Contains(row, clickPosition))
+                if (ui.MouseReleased && !ui.IsDragging && hover && UiKit.Contains(row, clickPosition))
                 {
                     // Adding 0.5 before scaling by 32 targets the middle of the stall's cell. For
                     // example, cx 10 and cy 4 give (336, 144), which maps to about (33.34, 24.29).

@@ -143,7 +143,7 @@ namespace Canvas
             }
             // With no cached image for the slot, the card falls back to showing its 1-based slot
             // number.
-            this.ui.DrawTextCentered((slot + 1).ToString(), inner, inner.Height * 0.5f / this.ui.a(), Color.White);
+            this.ui.DrawTextCentered((slot + 1).ToString(), inner, inner.Height * 0.5f / this.ui.FontScale(), Color.White);
         }
 
         private void DrawCardGrid(Rectangle bounds, float scale, float deltaTime)

@@ -117,7 +117,7 @@ public partial class MainGame : Game
             {
                 Item item = dzc.FindItemById(dzc.pendingIds[slot]);
                 if (item != null) dzc.DrawSlot(bounds, item);
-                if (UiRenderer.Contains(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.A()) || dzc.autoEquip))
+                if (UiRenderer.Contains(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.IsDragging) || dzc.autoEquip))
                 {
                     dzc.clickPending = false;
                     dzc.autoEquip = false;

@@ -143,13 +143,13 @@ public partial class MainGame : Game
             {
                 if (draggedJobId == 0)
                 {
-                    // A press held 400 ms on a slot while ui.A() is false picks that job up for
-                    // reordering. Otherwise, when ui.A() is true, the strip scrolls by the
+                    // A press held 400 ms on a slot while ui.IsDragging is false picks that job up for
+                    // reordering. Otherwise, when ui.IsDragging is true, the strip scrolls by the
                     // horizontal distance from clickPosition.
-                    if (pressedSlotIndex >= 0 && !ui.A() && Environment.TickCount64 - pressStartTicks >= 400)
+                    if (pressedSlotIndex >= 0 && !ui.IsDragging && Environment.TickCount64 - pressStartTicks >= 400)
                     {
                         draggedJobId = order[pressedSlotIndex];
-                    } else if (ui.A())
+                    } else if (ui.IsDragging)
                     {
                         jobScrollOffset = MathHelper.Clamp(dragStartScroll - (pointerPosition.X - clickPosition.X), 0f, maxScroll);
                     }
@@ -224,7 +224,7 @@ public partial class MainGame : Game
                     }
                     // The pointer must be in both the slot and the strip, so the clipped-off part
                     // of an edge slot ignores clicks.
-                    if (clickPending && !ui.A() && draggedJobId == 0 && UiRenderer.Contains(slotRect, pointerPosition) && UiRenderer.Contains(layout.dyz, pointerPosition))
+                    if (clickPending && !ui.IsDragging && draggedJobId == 0 && UiRenderer.Contains(slotRect, pointerPosition) && UiRenderer.Contains(layout.dyz, pointerPosition))
                     {
                         clickPending = false;
                         lastSelectedJobId = jobId;
@@ -246,7 +246,7 @@ public partial class MainGame : Game
                 if (jobScrollOffset > 0.5f)
                 {
                     ui.DrawTextCentered("◀", leftArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
-                    if (clickPending && !ui.A() && UiRenderer.Contains(leftArrow, pointerPosition))
+                    if (clickPending && !ui.IsDragging && UiRenderer.Contains(leftArrow, pointerPosition))
                     {
                         clickPending = false;
                         // One arrow click scrolls by one slot pitch, clamped to the range.
@@ -256,7 +256,7 @@ public partial class MainGame : Game
                 if (jobScrollOffset < maxScroll - 0.5f)
                 {
                     ui.DrawTextCentered("▶", rightArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
-                    if (clickPending && !ui.A() && UiRenderer.Contains(rightArrow, pointerPosition))
+                    if (clickPending && !ui.IsDragging && UiRenderer.Contains(rightArrow, pointerPosition))
                     {
                         clickPending = false;
                         jobScrollOffset = Math.Min(maxScroll, jobScrollOffset + (float)layout.dza);
@@ -349,7 +349,7 @@ public partial class MainGame : Game
                 DrawSlot(cell, item);
                 if (item.Id == pendingListingItemId) ui.DrawTextCentered(AmountText + "|", cell, 11f, Color.White); // the price being typed
                 if (item.Location == "worn" || ContainsItem(item.Id) || IsMaterialTracked(item.Id)) ui.Fill(cell, new Color(0, 0, 0, 150));
-                else if (clickPending && !ui.A() && UiRenderer.Contains(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
+                else if (clickPending && !ui.IsDragging && UiRenderer.Contains(cell, pointerPosition)) { clickPending = false; BeginListing(item); }
             }
             int buttonHeight = ui.A(38f), buttonWidth = (width - ui.A(20f)) / 3, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
             if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { CancelPriceEntry(); isManagingStall = false; currentMode = InputState.UpperA; }
@@ -459,7 +459,7 @@ public partial class MainGame : Game
                 }
                 // autoEquip also adds without a click. Both flags are cleared so at most one item
                 // is added per frame.
-                if (!unusable && UiRenderer.Contains(cell, pointerPosition) && ((clickPending && !ui.A()) || autoEquip))
+                if (!unusable && UiRenderer.Contains(cell, pointerPosition) && ((clickPending && !ui.IsDragging) || autoEquip))
                 {
                     clickPending = false;
                     autoEquip = false;

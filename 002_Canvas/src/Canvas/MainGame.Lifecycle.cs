@@ -747,7 +747,7 @@ public partial class MainGame : Game
                         ui.DrawText((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
                     }
                 }
-                if (clickPending && !ui.A() && UiRenderer.Contains(slot, pointerPosition))
+                if (clickPending && !ui.IsDragging && UiRenderer.Contains(slot, pointerPosition))
                 {
                     clickPending = false;
                     removeIndex = i;
@@ -795,7 +795,7 @@ public partial class MainGame : Game
             {
                 ui.DrawText((string)$"{item.Quantity}", new Vector2(slot.Right - ui.A(14f), slot.Bottom - ui.A(15f)), 10f, Color.White);
             }
-            if (!locked && !picked && clickPending && !ui.A() && UiRenderer.Contains(slot, pointerPosition))
+            if (!locked && !picked && clickPending && !ui.IsDragging && UiRenderer.Contains(slot, pointerPosition))
             {
                 clickPending = false;
                 // 30 fills the 5 rows of 6 in the sell grid.

@@ -433,7 +433,7 @@ public partial class MainGame : Game
         int num4 = Math.Min(num3 * num + ui.A(36f), viewport.Width - ui.A(20f));
         int num5 = Math.Min(ui.A(500f), viewport.Height - ui.A(24f));
         Rectangle panel = new Rectangle((viewport.Width - num4) / 2, (viewport.Height - num5) / 2 + ui.A(30f), num4, num5);
-        ui.A(panel);
+        ui.IsStablePressTarget(panel);
         int x = panel.X + ui.A(12f);
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
@@ -758,7 +758,7 @@ public partial class MainGame : Game
         FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
         if (titleFonts != null)
         {
-            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.a())), Localize("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
+            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.FontScale())), Localize("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
         }
     }
 
@@ -890,7 +890,7 @@ public partial class MainGame : Game
     {
         // A pending click while a field is being edited ends the edit, unless the click hits one
         // of this frame's hit rectangles.
-        if (!(!clickPending || ui.A()) && (isPanelOpen2 || isDragging4 || isTagEdit))
+        if (!(!clickPending || ui.IsDragging) && (isPanelOpen2 || isDragging4 || isTagEdit))
         {
             foreach (Rectangle item in hitRects)
             {

@@ -191,7 +191,7 @@ public partial class MainGame : Game
 					ui.DrawTextCentered(LocalizeFormat("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
 					// The click must land on the same button the pointer hovers. Input flags are
 					// reset before buying so the same click cannot trigger a second purchase.
-					if (hovered && clickPending && !ui.A() && UiRenderer.Contains(buttonBounds, clickPosition))
+					if (hovered && clickPending && !ui.IsDragging && UiRenderer.Contains(buttonBounds, clickPosition))
 					{
 						ResetInputFlags();
 						TryPurchaseDecoration(item, days, price);
@@ -459,7 +459,7 @@ public partial class MainGame : Game
 				// Only the visible part of a row takes clicks, and not while a picture is open.
 				// The quest code becomes the picture name, and photoShownAt starts the loading
 				// timeout.
-				if (joinCode.Length == 0 && UiRenderer.Contains(visibleBounds, pointerPosition) && clickPending && !ui.A())
+				if (joinCode.Length == 0 && UiRenderer.Contains(visibleBounds, pointerPosition) && clickPending && !ui.IsDragging)
 				{
 					joinCode = quest.title;
 					photoShownAt = elapsedTime;
@@ -549,7 +549,7 @@ public partial class MainGame : Game
 		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), UiRenderer.Premul(0, 0, 0, 160), ui.A(8f));
 		spriteBatch.Draw(texture2D, rectangle, Color.White);
 		ui.DrawTextCentered(Localize("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
-		if (clickPending && !ui.A())
+		if (clickPending && !ui.IsDragging)
 		{
 			joinCode = "";
 			clickPending = false;

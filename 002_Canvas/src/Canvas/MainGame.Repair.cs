@@ -63,7 +63,7 @@ namespace Canvas {
 				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
 				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
 				if (item.Location == "worn") ui.DrawText(Localize("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
-				if (hovered && !busy && clickPending && !ui.A() && !isLocked) { ApplySnapshot(item); clickPending = false; }
+				if (hovered && !busy && clickPending && !ui.IsDragging && !isLocked) { ApplySnapshot(item); clickPending = false; }
 			}
 			if (count == 0) ui.DrawTextCentered(Localize("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
 			ui.EndClip(clip);
@@ -160,7 +160,7 @@ namespace Canvas {
 
 		private void HandleWardrobeClick(Rectangle bounds) {
 			if (!DrawAvatarPreview(bounds)) return;
-			if (!isLocked && UiRenderer.Contains(bounds, pointerPosition) && clickPending && !ui.A()) {
+			if (!isLocked && UiRenderer.Contains(bounds, pointerPosition) && clickPending && !ui.IsDragging) {
 				clickPending = false;
 				int slot = HitTestRepairLayer(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other

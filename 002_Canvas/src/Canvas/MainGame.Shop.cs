@@ -814,7 +814,7 @@ namespace Canvas {
 				ui.DrawText((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
 				ui.DrawText((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
 				ui.DrawText(LocalizeFormat("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
-				if (hovered && clickPending && !ui.A())
+				if (hovered && clickPending && !ui.IsDragging)
 				{
 					selectedItemId3 = listing.id5;
 					clickPending = false;
@@ -883,7 +883,7 @@ namespace Canvas {
 					text = values[l - 1].ToString("N0");
 				}
 				ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-				if (!dialogOpen && !active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
+				if (!dialogOpen && !active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.IsDragging)
 				{
 					clickPending = false;
 					BeginEdit(l, values[l - 1]);
@@ -971,7 +971,7 @@ namespace Canvas {
 			// grouping.
 			string text = (active ? (AmountText + "|") : values[j]);
 			ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-			if (!active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
+			if (!active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.IsDragging)
 			{
 				if (PendingAction != 0)
 				{

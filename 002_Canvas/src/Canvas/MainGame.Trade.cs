@@ -43,7 +43,7 @@ public partial class MainGame : Game
             Rectangle row = new Rectangle(left, y, contentWidth, rowHeight);
             DrawOfferRow(row, Localize(ReportReasons[i]), i == SelectedReason);
             // Clearing clickPending stops later controls this frame from handling the same click.
-            if (clickPending && UiRenderer.Contains(row, pointerPosition) && !ui.A())
+            if (clickPending && UiRenderer.Contains(row, pointerPosition) && !ui.IsDragging)
             {
                 SelectedReason = i;
                 // Changing the reason closes any open receipt.
@@ -247,7 +247,7 @@ public partial class MainGame : Game
         int amountX = amountBox.X + ui.A(56f);
         if (isInputFocused && IsUiEnabled())
         {
-            SetPendingRequest(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.a(), false);
+            SetPendingRequest(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.FontScale(), false);
         }
         else
         {
@@ -331,7 +331,7 @@ public partial class MainGame : Game
             bool offered = OfferedIds.Contains(item.Id);
             // Also requiring the pointer inside the grid stops half-clipped cells from reacting to
             // the hidden part.
-            bool hovered = !layout.Flag && !ui.A() && UiRenderer.Contains(grid, pointerPosition) && UiRenderer.Contains(cell, pointerPosition);
+            bool hovered = !layout.Flag && !ui.IsDragging && UiRenderer.Contains(grid, pointerPosition) && UiRenderer.Contains(cell, pointerPosition);
             ui.RoundRect(cell, offered ? UiRenderer.Cyan(118) : (hovered ? UiRenderer.Cyan(88) : UiRenderer.Steel(52)), ui.A(4f));
             ui.RoundRect(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.Premul(10, 36, 58, 154) : (hovered ? UiRenderer.Premul(10, 28, 44, 138) : UiRenderer.Premul(7, 12, 22, 116)), ui.A(3f));
             DrawSlot(cell, item);

@@ -9,10 +9,6 @@ namespace App.Region;
 // The call shapes MainGame uses, each forwarded to the DesktopUi member doing that work.
 public partial class DesktopUi
 {
-    public bool A() => IsDragging;
-    public float a() => _fontScale;
-    public bool b() => MouseReleased;
-    public bool A(Rectangle r) => IsStablePressTarget(r);
     public int A(float v) => Sc(v);
 
     public static Color a(uint a) => Steel((int)a);

@@ -203,7 +203,7 @@ public partial class DesktopUi
     /// when its rectangle stayed within the tolerance. This stops a release from landing on a
     /// control that moved into the press point as the layout changed between press and release.
     /// </summary>
-    private bool IsStablePressTarget(Rectangle r)
+    public bool IsStablePressTarget(Rectangle r)
     {
         int index = _hitCounter++;
         if (Contains(r, _pressPos))
