@@ -238,7 +238,7 @@ public partial class MainGame : Game
         int myAmountY = DrawItemRow(contentTop, Localize("내 교환"), Session.MyItems, true, ref layout) + sectionGap;
         Rectangle amountBox = new Rectangle(contentX, myAmountY, contentWidth, amountHeight);
         bool amountHovered = !detailOpen && UiRenderer.Contains(amountBox, pointerPosition);
-        ui.RoundRect(amountBox, isInputFocused ? UiRenderer.Cyan(165) : UiRenderer.a((uint)(amountHovered ? 96 : 70)), ui.A(6f));
+        ui.RoundRect(amountBox, isInputFocused ? UiRenderer.Cyan(165) : UiRenderer.Steel(amountHovered ? 96 : 70), ui.A(6f));
         ui.RoundGradient(new Rectangle(amountBox.X + ui.A(1f), amountBox.Y + ui.A(1f), amountBox.Width - ui.A(2f), amountBox.Height - ui.A(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.A(5f), (byte)28);
         ui.DrawText(Localize("내 BN"), new Vector2(amountBox.X + ui.A(10f), amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 12f : 13f, new Color(185, 198, 214));
         bool parsed = TryParseAmount(out var enteredAmount);

@@ -1261,7 +1261,7 @@ namespace Client
 				// border.
 				bool locked = slot >= threshold;
 				game.ui.A(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
-				game.ui.a(bounds, UiRenderer.a(locked ? 60 : 120), game.ui.A(1f));
+				game.ui.a(bounds, UiRenderer.Steel(locked ? 60 : 120), game.ui.A(1f));
 				// Only slots backed by a captured id draw an item and accept a click. If the item
 				// lookup returns null, the slot stays clickable.
 				if (slot < game.capturedIds.Count)

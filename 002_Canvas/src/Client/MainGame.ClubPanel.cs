@@ -498,7 +498,7 @@ public partial class MainGame : Game
     }
 
     private Rectangle DrawColorPickerPanel(Rectangle bounds, string placeholder) {
-        ui.A(bounds, isPlaybackActive ? UiRenderer.C(165) : UiRenderer.a(80), ui.A(6f));
+        ui.A(bounds, isPlaybackActive ? UiRenderer.C(165) : UiRenderer.Steel(80), ui.A(6f));
         ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), 28);
         float x = (float)bounds.X + ui.A(10f);
         float y = (float)bounds.Y + ui.A(8f);

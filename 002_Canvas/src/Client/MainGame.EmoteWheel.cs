@@ -222,7 +222,7 @@ public partial class MainGame : Game
             Item item = FindItem2(entry.Id());
             bool selected = entry.Id() == selectedClothingId;
             bool hovered = listHovered && UiRenderer.A(row, pointerPosition);
-            ui.A(row, selected ? UiRenderer.C(170) : (hovered ? UiRenderer.C(110) : UiRenderer.a(70)), ui.A(8f));
+            ui.A(row, selected ? UiRenderer.C(170) : (hovered ? UiRenderer.C(110) : UiRenderer.Steel(70)), ui.A(8f));
             ui.A(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), selected ? UiRenderer.A(10, 54, 112, 150) : UiRenderer.A(9, 14, 26, 130), ui.A(7f));
             Rectangle icon = new Rectangle(row.X + ui.A(6f), row.Y + ui.A(6f), rowHeight - ui.A(12f), rowHeight - ui.A(12f));
             if (item != null)

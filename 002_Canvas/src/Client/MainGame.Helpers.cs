@@ -414,7 +414,7 @@ namespace Client
         private int DrawPersonList(int y, string title, List<Item> members, bool removable, ref ButtonState layout)
         {
             Rectangle act = new Rectangle(layout.Index, y, layout.Row, layout.Column);
-            ui.A(act, UiRenderer.a(52), ui.A(5f));
+            ui.A(act, UiRenderer.Steel(52), ui.A(5f));
             ui.A(new Rectangle(act.X + ui.A(1f), act.Y + ui.A(1f), act.Width - ui.A(2f), act.Height - ui.A(2f)), UiRenderer.A(9, 16, 28, 174), ui.A(4f));
             ui.A(title, new Rectangle(layout.Index, y + ui.A(layout.Enabled ? 1f : 2f), layout.Row, ui.A(18f)), layout.Enabled ? 12f : 13f, Color.White);
             int num = y + layout.Width;
@@ -423,7 +423,7 @@ namespace Client
                 Rectangle rectangle = new Rectangle(layout.X3 + i2 * (layout.Y3 + layout.Hover), num, layout.Y3, layout.Y3);
                 bool flag = i2 < members.Count;
                 bool flag2 = flag && !layout.Active && UiRenderer.A(rectangle, pointerPosition);
-                ui.A(rectangle, flag2 ? UiRenderer.C(118) : UiRenderer.a(66), ui.A(6f));
+                ui.A(rectangle, flag2 ? UiRenderer.C(118) : UiRenderer.Steel(66), ui.A(6f));
                 ui.A(new Rectangle(rectangle.X + ui.A(1f), rectangle.Y + ui.A(1f), rectangle.Width - ui.A(2f), rectangle.Height - ui.A(2f)), flag2 ? UiRenderer.A(10, 32, 52, 150) : UiRenderer.A(8, 13, 24, 128), ui.A(5f));
                 if (flag)
                 {
@@ -455,7 +455,7 @@ namespace Client
 
         private void DrawButton(Rectangle bounds, string label, bool selected, ref ButtonState state)
         {
-            ui.A(bounds, selected ? UiRenderer.C(128) : UiRenderer.a(64), ui.A(8f));
+            ui.A(bounds, selected ? UiRenderer.C(128) : UiRenderer.Steel(64), ui.A(8f));
             ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), selected ? UiRenderer.A(8, 42, 58, 176) : UiRenderer.A(8, 12, 22, 126), ui.A(7f));
             ui.A(label, bounds, state.Enabled ? 11f : 12f, selected ? Color.White : new Color(160, 168, 180));
         }

@@ -206,16 +206,16 @@ public partial class MainGame : Game {
 		}
 		float radius = height * 0.5f;
 		DrawFramedPanel(x + text.Size, y + text.Size * 1.4f, width, height, radius, new MGColor(0, 0, 0, 42));
-		DrawFramedPanel(x, y, width, height, radius, UiRenderer.a(30));
+		DrawFramedPanel(x, y, width, height, radius, UiRenderer.Steel(30));
 		DrawRoundedBox(x + text.Size, y + text.Size, width - text.Size * 2f, height - text.Size * 2f, MathF.Max(1f, radius - text.Size), UiRenderer.A(9, 17, 29, 168), UiRenderer.A(5, 11, 21, 150), 2);
 		float cursorX = x + padding;
 		float timeY = y + (height - timeSize.Y) * 0.5f;
 		DrawShadowedText(time, new MGVector2(cursorX, timeY), new MGColor(232, 244, 250), ref text);
 		cursorX += timeSize.X + gap;
 		float batteryY = y + (height - batteryHeight) * 0.5f;
-		DrawFramedPanel(cursorX, batteryY, batteryWidth, batteryHeight, batteryHeight * 0.3f, UiRenderer.a(112));
+		DrawFramedPanel(cursorX, batteryY, batteryWidth, batteryHeight, batteryHeight * 0.3f, UiRenderer.Steel(112));
 		DrawFramedPanel(cursorX + text.Size, batteryY + text.Size, batteryWidth - text.Size * 2f, batteryHeight - text.Size * 2f, MathF.Max(1f, batteryHeight * 0.22f), UiRenderer.A(3, 8, 14, 188));
-		DrawFramedPanel(cursorX + batteryWidth + text.Size * 0.5f, batteryY + batteryHeight * 0.3f, MathF.Max(1f, text.Size * 1.7f), batteryHeight * 0.4f, MathF.Max(1f, text.Size * 0.65f), UiRenderer.a(112));
+		DrawFramedPanel(cursorX + batteryWidth + text.Size * 0.5f, batteryY + batteryHeight * 0.3f, MathF.Max(1f, text.Size * 1.7f), batteryHeight * 0.4f, MathF.Max(1f, text.Size * 0.65f), UiRenderer.Steel(112));
 		if (battery.HasValue)
 		{
 			float progress = Math.Clamp(battery.Value, 0f, 1f);
@@ -264,7 +264,7 @@ public partial class MainGame : Game {
 			float barHeight = height * (0.38f + (float)i * 0.24f);
 			float barX = x + (barWidth + barGap) * (float)i;
 			float barY = y + height - barHeight;
-			MGColor barColor = ((i < activeBars) ? color : UiRenderer.a(54));
+			MGColor barColor = ((i < activeBars) ? color : UiRenderer.Steel(54));
 			DrawFramedPanel(barX, barY, barWidth, barHeight, barWidth * 0.5f, barColor);
 		}
 		if (activeBars == 0)

@@ -232,7 +232,7 @@ namespace Client
             }
             bool dialogOpen = currentStack != null || lockDialogItemId != 0L;
             Rectangle detailArea = (sideBySide ? new Rectangle(gridX + gridWidth + ui.A(10f), gridY, detailWidth, detailHeight) : new Rectangle(gridX, gridY + gridHeight + ui.A(10f), gridWidth, detailHeight));
-            ui.A(detailArea, UiRenderer.a(62), ui.A(8f));
+            ui.A(detailArea, UiRenderer.Steel(62), ui.A(8f));
             ui.A(new Rectangle(detailArea.X + ui.A(1f), detailArea.Y + ui.A(1f), detailArea.Width - ui.A(2f), detailArea.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
             if (expandButtonActive)
             {

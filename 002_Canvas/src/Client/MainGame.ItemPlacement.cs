@@ -135,7 +135,7 @@ public partial class MainGame : Game {
       int num2 = global::System.Math.Clamp((int)global::System.MathF.Round(scrollOffset6 / rowHeight), 0, num - visibleRows);
       int num3 = Math.Max(2, ui.A(3f));
       Rectangle rectangle = new Rectangle(bounds.Right + ui.A(3f), bounds.Y, num3, bounds.Height - ui.A(4f));
-      ui.A(rectangle, UiRenderer.a(70), num3);
+      ui.A(rectangle, UiRenderer.Steel(70), num3);
       // The thumb size follows the visible fraction, with a minimum of 14 scaled pixels. Example:
       // a 200 px track with 4 of 10 rows gives an 80 px thumb, and at row 3 it sits (200-80)*3/6 =
       // 60 px down.
@@ -313,7 +313,7 @@ public partial class MainGame : Game {
       int num3 = rectangle.X + ui.A(16f);
       int num4 = num - ui.A(32f);
       Rectangle rectangle2 = new Rectangle(num3, rectangle.Y + ui.A(52f), ui.A(44f), ui.A(44f));
-      ui.A(rectangle2, UiRenderer.a(70), ui.A(6f));
+      ui.A(rectangle2, UiRenderer.Steel(70), ui.A(6f));
       DrawStackItem(rectangle2, item);
       ui.A(item.exn, new Vector2(rectangle2.Right + ui.A(10f), rectangle2.Y + ui.A(12f)), 15f, Color.White);
       ui.B((item.exw ? dop("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : dop("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요.")), new Rectangle(num3, rectangle2.Bottom + ui.A(10f), num4, ui.A(48f)), 12f, new Color(190, 202, 218));

@@ -485,7 +485,7 @@ private void DrawSearchBox(Rectangle bounds){
 	int padding=ui.A(10f);
 	Rectangle field=new Rectangle(bounds.X+padding,bounds.Y+padding,bounds.Width-padding*2,ui.A(34f));
 	bool fieldHovered=UiRenderer.A(field,pointerPosition);
-	ui.A(field,isBrowseMode?UiRenderer.C(110):UiRenderer.a(70),ui.A(7f));
+	ui.A(field,isBrowseMode?UiRenderer.C(110):UiRenderer.Steel(70),ui.A(7f));
 	ui.A(new Rectangle(field.X+ui.A(1f),field.Y+ui.A(1f),field.Width-ui.A(2f),field.Height-ui.A(2f)),new Color(12,16,26,235),ui.A(6f));
 	float textX=field.X+ui.A(10f);
 	float textY=field.Y+ui.A(8f);

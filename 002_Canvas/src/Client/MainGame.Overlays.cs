@@ -69,7 +69,7 @@ public partial class MainGame : Game
         var countHover = UiRenderer.A(countRect, pointerPosition);
         if (countHover)
             ui.fjy = true;
-        ui.A(countRect, cpu ? UiRenderer.C(120) : countHover ? UiRenderer.a(94) : UiRenderer.B(180), ui.A(6f));
+        ui.A(countRect, cpu ? UiRenderer.C(120) : countHover ? UiRenderer.Steel(94) : UiRenderer.B(180), ui.A(6f));
         ui.A(new Rectangle(countRect.X + ui.A(1f), countRect.Y + ui.A(1f), countRect.Width - ui.A(2f), countRect.Height - ui.A(2f)), UiRenderer.B(cpu ? 198 : 172), Math.Max(1, ui.A(5f)));
         if (cpu && IsEnabled())
             SetPendingBox(countRect.X + ui.A(10f), countRect.Y, countRect.Width - ui.A(20f), countRect.Height, 20f * ui.a(), false);
@@ -263,7 +263,7 @@ public partial class MainGame : Game
         y += sortHeight + ui.A(6f);
         var searchRect = new Rectangle(left, y, innerWidth, ui.A(32f));
         var searchHover = UiRenderer.A(searchRect, pointerPosition);
-        ui.A(searchRect, isCommandPaletteOpen ? UiRenderer.C(110) : searchHover ? UiRenderer.C(72) : UiRenderer.a(70), ui.A(7f));
+        ui.A(searchRect, isCommandPaletteOpen ? UiRenderer.C(110) : searchHover ? UiRenderer.C(72) : UiRenderer.Steel(70), ui.A(7f));
         ui.A(new Rectangle(searchRect.X + ui.A(1f), searchRect.Y + ui.A(1f), searchRect.Width - ui.A(2f), searchRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
         var textX = searchRect.X + ui.A(10f);
         var textY = searchRect.Y + ui.A(7f);

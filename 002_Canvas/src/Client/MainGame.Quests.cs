@@ -157,7 +157,7 @@ public partial class MainGame : Game
                         // Requiring pointerInList keeps a button that is partly scrolled past the
                         // clip from being hovered outside the list.
                         bool isHovered = !isBlocked && pointerInList && UiRenderer.A(priceButton, pointerPosition);
-                        ui.A(priceButton, !canBuy ? UiRenderer.a(60) : (isHovered ? UiRenderer.C(200) : UiRenderer.C(120)), ui.A(7f));
+                        ui.A(priceButton, !canBuy ? UiRenderer.Steel(60) : (isHovered ? UiRenderer.C(200) : UiRenderer.C(120)), ui.A(7f));
                         ui.A(A("{0}일", days), new Rectangle(priceButton.X, priceButton.Y + ui.A(3f), priceButton.Width, priceButton.Height / 2 - ui.A(2f)), 12f, Color.White);
                         bool cannotAfford = diamondBalance < price;
                         ui.A(A("{0:#,##0} 다이아", price), new Rectangle(priceButton.X, priceButton.Y + priceButton.Height / 2 - ui.A(1f), priceButton.Width, priceButton.Height / 2 - ui.A(2f)), 11f, cannotAfford ? new Color(255, 110, 100) : new Color(150, 220, 255));

@@ -19,7 +19,7 @@ public partial class MainGame : Game
         // / 255 = 38.
         int cl = Math.Clamp(ck, 0, 255);
         int em = ui.A(8f);
-        ui.A(ej, cf ? UiRenderer.C(76 * cl / 255) : UiRenderer.a(52 * cl / 255), em);
+        ui.A(ej, cf ? UiRenderer.C(76 * cl / 255) : UiRenderer.Steel(52 * cl / 255), em);
         ui.A(new Rectangle(ej.X + ui.A(1f), ej.Y + ui.A(1f), ej.Width - ui.A(2f), ej.Height - ui.A(2f)), cf ? UiRenderer.A(10, 64, 90, 156 * cl / 255) : UiRenderer.A(7, 28, 48, 132 * cl / 255), cf ? UiRenderer.A(7, 102, 126, 178 * cl / 255) : UiRenderer.A(5, 52, 76, 146 * cl / 255), Math.Max(1, em - ui.A(1f)), (byte)(cf ? 10 * cl / 255 : 5 * cl / 255));
 
         Rectangle px = new Rectangle(ej.X + ui.A(7f), ej.Y + ui.A(9f), ej.Width - ui.A(14f), ej.Height - ui.A(16f));
@@ -206,12 +206,12 @@ public partial class MainGame : Game
         bool cl = UiRenderer.A(ej, pointerPosition);
         if (cl) ui.fjy = true;
         int em = ui.A(8f);
-        ui.A(ej, ck ? UiRenderer.C(124) : cl ? UiRenderer.C(78) : UiRenderer.a(48), em);
+        ui.A(ej, ck ? UiRenderer.C(124) : cl ? UiRenderer.C(78) : UiRenderer.Steel(48), em);
         ui.A(new Rectangle(ej.X + ui.A(1f), ej.Y + ui.A(1f), ej.Width - ui.A(2f), ej.Height - ui.A(2f)), ck ? UiRenderer.A(7, 44, 66, 178) : cl ? UiRenderer.A(8, 28, 44, 146) : UiRenderer.A(7, 12, 22, 112), ck ? UiRenderer.A(6, 76, 96, 178) : cl ? UiRenderer.A(5, 42, 62, 142) : UiRenderer.A(5, 9, 18, 102), Math.Max(1, em - ui.A(1f)), (byte)(ck ? 10 : cl ? 7 : 3));
 
         int ep = ui.A(14f);
         Rectangle rt = new Rectangle(ej.X + ui.A(10f), ej.Y + (ej.Height - ep) / 2, ep, ep);
-        ui.A(rt, ck ? UiRenderer.C(176) : UiRenderer.a(80), ep / 2);
+        ui.A(rt, ck ? UiRenderer.C(176) : UiRenderer.Steel(80), ep / 2);
         if (ck) ui.A(new Rectangle(rt.X + ui.A(4f), rt.Y + ui.A(4f), rt.Width - ui.A(8f), rt.Height - ui.A(8f)), new Color(228, 250, 255), Math.Max(1, ep / 2 - ui.A(4f)));
         ui.A(cf, new Vector2(rt.Right + ui.A(8f), ej.Y + ui.A(7f)), 13f, ck ? Color.White : new Color(196, 208, 220));
     }
@@ -219,7 +219,7 @@ public partial class MainGame : Game
     private void DrawTextBox(Rectangle ej, bool cf)
     {
         int ck = ui.A(8f);
-        ui.A(ej, isInputFocused ? UiRenderer.C(126) : cf ? UiRenderer.C(78) : UiRenderer.a(54), ck);
+        ui.A(ej, isInputFocused ? UiRenderer.C(126) : cf ? UiRenderer.C(78) : UiRenderer.Steel(54), ck);
         ui.A(new Rectangle(ej.X + ui.A(1f), ej.Y + ui.A(1f), ej.Width - ui.A(2f), ej.Height - ui.A(2f)), isInputFocused ? UiRenderer.A(10, 36, 56, 168) : cf ? UiRenderer.A(9, 28, 46, 148) : UiRenderer.A(7, 14, 26, 126), isInputFocused ? UiRenderer.A(5, 22, 36, 164) : cf ? UiRenderer.A(5, 18, 32, 140) : UiRenderer.A(4, 9, 18, 118), Math.Max(1, ck - ui.A(1f)), (byte)(isInputFocused ? 9 : cf ? 7 : 3));
     }
     private void DrawTradePanel2(Viewport ej)
@@ -290,7 +290,7 @@ public partial class MainGame : Game
         int ym = DrawPersonList(pm, dop("내 교환"), ck.fhk, true, ref lw) + pv;
         Rectangle zm = new(wm, ym, xm, jm);
         bool an = !gk && UiRenderer.A(zm, pointerPosition);
-        ui.A(zm, cameraFrozen ? UiRenderer.C(165) : UiRenderer.a(an ? 96 : 70), ui.A(6f));
+        ui.A(zm, cameraFrozen ? UiRenderer.C(165) : UiRenderer.Steel(an ? 96 : 70), ui.A(6f));
         ui.A(new Rectangle(zm.X + ui.A(1f), zm.Y + ui.A(1f), zm.Width - ui.A(2f), zm.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), 28);
         ui.A(dop("내 BN"), new Vector2(zm.X + ui.A(10f), zm.Y + ui.A(lw.Enabled ? 5f : 7f)), lw.Enabled ? 12f : 13f, new Color(185, 198, 214));
         // True only while editing a parsable amount larger than the balance; that amount is drawn
@@ -347,7 +347,7 @@ public partial class MainGame : Game
         // 99.
         float dv = cv > 0 ? cv * (yu + xu) - xu : 0f;
         ui.A(42100, bv, dv, ref itemScrollOffset);
-        ui.A(bv, UiRenderer.a(38), ui.A(6f)); ui.A(new Rectangle(bv.X + ui.A(1f), bv.Y + ui.A(1f), bv.Width - ui.A(2f), bv.Height - ui.A(2f)), UiRenderer.A(5, 9, 18, 84), ui.A(5f));
+        ui.A(bv, UiRenderer.Steel(38), ui.A(6f)); ui.A(new Rectangle(bv.X + ui.A(1f), bv.Y + ui.A(1f), bv.Width - ui.A(2f), bv.Height - ui.A(2f)), UiRenderer.A(5, 9, 18, 84), ui.A(5f));
         var ev = ui.d(bv);
 
         for (int te = 0; te < zu.Count; te++)
@@ -361,7 +361,7 @@ public partial class MainGame : Game
             // Hover also needs the pointer inside the list, so a cell partly scrolled out cannot
             // be clicked where it is clipped.
             bool tt2 = !lw.Active && !ui.A() && UiRenderer.A(bv, pointerPosition) && UiRenderer.A(ps, pointerPosition);
-            ui.A(ps, ss2 ? UiRenderer.C(118) : tt2 ? UiRenderer.C(88) : UiRenderer.a(52), ui.A(4f));
+            ui.A(ps, ss2 ? UiRenderer.C(118) : tt2 ? UiRenderer.C(88) : UiRenderer.Steel(52), ui.A(4f));
             ui.A(new Rectangle(ps.X + ui.A(1f), ps.Y + ui.A(1f), ps.Width - ui.A(2f), ps.Height - ui.A(2f)), ss2 ? UiRenderer.A(10, 36, 58, 154) : tt2 ? UiRenderer.A(10, 28, 44, 138) : UiRenderer.A(7, 12, 22, 116), ui.A(3f));
             DrawStackItem(ps, li); DrawRow(ps, li.a, ref lw);
             if (tt2 && clickPending) { selectedItem = li; isItemDetailShown = true; clickPending = false; }

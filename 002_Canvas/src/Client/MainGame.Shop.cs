@@ -136,7 +136,7 @@ public partial class MainGame : Game
 			ui.A(new Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.C(118), barWidth);
 		}
 		Rectangle detailRect = (isWide ? new Rectangle(gridX + gridWidth + ui.A(10f), gridY, detailWidth, detailHeight) : new Rectangle(gridX, gridY + gridHeight + ui.A(10f), gridWidth, detailHeight));
-		ui.A(detailRect, UiRenderer.a(62), ui.A(8f));
+		ui.A(detailRect, UiRenderer.Steel(62), ui.A(8f));
 		ui.A(new Rectangle(detailRect.X + ui.A(1f), detailRect.Y + ui.A(1f), detailRect.Width - ui.A(2f), detailRect.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
 		if (selected != null)
 		{
@@ -473,7 +473,7 @@ public partial class MainGame : Game
 
 	private bool DrawFurnitureStage(Rectangle bounds)
 	{
-		ui.A(bounds, UiRenderer.a(70), ui.A(8f));
+		ui.A(bounds, UiRenderer.Steel(70), ui.A(8f));
 		ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), 8);
 		// This stays false on every early return, so preview values from an earlier frame are not
 		// marked ready.

@@ -484,7 +484,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		ui.a(dop("조이톡에서 사용할 닉네임을 정해주세요.\n한글·영문·숫자 2~8자, 나중에 바꿀 수 없어요."), new Rectangle(left, y, contentWidth, ui.A(40f)), 12.5f, new Color(205, 214, 226));
 		y += ui.A(46f);
 		Rectangle inputBox = new Rectangle(left, y, contentWidth, ui.A(38f));
-		ui.A(inputBox, isCaptionMode ? UiRenderer.C(165) : UiRenderer.a(80), ui.A(6f));
+		ui.A(inputBox, isCaptionMode ? UiRenderer.C(165) : UiRenderer.Steel(80), ui.A(6f));
 		ui.A(new Rectangle(inputBox.X + ui.A(1f), inputBox.Y + ui.A(1f), inputBox.Width - ui.A(2f), inputBox.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), (byte)28);
 		float textX = (float)inputBox.X + ui.A(10f);
 		float textY = (float)inputBox.Y + ui.A(10f);

@@ -11,7 +11,6 @@ public partial class DesktopUi
 {
     public int A(float v) => Sc(v);
 
-    public static Color a(uint a) => Steel((int)a);
     // The lower stop of the CardFill gradient: the same hue at about half the brightness.
     public static Color C(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
 
