@@ -60,7 +60,7 @@ namespace Canvas {
 				var frameColor = UiRenderer.BorderColor(isSelected, hovered);
 				ui.RoundRect(slot, frameColor, ui.A(6f));
 				var inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
-				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
+				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
 				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
 				if (item.Location == "worn") ui.DrawText(Localize("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
 				if (hovered && !busy && clickPending && !ui.IsDragging && !isLocked) { ApplySnapshot(item); clickPending = false; }

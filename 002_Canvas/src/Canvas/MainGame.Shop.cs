@@ -807,7 +807,7 @@ namespace Canvas {
 				bool selected = listing.id5 == selectedItemId3;
 				bool hovered = listHovered && UiRenderer.Contains(row, pointerPosition);
 				ui.RoundRect(row, selected ? UiRenderer.Cyan(150) : (hovered ? UiRenderer.Steel(110) : UiRenderer.Steel(64)), ui.A(6f));
-				ui.RoundGradient(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.CardFill(selected | hovered), UiRenderer.C(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
+				ui.RoundGradient(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.CardFill(selected | hovered), UiRenderer.SlotBottomColor(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
 				Rectangle icon = new Rectangle(row.X + ui.A(4f), row.Y + ui.A(2f), row.Height - ui.A(4f), row.Height - ui.A(4f));
 				DrawPartSprite(icon, listing.note, listing.rank, listing.count != 0, listing.expiresTicks <= 0L);
 				ui.DrawText(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);

@@ -199,7 +199,7 @@ namespace Client
                 // Listed takes precedence over worn for the border and both fills.
                 Color border = (listed ? UiRenderer.A(84, 190, 110, (byte)(highlighted ? 220 : 170)) : (worn ? UiRenderer.A(202, 160, 66, (byte)(highlighted ? 220 : 170)) : UiRenderer.a(selected, hovered)));
                 Color fillTop = (listed ? UiRenderer.A(26, 84, 44, (byte)((selected || hovered) ? 220 : 176)) : (worn ? UiRenderer.A(96, 72, 28, (byte)((selected || hovered) ? 220 : 176)) : UiRenderer.b(highlighted)));
-                Color fillBottom = (listed ? UiRenderer.A(12, 36, 20, (byte)((selected || hovered) ? 214 : 170)) : (worn ? UiRenderer.A(38, 28, 16, (byte)((selected || hovered) ? 214 : 170)) : UiRenderer.C(highlighted)));
+                Color fillBottom = (listed ? UiRenderer.A(12, 36, 20, (byte)((selected || hovered) ? 214 : 170)) : (worn ? UiRenderer.A(38, 28, 16, (byte)((selected || hovered) ? 214 : 170)) : UiRenderer.SlotBottomColor(highlighted)));
                 ui.A(slot, border, ui.A(6f));
                 Rectangle inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
                 ui.A(inner, fillTop, fillBottom, ui.A(5f), (byte)(highlighted ? 14 : 4));

@@ -102,7 +102,7 @@ public partial class MainGame : Game
 			ui.A(slot, c, ui.A(6f));
 			Rect inner = default;
 			Rectangle rect = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
-			ui.A(rect, UiRenderer.b(isSelected || isHovered), UiRenderer.C(isSelected || isHovered), ui.A(5f), (byte)((isSelected || isHovered) ? 12 : 4));
+			ui.A(rect, UiRenderer.b(isSelected || isHovered), UiRenderer.SlotBottomColor(isSelected || isHovered), ui.A(5f), (byte)((isSelected || isHovered) ? 12 : 4));
 			bool blocked = IsWearBlocked(item);
 			DrawItemSlot(slot, item, soldOut || blocked);
 			if (soldOut)

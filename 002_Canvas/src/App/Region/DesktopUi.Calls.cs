@@ -12,7 +12,7 @@ public partial class DesktopUi
     public int A(float v) => Sc(v);
 
     // The lower stop of the CardFill gradient: the same hue at about half the brightness.
-    public static Color C(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
+    public static Color SlotBottomColor(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
 
     public bool HandCursor { set => HandCursorActive = value; }
     public bool WantsHandCursor { set => HandCursorActive = value; }
@@ -36,6 +36,5 @@ public partial class DesktopUi
 
     public static Color TitleColor => TextLight;
     public static Color TextColor => TextLight;
-    public static Color SlotBorderColor(bool on) => C(on);
-    public static Color SlotBottomColor(bool on) => C(on);
+    public static Color SlotBorderColor(bool on) => SlotBottomColor(on);
 }
