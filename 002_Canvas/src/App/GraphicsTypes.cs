@@ -45,20 +45,9 @@ namespace Canvas
     public sealed partial class Graphics2
     {
         internal nint NativeContext => NativeHandle;
-        internal static Graphics2 A(Controls.PixelBitmap image) => new(image);
-        public GraphicsState E() => Save();
-        public void A(GraphicsState state) => Restore(state);
-        public void f() => ResetClip();
-        public void A(Rectangle rect, DrawingMode mode) => ClipTo(rect, mode);
         public GraphicsState2 SmoothingMode { get => Antialias; set => Antialias = value; }
         public GraphicsState2 GetSmoothingMode() => Antialias;
         public void SetSmoothingMode(GraphicsState2 v) => Antialias = v;
-        public void A(GraphicsState2 v) => Antialias = v;
-        public void A(App.BrushBase brush, Rectangle rect) => FillRectangle(brush, rect);
-        public void A(App.BrushBase brush, int x, int y, int w, int h) => FillRectangle(brush, x, y, w, h);
-        public void A(App.Pen pen, int x, int y, int w, int h) => DrawRectangle(pen, x, y, w, h);
-        public void A(App.BrushBase brush, PathContext path) => FillPath(brush, path);
-        public void A(FontSource image, int x, int y, int w, int h) => DrawBitmap(image, x, y, w, h);
         public void DrawImage(FontSource image, int x, int y, int w, int h) => DrawBitmap(image, x, y, w, h);
         public void DrawImage(FontSource image, float x, float y, float w, float h) => DrawBitmap(image, x, y, w, h);
         public void DrawImage(FontSource image, Rectangle rect) => DrawBitmap(image, rect);

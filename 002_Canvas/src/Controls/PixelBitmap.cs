@@ -39,7 +39,7 @@ namespace Controls
 
         public PixelBitmap(Canvas.FontSource source, int width, int height) : this(width, height, Canvas.Palette.Secondary)
         {
-            using (var graphics = Canvas.Graphics2.A(this)) graphics.A(source, 0, 0, width, height);
+            using (var graphics = Canvas.Graphics2.FromImage(this)) graphics.DrawBitmap(source, 0, 0, width, height);
         }
 
         private PixelBitmap(System.IO.Stream stream, bool ownsStream)

@@ -536,7 +536,7 @@ namespace Views
             {
                 base.SetMargin(e);
                 Graphics2 graphics = e.A();
-                graphics.A(GraphicsState2.C);
+                graphics.Antialias = GraphicsState2.C;
                 int scroll = this.scrollBar.GetVisibleFlag() ? this.scrollBar.GetDefaultBackColor() : 0;
                 int radius = this.ScaleValue(15f);
                 foreach (ValueTuple<QuestEntry, Rectangle, Rectangle, Rectangle, Rectangle> entry in this.layout)
@@ -554,7 +554,7 @@ namespace Views
                         using (PathContext path = CreateRoundedPath(bounds, radius))
                         {
                             using (global::Controls.SolidBrush brush = new global::Controls.SolidBrush(!note.Mine ? Color.FromArgb(65, 65, 65) : Color.FromArgb(76, 175, 80)))
-                                graphics.A((BrushBase) brush, path);
+                                graphics.FillPath((BrushBase) brush, path);
                         }
                         if (!note.Mine)
                         {

@@ -109,7 +109,7 @@ namespace Views
             e.DrawBackground();
             // Rows whose state includes ContentFlags.Text get the highlight colour.
             using (global::Controls.SolidBrush brush = new global::Controls.SolidBrush((e.State() & ContentFlags.Text) == ContentFlags.Text ? Color.FromArgb(20, 90, 120) : Color.FromArgb(45, 45, 45)))
-                e.Graphics().A((BrushBase) brush, e.Bounds());
+                e.Graphics().FillRectangle((BrushBase) brush, e.Bounds());
             // Insets the text 10 scaled pixels on each side.
             Rectangle textBounds = new Rectangle(e.Bounds().X + this.Scale(10), e.Bounds().Y, e.Bounds().Width - this.Scale(20), e.Bounds().Height);
             // Falls back to the list's own font when the event carries none.

@@ -289,32 +289,32 @@ namespace App.Scrolling {
 				if (get_Style() != default(ListBoxStyle) && drawItem != null) {
 					// The state is saved and the clip set to the row, so an owner-draw handler
 					// cannot paint over other rows. Both are restored afterwards.
-					GraphicsState state = graphics.E();
-					graphics.A(itemBounds, DrawingMode.a);
+					GraphicsState state = graphics.Save();
+					graphics.ClipTo(itemBounds, DrawingMode.a);
 					SetMargin(new ItemPaintEventArgs(graphics, Font, itemBounds, index, isSelected ? ContentFlags.Text : ContentFlags.None, foreColor, backColor));
-					graphics.A(state);
-					graphics.f();
+					graphics.Restore(state);
+					graphics.ResetClip();
 				} else {
 					if (isSelected) {
-						using (SolidBrush highlight = new SolidBrush(Color.FromArgb(0, 120, 215))) { graphics.A(highlight, itemBounds); }
+						using (SolidBrush highlight = new SolidBrush(Color.FromArgb(0, 120, 215))) { graphics.FillRectangle(highlight, itemBounds); }
 					}
 					TextLayout.DrawString(graphics, get_Items().GetItemAt(index)?.ToString() ?? "", Font, isSelected ? Color.White : foreColor, new Rectangle(itemBounds.X + 2, itemBounds.Y, itemBounds.Width - 4, itemBounds.Height), 0, 1, false, true);
 				}
 			}
 			if (IsScrollBarVisible()) {
 				using (SolidBrush track = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) {
-					graphics.A(track, GetWidth() - ScrollBarWidth, 0, ScrollBarWidth, GetHeight());
+					graphics.FillRectangle(track, GetWidth() - ScrollBarWidth, 0, ScrollBarWidth, GetHeight());
 				}
 				Rectangle thumb = GetScrollThumbBounds();
 				if (!thumb.IsEmpty) {
 					using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(150, 130, 130, 130))) {
-						graphics.A(thumbBrush, thumb.X + 1, thumb.Y + 1, thumb.Width - 2, thumb.Height - 2);
+						graphics.FillRectangle(thumbBrush, thumb.X + 1, thumb.Y + 1, thumb.Width - 2, thumb.Height - 2);
 					}
 				}
 			}
 			if (get_BorderStyle() == ScrollMode.Horizontal) {
 				using (Pen border = new Pen(Color.FromArgb(100, 100, 100), 1f)) {
-					graphics.A(border, 0, 0, GetWidth() - 1, GetHeight() - 1);
+					graphics.DrawRectangle(border, 0, 0, GetWidth() - 1, GetHeight() - 1);
 				}
 			}
 			base.SetMargin(args);

@@ -837,7 +837,7 @@ namespace App.Scrolling
             if (BorderStyle() != ScrollMode.Off)
             {
                 using Pen border = new Pen(Color.FromArgb(110, 110, 110), 1f);
-                e.A().A(border, 0, 0, GetWidth() - 1, GetHeight() - 1);
+                e.A().DrawRectangle(border, 0, 0, GetWidth() - 1, GetHeight() - 1);
             }
             base.SetMargin(e);
         }

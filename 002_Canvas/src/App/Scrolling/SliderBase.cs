@@ -109,11 +109,11 @@ namespace App.Scrolling {
         internal override bool ProcessMnemonic(MouseArgs args) { ScrollTo(currentValue - Math.Sign(args.C()) * get_SmallChange() * 3); return true; }
 
         protected override void SetMargin(PaintArgs args) {
-            using (SolidBrush background = new SolidBrush(Color.FromArgb(45, 45, 45))) { args.A().A(background, 0, 0, GetWidth(), GetHeight()); }
+            using (SolidBrush background = new SolidBrush(Color.FromArgb(45, 45, 45))) { args.A().FillRectangle(background, 0, 0, GetWidth(), GetHeight()); }
             Rectangle thumb = GetThumbBounds();
             // The thumb is drawn inset 2 px on each side and 1 px top and bottom, so the
             // background shows around it.
-            using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(110, 110, 110))) { args.A().A(thumbBrush, thumb.X + 2, thumb.Y + 1, thumb.Width - 4, thumb.Height - 2); }
+            using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(110, 110, 110))) { args.A().FillRectangle(thumbBrush, thumb.X + 2, thumb.Y + 1, thumb.Width - 4, thumb.Height - 2); }
             base.SetMargin(args);
         }
     }
