@@ -34,8 +34,6 @@ namespace Canvas
         public void a(int v) => width = v;
         public void B(int v) => height = v;
         public void A(Palette v) => format = v;
-        public nint A() => scan0;
-        public int a() => stride;
         public nint Scan0() => scan0;
         public int Stride() => stride;
         public nint GetScan0() => scan0;

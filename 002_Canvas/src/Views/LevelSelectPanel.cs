@@ -195,7 +195,7 @@ internal sealed partial class LevelSelectPanel: App.Panels.ClassicWindow
             stride = source.GetWidth() * 0x4;
             for (int row = 0; row < source.GetHeight(); row++)
             {
-                Marshal.Copy(source.GetPixels(), row * stride, data.A() + row * data.a(),
+                Marshal.Copy(source.GetPixels(), row * stride, data.GetScan0() + row * data.GetStride(),
                                  stride);
             }
         }
