@@ -36,7 +36,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // The 34-unit header strip is the drag handle.
         TryDragPanel("apart", 63, new Microsoft.Xna.Framework.Rectangle(rectangle.X, rectangle.Y, width, ui.A(34f)));
         ui.A(hasRoom ? Localize("방 개조") : Localize("방 구매"),
-            new Microsoft.Xna.Framework.Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+            new Microsoft.Xna.Framework.Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
         int margin = rectangle.X + ui.A(16f);
         int top = rectangle.Y + ui.A(42f);
         int rowGap = ui.A(34f);
@@ -60,7 +60,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 new Microsoft.Xna.Framework.Vector2(row.X + ui.A(8f), row.Y + (rowH - ui.A(14f)) / 2), 11f, Microsoft.Xna.Framework.Color.White);
             // Clearing clickPending uses up the click, so no later control acts on it in the same
             // frame.
-            if (!confirming && clickPending && !ui.A() && global::b.UiRenderer.A(row, pointerPosition))
+            if (!confirming && clickPending && !ui.IsDragging && global::b.UiRenderer.A(row, pointerPosition))
             {
                 clickPending = false;
                 remodelStep = i;
@@ -283,7 +283,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.f(r);
         bool flag = ownerName.Length > 0;
         ui.A(flag ? LocalizeFormat("{0} 님의 어워드", new object[] { ownerName }) : Localize("어워드"),
-            new Microsoft.Xna.Framework.Rectangle(r.X, r.Y + ui.A(12f), num, ui.A(28f)), 19f, global::b.UiRenderer.flf);
+            new Microsoft.Xna.Framework.Rectangle(r.X, r.Y + ui.A(12f), num, ui.A(28f)), 19f, global::b.UiRenderer.TextLight);
         badgeImages?.A();
         int num3 = CountVisibleAwards();
         ui.A(flag ? LocalizeFormat("달성한 어워드 {0}개", new object[] { ActiveTimers.Count }) : LocalizeFormat("프로필에 {0}개 표시 중 — 꾸욱 눌러 끌면 순서가 바뀌어요", new object[] { num3 }),
@@ -444,7 +444,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // Long press: holding on the same slot for 0.5 s starts a drag. Moving to another slot
             // restarts the timer, and releasing or leaving the list clears it.
-            if ((ui.C()) & flag && !ui.A())
+            if ((ui.C()) & flag && !ui.IsDragging)
             {
                 int num4 = FindSlotIndex(num3, ref state);
                 if (num4 != hoveredAwardIndex)

@@ -19,7 +19,7 @@ Microsoft.Xna.Framework.Rectangle panel = new Microsoft.Xna.Framework.Rectangle(
 this.billboardBounds = panel;
 this.ui.f(panel);
 this.TryDragPanel("billboard", 99, new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y, panelWidth, this.ui.A(40f)));
-this.ui.A(dop("전광판 광고"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + this.ui.A(10f), panelWidth, this.ui.A(26f)), 18f, global::b.UiRenderer.flf);
+this.ui.A(dop("전광판 광고"), new Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + this.ui.A(10f), panelWidth, this.ui.A(26f)), 18f, global::b.UiRenderer.TextLight);
 int left = panel.X + this.ui.A(16f);
 int contentWidth = panelWidth - this.ui.A(32f);
 int y = panel.Y + this.ui.A(44f);
@@ -87,7 +87,7 @@ this.ui.A(this.isPhotoLoading ? dop("불러오는 중…") : dop("사진 첨부"
 }
 // The press and the current pointer must both fall inside the photo box. Clearing clickPending
 // stops later widgets in this frame from also reacting to the click.
-if (this.clickPending && !this.ui.A() && photoHovered && global::b.UiRenderer.A(photoBox, this.clickPosition) && !this.isSubmitting)
+if (this.clickPending && !this.ui.IsDragging && photoHovered && global::b.UiRenderer.A(photoBox, this.clickPosition) && !this.isSubmitting)
 {
 this.clickPending = false;
 this.CloseBoardSession();
@@ -96,7 +96,7 @@ this.RunBoardLoop();
 y = photoBox.Bottom + this.ui.A(10f);
 Microsoft.Xna.Framework.Rectangle linkBox = new Microsoft.Xna.Framework.Rectangle(left, y, contentWidth, this.ui.A(32f));
 bool linkHovered = global::b.UiRenderer.A(linkBox, this.pointerPosition);
-this.ui.A(linkBox, this.isDialogOpen ? global::b.UiRenderer.C(110) : (linkHovered ? global::b.UiRenderer.C(72) : global::b.UiRenderer.a(70)), this.ui.A(7f));
+this.ui.A(linkBox, this.isDialogOpen ? global::b.UiRenderer.C(110) : (linkHovered ? global::b.UiRenderer.C(72) : global::b.UiRenderer.Steel(70)), this.ui.A(7f));
 this.ui.A(new Microsoft.Xna.Framework.Rectangle(linkBox.X + this.ui.A(1f), linkBox.Y + this.ui.A(1f), linkBox.Width - this.ui.A(2f), linkBox.Height - this.ui.A(2f)), new Microsoft.Xna.Framework.Color(12, 16, 26, 235), this.ui.A(6f));
 float textX = (float)(linkBox.X + this.ui.A(10f));
 float textY = (float)(linkBox.Y + this.ui.A(7f));

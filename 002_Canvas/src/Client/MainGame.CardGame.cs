@@ -105,7 +105,7 @@ public partial class MainGame : Game {
             this.spriteBatch.Draw(faceTexture, faceRect, Color.White);
         } else {
             // Without a texture, the face falls back to its 1-based number.
-            this.ui.A((faceIndex + 1).ToString(), inner, (float)inner.Height * 0.5f / this.ui.a(), Color.White);
+            this.ui.A((faceIndex + 1).ToString(), inner, (float)inner.Height * 0.5f / this.ui.FontScale(), Color.White);
         }
     }
 

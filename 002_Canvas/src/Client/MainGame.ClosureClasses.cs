@@ -1271,7 +1271,7 @@ namespace Client
 					{
 						game.DrawStackItem(bounds, item);
 					}
-					if (UiRenderer.A(bounds, game.pointerPosition) && ((game.clickPending && !game.ui.A()) || game.allowAutoEquip))
+					if (UiRenderer.A(bounds, game.pointerPosition) && ((game.clickPending && !game.ui.IsDragging) || game.allowAutoEquip))
 					{
 						// Both flags are cleared on the first hit, so later slots drawn in the
 						// same pass cannot take this click too. selectedIndex keeps the slot that

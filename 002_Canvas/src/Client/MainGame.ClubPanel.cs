@@ -604,7 +604,7 @@ public partial class MainGame : Game
                 }
                 // A click opens the club only on the name area. That area excludes the two arrow
                 // buttons (2 × 26 + 2 scaled px).
-                if (clickPending && !ui.A() && flag3 && UiRenderer.A(rectangle4, pointerPosition)) {
+                if (clickPending && !ui.IsDragging && flag3 && UiRenderer.A(rectangle4, pointerPosition)) {
                     clickPending = false;
                     connection?.B(item);
                 }
@@ -630,7 +630,7 @@ public partial class MainGame : Game
             Rectangle rectangle5 = new Rectangle(num, num3, num2, num5);
             ui.A(rectangle5, UiRenderer.B(120), ui.A(6f));
             ui.A($"{i + 1}. {item7}", new Vector2(rectangle5.X + ui.A(8f), rectangle5.Y + ui.A(5f)), 11f, Microsoft.Xna.Framework.Color.White);
-            if (clickPending && !ui.A() && UiRenderer.A(rectangle5, pointerPosition)) {
+            if (clickPending && !ui.IsDragging && UiRenderer.A(rectangle5, pointerPosition)) {
                 clickPending = false;
                 connection?.B(item6);
             }

@@ -238,7 +238,7 @@ public partial class MainGame : Game
             ui.A(text, new Vector2(textX, row.Y + ui.A(7f)), 13.5f, Color.White);
             ui.A(A("내구도 {0:N0}/{1:N0} → {2:N0}/{3:N0}", entry.Q2(), entry.QMax(), entry.NewQ(), entry.NewQMax()), new Vector2(textX, row.Y + ui.A(29f)), 12f, new Color(150, 220, 255));
             // Clearing clickPending lets only one row take a click.
-            if (hovered && clickPending && !ui.A())
+            if (hovered && clickPending && !ui.IsDragging)
             {
                 selectedClothingId = entry.Id();
                 clickPending = false;

@@ -197,7 +197,7 @@ namespace Client
             ui.A(viewport, (byte)110);
             ui.f(panel);
             ui.A(68, new Rectangle(panel.X, panel.Y, width, ui.A(34f)), ref windowOffset);
-            ui.A(Localize("외곽지대"), new Rectangle(panel.X, panel.Y + ui.A(10f), width, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+            ui.A(Localize("외곽지대"), new Rectangle(panel.X, panel.Y + ui.A(10f), width, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
 
             int left = panel.X + ui.A(16f);
             int innerWidth = width - ui.A(32f);
@@ -246,7 +246,7 @@ namespace Client
                         ui.A(WithSuffix(entry.GetName(), entry.GetOwner()), new Vector2(row.X + ui.A(10f), row.Y + (rowHeight - ui.A(15f)) / 2), 13f, Color.White);
                         // A row may be partly scrolled outside the list, so the click must fall
                         // inside both. Clearing clickPending lets one click select only one row.
-                        if (clickPending && !ui.A() && global::b.UiRenderer.A(row, pointerPosition) && global::b.UiRenderer.A(listArea, pointerPosition))
+                        if (clickPending && !ui.IsDragging && global::b.UiRenderer.A(row, pointerPosition) && global::b.UiRenderer.A(listArea, pointerPosition))
                         {
                             clickPending = false;
                             selectedNeighborId = entry.GetNumber();
@@ -422,7 +422,7 @@ namespace Client
             int height = ui.A(196f);
             global::Microsoft.Xna.Framework.Rectangle panel = new global::Microsoft.Xna.Framework.Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.f(panel);
-            ui.A((request.a.Length > 0) ? request.a : Localize("신청"), new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, global::b.UiRenderer.flf);
+            ui.A((request.a.Length > 0) ? request.a : Localize("신청"), new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, global::b.UiRenderer.TextLight);
             ui.a(request.B, new global::Microsoft.Xna.Framework.Rectangle(panel.X + ui.A(16f), panel.Y + ui.A(52f), width - ui.A(32f), ui.A(40f)), 13f, global::Microsoft.Xna.Framework.Color.White);
             // Ceiling shows a remaining 0.2 as 1, and Max keeps an expired count at 0 rather than
             // negative.
@@ -454,7 +454,7 @@ namespace Client
             global::Microsoft.Xna.Framework.Rectangle panel = new global::Microsoft.Xna.Framework.Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.A(viewport, (byte)150);
             ui.f(panel);
-            ui.A(Localize("이름 복사"), new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(12f), width, ui.A(22f)), 15f, global::b.UiRenderer.flf);
+            ui.A(Localize("이름 복사"), new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(12f), width, ui.A(22f)), 15f, global::b.UiRenderer.TextLight);
             ui.A(this.dialogTargetTitle, new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(40f), width, ui.A(26f)), 18f, new global::Microsoft.Xna.Framework.Color(255, 214, 130));
             ui.A(Localize("이 이름을 복사할까요?"), new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(68f), width, ui.A(18f)), 12f, new global::Microsoft.Xna.Framework.Color(178, 190, 206));
             int buttonHeight = ui.A(36f);
@@ -518,11 +518,11 @@ namespace Client
             ui.f(card);
             int y = card.Y + padding;
             global::Microsoft.Xna.Framework.Rectangle nameRect = new global::Microsoft.Xna.Framework.Rectangle(card.X, y, cardWidth, nameHeight);
-            ui.A(dialogTargetTitle, nameRect, 20f, global::b.UiRenderer.flf);
+            ui.A(dialogTargetTitle, nameRect, 20f, global::b.UiRenderer.TextLight);
             // A long press needs the press to have begun on the name and the pointer to still be
             // on it. A longPressStart of 0 means no press is being timed. After 500 ms by
             // TickCount64 the copy prompt opens and the pending click is dropped.
-            if (pointerDown && !ui.A() && global::b.UiRenderer.A(nameRect, clickPosition) && global::b.UiRenderer.A(nameRect, pointerPosition))
+            if (pointerDown && !ui.IsDragging && global::b.UiRenderer.A(nameRect, clickPosition) && global::b.UiRenderer.A(nameRect, pointerPosition))
             {
                 if (longPressStart == 0L)
                 {
@@ -665,7 +665,7 @@ namespace Client
 		    this.TryDragPanel("friends", 41, titleBar);
 		    ui.A(this.LocalizeFormat("친구  {0}", new object[] { friendBook.fgq.Count }),
 		        new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(12f), width, ui.A(28f)),
-		        19f, global::b.UiRenderer.flf);
+		        19f, global::b.UiRenderer.TextLight);
 
 		    // view.Count holds the rows' left edge, Index their width and Total one row's height.
 		    view.Count = panel.X + ui.A(14f);
@@ -712,7 +712,7 @@ namespace Client
 		    {
 		        MainGame.ClickState list = default;
 		        list.Clip = new global::Microsoft.Xna.Framework.Rectangle(view.Count, listTop, view.Index, listHeight);
-		        ui.A(list.Clip, global::b.UiRenderer.a(34), ui.A(6f));
+		        ui.A(list.Clip, global::b.UiRenderer.Steel(34), ui.A(6f));
 		        ui.A(new global::Microsoft.Xna.Framework.Rectangle(
 		            list.Clip.X + ui.A(1f), list.Clip.Y + ui.A(1f),
 		            list.Clip.Width - ui.A(2f), list.Clip.Height - ui.A(2f)
@@ -886,7 +886,7 @@ namespace Client
             int height = ui.A(250f);
             global::Microsoft.Xna.Framework.Rectangle panel = new global::Microsoft.Xna.Framework.Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
             ui.f(panel);
-            ui.A(friend.fgn, new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(12f), width, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+            ui.A(friend.fgn, new global::Microsoft.Xna.Framework.Rectangle(panel.X, panel.Y + ui.A(12f), width, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
             int left = panel.X + ui.A(16f);
             int innerWidth = width - ui.A(32f);
             int buttonHeight = ui.A(38f);

@@ -39,9 +39,9 @@ public partial class MainGame : Game {
       int height = System.Math.Max(1, viewport.Height - (int)global::System.Math.Clamp(num, 0f, viewport.Height - 1f));
       Viewport scaledViewport = new Viewport(viewport.X, viewport.Y, viewport.Width, height);
       float val = (global::System.Math.Min((viewport.Width - Layout2.B - Layout2.b - 16f) / baseWidth, (height - Layout2.fie - (num > 0f ? 0f : Layout2.a) - 16f) / baseHeight));
-      // The fit factor is kept between 0.5 and 1 relative to ui.a(). The value returned here goes
+      // The fit factor is kept between 0.5 and 1 relative to ui.FontScale(). The value returned here goes
       // back to ui.B in finally, even if draw throws.
-      float num2 = ui.a(global::System.Math.Min(1f, global::System.Math.Max(0.5f, val) / ui.a()));
+      float num2 = ui.a(global::System.Math.Min(1f, global::System.Math.Max(0.5f, val) / ui.FontScale()));
       try {
          draw(scaledViewport);
       } finally {
@@ -78,7 +78,7 @@ public partial class MainGame : Game {
       ui.A(new Rectangle(rectangle.Center.X - num5 / 2, rectangle.Center.Y - num4, num5, num4 * 2), Color.White);
       // A click toggles only when both the pointer and the click fall inside the padded hit area,
       // and no stack or lock dialog is active. The click is then consumed.
-      if (clickPending && !ui.A() && num3 && UiRenderer.A(rectangle2, clickPosition) && currentStack == null && lockDialogItemId == 0) {
+      if (clickPending && !ui.IsDragging && num3 && UiRenderer.A(rectangle2, clickPosition) && currentStack == null && lockDialogItemId == 0) {
          expandButtonActive = !expandButtonActive;
          clickPending = false;
       }

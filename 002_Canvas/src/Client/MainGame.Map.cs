@@ -159,7 +159,7 @@ private void DrawStallList(Rectangle bounds,float viewWidth,float viewHeight){
 			ui.A(stall.Name,new Vector2(row.X+ui.A(8f),row.Y+ui.A(5f)),12.5f,Color.White);
 			ui.A(A("{0}개 · 최저 {1:#,0}",stall.Count,stall.MinPrice),new Vector2(row.X+ui.A(8f),row.Y+ui.A(21f)),11f,new Color(150,200,230));
 			if(stall.Preview.Length>0)ui.A(stall.Preview.Length<=22?stall.Preview:UiRenderer.A(stall.Preview,22)+"…",new Vector2(row.X+ui.A(8f),row.Y+ui.A(31f)),10.5f,new Color(168,178,192));
-			if(ui.b()&&!ui.A()&&hovered&&UiRenderer.A(row,clickPosition)){
+			if(ui.MouseReleased&&!ui.IsDragging&&hovered&&UiRenderer.A(row,clickPosition)){
 				// Centres the view on the stall's cell, stops panning so the view stays there, and
 				// consumes the click.
 				Vector2 target=ToWorldPoint((stall.Cx2+0.5f)*32f,(stall.Cy2+0.5f)*32f);
@@ -463,7 +463,7 @@ private void DrawMarkers(Rectangle area,long now,Func<Vector2,Vector2> toScreen,
 		if(screenPoint.X<area.X-60||screenPoint.Y<area.Y-60||screenPoint.X>area.Right+60||screenPoint.Y>area.Bottom+60)continue;
 		Color color=kind==3?new Color(255,140,58):(kind==2?new Color(255,210,74):new Color(62,200,255));
 		DrawDot(screenPoint,ui.A(9f),color);
-		SpriteFontBase font=fontSystem.GetFont(Math.Max(9,(int)(10f*ui.a())));
+		SpriteFontBase font=fontSystem.GetFont(Math.Max(9,(int)(10f*ui.FontScale())));
 		Vector2 textSize=font.MeasureString(label);
 		Vector2 textPosition=new Vector2(screenPoint.X-textSize.X/2f,screenPoint.Y+ui.A(7f));
 		spriteBatch.DrawString(font,label,textPosition+new Vector2(1f,1f),new Color(0,0,0,220));
@@ -490,7 +490,7 @@ private void DrawSearchBox(Rectangle bounds){
 	float textX=field.X+ui.A(10f);
 	float textY=field.Y+ui.A(8f);
 	DrawEditableText(browseField,isBrowseMode,textX,textY,14f,dop("건물 이름 검색"),new Color(140,150,164),field);
-	if(ui.b()&&!ui.A()&&fieldHovered&&UiRenderer.A(field,clickPosition)){
+	if(ui.MouseReleased&&!ui.IsDragging&&fieldHovered&&UiRenderer.A(field,clickPosition)){
 		if(!isBrowseMode)BeginSearch();
 		SetCaretAtPoint(browseField,textX,clickPosition.X,14f);
 	}
@@ -521,7 +521,7 @@ private void DrawSearchBox(Rectangle bounds){
 		ui.A(match.Item1,new Vector2(row.X+ui.A(10f),row.Y+ui.A(8f)),13f,Color.White);
 		// The click must fall inside the list area too, so clicks on clipped parts of a row are
 		// ignored.
-		if(ui.b()&&!ui.A()&&hovered&&UiRenderer.A(listArea,clickPosition)&&UiRenderer.A(row,clickPosition))FocusCell(match.Item2,match.Item3);
+		if(ui.MouseReleased&&!ui.IsDragging&&hovered&&UiRenderer.A(listArea,clickPosition)&&UiRenderer.A(row,clickPosition))FocusCell(match.Item2,match.Item3);
 	}
 	ui.E(previousClip);
 }

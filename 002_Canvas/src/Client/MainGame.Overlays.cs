@@ -72,13 +72,13 @@ public partial class MainGame : Game
         ui.A(countRect, cpu ? UiRenderer.C(120) : countHover ? UiRenderer.Steel(94) : UiRenderer.B(180), ui.A(6f));
         ui.A(new Rectangle(countRect.X + ui.A(1f), countRect.Y + ui.A(1f), countRect.Width - ui.A(2f), countRect.Height - ui.A(2f)), UiRenderer.B(cpu ? 198 : 172), Math.Max(1, ui.A(5f)));
         if (cpu && IsEnabled())
-            SetPendingBox(countRect.X + ui.A(10f), countRect.Y, countRect.Width - ui.A(20f), countRect.Height, 20f * ui.a(), false);
+            SetPendingBox(countRect.X + ui.A(10f), countRect.Y, countRect.Width - ui.A(20f), countRect.Height, 20f * ui.FontScale(), false);
         else
         {
             var text = cpu ? string.Concat(countText, "|") : buyQuantity.ToString();
             ui.A($"{text} / {max}", new Rectangle(countRect.X, countRect.Y + ui.A(8f), countRect.Width, ui.A(24f)), 20f, Color.White);
         }
-        if (countHover && clickPending && !ui.A())
+        if (countHover && clickPending && !ui.IsDragging)
         {
             BeginCountEntry(max, countRect);
             // The click is consumed so no other control handles it in the same frame.
@@ -330,7 +330,7 @@ public partial class MainGame : Game
                 ui.A(openRect, openHover ? UiRenderer.C(200) : UiRenderer.C(130), ui.A(6f));
                 ui.A(dop("열기"), openRect, 12f, Color.White);
                 // The press position must also lie on the button, not just the current pointer.
-                if (clickPending && !ui.A() && openHover && UiRenderer.A(openRect, clickPosition))
+                if (clickPending && !ui.IsDragging && openHover && UiRenderer.A(openRect, clickPosition))
                 {
                     clickPending = false;
                     Listener?.C(entry.GetSellerId());

@@ -166,7 +166,7 @@ public partial class MainGame : Game
                             // The click must also fall on this same button, and nothing may have
                             // captured it first. The interaction state is reset before buying so
                             // the click is not reused this frame.
-                            if (!ui.A() && UiRenderer.A(priceButton, clickPosition))
+                            if (!ui.IsDragging && UiRenderer.A(priceButton, clickPosition))
                             {
                                 ResetInteractionState();
                                 PurchaseItem(item, days, price);
@@ -426,7 +426,7 @@ public partial class MainGame : Game
                 // Clicks are tested against the clipped part of the row only. They start a preview
                 // only when none is open, and the click is consumed.
                 Rectangle visibleRow = Rectangle.Intersect(row, listArea);
-                if (previewPhotoName.Length == 0 && UiRenderer.A(visibleRow, pointerPosition) && clickPending && !ui.A())
+                if (previewPhotoName.Length == 0 && UiRenderer.A(visibleRow, pointerPosition) && clickPending && !ui.IsDragging)
                 {
                     previewPhotoName = task.Title;
                     previewStartTime = elapsedSeconds;
@@ -517,7 +517,7 @@ public partial class MainGame : Game
         spriteBatch.Draw(texture, image, Color.White);
         ui.A(dop("아무 곳이나 누르면 닫혀요"), new Rectangle(0, image.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
         // Any click closes the preview and is consumed.
-        if (clickPending && !ui.A())
+        if (clickPending && !ui.IsDragging)
         {
             previewPhotoName = "";
             clickPending = false;

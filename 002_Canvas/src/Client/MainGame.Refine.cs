@@ -52,7 +52,7 @@ namespace Client
 			this.TryDragPanel("refine", 59, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
 			int contentX = panel.X + ui.A(16f);
 			int contentWidth = panelWidth - ui.A(32f);
-			ui.A(this.GetRefineStatusText(refining), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+			ui.A(this.GetRefineStatusText(refining), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
 			if (refining)
 			{
 				// The remaining time is floored at zero, so once the end tick has passed the
@@ -70,7 +70,7 @@ namespace Client
 				{
 					Rectangle materialRect = new Rectangle(materialX + slot * materialStep, materialY, materialSize, materialSize);
 					ui.A(materialRect, new Color(0, 0, 0, 210));
-					ui.a(materialRect, global::b.UiRenderer.a(120), ui.A(1f));
+					ui.a(materialRect, global::b.UiRenderer.Steel(120), ui.A(1f));
 					if (slot < materialIds.Count)
 					{
 						global::b.Item? material = this.FindItem3(materialIds[slot]);
@@ -138,7 +138,7 @@ namespace Client
 			{
 				Rectangle slotRect = new Rectangle(slotsX + slot * slotStep, rowY, materialSize, materialSize);
 				ui.A(slotRect, new Color(0, 0, 0, 210));
-				ui.a(slotRect, global::b.UiRenderer.a(120), ui.A(1f));
+				ui.a(slotRect, global::b.UiRenderer.Steel(120), ui.A(1f));
 				if (slot < materialIds.Count)
 				{
 					global::b.Item? material = this.FindItem3(materialIds[slot]);
@@ -153,7 +153,7 @@ namespace Client
 					}
 					// Clearing both flags uses up the press, so the same click cannot also act on
 					// the grid below.
-					if (!refining && global::b.UiRenderer.A(slotRect, pointerPosition) && ((clickPending && !ui.A()) || allowAutoEquip))
+					if (!refining && global::b.UiRenderer.A(slotRect, pointerPosition) && ((clickPending && !ui.IsDragging) || allowAutoEquip))
 					{
 						clickPending = false;
 						allowAutoEquip = false;
@@ -220,7 +220,7 @@ namespace Client
 				{
 					ui.A($"{left}", new Vector2(cell.Right - ui.A(14f), cell.Bottom - ui.A(15f)), 10f, (used > 0) ? new Color(255, 224, 130) : Color.White);
 				}
-				if (usable && used < item.a && !refining && global::b.UiRenderer.A(cell, pointerPosition) && ((clickPending && !ui.A()) || allowAutoEquip))
+				if (usable && used < item.a && !refining && global::b.UiRenderer.A(cell, pointerPosition) && ((clickPending && !ui.IsDragging) || allowAutoEquip))
 				{
 					// A tap adds everything only when holding is allowed and allowAutoEquip is
 					// set. Otherwise RecordMaterial gets false.
@@ -231,7 +231,7 @@ namespace Client
 				}
 				// The hold counts only while both the press origin and the current pointer are
 				// inside this cell. Sliding off the cell drops the hold.
-				if (canHold && usable && !refining && pointerDown && !ui.A() && global::b.UiRenderer.A(cell, clickPosition) && global::b.UiRenderer.A(cell, pointerPosition))
+				if (canHold && usable && !refining && pointerDown && !ui.IsDragging && global::b.UiRenderer.A(cell, clickPosition) && global::b.UiRenderer.A(cell, pointerPosition))
 				{
 					holding = true;
 					// The timer restarts whenever the held item changes.
@@ -607,7 +607,7 @@ namespace Client
 		private void DrawAtlasPreview(Rectangle bounds, int itemId, int variant)
 		{
 			ui.A(bounds, new Color(0, 0, 0, 120));
-			ui.a(bounds, global::b.UiRenderer.a(110), ui.A(1f));
+			ui.a(bounds, global::b.UiRenderer.Steel(110), ui.A(1f));
 			if (itemId <= 0 || assetHost == null)
 			{
 				return;
@@ -697,7 +697,7 @@ namespace Client
 			// 30 is taken off the radius to leave room for labels placed 17 outside the outer
 			// ring.
 			float radius = (float)Math.Min(bounds.Width, bounds.Height) / 2f - ui.A(30f);
-			Color gridColor = global::b.UiRenderer.a(70);
+			Color gridColor = global::b.UiRenderer.Steel(70);
 			float lineWidth = Math.Max(1f, ui.A(1f));
 			for (int ring = 1; ring <= 5; ring++)
 			{

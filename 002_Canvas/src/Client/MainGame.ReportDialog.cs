@@ -155,7 +155,7 @@ public partial class MainGame : Game
             Rectangle choiceBounds = new(cl, py, px, ro);
             DrawReasonRow(choiceBounds, dop(ReportReasons[tt]), tt == selectedReasonIndex);
             // Clearing clickPending lets only one element handle a given click.
-            if (clickPending && UiRenderer.A(choiceBounds, pointerPosition) && !ui.A()) { selectedReasonIndex = tt; isConfirmPage = false; clickPending = false; }
+            if (clickPending && UiRenderer.A(choiceBounds, pointerPosition) && !ui.IsDragging) { selectedReasonIndex = tt; isConfirmPage = false; clickPending = false; }
             py += ro + ss;
         }
         py += ui.A(4f);
@@ -299,7 +299,7 @@ public partial class MainGame : Game
         int dn = zm.X + ui.A(56f);
         if (cameraFrozen && IsEnabled())
         {
-            A(dn, zm.Y, zm.Right - ui.A(10f) - dn, zm.Height, (lw.Enabled ? 13f : 14f) * ui.a(), false);
+            A(dn, zm.Y, zm.Right - ui.A(10f) - dn, zm.Height, (lw.Enabled ? 13f : 14f) * ui.FontScale(), false);
         }
         else
         {
@@ -360,7 +360,7 @@ public partial class MainGame : Game
             bool ss2 = balanceHistory.Contains(li.A);
             // Hover also needs the pointer inside the list, so a cell partly scrolled out cannot
             // be clicked where it is clipped.
-            bool tt2 = !lw.Active && !ui.A() && UiRenderer.A(bv, pointerPosition) && UiRenderer.A(ps, pointerPosition);
+            bool tt2 = !lw.Active && !ui.IsDragging && UiRenderer.A(bv, pointerPosition) && UiRenderer.A(ps, pointerPosition);
             ui.A(ps, ss2 ? UiRenderer.C(118) : tt2 ? UiRenderer.C(88) : UiRenderer.Steel(52), ui.A(4f));
             ui.A(new Rectangle(ps.X + ui.A(1f), ps.Y + ui.A(1f), ps.Width - ui.A(2f), ps.Height - ui.A(2f)), ss2 ? UiRenderer.A(10, 36, 58, 154) : tt2 ? UiRenderer.A(10, 28, 44, 138) : UiRenderer.A(7, 12, 22, 116), ui.A(3f));
             DrawStackItem(ps, li); DrawRow(ps, li.a, ref lw);

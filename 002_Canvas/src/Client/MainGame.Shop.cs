@@ -116,7 +116,7 @@ public partial class MainGame : Game
 			}
 			// Selection is ignored while input is locked or a purchase session is open. Clearing
 			// clickPending stops the same click from acting twice.
-			if (isHovered && clickPending && !ui.A() && !inputLocked && activeSessionId == 0L)
+			if (isHovered && clickPending && !ui.IsDragging && !inputLocked && activeSessionId == 0L)
 			{
 				SelectCatalogEntry(item);
 				clickPending = false;
@@ -300,7 +300,7 @@ public partial class MainGame : Game
 
 	private void HandleFurnitureTap(Rectangle bounds)
 	{
-		if (!inputLocked && activeSessionId == 0L && pageIndex == 0 && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A())
+		if (!inputLocked && activeSessionId == 0L && pageIndex == 0 && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.IsDragging)
 		{
 			clickPending = false;
 			OpenFurnitureColorPicker();
@@ -441,7 +441,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		if (UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A())
+		if (UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.IsDragging)
 		{
 			clickPending = false;
 			// A tap on a coloured part opens its picker. Any other tap turns the figure: the left

@@ -508,7 +508,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 		{
 			this.SubmitNickname();
 		}
-		if (clickPending && !ui.A() && isCaptionMode && !UiRenderer.A(inputBox, pointerPosition))
+		if (clickPending && !ui.IsDragging && isCaptionMode && !UiRenderer.A(inputBox, pointerPosition))
 		{
 			isCaptionMode = false;
 			ActivePanel?.b();

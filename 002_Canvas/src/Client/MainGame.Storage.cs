@@ -56,7 +56,7 @@ public partial class MainGame : Game
 		TryDragPanel("storage", 61, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
 		int innerX = panel.X + ui.A(16f);
 		int innerWidth = panelWidth - ui.A(32f);
-		ui.A(storageTitle, new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+		ui.A(storageTitle, new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
 		bool quickMove = IsSettingEnabled("rcStorage");
 		int storageTop = panel.Y + ui.A(40f);
 		int storageLeft = innerX + (innerWidth - contentWidth) / 2;
@@ -66,7 +66,7 @@ public partial class MainGame : Game
 		{
 			Rectangle cell = new Rectangle(storageLeft + slot % 6 * (cellSize + gap), storageTop + slot / 6 * (cellSize + gap), cellSize, cellSize);
 			ui.A(cell, new Color(0, 0, 0, 200));
-			ui.a(cell, slot == selectedSlot ? global::b.UiRenderer.C(255) : global::b.UiRenderer.a(110), ui.A(1f));
+			ui.a(cell, slot == selectedSlot ? global::b.UiRenderer.C(255) : global::b.UiRenderer.Steel(110), ui.A(1f));
 			ItemsByKey.TryGetValue(slot, out global::b.Item stored);
 			if (stored != null)
 			{
@@ -84,7 +84,7 @@ public partial class MainGame : Game
 				Listener?.A(filterName, slot, -1);
 				selectedSlot = -1;
 			}
-			else if (clickPending && !ui.A() && global::b.UiRenderer.A(cell, pointerPosition))
+			else if (clickPending && !ui.IsDragging && global::b.UiRenderer.A(cell, pointerPosition))
 			{
 				clickPending = false;
 				if (selectedSlot < 0)
@@ -115,7 +115,7 @@ public partial class MainGame : Game
 			{
 				// An empty inventory cell takes the selected storage item into that exact
 				// inventory index.
-				if (selectedSlot >= 0 && clickPending && !ui.A() && global::b.UiRenderer.A(cell, pointerPosition))
+				if (selectedSlot >= 0 && clickPending && !ui.IsDragging && global::b.UiRenderer.A(cell, pointerPosition))
 				{
 					clickPending = false;
 					Listener?.A(filterName, selectedSlot, index);
@@ -137,7 +137,7 @@ public partial class MainGame : Game
 				}
 				if (!locked && global::b.UiRenderer.A(cell, pointerPosition))
 				{
-					if ((clickPending && !ui.A()) || (quickMove && allowAutoEquip))
+					if ((clickPending && !ui.IsDragging) || (quickMove && allowAutoEquip))
 					{
 						clickPending = false;
 						allowAutoEquip = false;
@@ -196,10 +196,10 @@ public partial class MainGame : Game
 			{
 				Rectangle area = clip.GetValueOrDefault();
 				int margin = Math.Max(0, (int)(x - area.X));
-				SetPendingBox(x, area.Y, area.Width - margin * 2, area.Height, fontSize * ui.a(), false);
+				SetPendingBox(x, area.Y, area.Width - margin * 2, area.Height, fontSize * ui.FontScale(), false);
 				return;
 			}
-			SetPendingBox(x, y, fontSize * ui.a() * 12f, fontSize * ui.a() * 1.5f, fontSize * ui.a(), false);
+			SetPendingBox(x, y, fontSize * ui.FontScale() * 12f, fontSize * ui.FontScale() * 1.5f, fontSize * ui.FontScale(), false);
 			return;
 		}
 		// The caret blinks on for 500 ms and off for 500 ms.
@@ -242,7 +242,7 @@ public partial class MainGame : Game
 				(int selectionStart, int selectionEnd) = field.A;
 				float startX = x - scroll + ui.A(field.fig.Substring(0, selectionStart), fontSize);
 				float endX = x - scroll + ui.A(field.fig.Substring(0, selectionEnd), fontSize);
-				float lineHeight = fontSize * ui.a() * 1.25f;
+				float lineHeight = fontSize * ui.FontScale() * 1.25f;
 				ui.A(new Rectangle((int)startX, (int)y, (int)MathF.Max(2f, endX - startX), (int)lineHeight), new Color(70, 120, 200, 120), ui.A(2f));
 			}
 			ui.A(shown, new Vector2(x - scroll, y), fontSize, Color.White);
@@ -259,7 +259,7 @@ public partial class MainGame : Game
 			{
 				float underlineX = x - scroll + ui.A(shown.Substring(0, caret), fontSize);
 				float underlineWidth = ui.A(composition, fontSize);
-				float underlineY = y + fontSize * ui.a() * 1.15f;
+				float underlineY = y + fontSize * ui.FontScale() * 1.15f;
 				ui.A(new Rectangle((int)underlineX, (int)underlineY, (int)MathF.Max(2f, underlineWidth), Math.Max(1, ui.A(2f))), Color.White);
 			}
 			if (clipped)
@@ -354,7 +354,7 @@ public partial class MainGame : Game
 	{
 		if (focused && IsEnabled())
 		{
-			SetPendingBox(bounds.X, bounds.Y, bounds.Width, bounds.Height, fontSize * ui.a(), true);
+			SetPendingBox(bounds.X, bounds.Y, bounds.Width, bounds.Height, fontSize * ui.FontScale(), true);
 			return;
 		}
 		bool caretVisible = focused && Environment.TickCount64 / 500L % 2L == 0L;
@@ -387,7 +387,7 @@ public partial class MainGame : Game
 			(int selectionStart, int selectionEnd) = field.A;
 			Vector2 startPoint = ui.A(field.fig, bounds, fontSize, selectionStart);
 			Vector2 endPoint = ui.A(field.fig, bounds, fontSize, selectionEnd);
-			float lineHeight = fontSize * ui.a() * 1.3f;
+			float lineHeight = fontSize * ui.FontScale() * 1.3f;
 			Color highlight = new Color(70, 120, 200, 120);
 			if (endPoint.Y - startPoint.Y < lineHeight * 0.5f)
 			{
@@ -416,7 +416,7 @@ public partial class MainGame : Game
 		{
 			Vector2 underlineStart = ui.A(shown, bounds, fontSize, caret);
 			Vector2 underlineEnd = ui.A(shown, bounds, fontSize, caret + composition.Length);
-			float lineHeight = fontSize * ui.a() * 1.3f;
+			float lineHeight = fontSize * ui.FontScale() * 1.3f;
 			// The underline is drawn only when the composition stays on one line.
 			if (MathF.Abs(underlineEnd.Y - underlineStart.Y) < lineHeight * 0.5f && underlineEnd.X > underlineStart.X)
 			{
@@ -509,7 +509,7 @@ public partial class MainGame : Game
 		ui.A(viewport, (byte)110);
 		ui.f(panel);
 		ui.A(67, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)), ref tradeScroll);
-		ui.A(Localize("리치빌 매매"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.flf);
+		ui.A(Localize("리치빌 매매"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, global::b.UiRenderer.TextLight);
 		int innerX = panel.X + ui.A(16f);
 		int innerWidth = panelWidth - ui.A(32f);
 		int top = panel.Y + ui.A(42f);
@@ -549,7 +549,7 @@ public partial class MainGame : Game
 					bool selected = trader.fdh == selectedTraderId;
 					ui.A(row, selected ? global::b.UiRenderer.C(140) : global::b.UiRenderer.B(90), ui.A(5f));
 					ui.A(trader.fdi, new Vector2(row.X + ui.A(10f), row.Y + (rowHeight - ui.A(15f)) / 2), 13f, Color.White);
-					if (clickPending && !ui.A() && global::b.UiRenderer.A(row, pointerPosition) && global::b.UiRenderer.A(listArea, pointerPosition))
+					if (clickPending && !ui.IsDragging && global::b.UiRenderer.A(row, pointerPosition) && global::b.UiRenderer.A(listArea, pointerPosition))
 					{
 						clickPending = false;
 						selectedTraderId = trader.fdh;

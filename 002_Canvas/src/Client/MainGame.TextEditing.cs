@@ -92,8 +92,8 @@ public partial class MainGame : Game {
         }
         if (!this.isPopupOpen && this.screen == ScreenState.GroupAPrimary && this.diamondBounds != Rectangle.Empty && UiRenderer.A(this.diamondBounds, this.pointerPosition)) {
             this.clickHandled = true;
-            // The purchase dialog opens only on release, and only while this.ui.A() is false.
-            if (released && !this.ui.A()) {
+            // The purchase dialog opens only on release, and only while this.ui.IsDragging is false.
+            if (released && !this.ui.IsDragging) {
                 OpenPurchaseDialog();
                 this.clickPending = false;
             }

@@ -574,7 +574,7 @@ namespace Client
             // The current UI scale is saved here because the preview draws with its own scale. The
             // finally block restores that scale, the viewport and the scissor, even when drawing
             // throws.
-            var previousScale = ui.a();
+            var previousScale = ui.FontScale();
             var viewport = device.Viewport;
             var scissor = device.ScissorRectangle;
             try
