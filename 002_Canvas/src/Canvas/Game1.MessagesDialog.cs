@@ -13,7 +13,7 @@ public partial class MainGame
     {
         int width = bounds.Width;
         ui.DrawTextCentered(Localize("쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
-                   19f, UiRenderer.fhh);
+                   19f, UiRenderer.TextLight);
 
         var threads = conversations.GetOnePerPeer();
         int contentX = bounds.X + ui.A(14);
@@ -50,8 +50,8 @@ public partial class MainGame
             if (card.Bottom < listRect.Y || card.Y > listRect.Bottom) continue;
             // The pointer must be inside both the list and the card, so a card clipped at the list
             // edge does not react outside the visible area.
-            bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.A();
-            if (hover) ui.fga = true;
+            bool hover = UiRenderer.Contains(listRect, pointerPosition) && UiRenderer.Contains(card, pointerPosition) && !ui.IsDragging;
+            if (hover) ui.HandCursorActive = true;
 
             ui.RoundRect(card, hover ? UiRenderer.Cyan(unread > 0 ? 132 : 108)
                 : unread > 0 ? UiRenderer.Premul(24, 52, 74, 92) : UiRenderer.Steel(44), ui.A(6f));
@@ -156,7 +156,7 @@ public partial class MainGame
         var dlg = new Rectangle((viewport.Width - dw) / 2, (viewport.Height - dh) / 2, dw, dh);
         ui.DrawDefaultPanel(dlg);
         ui.DrawTextCentered(Localize("대화 삭제"), new Rectangle(dlg.X, dlg.Y + ui.A(16), dlg.Width, ui.A(28)),
-                   18f, UiRenderer.fhh);
+                   18f, UiRenderer.TextLight);
         ui.DrawTextCentered(LocalizeFormat("'{0}' 님과의", partnerName),
                    new Rectangle(dlg.X, dlg.Y + ui.A(58), dlg.Width, ui.A(24)),
                    15f, Color.White);
@@ -235,7 +235,7 @@ public partial class MainGame
             return;
         }
         ui.DrawTextCentered(selectedPeerName, new Rectangle(bounds.X + ui.A(64), bounds.Y + ui.A(12), width - ui.A(128), ui.A(26)),
-                   18f, UiRenderer.fhh);
+                   18f, UiRenderer.TextLight);
 
         int contentX = bounds.X + ui.A(14), contentW = width - ui.A(28);
         int listTop = bounds.Y + ui.A(48), buttonH = ui.A(44);
@@ -360,7 +360,7 @@ public partial class MainGame
     {
         int width = bounds.Width;
         ui.DrawTextCentered(Localize("새 쪽지"), new Rectangle(bounds.X, bounds.Y + ui.A(12), width, ui.A(28)),
-                   19f, UiRenderer.fhh);
+                   19f, UiRenderer.TextLight);
 
         int contentX = bounds.X + ui.A(18), contentW = width - ui.A(36);
         int y = bounds.Y + ui.A(50);
@@ -470,7 +470,7 @@ public partial class MainGame
         // A release counts as a tap only if the pointer moved at most 8 times the UI scale from
         // the press point. The scale is floored at 0.5, so the limit is never below 4; at scale 2
         // it is 16.
-        if (Vector2.Distance(pointerPosition, clickPosition) > 8f * MathF.Max(0.5f, ui.a())) return false;
+        if (Vector2.Distance(pointerPosition, clickPosition) > 8f * MathF.Max(0.5f, ui.FontScale())) return false;
 
         if (toastIsInbox || toastId == 0) ResetToDefaultView();
         else SelectPeer(toastId, toastTitle, false);
@@ -509,7 +509,7 @@ public partial class MainGame
         // Stored every frame for hit-testing in TryDismissToast.
         toastBounds = toast;
         bool hover = UiRenderer.Contains(toast, pointerPosition);
-        if (hover) ui.fga = true;
+        if (hover) ui.HandCursorActive = true;
 
         int radius = ui.A(11);
         ui.RoundRect(new Rectangle(toast.X + ui.A(2), toast.Y + ui.A(4), toast.Width, toast.Height),

@@ -25,7 +25,7 @@ public partial class MainGame : Game
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
@@ -86,7 +86,7 @@ public partial class MainGame : Game
                 ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
                 ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
-            if (clickPending && !ui.A() && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
+            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;

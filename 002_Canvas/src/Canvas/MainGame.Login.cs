@@ -433,7 +433,7 @@ public partial class MainGame : Game
         int num4 = Math.Min(num3 * num + ui.A(36f), viewport.Width - ui.A(20f));
         int num5 = Math.Min(ui.A(500f), viewport.Height - ui.A(24f));
         Rectangle panel = new Rectangle((viewport.Width - num4) / 2, (viewport.Height - num5) / 2 + ui.A(30f), num4, num5);
-        ui.A(panel);
+        ui.IsStablePressTarget(panel);
         int x = panel.X + ui.A(12f);
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
@@ -758,7 +758,7 @@ public partial class MainGame : Game
         FontSystem titleFonts = fallbackFontSystem ?? fontSystem;
         if (titleFonts != null)
         {
-            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.a())), Localize("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
+            DrawCenteredText(titleFonts.GetFont((int)(34f * ui.FontScale())), Localize("조이톡"), new Vector2(center.X, center.Y + offset), Color.White);
         }
     }
 
@@ -789,7 +789,7 @@ public partial class MainGame : Game
         }
         else if (cxw.Length > 0)
         {
-            ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
             ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
@@ -806,7 +806,7 @@ public partial class MainGame : Game
         }
         else if (cyi)
         {
-            ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             ui.DrawWrappedText(LocalizeFormat("조이톡은 만 {0}세부터 이용할 수 있어요.\n게스트로 시작하려면 생년월일을 입력해주세요.", 16), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             num7 += ui.A(44f);
@@ -827,7 +827,7 @@ public partial class MainGame : Game
         else
         {
             num7 += ui.A(4f);
-            ui.DrawTextCentered(Localize("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.fhh);
+            ui.DrawTextCentered(Localize("조이톡 계정으로 시작해요"), new Rectangle(x, num7, num6, ui.A(20f)), 14f, UiRenderer.TextLight);
             num7 += ui.A(32f);
             num7 = DrawTextInput(titleInput, ref isPanelOpen2, StopDragging, x, num7, num6, Localize("이메일 또는 아이디"), false, Placement.Default);
             num7 = DrawTextInput(subtitleInput, ref isDragging4, ClosePanel, x, num7, num6, Localize("비밀번호"), true, Placement.Default);
@@ -890,7 +890,7 @@ public partial class MainGame : Game
     {
         // A pending click while a field is being edited ends the edit, unless the click hits one
         // of this frame's hit rectangles.
-        if (!(!clickPending || ui.A()) && (isPanelOpen2 || isDragging4 || isTagEdit))
+        if (!(!clickPending || ui.IsDragging) && (isPanelOpen2 || isDragging4 || isTagEdit))
         {
             foreach (Rectangle item in hitRects)
             {

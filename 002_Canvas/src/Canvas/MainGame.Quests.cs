@@ -64,7 +64,7 @@ public partial class MainGame : Game
 		TryDragPanel("nameshop", 96, new Rectangle(bounds.X, bounds.Y, width, ui.A(34f)));
 		int left = bounds.X + ui.A(12f);
 		int contentWidth = width - ui.A(24f);
-		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.fhh);
+		ui.DrawTextCentered(Localize("닉네임 꾸밈"), new Rectangle(bounds.X, bounds.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.TextLight);
 		int top = bounds.Y + ui.A(38f);
 		// A decoration counts only when it has a name and has not yet expired.
 		bool hasDecoration = equippedDecoration.Length > 0 && decorationExpiresAt > Environment.TickCount64;
@@ -191,7 +191,7 @@ public partial class MainGame : Game
 					ui.DrawTextCentered(LocalizeFormat("{0:#,##0} 다이아", price), new Rectangle(buttonBounds.X, buttonBounds.Y + buttonBounds.Height / 2 - ui.A(1f), buttonBounds.Width, buttonBounds.Height / 2 - ui.A(2f)), 11f, insufficient ? new Color(255, 110, 100) : new Color(150, 220, 255));
 					// The click must land on the same button the pointer hovers. Input flags are
 					// reset before buying so the same click cannot trigger a second purchase.
-					if (hovered && clickPending && !ui.A() && UiRenderer.Contains(buttonBounds, clickPosition))
+					if (hovered && clickPending && !ui.IsDragging && UiRenderer.Contains(buttonBounds, clickPosition))
 					{
 						ResetInputFlags();
 						TryPurchaseDecoration(item, days, price);
@@ -404,7 +404,7 @@ public partial class MainGame : Game
 		int height = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
 		Rectangle rectangle = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
 		ui.DrawDefaultPanel(rectangle);
-		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+		ui.DrawTextCentered(Localize("새내기 과제"), new Rectangle(rectangle.X, rectangle.Y + ui.A(12f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
 		ui.DrawTextCentered(Localize("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(rectangle.X, rectangle.Y + ui.A(40f), width, ui.A(18f)), 11f, new Color(170, 182, 198));
 		int left = rectangle.X + ui.A(14f);
 		int contentWidth = width - ui.A(28f);
@@ -459,7 +459,7 @@ public partial class MainGame : Game
 				// Only the visible part of a row takes clicks, and not while a picture is open.
 				// The quest code becomes the picture name, and photoShownAt starts the loading
 				// timeout.
-				if (joinCode.Length == 0 && UiRenderer.Contains(visibleBounds, pointerPosition) && clickPending && !ui.A())
+				if (joinCode.Length == 0 && UiRenderer.Contains(visibleBounds, pointerPosition) && clickPending && !ui.IsDragging)
 				{
 					joinCode = quest.title;
 					photoShownAt = elapsedTime;
@@ -549,12 +549,12 @@ public partial class MainGame : Game
 		ui.RoundRect(new Rectangle(rectangle.X - ui.A(3f), rectangle.Y - ui.A(3f), rectangle.Width + ui.A(6f), rectangle.Height + ui.A(6f)), UiRenderer.Premul(0, 0, 0, 160), ui.A(8f));
 		spriteBatch.Draw(texture2D, rectangle, Color.White);
 		ui.DrawTextCentered(Localize("아무 곳이나 누르면 닫혀요"), new Rectangle(0, rectangle.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
-		if (clickPending && !ui.A())
+		if (clickPending && !ui.IsDragging)
 		{
 			joinCode = "";
 			clickPending = false;
 		}
-		ui.fga = true;
+		ui.HandCursorActive = true;
 	}
 
 	/// <summary>글을 폭에 맞춰 줄바꿈해 그린다. 마지막 줄에 다 들어가지 않으면 "…"로 줄인다</summary>

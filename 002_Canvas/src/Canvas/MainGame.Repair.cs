@@ -41,7 +41,7 @@ namespace Canvas {
 			var panel = new Rectangle((int)origin.X, (int)origin.Y, panelWidth, panelHeight);
 			ui.DrawDefaultPanel(panel);
 			TryDragPanel("recolor", 60, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-			ui.DrawTextCentered(Localize("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.fhh);
+			ui.DrawTextCentered(Localize("수선하기"), new Rectangle(panel.X, panel.Y + ui.A(12f), padding + gridWidth + padding, ui.A(28f)), 19f, UiRenderer.TextLight);
 			int gridX = panel.X + padding, gridY = panel.Y + headerHeight;
 			var grid = new Rectangle(gridX, gridY, gridWidth, gridHeight);
 			ui.ScrollArea(60000, grid, (float)contentHeight, ref scrollOffset7);
@@ -60,10 +60,10 @@ namespace Canvas {
 				var frameColor = UiRenderer.BorderColor(isSelected, hovered);
 				ui.RoundRect(slot, frameColor, ui.A(6f));
 				var inner = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
-				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.C(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
+				ui.RoundGradient(inner, UiRenderer.CardFill(isSelected | hovered), UiRenderer.SlotBottomColor(isSelected | hovered), ui.A(5f), (byte)(isSelected | hovered ? 12 : 4));
 				DrawPartSprite(slot, item.FileName, item.Number, item.HasCharge, busy);
 				if (item.Location == "worn") ui.DrawText(Localize("착용"), new Vector2(slot.X + ui.A(2f), slot.Bottom - ui.A(12f)), 8f, UiRenderer.Cyan(230));
-				if (hovered && !busy && clickPending && !ui.A() && !isLocked) { ApplySnapshot(item); clickPending = false; }
+				if (hovered && !busy && clickPending && !ui.IsDragging && !isLocked) { ApplySnapshot(item); clickPending = false; }
 			}
 			if (count == 0) ui.DrawTextCentered(Localize("수선할 수 있는 옷이 없어요"), grid, 12f, new Color(150, 160, 180));
 			ui.EndClip(clip);
@@ -160,7 +160,7 @@ namespace Canvas {
 
 		private void HandleWardrobeClick(Rectangle bounds) {
 			if (!DrawAvatarPreview(bounds)) return;
-			if (!isLocked && UiRenderer.Contains(bounds, pointerPosition) && clickPending && !ui.A()) {
+			if (!isLocked && UiRenderer.Contains(bounds, pointerPosition) && clickPending && !ui.IsDragging) {
 				clickPending = false;
 				int slot = HitTestRepairLayer(pointerPosition);
 				// A click on an editable part selects it and opens its color dialog. Any other

@@ -786,7 +786,7 @@ namespace Canvas {
 		}
 		ui.DrawDefaultPanel(panel);
 		TryDragPanel("shopAdmin", 66, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.DrawTextCentered(LocalizeFormat("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.flf);
+		ui.DrawTextCentered(LocalizeFormat("상점 관리 — {0}", new object[] { roomTitle }), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 16f, UiRenderer.TextLight);
 		Rectangle list = new Rectangle(left, panel.Y + headerHeight, contentWidth, listHeight);
 		// Kept at 1 or more so the scroll range is never computed from zero content.
 		int contentHeight = Math.Max(1, count * rowHeight);
@@ -807,14 +807,14 @@ namespace Canvas {
 				bool selected = listing.id5 == selectedItemId3;
 				bool hovered = listHovered && UiRenderer.Contains(row, pointerPosition);
 				ui.RoundRect(row, selected ? UiRenderer.Cyan(150) : (hovered ? UiRenderer.Steel(110) : UiRenderer.Steel(64)), ui.A(6f));
-				ui.RoundGradient(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.CardFill(selected | hovered), UiRenderer.C(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
+				ui.RoundGradient(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), UiRenderer.CardFill(selected | hovered), UiRenderer.SlotBottomColor(selected | hovered), ui.A(5f), (byte)((selected | hovered) ? 12 : 4));
 				Rectangle icon = new Rectangle(row.X + ui.A(4f), row.Y + ui.A(2f), row.Height - ui.A(4f), row.Height - ui.A(4f));
 				DrawPartSprite(icon, listing.note, listing.rank, listing.count != 0, listing.expiresTicks <= 0L);
 				ui.DrawText(listing.label, new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(6f)), 12f, Color.White);
 				ui.DrawText((string)$"def {listing.level}", new Vector2(icon.Right + ui.A(8f), row.Y + ui.A(22f)), 9f, new Color(150, 162, 178));
 				ui.DrawText((string)$"{listing.createdTicks:N0} BN", new Vector2(row.Right - ui.A(150f), row.Y + ui.A(6f)), 11f, new Color(255, 214, 90));
 				ui.DrawText(LocalizeFormat("P {0:N0}   재고 {1:N0}   #{2}", new object[] { listing.updatedTicks, listing.expiresTicks, listing.slot }), new Vector2(row.Right - ui.A(150f), row.Y + ui.A(22f)), 9f, new Color(170, 182, 198));
-				if (hovered && clickPending && !ui.A())
+				if (hovered && clickPending && !ui.IsDragging)
 				{
 					selectedItemId3 = listing.id5;
 					clickPending = false;
@@ -883,7 +883,7 @@ namespace Canvas {
 					text = values[l - 1].ToString("N0");
 				}
 				ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-				if (!dialogOpen && !active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
+				if (!dialogOpen && !active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.IsDragging)
 				{
 					clickPending = false;
 					BeginEdit(l, values[l - 1]);
@@ -955,7 +955,7 @@ namespace Canvas {
 			clickPending = false;
 		}
 		ui.DrawDefaultPanel(dialog);
-		ui.DrawTextCentered(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.flf);
+		ui.DrawTextCentered(Localize("품목 추가"), new Rectangle(dialog.X, dialog.Y + ui.A(8f), width, ui.A(20f)), 14f, UiRenderer.TextLight);
 		string[] values = new string[3] { addItemDefId, addPrice, addDays };
 		for (int j = 0; j < 3; j++)
 		{
@@ -971,7 +971,7 @@ namespace Canvas {
 			// grouping.
 			string text = (active ? (AmountText + "|") : values[j]);
 			ui.DrawText(text, new Vector2(box.X + ui.A(8f), box.Y + ui.A(7f)), 12f, active ? new Color(255, 214, 90) : Color.White);
-			if (!active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.A())
+			if (!active && clickPending && UiRenderer.Contains(box, pointerPosition) && !ui.IsDragging)
 			{
 				if (PendingAction != 0)
 				{

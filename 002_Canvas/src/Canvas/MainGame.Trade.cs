@@ -29,7 +29,7 @@ public partial class MainGame : Game
         int height = Math.Min(ui.A(494f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(panel);
-        ui.DrawTextCentered(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("신고하기"), new Rectangle(panel.X, panel.Y + ui.A(16f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
         ui.DrawTextCentered(TargetName, new Rectangle(panel.X + ui.A(18f), panel.Y + ui.A(44f), width - ui.A(36f), ui.A(24f)), 13f, new Color(184, 202, 214));
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
@@ -43,7 +43,7 @@ public partial class MainGame : Game
             Rectangle row = new Rectangle(left, y, contentWidth, rowHeight);
             DrawOfferRow(row, Localize(ReportReasons[i]), i == SelectedReason);
             // Clearing clickPending stops later controls this frame from handling the same click.
-            if (clickPending && UiRenderer.Contains(row, pointerPosition) && !ui.A())
+            if (clickPending && UiRenderer.Contains(row, pointerPosition) && !ui.IsDragging)
             {
                 SelectedReason = i;
                 // Changing the reason closes any open receipt.
@@ -95,7 +95,7 @@ public partial class MainGame : Game
         int height = Math.Min(ui.A(250f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.DrawDefaultPanel(panel);
-        ui.DrawTextCentered(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.fhh);
+        ui.DrawTextCentered(Localize("신고 접수 확인"), new Rectangle(panel.X, panel.Y + ui.A(18f), width, ui.A(28f)), 19f, UiRenderer.TextLight);
         int left = panel.X + ui.A(18f);
         int contentWidth = width - ui.A(36f);
         int y = panel.Y + ui.A(62f);
@@ -125,7 +125,7 @@ public partial class MainGame : Game
         bool hovered = UiRenderer.Contains(bounds, pointerPosition);
         if (hovered)
         {
-            ui.fga = true;
+            ui.HandCursorActive = true;
         }
         int radius = ui.A(8f);
         ui.RoundRect(bounds, selected ? UiRenderer.Cyan(124) : (hovered ? UiRenderer.Cyan(78) : UiRenderer.Steel(48)), radius);
@@ -191,7 +191,7 @@ public partial class MainGame : Game
         int titleHeight = (layout.IsActive ? ui.A(38f) : ui.A(44f));
         Rectangle titleBar = new Rectangle(panel.X, panel.Y, panelWidth, titleHeight);
         TryDragPanel("trade", 42, titleBar);
-        ui.DrawTextCentered(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.fhh);
+        ui.DrawTextCentered(LocalizeFormat("교환  ·  {0}", new object[] { Session.PartnerName }), new Rectangle(panel.X, panel.Y + ui.A(layout.IsActive ? 8f : 11f), panelWidth, ui.A(26f)), layout.IsActive ? 16f : 18f, UiRenderer.TextLight);
         bool detailOpen = SelectedItem != null;
         // While the item popup or amount entry is open, this flag blocks the cancel and confirm
         // actions and grid hovering.
@@ -238,7 +238,7 @@ public partial class MainGame : Game
         int myAmountY = DrawItemRow(contentTop, Localize("내 교환"), Session.MyItems, true, ref layout) + sectionGap;
         Rectangle amountBox = new Rectangle(contentX, myAmountY, contentWidth, amountHeight);
         bool amountHovered = !detailOpen && UiRenderer.Contains(amountBox, pointerPosition);
-        ui.RoundRect(amountBox, isInputFocused ? UiRenderer.Cyan(165) : UiRenderer.a((uint)(amountHovered ? 96 : 70)), ui.A(6f));
+        ui.RoundRect(amountBox, isInputFocused ? UiRenderer.Cyan(165) : UiRenderer.Steel(amountHovered ? 96 : 70), ui.A(6f));
         ui.RoundGradient(new Rectangle(amountBox.X + ui.A(1f), amountBox.Y + ui.A(1f), amountBox.Width - ui.A(2f), amountBox.Height - ui.A(2f)), UiRenderer.Premul(20, 44, 48, 178), UiRenderer.Premul(8, 18, 25, 168), ui.A(5f), (byte)28);
         ui.DrawText(Localize("내 BN"), new Vector2(amountBox.X + ui.A(10f), amountBox.Y + ui.A(layout.IsActive ? 5f : 7f)), layout.IsActive ? 12f : 13f, new Color(185, 198, 214));
         bool parsed = TryParseAmount(out var enteredAmount);
@@ -247,7 +247,7 @@ public partial class MainGame : Game
         int amountX = amountBox.X + ui.A(56f);
         if (isInputFocused && IsUiEnabled())
         {
-            SetPendingRequest(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.a(), false);
+            SetPendingRequest(amountX, amountBox.Y, amountBox.Right - ui.A(10f) - amountX, amountBox.Height, (layout.IsActive ? 13f : 14f) * ui.FontScale(), false);
         }
         else
         {
@@ -331,7 +331,7 @@ public partial class MainGame : Game
             bool offered = OfferedIds.Contains(item.Id);
             // Also requiring the pointer inside the grid stops half-clipped cells from reacting to
             // the hidden part.
-            bool hovered = !layout.Flag && !ui.A() && UiRenderer.Contains(grid, pointerPosition) && UiRenderer.Contains(cell, pointerPosition);
+            bool hovered = !layout.Flag && !ui.IsDragging && UiRenderer.Contains(grid, pointerPosition) && UiRenderer.Contains(cell, pointerPosition);
             ui.RoundRect(cell, offered ? UiRenderer.Cyan(118) : (hovered ? UiRenderer.Cyan(88) : UiRenderer.Steel(52)), ui.A(4f));
             ui.RoundRect(new Rectangle(cell.X + ui.A(1f), cell.Y + ui.A(1f), cell.Width - ui.A(2f), cell.Height - ui.A(2f)), offered ? UiRenderer.Premul(10, 36, 58, 154) : (hovered ? UiRenderer.Premul(10, 28, 44, 138) : UiRenderer.Premul(7, 12, 22, 116)), ui.A(3f));
             DrawSlot(cell, item);

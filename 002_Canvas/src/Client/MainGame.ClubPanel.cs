@@ -498,7 +498,7 @@ public partial class MainGame : Game
     }
 
     private Rectangle DrawColorPickerPanel(Rectangle bounds, string placeholder) {
-        ui.A(bounds, isPlaybackActive ? UiRenderer.C(165) : UiRenderer.a(80), ui.A(6f));
+        ui.A(bounds, isPlaybackActive ? UiRenderer.C(165) : UiRenderer.Steel(80), ui.A(6f));
         ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), UiRenderer.A(20, 44, 48, 178), UiRenderer.A(8, 18, 25, 168), ui.A(5f), 28);
         float x = (float)bounds.X + ui.A(10f);
         float y = (float)bounds.Y + ui.A(8f);
@@ -529,7 +529,7 @@ public partial class MainGame : Game
         TryDragPanel("club", 63, new Rectangle(rectangle.X, rectangle.Y, width, ui.A(34f)));
         int num = rectangle.X + ui.A(16f);
         int num2 = width - ui.A(32f);
-        ui.A(Localize("동아리"), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.flf);
+        ui.A(Localize("동아리"), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), width, ui.A(26f)), 17f, UiRenderer.TextLight);
         int num3 = rectangle.Y + ui.A(42f);
         DrawColorPickerPanel(new Rectangle(num, num3, num2, ui.A(30f)), Localize("동아리 이름 입력"));
         num3 += ui.A(36f);
@@ -604,7 +604,7 @@ public partial class MainGame : Game
                 }
                 // A click opens the club only on the name area. That area excludes the two arrow
                 // buttons (2 × 26 + 2 scaled px).
-                if (clickPending && !ui.A() && flag3 && UiRenderer.A(rectangle4, pointerPosition)) {
+                if (clickPending && !ui.IsDragging && flag3 && UiRenderer.A(rectangle4, pointerPosition)) {
                     clickPending = false;
                     connection?.B(item);
                 }
@@ -630,7 +630,7 @@ public partial class MainGame : Game
             Rectangle rectangle5 = new Rectangle(num, num3, num2, num5);
             ui.A(rectangle5, UiRenderer.B(120), ui.A(6f));
             ui.A($"{i + 1}. {item7}", new Vector2(rectangle5.X + ui.A(8f), rectangle5.Y + ui.A(5f)), 11f, Microsoft.Xna.Framework.Color.White);
-            if (clickPending && !ui.A() && UiRenderer.A(rectangle5, pointerPosition)) {
+            if (clickPending && !ui.IsDragging && UiRenderer.A(rectangle5, pointerPosition)) {
                 clickPending = false;
                 connection?.B(item6);
             }
@@ -655,7 +655,7 @@ public partial class MainGame : Game
 		TryDragPanel("clubManager", 64, new Rectangle(rectangle.X, rectangle.Y, num2, ui.A(34f)));
 		int num4 = rectangle.X + ui.A(14f);
 		int num5 = num2 - ui.A(28f);
-		ui.A(LocalizeFormat("{0} — 동아리 관리", managedClubName), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), num2, ui.A(26f)), 14f, UiRenderer.flf);
+		ui.A(LocalizeFormat("{0} — 동아리 관리", managedClubName), new Rectangle(rectangle.X, rectangle.Y + ui.A(10f), num2, ui.A(26f)), 14f, UiRenderer.TextLight);
 		int num6 = rectangle.Y + ui.A(42f);
 		ui.A(Localize("부매니저"), new Vector2(num4, num6), 12f, new Color(150, 230, 130));
 		num6 += ui.A(18f);

@@ -195,7 +195,7 @@ public partial class MainGame : Game
         int panelHeight = Math.Min(ui.A(430f), viewport.Height - ui.A(18f));
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
         ui.f(panel);
-        ui.A(dop("번쩍번쩍 세제"), new Rectangle(panel.X, panel.Y + ui.A(14f), panelWidth, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("번쩍번쩍 세제"), new Rectangle(panel.X, panel.Y + ui.A(14f), panelWidth, ui.A(28f)), 19f, UiRenderer.TextLight);
         int contentX = panel.X + ui.A(16f);
         int contentWidth = panelWidth - ui.A(32f);
         ui.B(dop("옷 한 벌의 내구도를 최대치의 1/3 만큼 회복하고 수선 횟수가 1회 늘어요.\n쓸 때마다 그 옷의 최대 내구도는 1/3 씩 줄어들어요."), new Rectangle(contentX, panel.Y + ui.A(46f), contentWidth, ui.A(40f)), 12f, new Color(190, 202, 218));
@@ -222,7 +222,7 @@ public partial class MainGame : Game
             Item item = FindItem2(entry.Id());
             bool selected = entry.Id() == selectedClothingId;
             bool hovered = listHovered && UiRenderer.A(row, pointerPosition);
-            ui.A(row, selected ? UiRenderer.C(170) : (hovered ? UiRenderer.C(110) : UiRenderer.a(70)), ui.A(8f));
+            ui.A(row, selected ? UiRenderer.C(170) : (hovered ? UiRenderer.C(110) : UiRenderer.Steel(70)), ui.A(8f));
             ui.A(new Rectangle(row.X + ui.A(1f), row.Y + ui.A(1f), row.Width - ui.A(2f), row.Height - ui.A(2f)), selected ? UiRenderer.A(10, 54, 112, 150) : UiRenderer.A(9, 14, 26, 130), ui.A(7f));
             Rectangle icon = new Rectangle(row.X + ui.A(6f), row.Y + ui.A(6f), rowHeight - ui.A(12f), rowHeight - ui.A(12f));
             if (item != null)
@@ -238,7 +238,7 @@ public partial class MainGame : Game
             ui.A(text, new Vector2(textX, row.Y + ui.A(7f)), 13.5f, Color.White);
             ui.A(A("내구도 {0:N0}/{1:N0} → {2:N0}/{3:N0}", entry.Q2(), entry.QMax(), entry.NewQ(), entry.NewQMax()), new Vector2(textX, row.Y + ui.A(29f)), 12f, new Color(150, 220, 255));
             // Clearing clickPending lets only one row take a click.
-            if (hovered && clickPending && !ui.A())
+            if (hovered && clickPending && !ui.IsDragging)
             {
                 selectedClothingId = entry.Id();
                 clickPending = false;

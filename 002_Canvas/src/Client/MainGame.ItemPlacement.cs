@@ -39,9 +39,9 @@ public partial class MainGame : Game {
       int height = System.Math.Max(1, viewport.Height - (int)global::System.Math.Clamp(num, 0f, viewport.Height - 1f));
       Viewport scaledViewport = new Viewport(viewport.X, viewport.Y, viewport.Width, height);
       float val = (global::System.Math.Min((viewport.Width - Layout2.B - Layout2.b - 16f) / baseWidth, (height - Layout2.fie - (num > 0f ? 0f : Layout2.a) - 16f) / baseHeight));
-      // The fit factor is kept between 0.5 and 1 relative to ui.a(). The value returned here goes
+      // The fit factor is kept between 0.5 and 1 relative to ui.FontScale(). The value returned here goes
       // back to ui.B in finally, even if draw throws.
-      float num2 = ui.a(global::System.Math.Min(1f, global::System.Math.Max(0.5f, val) / ui.a()));
+      float num2 = ui.a(global::System.Math.Min(1f, global::System.Math.Max(0.5f, val) / ui.FontScale()));
       try {
          draw(scaledViewport);
       } finally {
@@ -78,7 +78,7 @@ public partial class MainGame : Game {
       ui.A(new Rectangle(rectangle.Center.X - num5 / 2, rectangle.Center.Y - num4, num5, num4 * 2), Color.White);
       // A click toggles only when both the pointer and the click fall inside the padded hit area,
       // and no stack or lock dialog is active. The click is then consumed.
-      if (clickPending && !ui.A() && num3 && UiRenderer.A(rectangle2, clickPosition) && currentStack == null && lockDialogItemId == 0) {
+      if (clickPending && !ui.IsDragging && num3 && UiRenderer.A(rectangle2, clickPosition) && currentStack == null && lockDialogItemId == 0) {
          expandButtonActive = !expandButtonActive;
          clickPending = false;
       }
@@ -135,7 +135,7 @@ public partial class MainGame : Game {
       int num2 = global::System.Math.Clamp((int)global::System.MathF.Round(scrollOffset6 / rowHeight), 0, num - visibleRows);
       int num3 = Math.Max(2, ui.A(3f));
       Rectangle rectangle = new Rectangle(bounds.Right + ui.A(3f), bounds.Y, num3, bounds.Height - ui.A(4f));
-      ui.A(rectangle, UiRenderer.a(70), num3);
+      ui.A(rectangle, UiRenderer.Steel(70), num3);
       // The thumb size follows the visible fraction, with a minimum of 14 scaled pixels. Example:
       // a 200 px track with 4 of 10 rows gives an 80 px thumb, and at row 3 it sits (200-80)*3/6 =
       // 60 px down.
@@ -309,11 +309,11 @@ public partial class MainGame : Game {
       int num2 = ui.A(232f);
       Rectangle rectangle = new Rectangle((viewport.Width - num) / 2, (viewport.Height - num2) / 2, num, num2);
       ui.f(rectangle);
-      ui.A(item.exw ? dop("아이템 잠금 풀기") : dop("아이템 잠금"), new Rectangle(rectangle.X, rectangle.Y + ui.A(14f), num, ui.A(28f)), 19f, UiRenderer.flf);
+      ui.A(item.exw ? dop("아이템 잠금 풀기") : dop("아이템 잠금"), new Rectangle(rectangle.X, rectangle.Y + ui.A(14f), num, ui.A(28f)), 19f, UiRenderer.TextLight);
       int num3 = rectangle.X + ui.A(16f);
       int num4 = num - ui.A(32f);
       Rectangle rectangle2 = new Rectangle(num3, rectangle.Y + ui.A(52f), ui.A(44f), ui.A(44f));
-      ui.A(rectangle2, UiRenderer.a(70), ui.A(6f));
+      ui.A(rectangle2, UiRenderer.Steel(70), ui.A(6f));
       DrawStackItem(rectangle2, item);
       ui.A(item.exn, new Vector2(rectangle2.Right + ui.A(10f), rectangle2.Y + ui.A(12f)), 15f, Color.White);
       ui.B((item.exw ? dop("잠금을 풀면 다시 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 있어요.") : dop("잠근 아이템은 재료로 쓰거나 교환·좌판·판매하거나 바닥에 놓을 수 없어요.\n입거나 쓰는 건 그대로 돼요.")), new Rectangle(num3, rectangle2.Bottom + ui.A(10f), num4, ui.A(48f)), 12f, new Color(190, 202, 218));
@@ -419,7 +419,7 @@ public partial class MainGame : Game {
       int num2 = ui.A(180f);
       Rectangle rectangle = new Rectangle((viewport.Width - num) / 2, (viewport.Height - num2) / 2, num, num2);
       ui.f(rectangle);
-      ui.A(dop("맵에 놓기"), new Rectangle(rectangle.X, rectangle.Y + ui.A(16f), rectangle.Width, ui.A(28f)), 18f, UiRenderer.flf);
+      ui.A(dop("맵에 놓기"), new Rectangle(rectangle.X, rectangle.Y + ui.A(16f), rectangle.Width, ui.A(28f)), 18f, UiRenderer.TextLight);
       ui.A(A("'{0}'을(를) 맵에 놓으시겠습니까?", i.exn), new Rectangle(rectangle.X, rectangle.Y + ui.A(60f), rectangle.Width, ui.A(26f)), 15f, Color.White);
       int num3 = rectangle.X + ui.A(16f);
       int num4 = rectangle.Width - ui.A(32f);

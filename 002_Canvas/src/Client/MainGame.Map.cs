@@ -44,7 +44,7 @@ public partial class MainGame : Game
 		return;
 	}
 	ui.f(panel);
-	ui.A(session.Model.eze,new Rectangle(left,top+gap,width,titleHeight),13f,UiRenderer.flf);
+	ui.A(session.Model.eze,new Rectangle(left,top+gap,width,titleHeight),13f,UiRenderer.TextLight);
 	int buttonX=left+gap;
 	int buttonY=top+gap+titleHeight;
 	int buttonWidth=width-gap*2;
@@ -130,7 +130,7 @@ private void DrawStallList(Rectangle bounds,float viewWidth,float viewHeight){
 	int padding=ui.A(8f);
 	int rowHeight=ui.A(46f);
 	Rectangle header=new Rectangle(bounds.X,bounds.Y+ui.A(6f),bounds.Width,ui.A(22f));
-	ui.A(A("이 맵 좌판 {0}",SpawnPoints.Count),header,14f,UiRenderer.flf);
+	ui.A(A("이 맵 좌판 {0}",SpawnPoints.Count),header,14f,UiRenderer.TextLight);
 	int buttonHeight=ui.A(32f);
 	Rectangle searchButton=new Rectangle(bounds.X+padding,bounds.Bottom-buttonHeight-ui.A(8f),bounds.Width-padding*2,buttonHeight);
 	if(ui.b(searchButton,dop("물품 검색"),13f)){
@@ -159,7 +159,7 @@ private void DrawStallList(Rectangle bounds,float viewWidth,float viewHeight){
 			ui.A(stall.Name,new Vector2(row.X+ui.A(8f),row.Y+ui.A(5f)),12.5f,Color.White);
 			ui.A(A("{0}개 · 최저 {1:#,0}",stall.Count,stall.MinPrice),new Vector2(row.X+ui.A(8f),row.Y+ui.A(21f)),11f,new Color(150,200,230));
 			if(stall.Preview.Length>0)ui.A(stall.Preview.Length<=22?stall.Preview:UiRenderer.A(stall.Preview,22)+"…",new Vector2(row.X+ui.A(8f),row.Y+ui.A(31f)),10.5f,new Color(168,178,192));
-			if(ui.b()&&!ui.A()&&hovered&&UiRenderer.A(row,clickPosition)){
+			if(ui.MouseReleased&&!ui.IsDragging&&hovered&&UiRenderer.A(row,clickPosition)){
 				// Centres the view on the stall's cell, stops panning so the view stays there, and
 				// consumes the click.
 				Vector2 target=ToWorldPoint((stall.Cx2+0.5f)*32f,(stall.Cy2+0.5f)*32f);
@@ -463,7 +463,7 @@ private void DrawMarkers(Rectangle area,long now,Func<Vector2,Vector2> toScreen,
 		if(screenPoint.X<area.X-60||screenPoint.Y<area.Y-60||screenPoint.X>area.Right+60||screenPoint.Y>area.Bottom+60)continue;
 		Color color=kind==3?new Color(255,140,58):(kind==2?new Color(255,210,74):new Color(62,200,255));
 		DrawDot(screenPoint,ui.A(9f),color);
-		SpriteFontBase font=fontSystem.GetFont(Math.Max(9,(int)(10f*ui.a())));
+		SpriteFontBase font=fontSystem.GetFont(Math.Max(9,(int)(10f*ui.FontScale())));
 		Vector2 textSize=font.MeasureString(label);
 		Vector2 textPosition=new Vector2(screenPoint.X-textSize.X/2f,screenPoint.Y+ui.A(7f));
 		spriteBatch.DrawString(font,label,textPosition+new Vector2(1f,1f),new Color(0,0,0,220));
@@ -485,12 +485,12 @@ private void DrawSearchBox(Rectangle bounds){
 	int padding=ui.A(10f);
 	Rectangle field=new Rectangle(bounds.X+padding,bounds.Y+padding,bounds.Width-padding*2,ui.A(34f));
 	bool fieldHovered=UiRenderer.A(field,pointerPosition);
-	ui.A(field,isBrowseMode?UiRenderer.C(110):UiRenderer.a(70),ui.A(7f));
+	ui.A(field,isBrowseMode?UiRenderer.C(110):UiRenderer.Steel(70),ui.A(7f));
 	ui.A(new Rectangle(field.X+ui.A(1f),field.Y+ui.A(1f),field.Width-ui.A(2f),field.Height-ui.A(2f)),new Color(12,16,26,235),ui.A(6f));
 	float textX=field.X+ui.A(10f);
 	float textY=field.Y+ui.A(8f);
 	DrawEditableText(browseField,isBrowseMode,textX,textY,14f,dop("건물 이름 검색"),new Color(140,150,164),field);
-	if(ui.b()&&!ui.A()&&fieldHovered&&UiRenderer.A(field,clickPosition)){
+	if(ui.MouseReleased&&!ui.IsDragging&&fieldHovered&&UiRenderer.A(field,clickPosition)){
 		if(!isBrowseMode)BeginSearch();
 		SetCaretAtPoint(browseField,textX,clickPosition.X,14f);
 	}
@@ -521,7 +521,7 @@ private void DrawSearchBox(Rectangle bounds){
 		ui.A(match.Item1,new Vector2(row.X+ui.A(10f),row.Y+ui.A(8f)),13f,Color.White);
 		// The click must fall inside the list area too, so clicks on clipped parts of a row are
 		// ignored.
-		if(ui.b()&&!ui.A()&&hovered&&UiRenderer.A(listArea,clickPosition)&&UiRenderer.A(row,clickPosition))FocusCell(match.Item2,match.Item3);
+		if(ui.MouseReleased&&!ui.IsDragging&&hovered&&UiRenderer.A(listArea,clickPosition)&&UiRenderer.A(row,clickPosition))FocusCell(match.Item2,match.Item3);
 	}
 	ui.E(previousClip);
 }
@@ -532,7 +532,7 @@ private void DrawMapWindow(Viewport viewport){
 	Rectangle window=new Rectangle((viewport.Width-width)/2,(viewport.Height-height)/2,width,height);
 	viewArea=window;
 	ui.f(window);
-	ui.A(dop("지도"),new Rectangle(window.X,window.Y+ui.A(18f),width,ui.A(28f)),19f,UiRenderer.flf);
+	ui.A(dop("지도"),new Rectangle(window.X,window.Y+ui.A(18f),width,ui.A(28f)),19f,UiRenderer.TextLight);
 	ui.A(MapUnavailable?dop("이 지역에서는 지도를 볼 수 없어요"):dop("지도 정보 불러오는 중…"),new Rectangle(window.X,window.Y+ui.A(58f),width,ui.A(24f)),14f,new Color(185,198,214));
 	int buttonHeight=ui.A(42f);
 	if(ui.b(new Rectangle(window.X+ui.A(20f),window.Bottom-buttonHeight-ui.A(16f),width-ui.A(40f),buttonHeight),dop("닫기"),15f))screen=ScreenState.GroupAPrimary;

@@ -37,7 +37,7 @@ public partial class MainGame : Game
         var height = ui.A(262f);
         var panel = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2, width, height);
         ui.f(panel);
-        ui.A(dop("구매 수량"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(28f)), 18f, UiRenderer.flf);
+        ui.A(dop("구매 수량"), new Rectangle(panel.X, panel.Y + ui.A(14f), panel.Width, ui.A(28f)), 18f, UiRenderer.TextLight);
         ui.A(item.Name, new Rectangle(panel.X, panel.Y + ui.A(48f), panel.Width, ui.A(24f)), 14f, new Color(200, 214, 232));
         var rowY = panel.Y + ui.A(82f);
         var rowHeight = ui.A(40f);
@@ -69,16 +69,16 @@ public partial class MainGame : Game
         var countHover = UiRenderer.A(countRect, pointerPosition);
         if (countHover)
             ui.fjy = true;
-        ui.A(countRect, cpu ? UiRenderer.C(120) : countHover ? UiRenderer.a(94) : UiRenderer.B(180), ui.A(6f));
+        ui.A(countRect, cpu ? UiRenderer.C(120) : countHover ? UiRenderer.Steel(94) : UiRenderer.B(180), ui.A(6f));
         ui.A(new Rectangle(countRect.X + ui.A(1f), countRect.Y + ui.A(1f), countRect.Width - ui.A(2f), countRect.Height - ui.A(2f)), UiRenderer.B(cpu ? 198 : 172), Math.Max(1, ui.A(5f)));
         if (cpu && IsEnabled())
-            SetPendingBox(countRect.X + ui.A(10f), countRect.Y, countRect.Width - ui.A(20f), countRect.Height, 20f * ui.a(), false);
+            SetPendingBox(countRect.X + ui.A(10f), countRect.Y, countRect.Width - ui.A(20f), countRect.Height, 20f * ui.FontScale(), false);
         else
         {
             var text = cpu ? string.Concat(countText, "|") : buyQuantity.ToString();
             ui.A($"{text} / {max}", new Rectangle(countRect.X, countRect.Y + ui.A(8f), countRect.Width, ui.A(24f)), 20f, Color.White);
         }
-        if (countHover && clickPending && !ui.A())
+        if (countHover && clickPending && !ui.IsDragging)
         {
             BeginCountEntry(max, countRect);
             // The click is consumed so no other control handles it in the same frame.
@@ -251,7 +251,7 @@ public partial class MainGame : Game
         filter.term = logField.fig.Trim();
         // An empty term shows PlayerRecords itself rather than a filtered copy.
         var visible = filter.term.Length == 0 ? PlayerRecords : PlayerRecords.FindAll(new Predicate<ListingEntry>(filter.Matches));
-        ui.A(filter.term.Length == 0 ? A("이 맵 좌판 물품 {0}", PlayerRecords.Count) : A("이 맵 좌판 물품 {0}/{1}", visible.Count, PlayerRecords.Count), new Rectangle(panel.X, panel.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.flf);
+        ui.A(filter.term.Length == 0 ? A("이 맵 좌판 물품 {0}", PlayerRecords.Count) : A("이 맵 좌판 물품 {0}/{1}", visible.Count, PlayerRecords.Count), new Rectangle(panel.X, panel.Y + ui.A(8f), width, ui.A(24f)), 16f, UiRenderer.TextLight);
         var y = panel.Y + ui.A(38f);
         var sortHeight = ui.A(28f);
         var halfWidth = (innerWidth - ui.A(8f)) / 2;
@@ -263,7 +263,7 @@ public partial class MainGame : Game
         y += sortHeight + ui.A(6f);
         var searchRect = new Rectangle(left, y, innerWidth, ui.A(32f));
         var searchHover = UiRenderer.A(searchRect, pointerPosition);
-        ui.A(searchRect, isCommandPaletteOpen ? UiRenderer.C(110) : searchHover ? UiRenderer.C(72) : UiRenderer.a(70), ui.A(7f));
+        ui.A(searchRect, isCommandPaletteOpen ? UiRenderer.C(110) : searchHover ? UiRenderer.C(72) : UiRenderer.Steel(70), ui.A(7f));
         ui.A(new Rectangle(searchRect.X + ui.A(1f), searchRect.Y + ui.A(1f), searchRect.Width - ui.A(2f), searchRect.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
         var textX = searchRect.X + ui.A(10f);
         var textY = searchRect.Y + ui.A(7f);
@@ -330,7 +330,7 @@ public partial class MainGame : Game
                 ui.A(openRect, openHover ? UiRenderer.C(200) : UiRenderer.C(130), ui.A(6f));
                 ui.A(dop("열기"), openRect, 12f, Color.White);
                 // The press position must also lie on the button, not just the current pointer.
-                if (clickPending && !ui.A() && openHover && UiRenderer.A(openRect, clickPosition))
+                if (clickPending && !ui.IsDragging && openHover && UiRenderer.A(openRect, clickPosition))
                 {
                     clickPending = false;
                     Listener?.C(entry.GetSellerId());

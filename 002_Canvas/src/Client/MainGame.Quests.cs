@@ -36,7 +36,7 @@ public partial class MainGame : Game
         TryDragPanel("nameshop", 96, new Rectangle(panel.X, panel.Y, panelWidth, ui.A(34f)));
         int left = panel.X + ui.A(12f);
         int contentWidth = panelWidth - ui.A(24f);
-        ui.A(dop("닉네임 꾸밈"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(24f)), 16f, UiRenderer.flf);
+        ui.A(dop("닉네임 꾸밈"), new Rectangle(panel.X, panel.Y + ui.A(8f), panelWidth, ui.A(24f)), 16f, UiRenderer.TextLight);
         int y = panel.Y + ui.A(38f);
         // An equipped decoration counts only while its expiry is still ahead. After that it is
         // treated as none.
@@ -157,7 +157,7 @@ public partial class MainGame : Game
                         // Requiring pointerInList keeps a button that is partly scrolled past the
                         // clip from being hovered outside the list.
                         bool isHovered = !isBlocked && pointerInList && UiRenderer.A(priceButton, pointerPosition);
-                        ui.A(priceButton, !canBuy ? UiRenderer.a(60) : (isHovered ? UiRenderer.C(200) : UiRenderer.C(120)), ui.A(7f));
+                        ui.A(priceButton, !canBuy ? UiRenderer.Steel(60) : (isHovered ? UiRenderer.C(200) : UiRenderer.C(120)), ui.A(7f));
                         ui.A(A("{0}일", days), new Rectangle(priceButton.X, priceButton.Y + ui.A(3f), priceButton.Width, priceButton.Height / 2 - ui.A(2f)), 12f, Color.White);
                         bool cannotAfford = diamondBalance < price;
                         ui.A(A("{0:#,##0} 다이아", price), new Rectangle(priceButton.X, priceButton.Y + priceButton.Height / 2 - ui.A(1f), priceButton.Width, priceButton.Height / 2 - ui.A(2f)), 11f, cannotAfford ? new Color(255, 110, 100) : new Color(150, 220, 255));
@@ -166,7 +166,7 @@ public partial class MainGame : Game
                             // The click must also fall on this same button, and nothing may have
                             // captured it first. The interaction state is reset before buying so
                             // the click is not reused this frame.
-                            if (!ui.A() && UiRenderer.A(priceButton, clickPosition))
+                            if (!ui.IsDragging && UiRenderer.A(priceButton, clickPosition))
                             {
                                 ResetInteractionState();
                                 PurchaseItem(item, days, price);
@@ -378,7 +378,7 @@ public partial class MainGame : Game
         int panelHeight = Math.Min(ui.A(430f), viewport.Height - ui.A(24f));
         Rectangle panel = new Rectangle((viewport.Width - panelWidth) / 2, (viewport.Height - panelHeight) / 2, panelWidth, panelHeight);
         ui.f(panel);
-        ui.A(dop("새내기 과제"), new Rectangle(panel.X, panel.Y + ui.A(12f), panelWidth, ui.A(28f)), 19f, UiRenderer.flf);
+        ui.A(dop("새내기 과제"), new Rectangle(panel.X, panel.Y + ui.A(12f), panelWidth, ui.A(28f)), 19f, UiRenderer.TextLight);
         ui.A(dop("순서대로 안 해도 괜찮아요 — 과제를 누르면 그림으로 알려줄게요"), new Rectangle(panel.X, panel.Y + ui.A(40f), panelWidth, ui.A(18f)), 11f, new Color(170, 182, 198));
         int left = panel.X + ui.A(14f);
         int contentWidth = panelWidth - ui.A(28f);
@@ -426,7 +426,7 @@ public partial class MainGame : Game
                 // Clicks are tested against the clipped part of the row only. They start a preview
                 // only when none is open, and the click is consumed.
                 Rectangle visibleRow = Rectangle.Intersect(row, listArea);
-                if (previewPhotoName.Length == 0 && UiRenderer.A(visibleRow, pointerPosition) && clickPending && !ui.A())
+                if (previewPhotoName.Length == 0 && UiRenderer.A(visibleRow, pointerPosition) && clickPending && !ui.IsDragging)
                 {
                     previewPhotoName = task.Title;
                     previewStartTime = elapsedSeconds;
@@ -517,7 +517,7 @@ public partial class MainGame : Game
         spriteBatch.Draw(texture, image, Color.White);
         ui.A(dop("아무 곳이나 누르면 닫혀요"), new Rectangle(0, image.Bottom + ui.A(8f), viewport.Width, ui.A(20f)), 12f, new Color(190, 200, 214));
         // Any click closes the preview and is consumed.
-        if (clickPending && !ui.A())
+        if (clickPending && !ui.IsDragging)
         {
             previewPhotoName = "";
             clickPending = false;

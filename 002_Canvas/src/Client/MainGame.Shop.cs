@@ -75,7 +75,7 @@ public partial class MainGame : Game
 		ui.f(panel);
 		// Only the header strip acts as the drag handle.
 		TryDragPanel("shop", 51, new Rectangle(panel.X, panel.Y, panelWidth, headerHeight));
-		ui.A((shopTitle.Length > 0) ? shopTitle : dop("상점"), new Rectangle(panel.X, panel.Y + ui.A(12f), isWide ? (padding + gridWidth + ui.A(10f) + detailWidth + padding) : (padding + gridWidth + padding), ui.A(28f)), 19f, UiRenderer.flf);
+		ui.A((shopTitle.Length > 0) ? shopTitle : dop("상점"), new Rectangle(panel.X, panel.Y + ui.A(12f), isWide ? (padding + gridWidth + ui.A(10f) + detailWidth + padding) : (padding + gridWidth + padding), ui.A(28f)), 19f, UiRenderer.TextLight);
 		int gridX = panel.X + padding;
 		int gridY = panel.Y + headerHeight;
 		Rectangle gridRect = new Rectangle(gridX, gridY, gridWidth, gridHeight);
@@ -102,7 +102,7 @@ public partial class MainGame : Game
 			ui.A(slot, c, ui.A(6f));
 			Rect inner = default;
 			Rectangle rect = new Rectangle(slot.X + ui.A(1f), slot.Y + ui.A(1f), slot.Width - ui.A(2f), slot.Height - ui.A(2f));
-			ui.A(rect, UiRenderer.b(isSelected || isHovered), UiRenderer.C(isSelected || isHovered), ui.A(5f), (byte)((isSelected || isHovered) ? 12 : 4));
+			ui.A(rect, UiRenderer.b(isSelected || isHovered), UiRenderer.SlotBottomColor(isSelected || isHovered), ui.A(5f), (byte)((isSelected || isHovered) ? 12 : 4));
 			bool blocked = IsWearBlocked(item);
 			DrawItemSlot(slot, item, soldOut || blocked);
 			if (soldOut)
@@ -116,7 +116,7 @@ public partial class MainGame : Game
 			}
 			// Selection is ignored while input is locked or a purchase session is open. Clearing
 			// clickPending stops the same click from acting twice.
-			if (isHovered && clickPending && !ui.A() && !inputLocked && activeSessionId == 0L)
+			if (isHovered && clickPending && !ui.IsDragging && !inputLocked && activeSessionId == 0L)
 			{
 				SelectCatalogEntry(item);
 				clickPending = false;
@@ -136,7 +136,7 @@ public partial class MainGame : Game
 			ui.A(new Rectangle(track.X, thumbY, track.Width, thumbHeight), UiRenderer.C(118), barWidth);
 		}
 		Rectangle detailRect = (isWide ? new Rectangle(gridX + gridWidth + ui.A(10f), gridY, detailWidth, detailHeight) : new Rectangle(gridX, gridY + gridHeight + ui.A(10f), gridWidth, detailHeight));
-		ui.A(detailRect, UiRenderer.a(62), ui.A(8f));
+		ui.A(detailRect, UiRenderer.Steel(62), ui.A(8f));
 		ui.A(new Rectangle(detailRect.X + ui.A(1f), detailRect.Y + ui.A(1f), detailRect.Width - ui.A(2f), detailRect.Height - ui.A(2f)), UiRenderer.A(13, 18, 32, 150), UiRenderer.A(7, 10, 20, 142), ui.A(7f), (byte)4);
 		if (selected != null)
 		{
@@ -300,7 +300,7 @@ public partial class MainGame : Game
 
 	private void HandleFurnitureTap(Rectangle bounds)
 	{
-		if (!inputLocked && activeSessionId == 0L && pageIndex == 0 && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A())
+		if (!inputLocked && activeSessionId == 0L && pageIndex == 0 && UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.IsDragging)
 		{
 			clickPending = false;
 			OpenFurnitureColorPicker();
@@ -441,7 +441,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		if (UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.A())
+		if (UiRenderer.A(bounds, pointerPosition) && clickPending && !ui.IsDragging)
 		{
 			clickPending = false;
 			// A tap on a coloured part opens its picker. Any other tap turns the figure: the left
@@ -473,7 +473,7 @@ public partial class MainGame : Game
 
 	private bool DrawFurnitureStage(Rectangle bounds)
 	{
-		ui.A(bounds, UiRenderer.a(70), ui.A(8f));
+		ui.A(bounds, UiRenderer.Steel(70), ui.A(8f));
 		ui.A(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), 8);
 		// This stays false on every early return, so preview values from an earlier frame are not
 		// marked ready.

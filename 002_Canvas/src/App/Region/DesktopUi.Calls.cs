@@ -9,25 +9,13 @@ namespace App.Region;
 // The call shapes MainGame uses, each forwarded to the DesktopUi member doing that work.
 public partial class DesktopUi
 {
-    public bool A() => IsDragging;
-    public float a() => _fontScale;
-    public bool b() => MouseReleased;
-    public bool A(Rectangle r) => IsStablePressTarget(r);
     public int A(float v) => Sc(v);
 
-    public static Color a(uint a) => Steel((int)a);
     // The lower stop of the CardFill gradient: the same hue at about half the brightness.
-    public static Color C(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
-    public static Color fhc => AccentOrange;
-    public static Color fhd => AccentHover;
-    public static Color fhe => TextDim;
-    public static Color fhf => HighlightLine;
-    public static Color fhh => TextLight;
-    public static Color flf => TextLight;
+    public static Color SlotBottomColor(bool on) => on ? Premul(2, 11, 27, 162) : Premul(7, 10, 18, 184);
 
     public bool HandCursor { set => HandCursorActive = value; }
     public bool WantsHandCursor { set => HandCursorActive = value; }
-    public bool fga { set => HandCursorActive = value; }
     public bool pointerCaptured { set => HandCursorActive = value; }
     public float GetFontScale() => _fontScale;
     public float GetScale() => _fontScale;
@@ -48,6 +36,5 @@ public partial class DesktopUi
 
     public static Color TitleColor => TextLight;
     public static Color TextColor => TextLight;
-    public static Color SlotBorderColor(bool on) => C(on);
-    public static Color SlotBottomColor(bool on) => C(on);
+    public static Color SlotBorderColor(bool on) => SlotBottomColor(on);
 }
