@@ -95,36 +95,36 @@ public partial class MainGame : Game
 
     private sealed class ScrollLayout
     {
-        public MainGame dyx;
-        public float dyy;
-        public Rectangle dyz;
-        public int dza;
-        internal int Scale(int value) => dyx.ui.A(value * dyy);
-        internal int SlotX(int index) => dyz.X + index * dza - (int)dyx.jobScrollOffset;
+        public MainGame Owner;
+        public float ScaleFactor;
+        public Rectangle Bounds;
+        public int Spacing;
+        internal int Scale(int value) => Owner.ui.A(value * ScaleFactor);
+        internal int SlotX(int index) => Bounds.X + index * Spacing - (int)Owner.jobScrollOffset;
     }
 
     private sealed class LevelRowDrawer
     {
-        public MainGame dzc;
-        public int dzd;
-        public int a;
+        public MainGame Owner;
+        public int UnlockedSlots;
+        public int ClickedSlot;
         internal void DrawMaterialSlot(Rectangle bounds, int slot)
         {
-            bool locked = slot >= dzd;
-            dzc.ui.Fill(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
-            dzc.ui.DrawOutline(bounds, UiRenderer.Steel(locked ? 60 : 120), dzc.ui.A(1f));
-            if (slot < dzc.pendingIds.Count)
+            bool locked = slot >= UnlockedSlots;
+            Owner.ui.Fill(bounds, locked ? new Color(64, 64, 64, 220) : new Color(0, 0, 0, 210));
+            Owner.ui.DrawOutline(bounds, UiRenderer.Steel(locked ? 60 : 120), Owner.ui.A(1f));
+            if (slot < Owner.pendingIds.Count)
             {
-                Item item = dzc.FindItemById(dzc.pendingIds[slot]);
-                if (item != null) dzc.DrawSlot(bounds, item);
-                if (UiRenderer.Contains(bounds, dzc.pointerPosition) && ((dzc.clickPending && !dzc.ui.IsDragging) || dzc.autoEquip))
+                Item item = Owner.FindItemById(Owner.pendingIds[slot]);
+                if (item != null) Owner.DrawSlot(bounds, item);
+                if (UiRenderer.Contains(bounds, Owner.pointerPosition) && ((Owner.clickPending && !Owner.ui.IsDragging) || Owner.autoEquip))
                 {
-                    dzc.clickPending = false;
-                    dzc.autoEquip = false;
-                    a = slot;
+                    Owner.clickPending = false;
+                    Owner.autoEquip = false;
+                    ClickedSlot = slot;
                 }
             }
-            else if (locked) dzc.ui.DrawTextCentered($"Lv{(slot == 3 ? 2 : 3)}", bounds, 10f, new Color(120, 126, 134));
+            else if (locked) Owner.ui.DrawTextCentered($"Lv{(slot == 3 ? 2 : 3)}", bounds, 10f, new Color(120, 126, 134));
         }
     }
 

@@ -14,7 +14,7 @@ public partial class MainGame : Game
         private void DrawJobPanel(Viewport viewport)
         {
             ScrollLayout layout = new ScrollLayout();
-            layout.dyx = this;
+            layout.Owner = this;
             // Each open sub-screen draws instead of this panel while IsNameAvailable is false for
             // its name.
             if (craftingOpen && !IsNameAvailable("craft"))
@@ -51,7 +51,7 @@ public partial class MainGame : Game
                 currentMode = InputState.UpperA;
                 return;
             }
-            layout.dyy = (IsMobilePlatform() ? 1.5f : 1f);
+            layout.ScaleFactor = (IsMobilePlatform() ? 1.5f : 1f);
             int panelWidth = Math.Min(layout.Scale(254), viewport.Width - ui.A(16f));
             int panelHeight = Math.Min(layout.Scale(208) + ui.A(26f), viewport.Height - ui.A(24f));
             Vector2 offset = GetPanelOffset("job", panelWidth, panelHeight, viewport, 12);
@@ -111,27 +111,27 @@ public partial class MainGame : Game
                 ui.DrawText(Localize("직업 소개장에게 가서 직업을 얻어보세요!"), new Vector2(left + layout.Scale(12), top + layout.Scale(126)), AdjustFontSize(11f), new Color(190, 200, 215));
             }
             List<int> order = BuildUnlockedList();
-            layout.dza = layout.Scale(40);
+            layout.Spacing = layout.Scale(40);
             int slotSize = layout.Scale(34);
             // The strip is sized for five slots minus the trailing gap. With pitch 40 and slot 34
             // units, that is 200 - 6 = 194 units.
-            layout.dyz = new Rectangle(left + layout.Scale(28), top + layout.Scale(128), 5 * layout.dza - (layout.dza - slotSize), slotSize + ui.A(9f));
+            layout.Bounds = new Rectangle(left + layout.Scale(28), top + layout.Scale(128), 5 * layout.Spacing - (layout.Spacing - slotSize), slotSize + ui.A(9f));
             // Content width minus visible width. For example, eight slots give 320 - 6 - 194 = 120
             // units of scroll; it is 0 when everything fits.
-            float maxScroll = Math.Max(0, order.Count * layout.dza - (layout.dza - slotSize) - layout.dyz.Width);
+            float maxScroll = Math.Max(0, order.Count * layout.Spacing - (layout.Spacing - slotSize) - layout.Bounds.Width);
             jobScrollOffset = MathHelper.Clamp(jobScrollOffset, 0f, maxScroll);
             // jobStripWasDown is updated only here (UpdatePointerState keeps wasPointerDown for its
             // own edge), so the press edge depends on this line running once per drawn frame.
             bool justPressed = pointerDown && !jobStripWasDown;
             jobStripWasDown = pointerDown;
-            if (justPressed && UiRenderer.Contains(layout.dyz, pointerPosition))
+            if (justPressed && UiRenderer.Contains(layout.Bounds, pointerPosition))
             {
                 isDraggingJobs = true;
                 dragStartScroll = jobScrollOffset;
                 pressedSlotIndex = -1;
                 for (int i = 0; i < order.Count; i++)
                 {
-                    if (UiRenderer.Contains(new Rectangle(layout.SlotX(i), layout.dyz.Y, slotSize, slotSize), pointerPosition))
+                    if (UiRenderer.Contains(new Rectangle(layout.SlotX(i), layout.Bounds.Y, slotSize, slotSize), pointerPosition))
                     {
                         pressedSlotIndex = i;
                         pressStartTicks = Environment.TickCount64;
@@ -159,7 +159,7 @@ public partial class MainGame : Game
                     int fromIndex = order.IndexOf(draggedJobId);
                     // The pointer is converted to a content position, including scroll, and
                     // clamped so the drop index always exists in order.
-                    int toIndex = Math.Clamp((int)((pointerPosition.X - layout.dyz.X + jobScrollOffset) / (float)layout.dza), 0, order.Count - 1);
+                    int toIndex = Math.Clamp((int)((pointerPosition.X - layout.Bounds.X + jobScrollOffset) / (float)layout.Spacing), 0, order.Count - 1);
                     if (fromIndex >= 0 && toIndex != fromIndex)
                     {
                         // Moving the id and rewriting jobOrder on every frame of the drag lets the
@@ -184,22 +184,22 @@ public partial class MainGame : Game
                 isDraggingJobs = false;
                 pressedSlotIndex = -1;
             }
-            Rectangle savedClip = ui.BeginClip(layout.dyz);
+            Rectangle savedClip = ui.BeginClip(layout.Bounds);
             for (int i = 0; i < order.Count; i++)
             {
                 int jobId = order[i];
                 bool isRefine = jobId == 9;
                 JobEntry entry = ((!isRefine) ? jobs.FirstOrDefault((JobEntry q) => q.strength == jobId) : null);
                 bool selected = (isRefine ? refining : (job != null && jobId == job.strength));
-                Rectangle slotRect = new Rectangle(layout.SlotX(i), layout.dyz.Y, slotSize, slotSize);
+                Rectangle slotRect = new Rectangle(layout.SlotX(i), layout.Bounds.Y, slotSize, slotSize);
                 if (jobId == draggedJobId)
                 {
                     // The dragged slot follows the pointer but stays inside the strip.
-                    slotRect.X = Math.Clamp((int)pointerPosition.X - slotSize / 2, layout.dyz.X, layout.dyz.Right - slotSize);
+                    slotRect.X = Math.Clamp((int)pointerPosition.X - slotSize / 2, layout.Bounds.X, layout.Bounds.Right - slotSize);
                 }
                 // Slots entirely outside the strip are skipped. Partly visible ones are drawn
                 // under the clip set above.
-                if (slotRect.Right >= layout.dyz.X && slotRect.X <= layout.dyz.Right)
+                if (slotRect.Right >= layout.Bounds.X && slotRect.X <= layout.Bounds.Right)
                 {
                     ui.Fill(slotRect, new Color(0, 0, 0, 210));
                     // The icon is 24 for refine, otherwise jobId * 2 + 8, plus 1 for the selected
@@ -224,7 +224,7 @@ public partial class MainGame : Game
                     }
                     // The pointer must be in both the slot and the strip, so the clipped-off part
                     // of an edge slot ignores clicks.
-                    if (clickPending && !ui.IsDragging && draggedJobId == 0 && UiRenderer.Contains(slotRect, pointerPosition) && UiRenderer.Contains(layout.dyz, pointerPosition))
+                    if (clickPending && !ui.IsDragging && draggedJobId == 0 && UiRenderer.Contains(slotRect, pointerPosition) && UiRenderer.Contains(layout.Bounds, pointerPosition))
                     {
                         clickPending = false;
                         lastSelectedJobId = jobId;
@@ -241,8 +241,8 @@ public partial class MainGame : Game
             // The 0.5 margin stops arrows showing for float leftovers at either end.
             if (maxScroll > 0.5f)
             {
-                Rectangle leftArrow = new Rectangle(layout.dyz.X - layout.Scale(15), layout.dyz.Y + (slotSize - layout.Scale(18)) / 2, layout.Scale(12), layout.Scale(18));
-                Rectangle rightArrow = new Rectangle(layout.dyz.Right + layout.Scale(3), leftArrow.Y, layout.Scale(12), layout.Scale(18));
+                Rectangle leftArrow = new Rectangle(layout.Bounds.X - layout.Scale(15), layout.Bounds.Y + (slotSize - layout.Scale(18)) / 2, layout.Scale(12), layout.Scale(18));
+                Rectangle rightArrow = new Rectangle(layout.Bounds.Right + layout.Scale(3), leftArrow.Y, layout.Scale(12), layout.Scale(18));
                 if (jobScrollOffset > 0.5f)
                 {
                     ui.DrawTextCentered("◀", leftArrow, AdjustFontSize(14f), UiRenderer.Cyan(235));
@@ -250,7 +250,7 @@ public partial class MainGame : Game
                     {
                         clickPending = false;
                         // One arrow click scrolls by one slot pitch, clamped to the range.
-                        jobScrollOffset = Math.Max(0f, jobScrollOffset - (float)layout.dza);
+                        jobScrollOffset = Math.Max(0f, jobScrollOffset - (float)layout.Spacing);
                     }
                 }
                 if (jobScrollOffset < maxScroll - 0.5f)
@@ -259,7 +259,7 @@ public partial class MainGame : Game
                     if (clickPending && !ui.IsDragging && UiRenderer.Contains(rightArrow, pointerPosition))
                     {
                         clickPending = false;
-                        jobScrollOffset = Math.Min(maxScroll, jobScrollOffset + (float)layout.dza);
+                        jobScrollOffset = Math.Min(maxScroll, jobScrollOffset + (float)layout.Spacing);
                     }
                 }
             }
@@ -360,7 +360,7 @@ public partial class MainGame : Game
         private void DrawCraftPanel(Viewport viewport)
         {
             LevelRowDrawer row = new LevelRowDrawer();
-            row.dzc = this;
+            row.Owner = this;
             RebuildSlotIndex();
             float scale = 1f;
             if (IsMobilePlatform())
@@ -387,11 +387,11 @@ public partial class MainGame : Game
             ui.DrawTextCentered(cookingMode ? Localize("마법요리") : ((job != null) ? Localize(job.description) : Localize("제작")), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 17f, UiRenderer.TextLight);
             // Cooking always allows 5 materials. Otherwise the cap is 3, plus one each at stamina
             // 2 and 3.
-            row.dzd = (cookingMode ? 5 : (3 + ((job != null && job.stamina >= 2) ? 1 : 0) + ((job != null && job.stamina >= 3) ? 1 : 0)));
+            row.UnlockedSlots = (cookingMode ? 5 : (3 + ((job != null && job.stamina >= 2) ? 1 : 0) + ((job != null && job.stamina >= 3) ? 1 : 0)));
             int y = panel.Y + ui.A(40f);
             // A value of 0 or more after the row is drawn is taken as the pendingIds index to
             // remove.
-            row.a = -1;
+            row.ClickedSlot = -1;
             int materialPitch = materialSize + ui.A(10f);
             int materialLeft = contentLeft + (contentWidth - (5 * materialPitch - ui.A(10f))) / 2;
             for (int i = 0; i < 5; i++)
@@ -401,15 +401,15 @@ public partial class MainGame : Game
             y += materialSize + ui.A(6f);
             // The removal happens after all five slots are drawn, so indices stay valid while
             // drawing.
-            if (row.a >= 0)
+            if (row.ClickedSlot >= 0)
             {
-                pendingIds.RemoveAt(row.a);
+                pendingIds.RemoveAt(row.ClickedSlot);
                 FlushPendingIds();
             }
             // Empty when nothing is chosen or progress is negative. A zero progress with a label
             // shows the label only.
             string chanceText = ((pendingIds.Count != 0 && !(progress < 0.0)) ? ((chanceLabel.Length == 0) ? LocalizeFormat(" — 성공 확률 {0:0.#}%", progress) : ((!(progress > 0.0)) ? (" — " + chanceLabel) : LocalizeFormat(" — {0} 확률 {1:0.#}%", chanceLabel, progress))) : "");
-            ui.DrawTextCentered(LocalizeFormat("재료 {0}/{1}{2}", pendingIds.Count, row.dzd, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
+            ui.DrawTextCentered(LocalizeFormat("재료 {0}/{1}{2}", pendingIds.Count, row.UnlockedSlots, chanceText), new Rectangle(panel.X, y, panelWidth, ui.A(16f)), 10f, (chanceText.Length > 0) ? new Color(255, 224, 130) : new Color(170, 182, 198));
             y += ui.A(18f);
             int gridLeft = contentLeft + (contentWidth - gridWidth) / 2;
             int firstRow = DrawScrollbar(new Rectangle(gridLeft, y, gridWidth, 5 * (cellSize + cellGap)), 6, cellSize + cellGap, 5);
@@ -463,7 +463,7 @@ public partial class MainGame : Game
                 {
                     clickPending = false;
                     autoEquip = false;
-                    if (pendingIds.Count < row.dzd && remaining > 0)
+                    if (pendingIds.Count < row.UnlockedSlots && remaining > 0)
                     {
                         pendingIds.Add(item.Id);
                         FlushPendingIds();
