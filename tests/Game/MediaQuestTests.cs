@@ -147,32 +147,32 @@ public class MediaQuestTests
 		void Open()
 		{
 			h.Call("OpenBoard", board.Id.ToString());
-			Assert.True(f.Until(() => h.Get<bool>("bgc")));
+			Assert.True(f.Until(() => h.Get<bool>("boardStateLoaded")));
 			f.Frames(2);
 		}
 		// The panel's photo area and bid button, laid out as DrawBillboardPanel does.
-		Rectangle Panel() => h.Get<Rectangle>("bgs");
+		Rectangle Panel() => h.Get<Rectangle>("billboardPanelRect");
 		Point PhotoArea() { var p = Panel(); int w = p.Width - f.Px(32f); return new(p.X + f.Px(16f) + w / 2, p.Y + f.Px(44f) + f.Px(20f) + f.Px(44f) + f.Px(4f) + f.Px(18f) + f.Px(26f) + w * 73 / 132 / 2); }
 		Point BidButton() { var p = Panel(); int half = (p.Width - f.Px(32f) - f.Px(10f)) / 2; return new(p.X + f.Px(16f) + half + f.Px(10f) + half / 2, p.Bottom - f.Px(38f) - f.Px(12f) + f.Px(38f) / 2); }
 		Point CloseButton() { var p = Panel(); int half = (p.Width - f.Px(32f) - f.Px(10f)) / 2; return new(p.X + f.Px(16f) + half / 2, p.Bottom - f.Px(38f) - f.Px(12f) + f.Px(38f) / 2); }
 		void Bid()
 		{
 			f.Click(PhotoArea().X, PhotoArea().Y);
-			Assert.True(f.Until(() => h.Get<string>("bgo") != null));
+			Assert.True(f.Until(() => h.Get<string>("photoPath") != null));
 			f.Click(BidButton().X, BidButton().Y);
 		}
 
 		Open();
-		Assert.True(h.Get<bool>("bgm")); // nothing up: a bid goes up at once
+		Assert.True(h.Get<bool>("bidGoesLiveNow")); // nothing up: a bid goes up at once
 		long money = h.Get<long>("Balance");
 		Bid();
 		var placed = f.Sent("placeBid");
 		Assert.Equal(1000L, (long)placed["bid"]);
 		Assert.NotEmpty((string)placed["photo"]);
 		string myName = "player" + h.Session.GetPlayerId();
-		Assert.True(f.Until(() => h.Get<bool>("bgc") && h.Get<string>("bgi") == myName));
-		Assert.False(h.Get<bool>("bgm"));
-		Assert.True(h.Get<long>("bgd") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.True(f.Until(() => h.Get<bool>("boardStateLoaded") && h.Get<string>("currentAdName") == myName));
+		Assert.False(h.Get<bool>("bidGoesLiveNow"));
+		Assert.True(h.Get<long>("auctionEndUnix") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 		Assert.True(f.Until(() => h.Get<long>("Balance") == money - 1000));
 		Assert.True(f.Until(() => h.Get<IDictionary>("cacheSlots").Contains(board.Id.ToString())));
 		// The other player on the map gets it too.
@@ -183,27 +183,27 @@ public class MediaQuestTests
 		peer.PlaceBid(board.Id.ToString(), 1000, "x", "");
 		Assert.True(f.Until(() => { while (peer.TryTake(out var m)) if (m.Kind == "boardResult") return m.GetInt("ok") == 1; return false; }));
 		Open();
-		Assert.Equal(1000L, h.Get<long>("bge"));
-		Assert.Equal("player" + peer.GetPlayerId(), h.Get<string>("bgh"));
-		Assert.False(h.Get<bool>("bgj"));
-		long need = h.Get<long>("bgf");
+		Assert.Equal(1000L, h.Get<long>("topBid"));
+		Assert.Equal("player" + peer.GetPlayerId(), h.Get<string>("topBidderName"));
+		Assert.False(h.Get<bool>("isTopBidMine"));
+		long need = h.Get<long>("minBid");
 		Assert.True(need > 1000);
-		Assert.Equal(need, h.Get<long>("bgn"));
+		Assert.Equal(need, h.Get<long>("draftBid"));
 		Bid();
 		Assert.Equal(need, (long)f.Sent("placeBid")["bid"]);
-		Assert.True(f.Until(() => h.Get<bool>("bgc") && h.Get<bool>("bgj") && h.Get<long>("bge") == need));
+		Assert.True(f.Until(() => h.Get<bool>("boardStateLoaded") && h.Get<bool>("isTopBidMine") && h.Get<long>("topBid") == need));
 
 		// With the panel closed, walked up to the board (taps on the floor toward it), a tap on it shows its ad in the viewer
-		// (bgt; DrawBillboardViewer keeps it while the board's picture is there) instead of the panel.
+		// (viewedBoardId; DrawBillboardViewer keeps it while the board's picture is there) instead of the panel.
 		f.Click(CloseButton().X, CloseButton().Y);
-		Assert.Equal("", h.Get<string>("bgb"));
+		Assert.Equal("", h.Get<string>("openBoardId"));
 		var walker = h.Get<global::MapData.PathMover>("walker");
 		Point At() => Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")).ToPoint();
 		for (int i = 0; i < 10 && At().Y < f.Viewport.Height / 6; i++) { f.Click(Math.Max(At().X, f.Viewport.Width / 4), f.Viewport.Height / 5); Assert.True(f.Until(() => !walker.IsMoving)); }
 		f.Click(At().X, At().Y);
 		f.Frames(3);
-		Assert.Equal(board.Id.ToString(), h.Get<string>("bgt"));
-		Assert.Equal("", h.Get<string>("bgb"));
+		Assert.Equal(board.Id.ToString(), h.Get<string>("viewedBoardId"));
+		Assert.Equal("", h.Get<string>("openBoardId"));
 
 		// The viewer's 입찰하기 (beside 닫기 under the picture, laid out as DrawBillboardViewer does) closes it and opens the
 		// board's panel with the next turn's state: the running ad's name (지금 광고) and the deadline.
@@ -211,14 +211,14 @@ public class MediaQuestTests
 		var v = f.Viewport;
 		int bw = f.Px(140f), ih = (int)(icon.Height * Math.Min(3f, Math.Min((float)(v.Width - f.Px(40f)) / icon.Width, (float)(v.Height - f.Px(140f)) / icon.Height)));
 		f.Click((v.Width - bw * 2 - f.Px(12f)) / 2 + bw + f.Px(12f) + bw / 2, (v.Height - ih) / 2 - f.Px(30f) + ih + f.Px(36f) + f.Px(40f) / 2);
-		Assert.Equal("", h.Get<string>("bgt"));
+		Assert.Equal("", h.Get<string>("viewedBoardId"));
 		Assert.Equal(board.Id.ToString(), (string)f.Sent("requestBoard")["id"]);
-		Assert.True(f.Until(() => h.Get<string>("bgb") == board.Id.ToString() && h.Get<bool>("bgc")));
-		Assert.Equal(myName, h.Get<string>("bgi"));
-		Assert.True(h.Get<long>("bgg") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-		Assert.True(h.Get<long>("bgd") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-		Assert.False(h.Get<bool>("bgm"));
-		Assert.Equal(need, h.Get<long>("bge"));
+		Assert.True(f.Until(() => h.Get<string>("openBoardId") == board.Id.ToString() && h.Get<bool>("boardStateLoaded")));
+		Assert.Equal(myName, h.Get<string>("currentAdName"));
+		Assert.True(h.Get<long>("adUntilUnix") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.True(h.Get<long>("auctionEndUnix") > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+		Assert.False(h.Get<bool>("bidGoesLiveNow"));
+		Assert.Equal(need, h.Get<long>("topBid"));
 	}
 
 	[Fact]

@@ -79,8 +79,8 @@ public class SocialJobsTests
 		Assert.True(h.Pump(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
 		var board = scene.Items().First(i => i.Kind == "e");
 		h.Call("HandleLeftClick", Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")));
-		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
-		Assert.Equal(board.Id.ToString(), h.Get<string>("bgb"));
+		Assert.True(h.Pump(() => h.Get<bool>("boardStateLoaded")));
+		Assert.Equal(board.Id.ToString(), h.Get<string>("openBoardId"));
 
 		// Using a broadcast coupon (the stand-in's def 90): the server's answer opens the panel; sending takes the coupon.
 		GameServer.Received.Clear();

@@ -13,7 +13,7 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    private long bge;
+    private long topBid;
     private void DrawBillboardPanel(Viewport @if)
     {
         if (!HasBillboardText()) { return; }
@@ -21,7 +21,7 @@ public partial class MainGame : Game
         var @add = Math.Min(ui.A(560f), @if.Height - ui.A(24f));
         var and = GetPanelOffset("billboard", act, @add, @if, 12);
         var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
-        bgs = or;
+        billboardPanelRect = or;
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
@@ -29,32 +29,32 @@ public partial class MainGame : Game
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
         var fcc = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
-        if (!bgc)
+        if (!boardStateLoaded)
         {
             ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
         }
         else
         {
-            ui.DrawText(bgi.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
-            long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            long ikt = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
             string iku = ikt >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? LocalizeFormat("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : LocalizeFormat("{0}분 {1}초", ikt / 60, ikt % 60);
             var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
             ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
-            if (bgd <= 0)
+            if (auctionEndUnix <= 0)
             {
                 ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
                 ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
                 ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
             act2 = ikv.Bottom + ui.A(4f);
-            if (bgm)
+            if (bidGoesLiveNow)
             {
                 ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
@@ -63,8 +63,8 @@ public partial class MainGame : Game
                 ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
             }
             act2 += ui.A(18f);
-            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? LocalizeFormat("최고가 {0:#,0} BN (나)", bge) : LocalizeFormat("최고가 {0:#,0} BN ({1})", bge, bgh);
-            ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            string ikw = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
+            ui.DrawText(ikw, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
             int ikx = sb2;
             // The height is width × 73 / 132. For example, 328 gives 181.
@@ -84,9 +84,9 @@ public partial class MainGame : Game
                 int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
                 ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
                 ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                ui.DrawTextCentered(photoLoading ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
             }
-            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
+            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bidSubmitting)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;
@@ -110,48 +110,48 @@ public partial class MainGame : Game
             // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
             // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
             // 100,000.
-            long ilf = Math.Max(100000L, (bgf / 10L + 99999L) / 100000L * 100000L);
+            long ilf = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
             int ilg = ui.A(40f), ilh = ui.A(36f);
             var ili = new Rectangle(px, act2, ilg, ilh);
             var ilj = new Rectangle(px + sb2 - ilg, act2, ilg, ilh);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
-            if (ui.TextButton(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
-            if (ui.TextButton(ilj, "+", 18f)) { bgn += ilf; }
-            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
+            if (ui.TextButton(ili, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - ilf); }
+            if (ui.TextButton(ilj, "+", 18f)) { draftBid += ilf; }
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
             act2 += ilh + ui.A(2f);
-            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
         if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
         var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
-        // If the player already holds the top bid (bgj), that amount counts toward what they can
+        // If the player already holds the top bid (isTopBidMine), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
-        long @get = Balance + (bgj ? bge : 0);
-        bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && IsOnline();
+        long @get = Balance + (isTopBidMine ? topBid : 0);
+        bool iks = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
         bool ind = ui.TextButton(@for, "", 15f);
         ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bgk ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
+        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
         if (ind)
         {
-            if (bgo == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
+            if (photoPath == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
             else if (iks)
             {
                 EndBoardSession();
-                // bgk is set before sending. This greys out the bid button and blocks the
-                // picture-area click until bgk is cleared.
-                bgk = true;
-                gameSession.PlaceBid(bgb, bgn, bgo, mainPanel.Text.Trim());
+                // bidSubmitting is set before sending. This greys out the bid button and blocks the
+                // picture-area click until bidSubmitting is cleared.
+                bidSubmitting = true;
+                gameSession.PlaceBid(openBoardId, draftBid, photoPath, mainPanel.Text.Trim());
             }
         }
     }
     private void DrawBillboardViewer(Viewport @if)
     {
         if (!HasTickerText()) { return; }
-        // A missing entry or icon clears bgt, which closes the viewer.
-        if (!cacheSlots.TryGetValue(bgt, out var @in) || @in.icon == null) { bgt = ""; return; }
+        // A missing entry or icon clears viewedBoardId, which closes the viewer.
+        if (!cacheSlots.TryGetValue(viewedBoardId, out var @in) || @in.icon == null) { viewedBoardId = ""; return; }
         ui.DimScreen(@if, 170);
         int @get = @if.Width - ui.A(40f);
         int @is = @if.Height - ui.A(140f);
@@ -167,8 +167,8 @@ public partial class MainGame : Game
         bool dst = @in.path.Length > 0;
         int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
         int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { bgt = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
+        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
+        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
         if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
@@ -292,7 +292,7 @@ public partial class MainGame : Game
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
     private void BH() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
     private void Bf() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
-    private void SetCurrentAd(string name) => bgi = name;
+    private void SetCurrentAd(string name) => currentAdName = name;
     private void HandleChatCommand(string @if)
     {
         var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -857,12 +857,12 @@ public partial class MainGame : Game
 
 	private bool HasBillboardText()
 	{
-		return this.bgb.Length > 0;
+		return this.openBoardId.Length > 0;
 	}
 
 	private bool HasTickerText()
 	{
-		return this.bgt.Length > 0;
+		return this.viewedBoardId.Length > 0;
 	}
 
 	private void DisposeBillboards()
@@ -874,7 +874,7 @@ public partial class MainGame : Game
 		}
 		this.cacheSlots.Clear();
 		this.CloseBoard();
-		this.bgt = "";
+		this.viewedBoardId = "";
 	}
 
 	private void LoadBillboard(JsonElement json)
@@ -1022,8 +1022,8 @@ public partial class MainGame : Game
 		{
 			// Any previous board is closed before the new request.
 			this.CloseBoard();
-			this.bgb = id;
-			this.bgc = false;
+			this.openBoardId = id;
+			this.boardStateLoaded = false;
 			this.gameSession.RequestBoard(id);
 			this.ResetInputFlags();
 		}
@@ -1032,12 +1032,12 @@ public partial class MainGame : Game
 	private void CloseBoard()
 	{
 		this.EndBoardSession();
-		this.bgb = "";
-		this.bgo = null;
+		this.openBoardId = "";
+		this.photoPath = null;
 		this.backdrop?.Dispose();
 		this.backdrop = null;
 		this.mainPanel.Clear();
-		this.bgk = false;
+		this.bidSubmitting = false;
 	}
 
 	private void ApplyBoardState(JsonElement json)
@@ -1054,29 +1054,29 @@ public partial class MainGame : Game
 			text = value.GetString() ?? "";
 		}
 		// State for any board other than the open one is ignored.
-		if (!(text != this.bgb))
+		if (!(text != this.openBoardId))
 		{
-			this.bgd = ReadInt64Property("ends", ref reader);
-			this.bge = ReadInt64Property("top", ref reader);
-			this.bgf = ReadInt64Property("need", ref reader);
-			this.bgg = ReadInt64Property("adUntil", ref reader);
-			this.bgh = ReadOptionalString("topName", ref reader);
-			this.bgi = ReadOptionalString("adName", ref reader);
-			this.bgj = ReadInt64Property("mine", ref reader) != 0;
-			this.bgm = ReadInt64Property("adLive", ref reader) != 0;
+			this.auctionEndUnix = ReadInt64Property("ends", ref reader);
+			this.topBid = ReadInt64Property("top", ref reader);
+			this.minBid = ReadInt64Property("need", ref reader);
+			this.adUntilUnix = ReadInt64Property("adUntil", ref reader);
+			this.topBidderName = ReadOptionalString("topName", ref reader);
+			this.currentAdName = ReadOptionalString("adName", ref reader);
+			this.isTopBidMine = ReadInt64Property("mine", ref reader) != 0;
+			this.bidGoesLiveNow = ReadInt64Property("adLive", ref reader) != 0;
 			// The bid resets to the minimum on the first state, or when it falls below the new
 			// minimum. A higher bid the player typed is kept.
-			if (!this.bgc || this.bgn < this.bgf)
+			if (!this.boardStateLoaded || this.draftBid < this.minBid)
 			{
-				this.bgn = this.bgf;
+				this.draftBid = this.minBid;
 			}
-			this.bgc = true;
+			this.boardStateLoaded = true;
 		}
 	}
 
 	private void ApplyBoardResult(JsonElement json)
 	{
-		this.bgk = false;
+		this.bidSubmitting = false;
 		// The presence of "closed" is enough, whatever its value.
 		if (json.TryGetProperty("closed", out _))
 		{
@@ -1085,12 +1085,12 @@ public partial class MainGame : Game
 		}
 		else if (json.TryGetProperty("ok", out var value) && value.ValueKind == JsonValueKind.Number && value.GetInt32() == 1)
 		{
-			this.bgo = null;
+			this.photoPath = null;
 			this.backdrop?.Dispose();
 			this.backdrop = null;
 			this.mainPanel.Clear();
 			// Marking state as not loaded makes the next state reset the bid to the minimum.
-			this.bgc = false;
+			this.boardStateLoaded = false;
 		}
 	}
 

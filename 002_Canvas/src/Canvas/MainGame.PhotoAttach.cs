@@ -49,9 +49,9 @@ namespace Canvas
                 ShowNotification(Localize("이 기기에서는 사진 첨부를 지원하지 않아요"), null);
                 return;
             }
-            if (bgl)
+            if (photoLoading)
                 return;
-            bgl = true;
+            photoLoading = true;
             try
             {
                 BytesToText photo = new BytesToText();
@@ -77,7 +77,7 @@ namespace Canvas
                 // moment.
                 if (!HasBillboardText())
                     return;
-                bgo = text;
+                photoPath = text;
                 backdrop?.Dispose();
                 backdrop = DecodeImagePair(text).Item1;
             }
@@ -85,7 +85,7 @@ namespace Canvas
             {
                 // Always cleared, even on an early return or an exception, so the picker can be
                 // opened again.
-                bgl = false;
+                photoLoading = false;
             }
         }
 

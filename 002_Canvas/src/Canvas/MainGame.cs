@@ -107,9 +107,9 @@ public partial class MainGame : Game
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
     // A tap on the billboard (HitTestSpecialItem, which the hover cursor shows as clickable) shows its ad in the viewer
-    // (bgt, DrawBillboardViewer) when LoadBillboard holds one, else opens its board as /전광판창 does; a right tap and the
+    // (viewedBoardId, DrawBillboardViewer) when LoadBillboard holds one, else opens its board as /전광판창 does; a right tap and the
     // other tiles have no target.
-    private bool TryHandleWorldTap(Vector2 world) { string board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f)?.Id.ToString(); if (board != null && cacheSlots.ContainsKey(board)) bgt = board; else if (board != null) OpenBoard(board); return board != null; }
+    private bool TryHandleWorldTap(Vector2 world) { string board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f)?.Id.ToString(); if (board != null && cacheSlots.ContainsKey(board)) viewedBoardId = board; else if (board != null) OpenBoard(board); return board != null; }
     private bool TryHandleRightTap(Vector2 world) => false;
     private int FindInteractableAt(float x, float y) => 0;
     // Plays an emote on the own avatar until the next move (Game1.Input clears hoverTimer).
@@ -196,10 +196,10 @@ public partial class MainGame : Game
     private Color[] awardIconPixels;
     private string cyt = "";
     private string blr = "";
-    private string bgt = "";
-    private string bgi = "";
-    private string bgh = "";
-    private string bgo;
+    private string viewedBoardId = "";
+    private string currentAdName = "";
+    private string topBidderName = "";
+    private string photoPath;
     private string czv = "";
     private string lastRecolorKey;
     private string itemFilter = "";
@@ -218,16 +218,16 @@ public partial class MainGame : Game
     private Rectangle popupBounds;
     private Rectangle sidePanelBounds;
     private Rectangle billboardBounds;
-    private Rectangle bgs;
+    private Rectangle billboardPanelRect;
     private Vector2 stickOffset;
     private Vector2 cze;
     private Vector2 dragOrigin;
     private Vector2 homeSlotPoint;
-    private long bgn;
-    private long bgf;
-    private long bgd;
-    private long bgg;
-    private string bgb = "";
+    private long draftBid;
+    private long minBid;
+    private long auctionEndUnix;
+    private long adUntilUnix;
+    private string openBoardId = "";
     private long bgz;
     private long clubId;
     private long pendingListingItemId;
@@ -297,11 +297,11 @@ public partial class MainGame : Game
     private bool cyw;
     private bool isManagingStall;
     private bool rememberPanelPositions;
-    private bool bgj;
-    private bool bgk;
-    private bool bgc;
-    private bool bgm;
-    private bool bgl;
+    private bool isTopBidMine;
+    private bool bidSubmitting;
+    private bool boardStateLoaded;
+    private bool bidGoesLiveNow;
+    private bool photoLoading;
     private bool bgv;
     private bool bha;
     private bool cyp;
