@@ -290,8 +290,8 @@ public partial class MainGame : Game
         return @for;
     }
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
-    private void BH() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
-    private void Bf() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
+    private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
+    private void OpenFirstBoard() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
     private void SetCurrentAd(string name) => currentAdName = name;
     private void HandleChatCommand(string @if)
     {
@@ -316,7 +316,7 @@ public partial class MainGame : Game
             }
             case "/전광판찾기":
                 if (!@is) { break; }
-                BH();
+                ShowBoardPositions();
                 return;
             case "/조이몬창":
             case "/펫":
@@ -406,7 +406,7 @@ public partial class MainGame : Game
                 return;
             case "/전광판창":
                 if (!@is) { break; }
-                Bf();
+                OpenFirstBoard();
                 return;
             case "/스샷":
                 if (!@is) { break; }

@@ -364,7 +364,7 @@ this.A(parts[1], x, y, w, h);
 return;
 case "/전광판찾기":
 if (!isDev) return;
-this.BH();
+this.ShowBoardPositions();
 return;
 case "/조이몬창":
 case "/펫":
@@ -456,7 +456,7 @@ this.SetCurrentAd(string.Join(' ', parts, 1, parts.Length - 1));
 return;
 case "/전광판창":
 if (!isDev) return;
-this.Bf();
+this.OpenFirstBoard();
 return;
 case "/스샷":
 if (!isDev) return;
