@@ -173,9 +173,9 @@ public partial class MainGame : Game
     }
     private void SaveScreenshotIfRequested()
     {
-        if (!bgv) { return; }
+        if (!screenshotPending) { return; }
         // The flag is cleared before the try, so a failure does not retry every frame.
-        bgv = false;
+        screenshotPending = false;
         try
         {
             var ikt = base.GraphicsDevice.PresentationParameters;
@@ -410,7 +410,7 @@ public partial class MainGame : Game
                 return;
             case "/스샷":
                 if (!@is) { break; }
-                bgv = true;
+                screenshotPending = true;
                 return;
             case "/warp":
             case "/워프":
@@ -429,13 +429,13 @@ public partial class MainGame : Game
         if (IsMobilePlatform()) { return; }
         if (!OperatingSystem.IsWindows()) { return; }
         ProcessTuning.RaiseTimerResolution();
-        // bha records that the timer resolution was raised, so the restore only runs after a
+        // Set once the timer resolution is raised, so the restore only runs after a
         // matching raise.
-        bha = true;
+        timerResolutionRaised = true;
     }
     private void RestoreProcessTuning()
     {
-        if (!bha) { return; }
+        if (!timerResolutionRaised) { return; }
         if (!OperatingSystem.IsWindows()) { return; }
         ProcessTuning.SetHighPriority(false);
         ProcessTuning.RestoreTimerResolution();
@@ -446,7 +446,7 @@ public partial class MainGame : Game
         var @if = WindowInterop.IsMinimized(Window.Handle);
         var @in = base.IsActive || IsForegroundProcess();
         if (@if) { SuppressDraw(); }
-        if (bha && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
+        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
         bool @is = @in && !base.IsActive && !@if && OperatingSystem.IsWindows();
         SuspendVsync(@is);
         // The frame interval is 90 ms when WindowHelper.D is true and the app is unfocused, 33 ms
@@ -492,10 +492,10 @@ public partial class MainGame : Game
     private void WaitForFrame(int @if)
     {
         // An uncapped frame clears the deadline, so the next capped frame starts fresh.
-        if (@if <= 0) { bgz = 0; return; }
+        if (@if <= 0) { nextFrameTick = 0; return; }
         long @in = Stopwatch.Frequency * @if / 1000;
         long @is = Stopwatch.GetTimestamp();
-        long on = bgz - @is;
+        long on = nextFrameTick - @is;
         // A deadline more than one interval away is ignored, for example after the interval
         // shrinks. This avoids one long sleep.
         if (on > @in) { on = 0; }
@@ -507,7 +507,7 @@ public partial class MainGame : Game
         }
         // The next deadline counts from the later of now and the old deadline. A late frame does
         // not trigger catch-up frames, and an early wake keeps the fixed schedule.
-        bgz = (@is > bgz ? @is : bgz) + @in;
+        nextFrameTick = (@is > nextFrameTick ? @is : nextFrameTick) + @in;
     }
     public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
     public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }

@@ -228,7 +228,7 @@ public partial class MainGame : Game
     private long auctionEndUnix;
     private long adUntilUnix;
     private string openBoardId = "";
-    private long bgz;
+    private long nextFrameTick;
     private long clubId;
     private long pendingListingItemId;
     private long noteSelection;
@@ -302,8 +302,8 @@ public partial class MainGame : Game
     private bool boardStateLoaded;
     private bool bidGoesLiveNow;
     private bool photoLoading;
-    private bool bgv;
-    private bool bha;
+    private bool screenshotPending;
+    private bool timerResolutionRaised;
     private bool cyp;
     private bool isResizingChat;
     private bool isMenuHeld;
