@@ -24,9 +24,9 @@ public class CaptchaTests
 		int first = h.Session.GetPlayerId();
 		string wrong = Code(h) == "0000" ? "1111" : "0000";
 		void Type(string s) { foreach (char c in s) h.Call("HandleCaptchaChar", c); }
-		for (int i = 0; i < 3; i++) { Type(wrong + "\r"); Assert.True(h.Pump(() => h.Get<bool>("cyw") && h.Get<int>("cyx") == 2 - i)); h.Set("cyw", false); }
+		for (int i = 0; i < 3; i++) { Type(wrong + "\r"); Assert.True(h.Pump(() => h.Get<bool>("captchaWrong") && h.Get<int>("captchaTriesLeft") == 2 - i)); h.Set("captchaWrong", false); }
 		// The connection ends; the client logs in again and the check comes back with a new timer, not the stale dialog.
-		Assert.True(h.Pump(() => h.Session.GetPlayerId() != first && Code(h).Length == 4 && h.Get<float>("cyv") > 50f, 15000));
+		Assert.True(h.Pump(() => h.Session.GetPlayerId() != first && Code(h).Length == 4 && h.Get<float>("captchaSecondsLeft") > 50f, 15000));
 		Assert.True(h.Get<bool>("isFetching"));
 		Type(Code(h) + "\r");
 		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));

@@ -64,14 +64,14 @@ public class ParkSocialTests
 		f.Push("captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
 		Assert.True(f.Until(() => f.H.Get<bool>("isFetching")));
 		foreach (char c in "a1s2") f.Key(c);
-		Assert.Equal("12", f.H.Get<string>("cyt"));
+		Assert.Equal("12", f.H.Get<string>("captchaInput"));
 		Assert.Null(f.Sent("changeJob", 10));
 		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
-		Assert.InRange(f.H.Get<float>("cyv"), 0f, 59.9f);
+		Assert.InRange(f.H.Get<float>("captchaSecondsLeft"), 0f, 59.9f);
 		// Out of time: the answer is no longer sent.
-		f.H.Set("cyv", 0.05f);
+		f.H.Set("captchaSecondsLeft", 0.05f);
 		f.Frames(3);
-		Assert.Equal(0f, f.H.Get<float>("cyv"));
+		Assert.Equal(0f, f.H.Get<float>("captchaSecondsLeft"));
 		foreach (char c in "34\r") f.H.Call("HandleCaptchaChar", c);
 		Assert.Null(f.Sent("captcha", 10));
 	}

@@ -183,8 +183,8 @@ public class SessionGapsTests
 		using var h = Open(new Harness().Frame());
 		for (int i = 0; i < 100; i++) h.Session.MoveTo(i % 5, 1);
 		Assert.True(h.Pump(() => h.Get<bool>("isFetching")));
-		Assert.NotNull(h.Get<object>("cyy"));
-		Assert.Equal(4, h.Get<int>("cyu"));
+		Assert.NotNull(h.Get<object>("captchaImage"));
+		Assert.Equal(4, h.Get<int>("captchaLength"));
 		// The code drawn in the image (the player reads it): the stand-in's code for this captcha.
 		object me = ((IDictionary)Harness.GetOn<object>(Harness.Server, "players"))[h.Session.GetPlayerId()];
 		string code = (string)me.GetType().GetField("Captcha").GetValue(me), wrong = code == "0000" ? "1111" : "0000";
@@ -193,8 +193,8 @@ public class SessionGapsTests
 		Assert.Null(SocialJobsTests.Sent(h, "captcha", 300));
 		Type(wrong[3] + "\r");
 		Assert.Equal(wrong, (string)SocialJobsTests.Sent(h, "captcha")["code"]);
-		Assert.True(h.Pump(() => h.Get<bool>("cyw")));
-		Assert.Equal(2, h.Get<int>("cyx"));
+		Assert.True(h.Pump(() => h.Get<bool>("captchaWrong")));
+		Assert.Equal(2, h.Get<int>("captchaTriesLeft"));
 		Type(code + "\r");
 		Assert.True(h.Pump(() => !h.Get<bool>("isFetching")));
 	}

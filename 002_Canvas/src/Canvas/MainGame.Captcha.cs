@@ -258,25 +258,25 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void LoadCaptchaImage(string imageBase64, int seconds, int length)
     {
         isFetching = true;
-        cyt = "";
+        captchaInput = "";
         // A length outside 1..8 falls back to 4, so 0 or 9 becomes 4. The upper bound matches the
         // 8-digit input cap.
-        cyu = length > 0 && length <= 8 ? length : 4;
-        cyv = seconds;
-        cyw = false;
-        cyx = 0;
+        captchaLength = length > 0 && length <= 8 ? length : 4;
+        captchaSecondsLeft = seconds;
+        captchaWrong = false;
+        captchaTriesLeft = 0;
         // The previous code image is disposed before it is replaced, so each prompt frees the last
         // texture.
-        cyy?.Dispose();
-        cyy = null;
-        // An empty string, bad base64 or an undecodable image all leave cyy null. The dialog then
+        captchaImage?.Dispose();
+        captchaImage = null;
+        // An empty string, bad base64 or an undecodable image all leave captchaImage null. The dialog then
         // shows its load-failure text instead of an image.
         if (imageBase64.Length > 0)
         {
             try
             {
                 using var ms = new MemoryStream(System.Convert.FromBase64String(imageBase64));
-                cyy = Texture2D.FromStream(base.GraphicsDevice, ms);
+                captchaImage = Texture2D.FromStream(base.GraphicsDevice, ms);
             }
             catch (System.Exception)
             {
@@ -290,33 +290,33 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (!isFetching) return;
         if (passed) { ClearCaptcha(); return; }
         // A failed attempt clears the entry and keeps the remaining count for the message.
-        cyw = true;
-        cyt = "";
-        cyx = remaining;
+        captchaWrong = true;
+        captchaInput = "";
+        captchaTriesLeft = remaining;
     }
 
     // The answer's time left runs down with the frames (drawn as input is, past the idle draw skip); at zero the dialog
     // shows the timeout and takes no answer.
     private void TickCaptcha(float dt)
     {
-        if (!isFetching || cyv <= 0f) return;
-        cyv = System.Math.Max(0f, cyv - dt);
+        if (!isFetching || captchaSecondsLeft <= 0f) return;
+        captchaSecondsLeft = System.Math.Max(0f, captchaSecondsLeft - dt);
         lastInputTime = elapsedTime;
     }
 
     private void ClearCaptcha()
     {
         isFetching = false;
-        cyt = "";
-        cyy?.Dispose();
-        cyy = null;
+        captchaInput = "";
+        captchaImage?.Dispose();
+        captchaImage = null;
     }
 
     private void HandleCaptchaChar(char ch)
     {
         if (ch == '\b')
         {
-            if (cyt.Length > 0) cyt = cyt[..^1];
+            if (captchaInput.Length > 0) captchaInput = captchaInput[..^1];
             return;
         }
         if (ch == '\r' || ch == '\n')
@@ -327,19 +327,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // char.IsDigit also accepts non-ASCII decimal digits. GetNumericValue maps each one to 0–9
         // and the entry keeps the ASCII form, so '٣' is stored as '3'. The entry holds at most 8
         // digits.
-        if (char.IsDigit(ch) && cyt.Length < 8)
+        if (char.IsDigit(ch) && captchaInput.Length < 8)
         {
             int n = (int)char.GetNumericValue(ch);
-            if (n >= 0 && n <= 9) cyt += (char)('0' + n);
+            if (n >= 0 && n <= 9) captchaInput += (char)('0' + n);
         }
     }
 
     private void SubmitCaptcha()
     {
-        // Submitting needs at least cyu digits and time left. Entries longer than cyu, up to 8,
+        // Submitting needs at least captchaLength digits and time left. Entries longer than captchaLength, up to 8,
         // are sent as typed.
-        if (cyt.Length < cyu || cyv <= 0f) return;
-        gameSession?.SendCaptcha(cyt);
+        if (captchaInput.Length < captchaLength || captchaSecondsLeft <= 0f) return;
+        gameSession?.SendCaptcha(captchaInput);
     }
 
     private void DrawCaptchaDialog(Microsoft.Xna.Framework.Graphics.Viewport viewport)
@@ -358,18 +358,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.TextLight);
         y += ui.A(28);
 
-        ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
+        ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { captchaLength }),
             new Rectangle(left, y, inner, ui.A(56)), 12.5f, new Color(205, 214, 226));
         y += ui.A(60);
 
         Rectangle imgRect = new Rectangle(left, y, inner, ui.A(72));
         ui.RoundRect(imgRect, new Color(22, 26, 34), ui.A(10));
-        if (cyy != null)
+        if (captchaImage != null)
         {
-            float s = System.Math.Min((float)imgRect.Width / cyy.Width, (float)imgRect.Height / cyy.Height);
-            int w = (int)(cyy.Width * s);
-            int h = (int)(cyy.Height * s);
-            spriteBatch.Draw(cyy, new Rectangle(imgRect.X + (imgRect.Width - w) / 2, imgRect.Y + (imgRect.Height - h) / 2, w, h), Color.White);
+            float s = System.Math.Min((float)imgRect.Width / captchaImage.Width, (float)imgRect.Height / captchaImage.Height);
+            int w = (int)(captchaImage.Width * s);
+            int h = (int)(captchaImage.Height * s);
+            spriteBatch.Draw(captchaImage, new Rectangle(imgRect.X + (imgRect.Width - w) / 2, imgRect.Y + (imgRect.Height - h) / 2, w, h), Color.White);
         }
         else
         {
@@ -378,19 +378,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         y += imgRect.Height + ui.A(8);
 
         // Ceiling makes 0.2 s show as 1. At zero or below the timeout text shows.
-        string remain = cyv > 0f ? LocalizeFormat("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
+        string remain = captchaSecondsLeft > 0f ? LocalizeFormat("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(captchaSecondsLeft) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
         ui.DrawTextCentered(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
-            cyv > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
+            captchaSecondsLeft > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
         y += ui.A(24);
 
         Rectangle entryRect = new Rectangle(left, y, inner, ui.A(34));
         ui.RoundRect(entryRect, new Color(30, 36, 48), ui.A(8));
-        ui.DrawTextCentered(cyt + "|", entryRect, 17f, Color.White);
+        ui.DrawTextCentered(captchaInput + "|", entryRect, 17f, Color.White);
         y += entryRect.Height + ui.A(4);
 
-        if (cyw)
+        if (captchaWrong)
         {
-            ui.DrawTextCentered(cyx > 0 ? LocalizeFormat("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
+            ui.DrawTextCentered(captchaTriesLeft > 0 ? LocalizeFormat("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { captchaTriesLeft }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
                 new Rectangle(left, y, inner, ui.A(16)), 11.5f, new Color(235, 110, 90));
         }
 
@@ -434,7 +434,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int by = y + 3 * (bh + gap);
         if (ui.TextButton(new Rectangle(bx, by, bw, bh), "←", 18f))
         {
-            if (cyt.Length > 0) cyt = cyt[..^1];
+            if (captchaInput.Length > 0) captchaInput = captchaInput[..^1];
             // The click is consumed so nothing underneath handles it on this frame.
             clickPending = false;
         }
@@ -449,7 +449,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void AppendCaptchaDigit(char digit)
     {
         // Same 8-digit cap as keyboard entry.
-        if (cyt.Length < 8) cyt += digit;
+        if (captchaInput.Length < 8) captchaInput += digit;
         clickPending = false;
     }
     #endregion

@@ -191,10 +191,10 @@ public partial class MainGame : Game
     private IWindowList activeSlot;
     private RenderTarget2D previewTarget;
     private RenderTarget2D awardIconTarget;
-    private Texture2D cyy;
+    private Texture2D captchaImage;
     private Color[] previewPixels;
     private Color[] awardIconPixels;
-    private string cyt = "";
+    private string captchaInput = "";
     private string blr = "";
     private string viewedBoardId = "";
     private string currentAdName = "";
@@ -242,8 +242,8 @@ public partial class MainGame : Game
     private int attachedEntityId;
     private int activeWeatherId;
     private int weatherStrength;
-    private int cyu;
-    private int cyx;
+    private int captchaLength;
+    private int captchaTriesLeft;
     private int playerPose;
     private int hoverFrame;
     private int attachedStackCount;
@@ -273,7 +273,7 @@ public partial class MainGame : Game
     private int petHatchSecondsLeft;
     private float weatherBlend;
     private float caveBlend;
-    private float cyv;
+    private float captchaSecondsLeft;
     private float chatBottom;
     private float clubScroll;
     private float subManagerScroll;
@@ -294,7 +294,7 @@ public partial class MainGame : Game
     private bool awaitingDragRelease;
     private bool isTextDragging;
     private bool cyq;
-    private bool cyw;
+    private bool captchaWrong;
     private bool isManagingStall;
     private bool rememberPanelPositions;
     private bool isTopBidMine;
