@@ -28,7 +28,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle selBtn = new Rectangle(bx, by, bw, bh);
         // The click is consumed here so the outside-click check below does not close the dropdown
         // on the same frame.
-        if (ui.TextButton(selBtn, "", 15f)) { cyq = !cyq; clickPending = false; }
+        if (ui.TextButton(selBtn, "", 15f)) { languageDropdownOpen = !languageDropdownOpen; clickPending = false; }
         Texture2D icon = altDialog?.GetTexture("language");
         if (icon != null)
         {
@@ -38,7 +38,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         ui.DrawText("Language", new Vector2(selBtn.X + padX + iconSize + textGap, selBtn.Y + (bh - ls.Y) / 2f), 12f, Color.White);
 
-        if (!cyq) return;
+        if (!languageDropdownOpen) return;
         int rowH = ui.A(32);
         int dropW = ui.A(108);
         // The dropdown is right-aligned under the button. Four rows of 32 plus 8 padding make it
@@ -57,7 +57,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                     SetLanguage(langs[i].Code);
                     deleteResultMessage = null;
                 }
-                cyq = false;
+                languageDropdownOpen = false;
                 clickPending = false;
             }
         }
@@ -65,7 +65,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // A click that reached this point was not taken by the button or a row. It closes the
             // dropdown only when it lands outside both.
-            if (!UiKit.Contains(drop, pointerPosition) && !UiKit.Contains(selBtn, pointerPosition)) { cyq = false; clickPending = false; }
+            if (!UiKit.Contains(drop, pointerPosition) && !UiKit.Contains(selBtn, pointerPosition)) { languageDropdownOpen = false; clickPending = false; }
         }
     }
     private void SetLanguage(string code) { currentLanguage = code; MapData.Localizer.CurrentLanguage = code; MarkSettingsDirty(); ShowLocalizedMessage(code); }

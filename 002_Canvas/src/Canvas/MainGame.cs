@@ -293,7 +293,7 @@ public partial class MainGame : Game
     private float systemDisplayScale;
     private bool awaitingDragRelease;
     private bool isTextDragging;
-    private bool cyq;
+    private bool languageDropdownOpen;
     private bool captchaWrong;
     private bool isManagingStall;
     private bool rememberPanelPositions;
