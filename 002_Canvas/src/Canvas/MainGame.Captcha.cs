@@ -496,7 +496,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         ClipState st = default;
         st.Owner = this;
-        st.Session = czd;
+        st.Session = mapMenuItem;
         bool isSwitch = IsSwitchItem(st.Session);
         bool isFurniture = IsFurnitureItem(st.Session);
         ItemRenderer.ItemActions actions = isFurniture ? default : activeScene.GetItemActions(ResolveInventoryItem(ref st));
@@ -510,14 +510,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // With all four rows: 26 + 38 * 4 + 8 * 5 = 218.
         int h = dh + rh * rowCount + gap * (rowCount + 1);
         // Keeps the menu 8 inside the viewport edges.
-        int x0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(cze.X, ui.A(8), viewport.Width - w - ui.A(8));
-        int y0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(cze.Y, ui.A(8), viewport.Height - h - ui.A(8));
+        int x0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(mapMenuPosition.X, ui.A(8), viewport.Width - w - ui.A(8));
+        int y0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(mapMenuPosition.Y, ui.A(8), viewport.Height - h - ui.A(8));
         Rectangle panel = new Rectangle(x0, y0, w, h);
 
         // 메뉴 밖을 누르면 닫는다
-        if (clickPending && elapsedTime > czf && !UiKit.Contains(panel, pointerPosition))
+        if (clickPending && elapsedTime > mapMenuOpenTime && !UiKit.Contains(panel, pointerPosition))
         {
-            czd = null;
+            mapMenuItem = null;
             clickPending = false;
             return;
         }
@@ -529,7 +529,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("줍기"), 15f))
         {
             RemoveEffect(ResolveInventoryItem(ref st));
-            czd = null;
+            mapMenuItem = null;
         }
         by += rh + gap;
         if (canRotate)
@@ -537,8 +537,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("돌리기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
-                // czd is set again so the menu stays open on the resolved item.
-                czd = item;
+                // mapMenuItem is set again so the menu stays open on the resolved item.
+                mapMenuItem = item;
                 ItemRenderer.ItemActions current = activeScene.GetItemActions(item); int v = current.Rotate();
                 if (v >= 0 && v != item.PreferredVariant) { activeScene.SetVariant(item, v); ApplyEffectTint(item);
                 }
@@ -553,7 +553,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize(wantOn ? "켜기" : "끄기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
-                czd = item;
+                mapMenuItem = item;
                 if (isSwitch) { ToggleSwitchItem(item);
                 }
                 else if (isFurniture) { SetItemState(item);
@@ -563,7 +563,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
             by += rh + gap;
         }
-        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("닫기"), 15f)) czd = null;
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("닫기"), 15f)) mapMenuItem = null;
     }
     #endregion
     #region 맵 정보

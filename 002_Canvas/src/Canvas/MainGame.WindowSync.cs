@@ -232,7 +232,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		ItemRenderer.RenderedItem val = czd;
+		ItemRenderer.RenderedItem val = mapMenuItem;
 		if (val == null)
 		{
 			// 0 marks "nothing hovered". RefreshMainMenu runs only on the frame the hover ends.

@@ -186,7 +186,7 @@ public partial class MainGame : Game
     private readonly Dictionary<string, object> myInfoCache = new();
     private readonly List<string> pinnedMenuKeys = new();
     private ItemRenderer.RenderedItem pendingCandidate;
-    private ItemRenderer.RenderedItem czd;
+    private ItemRenderer.RenderedItem mapMenuItem;
     private IDisposable czu;
     private IWindowList activeSlot;
     private RenderTarget2D previewTarget;
@@ -220,7 +220,7 @@ public partial class MainGame : Game
     private Rectangle billboardBounds;
     private Rectangle billboardPanelRect;
     private Vector2 stickOffset;
-    private Vector2 cze;
+    private Vector2 mapMenuPosition;
     private Vector2 dragOrigin;
     private Vector2 homeSlotPoint;
     private long draftBid;
@@ -285,7 +285,7 @@ public partial class MainGame : Game
     private float clubClosureTime;
     private float moveLockedUntil;
     private float lastInputTime;
-    private float czf;
+    private float mapMenuOpenTime;
     private float revealProgress;
     private float mapListScroll;
     private float mobileScale;
