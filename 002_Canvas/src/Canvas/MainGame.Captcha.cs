@@ -688,7 +688,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void EnterMap()
     {
         scriptPath = GetMapKey();
-        czq = HasMapData(scriptPath);
+        mapViewOn = HasMapData(scriptPath);
         mapUnavailable = false;
         pathCells.Clear(); buildingEntries.Clear();
         dal = false;
@@ -721,15 +721,15 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         czx = false;
         blc = 0;
         boundsRect = Microsoft.Xna.Framework.Rectangle.Empty;
-        czu?.Dispose(); czu = null; czv = "";
+        mapPicture?.Dispose(); mapPicture = null; mapPicturePath = "";
     }
 
     private void ApplyMapPayload(JsonElement payload)
     {
         mapUnavailable = true;
-        // An empty "map" keeps the current scriptPath. czq also needs local data for that map.
+        // An empty "map" keeps the current scriptPath. mapViewOn also needs local data for that map.
         string m = JsonReader.GetString(payload, "map"); if (m.Length > 0) { scriptPath = m; SetCurrentMap(m); }
-        czq = JsonReader.GetInt(payload, "on", 0) != 0 && HasMapData(scriptPath);
+        mapViewOn = JsonReader.GetInt(payload, "on", 0) != 0 && HasMapData(scriptPath);
         pathCells.Clear(); buildingEntries.Clear();
         // A missing array leaves the list empty, and a missing x or y reads as 0.
         if (payload.TryGetProperty("stops", out JsonElement st) && st.ValueKind == JsonValueKind.Array)

@@ -98,14 +98,14 @@ ui.DrawText(s.Item1,new Vector2(o.X+ui.Sc(10),o.Y+ui.Sc(8)),13,Color.White);
 if(ui.Clicked()&&!ui.ClickConsumed()&&over&&UiToolkit.Contains(g,clickPosition)&&UiToolkit.Contains(o,clickPosition))FocusAt(s.Item2,s.Item3);}
 ui.EndClip(sc);}
 /// <summary>
-/// The map picture: BuildMapTiles' grid of PNGs under the Street folder, stitched once per map into czu and drawn at map point
+/// The map picture: BuildMapTiles' grid of PNGs under the Street folder, stitched once per map into mapPicture and drawn at map point
 /// (0,0). A missing tile stays a blank cell of ReadPngSize's 250x250.
 /// </summary>
-void DrawMapPicture(Func<Vector2,Vector2> g){if(czv!=scriptPath){czu?.Dispose();czu=null;czv=scriptPath;var t=BuildMapTiles(scriptPath);if(t==null)return;
+void DrawMapPicture(Func<Vector2,Vector2> g){if(mapPicturePath!=scriptPath){mapPicture?.Dispose();mapPicture=null;mapPicturePath=scriptPath;var t=BuildMapTiles(scriptPath);if(t==null)return;
 string TilePath(string name)=>Path.Combine(MapData.MapPaths.RootFolder,name+".png");var s=t.Select(r=>r.Select(n=>n==null?(0,0):ReadPngSize(TilePath(n))).ToArray()).ToArray();
-var x=new Texture2D(GraphicsDevice,s.Max(r=>r.Sum(q=>q.Item1)),s.Sum(r=>r.Max(q=>q.Item2)));x.SetData(new Color[x.Width*x.Height]);czu=x;
+var x=new Texture2D(GraphicsDevice,s.Max(r=>r.Sum(q=>q.Item1)),s.Sum(r=>r.Max(q=>q.Item2)));x.SetData(new Color[x.Width*x.Height]);mapPicture=x;
 for(int i=0,y=0;i<t.Length;y+=s[i].Max(q=>q.Item2),i++)for(int j=0,l=0;j<t[i].Length;l+=s[i][j].Item1,j++)if(t[i][j]!=null)try{using var f=File.OpenRead(TilePath(t[i][j]));var im=StbImageSharp.ImageResult.FromStream(f,StbImageSharp.ColorComponents.RedGreenBlueAlpha);x.SetData(0,new Rectangle(l,y,im.Width,im.Height),im.Data,0,im.Data.Length);}catch{}}
-if(czu is Texture2D p)spriteBatch.Draw(p,g(Vector2.Zero),null,Color.White,0,Vector2.Zero,zoomedSize,SpriteEffects.None,0);}
+if(mapPicture is Texture2D p)spriteBatch.Draw(p,g(Vector2.Zero),null,Color.White,0,Vector2.Zero,zoomedSize,SpriteEffects.None,0);}
 void DrawMapView(Viewport v){var(w,h)=ComputePanelSize(v);var p=CenterRect(v,w,h);boundsRect=p;ui.DrawPanel(p);int m=ui.Sc(10),sw=ui.Sc(200);
 ui.DrawTextCentered(Translate(scriptPath),new Rectangle(p.X,p.Y+ui.Sc(10),w,ui.Sc(26)),17,UiToolkit.TextColor);
 if(ui.Button(new Rectangle(p.Right-ui.Sc(40),p.Y+ui.Sc(8),ui.Sc(30),ui.Sc(28)),"X",14)){LeaveMap();currentMode=InputState.UpperA;return;}
@@ -152,7 +152,7 @@ this.RunMode(v,x);}
 void RunMode(Viewport v,InputState x){var w=this;
 if(x!=InputState.UpperE){bool h=false;this.CheckPanelAvailable(x,ref h);if(h){currentMode=InputState.UpperA;return;}}
 this.OpenPanel(v,x,()=>w.DrawModeContent(v,x));}
-void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:if(czq)DrawMapView(v);else DrawMapDialog(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
+void DrawModeContent(Viewport v,InputState x){switch(x){case InputState.LowerA:DrawBusMap(v);break;case InputState.LowerB:DrawInventory(v);break;case InputState.UpperC:DrawSettings(v);break;case InputState.LowerC:DrawFriendsPanel(v);break;case InputState.UpperD:this.RunInScaledViewport(v,244,430,isInputFocused,this.DrawTradeScreen);break;case InputState.LowerD:this.RunInScaledViewport(v,360,forceOpen?240:180,bodyFocused||isCameraLocked,this.DrawSocialPanel);break;case InputState.UpperE:DrawJobPanel(v);break;case InputState.LowerE:this.DrawSkillMenu(v);break;case InputState.UpperF:DrawCharacterInfo(v);break;case InputState.LowerF:DrawShop(v);break;case InputState.UpperG:if(mapViewOn)DrawMapView(v);else DrawMapDialog(v);break;case InputState.LowerG:DrawShopAdmin(v);break;}}
 bool IsExcelOpen()=>isExcelOpen;
 void BeginSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.CollapseAll();}
 void EndSession(){if(!IsDesktopPlatform()||!ClassicWindowHost.IsInitialized())return;ClassicWindowHost.RestoreHidden();}

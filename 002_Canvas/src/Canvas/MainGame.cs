@@ -187,7 +187,7 @@ public partial class MainGame : Game
     private readonly List<string> pinnedMenuKeys = new();
     private ItemRenderer.RenderedItem pendingCandidate;
     private ItemRenderer.RenderedItem mapMenuItem;
-    private IDisposable czu;
+    private IDisposable mapPicture;
     private IWindowList activeSlot;
     private RenderTarget2D previewTarget;
     private RenderTarget2D awardIconTarget;
@@ -200,7 +200,7 @@ public partial class MainGame : Game
     private string currentAdName = "";
     private string topBidderName = "";
     private string photoPath;
-    private string czv = "";
+    private string mapPicturePath = "";
     private string lastRecolorKey;
     private string itemFilter = "";
     private string myInfoStatus = "";
@@ -310,7 +310,7 @@ public partial class MainGame : Game
     private bool isClubManagerOpen;
     private bool macRightClick;
     private bool dai;
-    private bool czq;
+    private bool mapViewOn;
     private bool dal, dam;
     private bool dad;
     private bool dac;
