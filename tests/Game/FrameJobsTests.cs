@@ -30,7 +30,7 @@ public class FrameJobsTests
 		using var f = new FrameHarness().Enter();
 		f.Push("queue", new JsonObject { ["place"] = "00101" });
 		Assert.True(f.Until(() => f.H.Get<bool>("isInCutscene")));
-		Assert.Equal("00101", f.H.Get<string>("cxr"));
+		Assert.Equal("00101", f.H.Get<string>("queuePlace"));
 		Assert.True((bool)f.H.Call("IsQueued"));
 		f.Frames(3);
 		var v = f.Viewport;

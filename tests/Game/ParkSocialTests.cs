@@ -143,7 +143,7 @@ public class ParkSocialTests
 		first.TravelTo("00105");
 		Assert.NotNull(SessionGapsTests.Take(first, m => m.Kind == "map" && m.GetText("map") == "00105"));
 		h.Session.TravelTo("00105");
-		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("cxr") == "Harbor"));
+		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("queuePlace") == "Harbor"));
 		Assert.Equal(0, h.Get<int>("queuePosition"));
 		h.Session.KeepWaiting(); // 그냥 기다릴래요
 		Assert.True(h.Pump(() => h.Get<int>("queuePosition") == 1));

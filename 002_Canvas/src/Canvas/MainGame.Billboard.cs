@@ -344,7 +344,7 @@ public partial class MainGame : Game
                 return;
             case "/버스":
             case "/bus":
-                btv = 0;
+                placeGridScroll = 0;
                 ChangeView(InputState.LowerA, false);
                 return;
             case "/light":

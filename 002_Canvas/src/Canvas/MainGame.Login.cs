@@ -388,9 +388,9 @@ public partial class MainGame : Game
     private void EnterQueue(string place)
     {
         isInCutscene = true;
-        cxr = place;
+        queuePlace = place;
         // Entering the queue resets the grid scroll.
-        btv = 0f;
+        placeGridScroll = 0f;
     }
 
     private void LeaveQueue()
@@ -398,7 +398,7 @@ public partial class MainGame : Game
         if (isInCutscene)
         {
             isInCutscene = false;
-            btv = 0f;
+            placeGridScroll = 0f;
         }
     }
 
@@ -437,7 +437,7 @@ public partial class MainGame : Game
         int x = panel.X + ui.A(12f);
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
-        string text = ((cxr.Length > 0) ? Translate(cxr) : "");
+        string text = ((queuePlace.Length > 0) ? Translate(queuePlace) : "");
         ui.DrawTextCentered((text.Length > 0) ? LocalizeFormat("지금 {0}가 붐벼요", text) : Localize("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
         num7 += ui.A(26f);
         ui.DrawTextCentered((queuePosition > 0) ? LocalizeFormat("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : Localize("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
@@ -445,7 +445,7 @@ public partial class MainGame : Game
         int num8 = ui.A(44f);
         Rectangle grid = new Rectangle(x, num7, num6, panel.Bottom - ui.A(12f) - num8 - ui.A(8f) - num7);
         RefreshServerThumbnails();
-        int num9 = ui.CardGrid(21, grid, emoteIcons, ref btv, num3, num, num2);
+        int num9 = ui.CardGrid(21, grid, emoteIcons, ref placeGridScroll, num3, num, num2);
         if (num9 >= 0)
         {
             gameSession?.TravelTo(GetMapEntry(num9).Item1);

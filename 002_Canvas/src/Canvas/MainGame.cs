@@ -52,7 +52,7 @@ public partial class MainGame : Game
     private bool cxd, cxl, cxm, cxn, cyf, cyi, cyj;
     private float cxk;
     private readonly object cxj = new();
-    private string cxr = "", cxw = "", cxz, cyh, cyk;
+    private string queuePlace = "", cxw = "", cxz, cyh, cyk;
     private CancellationTokenSource cya;
     private static string BK() => GetOrCreateDeviceId();
     private float chatContentLeft, chatContentTop, chatContentBottom, chatLineHeight, clubTimer;
@@ -289,7 +289,7 @@ public partial class MainGame : Game
     private float revealProgress;
     private float mapListScroll;
     private float mobileScale;
-    private float btv;
+    private float placeGridScroll;
     private float systemDisplayScale;
     private bool awaitingDragRelease;
     private bool isTextDragging;
