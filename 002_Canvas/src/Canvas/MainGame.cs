@@ -61,8 +61,8 @@ public partial class MainGame : Game
     private bool isClubManager, isClubActive;
     private string clubStatusText = "";
     private bool showFrameStats;
-    private double can;
-    private bool cap;
+    private double retryDeadline;
+    private bool streetResultLogged;
     private MapData.PackLoader atlasSource;
     private MapData.ResourceCache textureSource;
     private long textureMemoryBudget = TextureCache.MaxBytes;

@@ -705,13 +705,13 @@ namespace Canvas
             // reset in the meantime.
             if (!runner.Downloader.IsPaused)
             {
-                can = 0d;
+                retryDeadline = 0d;
                 return;
             }
             // The result is logged only once, however often this runs.
-            if (!cap)
+            if (!streetResultLogged)
             {
-                cap = true;
+                streetResultLogged = true;
                 WriteBootLog($"result success={runner.Downloader.IsStopRequested} phase='{runner.Downloader.CountryCode}' files={runner.Downloader.FilesDone}/{runner.Downloader.FilesSkipped} bytes={runner.Downloader.BytesDownloaded}/{runner.Downloader.BytesTotal} missing404={runner.Downloader.MissingCount} wasComplete={streamReady}");
             }
             // The log labels IsStopRequested as success. Without it, the game enters with content
@@ -725,16 +725,16 @@ namespace Canvas
                     EnterWorld();
                     return;
                 }
-                // can holds the retry deadline in elapsedTime seconds, and 0 means none is set, so
+                // retryDeadline is in elapsedTime seconds, and 0 means none is set, so
                 // the first failed pass only schedules the retry.
-                if (can == 0d)
+                if (retryDeadline == 0d)
                 {
-                    can = elapsedTime + 3d;
+                    retryDeadline = elapsedTime + 3d;
                     return;
                 }
-                if (elapsedTime >= can)
+                if (elapsedTime >= retryDeadline)
                 {
-                    can = 0d;
+                    retryDeadline = 0d;
                     streamTask = Task.Run(runner.RunAsync);
                 }
                 return;
