@@ -40,7 +40,7 @@ namespace Canvas
             this.ResetState3();
             this.recolorModel = this.BuildCustomSprite(item.Detail, item.ResourceIndex, item.HasCharge, out _, out _, this.recolorSlotIds, this.cardCache);
             this.lastTick = item.Id;
-            this.layers = new TextureCache(this.GraphicsDevice, this.bmq) { Appearance = this.recolorModel, Enabled = true };
+            this.layers = new TextureCache(this.GraphicsDevice, this.frameTable) { Appearance = this.recolorModel, Enabled = true };
         }
 
         private void DrawCard(Rectangle bounds, int face, bool highlighted = false, bool hovered = false)

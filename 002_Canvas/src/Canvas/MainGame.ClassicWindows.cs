@@ -154,7 +154,7 @@ if(!avatarById.TryGetValue(pageIndex,out AtlasEntryInfo entry) || !entry.IsPinne
 if(!hasShop){if(shopWindowOpen){ClassicWindowHost.CloseWindow("shop");shopWindowOpen=false;}shopWindowContentSignature="";return;}
 if(!shopWindowOpen){shopWindowOpen=true;shopWindowContentSignature="";shopWindowDetailSignature="";ClassicWindowHost.ShowWindow("shop",()=>new PickerPanel());}
 if(!ClassicWindowHost.IsFlagSet("shop")) return;
-StringBuilder sb=new StringBuilder().Append(lobbyFooter).Append('|').Append(lobbyHeader).Append('|').Append(pageIndex).Append('|').Append(IsPurchasing()).Append('|').Append(Balance).Append('|').Append(diamondBalance).Append('|').Append(selectedCatalogId).Append('|').Append(equippedCharacterId).Append('|').Append(bms.GetRevision()).Append('|');
+StringBuilder sb=new StringBuilder().Append(lobbyFooter).Append('|').Append(lobbyHeader).Append('|').Append(pageIndex).Append('|').Append(IsPurchasing()).Append('|').Append(Balance).Append('|').Append(diamondBalance).Append('|').Append(selectedCatalogId).Append('|').Append(equippedCharacterId).Append('|').Append(paletteState.GetRevision()).Append('|');
 foreach(ItemDetail detail in catalogEntries) sb.Append(detail.itemId).Append(',').Append(detail.cooldownTicks).Append(';');
 sb.Append('|').Append(loadedId).Append('|').Append(shopModel?.StateKey()??-1).Append('|').Append(colorMode?1:0).Append('|').Append(queuedOrders).Append('|');
 (byte,byte,byte)? color=customColor;

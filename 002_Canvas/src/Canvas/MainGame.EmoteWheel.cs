@@ -281,7 +281,7 @@ namespace Canvas
         private int TranslateKey(int key)
         {
             // Without a translator the key passes through unchanged.
-            return this.bmq?.RemapDirection((uint)this.bms.StateKey(), this.bms.IsActive(), key) ?? key;
+            return this.frameTable?.RemapDirection((uint)this.paletteState.StateKey(), this.paletteState.IsActive(), key) ?? key;
         }
 
         private static bool IsSpecialKey(int key)
@@ -301,7 +301,7 @@ namespace Canvas
 
         private bool HasKeyCodes(int key)
         {
-            uint[] codes = this.bmq?.GetPartIds((uint)this.bms.StateKey(), key, this.bms.IsActive());
+            uint[] codes = this.frameTable?.GetPartIds((uint)this.paletteState.StateKey(), key, this.paletteState.IsActive());
             // True only for two or more codes. A null result or a single code gives false.
             return codes != null && codes.Length > 1;
         }

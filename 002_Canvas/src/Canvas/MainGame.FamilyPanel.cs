@@ -450,11 +450,11 @@ namespace Canvas
 
 		private bool IsEventWindowOpen()
 		{
-			if (bms.StateKey() != 700)
+			if (paletteState.StateKey() != 700)
 			{
 				// This unsigned compare is a range check, true only for 2168 through 2173. Values
 				// below 2168 wrap to huge unsigned numbers and fail.
-				return (uint)(bms.StateKey() - 2168) <= 5u;
+				return (uint)(paletteState.StateKey() - 2168) <= 5u;
 			}
 			return true;
 		}
@@ -535,7 +535,7 @@ namespace Canvas
 				cooldownUntil = 0f;
 				hoverTimer = 0f;
 				lastRoundIndex = frameIndex + 1;
-				uint[] timings = bmq?.GetPartIds((uint)bms.StateKey(), 132, bms.IsActive());
+				uint[] timings = frameTable?.GetPartIds((uint)paletteState.StateKey(), 132, paletteState.IsActive());
 				long now = gameClock.ElapsedMilliseconds;
 				// Allows 90 ms per timing entry, or 900 ms when no timings come back. Example: 4
 				// entries gives now + 360.

@@ -100,8 +100,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     // character body `body` (ridx; -1 fits any, so the player's own body). Slots in use go to slotIds, their tones to tones.
     private MapData.PaletteState BuildCustomSprite(string style, int body, bool alternate, out int textureId, out bool smooth, List<int> slotIds, Dictionary<int, int> tones)
     {
-        textureId = body >= 0 ? body : this.bms.StateKey();
-        smooth = body >= 0 ? alternate : this.bms.IsActive();
+        textureId = body >= 0 ? body : this.paletteState.StateKey();
+        smooth = body >= 0 ? alternate : this.paletteState.IsActive();
         MapData.PaletteState palette = new MapData.PaletteState();
         palette.SetState(textureId, smooth);
         try
@@ -132,7 +132,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (this.spriteBounds.TryGetValue(textureId, out Microsoft.Xna.Framework.Rectangle bounds)) return bounds;
         foreach (uint frame in sequence)
         {
-            Microsoft.Xna.Framework.Rectangle part = ComputeFrameBounds(this.bmq.RenderFrames(textureId, frame, this.previewSmooth, this.previewSprite));
+            Microsoft.Xna.Framework.Rectangle part = ComputeFrameBounds(this.frameTable.RenderFrames(textureId, frame, this.previewSmooth, this.previewSprite));
             if (!part.IsEmpty) bounds = bounds.IsEmpty ? part : Microsoft.Xna.Framework.Rectangle.Union(bounds, part);
         }
         return this.spriteBounds[textureId] = bounds;
@@ -166,11 +166,11 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
 
     private bool DrawPreviewTiles(Microsoft.Xna.Framework.Rectangle area, Item item, bool enlarged, float alpha)
     {
-        if (this.bmq == null) return false;
+        if (this.frameTable == null) return false;
         long now = System.Environment.TickCount64;
         // The cached sprite is rebuilt when the item, its image key, or the asset store revision
         // changes.
-        if (this.previewItemId != item.Id || this.previewItemKey != item.Detail || this.previewVersion != this.bms.GetRevision())
+        if (this.previewItemId != item.Id || this.previewItemKey != item.Detail || this.previewVersion != this.paletteState.GetRevision())
         {
             if (this.lastItemId != item.Id)
             {
@@ -184,18 +184,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 return false;
             this.ResetPreview();
             this.previewSprite = this.BuildCustomSprite(item.Detail, item.ResourceIndex, item.HasCharge, out this.previewTextureId, out this.previewSmooth, (List<int>) null, (Dictionary<int, int>) null);
-            this.previewRenderer = new TextureCache(this.GraphicsDevice, this.bmq)
+            this.previewRenderer = new TextureCache(this.GraphicsDevice, this.frameTable)
             {
                 Appearance = this.previewSprite,
                 Enabled = true
             };
             this.previewItemId = item.Id;
             this.previewItemKey = item.Detail;
-            this.previewVersion = this.bms.GetRevision();
+            this.previewVersion = this.paletteState.GetRevision();
         }
         if (this.previewSprite == null || this.previewRenderer == null) return false;
         uint textureId = (uint) this.previewTextureId;
-        uint[] sequence = this.bmq.GetPartIds(textureId, 2, this.previewSmooth);
+        uint[] sequence = this.frameTable.GetPartIds(textureId, 2, this.previewSmooth);
         if (sequence == null || sequence.Length == 0) return false;
         // The shared frame counter is wrapped with modulo, so sequences of any length animate in
         // step.

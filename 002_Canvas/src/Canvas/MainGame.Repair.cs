@@ -182,22 +182,22 @@ namespace Canvas {
 			ui.RoundRect(bounds, UiRenderer.Steel(70), ui.A(8f));
 			ui.RoundGradient(new Rectangle(bounds.X + ui.A(1f), bounds.Y + ui.A(1f), bounds.Width - ui.A(2f), bounds.Height - ui.A(2f)), new Color(38, 22, 66, 200), new Color(12, 8, 28, 200), ui.A(7f), (byte)8);
 			hasPreview = false;
-			if (recolorModel == null || layers == null || bmq == null) { ui.DrawTextCentered(Localize("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
+			if (recolorModel == null || layers == null || frameTable == null) { ui.DrawTextCentered(Localize("옷을 선택하세요"), bounds, 12f, new Color(150, 160, 180)); return false; }
 			uint bodyId = (uint)recolorModel.StateKey();
 			bool flag = recolorModel.IsActive();
 			// If the chosen variant has no frames, variant 2 is tried.
-			var frames = bmq.GetPartIds(bodyId, initialHints, flag) ?? bmq.GetPartIds(bodyId, 2, flag);
+			var frames = frameTable.GetPartIds(bodyId, initialHints, flag) ?? frameTable.GetPartIds(bodyId, 2, flag);
 			if (frames == null || frames.Length == 0) return false;
 			uint frame = frames[frameIndex % frames.Length];
 			var sprites = layers.GetFrames(bodyId, frame, true, -1);
 			if (sprites == null || sprites.Count == 0) return false;
-			var frameBounds = ComputeFrameBounds(bmq.RenderFrames(bodyId, frame, flag, recolorModel));
+			var frameBounds = ComputeFrameBounds(frameTable.RenderFrames(bodyId, frame, flag, recolorModel));
 			if (frameBounds.Width <= 0 || frameBounds.Height <= 0) return false;
 			float scale = 1.4f * (ui.A(100f) / 100f), maxWidth = frameBounds.Width, maxHeight = frameBounds.Height;
 			// Scaling to the largest frame keeps the size steady while the animation steps through
 			// frames of different sizes.
 			foreach (uint other in frames) {
-				var otherBounds = ComputeFrameBounds(bmq.RenderFrames(bodyId, other, flag, recolorModel));
+				var otherBounds = ComputeFrameBounds(frameTable.RenderFrames(bodyId, other, flag, recolorModel));
 				if (otherBounds.Width > maxWidth) maxWidth = otherBounds.Width;
 				if (otherBounds.Height > maxHeight) maxHeight = otherBounds.Height;
 			}

@@ -373,7 +373,7 @@ namespace Canvas {
         /// roster's current one.
         /// </summary>
         private bool IsNotWearable(MainGame.ItemDetail item) {
-            return item.rarity != -1 && item.rarity != equippedCharacterId && !(item.rarity == bms.StateKey());
+            return item.rarity != -1 && item.rarity != equippedCharacterId && !(item.rarity == paletteState.StateKey());
         }
         private void DrawPartSprite(Microsoft.Xna.Framework.Rectangle bounds, string partName, int partIndex, bool alternate, bool dimmed) {
             Texture2D texture = camera?.GetTexture(partName, partIndex, alternate);
@@ -443,14 +443,14 @@ namespace Canvas {
             if (colorMode) {
                 return this.DrawItemPreview(area);
             }
-            if ((object)shopModel == null || currentStage == null || (object)bmq == null) {
+            if ((object)shopModel == null || currentStage == null || (object)frameTable == null) {
                 ui.DrawTextCentered(Localize("미리보기 없음"), area, 12f, new Microsoft.Xna.Framework.Color(150, 160, 180));
                 return false;
             }
             uint characterKey = (uint)characterId;
             bool alternateBody = useAlternateBody;
             // If the current bodyIndex has no motion, motion 2 is used as a fallback.
-            uint[] motionFrames = bmq.GetPartIds(characterKey, bodyIndex, alternateBody) ?? bmq.GetPartIds(characterKey, 2, alternateBody);
+            uint[] motionFrames = frameTable.GetPartIds(characterKey, bodyIndex, alternateBody) ?? frameTable.GetPartIds(characterKey, 2, alternateBody);
             if (motionFrames == null || motionFrames.Length == 0) {
                 return false;
             }
@@ -538,7 +538,7 @@ namespace Canvas {
             return bounds;
         }
         private Microsoft.Xna.Framework.Rectangle GetPreviewBounds(uint characterKey, uint frameId) {
-            if ((object)shopModel == null || (object)bmq == null) {
+            if ((object)shopModel == null || (object)frameTable == null) {
                 return Microsoft.Xna.Framework.Rectangle.Empty;
             }
             // The key includes the customizer version, so any customization change misses the
@@ -552,7 +552,7 @@ namespace Canvas {
             if (boundsCache.Count >= 64) {
                 boundsCache.Clear();
             }
-            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(bmq.RenderFrames(characterKey, frameId, useAlternateBody, shopModel, false));
+            Microsoft.Xna.Framework.Rectangle bounds = ComputeFrameBounds(frameTable.RenderFrames(characterKey, frameId, useAlternateBody, shopModel, false));
             boundsCache[cacheKey] = bounds;
             return bounds;
         }
@@ -1141,7 +1141,7 @@ namespace Canvas {
 			// Wearables preview on a body: ridx (-1 = the player's own), hc, the slot JSON of "detail".
 			ClearPreorderState();
 			shopModel = BuildCustomSprite(entry.tooltip, entry.rarity, entry.durability != 0, out characterId, out useAlternateBody, equippedSlots, activeLayers);
-			currentStage = new TextureCache(GraphicsDevice, bmq) { Appearance = shopModel, Enabled = true };
+			currentStage = new TextureCache(GraphicsDevice, frameTable) { Appearance = shopModel, Enabled = true };
 			loadedId = entry.itemId;
 			return;
 		}

@@ -227,7 +227,7 @@ public partial class MainGame : Game
         // Any change of item, variant, tint, sprite cache version or window scale changes the key
         // and triggers a re-render. A missing item gives an empty key, which clears the preview
         // key once.
-        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Number}|{updater.Region.Tint}|{bms.GetRevision()}|{ClassicWindowHost.GetScaleFactor()}";
+        string key = updater.Region == null ? "" : $"{updater.Timestamp}|{updater.Region.Number}|{updater.Region.Tint}|{paletteState.GetRevision()}|{ClassicWindowHost.GetScaleFactor()}";
         if (key == previewItemKey) return;
         previewItemKey = key;
         if (updater.Region == null) return;

@@ -172,8 +172,8 @@ public partial class MainGame : Game
     private MapData.PathMover walker;
     private global::Navigation.PathGrid map;
     private MapData.ResourceCache spriteAnimations;
-    private MapData.ResourceCache bmq;
-    private MapData.PaletteState bms;
+    private MapData.ResourceCache frameTable;
+    private MapData.PaletteState paletteState;
     private MapData.PaletteState recolorModel;
     private readonly List<int> recolorSlotIds = new();
     private readonly List<(long, string, int, bool, string)> clubs = new();

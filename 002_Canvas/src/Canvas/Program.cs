@@ -794,9 +794,9 @@ namespace Canvas
             MapData.MapPaths.RootFolder = Environment.GetEnvironmentVariable("GARVINEX_STREET") ?? Path.Combine(GetDataRoot(), "Street");
             atlasSource ??= MapData.PackLoader.Create();
             textureSource ??= MapData.ResourceCache.Create();
-            bmq ??= textureSource;
+            frameTable ??= textureSource;
             spriteAnimations ??= textureSource;
-            bms ??= new MapData.PaletteState();
+            paletteState ??= new MapData.PaletteState();
             if (blr.Length == 0)
                 blr = DefaultMapFile;
             MapData.Level level = atlasSource?.Open(blr);
@@ -833,7 +833,7 @@ namespace Canvas
                 TextureCache cache = new TextureCache(GraphicsDevice, textureSource);
                 TextureCache.MaxBytes = textureMemoryBudget;
                 cache.Enabled = true;
-                cache.Appearance = bms;
+                cache.Appearance = paletteState;
                 cache.Bypass = true;
                 overlayRenderer = cache;
             }
