@@ -1053,7 +1053,7 @@ public partial class MainGame : Game
 
 	private void TickRunningState(float deltaSeconds)
 	{
-		if (pendingFile.Length != 0 && !runningStateSuspended && (!((pendingFileTimer += deltaSeconds) < 15f) || runningStateMap != blr))
+		if (pendingFile.Length != 0 && !runningStateSuspended && (!((pendingFileTimer += deltaSeconds) < 15f) || runningStateMap != currentMapName))
 		{
 			pendingFileTimer = 0f;
 			WriteRunningState();
@@ -1066,7 +1066,7 @@ public partial class MainGame : Game
 		{
 			return;
 		}
-		runningStateMap = blr;
+		runningStateMap = currentMapName;
 		try
 		{
 			using MemoryStream memoryStream = new MemoryStream();
@@ -1077,7 +1077,7 @@ public partial class MainGame : Game
 				utf8JsonWriter.WriteString("alive", DateTime.UtcNow.ToString("o"));
 				utf8JsonWriter.WriteNumber("ver", 1.0);
 				utf8JsonWriter.WriteNumber("rev", 9);
-				utf8JsonWriter.WriteString("map", blr);
+				utf8JsonWriter.WriteString("map", currentMapName);
 				utf8JsonWriter.WriteString("ui", classicUi ? "classic" : "default");
 				utf8JsonWriter.WriteNumber("job", currentJobId);
 				if (IsMobilePlatform())

@@ -381,7 +381,7 @@ public partial class MainGame : Game
                 if (!@is) { break; }
                 ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
                     + $" · 화면 {sparkles.Count}곳"
-                    + $" · walk={(map == null ? "없음" : "있음")} · 맵 {blr}", null);
+                    + $" · walk={(map == null ? "없음" : "있음")} · 맵 {currentMapName}", null);
                 return;
             case "/로컬":
                 if (!@is) { break; }

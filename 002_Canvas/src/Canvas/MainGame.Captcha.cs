@@ -681,7 +681,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     /// <summary>
     /// "Map12.rmm" gives "12". Any name without both the prefix and the suffix gives "".
     /// </summary>
-    private string GetMapKey() { return blr.StartsWith("Map") && blr.EndsWith(".rmm") ? blr[3..^4] : ""; }
+    private string GetMapKey() { return currentMapName.StartsWith("Map") && currentMapName.EndsWith(".rmm") ? currentMapName[3..^4] : ""; }
 
     private bool HasCurrentMapData() { return HasMapData(GetMapKey()); }
 

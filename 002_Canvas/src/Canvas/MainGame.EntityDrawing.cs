@@ -410,8 +410,8 @@ public partial class MainGame : Game
         long envTick = Environment.TickCount64;
         float target = anyCaveFrame ? 1f : 0f;
         // A map change snaps the blend instead of fading it.
-        if (lastError != blr) {
-            lastError = blr;
+        if (lastError != currentMapName) {
+            lastError = currentMapName;
             caveBlend = target;
         } else {
             // The elapsed time is capped at 100 ms, so a stall moves the blend at most 1/6. A full

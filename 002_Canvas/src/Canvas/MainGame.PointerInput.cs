@@ -307,9 +307,9 @@ namespace Canvas
             // Frames are only sampled while the window is active or in the foreground, the world
             // is drawn, the street view is off, and the window is not minimized. Otherwise, or
             // after a map change, the window resets and a 10 s warmup restarts.
-            if (!((base.IsActive || IsForegroundProcess()) && map != null && !IsStreetActive() && !WindowInterop.IsMinimized(base.Window.Handle)) || sampledMapId != blr)
+            if (!((base.IsActive || IsForegroundProcess()) && map != null && !IsStreetActive() && !WindowInterop.IsMinimized(base.Window.Handle)) || sampledMapId != currentMapName)
             {
-                sampledMapId = blr;
+                sampledMapId = currentMapName;
                 warmupSeconds = 10.0;
                 ResetHitchStats();
                 return;
@@ -395,7 +395,7 @@ namespace Canvas
                 try { using Process current = Process.GetCurrentProcess(); workingSetMb = current.WorkingSet64 / 1048576L; } catch { }
                 string summary = $"{sampleSeconds:0}s 중 느린 프레임 {slowFrames}/{sampleFrames} 합 {slowTotalMs:0}ms 최대 {slowMaxMs:0}ms" +
                     $" | 잠 {sleepMs:0} 로직 {logicMs:0} 그리기 {drawMs:0} 표시 {presentMs:0} | GC {GC.CollectionCount(0) - gen0Baseline}/{GC.CollectionCount(1) - gen1Baseline}/{GC.CollectionCount(2) - gen2Baseline} 멈춤 {pauseMs:0}ms";
-                string details = $"gpu={gpuName} bb={presentationParameters.BackBufferWidth}x{presentationParameters.BackBufferHeight} fpsCap={GetFeatureValue("fpsCap")} fx={(screenFxEnabled ? 1 : 0)} weather={mode} map={blr} others={avatarById.Count} mem={workingSetMb}MB cpu={Environment.ProcessorCount} lowSpec={lowSpecMode} idleSkip={GetFeatureValue("idleDrawSkip")} os={Environment.OSVersion.Version} compose={composeMs:0}ms/{composeCount}" +
+                string details = $"gpu={gpuName} bb={presentationParameters.BackBufferWidth}x{presentationParameters.BackBufferHeight} fpsCap={GetFeatureValue("fpsCap")} fx={(screenFxEnabled ? 1 : 0)} weather={mode} map={currentMapName} others={avatarById.Count} mem={workingSetMb}MB cpu={Environment.ProcessorCount} lowSpec={lowSpecMode} idleSkip={GetFeatureValue("idleDrawSkip")} os={Environment.OSVersion.Version} compose={composeMs:0}ms/{composeCount}" +
                     $" avtex={TextureCache.GetTotalBytes() / 1048576L}MB" +
                     // split 은 맵/효과/UI 그리기, EndDraw 와 스왑 사이, 스왑 이후 다음 프레임까지의 몫. notFg 는 창이 비활성일 때 누적된 느린 프레임 수
                     $" split=map{mapMs:0}/fx{effectsMs:0}/ui{uiMs:0}/swap{swapMs:0}/pump{pumpMs:0} notFg={backgroundSlowFrames}" +
@@ -760,7 +760,7 @@ namespace Canvas
         {
             // A negative index clears the request. Otherwise the current name, map and tile are
             // snapshotted.
-            pendingKey = index < 0 ? null : (nickname, blr, walker.TileX, walker.TileY, index, invType);
+            pendingKey = index < 0 ? null : (nickname, currentMapName, walker.TileX, walker.TileY, index, invType);
         }
 
         // The player id and tile last sent with MoveTo.
@@ -788,7 +788,7 @@ namespace Canvas
             // The request is cleared before the checks, so it fires at most once even when the
             // player has moved.
             pendingKey = null;
-            if (v != nickname || m != blr || x != walker.TileX || y != walker.TileY) return;
+            if (v != nickname || m != currentMapName || x != walker.TileX || y != walker.TileY) return;
             gameSession?.SendInteract(0, index, invType, false);
         }
 

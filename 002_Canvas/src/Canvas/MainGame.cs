@@ -195,7 +195,7 @@ public partial class MainGame : Game
     private Color[] previewPixels;
     private Color[] awardIconPixels;
     private string captchaInput = "";
-    private string blr = "";
+    private string currentMapName = "";
     private string viewedBoardId = "";
     private string currentAdName = "";
     private string topBidderName = "";

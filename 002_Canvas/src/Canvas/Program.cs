@@ -797,9 +797,9 @@ namespace Canvas
             frameTable ??= textureSource;
             spriteAnimations ??= textureSource;
             paletteState ??= new MapData.PaletteState();
-            if (blr.Length == 0)
-                blr = DefaultMapFile;
-            MapData.Level level = atlasSource?.Open(blr);
+            if (currentMapName.Length == 0)
+                currentMapName = DefaultMapFile;
+            MapData.Level level = atlasSource?.Open(currentMapName);
             map = level == null ? null : new global::Navigation.PathGrid(level);
             walker ??= new MapData.PathMover();
             currentMap = level;
@@ -807,9 +807,9 @@ namespace Canvas
 
         private void SetCurrentMap(string key)
         {
-            if (blr == "Map" + key + ".rmm")
+            if (currentMapName == "Map" + key + ".rmm")
                 return;
-            blr = "Map" + key + ".rmm";
+            currentMapName = "Map" + key + ".rmm";
             if (currentMap == null)
                 return;
             LoadMap();
