@@ -203,9 +203,9 @@ public partial class MainGame : Game
             }
         }
         // The sink is called only when the mute state flips, not every frame.
-        if (flag != cxd)
+        if (flag != muteApplied)
         {
-            cxd = flag;
+            muteApplied = flag;
             VoiceSink?.A(flag);
         }
     }
@@ -258,15 +258,15 @@ public partial class MainGame : Game
     private void UpdateChatLog(float deltaTime)
     {
         // The handler is attached once. Attaching it again would record every message twice.
-        if (!cxl)
+        if (!chatLogHooked)
         {
-            cxl = true;
+            chatLogHooked = true;
             messageLog.Added += OnChatMessage;
         }
         // History is restored once per run, and only when both saving and restoring are on.
-        if (!cxm)
+        if (!chatHistoryRestored)
         {
-            cxm = true;
+            chatHistoryRestored = true;
             if (IsFeatureEnabled("chatLogSave") && IsFeatureEnabled("chatLogRestore"))
             {
                 LoadChatHistory();
@@ -276,11 +276,11 @@ public partial class MainGame : Game
         // buffer became non-empty.
         if (chatHistory.Count == 0)
         {
-            cxk = 0f;
+            chatFlushTimer = 0f;
             return;
         }
-        cxk += deltaTime;
-        if (chatHistory.Count >= 40 || cxk >= 2f)
+        chatFlushTimer += deltaTime;
+        if (chatHistory.Count >= 40 || chatFlushTimer >= 2f)
         {
             FlushChatLog();
         }
@@ -288,9 +288,9 @@ public partial class MainGame : Game
 
     private void OnChatMessage(LogBuffer.LogEntry entry)
     {
-        if (!cxn && IsFeatureEnabled("chatLogSave"))
+        if (!restoringChatHistory && IsFeatureEnabled("chatLogSave"))
         {
-            lock (cxj)
+            lock (chatLogLock)
             {
                 chatHistory.Add(FormatChatLine(entry));
             }
@@ -302,17 +302,17 @@ public partial class MainGame : Game
         string[] array;
         // The buffer is copied and cleared under the lock, and the disk write happens outside it,
         // so OnChatMessage never waits on file IO.
-        lock (cxj)
+        lock (chatLogLock)
         {
             if (chatHistory.Count == 0)
             {
-                cxk = 0f;
+                chatFlushTimer = 0f;
                 return;
             }
             array = chatHistory.ToArray();
             chatHistory.Clear();
         }
-        cxk = 0f;
+        chatFlushTimer = 0f;
         try
         {
             Directory.CreateDirectory(GetChatLogDirectory());
@@ -365,7 +365,7 @@ public partial class MainGame : Game
         }
         // While restored lines are re-added, OnChatMessage skips recording, so history is not
         // written back to disk. The finally block clears the flag even if adding throws.
-        cxn = true;
+        restoringChatHistory = true;
         try
         {
             messageLog.Add("", Localize("이전 대화"), DisabledColor, 0);
@@ -376,7 +376,7 @@ public partial class MainGame : Game
         }
         finally
         {
-            cxn = false;
+            restoringChatHistory = false;
         }
     }
 

@@ -49,9 +49,9 @@ public partial class MainGame : Game
     private float nextMoveTime, heldRightUntil;
     private ItemRenderer.RenderedItem heldRightItem;
     private Vector2 heldRightPoint;
-    private bool cxd, cxl, cxm, cxn, cyf, cyi, cyj;
-    private float cxk;
-    private readonly object cxj = new();
+    private bool muteApplied, chatLogHooked, chatHistoryRestored, restoringChatHistory, cyf, cyi, cyj;
+    private float chatFlushTimer;
+    private readonly object chatLogLock = new();
     private string queuePlace = "", cxw = "", cxz, cyh, cyk;
     private CancellationTokenSource cya;
     private static string BK() => GetOrCreateDeviceId();
