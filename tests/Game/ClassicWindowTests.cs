@@ -195,7 +195,7 @@ public class ClassicWindowTests
 	{
 		SocialJobsTests.Listen();
 		var h = new Harness().Frame();
-		h.Set("cyh", "account-token");
+		h.Set("accountToken", "account-token");
 		h.Connect();
 		ClassicWindowHost.InitializeWindow();
 		return h;

@@ -66,7 +66,7 @@ public class MenuPanelTests
 	public void TheWarehouseTakesAnItemOutIntoThePickedBagCell()
 	{
 		using var member = new Harness();
-		member.Set("cyh", "account-token");
+		member.Set("accountToken", "account-token");
 		member.Connect().Call("HandleChatCommand", "/창고");
 		var (bag, box) = (member.Get<ItemStore>("inventory"), member.Get<Dictionary<int, Item>>("plotsById"));
 		Assert.True(member.Pump(() => member.Get<bool>("isFilterActive") && bag.Items.Count > 0));

@@ -15,7 +15,7 @@ public class OpenersTests
 		Assert.True(guest.Pump(() => guest.Get<LogBuffer>("messageLog").Entries().Any(e => e.Message.Contains("게스트는 창고"))));
 		Assert.False(guest.Get<bool>("isFilterActive"));
 		using var member = new Harness();
-		member.Set("cyh", "account-token");
+		member.Set("accountToken", "account-token");
 		member.Connect().Call("HandleChatCommand", "/창고");
 		var (bag, box) = (member.Get<ItemStore>("inventory"), member.Get<Dictionary<int, Item>>("plotsById"));
 		Assert.True(member.Pump(() => member.Get<bool>("isFilterActive") && member.Get<string>("activeFilter") == "bank" && member.Get<int>("slotCount") == 20 && bag.Items.Count > 0));

@@ -160,7 +160,7 @@ public class ParkSocialTests
 	{
 		GameServer.BanSecs = 5; // the stand-in's hour, shortened
 		using var h = new Harness();
-		h.Set("cyh", "banned" + Guid.NewGuid().ToString("N"));
+		h.Set("accountToken", "banned" + Guid.NewGuid().ToString("N"));
 		h.Frame().Set("termsStage", 1); // past the login screen the game's own way (as FrameHarness.Enter): no menu stays open
 		h.Call("ResumeLogin");
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn") && h.Get<bool>("isReady")));

@@ -57,7 +57,7 @@ public class SessionGapsTests
 		using var guest = new Harness().Connect();
 		Assert.True((bool)guest.Call("IsGuestAccount"));
 		using var member = new Harness();
-		member.Set("cyh", "account-token");
+		member.Set("accountToken", "account-token");
 		member.Connect();
 		Assert.False((bool)member.Call("IsGuestAccount"));
 	}

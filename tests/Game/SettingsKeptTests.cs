@@ -27,7 +27,7 @@ public class SettingsKeptTests
 	{
 		using (var h = new Harness().Frame())
 		{
-			h.Set("cyh", "labs-token"); // a member's sign-in
+			h.Set("accountToken", "labs-token"); // a member's sign-in
 			h.Connect();
 			Assert.True(h.Pump(() => h.Get<bool>("settingsLoaded")), "no synced settings from the server");
 			h.Call("SetFeatureEnabled", "hideJoymon", true);
@@ -38,7 +38,7 @@ public class SettingsKeptTests
 		// The next start has no local settings: the server's copy sets the switch.
 		using (var h = new Harness().Frame())
 		{
-			h.Set("cyh", "labs-token");
+			h.Set("accountToken", "labs-token");
 			Assert.True(h.Connect().Pump(() => (bool)h.Call("IsFeatureEnabled", "hideJoymon")));
 		}
 	}

@@ -102,7 +102,7 @@ public class SocialJobsTests
 		// A new guest (started with a birth date) is asked for a nickname by the server; another player on the map sees it.
 		using var peer = ItemJobsTests.Peer();
 		using var h = new Harness();
-		h.Set("cyk", "1990-01-01");
+		h.Set("birthDate", "1990-01-01");
 		h.Connect();
 		Assert.True(h.Pump(() => h.Get<bool>("isBusy3")));
 		Type(h, "HandleNicknameKey", "x\r");

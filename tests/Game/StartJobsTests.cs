@@ -50,10 +50,10 @@ public class StartJobsTests
 		h.Set("termsStage", 1);
 		h.Frame();
 		h.Call("StartSocialLogin", false);
-		Assert.True(h.Pump(() => h.Get<string>("cxw").StartsWith('L')));
+		Assert.True(h.Pump(() => h.Get<string>("linkCode").StartsWith('L')));
 		Assert.True(h.Pump(() => !h.Get<bool>("isMenuOpen2"), 8000, frames: true));
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
-		Assert.StartsWith("dev-", h.Get<string>("cyh")); // the site's token for this device, kept for the session (no auto login)
+		Assert.StartsWith("dev-", h.Get<string>("accountToken")); // the site's token for this device, kept for the session (no auto login)
 	}
 
 	[Fact]
@@ -66,7 +66,7 @@ public class StartJobsTests
 		Assert.Contains("16", h.Get<string>("deleteResultMessage"));
 		Assert.Null(h.Session);
 		Enter("19900101");
-		Assert.Equal("1990-01-01", h.Get<string>("cyk"));
+		Assert.Equal("1990-01-01", h.Get<string>("birthDate"));
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn")));
 	}
 
@@ -149,8 +149,8 @@ public class StartJobsTests
 		h.Call("Connect", url);
 		Assert.True(h.Pump(() => h.Session == null));
 		Assert.True(h.Get<bool>("isMenuOpen2"));
-		Assert.True(h.Get<bool>("cyj"));
-		Assert.Equal(!refused, h.Get<bool>("cyi"));
+		Assert.True(h.Get<bool>("birthDateRequired"));
+		Assert.Equal(!refused, h.Get<bool>("askingBirthDate"));
 		Assert.Equal(refused, h.Get<string>("deleteResultMessage").Contains("16"));
 	}
 
@@ -179,7 +179,7 @@ public class StartJobsTests
 		try
 		{
 			h.Call("TryStartLogin");
-			Assert.True(h.Pump(() => !h.Get<bool>("cyf")));
+			Assert.True(h.Pump(() => !h.Get<bool>("loginRunning")));
 		}
 		finally { Environment.SetEnvironmentVariable("GARVINEX_SITE", Harness.Site); }
 		Assert.Contains("서버에 연결할 수 없습니다", h.Get<string>("deleteResultMessage"));
@@ -195,7 +195,7 @@ public class StartJobsTests
 		Type(h.Get<TextEditor>("titleInput"), "   ");
 		Type(h.Get<TextEditor>("subtitleInput"), "pw");
 		h.Call("TryStartLogin");
-		Assert.False(h.Get<bool>("cyf"));
+		Assert.False(h.Get<bool>("loginRunning"));
 		Assert.Contains("비밀번호를 입력", h.Get<string>("deleteResultMessage"));
 		Assert.False(h.Pump(() => h.Get<string>("sessionToken") != null, 300));
 	}

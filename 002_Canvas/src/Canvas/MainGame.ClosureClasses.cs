@@ -135,9 +135,9 @@ namespace Canvas
                 }
                 finally
                 {
-                    // Runs even when the request throws, so cyf is reset on every exit path.
+                    // Runs even when the request throws, so loginRunning is reset on every exit path.
                     // Exceptions are not caught here and surface through the returned Task.
-                    Owner.cyf = false;
+                    Owner.loginRunning = false;
                 }
             }
         }
@@ -167,7 +167,7 @@ namespace Canvas
                     string url = document.RootElement.TryGetProperty("url", out JsonElement urlElement) ? urlElement.GetString() ?? "" : "";
                     // The code is published before polling starts. It is cleared only on expiry or
                     // an unexpected error.
-                    Owner.cxw = code;
+                    Owner.linkCode = code;
                     if (RegisterAfterLink)
                     {
                         // Replaces the server's url with the registration page. The escaped "next"
@@ -177,15 +177,15 @@ namespace Canvas
                     }
                     if (url.Length > 0)
                     {
-                        Owner.cxz = Owner.LocalizeUrl(url);
+                        Owner.pendingUrl = Owner.LocalizeUrl(url);
                     }
                     // At most 300 polls 2000 ms apart, about 600 s plus request time. If the loop
-                    // runs out without a token or "expired", the flow ends with no message and cxw
+                    // runs out without a token or "expired", the flow ends with no message and linkCode
                     // still holds the code.
                     for (int attempt = 0; attempt < 300 && !CancelToken.IsCancellationRequested; attempt++)
                     {
                         // Task.Delay throws on cancellation, so cancelling mid-wait lands in the
-                        // silent OperationCanceledException handler and leaves cxw unchanged.
+                        // silent OperationCanceledException handler and leaves linkCode unchanged.
                         await Task.Delay(2000, CancelToken);
                         JsonDocument poll = await PostAuthRequest(new Dictionary<string, string>
                         {
@@ -206,7 +206,7 @@ namespace Canvas
                             if (root.TryGetProperty("error", out JsonElement error) && error.GetString() == "expired")
                             {
                                 Owner.deleteResultMessage = Localize("코드가 만료되었습니다. 다시 시도해주세요.");
-                                Owner.cxw = "";
+                                Owner.linkCode = "";
                                 return;
                             }
                         }
@@ -218,7 +218,7 @@ namespace Canvas
                 catch (Exception ex)
                 {
                     Owner.deleteResultMessage = Localize("로그인 처리 중 오류: ") + ex.Message;
-                    Owner.cxw = "";
+                    Owner.linkCode = "";
                 }
             }
         }

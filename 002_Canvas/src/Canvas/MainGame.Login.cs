@@ -472,10 +472,10 @@ public partial class MainGame : Game
     {
         isMenuOpen2 = true;
         serverUrl = url;
-        cxw = "";
+        linkCode = "";
         deleteResultMessage = null;
         sessionToken = null;
-        cyi = false;
+        askingBirthDate = false;
     }
 
     private void ResetConnection()
@@ -532,16 +532,16 @@ public partial class MainGame : Game
         gameSession = null;
         isLoggedIn = false;
         isReady = false;
-        cyj = true;
+        birthDateRequired = true;
         BeginConnect((serverUrl.Length > 0) ? serverUrl : "wss://game.service.example:5300/ws");
         // An explicit underage result shows the age limit and offers no birthdate entry. Any other
-        // result asks for a birthdate. cyj makes a later guest start ask for the birthdate again.
+        // result asks for a birthdate. birthDateRequired makes a later guest start ask for the birthdate again.
         if (underage)
         {
             deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
-        cyi = true;
+        askingBirthDate = true;
         tagInput.Clear();
         deleteResultMessage = Localize("생년월일을 입력하면 이어서 시작할 수 있어요.");
     }
@@ -554,10 +554,10 @@ public partial class MainGame : Game
         }
         // Each pending value is taken and cleared before it is acted on, so it is handled only
         // once.
-        string url = cxz;
+        string url = pendingUrl;
         if (url != null)
         {
-            cxz = null;
+            pendingUrl = null;
             OpenUrl(url);
         }
         string text = sessionToken;
@@ -566,7 +566,7 @@ public partial class MainGame : Game
             sessionToken = null;
             DoNothing();
             // The token is stored only on mobile or when auto login is on. Otherwise any saved
-            // account is cleared and the token is kept in cyh.
+            // account is cleared and the token is kept in accountToken.
             if (IsMobilePlatform() || AutoLoginOn)
             {
                 SaveAccount(text);
@@ -574,7 +574,7 @@ public partial class MainGame : Game
             else
             {
                 ClearAccount();
-                cyh = text;
+                accountToken = text;
             }
             SaveSettings();
             ResumeLogin();
@@ -584,8 +584,8 @@ public partial class MainGame : Game
     private void ResumeLogin()
     {
         // Any running device-link flow is cancelled before connecting.
-        cya?.Cancel();
-        cya = null;
+        deviceLinkCancel?.Cancel();
+        deviceLinkCancel = null;
         isMenuOpen2 = false;
         SaveSettings();
         // While a stream is active, the connect is deferred through pendingLoad.
@@ -605,8 +605,8 @@ public partial class MainGame : Game
 
     private void TryStartLogin()
     {
-        // cyf blocks a second submit while a login is running.
-        if (cyf)
+        // loginRunning blocks a second submit while a login is running.
+        if (loginRunning)
         {
             return;
         }
@@ -624,7 +624,7 @@ public partial class MainGame : Game
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
-        cyf = true;
+        loginRunning = true;
         deleteResultMessage = null;
         CancelPendingInput();
         LoginFlow loginFlow = new LoginFlow();
@@ -668,8 +668,8 @@ public partial class MainGame : Game
             deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
-        cyk = result.ToString("yyyy-MM-dd");
-        cyi = false;
+        birthDate = result.ToString("yyyy-MM-dd");
+        askingBirthDate = false;
         CancelPendingInput();
         ResumeLogin();
     }
@@ -690,8 +690,8 @@ public partial class MainGame : Game
 
     private void StartSocialLogin(bool register = false)
     {
-        // A non-empty cxw means a link code is already on screen, so a second flow is not started.
-        if (cxw.Length > 0)
+        // A non-empty linkCode means a link code is already on screen, so a second flow is not started.
+        if (linkCode.Length > 0)
         {
             return;
         }
@@ -702,8 +702,8 @@ public partial class MainGame : Game
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
-        cya = new CancellationTokenSource();
-        CancellationToken token = cya.Token;
+        deviceLinkCancel = new CancellationTokenSource();
+        CancellationToken token = deviceLinkCancel.Token;
         DeviceLinkFlow deviceLinkFlow = new DeviceLinkFlow();
         deviceLinkFlow.Owner = this;
         deviceLinkFlow.RegisterAfterLink = register;
@@ -765,7 +765,7 @@ public partial class MainGame : Game
     private void DrawLoginScreen(Viewport viewport)
     {
         int num = Math.Min(ui.A(320f), viewport.Width - ui.A(24f));
-        int num2 = (IsTermsAccepted() ? ((cxw.Length <= 0) ? (cyi ? ui.A(200f) : (ui.A(344f) + (IsMobilePlatform() ? 0 : ui.A(42f)))) : ui.A(210f)) : GetContentWidth());
+        int num2 = (IsTermsAccepted() ? ((linkCode.Length <= 0) ? (askingBirthDate ? ui.A(200f) : (ui.A(344f) + (IsMobilePlatform() ? 0 : ui.A(42f)))) : ui.A(210f)) : GetContentWidth());
         int num3 = ui.A(46f);
         int num4 = ui.A(24f);
         // The logo, gap and panel are centred as one block. For a height of 800 with a panel of
@@ -787,24 +787,24 @@ public partial class MainGame : Game
         {
             DrawTermsDialog(rectangle, x, num7, num6, num8);
         }
-        else if (cxw.Length > 0)
+        else if (linkCode.Length > 0)
         {
             ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
             ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
-            ui.DrawTextCentered(FormatCode(cxw), rectangle2, 26f, new Color(120, 220, 255));
+            ui.DrawTextCentered(FormatCode(linkCode), rectangle2, 26f, new Color(120, 220, 255));
             num7 += rectangle2.Height + ui.A(8f);
             ui.DrawWrappedText(Localize("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             if (ui.TextButton(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), Localize("취소")))
             {
-                cya?.Cancel();
-                cya = null;
-                cxw = "";
+                deviceLinkCancel?.Cancel();
+                deviceLinkCancel = null;
+                linkCode = "";
                 deleteResultMessage = null;
             }
         }
-        else if (cyi)
+        else if (askingBirthDate)
         {
             ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
@@ -816,7 +816,7 @@ public partial class MainGame : Game
             if (ui.TextButton(new Rectangle(x, y, num9, num8), Localize("뒤로")))
             {
                 CancelPendingInput();
-                cyi = false;
+                askingBirthDate = false;
                 deleteResultMessage = null;
             }
             if (ui.TextButton(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), Localize("시작하기")))
@@ -839,7 +839,7 @@ public partial class MainGame : Game
                 }
                 num7 += ui.A(42f);
             }
-            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), cyf ? Localize("로그인 중...") : Localize("로그인")))
+            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), loginRunning ? Localize("로그인 중...") : Localize("로그인")))
             {
                 TryStartLogin();
             }
@@ -861,9 +861,9 @@ public partial class MainGame : Game
                 CancelPendingInput();
                 // The guest start goes straight in only with a saved device and no underage
                 // result. Otherwise the birthdate is asked first.
-                if (!HasSavedDevice() || cyj)
+                if (!HasSavedDevice() || birthDateRequired)
                 {
-                    cyi = true;
+                    askingBirthDate = true;
                     deleteResultMessage = null;
                 }
                 else

@@ -49,11 +49,11 @@ public partial class MainGame : Game
     private float nextMoveTime, heldRightUntil;
     private ItemRenderer.RenderedItem heldRightItem;
     private Vector2 heldRightPoint;
-    private bool muteApplied, chatLogHooked, chatHistoryRestored, restoringChatHistory, cyf, cyi, cyj;
+    private bool muteApplied, chatLogHooked, chatHistoryRestored, restoringChatHistory, loginRunning, askingBirthDate, birthDateRequired;
     private float chatFlushTimer;
     private readonly object chatLogLock = new();
-    private string queuePlace = "", cxw = "", cxz, cyh, cyk;
-    private CancellationTokenSource cya;
+    private string queuePlace = "", linkCode = "", pendingUrl, accountToken, birthDate;
+    private CancellationTokenSource deviceLinkCancel;
     private static string BK() => GetOrCreateDeviceId();
     private float chatContentLeft, chatContentTop, chatContentBottom, chatLineHeight, clubTimer;
     private readonly List<int> lineStartOffsets = new();
