@@ -618,7 +618,7 @@ public partial class MainGame : Game
             deleteResultMessage = Localize("이메일(아이디)과 비밀번호를 입력해주세요.");
             return;
         }
-        string text3 = BK();
+        string text3 = GetOrCreateDeviceId();
         if (text3.Length == 0)
         {
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
@@ -696,7 +696,7 @@ public partial class MainGame : Game
             return;
         }
         deleteResultMessage = null;
-        string text = BK();
+        string text = GetOrCreateDeviceId();
         if (text.Length == 0)
         {
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");

@@ -12,7 +12,7 @@ public partial class MainGame
 	{
 		gameSession?.Dispose();
 		serverUrl = url;
-		gameSession = new GameSession(url, "token", accountToken ?? LoadAccount(), "device", BK(), "birth", birthDate ?? "", "lang", currentLanguage ?? "");
+		gameSession = new GameSession(url, "token", accountToken ?? LoadAccount(), "device", GetOrCreateDeviceId(), "birth", birthDate ?? "", "lang", currentLanguage ?? "");
 	}
 
 	private void LoginAs(string url) => Connect(url);

@@ -54,7 +54,6 @@ public partial class MainGame : Game
     private readonly object chatLogLock = new();
     private string queuePlace = "", linkCode = "", pendingUrl, accountToken, birthDate;
     private CancellationTokenSource deviceLinkCancel;
-    private static string BK() => GetOrCreateDeviceId();
     private float chatContentLeft, chatContentTop, chatContentBottom, chatLineHeight, clubTimer;
     private readonly List<int> lineStartOffsets = new();
     private Texture2D barGradientTexture, barSheenTexture;
