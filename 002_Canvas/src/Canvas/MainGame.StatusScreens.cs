@@ -213,7 +213,7 @@ namespace Canvas
             if (titleFonts != null)
             {
                 DrawCenteredText(titleFonts.GetFont((int)(34f * scale)), Localize("조이톡"), center + new Vector2(0f, 24f * scale), Color.White);
-                var progress = Cn();
+                var progress = GetLoadingProgress();
                 if (progress.HasValue && fontSystem != null)
                 {
                     // A negative third value means no bar; the text is then drawn slightly lower
@@ -238,7 +238,7 @@ namespace Canvas
                 }
                 else if (fontSystem != null)
                 {
-                    string text = DN();
+                    string text = LoadingText();
                     DrawCenteredText(fontSystem.GetFont((int)(16f * scale)), text, center + new Vector2(0f, 58f * scale), new Color(190, 200, 215));
                 }
             }
@@ -253,7 +253,7 @@ namespace Canvas
             // For the first 5 s only a toast is shown; after that the screen is dimmed and a full
             // spinner appears.
             bool fullScreen = stateTimer >= 5f;
-            string text = DM();
+            string text = CheckingText();
             spriteBatch.Begin();
             if (fullScreen)
             {
@@ -267,7 +267,7 @@ namespace Canvas
                 }
                 if (fontSystem != null)
                 {
-                    DrawCenteredText(fontSystem.GetFont((int)(14f * scale)), Dm(), center + new Vector2(0f, 52f * scale), new Color(178, 194, 212));
+                    DrawCenteredText(fontSystem.GetFont((int)(14f * scale)), StatusDetailText(), center + new Vector2(0f, 52f * scale), new Color(178, 194, 212));
                 }
             }
             else
@@ -279,7 +279,7 @@ namespace Canvas
             spriteBatch.End();
         }
 
-        private (string, string, float)? Cn()
+        private (string, string, float)? GetLoadingProgress()
         {
             var d = downloader;
             if (d != null && IsStreetActive() && d.BytesTotal > 0)
@@ -288,11 +288,11 @@ namespace Canvas
             return text == null ? null : (text, null, -1f);
         }
 
-        private string DN() => Localize("불러오는 중…");
+        private string LoadingText() => Localize("불러오는 중…");
 
-        private string DM() => Localize("확인 중...");
+        private string CheckingText() => Localize("확인 중...");
 
-        private string Dm() => "";
+        private string StatusDetailText() => "";
 
         private void DrawConnectionOverlay(Viewport viewport)
         {
