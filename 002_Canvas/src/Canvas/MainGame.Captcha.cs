@@ -624,10 +624,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 new Rectangle(listRect.X, listRect.Y + ui.A(10), listRect.Width, ui.A(20)), 12f, new Color(180, 190, 204));
             return;
         }
-        ui.ScrollArea(80, listRect, badges.Count * rowH, ref dao);
+        ui.ScrollArea(80, listRect, badges.Count * rowH, ref stallListScroll);
         Rectangle scissor = ui.BeginClip(listRect);
 
-        int gy = listRect.Y - (int)dao;
+        int gy = listRect.Y - (int)stallListScroll;
         foreach (MapStall stall in badges)
         {
             Rectangle row = new Rectangle(listRect.X, gy, listRect.Width, rowH - ui.A(4));

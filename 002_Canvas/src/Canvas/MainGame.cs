@@ -278,7 +278,7 @@ public partial class MainGame : Game
     private float subManagerScroll;
     private float playerHeightOverride;
     private float keyRepeatTime;
-    private float dao;
+    private float stallListScroll;
     private float resizeStartHeight;
     private float resizeStartY;
     private float clubClosureTime;
