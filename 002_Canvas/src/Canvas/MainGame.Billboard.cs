@@ -299,7 +299,7 @@ public partial class MainGame : Game
         if (@in.Length == 0) { return; }
         // A rejected command hits break, leaves the switch and is dropped. Only unmatched commands
         // reach default and the server.
-        bool @is = cyp;
+        bool @is = devCommandsEnabled;
         switch (@in[0])
         {
             case "/오브젝트위치":

@@ -303,7 +303,7 @@ public partial class MainGame : Game
     private bool photoLoading;
     private bool screenshotPending;
     private bool timerResolutionRaised;
-    private bool cyp;
+    private bool devCommandsEnabled;
     private bool isResizingChat;
     private bool isMenuHeld;
     private bool isClubManagerOpen;
