@@ -691,7 +691,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         mapViewOn = HasMapData(scriptPath);
         mapUnavailable = false;
         pathCells.Clear(); buildingEntries.Clear();
-        dal = false;
+        extraAreaActive = false;
         regionInput.Clear();
         listScroll = 0;
         if (isRegionEdit) CloseStallBrowser();
@@ -716,7 +716,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void LeaveMap()
     {
         if (isRegionEdit) CloseStallBrowser();
-        dal = false;
+        extraAreaActive = false;
         dad = false;
         czx = false;
         blc = 0;

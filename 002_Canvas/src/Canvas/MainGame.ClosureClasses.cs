@@ -250,11 +250,11 @@ namespace Canvas
                     return true;
                 }
                 // The extra and dock areas count only while their flags are set.
-                if (Camera.dal && global::App.Region.UiRenderer.Contains(ExtraArea, point))
+                if (Camera.extraAreaActive && global::App.Region.UiRenderer.Contains(ExtraArea, point))
                 {
                     return true;
                 }
-                return Camera.dam && global::App.Region.UiRenderer.Contains(DockArea, point);
+                return Camera.dockAreaActive && global::App.Region.UiRenderer.Contains(DockArea, point);
             }
 
             internal Vector2 ToScreen(Vector2 point)

@@ -310,7 +310,7 @@ public partial class MainGame : Game
     private bool macRightClick;
     private bool dai;
     private bool mapViewOn;
-    private bool dal, dam;
+    private bool extraAreaActive, dockAreaActive;
     private bool dad;
     private bool dac;
     private bool czx;
