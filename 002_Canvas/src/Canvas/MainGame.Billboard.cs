@@ -27,99 +27,99 @@ public partial class MainGame : Game
         TryDragPanel("billboard", 99, sb);
         ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
-        var fcc = new Color(170, 182, 198);
+        var mutedColor = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
         if (!boardStateLoaded)
         {
-            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, mutedColor);
         }
         else
         {
             ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
-            long ikt = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            long remaining = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
-            string iku = ikt >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? LocalizeFormat("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : LocalizeFormat("{0}분 {1}초", ikt / 60, ikt % 60);
-            var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
-            ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
+            string remainingText = remaining >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", remaining / 86400, remaining % 86400 / 3600, remaining % 3600 / 60) : remaining >= 3600 ? LocalizeFormat("{0}시간 {1}분", remaining / 3600, remaining % 3600 / 60) : LocalizeFormat("{0}분 {1}초", remaining / 60, remaining % 60);
+            var deadlineBox = new Rectangle(px, act2, sb2, ui.A(44f));
+            ui.RoundRect(deadlineBox, new Color(24, 44, 66), ui.A(8f));
             if (auctionEndUnix <= 0)
             {
-                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", remainingText), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, remaining < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
-            act2 = ikv.Bottom + ui.A(4f);
+            act2 = deadlineBox.Bottom + ui.A(4f);
             if (bidGoesLiveNow)
             {
                 ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, mutedColor);
             }
             act2 += ui.A(18f);
-            string ikw = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
-            ui.DrawText(ikw, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            string topBidText = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
+            ui.DrawText(topBidText, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
-            int ikx = sb2;
+            int photoWidth = sb2;
             // The height is width × 73 / 132. For example, 328 gives 181.
-            int iky = ikx * 73 / 132;
-            var ikz = new Rectangle(px, act2, ikx, iky);
-            bool ila = UiRenderer.Contains(ikz, pointerPosition);
-            ui.RoundRect(ikz, ila ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
+            int photoHeight = photoWidth * 73 / 132;
+            var photoBox = new Rectangle(px, act2, photoWidth, photoHeight);
+            bool photoHovered = UiRenderer.Contains(photoBox, pointerPosition);
+            ui.RoundRect(photoBox, photoHovered ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
             if (backdrop != null)
             {
-                spriteBatch.Draw(backdrop, new Rectangle(ikz.X + ui.A(4f), ikz.Y + ui.A(4f), ikz.Width - ui.A(8f), ikz.Height - ui.A(8f)), Color.White);
+                spriteBatch.Draw(backdrop, new Rectangle(photoBox.X + ui.A(4f), photoBox.Y + ui.A(4f), photoBox.Width - ui.A(8f), photoBox.Height - ui.A(8f)), Color.White);
             }
             else
             {
-                int ill = ui.A(44f);
-                var ilm = new Rectangle(ikz.Center.X - ill / 2, ikz.Center.Y - ill / 2 - ui.A(8f), ill, ill);
-                ui.RoundRect(ilm, ila ? new Color(100, 195, 255) : new Color(64, 176, 255), ill / 2);
-                int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
-                ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
-                ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.DrawTextCentered(photoLoading ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                int iconSize = ui.A(44f);
+                var iconRect = new Rectangle(photoBox.Center.X - iconSize / 2, photoBox.Center.Y - iconSize / 2 - ui.A(8f), iconSize, iconSize);
+                ui.RoundRect(iconRect, photoHovered ? new Color(100, 195, 255) : new Color(64, 176, 255), iconSize / 2);
+                int armLength = iconSize * 26 / 100, armThickness = Math.Max(2, iconSize * 12 / 100);
+                ui.Fill(new Rectangle(iconRect.Center.X - armLength, iconRect.Center.Y - armThickness / 2, armLength * 2, armThickness), Color.White);
+                ui.Fill(new Rectangle(iconRect.Center.X - armThickness / 2, iconRect.Center.Y - armLength, armThickness, armLength * 2), Color.White);
+                ui.DrawTextCentered(photoLoading ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(photoBox.X, iconRect.Bottom + ui.A(4f), photoBox.Width, ui.A(18f)), 12f, mutedColor);
             }
-            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bidSubmitting)
+            if (clickPending && !ui.IsDragging && photoHovered && UiRenderer.Contains(photoBox, clickPosition) && !bidSubmitting)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;
                 EndBoardSession();
                 AttachBackdropPhoto();
             }
-            act2 = ikz.Bottom + ui.A(10f);
-            var ilb = new Rectangle(px, act2, sb2, ui.A(32f));
-            bool ilc = UiRenderer.Contains(ilb, pointerPosition);
-            ui.RoundRect(ilb, isPanelOpen ? UiRenderer.Cyan(110) : ilc ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
-            ui.RoundRect(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
-            float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
-            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
-            if (clickPending && ilc)
+            act2 = photoBox.Bottom + ui.A(10f);
+            var linkBox = new Rectangle(px, act2, sb2, ui.A(32f));
+            bool linkHovered = UiRenderer.Contains(linkBox, pointerPosition);
+            ui.RoundRect(linkBox, isPanelOpen ? UiRenderer.Cyan(110) : linkHovered ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
+            ui.RoundRect(new Rectangle(linkBox.X + ui.A(1f), linkBox.Y + ui.A(1f), linkBox.Width - ui.A(2f), linkBox.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+            float textX = linkBox.X + ui.A(10f), textY = linkBox.Y + ui.A(7f);
+            DrawTextField(mainPanel, isPanelOpen, textX, textY, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), linkBox);
+            if (clickPending && linkHovered)
             {
                 if (!isPanelOpen) { BeginBoardSession(); }
                 clickPending = false;
-                SetCaretFromPoint(mainPanel, ild, pointerPosition.X, 13f);
+                SetCaretFromPoint(mainPanel, textX, pointerPosition.X, 13f);
             }
-            act2 = ilb.Bottom + ui.A(12f);
+            act2 = linkBox.Bottom + ui.A(12f);
             // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
             // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
             // 100,000.
-            long ilf = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
-            int ilg = ui.A(40f), ilh = ui.A(36f);
-            var ili = new Rectangle(px, act2, ilg, ilh);
-            var ilj = new Rectangle(px + sb2 - ilg, act2, ilg, ilh);
+            long step = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
+            int stepButtonWidth = ui.A(40f), stepButtonHeight = ui.A(36f);
+            var minusButton = new Rectangle(px, act2, stepButtonWidth, stepButtonHeight);
+            var plusButton = new Rectangle(px + sb2 - stepButtonWidth, act2, stepButtonWidth, stepButtonHeight);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
-            if (ui.TextButton(ili, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - ilf); }
-            if (ui.TextButton(ilj, "+", 18f)) { draftBid += ilf; }
-            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
-            act2 += ilh + ui.A(2f);
-            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            if (ui.TextButton(minusButton, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - step); }
+            if (ui.TextButton(plusButton, "+", 18f)) { draftBid += step; }
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, act2, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
+            act2 += stepButtonHeight + ui.A(2f);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, mutedColor);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
         if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
@@ -128,16 +128,16 @@ public partial class MainGame : Game
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
         long @get = Balance + (isTopBidMine ? topBid : 0);
-        bool iks = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
+        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
-        bool ind = ui.TextButton(@for, "", 15f);
-        ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
-        if (ind)
+        bool bidClicked = ui.TextButton(@for, "", 15f);
+        ui.RoundRect(@for, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, canBid ? Color.White : new Color(150, 160, 170));
+        if (bidClicked)
         {
             if (photoPath == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
-            else if (iks)
+            else if (canBid)
             {
                 EndBoardSession();
                 // bidSubmitting is set before sending. This greys out the bid button and blocks the
