@@ -568,13 +568,13 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     #endregion
     #region 맵 정보
 
-    private static Dictionary<string, string[][]> Er() => dialogueTable ??= new();
-    private static bool HasMapData(string mapKey) { return MapRegions.ContainsKey(mapKey) || Er().ContainsKey(mapKey); }
+    private static Dictionary<string, string[][]> MapTileGrids() => mapTileGrids ??= new();
+    private static bool HasMapData(string mapKey) { return MapRegions.ContainsKey(mapKey) || MapTileGrids().ContainsKey(mapKey); }
 
     private static string[][] BuildMapTiles(string mapKey)
     {
-        // The Er() table wins over MapRegions for the same key. A key in neither table gives null.
-        if (Er().TryGetValue(mapKey, out string[][] c0)) return c0;
+        // The MapTileGrids() table wins over MapRegions for the same key. A key in neither table gives null.
+        if (MapTileGrids().TryGetValue(mapKey, out string[][] c0)) return c0;
         if (!MapRegions.TryGetValue(mapKey, out (string Folder, int Start, int End, int Cols) m)) return null;
         int count = m.End - m.Start + 1;
         // Rows round up. With Start 1, End 10 and Cols 4, count is 10 and rows is 3. The last row

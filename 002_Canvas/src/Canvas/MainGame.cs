@@ -1816,7 +1816,7 @@ exit 0
     /// static, so the table is shared by every MainGame instance and lives as long as the process.
     /// The jagged string[][] lets rows differ in length.
     /// </summary>
-    private static Dictionary<string, string[][]> dialogueTable;
+    private static Dictionary<string, string[][]> mapTileGrids;
     private const int MaxPathLength = 250;
     private const int MaxBuildingEntries = 50;
     private const int PathStepMs = 30;
