@@ -244,9 +244,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (!OperatingSystem.IsWindows()) return;
         config = new f();
         config.A(text => EnqueueMessage(text));
-        czb = new F();
-        czb.A((key, value) => EnqueueNotice(key, value));
-        czb.B();
+        keyHook = new F();
+        keyHook.A((key, value) => EnqueueNotice(key, value));
+        keyHook.B();
     }
 
     private void SetInputHooksActive(bool active)

@@ -1798,7 +1798,7 @@ exit 0
     private int fetchVersion;
     private Texture2D profileTexture;
     private Config config;
-    private F czb;
+    private F keyHook;
     /// <summary>
     /// ConcurrentQueue lets any thread enqueue without a lock. TryDequeue returns false on an empty
     /// queue instead of throwing, so draining it needs no separate count check.
