@@ -64,14 +64,14 @@ public class ParkSocialTests
 		f.Push("captcha", new JsonObject { ["image"] = "", ["secs"] = 60, ["length"] = 4 });
 		Assert.True(f.Until(() => f.H.Get<bool>("isFetching")));
 		foreach (char c in "a1s2") f.Key(c);
-		Assert.Equal("12", f.H.Get<string>("cyt"));
+		Assert.Equal("12", f.H.Get<string>("captchaInput"));
 		Assert.Null(f.Sent("changeJob", 10));
 		Assert.Equal("UpperA", f.H.Get<object>("currentMode").ToString());
-		Assert.InRange(f.H.Get<float>("cyv"), 0f, 59.9f);
+		Assert.InRange(f.H.Get<float>("captchaSecondsLeft"), 0f, 59.9f);
 		// Out of time: the answer is no longer sent.
-		f.H.Set("cyv", 0.05f);
+		f.H.Set("captchaSecondsLeft", 0.05f);
 		f.Frames(3);
-		Assert.Equal(0f, f.H.Get<float>("cyv"));
+		Assert.Equal(0f, f.H.Get<float>("captchaSecondsLeft"));
 		foreach (char c in "34\r") f.H.Call("HandleCaptchaChar", c);
 		Assert.Null(f.Sent("captcha", 10));
 	}
@@ -143,7 +143,7 @@ public class ParkSocialTests
 		first.TravelTo("00105");
 		Assert.NotNull(SessionGapsTests.Take(first, m => m.Kind == "map" && m.GetText("map") == "00105"));
 		h.Session.TravelTo("00105");
-		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("cxr") == "Harbor"));
+		Assert.True(h.Pump(() => h.Get<bool>("isInCutscene") && h.Get<string>("queuePlace") == "Harbor"));
 		Assert.Equal(0, h.Get<int>("queuePosition"));
 		h.Session.KeepWaiting(); // 그냥 기다릴래요
 		Assert.True(h.Pump(() => h.Get<int>("queuePosition") == 1));
@@ -160,7 +160,7 @@ public class ParkSocialTests
 	{
 		GameServer.BanSecs = 5; // the stand-in's hour, shortened
 		using var h = new Harness();
-		h.Set("cyh", "banned" + Guid.NewGuid().ToString("N"));
+		h.Set("accountToken", "banned" + Guid.NewGuid().ToString("N"));
 		h.Frame().Set("termsStage", 1); // past the login screen the game's own way (as FrameHarness.Enter): no menu stays open
 		h.Call("ResumeLogin");
 		Assert.True(h.Pump(() => h.Get<bool>("isLoggedIn") && h.Get<bool>("isReady")));

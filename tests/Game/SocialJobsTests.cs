@@ -79,8 +79,8 @@ public class SocialJobsTests
 		Assert.True(h.Pump(() => scene.Items().Any(i => i.Kind == "e" && i.FrameSet == 52)));
 		var board = scene.Items().First(i => i.Kind == "e");
 		h.Call("HandleLeftClick", Vector2.Transform(scene.GetFrameBounds(board, 0).Value.Center.ToVector2(), (Matrix)h.Call("GetCameraMatrix")));
-		Assert.True(h.Pump(() => h.Get<bool>("bgc")));
-		Assert.Equal(board.Id.ToString(), h.Get<string>("bgb"));
+		Assert.True(h.Pump(() => h.Get<bool>("boardStateLoaded")));
+		Assert.Equal(board.Id.ToString(), h.Get<string>("openBoardId"));
 
 		// Using a broadcast coupon (the stand-in's def 90): the server's answer opens the panel; sending takes the coupon.
 		GameServer.Received.Clear();
@@ -102,7 +102,7 @@ public class SocialJobsTests
 		// A new guest (started with a birth date) is asked for a nickname by the server; another player on the map sees it.
 		using var peer = ItemJobsTests.Peer();
 		using var h = new Harness();
-		h.Set("cyk", "1990-01-01");
+		h.Set("birthDate", "1990-01-01");
 		h.Connect();
 		Assert.True(h.Pump(() => h.Get<bool>("isBusy3")));
 		Type(h, "HandleNicknameKey", "x\r");

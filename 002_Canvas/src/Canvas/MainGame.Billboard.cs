@@ -13,7 +13,7 @@ namespace Canvas;
 
 public partial class MainGame : Game
 {
-    private long bge;
+    private long topBid;
     private void DrawBillboardPanel(Viewport @if)
     {
         if (!HasBillboardText()) { return; }
@@ -21,137 +21,137 @@ public partial class MainGame : Game
         var @add = Math.Min(ui.A(560f), @if.Height - ui.A(24f));
         var and = GetPanelOffset("billboard", act, @add, @if, 12);
         var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
-        bgs = or;
+        billboardPanelRect = or;
         ui.DrawDefaultPanel(or);
         var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
         TryDragPanel("billboard", 99, sb);
         ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
         int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
-        var fcc = new Color(170, 182, 198);
+        var mutedColor = new Color(170, 182, 198);
         int act2 = or.Y + ui.A(44f);
-        if (!bgc)
+        if (!boardStateLoaded)
         {
-            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, fcc);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, mutedColor);
         }
         else
         {
-            ui.DrawText(bgi.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", bgi, FormatUnixTime(bgg)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
+            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
             act2 += ui.A(20f);
-            long ikt = Math.Max(0, bgd - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            long remaining = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
-            string iku = ikt >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", ikt / 86400, ikt % 86400 / 3600, ikt % 3600 / 60) : ikt >= 3600 ? LocalizeFormat("{0}시간 {1}분", ikt / 3600, ikt % 3600 / 60) : LocalizeFormat("{0}분 {1}초", ikt / 60, ikt % 60);
-            var ikv = new Rectangle(px, act2, sb2, ui.A(44f));
-            ui.RoundRect(ikv, new Color(24, 44, 66), ui.A(8f));
-            if (bgd <= 0)
+            string remainingText = remaining >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", remaining / 86400, remaining % 86400 / 3600, remaining % 3600 / 60) : remaining >= 3600 ? LocalizeFormat("{0}시간 {1}분", remaining / 3600, remaining % 3600 / 60) : LocalizeFormat("{0}분 {1}초", remaining / 60, remaining % 60);
+            var deadlineBox = new Rectangle(px, act2, sb2, ui.A(44f));
+            ui.RoundRect(deadlineBox, new Color(24, 44, 66), ui.A(8f));
+            if (auctionEndUnix <= 0)
             {
-                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
+                ui.DrawTextCentered(Localize("지금 입찰하면 바로 떠요"), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(Localize("누른 순간부터 24시간 동안"), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(bgd)), new Rectangle(ikv.X, ikv.Y + ui.A(3f), ikv.Width, ui.A(20f)), 14f, Color.White);
-                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", iku), new Rectangle(ikv.X, ikv.Y + ui.A(22f), ikv.Width, ui.A(18f)), 12.5f, ikt < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
+                ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
+                ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", remainingText), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, remaining < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
-            act2 = ikv.Bottom + ui.A(4f);
-            if (bgm)
+            act2 = deadlineBox.Bottom + ui.A(4f);
+            if (bidGoesLiveNow)
             {
                 ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, fcc);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, mutedColor);
             }
             act2 += ui.A(18f);
-            string ikw = bge <= 0 ? Localize("아직 입찰 없음") : bgj ? LocalizeFormat("최고가 {0:#,0} BN (나)", bge) : LocalizeFormat("최고가 {0:#,0} BN ({1})", bge, bgh);
-            ui.DrawText(ikw, new Vector2(px, act2), 13f, bgj ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            string topBidText = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
+            ui.DrawText(topBidText, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
             act2 += ui.A(26f);
-            int ikx = sb2;
+            int photoWidth = sb2;
             // The height is width × 73 / 132. For example, 328 gives 181.
-            int iky = ikx * 73 / 132;
-            var ikz = new Rectangle(px, act2, ikx, iky);
-            bool ila = UiRenderer.Contains(ikz, pointerPosition);
-            ui.RoundRect(ikz, ila ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
+            int photoHeight = photoWidth * 73 / 132;
+            var photoBox = new Rectangle(px, act2, photoWidth, photoHeight);
+            bool photoHovered = UiRenderer.Contains(photoBox, pointerPosition);
+            ui.RoundRect(photoBox, photoHovered ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
             if (backdrop != null)
             {
-                spriteBatch.Draw(backdrop, new Rectangle(ikz.X + ui.A(4f), ikz.Y + ui.A(4f), ikz.Width - ui.A(8f), ikz.Height - ui.A(8f)), Color.White);
+                spriteBatch.Draw(backdrop, new Rectangle(photoBox.X + ui.A(4f), photoBox.Y + ui.A(4f), photoBox.Width - ui.A(8f), photoBox.Height - ui.A(8f)), Color.White);
             }
             else
             {
-                int ill = ui.A(44f);
-                var ilm = new Rectangle(ikz.Center.X - ill / 2, ikz.Center.Y - ill / 2 - ui.A(8f), ill, ill);
-                ui.RoundRect(ilm, ila ? new Color(100, 195, 255) : new Color(64, 176, 255), ill / 2);
-                int iln = ill * 26 / 100, ilo = Math.Max(2, ill * 12 / 100);
-                ui.Fill(new Rectangle(ilm.Center.X - iln, ilm.Center.Y - ilo / 2, iln * 2, ilo), Color.White);
-                ui.Fill(new Rectangle(ilm.Center.X - ilo / 2, ilm.Center.Y - iln, ilo, iln * 2), Color.White);
-                ui.DrawTextCentered(bgl ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(ikz.X, ilm.Bottom + ui.A(4f), ikz.Width, ui.A(18f)), 12f, fcc);
+                int iconSize = ui.A(44f);
+                var iconRect = new Rectangle(photoBox.Center.X - iconSize / 2, photoBox.Center.Y - iconSize / 2 - ui.A(8f), iconSize, iconSize);
+                ui.RoundRect(iconRect, photoHovered ? new Color(100, 195, 255) : new Color(64, 176, 255), iconSize / 2);
+                int armLength = iconSize * 26 / 100, armThickness = Math.Max(2, iconSize * 12 / 100);
+                ui.Fill(new Rectangle(iconRect.Center.X - armLength, iconRect.Center.Y - armThickness / 2, armLength * 2, armThickness), Color.White);
+                ui.Fill(new Rectangle(iconRect.Center.X - armThickness / 2, iconRect.Center.Y - armLength, armThickness, armLength * 2), Color.White);
+                ui.DrawTextCentered(photoLoading ? Localize("불러오는 중…") : Localize("사진 첨부"), new Rectangle(photoBox.X, iconRect.Bottom + ui.A(4f), photoBox.Width, ui.A(18f)), 12f, mutedColor);
             }
-            if (clickPending && !ui.IsDragging && ila && UiRenderer.Contains(ikz, clickPosition) && !bgk)
+            if (clickPending && !ui.IsDragging && photoHovered && UiRenderer.Contains(photoBox, clickPosition) && !bidSubmitting)
             {
                 // Consuming the click stops widgets drawn later from also handling it.
                 clickPending = false;
                 EndBoardSession();
                 AttachBackdropPhoto();
             }
-            act2 = ikz.Bottom + ui.A(10f);
-            var ilb = new Rectangle(px, act2, sb2, ui.A(32f));
-            bool ilc = UiRenderer.Contains(ilb, pointerPosition);
-            ui.RoundRect(ilb, isPanelOpen ? UiRenderer.Cyan(110) : ilc ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
-            ui.RoundRect(new Rectangle(ilb.X + ui.A(1f), ilb.Y + ui.A(1f), ilb.Width - ui.A(2f), ilb.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
-            float ild = ilb.X + ui.A(10f), ile = ilb.Y + ui.A(7f);
-            DrawTextField(mainPanel, isPanelOpen, ild, ile, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), ilb);
-            if (clickPending && ilc)
+            act2 = photoBox.Bottom + ui.A(10f);
+            var linkBox = new Rectangle(px, act2, sb2, ui.A(32f));
+            bool linkHovered = UiRenderer.Contains(linkBox, pointerPosition);
+            ui.RoundRect(linkBox, isPanelOpen ? UiRenderer.Cyan(110) : linkHovered ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
+            ui.RoundRect(new Rectangle(linkBox.X + ui.A(1f), linkBox.Y + ui.A(1f), linkBox.Width - ui.A(2f), linkBox.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
+            float textX = linkBox.X + ui.A(10f), textY = linkBox.Y + ui.A(7f);
+            DrawTextField(mainPanel, isPanelOpen, textX, textY, 13f, Localize("링크 (선택) https://…"), new Color(140, 150, 164), linkBox);
+            if (clickPending && linkHovered)
             {
                 if (!isPanelOpen) { BeginBoardSession(); }
                 clickPending = false;
-                SetCaretFromPoint(mainPanel, ild, pointerPosition.X, 13f);
+                SetCaretFromPoint(mainPanel, textX, pointerPosition.X, 13f);
             }
-            act2 = ilb.Bottom + ui.A(12f);
+            act2 = linkBox.Bottom + ui.A(12f);
             // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
             // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
             // 100,000.
-            long ilf = Math.Max(100000L, (bgf / 10L + 99999L) / 100000L * 100000L);
-            int ilg = ui.A(40f), ilh = ui.A(36f);
-            var ili = new Rectangle(px, act2, ilg, ilh);
-            var ilj = new Rectangle(px + sb2 - ilg, act2, ilg, ilh);
+            long step = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
+            int stepButtonWidth = ui.A(40f), stepButtonHeight = ui.A(36f);
+            var minusButton = new Rectangle(px, act2, stepButtonWidth, stepButtonHeight);
+            var plusButton = new Rectangle(px + sb2 - stepButtonWidth, act2, stepButtonWidth, stepButtonHeight);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
-            if (ui.TextButton(ili, "−", 18f)) { bgn = Math.Max(bgf, bgn - ilf); }
-            if (ui.TextButton(ilj, "+", 18f)) { bgn += ilf; }
-            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", bgn), new Rectangle(ili.Right, act2, ilj.X - ili.Right, ilh), 16f, Balance + (bgj ? bge : 0) < bgn ? new Color(255, 150, 140) : Color.White);
-            act2 += ilh + ui.A(2f);
-            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", bgf, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, fcc);
+            if (ui.TextButton(minusButton, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - step); }
+            if (ui.TextButton(plusButton, "+", 18f)) { draftBid += step; }
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, act2, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
+            act2 += stepButtonHeight + ui.A(2f);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, mutedColor);
         }
         int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
         if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
         var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
-        // If the player already holds the top bid (bgj), that amount counts toward what they can
+        // If the player already holds the top bid (isTopBidMine), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
-        long @get = Balance + (bgj ? bge : 0);
-        bool iks = bgc && !bgk && bgo != null && bgn >= bgf && @get >= bgn && IsOnline();
+        long @get = Balance + (isTopBidMine ? topBid : 0);
+        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
-        bool ind = ui.TextButton(@for, "", 15f);
-        ui.RoundRect(@for, !iks ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bgk ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, iks ? Color.White : new Color(150, 160, 170));
-        if (ind)
+        bool bidClicked = ui.TextButton(@for, "", 15f);
+        ui.RoundRect(@for, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, canBid ? Color.White : new Color(150, 160, 170));
+        if (bidClicked)
         {
-            if (bgo == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
-            else if (iks)
+            if (photoPath == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
+            else if (canBid)
             {
                 EndBoardSession();
-                // bgk is set before sending. This greys out the bid button and blocks the
-                // picture-area click until bgk is cleared.
-                bgk = true;
-                gameSession.PlaceBid(bgb, bgn, bgo, mainPanel.Text.Trim());
+                // bidSubmitting is set before sending. This greys out the bid button and blocks the
+                // picture-area click until bidSubmitting is cleared.
+                bidSubmitting = true;
+                gameSession.PlaceBid(openBoardId, draftBid, photoPath, mainPanel.Text.Trim());
             }
         }
     }
     private void DrawBillboardViewer(Viewport @if)
     {
         if (!HasTickerText()) { return; }
-        // A missing entry or icon clears bgt, which closes the viewer.
-        if (!cacheSlots.TryGetValue(bgt, out var @in) || @in.icon == null) { bgt = ""; return; }
+        // A missing entry or icon clears viewedBoardId, which closes the viewer.
+        if (!cacheSlots.TryGetValue(viewedBoardId, out var @in) || @in.icon == null) { viewedBoardId = ""; return; }
         ui.DimScreen(@if, 170);
         int @get = @if.Width - ui.A(40f);
         int @is = @if.Height - ui.A(140f);
@@ -167,15 +167,15 @@ public partial class MainGame : Game
         bool dst = @in.path.Length > 0;
         int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
         int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { bgt = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(bgt); bgt = ""; return; }
+        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
+        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
         if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
     }
     private void SaveScreenshotIfRequested()
     {
-        if (!bgv) { return; }
+        if (!screenshotPending) { return; }
         // The flag is cleared before the try, so a failure does not retry every frame.
-        bgv = false;
+        screenshotPending = false;
         try
         {
             var ikt = base.GraphicsDevice.PresentationParameters;
@@ -290,16 +290,16 @@ public partial class MainGame : Game
         return @for;
     }
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
-    private void BH() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
-    private void Bf() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
-    private void SetCurrentAd(string name) => bgi = name;
+    private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
+    private void OpenFirstBoard() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
+    private void SetCurrentAd(string name) => currentAdName = name;
     private void HandleChatCommand(string @if)
     {
         var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (@in.Length == 0) { return; }
         // A rejected command hits break, leaves the switch and is dropped. Only unmatched commands
         // reach default and the server.
-        bool @is = cyp;
+        bool @is = devCommandsEnabled;
         switch (@in[0])
         {
             case "/오브젝트위치":
@@ -316,7 +316,7 @@ public partial class MainGame : Game
             }
             case "/전광판찾기":
                 if (!@is) { break; }
-                BH();
+                ShowBoardPositions();
                 return;
             case "/조이몬창":
             case "/펫":
@@ -344,7 +344,7 @@ public partial class MainGame : Game
                 return;
             case "/버스":
             case "/bus":
-                btv = 0;
+                placeGridScroll = 0;
                 ChangeView(InputState.LowerA, false);
                 return;
             case "/light":
@@ -381,7 +381,7 @@ public partial class MainGame : Game
                 if (!@is) { break; }
                 ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
                     + $" · 화면 {sparkles.Count}곳"
-                    + $" · walk={(map == null ? "없음" : "있음")} · 맵 {blr}", null);
+                    + $" · walk={(map == null ? "없음" : "있음")} · 맵 {currentMapName}", null);
                 return;
             case "/로컬":
                 if (!@is) { break; }
@@ -406,11 +406,11 @@ public partial class MainGame : Game
                 return;
             case "/전광판창":
                 if (!@is) { break; }
-                Bf();
+                OpenFirstBoard();
                 return;
             case "/스샷":
                 if (!@is) { break; }
-                bgv = true;
+                screenshotPending = true;
                 return;
             case "/warp":
             case "/워프":
@@ -429,13 +429,13 @@ public partial class MainGame : Game
         if (IsMobilePlatform()) { return; }
         if (!OperatingSystem.IsWindows()) { return; }
         ProcessTuning.RaiseTimerResolution();
-        // bha records that the timer resolution was raised, so the restore only runs after a
+        // Set once the timer resolution is raised, so the restore only runs after a
         // matching raise.
-        bha = true;
+        timerResolutionRaised = true;
     }
     private void RestoreProcessTuning()
     {
-        if (!bha) { return; }
+        if (!timerResolutionRaised) { return; }
         if (!OperatingSystem.IsWindows()) { return; }
         ProcessTuning.SetHighPriority(false);
         ProcessTuning.RestoreTimerResolution();
@@ -446,7 +446,7 @@ public partial class MainGame : Game
         var @if = WindowInterop.IsMinimized(Window.Handle);
         var @in = base.IsActive || IsForegroundProcess();
         if (@if) { SuppressDraw(); }
-        if (bha && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
+        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
         bool @is = @in && !base.IsActive && !@if && OperatingSystem.IsWindows();
         SuspendVsync(@is);
         // The frame interval is 90 ms when WindowHelper.D is true and the app is unfocused, 33 ms
@@ -492,10 +492,10 @@ public partial class MainGame : Game
     private void WaitForFrame(int @if)
     {
         // An uncapped frame clears the deadline, so the next capped frame starts fresh.
-        if (@if <= 0) { bgz = 0; return; }
+        if (@if <= 0) { nextFrameTick = 0; return; }
         long @in = Stopwatch.Frequency * @if / 1000;
         long @is = Stopwatch.GetTimestamp();
-        long on = bgz - @is;
+        long on = nextFrameTick - @is;
         // A deadline more than one interval away is ignored, for example after the interval
         // shrinks. This avoids one long sleep.
         if (on > @in) { on = 0; }
@@ -507,7 +507,7 @@ public partial class MainGame : Game
         }
         // The next deadline counts from the later of now and the old deadline. A late frame does
         // not trigger catch-up frames, and an early wake keeps the fixed schedule.
-        bgz = (@is > bgz ? @is : bgz) + @in;
+        nextFrameTick = (@is > nextFrameTick ? @is : nextFrameTick) + @in;
     }
     public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
     public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }

@@ -28,7 +28,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         Rectangle selBtn = new Rectangle(bx, by, bw, bh);
         // The click is consumed here so the outside-click check below does not close the dropdown
         // on the same frame.
-        if (ui.TextButton(selBtn, "", 15f)) { cyq = !cyq; clickPending = false; }
+        if (ui.TextButton(selBtn, "", 15f)) { languageDropdownOpen = !languageDropdownOpen; clickPending = false; }
         Texture2D icon = altDialog?.GetTexture("language");
         if (icon != null)
         {
@@ -38,7 +38,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         }
         ui.DrawText("Language", new Vector2(selBtn.X + padX + iconSize + textGap, selBtn.Y + (bh - ls.Y) / 2f), 12f, Color.White);
 
-        if (!cyq) return;
+        if (!languageDropdownOpen) return;
         int rowH = ui.A(32);
         int dropW = ui.A(108);
         // The dropdown is right-aligned under the button. Four rows of 32 plus 8 padding make it
@@ -57,7 +57,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                     SetLanguage(langs[i].Code);
                     deleteResultMessage = null;
                 }
-                cyq = false;
+                languageDropdownOpen = false;
                 clickPending = false;
             }
         }
@@ -65,7 +65,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         {
             // A click that reached this point was not taken by the button or a row. It closes the
             // dropdown only when it lands outside both.
-            if (!UiKit.Contains(drop, pointerPosition) && !UiKit.Contains(selBtn, pointerPosition)) { cyq = false; clickPending = false; }
+            if (!UiKit.Contains(drop, pointerPosition) && !UiKit.Contains(selBtn, pointerPosition)) { languageDropdownOpen = false; clickPending = false; }
         }
     }
     private void SetLanguage(string code) { currentLanguage = code; MapData.Localizer.CurrentLanguage = code; MarkSettingsDirty(); ShowLocalizedMessage(code); }
@@ -244,9 +244,9 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (!OperatingSystem.IsWindows()) return;
         config = new f();
         config.A(text => EnqueueMessage(text));
-        czb = new F();
-        czb.A((key, value) => EnqueueNotice(key, value));
-        czb.B();
+        keyHook = new F();
+        keyHook.A((key, value) => EnqueueNotice(key, value));
+        keyHook.B();
     }
 
     private void SetInputHooksActive(bool active)
@@ -258,25 +258,25 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void LoadCaptchaImage(string imageBase64, int seconds, int length)
     {
         isFetching = true;
-        cyt = "";
+        captchaInput = "";
         // A length outside 1..8 falls back to 4, so 0 or 9 becomes 4. The upper bound matches the
         // 8-digit input cap.
-        cyu = length > 0 && length <= 8 ? length : 4;
-        cyv = seconds;
-        cyw = false;
-        cyx = 0;
+        captchaLength = length > 0 && length <= 8 ? length : 4;
+        captchaSecondsLeft = seconds;
+        captchaWrong = false;
+        captchaTriesLeft = 0;
         // The previous code image is disposed before it is replaced, so each prompt frees the last
         // texture.
-        cyy?.Dispose();
-        cyy = null;
-        // An empty string, bad base64 or an undecodable image all leave cyy null. The dialog then
+        captchaImage?.Dispose();
+        captchaImage = null;
+        // An empty string, bad base64 or an undecodable image all leave captchaImage null. The dialog then
         // shows its load-failure text instead of an image.
         if (imageBase64.Length > 0)
         {
             try
             {
                 using var ms = new MemoryStream(System.Convert.FromBase64String(imageBase64));
-                cyy = Texture2D.FromStream(base.GraphicsDevice, ms);
+                captchaImage = Texture2D.FromStream(base.GraphicsDevice, ms);
             }
             catch (System.Exception)
             {
@@ -290,33 +290,33 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (!isFetching) return;
         if (passed) { ClearCaptcha(); return; }
         // A failed attempt clears the entry and keeps the remaining count for the message.
-        cyw = true;
-        cyt = "";
-        cyx = remaining;
+        captchaWrong = true;
+        captchaInput = "";
+        captchaTriesLeft = remaining;
     }
 
     // The answer's time left runs down with the frames (drawn as input is, past the idle draw skip); at zero the dialog
     // shows the timeout and takes no answer.
     private void TickCaptcha(float dt)
     {
-        if (!isFetching || cyv <= 0f) return;
-        cyv = System.Math.Max(0f, cyv - dt);
+        if (!isFetching || captchaSecondsLeft <= 0f) return;
+        captchaSecondsLeft = System.Math.Max(0f, captchaSecondsLeft - dt);
         lastInputTime = elapsedTime;
     }
 
     private void ClearCaptcha()
     {
         isFetching = false;
-        cyt = "";
-        cyy?.Dispose();
-        cyy = null;
+        captchaInput = "";
+        captchaImage?.Dispose();
+        captchaImage = null;
     }
 
     private void HandleCaptchaChar(char ch)
     {
         if (ch == '\b')
         {
-            if (cyt.Length > 0) cyt = cyt[..^1];
+            if (captchaInput.Length > 0) captchaInput = captchaInput[..^1];
             return;
         }
         if (ch == '\r' || ch == '\n')
@@ -327,19 +327,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // char.IsDigit also accepts non-ASCII decimal digits. GetNumericValue maps each one to 0–9
         // and the entry keeps the ASCII form, so '٣' is stored as '3'. The entry holds at most 8
         // digits.
-        if (char.IsDigit(ch) && cyt.Length < 8)
+        if (char.IsDigit(ch) && captchaInput.Length < 8)
         {
             int n = (int)char.GetNumericValue(ch);
-            if (n >= 0 && n <= 9) cyt += (char)('0' + n);
+            if (n >= 0 && n <= 9) captchaInput += (char)('0' + n);
         }
     }
 
     private void SubmitCaptcha()
     {
-        // Submitting needs at least cyu digits and time left. Entries longer than cyu, up to 8,
+        // Submitting needs at least captchaLength digits and time left. Entries longer than captchaLength, up to 8,
         // are sent as typed.
-        if (cyt.Length < cyu || cyv <= 0f) return;
-        gameSession?.SendCaptcha(cyt);
+        if (captchaInput.Length < captchaLength || captchaSecondsLeft <= 0f) return;
+        gameSession?.SendCaptcha(captchaInput);
     }
 
     private void DrawCaptchaDialog(Microsoft.Xna.Framework.Graphics.Viewport viewport)
@@ -358,18 +358,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         ui.DrawTextCentered(Localize("매크로 방지 확인"), new Rectangle(left, y, inner, ui.A(22)), 17f, UiKit.TextLight);
         y += ui.A(28);
 
-        ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { cyu }),
+        ui.DrawWrappedText(LocalizeFormat("비정상적인 입력이 감지되었습니다.\n아래 확인코드 {0}자리를 제한시간 내에 입력해 주세요.\n입력하지 않으면 접속이 종료됩니다.", new object[] { captchaLength }),
             new Rectangle(left, y, inner, ui.A(56)), 12.5f, new Color(205, 214, 226));
         y += ui.A(60);
 
         Rectangle imgRect = new Rectangle(left, y, inner, ui.A(72));
         ui.RoundRect(imgRect, new Color(22, 26, 34), ui.A(10));
-        if (cyy != null)
+        if (captchaImage != null)
         {
-            float s = System.Math.Min((float)imgRect.Width / cyy.Width, (float)imgRect.Height / cyy.Height);
-            int w = (int)(cyy.Width * s);
-            int h = (int)(cyy.Height * s);
-            spriteBatch.Draw(cyy, new Rectangle(imgRect.X + (imgRect.Width - w) / 2, imgRect.Y + (imgRect.Height - h) / 2, w, h), Color.White);
+            float s = System.Math.Min((float)imgRect.Width / captchaImage.Width, (float)imgRect.Height / captchaImage.Height);
+            int w = (int)(captchaImage.Width * s);
+            int h = (int)(captchaImage.Height * s);
+            spriteBatch.Draw(captchaImage, new Rectangle(imgRect.X + (imgRect.Width - w) / 2, imgRect.Y + (imgRect.Height - h) / 2, w, h), Color.White);
         }
         else
         {
@@ -378,19 +378,19 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         y += imgRect.Height + ui.A(8);
 
         // Ceiling makes 0.2 s show as 1. At zero or below the timeout text shows.
-        string remain = cyv > 0f ? LocalizeFormat("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(cyv) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
+        string remain = captchaSecondsLeft > 0f ? LocalizeFormat("남은 시간: {0}초", new object[] { (int)System.MathF.Ceiling(captchaSecondsLeft) }) : Localize("시간 초과 — 잠시 후 접속이 종료됩니다");
         ui.DrawTextCentered(remain, new Rectangle(left, y, inner, ui.A(18)), 13f,
-            cyv > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
+            captchaSecondsLeft > 10f ? new Color(240, 200, 90) : new Color(235, 110, 90));
         y += ui.A(24);
 
         Rectangle entryRect = new Rectangle(left, y, inner, ui.A(34));
         ui.RoundRect(entryRect, new Color(30, 36, 48), ui.A(8));
-        ui.DrawTextCentered(cyt + "|", entryRect, 17f, Color.White);
+        ui.DrawTextCentered(captchaInput + "|", entryRect, 17f, Color.White);
         y += entryRect.Height + ui.A(4);
 
-        if (cyw)
+        if (captchaWrong)
         {
-            ui.DrawTextCentered(cyx > 0 ? LocalizeFormat("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { cyx }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
+            ui.DrawTextCentered(captchaTriesLeft > 0 ? LocalizeFormat("코드가 일치하지 않습니다. 다시 입력해 주세요. (남은 기회 {0}번)", new object[] { captchaTriesLeft }) : Localize("코드가 일치하지 않습니다. 다시 입력해 주세요."),
                 new Rectangle(left, y, inner, ui.A(16)), 11.5f, new Color(235, 110, 90));
         }
 
@@ -434,7 +434,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         int by = y + 3 * (bh + gap);
         if (ui.TextButton(new Rectangle(bx, by, bw, bh), "←", 18f))
         {
-            if (cyt.Length > 0) cyt = cyt[..^1];
+            if (captchaInput.Length > 0) captchaInput = captchaInput[..^1];
             // The click is consumed so nothing underneath handles it on this frame.
             clickPending = false;
         }
@@ -449,7 +449,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void AppendCaptchaDigit(char digit)
     {
         // Same 8-digit cap as keyboard entry.
-        if (cyt.Length < 8) cyt += digit;
+        if (captchaInput.Length < 8) captchaInput += digit;
         clickPending = false;
     }
     #endregion
@@ -496,7 +496,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     {
         ClipState st = default;
         st.Owner = this;
-        st.Session = czd;
+        st.Session = mapMenuItem;
         bool isSwitch = IsSwitchItem(st.Session);
         bool isFurniture = IsFurnitureItem(st.Session);
         ItemRenderer.ItemActions actions = isFurniture ? default : activeScene.GetItemActions(ResolveInventoryItem(ref st));
@@ -510,14 +510,14 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         // With all four rows: 26 + 38 * 4 + 8 * 5 = 218.
         int h = dh + rh * rowCount + gap * (rowCount + 1);
         // Keeps the menu 8 inside the viewport edges.
-        int x0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(cze.X, ui.A(8), viewport.Width - w - ui.A(8));
-        int y0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(cze.Y, ui.A(8), viewport.Height - h - ui.A(8));
+        int x0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(mapMenuPosition.X, ui.A(8), viewport.Width - w - ui.A(8));
+        int y0 = (int)Microsoft.Xna.Framework.MathHelper.Clamp(mapMenuPosition.Y, ui.A(8), viewport.Height - h - ui.A(8));
         Rectangle panel = new Rectangle(x0, y0, w, h);
 
         // 메뉴 밖을 누르면 닫는다
-        if (clickPending && elapsedTime > czf && !UiKit.Contains(panel, pointerPosition))
+        if (clickPending && elapsedTime > mapMenuOpenTime && !UiKit.Contains(panel, pointerPosition))
         {
-            czd = null;
+            mapMenuItem = null;
             clickPending = false;
             return;
         }
@@ -529,7 +529,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
         if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("줍기"), 15f))
         {
             RemoveEffect(ResolveInventoryItem(ref st));
-            czd = null;
+            mapMenuItem = null;
         }
         by += rh + gap;
         if (canRotate)
@@ -537,8 +537,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("돌리기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
-                // czd is set again so the menu stays open on the resolved item.
-                czd = item;
+                // mapMenuItem is set again so the menu stays open on the resolved item.
+                mapMenuItem = item;
                 ItemRenderer.ItemActions current = activeScene.GetItemActions(item); int v = current.Rotate();
                 if (v >= 0 && v != item.PreferredVariant) { activeScene.SetVariant(item, v); ApplyEffectTint(item);
                 }
@@ -553,7 +553,7 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize(wantOn ? "켜기" : "끄기"), 15f))
             {
                 ItemRenderer.RenderedItem item = ResolveInventoryItem(ref st);
-                czd = item;
+                mapMenuItem = item;
                 if (isSwitch) { ToggleSwitchItem(item);
                 }
                 else if (isFurniture) { SetItemState(item);
@@ -563,18 +563,18 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
             }
             by += rh + gap;
         }
-        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("닫기"), 15f)) czd = null;
+        if (ui.TextButton(new Rectangle(bx, by, btnW, rh), Localize("닫기"), 15f)) mapMenuItem = null;
     }
     #endregion
     #region 맵 정보
 
-    private static Dictionary<string, string[][]> Er() => dialogueTable ??= new();
-    private static bool HasMapData(string mapKey) { return MapRegions.ContainsKey(mapKey) || Er().ContainsKey(mapKey); }
+    private static Dictionary<string, string[][]> MapTileGrids() => mapTileGrids ??= new();
+    private static bool HasMapData(string mapKey) { return MapRegions.ContainsKey(mapKey) || MapTileGrids().ContainsKey(mapKey); }
 
     private static string[][] BuildMapTiles(string mapKey)
     {
-        // The Er() table wins over MapRegions for the same key. A key in neither table gives null.
-        if (Er().TryGetValue(mapKey, out string[][] c0)) return c0;
+        // The MapTileGrids() table wins over MapRegions for the same key. A key in neither table gives null.
+        if (MapTileGrids().TryGetValue(mapKey, out string[][] c0)) return c0;
         if (!MapRegions.TryGetValue(mapKey, out (string Folder, int Start, int End, int Cols) m)) return null;
         int count = m.End - m.Start + 1;
         // Rows round up. With Start 1, End 10 and Cols 4, count is 10 and rows is 3. The last row
@@ -624,10 +624,10 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 new Rectangle(listRect.X, listRect.Y + ui.A(10), listRect.Width, ui.A(20)), 12f, new Color(180, 190, 204));
             return;
         }
-        ui.ScrollArea(80, listRect, badges.Count * rowH, ref dao);
+        ui.ScrollArea(80, listRect, badges.Count * rowH, ref stallListScroll);
         Rectangle scissor = ui.BeginClip(listRect);
 
-        int gy = listRect.Y - (int)dao;
+        int gy = listRect.Y - (int)stallListScroll;
         foreach (MapStall stall in badges)
         {
             Rectangle row = new Rectangle(listRect.X, gy, listRect.Width, rowH - ui.A(4));
@@ -681,17 +681,17 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     /// <summary>
     /// "Map12.rmm" gives "12". Any name without both the prefix and the suffix gives "".
     /// </summary>
-    private string GetMapKey() { return blr.StartsWith("Map") && blr.EndsWith(".rmm") ? blr[3..^4] : ""; }
+    private string GetMapKey() { return currentMapName.StartsWith("Map") && currentMapName.EndsWith(".rmm") ? currentMapName[3..^4] : ""; }
 
     private bool HasCurrentMapData() { return HasMapData(GetMapKey()); }
 
     private void EnterMap()
     {
         scriptPath = GetMapKey();
-        czq = HasMapData(scriptPath);
+        mapViewOn = HasMapData(scriptPath);
         mapUnavailable = false;
         pathCells.Clear(); buildingEntries.Clear();
-        dal = false;
+        extraAreaActive = false;
         regionInput.Clear();
         listScroll = 0;
         if (isRegionEdit) CloseStallBrowser();
@@ -716,20 +716,20 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
     private void LeaveMap()
     {
         if (isRegionEdit) CloseStallBrowser();
-        dal = false;
+        extraAreaActive = false;
         dad = false;
         czx = false;
         blc = 0;
         boundsRect = Microsoft.Xna.Framework.Rectangle.Empty;
-        czu?.Dispose(); czu = null; czv = "";
+        mapPicture?.Dispose(); mapPicture = null; mapPicturePath = "";
     }
 
     private void ApplyMapPayload(JsonElement payload)
     {
         mapUnavailable = true;
-        // An empty "map" keeps the current scriptPath. czq also needs local data for that map.
+        // An empty "map" keeps the current scriptPath. mapViewOn also needs local data for that map.
         string m = JsonReader.GetString(payload, "map"); if (m.Length > 0) { scriptPath = m; SetCurrentMap(m); }
-        czq = JsonReader.GetInt(payload, "on", 0) != 0 && HasMapData(scriptPath);
+        mapViewOn = JsonReader.GetInt(payload, "on", 0) != 0 && HasMapData(scriptPath);
         pathCells.Clear(); buildingEntries.Clear();
         // A missing array leaves the list empty, and a missing x or y reads as 0.
         if (payload.TryGetProperty("stops", out JsonElement st) && st.ValueKind == JsonValueKind.Array)

@@ -203,9 +203,9 @@ public partial class MainGame : Game
             }
         }
         // The sink is called only when the mute state flips, not every frame.
-        if (flag != cxd)
+        if (flag != muteApplied)
         {
-            cxd = flag;
+            muteApplied = flag;
             VoiceSink?.A(flag);
         }
     }
@@ -258,15 +258,15 @@ public partial class MainGame : Game
     private void UpdateChatLog(float deltaTime)
     {
         // The handler is attached once. Attaching it again would record every message twice.
-        if (!cxl)
+        if (!chatLogHooked)
         {
-            cxl = true;
+            chatLogHooked = true;
             messageLog.Added += OnChatMessage;
         }
         // History is restored once per run, and only when both saving and restoring are on.
-        if (!cxm)
+        if (!chatHistoryRestored)
         {
-            cxm = true;
+            chatHistoryRestored = true;
             if (IsFeatureEnabled("chatLogSave") && IsFeatureEnabled("chatLogRestore"))
             {
                 LoadChatHistory();
@@ -276,11 +276,11 @@ public partial class MainGame : Game
         // buffer became non-empty.
         if (chatHistory.Count == 0)
         {
-            cxk = 0f;
+            chatFlushTimer = 0f;
             return;
         }
-        cxk += deltaTime;
-        if (chatHistory.Count >= 40 || cxk >= 2f)
+        chatFlushTimer += deltaTime;
+        if (chatHistory.Count >= 40 || chatFlushTimer >= 2f)
         {
             FlushChatLog();
         }
@@ -288,9 +288,9 @@ public partial class MainGame : Game
 
     private void OnChatMessage(LogBuffer.LogEntry entry)
     {
-        if (!cxn && IsFeatureEnabled("chatLogSave"))
+        if (!restoringChatHistory && IsFeatureEnabled("chatLogSave"))
         {
-            lock (cxj)
+            lock (chatLogLock)
             {
                 chatHistory.Add(FormatChatLine(entry));
             }
@@ -302,17 +302,17 @@ public partial class MainGame : Game
         string[] array;
         // The buffer is copied and cleared under the lock, and the disk write happens outside it,
         // so OnChatMessage never waits on file IO.
-        lock (cxj)
+        lock (chatLogLock)
         {
             if (chatHistory.Count == 0)
             {
-                cxk = 0f;
+                chatFlushTimer = 0f;
                 return;
             }
             array = chatHistory.ToArray();
             chatHistory.Clear();
         }
-        cxk = 0f;
+        chatFlushTimer = 0f;
         try
         {
             Directory.CreateDirectory(GetChatLogDirectory());
@@ -365,7 +365,7 @@ public partial class MainGame : Game
         }
         // While restored lines are re-added, OnChatMessage skips recording, so history is not
         // written back to disk. The finally block clears the flag even if adding throws.
-        cxn = true;
+        restoringChatHistory = true;
         try
         {
             messageLog.Add("", Localize("이전 대화"), DisabledColor, 0);
@@ -376,7 +376,7 @@ public partial class MainGame : Game
         }
         finally
         {
-            cxn = false;
+            restoringChatHistory = false;
         }
     }
 
@@ -388,9 +388,9 @@ public partial class MainGame : Game
     private void EnterQueue(string place)
     {
         isInCutscene = true;
-        cxr = place;
+        queuePlace = place;
         // Entering the queue resets the grid scroll.
-        btv = 0f;
+        placeGridScroll = 0f;
     }
 
     private void LeaveQueue()
@@ -398,7 +398,7 @@ public partial class MainGame : Game
         if (isInCutscene)
         {
             isInCutscene = false;
-            btv = 0f;
+            placeGridScroll = 0f;
         }
     }
 
@@ -437,7 +437,7 @@ public partial class MainGame : Game
         int x = panel.X + ui.A(12f);
         int num6 = panel.Width - ui.A(24f);
         int num7 = panel.Y + ui.A(10f);
-        string text = ((cxr.Length > 0) ? Translate(cxr) : "");
+        string text = ((queuePlace.Length > 0) ? Translate(queuePlace) : "");
         ui.DrawTextCentered((text.Length > 0) ? LocalizeFormat("지금 {0}가 붐벼요", text) : Localize("지금 그곳이 붐벼요"), new Rectangle(x, num7, num6, ui.A(24f)), 17f, new Color(255, 200, 120));
         num7 += ui.A(26f);
         ui.DrawTextCentered((queuePosition > 0) ? LocalizeFormat("입장 대기 {0}번째 — 자리가 나면 자동으로 들어가요", queuePosition) : Localize("어디로 갈까요?"), new Rectangle(x, num7, num6, ui.A(20f)), 13f, new Color(180, 200, 225));
@@ -445,7 +445,7 @@ public partial class MainGame : Game
         int num8 = ui.A(44f);
         Rectangle grid = new Rectangle(x, num7, num6, panel.Bottom - ui.A(12f) - num8 - ui.A(8f) - num7);
         RefreshServerThumbnails();
-        int num9 = ui.CardGrid(21, grid, emoteIcons, ref btv, num3, num, num2);
+        int num9 = ui.CardGrid(21, grid, emoteIcons, ref placeGridScroll, num3, num, num2);
         if (num9 >= 0)
         {
             gameSession?.TravelTo(GetMapEntry(num9).Item1);
@@ -472,10 +472,10 @@ public partial class MainGame : Game
     {
         isMenuOpen2 = true;
         serverUrl = url;
-        cxw = "";
+        linkCode = "";
         deleteResultMessage = null;
         sessionToken = null;
-        cyi = false;
+        askingBirthDate = false;
     }
 
     private void ResetConnection()
@@ -532,16 +532,16 @@ public partial class MainGame : Game
         gameSession = null;
         isLoggedIn = false;
         isReady = false;
-        cyj = true;
+        birthDateRequired = true;
         BeginConnect((serverUrl.Length > 0) ? serverUrl : "wss://game.service.example:5300/ws");
         // An explicit underage result shows the age limit and offers no birthdate entry. Any other
-        // result asks for a birthdate. cyj makes a later guest start ask for the birthdate again.
+        // result asks for a birthdate. birthDateRequired makes a later guest start ask for the birthdate again.
         if (underage)
         {
             deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
-        cyi = true;
+        askingBirthDate = true;
         tagInput.Clear();
         deleteResultMessage = Localize("생년월일을 입력하면 이어서 시작할 수 있어요.");
     }
@@ -554,10 +554,10 @@ public partial class MainGame : Game
         }
         // Each pending value is taken and cleared before it is acted on, so it is handled only
         // once.
-        string url = cxz;
+        string url = pendingUrl;
         if (url != null)
         {
-            cxz = null;
+            pendingUrl = null;
             OpenUrl(url);
         }
         string text = sessionToken;
@@ -566,7 +566,7 @@ public partial class MainGame : Game
             sessionToken = null;
             DoNothing();
             // The token is stored only on mobile or when auto login is on. Otherwise any saved
-            // account is cleared and the token is kept in cyh.
+            // account is cleared and the token is kept in accountToken.
             if (IsMobilePlatform() || AutoLoginOn)
             {
                 SaveAccount(text);
@@ -574,7 +574,7 @@ public partial class MainGame : Game
             else
             {
                 ClearAccount();
-                cyh = text;
+                accountToken = text;
             }
             SaveSettings();
             ResumeLogin();
@@ -584,8 +584,8 @@ public partial class MainGame : Game
     private void ResumeLogin()
     {
         // Any running device-link flow is cancelled before connecting.
-        cya?.Cancel();
-        cya = null;
+        deviceLinkCancel?.Cancel();
+        deviceLinkCancel = null;
         isMenuOpen2 = false;
         SaveSettings();
         // While a stream is active, the connect is deferred through pendingLoad.
@@ -605,8 +605,8 @@ public partial class MainGame : Game
 
     private void TryStartLogin()
     {
-        // cyf blocks a second submit while a login is running.
-        if (cyf)
+        // loginRunning blocks a second submit while a login is running.
+        if (loginRunning)
         {
             return;
         }
@@ -618,13 +618,13 @@ public partial class MainGame : Game
             deleteResultMessage = Localize("이메일(아이디)과 비밀번호를 입력해주세요.");
             return;
         }
-        string text3 = BK();
+        string text3 = GetOrCreateDeviceId();
         if (text3.Length == 0)
         {
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
-        cyf = true;
+        loginRunning = true;
         deleteResultMessage = null;
         CancelPendingInput();
         LoginFlow loginFlow = new LoginFlow();
@@ -668,8 +668,8 @@ public partial class MainGame : Game
             deleteResultMessage = LocalizeFormat("조이톡은 만 {0}세 이상만 이용할 수 있어요.", 16);
             return;
         }
-        cyk = result.ToString("yyyy-MM-dd");
-        cyi = false;
+        birthDate = result.ToString("yyyy-MM-dd");
+        askingBirthDate = false;
         CancelPendingInput();
         ResumeLogin();
     }
@@ -690,20 +690,20 @@ public partial class MainGame : Game
 
     private void StartSocialLogin(bool register = false)
     {
-        // A non-empty cxw means a link code is already on screen, so a second flow is not started.
-        if (cxw.Length > 0)
+        // A non-empty linkCode means a link code is already on screen, so a second flow is not started.
+        if (linkCode.Length > 0)
         {
             return;
         }
         deleteResultMessage = null;
-        string text = BK();
+        string text = GetOrCreateDeviceId();
         if (text.Length == 0)
         {
             deleteResultMessage = Localize("기기 저장소에 접근할 수 없습니다.");
             return;
         }
-        cya = new CancellationTokenSource();
-        CancellationToken token = cya.Token;
+        deviceLinkCancel = new CancellationTokenSource();
+        CancellationToken token = deviceLinkCancel.Token;
         DeviceLinkFlow deviceLinkFlow = new DeviceLinkFlow();
         deviceLinkFlow.Owner = this;
         deviceLinkFlow.RegisterAfterLink = register;
@@ -765,7 +765,7 @@ public partial class MainGame : Game
     private void DrawLoginScreen(Viewport viewport)
     {
         int num = Math.Min(ui.A(320f), viewport.Width - ui.A(24f));
-        int num2 = (IsTermsAccepted() ? ((cxw.Length <= 0) ? (cyi ? ui.A(200f) : (ui.A(344f) + (IsMobilePlatform() ? 0 : ui.A(42f)))) : ui.A(210f)) : GetContentWidth());
+        int num2 = (IsTermsAccepted() ? ((linkCode.Length <= 0) ? (askingBirthDate ? ui.A(200f) : (ui.A(344f) + (IsMobilePlatform() ? 0 : ui.A(42f)))) : ui.A(210f)) : GetContentWidth());
         int num3 = ui.A(46f);
         int num4 = ui.A(24f);
         // The logo, gap and panel are centred as one block. For a height of 800 with a panel of
@@ -787,24 +787,24 @@ public partial class MainGame : Game
         {
             DrawTermsDialog(rectangle, x, num7, num6, num8);
         }
-        else if (cxw.Length > 0)
+        else if (linkCode.Length > 0)
         {
             ui.DrawTextCentered(Localize("브라우저에서 로그인 후 승인해주세요"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
             Rectangle rectangle2 = new Rectangle(x, num7, num6, ui.A(52f));
             ui.RoundRect(rectangle2, new Color(22, 26, 34), ui.A(10f));
-            ui.DrawTextCentered(FormatCode(cxw), rectangle2, 26f, new Color(120, 220, 255));
+            ui.DrawTextCentered(FormatCode(linkCode), rectangle2, 26f, new Color(120, 220, 255));
             num7 += rectangle2.Height + ui.A(8f);
             ui.DrawWrappedText(Localize("joy-talk.com/link 에서 위 코드를 입력해도 됩니다.\n승인되면 자동으로 시작해요."), new Rectangle(x, num7, num6, ui.A(36f)), 11.5f, new Color(205, 214, 226));
             if (ui.TextButton(new Rectangle(x, rectangle.Bottom - num8 - ui.A(12f), num6, num8), Localize("취소")))
             {
-                cya?.Cancel();
-                cya = null;
-                cxw = "";
+                deviceLinkCancel?.Cancel();
+                deviceLinkCancel = null;
+                linkCode = "";
                 deleteResultMessage = null;
             }
         }
-        else if (cyi)
+        else if (askingBirthDate)
         {
             ui.DrawTextCentered(Localize("생년월일 확인"), new Rectangle(x, num7, num6, ui.A(20f)), 13.5f, UiRenderer.TextLight);
             num7 += ui.A(26f);
@@ -816,7 +816,7 @@ public partial class MainGame : Game
             if (ui.TextButton(new Rectangle(x, y, num9, num8), Localize("뒤로")))
             {
                 CancelPendingInput();
-                cyi = false;
+                askingBirthDate = false;
                 deleteResultMessage = null;
             }
             if (ui.TextButton(new Rectangle(x + num9 + ui.A(8f), y, num9, num8), Localize("시작하기")))
@@ -839,7 +839,7 @@ public partial class MainGame : Game
                 }
                 num7 += ui.A(42f);
             }
-            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), cyf ? Localize("로그인 중...") : Localize("로그인")))
+            if (ui.PrimaryButton(new Rectangle(x, num7, num6, num8), loginRunning ? Localize("로그인 중...") : Localize("로그인")))
             {
                 TryStartLogin();
             }
@@ -861,9 +861,9 @@ public partial class MainGame : Game
                 CancelPendingInput();
                 // The guest start goes straight in only with a saved device and no underage
                 // result. Otherwise the birthdate is asked first.
-                if (!HasSavedDevice() || cyj)
+                if (!HasSavedDevice() || birthDateRequired)
                 {
-                    cyi = true;
+                    askingBirthDate = true;
                     deleteResultMessage = null;
                 }
                 else

@@ -49,20 +49,19 @@ public partial class MainGame : Game
     private float nextMoveTime, heldRightUntil;
     private ItemRenderer.RenderedItem heldRightItem;
     private Vector2 heldRightPoint;
-    private bool cxd, cxl, cxm, cxn, cyf, cyi, cyj;
-    private float cxk;
-    private readonly object cxj = new();
-    private string cxr = "", cxw = "", cxz, cyh, cyk;
-    private CancellationTokenSource cya;
-    private static string BK() => GetOrCreateDeviceId();
+    private bool muteApplied, chatLogHooked, chatHistoryRestored, restoringChatHistory, loginRunning, askingBirthDate, birthDateRequired;
+    private float chatFlushTimer;
+    private readonly object chatLogLock = new();
+    private string queuePlace = "", linkCode = "", pendingUrl, accountToken, birthDate;
+    private CancellationTokenSource deviceLinkCancel;
     private float chatContentLeft, chatContentTop, chatContentBottom, chatLineHeight, clubTimer;
     private readonly List<int> lineStartOffsets = new();
     private Texture2D barGradientTexture, barSheenTexture;
     private bool isClubManager, isClubActive;
     private string clubStatusText = "";
     private bool showFrameStats;
-    private double can;
-    private bool cap;
+    private double retryDeadline;
+    private bool streetResultLogged;
     private MapData.PackLoader atlasSource;
     private MapData.ResourceCache textureSource;
     private long textureMemoryBudget = TextureCache.MaxBytes;
@@ -107,9 +106,9 @@ public partial class MainGame : Game
     private float GetWorldZoom() => uiScaler.Zoom;
     private Matrix GetCameraMatrix() => uiScaler.GetWorldMatrix(ActiveViewport(), GetWorldZoom());
     // A tap on the billboard (HitTestSpecialItem, which the hover cursor shows as clickable) shows its ad in the viewer
-    // (bgt, DrawBillboardViewer) when LoadBillboard holds one, else opens its board as /전광판창 does; a right tap and the
+    // (viewedBoardId, DrawBillboardViewer) when LoadBillboard holds one, else opens its board as /전광판창 does; a right tap and the
     // other tiles have no target.
-    private bool TryHandleWorldTap(Vector2 world) { string board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f)?.Id.ToString(); if (board != null && cacheSlots.ContainsKey(board)) bgt = board; else if (board != null) OpenBoard(board); return board != null; }
+    private bool TryHandleWorldTap(Vector2 world) { string board = activeScene.HitTestSpecialItem(world.X, world.Y, cellSize, IsMobilePlatform() ? 18f : 0f)?.Id.ToString(); if (board != null && cacheSlots.ContainsKey(board)) viewedBoardId = board; else if (board != null) OpenBoard(board); return board != null; }
     private bool TryHandleRightTap(Vector2 world) => false;
     private int FindInteractableAt(float x, float y) => 0;
     // Plays an emote on the own avatar until the next move (Game1.Input clears hoverTimer).
@@ -172,8 +171,8 @@ public partial class MainGame : Game
     private MapData.PathMover walker;
     private global::Navigation.PathGrid map;
     private MapData.ResourceCache spriteAnimations;
-    private MapData.ResourceCache bmq;
-    private MapData.PaletteState bms;
+    private MapData.ResourceCache frameTable;
+    private MapData.PaletteState paletteState;
     private MapData.PaletteState recolorModel;
     private readonly List<int> recolorSlotIds = new();
     private readonly List<(long, string, int, bool, string)> clubs = new();
@@ -186,21 +185,21 @@ public partial class MainGame : Game
     private readonly Dictionary<string, object> myInfoCache = new();
     private readonly List<string> pinnedMenuKeys = new();
     private ItemRenderer.RenderedItem pendingCandidate;
-    private ItemRenderer.RenderedItem czd;
-    private IDisposable czu;
+    private ItemRenderer.RenderedItem mapMenuItem;
+    private IDisposable mapPicture;
     private IWindowList activeSlot;
     private RenderTarget2D previewTarget;
     private RenderTarget2D awardIconTarget;
-    private Texture2D cyy;
+    private Texture2D captchaImage;
     private Color[] previewPixels;
     private Color[] awardIconPixels;
-    private string cyt = "";
-    private string blr = "";
-    private string bgt = "";
-    private string bgi = "";
-    private string bgh = "";
-    private string bgo;
-    private string czv = "";
+    private string captchaInput = "";
+    private string currentMapName = "";
+    private string viewedBoardId = "";
+    private string currentAdName = "";
+    private string topBidderName = "";
+    private string photoPath;
+    private string mapPicturePath = "";
     private string lastRecolorKey;
     private string itemFilter = "";
     private string myInfoStatus = "";
@@ -218,17 +217,17 @@ public partial class MainGame : Game
     private Rectangle popupBounds;
     private Rectangle sidePanelBounds;
     private Rectangle billboardBounds;
-    private Rectangle bgs;
+    private Rectangle billboardPanelRect;
     private Vector2 stickOffset;
-    private Vector2 cze;
+    private Vector2 mapMenuPosition;
     private Vector2 dragOrigin;
     private Vector2 homeSlotPoint;
-    private long bgn;
-    private long bgf;
-    private long bgd;
-    private long bgg;
-    private string bgb = "";
-    private long bgz;
+    private long draftBid;
+    private long minBid;
+    private long auctionEndUnix;
+    private long adUntilUnix;
+    private string openBoardId = "";
+    private long nextFrameTick;
     private long clubId;
     private long pendingListingItemId;
     private long noteSelection;
@@ -242,8 +241,8 @@ public partial class MainGame : Game
     private int attachedEntityId;
     private int activeWeatherId;
     private int weatherStrength;
-    private int cyu;
-    private int cyx;
+    private int captchaLength;
+    private int captchaTriesLeft;
     private int playerPose;
     private int hoverFrame;
     private int attachedStackCount;
@@ -273,45 +272,45 @@ public partial class MainGame : Game
     private int petHatchSecondsLeft;
     private float weatherBlend;
     private float caveBlend;
-    private float cyv;
+    private float captchaSecondsLeft;
     private float chatBottom;
     private float clubScroll;
     private float subManagerScroll;
     private float playerHeightOverride;
     private float keyRepeatTime;
-    private float dao;
+    private float stallListScroll;
     private float resizeStartHeight;
     private float resizeStartY;
     private float clubClosureTime;
     private float moveLockedUntil;
     private float lastInputTime;
-    private float czf;
+    private float mapMenuOpenTime;
     private float revealProgress;
     private float mapListScroll;
     private float mobileScale;
-    private float btv;
+    private float placeGridScroll;
     private float systemDisplayScale;
     private bool awaitingDragRelease;
     private bool isTextDragging;
-    private bool cyq;
-    private bool cyw;
+    private bool languageDropdownOpen;
+    private bool captchaWrong;
     private bool isManagingStall;
     private bool rememberPanelPositions;
-    private bool bgj;
-    private bool bgk;
-    private bool bgc;
-    private bool bgm;
-    private bool bgl;
-    private bool bgv;
-    private bool bha;
-    private bool cyp;
+    private bool isTopBidMine;
+    private bool bidSubmitting;
+    private bool boardStateLoaded;
+    private bool bidGoesLiveNow;
+    private bool photoLoading;
+    private bool screenshotPending;
+    private bool timerResolutionRaised;
+    private bool devCommandsEnabled;
     private bool isResizingChat;
     private bool isMenuHeld;
     private bool isClubManagerOpen;
     private bool macRightClick;
     private bool dai;
-    private bool czq;
-    private bool dal, dam;
+    private bool mapViewOn;
+    private bool extraAreaActive, dockAreaActive;
     private bool dad;
     private bool dac;
     private bool czx;
@@ -1799,7 +1798,7 @@ exit 0
     private int fetchVersion;
     private Texture2D profileTexture;
     private Config config;
-    private F czb;
+    private F keyHook;
     /// <summary>
     /// ConcurrentQueue lets any thread enqueue without a lock. TryDequeue returns false on an empty
     /// queue instead of throwing, so draining it needs no separate count check.
@@ -1817,7 +1816,7 @@ exit 0
     /// static, so the table is shared by every MainGame instance and lives as long as the process.
     /// The jagged string[][] lets rows differ in length.
     /// </summary>
-    private static Dictionary<string, string[][]> dialogueTable;
+    private static Dictionary<string, string[][]> mapTileGrids;
     private const int MaxPathLength = 250;
     private const int MaxBuildingEntries = 50;
     private const int PathStepMs = 30;

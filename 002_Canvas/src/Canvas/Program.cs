@@ -705,13 +705,13 @@ namespace Canvas
             // reset in the meantime.
             if (!runner.Downloader.IsPaused)
             {
-                can = 0d;
+                retryDeadline = 0d;
                 return;
             }
             // The result is logged only once, however often this runs.
-            if (!cap)
+            if (!streetResultLogged)
             {
-                cap = true;
+                streetResultLogged = true;
                 WriteBootLog($"result success={runner.Downloader.IsStopRequested} phase='{runner.Downloader.CountryCode}' files={runner.Downloader.FilesDone}/{runner.Downloader.FilesSkipped} bytes={runner.Downloader.BytesDownloaded}/{runner.Downloader.BytesTotal} missing404={runner.Downloader.MissingCount} wasComplete={streamReady}");
             }
             // The log labels IsStopRequested as success. Without it, the game enters with content
@@ -725,16 +725,16 @@ namespace Canvas
                     EnterWorld();
                     return;
                 }
-                // can holds the retry deadline in elapsedTime seconds, and 0 means none is set, so
+                // retryDeadline is in elapsedTime seconds, and 0 means none is set, so
                 // the first failed pass only schedules the retry.
-                if (can == 0d)
+                if (retryDeadline == 0d)
                 {
-                    can = elapsedTime + 3d;
+                    retryDeadline = elapsedTime + 3d;
                     return;
                 }
-                if (elapsedTime >= can)
+                if (elapsedTime >= retryDeadline)
                 {
-                    can = 0d;
+                    retryDeadline = 0d;
                     streamTask = Task.Run(runner.RunAsync);
                 }
                 return;
@@ -794,12 +794,12 @@ namespace Canvas
             MapData.MapPaths.RootFolder = Environment.GetEnvironmentVariable("GARVINEX_STREET") ?? Path.Combine(GetDataRoot(), "Street");
             atlasSource ??= MapData.PackLoader.Create();
             textureSource ??= MapData.ResourceCache.Create();
-            bmq ??= textureSource;
+            frameTable ??= textureSource;
             spriteAnimations ??= textureSource;
-            bms ??= new MapData.PaletteState();
-            if (blr.Length == 0)
-                blr = DefaultMapFile;
-            MapData.Level level = atlasSource?.Open(blr);
+            paletteState ??= new MapData.PaletteState();
+            if (currentMapName.Length == 0)
+                currentMapName = DefaultMapFile;
+            MapData.Level level = atlasSource?.Open(currentMapName);
             map = level == null ? null : new global::Navigation.PathGrid(level);
             walker ??= new MapData.PathMover();
             currentMap = level;
@@ -807,9 +807,9 @@ namespace Canvas
 
         private void SetCurrentMap(string key)
         {
-            if (blr == "Map" + key + ".rmm")
+            if (currentMapName == "Map" + key + ".rmm")
                 return;
-            blr = "Map" + key + ".rmm";
+            currentMapName = "Map" + key + ".rmm";
             if (currentMap == null)
                 return;
             LoadMap();
@@ -833,7 +833,7 @@ namespace Canvas
                 TextureCache cache = new TextureCache(GraphicsDevice, textureSource);
                 TextureCache.MaxBytes = textureMemoryBudget;
                 cache.Enabled = true;
-                cache.Appearance = bms;
+                cache.Appearance = paletteState;
                 cache.Bypass = true;
                 overlayRenderer = cache;
             }
