@@ -178,30 +178,30 @@ public partial class MainGame : Game
         screenshotPending = false;
         try
         {
-            var ikt = base.GraphicsDevice.PresentationParameters;
-            int @if = ikt.BackBufferWidth, @in = ikt.BackBufferHeight;
-            var @is = new Color[@if * @in];
-            base.GraphicsDevice.GetBackBufferData(@is);
-            using var on = new Texture2D(base.GraphicsDevice, @if, @in);
-            on.SetData(@is);
+            var parameters = base.GraphicsDevice.PresentationParameters;
+            int width = parameters.BackBufferWidth, height = parameters.BackBufferHeight;
+            var pixels = new Color[width * height];
+            base.GraphicsDevice.GetBackBufferData(pixels);
+            using var texture = new Texture2D(base.GraphicsDevice, width, height);
+            texture.SetData(pixels);
             // Names have one-second resolution, so two shots in the same second overwrite each
             // other.
-            var @or = Path.Combine(AppContext.BaseDirectory, $"shot-{DateTime.Now:HHmmss}.png");
-            using (var px = File.Create(@or))
+            var path = Path.Combine(AppContext.BaseDirectory, $"shot-{DateTime.Now:HHmmss}.png");
+            using (var stream = File.Create(path))
             {
-                on.SaveAsPng(px, @if, @in);
-                Console.WriteLine("[shot] " + @or);
-                foreach (var (sb, fmt) in cacheSlots)
+                texture.SaveAsPng(stream, width, height);
+                Console.WriteLine("[shot] " + path);
+                foreach (var (key, entry) in cacheSlots)
                 {
-                    var act = fmt.background;
-                    if (act == null || act.IsDisposed) { continue; }
+                    var adTexture = entry.background;
+                    if (adTexture == null || adTexture.IsDisposed) { continue; }
                     // ':' is not allowed in Windows file names.
-                    using var add = File.Create(Path.Combine(AppContext.BaseDirectory, "shot-ad-" + sb.Replace(':', '_') + ".png"));
-                    act.SaveAsPng(add, act.Width, act.Height);
+                    using var adStream = File.Create(Path.Combine(AppContext.BaseDirectory, "shot-ad-" + key.Replace(':', '_') + ".png"));
+                    adTexture.SaveAsPng(adStream, adTexture.Width, adTexture.Height);
                 }
             }
         }
-        catch (Exception iks) { Console.WriteLine("[shot] 실패 " + iks.Message); }
+        catch (Exception ex) { Console.WriteLine("[shot] 실패 " + ex.Message); }
     }
     private Rectangle FindLargestDarkRegion(uint @if, uint @in, out int @is, out int on)
     {
