@@ -203,91 +203,91 @@ public partial class MainGame : Game
         }
         catch (Exception ex) { Console.WriteLine("[shot] 실패 " + ex.Message); }
     }
-    private Rectangle FindLargestDarkRegion(uint @if, uint @in, out int @is, out int on)
+    private Rectangle FindLargestDarkRegion(uint objectId, uint subId, out int width, out int height)
     {
-        @is = on = 0;
-        var @or = board.GetHeightBatches(@if, @in, -1);
-        if (@or == null || @or.Count == 0) { return Rectangle.Empty; }
-        int px = int.MaxValue, sb = int.MaxValue, act = int.MinValue, @add = int.MinValue;
-        foreach (var iku in @or)
+        width = height = 0;
+        var pieces = board.GetHeightBatches(objectId, subId, -1);
+        if (pieces == null || pieces.Count == 0) { return Rectangle.Empty; }
+        int minX = int.MaxValue, minY = int.MaxValue, maxX = int.MinValue, maxY = int.MinValue;
+        foreach (var piece in pieces)
         {
-            if (iku.IsMirrored) { continue; }
-            px = Math.Min(px, iku.OriginX);
-            sb = Math.Min(sb, iku.OriginY);
-            act = Math.Max(act, iku.OriginX + iku.ScaledWidth);
-            @add = Math.Max(@add, iku.OriginY + iku.ScaledHeight);
+            if (piece.IsMirrored) { continue; }
+            minX = Math.Min(minX, piece.OriginX);
+            minY = Math.Min(minY, piece.OriginY);
+            maxX = Math.Max(maxX, piece.OriginX + piece.ScaledWidth);
+            maxY = Math.Max(maxY, piece.OriginY + piece.ScaledHeight);
         }
-        if (px >= act || sb >= @add) { return Rectangle.Empty; }
-        @is = act - px;
-        on = @add - sb;
+        if (minX >= maxX || minY >= maxY) { return Rectangle.Empty; }
+        width = maxX - minX;
+        height = maxY - minY;
         // Both out sizes are already set when this rejects a box wider or taller than 2048.
-        if (@is > 2048 || on > 2048) { return Rectangle.Empty; }
-        var @and = new byte[@is * on];
-        foreach (var ikv in @or)
+        if (width > 2048 || height > 2048) { return Rectangle.Empty; }
+        var mask = new byte[width * height];
+        foreach (var piece in pieces)
         {
-            if (ikv.IsMirrored || ikv.SourceRectangle.Width <= 0 || ikv.SourceRectangle.Height <= 0) { continue; }
-            var ikw = new Color[ikv.SourceRectangle.Width * ikv.SourceRectangle.Height];
-            try { ikv.Texture.GetData(0, ikv.SourceRectangle, ikw, 0, ikw.Length); }
+            if (piece.IsMirrored || piece.SourceRectangle.Width <= 0 || piece.SourceRectangle.Height <= 0) { continue; }
+            var pixels = new Color[piece.SourceRectangle.Width * piece.SourceRectangle.Height];
+            try { piece.Texture.GetData(0, piece.SourceRectangle, pixels, 0, pixels.Length); }
             catch { continue; }
             // Nearest-neighbour sampling by inverse scale. The scale is floored at 0.01, so the
             // step is never more than 100 source pixels.
-            float ikx = 1f / Math.Max(0.01f, ikv.Scale);
-            for (int iky = 0; iky < ikv.ScaledHeight; iky++)
-                for (int ikz = 0; ikz < ikv.ScaledWidth; ikz++)
+            float inverseScale = 1f / Math.Max(0.01f, piece.Scale);
+            for (int row = 0; row < piece.ScaledHeight; row++)
+                for (int col = 0; col < piece.ScaledWidth; col++)
                 {
                     // Truncation can land one past the last source pixel, so the index is clamped
                     // to the edge.
-                    int ila = Math.Min(ikv.SourceRectangle.Width - 1, (int)(ikz * ikx));
-                    int ilb = Math.Min(ikv.SourceRectangle.Height - 1, (int)(iky * ikx));
-                    var ilc = ikw[ilb * ikv.SourceRectangle.Width + ila];
-                    if (ilc.A < 200) { continue; }
-                    int ild = ikv.OriginX - px + ikz, ile = ikv.OriginY - sb + iky;
+                    int srcX = Math.Min(piece.SourceRectangle.Width - 1, (int)(col * inverseScale));
+                    int srcY = Math.Min(piece.SourceRectangle.Height - 1, (int)(row * inverseScale));
+                    var color = pixels[srcY * piece.SourceRectangle.Width + srcX];
+                    if (color.A < 200) { continue; }
+                    int maskX = piece.OriginX - minX + col, maskY = piece.OriginY - minY + row;
                     // The unsigned cast rejects negative and too-large offsets in one compare.
-                    if ((uint)ild >= (uint)@is || (uint)ile >= (uint)on) { continue; }
+                    if ((uint)maskX >= (uint)width || (uint)maskY >= (uint)height) { continue; }
                     // Mask values: 0 means transparent or uncovered, 1 means opaque and dark
                     // (R+G+B below 48), and 2 means opaque but not dark. Only 1 counts toward the
                     // rectangle.
-                    @and[ile * @is + ild] = (byte)(ilc.R + ilc.G + ilc.B < 48 ? 1 : 2);
+                    mask[maskY * width + maskX] = (byte)(color.R + color.G + color.B < 48 ? 1 : 2);
                 }
         }
-        var dst = new int[@is];
-        int fmt = 0;
-        var @for = Rectangle.Empty;
-        var @get = new Stack<int>();
-        for (int ilf = 0; ilf < on; ilf++)
+        var heights = new int[width];
+        int bestArea = 0;
+        var best = Rectangle.Empty;
+        var stack = new Stack<int>();
+        for (int row = 0; row < height; row++)
         {
             // Each column keeps a count of consecutive dark cells ending at this row. Any non-dark
             // cell resets it to 0, so every row becomes a histogram.
-            for (int ilg = 0; ilg < @is; ilg++) { dst[ilg] = @and[ilf * @is + ilg] == 1 ? dst[ilg] + 1 : 0; }
-            @get.Clear();
-            for (int ilh = 0; ilh <= @is; ilh++)
+            for (int col = 0; col < width; col++) { heights[col] = mask[row * width + col] == 1 ? heights[col] + 1 : 0; }
+            stack.Clear();
+            for (int col = 0; col <= width; col++)
             {
-                // The extra pass at ilh == width uses height 0, so every bar left on the stack
+                // The extra pass at col == width uses height 0, so every bar left on the stack
                 // gets popped and measured.
-                int ili = ilh == @is ? 0 : dst[ilh];
-                while (@get.Count > 0 && dst[@get.Peek()] >= ili)
+                int current = col == width ? 0 : heights[col];
+                while (stack.Count > 0 && heights[stack.Peek()] >= current)
                 {
                     // Popping closes every bar at least as tall as the current height. Its left
-                    // edge is one past the new stack top, and its right edge is just before ilh.
+                    // edge is one past the new stack top, and its right edge is just before col.
                     // For heights [2,3,1], reaching index 2 pops 3 (width 1, area 3) and then 2
                     // (width 2, area 4).
-                    int ilj = @get.Pop(), ilk = dst[ilj], ill = @get.Count == 0 ? 0 : @get.Peek() + 1;
-                    int ilm = ilh - ill, iln = ilm * ilk;
+                    int top = stack.Pop(), barHeight = heights[top], start = stack.Count == 0 ? 0 : stack.Peek() + 1;
+                    int barWidth = col - start, area = barWidth * barHeight;
                     // Strict > keeps the first rectangle found when areas tie. Zero-height bars
                     // are skipped.
-                    if (iln > fmt && ilk > 0)
+                    if (area > bestArea && barHeight > 0)
                     {
-                        fmt = iln;
-                        // The top row is ilf - ilk + 1, because the bar counts upward from the
-                        // current row. Adding px and sb maps mask coordinates back to the batch
+                        bestArea = area;
+                        // The top row is row - barHeight + 1, because the bar counts upward from the
+                        // current row. Adding minX and minY maps mask coordinates back to the batch
                         // coordinate space.
-                        @for = new Rectangle(ill + px, ilf - ilk + 1 + sb, ilm, ilk);
+                        best = new Rectangle(start + minX, row - barHeight + 1 + minY, barWidth, barHeight);
                     }
                 }
-                @get.Push(ilh);
+                stack.Push(col);
             }
         }
-        return @for;
+        return best;
     }
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
     private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
