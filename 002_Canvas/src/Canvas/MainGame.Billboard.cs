@@ -14,34 +14,34 @@ namespace Canvas;
 public partial class MainGame : Game
 {
     private long topBid;
-    private void DrawBillboardPanel(Viewport @if)
+    private void DrawBillboardPanel(Viewport viewport)
     {
         if (!HasBillboardText()) { return; }
-        var act = Math.Min(ui.A(360f), @if.Width - ui.A(16f));
-        var @add = Math.Min(ui.A(560f), @if.Height - ui.A(24f));
-        var and = GetPanelOffset("billboard", act, @add, @if, 12);
-        var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
-        billboardPanelRect = or;
-        ui.DrawDefaultPanel(or);
-        var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
-        TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
-        int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
+        var panelWidth = Math.Min(ui.A(360f), viewport.Width - ui.A(16f));
+        var panelHeight = Math.Min(ui.A(560f), viewport.Height - ui.A(24f));
+        var offset = GetPanelOffset("billboard", panelWidth, panelHeight, viewport, 12);
+        var panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
+        billboardPanelRect = panel;
+        ui.DrawDefaultPanel(panel);
+        var titleBar = new Rectangle(panel.X, panel.Y, panelWidth, ui.A(40f));
+        TryDragPanel("billboard", 99, titleBar);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, UiRenderer.TextLight);
+        int left = panel.X + ui.A(16f), contentWidth = panelWidth - ui.A(32f);
         var mutedColor = new Color(170, 182, 198);
-        int act2 = or.Y + ui.A(44f);
+        int y = panel.Y + ui.A(44f);
         if (!boardStateLoaded)
         {
-            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, mutedColor);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(left, y + ui.A(30f), contentWidth, ui.A(20f)), 13f, mutedColor);
         }
         else
         {
-            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
-            act2 += ui.A(20f);
+            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(left, y), 12.5f, Color.White);
+            y += ui.A(20f);
             long remaining = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
             string remainingText = remaining >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", remaining / 86400, remaining % 86400 / 3600, remaining % 3600 / 60) : remaining >= 3600 ? LocalizeFormat("{0}시간 {1}분", remaining / 3600, remaining % 3600 / 60) : LocalizeFormat("{0}분 {1}초", remaining / 60, remaining % 60);
-            var deadlineBox = new Rectangle(px, act2, sb2, ui.A(44f));
+            var deadlineBox = new Rectangle(left, y, contentWidth, ui.A(44f));
             ui.RoundRect(deadlineBox, new Color(24, 44, 66), ui.A(8f));
             if (auctionEndUnix <= 0)
             {
@@ -53,23 +53,23 @@ public partial class MainGame : Game
                 ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
                 ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", remainingText), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, remaining < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
-            act2 = deadlineBox.Bottom + ui.A(4f);
+            y = deadlineBox.Bottom + ui.A(4f);
             if (bidGoesLiveNow)
             {
-                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(left, y), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, mutedColor);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(left, y), 11f, mutedColor);
             }
-            act2 += ui.A(18f);
+            y += ui.A(18f);
             string topBidText = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
-            ui.DrawText(topBidText, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
-            act2 += ui.A(26f);
-            int photoWidth = sb2;
+            ui.DrawText(topBidText, new Vector2(left, y), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            y += ui.A(26f);
+            int photoWidth = contentWidth;
             // The height is width × 73 / 132. For example, 328 gives 181.
             int photoHeight = photoWidth * 73 / 132;
-            var photoBox = new Rectangle(px, act2, photoWidth, photoHeight);
+            var photoBox = new Rectangle(left, y, photoWidth, photoHeight);
             bool photoHovered = UiRenderer.Contains(photoBox, pointerPosition);
             ui.RoundRect(photoBox, photoHovered ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
             if (backdrop != null)
@@ -93,8 +93,8 @@ public partial class MainGame : Game
                 EndBoardSession();
                 AttachBackdropPhoto();
             }
-            act2 = photoBox.Bottom + ui.A(10f);
-            var linkBox = new Rectangle(px, act2, sb2, ui.A(32f));
+            y = photoBox.Bottom + ui.A(10f);
+            var linkBox = new Rectangle(left, y, contentWidth, ui.A(32f));
             bool linkHovered = UiRenderer.Contains(linkBox, pointerPosition);
             ui.RoundRect(linkBox, isPanelOpen ? UiRenderer.Cyan(110) : linkHovered ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
             ui.RoundRect(new Rectangle(linkBox.X + ui.A(1f), linkBox.Y + ui.A(1f), linkBox.Width - ui.A(2f), linkBox.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
@@ -106,34 +106,34 @@ public partial class MainGame : Game
                 clickPending = false;
                 SetCaretFromPoint(mainPanel, textX, pointerPosition.X, 13f);
             }
-            act2 = linkBox.Bottom + ui.A(12f);
+            y = linkBox.Bottom + ui.A(12f);
             // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
             // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
             // 100,000.
             long step = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
             int stepButtonWidth = ui.A(40f), stepButtonHeight = ui.A(36f);
-            var minusButton = new Rectangle(px, act2, stepButtonWidth, stepButtonHeight);
-            var plusButton = new Rectangle(px + sb2 - stepButtonWidth, act2, stepButtonWidth, stepButtonHeight);
+            var minusButton = new Rectangle(left, y, stepButtonWidth, stepButtonHeight);
+            var plusButton = new Rectangle(left + contentWidth - stepButtonWidth, y, stepButtonWidth, stepButtonHeight);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
             if (ui.TextButton(minusButton, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - step); }
             if (ui.TextButton(plusButton, "+", 18f)) { draftBid += step; }
-            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, act2, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
-            act2 += stepButtonHeight + ui.A(2f);
-            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, mutedColor);
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, y, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
+            y += stepButtonHeight + ui.A(2f);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(left, y, contentWidth, ui.A(18f)), 11f, mutedColor);
         }
-        int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
-        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
-        var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
+        int buttonHeight = ui.A(38f), buttonWidth = (contentWidth - ui.A(10f)) / 2, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { CloseBoard(); return; }
+        var bidButton = new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight);
         // If the player already holds the top bid (isTopBidMine), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
-        long @get = Balance + (isTopBidMine ? topBid : 0);
-        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
+        long available = Balance + (isTopBidMine ? topBid : 0);
+        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && available >= draftBid && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
-        bool bidClicked = ui.TextButton(@for, "", 15f);
-        ui.RoundRect(@for, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, canBid ? Color.White : new Color(150, 160, 170));
+        bool bidClicked = ui.TextButton(bidButton, "", 15f);
+        ui.RoundRect(bidButton, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(bidButton, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), bidButton, 15f, canBid ? Color.White : new Color(150, 160, 170));
         if (bidClicked)
         {
             if (photoPath == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
