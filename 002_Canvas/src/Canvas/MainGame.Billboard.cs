@@ -147,29 +147,29 @@ public partial class MainGame : Game
             }
         }
     }
-    private void DrawBillboardViewer(Viewport @if)
+    private void DrawBillboardViewer(Viewport viewport)
     {
         if (!HasTickerText()) { return; }
         // A missing entry or icon clears viewedBoardId, which closes the viewer.
-        if (!cacheSlots.TryGetValue(viewedBoardId, out var @in) || @in.icon == null) { viewedBoardId = ""; return; }
-        ui.DimScreen(@if, 170);
-        int @get = @if.Width - ui.A(40f);
-        int @is = @if.Height - ui.A(140f);
+        if (!cacheSlots.TryGetValue(viewedBoardId, out var entry) || entry.icon == null) { viewedBoardId = ""; return; }
+        ui.DimScreen(viewport, 170);
+        int maxWidth = viewport.Width - ui.A(40f);
+        int maxHeight = viewport.Height - ui.A(140f);
         // Fits within the viewport minus 40 px across and 140 px down, capped at 3×. For example,
         // a 200×100 image in 1000×600 space gets scale 3, giving 600×300.
-        float on = Math.Min((float)@get / @in.icon.Width, (float)@is / @in.icon.Height);
-        on = Math.Min(on, 3f);
-        int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
-        var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
-        spriteBatch.Draw(@in.icon, sb, Color.White);
-        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
-        int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
-        bool dst = @in.path.Length > 0;
-        int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
-        int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
-        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
+        float scale = Math.Min((float)maxWidth / entry.icon.Width, (float)maxHeight / entry.icon.Height);
+        scale = Math.Min(scale, 3f);
+        int width = (int)(entry.icon.Width * scale), height = (int)(entry.icon.Height * scale);
+        var imageRect = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2 - ui.A(30f), width, height);
+        spriteBatch.Draw(entry.icon, imageRect, Color.White);
+        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", entry.key), new Rectangle(0, imageRect.Bottom + ui.A(8f), viewport.Width, ui.A(22f)), 14f, Color.White);
+        int buttonWidth = ui.A(140f), buttonHeight = ui.A(40f), buttonY = imageRect.Bottom + ui.A(36f);
+        bool hasLink = entry.path.Length > 0;
+        int rowWidth = (hasLink ? 3 : 2) * (buttonWidth + ui.A(12f)) - ui.A(12f);
+        int rowX = (viewport.Width - rowWidth) / 2;
+        if (ui.TextButton(new Rectangle(rowX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
+        if (ui.TextButton(new Rectangle(rowX + (buttonWidth + ui.A(12f)) * (hasLink ? 2 : 1), buttonY, buttonWidth, buttonHeight), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
+        if (hasLink && ui.TextButton(new Rectangle(rowX + buttonWidth + ui.A(12f), buttonY, buttonWidth, buttonHeight), Localize("링크 열기"), 15f)) { OpenUrl(entry.path); }
     }
     private void SaveScreenshotIfRequested()
     {
