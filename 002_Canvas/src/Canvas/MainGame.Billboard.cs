@@ -293,29 +293,29 @@ public partial class MainGame : Game
     private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
     private void OpenFirstBoard() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
     private void SetCurrentAd(string name) => currentAdName = name;
-    private void HandleChatCommand(string @if)
+    private void HandleChatCommand(string command)
     {
-        var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (@in.Length == 0) { return; }
+        var parts = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) { return; }
         // A rejected command hits break, leaves the switch and is dropped. Only unmatched commands
         // reach default and the server.
-        bool @is = devCommandsEnabled;
-        switch (@in[0])
+        bool isDev = devCommandsEnabled;
+        switch (parts[0])
         {
             case "/오브젝트위치":
             {
-                if (!@is || @in.Length < 2 || !uint.TryParse(@in[1], out var @or)) { break; }
-                ShowObjectPositions(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
+                if (!isDev || parts.Length < 2 || !uint.TryParse(parts[1], out var objectId)) { break; }
+                ShowObjectPositions(objectId, parts.Length >= 3 && int.TryParse(parts[2], out var variant) ? variant : -1);
                 return;
             }
             case "/오브젝트덤프":
             {
-                if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
-                LocalizeFormat(@in[1], @or, sb, act, @add);
+                if (!isDev || parts.Length < 6 || !int.TryParse(parts[2], out var x) || !int.TryParse(parts[3], out var y) || !int.TryParse(parts[4], out var w) || !int.TryParse(parts[5], out var h)) { break; }
+                LocalizeFormat(parts[1], x, y, w, h);
                 return;
             }
             case "/전광판찾기":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 ShowBoardPositions();
                 return;
             case "/조이몬창":
@@ -324,11 +324,11 @@ public partial class MainGame : Game
                 return;
             case "/name":
             case "/이름":
-                if (@in.Length <= 1) { break; }
+                if (parts.Length <= 1) { break; }
                 // While IsOnline() is true, the rename is sent to the server and the local nickname
                 // stays unchanged.
-                if (IsOnline()) { gameSession.SendChat("/이름 " + @in[1]); return; }
-                nickname = @in[1];
+                if (IsOnline()) { gameSession.SendChat("/이름 " + parts[1]); return; }
+                nickname = parts[1];
                 return;
             case "/menu":
             case "/메뉴":
@@ -354,73 +354,73 @@ public partial class MainGame : Game
                 return;
             case "/투명도":
             {
-                if (IsMobilePlatform() || @in.Length <= 1 || !int.TryParse(@in[1], out var @add2)) { break; }
-                SetWindowOpacity(Math.Clamp(@add2, 20, 100) / 100f);
+                if (IsMobilePlatform() || parts.Length <= 1 || !int.TryParse(parts[1], out var percent)) { break; }
+                SetWindowOpacity(Math.Clamp(percent, 20, 100) / 100f);
                 return;
             }
             case "/월루":
                 if (IsMobilePlatform()) { break; }
                 // The command is 3 characters long, so the rest is its argument. Null is passed
                 // when nothing follows.
-                ToggleExcel(@if.Length > 3 ? @if.Substring(3).Trim() : null);
+                ToggleExcel(command.Length > 3 ? command.Substring(3).Trim() : null);
                 return;
             case "/zoom":
             case "/줌":
             {
-                if (IsMobilePlatform() || @in.Length <= 1
-                    || !float.TryParse(@in[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var @and2)) { break; }
-                uiScaler.overrideScale = Math.Clamp(@and2, 0.5f, 4f);
+                if (IsMobilePlatform() || parts.Length <= 1
+                    || !float.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var zoom)) { break; }
+                uiScaler.overrideScale = Math.Clamp(zoom, 0.5f, 4f);
                 return;
             }
             case "/접속":
             case "/connect":
-                if (!@is) { break; }
-                Connect(@in.Length > 1 ? @in[1] : "wss://game.example:5300/ws");
+                if (!isDev) { break; }
+                Connect(parts.Length > 1 ? parts[1] : "wss://game.example:5300/ws");
                 return;
             case "/글로우":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
                     + $" · 화면 {sparkles.Count}곳"
                     + $" · walk={(map == null ? "없음" : "있음")} · 맵 {currentMapName}", null);
                 return;
             case "/로컬":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 Connect("ws://127.0.0.1:5299/ws");
                 return;
             case "/맵":
             case "/map":
-                if (!@is || @in.Length <= 1) { break; }
-                gameSession?.TravelTo(@in[1]);
+                if (!isDev || parts.Length <= 1) { break; }
+                gameSession?.TravelTo(parts[1]);
                 return;
             case "/sever":
             case "/끊기":
             {
-                if (!@is) { break; }
-                gameSession?.Sever(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
+                if (!isDev) { break; }
+                gameSession?.Sever(parts.Length > 1 && float.TryParse(parts[1], out var seconds) ? seconds : 5f);
                 return;
             }
             case "/광고시험":
-                if (!@is || @in.Length <= 1) { break; }
+                if (!isDev || parts.Length <= 1) { break; }
                 // Split dropped empty entries, so runs of spaces collapse to single spaces.
-                SetCurrentAd(string.Join(' ', @in, 1, @in.Length - 1));
+                SetCurrentAd(string.Join(' ', parts, 1, parts.Length - 1));
                 return;
             case "/전광판창":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 OpenFirstBoard();
                 return;
             case "/스샷":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 screenshotPending = true;
                 return;
             case "/warp":
             case "/워프":
             {
-                if (!@is || @in.Length <= 2 || !int.TryParse(@in[1], out var dst) || !int.TryParse(@in[2], out var fmt)) { break; }
-                walker.Place(dst, fmt);
+                if (!isDev || parts.Length <= 2 || !int.TryParse(parts[1], out var warpX) || !int.TryParse(parts[2], out var warpY)) { break; }
+                walker.Place(warpX, warpY);
                 return;
             }
             default:
-                if (IsOnline()) { gameSession.SendChat(@if); }
+                if (IsOnline()) { gameSession.SendChat(command); }
                 break;
         }
     }
