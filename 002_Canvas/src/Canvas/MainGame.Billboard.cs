@@ -290,8 +290,8 @@ public partial class MainGame : Game
         return best;
     }
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
-    private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
-    private void OpenFirstBoard() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
+    private void ShowBoardPositions() { foreach (var item in activeScene.Items()) if (item.Kind == "e" && item.FrameSet == 52U) ShowNotification($"{item.Id}: {item.GridX},{item.GridY}"); }
+    private void OpenFirstBoard() { foreach (var item in activeScene.Items()) if (item.Kind == "e" && item.FrameSet == 52U) { OpenBoard(item.Id.ToString()); return; } }
     private void SetCurrentAd(string name) => currentAdName = name;
     private void HandleChatCommand(string command)
     {
