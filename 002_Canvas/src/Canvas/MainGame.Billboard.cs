@@ -443,37 +443,37 @@ public partial class MainGame : Game
     private void ThrottleFrame()
     {
         if (IsMobilePlatform()) { return; }
-        var @if = WindowInterop.IsMinimized(Window.Handle);
-        var @in = base.IsActive || IsForegroundProcess();
-        if (@if) { SuppressDraw(); }
-        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
-        bool @is = @in && !base.IsActive && !@if && OperatingSystem.IsWindows();
-        SuspendVsync(@is);
-        // The frame interval is 90 ms when WindowHelper.D is true and the app is unfocused, 33 ms
+        var hidden = WindowInterop.IsMinimized(Window.Handle);
+        var focused = base.IsActive || IsForegroundProcess();
+        if (hidden) { SuppressDraw(); }
+        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(hidden && !focused); }
+        bool disableVsync = focused && !base.IsActive && !hidden && OperatingSystem.IsWindows();
+        SuspendVsync(disableVsync);
+        // The frame interval is 90 ms when the window is hidden and the app is unfocused, 33 ms
         // when it is otherwise unfocused, and the fps cap when focused.
-        int on = @if && !@in ? 90 : !@in ? 33 : GetFrameIntervalMs();
+        int interval = hidden && !focused ? 90 : !focused ? 33 : GetFrameIntervalMs();
         // With the vertical-sync value set to 0 and no fps cap, 7 ms keeps the loop from spinning
         // unthrottled.
-        if (@is && on <= 0) { on = 7; }
-        WaitForFrame(on);
+        if (disableVsync && interval <= 0) { interval = 7; }
+        WaitForFrame(interval);
     }
     [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_GetSwapInterval();
     [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_SetSwapInterval(int interval);
-    private void SuspendVsync(bool @if)
+    private void SuspendVsync(bool disable)
     {
         if (!graphicsManager.SynchronizeWithVerticalRetrace) { selectedIndex = null; return; }
         int? current = SDL_GL_GetSwapInterval();
         if (!current.HasValue) { return; }
-        int @in = current.Value;
-        if (@if)
+        int interval = current.Value;
+        if (disable)
         {
             // When the value is already 0 nothing is saved, so an earlier saved value survives.
-            if (@in == 0) { return; }
-            selectedIndex = @in;
+            if (interval == 0) { return; }
+            selectedIndex = interval;
             SDL_GL_SetSwapInterval(0);
             return;
         }
-        if (@in == 0)
+        if (interval == 0)
         {
             // The value is restored only if it is still 0, using the saved nonzero value or else
             // 1.
@@ -483,31 +483,31 @@ public partial class MainGame : Game
     }
     private int GetFrameIntervalMs()
     {
-        int @if = GetFeatureValue("fpsCap");
+        int cap = GetFeatureValue("fpsCap");
         // 240 or more means no cap. For example, 60 gives 16 ms, and 0 or negative values give
         // 1000 ms.
-        if (@if >= 240) { return 0; }
-        return Math.Max(1, 1000 / Math.Max(1, @if));
+        if (cap >= 240) { return 0; }
+        return Math.Max(1, 1000 / Math.Max(1, cap));
     }
-    private void WaitForFrame(int @if)
+    private void WaitForFrame(int intervalMs)
     {
         // An uncapped frame clears the deadline, so the next capped frame starts fresh.
-        if (@if <= 0) { nextFrameTick = 0; return; }
-        long @in = Stopwatch.Frequency * @if / 1000;
-        long @is = Stopwatch.GetTimestamp();
-        long on = nextFrameTick - @is;
+        if (intervalMs <= 0) { nextFrameTick = 0; return; }
+        long interval = Stopwatch.Frequency * intervalMs / 1000;
+        long now = Stopwatch.GetTimestamp();
+        long wait = nextFrameTick - now;
         // A deadline more than one interval away is ignored, for example after the interval
         // shrinks. This avoids one long sleep.
-        if (on > @in) { on = 0; }
-        if (on > 0)
+        if (wait > interval) { wait = 0; }
+        if (wait > 0)
         {
             // The millisecond count is truncated, so any remainder under 1 ms is not waited out.
-            int @or = (int)(on * 1000 / Stopwatch.Frequency);
-            if (@or > 0) { try { Thread.Sleep(@or); } catch { } @is = Stopwatch.GetTimestamp(); }
+            int sleepMs = (int)(wait * 1000 / Stopwatch.Frequency);
+            if (sleepMs > 0) { try { Thread.Sleep(sleepMs); } catch { } now = Stopwatch.GetTimestamp(); }
         }
         // The next deadline counts from the later of now and the old deadline. A late frame does
         // not trigger catch-up frames, and an early wake keeps the fixed schedule.
-        nextFrameTick = (@is > nextFrameTick ? @is : nextFrameTick) + @in;
+        nextFrameTick = (now > nextFrameTick ? now : nextFrameTick) + interval;
     }
     public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
     public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }
