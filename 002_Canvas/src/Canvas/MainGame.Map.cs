@@ -47,31 +47,31 @@ Vector2 GetResizeDirection(Rectangle w,Vector2 p){if(UiToolkit.Contains(GetCorne
 bool DrawButton(Rectangle r,string t,bool d){bool over=ui.Button(r,t,13);if(d)ui.RoundRect(new Rectangle(r.X+ui.Sc(8),r.Bottom-ui.Sc(5),r.Width-ui.Sc(16),ui.Sc(2)),UiToolkit.Cyan(200),ui.Sc(1));return over;}
 void FocusAt(int f,int x){pendingFocus=new Vector2(f+25,x+25);focusPoint=new Vector2(f,x);focusTimer=3;dragThreshold=5;}
 /// <summary>
-/// The label list is rebuilt at most once per 300 units of p. Between rebuilds the cached labels
+/// The label list is rebuilt at most once per 300 units of now. Between rebuilds the cached labels
 /// are only redrawn.
 /// </summary>
-void DrawMarkers(Rectangle r,long p,Func<Vector2,Vector2> g,Vector2 o){if(p>=nextRefreshTick){nextRefreshTick=p+300;floatingLabels.Clear();
-var fcn=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
-var fcl=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
-foreach(var s in renderer.Friends){fcn.Add(s.Name);if(s.Favorite)fcl.Add(s.Name);}
-var fca=new HashSet<string>(StringComparer.Ordinal);
-foreach(var m in flashes){string fc=m.Item1;int fx=m.Item2,fy=m.Item3;bool fr=m.Item4;if(fc.Length==0||fc==nickname)continue;
+void DrawMarkers(Rectangle area,long now,Func<Vector2,Vector2> toScreen,Vector2 playerPosition){if(now>=nextRefreshTick){nextRefreshTick=now+300;floatingLabels.Clear();
+var friends=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+var favorites=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+foreach(var friend in renderer.Friends){friends.Add(friend.Name);if(friend.Favorite)favorites.Add(friend.Name);}
+var seen=new HashSet<string>(StringComparer.Ordinal);
+foreach(var flash in flashes){string name=flash.Item1;int tileX=flash.Item2,tileY=flash.Item3;bool favorite=flash.Item4;if(name.Length==0||name==nickname)continue;
 // Only the first flash per name is kept, and the player's own nickname and empty names are
 // skipped.
-if(!fca.Add(fc))continue;
-floatingLabels.Add((TileCoordToScreen(fx,fy),fr?2:1,fc));}
-foreach(var d in avatarById.Values){if(d.Name.Length==0)continue;var q=TileToWorld(d.Motion.WorldPosition.X,d.Motion.WorldPosition.Y);
-// fca is shared with the flashes, so an avatar already labelled from a flash isn't added twice.
+if(!seen.Add(name))continue;
+floatingLabels.Add((TileCoordToScreen(tileX,tileY),favorite?2:1,name));}
+foreach(var avatar in avatarById.Values){if(avatar.Name.Length==0)continue;var position=TileToWorld(avatar.Motion.WorldPosition.X,avatar.Motion.WorldPosition.Y);
+// seen is shared with the flashes, so an avatar already labelled from a flash isn't added twice.
 // Generation 5 avatars bypass this dedupe.
-if(d.Generation==5)floatingLabels.Add((q,3,d.Name));else if(d.SourceIndex>0&&fcn.Contains(d.Name)&&fca.Add(d.Name))floatingLabels.Add((q,fcl.Contains(d.Name)?2:1,d.Name));}}
+if(avatar.Generation==5)floatingLabels.Add((position,3,avatar.Name));else if(avatar.SourceIndex>0&&friends.Contains(avatar.Name)&&seen.Add(avatar.Name))floatingLabels.Add((position,favorites.Contains(avatar.Name)?2:1,avatar.Name));}}
 // Kind 1 shows under filter 0 or 2, kind 2 under 0, 2 or 3, and kind 3 under 0 or 4. Points more
-// than 60 px outside r are culled.
-foreach(var t in floatingLabels){var q=t.Item1;int md=t.Item2;string lb=t.Item3;bool show;switch(md){case 1:show=filterMode==0||filterMode==2;break;case 2:show=filterMode==0||(filterMode>=2&&filterMode<=3);break;case 3:show=filterMode==0||filterMode==4;break;default:show=false;break;}if(!show)continue;var v=g(q);if(v.X<r.X-60||v.Y<r.Y-60||v.X>r.Right+60||v.Y>r.Bottom+60)continue;
-var c=md==3?new Color(255,140,58):md==2?new Color(255,210,74):new Color(62,200,255);this.DrawDot(v,ui.Sc(9),c);
-var f=fontSystem.GetFont(Math.Max(9,(int)(10*ui.ScaleFactor())));var ml=f.MeasureString(lb);var pl=new Vector2(v.X-ml.X/2,v.Y+ui.Sc(7));
-spriteBatch.DrawString(f,lb,pl+Vector2.One,new Color(0,0,0,220));spriteBatch.DrawString(f,lb,pl,md==3?new Color(255,230,207):md==2?new Color(255,243,214):new Color(234,247,255));}
+// than 60 px outside area are culled.
+foreach(var marker in floatingLabels){var point=marker.Item1;int kind=marker.Item2;string label=marker.Item3;bool show;switch(kind){case 1:show=filterMode==0||filterMode==2;break;case 2:show=filterMode==0||(filterMode>=2&&filterMode<=3);break;case 3:show=filterMode==0||filterMode==4;break;default:show=false;break;}if(!show)continue;var screenPoint=toScreen(point);if(screenPoint.X<area.X-60||screenPoint.Y<area.Y-60||screenPoint.X>area.Right+60||screenPoint.Y>area.Bottom+60)continue;
+var color=kind==3?new Color(255,140,58):kind==2?new Color(255,210,74):new Color(62,200,255);this.DrawDot(screenPoint,ui.Sc(9),color);
+var font=fontSystem.GetFont(Math.Max(9,(int)(10*ui.ScaleFactor())));var textSize=font.MeasureString(label);var textPosition=new Vector2(screenPoint.X-textSize.X/2,screenPoint.Y+ui.Sc(7));
+spriteBatch.DrawString(font,label,textPosition+Vector2.One,new Color(0,0,0,220));spriteBatch.DrawString(font,label,textPosition,kind==3?new Color(255,230,207):kind==2?new Color(255,243,214):new Color(234,247,255));}
 // The own marker is drawn last and unfiltered, so it always sits on top.
-var me=g(o);this.DrawDot(me,ui.Sc(11),new Color(235,40,40));}
+var playerPoint=toScreen(playerPosition);this.DrawDot(playerPoint,ui.Sc(11),new Color(235,40,40));}
 void DrawDot(Vector2 c,int d,Color g){var o=d+ui.Sc(4);ui.RoundRect(new Rectangle((int)c.X-o/2,(int)c.Y-o/2,o,o),Color.White,o/2);ui.RoundRect(new Rectangle((int)c.X-d/2,(int)c.Y-d/2,d,d),g,d/2);}
 void DrawSearchPanel(Rectangle area){ui.DrawPanel(area);int m=ui.Sc(10);
 var f=new Rectangle(area.X+m,area.Y+m,area.Width-m*2,ui.Sc(34));
