@@ -605,50 +605,50 @@ public partial class MainGame : Game
 
 	private MinimapData BuildMinimap()
 	{
-		var blg = new List<(System.Drawing.PointF, int, string)>();
-		var membersSet = new HashSet<string>(StringComparer.Ordinal);
-		var requestsSet = new HashSet<string>(StringComparer.Ordinal);
-		foreach (FriendEntry rlist in renderer.Friends)
+		var markers = new List<(System.Drawing.PointF, int, string)>();
+		var friends = new HashSet<string>(StringComparer.Ordinal);
+		var favorites = new HashSet<string>(StringComparer.Ordinal);
+		foreach (FriendEntry friend in renderer.Friends)
 		{
-			membersSet.Add(rlist.Name);
-			if (rlist.Favorite)
+			friends.Add(friend.Name);
+			if (friend.Favorite)
 			{
-				requestsSet.Add(rlist.Name);
+				favorites.Add(friend.Name);
 			}
 		}
 		var claimed = new HashSet<string>(StringComparer.Ordinal);
-		foreach (var chat in flashes)
+		foreach (var flash in flashes)
 		{
-			string usn = chat.Item1;
-			int tx = chat.Item2;
-			int ty = chat.Item3;
-			bool hi = chat.Item4;
-			if (usn.Length == 0) continue;
-			if (usn == nickname) continue;
+			string name = flash.Item1;
+			int tx = flash.Item2;
+			int ty = flash.Item3;
+			bool favorite = flash.Item4;
+			if (name.Length == 0) continue;
+			if (name == nickname) continue;
 			// The claimed set is shared with the avatar loop below, so a name already marked from
 			// flashes is not marked again from avatars.
-			if (!claimed.Add(usn)) continue;
-			Vector2 ws = TileCoordToScreen(tx, ty);
-			blg.Add((new System.Drawing.PointF(ws.X, ws.Y), hi ? 2 : 1, usn));
+			if (!claimed.Add(name)) continue;
+			Vector2 position = TileCoordToScreen(tx, ty);
+			markers.Add((new System.Drawing.PointF(position.X, position.Y), favorite ? 2 : 1, name));
 		}
-		foreach (AtlasEntryInfo cl in avatarById.Values)
+		foreach (AtlasEntryInfo avatar in avatarById.Values)
 		{
-			if (cl.Name.Length == 0) continue;
-			Vector2 ws = TileToWorld(cl.Motion.WorldPosition.X, cl.Motion.WorldPosition.Y);
+			if (avatar.Name.Length == 0) continue;
+			Vector2 position = TileToWorld(avatar.Motion.WorldPosition.X, avatar.Motion.WorldPosition.Y);
 			// Generation 5 avatars are always marked, with kind 3. They bypass the SourceIndex,
 			// friend and duplicate checks.
-			if (cl.Generation == 5)
+			if (avatar.Generation == 5)
 			{
-				blg.Add((new System.Drawing.PointF(ws.X, ws.Y), 3, cl.Name));
+				markers.Add((new System.Drawing.PointF(position.X, position.Y), 3, avatar.Name));
 				continue;
 			}
-			if (cl.SourceIndex <= 0) continue;
-			if (!membersSet.Contains(cl.Name)) continue;
-			if (!claimed.Add(cl.Name)) continue;
-			blg.Add((new System.Drawing.PointF(ws.X, ws.Y), requestsSet.Contains(cl.Name) ? 2 : 1, cl.Name));
+			if (avatar.SourceIndex <= 0) continue;
+			if (!friends.Contains(avatar.Name)) continue;
+			if (!claimed.Add(avatar.Name)) continue;
+			markers.Add((new System.Drawing.PointF(position.X, position.Y), favorites.Contains(avatar.Name) ? 2 : 1, avatar.Name));
 		}
-		Vector2 vs = TileToWorld(walker.WorldPosition.X, walker.WorldPosition.Y);
-		return new MinimapData(new System.Drawing.PointF(vs.X, vs.Y), blg);
+		Vector2 playerPosition = TileToWorld(walker.WorldPosition.X, walker.WorldPosition.Y);
+		return new MinimapData(new System.Drawing.PointF(playerPosition.X, playerPosition.Y), markers);
 	}
 
 	private PlayerProfile BuildPlayerProfile(out string shotText)
