@@ -111,59 +111,59 @@ namespace Canvas
 				return;
 			}
 			SpriteFontBase font = fontSystem.GetFont(ScaleToUi(Math.Max(12, (int)(16f * s))));
-			float num = font.MeasureString("가").Y + 3f;
-			lineHeight = num;
-			float px = 10f * s;
-			float dpx = 6f * s;
-			float num2 = 4f * s;
-			float num3 = (float)rect.Width - px * 2f - dpx - num2;
-			float num4 = (float)rect.X + px;
-			float contentTop = (float)rect.Y + px;
-			float num5 = (float)rect.Bottom - px;
-			float num6 = Math.Max(1f, num5 - contentTop);
-			// num3 is the wrap width and is compared against the value saved in
+			float rowHeight = font.MeasureString("가").Y + 3f;
+			lineHeight = rowHeight;
+			float pad = 10f * s;
+			float barWidth = 6f * s;
+			float gap = 4f * s;
+			float textWidth = (float)rect.Width - pad * 2f - barWidth - gap;
+			float left = (float)rect.X + pad;
+			float contentTop = (float)rect.Y + pad;
+			float bottom = (float)rect.Bottom - pad;
+			float viewHeight = Math.Max(1f, bottom - contentTop);
+			// textWidth is the wrap width and is compared against the value saved in
 			// lastViewportHeight. A change of more than half a pixel in it, or in line height,
 			// makes the wrapped rows and their offsets stale.
-			bool conditions = Math.Abs(num3 - lastViewportHeight) > 0.5f || Math.Abs(num - chatLineHeight) > 0.5f;
-			if (conditions)
+			bool layoutChanged = Math.Abs(textWidth - lastViewportHeight) > 0.5f || Math.Abs(rowHeight - chatLineHeight) > 0.5f;
+			if (layoutChanged)
 			{
 				ResetSelection();
 			}
 			// Re-wrapping waits while a selection exists or is being dragged, because selection
 			// offsets point into the current flat text. A width or line-height change forces it
-			// anyway, and line 120 has already cleared the selection in that case.
-			if ((!HasSelection() && !isTextDragging && messageLog.GetVersion() != lastFeedVersion) || conditions)
+			// anyway, and the check above has already cleared the selection in that case.
+			if ((!HasSelection() && !isTextDragging && messageLog.GetVersion() != lastFeedVersion) || layoutChanged)
 			{
-				int count = chatLines.Count;
-				RebuildMessageLines(font, num3);
+				int oldCount = chatLines.Count;
+				RebuildMessageLines(font, textWidth);
 				// Scroll offset counts up from the bottom. When the view is scrolled up, adding
 				// the new rows' height keeps the same lines on screen. Example: 3 new rows at 20
 				// px add 60 to both offset and target.
-				if (scrollOffset > 0f && chatLines.Count > count)
+				if (scrollOffset > 0f && chatLines.Count > oldCount)
 				{
-					float num7 = (float)(chatLines.Count - count) * num;
-					scrollOffset += num7;
-					scrollTarget += num7;
+					float added = (float)(chatLines.Count - oldCount) * rowHeight;
+					scrollOffset += added;
+					scrollTarget += added;
 				}
 				lastFeedVersion = messageLog.GetVersion();
-				lastViewportHeight = num3;
+				lastViewportHeight = textWidth;
 				RebuildChatText();
 			}
 			safeArea = rect;
-			chatContentLeft = num4;
+			chatContentLeft = left;
 			chatContentTop = contentTop;
-			chatContentBottom = num5;
-			chatLineHeight = num;
+			chatContentBottom = bottom;
+			chatLineHeight = rowHeight;
 			fontRegular = font;
-			int count2 = chatLines.Count;
-			if (count2 == 0)
+			int lineCount = chatLines.Count;
+			if (lineCount == 0)
 			{
 				return;
 			}
 			// Maximum scroll is total content height minus visible height. Example: 50 rows × 20
 			// px in a 300 px area gives 700; content shorter than the area gives 0.
-			float nlMax = Math.Max(0f, (float)count2 * num - num6);
-			scrollTarget = MathHelper.Clamp(scrollTarget, 0f, nlMax);
+			float maxScroll = Math.Max(0f, (float)lineCount * rowHeight - viewHeight);
+			scrollTarget = MathHelper.Clamp(scrollTarget, 0f, maxScroll);
 			// This closes 30% of the remaining gap each frame and snaps once it is within half a
 			// pixel, so the value settles exactly.
 			scrollOffset += (scrollTarget - scrollOffset) * 0.3f;
@@ -171,58 +171,58 @@ namespace Canvas
 			{
 				scrollOffset = scrollTarget;
 			}
-			scrollOffset = MathHelper.Clamp(scrollOffset, 0f, nlMax);
+			scrollOffset = MathHelper.Clamp(scrollOffset, 0f, maxScroll);
 			// The scissor is kept within the viewport. An empty intersection means nothing is
 			// visible, so drawing stops here.
-			Rectangle conditions2 = Rectangle.Intersect(new Rectangle(rect.X, (int)contentTop, rect.Width, (int)(num6 + 1f)), new Rectangle(0, 0, viewport.Width, viewport.Height));
-			if (conditions2.Width <= 0 || conditions2.Height <= 0)
+			Rectangle clip = Rectangle.Intersect(new Rectangle(rect.X, (int)contentTop, rect.Width, (int)(viewHeight + 1f)), new Rectangle(0, 0, viewport.Width, viewport.Height));
+			if (clip.Width <= 0 || clip.Height <= 0)
 			{
 				return;
 			}
 			// The previous scissor is saved so it can be restored after this batch.
 			Rectangle scissorRectangle = base.GraphicsDevice.ScissorRectangle;
 			spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, scissorState);
-			base.GraphicsDevice.ScissorRectangle = conditions2;
-			float num8 = num5 + scrollOffset;
+			base.GraphicsDevice.ScissorRectangle = clip;
+			float baseY = bottom + scrollOffset;
 			// Rows are laid out upward from the bottom, newest first. Rows below the bottom are
 			// skipped, and the loop stops at the first row that ends at or above the top.
-			for (int num9 = count2 - 1; num9 >= 0; num9--)
+			for (int i = lineCount - 1; i >= 0; i--)
 			{
-				float y = num8 - (float)(count2 - 1 - num9) * num;
-				float num10 = y - num;
-				if (num10 >= num5)
+				float lineBottom = baseY - (float)(lineCount - 1 - i) * rowHeight;
+				float lineTop = lineBottom - rowHeight;
+				if (lineTop >= bottom)
 				{
 					continue;
 				}
-				if (y <= contentTop)
+				if (lineBottom <= contentTop)
 				{
 					break;
 				}
-				ValueTuple<string, Color, bool, int> tuple = chatLines[num9];
-				string item = tuple.Item1;
-				Color item2 = tuple.Item2;
-				bool item3 = tuple.Item3;
+				ValueTuple<string, Color, bool, int> line = chatLines[i];
+				string text = line.Item1;
+				Color color = line.Item2;
+				bool continued = line.Item3;
 				// Continuation rows are indented by a fixed, unscaled 14 px. GetCharIndexAt
 				// subtracts the same amount, so the two must change together.
-				float drawX = num4 + (float)(item3 ? 14 : 0);
-				DrawSelection(font, num9, item, drawX, num10, num);
-				DrawOutlinedText(font, item, new Vector2(drawX, num10), item2, 1f, 0f);
+				float drawX = left + (float)(continued ? 14 : 0);
+				DrawSelection(font, i, text, drawX, lineTop, rowHeight);
+				DrawOutlinedText(font, text, new Vector2(drawX, lineTop), color, 1f, 0f);
 			}
 			spriteBatch.End();
 			base.GraphicsDevice.ScissorRectangle = scissorRectangle;
-			if (nlMax > 0f)
+			if (maxScroll > 0f)
 			{
 				spriteBatch.Begin();
-				float num11 = (float)rect.Right - px - dpx;
-				Rectangle rect2 = new Rectangle((int)num11, (int)contentTop, (int)dpx, (int)num6);
-				ui.RoundRect(rect2, new Color(0, 0, 0, 70), (int)(dpx / 2f));
+				float barX = (float)rect.Right - pad - barWidth;
+				Rectangle track = new Rectangle((int)barX, (int)contentTop, (int)barWidth, (int)viewHeight);
+				ui.RoundRect(track, new Color(0, 0, 0, 70), (int)(barWidth / 2f));
 				// Thumb length is the visible share of the track, with a minimum of two track
 				// widths. Example: 300×300/1000 = 90 px. An offset of 0 puts the thumb at the
 				// bottom.
-				float num12 = Math.Max(dpx * 2f, num6 * num6 / ((float)count2 * num));
-				float num13 = scrollOffset / nlMax;
-				float num14 = num5 - num12 - num13 * (num6 - num12);
-				ui.RoundRect(new Rectangle((int)num11, (int)num14, (int)dpx, (int)num12), UiRenderer.Premul(74, 122, 78, 200), (int)(dpx / 2f));
+				float thumbHeight = Math.Max(barWidth * 2f, viewHeight * viewHeight / ((float)lineCount * rowHeight));
+				float ratio = scrollOffset / maxScroll;
+				float thumbY = bottom - thumbHeight - ratio * (viewHeight - thumbHeight);
+				ui.RoundRect(new Rectangle((int)barX, (int)thumbY, (int)barWidth, (int)thumbHeight), UiRenderer.Premul(74, 122, 78, 200), (int)(barWidth / 2f));
 				spriteBatch.End();
 			}
 		}
