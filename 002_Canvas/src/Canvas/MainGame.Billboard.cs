@@ -509,15 +509,15 @@ public partial class MainGame : Game
         // not trigger catch-up frames, and an early wake keeps the fixed schedule.
         nextFrameTick = (now > nextFrameTick ? now : nextFrameTick) + interval;
     }
-    public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
-    public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }
-    private static void StartSession(string @if, string @in, string @is)
+    public static void StartIosSession(string userId, string environment) { StartSession(userId, environment, "ios"); }
+    public static void StartAndroidSession(string userId) { StartSession(userId, "production", "android"); }
+    private static void StartSession(string userId, string environment, string platform)
     {
         // An empty user id changes nothing and does not invoke onExit.
-        if (string.IsNullOrEmpty(@if)) { return; }
-        sessionUserId = @if;
-        ClientEnvironment = @in;
-        Platform = @is;
+        if (string.IsNullOrEmpty(userId)) { return; }
+        sessionUserId = userId;
+        ClientEnvironment = environment;
+        Platform = platform;
         onExit?.Invoke();
     }
     // 데스크톱 단말 번호 보관 위치: %APPDATA%\Joytalk3\device.txt.
