@@ -525,150 +525,150 @@ public partial class MainGame : Game
     {
         return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Garvinex", "device.txt");
     }
-    private static string ReadSecureDeviceId(TokenStoreBase @if, string @in, out bool @is)
+    private static string ReadSecureDeviceId(TokenStoreBase store, string key, out bool failed)
     {
-        @is = false;
+        failed = false;
         try
         {
-            if (@if.TryGetPassword(@in, out var @out) && !string.IsNullOrWhiteSpace(@out)) { return @out.Trim(); }
-            // Unlike a plain miss, @is tells "absent" apart from "could not read".
-            @is = @if.IsLastOperationFailed();
+            if (store.TryGetPassword(key, out var value) && !string.IsNullOrWhiteSpace(value)) { return value.Trim(); }
+            // Unlike a plain miss, failed tells "absent" apart from "could not read".
+            failed = store.IsLastOperationFailed();
             return "";
         }
-        catch { @is = true; return ""; }
+        catch { failed = true; return ""; }
     }
-    private static string MigrateDeviceFile(TokenStoreBase @if, string @in, string @is, out bool @on)
+    private static string MigrateDeviceFile(TokenStoreBase store, string key, string path, out bool unreadable)
     {
-        @on = false;
+        unreadable = false;
         try
         {
-            if (!File.Exists(@is)) { return ""; }
-            var @out = File.ReadAllText(@is).Trim();
-            if (@out.Length == 0) { @on = true; return ""; }
+            if (!File.Exists(path)) { return ""; }
+            var content = File.ReadAllText(path).Trim();
+            if (content.Length == 0) { unreadable = true; return ""; }
             // This path does not decrypt, so a dpapi file counts as unreadable and is not
             // migrated.
-            if (@out.StartsWith("dpapi:", StringComparison.Ordinal))
+            if (content.StartsWith("dpapi:", StringComparison.Ordinal))
             {
-                @on = true;
+                unreadable = true;
                 return "";
             }
             // The file is deleted only after the store accepts the id. The id is returned either
             // way.
-            if (@if.StorePassword(@in, @out)) { TryDeleteFile(@is); }
-            return @out;
+            if (store.StorePassword(key, content)) { TryDeleteFile(path); }
+            return content;
         }
-        catch { @on = true; return ""; }
+        catch { unreadable = true; return ""; }
     }
-    private static void DeleteFileIfMatches(string @if, string @in)
+    private static void DeleteFileIfMatches(string path, string value)
     {
         try
         {
             // 읽기와 삭제 사이에 다른 쓰기가 끼어들어도 읽어 둔 번호와 다르면 삭제하지 않는다.
-            if (File.Exists(@if) && File.ReadAllText(@if).Trim() == @in) { TryDeleteFile(@if); }
+            if (File.Exists(path) && File.ReadAllText(path).Trim() == value) { TryDeleteFile(path); }
         }
         catch { }
     }
-    private static void TryDeleteFile(string @if) { try { File.Delete(@if); } catch { } }
-    private static string LoadDeviceId(out bool @if)
+    private static void TryDeleteFile(string path) { try { File.Delete(path); } catch { } }
+    private static string LoadDeviceId(out bool failed)
     {
-        return LoadDeviceId(out @if, out _);
+        return LoadDeviceId(out failed, out _);
     }
-    private static string LoadDeviceId(out bool @if, out bool @in)
+    private static string LoadDeviceId(out bool failed, out bool locked)
     {
-        @if = false; @in = false;
-        var @is = Identity2.Session;
-        if (@is != null)
+        failed = false; locked = false;
+        var store = Identity2.Session;
+        if (store != null)
         {
-            var @out = ReadSecureDeviceId(@is, "device", out var on);
-            if (@out.Length > 0)
+            var id = ReadSecureDeviceId(store, "device", out var storeFailed);
+            if (id.Length > 0)
             {
                 // A leftover file is deleted only if it holds the same id. A differing file is
                 // left in place.
-                DeleteFileIfMatches(GetDeviceFilePath(), @out); return @out;
+                DeleteFileIfMatches(GetDeviceFilePath(), id); return id;
             }
             // If the store reports a failure, both flags are set and nothing is created.
             // GetOrCreateDeviceId then runs as a guest instead of overwriting the stored id.
-            if (on) { @if = true; @in = true; return ""; }
-            @out = MigrateDeviceFile(@is, "device", GetDeviceFilePath(), out var fmt);
-            @if = fmt;
-            return @out;
+            if (storeFailed) { failed = true; locked = true; return ""; }
+            id = MigrateDeviceFile(store, "device", GetDeviceFilePath(), out var fileFailed);
+            failed = fileFailed;
+            return id;
         }
         try
         {
-            var @out = GetDeviceFilePath();
-            if (!File.Exists(@out)) { return ""; }
-            var kc = File.ReadAllText(@out).Trim();
-            if (kc.StartsWith("dpapi:"))
+            var path = GetDeviceFilePath();
+            if (!File.Exists(path)) { return ""; }
+            var content = File.ReadAllText(path).Trim();
+            if (content.StartsWith("dpapi:"))
             {
-                if (!OperatingSystem.IsWindows()) { @if = true; return ""; }
+                if (!OperatingSystem.IsWindows()) { failed = true; return ""; }
                 try
                 {
                     // The text after the 6-character "dpapi:" prefix is Base64. CurrentUser scope
                     // means only the same Windows user can decrypt it.
-                    var @for = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(kc.Substring(6)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                    return Encoding.UTF8.GetString(@for).Trim();
+                    var plain = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(content.Substring(6)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                    return Encoding.UTF8.GetString(plain).Trim();
                 }
-                catch { @if = true; return ""; }
+                catch { failed = true; return ""; }
             }
             // A plain-text id is re-saved through SaveDeviceId, moving it to the store or to
             // encrypted form.
-            if (kc.Length > 0) { SaveDeviceId(kc); }
-            if (kc.Length == 0) { @if = true; return ""; }
-            return kc;
+            if (content.Length > 0) { SaveDeviceId(content); }
+            if (content.Length == 0) { failed = true; return ""; }
+            return content;
         }
-        catch { @if = true; return ""; }
+        catch { failed = true; return ""; }
     }
-    private static void SaveDeviceId(string @if)
+    private static void SaveDeviceId(string id)
     {
-        var @in = Identity2.Session;
-        if (@in != null)
+        var store = Identity2.Session;
+        if (store != null)
         {
             // When the store accepts the id, the file copy is removed and the file path is
             // skipped.
-            try { if (@in.StorePassword("device", @if)) { TryDeleteFile(GetDeviceFilePath()); return; } } catch { }
+            try { if (store.StorePassword("device", id)) { TryDeleteFile(GetDeviceFilePath()); return; } } catch { }
         }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(GetDeviceFilePath()));
             if (OperatingSystem.IsWindows())
             {
-                var b = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(@if), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var b = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(id), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 File.WriteAllText(GetDeviceFilePath(), "dpapi:" + Convert.ToBase64String(b));
             }
-            else { File.WriteAllText(GetDeviceFilePath(), @if); }
+            else { File.WriteAllText(GetDeviceFilePath(), id); }
         }
         catch { }
     }
     private static string GetOrCreateDeviceId()
     {
-        string @if = System.Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
+        string overrideId = System.Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
         // "off" in any case disables the id. Any other non-blank value is used without being
         // saved.
-        if (string.Equals(@if, "off", StringComparison.OrdinalIgnoreCase)) { return ""; }
-        if (!string.IsNullOrWhiteSpace(@if)) { return @if.Trim(); }
-        var @in = LoadDeviceId(out var @is, out var on);
-        if (@in.Length > 0) { return @in; }
-        if (on)
+        if (string.Equals(overrideId, "off", StringComparison.OrdinalIgnoreCase)) { return ""; }
+        if (!string.IsNullOrWhiteSpace(overrideId)) { return overrideId.Trim(); }
+        var id = LoadDeviceId(out var failed, out var locked);
+        if (id.Length > 0) { return id; }
+        if (locked)
         {
             Console.WriteLine("[auth] 보안 보관소를 읽을 수 없습니다 — 이번 실행은 임시 게스트(토큰 보존).");
             return "";
         }
         // An unreadable file is set aside before a new id replaces it.
-        if (@is) { BackupUnreadableDeviceFile(); }
-        var @out = Guid.NewGuid().ToString("N");
-        SaveDeviceId(@out);
-        return @out;
+        if (failed) { BackupUnreadableDeviceFile(); }
+        var newId = Guid.NewGuid().ToString("N");
+        SaveDeviceId(newId);
+        return newId;
     }
     private static void BackupUnreadableDeviceFile()
     {
         try
         {
-            var @if = GetDeviceFilePath();
-            if (!File.Exists(@if)) { return; }
-            var @in = Path.Combine(Path.GetDirectoryName(@if), "device.old.txt");
+            var path = GetDeviceFilePath();
+            if (!File.Exists(path)) { return; }
+            var backupPath = Path.Combine(Path.GetDirectoryName(path), "device.old.txt");
             // Only the first backup is kept. Later unreadable files are deleted.
-            if (File.Exists(@in)) { File.Delete(@if); return; }
-            File.Move(@if, @in);
+            if (File.Exists(backupPath)) { File.Delete(path); return; }
+            File.Move(path, backupPath);
             Console.WriteLine("[auth] device.txt 를 읽을 수 없어 device.old.txt 로 보관하고 새로 만듭니다.");
         }
         catch { /* 보관 실패가 연결을 막아서는 안 됨 */ }
