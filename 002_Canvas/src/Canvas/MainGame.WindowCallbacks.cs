@@ -11,57 +11,57 @@ using Views;
 namespace Canvas;
 public partial class MainGame : Game
 {
-    internal void ApplyToggleSetting(string @in, bool @do)
+    internal void ApplyToggleSetting(string key, bool enabled)
     {
-        switch (@in)
+        switch (key)
         {
             case "music":
                 // An unchanged value returns early so music is not restarted.
-                if (bgmEnabled == @do) return;
-                bgmEnabled = @do; SyncVoicePlayback();
+                if (bgmEnabled == enabled) return;
+                bgmEnabled = enabled; SyncVoicePlayback();
                 // The pending track is taken and cleared before PlayMusic, so it is handed over
                 // only once.
                 string track = pendingMusic; pendingMusic = ""; PlayMusic(track);
                 SaveSettings();
                 return;
             case "sfx":
-                sfxEnabled = @do; SaveSettings();
+                sfxEnabled = enabled; SaveSettings();
                 return;
             case "notify":
-                notificationsEnabled = @do; SaveSettings();
+                notificationsEnabled = enabled; SaveSettings();
                 // The server option is the inverse of the local flag.
                 gameSession?.SetOption("notifyOff", !notificationsEnabled);
                 return;
             case "pushAd":
                 // The opt-in routines run only when the requested state differs. The pending note
                 // is cleared either way.
-                if (@do != adNotifyEnabled) ToggleAdsOptIn();
+                if (enabled != adNotifyEnabled) ToggleAdsOptIn();
                 pendingPushNote = ""; return;
             case "pushNight":
-                if (@do != nightNotifyEnabled) RequestNightOptIn();
+                if (enabled != nightNotifyEnabled) RequestNightOptIn();
                 pendingPushNote = ""; return;
-            case "broadcastMusic": broadcastMusicEnabled = @do; SyncVoicePlayback(); break;
-            case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
-            case "micOff": micTransmitOff = @do; break;
+            case "broadcastMusic": broadcastMusicEnabled = enabled; SyncVoicePlayback(); break;
+            case "otherMagicSfx": otherMagicSfxEnabled = enabled; break;
+            case "micOff": micTransmitOff = enabled; break;
             case "voiceHidden":
-                voiceButtonHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
-            case "photoHidden": photoButtonHidden = @do; break;
-            case "mirror": mirrored = @do; break;
+                voiceButtonHidden = enabled; if (enabled && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
+            case "photoHidden": photoButtonHidden = enabled; break;
+            case "mirror": mirrored = enabled; break;
             case "classicUi":
-                classicUi = @do;
+                classicUi = enabled;
                 // Toggling this key in either direction leaves Classic mode for Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
-            case "photoFrame": photoFrameMode = @do; break;
-            case "hideTitleBar": titleBarHidden = @do; break;
+            case "photoFrame": photoFrameMode = enabled; break;
+            case "hideTitleBar": titleBarHidden = enabled; break;
             case "autoTranslate":
-                autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;
-            case "screenFx": screenFxEnabled = @do; break;
+                autoTranslate = enabled; gameSession?.SetAutoTranslate(autoTranslate); break;
+            case "screenFx": screenFxEnabled = enabled; break;
             case "displayAuto":
                 // A displayScale of 0 means automatic. Turning auto off snaps the system scale to
                 // quarter steps within 0.75..2.5, so 1.37 becomes 1.25.
-                displayScale = @do ? 0 : Math.Clamp(MathF.Round(systemDisplayScale * 4) / 4, 0.75f, 2.5f); break;
-            case "rememberPanelPos": SetPanelMode(@do); return;
+                displayScale = enabled ? 0 : Math.Clamp(MathF.Round(systemDisplayScale * 4) / 4, 0.75f, 2.5f); break;
+            case "rememberPanelPos": SetPanelMode(enabled); return;
             default: return; // 등록 키만 다룸
         }
         // Only cases that break reach here. Cases that return skip the clamp and the delayed save;
@@ -70,45 +70,45 @@ public partial class MainGame : Game
         MarkSettingsDirty(0.350f);
     }
 
-    internal void ApplySliderSetting(string @in, float @do)
+    internal void ApplySliderSetting(string key, float value)
     {
-        switch (@in)
+        switch (key)
         {
             case "uiScale":
-                uiScale = Math.Clamp(@do, 0.80f, 1.30f); break;
+                uiScale = Math.Clamp(value, 0.80f, 1.30f); break;
             case "displayScale":
                 // Ignored while the scale is automatic (0). Otherwise the value is snapped to
                 // quarter steps, so 1.6 becomes 1.5.
-                if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(@do * 4) / 4, 0.75f, 2.5f); break;
-            case "bgmVol":  bgmVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "sfxVol":  sfxVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "chatOpacity": chatLogOpacity = Math.Clamp(@do, 0.35f, 1f); break;
+                if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(value * 4) / 4, 0.75f, 2.5f); break;
+            case "bgmVol":  bgmVolume = Math.Clamp(value, 0f, 1f); break;
+            case "sfxVol":  sfxVolume = Math.Clamp(value, 0f, 1f); break;
+            case "chatOpacity": chatLogOpacity = Math.Clamp(value, 0.35f, 1f); break;
             default:        return; // 등록 키만
         }
         ApplyUiSettings();
         MarkSettingsDirty(0.350f);
     }
 
-    internal void ApplyTextSetting(string @in, string @do)
+    internal void ApplyTextSetting(string key, string value)
     {
         // Unknown prefixes do nothing.
         foreach (ChatConfig skill in skills)
         {
-            if (skill.prefix == @in)
+            if (skill.prefix == key)
             {
-                SubmitSkill(skill, @do);
+                SubmitSkill(skill, value);
                 return;
             }
         }
     }
 
-    internal void TriggerSetting(string @in)
+    internal void TriggerSetting(string key)
     {
         foreach (ChatConfig skill in skills)
         {
             // The first matching prefix wins. Skills with showTimestamps set are never triggered
             // from here.
-            if (skill.prefix == @in && !skill.showTimestamps) { UseSkill(skill); return; }
+            if (skill.prefix == key && !skill.showTimestamps) { UseSkill(skill); return; }
         }
     }
 
