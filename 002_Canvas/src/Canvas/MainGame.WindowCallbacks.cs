@@ -670,64 +670,64 @@ public partial class MainGame : Game
         if (renderer.Canvas != null) ClassicWindowHost.UpdateWindow<RecolorPopup>("recolor", renderer.Render);
     }
 
-    internal void TryJoinGroup(long @in)
+    internal void TryJoinGroup(long itemId)
     {
         if (!isRunning) return;
-        Item item = FindResident(@in);
+        Item item = FindResident(itemId);
         // Only costume items that are not already contained or tracked as material can be applied.
-        if (item == null || !IsCostumeItem(item) || ContainsItem(@in) || IsMaterialTracked(@in)) return;
+        if (item == null || !IsCostumeItem(item) || ContainsItem(itemId) || IsMaterialTracked(itemId)) return;
         ApplySnapshot(item);
     }
 
-    internal void SetRecolorRgb(long @in, int @do, byte @up, byte @down, byte @left, int @right = 100, int @saturation = 100)
+    internal void SetRecolorRgb(long itemId, int slot, byte red, byte green, byte blue, int saturation = 100, int value = 100)
     {
         // The session tick must match, so requests aimed at an earlier recolor session are
         // dropped. The slot must also be one of recolorSlotIds.
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
         int savedTone;
         // A slot whose tone is 0 gets its saved tone back from cardCache before the colour is
         // applied.
-        if (recolorModel.GetSlot(@do) == 0 && cardCache.TryGetValue(@do, out savedTone)) recolorModel.SetSlot(@do, savedTone);
-        recolorModel.SetColor(@do, @up, @down, @left);
-        recolorModel.SetOffsets(@do, @right, @saturation);
+        if (recolorModel.GetSlot(slot) == 0 && cardCache.TryGetValue(slot, out savedTone)) recolorModel.SetSlot(slot, savedTone);
+        recolorModel.SetColor(slot, red, green, blue);
+        recolorModel.SetOffsets(slot, saturation, value);
     }
 
-    internal void ClearRecolor(long @in, int @do)
+    internal void ClearRecolor(long itemId, int slot)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetSlot(@do, 0);
-        recolorModel.ClearSlot(@do);
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
+        recolorModel.SetSlot(slot, 0);
+        recolorModel.ClearSlot(slot);
         // Zeroing lastMoveTick stops any blink in progress.
         lastMoveTick = 0L;
     }
 
-    internal void SetRecolorSlot(long @in, int @do, int @left, bool @up, byte @down, byte @right, byte @saturation, int @border = 100, int @right2 = 100)
+    internal void SetRecolorSlot(long itemId, int slot, int tone, bool tinted, byte red, byte green, byte blue, int saturation = 100, int value = 100)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetSlot(@do, @left);
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
+        recolorModel.SetSlot(slot, tone);
         // Colour and adjustment are kept only for a non-zero tone with the flag set. Any other
         // combination resets the slot's colour.
-        if (@left != 0 & @up)
+        if (tone != 0 & tinted)
         {
-            recolorModel.SetColor(@do, @down, @right, @saturation);
-            recolorModel.SetOffsets(@do, @border, @right2);
+            recolorModel.SetColor(slot, red, green, blue);
+            recolorModel.SetOffsets(slot, saturation, value);
         }
         else
         {
-            recolorModel.ClearSlot(@do);
+            recolorModel.ClearSlot(slot);
         }
     }
 
-    internal void SetRecolorIndex(long @in, int @do)
+    internal void SetRecolorIndex(long itemId, int slot)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in) return;
-        CycleVariant(@do);
+        if (!isRunning || recolorModel == null || lastTick != itemId) return;
+        CycleVariant(slot);
     }
 
-    internal void SetRecolorHold(long @in, int @do)
+    internal void SetRecolorHold(long itemId, int index)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || recolorSlotIds.Count == 0) return;
-        moveCount = Math.Clamp(@do, 0, recolorSlotIds.Count - 1);
+        if (!isRunning || recolorModel == null || lastTick != itemId || recolorSlotIds.Count == 0) return;
+        moveCount = Math.Clamp(index, 0, recolorSlotIds.Count - 1);
         // Starts a 1.5 s highlight blink on the chosen slot.
         lastMoveTick = Environment.TickCount64 + 1500;
     }
