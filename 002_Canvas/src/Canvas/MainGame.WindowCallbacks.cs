@@ -594,22 +594,22 @@ public partial class MainGame : Game
     /// <summary>
     /// Every match action requires the detail panel to be open for the selected player.
     /// </summary>
-    private bool IsPendingMatch(int @in) => detailOpen && @in == selectedId;
+    private bool IsPendingMatch(int playerId) => detailOpen && playerId == selectedId;
     internal void ClearPendingMatch() => detailOpen = false;
 
-    internal void AcceptMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.FollowPlayer(selectedId); detailOpen = false; }
-    internal void ReplyMatch(int @in) { if (!IsPendingMatch(@in)) return; SelectSession(selectedId, playerName2, true); detailOpen = false; }
-    internal void DeclineMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.BlockPlayer(selectedId); detailOpen = false; }
-    internal void IgnoreMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.ReportPlayer(selectedId); detailOpen = false; }
-    internal void CopyMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenMemo(selectedId, playerName2); }
+    internal void AcceptMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.FollowPlayer(selectedId); detailOpen = false; }
+    internal void ReplyMatch(int playerId) { if (!IsPendingMatch(playerId)) return; SelectSession(selectedId, playerName2, true); detailOpen = false; }
+    internal void DeclineMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.BlockPlayer(selectedId); detailOpen = false; }
+    internal void IgnoreMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.ReportPlayer(selectedId); detailOpen = false; }
+    internal void CopyMatch(int playerId) { if (!IsPendingMatch(playerId)) return; OpenMemo(selectedId, playerName2); }
     /// <summary>
     /// Pinning hides the detail instead of closing it.
     /// </summary>
-    internal void SetMatchPinned(int @in, bool @do) { if (!IsPendingMatch(@in)) return; gameSession?.SetPlayerPinned(selectedId, @do); detailHidden = @do; }
-    internal void ShareMatch(int @in) { if (!IsPendingMatch(@in)) return; ResetSelection(selectedId); }
-    internal void RemoveMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.RequestProfile(selectedId); detailOpen = false; }
-    internal void ReportMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenReport(selectedId, playerName2); }
-    internal void CopyName(int @in) { if (!IsPendingMatch(@in)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
+    internal void SetMatchPinned(int playerId, bool blocked) { if (!IsPendingMatch(playerId)) return; gameSession?.SetPlayerPinned(selectedId, blocked); detailHidden = blocked; }
+    internal void ShareMatch(int playerId) { if (!IsPendingMatch(playerId)) return; ResetSelection(selectedId); }
+    internal void RemoveMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.RequestProfile(selectedId); detailOpen = false; }
+    internal void ReportMatch(int playerId) { if (!IsPendingMatch(playerId)) return; OpenReport(selectedId, playerName2); }
+    internal void CopyName(int playerId) { if (!IsPendingMatch(playerId)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
 
     private static int CompareRecolorItems(Item left, Item right) => left.Slot.CompareTo(right.Slot);
     private RecolorSnapshot BuildRecolorList()
