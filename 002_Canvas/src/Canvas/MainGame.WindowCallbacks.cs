@@ -153,16 +153,16 @@ public partial class MainGame : Game
     /// The key is both serialized records joined by "||". The snapshot holds copies of both
     /// families.
     /// </summary>
-    private FamilySnapshot BuildMarriageKey(out string @in) { FamilySnapshot snapshot = new FamilySnapshot(CopyChatLine(originFamily), CopyChatLine(currentFamily)); @in = SerializeChatRecord(snapshot.GetOriginal()) + "||" + SerializeChatRecord(snapshot.GetCurrent()); return snapshot; }
+    private FamilySnapshot BuildMarriageKey(out string key) { FamilySnapshot snapshot = new FamilySnapshot(CopyChatLine(originFamily), CopyChatLine(currentFamily)); key = SerializeChatRecord(snapshot.GetOriginal()) + "||" + SerializeChatRecord(snapshot.GetCurrent()); return snapshot; }
 
     internal void ReloadProfile() => CloseFamilyPanel();
-    internal void ProposeMarriage(string @in)
+    internal void ProposeMarriage(string name)
     {
         // Input is trimmed, so whitespace-only counts as empty.
-        @in = @in.Trim();
+        name = name.Trim();
         if (currentFamily != null) { ShowNotification(Localize("이미 결혼한 상태예요."), null); return; }
-        if (@in.Length == 0) { ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null); return; }
-        gameSession?.Propose(@in); gameSession?.RefreshFamily();
+        if (name.Length == 0) { ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null); return; }
+        gameSession?.Propose(name); gameSession?.RefreshFamily();
     }
     internal void DivorceSpouse()
     {
@@ -180,20 +180,20 @@ public partial class MainGame : Game
         if (originFamily == null) { ShowNotification(Localize("소속된 원가족이 없어요."), null); return; }
         gameSession?.LeaveOriginFamily(); gameSession?.RefreshFamily();
     }
-    internal void AddChild(string @in)
+    internal void AddChild(string name)
     {
-        @in = @in.Trim();
-        if (@in.Length == 0) { ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null); return; }
-        gameSession?.AddChild(@in);
+        name = name.Trim();
+        if (name.Length == 0) { ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.AddChild(name);
     }
-    internal void RemoveChild(string @in)
+    internal void RemoveChild(string name)
     {
-        @in = @in.Trim();
-        if (@in.Length == 0) { ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null); return; }
-        gameSession?.RemoveChild(@in);
+        name = name.Trim();
+        if (name.Length == 0) { ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.RemoveChild(name);
     }
     internal void ResetFamily() { gameSession?.ResetFamily(); gameSession?.RefreshFamily(); }
-    internal void SetFamilyFlag(bool @in) => gameSession?.SetFamilyFlag(@in);
+    internal void SetFamilyFlag(bool enabled) => gameSession?.SetFamilyFlag(enabled);
 
     internal void RefreshVoiceChat() { if (friendsOpen) CloseBannedWordPanel(); }
 
