@@ -278,25 +278,25 @@ public partial class MainGame : Game
         lastRefreshTime = elapsedTime;
         gameSession?.RequestProfile(0L); gameSession?.RequestLiveState();
     }
-    internal void SetAudioMute(bool @in) => gameSession?.SetAudioMute(@in);
-    internal void PlaceCraftedItem(long @in, int @do)
+    internal void SetAudioMute(bool muted) => gameSession?.SetAudioMute(muted);
+    internal void PlaceCraftedItem(long id, int slot)
     {
         // A slot that is out of range or occupied is replaced by the first free slot. A negative
         // result means the bag is full.
-        if (@do < 0 || @do >= bagCapacity || bagItems.ContainsKey(@do)) @do = FindFreeBagSlot();
-        if (@do < 0) { lastMessage = Localize("조이몬 가방이 가득 찼어요."); toastStart = elapsedTime; return; }
-        gameSession?.PlaceItem(@in, @do);
+        if (slot < 0 || slot >= bagCapacity || bagItems.ContainsKey(slot)) slot = FindFreeBagSlot();
+        if (slot < 0) { lastMessage = Localize("조이몬 가방이 가득 찼어요."); toastStart = elapsedTime; return; }
+        gameSession?.PlaceItem(id, slot);
     }
-    internal void UseItemAt(int @in, int @do = -1) => gameSession?.UseItem(@in, @do);
-    internal void DropItem(int @in, int @do) => gameSession?.DropItem(@in, @do);
-    internal void AcceptTrade(int @in) => gameSession?.AcceptTrade(@in);
-    internal void DeclineTrade(int @in) => gameSession?.DeclineTrade(@in);
-    internal void CancelTrade(int @in) => gameSession?.CancelTrade(@in);
+    internal void UseItemAt(int id, int target = -1) => gameSession?.UseItem(id, target);
+    internal void DropItem(int id, int count) => gameSession?.DropItem(id, count);
+    internal void AcceptTrade(int id) => gameSession?.AcceptTrade(id);
+    internal void DeclineTrade(int id) => gameSession?.DeclineTrade(id);
+    internal void CancelTrade(int id) => gameSession?.CancelTrade(id);
 
-    internal void SetChatOption(string @in, bool @do) => SetFeatureEnabled(@in, @do);
-    internal void SetChatLimit(string @in, int @do) => SetFeatureValue(@in, @do);
+    internal void SetChatOption(string key, bool enabled) => SetFeatureEnabled(key, enabled);
+    internal void SetChatLimit(string key, int value) => SetFeatureValue(key, value);
     internal void ReloadSaved() => StopTextInput();
-    internal void ApplyPanelChange(string @in) => SetLanguage(@in);
+    internal void ApplyPanelChange(string code) => SetLanguage(code);
     internal void ClearNotice() => isPanelOpen3 = false;
     internal void ClearLinkPrompt() => logoutRequested = false;
     internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
