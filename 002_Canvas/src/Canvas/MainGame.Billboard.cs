@@ -14,34 +14,34 @@ namespace Canvas;
 public partial class MainGame : Game
 {
     private long topBid;
-    private void DrawBillboardPanel(Viewport @if)
+    private void DrawBillboardPanel(Viewport viewport)
     {
         if (!HasBillboardText()) { return; }
-        var act = Math.Min(ui.A(360f), @if.Width - ui.A(16f));
-        var @add = Math.Min(ui.A(560f), @if.Height - ui.A(24f));
-        var and = GetPanelOffset("billboard", act, @add, @if, 12);
-        var or = new Rectangle((@if.Width - act) / 2 + (int)and.X, (@if.Height - @add) / 2 + (int)and.Y, act, @add);
-        billboardPanelRect = or;
-        ui.DrawDefaultPanel(or);
-        var sb = new Rectangle(or.X, or.Y, act, ui.A(40f));
-        TryDragPanel("billboard", 99, sb);
-        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(or.X, or.Y + ui.A(10f), act, ui.A(26f)), 18f, UiRenderer.TextLight);
-        int px = or.X + ui.A(16f), sb2 = act - ui.A(32f);
+        var panelWidth = Math.Min(ui.A(360f), viewport.Width - ui.A(16f));
+        var panelHeight = Math.Min(ui.A(560f), viewport.Height - ui.A(24f));
+        var offset = GetPanelOffset("billboard", panelWidth, panelHeight, viewport, 12);
+        var panel = new Rectangle((viewport.Width - panelWidth) / 2 + (int)offset.X, (viewport.Height - panelHeight) / 2 + (int)offset.Y, panelWidth, panelHeight);
+        billboardPanelRect = panel;
+        ui.DrawDefaultPanel(panel);
+        var titleBar = new Rectangle(panel.X, panel.Y, panelWidth, ui.A(40f));
+        TryDragPanel("billboard", 99, titleBar);
+        ui.DrawTextCentered(Localize("전광판 광고"), new Rectangle(panel.X, panel.Y + ui.A(10f), panelWidth, ui.A(26f)), 18f, UiRenderer.TextLight);
+        int left = panel.X + ui.A(16f), contentWidth = panelWidth - ui.A(32f);
         var mutedColor = new Color(170, 182, 198);
-        int act2 = or.Y + ui.A(44f);
+        int y = panel.Y + ui.A(44f);
         if (!boardStateLoaded)
         {
-            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(px, act2 + ui.A(30f), sb2, ui.A(20f)), 13f, mutedColor);
+            ui.DrawTextCentered(IsOnline() ? Localize("불러오는 중…") : Localize("연결 중…"), new Rectangle(left, y + ui.A(30f), contentWidth, ui.A(20f)), 13f, mutedColor);
         }
         else
         {
-            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(px, act2), 12.5f, Color.White);
-            act2 += ui.A(20f);
+            ui.DrawText(currentAdName.Length > 0 ? LocalizeFormat("지금 광고: {0} (~{1})", currentAdName, FormatUnixTime(adUntilUnix)) : Localize("지금 광고 없음"), new Vector2(left, y), 12.5f, Color.White);
+            y += ui.A(20f);
             long remaining = Math.Max(0, auctionEndUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             // The seconds left are clamped to 0, so a past deadline reads 0분 0초. For example,
             // 90,061 s gives 1일 1시간 1분, and 3,599 s gives 59분 59초.
             string remainingText = remaining >= 86400 ? LocalizeFormat("{0}일 {1}시간 {2}분", remaining / 86400, remaining % 86400 / 3600, remaining % 3600 / 60) : remaining >= 3600 ? LocalizeFormat("{0}시간 {1}분", remaining / 3600, remaining % 3600 / 60) : LocalizeFormat("{0}분 {1}초", remaining / 60, remaining % 60);
-            var deadlineBox = new Rectangle(px, act2, sb2, ui.A(44f));
+            var deadlineBox = new Rectangle(left, y, contentWidth, ui.A(44f));
             ui.RoundRect(deadlineBox, new Color(24, 44, 66), ui.A(8f));
             if (auctionEndUnix <= 0)
             {
@@ -53,23 +53,23 @@ public partial class MainGame : Game
                 ui.DrawTextCentered(LocalizeFormat("입찰 마감 {0}", FormatUnixTime(auctionEndUnix)), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(3f), deadlineBox.Width, ui.A(20f)), 14f, Color.White);
                 ui.DrawTextCentered(LocalizeFormat("남은 시간 {0}", remainingText), new Rectangle(deadlineBox.X, deadlineBox.Y + ui.A(22f), deadlineBox.Width, ui.A(18f)), 12.5f, remaining < 3600 ? new Color(255, 150, 140) : new Color(120, 205, 255));
             }
-            act2 = deadlineBox.Bottom + ui.A(4f);
+            y = deadlineBox.Bottom + ui.A(4f);
             if (bidGoesLiveNow)
             {
-                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(px, act2), 11f, new Color(120, 205, 255));
+                ui.DrawText(Localize("비어 있는 전광판 — 입찰하면 바로 떠서 24시간 걸려요"), new Vector2(left, y), 11f, new Color(120, 205, 255));
             }
             else
             {
-                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(px, act2), 11f, mutedColor);
+                ui.DrawText(Localize("지금 광고가 내려가면 최고가가 이어서 24시간 떠요"), new Vector2(left, y), 11f, mutedColor);
             }
-            act2 += ui.A(18f);
+            y += ui.A(18f);
             string topBidText = topBid <= 0 ? Localize("아직 입찰 없음") : isTopBidMine ? LocalizeFormat("최고가 {0:#,0} BN (나)", topBid) : LocalizeFormat("최고가 {0:#,0} BN ({1})", topBid, topBidderName);
-            ui.DrawText(topBidText, new Vector2(px, act2), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
-            act2 += ui.A(26f);
-            int photoWidth = sb2;
+            ui.DrawText(topBidText, new Vector2(left, y), 13f, isTopBidMine ? new Color(120, 205, 255) : new Color(255, 214, 90));
+            y += ui.A(26f);
+            int photoWidth = contentWidth;
             // The height is width × 73 / 132. For example, 328 gives 181.
             int photoHeight = photoWidth * 73 / 132;
-            var photoBox = new Rectangle(px, act2, photoWidth, photoHeight);
+            var photoBox = new Rectangle(left, y, photoWidth, photoHeight);
             bool photoHovered = UiRenderer.Contains(photoBox, pointerPosition);
             ui.RoundRect(photoBox, photoHovered ? new Color(40, 52, 70) : new Color(20, 26, 36), ui.A(8f));
             if (backdrop != null)
@@ -93,8 +93,8 @@ public partial class MainGame : Game
                 EndBoardSession();
                 AttachBackdropPhoto();
             }
-            act2 = photoBox.Bottom + ui.A(10f);
-            var linkBox = new Rectangle(px, act2, sb2, ui.A(32f));
+            y = photoBox.Bottom + ui.A(10f);
+            var linkBox = new Rectangle(left, y, contentWidth, ui.A(32f));
             bool linkHovered = UiRenderer.Contains(linkBox, pointerPosition);
             ui.RoundRect(linkBox, isPanelOpen ? UiRenderer.Cyan(110) : linkHovered ? UiRenderer.Cyan(72) : UiRenderer.Steel(70), ui.A(7f));
             ui.RoundRect(new Rectangle(linkBox.X + ui.A(1f), linkBox.Y + ui.A(1f), linkBox.Width - ui.A(2f), linkBox.Height - ui.A(2f)), new Color(12, 16, 26, 235), ui.A(6f));
@@ -106,34 +106,34 @@ public partial class MainGame : Game
                 clickPending = false;
                 SetCaretFromPoint(mainPanel, textX, pointerPosition.X, 13f);
             }
-            act2 = linkBox.Bottom + ui.A(12f);
+            y = linkBox.Bottom + ui.A(12f);
             // The step is a tenth of the minimum bid, rounded up to a multiple of 100,000 and
             // never below 100,000. For example, 2,350,000 gives 300,000, and 500,000 gives
             // 100,000.
             long step = Math.Max(100000L, (minBid / 10L + 99999L) / 100000L * 100000L);
             int stepButtonWidth = ui.A(40f), stepButtonHeight = ui.A(36f);
-            var minusButton = new Rectangle(px, act2, stepButtonWidth, stepButtonHeight);
-            var plusButton = new Rectangle(px + sb2 - stepButtonWidth, act2, stepButtonWidth, stepButtonHeight);
+            var minusButton = new Rectangle(left, y, stepButtonWidth, stepButtonHeight);
+            var plusButton = new Rectangle(left + contentWidth - stepButtonWidth, y, stepButtonWidth, stepButtonHeight);
             // Minus never drops below the minimum bid. Plus has no upper bound here.
             if (ui.TextButton(minusButton, "−", 18f)) { draftBid = Math.Max(minBid, draftBid - step); }
             if (ui.TextButton(plusButton, "+", 18f)) { draftBid += step; }
-            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, act2, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
-            act2 += stepButtonHeight + ui.A(2f);
-            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(px, act2, sb2, ui.A(18f)), 11f, mutedColor);
+            ui.DrawTextCentered(LocalizeFormat("{0:#,0} BN", draftBid), new Rectangle(minusButton.Right, y, plusButton.X - minusButton.Right, stepButtonHeight), 16f, Balance + (isTopBidMine ? topBid : 0) < draftBid ? new Color(255, 150, 140) : Color.White);
+            y += stepButtonHeight + ui.A(2f);
+            ui.DrawTextCentered(LocalizeFormat("최소 {0:#,0} BN · 보유 {1:#,0} BN", minBid, Balance), new Rectangle(left, y, contentWidth, ui.A(18f)), 11f, mutedColor);
         }
-        int @and2 = ui.A(38f), dst = (sb2 - ui.A(10f)) / 2, fmt = or.Bottom - @and2 - ui.A(12f);
-        if (ui.TextButton(new Rectangle(px, fmt, dst, @and2), Localize("닫기"), 15f)) { CloseBoard(); return; }
-        var @for = new Rectangle(px + dst + ui.A(10f), fmt, dst, @and2);
+        int buttonHeight = ui.A(38f), buttonWidth = (contentWidth - ui.A(10f)) / 2, buttonY = panel.Bottom - buttonHeight - ui.A(12f);
+        if (ui.TextButton(new Rectangle(left, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { CloseBoard(); return; }
+        var bidButton = new Rectangle(left + buttonWidth + ui.A(10f), buttonY, buttonWidth, buttonHeight);
         // If the player already holds the top bid (isTopBidMine), that amount counts toward what they can
         // spend. For example, a balance of 1,000,000 while holding 500,000 allows bids up to
         // 1,500,000.
-        long @get = Balance + (isTopBidMine ? topBid : 0);
-        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && @get >= draftBid && IsOnline();
+        long available = Balance + (isTopBidMine ? topBid : 0);
+        bool canBid = boardStateLoaded && !bidSubmitting && photoPath != null && draftBid >= minBid && available >= draftBid && IsOnline();
         // The button's label is empty. The fill and label drawn next show the enabled or sending
         // state instead.
-        bool bidClicked = ui.TextButton(@for, "", 15f);
-        ui.RoundRect(@for, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(@for, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
-        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), @for, 15f, canBid ? Color.White : new Color(150, 160, 170));
+        bool bidClicked = ui.TextButton(bidButton, "", 15f);
+        ui.RoundRect(bidButton, !canBid ? new Color(60, 80, 96) : UiRenderer.Contains(bidButton, pointerPosition) ? new Color(70, 170, 235) : new Color(40, 140, 215), ui.A(8f));
+        ui.DrawTextCentered(bidSubmitting ? Localize("보내는 중…") : Localize("입찰하기"), bidButton, 15f, canBid ? Color.White : new Color(150, 160, 170));
         if (bidClicked)
         {
             if (photoPath == null) { ShowNotification(Localize("광고할 사진을 먼저 첨부해 주세요"), null); }
@@ -147,29 +147,29 @@ public partial class MainGame : Game
             }
         }
     }
-    private void DrawBillboardViewer(Viewport @if)
+    private void DrawBillboardViewer(Viewport viewport)
     {
         if (!HasTickerText()) { return; }
         // A missing entry or icon clears viewedBoardId, which closes the viewer.
-        if (!cacheSlots.TryGetValue(viewedBoardId, out var @in) || @in.icon == null) { viewedBoardId = ""; return; }
-        ui.DimScreen(@if, 170);
-        int @get = @if.Width - ui.A(40f);
-        int @is = @if.Height - ui.A(140f);
+        if (!cacheSlots.TryGetValue(viewedBoardId, out var entry) || entry.icon == null) { viewedBoardId = ""; return; }
+        ui.DimScreen(viewport, 170);
+        int maxWidth = viewport.Width - ui.A(40f);
+        int maxHeight = viewport.Height - ui.A(140f);
         // Fits within the viewport minus 40 px across and 140 px down, capped at 3×. For example,
         // a 200×100 image in 1000×600 space gets scale 3, giving 600×300.
-        float on = Math.Min((float)@get / @in.icon.Width, (float)@is / @in.icon.Height);
-        on = Math.Min(on, 3f);
-        int @or = (int)(@in.icon.Width * on), px = (int)(@in.icon.Height * on);
-        var sb = new Rectangle((@if.Width - @or) / 2, (@if.Height - px) / 2 - ui.A(30f), @or, px);
-        spriteBatch.Draw(@in.icon, sb, Color.White);
-        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", @in.key), new Rectangle(0, sb.Bottom + ui.A(8f), @if.Width, ui.A(22f)), 14f, Color.White);
-        int act = ui.A(140f), @add = ui.A(40f), @and = sb.Bottom + ui.A(36f);
-        bool dst = @in.path.Length > 0;
-        int fmt = (dst ? 3 : 2) * (act + ui.A(12f)) - ui.A(12f);
-        int @for = (@if.Width - fmt) / 2;
-        if (ui.TextButton(new Rectangle(@for, @and, act, @add), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
-        if (ui.TextButton(new Rectangle(@for + (act + ui.A(12f)) * (dst ? 2 : 1), @and, act, @add), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
-        if (dst && ui.TextButton(new Rectangle(@for + act + ui.A(12f), @and, act, @add), Localize("링크 열기"), 15f)) { OpenUrl(@in.path); }
+        float scale = Math.Min((float)maxWidth / entry.icon.Width, (float)maxHeight / entry.icon.Height);
+        scale = Math.Min(scale, 3f);
+        int width = (int)(entry.icon.Width * scale), height = (int)(entry.icon.Height * scale);
+        var imageRect = new Rectangle((viewport.Width - width) / 2, (viewport.Height - height) / 2 - ui.A(30f), width, height);
+        spriteBatch.Draw(entry.icon, imageRect, Color.White);
+        ui.DrawTextCentered(LocalizeFormat("{0} 님의 광고", entry.key), new Rectangle(0, imageRect.Bottom + ui.A(8f), viewport.Width, ui.A(22f)), 14f, Color.White);
+        int buttonWidth = ui.A(140f), buttonHeight = ui.A(40f), buttonY = imageRect.Bottom + ui.A(36f);
+        bool hasLink = entry.path.Length > 0;
+        int rowWidth = (hasLink ? 3 : 2) * (buttonWidth + ui.A(12f)) - ui.A(12f);
+        int rowX = (viewport.Width - rowWidth) / 2;
+        if (ui.TextButton(new Rectangle(rowX, buttonY, buttonWidth, buttonHeight), Localize("닫기"), 15f)) { viewedBoardId = ""; return; }
+        if (ui.TextButton(new Rectangle(rowX + (buttonWidth + ui.A(12f)) * (hasLink ? 2 : 1), buttonY, buttonWidth, buttonHeight), Localize("입찰하기"), 15f)) { OpenBoard(viewedBoardId); viewedBoardId = ""; return; }
+        if (hasLink && ui.TextButton(new Rectangle(rowX + buttonWidth + ui.A(12f), buttonY, buttonWidth, buttonHeight), Localize("링크 열기"), 15f)) { OpenUrl(entry.path); }
     }
     private void SaveScreenshotIfRequested()
     {
@@ -178,144 +178,144 @@ public partial class MainGame : Game
         screenshotPending = false;
         try
         {
-            var ikt = base.GraphicsDevice.PresentationParameters;
-            int @if = ikt.BackBufferWidth, @in = ikt.BackBufferHeight;
-            var @is = new Color[@if * @in];
-            base.GraphicsDevice.GetBackBufferData(@is);
-            using var on = new Texture2D(base.GraphicsDevice, @if, @in);
-            on.SetData(@is);
+            var parameters = base.GraphicsDevice.PresentationParameters;
+            int width = parameters.BackBufferWidth, height = parameters.BackBufferHeight;
+            var pixels = new Color[width * height];
+            base.GraphicsDevice.GetBackBufferData(pixels);
+            using var texture = new Texture2D(base.GraphicsDevice, width, height);
+            texture.SetData(pixels);
             // Names have one-second resolution, so two shots in the same second overwrite each
             // other.
-            var @or = Path.Combine(AppContext.BaseDirectory, $"shot-{DateTime.Now:HHmmss}.png");
-            using (var px = File.Create(@or))
+            var path = Path.Combine(AppContext.BaseDirectory, $"shot-{DateTime.Now:HHmmss}.png");
+            using (var stream = File.Create(path))
             {
-                on.SaveAsPng(px, @if, @in);
-                Console.WriteLine("[shot] " + @or);
-                foreach (var (sb, fmt) in cacheSlots)
+                texture.SaveAsPng(stream, width, height);
+                Console.WriteLine("[shot] " + path);
+                foreach (var (key, entry) in cacheSlots)
                 {
-                    var act = fmt.background;
-                    if (act == null || act.IsDisposed) { continue; }
+                    var adTexture = entry.background;
+                    if (adTexture == null || adTexture.IsDisposed) { continue; }
                     // ':' is not allowed in Windows file names.
-                    using var add = File.Create(Path.Combine(AppContext.BaseDirectory, "shot-ad-" + sb.Replace(':', '_') + ".png"));
-                    act.SaveAsPng(add, act.Width, act.Height);
+                    using var adStream = File.Create(Path.Combine(AppContext.BaseDirectory, "shot-ad-" + key.Replace(':', '_') + ".png"));
+                    adTexture.SaveAsPng(adStream, adTexture.Width, adTexture.Height);
                 }
             }
         }
-        catch (Exception iks) { Console.WriteLine("[shot] 실패 " + iks.Message); }
+        catch (Exception ex) { Console.WriteLine("[shot] 실패 " + ex.Message); }
     }
-    private Rectangle FindLargestDarkRegion(uint @if, uint @in, out int @is, out int on)
+    private Rectangle FindLargestDarkRegion(uint objectId, uint subId, out int width, out int height)
     {
-        @is = on = 0;
-        var @or = board.GetHeightBatches(@if, @in, -1);
-        if (@or == null || @or.Count == 0) { return Rectangle.Empty; }
-        int px = int.MaxValue, sb = int.MaxValue, act = int.MinValue, @add = int.MinValue;
-        foreach (var iku in @or)
+        width = height = 0;
+        var pieces = board.GetHeightBatches(objectId, subId, -1);
+        if (pieces == null || pieces.Count == 0) { return Rectangle.Empty; }
+        int minX = int.MaxValue, minY = int.MaxValue, maxX = int.MinValue, maxY = int.MinValue;
+        foreach (var piece in pieces)
         {
-            if (iku.IsMirrored) { continue; }
-            px = Math.Min(px, iku.OriginX);
-            sb = Math.Min(sb, iku.OriginY);
-            act = Math.Max(act, iku.OriginX + iku.ScaledWidth);
-            @add = Math.Max(@add, iku.OriginY + iku.ScaledHeight);
+            if (piece.IsMirrored) { continue; }
+            minX = Math.Min(minX, piece.OriginX);
+            minY = Math.Min(minY, piece.OriginY);
+            maxX = Math.Max(maxX, piece.OriginX + piece.ScaledWidth);
+            maxY = Math.Max(maxY, piece.OriginY + piece.ScaledHeight);
         }
-        if (px >= act || sb >= @add) { return Rectangle.Empty; }
-        @is = act - px;
-        on = @add - sb;
+        if (minX >= maxX || minY >= maxY) { return Rectangle.Empty; }
+        width = maxX - minX;
+        height = maxY - minY;
         // Both out sizes are already set when this rejects a box wider or taller than 2048.
-        if (@is > 2048 || on > 2048) { return Rectangle.Empty; }
-        var @and = new byte[@is * on];
-        foreach (var ikv in @or)
+        if (width > 2048 || height > 2048) { return Rectangle.Empty; }
+        var mask = new byte[width * height];
+        foreach (var piece in pieces)
         {
-            if (ikv.IsMirrored || ikv.SourceRectangle.Width <= 0 || ikv.SourceRectangle.Height <= 0) { continue; }
-            var ikw = new Color[ikv.SourceRectangle.Width * ikv.SourceRectangle.Height];
-            try { ikv.Texture.GetData(0, ikv.SourceRectangle, ikw, 0, ikw.Length); }
+            if (piece.IsMirrored || piece.SourceRectangle.Width <= 0 || piece.SourceRectangle.Height <= 0) { continue; }
+            var pixels = new Color[piece.SourceRectangle.Width * piece.SourceRectangle.Height];
+            try { piece.Texture.GetData(0, piece.SourceRectangle, pixels, 0, pixels.Length); }
             catch { continue; }
             // Nearest-neighbour sampling by inverse scale. The scale is floored at 0.01, so the
             // step is never more than 100 source pixels.
-            float ikx = 1f / Math.Max(0.01f, ikv.Scale);
-            for (int iky = 0; iky < ikv.ScaledHeight; iky++)
-                for (int ikz = 0; ikz < ikv.ScaledWidth; ikz++)
+            float inverseScale = 1f / Math.Max(0.01f, piece.Scale);
+            for (int row = 0; row < piece.ScaledHeight; row++)
+                for (int col = 0; col < piece.ScaledWidth; col++)
                 {
                     // Truncation can land one past the last source pixel, so the index is clamped
                     // to the edge.
-                    int ila = Math.Min(ikv.SourceRectangle.Width - 1, (int)(ikz * ikx));
-                    int ilb = Math.Min(ikv.SourceRectangle.Height - 1, (int)(iky * ikx));
-                    var ilc = ikw[ilb * ikv.SourceRectangle.Width + ila];
-                    if (ilc.A < 200) { continue; }
-                    int ild = ikv.OriginX - px + ikz, ile = ikv.OriginY - sb + iky;
+                    int srcX = Math.Min(piece.SourceRectangle.Width - 1, (int)(col * inverseScale));
+                    int srcY = Math.Min(piece.SourceRectangle.Height - 1, (int)(row * inverseScale));
+                    var color = pixels[srcY * piece.SourceRectangle.Width + srcX];
+                    if (color.A < 200) { continue; }
+                    int maskX = piece.OriginX - minX + col, maskY = piece.OriginY - minY + row;
                     // The unsigned cast rejects negative and too-large offsets in one compare.
-                    if ((uint)ild >= (uint)@is || (uint)ile >= (uint)on) { continue; }
+                    if ((uint)maskX >= (uint)width || (uint)maskY >= (uint)height) { continue; }
                     // Mask values: 0 means transparent or uncovered, 1 means opaque and dark
                     // (R+G+B below 48), and 2 means opaque but not dark. Only 1 counts toward the
                     // rectangle.
-                    @and[ile * @is + ild] = (byte)(ilc.R + ilc.G + ilc.B < 48 ? 1 : 2);
+                    mask[maskY * width + maskX] = (byte)(color.R + color.G + color.B < 48 ? 1 : 2);
                 }
         }
-        var dst = new int[@is];
-        int fmt = 0;
-        var @for = Rectangle.Empty;
-        var @get = new Stack<int>();
-        for (int ilf = 0; ilf < on; ilf++)
+        var heights = new int[width];
+        int bestArea = 0;
+        var best = Rectangle.Empty;
+        var stack = new Stack<int>();
+        for (int row = 0; row < height; row++)
         {
             // Each column keeps a count of consecutive dark cells ending at this row. Any non-dark
             // cell resets it to 0, so every row becomes a histogram.
-            for (int ilg = 0; ilg < @is; ilg++) { dst[ilg] = @and[ilf * @is + ilg] == 1 ? dst[ilg] + 1 : 0; }
-            @get.Clear();
-            for (int ilh = 0; ilh <= @is; ilh++)
+            for (int col = 0; col < width; col++) { heights[col] = mask[row * width + col] == 1 ? heights[col] + 1 : 0; }
+            stack.Clear();
+            for (int col = 0; col <= width; col++)
             {
-                // The extra pass at ilh == width uses height 0, so every bar left on the stack
+                // The extra pass at col == width uses height 0, so every bar left on the stack
                 // gets popped and measured.
-                int ili = ilh == @is ? 0 : dst[ilh];
-                while (@get.Count > 0 && dst[@get.Peek()] >= ili)
+                int current = col == width ? 0 : heights[col];
+                while (stack.Count > 0 && heights[stack.Peek()] >= current)
                 {
                     // Popping closes every bar at least as tall as the current height. Its left
-                    // edge is one past the new stack top, and its right edge is just before ilh.
+                    // edge is one past the new stack top, and its right edge is just before col.
                     // For heights [2,3,1], reaching index 2 pops 3 (width 1, area 3) and then 2
                     // (width 2, area 4).
-                    int ilj = @get.Pop(), ilk = dst[ilj], ill = @get.Count == 0 ? 0 : @get.Peek() + 1;
-                    int ilm = ilh - ill, iln = ilm * ilk;
+                    int top = stack.Pop(), barHeight = heights[top], start = stack.Count == 0 ? 0 : stack.Peek() + 1;
+                    int barWidth = col - start, area = barWidth * barHeight;
                     // Strict > keeps the first rectangle found when areas tie. Zero-height bars
                     // are skipped.
-                    if (iln > fmt && ilk > 0)
+                    if (area > bestArea && barHeight > 0)
                     {
-                        fmt = iln;
-                        // The top row is ilf - ilk + 1, because the bar counts upward from the
-                        // current row. Adding px and sb maps mask coordinates back to the batch
+                        bestArea = area;
+                        // The top row is row - barHeight + 1, because the bar counts upward from the
+                        // current row. Adding minX and minY maps mask coordinates back to the batch
                         // coordinate space.
-                        @for = new Rectangle(ill + px, ilf - ilk + 1 + sb, ilm, ilk);
+                        best = new Rectangle(start + minX, row - barHeight + 1 + minY, barWidth, barHeight);
                     }
                 }
-                @get.Push(ilh);
+                stack.Push(col);
             }
         }
-        return @for;
+        return best;
     }
     private void ShowObjectPositions(uint frameSet, int variant) { foreach (var item in activeScene.Items()) if (item.FrameSet == frameSet && (variant < 0 || item.Variant == variant)) ShowNotification($"{item.FrameSet}/{item.Variant}: {item.GridX},{item.GridY}"); }
-    private void ShowBoardPositions() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) ShowNotification($"{@is.Id}: {@is.GridX},{@is.GridY}"); }
-    private void OpenFirstBoard() { foreach (var @is in activeScene.Items()) if (@is.Kind == "e" && @is.FrameSet == 52U) { OpenBoard(@is.Id.ToString()); return; } }
+    private void ShowBoardPositions() { foreach (var item in activeScene.Items()) if (item.Kind == "e" && item.FrameSet == 52U) ShowNotification($"{item.Id}: {item.GridX},{item.GridY}"); }
+    private void OpenFirstBoard() { foreach (var item in activeScene.Items()) if (item.Kind == "e" && item.FrameSet == 52U) { OpenBoard(item.Id.ToString()); return; } }
     private void SetCurrentAd(string name) => currentAdName = name;
-    private void HandleChatCommand(string @if)
+    private void HandleChatCommand(string command)
     {
-        var @in = @if.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (@in.Length == 0) { return; }
+        var parts = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) { return; }
         // A rejected command hits break, leaves the switch and is dropped. Only unmatched commands
         // reach default and the server.
-        bool @is = devCommandsEnabled;
-        switch (@in[0])
+        bool isDev = devCommandsEnabled;
+        switch (parts[0])
         {
             case "/오브젝트위치":
             {
-                if (!@is || @in.Length < 2 || !uint.TryParse(@in[1], out var @or)) { break; }
-                ShowObjectPositions(@or, @in.Length >= 3 && int.TryParse(@in[2], out var px) ? px : -1);
+                if (!isDev || parts.Length < 2 || !uint.TryParse(parts[1], out var objectId)) { break; }
+                ShowObjectPositions(objectId, parts.Length >= 3 && int.TryParse(parts[2], out var variant) ? variant : -1);
                 return;
             }
             case "/오브젝트덤프":
             {
-                if (!@is || @in.Length < 6 || !int.TryParse(@in[2], out var @or) || !int.TryParse(@in[3], out var sb) || !int.TryParse(@in[4], out var act) || !int.TryParse(@in[5], out var @add)) { break; }
-                LocalizeFormat(@in[1], @or, sb, act, @add);
+                if (!isDev || parts.Length < 6 || !int.TryParse(parts[2], out var x) || !int.TryParse(parts[3], out var y) || !int.TryParse(parts[4], out var w) || !int.TryParse(parts[5], out var h)) { break; }
+                LocalizeFormat(parts[1], x, y, w, h);
                 return;
             }
             case "/전광판찾기":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 ShowBoardPositions();
                 return;
             case "/조이몬창":
@@ -324,11 +324,11 @@ public partial class MainGame : Game
                 return;
             case "/name":
             case "/이름":
-                if (@in.Length <= 1) { break; }
+                if (parts.Length <= 1) { break; }
                 // While IsOnline() is true, the rename is sent to the server and the local nickname
                 // stays unchanged.
-                if (IsOnline()) { gameSession.SendChat("/이름 " + @in[1]); return; }
-                nickname = @in[1];
+                if (IsOnline()) { gameSession.SendChat("/이름 " + parts[1]); return; }
+                nickname = parts[1];
                 return;
             case "/menu":
             case "/메뉴":
@@ -354,73 +354,73 @@ public partial class MainGame : Game
                 return;
             case "/투명도":
             {
-                if (IsMobilePlatform() || @in.Length <= 1 || !int.TryParse(@in[1], out var @add2)) { break; }
-                SetWindowOpacity(Math.Clamp(@add2, 20, 100) / 100f);
+                if (IsMobilePlatform() || parts.Length <= 1 || !int.TryParse(parts[1], out var percent)) { break; }
+                SetWindowOpacity(Math.Clamp(percent, 20, 100) / 100f);
                 return;
             }
             case "/월루":
                 if (IsMobilePlatform()) { break; }
                 // The command is 3 characters long, so the rest is its argument. Null is passed
                 // when nothing follows.
-                ToggleExcel(@if.Length > 3 ? @if.Substring(3).Trim() : null);
+                ToggleExcel(command.Length > 3 ? command.Substring(3).Trim() : null);
                 return;
             case "/zoom":
             case "/줌":
             {
-                if (IsMobilePlatform() || @in.Length <= 1
-                    || !float.TryParse(@in[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var @and2)) { break; }
-                uiScaler.overrideScale = Math.Clamp(@and2, 0.5f, 4f);
+                if (IsMobilePlatform() || parts.Length <= 1
+                    || !float.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var zoom)) { break; }
+                uiScaler.overrideScale = Math.Clamp(zoom, 0.5f, 4f);
                 return;
             }
             case "/접속":
             case "/connect":
-                if (!@is) { break; }
-                Connect(@in.Length > 1 ? @in[1] : "wss://game.example:5300/ws");
+                if (!isDev) { break; }
+                Connect(parts.Length > 1 ? parts[1] : "wss://game.example:5300/ws");
                 return;
             case "/글로우":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 ShowNotification($"[glow] 서버목록 {occupiedIds.Count}개"
                     + $" · 화면 {sparkles.Count}곳"
                     + $" · walk={(map == null ? "없음" : "있음")} · 맵 {currentMapName}", null);
                 return;
             case "/로컬":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 Connect("ws://127.0.0.1:5299/ws");
                 return;
             case "/맵":
             case "/map":
-                if (!@is || @in.Length <= 1) { break; }
-                gameSession?.TravelTo(@in[1]);
+                if (!isDev || parts.Length <= 1) { break; }
+                gameSession?.TravelTo(parts[1]);
                 return;
             case "/sever":
             case "/끊기":
             {
-                if (!@is) { break; }
-                gameSession?.Sever(@in.Length > 1 && float.TryParse(@in[1], out var @up) ? @up : 5f);
+                if (!isDev) { break; }
+                gameSession?.Sever(parts.Length > 1 && float.TryParse(parts[1], out var seconds) ? seconds : 5f);
                 return;
             }
             case "/광고시험":
-                if (!@is || @in.Length <= 1) { break; }
+                if (!isDev || parts.Length <= 1) { break; }
                 // Split dropped empty entries, so runs of spaces collapse to single spaces.
-                SetCurrentAd(string.Join(' ', @in, 1, @in.Length - 1));
+                SetCurrentAd(string.Join(' ', parts, 1, parts.Length - 1));
                 return;
             case "/전광판창":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 OpenFirstBoard();
                 return;
             case "/스샷":
-                if (!@is) { break; }
+                if (!isDev) { break; }
                 screenshotPending = true;
                 return;
             case "/warp":
             case "/워프":
             {
-                if (!@is || @in.Length <= 2 || !int.TryParse(@in[1], out var dst) || !int.TryParse(@in[2], out var fmt)) { break; }
-                walker.Place(dst, fmt);
+                if (!isDev || parts.Length <= 2 || !int.TryParse(parts[1], out var warpX) || !int.TryParse(parts[2], out var warpY)) { break; }
+                walker.Place(warpX, warpY);
                 return;
             }
             default:
-                if (IsOnline()) { gameSession.SendChat(@if); }
+                if (IsOnline()) { gameSession.SendChat(command); }
                 break;
         }
     }
@@ -443,37 +443,37 @@ public partial class MainGame : Game
     private void ThrottleFrame()
     {
         if (IsMobilePlatform()) { return; }
-        var @if = WindowInterop.IsMinimized(Window.Handle);
-        var @in = base.IsActive || IsForegroundProcess();
-        if (@if) { SuppressDraw(); }
-        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(@if && !@in); }
-        bool @is = @in && !base.IsActive && !@if && OperatingSystem.IsWindows();
-        SuspendVsync(@is);
-        // The frame interval is 90 ms when WindowHelper.D is true and the app is unfocused, 33 ms
+        var hidden = WindowInterop.IsMinimized(Window.Handle);
+        var focused = base.IsActive || IsForegroundProcess();
+        if (hidden) { SuppressDraw(); }
+        if (timerResolutionRaised && OperatingSystem.IsWindows()) { ProcessTuning.SetHighPriority(hidden && !focused); }
+        bool disableVsync = focused && !base.IsActive && !hidden && OperatingSystem.IsWindows();
+        SuspendVsync(disableVsync);
+        // The frame interval is 90 ms when the window is hidden and the app is unfocused, 33 ms
         // when it is otherwise unfocused, and the fps cap when focused.
-        int on = @if && !@in ? 90 : !@in ? 33 : GetFrameIntervalMs();
+        int interval = hidden && !focused ? 90 : !focused ? 33 : GetFrameIntervalMs();
         // With the vertical-sync value set to 0 and no fps cap, 7 ms keeps the loop from spinning
         // unthrottled.
-        if (@is && on <= 0) { on = 7; }
-        WaitForFrame(on);
+        if (disableVsync && interval <= 0) { interval = 7; }
+        WaitForFrame(interval);
     }
     [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_GetSwapInterval();
     [System.Runtime.InteropServices.DllImport("SDL2")] private static extern int SDL_GL_SetSwapInterval(int interval);
-    private void SuspendVsync(bool @if)
+    private void SuspendVsync(bool disable)
     {
         if (!graphicsManager.SynchronizeWithVerticalRetrace) { selectedIndex = null; return; }
         int? current = SDL_GL_GetSwapInterval();
         if (!current.HasValue) { return; }
-        int @in = current.Value;
-        if (@if)
+        int interval = current.Value;
+        if (disable)
         {
             // When the value is already 0 nothing is saved, so an earlier saved value survives.
-            if (@in == 0) { return; }
-            selectedIndex = @in;
+            if (interval == 0) { return; }
+            selectedIndex = interval;
             SDL_GL_SetSwapInterval(0);
             return;
         }
-        if (@in == 0)
+        if (interval == 0)
         {
             // The value is restored only if it is still 0, using the saved nonzero value or else
             // 1.
@@ -483,41 +483,41 @@ public partial class MainGame : Game
     }
     private int GetFrameIntervalMs()
     {
-        int @if = GetFeatureValue("fpsCap");
+        int cap = GetFeatureValue("fpsCap");
         // 240 or more means no cap. For example, 60 gives 16 ms, and 0 or negative values give
         // 1000 ms.
-        if (@if >= 240) { return 0; }
-        return Math.Max(1, 1000 / Math.Max(1, @if));
+        if (cap >= 240) { return 0; }
+        return Math.Max(1, 1000 / Math.Max(1, cap));
     }
-    private void WaitForFrame(int @if)
+    private void WaitForFrame(int intervalMs)
     {
         // An uncapped frame clears the deadline, so the next capped frame starts fresh.
-        if (@if <= 0) { nextFrameTick = 0; return; }
-        long @in = Stopwatch.Frequency * @if / 1000;
-        long @is = Stopwatch.GetTimestamp();
-        long on = nextFrameTick - @is;
+        if (intervalMs <= 0) { nextFrameTick = 0; return; }
+        long interval = Stopwatch.Frequency * intervalMs / 1000;
+        long now = Stopwatch.GetTimestamp();
+        long wait = nextFrameTick - now;
         // A deadline more than one interval away is ignored, for example after the interval
         // shrinks. This avoids one long sleep.
-        if (on > @in) { on = 0; }
-        if (on > 0)
+        if (wait > interval) { wait = 0; }
+        if (wait > 0)
         {
             // The millisecond count is truncated, so any remainder under 1 ms is not waited out.
-            int @or = (int)(on * 1000 / Stopwatch.Frequency);
-            if (@or > 0) { try { Thread.Sleep(@or); } catch { } @is = Stopwatch.GetTimestamp(); }
+            int sleepMs = (int)(wait * 1000 / Stopwatch.Frequency);
+            if (sleepMs > 0) { try { Thread.Sleep(sleepMs); } catch { } now = Stopwatch.GetTimestamp(); }
         }
         // The next deadline counts from the later of now and the old deadline. A late frame does
         // not trigger catch-up frames, and an early wake keeps the fixed schedule.
-        nextFrameTick = (@is > nextFrameTick ? @is : nextFrameTick) + @in;
+        nextFrameTick = (now > nextFrameTick ? now : nextFrameTick) + interval;
     }
-    public static void StartIosSession(string @if, string @in) { StartSession(@if, @in, "ios"); }
-    public static void StartAndroidSession(string @if) { StartSession(@if, "production", "android"); }
-    private static void StartSession(string @if, string @in, string @is)
+    public static void StartIosSession(string userId, string environment) { StartSession(userId, environment, "ios"); }
+    public static void StartAndroidSession(string userId) { StartSession(userId, "production", "android"); }
+    private static void StartSession(string userId, string environment, string platform)
     {
         // An empty user id changes nothing and does not invoke onExit.
-        if (string.IsNullOrEmpty(@if)) { return; }
-        sessionUserId = @if;
-        ClientEnvironment = @in;
-        Platform = @is;
+        if (string.IsNullOrEmpty(userId)) { return; }
+        sessionUserId = userId;
+        ClientEnvironment = environment;
+        Platform = platform;
         onExit?.Invoke();
     }
     // 데스크톱 단말 번호 보관 위치: %APPDATA%\Joytalk3\device.txt.
@@ -525,150 +525,150 @@ public partial class MainGame : Game
     {
         return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Garvinex", "device.txt");
     }
-    private static string ReadSecureDeviceId(TokenStoreBase @if, string @in, out bool @is)
+    private static string ReadSecureDeviceId(TokenStoreBase store, string key, out bool failed)
     {
-        @is = false;
+        failed = false;
         try
         {
-            if (@if.TryGetPassword(@in, out var @out) && !string.IsNullOrWhiteSpace(@out)) { return @out.Trim(); }
-            // Unlike a plain miss, @is tells "absent" apart from "could not read".
-            @is = @if.IsLastOperationFailed();
+            if (store.TryGetPassword(key, out var value) && !string.IsNullOrWhiteSpace(value)) { return value.Trim(); }
+            // Unlike a plain miss, failed tells "absent" apart from "could not read".
+            failed = store.IsLastOperationFailed();
             return "";
         }
-        catch { @is = true; return ""; }
+        catch { failed = true; return ""; }
     }
-    private static string MigrateDeviceFile(TokenStoreBase @if, string @in, string @is, out bool @on)
+    private static string MigrateDeviceFile(TokenStoreBase store, string key, string path, out bool unreadable)
     {
-        @on = false;
+        unreadable = false;
         try
         {
-            if (!File.Exists(@is)) { return ""; }
-            var @out = File.ReadAllText(@is).Trim();
-            if (@out.Length == 0) { @on = true; return ""; }
+            if (!File.Exists(path)) { return ""; }
+            var content = File.ReadAllText(path).Trim();
+            if (content.Length == 0) { unreadable = true; return ""; }
             // This path does not decrypt, so a dpapi file counts as unreadable and is not
             // migrated.
-            if (@out.StartsWith("dpapi:", StringComparison.Ordinal))
+            if (content.StartsWith("dpapi:", StringComparison.Ordinal))
             {
-                @on = true;
+                unreadable = true;
                 return "";
             }
             // The file is deleted only after the store accepts the id. The id is returned either
             // way.
-            if (@if.StorePassword(@in, @out)) { TryDeleteFile(@is); }
-            return @out;
+            if (store.StorePassword(key, content)) { TryDeleteFile(path); }
+            return content;
         }
-        catch { @on = true; return ""; }
+        catch { unreadable = true; return ""; }
     }
-    private static void DeleteFileIfMatches(string @if, string @in)
+    private static void DeleteFileIfMatches(string path, string value)
     {
         try
         {
             // 읽기와 삭제 사이에 다른 쓰기가 끼어들어도 읽어 둔 번호와 다르면 삭제하지 않는다.
-            if (File.Exists(@if) && File.ReadAllText(@if).Trim() == @in) { TryDeleteFile(@if); }
+            if (File.Exists(path) && File.ReadAllText(path).Trim() == value) { TryDeleteFile(path); }
         }
         catch { }
     }
-    private static void TryDeleteFile(string @if) { try { File.Delete(@if); } catch { } }
-    private static string LoadDeviceId(out bool @if)
+    private static void TryDeleteFile(string path) { try { File.Delete(path); } catch { } }
+    private static string LoadDeviceId(out bool failed)
     {
-        return LoadDeviceId(out @if, out _);
+        return LoadDeviceId(out failed, out _);
     }
-    private static string LoadDeviceId(out bool @if, out bool @in)
+    private static string LoadDeviceId(out bool failed, out bool locked)
     {
-        @if = false; @in = false;
-        var @is = Identity2.Session;
-        if (@is != null)
+        failed = false; locked = false;
+        var store = Identity2.Session;
+        if (store != null)
         {
-            var @out = ReadSecureDeviceId(@is, "device", out var on);
-            if (@out.Length > 0)
+            var id = ReadSecureDeviceId(store, "device", out var storeFailed);
+            if (id.Length > 0)
             {
                 // A leftover file is deleted only if it holds the same id. A differing file is
                 // left in place.
-                DeleteFileIfMatches(GetDeviceFilePath(), @out); return @out;
+                DeleteFileIfMatches(GetDeviceFilePath(), id); return id;
             }
             // If the store reports a failure, both flags are set and nothing is created.
             // GetOrCreateDeviceId then runs as a guest instead of overwriting the stored id.
-            if (on) { @if = true; @in = true; return ""; }
-            @out = MigrateDeviceFile(@is, "device", GetDeviceFilePath(), out var fmt);
-            @if = fmt;
-            return @out;
+            if (storeFailed) { failed = true; locked = true; return ""; }
+            id = MigrateDeviceFile(store, "device", GetDeviceFilePath(), out var fileFailed);
+            failed = fileFailed;
+            return id;
         }
         try
         {
-            var @out = GetDeviceFilePath();
-            if (!File.Exists(@out)) { return ""; }
-            var kc = File.ReadAllText(@out).Trim();
-            if (kc.StartsWith("dpapi:"))
+            var path = GetDeviceFilePath();
+            if (!File.Exists(path)) { return ""; }
+            var content = File.ReadAllText(path).Trim();
+            if (content.StartsWith("dpapi:"))
             {
-                if (!OperatingSystem.IsWindows()) { @if = true; return ""; }
+                if (!OperatingSystem.IsWindows()) { failed = true; return ""; }
                 try
                 {
                     // The text after the 6-character "dpapi:" prefix is Base64. CurrentUser scope
                     // means only the same Windows user can decrypt it.
-                    var @for = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(kc.Substring(6)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                    return Encoding.UTF8.GetString(@for).Trim();
+                    var plain = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(content.Substring(6)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                    return Encoding.UTF8.GetString(plain).Trim();
                 }
-                catch { @if = true; return ""; }
+                catch { failed = true; return ""; }
             }
             // A plain-text id is re-saved through SaveDeviceId, moving it to the store or to
             // encrypted form.
-            if (kc.Length > 0) { SaveDeviceId(kc); }
-            if (kc.Length == 0) { @if = true; return ""; }
-            return kc;
+            if (content.Length > 0) { SaveDeviceId(content); }
+            if (content.Length == 0) { failed = true; return ""; }
+            return content;
         }
-        catch { @if = true; return ""; }
+        catch { failed = true; return ""; }
     }
-    private static void SaveDeviceId(string @if)
+    private static void SaveDeviceId(string id)
     {
-        var @in = Identity2.Session;
-        if (@in != null)
+        var store = Identity2.Session;
+        if (store != null)
         {
             // When the store accepts the id, the file copy is removed and the file path is
             // skipped.
-            try { if (@in.StorePassword("device", @if)) { TryDeleteFile(GetDeviceFilePath()); return; } } catch { }
+            try { if (store.StorePassword("device", id)) { TryDeleteFile(GetDeviceFilePath()); return; } } catch { }
         }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(GetDeviceFilePath()));
             if (OperatingSystem.IsWindows())
             {
-                var b = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(@if), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var b = System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(id), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 File.WriteAllText(GetDeviceFilePath(), "dpapi:" + Convert.ToBase64String(b));
             }
-            else { File.WriteAllText(GetDeviceFilePath(), @if); }
+            else { File.WriteAllText(GetDeviceFilePath(), id); }
         }
         catch { }
     }
     private static string GetOrCreateDeviceId()
     {
-        string @if = System.Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
+        string overrideId = System.Environment.GetEnvironmentVariable("GARVINEX_DEVICE");
         // "off" in any case disables the id. Any other non-blank value is used without being
         // saved.
-        if (string.Equals(@if, "off", StringComparison.OrdinalIgnoreCase)) { return ""; }
-        if (!string.IsNullOrWhiteSpace(@if)) { return @if.Trim(); }
-        var @in = LoadDeviceId(out var @is, out var on);
-        if (@in.Length > 0) { return @in; }
-        if (on)
+        if (string.Equals(overrideId, "off", StringComparison.OrdinalIgnoreCase)) { return ""; }
+        if (!string.IsNullOrWhiteSpace(overrideId)) { return overrideId.Trim(); }
+        var id = LoadDeviceId(out var failed, out var locked);
+        if (id.Length > 0) { return id; }
+        if (locked)
         {
             Console.WriteLine("[auth] 보안 보관소를 읽을 수 없습니다 — 이번 실행은 임시 게스트(토큰 보존).");
             return "";
         }
         // An unreadable file is set aside before a new id replaces it.
-        if (@is) { BackupUnreadableDeviceFile(); }
-        var @out = Guid.NewGuid().ToString("N");
-        SaveDeviceId(@out);
-        return @out;
+        if (failed) { BackupUnreadableDeviceFile(); }
+        var newId = Guid.NewGuid().ToString("N");
+        SaveDeviceId(newId);
+        return newId;
     }
     private static void BackupUnreadableDeviceFile()
     {
         try
         {
-            var @if = GetDeviceFilePath();
-            if (!File.Exists(@if)) { return; }
-            var @in = Path.Combine(Path.GetDirectoryName(@if), "device.old.txt");
+            var path = GetDeviceFilePath();
+            if (!File.Exists(path)) { return; }
+            var backupPath = Path.Combine(Path.GetDirectoryName(path), "device.old.txt");
             // Only the first backup is kept. Later unreadable files are deleted.
-            if (File.Exists(@in)) { File.Delete(@if); return; }
-            File.Move(@if, @in);
+            if (File.Exists(backupPath)) { File.Delete(path); return; }
+            File.Move(path, backupPath);
             Console.WriteLine("[auth] device.txt 를 읽을 수 없어 device.old.txt 로 보관하고 새로 만듭니다.");
         }
         catch { /* 보관 실패가 연결을 막아서는 안 됨 */ }

@@ -11,57 +11,57 @@ using Views;
 namespace Canvas;
 public partial class MainGame : Game
 {
-    internal void ApplyToggleSetting(string @in, bool @do)
+    internal void ApplyToggleSetting(string key, bool enabled)
     {
-        switch (@in)
+        switch (key)
         {
             case "music":
                 // An unchanged value returns early so music is not restarted.
-                if (bgmEnabled == @do) return;
-                bgmEnabled = @do; SyncVoicePlayback();
+                if (bgmEnabled == enabled) return;
+                bgmEnabled = enabled; SyncVoicePlayback();
                 // The pending track is taken and cleared before PlayMusic, so it is handed over
                 // only once.
                 string track = pendingMusic; pendingMusic = ""; PlayMusic(track);
                 SaveSettings();
                 return;
             case "sfx":
-                sfxEnabled = @do; SaveSettings();
+                sfxEnabled = enabled; SaveSettings();
                 return;
             case "notify":
-                notificationsEnabled = @do; SaveSettings();
+                notificationsEnabled = enabled; SaveSettings();
                 // The server option is the inverse of the local flag.
                 gameSession?.SetOption("notifyOff", !notificationsEnabled);
                 return;
             case "pushAd":
                 // The opt-in routines run only when the requested state differs. The pending note
                 // is cleared either way.
-                if (@do != adNotifyEnabled) ToggleAdsOptIn();
+                if (enabled != adNotifyEnabled) ToggleAdsOptIn();
                 pendingPushNote = ""; return;
             case "pushNight":
-                if (@do != nightNotifyEnabled) RequestNightOptIn();
+                if (enabled != nightNotifyEnabled) RequestNightOptIn();
                 pendingPushNote = ""; return;
-            case "broadcastMusic": broadcastMusicEnabled = @do; SyncVoicePlayback(); break;
-            case "otherMagicSfx": otherMagicSfxEnabled = @do; break;
-            case "micOff": micTransmitOff = @do; break;
+            case "broadcastMusic": broadcastMusicEnabled = enabled; SyncVoicePlayback(); break;
+            case "otherMagicSfx": otherMagicSfxEnabled = enabled; break;
+            case "micOff": micTransmitOff = enabled; break;
             case "voiceHidden":
-                voiceButtonHidden = @do; if (@do && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
-            case "photoHidden": photoButtonHidden = @do; break;
-            case "mirror": mirrored = @do; break;
+                voiceButtonHidden = enabled; if (enabled && (MuteSource?.IsEnabled() ?? false)) UpdateVoiceChat(); break;
+            case "photoHidden": photoButtonHidden = enabled; break;
+            case "mirror": mirrored = enabled; break;
             case "classicUi":
-                classicUi = @do;
+                classicUi = enabled;
                 // Toggling this key in either direction leaves Classic mode for Home.
                 if (currentMode == InputState.UpperB) currentMode = InputState.UpperA;
                 break;
-            case "photoFrame": photoFrameMode = @do; break;
-            case "hideTitleBar": titleBarHidden = @do; break;
+            case "photoFrame": photoFrameMode = enabled; break;
+            case "hideTitleBar": titleBarHidden = enabled; break;
             case "autoTranslate":
-                autoTranslate = @do; gameSession?.SetAutoTranslate(autoTranslate); break;
-            case "screenFx": screenFxEnabled = @do; break;
+                autoTranslate = enabled; gameSession?.SetAutoTranslate(autoTranslate); break;
+            case "screenFx": screenFxEnabled = enabled; break;
             case "displayAuto":
                 // A displayScale of 0 means automatic. Turning auto off snaps the system scale to
                 // quarter steps within 0.75..2.5, so 1.37 becomes 1.25.
-                displayScale = @do ? 0 : Math.Clamp(MathF.Round(systemDisplayScale * 4) / 4, 0.75f, 2.5f); break;
-            case "rememberPanelPos": SetPanelMode(@do); return;
+                displayScale = enabled ? 0 : Math.Clamp(MathF.Round(systemDisplayScale * 4) / 4, 0.75f, 2.5f); break;
+            case "rememberPanelPos": SetPanelMode(enabled); return;
             default: return; // 등록 키만 다룸
         }
         // Only cases that break reach here. Cases that return skip the clamp and the delayed save;
@@ -70,45 +70,45 @@ public partial class MainGame : Game
         MarkSettingsDirty(0.350f);
     }
 
-    internal void ApplySliderSetting(string @in, float @do)
+    internal void ApplySliderSetting(string key, float value)
     {
-        switch (@in)
+        switch (key)
         {
             case "uiScale":
-                uiScale = Math.Clamp(@do, 0.80f, 1.30f); break;
+                uiScale = Math.Clamp(value, 0.80f, 1.30f); break;
             case "displayScale":
                 // Ignored while the scale is automatic (0). Otherwise the value is snapped to
                 // quarter steps, so 1.6 becomes 1.5.
-                if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(@do * 4) / 4, 0.75f, 2.5f); break;
-            case "bgmVol":  bgmVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "sfxVol":  sfxVolume = Math.Clamp(@do, 0f, 1f); break;
-            case "chatOpacity": chatLogOpacity = Math.Clamp(@do, 0.35f, 1f); break;
+                if (displayScale > 0) displayScale = Math.Clamp(MathF.Round(value * 4) / 4, 0.75f, 2.5f); break;
+            case "bgmVol":  bgmVolume = Math.Clamp(value, 0f, 1f); break;
+            case "sfxVol":  sfxVolume = Math.Clamp(value, 0f, 1f); break;
+            case "chatOpacity": chatLogOpacity = Math.Clamp(value, 0.35f, 1f); break;
             default:        return; // 등록 키만
         }
         ApplyUiSettings();
         MarkSettingsDirty(0.350f);
     }
 
-    internal void ApplyTextSetting(string @in, string @do)
+    internal void ApplyTextSetting(string key, string value)
     {
         // Unknown prefixes do nothing.
         foreach (ChatConfig skill in skills)
         {
-            if (skill.prefix == @in)
+            if (skill.prefix == key)
             {
-                SubmitSkill(skill, @do);
+                SubmitSkill(skill, value);
                 return;
             }
         }
     }
 
-    internal void TriggerSetting(string @in)
+    internal void TriggerSetting(string key)
     {
         foreach (ChatConfig skill in skills)
         {
             // The first matching prefix wins. Skills with showTimestamps set are never triggered
             // from here.
-            if (skill.prefix == @in && !skill.showTimestamps) { UseSkill(skill); return; }
+            if (skill.prefix == key && !skill.showTimestamps) { UseSkill(skill); return; }
         }
     }
 
@@ -153,16 +153,16 @@ public partial class MainGame : Game
     /// The key is both serialized records joined by "||". The snapshot holds copies of both
     /// families.
     /// </summary>
-    private FamilySnapshot BuildMarriageKey(out string @in) { FamilySnapshot snapshot = new FamilySnapshot(CopyChatLine(originFamily), CopyChatLine(currentFamily)); @in = SerializeChatRecord(snapshot.GetOriginal()) + "||" + SerializeChatRecord(snapshot.GetCurrent()); return snapshot; }
+    private FamilySnapshot BuildMarriageKey(out string key) { FamilySnapshot snapshot = new FamilySnapshot(CopyChatLine(originFamily), CopyChatLine(currentFamily)); key = SerializeChatRecord(snapshot.GetOriginal()) + "||" + SerializeChatRecord(snapshot.GetCurrent()); return snapshot; }
 
     internal void ReloadProfile() => CloseFamilyPanel();
-    internal void ProposeMarriage(string @in)
+    internal void ProposeMarriage(string name)
     {
         // Input is trimmed, so whitespace-only counts as empty.
-        @in = @in.Trim();
+        name = name.Trim();
         if (currentFamily != null) { ShowNotification(Localize("이미 결혼한 상태예요."), null); return; }
-        if (@in.Length == 0) { ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null); return; }
-        gameSession?.Propose(@in); gameSession?.RefreshFamily();
+        if (name.Length == 0) { ShowNotification(Localize("배우자 닉네임을 입력해주세요."), null); return; }
+        gameSession?.Propose(name); gameSession?.RefreshFamily();
     }
     internal void DivorceSpouse()
     {
@@ -180,20 +180,20 @@ public partial class MainGame : Game
         if (originFamily == null) { ShowNotification(Localize("소속된 원가족이 없어요."), null); return; }
         gameSession?.LeaveOriginFamily(); gameSession?.RefreshFamily();
     }
-    internal void AddChild(string @in)
+    internal void AddChild(string name)
     {
-        @in = @in.Trim();
-        if (@in.Length == 0) { ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null); return; }
-        gameSession?.AddChild(@in);
+        name = name.Trim();
+        if (name.Length == 0) { ShowNotification(Localize("자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.AddChild(name);
     }
-    internal void RemoveChild(string @in)
+    internal void RemoveChild(string name)
     {
-        @in = @in.Trim();
-        if (@in.Length == 0) { ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null); return; }
-        gameSession?.RemoveChild(@in);
+        name = name.Trim();
+        if (name.Length == 0) { ShowNotification(Localize("삭제할 자녀 닉네임을 입력해주세요."), null); return; }
+        gameSession?.RemoveChild(name);
     }
     internal void ResetFamily() { gameSession?.ResetFamily(); gameSession?.RefreshFamily(); }
-    internal void SetFamilyFlag(bool @in) => gameSession?.SetFamilyFlag(@in);
+    internal void SetFamilyFlag(bool enabled) => gameSession?.SetFamilyFlag(enabled);
 
     internal void RefreshVoiceChat() { if (friendsOpen) CloseBannedWordPanel(); }
 
@@ -278,25 +278,25 @@ public partial class MainGame : Game
         lastRefreshTime = elapsedTime;
         gameSession?.RequestProfile(0L); gameSession?.RequestLiveState();
     }
-    internal void SetAudioMute(bool @in) => gameSession?.SetAudioMute(@in);
-    internal void PlaceCraftedItem(long @in, int @do)
+    internal void SetAudioMute(bool muted) => gameSession?.SetAudioMute(muted);
+    internal void PlaceCraftedItem(long id, int slot)
     {
         // A slot that is out of range or occupied is replaced by the first free slot. A negative
         // result means the bag is full.
-        if (@do < 0 || @do >= bagCapacity || bagItems.ContainsKey(@do)) @do = FindFreeBagSlot();
-        if (@do < 0) { lastMessage = Localize("조이몬 가방이 가득 찼어요."); toastStart = elapsedTime; return; }
-        gameSession?.PlaceItem(@in, @do);
+        if (slot < 0 || slot >= bagCapacity || bagItems.ContainsKey(slot)) slot = FindFreeBagSlot();
+        if (slot < 0) { lastMessage = Localize("조이몬 가방이 가득 찼어요."); toastStart = elapsedTime; return; }
+        gameSession?.PlaceItem(id, slot);
     }
-    internal void UseItemAt(int @in, int @do = -1) => gameSession?.UseItem(@in, @do);
-    internal void DropItem(int @in, int @do) => gameSession?.DropItem(@in, @do);
-    internal void AcceptTrade(int @in) => gameSession?.AcceptTrade(@in);
-    internal void DeclineTrade(int @in) => gameSession?.DeclineTrade(@in);
-    internal void CancelTrade(int @in) => gameSession?.CancelTrade(@in);
+    internal void UseItemAt(int id, int target = -1) => gameSession?.UseItem(id, target);
+    internal void DropItem(int id, int count) => gameSession?.DropItem(id, count);
+    internal void AcceptTrade(int id) => gameSession?.AcceptTrade(id);
+    internal void DeclineTrade(int id) => gameSession?.DeclineTrade(id);
+    internal void CancelTrade(int id) => gameSession?.CancelTrade(id);
 
-    internal void SetChatOption(string @in, bool @do) => SetFeatureEnabled(@in, @do);
-    internal void SetChatLimit(string @in, int @do) => SetFeatureValue(@in, @do);
+    internal void SetChatOption(string key, bool enabled) => SetFeatureEnabled(key, enabled);
+    internal void SetChatLimit(string key, int value) => SetFeatureValue(key, value);
     internal void ReloadSaved() => StopTextInput();
-    internal void ApplyPanelChange(string @in) => SetLanguage(@in);
+    internal void ApplyPanelChange(string code) => SetLanguage(code);
     internal void ClearNotice() => isPanelOpen3 = false;
     internal void ClearLinkPrompt() => logoutRequested = false;
     internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
@@ -594,22 +594,22 @@ public partial class MainGame : Game
     /// <summary>
     /// Every match action requires the detail panel to be open for the selected player.
     /// </summary>
-    private bool IsPendingMatch(int @in) => detailOpen && @in == selectedId;
+    private bool IsPendingMatch(int playerId) => detailOpen && playerId == selectedId;
     internal void ClearPendingMatch() => detailOpen = false;
 
-    internal void AcceptMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.FollowPlayer(selectedId); detailOpen = false; }
-    internal void ReplyMatch(int @in) { if (!IsPendingMatch(@in)) return; SelectSession(selectedId, playerName2, true); detailOpen = false; }
-    internal void DeclineMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.BlockPlayer(selectedId); detailOpen = false; }
-    internal void IgnoreMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.ReportPlayer(selectedId); detailOpen = false; }
-    internal void CopyMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenMemo(selectedId, playerName2); }
+    internal void AcceptMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.FollowPlayer(selectedId); detailOpen = false; }
+    internal void ReplyMatch(int playerId) { if (!IsPendingMatch(playerId)) return; SelectSession(selectedId, playerName2, true); detailOpen = false; }
+    internal void DeclineMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.BlockPlayer(selectedId); detailOpen = false; }
+    internal void IgnoreMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.ReportPlayer(selectedId); detailOpen = false; }
+    internal void CopyMatch(int playerId) { if (!IsPendingMatch(playerId)) return; OpenMemo(selectedId, playerName2); }
     /// <summary>
     /// Pinning hides the detail instead of closing it.
     /// </summary>
-    internal void SetMatchPinned(int @in, bool @do) { if (!IsPendingMatch(@in)) return; gameSession?.SetPlayerPinned(selectedId, @do); detailHidden = @do; }
-    internal void ShareMatch(int @in) { if (!IsPendingMatch(@in)) return; ResetSelection(selectedId); }
-    internal void RemoveMatch(int @in) { if (!IsPendingMatch(@in)) return; gameSession?.RequestProfile(selectedId); detailOpen = false; }
-    internal void ReportMatch(int @in) { if (!IsPendingMatch(@in)) return; OpenReport(selectedId, playerName2); }
-    internal void CopyName(int @in) { if (!IsPendingMatch(@in)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
+    internal void SetMatchPinned(int playerId, bool blocked) { if (!IsPendingMatch(playerId)) return; gameSession?.SetPlayerPinned(selectedId, blocked); detailHidden = blocked; }
+    internal void ShareMatch(int playerId) { if (!IsPendingMatch(playerId)) return; ResetSelection(selectedId); }
+    internal void RemoveMatch(int playerId) { if (!IsPendingMatch(playerId)) return; gameSession?.RequestProfile(selectedId); detailOpen = false; }
+    internal void ReportMatch(int playerId) { if (!IsPendingMatch(playerId)) return; OpenReport(selectedId, playerName2); }
+    internal void CopyName(int playerId) { if (!IsPendingMatch(playerId)) return; ShowNotification(SubmitText2(playerName2) ? Localize("이름을 복사했어요") : Localize("이 기기에서는 복사를 지원하지 않아요"), null); }
 
     private static int CompareRecolorItems(Item left, Item right) => left.Slot.CompareTo(right.Slot);
     private RecolorSnapshot BuildRecolorList()
@@ -670,64 +670,64 @@ public partial class MainGame : Game
         if (renderer.Canvas != null) ClassicWindowHost.UpdateWindow<RecolorPopup>("recolor", renderer.Render);
     }
 
-    internal void TryJoinGroup(long @in)
+    internal void TryJoinGroup(long itemId)
     {
         if (!isRunning) return;
-        Item item = FindResident(@in);
+        Item item = FindResident(itemId);
         // Only costume items that are not already contained or tracked as material can be applied.
-        if (item == null || !IsCostumeItem(item) || ContainsItem(@in) || IsMaterialTracked(@in)) return;
+        if (item == null || !IsCostumeItem(item) || ContainsItem(itemId) || IsMaterialTracked(itemId)) return;
         ApplySnapshot(item);
     }
 
-    internal void SetRecolorRgb(long @in, int @do, byte @up, byte @down, byte @left, int @right = 100, int @saturation = 100)
+    internal void SetRecolorRgb(long itemId, int slot, byte red, byte green, byte blue, int saturation = 100, int value = 100)
     {
         // The session tick must match, so requests aimed at an earlier recolor session are
         // dropped. The slot must also be one of recolorSlotIds.
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
         int savedTone;
         // A slot whose tone is 0 gets its saved tone back from cardCache before the colour is
         // applied.
-        if (recolorModel.GetSlot(@do) == 0 && cardCache.TryGetValue(@do, out savedTone)) recolorModel.SetSlot(@do, savedTone);
-        recolorModel.SetColor(@do, @up, @down, @left);
-        recolorModel.SetOffsets(@do, @right, @saturation);
+        if (recolorModel.GetSlot(slot) == 0 && cardCache.TryGetValue(slot, out savedTone)) recolorModel.SetSlot(slot, savedTone);
+        recolorModel.SetColor(slot, red, green, blue);
+        recolorModel.SetOffsets(slot, saturation, value);
     }
 
-    internal void ClearRecolor(long @in, int @do)
+    internal void ClearRecolor(long itemId, int slot)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetSlot(@do, 0);
-        recolorModel.ClearSlot(@do);
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
+        recolorModel.SetSlot(slot, 0);
+        recolorModel.ClearSlot(slot);
         // Zeroing lastMoveTick stops any blink in progress.
         lastMoveTick = 0L;
     }
 
-    internal void SetRecolorSlot(long @in, int @do, int @left, bool @up, byte @down, byte @right, byte @saturation, int @border = 100, int @right2 = 100)
+    internal void SetRecolorSlot(long itemId, int slot, int tone, bool tinted, byte red, byte green, byte blue, int saturation = 100, int value = 100)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || !recolorSlotIds.Contains(@do)) return;
-        recolorModel.SetSlot(@do, @left);
+        if (!isRunning || recolorModel == null || lastTick != itemId || !recolorSlotIds.Contains(slot)) return;
+        recolorModel.SetSlot(slot, tone);
         // Colour and adjustment are kept only for a non-zero tone with the flag set. Any other
         // combination resets the slot's colour.
-        if (@left != 0 & @up)
+        if (tone != 0 & tinted)
         {
-            recolorModel.SetColor(@do, @down, @right, @saturation);
-            recolorModel.SetOffsets(@do, @border, @right2);
+            recolorModel.SetColor(slot, red, green, blue);
+            recolorModel.SetOffsets(slot, saturation, value);
         }
         else
         {
-            recolorModel.ClearSlot(@do);
+            recolorModel.ClearSlot(slot);
         }
     }
 
-    internal void SetRecolorIndex(long @in, int @do)
+    internal void SetRecolorIndex(long itemId, int slot)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in) return;
-        CycleVariant(@do);
+        if (!isRunning || recolorModel == null || lastTick != itemId) return;
+        CycleVariant(slot);
     }
 
-    internal void SetRecolorHold(long @in, int @do)
+    internal void SetRecolorHold(long itemId, int index)
     {
-        if (!isRunning || recolorModel == null || lastTick != @in || recolorSlotIds.Count == 0) return;
-        moveCount = Math.Clamp(@do, 0, recolorSlotIds.Count - 1);
+        if (!isRunning || recolorModel == null || lastTick != itemId || recolorSlotIds.Count == 0) return;
+        moveCount = Math.Clamp(index, 0, recolorSlotIds.Count - 1);
         // Starts a 1.5 s highlight blink on the chosen slot.
         lastMoveTick = Environment.TickCount64 + 1500;
     }
