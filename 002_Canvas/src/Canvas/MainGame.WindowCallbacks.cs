@@ -115,21 +115,21 @@ public partial class MainGame : Game
     /// <summary>
     /// Any open dialog, drag, held item or lock blocks the slot toggle.
     /// </summary>
-    internal void TryOpenMenu(int @in) { if (detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen || activePanel != null || draggedItem != null || heldItem != null || isLocked || isJobDialogOpen) return; TryToggleFunctionSlot(@in); }
+    internal void TryOpenMenu(int slot) { if (detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen || activePanel != null || draggedItem != null || heldItem != null || isLocked || isJobDialogOpen) return; TryToggleFunctionSlot(slot); }
     /// <summary>
     /// lastSelectedJobId is recorded even when nothing is sent. Id 9, the current job and ids
     /// absent from jobs never reach SelectJob.
     /// </summary>
-    internal void SelectSlot(int @in) { ItemMatcher matcher = new ItemMatcher { JobId = @in }; lastSelectedJobId = matcher.JobId; if (matcher.JobId != 9 && matcher.JobId != currentJobId && jobs.Exists(matcher.Matches)) gameSession?.SelectJob(matcher.JobId); }
+    internal void SelectSlot(int jobId) { ItemMatcher matcher = new ItemMatcher { JobId = jobId }; lastSelectedJobId = matcher.JobId; if (matcher.JobId != 9 && matcher.JobId != currentJobId && jobs.Exists(matcher.Matches)) gameSession?.SelectJob(matcher.JobId); }
     /// <summary>
     /// Duplicates are dropped and first positions kept, so [3,1,3,2] becomes [3,1,2].
     /// </summary>
-    internal void GetMaxLayer(List<int> @in) { jobOrder.Clear(); foreach (int jobId in @in) { if (!jobOrder.Contains(jobId)) jobOrder.Add(jobId); } SaveSettings(); }
+    internal void GetMaxLayer(List<int> jobIds) { jobOrder.Clear(); foreach (int jobId in jobIds) { if (!jobOrder.Contains(jobId)) jobOrder.Add(jobId); } SaveSettings(); }
     /// <summary>
     /// Ids other than 9, 4-6 and 7 only update lastSelectedJobId. Id 9 needs HasBlockingEffect() to
     /// be true.
     /// </summary>
-    internal void EnterScene(int @in) { lastSelectedJobId = @in; if (@in == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (@in is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (@in != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
+    internal void EnterScene(int jobId) { lastSelectedJobId = jobId; if (jobId == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (jobId is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (jobId != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
     internal void LeaveScene() { StartSession(); currentMode = InputState.UpperE; }
     internal void MoveItem(int @in, int @do) { var tile = ScreenToTile(@in, @do); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
     internal void RunCommand(string @in, string @do)
