@@ -131,16 +131,16 @@ public partial class MainGame : Game
     /// </summary>
     internal void EnterScene(int jobId) { lastSelectedJobId = jobId; if (jobId == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (jobId is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (jobId != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
     internal void LeaveScene() { StartSession(); currentMode = InputState.UpperE; }
-    internal void MoveItem(int @in, int @do) { var tile = ScreenToTile(@in, @do); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
-    internal void RunCommand(string @in, string @do)
+    internal void MoveItem(int x, int y) { var tile = ScreenToTile(x, y); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
+    internal void RunCommand(string command, string argument)
     {
-        switch (@in)
+        switch (command)
         {
             case "block": OpenBlockPanel(); break;
             case "lang":  isPanelOpen3 = true; break;
             case "tel":   OpenUrl("tel:07000000000"); break;
             case "grade": StartCooldown(); break;
-            case "link":  OpenUrl(GetSiteBaseUrl() + @do); break;
+            case "link":  OpenUrl(GetSiteBaseUrl() + argument); break;
             case "account": ResetConnection(); break;
             case "logout":  logoutRequested = true; break;
             case "withdraw": OpenUrl(GetSiteBaseUrl() + "/profile"); break;
