@@ -197,16 +197,16 @@ public partial class MainGame : Game
 
     internal void RefreshVoiceChat() { if (friendsOpen) CloseBannedWordPanel(); }
 
-    internal void TypeChatText(string @in)
+    internal void TypeChatText(string text)
     {
-        // Null or empty input is ignored. The buffer is cleared, each trimmed character is fed in
+        // Null or empty input is ignored. The buffer is cleared, each trimmed ch is fed in
         // turn, and the word is committed once.
-        if (!friendsOpen || string.IsNullOrEmpty(@in)) return;
+        if (!friendsOpen || string.IsNullOrEmpty(text)) return;
         bannedWordInput.Clear();
-        string text = @in.Trim();
-        for (int i = 0; i < text.Length; i++)
+        string trimmed = text.Trim();
+        for (int i = 0; i < trimmed.Length; i++)
         {
-            char ch = text[i];
+            char ch = trimmed[i];
             HandleBannedWordChar(ch);
         }
         AddBannedWord();
@@ -214,7 +214,7 @@ public partial class MainGame : Game
     /// <summary>
     /// Only the first match is removed, and settings are saved only when something was removed.
     /// </summary>
-    internal void RemoveSeatName(string @in) { if (!friendsOpen) return; int index = bannedWords.IndexOf(@in); if (index < 0) return; bannedWords.RemoveAt(index); SaveSettings(); }
+    internal void RemoveSeatName(string word) { if (!friendsOpen) return; int index = bannedWords.IndexOf(word); if (index < 0) return; bannedWords.RemoveAt(index); SaveSettings(); }
     /// <summary>
     /// Clearing the key forces the next UpdateItemPreview to re-render.
     /// </summary>
