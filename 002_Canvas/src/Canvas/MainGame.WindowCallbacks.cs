@@ -218,7 +218,7 @@ public partial class MainGame : Game
     /// <summary>
     /// Clearing the key forces the next UpdateItemPreview to re-render.
     /// </summary>
-    internal void SetSelectedPlayer(long @in) { previewItemId = @in; previewItemKey = ""; }
+    internal void SetSelectedPlayer(long itemId) { previewItemId = itemId; previewItemKey = ""; }
     private void UpdateItemPreview()
     {
         RegionUpdater updater = new RegionUpdater { Owner = this, Timestamp = previewItemId };
@@ -260,7 +260,7 @@ public partial class MainGame : Game
         return new JobAgencySnapshot(jobStage, jobIds, cards, icons, available);
     }
 
-    internal void SetCostume(int @in) { jobStage = Math.Clamp(@in, 1, 3); }
+    internal void SetCostume(int tier) { jobStage = Math.Clamp(tier, 1, 3); }
     internal void ClearCraftPending() { isJobDialogOpen = false; }
 
     private CreatureSnapshot BuildCharacterView()
