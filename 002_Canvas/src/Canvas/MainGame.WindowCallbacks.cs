@@ -301,26 +301,26 @@ public partial class MainGame : Game
     internal void ClearLinkPrompt() => logoutRequested = false;
     internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
 
-    private ItemRenderer.RenderedItem FindRosterEntry(long @in)
+    private ItemRenderer.RenderedItem FindRosterEntry(long id)
     {
         foreach (var entry in activeScene.Items())
-            if (entry.Id == @in) return entry;
+            if (entry.Id == id) return entry;
         // The pending candidate is checked only after the scene items.
-        if (pendingCandidate != null && pendingCandidate.Id == @in) return pendingCandidate;
+        if (pendingCandidate != null && pendingCandidate.Id == id) return pendingCandidate;
         return null;
     }
     internal void ClearCandidate() => pendingCandidate = null;
-    internal void ApplyCandidate(long @in) { var entry = FindRosterEntry(@in); if (entry != null) RemoveEffect(entry); pendingCandidate = null; }
+    internal void ApplyCandidate(long id) { var entry = FindRosterEntry(id); if (entry != null) RemoveEffect(entry); pendingCandidate = null; }
 
-    private void SwapCandidate(ItemRenderer.RenderedItem @in)
+    private void SwapCandidate(ItemRenderer.RenderedItem entry)
     {
         // Replaces the candidate with the scene's entry of the same id.
-        if (pendingCandidate != null && pendingCandidate.Id == @in.Id) pendingCandidate = @in;
+        if (pendingCandidate != null && pendingCandidate.Id == entry.Id) pendingCandidate = entry;
     }
 
-    internal void MoveRosterEntry(long @in)
+    internal void MoveRosterEntry(long id)
     {
-        var entry = FindRosterEntry(@in);
+        var entry = FindRosterEntry(id);
         if (entry == null) return;
         SwapCandidate(entry);
         int variant = activeScene.GetItemActions(entry).Rotate();
@@ -330,9 +330,9 @@ public partial class MainGame : Game
         ApplyEffectTint(entry);
     }
 
-    internal void ActivateRosterEntry(long @in)
+    internal void ActivateRosterEntry(long id)
     {
-        var entry = FindRosterEntry(@in);
+        var entry = FindRosterEntry(id);
         if (entry == null) return;
         SwapCandidate(entry);
         if (IsSwitchItem(entry)) ToggleSwitchItem(entry);
