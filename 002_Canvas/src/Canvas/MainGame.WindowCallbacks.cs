@@ -348,18 +348,18 @@ public partial class MainGame : Game
 
     internal void RefreshSpeaking() { if (isMemoPanelOpen) CloseMemo(); }
 
-    internal void SendMessage(int @in, string @do)
+    internal void SendMessage(int targetId, string text)
     {
         // The memo must still be open, loaded and aimed at this id.
-        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
-        string text = (@do ?? "").Trim();
+        if (!isMemoPanelOpen || targetId != memoTargetId || !isMemoLoaded) return;
+        string memo = (text ?? "").Trim();
         // The text is trimmed, then cut to 300 characters.
-        if (text.Length > 300) text = text.Substring(0, 300);
-        gameSession?.SaveMemo(memoTargetId, text); CloseMemo();
+        if (memo.Length > 300) memo = memo.Substring(0, 300);
+        gameSession?.SaveMemo(memoTargetId, memo); CloseMemo();
     }
-    internal void CancelMessage(int @in)
+    internal void CancelMessage(int targetId)
     {
-        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
+        if (!isMemoPanelOpen || targetId != memoTargetId || !isMemoLoaded) return;
         // Cancelling saves an empty memo.
         gameSession?.SaveMemo(memoTargetId, ""); CloseMemo();
     }
