@@ -411,17 +411,17 @@ public partial class MainGame : Game
         return new MinigameSnapshot(activeMinigame, minigameMaterialCount, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && IsFeatureEnabled("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
     }
 
-    internal void SetGroupMembers(List<string> @in, string @do = "")
+    internal void SetGroupMembers(List<string> logLines, string result = "")
     {
         // Does nothing while no minigame is active.
         if (activeMinigame == 0) return;
-        gaugeResultText = @do;
+        gaugeResultText = result;
         eventLog.Clear();
         // At most 400 entries are kept.
-        for (int i = 0; i < @in.Count && i < 400; i++) eventLog.Add(@in[i]);
+        for (int i = 0; i < logLines.Count && i < 400; i++) eventLog.Add(logLines[i]);
         FinishMinigame();
     }
-    internal void RefreshGroup(bool @in = false) { if (activeMinigame == 0) return; EndJobSession(@in); }
+    internal void RefreshGroup(bool failed = false) { if (activeMinigame == 0) return; EndJobSession(failed); }
     internal void SetWindowOpen(bool @in) => gameSession?.SetWindowOpen(@in);
 
     internal void ToggleFriend(string @in, bool @do)
