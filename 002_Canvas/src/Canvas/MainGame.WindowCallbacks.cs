@@ -422,16 +422,16 @@ public partial class MainGame : Game
         FinishMinigame();
     }
     internal void RefreshGroup(bool failed = false) { if (activeMinigame == 0) return; EndJobSession(failed); }
-    internal void SetWindowOpen(bool @in) => gameSession?.SetWindowOpen(@in);
+    internal void SetWindowOpen(bool open) => gameSession?.SetWindowOpen(open);
 
-    internal void ToggleFriend(string @in, bool @do)
+    internal void ToggleFriend(string name, bool add)
     {
-        if (@do) AddChild(@in);
-        else RemoveChild(@in);
+        if (add) AddChild(name);
+        else RemoveChild(name);
     }
 
     internal void RefreshBoard() { if (isVisitActive) ClearVisitSelection(); }
-    internal void SetBoardTarget(long @in) { if (!isVisitActive) return; selectedVisitId = @in; ConfirmVisit(); }
+    internal void SetBoardTarget(long id) { if (!isVisitActive) return; selectedVisitId = id; ConfirmVisit(); }
     internal void ClearBoardTarget() => heldItem = null;
     internal void RefreshCatalog() => ConfirmPlacement();
 
