@@ -435,7 +435,7 @@ public partial class MainGame : Game
     internal void ClearBoardTarget() => heldItem = null;
     internal void RefreshCatalog() => ConfirmPlacement();
 
-    private ImageSource RenderPreviewSnapshot(Action<Rectangle> @in)
+    private ImageSource RenderPreviewSnapshot(Action<Rectangle> draw)
     {
         if (fontSystem == null || pixelTexture == null || GraphicsDevice == null) return null;
         // Scale has a floor of 0.5. At scale 2 the preview is 406x492.
@@ -452,7 +452,7 @@ public partial class MainGame : Game
             previewTarget = new RenderTarget2D(device, w, h, false, SurfaceFormat.Color, DepthFormat.None);
             previewPixels = new Color[w * h];
         }
-        float renderFs = ui.GetFontScale();
+        float previousScale = ui.GetFontScale();
         Viewport oldViewport = device.Viewport;
         Rectangle oldScissor = device.ScissorRectangle;
         try
@@ -464,7 +464,7 @@ public partial class MainGame : Game
             spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
             try
             {
-                @in(new Rectangle(0, 0, w, h));
+                draw(new Rectangle(0, 0, w, h));
             }
             finally
             {
@@ -489,7 +489,7 @@ public partial class MainGame : Game
             device.SetRenderTarget(null);
             device.Viewport = oldViewport;
             device.ScissorRectangle = oldScissor;
-            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, renderFs);
+            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, previousScale);
         }
         Color[] pixels = previewPixels;
         previewTarget.GetData(pixels);
@@ -510,8 +510,8 @@ public partial class MainGame : Game
         return new ImageSource(w, h, px);
     }
 
-    private ImageSource RenderItemIcon(Item @in) => RenderPreviewSnapshot(r => DrawItemIcon(r, @in));
-    private ImageSource LoadSpriteImage(string @in, int @do) => RenderPreviewSnapshot(r => DrawTexture(@in, @do, r));
+    private ImageSource RenderItemIcon(Item item) => RenderPreviewSnapshot(r => DrawItemIcon(r, item));
+    private ImageSource LoadSpriteImage(string sheet, int index) => RenderPreviewSnapshot(r => DrawTexture(sheet, index, r));
 
     /// <summary>Match-game face of a slot: map-pack object ItemSlotCodes[slot] (id, frame), dark edge removed, cropped, toned like the classic face j0018 (20 + slot), else brightened. Cached, null included.</summary>
     private (int, int, byte[])? GetFaceImage(int slot)
@@ -532,9 +532,9 @@ public partial class MainGame : Game
         return CachedSprites[slot] = face;
     }
 
-    private ImageSource RenderAwardIcon(Texture2D @in)
+    private ImageSource RenderAwardIcon(Texture2D texture)
     {
-        if (GraphicsDevice == null || @in.IsDisposed) return null;
+        if (GraphicsDevice == null || texture.IsDisposed) return null;
 
         GraphicsDevice device = GraphicsDevice;
         if (awardIconTarget == null || awardIconTarget.IsDisposed)
@@ -555,7 +555,7 @@ public partial class MainGame : Game
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, null, null, null, null);
             try
             {
-                spriteBatch.Draw(@in, new Rectangle(0, 0, 64, 64), Color.White);
+                spriteBatch.Draw(texture, new Rectangle(0, 0, 64, 64), Color.White);
             }
             finally
             {
