@@ -34,36 +34,36 @@ public partial class MainGame : Game
 
 		if (isClubPanelOpen && ClassicWindowHost.IsFlagSet("club"))
 		{
-			var sb2 = new StringBuilder();
-			foreach (var mm2 in clubs)
+			var sb = new StringBuilder();
+			foreach (var club in clubs)
 			{
-				sb2.Append(mm2.Item1).Append(':').Append(mm2.Item2).Append(':').Append(mm2.Item5).Append('|');
+				sb.Append(club.Item1).Append(':').Append(club.Item2).Append(':').Append(club.Item5).Append('|');
 			}
 			// Separates the members from the requests, so an entry moving between the two lists
 			// changes the key.
-			sb2.Append("//");
-			foreach (var rq2 in popularClubs)
+			sb.Append("//");
+			foreach (var popularClub in popularClubs)
 			{
-				sb2.Append(rq2.Item1).Append(':').Append(rq2.Item2).Append('|');
+				sb.Append(popularClub.Item1).Append(':').Append(popularClub.Item2).Append('|');
 			}
-			string club_key = sb2.ToString();
-			if (club_key != clubKey)
+			string key = sb.ToString();
+			if (key != clubKey)
 			{
-				clubKey = club_key;
-				string pres_owner = Localize("방장");
-				var pmem = new List<Models.ClubRow>(clubs.Count);
-				foreach (var mm2 in clubs)
+				clubKey = key;
+				string ownerLabel = Localize("방장");
+				var mine = new List<Models.ClubRow>(clubs.Count);
+				foreach (var club in clubs)
 				{
 					// Ownership comes from comparing the role text with the localized owner label.
-					pmem.Add(new Models.ClubRow(mm2.Item1, mm2.Item2, mm2.Item5, mm2.Item5 == pres_owner));
+					mine.Add(new Models.ClubRow(club.Item1, club.Item2, club.Item5, club.Item5 == ownerLabel));
 				}
-				var rreq = new List<Models.ClubRow>(popularClubs.Count);
-				foreach (var rq2 in popularClubs)
+				var publicClubs = new List<Models.ClubRow>(popularClubs.Count);
+				foreach (var popularClub in popularClubs)
 				{
-					rreq.Add(new Models.ClubRow(rq2.Item1, rq2.Item2, "", false));
+					publicClubs.Add(new Models.ClubRow(popularClub.Item1, popularClub.Item2, "", false));
 				}
-				var pst2 = new Models.ClubSnapshot(pmem, rreq);
-				ClassicWindowHost.WithWindow<ClubEvent>("club", j => j.ApplySnapshot(pst2));
+				var snapshot = new Models.ClubSnapshot(mine, publicClubs);
+				ClassicWindowHost.WithWindow<ClubEvent>("club", window => window.ApplySnapshot(snapshot));
 			}
 		}
 
@@ -88,25 +88,25 @@ public partial class MainGame : Game
 			// For example, a deadline of 300 with elapsed 175 gives 125, which is 2 in the key.
 			// The snapshot carries the exact value, but it is only resent when the minute bucket
 			// or another field changes.
-			int rreq_min = clubClosureTime >= 0f ? (int)Math.Max(0f, clubClosureTime - elapsedTime) : -1;
-			var smgr = new StringBuilder();
+			int secondsLeft = clubClosureTime >= 0f ? (int)Math.Max(0f, clubClosureTime - elapsedTime) : -1;
+			var sb = new StringBuilder();
 			// The three permission flags are written as adjacent digits, for example "101".
-			smgr.Append(clubId).Append('|').Append(clubName).Append('|').Append(isClubOwner ? 1 : 0).Append(isSubManager ? 1 : 0).Append(isClubPublic ? 1 : 0).Append('|').Append(rreq_min >= 0 ? rreq_min / 60 : -1);
-			foreach (var jr2 in subManagers)
+			sb.Append(clubId).Append('|').Append(clubName).Append('|').Append(isClubOwner ? 1 : 0).Append(isSubManager ? 1 : 0).Append(isClubPublic ? 1 : 0).Append('|').Append(secondsLeft >= 0 ? secondsLeft / 60 : -1);
+			foreach (var subManager in subManagers)
 			{
-				smgr.Append('|').Append(jr2.Item1).Append(':').Append(jr2.Item2);
+				sb.Append('|').Append(subManager.Item1).Append(':').Append(subManager.Item2);
 			}
-			string mgr_key = smgr.ToString();
-			if (mgr_key != clubManagerKey)
+			string key = sb.ToString();
+			if (key != clubManagerKey)
 			{
-				clubManagerKey = mgr_key;
-				var sessions = new List<ClubToken>(subManagers.Count);
-				foreach (var jr2 in subManagers)
+				clubManagerKey = key;
+				var managers = new List<ClubToken>(subManagers.Count);
+				foreach (var subManager in subManagers)
 				{
-					sessions.Add(new ClubToken(jr2.Item1, jr2.Item2));
+					managers.Add(new ClubToken(subManager.Item1, subManager.Item2));
 				}
-				var pst2 = new ClubManagerSnapshot(clubId, clubName, isClubOwner, isSubManager, isClubPublic, rreq_min, sessions);
-				ClassicWindowHost.WithWindow<ClubManagerEvent>("clubmgr", j => j.ApplySnapshot(pst2));
+				var snapshot = new ClubManagerSnapshot(clubId, clubName, isClubOwner, isSubManager, isClubPublic, secondsLeft, managers);
+				ClassicWindowHost.WithWindow<ClubManagerEvent>("clubmgr", window => window.ApplySnapshot(snapshot));
 			}
 		}
 	}
