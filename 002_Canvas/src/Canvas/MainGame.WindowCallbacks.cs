@@ -115,32 +115,32 @@ public partial class MainGame : Game
     /// <summary>
     /// Any open dialog, drag, held item or lock blocks the slot toggle.
     /// </summary>
-    internal void TryOpenMenu(int @in) { if (detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen || activePanel != null || draggedItem != null || heldItem != null || isLocked || isJobDialogOpen) return; TryToggleFunctionSlot(@in); }
+    internal void TryOpenMenu(int slot) { if (detailOpen || ReportOpen || isBroadcastOpen || isMemoPanelOpen || friendsOpen || chatOpen || activePanel != null || draggedItem != null || heldItem != null || isLocked || isJobDialogOpen) return; TryToggleFunctionSlot(slot); }
     /// <summary>
     /// lastSelectedJobId is recorded even when nothing is sent. Id 9, the current job and ids
     /// absent from jobs never reach SelectJob.
     /// </summary>
-    internal void SelectSlot(int @in) { ItemMatcher matcher = new ItemMatcher { JobId = @in }; lastSelectedJobId = matcher.JobId; if (matcher.JobId != 9 && matcher.JobId != currentJobId && jobs.Exists(matcher.Matches)) gameSession?.SelectJob(matcher.JobId); }
+    internal void SelectSlot(int jobId) { ItemMatcher matcher = new ItemMatcher { JobId = jobId }; lastSelectedJobId = matcher.JobId; if (matcher.JobId != 9 && matcher.JobId != currentJobId && jobs.Exists(matcher.Matches)) gameSession?.SelectJob(matcher.JobId); }
     /// <summary>
     /// Duplicates are dropped and first positions kept, so [3,1,3,2] becomes [3,1,2].
     /// </summary>
-    internal void GetMaxLayer(List<int> @in) { jobOrder.Clear(); foreach (int jobId in @in) { if (!jobOrder.Contains(jobId)) jobOrder.Add(jobId); } SaveSettings(); }
+    internal void GetMaxLayer(List<int> jobIds) { jobOrder.Clear(); foreach (int jobId in jobIds) { if (!jobOrder.Contains(jobId)) jobOrder.Add(jobId); } SaveSettings(); }
     /// <summary>
     /// Ids other than 9, 4-6 and 7 only update lastSelectedJobId. Id 9 needs HasBlockingEffect() to
     /// be true.
     /// </summary>
-    internal void EnterScene(int @in) { lastSelectedJobId = @in; if (@in == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (@in is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (@in != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
+    internal void EnterScene(int jobId) { lastSelectedJobId = jobId; if (jobId == 9) {  if (!HasBlockingEffect()) return; repairStarted = false; BeginRepairJob(0L); currentMode = InputState.UpperE; return; } if (jobId is 4 or 5 or 6) { craftFinished = false; craftingOpen = true; cookingMode = false; pendingIds.Clear(); currentMode = InputState.UpperE; return; } if (jobId != 7) return; if (hasStall) { stallRequested = true; gameSession?.SetStallOpen(true); currentMode = InputState.UpperE; return; } ShowNotification(Localize("좌판 아이템을 더블클릭(더블탭)해 도시에서 좌판을 펴보세요"), null); }
     internal void LeaveScene() { StartSession(); currentMode = InputState.UpperE; }
-    internal void MoveItem(int @in, int @do) { var tile = ScreenToTile(@in, @do); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
-    internal void RunCommand(string @in, string @do)
+    internal void MoveItem(int x, int y) { var tile = ScreenToTile(x, y); gameSession?.MoveTo(tile.Item1, tile.Item2); PlayEffect(4); }
+    internal void RunCommand(string command, string argument)
     {
-        switch (@in)
+        switch (command)
         {
             case "block": OpenBlockPanel(); break;
             case "lang":  isPanelOpen3 = true; break;
             case "tel":   OpenUrl("tel:07000000000"); break;
             case "grade": StartCooldown(); break;
-            case "link":  OpenUrl(GetSiteBaseUrl() + @do); break;
+            case "link":  OpenUrl(GetSiteBaseUrl() + argument); break;
             case "account": ResetConnection(); break;
             case "logout":  logoutRequested = true; break;
             case "withdraw": OpenUrl(GetSiteBaseUrl() + "/profile"); break;
@@ -197,16 +197,16 @@ public partial class MainGame : Game
 
     internal void RefreshVoiceChat() { if (friendsOpen) CloseBannedWordPanel(); }
 
-    internal void TypeChatText(string @in)
+    internal void TypeChatText(string text)
     {
-        // Null or empty input is ignored. The buffer is cleared, each trimmed character is fed in
+        // Null or empty input is ignored. The buffer is cleared, each trimmed ch is fed in
         // turn, and the word is committed once.
-        if (!friendsOpen || string.IsNullOrEmpty(@in)) return;
+        if (!friendsOpen || string.IsNullOrEmpty(text)) return;
         bannedWordInput.Clear();
-        string text = @in.Trim();
-        for (int i = 0; i < text.Length; i++)
+        string trimmed = text.Trim();
+        for (int i = 0; i < trimmed.Length; i++)
         {
-            char ch = text[i];
+            char ch = trimmed[i];
             HandleBannedWordChar(ch);
         }
         AddBannedWord();
@@ -214,11 +214,11 @@ public partial class MainGame : Game
     /// <summary>
     /// Only the first match is removed, and settings are saved only when something was removed.
     /// </summary>
-    internal void RemoveSeatName(string @in) { if (!friendsOpen) return; int index = bannedWords.IndexOf(@in); if (index < 0) return; bannedWords.RemoveAt(index); SaveSettings(); }
+    internal void RemoveSeatName(string word) { if (!friendsOpen) return; int index = bannedWords.IndexOf(word); if (index < 0) return; bannedWords.RemoveAt(index); SaveSettings(); }
     /// <summary>
     /// Clearing the key forces the next UpdateItemPreview to re-render.
     /// </summary>
-    internal void SetSelectedPlayer(long @in) { previewItemId = @in; previewItemKey = ""; }
+    internal void SetSelectedPlayer(long itemId) { previewItemId = itemId; previewItemKey = ""; }
     private void UpdateItemPreview()
     {
         RegionUpdater updater = new RegionUpdater { Owner = this, Timestamp = previewItemId };
@@ -260,7 +260,7 @@ public partial class MainGame : Game
         return new JobAgencySnapshot(jobStage, jobIds, cards, icons, available);
     }
 
-    internal void SetCostume(int @in) { jobStage = Math.Clamp(@in, 1, 3); }
+    internal void SetCostume(int tier) { jobStage = Math.Clamp(tier, 1, 3); }
     internal void ClearCraftPending() { isJobDialogOpen = false; }
 
     private CreatureSnapshot BuildCharacterView()
@@ -301,26 +301,26 @@ public partial class MainGame : Game
     internal void ClearLinkPrompt() => logoutRequested = false;
     internal void ConfirmLink() { if (logoutRequested) { ClassicWindowHost.RefreshAll(); ResetState2(); isLoggedIn = false; ResetSession(); } }
 
-    private ItemRenderer.RenderedItem FindRosterEntry(long @in)
+    private ItemRenderer.RenderedItem FindRosterEntry(long id)
     {
         foreach (var entry in activeScene.Items())
-            if (entry.Id == @in) return entry;
+            if (entry.Id == id) return entry;
         // The pending candidate is checked only after the scene items.
-        if (pendingCandidate != null && pendingCandidate.Id == @in) return pendingCandidate;
+        if (pendingCandidate != null && pendingCandidate.Id == id) return pendingCandidate;
         return null;
     }
     internal void ClearCandidate() => pendingCandidate = null;
-    internal void ApplyCandidate(long @in) { var entry = FindRosterEntry(@in); if (entry != null) RemoveEffect(entry); pendingCandidate = null; }
+    internal void ApplyCandidate(long id) { var entry = FindRosterEntry(id); if (entry != null) RemoveEffect(entry); pendingCandidate = null; }
 
-    private void SwapCandidate(ItemRenderer.RenderedItem @in)
+    private void SwapCandidate(ItemRenderer.RenderedItem entry)
     {
         // Replaces the candidate with the scene's entry of the same id.
-        if (pendingCandidate != null && pendingCandidate.Id == @in.Id) pendingCandidate = @in;
+        if (pendingCandidate != null && pendingCandidate.Id == entry.Id) pendingCandidate = entry;
     }
 
-    internal void MoveRosterEntry(long @in)
+    internal void MoveRosterEntry(long id)
     {
-        var entry = FindRosterEntry(@in);
+        var entry = FindRosterEntry(id);
         if (entry == null) return;
         SwapCandidate(entry);
         int variant = activeScene.GetItemActions(entry).Rotate();
@@ -330,9 +330,9 @@ public partial class MainGame : Game
         ApplyEffectTint(entry);
     }
 
-    internal void ActivateRosterEntry(long @in)
+    internal void ActivateRosterEntry(long id)
     {
-        var entry = FindRosterEntry(@in);
+        var entry = FindRosterEntry(id);
         if (entry == null) return;
         SwapCandidate(entry);
         if (IsSwitchItem(entry)) ToggleSwitchItem(entry);
@@ -348,18 +348,18 @@ public partial class MainGame : Game
 
     internal void RefreshSpeaking() { if (isMemoPanelOpen) CloseMemo(); }
 
-    internal void SendMessage(int @in, string @do)
+    internal void SendMessage(int targetId, string text)
     {
         // The memo must still be open, loaded and aimed at this id.
-        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
-        string text = (@do ?? "").Trim();
+        if (!isMemoPanelOpen || targetId != memoTargetId || !isMemoLoaded) return;
+        string memo = (text ?? "").Trim();
         // The text is trimmed, then cut to 300 characters.
-        if (text.Length > 300) text = text.Substring(0, 300);
-        gameSession?.SaveMemo(memoTargetId, text); CloseMemo();
+        if (memo.Length > 300) memo = memo.Substring(0, 300);
+        gameSession?.SaveMemo(memoTargetId, memo); CloseMemo();
     }
-    internal void CancelMessage(int @in)
+    internal void CancelMessage(int targetId)
     {
-        if (!isMemoPanelOpen || @in != memoTargetId || !isMemoLoaded) return;
+        if (!isMemoPanelOpen || targetId != memoTargetId || !isMemoLoaded) return;
         // Cancelling saves an empty memo.
         gameSession?.SaveMemo(memoTargetId, ""); CloseMemo();
     }
@@ -411,31 +411,31 @@ public partial class MainGame : Game
         return new MinigameSnapshot(activeMinigame, minigameMaterialCount, Math.Clamp(difficulty, 0, 50), ingredients, state.Values, activeMinigame == 6 && IsFeatureEnabled("matchClassic"), gaugeDelay > 0 ? (int)(gaugeDelay * 1000f) : 0, (int)(gaugeDuration * 1000f));
     }
 
-    internal void SetGroupMembers(List<string> @in, string @do = "")
+    internal void SetGroupMembers(List<string> logLines, string result = "")
     {
         // Does nothing while no minigame is active.
         if (activeMinigame == 0) return;
-        gaugeResultText = @do;
+        gaugeResultText = result;
         eventLog.Clear();
         // At most 400 entries are kept.
-        for (int i = 0; i < @in.Count && i < 400; i++) eventLog.Add(@in[i]);
+        for (int i = 0; i < logLines.Count && i < 400; i++) eventLog.Add(logLines[i]);
         FinishMinigame();
     }
-    internal void RefreshGroup(bool @in = false) { if (activeMinigame == 0) return; EndJobSession(@in); }
-    internal void SetWindowOpen(bool @in) => gameSession?.SetWindowOpen(@in);
+    internal void RefreshGroup(bool failed = false) { if (activeMinigame == 0) return; EndJobSession(failed); }
+    internal void SetWindowOpen(bool open) => gameSession?.SetWindowOpen(open);
 
-    internal void ToggleFriend(string @in, bool @do)
+    internal void ToggleFriend(string name, bool add)
     {
-        if (@do) AddChild(@in);
-        else RemoveChild(@in);
+        if (add) AddChild(name);
+        else RemoveChild(name);
     }
 
     internal void RefreshBoard() { if (isVisitActive) ClearVisitSelection(); }
-    internal void SetBoardTarget(long @in) { if (!isVisitActive) return; selectedVisitId = @in; ConfirmVisit(); }
+    internal void SetBoardTarget(long id) { if (!isVisitActive) return; selectedVisitId = id; ConfirmVisit(); }
     internal void ClearBoardTarget() => heldItem = null;
     internal void RefreshCatalog() => ConfirmPlacement();
 
-    private ImageSource RenderPreviewSnapshot(Action<Rectangle> @in)
+    private ImageSource RenderPreviewSnapshot(Action<Rectangle> draw)
     {
         if (fontSystem == null || pixelTexture == null || GraphicsDevice == null) return null;
         // Scale has a floor of 0.5. At scale 2 the preview is 406x492.
@@ -452,7 +452,7 @@ public partial class MainGame : Game
             previewTarget = new RenderTarget2D(device, w, h, false, SurfaceFormat.Color, DepthFormat.None);
             previewPixels = new Color[w * h];
         }
-        float renderFs = ui.GetFontScale();
+        float previousScale = ui.GetFontScale();
         Viewport oldViewport = device.Viewport;
         Rectangle oldScissor = device.ScissorRectangle;
         try
@@ -464,7 +464,7 @@ public partial class MainGame : Game
             spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
             try
             {
-                @in(new Rectangle(0, 0, w, h));
+                draw(new Rectangle(0, 0, w, h));
             }
             finally
             {
@@ -489,7 +489,7 @@ public partial class MainGame : Game
             device.SetRenderTarget(null);
             device.Viewport = oldViewport;
             device.ScissorRectangle = oldScissor;
-            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, renderFs);
+            ui.BindGraphics(spriteBatch, device, pixelTexture, fontSystem, previousScale);
         }
         Color[] pixels = previewPixels;
         previewTarget.GetData(pixels);
@@ -510,8 +510,8 @@ public partial class MainGame : Game
         return new ImageSource(w, h, px);
     }
 
-    private ImageSource RenderItemIcon(Item @in) => RenderPreviewSnapshot(r => DrawItemIcon(r, @in));
-    private ImageSource LoadSpriteImage(string @in, int @do) => RenderPreviewSnapshot(r => DrawTexture(@in, @do, r));
+    private ImageSource RenderItemIcon(Item item) => RenderPreviewSnapshot(r => DrawItemIcon(r, item));
+    private ImageSource LoadSpriteImage(string sheet, int index) => RenderPreviewSnapshot(r => DrawTexture(sheet, index, r));
 
     /// <summary>Match-game face of a slot: map-pack object ItemSlotCodes[slot] (id, frame), dark edge removed, cropped, toned like the classic face j0018 (20 + slot), else brightened. Cached, null included.</summary>
     private (int, int, byte[])? GetFaceImage(int slot)
@@ -532,9 +532,9 @@ public partial class MainGame : Game
         return CachedSprites[slot] = face;
     }
 
-    private ImageSource RenderAwardIcon(Texture2D @in)
+    private ImageSource RenderAwardIcon(Texture2D texture)
     {
-        if (GraphicsDevice == null || @in.IsDisposed) return null;
+        if (GraphicsDevice == null || texture.IsDisposed) return null;
 
         GraphicsDevice device = GraphicsDevice;
         if (awardIconTarget == null || awardIconTarget.IsDisposed)
@@ -555,7 +555,7 @@ public partial class MainGame : Game
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, null, null, null, null);
             try
             {
-                spriteBatch.Draw(@in, new Rectangle(0, 0, 64, 64), Color.White);
+                spriteBatch.Draw(texture, new Rectangle(0, 0, 64, 64), Color.White);
             }
             finally
             {
