@@ -125,7 +125,9 @@ namespace Apartments.Models
     public static nint NewObject(string cls) => Send(Send(GetClass(cls), Selector("alloc")), Selector("init"));
     public static nint CreateInstance(string cls) => NewObject(cls);
     public static nint AllocateClassPair(nint super, string name, int extra) => AllocateClassPair(super, name, (nint)extra);
-    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
+    // Native code holds only a function pointer, so each method's delegate is kept alive here.
+    private static readonly List<Delegate> methodDelegates = new List<Delegate>();
+    public static void AddMethod(nint cls, string sel, Delegate imp, string types) { methodDelegates.Add(imp); if (Mac) MacImports.class_addMethod(cls, Selector(sel), Marshal.GetFunctionPointerForDelegate(imp), types); else AppKitStandIn.AddMethod(cls, Selector(sel), imp); }
     public static void Release(nint o) => Send(o, Selector("release"));
     public static nint Retain(nint o) => Send(o, Selector("retain"));
     public static nint CreateString(string s) => Send(GetClass("NSString"), Selector("stringWithUTF8String:"), Marshal.StringToCoTaskMemUTF8(s));

@@ -172,8 +172,6 @@ internal static class NativeWindowHost
 
     private static bool sendEventResolved;
 
-    private static readonly List<Delegate> relayDelegates = new List<Delegate>();
-
     public static Action IdleCallback;
 
     public static bool IdleSuspended;
@@ -232,15 +230,13 @@ internal static class NativeWindowHost
             ("keyDown:", 5),
             ("keyUp:", 6)
         };
-        // The relays are captured only by delegates handed to native code. relayDelegates keeps
-        // these delegates alive on the managed side.
+        // The relays are captured only by delegates handed to native code. NativeApi.AddMethod
+        // keeps these delegates alive on the managed side.
         foreach (var (selectorName, eventKind) in viewSelectors)
         {
             MouseEventRelay relay = new MouseEventRelay();
             relay.EventKind = eventKind;
-            NativeApi.ObjCVoidMethod callback = new NativeApi.ObjCVoidMethod(relay.DispatchMouseEvent);
-            relayDelegates.Add(callback);
-            NativeApi.AddMethod(viewClass, selectorName, callback, "v@:@");
+            NativeApi.AddMethod(viewClass, selectorName, new NativeApi.ObjCVoidMethod(relay.DispatchMouseEvent), "v@:@");
         }
         NativeApi.RegisterClassPair(viewClass);
         ViewHandle = viewClass;
@@ -265,9 +261,7 @@ internal static class NativeWindowHost
             int eventKind = entry.Item2;
             WindowEventRelay relay = new WindowEventRelay();
             relay.WindowEventKind = eventKind;
-            NativeApi.ObjCVoidMethod callback = new NativeApi.ObjCVoidMethod(relay.DispatchWindowEvent);
-            relayDelegates.Add(callback);
-            NativeApi.AddMethod(delegateClass, selectorName, callback, "v@:@");
+            NativeApi.AddMethod(delegateClass, selectorName, new NativeApi.ObjCVoidMethod(relay.DispatchWindowEvent), "v@:@");
         }
         NativeApi.RegisterClassPair(delegateClass);
         WindowDelegateHandle = NativeApi.NewObject("JTWindowDelegate");

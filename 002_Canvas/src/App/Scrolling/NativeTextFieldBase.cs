@@ -55,9 +55,6 @@ namespace App.Scrolling
         /// </summary>
         private static readonly Dictionary<nint, NativeTextFieldBase> Controls = new Dictionary<nint, NativeTextFieldBase>();
 
-        // Keeps the callbacks handed to native code alive.
-        private static readonly List<Delegate> Callbacks = new List<Delegate>();
-
         /* Static Methods */
         internal static void RegisterClasses()
         {
@@ -144,7 +141,6 @@ namespace App.Scrolling
                 // behaves as it would without the subclass.
                 return responded;
             };
-            Callbacks.Add(becomeFirstResponder);
             NativeApi.AddMethod(textFieldClass, "becomeFirstResponder", becomeFirstResponder, "c@:");
             NativeApi.RegisterClassPair(textFieldClass);
             return textFieldClass;
