@@ -19,13 +19,7 @@ internal static class NumericText
                 return;
             }
             var raw = aa.Text;
-            var digits = new global::System.Text.StringBuilder();
-            foreach (char c in raw)
-            {
-                // Non-digits are dropped and at most 15 digits kept, so the value fits a long.
-                if (char.IsDigit(c) && digits.Length < 15) digits.Append((char)('0' + (int)char.GetNumericValue(c)));
-            }
-            string wonText = digits.Length == 0 ? "" : long.Parse(digits.ToString()).ToString("N0");
+            string wonText = TryParseDigits(raw, out long won) ? won.ToString("N0") : "";
             if (wonText == raw)
             {
                 return;
@@ -66,6 +60,7 @@ internal static class NumericText
         var digits = new global::System.Text.StringBuilder();
         foreach (char c in str)
         {
+            // Non-digits are dropped and at most 15 digits kept, so the value fits a long.
             if (char.IsDigit(c) && digits.Length < 15) digits.Append((char)('0' + (int)char.GetNumericValue(c)));
         }
         // Empty input fails and yields 0.

@@ -28,18 +28,8 @@ internal static class NumberFormatter
             if (!updating)
             {
                 string current = box.Text;
-                StringBuilder stringBuilder = new StringBuilder();
-                string text;
-                foreach (char value in current)
-                {
-                    // At most 15 digits are kept, so the value always fits in a long.
-                    if (char.IsDigit(value) && stringBuilder.Length < 15)
-                    {
-                        stringBuilder.Append((char)('0' + (int)char.GetNumericValue(value)));
-                    }
-                }
                 // Example: "1234567" becomes "1,234,567" under the current culture.
-                text = stringBuilder.Length == 0 ? "" : long.Parse(stringBuilder.ToString()).ToString("N0");
+                string text = TryParseDigits(current, out long number) ? number.ToString("N0") : "";
                 if (!(text == current))
                 {
                     CharacterTextField field = ((Control2)box).Controls.OfType<CharacterTextField>().FirstOrDefault();
@@ -85,7 +75,8 @@ internal static class NumberFormatter
     }
 
     /// <summary>
-    /// Separators and other non-digits are dropped first; empty input returns false.
+    /// Separators and other non-digits are dropped first; empty input returns false. At most 15
+    /// digits are kept, so the value always fits in a long.
     /// </summary>
     public static bool TryParseDigits(string text, out long value)
     {
