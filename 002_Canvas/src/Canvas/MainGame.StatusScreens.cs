@@ -491,12 +491,8 @@ namespace Canvas
                     spriteBatch.End();
                     spriteBatch.Begin(SpriteSortMode.Deferred, overlayBlend, SamplerState.LinearClamp, null, scissorState);
                     spriteBatch.Draw(glowTexture, new Vector2(x, top + height / 2f), null, new Color((byte)90, (byte)150, (byte)220, (byte)26), 0f, origin, scale, SpriteEffects.None, 0f);
-                    spriteBatch.End();
                 }
-                else
-                {
-                    spriteBatch.End();
-                }
+                spriteBatch.End();
                 GraphicsDevice.ScissorRectangle = scissorRectangle;
                 spriteBatch.Begin();
             }

@@ -518,12 +518,8 @@ public partial class MainGame : Microsoft.Xna.Framework.Game
                 spriteBatch.End();
                 spriteBatch.Begin(SpriteSortMode.Deferred, additiveBlend, SamplerState.LinearClamp, null, scissorState);
                 spriteBatch.Draw(glowTexture3, new Vector2(shineX, top + height / 2f), null, new Color((byte)90, (byte)150, (byte)220, (byte)26), 0f, origin, scale, SpriteEffects.None, 0f);
-                spriteBatch.End();
             }
-            else
-            {
-                spriteBatch.End();
-            }
+            spriteBatch.End();
             base.GraphicsDevice.ScissorRectangle = previousScissor;
             spriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null);
         }
