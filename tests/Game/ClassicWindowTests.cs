@@ -255,4 +255,21 @@ public class ClassicWindowTests
 		}
 		finally { Shut(h, key); }
 	}
+
+	// The canvas every classic window paints through (a child is painted under Save, Translate, SetClip, Restore):
+	// Restore brings the native clip and transform back with the fields, and a clip change keeps a rotation.
+	[Fact]
+	public void CanvasRestoreUndoesAChildsClipAndAClipChangeKeepsTheRotation()
+	{
+		static byte[] Paint(Action<Canvas.Graphics2> draw)
+		{
+			var bitmap = new PixelBitmap(20, 20);
+			using (var g = Canvas.Graphics2.FromImage(bitmap)) { draw(g); g.FillRectangle(new SolidBrush(System.Drawing.Color.Red), 0, 0, 10, 4); }
+			return bitmap.Pixels;
+		}
+		Assert.Equal(Paint(g => { }), Paint(g => { var s = g.Save(); g.Translate(5, 5); g.SetClip(new System.Drawing.Rectangle(0, 0, 5, 5)); g.Restore(s); }));
+		var turned = Paint(g => { g.Translate(10, 10); g.Rotate(90); });
+		Assert.NotEqual(Paint(g => g.Translate(10, 10)), turned);
+		Assert.Equal(turned, Paint(g => { g.Translate(10, 10); g.Rotate(90); g.ResetClip(); }));
+	}
 }

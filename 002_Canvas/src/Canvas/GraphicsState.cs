@@ -16,4 +16,5 @@ public sealed class GraphicsState
     internal int LineCap;
     internal GraphicsState2 Transform;
     internal PaintBase Paint;
+    internal double Rotation;
 }

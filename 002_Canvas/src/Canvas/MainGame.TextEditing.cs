@@ -780,6 +780,7 @@ namespace Canvas {
             int gap = ui.Sc(20f);
             int buttonY = panel.Bottom - buttonHeight - ui.Sc(16f);
             if (ui.Button(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonY, buttonWidth, buttonHeight), Localize("아니오"), 15f)) {
+                isBusy = false;
                 pendingProductIndex = -1;
             }
             if (ui.Button(new Rectangle(panel.X + width / 2 + gap / 2, buttonY, buttonWidth, buttonHeight), Localize("예"), 15f)) {

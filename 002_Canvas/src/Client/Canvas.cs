@@ -25,6 +25,8 @@ public sealed partial class Graphics2 : IDisposable
   private RectangleF? clip;
   private float offsetX;
   private float offsetY;
+  // Radians turned by Rotate since the last ResetTransform, applied after the translate and scale.
+  private double rotation;
   private GraphicsState2 antialias;
   private PaintBase hinting;
 
@@ -175,6 +177,7 @@ public sealed partial class Graphics2 : IDisposable
       Thickness = offsetX, DashPhase = offsetY,
       MiterLimit = scaleX, Flatness = scaleY,
       LineCap = saveDepth,   Transform = antialias,   Paint = hinting,
+      Rotation = rotation,
     };
   }
 
@@ -184,11 +187,14 @@ public sealed partial class Graphics2 : IDisposable
     // Pops the level that the matching Save pushed and every level pushed after it, but never the
     // base level. For example, Save at depth 0 records 1, a nested Save records 2, and Restore
     // with the first state pops both, leaving depth 0. After a clip change, ApplyState has already
-    // set the depth to 0, so this loop pops nothing and only the tracked fields are reset.
+    // set the depth to 0 and this loop pops nothing, so the restored fields are applied again
+    // below to bring the native clip and transform back with them.
     while (saveDepth >= state.LineCap && saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
     clip = state.ClipBounds;      offsetX = state.Thickness; offsetY = state.DashPhase;
     scaleX = state.MiterLimit;    scaleY = state.Flatness;
     antialias = state.Transform;    hinting = state.Paint;
+    rotation = state.Rotation;
+    ApplyState();
   }
 
   /// <summary>Translate the current logical transform by (x y).</summary>
@@ -210,9 +216,13 @@ public sealed partial class Graphics2 : IDisposable
   }
 
   /// <summary>Rotate the current transform by degrees.</summary>
-  public void Rotate(float degrees) => CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
+  public void Rotate(float degrees)
+  {
+    CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
+    rotation += degrees * Math.PI / 180.0;
+  }
 
-  /// <summary>Undo the tracked translation and scale. Skips the native reset if any scale factor is zero.</summary>
+  /// <summary>Undo the tracked rotation, translation and scale. Skips the native reset if any scale factor is zero.</summary>
   public void ResetTransform()
   {
     // A zero factor would make 1/scale infinite, so the native reset is skipped. The tracked
@@ -221,12 +231,14 @@ public sealed partial class Graphics2 : IDisposable
     {
       // The inverse must run in this order: undo the scale first, then the device-space
       // translation. With scale 2 and offset (20,10), scaling by 0.5 gives offset + p, and
-      // translating by (-20,-10) then gives p.
+      // translating by (-20,-10) then gives p. A rotation, applied last, is undone first.
+      CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, -rotation);
       CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, 1.0 / scaleX, 1.0 / scaleY);
       CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, -offsetX, -offsetY);
     }
     offsetX = offsetY = 0f;
     scaleX = scaleY = 1f;
+    rotation = 0;
   }
 
   /// <summary>Reapply the logical antialias, hinting, clip and transform state to a fresh native state level.</summary>
@@ -254,6 +266,7 @@ public sealed partial class Graphics2 : IDisposable
     // ToDeviceRect and ClipBounds use.
     CoreGraphicsInterop.CGContextTranslateCTM(NativeHandle, offsetX, offsetY);
     CoreGraphicsInterop.CGContextScaleCTM(NativeHandle, scaleX, scaleY);
+    CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, rotation);
   }
 
   /// <summary>

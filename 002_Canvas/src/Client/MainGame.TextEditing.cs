@@ -643,7 +643,10 @@ public partial class MainGame : Game {
         var buttonHeight = this.ui.A(42f);
         var gap = this.ui.A(20f);
         var buttonTop = panel.Bottom - buttonHeight - this.ui.A(16f);
-        if (this.ui.A(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonTop, buttonWidth, buttonHeight), dop("아니오"), 15f)) this.pendingChoice = -1;
+        if (this.ui.A(new Rectangle(panel.X + width / 2 - buttonWidth - gap / 2, buttonTop, buttonWidth, buttonHeight), dop("아니오"), 15f)) {
+            this.confirmOpen = false;
+            this.pendingChoice = -1;
+        }
         if (this.ui.A(new Rectangle(panel.X + width / 2 + gap / 2, buttonTop, buttonWidth, buttonHeight), dop("예"), 15f)) {
             // The choice is sent only when bS() is true, but the dialog closes either way.
             if (bS()) Listener.a(this.pendingChoice);
