@@ -187,8 +187,8 @@ public sealed partial class Graphics2 : IDisposable
     // Pops the level that the matching Save pushed and every level pushed after it, but never the
     // base level. For example, Save at depth 0 records 1, a nested Save records 2, and Restore
     // with the first state pops both, leaving depth 0. After a clip change, ApplyState has already
-    // set the depth to 0 and this loop pops nothing, so the restored fields are applied again
-    // below to bring the native clip and transform back with them.
+    // set the depth to 0 and this loop pops nothing, so the restored fields are always applied
+    // again below to bring the native clip and transform back with them.
     while (saveDepth >= state.LineCap && saveDepth > 0) { CoreGraphicsInterop.CGContextRestoreGState(NativeHandle); saveDepth--; }
     clip = state.ClipBounds;      offsetX = state.Thickness; offsetY = state.DashPhase;
     scaleX = state.MiterLimit;    scaleY = state.Flatness;
@@ -218,8 +218,9 @@ public sealed partial class Graphics2 : IDisposable
   /// <summary>Rotate the current transform by degrees.</summary>
   public void Rotate(float degrees)
   {
-    CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, degrees * Math.PI / 180.0);
-    rotation += degrees * Math.PI / 180.0;
+    var radians = degrees * Math.PI / 180.0;
+    CoreGraphicsInterop.CGContextRotateCTM(NativeHandle, radians);
+    rotation += radians;
   }
 
   /// <summary>Undo the tracked rotation, translation and scale. Skips the native reset if any scale factor is zero.</summary>
